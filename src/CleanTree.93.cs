@@ -1,0 +1,410 @@
+using PassiveTree;
+using PathOfSelnotix.Trees;
+using PathOfSelnotix.Util;
+
+namespace PassiveTree;
+
+public static partial class CleanTree
+{
+    /// <summary>
+    /// Registers the links for the six start groups, the bridges between them, each group's ring
+    /// chain and the first pair of clusters. Every link is one Tree.Connect call naming two nodes
+    /// by identifier, so a misspelt identifier here breaks that link.
+    /// </summary>
+    private static void Links0()
+    {
+        // Every start group g0 to g5 joins root, and each has two exits, _x0 and _x1. The bridges
+        // below attach to these exits.
+        Tree.Connect("g0", "root");
+        Tree.Connect("g0", "g0_x0");
+        Tree.Connect("g0", "g0_x1");
+        // Groups g0, g2 and g4 give each exit two own nodes. Groups g1, g3 and g5 give each exit
+        // only one.
+        Tree.Connect("g0_x0", "own9541");
+        Tree.Connect("g0_x0", "own9517");
+        Tree.Connect("g0_x1", "own9547");
+        Tree.Connect("g0_x1", "own9523");
+        Tree.Connect("g1", "root");
+        Tree.Connect("g1", "g1_x0");
+        Tree.Connect("g1", "g1_x1");
+        Tree.Connect("g1_x0", "own9542");
+        Tree.Connect("g1_x1", "own9548");
+        Tree.Connect("g2", "root");
+        Tree.Connect("g2", "g2_x0");
+        Tree.Connect("g2", "g2_x1");
+        Tree.Connect("g2_x0", "own9537");
+        Tree.Connect("g2_x0", "own9513");
+        Tree.Connect("g2_x1", "own9543");
+        Tree.Connect("g2_x1", "own9519");
+        Tree.Connect("g3", "root");
+        Tree.Connect("g3", "g3_x0");
+        Tree.Connect("g3", "g3_x1");
+        Tree.Connect("g3_x0", "own9538");
+        Tree.Connect("g3_x1", "own9544");
+        Tree.Connect("g4", "root");
+        Tree.Connect("g4", "g4_x0");
+        Tree.Connect("g4", "g4_x1");
+        Tree.Connect("g4_x0", "own9539");
+        Tree.Connect("g4_x0", "own9515");
+        Tree.Connect("g4_x1", "own9545");
+        Tree.Connect("g4_x1", "own9521");
+        Tree.Connect("g5", "root");
+        Tree.Connect("g5", "g5_x0");
+        Tree.Connect("g5", "g5_x1");
+        Tree.Connect("g5_x0", "own9540");
+        Tree.Connect("g5_x1", "own9546");
+        // Bridge i starts at exit _x1 of group i and, through br{i}_9, ends at exit _x0 of group
+        // i+1. Bridge 5 ends at g0_x0, so the six bridges close a loop around root. Inserting a
+        // seventh group means moving that wrap-around link.
+        Tree.Connect("br0_1", "g0_x1");
+        // Each bridge's _1/_2 half leads into the sd{i}_b_1 node, and its _8/_9 half leads into
+        // sd{i}_a_1. In this method the two halves have no direct link to each other.
+        Tree.Connect("br0_1", "br0_2");
+        Tree.Connect("br0_2", "sd0_b_1");
+        Tree.Connect("br0_8", "br0_9");
+        Tree.Connect("br0_8", "sd0_a_1");
+        Tree.Connect("br0_9", "g1_x0");
+        Tree.Connect("br1_1", "g1_x1");
+        Tree.Connect("br1_1", "br1_2");
+        Tree.Connect("br1_2", "sd1_b_1");
+        Tree.Connect("br1_8", "br1_9");
+        Tree.Connect("br1_8", "sd1_a_1");
+        Tree.Connect("br1_9", "g2_x0");
+        Tree.Connect("br2_1", "g2_x1");
+        Tree.Connect("br2_1", "br2_2");
+        Tree.Connect("br2_2", "sd2_b_1");
+        Tree.Connect("br2_8", "br2_9");
+        Tree.Connect("br2_8", "sd2_a_1");
+        Tree.Connect("br2_9", "g3_x0");
+        Tree.Connect("br3_1", "g3_x1");
+        Tree.Connect("br3_1", "br3_2");
+        Tree.Connect("br3_2", "sd3_b_1");
+        Tree.Connect("br3_8", "br3_9");
+        Tree.Connect("br3_8", "sd3_a_1");
+        Tree.Connect("br3_9", "g4_x0");
+        Tree.Connect("br4_1", "g4_x1");
+        Tree.Connect("br4_1", "br4_2");
+        Tree.Connect("br4_2", "sd4_b_1");
+        Tree.Connect("br4_8", "br4_9");
+        Tree.Connect("br4_8", "sd4_a_1");
+        Tree.Connect("br4_9", "g5_x0");
+        Tree.Connect("br5_1", "g5_x1");
+        Tree.Connect("br5_1", "br5_2");
+        Tree.Connect("br5_2", "sd5_b_1");
+        Tree.Connect("br5_8", "br5_9");
+        Tree.Connect("br5_8", "sd5_a_1");
+        Tree.Connect("br5_9", "g0_x0");
+        // Each group's ring is a chain r_1 to r_6 with own nodes hanging off each step. The chain
+        // is broken between r_2 and r_3, and those two steps share one own node instead (own9421
+        // for g0), which is their only join here. Renaming that shared node splits the ring in
+        // two.
+        Tree.Connect("g0_r_1", "g0_r_2");
+        Tree.Connect("g0_r_1", "own9364");
+        Tree.Connect("g0_r_1", "own9357");
+        Tree.Connect("g0_r_2", "own10160");
+        Tree.Connect("g0_r_2", "own10157");
+        Tree.Connect("g0_r_2", "own9881");
+        Tree.Connect("g0_r_2", "own9421");
+        Tree.Connect("g0_r_2", "own9884");
+        Tree.Connect("g0_r_3", "g0_r_4");
+        // own3, own2 and own1 are attached only to the r_3 steps of groups g0, g2 and g4
+        // respectively.
+        Tree.Connect("g0_r_3", "own3");
+        Tree.Connect("g0_r_3", "own9421");
+        Tree.Connect("g0_r_3", "own10416");
+        Tree.Connect("g0_r_3", "own10413");
+        Tree.Connect("g0_r_3", "own13696");
+        Tree.Connect("g0_r_3", "own13699");
+        Tree.Connect("g0_r_3", "own13702");
+        Tree.Connect("g0_r_4", "g0_r_5");
+        Tree.Connect("g0_r_4", "own10464");
+        Tree.Connect("g0_r_4", "own10461");
+        Tree.Connect("g0_r_4", "own13170");
+        Tree.Connect("g0_r_4", "own13182");
+        Tree.Connect("g0_r_4", "own13188");
+        Tree.Connect("g0_r_4", "own13176");
+        Tree.Connect("g0_r_5", "g0_r_6");
+        Tree.Connect("g0_r_5", "own10503");
+        Tree.Connect("g0_r_5", "own10506");
+        Tree.Connect("g0_r_6", "own11161");
+        Tree.Connect("g0_r_6", "own11158");
+        Tree.Connect("g0_r_6", "own13719");
+        // Odd groups list their r_1 and r_2 steps with more own nodes than even groups. The break
+        // between r_2 and r_3 is bridged the same way, here by own9422.
+        Tree.Connect("g1_r_1", "g1_r_2");
+        Tree.Connect("g1_r_1", "own9358");
+        Tree.Connect("g1_r_1", "own9359");
+        Tree.Connect("g1_r_1", "own11454");
+        Tree.Connect("g1_r_1", "own11457");
+        Tree.Connect("g1_r_1", "own11484");
+        Tree.Connect("g1_r_1", "own11487");
+        Tree.Connect("g1_r_2", "own9422");
+        Tree.Connect("g1_r_2", "own11514");
+        Tree.Connect("g1_r_2", "own11517");
+        Tree.Connect("g1_r_2", "own11532");
+        Tree.Connect("g1_r_2", "own11535");
+        Tree.Connect("g1_r_2", "own11562");
+        Tree.Connect("g1_r_2", "own11565");
+        Tree.Connect("g1_r_3", "g1_r_4");
+        Tree.Connect("g1_r_3", "own9422");
+        Tree.Connect("g1_r_3", "own13685");
+        Tree.Connect("g1_r_3", "own13688");
+        Tree.Connect("g1_r_3", "own13693");
+        Tree.Connect("g1_r_4", "g1_r_5");
+        Tree.Connect("g1_r_4", "own11957");
+        Tree.Connect("g1_r_4", "own11960");
+        Tree.Connect("g1_r_4", "own11987");
+        Tree.Connect("g1_r_4", "own11990");
+        Tree.Connect("g1_r_4", "own12041");
+        Tree.Connect("g1_r_4", "own12044");
+        Tree.Connect("g1_r_5", "g1_r_6");
+        Tree.Connect("g1_r_5", "own12485");
+        Tree.Connect("g1_r_5", "own12488");
+        Tree.Connect("g1_r_5", "own13648");
+        Tree.Connect("g1_r_5", "own13651");
+        Tree.Connect("g1_r_6", "own12799");
+        Tree.Connect("g1_r_6", "own12972");
+        Tree.Connect("g1_r_6", "own13044");
+        Tree.Connect("g1_r_6", "own13047");
+        Tree.Connect("g1_r_6", "own13785");
+        Tree.Connect("g2_r_1", "g2_r_2");
+        Tree.Connect("g2_r_1", "own9353");
+        Tree.Connect("g2_r_1", "own9360");
+        Tree.Connect("g2_r_2", "own9417");
+        Tree.Connect("g2_r_2", "own9879");
+        Tree.Connect("g2_r_2", "own9882");
+        Tree.Connect("g2_r_2", "own10155");
+        Tree.Connect("g2_r_2", "own10158");
+        Tree.Connect("g2_r_3", "g2_r_4");
+        Tree.Connect("g2_r_3", "own2");
+        Tree.Connect("g2_r_3", "own9417");
+        Tree.Connect("g2_r_3", "own10411");
+        Tree.Connect("g2_r_3", "own10414");
+        Tree.Connect("g2_r_3", "own13694");
+        Tree.Connect("g2_r_3", "own13697");
+        Tree.Connect("g2_r_3", "own13700");
+        Tree.Connect("g2_r_4", "g2_r_5");
+        Tree.Connect("g2_r_4", "own10459");
+        Tree.Connect("g2_r_4", "own10462");
+        Tree.Connect("g2_r_4", "own13166");
+        Tree.Connect("g2_r_4", "own13178");
+        Tree.Connect("g2_r_4", "own13184");
+        Tree.Connect("g2_r_4", "own13172");
+        Tree.Connect("g2_r_5", "g2_r_6");
+        Tree.Connect("g2_r_5", "own10501");
+        Tree.Connect("g2_r_5", "own10504");
+        Tree.Connect("g2_r_6", "own11156");
+        Tree.Connect("g2_r_6", "own11159");
+        Tree.Connect("g2_r_6", "own11150");
+        Tree.Connect("g3_r_1", "g3_r_2");
+        Tree.Connect("g3_r_1", "own9354");
+        Tree.Connect("g3_r_1", "own9361");
+        Tree.Connect("g3_r_1", "own11452");
+        Tree.Connect("g3_r_1", "own11455");
+        Tree.Connect("g3_r_1", "own11482");
+        Tree.Connect("g3_r_1", "own11485");
+        Tree.Connect("g3_r_2", "own9418");
+        Tree.Connect("g3_r_2", "own11512");
+        Tree.Connect("g3_r_2", "own11515");
+        Tree.Connect("g3_r_2", "own11530");
+        Tree.Connect("g3_r_2", "own11533");
+        Tree.Connect("g3_r_2", "own11560");
+        Tree.Connect("g3_r_2", "own11563");
+        Tree.Connect("g3_r_3", "g3_r_4");
+        Tree.Connect("g3_r_3", "own9418");
+        Tree.Connect("g3_r_3", "own13683");
+        Tree.Connect("g3_r_3", "own13686");
+        Tree.Connect("g3_r_3", "own13691");
+        Tree.Connect("g3_r_4", "g3_r_5");
+        Tree.Connect("g3_r_4", "own11955");
+        Tree.Connect("g3_r_4", "own11958");
+        Tree.Connect("g3_r_4", "own11985");
+        Tree.Connect("g3_r_4", "own11988");
+        Tree.Connect("g3_r_4", "own12039");
+        Tree.Connect("g3_r_4", "own12042");
+        Tree.Connect("g3_r_4", "own13661");
+        Tree.Connect("g3_r_5", "g3_r_6");
+        Tree.Connect("g3_r_5", "own12483");
+        Tree.Connect("g3_r_5", "own12486");
+        Tree.Connect("g3_r_5", "own13646");
+        Tree.Connect("g3_r_5", "own13649");
+        Tree.Connect("g3_r_5", "own13704");
+        Tree.Connect("g3_r_6", "own12797");
+        Tree.Connect("g3_r_6", "own12907");
+        Tree.Connect("g3_r_6", "own12970");
+        Tree.Connect("g3_r_6", "own13045");
+        Tree.Connect("g3_r_6", "own13783");
+        Tree.Connect("g4_r_1", "g4_r_2");
+        Tree.Connect("g4_r_1", "own9362");
+        Tree.Connect("g4_r_1", "own9355");
+        Tree.Connect("g4_r_2", "own10159");
+        Tree.Connect("g4_r_2", "own10156");
+        Tree.Connect("g4_r_2", "own9880");
+        Tree.Connect("g4_r_2", "own9419");
+        Tree.Connect("g4_r_2", "own9883");
+        Tree.Connect("g4_r_3", "g4_r_4");
+        Tree.Connect("g4_r_3", "own1");
+        Tree.Connect("g4_r_3", "own9419");
+        Tree.Connect("g4_r_3", "own10415");
+        Tree.Connect("g4_r_3", "own10412");
+        Tree.Connect("g4_r_3", "own13695");
+        Tree.Connect("g4_r_3", "own13698");
+        Tree.Connect("g4_r_3", "own13701");
+        Tree.Connect("g4_r_4", "g4_r_5");
+        Tree.Connect("g4_r_4", "own10463");
+        Tree.Connect("g4_r_4", "own10460");
+        Tree.Connect("g4_r_4", "own13168");
+        Tree.Connect("g4_r_4", "own13180");
+        Tree.Connect("g4_r_4", "own13186");
+        Tree.Connect("g4_r_4", "own13174");
+        Tree.Connect("g4_r_5", "g4_r_6");
+        Tree.Connect("g4_r_5", "own10502");
+        Tree.Connect("g4_r_5", "own10505");
+        Tree.Connect("g4_r_6", "own11160");
+        Tree.Connect("g4_r_6", "own11157");
+        Tree.Connect("g4_r_6", "own11151");
+        Tree.Connect("g5_r_1", "g5_r_2");
+        Tree.Connect("g5_r_1", "own9356");
+        Tree.Connect("g5_r_1", "own9363");
+        Tree.Connect("g5_r_1", "own11453");
+        Tree.Connect("g5_r_1", "own11456");
+        Tree.Connect("g5_r_1", "own11483");
+        Tree.Connect("g5_r_1", "own11486");
+        Tree.Connect("g5_r_2", "own9420");
+        Tree.Connect("g5_r_2", "own11513");
+        Tree.Connect("g5_r_2", "own11516");
+        Tree.Connect("g5_r_2", "own11531");
+        Tree.Connect("g5_r_2", "own11534");
+        Tree.Connect("g5_r_2", "own11561");
+        Tree.Connect("g5_r_2", "own11564");
+        Tree.Connect("g5_r_3", "g5_r_4");
+        Tree.Connect("g5_r_3", "own9420");
+        Tree.Connect("g5_r_3", "own13684");
+        Tree.Connect("g5_r_3", "own13687");
+        Tree.Connect("g5_r_3", "own13692");
+        Tree.Connect("g5_r_4", "g5_r_5");
+        Tree.Connect("g5_r_4", "own11956");
+        Tree.Connect("g5_r_4", "own11959");
+        Tree.Connect("g5_r_4", "own11986");
+        Tree.Connect("g5_r_4", "own11989");
+        Tree.Connect("g5_r_4", "own12040");
+        Tree.Connect("g5_r_4", "own12043");
+        Tree.Connect("g5_r_5", "g5_r_6");
+        Tree.Connect("g5_r_5", "own12484");
+        Tree.Connect("g5_r_5", "own12487");
+        Tree.Connect("g5_r_5", "own13647");
+        Tree.Connect("g5_r_5", "own13650");
+        Tree.Connect("g5_r_6", "own12798");
+        Tree.Connect("g5_r_6", "own12971");
+        Tree.Connect("g5_r_6", "own13043");
+        Tree.Connect("g5_r_6", "own13046");
+        Tree.Connect("g5_r_6", "own13784");
+        // Cluster c2_0 runs between g0_r_3 and g1_r_3. Its steps are not all linked directly:
+        // c2_0_2 and c2_0_3 share own9427, c2_0_3 and c2_0_5 share own9439, c2_0_7 and c2_0_9
+        // share own9446, and c2_0_9 and c2_0_10 share own9434. Those shared own nodes are what
+        // keep the cluster in one piece.
+        Tree.Connect("c2_0_2", "g0_r_3");
+        Tree.Connect("c2_0_2", "own9427");
+        Tree.Connect("c2_0_2", "own10133");
+        Tree.Connect("c2_0_2", "own11333");
+        Tree.Connect("c2_0_2", "own9929");
+        Tree.Connect("c2_0_3", "own10653");
+        Tree.Connect("c2_0_3", "own10425");
+        Tree.Connect("c2_0_3", "own9439");
+        Tree.Connect("c2_0_3", "own10259");
+        Tree.Connect("c2_0_3", "own9427");
+        Tree.Connect("c2_0_3", "own10815");
+        Tree.Connect("c2_0_3", "own13709");
+        Tree.Connect("c2_0_5", "c2_0_6");
+        Tree.Connect("c2_0_5", "own10253");
+        Tree.Connect("c2_0_5", "own9439");
+        Tree.Connect("c2_0_6", "c2_0_7");
+        // c2_0_6 is the only node that links into sp0_4 and sp0_5.
+        Tree.Connect("c2_0_6", "sp0_4");
+        Tree.Connect("c2_0_6", "sp0_5");
+        Tree.Connect("c2_0_6", "own11772");
+        Tree.Connect("c2_0_6", "own13576");
+        Tree.Connect("c2_0_6", "own13741");
+        Tree.Connect("c2_0_7", "own9446");
+        Tree.Connect("c2_0_7", "own11580");
+        Tree.Connect("c2_0_9", "own9434");
+        Tree.Connect("c2_0_9", "own9446");
+        Tree.Connect("c2_0_9", "own11861");
+        Tree.Connect("c2_0_9", "own11975");
+        Tree.Connect("c2_0_9", "own12005");
+        Tree.Connect("c2_0_10", "g1_r_3");
+        Tree.Connect("c2_0_10", "own9434");
+        Tree.Connect("c2_0_10", "own11993");
+        // sp0_2 and sp0_3 have no other link in this method.
+        Tree.Connect("sp0_2", "sp0_3");
+        // Cluster c3_0 is a direct chain from g0_r_6 to g1_r_6, with c3_0_1 to c3_0_9 linked one
+        // after another.
+        Tree.Connect("c3_0_1", "g0_r_6");
+        Tree.Connect("c3_0_1", "c3_0_2");
+        Tree.Connect("c3_0_1", "own11185");
+        Tree.Connect("c3_0_1", "own10551");
+        Tree.Connect("c3_0_1", "own10599");
+        Tree.Connect("c3_0_1", "own13062");
+        Tree.Connect("c3_0_1", "own10617");
+        Tree.Connect("c3_0_2", "c3_0_3");
+        Tree.Connect("c3_0_2", "own10587");
+        Tree.Connect("c3_0_2", "own11362");
+        Tree.Connect("c3_0_2", "own10623");
+        Tree.Connect("c3_0_2", "own10647");
+        Tree.Connect("c3_0_2", "own13158");
+        Tree.Connect("c3_0_2", "own13230");
+        Tree.Connect("c3_0_3", "c3_0_4");
+        Tree.Connect("c3_0_3", "own11238");
+        Tree.Connect("c3_0_3", "own11367");
+        Tree.Connect("c3_0_3", "own10713");
+        Tree.Connect("c3_0_3", "own13549");
+        Tree.Connect("c3_0_3", "own13573");
+        Tree.Connect("c3_0_3", "own13561");
+        Tree.Connect("c3_0_4", "c3_0_5");
+        Tree.Connect("c3_0_4", "own11371");
+        Tree.Connect("c3_0_4", "own11376");
+        Tree.Connect("c3_0_4", "own10767");
+        Tree.Connect("c3_0_4", "own13266");
+        Tree.Connect("c3_0_4", "own13531");
+        Tree.Connect("c3_0_4", "own13543");
+        Tree.Connect("c3_0_4", "own13725");
+        Tree.Connect("c3_0_5", "c3_0_6");
+        // c3_0_5 links to sp0_6. Together with the sp0_5 to sp0_6 link at the end, this joins
+        // cluster c3_0 to cluster c2_0.
+        Tree.Connect("c3_0_5", "sp0_6");
+        Tree.Connect("c3_0_5", "own12287");
+        Tree.Connect("c3_0_5", "own12569");
+        Tree.Connect("c3_0_5", "own12599");
+        Tree.Connect("c3_0_5", "own13483");
+        Tree.Connect("c3_0_5", "own13667");
+        Tree.Connect("c3_0_5", "own13673");
+        Tree.Connect("c3_0_5", "own13679");
+        Tree.Connect("c3_0_6", "c3_0_7");
+        Tree.Connect("c3_0_6", "own11915");
+        Tree.Connect("c3_0_6", "own12227");
+        Tree.Connect("c3_0_6", "own12593");
+        Tree.Connect("c3_0_6", "own12611");
+        Tree.Connect("c3_0_6", "own13349");
+        Tree.Connect("c3_0_6", "own13373");
+        Tree.Connect("c3_0_6", "own13439");
+        Tree.Connect("c3_0_6", "own13445");
+        Tree.Connect("c3_0_7", "c3_0_8");
+        Tree.Connect("c3_0_7", "own12443");
+        Tree.Connect("c3_0_7", "own12974");
+        Tree.Connect("c3_0_7", "own13014");
+        Tree.Connect("c3_0_8", "c3_0_9");
+        Tree.Connect("c3_0_8", "own12377");
+        Tree.Connect("c3_0_8", "own12653");
+        Tree.Connect("c3_0_8", "own12659");
+        Tree.Connect("c3_0_8", "own12936");
+        Tree.Connect("c3_0_8", "own13019");
+        Tree.Connect("c3_0_8", "own13603");
+        Tree.Connect("c3_0_9", "g1_r_6");
+        Tree.Connect("c3_0_9", "own12479");
+        Tree.Connect("c3_0_9", "own12841");
+        Tree.Connect("c3_0_9", "own12889");
+        // This link between the special nodes is what ties the c2_0 and c3_0 clusters together
+        // through sp0_5 and sp0_6.
+        Tree.Connect("sp0_5", "sp0_6");
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using PassiveTree.Encounters.Halls;
+using UnityEngine;
+
+namespace PassiveTree.Encounters.HallMaps
+{
+    // Placed cells and seams of a hall map.
+    public sealed class PlacedCell
+    {
+        public int C, R, Index;
+        public Theme Biome;
+        public RoomDef Room;      // null for cells without a fight
+        public bool Entry;
+        public CellCtx Ctx;
+        public Vector3 At;
+        public string Name => Entry ? "entry" : Room != null ? Room.Id : "?";
+        public bool Fight => Room != null;
+    }
+    public sealed class PlacedSeam
+    {
+        public Vector3 At;
+        public float Yaw;
+        public Theme A, B;
+        public int CellA, CellB;
+        public Side Side;
+    }
+}

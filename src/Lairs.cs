@@ -1,0 +1,5 @@
+namespace PassiveTree {
+    public static class Lairs {
+        public static int PointsCap => 50;
+    }
+}

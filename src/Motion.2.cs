@@ -1,0 +1,113 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace PassiveTree
+{
+    // A declared movement for the local player, driven through the rigidbody's velocity rather than
+    // transform.position, which the rigidbody would write back over. It stops the moment something solid lies ahead.
+    public static class Motion
+    {
+        static Vector3 velocity;     // the declared planar velocity — metres/second
+        static float until;          // the declaration's span
+        static float upward;         // a launch's rise, given when the launch is given — read nowhere else
+        static bool fed;             // the root-motion postfix already set this tick's velocity
+
+        public static bool Active => Time.time < until;
+
+        // A declared movement forward, over a span.
+        public static void Dash(Player p, Vector3 dir, float distance, float seconds)
+        {
+            // Only the local player is driven; a zero or negative distance or span declares
+            // nothing.
+            if (p == null || p != Player.m_localPlayer || distance <= 0f || seconds <= 0f) return;
+            dir.y = 0f;
+            // A direction that is vertical or near zero once flattened has no planar heading, so
+            // the dash is dropped.
+            if (dir.sqrMagnitude < 1e-4f) return;
+            // Speed is distance over span: 6 m over 0.3 s gives 20 m/s.
+            velocity = dir.normalized * (distance / seconds);
+            until = Time.time + seconds;
+            upward = 0f;
+            keepsY = true;
+        }
+
+        public static void Launch(Player p, Vector3 v, float seconds)
+        {
+            if (p == null || p != Player.m_localPlayer || seconds <= 0f) return;
+            velocity = new Vector3(v.x, 0f, v.z);  // planar half through the rigidbody
+            upward = v.y;
+            until = Time.time + seconds;
+            keepsY = false;
+            // an initial upward kick, never lowering a rise already under way
+            if (upward > 0f) p.m_body.velocity = new Vector3(p.m_body.velocity.x, Mathf.Max(p.m_body.velocity.y, upward), p.m_body.velocity.z);
+        }
+
+        public static void Stop() => until = 0f;
+
+        static bool keepsY;  // the declared upward part keeps its own height; the given travel follows the land
+
+        // Dead, staggered, attached or bodiless ends it; otherwise a short ray at chest height along the route
+        // checks for anything solid.
+        static bool Blocked(Player p)
+        {
+            if (p.IsDead() || p.IsStaggering() || p.IsAttached() || p.m_body == null) return true;
+            // The probe reaches the player's radius plus 0.25 m ahead and ignores triggers, so
+            // only solid colliders end the movement.
+            return Physics.Raycast(p.transform.position + Vector3.up * 0.6f, velocity.normalized, p.GetRadius() + 0.25f,
+                LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle"),
+                QueryTriggerInteraction.Ignore);
+        }
+
+        // On the ground the declaration is added to the tick's root-motion share where vanilla turns it into a velocity.
+        [HarmonyPatch(typeof(Character), nameof(Character.ApplyRootMotion))]
+        static class Feed
+        {
+            static float rootX, rootZ;  // this tick's root-motion planar share — the ground velocity the declared set sits atop
+
+            [HarmonyPriority(Priority.Low)]
+            static void Prefix(Character __instance)
+            {
+                // The root-motion share is captured before vanilla uses it, so the postfix can add
+                // it back on top of the declared velocity.
+                if (!Active || __instance != Player.m_localPlayer) return;
+                var rm = __instance.m_rootMotion * 55f;  // root motion as a velocity in units/second
+                rootX = rm.x; rootZ = rm.z;
+            }
+
+            static void Postfix(Character __instance, ref Vector3 vel)
+            {
+                if (!Active || __instance != Player.m_localPlayer || !__instance.IsOnGround()) return;
+                if (Blocked((Player)__instance)) { Stop(); return; }
+                // The declared velocity is added on top of the animation's own travel rather than
+                // replacing it.
+                vel.x = velocity.x + rootX;
+                vel.z = velocity.z + rootZ;
+                // This flag tells Drive the ground path already set this tick's velocity, so it is
+                // not written twice.
+                fed = true;
+            }
+        }
+
+        // Off the ground, or on a tick the root-motion postfix did not set, the planar velocity is written here.
+        [HarmonyPatch(typeof(Character), nameof(Character.CustomFixedUpdate))]
+        static class Drive
+        {
+            static void Postfix(Character __instance)
+            {
+                if (__instance is not Player p || p != Player.m_localPlayer) return;
+                // The flag is consumed every tick, so on a tick without a ground feed, such as
+                // when airborne, Drive writes the velocity itself.
+                if (fed) { fed = false; return; }
+                if (!Active) return;
+                if (Blocked(p)) { Stop(); return; }
+                var v = p.m_body.velocity;
+                // Vertical velocity is left to physics; only the planar part is overwritten.
+                p.m_body.velocity = new Vector3(velocity.x, keepsY ? v.y : v.y, velocity.z);
+            }
+        }
+
+        // Leaving the world ends any declaration.
+        [HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown))]
+        static class ExitWorld { static void Prefix() => Stop(); }
+    }
+}

@@ -1,0 +1,19 @@
+/*
+ * Lists the kinds of passive tree node; Root is 0, so it is the default value.
+ */
+namespace PassiveTree
+{
+    public enum NodeSize
+    {
+        Root,
+        Small,
+        Notable,
+        Keystone,
+        Mastery,
+        Travel,
+        Cross,
+        Socket,
+        Portal,
+        Starter,
+    }
+}

@@ -1,0 +1,351 @@
+/*
+ * Runs two coroutine self-test steps against the in-game help reader, each wrapped in ErrStart and
+ * ErrStop so that errors logged during the step are reported with its result. The first step
+ * forces each language through L.Force and L.Reload and scans every top-level term's full text for
+ * leftover brace placeholders and for link ids that resolve nowhere. It then opens the reader from
+ * the tree screen's PovWiki button and checks the reader's shape and the manual page in each
+ * language. The second step times the search index and checks ranking, previews and marked words
+ * in the live window. It also clicks a link through the same hit test a pointer would use, and
+ * covers Cyrillic, unaccented French and two-word queries. Both steps clear the forced language
+ * and close the tree window at the end, because L.Force is global state that later steps would
+ * otherwise inherit.
+ */
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using PassiveTree.UI;
+using TMPro;
+
+namespace PassiveTree {
+    public static partial class SelfTest {
+        /// <summary>
+        /// Yields a wait after each UI action so that layout and text meshes settle before the next
+        /// check. If the window fails to open after the button click, the step ends early but still
+        /// reports the errors it logged.
+        /// </summary>
+        private static IEnumerator Wiki1109Step(Player p) {
+            ErrStart();
+            int bad = 0;
+            // Records are checked in three languages before any UI opens, because Wiki.Terms and
+            // Wiki.Full only give the forced language's text after L.Reload.
+            foreach (string tag in new[] { "english", "russian", "turkish" }) {
+                L.Force = tag; L.Reload();
+                int raw = 0, dead = 0, withLong = 0;
+                string rLine = "", dLine = "";
+                foreach (Wiki.Term t in Wiki.Terms) {
+                    // Keys containing a colon are skipped, and the same colon rule also exempts
+                    // link ids further down.
+                    if (t.Key.IndexOf(':') >= 0) continue;
+                    string full = Wiki.Full(t);
+                    if (!string.IsNullOrEmpty(t.Long)) withLong++;
+                    // Matches an opening brace, an optional equals sign, a letter, then anything
+                    // up to the closing brace, such as {name} or {=count}. A brace followed by a
+                    // digit or a space is not counted. Only the first hit is kept as the sample
+                    // for the log.
+                    Match rm = Regex.Match(full, @"\{=?[a-zA-Z][^}]*\}");
+                    if (rm.Success) { raw++; if (rLine.Length == 0) rLine = t.Key + " " + rm.Value; }
+                    // Each link id must resolve as a term, a stat scale or a colon-qualified id,
+                    // and defences is exempted by name. Every dead link adds to the count, but
+                    // only the first is kept for the report.
+                    foreach (Match m in Regex.Matches(full, @"<link=""([^""]+)""")) {
+                        string id = m.Groups[1].Value;
+                        if (id == "defences") continue;
+                        if (Wiki.Find(id) == null && StatText.Scale(id) == null && !id.Contains(":")) {
+                            dead++; if (dLine.Length == 0) dLine = t.Key + " -> " + id;
+                        }
+                    }
+                }
+                // withLong is only reported and plays no part in pass or fail.
+                Check(tag + " records", raw == 0 && dead == 0,
+                    "long parts " + withLong + ", raw placeholders " + raw + " (" + rLine + "), dead links " + dead + " (" + dLine + ")");
+            }
+            // English is forced for the UI part so that the button label and the scenarios below
+            // run in a known language.
+            L.Force = "english"; L.Reload();
+
+            TreeWindow.Ensure();
+            // Toggle is only called when the window is closed, since toggling an open window would
+            // close it.
+            if (!TreeWindow.IsOpen) TreeWindow.Instance.Toggle();
+            yield return W(0.8f);
+            Transform root = TreeWindow.Instance.Root;
+            // Inactive children are included, so a hidden button is still found and its label can
+            // be reported.
+            Button btn = root.GetComponentsInChildren<Button>(true).FirstOrDefault(b => b.name == "PovWiki");
+            Check("button on the tree screen", btn != null, btn != null ? btn.GetComponentInChildren<TextMeshProUGUI>(true)?.text : "no PovWiki button");
+            // The null-conditional call lets a missing button fail the check above instead of
+            // throwing in the middle of the coroutine.
+            btn?.onClick.Invoke();
+            yield return W(0.6f);
+            WikiWindow w = WikiWindow.Instance;
+            if (w == null || !WikiWindow.IsOpen) {
+                Line("  ! wiki1109: window did not open  ! FAIL");
+                Line("  errors: " + ErrStop()); yield break;
+            }
+            // The first child is taken as the panel, and its rect is read after the wait so that
+            // layout has already run.
+            var pRT = w.transform.GetChild(0) as RectTransform;
+            Check("taller than wide", pRT.rect.height > pRT.rect.width, pRT.rect.width + "x" + pRT.rect.height);
+            // Each tuple pairs a language with a mention id, a localized term and a form, and is
+            // run as a nested coroutine through mentionRow.
+            foreach (var s in new (string Tag, string Mention, string Term, string Form)[] {
+                    ("english", "incoming-damage", "armour", "armor"),
+                    ("russian", "outgoing-damage", "броня",  "armor"),
+                    ("turkish", "incoming-damage", "zırh",   "armor") }) {
+                yield return mentionRow(s.Tag, s.Mention, s.Term, s.Form);
+            }
+            // French is added here. The window is hidden and toggled again for each language so it
+            // rebuilds with the newly loaded text.
+            foreach (string tag in new[] { "english", "russian", "french", "turkish" }) {
+                L.Force = tag; L.Reload();
+                // The null yield gives one frame for the hide to take effect before the window
+                // reopens.
+                WikiWindow.Hide(); yield return null;
+                WikiWindow.Toggle(root);
+                yield return W(0.4f);
+                w = WikiWindow.Instance;
+                // The FirstTaste row is marked to show that row text links to the manual; the
+                // sample is cut to 160 characters for the log.
+                string row = Wiki.Mark(L.Id("stat.FirstTaste.fmt", ""));
+                Check(tag + " manual link in a row", row.Contains("<link=\"manual\">"), row.Length > 160 ? row.Substring(0, 160) : row);
+                w.SelectForTest("manual");
+                yield return W(0.5f);
+                string body = w.Body.text;
+                // Passes only if the manual is selected, is longer than 600 characters and has no
+                // brace left in it.
+                Check(tag + " manual article", w.Selected == "manual" && body.Length > 600 && !body.Contains("{"), "body " + body.Length + " chars");
+                yield return Shot("wiki-" + tag + "-manual", 0.25f);
+            }
+            WikiWindow.Hide(); yield return null;
+            Check("close", !WikiWindow.IsOpen, "window closed");
+            // Clears the forced language, which would otherwise stay global, and closes the tree
+            // window before the summary.
+            L.Force = ""; L.Reload(); TreeWindow.Instance.Close();
+            yield return W(ArenaBumpsMax);
+            Line("  wiki1109: " + (bad == 0 ? "OK" : bad.ToString() + " problem(s)"));
+            Line("  errors: " + ErrStop());
+        }
+
+        // ===== Wiki search: results, previews and marked words in the live window =====
+
+        private static IEnumerator WikiSearchStep(Player p) {
+            ErrStart();
+            int bad = 0;
+            // The colour tag that marks matched words; the checks look for it in previews and in
+            // body text.
+            string mark = "<color=#1B1305>";
+            TreeWindow.Ensure();
+            if (!TreeWindow.IsOpen) TreeWindow.Instance.Toggle();
+            yield return W(0.8f);
+            Transform root = TreeWindow.Instance.Root;
+            WikiWindow w = null;
+
+            yield return open("english");
+
+            // Dropping the index makes the first timed search include the build. The twenty
+            // repeats are averaged with integer division, so 50 ms in total gives a warm time of
+            // 2.
+            Wiki.ForgetSearchIndex();
+            Stopwatch sw = Stopwatch.StartNew();
+            var all = Wiki.Search("burning", 60);
+            long cold = sw.ElapsedMilliseconds;
+            sw.Restart();
+            for (int i = 0; i < 20; i++) Wiki.Search("burning", 60);
+            long warm = sw.ElapsedMilliseconds / 20;
+            Check("index cost", warm <= 3, all.Count + " results; first search " + cold + " ms incl. build, later search " + warm + " ms");
+            sw.Restart();
+            // Upper-case input shows that search ignores case. The stopwatch covers the text
+            // change plus a forced canvas update, which is roughly one keystroke.
+            w.SearchBox.text = "burning".ToUpperInvariant();
+            Canvas.ForceUpdateCanvases();
+            long typed = sw.ElapsedMilliseconds;
+            Check("typing cost", typed < 40, "one keystroke with " + w.ResultCount + " rows: " + typed + " ms");
+            yield return W(ArenaBumpsMax);
+
+            // Each row holds a key, its preview text and a count that the log calls plates.
+            List<(string K, string S, int H)> rows = w.ResultRows.ToList();
+            Check("title first", w.FirstResultKey == "burn", "first " + w.FirstResultKey + ", " + rows.Count + " rows");
+            // Body-only rows are those whose shown title and alternate forms lack the word, so
+            // they matched on article text alone. A null Forms counts as having no forms.
+            List<(string K, string S, int H)> bodyOnly = rows.Where(r => {
+                Wiki.Term t0 = Wiki.Find(r.K);
+                return t0.Shown.IndexOf("burning", StringComparison.OrdinalIgnoreCase) < 0
+                    && (t0.Forms ?? new string[0]).All(f => f.IndexOf("burning", StringComparison.OrdinalIgnoreCase) < 0);
+            }).ToList();
+            Check("body-only results", bodyOnly.Count > 0, bodyOnly.Count + " articles only say the word in the text");
+            var preview = bodyOnly.FirstOrDefault(fresh);
+            Check("preview lit", preview.K != null, preview.K + ": " + preview.S + ", " + preview.H + " plates");
+            // One pixel of slack allows for rounding in the measured widths.
+            Check("every preview fits", w.ResultTextWidthMax <= w.ResultRowW + 1f,
+                "widest " + w.ResultTextWidthMax.ToString("F0") + " of " + w.ResultRowW.ToString("F0"));
+            Line("  wikisearch previews: " + string.Join(" | ", rows.Take(8).Select(r => r.K + " = " + r.S)));
+            yield return Shot("wikisearch-en-results", 0.25f);
+
+            // Prefers the longest body-only article whose link text contains the word, so that the
+            // later link click lands on a marked word. Falls back to the preview row's key.
+            string opened = bodyOnly.Select(r => r.K)
+                .OrderByDescending(k => Wiki.Full(Wiki.Find(k)).Length)
+                .FirstOrDefault(k => Regex.IsMatch(Wiki.Full(Wiki.Find(k)), "<link=\"[^\"]+\">[^<]*burning", RegexOptions.IgnoreCase)) ?? preview.K;
+            w.ClickResultForTest(opened);
+            yield return W(0.4f);
+            // Tags are stripped and the first line is skipped. The lookbehind counts the word only
+            // at a word start, so unburning is not counted but burnings is.
+            string plain = Regex.Replace(w.Body.text, "<[^>]*>", "");
+            int after = plain.IndexOf('\n');
+            int wanted = Regex.Matches(plain.Substring(after + 1), @"(?<![\p{L}\p{N}])burning", RegexOptions.IgnoreCase).Count;
+            Check("opened", w.Selected == opened && w.Marking, opened ?? "");
+            // The plate count may be higher than the mark count but never lower, and at least one
+            // occurrence must exist.
+            Check("every occurrence", w.MarkCount == wanted && w.BodyFills >= wanted && wanted > 0,
+                "marks " + w.MarkCount + ", plates " + w.BodyFills + ", independent count " + wanted);
+            Canvas.ForceUpdateCanvases();
+            yield return null;
+            Check("first in view", w.FirstMarkInView, "first lit word inside the viewport");
+            w.Body.ForceMeshUpdate();
+            // The link count from the raw article text must equal what TMP parsed, once
+            // ForceMeshUpdate has refreshed textInfo.
+            int links = Regex.Matches(Wiki.Full(Wiki.Find(opened)), "<link=").Count;
+            Check("links counted", w.Body.textInfo.linkCount == links && links > 0,
+                w.Body.textInfo.linkCount + " links in TMP, " + links + " in the article");
+            // Looks for the mark colour after a link's opening quote and before its closing quote,
+            // which would mean a mark was written into a link id.
+            Check("no mark in link id", !Regex.IsMatch(w.Body.text, "<link=\"[^\"]*" + Regex.Escape(mark)), "tags untouched");
+            yield return Shot("wikisearch-en-article", 0.25f);
+            int def = -1;
+            // Takes the first TMP link whose visible text holds the word and whose id is a known
+            // term.
+            for (int k = 0; k < w.Body.textInfo.linkCount; k++) {
+                TMP_LinkInfo li = w.Body.textInfo.linkInfo[k];
+                if (li.GetLinkText().IndexOf("burning", StringComparison.OrdinalIgnoreCase) >= 0 && Wiki.Find(li.GetLinkID()) != null) { def = k; break; }
+            }
+            Check("link holding the word", def >= 0, def >= 0 ? w.Body.textInfo.linkInfo[def].GetLinkID() + " = " + w.Body.textInfo.linkInfo[def].GetLinkText() : AgNone);
+            if (def >= 0) {
+                TMP_LinkInfo li = w.Body.textInfo.linkInfo[def];
+                string id = li.GetLinkID();
+                // The centre of the link's first character is moved into world space and then into
+                // screen space. An overlay canvas takes no camera, as Unity expects.
+                TMP_CharacterInfo ch = w.Body.textInfo.characterInfo[li.linkTextfirstCharacterIndex];
+                Vector3 world = w.Body.rectTransform.TransformPoint((ch.bottomLeft + ch.topRight) * 0.5f);
+                Camera cam = w.Body.canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : w.Body.canvas.worldCamera;
+                Vector2 sp = RectTransformUtility.WorldToScreenPoint(cam, world);
+                // FindIntersectingLink must return the same index, which shows that a real pointer
+                // at that spot would hit this link.
+                int hit = TMP_TextUtilities.FindIntersectingLink(w.Body, sp, cam);
+                Check("link hit under the pointer", hit == def, "found " + hit + ", wanted " + def);
+                // Calls the click handler directly with that screen position instead of sending
+                // input.
+                w.Body.GetComponent<WikiLinkClick>().OnPointerClick(new PointerEventData(EventSystem.current) { position = sp });
+                yield return W(ArenaBumpsMax);
+                // Following a link must open the term plainly, with no search marks carried over.
+                Check("term click opens clean", w.Selected == Wiki.Find(id).Key && !w.Marking && w.BodyFills == 0 && !w.Body.text.Contains(mark),
+                    "selected " + w.Selected + ", marking " + w.Marking + ", plates " + w.BodyFills);
+                yield return Shot("wikisearch-en-link-opened", 0.25f);
+            }
+
+            // Reopening from the results must bring the marks back. Selecting directly, or
+            // clearing the search, must drop them and keep the same article.
+            w.ClickResultForTest(opened);
+            yield return W(0.2f);
+            Check("reopen lit", w.MarkCount == wanted, w.MarkCount + "");
+            w.SelectForTest("armor");
+            yield return W(0.2f);
+            Check("other way clean", w.Selected == "armor" && !w.Marking && !w.Body.text.Contains(mark) && w.BodyFills == 0, "selected " + w.Selected);
+            w.ClickResultForTest(opened);
+            yield return W(0.2f);
+            Check("lit before clearing", w.Marking && w.Body.text.Contains(mark), w.MarkCount + "");
+            w.SearchBox.text = "";
+            yield return W(0.2f);
+            Check("clearing removes it", !w.Marking && !w.Body.text.Contains(mark) && w.BodyFills == 0 && w.Selected == opened,
+                "plain article, same page");
+
+            yield return open("russian");
+            // An upper-case Cyrillic fragment checks that case-insensitive partial matching works
+            // beyond ASCII.
+            w.SearchBox.text = "КРОВОТЕЧЕН";
+            yield return W(ArenaBumpsMax);
+            List<(string K, string S, int H)> ruRows = w.ResultRows.ToList();
+            Check("cyrillic", ruRows.Count > 1 && w.FirstResultKey == "bleed", "first " + w.FirstResultKey + ", " + ruRows.Count + " rows");
+            // Picks a row other than bleed that has plates, so its preview must show the mark.
+            var ru = ruRows.FirstOrDefault(v => v.K != "bleed" && v.H > 0);
+            Check("cyrillic preview", ru.K != null && ru.S.Contains(mark), ru.K + ": " + ru.S);
+            yield return Shot("wikisearch-ru-results", 0.25f);
+            w.ClickResultForTest(ru.K ?? "bleed");
+            yield return W(ArenaBumpsMax);
+            Check("cyrillic article lit", w.MarkCount > 0 && !(w.BodyFills < w.MarkCount), w.MarkCount + " marks, " + w.BodyFills + " plates");
+            Check("cyrillic first in view", w.FirstMarkInView, "in view");
+            yield return Shot("wikisearch-ru-article", 0.25f);
+
+            w.SearchBox.text = "";
+            yield return open("french");
+            // An unaccented query must mark the accented word in a preview.
+            w.SearchBox.text = "degats";
+            yield return W(ArenaBumpsMax);
+            var fr = w.ResultRows.ToList().FirstOrDefault(r => r.H > 0);
+            Check("french accents", fr.K != null && fr.S.IndexOf(mark + "dégâts", StringComparison.OrdinalIgnoreCase) >= 0, fr.K + ": " + fr.S);
+            Check("french fits", w.ResultTextWidthMax <= w.ResultRowW + 1f, "widest " + w.ResultTextWidthMax.ToString("F0"));
+            yield return Shot("wikisearch-fr-results", 0.25f);
+
+            w.SearchBox.text = "";
+            yield return open("english");
+            w.SearchBox.text = "worked";
+            yield return W(ArenaBumpsMax);
+            // Opens the longest matching article so the first match is likely to sit far down,
+            // then requires the scroll position to be under LumShare with the mark in view.
+            string deep = w.ResultRows.Select(r => r.K).OrderByDescending(k => Wiki.Full(Wiki.Find(k)).Length).First();
+            w.ClickResultForTest(deep);
+            yield return W(0.4f);
+            Check("deep match scrolls", w.Marking && w.BodyScrollPos < LumShare && w.FirstMarkInView,
+                deep + ": scroll " + w.BodyScrollPos.ToString("F2") + ", in view " + w.FirstMarkInView + ", " + w.MarkCount + " marks");
+            yield return Shot("wikisearch-en-deep", 0.25f);
+
+            w.SearchBox.text = "burning poison";
+            yield return W(ArenaBumpsMax);
+            // Needs a row with at least two plates, with both words marked in its preview.
+            var both = w.ResultRows.FirstOrDefault(r => r.H >= 2);
+            Check("two words", both.K != null && both.S.IndexOf(mark + "burning", StringComparison.OrdinalIgnoreCase) >= 0 && both.S.IndexOf(mark + "poison", StringComparison.OrdinalIgnoreCase) >= 0, both.K + ": " + both.S);
+            // The rage term must rank first even though those letters also appear inside other
+            // words.
+            w.SearchBox.text = "rage"; yield return W(ArenaBumpsMax);
+            Check("word start beats inside a word", w.FirstResultKey == "rage", "first " + w.FirstResultKey + ", " + w.ResultCount + " rows");
+
+            w.SearchBox.text = "";
+            yield return open("english");
+            w.SearchBox.text = "dam";
+            yield return W(ArenaBumpsMax);
+            // Timing starts after dam has settled, so only the one added letter is measured.
+            // wideStamp is taken before the canvas update, and the log's second figure is taken
+            // after it.
+            sw.Restart();
+            w.SearchBox.text = "dama";
+            long wideStamp = sw.ElapsedMilliseconds;
+            Canvas.ForceUpdateCanvases();
+            Check("wide typing cost", wideStamp < 25, w.ResultCount + " rows: stamped in " + wideStamp + " ms, canvases " + sw.ElapsedMilliseconds + " ms");
+            Check("wide fits", w.ResultTextWidthMax <= w.ResultRowW + 1f, "widest " + w.ResultTextWidthMax.ToString("F0"));
+            yield return Shot("wikisearch-en-wide", 0.25f);
+
+            w.SearchBox.text = "";
+            yield return open("english");
+            // A query with no match must leave the result list empty.
+            w.SearchBox.text = "zzzqqx";
+            yield return W(0.2f);
+            Check("nothing found", w.ResultCount == 0, w.ResultCount + " rows");
+
+            w.SearchBox.text = "";
+            // Cleanup matches the first step: clear the search box and the forced language, then
+            // close both windows.
+            WikiWindow.Hide(); L.Force = ""; L.Reload(); TreeWindow.Instance.Close();
+            yield return W(ArenaBumpsMax);
+            Line("  wikisearch: " + (bad == 0 ? "OK" : bad.ToString() + " problem(s)"));
+            Line("  errors: " + ErrStop());
+        }
+    }
+}

@@ -1,0 +1,529 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using BepInEx;
+using Jotunn.Managers;
+using Selnotix.Api;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
+using PassiveTree.Loot;
+using Recipe = global::Recipe;
+
+namespace PassiveTree
+{
+    public static partial class SelfTest
+    {
+        [HarmonyPatch(typeof(Player), nameof(Player.Update))]
+        static class InWorld
+        {
+            static void Postfix(Player __instance)
+            {
+                // Runs only on the local player's own Update, and only while the run is at step 2;
+                // every other player and step passes through untouched.
+                if (!On || __instance != Player.m_localPlayer || step != 2) return;
+                // The first frame in the world only stamps the arrival time and returns, so the 25
+                // s settle delay below is measured from here. God mode is switched on for the
+                // newtry phase only.
+                if (inWorldSince < 0f) { inWorldSince = Time.time; Say("в мире"); if (Phase == "newtry") { __instance.SetGodMode(true); } return; }
+                // Waits 25 s after arrival and until no teleport or intro is running, so the world
+                // has loaded before anything is measured.
+                if (Time.time - inWorldSince < 25f || __instance.IsTeleporting() || __instance.InIntro()) return;
+                // The step moves to 3 before any work starts. If a phase throws, the test then
+                // runs once rather than again on every frame.
+                step = 3;
+                try
+                {
+                    var sb = new StringBuilder();
+                    // Spawn is cleared for every phase but seed and check, and only when the
+                    // player stands below y 3000.
+                    if (Phase != "seed" && Phase != "check" && __instance.transform.position.y < 3000f) ClearSpawn(__instance);
+                    if (Phase == "seed") Seed(__instance, sb);
+                    // Coroutine phases return here and write their own report and quit, so they
+                    // skip the quit or logout at the end of this method.
+                    if (Phase == "zoom") { Host.StartCoroutine(ZoomThenQuit(sb)); return; }
+                    else if (Phase == "shot") { Host.StartCoroutine(Shots()); return; }
+                    else if (Phase == "craftshot") { Host.StartCoroutine(CraftShots()); return; }
+                    else if (Phase == "ride") { Host.StartCoroutine(Rides()); return; }
+                    else if (Phase == "notice") { Host.StartCoroutine(Notices()); return; }
+                    else if (Phase == "chests") { Host.StartCoroutine(Chests(__instance)); return; }
+                    else if (Phase == "smite") { Host.StartCoroutine(Smites(__instance)); return; }
+                    else if (Phase == "vein") { Host.StartCoroutine(Veins(__instance)); return; }
+                    else if (Phase == "chisel") { Host.StartCoroutine(Chisels(__instance)); return; }
+                    else if (Phase == "rings") { Host.StartCoroutine(RingsTest(__instance)); return; }
+                    else if (Phase == "ringsoff") { Host.StartCoroutine(RingsOffTest(__instance)); return; }
+                    else if (Phase == "lootgroups") { Host.StartCoroutine(LootGroupsTest(__instance)); return; }
+                    else if (Phase == "sporehit") { Host.StartCoroutine(SporeHitTest(__instance)); return; }
+                    else if (Phase == "eyerift") { Host.StartCoroutine(EyeRiftTest(__instance)); return; }
+                    else if (Phase == "trinkettip") { Host.StartCoroutine(TrinketTipTest(__instance)); return; }
+                    else if (Phase == "restedsplit") { Host.StartCoroutine(RestedSplitTest(__instance)); return; }
+                    else if (Phase == "phantomghost") { Host.StartCoroutine(PhantomGhostTest(__instance)); return; }
+                    else if (Phase == "phantomvideo") { Host.StartCoroutine(PhantomVideo(__instance)); return; }
+                    else if (Phase == "bowvolley") { Host.StartCoroutine(BowVolleyTest(__instance)); return; }
+                    else if (Phase == "ringshow") { Host.StartCoroutine(RingShow(__instance)); return; }
+                    else if (Phase == "ringmodels") { Host.StartCoroutine(RingModels(__instance)); return; }
+                    else if (Phase == "focus") { Host.StartCoroutine(FocusShow(__instance)); return; }
+                    else if (Phase == "ringcraft")
+                    {
+                        // Recipes and the offer, without crafting.
+                        var sb2 = new StringBuilder();
+                        foreach (var k in Rings.All)
+                        {
+                            // Matches a recipe by the crafted item's prefab name against the ring
+                            // id. The first match wins, and a ring with none is reported as "no
+                            // recipe".
+                            var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.gameObject.name == k.Id);
+                            sb2.AppendLine(k.Id + ": " + (recipe == null ? "no recipe" :
+                                ((bool)recipe.m_craftingStation ? recipe.m_craftingStation.name : "no station") + " lvl " + recipe.m_minStationLevel + " | " +
+                                string.Join(AgComma, recipe.m_resources.Select(q => q.m_resItem.gameObject.name + " x" + q.m_amount))));
+                        }
+                        // The second argument is passed as false. A null pool is reported as "pool
+                        // null" rather than as a count of 0.
+                        var offer = Loot.LootDrops.GearCandidates(__instance, false);
+                        sb2.AppendLine("rings in the general gear pool: " + (offer == null ? "pool null" : offer.Count(g => g.name.StartsWith("PT_Ring")).ToString()));
+                        if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, sb2.ToString());
+                        Application.Quit();
+                        return;
+                    }
+                    else if (Phase == "ringcmd")
+                    {
+                        Clear(__instance);
+                        // Runs the pt_rings console command with 60 before the inventory is read.
+                        // Clear runs first, so only rings made by the command are listed.
+                        global::Console.instance.TryRunCommand("pt_rings 60", false, true);
+                        var lines = __instance.GetInventory().GetAllItems().Where(i => Rings.Is(i)).Select(i =>
+                            i.m_dropPrefab.name + " " + Rarity.Of(i) + " | " +
+                            string.Join("; ", Selnotix.Api.Items.Affixes(i).Select(x => x.Place + " " + System.Text.RegularExpressions.Regex.Replace(x.Text, "<[^>]+>", ""))) + " | " +
+                            string.Join("; ", Selnotix.Api.Items.Implicits(i).Select(x => x.Text)));
+                        if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, string.Join("\n", lines) + "\n");
+                        Application.Quit();
+                        return;
+                    }
+                    else if (Phase == "hold") { Host.StartCoroutine(Hold()); return; }
+                    else if (Phase == "chain") { Host.StartCoroutine(Chains(__instance)); return; }
+                    else if (Phase == "newtry") { Host.StartCoroutine(NewTry(__instance)); return; }
+                    else if (Phase == "crate")
+                    {
+                        Crate(__instance, sb);
+                        if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, sb.ToString());
+                        Say("опись записана: " + Out);
+                        Application.Quit();
+                        return;
+                    }
+                    else
+                    {
+                        Survey(__instance, sb);
+                        Overlaps(sb);
+                        Inventory(sb);
+                        // The second pass of check writes beside the first report, with a
+                        // ".second" suffix, so both can be compared.
+                        var file = entry == 0 ? Out : Out + ".second";
+                        if (!string.IsNullOrEmpty(Out)) File.WriteAllText(file, sb.ToString());
+                        Say("опись записана: " + file);
+                    }
+                }
+                catch (Exception e) { Say("проверка: " + e); }
+                // On the first check pass, this logs out instead of quitting. Resetting entry,
+                // step and the arrival time makes the whole in-world sequence run again after the
+                // relog.
+                if (Phase == "check" && entry == 0) // a second pass, through a logout
+                {
+                    entry = 1; step = 0; inWorldSince = -1f;
+                    at = Time.time + 8f;
+                    Game.instance.Logout(true, true);
+                }
+                else Application.Quit();
+            }
+        }
+
+        /// <summary>
+        /// A Random whose NextDouble always returns the one roll it was built with, so a result
+        /// that depends on that roll can be forced.
+        /// </summary>
+        private sealed class PunchResultRandom : System.Random
+        {
+            private readonly double roll;
+            public PunchResultRandom(double value) { roll = value; }
+            public override double NextDouble() { return roll; }
+        }
+        [HarmonyPatch(typeof(RandEventSystem), nameof(RandEventSystem.UpdateRandomEvent))]
+        static class NoRaids
+        {
+            /// <summary>
+            /// Random events are suppressed only while NewTryRunning is true.
+            /// </summary>
+            static bool Prefix() { return !NewTryRunning; }
+        }
+        [HarmonyPatch(typeof(SpawnSystem), nameof(SpawnSystem.Spawn))]
+        static class NoSpawnsHere
+        {
+            static bool Prefix(Vector3 spawnPoint)
+            {
+                if (!NewTryRunning) return true;
+                // While NewTryRunning is set, a spawn within 60 m on the flat of the arena is
+                // refused. An arena at Vector3.zero counts as unset.
+                if (arena.HasValue && arena.Value != Vector3.zero && RcFlat(spawnPoint - arena.Value).magnitude < 60f) return false;
+                var p = Player.m_localPlayer;
+                // A spawn within 60 m of the local player is also refused. With no local player,
+                // spawns go ahead.
+                return p == null || RcFlat(spawnPoint - p.transform.position).magnitude >= 60f;
+            }
+        }
+
+        /// Where the camera sits, re-set after the game's LateUpdate.
+        private sealed class AuraCam
+        {
+            public static Player Who;
+            public static float R;
+
+            [HarmonyPatch(typeof(GameCamera), nameof(GameCamera.LateUpdate))]
+            static class Place
+            {
+                static bool Prepare() { return false; }
+                static void Postfix(GameCamera __instance)
+                {
+                    if (AuraCam.Who == null) return;
+                    // The camera distance grows with R. For example, R = 2 gives 2 * 1.45 + 2.5 =
+                    // 5.4 back and 2 * 1.05 + 2.2 = 4.3 up.
+                    float back = AuraCam.R * 1.45f + 2.5f, up = AuraCam.R * 1.05f + 2.2f;
+                    var at = AuraCam.Who.transform.position;
+                    var away = -Vector3.forward;
+                    var eye = at + away * back + Vector3.up * up;
+                    __instance.transform.position = eye;
+                    // The camera aims 0.6 above the player's origin, from behind along world -Z
+                    // and not the player's facing.
+                    __instance.transform.rotation = Quaternion.LookRotation(at + Vector3.up * 0.6f - eye);
+                }
+            }
+        }
+        [HarmonyPatch(typeof(MineRock5), nameof(MineRock5.RPC_Damage))]
+        static class ChiselProbe
+        {
+            [HarmonyPriority(Priority.Last)]
+            static void Prefix(MineRock5 __instance, HitData hit)
+            {
+                // The Last priority lets this see the hit after other prefixes have changed it.
+                // Only rocks carrying an AzuriteMark are logged, and only while chiselLog is set.
+                if (chiselLog == null || hit == null || __instance.GetComponent<AzuriteMark>() == null) return;
+                chiselLog.AppendLine($"    arrived: tier {hit.m_toolTier} (needs {__instance.m_minToolTier}), pickaxe {hit.m_damage.m_pickaxe:0.#}, attacker {hit.GetAttacker()?.name ?? AgNone}");
+            }
+        }
+        [HarmonyPatch(typeof(MineRock5), nameof(MineRock5.Damage))]
+        static class ChiselProbeLocal
+        {
+            /// <summary>
+            /// The First and Last priorities bracket every other patch on Damage, so the two notes
+            /// show what they changed.
+            /// </summary>
+            [HarmonyPriority(Priority.First)]
+            static void Prefix(MineRock5 __instance, HitData hit) { Note("first", __instance, hit); }
+            [HarmonyPriority(Priority.Last)]
+            static void Postfix(MineRock5 __instance, HitData hit) { Note("after", __instance, hit); }
+        }
+
+        private sealed class SelfTestEvasionProbe
+        {
+            public bool Bad(string s)
+            {
+                if (string.IsNullOrEmpty(s)) return false;
+                var l = s.ToLowerInvariant();
+                // Matching is case-insensitive, and null or empty text is never counted as a
+                // match.
+                return l.Contains("chance to evade a hit") || l.Contains("chance to evade a blow") || l.Contains("шанс уклониться");
+            }
+        }
+        [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.SendGlobalKeys))]
+        static class CountKeySends
+        {
+            static void Prefix() { fullKeySends++; }
+        }
+        static class PadSim
+        {
+            internal static bool On;
+            private static readonly Dictionary<string, int> down = new Dictionary<string, int>();
+            /// <summary>
+            /// The press is armed for the next frame only. GetButtonDown reports it on exactly that
+            /// one frame, much like a real button-down.
+            /// </summary>
+            internal static void Press(string b) { down[b] = Time.frameCount + 1; }
+            [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButtonDown))]
+            static class D
+            {
+                /// <summary>
+                /// Only adds presses. A real button still reports true when On is false or no press
+                /// is armed.
+                /// </summary>
+                static void Postfix(string name, ref bool __result) { if (On && down.TryGetValue(name, out var f) && f == Time.frameCount) __result = true; }
+            }
+            [HarmonyPatch(typeof(ZInput), nameof(ZInput.IsGamepadActive))]
+            static class G { static void Postfix(ref bool __result) { if (On) __result = true; } }
+            [HarmonyPatch(typeof(ZInput), nameof(ZInput.IsExclusiveGamepadActive))]
+            static class X { static void Postfix(ref bool __result) { if (On) __result = true; } }
+        }
+
+        [HarmonyPatch(typeof(Player), nameof(Player.AddAdrenaline))]
+        static class AdrenCount1112
+        {
+            [HarmonyPriority(Priority.First)]
+            static void Prefix(Player __instance, float v) { if (__instance == Player.m_localPlayer && v > 0f && adrenCalls.Count < 50) adrenCalls.Add(v); }
+        }
+
+        internal sealed class HmBuild
+        {
+            public string Name, Class;
+            public HmStyle Style;
+            public string[] Wear = new string[0];
+            public (string Prefab, int Q)[] Bag = new (string, int)[0];
+            public string Weapon;
+            public Action<Player> Setup;
+            public Func<Mod[]> Rows = () => new Mod[0];
+            public (string Code, float Pct)[] Skills = new (string, float)[0];
+            public float Range = 2.2f;
+            public bool Secondary = true;
+            public string Ally;
+            public bool Levitate;
+            public Func<int> Counter;
+            public string Counts;
+        }
+
+        [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
+        static class Received
+        {
+            /// <summary>
+            /// A Fire value of -1 means no hit has reached Watch since it was reset.
+            /// </summary>
+            internal static float Fire = -1f;
+            internal static Player Watch;
+            internal static bool HadAttacker;
+            [HarmonyPriority(Priority.First)]
+            static void Prefix(Character __instance, HitData hit)
+            {
+                if (Watch == null || __instance != Watch || hit == null) return;
+                Fire = hit.m_damage.m_fire;
+                HadAttacker = hit.HaveAttacker();
+            }
+        }
+
+        [HarmonyPatch(typeof(Character), nameof(Character.SetHealth))]
+        static class KeepAlive
+        {
+            [HarmonyPriority(Priority.Last)]
+            static void Prefix(Character __instance, ref float health)
+            {
+                // The Last priority clamps after other prefixes, so the local player never drops
+                // below 1 health while KeepingAlive is set.
+                if (health < 1f && KeepingAlive && __instance != null && __instance == Player.m_localPlayer) health = 1f;
+            }
+        }
+
+        private sealed class LootTally
+        {
+            public int N;
+            public readonly Dictionary<string, double> Runes = new Dictionary<string, double>();
+            public double GearM, GearR, GearL, Uniq, Cur, JewC, JewM, JewR, Other;
+            /// <summary>
+            /// Averages a total over N runs, and returns 0 when N is 0 or less.
+            /// </summary>
+            public double Per(double v) { return N <= 0 ? 0 : v / N; }
+            /// <summary>
+            /// Gives "one in N". For example, N = 1000 and v = 4 gives "250". Zero, negative and
+            /// NaN values give "-".
+            /// </summary>
+            public string OneIn(double v) { return !(v > 0) ? "-" : (N / v).ToString("0"); }
+            public string Top5()
+            {
+                var top = Runes.OrderByDescending(kv => kv.Value).Take(5);
+                return string.Join(" ", top.Select(kv => kv.Key + ":" + Per(kv.Value).ToString("0.####")));
+            }
+        }
+
+        /// One line in the helper notes: the gem state of this client.
+        [HarmonyPatch(typeof(Player), nameof(Player.OnSpawned))]
+        static class NetGemsNote
+        {
+            /// <summary>
+            /// The note is added once per process, although OnSpawned fires again after every
+            /// respawn or relog.
+            /// </summary>
+            static bool added;
+            static void Postfix(Player __instance)
+            {
+                if (added || __instance != Player.m_localPlayer) return;
+                added = true;
+                SelfTest.NetQA.HelperNotes.Add(() =>
+                    "gems: aura rows held " + Gems.GemAuras.HeldCount
+                    + ", rune shield max " + EnergyShield.Max.ToString("0")
+                    + ", bolts drawn " + Gems.GemBolts.Received);
+            }
+        }
+
+        /// One spawned or inspected thing: who owns it, what it was given.
+        public sealed class NetQAResult {
+        /// <summary>
+        /// An Hp of -2 is the "no answer yet" marker that Ask sets before each request.
+        /// </summary>
+        public ZDOID Id = ZDOID.None; public long Owner; public float Hp = -2f;
+        public string Note = ""; public bool Answered; public Vector3 At; }
+
+        /// The multiplayer test tooling: a second client, commanded over routed RPCs.
+        public static partial class NetQA
+        {
+            /// The helper this client talks to, and where it says it is.
+            public static long Peer;
+            public static Vector3 PeerAt;
+            private static int nextReq;
+            private static ZRoutedRpc registered;
+            private static bool helping;
+            static bool Helper { get { return helping; } }
+            private static bool helperDone;
+            static void Hold()
+            {
+                // Walks backward so that RemoveAt does not skip entries. A held creature is
+                // released once it is dead, gone or damaged by more than 0.01.
+                for (int i = holds.Count - 1; i >= 0; i--)
+                {
+                    var (c, at) = holds[i];
+                    if (c == null || c.IsDead() || c.GetHealth() < c.GetMaxHealth() - 0.01f)
+                    { holds.RemoveAt(i); continue; }
+                    c.transform.position = at;
+                    c.m_pushForce = Vector3.zero;
+                    // The rigidbody is pinned too, with its velocity zeroed. Otherwise physics
+                    // would move it off the spot between frames.
+                    if (c.m_body != null) { c.m_body.position = at; c.m_body.linearVelocity = Vector3.zero; }
+                }
+            }
+            private static string Notes()
+            {
+                var sb = new StringBuilder();
+                foreach (var f in HelperNotes)
+                {
+                    // One failing note source is skipped so it cannot break the whole answer.
+                    try { var n = f(); if (!string.IsNullOrEmpty(n)) sb.Append(n).Append("; "); }
+                    catch { }
+                }
+                return sb.ToString();
+            }
+            static void Answer(long to, int id, ZDOID z, long owner, float hp, Vector3 at = default(Vector3))
+            {
+                var answer = new ZPackage();
+                // The field order here is the wire format that the PT_QAAscAnswer handler reads
+                // back. Notes and position come last, so a shorter package can still be read.
+                answer.Write(id); answer.Write(z); answer.Write(owner); answer.Write(hp); answer.Write(Notes());
+                answer.Write(at);
+                ZRoutedRpc.instance.InvokeRoutedRPC(to, "PT_QAAscAnswer", answer);
+            }
+            static void Register()
+            {
+                // Registers once for each ZRoutedRpc instance. After a relog creates a new
+                // instance, the handlers are registered again.
+                if (ZRoutedRpc.instance == null || registered == ZRoutedRpc.instance) return;
+                var rpc = ZRoutedRpc.instance;
+                rpc.Register<ZPackage>("PT_QAAscHello", (sender, pkg) => {
+                    // Ignores its own hello, so a client never takes itself as the peer.
+                    if (sender == ZNet.GetUID()) return;
+                    PeerName = pkg.ReadString(); PeerAt = pkg.ReadVector3(); Peer = sender;
+                    heardAt = Time.time;
+                });
+                rpc.Register<ZPackage>("PT_QAAscAnswer", (sender, pkg) => {
+                    var id = pkg.ReadInt();
+                    // An answer that arrives after Ask has timed out and dropped the id is
+                    // ignored.
+                    if (!waiting.TryGetValue(id, out var res)) return;
+                    res.Id = pkg.ReadZDOID(); res.Owner = pkg.ReadLong(); res.Hp = pkg.ReadSingle();
+                    // The trailing note and position are optional. A package without them gives ""
+                    // and Vector3.zero.
+                    res.Note = pkg.GetPos() < pkg.Size() ? pkg.ReadString() : "";
+                    res.At = pkg.GetPos() < pkg.Size() ? pkg.ReadVector3() : Vector3.zero;
+                    res.Answered = true; waiting.Remove(id);
+                });
+                rpc.Register<ZPackage>("PT_QAAscSpawn", (sender, pkg) => { if (Helper) HelperSpawn(sender, pkg); });
+                rpc.Register<ZPackage>("PT_QAAscHit", (sender, pkg) => { if (Helper) HelperHit(pkg); });
+                rpc.Register<ZPackage>("PT_QAAscInspect", (sender, pkg) => { if (Helper) HelperInspect(sender, pkg); });
+                rpc.Register<ZPackage>("PT_QAAscDone", (sender, pkg) => { if (Helper) helperDone = true; });
+                registered = rpc;
+            }
+            /// Waits for a helper client to announce itself.
+            public static IEnumerator Find(Player p, NetQAResult found, float wait = 120f)
+            {
+                Register();
+                found.Answered = false;
+                // A helper counts as present only if it was heard within the last 5 s. The timeout
+                // adds up the step lengths rather than reading the clock.
+                for (float t = 0; t < wait && (Peer == 0 || Time.time - heardAt > 5f); t += 0.5f) yield return W(0.5f);
+                if (Peer == 0 || Time.time - heardAt > 5f) { Line("  ! NetQA: no helper client (job newtry:nethelper) announced itself in " + wait.ToString("0") + " s"); yield break; }
+                // If the helper is more than 6 m away, the client teleports 3 m to the right of it
+                // and waits up to 30 s for the teleport, plus 2 s more.
+                if (Vector3.Distance(p.transform.position, PeerAt) > 6f)
+                {
+                    p.TeleportTo(PeerAt + Vector3.right * 3f + Vector3.up * 0.5f, Quaternion.identity, true);
+                    for (float t = 0; t < 30f && p.IsTeleporting(); t += 0.25f) yield return W(0.25f);
+                    yield return W(2f);
+                }
+                found.Answered = true; found.Owner = Peer;
+                Line("  NetQA: helper " + PeerName + " (peer " + Peer + ") at " + PeerAt.ToString("F0") + ", this client " + ZNet.GetUID());
+            }
+            /// Spawns a character on the helper and returns its id and HP.
+            public static IEnumerator Spawn(string prefab, Vector3 pos, bool tame, float health, NetQAResult res,
+                float wait = 15f, float yaw = 0f, bool ground = true, bool hold = false, bool keepAilmentBase = false)
+            {
+                var pkg = new ZPackage();
+                // Field order is the request format and must match what the helper reads.
+                pkg.Write(prefab); pkg.Write(pos); pkg.Write(tame); pkg.Write(health); pkg.Write(yaw); pkg.Write(ground); pkg.Write(hold); pkg.Write(keepAilmentBase);
+                yield return Ask("PT_QAAscSpawn", pkg, res, wait);
+                // Give the instance a moment to exist locally.
+                for (float t = 0; t < 10f && res.Id != ZDOID.None && ZNetScene.instance.FindInstance(res.Id) == null; t += 0.1f) yield return W(0.1f);
+            }
+            /// Asks the helper to deal a slash hit from one character to another.
+            public static void Hit(ZDOID from, ZDOID to, float slash)
+            {
+                Register();
+                if (Peer == 0) return;
+                var pkg = new ZPackage(); pkg.Write(from); pkg.Write(to); pkg.Write(slash);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Peer, "PT_QAAscHit", pkg);
+            }
+            /// What a character says about itself on its authority.
+            public static IEnumerator Inspect(ZDOID id, NetQAResult res, float wait = 5f)
+            {
+                var pkg = new ZPackage(); pkg.Write(id);
+                yield return Ask("PT_QAAscInspect", pkg, res, wait);
+            }
+            /// Whether a ZDO is owned by the helper peer (not the requesting session).
+            public static bool OwnedByOther(ZDOID id)
+            {
+                var z = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
+                // The ZDO counts only if it has an owner, that owner is not this session, and the
+                // owner is the known helper.
+                return z != null && z.GetOwner() != 0 && z.GetOwner() != ZDOMan.GetSessionID() && z.GetOwner() == Peer;
+            }
+            public static long OwnerOf(ZDOID id) { var z = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null; return z == null ? 0 : z.GetOwner(); }
+            /// Ends the helper's watch.
+            public static void Done()
+            {
+                Register();
+                if (Peer == 0 || ZRoutedRpc.instance == null) return;
+                ZRoutedRpc.instance.InvokeRoutedRPC(Peer, "PT_QAAscDone", new ZPackage());
+            }
+            static IEnumerator Ask(string rpc, ZPackage body, NetQAResult res, float wait)
+            {
+                Register();
+                res.Answered = false; res.Hp = -2f;
+                if (Peer == 0) { Line("  ! NetQA: " + rpc + " without a helper (call NetQA.Find first)"); yield break; }
+                // Request ids rise for the whole session, so a late answer cannot fill a newer
+                // request.
+                var id = ++nextReq;
+                waiting[id] = res;
+                var pkg = new ZPackage(); pkg.Write(id); pkg.Write(body);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Peer, rpc, pkg);
+                // Polls every 0.1 s. With a slow frame rate, the real wait runs longer than wait.
+                for (float t = 0; t < wait && !res.Answered; t += 0.1f) yield return W(0.1f);
+                waiting.Remove(id);
+                if (!res.Answered) Line("  ! NetQA: no answer to " + rpc + " in " + wait.ToString("0") + " s");
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace PassiveTree
+{
+    public static partial class SelfTest
+    {
+    }
+}

@@ -1,0 +1,92 @@
+/*
+ * Three Harmony patches that act for the local player only. The first moves magic projectile
+ * spawns to a point 0.9 m along the aim from the right hand, when that point is at least 0.4 m
+ * above the feet, and recomputes the aim from there. The second diverts adrenaline gain to
+ * TrinketAdrenaline, and the third reports each spell attack once to the cast trigger systems.
+ */
+using HarmonyLib;
+using UnityEngine;
+
+namespace PassiveTree
+{
+	/// <summary>
+	/// Where projectiles from magic weapons come out: at the staff tip in the right
+	/// hand, fore-aimed along the player's aim, and only when that point is
+	/// comfortably above the player's feet.
+	/// </summary>
+	internal static class StaffOrigin
+	{
+		/// <summary>Fore-aim reach along the hand bone's aim — about a staff's length.</summary>
+		private const float Reach = .9f;
+
+		[HarmonyPatch(typeof(Attack), nameof(Attack.GetProjectileSpawnPoint))]
+		private static class SpawnAtStaff
+		{
+			private static void Postfix(Attack __instance, ref Vector3 spawnPoint, ref Vector3 aimDir)
+			{
+				// Other characters, facing-aimed attacks and non-projectile attacks keep the
+				// game's spawn point untouched.
+				if (!(__instance.m_character is Player p) || p != Player.m_localPlayer
+					|| __instance.m_useCharacterFacing || !ProjectileMods.IsProjectileAttack(__instance)) return;
+				// Magic weapons only.
+				WeaponKind wk = WeaponAffixes.For(__instance).Kind;
+				if (wk != WeaponKind.ElementalMagic && wk != WeaponKind.BloodMagic) return;
+				Transform hand = p.m_visEquipment != null ? p.m_visEquipment.m_rightHand : null;
+				if (hand == null) return;
+				Vector3 aim = p.GetAimDir(hand.position);
+				Vector3 tip = hand.position + aim * Reach;
+				// Only when the fore-aimed point reads as a staff's tip; otherwise
+				// the game's own spawn stays.
+				if (tip.y < p.transform.position.y + .4f) return;
+				// With the feet at y 10 and the hand at 11.2, a 60° downward aim puts the tip near
+				// 10.42, just passing. A steeper aim falls under 10.4 and keeps the game's point.
+				spawnPoint = tip;
+				// Re-derive the aim from the spawn point itself.
+				aimDir = p.GetAimDir(tip);
+			}
+		}
+	}
+
+	public static class Adrenaline
+	{
+		[HarmonyPatch(typeof(Player), nameof(Player.AddAdrenaline))]
+		private static class Gain
+		{
+			private static bool Prefix(Player __instance, float v)
+			{
+				// Other players' adrenaline goes through the game's method unchanged.
+				if (__instance != Player.m_localPlayer) return true;
+				// The local player's gain goes through TrinketAdrenaline instead.
+				TrinketAdrenaline.Add(__instance, v);
+				// Returning false skips the game's own AddAdrenaline, so the gain is applied only
+				// once.
+				return false;
+			}
+		}
+	}
+
+	public static class CastEvents
+	{
+		private static Attack last;   // the last spell attack already reported
+
+		/// <summary>Spell attacks by the local player fire the cast trigger once per attack.</summary>
+		[HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger))]
+		private static class Released
+		{
+			private static void Prefix(Attack __instance)
+			{
+				// Comparing with last reports a given Attack at most once, however often its
+				// trigger runs.
+				if (__instance?.m_character != Player.m_localPlayer
+					|| CastEvents.last == __instance) return;
+				if (CombatCategories.For(__instance) != CombatCategory.Spell) return;
+				// last is set before the reports, so the attack counts as reported even if one of
+				// them throws.
+				CastEvents.last = __instance;
+				Events.Mark(Trigger.Cast);
+				EventGains.Fire(Trigger.Cast, null);
+				ChargedAttacks.Grant(Trigger.Cast, Subjects.Of(new[] { Subject.Cast }));
+			}
+		}
+	}
+}

@@ -1,0 +1,133 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace PassiveTree.UI;
+
+/// <summary>
+/// Core and light colour of each wiki theme key.
+/// </summary>
+public static class ThemePalette
+{
+    /// <summary>
+    /// Keys are lower-case theme names, and each value holds a core and a light colour as "#RRGGBB"
+    /// strings. Defence and resistance variants mostly repeat their base theme's pair so both read
+    /// alike. The collection initializer calls Add, so a duplicated key throws when the class is
+    /// first used and the whole palette becomes unusable. Composite entries take the first
+    /// resource's core as their core and the second resource's core as their light. For example,
+    /// "composite-health-rune" pairs health's red with rune-shield's cyan accent, and
+    /// "composite-armour-evasion" reuses armour's core with an evasion green. Weapon keys all share
+    /// one neutral pair. The "physical-defence-*" keys have their own cores but share a common
+    /// light colour.
+    /// </summary>
+    public static readonly Dictionary<string, (string core, string light)> Of = new()
+    {
+        { "accuracy", ("#72B879", "#D2EBB4") },
+        { "adrenaline", ("#F29145", "#FFD18A") },
+        { "ailment-res", ("#ABB98B", "#DEE4B8") },
+        { "ailment-transfer", ("#ABB98B", "#DEE4B8") },
+        { "air", ("#A7D9DD", "#E4F8ED") },
+        { "alternative", ("#C9987B", "#EBD1A9") },
+        { "area", ("#B7C390", "#E4E9C0") },
+        { "armour", ("#A5B2C2", "#E0C38A") },
+        { "armour-break", ("#D88956", "#F3B979") },
+        { "armour-break-defence", ("#D88956", "#F3B979") },
+        { "attribute", ("#D4C8AC", "#F3E8CE") },
+        { "attribute-dexterity", ("#73AE77", "#EEE3C9") },
+        { "attribute-intelligence", ("#718FD1", "#EEE3C9") },
+        { "attribute-strength", ("#C96558", "#EEE3C9") },
+        { "auras", ("#DFC785", "#FFF0B5") },
+        { "bleed", ("#AE3F52", "#DF7880") },
+        { "bleed-defence", ("#AE3F52", "#DF7880") },
+        { "block", ("#B9A884", "#E2D6B9") },
+        { "blood", ("#B85883", "#E79EBD") },
+        { "bow", ("#9ABD70", "#E0DEA1") },
+        { "capacity", ("#B6A085", "#E1CBA6") },
+        { "charged", ("#D9B65E", "#FFF0B4") },
+        { "cleanse", ("#C9E0BE", "#F1F7DD") },
+        { "cold", ("#8ACBE7", "#DDF5FF") },
+        { "cold-defence", ("#8ACBE7", "#DDF5FF") },
+        { "comfort", ("#D6A65E", "#F0D6A1") },
+        { "companions", ("#ADA978", "#E2D8AE") },
+        // Composite resources: styled as the first resource, accented by the second half.
+        { "composite-armour-evasion", ("#A5B2C2", "#78B98C") },
+        { "composite-armour-rune", ("#A5B2C2", "#65D5EE") },
+        { "composite-evasion-rune", ("#78B98C", "#65D5EE") },
+        { "composite-health-armour", ("#D96262", "#A5B2C2") },
+        { "composite-health-evasion", ("#D96262", "#78B98C") },
+        { "composite-health-rune", ("#D96262", "#65D5EE") },
+        { "composite-health-stamina", ("#D96262", "#70C878") },
+        { "composite-stamina-eitr", ("#70C878", "#AF7CE7") },
+        { "created-targets", ("#B7B4A0", "#E4E0C7") },
+        { "crit", ("#559AE8", "#C1E7FF") },
+        { "dodge", ("#70C4A0", "#B8E8CB") },
+        { "dual", ("#C8AD78", "#EEE0AC") },
+        { "echo", ("#A5AFD8", "#DCE6FF") },
+        { "eitr", ("#A76BE1", "#D8ADFF") },
+        { "elemental", ("#A9A5DB", "#EBE2F7") },
+        { "elemental-defence", ("#A9A5DB", "#EBE2F7") },
+        { "evasion", ("#8DC998", "#D2EAC9") },
+        { "fed", ("#CDA36D", "#F0D6A1") },
+        { "fire", ("#ED773D", "#FFD27A") },
+        { "fire-defence", ("#ED773D", "#FFD27A") },
+        { "fists", ("#CEA077", "#F0CF9F") },
+        { "fortification", ("#C6A35C", "#E6D2A0") },
+        { "glancing", ("#A8BFA5", "#DDE7CE") },
+        { "healing", ("#E0C993", "#FFF2C8") },
+        { "health", ("#D94E58", "#F2A08B") },
+        { "ice-crystals", ("#83C7D9", "#D8F1F2") },
+        { "immobilize", ("#7C9362", "#C3D29C") },
+        { "impale", ("#A9C7B7", "#D9E7DB") },
+        { "impale-defence", ("#A9C7B7", "#D9E7DB") },
+        { "knockback", ("#D6AE69", "#F4DCA3") },
+        { "knockback-res", ("#D6AE69", "#F4DCA3") },
+        { "link", ("#C5A0DE", "#ECD0FF") },
+        { "mead", ("#D7AB54", "#F0D6A1") },
+        { "melee", ("#C6A184", "#EDCCAA") },
+        { "minions", ("#9695CA", "#D5D6F1") },
+        { "movement", ("#84C1AB", "#D2E7D2") },
+        { "oils", ("#B6B16B", "#F0D6A1") },
+        { "parry", ("#E1CA76", "#FFF0AF") },
+        { "phantom-strikes", ("#63DFC6", "#BCE9FF") },
+        { "physical-blunt", ("#C6A184", "#EDCCAA") },
+        { "physical-blunt-defence", ("#A0C9C3", "#DEEEE4") },
+        { "physical-defence-blunt", ("#C5A06A", "#EADFCC") },
+        { "physical-defence-pierce", ("#A7C19A", "#EADFCC") },
+        { "physical-defence-slash", ("#BE8A86", "#EADFCC") },
+        { "physical-pierce", ("#A9C7B7", "#D9E7DB") },
+        { "physical-pierce-defence", ("#A0C9C3", "#DEEEE4") },
+        { "physical-slash", ("#AE3F52", "#DF7880") },
+        { "physical-slash-defence", ("#A0C9C3", "#DEEEE4") },
+        { "poison", ("#A5BD4E", "#DCEB85") },
+        { "poison-defence", ("#A5BD4E", "#DCEB85") },
+        { "projectiles", ("#78BE70", "#D0EBA5") },
+        { "reflection", ("#E1CA76", "#FFF0AF") },
+        { "resistance", ("#A0C9C3", "#DEEEE4") },
+        { "rested", ("#E0C482", "#F0D6A1") },
+        { "rune-shield", ("#74D7EF", "#C6F5FF") },
+        { "shock", ("#92A6F0", "#DFE5FF") },
+        { "shock-defence", ("#92A6F0", "#DFE5FF") },
+        { "slam", ("#D1A066", "#F5CF92") },
+        { "spores", ("#B4C967", "#DFE9A4") },
+        { "stagger", ("#FFC34D", "#E66D39") },
+        { "stagger-res", ("#FFC34D", "#E66D39") },
+        { "stamina", ("#67B96E", "#BEDE8B") },
+        { "steadfast", ("#B98270", "#E2B392") },
+        { "stealth", ("#81979F", "#BECBD0") },
+        { "thorns", ("#B28A64", "#E3C09C") },
+        { "throwing", ("#A5BF76", "#E2E5AC") },
+        { "trinkets", ("#D8B86B", "#FFE0A0") },
+        { "trophy", ("#CFB684", "#F4DCAE") },
+        { "weapon-axes", ("#BCADA0", "#EADBCD") },
+        { "weapon-clubs", ("#BCADA0", "#EADBCD") },
+        { "weapon-crossbows", ("#BCADA0", "#EADBCD") },
+        { "weapon-grip", ("#BCADA0", "#EADBCD") },
+        { "weapon-knives", ("#BCADA0", "#EADBCD") },
+        { "weapon-pickaxes", ("#BCADA0", "#EADBCD") },
+        { "weapon-polearms", ("#BCADA0", "#EADBCD") },
+        { "weapon-sceptres", ("#BCADA0", "#EADBCD") },
+        { "weapon-spears", ("#BCADA0", "#EADBCD") },
+        { "weapon-staves", ("#BCADA0", "#EADBCD") },
+        { "weapon-swords", ("#BCADA0", "#EADBCD") },
+        { "wet", ("#699EBC", "#C3DFEE") },
+    };
+}
