@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Recomputes build/out.txt: keeps the lines whose reason is for good (a repeat, nothing calls it),
 then builds src/, puts each src/ file that has an error on the list ("does not compile yet") and
-repeats until the build is clean. Usage: python3 build/outlist.py [--artifacts DIR]"""
+repeats until the build is clean. Usage: python3 build/outlist.py [--artifacts DIR] [--from-current]
+(--from-current starts from the list as it stands instead of only the for-good entries)."""
 import os, re, subprocess, sys
 
 root = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
@@ -24,7 +25,7 @@ def write(entries):
         for path in sorted(entries, key=str.lower):
             f.write(f"{path}\t{entries[path]}\n")
 
-entries = {p: w for p, w in read().items() if w != pending}
+entries = {p: w for p, w in read().items() if w != pending or "--from-current" in sys.argv}
 keep = os.path.join(root, "build", "keep.txt")  # scratch list of for-good entries that helpers add to
 if os.path.exists(keep):
     for line in open(keep, encoding="utf-8"):

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 namespace PassiveTree
 {
@@ -16,6 +17,8 @@ namespace PassiveTree
         public Trigger  After;
         /// <summary>The subject the gate is restricted to (None for any).</summary>
         public Subject  Over;
+        /// <summary>Negates the gate: it holds exactly when its condition does not.</summary>
+        public bool     Not;
         public Gate(Condition when, float threshold = 0f)
         {
             // Non-event gate: the trigger is cleared so IsEvent stays false.
@@ -110,7 +113,7 @@ namespace PassiveTree
         /// Legacy evasion keys and values are converted before storage, so Key and Value may differ
         /// from the arguments.
         /// </summary>
-        public Mod(Stat key, float value, bool more = false)
+        public Mod(Stat key, float value = 1f, bool more = false)
         {
             LegacyEvasion.Convert(ref key, ref value);
             Key = key; Value = value; Form = more ? Form.More : Form.Flat; Gates = null;

@@ -383,7 +383,7 @@ namespace PassiveTree
                         // skipped, and locally only the held target is skipped.
                         if (firing && (owner != Player.m_localPlayer || c == LinkStaves.Held)) continue;
                         Vector3 from = owner.GetCenterPoint() + Vector3.up * 0.3f, to = c.GetCenterPoint() + Vector3.up * 0.3f;
-                        BondFx.Draw(1000 + drawn++, from, to, BondFx.LinkColour, p.Efficiency < 0.99f ? 0.65f : 1f);
+                        BondFx.Draw(1000 + drawn++, from, to, BondFx.LinkColour, p.Efficiency < 0.99f ? 0.65f : 1f, 0.12f);
                         // At most 12 tethers are drawn. The ids 1000 and up keep these tethers
                         // apart from other BondFx lines.
                         if (drawn >= 12) { return; }

@@ -467,7 +467,7 @@ namespace PassiveTree
                 // A ghost of the weapon in hand rides along onto the same target.
                 ItemDrop.ItemData w = me.GetCurrentWeapon();
                 if (w?.m_dropPrefab != null)
-                    EchoFx.Ghost(w, me, from, Time.time + Mathf.Max(0.16f, seconds + 0.05f), 1);
+                    EchoFx.Ghost(w, me, from, Time.time + Mathf.Max(0.16f, seconds + 0.05f), 1, 1f);
                 EchoFx.Play(EchoFx.Cue.StepIn, me.transform.position + Vector3.up * 0.9f, to);
             }
         }

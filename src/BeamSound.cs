@@ -38,6 +38,9 @@ public static class BeamSound
         if (clip == null) LogOnce.Say("[BeamSound]", "no clip in sfx_shieldgenerator_powered_loop", true);
     }
 
+    /// <summary>Looks the clip up ahead of the first hum.</summary>
+    public static void Warm() => Look();
+
     /// Keep this body's hum going for `seconds` more. Positional: the hum sits on the body it belongs to,
     /// one loop per `who`.
     public static void Keep(long who, Vector3 at, float seconds)

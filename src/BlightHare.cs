@@ -92,12 +92,12 @@ namespace PassiveTree
         /// <summary>
         /// Every client draws the burst locally, slightly raised from the ground point.
         /// </summary>
-        private static void Show(Vector3 at) { if (Env.Headless) return; foreach (var n in BurstFx) Fx.Local(WaveFx.Resolve(n), at + Vector3.up * 0.4f); }
+        private static void Show(Vector3 at) { if (Env.Headless) return; foreach (var n in BurstFx) Fx.Local(WaveFx.Resolve(n), at + Vector3.up * 0.4f, Quaternion.identity); }
         /// <summary>
         /// Spawns each effect far below the world once, so the first real burst does not stall
         /// while loading.
         /// </summary>
-        private static void Prewarm() { if (Env.Headless) return; foreach (var n in BurstFx) { var bank = WaveFx.Resolve(n); if (bank != null) Fx.Local(bank, new Vector3(0, -10000, 0)); } }
+        private static void Prewarm() { if (Env.Headless) return; foreach (var n in BurstFx) { var bank = WaveFx.Resolve(n); if (bank != null) Fx.Local(bank, new Vector3(0, -10000, 0), Quaternion.identity); } }
         [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]
         private static class Register
         {

@@ -99,7 +99,7 @@ public sealed class BlightLook : MonoBehaviour
             ?? Load(second + look + ".png", emission, source) ?? Load(second + look + ".jpg", emission, source);
     }
 
-    internal static Texture2D Load(string resource, bool linear, Texture2D like)
+    internal static Texture2D Load(string resource, bool linear = false, Texture2D like = null)
     {
         if (drawn.TryGetValue(resource, out Texture2D made)) return made;
         using (var s = typeof(BlightLook).Assembly.GetManifestResourceStream(resource))

@@ -32,6 +32,8 @@ namespace PassiveTree
         /// <summary>The mist a converted creature, monolith or vein
         /// belongs to.</summary>
         public static readonly int ZoneKey = "pt_blight_zone".GetStableHashCode();
+        /// <summary>The uid of the mist a creature's record names; "" for none.</summary>
+        public static string PactZone(ZDO zdo) => zdo != null ? zdo.GetString(ZoneKey, "") : "";
         /// <summary>Marks a mist's warden, whose death cleanses it.</summary>
         public static readonly int WardenKey = "pt_blight_warden".GetStableHashCode();
         // What a monolith or vein was before the mist claimed it, stored one
@@ -542,7 +544,7 @@ namespace PassiveTree
             });
         }
 
-        public static void Broadcast(int kind, Vector3 at, string uid)
+        public static void Broadcast(int kind, Vector3 at, string uid = "")
         {
             Register();
             if (ZRoutedRpc.instance != null)
@@ -769,7 +771,7 @@ namespace PassiveTree
             return list;
         }
 
-        private static ZDO ZoneRecord(string uid)
+        internal static ZDO ZoneRecord(string uid)
         {
             // The map's list first, then a search of the whole world.
             foreach (var z in CorruptMap.ZoneRecords)

@@ -82,7 +82,7 @@ namespace PassiveTree
 			// Levels re-resolve straight from item data, so hover / world
 			// preview must read the bond table without stamping it, or the
 			// next real load would resolve identified gear as never-seen.
-			if (!preview && !Identify.Current(item))
+			if (!preview && Identify.Unidentified(item))
 			{
 				// Unidentified gear reverts to the vanilla template, which also undoes an earlier
 				// enhancement.

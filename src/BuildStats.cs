@@ -19,7 +19,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using PassiveTree.Gems;
 using UnityEngine;
-using Valheim.PathOfSelnotix.Libraries.Http;
 
 namespace PassiveTree;
 

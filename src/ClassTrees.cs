@@ -16,7 +16,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using PassiveTree.UI;
-using PassiveTree.Visuals;
 using UnityEngine;
 using static BepInEx.Paths;
 

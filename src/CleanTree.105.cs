@@ -10,7 +10,6 @@ using UnityEngine.EventSystems;
 using Valheim.UI;
 using Jotunn.GUI;
 using PassiveTree;
-using static PassiveTree.Class;
 using BepInEx.Configuration;
 
 namespace PassiveTree

@@ -9,7 +9,7 @@ using static PassiveTree.AffixSource;
 
 namespace PassiveTree
 {
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of tree nodes. Each node is created through Tree.AddNode with its

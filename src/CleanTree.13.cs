@@ -4,7 +4,7 @@ namespace PassiveTree
     /// Static holder for the fixed node batches. Each batch only registers nodes through
     /// Tree.AddNode and then sets their display fields; it keeps no state of its own.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of notable and small nodes. Ids run from own9843 to own9888 with

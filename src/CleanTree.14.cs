@@ -6,7 +6,7 @@ namespace PassiveTree {
     /// Static data table that builds this batch of passive tree nodes by calling Tree.AddNode once
     /// per node and then setting each node's display fields.
     /// </summary>
-    public static class CleanTree {
+    public static partial class CleanTree {
         /// <summary>
         /// Every node is identified by its "ownNNNN" id, not by its display name. Several nodes
         /// share a name such as "Slams", "Bows" or "Minion Defence", so a new node needs an id that

@@ -6,7 +6,7 @@ namespace PassiveTree
     /// <summary>
     /// Only registration code lives here. The tree itself holds the nodes once AddNode returns.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of passive tree nodes. Each block follows the same order: AddNode

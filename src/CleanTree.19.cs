@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Builds one batch of nodes in a fixed order, one block per node. Every block calls

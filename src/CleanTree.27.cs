@@ -21,7 +21,7 @@ namespace PassiveTree
             // This notable has no mods, an empty label and an empty Category, unlike the
             // unlabelled smalls further down that use null Category. Code that groups or searches
             // by Category sees "" and null as different values, so keep whichever form is there.
-            Node temp = AddNode(id: "own10616", label: "", size: NodeSize.Notable, branch: Wind,
+            Node temp = AddNode(id: "own10616", name: "", size: NodeSize.Notable, b: Wind,
                 pos: new Vector2(3236f, -1445f));
             temp.Extra = null;
             temp.Icon = null;
@@ -29,8 +29,8 @@ namespace PassiveTree
             // The variable name does not match the node: this is the "Soul Vessel" keystone in
             // Eitr. It sits at x -366 and the "Thread of Wisdom" notable sits at x 367, so the two
             // straddle the vertical axis at the same height of 3525.
-            Node heartOfTheShield = AddNode(id: "own10617", label: "Soul Vessel", size: NodeSize.Keystone,
-                branch: Eitr, pos: new Vector2(-366f, 3525f),
+            Node heartOfTheShield = AddNode(id: "own10617", name: "Soul Vessel", size: NodeSize.Keystone,
+                b: Eitr, pos: new Vector2(-366f, 3525f),
                 mods: new[] { (SoulVessel, 1f) });
             heartOfTheShield.Extra = null;
             heartOfTheShield.Icon = "v2m:newtry-keystone-own10617";
@@ -40,8 +40,8 @@ namespace PassiveTree
             // Positions in this batch come in mirrored pairs: War nodes use the negated x of a
             // matching Wind node at the same y, for example (-3236, -1445) here and (3236, -1445)
             // for own10616. Moving one node of a pair on its own breaks that symmetry.
-            Node giantsBurden = AddNode(id: "own10618", label: "Giant's Burden", size: NodeSize.Notable,
-                branch: War, pos: new Vector2(-3236f, -1445f),
+            Node giantsBurden = AddNode(id: "own10618", name: "Giant's Burden", size: NodeSize.Notable,
+                b: War, pos: new Vector2(-3236f, -1445f),
                 mods: new List<Mod>
                 {
                     new Mod(CarryWeightFlat, 30f) { Form = Form.Flat },
@@ -91,8 +91,8 @@ namespace PassiveTree
             // Two mods on one stat with different forms: a flat +15 Finesse, then a 0.1 Inc, which
             // in a usual additive model gives 10% more. The variable name refers to accuracy, but
             // only Finesse is granted.
-            Node secondaryAttackAccuracy = AddNode(id: "own10619", label: "Fox's Cunning", size: NodeSize.Notable,
-                branch: Wind, pos: new Vector2(2869f, -2080f),
+            Node secondaryAttackAccuracy = AddNode(id: "own10619", name: "Fox's Cunning", size: NodeSize.Notable,
+                b: Wind, pos: new Vector2(2869f, -2080f),
                 mods: new List<Mod>
                 {
                     new Mod(AttrFinesse, 15f),
@@ -104,8 +104,8 @@ namespace PassiveTree
             secondaryAttackAccuracy.Category = "Attributes";
             secondaryAttackAccuracy.TopicTerms = new List<string>
                 { "Attributes", "Атрибуты" };
-            Node mountainPoise19 = AddNode(id: "own10620", label: "Thread of Wisdom", size: NodeSize.Notable,
-                branch: Eitr, pos: new Vector2(367f, 3525f),
+            Node mountainPoise19 = AddNode(id: "own10620", name: "Thread of Wisdom", size: NodeSize.Notable,
+                b: Eitr, pos: new Vector2(367f, 3525f),
                 mods: new List<Mod>
                 {
                     new Mod(LinkRegenTransferPct, 0.05f) { Form = Form.Flat, Overs = new[] { Subject.OfEitr }},
@@ -123,15 +123,15 @@ namespace PassiveTree
             // Small nodes in this batch repeat identical stats at several nearby positions, for
             // example three 4% stagger smalls near (-2600, -2500). Each one is a separate
             // allocatable node, so the bonuses stack per node taken.
-            Node temp3 = AddNode(id: "own10621", label: "Stagger Protection", size: NodeSize.Small,
-                branch: War, pos: new Vector2(-2670f, -2514f), mods: new[] { (StaggerResistPct, 0.04f) });
+            Node temp3 = AddNode(id: "own10621", name: "Stagger Protection", size: NodeSize.Small,
+                b: War, pos: new Vector2(-2670f, -2514f), mods: new[] { (StaggerResistPct, 0.04f) });
             temp3.Extra = null;
             temp3.Icon = "v2:stagger-res";
             temp3.Category = "Stagger Resistance";
             temp3.TopicTerms = new List<string>
                 { "Stagger Resistance", "Сопротивление оглушению" };
-            Node bowChanceLoop33872 = AddNode(id: "own10622", label: "Additional Arrow Chance", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(3512f, -1055f),
+            Node bowChanceLoop33872 = AddNode(id: "own10622", name: "Additional Arrow Chance", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(3512f, -1055f),
                 mods: new List<Mod>
                 {
                     new Mod(AdditionalProjectileChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Bows }},
@@ -142,8 +142,8 @@ namespace PassiveTree
             bowChanceLoop33872.Category = "Bows";
             bowChanceLoop33872.TopicTerms = new List<string>
                 { "Bows", "Additional projectiles", "Луки", "Дополнительные снаряды" };
-            Node dotLoop33919 = AddNode(id: "own10623", label: "Damage over Time", size: NodeSize.Small,
-                branch: Eitr, pos: new Vector2(-842f, 3569f),
+            Node dotLoop33919 = AddNode(id: "own10623", name: "Damage over Time", size: NodeSize.Small,
+                b: Eitr, pos: new Vector2(-842f, 3569f),
                 mods: new List<Mod>
                 {
                     new Mod(DamageOverTimeMultiplier, 0.02f) { Form = Form.Flat },
@@ -156,7 +156,7 @@ namespace PassiveTree
             // duplicate terms, and removing one copy does not change which terms match.
             dotLoop33919.TopicTerms = new List<string>
                 { "Damage over Time", "dot-int", "Damage over Time" };
-            Node temp2 = AddNode(id: "own10624", label: "Armour", size: NodeSize.Small, branch: War,
+            Node temp2 = AddNode(id: "own10624", name: "Armour", size: NodeSize.Small, b: War,
                 pos: new Vector2(-3512f, -1055f), mods: new[] { (ArmorPct, 0.06f) });
             temp2.Extra = null;
             temp2.Icon = "v2:armour";
@@ -166,8 +166,8 @@ namespace PassiveTree
             // Category and Icon are Night, but the mod has no Night gate: this small gives
             // regeneration at all times. Only the notable "Twilight's Breath" is gated on
             // Condition.Night.
-            Node nightPffectLoop34046 = AddNode(id: "own10625", label: "Stamina Regeneration", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(2670f, -2514f),
+            Node nightPffectLoop34046 = AddNode(id: "own10625", name: "Stamina Regeneration", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(2670f, -2514f),
                 mods: new[] { (StaminaRegenPct, 0.04f) });
             nightPffectLoop34046.Extra = null;
             nightPffectLoop34046.Icon = "v2:night";
@@ -177,8 +177,8 @@ namespace PassiveTree
             nightPffectLoop34046.Tags = new List<string> { "Силы ночи", "stamina" };
             nightPffectLoop34046.TopicTerms = new List<string>
                 { "Night", "Ночь" };
-            Node restedShieldLoop35112 = AddNode(id: "own10626", label: "Comfort and Rest", size: NodeSize.Small,
-                branch: Eitr, pos: new Vector2(842f, 3569f),
+            Node restedShieldLoop35112 = AddNode(id: "own10626", name: "Comfort and Rest", size: NodeSize.Small,
+                b: Eitr, pos: new Vector2(842f, 3569f),
                 mods: new List<Mod>
                 {
                     new Mod(ShieldFlat, 14f) { Form = Form.Flat, Gates = new[] { new Gate(Condition.Rested, 0f) }},
@@ -189,15 +189,15 @@ namespace PassiveTree
             restedShieldLoop35112.Category = "Comfort and Rest";
             restedShieldLoop35112.TopicTerms = new List<string>
                 { "Comfort and Rest", "Комфорт и отдых", "while rested" };
-            Node mountainPoise2001 = AddNode(id: "own10627", label: "Stagger Protection", size: NodeSize.Small,
-                branch: War, pos: new Vector2(-2580f, -2540f), mods: new[] { (StaggerResistPct, 0.04f) });
+            Node mountainPoise2001 = AddNode(id: "own10627", name: "Stagger Protection", size: NodeSize.Small,
+                b: War, pos: new Vector2(-2580f, -2540f), mods: new[] { (StaggerResistPct, 0.04f) });
             mountainPoise2001.Extra = null;
             mountainPoise2001.Icon = "v2:stagger-res";
             mountainPoise2001.Category = "Stagger Resistance";
             mountainPoise2001.TopicTerms = new List<string>
                 { "Stagger Resistance", "Сопротивление оглушению" };
-            Node bowChanceLoop33932 = AddNode(id: "own10628", label: "Additional Arrow Chance", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(3490f, -964f),
+            Node bowChanceLoop33932 = AddNode(id: "own10628", name: "Additional Arrow Chance", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(3490f, -964f),
                 mods: new List<Mod>
                 {
                     new Mod(AdditionalProjectileChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Bows }},
@@ -208,8 +208,8 @@ namespace PassiveTree
             bowChanceLoop33932.Category = "Bows";
             bowChanceLoop33932.TopicTerms = new List<string>
                 { "Bows", "Additional projectiles", "Луки", "Дополнительные снаряды" };
-            Node dotLoop34989 = AddNode(id: "own10629", label: "Damage over Time", size: NodeSize.Small,
-                branch: Eitr, pos: new Vector2(-910f, 3504f),
+            Node dotLoop34989 = AddNode(id: "own10629", name: "Damage over Time", size: NodeSize.Small,
+                b: Eitr, pos: new Vector2(-910f, 3504f),
                 mods: new List<Mod>
                 {
                     new Mod(DamageOverTimeMultiplier, 0.02f) { Form = Form.Flat },
@@ -220,23 +220,23 @@ namespace PassiveTree
             dotLoop34989.Category = "Damage over Time";
             dotLoop34989.TopicTerms = new List<string>
                 { "Damage over Time", "dot-int", "Damage over Time" };
-            Node temp5 = AddNode(id: "own10630", label: "Armour", size: NodeSize.Small, branch: War,
+            Node temp5 = AddNode(id: "own10630", name: "Armour", size: NodeSize.Small, b: War,
                 pos: new Vector2(-3490f, -964f), mods: new[] { (ArmorPct, 0.06f) });
             temp5.Extra = null;
             temp5.Icon = "v2:armour";
             temp5.Category = "Armour";
             temp5.TopicTerms = new List<string>
                 { "Armour", "Броня" };
-            Node nightPffectLoop36170 = AddNode(id: "own10631", label: "Stamina Regeneration", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(2580f, -2540f),
+            Node nightPffectLoop36170 = AddNode(id: "own10631", name: "Stamina Regeneration", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(2580f, -2540f),
                 mods: new[] { (StaminaRegenPct, 0.04f) });
             nightPffectLoop36170.Extra = null;
             nightPffectLoop36170.Icon = "v2:night";
             nightPffectLoop36170.Category = "Night";
             nightPffectLoop36170.TopicTerms = new List<string>
                 { "Night", "Ночь" };
-            Node restedShieldLoop35190 = AddNode(id: "own10632", label: "Comfort and Rest", size: NodeSize.Small,
-                branch: Eitr, pos: new Vector2(910f, 3504f),
+            Node restedShieldLoop35190 = AddNode(id: "own10632", name: "Comfort and Rest", size: NodeSize.Small,
+                b: Eitr, pos: new Vector2(910f, 3504f),
                 mods: new List<Mod>
                 {
                     new Mod(ShieldFlat, 14f) { Form = Form.Flat, Gates = new[] { new Gate(Condition.Rested, 0f) }},
@@ -247,8 +247,8 @@ namespace PassiveTree
             restedShieldLoop35190.Category = "Comfort and Rest";
             restedShieldLoop35190.TopicTerms = new List<string>
                 { "Comfort and Rest", "Комфорт и отдых", "while rested" };
-            Node mountainPoise20 = AddNode(id: "own10633", label: "Mountain Poise", size: NodeSize.Notable,
-                branch: War, pos: new Vector2(-2480f, -2440f), mods: new[] { (StaggerResistPct, 0.1f) });
+            Node mountainPoise20 = AddNode(id: "own10633", name: "Mountain Poise", size: NodeSize.Notable,
+                b: War, pos: new Vector2(-2480f, -2440f), mods: new[] { (StaggerResistPct, 0.1f) });
             mountainPoise20.Extra = null;
             mountainPoise20.Icon = "v2:stagger-res";
             mountainPoise20.Category = "Stagger Resistance";
@@ -283,8 +283,8 @@ namespace PassiveTree
                     },
                 },
             };
-            Node bowChanceLoop33969 = AddNode(id: "own10634", label: "Fletched Fortune", size: NodeSize.Notable,
-                branch: Wind, pos: new Vector2(3353f, -928f),
+            Node bowChanceLoop33969 = AddNode(id: "own10634", name: "Fletched Fortune", size: NodeSize.Notable,
+                b: Wind, pos: new Vector2(3353f, -928f),
                 mods: new List<Mod>
                 {
                     new Mod(AdditionalProjectileChance, 0.2f) { Form = Form.Flat, Overs = new[] { Subject.Bows }},
@@ -295,8 +295,8 @@ namespace PassiveTree
             bowChanceLoop33969.Category = "Bows";
             bowChanceLoop33969.TopicTerms = new List<string>
                 { "Bows", "Additional projectiles", "Луки", "Дополнительные снаряды" };
-            Node dotLoop34357 = AddNode(id: "own10635", label: "Slow Ruin", size: NodeSize.Notable,
-                branch: Eitr, pos: new Vector2(-873f, 3368f),
+            Node dotLoop34357 = AddNode(id: "own10635", name: "Slow Ruin", size: NodeSize.Notable,
+                b: Eitr, pos: new Vector2(-873f, 3368f),
                 mods: new List<Mod>
                 {
                     new Mod(DamageOverTimeMultiplier, 0.05f) { Form = Form.Flat },
@@ -310,7 +310,7 @@ namespace PassiveTree
             // Two ArmorPct mods with no Form. The second is limited by Overs to armour from
             // equipped body items, so a body piece gets 0.15 + 0.1 and other sources get only
             // 0.15, assuming both mods add together.
-            Node ironMine = AddNode(id: "own10636", label: "Retainer's Cuirass", size: NodeSize.Notable, branch: War,
+            Node ironMine = AddNode(id: "own10636", name: "Retainer's Cuirass", size: NodeSize.Notable, b: War,
                 pos: new Vector2(-3353f, -928f), mods: new List<Mod>
                 {
                     new Mod(ArmorPct, 0.15f),
@@ -358,8 +358,8 @@ namespace PassiveTree
                     },
                 },
             };
-            Node nightPffectLoop34014 = AddNode(id: "own10637", label: "Twilight's Breath", size: NodeSize.Notable,
-                branch: Wind, pos: new Vector2(2480f, -2440f),
+            Node nightPffectLoop34014 = AddNode(id: "own10637", name: "Twilight's Breath", size: NodeSize.Notable,
+                b: Wind, pos: new Vector2(2480f, -2440f),
                 mods: new List<Mod>
                 {
                     new Mod(StaminaRegenPct, 0.2f) { Gates = new[] { new Gate(Condition.Night, 0f) }},
@@ -371,8 +371,8 @@ namespace PassiveTree
             nightPffectLoop34014.Tags = new List<string> { "Силы ночи", "stamina" };
             nightPffectLoop34014.TopicTerms = new List<string>
                 { "Night", "Ночь", "at night" };
-            Node restedShieldLoop35208 = AddNode(id: "own10638", label: "Rune by the Bed", size: NodeSize.Notable,
-                branch: Eitr, pos: new Vector2(873f, 3368f),
+            Node restedShieldLoop35208 = AddNode(id: "own10638", name: "Rune by the Bed", size: NodeSize.Notable,
+                b: Eitr, pos: new Vector2(873f, 3368f),
                 mods: new List<Mod>
                 {
                     new Mod(ShieldFlat, 35f) { Form = Form.Flat, Gates = new[] { new Gate(Condition.Rested, 0f) }},
@@ -383,15 +383,15 @@ namespace PassiveTree
             restedShieldLoop35208.Category = "Comfort and Rest";
             restedShieldLoop35208.TopicTerms = new List<string>
                 { "Comfort and Rest", "Комфорт и отдых", "while rested" };
-            Node temp4 = AddNode(id: "own10639", label: "Stagger Protection", size: NodeSize.Small, branch: War,
+            Node temp4 = AddNode(id: "own10639", name: "Stagger Protection", size: NodeSize.Small, b: War,
                 pos: new Vector2(-2581f, -2444f), mods: new[] { (StaggerResistPct, 0.04f) });
             temp4.Extra = null;
             temp4.Icon = "v2:stagger-res";
             temp4.Category = "Stagger Resistance";
             temp4.TopicTerms = new List<string>
                 { "Stagger Resistance", "Сопротивление оглушению" };
-            Node bowChanceLoop33840 = AddNode(id: "own10640", label: "Additional Arrow Chance", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(3407f, -1013f),
+            Node bowChanceLoop33840 = AddNode(id: "own10640", name: "Additional Arrow Chance", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(3407f, -1013f),
                 mods: new List<Mod>
                 {
                     new Mod(AdditionalProjectileChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Bows }},
@@ -402,8 +402,8 @@ namespace PassiveTree
             bowChanceLoop33840.Category = "Bows";
             bowChanceLoop33840.TopicTerms = new List<string>
                 { "Bows", "Additional projectiles", "Луки", "Дополнительные снаряды" };
-            Node dotLoop34283 = AddNode(id: "own10641", label: "Damage over Time", size: NodeSize.Small,
-                branch: Eitr, pos: new Vector2(-826f, 3457f),
+            Node dotLoop34283 = AddNode(id: "own10641", name: "Damage over Time", size: NodeSize.Small,
+                b: Eitr, pos: new Vector2(-826f, 3457f),
                 mods: new List<Mod>
                 {
                     new Mod(DamageOverTimeMultiplier, 0.02f) { Form = Form.Flat },
@@ -414,23 +414,23 @@ namespace PassiveTree
             dotLoop34283.Category = "Damage over Time";
             dotLoop34283.TopicTerms = new List<string>
                 { "Damage over Time", "dot-int", "Damage over Time" };
-            Node temp6 = AddNode(id: "own10642", label: "Armour", size: NodeSize.Small, branch: War,
+            Node temp6 = AddNode(id: "own10642", name: "Armour", size: NodeSize.Small, b: War,
                 pos: new Vector2(-3407f, -1013f), mods: new[] { (ArmorPct, 0.06f) });
             temp6.Extra = null;
             temp6.Icon = "v2:armour";
             temp6.Category = "Armour";
             temp6.TopicTerms = new List<string>
                 { "Armour", "Броня" };
-            Node nightPffectLoop36192 = AddNode(id: "own10643", label: "Stamina Regeneration", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(2581f, -2444f),
+            Node nightPffectLoop36192 = AddNode(id: "own10643", name: "Stamina Regeneration", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(2581f, -2444f),
                 mods: new[] { (StaminaRegenPct, 0.04f) });
             nightPffectLoop36192.Extra = null;
             nightPffectLoop36192.Icon = "v2:night";
             nightPffectLoop36192.Category = "Night";
             nightPffectLoop36192.TopicTerms = new List<string>
                 { "Night", "Ночь" };
-            Node restedShieldLoop35154 = AddNode(id: "own10644", label: "Comfort and Rest", size: NodeSize.Small,
-                branch: Eitr, pos: new Vector2(826f, 3457f),
+            Node restedShieldLoop35154 = AddNode(id: "own10644", name: "Comfort and Rest", size: NodeSize.Small,
+                b: Eitr, pos: new Vector2(826f, 3457f),
                 mods: new List<Mod>
                 {
                     new Mod(ShieldFlat, 14f) { Form = Form.Flat, Gates = new[] { new Gate(Condition.Rested, 0f) }},
@@ -441,7 +441,7 @@ namespace PassiveTree
             restedShieldLoop35154.Category = "Comfort and Rest";
             restedShieldLoop35154.TopicTerms = new List<string>
                 { "Comfort and Rest", "Комфорт и отдых", "while rested" };
-            Node fearlessDefender = AddNode(id: "own10645", label: "Blunt Damage", size: NodeSize.Small, branch: War,
+            Node fearlessDefender = AddNode(id: "own10645", name: "Blunt Damage", size: NodeSize.Small, b: War,
                 pos: new Vector2(-2350f, -2250f), mods: new List<Mod>
                 {
                     new Mod(DamagePct, 0.06f) { Overs = new[] { Subject.Blunt }},
@@ -452,8 +452,8 @@ namespace PassiveTree
             fearlessDefender.Category = "Blunt Damage";
             fearlessDefender.TopicTerms = new List<string>
                 { "Blunt Damage", "Дробящий урон", "blunt" };
-            Node highFinesse15 = AddNode(id: "own10646", label: "Evasion Rating", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(3124f, -910f),
+            Node highFinesse15 = AddNode(id: "own10646", name: "Evasion Rating", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(3124f, -910f),
                 mods: new List<Mod>
                 {
                     new Mod(EvasionRatingPct, 0.03f) { Form = Form.Inc },
@@ -466,20 +466,20 @@ namespace PassiveTree
                 { "Evasion", "Пассивное уклонение" };
             // A placeholder node: the label equals the id, and it has no mods, no Icon and a null
             // Category. It still takes up a position and an id in the tree.
-            Node keystoneInEitr30 = AddNode(id: "own10647", label: "own10647", size: NodeSize.Small, branch: Eitr,
+            Node keystoneInEitr30 = AddNode(id: "own10647", name: "own10647", size: NodeSize.Small, b: Eitr,
                 pos: new Vector2(-774f, 3160f));
             keystoneInEitr30.Extra = null;
             keystoneInEitr30.Icon = null;
             keystoneInEitr30.Category = null;
-            Node ironTips7 = AddNode(id: "own10648", label: "Thorns", size: NodeSize.Small, branch: War,
+            Node ironTips7 = AddNode(id: "own10648", name: "Thorns", size: NodeSize.Small, b: War,
                 pos: new Vector2(-3124f, -910f), mods: new[] { (Thorns, 4f) });
             ironTips7.Extra = null;
             ironTips7.Icon = "v2:thorns";
             ironTips7.Category = "Thorns";
             ironTips7.TopicTerms = new List<string>
                 { "Thorns", "Шипы" };
-            Node evasionMovementLoop33821 = AddNode(id: "own10649", label: "Movement and Stamina", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(2350f, -2250f),
+            Node evasionMovementLoop33821 = AddNode(id: "own10649", name: "Movement and Stamina", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(2350f, -2250f),
                 mods: new List<Mod>
                 {
                     new Mod(MoveSpeedPct, 0.04f) { Gates = new[] { Gate.On(Trigger.Evade, 3f)}},
@@ -490,8 +490,8 @@ namespace PassiveTree
             evasionMovementLoop33821.Category = "Movement";
             evasionMovementLoop33821.TopicTerms = new List<string>
                 { "Movement", "Передвижение", "on evade", "при пассивном уклонении" };
-            Node afflictedPrey = AddNode(id: "own10650", label: "Afflicted Prey", size: NodeSize.Small,
-                branch: Eitr, pos: new Vector2(774f, 3160f), mods: new List<Mod>
+            Node afflictedPrey = AddNode(id: "own10650", name: "Afflicted Prey", size: NodeSize.Small,
+                b: Eitr, pos: new Vector2(774f, 3160f), mods: new List<Mod>
                 {
                     new Mod(DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsElementalAilment }},
                 }
@@ -501,7 +501,7 @@ namespace PassiveTree
             afflictedPrey.Category = "Elemental Ailments";
             afflictedPrey.TopicTerms = new List<string>
                 { "Elemental Ailments", "Стихийные недуги", "against enemies with an elemental ailment", "по целям со стихийным недугом" };
-            Node fearlessDefender2 = AddNode(id: "own10651", label: "Blunt Damage", size: NodeSize.Small, branch: War,
+            Node fearlessDefender2 = AddNode(id: "own10651", name: "Blunt Damage", size: NodeSize.Small, b: War,
                 pos: new Vector2(-2003f, -1941f), mods: new List<Mod>
                 {
                     new Mod(DamagePct, 0.06f) { Overs = new[] { Subject.Blunt }},
@@ -512,8 +512,8 @@ namespace PassiveTree
             fearlessDefender2.Category = "Blunt Damage";
             fearlessDefender2.TopicTerms = new List<string>
                 { "Blunt Damage", "Дробящий урон", "blunt" };
-            Node highFinesse16 = AddNode(id: "own10652", label: "Evasion Rating", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(2682f, -764f),
+            Node highFinesse16 = AddNode(id: "own10652", name: "Evasion Rating", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(2682f, -764f),
                 mods: new List<Mod>
                 {
                     new Mod(EvasionRatingPct, 0.03f) { Form = Form.Inc },
@@ -524,20 +524,20 @@ namespace PassiveTree
             highFinesse16.Category = "Evasion";
             highFinesse16.TopicTerms = new List<string>
                 { "Evasion", "Пассивное уклонение" };
-            Node keystoneInEitr31 = AddNode(id: "own10653", label: "own10653", size: NodeSize.Small, branch: Eitr,
+            Node keystoneInEitr31 = AddNode(id: "own10653", name: "own10653", size: NodeSize.Small, b: Eitr,
                 pos: new Vector2(-679f, 2705f));
             keystoneInEitr31.Extra = null;
             keystoneInEitr31.Icon = null;
             keystoneInEitr31.Category = null;
-            Node ironTips6 = AddNode(id: "own10654", label: "Thorns", size: NodeSize.Small, branch: War,
+            Node ironTips6 = AddNode(id: "own10654", name: "Thorns", size: NodeSize.Small, b: War,
                 pos: new Vector2(-2682f, -764f), mods: new[] { (Thorns, 4f) });
             ironTips6.Extra = null;
             ironTips6.Icon = "v2:thorns";
             ironTips6.Category = "Thorns";
             ironTips6.TopicTerms = new List<string>
                 { "Thorns", "Шипы" };
-            Node evasionMovementLoop33789 = AddNode(id: "own10655", label: "Movement and Stamina", size: NodeSize.Small,
-                branch: Wind, pos: new Vector2(2003f, -1941f),
+            Node evasionMovementLoop33789 = AddNode(id: "own10655", name: "Movement and Stamina", size: NodeSize.Small,
+                b: Wind, pos: new Vector2(2003f, -1941f),
                 mods: new List<Mod>
                 {
                     new Mod(MoveSpeedPct, 0.04f) { Gates = new[] { Gate.On(Trigger.Evade, 3f)}},

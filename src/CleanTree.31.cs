@@ -7,7 +7,7 @@ namespace PassiveTree
     /// Static holder for hand-listed passive node batches; each batch method registers its nodes
     /// with Tree and then sets display and search fields on the returned Node.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of nodes. Every node is created through Tree.AddNode with an id in

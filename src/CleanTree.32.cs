@@ -28,7 +28,7 @@ public static partial class CleanTree
         fists.TopicTerms = new List<string> { "Fists", "Кулаки", "unarmed", "with fists" };
 
         // Spells
-        var spells = Tree.AddNode("own10857", "Spells", NodeSize.Small, Fire, new Vector2(-1063, 2438), new List<Mod>
+        var spells = Tree.AddNode("own10857", "Spells", NodeSize.Small, Branch.Fire, new Vector2(-1063, 2438), new List<Mod>
         {
             new Mod(Stat.DamagePct, 0.08f, false) { Form = Form.Inc, Overs = [Subject.ElementalMagic] },
         });
@@ -58,7 +58,7 @@ public static partial class CleanTree
         quiver.TopicTerms = new List<string> { "Quivers", "Колчаны", "quiver", "колчан" };
 
         // Shock
-        var shock = Tree.AddNode("own10860", "Shock", NodeSize.Small, Fire, new Vector2(1063, 2438), new List<Mod>
+        var shock = Tree.AddNode("own10860", "Shock", NodeSize.Small, Branch.Fire, new Vector2(1063, 2438), new List<Mod>
         {
             new Mod(Stat.AilmentBuildPct, 0.16f, false) { Overs = [Subject.Shock] },
         });
@@ -87,7 +87,7 @@ public static partial class CleanTree
         fists2.TopicTerms = new List<string> { "Fists", "Кулаки", "unarmed", "with fists" };
 
         // Spells
-        var spells2 = Tree.AddNode("own10863", "Spells", NodeSize.Small, Fire,
+        var spells2 = Tree.AddNode("own10863", "Spells", NodeSize.Small, Branch.Fire,
             new Vector2(-1099, 2517),
             [new Mod(Stat.DamagePct, 0.08f, false) { Form = Form.Inc, Overs = [Subject.ElementalMagic] }]);
         spells2.Extra = null;
@@ -114,7 +114,7 @@ public static partial class CleanTree
         quiver2.TopicTerms = new List<string> { "Quivers", "Колчаны", "quiver", "колчан" };
 
         // Shock
-        var shock2 = Tree.AddNode("own10866", "Shock", NodeSize.Small, Fire,
+        var shock2 = Tree.AddNode("own10866", "Shock", NodeSize.Small, Branch.Fire,
             new Vector2(1099, 2517),
             [new Mod(Stat.AilmentBuildPct, 0.16f, false) { Overs = [Subject.Shock] }]);
         shock2.Extra = null;
@@ -147,7 +147,7 @@ public static partial class CleanTree
         handsWithoutSteel.TopicTerms = new List<string> { "Fists", "Кулаки", "unarmed", "with fists" };
 
         // Spells path
-        var mightOfTheSign = Tree.AddNode("own10869", "Might of the Sign", NodeSize.Notable, Fire,
+        var mightOfTheSign = Tree.AddNode("own10869", "Might of the Sign", NodeSize.Notable, Branch.Fire,
             new Vector2(-1126, 2590),
             [new Mod(Stat.DamagePct, 0.20f, false) { Form = Form.Inc, Overs = [Subject.ElementalMagic] }]);
         mightOfTheSign.Extra = null;
@@ -214,7 +214,7 @@ public static partial class CleanTree
         };
 
         // Shock
-        var skysSting = Tree.AddNode("own10872", "Sky's Sting", NodeSize.Notable, Fire,
+        var skysSting = Tree.AddNode("own10872", "Sky's Sting", NodeSize.Notable, Branch.Fire,
             new Vector2(1126, 2590),
             [
                 new Mod(Stat.AilmentBuildPct, 0.40f, false) { Overs = [Subject.Shock] },
@@ -243,7 +243,7 @@ public static partial class CleanTree
         fistsUnarmed.TopicTerms = new List<string> { "Fists", "Кулаки" };
 
         // Spells
-        var spells3 = Tree.AddNode("own10875", "Spells", NodeSize.Small, Fire,
+        var spells3 = Tree.AddNode("own10875", "Spells", NodeSize.Small, Branch.Fire,
             new Vector2(-1139, 2447),
             [
                 new Mod(Stat.CostPct, -0.04f, false) { Form = Form.Inc, Overs = [Subject.ElementalMagic] },
@@ -273,7 +273,7 @@ public static partial class CleanTree
         quiver3.TopicTerms = new List<string> { "Quivers", "Колчаны", "quiver", "колчан" };
 
         // Shock
-        var shock3 = Tree.AddNode("own10878", "Shock", NodeSize.Small, Fire,
+        var shock3 = Tree.AddNode("own10878", "Shock", NodeSize.Small, Branch.Fire,
             new Vector2(1139, 2447),
             [new Mod(Stat.AilmentDurationPct, 0.04f, false) { Overs = [Subject.Shock] }]);
         shock3.Extra = null;
@@ -353,7 +353,7 @@ public static partial class CleanTree
         };
 
         // Spells
-        var frugalWord = Tree.AddNode("own10881", "Frugal Word", NodeSize.Notable, Fire,
+        var frugalWord = Tree.AddNode("own10881", "Frugal Word", NodeSize.Notable, Branch.Fire,
             new Vector2(-1180, 2517),
             [new Mod(Stat.CostPct, -0.10f, false) { Form = Form.Inc, Overs = [Subject.ElementalMagic] }]);
         frugalWord.Extra = null;
@@ -431,7 +431,7 @@ public static partial class CleanTree
         };
 
         // Shock — ailment duration
-        var lingeringStormEcho = Tree.AddNode("own10884", "Lingering Storm Echo", NodeSize.Notable, Fire,
+        var lingeringStormEcho = Tree.AddNode("own10884", "Lingering Storm Echo", NodeSize.Notable, Branch.Fire,
             new Vector2(1180, 2517),
             [new Mod(Stat.AilmentDurationPct, 0.10f, false) { Overs = [Subject.Shock] }]);
         lingeringStormEcho.Extra = null;
@@ -459,7 +459,7 @@ public static partial class CleanTree
             { "Bows", "Луки", "arrow", "bolt", "shooting effective range", "эффективная дальность стрельбы" };
 
         // Ground effects
-        var groundEffects = Tree.AddNode("own10887", "Ground Effects", NodeSize.Small, Fire,
+        var groundEffects = Tree.AddNode("own10887", "Ground Effects", NodeSize.Small, Branch.Fire,
             new Vector2(-1396, 2561),
             [new Mod(Stat.AreaPct, 0.04f, false) { Form = Form.Inc, Overs = [Subject.GroundEffect] }]);
         groundEffects.Extra = null;
@@ -488,7 +488,7 @@ public static partial class CleanTree
         evasion.TopicTerms = new List<string> { "Evasion", "Уклонение" };
 
         // Cold
-        var frost = Tree.AddNode("own10890", "Frost", NodeSize.Small, Fire,
+        var frost = Tree.AddNode("own10890", "Frost", NodeSize.Small, Branch.Fire,
             new Vector2(1397, 2561),
             [new Mod(Stat.AilmentBuildPct, 0.16f, false) { Overs = [Subject.Chill] }]);
         frost.Extra = null;
@@ -516,7 +516,7 @@ public static partial class CleanTree
             { "Bows", "Луки", "arrow", "bolt", "shooting effective range", "эффективная дальность стрельбы" };
 
         // Ground effects
-        var groundEffects2 = Tree.AddNode("own10893", "Ground Effects", NodeSize.Small, Fire,
+        var groundEffects2 = Tree.AddNode("own10893", "Ground Effects", NodeSize.Small, Branch.Fire,
             new Vector2(-1338, 2482),
             [new Mod(Stat.AreaPct, 0.04f, false) { Form = Form.Inc, Overs = [Subject.GroundEffect] }]);
         groundEffects2.Extra = null;

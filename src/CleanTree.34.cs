@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace PassiveTree
@@ -16,7 +17,7 @@ public static partial class CleanTree
         // sit at x -3295, -3362 and -3423, and the Wind movement nodes sit at +3295 and +3362 with
         // the same y. Moving one side without the other breaks that symmetry.
         var strN = Tree.AddNode("own10936", "Strength", NodeSize.Small, Branch.War, new Vector2(-3423, -229),
-            new() { new(Stat.AttrMight, 0.04f) { Form = Form.Inc } });
+            new List<Mod>() { new(Stat.AttrMight, 0.04f) { Form = Form.Inc } });
         strN.Extra = null;
         strN.Icon = "v2:attribute-strength";
         strN.Category = "Attributes";
@@ -24,7 +25,7 @@ public static partial class CleanTree
         // Overs restricts the damage bonus to Subject.Piercing. Without it the same DamagePct mod
         // would not be limited to that subject.
         var pierceA = Tree.AddNode("own10937", "Pierce Damage", NodeSize.Small, Branch.Wind, new Vector2(1910, -2850),
-            new() { new(Stat.DamagePct, 0.06f) { Overs = new[] { Subject.Piercing } } });
+            new List<Mod>() { new(Stat.DamagePct, 0.06f) { Overs = new[] { Subject.Piercing } } });
         pierceA.Extra = null;
         pierceA.Icon = "v2:physical-pierce";
         pierceA.Category = "Piercing Damage";
@@ -32,7 +33,7 @@ public static partial class CleanTree
         // Gate.On(Trigger.Kill) makes this restore happen only on kills. Overs sends it to eitr
         // rather than to another resource.
         var spellLeechA = Tree.AddNode("own10938", "Spell Leech", NodeSize.Small, Branch.Eitr, new Vector2(1513, 3079),
-            new()
+            new List<Mod>()
             {
                 new(Stat.Restore, 10) { Gates = new[] { Gate.On(Trigger.Kill) }, Overs = new[] { Subject.OfEitr } }
             });
@@ -50,13 +51,13 @@ public static partial class CleanTree
         // The bonus holds only while the condition is true.
         var movementHub = Tree.AddNode("own10940", "Movement and Stamina", NodeSize.Small, Branch.Wind,
             new Vector2(3295, -188),
-            new() { new(Stat.MoveSpeedPct, 0.06f) { Gates = new[] { new Gate(Condition.Airborne) } } });
+            new List<Mod>() { new(Stat.MoveSpeedPct, 0.06f) { Gates = new[] { new Gate(Condition.Airborne) } } });
         movementHub.Extra = null;
         movementHub.Icon = "v2:movement";
         movementHub.Category = "Movement";
         movementHub.TopicTerms = new() { "Movement", "Передвижение", "airborne" };
         var eitrMasteryA = Tree.AddNode("own10941", "Eitr", NodeSize.Small, Branch.Eitr, new Vector2(-1485, 2948),
-            new()
+            new List<Mod>()
             {
                 new(Stat.Restore, 7.5f) { Form = Form.Flat, Gates = new[] { Gate.On(Trigger.Ignite) }, Overs = new[] { Subject.OfEitr } }
             });
@@ -75,7 +76,7 @@ public static partial class CleanTree
         // This uses the same "Pierce Damage" label as pierceA but raises ailment build against
         // Impale instead of damage. TopicTerms reflect that with "impale".
         var pierceA2 = Tree.AddNode("own10943", "Pierce Damage", NodeSize.Small, Branch.Wind, new Vector2(1810, -2760),
-            new() { new(Stat.AilmentBuildPct, 0.16f) { Overs = new[] { Subject.Impale } } });
+            new List<Mod>() { new(Stat.AilmentBuildPct, 0.16f) { Overs = new[] { Subject.Impale } } });
         pierceA2.Extra = null;
         pierceA2.Icon = "v2:physical-pierce";
         pierceA2.Category = "Piercing Damage";
@@ -139,7 +140,7 @@ public static partial class CleanTree
         // Ignite. Each keeps its own gate and neither replaces the other. The Ignite value is 2.5
         // times the 7.5 on the small Eitr node above it: 7.5 × 2.5 = 18.75.
         var eitrN = Tree.AddNode("own10947", "Sip of Wisdom", NodeSize.Notable, Branch.Eitr, new Vector2(-1522, 3003),
-            new()
+            new List<Mod>()
             {
                 new(Stat.Restore, 12.5f) { Form = Form.Flat, Gates = new[] { Gate.On(Trigger.Block) }, Overs = new[] { Subject.OfEitr } },
                 new(Stat.Restore, 18.75f) { Form = Form.Flat, Gates = new[] { Gate.On(Trigger.Ignite) }, Overs = new[] { Subject.OfEitr } }
@@ -153,7 +154,7 @@ public static partial class CleanTree
         // The flat 15 and the Inc 0.1 are separate entries on the same stat. The Form on each
         // decides how it applies, so merging them into one mod would change the result.
         var strN3 = Tree.AddNode("own10948", "Blood of Giants", NodeSize.Notable, Branch.War, new Vector2(-3362, -183),
-            new() { new(Stat.AttrMight, 15), new(Stat.AttrMight, 0.1f) { Form = Form.Inc } });
+            new List<Mod>() { new(Stat.AttrMight, 15), new(Stat.AttrMight, 0.1f) { Form = Form.Inc } });
         strN3.Extra = null;
         strN3.Icon = "v2:attribute-strength";
         strN3.Category = "Attributes";
@@ -176,7 +177,7 @@ public static partial class CleanTree
             },
         };
         var pierceA5 = Tree.AddNode("own10949", "Steel's Tooth", NodeSize.Notable, Branch.Wind, new Vector2(1839, -2820),
-            new()
+            new List<Mod>()
             {
                 new(Stat.DamagePct, 0.15f) { Overs = new[] { Subject.Piercing } },
                 new(Stat.AilmentBuildPct, 0.4f) { Overs = new[] { Subject.Impale } }
@@ -188,7 +189,7 @@ public static partial class CleanTree
         // This notable combines three mods. Lifesteal is limited to Subject.Spell, eitr regen is
         // ungated, and the eitr restore applies only on kill.
         var spellLeechN = Tree.AddNode("own10950", "Rune of Hunger", NodeSize.Notable, Branch.Eitr, new Vector2(1523,3003),
-            new()
+            new List<Mod>()
             {
                 new(Stat.LifestealPct, 0.005f) { Overs = new[] { Subject.Spell } },
                 new(Stat.EitrRegenPct, 0.2f),
@@ -201,7 +202,7 @@ public static partial class CleanTree
         // The variable name does not match the node; it creates a health node on the War branch.
         // MaxHealthFlat is given Form.Inc here, so the Form, not the stat name, decides how it is
         // applied.
-        var movementA = Tree.AddNode("own10951", "Health and Stamina", NodeSize.Small, Branch.War, new Vector2(-1870, -3080), new() {
+        var movementA = Tree.AddNode("own10951", "Health and Stamina", NodeSize.Small, Branch.War, new Vector2(-1870, -3080), new List<Mod>() {
             new(Stat.MaxHealthFlat, 0.03f) { Form = Form.Inc }
         });
         movementA.Extra = null;
@@ -210,13 +211,13 @@ public static partial class CleanTree
         movementA.TopicTerms = new() { "Health and Stamina", "Здоровье и стамина" };
         // RefundChance uses Form.Flat and is limited to Subject.Shooting.
         var movementA2 = Tree.AddNode("own10952", "Ranged Combat", NodeSize.Small, Branch.Wind, new Vector2(3602, -79), 
-            new() { new(Stat.RefundChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
+            new List<Mod>() { new(Stat.RefundChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
         movementA2.Extra = null;
         movementA2.Icon = "v2:projectiles";
         movementA2.Category = "Projectiles";
         movementA2.TopicTerms = new() { "Projectiles", "Снаряды", "shooting", "when shooting" };
         var eitrAA = Tree.AddNode("own10953", "Shock", NodeSize.Small, Branch.Eitr, new Vector2(-1732, 3159),
-            new()
+            new List<Mod>()
             {
                 new(Stat.AilmentEffectPct, 0.1f) { Form = Form.Inc, Overs = new[] { Subject.Shock } }
             });
@@ -232,7 +233,7 @@ public static partial class CleanTree
         staminaA.TopicTerms = new() { "Endurance", "Стойкость" };
         // Both Overs subjects are listed. Presumably the bonus applies against low-life targets
         // for ailments; the shown code does not show how the two subjects combine.
-        var movementA3 = Tree.AddNode("own10955", "Ailments", NodeSize.Small, Branch.Wind, new Vector2(1869, -3080), new() {
+        var movementA3 = Tree.AddNode("own10955", "Ailments", NodeSize.Small, Branch.Wind, new Vector2(1869, -3080), new List<Mod>() {
             new(Stat.AilmentBuildPct, 0.16f) { Form = Form.Inc, Overs = new[] { Subject.VsLowLife, Subject.Ailment } }
         });
         movementA3.Extra = null;
@@ -241,7 +242,7 @@ public static partial class CleanTree
         movementA3.TopicTerms = new() { "Ailments", "Недуги", "against low life enemies", "ailment", "недуг" };
         // The armor bonus is gated on Condition.FullEitr and applies only while eitr is full.
         var eitrA = Tree.AddNode("own10956", "Eitr", NodeSize.Small, Branch.Eitr, new Vector2(1733, 3159),
-            new()
+            new List<Mod>()
             {
                 new(Stat.ArmorPct, 0.09f) { Gates = new[] { new Gate(Condition.FullEitr) } }
             });
@@ -251,7 +252,7 @@ public static partial class CleanTree
         eitrA.TopicTerms = new() { "Eitr", "Эйтр", "at full eitr" };
         // These three health nodes share a mod and differ only by id and position. The notable
         // movementN2 scales that value to 0.075.
-        var movementA4 = Tree.AddNode("own10957", "Health and Stamina", NodeSize.Small, Branch.War, new Vector2(-1930, -3020), new() {
+        var movementA4 = Tree.AddNode("own10957", "Health and Stamina", NodeSize.Small, Branch.War, new Vector2(-1930, -3020), new List<Mod>() {
             new(Stat.MaxHealthFlat, 0.03f) { Form = Form.Inc }
         });
         movementA4.Extra = null;
@@ -259,13 +260,13 @@ public static partial class CleanTree
         movementA4.Category = "Health and Stamina";
         movementA4.TopicTerms = new() { "Health and Stamina", "Здоровье и стамина" };
         var movementA5 = Tree.AddNode("own10958", "Ranged Combat", NodeSize.Small, Branch.Wind, new Vector2(3580, -161), 
-            new() { new(Stat.RefundChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
+            new List<Mod>() { new(Stat.RefundChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
         movementA5.Extra = null;
         movementA5.Icon = "v2:projectiles";
         movementA5.Category = "Projectiles";
         movementA5.TopicTerms = new() { "Projectiles", "Снаряды", "shooting", "when shooting" };
         var eitrAA2 = Tree.AddNode("own10959", "Shock", NodeSize.Small, Branch.Eitr, new Vector2(-1650, 3181),
-            new()
+            new List<Mod>()
             {
                 new(Stat.AilmentEffectPct, 0.1f) { Form = Form.Inc, Overs = new[] { Subject.Shock } }
             });
@@ -279,7 +280,7 @@ public static partial class CleanTree
         staminaA2.Icon = "v2:steadfast";
         staminaA2.Category = "Endurance";
         staminaA2.TopicTerms = new() { "Endurance", "Стойкость" };
-        var movementA6 = Tree.AddNode("own10961", "Ailments", NodeSize.Small, Branch.Wind, new Vector2(1929, -3020), new() {
+        var movementA6 = Tree.AddNode("own10961", "Ailments", NodeSize.Small, Branch.Wind, new Vector2(1929, -3020), new List<Mod>() {
             new(Stat.AilmentBuildPct, 0.16f) { Form = Form.Inc, Overs = new[] { Subject.VsLowLife, Subject.Ailment } }
         });
         movementA6.Extra = null;
@@ -287,7 +288,7 @@ public static partial class CleanTree
         movementA6.Category = "Ailments";
         movementA6.TopicTerms = new() { "Ailments", "Недуги", "against low life enemies", "ailment", "недуг" };
         var eitrA2 = Tree.AddNode("own10962", "Eitr", NodeSize.Small, Branch.Eitr, new Vector2(1651, 3181),
-            new()
+            new List<Mod>()
             {
                 new(Stat.ArmorPct, 0.09f) { Gates = new[] { new Gate(Condition.FullEitr) } }
             });
@@ -295,7 +296,7 @@ public static partial class CleanTree
         eitrA2.Icon = "v2:eitr";
         eitrA2.Category = "Eitr";
         eitrA2.TopicTerms = new() { "Eitr", "Эйтр", "at full eitr" };
-        var movementA7 = Tree.AddNode("own10963", "Health and Stamina", NodeSize.Small, Branch.War, new Vector2(-1990, -2960), new() {
+        var movementA7 = Tree.AddNode("own10963", "Health and Stamina", NodeSize.Small, Branch.War, new Vector2(-1990, -2960), new List<Mod>() {
             new(Stat.MaxHealthFlat, 0.03f) { Form = Form.Inc }
         });
         movementA7.Extra = null;
@@ -303,13 +304,13 @@ public static partial class CleanTree
         movementA7.Category = "Health and Stamina";
         movementA7.TopicTerms = new() { "Health and Stamina", "Здоровье и стамина" };
         var movementA8 = Tree.AddNode("own10964", "Ranged Combat", NodeSize.Small, Branch.Wind, new Vector2(3558, -243),
-            new() { new(Stat.RefundChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
+            new List<Mod>() { new(Stat.RefundChance, 0.08f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
         movementA8.Extra = null;
         movementA8.Icon = "v2:projectiles";
         movementA8.Category = "Projectiles";
         movementA8.TopicTerms = new() { "Projectiles", "Снаряды", "shooting", "when shooting" };
         var eitrAA3 = Tree.AddNode("own10965", "Shock", NodeSize.Small, Branch.Eitr, new Vector2(-1568, 3203),
-            new()
+            new List<Mod>()
             {
                 new(Stat.AilmentEffectPct, 0.1f) { Form = Form.Inc, Overs = new[] { Subject.Shock } }
             });
@@ -323,7 +324,7 @@ public static partial class CleanTree
         staminaA3.Icon = "v2:steadfast";
         staminaA3.Category = "Endurance";
         staminaA3.TopicTerms = new() { "Endurance", "Стойкость" };
-        var movementA9 = Tree.AddNode("own10967", "Ailments", NodeSize.Small, Branch.Wind, new Vector2(1989, -2960), new() {
+        var movementA9 = Tree.AddNode("own10967", "Ailments", NodeSize.Small, Branch.Wind, new Vector2(1989, -2960), new List<Mod>() {
             new(Stat.AilmentBuildPct, 0.16f) { Form = Form.Inc, Overs = new[] { Subject.VsLowLife, Subject.Ailment } }
         });
         movementA9.Extra = null;
@@ -331,7 +332,7 @@ public static partial class CleanTree
         movementA9.Category = "Ailments";
         movementA9.TopicTerms = new() { "Ailments", "Недуги", "against low life enemies", "ailment", "недуг" };
         var eitrAA4 = Tree.AddNode("own10968", "Eitr", NodeSize.Small, Branch.Eitr, new Vector2(1569, 3203),
-            new()
+            new List<Mod>()
             {
                 new(Stat.ArmorPct, 0.09f) { Gates = new[] { new Gate(Condition.FullEitr) } }
             });
@@ -341,13 +342,13 @@ public static partial class CleanTree
         eitrAA4.TopicTerms = new() { "Eitr", "Эйтр", "at full eitr" };
         // Its position (-2010, -3060) mirrors movementN4 at (2010, -3060) on the Wind branch.
         var movementN2 = Tree.AddNode("own10969", "Blood of the Long Road", NodeSize.Notable, Branch.War,
-            new Vector2(-2010, -3060), new() { new(Stat.MaxHealthFlat, 0.075f) { Form = Form.Inc } });
+            new Vector2(-2010, -3060), new List<Mod>() { new(Stat.MaxHealthFlat, 0.075f) { Form = Form.Inc } });
         movementN2.Extra = null;
         movementN2.Icon = "v2:composite-health-stamina";
         movementN2.Category = "Health and Stamina";
         movementN2.TopicTerms = new() { "Health and Stamina", "Здоровье и стамина" };
         var movementN3 = Tree.AddNode("own10970", "Frugal Archer", NodeSize.Notable, Branch.Wind, new Vector2(3655, -211),
-            new() { new(Stat.RefundChance, 0.2f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
+            new List<Mod>() { new(Stat.RefundChance, 0.2f) { Form = Form.Flat, Overs = new[] { Subject.Shooting } } });
         movementN3.Extra = null;
         movementN3.Icon = "v2:projectiles";
         movementN3.Category = "Projectiles";
@@ -355,7 +356,7 @@ public static partial class CleanTree
         movementN3.MasteryNotable = true;
         var eitrN2 = Tree.AddNode("own10971", "Charged Vulnerability", NodeSize.Notable, Branch.Eitr,
             new Vector2(-1645, 3271),
-            new()
+            new List<Mod>()
             {
                 new(Stat.AilmentEffectPct, 0.25f) { Form = Form.Inc, Overs = new[] { Subject.Shock } }
             });
@@ -371,13 +372,13 @@ public static partial class CleanTree
         staminaN.Category = "Endurance";
         staminaN.TopicTerms = new() { "Endurance", "Стойкость" };
         var movementN4 = Tree.AddNode("own10973", "Sickness of the Last Hour", NodeSize.Notable, Branch.Wind, new Vector2(2010, -3060),
-            new() { new(Stat.AilmentBuildPct, 0.4f) { Form = Form.Inc, Overs = new[] { Subject.VsLowLife, Subject.Ailment } } });
+            new List<Mod>() { new(Stat.AilmentBuildPct, 0.4f) { Form = Form.Inc, Overs = new[] { Subject.VsLowLife, Subject.Ailment } } });
         movementN4.Extra = null;
         movementN4.Icon = "v2:general-ailments";
         movementN4.Category = "Ailments";
         movementN4.TopicTerms = new() { "Ailments", "Недуги", "against low life enemies", "ailment", "недуг" };
         var eitrN3 = Tree.AddNode("own10974", "Clear Thought", NodeSize.Notable, Branch.Eitr, new Vector2(1645, 3271),
-            new()
+            new List<Mod>()
             {
                 new(Stat.ArmorPct, 0.225f) { Gates = new[] { new Gate(Condition.FullEitr) } }
             });
@@ -387,7 +388,7 @@ public static partial class CleanTree
         eitrN3.TopicTerms = new() { "Eitr", "Эйтр", "at full eitr" };
         // Uses the health-and-stamina icon and category, but the mod is stamina regen with
         // Form.Inc.
-        var movementA10 = Tree.AddNode("own10975", "Stamina Recovery", NodeSize.Small, Branch.War, new Vector2(-2060, -2970), new() {
+        var movementA10 = Tree.AddNode("own10975", "Stamina Recovery", NodeSize.Small, Branch.War, new Vector2(-2060, -2970), new List<Mod>() {
             new(Stat.StaminaRegenPct, 0.04f) { Form = Form.Inc }
         });
         movementA10.Extra = null;

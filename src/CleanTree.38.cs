@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class CleanTree
+    public static partial class CleanTree
     {
         private static void Nodes44()
         {

@@ -7,7 +7,7 @@ namespace PassiveTree
     /// Static registration of passive tree nodes; each batch method only calls Tree.AddNode and
     /// then fills display and search fields on the returned node.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Adds forty nodes with ids own11630 to own11669. Ids must stay unique across all batches,

@@ -395,3 +395,9 @@ public static partial class CleanTree
         }; });
     }
 }
+
+/// <summary>Runs <paramref name="dress"/> on a node just added and hands the node back.</summary>
+static class NodeSet
+{
+    internal static Node Set(this Node n, Action<Node> dress) { dress(n); return n; }
+}

@@ -7,7 +7,7 @@ namespace PassiveTree
     /// same steps: build the mod list, add the node, then set Extra, Icon, Category and TopicTerms
     /// on the returned node.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Every node id used here is declared once at the top, so each id string appears in

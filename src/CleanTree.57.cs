@@ -7,7 +7,7 @@ namespace PassiveTree
     /// Partial holder of tree data. Each NodesNN method registers one batch of nodes through
     /// Tree.AddNode and then fills in the node's display and search fields.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of nodes. Each node is set up fully before `node` is pointed at the

@@ -17,12 +17,12 @@ namespace PassiveTree
             // regeneration. The Steel Comfort nodes alternate between health (HealthRegenPct) and
             // stamina (StaminaRegenPct).
             Node PassiveTree1 = Tree.AddNode(
-     ID: "own12122",
-     Name: "Comfort",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-2809f, 155f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12122",
+     name: "Comfort",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-2809f, 155f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.HealthRegenPct, 0.01f, false)
             { Form = Form.Inc, From = AffixSource.Comfort, Per = 10f }
     });
@@ -35,12 +35,12 @@ namespace PassiveTree
             // The glancing and evasion small nodes are placed in mirrored pairs on the Flesh
             // branch, at the same y and opposite x, such as (-1120, -2440) and (1120, -2440).
             Node PassiveTree2 = Tree.AddNode(
-     ID: "own12123",
-     Name: "Glancing Blow",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(-1120f, -2440f),
-     Stats: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.02f) });
+     id: "own12123",
+     name: "Glancing Blow",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(-1120f, -2440f),
+     mods: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.02f) });
             PassiveTree2.Extra = null;
             PassiveTree2.Icon = "v2:glancing";
             PassiveTree2.Category = "Glancing Blows";
@@ -48,12 +48,12 @@ namespace PassiveTree
             // This node is named after its own ID and has an empty stat array, a null Icon and a
             // null Category. Because of that, it also gets no search terms.
             Node PassiveTree3 = Tree.AddNode(
-     ID: "own12124",
-     Name: "own12124",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(2673f, 250f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12124",
+     name: "own12124",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(2673f, 250f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree3.Extra = null;
             PassiveTree3.Icon = null;
             PassiveTree3.Category = null;
@@ -61,12 +61,12 @@ namespace PassiveTree
             // rings plus Suffixes here, and to rings plus Prefixes on the Ring prefixes nodes.
             // Polished Bands lists only Ring, so it covers both kinds.
             Node PassiveTree4 = Tree.AddNode(
-     ID: "own12125",
-     Name: "Ring suffixes",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-1553f, 2190f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12125",
+     name: "Ring suffixes",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-1553f, 2190f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EquipmentAffixEffectPct, 0.03f, false)
             { Form = Form.Inc, Overs = new Subject[] { Subject.Ring, Subject.Suffixes } }
     });
@@ -75,12 +75,12 @@ namespace PassiveTree
             PassiveTree4.Category = "Rings";
             PassiveTree4.TopicTerms = new() { "Rings", "Кольца", "ring affixes", "аффиксы колец" };
             Node PassiveTree5 = Tree.AddNode(
-     ID: "own12126",
-     Name: "Armour and Passive Evasion",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(1120f, -2440f),
-     Stats: new (Stat stat, float value)[] { (Stat.EvasionRatingPct, 0.03f) });
+     id: "own12126",
+     name: "Armour and Passive Evasion",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(1120f, -2440f),
+     mods: new (Stat stat, float value)[] { (Stat.EvasionRatingPct, 0.03f) });
             PassiveTree5.Extra = null;
             PassiveTree5.Icon = "v2:evasion";
             PassiveTree5.Category = "Evasion";
@@ -90,22 +90,22 @@ namespace PassiveTree
             // Steel position changes, its Toil counterpart needs the same change to keep the two
             // sides symmetric.
             Node PassiveTree6 = Tree.AddNode(
-     ID: "own12127",
-     Name: "own12127",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(1553f, 2190f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12127",
+     name: "own12127",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(1553f, 2190f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree6.Extra = null;
             PassiveTree6.Icon = null;
             PassiveTree6.Category = null;
             Node PassiveTree7 = Tree.AddNode(
-     ID: "own12128",
-     Name: "Comfort",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-2673f, 250f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12128",
+     name: "Comfort",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-2673f, 250f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.StaminaRegenPct, 0.01f, false)
             { Form = Form.Inc, From = AffixSource.Comfort, Per = 10f }
     });
@@ -114,33 +114,33 @@ namespace PassiveTree
             PassiveTree7.Category = "Comfort and Rest";
             PassiveTree7.TopicTerms = new() { "Comfort and Rest", "Комфорт и отдых", "comfort" };
             Node PassiveTree8 = Tree.AddNode(
-     ID: "own12129",
-     Name: "Glancing Blow",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(-1140f, -2590f),
-     Stats: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.02f) });
+     id: "own12129",
+     name: "Glancing Blow",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(-1140f, -2590f),
+     mods: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.02f) });
             PassiveTree8.Extra = null;
             PassiveTree8.Icon = "v2:glancing";
             PassiveTree8.Category = "Glancing Blows";
             PassiveTree8.TopicTerms = new() { "Glancing Blows", "Скользящие удары" };
             Node PassiveTree9 = Tree.AddNode(
-     ID: "own12130",
-     Name: "own12130",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(2813f, 308f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12130",
+     name: "own12130",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(2813f, 308f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree9.Extra = null;
             PassiveTree9.Icon = null;
             PassiveTree9.Category = null;
             Node PassiveTree10 = Tree.AddNode(
-     ID: "own12131",
-     Name: "Ring prefixes",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-1673f, 2282f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12131",
+     name: "Ring prefixes",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-1673f, 2282f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EquipmentAffixEffectPct, 0.03f, false)
             { Form = Form.Inc, Overs = new Subject[] { Subject.Ring, Subject.Prefixes } }
     });
@@ -152,12 +152,12 @@ namespace PassiveTree
             // its 0.0375 can be gated on Condition.Moving, and "while moving" is added to its
             // search terms to match.
             Node PassiveTree11 = Tree.AddNode(
-     ID: "own12132",
-     Name: "Armour and Passive Evasion",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(1140f, -2590f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12132",
+     name: "Armour and Passive Evasion",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(1140f, -2590f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EvasionRatingPct, 0.0375f, false)
             { Gates = new Gate[] { new Gate(Condition.Moving, 0) } }
     });
@@ -166,22 +166,22 @@ namespace PassiveTree
             PassiveTree11.Category = "Evasion";
             PassiveTree11.TopicTerms = new() { "Evasion", "Уклонение", "while moving" };
             Node PassiveTree12 = Tree.AddNode(
-     ID: "own12133",
-     Name: "own12133",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(1673f, 2282f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12133",
+     name: "own12133",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(1673f, 2282f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree12.Extra = null;
             PassiveTree12.Icon = null;
             PassiveTree12.Category = null;
             Node PassiveTree13 = Tree.AddNode(
-     ID: "own12134",
-     Name: "Comfort",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-2813f, 308f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12134",
+     name: "Comfort",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-2813f, 308f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.HealthRegenPct, 0.01f, false)
             { Form = Form.Inc, From = AffixSource.Comfort, Per = 10f }
     });
@@ -190,33 +190,33 @@ namespace PassiveTree
             PassiveTree13.Category = "Comfort and Rest";
             PassiveTree13.TopicTerms = new() { "Comfort and Rest", "Комфорт и отдых", "comfort" };
             Node PassiveTree14 = Tree.AddNode(
-     ID: "own12135",
-     Name: "Glancing Blow",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(-1260f, -2320f),
-     Stats: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.02f) });
+     id: "own12135",
+     name: "Glancing Blow",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(-1260f, -2320f),
+     mods: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.02f) });
             PassiveTree14.Extra = null;
             PassiveTree14.Icon = "v2:glancing";
             PassiveTree14.Category = "Glancing Blows";
             PassiveTree14.TopicTerms = new() { "Glancing Blows", "Скользящие удары" };
             Node PassiveTree15 = Tree.AddNode(
-     ID: "own12136",
-     Name: "own12136",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(2639f, 69f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12136",
+     name: "own12136",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(2639f, 69f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree15.Extra = null;
             PassiveTree15.Icon = null;
             PassiveTree15.Category = null;
             Node PassiveTree16 = Tree.AddNode(
-     ID: "own12137",
-     Name: "Ring suffixes",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-1379f, 2251f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12137",
+     name: "Ring suffixes",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-1379f, 2251f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EquipmentAffixEffectPct, 0.03f, false)
             { Form = Form.Inc, Overs = new Subject[] { Subject.Ring, Subject.Suffixes } }
     });
@@ -225,33 +225,33 @@ namespace PassiveTree
             PassiveTree16.Category = "Rings";
             PassiveTree16.TopicTerms = new() { "Rings", "Кольца", "ring affixes", "аффиксы колец" };
             Node PassiveTree17 = Tree.AddNode(
-     ID: "own12138",
-     Name: "Armour and Passive Evasion",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(1260f, -2320f),
-     Stats: new (Stat stat, float value)[] { (Stat.EvasionRatingPct, 0.03f) });
+     id: "own12138",
+     name: "Armour and Passive Evasion",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(1260f, -2320f),
+     mods: new (Stat stat, float value)[] { (Stat.EvasionRatingPct, 0.03f) });
             PassiveTree17.Extra = null;
             PassiveTree17.Icon = "v2:evasion";
             PassiveTree17.Category = "Evasion";
             PassiveTree17.TopicTerms = new() { "Evasion", "Уклонение" };
             Node PassiveTree18 = Tree.AddNode(
-     ID: "own12139",
-     Name: "own12139",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(1379f, 2251f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12139",
+     name: "own12139",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(1379f, 2251f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree18.Extra = null;
             PassiveTree18.Icon = null;
             PassiveTree18.Category = null;
             Node PassiveTree19 = Tree.AddNode(
-     ID: "own12140",
-     Name: "Comfort",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-2639f, 69f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12140",
+     name: "Comfort",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-2639f, 69f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.StaminaRegenPct, 0.01f, false)
             { Form = Form.Inc, From = AffixSource.Comfort, Per = 10f }
     });
@@ -262,12 +262,12 @@ namespace PassiveTree
             // The 0.1 glancing chance applies only through the dodge Gate.On trigger. The other
             // glancing nodes give their chance with no condition.
             Node PassiveTree20 = Tree.AddNode(
-     ID: "own12141",
-     Name: "Step Past the Edge",
-     Size: NodeSize.Notable,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(-1220f, -2410f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12141",
+     name: "Step Past the Edge",
+     size: NodeSize.Notable,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(-1220f, -2410f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.GlancingChance, 0.1f, false)
             { Gates = new Gate[] { Gate.On(Trigger.Dodge, 3, Subject.None) } }
     });
@@ -276,22 +276,22 @@ namespace PassiveTree
             PassiveTree20.Category = "Glancing Blows";
             PassiveTree20.TopicTerms = new() { "Glancing Blows", "Скользящие удары", "on dodge" };
             Node PassiveTree21 = Tree.AddNode(
-     ID: "own12142",
-     Name: "own12142",
-     Size: NodeSize.Notable,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(2697f, 148f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12142",
+     name: "own12142",
+     size: NodeSize.Notable,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(2697f, 148f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree21.Extra = null;
             PassiveTree21.Icon = null;
             PassiveTree21.Category = null;
             Node PassiveTree22 = Tree.AddNode(
-     ID: "own12143",
-     Name: "Polished Bands",
-     Size: NodeSize.Notable,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-1477f, 2262f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12143",
+     name: "Polished Bands",
+     size: NodeSize.Notable,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-1477f, 2262f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EquipmentAffixEffectPct, 0.08f, false)
             { Form = Form.Inc, Overs = new Subject[] { Subject.Ring } }
     });
@@ -304,12 +304,12 @@ namespace PassiveTree
             // under the dodge gate. Both Overs subjects are listed together, so removing either
             // one widens what the 0.45 applies to.
             Node PassiveTree23 = Tree.AddNode(
-     ID: "own12144",
-     Name: "Hunter's Cloak",
-     Size: NodeSize.Notable,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(1220f, -2410f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12144",
+     name: "Hunter's Cloak",
+     size: NodeSize.Notable,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(1220f, -2410f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EvasionRatingPct, 0.075f, false),
         new Mod(Stat.EvasionRatingPct, 0.45f, false)
             { Gates = new Gate[] { Gate.On(Trigger.Dodge, 3, Subject.None) }
@@ -320,12 +320,12 @@ namespace PassiveTree
             PassiveTree23.Category = "Evasion";
             PassiveTree23.TopicTerms = new() { "Evasion", "Уклонение", "from equipped", "от надетого", "body armour", "нагрудник", "on dodge" };
             Node PassiveTree24 = Tree.AddNode(
-     ID: "own12145",
-     Name: "own12145",
-     Size: NodeSize.Notable,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(1477f, 2262f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12145",
+     name: "own12145",
+     size: NodeSize.Notable,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(1477f, 2262f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree24.Extra = null;
             PassiveTree24.Icon = null;
             PassiveTree24.Category = null;
@@ -333,12 +333,12 @@ namespace PassiveTree
             // instead of 0.01. At a Comfort of 30, that gives 3 × 2.5% = 7.5% increased stamina
             // regeneration.
             Node PassiveTree25 = Tree.AddNode(
-     ID: "own12146",
-     Name: "Breath of the Hearth",
-     Size: NodeSize.Notable,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-2697f, 148f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12146",
+     name: "Breath of the Hearth",
+     size: NodeSize.Notable,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-2697f, 148f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.StaminaRegenPct, 0.025f, false)
             { Form = Form.Inc, From = AffixSource.Comfort, Per = 10f }
     });
@@ -350,12 +350,12 @@ namespace PassiveTree
             // MasteryGlancing stat at 1. Option Ids o1817 and o1818 identify the choices, so they
             // should stay stable once players can pick them.
             Node PassiveTree26 = Tree.AddNode(
-     ID: "own12147",
-     Name: "Glancing Steel",
-     Size: NodeSize.Notable,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(-1180f, -2500f),
-     Stats: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.05f) });
+     id: "own12147",
+     name: "Glancing Steel",
+     size: NodeSize.Notable,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(-1180f, -2500f),
+     mods: new (Stat stat, float value)[] { (Stat.GlancingChance, 0.05f) });
             PassiveTree26.Extra = null;
             PassiveTree26.Icon = "v2:glancing";
             PassiveTree26.Category = "Glancing Blows";
@@ -373,24 +373,24 @@ namespace PassiveTree
             new Mod(Stat.MasteryGlancing2, 1f, false) }
     }, };
             Node PassiveTree27 = Tree.AddNode(
-     ID: "own12148",
-     Name: "own12148",
-     Size: NodeSize.Notable,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(2755f, 228f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12148",
+     name: "own12148",
+     size: NodeSize.Notable,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(2755f, 228f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree27.Extra = null;
             PassiveTree27.Icon = null;
             PassiveTree27.Category = null;
             PassiveTree27.MasteryNotable = true;
             // This node adds one ring equipment slot as a Flat value rather than as a percentage.
             Node PassiveTree28 = Tree.AddNode(
-     ID: "own12149",
-     Name: "One More Ring",
-     Size: NodeSize.Notable,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-1575f, 2272f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12149",
+     name: "One More Ring",
+     size: NodeSize.Notable,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-1575f, 2272f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EquipmentSlots, 1f, false)
             { Form = Form.Flat, Overs = new Subject[] { Subject.Ring } }
     });
@@ -401,12 +401,12 @@ namespace PassiveTree
             // This works like Hunter's Cloak but has no gate. The 0.3 applies only to evasion from
             // the equipped helmet, on top of the unconditional 0.075.
             Node PassiveTree29 = Tree.AddNode(
-     ID: "own12150",
-     Name: "Wanderer's Hood",
-     Size: NodeSize.Notable,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(1180f, -2500f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12150",
+     name: "Wanderer's Hood",
+     size: NodeSize.Notable,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(1180f, -2500f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.EvasionRatingPct, 0.075f, false),
         new Mod(Stat.EvasionRatingPct, 0.3f, false)
             { Overs = new Subject[] { Subject.FromEquipped, Subject.ItemHelmet } }
@@ -416,12 +416,12 @@ namespace PassiveTree
             PassiveTree29.Category = "Evasion";
             PassiveTree29.TopicTerms = new() { "Evasion", "Уклонение", "from equipped", "от надетого", "helmet", "шлем" };
             Node PassiveTree30 = Tree.AddNode(
-     ID: "own12151",
-     Name: "own12151",
-     Size: NodeSize.Notable,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(1575f, 2272f),
-     Stats: new (Stat stat, float value)[] {  });
+     id: "own12151",
+     name: "own12151",
+     size: NodeSize.Notable,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(1575f, 2272f),
+     mods: new (Stat stat, float value)[] {  });
             PassiveTree30.Extra = null;
             PassiveTree30.Icon = null;
             PassiveTree30.Category = null;
@@ -429,12 +429,12 @@ namespace PassiveTree
             // This is the health counterpart of Breath of the Hearth and uses the same
             // 0.025-per-10-Comfort scaling.
             Node PassiveTree31 = Tree.AddNode(
-     ID: "own12152",
-     Name: "Healing Repose",
-     Size: NodeSize.Notable,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-2755f, 228f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12152",
+     name: "Healing Repose",
+     size: NodeSize.Notable,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-2755f, 228f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.HealthRegenPct, 0.025f, false)
             { Form = Form.Inc, From = AffixSource.Comfort, Per = 10f }
     });
@@ -445,12 +445,12 @@ namespace PassiveTree
             // Both oil modifiers target only AppliedOil. The second Weapon Oils node keeps only
             // the duration part.
             Node PassiveTree32 = Tree.AddNode(
-     ID: "own12153",
-     Name: "Weapon Oils",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(-1370f, -2620f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12153",
+     name: "Weapon Oils",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(-1370f, -2620f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.PotencyPct, 0.06f, false)
             { Overs = new Subject[] { Subject.AppliedOil } },
         new Mod(Stat.DurationPct, 0.08f, false)
@@ -463,12 +463,12 @@ namespace PassiveTree
             // Rune Shield mixes a flat amount (8) with a regeneration percentage (0.05). The
             // second Rune Shield node has only the regeneration part.
             Node PassiveTree33 = Tree.AddNode(
-     ID: "own12154",
-     Name: "Rune Shield",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(2954f, 124f),
-     Stats: new (Stat stat, float value)[] {
+     id: "own12154",
+     name: "Rune Shield",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(2954f, 124f),
+     mods: new (Stat stat, float value)[] {
          (Stat.ShieldFlat, 8f),
          (Stat.ShieldRegenPct, 0.05f),
         });
@@ -480,12 +480,12 @@ namespace PassiveTree
             // are limited to TwoHanded. The Tags list applies only here and on the experience
             // node.
             Node PassiveTree34 = Tree.AddNode(
-     ID: "own12155",
-     Name: "Two-Handed Melee Weapons",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-1584f, 2496f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12155",
+     name: "Two-Handed Melee Weapons",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-1584f, 2496f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.CritChance, 0.12f, false)
             { Form = Form.Inc, Overs = new Subject[] { Subject.TwoHanded } },
         new Mod(Stat.CritDamagePct, 0.08f, false)
@@ -499,12 +499,12 @@ namespace PassiveTree
             // Both bleeding modifiers are scoped to Bleeding through Overs. One raises ailment
             // damage by 0.08 and the other raises ailment build-up by 0.16.
             Node PassiveTree35 = Tree.AddNode(
-     ID: "own12156",
-     Name: "Bleeding",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(1370f, -2620f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12156",
+     name: "Bleeding",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(1370f, -2620f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.AilmentDamagePct, 0.08f, false)
             { Overs = new Subject[] { Subject.Bleeding } },
         new Mod(Stat.AilmentBuildPct, 0.16f, false)
@@ -518,12 +518,12 @@ namespace PassiveTree
             // rather than raising it. With -0.04, a loss of 10% becomes 10% × 0.96 = 9.6% if the
             // increase is applied multiplicatively to the loss.
             Node PassiveTree36 = Tree.AddNode(
-     ID: "own12157",
-     Name: "Experience and Skill Retention",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(1584f, 2496f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12157",
+     name: "Experience and Skill Retention",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(1584f, 2496f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.XpGainPct, 0.04f, false) { Form = Form.Inc },
         new Mod(Stat.DeathXpLossPct, -0.04f, false) { Form = Form.Inc }
     });
@@ -535,12 +535,12 @@ namespace PassiveTree
             // AuraEffectPct has no Overs, while AreaPct is limited to Aura. Without that subject,
             // the area bonus would apply to everything.
             Node PassiveTree37 = Tree.AddNode(
-     ID: "own12158",
-     Name: "Auras and Presence",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-2954f, 124f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12158",
+     name: "Auras and Presence",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-2954f, 124f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.AuraEffectPct, 0.04f, false) ,
         new Mod(Stat.AreaPct, 0.04f, false)
             { Overs = new Subject[] { Subject.Aura } }
@@ -550,12 +550,12 @@ namespace PassiveTree
             PassiveTree37.Category = "Auras";
             PassiveTree37.TopicTerms = new() { "Auras", "Ауры", "aura", "with auras" };
             Node PassiveTree38 = Tree.AddNode(
-     ID: "own12159",
-     Name: "Weapon Oils",
-     Size: NodeSize.Small,
-     Branch: Branch.Flesh,
-     Pos: new UnityEngine.Vector2(-1270f, -2620f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12159",
+     name: "Weapon Oils",
+     size: NodeSize.Small,
+     b: Branch.Flesh,
+     pos: new UnityEngine.Vector2(-1270f, -2620f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.DurationPct, 0.08f, false)
             { Overs = new Subject[] { Subject.AppliedOil } }
     });
@@ -564,12 +564,12 @@ namespace PassiveTree
             PassiveTree38.Category = "Weapon Oils";
             PassiveTree38.TopicTerms = new() { "Weapon Oils", "Оружейные масла", "applied oil" };
             Node PassiveTree39 = Tree.AddNode(
-     ID: "own12160",
-     Name: "Rune Shield",
-     Size: NodeSize.Small,
-     Branch: Branch.Toil,
-     Pos: new UnityEngine.Vector2(2904f, 210f),
-     Stats: new (Stat stat, float value)[] {
+     id: "own12160",
+     name: "Rune Shield",
+     size: NodeSize.Small,
+     b: Branch.Toil,
+     pos: new UnityEngine.Vector2(2904f, 210f),
+     mods: new (Stat stat, float value)[] {
          (Stat.ShieldRegenPct, 0.05f),
         });
             PassiveTree39.Extra = null;
@@ -577,12 +577,12 @@ namespace PassiveTree
             PassiveTree39.Category = "Rune Shield";
             PassiveTree39.TopicTerms = new() { "Rune Shield", "Рунный щит" };
             Node PassiveTree40 = Tree.AddNode(
-     ID: "own12161",
-     Name: "Two-Handed Melee Weapons",
-     Size: NodeSize.Small,
-     Branch: Branch.Steel,
-     Pos: new UnityEngine.Vector2(-1634f, 2410f),
-     Stats: new System.Collections.Generic.List<Mod> {
+     id: "own12161",
+     name: "Two-Handed Melee Weapons",
+     size: NodeSize.Small,
+     b: Branch.Steel,
+     pos: new UnityEngine.Vector2(-1634f, 2410f),
+     mods: new System.Collections.Generic.List<Mod> {
         new Mod(Stat.CritDamagePct, 0.08f, false)
             { Form = Form.Flat, Overs = new Subject[] { Subject.TwoHanded } }
     });

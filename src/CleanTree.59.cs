@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class CleanTree
+    public static partial class CleanTree
     {
 /// <summary>
 /// Registers one fixed batch of tree nodes. Each block calls Tree.AddNode and then sets display and

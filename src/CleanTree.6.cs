@@ -43,7 +43,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -52,7 +52,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -61,7 +61,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// sp3_2 is a Socket node on Branch.Wind, but unlike the Flesh and Toil sockets it still
@@ -82,7 +82,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -91,7 +91,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -100,7 +100,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// sp3_3, sp3_4, sp3_5 and sp3_6 continue the line that starts at the sp3_2 socket. Their
@@ -122,7 +122,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -131,7 +131,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -140,7 +140,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node4 = Tree.AddNode("sp3_4", "Path", NodeSize.Travel, Branch.Core, new Vector2(1134.9998f, -1965.8777f));
@@ -158,7 +158,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -167,7 +167,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -176,7 +176,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// c3_3_1 through c3_3_9 run along one ordered curve. x grows from 417 to 3012, while y
@@ -197,7 +197,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -206,7 +206,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -215,7 +215,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node6 = Tree.AddNode("c3_3_2", "Path", NodeSize.Travel, Branch.Core, new Vector2(741f, -3684f));
@@ -233,7 +233,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -242,7 +242,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -251,7 +251,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node7 = Tree.AddNode("c3_3_3", "Path", NodeSize.Travel, Branch.Core, new Vector2(1082f, -3646f));
@@ -269,7 +269,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -278,7 +278,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -287,7 +287,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node8 = Tree.AddNode("c3_3_4", "Path", NodeSize.Travel, Branch.Core, new Vector2(1446f, -3592f));
@@ -305,7 +305,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -314,7 +314,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -323,7 +323,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// c3_3_5 is a Socket node on Branch.Flesh. Unlike the Travel nodes, it gets no Options
@@ -351,7 +351,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -360,7 +360,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -369,7 +369,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node11 = Tree.AddNode("c3_3_7", "Path", NodeSize.Travel, Branch.Core, new Vector2(2616f, -2760f));
@@ -387,7 +387,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -396,7 +396,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -405,7 +405,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node12 = Tree.AddNode("c3_3_8", "Path", NodeSize.Travel, Branch.Core, new Vector2(2820f, -2484f));
@@ -423,7 +423,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -432,7 +432,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -441,7 +441,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node13 = Tree.AddNode("c3_3_9", "Path", NodeSize.Travel, Branch.Core, new Vector2(3012f, -2220f));
@@ -459,7 +459,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -468,7 +468,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -477,7 +477,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node14 = Tree.AddNode("sp3_5", "Path", NodeSize.Travel, Branch.Core, new Vector2(1494.9998f, -2589.416f));
@@ -495,7 +495,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -504,7 +504,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -513,7 +513,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node15 = Tree.AddNode("sp3_6", "Path", NodeSize.Travel, Branch.Core, new Vector2(1734.9996f, -3005.1084f));
@@ -531,7 +531,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -540,7 +540,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -549,7 +549,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// sd3_a_1 and sd3_a_2 are a short pair near (732, -804) and (756, -972). sd3_b_1 and
@@ -569,7 +569,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -578,7 +578,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -587,7 +587,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node17 = Tree.AddNode("sd3_a_2", "Path", NodeSize.Travel, Branch.Core, new Vector2(756f, -972f));
@@ -605,7 +605,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -614,7 +614,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -623,7 +623,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node18 = Tree.AddNode("sd3_b_1", "Path", NodeSize.Travel, Branch.Core, new Vector2(330f, -1036f));
@@ -641,7 +641,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -650,7 +650,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -659,7 +659,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node19 = Tree.AddNode("sd3_b_2", "Path", NodeSize.Travel, Branch.Core, new Vector2(464f, -1141f));
@@ -677,7 +677,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -686,7 +686,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -695,7 +695,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// c2_4_2 and c2_4_10 mirror each other across y = 0, at (2239, -1022) and (2239, 1022).
@@ -717,7 +717,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -726,7 +726,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -735,7 +735,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node21 = Tree.AddNode("c2_4_3", "Path", NodeSize.Travel, Branch.Core, new Vector2(2408f, -619f));
@@ -753,7 +753,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -762,7 +762,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -771,7 +771,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node22 = Tree.AddNode("c2_4_5", "Path", NodeSize.Travel, Branch.Core, new Vector2(2489f, -176f));
@@ -789,7 +789,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -798,7 +798,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -807,7 +807,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// c2_4_6 is the only node in this method with a MasteryId. Its options also differ from
@@ -835,7 +835,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -844,7 +844,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -853,7 +853,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node24 = Tree.AddNode("c2_4_7", "Path", NodeSize.Travel, Branch.Core, new Vector2(2489f, 176f));
@@ -871,7 +871,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -880,7 +880,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -889,7 +889,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node25 = Tree.AddNode("c2_4_9", "Path", NodeSize.Travel, Branch.Core, new Vector2(2408f, 619f));
@@ -907,7 +907,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -916,7 +916,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -925,7 +925,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node26 = Tree.AddNode("c2_4_10", "Path", NodeSize.Travel, Branch.Core, new Vector2(2239f, 1022f));
@@ -943,7 +943,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -952,7 +952,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -961,7 +961,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// sp4_2 is the second Wind socket. Like sp3_2, it keeps the attribute options. It sits at
@@ -982,7 +982,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -991,7 +991,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1000,7 +1000,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node28 = Tree.AddNode("sp4_3", "Path", NodeSize.Travel, Branch.Core, new Vector2(1581f, 2f));
@@ -1018,7 +1018,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1027,7 +1027,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1036,7 +1036,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// The y value 0.0003968994 is within a thousandth of zero. This node is effectively on the
@@ -1057,7 +1057,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1066,7 +1066,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1075,7 +1075,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// c3_4_1 through c3_4_9 form an arc mirrored across y = 0. The pairs are ±1498 at x =
@@ -1096,7 +1096,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1105,7 +1105,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1114,7 +1114,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node31 = Tree.AddNode("c3_4_2", "Path", NodeSize.Travel, Branch.Core, new Vector2(3561f, -1200f));
@@ -1132,7 +1132,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1141,7 +1141,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1150,7 +1150,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node32 = Tree.AddNode("c3_4_3", "Path", NodeSize.Travel, Branch.Core, new Vector2(3698f, -886f));
@@ -1168,7 +1168,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1177,7 +1177,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1186,7 +1186,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node33 = Tree.AddNode("c3_4_4", "Path", NodeSize.Travel, Branch.Core, new Vector2(3834f, -544f));
@@ -1204,7 +1204,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1213,7 +1213,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1222,7 +1222,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		// c3_4_5 is set up the same way as c3_3_5: a Socket node, this time on Branch.Toil, with a
@@ -1250,7 +1250,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1259,7 +1259,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1268,7 +1268,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node36 = Tree.AddNode("c3_4_7", "Path", NodeSize.Travel, Branch.Core, new Vector2(3698f, 886f));
@@ -1286,7 +1286,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1295,7 +1295,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1304,7 +1304,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node37 = Tree.AddNode("c3_4_8", "Path", NodeSize.Travel, Branch.Core, new Vector2(3561f, 1200f));
@@ -1322,7 +1322,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1331,7 +1331,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1340,7 +1340,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node38 = Tree.AddNode("c3_4_9", "Path", NodeSize.Travel, Branch.Core, new Vector2(3429f, 1498f));
@@ -1358,7 +1358,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1367,7 +1367,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1376,7 +1376,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node39 = Tree.AddNode("sp4_5", "Path", NodeSize.Travel, Branch.Core, new Vector2(2990f, 0.0005227882f));
@@ -1394,7 +1394,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1403,7 +1403,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1412,7 +1412,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 		Node node40 = Tree.AddNode("sp4_6", "Path", NodeSize.Travel, Branch.Core, new Vector2(3470f, 0.00060671405f));
@@ -1430,7 +1430,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrFinesse, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1439,7 +1439,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrMight, 5f, more: false) }
 			},
 			new NodeOption
 			{
@@ -1448,7 +1448,7 @@ public static partial class CleanTree
 				Icon = null,
 				Broken = false,
 				Extra = null,
-				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, is_percentage: false) }
+				Mods = new List<Mod> { new Mod(Stat.AttrSpirit, 5f, more: false) }
 			}
 		};
 	}

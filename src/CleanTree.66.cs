@@ -22,7 +22,7 @@ namespace PassiveTree
                 id: "own12442",
                 name: "",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(3613f, 862f));
             // Extra is set to null explicitly on every node here, so no node in this batch carries
             // extra data, whatever AddNode may assign.
@@ -36,7 +36,7 @@ namespace PassiveTree
                 id: "own12443",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-2553f, 2698f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsRareOrUnique } } });
             n1799.Extra = null;
@@ -50,9 +50,9 @@ namespace PassiveTree
                 id: "own12444",
                 name: "Armour and Evasion",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(1060f, -3560f),
-                stats: new[] { (Stat.ArmorPct, 0.06f), (Stat.EvasionRatingPct, 0.03f) });
+                mods: new[] { (Stat.ArmorPct, 0.06f), (Stat.EvasionRatingPct, 0.03f) });
             n1800.Extra = null;
             n1800.Icon = "v2:composite-armour-evasion";
             n1800.Category = "Armour and Evasion";
@@ -61,7 +61,7 @@ namespace PassiveTree
                 id: "own12445",
                 name: "Combat in Water",
                 size: NodeSize.Small,
-                branch: Branch.Tide,
+                b: Branch.Tide,
                 pos: new Vector2(2553f, 2698f),
                 mods: new List<Mod> { new Mod(Stat.MoveSpeedPct, 0.02f) { Form = Form.Inc, Overs = new[] { Subject.Swim } } });
             n1801.Extra = null;
@@ -75,7 +75,7 @@ namespace PassiveTree
                 id: "own12446",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-3613f, 862f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsNear } } });
             n1802.Extra = null;
@@ -87,7 +87,7 @@ namespace PassiveTree
                 id: "own12447",
                 name: "Thorns",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(-960f, -3490f),
                 mods: new List<Mod> { new Mod(Stat.Thorns, 0.08f) { Form = Form.Inc } });
             n1803.Extra = null;
@@ -100,7 +100,7 @@ namespace PassiveTree
                 id: "own12448",
                 name: "",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(3502f, 914f));
             n1804.Extra = null;
             n1804.Icon = null;
@@ -109,7 +109,7 @@ namespace PassiveTree
                 id: "own12449",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-2542f, 2576f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsBoss } } });
             n1805.Extra = null;
@@ -121,9 +121,9 @@ namespace PassiveTree
                 id: "own12450",
                 name: "Armour and Evasion",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(960f, -3490f),
-                stats: new[] { (Stat.EvasionRatingPct, 0.03f) });
+                mods: new[] { (Stat.EvasionRatingPct, 0.03f) });
             n1806.Extra = null;
             n1806.Icon = "v2:composite-armour-evasion";
             n1806.Category = "Armour and Evasion";
@@ -133,7 +133,7 @@ namespace PassiveTree
                 id: "own12451",
                 name: "Fighting in Water",
                 size: NodeSize.Small,
-                branch: Branch.Tide,
+                b: Branch.Tide,
                 pos: new Vector2(2542f, 2576f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.09f) { Form = Form.Inc, Gates = new[] { new Gate(Condition.InWater, 0f) }, Overs = new[] { Subject.Melee } } });
             n1807.Extra = null;
@@ -144,7 +144,7 @@ namespace PassiveTree
                 id: "own12452",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-3502f, 914f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsRareOrUnique } } });
             n1808.Extra = null;
@@ -156,7 +156,7 @@ namespace PassiveTree
                 id: "own12453",
                 name: "Thorns",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(-1140f, -3480f),
                 mods: new List<Mod> { new Mod(Stat.Thorns, 6f) { Gates = new[] { new Gate(Condition.ShieldUp, 0f) } } });
             n1809.Extra = null;
@@ -169,7 +169,7 @@ namespace PassiveTree
                 id: "own12454",
                 name: "",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(3584f, 753f));
             n1810.Extra = null;
             n1810.Icon = null;
@@ -178,7 +178,7 @@ namespace PassiveTree
                 id: "own12455",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-2444f, 2727f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsRareOrUnique } } });
             n1811.Extra = null;
@@ -190,9 +190,9 @@ namespace PassiveTree
                 id: "own12456",
                 name: "Armour and Evasion",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(1140f, -3480f),
-                stats: new[] { (Stat.ArmorPct, 0.06f), (Stat.EvasionRatingPct, 0.03f) });
+                mods: new[] { (Stat.ArmorPct, 0.06f), (Stat.EvasionRatingPct, 0.03f) });
             n1812.Extra = null;
             n1812.Icon = "v2:composite-armour-evasion";
             n1812.Category = "Armour and Evasion";
@@ -202,7 +202,7 @@ namespace PassiveTree
                 id: "own12457",
                 name: "Water Combat",
                 size: NodeSize.Small,
-                branch: Branch.Tide,
+                b: Branch.Tide,
                 pos: new Vector2(2444f, 2727f),
                 mods: new List<Mod> { new Mod(Stat.CostPct, -0.04f) { Form = Form.Inc, Overs = new[] { Subject.Swim } } });
             n1813.Extra = null;
@@ -214,7 +214,7 @@ namespace PassiveTree
                 id: "own12458",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-3584f, 753f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsLowLife } } });
             n1814.Extra = null;
@@ -226,7 +226,7 @@ namespace PassiveTree
                 id: "own12459",
                 name: "Thorns",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(-910f, -3400f),
                 mods: new List<Mod> { new Mod(Stat.Thorns, 0.08f) { Form = Form.Inc } });
             n1815.Extra = null;
@@ -239,7 +239,7 @@ namespace PassiveTree
                 id: "own12460",
                 name: "",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(3399f, 912f));
             n1816.Extra = null;
             n1816.Icon = null;
@@ -248,7 +248,7 @@ namespace PassiveTree
                 id: "own12461",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-2489f, 2488f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsBoss } } });
             n1817.Extra = null;
@@ -260,9 +260,9 @@ namespace PassiveTree
                 id: "own12462",
                 name: "Armour and Evasion",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(910f, -3400f),
-                stats: new[] { (Stat.EvasionRatingPct, 0.03f) });
+                mods: new[] { (Stat.EvasionRatingPct, 0.03f) });
             n1818.Extra = null;
             n1818.Icon = "v2:composite-armour-evasion";
             n1818.Category = "Armour and Evasion";
@@ -272,7 +272,7 @@ namespace PassiveTree
                 id: "own12463",
                 name: "Fighting in Water",
                 size: NodeSize.Small,
-                branch: Branch.Tide,
+                b: Branch.Tide,
                 pos: new Vector2(2489f, 2488f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.09f) { Form = Form.Inc, Gates = new[] { new Gate(Condition.InWater, 0f) }, Overs = new[] { Subject.Melee } } });
             n1819.Extra = null;
@@ -283,7 +283,7 @@ namespace PassiveTree
                 id: "own12464",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-3399f, 912f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsRareOrUnique } } });
             n1820.Extra = null;
@@ -295,7 +295,7 @@ namespace PassiveTree
                 id: "own12465",
                 name: "Thorns",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(-1160f, -3370f),
                 mods: new List<Mod> { new Mod(Stat.Thorns, 6f) { Gates = new[] { new Gate(Condition.ShieldUp, 0f) } } });
             n1821.Extra = null;
@@ -308,7 +308,7 @@ namespace PassiveTree
                 id: "own12466",
                 name: "",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(3499f, 680f));
             n1822.Extra = null;
             n1822.Icon = null;
@@ -317,7 +317,7 @@ namespace PassiveTree
                 id: "own12467",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-2339f, 2690f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsRareOrUnique } } });
             n1823.Extra = null;
@@ -329,9 +329,9 @@ namespace PassiveTree
                 id: "own12468",
                 name: "Armour and Evasion",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(1160f, -3370f),
-                stats: new[] { (Stat.ArmorPct, 0.06f), (Stat.EvasionRatingPct, 0.03f) });
+                mods: new[] { (Stat.ArmorPct, 0.06f), (Stat.EvasionRatingPct, 0.03f) });
             n1824.Extra = null;
             n1824.Icon = "v2:composite-armour-evasion";
             n1824.Category = "Armour and Evasion";
@@ -341,7 +341,7 @@ namespace PassiveTree
                 id: "own12469",
                 name: "Water Combat",
                 size: NodeSize.Small,
-                branch: Branch.Tide,
+                b: Branch.Tide,
                 pos: new Vector2(2339f, 2690f),
                 mods: new List<Mod> { new Mod(Stat.CostPct, -0.04f) { Form = Form.Inc, Overs = new[] { Subject.Swim } } });
             n1825.Extra = null;
@@ -353,7 +353,7 @@ namespace PassiveTree
                 id: "own12470",
                 name: "Combat Rhythm",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-3499f, 680f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.08f) { Form = Form.Inc, Overs = new[] { Subject.VsLowLife } } });
             n1826.Extra = null;
@@ -365,7 +365,7 @@ namespace PassiveTree
                 id: "own12471",
                 name: "Barbed Ward",
                 size: NodeSize.Notable,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(-1040f, -3430f),
                 mods: new List<Mod>
                 {
@@ -410,7 +410,7 @@ namespace PassiveTree
                 id: "own12472",
                 name: "",
                 size: NodeSize.Notable,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(3490f, 814f));
             n1828.Extra = null;
             n1828.Icon = null;
@@ -419,7 +419,7 @@ namespace PassiveTree
                 id: "own12473",
                 name: "Hunt for the Chieftain",
                 size: NodeSize.Notable,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-2450f, 2616f),
                 mods: new List<Mod> { new Mod(Stat.DamagePct, 0.2f) { Form = Form.Inc, Overs = new[] { Subject.VsRareOrUnique } } });
             n1829.Extra = null;
@@ -431,9 +431,9 @@ namespace PassiveTree
                 id: "own12474",
                 name: "Supple Forging",
                 size: NodeSize.Notable,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(1040f, -3430f),
-                stats: new[] { (Stat.ArmorPct, 0.15f), (Stat.EvasionRatingPct, 0.075f) });
+                mods: new[] { (Stat.ArmorPct, 0.15f), (Stat.EvasionRatingPct, 0.075f) });
             n1830.Extra = null;
             n1830.Icon = "v2:composite-armour-evasion";
             n1830.Category = "Armour and Evasion";
@@ -443,7 +443,7 @@ namespace PassiveTree
                 id: "own12475",
                 name: "Fray Amid Waves",
                 size: NodeSize.Notable,
-                branch: Branch.Tide,
+                b: Branch.Tide,
                 pos: new Vector2(2450f, 2616f),
                 mods: new List<Mod>
                 {
@@ -479,7 +479,7 @@ namespace PassiveTree
                 id: "own12476",
                 name: "Chieftain's End",
                 size: NodeSize.Notable,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-3490f, 814f),
                 mods: new List<Mod>
                 {
@@ -496,7 +496,7 @@ namespace PassiveTree
                 id: "own12477",
                 name: "Weapon Oils",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(-420f, -3560f),
                 mods: new List<Mod> { new Mod(Stat.PotencyPct, 0.06f) { Overs = new[] { Subject.AppliedOil } } });
             n1833.Extra = null;
@@ -508,7 +508,7 @@ namespace PassiveTree
                 id: "own12478",
                 name: "Traps",
                 size: NodeSize.Small,
-                branch: Branch.Tide,
+                b: Branch.Tide,
                 pos: new Vector2(3293f, 1416f),
                 mods: new List<Mod> { new Mod(Stat.CritChance, 0.12f) { Form = Form.Inc, Overs = new[] { Subject.Traps } } });
             n1834.Extra = null;
@@ -521,7 +521,7 @@ namespace PassiveTree
                 id: "own12479",
                 name: "Healing",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(-2873f, 2144f),
                 mods: new List<Mod> { new Mod(Stat.HealingEffectPct, 0.09f) { Gates = new[] { Gate.On(Trigger.MeadConsumed, 3f) } } });
             n1835.Extra = null;
@@ -533,9 +533,9 @@ namespace PassiveTree
                 id: "own12480",
                 name: "Armour",
                 size: NodeSize.Small,
-                branch: Branch.Flesh,
+                b: Branch.Flesh,
                 pos: new Vector2(420f, -3560f),
-                stats: new[] { (Stat.ArmorPct, 0.06f) });
+                mods: new[] { (Stat.ArmorPct, 0.06f) });
             n1836.Extra = null;
             n1836.Icon = "v2:armour";
             n1836.Category = "Armour";
@@ -545,7 +545,7 @@ namespace PassiveTree
                 id: "own12481",
                 name: "Ailment Potency",
                 size: NodeSize.Small,
-                branch: Branch.Toil,
+                b: Branch.Toil,
                 pos: new Vector2(2873f, 2144f),
                 mods: new List<Mod> { new Mod(Stat.AilmentDurationPct, 0.06f) { Form = Form.Inc } });
             n1837.Extra = null;

@@ -19,7 +19,7 @@ namespace PassiveTree
     /// Static holder for node batches; each NodesNN method adds one fixed batch to the tree, and
     /// this batch covers ids own12562 to own12601.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Adds forty nodes in order, one after another. Each AddNode call is followed by property

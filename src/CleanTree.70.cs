@@ -7,7 +7,7 @@ namespace PassiveTree
     /// Registers one generated batch of passive tree nodes. Each block scopes its own locals, so
     /// the same names (id, dn, s, b, pos, mods, node) are reused without clashing.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Adds every node in this batch through Tree.AddNode, in source order. Ids run from

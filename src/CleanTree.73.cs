@@ -20,7 +20,7 @@ namespace PassiveTree
 						var Mods = new List<Mod>();
 						// Base: false with no Form set leaves the bonus type to the Mod default,
 						// unlike the Flat and Inc bonuses below; 0.06f reads as 6% on a 1.0 scale.
-						Mods.Add(new Mod(Stat.ConsumedBrewEffectPct, 0.06f, Base: false)
+						Mods.Add(new Mod(Stat.ConsumedBrewEffectPct, 0.06f, more: false)
 						{
 								Overs = [Subject.Mead],
 						});
@@ -47,7 +47,7 @@ namespace PassiveTree
 						Mods = new List<Mod>();
 						// Flat form with Overs Poisoning limits the 4% resistance to poisoning
 						// build-up, while the node at 60 has the same value with no Overs.
-						Mods.Add(new Mod(Stat.AilmentResistPct, 0.04f, Base: false)
+						Mods.Add(new Mod(Stat.AilmentResistPct, 0.04f, more: false)
 						{
 								Form = Form.Flat,
 								Overs = [Subject.Poisoning],
@@ -73,7 +73,7 @@ namespace PassiveTree
 
 						// Same stat and value as the node at 38 but without a subject filter, so
 						// the resistance is not limited to poisoning.
-						N = Tree.AddNode("own12772", "Ailment Resistance and Cleansing", NodeSize.Small, Branch.Steel, new Vector2(-3920f, 1351f), new List<Mod> { new Mod(Stat.AilmentResistPct, 0.04f, Base: false)
+						N = Tree.AddNode("own12772", "Ailment Resistance and Cleansing", NodeSize.Small, Branch.Steel, new Vector2(-3920f, 1351f), new List<Mod> { new Mod(Stat.AilmentResistPct, 0.04f, more: false)
 								{
 										Form = Form.Flat,
 								} });
@@ -110,7 +110,7 @@ namespace PassiveTree
 						Color = 10;
 						Pos = new Vector2(-3164f, 2820f);
 						Mods = new List<Mod>();
-						Mods.Add(new Mod(Stat.ConsumedBrewEffectPct, 0.06f, Base: false)
+						Mods.Add(new Mod(Stat.ConsumedBrewEffectPct, 0.06f, more: false)
 						{
 								Overs = [Subject.Mead],
 						});
@@ -128,7 +128,7 @@ namespace PassiveTree
 						Color = 11;
 						Pos = new Vector2(860f, -4150f);
 						Mods = new List<Mod>();
-						Mods.Add(new Mod(Stat.AilmentResistPct, 0.04f, Base: false)
+						Mods.Add(new Mod(Stat.AilmentResistPct, 0.04f, more: false)
 						{
 								Form = Form.Flat,
 								Overs = [Subject.Poisoning],
@@ -150,7 +150,7 @@ namespace PassiveTree
 						
 						N.Category = null;
 
-						N = Tree.AddNode("own12778", "Ailment Resistance and Cleansing", NodeSize.Small, Branch.Steel, new Vector2(-4024f, 1330f), new List<Mod> { new Mod(Stat.AilmentResistPct, 0.04f, Base: false)
+						N = Tree.AddNode("own12778", "Ailment Resistance and Cleansing", NodeSize.Small, Branch.Steel, new Vector2(-4024f, 1330f), new List<Mod> { new Mod(Stat.AilmentResistPct, 0.04f, more: false)
 								{
 										Form = Form.Flat,
 								} });
@@ -188,17 +188,17 @@ namespace PassiveTree
 						Mods = new List<Mod>();
 						// Inc form marks these bonuses as increases, as opposed to the Flat
 						// resistance values; 0.15f and 0.2f give 15% and 20%.
-						Mods.Add(new Mod(Stat.ConsumedBrewEffectPct, 0.15f, Base: false)
+						Mods.Add(new Mod(Stat.ConsumedBrewEffectPct, 0.15f, more: false)
 						{
 								Form = Form.Inc,
 								Overs = [Subject.Mead],
 						});
-						Mods.Add(new Mod(Stat.DurationPct, 0.2f, Base: false)
+						Mods.Add(new Mod(Stat.DurationPct, 0.2f, more: false)
 						{
 								Form = Form.Inc,
 								Overs = [Subject.Mead, Subject.ConsumedMead],
 						});
-						Mods.Add(new Mod(Stat.StaminaRegenPct, 0.125f, Base: false)
+						Mods.Add(new Mod(Stat.StaminaRegenPct, 0.125f, more: false)
 						{
 								Form = Form.Inc,
 								Gates = [new Gate(Condition.MeadEffectActive, 0f)],
@@ -219,7 +219,7 @@ namespace PassiveTree
 						Color = 11;
 						Pos = new Vector2(930f, -4080f);
 						Mods = new List<Mod>();
-						Mods.Add(new Mod(Stat.AilmentResistPct, 0.1f, Base: false)
+						Mods.Add(new Mod(Stat.AilmentResistPct, 0.1f, more: false)
 						{
 								Form = Form.Flat,
 								Overs = [Subject.Poisoning],
@@ -247,7 +247,7 @@ namespace PassiveTree
 						Color = 10;
 						Pos = new Vector2(-3998f, 1235f);
 						Mods = new List<Mod>();
-						Mods.Add(new Mod(Stat.AilmentResistPct, 0.2f, Base: false)
+						Mods.Add(new Mod(Stat.AilmentResistPct, 0.2f, more: false)
 						{
 								Form = Form.Flat,
 								Gates = [Gate.On(Trigger.WasIgnited, 3f)],

@@ -1,6 +1,7 @@
+using System.Collections.Generic;
 using UnityEngine;
 namespace PassiveTree;
-public static class CleanTree
+public static partial class CleanTree
 {
     /// <summary>
     /// Registers one batch of tree nodes. Each block calls Tree.AddNode with an id, display name,
@@ -26,7 +27,7 @@ public static class CleanTree
             n.Category = "Rune Shield";
             n.TopicTerms = ["Rune Shield", "Рунный щит"];
         }
-        { var n = Tree.AddNode("own12860", "Charged Attacks", NodeSize.Small, Branch.Toil, new Vector2(350f, -4170f), new Mod(Stat.AilmentBuildPct, 0.32f) { Overs = [Subject.ChargedAttack, Subject.Staggering] });
+        { var n = Tree.AddNode("own12860", "Charged Attacks", NodeSize.Small, Branch.Toil, new Vector2(350f, -4170f), new List<Mod> { new Mod(Stat.AilmentBuildPct, 0.32f) { Overs = [Subject.ChargedAttack, Subject.Staggering] } });
             n.Extra = null;
             n.Icon = "v2:charged";
             n.Category = "Charged Attacks";
@@ -37,7 +38,7 @@ public static class CleanTree
             n.Icon = null;
             n.Category = null;
         }
-        { var n = Tree.AddNode("own12862", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3786f, 1782f), new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] });
+        { var n = Tree.AddNode("own12862", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3786f, 1782f), new List<Mod> { new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] } });
             n.Extra = null;
             n.Icon = "v2:comfort";
             n.Category = "Comfort and Rest";
@@ -57,13 +58,13 @@ public static class CleanTree
             // own12868, which sets both.
             n.MasteryNotable = true;
         }
-        { var n = Tree.AddNode("own12865", "Runic Lining", NodeSize.Notable, Branch.Rime, new Vector2(-3423f, 2531f), new Mod(Stat.ShieldFlat, 20f), new Mod(Stat.ShieldRegenPct, 0.125f) { Form = Form.Inc, Gates = [Gate.On(Trigger.Cast, 3f)] });
+        { var n = Tree.AddNode("own12865", "Runic Lining", NodeSize.Notable, Branch.Rime, new Vector2(-3423f, 2531f), new List<Mod> { new Mod(Stat.ShieldFlat, 20f), new Mod(Stat.ShieldRegenPct, 0.125f) { Form = Form.Inc, Gates = [Gate.On(Trigger.Cast, 3f)] } });
             n.Extra = null;
             n.Icon = "v2:rune-shield";
             n.Category = "Rune Shield";
             n.TopicTerms = ["Rune Shield", "Рунный щит", "from equipped", "от надетого", "body armour", "нагрудник", "on spell cast"];
         }
-        { var n = Tree.AddNode("own12866", "Held Might", NodeSize.Notable, Branch.Toil, new Vector2(480f, -4230f), new Mod(Stat.DamagePct, 0.6f) { Gates = [Gate.On(Trigger.Block, 3f)], Overs = [Subject.ChargedAttack] });
+        { var n = Tree.AddNode("own12866", "Held Might", NodeSize.Notable, Branch.Toil, new Vector2(480f, -4230f), new List<Mod> { new Mod(Stat.DamagePct, 0.6f) { Gates = [Gate.On(Trigger.Block, 3f)], Overs = [Subject.ChargedAttack] } });
             n.Extra = null;
             n.Icon = "v2:charged";
             n.Category = "Charged Attacks";
@@ -75,7 +76,7 @@ public static class CleanTree
             n.Category = null;
             n.MasteryNotable = true;
         }
-        { var n = Tree.AddNode("own12868", "Draught Before Sleep", NodeSize.Notable, Branch.Rime, new Vector2(-3903f, 1699f), new Mod(Stat.DurationPct, 0.225f) { Gates = [Gate.On(Trigger.MeadConsumed, 3f)], Overs = [Subject.RestedBonus] }, new Mod(Stat.StaminaRegenPct, 0.025f) { From = AffixSource.RestedStacks, Per = 1f });
+        { var n = Tree.AddNode("own12868", "Draught Before Sleep", NodeSize.Notable, Branch.Rime, new Vector2(-3903f, 1699f), new List<Mod> { new Mod(Stat.DurationPct, 0.225f) { Gates = [Gate.On(Trigger.MeadConsumed, 3f)], Overs = [Subject.RestedBonus] }, new Mod(Stat.StaminaRegenPct, 0.025f) { From = AffixSource.RestedStacks, Per = 1f } });
             n.Extra = null;
             n.Icon = "v2:comfort";
             n.Category = "Comfort and Rest";
@@ -106,7 +107,7 @@ public static class CleanTree
             n.Category = "Rune Shield";
             n.TopicTerms = ["Rune Shield", "Рунный щит"];
         }
-        { var n = Tree.AddNode("own12872", "Charged Attacks", NodeSize.Small, Branch.Toil, new Vector2(380f, -4100f), new Mod(Stat.DamagePct, 0.12f) { Overs = [Subject.ChargedAttack] });
+        { var n = Tree.AddNode("own12872", "Charged Attacks", NodeSize.Small, Branch.Toil, new Vector2(380f, -4100f), new List<Mod> { new Mod(Stat.DamagePct, 0.12f) { Overs = [Subject.ChargedAttack] } });
             n.Extra = null;
             n.Icon = "v2:charged";
             n.Category = "Charged Attacks";
@@ -117,13 +118,13 @@ public static class CleanTree
             n.Icon = null;
             n.Category = null;
         }
-        { var n = Tree.AddNode("own12874", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3741f, 1721f), new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] });
+        { var n = Tree.AddNode("own12874", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3741f, 1721f), new List<Mod> { new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] } });
             n.Extra = null;
             n.Icon = "v2:comfort";
             n.Category = "Comfort and Rest";
             n.TopicTerms = ["Comfort and Rest", "Комфорт и отдых", "Rested bonus"];
         }
-        { var n = Tree.AddNode("own12875", "Scar's Lesson", NodeSize.Notable, Branch.Toil, new Vector2(-340f, -3980f), new Mod(Stat.GlancingReductionPct, 0.1f) { Gates = [Gate.On(Trigger.WasHit, 3f)] });
+        { var n = Tree.AddNode("own12875", "Scar's Lesson", NodeSize.Notable, Branch.Toil, new Vector2(-340f, -3980f), new List<Mod> { new Mod(Stat.GlancingReductionPct, 0.1f) { Gates = [Gate.On(Trigger.WasHit, 3f)] } });
             n.Extra = null;
             n.Icon = "v2:glancing";
             n.Category = "Glancing Blows";
@@ -134,13 +135,13 @@ public static class CleanTree
             n.Icon = null;
             n.Category = null;
         }
-        { var n = Tree.AddNode("own12877", "Closed Circle", NodeSize.Notable, Branch.Steel, new Vector2(-3277f, 2284f), new Mod(Stat.ShieldPct, 0.125f) { Form = Form.Inc }, new Mod(Stat.ShieldDelayPct, -0.125f) { Form = Form.Inc });
+        { var n = Tree.AddNode("own12877", "Closed Circle", NodeSize.Notable, Branch.Steel, new Vector2(-3277f, 2284f), new List<Mod> { new Mod(Stat.ShieldPct, 0.125f) { Form = Form.Inc }, new Mod(Stat.ShieldDelayPct, -0.125f) { Form = Form.Inc } });
             n.Extra = null;
             n.Icon = "v2:rune-shield";
             n.Category = "Rune Shield";
             n.TopicTerms = ["Rune Shield", "Рунный щит"];
         }
-        { var n = Tree.AddNode("own12878", "Leap Before the Blow", NodeSize.Notable, Branch.Toil, new Vector2(340f, -3980f), new Mod(Stat.CostPct, -0.1f) { Form = Form.Inc, Overs = [Subject.ChargedAttack] }, new Mod(Stat.ChargeNextAttack, 1f) { Form = Form.Flat, Gates = [Gate.On(Trigger.Jump, 2f)] });
+        { var n = Tree.AddNode("own12878", "Leap Before the Blow", NodeSize.Notable, Branch.Toil, new Vector2(340f, -3980f), new List<Mod> { new Mod(Stat.CostPct, -0.1f) { Form = Form.Inc, Overs = [Subject.ChargedAttack] }, new Mod(Stat.ChargeNextAttack, 1f) { Form = Form.Flat, Gates = [Gate.On(Trigger.Jump, 2f)] } });
             // The 2 s cooldown in this text matches the Gate.On(Trigger.Jump, 2f) value above, so
             // change both together.
             n.Extra = "Jumping charges your next attack. Cooldown: 2 s. The charged attack keeps its weapon type and works with charged-attack effects.";
@@ -153,7 +154,7 @@ public static class CleanTree
             n.Icon = null;
             n.Category = null;
         }
-        { var n = Tree.AddNode("own12880", "Runekeeper's Sleep", NodeSize.Notable, Branch.Rime, new Vector2(-3617f, 1696f), new Mod(Stat.DurationPct, 0.15f) { Overs = [Subject.RestedBonus] }, new Mod(Stat.EitrRegenPct, 0.025f) { From = AffixSource.RestedStacks, Per = 1f });
+        { var n = Tree.AddNode("own12880", "Runekeeper's Sleep", NodeSize.Notable, Branch.Rime, new Vector2(-3617f, 1696f), new List<Mod> { new Mod(Stat.DurationPct, 0.15f) { Overs = [Subject.RestedBonus] }, new Mod(Stat.EitrRegenPct, 0.025f) { From = AffixSource.RestedStacks, Per = 1f } });
             n.Extra = null;
             n.Icon = "v2:comfort";
             n.Category = "Comfort and Rest";
@@ -176,7 +177,7 @@ public static class CleanTree
             n.Category = "Rune Shield";
             n.TopicTerms = ["Rune Shield", "Рунный щит"];
         }
-        { var n = Tree.AddNode("own12884", "Charge", NodeSize.Small, Branch.Toil, new Vector2(340f, -3880f), new Mod(Stat.CostPct, -0.08f) { Overs = [Subject.ChargedAttack] });
+        { var n = Tree.AddNode("own12884", "Charge", NodeSize.Small, Branch.Toil, new Vector2(340f, -3880f), new List<Mod> { new Mod(Stat.CostPct, -0.08f) { Overs = [Subject.ChargedAttack] } });
             n.Extra = null;
             n.Icon = "v2:charged";
             n.Category = "Charged Attacks";
@@ -187,7 +188,7 @@ public static class CleanTree
             n.Icon = null;
             n.Category = null;
         }
-        { var n = Tree.AddNode("own12886", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3530f, 1646f), new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] });
+        { var n = Tree.AddNode("own12886", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3530f, 1646f), new List<Mod> { new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] } });
             n.Extra = null;
             n.Icon = "v2:comfort";
             n.Category = "Comfort and Rest";
@@ -210,7 +211,7 @@ public static class CleanTree
             n.Category = "Rune Shield";
             n.TopicTerms = ["Rune Shield", "Рунный щит"];
         }
-        { var n = Tree.AddNode("own12890", "Charge", NodeSize.Small, Branch.Toil, new Vector2(400f, -3800f), new Mod(Stat.CostPct, -0.08f) { Overs = [Subject.ChargedAttack] });
+        { var n = Tree.AddNode("own12890", "Charge", NodeSize.Small, Branch.Toil, new Vector2(400f, -3800f), new List<Mod> { new Mod(Stat.CostPct, -0.08f) { Overs = [Subject.ChargedAttack] } });
             n.Extra = null;
             n.Icon = "v2:charged";
             n.Category = "Charged Attacks";
@@ -221,37 +222,37 @@ public static class CleanTree
             n.Icon = null;
             n.Category = null;
         }
-        { var n = Tree.AddNode("own12892", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3491f, 1554f), new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] });
+        { var n = Tree.AddNode("own12892", "Rest and Vigour", NodeSize.Small, Branch.Rime, new Vector2(-3491f, 1554f), new List<Mod> { new Mod(Stat.DurationPct, 0.06f) { Overs = [Subject.RestedBonus] } });
             n.Extra = null;
             n.Icon = "v2:comfort";
             n.Category = "Comfort and Rest";
             n.TopicTerms = ["Comfort and Rest", "Комфорт и отдых", "Rested bonus"];
         }
-        { var n = Tree.AddNode("own12893", "Spears", NodeSize.Small, Branch.Toil, new Vector2(-1210f, -3730f), new Mod(Stat.AttackSpeedPct, 0.02f) { Overs = [Subject.Spears] });
+        { var n = Tree.AddNode("own12893", "Spears", NodeSize.Small, Branch.Toil, new Vector2(-1210f, -3730f), new List<Mod> { new Mod(Stat.AttackSpeedPct, 0.02f) { Overs = [Subject.Spears] } });
             n.Extra = null;
             n.Icon = "v2:weapon-spears";
             n.Category = "Spears";
             n.TopicTerms = ["Spears", "Копья", "spear", "with spears"];
         }
-        { var n = Tree.AddNode("own12894", "Spears", NodeSize.Small, Branch.Toil, new Vector2(-1250f, -3850f), new Mod(Stat.AttackSpeedPct, 0.02f) { Overs = [Subject.Spears] });
+        { var n = Tree.AddNode("own12894", "Spears", NodeSize.Small, Branch.Toil, new Vector2(-1250f, -3850f), new List<Mod> { new Mod(Stat.AttackSpeedPct, 0.02f) { Overs = [Subject.Spears] } });
             n.Extra = null;
             n.Icon = "v2:weapon-spears";
             n.Category = "Spears";
             n.TopicTerms = ["Spears", "Копья", "spear", "with spears"];
         }
-        { var n = Tree.AddNode("own12895", "Light Shaft", NodeSize.Notable, Branch.Toil, new Vector2(-1230f, -3970f), new Mod(Stat.AttackSpeedPct, 0.05f) { Overs = [Subject.Spears] }, new Mod(Stat.CostPct, -0.1f) { Form = Form.Inc, Overs = [Subject.Spears] });
+        { var n = Tree.AddNode("own12895", "Light Shaft", NodeSize.Notable, Branch.Toil, new Vector2(-1230f, -3970f), new List<Mod> { new Mod(Stat.AttackSpeedPct, 0.05f) { Overs = [Subject.Spears] }, new Mod(Stat.CostPct, -0.1f) { Form = Form.Inc, Overs = [Subject.Spears] } });
             n.Extra = null;
             n.Icon = "v2:weapon-spears";
             n.Category = "Spears";
             n.TopicTerms = ["Spears", "Копья", "spear", "with spears"];
         }
-        { var n = Tree.AddNode("own12896", "Spears", NodeSize.Small, Branch.Toil, new Vector2(-1160f, -4090f), new Mod(Stat.AttackSpeedPct, 0.02f) { Overs = [Subject.Spears] });
+        { var n = Tree.AddNode("own12896", "Spears", NodeSize.Small, Branch.Toil, new Vector2(-1160f, -4090f), new List<Mod> { new Mod(Stat.AttackSpeedPct, 0.02f) { Overs = [Subject.Spears] } });
             n.Extra = null;
             n.Icon = "v2:weapon-spears";
             n.Category = "Spears";
             n.TopicTerms = ["Spears", "Копья", "spear", "with spears"];
         }
-        { var n = Tree.AddNode("own12897", "Wolf's Lunge", NodeSize.Notable, Branch.Toil, new Vector2(-1030f, -4150f), new Mod(Stat.DamagePct, 0.2f) { Form = Form.Inc, Overs = [Subject.Spears] }, new Mod(Stat.CritChance, 0.3f) { Form = Form.Inc, Overs = [Subject.Spears] });
+        { var n = Tree.AddNode("own12897", "Wolf's Lunge", NodeSize.Notable, Branch.Toil, new Vector2(-1030f, -4150f), new List<Mod> { new Mod(Stat.DamagePct, 0.2f) { Form = Form.Inc, Overs = [Subject.Spears] }, new Mod(Stat.CritChance, 0.3f) { Form = Form.Inc, Overs = [Subject.Spears] } });
             n.Extra = null;
             n.Icon = "v2:weapon-spears";
             n.Category = "Spears";

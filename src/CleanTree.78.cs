@@ -1,6 +1,6 @@
 namespace PassiveTree
 {
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of nodes in a fixed order. Each node is created by Tree.AddNode and

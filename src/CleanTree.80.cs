@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of tree nodes. Each block calls Tree.AddNode first and then sets the

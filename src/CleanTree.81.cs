@@ -13,8 +13,8 @@ namespace PassiveTree {
             // position. The id is what keeps them apart. AttackSpeedPct here has no Form set,
             // unlike most mods in this batch.
             var own13216 = Tree.AddNode(id: "own13216", name: "Paired Weapons", size: NodeSize.Small,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3095f, -1100f), mods: new List<Mod> {
-                    new Mod(Stat.AttackSpeedPct, 0.02f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3095f, -1100f), mods: new List<Mod> {
+                    new Mod(Stat.AttackSpeedPct, 0.02f, more: false) {
                         // Overs narrows the bonus to the listed subjects. Here the attack speed
                         // applies only with paired weapons.
                         Overs = new [] { Subject.Paired }
@@ -29,8 +29,8 @@ namespace PassiveTree {
             // the stat. The first entry matches the Category string.
             own13216.TopicTerms = new List<string> { "Dual Wielding", "Парное оружие", "dual-wielding", "with dual-wielded weapons" };
             var own13218 = Tree.AddNode(id: "own13218", name: "Ground Effects", size: NodeSize.Small,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-595f, 3230f), mods: new List<Mod> {
-                    new Mod(Stat.AilmentEffectPct, 0.10f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-595f, 3230f), mods: new List<Mod> {
+                    new Mod(Stat.AilmentEffectPct, 0.10f, more: false) {
                         // Form.Inc marks an increased modifier. Some mods in this batch set no
                         // Form at all, such as the fire damage and burning mods.
                         Form = Form.Inc,
@@ -49,8 +49,8 @@ namespace PassiveTree {
             own13226.Icon = null;
             own13226.Category = null;
             var own13228 = Tree.AddNode(id: "own13228", name: "Paired Weapons", size: NodeSize.Small,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3270f, -1103f), mods: new List<Mod> {
-                    new Mod(Stat.AttackSpeedPct, 0.02f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3270f, -1103f), mods: new List<Mod> {
+                    new Mod(Stat.AttackSpeedPct, 0.02f, more: false) {
                         Overs = new [] { Subject.Paired }
                     }
                 });
@@ -59,8 +59,8 @@ namespace PassiveTree {
             own13228.Category = "Dual Wielding";
             own13228.TopicTerms = new List<string> { "Dual Wielding", "Парное оружие", "dual-wielding", "with dual-wielded weapons" };
             var own13230 = Tree.AddNode(id: "own13230", name: "Ground Effects", size: NodeSize.Small,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-680f, 3383f), mods: new List<Mod> {
-                    new Mod(Stat.AilmentEffectPct, 0.10f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-680f, 3383f), mods: new List<Mod> {
+                    new Mod(Stat.AilmentEffectPct, 0.10f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect }
                     }
@@ -70,8 +70,8 @@ namespace PassiveTree {
             own13230.Category = "Ground Effects";
             own13230.TopicTerms = new List<string> { "Ground Effects", "ground-buildup", "Ground Effects" };
             var own13238 = Tree.AddNode(id: "own13238", name: "Lasting Wards", size: NodeSize.Small,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2680f, -1620f), mods: new List<Mod> {
-                    new Mod(Stat.DurationPct, 0.06f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2680f, -1620f), mods: new List<Mod> {
+                    new Mod(Stat.DurationPct, 0.06f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.Trinket }
                     }
@@ -81,8 +81,8 @@ namespace PassiveTree {
             own13238.Category = "Adrenaline and Trinkets";
             own13238.TopicTerms = new List<string> { "Adrenaline and Trinkets", "Адреналин и тринкеты", "trinket", "for trinkets", "для тринкетов" };
             var own13240 = Tree.AddNode(id: "own13240", name: "Health and Recovery", size: NodeSize.Small,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(2743f, -1511f), mods: new List<Mod> {
-                    new Mod(Stat.Restore, 0.01f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(2743f, -1511f), mods: new List<Mod> {
+                    new Mod(Stat.Restore, 0.01f, more: false) {
                         // Flat restore on hit, scaled from missing health with Per 100. The Overs
                         // restrict it to charged attacks and health. The notable Life in the Fist
                         // below uses the same shape with 0.025 in place of 0.01.
@@ -98,8 +98,8 @@ namespace PassiveTree {
             own13240.Category = "Health";
             own13240.TopicTerms = new List<string> { "Health", "Здоровье", "charged attack", "with charged attacks", "health", "missing health", "on hit" };
             var own13242 = Tree.AddNode(id: "own13242", name: "Skill Limit", size: NodeSize.Small,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-63f, 3131f), mods: new List<Mod> {
-                    new Mod(Stat.Limit, 1.0f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-63f, 3131f), mods: new List<Mod> {
+                    new Mod(Stat.Limit, 1.0f, more: false) {
                         Form = Form.Flat
                     }
                 });
@@ -117,14 +117,14 @@ namespace PassiveTree {
                 Broken = false,
                 Extra = "Activating a trinket charges your next attack. The charge is spent when the attack is performed, even if it misses. Cooldown: 2 s.",
                 Mods = new List<Mod> {
-                    new Mod(Stat.ChargeNextAttack, 1.0f, unique: false) {
+                    new Mod(Stat.ChargeNextAttack, 1.0f, more: false) {
                         // The gate fires on trinket activation with a 0.0 value and Subject.None,
                         // so the charge is not tied to any subject. The Extra text states the
                         // cooldown; the mod itself holds no cooldown value.
                         Form = Form.Flat,
                         Gates = new [] { Gate.On(Trigger.TrinketActivation, 0.0f, Subject.None) }
                     },
-                    new Mod(Stat.DurationPct, -0.3f, unique: true) {
+                    new Mod(Stat.DurationPct, -0.3f) { Form = Form.Inc,
                         Overs = new [] { Subject.Trinket }
                     }
                 }
@@ -135,7 +135,7 @@ namespace PassiveTree {
                 Icon = "v2m:plan-adrenaline-m-8de088c7",
                 Broken = false,
                 Mods = new List<Mod> {
-                    new Mod(Stat.MasteryAdrenaline2, 1.0f, unique: false)
+                    new Mod(Stat.MasteryAdrenaline2, 1.0f, more: false)
                 }
             };
             // The Name and Extra of this option are written in Russian, while the English-named
@@ -147,7 +147,7 @@ namespace PassiveTree {
                 Broken = false,
                 Extra = "Дополнительная ячейка тринкета занимает левую руку только пока заполнена. Пустая ячейка оставляет руку свободной.",
                 Mods = new List<Mod> {
-                    new Mod(Stat.TrinketHandSlot, 1.0f, unique: false)
+                    new Mod(Stat.TrinketHandSlot, 1.0f, more: false)
                 }
             };
             var own13250_opt3 = new NodeOption {
@@ -156,14 +156,14 @@ namespace PassiveTree {
                 Icon = "v2m:newtry-TrinketAura",
                 Broken = false,
                 Mods = new List<Mod> {
-                    new Mod(Stat.TrinketAura, 1.0f, unique: false)
+                    new Mod(Stat.TrinketAura, 1.0f, more: false)
                 }
             };
             // This notable's +0.15 increased trinket duration is the larger form of the +0.06 on
             // the Lasting Wards small node. Both nodes share Icon, Category and TopicTerms.
             var own13250 = Tree.AddNode(id: "own13250", name: "Long-Resounding Sign", size: NodeSize.Notable,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2620f, -1660f), mods: new List<Mod> {
-                    new Mod(Stat.DurationPct, 0.15f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2620f, -1660f), mods: new List<Mod> {
+                    new Mod(Stat.DurationPct, 0.15f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.Trinket }
                     }
@@ -187,8 +187,8 @@ namespace PassiveTree {
                 own13250_opt3
             };
             var own13252 = Tree.AddNode(id: "own13252", name: "Life in the Fist", size: NodeSize.Notable,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(2748f, -1439f), mods: new List<Mod> {
-                    new Mod(Stat.Restore, 0.025f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(2748f, -1439f), mods: new List<Mod> {
+                    new Mod(Stat.Restore, 0.025f, more: false) {
                         Form = Form.Flat,
                         Gates = new [] { Gate.On(Trigger.Hit, 0.0f, Subject.None) },
                         Overs = new [] { Subject.ChargedAttack, Subject.OfHealth },
@@ -202,8 +202,8 @@ namespace PassiveTree {
             own13252.TopicTerms = new List<string> { "Health", "Здоровье", "charged attack", "with charged attacks", "health", "missing health", "on hit" };
             // The notable grants a flat limit of 2, against 1 on the small Skill Limit node.
             var own13254 = Tree.AddNode(id: "own13254", name: "Capacity of the Sign", size: NodeSize.Notable,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-128f, 3099f), mods: new List<Mod> {
-                    new Mod(Stat.Limit, 2.0f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-128f, 3099f), mods: new List<Mod> {
+                    new Mod(Stat.Limit, 2.0f, more: false) {
                         Form = Form.Flat
                     }
                 });
@@ -213,8 +213,8 @@ namespace PassiveTree {
             own13254.Tags = new List<string> { "Лимит умений" };
             own13254.TopicTerms = new List<string> { "Skill Limits", "Лимиты умений" };
             var own13262 = Tree.AddNode(id: "own13262", name: "Fire Damage", size: NodeSize.Small,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2370f, -2950f), mods: new List<Mod> {
-                    new Mod(Stat.AilmentBuildPct, 0.16f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2370f, -2950f), mods: new List<Mod> {
+                    new Mod(Stat.AilmentBuildPct, 0.16f, more: false) {
                         // AilmentBuildPct on Burning has no Form, the same as the Fire Damage
                         // nodes' DamagePct. On the Chilled Ground nodes the same stat carries
                         // Form.Inc.
@@ -226,8 +226,8 @@ namespace PassiveTree {
             own13262.Category = "Fire and Burning";
             own13262.TopicTerms = new List<string> { "Fire and Burning", "Огонь и горение", "burning", "горение" };
             var own13264 = Tree.AddNode(id: "own13264", name: "Critical Strikes", size: NodeSize.Small,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3740f, -577f), mods: new List<Mod> {
-                    new Mod(Stat.CritChance, 0.12f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3740f, -577f), mods: new List<Mod> {
+                    new Mod(Stat.CritChance, 0.12f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.VsNear }
                     }
@@ -237,8 +237,8 @@ namespace PassiveTree {
             own13264.Category = "Critical Strikes";
             own13264.TopicTerms = new List<string> { "Critical Strikes", "Критические удары", "against nearby enemies" };
             var own13266 = Tree.AddNode(id: "own13266", name: "Chilled Ground", size: NodeSize.Small,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-1370f, 3527f), mods: new List<Mod> {
-                    new Mod(Stat.AreaPct, 0.04f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-1370f, 3527f), mods: new List<Mod> {
+                    new Mod(Stat.AreaPct, 0.04f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect, Subject.Frost }
                     }
@@ -248,8 +248,8 @@ namespace PassiveTree {
             own13266.Category = "Chilled Ground";
             own13266.TopicTerms = new List<string> { "Chilled Ground", "source-Frost", "Ground Effects" };
             var own13274 = Tree.AddNode(id: "own13274", name: "Fire Damage", size: NodeSize.Small,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2290f, -2890f), mods: new List<Mod> {
-                    new Mod(Stat.DamagePct, 0.06f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2290f, -2890f), mods: new List<Mod> {
+                    new Mod(Stat.DamagePct, 0.06f, more: false) {
                         Overs = new [] { Subject.Fire }
                     }
                 });
@@ -258,8 +258,8 @@ namespace PassiveTree {
             own13274.Category = "Fire and Burning";
             own13274.TopicTerms = new List<string> { "Fire and Burning", "Огонь и горение", "fire" };
             var own13276 = Tree.AddNode(id: "own13276", name: "Critical Strikes", size: NodeSize.Small,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3648f, -538f), mods: new List<Mod> {
-                    new Mod(Stat.CritDamagePct, 0.10f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3648f, -538f), mods: new List<Mod> {
+                    new Mod(Stat.CritDamagePct, 0.10f, more: false) {
                         Form = Form.Flat,
                         Overs = new [] { Subject.VsStaggered }
                     }
@@ -269,8 +269,8 @@ namespace PassiveTree {
             own13276.Category = "Critical Strikes";
             own13276.TopicTerms = new List<string> { "Critical Strikes", "Критические удары", "against staggered targets" };
             var own13278 = Tree.AddNode(id: "own13278", name: "Chilled Ground", size: NodeSize.Small,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-1358f, 3428f), mods: new List<Mod> {
-                    new Mod(Stat.AreaPct, 0.04f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-1358f, 3428f), mods: new List<Mod> {
+                    new Mod(Stat.AreaPct, 0.04f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect, Subject.Frost }
                     }
@@ -285,7 +285,7 @@ namespace PassiveTree {
                 Icon = "v2m:plan-fire-m-d731eaf8",
                 Broken = false,
                 Mods = new List<Mod> {
-                    new Mod(Stat.MasteryFire1, 1.0f, unique: false)
+                    new Mod(Stat.MasteryFire1, 1.0f, more: false)
                 }
             };
             var own13286_opt1 = new NodeOption {
@@ -294,15 +294,15 @@ namespace PassiveTree {
                 Icon = "v2m:plan-fire-m-003fbb25",
                 Broken = false,
                 Mods = new List<Mod> {
-                    new Mod(Stat.GainAsExtra, 0.06f, unique: false) {
+                    new Mod(Stat.GainAsExtra, 0.06f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.Physical, Subject.Fire }
                     }
                 }
             };
             var own13286 = Tree.AddNode(id: "own13286", name: "Ashlands Flame", size: NodeSize.Notable,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2220f, -2840f), mods: new List<Mod> {
-                    new Mod(Stat.DamagePct, 0.15f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2220f, -2840f), mods: new List<Mod> {
+                    new Mod(Stat.DamagePct, 0.15f, more: false) {
                         Overs = new [] { Subject.Fire }
                     }
                 });
@@ -322,13 +322,13 @@ namespace PassiveTree {
             // -0.30 increased crit chance and +0.50 increased crit damage. Keep the two mods on
             // the same From and Per so they stay in step.
             var own13288 = Tree.AddNode(id: "own13288", name: "Executioner's Wager", size: NodeSize.Notable,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3570f, -503f), mods: new List<Mod> {
-                    new Mod(Stat.CritChance, -0.15f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3570f, -503f), mods: new List<Mod> {
+                    new Mod(Stat.CritChance, -0.15f, more: false) {
                         Form = Form.Inc,
                         From = AffixSource.CriticalMultiplierFocus,
                         Per = 1.0f
                     },
-                    new Mod(Stat.CritDamagePct, 0.25f, unique: false) {
+                    new Mod(Stat.CritDamagePct, 0.25f, more: false) {
                         Form = Form.Inc,
                         From = AffixSource.CriticalMultiplierFocus,
                         Per = 1.0f
@@ -342,16 +342,16 @@ namespace PassiveTree {
             // effects. It gives -0.15 increased cost, gated by the OnChilledGround condition
             // rather than a trigger. It adds one flat CreateGround for frost spells.
             var own13290 = Tree.AddNode(id: "own13290", name: "Glassbound", size: NodeSize.Notable,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-1350f, 3343f), mods: new List<Mod> {
-                    new Mod(Stat.AreaPct, 0.10f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-1350f, 3343f), mods: new List<Mod> {
+                    new Mod(Stat.AreaPct, 0.10f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect, Subject.Frost }
                     },
-                    new Mod(Stat.CostPct, -0.15f, unique: false) {
+                    new Mod(Stat.CostPct, -0.15f, more: false) {
                         Form = Form.Inc,
                         Gates = new [] { new Gate(Condition.OnChilledGround, 0.0f) }
                     },
-                    new Mod(Stat.CreateGround, 1.0f, unique: false) {
+                    new Mod(Stat.CreateGround, 1.0f, more: false) {
                         Form = Form.Flat,
                         Overs = new [] { Subject.Spell, Subject.Frost }
                     }
@@ -361,8 +361,8 @@ namespace PassiveTree {
             own13290.Category = "Chilled Ground";
             own13290.TopicTerms = new List<string> { "Chilled Ground", "source-Frost", "Ground Effects" };
             var own13298 = Tree.AddNode(id: "own13298", name: "Fire Damage", size: NodeSize.Small,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2430f, -2890f), mods: new List<Mod> {
-                    new Mod(Stat.DamagePct, 0.06f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2430f, -2890f), mods: new List<Mod> {
+                    new Mod(Stat.DamagePct, 0.06f, more: false) {
                         Overs = new [] { Subject.Fire }
                     }
                 });
@@ -375,13 +375,13 @@ namespace PassiveTree {
             // crit damage per source unit. Both nodes carry the same TopicTerms, so a search for
             // the tradeoff mode finds both.
             var own13300 = Tree.AddNode(id: "own13300", name: "Critical Strikes", size: NodeSize.Small,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3718f, -659f), mods: new List<Mod> {
-                    new Mod(Stat.CritChance, 0.6f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3718f, -659f), mods: new List<Mod> {
+                    new Mod(Stat.CritChance, 0.6f, more: false) {
                         Form = Form.Inc,
                         From = AffixSource.CriticalChanceFocus,
                         Per = 1.0f
                     },
-                    new Mod(Stat.CritDamagePct, -0.4f, unique: false) {
+                    new Mod(Stat.CritDamagePct, -0.4f, more: false) {
                         Form = Form.Inc,
                         From = AffixSource.CriticalChanceFocus,
                         Per = 1.0f
@@ -392,8 +392,8 @@ namespace PassiveTree {
             own13300.Category = "Critical Strikes";
             own13300.TopicTerms = new List<string> { "Critical Strikes", "Критические удары", "selected critical tradeoff mode", "режим компромисса критов" };
             var own13302 = Tree.AddNode(id: "own13302", name: "Chilled Ground", size: NodeSize.Small,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-1288f, 3549f), mods: new List<Mod> {
-                    new Mod(Stat.AilmentBuildPct, 0.16f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-1288f, 3549f), mods: new List<Mod> {
+                    new Mod(Stat.AilmentBuildPct, 0.16f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect, Subject.Chill }
                     }
@@ -403,8 +403,8 @@ namespace PassiveTree {
             own13302.Category = "Chilled Ground";
             own13302.TopicTerms = new List<string> { "Chilled Ground", "source-Frost", "Ground Effects" };
             var own13310 = Tree.AddNode(id: "own13310", name: "Hand at the Brazier", size: NodeSize.Notable,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2490f, -2820f), mods: new List<Mod> {
-                    new Mod(Stat.DamagePct, 0.15f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2490f, -2820f), mods: new List<Mod> {
+                    new Mod(Stat.DamagePct, 0.15f, more: false) {
                         Overs = new [] { Subject.Fire }
                     }
                 });
@@ -415,11 +415,11 @@ namespace PassiveTree {
             // Hunter's Instinct and Fate's Aim carry the same two mods and values. Only Hunter's
             // Instinct is marked as a mastery notable with an option.
             var own13312 = Tree.AddNode(id: "own13312", name: "Hunter's Instinct", size: NodeSize.Notable,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3687f, -746f), mods: new List<Mod> {
-                    new Mod(Stat.CritChance, 0.3f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3687f, -746f), mods: new List<Mod> {
+                    new Mod(Stat.CritChance, 0.3f, more: false) {
                         Form = Form.Inc
                     },
-                    new Mod(Stat.CritDamagePct, 0.15f, unique: false) {
+                    new Mod(Stat.CritDamagePct, 0.15f, more: false) {
                         Form = Form.Flat
                     }
                 });
@@ -439,7 +439,7 @@ namespace PassiveTree {
                 Broken = false,
                 Extra = "Your critical hit charges your next attack. Cooldown: 0.2 s. The charge is consumed when that attack is performed, even if it misses; spells do not consume it.",
                 Mods = new List<Mod> {
-                    new Mod(Stat.ChargeNextAttack, 1.0f, unique: false) {
+                    new Mod(Stat.ChargeNextAttack, 1.0f, more: false) {
                         Form = Form.Flat,
                         Gates = new [] { Gate.On(Trigger.Crit, 0.0f, Subject.None) }
                     }
@@ -449,8 +449,8 @@ namespace PassiveTree {
                 own13312_opt
             };
             var own13314 = Tree.AddNode(id: "own13314", name: "Winter's Reach", size: NodeSize.Notable,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-1197f, 3566f), mods: new List<Mod> {
-                    new Mod(Stat.AilmentBuildPct, 0.40f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-1197f, 3566f), mods: new List<Mod> {
+                    new Mod(Stat.AilmentBuildPct, 0.40f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect, Subject.Chill }
                     }
@@ -460,8 +460,8 @@ namespace PassiveTree {
             own13314.Category = "Chilled Ground";
             own13314.TopicTerms = new List<string> { "Chilled Ground", "source-Frost", "Ground Effects" };
             var own13322 = Tree.AddNode(id: "own13322", name: "Fire Damage", size: NodeSize.Small,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2360f, -2850f), mods: new List<Mod> {
-                    new Mod(Stat.AilmentBuildPct, 0.16f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2360f, -2850f), mods: new List<Mod> {
+                    new Mod(Stat.AilmentBuildPct, 0.16f, more: false) {
                         Overs = new [] { Subject.Burning }
                     }
                 });
@@ -470,8 +470,8 @@ namespace PassiveTree {
             own13322.Category = "Fire and Burning";
             own13322.TopicTerms = new List<string> { "Fire and Burning", "Огонь и горение", "burning", "горение" };
             var own13324 = Tree.AddNode(id: "own13324", name: "Critical Strikes", size: NodeSize.Small,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3648f, -619f), mods: new List<Mod> {
-                    new Mod(Stat.CritChance, 0.12f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3648f, -619f), mods: new List<Mod> {
+                    new Mod(Stat.CritChance, 0.12f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.VsNear }
                     }
@@ -481,8 +481,8 @@ namespace PassiveTree {
             own13324.Category = "Critical Strikes";
             own13324.TopicTerms = new List<string> { "Critical Strikes", "Критические удары", "against nearby enemies" };
             var own13326 = Tree.AddNode(id: "own13326", name: "Chilled Ground", size: NodeSize.Small,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-1288f, 3469f), mods: new List<Mod> {
-                    new Mod(Stat.DamagePct, 0.08f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-1288f, 3469f), mods: new List<Mod> {
+                    new Mod(Stat.DamagePct, 0.08f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect, Subject.Frost }
                     }
@@ -492,8 +492,8 @@ namespace PassiveTree {
             own13326.Category = "Chilled Ground";
             own13326.TopicTerms = new List<string> { "Chilled Ground", "source-Frost", "Ground Effects" };
             var own13334 = Tree.AddNode(id: "own13334", name: "Fire's Bite", size: NodeSize.Notable,
-                branch: Branch.War, pos: new UnityEngine.Vector2(-2350f, -2760f), mods: new List<Mod> {
-                    new Mod(Stat.AilmentBuildPct, 0.40f, unique: false) {
+                b: Branch.War, pos: new UnityEngine.Vector2(-2350f, -2760f), mods: new List<Mod> {
+                    new Mod(Stat.AilmentBuildPct, 0.40f, more: false) {
                         Overs = new [] { Subject.Burning }
                     }
                 });
@@ -502,11 +502,11 @@ namespace PassiveTree {
             own13334.Category = "Fire and Burning";
             own13334.TopicTerms = new List<string> { "Fire and Burning", "Огонь и горение", "burning", "горение" };
             var own13336 = Tree.AddNode(id: "own13336", name: "Fate's Aim", size: NodeSize.Notable,
-                branch: Branch.Wind, pos: new UnityEngine.Vector2(3565f, -655f), mods: new List<Mod> {
-                    new Mod(Stat.CritChance, 0.3f, unique: false) {
+                b: Branch.Wind, pos: new UnityEngine.Vector2(3565f, -655f), mods: new List<Mod> {
+                    new Mod(Stat.CritChance, 0.3f, more: false) {
                         Form = Form.Inc
                     },
-                    new Mod(Stat.CritDamagePct, 0.15f, unique: false) {
+                    new Mod(Stat.CritDamagePct, 0.15f, more: false) {
                         Form = Form.Flat
                     }
                 });
@@ -515,8 +515,8 @@ namespace PassiveTree {
             own13336.Category = "Critical Strikes";
             own13336.TopicTerms = new List<string> { "Critical Strikes", "Критические удары" };
             var own13338 = Tree.AddNode(id: "own13338", name: "Frozen Memory", size: NodeSize.Notable,
-                branch: Branch.Eitr, pos: new UnityEngine.Vector2(-1215f, 3415f), mods: new List<Mod> {
-                    new Mod(Stat.DamagePct, 0.20f, unique: false) {
+                b: Branch.Eitr, pos: new UnityEngine.Vector2(-1215f, 3415f), mods: new List<Mod> {
+                    new Mod(Stat.DamagePct, 0.20f, more: false) {
                         Form = Form.Inc,
                         Overs = new [] { Subject.GroundEffect, Subject.Frost }
                     }

@@ -20,7 +20,7 @@ namespace PassiveTree
     /// display and search fields on the node it returns, so each block depends only on its own
     /// node.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Every id passed to AddNode here is distinct (own13442 to own13482), and the id is used

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers one batch of tree nodes. Every property assignment after an AddNode call
@@ -279,7 +279,7 @@ namespace PassiveTree
             // Penalties are written as a negative value together with negated: true, as on
             // Levitation. Keep both when editing, because the pair together describes the
             // drawback.
-            node = Tree.AddNode("own13559", "Unshakeable", NodeSize.Keystone, Branch.War, new Vector2(-2820, -2860), new List<Mod>() { new Mod(Stat.StaggerResistPct, 0.6f) { Form = Form.Inc }, new Mod(Stat.MoveSpeedPct, -0.4f, negated: true) });
+            node = Tree.AddNode("own13559", "Unshakeable", NodeSize.Keystone, Branch.War, new Vector2(-2820, -2860), new List<Mod>() { new Mod(Stat.StaggerResistPct, 0.6f) { Form = Form.Inc }, new Mod(Stat.MoveSpeedPct, -0.4f) { Form = Form.Inc } });
             node.Extra = null;
             node.Icon = "v2m:newtry-keystone-own13559";
             node.Category = "Armour and Evasion";
@@ -294,7 +294,7 @@ namespace PassiveTree
             // Three mods: the Levitation flag, a move speed penalty gated on Condition.Airborne,
             // and an ungated jump penalty. Only the move speed penalty depends on being in the
             // air.
-            node = Tree.AddNode("own13561", "Levitation", NodeSize.Keystone, Branch.Emberheart, new Vector2(-1067, 3872), new List<Mod>() { new Mod(Stat.Levitation, 1f) { Form = Form.Flat }, new Mod(Stat.MoveSpeedPct, -0.3f, negated: true) { Gates = new[] { new Gate(Condition.Airborne, 0f) } }, new Mod(Stat.JumpPct, -0.3f, negated: true) });
+            node = Tree.AddNode("own13561", "Levitation", NodeSize.Keystone, Branch.Emberheart, new Vector2(-1067, 3872), new List<Mod>() { new Mod(Stat.Levitation, 1f) { Form = Form.Flat }, new Mod(Stat.MoveSpeedPct, -0.3f) { Form = Form.Inc, Gates = new[] { new Gate(Condition.Airborne, 0f) } }, new Mod(Stat.JumpPct, -0.3f) { Form = Form.Inc } });
             node.Extra = null;
             node.Icon = "v2m:newtry-keystone-own13561";
             node.Category = "Airborne";

@@ -7,7 +7,7 @@ namespace PassiveTree
     /// Static registry of one batch of passive-tree nodes; each node is registered through
     /// Tree.AddNode and then its display fields are set on the returned instance.
     /// </summary>
-    public static class CleanTree
+    public static partial class CleanTree
     {
         /// <summary>
         /// Registers nodes own13687 through own13729 (own13689, own13690 and own13711 are not used

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 namespace PassiveTree;
-public static class CleanTree
+public static partial class CleanTree
 {
     /// <summary>
     /// Registers one batch of nodes. Each Tree.AddNode call is followed by the node's Extra, Icon

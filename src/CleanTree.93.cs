@@ -1,6 +1,4 @@
 using PassiveTree;
-using PathOfSelnotix.Trees;
-using PathOfSelnotix.Util;
 
 namespace PassiveTree;
 

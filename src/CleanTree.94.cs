@@ -1,4 +1,3 @@
-using Assets.Source.Passive_Tree;
 
 namespace PassiveTree
 {

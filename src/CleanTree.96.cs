@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using Node = PassiveTree.RegionNode;
 using Config = BepInEx.Configuration.ConfigFile;
 namespace PassiveTree {
     public static partial class CleanTree {

@@ -8,6 +8,15 @@ public static partial class CleanTree {
     /// </summary>
     public const string Revision = "poe2-clean-v1-review-v93-drop-dead-nodes+clusters-v161+stagger-rule-v161+no-stunchance-v162+runeshield-v163+crit-inc-v164+resource-budget-v165+weapon-mixing-v166+ground-effects-20261022+panel-20261023-185402+unbroken-footing-533-evasion-534-20261026";
     public const string SnapshotSha256 = "104dd9ebd272de723775a394255a29f30ef66f460ba692d55efd5c8fc3364eb9";
+    /// <summary>Sets the display fields of a node that AddNode made, and hands the node back.</summary>
+    static Node Dressed(Node n, string icon = null, string category = null, System.Collections.Generic.List<string> topicTerms = null,
+        bool masteryNotable = false, string masteryId = null, System.Collections.Generic.List<NodeOption> options = null,
+        System.Collections.Generic.List<string> tags = null) {
+        n.Icon = icon; n.Category = category; n.MasteryNotable = masteryNotable; n.MasteryId = masteryId; n.Options = options;
+        if (topicTerms != null) n.TopicTerms = topicTerms;
+        if (tags != null) n.Tags = tags;
+        return n;
+    }
     public static void Build() {
         // Reset comes first, so calling Build again rebuilds the tree instead of adding to the
         // previous one.

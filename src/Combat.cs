@@ -201,7 +201,7 @@ namespace PassiveTree
                 if (!nested && !ShieldOps.IsRam(hit)) RavensVeil.Defended(__state.IsParry?Trigger.Parry:Trigger.Block, hit,
                    __state.Incoming-Thorns.Hurtful(hit));
                 BlockCount++;
-                if (__state.IsParry) { ParryCount++; Events.Mark(Trigger.Parry); ChargedAttacks.Grant(Trigger.Parry); Tokens.Parried(); }
+                if (__state.IsParry) { ParryCount++; Events.Mark(Trigger.Parry); ChargedAttacks.Grant(Trigger.Parry, Subjects.None); Tokens.Parried(); }
                 // a shield parry readies a riposte on the attacker
                 if (__state.IsParry && __state.IsShield && !nested) EnchantZero.ReadyRiposte(p, attacker);
                 // parried damage builds ailments on the attacker
@@ -431,7 +431,7 @@ namespace PassiveTree
         /// Adds a bleed of the given depth to the character, refreshing it if the same attacker already
         /// has a wound open on it.
         /// </summary>
-        public static void GiveWound(Character target, float left, Player from)
+        public static void GiveWound(Character target, float left, Player from = null)
         {
             // Zero or negative depth does nothing.
             if (target == null || left<=0) return;

@@ -218,7 +218,7 @@ namespace PassiveTree
                 // subjects while leaving out every subject already counted above, so no percentage
                 // is added twice.
                 var context = HitContext.Of(profile,
-                    cast ? HitSource.Cast : HitSource.Swing,
+                    cast ? HitSource.Spell : HitSource.Attack,
                     secondary,
                     ProjectileMods.IsProjectileAttack(__instance),
                     ChargedAttacks.Ready,

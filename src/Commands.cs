@@ -412,7 +412,7 @@ namespace PassiveTree
                                 // Lines with a slot, a condition, a source subject or a More
                                 // multiplier change the result in ways a plain sum does not
                                 // capture. They are only counted, not added.
-                                if (m.AnyOver || m.AnyCond || m.From != Subject.None || m.More) aside++;
+                                if (m.AnyOver || m.AnyCond || m.From != AffixSource.None || m.More) aside++;
                                 else { written += m.Value; plain++; }
                             }
                         }
@@ -448,7 +448,7 @@ namespace PassiveTree
                     if (!Arg(a, out int v, 1)) { Say(a.Context, "pt_craft_level <number>"); return; }
                     // Xp is filled to the threshold and a token 0.0001 is added through AddXp, so
                     // each level change goes through AddXp rather than a direct write.
-                    for (int k = 0; k < v; k++) { p.Xp = p.XpToNext; p.AddXp(0.0001f); } // walk levels like the character
+                    for (int k = 0; k < v; k++) { p.Xp = p.XpToNext; p.AddXp(0.0001f, null, null); } // walk levels like the character
                     Say(a.Context, $"craft level {p.Level}, craft points {p.Available} of {p.Points}");
                 }, isCheat: true);
                 new Terminal.ConsoleCommand("pt_craft_respec", "- refund all craft tree points", (Terminal.ConsoleEventArgs a) =>
@@ -1375,7 +1375,7 @@ namespace PassiveTree
                 foreach (Mod m in mods)
                 {
                     (Stat key, Form form) = Attrs.Normalize(m.Key, m.Form);
-                    if (m.AnyOver || m.AnyCond || m.From != Subject.None || form == Form.More || form == Form.Inc) { aside.Add(key); continue; }
+                    if (m.AnyOver || m.AnyCond || m.From != AffixSource.None || form == Form.More || form == Form.Inc) { aside.Add(key); continue; }
                     // LegacyValue converts the raw line value into the scale the stat set works in
                     // before summing.
                     float v = Attrs.LegacyValue(m.Key, m.Value);

@@ -403,6 +403,9 @@ namespace PassiveTree
                 m.SetColor("_Color", new Color(Mathf.Clamp01(c.r * 2f), Mathf.Clamp01(c.g * 2f), Mathf.Clamp01(c.b * 2f), Mathf.Clamp01(c.a)));
         }
 
+        /// <summary>Builds the shared materials ahead of the first rift.</summary>
+        public static void Warm() => EnsureMaterials();
+
         static void EnsureMaterials()
         {
             // Materials are built once and shared by every rift; if no blend shader is found,

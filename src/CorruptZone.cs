@@ -29,6 +29,8 @@ namespace PassiveTree
         public string Uid = "";
         public int Kills;
         public int State;
+        /// <summary>States as the altar reads them: filling, ready to call the Mother, Mother called.</summary>
+        public const int Resting = BlightMist.Running, Awakened = BlightMist.Ready, Done = BlightMist.Summoned;
         public long Born;
         public float Collapse;
         public int Level = 1;

@@ -12,7 +12,6 @@ using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using PassiveTree.Systems;
 using PassiveTree.UI;
 using Object = UnityEngine.Object;
 

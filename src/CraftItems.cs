@@ -296,9 +296,9 @@ public static class CraftItems {
         // Станок — из сцены, а без неё — из рецептов ObjectDB.
         var station = scene?.GetPrefab(w.Station)?.GetComponent<CraftingStation>();
         if (station == null) {
-            foreach (var recipe in db.m_recipes) {
-                if (recipe.m_craftingStation != null && recipe.m_craftingStation.name == w.Station) {
-                    station = recipe.m_craftingStation; break;
+            foreach (var r in db.m_recipes) {
+                if (r.m_craftingStation != null && r.m_craftingStation.name == w.Station) {
+                    station = r.m_craftingStation; break;
                 }
             }
         }

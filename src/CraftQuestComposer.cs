@@ -189,7 +189,7 @@ public static partial class CraftQuestComposer
         return "actions";
     }
 
-    public static readonly Dictionary<string, Template> Templates = ReadAll();
+    public static readonly Dictionary<string, Template> Templates;
 
     private static readonly Dictionary<string, bool> recipeTargets = new();
     private static ObjectDB recipeTargetsDb;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
-using PassiveTree.Items;
 using UnityEngine;
 
 namespace PassiveTree
@@ -210,7 +209,7 @@ namespace PassiveTree
             copy.m_worldLevel = (byte)Game.m_worldLevel;
             StampNewStack(copy);
             ItemAffixes.Stamp(copy);
-            PassiveTree.Loot.ItemBaseRolls.Stamp(copy, stampAffixes: true);
+            PassiveTree.Loot.ItemBaseRolls.Stamp(copy, newEquipment: true);
             return copy;
         }
 
@@ -305,7 +304,7 @@ namespace PassiveTree
                     if (it != null && !before.Contains(it) && it.m_shared != null && it.m_shared.m_name == shared.m_name)
                     {
                         ItemAffixes.Stamp(it);
-                        PassiveTree.Loot.ItemBaseRolls.Stamp(it, stampAffixes: true);
+                        PassiveTree.Loot.ItemBaseRolls.Stamp(it, newEquipment: true);
                         var boost = CraftAttributes.ExtraLevels(shared);
                         // Each new item is raised by the extra levels directly, and the message
                         // appears once per item.
@@ -324,8 +323,8 @@ namespace PassiveTree
                 // All the extra rolls from oil, runes and ammo are delivered in one bonus drop
                 // built from a real crafted item.
                 if (extra > 0 && bench != null)
-                    Gathering.BonusDrop(player, bench.gameObject, null, extra, forceDirect: true,
-                        stampTemplate: MadeTemplate(__instance, player, inv, shared));
+                    Gathering.BonusDrop(player, bench.gameObject, null, extra,
+                        template: MadeTemplate(__instance, player, inv, shared));
 
                 if (shared.m_food > 0f)
                 {
@@ -337,8 +336,8 @@ namespace PassiveTree
                     if (food > 0f) for (var i = 0; i < made; i++) feast += ChainRolls.Roll(food);
                     var dish = __instance.m_craftRecipe?.m_item != null ? __instance.m_craftRecipe.m_item.gameObject : null;
                     if (feast > 0 && dish != null)
-                        Gathering.BonusDrop(player, dish, null, feast, forceDirect: true,
-                            stampTemplate: MadeTemplate(__instance, player, inv, shared));
+                        Gathering.BonusDrop(player, dish, null, feast,
+                            template: MadeTemplate(__instance, player, inv, shared));
                 }
 
                 // The snapshot is cleared so that held references don't outlive the craft.
@@ -778,7 +777,7 @@ namespace PassiveTree
                 {
                     var stamped = drop.m_itemData.Clone();
                     StampCooked(stamped);
-                    Gathering.BonusDrop(player, prefab, null, bonus, forceDirect: true, stampTemplate: stamped);
+                    Gathering.BonusDrop(player, prefab, null, bonus, template: stamped);
                     return;
                 }
                 for (var i = 0; i < bonus; i++)

@@ -73,7 +73,7 @@ namespace PassiveTree
         {
             // Resolved on every call by looking up the creator's ZDOID in the scene; it is null
             // when that player is not loaded on this client.
-            get { return ZNetScene.instance?.FindInstance(View != null && View.IsValid() ? View.GetZDO().GetZDOID(CreatedTargets.CreatorKey) : ZDOID.None)?.GetComponent<Player>(); }
+            get { return ZNetScene.instance?.FindInstance(View != null && View.IsValid() ? View.GetZDO().GetZDOID(CreatorKey) : ZDOID.None)?.GetComponent<Player>(); }
         }
 
         void Awake()

@@ -96,7 +96,7 @@ namespace PassiveTree
             {
                 case ItemRarity.Rare: return 3;
                 case ItemRarity.Magic: return 1;
-                default: return tier < ItemRarity.Epic ? 0 : 5;
+                default: return tier < ItemRarity.Unique ? 0 : 5;
             }
         }
 

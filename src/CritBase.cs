@@ -87,16 +87,16 @@ namespace PassiveTree
             var chain = WeaponProcs.ChainOf(item);
             // The line also appears when chance is zero but decay is positive, in which case it
             // shows 0%.
-            if (chain.chance > 0f || chain.decay > 0f)
+            if (chain.primary > 0f || chain.secondary > 0f)
                 __result += "\n" + string.Format(L.Id("ui.item.cast-on-hit", "Chance to cast {0} on hit"), L.Id("perk.chain-lightning.name", "Chain Lightning"))
-                          + ": <color=orange>" + Mathf.RoundToInt(chain.chance * 100f) + "%</color>";
+                          + ": <color=orange>" + Mathf.RoundToInt(chain.primary * 100f) + "%</color>";
 
             var im = WeaponProcs.ImmobilizeOf(item);
             // Chances are rounded to whole percent, so 0.125 prints as 13% (Unity rounds halves to
             // even, 0.125×100 = 12.5 → 12 only if exact; float math usually lands just above).
-            if (im.chance > 0f)
+            if (im.primary > 0f)
                 __result += "\n" + string.Format(L.Id("ui.item.chance-on-hit", "Chance to {0} on hit"), L.Id("ui.item.immobilize", "immobilize"))
-                          + ": <color=orange>" + Mathf.RoundToInt(im.chance * 100f) + "%</color>";
+                          + ": <color=orange>" + Mathf.RoundToInt(im.primary * 100f) + "%</color>";
         }
     }
 }

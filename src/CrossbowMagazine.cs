@@ -291,7 +291,7 @@ namespace PassiveTree
         /// Without magazine state the one vanilla bolt counts as the last shot.
         /// </summary>
         public static HitTag ShotPosition(ItemDrop.ItemData w)
-            => (ShotsUsed(w) == 0 ? HitTag.FirstShot : 0) | ((HasState(w) ? Remaining(w) : 1) == 1 ? HitTag.LastShot : 0);
+            => (ShotsUsed(w) == 0 ? HitTag.FirstLoadedShot : 0) | ((HasState(w) ? Remaining(w) : 1) == 1 ? HitTag.LastLoadedShot : 0);
 
         /// <summary>Magazine size the roll settled on this reload (GEAR panel).</summary>
         public static int Loaded(ItemDrop.ItemData w) => Mathf.Max(0, Read(w, KCap, 0));

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using HarmonyLib;
-using PassiveTree.Data;
-using PassiveTree.Trees;
 using PassiveTree.UI;
 using TMPro;
 using UnityEngine;

@@ -39,6 +39,21 @@ namespace PassiveTree
             return "манекен поставлен: HP " + c.GetMaxHealth().ToString("0");
         }
 
+        /// <summary>As Spawn, but <paramref name="distance"/> metres out at <paramref name="angle"/> degrees from where the player faces.</summary>
+        public static string SpawnAround(string prefabName, float distance, float angle)
+        {
+            Player player = Player.m_localPlayer;
+            GameObject prefab = ZNetScene.instance?.GetPrefab(string.IsNullOrEmpty(prefabName) ? "Draugr" : prefabName);
+            if (player == null || prefab == null) return "нет персонажа или префаба " + prefabName;
+            Vector3 dir = Quaternion.Euler(0f, angle, 0f) * player.transform.forward;
+            GameObject go = Object.Instantiate(prefab, player.transform.position + dir * distance, Quaternion.LookRotation(-dir));
+            Character c = go.GetComponent<Character>();
+            if (c == null) { ZNetScene.instance.Destroy(go); return prefabName + " - не существо"; }
+            c.m_nview.GetZDO().Set(Key, true);
+            Attach(c);
+            return "манекен поставлен: HP " + c.GetMaxHealth().ToString("0");
+        }
+
         public static int Clear()
         {
             int n = 0;

@@ -19,11 +19,7 @@ using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
 using Jotunn.Utils;
-using PassiveTree.Api;
-using PassiveTree.Data;
 using PassiveTree.Gems;
-using PassiveTree.Tech;
-using PassiveTree.Craft;
 using PassiveTree.UI;
 
 namespace PassiveTree
@@ -2099,6 +2095,16 @@ namespace PassiveTree
             public float Sail;
             public float Rudder;
             public bool On;
+        }
+    }
+
+    /// <summary>The factor each scaled mead effect was given, kept as long as the effect lives.</summary>
+    internal static class MeadPotency
+    {
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SE_Stats, System.Runtime.CompilerServices.StrongBox<float>> given = new();
+        public static void Remember(SE_Stats st, float k)
+        {
+            if (st != null) given.AddOrUpdate(st, new System.Runtime.CompilerServices.StrongBox<float>(k));
         }
     }
 }

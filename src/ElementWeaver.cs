@@ -756,7 +756,7 @@ namespace PassiveTree
         area = null;
       }
     }
-    [HarmonyLib.HarmonyPatch(typeof(Smite), nameof(Smite.Burst))]
+    [HarmonyLib.HarmonyPatch(typeof(Smite), "Burst")]
     static class SmiteBurst
     {
       static bool Prepare() => true;

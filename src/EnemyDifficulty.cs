@@ -46,6 +46,8 @@ namespace PassiveTree
         public static ConfigEntry<float> GlobalDefense;
         /// <summary>How much of a tamed creature's strength it keeps; the rest is the tame's.</summary>
         public static ConfigEntry<float> TamedShare;
+        /// <summary>The preset's flat multipliers on enemy health and damage (x2 on Absolute Evil).</summary>
+        public static ConfigEntry<float> PresetHealth, PresetDamage;
 
         private static readonly ConfigEntry<float>[][] entries =
             new ConfigEntry<float>[Rows][]
@@ -212,6 +214,12 @@ namespace PassiveTree
                     + "Доля силы дикого зверя, которую он сохраняет после приручения: здоровье и урон, со "
                     + "ступенью биома, сложностью и звёздами. 0.5 - половина дикого. Настройки задаёт хост.",
                     new AcceptableValueRange<float>(.1f, 1f)));
+            PresetHealth = RuntimeSettings.Bind(config, Section, "Preset enemy health", 1f,
+                new ConfigDescription("Flat multiplier on the health of every ladder enemy, written by the difficulty preset.",
+                    new AcceptableValueRange<float>(.1f, 5f)));
+            PresetDamage = RuntimeSettings.Bind(config, Section, "Preset enemy damage", 1f,
+                new ConfigDescription("Flat multiplier on the damage of every ladder enemy, written by the difficulty preset.",
+                    new AcceptableValueRange<float>(.1f, 5f)));
             HealthScale = RuntimeSettings.Bind(config,
                                             Section,
                                             "Enemy health scale",
@@ -1120,8 +1128,24 @@ namespace PassiveTree
             }
 
             // Only ladder creatures and scaled tames take the global multiplier.
-            return (defense ? GlobalDefense?.Value : GlobalOffense?.Value) ?? 1f;
+            return ((defense ? GlobalDefense?.Value : GlobalOffense?.Value) ?? 1f) * PresetMultiplier(defense);
         }
+
+        /// <summary>The preset's flat multiplier on health or damage; 1 before Bind.</summary>
+        public static float PresetMultiplier(bool health) => (health ? PresetHealth?.Value : PresetDamage?.Value) ?? 1f;
+
+        /// <summary>Turns a creature's stage growth g into 1 + (g - 1) × <paramref name="scale"/>, as a factor on top of g.</summary>
+        public static float StageRatio(Character c, bool hp, float scale)
+        {
+            float g = StagePart(c, hp);
+            return g > 0f ? (1f + (g - 1f) * scale) / g : 1f;
+        }
+
+        /// <summary>How much harder <paramref name="from"/> hits than vanilla; armour is scaled with it. 1 for no attacker or a player.</summary>
+        public static float DifficultyHit(Character from) => from != null && !from.IsPlayer() ? DamageFactor(from) : 1f;
+
+        /// <summary>The damage factor of the biome stage at <paramref name="at"/>.</summary>
+        public static float DifficultyHitAt(Vector3 at) => StageFactor(StageAt(at), false);
 
         public static float ArmorPenOf(Character c) =>
             ((c != null && Eligible(c) && Current != null ? GradedPen(Current, c, false) : 0f) + RarityMods.ArmorPen(c)) *

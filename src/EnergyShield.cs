@@ -18,7 +18,7 @@ namespace PassiveTree;
 /// A barrier that takes the hit before your life does, and gradually
 /// re-forms once you stop taking hits.
 /// </summary>
-public static class EnergyShield
+public static partial class EnergyShield
 {
     /// <summary>Charge currently in the barrier.</summary>
     public static float Current;

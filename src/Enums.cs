@@ -334,7 +334,28 @@ namespace PassiveTree
 		/// </summary>
 		ProjectileBonuses = 374,
 		Skeleton = 380,
-		ItemPotential = 381
+		ItemPotential = 381,
+		AzuriteKiln = 382,
+		ComboFinisher = 383,
+		CritOut = 384,
+		Damage = 385,
+		EarthWall = 386,
+		Ethereal = 387,
+		Furor = 388,
+		Haste = 389,
+		HitOut = 390,
+		NearKeystone = 391,
+		NotablePassive = 392,
+		Raven = 393,
+		ReflectedStrike = 394,
+		RockSpike = 395,
+		Smelter = 396,
+		SmiteBolt = 397,
+		Spectral = 398,
+		SpectralArcher = 399,
+		SpellGem = 400,
+		TriggeredSkill = 401,
+		Wave = 402
 	}
 
 	/// <summary>
@@ -355,7 +376,7 @@ namespace PassiveTree
 	public enum TreeLayout { Classic, Reforged }
 
 	/// <summary>
-	/// Actor-side triggers use 1 to 34, and 35 to 39 are unused. Received-side triggers start at
+	/// Actor-side triggers use 1 to 37, and 38 to 39 are unused. Received-side triggers start at
 	/// 40, so a new entry keeps its explicit number within its own range.
 	/// </summary>
 	public enum Trigger
@@ -395,6 +416,9 @@ namespace PassiveTree
 		Landed = 32,
 		ReloadStart = 33,
 		MinionSacrifice = 34,
+		DotApplied = 35,
+		KillNearby = 36,
+		HasteGained = 37,
 		WasHit = 40,
 		WasCrit = 41,
 		WasStaggered = 42,

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
-using StarterStaves;
+using static PassiveTree.StarterStaves;
 using UnityEngine;
 
 namespace PassiveTree

@@ -2,8 +2,6 @@ using System; using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using Jotunn.Extensions;
-using PassiveTree.Content;
-using PassiveTree.Data;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.Halls;
 using RT = PassiveTree.RunicCraft;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using HarmonyLib;
 using JetBrains.Annotations;
-using PassiveTree.Conveniences;
-using PassiveTree.Crafting;
 using PassiveTree.UI;
 using UnityEngine;
 

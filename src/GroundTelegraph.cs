@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Rendering;
-using PassiveTree.Data;
 using PassiveTree.UI;
 namespace PassiveTree {
     /// <summary>One living ground danger mark: a wind-up disc that fills, a standing zone,

@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
-using Valheim.PathOfSelnotix.Libraries.Http;
 
 namespace PassiveTree;
 

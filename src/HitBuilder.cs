@@ -110,7 +110,7 @@ namespace PassiveTree {
 
         /// <summary>Land a built hit on a living, networked victim, tagged so the hit observers
         /// tell what kind of strike it is.</summary>
-        public static void Deliver(Character victim, HitData hit, HitTag tags) {
+        public static void Deliver(Character victim, HitData hit, HitTag tags = HitTag.None) {
             // Null or dead victims take nothing, and no tags are pushed for them.
             if (victim == null || hit == null || victim.IsDead()) return;
             if (victim.m_nview == null || !victim.m_nview.IsValid()) return; // pending destruction: RPC throws

@@ -178,7 +178,7 @@ namespace PassiveTree {
                     | HitTag.Mine | HitTag.ChainSecond | HitTag.AmmoSwitched | HitTag.AmmoRepeated | HitTag.Resonance
                     | HitTag.Gem | HitTag.SpectralArcher | HitTag.Channelled | HitTag.Wave | HitTag.SpellGem
                     | HitTag.Triggered | HitTag.Smite | HitTag.Raven | HitTag.Ethereal | HitTag.Reflected), projectile) ? HitSource.Attack
-                : HitSource.Other;
+                : HitSource.Secondary;
             // Of receives the unmasked tags, so Spectral still adds its own subject.
             return Of(p, kind, secondary, projectile, charged, tags);
         }
@@ -322,12 +322,12 @@ namespace PassiveTree {
         }
 
         /// <summary>
-        /// As <see cref="IsAttackHit"/>, but any source other than <see cref="HitSource.Other"/> counts.
+        /// As <see cref="IsAttackHit"/>, but any source other than <see cref="HitSource.Secondary"/> counts.
         /// </summary>
         public static bool IsWeaponHit(HitData hit) {
             // This is the only difference from IsAttackHit: Spell and Secondary sources pass as
             // well, and only Other is refused.
-            if (!IsDirect(hit) || Combat.BleedTick || CriticalHits.SourceOf(hit) == HitSource.Other) return false;
+            if (!IsDirect(hit) || Combat.BleedTick || CriticalHits.SourceOf(hit) == HitSource.Secondary) return false;
             if (Phantoms.Is(hit) || Combat.Echo.Is(hit)
                 || Combat.Thorns.IsHit(hit) || AllyLinks.IsTransferred(hit)
                 || ThrownWeapons.IsReturnDamage(hit) || ChargedAttacks.IsSplash(hit) || Knockback.IsPush(hit)) return false;

@@ -61,6 +61,8 @@ public static class HitFlags
 	public const int CruelEye = 0x8000;
 	/// <summary>The hit was a block's counter - intercepting a strike and putting the weapon's own swing on its attacker. So it books no throw, and does not block again.</summary>
 	public const int Riposte = 0x10000;
+	/// <summary>Riposte enchant: the first melee hit on the armed attacker counts only 0.75 of armour.</summary>
+	public const int Pierce = 0x20000;
 	/// <summary>Phantom Blade built this swing: off-hand damage rides it, it links only while a bow or wand is drawn, and ailments dealt through it to the godless also ignite. Set on the swing, prices it as a phantom strike, and is carried by every split copy so the elements stay single-roll.</summary>
 	public const int PhantomBuild = 0x1000000;
 	/// <summary>Mark its Flame: the building swing's fire share lights a burn.</summary>

@@ -77,7 +77,7 @@ namespace PassiveTree
             if (c == null || p == null || c.IsPlayer() || !Armed(pr)) return RarityMods.Mod.None;
             // Only rare or stronger monsters count; this compares rarity levels by their order, so
             // any level ranked at or above Rare passes.
-            if (CreatureRarity.Of(c) < CreatureRarity.Level.Rare) return RarityMods.Mod.None;
+            if (CreatureRarity.Of(c) < ItemRarity.Rare) return RarityMods.Mod.None;
 
             List<RarityMods.Mod> gives = new List<RarityMods.Mod>();
             // Only modifiers that Grants maps to a stat bonus go into the pool, so a monster with

@@ -58,7 +58,7 @@ namespace PassiveTree
         }
 
         /// <summary>A drop of high rarity that is born unidentified: jewellery, or gear whose rarity is fixed.</summary>
-        public static bool BornLocked(ItemDrop.ItemData it) => it != null && Rarity.Of(it) >= ItemRarity.Gold
+        public static bool BornLocked(ItemDrop.ItemData it) => it != null && Rarity.Of(it) >= ItemRarity.Unique
             && (Jewels.Is(it) || Rarity.Fixed(it, out _));
 
         // Marks an item as already known without making it unidentified.

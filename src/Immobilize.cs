@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using PassiveTree.Items;
 using UnityEngine;
 
 namespace PassiveTree;

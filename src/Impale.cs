@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using PassiveTree.Items;
 using UnityEngine;
 
 namespace PassiveTree;
@@ -132,7 +131,7 @@ public static class Impale
         float pct = (s == null ? 0f : s.Total(Stat.AilmentBuildPct, slot) + s.Total(Stat.AilmentBuildPct, Subjects.None)) + hitBuild;
         float more = s == null ? 1f : s.MulOf(Stat.AilmentBuildPct, slot) * s.MulOf(Stat.AilmentBuildPct);
         // For example grip 0.2 plus flat 0.1 at +50% build and a 1.2 more multiplier gives 0.54.
-        return Mathf.Clamp01((Ailments.Grip(pierce, target) + flat) * Mathf.Max(0f, 1f + pct) * more);
+        return Mathf.Clamp01((Ailments.Grip(pierce, target, 0f) + flat) * Mathf.Max(0f, 1f + pct) * more);
     }
 
     public static void Strike(Character target, HitData hit)

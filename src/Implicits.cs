@@ -491,7 +491,7 @@ namespace PassiveTree
 
         private static bool Modern(ItemDrop.ItemData item)
         {
-            return Identify.Current(item) || IsTemplate(item);
+            return !Identify.Unidentified(item) || IsTemplate(item);
         }
 
         private static bool SpellCurve(Def def)

@@ -91,6 +91,7 @@ namespace PassiveTree
         /// Both sides are canonicalised so aliased stat keys count as the same attribute.
         /// </summary>
         public static bool  Has(ItemDrop.ItemData item, Stat stat) { var e = Read(item); return e != null && e.Rows.Exists(r => IsLocal(r.Mod) && Attrs.Canon(r.Mod.Key) == Attrs.Canon(stat)); }
+        public static bool  Live(ItemDrop.ItemData item, Stat stat) => Read(item)?.Stats.Live(stat) ?? false;
         public static float Bonus(ItemDrop.ItemData item, Stat stat, Subject action = Subject.None) => Read(item)?.Stats.Get(stat, Scope(action)) ?? 0f;
         public static float Apply(ItemDrop.ItemData item, Stat stat, float value, Subject action = Subject.None) => Read(item)?.Stats.Apply(stat, value, Scope(action)) ?? value;
         public static float Factor(ItemDrop.ItemData item, Stat stat, Subject action = Subject.None) => Apply(item, stat, 1f, action);
@@ -191,7 +192,7 @@ namespace PassiveTree
         public static string DescribeHead(Mod m, Func<string, string> paint = null)
         {
             var (a, form) = Attrs.Normalize(m.Key, m.Form);
-            if (form == Form.NATIVE) form = Attrs.NativeForm(a);
+            if (form == Form.Native) form = Attrs.NativeForm(a);
             string name = L.Id("item.attr." + Attrs.Canon(a).ToString(), StatText.ShortName(a));
             name = Wiki.Wrap("item-affixes", name);
             // A More value of 0.25 shows as "×1.25"; the multiplier is one plus the value.

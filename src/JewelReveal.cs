@@ -100,7 +100,7 @@ namespace PassiveTree
                 if (d.Key != Stat.SubclassReveal) continue;
                 guarded = true;
                 if (key != null && d.Overs != null
-                  && d.Overs.Exists(s => Subclasses.ByChip.TryGetValue(s, out var k) && k == key))
+                  && Array.Exists(d.Overs, s => Subclasses.ByChip.TryGetValue(s, out var k) && k == key))
                     return false;
             }
             return guarded;
@@ -356,7 +356,7 @@ namespace PassiveTree
                 }
                 var names = new List<string>();
                 foreach (LootAffixes.Rolled m in g.Affixes)
-                    if (m.Id == LootAffixes.JewelAddsNode.Id
+                    if (m.Id == LootAffixes.AllocatesNode.Id
                       && m.Ref != null && Tree.Nodes.ContainsKey(m.Ref))
                         names.Add(m.Ref);
                 // each position takes at most one node
@@ -433,7 +433,7 @@ namespace PassiveTree
                 if (d.Key != Stat.SubclassReveal) continue;
                 guarded = true;
                 if (key != null && d.Overs != null
-                  && d.Overs.Exists(s => Subclasses.ByChip.TryGetValue(s, out var k) && k == key))
+                  && Array.Exists(d.Overs, s => Subclasses.ByChip.TryGetValue(s, out var k) && k == key))
                     return false;
             }
             return guarded;

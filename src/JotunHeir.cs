@@ -169,7 +169,7 @@ namespace PassiveTree {
                     var pl = Player.m_localPlayer;
                     Vector3 hand = pl.m_visEquipment != null && pl.m_visEquipment.m_rightHand != null
                         ? pl.m_visEquipment.m_rightHand.position : pl.GetCenterPoint();
-                    AscFx.Play(AscFx.Kind.Charge, hand, hand + pl.transform.forward, 0f, 0.9f);
+                    AscFx.Play(AscFx.Kind.Rhythm, hand, hand + pl.transform.forward, 0f, 0.9f);
                 }
             }
         }
@@ -542,7 +542,7 @@ namespace PassiveTree {
                 // effect.
                 if (p == null || NewResources.Fortification <= __state + 0.001f) return;
                 Fortified++; Link.Count("asc.jotun.fortified");
-                AscFx.Play(AscFx.Kind.Fortify, p.GetCenterPoint(),
+                AscFx.Play(AscFx.Kind.Fortified, p.GetCenterPoint(),
                     p.GetCenterPoint() + p.transform.forward, 0f, 0.9f);
             }
         }
@@ -588,7 +588,7 @@ namespace PassiveTree {
                 WaveFx.Play(WaveFx.Cue.Ridge, Vector3.Lerp(f2.From, f2.To, (k + 0.5f) / 4f), dir, 0.5f);
             }
             // Ground under both ends, not the planned endpoints.
-            AscFx.Play(AscFx.Kind.Sinkhole, Floor.Under(f2.From, 3f, 8f), Floor.Under(f2.To, 3f, 8f),
+            AscFx.Play(AscFx.Kind.Fissure, Floor.Under(f2.From, 3f, 8f), Floor.Under(f2.To, 3f, 8f),
                 Mathf.Min(life, 20f), Mathf.Clamp(grown, 0.6f, 2f));
         }
         // Strikes every hostile body along the fissure once.

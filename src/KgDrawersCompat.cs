@@ -43,7 +43,7 @@ namespace PassiveTree
                     // type it expects.
                     if (all != null && all.ReturnType != typeof(List<ZNetView>)) all = null;
                 }
-                catch (Exception e) { LogOnce.Say("[KgDrawers]", "drawers API: " + e.Message, error: true); all = null; }
+                catch (Exception e) { LogOnce.Say("[KgDrawers]", "drawers API: " + e.Message, warning: true); all = null; }
             }
             return all != null;
         }
@@ -57,7 +57,7 @@ namespace PassiveTree
             if (!Ready()) return into;
             List<ZNetView> drawers;
             try { drawers = all.Invoke(null, null) as List<ZNetView>; }
-            catch (Exception e) { LogOnce.Say("[KgDrawers]", "drawer list: " + e.Message, error: true); return into; }
+            catch (Exception e) { LogOnce.Say("[KgDrawers]", "drawer list: " + e.Message, warning: true); return into; }
             if (drawers == null) return into;
             // Compares squared distances, so a reach of 10 is tested against 100 with no square
             // root per drawer.
@@ -124,7 +124,7 @@ namespace PassiveTree
                 // Never asks for more than the drawer holds or than is still wanted.
                 int ask = Mathf.Min(left, n);
                 try { d.InvokeRPC("ForceRemove", ask); }
-                catch (Exception e) { LogOnce.Say("[KgDrawers]", "take from drawer: " + e.Message, error: true); continue; }
+                catch (Exception e) { LogOnce.Say("[KgDrawers]", "take from drawer: " + e.Message, warning: true); continue; }
                 // The amount taken is measured from the drawer's Amount after the call rather than
                 // from ask: with 12 held and 5 asked, an Amount of 7 counts 5.
                 left -= n - d.GetZDO().GetInt("Amount", 0);

@@ -127,4 +127,11 @@ namespace PassiveTree
             }
         }
     }
+
+    /// <summary>Damage-over-time ticks the game deals itself: burning, frost and poison hits.</summary>
+    public static class PeriodicTaken
+    {
+        public static bool IsTick(HitData hit) => hit != null && (hit.m_hitType == HitData.HitType.Burning
+            || hit.m_hitType == HitData.HitType.Frozen || hit.m_hitType == HitData.HitType.Poisoned);
+    }
 }

@@ -79,7 +79,7 @@ namespace PassiveTree
         void LateUpdate()
         {
             if (player == null || anim == null) return;
-            bool on = LevitateAnimation.Declared(player) != LevitateAnimation.Mode.None;
+            bool on = LevitateAnimation.Declared(player) != LevitateAnimation.Pose.None;
             float rain = AirRain.Declared(player);
             bool clouds = on && LevitateAnimation.HasCloud(player);
             // Rain is negated when the character isn't levitating, the rain aura is on and there

@@ -74,7 +74,7 @@ namespace PassiveTree
             // bearer.
             GameObject nv = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(ally) : null;
             Character donor = nv != null ? nv.GetComponent<Character>() : null;
-            AscFx.Play(AscFx.Kind.LastThread, me.GetCenterPoint(),
+            AscFx.Play(AscFx.Kind.LastThreadPaid, me.GetCenterPoint(),
                 donor != null ? donor.GetCenterPoint() : me.GetCenterPoint() + me.transform.forward, 0.8f, 1f, "", ally, me.GetZDOID());
             TimedStatus.Show("LastThread", L.Id("status.LastThread.name", "The Last Thread"),
                 string.Format(L.Id("status.LastThread.tip", "You took {0} damage for a linked ally."),

@@ -94,7 +94,7 @@ namespace PassiveTree
             // Without a right hand the effect starts 0.4 above the bearer's centre.
             Vector3 launch = me.m_visEquipment != null && me.m_visEquipment.m_rightHand != null
                 ? me.m_visEquipment.m_rightHand.position : me.GetCenterPoint() + Vector3.up * 0.4f;
-            AscFx.Play(AscFx.Kind.LinkSpectral, launch, target.GetCenterPoint(), delay,
+            AscFx.Play(AscFx.Kind.SpectralFlight, launch, target.GetCenterPoint(), delay,
                 1f, weapon?.m_dropPrefab != null ? weapon.m_dropPrefab.name : "", target.GetZDOID());
             Last = "queued";
         }

@@ -358,7 +358,7 @@ namespace PassiveTree
         /// Null or empty categories show as "?".
         /// </summary>
         static string ThemeTitle(string cat) =>
-            !string.IsNullOrEmpty(cat) ? TreeWords.Say(cat) : "?";
+            !string.IsNullOrEmpty(cat) ? L.T(cat) : "?";
 
         /// <summary>
         /// Radius is fixed at 2, which RadiusShown renders as "Large"; with Shown set, the line is
@@ -924,7 +924,7 @@ namespace PassiveTree
         /// Tested on raw values, since scaling never changes whether a number is visible.
         /// </summary>
         public static bool HasShownNumbers(ItemDrop.ItemData item) =>
-            Jewels.Is(item) && Rarity.Of(item) >= Rarity.Unique && Raw(item).Exists(ShowsNumber);
+            Jewels.Is(item) && Rarity.Of(item) >= ItemRarity.Unique && Raw(item).Exists(ShowsNumber);
 
         /// <summary>
         /// The key's presence alone counts, even when it holds no valid rows.

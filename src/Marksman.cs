@@ -7,7 +7,6 @@ using System.Text;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using PassiveTree.Localization;
 
 namespace PassiveTree
 {

@@ -25,7 +25,7 @@ namespace PassiveTree;
 /// ghost is copied over a grid of rows and columns, and placing the plant sows the rest of the grid as far as
 /// seeds and stamina reach. The bed joins a neighbouring bed, or a building's snap points, when one is close.
 /// </summary>
-public static class MassPlant
+public static partial class MassPlant
 {
     /// <summary>
     /// Pooled copies of the ghost, one for every cell except the ghost's own; Show rebuilds them

@@ -2,26 +2,6 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public sealed class BlueRockVariant : MonoBehaviour
-    {
-        public GameObject[] Choices;
-
-        private void Awake()
-        {
-            if (Choices == null || Choices.Length == 0)
-                return;
-            // Scaling by 3 before rounding makes positions within about a third of a unit pick the
-            // same variant.
-            var x = Mathf.RoundToInt(transform.position.x * 3.0f);
-            var z = Mathf.RoundToInt(transform.position.z * 3.0f);
-            // Spatial hash of the rounded position; the uint cast keeps the modulo non-negative,
-            // so a rock at a given spot always shows the same variant.
-            var index = (int)((unchecked((uint)(x * 73856093 ^ z * 19349663))) % Choices.Length);
-            for (var i = 0; i < Choices.Length; i++)
-                if (Choices[i] != null)
-                    Choices[i].SetActive(i == index);
-        }
-    }
     public sealed class BlueRockOverlay : MonoBehaviour
     {
         public MeshRenderer Source;

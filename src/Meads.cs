@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class Meads
+    public static partial class Meads
     {
         // the name hashes of mead status effects, learned through Remember
         static readonly HashSet<Int32> meadEffects = new HashSet<Int32>();
@@ -139,7 +139,7 @@ namespace PassiveTree
 
         // the local player drinking a mead
         [HarmonyPatch(typeof(Player), nameof(Player.ConsumeItem))]
-        static class Drink
+        static partial class Drink
         {
             static void Postfix(Player __instance, ItemDrop.ItemData item, Boolean __result)
             {

@@ -17,7 +17,7 @@ namespace PassiveTree {
   // Everything the minion system does to a summoned creature after it was
   // made: its lifetime, the reservation its keeper pays, stat bonuses, a
   // shield and target choice. The owner runs it, every peer sees the marks.
-  public sealed class MinionLife : MonoBehaviour {
+  public sealed partial class MinionLife : MonoBehaviour {
     /// <summary>
     /// Holds the birth time in ticks; zero or absent means the creature is not an active minion.
     /// </summary>

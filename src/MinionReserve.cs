@@ -17,7 +17,7 @@ namespace PassiveTree {
   // default, Health under a LifePath Essence, stamina for the pin variants.
   // The held amount comes off the food totals, so the bars show what is left,
   // and a pool that shrinks below what is held lets the oldest minions go.
-  public static class MinionReserve {
+  public static partial class MinionReserve {
     // How long a held one may be missing from the scene before it is let go
     const float MissingGrace = 3f;
 
@@ -363,7 +363,7 @@ namespace PassiveTree {
 
     // The reserve rides the food totals, so every bar and max reads what is left
     [HarmonyPatch(typeof(Player), "GetTotalFoodValue")]
-    static class Reserve {
+    static partial class Reserve {
       /// <summary>
       /// Harmony runs this postfix after others of higher priority, so it subtracts from the totals
       /// they produced.

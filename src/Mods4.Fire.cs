@@ -100,10 +100,8 @@ namespace PassiveTree
 			/// <summary>
 			/// One drawn lightning segment, from From to To, stamped with the time At.
 			/// </summary>
-			private struct Flicker
+			private partial struct Flicker
 			{
-				public Vector3 From;
-				public Vector3 To;
 				public float At;
 			}
 			private readonly static string[] StoneDonors = { "projectile_meteor", "Imp_fireball_projectile" };

@@ -4,14 +4,13 @@ using System.Text;
 using Jotunn.Managers;
 using HarmonyLib;
 using UnityEngine;
-using SkillManager;
 
 namespace PassiveTree
 {
     // Boss trophies offered per biome raise that biome's monster power.
     //   Network contract: SERVER-AUTHORITATIVE. Count, increment and reset are written by the server only;
     //   clients read the counts back from the world keys.
-    public static class MonsterPower
+    public static partial class MonsterPower
     {
         private const string KeyPrefix = "pov_mpower_";
 

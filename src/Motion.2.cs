@@ -5,7 +5,7 @@ namespace PassiveTree
 {
     // A declared movement for the local player, driven through the rigidbody's velocity rather than
     // transform.position, which the rigidbody would write back over. It stops the moment something solid lies ahead.
-    public static class Motion
+    public static partial class Motion
     {
         static Vector3 velocity;     // the declared planar velocity — metres/second
         static float until;          // the declaration's span

@@ -318,8 +318,8 @@ namespace PassiveTree
         /// ThreadStatic, so PullFrom set before a hit only steers pulls made on that thread. It
         /// stays set until PullFromAttacker clears it.
         /// </summary>
-        [ThreadStatic] static bool pullFromPoint;     // whether the pull starts from a given point rather than the attacker
-        [ThreadStatic] static Vector3 pullPoint;
+        [System.ThreadStatic] static bool pullFromPoint;     // whether the pull starts from a given point rather than the attacker
+        [System.ThreadStatic] static Vector3 pullPoint;
 
         private static StatSet S { get { return Progress.Current?.Stats; } }
         private static bool Has(Stat s) { return S?.Has(s) ?? false; }

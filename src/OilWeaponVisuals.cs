@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class OilWeaponVisuals
+    public static partial class OilWeaponVisuals
     {
         /// <summary>
         /// Float shader properties read from the template's materials; PushFit rescales their
@@ -58,7 +58,7 @@ namespace PassiveTree
             return (Mathf.Abs(v.x) + Mathf.Abs(v.y) + Mathf.Abs(v.z)) / 3f;
         }
 
-        private sealed class Template
+        private sealed partial class Template
         {
             /// <summary>
             /// The stripped, inactive copy of the source effect that sits under the shelf; TryDress

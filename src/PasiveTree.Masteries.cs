@@ -24,7 +24,7 @@ namespace PassiveTree {
     /// </summary>
     public static string Recipe(NodeOption option) => string.Join(";", option.Mods.Select(m => {
       var (stat, form) = Attrs.Normalize(m.Key, m.Form);
-      var effective = form == Form.Unspecified ? Attrs.NativeForm(stat) : form;
+      var effective = form == Form.Native ? Attrs.NativeForm(stat) : form;
       var overs = string.Join(",", (m.Overs ?? Array.Empty<Subject>()).Select(o => (int)o).OrderBy(o => o));
       var gates = string.Join(",", (m.Gates ?? Array.Empty<Gate>()).Select(g => ((int)g.When) + ":" + ((int)g.After) + ":" + ((int)g.Over) + ":" + g.Threshold.ToString("R", CultureInfo.InvariantCulture)).OrderBy(g => g, StringComparer.Ordinal));
       return ((int)stat) + "=" + m.Value.ToString("R", CultureInfo.InvariantCulture)

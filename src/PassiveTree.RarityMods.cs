@@ -18,7 +18,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using PoolType = Pool.Type;
 using static PassiveTree.RarityMods2;
 
 namespace PassiveTree

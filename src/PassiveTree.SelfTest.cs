@@ -13,23 +13,6 @@ using UnityEngine;
 
 namespace PassiveTree {
   public static partial class SelfTest {
-    /// <summary>
-    /// Ascends a freshly given helmet and asks for its upgrade recipe only when the ascension
-    /// applied. It passes when that recipe exists and is not crafted at the mage table. The helmet
-    /// is removed at the end whether the check passed or not.
-    /// </summary>
-    private static void Gear1116Ascend(Player p) {
-      ItemDrop.ItemData gear = Give(p, "HelmetFlametal");
-      if (gear == null) { Ac(false, "t2359: no HelmetFlametal"); return; }
-      string why;
-      bool applied = ItemAscension.Apply("PT_BrandFader", gear, out why);
-      Recipe up = applied ? ItemAscension.UpgradeRecipe(gear) : null;
-      // When there is no recipe or the recipe has no station, the name becomes "none", which never
-      // equals the mage table name, so the result then rests on applied and up alone.
-      string st = up?.m_craftingStation != null ? up.m_craftingStation.m_name : "none";
-      Ac(applied && up != null && st != "$piece_magetable", $"t2359: ascended Flametal helmet ({why}) priced by {ItemAscension.UpgradeRef(gear)}, upgraded at {st}");
-      p.GetInventory().RemoveItem(gear);
-    }
 
     /// <summary>t2362 + t2333 checkouts: a table crafts from a chest standing near it, and stacking nearby
     /// fills a closed anvil with its dust while other items stay in the bag.</summary>

@@ -5,7 +5,6 @@ using BepInEx;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using PathOfSelnotix.GUI;
 using UnityEngine;
 
 namespace PassiveTree

@@ -170,29 +170,6 @@ public static partial class SelfTest
         if (UI.TreeWindow.IsOpen) w.Toggle();
     }
 
-    private static System.Collections.IEnumerator Bugs1NameFont()
-    {
-        // An overlay canvas hosts the preview plate. root is destroyed on every exit.
-        var root = new GameObject("PoV_Bugs1Name", typeof(Canvas), typeof(RectTransform));
-        root.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
-        var go = Badges.HudPreview(root.transform, "Allfather",
-            new[] { "allfather" }, "allfather");
-        var label = go != null ? go.transform.Find("Name")?.GetComponent<TextMeshProUGUI>() : null;
-        if (label == null) { Line("  t2099: no player plate here - skipped"); UnityEngine.Object.Destroy(root); yield break; }
-        // The second font must use a different atlas texture, or the swap could not be detected.
-        var other = Resources.FindObjectsOfTypeAll<TMP_FontAsset>().FirstOrDefault(f =>
-            f != null && f != label.font && f.material != null && f.material.mainTexture != null
-            && f.material.mainTexture != label.fontSharedMaterial.mainTexture);
-        if (other == null) { Line("  t2099: no second font loaded - skipped"); UnityEngine.Object.Destroy(root); yield break; }
-        label.font = other;
-        Badges.TestDress(label, "allfather");
-        yield return null;                                    // one frame for the mesh to rebuild
-        // After the swap, the name effect material must sample the new font's atlas.
-        Ac(label.fontSharedMaterial.name.StartsWith("PoV NameFX") && label.fontSharedMaterial.mainTexture == other.material.mainTexture,
-            $"t2099: font swapped to {other.name} - the name effect draws from its atlas {label.fontSharedMaterial.mainTexture == other.material.mainTexture} ({label.fontSharedMaterial.name})");
-        UnityEngine.Object.Destroy(root);
-    }
-
     private static bool Bugs1023bFirst() => !bugs1023bTakeClick;
 
     private static void Note(string when, MineRock5 r, HitData hit)
@@ -221,96 +198,6 @@ public static partial class SelfTest
         if (r != null && r.m_hitAreas != null)
             return r.m_hitAreas.Where(a => a != null).Sum(a => Mathf.Max(0f, a.m_health));
         return -1f;
-    }
-
-    private static System.Collections.IEnumerator Chisels(Player p)
-    {
-        // chiselLog is set only while this runs, so Note logs only during the chisel diagnostic.
-        var sb = chiselLog = new StringBuilder();
-        try
-        {
-            // The finally block runs when the coroutine ends or breaks early, so the log is always
-            // written and the game always quits.
-            Clear(p);
-            var chisel = Give(p, "PT_MagicChisel");
-            yield return Wield(p, chisel, 4f);
-            var held = p.GetCurrentWeapon();
-            sb.AppendLine(string.Format("in hand: {0} ({1}), chisel kind: {2}, equipped {3}",
-                (held != null ? held.m_dropPrefab?.name : null) ?? "nothing",
-                held != null ? held.m_shared?.m_name : null,
-                RuneVein.ChiselOf(held)?.Name ?? AgNone,
-                chisel != null && p.IsItemEquiped(chisel)));
-
-            RuneVein.Spawn(p, "PT_AzuriteVein", false, -1);
-            var go = RuneVein.Last;
-            yield return new WaitForSecondsRealtime(1.5f);
-            var rock = go != null ? go.GetComponent<MineRock5>() : null;
-            if (rock == null) { sb.AppendLine("no azurite vein"); yield break; }
-            sb.AppendLine($"vein kind {AzuriteState.KindOf(go)}, health {VeinHealth(rock):0}");
-
-            // Aim at the highest living area that has a collider.
-            var top = rock.m_hitAreas
-                .Where(a => a != null && a.m_health > 0f && a.m_collider != null)
-                .OrderByDescending(a => a.m_collider.bounds.center.y)
-                .First();
-            // Tool tier 0 with one point of pickaxe damage shows in the health line whether a bare
-            // hit lands at all.
-            var hit = new HitData { m_point = top.m_collider.bounds.center, m_hitCollider = top.m_collider, m_toolTier = 0 };
-            hit.m_damage.m_pickaxe = 1f;
-            hit.SetAttacker(p);
-            float before = VeinHealth(rock);
-            sb.AppendLine("synthetic hit:");
-            rock.Damage(hit);
-            yield return new WaitForSecondsRealtime(0.6f);
-            sb.AppendLine($"  health {before:0} -> {VeinHealth(rock):0}");
-
-            // Move the vein 1.4 m ahead at its own height and face it, looking slightly down, so
-            // real swings can reach it.
-            var spot = p.transform.position + p.transform.forward * 1.4f;
-            go.transform.position = new Vector3(spot.x, go.transform.position.y, spot.z);
-            var dir = go.transform.position - p.transform.position;
-            dir.y = 0f;
-            p.transform.rotation = Quaternion.LookRotation(dir);
-            p.SetLookDir(dir.normalized + Vector3.down * 0.1f, 0f);
-            yield return new WaitForSecondsRealtime(0.5f);
-
-            before = VeinHealth(rock);
-            sb.AppendLine("real swings:");
-            // Stop swinging once the vein object is gone.
-            for (int i = 0; i < 5 && go != null; i++)
-            {
-                bool started = p.StartAttack(null, false);
-                sb.AppendLine($"    swing {i}: started {started}, in attack {p.InAttack()}, stamina {p.GetStamina():0}, distance {Vector3.Distance(p.transform.position, go.transform.position):0.0}, anim speed {p.m_animator?.speed:0.##}");
-                yield return new WaitForSecondsRealtime(ArenaFlat);
-            }
-            sb.AppendLine($"  health {before:0} -> {(go != null ? VeinHealth(rock) : 0f):0}");
-
-            foreach (MethodBase m in new MethodBase[]
-                { AccessTools.Method(typeof(MineRock5), "Damage"), AccessTools.Method(typeof(MineRock5), "RPC_Damage") })
-            {
-                var info = Harmony.GetPatchInfo(m);
-                if (info == null) continue;
-                // Listed by descending priority, then index, the order in which Harmony runs
-                // prefixes.
-                sb.AppendLine(m.Name + " prefixes: " + string.Join("; ", info.Prefixes
-                    .OrderByDescending(x => x.priority).ThenBy(x => x.index)
-                    .Select(x => $"{x.owner}:{x.PatchMethod.DeclaringType?.FullName} p{x.priority}")));
-                sb.AppendLine(m.Name + " transpilers: " + string.Join("; ", info.Transpilers
-                    .Select(x => x.owner + ":" + x.PatchMethod.DeclaringType?.FullName)));
-            }
-            var plugins = Chainloader.PluginInfos.Values
-                .Select(i => i.Metadata.Name + " " + i.Metadata.Version?.ToString())
-                .OrderBy(s => s);
-            sb.AppendLine("plugins: " + string.Join(AgComma, plugins));
-        }
-        finally
-        {
-            // Clear the shared log before writing, so later hits no longer append to it.
-            chiselLog = null;
-            if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, sb.ToString());
-            Say("опись записана: " + Out);
-            Application.Quit();
-        }
     }
 
     private static void C1027(bool ok, string text)

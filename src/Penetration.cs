@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class Penetration
+    public static partial class Penetration
     {
         /// <summary>
         /// Marker written before the penetration trailer; Read only consumes the trailer when the

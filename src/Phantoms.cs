@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PassiveTree;
 
-public static class Phantoms
+public static partial class Phantoms
 {
     /// <summary>
     /// The marker sits in m_skillLevel together with SkillType.None and zero raise amount; Is needs

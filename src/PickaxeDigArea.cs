@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PassiveTree;
 
-public static class PickaxeDigArea
+public static partial class PickaxeDigArea
 {
     const int Step = 10;
     const int MaxPct = 150;

@@ -41,26 +41,6 @@ internal static class PlayerFrameGuard
     }
 }
 
-[HarmonyPatch(typeof(Player), nameof(Player.GetTotalFoodValue))]
-internal static class FoodTotalGuard
-{
-    [HarmonyPriority(Priority.First)]
-    static Exception Finalizer(Player __instance, Exception __exception,
-        ref float hp, ref float stamina, ref float eitr)
-    {
-        if (__exception == null || __instance == null) return __exception;
-        Guard.Report("сумма еды", __exception);
-        // Rebuilds the totals from base values plus every food, skipping null entries.
-        hp = __instance.m_baseHP;
-        stamina = __instance.m_baseStamina;
-        eitr = 0f;
-        if (__instance.m_foods != null)
-            foreach (var f in __instance.m_foods)
-                if (f != null) { hp += f.m_health; stamina += f.m_stamina; eitr += f.m_eitr; }
-        return null;
-    }
-}
-
 [HarmonyPatch(typeof(Player), nameof(Player.Awake))]
 internal static class PlayerSpirit
 {

@@ -209,6 +209,14 @@ namespace PassiveTree
         public static ConfigEntry<float> TooltipDelay;
         public static ConfigEntry<bool> ShowGateStatus;
         public static ConfigEntry<bool> ShowPersistentStatuses;
+        public static ConfigEntry<float> ShieldRateFlat;
+        // Read by other parts where set; unset, each reader keeps its own default.
+        public static ConfigEntry<bool> ClassAmbience, EnemyArmourNumbers, EnemyAuraRadius, ShortNumbers, ShowProfessions, VeilMotion;
+        public static ConfigEntry<ItemTooltip.Layout> ItemTooltipStyle;
+        public static ConfigEntry<VanillaStatusView> VanillaStatuses;
+
+        private static Plugin instance;
+        public static void SaveConfig() => instance?.Config.Save();
 
         private Harmony harmony;
 
@@ -337,6 +345,7 @@ namespace PassiveTree
         private void Awake()
         {
             Log = base.Logger;
+            instance = this;
             Veteran = File.Exists(Config.ConfigFilePath);
             BuildLibrary.Watch();
             Subclasses.DeclareGates();
@@ -506,6 +515,9 @@ namespace PassiveTree
             ShieldRate = Cfg("1. Balance", "Shield recharge per second", 0.2f,
                 "Share of the full shield restored each second once it starts.",
                 new AcceptableValueRange<float>(MinPointsPerLevel, 2f));
+            ShieldRateFlat = Cfg("1. Balance", "Shield recharge flat per second", 0f,
+                "Shield restored each second once it starts, on top of the share above.",
+                new AcceptableValueRange<float>(0f, 100f));
             LevitateEnabled = Cfg("1. Balance", "Levitation", true,
                 "Hold jump to lift off and hover, moving through the air while stamina drains. A tap is still a jump.");
             LevitateHeight = Cfg("1. Balance", "Levitation height", 3.5f,
@@ -1127,7 +1139,7 @@ namespace PassiveTree
             foreach (var type in typeof(Plugin).Assembly.GetTypes())
             {
                 if (type.GetCustomAttributes(typeof(HarmonyPatch), true).Length == 0) continue;
-                try { harmony.PatchAll(type); ran++; }
+                try { harmony.CreateClassProcessor(type).Patch(); ran++; }
                 catch (Exception e) { failed++; Log.LogError($"Patch {type.FullName} failed: {e.Message}"); }
             }
             Gear.Module.Start(gameObject);

@@ -261,30 +261,6 @@ namespace PassiveTree
 			}
     }
 
-		// t1023 sockets and corruption, t1031 the wild plant list.
-		private static System.Collections.IEnumerator MiscFixStep(Player p)
-		{
-      // t1023 sockets / corruption.
-      ItemDrop.ItemData sword = Give(p, "SwordBronze");
-			// The unidentified mark is removed first so socket and corruption rules are tested on
-			// a normal item.
-			if (Identify.Unidentified(sword)) sword.m_customData.Remove("pt.unid");
-      ItemSockets.Add(sword, 'r');
-      ItemCorruption.Set(sword);
-      bool socketOnSocketed = RuneActions.CanTarget("PT_RunicPunch", sword);   // want False
-      bool sigilIn = ItemSockets.CanInsert(sword, "PT_SigilOfFire");           // want True
-      bool put = ItemSockets.Insert(sword, "PT_SigilOfFire");                  // want True
-      Line($"  corrupted sword: sockets {ItemSockets.Count(sword)}, socket rune applies {socketOnSocketed} (expected False), sigil can go in {sigilIn}, inserted {put} (expected True, True), contents {string.Join(",", ItemSockets.Contents(sword).Select(x => x ?? "-"))}");
-
-      // t1031 saplings: only prefabs named PT_wild_, with none of the known
-			// non-plants among them.
-			var names = ZNetScene.instance.m_prefabs.Where(x => x != null && x.name.StartsWith("PT_wild_")).Select(x => x.name.Substring("PT_wild_".Length)).OrderBy(x => x).ToList();
-			// Any name in this list found among the wild saplings is logged as a non-plant.
-			var wrong = names.Where(x => x.Contains("Flint") || x.Contains("Branch") || x.Contains("DragonEgg") || x.Contains("GlowWorm") || x.Contains("RoyalJelly")).ToList();
-			Line($"  wild saplings {names.Count}: {string.Join(", ", names.ToArray())}; not plants among them: {(wrong.Count == 0 ? "none" : string.Join(", ", wrong.ToArray()))}");
-			yield break;
-		}
-
 		// t1026 three fate runes on the tear.
 		private static System.Collections.IEnumerator FateTearStep(Player p)
 		{

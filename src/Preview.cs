@@ -17,7 +17,7 @@ namespace PassiveTree
     /// What each carried weapon does with the allocations currently in the tree window, computed through
     /// the same functions the combat hooks call. Per-weapon, because every per-hit bonus is gated on the item.
     /// </summary>
-    public static class Preview
+    public static partial class Preview
     {
         /// <summary>
         /// Caps how many ammunition stacks get a line of their own. CarriedAmmo is still read to

@@ -17,7 +17,7 @@ namespace PassiveTree
     // The host decides who a shared achievement belongs to. A client can
     // invoke only a request: the server chooses the recipient set from the
     // recorded actor and grants on that identity.
-    internal static class ProgressAwards
+    internal static partial class ProgressAwards
     {
         /// <summary>
         /// Each source has its own recipient setting. Classify maps a key to one of these, and Read

@@ -12,7 +12,7 @@ using Jotunn.Extensions;
 using Object = UnityEngine.Object;
 namespace PassiveTree
 {
-    public class ProjMods : MonoBehaviour
+    public partial class ProjMods : MonoBehaviour
     {
         public int Pierce, Chain, Split, Bounce;
         public WeaponKind Kind;

@@ -16,7 +16,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public static class ProjectileMods
+    public static partial class ProjectileMods
     {
         /// <summary>
         /// Chain copies multiply damage by ChainStep times the node's ChainMore, so two links at
@@ -1013,7 +1013,7 @@ namespace PassiveTree
         /// values across it.
         /// </summary>
         [HarmonyPatch(typeof(Attack), "FireProjectileBurst")]
-        static class Attack_FireProjectileBurst
+        static partial class Attack_FireProjectileBurst
         {
             private static void Prefix(Attack __instance, out (Attack creating, int creatureShots, int extra) __state)
             {

@@ -515,26 +515,5 @@ public static class QuickStack {
 // Quieter output for anything this mod dumps in bulk: wrap such a dump in
 // Run(); the game's log lines it writes are dropped. Summaries go through
 // Summary(), which always logs.
-public static class QuietLog {
-  static int depth;
-
-  public static bool On => depth > 0;
-
-  public static void Run(Action act) {
-    depth++;
-    try { act(); } finally { depth--; }
-  }
-
-  // one kept line, printed even inside Run
-  public static void Summary(string line) => Plugin.Log?.LogInfo(line);
-
-  // only while a bulk dump runs: every ordinary line still logs as before
-  [HarmonyLib.HarmonyPatch(typeof(ZLog), nameof(ZLog.Log))]
-  static class Mute {
-    /// <summary>
-    /// ZLog.Log is skipped only while some Run is active. depth counts nested Run calls, and the
-    /// finally block restores it even when the action throws.
-    /// </summary>
-    static bool Prefix() => depth == 0;
-  }
+public static partial class QuietLog {
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace PassiveTree
 {
     // While a wrapped action runs, lines sent through ZLog.Log are dropped.
-    public static class QuietLog
+    public static partial class QuietLog
     {
         static int depth;
 

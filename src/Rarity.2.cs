@@ -14,7 +14,7 @@ namespace PassiveTree {
   // Item rarity. Five tiers: Common, Magic, Rare, Unique and Legendary, each with its own colours,
   // wash, rails and painted marks. An item with nothing for rarity to add to carries no rarity
   // (CanHave). An item's rarity is saved in its custom data under Key.
-  public static class Rarity {
+  public static partial class Rarity {
     public const string Key = "pt.rarity";
 
     /// <summary>
@@ -33,22 +33,9 @@ namespace PassiveTree {
       return item?.m_dropPrefab != null && fixedByPrefab.TryGetValue(item.m_dropPrefab.name, out r);
     }
 
-    public sealed class Style {
+    public sealed partial class Style {
       public ItemRarity Kind;
-      public string Id;          // what the saved entry spells, never translated
-      public string Title;       // English fallback for the word itself
       public Color Name, Label;  // the name, and the tier word
-      public Color Wash;         // tint laid over the bag
-      public Color Rail;         // the edge line
-      public Color RailLow;      // the second line
-      public string Corner;      // line-art sprite painted at the edge's corners
-      public string Endcap;      // painted at the edge's ends
-      public string Motif;       // a faint picture written behind the stat text
-      public string Watermark;   // a faint emblem behind the whole bag
-      public string Crown;       // Legendary's own emblem behind the stat text
-      public string Glow;        // Legendary's own light around a live item
-      public bool Double;        // two rails deep
-      public bool Embers;        // the wash drifts
 
       public string Shown => L.Id("rarity." + Id, Title);
     }

@@ -23,7 +23,7 @@ namespace PassiveTree {
     /// How a creature's modifiers show above its health bar, and whether that
     /// bar carries its star count at all.
     /// </summary>
-    public static class RarityHud {
+    public static partial class RarityHud {
         /// <summary>
         /// Underlying values follow declaration order, so ColouredStarsAndNames is 6 even though it
         /// sits fifth in Order.
@@ -709,20 +709,15 @@ namespace PassiveTree {
         /// State kept per plate: the built objects; Shown, Fused, Was and Stars as the signature of
         /// the last fill; and the plate measurements used for widening.
         /// </summary>
-        private sealed class Row {
+        private sealed partial class Row {
             public RectTransform Root;
             public Image StarDot;
             public readonly Image[] Discs = new Image[MaxIcons];
             public readonly Image[] Icons = new Image[MaxIcons];
             public TextMeshProUGUI Times;
-            /// <summary>
-            /// -1 means never filled, or forced to refill.
-            /// </summary>
-            public int Stars = -1;
             public RarityMods.Mod Shown;
             public long Fused;
             public Show Was;
-            public int Count;
             public float Size;
             public float Height;
             // The plate as it was measured, and the width it is set to now.

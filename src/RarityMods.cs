@@ -26,7 +26,7 @@ namespace PassiveTree
     /// for everyone who sees it. The set is split across two keys so all 64 bits
     /// survive; the low key keeps its original name.
     /// </summary>
-    public static class RarityMods
+    public static partial class RarityMods
     {
         /// <summary>
         /// Holds the low 32 bits of the set; KeyHigh holds bits 32 to 63.
@@ -248,7 +248,7 @@ namespace PassiveTree
         static Mod SilencedMask() { Silenced(""); return silencedMask; }
 
         /// <summary>What the live command offers: every mod this install can apply.</summary>
-        public struct Listed { public string Id; public string Name; public string About; public string Icon; public Mod Bit; }
+        public partial struct Listed { public string Id; public string Name; public string About; public string Icon; public Mod Bit; }
 
         /// <summary>
         /// Follows faces order, so a listing and its numbering stay stable between calls.
@@ -934,7 +934,7 @@ namespace PassiveTree
 
         /// <summary>Applies the carried mods to the creature's speeds, sight and attack rate,
         /// heals Hardy creatures and shows the Reeking cloud.</summary>
-        public class Worn : MonoBehaviour
+        public partial class Worn : MonoBehaviour
         {
             /// <summary>
             /// Set by Ensure, or found in Awake. Every method here assumes it points to the

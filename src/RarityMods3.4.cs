@@ -789,7 +789,6 @@ namespace PassiveTree
         private sealed partial class MinionLife : MonoBehaviour
         {
             private Character me;
-            private float next, lost;
 
             private void Awake()
             {

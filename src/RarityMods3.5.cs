@@ -171,7 +171,7 @@ namespace PassiveTree
         /// Data record for a curse: Bite selects which Hexed override acts, and Kin tags it with an
         /// element.
         /// </summary>
-        private sealed class CurseDef
+        private sealed partial class CurseDef
         {
             public string Id;
             public string Name;
@@ -435,7 +435,7 @@ namespace PassiveTree
         /// Put creates it, Retire fades it out, and it destroys itself when the character is gone
         /// or the fade ends.
         /// </summary>
-        internal sealed class Bubble : MonoBehaviour
+        internal sealed partial class Bubble : MonoBehaviour
         {
             private static Mesh sphere;
             /// <summary>
@@ -484,18 +484,9 @@ namespace PassiveTree
             /// Keeps the base values each tone's material was built with, so Glow always rescales
             /// from the originals instead of compounding on last frame's values.
             /// </summary>
-            private struct Look
+            private partial struct Look
             {
                 public bool Dome;
-                public Color Deep;
-                public Color Fog;
-                public Color Rim;
-                public Color Rune;
-                public float Base;
-                public float Surface;
-                public float FogS;
-                public float RimS;
-                public float RuneS;
                 public Color Plain;
             }
 

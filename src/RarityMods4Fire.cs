@@ -37,9 +37,6 @@ namespace PassiveTree
             /// </summary>
             private const float SeenWithin = 180f;
 
-            // One throw from the family, one message.
-            internal enum Cue { Stone = 1, Arc, Pool, Aim, Bounce }
-
             /// <summary>
             /// The ZRoutedRpc instance the handler was last registered on. A new instance, such as
             /// a fresh session, makes Register run again.
@@ -750,11 +747,6 @@ namespace PassiveTree
 
             #endregion
 
-            /// <summary>
-            /// A value type, so Allowed must store each change back into the dictionary.
-            /// </summary>
-            private struct Quota { public float Since; public int Count; }
-
             #region Aim
 
             // A mark on the target for as long as the draw, and the draw's own look and sound. The
@@ -785,7 +777,7 @@ namespace PassiveTree
             /// <summary>
             /// At is the time when TickArcs redraws the bolt.
             /// </summary>
-            private struct Flicker { public Vector3 From, To; public float At; }
+            private partial struct Flicker { public Vector3 From, To; }
             #endregion
 
             #region Rest

@@ -25,7 +25,6 @@ public static partial class RarityMods4
             /// and any non-Strike mode is treated as "jump when the timer runs out".
             /// </summary>
             internal enum Mode { None, Paw, Rush, Strike, Gather, Dive, Inside }
-            private readonly HashSet<Character> struck = new HashSet<Character>();
 
             /// <summary>
             /// Runs one tick of a chain: it waits until `until`, then either stabs the last target

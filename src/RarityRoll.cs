@@ -11,7 +11,6 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using PassiveTree.Menu;
 using PassiveTree.Encounters.Mirror;
 using UnityEngine;
 using Jotunn.Extensions;
@@ -19,7 +18,7 @@ using Jotunn.Managers;
 
 namespace PassiveTree
 {
-    public static class RarityRoll
+    public static partial class RarityRoll
     {
         public const string DoneKey = "pt.crar.done";
         /// <summary>
@@ -399,7 +398,7 @@ namespace PassiveTree
 
         // The same for creature spawners: their own cap and a lower location override are raised to 3 while they spawn, and restored afterwards.
         [HarmonyPatch(typeof(CreatureSpawner), nameof(CreatureSpawner.Spawn))]
-        private static class CreatureSpawner_HomeLevels
+        private static partial class CreatureSpawner_HomeLevels
         {
             /// <summary>
             /// Item1 holds the original spawner cap and Item2 the original location override; -1 in

@@ -12,7 +12,7 @@ namespace PassiveTree
 {
 // Bomb hits hand a ticket to the blasts they cause.
 // One thrown bomb therefore creates one delayed return bomb while extra echoes remain normal AoE.
-public static class ReturningBombs
+public static partial class ReturningBombs
 {
     /// <summary>
     /// Start returns true only on its first call, so however many blasts share a ticket, only one
@@ -72,7 +72,7 @@ public static class ReturningBombs
       var data = blast.gameObject.AddComponent<BlastSource>(); data.Ticket = current; data.Blast = blast; data.Owner = owner;
       data.Hit = hit?.Clone(); data.Item = item; data.Ammo = ammo; data.Noise = noise; data.Velocity = velocity; }
 
-    private sealed class BlastSource : MonoBehaviour
+    private sealed partial class BlastSource : MonoBehaviour
     { public Ticket Ticket; public Aoe Blast; public Character Owner; public HitData Hit; public ItemDrop.ItemData Item, Ammo; public float Noise; public Vector3 Velocity; }
 
     /// <summary>

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-public static class Rifts
+public static partial class Rifts
 {
     public const string EyeId = "PT_Jewel_EyeBetweenWorlds", RiftName = "Rift of the Eye";
 

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-public static class RingRecipes
+public static partial class RingRecipes
 {
     // Ring: metal, essence (null for Physical), essence cost.
     private static readonly Dictionary<string, (string metal, string essence, int essenceCost)> parts

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace PassiveTree;
 
-public class RuneWard : MonoBehaviour
+public partial class RuneWard : MonoBehaviour
 {
     public float Max, Current;
     public bool RarityGranted;
@@ -48,7 +48,7 @@ public class RuneWard : MonoBehaviour
 
     /// <summary>How a creature's whole gauge is divided between its flesh and its
     /// ward. Both keep the fraction of the gauge they had.</summary>
-    public struct PoolPlan
+    public partial struct PoolPlan
     {
         public float FleshMaximum, FleshCurrent, WardMaximum, WardCurrent;
     }

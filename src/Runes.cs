@@ -24,7 +24,7 @@ namespace PassiveTree
     /// item onto a hidden shelf, registered with the ObjectDB and, where it has a recipe,
     /// made craftable at the Rune Carver Table.
     /// </summary>
-    public static class Runes
+    public static partial class Runes
     {
         /// <summary>The recipe of the blank runestone.</summary>
         public const string BlankCost = "Stone:5";
@@ -65,7 +65,7 @@ namespace PassiveTree
         /// recipe, and Describe reads it to write the description. AddStages derives further Kinds
         /// from existing ones, either field by field or through Copy.
         /// </summary>
-        public sealed class Kind
+        public sealed partial class Kind
         {
             /// <summary>
             /// Id becomes the prefab name and is the key that Of, Recipes and Describe use to find

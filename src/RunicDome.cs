@@ -22,7 +22,7 @@ namespace PassiveTree
     /// The creation ritual clears the arena.  Trees and stumps are felled, felled
     /// logs burn with blue fire and vanish, and rocks and ore veins are broken.
     /// </summary>
-    public static class RunicDome
+    public static partial class RunicDome
     {
         /// <summary>
         /// Base blue of the ward; ForceFieldMaterial scales it by 0.72 for its emission colours, so
@@ -868,7 +868,7 @@ namespace PassiveTree
         /// Sits on every dome root: it animates fallback layers, owns the dome's meshes and runtime
         /// materials, and its presence is how Clear and Standing recognise a dome.
         /// </summary>
-        sealed class Pulse : MonoBehaviour
+        sealed partial class Pulse : MonoBehaviour
         {
             Mesh outerMesh, innerMesh, collisionMesh;
             Material outerMaterial, innerMaterial;
@@ -1579,7 +1579,7 @@ namespace PassiveTree
         /// Watches a range around the dome for felled logs and lights each one once, for 8 s after
         /// priming.
         /// </summary>
-        sealed class FelledTreeBurner : MonoBehaviour
+        sealed partial class FelledTreeBurner : MonoBehaviour
         {
             /// <summary>
             /// Instance IDs of logs already lit, so a log found again on a later scan gets no
@@ -1643,7 +1643,7 @@ namespace PassiveTree
         /// re-registering when the effect appears late, and removes it when the
         /// dome is destroyed.
         /// </summary>
-        sealed class VanillaShieldRegistration : MonoBehaviour
+        sealed partial class VanillaShieldRegistration : MonoBehaviour
         {
             /// <summary>
             /// Fuel is 1 until Set supplies the dome's value.

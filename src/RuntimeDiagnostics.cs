@@ -28,7 +28,7 @@ namespace PassiveTree;
 
 /// <summary>Makes a runtime fault what it is: one dead record or one broken frame, not a game that
 /// stops - and tells someone the world is wounded, instead of only recording to the log.</summary>
-public static class RuntimeDiagnostics
+public static partial class RuntimeDiagnostics
 {
     private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
     /// <summary>

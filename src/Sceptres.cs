@@ -25,7 +25,7 @@ namespace PassiveTree
     /// Smite at that point. The swing state lives in static fields shared by the patches, so only
     /// one swing is tracked at a time.
     /// </summary>
-    public static class Sceptres
+    public static partial class Sceptres
     {
         /// <summary>
         /// Prefab name of the sceptre; Is and the ground-spell table match on it, and a unique
@@ -587,7 +587,7 @@ namespace PassiveTree
         // While the local player swings the sceptre, its shared damage is physical only; the
         // elemental part is kept aside and cast as Smite on what the swing struck.
         [HarmonyPatch(typeof(Attack), "DoMeleeAttack")]
-        private static class Swing
+        private static partial class Swing
         {
             /// <summary>
             /// kept and keptPer hold the original shared damages; smite holds the elemental part of

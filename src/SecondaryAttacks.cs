@@ -17,7 +17,7 @@ namespace PassiveTree;
 // Tells a secondary attack apart from a primary, so its rolls and strikes can carry their own gates.
 //
 // Only the local player's own attacks. Someone else's secondary is theirs to roll and strike with.
-public static class SecondaryAttacks
+public static partial class SecondaryAttacks
 {
     [ThreadStatic] private static bool starting;
     [ThreadStatic] internal static bool ForceNext;

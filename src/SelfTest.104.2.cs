@@ -253,38 +253,6 @@ public static partial class SelfTest
 		}
 	}
 
-	private sealed class DungeonScope
-	{
-		public ZoneSystem.LocationInstance? li;
-		public Bounds box;
-
-		internal bool InDungeon(DungeonGenerator g)
-		{
-			// A generator counts only when it sits above 3000 units, where dungeon interiors are
-			// placed, and within 60 m horizontally of the location; li must hold a value when this
-			// is called.
-			return g != null && g.transform.position.y > 3000f && Utils.DistanceXZ(g.transform.position, li.Value.m_position) < 60f;
-		}
-
-		internal List<Character> QueensInside()
-		{
-			return Character.GetAllCharacters()
-				.Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == "SeekerQueen" && box.Contains(c.transform.position))
-				.ToList();
-		}
-	}
-
-	private sealed class SocketScope
-	{
-		public Node socket;
-		public string target;
-
-		internal bool IsPortalJewel(Node n)
-		{
-			return JewelReveal.IsJewelSlot(n) && n.Size == NodeSize.Portal && n.Links.Contains(socket.Id);
-		}
-	}
-
 	private sealed class RoadScope
 	{
 		public Dictionary<string, List<string>> adj;
@@ -324,7 +292,7 @@ public static partial class SelfTest
 		internal bool OpenNotTarget(string l) => l != socketScope.target && Open(l);
 	}
 
-	private sealed class Report
+	private sealed class SocketReport
 	{
 		public StringBuilder sb;
 		public int fails;
@@ -562,13 +530,6 @@ public static partial class SelfTest
 		}
 	}
 
-	private sealed class RecipeScope
-	{
-		public Recipe recipe;
-
-		internal bool IsRecipe(InventoryGui.RecipeDataPair x) => x.Recipe == recipe;
-	}
-
 	private sealed class CraftState
 	{
 		public Inventory inv;
@@ -601,16 +562,6 @@ public static partial class SelfTest
 					inv.CanAddItem(recipe.m_item.gameObject, recipe.m_amount),
 					ctx.gui.m_craftTimer);
 		}
-	}
-
-	private sealed class TombScope
-	{
-		public List<TombStone> olds;
-		public ItemDrop.ItemData cape;
-
-		internal bool IsNew(TombStone t) => !olds.Contains(t);
-
-		internal bool IsCape(ItemDrop.ItemData i) => i.m_shared.m_name == cape.m_shared.m_name;
 	}
 
 	private sealed class DropCheck

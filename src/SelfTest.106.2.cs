@@ -63,32 +63,6 @@ public static partial class SelfTest {
             }
         }
 
-        private sealed class PickScope {
-            public GemDef pick;
-
-            internal bool IsPick(ItemDrop.ItemData i) {
-                // Items with no gem definition match only when pick is null.
-                return GemItems.DefOf(i) == pick;
-            }
-        }
-
-        private sealed class RotationScope {
-            public List<Cell> start;
-
-            /// <summary>
-            /// Checks whether the cell, turned by the map (q, r) -&gt; (-q - r, q), lands on a
-            /// starting cell. For example (1, 0) -&gt; (-1, 1) -&gt; (0, -1) -&gt; (1, 0), so
-            /// applying it three times returns any cell to itself.
-            /// </summary>
-            internal bool HasRotated(Cell c) {
-                int cq = c.Q;
-                int cr = c.R;
-                int q = -cq - cr;
-                int r = cq;
-                return start.Any((Cell o) => o.Q == q && o.R == r);
-            }
-        }
-
         private sealed class ShownPatchScope {
             public GroundPatch shown;
 

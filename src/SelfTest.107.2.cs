@@ -165,18 +165,6 @@ public static partial class SelfTest
         }
     }
 
-    private sealed class IconCheck
-    {
-        public Dictionary<string, Sprite> now;
-        public TreeCheck tree;
-
-        internal bool IconUnchanged(string id)
-        {
-            // A node missing from the current icon map counts as changed.
-            return now.TryGetValue(id, out Sprite a) && a == tree.icons[id];
-        }
-    }
-
     private sealed class HallsCensus
     {
         public HashSet<string> single;
@@ -463,24 +451,6 @@ public static partial class SelfTest
         internal bool WasHit() { return Outcome() == "hit" && Player.m_localPlayer.GetHealth() < hpA - 0.5f; }
     }
 
-    private sealed class CheckpointCheck
-    {
-        public int cp;
-        public TrapHit trap;
-
-        internal bool AtCheckpoint()
-        {
-            // Distance is measured on the flat plane; within 3 units of the checkpoint counts as
-            // arrived.
-            return HallsRooms.Flat(Player.m_localPlayer.transform.position, trap.trapKind.halls.run.CheckpointWorld(cp)) < 3f;
-        }
-
-        internal bool AtCheckpointAgain()
-        {
-            return HallsRooms.Flat(Player.m_localPlayer.transform.position, trap.trapKind.halls.run.CheckpointWorld(cp)) < 3f;
-        }
-    }
-
     private sealed class EntranceSites
     {
         public List<HallsGate.EntranceSite> sites;
@@ -497,28 +467,6 @@ public static partial class SelfTest
         internal int OpenIn(Heightmap.Biome b) { return sites.Count(s => s.Biome == b && (s.Exact || !zs.IsZoneGenerated(ZoneSystem.GetZone(s.Pos)))); }
         internal bool IsOpenInBiome(HallsGate.EntranceSite s) { return s.Biome == bf && (s.Exact || !zs.IsZoneGenerated(ZoneSystem.GetZone(s.Pos))); }
         internal float DistanceTo(HallsGate.EntranceSite s) { return Utils.DistanceXZ(s.Pos, at); }
-    }
-
-    private sealed class RestCheck
-    {
-        public SEMan sem;
-        public Player p;
-
-        internal bool IsResting() { return sem.HaveStatusEffect(SEMan.s_statusEffectResting); }
-
-        internal IEnumerator SitByFire(float seconds)
-        {
-            float t = 0f;
-            // Repeats the near-fire and sit calls every frame, because resting needs them to keep
-            // holding; time is counted with frame delta.
-            while (t < seconds)
-            {
-                p.OnNearFire(p.transform.position);
-                p.StartEmote("sit", false);
-                yield return null;
-                t += Time.deltaTime;
-            }
-        }
     }
 
     private sealed class TreeProgress
@@ -582,13 +530,6 @@ public static partial class SelfTest
         internal bool IsRouteEnd(TreeAreas.Area a) { return a.Source == route.Last(); }
     }
 
-    private sealed class RecipeMatch
-    {
-        public Recipe recipe;
-
-        internal bool IsRecipe((GameObject, Recipe) c) { return c.Item2 == recipe; }
-    }
-
     private sealed class GearCheck
     {
         public int bad;
@@ -612,15 +553,6 @@ public static partial class SelfTest
         /// Counts loose Demister drops lying within 12 units of the player.
         /// </summary>
         internal int DemistersDropped() { return UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d != null && d.m_itemData?.m_dropPrefab != null && d.m_itemData.m_dropPrefab.name == "Demister" && Vector3.Distance(d.transform.position, p.transform.position) < 12f); }
-    }
-
-    private sealed class FoodMatch
-    {
-        public string food;
-        public Func<ItemDrop.ItemData, bool> isFood;
-
-        internal bool IsFood(ItemDrop.ItemData i) { return Gear.State.Prefab(i) == food; }
-        internal bool IsFoodAgain(ItemDrop.ItemData i) { return Gear.State.Prefab(i) == food; }
     }
 
     private sealed class NewTombStones

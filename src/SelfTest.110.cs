@@ -303,17 +303,6 @@ public static partial class SelfTest
         p.GetInventory().RemoveItem(silver);
     }
 
-    // The third word of a state line as a number, or -1 when there is none.
-    private static float Left(string state)
-    {
-        // For example, "a b 12.5" splits into three words and returns 12.5, while fewer than three
-        // words, or a third word that is not an invariant-culture number such as "12,5", gives -1.
-        string[] parts = state.Split(' ');
-        if (parts.Length < 3 || !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float left))
-            return -1f;
-        return left;
-    }
-
     /// <summary>
     /// Runs only the hammer check, with the same setup as Uniques3Step: empty rows before and
     /// after, the arena, and god mode.
@@ -408,23 +397,6 @@ public static partial class SelfTest
         if (!Penetration.InCharacterHit) return;
         HitData.DamageTypes d = __instance.m_damage;
         vrPost = d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
-    }
-
-    private static void VrSet(ref HitData.DamageTypes d, HitData.DamageType t, float v)
-    {
-        // Only the eight types VrProbe sums are handled; any other DamageType leaves d unchanged,
-        // with no error.
-        switch (t)
-        {
-            case HitData.DamageType.Blunt: d.m_blunt = v; break;
-            case HitData.DamageType.Slash: d.m_slash = v; break;
-            case HitData.DamageType.Pierce: d.m_pierce = v; break;
-            case HitData.DamageType.Fire: d.m_fire = v; break;
-            case HitData.DamageType.Frost: d.m_frost = v; break;
-            case HitData.DamageType.Lightning: d.m_lightning = v; break;
-            case HitData.DamageType.Poison: d.m_poison = v; break;
-            case HitData.DamageType.Spirit: d.m_spirit = v; break;
-        }
     }
 
     /// <summary>

@@ -118,30 +118,6 @@ namespace PassiveTree
             return all;
         }
 
-        // One item in the showcase.
-        //   Def         the gem shown.
-        //   Gear        the items given and wielded for it.
-        //   Staff       a staff spell: cast through SpellKit under StaffWord instead of given gear.
-        //   StaffWord   the word its staff spell answers to.
-        //   Alt         attack on the secondary attack, else the primary.
-        //   Block       block for a frame before each attack.
-        //   Hold        keep the attack held down.
-        //   KillFirst   a gem that acts on a kill.
-        //   Range       how far from the player the dummies stand.
-        //   Rows        any further stat rows asked for.
-        //   Beside      gems socketed on the nodes after it.
-        class ShowItem
-        {
-            public GemDef Def;
-            public string[] Gear;
-            public bool Staff;
-            public string StaffWord;
-            public bool Alt, Block, KillFirst, Hold;
-            public float Range;
-            public Mod[] Rows;
-            public string[] Beside;
-        }
-
         // The board a showcase item sockets into: its gem on the first node, any Beside gems on
         // the nodes after it, and an aura's node switched on.
         static BoardState ShowBoard(ShowItem it)

@@ -968,8 +968,6 @@ static readonly string[] MetaIcons1210 =
     /// values.
     /// </summary>
     static readonly Stack<(MethodBase, long, long, long, long)> u22Stack = new();
-    static readonly List<(float, bool)> u24Hits = new();
-    static readonly List<string> u24Born = new();
     /// <summary>
     /// Only twelve subjects have a prefab; the indexer throws KeyNotFoundException for any other
     /// Subject. "PT_SceptrePious" is one of the mod's own prefabs, and the rest are game prefabs.

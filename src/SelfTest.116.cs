@@ -30,13 +30,6 @@ namespace PassiveTree
             // a missing profile reads the same as an unset stat.
             return Progress.Current?.Stats?.Get(st) ?? 0f;
         }
-        internal static void Despawn(Character c)
-        {
-            // Destroys only when the net view exists and is valid, so a creature already torn down
-            // or never networked is skipped rather than handed to ZNetScene.
-            if (c != null && c.m_nview != null && c.m_nview.IsValid())
-                ZNetScene.instance.Destroy(c.gameObject);
-        }
 
         internal static string SeenOf(BerserkerFx.Cue c)
         {
@@ -232,13 +225,10 @@ namespace PassiveTree
             return d.m_itemData;
         }
         internal static Mod FlatOne(Stat st) { return new Mod(st, 1f, false) { Form = Form.Flat }; }
-        // Equal within a relative tolerance, with 0.01 as the absolute floor.
-        internal static bool Near(float v, float want, float tol = 0.05f) => Mathf.Abs(v - want) <= Mathf.Max(0.01f, Mathf.Abs(want) * tol);
         /// <summary>
         /// Value defaults to 1, so Flat(st) builds the same row as FlatOne(st).
         /// </summary>
         internal static Mod Flat(Stat st, float v = 1f) => new Mod(st, v, false) { Form = Form.Flat };
-        internal static Mod Inc(Stat st, float v, params Subject[] on) => new Mod(st, v, false) { Form = Form.Inc, Overs = on.Length != 0 ? on : null };
         // The player's live set.
         internal static StatSet LiveSet() => Progress.Current.Stats;
         // What the last published figure was worth, for telling a held-off top-up from one that went out.
@@ -454,7 +444,6 @@ namespace PassiveTree
         /// Same as Inc: an empty subject list gives null Overs.
         /// </summary>
         internal static Mod IncRow(Stat st, float v, params Subject[] on) => new Mod(st, v, false) { Form = Form.Inc, Overs = on.Length != 0 ? on : null };
-        internal static StatSet CurrentStats() => Progress.Current.Stats;
         internal static float TuneOf(string id) => Tunables.Of(id);
         static void Check(bool ok, string s, ref bkz a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
         internal static Mod FlatMod(Stat st) { return new Mod(st, 1f, false) { Form = Form.Flat }; }

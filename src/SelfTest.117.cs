@@ -55,16 +55,6 @@ public static partial class SelfTest
             yield return null;
     }
 
-    /// <summary>Put a character down with one overwhelming damage event.</summary>
-    internal static void Kill(Character c)
-    {
-        // No attacker is set, so the hit is not attributed to any character.
-        var hit = new HitData();
-        hit.m_damage.m_damage = 99999f;
-        hit.m_point = c.GetCenterPoint();
-        c.Damage(hit);
-    }
-
     /// <summary>
     /// Unlike the Report overloads, this one changes no count; a failure shows only in the printed
     /// line.
@@ -147,9 +137,6 @@ public static partial class SelfTest
 
     /// <summary>The passive's status effect as it currently stands, or null if none is applied.</summary>
     private static SE_Stats Effect(ref Rd e) => e.p.GetSEMan()?.GetStatusEffect(SE_PassiveTree.Hash) as SE_Stats;
-
-    /// <summary>Two floats equal within 0.002.</summary>
-    internal static bool Near(float a, float b) => Mathf.Abs(a - b) < 0.002f;
 
     /// <summary>The gems a copy of the prefab's item grants.</summary>
     internal static List<GemDef> Gems(GameObject obj)
@@ -601,10 +588,6 @@ public static partial class SelfTest
     /// The localized name is what preview lines carry, so raw token names would never match.
     /// </summary>
     internal static string NameOf(ItemDrop.ItemData it) => Localization.instance.Localize(it.m_shared.m_name);
-
-    /// <summary>The preview's plain line for this item, or null.</summary>
-    internal static Preview.Line PreviewLine(ItemDrop.ItemData it)
-        => Preview.Lines.FirstOrDefault(l => l.Rows == null && !l.Note && l.Name == NameOf(it));
 
     /// <summary>How many plain preview lines name this item.</summary>
     internal static int PreviewCount(ItemDrop.ItemData it)

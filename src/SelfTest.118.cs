@@ -104,49 +104,6 @@ namespace PassiveTree
                 what + ": fx expected one of [" + string.Join(", ", expect) + "], seen [" + string.Join(", ", seen.Take(14)) + "]; sizes: " + AscFxRec.Sizes(from));
         }
 
-        /// <summary>Ground Slam with aftershock and <paramref name="area"/> increased area.</summary>
-        internal static float AftershockRows(float area)
-        {
-            // Only the aftershock mod carries Overs (Slam). The area mod goes in as an Inc form
-            // with no subject.
-            Rows(new[] { new Mod(Stat.AftershockChance, 1) { Overs = new[] { Subject.Slam } },
-                         new Mod(Stat.AreaPct, area) { Form = Form.Inc } });
-            return 0;
-        }
-
-        /// <summary>A Giant Leap with Heavy Landing and its leap distance increased by <paramref name="dist"/>.</summary>
-        internal static float LeapRows(float dist)
-        {
-            // The leap is scoped to Clubs and the distance increase to Slam, while Heavy Landing
-            // has neither.
-            Rows(new[] { new Mod(Stat.GiantLeap, 1) { Overs = new[] { Subject.Clubs } },
-                         new Mod(Stat.HeavyLanding, 1),
-                         new Mod(Stat.LeapDistancePct, dist) { Form = Form.Inc, Overs = new[] { Subject.Slam } } });
-            return 0;
-        }
-
-        /// <summary>A model holding Pin Against the Wall and <paramref name="kb"/> increased knockback.</summary>
-        internal static float PinRows(float kb)
-        {
-            // Both mods are unscoped, and kb enters in the Inc form.
-            Rows(new[] { new Mod(Stat.PinAgainstWall, 1), new Mod(Stat.KnockbackPct, kb) { Form = Form.Inc } });
-            return 0;
-        }
-
-        /// <summary>A Link model: attacks dealing <paramref name="dmg"/> increased damage, the transfer
-        /// <paramref name="transfer"/> more (120 s grace, Spectral Weapon, Link Persistence, 400 Eitr and
-        /// 1500 health).</summary>
-        internal static float LinkRows(float dmg, float transfer)
-        {
-            // Eitr and health go in as Flat mods, the transfer as More, and the damage as Inc
-            // limited to Attack, so each figure passes through a different form of the stat sum.
-            Rows(new[] { new Mod(Stat.MasteryLink2, 1), new Mod(Stat.LinkPersistence, 1), new Mod(Stat.LinkGraceSeconds, 120),
-                   new Mod(Stat.MaxEitrFlat, 400) { Form = Form.Flat }, new Mod(Stat.MaxHealthFlat, 1500) { Form = Form.Flat },
-                   new Mod(Stat.LinkSpectralWeapon, 1), new Mod(Stat.DamagePct, dmg) { Form = Form.Inc, Overs = new[] { Subject.Attack } },
-                   new Mod(Stat.LinkTransferPct, transfer) { Form = Form.More } });
-            return 0;
-        }
-
         private static void Check(bool ok, string t, ref SelfTest.bfs a)
         {
             if (!ok) a.bad = a.bad + 1;
@@ -164,12 +121,6 @@ namespace PassiveTree
             if (!ok) a.bad = a.bad + 1;
             Line($"  {text}{(ok ? "" : " ! FAIL")}");
         }
-
-        /// <summary>
-        /// Uses the drop prefab's name when there is one, else the shared name, then appends the
-        /// quality; a quality 3 item reads "&lt;name&gt; q3".
-        /// </summary>
-        internal static string Describe(ItemDrop.ItemData it) => it == null ? "null" : (it.m_dropPrefab ? it.m_dropPrefab.name : it.m_shared.m_name) + " q" + it.m_quality;
 
         /// <summary>The child named `New` if there is one, else the transform itself.</summary>
         internal static Transform ModelRoot(Transform t) => !t ? null : t.Find("New") ?? t;
@@ -215,16 +166,6 @@ namespace PassiveTree
         /// <summary>The rarity mods a character carries, by id, in applying order.</summary>
         internal static string RarityIds(Character c) =>
             string.Join(",", RarityMods.Each(RarityMods.On(c)).Select(b => RarityMods.IdOf(b)).ToArray());
-
-        /// <summary>What is left of a rock: the sum over its hit areas, each clamped at zero.</summary>
-        internal static float RockHealth(MineRock5 r) =>
-            r == null || r.m_hitAreas == null ? -1 : r.m_hitAreas.Sum(a => Mathf.Max(0, a.m_health));
-
-        /// <summary>
-        /// The tolerance is absolute and inclusive: Near(10, 10.04) holds with the default 0.05,
-        /// Near(10, 10.1) does not.
-        /// </summary>
-        internal static bool Near(float a, float b, float d = 0.05f) => Mathf.Abs(a - b) <= d;
 
         /// <summary>
         /// Each call asks Ballista.Take afresh for the holder's crossbow, with null as the third
@@ -285,13 +226,6 @@ namespace PassiveTree
             var it = a.pf.GetComponent<ItemDrop>().m_itemData.Clone();
             it.m_dropPrefab = a.pf; it.m_stack = 1; return it;
         }
-
-        /// <summary>
-        /// A spawner is idle only with a ZDO whose connection type is not Spawned. Without a view
-        /// or a ZDO the pattern fails, and the spawner reads as not idle.
-        /// </summary>
-        internal static bool SpawnerIdle(CreatureSpawner s) =>
-            s.GetComponent<ZNetView>()?.GetZDO() is ZDO z && z.GetConnectionType() != ZDOExtraData.ConnectionType.Spawned;
 
         private static void CheckBee(string what, bool ok, string got, ref SelfTest.bhq a)
         {
@@ -433,16 +367,6 @@ namespace PassiveTree
         /// </summary>
         private static void Report(string s, ref SelfTest.bjk a) { a.sb.AppendLine(s); Say(s); }
 
-        internal static float HealthOf(Character c) => c ? c.GetHealth() : 0;
-
-        internal static void Kill(Character c)
-        {
-            if (!c) return;
-            // A single hit of 99999 plain damage at the centre point, with no attacker set.
-            var hit = new HitData { m_damage = { m_damage = 99999 }, m_point = c.GetCenterPoint() };
-            c.Damage(hit);
-        }
-
         internal static IEnumerator WaitUntil(System.Func<bool> done, float seconds)
         {
             // The deadline is fixed at the start, and done is tested first on each pass, so a
@@ -460,14 +384,6 @@ namespace PassiveTree
 
         /// <summary>Whether a dropped item still has a valid network view.</summary>
         internal static bool Alive(ItemDrop d) => d ? d.GetComponent<ZNetView>()?.IsValid() == true : false;
-
-        // Build codes through BuildCode's own private Pack and Unpack, behind the "POV1-" prefix.
-        internal static string Pack(string text) => "POV1-" + (string)AccessTools.Method(typeof(BuildCode), "Pack").Invoke(null, new object[] { text });
-        /// <summary>
-        /// Both methods call BuildCode's private methods by reflection on every call. Unpack cuts
-        /// the prefix by its length without checking it, so its input must begin with "POV1-".
-        /// </summary>
-        internal static string Unpack(string code) => (string)AccessTools.Method(typeof(BuildCode), "Unpack").Invoke(null, new object[] { code.Substring("POV1-".Length) });
 
         private static bool SameBuild(string text, string name, string author, ref SelfTest.bkv a)
         {

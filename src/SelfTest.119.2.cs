@@ -11,7 +11,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        static int bad;
         static int[] levels;
 
         /// <summary>

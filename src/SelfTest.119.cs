@@ -131,8 +131,6 @@ public static partial class SelfTest
 
     /// <summary>The stats the tests read, or null without current progress.</summary>
     internal static StatSet Stats() { return Progress.Current?.Stats; }
-    /// <summary>True when <paramref name="a"/> and <paramref name="b"/> differ by no more than <paramref name="d"/>.</summary>
-    internal static bool Near(float a, float b, float d = 0.06f) { return Mathf.Abs(a - b) <= d; }
     /// <summary>A mod aimed at the construct and any further subjects.</summary>
     internal static Mod ConstructMod(Stat st, float v, Form f = Form.Inc, params Subject[] more)
     {

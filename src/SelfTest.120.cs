@@ -176,16 +176,6 @@ namespace PassiveTree
             h.SetAttacker(a.sunderer);
             a.p.Damage(h);
         }
-
-        /// <summary>
-        /// Places the point one unit above the ground height that CreatureGround reports, so spawns
-        /// don't start inside terrain.
-        /// </summary>
-        internal static Vector3 OnGround(Vector3 at)
-        {
-            at.y = CreatureGround(at) + 1f;
-            return at;
-        }
         /// <summary>
         /// Works like SetHealthShare: it stores max health times share in the networked health
         /// value.
@@ -495,8 +485,6 @@ namespace PassiveTree
         }
 
         static void Check(bool ok, string s, ref bvb a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
-
-        internal static Mod FlatOne(Stat st) => new Mod(st, 1f) { Form = Form.Flat };
 
         static void Check(bool ok, string s, ref bvi a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 

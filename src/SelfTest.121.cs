@@ -313,32 +313,11 @@ namespace PassiveTree
             Gems.GemAuras.SchemeChanged();
         }
 
-        // Sets a throwaway board and forces one refresh.
-        internal static IEnumerator PutGems(params (string Cell, string Id)[] put)
-        {
-            // Sends no GemRuntime notice, and waits only 0.2 s.
-            Gems.GemPlayer.TestSet(GbBoard(put));
-            Gems.GemPlayer.Invalidate();
-            yield return W(0.2f);
-        }
-
         internal static Gems.Node NodeOfCell(Gems.Cell c)
         {
             // Null when the current scheme has no node for this cell.
             if (!Gems.GemPlayer.Scheme.Nodes.TryGetValue(c.Id, out var n)) { return null; }
             return n;
-        }
-
-        /// <summary>A fresh single copy of an item prefab's data.</summary>
-        internal static ItemDrop.ItemData FreshItem(string id)
-        {
-            // The prefab's data is cloned, so changes to the returned item leave the prefab
-            // untouched. The stack is forced to 1.
-            var pf = ObjectDB.instance.GetItemPrefab(id);
-            var it = pf.GetComponent<ItemDrop>().m_itemData.Clone();
-            it.m_dropPrefab = pf;
-            it.m_stack = 1;
-            return it;
         }
 
         /// <summary>
@@ -391,11 +370,6 @@ namespace PassiveTree
             try { return st.MulOf(Stat.DamagePct, Subjects.Of(over)); }
             finally { Gems.GemScope.Leave(t); }
         }
-        /// <summary>
-        /// The tolerance is 0.002 or 0.2% of b, whichever is larger: b = 10 allows 0.02, and b =
-        /// 0.5 allows 0.002. Swapping a and b can change the result.
-        /// </summary>
-        internal static bool Near(float a, float b) => Mathf.Abs(a - b) <= Mathf.Max(0.002f, 0.002f * Mathf.Abs(b));
         internal static IEnumerator Publish(Gems.BoardState b)
         {
             // Installs the board, invalidates it and notifies GemRuntime in that order, then waits
@@ -417,17 +391,7 @@ namespace PassiveTree
             ctx.p.GetSEMan().ModifyRunStaminaDrain(1f, ref mul, ctx.p.transform.forward, true);
             return mul;
         }
-        internal static IEnumerator ApplyBoard(Gems.BoardState b)
-        {
-            // Runs the same three steps and 0.4 s wait as Publish.
-            Gems.GemPlayer.TestSet(b); Gems.GemPlayer.Invalidate(); Gems.GemRuntime.SchemeChanged();
-            yield return W(0.4f);
-        }
         internal static Gems.Node CellNode(Gems.Cell c) => Gems.GemPlayer.Scheme.Nodes.TryGetValue(c.Id, out var n) ? n : null;
-        /// <summary>
-        /// No null guard: this throws when Progress.Current is null, unlike StatsOrNull.
-        /// </summary>
-        internal static StatSet CurrentStats() => Progress.Current.Stats;
         /// <summary>
         /// A plain substring test on the affix id.
         /// </summary>

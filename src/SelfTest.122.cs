@@ -26,8 +26,6 @@ namespace PassiveTree {
     internal static float GemOwnRank(PassiveTree.Gems.GemDef g) { return g.Rankless ? 1f : PassiveTree.Gems.GemCatalog.Rank(g, 1f, PassiveTree.Gems.GemLevels.Working(PassiveTree.Gems.GemPlayer.State.Cells.Values.First(x => x.Def == g))); }
     /// <summary>Relative tolerance check (5 % by default), floored at 0.001.</summary>
     internal static bool NearlyEqual(float v, float want, float tol = .05f) { return Mathf.Abs(v - want) <= Mathf.Max(.001f, Mathf.Abs(want) * tol); }
-    /// <summary>One flat +1 row of a stat.</summary>
-    internal static Mod FlatMod(Stat st) => new Mod(st, 1f, false) { Form = Form.Flat };
     /// <summary>
     /// A null def, like a rankless one, yields 1 rather than throwing.
     /// </summary>
@@ -38,14 +36,12 @@ namespace PassiveTree {
     /// null, which never equals g.
     /// </summary>
     internal static bool GemAtHome(PassiveTree.Gems.GemDef g) { return PassiveTree.Gems.GemPlayer.State.At(GemHome(g))?.Def == g; }
-    internal static StatSet CurrentStats() { return Progress.Current.Stats; }
     /// <summary>Poll a condition until true or <paramref name="patience"/> elapses (yield-pump).</summary>
     internal static IEnumerator PollUntil(Func<bool> ok, float patience) { float t0 = Time.time; while (!ok() && Time.time - t0 < patience) yield return null; }
     /// <summary>One flat +1 row of a stat.</summary>
     internal static Mod FlatRow(Stat st) => new Mod(st, 1f, false) { Form = Form.Flat };
     /// <summary>A flat −1 EquipmentSlots row scoped to the cape.</summary>
     internal static Mod CapeSlotSentinel() => new Mod(Stat.EquipmentSlots, -1f, false) { Form = Form.Flat, Overs = new[] { Subject.ItemCape } };
-    internal static StatSet PlayerStats() => Progress.Current.Stats;
     /// <summary>Current value of a registered tunable.</summary>
     internal static float TunableValue(string id) { return Tunables.Of(id); }
     /// <summary>The first inventory item of a prefab, or a freshly given one when the inventory holds none.</summary>
@@ -158,29 +154,11 @@ namespace PassiveTree {
       gate.Setup(Encounters.Halls.Theme.Forest, 0, site);
       return gate;
     }
-    /// <summary>
-    /// Fields are pipe-joined with defaults for missing keys, so an unset record reads
-    /// "0||||False".
-    /// </summary>
-    internal static string RunState(ZDO z) => z.GetInt("hm.status", 0) + "|" + z.GetString("hm.party", "") + "|" + z.GetString("hm.dead", "") + "|" + z.GetString("hm.quit", "") + "|" + z.GetBool("hm.closed");
-    /// <summary>
-    /// Parses the quit field. A missing key is read as an empty string.
-    /// </summary>
-    internal static List<long> QuitIds(ZDO z) => Encounters.HallMaps.HallMapRun.Ids(z.GetString("hm.quit", ""));
     internal static Vector3 PlayerPos() => Player.m_localPlayer.transform.position;
     /// <summary>
     /// Falls back to the WearNTear default health when the ZDO has no stored value.
     /// </summary>
     internal static float PieceHealth(GameObject g) => g.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, g.GetComponent<WearNTear>().m_health);
-    /// <summary>
-    /// Gives -1 when there is no session or no map, so it can be told apart from a map with zero
-    /// affixes.
-    /// </summary>
-    internal static int AffixCount() => Encounters.HallMaps.HallMapWindow.Session?.Map?.Affixes.Count ?? -1;
-    /// <summary>
-    /// Only keys with the PT_HallRoomU_ prefix count, each weighted by its value.
-    /// </summary>
-    internal static int UniqueRoomCount(Dictionary<string, int> g) => g.Where(kv => kv.Key.StartsWith("PT_HallRoomU_")).Sum(kv => kv.Value);
     /// <summary>Drop any cached session for the restart gate, reopen the window on it and wait until
     /// its session is loaded.</summary>
     internal static IEnumerator OpenFreshSession() {
@@ -213,10 +191,6 @@ namespace PassiveTree {
     /// Null-conditional steps yield null when the prefab or its ItemDrop is missing.
     /// </summary>
     internal static Sprite ItemIcon(string id) => ObjectDB.instance.GetItemPrefab(id)?.GetComponent<ItemDrop>()?.m_itemData.GetIcon();
-    /// <summary>
-    /// The prefix also matches PT_HallRoomU_ keys, so this total includes the unique rooms.
-    /// </summary>
-    internal static int RoomCount(Dictionary<string, int> g) => g.Where(kv => kv.Key.StartsWith("PT_HallRoom")).Sum(kv => kv.Value);
 
     /// <summary>Count and log one verdict; a failure also bumps the console-wide failure counter.</summary>
     private static void MarkConsoleLine(string what, bool good, string why, ref ccw a) {
@@ -248,26 +222,6 @@ namespace PassiveTree {
     /// </summary>
     internal static int GateRuneCount() => ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems()
       .Where(i => i?.m_dropPrefab != null && i.m_dropPrefab.name == "PT_RuneOpenGate").Sum(i => i.m_stack);
-    /// <summary>Leave the run and wait until the player is back below 3000 m and done teleporting.</summary>
-    internal static IEnumerator LeaveRun(Encounters.Halls.HallsRun run) {
-      Encounters.Halls.HallsUse.Leave(run, Player.m_localPlayer);
-      // Both conditions must hold: the player is below 3000 m and not teleporting. The 60 bounds
-      // how long the wait may take.
-      yield return Until(() => Player.m_localPlayer.transform.position.y < 3000f && !Player.m_localPlayer.IsTeleporting(), 60f);
-      yield return W(1.0f);
-    }
-    /// <summary>Enter the gate, optionally as a fresh opening, and wait until the hop has finished.</summary>
-    internal static IEnumerator EnterGate(Encounters.Halls.HallsGate g, bool fresh = true) {
-      // lastSaid is cleared before entering, so any value found afterwards was set after this
-      // call.
-      Encounters.Halls.HallsUI.lastSaid = null;
-      Encounters.Halls.HallsGate.Enter(g, Player.m_localPlayer, fresh);
-      // A fixed delay runs first, before the teleport check, then a further settle after
-      // teleporting ends.
-      yield return W(4.0f);
-      yield return Until(() => !Player.m_localPlayer.IsTeleporting(), 30f);
-      yield return W(1.5f);
-    }
     /// <summary>
     /// Unlike the other Mark helpers, the verdict goes before the text as a PASS or FAIL prefix.
     /// </summary>
@@ -311,11 +265,6 @@ namespace PassiveTree {
       // An empty sample gives 0 rather than dividing by zero.
       return n > 0 ? (float)(s / n) : 0;
     }
-    /// <summary>
-    /// p95 is the element at index floor(count × 0.95) of the sorted list. Example: 100 samples
-    /// gives index 95, and 20 samples gives index 19, the maximum.
-    /// </summary>
-    internal static string FrameStats(List<float> l) => $"avg {l.Average():0.0} ms, p95 {l.OrderBy(x => x).ElementAt((int)(l.Count * .95f)):0.0} ms";
     internal static string LodReport(GameObject g) {
       var lg = g.GetComponentInChildren<LODGroup>(true); if (lg == null) return "no LOD group";
       var ls = lg.GetLODs();
@@ -344,7 +293,6 @@ namespace PassiveTree {
     /// </summary>
     internal static int RunZdoCount() { var l=new List<ZDO>(); int c=0; do{} while(!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PoV_HallsRun",l,ref c)); return l.Count; }
     internal static int GateZdoCount() { var l=new List<ZDO>(); int c=0; do{} while(!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PoV_HallsGate",l,ref c)); return l.Count; }
-    internal static int TransformCount() => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Length;
     internal static Dictionary<string,int> TransformsByRoot() {
       var by = new Dictionary<string,int>();
       foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)) {

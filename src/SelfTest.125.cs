@@ -149,9 +149,6 @@ namespace PassiveTree
             m.RemoveStatusEffect(SEMan.s_statusEffectTared, true);
         }
 
-        /// <summary>The character's health, zero when there is none.</summary>
-        internal static float HealthOf(Character c) => c ? c.GetHealth() : 0f;
-
         /// <summary>How many of the rock's hit areas still have health.</summary>
         static int LiveAreas(ref M a) => a.rock.m_hitAreas.Count(b => b != null && b.m_health > 0);
 
@@ -188,9 +185,6 @@ namespace PassiveTree
 
         /// <summary>How many objects under a socket are charge glows.</summary>
         internal static int Visible(Transform h) => h == null ? 0 : h.GetComponentsInChildren<Transform>().Count(t => t.name.StartsWith("PT_ChargeGlow"));
-
-        /// <summary>The text with tags stripped, escaped and in quotes.</summary>
-        internal static string Quote(string x) => "\"" + PassiveTree.UI.ItemTooltip.StripTags(x ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
         /// <summary>A number with up to two decimals, culture-invariant.</summary>
         internal static string ValText(float v) => v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
@@ -376,24 +370,6 @@ namespace PassiveTree
             return go.name + " [" + string.Join("; ", bits) + "]";
         }
 
-        /// <summary>A copy of the prefab's item at quality 1 and full durability; null for an unknown id.</summary>
-        internal static ItemDrop.ItemData Fresh(string id)
-        {
-            // Unknown ids return null before any cloning.
-            var pf = ObjectDB.instance.GetItemPrefab(id);
-            if (pf == null) return null;
-            // Cloning keeps later edits off the prefab's own item data, which Vanilla hands out
-            // uncopied.
-            var d = pf.GetComponent<ItemDrop>().m_itemData.Clone();
-            // Durability is read after quality is set to 1, so any quality-dependent maximum is
-            // taken at quality 1.
-            d.m_dropPrefab = pf; d.m_quality = 1; d.m_durability = d.GetMaxDurability();
-            return d;
-        }
-
-        /// <summary>The Line() of every affix on a piece, in its own order.</summary>
-        internal static string AffixLines(ItemDrop.ItemData it) => string.Join(" | ", LootAffixes.Of(it).Select(r => r.Def?.Line(r, false) ?? r.Id).ToArray());
-
         /// <summary>A copy of the prefab's item at quality 1.</summary>
         internal static ItemDrop.ItemData CloneOf(string id)
         {
@@ -472,9 +448,6 @@ namespace PassiveTree
             return best;
         }
 
-        /// <summary>The ground height under at, or its own height where the ground is unknown.</summary>
-        internal static float GroundAt(Vector3 at) => ZoneSystem.instance.GetGroundHeight(at, out float h) ? h : at.y;
-
         /// <summary>Gives the item already identified.</summary>
         internal static ItemDrop.ItemData GiveKnown(Player who, string prefab)
         {
@@ -501,17 +474,6 @@ namespace PassiveTree
             // list gives 0.
             var l = Implicits.Of(it);
             return l.Count > 0 ? l[0].Item2 : 0;
-        }
-
-        /// <summary>Recomputes the stats twice with a short wait after each.</summary>
-        internal static IEnumerator Settle()
-        {
-            // With no current Progress both recomputes are skipped but the waits still run.
-            // Callers should yield on Settle before reading stats.
-            Progress.Current?.RecomputeStats();
-            yield return W(0.4f);
-            Progress.Current?.RecomputeStats();
-            yield return W(0.2f);
         }
 
         /// <summary>Deals a 40-fire periodic burn to the foe at 2000 health and hands back the hit it made.</summary>

@@ -235,43 +235,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Breadth-first search from `from` over outgoing edges, where `came` maps each reached
-        /// node to the node it was reached from. Root, unknown ids and gate nodes other than the
-        /// start are never entered. Returns the path with the fewest edges, both ends included, or
-        /// an empty list when `to` is unreachable; from == to gives just [from].
-        /// </summary>
-        internal static List<string> PathBetween(string from, string to)
-        {
-            var came = new Dictionary<string, string> {[from] = null};
-            var queue = new Queue<string>();
-            queue.Enqueue(from);
-            while (queue.Count > 0)
-            {
-                var cur = queue.Dequeue();
-                // Stops as soon as the target is dequeued, because its predecessor chain is
-                // already complete.
-                if (cur == to)
-                    break;
-                foreach (var n in TreeTraversal.Outgoing(Tree.Nodes[cur]))
-                    if (n != "root" && !came.ContainsKey(n) && Tree.Nodes.ContainsKey(n) &&
-                        (!Tree.IsGate(n) || n == from))
-                    {
-                        came[n] = cur;
-                        queue.Enqueue(n);
-                    }
-            }
-
-            var path = new List<string>();
-            if (!came.ContainsKey(to))
-                return path;
-            // Only the start maps to null, so the backward walk ends there.
-            for (var step = to; step != null; step = came[step])
-                path.Add(step);
-            path.Reverse();
-            return path;
-        }
-
-        /// <summary>
         /// Deals an unblockable, undodgeable 40-blunt hit from `from` and returns how much health
         /// the dummy actually lost.
         /// </summary>
@@ -394,19 +357,6 @@ namespace PassiveTree
             while (g.Affixes.Count > n)
                 g.Affixes.RemoveAt(g.Affixes.Count - 1);
             g.Write(it);
-        }
-
-        internal static void AscendFully(ItemDrop.ItemData it)
-        {
-            // Applies the rune while it can still target the item and Apply succeeds, capped at 8
-            // tries so the loop always ends.
-            for (var i = 0; i < 8 && RuneActions.CanTarget("PT_RuneOfAscent", it); ++i)
-            {
-                string note;
-                string bad;
-                if (!RuneActions.Apply("PT_RuneOfAscent", it, out note, out bad))
-                    break;
-            }
         }
 
         /// <summary>
@@ -569,15 +519,6 @@ namespace PassiveTree
             if (!ok)
                 ++a.bad;
             Line("  " + s + (ok ? "" : "  ! FAIL"));
-        }
-
-        internal static Vector3 Ground(Vector3 at)
-        {
-            // Moves the point onto solid ground when a height is found within 1000; otherwise it
-            // keeps its y.
-            if (ZoneSystem.instance.GetSolidHeight(at, out var y, 1000))
-                at.y = y;
-            return at;
         }
 
         private static void Check(bool ok, string s, ref alm a)

@@ -33,13 +33,6 @@ namespace PassiveTree {
 
     // Near-equality: within 0.01 or 0.5% of the expected value, whichever is larger.
     internal static bool Near(float value, float expected) => Mathf.Abs(value - expected) <= Mathf.Max(0.01f, 0.005f * Mathf.Abs(expected));
-    // Drops a point onto the solid ground beneath it when there is one.
-    internal static Vector3 Grounded(Vector3 at) {
-      // The probe reaches 1000 units. When it finds no solid ground, the point keeps its original
-      // height.
-      if (ZoneSystem.instance.GetSolidHeight(at, out float h, 1000)) at.y = h;
-      return at;
-    }
 
     // Assertion line: counts a failure and prints it.
     static void Check(bool ok, string s, ref asb run) { if (!ok) run.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
@@ -267,8 +260,6 @@ namespace PassiveTree {
     /// range.
     /// </summary>
     static (float lo, float hi)? WindowOf(SaObs o, string key, string en) => o.Win.TryGetValue(L.Id(key, en), out var r) ? r : (((float, float)?)null);
-    // a flat mod of 1 on one stat
-    internal static Mod FlatMod(Stat st) => new Mod(st, 1f) { Form = Form.Flat };
 
     /// <summary>
     /// The verdict word leads the line, and a failure also raises the run's bad count.
@@ -404,7 +395,7 @@ namespace PassiveTree {
     }
 
     // Stack totals per item name across two inventories; the count that conservation is judged on.
-    internal static Dictionary<string, int> Tally(Inventory carried, Inventory held) {
+    internal static Dictionary<string, int> TallyStacks(Inventory carried, Inventory held) {
       var d = new Dictionary<string, int>();
       foreach (var inv in new[] { carried, held }) foreach (var it in inv.GetAllItems()) {
         // An item with no drop prefab is keyed by its shared name.
@@ -443,18 +434,6 @@ namespace PassiveTree {
       var dmg = it.GetDamage();
       // Any part other than "frost" reads fire damage.
       return run.part == "frost" ? dmg.m_frost : dmg.m_fire;
-    }
-    internal static List<Plant> PlantsNear(Vector3 c, float step) {
-      var near = new List<Plant>();
-      // Reach is 1.6 steps; for example, a step of 2 gives a reach of 3.2.
-      float reach = step * 1.6f;
-      foreach (var pl in UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None)) {
-        if (pl == null) continue;
-        // Height is zeroed, so only horizontal distance counts.
-        var d = pl.transform.position - c; d.y = 0;
-        if (d.magnitude <= reach) near.Add(pl);
-      }
-      return near;
     }
   }
 }

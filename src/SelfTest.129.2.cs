@@ -181,63 +181,6 @@ namespace PassiveTree
             Line($"  aurabearer: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
-        static IEnumerator AuraBearerOne(Player p, string gem, string[] normal, string file)
-        {
-            AuraLooks.Kind? look = AuraLooks.Of(gem);
-            Ac(look.HasValue, "---- " + gem + ": has a look");
-            if (!look.HasValue) yield break;
-            AuraLooks.Kind kind = look.Value;
-            // 'both' is the normal gem set with Inner Circle ("aura-self") appended, so the only
-            // difference between stages is that one support.
-            var both = new string[normal.Length + 1];
-            normal.CopyTo(both, 0);
-            both[normal.Length] = "aura-self";
-
-            SetGems(p, normal);
-            yield return W(1.6f);
-            Node node = AfNode(gem);
-            var reach = node != null ? GemAuras.Radius(node) : 0f;
-            AuraCam.Who = p;
-            // The camera radius is at least 3, so a zero or tiny reach still frames the bearer.
-            AuraCam.R = Mathf.Max(reach, 3f);
-            Ac(node != null && !GemAuras.BearerOnly(node), $"{gem}: works and reaches allies (radius {reach:0.0})");
-            Ac(AuraLooks.IsOn(p, kind), gem + ": the look is published in the bearer's ZDO (what other players read)");
-            AuraLooks.Probe onWho = AuraLooks.Read(p, kind);
-            // The drawn radius must match the node's radius within 0.06, so a look drawn at a
-            // default size fails.
-            Ac(onWho.Exists && Mathf.Abs(onWho.Radius - reach) < 0.06f,
-                $"{gem}: the look is drawn at the true radius {onWho.Radius:0.00} of {reach:0.00}");
-            yield return Shot("aurabearer-" + file + "-1-normal", 0.4f);
-
-            SetGems(p, both);
-            yield return W(1.6f);
-            node = AfNode(gem);
-            Ac(node != null && GemAuras.BearerOnly(node), gem + " + Inner Circle: works, bearer-only");
-            Ac(!AuraLooks.IsOn(p, kind), gem + " + Inner Circle: the look is off in the bearer's ZDO (no one else draws it)");
-            Ac(GemAuras.HeldCount > 0, $"{gem} + Inner Circle: the buff still holds on the bearer ({GemAuras.HeldCount} held)");
-            // The long wait gives a rig already spawned in the world time to tear down before
-            // checking that none is left around the bearer.
-            yield return W(6.5f);
-            Ac(!AuraLooks.Read(p, kind).Exists, gem + " + Inner Circle: no rig around the bearer");
-            yield return Shot("aurabearer-" + file + "-2-inner-circle", 0.2f);
-
-            SetGems(p, normal);
-            yield return W(1.6f);
-            node = AfNode(gem);
-            reach = node != null ? GemAuras.Radius(node) : 0f;
-            onWho = AuraLooks.Read(p, kind);
-            Ac(node != null && AuraLooks.IsOn(p, kind) && onWho.Exists && Mathf.Abs(onWho.Radius - reach) < 0.06f,
-                $"{gem}: support removed - the look is back at {onWho.Radius:0.00} of {reach:0.00}");
-            yield return Shot("aurabearer-" + file + "-3-back", 0.4f);
-
-            // Reset the board and refresh the cached gem and aura state so the next gem's stages
-            // start from an empty board.
-            GemPlayer.TestSet(BoardState.Fresh());
-            GemPlayer.Invalidate();
-            GemAuras.SchemeChanged();
-            yield return W(0.4f);
-        }
-
         static IEnumerator AuraFxAct(Player p)
         {
             ErrStart();

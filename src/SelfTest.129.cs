@@ -204,12 +204,6 @@ namespace PassiveTree
         internal static bool Starred(string hits) =>
             hits.Split(new[] { " > " }, StringSplitOptions.None)[0].EndsWith("*");
 
-        private static void Check(bool ok, string s, ref int bad)
-        {
-            if (!ok) bad++;
-            Line("  " + s + (ok ? "" : "  ! FAIL"));
-        }
-
         /// <summary>
         /// Removes every &lt;...&gt; run, so rich text such as &lt;color=red&gt;x&lt;/color&gt;
         /// becomes x. Null becomes an empty string.
@@ -249,7 +243,7 @@ namespace PassiveTree
             return (int.Parse(m.Groups[1].Value), bonus);
         }
 
-        private static void Phase(bool ok, string s, ref int bad)
+        private static void PhaseCheck(bool ok, string s, ref int bad)
         {
             if (!ok) bad++;
             Line("  " + s + (ok ? "" : "  ! FAIL"));
@@ -331,11 +325,6 @@ namespace PassiveTree
             var pair = Attrs.Normalize(x, Form.Flat).Item1;
             return st.Mentions(x) || st.Rules.Any(r => r.Key == x || r.Key == pair) || st.Get(x) != 0f || st.Flat(x) != 0f;
         }
-
-        /// <summary>
-        /// Absolute tolerance, 0.02 by default, with equality passing.
-        /// </summary>
-        internal static bool Near(float a, float b, float d = 0.02f) => Mathf.Abs(a - b) <= d;
 
         /// <summary>
         /// Sets pt_minion_life to 9999 on the character's ZDO. The character must carry a ZNetView
@@ -581,13 +570,6 @@ namespace PassiveTree
         /// Up to two decimals with trailing zeros dropped, e.g. 1.50 gives 1.5.
         /// </summary>
         private static string Num(float v, IFormatProvider inv) => v.ToString("0.##", inv);
-
-        internal static string Quote(string v)
-        {
-            // Inner double quotes become single quotes so the value stays one quoted field; null
-            // gives "".
-            return "\"" + (v ?? "").Replace("\"", "'") + "\"";
-        }
         private static void Isee(bool ok, string s, ref int bad)
         {
             if (!ok) bad++;

@@ -475,7 +475,7 @@ namespace PassiveTree
             public Vector3 At;
         }
 
-        public static class NetQA
+        public static partial class NetQA
         {
             /// <summary>
             /// Routed-RPC sender id of the helper; 0 means no hello has been heard.
@@ -614,56 +614,6 @@ namespace PassiveTree
                     PeerName, Peer, PeerAt.ToString("F0"), ZNet.GetUID()));
             }
 
-            /// <summary>Spawns real content on the helper and reports its zdo and owner.</summary>
-            public static IEnumerator Spawn(string prefab, Vector3 pos, bool tame, float health, NetQAResult res, float wait = 15f,
-                float yaw = 0f, bool ground = true, bool hold = false, bool keepAilmentBase = false)
-            {
-                // The write order must match HelperSpawn's reads; its last four values are
-                // optional on read, defaulting to yaw 0, ground on, no hold and no
-                // keepAilmentBase.
-                ZPackage p = new ZPackage();
-                p.Write(prefab);
-                p.Write(pos);
-                p.Write(tame);
-                p.Write(health);
-                p.Write(yaw);
-                p.Write(ground);
-                p.Write(hold);
-                p.Write(keepAilmentBase);
-                yield return Ask("PT_QAAscSpawn", p, res, wait);
-                // The client's own copy is built by the instantiate above and
-                // filled once the zdo arrives; answering before then aims at nothing.
-                for (float t = 0f; t < 10f && res.Id != ZDOID.None && ZNetScene.instance.FindInstance(res.Id) == null; t += 0.1f)
-                {
-                    yield return W(0.1f);
-                }
-            }
-
-            /// <summary>Has the helper deal a hit, the same shape the game builds.</summary>
-            public static void Hit(ZDOID from, ZDOID to, float slash)
-            {
-                // Sends no request id and waits for nothing; without a known helper it does
-                // nothing.
-                Register();
-                if (Peer == 0)
-                {
-                    return;
-                }
-                ZPackage p = new ZPackage();
-                p.Write(from);
-                p.Write(to);
-                // Only slash damage travels; HelperHit builds the rest of the hit itself.
-                p.Write(slash);
-                ZRoutedRpc.instance.InvokeRoutedRPC(Peer, "PT_QAAscHit", p);
-            }
-
-            public static IEnumerator Inspect(ZDOID id, NetQAResult res, float wait = 5f)
-            {
-                ZPackage p = new ZPackage();
-                p.Write(id);
-                yield return Ask("PT_QAAscInspect", p, res, wait);
-            }
-
             /// <summary>The zdo is simulated by one client at a time, and 0 until a spawn has landed.</summary>
             public static bool OwnedByOther(ZDOID id)
             {
@@ -729,22 +679,13 @@ namespace PassiveTree
                     Line("  ! NetQA: no answer to " + rpc + " in " + wait.ToString("0") + " s");
                 }
             }
-
-            // --- the helper side ------------------------------------------
-            private static readonly Dictionary<int, NetQAResult> waiting = new Dictionary<int, NetQAResult>();
             /// <summary>
             /// Characters the helper spawned, destroyed when HelperRun ends.
             /// </summary>
             private static readonly List<Character> spawned = new List<Character>();
             private static readonly List<GameObject> spawnedObjects = new List<GameObject>();
-            /// <summary>
-            /// Creatures pinned to a spawn position, each paired with that position.
-            /// </summary>
-            private static readonly List<(Character c, Vector3 at)> holds = new List<(Character, Vector3)>();
             private static bool helping;
             private static bool helperDone;
-            /// <summary>Text asked for in the answer, read fresh on the driver when it comes.</summary>
-            public static readonly List<Func<string>> HelperNotes = new List<Func<string>>();
             /// <summary>
             /// Kept in fields so HelperRun can check with Contains whether these notes are already
             /// in the list.
@@ -752,8 +693,6 @@ namespace PassiveTree
             private static readonly Func<string> RavenNote = RavenHelperNote;
             private static readonly Func<string> MinesNote = () =>
                 string.Format("mines rx {0} rings {1}", Mines.FxReceived, Mines.LooksMade);
-
-            private static bool Helper => helping;
 
             /// <summary>
             /// Pins each held creature to its position every fixed step, clearing push force and
@@ -800,22 +739,6 @@ namespace PassiveTree
                     catch { }
                 }
                 return sb.ToString();
-            }
-
-            /// <summary>
-            /// The write order matches the PT_QAAscAnswer handler: id, zdo, owner, health, notes,
-            /// position.
-            /// </summary>
-            private static void Answer(long to, int id, ZDOID z, long owner, float hp, Vector3 at = default(Vector3))
-            {
-                ZPackage p = new ZPackage();
-                p.Write(id);
-                p.Write(z);
-                p.Write(owner);
-                p.Write(hp);
-                p.Write(Notes());
-                p.Write(at);
-                ZRoutedRpc.instance.InvokeRoutedRPC(to, "PT_QAAscAnswer", p);
             }
 
             private static void HelperSpawn(long sender, ZPackage outer)
@@ -886,30 +809,6 @@ namespace PassiveTree
                 // where the object actually ended up.
                 Answer(sender, id, n != null ? n.GetZDO().m_uid : ZDOID.None, n != null ? n.GetZDO().GetOwner() : 0,
                     c != null ? c.GetHealth() : -1f, o.transform.position);
-            }
-
-            /// <summary>
-            /// Builds an enemy hit aimed from the attacker toward the target's centre, carrying
-            /// only slash damage, and applies it through the target's Damage.
-            /// </summary>
-            private static void HelperHit(ZPackage k)
-            {
-                // The two ids are read in the order Hit wrote them: attacker, then target.
-                Character from = Find(k.ReadZDOID());
-                Character to = Find(k.ReadZDOID());
-                float slash = k.ReadSingle();
-                if (from == null || to == null)
-                {
-                    Line("  helper: hit with a missing creature");
-                    return;
-                }
-                HitData hit = new HitData();
-                hit.m_point = to.GetCenterPoint();
-                hit.m_dir = (to.transform.position - from.transform.position).normalized;
-                hit.m_hitType = HitData.HitType.EnemyHit;
-                hit.m_damage.m_slash = slash;
-                hit.SetAttacker(from);
-                to.Damage(hit);
             }
 
             /// <summary>
@@ -1003,85 +902,6 @@ namespace PassiveTree
                 helping = false;
                 Line("  nethelper: OK");
             }
-        }
-
-        /// <summary>
-        /// Stages a screenshot scene: the constructor saves the debug time-of-day and HUD hidden
-        /// state, optionally forces noon and clear weather, hides the HUD and mutes RuneReveal;
-        /// Done puts them back.
-        /// </summary>
-        private sealed class Showcase
-        {
-            private readonly bool tod;
-            private readonly float time;
-            private readonly bool hud;
-
-            public Showcase(bool noon)
-            {
-                EnvMan e = EnvMan.instance;
-                tod = e != null && e.m_debugTimeOfDay;
-                // Without an environment manager, the saved time falls back to 0.5.
-                time = e != null ? e.m_debugTime : 0.5f;
-                if (noon && e != null)
-                {
-                    e.m_debugTimeOfDay = true;
-                    e.m_debugTime = 0.5f;
-                    e.SetForceEnvironment("Clear");
-                }
-                hud = global::Hud.instance != null && global::Hud.instance.m_userHidden;
-                if (global::Hud.instance != null)
-                {
-                    global::Hud.instance.m_userHidden = true;
-                }
-                RuneReveal.Muted = true;
-            }
-
-            /// <summary>
-            /// Shows or hides the HUD during a scene without touching the state saved for Done.
-            /// </summary>
-            public void Hud(bool on)
-            {
-                if (global::Hud.instance != null)
-                {
-                    global::Hud.instance.m_userHidden = !on;
-                }
-            }
-
-            public void Done()
-            {
-                RagnCam.On = false;
-                RagnCam.Who = null;
-                RagnCam.Ragn = null;
-                EnvMan e = EnvMan.instance;
-                if (e != null)
-                {
-                    e.m_debugTimeOfDay = tod;
-                    e.m_debugTime = time;
-                    // Clears any forced environment and sets the camera distance to 4 in all
-                    // cases.
-                    e.SetForceEnvironment("");
-                }
-                if (global::Hud.instance != null)
-                {
-                    global::Hud.instance.m_userHidden = hud;
-                }
-                RuneReveal.Muted = false;
-                if (GameCamera.instance != null)
-                {
-                    GameCamera.instance.m_distance = 4f;
-                }
-            }
-        }
-
-        /// <summary>
-        /// Pairs a patched method with one of its patches, the patch's owner and the patch type.
-        /// </summary>
-        private sealed class PfLent
-        {
-            public MethodBase M;
-            public string Owner;
-            public HarmonyPatchType T;
-            public Patch P;
         }
 
         /// <summary>

@@ -103,47 +103,6 @@ namespace PassiveTree
                 if (__result && __instance == Player.m_localPlayer) rcBlocks++;
             }
         }
-        sealed class DShot
-        {
-            public Projectile P;
-            public Vector3 Pos, Vel;
-            public float T, Ttl;
-            public float Power;
-            public bool Copy, Returning, Stuck;
-            public float Closest = 999f, StuckAt = -1f;
-        }
-
-        sealed class DBoom { public float T; public Vector3 Pos; public float Power; }
-
-        sealed class DHit { public Character C; public float T; public HitData.DamageTypes D; public float Push, Stagger; public int Flags; }
-
-        sealed class DArea { public float Width, Extra, Range, Height, Offset, Ahead, Side; }
-
-        sealed class LiveBlow
-        {
-            public HitData.DamageTypes Damage; public float Stagger, Skill;
-            public int Level; public bool Melee;
-        }
-        sealed class SmeltCase
-        {
-            public string Label;
-            public string Prefab, Ore, Fuel, Product;
-            public int NOre = 3, NFuel = 6;
-            public bool Owned, Feed, Stack, Skip, Rpc;
-            public float Sec = 1f;
-            public Mod[] Mods = new Mod[0];
-            public int Factor = 1;
-            public float Wait = 20f;
-            public float Speed = -1f;
-            public VacuumChest.Category? Vac;
-            public bool VacFull;
-        }
-        sealed class SoakMinute
-        {
-            public int Frames, Over50, Over100, Over200, Gc;
-            public float Worst;
-            public long Heap;
-        }
         /// <summary>
         /// Registering in the InitTerminal postfix makes the command available once the game's
         /// terminal has set up its commands.
@@ -297,19 +256,6 @@ namespace PassiveTree
                     swarmStings++;
             }
         }
-        sealed class T27Boom
-        {
-            public float T;
-            public Vector3 Pos;
-            public string Name;
-            public bool Ours, Echo;
-            public float ToTarget = -1f, ToBomb = -1f;
-        }
-        sealed class CostBox
-        {
-            public float Value = -1f;
-            public string Kind = "";
-        }
 
         // audio capture: OnAudioFilterRead hands over every rendered buffer; it is
         // recorded only while On is set.
@@ -400,16 +346,6 @@ namespace PassiveTree
             {
                 modifiers.m_lightning = HitData.DamageModifier.Resistant;
             }
-        }
-        sealed class WeaponRefRow
-        {
-            public string Prefab, Name, Cls, Source, Recipe2;
-            public bool Pickaxe, HasRecipe;
-            public int Level;
-            public Heightmap.Biome Biome;
-            public HitData.DamageTypes D, DL;
-            public float Dmg, DmgLvl;
-            public ItemDrop.ItemData.SharedData S;
         }
         sealed class ShowItem
         {

@@ -510,17 +510,6 @@ namespace PassiveTree
 				yield return W(0.8f);
 			}
 		}
-		private sealed class RouteEnd
-		{
-			public List<string> route;
-			public RouteEnd()
-			{
-			}
-			/// <summary>
-			/// Compares against the last route entry, so route must not be empty.
-			/// </summary>
-			internal bool FromEnd(TreeAreas.Area a) { return a.Source == route.Last(); }
-		}
 		private sealed class SocketChecks
 		{
 			public int bad;
@@ -564,14 +553,6 @@ namespace PassiveTree
 			/// throws when sockets.icons lacks id.
 			/// </summary>
 			internal bool SameIcon(string id) { return now.TryGetValue(id, out var i) && i == sockets.icons[id]; }
-		}
-		private sealed class RecipeMatch
-		{
-			public Recipe recipe;
-			public RecipeMatch()
-			{
-			}
-			internal bool IsRecipe((GameObject, Recipe) c) { return c.Item2 == recipe; }
 		}
 		private sealed class DemisterChecks
 		{

@@ -225,13 +225,6 @@ namespace PassiveTree
             internal float DistanceTo(Feast f) => (f.transform.position - at).sqrMagnitude;
         }
 
-        private sealed class FoodMatch
-        {
-            public string foodName;
-
-            internal bool Matches(Player.Food f) => f.m_item?.m_shared.m_name == foodName;
-        }
-
         private sealed class GridChecks
         {
             public int bad;
@@ -725,21 +718,6 @@ namespace PassiveTree
                 jewels.gui.Hide();
                 yield return W(0.4f);
             }
-        }
-
-        private sealed class SocketChecks
-        {
-            public int bad;
-            public Player p;
-
-            internal void Check(bool ok, string s)
-            {
-                if (!ok)
-                    bad++;
-                Line("  " + s + (ok ? "" : "  ! FAIL"));
-            }
-
-            internal bool IsEmptySocket(Node n) => n.Size == NodeSize.Socket && Jewels.GemIn(p, n.Id) == null;
         }
 
         private sealed class UniqueChecks

@@ -259,12 +259,6 @@ public static partial class SelfTest
         Line("  encpins: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
     }
 
-    private static void Knob0(ModifierTuning.Knob k, float v)
-    {
-        if (k.Entry != null)
-            k.Entry.Value = v;
-    }
-
     private static void Gone4(Character c)
     {
         if (c == null)
@@ -275,31 +269,6 @@ public static partial class SelfTest
             view.ClaimOwnership();
             ZNetScene.instance.Destroy(c.gameObject);
         }
-    }
-
-    /// <summary>
-    /// Returning false from a Harmony prefix skips the patched method.
-    /// </summary>
-    private static bool KeepEpicTestTooltip()
-    {
-        return false;
-    }
-
-    /// <summary>
-    /// Harmony prefix: it forces the result to false and returns false so the patched method is
-    /// skipped.
-    /// </summary>
-    private static bool NoBuildOff(ref bool __result)
-    {
-        __result = false;
-        return false;
-    }
-
-    private static void ElCheck(bool ok, string text)
-    {
-        if (!ok)
-            elBad++;
-        Line("  " + text + (ok ? "" : "  ! FAIL"));
     }
 
     private static string ElWhere(Player p, ItemDrop.ItemData it)
@@ -392,21 +361,6 @@ public static partial class SelfTest
     private static ItemDrop.ItemData ElFind(Player p, string prefab)
     {
         return p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
-    }
-
-    private static ItemDrop.ItemData ElTool(Player p, string prefab, Gear.Slot slot)
-    {
-        ItemDrop.ItemData it = Give(p, prefab);
-        if (it != null && !Gear.State.Assign(p, slot, it))
-            Line("  ! " + prefab + " did not go into " + slot);
-        return Gear.EquipRows.At(p, slot);
-    }
-
-    private static ItemDrop.ItemData ElPut(Player p, ItemDrop.ItemData it, Gear.Slot slot)
-    {
-        if (it != null && !Gear.State.Assign(p, slot, it))
-            Line("  ! " + it.m_shared.m_name + " did not go into " + slot);
-        return Gear.EquipRows.At(p, slot);
     }
 
     private static ItemDrop.ItemData ElStack(Player p, string prefab, int stack, int worldLevel, Vector2i at)

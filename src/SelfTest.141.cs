@@ -173,8 +173,7 @@ namespace PassiveTree {
       internal bool Unhit(Character c) { return !orig.Any(x => x.C == c); }
     }
 
-    private sealed class Tally {
-      public int bad;
+    private sealed partial class Tally {
       public int[] levels;
 
       internal void Check(bool ok, string s) {
@@ -252,7 +251,7 @@ namespace PassiveTree {
       internal bool IsSwarmOfA(Gems.GemInstance g) { return g.Iid == Gems.ItemGrants.Iid(Gems.ItemGrants.UidOf(itemA), swarm); }
     }
 
-    private sealed class FreeCells {
+    private sealed class FreeCellsState {
       public Gems.BoardState st0;
 
       /// <summary>

@@ -610,14 +610,6 @@ namespace PassiveTree
         }
 
 
-        private sealed class StaffScope // t1028 which spells the scaling reads
-        {
-            public int bad; public Player p;
-
-            internal void Check(bool ok, string s) { if (!ok) this.bad++; SelfTest.Line("  " + s + (ok ? "" : "  ! FAIL")); }
-        }
-
-
         private sealed class StaffVolley // t1028 which the staff's projectile skill reads
         {
             public Vector3 dir; public SelfTest.StaffScope staff;

@@ -194,13 +194,6 @@ public static partial class SelfTest
         public string Name(int i) => fill[i];
     }
 
-    sealed class FillMatch
-    {
-        public int i;
-        public FillList list;
-        public bool Matches(ItemDrop.ItemData x) => x.m_dropPrefab != null && x.m_dropPrefab.name == list.fill[i];
-    }
-
     sealed class Spent
     {
         public int[] before;
@@ -294,25 +287,6 @@ public static partial class SelfTest
             }
             return true;
         }
-    }
-
-    sealed class GemArena
-    {
-        public Player p;
-        public List<Character> foes;
-        public string only;
-        public Character Foe(float ahead, float side)
-        {
-            Character c = GbFoe(p, ahead, side);
-            if (c != null) foes.Add(c);
-            return c;
-        }
-        public void Kill()
-        {
-            foreach (var c in foes) GbKill(new Character[] { c });
-            foes.Clear();
-        }
-        public bool Wants(string id) => only == null || only.Split('+').Any(w => id.Contains(w));
     }
 
     sealed class GemCell

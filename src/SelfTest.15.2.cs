@@ -66,54 +66,6 @@ namespace PassiveTree {
     }
 
     /// <summary>
-    /// Stands in for the evasion roll on the local player: records the forecast health damage and
-    /// reports the hit as not evaded.
-    /// </summary>
-    private static bool EvasionForecastProbe(Character player, HitData hit, Character attacker, StatSet stats, ref bool __result) {
-      // Only the local player is probed; every other character keeps the game's own roll.
-      if (player != Player.m_localPlayer) {
-        return true;
-      }
-      evasionPredicted = EvasionForecast.HealthDamage((Player)player, hit, attacker, stats);
-      // Forcing "not evaded" lets the hit land, so the forecast can be compared with the damage
-      // actually taken.
-      __result = false;
-      return false;
-    }
-
-    private static IEnumerator EvasionDecayStep(Player p) {
-      yield return Evasion534Step(p);
-    }
-
-    private static void ECheck(bool ok, string t) {
-      if (!ok) {
-        ebad++;
-      }
-      Line("  " + t + (ok ? " PASS" : " ! FAIL"));
-    }
-
-    /// <summary>
-    /// Runs one event test with its own error capture and problem count; ebad is reset first so
-    /// earlier tests do not leak failures in.
-    /// </summary>
-    private static IEnumerator Events1112(Player p, string what, Func<Player, IEnumerator> body) {
-      ErrStart();
-      ebad = 0;
-      yield return body(p);
-      Line("  " + what + ": " + (ebad == 0 ? "OK" : ebad + " problem(s)"));
-      Line("  errors: " + ErrStop());
-    }
-
-    private static float GroundUnder(Vector3 at) {
-      float height;
-      // Without a zone system or a ground hit, the height asked about is returned unchanged.
-      if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(at, out height)) {
-        return at.y;
-      }
-      return height;
-    }
-
-    /// <summary>
     /// Compares only XZ distance, so height differences never change which place is nearest;
     /// returns null when no prefab name matches.
     /// </summary>
@@ -131,47 +83,6 @@ namespace PassiveTree {
         }
       }
       return nearest;
-    }
-
-    /// <summary>
-    /// Teleports the player and waits until the zone under them is loaded (at most a minute),
-    /// then three seconds more.
-    /// </summary>
-    private static IEnumerator Arrive(Player p, Vector3 at) {
-      p.TeleportTo(at, p.transform.rotation, true);
-      // Polls every half second and gives up after 120 polls (60 s), even if the zone never loads.
-      for (float t = 0f; t < 60f && (p.IsTeleporting() || !ZoneSystem.instance.IsZoneLoaded(p.transform.position)); t += 0.5f) {
-        yield return W(0.5f);
-      }
-      // The extra wait gives objects in the newly loaded zone time to appear before the test looks
-      // for them.
-      yield return W(3f);
-    }
-
-    /// <summary>
-    /// Spreads the Wild prefabs in a spiral around the centre; unknown prefab names are skipped
-    /// without using up a slot.
-    /// </summary>
-    private static List<GameObject> Plant(Vector3 centre, float radius) {
-      List<GameObject> planted = new List<GameObject>();
-      int n = 0;
-      foreach (string name in Wild) {
-        GameObject prefab = ZNetScene.instance.GetPrefab(name);
-        if (prefab == null) {
-          continue;
-        }
-        // 2.4 rad between items scatters them around the circle; angle * 57 roughly turns radians
-        // into degrees for the yaw.
-        float angle = n * 2.4f;
-        // % binds tighter than +, so the distance is 3 m plus (n * 1.7 mod radius); with radius
-        // 10, n = 7 gives 3 + 1.9 = 4.9 m.
-        float distance = 3f + n * 1.7f % radius;
-        n++;
-        Vector3 pos = centre + new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * distance;
-        pos.y = GroundUnder(pos);
-        planted.Add(UnityEngine.Object.Instantiate(prefab, pos, Quaternion.Euler(0f, angle * 57f, 0f)));
-      }
-      return planted;
     }
 
     private static void Sweep(List<GameObject> list) {
@@ -432,56 +343,6 @@ namespace PassiveTree {
         ZNetScene.instance.Destroy(stall.gameObject);
       }
       yield return Arrive(p, home + Vector3.up);
-    }
-
-    private static void Ex(bool ok, string text) {
-      if (!ok) {
-        exBad++;
-      }
-      Line("  " + (ok ? "PASS " : "FAIL ") + text);
-    }
-
-    private static IEnumerator Execute1104Step(Player p) {
-      ErrStart();
-      exBad = 0;
-      Clear(p);
-      Rows(Array.Empty<Mod>());
-      p.SetGodMode(true);
-      yield return ToArena(p);
-      yield return Safe("execute: thresholds by rarity (rule)", ExRule());
-      yield return Safe("execute: fire hits on frozen targets", ExLive(p));
-      yield return Safe("instant freeze of burning targets", ExFreeze(p));
-      yield return Safe("burning in the ice: no damage while frozen, damage after the thaw", ExIce(p));
-      Clear(p);
-      Rows(Array.Empty<Mod>());
-      Line("  execute1104: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop());
-    }
-
-    private static IEnumerator ExRule() {
-      float common = HitVerdicts.Threshold(0.12f, ItemRarity.Common);
-      float magic = HitVerdicts.Threshold(0.12f, ItemRarity.Magic);
-      float rare = HitVerdicts.Threshold(0.12f, ItemRarity.Rare);
-      float unique = HitVerdicts.Threshold(0.12f, ItemRarity.Unique);
-      // Each rarity step scales the 12% base: common 12%, magic 9%, rare 6%, unique 4%, with a
-      // tolerance of 0.0001.
-      Ex(Mathf.Abs(common - 0.12f) < 0.0001f && Mathf.Abs(magic - 0.09f) < 0.0001f && Mathf.Abs(rare - 0.06f) < 0.0001f && Mathf.Abs(unique - 0.04f) < 0.0001f,
-        string.Format("12% row: common {0:P1}, magic {1:P1}, rare {2:P1}, unique/boss {3:P1} (expected 12% / 9% / 6% / 4%)", common, magic, rare, unique));
-      Ex(CreatureStars.Tier(1) == ItemRarity.Magic && CreatureStars.Tier(3) == ItemRarity.Rare && CreatureStars.Tier(5) == ItemRarity.Unique,
-        "stars to rarity as loot reads it: 1 magic, 3 rare, 5 unique");
-      // 110/1000 is 11%, under the 12% threshold; 130/1000 is 13%, over it; zero health is never
-      // executed.
-      Ex(HitVerdicts.Executes(110f, 1000f, 0.12f) && !HitVerdicts.Executes(130f, 1000f, 0.12f) && !HitVerdicts.Executes(0f, 1000f, 0.12f),
-        "110/1000 HP is executed at 12%, 130/1000 is not, a dead target is not touched");
-      yield break;
-    }
-
-    private static Mod ExRow() {
-      // An execute row limited to fire hits on frozen targets.
-      return new Mod(Stat.Execute, 0.12f, false) { Overs = new[] { Subject.Fire, Subject.VsFrozen } };
-    }
-
-    private static Mod FreezeRow(float v) {
-      return new Mod(Stat.InstantChance, v, false) { Overs = new[] { Subject.Chill, Subject.VsBurning } };
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ namespace PassiveTree
         private static IEnumerator CombatRun(Player p)
         {
             SelfTest.ErrStart();
-            Tally ag = default(Tally); ag.bad = 0;
+            Tally ag = new Tally();
             Clear(p);
             Rows();
             // God mode keeps the player alive while the boss and Greyling stand nearby with their

@@ -345,17 +345,6 @@ namespace PassiveTree
 			}
 		}
 
-		private sealed class KnownNames
-		{
-			public HashSet<string> Known;
-
-			internal bool Forget(string n)
-			{
-				// False both when Known is null and when the name was not in it.
-				return Known != null && Known.Remove(n);
-			}
-		}
-
 		private sealed class ReawakenProbe
 		{
 			public DungeonReawaken.Place Place;

@@ -231,52 +231,6 @@ namespace PassiveTree
             Line("  fistcharge1105: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
-        static void F18Ctl(Player __instance, ref bool attackHold)
-        {
-            // SetControls is patched so attackHold reads as pressed while f18Hold is set. This
-            // holds the attack for the local player only.
-            if (f18Hold && __instance == Player.m_localPlayer) attackHold = true;
-        }
-
-        static void F18Shot(Attack __instance)
-        {
-            // This counts every projectile burst fired by the local player's attacks.
-            if (__instance != null && __instance.m_character == Player.m_localPlayer) f18Shots++;
-        }
-
-        static IEnumerator Fix1018a(Player p)
-        {
-            ErrStart();
-            Harmony h = new Harmony("pov.selftest.fix1018a");
-            try
-            {
-                // Patch failures are logged and the checks still run, but the hold and the burst
-                // counts will not work then.
-                try
-                {
-                    h.Patch(AccessTools.Method(typeof(Player), "SetControls"), new HarmonyMethod(typeof(SelfTest), "F18Ctl") { priority = 0 });
-                    h.Patch(AccessTools.Method(typeof(Attack), "FireProjectileBurst"), null, new HarmonyMethod(typeof(SelfTest), "F18Shot") { priority = 0 });
-                }
-                catch (Exception pe) { Line("  ! patches: " + pe.Message); }
-                yield return Safe("t1089 altar of power on the map", F18Altar(p));
-                Rows(new Mod[0]);
-                Clear(p);
-                p.SetGodMode(true);
-                yield return Safe("t1100/t1096 ice shards stop on release", F18IceShards(p));
-            }
-            finally
-            {
-                // The hold is cleared before unpatching, so an interrupted run never leaves the
-                // attack held down.
-                f18Hold = false;
-                h.UnpatchSelf();
-                Rows(new Mod[0]);
-            }
-            Line("  errors: " + ErrStop());
-            // Write failures are ignored, so the report file is best effort.
-            try { File.WriteAllText(ntBase + "-fix1018a.txt", nt.ToString()); } catch { }
-        }
-
         static IEnumerator F18IceShards(Player p)
         {
             Clear(p);
@@ -435,21 +389,6 @@ namespace PassiveTree
             yield return W(0.3f);
             // With no source type given, all 100 physical counts: 10% of 100 is 10 fire.
             Line("  10% physical as fire, 50 blunt + 50 slash: " + fry(frx(50f, 50f)) + " (expected fire 10)");
-        }
-
-        static void FxVelocity(Character __instance, ref Vector3 __result)
-        {
-            // While fxMoving is set, a near-still local player reports a velocity of 5 m/s
-            // straight ahead.
-            if (fxMoving && __instance == Player.m_localPlayer && __result.sqrMagnitude < 1f)
-                __result = __instance.transform.forward * 5f;
-        }
-        static void FixCheck(bool ok, string text) { if (!ok) fxBad++; Line("  " + (ok ? "PASS " : "FAIL ") + text); }
-        static string Fx2(float v) { return v.ToString("0.###", CultureInfo.InvariantCulture); }
-
-        static int PovGlobal(ZoneSystem zs)
-        {
-            return zs.m_globalKeys.Count(k => WorldKeys.Owns(k));
         }
 
     }

@@ -24,35 +24,6 @@ namespace PassiveTree
     /// closes the game, so a check can drive the client from the outside without operator input.</summary>
     public static partial class SelfTest
     {
-        /// <summary>
-        /// Appends one line per hit, labelled by when, but only while a chisel log is open, a hit
-        /// is given and the rock carries an AzuriteMark. Other rocks and hits outside a run are
-        /// ignored. A missing attacker or weapon prints AgNone, and a weapon that is not a chisel
-        /// prints "-" for its tier.
-        /// </summary>
-        static void Note(string when, MineRock5 r, HitData hit)
-        {
-            if (chiselLog == null || hit == null || r.GetComponent<AzuriteMark>() == null) return;
-            var atk = hit.GetAttacker() as Humanoid;
-            var w = atk != null ? atk.GetCurrentWeapon() : null;
-            chiselLog.AppendLine(string.Format(
-                "    {0}: tier {1}, attacker {2}, weapon {3}, chisel {4}, vein kind {5}, rune mark {6}",
-                when, hit.m_toolTier, atk?.name ?? AgNone,
-                (w != null ? w.m_dropPrefab?.name : null) ?? AgNone,
-                RuneVein.ChiselOf(w)?.Tier.ToString() ?? "-",
-                AzuriteState.KindOf(r.gameObject),
-                r.GetComponent<RuneVeinMark>() != null));
-        }
-
-        /// <summary>Sum of the vein's hitboxes' healths, -1 without a vein.</summary>
-        static float VeinHealth(MineRock5 r)
-        {
-            // Yields -1 when the rock or its hitbox list is missing, which keeps it apart from a
-            // mined-out vein at 0. Null hitboxes are skipped and negative healths count as zero,
-            // so areas of 50, -10 and 30 sum to 80.
-            return r == null || r.m_hitAreas == null ? -1f
-                : r.m_hitAreas.Where(a => a != null).Sum(a => Mathf.Max(0f, a.m_health));
-        }
 
         /// <summary>On a spawned vein: the Magic Chisel wielded, a synthetic hit through
         /// HeldStrike.Hand, then five swings of the player's own attack; the log, with the damage
@@ -310,100 +281,6 @@ namespace PassiveTree
             unlockWas.Clear();
             yield return new WaitForSecondsRealtime(0.5f);
             TreeWindow.Instance.Close();
-        }
-
-        /// <summary>Records one check of the 1027 run: prints it and counts the misses.</summary>
-        static void C1027(bool ok, string text)
-        {
-            // Every miss raises c1027Bad, which the combat run reports at its end.
-            if (!ok) c1027Bad++;
-            Line("  " + (ok ? "PASS " : "FAIL ") + text);
-        }
-
-        /// <summary>Probe for ordinary hits: records the damage of the local player's hits on
-        /// the target.</summary>
-        static void C1027Damage(Character __instance, HitData hit)
-        {
-            // Records damage only on c1027Target and only from the local player's hits, so other
-            // fighters in the arena do not pollute the record.
-            if (__instance == c1027Target && hit != null && hit.GetAttacker() == Player.m_localPlayer)
-                c1027Seen.Add(hit.m_damage);
-        }
-
-        /// <summary>Probe for marked hits: records the damage of hits on the target whose backstab
-        /// bonus carries the marker.</summary>
-        static void C1027Rpc(Character __instance, HitData hit)
-        {
-            // A marker of 0 turns this probe off. Otherwise only hits whose backstab bonus
-            // approximately equals the marker are recorded.
-            if (__instance == c1027Target && hit != null
-                && c1027Marker != 0f && Mathf.Approximately(hit.m_backstabBonus, c1027Marker))
-                c1027Seen.Add(hit.m_damage);
-        }
-
-        /// <summary>The combat checks in turn in the arena, with god mode on; prints the count of
-        /// failures and the errors logged.</summary>
-        static IEnumerator Combat1027Step(Player p)
-        {
-            // ErrStart and ErrStop bracket the run, and the errors logged between them are printed
-            // in the summary.
-            ErrStart();
-            c1027Bad = 0;
-            Clear(p);
-            Rows();
-            // God mode keeps the player alive through checks that spawn hostile dummies.
-            p.SetGodMode(true);
-            yield return ToArena(p);
-            // Each check runs through Safe under its label, in this fixed order. Each check clears
-            // the rows it sets, and the run clears rows again at the end.
-            yield return Safe("t1890 Ground Strike on a pierce-only polearm", C1027Slam(p));
-            yield return Safe("t1890 native sledge slam", C1027Sledge(p));
-            yield return Safe("t1883 skill cooldown and Barbed Carapace", C1027Cooldown(p));
-            yield return Safe("t1895 Staff of the Wild root damage", C1027Root(p));
-            yield return Safe("t1876 projectile and the runic dome shell", C1027Dome(p));
-            yield return Safe("t1871 player bleeding: dodge, evasion, status", C1027Bleed(p));
-            yield return Safe("avoided hits apply nothing (IncomingHit gate)", C1027Avoid(p));
-            yield return Safe("evasion after the scalers and the walls", C1027EvadeOrder(p));
-            Clear(p);
-            Rows();
-            Line("  t1027combat: " + (c1027Bad == 0 ? "OK" : c1027Bad + " FAIL(s)") + "; errors: " + ErrStop());
-        }
-
-        /// <summary>Builds a player weapon hit through the real path: the player and the skill,
-        /// the status effects' attack modifiers and XpSources' Character.Damage prepare step,
-        /// tagged as a slam when asked.</summary>
-        static HitData C1027Build(Player p, ItemDrop.ItemData w, Character target, bool slam,
-            HitData.DamageTypes d)
-        {
-            // The skill comes from the weapon, so the weapon needs shared data.
-            var h = new HitData { m_skill = w.m_shared.m_skillType };
-            h.SetAttacker(p);
-            h.m_damage = d;
-            // The slam tag holds while the modifiers and the prepare step run.
-            var tag = HitContext.Push(slam ? HitTag.Slam : HitTag.None);
-            try
-            {
-                p.GetSEMan().ModifyAttack(h.m_skill, ref h);
-                // Prepare is found by reflection on XpSources' inner Character_Damage type and
-                // called statically with the target and the hit. It works on the same HitData
-                // object that is returned.
-                AccessTools.Method(AccessTools.Inner(typeof(XpSources), "Character_Damage"), "Prepare")
-                    .Invoke(null, new object[] { target, h });
-            }
-            finally { HitContext.Pop(tag); }
-            return h;
-        }
-
-        /// <summary>
-        /// Spawns a Greydwarf the given distance ahead, facing the player, with 3000 health so test
-        /// hits do not kill it, and calms it. Returns null when the spawn fails.
-        /// </summary>
-        static Character C1027Dummy(Player p, float ahead)
-        {
-            var at = p.transform.forward;
-            var t = RcSpawn("Greydwarf", p.transform.position + at * ahead, -at);
-            if (t != null) { t.SetMaxHealth(3000f); t.SetHealth(3000f); Calm(new List<Character> { t }); }
-            return t;
         }
 
         /// <summary>

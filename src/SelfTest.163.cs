@@ -25,7 +25,7 @@ namespace PassiveTree
         /// Counts failed checks for one step; every check call in the step adds to this one object,
         /// which lives across the coroutine's yields.
         /// </summary>
-        class Tally { public int bad; }
+        partial class Tally { }
 
         /// <summary>
         /// Lists ghost-like character prefabs, proves that killing the Mist Mother sets only its

@@ -14,7 +14,7 @@ using System.Linq;
 using UnityEngine;
 namespace PassiveTree
 {
-    public static class SelfTest
+    public static partial class SelfTest
     {
         private static IEnumerator Affixes1027Step(Player p)
         {

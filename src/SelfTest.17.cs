@@ -19,112 +19,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        // One minion root is the game's own fire hit. The target is held
-        // still and unaggro'd so the numbers are exact and stable.
-        static System.Collections.IEnumerator C1027Root(Player p)
-        {
-            Clear(p);
-            Rows();
-            yield return W(ArenaBumpsMax);
-            Vector3 fwd = p.transform.forward;
-            Character root = RcSpawn(StaffRootPrefab,
-                p.transform.position + fwd * 3f, -fwd);
-            Character target = RcSpawn("Greydwarf",
-                p.transform.position + fwd * 5f, fwd);
-            // If either spawn failed, this reports one failure, destroys whichever creature did
-            // appear, and ends the coroutine. C1027Wild and C1027Rot are then never reached.
-            if (root == null || target == null) {
-                C1027(false, "root or target not spawned");
-                if (root != null) ZNetScene.instance.Destroy(root.gameObject);
-                if (target != null) ZNetScene.instance.Destroy(target.gameObject);
-                yield break;
-            }
-            // A huge pool, so a 100-damage reading is the dice and nothing else
-            // spending the target.
-            target.SetMaxHealth(100000f);
-            target.SetHealth(100000f);
-            Calm(new List<Character> { target });
-            // A bare spawn has no MinionLife.
-            if (root.gameObject.GetComponent<MinionLife>() == null)
-                root.gameObject.AddComponent<MinionLife>();
-            // The sown root's own markers -- and minion_q 1, the game tier.
-            ZDO z = root.m_nview.GetZDO();
-            z.Set("pt_minion_born", ZNet.instance.GetTime().Ticks);
-            z.Set("pt_minion_life", 120f);
-            z.Set("pt_minion_q", 1);
-            z.Set("pt_minion_keeper", p.GetPlayerID());
-            z.Set("pt_tamer", p.GetPlayerID());
-
-            // The Harmony id is unique to this probe, so UnpatchSelf in the finally block removes
-            // only this prefix. Priority.Last makes it run after any other prefixes on
-            // Character.RPC_Damage.
-            var probe = new Harmony("pov.selftest.c1027root");
-            probe.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"),
-                        prefix: new HarmonyMethod(typeof(SelfTest), nameof(C1027Rpc)) { priority = Priority.Last });
-            // got[0] holds the reading with no stat rows; got[1] holds the reading with +100%
-            // minion damage.
-            float[] got = new float[2];
-            try {
-                yield return W(0.5f);
-                C1027(CreatureTags.Minion(root) && MinionLife.IsActive(root),
-                      "the root is a minion " + CreatureTags.Minion(root) +
-                      " and an active thrall " + MinionLife.IsActive(root) +
-                      " (" + CreatureTags.Say(root) + ")");
-                for (int k = 0; k < 2; k++) {
-                    // Pass 0 runs with an empty mod list and pass 1 with MinionDamagePct 1. The
-                    // two readings differ only by that row.
-                    Rows(k == 0 ? new Mod[0] : new[] { new Mod(Stat.MinionDamagePct, 1f) });
-                    yield return W(0.4f);
-                    // The target, the cleared list of seen hits and a marker are set before Damage
-                    // is called. The marker is distinct per pass (1.2345, then 2.2345) and rides
-                    // in m_backstabBonus.
-                    c1027Target = target;
-                    c1027Seen.Clear();
-                    c1027Marker = 1.2345f + k;
-                    var hit = new HitData
-                    {
-                        m_backstabBonus = c1027Marker, m_point = target.GetCenterPoint(),
-                        m_dir = fwd, m_hitType = HitData.HitType.EnemyHit
-                    };
-                    // The hit is 100 blunt with the root as attacker. The expectation below is
-                    // therefore scaled by the root's own DamageFactor.
-                    hit.m_damage.m_blunt = 100f;
-                    hit.SetAttacker(root);
-                    target.Damage(hit);
-                    yield return W(ArenaBumpsMax);
-                    float d = 0f;
-                    // Every recorded hit's total is summed. If nothing was recorded, d stays 0,
-                    // and both checks below fail because they require got1 > 0.
-                    foreach (var dt in c1027Seen) d += dt.GetTotalDamage();
-                    got[k] = d;
-                }
-            } finally {
-                probe.UnpatchSelf();
-                // The probe fields are reset and Rows() drops the minion-damage row, even if a
-                // pass threw.
-                c1027Target = null; c1027Marker = 0f;
-                Rows();
-            }
-            var got1 = got[0];
-            var got2 = got[1];
-            // Checking against the root's own difficulty factor: the root
-            // carries its own power, and nobody else's.
-            float factor = EnemyDifficulty.DamageFactor(root);
-            // The reading must lie within a fraction LumClipMax of 100 × factor. For example,
-            // factor 1.5 expects 150 ± 150 × LumClipMax.
-            C1027(got1 > 0f && Mathf.Abs(got1 - 100f * factor) <= 100f * factor * LumClipMax,
-                  $"root hit carries its staff's power: {100:0} -> {got1:0.##} (difficulty factor {factor:0.###})");
-            // Doubling is judged by ratio, not absolute value. With got1 = 150, got2 must fall
-            // between 285 and 315 (ratio 1.9 to 2.1).
-            C1027(got1 > 0f && Mathf.Abs(got2 / got1 - 2f) < 0.1f,
-                  $"+100% minion damage doubles the root's hit: {got1:0.##} -> {got2:0.##}");
-            // Both creatures are removed before the follow-on checks run, because each of those
-            // clears and spawns its own.
-            ZNetScene.instance.Destroy(root.gameObject);
-            ZNetScene.instance.Destroy(target.gameObject);
-            yield return C1027Wild(p);
-            yield return C1027Rot(p);
-        }
 
         // The same measurement for a Rotstaff root. The expectation can't be a
         // constant -- it is read off the sown root, and the tooltip line that
@@ -222,32 +116,6 @@ namespace PassiveTree
             Clear(p);
         }
 
-        /// <summary>
-        /// Closes the player's wound and zeroes both BlightBlood values. The private static "gauge"
-        /// is set by reflection, and the null-conditional skips it if that field is absent.
-        /// </summary>
-        static void C1027BleedReset(Player p)
-        {
-            Combat.CloseWound(p);
-            AccessTools.Field(typeof(BlightBlood), "gauge")?.SetValue(null, 0f);
-            BlightBlood.Extra = 0f;
-        }
-
-        /// <summary>
-        /// Builds a 1000-poison hit from the given attacker that can be dodged but not blocked.
-        /// </summary>
-        static HitData C1027BlightHit(Character from, Player p)
-        {
-            var hit = new HitData
-            {
-                m_point = p.GetCenterPoint(), m_dir = Vector3.forward,
-                m_hitType = HitData.HitType.EnemyHit, m_dodgeable = true, m_blockable = false
-            };
-            hit.m_damage.m_poison = 1000f;
-            hit.SetAttacker(from);
-            return hit;
-        }
-
         // The statuses the player carries, as a comma list.
         static string C1027Carried(Player p)
         {
@@ -273,65 +141,6 @@ namespace PassiveTree
                 se.RemoveStatusEffect(status, true);
             C1027BleedReset(p);
             p.m_staggerDamage = 0f;
-        }
-
-        /// <summary>
-        /// Builds a mixed hit: 4 fire, 1000 poison and 6 blunt, with push force 60, stagger
-        /// multiplier 1, and the wet status attached. It can be both dodged and blocked.
-        /// </summary>
-        static HitData C1027Loaded(Character from, Player p)
-        {
-            var hit = new HitData
-            {
-                m_point = p.GetCenterPoint(), m_dir = Vector3.forward,
-                m_hitType = HitData.HitType.EnemyHit, m_dodgeable = true, m_blockable = true,
-                m_pushForce = 60f, m_staggerMultiplier = 1f,
-                m_statusEffectHash = SEMan.s_statusEffectWet
-            };
-            hit.m_damage.m_fire = 4f;
-            hit.m_damage.m_poison = 1000f;
-            hit.m_damage.m_blunt = 6f;
-            hit.SetAttacker(from);
-            return hit;
-        }
-
-        static void C1027NoAi(Character c)
-        {
-            // The true argument includes inactive children, so no BaseAI under the character stays
-            // enabled.
-            foreach (BaseAI ai in c.GetComponentsInChildren<BaseAI>(true))
-                ai.enabled = false;
-        }
-
-        static bool C1027Wall(HitData hit)
-        {
-            // Returns false only for the marked hit: a non-null hit whose backstab bonus
-            // approximately equals a non-zero c1027WallMark. With no mark set (0), every hit
-            // passes.
-            return hit == null || c1027WallMark == 0f ||
-                   !Mathf.Approximately(hit.m_backstabBonus, c1027WallMark);
-        }
-
-        static HitData C1027Plain(Player p, Character from, float slash, float mark = 0f)
-        {
-            var hit = new HitData
-            {
-                m_point = p.GetCenterPoint(), m_dir = p.transform.forward,
-                m_hitType = HitData.HitType.EnemyHit, m_dodgeable = true, m_blockable = true
-            };
-            // Without a mark the bonus is the neutral 1. With a mark, the hit becomes the one
-            // C1027Wall singles out.
-            hit.m_backstabBonus = mark == 0f ? 1f : mark;
-            hit.m_damage.m_slash = slash;
-            hit.SetAttacker(from);
-            return hit;
-        }
-
-        static void C1029(bool ok, string text)
-        {
-            // Each failed check adds one to c1029Bad, which Combat1029Step reports at the end.
-            if (!ok) c1029Bad++;
-            Line("  " + (ok ? "OK   " : "FAIL ") + text);
         }
 
         static System.Collections.IEnumerator Combat1029Step(Player p)
@@ -393,24 +202,6 @@ namespace PassiveTree
             shot.m_spawnItem = null;
             shot.m_respawnItemOnHit = false;
             return shot;
-        }
-
-        static void C1029ThingProbe(Component __instance, HitData hit)
-        {
-            // This is a Harmony prefix, so __instance and hit are bound by name. Only damage
-            // against the exact object in c1029Thing is summed.
-            if (hit != null && __instance != null && __instance.gameObject == c1029Thing)
-                c1029ThingDamage += hit.GetTotalDamage();
-        }
-
-        static void C1029VictimProbe(Character __instance, HitData hit)
-        {
-            // Counts hits and sums damage reaching c1029Victim through Character.ApplyDamage. All
-            // other characters are ignored.
-            if (__instance != null && __instance == c1029Victim && hit != null) {
-                c1029VictimHits++;
-                c1029VictimDamage += hit.GetTotalDamage();
-            }
         }
 
         // The Butcher Knife is tamed-only: thrown, it must spare wild
@@ -589,14 +380,6 @@ namespace PassiveTree
                 Clear(p);
                 Rows();
             }
-        }
-
-        // The size of one of DamageNet's static pools, or -1.
-        static int C1029Pool(string field)
-        {
-            // Reads a static field by name; the result is -1 when the field is missing or is not
-            // an ICollection.
-            return (AccessTools.Field(typeof(DamageNet), field)?.GetValue(null) as ICollection)?.Count ?? -1;
         }
 
         // A shared ailment value only builds up until it runs out.

@@ -210,41 +210,6 @@ namespace PassiveTree
             ZNetScene.instance.Destroy(wild.gameObject);
         }
 
-        /// <summary>
-        /// Equips a flint knife with the Butcher Knife in the off hand, then a second flint knife
-        /// in the off hand, and swings at a dummy with each pair.
-        /// </summary>
-        private static IEnumerator T2188Pair(Player p)
-        {
-            Rows(new Mod(Stat.FreeDualWield, 1f) { Form = Form.Flat }, new Mod(Stat.CritNoBonus, 1f));
-            yield return W(0.4f);
-            var main = GiveRaw(p, "KnifeFlint");
-            var butcher = GiveRaw(p, "KnifeButcher");
-            // A separate flint knife instance, so the second off-hand item is not the main-hand
-            // item.
-            var other = GiveRaw(p, "KnifeFlint");
-            yield return Wield(p, main, 4f);
-            yield return W(ArenaBumpsMax);
-            p.EquipItem(butcher);
-            yield return W(0.5f);
-            Ac(Grips.OffHand(p) == butcher, "t2188 the pair is the flint knife and an off-hand Butcher Knife: right " +
-                p.m_rightItem?.m_dropPrefab?.name + ", off hand " + Grips.OffHand(p)?.m_dropPrefab?.name);
-            float butcherBase = GemRuntime.WeaponBase(p, butcher);
-            float flintBase = GemRuntime.WeaponBase(p, main);
-            // The Butcher Knife must give a gem effect a base of at most 10, even though the item
-            // itself totals over 100.
-            Ac(butcherBase <= 10f && butcher.GetDamage().GetTotalDamage() > 100f,
-                $"t2188 weapon base for a gem effect: Butcher Knife {butcherBase:0.#} (fists; " +
-                $"the item itself deals {butcher.GetDamage().GetTotalDamage():0}), flint knife {flintBase:0.#}");
-            yield return T2188Swing(p, "off-hand Butcher Knife on a wild enemy", false);
-            p.UnequipItem(butcher);
-            yield return W(ArenaBumpsMax);
-            p.EquipItem(other);
-            yield return W(0.5f);
-            Ac(Grips.OffHand(p) == other, "t2188 off hand now a flint knife: " + Grips.OffHand(p)?.m_dropPrefab?.name);
-            yield return T2188Swing(p, "off-hand flint knife on a wild enemy", true);
-        }
-
         /// <summary>t2199 numbers, on the screen the player reads: the equipment window opens, its
         /// second tab is the sheet, Defence names the endurance reduction, and breaking an enemy
         /// raises that row while tempered -- then the row and the reduction are back to what
@@ -314,17 +279,6 @@ namespace PassiveTree
                 $"t2199 after {left:0.#} s the row and the reduction are back: {back}, {Endurance.Reduction(s):P1}");
             gui.Hide();
             ZNetScene.instance.Destroy(mob.gameObject);
-        }
-
-        /// <summary>
-        /// Returns null and logs a line when there is no scene or no such prefab, so callers must
-        /// handle null. Otherwise it instantiates the prefab unrotated at the given point.
-        /// </summary>
-        private static GameObject C12Piece(string prefab, Vector3 at)
-        {
-            var pre = ZNetScene.instance?.GetPrefab(prefab);
-            if (pre == null) { Line("  ! no prefab " + prefab); return null; }
-            return UnityEngine.Object.Instantiate(pre, at, Quaternion.identity);
         }
 
         /// <summary>

@@ -11,37 +11,6 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-    /// <summary>A demo map eight rows deep, every cell open, with two armories before the boss room.</summary>
-    private static HallMap HmDeepMap()
-    {
-        var m = HallMapDemo.Make(Theme.Forest, 200, 0, null, null);
-        m.H = 8;
-        // The mask is rebuilt from zero because H changed; cell (r, c) maps to bit r * W + c of a
-        // 64-bit value, so W * H must stay at most 64. With H = 8, W can be at most 8.
-        m.Mask = 0;
-        for (var r = 0; r < m.H; r++)
-        for (var c = 0; c < m.W; c++)
-            m.Mask |= 1UL << (r * m.W + c);
-
-        // The two armories sit in the boss column on rows 5 and 6, directly before the boss room
-        // on the last row (H - 1 = 7).
-        foreach (var r in new[] { 5, 6 })
-            m.Cells.Add(new MapCell { C = m.BossC, R = r, Room = "PT_HallRoom_Armory_Forest" });
-        m.Cells.Add(new MapCell { C = m.BossC, R = m.H - 1, Room = "PT_HallRoom_BossRoom_Forest" });
-        // Boss stays an empty string when the top room has no definition or no boss key.
-        m.Boss = HallMapDefs.Get(m.TopRoom)?.BossKey ?? "";
-        return m;
-    }
-
-    private static IEnumerator HmAskEnter(HallMapRun run, Action<string> got)
-    {
-        string said = null;
-        // The callback may never fire. Leaving said null lets the wait below time out after 6 s
-        // and report "no answer".
-        run.Ask(HallMapRun.Act.Enter, 0, 0, (ok, why) => { said = (ok ? "yes " : "no ") + why; });
-        yield return Until(() => said != null, 6f);
-        got(said ?? "no answer");
-    }
 
     /// <summary>
     ///     A fall inside a hall run with every permadeath rule on: the player

@@ -185,72 +185,6 @@ namespace PassiveTree
             inv.RemoveItem(cape);
         }
 
-        // Logs the first 400 characters of an item's tooltip on one line.
-        private static void ItemTooltipShot(ItemDrop.ItemData it)
-        {
-            // The 400 bound uses the length of the tooltip before the replacement, which can only
-            // be shorter than the replaced string because each newline grows by two characters, so
-            // Substring stays in range; any exception is swallowed.
-            try { Line("  tooltip lines: " + it.GetTooltip().Replace("\n", " | ").Substring(0, Mathf.Min(400, it.GetTooltip().Length))); }
-            catch { }
-        }
-
-        // Encounter pins on the two maps, rendered. Test marks go on next to the player on the arena, then both map modes are shot and the marks removed.
-        private static IEnumerator EncPinsStep(Player p)
-        {
-            ErrStart();
-            // Ac adds to acBad on each failure, and the summary line at the end reports that
-            // count.
-            acBad = 0;
-            yield return ToArena(p);
-            var at = p.transform.position;
-            var ids = new List<string>();
-            // Each tuple is kind, overlay, a flag and a label, and the Note call below passes
-            // these fields in a different order.
-            var cases = new (Pins.Kind, Pins.Overlay, bool, string)[]
-            {
-                (Pins.Kind.Ship, Pins.Overlay.SealClosed, false, "ship sealed"),
-                (Pins.Kind.Ship, Pins.Overlay.Combat, false, "ship awake"),
-                (Pins.Kind.Ship, Pins.Overlay.SealOpen, false, "ship reward"),
-                (Pins.Kind.Halls, Pins.Overlay.None, false, "Halls of Oaths II"),
-                (Pins.Kind.Halls, Pins.Overlay.Check, false, "Halls III · kept"),
-                (Pins.Kind.Halls, Pins.Overlay.Bookmark, false, "Halls IV · saved run"),
-                (Pins.Kind.Gambler, Pins.Overlay.None, false, "Ragn"),
-                (Pins.Kind.Pedlar, Pins.Overlay.Tent, false, "Sigrid"),
-                (Pins.Kind.Pedlar, Pins.Overlay.Hourglass, false, "Sigrid leaving"),
-                (Pins.Kind.Wanderer, Pins.Overlay.None, false, "Keeper of Sagas"),
-                (Pins.Kind.Wanderer, Pins.Overlay.Check, true, "Keeper - gift given"),
-            };
-            for (var i = 0; i < cases.Length; i++)
-            {
-                var c = cases[i];
-                var id = "pintest-" + i;
-                ids.Add(id);
-                // Marks are laid out 4 to a row, 18 apart and centred on the player: for i = 5 the
-                // column is 1 and the row is 1, so the offset is (-9, 0, 0).
-                var pos = at + new Vector3((i % 4 - 1.5f) * 18f, 0f, (i / 4 - 1f) * 18f);
-                Pins.Note(c.Item1, id, pos, 1e9f, c.Item4, c.Item3, false, c.Item2);
-                // Has is checked right after each Note, so a failed placement is reported against
-                // its own label.
-                Ac(Pins.Has(id, out _), $"mark {c.Item4} placed");
-            }
-            Minimap.instance.ShowPointOnMap(at);
-            yield return W(ArenaFlat);
-            // The zoom is set after switching to the large map, just before its screenshot.
-            Minimap.instance.SetMapMode(Minimap.MapMode.Large);
-            Minimap.instance.m_largeZoom = 0.012f;       // the whole patch, under the markers
-            yield return W(1.0f);
-            yield return Shot("encpins-large", ArenaBumpsMax);
-            Minimap.instance.SetMapMode(Minimap.MapMode.Small);
-            yield return W(0.5f);
-            yield return Shot("encpins-minimap", ArenaBumpsMax);
-            // Every test id is noted again, this time with the second flag set, and the check
-            // below expects the first id to be gone afterwards.
-            foreach (var id in ids) { Pins.Note(Pins.Kind.Ship, id, at, 1e9f, "", false, true); }
-            Ac(!Pins.Has(ids[0], out _), "test marks removed");
-            Line("  encpins: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
-        }
-
         // The implicit's description says Endurance, not Steadfast — in the game's own row and in the mechanic's.
         private static IEnumerator Endurance1203Step(Player p)
         {
@@ -343,16 +277,6 @@ namespace PassiveTree
         // Writes a tuning knob's config entry, if it has one.
         private static void Knob0(ModifierTuning.Knob k, float v) { if (k.Entry != null) { k.Entry.Value = v; } }
 
-        // Despawns a character for everyone: claims ownership of its view, then destroys it through ZNetScene.
-        private static void Gone4(Character c)
-        {
-            if (c == null) { return; }
-            var z = c.m_nview;
-            // Ownership is claimed first so that this client may destroy the object; a view that
-            // is null or not valid leaves the character where it is.
-            if (z != null && z.IsValid()) { z.ClaimOwnership(); ZNetScene.instance.Destroy(c.gameObject); }
-        }
-
         // Harmony prefix: returning false skips the original method.
         private static bool KeepEpicTestTooltip() { return false; }
 
@@ -361,57 +285,5 @@ namespace PassiveTree
 
         // Logs one check, counting failures in elBad.
         private static void ElCheck(bool ok, string text) { if (!ok) { elBad++; } Line("  " + text + (ok ? "" : "  ! FAIL")); }
-
-        // Where an item lives, for a readout: its equipment cell or its grid position in the bag, and whether it is worn.
-        private static string ElWhere(Player p, ItemDrop.ItemData it)
-        {
-            // An item that is held in the bag but has no equipment cell at its grid position is
-            // reported by that position.
-            if (it == null) { return AgNone; }
-            var inv = p.GetInventory();
-            if (!inv.ContainsItem(it)) { return "not in inventory"; }
-            var slot = EquipRows.SlotAt(inv, it.m_gridPos);
-            return (slot != null ? "cell " + slot.Value : "backpack " + it.m_gridPos.ToString()) + (p.IsItemEquiped(it) ? " worn" : "");
-        }
-
-        // Fills every free cell of the bag's visible grid with real items, each pinned to its grid position. Returns them in row order.
-        private static List<ItemDrop.ItemData> ElFill(Player p, string prefab = "SwordBronze")
-        {
-            var inv = p.GetInventory();
-            var filled = new List<ItemDrop.ItemData>();
-            // Only the visible rows are filled, so any rows past EquipRows.Visible stay as they
-            // are.
-            for (var y = 0; y < EquipRows.Visible(inv); y++)
-            {
-                for (var x = 0; x < inv.m_width; x++)
-                {
-                    if (inv.GetItemAt(x, y) != null) { continue; }
-                    var item = Give(p, prefab);
-                    // A null from Give leaves that cell empty rather than stopping the fill.
-                    if (item == null) { continue; }
-                    // The position is set by hand, so the inventory is told of the change once,
-                    // after the loops.
-                    item.m_gridPos = new Vector2i(x, y);
-                    filled.Add(item);
-                }
-            }
-            inv.Changed(false, false);
-            return filled;
-        }
-
-        /// <summary>
-        /// Sums the stack sizes of loose drops of one prefab that lie strictly within radius of the
-        /// player; drops of 3 and 5 within 8 m return 8, and an empty result is 0.
-        /// </summary>
-        private static int ElGround(Player p, string prefab, float radius = 8f)
-        {
-            var n = 0;
-            foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-            {
-                if (d != null && d.m_itemData?.m_dropPrefab != null && d.m_itemData.m_dropPrefab.name == prefab
-                    && Vector3.Distance(d.transform.position, p.transform.position) < radius) { n += d.m_itemData.m_stack; }
-            }
-            return n;
-        }
     }
 }

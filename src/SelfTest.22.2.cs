@@ -238,34 +238,6 @@ public static partial class SelfTest
     /// <summary> One controller button press through the pad simulation, then three frames. </summary>
     static IEnumerator Press(string b) { SelfTest.PadSim.Press(b); yield return null; yield return null; yield return null; }
 
-    /// <summary> Whether the crafting group is the active inventory group. </summary>
-    static bool CraftGroup()
-    {
-        var inv = InventoryGui.instance;
-        int g = inv.ActiveGroup;
-        // ActiveGroup may be out of range of m_uiGroups, so it is bounds-checked before indexing.
-        return g >= 0 && g < inv.m_uiGroups.Length
-            && inv.m_uiGroups[g].transform == inv.m_crafting;
-    }
-
-    /// <summary> Steps the tabs through the pad simulation until the crafting group, or group 1, is active. </summary>
-    static IEnumerator ToGroup(bool craft)
-    {
-        var gui = InventoryGui.instance;
-        // At most eight tab presses, so a group that never becomes active cannot loop forever.
-        for (int i = 0; i < 8 && (craft ? !CraftGroup() : gui.ActiveGroup != 1); i++)
-            yield return Press(craft ? "JoyTabRight" : "JoyTabLeft");
-    }
-
-    static IEnumerator PadPick(ItemDrop.ItemData it)
-    {
-        var gui = InventoryGui.instance;
-        yield return ToGroup(false);
-        // Sets the grid's private selection straight to the item's slot, so the next A press acts
-        // on it without walking the grid.
-        AccessTools.Field(typeof(InventoryGrid), "m_selected").SetValue(gui.m_playerGrid, it.m_gridPos);
-    }
-
     static IEnumerator PadTo(int c, int r)
     {
         // Twenty steps at most; each press moves one cell, column first and then row, until sel

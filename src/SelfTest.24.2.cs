@@ -176,16 +176,6 @@ namespace PassiveTree
                 .ToList();
         }
 
-        private static HitData HKill(Player p, Vector3 at)
-        {
-            return new HitData
-            {
-                m_damage = new HitData.DamageTypes { m_damage = 1e7f },
-                m_point = at,
-                m_attacker = p.GetZDOID(),
-            };
-        }
-
         private static HallsGate HGate(Player p, int level)
         {
             Vector3 fw = Fw(p);

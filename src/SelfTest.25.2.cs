@@ -384,23 +384,5 @@ namespace PassiveTree
             yield return ToArena(Player.m_localPlayer);
             Line("  hallslook: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
         }
-
-        static Route HRoute(int floor, params Trial[] first)
-        {
-            var r = new Route { Length = 1, Floors = 1 };
-            foreach (var t in first)
-            {
-                var n = new Route.Node { Id = r.Nodes.Count, Layer = 1, Floor = floor, Trial = t };
-                r.Nodes.Add(n);
-                r.Start.Add(n.Id);
-            }
-            // A route that starts with the boss alone has no second layer; otherwise every
-            // starting node leads to one shared boss node on layer 2.
-            if (first.Length == 1 && first[0] == Trial.Boss) return r;
-            var b = new Route.Node { Id = r.Nodes.Count, Layer = 2, Floor = floor, Trial = Trial.Boss };
-            r.Nodes.Add(b);
-            foreach (var n in r.Nodes) if (n != b) n.Next.Add(b.Id);
-            return r;
-        }
     }
 }

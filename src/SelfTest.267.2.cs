@@ -16,12 +16,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        // Number of failed checks in one run.
-        private struct Tally
-        {
-            public int bad;
-        }
-
         // Drives the permadeath mode through what it touches: the switch on
         // means every rule on, a death under each rule does what it should,
         // Blink and Mirror leave with the rule and are back with it off,
@@ -31,8 +25,7 @@ namespace PassiveTree
         private static IEnumerator PermadeathTest(Player player)
         {
             ErrStart();
-            Tally perma;
-            perma.bad = 0;
+            Tally perma = new Tally();
 
             // 1. defaults and the switches.
             BepInEx.Configuration.ConfigEntry<bool>[] permaSwitch =

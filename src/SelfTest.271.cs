@@ -14,7 +14,6 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
-using RarityMods3;
 using UnityEngine;
 
 namespace PassiveTree

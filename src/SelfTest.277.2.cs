@@ -173,5 +173,12 @@ namespace PassiveTree {
       Rows(Array.Empty<Mod>());
       Line("  quiverfit: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
     }
+    /// <summary>Names a coroutine step and says what it checks.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    private sealed class CoroutineAttribute : Attribute {
+      public readonly string Name, Text;
+      public readonly string[] More;
+      public CoroutineAttribute(string name, string text, params string[] more) { Name = name; Text = text; More = more; }
+    }
   }
 }

@@ -378,16 +378,6 @@ public static partial class SelfTest
         Line("  fix2537: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
     }
 
-    /// <summary>
-    /// A single Reach reading, also appended to samples when a list is given.
-    /// </summary>
-    private static float FcPeak(GameObject go, Vector3 centre, List<float> samples)
-    {
-        float span = AreaLook.Reach(go, centre);
-        samples?.Add(span);
-        return span;
-    }
-
     private static System.Collections.IEnumerator FcMeasure(GameObject go, Vector3 centre, System.Action<float> done)
     {
         // Keeps the largest Reach seen at six moments after start. It stops early if the object is
@@ -400,28 +390,6 @@ public static partial class SelfTest
             best = Mathf.Max(best, AreaLook.Reach(go, centre));
         }
         done(best);
-    }
-
-    /// <summary>A ring of the given radius laid on the ground, in 72 segments.</summary>
-    private static GameObject FcRing(Vector3 at, float radius, Color c)
-    {
-        // Each of the 72 points, 5 degrees apart, is dropped onto the ground by Floor.Under and
-        // lifted 0.25 so the line stays visible.
-        var go = new GameObject("PT_TestRing");
-        var lr = go.AddComponent<LineRenderer>();
-        // If neither shader is found, the renderer keeps its default material.
-        Shader sh = GameShaders.Find("Sprites/Default", "Legacy Shaders/Particles/Alpha Blended");
-        if (sh != null) lr.sharedMaterial = new Material(sh);
-        lr.loop = true; lr.useWorldSpace = true;
-        lr.positionCount = 72; lr.widthMultiplier = 0.12f;
-        lr.startColor = c; lr.endColor = c;
-        for (int i = 0; i < 72; i++)
-        {
-            float a = i * Mathf.PI * 2f / 72f;
-            Vector3 v = Floor.Under(at + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius, 3f, 8f);
-            lr.SetPosition(i, v + Vector3.up * 0.25f);
-        }
-        return go;
     }
 
     private static System.Collections.IEnumerator FcCam(Vector3 from, Vector3 at, string name, float delay)
@@ -443,40 +411,6 @@ public static partial class SelfTest
         yield return Shot(name, Mathf.Max(0.1f, delay));
         if (hud != null) hud.SetActive(hudWas);
         gc.enabled = was;
-    }
-
-    /// <summary>
-    /// Press a key on the keyboard device. When the game's button still does not see it after
-    /// a few frames, the button is pressed on the game's own input instead.
-    /// </summary>
-    private static System.Collections.IEnumerator FixUiKeyDown(string button, Key key)
-    {
-        Keyboard kb = Keyboard.current;
-        // Queues a keyboard state with only this key down, then allows four frames for the game to
-        // read it.
-        if (kb != null && kb.enabled)
-            InputSystem.QueueStateEvent(kb, new KeyboardState(key));
-        for (int i = 0; i < 4; i++) yield return null;
-        // Stored for FixUiKeyUp, which releases the game's button only when it had to be pressed
-        // here.
-        fixUiForced = !ZInput.GetButton(button);
-        if (fixUiForced)
-        {
-            ZInput.instance.GetButtonDef(button).Press();
-            yield return null;
-            yield return null;
-        }
-        Line($"  key {key} for {button}: {(fixUiForced ? "pressed on the game's button (window drops keyboard events)" : "through the real keyboard device")}");
-    }
-
-    private static System.Collections.IEnumerator FixUiKeyUp(string button)
-    {
-        Keyboard kb = Keyboard.current;
-        // An empty KeyboardState releases every key on the device.
-        if (kb != null && kb.enabled)
-            InputSystem.QueueStateEvent(kb, new KeyboardState());
-        if (fixUiForced) ZInput.instance.GetButtonDef(button).Release();
-        for (int i = 0; i < 4; i++) yield return null;
     }
 
     /// <summary>

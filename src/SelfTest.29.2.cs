@@ -59,41 +59,6 @@ namespace PassiveTree
             Ac(pair.Length == 2 && pair.Contains("PoV_HallsBoss_Thungr") && pair.Contains("PoV_HallsBoss_Zil"), "the ZilThungr room brings both: " + string.Join(", ", pair));
         }
 
-        private static IEnumerator HmBossToArena(PassiveTree.Encounters.HallMaps.HallMapRun run)
-        {
-            // The run waits for door state 2, then steps past the entry to start it, and waits for
-            // status 3 before it kills anything.
-            yield return Until(() => run.Door == 2, 60);
-            yield return HmWalk(run, run.World(run.Plan.Entry.At + new Vector3(0f, 0f, -6f)), SweepRadius, delegate { }, true, false);
-            yield return Until(() => run.Status == 3, 10);
-            foreach (var x in run.Mobs(-1)) { x.Damage(HKill(Player.m_localPlayer, x.transform.position)); }
-            // Every fight cell not already at state 2 is forced to cleared and given its rewards,
-            // so the walk to the boss passes no fights.
-            foreach (var cell in run.Plan.Cells.Where(c => c.Fight && run.CellState(c.Index) != 2)) {
-                run.Z.Set(run.C(cell.Index, "st"), 2);
-                run.PlaceRewards(cell);
-            }
-            yield return W(1);
-            foreach (int i in run.Plan.MainPath()) {
-                // The walk stops before the boss cell, and the arena is then entered by its own
-                // offset.
-                if (i == run.Plan.BossIndex) { break; }
-                var cell = run.Plan.Cell(i);
-                if (cell == null) { continue; }
-                yield return HmWalk(run, run.World(cell.At + new Vector3(-2f, 0f, -2f)), 60, delegate (bool ok, string s) { if (!ok) { Line("    walk: " + s); } }, true, true);
-            }
-            yield return HmWalk(run, run.World(run.Plan.ArenaAt + new Vector3(0f, 0f, 14f)), 60, delegate (bool ok, string s) { if (!ok) { Line("    walk: " + s); } }, true, true);
-            // Role 2 in the ZDO marks a top boss. The run waits up to 12 seconds for at least one
-            // to spawn.
-            yield return Until(() => run.Mobs(run.Plan.BossIndex).Count(c => c.m_nview.GetZDO().GetInt("pt.hmap.role") == 2) > 0, 12);
-            yield return W(2.5f);
-        }
-
-        private static string HmBossDesc(Character c)
-        {
-            return $"{Utils.GetPrefabName(c.gameObject)} lv {CreatureLevels.Of(c)} (native {PassiveTree.Encounters.Halls.HallsBosses.NativeOf(Utils.GetPrefabName(c.gameObject))}) ★{BossStars.Of(c)} hp {c.GetMaxHealth():0} dmg× {c.m_nview.GetZDO().GetFloat("pt.halls.dmg", 1f):0.00} boss {c.IsBoss()}";
-        }
-
         private static IEnumerator HmBossTop(Player p)
         {
             Line("  -- top: a Forest map, the Mountain's boss room on top --");
@@ -221,63 +186,6 @@ namespace PassiveTree
             Ac(run.Door == 1 || run.Door == 2, $"the way out as after a victory: the great door rises ({run.Door})");
             HmPurgeMine(p);
         }
-
-        private static IEnumerator HmBossPreset(PassiveTree.Encounters.HallMaps.HallMapRun run)
-        {
-            Vector3 at = run.World(run.Plan.Entry.At + new Vector3(4f, 0.3f, 4f));
-            int cell = run.Plan.Entry.Index;
-            string boss = PassiveTree.Encounters.Halls.HallsBosses.MapBoss(Theme.Swamp);
-            (string what, string id, int role)[] probes = { ("room creature", "Draugr", 0), ("boss room clone", boss, 4), ("top boss", boss, 2) };
-            var got = new Dictionary<int, List<(float factor, float hp, int stars, int cap)>>();
-            foreach (int preset in new[] { 1, 3 }) {
-                // The preset value is set and then laid before any spawn, and the half-second wait
-                // lets it take effect, so each creature spawned after it carries that preset's
-                // numbers.
-                DifficultyPreset.Chosen.Value = preset; DifficultyPreset.Lay();
-                yield return W(0.5f);
-                var row = new List<(float factor, float hp, int stars, int cap)>();
-                foreach (var x in probes) {
-                    Character c = run.SpawnMob(x.id, at, cell, x.role);
-                    // A failed spawn still adds a row, marked with -1 stars, so both presets keep
-                    // the same row count and the same indices for the comparison below.
-                    if (c == null) { row.Add((0f, 0f, -1, 0)); continue; }
-                    yield return W(0.3f);
-                    // Bosses read their stars from BossStars and ordinary creatures from
-                    // CreatureStars, so the same stars column holds either kind.
-                    int stars = c.IsBoss() ? BossStars.Of(c) : CreatureStars.Of(c);
-                    row.Add((EnemyDifficulty.DamageFactor(c), c.GetMaxHealth(), stars, BossStars.Cap));
-                    Line($"    preset {preset} {x.what} {x.id}: dmg× {EnemyDifficulty.DamageFactor(c):0.000}, hp {c.GetMaxHealth():0}, ★{stars} (cap {BossStars.Cap})");
-                    // Each probe is destroyed right after it is read, so the next spawn at the
-                    // same point never shares the spot with a leftover creature.
-                    ZNetScene.instance.Destroy(c.gameObject);
-                }
-                got[preset] = row;
-            }
-            for (int i = 0; i < probes.Length; i++) {
-                // Each probe's easy-preset row (preset 1) is set against its hard-preset row
-                // (preset 3) by index, so the probes array order must not change between the two
-                // passes.
-                var (factor, hp, stars, cap) = got[1][i];
-                var (factor2, hp2, stars2, cap2) = got[3][i];
-                // Stars must be at least zero on the easy pass, because -1 is the marker for a
-                // probe that failed to spawn. The damage factor must rise strictly from easy to
-                // hard. Stars may exceed a cap below 2, since the allowed ceiling is max(cap, 2).
-                Ac(stars >= 0 && factor2 > factor && stars <= Mathf.Max(cap, 2) && stars2 <= Mathf.Max(cap2, 2), $"{probes[i].what} follows the preset: dmg× easy {factor:0.000} < hard {factor2:0.000}; stars {stars}/{cap}, {stars2}/{cap2}");
-            }
-        }
-
-        private static Mod Inc(Stat s, float v, params Subject[] o) => new Mod(s, v) { Form = Form.Inc, Overs = o.Length != 0 ? o : null };
-        private static Mod More(Stat s, float v, params Subject[] o) => new Mod(s, v) { Form = Form.More, Overs = o.Length != 0 ? o : null };
-        private static Mod Flat(Stat s, float v, params Subject[] o) => new Mod(s, v) { Form = Form.Flat, Overs = o.Length != 0 ? o : null };
-
-        private static Mod[] HmTough() => new[]
-        {
-            Inc(Stat.DamagePct, 6f), More(Stat.DamagePct, 4f), Inc(Stat.AttackSpeedPct, 0.5f), Inc(Stat.CastSpeedPct, 0.5f),
-            Inc(Stat.MoveSpeedPct, 0.25f), Flat(Stat.MaxHealthFlat, 1500f), Inc(Stat.ArmorPct, 1f), Flat(Stat.MaxStaminaFlat, 400f),
-            Flat(Stat.MaxEitrFlat, 600f), Inc(Stat.StaminaRegenPct, 4f), Inc(Stat.EitrRegenPct, 4f), Flat(Stat.CritChance, 0.3f),
-            new Mod(Stat.LifestealPct, 0.05f),
-        };
-        private static Mod F1(Stat s) => new Mod(s, 1f) { Form = Form.Flat };
         private static string HmBuildFile => Path.Combine(BepInEx.Paths.ConfigPath, "pov-hmap-build.txt");
     }
 }

@@ -71,40 +71,6 @@ namespace PassiveTree
             Line("  fortitude: shots taken");
             Line("  errors: " + ErrStop());
         }
-
-        /// <summary>
-        /// Adds one to fbad on a failure and prints the text with PASS or "! FAIL".
-        /// </summary>
-        static void FCheck(bool ok, string t) { if (!ok) fbad++; Line("  " + t + (ok ? " PASS" : " ! FAIL")); }
-
-        // The nearest world location with this prefab name, or null if the loaded world has none.
-        static ZoneSystem.LocationInstance? NearestPlace(Player p, string name)
-        {
-            // Linear scan over every location instance of the world, keeping the horizontally
-            // closest one.
-            ZoneSystem.LocationInstance? best = null;
-            float bd = float.MaxValue;
-            foreach (ZoneSystem.LocationInstance l in ZoneSystem.instance.m_locationInstances.Values)
-            {
-                // Instances with no location give a null name and are skipped.
-                if (l.m_location?.m_prefabName != name) continue;
-                // DistanceXZ ignores height, so a place far below or above still counts as near.
-                float d = Utils.DistanceXZ(l.m_position, p.transform.position);
-                // Strict comparison: of two at the same distance the first seen is kept.
-                if (d < bd) { bd = d; best = l; }
-            }
-            return best;
-        }
-        // the live location proxy of a world place with this prefab name, within 40 m of the given point
-        static LocationProxy ProxyAt(string name, Vector3 at)
-        {
-            // Returns the first match in s_allLocations order within 40 m, not the nearest; a
-            // match whose parents hold no LocationProxy is passed over, and null comes back when
-            // none is left.
-            return Location.s_allLocations.Where(l => l != null && Utils.GetPrefabName(l.gameObject) == name
-                    && Utils.DistanceXZ(l.transform.position, at) < 40f).Select(l => l.GetComponentInParent<LocationProxy>())
-                .FirstOrDefault(x => x != null);
-        }
         /// <summary>
         /// Counts proxies whose network data names this location by the stable hash of the name,
         /// within 40 m; proxies without a valid net view are not counted, and a result above one
@@ -115,14 +81,6 @@ namespace PassiveTree
             var h = StringExtensionMethods.GetStableHashCode(name);
             return UnityEngine.Object.FindObjectsByType<LocationProxy>(FindObjectsSortMode.None).Count(x => x != null && x.m_nview != null && x.m_nview.IsValid()
                 && x.m_nview.GetZDO().GetInt(ZDOVars.s_location, 0) == h && Utils.DistanceXZ(x.transform.position, at) < 40f);
-        }
-        /// <summary>
-        /// Counts Location components with this prefab name within 40 m, the same test ProxyAt uses
-        /// but without stopping at the first.
-        /// </summary>
-        static int LocationsAt(string name, Vector3 at)
-        {
-            return Location.s_allLocations.Count(l => l != null && Utils.GetPrefabName(l.gameObject) == name && Utils.DistanceXZ(l.transform.position, at) < 40f);
         }
         /// <summary>
         /// A coroutine cannot return a value, so the place found, or null after every poll fails,
@@ -155,21 +113,6 @@ namespace PassiveTree
             // The extra wait is only spent on success.
             if (place != null) { yield return W(4f); }
             done(place);
-        }
-        static string Contents(Container c) // a chest, to print what it has inside
-        {
-            // Entries are sorted so two chests with the same items print the same; an item without
-            // a drop prefab prints as just "x" and its stack.
-            return string.Join(",", c.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + "x" + i.m_stack).OrderBy(x => x));
-        }
-
-        static IEnumerator Fortress1111Step(Player p)
-        {
-            // fbad is reset here so the count in the summary covers only this body's FCheck calls.
-            ErrStart(); fbad = 0;
-            yield return Fortress1111Body(p);
-            Line("  fortress1111: " + (fbad == 0 ? "OK" : fbad + " problem(s)"));
-            Line("  errors: " + ErrStop());
         }
         // 1206 - the gem board kept through death and respawn, checked over the saved pt.gb record.
         static IEnumerator GbKeep1206Step(Player p)
@@ -328,23 +271,6 @@ namespace PassiveTree
 
             Line("  gbkeep1206: " + (acBad == 0 ? "OK" : acBad + " problem(s)"));
             Line("  errors: " + ErrStop());
-        }
-
-        // 1116 - gear: coin stacks, implicit ranges, ascension and the table.
-        static IEnumerator Gear1116Step(Player p)
-        {
-            // Runs the coin, implicit and ascension checks at once and waits only for the table,
-            // clearing the inventory before and after.
-            ErrStart(); acBad = 0;
-            Clear(p);
-            yield return W(0.2f);
-            Gear1116Coins();
-            Gear1116Implicits(p);
-            Gear1116Ascend(p);
-            yield return Gear1116Table(p);
-            Clear(p);
-            yield return W(0.1f);
-            Line("  gear1116: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
         // While the coin check loads, a postfix on ItemDrop.Awake raises the coins' stack maximum by half.

@@ -21,66 +21,6 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-    // Picks the first live pickable and opens the first live chest near a point, and checks that
-    // both behave as in the game.
-    private static IEnumerator HmLiveCheck(HallMapRun run, Vector3 near, float r, string where)
-    {
-        Player p = Player.m_localPlayer;
-        Clear(p);
-        // Keeps only objects in a valid scene whose ZNetView is registered with ZNetScene, within
-        // r of near; the squared distances are compared, so r = 10 keeps sqrMagnitude below 100.
-        var items = UnityEngine.Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None)
-            .Where(x => ((Component)x).gameObject.scene.IsValid() && ZNetScene.instance.m_instances.ContainsValue(((Component)x).GetComponent<ZNetView>())
-                && (((Component)x).transform.position - near).sqrMagnitude < r * r)
-            .ToList();
-        var chests = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
-            .Where(x => ((Component)x).gameObject.scene.IsValid() && ZNetScene.instance.m_instances.ContainsValue(((Component)x).GetComponent<ZNetView>())
-                && (((Component)x).transform.position - near).sqrMagnitude < r * r)
-            .ToList();
-        // At most six prefab names are listed, while the counts cover all matches.
-        Line(string.Format("  live things near {0}: {1} pickable(s) [{2}], {3} chest(s)", where, items.Count,
-            string.Join(AgComma, items.Take(6).Select(x => Utils.GetPrefabName(((Component)x).gameObject))), chests.Count));
-        if (items.Count > 0)
-        {
-            // FindObjectsSortMode.None gives no order, so which pickable counts as first is not
-            // fixed between runs.
-            Pickable pk = items[0];
-            // The bag is measured as a total of stack sizes, so picking 2 of an item that is
-            // already held in a stack of 12 reads 12 before and 14 after.
-            int bag = p.GetInventory().GetAllItems().Sum(i => i.m_stack);
-            Vector3 pkAt = ((Component)pk).transform.position;
-            string pkName = Utils.GetPrefabName(((Component)pk).gameObject);
-            pk.Interact(p, false, false);
-            yield return W(1.5f);
-            // Counts every item drop within 3 m (9 is 3 squared) of the pickable, including drops
-            // that were already lying there.
-            int dropped = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => ((Component)d).gameObject.scene.IsValid()
-                && (((Component)d).transform.position - pkAt).sqrMagnitude < 9f);
-            int bag2 = p.GetInventory().GetAllItems().Sum(i => i.m_stack);
-            // A destroyed pickable counts as picked; a missing view or ZDO makes the comparison
-            // null != false, which is true, so that also counts as picked.
-            bool picked = pk == null || ((Component)pk).GetComponent<ZNetView>()?.GetZDO()?.GetBool(ZDOVars.s_picked, false) != false;
-            // Passes only if the pickable is picked and its yield went into the bag or onto the
-            // ground.
-            Ac(picked && (bag2 > bag || dropped > 0), string.Format(
-                "{0}: a pickable picks as in the game ({1}: picked {2}, got {3} into the bag, {4} on the ground) and stays picked (respawn {5} min)",
-                where, pkName, picked, bag2 - bag, dropped, pk.m_respawnTimeMinutes));
-        }
-        if (chests.Count > 0)
-        {
-            Container ch = chests[0];
-            ch.Interact(p, false, false);
-            yield return W(2f);
-            // Read 2 s after opening; the chest must hold items and carry the pt.hmap.filled ZDO
-            // flag.
-            int ni = ch.GetInventory().NrOfItems();
-            Ac(ni > 0 && ch.m_nview.GetZDO().GetBool("pt.hmap.filled", false), string.Format(
-                "{0}: a chest of the cell opens and holds the room's reward ({1}: {2} stack(s))", where, Utils.GetPrefabName(((Component)ch).gameObject), ni));
-            // Closes the container window the interaction may have opened, so it does not stay
-            // over later steps.
-            InventoryGui.instance?.Hide();
-        }
-    }
 
     /// <summary>
     /// Gives up after 1200 s of game time if no done command arrives; each loop pass ends with a

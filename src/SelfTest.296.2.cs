@@ -7,8 +7,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using PassiveTree.Data;
-using PassiveTree.Edit;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.HallMaps;
 using PassiveTree.Encounters.Halls;

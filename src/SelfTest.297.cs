@@ -17,13 +17,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 using Jotunn.Utils;
-using PathOfSelnotix.Actions;
-using PathOfSelnotix.Gear.AttackMods;
-using PathOfSelnotix.Gear.DamageModes;
-using PathOfSelnotix.Gear.Reactions;
-using PathOfSelnotix.Gear.Reactions.Effects;
-using PathOfSelnotix.Gear.Thorns;
-using RarityOnMobs;
 
 namespace PassiveTree
 {

@@ -1,4 +1,4 @@
-using System; using System.Collections; using System.Collections.Generic; using System.Linq; using System.Numerics; using System.Reflection; using System.Text; using BepInEx; using HarmonyLib; using Jotunn.Utils; using UnityEngine; using UnityEngine.EventSystems; using PassiveTree.UI; using PassiveTree.Patch;
+using System; using System.Collections; using System.Collections.Generic; using System.Linq; using System.Numerics; using System.Reflection; using System.Text; using BepInEx; using HarmonyLib; using Jotunn.Utils; using UnityEngine; using UnityEngine.EventSystems; using PassiveTree.UI;
 using Vector2 = UnityEngine.Vector2; using Vector3 = UnityEngine.Vector3; using Quaternion = UnityEngine.Quaternion;
 namespace PassiveTree
 {

@@ -15,8 +15,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using PassiveTree.Gear;
-using PoE;
-using GemsMod = PassiveTree.Gems.Mod;
 
 namespace PassiveTree
 {

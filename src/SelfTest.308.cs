@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
-using PassiveTree.Campaign;
 using PassiveTree.Loot;
 using UnityEngine;
 namespace PassiveTree

@@ -10,7 +10,7 @@ namespace PassiveTree {
       public int bad;
       public string reduced;
       public string increased;
-      public SheetView view;
+      public PassiveTree.UI.CharacterSheet view;
     }
 
     /// <summary>

@@ -17,7 +17,6 @@ using PassiveTree.Encounters;
 using PassiveTree.Gear;
 using PassiveTree.Loot;
 using UnityEngine;
-using static PathOfSelnotix.SkillTreeDev;
 
 namespace PassiveTree
 {

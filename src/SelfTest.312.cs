@@ -14,10 +14,8 @@ using System.IO;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Data;
 using PassiveTree.Gems;
 using PassiveTree.Gear;
-using PassiveTree.Skills;
 using PassiveTree.UI;
 
 

@@ -16,8 +16,6 @@ using PassiveTree.Encounters;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Encounters.HallMaps;
 using PassiveTree.Loot;
-using PassiveTree.Monsters;
-using PassiveTree.Monsters.Runtime;
 using UnityEngine;
 
 namespace PassiveTree

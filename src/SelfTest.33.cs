@@ -27,11 +27,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        /// <summary>
-        /// Failure counter, zeroed at the start of the run and read at the end to print OK or the
-        /// number of failures.
-        /// </summary>
-        private static int acBad;
 
         private const float ArenaFlat      = 1.2f;
         private const float ArenaBumpsMax  = 0.3f;

@@ -5,7 +5,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
-using PassiveTree.FoodsT2;
 using PassiveTree.Loot;
 using PassiveTree.UI;
 using UnityEngine;

@@ -13,11 +13,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Jotunn.Managers;
-using PassiveTree.Data;
 using PassiveTree.UI;
 using UnityEngine;
 using UnityEngine.UI;
-using static PassiveTree.Es;
 
 namespace PassiveTree
 {

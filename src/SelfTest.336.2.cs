@@ -6,7 +6,6 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using PassiveTree.Combat;
 using PassiveTree.UI;
 using Jotunn.Managers;
 

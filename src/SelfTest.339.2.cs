@@ -17,7 +17,7 @@ using Jotunn.Managers;
 
 namespace PassiveTree
 {
-    internal static partial class SelfTest
+    public static partial class SelfTest
     {
         /// <summary>
         /// Coroutine check for thrown blunt weapons: a thrown club or sledge slams once on landing,

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Sim;
 namespace PassiveTree {
   public static partial class SelfTest {
     private sealed partial class cjq : System.Collections.Generic.IEnumerator<object>, System.IDisposable, System.Collections.IEnumerator {

@@ -5,7 +5,6 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using PassiveTree.Gear;
-using PassiveTree.Stats;
 
 namespace PassiveTree
 {

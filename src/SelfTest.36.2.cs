@@ -173,11 +173,6 @@ public static partial class SelfTest
         }
     }
 
-    private static void ShowMark(string phase)
-    {
-        Line("[hmapshow] t=" + (Time.realtimeSinceStartup - hmShowT0).ToString("0.0") + " " + phase);
-    }
-
     // Fights the mobs of one cell with the local player: walks to the nearest,
     // swings and dodges, and deals the given share of its max health per hit.
     private static System.Collections.IEnumerator HmFight(PassiveTree.Encounters.HallMaps.HallMapRun run, int cell, float max, float share)
@@ -248,41 +243,6 @@ public static partial class SelfTest
         }
     }
 
-    // The two-client channel: a hello with the peer's name, position and id,
-    // commands queued for the main thread, and replies keyed by command id.
-    private static void HmNetRegister()
-    {
-        // Registration is repeated only when ZRoutedRpc.instance is a new instance, as after a
-        // reconnect. Registering twice on one instance is avoided.
-        if (ZRoutedRpc.instance == null || hmNetRegistered == ZRoutedRpc.instance) return;
-        var rpc = ZRoutedRpc.instance;
-        hmNetRegistered = rpc;
-        rpc.Register<ZPackage>("PT_QAHMHello", (sender, pkg) =>
-        {
-            // The hello is routed to everyone, so this client ignores its own.
-            if (sender == ZNet.GetUID()) return;
-            hmNetName = pkg.ReadString();
-            hmNetAt = pkg.ReadVector3();
-            hmNetPid = pkg.ReadLong();
-            hmNetPeer = sender;
-            hmNetHeard = Time.time;
-        });
-        rpc.Register<ZPackage>("PT_QAHMCmd", (sender, pkg) =>
-        {
-            int id = pkg.ReadInt();
-            string cmd = pkg.ReadString();
-            // Commands arrive on the RPC handler and are only queued here, to be run later by
-            // whatever drains hmNetQueue.
-            hmNetQueue.Enqueue((sender, id, cmd));
-        });
-        rpc.Register<ZPackage>("PT_QAHMReply", (sender, pkg) =>
-        {
-            int id = pkg.ReadInt();
-            // A later reply with the same id overwrites the earlier one.
-            hmNetReplies[id] = pkg.ReadString();
-        });
-    }
-
     private static void HmNetReply(long to, int id, string text)
     {
         var pkg = new ZPackage();
@@ -338,14 +298,6 @@ public static partial class SelfTest
         string reply = hmNetReplies.TryGetValue(id, out string r) ? r : "(no reply)";
         Line("    B <- " + cmd + ": " + reply);
         got(reply);
-    }
-
-    private static string[] HmNetParts(string state)
-    {
-        // Only the text after the last " | " is kept, with any "bye " removed, and that text is
-        // split into the HmNetState fields.
-        int cut = state.LastIndexOf(" | ", StringComparison.Ordinal);
-        return (cut >= 0 ? state.Substring(cut + 3) : state).Replace("bye ", "").Split('|');
     }
 
     // After a login inside a hall map: the character stands on a floor, alive,

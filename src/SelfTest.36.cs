@@ -92,19 +92,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Sums stack sizes over all inventory items whose drop prefab has the given name; items
-        /// with no drop prefab are skipped, and none found gives 0.
-        /// </summary>
-        static int Have(Player p, string id) =>
-            p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == id).Sum(i => i.m_stack);
-        /// <summary>
-        /// Returns the first matching inventory item, or null when none is held.
-        /// </summary>
-        static ItemDrop.ItemData One(Player p, string id) =>
-            p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == id);
-        static int Pend(Player p) => HallMapClient.Unapplied(p);
-
-        /// <summary>
         /// Waits up to 6 seconds for every spent item to be applied, then lets a further
         /// ArenaBumpsMax pass, so checks after a placement see the updated session.
         /// </summary>
@@ -112,18 +99,6 @@ namespace PassiveTree
         {
             yield return Until(() => Pend(p) == 0, 6f);
             yield return W(ArenaBumpsMax);
-        }
-
-        /// <summary>
-        /// Takes the newest log entry ending in ":1" and returns the text before its first colon,
-        /// so an entry "abc:1" gives "abc"; with no session or no such entry it returns an empty
-        /// string.
-        /// </summary>
-        static string FindLoggedRune(string g, Player p)
-        {
-            var s = HallMapServer.Peek(g, p.GetPlayerID());
-            var last = s?.Log.LastOrDefault(x => x.EndsWith(":1"));
-            return last == null ? "" : last.Substring(0, last.IndexOf(':'));
         }
 
         /// <summary>
@@ -144,56 +119,6 @@ namespace PassiveTree
                 }
             }
             return (-1, -1);
-        }
-
-        /// <summary>
-        /// Returns the first closed cell below the boss row; when there is none it falls back to
-        /// (0, H - 1), a cell in the reserved boss row.
-        /// </summary>
-        static (int c, int r) ClosedCell(HallMap b)
-        {
-            for (int r = 0; r < b.H - 1; r++)
-            for (int c = 0; c < b.W; c++)
-                if (HallMapBoard.KindOf(b, c, r) == HallMapBoard.CellKind.Closed) return (c, r);
-            return (0, b.H - 1);
-        }
-
-        static IEnumerator MapLevels(Player p, string gLow, string gNorth)
-        {
-            Line("  -- levels");
-            HallMapWindow.Open(gLow);
-            // The session is set only after the window opens, so the wait must finish before s is
-            // read; W(0.4f) lets the board fill in.
-            yield return Until(() => HallMapWindow.Session != null, 5f);
-            yield return W(0.4f);
-            var s = HallMapWindow.Session;
-            // Index 1 of the open route is taken, which is the first placeable cell after the
-            // route's starting cell.
-            var open = HallMapBoard.OpenRoute(s.Board)[1];
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("PT_HallRoom_Armory_Swamp"), 1);
-            var held = Have(p, "PT_HallRoom_Armory_Swamp");
-            // Spending the item sends a Place operation; the check then expects the held count to
-            // fall by one and the board to have one cell.
-            HallMapClient.Spend(p.GetInventory(), One(p, "PT_HallRoom_Armory_Swamp"), gLow, HallMapServer.Op.Place, -1, open.c, open.r, null);
-            yield return Settled(p);
-            Ac(Have(p, "PT_HallRoom_Armory_Swamp") == held - 1 && HallMapWindow.Session.Board.Cells.Count == 1,
-                $"a later biome's room goes onto an early board ({HallMapClient.LastWhy ?? "placed"})");
-            HallMapWindow.Close();
-            HallMapWindow.Open(gNorth);
-            // Waiting on the gate, not just on a session, keeps the closed window's old session
-            // from passing the wait.
-            yield return Until(() => HallMapWindow.Session?.Gate == gNorth, 5f);
-            yield return W(0.4f);
-            s = HallMapWindow.Session;
-            if (s == null || s.Gate != gNorth) { Ac(false, "the Deep North book did not open"); yield break; }
-            open = HallMapBoard.OpenRoute(s.Board)[1];
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("PT_HallRoom_Armory_Ash"), 1);
-            held = Have(p, "PT_HallRoom_Armory_Ash");
-            HallMapClient.Spend(p.GetInventory(), One(p, "PT_HallRoom_Armory_Ash"), gNorth, HallMapServer.Op.Place, -1, open.c, open.r, null);
-            yield return Settled(p);
-            Ac(Have(p, "PT_HallRoom_Armory_Ash") == held - 1 && HallMapWindow.Session.Board.Cells.Count == 1,
-                $"a Deep North book takes rooms like any other (owner 07.11.2026): {HallMapClient.LastWhy ?? "placed"}");
-            HallMapWindow.Close();
         }
 
         static IEnumerator MapUniques(Player p, string g)
@@ -290,11 +215,6 @@ namespace PassiveTree
             Ac(HallMapItems.MapTip(s.Map).Contains(HallMapItems.UniqueName(uniques[0])), "the map's tooltip names the unique room");
             HallMapWindow.Close();
         }
-
-        /// <summary>
-        /// The file sits in the BepInEx config folder, so it is kept across process restarts.
-        /// </summary>
-        static string RsFile => Path.Combine(Paths.ConfigPath, "pov-hmrestart.txt");
         static Dictionary<string, string> RsRead()
         {
             var d = new Dictionary<string, string>();
@@ -303,46 +223,6 @@ namespace PassiveTree
             // unreadable file gives an empty dictionary.
             try { foreach (var line in File.ReadAllLines(RsFile)) { var i = line.IndexOf('='); if (i > 0) d[line.Substring(0, i)] = line.Substring(i + 1); } } catch { }
             return d;
-        }
-        static void RsWrite(Dictionary<string, string> d) => File.WriteAllLines(RsFile, d.Select(kv => kv.Key + "=" + kv.Value));
-
-        static void Kill()
-        {
-            Line("  (the game process is killed now - no world save, no character save)");
-            // The log text is written first, because killing the process skips any later write.
-            if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, nt.ToString());
-            System.Diagnostics.Process.GetCurrentProcess().Kill();
-        }
-
-        static IEnumerator PutTop(Player p, string room = "PT_HallRoom_BossRoom_Ash")
-        {
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(room), 1);
-            var b = HallMapWindow.Session.Board;
-            // Places the given room at column BossC of the top row (H - 1), then waits for it to
-            // be applied.
-            HallMapWindow.PlaceFrom(HallMapWindow.Session, p.GetInventory(), One(p, room), b.BossC, b.H - 1);
-            yield return Settled(p);
-        }
-
-        /// <summary>
-        /// Returns the player's custom data value for the key, or an empty string when the key is
-        /// absent.
-        /// </summary>
-        static string CD(Player p, string k) => p.m_customData.TryGetValue(k, out var v) ? v : "";
-
-        /// <summary>
-        /// Builds "id:count" pairs joined by commas, using the summed stack counts from Have.
-        /// </summary>
-        static string Bag(Player p, params string[] ids) => string.Join(",", ids.Select(id => id + ":" + Have(p, id)));
-
-        static IEnumerator QuitSaved()
-        {
-            Line("  hallmaps: quitting to desktop - world and character saved by the game");
-            if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, nt.ToString());
-            // The endless wait keeps this coroutine from finishing, so the caller never goes on to
-            // further steps while the game shuts down.
-            Application.Quit();
-            while (true) yield return W(1f);
         }
     }
 }

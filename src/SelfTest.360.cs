@@ -15,11 +15,7 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using PassiveTree.Cap;
-using PassiveTree.Economy;
 using UnityEngine;
-using static PassiveTree.Schools.Shared;
-using static PassiveTree.Seams;
 
 namespace PassiveTree;
 

@@ -11,8 +11,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using static PassiveTree.VN_M;
-using static PassiveTree.VN_T;
 
 namespace PassiveTree;
 

@@ -12,7 +12,6 @@ using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Value;
 
 
 namespace PassiveTree {

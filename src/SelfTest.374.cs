@@ -14,7 +14,6 @@ using System.Linq;
 using BepInEx;
 using Jotunn.Managers;
 using PassiveTree.Gems;
-using PassiveTree.ItemBonus;
 using UnityEngine;
 
 namespace PassiveTree;

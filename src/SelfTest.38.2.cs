@@ -61,64 +61,6 @@ namespace PassiveTree
                 Line("  hallsseat: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
             }
         }
-        private static Vector3? SeatFind(Vector3 near, Heightmap.Biome biome, float lo, float hi)
-        {
-            WorldGenerator wg = WorldGenerator.instance;
-            float water = ZoneSystem.instance.m_waterLevel;
-            // Rings from 300 m out, 36 points on each.
-            for (float r = 300f; r < 6000f; r += 60f)
-            {
-                for (int i = 0; i < 36; i++)
-                {
-                    float a = i * Mathf.PI / 18f;
-                    float x = near.x + Mathf.Cos(a) * r, z = near.z + Mathf.Sin(a) * r;
-                    if (wg.GetBiome(x, z, LumClipMax, false) != biome) continue;
-                    float cy = wg.GetHeight(x, z);
-                    // Forest spots must be in forest cover and no more than 40 m over the water;
-                    // every spot must stand at least 4 m above it.
-                    if (cy < water + 4f || biome == Heightmap.Biome.BlackForest && (cy > water + 40f || !WorldGenerator.InForest(new Vector3(x, cy, z)))) continue;
-                    float lo2 = cy, hi2 = cy;
-                    // Eight samples on a circle of 8 m radius; the height spread across them must
-                    // fall in [lo, hi], so a flat floor takes lo = 0 and a steep slope lo = 6.
-                    for (int k = 0; k < 8; k++)
-                    {
-                        float h = k * Mathf.PI / 4f;
-                        float g = wg.GetHeight(x + Mathf.Cos(h) * 8f, z + Mathf.Sin(h) * 8f);
-                        lo2 = Mathf.Min(lo2, g); hi2 = Mathf.Max(hi2, g);
-                    }
-                    if (hi2 - lo2 < lo || hi2 - lo2 > hi || lo2 <= water + 2f) continue;
-                    // Spots within 30 m of an existing location are skipped so the entrance does
-                    // not land on one.
-                    if (Encounters.Encounter.NearLocation(new Vector3(x, cy, z), 30f)) continue;
-                    return new Vector3(x, cy, z);
-                }
-            }
-            return null;
-        }
-        private static IEnumerator SeatGo(Player p, Vector3 at)
-        {
-            // Ground height is used where the zone is loaded, otherwise the generator's height;
-            // the player arrives 2 m above it to avoid landing inside terrain.
-            at.y = ZoneSystem.instance.GetGroundHeight(at, out float gh) ? gh : WorldGenerator.instance.GetHeight(at.x, at.z);
-            p.TeleportTo(at + Vector3.up * 2f, p.transform.rotation, true);
-            yield return W(1f);
-            // Waits at most 60 s in quarter-second steps until the teleport ends and the zone
-            // loads, then 5 s more for objects to spawn.
-            for (float t = 0f; t < 60f && (p.IsTeleporting() || !ZoneSystem.instance.IsZoneLoaded(at)); t += 0.25f) yield return W(0.25f);
-            yield return W(5f);
-        }
-        /// <summary>Stands back from the gate's mouth and photographs it.</summary>
-        private static IEnumerator SeatShot(Player p, Transform gate, string name, float side = 0f, float back = 17f)
-        {
-            Quaternion r = gate.rotation;
-            Vector3 look = gate.position + Vector3.up * 2f + r * new Vector3(0f, 0f, -2f);
-            Vector3 eye = gate.position + r * new Vector3(side, 0f, -back);
-            float g = ZoneSystem.instance.GetGroundHeight(eye);
-            // The camera stays at least 5 m above the door and 3 m above the ground under it, so a
-            // slope behind does not hide the view.
-            eye.y = Mathf.Max(gate.position.y + 5f, g + 3f);
-            yield return FcCam(eye, look, "seat-" + name, 0.8f);
-        }
         /// <summary>Destroys a seated entrance and the pads under it.</summary>
         private static void SeatWipe(GameObject gate)
         {
@@ -132,14 +74,6 @@ namespace PassiveTree
             // Ownership is claimed first so the networked destroy takes effect here.
             if (v != null && v.IsValid()) { v.ClaimOwnership(); ZNetScene.instance.Destroy(gate); }
         }
-        private static List<ZDO> SeatZdos(string prefab)
-        {
-            List<ZDO> a = new List<ZDO>();
-            // The iterative query fills the list across calls and returns true only once it has
-            // walked every ZDO, so the loop runs to completion in one frame.
-            int b = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, a, ref b)) { }
-            return a;
-        }
         /// <summary>A ZDO with no instance in the scene is destroyed through ZDOMan.</summary>
         private static void SeatKill(ZDO z)
         {
@@ -148,11 +82,6 @@ namespace PassiveTree
             // A ZDO with no scene instance is taken over by this session before destruction.
             if (!z.IsOwner()) z.SetOwner(ZDOMan.GetSessionID());
             ZDOMan.instance.DestroyZDO(z);
-        }
-        /// <summary>Counts the pads within 14 m of a point.</summary>
-        private static int SeatPads(Vector3 at)
-        {
-            return new[] { "PoV_HallsPad", "PoV_HallsPadEdge" }.Sum(id => SeatZdos(id).Count(z => Encounters.Halls.HallsRooms.Flat(z.GetPosition(), at) < 14f));
         }
         /// <summary>The fitness of one placed entrance, walked around rather than seen in a picture.</summary>
         private static void SeatMeasure(string name, GameObject gate)

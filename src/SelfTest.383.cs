@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.Linq;
 using HarmonyLib;
 using Jotunn.Managers;
-using PassiveTree.Tree;
 using PassiveTree.UI;
 using UnityEngine;
 using Object = UnityEngine.Object;

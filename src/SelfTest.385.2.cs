@@ -5,65 +5,12 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Jotunn.Managers;
-using PassiveTree.Generic;
-using PassiveTree.Json;
 using PassiveTree.Loot;
 
 namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        private static class RagnCam
-        {
-            public static bool On;
-            public static bool Shoulder;
-            public static UnityEngine.Vector3 At;
-            public static UnityEngine.Vector3 Look;
-            public static Player Who;
-            public static Transform Ragn;
-
-            [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
-            private static class Place
-            {
-                /// <summary>
-                /// Harmony calls Prepare before patching; returning false means this LateUpdate
-                /// postfix is never applied, so On, Shoulder and the other fields have no effect on
-                /// the camera.
-                /// </summary>
-                private static bool Prepare() { return false; }
-
-                private static void Postfix(GameCamera __instance)
-                {
-                    if (!On) return;
-                    Vector3 at = At, look = Look;
-                    if (Shoulder && (UnityEngine.Object)Who != (UnityEngine.Object)null && (UnityEngine.Object)Ragn != (UnityEngine.Object)null)
-                    {
-                        Vector3 toRagn = Ragn.position - Who.transform.position; toRagn.y = 0f;
-                        // Below 0.01 squared (0.1 m) the direction is too short to normalize
-                        // reliably, so the player's facing is used instead.
-                        if (toRagn.sqrMagnitude < 0.01f) toRagn = Who.transform.forward;
-                        toRagn.Normalize();
-                        // Cross(up, toRagn) is the horizontal right-hand side of the line toward
-                        // Ragn; toRagn was flattened so this never tilts.
-                        Vector3 side = Vector3.Cross(Vector3.up, toRagn);
-                        float rd = Vector3.Distance(Who.transform.position, Ragn.position);
-                        // Under 4.5 m the camera sits 1 m back, 0.55 m aside and 2.0 m up; farther
-                        // away it pulls out to 1.9, 0.75 and 2.1 so both figures stay in frame.
-                        float near = rd < 4.5f ? 1f : 1.9f;
-                        at = Who.transform.position - toRagn * near + side * (rd < 4.5f ? 0.55f : 0.75f) + Vector3.up * (rd < 4.5f ? 2.0f : 2.1f);
-                        // The look target is weighted 3:1 toward Ragn, so the shot centres on it
-                        // while still leaning slightly toward the player.
-                        look = (Ragn.position + Vector3.up * 0.8f * RagnK) * 0.75f
-                             + (Who.transform.position + Vector3.up * ArenaFlat) * 0.25f;
-                    }
-                    // Runs as a postfix so it overwrites whatever placement the game's own
-                    // LateUpdate just computed this frame.
-                    __instance.transform.position = at;
-                    __instance.transform.rotation = Quaternion.LookRotation(look - at);
-                }
-            }
-        }
-
         static IEnumerator Xbow1024(Player p)
         {
             ErrStart();
@@ -244,37 +191,7 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
-        static class ArenaShowcase
-        {
-            public static bool On;
-            public static Player Player;
-            public static Character Focus;
-            public static UnityEngine.Vector3 Forward;
-
-            [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
-            static class Place
-            {
-                static bool Prepare() { return true; }
-                static void Postfix(GameCamera __instance)
-                {
-                    if (!On || Player == null) return;
-                    // Forward is flattened so the camera stays level; an unset or near-zero value
-                    // falls back to the player's facing.
-                    Vector3 f = Forward; f.y = 0f;
-                    if (f.sqrMagnitude < 0.0001f) f = Player.transform.forward;
-                    f.Normalize();
-                    Vector3 side = Vector3.Cross(Vector3.up, f);
-                    // With a Focus the view aims midway between the two; without one it aims
-                    // ArenaFlat ahead of the player.
-                    Vector3 mid = Focus != null ? (Player.transform.position + Focus.transform.position) * 0.5f : Player.transform.position + f * ArenaFlat;
-                    mid += Vector3.up * 1.0f;
-                    // The camera sits 1.4 m behind, 2.8 m to the side and 1.7 m up, giving a
-                    // side-on view.
-                    Vector3 pos = Player.transform.position - f * 1.4f + side * 2.8f + Vector3.up * 1.7f;
-                    __instance.transform.position = pos;
-                    __instance.transform.rotation = Quaternion.LookRotation(mid - pos);
-                }
-            }
-        }
+        // The crossbow test's running count of failed checks.
+        private struct acn { public int bad; }
     }
 }

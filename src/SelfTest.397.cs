@@ -9,10 +9,7 @@
  */
 using System.Collections;
 using System.Collections.Generic;
-using PassiveTree.Difficulty;
 using PassiveTree.Gems;
-using PassiveTree.Grants;
-using PassiveTree.Items;
 using PassiveTree.Ravens;
 using PassiveTree.UI;
 using UnityEngine;

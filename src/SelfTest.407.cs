@@ -6,18 +6,14 @@ using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx.Configuration;
 using HarmonyLib;
-using PassiveTree.Api;
 using PassiveTree.Gear;
 using PassiveTree.Loot;
-using PassiveTree.Skills;
-using PassiveTree.Test;
 using PassiveTree.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Selnotix.Api;
 using static PassiveTree.Content;
-using static PassiveTree.Test.Probes;
 
 namespace PassiveTree;
 

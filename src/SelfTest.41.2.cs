@@ -8,12 +8,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        private static void RingTrapLog(string what)
-        {
-            // Each trap writes the full stack trace, so the log shows which caller moved, freed or
-            // unequipped a ring.
-            Plugin.Log?.LogInfo("[RingTrap] " + what + " at\n" + Environment.StackTrace);
-        }
 
         private static void RingTrapMoveOut(Gear.Slot slot)
         {
@@ -26,13 +20,6 @@ namespace PassiveTree
         private static void RingTrapFree()
         {
             RingTrapLog("EquipRows.FreeCell");
-        }
-
-        private static void RingTrapUnequip(ItemDrop.ItemData item)
-        {
-            // A null item or a non-ring item is ignored, so only ring unequips reach the log.
-            if (item != null && Gear.State.IsRingItem(item))
-                RingTrapLog("UnequipItem " + Gear.State.Prefab(item));
         }
 
         private static IEnumerator Inbox1117bStep(Player p)
@@ -333,76 +320,6 @@ namespace PassiveTree
             if (hits.Length == 0) return $"nothing between ({d.magnitude:0.0} m, centre {centre}, body {body})";
             return string.Join("; ", hits.OrderBy(h => h.distance).Select(h =>
                 $"{h.collider.name}/{LayerMask.LayerToName(h.collider.gameObject.layer)} at {h.distance:0.0} m size {h.collider.bounds.size} body {h.collider.GetComponentInParent<Character>() != null} prop {AreaReach.Prop(h.collider)}"));
-        }
-        private static IEnumerator Inbox1119eStep(Player p)
-        {
-            ErrStart();
-            acBad = 0;
-            Clear(p);
-            Rows();
-            yield return ToArena(p);
-            Vector3 fw = Fw(p);
-            Vector3 centre = default, target = default;
-            bool found = false;
-            foreach (Vector3 direction in new[] { fw, -fw,
-                Vector3.Cross(Vector3.up, fw), -Vector3.Cross(Vector3.up, fw) })
-            {
-                foreach (float gap in new[] { 4f, 10f, 18f, 26f })
-                {
-                    Vector3 foot = Ground(p.transform.position + direction * gap);
-                    Vector3 far = Ground(foot + direction * 4f);
-                    // A lane is rejected if the ground rises or falls more than 0.4 m over 4 m. A
-                    // slope could block the line of sight without any prop.
-                    if (Mathf.Abs(far.y - foot.y) > 0.4f) continue;
-                    if (!ClearOfSolids(foot, direction)) continue;
-                    centre = foot + Vector3.up * 0.3f; target = far; fw = direction;
-                    found = true;
-                    break;
-                }
-                if (found) break;
-            }
-            Line($"  info a lane clear of solids: {(found ? "found" : "NOT found")}, {(found ? Vector3.Distance(centre, p.transform.position) : 0):0} m from the character");
-            // When no clear lane is found, the test still runs from 4 m ahead, and the log line
-            // above records that it fell back.
-            if (!found) { centre = Ground(p.transform.position + fw * 4f) + Vector3.up * 0.6f; target = Ground(centre + fw * 4f); }
-            foreach (Character l in Character.GetAllCharacters().ToList())
-                if (l != null && !l.IsPlayer() && Vector3.Distance(l.transform.position, p.transform.position) < SweepRadius)
-                    ZNetScene.instance.Destroy(l.gameObject);
-            GameObject prefab = ZNetScene.instance.GetPrefab("Greydwarf");
-            Character foe = UnityEngine.Object.Instantiate(prefab, target, Quaternion.LookRotation(-fw)).GetComponent<Character>();
-            // The greydwarf's AI is turned off so it stays at the target point between the checks.
-            foe.GetComponent<BaseAI>().enabled = false;
-            yield return W(0.5f);
-            Line("  info open ground: " + Blockers(centre, foe));
-            Ac(AreaReach.Reaches(centre, foe), "open ground: the area reaches the greydwarf");
-            // The second value says whether the prop is expected to block: only the wall should
-            // stop the area; chest, barrel and table should not.
-            foreach ((string what, bool solid) in new (string, bool)[] { ("piece_chest_wood", false), ("barrell", false), ("piece_table", false), ("woodwall", true) })
-            {
-                prefab = ZNetScene.instance.GetPrefab(what);
-                if (prefab == null) { Line($"  info no prefab {what}"); continue; }
-                Vector3 mid = Ground(centre + fw * 2f);
-                GameObject go = UnityEngine.Object.Instantiate(prefab, mid,
-                    Quaternion.LookRotation(new Vector3(fw.x, 0f, fw.z)));
-                Collider[] cols = go.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger).ToArray();
-                // The prefab's own model may stand off its pivot: set it on its feet.
-                if (cols.Length > 0)
-                    go.transform.position += Vector3.up * (mid.y - cols.Min(c => c.bounds.min.y));
-                yield return W(0.3f);
-                bool reach = AreaReach.Reaches(centre, foe);
-                Line($"  info {what} stands {(cols.Length > 0 ? cols.Min(c => c.bounds.min.y) - mid.y : 0):0.0}..{(cols.Length > 0 ? cols.Max(c => c.bounds.max.y) - mid.y : 0):0.0} m over the ground, the body's head {foe.GetTopPoint().y - target.y:0.0} m");
-                Line($"  info {what}: " + Blockers(centre, foe));
-                Vector3 biggest = go.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger)
-                    .Select(c => c.bounds.size).DefaultIfEmpty(Vector3.zero).Aggregate(Vector3.Max);
-                // A prop blocks when reach is false, so reach must equal not-solid.
-                Ac(reach == !solid, $"{what} between centre and enemy: {(reach ? "reached" : "stopped")} (expected {(solid ? "stopped" : "reached")}; largest collider {biggest.x:0.0}x{biggest.y:0.0}x{biggest.z:0.0})");
-                ZNetScene.instance.Destroy(go);
-                yield return W(0.2f);
-            }
-            if (foe != null) ZNetScene.instance.Destroy(foe.gameObject);
-            Clear(p);
-            Rows();
-            Line($"  inbox1119e: {(acBad == 0 ? "OK" : $"{acBad} FAIL(s)")}; errors: {ErrStop()}");
         }
     }
 }

@@ -88,15 +88,6 @@ public static partial class SelfTest
         yield return null;
     }
 
-    // Closes the pause menu if it is open.
-    static void HNoMenu(string what)
-    {
-        // Returns early both when the menu is hidden and when no menu instance exists to hide.
-        if (!global::Menu.IsVisible() || global::Menu.instance == null) return;
-        global::Menu.instance.Hide();
-        Line($"  ! {what}: the pause menu was open - closed");
-    }
-
     static System.Collections.IEnumerator HallsBookStep(Player p)
     {
         // Error capture and the failure count are reset first, so the summary in the finally block

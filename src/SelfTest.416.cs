@@ -27,7 +27,6 @@ using PassiveTree.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using PassiveTree.Modifiers;
 using Object = UnityEngine.Object;
 using Random = System.Random;
 

@@ -17,7 +17,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        [System.Runtime.CompilerServices.IteratorStateMachine(typeof(RuneChange1025Iterator))]
         private static IEnumerator RuneChange1025Step(Player p)
         {
             var bad = 0;

@@ -14,7 +14,7 @@ using System.Reflection; using System.Text;
 using UnityEngine; using UnityEngine.EventSystems; using UnityEngine.UI;
 using HarmonyLib;
 using Jotunn.Managers;
-using PassiveTree.UI; using static PassiveTree.RuneChest; using static PassiveTree.Pov;
+using PassiveTree.UI; using static PassiveTree.RuneChest;
 
 namespace PassiveTree {
   public static partial class SelfTest {

@@ -13,9 +13,7 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
-using PassiveTree.Data;
 using PassiveTree.RunicCraft;
-using PassiveTree.Talents;
 using UnityEngine;
 
 namespace PassiveTree

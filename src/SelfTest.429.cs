@@ -10,8 +10,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using PassiveTree.Pob;
-using PassiveTree.Pob.Mods;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;

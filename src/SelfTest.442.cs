@@ -9,8 +9,6 @@
  * counter, the Out path and the static Smite.TestTargets.
  */
 using BepInEx;
-using CraftingSkins;
-using EquipmentAndQuickSlots;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Utils;
@@ -24,7 +22,6 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UI;
-using static PathOfSelnotix.PathOfSelnotixPlugin;
 
 namespace PassiveTree
 {

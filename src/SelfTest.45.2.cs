@@ -89,16 +89,6 @@ namespace PassiveTree
             gc.enabled = was;
         }
 
-        /// Dresses the player in troll leather from the test kit.
-        private static void MkDress(Player p)
-        {
-            foreach (var id in new[] { "HelmetTrollLeather", "ArmorTrollLeatherChest", "ArmorTrollLeatherLegs", "CapeTrollHide" })
-            {
-                var it = Kit(Give(p, id));
-                if (it != null) p.EquipItem(it, false);
-            }
-        }
-
         /// Pins the local player's random skill factor at its centre value and keeps skills from rising,
         /// so the rolls of a test repeat.
         internal static void PinSkillRoll()
@@ -114,7 +104,6 @@ namespace PassiveTree
             skillPin.Patch(AccessTools.Method(typeof(Skills), "RaiseSkill"),
                 prefix: new HarmonyMethod(typeof(SelfTest).GetMethod(nameof(MkNoRaise), BindingFlags.Static | BindingFlags.NonPublic)));
         }
-        internal static void UnpinSkillRoll() { skillPin?.UnpatchSelf(); skillPin = null; }
         private static void MkSteadySkill(Player __instance, Skills.SkillType skill, ref float __result)
         {
             // Other characters and skills with no attribute keep the game's own roll.
@@ -144,9 +133,6 @@ namespace PassiveTree
             yield return new WaitForFixedUpdate();
             mkAlt = false;
         }
-
-        /// Everything in the player's bag.
-        private static List<ItemDrop.ItemData> Bag(Player p) => p.GetInventory().GetAllItems().ToList();
 
         /// The first piece in the bag that was not in `before`, coins aside.
         private static ItemDrop.ItemData NewIn(Player p, List<ItemDrop.ItemData> before) =>
@@ -212,15 +198,6 @@ namespace PassiveTree
                 Line("  ! the store window did not stay open (distance " + Vector3.Distance(p.transform.position, t.transform.position).ToString("0.0") + " m)");
         }
 
-        /// A test item in the bag, with a set rarity when one is given.
-        private static ItemDrop.ItemData SellItemOf(Player p, string id, int stack = 1, ItemRarity? r = null)
-        {
-            var it = p.GetInventory().AddItem(id, stack, 1, 0, 0, "", false);
-            Ac(it != null, "got test item " + id);
-            if (it != null && r.HasValue) Rarity.Set(it, r.Value);
-            return it;
-        }
-
         /// Sends a sell request to the merchant and hands back the answer code and the first entry,
         /// waiting up to 4 s for the answer.
         private static System.Collections.IEnumerator SellWait(string nonce, Encounters.Merchants.Code? code,
@@ -234,80 +211,6 @@ namespace PassiveTree
             // entry.
             yield return Until(() => ans.Count > 0, 4f);
             got(ans.Count > 0 ? ans[0] : Encounters.Merchants.Code.Timeout, entry);
-        }
-
-        /// Merchant gating: only gear whose recipe or drop is open to the player is offered.
-        private static System.Collections.IEnumerator MerchGate1106Step(Player p)
-        {
-            ErrStart(); exBad = 0;
-            Clear(p); Rows();
-            p.SetGodMode(true);
-            yield return ToArena(p);
-
-            // Forget every known material, then learn only seven basic ones.
-            var keep = new HashSet<string>(p.m_knownMaterial);
-            p.m_knownMaterial.Clear();
-            foreach (var id in new[] { "Wood", "Stone", "Flint", "Resin", "LeatherScraps", "DeerHide", "Coal" })
-            {
-                var it = ObjectDB.instance.GetItemPrefab(id);
-                // Known materials are stored by the item's shared name, not by the prefab name.
-                if (it != null) p.m_knownMaterial.Add(it.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-            }
-            // Every base Ragn offers at level 200 must have an open recipe or an open drop.
-            int level = 200; int n = 0, total = 0;
-            foreach (var cs in Encounters.Merchants.Cats)
-                foreach (var prefab in Encounters.Merchants.Bases(cs, p, level))
-                {
-                    total++;
-                    // A craftable ring that does not drop everywhere and lacks its full recipe is closed.
-                    if (RingRecipes.Craftable(prefab.name) && !Rings.DropsEverywhere(prefab.name) && !Loot.LootDrops.FullRecipe(p, prefab.name)) { n++; continue; }
-                    // Any other base that is no ring, lacks its full recipe and has no gear kind is closed.
-                    if (Rings.Find(prefab.name) == null && !Loot.LootDrops.FullRecipe(p, prefab.name)
-                        && Loot.LootDrops.GearKinds(p, level, (GameObject x) => x.name == prefab.name).Count == 0) n++;
-                }
-            // Also fails when Ragn offers nothing at all, since zero bases would otherwise pass by
-            // default.
-            Ex(total > 0 && n == 0, $"Ragn at level {level}: {total} bases, {n} with a closed recipe");
-
-            // Only part of Sigrid's pool is open.
-            var pool = Encounters.Sigrid.GearPool(level);
-            var open = Encounters.OpenGear.Keep(pool);
-            // Both bounds must hold: some of the pool is open, and the basic materials alone do
-            // not open all of it.
-            Ex(open.Count > 0 && open.Count < pool.Count, $"Sigrid's pool: {pool.Count} -> {open.Count} open");
-
-            // Five visits: none of the first three pieces of her stock may be closed to the player.
-            for (int attempt = 0; attempt < 5; attempt++)
-            {
-                var hi = Encounters.MerchantCommands.Sigrid(p); yield return W(0.8f);
-                var vis = Encounters.SigridDirector.Read();
-                var zdo = vis == null ? null : ZDOMan.instance.GetZDO(vis.Zdo);
-                // Without a visit record the remaining visits are skipped.
-                if (zdo == null) { Ex(false, "no visit: " + hi); break; }
-                // Only the first three stocked pieces that can carry a rarity are checked.
-                var fresh = Encounters.Sigrid.ReadStock(zdo).Take(3).Where(i => i != null && Rarity.CanHave(i)).ToList();
-                var bad = fresh.Where(i => !Encounters.Merchants.OpenTo(p, i, level)).Select(i => i.m_dropPrefab.name).ToList();
-                Ex(bad.Count == 0, "Sigrid's gear " + string.Join(AgComma, fresh.Select(i => i.m_dropPrefab.name).ToArray()) + ": closed [" + string.Join(AgComma, bad.ToArray()) + "]");
-            }
-
-            // An iron sword stays closed while iron is not known.
-            var npc = ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData.Clone();
-            // The clone gets its drop prefab set by hand, since the gating check reads the prefab
-            // name.
-            npc.m_dropPrefab = ObjectDB.instance.GetItemPrefab("SwordIron");
-            Ex(!Encounters.Merchants.OpenTo(p, npc, level), "an iron sword is not offered without iron known");
-
-            // Restore the known materials.
-            p.m_knownMaterial.Clear();
-            foreach (var id in keep) p.m_knownMaterial.Add(id);
-            // The room merchant lays out eight rooms at level 1 and at level 200.
-            var preLow = Encounters.HallMaps.HallMapShop.Make("t8", 3, 1);
-            var preHigh = Encounters.HallMaps.HallMapShop.Make("t8", 3, 200);
-            // Only the count of rooms is checked; the number of distinct ids is just reported.
-            Ex(preLow.Count == 8 && preHigh.Count == 8, $"the room merchant lays out 8 rooms at any level: {preLow.Count}, {preHigh.Count} ({preHigh.Select(r => r.Id).Distinct().Count()} different)");
-
-            Clear(p); Rows();
-            Line("  merchgate1106: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
         /// Shoots the Grave Call ring worn on all six fingers on a hidden stage above the player, then in
@@ -409,14 +312,6 @@ namespace PassiveTree
             yield return W(1f);
         }
 
-        /// The elite flag of a staff's summon: its pinned catalog entry, else the vanilla one.
-        private static bool EliteStaff(string id)
-        {
-            var call = StarterStaves.CallOf(id);
-            if (call != null) return call.Elite;
-            return StarterStaves.VanillaOf(id)?.Elite ?? false;
-        }
-
         private static System.Collections.IEnumerator CallThralls(Player p, int n)
         {
             called.Clear();
@@ -439,36 +334,6 @@ namespace PassiveTree
             called.AddRange(UI.MinionHud.Mine(p));
         }
 
-        /// Removes the given thralls from the world.
-        private static void Unsummon(IEnumerable<Character> list)
-        {
-            foreach (var c in list.ToList())
-            {
-                if (c == null) continue;
-                var nv = c.GetComponent<ZNetView>();
-                if (nv != null && nv.IsValid()) { nv.ClaimOwnership(); ZNetScene.instance.Destroy(c.gameObject); }
-            }
-        }
-
-        /// One shot from a placed camera, optionally at another field of view.
-        private static System.Collections.IEnumerator Cam(Vector3 from, Vector3 at, string shot, float fov = 0f)
-        {
-            if (GameCamera.instance == null) yield break;
-            var t = GameCamera.instance.transform;
-            bool was = GameCamera.instance.enabled;
-            GameCamera.instance.enabled = false;
-            var cam = Camera.main;
-            // Falls back to 65 when there is no main camera, and only changes the view when a
-            // positive fov is given.
-            float f0 = cam != null ? cam.fieldOfView : 65f;
-            if (cam != null && fov > 0f) cam.fieldOfView = fov;
-            t.position = from;
-            t.LookAt(at);
-            yield return Shot(shot, 0.3f);
-            if (cam != null) cam.fieldOfView = f0;
-            GameCamera.instance.enabled = was;
-        }
-
         /// Casts once with what the player holds and logs whether the attack started and ran.
         private static System.Collections.IEnumerator CastOnce(Player p)
         {
@@ -486,8 +351,5 @@ namespace PassiveTree
             var weapon = p.GetCurrentWeapon();
             Line($"    cast: weapon {weapon?.m_dropPrefab?.name}, started {started}, in attack {seen}, held {MinionReserve.Count}, staggering {p.IsStaggering()}");
         }
-
-        private static List<Character> Mine(Player p) =>
-            UI.MinionHud.Mine(p).Where(c => c != null && !c.IsDead()).ToList();
     }
 }

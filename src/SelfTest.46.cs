@@ -80,44 +80,6 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// The record's own door, on the frame: rectangle and brightness from its pixels, tested against the
-    /// clear air around it. Returns what is wrong with it, or nothing.
-    /// </summary>
-    private static string DoorSeen(Camera cam, Texture2D tex, Transform gate, Vector3 centre, Vector3 size, float yaw)
-    {
-        // The door plane is the gate's rotation turned further by yaw.
-        Quaternion rot = gate.rotation * Quaternion.Euler(0f, yaw, 0f);
-        // The bounds start inverted so the first corner sets them through Min and Max.
-        float u0 = 1f, u1 = 0f, v0 = 1f, v1 = 0f;
-        foreach (Vector2 corner in new[] { new Vector2(-1, -1), new Vector2(1, -1), new Vector2(-1, 1), new Vector2(1, 1) })
-        {
-            Vector3 w = gate.position + gate.rotation * centre + rot * new Vector3(corner.x * size.x / 2, corner.y * size.y / 2, 0f);
-            Vector3 v = cam.WorldToViewportPoint(w);
-            // Any corner behind the camera or outside the viewport ends the check at once.
-            if (v.z <= 0f || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) return $"the door is off the frame (corner at {v.x:0.00}, {v.y:0.00}, depth {v.z:0.0})";
-            u0 = Mathf.Min(u0, v.x); u1 = Mathf.Max(u1, v.x); v0 = Mathf.Min(v0, v.y); v1 = Mathf.Max(v1, v.y);
-        }
-        W = tex.width; Hh = tex.height; px = tex.GetPixels();
-        double s = 0, ss = 0; int n = 0;
-        // Every 61st pixel is sampled. The spread is the square root of the mean square minus the
-        // squared mean, clamped at zero against rounding.
-        for (int i = 0; i < px.Length; i += 61) { float q = Lum(px[i]); s += q; ss += q * q; n++; }
-        double m = s / n, sd = Math.Sqrt(Math.Max(0, ss / n - m * m));
-        // A spread under 0.05 means the frame is nearly uniform.
-        if (sd < .05) return $"the frame is one texture (brightness spread {sd:0.000})";
-        float cx = (u0 + u1) / 2, cy = (v0 + v1) / 2, hw = (u1 - u0) / 2, hh = (v1 - v0) / 2;
-        // For a door spanning u 0.4 to 0.6 (cx 0.5, hw 0.1), inside samples u 0.44 to 0.56.
-        // Outside samples 0.32 to 0.68 with the flag set, and is given the 0.39 to 0.61 box as its
-        // second rectangle.
-        float inside = Stat(cx - hw * .6f, cx + hw * .6f, cy - hh * .6f, cy + hh * .6f, false, 0, 1, 0, 1);
-        float outside = Stat(cx - hw * 1.8f, cx + hw * 1.8f, cy - hh * 1.6f, cy + hh * 1.6f, true, cx - hw * 1.1f, cx + hw * 1.1f, cy - hh * 1.1f, cy + hh * 1.1f);
-        // The door fails when its brightness differs from its surroundings by less than 0.025.
-        if (Mathf.Abs(inside - outside) < .025f) return $"the door does not stand out (inside {inside:0.000}, around {outside:0.000})";
-        Line($"    door on the frame: {(u1 - u0) * 100:0}% x {(v1 - v0) * 100:0}% of it, inside {inside:0.000} vs around {outside:0.000}, frame spread {sd:0.000}");
-        return null;
-    }
-
-    /// <summary>
     /// Removes every room-map record of this character. Each record is made the session's before it is
     /// removed, so the removal runs on the simulating peer.
     /// </summary>

@@ -22,14 +22,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        // ------------------------------------------------------------------ //
-        //  the sweep: what a fight leaves behind, counted by kind and taken away.
-        //  A Ragdoll is not a Character, and a Projectile/Aoe is not a Humanoid
-        //  either, so each kind is looked for on its own. In the area of `at`;
-        //  `world` also takes the scene's item drops and the player pieces there.
-        //  What is still standing after a second pass is reported.
-        // ------------------------------------------------------------------ //
-        private static float at;
         /// <summary>
         /// Nothing is counted until Remove reports success. Creatures are also tallied by name into
         /// mobs, and placed pieces into held, for the report.

@@ -88,38 +88,6 @@ namespace PassiveTree
             Application.Quit();
         }
 
-        // A listed class scenario runs on a stripped copy: every allocated node off, any
-        // base class allowed, the outfit's implicits muted, the tree picked back up at the end.
-        private static IEnumerator ClassClean(Player p, string arg)
-        {
-            Progress tp = Progress.Current;
-            // Only the class scenarios run on a stripped tree
-            if (!ClassScenarios.Contains(arg ?? "") || tp == null) { yield return RunOne(p, arg); yield break; }
-            var wasAlloc = new HashSet<string>(tp.Allocated);
-            var wasChoices = new Dictionary<string, int>(tp.Choices);
-            var wasDebug = new HashSet<string>(tp.DebugNodes);
-            // The count leaves out one node, on the reading that "root" is always allocated.
-            Line(string.Format("  class baseline: the character's tree ({0} nodes) off, any base class allowed and the outfit's implicits muted for the run", wasAlloc.Count - 1));
-            tp.Allocated.Clear(); tp.Allocated.Add("root"); tp.Choices.Clear(); tp.DebugNodes.Clear();
-            tp.AfterChange();
-            Subclasses.AnyPath = true; Implicits.QaMuteOn = true;
-            try { yield return RunOne(p, arg); }
-            finally
-            {
-                Subclasses.AnyPath = false; Implicits.QaMuteOn = false;
-                // Progress.Current is read again, not tp, because the character may have changed
-                // during the run.
-                Progress q = Progress.Current;
-                if (q != null)
-                {
-                    q.Allocated.Clear(); q.Allocated.UnionWith(wasAlloc);
-                    q.Choices.Clear(); foreach (var kv in wasChoices) q.Choices[kv.Key] = kv.Value;
-                    q.DebugNodes.Clear(); q.DebugNodes.UnionWith(wasDebug);
-                    q.AfterChange();
-                }
-            }
-        }
-
         // A row of creatures, one of them made legendary, photographed with their rarity.
         private static IEnumerator RarityRowStep(Player p)
         {
@@ -225,15 +193,6 @@ namespace PassiveTree
             Minimap.instance.RemovePin(plain);
             foreach (GameObject go in made)
                 if (go != null) ZNetScene.instance.Destroy(go);
-        }
-
-        private static IEnumerator InfoBarStep(Player p)
-        {
-            InventoryGui.instance.Show(null, 1);
-            yield return new WaitForSecondsRealtime(1f);
-            gac(InventoryGui.instance.m_info, 0);
-            yield return Shot("infobar", 0.3f);
-            InventoryGui.instance.Hide();
         }
 
         // Use cursor: RMB on the insight rune arms it, LMB on an unidentified item uses it.

@@ -206,18 +206,5 @@ namespace PassiveTree
       }
       yield break;
     }
-
-    /// <summary>
-    /// Removes every unequipped item unless its drop prefab name is in hmKeep; items with no drop
-    /// prefab are always removed.
-    /// </summary>
-    static void HmDropLoot(Player p)
-    {
-      // The item list is copied with ToArray first, so removing items does not change the
-      // collection being enumerated.
-      foreach (var item in p.GetInventory().GetAllItems().ToArray())
-        if (!item.m_equipped && (item.m_dropPrefab == null || !hmKeep.Contains(item.m_dropPrefab.name)))
-          p.GetInventory().RemoveItem(item);
-    }
   }
 }

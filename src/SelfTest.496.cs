@@ -16,7 +16,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using PassiveTree.Data;
 using PassiveTree.Gear;
 using PassiveTree.UI;
 using TMPro;

@@ -12,7 +12,6 @@ using System.Collections;
 using System.Security.Cryptography;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using PassiveTree.Data;
 using UnityEngine;
 
 namespace PassiveTree

@@ -348,14 +348,5 @@ namespace PassiveTree
             Line("  " + "affixbases1207"
                 + ": " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; " + "errors" + ": " + ErrStop()); yield break;
         }
-        /// <summary>
-        /// Returns the first catalog problem row whose text contains the id, wrapped as " (row)",
-        /// or an empty string when none matches. The match is on substrings, so a short id such as
-        /// "hp" also matches any row that contains "hp".
-        /// </summary>
-        private static string Problem(string id) {
-            var row = PassiveTree.Loot.LootCatalog.Problems.FirstOrDefault(x => x.Contains(id));
-            return row == null ? "" : " (" + row + ")";
-        }
     }
 }

@@ -82,19 +82,6 @@ namespace PassiveTree
             return found.Count;
         }
 
-        // Evidence for the stray close: the call stack of the first few popup closes.
-        static void PopupHideProbe()
-        {
-            // Only the first three closes are logged; later calls return at once, because
-            // popupProbes keeps counting up.
-            if (popupProbes++ >= 3) return;
-            // The StackTrace skips one frame so the probe itself is left out. Newlines are folded
-            // so the trace fits on one console line.
-            var st = new System.Diagnostics.StackTrace(1, false).ToString().Replace("\n", " |");
-            // Cut to at most 600 characters; Min guards against shorter traces.
-            Line("  popup closed by:" + st.Substring(0, Mathf.Min(600, st.Length)));
-        }
-
         static System.Collections.IEnumerator PowerAltarStep(Player p)
         {
             // Offering power. State-level checks only: what each trophy is accepted for, and what the
@@ -241,27 +228,6 @@ namespace PassiveTree
             int loaded = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Count(v => v != null && Utils.GetPrefabName(v.gameObject) == "pov_path_altar");
             Line("  back at the start: witness objects loaded " + loaded);
             yield return Shot("witness-back", 0.5f);
-        }
-
-        static System.Collections.IEnumerator PerfStep(Player p)
-        {
-            foreach (var kind in new[] { "Greyling", "Greydwarf", "Neck", "Boar", "Skeleton", "Greydwarf_Elite" })
-                for (int i = 0; i < 2; i++)
-                {
-                    var prefab = ZNetScene.instance.GetPrefab(kind);
-                    // Two of each kind are placed at random bearings, 12 m and 16 m out, so they
-                    // spawn around the player.
-                    if (prefab != null) Object.Instantiate(prefab, p.transform.position + Quaternion.Euler(0f, Random.value * 360f, 0f) * Vector3.forward * (12f + i * 4f), Quaternion.identity);
-                }
-            yield return new WaitForSeconds(3f);
-            Line("  wrapped patch methods: " + PerfDeep.Start());
-            // God mode keeps the player alive through the 25 s sample while the spawned creatures
-            // attack.
-            p.SetGodMode(true);
-            float until = Time.time + 25f;
-            while (Time.time < until) yield return null;
-            Line("  " + PerfDeep.Report(30).Replace("\n", "\n  "));
-            PerfDeep.Stop();
         }
 
         // Jewels: base kits rolled, their icons, the overflow roll, projectile affixes kept off jewels, overflow affixes

@@ -9,15 +9,10 @@
  * summary line.
  */
 using HarmonyLib;
-using PassiveTree.Character;
-using PassiveTree.DungeonPreview;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Gear;
-using PassiveTree.Living;
-using PassiveTree.Portal;
 using PassiveTree.UI;
-using PassiveTree.VFX;
 using System;
 using System.Collections;
 using System.Linq;

@@ -6,7 +6,6 @@
  */
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using Jewels = ItemCorruption.Jewels;
 using UnityEngine;
 using UnityEngine.UI;
 namespace PassiveTree
@@ -37,13 +36,6 @@ namespace PassiveTree
             public float Chill;
             public bool Ok;
             public bool Immobilized;
-        }
-
-        private enum ArenaKind
-        {
-            Meadow,
-            Flat,
-            Leveled
         }
 
         /// <summary>

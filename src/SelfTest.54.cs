@@ -284,84 +284,6 @@ public static partial class SelfTest
         Line($"  hallsreveal1205: {(acBad == 0 ? "OK" : acBad + " problem(s)")}; errors: {ErrStop()}");
     }
 
-    // The placement rules, proven on the ground: three hard spots and two generated entrances, at noon in clear weather.
-    private static System.Collections.IEnumerator HallsSeatStep(Player p)
-    {
-        ErrStart();
-        acBad = 0;
-        Clear(p);
-        p.SetGodMode(true);
-        // The debug time and weather are saved here and restored in the finally block. Without an
-        // EnvMan nothing is forced, and the saved time defaults to 0.5.
-        EnvMan em = EnvMan.instance;
-        bool dbgWas = em != null && em.m_debugTimeOfDay;
-        float timeWas = em != null ? em.m_debugTime : 0.5f;
-        if (em != null)
-        {
-            em.m_debugTimeOfDay = true;
-            em.m_debugTime = 0.5f;
-            em.SetForceEnvironment("Clear");
-        }
-
-        // Every gate built and every cell added is collected here so the finally block can undo
-        // them, even after a failure.
-        var made = new List<GameObject>();
-        var sitesAdded = new List<Vector2s>();
-        try
-        {
-            Vector3 home = p.transform.position;
-            // Each spot is picked by a band of ground relief within 8 m: 6 to 16 m on a mountain,
-            // 3.5 to 8 m on a forest hillside, 0 to 2.5 m on flat forest floor.
-            Vector3? mountain = SeatFind(home, Heightmap.Biome.Mountain, 6f, 16f);
-            Vector3? hill = SeatFind(home, Heightmap.Biome.BlackForest, 3.5f, 8f);
-            Vector3? forest = SeatFind(home, Heightmap.Biome.BlackForest, 0f, 2.5f);
-            Line("  spots: mountain slope " + (mountain?.ToString("F0") ?? AgNone)
-                + ", forest hillside " + (hill?.ToString("F0") ?? AgNone)
-                + ", forest floor " + (forest?.ToString("F0") ?? AgNone));
-            if (mountain.HasValue)
-                yield return SeatCase(p, "mountain", mountain.Value, Heightmap.Biome.Mountain, false, made);
-            // The flat forest spot serves the boulder case, the only one run with the flag set to
-            // true.
-            if (forest.HasValue)
-                yield return SeatCase(p, "boulder", forest.Value, Heightmap.Biome.BlackForest, true, made);
-            if (hill.HasValue)
-                yield return SeatCase(p, "hillside", hill.Value, Heightmap.Biome.BlackForest, false, made);
-            // A spot that is not found skips its case without a failed check, so this line records
-            // the miss once.
-            Ac(mountain.HasValue && forest.HasValue && hill.HasValue, "the three hard spots were found");
-            yield return SeatGen(p, home, true, made, sitesAdded);
-            yield return SeatGen(p, home, false, made, sitesAdded);
-        }
-        finally
-        {
-            foreach (GameObject g in made)
-            {
-                if (g != null)
-                    SeatWipe(g);
-            }
-
-            // Every cell a generated entrance added is forgotten in HallsGate, gets its world key
-            // set again and gets its Halls mark noted again, so the test leaves no site behind.
-            foreach (Vector2s cell in sitesAdded)
-            {
-                HallsGate.TestForget(cell);
-                WorldKeys.Set(HallsGate.TestKey(cell) + " ");
-                Pins.Note(Pins.Kind.Halls, HallsGate.TestKey(cell), Vector3.zero, 0f, "", false, true, Pins.Overlay.None, false);
-            }
-
-            if (em != null)
-            {
-                em.m_debugTimeOfDay = dbgWas;
-                em.m_debugTime = timeWas;
-                // An empty name ends the forced weather. The time flag and value go back to what
-                // was saved.
-                em.SetForceEnvironment("");
-            }
-
-            Line($"  hallsseat: {(acBad == 0 ? "OK" : acBad + " problem(s)")}; errors: {ErrStop()}");
-        }
-    }
-
     /// <summary>
     /// Searches rings from 300 m up to 5940 m in 60 m steps, with 36 angles 10 degrees apart: 95
     /// rings, or 3420 points at most. The first match is returned, so the nearest ring wins, and
@@ -440,31 +362,6 @@ public static partial class SelfTest
         yield return FcCam(cam, eye, "seat-" + name, 0.8f);
     }
 
-    // Removes a test gate together with every pad within 14 metres of it; ownership first.
-    private static void SeatWipe(GameObject gate)
-    {
-        if (gate == null)
-            return;
-        Vector3 gp = gate.transform.position;
-        foreach (string prefab in new[] { "PoV_HallsPad", "PoV_HallsPadEdge" })
-        foreach (ZDO z in SeatZdos(prefab))
-        {
-            // Pads are matched by ground-plane distance under 14 m, the same radius SeatPads
-            // counts with.
-            if (HallsRooms.Flat(z.GetPosition(), gp) < 14f)
-                SeatKill(z);
-        }
-
-        ZNetView gv = gate.GetComponent<ZNetView>();
-        if (gv != null && gv.IsValid())
-        {
-            // Ownership is claimed before the gate is destroyed. A gate whose view is no longer
-            // valid is left alone.
-            gv.ClaimOwnership();
-            ZNetScene.instance.Destroy(gate);
-        }
-    }
-
     // Every instance of a prefab the world knows.
     private static List<ZDO> SeatZdos(string prefab)
     {
@@ -479,92 +376,11 @@ public static partial class SelfTest
         return zs;
     }
 
-    // Destroys an object, loaded or not.
-    private static void SeatKill(ZDO z)
-    {
-        ZNetView v = ZNetScene.instance.FindInstance(z);
-        if (v != null)
-        {
-            v.ClaimOwnership();
-            ZNetScene.instance.Destroy(v.gameObject);
-        }
-        else
-        {
-            // An object that is not loaded has no view to claim, so the ZDO is given this
-            // session's ownership before it is destroyed.
-            if (!z.IsOwner())
-                z.SetOwner(ZDOMan.GetSessionID());
-            ZDOMan.instance.DestroyZDO(z);
-        }
-    }
-
     private static int SeatPads(Vector3 at)
     {
         int n = 0;
         foreach (string prefab in new[] { "PoV_HallsPad", "PoV_HallsPadEdge" })
             n += SeatZdos(prefab).Count(z => HallsRooms.Flat(z.GetPosition(), at) < 14f);
         return n;
-    }
-
-    // The building's relief: the ground at the door, on the paved path and at the way out is the floor, and the
-    // corridor ahead of the door holds neither a tree nor a rock.
-    private static void SeatMeasure(string name, GameObject gate)
-    {
-        Transform t = gate.transform;
-        ZoneSystem zs = ZoneSystem.instance;
-        // Turns a point in the gate's local frame into the world ground height there, or NaN when
-        // no height is available.
-        float G(float lx, float lz)
-        {
-            Vector3 w = t.position + t.rotation * new Vector3(lx, 0f, lz);
-            return zs.GetGroundHeight(w, out float gh) ? gh : float.NaN;
-        }
-
-        float pathWorst = 0f;
-        // Local -z is in front of the door. The samples run from 1 to 7 m out, including side
-        // points at ±2 m and ±1.5 m. Each must be within 0.45 m of the gate's own height.
-        foreach ((float px, float pz) in new[] { (0f, -1f), (0f, -2.4f), (0f, -5f), (-2f, -4f), (2f, -4f),
-                                                 (-1.5f, -7f), (1.5f, -7f) })
-            pathWorst = Mathf.Max(pathWorst, Mathf.Abs(G(px, pz) - t.position.y));
-        Ac(pathWorst < 0.45f, $"{name}: the ground at the door and on the paved path is level with the floor (worst {pathWorst:0.00} m)");
-        float worst = 0f;
-        float last = G(0f, -7.5f);
-        // Walks from 7.5 to 15.5 m out in one-metre steps, keeping the largest rise or fall.
-        // Heights of 10, 10.4 and 11.6 give steps of 0.4 and 1.2, so the check fails.
-        for (int s = 1; s <= 8; s++)
-        {
-            float g2 = G(0f, -7.5f - s);
-            worst = Mathf.Max(worst, Mathf.Abs(g2 - last));
-            last = g2;
-        }
-
-        Ac(worst < 1f, $"{name}: the approach is walkable (steepest metre {worst:0.00} m)");
-        Vector3 tomb = HallsGate.OutsideOf(gate.GetComponent<ZNetView>().GetZDO());
-        Vector3 afterDoor = t.position + t.rotation * new Vector3(0f, 0f, -10f);
-        afterDoor.y = G(0f, -10f) + 0.05f;
-        // The way-out test only appears in the message. Only the point 10 m before the door is
-        // checked.
-        bool exitGround = Encounter.Standable(tomb + Vector3.down * 0.25f);
-        Ac(Encounter.Standable(afterDoor), $"{name}: a player can stand 10 m before the door and walk away (at the way out: {exitGround})");
-        Quaternion inv = Quaternion.Inverse(t.rotation);
-        int fauna = 0;
-        var flora = new List<ZDO>();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(t.position), new SimulationDistance(1, 0, false), flora, null);
-        foreach (ZDO z in flora)
-        {
-            if (z == null || !z.IsValid() || !HallsSeat.IsWild(z.GetPrefab()))
-                continue;
-            // Moves each object into the gate's frame. The corridor is 6 m wide and runs from 1 m
-            // behind the door plane to 12 m out.
-            Vector3 v = inv * (z.GetPosition() - t.position);
-            if (Mathf.Abs(v.x) <= 3f && v.z <= 1f && v.z >= -12f)
-                fauna++;
-        }
-
-        Ac(fauna == 0, $"{name}: no tree or rock in the corridor or right in front ({fauna})");
-        // The check passes only when Inspect returns 4. Its text is printed, or "fine" when the
-        // text is empty.
-        Ac(HallsSeat.Inspect(t.position, t.eulerAngles.y, out _, out string sealed1) == 4,
-            $"{name}: the check for older entrances finds nothing wrong with it ({(sealed1.Length > 0 ? sealed1 : "fine")})");
     }
 }

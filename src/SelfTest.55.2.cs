@@ -286,55 +286,6 @@ namespace PassiveTree
             }
         }
 
-        private static bool HallsClassWindowOpen() => HallsClassWindow.IsOpen;
-
-        private static void P33Pre(Humanoid __instance, out bool __state)
-        {
-            __state = false;
-            if (__instance != Player.m_localPlayer) return;
-            ItemDrop.ItemData blocker = __instance.GetCurrentBlocker();
-            // Counts as a parry only for a shield with a timed-block bonus, raised less than 0.25
-            // s ago. A block timer of -1 means no block is held.
-            __state = blocker != null && blocker.m_shared.m_timedBlockBonus > 1f && __instance.m_blockTimer != -1f && __instance.m_blockTimer < 0.25f;
-        }
-
-        private static void P33Post(Humanoid __instance, bool __result, bool __state)
-        {
-            // The prefix's verdict counts only if the block itself succeeded.
-            if (__result && __state && __instance == Player.m_localPlayer) p33Parries++;
-        }
-
-        private static void P33Stagger(Character __instance)
-        {
-            if (__instance != null && p33Mine.Contains(__instance)) p33Staggers++;
-        }
-
-        private static void P33Damage(Character __instance, HitData hit)
-        {
-            if (__instance != null && hit != null && p33Mine.Contains(__instance) && Combat.Thorns.IsHit(hit) && hit.GetAttacker() == Player.m_localPlayer)
-                p33Thorns++;
-        }
-
-        private static void P33Ctl(Player __instance, ref bool block, ref bool blockHold)
-        {
-            if (__instance == Player.m_localPlayer && p33Hold)
-            {
-                block = true;
-                blockHold = true;
-            }
-        }
-
-        private static void P33Trigger(Attack __instance)
-        {
-            if (__instance == null || !p33Swing.Contains(__instance.m_character)) return;
-            Player player = Player.m_localPlayer;
-            if (player == null) return;
-            // Forces the player into a block raised a moment ago, so the tracked attacker's swing
-            // lands inside the parry window.
-            player.m_blocking = true;
-            player.m_blockTimer = 0.01f;
-        }
-
         private static int GuardCount(string where)
         {
             // Looks only at the 200 worst entries. A place outside them reads as 0.
@@ -343,19 +294,6 @@ namespace PassiveTree
                 if (entry.Key == where) return entry.Value;
             }
             return 0;
-        }
-
-        /// <summary>
-        /// The watch is restarted for any humanoid, but only the local player's pickups are added.
-        /// </summary>
-        private static void PfPickupPre() => pfWatch.Restart();
-
-        private static void PfPickupPost(Humanoid __instance)
-        {
-            if (__instance != Player.m_localPlayer) return;
-            pfWatch.Stop();
-            pfPickupMs += pfWatch.Elapsed.TotalMilliseconds;
-            pfPickups++;
         }
 
         private static bool PfOurs(string owner)
@@ -462,20 +400,6 @@ namespace PassiveTree
             sw.Stop();
             return sw.Elapsed.TotalMilliseconds;
         }
-
-        private static void P20UpdPre() => p20Watch.Restart();
-
-        private static void P20UpdPost()
-        {
-            p20Watch.Stop();
-            p20UpdMs += p20Watch.Elapsed.TotalMilliseconds;
-        }
-
-        private static void P20Have() => p20Have++;
-
-        private static void P20Req() => p20Req++;
-
-        private static void P20Tip() => p20Tip++;
 
         private static IEnumerator P20Run(string what, InventoryGui g, ItemDrop.ItemData hover, System.Reflection.MethodInfo createTip, int frames)
         {

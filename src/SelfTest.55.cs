@@ -123,18 +123,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Casts a ray down from 4 units above the point over 12 units, so it finds a floor up to 8
-        /// units below; on a miss the point comes back unchanged.
-        /// </summary>
-        private static Vector3 HFloor(Vector3 at)
-        {
-            // The arena floor, so a yard in front of a spawn is a place a body can stand.
-            if (!Physics.Raycast(at + Vector3.up * 4f, Vector3.down, out var hit, 12f, hFloorMask, QueryTriggerInteraction.Ignore))
-                return at;
-            return hit.point;
-        }
-
-        /// <summary>
         /// Opens a suite's chambers in up to three passes, returning at once for layouts that are
         /// not suites and for the Embers trial.
         /// </summary>

@@ -132,28 +132,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// A timestamp of 0 means "not measuring"; the postfix takes it as a signal to skip.
-        /// </summary>
-        static void P69Pre(out long __state)
-        {
-            __state = p69On ? Stopwatch.GetTimestamp() : 0L;
-        }
-
-        static void P69Post(long __state, MethodBase __originalMethod)
-        {
-            // Calls begun while measuring was off carry state 0 and are not counted.
-            if (__state == 0L || __originalMethod == null) return;
-            var t = Stopwatch.GetTimestamp() - __state;
-            P69Stat s;
-            // The first sighting of a method creates its entry. The label comes from p69Names if
-            // present, otherwise from the declaring type and method name.
-            if (!p69Stats.TryGetValue(__originalMethod, out s))
-                p69Stats[__originalMethod] = s = new P69Stat { Name = p69Names.TryGetValue(__originalMethod, out var n) ? n : (__originalMethod.DeclaringType?.FullName + "." + __originalMethod.Name) };
-            s.Ticks += t;
-            s.Calls++;
-        }
-
-        /// <summary>
         /// Log hook counting all lines, the TMP font-missing warnings, and missing attach warnings.
         /// </summary>
         static void P69Log(string text, string stack, LogType type)
@@ -170,71 +148,6 @@ namespace PassiveTree
                 if (i >= 0 && p69FontTargets.Count < 20) p69FontTargets.Add(text.Substring(i + mark.Length).TrimEnd('.', ' '));
             }
             if (text.Contains("Missing attach item")) p69Attach++;
-        }
-
-        /// <summary>
-        /// Wraps our own patch methods on the measured frame, and every per-frame MonoBehaviour
-        /// method in our assembly, with a timing prefix and postfix. Returns how many were wrapped.
-        /// </summary>
-        static int P69Wrap(Harmony h)
-        {
-            // First and Last put the timer outermost among patches on each wrapped method.
-            var pre = new HarmonyMethod(typeof(SelfTest), nameof(P69Pre)) { priority = Priority.First };
-            var post = new HarmonyMethod(typeof(SelfTest), nameof(P69Post)) { priority = Priority.Last };
-            var set = new HashSet<MethodBase>();
-            // our own hooks on the frame we are measuring
-            foreach (var m in Harmony.GetAllPatchedMethods().ToList())
-                if (m != null && Array.IndexOf(P69Frame, m.Name) >= 0)
-                {
-                    // Only prefixes, postfixes and finalizers owned by our Harmony id are taken;
-                    // the set stops a method from being wrapped twice.
-                    var pi = Harmony.GetPatchInfo(m);
-                    if (pi == null) continue;
-                    foreach (var pt in pi.Prefixes.Concat(pi.Postfixes).Concat(pi.Finalizers))
-                        if (pt.owner == "prirazo.pathofselnotix" && pt.PatchMethod != null && set.Add(pt.PatchMethod))
-                            p69Names[pt.PatchMethod] = m.DeclaringType?.Name + "." + m.Name + " <- " + pt.PatchMethod.DeclaringType?.FullName?.Replace("PassiveTree.", "") + "." + pt.PatchMethod.Name;
-                }
-            // our own per-frame work: every MonoBehaviour Update/LateUpdate/FixedUpdate/OnGUI our assembly has
-            Type[] ours;
-            // If some types fail to load, the ones that did load are still scanned.
-            try { ours = typeof(Plugin).Assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { ours = e.Types.Where(t => t != null).ToArray(); }
-            foreach (var t in ours)
-                if (t != null && !t.IsGenericTypeDefinition && typeof(MonoBehaviour).IsAssignableFrom(t))
-                    foreach (var nm in new[] { "Update", "LateUpdate", "FixedUpdate", "OnGUI" })
-                    {
-                        // DeclaredOnly with no parameters gives just the Unity message declared on
-                        // this type, so an inherited one is not wrapped again under a subclass.
-                        var m = t.GetMethod(nm, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                        if (m != null && !m.IsAbstract && !m.ContainsGenericParameters && set.Add(m))
-                            p69Names[m] = t.FullName?.Replace("PassiveTree.", "") + "." + nm;
-                    }
-            int n = 0;
-            foreach (var m in set)
-                // skip what Harmony will not take
-                try { h.Patch(m, pre, post); n++; }
-                catch (Exception e) { Line("  (not wrapped " + (p69Names.TryGetValue(m, out var nm) ? nm : m.Name) + ": " + e.GetType().Name + ")"); }
-            return n;
-        }
-
-        static IEnumerator P69Measure(string what, int frames)
-        {
-            p69Stats.Clear();
-            var font0 = p69Font; var attach0 = p69Attach; var logs0 = p69Logs;
-            p69On = true;
-            float total = 0, worst = 0; int n = 0;
-            // Frame time uses unscaled delta, so game time scaling or pause does not skew it.
-            for (int i = 0; i < frames; i++) { yield return null; var d = Time.unscaledDeltaTime; total += d; worst = Mathf.Max(worst, d); n++; }
-            p69On = false;
-            // Ticks are turned into ms using Stopwatch.Frequency. The divisor is at least 1, so
-            // zero frames gives no division by zero.
-            double inv = 1.0 / Math.Max(1, n), ms = 1000.0 / Stopwatch.Frequency;
-            // Nested wrapped hooks are counted in both the inner and the outer entry, so this sum
-            // can exceed the real cost.
-            double ours = p69Stats.Values.Sum(s => s.Ticks) * ms * inv;
-            Line("  " + what + ": " + n + " frames, frame avg " + (total / Math.Max(1, n) * 1000).ToString("0.00") + " ms, worst " + (worst * 1000).ToString("0.0") + " ms; our wrapped hooks " + ours.ToString("0.000") + " ms/frame (nested hooks counted in each); log lines " + (p69Logs - logs0) + ", TMP font warnings " + (p69Font - font0) + ", missing attach " + (p69Attach - attach0));
-            foreach (var s in p69Stats.Values.OrderByDescending(x => x.Ticks).Take(15))
-                Line("    " + (s.Ticks * ms * inv).ToString("0.000").PadLeft(8) + " ms/frame  " + (s.Calls * inv).ToString("0.#").PadLeft(5) + " calls/frame  " + s.Name);
         }
 
         // is everything of ours asleep once closed: the portrait asleep, no camera or root canvas of ours active;
@@ -273,41 +186,6 @@ namespace PassiveTree
             foreach (var t in UnityEngine.Resources.FindObjectsOfTypeAll<Transform>())
                 if (t != null) d[t.GetInstanceID()] = t;
             return d;
-        }
-
-        static string P69Path(Transform t, int depth)
-        {
-            var a = new List<string>();
-            // At most depth names from the node upward, then reversed so the path reads from the
-            // root down.
-            for (var c = t; c != null && a.Count < depth; c = c.parent) a.Add(c.name);
-            a.Reverse();
-            return string.Join("/", a);
-        }
-
-        // transforms that did not exist in the snapshot, grouped by the top of their tree and by shape
-        static int P69Creators(Dictionary<int, Transform> before, string what)
-        {
-            var created = new List<Transform>();
-            foreach (var t in UnityEngine.Resources.FindObjectsOfTypeAll<Transform>())
-                if (t != null && !before.ContainsKey(t.GetInstanceID())) created.Add(t);
-            // roots: created, and no created parent
-            var createdIds = new HashSet<int>(created.Select(t => t.GetInstanceID()));
-            int uiHere = created.Count(t => t is RectTransform);
-            // A subtree root is a new transform whose parent is missing or was already present, so
-            // each new tree is listed once.
-            var roots = created.Where(t => t.parent == null || !createdIds.Contains(t.parent.GetInstanceID())).ToList();
-            Line("  " + what + ": " + created.Count + " new transforms (" + uiHere + " UI), " + roots.Count + " new subtrees");
-            // Groups by the 4-level path, with non-UI transforms marked [3D]; the 12 largest
-            // groups are shown.
-            foreach (var g in roots.GroupBy(t => P69Path(t, 4) + (t is RectTransform ? "" : " [3D]")).OrderByDescending(x => x.Count()).Take(12))
-            {
-                var t = g.First();
-                int sub = t.GetComponentsInChildren<Transform>(true).Length;
-                var comps = string.Join(",", t.GetComponents<Component>().Where(c => c != null && !(c is Transform)).Select(c => c.GetType().Name).Take(5));
-                Line("    " + g.Count().ToString().PadLeft(4) + " x " + g.Key + "  (" + sub + " transforms each; " + comps + "; active " + t.gameObject.activeInHierarchy + ")");
-            }
-            return uiHere;
         }
     }
 }

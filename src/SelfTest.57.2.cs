@@ -14,83 +14,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        // Checks the craft categories and that the Hotkeys settings page shows a row for every key.
-        // The log must read "quickkeys: OK", and the page shot is saved as "quickkeys-hotkeys".
-        private static IEnumerator QuickKeysStep(Player p)
-        {
-            ErrStart();
-            int bad = 0;
-
-            // the craft list groups what the tree gives you: tools and weapons
-            var of = AccessTools.Method(typeof(CraftCategories), "OfItem");
-            foreach (var (prefab, want) in new[] { ("Scythe", "Tools"), ("BombOoze", "Weapons"), ("PickaxeIron", "Tools"), ("SwordIron", "Weapons") }.ToList())
-            {
-                var item = ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>()?.m_itemData;
-                // When the item prefab or the OfItem method is missing, "-" is used, which never
-                // equals a category, so that prefab is counted as a failure instead of throwing.
-                string got = item != null && of != null ? of.Invoke(null, new object[] { item })!.ToString() : "-";
-                bool ok = got == want;
-                if (!ok) bad++;
-                Line("  quickkeys craft category " + prefab + ": " + got + " (expected " + want + ")" + (ok ? "" : "  ! FAIL"));
-            }
-
-            TreeWindow.Ensure();
-            if (!TreeWindow.IsOpen) TreeWindow.Instance.Toggle();
-            yield return W(0.6f);
-
-            SettingsWindow.Toggle(TreeWindow.Instance.Root);
-            yield return W(0.5f);
-            var sw = SettingsWindow.Instance;
-            var tsw = Traverse.Create(sw);
-            var pages = tsw.Field("pages").GetValue() as IList;
-            object hot = null;
-            // Every page is scanned and the last one keyed "hotkeys" wins; a null pages list
-            // leaves hot null and lands in the not-found branch.
-            if (pages != null) foreach (var x in pages) if (Traverse.Create(x).Field("Key").GetValue<string>() == "hotkeys") hot = x;
-            if (hot == null)
-            {
-                Line("  ! quickkeys: Hotkeys page not found");
-                bad++;
-            }
-            else
-            {
-                // and open it on the top row, the way you land on it fresh
-                tsw.Method("Select", new[] { hot.GetType() }, new[] { hot }).GetValue();
-                Canvas.ForceUpdateCanvases();
-                yield return W(0.3f);
-                var content = Traverse.Create(hot).Field("Content").GetValue<RectTransform>();
-                var labels = content.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList();
-                // A null key array counts as zero keys, which the check below treats as a failure
-                // for food and tool keys but not for potions.
-                int nFood = Module.FoodKeys?.Length ?? 0, nPot = Module.PotionKeys?.Length ?? 0, nTool = Module.ToolKeys?.Length ?? 0;
-                // The arrows, scythe and axe rows are always expected, whatever the key counts
-                // are; with 2 food and 3 potion keys this gives 2 + 3 + 3 = 8 labels.
-                var expected = Enumerable.Range(1, nFood).Select(i => L.Id("settings.key-food-" + i + ".name", "Food slot " + i))
-                    .Concat(Enumerable.Range(1, nPot).Select(i => L.Id("settings.key-potion-" + i + ".name", "Potion slot " + i)))
-                    .Concat(new[] { L.Id("settings.key-arrows.name", "Next arrows"),
-                                    L.Id("settings.key-tool-scythe.name", "Scythe"), L.Id("settings.key-tool-axe.name", "Axe") })
-                    .ToArray();
-                // This holds the expected labels that no text on the page matches exactly,
-                // including inactive children.
-                var equipped = expected.Where(w => !labels.Contains(w)).ToList();
-                // All rows being present is not enough: the page must also have at least one food
-                // key and one tool key configured.
-                bool ok = equipped.Count == 0 && nFood > 0 && nTool > 0;
-                if (!ok) bad++;
-                Line($"  quickkeys Hotkeys page: keys food {nFood}, potion {nPot}, tool {nTool}; rows found {expected.Length - equipped.Count}/{expected.Length}" +
-                     (equipped.Count > 0 ? ", missing: " + string.Join(", ", equipped) : "") + (ok ? "" : "  ! FAIL"));
-                // and scroll to the bottom, so the shot is the page down to the tool keys too
-                var sc = tsw.Field("scroll").GetValue<ScrollRect>();
-                // In a ScrollRect, 0 is the bottom and 1 is the top, so this shows the last rows.
-                if (sc != null) sc.verticalNormalizedPosition = 0;
-                yield return Shot("quickkeys-hotkeys", 0.4f);
-            }
-            // The settings window is hidden on both branches, so a missing page does not leave it
-            // open for later steps.
-            SettingsWindow.Hide();
-            Line("  quickkeys: " + (bad == 0 ? "OK" : bad + " problem(s)"));
-            Line("  errors: " + ErrStop());
-        }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0051")]
         private static IEnumerator QuiverFitStep(Player p)
@@ -176,36 +99,6 @@ namespace PassiveTree
             Line($"    selftest-radius: done{(bad > 0 ? $" - {bad} problem(s)" : "")}");
         }
 
-        private static GameObject? Worn(Player p)
-        {
-            // The worn quiver is searched for only among the direct children of the Spine2 bone;
-            // no Spine2 means nothing is worn.
-            var spine = Utils.FindChild(p.m_visEquipment.transform, "Spine2");
-            if (spine == null) return null;
-            foreach (Transform c in spine)
-                if (c.GetComponentsInChildren<MeshRenderer>(true).Any(r => r.name.StartsWith("PT_Worn_"))) return c.gameObject;
-            return null;
-        }
-
-        private static void Measure(Player p, GameObject go, string what)
-        {
-            var m = go.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(x => x.name.StartsWith("PT_Worn_"));
-            if (m == null) return;
-            var b = m.bounds;
-            float feet = p.transform.position.y;
-            var spine = Utils.FindChild(p.m_visEquipment.transform, "Spine2");
-            // A positive value means the mesh centre lies behind the spine along the player's back
-            // direction; without a spine bone this is logged as 0.
-            float behind = spine != null ? Vector3.Dot(b.center - spine.position, -p.transform.forward) : 0f;
-            int ammo = go.GetComponentsInChildren<Transform>(true).Count(t => t.name.StartsWith("ammo "));
-            var head = Utils.FindChild(p.m_visEquipment.transform, "Head");
-            Line($"  {what}: mouth {go.transform.position.y - feet:0.##} m over the feet (head bone {(head != null ? head.position.y - feet : 0f):0.##}), axis tilt {Vector3.Angle(go.transform.up, Vector3.up):0} deg");
-            // The side comes from the sign of the offset along the player's right axis, and the
-            // distance from its absolute value; for example -0.12 is logged as "left 0.12 m".
-            Line($"  {what}: quiver {b.size.y:0.##} m tall, from {b.min.y - feet:0.##} to {b.max.y - feet:0.##} m over the feet, {behind:0.##} m behind the spine, " +
-                 $"{(Vector3.Dot(b.center - p.transform.position, p.transform.right) >= 0 ? "right" : "left")} {Mathf.Abs(Vector3.Dot(b.center - p.transform.position, p.transform.right)):0.##} m; ammo models {ammo}");
-        }
-
         private static string RagnState(RagnStall? r)
         {
             if (r == null) return "Ragn is gone (destroyed)";
@@ -230,88 +123,6 @@ namespace PassiveTree
                 }
             }
             return found;
-        }
-
-        private static IEnumerator RagnLookShot(Player p, RagnStall? r, string name, float angle, float eye,
-            float[] dists, float aimY, float[]? see = null)
-        {
-            if (r == null) { Ac(false, name + ": Ragn is gone"); yield break; }
-            // The default sight heights are low, mid and eye level, so a camera spot must see
-            // Ragn's whole height to count as clear.
-            see ??= new[] { 0.3f, 0.7f, eye };
-            var from = Quaternion.Euler(0, angle, 0) * r.transform.forward;
-            var best = Vector3.zero; var bestBad = (List<string>?)null;
-            foreach (var d in dists)
-            {
-                // Each distance tries eye level, then 0.25 m higher, then 0.15 m lower.
-                foreach (var lift in new[] { 0f, 0.25f, -0.15f })
-                {
-                    var spot = r.transform.position + from * d + Vector3.up * (eye + lift);
-                    var blocked = RagnBlockers(r, spot, see!);
-                    // A strict less-than keeps the earliest spot on ties, so a nearer distance and
-                    // an unlifted eye are preferred.
-                    if (bestBad == null || blocked.Count < bestBad.Count) { best = spot; bestBad = blocked; }
-                    if (blocked.Count == 0) break;
-                }
-                // The first fully clear spot ends the whole search; otherwise the spot with the
-                // fewest blockers is kept.
-                if (bestBad != null && bestBad.Count == 0) break;
-            }
-            // and a step back from the camera spot, put down on the ground
-            var eyes = best + (best - r.transform.position).normalized * 3f;
-            // The height is reset to Ragn's level first, so if no solid ground is found the player
-            // is placed at his height rather than at camera height.
-            eyes.y = r.transform.position.y;
-            if (ZoneSystem.instance.GetSolidHeight(eyes, out var ground)) eyes.y = ground;
-            Move(p, eyes + Vector3.up * 0.1f);
-            // Putting the body to sleep keeps physics from moving the player off the spot before
-            // the shot.
-            p.m_body?.Sleep();
-            p.SetLookDir((r.transform.position - eyes).normalized);
-            RagnCam.Shoulder = false; RagnCam.At = best; RagnCam.Look = r.transform.position + Vector3.up * aimY; RagnCam.On = true;
-            yield return W(0.8f);
-            yield return Shot("ragnlook-" + name);
-            Line($"  {name}: camera {Vector3.Distance(best, r.transform.position):0.0} m at {best.y - r.transform.position.y:0.00} m, {(bestBad.Count == 0 ? "clear sight" : "blocked by " + string.Join(", ", bestBad.Distinct()))}; {RagnState(r)}");
-        }
-        private static IEnumerator RagnWide(Player p, RagnStall? r, string name, Vector3 cam, Vector3 look)
-        {
-            // cam and look are offsets in Ragn's local space, so the framing turns with him.
-            var at = r.transform.TransformPoint(cam);
-            var eyes = at + (at - r.transform.position).normalized * 3f;
-            eyes.y = r.transform.position.y;
-            if (ZoneSystem.instance.GetSolidHeight(eyes, out var ground)) eyes.y = ground;
-            Move(p, eyes + Vector3.up * 0.1f);
-            p.m_body?.Sleep();
-            RagnCam.Shoulder = false; RagnCam.At = at; RagnCam.Look = r.transform.TransformPoint(look); RagnCam.On = true;
-            yield return W(1.0f);
-            yield return Shot("ragnlook-camp-" + name);
-            Line($"  camp {name}: camera at {cam}, {RagnBlockers(r, at, new[] { ArenaFlat }).Count} blocker(s) to his chest");
-        }
-        private static IEnumerator RagnFilm(RagnStall? r, string name, int frames, float every)
-        {
-            if (r == null) { Ac(false, name + ": Ragn is gone"); yield break; }
-            for (int i = 0; i < frames; i++) yield return Shot($"ragnlook-{name}-{i:00}", every);
-            Line("  " + name + ": " + RagnState(r));
-        }
-        private static IEnumerator RagnWalk(Player p, RagnStall r, float fromDist, float toDist, float angle, float pause = 0.12f)
-        {
-            var dir = Quaternion.Euler(0, angle, 0) * r.transform.forward;
-            // The walk moves in 0.5 m steps and includes both ends when the span is a multiple of
-            // the step; for example 2 to 4 visits 2, 2.5, 3, 3.5 and 4.
-            float step = toDist >= fromDist ? 0.5f : -0.5f;
-            for (var d = fromDist; step > 0 ? d <= toDist : d >= toDist; d += step)
-            {
-                var spot = r.transform.position + dir * d;
-                if (ZoneSystem.instance.GetSolidHeight(spot, out var ground)) spot.y = ground;
-                Move(p, spot + Vector3.up * 0.1f);
-                p.m_body?.Sleep();
-                var toHim = r.transform.position - spot;
-                toHim.y = 0;
-                // Walking inward, the player faces Ragn; walking outward, the player faces away
-                // from him.
-                p.SetLookDir(step < 0 ? toHim.normalized : -toHim.normalized);
-                yield return W(pause);
-            }
         }
         private static void RagnClean(Vector3 at)
         {

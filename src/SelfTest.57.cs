@@ -76,64 +76,6 @@ namespace PassiveTree
             Line("  heavygripstaff: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
         }
 
-        private static IEnumerator HmapBoardStep(Player p)
-        {
-            ErrStart();
-            int bad = 0;
-            // Level bounds come from the knobs and are rounded to whole levels. They decide which
-            // room-count rule applies below.
-            int low = Mathf.RoundToInt(HallMapKnobs.K("halls.map.level-low")), high = Mathf.RoundToInt(HallMapKnobs.K("halls.map.level-high"));
-            // The room count grows with the level: at or below the low level a board has four to six rooms, at or above the high level it averages at least three quarters of the target. Every board has one boss at the end of its chain and verifies; an old 8x8 board still reads back.
-            foreach (int lv in new[] { 1, low, (low + high) / 2, high, 260 })
-            {
-                // over counts boards that fail the boss check and three counts boards that fail
-                // Verify. Fallbacks are only reported and never fail the check.
-                var counts = new List<int>(); int over = 0, three = 0, fallbacks = 0;
-                string dims = "";
-                for (int i = 1; i <= 60; i++)
-                {
-                    // The seed depends on both board index and level, e.g. level 1 with i = 1
-                    // gives 7920, so each run builds the same 60 boards.
-                    var m = HallMapBoard.NewBoard(i * 7919 + lv, lv, out var fell);
-                    if (fell) fallbacks++;
-                    counts.Add(Rooms(m));
-                    // Dimensions are taken from the first board only, for the report.
-                    if (i == 1) dims = m.W + "x" + m.H;
-                    int bosses = 0;
-                    for (int y = 0; y < m.H; y++) for (int x = 0; x < m.W; x++) if (m.IsBoss(x, y)) bosses++;
-                    // The boss column must be open in the second-to-last row, and no other column
-                    // may be open in the last row, so only the boss column reaches the bottom.
-                    bool ok = m.Open(m.BossC, m.H - 2) && Enumerable.Range(0, m.W).All(c => c == m.BossC || !m.Open(c, m.H - 1));
-                    if (bosses != 1 || !ok) over++;
-                    if (!HallMapBoard.Verify(m, out _)) three++;
-                }
-                var wanted = HallMapKnobs.RoomsFor(lv);
-                // Three bands: at or below low every board needs 4 to 6 rooms; at or above high
-                // the average must reach 75% of RoomsFor; in between the average only has to
-                // exceed 6. With a target of 20, for example, the average must be at least 15.
-                bool counted = lv <= low ? counts.All(c => c >= 4 && c <= 6)
-                             : lv >= high ? counts.Average() >= wanted * 0.75f
-                             : counts.Average() > 6;
-                Ac(counted && over == 0 && three == 0,
-                   string.Format("level {0}: boards {1}, rooms {2}-{3} (avg {4:0.0}, target {5}), one boss at the chain's end on every board ({6}/60), verified {7}/60, fallback {8}",
-                       lv, dims, counts.Min(), counts.Max(), counts.Average(), wanted, 60 - over, 60 - three, fallbacks), ref bad);
-            }
-            // Builds an 8x8 board with the explicit-size overload, unlike the level-driven boards
-            // above.
-            var old = HallMapBoard.NewBoard(4242, 8, 8, 40, 0.55f, out var cut);
-            // A level is set before encoding so the encoded form carries one.
-            old.Level = 200;
-            // Round trip through Encode and Decode. Width, height and Mask must survive, and the
-            // decoded board must still verify.
-            var back = HallMap.Decode(old.Encode());
-            string olderr = null;
-            Ac(back != null && back.W == 8 && back.H == 8 && back.Mask == old.Mask && HallMapBoard.Verify(back, out olderr),
-               "an old 8x8 board reads back and verifies (" + (olderr ?? "ok") + ")", ref bad);
-            Line("  hmapboard: " + (bad == 0 ? "OK" : bad + " problem(s)"));
-            Line("  errors: " + ErrStop());
-            yield break;
-        }
-
         private static IEnumerator HoverTimingStep(Player p)
         {
             ErrStart();
@@ -294,49 +236,6 @@ namespace PassiveTree
             // empty list gives 0.
             var s = xs.OrderBy(x => x).ToList();
             return s.Count > 0 ? s[s.Count / 2] : 0;
-        }
-
-        private static IEnumerator HuginDropStep(Player p)
-        {
-            ErrStart();
-            // Hugin's Memory drops through the unique channel from level 97 on and never below; forcing the channel to 100% makes that measurable.
-            float was = LootCatalog.UniqueChance;
-            int bad = 0;
-            try
-            {
-                LootCatalog.UniqueChance = 1f;
-                // Levels 96 and 97 sit on either side of the threshold, and 60 and 130 lie well
-                // outside it.
-                foreach (int lv in new[] { 60, 96, 97, 130 })
-                {
-                    const int n = 4000;
-                    int got = 0, uniques = 0;
-                    // A fixed seed per level, e.g. 1797 at level 97, keeps the 4000 rolls
-                    // repeatable.
-                    var rng = new System.Random(1700 + lv);
-                    for (int i = 0; i < n; i++)
-                    {
-                        var ctx = new LootDrops.Context { Source = "creature", Level = lv, Biome = "Plains", Creature = "Goblin", Gate = p, Quantity = 1f };
-                        foreach (var rw in LootDrops.Roll(ctx, rng))
-                        {
-                            if (rw.Unique) uniques++;
-                            // Rewards without a prefab are skipped, and the jewel is matched by
-                            // prefab name.
-                            if (rw.Prefab != null && rw.Prefab.name == "PT_Jewel_HuginsMemory") got++;
-                        }
-                    }
-                    // Above the threshold at least one drop passes; below it any drop fails.
-                    bool shouldHave = lv >= 97; bool ok = shouldHave ? got > 0 : got == 0;
-                    if (!ok) bad++;
-                    Line("  hugin drop at level " + lv + ", unique channel forced to 100%, " + n + " kills: Hugin's Memory " + got + ", uniques " + uniques + " (expected " + (shouldHave ? "more than 0" : "0") + ")" + (ok ? "" : "  ! FAIL"));
-                }
-            }
-            finally { LootCatalog.UniqueChance = was; }
-            // What the real chance means per kill: the unique channel per dropped gear item, times each source's drops per kill and gear share.
-            Line("  hugin drop real chance: unique channel " + was.ToString("0.####") + " per dropped gear item (x(1+rarity curve)), creature 0.15 drops/kill x 35% gear -> about 1 in " + Mathf.RoundToInt(1f / (0.35f * 0.15f * was)).ToString("N0") + " ordinary kills; elite 0.6 x 50% -> 1 in " + Mathf.RoundToInt(1f / (0.5f * 0.6f * was)).ToString("N0") + "; boss 2.5 x 60% -> 1 in " + Mathf.RoundToInt(1f / (0.6f * 2.5f * was)).ToString("N0") + "; chest 0.7 x 40% -> 1 in " + Mathf.RoundToInt(1f / (0.4f * 0.7f * was)).ToString("N0"));
-            Line("  hugin drop: " + (bad == 0 ? "OK" : bad + " problem(s)"));
-            Line("  errors: " + ErrStop());
-            yield break;
         }
 
         // #1210: every base's implicit lines, read in each language the mod ships. Every language must give the same numbers, each card must show its first row's range, and Russian names must differ from English. The tables are written to a file beside the other self-test output.

@@ -361,17 +361,6 @@ namespace PassiveTree
             return p.m_actionQueue[0];
         }
 
-        private static IEnumerator RlWaitLoaded(Player p, float patience)
-        {
-            float t0 = Time.time;
-            // Returns when the weapon is loaded or patience seconds pass, whichever is first; the
-            // caller must check IsWeaponLoaded itself.
-            while (!p.IsWeaponLoaded() && Time.time - t0 < patience)
-            {
-                yield return null;
-            }
-        }
-
         /// <summary>What keeps the player busy right now.</summary>
         private static string RlBusy(Player p)
         {
@@ -397,40 +386,6 @@ namespace PassiveTree
                 busy.Add("queued " + action.m_type + " " + action.m_time.ToString("0.00") + "/" + action.m_duration.ToString("0.00"));
             }
             return busy.Count != 0 ? string.Join(AgComma, busy) : "idle";
-        }
-
-        private static IEnumerator RlIdle(Player p, string why)
-        {
-            float t0 = Time.time;
-            // Wait at most 6 seconds for every busy state to clear, then log what is still holding
-            // the player.
-            while (Time.time - t0 < 6f && (p.InMinorAction() || p.InAttack() || p.InPlaceMode() || p.InDodge() || p.m_actionQueue.Count > 0))
-            {
-                yield return null;
-            }
-            Line($"  ({why}: {RlBusy(p)} after {Time.time - t0:0.00}s)");
-        }
-
-        private static IEnumerator RlPress(Player p)
-        {
-            // Flag a test press for the crossbow magazine, then wait up to 2.5 s until a reload
-            // reaches the head of the queue or the pending reload clears. The extra frame
-            // afterwards lets the game react before the caller checks.
-            CrossbowMagazine.TestPress = true;
-            yield return null;
-            float t0 = Time.time;
-            while (Time.time - t0 < 2.5f && RlHead(p) == null && CrossbowMagazine.ReloadPending)
-            {
-                yield return null;
-            }
-            yield return null;
-        }
-
-        private static void ResistProbe(HitData hit)
-        {
-            // Only the elemental parts (fire, frost, lightning, spirit and poison) are added up;
-            // physical damage is left out.
-            probed = hit.m_damage.m_fire + hit.m_damage.m_frost + hit.m_damage.m_lightning + hit.m_damage.m_spirit + hit.m_damage.m_poison;
         }
 
         private static void R22Setup(Projectile __instance)

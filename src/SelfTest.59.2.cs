@@ -144,29 +144,6 @@ namespace PassiveTree
             raBefore = "r " + __instance.m_attackRayWidth.ToString("0.0") + ", created [" + string.Join(AgComma, created) + "]";
         }
 
-        /// <summary>
-        /// Characters are re-pinned to their spots every frame for the given time. at is matched to
-        /// list by index, so it needs at least list.Count entries.
-        /// </summary>
-        private static IEnumerator RaPin(List<Character> list, List<Vector3> at, float seconds)
-        {
-            float t = 0f;
-            while (t < seconds)
-            {
-                for (int i = 0; i < list.Count; i++)
-                {
-                    if (list[i] != null)
-                    {
-                        PutAt(list[i], at[i]);
-                    }
-                }
-                yield return null;
-                // Time is added after the yield, so the first pin happens on the first frame. Any
-                // positive duration pins for at least one frame.
-                t += Time.deltaTime;
-            }
-        }
-
         private static void RaHold(List<Character> list)
         {
             Calm(list);
@@ -622,73 +599,6 @@ namespace PassiveTree
                 // block.
                 p.m_blocking = false;
             }
-        }
-
-        private static string F(float v)
-        {
-            return v.ToString("0.##");
-        }
-
-        private static IEnumerator ReviewB(Player p)
-        {
-            if (nt == null)
-            {
-                nt = new StringBuilder();
-            }
-            if (string.IsNullOrEmpty(ntBase))
-            {
-                ntBase = string.IsNullOrEmpty(Out) ? Path.Combine(Paths.ConfigPath, "pov-reviewb") : Out;
-            }
-            ErrStart();
-            p.SetGodMode(true);
-            Harmony h = new Harmony("pov.selftest.reviewb");
-            try
-            {
-                h.Patch(AccessTools.Method(typeof(EventGains), "Fire"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RbFire)));
-                h.Patch(AccessTools.Method(typeof(Character), "Stagger"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RbStagger)));
-                h.Patch(AccessTools.Method(typeof(Glancing), "Roll"), postfix: new HarmonyMethod(typeof(SelfTest), nameof(RbRoll)));
-                h.Patch(AccessTools.Method(typeof(Evasion), "TryEvade"), postfix: new HarmonyMethod(typeof(SelfTest), nameof(RbEvade)));
-                h.Patch(AccessTools.Method(typeof(Progress), "Choose"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RbChoose)));
-                h.Patch(AccessTools.Method(typeof(Progress), "AfterChange"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RbAfterChange)));
-                h.Patch(AccessTools.Method(typeof(Progress), "CanAllocate"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RbCanAllocate)));
-                h.Patch(AccessTools.Method(typeof(Attack), "DoAreaAttack"), postfix: new HarmonyMethod(typeof(SelfTest), nameof(RaArea)));
-            }
-            catch (Exception e)
-            {
-                Line("  ! spies not patched: " + e.Message);
-            }
-            yield return ToArena(p);
-            yield return Safe("t927 Parry / glancing / endurance", T927(p));
-            Rows(Array.Empty<Mod>());
-            // God mode is set again after each test because a test may have turned it off.
-            p.SetGodMode(true);
-            p.m_blocking = false;
-            yield return ToArena(p);
-            yield return Safe("t928 Evasion and roll", T928(p));
-            Rows(Array.Empty<Mod>());
-            p.SetGodMode(true);
-            yield return ToArena(p);
-            yield return Safe("t936 On-hit events once per attack", T936(p));
-            Rows(Array.Empty<Mod>());
-            p.SetGodMode(true);
-            yield return ToArena(p);
-            yield return Safe("t935 Reserved mastery options", T935(p));
-            Rows(Array.Empty<Mod>());
-            p.SetGodMode(true);
-            // The spy is cleared before unpatching, so any Progress call in between passes
-            // straight through to the original code.
-            rbSpy = null;
-            rbIntercept = false;
-            try
-            {
-                h.UnpatchSelf();
-            }
-            catch (Exception e)
-            {
-                Line("  ! unpatch: " + e.Message);
-            }
-            Clear(p);
-            Line("  errors: " + ErrStop());
         }
     }
 }

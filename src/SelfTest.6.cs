@@ -326,11 +326,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Closed is true only for the tier string "T0".
-        /// </summary>
-        private static bool Closed(GearEnvelope.Affix a) => a.Tier == "T0";
-
-        /// <summary>
         /// Agony adds each failure to agonyBad and prints every result as PASS or FAIL.
         /// </summary>
         private static void Agony(bool ok, string text)
@@ -354,50 +349,6 @@ namespace PassiveTree
             Clear(p);
             Rows();
             Line("  agony1027: " + (agonyBad == 0 ? "OK" : agonyBad + " FAIL(s)") + "; errors: " + ErrStop());
-        }
-
-        private static IEnumerator AgonyRule(Player p)
-        {
-            // Going by the labels, a non-crit under the keystone should be blocked with dot factor
-            // 1. A crit should pass with the given 2.5 as its factor. With every flag false, the
-            // hit passes with factor 1.
-            CritAilments.Rule(true, true, false, 2f, out bool b1, out float f1);
-            Agony(b1 && f1 == 1f, $"non-crit under the keystone: blocked {b1}, dot ×{f1}");
-            CritAilments.Rule(true, true, true, 2.5f, out bool b2, out float f2);
-            // Mathf.Approximately compares the float factor with 2.5.
-            Agony(!b2 && Mathf.Approximately(f2, 2.5f), $"crit under the keystone: blocked {b2}, dot ×{f2}"
-                + " (expected ×2.5)");
-            CritAilments.Rule(false, false, false, 2f, out bool b3, out float f3);
-            Agony(!b3 && f3 == 1f, $"no flags: blocked {b3}, dot ×{f3}");
-            // With the keystone on, a non-crit hit carries its blocked mark
-            // through serialization and Clone; a plain hit carries none.
-            Rows(new Mod(Stat.OnlyCritsAfflict, 1f, false));
-            yield return W(0.3f);
-            HitData shares = new HitData();
-            CritAilments.NonCritical(shares, Progress.Current.Stats);
-            ZPackage zp = new ZPackage();
-            shares.Serialize(ref zp);
-            // SetPos(0) rewinds the package so Deserialize reads from the start instead of the end
-            // of what was written.
-            zp.SetPos(0);
-            HitData back = new HitData();
-            back.Deserialize(ref zp);
-            // The mark is checked on both the deserialized copy and a Clone of the original.
-            Agony(CritAilments.Blocked(back) && CritAilments.Blocked(shares.Clone()),
-                $"blocked mark survives serialization {CritAilments.Blocked(back)}"
-                + $" and Clone {CritAilments.Blocked(shares.Clone())}");
-            // peer never goes through NonCritical, so after its round trip it must carry no
-            // blocked mark and a DotFactor of 1.
-            HitData peer = new HitData();
-            ZPackage zp2 = new ZPackage();
-            peer.Serialize(ref zp2);
-            zp2.SetPos(0);
-            HitData plain = new HitData();
-            plain.Deserialize(ref zp2);
-            Agony(!CritAilments.Blocked(plain) && CritAilments.DotFactor(plain) == 1f,
-                "a hit without the trailer is untouched");
-            // Rows() removes the keystone mod added above.
-            Rows();
         }
 
         /// <summary>

@@ -133,30 +133,6 @@ namespace PassiveTree
             return ShieldOps.Power(Progress.Current.Stats, sh);
         }
 
-        private static IEnumerator RcRun(Player p, float seconds)
-        {
-            RcBtn("Forward", true);
-            RcBtn("Run", true);
-            float t = 0f;
-            while (t < seconds)
-            {
-                p.AddStamina(5f);
-                yield return new WaitForFixedUpdate();
-                t += Time.fixedDeltaTime;
-            }
-        }
-
-        private static IEnumerator RcLand(Player p, float max = 4f)
-        {
-            float t = 0f;
-            while (!p.IsOnGround() && t < max)
-            {
-                t += 0.1f;
-                yield return RcWait(0.1f);
-            }
-            yield return RcWait(0.3f);
-        }
-
         private static void DSetupPost(Projectile __instance, Character owner)
         {
             // Only projectiles owned by the local player are recorded.
@@ -285,35 +261,6 @@ namespace PassiveTree
             }
         }
 
-        private static void DPatch(Harmony h)
-        {
-            void Post(MethodInfo target, string patch, int priority)
-            {
-                h.Patch(target, postfix: new HarmonyMethod(typeof(SelfTest), patch) { priority = priority });
-            }
-
-            void Pre(MethodInfo target, string patch, int priority)
-            {
-                h.Patch(target, prefix: new HarmonyMethod(typeof(SelfTest), patch) { priority = priority });
-            }
-
-            // DAreaPost is hooked as a prefix despite its name, so it records the area before
-            // DoAreaAttack runs.
-            Post(AccessTools.Method(typeof(Projectile), "Setup"), "DSetupPost", 0);
-            Pre(AccessTools.Method(typeof(Projectile), "SpawnOnHit"), "DBoomPre", 400);
-            Pre(AccessTools.Method(typeof(Character), "RPC_Damage"), "DHitPre", 200);
-            // The Damage postfix goes to TagRecord, a method outside this section. Priorities only
-            // order these patches against other patches on the same method.
-            Post(AccessTools.Method(typeof(Character), "Damage"), "TagRecord", 400);
-            Pre(AccessTools.Method(typeof(Attack), "DoAreaAttack"), "DAreaPost", 100);
-            Pre(AccessTools.Method(typeof(Player), "SetControls"), "DRunCtl", 0);
-            Post(AccessTools.Method(typeof(Character), "GetBodyArmor"), "DArmourPost", 0);
-            // Two prefixes share RPC_Damage. DHitPre records hits the local player deals to
-            // others, and DSelfHit records hits taken by the local player.
-            Pre(AccessTools.Method(typeof(Character), "RPC_Damage"), "DSelfHit", 0);
-            Pre(AccessTools.Method(typeof(Character), "SetHealth"), "DSelfHealth", 0);
-        }
-
         private static Mod Ev(Stat s, float v, Trigger t, params Subject[] chips)
         {
             return new Mod(s, v, false)
@@ -349,11 +296,6 @@ namespace PassiveTree
         private static Vector3 Rt(Player p)
         {
             return Vector3.Cross(Vector3.up, Fw(p));
-        }
-
-        private static Vector3 GroundAt(Vector3 at)
-        {
-            return Floor.Under(at, 2f, SweepRadius);
         }
 
         private static Character Mob(Player p, string prefab, Vector3 at)
@@ -622,16 +564,6 @@ namespace PassiveTree
             }
         }
 
-        private static IEnumerator Watch(Player p, float seconds)
-        {
-            float end = Time.time + seconds;
-            while (Time.time < end)
-            {
-                DPoll(p);
-                yield return null;
-            }
-        }
-
         private static float Hp(Character c)
         {
             if (c == null)
@@ -654,80 +586,6 @@ namespace PassiveTree
         private static IList Pools()
         {
             return Traverse.Create(typeof(AilmentOps)).Field("patches").GetValue() as IList;
-        }
-
-        private static IEnumerator ReviewD(Player p)
-        {
-            if (nt == null)
-            {
-                nt = new StringBuilder();
-            }
-            if (string.IsNullOrEmpty(ntBase))
-            {
-                // With no output path set, reports go into a folder under the BepInEx config path.
-                ntBase = string.IsNullOrEmpty(Out) ? System.IO.Path.Combine(Paths.ConfigPath, "pov-newtry") : Out;
-            }
-            p.SetGodMode(true);
-            ErrStart();
-            Harmony h = new Harmony("pov.selftest.reviewd");
-            try
-            {
-                // A patch that fails to apply is logged and the run goes on, so the sections still
-                // report; the ones relying on that hook show empty data.
-                try
-                {
-                    DPatch(h);
-                }
-                catch (Exception e)
-                {
-                    Line("  ! patches: " + e.Message);
-                }
-                yield return ToArena(p);
-                yield return Safe("t930 Projectiles and bombs", T930(p));
-                // Between sections the rows are reset, the player is cleared and god mode is set
-                // again, so one section's state cannot skew the next.
-                Rows();
-                Clear(p);
-                p.SetGodMode(true);
-                yield return ToArena(p);
-                yield return Safe("t931 Ailments", T931(p));
-                Rows();
-                Clear(p);
-                p.SetGodMode(true);
-                // The forced forward run input is switched off before the attack section, so no
-                // run input from the ailment section carries over.
-                dRun = false;
-                yield return ToArena(p);
-                yield return Safe("t932 Attacks and stagger", T932(p));
-                Rows();
-                Clear(p);
-                p.SetGodMode(true);
-                yield return ToArena(p);
-                yield return Safe("t933 Resources, healing, oils", T933(p));
-                Rows();
-                Clear(p);
-                p.SetGodMode(true);
-                yield return Safe("t894 Craft level curve", T894());
-            }
-            finally
-            {
-                dRun = false;
-                dArmourOn = null;
-                h.UnpatchSelf();
-                Rows();
-            }
-            Line("  errors: " + ErrStop());
-        }
-
-        private static IEnumerator T894()
-        {
-            int[] levels = { 1, 2, 100, 250 };
-            Line("  t894 craft level cost: "
-                + string.Join(AgComma, levels.Select(n => "level " + n.ToString() + " " + CraftCost(n).ToString("0")).ToArray())
-                + ", ratio 250/1 " + (CraftCost(250) / Math.Max(1d, CraftCost(1))).ToString("0.###")
-                + " (expected " + string.Join(AgComma, levels.Select(n => ExpectedCraftCost(n).ToString("0.#")).ToArray())
-                + " from Linear + Quadratic x (2n-1), ratio ~3)");
-            yield break;
         }
     }
 }

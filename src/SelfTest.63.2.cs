@@ -147,72 +147,6 @@ namespace PassiveTree
             Rows();
             Line("  rolelook1107: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
-        static bool Runes1480Hold(UITooltip __instance)
-        { return UITooltip.m_current != __instance; }
-        static TextMeshProUGUI Runes1480Label()
-        {
-            var tip = UITooltip.m_tooltip;
-            var cl = tip != null ? tip.GetComponentInChildren<PassiveTree.UI.CorruptedLabel>(true) : null;
-            return cl != null ? cl.GetComponent<TextMeshProUGUI>() : null;
-        }
-        // What the open tooltip's corruption line has to hold, asked two ways:
-        //  1. the font asset and the material have agreed on ONE atlas — a mismatch
-        //     is the exact condition TMP names «Font texture not found for material»;
-        //  2. when asked for, every letter of the line is visible, and there is one.
-        static bool Runes1480Describe(string when, bool alt)
-        {
-            var text = Runes1480Label();
-            if (text == null)
-            {
-                Line("    " + when + ": no Corrupted label in the open tooltip");
-                return false;
-            }
-            var f = ((TMP_Text)text).font;
-            var m = ((TMP_Text)text).fontSharedMaterial;
-            var tex = m != null && m.HasProperty(ShaderUtilities.ID_MainTex)
-                ? m.GetTexture(ShaderUtilities.ID_MainTex) : null;
-            var fa = f != null ? f.atlasTexture : null;
-            bool mix = false;
-            // The material's texture may match any atlas of a multi-atlas font, not only the first
-            // one.
-            if (f != null && f.atlasTextures != null)
-            {
-                foreach (var at in f.atlasTextures)
-                    if (at != null && at == tex) mix = true;
-            }
-            int vis = ((TMP_Text)text).maxVisibleCharacters;
-            int letters = ((TMP_Text)text).textInfo != null ? ((TMP_Text)text).textInfo.characterCount : 0;
-            Line($"    {when}: font {f?.name}, material {m?.name}, material texture {tex?.name}#{(tex != null ? tex.GetInstanceID() : 0)}, "
-               + $"font atlas {fa?.name}#{(fa != null ? fa.GetInstanceID() : 0)}, visible letters {Mathf.Min(vis, letters)}/{letters}, "
-               + $"active {text.isActiveAndEnabled}");
-            // the atlas check, whatever the path that opened the tooltip...
-            bool atlas = text.isActiveAndEnabled && f != null && tex != null
-                && (tex == fa || mix);
-            // ...and, when asked, every letter visible.
-            bool draws = !alt || Mathf.Min(vis, letters) == letters && letters > 0;
-            return atlas && draws;
-        }
-
-        static bool RuneVaultUnsupported(ref bool __result)
-        {
-            // When used as a Harmony prefix, setting __result to false and returning false skips
-            // the original method, so callers always see the feature reported as unsupported.
-            __result = false;
-            return false;
-        }
-        static ItemDrop.ItemData RcFresh(string prefab)
-        {
-            var go = ObjectDB.instance.GetItemPrefab(prefab);
-            var it = go.GetComponent<ItemDrop>().m_itemData.Clone();
-            it.m_dropPrefab   = go;
-            it.m_stack        = 1;
-            it.m_quality      = 1;
-            // A fresh dictionary keeps custom data from being shared with the prefab's item.
-            it.m_customData   = new Dictionary<string, string>();
-            // Durability is read after quality is set to 1, since the maximum depends on quality.
-            it.m_durability   = it.GetMaxDurability();
-            return it;
-        }
         static RunicCraft.Craft.Crafter RcPlain
         { get { return new RunicCraft.Craft.Crafter { Crit = 0f }; } }
         static RunicCraft.Craft.Outcome RcDo(ItemDrop.ItemData it, int seed,
@@ -252,38 +186,6 @@ namespace PassiveTree
             yield return W(0.1f);
             Line("  runicicon: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
-        }
-        static Dictionary<string, int> SvBag(Player p)
-        {
-            var d = new Dictionary<string, int>();
-            foreach (var it in p.GetInventory().GetAllItems())
-            {
-                var pre = it.m_dropPrefab != null ? it.m_dropPrefab.name : it.m_shared.m_name;
-                // Stacks of the same item are summed under one key, the drop prefab name, or the
-                // shared name when there is no prefab, so splitting a pile across slots does not
-                // change the tally.
-                d[pre] = (d.TryGetValue(pre, out int c) ? c : 0) + it.m_stack;
-            }
-            return d;
-        }
-        static string SvDiff(Dictionary<string, int> before, Dictionary<string, int> after)
-        {
-            // Keys are the union of both sides, so an item that appeared or vanished entirely
-            // still shows, and they are sorted so the line reads the same from run to run.
-            var keys = before.Keys.Union(after.Keys).OrderBy(k => k);
-            var d = new List<string>();
-            foreach (var k in keys)
-            {
-                // b holds the count after and was the count before, so dif is after minus before;
-                // for example 3 wood before and 1 after logs "wood -2", and 0 before and 2 after
-                // logs "wood +2".
-                int b = after.TryGetValue(k, out int a) ? a : 0;
-                int was = before.TryGetValue(k, out int w) ? w : 0;
-                int dif = b - was;
-                if (dif != 0) d.Add(k + (dif > 0 ? " +" : " ") + dif);
-            }
-            // An empty difference is reported as "none" rather than an empty string.
-            return d.Count > 0 ? string.Join(", ", d) : "none";
         }
         static Mod SvChance(Subject chip, float v)
         {
@@ -383,51 +285,6 @@ namespace PassiveTree
                 + $"{B(found)} (expected True){(found ? "" : "  ! FAIL")}");
             // Each miss adds exactly one problem to the caller's total.
             return found ? 0 : 1;
-        }
-        // The first run of two to four real words in the text, its tags stripped.
-        // Punctuation ends a run, and so does a word with a digit or a sign in it.
-        static string Words(string text)
-        {
-            if (string.IsNullOrEmpty(text)) return null;
-            var sb = new System.Text.StringBuilder();
-            bool tag = false;
-            foreach (char c in text)
-            {
-                // Everything from '<' to '>' is dropped; a '<' with no closing '>' hides the rest
-                // of the text.
-                if (c == '<') tag = true;
-                else if (c == '>') tag = false;
-                else if (!tag) sb.Append(c);
-            }
-            // Each punctuation-delimited fragment is tried on its own, so a run never spans a
-            // comma or a bracket.
-            foreach (var part in sb.ToString().Split(',', '.', ';', ':', '(', ')', '\n', '{', '}', '"', '«', '»'))
-            {
-                // The run is capped at four words, and a number does not bridge it.
-                var words = new List<string>();
-                foreach (string w in part.Split(' '))
-                {
-                    // A real word has no digit and none of the signs % + × −; for example "+5%" or
-                    // "10" breaks a run.
-                    bool real = w.Length > 0 && !w.Any(char.IsDigit)
-                        && w.IndexOf('%') < 0 && w.IndexOf('+') < 0 && w.IndexOf('×') < 0
-                        && w.IndexOf('−') < 0;
-                    if (real) { words.Add(w); if (words.Count == 4) break; continue; }
-                    if (w.Length > 0)
-                    {
-                        // A run of two or more words is kept when a non-word ends it; a shorter
-                        // run is dropped and counting restarts. For example "Adds 5 fire damage"
-                        // clears "Adds" at "5" and returns "fire damage".
-                        if (words.Count >= 2) break;
-                        words.Clear();
-                    }
-                }
-                string run = string.Join(" ", words.ToArray());
-                // At least two words and eight characters together, so a short pair like "to it"
-                // is passed over for the next fragment.
-                if (words.Count >= 2 && run.Length >= 8) return run;
-            }
-            return null;
         }
         // Every word the window folds for one node: the name, the title, the
         // description, the affix text and each mastery option.  A category word

@@ -16,47 +16,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        /// <summary>
-        /// Clears the player, then drives the look sheet's own reset button and reports whether it was reachable.
-        /// </summary>
-        private static IEnumerator SheetLoadout2Step(Player p)
-        {
-            // OpenLooks returning false means the sheet cannot be shown at all, so there is
-            // nothing to reset and the step ends with a note instead of failing.
-            if (!PassiveTreeUi.OpenLooks())
-            {
-                Line("  godmode loadout-2: the look sheet isn't reachable, so its reset button couldn't be used (the PassiveTree manager isn't loaded)");
-                yield break;
-            }
-
-            yield return W(0.3f);
-            CharacterSheet view = FindLooksView();
-
-            if (view == null)
-            {
-                Line("  godmode loadout-2: the look sheet's view isn't reachable, so its reset button couldn't be used");
-                yield break;
-            }
-
-            // The player is cleared only after the view is found, so an unreachable sheet leaves
-            // the character as it was.
-            Clear(p);
-            Button reset = view.ResetButton();
-
-            // A reset button that exists but is not interactable is reported the same as a missing
-            // one; tapping it would prove nothing.
-            if (reset == null || !reset.interactable)
-            {
-                Line("  godmode loadout-2: the look sheet's reset button isn't reachable or wasn't interactable");
-                yield break;
-            }
-
-            Tap(reset);
-            yield return W(0.3f);
-            // The line reports whether the sheet is still active after the reset, since both
-            // outcomes are possible.
-            Line(view.Active ? "  godmode loadout-2: the look sheet's reset left it open, its own button is enough" : "  godmode loadout-2: that reset closed the look sheet");
-        }
 
         /// <summary>Hovers a sheet row and shots its tooltip, so the drawn lines show.</summary>
         private static IEnumerator HoverShot(CharacterSheet view, string id, string name)

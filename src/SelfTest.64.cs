@@ -92,46 +92,6 @@ namespace PassiveTree {
     }
 
     /// <summary>
-    /// Returns the first modifier on the map whose id matches. Returns null when the map is null or
-    /// no modifier matches.
-    /// </summary>
-    static MapAffix? OldFind(HallMap m, string id) {
-      if (m == null) return null;
-      foreach (MapAffix c in m.Affixes)
-        if (c.Id == id) return c;
-      return null;
-    }
-
-    /// <summary>
-    /// Totals the values of the map's first six modifiers into twelve slots. Each kind uses an even
-    /// slot for its bonus and the next slot for its danger: racks-elites 0/1, chests-health 2/3,
-    /// rarity-damage 4/5, veins-rockfall 6/7, extra-undead 8/9, gold-mines 10/11. Two modifiers of
-    /// the same kind add together. Ids outside this set are skipped, as are definitions without
-    /// both Bonus and Danger.
-    /// </summary>
-    static float[] OldAffx(HallMap m) {
-      float[] sums = new float[12];
-      foreach (MapAffix c in m.Affixes.Take(6)) {
-        MapAffixDef def = MapAffixes.Get(c.Id);
-        if (def == null || def.Bonus == null || def.Danger == null) continue;
-        var (bonus, danger) = OldValues(c);
-        int slot;
-        switch (def.Id) {
-          case "racks-elites": slot = 0; break;
-          case "chests-health": slot = 2; break;
-          case "rarity-damage": slot = 4; break;
-          case "veins-rockfall": slot = 6; break;
-          case "extra-undead": slot = 8; break;
-          case "gold-mines": slot = 10; break;
-          default: continue;
-        }
-        sums[slot] += bonus;
-        sums[slot + 1] += danger;
-      }
-      return sums;
-    }
-
-    /// <summary>
     /// Each physics step it re-aims from the eye point to the target's center, or along fwd when
     /// there is no target, and keeps the attack hold flag set. Once the draw reaches full it waits
     /// `extra` more seconds, then releases. It gives up after 10 seconds and then waits `settle`.
@@ -213,62 +173,6 @@ namespace PassiveTree {
     }
 
     /// <summary>
-    /// Tries 24 headings 15° apart. Each heading is scored by its free distance to a wall, capped
-    /// at need + 2, minus 4 for every metre of ground-height change beyond 1 m. Heights are sampled
-    /// every 4 m out to need. A wall at 10 m with a 3 m drop scores 10 - 8 = 2. The highest score
-    /// wins, and on a tie the earlier heading is kept. The player is turned to face it.
-    /// </summary>
-    static Vector3 MkClearLine(Player p, float need) {
-      int mask = LayerMask.GetMask("Default", "static_solid", "Default_small",
-                                   "piece", "vehicle", "terrain");
-      Vector3 best = p.transform.forward; float bestBeat = float.MinValue;
-      for (int i = 0; i < 24; i++) {
-        Vector3 d = Quaternion.Euler(0, i * 15f, 0) * Vector3.forward;
-        float wall = Physics.SphereCast(p.transform.position + Vector3.up * ArenaFlat,
-                       0.6f, d, out RaycastHit sh, need + 2f,
-                     mask, QueryTriggerInteraction.Ignore) ? sh.distance : need + 2f;
-        float cliff = 0;
-        for (float r = 4f; r <= need; r += 4f)
-          if (ZoneSystem.instance != null &&
-              ZoneSystem.instance.GetSolidHeight(
-                p.transform.position + d * r, out float gh, 1000))
-            cliff = Mathf.Max(cliff, Mathf.Abs(gh - p.transform.position.y));
-        float beat = Mathf.Min(wall, need + 2f)
-                     - Mathf.Max(0, cliff - 1f) * 4f;
-        if (beat > bestBeat) { bestBeat = beat; best = d; }
-      }
-      RcLook(p, best);
-      return best;
-    }
-
-    /// <summary>
-    /// Takes a shot from a fixed position and target. The only change to the position is a lift to
-    /// at least 1.6 above solid ground. The restore steps match MkCam.
-    /// </summary>
-    static IEnumerator MkCamAt(Vector3 from, Vector3 at, string name, float delay = 0.15f) {
-      GameCamera gc = GameCamera.instance;
-      if (gc == null) { yield return Shot(name, delay); yield break; }
-      GameObject hud = Hud.instance != null ? Hud.instance.m_rootObject : null;
-      bool hudWas = hud != null && hud.activeSelf;
-      EnvMan env = EnvMan.instance;
-      bool tod = env != null && env.m_debugTimeOfDay;
-      float time = env != null ? env.m_debugTime : 0.5f;
-      if (env != null) { env.m_debugTimeOfDay = true; env.m_debugTime = 0.5f;
-        env.SetForceEnvironment("Clear"); }
-      bool was = gc.enabled; gc.enabled = false;
-      if (ZoneSystem.instance != null &&
-          ZoneSystem.instance.GetSolidHeight(from, out float gh, 1000) && from.y < gh + 1.6f)
-        from.y = gh + 1.6f;
-      gc.transform.position = from;
-      gc.transform.LookAt(at);
-      if (hud != null) hud.SetActive(false);
-      yield return Shot(name, Mathf.Max(0.15f, delay));
-      if (hud != null) hud.SetActive(hudWas);
-      if (env != null) { env.m_debugTimeOfDay = tod; env.m_debugTime = time; }
-      gc.enabled = was;
-    }
-
-    /// <summary>
     /// Gives and equips four armor pieces, skipping any that yield no item.
     /// </summary>
     static void MkDress(Player p) {
@@ -279,61 +183,9 @@ namespace PassiveTree {
       }
     }
 
-    /// <summary>
-    /// Harmony postfix on GetRandomSkillFactor. For the local player, and only for skills that
-    /// StatText gives an attribute, it replaces the random roll with SkillCenter. That value is
-    /// computed from the current stats and the attacking weapon, or the equipped weapon when no
-    /// attack is running. It is also stored in Effects.LastSkillFactor. Other characters keep their
-    /// random roll.
-    /// </summary>
-    static void MkSteadySkill(Player __instance, Skills.SkillType skill, ref float __result) {
-      if (__instance != Player.m_localPlayer || !StatText.HasAttribute(skill)) return;
-      __result = StatText.SkillCenter(skill, Progress.Current?.Stats,
-        __instance.m_currentAttack?.m_weapon ?? __instance.GetCurrentWeapon());
-      Effects.LastSkillFactor = __result;
-    }
-
-    /// <summary>
-    /// A second call does nothing while the pin is in place. The RaiseSkill prefix keeps skill
-    /// levels unchanged between measurements.
-    /// </summary>
-    internal static void PinSkillRoll() {
-      if (skillPin != null) return;
-      skillPin = new Harmony("pov.selftest.skillpin");
-      skillPin.Patch(AccessTools.Method(typeof(Player), "GetRandomSkillFactor"),
-        postfix: new HarmonyMethod(typeof(SelfTest), nameof(MkSteadySkill)) { priority = 0 });
-      skillPin.Patch(AccessTools.Method(typeof(Skills), "RaiseSkill"),
-        prefix: new HarmonyMethod(typeof(SelfTest), nameof(MkNoRaise)));
-    }
-
     internal static void UnpinSkillRoll() {
       skillPin?.UnpatchSelf();
       skillPin = null;
-    }
-
-    /// <summary>
-    /// A Harmony prefix that returns false makes the original method skip its own body.
-    /// </summary>
-    static bool MkNoRaise() => false;
-
-    /// <summary>
-    /// While mkAlt is set, the local player's secondary attack and hold inputs are forced on.
-    /// </summary>
-    static void MkAltCtl(Player __instance,
-      ref bool secondaryAttack, ref bool secondaryAttackHold) {
-      if (!mkAlt || __instance != Player.m_localPlayer) return;
-      secondaryAttack = true; secondaryAttackHold = true;
-    }
-
-    /// <summary>
-    /// Holds the forced secondary input for three fixed updates, then releases it.
-    /// </summary>
-    static IEnumerator MkAltPress() {
-      mkAlt = true;
-      yield return new WaitForFixedUpdate();
-      yield return new WaitForFixedUpdate();
-      yield return new WaitForFixedUpdate();
-      mkAlt = false;
     }
 
     /// <summary>
@@ -414,72 +266,6 @@ namespace PassiveTree {
     /// </summary>
     static List<ItemDrop.ItemData> Bag(Player p) =>
       new List<ItemDrop.ItemData>(p.GetInventory().GetAllItems());
-    /// <summary>
-    /// Returns the first item not in the snapshot, skipping coins and items with no drop prefab, or
-    /// null when there is none.
-    /// </summary>
-    static ItemDrop.ItemData NewIn(Player p, List<ItemDrop.ItemData> before) =>
-      Bag(p).FirstOrDefault(i => !before.Contains(i) &&
-        i.m_dropPrefab != null && i.m_dropPrefab.name != "Coins");
-
-    /// <summary>
-    /// Gear with an envelope reports its item level. Anything else goes through UniqueLevel.
-    /// </summary>
-    static int LevelOfItem(ItemDrop.ItemData it) {
-      GearEnvelope e = GearEnvelope.Of(it);
-      return e != null ? e.ItemLevel : UniqueLevel.Of(it);
-    }
-
-    static void TakeAway(Player p, ItemDrop.ItemData it) {
-      if (it != null) p.GetInventory().RemoveItem(it);
-    }
-
-    /// <summary>
-    /// Destroys every non-player character within 80 m that has a valid net view. The loop runs
-    /// over a copy of the list.
-    /// </summary>
-    static void NoMobs(Vector3 at) {
-      foreach (Character c in Character.GetAllCharacters().ToArray()) {
-        if (c != null && !(c is Player) && Vector3.Distance(
-              c.transform.position, at) < 80f && c.m_nview != null && c.m_nview.IsValid())
-          ZNetScene.instance.Destroy(c.gameObject);
-      }
-    }
-
-    /// <summary>
-    /// A stall gets one try: it opens only if the hall-map shop window is not already open. A store
-    /// gets up to three tries and stops early once the window is visible and the player is within
-    /// 4.5 m. Each try clears monsters, puts the player just above the stand point, stops the body
-    /// and faces the trader.
-    /// </summary>
-    static IEnumerator Open(Player p, Trader t, Vector3 stand) {
-      RagnStall ragn = t.GetComponent<RagnStall>();
-      if (ragn != null) {
-        NoMobs(t.transform.position);
-        p.transform.position = stand + Vector3.up * 0.1f;
-        p.m_body?.Sleep();
-        yield return W(ArenaBumpsMax);
-        if (!HallMapShopWindow.IsOpen) MerchantsUi.OpenRagn(ragn);
-        yield return W(0.6f);
-        yield break;
-      }
-      for (int go = 0; go < 3; go++) {
-        if (StoreGui.IsVisible() &&
-            Vector3.Distance(p.transform.position, t.transform.position) < 4.5f)
-          break;
-        NoMobs(t.transform.position);
-        p.transform.position = stand + Vector3.up * 0.1f;
-        p.m_body?.Sleep();
-        p.SetLookDir((t.transform.position + Vector3.up - p.transform.position).normalized);
-        yield return W(ArenaBumpsMax);
-        StoreGui.instance.Show(t);
-        yield return W(0.6f);
-      }
-      // A note is logged when the window is still closed after all tries, with the final distance.
-      if (!StoreGui.IsVisible())
-        Line("  ! the store window did not stay open (distance " +
-          Vector3.Distance(p.transform.position, t.transform.position).ToString("0.0") + " m)");
-    }
 
     /// <summary>
     /// Adds a stack of the item at quality 1 and checks that it arrived. A rarity is applied only
@@ -490,21 +276,6 @@ namespace PassiveTree {
       Ac(it != null, "got test item " + id);
       if (it != null && r.HasValue) Rarity.Set(it, r.Value);
       return it;
-    }
-
-    /// <summary>
-    /// Sends a sell request and records the first reply code and the first returned entry. It waits
-    /// up to 4 seconds and passes Refused with a null entry when no reply comes.
-    /// </summary>
-    static IEnumerator SellWait(string nonce, Merchants.Code? code,
-                                ZDOID zid, MerchantSale.Quote q,
-                                Action<Merchants.Code, Merchants.Entry> got) {
-      var ans = new List<Merchants.Code>(); Merchants.Entry entry = null;
-      Merchants.Send(Merchants.Op.Sell, zid, nonce, q.Kind, q.Count, null,
-        (Merchants.Code c, List<Merchants.Entry> list) => {
-          ans.Add(c); if (list != null && list.Count > 0) entry = list[0]; });
-      yield return Until(() => ans.Count > 0, 4f);
-      got(ans.Count > 0 ? ans[0] : Merchants.Code.Refused, entry);
     }
   }
 }

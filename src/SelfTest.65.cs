@@ -333,122 +333,6 @@ public static partial class SelfTest
         Line($"  mimicrewards1209: {(acBad == 0 ? "OK" : $"{acBad} FAIL(s)")}; errors: {ErrStop()}");
     }
 
-    /// <summary>`selftestminionrfring` screenshots (issue 1023). The Grave
-    /// Call Ring on all six seats, then in Ring0 on the doll, then lying on
-    /// the ground. Runs on a hidden stage above the player; the player is
-    /// brought home and the stage removed whatever happens.</summary>
-    private static IEnumerator GraveRingShots(Player p, System.Action<bool, string> check)
-    {
-        // The stage is an invisible 6 by 6 slab 40 m above the player, and the player is put on it
-        // with velocity cleared so the 1.5 s wait lets them settle.
-        var home   = p.transform.position;
-        var stage  = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        stage.name = "PT_RingLookStage";
-        stage.transform.position = home + Vector3.up * 40f;
-        stage.transform.localScale = new Vector3(6f, 0.2f, 6f);
-        var look = stage.GetComponent<MeshRenderer>();
-        if (look != null) look.enabled = false;
-        p.transform.position = stage.transform.position + Vector3.up * 0.2f;
-
-        var body = p.GetComponent<Rigidbody>();
-        if (body != null) body.linearVelocity = Vector3.zero;
-        yield return W(1.5f);
-
-        bool put;
-
-        // The `finally` runs when the coroutine ends or is disposed, so the test key, the player's
-        // position and the stage are restored even if a step throws.
-        try
-        {
-            // A whole ring, every finger.
-            var key = ("PT_Ring_GraveCall").GetStableHashCode().ToString();
-            // Six copies of the prefab name's stable hash, joined by commas, one for each seat.
-            Rings.TestKey = string.Join(",", Enumerable.Repeat(key, 6));
-            yield return W(ArenaFlat);
-
-            Fits(p, "Grave Call Ring (ringskull) on all six seats");
-            var seated = 0;
-            for (var i = 0; i < 6; i++)
-            {
-                var finger = Utils.FindChild(p.transform, Rings.FingerOfSeat(i));
-                if (finger == null) continue;
-                // A seat counts as worn when its finger has a `PT_WornRing` child or the player
-                // has a matching `PT_WornRingSkin_` object.
-                if (finger.Find("PT_WornRing") != null || Utils.FindChild(p.transform, "PT_WornRingSkin_" + Rings.FingerOfSeat(i)) != null) seated++;
-            }
-            check(seated == 6, $"Grave Call Ring worn on {seated} of 6 fingers");
-
-            yield return RingShots(p, ntBase + "-minions1023-ring");
-            // The test key is cleared before the real equip, so the doll shot shows only the ring
-            // actually put in a slot.
-            Rings.TestKey = null;
-            yield return W(0.5f);
-
-            var put0 = Give(p, "PT_Ring_GraveCall");
-            put = put0 != null && Gear.UtilitySlots.PutRing(p, put0);
-            yield return W(0.8f);
-            InventoryGui.instance?.Show(null, 1); // the bags
-            yield return W(ArenaFlat);
-
-            // The card: this ring is the doll's focus.
-            var doll = Gear.Module.CurrentSheet?.Doll;
-            doll?.Focus(Gear.Slot.Ring0);
-            yield return W(1.3f);
-            yield return Shot("minions1023-ring-doll", ArenaBumpsMax);
-            doll?.Focus(null);
-            InventoryGui.instance?.Hide();
-            yield return W(0.4f);
-
-            // `ToList` snapshots the rings before `PutRing` runs on each, so slot changes cannot
-            // disturb the loop.
-            foreach (var r in Gear.UtilitySlots.Rings(p).ToList())
-                Gear.UtilitySlots.PutRing(p, r);
-
-            check(put, "Grave Call Ring worn in Ring0: " + put);
-        }
-        finally
-        {
-            Rings.TestKey = null;
-            p.transform.position = home;
-            if (stage != null) UnityEngine.Object.Destroy(stage);
-        }
-
-        yield return W(1.5f);
-        // Spawned in front of the player, with auto pickup switched off.
-        var ring = ObjectDB.instance.GetItemPrefab("PT_Ring_GraveCall");
-        // The forward direction is flattened and normalised, so the ring lands 1.6 m ahead
-        // horizontally whatever the camera pitch.
-        var nose = ((Component)p).transform.forward; nose.y = 0; nose.Normalize();
-        var prev = Player.m_enableAutoPickup;
-        // The previous value is kept and restored after the shot.
-        Player.m_enableAutoPickup = false; // the player must not take it
-        var dropped = ring != null
-            ? UnityEngine.Object.Instantiate(ring, p.transform.position + nose * 1.6f + Vector3.up * ArenaBumpsMax, Quaternion.identity)
-            : null;
-        yield return W(2f);
-        if (dropped != null && GameCamera.instance != null)
-        {
-            var cam = GameCamera.instance.transform;
-            var at  = dropped.transform.position;
-            var was = GameCamera.instance.enabled;
-            // The game camera is disabled so it does not move the transform back before the shot;
-            // its previous state is restored afterwards.
-            GameCamera.instance.enabled = false;
-            cam.position = at + new Vector3(0.25f, 0.2f, -0.25f);
-            cam.LookAt(at);
-            yield return Shot("minions1023-ring-ground", ArenaBumpsMax);
-            GameCamera.instance.enabled = was;
-            var zv = dropped.GetComponent<ZNetView>();
-            // A networked drop is claimed before being destroyed through `ZNetScene`; otherwise it
-            // is destroyed locally.
-            if (zv != null && zv.IsValid()) { zv.ClaimOwnership(); ZNetScene.instance.Destroy(dropped); }
-            else UnityEngine.Object.Destroy(dropped);
-        }
-        else Line("  ! ring on the ground: " + (dropped == null ? "not there" : "no camera"));
-        Player.m_enableAutoPickup = prev;
-        yield return W(1f);
-    }
-
     // --- Minion helpers -----------------------------------------
 
     private static bool EliteStaff(string id)
@@ -458,43 +342,6 @@ public static partial class SelfTest
         var call = StarterStaves.CallOf(id);
         if (call == null) return StarterStaves.VanillaOf(id)?.Elite ?? false;
         return call.Elite;
-    }
-
-    /// <summary>Attacks with the staff in hand until `n` more minions
-    /// stand (or `n` attacks were made), then keeps them in `called`.</summary>
-    private static IEnumerator CallThralls(Player p, int n)
-    {
-        called.Clear();
-        float wait;
-        var start = UI.MinionHud.Mine(p).Count;
-        // Stops after `n` attempts or once `n` new minions stand, whichever comes first.
-        for (var i = 0; i < n && UI.MinionHud.Mine(p).Count < start + n; i++)
-        {
-            var had = UI.MinionHud.Mine(p).Count;
-            wait = 0f;
-            // Waits up to 3 s for any running attack to finish, then refills stamina so the next
-            // attack can start.
-            while (p.InAttack() && wait < 3f)
-            {
-                yield return W(0.1f);
-                wait += 0.1f;
-            }
-            p.AddStamina(999f);
-            p.StartAttack(null, false);
-            // Polls every 0.25 s for up to 6 s until the minion count rises above the count before
-            // this attack.
-            for (var t = 0f; t < 6f && UI.MinionHud.Mine(p).Count <= had; t += 0.25f)
-                yield return W(0.25f);
-        }
-        wait = 0f;
-        while (p.InAttack() && wait < 3f)
-        {
-            yield return W(0.1f);
-            wait += 0.1f;
-        }
-        yield return W(0.6f);
-        // `called` receives every minion the HUD lists, including any that stood before this call.
-        called.AddRange(UI.MinionHud.Mine(p));
     }
 
     private static void Unsummon(IEnumerable<Character> list)
@@ -531,24 +378,6 @@ public static partial class SelfTest
         yield return Shot(shot, ArenaBumpsMax);
         if (main != null) main.fieldOfView = oldFov;
         GameCamera.instance.enabled = was;
-    }
-
-    private static IEnumerator CastOnce(Player p)
-    {
-        for (var wait = 0f; p.InAttack() && wait < 3f; wait += 0.1f)
-            yield return W(0.1f);
-        p.AddStamina(999f);
-        var started = p.StartAttack(null, false);
-        var seen = false;
-        // Watches for 4 s and records whether an attack was ever seen, since a short cast may be
-        // over before a single check.
-        for (var t = 0f; t < 4f; t += 0.1f)
-        {
-            if (p.InAttack()) seen = true;
-            yield return W(0.1f);
-        }
-        var weapon = p.GetCurrentWeapon();
-        Line($"    cast: weapon {(weapon != null ? weapon.m_dropPrefab?.name : null)}, started {started}, in attack {seen}, held {MinionReserve.Count}, staggering {p.IsStaggering()}");
     }
 
     /// <summary>

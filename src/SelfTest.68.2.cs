@@ -95,142 +95,6 @@ namespace PassiveTree
             return $"length {len:0.00} m, top width {Mathf.Max(tip, butt):0.00} m, other end {Mathf.Min(tip, butt):0.00} m (by {basis}, {pts.Count} pts)";
         }
 
-        static GameObject HandInstance(Player p)
-        {
-            var v = ((Humanoid)p).m_visEquipment;
-            // The right-hand slot is tried first and the left one only when the right one is
-            // empty.
-            return v == null ? null : (v.m_rightItemInstance ?? v.m_leftItemInstance);
-        }
-        static GameObject BackInstance(Player p)
-        {
-            var v = ((Humanoid)p).m_visEquipment;
-            return v == null ? null : (v.m_rightBackItemInstance ?? v.m_leftBackItemInstance);
-        }
-
-        static IEnumerator StaffSizeStep(Player p)
-        {
-            ErrStart();
-            // The earlier debug time flag is kept so the finally block can restore it; noon
-            // lighting keeps the screenshots comparable.
-            bool dayWas = EnvMan.instance != null && EnvMan.instance.m_debugTimeOfDay;
-            if (EnvMan.instance != null)
-            {
-                EnvMan.instance.m_debugTimeOfDay = true;
-                EnvMan.instance.m_debugTime = 0.5f;
-            }
-            bool vanillaWas = StarterStaves.VanillaSummons;
-            // Vanilla summoning is switched off for the run so the mod's staff sizing is the one
-            // being measured; the old value is put back in finally.
-            if (StarterStaves.VanillaSummonsSetting != null) StarterStaves.VanillaSummonsSetting.Value = false;
-            var drops = new List<GameObject>();
-            try
-            {
-                Line($"  StaffWidthFit {StarterStaves.StaffWidthFit}, size x{0.8f}, grip shift {StarterStaves.StaffGripShift}");
-                // Vanilla staves are measured only at scale 1, while the mod's staves are measured
-                // at every test scale.
-                var cases = staffSizeVanilla.Select(s => (id: s, scale: 1f))
-                    .Concat(staffSizeOurs.SelectMany(s => staffSizeScales.Select(x => (id: s, scale: x))))
-                    .ToList();
-                foreach (var c in cases)
-                {
-                    string id = c.id;
-                    float k = c.scale;
-                    StarterStaves.SetTestStaffScale(k);
-                    Clear(p);
-                    yield return W(0.4f);
-                    var item = Give(p, id);
-                    // An id that cannot be given is skipped quietly, with no line and no shot.
-                    if (item == null) continue;
-                    yield return Wield(p, item, 4f);
-                    yield return W(1.2f);
-                    // The tag carries the scale suffix only when it differs from 1, so the scale 1
-                    // shots keep plain names.
-                    string tag = "staffsize-" + id + (Mathf.Approximately(k, 1f) ? "" : "-x" + k.ToString("0.0#", CultureInfo.InvariantCulture));
-                    Vector3 fw = Fw(p), side = Rt(p), at = p.transform.position;
-                    p.SetLookDir(fw, 0f);
-                    // Both the look direction and the body rotation are set to the same forward
-                    // vector so the camera offsets built from fw and side frame the player the
-                    // same way on every case.
-                    p.transform.rotation = Quaternion.LookRotation(fw);
-                    yield return W(0.3f);
-                    Line($"  {id} x{k}: in hand {StaffDims(HandInstance(p))}");
-                    yield return Cam(at + side * 2.8f + fw * 0.4f + Vector3.up * 1.2f, at + Vector3.up * 1.05f, tag + "-hand", 45f);
-                    // Hiding the hand items moves the staff to the back slot, which BackInstance
-                    // then reads after the wait.
-                    p.HideHandItems(false, false);
-                    yield return W(1f);
-                    var back = BackInstance(p);
-                    Line($"  {id} x{k}: on the back {(back != null ? StaffDims(back) : "nothing on the back")}");
-                    yield return Cam(at - fw * 2.4f + side * 1.4f + Vector3.up * 1.6f, at + Vector3.up * 1.15f, tag + "-back", 45f);
-                    p.ShowHandItems(false, false);
-                    yield return W(0.4f);
-                }
-                Clear(p);
-                yield return W(0.3f);
-                foreach (float scale in staffSizeScales)
-                {
-                    StarterStaves.SetTestStaffScale(scale);
-                    // Drops from the previous scale are removed first so each ground shot shows
-                    // only the current scale.
-                    foreach (var old in drops)
-                        if (old != null) ZNetScene.instance.Destroy(old);
-                    drops.Clear();
-                    yield return W(0.3f);
-                    Vector3 fw = Fw(p), right = Rt(p);
-                    Vector3 center = p.transform.position + fw * 2.5f;
-                    var ids = staffSizeVanilla.Concat(staffSizeOurs).ToList();
-                    for (int i = 0; i < ids.Count; i++)
-                    {
-                        var item = Give(p, ids[i]);
-                        if (item == null) continue;
-                        // Items are spread along the right vector, 0.9 m apart and centred on the
-                        // middle one; with 5 ids, i = 0 sits 1.8 m to the left.
-                        Vector3 pos = center + right * ((i - (ids.Count - 1) * 0.5f) * 0.9f) + Vector3.up * 0.4f;
-                        // The extra 90 degree roll lays the staff on its side, and velocity is
-                        // zeroed below so it does not roll out of frame before the 2 s settle.
-                        var drop = ItemDrop.DropItem(item, 1, pos, Quaternion.LookRotation(fw) * Quaternion.Euler(0f, 0f, 90f));
-                        // The given item is removed from the inventory once it has been dropped,
-                        // so the inventory does not fill up over the scales.
-                        p.GetInventory().RemoveItem(item);
-                        if (drop != null)
-                        {
-                            var body = drop.GetComponent<Rigidbody>();
-                            if (body != null) body.velocity = Vector3.zero;
-                            drops.Add(drop.gameObject);
-                        }
-                    }
-                    yield return W(2f);
-                    foreach (var d in drops)
-                        if (d != null) Line($"  ground x{scale}: {Utils.GetPrefabName(d)} {StaffDims(d)}");
-                    string shot = "staffsize-ground" + (Mathf.Approximately(scale, 1f) ? "" : "-x" + scale.ToString("0.0#", CultureInfo.InvariantCulture));
-                    yield return Cam(center - fw * 2.2f + Vector3.up * 2f, center, shot, 50f);
-                    yield return Cam(center + Vector3.up * 3.6f - fw * 0.3f, center, shot + "-top", 55f);
-                }
-            }
-            finally
-            {
-                // The finally block runs even when the coroutine is stopped early, so the scale,
-                // drops, world switch, time of day and hands are always reset.
-                StarterStaves.SetTestStaffScale(1f);
-                foreach (var d in drops)
-                    if (d != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(d);
-                if (StarterStaves.VanillaSummonsSetting != null) StarterStaves.VanillaSummonsSetting.Value = vanillaWas;
-                if (EnvMan.instance != null) EnvMan.instance.m_debugTimeOfDay = dayWas;
-                if (p != null)
-                {
-                    p.ShowHandItems(false, false);
-                    Clear(p);
-                }
-            }
-            Line("  staffsize: shots taken");
-            Line("  errors: " + ErrStop());
-        }
-
-        /// <summary>Skips saving an empty chest that is not in use while the fake chest mod is on.</summary>
-        static bool FakeSkipEmptySave(Container __instance) =>
-            !fakeChestMod || __instance.GetInventory().NrOfItems() > 0 || __instance.IsInUse();
-
         static void FakeRefresh(Container c)
         {
             var bytes = c.m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
@@ -243,14 +107,6 @@ namespace PassiveTree
                 c.m_lastRevision = uint.MaxValue;
                 containerLoad.Invoke(c, null);
             }
-        }
-
-        // ------------------------------------------------ 1027b-a: strikes and oils
-
-        static void B1027a(bool ok, string text)
-        {
-            if (!ok) b1027aBad++;
-            Line("  " + (ok ? "PASS " : "FAIL ") + text);
         }
 
         static IEnumerator T1027bAStep(Player p)
@@ -304,14 +160,6 @@ namespace PassiveTree
                 by == null ? AgNone : by == Player.m_localPlayer ? "player" : by.m_name, hit.GetTotalDamage()));
         }
 
-        /// <summary>
-        /// A strike is only started once the weapon is the current one and the player is free to
-        /// act; otherwise the attack input could be dropped.
-        /// </summary>
-        static bool B1027aReady(Player p, ItemDrop.ItemData w) =>
-            p.IsItemEquiped(w) && p.GetCurrentWeapon() == w && !p.InAttack() && !p.InDodge() && !p.InMinorAction()
-            && !p.IsStaggering() && !p.IsKnockedBack() && p.CanMove();
-
         static string B1027aState(Player p, ItemDrop.ItemData w) =>
             string.Format("equipped {0}, current weapon {1}, in attack {2}, dodge {3}, minor action {4}, ",
                 p.IsItemEquiped(w), p.GetCurrentWeapon()?.m_shared?.m_name, p.InAttack(), p.InDodge(), p.InMinorAction())
@@ -335,28 +183,6 @@ namespace PassiveTree
                 removed++;
             }
             return removed;
-        }
-
-        /// <summary>Holds the creature in place: its own AI and body physics would otherwise carry it away
-        ///   between the blow and the report.</summary>
-        static void B1027aPin(Character c, Vector3 at, Vector3 look)
-        {
-            if (c == null) return;
-            var ai = c.GetComponent<MonsterAI>();
-            if (ai != null) ai.enabled = false;
-            Quaternion rot = Quaternion.LookRotation(look);
-            if (c.m_body != null)
-            {
-                // With the body kinematic and the AI off, neither physics nor the AI can move the
-                // creature until the result is read.
-                c.m_body.isKinematic = true;
-                c.m_body.linearVelocity = Vector3.zero;
-                c.m_body.position = at;
-                c.m_body.rotation = rot;
-            }
-            c.transform.SetPositionAndRotation(at, rot);
-            // The transforms are synced so physics queries in the same frame see the new position.
-            Physics.SyncTransforms();
         }
 
         static IEnumerator B1027aOil(Player p)
@@ -407,86 +233,6 @@ namespace PassiveTree
             Oils.AddTo(hit, pick);
             B1027a(hit.m_damage.m_fire > 0f && Oils.Amount(pick) > 0f,
                 string.Format("oiled pickaxe blow carries fire: +{0:0.##} fire (amount {1:0.##}, expected > 0)", hit.m_damage.m_fire, Oils.Amount(pick)));
-        }
-
-        // ------------------------------------------------ 1029 summoning staves
-
-        static IEnumerator Summons1029Step(Player p)
-        {
-            ErrStart();
-            int bad = 0;
-            void Check(bool ok, string text)
-            {
-                if (!ok) bad++;
-                Line("  " + (ok ? "PASS " : "FAIL ") + text);
-            }
-            LootCatalog.Ensure();
-            foreach (string id in new[] { "StaffSkeleton", "StaffGreenRoots", "StaffRedTroll", "StaffSpiritCaller", "PT_StaffBoneCall" })
-            {
-                var staff = ggn(id, 1);
-                if (staff == null)
-                {
-                    Line("  " + id + ": SKIP, no prefab");
-                    continue;
-                }
-                var tags = ItemTags.Of(staff);
-                var pool = LootCatalog.Affixes
-                    .Where(d => d.AllowAll.All(t => tags.Has(t)) && (d.AllowAny.Length == 0 || d.AllowAny.Any(t => tags.Has(t))))
-                    .ToList();
-                // An affix counts as not for minions when it has tag rules and none of them names
-                // "summon"; affixes with no rules at all fit any item and are left out.
-                var notForMinions = pool
-                    .Where(d => Array.IndexOf(d.AllowAll, "summon") < 0 && Array.IndexOf(d.AllowAny, "summon") < 0
-                                && (d.AllowAll.Length != 0 || d.AllowAny.Length != 0))
-                    .Select(d => d.Id)
-                    .ToList();
-                Check(StarterStaves.IsSummonStaff(staff) && tags.Has("summon") && pool.Count > 0 && notForMinions.Count == 0,
-                    string.Format("t1954 {0}: summon staff {1}, pool {2}, not for minions: {3}", id, StarterStaves.IsSummonStaff(staff), pool.Count,
-                        notForMinions.Count == 0 ? AgNone : string.Join(AgComma, notForMinions.Take(8))));
-            }
-            foreach (string id in new[] { "StaffFireball", "StaffIceShards", "StaffShield", "StaffLightning", "StaffClusterbomb", "SwordIron", "BowFineWood" })
-            {
-                var item = ggn(id, 1);
-                if (item == null)
-                {
-                    Line("  " + id + ": SKIP, no prefab");
-                    continue;
-                }
-                Check(!StarterStaves.IsSummonStaff(item) && !ItemTags.Of(item).Has("summon"),
-                    $"t1954 {id}: not a summon staff ({ItemTags.Of(item)})");
-            }
-            if (StarterStaves.VanillaSummons)
-                Line("  t1955: SKIP, world switch 'Vanilla summoning staves' is on");
-            else
-                foreach (string id in new[] { "StaffSkeleton", "StaffRedTroll", "PT_StaffBoneCall" })
-                {
-                    var q1 = StarterStaves.SheetOf(ggn(id, 1), null);
-                    var q3 = StarterStaves.SheetOf(ggn(id, 3), null);
-                    if (q1 == null || q3 == null)
-                    {
-                        Check(false, "t1955 " + id + ": no minion sheet");
-                        continue;
-                    }
-                    // At quality 3 the thrall health is expected to be 1.5 times the quality 1
-                    // value, within 0.5; for example 200 becomes 300.
-                    float want = q1.Health * 1.5f;
-                    Check(q1.Health > 0f && Mathf.Abs(q3.Health - want) < 0.5f && q3.Reserve > q1.Reserve,
-                        string.Format("t1955 {0}: thrall health q1 {1:0} -> q3 {2:0} (expected {3:0}), eitr held {4:0.#} -> {5:0.#}",
-                            id, q1.Health, q3.Health, want, q1.Reserve, q3.Reserve));
-                }
-            Line(bad == 0 ? "  summons1029: OK" : $"  summons1029: {bad} FAIL");
-            yield return null;
-        }
-
-        // --- t1027b-d: the Monolith guardians -------------------------------------------------------
-
-        /// <summary>Live creatures whose monolith tag matches the key of this spot.</summary>
-        static List<Character> GuardsAt(Vector3 at)
-        {
-            string key = MonolithGuards.KeyAt(at);
-            return Character.GetAllCharacters().Where(c => c != null && !c.IsDead()
-                && c.m_nview != null && c.m_nview.IsValid()
-                && c.m_nview.GetZDO().GetString("pt_mono_at", "") == key).ToList();
         }
     }
 }

@@ -148,58 +148,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Looks up the recipe whose product prefab is named great and gives the player double its
-        /// materials. It then crafts twice by filling the window's private craft fields and
-        /// invoking its private DoCrafting. Each craft is logged with the materials before it and
-        /// the product count after it.
-        /// </summary>
-        static IEnumerator AnCraftOne(Player p, string great)
-        {
-            var recipe = ObjectDB.instance.m_recipes
-                .FirstOrDefault(r => r != null && r.m_item != null && r.m_item.name == great);
-            var gui = InventoryGui.instance;
-            if (recipe == null || gui == null) { Line("  ! recipe " + great + " or InventoryGui missing"); yield break; }
-            Line("  recipe station is the runecarver table: " + RuneCarverTable.Is(recipe.m_craftingStation)
-                + ", needs " + string.Join(AgComma, recipe.m_resources
-                    .Select(r => r.m_resItem.name + " x" + r.GetAmount(1))));
-            // GetAmount(1) is the level-1 cost. Doubling it covers exactly two crafts, e.g. 3 of a
-            // material gives 6, enough for both passes.
-            foreach (var req in recipe.m_resources)
-                p.GetInventory().AddItem(req.m_resItem.name, req.GetAmount(1) * 2, 1, 0,
-                    p.GetPlayerID(), p.GetPlayerName(), false, false);
-            yield return new WaitForSecondsRealtime(ArenaBumpsMax);
-            var field = Traverse.Create(gui);
-            for (int i = 0; i < 2; i++)
-            {
-                if (anTable != null && p.GetCurrentCraftingStation() != anTable)
-                    p.SetCraftingStation(anTable);
-                // These are the fields DoCrafting reads. Clearing the upgrade item, multi-craft
-                // flag and variant makes it a plain single craft of a new item.
-                field.Field("m_craftRecipe").SetValue(recipe);
-                field.Field("m_craftUpgradeItem").SetValue(null);
-                field.Field("m_multiCrafting").SetValue(false);
-                field.Field("m_craftVariant").SetValue(0);
-                Line("  before craft " + (i + 1) + ": requirements met "
-                    + p.HaveRequirements(recipe, false, 1, 1) + ", materials "
-                    + string.Join(AgComma, recipe.m_resources.Select(r => r.m_resItem.name + " "
-                        + p.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name))));
-                AccessTools.Method(typeof(InventoryGui), "DoCrafting").Invoke(gui, new object[] { p });
-                // The recipe is cleared right after the call so the open window does not keep the
-                // test recipe selected.
-                field.Field("m_craftRecipe").SetValue(null);
-                yield return new WaitForSecondsRealtime(ArenaBumpsMax);
-                Line("  craft " + (i + 1) + ": " + RuneStats.Short(great) + " in the bag "
-                    + p.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name));
-                var k = RuneStats.Short(great);
-                // Only the first pass expects first-craft statistics; the second pass expects the
-                // gap between the two crafts.
-                AnDump(i == 0
-                    ? "first craft of " + k + " (expected craft." + k + "=1, craft.mat.*, craft.first.*, craft.wait.*.m5)"
-                    : "second craft (expected craft.gap." + k + ".m5)");
-            }
-        }
-
-        /// <summary>
         /// Applies runes to a common iron sword in order: spark, spark again, fate, then runic and
         /// divine punches. It pushes four corrupted punches onto a rare bronze helmet and inserts a
         /// fire sigil into socket 0. Last it disenchants a magic axe. Each result is logged next to
@@ -260,35 +208,6 @@ namespace PassiveTree
                 Line("  disenchant a magic axe: " + done);
                 AnDump("disenchant (expected dis.item.m, dis.dust.AzuriteDust)");
             }
-        }
-
-        /// <summary>
-        /// Kills four spawned boars with one huge blunt hit each and compares RuneStats.Kills
-        /// before and after. It then logs a rune drop, records 30 kills directly and logs the same
-        /// drop again, so the gap between the drops is 30 kills.
-        /// </summary>
-        static IEnumerator AnKills(Player p)
-        {
-            long before = RuneStats.Kills;
-            var boars = Boars(p, 4, 2f, ArenaFlat);
-            yield return new WaitForSecondsRealtime(1f);
-            foreach (var b in boars)
-                if (b != null)
-                {
-                    // 99999 blunt damage kills each boar in one hit, and the player as attacker
-                    // lets the kill be credited.
-                    var h = new HitData { m_damage = { m_blunt = 99999f }, m_point = b.GetCenterPoint() };
-                    h.SetAttacker(p);
-                    b.Damage(h);
-                }
-            yield return new WaitForSecondsRealtime(2f);
-            Line("  kills counted " + before + " -> " + RuneStats.Kills
-                + " (expected +4 if the loot system is on)");
-            AnDump("four boars (expected loot.kill.creature.*)");
-            RuneStats.Dropped("PT_RuneOfWeaving", 1);
-            for (int i = 0; i < 30; i++) RuneStats.Kill();
-            RuneStats.Dropped("PT_RuneOfWeaving", 1);
-            AnDump("weaving dropped, 30 kills, dropped again (expected rune.gap0.RuneOfWeaving.* or rune.gap.*, then rune.gap.RuneOfWeaving.k50, rune.gapk=30)");
         }
 
         /// <summary>

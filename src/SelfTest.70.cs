@@ -305,32 +305,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Zeroes every speed, makes the monster AI stop hunting and never flee, then disables
-        /// every BaseAI on the creature and its children, inactive ones included.
-        /// </summary>
-        private static void Calm(List<Character> list)
-        {
-            foreach (Character c in list)
-            {
-                if (c != null)
-                {
-                    c.m_speed = 0f;
-                    c.m_runSpeed = 0f;
-                    c.m_walkSpeed = 0f;
-                }
-            }
-            CalmAi(list);
-            foreach (Character c in list)
-            {
-                if (c != null)
-                {
-                    foreach (BaseAI ai in c.GetComponentsInChildren<BaseAI>(true))
-                        ai.enabled = false;
-                }
-            }
-        }
-
-        /// <summary>
         /// Creatures without a MonsterAI, and null entries, are passed over.
         /// </summary>
         private static void CalmAi(List<Character> list)
@@ -359,14 +333,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Saves a screenshot named after ntBase and the given name, taken at once with no wait.
-        /// </summary>
-        private static void Snap(string name)
-        {
-            ScreenCapture.CaptureScreenshot(ntBase + "-" + name + ".png");
-        }
-
-        /// <summary>
         /// Waits delay seconds of real time before capturing, then 0.15 s more so the capture lands
         /// before the caller moves on.
         /// </summary>
@@ -375,76 +341,6 @@ namespace PassiveTree
             yield return new WaitForSecondsRealtime(delay);
             ScreenCapture.CaptureScreenshot(ntBase + "-" + name + ".png");
             yield return new WaitForSecondsRealtime(0.15f);
-        }
-
-        /// <summary>
-        /// Captures a frame about every 0.12 s of real time at the end of the frame, without end,
-        /// and returns at once if a loop already runs.
-        /// </summary>
-        private static IEnumerator Recorder(string dir)
-        {
-            if (recOn)
-                yield break;
-            recOn = true;
-            Directory.CreateDirectory(dir);
-            WaitForEndOfFrame eof = new WaitForEndOfFrame();
-            while (true)
-            {
-                yield return new WaitForSecondsRealtime(0.12f);
-                yield return eof;
-                Texture2D screen = null;
-                Texture2D small = null;
-                RenderTexture scaled = null;
-                try
-                {
-                    screen = ScreenCapture.CaptureScreenshotAsTexture();
-                    int width = 800;
-                    // Scales to 800 px wide keeping the aspect ratio; for example 1920x1080
-                    // becomes 800x450, and the height never drops below 1.
-                    int height = Mathf.Max(1, Mathf.RoundToInt(screen.height * 800f / screen.width));
-                    scaled = RenderTexture.GetTemporary(width, height, 0);
-                    Graphics.Blit(screen, scaled);
-                    // ReadPixels reads from the active render texture, so the scaled one is made
-                    // active for the read and the previous one is put back.
-                    RenderTexture previous = RenderTexture.active;
-                    RenderTexture.active = scaled;
-                    small = new Texture2D(width, height, TextureFormat.RGB24, false);
-                    small.ReadPixels(new Rect(0f, 0f, width, height), 0, 0);
-                    small.Apply(false);
-                    RenderTexture.active = previous;
-                    byte[] bytes = small.EncodeToJPG(72);
-                    // The file name is the current Unix time in milliseconds, so frames sort by
-                    // capture order.
-                    string file = Path.Combine(dir, "f" + DateTimeOffset.Now.ToUnixTimeMilliseconds() + ".jpg");
-                    // Writing on a pool thread keeps disk time off the frame; any write error is
-                    // dropped and that frame is simply missing.
-                    System.Threading.ThreadPool.QueueUserWorkItem(_ =>
-                    {
-                        try
-                        {
-                            File.WriteAllBytes(file, bytes);
-                        }
-                        catch
-                        {
-                        }
-                    });
-                }
-                catch (Exception e)
-                {
-                    Debug.LogWarning("[rec] " + e.Message);
-                }
-                finally
-                {
-                    // The textures are released in every pass, whether the capture worked or
-                    // threw, so the loop does not pile up textures.
-                    if (scaled != null)
-                        RenderTexture.ReleaseTemporary(scaled);
-                    if (screen != null)
-                        UnityEngine.Object.Destroy(screen);
-                    if (small != null)
-                        UnityEngine.Object.Destroy(small);
-                }
-            }
         }
 
         private static IEnumerator MirrorLookStep(Player p)

@@ -90,19 +90,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// This is a Harmony postfix on Aoe. It records the position and radius only while t1223On
-        /// is set, so explosions outside the test window are ignored.
-        /// </summary>
-        private static void T1223AoePost(Aoe __instance)
-        {
-            if (t1223On && __instance != null)
-                t1223Blasts.Add((__instance.transform.position, __instance.m_radius));
-        }
-
-        private static string T1223Dmg(HitData.DamageTypes d) =>
-            $"blunt {d.m_blunt:0.#}, fire {d.m_fire:0.#}, total {d.GetTotalDamage():0.#}";
-
-        /// <summary>
         /// Each lookup can fail. A failed value comes back as -1, or as AgNone for the bolt name,
         /// so the verdict below fails instead of stopping the test.
         /// </summary>
@@ -252,17 +239,6 @@ namespace PassiveTree
         private static string T27List() =>
             string.Join("; ", t27All.Select(b => b.Name + (b.Echo ? " echo" : "") + (b.Ours ? "" : " (not this bomb)") + " " +
                 (b.ToTarget >= 0f ? b.ToTarget.ToString("0.0") + " m from target" : "")).ToArray());
-
-        /// <summary>
-        /// __runOriginal is false when a prefix skipped the original OnHit. Those hits, along with
-        /// stuck projectiles, are not counted as impacts.
-        /// </summary>
-        private static void T27OnHitPost(Projectile __instance, bool __runOriginal)
-        {
-            if (__runOriginal && __instance != null && __instance.m_owner == Player.m_localPlayer &&
-                __instance.m_didHit && !ProjectileOps.IsStuck(__instance))
-                t27Impacts.Add(Time.time);
-        }
 
         /// <summary>
         /// Only hits by the local player on creatures other than the player are recorded, with the

@@ -25,37 +25,6 @@ namespace PassiveTree
             yield break;
         }
 
-        private static IEnumerator Tasks1027b(Player p)
-        {
-            ZoneSystem zs = ZoneSystem.instance;
-            bool jgJotun = zs != null && zs.GetGlobalKey("jotun_killed");
-            foreach (string jn in new[] { "JotunWarrior", "JotunWitch" })
-            {
-                CharacterDrop cd = ZNetScene.instance?.GetPrefab(jn)?.GetComponent<CharacterDrop>();
-                if (cd == null) { Line($"  t1656 {jn}: no prefab"); continue; }
-                foreach (CharacterDrop.Drop jrd in cd.m_drops)
-                    if (jrd?.m_prefab != null)
-                        Line($"  t1656 {jn} drop {jrd.m_prefab.name}: locked {WorldChests.Locked(Heightmap.Biome.DeepNorth, jrd.m_prefab.name)} (expected {!jgJotun} unless another unkeyed source)");
-            }
-            Vector3 jgAt = p.transform.position;
-            if (zs != null && zs.GetGroundHeight(jgAt, out float jgGround))
-            {
-                Heightmap jhm = Heightmap.FindHeightmap(jgAt);
-                float jgoff = jhm != null ? jhm.GetHeightOffset(jgAt) : 0f;
-                Line($"  t1638 at {jgAt}: biome {jhm?.GetBiome(jgAt)}, terrain {jgGround:0.00}, offset {jgoff:0.00}, circle ref {GroundSurface.At(jgAt).Reference:0.00} (expected terrain+offset)");
-            }
-            foreach (RuneMonolith jr in Object.FindObjectsByType<RuneMonolith>(FindObjectsSortMode.None))
-            {
-                Vector3 jw = jr.transform.position;
-                if (zs == null || !zs.GetGroundHeight(jw, out float jgh)) continue;
-                Line($"  t1655 monolith {Monoliths.KeyAt(jw)}: y {jw.y:0.00}, ground {jgh:0.00} (expected within 0.2 after a few seconds)");
-            }
-            StatSet jch = Progress.Current?.Stats;
-            if (jch is not null)
-                Line($"  t1640 fist tool: gather {jch.Has(Stat.UnarmedGather)}, grown tier {FistTool.Grown(jch)}, capped by axe {FistTool.AxeCap} / pickaxe {FistTool.PickCap} on nature and buildings (fists1027 checks)");
-            yield break;
-        }
-
         private static IEnumerator Tasks1027dStep(Player p)
         {
             // Runs only when health is out of the 30 to 70 band, which the earlier probe leaves it
@@ -241,77 +210,6 @@ namespace PassiveTree
             ItemDrop.ItemData.SharedData jshared = jrecipe?.m_item?.m_itemData?.m_shared;
             int jcount = __1.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == jshared?.m_name).Sum(i => i.m_stack);
             Line($"  food reward probe: recipe={jrecipe?.name}, amount={jrecipe?.m_amount}, food={jshared?.m_food}, count before={__2}, after={jcount}, extra={Progress.Current.Stats.Get(Stat.ExtraChance, Subjects.Of(new[] { Subject.Meal }).Slotted())}");
-        }
-
-        private static void FoodDropProbe(Player p, GameObject prefab, int amount, ItemDrop.ItemData template)
-        {
-            Line($"  food bonus scheduled: prefab={prefab?.name}, amount={amount}, template food={Crafting.Stamped(template, "pt.food")}, pickupRange={p.m_autoPickupRange}");
-        }
-
-        private static IEnumerator Food534Step(Player p)
-        {
-            Point(out Vector3 jw);
-            // The first pass gives the bonus with no slot, the second limits it to meals.
-            for (int payer = 0; payer < 2; payer++)
-            {
-                Mod jrow = new(Stat.ExtraChance, 0.45f, false) { Form = Form.Flat };
-                if (payer == 1) jrow.Slot = new() { Subject.Meal };
-                Rows(new Mod[] { jrow });
-                Inventory jbag = p.GetInventory();
-                // Earlier copies of the food are removed so counts start from zero.
-                foreach (ItemDrop.ItemData ji in jbag.GetAllItems().Where(i => i.PrefabName() == "PT_QueroksFoot").ToList())
-                    jbag.RemoveItem(ji, ji.m_stack);
-                yield return Teleport(p, jw, false);
-                yield return Life(p, 40f);
-                yield return Cooking534Step(p);
-            }
-        }
-        private static IEnumerator TasksItemsStep(Player p)
-        {
-            ErrStart();
-            acBad = 0;
-            (string, Func<Player, IEnumerator>)[] steps = { ("t2191 eye portal after a new session", T2191Eye), ("t2193 mount attack from the controls", T2193Mount), ("t2197 sacrifice and living steel", T2197Steel) };
-            foreach ((string jtask, Func<Player, IEnumerator> jstep) in steps)
-            {
-                Clear(p);
-                Rows();
-                // God mode and a cleared state before each step keep one step's damage or
-                // leftovers from reaching the next.
-                p.SetGodMode(true);
-                yield return ToArena(p);
-                yield return Safe(jtask, jstep(p));
-            }
-            Rows();
-            Line($"  tasksitems: {(acBad == 0 ? "OK" : acBad + " FAIL(s)")}; errors: {ErrStop()}");
-        }
-
-        // Breadth-first route from the root to goal over expandable nodes, skipping jewel slots and
-        // portal nodes; listed from the goal back to the root, empty when out of reach.
-        private static List<string> EyeRoadTo(string goal)
-        {
-            // The root maps to null so the walk back from the goal ends at the root; each node is
-            // entered once, so the first parent recorded is a shortest one.
-            Dictionary<string, string> back = new() { ["root"] = null };
-            Queue<string> q = new();
-            q.Enqueue("root");
-            // Stops as soon as the goal has a parent; a goal that is never reached leaves the
-            // queue to run dry.
-            while (q.Count > 0 && !back.ContainsKey(goal))
-            {
-                string id = q.Dequeue();
-                // A node that is missing from the tree or cannot be expanded is still reached, but
-                // its links are never followed.
-                if (!Tree.Nodes.TryGetValue(id, out Node node) || !TreeTraversal.CanExpand(id)) continue;
-                foreach (string link in node.Links)
-                    if (!back.ContainsKey(link) && Tree.Nodes.TryGetValue(link, out Node goal2) && !JewelReveal.IsJewelSlot(goal2) && goal2.Size != NodeSize.Portal)
-                    { back[link] = id; q.Enqueue(link); }
-            }
-            List<string> path = new();
-            if (!back.ContainsKey(goal)) return path;
-            // Follows parents from the goal until the root's null entry, so the list runs goal
-            // first and root last; a route of root, a, goal comes out as goal, a, root.
-            for (string jback = goal; jback is not null; jback = back[jback]) path.Add(jback);
-            return path;
         }
 
         private static IEnumerator T2191Eye(Player p)

@@ -16,38 +16,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        /// <summary>
-        /// Coroutine that starts a real attack and records its stamina cost in the box; Value stays
-        /// -1 and Kind stays empty when the attack does not start or leaves no current attack.
-        /// </summary>
-        private static IEnumerator MeasureAttackCost(Player p, bool secondary, CostBox box)
-        {
-            box.Value = -1f;
-            box.Kind = "";
-            // Tops up stamina so the attack is not refused for lack of stamina, which would hide
-            // the cost being measured.
-            p.AddStamina(999f);
-            var ok = p.StartAttack(null, secondary);
-            var a = p.m_currentAttack;
-            if (ok && a != null)
-            {
-                // GetAttackStamina is looked up by name through reflection, so a rename in Attack
-                // makes this throw rather than fail to compile.
-                box.Value = (float)AccessTools.Method(typeof(Attack), "GetAttackStamina").Invoke(a, null);
-                box.Kind = a.m_attackType.ToString();
-            }
-            // Waits out the swing so the next measurement does not start while this attack is
-            // still running.
-            yield return W(2.2f);
-            if (p.m_currentAttack != null)
-            {
-                // Stops and clears any attack still running so a later StartAttack is not blocked
-                // by it.
-                p.m_currentAttack.Stop();
-                p.m_currentAttack = null;
-            }
-            yield return W(0.2f);
-        }
 
         /// <summary>
         /// Harmony postfix: while tcOn is set, the pointer position result is replaced by tcPointer
@@ -381,37 +349,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Runs each triage step in turn, resetting the player, clearing the test modifiers,
-        /// setting god mode and moving to the arena before each one; Safe runs the step under its
-        /// label.
-        /// </summary>
-        private static IEnumerator Triage1104Step(Player p)
-        {
-            ErrStart();
-            acBad = 0;
-            var steps = new (string, Func<Player, IEnumerator>)[]
-            {
-                ("t2009 fish catch once", T2009Fish),
-                ("t2003 shields in water", T2003Shields),
-                ("t2021 burn kill credit", T2021Burn),
-                ("t2026/t2039 companion follow", T2026Companion),
-                ("t2013/t2014 saddle", T2013Saddle),
-                ("t2023 drakkar crate", T2023Drakkar),
-                ("t2018 portal crate", T2018Portal),
-                ("t2006 nearby chests", T2006Chests)
-            };
-            foreach (var step in steps)
-            {
-                Clear(p);
-                Rows(Array.Empty<Mod>());
-                p.SetGodMode(true);
-                yield return ToArena(p);
-                yield return Safe(step.Item1, step.Item2(p));
-            }
-            Line("  triage1104: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
-        }
-
-        /// <summary>
         /// Prefers a solid surface found from 1.5 m above the point, then falls back to the zone
         /// ground height; if neither is found the point is left unchanged.
         /// </summary>
@@ -456,59 +393,6 @@ namespace PassiveTree
             }
             // The format shows the sign, e.g. +1.2 or -0.4; exactly zero shows as 0.
             return string.Format("{0:+0.0;-0.0;0} m above the player", c.transform.position.y - p.transform.position.y);
-        }
-
-        /// <summary>
-        /// A landed fish counts as a catch only the first time it is picked up; after dropping it
-        /// and picking it up again, the catch trigger must not fire and the count must not rise.
-        /// </summary>
-        private static IEnumerator T2009Fish(Player p)
-        {
-            var inv = p.GetInventory();
-            var prefab = ZNetScene.instance.GetPrefab("Fish1");
-            if (prefab == null)
-            {
-                Ac(false, "t2009 no Fish1 prefab");
-                yield break;
-            }
-            var go = Object.Instantiate(prefab, Ground(p.transform.position + p.transform.forward * 1.5f) + Vector3.up * 0.2f, Quaternion.identity);
-            yield return W(1.5f);
-            var fish = go.GetComponent<Fish>();
-            string fishName = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-            // The count covers items of any quality, so the pickup must raise it by exactly one.
-            int before = inv.CountItems(fishName, -1, true);
-            bool landed = fish.IsOutOfWater();
-            fish.Interact(p, false, false);
-            yield return W(1f);
-            float since = Events.Since(Trigger.Catch);
-            int after = inv.CountItems(fishName, -1, true);
-            Ac(landed && since < 1.5f && after == before + 1, string.Format("t2009 first pickup of a landed fish is a catch: out of water {0}, «on catch» {1:0.0} s ago, fish {2}->{3}", landed, since, before, after));
-            var bagged = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "Fish1");
-            Ac(bagged?.m_customData != null && bagged.m_customData.ContainsKey("pt.fish.caught"), "t2009 the fish in the bag carries the catch mark");
-            if (bagged == null)
-            {
-                yield break;
-            }
-            // The 2.5 s wait lets the dropped fish land before the nearest one within 6 m is
-            // looked for.
-            p.DropItem(inv, bagged, 1);
-            yield return W(2.5f);
-            var dropped = Object.FindObjectsByType<Fish>(FindObjectsSortMode.None)
-                .Where(f => f != null && Vector3.Distance(f.transform.position, p.transform.position) < 6f)
-                .OrderBy(f => Vector3.Distance(f.transform.position, p.transform.position))
-                .FirstOrDefault();
-            if (dropped == null)
-            {
-                Ac(false, "t2009 dropped fish not found");
-                yield break;
-            }
-            dropped.Interact(p, false, false);
-            yield return W(1f);
-            float again = Events.Since(Trigger.Catch);
-            int recount = inv.CountItems(fishName, -1, true);
-            // More than 2 s since the last catch shows that the first pickup was the only catch.
-            Ac(again > 2f && recount == after, string.Format("t2009 dropped and picked up again is no new catch: «on catch» {0:0.0} s ago (>2 expected), fish {1}->{2} (no bonus)", again, after, recount));
-            inv.RemoveItem(fishName, 99, -1, true);
         }
 
         /// <summary>

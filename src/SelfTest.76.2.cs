@@ -254,41 +254,6 @@ namespace PassiveTree
             ZNetScene.instance.Destroy(box);
         }
 
-        /// <summary>
-        /// Runs each listed check on a cleared player with no rows, god mode on and back in the
-        /// arena; Safe wraps each one so a throwing check is logged and the rest still run.
-        /// </summary>
-        private static IEnumerator Triage1104bStep(Player p)
-        {
-            ErrStart();
-            // acBad counts failures from here on, so the summary line reports only the checks in
-            // this list.
-            acBad = 0;
-            foreach (var (label, coro) in new (string, Func<Player, IEnumerator>)[]
-            { ("t1974 sight rpc", T1974Rpc), ("t1924 ward poison", T1924Ward), ("t1997 careful builder", T1997Careful),
-              ("t1999 door shut", T1999Door), ("t1950 ram finds dummy", T1950Dummy), ("t1994 pair stance", T1994Stance),
-              ("t1787 ring worn for others", T1787Ring), ("t1989 loading shelter", T1989Grace) })
-            {
-                Clear(p);
-                Rows(new Mod[0]);
-                p.SetGodMode(true);
-                yield return ToArena(p);
-                yield return Safe(label, coro(p));
-            }
-            Line("  triage1104b: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
-        }
-
-        private static IEnumerator T1974Rpc(Player p)
-        {
-            IDictionary fns = Traverse.Create(ZRoutedRpc.instance).Field("m_functions").GetValue() as IDictionary;
-            // Routed RPCs are stored by stable hash, so both names are looked up hashed in
-            // m_functions.
-            bool sight = fns != null && fns.Contains("PT_SightAsk".GetStableHashCode());
-            bool comp = fns != null && fns.Contains("PT_CompMsg".GetStableHashCode());
-            Ac(sight && comp, $"t1974 answers registered from the world's start without the mastery: map sight {sight}, companions {comp}");
-            yield break;
-        }
-
         private static IEnumerator T1924Ward(Player p)
         {
             Vector3 fwd = p.transform.forward;
@@ -327,26 +292,6 @@ namespace PassiveTree
                 Ac(gotProtected == protect, $"t1997 {name}: protected {gotProtected} (expected {protect})");
                 ZNetScene.instance.Destroy(go);
             }
-        }
-
-        private static IEnumerator T1999Door(Player p)
-        {
-            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_door"), Ground(p.transform.position + p.transform.forward * 6f), Quaternion.identity);
-            yield return W(0.6f);
-            Door door = go.GetComponent<Door>();
-            ZDO z = door.m_nview.GetZDO();
-            z.Set(ZDOVars.s_state, 1);
-            yield return W(1.5f);
-            door.m_nview.InvokeRPC("PT_DoorShut");
-            yield return W(1.5f);
-            int once = z.GetInt(ZDOVars.s_state);
-            // the proof that shut is idempotent: shutting an already shut door leaves it shut (the
-            // game's use toggles a shut door back open, the way the release answer did: 1 here)
-            door.m_nview.InvokeRPC("PT_DoorShut");
-            yield return W(1.5f);
-            int twice = z.GetInt(ZDOVars.s_state);
-            Ac(once == 0 && twice == 0, $"t1999 shut is idempotent: state after one shut {once}, after a second {twice} (0, 0; the game's use would reopen it)");
-            ZNetScene.instance.Destroy(go);
         }
 
         private static IEnumerator T1950Dummy(Player p)

@@ -43,11 +43,6 @@ namespace PassiveTree
             State.Clear(p, Slot.Ring0); yield return W(0.2f); inv.RemoveItem(ring);
         }
 
-        private static int GearEvaluatorCount(Player p, ItemDrop.ItemData it)
-        {
-            return GearEvaluator.WornGear(p).Count(x => x == it);
-        }
-
         private static IEnumerator TriageAStep(Player p)
         {
             var steps = new (string, Func<Player, IEnumerator>)[]
@@ -212,12 +207,6 @@ namespace PassiveTree
             Line("  t1208 zero rows: " + (ok ? "OK" : zeros.Count + " problem(s)"));
             Line("  errors: " + ErrStop());
             yield break;
-        }
-
-        private static void TbCheck(bool ok, string text)
-        {
-            if (!ok) tbBad++;
-            Line("  " + text + (ok ? "" : "  ! FAIL"));
         }
 
         private static WaitForSecondsRealtime TbW(float s)
@@ -538,11 +527,6 @@ namespace PassiveTree
                 ZNetScene.instance.Destroy(boss.gameObject);
                 yield return TbW(0.5f);
             }
-        }
-
-        private static bool HallMapItems_IsRoom(ItemDrop.ItemData it)
-        {
-            return Encounters.HallMaps.HallMapItems.IsRoom(it);
         }
     }
 }

@@ -88,35 +88,6 @@ public static partial class SelfTest
             + (worst.Count > 0 ? ": " + string.Join("; ", worst) : ""));
     }
 
-    private static void Answers1116bRainNodes()
-    {
-        // Without a loaded craft tree nothing can be checked, so one failing result is reported
-        // and the method returns.
-        if (!CraftTree.Load()) { Ac(false, "t2318: no craft tree"); return; }
-        var got = new[] { "own663", "own664", "own665", "own666" };
-        var m = new StatSet();
-        var n = 0; var bad = false; var named = 0;
-        // Any node in the whole search tree that still carries rain reduction marks the run bad,
-        // not only the four ids below.
-        foreach (var node in CraftTree.SearchNodes.Values)
-            if (node?.Mods != null && node.Mods.Any(k => k.Key == Stat.BuildRainReductionPct)) bad = true;
-        // Ids that are missing or have no mods are skipped, which leaves n below 4 and fails the
-        // first check.
-        foreach (var id in got)
-        {
-            if (!CraftTree.SearchNodes.TryGetValue(id, out var node) || node?.Mods == null) continue;
-            n++; m.AddAll(node.Mods);
-            if (node.Name == "Building durability") named++;
-        }
-        var dur = m.Get(Stat.BuildDurabilityPct);
-        var rain = m.Get(Stat.BuildRainReductionPct);
-        // The 0.005 tolerance absorbs float summing in the durability total; rain reduction must
-        // be exactly zero.
-        Ac(n == 4 && !bad && Mathf.Abs(dur - 0.33f) < 0.005f && rain == 0f,
-            $"t2318: rain nodes {n}/4 give building durability {dur:0.###} (0.15 + 3 x 0.06), rain {rain:0.###}, rain rows left in the craft tree: {bad}");
-        Ac(named == 4, $"t2318: the four nodes are named Building durability ({named}/4)");
-    }
-
     private static IEnumerator AnvilUpgrade1105Step(Player p)
     {
         // Resets the error capture and acBad, so the closing line reports failures of this step
@@ -169,44 +140,6 @@ public static partial class SelfTest
         ZNetScene.instance.Destroy(teleRef);
         Clear(p);
         Line($"  anvilupgrade1105: {(acBad == 0 ? "OK" : acBad + " FAIL(s)")}; errors: {ErrStop()}");
-    }
-
-    /// <summary>A spot for the arena around the start temple, nearest first: a flat
-    /// meadow, else flat dry ground, else the least uneven dry ground within 300 m,
-    /// which is levelled for the test. Never under water or near a corruption zone.</summary>
-    private static Vector3? FindArena(Vector3 near)
-    {
-        var wg = WorldGenerator.instance;
-        var zs = ZoneSystem.instance;
-        if (wg == null || zs == null) return null; // not loaded yet
-        // Centres the search on the start location's map icon, or on the given point when the icon
-        // is not found.
-        var at = zs.GetLocationIcon(Game.instance != null ? Game.instance.m_StartLocation : "StartTemple",
-            out var pos) ? pos : near;
-        var water = zs.m_waterLevel;
-        Vector3? best = default; var bestSpread = float.MaxValue;
-        // The whole meadow pass runs before the flat pass. Each pass uses rings from 45 m to 885 m
-        // in 15 m steps, 24 spots per ring, 15° apart. The first spot within that pass's flatness
-        // limit is returned at once.
-        foreach (var kind in new[] { ArenaKind.Meadow, ArenaKind.Flat })
-            for (var r = 45f; r < 900f; r += 15f)
-                for (var i = 0; i < 24; i++)
-                {
-                    var ang = i * Mathf.PI * 2 / 24;
-                    var x = at.x + Mathf.Cos(ang) * r;
-                    var z = at.z + Mathf.Sin(ang) * r;
-                    var meadow = kind == ArenaKind.Meadow;
-                    var h = ArenaSpread(wg, x, z, water,
-                        meadow ? Heightmap.Biome.Meadows : SafeBiomes, out var y);
-                    if (h <= (meadow ? ArenaFlat : 3f)) { arenaKind = kind; return new Vector3(x, y, z); }
-                    // During the flat pass, the least uneven spot within 300 m is kept as a
-                    // fallback.
-                    if (!meadow && r <= 300f && h < bestSpread) { bestSpread = h; best = new Vector3(x, y, z); }
-                }
-        // The fallback is used only when its spread is below GbClear. It is then marked Leveled,
-        // so ToArena levels it.
-        if (best.HasValue && bestSpread < GbClear) { arenaKind = ArenaKind.Leveled; return best; }
-        return null; // flat ground not found, or too steep to be worth levelling
     }
 
     private static bool NearMist(Vector3 p)

@@ -431,28 +431,6 @@ namespace PassiveTree
                     Vector3.Dot(b.center - p.transform.position, p.transform.right) >= 0f ? "right" : "left",
                     Mathf.Abs(Vector3.Dot(b.center - p.transform.position, p.transform.right)), ammo));
         }
-        // Ragn, his model, and his animation lines, as one line of the run log.
-        static string RagnState(RagnStall r) => r == null ? "Ragn is gone (destroyed)" : RagnModel.Info(r.gameObject);
-
-        // The colliders between the camera and points on Ragn at the given heights,
-        // skipping his own transform, the rigs and the players.
-        static List<string> RagnBlockers(RagnStall r, Vector3 from, float[] heights)
-        {
-            // One entry per hit per height, so a collider that blocks several heights is listed
-            // several times.
-            var seen = new List<string>();
-            foreach (float h in heights)
-            {
-                // The ray stops 0.25 m short of the target point: at 5 m it runs 4.75 m, on all
-                // layers and ignoring triggers.
-                Vector3 d = r.transform.position + Vector3.up * h - from;
-                foreach (var hit in Physics.RaycastAll(from, d.normalized, d.magnitude - 0.25f, ~0, QueryTriggerInteraction.Ignore))
-                    if (hit.collider.transform != r.transform && hit.collider.GetComponentInParent<NpcRig>() == null
-                        && hit.collider.GetComponentInParent<Player>() == null)
-                        seen.Add(hit.collider.transform.root.name + "/" + hit.collider.name + "@" + h.ToString("0.0"));
-            }
-            return seen;
-        }
 
         // One wide shot of the camp itself, the cameras mapped into his prefab's frame.
         static IEnumerator RagnWide(Player p, RagnStall r, string name, Vector3 cam, Vector3 look)

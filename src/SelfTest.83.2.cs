@@ -44,11 +44,6 @@ private static void CheckOk(bool ok,string what,ref gf a){if(!ok)a.bad++;Line(" 
 /// </summary>
 internal static float AccrueTotal(float dps,float seconds,out float ticks){var src=new DamagingAilments.Packet{Dps=dps,Left=seconds};var owed=0f;ticks=0;for(var i=0;i<10000&&src.Left>0;i++){DamagingAilments.Accrue(src,0.05f,1f);owed+=src.Owed;src.Owed=0;ticks+=0.05f;}return owed;}
 /// <summary>
-/// Starts with empty custom data so nothing carried over from the prefab affects a test. Returns
-/// null when the prefab or its ItemDrop is missing.
-/// </summary>
-internal static ItemDrop.ItemData FreshItem(string id){var pf=ObjectDB.instance.GetItemPrefab(id);var drop=pf!=null?pf.GetComponent<ItemDrop>():null;if(drop==null)return null;var d=drop.m_itemData.Clone();d.m_dropPrefab=pf;d.m_customData=new Dictionary<string,string>();return d;}
-/// <summary>
 /// Describes each mod at the T6 maximum, or at the first tier's maximum, or at 10 when the affix
 /// has no tiers, times the mod's scale. Shape overs are used only when the mod has none of its own.
 /// </summary>
@@ -62,7 +57,6 @@ internal static int GroupCount(IEnumerable<LootCatalog.AffixDef>l,LootCatalog.Pl
 /// overs include Minion.
 /// </summary>
 internal static bool TouchesMinion(LootCatalog.ModTemplate m){return m.Overs!=null&&System.Array.IndexOf(m.Overs,Subject.Minion)>=0||m.HasShape&&m.Shape.Overs!=null&&System.Array.IndexOf(m.Shape.Overs,Subject.Minion)>=0;}
-internal static bool TierIs(string id,string tier,float min,float max){var t=LootCatalog.Find(id)?.Tier(tier);return t!=null&&Mathf.Approximately(t.Min,min)&&Mathf.Approximately(t.Max,max);}
 /// <summary>
 /// Unlike FreshItem, this does not check the prefab, so an unknown id throws. It always makes a
 /// stack of 1 with empty custom data.
@@ -104,7 +98,6 @@ internal static(int,int)ParseProbe(string probe){var m=System.Text.RegularExpres
 internal static float ProbedDamage(ItemDrop.ItemData it){var p=ParseProbe(PassiveTree.UI.ItemTooltip.DamageProbe(it));var tot=p.Item1;var bonus=p.Item2;if(tot>=0)return(tot+bonus)*StatText.SkillCenter(it.m_shared.m_skillType,Progress.Current?.Stats,it);return-1f;}
 internal static bool WithinDelta(float a,float b,float d){return Mathf.Abs(a-b)<=d;}
 private static bool InRadius(Vector3 v,ref yg a){return RcFlat(v-a.at).sqrMagnitude<=a.r2;}
-internal static void Despawn(Character c){if(c!=null&&c.m_nview!=null&&c.m_nview.IsValid())ZNetScene.instance.Destroy(c.gameObject);}
 internal static System.Collections.IEnumerator WaitSeries(int before){
 // Waits up to 1.5 s for the series count to change from its starting value, checking once per
 // frame.
@@ -113,7 +106,6 @@ for(float t=0;t<1.5f&&ArenaSpearman.SeriesMade==before;t+=Time.deltaTime)yield r
 internal static string SeenCues(EchoFx.Cue c){List<string>l;if(!EchoFx.Seen.TryGetValue(c,out l)||l.Count<=0)return"";return string.Join(",",l.Distinct());}
 internal static void ClearCues(){EchoFx.Seen.Clear();}
 internal static float AvgDamage(){return ArenaSpearman.DamageHits<=0?0f:ArenaSpearman.DamageSum/ArenaSpearman.DamageHits;}
-internal static Character CharacterOf(ZDOID id){var g=id!=ZDOID.None?ZNetScene.instance.FindInstance(id):null;return g!=null?g.GetComponent<Character>():null;}
 internal static System.Collections.IEnumerator Follow(SelfTest.NetQAResult res){
 var c=CharacterOf(res.Id);var t0=Time.time;
 // Polls every 0.1 s for up to 6 s until the character exists and is within 0.6 of B's position. A
@@ -127,11 +119,6 @@ private static void Check(bool ok,string s,ref acf a){if(!ok)a.bad++;Line("  "+s
 internal static float BaseCombatDamage(string id){return ItemAscension.CombatDamage(ObjectDB.instance.GetItemPrefab(id).GetComponent<ItemDrop>().m_itemData.m_shared.m_damages);}
 internal static void CheckRun(bool ok,string s){if(!ok)qbad++;Line("  "+s+(ok?"":"  ! FAIL"));}
 internal static void CheckFx(bool ok,string s){if(!ok)qbad++;Line("  "+s+(ok?"":"  ! FAIL"));}
-internal static void ExpectFx(string what,int from,params string[]expect){
-var seen=AscFxRec.Since(from);
-// An effect passes when its name starts with any expected prefix.
-CheckFx(expect.Any(e=>seen.Any(n=>n.StartsWith(e))),what+": fx expected one of ["+string.Join(", ",expect)+"], seen ["+string.Join(", ",seen.Take(14))+"]; sizes: "+AscFxRec.Sizes(from));
-}
 internal static float AftershockRows(float area){
 // These helpers only write stat rows. The float they return is always 0.
 Rows(new Mod(Stat.AftershockChance,1,false){Overs=new[]{Subject.Slam}},new Mod(Stat.AreaPct,area,false){Form=Form.Inc});return 0f;
@@ -172,7 +159,6 @@ a.p.PlacePiece(a.piece,at,Quaternion.LookRotation(a.p.transform.forward),false,f
 // when none is found.
 return BallistaPiece.All.LastOrDefault(x=>x!=null&&(x.transform.position-at).sqrMagnitude<2);
 }
-internal static int BallistaLimit(){return Ballista.Limit(Progress.Current?.Stats);}
 private static bool OpenSky(Vector3 at,ref aea a){
 // Starts half a unit up and casts up to 15 units against the open mask, ignoring triggers. A hit
 // means the sky is not open.
@@ -183,7 +169,6 @@ return!Physics.SphereCast(at+Vector3.up*.5f,.6f,Vector3.up,out _,15,a.open,Query
 /// 0.15.
 /// </summary>
 internal static Transform FindPlate(Component g){foreach(Transform t in g.transform)if(t.name.StartsWith("Cube")&&Mathf.Abs(t.localScale.z-.15f)<.01f)return t;return null;}
-internal static bool HasGlow(Component g){foreach(Transform t in g.transform)if(t.name=="glow")return true;return false;}
 private static ItemDrop.ItemData PlainItem(ref aed a){var d=a.pf.GetComponent<ItemDrop>().m_itemData.Clone();d.m_dropPrefab=a.pf;d.m_stack=1;return d;}
 /// <summary>
 /// Returns false when there is no ZDO. Otherwise it is idle when the ZDO has no Spawned connection.

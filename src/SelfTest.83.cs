@@ -184,12 +184,6 @@ namespace PassiveTree
             Line("  rcstats1204: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
             yield break;
         }
-        /// <summary>
-        /// Returns the front of the queue only when it is a Reload action, and null otherwise,
-        /// including when the queue is empty.
-        /// </summary>
-        private static Player.MinorActionData RlHead(Player p)
-        { return p.m_actionQueue.Count > 0 && p.m_actionQueue[0].m_type == Player.MinorActionData.ActionType.Reload ? p.m_actionQueue[0] : null; }
 
         /// <summary>
         /// Polls each frame until the weapon is loaded or patience seconds pass. It ends the same
@@ -199,19 +193,6 @@ namespace PassiveTree
         {
             float t0 = Time.time;
             while (!p.IsWeaponLoaded() && Time.time - t0 < patience) yield return null;
-        }
-
-        // What keeps the player busy right now ("idle" if nothing).
-        private static string RlBusy(Player p)
-        {
-            // Each queued action is listed with its elapsed time and duration to two decimals.
-            var why = new System.Collections.Generic.List<string>();
-            if (p.InMinorAction()) why.Add("minor action (animator layer 1)");
-            if (p.InAttack()) why.Add("attack animation");
-            if (p.InPlaceMode()) why.Add("build mode");
-            if (p.InDodge()) why.Add("dodge");
-            foreach (var a in p.m_actionQueue) why.Add("queued " + a.m_type + " " + a.m_time.ToString("0.00") + "/" + a.m_duration.ToString("0.00"));
-            return why.Count > 0 ? string.Join(AgComma, why) : "idle";
         }
 
         /// <summary>

@@ -293,11 +293,6 @@ public static partial class SelfTest
             ai.enabled = false;
     }
 
-    internal static bool Near(float a, float b, float d = 0.06f)
-    {
-        return Mathf.Abs(a - b) <= d;
-    }
-
     internal static Mod Inc(Stat stat, float v, Form f = Form.Inc, params Subject[] more) => new(stat, v, false)
         { Form = f, Overs = new[] { Subject.Construct }.Concat(more).ToArray() };
 
@@ -500,13 +495,6 @@ public static partial class SelfTest
         it.m_customData = new Dictionary<string, string>(it.m_customData ?? new Dictionary<string, string>());
         it.m_durability = it.GetMaxDurability();
         return it;
-    }
-
-    internal static bool IsUnique(string id)
-    {
-        return LootAffixes.HasUnique(id)
-               || Belts.All.Any(b => b.Unique && b.Id == id)
-               || Jewels.All.Any(j => j.Id == id && j.Rarity == ItemRarity.Unique);
     }
 
     private static void One(ItemDrop.ItemData it, string what, ref DisenchantPass a)

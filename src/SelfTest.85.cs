@@ -31,93 +31,6 @@ using UnityEngine;
  */
 public static partial class SelfTest
 {
-  /// <summary>
-  /// Moves a character and its Rigidbody to a point and zeroes its velocity so physics does not
-  /// carry it off. It then turns the character toward the player on the horizontal plane, but only
-  /// when the two are more than 0.1 m apart (squared 0.01), because LookRotation needs a direction
-  /// that isn't near zero. A null character is ignored.
-  /// </summary>
-  static void Put(Character c, Vector3 at, Player p) {
-    if (c == null) {
-      return;
-    }
-    c.transform.position = at;
-    Rigidbody body = c.GetComponent<Rigidbody>();
-    if (body != null) {
-      body.position = at;
-      body.linearVelocity = Vector3.zero;
-    }
-    Vector3 toPlayer = p.transform.position - at;
-    toPlayer.y = 0f;
-    if (toPlayer.sqrMagnitude > 0.01f) {
-      c.transform.rotation = Quaternion.LookRotation(toPlayer);
-    }
-  }
-
-  /// <summary>
-  /// Turns the player toward a character along a flat direction, writing the transform rotation,
-  /// m_lookDir and SetLookDir so all three agree. Nothing changes when the two stand within 0.1 m
-  /// of each other horizontally or the character is null.
-  /// </summary>
-  static void Look(Player p, Character c) {
-    if (c == null) {
-      return;
-    }
-    Vector3 dir = c.transform.position - p.transform.position;
-    dir.y = 0f;
-    if (dir.sqrMagnitude < 0.01f) {
-      return;
-    }
-    dir.Normalize();
-    p.transform.rotation = Quaternion.LookRotation(dir);
-    p.m_lookDir = dir;
-    p.SetLookDir(dir, 0f);
-  }
-
-  /// <summary>
-  /// Builds a pure blunt enemy hit aimed at the player's centre, pointing from the attacker to the
-  /// player with height removed. When the two overlap it falls back to the reverse of the player's
-  /// facing. The hit is always dodgeable, and it is blockable only when asked.
-  /// </summary>
-  static HitData Blow(Player p, Character from, float blunt, bool blockable) {
-    HitData hit = new HitData();
-    hit.m_damage.m_blunt = blunt;
-    hit.m_point = p.GetCenterPoint();
-    Vector3 dir = p.transform.position - from.transform.position;
-    dir.y = 0f;
-    hit.m_dir = dir.sqrMagnitude > 0.01f ? dir.normalized : -Fwd(p);
-    hit.m_blockable = blockable;
-    hit.m_dodgeable = true;
-    hit.m_hitType = HitData.HitType.EnemyHit;
-    hit.SetAttacker(from);
-    return hit;
-  }
-
-  /// <summary>
-  /// The guard value sets the block: 0 means no block, 1 blocks with a 1 s block timer, 2 blocks
-  /// with a 0.05 s timer. The hit is blockable exactly when guard is above 0. The finally clears
-  /// blocking even if Damage throws, so no later step starts mid-block.
-  /// </summary>
-  static void Take(Player p, Character from, float blunt, int guard) {
-    Look(p, from);
-    if (guard > 0) {
-      p.m_blocking = true;
-      p.m_blockTimer = guard == 2 ? 0.05f : 1f;
-    }
-    try {
-      p.Damage(Blow(p, from, blunt, guard > 0));
-    } finally {
-      p.m_blocking = false;
-    }
-  }
-
-  /// <summary>
-  /// Formats with at most two decimals and drops trailing zeros: 3.14159 gives "3.14", 2.5 gives
-  /// "2.5", 2.0 gives "2".
-  /// </summary>
-  static string F(float v) {
-    return v.ToString("0.##");
-  }
 
   static IEnumerator ReviewB(Player p) {
     if (nt == null) {
@@ -595,64 +508,6 @@ public static partial class SelfTest
   }
 
   /// <summary>
-  /// Uses real time, so the wait ignores Time.timeScale.
-  /// </summary>
-  static object RcWait(float s) {
-    return new WaitForSecondsRealtime(s);
-  }
-
-  /// <summary>
-  /// Vector3 is a struct, so this returns a copy with height zeroed and the caller's value is
-  /// untouched.
-  /// </summary>
-  static Vector3 RcFlat(Vector3 v) {
-    v.y = 0f;
-    return v;
-  }
-
-  static float RcPitch(Player p) {
-    return Traverse.Create(p).Field("m_lookPitch").GetValue<float>();
-  }
-
-  /// <summary>
-  /// Yaw comes from the flat part and pitch is minus asin of the height in degrees. (0, 0.5, 0.866)
-  /// gives pitch -30. Straight up or down keeps the current forward for yaw. Near-zero input is
-  /// ignored, and the clamp keeps asin in range.
-  /// </summary>
-  static void RcLook(Player p, Vector3 dir) {
-    if (dir.sqrMagnitude < 0.0001f) {
-      return;
-    }
-    dir.Normalize();
-    Vector3 flat = RcFlat(dir);
-    if (flat.sqrMagnitude < 0.0001f) {
-      flat = p.transform.forward;
-    }
-    p.SetLookDir(flat.normalized, 0f);
-    p.transform.rotation = Quaternion.LookRotation(flat.normalized);
-    Traverse.Create(p).Field("m_lookPitch").SetValue(-Mathf.Asin(Mathf.Clamp(dir.y, -1f, 1f)) * Mathf.Rad2Deg);
-  }
-
-  /// <summary>
-  /// Four rounds, two frames apart. Yaw is taken from the player's position, and pitch from the ray
-  /// between the camera (or m_eye without a camera) and the point.
-  /// </summary>
-  static IEnumerator RcAimAt(Player p, Vector3 point) {
-    for (int i = 0; i < 4; i++) {
-      Vector3 eye = GameCamera.instance != null ? GameCamera.instance.transform.position : p.m_eye.position;
-      Vector3 flat = RcFlat(point - p.transform.position);
-      if (flat.sqrMagnitude > 0.001f) {
-        p.SetLookDir(flat.normalized, 0f);
-        p.transform.rotation = Quaternion.LookRotation(flat.normalized);
-      }
-      Vector3 ray = (point - eye).normalized;
-      Traverse.Create(p).Field("m_lookPitch").SetValue(-Mathf.Asin(Mathf.Clamp(ray.y, -1f, 1f)) * Mathf.Rad2Deg);
-      yield return null;
-      yield return null;
-    }
-  }
-
-  /// <summary>
   /// Scores 16 directions 22.5 degrees apart. A 0.5 m sphere cast from 1 m up gives the clear
   /// distance, up to need. Each metre of height change at the far point beyond 2 m costs 3. With
   /// need 20, an open way whose ground is 5 m lower scores 11 and loses to a level way blocked at
@@ -699,21 +554,6 @@ public static partial class SelfTest
       flat = Vector3.forward;
     }
     return UnityEngine.Object.Instantiate(source, at, Quaternion.LookRotation(flat)).GetComponent<Character>();
-  }
-
-  /// <summary>
-  /// Like Put, but snaps height to 0.2 m above the ground, uses m_body, and leaves rotation alone.
-  /// </summary>
-  static void RcPut(Character c, Vector3 at) {
-    if (c == null) {
-      return;
-    }
-    at.y = CreatureGround(at) + 0.2f;
-    c.transform.position = at;
-    if (c.m_body != null) {
-      c.m_body.position = at;
-      c.m_body.linearVelocity = Vector3.zero;
-    }
   }
 
   /// <summary>

@@ -144,12 +144,6 @@ namespace PassiveTree
   internal static float ExpectedDamage(Character c) { return CreatureLevels.OwnBase(c) * EnemyDifficulty.DamageFactor(c); }
 
   /// <summary>
-  /// Tolerance is 2% of the expected value, but never under 0.5: for b = 100 the allowed gap is 2,
-  /// for b = 10 it is 0.5.
-  /// </summary>
-  internal static bool Near(float a, float b) { return Mathf.Abs(a - b) <= Mathf.Max(0.5f, 0.02f * Mathf.Abs(b)); }
-
-  /// <summary>
   /// Rec. 709 luma weights, so green dominates the brightness.
   /// </summary>
   internal static float Luma(Color c) { return 0.2126f * c.r + 0.7152f * c.g + 0.0722f * c.b; }
@@ -191,14 +185,6 @@ namespace PassiveTree
   // max health after the difficulty scaling
   internal static float ScaledHealth(Character c) { EnemyDifficulty.Ensure(c); return c.GetMaxHealth(); }
 
-  /// <summary>
-  /// The iterative query returns false until it has walked every ZDO; the loop repeats it so the
-  /// list is complete before counting.
-  /// </summary>
-  internal static int RunZdoCount() { var l = new List<ZDO>(); int n = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PoV_HallsRun", l, ref n)) { } return l.Count; }
-
-  internal static int GateZdoCount() { var l = new List<ZDO>(); int n = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PoV_HallsGate", l, ref n)) { } return l.Count; }
-
   internal static int TransformCount() { return UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Length; }
 
   internal static Dictionary<string, int> RootCounts()
@@ -225,11 +211,6 @@ namespace PassiveTree
     me.GetSEMan().RemoveAllStatusEffects(false);
     me.SetHealth(me.GetMaxHealth());
   }
-
-  /// <summary>
-  /// Tiers start at 1 and index Ids from 0; tier 0 or one past the list throws.
-  /// </summary>
-  internal static void GiveKey(int tier) { ((Humanoid)Player.m_localPlayer).GetInventory().AddItem(PassiveTree.Encounters.Halls.HallsKeys.Ids[tier - 1], 1, 1, 0, 0, ""); }
   internal static int KeyCount(int tier) { return ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems().Where(i => PassiveTree.Encounters.Halls.HallsKeys.TierOf(i) == tier).Sum(i => i.m_stack); }
 
   // god mode off and a lethal hit on the local player
@@ -261,28 +242,6 @@ namespace PassiveTree
   static void Expect(bool ok, string s, ref SelfTest.awd a)
   { if (!ok) ++a.bad;
     Line("  " + s + (ok ? "" : "  ! FAIL"));
-  }
-
-  // the nodes on one path of the tree, breadth-first and without passing a gate other than the start
-  internal static List<string> PathBetween(string from, string to)
-  {
-    // prev doubles as the visited set and the back-link for rebuilding the path; the start maps to
-    // null, which ends the walk back.
-    var prev = new Dictionary<string, string> { [from] = null };
-    var q    = new Queue<string>();
-    q.Enqueue(from);
-    while (q.Count > 0)
-    { string cur = q.Dequeue();
-      if (cur == to) break;
-      foreach (string nxt in TreeTraversal.Outgoing(Tree.Nodes[cur]))
-        if (nxt != "root" && !prev.ContainsKey(nxt) && Tree.Nodes.ContainsKey(nxt) && (!Tree.IsGate(nxt) || nxt == from)) { prev[nxt] = cur; q.Enqueue(nxt); }
-    }
-    var path = new List<string>();
-    // An unreachable target gives an empty list rather than a partial path.
-    if (!prev.ContainsKey(to)) return path;
-    for (string s = to; s != null; s = prev[s]) path.Add(s);
-    path.Reverse();
-    return path;
   }
 
   static void Expect(bool ok, string s, ref SelfTest.awh a)

@@ -389,11 +389,6 @@ public static partial class SelfTest
         return item;
     }
 
-    internal static string AffixText(ItemDrop.ItemData it)
-    {
-        return string.Join(" | ", LootAffixes.Of(it).Select(r => r.Def?.Line(r, false) ?? r.Id).ToArray());
-    }
-
     internal static ItemDrop.ItemData NewItem(string id)
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(id);

@@ -16,15 +16,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        private static void Check(bool ok, string s, ref int bad)
-        {
-            if (!ok)
-            {
-                bad++;
-            }
-
-            Line("  " + s + (ok ? "" : "  ! FAIL"));
-        }
 
         private static float NearestBusy(Vector3 at, out string what, IEnumerable<(Vector3, string)> busy)
         {
@@ -329,16 +320,6 @@ namespace PassiveTree
             return it;
         }
 
-        internal static int PrefixCount(ItemDrop.ItemData it)
-        {
-            return GearEnvelope.Of(it)?.Count(LootCatalog.Place.Prefix) ?? 0;
-        }
-
-        internal static int SuffixCount(ItemDrop.ItemData it)
-        {
-            return GearEnvelope.Of(it)?.Count(LootCatalog.Place.Suffix) ?? 0;
-        }
-
         /// <summary>Trim the envelope to n affixes and write it back.</summary>
         internal static void TrimAffixes(ItemDrop.ItemData it, int n)
         {
@@ -404,11 +385,6 @@ namespace PassiveTree
             Line("  " + text + (ok ? "" : "  ! FAIL"));
         }
 
-        internal static void Skip(string s)
-        {
-            Line("  SKIP " + s);
-        }
-
         private static void CheckGround(bool ok, string s, ref int bad)
         {
             if (!ok)
@@ -417,17 +393,6 @@ namespace PassiveTree
             }
 
             Line("  " + s + (ok ? "" : "  ! FAIL"));
-        }
-
-        internal static Vector3 Ground(Vector3 at)
-        {
-            // When no solid height is found, the point keeps its own y.
-            if (ZoneSystem.instance.GetSolidHeight(at, out var y, 1000))
-            {
-                at.y = y;
-            }
-
-            return at;
         }
 
         private static void CheckClone(bool ok, string s, ref int bad)
@@ -770,15 +735,6 @@ namespace PassiveTree
         internal static PassiveTree.Encounters.HallMaps.RoomDef RoomOf(ItemDrop.ItemData it)
         {
             return PassiveTree.Encounters.HallMaps.HallMapItems.DefOf(it);
-        }
-
-        internal static ItemDrop.ItemData FreshItem(string id)
-        {
-            var prefab = ObjectDB.instance.GetItemPrefab(id);
-            var it = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            it.m_dropPrefab = prefab;
-            it.m_stack = 1;
-            return it;
         }
 
         private static bool ApplyIdentify(ItemDrop.ItemData it, out string why, Inventory inv, ItemDrop.ItemData rune)

@@ -148,12 +148,6 @@ namespace PassiveTree
       return go;
     }
 
-    internal static Vector3 OnGround(Vector3 v)
-    {
-      v.y = ZoneSystem.instance.GetGroundHeight(v);
-      return v;
-    }
-
     internal static string AttrWord(Stat s) => s switch
     {
       Stat.AttrMight => "strength",
@@ -309,17 +303,6 @@ namespace PassiveTree
         var pf = ObjectDB.instance.GetItemPrefab(id);
         if (pf != null) run.p.m_knownMaterial.Add(pf.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
       }
-    }
-
-    // A clone that remembers its prefab.
-    internal static ItemDrop.ItemData CloneItem(string prefab)
-    {
-      var pf = ObjectDB.instance.GetItemPrefab(prefab);
-      // The prefab's item is cloned so later changes leave the shared prefab item alone. Setting
-      // the drop prefab lets the clone be keyed by prefab name, as StackTotals does.
-      var it = pf.GetComponent<ItemDrop>().m_itemData.Clone();
-      it.m_dropPrefab = pf;
-      return it;
     }
 
     // t1282: fills the pack wave by wave, marks those that are not alive

@@ -245,47 +245,6 @@ public static partial class SelfTest
         Line("  siegehammer1104: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
     }
 
-    private static IEnumerator SigilsStep(Player p)
-    {
-        nt ??= new StringBuilder();
-        // When Out is empty, output defaults to pov-newtry under the config folder; the file name
-        // is completed at the end of the step.
-        if (string.IsNullOrEmpty(ntBase)) ntBase = string.IsNullOrEmpty(Out) ? Path.Combine(Paths.ConfigPath, "pov-newtry") : Out;
-        p.SetGodMode(true);
-        ErrStart();
-        try
-        {
-            // Sub-checks run one after another through Safe, with the player cleared and rows
-            // reset between each of them.
-            yield return Safe("sigil tooltips", SgTooltips());
-            Clear(p);
-            Rows();
-            yield return Safe("sigils in items", SgItems(p));
-            Clear(p);
-            Rows();
-            yield return Safe("sigil mechanics", SgMechanics(p));
-            Clear(p);
-            Rows();
-            yield return Safe("elemental sigils (t1134)", SgElemental(p));
-            Clear(p);
-            Rows();
-            yield return Safe("sigil tooltips: format, Alt values, socket hover", SgTips(p));
-            Clear(p);
-            Rows();
-            yield return Safe("Ashen Crown: fire sources and burning ground", SgRetort(p));
-        }
-        finally
-        {
-            // The finally block resets the player even when iteration ends early.
-            Clear(p);
-            Rows();
-        }
-
-        Line("  errors: " + ErrStop());
-        // Write failures are swallowed, so a file error cannot break the step.
-        try { File.WriteAllText(ntBase + "-sigils.txt", nt.ToString()); } catch { }
-    }
-
     /// <summary>
     /// For each planned prefab, this compares the number of slots covered by sigil lines with the
     /// expected count and prints each described line with its plain-text length. It also requires

@@ -25,66 +25,10 @@ namespace PassiveTree
         /// </summary>
         public static partial class NetQA
         {
-            public static string PeerName = "";
-            private static float heardAt = -1f;
             private static readonly Dictionary<int, SelfTest.NetQAResult> waiting = new Dictionary<int, SelfTest.NetQAResult>();
-            private static readonly List<Character> spawned = new List<Character>();
-            private static readonly List<GameObject> spawnedObjects = new List<GameObject>();
             private static readonly List<(Character c, Vector3 pos)> holds = new List<(Character, Vector3)>();
 
             public static readonly List<System.Func<string>> HelperNotes = new List<System.Func<string>>();
-
-            // The peer asks this game to spawn a prefab at a spot. It is spawned here and the
-            // answer carries its ZDOID, owner, health and position.
-            private static void HelperSpawn(long sender, ZPackage outer)
-            {
-                int tag = outer.ReadInt();
-                var p = outer.ReadPackage();
-                string prefab = p.ReadString();
-                Vector3 at = p.ReadVector3();
-                bool tame = p.ReadBool();
-                float hp = p.ReadSingle();
-                // Trailing fields are optional so older, shorter requests still read: each is read
-                // only while bytes remain, else yaw 0, ground snap on, no hold, no idle.
-                float yaw = p.GetPos() < p.Size() ? p.ReadSingle() : 0f;
-                bool ground = p.GetPos() < p.Size() ? p.ReadBool() : true; // snap to terrain first
-                bool hold = p.GetPos() < p.Size() && p.ReadBool();          // freeze it after
-                bool idle = p.GetPos() < p.Size() && p.ReadBool();
-
-                GameObject asset = ZNetScene.instance.GetPrefab(prefab);
-                // An unknown prefab still gets an answer, with ZDOID.None and health -1, so the
-                // peer's waiting entry for this tag is settled instead of left hanging.
-                if (asset == null) { Answer(sender, tag, ZDOID.None, 0, -1, Vector3.zero); return; }
-
-                float ground0;
-                if (ground && ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out ground0))
-                    at.y = ground0 + (asset.GetComponent<Character>() != null ? 0.2f : -0.2f);
-                var go = UnityEngine.Object.Instantiate(asset, at, Quaternion.Euler(0, yaw, 0));
-                var ch = go.GetComponent<Character>();
-                if (ch != null)
-                {
-                    if (tame) ch.SetTamed(true);
-                    var brain = go.GetComponent<BaseAI>();
-                    // Turn its brain off so it stays where it was put.
-                    if (brain != null) brain.enabled = false;
-                    // Max health is set before health, so a value above the prefab's default is
-                    // not cut back to the old maximum.
-                    if (hp > 0) { ch.SetMaxHealth(hp); ch.SetHealth(hp); }
-                    spawned.Add(ch);
-                    // The snapped spot is recorded, so Hold keeps the creature where it landed
-                    // rather than at the requested height.
-                    if (hold) holds.Add((ch, at));
-                }
-                var nv = go.GetComponent<ZNetView>();
-                // Objects without a Character are tracked apart so they are cleaned up too.
-                if (ch == null) spawnedObjects.Add(go);
-                SelfTest.Line($"  helper: spawned {prefab} for peer {sender} at {at.ToString("F1")}, yaw {yaw:0}");
-                // The answer reports where the object actually ended up, which can differ from the
-                // requested spot after the ground snap.
-                Answer(sender, tag, nv != null ? nv.GetZDO().m_uid : ZDOID.None,
-                    nv != null ? nv.GetZDO().GetOwner() : 0, ch != null ? ch.GetHealth() : -1,
-                    go.transform.position);
-            }
 
             // The peer asks for one creature to hit another with slash damage, through the
             // normal damage path.
@@ -109,91 +53,6 @@ namespace PassiveTree
                 dmg.SetAttacker(source);
                 target.Damage(dmg);
             }
-
-            /// <summary>
-            /// Answers with the same fields as a spawn: owner 0, health -1 or position zero when
-            /// the object, its ZDO or its Character is not found here.
-            /// </summary>
-            private static void HelperInspect(long sender, ZPackage outer)
-            {
-                int tag = outer.ReadInt();
-                var k = outer.ReadPackage();
-                var id = k.ReadZDOID();
-                var ch = Find(id);
-                // The owner comes from the ZDO, which can exist even when no instance is loaded in
-                // this game.
-                var nv = ZDOMan.instance.GetZDO(id);
-                var go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
-                Answer(sender, tag, id, nv != null ? nv.GetOwner() : 0,
-                    ch != null ? ch.GetHealth() : -1, go != null ? go.transform.position : Vector3.zero);
-            }
-
-            /// <summary>
-            /// Returns null when the scene is not up, the object is not loaded here or it has no
-            /// Character.
-            /// </summary>
-            private static Character Find(ZDOID id)
-            {
-                var go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
-                return go != null ? go.GetComponent<Character>() : null;
-            }
-
-            public static IEnumerator HelperRun(Player p)
-            {
-                helping = true; helperDone = false;
-                Register();
-                // The pin note is added only to an empty list, so repeated runs do not stack
-                // copies of it.
-                if (HelperNotes.Count == 0)
-                    HelperNotes.Add(() => JotunHeir.LastPin.Length > 0 ? "pin: " + JotunHeir.LastPin : "");
-                JotunHeir.PinDiagnostics = true;
-                // Also report the Mines' effect counters.
-                if (!HelperNotes.Contains((System.Func<string>)MinesNote)) HelperNotes.Add(MinesNote);
-
-                // God mode is set before the trip to the arena so the player cannot die on the
-                // way.
-                p.SetGodMode(true);
-                yield return ToArena(p);
-                SelfTest.Line($"  helper: in the arena at {p.transform.position.ToString("F0")}, uid {ZNet.GetUID()}, player {p.GetPlayerName()}");
-
-                // Announce every second, for up to 10 minutes, until the host says it is done.
-                float until = Time.time + 600f, nextHello = 0f;
-                while (!helperDone && Time.time < until)
-                {
-                    // Register is repeated with every hello, so the handlers are back in place if
-                    // the routed RPC instance has changed since the last one.
-                    if (Time.time >= nextHello && ZRoutedRpc.instance != null)
-                    {
-                        nextHello = Time.time + 1f;
-                        Register();
-                        var hello = new ZPackage();
-                        hello.Write(p.GetPlayerName());
-                        hello.Write(p.transform.position);
-                        // Target 0 sends the hello to everyone, so the host hears it without
-                        // knowing this game's uid.
-                        ZRoutedRpc.instance.InvokeRoutedRPC(0, "PT_QAAscHello", hello);
-                    }
-                    // Keep the helper's own player alive while it serves.
-                    p.SetGodMode(true);
-                    // Below half health the player is filled back to full, on top of god mode.
-                    if (p.GetHealth() < p.GetMaxHealth() * 0.5f) p.SetHealth(p.GetMaxHealth());
-                    Hold();
-                    // One pass per physics step, so Hold pins held creatures as often as physics
-                    // moves them.
-                    yield return new WaitForFixedUpdate();
-                }
-                SelfTest.Line($"  helper: {(helperDone ? "told done" : "10 min passed")}, spawned {spawned.Count}");
-                // Entries may already be destroyed; Unity's null check skips them. Objects are
-                // removed through ZNetScene so their network copies go too.
-                foreach (var ch in spawned) if (ch != null) ZNetScene.instance.Destroy(ch.gameObject);
-                foreach (var go in spawnedObjects) if (go != null) ZNetScene.instance.Destroy(go);
-                // The lists are emptied so a later run starts with no stale entries.
-                spawned.Clear(); spawnedObjects.Clear(); holds.Clear();
-                helping = false;
-                SelfTest.Line("  nethelper: OK");
-            }
-            private static readonly System.Func<string> MinesNote = () =>
-                $"mines rx {Mines.FxReceived} rings {Mines.LooksMade}";
         }
 
         /// <summary>
@@ -257,30 +116,6 @@ namespace PassiveTree
                 // Put the camera back at combat distance.
                 if (GameCamera.instance != null) GameCamera.instance.m_distance = 4f;
             }
-        }
-
-        private sealed class PfLent
-        {
-            public MethodBase M;
-            public string Owner;
-            public HarmonyPatchType T;
-            public Patch P;
-        }
-
-        [HarmonyPatch(typeof(Humanoid), "BlockAttack")]
-        private static class ReviewCBlockCount
-        {
-            static void Postfix(Humanoid __instance, bool __result)
-            {
-                // Only blocks that succeeded and were made by the local player are counted.
-                if (__result && __instance == Player.m_localPlayer) rcBlocks++;
-            }
-        }
-        private sealed class P69Stat
-        {
-            public string Name;
-            public long Ticks;
-            public int Calls;
         }
 
         private sealed class DShot
@@ -378,17 +213,6 @@ namespace PassiveTree
             /// </summary>
             public float Value = -1;
             public string Kind = "";
-        }
-
-
-        /// <summary>A status that makes its wearer resistant to lightning damage.</summary>
-        internal sealed class VrUnusualSE : SE_Stats
-        {
-            public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
-            {
-                // Only lightning is changed; all other modifiers pass through as they came in.
-                modifiers.m_lightning = HitData.DamageModifier.Resistant;
-            }
         }
 
         /// <summary>One player weapon prefab with its catalog row and damage.</summary>

@@ -354,70 +354,6 @@ namespace PassiveTree
       Line("  staffmelee1121: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
     }
 
-    /// <summary>
-    /// Gathers world-space points from the active meshes of an instance, projects them onto the
-    /// instance's own right, up and forward axes, and takes the widest spread as the length axis.
-    /// For each end, the points within 20% of the length give a height: their highest world y minus
-    /// the lowest y of all points. The larger height is printed as the top width and the smaller as
-    /// the other end.
-    /// </summary>
-    private static string StaffDims(GameObject inst)
-    {
-      if (inst == null) return "no instance";
-      List<Vector3> pts = new List<Vector3>();
-      foreach (MeshFilter one in inst.GetComponentsInChildren<MeshFilter>(false))
-      {
-        Renderer ren = one.GetComponent<Renderer>();
-        if (ren == null || !ren.enabled || one.sharedMesh == null) continue;
-        Mesh m = one.sharedMesh;
-        Transform tr = one.transform;
-        // Readable meshes give every vertex; unreadable ones fall back to the eight corners of
-        // their local bounds, moved into world space by the filter's transform.
-        if (m.isReadable) foreach (Vector3 v in m.vertices) pts.Add(tr.TransformPoint(v));
-        else
-        {
-          Bounds b = m.bounds;
-          // The bits of c choose the sign on each axis: c = 5 (binary 101) gives +x, -y, +z, so 0
-          // to 7 covers all eight corners.
-          for (int c = 0; c < 8; c++)
-            pts.Add(tr.TransformPoint(b.center + Vector3.Scale(b.extents,
-              new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1))));
-        }
-      }
-      // Skinned renderers give the corners of their bounds, which are used directly as world-space
-      // points without a transform.
-      foreach (SkinnedMeshRenderer one in inst.GetComponentsInChildren<SkinnedMeshRenderer>(false))
-      {
-        if (!one.enabled) continue;
-        Bounds b = one.bounds;
-        for (int c = 0; c < 8; c++)
-          pts.Add(b.center + Vector3.Scale(b.extents,
-            new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1)));
-      }
-      // Returns before Min and Max, which would throw on an empty sequence.
-      if (pts.Count == 0) return "no visible mesh";
-      Transform itr = inst.transform;
-      Vector3[] axes = { itr.right, itr.up, itr.forward };
-      float[] lo = new float[3], hi = new float[3];
-      for (int a = 0; a < 3; a++)
-      {
-        lo[a] = pts.Min(p => Vector3.Dot(p, axes[a]));
-        hi[a] = pts.Max(p => Vector3.Dot(p, axes[a]));
-      }
-      // The axis with the widest projected spread is taken as the staff's length.
-      int ax = Enumerable.Range(0, 3).OrderByDescending(a => hi[a] - lo[a]).First();
-      float len = hi[ax] - lo[ax], band = len * 0.2f;
-      // Example: length 2.0 m gives a 0.4 m band, so points up to 0.4 m from the lower end form
-      // one end and points from 1.6 m on form the other.
-      float endTop(Func<float, bool> near) => pts.Where(p => near(Vector3.Dot(p, axes[ax]) - lo[ax])).Max(p => p.y) - pts.Min(p => p.y);
-      float top = endTop(r => r >= len - band), bottom = endTop(r => r <= band);
-      // "vertices" only when every active mesh filter is readable or has no mesh; otherwise at
-      // least part of the points came from bounds corners.
-      string basis = inst.GetComponentsInChildren<MeshFilter>(false).All(f => f.sharedMesh == null || f.sharedMesh.isReadable) ? "vertices" : "bounds";
-      return "length " + len.ToString("0.00") + " m, top width " + Mathf.Max(top, bottom).ToString("0.00") +
-        " m, other end " + Mathf.Min(top, bottom).ToString("0.00") + " m (by " + basis + ", " + pts.Count + " pts)";
-    }
-
     private static GameObject HandInstance(Player p)
     {
       VisEquipment ve = ((Humanoid)p).m_visEquipment;
@@ -542,18 +478,5 @@ namespace PassiveTree
     /// </summary>
     private static bool FakeSkipEmptySave(Container __instance) =>
       !fakeChestMod || __instance.GetInventory().NrOfItems() > 0 || __instance.IsInUse();
-
-    private static void FakeRefresh(Container c)
-    {
-      byte[] b = c.m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
-      // When the inventory is empty but the ZDO still holds more than 8 bytes of item data,
-      // m_lastRevision is set to uint.MaxValue so no stored revision can match it, and
-      // containerLoad is invoked on c with no arguments.
-      if (c.GetInventory().NrOfItems() == 0 && b != null && b.Length > 8)
-      {
-        c.m_lastRevision = uint.MaxValue;
-        containerLoad.Invoke(c, null);
-      }
-    }
   }
 }

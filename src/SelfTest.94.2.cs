@@ -253,26 +253,6 @@ namespace PassiveTree
             }
         }
 
-        private sealed class ProjectileCheck
-        {
-            public int bad;
-            public Player p;
-            public List<Projectile> prior;
-
-            internal void Check(bool ok, string text)
-            {
-                if (!ok) bad++;
-                Line("  " + text + (ok ? "" : " ! FAIL"));
-            }
-
-            internal bool IsNew(Projectile x)
-            {
-                // A projectile counts as new only if it was absent from the earlier snapshot and
-                // is owned by this player.
-                return !prior.Contains(x) && x.m_owner == p;
-            }
-        }
-
         private sealed class ProjectileCheckRound
         {
             public List<Projectile> old;
@@ -613,38 +593,6 @@ namespace PassiveTree
         /// <summary>The Mead-Jarl showcase: the dressed player, the camera and HUD as they were, and the creatures placed for it.</summary>
         private sealed partial class MeadJarlScene
         {
-            public int bad;
-            public int[] mark;
-            public Player p;
-            public ItemDrop.ItemData axe;
-            public Vector3 fwd;
-            public List<Renderer> hidden;
-            public Quaternion face;
-            public GameCamera cam0;
-            public bool hud0;
-            public float dist0;
-            public Dictionary<Character, Vector3> placed;
-
-            internal void Check(bool ok, string s)
-            {
-                if (!ok) bad++;
-                Line("  " + s + (ok ? "" : "  ! FAIL"));
-            }
-
-            /// <summary>Remembers how often every cue has been shown so far and forgets the pieces seen.</summary>
-            internal void Mark()
-            {
-                for (int i = 0; i < mark.Length; i++)
-                {
-                    // Counts are copied, so Expect can tell a cue shown after this point from one
-                    // shown before.
-                    mark[i] = MeadJarlFx.Shown[i];
-                }
-                foreach (HashSet<string> seen in MeadJarlFx.Seen)
-                {
-                    seen.Clear();
-                }
-            }
 
             internal void Expect(string notable, params MeadJarlFx.Cue[] cues)
             {
@@ -698,122 +646,6 @@ namespace PassiveTree
             internal int Stacked(string prefab)
             {
                 return p.GetInventory().GetAllItems().Where(x => MeadJarl.PrefabOf(x) == prefab).Sum(x => x.m_stack);
-            }
-
-            internal void HideRavens()
-            {
-                foreach (Raven raven in UnityEngine.Object.FindObjectsByType<Raven>(FindObjectsSortMode.None))
-                {
-                    foreach (Renderer r in raven.GetComponentsInChildren<Renderer>())
-                    {
-                        // Only renderers that were showing are hidden and recorded, so Restore
-                        // never turns on one that was off before.
-                        if (r.enabled)
-                        {
-                            r.enabled = false;
-                            hidden.Add(r);
-                        }
-                    }
-                }
-            }
-
-            /// <summary>Turns the player towards a point, looking off to one side, with the camera at the given distance and the HUD hidden.</summary>
-            internal IEnumerator Frame(Vector3 at, float side = -55f, float dist = 3.4f)
-            {
-                HideRavens();
-                Vector3 dir = at - p.transform.position;
-                // Height is dropped so the player turns but does not tilt.
-                dir.y = 0f;
-                // When the point is almost under the player, the current facing is kept, since
-                // normalizing a near-zero vector gives no usable direction.
-                if (dir.sqrMagnitude < 0.01f)
-                {
-                    dir = p.transform.forward;
-                }
-                dir.Normalize();
-                face = Quaternion.LookRotation(dir);
-                // The gaze is turned by side degrees off the body's heading and tipped slightly
-                // down.
-                Vector3 look = Quaternion.Euler(0f, side, 0f) * dir;
-                look.y = -0.2f;
-                p.SetLookDir(look.normalized, 0f);
-                p.transform.rotation = face;
-                if (p.m_body != null)
-                {
-                    p.m_body.rotation = face;
-                }
-                if (cam0 != null)
-                {
-                    cam0.m_distance = dist;
-                }
-                if (Hud.instance != null)
-                {
-                    Hud.instance.m_userHidden = true;
-                }
-                // The game may turn the body during the wait, so the facing is set again
-                // afterwards.
-                yield return W(0.5f);
-                p.transform.rotation = face;
-                if (p.m_body != null)
-                {
-                    p.m_body.rotation = face;
-                }
-            }
-
-            internal IEnumerator Shoot(string name)
-            {
-                // The facing is reapplied right before the shot, since the player may have turned
-                // since Frame.
-                p.transform.rotation = face;
-                if (p.m_body != null)
-                {
-                    p.m_body.rotation = face;
-                }
-                yield return Shot("meadjarl-" + name, 0.04f);
-            }
-
-            internal void Restore()
-            {
-                if (Hud.instance != null)
-                {
-                    Hud.instance.m_userHidden = hud0;
-                }
-                if (cam0 != null)
-                {
-                    cam0.m_distance = dist0;
-                }
-                // Renderers destroyed meanwhile are skipped; the list is emptied so a later
-                // Restore does nothing twice.
-                foreach (Renderer r in hidden)
-                {
-                    if (r != null)
-                    {
-                        r.enabled = true;
-                    }
-                }
-                hidden.Clear();
-            }
-
-            /// <summary>Where a creature is compared with where it was placed, and whether it still counts as one.</summary>
-            internal string Describe(Character c)
-            {
-                if (c == null)
-                {
-                    return "no creature";
-                }
-                // A creature whose network view is gone is reported by name as gone.
-                if (c.m_nview == null || !c.m_nview.IsValid())
-                {
-                    return c.m_name + " gone";
-                }
-                Vector3 at;
-                string moved = placed.TryGetValue(c, out at)
-                    ? string.Format("{0:0.#} m from where placed", (c.transform.position - at).magnitude)
-                    : "not placed here";
-                // The height sign is always shown, e.g. +1.5 or -0.3, and zero as 0.
-                return string.Format("{0} {1}, {2:+0.#;-0.#;0} m above the thrower{3}, listed {4}, colliders {5}",
-                    c.m_name, moved, c.transform.position.y - p.transform.position.y, c.IsDead() ? ", dead" : "",
-                    Character.GetAllCharacters().Contains(c), c.GetComponentsInChildren<Collider>().Count(x => x.enabled));
             }
 
             /// <summary>A creature that stands still and takes 5000 damage.</summary>

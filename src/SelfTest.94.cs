@@ -32,68 +32,6 @@ namespace PassiveTree
             Line("  " + (ok ? "PASS " : "FAIL ") + text);
         }
 
-        static IEnumerator T1027bAStep(Player p)
-        {
-            // Pairs with ErrStop on the summary line, so the error count covers this whole step.
-            ErrStart();
-            // Zeroed before any check so the summary counts only this run's failures.
-            b1027aBad = 0;
-            Clear(p);
-            Rows();
-            p.SetGodMode(true);
-            yield return ToArena(p);
-
-            // A Harmony id of its own, so UnpatchSelf in the finally removes just these two
-            // patches.
-            Harmony hh = new Harmony("pov.selftest.t1027ba");
-            // RaRecord runs after every Character.Damage call; the raHits it fills is cleared in
-            // the finally.
-            hh.Patch(AccessTools.Method(typeof(Character), "Damage"),
-                postfix: new HarmonyMethod(typeof(SelfTest), "RaRecord"));
-            // Priority 1000 puts this prefix ahead of lower-priority prefixes on RPC_Damage.
-            hh.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"), prefix: new HarmonyMethod(typeof(SelfTest), "B1027aSeen") { priority = 1000 });
-            try
-            {
-                (string, bool, bool)[] kinds = { ("PickaxeIron", false, true), ("PickaxeAntler", false, true),
-                    ("AxeIron", true, true), ("MaceIron", true, true),
-                    ("SwordIron", false, false), ("AxeIron", false, false) };
-                // Each entry is item, secondary attack and mainAttack, passed straight to
-                // B1027aStrike; AxeIron appears twice, once as a secondary swing and once as a
-                // primary swing with mainAttack false.
-                foreach ((string item, bool secondary, bool mainAttack) in kinds)
-                {
-                    string label = item + (secondary ? " secondary" : " primary");
-                    // Labelled "t1801" plus the weapon and "primary" or "secondary", e.g. "t1801
-                    // AxeIron secondary".
-                    yield return Safe("t1801 " + label, B1027aStrike(p, item, secondary, mainAttack));
-                    // The player and rows are reset and half a second passes between weapons, so
-                    // one swing's state does not carry into the next.
-                    Clear(p);
-                    Rows();
-                    yield return W(0.5f);
-                }
-                // Runs while both patches are still in place, before the finally removes them.
-                yield return Safe("t1897 oil on a pickaxe", B1027aOil(p));
-            }
-            finally { hh.UnpatchSelf(); raHits.Clear(); Clear(p); Rows(); }
-            // b1027aBad counts only FAIL lines from B1027a; the errors come from ErrStop.
-            Line("  t1027b-a: " + (b1027aBad == 0 ? "OK" : b1027aBad + " FAIL(s)") + "; errors: " + ErrStop());
-        }
-
-        /// <summary>
-        /// Prefix that returns nothing, so it never stops RPC_Damage; it logs only hits on
-        /// characters in b1027aMobs as "id hitType by attacker damage", the id being the hash code
-        /// modulo 1000.
-        /// </summary>
-        static void B1027aSeen(Character __instance, HitData hit)
-        {
-            if (hit == null || __instance == null || !b1027aMobs.Contains(__instance)) { return; }
-            // The attacker reads "player" only when it is the local player, and otherwise the
-            // character's m_name or "none".
-            Character att = hit.GetAttacker();
-            b1027aAny.Add($"{__instance.GetHashCode() % 1000} {hit.m_hitType} by {(att == null ? "none" : att == Player.m_localPlayer ? "player" : att.m_name)} {hit.GetTotalDamage():0}");
-        }
-
         /// <summary>
         /// True only when w is both equipped and the current weapon, and the player is in no
         /// attack, dodge, minor action, stagger or knockback and can move; these are the conditions
@@ -103,39 +41,6 @@ namespace PassiveTree
         {
             return p.IsItemEquiped(w) && p.GetCurrentWeapon() == w && !p.InAttack() && !p.InDodge() && !p.InMinorAction()
                 && !p.IsStaggering() && !p.IsKnockedBack() && p.CanMove();
-        }
-
-        /// <summary>
-        /// The same conditions as B1027aReady plus stamina, spelled out so a failure message shows
-        /// which one did not hold.
-        /// </summary>
-        static string B1027aState(Player p, ItemDrop.ItemData w)
-        {
-            return $"equipped {p.IsItemEquiped(w)}, current weapon {p.GetCurrentWeapon()?.m_shared?.m_name}, in attack {p.InAttack()}, dodge {p.InDodge()}, minor action {p.InMinorAction()}, "
-                + $"staggering {p.IsStaggering()}, knocked back {p.IsKnockedBack()}, can move {p.CanMove()}, stamina {p.GetStamina():0}";
-        }
-
-        /// <summary>
-        /// Destroys every untamed non-player character within 40 m of the arena, claiming ownership of each first.
-        /// </summary>
-        static int B1027aClearWild(Vector3 at)
-        {
-            int n = 0;
-            // Walks a copy of the character list, so destroying characters does not change the
-            // collection being iterated.
-            foreach (Character c in Character.GetAllCharacters().ToArray())
-            {
-                // Players and tamed creatures stay; the limit is inclusive, so a character exactly
-                // 40 m away is removed.
-                if (c == null || c.IsPlayer() || c.IsTamed() || Vector3.Distance(c.transform.position, at) > 40f) { continue; }
-                ZNetView zn = c.GetComponent<ZNetView>();
-                // Characters without a valid ZNetView are skipped and not counted.
-                if (zn == null || !zn.IsValid()) { continue; }
-                zn.ClaimOwnership();
-                ZNetScene.instance.Destroy(c.gameObject);
-                n++;
-            }
-            return n;
         }
 
         /// <summary>
@@ -161,62 +66,6 @@ namespace PassiveTree
             // Pushes the new pose to the physics colliders right away, so a hit in the same frame
             // finds the mob where it was put.
             Physics.SyncTransforms();
-        }
-
-        /// <summary>
-        /// 1897: a pickaxe takes an oil, and a fire oil on a held pickaxe adds fire to its blows.
-        /// </summary>
-        static IEnumerator B1027aOil(Player p)
-        {
-            Clear(p);
-            // Oil on clubs, the third oil mastery and torch-as-club are switched off, so the gate
-            // is tested on its default rules.
-            Rows(Off(Stat.OilOnClubs), Off(Stat.MasteryOils3), Off(Stat.TorchAsClub));
-            yield return W(ArenaBumpsMax);
-
-            // The gate first, with oil on clubs off: the pickaxes and a sword take the oil, a club does not.
-            foreach ((string item, bool want) in new[] { ("PickaxeAntler", true), ("PickaxeIron", true), ("SwordIron", true), ("Club", false) })
-            {
-                ItemDrop.ItemData w = Give(p, item);
-                if (w == null) { B1027a(false, "could not give " + item); continue; }
-                string why;
-                // Takes reports whether the weapon accepts oil, and its message, when there is
-                // one, goes into the result line.
-                bool got = Oils.Takes(w, out why);
-                B1027a(got == want, $"{item} takes oil: {got} (expected {want}){(why == null ? "" : $", message '{why}'")}");
-                // Each test item is removed again, so the next Give starts from a clean inventory.
-                p.GetInventory().RemoveItem(w);
-            }
-
-            ItemDrop.ItemData pick = Give(p, "PickaxeIron");
-            if (pick == null) { B1027a(false, "could not give PickaxeIron"); yield break; }
-            // The oil goes on the weapon in hand, so the pickaxe is wielded before the bottle is
-            // used.
-            yield return Wield(p, pick, 4f);
-
-            // The oil, actually consumed on a pickaxe in hand, and the dab that lands on it.
-            ItemDrop.ItemData oil = Give(p, "PT_OilFire");
-            if (oil == null) { B1027a(false, "could not give PT_OilFire"); yield break; }
-            // Bottles are counted by shared name before use, so the check can require exactly one
-            // spent.
-            int before = p.GetInventory().CountItems(oil.m_shared.m_name);
-            p.UseItem(p.GetInventory(), oil, true);
-            // Waits the oil's ApplyTime plus a 1.5 s margin before reading the result.
-            yield return W(Oils.ApplyTime + 1.5f);
-            Oils.Kind on = Oils.On(pick).Item1;
-            int after = p.GetInventory().CountItems(oil.m_shared.m_name);
-            // Passes only if the fire oil is on the pickaxe, time is left on it and the count fell
-            // by exactly one, e.g. 3 to 2.
-            B1027a(on != null && on.Id == "PT_OilFire" && after == before - 1 && Oils.Left(pick) > 0f,
-                $"rubbing Searing Oil into a held pickaxe: oil on it {on?.Id ?? "none"}, {Oils.Left(pick):0} s left, bottles {before} -> {after} (expected PT_OilFire, >0 s, one bottle spent)");
-
-            // The hit itself: what the swing now carries as fire.
-            HitData hit = new HitData { m_damage = new HitData.DamageTypes { m_pierce = 10f } };
-            // A plain 10-pierce hit shows only what the oil adds: any fire above 0 comes from
-            // AddTo.
-            Oils.AddTo(hit, pick);
-            B1027a(hit.m_damage.m_fire > 0f && Oils.Amount(pick) > 0f,
-                $"oiled pickaxe blow carries fire: +{hit.m_damage.m_fire:0.##} fire (amount {Oils.Amount(pick):0.##}, expected > 0)");
         }
 
         /// <summary>

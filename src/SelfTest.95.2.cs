@@ -175,31 +175,6 @@ namespace PassiveTree
             }
         }
 
-        private sealed class HurtCheck
-        {
-            public float[] hp;
-
-            public List<Character> mobs;
-
-            /// <summary>
-            /// Assumes m is in mobs and hp was filled in the same order; a creature not in the list
-            /// gives index −1 and throws.
-            /// </summary>
-            internal bool WasHurt(Character m)
-            {
-                return m.GetHealth() < hp[mobs.IndexOf(m)];
-            }
-
-            /// <summary>
-            /// Positive for damage taken since hp was recorded, rounded to whole points; healing
-            /// shows as a negative number.
-            /// </summary>
-            internal string HurtBy(Character m, int i)
-            {
-                return (hp[i] - m.GetHealth()).ToString("0");
-            }
-        }
-
         private sealed class SceptreCheck
         {
             public int bad;
@@ -343,36 +318,6 @@ namespace PassiveTree
             }
         }
 
-        private sealed class MasteryCheck
-        {
-            public Progress pr;
-
-            public int bad;
-
-            internal bool Check(string what, bool ok, string got)
-            {
-                if (!ok)
-                {
-                    bad++;
-                }
-                SelfTest.Line("    " + what + ": " + got + (ok ? "" : "  ! FAIL"));
-                return ok;
-            }
-
-            /// <summary>
-            /// Reads the stat sum for the first mod of the chosen mastery option; an option without
-            /// mods counts as 0.
-            /// </summary>
-            internal float OptionValue(ref SelfTest.jf a)
-            {
-                if (a.t.Options[a.a].Mods == null || a.t.Options[a.a].Mods.Count <= 0)
-                {
-                    return 0f;
-                }
-                return this.pr.Stats.Sum(a.t.Options[a.a].Mods[0].Key);
-            }
-        }
-
         private sealed class MasteryOptions
         {
             public Node n;
@@ -386,69 +331,6 @@ namespace PassiveTree
             internal bool IsOpenOption(int i)
             {
                 return !this.n.Options[i].Closed && !this.outer.pr.MasteryOptionSelected(this.n.Id, i);
-            }
-        }
-
-        private sealed class CraftCheck
-        {
-            public int bad;
-
-            public TreeWindow w;
-
-            internal void Check(string what, bool ok, string got)
-            {
-                if (!ok)
-                {
-                    bad++;
-                }
-                SelfTest.Line(string.Concat(new string[]
-                {
-                    "  ",
-                    what,
-                    ": ",
-                    got,
-                    ok ? "" : "  ! FAIL"
-                }));
-            }
-
-            /// <summary>
-            /// Rebuilds the tree window from scratch: closes it if open, waits, opens, and starts a
-            /// test craft. Real-time waits are used so the build still goes on if game time is
-            /// paused.
-            /// </summary>
-            internal IEnumerator Build()
-            {
-                if (TreeWindow.IsOpen)
-                {
-                    this.w.Toggle();
-                }
-                yield return new WaitForSecondsRealtime(0.3f);
-                this.w.Open();
-                this.w.TestCraft(false);
-                // Polls every half second for up to 120 times, about 60 s, then goes on even if
-                // the build has not finished.
-                for (int i = 0; i < 120; i++)
-                {
-                    if (!this.w.Building)
-                    {
-                        break;
-                    }
-                    yield return new WaitForSecondsRealtime(0.5f);
-                }
-                yield return new WaitForSecondsRealtime(0.5f);
-                yield break;
-            }
-        }
-
-        private sealed class ZdoFlags
-        {
-            public ZDO z;
-
-            internal bool IsSet(string k)
-            {
-                // Flags are stored on the ZDO under the stable hash of the key, and a missing flag
-                // reads as false.
-                return this.z.GetBool(k.GetStableHashCode(), false);
             }
         }
 
@@ -494,33 +376,6 @@ namespace PassiveTree
             internal Character Yagluth()
             {
                 return this.yag;
-            }
-        }
-
-        private sealed class AllocCheck
-        {
-            public int bad;
-
-            public Progress pr;
-
-            public Func<string, bool> allocatable;
-
-            internal void Check(bool ok, string s)
-            {
-                if (!ok)
-                {
-                    bad++;
-                }
-                SelfTest.Line("  " + s + (ok ? "" : "  ! FAIL"));
-            }
-
-            /// <summary>
-            /// A node is simple when it can be allocated now and is neither a mastery nor a
-            /// two-step node.
-            /// </summary>
-            internal bool CanTakeSimple(string n)
-            {
-                return this.pr.CanAllocate(n) && !Progress.TwoStep(Tree.Nodes[n]) && !Tree.Nodes[n].IsMastery;
             }
         }
 
@@ -868,55 +723,6 @@ namespace PassiveTree
             {
                 // Matches areas that come from the last node on the route; an empty route throws.
                 return a.Source == Enumerable.Last<string>(this.route);
-            }
-        }
-
-        private sealed class RaidCheck
-        {
-            public int bad;
-
-            public int here;
-
-            public Vector3 at;
-
-            public Player p;
-
-            public List<Character> made;
-
-            internal void Check(bool ok, string s)
-            {
-                if (!ok)
-                {
-                    bad++;
-                }
-                SelfTest.Line("  " + s + (ok ? "" : "  ! FAIL"));
-            }
-
-            internal bool IsHigher(RandomEvent e)
-            {
-                // Null events never count as higher.
-                return e != null && RaidLevels.LevelOf(e) > here;
-            }
-
-            internal Character SpawnRaider(string prefab, float side)
-            {
-                // Spawns 14 m in front of at, shifted sideways, facing back toward the player.
-                Character one = SelfTest.RcSpawn(prefab, at + p.transform.forward * 14f + p.transform.right * side, -p.transform.forward);
-                if (one == null)
-                {
-                    return null;
-                }
-                made.Add(one);
-                MonsterAI comp = one.GetComponent<MonsterAI>();
-                if (comp != null)
-                {
-                    // Marked as an event creature so it counts toward the raid, with its AI turned
-                    // off so it holds still for the checks.
-                    comp.SetEventCreature(true);
-                    comp.enabled = false;
-                }
-
-                return one;
             }
         }
 

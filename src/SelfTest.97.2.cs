@@ -880,55 +880,6 @@ namespace PassiveTree
             }
         }
 
-        private sealed class PinGroup
-        {
-            public Minimap.PinData[] members;
-            internal bool IsMember(Minimap.PinData pin)
-            {
-                return members.Contains(pin);
-            }
-        }
-
-        private sealed class CraftProbe
-        {
-            public int bad;
-
-            public Recipe recipe;
-
-            public Player p;
-
-            public ItemDrop.ItemData sword;
-            internal void Check(bool ok, string text)
-            {
-                if (!ok)
-                {
-                    int a2 = bad;
-                    bad = a2 + 1;
-                }
-                Line("  " + text + (ok ? "" : " ! FAIL"));
-            }
-            internal bool IsRecipeItem(ItemDrop.ItemData i)
-            {
-                return i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name;
-            }
-            internal bool IsStampedFood(ItemDrop.ItemData i)
-            {
-                // Food counts as stamped only when pt.food is 0.66 (within 0.001), pt.fooddur is
-                // above 0.24, pt.foodfresh is positive, and the crafter is this player.
-                if (Mathf.Abs(Crafting.Stamped(i, "pt.food") - 0.66f) < 0.001f && Crafting.Stamped(i, "pt.fooddur") > 0.24f && Crafting.Stamped(i, "pt.foodfresh") > 0f)
-                {
-                    return i.m_crafterID == p.GetPlayerID();
-                }
-                return false;
-            }
-            internal bool IsSword(InventoryGui.RecipeDataPair r)
-            {
-                // This compares references, so it matches only that exact sword item, not another
-                // one that looks the same.
-                return (object)r.ItemData == sword;
-            }
-        }
-
         private sealed class DropProbe
         {
             public HashSet<ItemDrop> beforeDrops;

@@ -464,21 +464,10 @@ namespace PassiveTree
             }
         }
 
-        private sealed class RingCheck
+        private sealed partial class RingCheck
         {
-            public int bad;
 
             public ItemDrop.ItemData ringA;
-
-            internal void Check(bool ok, string s)
-            {
-                if (!ok)
-                {
-                    bad++;
-                }
-
-                Line("  " + s + (ok ? "" : "  ! FAIL"));
-            }
 
             internal bool SameRing(ItemDrop.ItemData r)
             {
@@ -486,9 +475,8 @@ namespace PassiveTree
             }
         }
 
-        private sealed class Tally
+        private sealed partial class Tally
         {
-            public int bad;
 
             internal void Report(bool ok, string s)
             {
@@ -612,38 +600,6 @@ namespace PassiveTree
             internal int CountOf(string k)
             {
                 return kinds.Count(x => x == k);
-            }
-        }
-
-        private sealed class TreeCheck
-        {
-            public int bad;
-
-            public Progress pr;
-
-            internal void Report(bool ok, string s)
-            {
-                if (!ok)
-                {
-                    bad++;
-                }
-
-                Line("  " + (ok ? "OK   " : "FAIL ") + s);
-            }
-
-            internal bool IsAllocated(Node s)
-            {
-                return pr.Allocated.Contains(s.Id);
-            }
-        }
-
-        private sealed class TextMatch
-        {
-            public string want;
-
-            internal bool ContainsWant(string t)
-            {
-                return t.Contains(want);
             }
         }
 

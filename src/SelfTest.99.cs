@@ -119,37 +119,6 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
-        private static IEnumerator T2011Step(Player p)
-        {
-            // t2011: the elemental channels never count as weapons, while the bombs of the same elements stay bombs.
-            ErrStart();
-            // Reset so that the summary counts only this check's results.
-            acBad = 0;
-            Clear(p);
-            foreach (string prefab in new[] { "PT_EssenceRime", "PT_EssenceTar" })
-            {
-                ItemDrop.ItemData it = Give(p, prefab);
-                if (it == null) { Ac(false, "no " + prefab); continue; }
-                WeaponProfile pr = WeaponAffixes.For(it);
-                // Both conditions must hold: the classifier gives None for the item, and the
-                // prefab name is on the not-a-weapon list.
-                Ac(pr.Kind == WeaponKind.None && WeaponAffixes.IsNotWeapon(prefab),
-                    prefab + ": weapon kind " + pr.Kind + " (None expected), marked not a weapon "
-                    + WeaponAffixes.IsNotWeapon(prefab));
-            }
-            foreach (string prefab in new[] { "PT_BombRime", "PT_BombTar" })
-            {
-                ItemDrop.ItemData bomb = Give(p, prefab);
-                if (bomb == null) { Ac(false, "no " + prefab); continue; }
-                Ac(WeaponAffixes.For(bomb).Kind == WeaponKind.Bombs, prefab + " stays a bomb: "
-                    + WeaponAffixes.For(bomb).Kind);
-            }
-            yield return W(0.2f);
-            // Removes the items given above.
-            Clear(p);
-            Line("  t2011: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
-        }
-
         private static IEnumerator T2179Step(Player p)
         {
             // t2179: an evaded hit takes nothing from the shield but stops its recharge, which starts again
@@ -222,82 +191,6 @@ namespace PassiveTree
             Line("  t2179: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
-        private static IEnumerator T2180Step(Player p)
-        {
-            // t2180: moving the old boss and monolith point defaults must not undo a number a host set afterwards;
-            // and a container counts only when somebody here can pay from it.
-            ErrStart();
-            exBad = 0;
-            Clear(p);
-            Rows(System.Array.Empty<Mod>());
-            p.SetGodMode(true);
-            yield return ToArena(p);
-
-            // the move only touches a file stamped with an older version, so both stamps are set by hand
-            int a = Plugin.PointsPerBoss.Value, b = Plugin.PointsPerMonolith.Value, v = Plugin.ConfigVersion.Value;
-            Plugin.PointsPerBoss.Value = 5; Plugin.PointsPerMonolith.Value = 5;
-            // Stamp 36 marks a file that is already moved, so the values of 5 must survive.
-            Plugin.ConfigVersion.Value = 36;
-            // The migration call reads the current ConfigVersion, so each stamp is set just before
-            // the call it applies to.
-            Plugin.MoveOldPointDefaults();
-            Ex(Plugin.PointsPerBoss.Value == 5 && Plugin.PointsPerMonolith.Value == 5,
-                "a host's chosen 5 survives the next launch: boss " + Plugin.PointsPerBoss.Value
-                + ", monolith " + Plugin.PointsPerMonolith.Value + " (expected 5, 5)");
-            // Stamp 35 marks an older file. The move must then give boss 4 and monolith 3 and
-            // restamp the file as 36.
-            Plugin.ConfigVersion.Value = 35;
-            Plugin.MoveOldPointDefaults();
-            Ex(Plugin.PointsPerBoss.Value == 4 && Plugin.PointsPerMonolith.Value == 3 && Plugin.ConfigVersion.Value == 36,
-                "a file from before the move goes once: boss " + Plugin.PointsPerBoss.Value + ", monolith "
-                + Plugin.PointsPerMonolith.Value + ", version " + Plugin.ConfigVersion.Value + " (expected 4, 3, 36)");
-            // Restores the values saved above, so the host's real settings are left as they were.
-            Plugin.PointsPerBoss.Value = a; Plugin.PointsPerMonolith.Value = b; Plugin.ConfigVersion.Value = v;
-
-            // Going by the messages, a box counts if the first argument (we own it), the second
-            // (we may claim it) or the fourth (a nearby player owns it) is true. The third
-            // argument blocks the claim rule.
-            Ex(Conveniences.CountRule(false, false, false, true), "a box owned by a nearby player counts (paid through the owner)");
-            Ex(!Conveniences.CountRule(false, false, false, false), "a box nobody can pay from does not count (t2164)");
-            Ex(Conveniences.CountRule(true, false, false, false) && Conveniences.CountRule(false, true, false, false),
-                "a box we own or may claim counts");
-            Ex(!Conveniences.CountRule(false, true, true, false), "our own open box of someone else's does not count by the claim rule");
-
-            // the payment, without the second client a box owned by another player would need
-            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), p.transform.position + p.transform.forward * 3f, Quaternion.identity);
-            // Gives the new chest time to set up its network view before it is used.
-            yield return W(0.6f);
-            Container c = go.GetComponent<Container>();
-            long me = ZNet.GetUID();
-            // Starts the chest with 10 wood, so a payment of 3 should leave 7.
-            c.GetInventory().AddItem("Wood", 10, 1, 0, 0L, "", false, false);
-            yield return W(0.2f);
-            ZDO zdo = c.m_nview.GetZDO();
-            // The local UID plus 777 matches no player here, so OwnerHere must say no.
-            zdo.SetOwner(me + 777L);
-            Ex(!Conveniences.OwnerHere(c), "owner far away (no such player here): not paid through him");
-            // The local player becomes the owner, so the payment runs on this client.
-            zdo.SetOwner(me);
-            // the receiving end, called directly: the owner here is the client too, so this is the same rpc a
-            // remote owner's own client would be sent
-            Conveniences.TestOwnerPayRpc(c, "$item_wood", 3, -1);
-            yield return W(ArenaBumpsMax);
-            // Checks both the live inventory and the item record saved in the ZDO. The record is
-            // loaded into a fresh 5x5 inventory to prove the chest was written. 10 minus 3 should
-            // give 7 in both.
-            int inHand = c.GetInventory().CountItems("$item_wood", -1, true);
-            Inventory loaded = new Inventory("t2180", null, 5, 5);
-            loaded.Load(new ZPackage(zdo.GetByteArray(ZDOVars.s_items, null)));
-            Ex(inHand == 7 && loaded.CountItems("$item_wood", -1, true) == 7,
-                "the owner's end of the payment took 3 of 10 and wrote the box: " + inHand + " in hand, "
-                + loaded.CountItems("$item_wood", -1, true) + " in the record (expected 7, 7)");
-            ZNetScene.instance.Destroy(go);
-            Clear(p); Rows(System.Array.Empty<Mod>());
-            Line("  t2180: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop());
-            // Always logged, as this case needs a second connected client.
-            Line("  t2180 not covered here: a chest owned by another connected player (needs two clients)");
-        }
-
         /// <summary>
         /// Prefix on Attack.AddHitPoint. It keeps the nearest point the local player's attack
         /// touched on anything that is neither a character nor a created target. It only ever
@@ -322,32 +215,6 @@ namespace PassiveTree
             if (!t17Rec.TryGetValue(k, out int[] r)) t17Rec[k] = r = new int[] { 0, 0, 0, 0, 0 };
             return r;
         }
-        private static void T17Dmg(Character __instance, HitData hit)
-        {
-            // Postfix on Damage, ordered last. It counts only hits on t17Target, and files
-            // phantom-strike hits under their own key instead of t17Kind.
-            if (t17Target == null || __instance != t17Target || hit == null) return;
-            int[] r = T17R(Phantoms.Is(hit) ? "phantom strike" : t17Kind);
-            r[0]++;
-            if (HitKinds.IsAttackHit(hit)) r[1]++;
-        }
-        private static void T17Apply(Character __instance, HitData hit)
-        {
-            // Prefix on ApplyDamage that counts only while Combat.BleedTick is set. These hits are
-            // always filed under t17Kind, with no phantom split.
-            if (!Combat.BleedTick || t17Target == null || __instance != t17Target || hit == null) return;
-            int[] r = T17R(t17Kind);
-            r[0]++;
-            if (HitKinds.IsAttackHit(hit)) r[1]++;
-        }
-        private static void T17Offered(Character target, HitData hit)
-        {
-            if (t17Target == null || target != t17Target || hit == null) return;
-            int[] r = T17R(Phantoms.Is(hit) ? "phantom strike" : t17Kind);
-            r[2]++;
-            if (HitKinds.IsAttackHit(hit)) r[3]++;
-            if (HitKinds.IsMeleeAttackHit(hit)) r[4]++;
-        }
         private static void T17Msg(Player __instance, string msg)
         {
             if (__instance != Player.m_localPlayer) return;
@@ -358,19 +225,6 @@ namespace PassiveTree
         {
             // Stands in for Input.GetKey, so every key it replaces reads as held.
             return true;
-        }
-        private static IEnumerable<CodeInstruction> T17AltT(IEnumerable<CodeInstruction> instructions)
-        {
-            MethodInfo gk = AccessTools.Method(typeof(Input), "GetKey", new[] { typeof(KeyCode) });
-            MethodInfo alt = AccessTools.Method(typeof(SelfTest), nameof(T17Alt));
-            foreach (CodeInstruction ci in instructions)
-            {
-                // Only calls to GetKey(KeyCode) are redirected. The replacement has the same
-                // static signature, so the stack is unchanged, and every other instruction passes
-                // through as it is.
-                if (ci.Calls(gk)) ci.operand = alt;
-                yield return ci;
-            }
         }
 
         private static float T17Flat(Vector3 a, Vector3 b)
@@ -399,50 +253,6 @@ namespace PassiveTree
             Move(p, GroundAt(p.transform.position) + Vector3.up * 0.1f);
             for (float t = 0f; !p.IsOnGround() && t < 4f; t += 0.1f) yield return W(0.1f);
             yield return W(0.2f);
-        }
-
-        private static void T17Hurt(Player p, Character c, HitData.DamageTypes dmg, Vector3 point)
-        {
-            if (c == null) return;
-            // A player hit aimed from the player toward the target, with the player set as
-            // attacker.
-            HitData h = new HitData
-            {
-                m_point = point,
-                m_dir = (c.transform.position - p.transform.position).normalized,
-                m_hitType = HitData.HitType.PlayerHit,
-                m_damage = dmg
-            };
-            h.SetAttacker(p);
-            c.Damage(h);
-        }
-
-        private static Dictionary<string, int> T17Bag(Player p)
-        {
-            Dictionary<string, int> bag = new Dictionary<string, int>();
-            foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems())
-            {
-                // Keyed by drop prefab name, or by shared item name if there is no prefab. Stacks
-                // are summed, so stacks of 20 and 5 Wood give 25.
-                string k = it.m_dropPrefab != null ? it.m_dropPrefab.name : it.m_shared.m_name;
-                bag[k] = (bag.TryGetValue(k, out int n) ? n : 0) + it.m_stack;
-            }
-            return bag;
-        }
-
-        private static string T17Diff(Dictionary<string, int> a, Dictionary<string, int> b)
-        {
-            List<string> d = new List<string>();
-            foreach (string k in a.Keys.Union(b.Keys))
-            {
-                int x = a.TryGetValue(k, out int v) ? v : 0;
-                int y = b.TryGetValue(k, out int w) ? w : 0;
-                // Change from a to b, with the sign always shown. Wood 25 then 28 gives "Wood +3",
-                // and unchanged keys are left out.
-                if (x != y) d.Add(k + " " + (y - x).ToString("+0;-0"));
-            }
-            // AgNone stands for no difference at all.
-            return d.Count == 0 ? AgNone : string.Join(AgComma, d.ToArray());
         }
         private static IEnumerator Tasks1017(Player p)
         {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using static PassiveTree.QolTgUi;
 using static PassiveTree.RarityMods;
 using static PassiveTree.RarityMods2;
 using static PassiveTree.RarityMods3;

@@ -106,11 +106,6 @@ public static partial class SelfTest
         return st.Mentions(x) || st.Rules.Any(r => r.Key == x || r.Key == pair) || st.Get(x) != 0 || st.Flat(x) != 0;
     }
 
-    internal static bool Near(float a, float b, float d = 0.02f) => Mathf.Abs(a - b) <= d;
-
-    /// <summary>Sets the minion's life value to 9999.</summary>
-    internal static void KeepAlive(Character c) => c.GetComponent<ZNetView>().GetZDO().Set("pt_minion_life", 9999f);
-
     /// <summary>Five 100-slash hits on the foe from the minion placed 1.5m ahead of the player; returns the least slash left after a hit.</summary>
     private static float HitThrough(ref aaz a)
     {
@@ -254,214 +249,23 @@ public static partial class SelfTest
     /// </summary>
     private static int BoltsInBag(ref acm a) => a.p.GetInventory().CountItems(a.bolts != null ? a.bolts.m_shared.m_name : "", -1, true);
 
-    private static void T(bool ok, string text, ref acn a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
+    private static void gln(bool ok, string text, ref acn a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
 
-    private static class BerserkerShowcase
-    {
-        public static bool On;
-        public static Player Player;
-        public static Character Focus;
-        public static Vector3 Forward;
-
-        private static int mask;
-
-        private static bool Blocked(Vector3 from, Vector3 to)
-        {
-            // The mask is built on first use; a mask of 0 means it has not been built yet.
-            if (mask == 0) mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
-            var off = to - from;
-            // A 0.25m sphere rather than a ray also catches gaps too narrow for the camera to see
-            // through.
-            return Physics.SphereCast(from, 0.25f, off.normalized, out _, off.magnitude, mask, QueryTriggerInteraction.Ignore);
-        }
-
-        [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
-        private static class Place
-        {
-            private static bool Prepare() => true;
-
-            /// <summary>Seats the camera behind and beside the player, aimed between the player and a nearby focus; tries the other side, then straight behind, when the view is blocked.</summary>
-            private static void Postfix(GameCamera __instance)
-            {
-                if (!On || Player == null) return;
-
-                Vector3 fwd = Forward;
-                fwd.y = 0f;
-                // A near-zero horizontal Forward, such as one pointing straight up or never set,
-                // falls back to the player's facing so Normalize has a direction to work with.
-                if (fwd.sqrMagnitude < 1e-4f) fwd = Player.transform.forward;
-                fwd.Normalize();
-                Vector3 side = Vector3.Cross(Vector3.up, fwd);
-
-                // The view aims midway between the player and the focus only while the focus is
-                // within 6m (36 is 6 squared); otherwise it aims just ahead of the player.
-                Vector3 aim = Focus != null && (Focus.transform.position - Player.transform.position).sqrMagnitude < 36f
-                    ? (Player.transform.position + Focus.transform.position) * 0.5f
-                    : Player.transform.position + fwd * 0.6f;
-                aim += Vector3.up * 1.0f;
-
-                // The camera tries the right shoulder first, then the left, and last a close spot
-                // straight behind that is used without a blocked check.
-                Vector3 eye = Player.transform.position - fwd * ArenaFlat + side * 2.6f + Vector3.up * 1.6f;
-                if (Blocked(aim, eye))
-                {
-                    Vector3 other = Player.transform.position - fwd * ArenaFlat - side * 2.6f + Vector3.up * 1.6f;
-                    eye = !Blocked(aim, other) ? other : Player.transform.position - fwd * 2.8f + Vector3.up * 1.9f;
-                }
-
-                __instance.transform.position = eye;
-                __instance.transform.rotation = Quaternion.LookRotation(aim - eye);
-            }
-        }
-    }
-
-    /// <summary>Adds a network QA note with the mead jarl counters once the local player has spawned.</summary>
-    [HarmonyPatch(typeof(Player), "OnSpawned")]
-    private static class MeadJarlNotes
-    {
-        private static bool added;
-
-        private static bool Prepare() => true;
-
-        private static void Postfix(Player __instance)
-        {
-            // The note is added once per session, only for the local player; later spawns and
-            // other players are skipped.
-            if (added || __instance != Player.m_localPlayer) return;
-            added = true;
-            NetQA.HelperNotes.Add(() => "meadjarl: " + MeadJarlGift.LastNote + ", aura applied " + MeadJarlBarrel.AuraApplied + ", brew poisonings " + MeadJarl.BrewPoisonings);
-        }
-    }
-
-    [HarmonyPatch(typeof(AudioMan), "Update")]
-    private static class Silent
-    {
-        private static void Postfix()
-        {
-            // Volume is forced to zero after every audio update, since the audio manager's own
-            // update runs first each frame.
-            if (On) AudioListener.volume = 0f;
-        }
-    }
-
-    [HarmonyPatch(typeof(ObjectDB), "Awake")]
-    private static class Vanilla
-    {
-        /// <summary>
-        /// The high priority runs this prefix before lower-priority ones, so the list holds the
-        /// item names present before they can add to it; it fills once per run, when the list is
-        /// empty.
-        /// </summary>
-        [HarmonyPriority(900)]
-        private static void Prefix(ObjectDB __instance)
-        {
-            if (!On || vanilla.Count > 0 || __instance.m_items == null) return;
-            foreach (var g in __instance.m_items)
-                if (g != null) vanilla.Add(g.name);
-        }
-    }
-
-    [HarmonyPatch(typeof(FejdStartup), "Update")]
-    private static class Menu
-    {
-        private static void Postfix(FejdStartup __instance)
-        {
-            if (!On || Time.time < at) return;
-            try
-            {
-                var t = Traverse.Create(__instance);
-                // The network host phase runs once: step moves to 9 before the server arguments
-                // are parsed, so a failed parse or a throw never retries on the next frame.
-                if (Phase == "nethost534")
-                {
-                    if (step != 0) return;
-                    step = 9;
-                    if ((bool)AccessTools.Method(typeof(FejdStartup), "ParseServerArguments").Invoke(__instance, null))
-                    {
-                        ZNet.m_onlineBackend = OnlineBackendType.CustomSocket;
-                        AccessTools.Method(typeof(FejdStartup), "LoadMainScene").Invoke(__instance, null);
-                    }
-                    return;
-                }
-                // A reconnect request from step 2 or later drops back to step 1 with a
-                // three-second wait, so the next frame that passes the time gate rejoins the host.
-                if (NetworkClient && hmReconnect && step >= 2)
-                {
-                    hmReconnect = false;
-                    step = 1;
-                    inWorldSince = -1f;
-                    at = Time.time + 3f;
-                    Say("переподключение");
-                    return;
-                }
-                if (NetworkClient && step == 1)
-                {
-                    // The client clears any server role before pointing at the loopback host on
-                    // QaPort, then loads the main scene and moves to step 2.
-                    ZNet.SetServer(false, false, false, "", "");
-                    ZNet.SetServerHost("127.0.0.1", QaPort, OnlineBackendType.CustomSocket);
-                    AccessTools.Method(typeof(FejdStartup), "LoadMainScene").Invoke(__instance, null);
-                    step = 2;
-                    return;
-                }
-                // Step 0 picks the character, step 1 picks and starts the world, and 9 stops the
-                // menu driver; the at time gates each step so the menu can settle between them.
-                if (step == 0)
-                {
-                    if (!PlayerProfile.HaveProfile(ProfileName))
-                    {
-                        var p = new PlayerProfile(ProfileName, FileHelpers.FileSource.Local);
-                        p.SetName(ProfileName == Name ? "PoVSelfTest" : "PoVSelfTestB");
-                        p.Save();
-                        SaveSystem.InvalidateCache(SaveDataType.Character);
-                        // Clearing the cached profile list makes the menu reload it, so the
-                        // profile just saved can be selected by name.
-                        t.Field("m_profiles").SetValue(null);
-                    }
-                    t.Method("SetSelectedProfile", [ProfileName]).GetValue();
-                    __instance.OnCharacterStart();
-                    step = 1;
-                    at = Time.time + 2f;
-                    Say("персонаж выбран");
-                }
-                else if (step == 1)
-                {
-                    if (!global::World.HaveWorld(World))
-                    {
-                        new global::World(World, "PoVTest01") { m_fileSource = FileHelpers.FileSource.Local, m_needsDB = false }
-                            .SaveWorldFWLData(System.DateTime.Now);
-                        SaveSystem.InvalidateCache(SaveDataType.World);
-                    }
-                    // The world list is refreshed after the save so the new world can be found by
-                    // name; when it is missing the driver stops at step 9 rather than starting
-                    // another world.
-                    t.Method("UpdateWorldList", [true]).GetValue();
-                    var worlds = t.Field("m_worlds").GetValue<List<global::World>>();
-                    int i = worlds.FindIndex(w => w.m_name == World);
-                    if (i < 0)
-                    {
-                        Say("мир не найден");
-                        step = 9;
-                        return;
-                    }
-                    t.Method("SetSelectedWorld", [i, false]).GetValue();
-                    __instance.OnWorldStart();
-                    // A listening run turns the started world into a server on the custom socket
-                    // backend.
-                    if (NetworkListen)
-                    {
-                        ZNet.m_onlineBackend = OnlineBackendType.CustomSocket;
-                        ZNet.SetServer(true, true, false, World, "", worlds[i]);
-                    }
-                    step = 2;
-                    Say("мир запущен");
-                }
-            }
-            catch (System.Exception e)
-            {
-                Say("меню: " + e);
-                step = 9;
-            }
-        }
-    }
+    // The working values the checks above share, one struct per scenario.
+    private struct zy { public int bad; }
+    private struct aak { public int bad; public InventoryGui gui; public RectTransform weight, panel, bag; public GameObject bar; }
+    private struct aap { public Inventory bag; }
+    private struct aaz { public Player p; public Character m, foe; public Vector3 fwd; }
+    private struct abd { public SE_Finder se; }
+    private struct abh { public int bad; }
+    private struct abi { public Fireplace fp; public System.Reflection.MethodInfo checkWet; public Collider ground; public RaycastHit gh; }
+    private struct abk { public Player p; }
+    private struct abp { public System.IFormatProvider inv; }
+    private struct abu { public int bad; public Player p; }
+    private struct abv { public TreeBase tb; }
+    private struct abw { public ZNetView nv; }
+    private struct abx { public int bad; }
+    private struct abz { public int bad; public Player p; public List<GameObject> made; }
+    private struct ach { public int bad; public System.Action<bool> result; public string label; }
+    private struct acm { public int bad; public Player p; public ItemDrop.ItemData bolts; }
 }

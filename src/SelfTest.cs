@@ -12,6 +12,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
 using PassiveTree.Gems;
 using UnityEngine;
 
@@ -411,5 +414,56 @@ public static partial class SelfTest
         Rows();
         // Reports the failure count from acBad and the errors collected since ErrStart.
         Line("  sceptreblade: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+    }
+
+    // The task read from pov-selftest.txt by Read: "phase[:arg] [out]".
+    static string Phase, Arg;
+    static bool read;
+    // The start menu's and the world's step counter (FejdStartup and Player patches), and which check pass runs.
+    static int step, entry;
+    // A network client restarts or reconnects once when these are set; QaPort is where the local host listens.
+    static bool hmRestartWait, hmReconnect;
+    const int QaPort = 2456;
+    // NewTry: more than one class listed; LetDie lets the character die without the keep-alive; runeUv is the rune light view.
+    static bool ntMany, LetDie, runeUv;
+    // What the chisel postfix logs of each hit on a rune vein, when a step sets it.
+    static StringBuilder chiselLog;
+    // Counters and flags that the combat postfixes fill while a step has them on.
+    static bool gaOn, rvOn, saOn;
+    static int fullKeySends, rvBorn, rvHits, rvRavenHits, rcBlocks, saShots, swarmStings;
+    static float saSelf;
+    static string rvAoe;
+
+    /// A check line of a step that sums up through Summary: a failure is marked "! FAIL".
+    static void ign(bool ok, string what) => Line("  " + what + (ok ? "" : "  ! FAIL"));
+
+    /// The step's summary line from its lines since <paramref name="from"/>: "name: OK" or "name: N FAIL".
+    static void Summary(string name, int from)
+    {
+        int fails = Regex.Matches(nt.ToString(from, nt.Length - from), "! FAIL").Count;
+        Line("  " + name + ": " + (fails == 0 ? "OK" : fails + " FAIL"));
+    }
+
+    /// <summary>
+    /// Runs one scenario by its name: "t1223" runs T1223Step, "sheetloadout2" SheetLoadout2Step (case and '-' do not
+    /// count). What follows an '=' goes to a step that takes a string, or a bool ("1" or "true"). A name with no step
+    /// prints "name: UNKNOWN", which the list's summary check reads.
+    /// </summary>
+    static IEnumerator RunOne(Player p, string arg)
+    {
+        var s = (arg ?? "").Trim();
+        var eq = s.IndexOf('=');
+        var name = eq < 0 ? s : s.Substring(0, eq);
+        var val = eq < 0 ? null : s.Substring(eq + 1);
+        var step = typeof(SelfTest).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            .FirstOrDefault(m => typeof(IEnumerator).IsAssignableFrom(m.ReturnType)
+                && string.Equals(m.Name, name.Replace("-", "") + "Step", StringComparison.OrdinalIgnoreCase));
+        if (step == null) { Line(name + ": UNKNOWN (no such step)"); yield break; }
+        var args = step.GetParameters().Select(x =>
+            x.ParameterType == typeof(Player) ? p :
+            x.ParameterType == typeof(string) ? val :
+            x.ParameterType == typeof(bool) ? (object)(val == "1" || string.Equals(val, "true", StringComparison.OrdinalIgnoreCase)) :
+            x.HasDefaultValue ? x.DefaultValue : null).ToArray();
+        yield return (IEnumerator)step.Invoke(null, args);
     }
 }

@@ -6,18 +6,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using ValFont = Valheim.UI.Font;
-using ItemRarity = Valheim.UI.ItemRarity;
-using PassiveTree.Abilities;
-using PassiveTree.Affixes;
-using PassiveTree.Generation;
-using PassiveTree.High;
-using PassiveTree.Items;
-using PassiveTree.Items.Nodes;
-using PassiveTree.Items.Set;
-using PassiveTree.Map;
-using PassiveTree.Model;
-using PassiveTree.Paths;
 using PassiveTree.UI;
 
 namespace PassiveTree;

@@ -16,7 +16,6 @@ using HarmonyLib;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.HallMaps;
 using PassiveTree.Encounters.Halls;
-using PassiveTree.Skills;
 using UnityEngine;
 
 namespace PassiveTree;

@@ -252,40 +252,6 @@ namespace PassiveTree
             }
         }
 
-        // The sample board: every cell open, each gem given set into its cell.
-        static BoardState GbBoard(params (string id, string gem)[] put)
-        {
-            // Starts from a fresh state and unlocks every board cell before placing anything, so
-            // placement never depends on unlock order.
-            var b = BoardState.Fresh();
-            foreach (var c in GemBoard.Cells) b.Unlocked.Add(c.Id);
-            foreach (var (id, gem) in put)
-                b.Cells[id] = new GemInstance { Def = GemCatalog.Find(gem), Iid = GemInstance.NewIid(), Rank = 1 };
-            return b;
-        }
-
-        static Cell GbAt(int q, int r) => GemBoard.At(q, r);
-
-        // An enemy ahead of `p` and off to the side, with 2000 health and its AI switched off.
-        static Character GbFoe(Player p, float ahead, float side)
-        {
-            // Spawned at player + forward·ahead + right·side, facing back toward the player; for
-            // ahead 5 and side −2 it stands 5 m ahead and 2 m to the left.
-            Vector3 fwd = p.transform.forward;
-            var c = RcSpawn("Greydwarf", p.transform.position + fwd * ahead + p.transform.right * side, -fwd);
-            // RcSpawn may give null, and then the null is returned without changes.
-            if (c != null)
-            {
-                c.SetMaxHealth(2000f);
-                c.SetHealth(2000f);
-                var ai = c.GetBaseAI();
-                // With its AI off the foe stands still, so hits and effects land on a fixed
-                // target.
-                if (ai != null) ai.enabled = false;
-            }
-            return c;
-        }
-
         // When something stands in the way ahead of `p`, moves it to dry, level ground with
         // nothing standing in it, up to 56 m off, facing away from where it stood.
         static IEnumerator GbOpenGround(Player p)

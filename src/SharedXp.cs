@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 namespace PassiveTree
 {
-    public static class SharedXp
+    public static partial class SharedXp
     {
         private const string Rpc = "PassiveTree_Xp";
         private static ZRoutedRpc registeredOn;

@@ -5,7 +5,7 @@ namespace PassiveTree
 	// Discus-style flight spin for a thrown shield, with a soft core trail and a bright glint
 	// riding the rim. Spinning and trails stop once the shield hits something. Own component —
 	// no shared-component surgery.
-	public sealed class ShieldFlightFx : MonoBehaviour
+	public sealed partial class ShieldFlightFx : MonoBehaviour
 	{
 		private const float SpinDegPerSec = 1080f;
 
@@ -15,8 +15,6 @@ namespace PassiveTree
 		private Vector3 basePos;
 		private float angle;
 		private float spin = 1080f; // deg/s
-		private TrailRenderer core;
-		private TrailRenderer rim;
 		private Transform rimPoint;
 		private bool wheel;
 		private float rimRadius;

@@ -42,6 +42,31 @@ namespace PassiveTree {
       return IsShield(it) && !IsTower(it) && (Name(it).IndexOf("Buckler", StringComparison.OrdinalIgnoreCase) >= 0
         || it.m_shared.m_timedBlockBonus >= 2.4f);
     }
+    /// <summary>What may stand beside the shield: anything, nothing, or a one-handed weapon or torch.</summary>
+    public enum Beside { Any, Free, OneHand }
+
+    /// <summary>The shield held in either hand, or null.</summary>
+    public static ItemDrop.ItemData InHand(Humanoid h) {
+      if (h == null) return null;
+      if (IsShield(h.m_leftItem)) return h.m_leftItem;
+      return IsShield(h.m_rightItem) ? h.m_rightItem : null;
+    }
+
+    /// <summary>Whether the item beside the shield (null: nothing) fits the rule.</summary>
+    public static bool BesideFits(Beside rule, ItemDrop.ItemData beside) {
+      if (rule == Beside.Free) return beside == null;
+      if (rule == Beside.OneHand) return beside == null || beside.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon
+                                         || beside.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch;
+      return true;
+    }
+
+    /// <summary>The shield in hand when what stands beside it fits the rule, else null.</summary>
+    public static ItemDrop.ItemData For(Humanoid h, Beside rule) {
+      var shield = InHand(h);
+      if (shield == null) return null;
+      return BesideFits(rule, shield == h.m_leftItem ? h.m_rightItem : h.m_leftItem) ? shield : null;
+    }
+
     public static Subject Family(ItemDrop.ItemData it) {
       if (IsTower(it)) return Subject.TowerShield;
       if (IsBuckler(it)) return Subject.Buckler;

@@ -8,7 +8,6 @@
  */
 using HarmonyLib;
 using PassiveTree.Gems;
-using PassiveTree.Stats;
 using UnityEngine;
 
 namespace PassiveTree;
@@ -20,7 +19,7 @@ namespace PassiveTree;
 /// with the shield as the weapon. Damage and Flight are gated on Attack.m_weapon and
 /// on the staged attack still being the player's current one.
 /// </summary>
-public static class ShieldThrow
+public static partial class ShieldThrow
 {
     /// <summary>
     /// The staged throw attack. It is set just before Start, cleared when Start fails, and compared

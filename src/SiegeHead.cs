@@ -18,7 +18,7 @@ namespace PassiveTree
     /// <summary>The behaviour of 'Ballista on the Head'.
     /// While the gem is active, a ballista rides on the player's head and fires at the enemies around him
     /// with a crossbow from the hotbar and the active bolts.</summary>
-    public static class SiegeHead
+    public static partial class SiegeHead
     {
         /// <summary>
         /// Run writes these ZDO keys and View reads them; View.Start registers the RPC name and Run

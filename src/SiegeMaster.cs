@@ -968,7 +968,7 @@ namespace PassiveTree
             }
         }
 
-        [HarmonyPatch(typeof(BallistaPiece), nameof(BallistaPiece.Awake))]
+        [HarmonyPatch(typeof(BallistaPiece), "Awake")]
         static class Attach
         {
             static bool Prepare() => true;

@@ -15,12 +15,12 @@ namespace PassiveTree;
 
 // Small Tailwind is a stat of the player at a ship's helm: a chance that 15 seconds of
 // tailwind take hold while they steer. The clock below is a pure decision.
-public static class TailwindClock
+public static partial class TailwindClock
 {
     public const double Interval = 10;   // between rolls
     public const double Duration = 15;   // how long a blow holds
 
-    public struct Decision
+    public partial struct Decision
     {
         public long Helm;        // who steers now (0 when nobody can)
         public double Next;      // when that one's next roll comes

@@ -16,7 +16,7 @@ namespace PassiveTree;
 // Casting a sceptre spell calls a strike down where the strike falls, and every lit strike another
 // around it - each a bolt, a burst and a thunderclap.  The bolts are shown for every player, the
 // cosmetics built from prefabs they already have, and their sound follows the configured volume.
-public static class Smite
+public static partial class Smite
 {
     private const string Rpc = "PT_SmiteBolt";
 

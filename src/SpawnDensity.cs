@@ -17,7 +17,7 @@ namespace PassiveTree
 {
     // How many bodies the host lets into the world, and how long it waits between tryings to
     // put another one in. Both are fields on the row the game reads, set in Awake.
-    public static class SpawnDensity
+    public static partial class SpawnDensity
     {
         private const string Section = "8. World creatures";
 
@@ -39,7 +39,7 @@ namespace PassiveTree
         // Kept against the object so the productions multiply the game's value, not their own.
         private static readonly Dictionary<SpawnSystem.SpawnData, Kept> kept = new Dictionary<SpawnSystem.SpawnData, Kept>();
 
-        private class Kept
+        private partial class Kept
         {
             public int Max;
             public int GroupMin;

@@ -18,7 +18,7 @@ using UnityEngine;
 namespace PassiveTree;
 
 
-public static class StackRules
+public static partial class StackRules
 {
     /// <summary>
     /// Counts items that lost at least one of the two stripped keys; it is only ever incremented
@@ -227,7 +227,7 @@ public static class StackRules
     // Remembers the item being added (or probed) for the searches below. While
     // crafting, a new item is stamped first; a probe stamps a copy only.
     [HarmonyPatch]
-    static class StackContext
+    static partial class StackContext
     {
         /// <summary>
         /// Targets every AddItem and CanAddItem overload whose first parameter is an ItemData, so

@@ -46,47 +46,4 @@ namespace PassiveTree
 			}
 		}
 	}
-
-	public static class Adrenaline
-	{
-		[HarmonyPatch(typeof(Player), nameof(Player.AddAdrenaline))]
-		private static class Gain
-		{
-			private static bool Prefix(Player __instance, float v)
-			{
-				// Other players' adrenaline goes through the game's method unchanged.
-				if (__instance != Player.m_localPlayer) return true;
-				// The local player's gain goes through TrinketAdrenaline instead.
-				TrinketAdrenaline.Add(__instance, v);
-				// Returning false skips the game's own AddAdrenaline, so the gain is applied only
-				// once.
-				return false;
-			}
-		}
-	}
-
-	public static class CastEvents
-	{
-		private static Attack last;   // the last spell attack already reported
-
-		/// <summary>Spell attacks by the local player fire the cast trigger once per attack.</summary>
-		[HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger))]
-		private static class Released
-		{
-			private static void Prefix(Attack __instance)
-			{
-				// Comparing with last reports a given Attack at most once, however often its
-				// trigger runs.
-				if (__instance?.m_character != Player.m_localPlayer
-					|| CastEvents.last == __instance) return;
-				if (CombatCategories.For(__instance) != CombatCategory.Spell) return;
-				// last is set before the reports, so the attack counts as reported even if one of
-				// them throws.
-				CastEvents.last = __instance;
-				Events.Mark(Trigger.Cast);
-				EventGains.Fire(Trigger.Cast, null);
-				ChargedAttacks.Grant(Trigger.Cast, Subjects.Of(new[] { Subject.Cast }));
-			}
-		}
-	}
 }

@@ -24,7 +24,7 @@ namespace PassiveTree
     /// <summary>The mod's staves: the spark fireball and the blood seal built on the game's own staves, the elemental
     /// staves cloned from the game's projectile staves, the summoning staves with their thralls, and the reserve rules
     /// laid over the game's own summoning staves.</summary>
-    public static class StarterStaves
+    public static partial class StarterStaves
     {
         /// <summary>Item ids - <c>PT_</c> prefixes.</summary>
         public const string Spark = "PT_StaffSpark", Blood = "PT_StaffBloodSeal", Orb = "PT_SparkOrb", Ward = "PT_BloodSeal";
@@ -2273,7 +2273,7 @@ namespace PassiveTree
         }
 
         /// <summary>One elemental staff: its look, damage, costs, blast divisor, what it sows and its recipe.</summary>
-        sealed class Rung
+        sealed partial class Rung
         {
             public string Id;
             public string Name;
@@ -2383,22 +2383,11 @@ namespace PassiveTree
         }
 
         /// <summary>One summoning staff and the thrall it calls.</summary>
-        internal sealed class Call
+        internal sealed partial class Call
         {
-            public string Id;
-            public string Name;
-            public string About;
-            public string Thrall;
-            public string ThrallName;
-            public string Fists;
-            public string Weapon;
-            public string Shield;
             public EnemyDifficulty.Stage Stage;
             public bool Elite;
             public float Scale;
-            public float Health;
-            public float Blunt;
-            public float Slash;
             /// <summary>
             /// The thrall's base lifetime in seconds.
             /// </summary>
@@ -2406,8 +2395,6 @@ namespace PassiveTree
             public float Stamina;
             public int Bench;
             public string[] Mats;
-            public int[] Amounts;
-            public int[] Upgrades;
             /// <summary>
             /// The model folder in the bundle; null keeps the skeleton staff's look.
             /// </summary>

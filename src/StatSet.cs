@@ -13,7 +13,7 @@ using UnityEngine;
 namespace PassiveTree;
 
 /// <summary>One character's stats: a sum of buckets per Stat, plus rules that gate what they carry.</summary>
-public class StatSet
+public partial class StatSet
 {
     /// <summary>
     /// Computed rules read their source through Steps, which can call Get and re-enter the rule
@@ -408,7 +408,7 @@ public class StatSet
                 // A flat stat with native total 10 and Inc 0.3 reads 10 × 1.3 = 13.
                 if (inc != 0f) raw *= Mathf.Max(0f, 1f + inc);
             }
-            else if (Attrs.Unit(s) != Unit.Number)
+            else if (Attrs.Unit(s) != AttrUnit.Quantity)
             {
                 var flat = Alt(s, Form.Flat, doing);
                 // The alternate flat scales with the stat's own total: 0.1 over a total of 0.5
@@ -893,7 +893,7 @@ public class StatSet
     /// <summary>
     /// A stored row, a value type: changing one needs a copy written back, as Rules does.
     /// </summary>
-    private struct Rule
+    private partial struct Rule
     {
         // Origin of the row, for per-source attribution.
         public StatSource Group;

@@ -21,23 +21,11 @@ namespace PassiveTree
 {
     public static partial class StatText
     {
-        private static readonly Dictionary<Stat, Info> I;
-        private static readonly Dictionary<Stat, string[]> T;
-        /// <summary>
-        /// Stats whose wording is built from a whole StatSet rather than one value: DescribeFor
-        /// calls it with the owner's set, DescribeRichOwn with Bare, and Scales reports membership.
-        /// </summary>
-        private static readonly Dictionary<Stat, Func<StatSet, string>> Passive;
         /// <summary>
         /// Keyed by the text after ScaleKey, or after "tune:"; each entry builds a popup for an
         /// owner set, and Scale checks it before tunables, so a part named like a tunable wins.
         /// </summary>
         private static readonly Dictionary<string, Func<StatSet, ScaleTip>> Parts;
-        /// <summary>
-        /// The set used wherever no owner is given, both in Scale and in DescribeRichOwn's Passive
-        /// path.
-        /// </summary>
-        private static readonly StatSet Bare;
         /// <summary>
         /// English fallbacks handed to L.Id under "cond." plus the condition name; a condition
         /// missing here makes ConditionText return an empty string.
@@ -214,19 +202,6 @@ namespace PassiveTree
                 // next line gets no newline before it.
                 if (sb.Length > 0) sb.Append('\n');
                 sb.Append(Describe(kv.Key, kv.Value));
-            }
-            return sb.ToString();
-        }
-
-        public static string DescribeAll(IEnumerable<Mod> mods)
-        {
-            var sb = new StringBuilder();
-            foreach (var m in mods)
-            {
-                if (sb.Length > 0) sb.Append('\n');
-                // Each affix goes through DescribeMod, which receives the whole Mod rather than
-                // only its key and value.
-                sb.Append(DescribeMod(m));
             }
             return sb.ToString();
         }
@@ -467,31 +442,6 @@ namespace PassiveTree
             }
         }
 
-        /// <summary>
-        /// The attribute(s) a skill's damage reads.
-        /// </summary>
-        public static void AttrsFor(Skills.SkillType t, out Stat? a, out Stat? b)
-        {
-            // Both outputs start null: single-attribute skills leave b null, and unlisted skills
-            // leave both null, which HasAttribute reads as having no attribute.
-            a = b = null;
-            switch (t)
-            {
-                case Skills.SkillType.Swords: case Skills.SkillType.Polearms:
-                    a = Stat.AttrStrength;  b = Stat.AttrIntelligence; break;
-                case Skills.SkillType.Knives:
-                    a = Stat.AttrIntelligence; b = Stat.AttrDexterity; break;
-                case Skills.SkillType.Clubs: case Skills.SkillType.Pickaxes:
-                    a = Stat.AttrStrength;     break;
-                case Skills.SkillType.Spears: case Skills.SkillType.Axes: case Skills.SkillType.Crossbows:
-                    a = Stat.AttrDexterity; b = Stat.AttrStrength; break;
-                case Skills.SkillType.Bows: case Skills.SkillType.Unarmed:
-                    a = Stat.AttrDexterity;    break;
-                case Skills.SkillType.ElementalMagic: case Skills.SkillType.BloodMagic:
-                    a = Stat.AttrIntelligence; break;
-            }
-        }
-
         /// <summary>A grant line's number, signed and formatted the way the Passive Tree reads its own.</summary>
         public static string GrantNumber(Stat s, float v) =>
             (v >= 0f ? "+" : "−") + Num(Math.Abs(v), I.TryGetValue(s, out var i) && i.Pct);
@@ -638,19 +588,6 @@ namespace PassiveTree
             // line.
             if (parts.Count == 0) return "";
             return string.Format(L.Id("ui.stats.attr-per-point", "Per point: {0}."), string.Join(", ", parts));
-        }
-
-        /// <summary>
-        /// The attributes a held item's damage reads: a sceptre reads Strength and Intelligence
-        /// whatever its skill, anything else the skill's own.
-        /// </summary>
-        public static void AttrsFor(ItemDrop.ItemData item, Skills.SkillType t, out Stat? a, out Stat? b)
-        {
-            // An item with shared data that WeaponAffixes classes as a sceptre overrides the
-            // skill's own mapping.
-            if (item?.m_shared != null && WeaponAffixes.For(item, false, false, null).Kind == WeaponKind.Scepters)
-            { a = Stat.AttrStrength; b = Stat.AttrIntelligence; return; }
-            AttrsFor(t, out a, out b);
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace PassiveTree
             {
                 // Once the subject pattern matches, only a Flat or None form is worded. Any other
                 // form returns false before rest is touched.
-                if (m.Form != Form.Flat && m.Form != Form.None) return false;
+                if (m.Form != Form.Flat && m.Form != Form.Native) return false;
                 // Keeps every other subject in order, so further qualifiers still reach the
                 // remaining text. An empty array is left here rather than null.
                 rest.Overs = slots.Where(s => s != Subject.Self && s != Subject.ProjectileSpeedBonuses && s != Subject.DamageBonuses && s != Subject.Projectile).ToArray();
@@ -181,7 +181,7 @@ namespace PassiveTree
                 }
                 // Only maximum-pool sources in Flat or None form are worded here. Any other
                 // ShieldRegenPct modifier fails the guard and ends at the final false.
-                case Stat.ShieldRegenPct when OfMaximum(m.From) && (m.Form == Form.Flat || m.Form == Form.None):
+                case Stat.ShieldRegenPct when OfMaximum(m.From) && (m.Form == Form.Flat || m.Form == Form.Native):
                     // Recharging from the shield's own maximum needs no "as rune shield" wording.
                     // Any other pool is said to convert into shield, in the wording that follows.
                     if (m.From == AffixSource.MaxShield)
@@ -229,7 +229,7 @@ namespace PassiveTree
                     // A None form is resolved to the stat's native form before checking for Flat.
                     // Any damage-type subject sends the modifier to the generic per-type wording,
                     // so only untyped flat resistance is worded as all resistances.
-                    if ((m.Form == Form.None ? Attrs.NativeForm(key) : m.Form) != Form.Flat || ChipOf(m, SubjectGroup.DamageType) != Subject.None) return false;
+                    if ((m.Form == Form.Native ? Attrs.NativeForm(key) : m.Form) != Form.Flat || ChipOf(m, SubjectGroup.DamageType) != Subject.None) return false;
                     // The sign is written explicitly because Num receives the absolute value. The
                     // whole signed figure is painted as one unit.
                     string figure = (m.Value < 0 ? "−" : "+") + Num(Mathf.Abs(m.Value), true);
@@ -353,7 +353,7 @@ namespace PassiveTree
                     return true;
                 // Requires both the Transferred and Curse subjects and a Flat or None form, and
                 // removes both subjects from rest.
-                case Stat.DurationPct when HasChip(m, Subject.Transferred) && HasChip(m, Subject.Curse) && (m.Form == Form.Flat || m.Form == Form.None):
+                case Stat.DurationPct when HasChip(m, Subject.Transferred) && HasChip(m, Subject.Curse) && (m.Form == Form.Flat || m.Form == Form.Native):
                     head = string.Format(L.Id("ui.stats.transferred-curse-keep", "Transferred curses keep {0} of their remaining duration"), V(m.Value, true, paint));
                     rest.Overs = Without(m, Subject.Transferred, Subject.Curse);
                     return true;
@@ -386,7 +386,7 @@ namespace PassiveTree
                 }
                 // Worded only for attacks that spend stamina and only in Flat or None form, so the
                 // value reads as a chance.
-                case Stat.RefundChance when HasChip(m, Subject.Attack) && HasChip(m, Subject.OfStamina) && (m.Form == Form.Flat || m.Form == Form.None):
+                case Stat.RefundChance when HasChip(m, Subject.Attack) && HasChip(m, Subject.OfStamina) && (m.Form == Form.Flat || m.Form == Form.Native):
                     head = string.Format(L.Id("ui.stats.chance-free-attack", "{0} chance to attack without spending stamina"), V(m.Value, true, paint));
                     rest.Overs = Without(m, Subject.Attack, Subject.OfStamina);
                     return true;

@@ -13,7 +13,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Jotunn.Managers;
-using PassiveTree.DamageTypes;
 using UnityEngine;
 
 namespace PassiveTree

@@ -112,4 +112,7 @@ namespace PassiveTree
         }
 
     }
+
+    /// <summary>Marks a container component as one of this mod's own storages.</summary>
+    public interface IOwnStorage { }
 }

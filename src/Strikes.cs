@@ -18,7 +18,7 @@ namespace PassiveTree
     /// land one at a time, paced, as copies of the hit: on the first target struck when focused,
     /// otherwise on the nearest hostile not yet hit. A critical strike doubles the remaining
     /// copies of its swing, once.</summary>
-    public static class Strikes
+    public static partial class Strikes
     {
         /// <summary>Copies made this session, for diagnostics.</summary>
         public static int Made;
@@ -103,7 +103,7 @@ namespace PassiveTree
         /// <summary>Scratch list for <see cref="Pick"/>.</summary>
         private static readonly List<Character> near = new List<Character>();
 
-        private sealed class Queue
+        private sealed partial class Queue
         {
             public Attack Attack;
             public int AttackId;

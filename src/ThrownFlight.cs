@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace PassiveTree
 {
-    public sealed class ThrownFlight : MonoBehaviour
+    public sealed partial class ThrownFlight : MonoBehaviour
     {
         public Projectile Projectile { get; private set; }
         public Player Owner { get; private set; }
@@ -219,7 +219,7 @@ namespace PassiveTree
                 if (wait >= 3f) Settle(false);
                 return false;
             }
-            if (State.Phase == ThrownPhase.Flying)
+            if (State.Phase == ThrownPhase.Outbound)
             {
                 ttlLeft = Projectile.m_ttl;
                 travelled += Vector3.Distance(previous, transform.position); previous = transform.position;
@@ -348,7 +348,7 @@ namespace PassiveTree
         private bool IsClub()
         {
             // The projectile's weapon is checked first, with the thrown item as the fallback.
-            WeaponAffixes w = WeaponAffixes.For(Projectile.m_weapon ?? sourceItem, true);
+            WeaponProfile w = WeaponAffixes.For(Projectile.m_weapon ?? sourceItem, true);
             return w.Kind == WeaponKind.Clubs;
         }
 

@@ -25,7 +25,7 @@ namespace PassiveTree
 
         public void WaitForHit()
         {
-            if (Phase == ThrownPhase.Flying)
+            if (Phase == ThrownPhase.Outbound)
             {
                 Phase = ThrownPhase.WaitingForHit;
             }

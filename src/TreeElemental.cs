@@ -115,7 +115,7 @@ public static class TreeElemental {
   public static bool RewriteStat(ref Mod m) {
     if (statRules.Count == 0) return false;
     (Stat canon, Form na) = Attrs.Normalize(m.Key, m.Form);
-    if (na == Form.None) na = Attrs.NativeForm(canon);
+    if (na == Form.Native) na = Attrs.NativeForm(canon);
     if (!statRules.TryGetValue((Attrs.Canon(canon), na), out var r)) return false;
     m.Key = r.To; m.Form = r.Form;
     // A flat ShieldPct mod of 20 becomes a flat VeilBase mod of 20, since that rule's K is 1.

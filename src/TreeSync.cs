@@ -19,7 +19,7 @@ namespace PassiveTree
     // it does not. The receiver puts the slices back in order and checks the result against the host's hash.
     // If the host never answers within Wait seconds, the player keeps its own tree. A tree changed while the
     // world is open is sent again whole to everyone.
-    public static class TreeSync
+    public static partial class TreeSync
     {
         /// <summary>
         /// Both sides must register these exact names, or the messages are never delivered to a

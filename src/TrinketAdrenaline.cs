@@ -16,7 +16,7 @@ namespace PassiveTree
     // receiver filter protect against forgery, duplication, and rebroadcast. The flag is set only
     // around our own charge, so trinket activation cannot recursively forward, and its amount still
     // passes through the receiver's own adrenaline path.
-    public static class TrinketAdrenaline
+    public static partial class TrinketAdrenaline
     {
         private const string Rpc = "PT_LinkAdrenalineV1", Enabled = "pt.link.adrenaline";
         private static readonly Dictionary<ZDOID, int> seen = ZdoSession.Forget(new Dictionary<ZDOID, int>());

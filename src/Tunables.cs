@@ -20,7 +20,7 @@ namespace PassiveTree
     /// 
     /// The current value is Of(id): the player's edit if there is one, the knob's Base otherwise.
     /// </summary>
-    public static class Tunables
+    public static partial class Tunables
     {
         /// <summary>Every value on the panel, in order.</summary>
         public static IEnumerable<Knob> All => every;
@@ -141,7 +141,7 @@ namespace PassiveTree
         }
 
         /// <summary>One tunable: the value, what it means where it shows, the Stat whose code reads it.</summary>
-        public sealed class Knob
+        public sealed partial class Knob
         {
             /// <summary>
             /// Key in the id index and in the edit set. It must be unique across the hard-coded
@@ -180,7 +180,7 @@ namespace PassiveTree
             /// swapping the float value and the bool pct would not compile, but putting the title
             /// where the id should go would compile and produce a wrong id.
             /// </summary>
-            public Knob (string id, Stat owner, string title, float value, bool pct, string unit)
+            public Knob (string id, Stat owner, string title, float value, bool pct = false, string unit = null)
             {
                 // Copies each argument straight into its readonly field with no checks. A null or
                 // repeated id is not caught here; a repeated id surfaces only when the id

@@ -47,7 +47,7 @@ namespace PassiveTree
         /// <summary>
         /// Any reflection failure is logged and gives null.
         /// </summary>
-        internal static Version ServerVersion()
+        internal static System.Version ServerVersion()
         {
             try
             {
@@ -59,7 +59,7 @@ namespace PassiveTree
                 {
                     Traverse m = Traverse.Create(each);
                     if ((m.Property("ModID").GetValue() as string) != "prirazo.pathofselnotix") continue;
-                    return m.Property("Version").GetValue() as Version;
+                    return m.Property("Version").GetValue() as System.Version;
                 }
             }
             catch (Exception e) { Plugin.Log?.LogWarning("[Version] server version not read: " + e.Message); }
@@ -69,9 +69,9 @@ namespace PassiveTree
         /// <summary>
         /// Revision is ignored and a missing build (-1) counts as 0, so 7.5 matches 7.5.0.
         /// </summary>
-        internal static bool Same(Version server)
+        internal static bool Same(System.Version server)
         {
-            Version mine = new Version("7.5.7");
+            System.Version mine = new System.Version("7.5.7");
             return server == null || (server.Major == mine.Major && server.Minor == mine.Minor
                 && Math.Max(0, server.Build) == Math.Max(0, mine.Build));
         }

@@ -64,7 +64,7 @@ namespace PassiveTree
         static Boolean Free => Progress.Current?.Stats?.Has(Stat.VolleyShotgun) == true;
 
         // the projectiles one board gem fires in the same frame share one volley
-        static Object boardGem;
+        static object boardGem;
         /// <summary>
         /// Starting at -1 means the first JoinBoard call can never match the current frame.
         /// </summary>

@@ -20,7 +20,7 @@ namespace PassiveTree
     // Keep this extremely narrow: the local player with the water-melee stat may keep
     // a melee weapon or shield in hand while swimming; everyone else and every other
     // item type uses Valheim's native behavior.
-    public static class WaterCombat
+    public static partial class WaterCombat
     {
         public static Boolean IsMeleeWeapon(ItemDrop.ItemData item)
         {
@@ -215,7 +215,7 @@ namespace PassiveTree
 
         // While this player swims, only attacks that AllowsAttack passes may start.
         [HarmonyPatch(typeof(Attack), "Start")]
-        static class OnlyMeleeAttack
+        static partial class OnlyMeleeAttack
         {
             /// <summary>
             /// Last priority, so this prefix runs after other prefixes.

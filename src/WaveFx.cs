@@ -23,7 +23,7 @@ namespace PassiveTree
     // Play(cue,at,dir) sends the cue to every peer over a routed RPC; each peer
     // resolves the recipe, spawns it through Fx.Local, range-gates on camera
     // proximity (fx.audible tunable) and repeat-throttles (fx.repeat, within 1 m).
-    public static class WaveFx
+    public static partial class WaveFx
     {
         // The style overlay. Only DRESSING may be restyled - colour, particle
         // count and life, volume, pitch. Pure tables.

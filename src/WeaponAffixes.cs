@@ -16,7 +16,7 @@ using UnityEngine;
 namespace PassiveTree {
   /// <summary>Sorts the item a character fights with into a weapon kind, its grip and stat groups and its combat category,
   /// and reads the stat bonuses that apply to that profile.</summary>
-  public static class WeaponAffixes {
+  public static partial class WeaponAffixes {
     /// <summary>
     /// Prefab names pinned to a kind by Register; a later registration of the same name replaces
     /// the earlier one.
@@ -163,7 +163,7 @@ namespace PassiveTree {
     public static WeaponGroup BareGrip(bool shield) => shield ? WeaponGroup.OneHanded : WeaponGroup.Paired;
 
     /// <summary>The weapon profile of an item: its kind, grip and stat groups and combat category.</summary>
-    public static WeaponProfile For(ItemDrop.ItemData item, bool ranged, bool bare = false, Humanoid owner = null) {
+    public static WeaponProfile For(ItemDrop.ItemData item, bool ranged = false, bool bare = false, Humanoid owner = null) {
       // A null item or one without shared data gives the default profile, with no kind and no
       // groups.
       if (item?.m_shared == null) return default;
@@ -175,7 +175,7 @@ namespace PassiveTree {
       bool wieldable = Wieldable(sh.m_itemType);
       // Base kind: a torch is Clubs or Torches by the tree stat, a wieldable item takes its
       // skill's kind, and anything else starts as None.
-      WeaponKind kind = IsTorch(item) ? TorchIsClub ? WeaponKind.Clubs : WeaponKind.Torches : wieldable ? KindForSkill(sh.m_skillType) : WeaponKind.None;
+      WeaponKind kind = IsTorch(item) ? TorchIsClub ? WeaponKind.Clubs : WeaponKind.Torch : wieldable ? KindForSkill(sh.m_skillType) : WeaponKind.None;
       bool tagged = false;
       // A tag wins only when it parses to a real kind; an unparsable tag leaves the base kind in
       // place.

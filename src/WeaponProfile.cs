@@ -9,6 +9,10 @@ namespace PassiveTree
         public WeaponKind Kind;
         public WeaponGroup Groups;
         public CombatCategory Combat;
+        /// <summary>Held as one of a pair (Grips.InPair); set only on melee profiles.</summary>
+        public bool InPair;
+        /// <summary>The custom kind that shaped this profile, or null.</summary>
+        public CustomKinds.Def Custom;
 
         public WeaponProfile(WeaponKind kind, WeaponGroup groups, CombatCategory combat)
         {

@@ -12,7 +12,7 @@ using UnityEngine.UI;
 
 namespace PassiveTree
 {
-    internal static class XpPenaltyLabel
+    internal static partial class XpPenaltyLabel
     {
         internal const string StatusKey = "XpPenalty";
         internal const string HudStatusKey = "PassiveTree_XpPenalty";

@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace PassiveTree;
 
-public static class XpSources
+public static partial class XpSources
 {
     /// <summary>
     /// Time of the local player's last hit per creature. Character_OnDeath reads it with a ten

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Selnotix.Api.Support;
 
 namespace PassiveTree
 {

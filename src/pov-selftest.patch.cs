@@ -92,15 +92,6 @@ namespace PassiveTree
             Line("  items1104: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
-        static System.Collections.IEnumerator Items1109Step(Player p)
-        {
-            ErrStart(); acBad = 0;
-            yield return Items1109RuneCell(p);
-            yield return Items1109Chest(p);
-            yield return Items1109Portal(p);
-            Line("  items1109: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
-        }
-
         /// <summary>
         /// Builds a stack straight into the inventory list, bypassing the game's add logic, so the
         /// cell or bag holds exactly n at the given grid position. The drop prefab is set by hand
@@ -263,30 +254,6 @@ namespace PassiveTree
                     + (cur.Weight == asc.Weight && cur.MinLevel == asc.MinLevel ? " (equal - ok)" : "  ! FAIL: not equal"));
         }
 
-        static System.Collections.IEnumerator JarlTexts()
-        {
-            int bad = 0;
-            foreach (var k in Runes.All)
-            {
-                if (k.Action == null) continue;
-                // Only plain, great and corrupted runes are checked; other categories and runes
-                // without an action are skipped.
-                if (k.Cat != Runes.RuneCat.Rune && k.Cat != Runes.RuneCat.Great && k.Cat != Runes.RuneCat.Corrupted) continue;
-                var p = ObjectDB.instance.GetItemPrefab(k.Id);
-                var it = p?.GetComponent<ItemDrop>()?.m_itemData;
-                var act = it != null ? Runes.ActionOf(it) : k.Action;
-                var loc = Localization.instance != null && it != null ? Localization.instance.Localize(it.m_shared.m_name) : k.Name;
-                // Both the action text from the item and the catalogue text are checked, so a
-                // counting word in either counts once each; an item without a prefab is checked
-                // against its catalogue text twice.
-                int hits = (JarlCounting.IsMatch(act ?? "") ? 1 : 0) + (JarlCounting.IsMatch(k.Action) ? 1 : 0);
-                if (hits > 0) bad++;
-                Line("  " + k.Id + " '" + loc + "': " + act + (hits > 0 ? "  ! FAIL: counting word" : ""));
-            }
-            Line("  counting words: " + bad + " (expected 0)");
-            yield break;
-        }
-
         // An iron sword rolled as Magic until it has the wanted number of modifiers (at most 80 tries).
         static ItemDrop.ItemData JarlMagic(Player p, int n, System.Random rng)
         {
@@ -439,9 +406,6 @@ namespace PassiveTree
             yield return W(0.5f);
         }
 
-        // While the "newtry" phase runs, the character is kept alive unless LetDie is set.
-        static bool KeepingAlive => Phase == "newtry" && !LetDie;
-
         static void Revive()
         {
             var pl = Player.m_localPlayer;
@@ -458,11 +422,6 @@ namespace PassiveTree
             }
             catch (System.Exception e) { Say("revive: " + e.Message); }
         }
-
-        /// <summary>
-        /// True when the character is missing or dead, unless dying is allowed.
-        /// </summary>
-        static bool CharacterGone => !LetDie && (Player.m_localPlayer == null || Player.m_localPlayer.IsDead());
 
         // Every active keystone either has a loaded icon or is listed as still needing art.
         static System.Collections.IEnumerator KeyArt1024Step(Player p)

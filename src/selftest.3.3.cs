@@ -89,11 +89,6 @@ static System.Collections.IEnumerator AcLayers(Player p)
   Ac(Mathf.Abs(r[5].Shocked-Tunables.Of("shock.base")*2)<=.001f,$"+100% shock effect: {r[5].Shocked*100:0.#}% (expected {Tunables.Of("shock.base")*200:0}%)");
   Ac(r[4].Shock>0,$"lightning leaves a conductivity layer on the gauge: {r[4].Shock*100:0.#}%");
 }
-static IEnumerator Ailments1027Step(Player p)
-{ErrStart();
- yield return AcChance(p);
- yield return AcLayers(p);
- Line("  errors: "+ErrStop());}
 static IEnumerator Alloc1367Step(Player p)
 {ErrStart();
  bool started=AllocWatch.Start(true);
@@ -243,77 +238,4 @@ static IEnumerator AnalyticsStep(Player p)
  // Writing the log file is best effort; a failed write never aborts the run.
  try{File.WriteAllText(ntBase+"-analytics.txt",nt.ToString());}catch{}
 }
-static IEnumerator AnMine(Player p)
-{
- // Equip the chisel before mining.
- var chisel=Give(p,"PT_MagicChisel");
- yield return Wield(p,chisel,4f);
- Line($"  chisel in hands: {chisel!=null&&((Humanoid)p).IsItemEquiped(chisel)}");
- // A plain azurite vein beside the player.
- RuneVein.Spawn(p,"PT_AzuriteVein",false,-1);var go=RuneVein.Last;
- yield return new WaitForSecondsRealtime(1.5f);
- var rock=go!=null?go.GetComponent<MineRock5>():null;
- if(rock==null){Line("  ! no azurite vein");yield break;}
- AnDump("vein placed next to the player (expected vein.seen.plain.<biome>)");
- // Strike the highest live hit area until the vein is gone.
- int strikes=0;
- // The cap of 200 strikes stops the loop if a hit area never drops to zero health.
- while(go!=null&&strikes<200)
-  {MineRock5.HitArea ha=null;float top=float.MinValue;
-   // Only hit areas with health left are struck, the highest first, so each strike lands on a live
-   // part.
-   foreach(var h in rock.m_hitAreas)if(h!=null&&h.m_health>0&&h.m_collider!=null&&h.m_collider.bounds.center.y>top){top=h.m_collider.bounds.center.y;ha=h;}
-   if(ha==null)break;
-   var hd=new HitData{m_point=ha.m_collider.bounds.center,m_hitCollider=ha.m_collider,m_toolTier=0};
-   hd.m_damage.m_pickaxe=1;hd.SetAttacker(p);rock.Damage(hd);strikes++;
-   yield return new WaitForSecondsRealtime(0.08f);}
- yield return new WaitForSecondsRealtime(0.6f);
- Line($"  strikes {strikes}, vein gone {go==null}");
- AnDump("mined (expected vein.start/vein.done/vein.chisel, mine.hit.plain.Bronze, mine.sec/mine.n/mine.t)");
- // Pick up the dropped azurite by hand.
- int picked=0;
- foreach(var itd in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).ToArray())
-  if(itd!=null&&itd.m_itemData?.m_dropPrefab!=null&&Runecarver.IsAzurite(itd.m_itemData.m_dropPrefab.name)
-    &&Vector3.Distance(itd.transform.position,p.transform.position)<12f&&p.Pickup(itd.gameObject,false,false))picked++;
- yield return new WaitForSecondsRealtime(0.3f);
- Line("  azurite stacks picked by hand "+picked+" (auto-pickup may have taken the rest)");
- AnDump("picked up (expected res.Azurite=<amount>)");
- // A corrupted vein: the bronze chisel is too weak for it.
- RuneVein.Spawn(p,"PT_AzuriteVein",false,1);var holy=RuneVein.Last;
- yield return new WaitForSecondsRealtime(1.2f);
- var cr=holy!=null?holy.GetComponent<MineRock5>():null;
- // A single hit is enough here; the weak chisel is expected to be refused, which is what gets
- // counted.
- if(cr!=null){var hd=new HitData{m_point=cr.m_hitAreas[0].m_collider.bounds.center,m_hitCollider=cr.m_hitAreas[0].m_collider};
-  hd.m_damage.m_pickaxe=1;hd.SetAttacker(p);cr.Damage(hd);}
- yield return new WaitForSecondsRealtime(0.4f);
- AnDump("bronze chisel on a corrupted vein (expected vein.seen.corrupted.*, mine.weak.corrupted)");
- if(holy!=null)ZNetScene.instance.Destroy(holy);}
- // At a runecarver table with the crafting window open, craft a rune and the Runic Punch.
-static IEnumerator AnCraft(Player p)
-{
- var prefab=ZNetScene.instance.GetPrefab("PT_RuneCarverTable");
- if(prefab==null||InventoryGui.instance==null){Line("  ! no runecarver table prefab or inventory window");yield break;}
- var table=UnityEngine.Object.Instantiate(prefab,p.transform.position+p.transform.forward*1.5f,Quaternion.identity);
- try
- {
-  yield return new WaitForSecondsRealtime(1f);
-  anTable=table.GetComponentInChildren<CraftingStation>();
-  if(anTable!=null)p.SetCraftingStation(anTable);
-  InventoryGui.instance.Show(null,1);
-  yield return new WaitForSecondsRealtime(0.8f);
-  // Opening the inventory window can replace the station, so it is set again after the wait.
-  if(anTable!=null&&p.GetCurrentCraftingStation()!=anTable)p.SetCraftingStation(anTable);
-  Line($"  at the runecarver table: {RuneCarverTable.Is(p.GetCurrentCraftingStation())}");
-  yield return AnCraftOne(p,"PT_GreatRuneOfReturn");
-  yield return AnCraftOne(p,"PT_RunicPunch");
- }
- finally
- {
-  // Cleanup runs even if a craft throws, so the window, the station link and the spawned table do
-  // not outlive the step.
-  InventoryGui.instance?.Hide();
-  p.SetCraftingStation(null);anTable=null;
-  if(table!=null)ZNetScene.instance.Destroy(table);
- }}
 }

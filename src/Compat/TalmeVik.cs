@@ -88,7 +88,7 @@ internal static class TalmeVik
     private static void StartUi()
     {
         // Bag cells the UI mod has locked are skipped by our quick stack and sort.
-        try { QuickStack.Lock(UiGuid, LockedByTalmeVik); Log("its locked bag cells are kept by our quick stack and sort"); }
+        try { Selnotix.Api.QuickStack.Lock(UiGuid, LockedByTalmeVik); Log("its locked bag cells are kept by our quick stack and sort"); }
         catch (Exception e) { Log("locks: " + e.Message); }
 
         // Each guard patches one method of the UI mod; a missing or reshaped target makes the

@@ -17,7 +17,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using PassiveTree.Balance;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Loot;
 using UnityEngine;

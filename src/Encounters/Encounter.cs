@@ -53,6 +53,29 @@ namespace PassiveTree.Encounters
         }
 
         /// <summary>
+        /// Уровень по биому места, без границ арены.
+        /// </summary>
+        public static int BiomeLevelAt(Vector3 pos)
+        {
+            Vector3 a = pos;
+            if (a.y > 3000f) a.y = 0f;
+            Heightmap.Biome b = Heightmap.FindBiome(a);
+            if (b == Heightmap.Biome.None && WorldGenerator.instance != null)
+                b = WorldGenerator.instance.GetBiome(a);
+            return Mathf.Max(1, BiomeLevels.Of(b));
+        }
+
+        /// <summary>
+        /// Может ли начаться новая встреча: не когда встречи мира выключены. what - какая, для лога.
+        /// </summary>
+        public static bool MayStart(string what)
+        {
+            if (WorldSystems.EncountersOn) return true;
+            LogOnce.Say("[Encounters]", "switched off in this world: " + what, false);
+            return false;
+        }
+
+        /// <summary>
         /// Уровень встречи: фиксированный из ZDO; владелец записывает его при первом обращении.
         /// Пока записи нет — уровень по месту.
         /// </summary>

@@ -22,7 +22,7 @@ namespace PassiveTree.Encounters
         internal static long AsPlayer;
         private static readonly Dictionary<long, Action<Code, int>> waiting = new Dictionary<long, Action<Code, int>>();
 
-        public static void Send(ZDOID zid, Op op, int index, Action<Code, int> done)
+        public static void Send(ZDOID zid, Op op, int index, Action<Code, int> done = null)
         {
             if (ZRoutedRpc.instance == null)
             {

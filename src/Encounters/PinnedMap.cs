@@ -16,7 +16,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using PassiveTree.UI;
-using PassiveTree.Utils;
 using Random = UnityEngine.Random;
 using Image = UnityEngine.UI.Image;
 using Button = UnityEngine.UI.Button;

@@ -14,7 +14,6 @@ using System.Globalization;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using PassiveTree.Meta;
 using PassiveTree.UI;
 using Splatform;
 using TMPro;

@@ -180,6 +180,18 @@ namespace PassiveTree.Encounters
 
         public int StateNow => Encounter.State(nview);
         public int Level => nview != null && nview.IsValid() ? Mathf.Max(1, nview.GetZDO().GetInt("pt.enc.lvl", 1)) : 1;
+
+        /// <summary>
+        /// The level of her goods at a place: the place's own level, raised to the level the
+        /// players have reached, but not beyond the next boss's level (or the place's, if higher).
+        /// </summary>
+        public static int VisitLevel(Vector3 at)
+        {
+            int place = EncounterWorld.PlaceLevel(at);
+            int cap = Mathf.Max(place, CreatureLevels.NextBossLevel());
+            return Mathf.Max(place, Mathf.Min(WorldReach.Level, cap));
+        }
+
         public string Id => nview != null && nview.IsValid() ? nview.GetZDO().GetString("pt.enc.id", "") : "";
         internal ZNetView View => nview;
 

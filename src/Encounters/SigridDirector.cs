@@ -453,7 +453,7 @@ public class SigridDirector : MonoBehaviour
         // sigrid.discover.
         Pins.Note(Pins.Kind.Pedlar, visit.Id, visit.Pos,
                   mine ? 1e9f : Tunables.Of("sigrid.discover"),
-                  Sigrid.Title, false, false, Leaving(visit) ? Pins.Overlay.PedlarLeaving : Pins.Overlay.PedlarStay, true);
+                  Sigrid.Title, false, false, Leaving(visit) ? Pins.Overlay.Hourglass : Pins.Overlay.Tent, true);
         // The message shows once per instance id per session, and only to owners.
         if (mine && !told.Contains(visit.Id)) { told.Add(visit.Id); player.Message(MessageHud.MessageType.Center, L.Id("enc.sig.arrived", "Sigrid Far-Road has come to your home")); }
     }

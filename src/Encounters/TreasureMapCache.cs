@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace PassiveTree.Encounters;
 
-public class TreasureMapCache : MonoBehaviour, Hoverable, Interactable
+public partial class TreasureMapCache : MonoBehaviour, Hoverable, Interactable
 {
     /// <summary>
     /// ZDO keys shared by every client. MapKey ties the chest to its map id, which MapId and Of

@@ -108,6 +108,56 @@ public class TreasureMapWindow : MonoBehaviour
         Sfx("sfx_gui_inventory_close");
     }
 
+    /// <summary>How a map's paper looks, for a pinned copy of it: what the window's Fill shows.</summary>
+    public struct Look
+    {
+        public Texture Paper;
+        public string Say;
+        public bool North, Waiting;
+        public TreasureMaps.Reading State;
+    }
+
+    /// <summary>
+    /// The paper, status line and north mark of a map, as Fill would show them. Waiting is true
+    /// while the ink is drying or the reading is pending (a pending reading is asked for).
+    /// </summary>
+    public static Look LookOf(ItemDrop.ItemData it)
+    {
+        TreasureMaps.Reading s = TreasureMaps.StateOf(it, out TreasureMaps.Record record);
+        var l = new Look { State = s, Paper = TreasureMapPaper.Blank() };
+        bool wet = record != null
+            && (s == TreasureMaps.Reading.Ready || s == TreasureMaps.Reading.Taken)
+            && !TreasureMapMarks.Ready(record);
+        if (wet)
+        {
+            l.Say = L.Id("enc.tmap.pending", "The ink is still drying...");
+            l.Waiting = true;
+        }
+        else switch (s)
+        {
+            case TreasureMaps.Reading.Ready:
+                l.Paper = TreasureMapPaper.Texture(record, false);
+                break;
+            case TreasureMaps.Reading.Taken:
+                if (record != null) l.Paper = TreasureMapPaper.Texture(record, true);
+                else l.Say = L.Id("enc.tmap.taken", "Its treasure has been dug up");
+                break;
+            case TreasureMaps.Reading.OtherWorld:
+                l.Say = L.Id("enc.tmap.other-world", "This treasure lies in another world");
+                break;
+            case TreasureMaps.Reading.Lost:
+                l.Say = L.Id("enc.tmap.lost", "The ink has run: this map leads nowhere");
+                break;
+            default:
+                l.Say = L.Id("enc.tmap.pending", "The ink is still drying...");
+                l.Waiting = true;
+                TreasureMaps.Ask(it);
+                break;
+        }
+        l.North = !wet && (s == TreasureMaps.Reading.Ready || (s == TreasureMaps.Reading.Taken && record != null));
+        return l;
+    }
+
     static void Sfx(string id)
     {
         var me = Player.m_localPlayer;

@@ -1010,6 +1010,9 @@ namespace PassiveTree.Encounters
             return false;
         }
 
+        // Opening at the chest itself: the server finds the chest by the map's record (CacheZdo).
+        public static void Open(string id, ZDOID chest, Action<bool> done) { Open(id, done); }
+
         public static void Open(string id, Action<bool> done)
         {
             Register();

@@ -430,14 +430,14 @@ namespace PassiveTree.Encounters
                 {
                     Pins.Note(Pins.Kind.Wanderer, real.Id, real.transform.position, reach,
                         Wanderer.Title, real.StateNow == 1,
-                        false, real.StateNow == 1 ? Pins.Overlay.Grateful : Pins.Overlay.None, true);
+                        false, real.StateNow == 1 ? Pins.Overlay.Bookmark : Pins.Overlay.None, true);
                 }
                 return;
             }
             Pins.Drop(Pins.Kind.Wanderer, a.Id);
             Pins.Note(Pins.Kind.Wanderer, a.Id, a.Pos, Tunables.Of("wanderer.discover"),
                 Wanderer.Title, a.State == 1,
-                false, a.State == 1 ? Pins.Overlay.Grateful : Pins.Overlay.None, true);
+                false, a.State == 1 ? Pins.Overlay.Bookmark : Pins.Overlay.None, true);
         }
     }
 }

@@ -10,7 +10,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Debug = UnityEngine.Debug;
-using PassiveTree.Loot.Material;
 using PassiveTree.Loot;
 
 

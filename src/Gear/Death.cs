@@ -64,7 +64,7 @@ static internal class Death
       ItemDrop.ItemData it = EquipRows.At(p, slot);
       if (it != null) yield return it;
     }
-    for (Slot ring = Slot.Ring0; ring <= Slot.RingLast; ring++)
+    for (Slot ring = Slot.Ring0; ring <= Slot.Ring9; ring++)
     {
       ItemDrop.ItemData it = EquipRows.At(p, ring);
       if (it != null && State.IsRingItem(it)) yield return it;
@@ -331,7 +331,7 @@ static internal class Death
       printAtDeath.Clear();
 
       // Rings come back as carried items, not as the worn utility piece.
-      for (Slot ring = Slot.Ring0; ring <= Slot.RingLast; ring++)
+      for (Slot ring = Slot.Ring0; ring <= Slot.Ring9; ring++)
       {
         ItemDrop.ItemData it = EquipRows.At(__instance, ring);
         if (it == null || !State.IsRingItem(it)) continue;

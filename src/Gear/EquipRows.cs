@@ -70,7 +70,7 @@ internal static class EquipRows {
 		// Inverse of Pos: width 8, start 4, cell (2,5) gives index 10; anything past the last
 		// wallet cell is not a slot.
 		int i = (pos.y - Visible(inv)) * inv.m_width + pos.x;
-		if (i < 0 || i > (int)Slot.WalletLast) return null;
+		if (i < 0 || i > (int)Slot.Wallet7) return null;
 		return (Slot)i;
 	}
 
@@ -160,7 +160,7 @@ internal static class EquipRows {
 			if (item != null && item.m_gridPos.y >= backpack && item.m_gridPos.x == (int)slot % cols) return item.m_gridPos.y - (int)slot / cols;
 		}
 		foreach (var item in inv.GetAllItems())
-			if (State.Prefab(item) == "Coins" && item.m_gridPos.y >= backpack) return item.m_gridPos.y - (int)Slot.WalletFirst / cols;
+			if (State.Prefab(item) == "Coins" && item.m_gridPos.y >= backpack) return item.m_gridPos.y - (int)Slot.Wallet0 / cols;
 		return backpack;
 	}
 
@@ -362,7 +362,7 @@ internal static class EquipRows {
 			if (wanted != null && wanted.m_gridPos == pos) lastSlot[wanted] = slot;
 		}
 		// storage cells hold only what they accept; wallet cells hold coins only
-		for (var slot = Slot.Food0; slot <= Slot.WalletLast; slot++) {
+		for (var slot = Slot.Food0; slot <= Slot.Wallet7; slot++) {
 			if (State.IsExtraTrinket(slot)) continue;
 			var pos = Pos(inv, slot);
 			var item = inv.GetItemAt(pos.x, pos.y);

@@ -12,12 +12,13 @@ namespace PassiveTree.Gear;
 // down here.
 public sealed class Module : MonoBehaviour
 {
-    public static ConfigEntry<bool> Enabled, Scenery, ToolBarOnHud, ToolCells, CameraFollowsHover;
+    public static ConfigEntry<bool> Enabled, Scenery, ToolBarOnHud, ToolCells, CameraFollowsHover, GuessQuivers;
     /// <summary>
     /// These flags read as on until the config is bound, so early calls see the default behaviour.
     /// </summary>
     public static bool CameraFollowsHoverOn => CameraFollowsHover == null || CameraFollowsHover.Value;
     public static bool ToolCellsOn => ToolCells == null || ToolCells.Value;
+    public static bool GuessQuiversOn => GuessQuivers == null || GuessQuivers.Value;
     public static ConfigEntry<KeyboardShortcut>[] FoodKeys, ToolKeys, PotionKeys;
     public static ConfigEntry<KeyboardShortcut> ArrowKey;
     // Optional rows of the sheet, each one flag kept in the player prefs.

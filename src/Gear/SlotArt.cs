@@ -25,7 +25,7 @@ namespace PassiveTree.Gear
                 // the same; tool slots share "tool".
                 case Slot.Food0: case Slot.Food1: case Slot.Food2: return "food";
                 case Slot.Arrow0: case Slot.Arrow1: case Slot.Arrow2: return "arrows";
-                case Slot.Trinket0: case Slot.Trinket1: case Slot.Trinket2: return "trinket";
+                case Slot.Trinket: case Slot.Trinket2: case Slot.Trinket3: return "trinket";
                 case Slot.Ring0: case Slot.Ring1: return "ring";
                 default: return State.IsTool(slot) ? "tool" : slot.ToString().ToLowerInvariant();
             }

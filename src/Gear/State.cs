@@ -116,7 +116,7 @@ namespace PassiveTree.Gear
         internal static bool IsFood(Slot slot) => slot >= Slot.Food0 && slot <= Slot.Food2;
         internal static bool IsArrow(Slot slot) => slot >= Slot.Arrow0 && slot <= Slot.Arrow2;
         internal static bool IsTool(Slot slot) => slot >= Slot.Tool0 && slot <= Slot.Tool7;
-        internal static bool IsWallet(Slot slot) => slot >= Slot.Wallet && slot <= Slot.Wallet7;
+        internal static bool IsWallet(Slot slot) => slot >= Slot.Wallet0 && slot <= Slot.Wallet7;
         internal static bool IsPotion(Slot slot) => slot >= Slot.Potion0 && slot <= Slot.Potion2;
         /// <summary>A potion, as opposed to food — a consumable with no food value and a status effect.</summary>
         internal static bool IsPotionItem(ItemDrop.ItemData item) => item?.m_shared != null &&

@@ -303,7 +303,7 @@ namespace PassiveTree.Gear
                 // The first pass fills key cells that already hold something and the second pass
                 // fills empty ones, so matching keys stack before new cells are used.
                 foreach (var empty in new[] { false, true })
-                    for (var s = Slot.Key0; s <= Slot.Key10 && item.m_stack > 0; s++)
+                    for (var s = Slot.Key0; s <= Slot.Key7 && item.m_stack > 0; s++)
                     {
                         var p = EquipRows.Pos(__instance, s);
                         var it = __instance.GetItemAt(p.x, p.y);

@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Linq;
 using HarmonyLib;
 using Jotunn.Utils;
-using PassiveTree.Data;
 using PassiveTree.Loot;
 using PassiveTree.UI;
 using SoftReferenceableAssets;

@@ -13,9 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Timing;
-using static PassiveTree.Gems.GemsCore;
-using static PassiveTree.Gems.Rig;
 
 namespace PassiveTree.Gems {
   // ================= BRANDS =================

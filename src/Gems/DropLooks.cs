@@ -25,7 +25,8 @@ public static class DropLooks
 	/// </summary>
 	public enum Look { SparksCast, Sparks, SparkHit, ArcCast, ArcHit, OrbCast, OrbFly, OrbZap, OrbPulse, OrbEnd, FrostboltCast, NovaBolt, IceWallCast, FlameWall,
 		FlameTouch, FlameInfuse, Firestorm, StoneImpact, BombBolt, BombSeed,
-		BombBurst, ContagionBolt, ContagionMark, ContagionSpread, BoneForm, BoneRelease, Comet, CometImpact, Count }
+		BombBurst, ContagionBolt, ContagionMark, ContagionSpread, BoneForm, BoneRelease, Comet, CometImpact,
+		BoneLoose, OrbHit, FrostboltNova, IceWall, SparksFly, FlameWallHit, Count }
 	private static readonly Color Lavender = SpellLooks.Colour(SpellLooks.Tone.Lightning);
 	private static readonly Color Ember = SpellLooks.Colour(SpellLooks.Tone.Fire);
 	private static readonly Color Rot = new Color32(94, 158, 46, 255);

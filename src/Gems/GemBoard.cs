@@ -11,8 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Config;
-using PassiveTree.Skills;
 using UnityEngine;
 
 namespace PassiveTree.Gems;
@@ -223,10 +221,10 @@ public static class GemBoard
         // A borrowed-weapon support needs a target that takes some weapon type and whose own tags
         // carry Damage.
         if (BorrowedTypes.Row(support.Id) >= 0
-            && (target.Takes == BorrowedTypes.WeaponTypes.None || (target.OwnTags & Tag.Damage) == 0)) return false;
+            && (target.Takes == 0 || (target.OwnTags & Tag.Damage) == 0)) return false;
         // A target that already takes the weapon type gains nothing from it.
         int my = BorrowedTypes.Row(support.Id);
-        if (my >= 0 && (target.Takes & BorrowedTypes.All[my].type) != 0) return false;
+        if (my >= 0 && (target.Takes & BorrowedTypes.All[my].Type) != 0) return false;
         // A Raven target accepts any borrowed-weapon support that passed the checks above,
         // skipping the row and role checks below.
         if ((target.OwnTags & Tag.Raven) != 0 && BorrowedTypes.Row(support.Id) >= 0) return true;
@@ -430,7 +428,7 @@ public static class GemBoard
             // Idle if no trigger was there.
             if (inputs.Count == 0)
             {
-                n.State = why != null ? NodeState.Unfit : NodeState.Idle;
+                n.State = why != null ? NodeState.Incompatible : NodeState.Idle;
                 n.Why.Add(why
                           ?? (n.Def.IsCurse
                               ? L.Id("gem.why.curse-no-input", "No trigger or Circle of Malice next to it")
@@ -501,7 +499,7 @@ public static class GemBoard
                 m.State = NodeState.Off;
                 m.Why.Add(L.Id("gem.why.off", "Switched off"));
                 foreach (Node e in m.Effects)
-                    if (e.State == NodeState.Active)
+                    if (e.State == NodeState.Working)
                     {
                         e.State = NodeState.Idle;
                         e.Why.Add(L.Id("gem.why.meta-off", "Its meta gem is switched off"));
@@ -574,7 +572,7 @@ public static class GemBoard
             if (n.Def.Role == Role.Trigger)
             {
                 // Triggers that are already off or idle reserve nothing.
-                if (n.State != NodeState.Active) continue;
+                if (n.State != NodeState.Working) continue;
 
                 // A meta gem's reserve is recomputed on every resolve.
                 n.Reserve = MetaEnergy.Reserve(n, reserveEfficiency);
@@ -590,7 +588,7 @@ public static class GemBoard
                         string.Format(L.Id("gem.why.eitr",
                             "Not enough maximum eitr to reserve {0}"), Mathf.CeilToInt(n.Reserve)));
                     foreach (Node e in n.Effects)
-                        if (e.State == NodeState.Active)
+                        if (e.State == NodeState.Working)
                         {
                             e.State = NodeState.Idle;
                             e.Why.Add(L.Id("gem.why.meta-waits", "Its meta gem waits for eitr"));
@@ -626,7 +624,7 @@ public static class GemBoard
         {
             // Runs after reservation, so a gem's dependency is judged against states that include
             // suspensions.
-            if (n.State != NodeState.Active)
+            if (n.State != NodeState.Working)
                 continue;
             // Only the first node with the needed def id is consulted, even when several are on
             // the board.
@@ -656,7 +654,7 @@ public static class GemBoard
             {
                 // Off, Suspended and Unfit states are kept, but every node still gets the capacity
                 // reason placed first.
-                if (n.State is NodeState.Active or NodeState.Idle)
+                if (n.State is NodeState.Working or NodeState.Idle)
                     n.State = NodeState.OverCapacity;
                 n.Why.Insert(0, L.Id("gem.why.capacity", "The board is over capacity"));
             }
@@ -880,7 +878,7 @@ public static class GemBoard
                     if (bRow >= 0)
                         m.TakeWeapon(bRow, V("share"));
                     else if (def.Rows.Count > 0)
-                        m.Rows.AddRange(def.RowsAt(r)); // Content-defined rows.
+                        m.Rows.AddRange(def.RowsAt(r, false)); // Content-defined rows.
                     else if (def.Ext != null)
                         def.Ext.Support(m, target, r);
                     break;

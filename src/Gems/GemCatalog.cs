@@ -16,7 +16,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using PassiveTree.Ravens;
-using PassiveTree.Skills;
 using UnityEngine;
 
 namespace PassiveTree.Gems {

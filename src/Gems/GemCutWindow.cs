@@ -51,7 +51,7 @@ namespace PassiveTree.Gems
             Cat.Suitable => IsOpen && inst.suitable.Contains(g.Id),
             Cat.All => true,
             Cat.Attack => g.Role == Role.Technique, Cat.Spell => g.IsSpell,
-            Cat.Movement => (GemCatalog.ShownTags(g) & PassiveTree.Passives.Tag.Movement) != 0,
+            Cat.Movement => (GemCatalog.ShownTags(g) & Tag.Movement) != 0,
             Cat.Support => g.Role == Role.Support, Cat.Trigger => g.Role == Role.Trigger, Cat.Aura => g.IsAura,
             Cat.Curse => g.IsCurse,
             _ => false
@@ -66,7 +66,7 @@ namespace PassiveTree.Gems
         {
             Cat.Suitable => L.Id("gem.cut.suitable", "Suitable"), Cat.All => L.Id("gem.cut.all", "All"),
             Cat.Attack => GemCatalog.RoleName(Role.Technique), Cat.Spell => L.Id("gem.role.spell", "Spell"),
-            Cat.Movement => GemCatalog.TagWord(PassiveTree.Passives.Tag.Movement), Cat.Support => GemCatalog.RoleName(Role.Support),
+            Cat.Movement => GemCatalog.TagWord(Tag.Movement), Cat.Support => GemCatalog.RoleName(Role.Support),
             Cat.Trigger => GemCatalog.RoleName(Role.Trigger), Cat.Aura => GemCatalog.RoleName(Role.Aura),
             _ => L.Id("gem.role.curse", "Curse")
         };

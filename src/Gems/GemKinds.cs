@@ -7,14 +7,20 @@ namespace PassiveTree.Gems
 	/// </summary>
 	public enum NodeState { Working, Idle, Off, Suspended, Incompatible, OverCapacity }
 
-	public enum Role { Trigger, Effect, Support, Aura }
+	public enum Role { Trigger, Effect, Support, Aura, Gift, Technique, Meta, None, Hidden, Filter }
+
+	/// <summary>What a trigger's stamina cost is paid by; None, the default, pays none.</summary>
+	public enum PaidBy { None, Attack, Block, Custom }
+
+	/// <summary>Which radius a gem's card names; Auto, the default, lets the card choose.</summary>
+	public enum RadiusKind { Auto, Area, Blast, Zone, Aura }
 
 	/// <summary>
-	/// Flag values double each step, from 1 up to Spell = 16777216 (1 &lt;&lt; 24). They stay
-	/// within int, and a gem can carry any combination.
+	/// Flag values double each step, from 1 up to Meta = 549755813888 (1 &lt;&lt; 39), so the
+	/// enum is a long, and a gem can carry any combination.
 	/// </summary>
 	[Flags]
-	public enum Tag
+	public enum Tag : long
 	{
 		None = 0,
 		Damage = 1,
@@ -41,6 +47,21 @@ namespace PassiveTree.Gems
 		Block = 2097152,
 		Kill = 4194304,
 		Aura = 8388608,
-		Spell = 16777216
+		Spell = 16777216,
+		Construct = 33554432,
+		SelfHarm = 67108864,
+		MetaSpell = 134217728,
+		Channeling = 268435456,
+		Ethereal = 536870912,
+		Link = 1073741824,
+		Movement = 2147483648,
+		Triggered = 4294967296,
+		Melee = 8589934592,
+		Raven = 17179869184,
+		Transformation = 34359738368,
+		Slam = 68719476736,
+		Strike = 137438953472,
+		Wave = 274877906944,
+		Meta = 549755813888
 	}
 }

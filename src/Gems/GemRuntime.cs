@@ -14,14 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Creatures;
-using PassiveTree.Density;
-using PassiveTree.Guard;
-using PassiveTree.Passives;
-using PassiveTree.Feedback;
-using PassiveTree.Wallet;
-using PassiveTree.Things;
-using PassiveTree.World;
 
 namespace PassiveTree.Gems
 {
@@ -462,7 +454,7 @@ namespace PassiveTree.Gems
         internal static void Pay(Player me, List<float> selfFire) => PaySelf(me, selfFire);
 
         /// <summary>Nearest foe within range, skipping those already taken.</summary>
-        internal static Character Nearest(Vector3 at, float range, Player me, HashSet<Character> skip)
+        internal static Character Nearest(Vector3 at, float range, Player me, HashSet<Character> skip = null)
         {
             // Starts at range squared, so only foes strictly inside range win; on ties the first
             // found is kept. Example: range 8 gives 64; foes at 5 m (25) and 7 m (49) give the 5 m
@@ -599,7 +591,7 @@ namespace PassiveTree.Gems
 
         /// <summary>Spawn and launch a gem projectile with its support modifiers.</summary>
         internal static Projectile Shoot(GameObject prefab, Player me, Vector3 origin, Vector3 dir,
-            float speed, HitData h, Node e, GameObject ignore, ItemDrop.ItemData source = null)
+            float speed, HitData h, Node e, GameObject ignore = null, ItemDrop.ItemData source = null)
         {
             SupportMods mods = e.Mods;
             // The projectile spawns 0.4 m ahead of origin along its direction.

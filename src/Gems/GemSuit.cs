@@ -48,7 +48,7 @@ namespace PassiveTree.Gems
                     // ability use the same item check as techniques.
                     if (StaffSpells.Of(g) != null)
                         return bar.Any(SpellGems.Caster);
-                    if (g.Replaces != AbilityKind.None)
+                    if (g.Replaces != ActionSlot.None)
                         return bar.Any(it => GemGrants.OnItem(g, p, it));
                     return bar.Any(it => SpellGems.MayCast(g, it));
                 case Role.Trigger:

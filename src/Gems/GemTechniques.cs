@@ -149,7 +149,7 @@ namespace PassiveTree.Gems
                     // Subject.Damage, which the code treats as no kind, and then no Hex row is
                     // added.
                     var kind = c == null ? Subject.Damage
-                        : StaffCurse.Kinds.FirstOrDefault(k => k.weapon == c.Def.Id).kind;
+                        : StaffCurse.Kinds.FirstOrDefault(k => k.id == c.Def.Id).kind;
                     if (kind != Subject.Damage)
                     {
                         // the curse belongs to the host: on the cast and on the weapon it is cast with

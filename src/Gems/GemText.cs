@@ -147,7 +147,7 @@ namespace PassiveTree.Gems
             // Sums the unconditional local modifiers of that stat from the gem's own rows and its
             // level rows. For tech-pitch-grenade, an effect-duration modifier counts only if it
             // names Burn when the key is "burn", or Taunt for any other key.
-            return d.Own.Concat(GemTechniques.LevelRows(d, rank)).Where(m => m.Key == stat.Value && !m.AnyCond && m.Kind == ModKind.Local && !(d.Id == "tech-pitch-grenade" && stat == Stat.EffectDurationPct && m.Overs?.Contains(key == "burn" ? Subject.Burn : Subject.Taunt) != true)).Sum(m => m.Value);
+            return d.Own.Concat(GemTechniques.LevelRows(d, rank)).Where(m => m.Key == stat.Value && !m.AnyCond && m.Kind == AffixKind.Standard && !(d.Id == "tech-pitch-grenade" && stat == Stat.EffectDurationPct && m.Overs?.Contains(key == "burn" ? Subject.Burn : Subject.Taunt) != true)).Sum(m => m.Value);
         }
 
         static string SchemaValue(GemDef d, int rank, Node n, string key, string unit, string label)
@@ -329,7 +329,7 @@ namespace PassiveTree.Gems
             {
                 if (r.From == AffixSource.EnergyConsumed)
                     c.Rows.Add(OwnRow(d, r));
-                else if (r.Kind != ModKind.Local || r.AnyCond || r.Per > 0)
+                else if (r.Kind != AffixKind.Standard || r.AnyCond || r.Per > 0)
                     c.Rules.Add(OwnRow(d, r));
                 // The stats a skill's bearer has while the skill runs, grouped on their own row.
                 else if (BearerAffix(r))
@@ -1068,7 +1068,7 @@ namespace PassiveTree.Gems
             // Each granted gem gets its own term "gem:" plus its id, described at level 1 without
             // details.
             foreach (var g in GemCatalog.Granted)
-                Wiki.Ensure("gem:" + g.Id, GemCatalog.Name(g), GemCatalog.Describe(g, 1, details: false));
+                Wiki.Ensure("gem:" + g.Id, GemCatalog.Name(g), GemCatalog.Describe(g, 1, colour: false));
             Wiki.Ensure(TermTechnique, L.Id("gem.term.technique.name", "Attack"), L.Id("gem.term.technique.text", "An attack skill gem: put on a <link=\"skill-buttons\">skill button</link>, it is what that button does with its weapons, with the weapon's damage and for stamina: the weapon's attack or a price of its own, shown on the gem as its stamina cost. It needs no trigger, and meta gems cannot start it: unlike a spell, which costs eitr and can be cast by a meta gem, an attack is always your own swing, shot or step. One that deals damage has levels: each level hits harder and costs more. Supports next to it change its action."));
             Wiki.Ensure(TermCurse, L.Id("gem.term.curse.name", "Curse"), L.Id("gem.term.curse.text", "A debuff on an enemy: lower resistance, weaker blows, slower actions or more build-up taken. One player keeps one curse on each enemy; a repeated curse refreshes itself, a new one replaces the oldest."));
             // Each staff curse whose gem exists gets a term. It adds the staff range and eitr
@@ -1076,7 +1076,7 @@ namespace PassiveTree.Gems
             foreach (var c in StaffCurse.Kinds)
             {
                 var d = GemCatalog.Find(c.Item2);
-                if (d != null) Wiki.Ensure("gem:" + c.Item2, GemCatalog.Name(d), GemCatalog.Describe(d, 1, details: false) + " " + string.Format(L.Id("gem.staff.term", "Cast by your staves' second attack at the enemy under the aim, up to {0} m away, for {1} eitr. With no enemy in sight nothing is cast and nothing is spent."), Tunables.Of("gem.staff.range"), Tunables.Of("gem.staff.eitr")));
+                if (d != null) Wiki.Ensure("gem:" + c.Item2, GemCatalog.Name(d), GemCatalog.Describe(d, 1, colour: false) + " " + string.Format(L.Id("gem.staff.term", "Cast by your staves' second attack at the enemy under the aim, up to {0} m away, for {1} eitr. With no enemy in sight nothing is cast and nothing is spent."), Tunables.Of("gem.staff.range"), Tunables.Of("gem.staff.eitr")));
             }
         }
 

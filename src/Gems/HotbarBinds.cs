@@ -11,9 +11,6 @@ using SoftReferenceableAssets;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Valheim.PathOfSelnotix.Libraries.Attributes;
-using Valheim.PathOfSelnotix.Libraries.AssetManagers;
-using Valheim.PathOfSelnotix.Libraries.Bundles;
 
 namespace PassiveTree.Gems;
 

@@ -281,7 +281,7 @@ internal static class ImportedWeaponSkills
         GemDef def = new()
         {
             Id = Id(prefab, main), Name = prefab, Role = Role.Technique, Hidden = true, ImportedSkill = skill,
-            Tags = tags, Replaces = main ? ActionSlot.Primary : ActionSlot.Secondary,
+            Tags = tags, Replaces = main ? ActionSlot.Attack : ActionSlot.AltAttack,
             Chips = new[] { Subject.PrimaryAttack },
             OnKinds = new[] { kind?.Subject ?? Subjects.OfKind(WeaponAffixes.For(it).Kind) },
             Icon = item?.Icon ?? art?.ItemFor(main) ?? type?.Icon ?? kind?.SkillGemArt?.ItemFor(main),

@@ -274,7 +274,7 @@ namespace PassiveTree.Gems
                         var builtIn = t.Works && BuiltIn(t.Def);
                         // Shows built-in gems, and working meta spells that have at least one
                         // neighbouring spell.
-                        if (!builtIn && !(t.Works && t.Def.Role == GemRole.MetaSpell && t.Effects.Count > 0)) { continue; }
+                        if (!builtIn && !(t.Works && t.Def.Role == Role.Meta && t.Effects.Count > 0)) { continue; }
 
                         var key = Key + t.Cell.Id; now.Add(key);
                         // Built-in gems show their raw energy, since it can exceed a step; the

@@ -20,6 +20,7 @@ namespace PassiveTree.Gems
             HydroCast, Hydro, HydroTouch, HydroEnd,
             BarrelCast, Barrel, BarrelBurst,
             DeadOrb, DeadOrbEnd,
+            Chain,
             Count
         }
 

@@ -22,13 +22,13 @@ namespace PassiveTree.Gems
                 id: Id,
                 name: "Siege Ballista",
                 role: Role.Gift,
-                tree: Stat.SiegeEngine,
+                grantedBy: Stat.SiegeEngine,
                 slot: ActionSlot.None,
-                bonus: null,
-                cuts: Tag.Damage | Tag.Hit | Tag.Projectile | Tag.Duration | Tag.Construct,
-                chipKinds: new[] { Subject.Ballista },
-                art: "v2:asc-small-ballista",
-                desc: "With the siege hammer in your hands, every ballista you set up takes the supports beside this gem as its own: their projectiles, pierce, duration, durability and damage count in full. The gem's level makes those ballistas hit harder. A ballista keeps what it was set up with - moving the supports later does not change the ballistas already standing. Ballistas are set up as before without this gem, only without these.");
+                weapons: null,
+                tags: Tag.Damage | Tag.Hit | Tag.Projectile | Tag.Duration | Tag.Construct,
+                chips: new[] { Subject.Ballista },
+                glyph: "v2:asc-small-ballista",
+                text: "With the siege hammer in your hands, every ballista you set up takes the supports beside this gem as its own: their projectiles, pierce, duration, durability and damage count in full. The gem's level makes those ballistas hit harder. A ballista keeps what it was set up with - moving the supports later does not change the ballistas already standing. Ballistas are set up as before without this gem, only without these.");
         }
     }
 }

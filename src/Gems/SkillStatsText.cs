@@ -409,7 +409,7 @@ namespace PassiveTree.Gems
             Attack triggerAttack = null;
             float hit = 0f, critC = 0f, waveChance = 0f;
             // This branch is for cast spells that have a weapon and an action to take.
-            if (d.IsCastSpell && weapon != null && d.Takes != Actions.None)
+            if (d.IsCastSpell && weapon != null && d.Takes != 0)
             {
                 if (HasParam(d, "share"))
                     damage?.Append(Line(L.Id("charsheet.gems.share", "Share of weapon damage"), N(GemCatalog.Value(d, "share", n.Rank) * 100f) + "%"));

@@ -341,9 +341,9 @@ public static class SpellGems {
         for (int i = 0; i < BorrowedTypes.All.Length; i++) {
             var borrowed = BorrowedTypes.All[i];
             float share = e.Mods.WeaponShare(i);
-            if (share <= 0f || (e.Def.Takes & borrowed.type) != 0) continue;
+            if (share <= 0f || (e.Def.Takes & borrowed.Type) != 0) continue;
             HitData.DamageTypes part = weapon;
-            StaffSpells.Keep(ref part, borrowed.type);
+            StaffSpells.Keep(ref part, borrowed.Type);
             part.Modify(share * more);
             damage.Add(part);
         }
@@ -549,7 +549,7 @@ public static class SpellGems {
                 if (src == null) return;
                 // The entry's targets value is rounded, then adjusted by chain supports through
                 // GemCast.ChainTargets.
-                int want = GemCast.ChainTargets(e, Mathf.RoundToInt(d.P("targets")));
+                int want = GemCast.ChainTargets(e, Mathf.RoundToInt(d.P("targets")), true);
                 SpellLooks.Play(SpellLooks.Look.ZapFan, src.transform.position, Vector3.up, 1f, SpellLooks.Tone.Lightning);
                 GemRuntime.Chain(src, me, dmg, want, d.P("range"), e,
                     src.GetCenterPoint() + Vector3.up * 6f); // the arc rides every mark down from overhead

@@ -21,12 +21,14 @@ namespace PassiveTree.Gems
             SteelBreak, EirCast, EirHit, UnbindRing, UnbindPuff, UnbindSound, MantleStart,
             MantleReturn, Streak, ShaftHit, Shatter, ShatterHit, LanceLaunch, LanceHit, LanceUndead,
             MireBloom, MirePool, MireSlowed, Wind, SparkFall, SparkHit, Rend, BloodBurst,
-            CorpseGlow, CorpseBlast, BroodCall, Nova, NovaSpike, ShardsCast, MantleStrike, Count,
+            CorpseGlow, CorpseBlast, BroodCall, Nova, NovaSpike, ShardsCast, MantleStrike,
+            LanceFire, LanceThread, LanceStagger, MagmaGround, MantleUp, IceVolley, ShatterRing,
+            ShatterBurst, MirePuff, MireSpread, ZapFan, Lifebloom, BloodBlast, BatCloud, IceSpread, Count,
         }
         // WHICH COLOUR.
         public enum Tone
         {
-            Physical, Fire, Frost, Lightning, Poison, Spirit, Bleeding, Steel, Wind, None
+            Physical, Fire, Frost, Lightning, Poison, Spirit, Bleeding, Steel, Wind, Nature, None
         }
 
         static readonly Color Steel = new Color(0.78f, 0.82f, 0.88f, 1f);
@@ -216,7 +218,7 @@ namespace PassiveTree.Gems
         }
         // seconds + to, for looks that are MADE of the cast: a streak flies from->to.
         // The rest ignore them.
-        public static void Play(Look look, Vector3 at, Vector3 dir, float size, Tone tone,
+        public static void Play(Look look, Vector3 at, Vector3 dir, float size, Tone tone = Tone.None,
             Character actor = null, float seconds = 0f, Vector3 to = default(Vector3), float extra = 0f)
         {
             Register();
@@ -280,7 +282,7 @@ namespace PassiveTree.Gems
 
         // Plays each step: the first of its entries that resolves, then sized, tinted, thinned
         // and cut as the step says. Sounds only take the step's scale as their volume.
-        internal static void Steps(Step[] steps, Vector3 at, Vector3 dir, float size, Tone tone, float seconds)
+        internal static void Steps(Step[] steps, Vector3 at, Vector3 dir, float size, Tone tone, float seconds = 0f)
         {
             Quaternion rot = dir.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(dir.normalized) : Quaternion.identity;
             // When the first step is fitted to the area, the others keep their own scale.

@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using HarmonyLib;
 using PassiveTree.UI;
 using UnityEngine;
-using static PassiveTree.Core;
 
 namespace PassiveTree.Gems {
   public static class StaffCurse {

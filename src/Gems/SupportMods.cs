@@ -31,7 +31,7 @@ namespace PassiveTree.Gems
         /// <summary>
         /// No rows gives zero without building Stats.
         /// </summary>
-        public int Rolled(Stat flat, Stat chance) => Rows.Count != 0 ? ProjectileMods.Rolled(Stats, flat, chance) : 0;
+        public int Rolled(Stat flat, Stat chance) => Rows.Count != 0 ? ProjectileMods.Rolled(Stats, flat, chance, WeaponKind.None) : 0;
         public StatSet Stats
         {
             get

@@ -10,6 +10,6 @@ namespace PassiveTree.Gems
 	/// </summary>
 	public enum TriggerEvent
 	{
-		None, Hit, Crit, Block, Parry, KillBurning, KillBleeding
+		None, Hit, Crit, Block, Parry, KillBurning, KillBleeding, Ignite, Shock, Freeze, Custom
 	}
 }

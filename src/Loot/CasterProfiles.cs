@@ -123,7 +123,7 @@ static class CasterProfiles
         // Weapon-targeted affixes always pass here. For the rest, one element over a DamagePct or
         // DamageOverTimeMultiplier mod that the item lacks vetoes the whole affix; subjects
         // outside the six listed are ignored.
-        if (!tags.Has("caster.profile") || def.Target == Target.Weapon) return true;
+        if (!tags.Has("caster.profile") || def.Target == LootCatalog.Target.Local) return true;
         foreach (var m in def.Mods)
         {
             if (m.Stat != Stat.DamagePct && m.Stat != Stat.DamageOverTimeMultiplier) continue;

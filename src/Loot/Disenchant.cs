@@ -161,8 +161,8 @@ public static class Disenchant
                 if (t.Entries.Exists(e => e.Id == id))
                     foreach (var cr in t.Creatures)
                         foreach (var boss in CreatureLevels.Bosses)
-                            if (boss.Creature == cr)
-                                return Mathf.Max(1, BiomeLevels.Of(boss.Biome));
+                            if (boss.prefab == cr)
+                                return Mathf.Max(1, BiomeLevels.Of(boss.biome));
         }
         return PassiveTree.Loot.CraftLevel.Of(it);
     }

@@ -5,8 +5,6 @@
  * all three through the admin setter. CanEdit gates who may change them.
  */
 using BepInEx.Configuration;
-using PassiveTree.Config;
-using PassiveTree.Server;
 using UnityEngine;
 
 namespace PassiveTree.Loot;

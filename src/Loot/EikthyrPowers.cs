@@ -8,7 +8,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Config;     // Env.Headless
 using PassiveTree.Encounters; // Smite
 
 namespace PassiveTree.Loot;

@@ -7,7 +7,6 @@
  */
 using System;
 using System.Linq;
-using JewelSystem;
 using PassiveTree.Gems;
 using PassiveTree.UI;
 using UnityEngine;

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using JewelSystem;
 using UnityEngine;
 
 namespace PassiveTree.Loot

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using PassiveTree.Combat;
 using PassiveTree.Gems;
 using PassiveTree.UI;
 using UnityEngine;

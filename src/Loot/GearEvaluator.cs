@@ -66,7 +66,7 @@ namespace PassiveTree.Loot
             // reflects the crossbow and shield effects at that moment.
             float eff = ExplicitEffect(item);
             foreach (var a in e.Affixes)
-                if (a.Target == LootCatalog.Target.Item)
+                if (a.Target == LootCatalog.Target.Local)
                     for (int i = 0; i < a.Mods.Count; i++)
                         if (a.Mods[i].Known) { var m = a.ModAt(i); m.Value *= eff; yield return m; }
         }
@@ -122,7 +122,7 @@ namespace PassiveTree.Loot
             if (e == null) return 0;
             float n = 0;
             foreach (var a in e.Affixes)
-                if (a.Target == LootCatalog.Target.Item)
+                if (a.Target == LootCatalog.Target.Local)
                     foreach (var m in a.Mods)
                         if (m.Known && m.Stat == (int)stat && m.Form != (int)Form.Ramp) n += m.Value;
 
@@ -139,7 +139,7 @@ namespace PassiveTree.Loot
             // ramp forms are not excluded here.
             var native = Attrs.NativeForm(stat);
             foreach (var a in e.Affixes)
-                if (a.Target == LootCatalog.Target.Item)
+                if (a.Target == LootCatalog.Target.Local)
                     foreach (var m in a.Mods)
                         if (m.Known && m.Stat == (int)stat && ((Form)(m.Form == 0 ? (int)native : m.Form)) == form) n += m.Value;
 
@@ -327,7 +327,7 @@ namespace PassiveTree.Loot
             if (e == null) return 0;
             float n = 0;
             foreach (var a in e.Affixes)
-                if (a.Target == LootCatalog.Target.Item)
+                if (a.Target == LootCatalog.Target.Local)
                     foreach (var m in a.Mods)
                         if (m.Known && m.Stat == (int)stat && m.Form != (int)Form.Ramp && (m.Form == (int)Form.Flat) == flat) n += m.Value;
             return n * ExplicitEffect(item);

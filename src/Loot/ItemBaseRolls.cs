@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using PassiveTree.Build;
 using UnityEngine;
 
 namespace PassiveTree.Loot;

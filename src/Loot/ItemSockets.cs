@@ -477,7 +477,7 @@ namespace PassiveTree.Loot
                 && NormalKinds(it).IndexOf(Runic) >= 0;
         }
 
-        static bool NormalHasSigils(ItemDrop.ItemData it)
+        public static bool NormalHasSigils(ItemDrop.ItemData it)
         {
             string[] contents = Contents(it);
             int normal = NormalKinds(it).Length;
@@ -945,6 +945,18 @@ namespace PassiveTree.Loot
                 return false;
             }
             Resize(it, normal + kind);
+            return true;
+        }
+
+        // Sets the normal sockets to n runic ones, up to the item's limit, keeping the
+        // phantoms; false when the item cannot carry sockets.
+        public static bool SetRunic(ItemDrop.ItemData it, int n)
+        {
+            if (!CanHave(it))
+            {
+                return false;
+            }
+            Resize(it, new string(Runic, Mathf.Clamp(n, 0, MaxOf(it))));
             return true;
         }
 

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using BepInEx;
-using PassiveTree.PassivePoints;
 using PassiveTree.RunicCraft;
 using UnityEngine;
 using Selnotix.Api;
@@ -1356,6 +1355,7 @@ namespace PassiveTree.Loot
             Prefix = 0,
             Suffix = 1,
             Reflected = 2,
+            Craftable = 3,
         }
         /// <summary>
         /// Read from an affix's "target". Local makes every mod of the affix start its subjects
@@ -1366,6 +1366,7 @@ namespace PassiveTree.Loot
             Local = 0,
             Character = 1,
             Activation = 2,
+            Fixed = 3,
         }
         public sealed class ExtraDef
         {

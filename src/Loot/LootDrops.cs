@@ -5,10 +5,8 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using PassiveTree.RunicCraft;
-using PassiveTree.RunicCraft.Blight;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.Mirror;
-using PassiveTree.Tides.Monoliths;
 
 namespace PassiveTree.Loot
 {

@@ -361,7 +361,7 @@ namespace PassiveTree.Loot
             // affix data invalidated afterwards, so later reads see the new properties.
             Rarity.Set(item, rarity);
             env.Write(item);
-            ItemBaseRolls.Stamp(item, fresh: true);
+            ItemBaseRolls.Stamp(item, newEquipment: true);
             ItemAffixes.Invalidate(item);
             return true;
         }
@@ -431,7 +431,7 @@ namespace PassiveTree.Loot
             if (rarity >= ItemRarity.Magic && env.Affixes.Count == 0) rarity = ItemRarity.Common;
             Rarity.Set(item, rarity);
             env.Write(item);
-            ItemBaseRolls.Stamp(item, fresh: true);
+            ItemBaseRolls.Stamp(item, newEquipment: true);
             ItemAffixes.Invalidate(item);
             return true;
         }

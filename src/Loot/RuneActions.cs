@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using PassiveTree.Lootgems;
 
 using UnityEngine;
 

@@ -38,6 +38,9 @@ namespace PassiveTree.Loot
             }
         }
 
+        /// <summary>Whether the prefab is a unique of the catalogue read so far.</summary>
+        public static bool Known(string prefab) => prefab != null && defs.ContainsKey(prefab);
+
         public static Def Find(string prefab)
         {
             LootCatalog.Ensure();

@@ -428,7 +428,7 @@ namespace PassiveTree.RangedGroup
                 // In a barrage of four or more, the second burst plays the beat cue; every other
                 // later burst plays the release cue.
                 RangedFx.Play(n == 1 && __instance.m_projectileBursts >= 4
-                    ? RangedFx.Cue.BarrageBeat : RangedFx.Cue.BarrageRelease,
+                    ? RangedFx.Cue.BarrageSnap : RangedFx.Cue.BarrageVolley,
                     RangedSkills.Muzzle(__instance.m_character), __instance.m_character.GetLookDir());
             }
             static void Finalizer(bool __state)

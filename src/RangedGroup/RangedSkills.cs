@@ -19,6 +19,7 @@ using PassiveTree.Gems;
 
 namespace PassiveTree.RangedGroup
 {
+    using Node = PassiveTree.Gems.Node;
     public static class RangedSkills
     {
         /// <summary>
@@ -473,7 +474,7 @@ namespace PassiveTree.RangedGroup
             // Where it left from: the flight distance is measured from here.
             p.m_haveStartPoint = false; p.m_startPoint = at;
             // Auto leaves the projectile's look unmarked.
-            if (look != RangedLook.Kind.Auto) RangedLook.Mark(p, look);
+            if (look != RangedLook.Kind.None) RangedLook.Mark(p, look);
             return p;
         }
 

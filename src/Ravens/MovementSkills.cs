@@ -17,6 +17,7 @@ using PassiveTree.Gems;
 using UnityEngine;
 
 namespace PassiveTree.Ravens {
+    using Node = PassiveTree.Gems.Node;
     /// <summary>Movement skills in gem form: Lightning Step, Frost Glide,
     /// Updraft, Ember Rush, Bone Swap, Earthshaker Dive, Grapnel Bolt.</summary>
     public static class MovementSkills {
@@ -325,7 +326,7 @@ namespace PassiveTree.Ravens {
                 // as the cold.
                 if (d.magnitude > 1.2f) {
                     points.Add(now);
-                    RavenLooks.Play(RavenLooks.Look.GlidePath, now + Vector3.up * 0.05f, dir, secs: strip);
+                    RavenLooks.Play(RavenLooks.Look.GlideStrip, now + Vector3.up * 0.05f, dir, seconds: strip);
                 }
                 if (Time.time - lastMark > 0.25f) lastMark = Time.time;
                 yield return null;
@@ -346,7 +347,7 @@ namespace PassiveTree.Ravens {
                     bool hit = points.Any(q => new Vector3(q.x - at.x, 0f, q.z - at.z).magnitude <= width + c.GetRadius());
                     if (!hit) continue;
                     next[c] = Time.time + 0.5f;
-                    RavenLooks.Play(RavenLooks.Look.GlideFrost, at + Vector3.up * 0.1f, Vector3.up);
+                    RavenLooks.Play(RavenLooks.Look.GlideChill, at + Vector3.up * 0.1f, Vector3.up);
                     RavenGems.Blow(n, p, c, dmg, at + Vector3.up, 0f, true);
                     Chilled++;
                 }
@@ -384,7 +385,7 @@ namespace PassiveTree.Ravens {
                     upSince = Time.time - 0.4f;
                     upAir = false;
                 }, false);
-            RavenLooks.Play(RavenLooks.Look.UpdraftStart, p.transform.position + Vector3.up * 0.1f, Vector3.up);
+            RavenLooks.Play(RavenLooks.Look.UpdraftLaunch, p.transform.position + Vector3.up * 0.1f, Vector3.up);
             RavenGems.Status(UpKey, def, span + Mathf.Sqrt(2f * height / climb),
                 L.Id("status." + UpKey + ".tip", "You fall slowly: shoot as you fall."));
             // Stamped at the cast, so SlowFall is active from the start of the lift; its 0.4 s

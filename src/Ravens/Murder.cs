@@ -14,6 +14,7 @@ using UnityEngine;
 
 namespace PassiveTree.Ravens
 {
+    using Node = PassiveTree.Gems.Node;
     /// <summary>
     /// The Murder: every idle raven strengthens the wearer with armour, eitr
     /// regeneration and run speed, and now and then feeds them by eating

@@ -9,11 +9,11 @@
 using System;
 using HarmonyLib;
 using PassiveTree.Gems;
-using PassiveTree.Tuning;
 using UnityEngine;
 
 namespace PassiveTree.Ravens
 {
+    using Node = PassiveTree.Gems.Node;
     /// <summary>
     /// The Raven's Flight: held on the Block key it aims a point; on release
     /// the ravens carry the player there in an arc, and on landing every idle

@@ -16,6 +16,7 @@ using static PassiveTree.Gems.GemDef;
 
 namespace PassiveTree.Ravens
 {
+    using Node = PassiveTree.Gems.Node;
     public static class RavenGems
     {
         /// <summary>

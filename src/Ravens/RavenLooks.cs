@@ -13,7 +13,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.Rendering;
-using PassiveTree.Systems;
 using PassiveTree.UI;
 using Random = UnityEngine.Random;
 

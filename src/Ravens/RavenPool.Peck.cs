@@ -146,7 +146,7 @@ namespace PassiveTree.Ravens
                     // Ten puffs evenly spaced on the splash ring.
                     float ang = i * Mathf.PI * 2f / 10;
                     var point = at + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * r;
-                    RavenLooks.Play(RavenLooks.Look.Splash, point, (point - at).normalized, 0.7f, null, 0f, default, 0f);
+                    RavenLooks.Play(RavenLooks.Look.DiveRipple, point, (point - at).normalized, 0.7f, null, 0f, default, 0f);
                 }
                 LastSplashed.Clear();
                 // Cleared in finally, so a failing hit cannot leave marking switched off.

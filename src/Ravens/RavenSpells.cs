@@ -17,6 +17,7 @@ using PassiveTree.Gems;
 
 namespace PassiveTree.Ravens
 {
+    using Node = PassiveTree.Gems.Node;
     /* The raven spells: Muninn's mark, Huginn's storm and the feather cloak. Each spends its ravens
        from the shared raven pool. */
     public static class RavenSpells

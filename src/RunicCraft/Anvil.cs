@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Numerics;
+using BigInteger = System.Numerics.BigInteger;
 using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -804,6 +804,19 @@ namespace PassiveTree.RunicCraft
                        <= InventoryGui.instance.m_autoCloseDistance
                 && PrivateArea.CheckAccess(c.transform.position, 0, false, false);
         }
+        // The anvil of a hall-map secret: built to its last stage, its work free for a number of
+        // actions (counted down on its ZDO under "pt.anvil.freeleft"); run names the run it stands in.
+        public static void MakeFree(GameObject a, string run, int actions)
+        {
+            ZNetView nv = a != null ? a.GetComponent<ZNetView>() : null;
+            ZDO z = nv != null ? nv.GetZDO() : null;
+            if (z == null) return;
+            z.Set("pt.anvil.free", string.IsNullOrEmpty(run) ? "1" : run);
+            z.Set("pt.anvil.freeleft", actions);
+            z.Set(StageKey, Stages.Length - 1);
+        }
+        public static bool Free(Container c) { return (c?.m_nview?.GetZDO()?.GetString("pt.anvil.free", "") ?? "").Length > 0; }
+        public static int FreeLeft(Container c) { return c?.m_nview?.GetZDO()?.GetInt("pt.anvil.freeleft", 0) ?? 0; }
         public static int StageOf(Container c)
         {
             // Out-of-range stage values from the ZDO clamp to 0 to 2.

@@ -6,7 +6,6 @@ using HarmonyLib;
 using PassiveTree.Encounters.Halls;
 using UnityEngine;
 using PassiveTree.Loot;
-using MiniJson = PassiveTree.Loot.Json;
 
 namespace PassiveTree.RunicCraft
 {

@@ -15,7 +15,7 @@ namespace PassiveTree.RunicCraft
 	/// </summary>
 	public enum GlyphOp { None, Brokkr, Void, RemovePrefix, RemoveSuffix, Cleansing, Sifting, Tempering, LastHeat, Ascension, Reinforcement }
 
-	public enum GlyphSupport { None, ThreeKnots, Norns, Depths, Echo, Memory, Delay }
+	public enum GlyphSupport { None, ThreeKnots, Norns, Depths, Echo, Memory, Delay, Tempering, LastHeat }
 
 	/// <summary>
 	/// Implicit values rise 0, 1, 2, so comparing values follows declaration order.

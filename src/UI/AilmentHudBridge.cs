@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.IO;
 using HarmonyLib;
 using PathOfSelnotix.AilmentHud;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 

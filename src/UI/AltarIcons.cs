@@ -7,7 +7,6 @@
  * the session.
  */
 using HarmonyLib;
-using MonolithBoss;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -27,7 +26,7 @@ namespace PassiveTree.UI {
         private static TextMeshProUGUI bloodText;
 
         private static void Paint(Hud hud,Player p) {
-            var stand=p!=null&&p.GetHoverObject()!=null?p.GetHoverObject().GetComponentInParent<Altar.Stand>():null;
+            var stand=p!=null&&p.GetHoverObject()!=null?p.GetHoverObject().GetComponentInParent<MonolithBoss.Altar.Stand>():null;
             // Each later kind is looked up only when the earlier ones found nothing, so at most
             // one of stand, bowl and blight is non-null.
             var bowl=stand==null?BossAltarBlood.Hovered(p):null;
@@ -47,11 +46,11 @@ namespace PassiveTree.UI {
             // The shard slot shows only with a shard definition; when the definition is missing,
             // the need shown defaults to 5. The count turns green once it reaches the need and
             // stays amber below it, so 3 of 5 shows amber "3/5".
-            Slot(shardIcon,shardText,shards>0&&def!=null?Altar.Stand.IconOf(def.Visage):null,
+            Slot(shardIcon,shardText,shards>0&&def!=null?MonolithBoss.Altar.Stand.IconOf(def.Visage):null,
                  shards+"/"+(def!=null?def.Need:5),
                  shards>=(def!=null?def.Need:5)?new Color(0.55f,0.9f,0.55f):new Color(1f,0.83f,0.48f));
             // Blood is always shown against 5, in red.
-            Slot(bloodIcon,bloodText,blood>0?Altar.Stand.IconOf("PT_RuneOfBloodChallenge"):null,
+            Slot(bloodIcon,bloodText,blood>0?MonolithBoss.Altar.Stand.IconOf("PT_RuneOfBloodChallenge"):null,
                  blood+"/"+5,new Color(1f,0.45f,0.42f));
             // Sits under every hover label — one object, one spot, whatever the altar is called.
             var b=hud.m_hoverName.textBounds;

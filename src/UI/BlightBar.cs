@@ -7,7 +7,6 @@
  * the bar fades out by itself.
  */
 using PassiveTree.Encounters.Halls;
-using PassiveTree.Encounters.Monolith;
 using PassiveTree.Gear;
 using TMPro;
 using UnityEngine;

@@ -9,7 +9,6 @@
  */
 using System;
 using HarmonyLib;
-using PassiveTree.Encounters.Blight;
 using PassiveTree.Gear;
 using PassiveTree.Gems;
 using TMPro;

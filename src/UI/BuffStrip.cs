@@ -14,8 +14,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using PassiveTree.Core;
-using PassiveTree.Effects;
 using Selnotix.Api;
 
 namespace PassiveTree.UI
@@ -1022,7 +1020,7 @@ namespace PassiveTree.UI
             private static void Postfix(Hud __instance)
             {
                 try { Tick(__instance); }
-                catch (Exception e) { LogOnce.Say("[BuffStrip]", e.ToString(), fatal: true); }
+                catch (Exception e) { LogOnce.Say("[BuffStrip]", e.ToString(), true); }
             }
         }
 

@@ -15,7 +15,7 @@ namespace PassiveTree.UI
         /// field is readonly, but the dictionary it holds can still be changed at run time, and
         /// every reader shares that one instance.
         /// </summary>
-        public static readonly Dictionary<string, (Vector2 Center, string Cool, string Warm)> Of =
+        public static readonly Dictionary<string, (Vector2 Center, string glow, string accent)> Of =
             new Dictionary<string, (Vector2, string, string)>
         {
             { "smith", (new Vector2(0.50000f, 0.50000f), "#C44835", "#FFD28A") },

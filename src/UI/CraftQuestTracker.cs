@@ -8,10 +8,6 @@
  * it down when either changes or the Hud is destroyed.
  */
 using HarmonyLib;
-using PassiveTree.Config;
-using PassiveTree.Craft;
-using PassiveTree.I18n;
-using PassiveTree.State;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -299,7 +295,7 @@ internal static class CraftQuestTracker
             description.textWrappingMode = TextWrappingModes.Normal;
             description.overflowMode = TextOverflowModes.Overflow;
             descriptions.Add(description);
-            var track = UiKit.Image(panel, "TaskCheck", UiKit.Ctl("selector-normal"));
+            var track = UiKit.Image(panel, "TaskCheck", UiKit.Ctl("selector-normal"), Color.white);
             track.raycastTarget = false;
             stageTracks.Add(track); stageFills.Add(track);
             var count = UiKit.Text(panel, "Progress", "", 13f, new Color(0.73f, 0.79f, 0.6f), TextAlignmentOptions.TopLeft);

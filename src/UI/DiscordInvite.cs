@@ -150,7 +150,7 @@ namespace PassiveTree.UI
             // 700 and closeY 600, centre y is 77.
             var closeCenter = new Vector2(0f, totalH - closeY - closeSize.y * 0.5f);
             UiKit.ButtonGlow(panel, new Vector2(0.5f, 0f), closeCenter, closeSize, new Color(0.72f, 0.46f, 1f, 0.26f), 30f);
-            UiKit.Button(panel, L.Id("ui.discord-invite.discord", "Discord"), new Vector2(0.5f, 0f), closeCenter, closeSize, () => { JoinPressed = true; DiscordLink.Open("invite"); Close(); }, 18f, bold: true, color: new Color(0.74f, 0.69f, 1f));
+            UiKit.Button(panel, L.Id("ui.discord-invite.discord", "Discord"), new Vector2(0.5f, 0f), closeCenter, closeSize, () => { JoinPressed = true; DiscordLink.Open("invite"); Close(); }, 18f, primary: true, tint: new Color(0.74f, 0.69f, 1f));
 
             // The close link stays hidden for the first few seconds, so the invite
             // shows Discord first and the close comes once it has had its read.

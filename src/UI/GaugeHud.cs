@@ -262,7 +262,7 @@ namespace PassiveTree.UI
                             rank++;
                         }
                     }
-                    AilmentHudBridge.Sweep();
+                    AilmentHudBridge.Sweep(__instance);
                     // The cleanup runs only past 64 entries, so a few dead keys may remain until
                     // then.
                     if (rows.Count > 64)   // убираем записи уничтоженных HUD

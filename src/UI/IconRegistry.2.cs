@@ -3,7 +3,6 @@
  * Check returns for an optional family argument.
  */
 using HarmonyLib;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 

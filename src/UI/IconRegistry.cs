@@ -24,15 +24,6 @@ namespace PassiveTree.UI
     // site keeps its own fallback; an unknown key logs ONCE.
     public static partial class IconRegistry
     {
-        // key -> "" (art exists now) or a reason - the picture manifest itself.
-        private static readonly Dictionary<string, string> Known;
-        internal static readonly Dictionary<string, string> CraftArtNodes;
-        internal static readonly Dictionary<string, string> CraftArtOptions;
-        internal static readonly Dictionary<string, string> CraftArtNames;
-        internal static readonly Dictionary<string, string> CraftArtTravel;
-        internal static readonly Dictionary<string, string> CraftOptionArt;
-        internal static readonly HashSet<string> CraftOwnArt;
-        internal static readonly MapIconRegistry.Entry[] MapEntries;
 
         public static bool Has(string key)
         {
@@ -118,9 +109,6 @@ namespace PassiveTree.UI
             // and no load attempt.
             return Has(key) ? Get(key) : null;
         }
-
-        // Unknown keys, named ONCE each.
-        static readonly HashSet<string> warned = new HashSet<string>();
 
         static Sprite Unknown(string key)
         {

@@ -646,7 +646,7 @@ namespace PassiveTree.UI
             Safe("implicits", () => ImplicitRows(m, item, lines));
             Safe("affixes", () => Affixes(m, item, q));
 
-            Safe("epic loot", () => Loot(m, item, lines));
+            Safe("epic loot", () => EpicLoot(m, item, lines));
             Safe("meta", () => Meta(m, lines));
 
             // The use hint is read outside Safe, so a throw here escapes Build.

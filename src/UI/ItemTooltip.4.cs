@@ -11,8 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using PassiveTree.Combat;
-using PassiveTree.Data;
 using PassiveTree.Gems;
 using PassiveTree.Loot;
 using PassiveTree.RunicCraft;
@@ -78,7 +76,7 @@ namespace PassiveTree.UI
             // The weapon profile is built for every item, but only the weapon branch below reads
             // it.
             WeaponProfile prof = WeaponAffixes.For(item, ProjectileMods.IsProjectileAttack(s.m_attack), false, null);
-            if (SortOf(item) == ItemSort.Weapon)
+            if (SortOf(item) == Sort.Weapon)
             {
                 float bareCrit = CritBase.Of(prof);
                 // The flat local crit is added to the base and then scaled by the increased local
@@ -443,7 +441,7 @@ namespace PassiveTree.UI
         /// then hides the add-on's own tooltip lines that repeat them. Items without add-on info
         /// are left alone.
         /// </summary>
-        private static void Loot(Model m, ItemDrop.ItemData item, List<Line> lines)
+        private static void EpicLoot(Model m, ItemDrop.ItemData item, List<Line> lines)
         {
             EpicLootBridge.Info info = EpicLootBridge.Of(item, Details);
             if (info == null) return;

@@ -588,7 +588,7 @@ public static partial class ItemTooltip
         // destroyed before any cell is placed.
         var probe = UiKit.Text(s.Root, "MetricProbe", "", lab, Dim, TextAlignmentOptions.TopLeft, false);
         float Width(string text, float size) { probe.fontSize = size; return probe.GetPreferredValues(text, 9999f, 0f).x; }
-        if (CardsV2) CardType(probe);
+        if (CardsV2) CardType(probe, false);
         probe.textWrappingMode = TextWrappingModes.NoWrap;
         var want = new List<float>(); // the cell's width: its widest word below, its value beside
         foreach (var pair in metrics)

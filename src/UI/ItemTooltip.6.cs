@@ -10,8 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Assets.Polytope.Rarity.Scripts.Api;
-using PassiveTree.Engine;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -220,7 +218,7 @@ namespace PassiveTree.UI
         /// damage types to the total unless Details is set, and hides tags.
         /// </summary>
         private static bool IsWeaponCard(Model m)
-            => m.Sort == Sort.Equip
+            => (m.Sort == Sort.Weapon || m.Sort == Sort.Shield || m.Sort == Sort.Armor)
                 && HandHeld(m.Item.m_shared.m_itemType);
 
         /// <summary>

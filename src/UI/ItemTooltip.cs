@@ -16,8 +16,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
-using PassiveTree.Chase;
-using PassiveTree.Forge;
 using PassiveTree.Gems;
 using PassiveTree.Loot;
 using TMPro;

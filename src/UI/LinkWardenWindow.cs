@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Data; using Keys; using Structs; using UI;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -8,7 +8,6 @@
  * refresh, while TickHover and Pulse take the window's per-frame clock.
  */
 using System;
-using PassiveTree.Assets;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -3,7 +3,6 @@
  * into zooming. A click on empty ground first offers itself to the nest field; if that field does
  * not take it, the click clears search focus and the tooltip.
  */
-using PassiveTree.Assets;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

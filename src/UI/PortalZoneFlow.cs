@@ -1,4 +1,3 @@
-using PassiveTree.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -24,7 +23,7 @@ namespace PassiveTree.UI
             {
                 // The coloured flows are loaded with the second argument true, unlike the frames
                 // and letters.
-                Texture2D zone = Amber ? UiKit.Zone("amber-link-flow", true)
+                Texture2D zone = Amber ? UiKit.Zone(Palette.Name + "-link-flow", true)
                     : Emerald ? UiKit.Zone("emerald-link-flow", true)
                     : Crimson ? UiKit.Zone("crimson-link-flow", true)
                     : UiKit.ZoneFlow;
@@ -49,7 +48,8 @@ namespace PassiveTree.UI
         /// <summary>
         /// Whether this layer is the amber half’s: its own flow texture.
         /// </summary>
-        public bool Amber;
+        public PortalZone.Tinted Palette;
+        bool Amber => Palette != null;
 
         protected override void Awake()
         {
@@ -69,7 +69,7 @@ namespace PassiveTree.UI
 
             foreach (PortalZoneSet.Flow f in Set.Flows)
             {
-                if (!PortalZone.Mine(Set, f.Zone, Crimson, Emerald, Amber)) continue;
+                if (!PortalZone.Mine(Set, f.Zone, Crimson, Emerald, Palette)) continue;
                 float fade = Set.FadeOf(f.Zone);
                 // Links that are nearly faded, degenerate, or shorter than 4 units are skipped.
                 if (fade <= 0.002f || f.Pts == null || f.Pts.Length < 2 || f.Len < 4f) continue;

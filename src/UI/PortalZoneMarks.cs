@@ -24,7 +24,7 @@ namespace PassiveTree.UI
             {
                 // Each coloured half uses its own frame and falls back to the plain one if that is
                 // missing.
-                Texture2D zone = Amber ? UiKit.Zone("amber-node-frame", false)
+                Texture2D zone = Amber ? UiKit.Zone(Palette.Name + "-node-frame", false)
                     : Emerald ? UiKit.Zone("emerald-node-frame", false)
                     : Crimson ? UiKit.Zone("crimson-node-frame", false)
                     : UiKit.ZoneFrame;
@@ -48,7 +48,8 @@ namespace PassiveTree.UI
         /// <summary>
         /// Whether this layer is the amber half’s: its own node frame.
         /// </summary>
-        public bool Amber;
+        public PortalZone.Tinted Palette;
+        bool Amber => Palette != null;
 
         protected override void Awake()
         {
@@ -69,7 +70,7 @@ namespace PassiveTree.UI
             foreach (PortalZoneSet.Halo h in Set.Halos)
             {
                 // Halos belonging to another coloured layer are skipped.
-                if (!PortalZone.Mine(Set, h.Zone, Crimson, Emerald, Amber)) continue;
+                if (!PortalZone.Mine(Set, h.Zone, Crimson, Emerald, Palette)) continue;
                 float fade = Set.FadeOf(h.Zone);
                 if (fade <= 0.002f || h.Coverage <= 0.01f) continue;
 

@@ -11,7 +11,8 @@ namespace PassiveTree.UI
         public PortalZoneSet Set;
         public bool Crimson;
         public bool Emerald;
-        public bool Amber;
+        public PortalZone.Tinted Palette;
+        bool Amber => Palette != null;
 
         private static readonly Color Tint = new Color(0.392f, 0.898f, 1f);
 
@@ -44,7 +45,7 @@ namespace PassiveTree.UI
             foreach (PortalZoneSet.Zone zone in Set.Zones)
             {
                 if (zone.Fade <= 0.002f) continue;
-                if (!PortalZone.Mine(zone, Crimson, Emerald, Amber)) continue;
+                if (!PortalZone.Mine(zone, Crimson, Emerald, Palette)) continue;
                 if (zone.Inner > 0f) continue;
 
                 // Time within the 1.85s cycle, shifted by the zone's phase. For example, at t =
@@ -62,7 +63,7 @@ namespace PassiveTree.UI
                 // Amber takes precedence over Crimson when both are set. Alpha falls linearly with
                 // k and is scaled by the zone's fade.
                 Color c = Amber
-                    ? new Color(PortalZone.AmberEnergy.r, PortalZone.AmberEnergy.g, PortalZone.AmberEnergy.b,
+                    ? new Color(Palette.Energy.r, Palette.Energy.g, Palette.Energy.b,
                         0.45f * (1f - k) * zone.Fade)
                     : Crimson
                         ? new Color(PortalZone.CrimsonEnergy.r, PortalZone.CrimsonEnergy.g, PortalZone.CrimsonEnergy.b,

@@ -1,4 +1,3 @@
-using PassiveTree.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -49,7 +48,8 @@ namespace PassiveTree.UI
         public bool Emerald;
 
         /// <summary>Whether this layer is the amber half's.</summary>
-        public bool Amber;
+        public PortalZone.Tinted Palette;
+        bool Amber => Palette != null;
 
         protected override void Awake()
         {
@@ -66,7 +66,7 @@ namespace PassiveTree.UI
 
             foreach (PortalZoneSet.Flow f in Set.Flows)
             {
-                if (!PortalZone.Mine(Set, f.Zone, Crimson, Emerald, Amber)) continue;
+                if (!PortalZone.Mine(Set, f.Zone, Crimson, Emerald, Palette)) continue;
                 float fade = Set.FadeOf(f.Zone);
                 // Links shorter than 24 units are too short to carry a 13-unit rune with its
                 // fades.
@@ -78,7 +78,7 @@ namespace PassiveTree.UI
                 int state = Set.StateOfLink(f.Link);
                 // State 0 links are skipped, so only states of 1 and above carry script.
                 if (state <= 0) continue; // dark links carry no script
-                Color letter = Amber ? PortalZone.AmberCore : Emerald ? PortalZone.EmeraldCore
+                Color letter = Amber ? Palette.Core : Emerald ? PortalZone.EmeraldCore
                          : Crimson ? PortalZone.CrimsonCore
                          : PortalZone.Ink(state);
 

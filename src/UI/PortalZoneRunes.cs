@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PassiveTree.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -76,7 +75,8 @@ namespace PassiveTree.UI
         /// Whether these letters are the amber half’s inscription: drawn from
         /// the white letters and tinted gold.
         /// </summary>
-        public bool Amber;
+        public PortalZone.Tinted Palette;
+        bool Amber => Palette != null;
 
         /// <summary>
         /// How fast an inscription turns, in radians a second.
@@ -118,7 +118,7 @@ namespace PassiveTree.UI
             {
                 // A zone nearly faded out, or one that belongs to another coloured layer, is
                 // skipped.
-                if (z.Fade <= 0.002f || !PortalZone.Mine(z, Crimson, Emerald, Amber)) continue;
+                if (z.Fade <= 0.002f || !PortalZone.Mine(z, Crimson, Emerald, Palette)) continue;
                 float R = z.Rim * Inset;
                 // A rim this small would stack the letters on top of one another.
                 if (R <= 4f) continue;
@@ -181,8 +181,8 @@ namespace PassiveTree.UI
                         else if (Amber)
                         {
                             float flick = 1f + 0.06f * Mathf.Sin(t * 1.0f + z.Phase * 6.28f + i);
-                            Color E = PortalZone.AmberEnergy;
-                            Color C = PortalZone.AmberCore;
+                            Color E = Palette.Energy;
+                            Color C = Palette.Core;
                             PortalZone.Rune(vh, at, tangent, RuneSize * 1.08f, glyph,
                                 new Color(E.r, E.g, E.b, 0.14f * z.Body * flick));
                             PortalZone.Rune(vh, at, tangent, RuneSize * 0.9f, glyph,

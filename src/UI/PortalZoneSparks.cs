@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PassiveTree.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -342,10 +342,10 @@ namespace PassiveTree.UI
         // about its own centre.
         static Image Fill(Transform parent, string name, float turn)
         {
-            Image fill = Image(parent, name, ProfGroove, Color.white, Image.Type.Filled);
+            Image fill = Image(parent, name, ProfGroove, Color.white, UnityEngine.UI.Image.Type.Filled);
             Rect(fill.gameObject, new Vector2(0.5f, 0.5f), new Vector2(0f, GrooveLift), new Vector2(FrameSize, FrameSize));
-            fill.fillMethod = Image.FillMethod.Radial360;
-            fill.fillOrigin = (int)Image.Origin360.Top;
+            fill.fillMethod = UnityEngine.UI.Image.FillMethod.Radial360;
+            fill.fillOrigin = (int)UnityEngine.UI.Image.Origin360.Top;
             fill.fillClockwise = true;
             fill.rectTransform.localRotation = Quaternion.Euler(0f, 0f, turn);
             // Fills start empty until Refresh sets them from deed progress.

@@ -4,7 +4,6 @@
  * frame from QuickSwap.Pulsing. Sprites are cached statically and shared by all marks, while each
  * component owns its own two layer objects.
  */
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 

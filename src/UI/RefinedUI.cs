@@ -36,7 +36,8 @@ namespace PassiveTree.UI
         }
         public static Sprite Button(string state) { return Art("button-" + state, new Vector4(40f, 32f, 40f, 32f), 400f); }
         public static readonly Color Ink = new Color32(233, 218, 189, 255), Muted = new Color32(161, 156, 136, 255), Gold = new Color32(229, 197, 129, 255),
-            Good = new Color32(183, 205, 139, 255), PlateBack = new Color(0f, 0f, 0f, 0.82f);
+            Good = new Color32(183, 205, 139, 255), PlateBack = new Color(0f, 0f, 0f, 0.82f),
+            Faint = new Color32(112, 108, 94, 255), Quest = new Color32(226, 168, 92, 255);
         static Sprite Surface(Color top, Color bottom, Color edge, bool leftAccent, bool allEdges)
         {
             const int W = 128, H = 64; var t = new Texture2D(W, H, TextureFormat.RGBA32, false);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PassiveTree.Data;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;

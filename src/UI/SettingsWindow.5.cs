@@ -424,7 +424,7 @@ namespace PassiveTree.UI
                 stroke.rectTransform.localRotation = Quaternion.Euler(0f, 0f, i == 0 ? -45f : 45f);
             }
 
-            btn.onClick.AddListener(() => OpenSources(btn, group, canEdit));
+            btn.onClick.AddListener(() => { CloseDrop(); dropList = SourcesList(btn.GetComponent<RectTransform>(), group, canEdit, () => text.text = SourcesSummary(group)); });
             building.Refresh.Add(() => text.text = SourcesSummary(group));
             building.Reset.Add(() =>
             {

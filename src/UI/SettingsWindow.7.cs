@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using Jotunn.Managers;
-using PassiveTree.Mods;
 using Splatform;
 using TMPro;
 using UnityEngine;
@@ -480,35 +479,6 @@ namespace PassiveTree.UI
       {
         Paint();
         owner.Tell();
-      }
-    }
-
-    private sealed class KeyRow
-    {
-      public ConfigEntry<KeyboardShortcut> entry;
-      public TextMeshProUGUI text;
-      internal void Paint()
-      {
-        // While this entry is the one being captured, the row shows the prompt instead of the
-        // binding.
-        if (capture == entry) { text.text = L.Id("ui.settings.press-a-key", "Press a key…"); return; }
-        string s = KeyName(entry.Value);
-        text.text = s.Length > 0 ? s : L.Id("ui.settings.no-key", "none");
-      }
-
-      internal void StartCapture()
-      {
-        // Only one binding can be captured at a time. Starting here ends any capture already
-        // running.
-        if (capture != null) EndCapture();
-        capture = entry;
-        captured = Paint;
-        Paint();
-      }
-
-      internal void ResetToDefault()
-      {
-        entry.Value = (KeyboardShortcut)entry.DefaultValue;
       }
     }
 

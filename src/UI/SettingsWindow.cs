@@ -4,7 +4,6 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using PassiveTree.Compat;
-using PassiveTree.Data;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -368,7 +367,7 @@ namespace PassiveTree.UI
         private Scope scope;
         private Action accountPaint;
         private ScrollRect scroll;
-        private Page open = Page.Admin, building;
+        private Page open, building;
         private bool shown;
         private float nextAdminPaint;
 

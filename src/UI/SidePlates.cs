@@ -62,7 +62,7 @@ static class SidePlates
                     case "quickStackAreaButton": quickStack = f; break;
                 }
             }
-        Module.Log("Side plates: quick stack mod found, star " + (star != null) + ", sort " + (sort != null)
+        Gear.Module.Log("Side plates: quick stack mod found, star " + (star != null) + ", sort " + (sort != null)
             + ", restock " + (restock != null) + ", quick stack " + (quickStack != null));
     }
 
@@ -136,7 +136,7 @@ static class SidePlates
                 // Only the last logged name is kept, so the same plate is not logged again on the
                 // following frames.
                 dropLogged = n;
-                Module.Log("Side plates: " + n + " under " + plate.parent.name + ", drop area under " + (drop.parent ? drop.parent.name : "-") + " - no common parent");
+                Gear.Module.Log("Side plates: " + n + " under " + plate.parent.name + ", drop area under " + (drop.parent ? drop.parent.name : "-") + " - no common parent");
             }
         }
     }
@@ -296,7 +296,7 @@ static class SidePlates
                     x += gap + w;
                 }
             }
-            catch (Exception e) { Module.Log("Side plates: " + e.Message); }   // the panel renders regardless
+            catch (Exception e) { Gear.Module.Log("Side plates: " + e.Message); }   // the panel renders regardless
         }
     }
 }

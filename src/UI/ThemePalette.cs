@@ -19,7 +19,7 @@ public static class ThemePalette
     /// one neutral pair. The "physical-defence-*" keys have their own cores but share a common
     /// light colour.
     /// </summary>
-    public static readonly Dictionary<string, (string core, string light)> Of = new()
+    public static readonly Dictionary<string, (string main, string accent)> Of = new()
     {
         { "accuracy", ("#72B879", "#D2EBB4") },
         { "adrenaline", ("#F29145", "#FFD18A") },

@@ -501,7 +501,7 @@ namespace PassiveTree.UI
                 if (!craftMode && bound != null && NornOracle.Offered(bound, n))
                     rowsOf.Add((L.Id("ui.tree.norn-open-gate", "Open a portal"),
                         string.Format(L.Id("ui.tree.norn-open-gate-text", "One point: the keystone becomes a Rune Gate, a portal in the tree's one portal network, and its own lines sleep. Gates open: {0} of {1}."), NornOracle.Count, NornOracle.Slots(bound.Owner)),
-                        GatePending(n.Id) ? RowPick.Here : RowPick.Unpicked));
+                        GatePending(n.Id) ? RowPick.Here : RowPick.Free));
                 AddRavenRows(n);
                 // Ability rows are held back and added as blocks after all the plain affix lines,
                 // in their original order.
@@ -556,8 +556,8 @@ namespace PassiveTree.UI
             // Pick order: Closed wins, then the chosen index, then taken elsewhere on the bound
             // sheet, and otherwise Unpicked.
             var o = n.Options[i];
-            RowPick pick = o.Closed ? RowPick.Closed : i == chosen ? RowPick.Here
-                : bound != null && Model.OptionTaken(n, i, null) ? RowPick.Elsewhere : RowPick.Unpicked;
+            RowPick pick = o.Closed ? RowPick.Disabled : i == chosen ? RowPick.Here
+                : bound != null && Model.OptionTaken(n, i, null) ? RowPick.Elsewhere : RowPick.Free;
             // Rows that are chosen or taken elsewhere show their values in blue; other rows use
             // the body colour.
             string good = pick == RowPick.Here || pick == RowPick.Elsewhere ? "#8888FF" : CBody;

@@ -16,9 +16,6 @@ using UnityEngine.Events;
 using TMPro;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using PassiveTree.Core;
-using PassiveTree.Courage;
-using PassiveTree.Game;
 namespace PassiveTree.UI
 {
     public partial class TreeWindow

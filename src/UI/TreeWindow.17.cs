@@ -17,7 +17,6 @@ using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using PassiveTree.Assets;
 
 namespace PassiveTree.UI {
     public partial class TreeWindow : MonoBehaviour, IWikiHost, IClassTreeHost {

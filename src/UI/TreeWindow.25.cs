@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using PassiveTree.Models;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

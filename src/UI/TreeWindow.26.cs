@@ -13,8 +13,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using PassiveTree.Data;
-using PassiveTree.Game;
 using PassiveTree.Compat;
 
 namespace PassiveTree.UI;

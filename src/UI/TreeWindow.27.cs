@@ -7,12 +7,10 @@
  * negative-size rect.
  */
 using System.Collections.Generic;
-using Fonts;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Subclasses;
 
 namespace PassiveTree.UI;
 
@@ -39,15 +37,15 @@ public partial class TreeWindow : MonoBehaviour, IWikiHost, IClassTreeHost
     /// Each entry keeps one row's image and its two text labels together, so they can be reached by
     /// a single index.
     /// </summary>
-    readonly List<(Image top, TextMeshProUGUI name, TextMeshProUGUI fit)> bonusRows = new();
-    readonly List<(Image box, Image glow, TextMeshProUGUI label, TextMeshProUGUI val, Stat stat)> attrCells = new();
+    readonly List<(Image top, TextMeshProUGUI label, TextMeshProUGUI value)> bonusRows = new();
+    readonly List<(Image bg, Image icon, TextMeshProUGUI name, TextMeshProUGUI val, Stat st)> attrCells = new();
     readonly List<Image> tipEdges = new();
     float penaltyShare = 1f;
-    readonly List<(Image icon, Image ring, Def def)> badges = new();
+    readonly List<(Image icon, Image ring, Subclasses.Def def)> badges = new();
     readonly List<(TextMeshProUGUI icon, TextMeshProUGUI glyph, TextMeshProUGUI name, TextMeshProUGUI sum)> helpRows = new();
     readonly List<Image> tipMarkers = new();
-    readonly List<(Image bar, TextMeshProUGUI icon, TextMeshProUGUI text)> tipBlocks = new();
-    readonly List<(Image bg, TextMeshProUGUI name, TextMeshProUGUI effect, Button btn)> tipRows = new();
+    readonly List<(Image img, TextMeshProUGUI head, TextMeshProUGUI body)> tipBlocks = new();
+    readonly List<(Image img, TextMeshProUGUI title, TextMeshProUGUI text, Button btn)> tipRows = new();
     string shelfOf = "";
     string extraKeys = "";
     string extraVals = "";
@@ -113,8 +111,8 @@ public partial class TreeWindow : MonoBehaviour, IWikiHost, IClassTreeHost
     readonly AllocationSequence confirmationSequence = new();
     readonly Dictionary<string, List<LinkView>> confirmationLinks = new();
     readonly HashSet<string> confirmationUnrevealed = new();
-    readonly List<(Image bar, GameObject panel, string key)> bossStrip = new();
-    readonly List<(Image bar, GameObject panel, string key)> dungeonStrip = new();
+    readonly List<(Image Img, GameObject Obj, string Key)> bossStrip = new();
+    readonly List<(Image Img, GameObject Obj, string Key)> dungeonStrip = new();
     readonly List<Image> helpIcons = new();
     float lastHeaderWidth = -1f;
     float lastHeaderScale = -1f, lastHeaderHeight = -1f;
@@ -133,7 +131,7 @@ public partial class TreeWindow : MonoBehaviour, IWikiHost, IClassTreeHost
     readonly System.Text.StringBuilder arrowKey = new();
     bool paintStale = true;
     readonly List<int> markerAt = new();
-    readonly List<(string stat, string text)> blocksOf = new();
+    readonly List<(string head, string body)> blocksOf = new();
     int hoveredOption = -1;
     readonly List<DmgRowUi> dmgRows = new();
     readonly Dictionary<string, float> previewBoosts = new();
@@ -144,7 +142,7 @@ public partial class TreeWindow : MonoBehaviour, IWikiHost, IClassTreeHost
     readonly HashSet<string> waveRebuild = new();
     readonly List<(Vector2 pos, float r)> cutWas = new();
     readonly Dictionary<string, ClassNodeView> classViews = new();
-    readonly List<(Image img, string cls, string tile)> classLinks = new();
+    readonly List<(Image img, string a, string b)> classLinks = new();
     readonly List<(Vector2[] pts, string cls, string entry)> classLinkPaths = new();
     int classVersion = -1;
     readonly List<GameObject> craftHidden = new();

@@ -342,8 +342,8 @@ namespace PassiveTree.UI
                 get
                 {
                     if (!Clouds) {
-                        Texture2D field = Choir ? TreeWindow.ChoirFog() : MistField();
-                        return field != null ? field : base.mainTexture;
+                        Texture2D @field = Choir ? TreeWindow.ChoirFog() : MistField();
+                        return @field != null ? @field : base.mainTexture;
                     }
                     if (Tex == null) {
                         Tex = TreeWindow.FogTexture();

@@ -13,8 +13,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static Settings.MenuStyle;
-using static Settings.SettingsWindow;
 using Image = UnityEngine.UI.Image;
 
 namespace PassiveTree.UI

@@ -8,12 +8,9 @@
  * only update shared fields such as query, searchDirty, searchFocused and escFrame, or call other
  * members of the class. The method ends by resetting lastHeaderWidth and calling LayoutHeader.
  */
-using PassiveTree.Data;
-using PassiveTree.Save;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using L = PassiveTree.Localize.PassiveTreeLocalization;
 
 namespace PassiveTree.UI
 {

@@ -217,8 +217,8 @@ namespace PassiveTree.UI
             // text followed by GrantNumber of 5. An attribute with no grants returns an empty
             // string.
             foreach (var g in StatText.AttrGrants)
-                if (g.src == st)
-                    parts.Add(StatText.DescribeRich(g.dst, g.per, "#c9dca8", "#c9dca8") + " " + Now(StatText.GrantNumber(g.dst, points * g.per)));
+                if (g.attr == st)
+                    parts.Add(StatText.DescribeRich(g.damage, g.coef, "#c9dca8", "#c9dca8") + " " + Now(StatText.GrantNumber(g.damage, points * g.coef)));
             return string.Join("\n", parts);
         }
         //

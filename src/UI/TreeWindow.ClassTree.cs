@@ -18,10 +18,7 @@ using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using PassiveTree.Builds;
-using PassiveTree.IO;
 using PassiveTree.Ravens;
-using PassiveTree.Trees;
 
 namespace PassiveTree.UI
 {
@@ -42,7 +39,7 @@ namespace PassiveTree.UI
             // or `links` was filled.
             mesh = null;
             var style = ClassLinks.Of(d.Key);
-            if (style != ClassLinks.Style.Off)
+            if (style != ClassLinks.Style.None)
             {
                 var lg = UiKit.Go("Links", rt);
                 UiKit.Stretch(lg, 0f, 0f, 0f, 0f);
@@ -206,6 +203,9 @@ namespace PassiveTree.UI
             // state below.
             var mine = ClassTrees.Choices(me, d);
             bool diff = ClassDiffShown(d);
+            // A link end is on the tracked build's ring when it is a phantom of it or a start node.
+            bool IsRingEnd(string x) => IsClassPhantom(d, x) || IsStart(d, x);
+            bool IsLinkRingEnd(string x) => IsClassPhantom(d, x) || IsStart(d, x);
             foreach (var kv in classViews)
             {
                 var v = kv.Value; var cn = v.Class;

@@ -74,12 +74,12 @@ namespace PassiveTree.UI
             // The order of tests sets precedence. A broken option reads Derogatory even if it is
             // the chosen one, a switched-off option reads Switch before Works is asked, and Taken
             // is checked only when the option is not the chosen one.
-            var pick = o.Broken ? RowPick.Derogatory
-                : CraftMasterySwitches.Off(o) ? RowPick.Switch
-                : !CraftMasteries.Works(o) ? RowPick.Derogatory
-                : chosen == i ? RowPick.Allocated
-                : CraftOptionTaken(node, i, node.Id) ? RowPick.Taken
-                : RowPick.Available;
+            var pick = o.Broken ? RowPick.Broken
+                : CraftMasterySwitches.Off(o) ? RowPick.Disabled
+                : !CraftMasteries.Works(o) ? RowPick.Broken
+                : chosen == i ? RowPick.Here
+                : CraftOptionTaken(node, i, node.Id) ? RowPick.Elsewhere
+                : RowPick.Free;
             // Every appended line starts with a newline, which Trim removes from the first one.
             return (link ?? Wiki.Find(term)?.Shown ?? o.Title, wrap.ToString().Trim(), pick);
         }

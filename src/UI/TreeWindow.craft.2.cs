@@ -18,15 +18,12 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
-using PassiveTree.Unlock;
 using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace PassiveTree.UI
 {
     public partial class TreeWindow
     {
-        enum RavenAct { Path }
-
         IEnumerator BuildCraftViewAsync()
         {
             var sw = Stopwatch.StartNew();
@@ -319,7 +316,7 @@ namespace PassiveTree.UI
             string ShelfOf(Node n);
             string FootNote(Node n);
             int ChosenFor(Node n);
-            (string callback, string name, RowPick pick) OptionRow(Node n, int index, int chosen);
+            (string key, string val, RowPick pick) OptionRow(Node n, int index, int chosen);
             string AllTakenNote(Node n, int chosen);
         }
         internal enum RowPick { Free, Here, Elsewhere, Broken, Disabled }

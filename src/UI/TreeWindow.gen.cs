@@ -15,7 +15,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
-using PassiveTree.Unlock;
 using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace PassiveTree.UI

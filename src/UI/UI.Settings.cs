@@ -12,13 +12,15 @@ namespace PassiveTree.UI
 
         private struct Item { public RectTransform Rt; public float Lead, Advance; }
 
-        private sealed partial class epi
+        private sealed partial class SkillRowState
         {
-            internal void aqto()
+            private Func<Skills.Skill, bool> matchesSkill;
+
+            internal void Paint()
             {
-                var rule = SkillLimits.Get(aqtj.SkillRaw(), s.Type);
+                var rule = SkillLimits.Get(owner.SkillRaw(), s.Type);
                 bool editable = SettingsWindow.SkillCanEdit();
-                bool growing = SkillLimits.Growing(aqtj.SkillRaw(), s.Type);
+                bool growing = SkillLimits.Growing(owner.SkillRaw(), s.Type);
 
                 tick.enabled = growing;
                 box.color = editable ? Color.white : new Color(0.55f, 0.55f, 0.55f, 0.75f);
@@ -39,9 +41,9 @@ namespace PassiveTree.UI
                 string yours = "";
                 if (skills != null)
                 {
-                    // The delegate is created once and cached in aqtk, so later refreshes reuse it
+                    // The delegate is created once and cached in matchesSkill, so later refreshes reuse it
                     // instead of allocating a new one.
-                    var own = skills.GetSkillList().FirstOrDefault(aqtk ?? (aqtk = MatchesSkill));
+                    var own = skills.GetSkillList().FirstOrDefault(matchesSkill ?? (matchesSkill = MatchesSkill));
                     // A skill the player doesn't have yet shows as level 0; without a local player
                     // the "your level" part is left out entirely.
                     yours = string.Format(L.Id("ui.settings.skills.yours", "Your level {0}"),
@@ -73,22 +75,16 @@ namespace PassiveTree.UI
             {
                 return k?.m_info?.m_skill == s.Type;
             }
-        }
 
-        private sealed class epj
-        {
-            public int delta;
-            public SettingsWindow.epi aqtq;
-
-            internal void aqtr()
+            internal void Step(int delta)
             {
-                var rule = SkillLimits.Get(aqtq.aqtj.SkillRaw(), aqtq.s.Type);
+                var rule = SkillLimits.Get(owner.SkillRaw(), s.Type);
                 // Steps are clamped to 0..100, so pressing past either end leaves the cap at the
                 // bound rather than wrapping; e.g. cap 98 with delta +5 stores 100.
                 rule.Cap = Mathf.Clamp(rule.Cap + delta, 0, 100);
                 // The rule is read, changed and written back as a whole, so the other fields of
                 // the rule keep the values read above.
-                aqtq.aqtj.SetSkillRule(aqtq.s.Type, rule);
+                owner.SetSkillRule(s.Type, rule);
             }
         }
     }

@@ -1768,7 +1768,7 @@ namespace PassiveTree.UI
             go.transform.SetParent(parent, false);
             return go;
         }
-        public static UnityEngine.RectTransform Rect(UnityEngine.GameObject go, UnityEngine.Vector2 anchor, UnityEngine.Vector2 pos, UnityEngine.Vector2 size, UnityEngine.Vector2? pivot = null)
+        public static UnityEngine.RectTransform Rect(this UnityEngine.GameObject go, UnityEngine.Vector2 anchor, UnityEngine.Vector2 pos, UnityEngine.Vector2 size, UnityEngine.Vector2? pivot = null)
         {
             var rt = go.GetComponent<UnityEngine.RectTransform>();
             rt.anchorMin = rt.anchorMax = anchor;

@@ -147,6 +147,6 @@ namespace PassiveTree.Encounters.HallMaps
         }
 
         // The walk once it exists, the board before that.
-        public HallMap Shown => Phase == MapPhase.Picking ? Board : (Map ?? Board);
+        public HallMap Shown => Phase == MapPhase.Board ? Board : (Map ?? Board);
     }
 }

@@ -27,8 +27,8 @@ namespace PassiveTree.Encounters.HallMaps
                 var z = c.m_nview.GetZDO();
                 if (z.GetString("pt.hmap.run", "").Length == 0) return null;
                 int r = z.GetInt("pt.hmap.role", 0);
-                if (r != (int)HallMapRun.Role.HallsBoss
-                    && r != (int)HallMapRun.Role.Guard && !HallsBosses.Is(c)) return null;
+                if (r != HallMapRun.RoleBoss
+                    && r != HallMapRun.RoleGuard && !HallsBosses.Is(c)) return null;
                 return UniqueTag;
             };
             LootDrops.MistAt = pos =>

@@ -89,7 +89,7 @@ namespace PassiveTree.Encounters.HallMaps {
 			// Only books strictly closer than the given distance count; the closest one wins.
 			float best = within;
 			foreach (HallMapProp prop in HallMapProp.Live) {
-				if (prop == null || prop.Kind != HallMapProp.Board) {
+				if (prop == null || prop.Kind != HmKind.Book) {
 					continue;
 				}
 

@@ -137,7 +137,7 @@ namespace PassiveTree.Encounters.HallMaps {
         public bool ArenaExit {
             get { return Kind == HmKind.Exit && Run != null && Run.Plan != null && Cell == Run.Plan.BossIndex; }
         }
-        public bool ArenaExitOpen { get { return Run != null && Run.Status == RunStatus.Victory; } }
+        public bool ArenaExitOpen { get { return Run != null && Run.Status == HallMapRun.SWon; } }
         internal int ShownState { get { return shown; } }
 
         /// <summary>
@@ -161,8 +161,8 @@ namespace PassiveTree.Encounters.HallMaps {
             int want = 0;
             var src = Source;
             if (src != null) want = Run.Taken(Cell, src.Value, Idx) ? 1 : 0;
-            else if (Kind == HmKind.Portal) want = (Run.Status == RunStatus.Cleared || Run.Status == RunStatus.Seeding
-                || (Run.Status == RunStatus.Victory && !Run.Over)) && !HallMapUI.Fallen(Run) ? 1 : 0;
+            else if (Kind == HmKind.Portal) want = (Run.Status == HallMapRun.SActive || Run.Status == HallMapRun.SReady
+                || (Run.Status == HallMapRun.SWon && !Run.Over)) && !HallMapUI.Fallen(Run) ? 1 : 0;
             else if (LobbyAltar) want = OffersNow(Player.m_localPlayer) ? 1 : 0;
             else if (ArenaExit) want = ArenaExitOpen ? 1 : 0;
             else if (Kind == HmKind.Altar)
@@ -274,7 +274,7 @@ namespace PassiveTree.Encounters.HallMaps {
                     if (OffersNow(altarMe)) text += Use(L.Id("enc.hmap.use.altar-class", "Choose a class"));
                 } else if (altarMe != null && Run.AltarWaits(altarMe.GetPlayerID()))
                     text += Use(L.Id("enc.hmap.use.altar", "Take 2 ascension points"));
-                else if (altarMe != null && Run.Status == RunStatus.Victory
+                else if (altarMe != null && Run.Status == HallMapRun.SWon
                         && Halls.HallsClassWindow.Offers(altarMe))
                     text += Use(L.Id("enc.hmap.use.altar-class", "Choose a class"));
                 break;
@@ -339,8 +339,8 @@ namespace PassiveTree.Encounters.HallMaps {
             case HmKind.Portal:
                 // Without an active run, or once it has failed or is over, the portal only
                 // explains why instead of asking.
-                if (!run.HasRun || run.Status == RunStatus.Failed || run.Over) {
-                    HallMapUI.Say(run.Status == RunStatus.Failed ? "failed" : "no-run");
+                if (!run.HasRun || run.Status == HallMapRun.SFailed || run.Over) {
+                    HallMapUI.Say(run.Status == HallMapRun.SFailed ? "failed" : "no-run");
                     return true;
                 }
                 run.Ask(HallMapRun.Act.Enter, 0, 0, (ok, where) => {
@@ -392,7 +392,7 @@ namespace PassiveTree.Encounters.HallMaps {
                         if (ok) HallMapRun.Fx("vfx_HealthUpgrade", p.transform.position);
                     });
                 }
-                if (run.Status == RunStatus.Victory && Halls.HallsClassWindow.Offers(p)) {
+                if (run.Status == HallMapRun.SWon && Halls.HallsClassWindow.Offers(p)) {
                     Halls.HallsClassWindow.Open(key => {
                         if (!Subclasses.Activate(p, Subclasses.Find(key))) {
                             HallMapUI.Say("class-locked");
@@ -411,8 +411,8 @@ namespace PassiveTree.Encounters.HallMaps {
             case HmKind.Forge:
                 // Already taken, so the use is swallowed without asking the run again.
                 if (prop.Spent) return true;
-                var act2 = prop.Kind == HmKind.Chest ? HallMapRun.Act.Chest
-                    : prop.Kind == HmKind.Rack ? HallMapRun.Act.Rack : HallMapRun.Act.Signet;
+                var act2 = prop.Kind == HmKind.Chest ? HallMapRun.Act.Open
+                    : prop.Kind == HmKind.Rack ? HallMapRun.Act.Take : HallMapRun.Act.Forge;
                 run.Ask(act2, prop.Cell, prop.Idx, (ok, why) => {
                     if (!ok) {
                         // Only these three reasons are shown as they are; any other refusal is
@@ -438,7 +438,7 @@ namespace PassiveTree.Encounters.HallMaps {
             switch (prop.Kind) {
             case HmKind.Breakable:
             case HmKind.Urn:
-                run.Ask(prop.Kind == HmKind.Urn ? HallMapRun.Act.Urn : HallMapRun.Act.Breakable,
+                run.Ask(prop.Kind == HmKind.Urn ? HallMapRun.Act.Urn : HallMapRun.Act.Break,
                     prop.Cell, prop.Idx, (ok, _) => {
                         if (!ok) return;
                         HallMapRun.Fx("sfx_clay_pot_break", prop.transform.position);

@@ -1,6 +1,4 @@
 using PassiveTree.Encounters.Halls;
-using PassiveTree.Shared;
-using PassiveTree.Trees;
 using UnityEngine;
 
 namespace PassiveTree.Encounters.HallMaps

@@ -16,7 +16,6 @@ namespace PassiveTree.Encounters.HallMaps
         private const int Running = 3;
         private const int Finished = 4;
         private const int Failed = 5;
-        private const int Closed = 6;
 
         private const int DoorClosed = 0;
         private const int RiseStretch = 1;
@@ -236,7 +235,7 @@ namespace PassiveTree.Encounters.HallMaps
                     // Once nobody has been seen for the idle time the lobby closes down.
                     if (present.Count == 0 && Now - T(KSeen) > K("hmap.lobby-idle"))
                     {
-                        z.Set(KStatus, Closed);
+                        z.Set(KStatus, SClosed);
                         z.Set(KClosed, true);
                     }
 
@@ -730,7 +729,7 @@ namespace PassiveTree.Encounters.HallMaps
 
         internal static bool EndedMap(string mapId)
         {
-            return AllRecords().Any(z => z.GetString(KMapId, "") == mapId && (z.GetInt(KStatus, 0) == Finished || z.GetInt(KStatus, 0) == Failed || z.GetInt(KStatus, 0) == Closed));
+            return AllRecords().Any(z => z.GetString(KMapId, "") == mapId && (z.GetInt(KStatus, 0) == Finished || z.GetInt(KStatus, 0) == Failed || z.GetInt(KStatus, 0) == SClosed));
         }
 
         private static List<ZDO> AllWith(string prefabName)

@@ -275,7 +275,7 @@ public partial class HallMapRun : MonoBehaviour
         if (st == 1)
             foreach (var door in a.AnchorsWhere("door", null))
                 Veil(root, door.Pos, door.Rot.y, door.Size, ArenaAltar(a) * .5f);
-        if (Status == Phase.Defeated)
+        if (Status == SWon)
         {
             List<Vector3> cs = a.AnchorsOf("chest");
             int cn = Count(pl.BossIndex, Src.Chest);
@@ -464,7 +464,7 @@ public partial class HallMapRun : MonoBehaviour
     {
         // Checks run at most every 0.2 seconds, only during the Arena phase and only for a living
         // player.
-        if (Time.time < nextMine || Status != Phase.Arena || me.IsDead()) return;
+        if (Time.time < nextMine || Status != SActive || me.IsDead()) return;
         nextMine = Time.time + .2f;
         // Only the hall under the player is checked, and only while it is in state 1.
         PlacedCell at = Plan?.CellAt(Local(me.transform.position));
@@ -489,8 +489,8 @@ public partial class HallMapRun : MonoBehaviour
     {
         // During Entering or Arena, anyone not in Living is shut out. After Defeated and before
         // Over, only those in Dead are shut out. In every other phase the run is open.
-        if (Status == Phase.Arena || Status == Phase.Entering) return !Living.Contains(pid);
-        return Status == Phase.Defeated && !Over && Dead.Contains(pid);
+        if (Status == SActive || Status == SReady) return !Living.Contains(pid);
+        return Status == SWon && !Over && Dead.Contains(pid);
     }
 
     void KeepOut(Player me)

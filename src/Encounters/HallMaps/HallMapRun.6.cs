@@ -15,7 +15,6 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.Halls;
-using PassiveTree.Items;
 using PassiveTree.Loot;
 using PassiveTree.RunicCraft;
 using UnityEngine;

@@ -88,6 +88,8 @@ public partial class HallMapRun : MonoBehaviour {
                 At = double.Parse(f[8], CultureInfo.InvariantCulture) }); } catch (FormatException) { /* dropped */ }
         }
     }
+    static string kff(float v) => v.ToString("R", CultureInfo.InvariantCulture);
+
     /// <summary>
     /// The due time is written with at most three decimals, so it rounds to the millisecond.
     /// pendingSeen is set to the written text so the next PendingRead treats it as unchanged and
@@ -119,7 +121,7 @@ public partial class HallMapRun : MonoBehaviour {
     void Queue(string id, Vector3 pos, int cell, int role, int native, float delay, int slot = -1) {
         Pend.Add(new Pending { At = Now + delay, Id = id, Pos = pos, Cell = cell, Role = role, Native = native, Slot = slot });
         PendingWrite();
-        Broadcast(FxKind.Spawn, pos, role == 2 || role == 4 ? 3f : role == 0 ? 1f : 1.6f, delay, "spawn");
+        Broadcast(FxKind.Mark, pos, role == 2 || role == 4 ? 3f : role == 0 ? 1f : 1.6f, delay, "spawn");
     }
     /// <summary>
     /// Returns null when the prefab is unknown or has no Character; in the second case the instance

@@ -133,7 +133,7 @@ public partial class HallMapRun : MonoBehaviour {
     for (int i = 0; i < spots.Count; i++) {
       // In blight rooms every fourth mob (i % 4 == 3) is a Special kin and the rest are Stray kin.
       // Otherwise it draws from the secret roster or the biome/room pool.
-      var live = blight ? BlightMist.MistKin(i % 4 == 3 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Stray, (float)rng.NextDouble()) : null;
+      var live = blight ? BlightMist.MistKin(i % 4 == 3 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Common, (float)rng.NextDouble()) : null;
       Queue(live != null ? live.name : pool[rng.Next(pool.Length)],
         spots[i], cell.Index, 0, live != null ? BiomeLevels.Of(Heightmap.Biome.Mistlands) : 0, (first ? 1.3f : 1.1f) + i * 0.12f);
     }
@@ -320,13 +320,13 @@ public partial class HallMapRun : MonoBehaviour {
       for (int i = 0; i < wave; i++) {
         // The pattern repeats every four: slots 0 and 1 are Stray, slot 2 is Special and slot 3 is
         // Brute.
-        var slot = i % 4 == 3 ? RunicBiomeKin.Slot.Brute : i % 4 == 2 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Stray;
+        var slot = i % 4 == 3 ? RunicBiomeKin.Slot.Brute : i % 4 == 2 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Common;
         // Meadows and Black Forest use no biome kin. Those biomes, or any biome lacking a kin,
         // fall back to RunicKin at the Black Forest level.
         var live = biome is Heightmap.Biome.Meadows or Heightmap.Biome.BlackForest ? null : RunicBiomeKin.For(biome, slot, (uint)UnityEngine.Random.Range(0, 997));
         int level = BiomeLevels.Of(biome);
         if (live == null) {
-          var rank = slot == RunicBiomeKin.Slot.Special ? RunicKin.Rank.Special : slot == RunicBiomeKin.Slot.Brute ? RunicKin.Rank.Brute : RunicKin.Rank.Stray;
+          var rank = slot == RunicBiomeKin.Slot.Special ? RunicKin.Rank.Shaman : slot == RunicBiomeKin.Slot.Brute ? RunicKin.Rank.Brute : RunicKin.Rank.Common;
           live = RunicKin.Ensure(rank); level = BiomeLevels.Of(Heightmap.Biome.BlackForest);
         }
         if (live == null) continue;

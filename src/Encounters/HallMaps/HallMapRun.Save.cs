@@ -15,7 +15,6 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using PassiveTree.Data;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Loot;
 using UnityEngine;
@@ -238,7 +237,7 @@ namespace PassiveTree.Encounters.HallMaps
             if (r == null || r.GetBool(KClosed))
                 return false;
             int s = r.GetInt(KStatus);
-            return (s == (int)R.Live || s == (int)R.Won)
+            return (s == SActive || s == SWon)
                 && Ids(r.GetString(KParty)).Contains(pid)
                 && !Ids(r.GetString(KDead)).Contains(pid)
                 && !Ids(r.GetString(KQuit)).Contains(pid);
@@ -303,7 +302,7 @@ namespace PassiveTree.Encounters.HallMaps
             var id = rec.GetString(KRun);
             // Closing the record makes Unfinished false from then on, so later leave requests for
             // this run do nothing.
-            rec.Set(KStatus, (int)R.Lost);
+            rec.Set(KStatus, SFailed);
             rec.Set(KClosed, true);
             if (id.Length > 0)
                 Purge(id);
@@ -490,12 +489,12 @@ namespace PassiveTree.Encounters.HallMaps
         private bool Loot(Act act, int cell, int idx, long pid, out string payload)
         {
             payload = "";
-            if (!Party.Contains(pid) || Status == (int)R.Lost) return false;
+            if (!Party.Contains(pid) || Status == SFailed) return false;
             var plan = Plan;
             if (plan == null) return false;
             bool boss = cell == plan.BossIndex;
             // The cell must be opened unless SpecialEarly allows it.
-            if (CellState(cell) != (int)Cs.Opened && !SpecialEarly(cell)) return false;
+            if (CellState(cell) != CCleared && !SpecialEarly(cell)) return false;
             var s = act == Act.Open ? Src.Chest : act == Act.Take ? Src.Rack
                   : act == Act.Hit ? Src.Vein : act == Act.Urn ? Src.Urn
                   : act == Act.Forge ? Src.Forge : Src.Breakable;

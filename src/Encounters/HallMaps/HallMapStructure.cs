@@ -13,6 +13,8 @@ namespace PassiveTree.Encounters.HallMaps
         public bool Entry;
         public CellCtx Ctx;
         public Vector3 At;
+        public bool Detached;     // a pocket reached only through a secret portal
+        public int From = -1;     // for a pocket: the index of the cell whose portal leads here
         public string Name => Entry ? "entry" : Room != null ? Room.Id : "?";
         public bool Fight => Room != null;
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Loot;
-using PassiveTree.Shared;
 using UnityEngine;
 
 namespace PassiveTree.Encounters.HallMaps

@@ -32,7 +32,7 @@ namespace PassiveTree.Encounters.HallMaps
 	/// </summary>
 	public enum CellShape { None, End, Line, Corner, Tee, Cross }
 
-	public enum HmKind { Book, Portal, WorldExit, Exit, Chest, Rack, Vein, Urn, Breakable, Forge, Altar, Merchant }
+	public enum HmKind { Book, Portal, WorldExit, Exit, Chest, Rack, Vein, Urn, Breakable, Forge, Altar, Merchant, SecretPortal, Repair }
 
 	/// <summary>
 	/// A default instance has a null Id, Tier 0 and Roll 0.
@@ -48,6 +48,12 @@ namespace PassiveTree.Encounters.HallMaps
 	/// this sequence.
 	/// </summary>
 	public enum MapPhase { Board, Map, Launching, Running, Spent }
+
+	/// <summary>
+	/// A map's own state (HallMap.State): at 0 its halls can still be raised and runes act on it,
+	/// at 1 and 2 its halls are open, at 3 it is spent.
+	/// </summary>
+	public enum MapState : byte { Launchable, Raising, Running, Spent }
 
 	/// <summary>
 	/// Count is 0 in a default instance.

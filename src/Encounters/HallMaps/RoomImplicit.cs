@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PassiveTree.Loot;
-using PassiveTree.Shared;
 using UnityEngine;
 
 namespace PassiveTree.Encounters.HallMaps

@@ -34,6 +34,6 @@ namespace PassiveTree.Encounters.Halls
 	/// </summary>
 	public enum Trial
 	{
-		Watch, Seals, Embers, Bowls, Gatekeeper, Hearths, Relic, Rift, Hunt, Boss, Treasury, Altars, Monolith, Blight
+		Watch, Seals, Embers, Bowls, Gatekeeper, Hearths, Relic, Rift, Hunt, Boss, Treasury, Altars, Monolith, Blight, Talk
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Audio;
 using PassiveTree.Loot;
 
 namespace PassiveTree.Encounters.Halls;

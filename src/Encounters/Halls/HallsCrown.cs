@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
 using PassiveTree.Encounters;
-using PassiveTree.Stats;
 using Random = UnityEngine.Random;
 using Object = UnityEngine.Object;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using PassiveTree.Rewards;
 using UnityEngine;
 
 namespace PassiveTree.Encounters.Halls

@@ -19,6 +19,10 @@ namespace PassiveTree.Encounters.Halls
         Mathf.Abs(y - 4400f) < 120f
         || Mathf.Abs(y - 5450f) < 120f;
 
+    // точка в пласте чертогов; Me - там ли свой игрок
+    public static bool In(Vector3 at) => Band(at.y);
+    public static bool Me => Player.m_localPlayer != null && In(Player.m_localPlayer.transform.position);
+
     // могила в пласте чертогов: физику гасим, она остаётся на месте
     internal static void Keep(TombStone t)
     {

@@ -349,7 +349,7 @@ public class HallsHazardFx : MonoBehaviour
         // Ends the blizzard when it expires or its run is no longer valid or live, which also
         // destroys the snow.
         if (Time.time > blizzardUntil || blizzardRun == null || !blizzardRun.Valid
-            || blizzardRun.Phase != HallsRun.Ph.Live)
+            || blizzardRun.Phase != HallsRun.PRoom)
         { StopBlizzard(); return; }
         // nothing happens before the blizzard starts
         if (Time.time < blizzardFrom || me == null) return;
@@ -404,7 +404,7 @@ public class HallsHazardFx : MonoBehaviour
     {
         Ensure();
         // Hazards only trigger during the live phase and while this player is inside the room.
-        if (run.Phase != HallsRun.Ph.Live || !run.InRoom(me.transform.position)) return;
+        if (run.Phase != HallsRun.PRoom || !run.InRoom(me.transform.position)) return;
 
         foreach (var pr in Object.FindObjectsByType<HallsProp>(FindObjectsSortMode.None))
         {

@@ -3,11 +3,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Audio;
-using PassiveTree.Graph;
 using PassiveTree.Loot;
-using PassiveTree.Stats;
-using PassiveTree.World;
 
 namespace PassiveTree.Encounters.Halls;
 

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using PassiveTree.Effects.Util;
 using PassiveTree.Encounters;
 using PassiveTree.Gear;
-using PassiveTree.Legendary;
 using UnityEngine;
 
 namespace PassiveTree.Encounters.Halls;

@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PassiveTree.Encounters;
-using PassiveTree.Encounters.Boss;
-using PassiveTree.EventSystem;
 using PassiveTree.Loot;
-using PassiveTree.Mobs;
-using PassiveTree.PathStyle;
-using PassiveTree.Power;
 using PassiveTree.UI;
 using UnityEngine;
 

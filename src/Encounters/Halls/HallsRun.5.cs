@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using static PassiveTree.Encounters.Arena.ArenaCore;
 
 namespace PassiveTree.Encounters.Halls
 {
@@ -65,7 +64,7 @@ namespace PassiveTree.Encounters.Halls
             ClearMobs();
             pending.Clear();
             z.Set(KRoute, r.Encode());
-            z.Set(KStatus, (int)HallsRun.RunStatus.Running);
+            z.Set(KStatus, HallsRun.Active);
             // В прогоне только этот игрок.
             z.Set(KParty, pid.ToString(CultureInfo.InvariantCulture));
             z.Set(KNames, pid.ToString(CultureInfo.InvariantCulture) + ":" + name);
@@ -73,7 +72,7 @@ namespace PassiveTree.Encounters.Halls
             z.Set(KWon, false); z.Set(KLeft, ""); z.Set(KGone, "");
             z.Set("h.path", ""); z.Set(KCharge, 0f);
             z.Set(KNode, -1);
-            z.Set(KPhase, (int)HallsRun.RoomPhase.Taking);
+            z.Set(KPhase, HallsRun.PLobby);
             StartRoom(node, Present());
         }
 
@@ -99,7 +98,7 @@ namespace PassiveTree.Encounters.Halls
             if (path.Count > 0) path.RemoveAt(path.Count - 1);
             z.Set("h.path", string.Join(",", path));
             z.Set(KNode, back);
-            z.Set(KPhase, (int)HallsRun.RoomPhase.Taking);
+            z.Set(KPhase, HallsRun.PLobby);
             z.Set(KOffers, "");
             z.Set(KVotes, "");
             SetT(KGo, 0);
@@ -108,7 +107,7 @@ namespace PassiveTree.Encounters.Halls
             // Дверей не осталось - забег проигран.
             if (Doors().Count == 0)
             {
-                z.Set(KStatus, (int)HallsRun.RunStatus.Lost);
+                z.Set(KStatus, HallsRun.Failed);
                 Broadcast(HallsRun.FxKind.Message, Vector3.zero, 0, 5f, "no-way-on");
             }
             else Broadcast(HallsRun.FxKind.Message, Vector3.zero, 0, 4f, "room-abandoned");
@@ -126,7 +125,7 @@ namespace PassiveTree.Encounters.Halls
             }
             catch (Exception e) { LogOnce.Say("[Чертоги]", "уборка комнаты: " + e.Message); }
 
-            if (Status == (int)HallsRun.RunStatus.Lobby)
+            if (Status == HallsRun.Open)
             {
                 // В новый забег идут те, кто стоит в стартовом лобби.
                 var comers = present.Where(p => InStartLobby(p.transform.position)).ToList();
@@ -134,7 +133,7 @@ namespace PassiveTree.Encounters.Halls
                 z.Set(KParty, Join(comers.Select(p => p.GetPlayerID()))); // один раз, до первой комнаты
                 z.Set(KNames, string.Join(";", comers.Select(p => p.GetPlayerID().ToString(CultureInfo.InvariantCulture) + ":"
                     + p.GetPlayerName().Replace(";", " ").Replace(":", " "))));
-                z.Set(KStatus, (int)HallsRun.RunStatus.Running);
+                z.Set(KStatus, HallsRun.Active);
                 SetT(KStart, Now);
                 if (!comers.Any(p => p.GetPlayerID() == Initiator))
                     z.Set(KInit, comers[0].GetPlayerID());
@@ -145,7 +144,7 @@ namespace PassiveTree.Encounters.Halls
             int group = Mathf.Max(1, present.Count(p => living.Contains(p.GetPlayerID())));
 
             z.Set(KNode, node);
-            z.Set(KPhase, (int)HallsRun.RoomPhase.Live);
+            z.Set(KPhase, HallsRun.PRoom);
             z.Set(KSeq, z.GetInt(KSeq) + 1);
             z.Set("h.path", (z.GetString("h.path", "").Length > 0 ? z.GetString("h.path", "") + "," : "") + node);
             z.Set("h.su", false);
@@ -179,7 +178,7 @@ namespace PassiveTree.Encounters.Halls
             int node = Node;
             Trial tr = CurrentTrial;
             // Только пока комната жива: повторный вызов не засчитывает ее дважды.
-            if (Phase != (int)RoomPhase.Live) return;
+            if (Phase != PRoom) return;
 
             var led = new Ledger(DealsInForce);
             var rng = new System.Random(LootDrops.SeedOf(Id + ":reward:" + node));
@@ -197,7 +196,7 @@ namespace PassiveTree.Encounters.Halls
             }
 
             PlaceSources(node, tr, led, rng);
-            z.Set(KPhase, (int)RoomPhase.Volition);
+            z.Set(KPhase, PCleared);
             z.Set(KVotes, "");
             SetT(KGo, 0);
             // Если все двери ведут к боссу, сделок не предлагают.
@@ -289,7 +288,7 @@ namespace PassiveTree.Encounters.Halls
             var winners = Living.Concat(Dead.Where(d => deadAt.TryGetValue(d, out int b) && b == boss))
                 .Distinct().ToList();
             ClearMobs();
-            z.Set(KPhase, (int)RoomPhase.Done);
+            z.Set(KPhase, PTreasury);
             z.Set(KDc, Deals.Count);
             var led = new Ledger(Deals);
             PlaceSources(TreasuryNode, Trial.Treasury, led, new System.Random(LootDrops.SeedOf(Id + ":treasury")));
@@ -483,7 +482,7 @@ namespace PassiveTree.Encounters.Halls
                 case HallsRun.Act.Place:
                 case HallsRun.Act.Seal:
                 case HallsRun.Act.Lever:
-                    if (status != 1 || phase != (int)HallsRun.RoomPhase.Live || !aboard) return false;
+                    if (status != 1 || phase != HallsRun.PRoom || !aboard) return false;
                     return TrialAsk(act, a, b, pid, at, out payload);
             }
 
@@ -497,7 +496,7 @@ namespace PassiveTree.Encounters.Halls
             payload = "";
             bool here = (node == Node && (Phase == 2 || Phase == 1)) || (node == TreasuryNode && Phase == 3);
             if (!here) return false;
-            if (Status == (int)HallsRun.RunStatus.Won || Status == (int)HallsRun.RunStatus.Lost) return false;
+            if (Status == HallsRun.Won || Status == HallsRun.Failed) return false;
             // Только участники забега.
             if (!Party.Contains(pid)) return false;
             switch (act)

@@ -382,13 +382,13 @@ public partial class HallsRun : MonoBehaviour
             {
                 // In mist waves every fourth kin is a special and the rest grunts; native level
                 // follows the Mistlands.
-                kin = BlightMist.MistKin(i % 4 == 3 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Grunt, UnityEngine.Random.value);
+                kin = BlightMist.MistKin(i % 4 == 3 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Common, UnityEngine.Random.value);
                 native = BiomeLevels.Of(Heightmap.Biome.Mistlands);
             }
             else
             {
                 var slot = i % 4 == 3 ? RunicBiomeKin.Slot.Brute
-                    : i % 4 == 2 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Grunt;
+                    : i % 4 == 2 ? RunicBiomeKin.Slot.Special : RunicBiomeKin.Slot.Common;
                 // Meadows and Black Forest themes never draw biome kin, and boar- or neck-named
                 // picks are discarded, so those cases fall through to the generic runic kin at
                 // Black Forest level.
@@ -398,8 +398,8 @@ public partial class HallsRun : MonoBehaviour
                 native = BiomeLevels.Of(biome);
                 if (kin == null)
                 {
-                    kin = RunicKin.Ensure(slot == RunicBiomeKin.Slot.Special ? RunicKin.Rank.Special
-                        : slot == RunicBiomeKin.Slot.Brute ? RunicKin.Rank.Brute : RunicKin.Rank.Grunt);
+                    kin = RunicKin.Ensure(slot == RunicBiomeKin.Slot.Special ? RunicKin.Rank.Shaman
+                        : slot == RunicBiomeKin.Slot.Brute ? RunicKin.Rank.Brute : RunicKin.Rank.Common);
                     native = BiomeLevels.Of(Heightmap.Biome.BlackForest);
                 }
             }

@@ -6,6 +6,9 @@ namespace PassiveTree.Encounters.Halls
 {
     public partial class HallsRun : MonoBehaviour
     {
+        // стоит ли игрок в r метрах от точки (по земле)
+        static bool Near(Vector3 a, Vector3 b, float r) => HallsRooms.Flat(a, b) <= r;
+
         /// <summary>
         /// Runs once per frame for the active trial. Progress, counters and the set-up flag live in
         /// the shared state Z, so any owner can pick the trial up mid-way; pending spawns, slam,

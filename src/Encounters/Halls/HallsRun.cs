@@ -5,7 +5,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using PassiveTree.Render;
 using TMPro;
 using UnityEngine;
 

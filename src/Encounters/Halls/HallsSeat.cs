@@ -399,7 +399,23 @@ namespace PassiveTree.Encounters.Halls {
             return pads.Any(z => HallsRooms.Flat(z.GetPosition(), want) < 0.5f);
         }
 
-        private static bool IsWorldSite(string site) {
+        // снимает площадку убираемого входа, если на том же месте не стоит другой вход из gates
+        internal static void Unseat(ZDO gate, List<ZDO> gates) {
+            if (gate == null || !gate.IsValid() || ZDOMan.instance == null) return;
+            Vector3 at = gate.GetPosition();
+            if (gates != null && gates.Any(g => g != null && g != gate && g.IsValid() && HallsRooms.Flat(g.GetPosition(), at) < 0.5f)) return;
+            Quaternion r = Quaternion.Euler(0f, gate.GetRotation().eulerAngles.y, 0f);
+            List<Vector3> spots = PadZ.Concat(new[] { EdgeZ, RampZ }).Select(lz => at + r * new Vector3(0f, 0f, lz)).ToList();
+            foreach (string id in new[] { PadPrefabId, EdgePrefabId }) {
+                List<ZDO> pads = new List<ZDO>();
+                int index = 0;
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(id, pads, ref index)) { }
+                foreach (ZDO z in pads)
+                    if (spots.Any(p => HallsRooms.Flat(z.GetPosition(), p) < 0.5f)) HallsGate.DropZdo(z);
+            }
+        }
+
+        internal static bool IsWorldSite(string site) {
             string[] xz = site.Split('_');
             return xz.Length == 2 && int.TryParse(xz[0], out int v) && int.TryParse(xz[1], out v);
         }

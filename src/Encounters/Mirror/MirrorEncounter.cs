@@ -13,10 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Common;
-using Data;
 using HarmonyLib;
-using Internals;
 using PassiveTree.Loot;
 using PassiveTree.RunicCraft;
 using UnityEngine;
@@ -2222,9 +2219,9 @@ public sealed class MirrorEncounter : MonoBehaviour
         // GreatDiscovery.
         bool within = z.GetString(InsideKey).Length > 0;
         // The map mark, on every peer.
-        Pins.Note(BossOnly ? Pins.Kind.MirrorBoss : Pins.Kind.Mirror, mark, transform.position,
+        Pins.Note(BossOnly ? Pins.Kind.BossMirror : Pins.Kind.Mirror, mark, transform.position,
             K("mirror.discover"), Great ? GreatText.Name : L.Id("enc.mirror.name", "Looking-Glass"), cleared, state == Broken,
-            cleared ? Pins.Overlay.Done : within ? Pins.Overlay.Busy : Pins.Overlay.None,
+            cleared ? Pins.Overlay.Check : within ? Pins.Overlay.Combat : Pins.Overlay.None,
             false);
 
         // A broken glass shatters and stops here, so clock, trial and discovery never run on it
@@ -2583,10 +2580,10 @@ public sealed class MirrorEncounter : MonoBehaviour
         }
         Vector3 at = census.NearRecord.GetPosition();
         // An unlimited discovery distance, so the mark shows regardless of range.
-        Pins.Note(census.NearRecord.GetBool(BossOnlyKey) ? Pins.Kind.MirrorBoss : Pins.Kind.Mirror,
+        Pins.Note(census.NearRecord.GetBool(BossOnlyKey) ? Pins.Kind.BossMirror : Pins.Kind.Mirror,
             MarkOf(census.NearRecord.m_uid), at, float.MaxValue, L.Id("enc.mirror.name", "Looking-Glass"),
             census.NearRecord.GetBool(ClearedKey), false,
-            census.NearRecord.GetBool(ClearedKey) ? Pins.Overlay.Done : Pins.Overlay.None, false);
+            census.NearRecord.GetBool(ClearedKey) ? Pins.Overlay.Check : Pins.Overlay.None, false);
         if (Chat.instance != null)
         {
             Chat.instance.SendPing(at);

@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace Selnotix.Api {
     /// <summary>When a catalog item may drop.</summary>
-    public enum LootCategory { Currency, Runewords, Uniques, Gems, TuningStones, AffixFoci }
+    public enum LootCategory { Currency, Runewords, Uniques, Gems, TuningStones, AffixFoci, Gear }
 
     /// <summary>
     /// A loot-catalog item.

@@ -169,7 +169,7 @@ namespace Selnotix.Api
             if (r == null || !Parse(r.Attribute, out Stat stat)) { why = "unknown attribute " + (r != null ? r.Attribute : null); return false; }
             // Any other form string, including null or "Flat" in another case, falls back to
             // Native.
-            Form form = r.Form == "flat" ? Form.Flat : r.Form == "increased" ? Form.Increased : r.Form == "more" ? Form.More : Form.Native;
+            Form form = r.Form == "flat" ? Form.Flat : r.Form == "increased" ? Form.Inc : r.Form == "more" ? Form.More : Form.Native;
             List<Subject> chips = new List<Subject>();
             // A null chip list counts as empty; the first unknown chip aborts the row, leaving m
             // as an empty Mod.

@@ -134,7 +134,7 @@ namespace Selnotix.Api
         /// Must be set before any member is read: Gem, Value and AreaOf use it without a null
         /// check.
         /// </summary>
-        internal Node node;
+        internal PassiveTree.Gems.Node node;
         /// <summary>The skill's id.</summary>
         public string Gem => node.Def.Id;
         /// <summary>Who wears her.</summary>
@@ -167,7 +167,7 @@ namespace Selnotix.Api
     /// <summary>What a behaviour of hers sees and may do.</summary>
     public sealed class GemUse
     {
-        internal Node node;
+        internal PassiveTree.Gems.Node node;
         internal GemEvent ev;
         internal List<float> self;
 
@@ -269,7 +269,7 @@ namespace Selnotix.Api
 
     public sealed class AuraPulse
     {
-        internal Node node;
+        internal PassiveTree.Gems.Node node;
         internal float hold;
 
         public string Gem => node.Def.Id;

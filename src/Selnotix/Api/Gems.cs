@@ -284,7 +284,7 @@ namespace Selnotix.Api
                 // through Drawback; any other is recorded through Num and marked as growing with
                 // rank or fixed.
                 if (p.Growth == GemParamGrowth.Drawback) d.Drawback(p.Name, p.Value, p.Percent);
-                else { d.Num(p.Name, p.Value, p.Percent); if (p.Growth == GemParamGrowth.Rank) d.Grows.Add(p.Name); else d.Fixed.Add(p.Name); }
+                else { d.Num(p.Name, p.Value, p.Percent); if (p.Growth == GemParamGrowth.Grows) d.Grows.Add(p.Name); else d.Fixed.Add(p.Name); }
             }
             // Capacity is optional; zero is allowed, a negative value is refused, and a valid one
             // becomes the "capacity" param.

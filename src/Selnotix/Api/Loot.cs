@@ -74,7 +74,7 @@ public static class Loot
 					Sources = where, Kinds = (it.Sources ?? new List<string>()).ToArray(),
 					WorldKey = it.WorldKey ?? "" });
 				break;
-			case LootCategory.Unique:
+			case LootCategory.Uniques:
 				if (it.Drops) PassiveTree.Loot.LootExt.AddUnique(new PassiveTree.Loot.LootCatalog.EntryDef
 					{ Id = it.Item, Weight = it.Weight, MinLevel = Math.Max(0, it.MinLevel), MaxLevel = cap, Sources = where });
 				break;

@@ -3,7 +3,7 @@ namespace Selnotix.Api
 	/// <summary>
 	/// Prefix is 0 and is the default placement.
 	/// </summary>
-	public enum AffixPlace { Prefix, Suffix, Unique }
+	public enum AffixPlace { Prefix, Suffix, Unique, Reflected, Rolled, Craftable }
 
 	public enum CellKind { Armour, Belt, Quiver, Trinket, Utility, Food, Potion, Arrow, Tool, Purse, Key, Ring, Siege }
 

@@ -289,7 +289,7 @@ namespace Selnotix.Api {
             // Melee or Ranged maps to All.
             d.Grip = t.Grip == WeaponGrip.OneHanded ? PassiveTree.WeaponGroup.OneHand : t.Grip == WeaponGrip.TwoHanded ? PassiveTree.WeaponGroup.TwoHand : PassiveTree.WeaponGroup.Ranged;
             d.Groups = t.Style == WeaponStyle.Shooting ? PassiveTree.WeaponGroup.Shooting : t.Style == WeaponStyle.Magical ? PassiveTree.WeaponGroup.Magical : t.Style == WeaponStyle.Throwing ? PassiveTree.WeaponGroup.Throwing : PassiveTree.WeaponGroup.None;
-            d.Combat = t.Fight == WeaponFight.Melee ? PassiveTree.CombatCategory.Melee : t.Fight == WeaponFight.Ranged ? PassiveTree.CombatCategory.Ranged : PassiveTree.CombatCategory.All;
+            d.Combat = t.Fight == WeaponFight.Melee ? PassiveTree.CombatCategory.Melee : t.Fight == WeaponFight.Ranged ? PassiveTree.CombatCategory.Ranged : PassiveTree.CombatCategory.Spell;
             d.Explicit = true;
             d.ExtractSkillGems = t.ExtractSkillGems;
             d.ExtractPrimarySkillGem = t.ExtractPrimarySkillGem;

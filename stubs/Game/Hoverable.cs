@@ -1,0 +1,7 @@
+// Stand-in for the host game: Hoverable, what shows a name and a text when looked at.
+
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}

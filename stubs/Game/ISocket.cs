@@ -1,0 +1,6 @@
+// Stand-in for the host game: ISocket, a peer's connection.
+
+public interface ISocket
+{
+    string GetHostName();
+}

@@ -1,0 +1,3 @@
+// Stand-in for the host game: OnlineBackendType (how a session connects).
+
+public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket, CrossPlatform }

@@ -1,0 +1,12 @@
+// Stand-in for the host game: SE_Frost (members as the plug-in uses and patches them).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class SE_Frost : StatusEffect
+{
+    public float m_minSpeedFactor = 0.4f;
+    public float m_frostSlowMultipliers;
+    public void ModifySpeed(Character character, float speed) { }
+    public void AddDamage(float damage) { }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the host game: Switch, a lever or slot that hands a use on to a callback.
+using UnityEngine;
+
+public class Switch : MonoBehaviour
+{
+    public string m_hoverText = "";
+    public string m_name = "";
+}

@@ -1,0 +1,6 @@
+// Stand-in for the host game: TerrainComp, the stored terrain changes of one zone.
+using UnityEngine;
+
+public class TerrainComp : MonoBehaviour
+{
+}
