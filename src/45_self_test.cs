@@ -8,6 +8,8 @@
  * saved state before the summary line.
  */
 using System.Collections; using System.Collections.Generic; using System.Linq; using UnityEngine; using UnityEngine.UI; using TMPro; namespace PassiveTree { public static partial class SelfTest {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct bxk { public Player p; }
   /// <summary>
   /// Each yield gives the game time to rebuild boards, rigs and UI before the next check. An early
   /// yield break still runs the finally block but skips the summary line at the end.

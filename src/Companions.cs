@@ -960,7 +960,7 @@ namespace PassiveTree
         }
 
         // A dry, level, free spot in a ring around the given point.
-        private static bool SafeSpot(Vector3 near, Character c, out Vector3 spot)
+        internal static bool SafeSpot(Vector3 near, Character c, out Vector3 spot)
         {
             spot = near;
             float radius = c != null ? c.GetRadius() : 0.6f;

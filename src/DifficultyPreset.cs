@@ -574,6 +574,14 @@ namespace PassiveTree
             return disabled.Contains("conv:" + stat);
         }
 
+        /// <summary>True when a trade talent was disabled by this server's host: the list names it by its
+        /// talent key, "prof." + node id + ".a" or ".b" (k = 1 is B).</summary>
+        public static bool Talent(string tradeId, string nodeId, int k)
+        {
+            HashSet<string> disabled = Off();
+            return disabled.Count > 0 && disabled.Contains("prof." + nodeId + (k == 1 ? ".b" : ".a"));
+        }
+
         static readonly Dictionary<string, ConfigEntry<bool>> switches =
             new Dictionary<string, ConfigEntry<bool>>(StringComparer.Ordinal);
         /// <summary>

@@ -355,7 +355,29 @@ namespace PassiveTree
 		SpectralArcher = 399,
 		SpellGem = 400,
 		TriggeredSkill = 401,
-		Wave = 402
+		Wave = 402,
+		Movement = 403,
+		BlockAlt = 404,
+		VsSeen = 405,
+		Pecked = 406,
+		Transformation = 407,
+		Taunt = 408,
+		AffectedPassive = 409,
+		VsRecentAttacker = 410,
+		RunecarverEquipment = 411,
+		Burn = 412,
+		Chests = 413,
+		Chilled = 414,
+		DrawSpeed = 415,
+		Eitr = 416,
+		ItemType = 417,
+		Kills = 418,
+		Magic = 419,
+		No = 420,
+		Nothing = 421,
+		PrimaryUse = 422,
+		RestMovementSpeed = 423,
+		WithUnarmed = 424
 	}
 
 	/// <summary>
@@ -363,7 +385,7 @@ namespace PassiveTree
 	/// </summary>
 	public enum SubjectGroup
 	{
-		Action, Grip, Weapon, Projectile, DamageType, Ailment, Target, Loot, Place, Resource, Equipment, Creature, Entity, Receiver, EquipmentSlot, AffixPool, ConversionFrom, ConversionTo, Jewel, Generation, Initiation, Stagger, Equipped, ItemType, Cooldown, Falloff, MagazinePosition, Immobilize, PassiveNode, HallMap
+		Action, Grip, Weapon, Projectile, DamageType, Ailment, Target, Loot, Place, Resource, Equipment, Creature, Entity, Receiver, EquipmentSlot, AffixPool, ConversionFrom, ConversionTo, Jewel, Generation, Initiation, Stagger, Equipped, ItemType, Cooldown, Falloff, MagazinePosition, Immobilize, PassiveNode, HallMap, GemNode, PassiveArea, Root
 	}
 
 	/// <summary>

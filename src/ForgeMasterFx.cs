@@ -87,6 +87,7 @@ namespace PassiveTree
             MendDone,
             Inherit,
             Kinship,
+            MendFull,
             Count,
         }
 

@@ -8,5 +8,9 @@ namespace PassiveTree
         Secondary,
         Attack,
         Spell,
+        Block,
+        Weapon,
+        Primary,
+        Magic,
     }
 }

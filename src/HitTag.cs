@@ -6,7 +6,7 @@ using System;
 namespace PassiveTree
 {
     [Flags]
-    public enum HitTag
+    public enum HitTag : long
     {
         /// <summary>
         /// Zero means no tags are set, and it is the default value.
@@ -43,12 +43,17 @@ namespace PassiveTree
         Resonance = 1 << 29,
         Channelled = 1 << 30,
         /// <summary>
-        /// Bit 31 is the sign bit of the int backing type, so this value is negative.
+        /// Bit 31; the backing type is long, so this value stays positive.
         /// </summary>
-        Reflected = 1 << 31,
+        Reflected = 1L << 31,
         /// <summary>
         /// Uses bit 26, between AmmoRepeated and Gem, so all 32 bits of the int are taken.
         /// </summary>
         LivingSteel = 1 << 26,
+        SecondAttack = 1L << 32,
+        Sourced = 1L << 33,
+        Common = 1L << 34,
+        Swing = 1L << 35,
+        GrassCutter = 1L << 36,
     }
 }

@@ -18,7 +18,7 @@ namespace PassiveTree
             && target.IsDodgeInvincible();
 
         /// <summary>Empties the hit in place.</summary>
-        private static void Empty(HitData hit)
+        internal static void Empty(HitData hit)
         {
             hit.m_damage = default;
             hit.m_staggerMultiplier = 0f;

@@ -18,6 +18,9 @@ namespace PassiveTree
         /// <summary>custom_data key on the piece's <see cref="ItemDrop.ItemData"/>.</summary>
         public const string Key = "PathOfSelnotix.ItemAffixes.v1";
 
+        /// <summary>While nonzero, reads give the bare item: its own affixes (and quality bonuses) are held off. A counter, so holds nest.</summary>
+        public static int Bare;
+
         /// <summary>Local in scope == carried by the piece itself.</summary>
         public static bool IsLocal(Mod m) => m.Overs != null && Array.IndexOf(m.Overs, Subject.Item) >= 0;
 
@@ -248,7 +251,7 @@ namespace PassiveTree
             {
                 // Pieces that deal no damage are left as they are, so tools and shields without
                 // damage are untouched.
-                if (__result.GetTotalDamage() <= 0) return;
+                if (Bare != 0 || __result.GetTotalDamage() <= 0) return;
                 var e = ItemAffixes.Read(__instance);
                 if (e == null) return;
                 float g = ItemAffixes.Factor(__instance, Stat.DamagePct, Subject.None);
@@ -284,7 +287,7 @@ namespace PassiveTree
             /// Zero armour is left as is, so percentage armour never gives armour to pieces with
             /// none.
             /// </summary>
-            private static void Postfix(ItemDrop.ItemData __instance, ref float __result) { if (__result > 0f) __result = ItemAffixes.Apply(__instance, Stat.ArmorPct, __result, Subject.None); }
+            private static void Postfix(ItemDrop.ItemData __instance, ref float __result) { if (Bare == 0 && __result > 0f) __result = ItemAffixes.Apply(__instance, Stat.ArmorPct, __result, Subject.None); }
         }
     }
 }

@@ -34,6 +34,8 @@ namespace PassiveTree
 
         /// <summary>When set, no translation is applied at all.</summary>
         public static bool Raw;
+        /// <summary>Goes up each time the loaded strings change, so what caches translated text can tell.</summary>
+        public static int Version;
 
         /// <summary>Prefix of an id key in the translation files.</summary>
         public const char IdMark = '@';
@@ -230,6 +232,7 @@ namespace PassiveTree
             // loaded.
             if (lang == loaded) return;
             loaded = lang;
+            Version++;
             map.Clear();
             mine.Clear();
 
@@ -259,7 +262,7 @@ namespace PassiveTree
         {
             // Does not clear the map or reset loaded. Repeated calls re-mark the same keys and
             // change nothing else.
-            Read(UserFile(lang), own: true);
+            if (Read(UserFile(lang), own: true) > 0) Version++;
         }
 
         /// <summary>Takes the strings that came with the tree, per language. Empty languages are skipped.</summary>
@@ -267,6 +270,7 @@ namespace PassiveTree
         {
             // Each call replaces all tree strings. A null argument just clears them.
             fromTree.Clear();
+            Version++;
             if (rows == null) return;
             foreach (var kv in rows)
                 if (kv.Value != null && kv.Value.Count > 0)
@@ -377,6 +381,7 @@ namespace PassiveTree
         {
             string k = IdMark + id;
             map.TryGetValue(k, out string old);
+            Version++;
             // Also updates mine, so the test value outranks tree strings the same way a
             // translator's row would.
             if (value == null) { map.Remove(k); mine.Remove(k); }

@@ -619,7 +619,7 @@ namespace PassiveTree
         // radius applies.
         const float ShoalApart = 12f;
         static bool SameFloor(Vector3 me, Vector3 at, bool inside) { return !inside || Mathf.Abs(me.y - at.y) < ShoalApart; }
-        static bool Rare(Character c) { return c.IsBoss() || CreatureStars.Tier(CreatureStars.Of(c)) >= 2; }
+        static bool Rare(Character c) { return c.IsBoss() || CreatureStars.Tier(CreatureStars.Of(c)) >= ItemRarity.Rare; }
 
         static readonly List<KeyValuePair<Vector3, GameObject>> fishNow = new List<KeyValuePair<Vector3, GameObject>>();
         static void Shoals(Minimap map, Vector3 me, float radius)

@@ -1090,7 +1090,7 @@ namespace PassiveTree
 
             var saved = WeaponAffixes.ProfileOverride;
             WeaponAffixes.ProfileOverride = WeaponAffixes.ThrownItem;
-            try { HitBuilder.Outgoing(p, victim, hit); }
+            try { HitBuilder.Outgoing(p, victim, hit, null); }
             finally { WeaponAffixes.ProfileOverride = saved; }
             return hit;
         }

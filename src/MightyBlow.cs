@@ -28,7 +28,7 @@ public static class MightyBlow
     /// initialises, so Strike is already assigned by the time the lambda reads it.
     /// </summary>
     internal static readonly MeleeTech Strike = MeleeTech.Make(
-        Id, Stat.MightyBlow, bareToo: false,
+        Id, Stat.MightyBlow, secondary: false,
         AnyWeapon,
         (_, own) =>
         {
@@ -80,10 +80,10 @@ public static class MightyBlow
             WeaponDamage = 1.6f,
         };
         // These names fill the {placeholders} in Text and are the keys Strike.P reads.
-        d.Num("share", 1.6f, fight: true)
+        d.Num("share", 1.6f, pct: true)
             .Num("stagger", 2f)
             .Num("speed", 0.7f)
-            .Num("cost", 1.5f, fight: true);
+            .Num("cost", 1.5f, pct: true);
         foreach (string k in new[] { "share", "stagger", "speed", "cost" })
         {
             d.Fixed.Add(k);

@@ -13,24 +13,6 @@ namespace PassiveTree
     public static partial class MinionReserve
     {
 
-        /// <summary>
-        /// A negative life means the share never expires. Otherwise it expires one second after the
-        /// life ends, so a normal despawn can be seen first.
-        /// </summary>
-        public static void Hold(ZDOID id, float amount, float life,
-            bool construct = false)
-        {
-            held[id] = new Hold_
-            {
-                Amount = amount,
-                Until = life < 0f ? double.MaxValue : Now() + life + 1.0,
-                Since = Time.time,
-                Construct = construct
-            };
-            // Recomputes the pools at once so the held amount shows up before the next Tick.
-            Refresh();
-        }
-
         [HarmonyPatch(typeof(Player), "GetTotalFoodValue")]
         private static partial class Reserve
         {

@@ -15,5 +15,17 @@ namespace PassiveTree
         Socket,
         Portal,
         Starter,
+        Big,
+        Centre,
+        Cluster,
+        Enchanted,
+        Jewel,
+        JewelSocket,
+        Large,
+        Medium,
+        Node,
+        Normal,
+        SmallJewel,
+        Start,
     }
 }

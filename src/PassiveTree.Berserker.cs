@@ -671,7 +671,7 @@ public static class Berserker
                     {
                         rageAction = action;
                         float was = Rage.Current;
-                        Rage.Gain(Mathf.Max(0f, T("berserker.rage-per-hit")), capped: true);
+                        Rage.Gain(Mathf.Max(0f, T("berserker.rage-per-hit")), fromHit: false);
                         // Counts and plays the cue only when rage actually rose, since the capped
                         // gain adds nothing at a full bar.
                         if (Rage.Current > was)

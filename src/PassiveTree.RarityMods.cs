@@ -466,7 +466,7 @@ namespace PassiveTree
                             if (l >= 0 && (hit & (1 << l)) != 0) return slipLayer = l;
                         }
                         LogOnce.Say("[Rarity]", "no layer passes the game's slippery test: ice sheets will not slide",
-                            verboseOnly: true);
+                            warning: false);
                         return slipLayer = Mathf.Max(0, LayerMask.NameToLayer("static_solid"));
                     }
                 }
@@ -485,7 +485,7 @@ namespace PassiveTree
                         // untouched.
                         if (Borrow(out Mesh m, out Material mat, "Ice_floor", "IceBlocker", "ice_rock1", "ice1", "piece_icecube"))
                             iceMaterial = new Material(mat) { name = "PT_Ice" };
-                        else LogOnce.Say("[Rarity]", "the game has no ice to borrow a look from", verboseOnly: true);
+                        else LogOnce.Say("[Rarity]", "the game has no ice to borrow a look from", warning: false);
                         Borrow(out iceCrystal, out _, "IceBlocker", "caverock_ice_stalagmite", "ice_rock1", "ice1");
                     }
                     crystal = iceCrystal;
@@ -503,7 +503,7 @@ namespace PassiveTree
                         // What is borrowed is the look and not the object.
                         if (Borrow(out tarLump, out Material m, "tarlump1", "Pickable_TarBig", "Pickable_Tar", "Tar"))
                             tarMaterial = new Material(m) { name = "PT_Tar" };
-                        else LogOnce.Say("[Rarity]", "the game has no tar to borrow a look from", verboseOnly: true);
+                        else LogOnce.Say("[Rarity]", "the game has no tar to borrow a look from", warning: false);
                     }
                     lump = tarLump;
                     return tarMaterial;
@@ -595,7 +595,7 @@ namespace PassiveTree
                 {
                     // Lit tar is never retired; it stays until it burns out.
                     Patch p = Own(who, extra & 0xFF, extra >> 8);
-                    if (p != null && !p.Lit) p.Go(burn: false);
+                    if (p != null && !p.Lit) p.Go(melt: false);
                 }
 
                 /// <summary>
@@ -612,7 +612,7 @@ namespace PassiveTree
                             p.Light(elapsed);
                             continue;
                         }
-                        p.Go(burn: true);
+                        p.Go(melt: true);
                     }
                 }
 
@@ -671,7 +671,7 @@ namespace PassiveTree
                         if (Utils.DistanceXZ(p.Centre, from.Centre) > p.Radius + from.Radius + 0.4f) continue;
                         if (Mathf.Abs(p.Centre.y - from.Centre.y) > 3f) continue;
                         if (p.Type == Tar) p.Light(0f);
-                        else p.Go(burn: true);
+                        else p.Go(melt: true);
                     }
                 }
 

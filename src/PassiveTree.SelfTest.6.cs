@@ -15,7 +15,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using PassiveTree.UI;
-using PassiveTree.Util;
 
 namespace PassiveTree
 {

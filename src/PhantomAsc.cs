@@ -466,7 +466,7 @@ namespace PassiveTree
                 || Phantoms.Is(h)) return 0f;
             int f = HitFlags.Of(h);
             bool hit = (f & MarkAnyFlag) != 0
-                       || (kind == AilmentGauges.Kind.Burning && (f & MarkFireFlag) != 0)
+                       || (kind == AilmentGauges.Kind.Ignite && (f & MarkFireFlag) != 0)
                        || (kind == AilmentGauges.Kind.Chill && (f & MarkFrostFlag) != 0);
             if (!hit) return 0f;
             MarkBoosts++;
@@ -674,7 +674,7 @@ namespace PassiveTree
             {
                 TimedStatus.Show(ReturnKey, "Return of the Shade",
                     "Your next melee hit causes one guaranteed phantom strike.", "v2:dodge",
-                    returnUntil - Time.time, icon: StatusIcons.Stats(Stat.ShadeReturn));
+                    returnUntil - Time.time, source: StatusIcons.Stats(Stat.ShadeReturn));
                 shownReturn = true;
             }
             else if (shownReturn) { TimedStatus.Hide(ReturnKey); shownReturn = false; }
@@ -683,8 +683,8 @@ namespace PassiveTree
             {
                 TimedStatus.Show(PresenceKey, "Partial Presence",
                     "Half here, half a phantom: increased evasion rating.", "v2:evasion",
-                    guardUntil - Time.time, detail: Mathf.RoundToInt(T("phantomasc.guard-evasion") * 100f) + "%",
-                    icon: StatusIcons.Stats(Stat.PartialPresence));
+                    guardUntil - Time.time, counter: Mathf.RoundToInt(T("phantomasc.guard-evasion") * 100f) + "%",
+                    source: StatusIcons.Stats(Stat.PartialPresence));
                 shownPresence = true;
             }
             else if (shownPresence) { TimedStatus.Hide(PresenceKey); shownPresence = false; }
@@ -698,8 +698,8 @@ namespace PassiveTree
             {
                 TimedStatus.Show(MarkKey, "Marked by the Double",
                     "Enemies marked by your phantoms: your next manual hit on one spends its mark for increased ailment build-up.",
-                    "v2:phantom-strikes", until, detail: marks.Count.ToString(),
-                    icon: StatusIcons.Stats(Stat.DoubleMarked));
+                    "v2:phantom-strikes", until, counter: marks.Count.ToString(),
+                    source: StatusIcons.Stats(Stat.DoubleMarked));
                 shownMarks = true;
             }
             else if (shownMarks) { TimedStatus.Hide(MarkKey); shownMarks = false; }

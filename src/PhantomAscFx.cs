@@ -1188,6 +1188,9 @@ public static class PhantomAscFx
         MarkSpend,
         Step,
         ShadeImpact,
+        StrikeFire,
+        StrikeFrost,
+        StrikeShade,
         Count
     }
 }

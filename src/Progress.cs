@@ -179,6 +179,11 @@ namespace PassiveTree
         public bool HasBoughtOption(string id) =>
             Tree.Nodes.TryGetValue(id, out Node n) && TwoStep(n)
             && Choices.TryGetValue(id, out int c) && c >= 0;
+        /// <summary>A taken two-step node whose option is not paid for yet.</summary>
+        public bool ChoicePending(string id) =>
+            Allocated.Contains(id) && Tree.Nodes.TryGetValue(id, out Node n) && TwoStep(n) && ChoiceOf(id) < 0;
+        /// <summary>Goes up on every change of the sheet (AfterChange), so views can tell it changed.</summary>
+        public int Version;
         public static bool TwoStep(Node n) =>
             n != null && n.IsMasteryNotable && n.Options != null && n.Options.Count > 0;
         public int AvailablePoints => TotalPoints - SpentPoints;
@@ -1002,6 +1007,7 @@ namespace PassiveTree
         /// </summary>
         public void AfterChange()
         {
+            Version++;
             TreeAreas.Invalidate();
             ForgetJewelGates();
             // Only the registered instance records jewel gates for the next socket change.

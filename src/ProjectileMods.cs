@@ -313,7 +313,7 @@ namespace PassiveTree
             return Mathf.Max(0, Discrete.Count(f) + Overflow(c));
         }
 
-        static int GemRolled(Node n, Stat flat, Stat chance)
+        static int GemRolled(Gems.Node n, Stat flat, Stat chance)
         {
             // A gem node's rows alone set the count, with no weapon-wide rows.
             return Mathf.Max(0, Discrete.Count(SkillReach.ShotRows(n, flat))
@@ -487,7 +487,7 @@ namespace PassiveTree
                 ? Mathf.Clamp(s.Get(Stat.ExtraArrowsKeystone), 0f, 3f) : 0f;
             // When the attack's node shoots, its gem rows replace the weapon-wide, Throwing and
             // skill sums, but bow arrows and the keystone still add.
-            Node node = a != null ? SkillReach.NodeOf(a) : null;
+            Gems.Node node = a != null ? SkillReach.NodeOf(a) : null;
             if (node != null && SkillReach.Shoots(node.Def))
                 return SkillReach.ShotRows(node, Stat.ExtraProjectiles) + arrows + keystone;
             return Of(s, Stat.ExtraProjectiles, kind) + Throw(s, Stat.ExtraProjectiles, a)
@@ -500,7 +500,7 @@ namespace PassiveTree
                 return 0f;
             // As in AdditionalFlat, a shooting gem node supplies the whole chance with no weapon
             // rows added. There is no arrow bonus on the chance.
-            Node node = a != null ? SkillReach.NodeOf(a) : null;
+            Gems.Node node = a != null ? SkillReach.NodeOf(a) : null;
             if (node != null && SkillReach.Shoots(node.Def))
                 return SkillReach.ShotRows(node, Stat.AdditionalProjectileChance);
             return Of(s, Stat.AdditionalProjectileChance, kind) + Throw(s, Stat.AdditionalProjectileChance, a)
@@ -844,7 +844,7 @@ namespace PassiveTree
         {
             // The weapon is profiled in charging mode, and its own speed bonuses and its combat
             // category bonus apply to every kind.
-            WeaponProfile p = WeaponAffixes.For(weapon, charging: true);
+            WeaponProfile p = WeaponAffixes.For(weapon, ranged: true);
             float bonuses = WeaponAffixes.SpeedBonus(p, s);
             float cat = CombatCategories.SpeedBonus(p.Combat, s);
             // Non-bow, non-crossbow weapons add the plain draw bonus, the category bonus and the
@@ -915,7 +915,7 @@ namespace PassiveTree
             Subjects subjects = Subjects.Of(Subject.Shooting);
             if (weapon?.m_shared != null)
             {
-                Subject chip = Subjects.BonusChip(WeaponAffixes.For(weapon, charging: true));
+                Subject chip = Subjects.BonusChip(WeaponAffixes.For(weapon, ranged: true));
                 if (chip != Subject.None)
                     subjects.Add(chip);
             }
@@ -941,7 +941,7 @@ namespace PassiveTree
         {
             // Decided from the weapon's charging-mode profile, not from the projectile prefab.
             return p != null && p.m_weapon != null
-                && WeaponAffixes.For(p.m_weapon, charging: true).Kind == WeaponKind.Bombs;
+                && WeaponAffixes.For(p.m_weapon, ranged: true).Kind == WeaponKind.Bombs;
         }
 
         static bool BombAttack(Attack a)
@@ -1279,7 +1279,7 @@ namespace PassiveTree
             {
                 if (__result > 0f && S != null)
                 {
-                    WeaponProfile p = WeaponAffixes.For(__instance, charging: true);
+                    WeaponProfile p = WeaponAffixes.For(__instance, ranged: true);
                     float cost = S.Get(Stat.CostPct, Subjects.Of(Subject.Draw).Slotted())
                         + CombatCategories.StaminaBonus(p.Combat, S) + WeaponAffixes.CostBonus(p, S);
                     // The combined cost is applied through AdditionalCostFactor together with the
@@ -1300,12 +1300,12 @@ namespace PassiveTree
             {
                 if (__result <= 0f || S == null || __instance?.m_shared == null)
                     return;
-                WeaponProfile p = WeaponAffixes.For(__instance, charging: true);
+                WeaponProfile p = WeaponAffixes.For(__instance, ranged: true);
                 // casts only
                 if (p.Combat != CombatCategory.Spell)
                     return;
                 // Multiplied by the same eitr factor casts use.
-                __result = __result * CombatCategories.EitrFactor(S, p, casting: true);
+                __result = __result * CombatCategories.EitrFactor(S, p, cast: true);
             }
         }
 
@@ -1477,7 +1477,7 @@ namespace PassiveTree
                 // A volley id must be set, and the shot must come from a burst or an open burst.
                 if (volleyNow != 0 && (creatingProjectile != null || inBurst) && !ProjMods.IsContinuation(__instance))
                 {
-                    WeaponKind vk = item != null ? WeaponAffixes.For(item, charging: true).Kind : WeaponKind.None;
+                    WeaponKind vk = item != null ? WeaponAffixes.For(item, ranged: true).Kind : WeaponKind.None;
                     bool magic = vk == WeaponKind.ElementalMagic || vk == WeaponKind.BloodMagic
                         || StaffSpells.Casting != null
                         || (creatingProjectile != null && CombatCategories.For(creatingProjectile) == CombatCategory.Spell);
@@ -1508,13 +1508,13 @@ namespace PassiveTree
                     }
                 }
 
-                WeaponKind kind = item != null ? WeaponAffixes.For(item, charging: true).Kind : WeaponKind.None;
+                WeaponKind kind = item != null ? WeaponAffixes.For(item, ranged: true).Kind : WeaponKind.None;
                 // a gem's shot owes its own rows, not the generic bucket
                 GemDef src = SkillReach.Of(creatingProjectile);
                 // A shooting gem's scope rows are used. Without one, skillRows stays null and the
                 // generic rows apply.
                 Subjects? skillRows = SkillReach.Shoots(src) ? SkillRows(creatingProjectile, kind, src) : null;
-                Node gemNode = skillRows != null ? SkillReach.NodeOf(creatingProjectile) : null;
+                Gems.Node gemNode = skillRows != null ? SkillReach.NodeOf(creatingProjectile) : null;
                 // A gem node rolls only its own pierce rows. Otherwise only crossbows and
                 // gem-scoped shots roll pierce, so bows and other weapons without a gem get none.
                 int pierce = gemNode != null ? GemRolled(gemNode, Stat.ProjectilePierce, Stat.ProjectilePierceChance)

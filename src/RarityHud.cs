@@ -272,7 +272,7 @@ namespace PassiveTree {
             // TMP_Text has no raycastTarget; it lives on the Graphic base.
             times.raycastTarget = false;
             times.textWrappingMode = TextWrappingModes.NoWrap;
-            UiKit.TextOutline(times);
+            UiKit.TextOutline(times, 0.16f, new Color32(0, 0, 0, 230));
             times.rectTransform.anchorMax = times.rectTransform.anchorMin = new Vector2(0.5f, 0.5f);
             times.rectTransform.pivot = new Vector2(0f, 0.5f);
             made.Times = times;

@@ -15,7 +15,7 @@ namespace PassiveTree
         private static Face OfBit(Mod x)
         {
             // Only an exact single bit finds a face. A combined mask returns null.
-            for (int i = 0; i < faces.Count; i++) if (faces[i].Bit == x) return faces[i];
+            for (int i = 0; i < faces.Length; i++) if (faces[i].Bit == x) return faces[i];
             return null;
         }
 

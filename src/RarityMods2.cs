@@ -1416,7 +1416,7 @@ namespace PassiveTree
             }
 
             // A reachable spot behind or beside the target with a clear line to it.
-            private static bool Landing(Character c, Character target, out Vector3 at)
+            internal static bool Landing(Character c, Character target, out Vector3 at)
             {
                 at = Vector3.zero;
                 if (c == null || target == null) return false;

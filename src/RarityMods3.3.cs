@@ -1262,7 +1262,7 @@ namespace PassiveTree
                     // wall is counted in RootStrikes.
                     rootDue = 0f;
 
-                    GameObject wall = RarityMods3.Raise(me, rootAt, ModifierTuning.RootStrikeLife.Value);
+                    Character wall = RarityMods3.Raise(me, rootAt, ModifierTuning.RootStrikeLife.Value);
                     if (wall != null)
                     {
                         RarityMods3.RootStrikes++;
@@ -1306,10 +1306,11 @@ namespace PassiveTree
                 // A guard rises only with someone near, fewer than RootGuards roots standing
                 // around, and a spot found; RootSpot's random pick runs only when the first two
                 // hold.
+                Vector3 raising = default;
                 bool stopping = (target != null
                     || Player.GetClosestPlayer(transform.position, ModifierTuning.LeadWake.Value) != null)
                     && rootsAround < Mathf.RoundToInt(ModifierTuning.RootGuards.Value)
-                    && RootSpot(out Vector3 raising);
+                    && RootSpot(out raising);
                 if (stopping)
                 {
                     RarityMods3.Raise(me, raising, ModifierTuning.RootLife.Value);

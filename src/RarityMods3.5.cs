@@ -553,7 +553,7 @@ namespace PassiveTree
             {
                 // Skipped when Env.Headless is set or the renderer is missing.
                 if (Env.Headless || skin == null) return;
-                GlowKind kind = Warns ? GlowKind.Warning : GlowKind.Area;
+                GlowKind kind = Warns ? GlowKind.Warn : GlowKind.Area;
                 // The world scale equals the diameter because the mesh has unit diameter, so half
                 // of it is the radius. A Bright of 0.5 lifts a glow of 0.8 to 1.2.
                 float glow = ModGlow.Of(transform.position, kind, transform.lossyScale.x * 0.5f, grow) * (1f + Bright);

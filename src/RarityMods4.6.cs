@@ -73,7 +73,7 @@ public static partial class RarityMods4
                     // Radius is still easing toward it.
                     well.floor = GroundTelegraph.Zone(well.Centre, grown,
                         Mathf.Max(0.2f, well.Warn + well.Lasts - well.Age),
-                        DangerTheme.Spirit, topper: GlowKind.Area);
+                        DangerTheme.Spirit, glow: GlowKind.Area);
                     well.floor?.Tint(RarityMods3.Gravity.HoleHue);
                     if (wider)
                     {

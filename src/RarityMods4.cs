@@ -136,7 +136,7 @@ namespace PassiveTree
                     if (source != null) break;
                 }
                 // With no source banner nothing is built and bannerPrefab stays null.
-                if (source == null) { LogOnce.Say("[Rarity]", "the game has no banner: piece_banner01", warn: true); return; }
+                if (source == null) { LogOnce.Say("[Rarity]", "the game has no banner: piece_banner01", warning: true); return; }
 
                 // The parent is inactive and survives scene loads, so the clone kept under it
                 // never wakes up or runs while it serves as a template.

@@ -677,6 +677,6 @@ public static partial class RarityMods4
         /// Last equals the highest cue value and has to be kept in step when cues are added.
         /// </summary>
         internal enum Cue { Line = 1, LineRam = 2, RushGo = 3, RushHit = 4, Flare = 5, Swing = 6, Trail = 7,
-            MeteorUp = 8, MeteorHit = 9, RuneSlam = 10, DiveIn = 11, Emerge = 12, HoleLife = 13, Last = 13 }
+            MeteorUp = 8, MeteorHit = 9, RuneSlam = 10, DiveIn = 11, Emerge = 12, HoleLife = 13, RamWarn = 14, RushWarn = 15, Last = 15 }
     }
 }

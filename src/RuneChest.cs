@@ -69,7 +69,7 @@ namespace PassiveTree {
         /// by ward access. Granted only needs the chest to be unused or to be the container this
         /// player has open.
         /// </summary>
-        public static bool Open(Container c) => Writable(c) && InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer == c && Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting() && Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) <= InventoryGui.instance.m_autoCloseDistance && PrivateArea.CheckAccess(c.transform.position, 0, false, false);
+        public static bool Open(Container c) => Writable(c) && InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer == c && Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting() && UnityEngine.Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) <= InventoryGui.instance.m_autoCloseDistance && PrivateArea.CheckAccess(c.transform.position, 0, false, false);
         public static bool Granted(Container c) => Writable(c) && Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting() && (!c.IsInUse() || InventoryGui.instance?.m_currentContainer == c) && PrivateArea.CheckAccess(c.transform.position, 0, false, false);
         public static bool Currency(ItemDrop.ItemData it) => it?.m_dropPrefab != null && Slots().Any(k => k.Id == it.m_dropPrefab.name);
         /// <summary>

@@ -10,6 +10,8 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+        // Closure state of the local checks below.
+        private struct MobRef { public Character mob; }
     // ---------- poison rig ----------
     private sealed partial class SerpentRig
     {

@@ -25,6 +25,8 @@ namespace PassiveTree
         /// </summary>
         private static int acBad;
         private const string AgComma = ", ";
+        // The key and the name that stand for "no attacker" or "no tag" in the damage tallies.
+        private const string AgNone = "none";
         // The damage pilot: its target, the hits, the projectiles born and the splinter depth.
         private static Character u24Target; private static bool u24Rec;
         private static readonly List<(float dmg, bool proj)> u24Hits = new List<(float, bool)>();

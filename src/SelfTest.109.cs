@@ -16,7 +16,6 @@ using HarmonyLib;
 using PassiveTree.Encounters;
 using PassiveTree.Gear;
 using PassiveTree.Loot;
-using PassiveTree.Map;
 using PassiveTree.UI;
 using Splatform;
 using UnityEngine;

@@ -27,6 +27,8 @@ namespace PassiveTree;
 /// </summary>
 public static partial class SelfTest
 {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class beh { public int bad; public UnityEngine.GameObject pf; }
     // -- Vanilla looks (step 1122) --
     // Each effect look is fired once in a calm arena and reported by name.
     private static IEnumerator VanillaLooks1122Step(Player p)

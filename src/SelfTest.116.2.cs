@@ -14,6 +14,13 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct bcp { public int bad; public System.Random rng; }
+        private struct bct { public int bad; }
+        private struct bcu { public (string, string) pair; }
+        private struct bcv { public UnityEngine.GameObject pf; }
+        private class bcw { public ItemDrop.ItemData old; public System.Func<ItemDrop.ItemData, bool> ssg; }
+        private struct bcx { public int bad; }
         /// <summary>
         /// Hand-written coroutine state machine for the weapon and ring speed checks. State 0 runs
         /// every check synchronously and yields one short wait. State 1 prints the summary and

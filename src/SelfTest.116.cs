@@ -24,6 +24,13 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct bgq { public int bad; public Character mob; public Character p; }
+        private struct biq { public int bad; }
+        private struct bjb { public int bad; }
+        private struct bjz { public int bad; public Character p; }
+        private struct bkn { public int bad; }
+        private struct bkz { public int bad; }
         internal static float StatOf(Stat st)
         {
             // Null-safe at both steps. With no current progress or no stat set the result is 0, so

@@ -18,6 +18,33 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+        // Closure state of the local checks below.
+        private struct ArenaCase { public int bad; }
+        private struct AuraCase { public int bad; }
+        private struct Bn { public int bad; public System.Random rng; }
+        private struct BoardCase { public int bad; }
+        private struct ChestCase { public int bad; }
+        private struct ClutterCase { public int bad; }
+        private struct CrowdCase { public int bad; }
+        private struct DropCase { public int bad; }
+        private struct ForgeCase { public int bad; }
+        private struct GemCase { public int bad; }
+        private struct HitCase { public int bad; }
+        private struct HoverCase { public int bad; }
+        private struct LootCase { public int bad; }
+        private struct MinionCase { public int bad; }
+        private struct PieceCase { public int bad; }
+        private struct PreviewCase { public int bad; }
+        private struct RavenCase { public int bad; }
+        private struct ShapeCase { public int bad; }
+        private struct ShedCase { public int bad; }
+        private struct SpearCase { public int bad; }
+        private struct SpeedCase { public int bad; }
+        private struct SpellCase { public int bad; }
+        private struct TableCase { public int bad; }
+        private struct TerrainCase { public int bad; }
+        private struct TierCase { public int bad; }
+        private struct TurretCase { public int bad; }
     /// <summary>Put one board in play: the gem under test, plus an optional support gem. An Aura gem is toggled on.</summary>
     internal static System.Collections.IEnumerator Apply(string id, string support = null)
     {
@@ -92,7 +119,13 @@ public static partial class SelfTest
             + (Ravens.RavenPool.Total == expected ? "" : "  ! FAIL"));
 
     /// <summary>Run a step's spell effect with 20 lightning damage: the tar barrel through NewSpells, everything else through DropSpells.</summary>
-    private static void Drop(ref Env e, ref Step step, ref StepCtx sc)
+    // The state the spell and forge helpers below read: the player, the step's skill, the spell event, the rock struck.
+    private struct DropEnv { public Player p; }
+    private struct Step { public string skill; }
+    private struct StepCtx { public Node effect; public GemEvent ev; }
+    private struct Rc { public GameObject rock; public Player p; }
+
+    private static void Drop(ref DropEnv e, ref Step step, ref StepCtx sc)
     {
         // Both branches get the same 20 lightning damage and use the event's own position as the
         // target point.

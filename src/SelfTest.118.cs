@@ -23,6 +23,8 @@ namespace PassiveTree
     /// as they bear on unlocking talents. Run with <c>povselftest</c>.</summary>
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class bjf { public Player p; }
         internal static Character CharacterOf(ZDOID id)
         {
             // ZDOID.None returns null without touching the scene, and Unity's bool conversion on

@@ -11,6 +11,7 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        static int bad;
         static int[] levels;
 
         /// <summary>

@@ -18,6 +18,15 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+        // Closure state of the local checks below.
+        private struct CorruptScope { public int bad; public System.Random rng; }
+        private struct DrainPlayerScope { public Player p; }
+        private struct DupScope { public int bad; }
+        private struct ImplicitScope { public int bad; }
+        private struct LevelCheckScope { public int bad; }
+        private struct RollScope { public int bad; public Player p; public System.Random rng; }
+        private struct SearchScope { public int bad; }
+        private struct ShieldScope { public int bad; }
     /// <summary>
     /// Reads the digits right after the first "key " in the probe. For example, probe "lvl 12 x"
     /// with key "lvl" finds index 0, skips four characters and parses "12". It returns -1 when the

@@ -11,6 +11,9 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct ly { public HarmonyLib.AccessTools.FieldRef<Character, float> stag; }
+        private struct ml { public int bad; }
         private sealed partial class bew : IEnumerator<object>, IDisposable, IEnumerator
         {
             bool IEnumerator.MoveNext()

@@ -22,6 +22,20 @@ namespace PassiveTree
     /// <summary>Live checks against the running game.</summary>
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct btg { public int bad; }
+        private struct btm { public int bad; }
+        private struct bug { public int bad; }
+        private struct bul { public int bad; }
+        private struct bun { public PassiveTree.WeaponProfile profile; }
+        private struct buu { public int bad; }
+        private struct bvb { public int bad; }
+        private struct bvi { public int bad; }
+        private struct bvj { public int bad; }
+        private struct bvk { public int bad; }
+        private struct bvr { public int bad; }
+        private struct bvt { public int bad; }
+        private struct bvv { public int bad; }
         /// <summary>
         /// Reads the damage-taken percentage from the current character's stats, scoped to the
         /// given subject.

@@ -17,11 +17,13 @@ using System.Text;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Mobs;
 using Splatform;
 
 namespace PassiveTree {
   public static partial class SelfTest {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct bzx { public int bad; }
+        private struct iw { public int bad; }
     /// <summary>Rank multiplier of the slotted instance of a gem; 1 for a rankless gem.</summary>
     internal static float GemOwnRank(PassiveTree.Gems.GemDef g) { return g.Rankless ? 1f : PassiveTree.Gems.GemCatalog.Rank(g, 1f, PassiveTree.Gems.GemLevels.Working(PassiveTree.Gems.GemPlayer.State.Cells.Values.First(x => x.Def == g))); }
     /// <summary>Relative tolerance check (5 % by default), floored at 0.001.</summary>

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using PassiveTree.Data;
 using PassiveTree.Encounters.HallMaps;
 using UnityEngine;
 

@@ -24,6 +24,14 @@ using PassiveTree.Loot;
 
 namespace PassiveTree {
     public static partial class SelfTest {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct oq { public int bad; }
+        private struct pb { public int bad; }
+        private struct pi { public int bad; }
+        private struct po { public int bad; }
+        private struct qa { public int bad; }
+        private struct qg { public int bad; public Character c; }
+        private struct um { public int bad; }
         /// <summary>
         /// Adds up stack sizes, not entries, of the items whose hall key tier equals tier, so two
         /// stacks of 3 tier-2 keys give 6 for tier 2.

@@ -21,6 +21,9 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct aci { public int bad; }
+        private struct acp { public int bad; public System.Collections.Generic.List<UnityEngine.GameObject> made; }
         private static Character jck(
             string id,
             Vector3 at,

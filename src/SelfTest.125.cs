@@ -17,7 +17,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using PassiveTree.Loot;
-using PassiveTree.Skills;
 using PassiveTree.UI;
 
 namespace PassiveTree
@@ -25,6 +24,15 @@ namespace PassiveTree
     /// <summary>In-game checks of the tree and loot effects, run from chat with `povselftest`.</summary>
     public static partial class SelfTest
     {
+        // Closure state of the local checks below.
+        private struct B2 { public int bad; }
+        private struct B3 { public int bad; }
+        private struct B5 { public int bad; }
+        private struct B6 { public int bad; }
+        private struct B7 { public int bad; }
+        private struct B8 { public int bad; }
+        private struct B9 { public int bad; }
+        private struct FH { public Character foe; public Player p; }
         /// <summary>
         /// The chat text that starts the checks; changing it changes what has to be typed to run
         /// them.
@@ -330,7 +338,7 @@ namespace PassiveTree
         }
 
         /// <summary>The prefab's own item data, not a copy; null for an unknown name.</summary>
-        internal static ItemDrop.ItemData Vanilla(string name) { var pf = ObjectDB.instance.GetItemPrefab(name); return pf != null ? pf.GetComponent<ItemDrop>().m_itemData : null; }
+        internal static ItemDrop.ItemData VanillaItem(string name) { var pf = ObjectDB.instance.GetItemPrefab(name); return pf != null ? pf.GetComponent<ItemDrop>().m_itemData : null; }
 
         /// <summary>Lines the boars up in front of the player, 1.5 m out and 3.5 m apart.</summary>
         static void Square(ref K1 a)

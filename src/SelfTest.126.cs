@@ -25,6 +25,22 @@ namespace PassiveTree
     /// </summary>
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct aic { public int bad; }
+        private struct aig { public int bad; }
+        private struct aih { public int bad; }
+        private struct aiw { public int bad; }
+        private struct aiz { public int bad; }
+        private struct ajn { public int bad; }
+        private struct ajs { public int bad; }
+        private struct ajt { public int bad; public System.Random rng; }
+        private struct aku { public int bad; }
+        private struct ale { public int bad; }
+        private struct alg { public int bad; }
+        private struct ama { public int bad; }
+        private struct amc { public System.Type view; }
+        private struct ame { public int bad; }
+        private struct anl { public Player p; public Character foe; }
         /// <summary>
         /// Replaces the current foes. It spawns two Draugr_Elite 1.3 units ahead of the player and
         /// 0.7 to either side, plus a Draugr 2.6 ahead and 1.8 to the right, all turned along

@@ -26,6 +26,25 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class anq { public int bad; }
+        private class anx { public Inventory inv; public string rune; }
+        private class aoj { public int bad; }
+        private class aok { public int bad; }
+        private class aom { public int bad; }
+        private class aop { public int bad; }
+        private class aos { public PassiveTree.Loot.LootCatalog.AffixDef potDef; }
+        private class aot { public ItemDrop.ItemData ps; public System.Random prng; }
+        private class aox { public int bad; }
+        private class aoy { public int bad; }
+        private class apa { public int bad; }
+        private class apd { public int bad; }
+        private class apk { public int bad; }
+        private class apw { public int bad; }
+        private class apx { public int bad; }
+        private class aqe { public int bad; public Player p; }
+        private class aqh { public int bad; }
+        private class aqw { public int bad; }
         internal static System.Collections.IEnumerator jke(Character c)
         {
             // The hit is aimed at the character's centre and carries ten million generic damage,

@@ -13,6 +13,12 @@ using UnityEngine;
 
 namespace PassiveTree {
   public static partial class SelfTest {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct asb { public int bad; }
+        private struct atw { public int bad; }
+        private struct aty { public int bad; }
+        private struct awh { public int bad; }
+        private struct awi { public int bad; }
     // Put one gem (or nothing) into a cell of a copy of the live board and make that the test board.
     internal static System.Collections.IEnumerator SetCell(string cell, PassiveTree.Gems.GemDef d) {
       var b = PassiveTree.Gems.GemPlayer.State.Copy();

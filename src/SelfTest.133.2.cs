@@ -9,6 +9,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class aeg { public int bad; }
         private sealed partial class bgx : IEnumerator<object>, IDisposable, IEnumerator
         {
             private void ufm()

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using Bells = PassiveTree.Compose.BellCaller;
 using global::BepInEx;
-using PassiveTree.Core;
-using PassiveTree.Data;
 using PassiveTree.Gear;
 using UnityEngine;
 

@@ -20,6 +20,8 @@ namespace PassiveTree
 {
 public static partial class SelfTest
 {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct iq { public Player p; }
     private sealed partial class ih
     {
         /// <summary>

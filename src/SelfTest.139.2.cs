@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx;
 using HarmonyLib;
-using PassiveTree.Effects;
 using PassiveTree.UI;
 using UnityEngine;
 
@@ -14,6 +13,8 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class aey { public int bad; }
     private sealed partial class bhi : IEnumerator<object>, IEnumerator, IDisposable {
         /// <summary>
         /// Puts the player's tree, bonus points, free allocation and chosen path back to the

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using PassiveTree.Gems;
-using PassiveTree.RunicCraft.Enchants;
 using UnityEngine;
 
 namespace PassiveTree

@@ -8,6 +8,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class agj { public Character grey; public System.Func<UnityEngine.Vector3, bool> qwt; public System.Func<UnityEngine.Vector3, bool> qwu; }
         private static IEnumerator Combat1022(Player p)
         {
             agh q = new agh();

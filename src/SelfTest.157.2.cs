@@ -10,6 +10,9 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class ahb { public int bad; public System.Random rng; }
+        private class ahc { public System.Collections.Generic.Dictionary<PassiveTree.ItemCorruption.Outcome, int> counts; }
         public static IEnumerator Corrupt1021(Player p)
         {
             ahb ctx = new ahb();

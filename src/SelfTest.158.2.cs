@@ -14,7 +14,6 @@ using ClassTrees;
 using PassiveTree.Loot;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Encounters;
-using PassiveTree.Progression;
 using PassiveTree.UI;
 using static PassiveTree.T;
 using static PassiveTree.T.Ag;

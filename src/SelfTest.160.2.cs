@@ -11,7 +11,6 @@ using Jotunn.Managers;
 using TMPro;
 using PassiveTree.Loot;
 using UiFX = PassiveTree.UI.FX;
-using PassiveTree.Harvest;
 using PassiveTree.UI;
 using static PassiveTree.SelfTest;
 
@@ -19,6 +18,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct ahl { public int bad; public System.Random rng; public System.Reflection.MethodInfo materialize; }
         private static IEnumerator CraftQueueShots()
         {
             // Without an output prefix, screenshots go under the BepInEx config folder.

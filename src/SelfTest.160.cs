@@ -21,7 +21,6 @@ using Jotunn.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using PassiveTree.Data;
 using PassiveTree.UI;
 
 namespace PassiveTree

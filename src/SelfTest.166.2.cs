@@ -6,7 +6,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using PassiveTree.Loot;
 using PassiveTree.RunicCraft;
-using PassiveTree.RunicCraft.Enchants;
 using Splatform;
 using UnityEngine;
 

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using PassiveTree.Data;
 using PassiveTree.UI;
 using UnityEngine;
 

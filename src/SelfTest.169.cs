@@ -5,7 +5,7 @@
  * arena, and checks that the way-back prop stays shut until the run's status is set, then opens.
  * Both undo their changes in finally blocks.
  */
-using System; using System.Linq; using System.Collections; using System.Collections.Generic; using System.Reflection; using UnityEngine; using HarmonyLib; using Jotunn.Managers; using PassiveTree.Data; using PassiveTree.Encounters; using PassiveTree.Encounters.HallMaps;
+using System; using System.Linq; using System.Collections; using System.Collections.Generic; using System.Reflection; using UnityEngine; using HarmonyLib; using Jotunn.Managers; using PassiveTree.Encounters; using PassiveTree.Encounters.HallMaps;
 using Object = UnityEngine.Object;
 
 namespace PassiveTree {

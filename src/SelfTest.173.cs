@@ -7,19 +7,7 @@
  * lethal-hit save. A finally block destroys the spawned creatures and restores rows, taken nodes,
  * the deed entry and the gate, before a follow-up quality step adds its own failure count.
  */
-using PassiveTree.Aspects;
-using PassiveTree.Augments;
-using PassiveTree.Bosses;
-using PassiveTree.Buildout;
-using PassiveTree.Challenges;
-using PassiveTree.Echoes;
 using PassiveTree.Gems;
-using PassiveTree.Hotkeys;
-using PassiveTree.Idols;
-using PassiveTree.Ladder;
-using PassiveTree.Mastery;
-using PassiveTree.Owls;
-using PassiveTree.Talents;
 using PassiveTree.UI;
 using System;
 using System.Collections;

@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using PassiveTree.Conquest;
 using PassiveTree.Gems;
 using PassiveTree.Loot;
 using PassiveTree.UI;

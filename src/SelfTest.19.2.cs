@@ -9,7 +9,6 @@ using PassiveTree.Encounters.Halls;
 using PassiveTree.Encounters.HallMaps;
 using PassiveTree.Gems;
 using PassiveTree.Loot;
-using PassiveTree.Combat;
 using PassiveTree.UI;
 using UnityEngine;
 

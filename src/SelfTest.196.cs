@@ -347,6 +347,14 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
+        /// <summary>A check line counted into a step's Tally: a failure adds one to bad and is marked "! FAIL".</summary>
+        private static void Check(bool ok, string s, ref Tally a)
+        {
+            if (!ok)
+                a.bad++;
+            Line("  " + s + (ok ? "" : "  ! FAIL"));
+        }
+
         private sealed partial class Tally
         {
             public Player p;

@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using PassiveTree.Data;
 using PassiveTree.UI;
 using System.Collections;
 using System.Collections.Generic;

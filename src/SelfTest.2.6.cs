@@ -1,6 +1,5 @@
 using BepInEx.Bootstrap;
 using PassiveTree.Loot;
-using PassiveTree.Quality;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -12,6 +12,8 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class avx { public int bad; }
     private sealed partial class bqk : IEnumerator<object>, IEnumerator, IDisposable
     {
         /// <summary>

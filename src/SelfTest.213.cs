@@ -7,7 +7,6 @@
  * reference to each check and summarised at the end.
  */
 using PassiveTree.Loot;
-using PassiveTree.Loot.Affixes;
 using System;
 using System.Collections;
 using System.Collections.Generic;

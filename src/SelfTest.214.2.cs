@@ -5,7 +5,6 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Encounters.Boss;
 using PassiveTree.Encounters.HallMaps;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Loot;

@@ -4,11 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Net;
-using PassiveTree.Protocol;
-using PassiveTree.Skills;
 using PassiveTree.UI;
-using PassiveTree.Config;
 
 namespace PassiveTree
 {

@@ -16,8 +16,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using PassiveTree.Gear;
 using PassiveTree.Loot;
-using PassiveTree.Passive;
-using PassiveTree.World;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using PassiveTree.Attachments;
-using PassiveTree.Attachments.Shared;
 using PassiveTree.Gear;
 using PassiveTree.UI;
 using TMPro;

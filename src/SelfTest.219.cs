@@ -23,6 +23,8 @@ using PassiveTree.Loot;
 
 namespace PassiveTree {
   public static partial class SelfTest {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct bnv { public int bad; public System.Random rng; public System.Reflection.MethodInfo materialize; }
     // crafting panel walk: screenshots of the craft tab, a queued craft of three
     // clubs, the section toggle and the scrolled grid - or the workbench alone
     private static IEnumerator CraftShots() {

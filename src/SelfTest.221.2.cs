@@ -11,6 +11,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class axg { public float floorTop; public float ceilBottom; public System.Func<float, bool> sjn; }
         private sealed partial class bsl : IEnumerator<object>, IDisposable, IEnumerator
         {
             /// <summary>

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using PassiveTree.Character;
 using PassiveTree.Gear;
 using UnityEngine;
 using static System.Globalization.CultureInfo;

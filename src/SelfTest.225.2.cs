@@ -17,6 +17,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct axt { public int bad; public ObjectDB db; }
         /// <summary>
         /// Coroutine self-test: shares a generated rare item through chat, then checks the received
         /// copy, the chat line markup and the hover tooltip. Each failed check increments bad, and

@@ -13,8 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
-using PassiveTree.Data;
-using PassiveTree.Storage;
 using PassiveTree.UI;
 using UnityEngine;
 

@@ -12,7 +12,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using PassiveTree.Loot;
-using PassiveTree.Ui;
 using System;
 using System.Collections;
 using System.Collections.Generic;

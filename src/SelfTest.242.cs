@@ -20,7 +20,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using PassiveTree.Loot;
-using PassiveTree.Runes;
 using PassiveTree.UI;
 using static PassiveTree.Readable;
 

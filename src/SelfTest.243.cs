@@ -15,12 +15,9 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Crafting;
 using PassiveTree.Compat;
 using PassiveTree.Gems;
 using PassiveTree.Loot;
-using PassiveTree.Professions;
-using PassiveTree.Settings;
 using PassiveTree.UI;
 
 namespace PassiveTree

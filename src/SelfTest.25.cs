@@ -14,20 +14,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using HarmonyLib;
-using PassiveTree.Bridge;
-using PassiveTree.Build;
-using PassiveTree.Campaign;
-using PassiveTree.Data;
 using PassiveTree.Encounters;
 using PassiveTree.Gems;
-using PassiveTree.Gems.Behaviours;
 using PassiveTree.Loot;
-using PassiveTree.Mapping;
-using PassiveTree.Progress;
-using PassiveTree.Social;
-using PassiveTree.Totems;
 using PassiveTree.UI;
-using PassiveTree.World;
 using UnityEngine;
 
 namespace PassiveTree

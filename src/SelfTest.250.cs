@@ -14,8 +14,6 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using PassiveTree.Gear;
-using PassiveTree.UI.Tabs;
-using PassiveTree.World;
 
 namespace PassiveTree
 {

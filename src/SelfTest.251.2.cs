@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using PassiveTree.Skills;
 using UnityEngine;
 using Jotunn.Managers;
 using Jotunn.Utils;

@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace PassiveTree {
   public static partial class SelfTest {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct hy { public UnityEngine.Vector3 at; }
     // Mods at night: a pack of affixed shamans in a Black Forest clearing, looked at by
     // midnight and by noon, close and far. Warnings and harmful areas must stay readable
     // in the dark; by day, close up, an effect is left untouched.

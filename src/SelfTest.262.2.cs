@@ -3,11 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using PassiveTree.Campfire;
 using PassiveTree.Loot;
-using PassiveTree.Banner;
-using PassiveTree.Caravan;
-using PassiveTree.Grove;
 using Jotunn.Managers;
 
 namespace PassiveTree {

@@ -6,7 +6,6 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using Jotunn.Managers;
 using PassiveTree.Compat;
-using PassiveTree.In1;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -21,9 +21,6 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using PassiveTree.Gems;
-using PassiveTree.Pet;
-using PassiveTree.Quests;
-using PassiveTree.Runtime;
 
 namespace PassiveTree
 {

@@ -14,8 +14,6 @@ using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Utils;
-using PassiveTree.Currency;
-using PassiveTree.Effects;
 using PassiveTree.Gear;
 using PassiveTree.Gems;
 using PassiveTree.UI;

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using PassiveTree.Affixes;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Encounters.HallMaps;

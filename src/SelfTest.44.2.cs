@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using PassiveTree.Atlas;
 using PassiveTree.Encounters;
 using PassiveTree.Gear;
 using PassiveTree.Loot;

@@ -18,8 +18,6 @@ using HarmonyLib;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.HallMaps;
 using PassiveTree.Encounters.Halls;
-using PassiveTree.Stats;
-using PassiveTree.Tree;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;

@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using HarmonyLib;
-using PassiveTree.Data;
 using PassiveTree.Encounters;
 using PassiveTree.Gear;
 using PassiveTree.UI;

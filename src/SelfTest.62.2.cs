@@ -7,12 +7,7 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using PassiveTree.Config;
 using PassiveTree.Loot;
-using PassiveTree.Passives;
-using PassiveTree.Sacred;
-using PassiveTree.Stats;
-using PassiveTree.Trees;
 using UnityEngine;
 
 namespace PassiveTree

@@ -5,8 +5,6 @@ using System.Globalization;
 using System.IO;
 using HarmonyLib;
 using Jotunn.Managers;
-using PassiveTree.Combat;
-using PassiveTree.Compute;
 using PassiveTree.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -9,7 +9,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using PassiveTree.Crafting;
 using PassiveTree.Loot;
 
 namespace PassiveTree

@@ -15,7 +15,6 @@ using System.Linq;
 using BepInEx;
 using PassiveTree.Encounters.Mirror;
 using PassiveTree.Loot;
-using PassiveTree.Quests;
 using PassiveTree.UI;
 using UnityEngine;
 using UnityEngine.UI;

@@ -19,6 +19,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct adm { public int bad; }
         private static IEnumerator JewelleryAscend534Step(Player p)
         {
             ErrStart();

@@ -9,6 +9,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct ade { public int bad; }
         private static IEnumerator AscStatsStep(Player p)
         {
             if (nt == null)

@@ -98,11 +98,11 @@ namespace PassiveTree
             // The finally runs on a normal end, on an exception, and on Dispose from Safe, so
             // AnyPath and the muting never stay on.
             try
-            { Subclasses.AnyPath = true; Implicits.QaMuteOn = true; yield return RunOne(p, arg); }
+            { Subclasses.AnyPath = true; PassiveTree.Implicits.QaMuteOn = true; yield return RunOne(p, arg); }
             finally
             {
                 Subclasses.AnyPath = false;
-                Implicits.QaMuteOn = false;
+                PassiveTree.Implicits.QaMuteOn = false;
                 // Progress.Current is read again because it may have changed or become null during
                 // the run; the snapshot is copied into that object's own collections.
                 var q = Progress.Current;
@@ -118,6 +118,14 @@ namespace PassiveTree
             yield return new WaitForSecondsRealtime(1f);
             Walk(InventoryGui.instance.m_info, 0);
             yield return Shot("infobar", 0.3f); InventoryGui.instance.Hide();
+        }
+
+        // Lists a UI object and everything under it, one line each, indented by depth, marking objects that are off
+        private static void Walk(Transform t, int depth)
+        {
+            if (t == null) return;
+            Line(new string(' ', 2 + depth * 2) + t.name + (t.gameObject.activeSelf ? "" : " (off)"));
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), depth + 1);
         }
 
         // Azurite veins: a plain one mined with five hits, then a corrupted and a divine one, each checked for

@@ -9,7 +9,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using PassiveTree.Data;
 using PassiveTree.Loot;
 using PassiveTree.UI;
 using TMPro;

@@ -16,6 +16,15 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    // The arena FindArena found (null: not searched yet, Vector3.zero: none found), its kind, and whether its ground was
+    // swept; the test radius it must keep flat; the single levelling op of the older leveller, named as the first of ArenaOpNames.
+    static Vector3? arena;
+    static ArenaKind arenaKind;
+    static bool arenaSwept;
+    static GameObject arenaOp;
+    static string ArenaOpName => ArenaOpNames[0];
+    const float ArenaRadius = 22f;
+
     private static void Answers1116bAscend()
     {
         // t2322: every armour piece and shield branded one land below a target must rise

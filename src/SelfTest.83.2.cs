@@ -9,6 +9,23 @@ using UnityEngine.UI;
 using PassiveTree.Loot;
 using System.Runtime.CompilerServices;
 namespace PassiveTree{public static partial class SelfTest{
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct abo { public int bad; }
+        private struct acf { public int bad; }
+        private struct acz { public int bad; }
+        private struct ada { public int bad; }
+        private struct ave { public int bad; }
+        private struct avt { public int bad; }
+        private struct aya { public int bad; }
+        private struct ayu { public int bad; }
+        private struct azt { public int bad; }
+        private struct baa { public int bad; }
+        private struct bao { public int bad; }
+        private struct bbi { public int bad; }
+        private struct bcn { public int bad; }
+        private struct fu { public int bad; }
+        private struct gf { public int bad; }
+        private struct mv { public int bad; }
 private static GameObject SpawnAhead(string id,float x,ref aus a){var g=UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(id),a.p.transform.position+Vector3.forward*8+Vector3.right*x,Quaternion.identity);a.made.Add(g);return g;}
 private static void Check(bool ok,string text,ref ave a){if(!ok)a.bad++;Line("  "+text+(ok?"":" ! FAIL"));}
 private static void Check(bool ok,string text,ref avt a){if(!ok)a.bad++;Line("  "+text+(ok?"":" ! FAIL"));}

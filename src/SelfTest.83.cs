@@ -10,7 +10,6 @@
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using PassiveTree.Defense;
 using PassiveTree.Loot;
 using PassiveTree.Ravens;
 

@@ -18,6 +18,21 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+        // Closure state of the local checks below.
+        private struct BeekeeperPass { public int bad; }
+        private struct CorruptionPass { public int bad; public System.Random rng; }
+        private struct CostPass { public Player p; }
+        private struct CraftSearchPass { public int bad; }
+        private struct DummyPass { public int bad; }
+        private struct DurabilityPass { public int bad; }
+        private struct DustPass { public int bad; }
+        private struct HoldPass { public int bad; }
+        private struct LayoutPass { public int bad; }
+        private struct PickupPass { public int bad; }
+        private struct RollPass { public int bad; public Player p; public System.Random rng; }
+        private struct ScorePass { public int bad; }
+        private struct ShieldPass { public int bad; }
+        private struct TallyPass { public int bad; }
     private static void Bee(string what, bool ok, string got, ref BeekeeperPass a)
     {
         if (!ok)

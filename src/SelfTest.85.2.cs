@@ -17,6 +17,17 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct ake { public int bad; }
+        private struct akq { public int bad; }
+        private struct akv { public int bad; }
+        private struct akz { public int bad; }
+        private struct ald { public int bad; }
+        private struct alk { public int bad; }
+        private struct als { public int bad; }
+        private struct alu { public int bad; }
+        private struct alv { public int bad; }
+        private struct anr { public int bad; }
     /// <summary>A Greydwarf spawned at <paramref name="pos"/> with its AI switched off.</summary>
     static Character frg(Vector3 pos, ref aji ctx)
     {

@@ -7,6 +7,9 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private class awb { public int bad; }
+        private class awn { public int bad; public Character c; }
   // the hall gate stands on the ground
   internal static PassiveTree.Encounters.Halls.HallsGate GateOnGround(Vector3 at, string site)
   { if (ZoneSystem.instance.GetSolidHeight(at, out var y, 1000)) at.y = y;

@@ -16,7 +16,6 @@ using HarmonyLib;
 using Jotunn.Utils;
 using PassiveTree.Encounters;
 using PassiveTree.Loot;
-using PassiveTree.Runes;
 using PassiveTree.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;

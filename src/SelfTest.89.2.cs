@@ -16,6 +16,22 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct ot { public int bad; }
+        private struct ow { public int bad; }
+        private struct pg { public PassiveTree.Loot.LootCatalog.AffixDef potDef; }
+        private struct ph { public ItemDrop.ItemData ps; public System.Random prng; }
+        private struct pq { public int bad; }
+        private struct pw { public int bad; }
+        private struct qm { public int bad; }
+        private struct qn { public int bad; }
+        private struct qs { public int bad; }
+        private struct rl { public int bad; }
+        private struct sf { public int bad; }
+        private struct tc { public int bad; }
+        private struct te { public int bad; }
+        private struct uu { public int bad; }
+        private struct uw { public int bad; }
         /// <summary>
         /// Each failure raises a.bad by one. The line is always logged, with a FAIL marker when ok
         /// is false.

@@ -13,6 +13,33 @@ namespace PassiveTree
 {
   public static partial class SelfTest
   {
+        // Closure state of the local checks below, as the decompiler split them out.
+        private struct vk { public int bad; }
+        private struct vl { public int bad; }
+        private struct vq { public int bad; public Attack a; public Character g; public UnityEngine.Vector3 fwd; }
+        private struct vu { public int bad; }
+        private struct vv { public int bad; }
+        private struct wf { public int bad; }
+        private struct wh { public int bad; }
+        private struct wi { public int bad; }
+        private struct xc { public int bad; }
+        private struct xd { public int bad; }
+        private struct xe { public int bad; }
+        private struct xg { public object[] st; public System.Type p; }
+        private struct xh { public int bad; }
+        private struct xi { public int bad; }
+        private struct xj { public int bad; }
+        private struct xn { public int bad; }
+        private struct xt { public int bad; }
+        private struct xu { public System.Type keyType; }
+        private struct xv { public int bad; }
+        private struct yf { public int bad; }
+        private struct yj { public int bad; }
+        private struct yk { public int bad; }
+        private struct yl { public int bad; public Player p; }
+        private struct ym { public int bad; }
+        private struct yn { public int bad; public Player p; }
+        private struct yu { public int bad; }
     // Stack totals over both inventories, keyed by the drop prefab's name
     // (or the shared name when there is none).
     internal static Dictionary<string, int> StackTotals(Inventory first, Inventory second)

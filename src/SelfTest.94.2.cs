@@ -1,7 +1,5 @@
 using BepInEx;
 using BepInEx.Bootstrap;
-using PassiveTree.Items;
-using PassiveTree.Lore;
 using System;
 using System.IO;
 using System.Collections;

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using HarmonyLib;
 using Jotunn.Managers;
-using PassiveTree.Data;
 using PassiveTree.Encounters;
 using PassiveTree.Gear;
 using UnityEngine;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using HarmonyLib;
-using PassiveTree.ClassTrees;
 using PassiveTree.Gear;
 using PassiveTree.Loot;
 using UnityEngine;

@@ -160,7 +160,7 @@ namespace PassiveTree
             var dir = BallistaPiece.AimAt(eye, target, speed, prefab.GetComponent<Projectile>()?.m_gravity ?? 0f);
             // The save rate spares the BOLT; a real shot that the inventory then refuses is a refusal.
             if (!(snap.Save > 0 && UnityEngine.Random.value < snap.Save) && !Ballista.PayBolt(p, bolt)) { LastRefusal = "the inventory refused the payment"; return; }
-            BallistaPiece.Launch(snap, bolt, xbow, prefab, eye, dir, speed, 20f, p.GetZDOID(), target);
+            BallistaPiece.Launch(snap, bolt, xbow, prefab, eye, dir, speed, 20f, p.GetZDOID(), target, null);
             // With Magazine 3, Interval 0.5 and Reload 2, shots come at 0, 0.5 and 1.0. After the
             // third, left hits 0 and refills to 3, and the next shot comes at 3.0.
             left--;

@@ -317,7 +317,7 @@ namespace PassiveTree
         {
             int n = Packed.Count;
             if (n == 0) { TimedStatus.Hide("SiegePacked"); return; }
-            TimedStatus.Show("SiegePacked", "Field Forge", "Packed ballistas: the next ballista you set up is one of them.", "v2:asc-node-ballista-transfer", 0, false, n.ToString(), badge: true, iconOverride: StatusIcons.Stats(Stat.FieldForge));
+            TimedStatus.Show("SiegePacked", "Field Forge", "Packed ballistas: the next ballista you set up is one of them.", "v2:asc-node-ballista-transfer", 0, false, n.ToString(), persistent: true, source: StatusIcons.Stats(Stat.FieldForge));
         }
         /// <summary>
         /// Weak tables, so shot info and salvo state are dropped together with their projectile or
@@ -507,7 +507,7 @@ namespace PassiveTree
                 RushGiven++;
                 Link.Count("asc.siege.repair.rush");
                 SiegeFx.Play(SiegeFx.Cue.RepairRush, at, Vector3.up);
-                TimedStatus.Show("SiegeRatchet", "Ratchet Strike", "The repaired ballista shoots faster and builds up ailments faster.", "v2:asc-node-ballista-repair-rush", r, false, badge: false, iconOverride: StatusIcons.Stats(Stat.RatchetBlow));
+                TimedStatus.Show("SiegeRatchet", "Ratchet Strike", "The repaired ballista shoots faster and builds up ailments faster.", "v2:asc-node-ballista-repair-rush", r, false, persistent: false, source: StatusIcons.Stats(Stat.RatchetBlow));
             }
             if (s.Has(Stat.FrameRunes))
             {
@@ -535,7 +535,7 @@ namespace PassiveTree
                     z.Set(KRunesLook, now + (long)(seconds * 1000f));
                     z.Set(KRunesElement, peak);
                     SiegeFx.Play(SiegeFx.Cue.RepairRunes, at, Vector3.up, 1f, peak);
-                    TimedStatus.Show("SiegeRunes", "Runes on the Frame", "The repaired ballista's shots carry your infusion.", "v2:asc-node-ballista-repair-infusion", seconds, false, badge: false, iconOverride: StatusIcons.Stats(Stat.FrameRunes));
+                    TimedStatus.Show("SiegeRunes", "Runes on the Frame", "The repaired ballista's shots carry your infusion.", "v2:asc-node-ballista-repair-infusion", seconds, false, persistent: false, source: StatusIcons.Stats(Stat.FrameRunes));
                 }
                 else p.Message(MessageHud.MessageType.TopLeft, L.Id("siege.no-infusion", "Runes on the Frame: you carry no infusion to pass on"));
             }
@@ -566,7 +566,7 @@ namespace PassiveTree
                 // Game time, not network time. Resetting it is left to the end of the session.
                 chargeNext = Time.timeAsDouble + Mathf.Max(0f, Knob("siege.charge-cooldown"));
                 SiegeFx.Play(SiegeFx.Cue.RepairCharge, at, Vector3.up);
-                TimedStatus.Show("SiegeCharge", "Wound to the Limit", "A repair can charge a ballista again when this ends.", "v2:asc-node-ballista-repair-charge", Knob("siege.charge-cooldown"), false, badge: false, iconOverride: StatusIcons.Stats(Stat.TautCharge));
+                TimedStatus.Show("SiegeCharge", "Wound to the Limit", "A repair can charge a ballista again when this ends.", "v2:asc-node-ballista-repair-charge", Knob("siege.charge-cooldown"), false, persistent: false, source: StatusIcons.Stats(Stat.TautCharge));
             }
         }
         static double chargeNext;
@@ -700,7 +700,7 @@ namespace PassiveTree
                     Ordered++;
                 }
             }
-            TimedStatus.Show("SiegeOrder", "Siege Order", "Your ballistas take the marked enemy first while they can reach it.", "v2:asc-node-ballista-mark", seconds, false, badge: false, iconOverride: StatusIcons.Stats(Stat.SiegeOrder));
+            TimedStatus.Show("SiegeOrder", "Siege Order", "Your ballistas take the marked enemy first while they can reach it.", "v2:asc-node-ballista-mark", seconds, false, persistent: false, source: StatusIcons.Stats(Stat.SiegeOrder));
             if (!fresh) return;
             Marks++;
             Link.Count("asc.siege.mark");
@@ -751,7 +751,7 @@ namespace PassiveTree
             }
             LastSalvo = string.Format("{0} ballista(s), {1:0.00} s apart", line.Count, gap);
             SiegeFx.Play(SiegeFx.Cue.SalvoCall, p.GetCenterPoint() + Vector3.up * 0.5f, c.GetCenterPoint() - p.GetCenterPoint());
-            TimedStatus.Show("SiegeSalvo", "Siege Thunder", "A salvo can be called again when this ends.", "v2:asc-node-ballista-salvo", Knob("siege.salvo-cooldown"), false, badge: false, iconOverride: StatusIcons.Stats(Stat.SiegeSalvo));
+            TimedStatus.Show("SiegeSalvo", "Siege Thunder", "A salvo can be called again when this ends.", "v2:asc-node-ballista-salvo", Knob("siege.salvo-cooldown"), false, persistent: false, source: StatusIcons.Stats(Stat.SiegeSalvo));
         }
 
         [HarmonyPatch(typeof(Projectile), nameof(Projectile.OnHit))]

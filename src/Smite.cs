@@ -391,10 +391,10 @@ public static partial class Smite
 
         // The impact is shrunk to 0.6 and the flash to 0.3, raised 0.3 above the point; both go
         // through Quiet, then Modest.
-        if (impact != null) Modest(Quiet(Fx.Local(impact, at)), 0.6f, glow);
-        if (burst != null) Modest(Quiet(Fx.Local(burst, at + Vector3.up * 0.3f)), 0.3f, glow);
-        if (thunder != null) VanillaLook.Dim(Quiet(Fx.Local(thunder, at)), glow);
-        if (zap != null) VanillaLook.Dim(Quiet(Fx.Local(zap, at)), glow);
+        if (impact != null) Modest(Quiet(Fx.Local(impact, at, Quaternion.identity)), 0.6f, glow);
+        if (burst != null) Modest(Quiet(Fx.Local(burst, at + Vector3.up * 0.3f, Quaternion.identity)), 0.3f, glow);
+        if (thunder != null) VanillaLook.Dim(Quiet(Fx.Local(thunder, at, Quaternion.identity)), glow);
+        if (zap != null) VanillaLook.Dim(Quiet(Fx.Local(zap, at, Quaternion.identity)), glow);
 
         // A bolt from the sky to the point struck.
         Vector3 top = Floor.Sky(at, 18f);

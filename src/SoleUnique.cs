@@ -22,7 +22,7 @@ public static class SoleUnique
 {
     // a ring of unique rarity or above
     public static bool IsUniqueRing(ItemDrop.ItemData item) => item != null
-        && Gear.State.IsRingItem(item) && Rarity.Of(item) >= Rarity.Unique;
+        && Gear.State.IsRingItem(item) && Rarity.Of(item) >= ItemRarity.Unique;
 
     public static bool Limits(ItemDrop.ItemData item)
     {
@@ -30,7 +30,7 @@ public static class SoleUnique
         if (e == null) return false;
         foreach (GearEnvelope.Affix f in e.Affixes)
             for (int i = 0; i < f.Mods.Count; i++)
-                if (f.Mods[i].Known && f.Mods[i].Stat == Stat.UniqueOneRing)
+                if (f.Mods[i].Known && f.Mods[i].Stat == (int)Stat.UniqueOneRing)
                 {
                     Mod m = f.ModAt(i);
                     // The mod from ModAt(i) decides: it needs a positive value and Ring among its

@@ -277,7 +277,7 @@ namespace PassiveTree
                 return 0;
 
             int raw = 2 + Mathf.Max(0, Mathf.RoundToInt(s.Get(Stat.SoulLanterns)));
-            Node grant = GemGrants.NodeOf(Stat.SoulLantern);
+            Gems.Node grant = GemGrants.NodeOf(Stat.SoulLantern);
             // Without a node, the cap comes from the gem that GemGrants.Of returns.
             return grant != null ? GemCast.Limit(grant, raw) : GemCast.Limit(GemGrants.Of(Stat.SoulLantern), raw);
         }
@@ -302,7 +302,7 @@ namespace PassiveTree
 
         /// The lantern radius, widened by the granting gem's beam reach.
         /// </summary>
-        public static float Reach(Node n)
+        public static float Reach(Gems.Node n)
         {
             // The base radius has a 0.5 m floor before the gem's beam reach widens it.
             return SpellGems.BeamReach(n, Mathf.Max(0.5f, T("soulrot.radius")));
@@ -311,7 +311,7 @@ namespace PassiveTree
         public static void Fire(Player me, float taken)
         {
             // The hit is scoped to the gem that grants the lantern.
-            Node grant = GemGrants.NodeOf(Stat.SoulLantern);
+            Gems.Node grant = GemGrants.NodeOf(Stat.SoulLantern);
             // The prior scope is restored in finally, even if the volley throws.
             int prior = GemScope.Enter(grant);
             try { FireNow(me, taken, grant); }
@@ -328,7 +328,7 @@ namespace PassiveTree
         /// </summary>
         static readonly HashSet<Character> struck = new HashSet<Character>();
 
-        static void FireNow(Player me, float taken, Node n)
+        static void FireNow(Player me, float taken, Gems.Node n)
         {
             int count = Count(S);
             if (me == null || taken <= 0f || count <= 0)
@@ -439,7 +439,7 @@ namespace PassiveTree
         }
 
         /// One chain link. False when the hit did nothing, so a heard volley only counts hits.
-        static bool Beam(Node n, Player me, Vector3 from, Character c, float amount)
+        static bool Beam(Gems.Node n, Player me, Vector3 from, Character c, float amount)
         {
             // A failed strike is not added to struck and plays no sound.
             if (c == null || c.IsDead() || amount <= 0f)
@@ -467,7 +467,7 @@ namespace PassiveTree
 
             // With a node, the hit carries the gem's own tags. Otherwise it carries the generic
             // gem tag.
-            HitBuilder.Deliver(c, hit, n != null ? GemCast.Tags(n) : HitTag.Gem);
+            HitBuilder.Deliver(c, hit, n != null ? GemCast.Tags(n, false) : HitTag.Gem);
             // Every client draws the beam.
             Show(from, at);
             return true;

@@ -462,7 +462,7 @@ namespace PassiveTree
                 // The count is the base 'count' plus the SeriesLimit bonus, never below 2; for
                 // example, 5 plus a bonus counted as 1 gives 6.
                 int count = Mathf.Max(2,
-                    Mathf.RoundToInt(Rapid.P("count")) + Discrete.Count(S != null ? S.Flat(Stat.SeriesLimit, MeleeSkillsB.Scope(weapon)) : 0f));
+                    Mathf.RoundToInt(Rapid.P("count")) + Discrete.Count(S != null ? S.Flat(Stat.SeriesLimit, MeleeSkillsB.Scope(weapon, false, HitTag.None)) : 0f));
                 int index = goes ? lastIndex + 1 : 0;
                 // Going past the end starts a new series: with a count of 5, the start after index
                 // 4 is back at 0.

@@ -53,7 +53,7 @@ namespace PassiveTree
                 var g = GroundEffects.FromSpell(
                     p, at, hit.m_damage, layers, prof,
                     Series.CurrentAttack,
-                    id, projectile: false, source: null);
+                    id, projectile: false, infused: null);
                 if (g == null) { Last = GroundEffects.LastImpact; return null; }
 
                 Last = GroundEffects.LastImpact;

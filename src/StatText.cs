@@ -238,7 +238,7 @@ namespace PassiveTree
         }
 
         // Never fixed decimals: 0.0015f is 0.15%, and "0.00%" says nothing.
-        internal static string Num(float a, bool pct)
+        internal static string Num(float a, bool pct = false)
         {
             // Percent values are scaled by 100 first, so 0.0015 gives 0.15 and then "0.15%", and
             // 2.5 gives "250%". A negative input keeps its minus sign from ToString, so most
@@ -288,7 +288,7 @@ namespace PassiveTree
             string own = DescribeOwn(s, v);
             // The row check runs on the original s, not on the converted stat that DescribeOwn
             // works with.
-            return Gems.GemSystem.OffRow(s) ? Gems.GemSystem.MarkOff(own) : own;
+            return Gems.GemSystem.OffRow(s, null) ? Gems.GemSystem.MarkOff(own) : own;
         }
 
         private static string DescribeOwn(Stat s, float v)

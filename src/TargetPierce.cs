@@ -17,8 +17,8 @@ namespace PassiveTree
 		/// <summary>Is there any <c>ProjectilePierce</c> vs Target rule in <paramref name="s"/> at all.</summary>
 		public static bool Any(StatSet s) {
 			if (s == null) return false;
-			for (int i = 0; i < s.Rules.Count; i++)
-				if (s.Rules[i].Key == Stat.ProjectilePierce && Targeted(s.Rules[i].Overs)) return true;
+			foreach (var r in s.Rules)
+				if (r.Key == Stat.ProjectilePierce && Targeted(r.Overs)) return true;
 			return false;
 		}
 

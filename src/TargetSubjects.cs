@@ -22,7 +22,7 @@ namespace PassiveTree
             return list;
         }
 
-        public static Subjects Of(Character target, HitData hit)
+        public static Subjects Of(Character target, HitData hit = null)
         {
             if (target == null) { return default; }
             Subjects result = default;

@@ -88,7 +88,7 @@ namespace PassiveTree
             // When Gems.SkillReach.Shoots holds for the owner's current attack, the charges come
             // from the projectile's ProjMods, or 0 without it. Otherwise they are rolled from the
             // pierce stats.
-            pierce = Gems.SkillReach.Shoots(Gems.SkillReach.Of(owner?.m_currentAttack)) ? (split != null ? split.Pierce : 0) : ProjectileMods.Rolled(Progress.Current?.Stats, Stat.ProjectilePierce, Stat.ProjectilePierceChance);
+            pierce = Gems.SkillReach.Shoots(Gems.SkillReach.Of(owner?.m_currentAttack)) ? (split != null ? split.Pierce : 0) : ProjectileMods.Rolled(Progress.Current?.Stats, Stat.ProjectilePierce, Stat.ProjectilePierceChance, WeaponKind.None);
             // The pierce charges move over to this flight.
             if (split != null) split.Pierce = 0;
 

@@ -621,7 +621,7 @@ public static class ThrownWeapons
                 return true;
             // A flight that is no longer flying ignores all contacts, and a target already pierced
             // is not hit twice.
-            if (flight.State.Phase != ThrownFlight.P.Flying)
+            if (flight.State.Phase == ThrownPhase.Returning || flight.State.Phase == ThrownPhase.Settled)
                 return false;
             GameObject hit = collider != null ? Projectile.FindHitObject(collider) : null;
             if (flight.AlreadyPierced(hit))

@@ -70,7 +70,7 @@ public static class TimedStatus
     public static void Show(string key, string name, string tooltip,
         string iconGroup, float seconds, bool harmful = false, string counter = null,
         bool persistent = false, bool situational = false,
-        Func<Mod, bool> source = null)
+        Func<Mod, bool> source = null, string term = null)
     {
         Player player = Player.m_localPlayer;
         SEMan sem = player?.GetSEMan();
@@ -108,6 +108,7 @@ public static class TimedStatus
         se.m_tooltip = key == "Fortification" ? Wiki.Find("fortification").Read
             : key == "ChargedAttack" ? Wiki.Find("charged-attack").Read
             : key == "Rage" ? Wiki.Find("rage").Read + "\n\n" + L.Id(bundle + ".tip", tooltip)
+            : term != null && Wiki.Find(term) != null ? Wiki.Find(term).Read
             : L.Id(bundle + ".tip", tooltip);
         se.m_ttl = seconds;
         se.Harmful = harmful;

@@ -270,7 +270,7 @@ namespace PassiveTree
                 // A targeted activation is delivered to the recipient's owner, who cannot trust that ownership
                 // claim: the sponsor must name this exact bearer from its own verified dossier (sender-verified
                 // identity already holds at the line above). Aura pulses stay radius-bounded, never name-listed.
-                if (!aura) { AllyLinks.Dossier dossier = AllyLinks.Read(donor); if (dossier == null || !dossier.Targets.Contains(bearer)) return; }
+                if (!aura) { AllyLinks.Packet dossier = AllyLinks.Read(donor); if (dossier == null || !dossier.Targets.Contains(bearer)) return; }
                 string source = pkg.ReadString(); int wave = pkg.ReadInt(), hash = pkg.ReadInt(); float strength = pkg.ReadSingle(), seconds = pkg.ReadSingle(), lease = pkg.ReadSingle(); string encoded = pkg.ReadString();
                 // Rejects oversized strings, NaN or infinite floats, negative strength,
                 // non-positive seconds and a lease shorter than the effect, so a malformed packet

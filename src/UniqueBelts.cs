@@ -615,7 +615,7 @@ public static class UniqueOps
         }
         // Conversion rows are read as the player's own (Self or no subject), so rows aimed at
         // other subjects do not convert damage taken.
-        Subjects source = Subjects.Of(Subject.Self).Require(new Subject[2] { Subject.Self, Subject.None });
+        Subjects source = Subjects.Of(Subject.Self).Require(Subject.Self, Subject.None);
         // Amounts are read from this snapshot taken before any conversion, while writes go to d.
         // Damage added to a type earlier in this pass is therefore not converted again when that
         // type's own turn comes.

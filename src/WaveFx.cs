@@ -563,10 +563,14 @@ namespace PassiveTree
             BreathEnd, CryRoar, SpikeRise, SpikeShatter, SpikeSink,       // 108-112
             WallSlam, WallRise, WallBurst, WallHit, ResonatePulse,        // 113-117
             CryBurst,                                                     // 118
+            BellSilenced, Bloodtoll, CrystalEnd, CrystalMade, CrystalUse,  // 119-123
+            Hellfire, RageFragmentGain, RageMaxGain, ShardMade, SpikeMade, // 124-128
+            SporePuff, StrikePhysical, WallEnd, WallMade, WaveLaunch00,    // 129-133
+            WaveVanishPhysical,                                            // 134
             /// <summary>
             /// Sizes every per-cue array and bounds the range check in Show.
             /// </summary>
-            Count                                                         // 119
+            Count                                                         // 135
         }
 
         // cue -> layers played together; each layer lists prefab names, and the

@@ -17,6 +17,7 @@ namespace PassiveTree
             Charge, Full, Release, ConcordHit,
             Attune, AttuneFull, FlameSurge, StormExtend, ThunderEmbers, Mantle,
             ShiftReady, ShiftCast,
+            AttuneGain, AttuneMaximum, ResonanceComplete, ResonanceGain,
             Count,
         }
 

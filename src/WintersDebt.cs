@@ -203,7 +203,7 @@ namespace PassiveTree
             return 1f + (current * perPoint);
         }
 
-        public static void Gain(float amount, bool fromHit)
+        public static void Gain(float amount, bool fromHit = false)
         {
             // Frenzied never banks rage.
             if (amount <= 0f || Berserker.Frenzied) return;

@@ -484,7 +484,7 @@ namespace PassiveTree
     // portals and jewels.
     public static class TreeAreas
     {
-        public enum Kind { Portal, Jewel }
+        public enum Kind { Portal, Jewel, Nest, Keystone }
         public sealed class Area
         {
             public Kind Kind;
@@ -497,6 +497,7 @@ namespace PassiveTree
             public float Inner;             // the band's lower bound
             public bool Strict;             // set when the zone has an inner bound
             public Progress Pr;             // the progress the zone belongs to
+            public bool Mutes;              // the nodes inside sleep (a raven nest)
             /// <summary>
             /// A band test: Inner 0 gives a full disc. Squared distances avoid the square root.
             /// </summary>
@@ -588,6 +589,12 @@ namespace PassiveTree
         /// </summary>
         public static bool Affects(Area a, Node n)
             => a != null && n != null && n.Id != a.Source && n.Size != NodeSize.Socket && Visible(n, a.Pr) && a.Contains(n.Pos);
+        /// <summary>The tree's frame, which areas leave alone: root, gates, keystones, sockets, starters, masteries.</summary>
+        public static bool Skeleton(Node n)
+            => n != null && (Tree.IsGate(n.Id) || n.Size == NodeSize.Root || n.Size == NodeSize.Keystone || n.Size == NodeSize.Socket
+                || n.Size == NodeSize.Starter || n.Size == NodeSize.Mastery);
+        /// <summary>Whether a muting area puts the node to sleep: it lies in the area and is no part of the frame.</summary>
+        public static bool Sleeps(Area a, Node n) => a != null && a.Mutes && !Skeleton(n) && Affects(a, n);
         public static List<Node> Members(Area a)
         {
             var list = new List<Node>();

@@ -59,7 +59,7 @@ namespace PassiveTree.Encounters
             if (!spot.HasValue) return "only water in front - look at land and try again";
 
             // The yaw of the reversed flat direction turns the ship to face the player.
-            GameObject ship = BurialShip.SpawnAt(spot.Value, Quaternion.LookRotation(-forward).eulerAngles.y, cargo, hazard, waves, false);
+            BurialShip ship = BurialShip.SpawnAt(spot.Value, Quaternion.LookRotation(-forward).eulerAngles.y, cargo, hazard, waves, false);
             if (ship == null) return "the burial ship prefab is not ready";
 
             return $"burial ship: {cargo.ToString().ToLowerInvariant()}, hazard {hazard.ToString().ToLowerInvariant()}, {waves} waves, "

@@ -62,6 +62,8 @@ namespace PassiveTree.Encounters
         private static readonly HashSet<string> missing = new HashSet<string>();
         private static readonly Dictionary<Type, bool> networked = new Dictionary<Type, bool>();
 
+        public static GameObject Local(string prefab, Transform parent, Vector3 pos) => Local(prefab, parent, pos, Quaternion.identity, Vector3.one);
+
         public static GameObject Local(string prefab, Transform parent, Vector3 pos, Quaternion rot, Vector3 scale)
         {
             GameObject src = Resolve(prefab);

@@ -101,7 +101,7 @@ namespace PassiveTree.Encounters
             return AnchorSize.TryGetValue(key, out List<Vector3> v) && i >= 0 && i < v.Count ? v[i] : Vector3.zero;
         }
 
-        public Vector3 Anchor(string key, Vector3 fallback)
+        public Vector3 Anchor(string key, Vector3 fallback = default)
         {
             // Only the first point of the label is returned; later points with the same label are
             // ignored here.

@@ -340,7 +340,7 @@ namespace PassiveTree.Encounters
         }
 
         /// <summary>Ask the server's copy of a trader. Answers arrive later, via the callback.</summary>
-        public static void Send(Op op, ZDOID zid, string nonce, int a, int b, string s, Action<Code, List<Entry>> done)
+        public static void Send(Op op, ZDOID zid, string nonce, int a, int b, string s = "", Action<Code, List<Entry>> done = null)
         {
             if (ZRoutedRpc.instance == null) { done?.Invoke(Code.Error, null); return; }
             Register();

@@ -50,7 +50,7 @@ namespace PassiveTree.Encounters
             layout = Layout.Get("ragn-stall");
             if (layout != null)
             {
-                decor.AddRange(layout.Build(transform, null));
+                decor.AddRange(layout.Build(transform));
             }
             foreach (GameObject d in decor)
             {

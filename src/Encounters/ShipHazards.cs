@@ -60,7 +60,7 @@ namespace PassiveTree.Encounters
             if (pts == null || pts.Count == 0) return;
             var theme = kind == Fx.Frost ? DangerTheme.Frost
                 : kind == Fx.Embers ? DangerTheme.Fire
-                : DangerTheme.LightBlue;
+                : DangerTheme.Lightning;
             var p = Player.m_localPlayer;
             if (p == null || Vector3.Distance(p.transform.position, pts[0]) > 120f) return;
 

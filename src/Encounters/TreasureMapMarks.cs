@@ -24,7 +24,7 @@ namespace PassiveTree.Encounters
         public const int Edge = 22;     // no nearer than this to any edge of the paper
         public const float Clear = 26f;  // nothing nearer than this to the cross
 
-        public enum Kind : byte { None, Boss, Vendor, Dungeon, Camp, Circle, Tower, House, Stone }
+        public enum Kind : byte { None, Boss, Vendor, Dungeon, Camp, Circle, Tower, House, Stone, Cave, Portal, CultFire, SunkenCrypt, BogWitch, Dvergr, Town, Fort }
 
         private static string Key(TreasureMaps.Record r)
         {

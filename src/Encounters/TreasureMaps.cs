@@ -158,7 +158,7 @@ namespace PassiveTree.Encounters
         private static void Safely(Action a)
         {
             try { a(); }
-            catch (Exception e) { LogOnce.Say("[Карты]", "предметы: " + e.Message, err: true); }
+            catch (Exception e) { LogOnce.Say("[Карты]", "предметы: " + e.Message, warning: true); }
         }
 
         private static void MakeItems()
@@ -895,7 +895,7 @@ namespace PassiveTree.Encounters
                     string kind = pkg.GetPos() < pkg.Size() ? pkg.ReadString() : "";
                     ServerMake(id, origin, level, want, kind);
                 }
-                catch (Exception e) { LogOnce.Say("[Карты]", "регистрация: " + e.Message, err: true); }
+                catch (Exception e) { LogOnce.Say("[Карты]", "регистрация: " + e.Message, warning: true); }
             });
 
             rpc.Register<ZPackage>(DiscardRpc, (sender, pkg) =>
@@ -908,7 +908,7 @@ namespace PassiveTree.Encounters
                     string why;
                     ServerDiscard(id, player, out why);
                 }
-                catch (Exception e) { LogOnce.Say("[Карты]", "удаление карты: " + e.Message, err: true); }
+                catch (Exception e) { LogOnce.Say("[Карты]", "удаление карты: " + e.Message, warning: true); }
             });
 
             rpc.Register<ZPackage>(OpenRpc, (sender, pkg) =>
@@ -923,7 +923,7 @@ namespace PassiveTree.Encounters
                     request = pkg.ReadLong();
                     ok = ServerOpen(id, player, sender);
                 }
-                catch (Exception e) { LogOnce.Say("[Карты]", "открытие: " + e.Message, err: true); }
+                catch (Exception e) { LogOnce.Say("[Карты]", "открытие: " + e.Message, warning: true); }
                 ZPackage answer = new ZPackage();
                 answer.Write(request);
                 answer.Write(ok);
@@ -938,7 +938,7 @@ namespace PassiveTree.Encounters
                 if (!waiting.TryGetValue(request, out done)) return;
                 waiting.Remove(request);
                 try { done?.Invoke(ok); }
-                catch (Exception e) { LogOnce.Say("[Карты]", "ответ открытия: " + e.Message, err: true); }
+                catch (Exception e) { LogOnce.Say("[Карты]", "ответ открытия: " + e.Message, warning: true); }
             });
 
             rpc.Register<string>(MovedRpc, (sender, id) =>
@@ -985,7 +985,7 @@ namespace PassiveTree.Encounters
             {
                 if (z == null)
                 {
-                    LogOnce.Say("[Карты]", "сундук карты " + id + " не найден: карта не тратится", err: true);
+                    LogOnce.Say("[Карты]", "сундук карты " + id + " не найден: карта не тратится", warning: true);
                     return false;
                 }
                 r.State = Opened;
@@ -1258,7 +1258,7 @@ namespace PassiveTree.Encounters
                     }
                     __result += Localization.instance != null ? Localization.instance.Localize(sb.ToString()) : sb.ToString();
                 }
-                catch (Exception e) { LogOnce.Say("[Карты]", "подсказка: " + e.Message, err: true); }
+                catch (Exception e) { LogOnce.Say("[Карты]", "подсказка: " + e.Message, warning: true); }
             }
         }
 
@@ -1270,7 +1270,7 @@ namespace PassiveTree.Encounters
                 if (__instance != Player.m_localPlayer || Time.unscaledTime < nextScan) return;
                 nextScan = Time.unscaledTime + 1f;
                 try { Fulfil(__instance); }
-                catch (Exception e) { LogOnce.Say("[Карты]", "сверка карт: " + e.Message, err: true); }
+                catch (Exception e) { LogOnce.Say("[Карты]", "сверка карт: " + e.Message, warning: true); }
             }
         }
     }

@@ -932,7 +932,7 @@ namespace PassiveTree.Gems
         }
 
         // A buff the local player holds on itself, under its own key.
-        internal static void SelfBuff(Player me, string key, float hold, Mod[] mods)
+        internal static void SelfBuff(Player me, string key, float hold, params Mod[] mods)
         {
             // Only the local player can hold a self-buff.
             if (me == null || me != Me || string.IsNullOrEmpty(key) || mods == null)

@@ -204,7 +204,7 @@ namespace PassiveTree.Gems
         }
 
         // Fills the parent, inset by the given amount on every side.
-        public static void Stretch(RectTransform r, float inset)
+        public static void Stretch(RectTransform r, float inset = 0f)
         {
             r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one; r.pivot = new Vector2(0.5f, 0.5f);
             // For example, an inset of 6 leaves a 6-unit margin on each side, so a 200-wide parent

@@ -107,14 +107,14 @@ namespace PassiveTree.Gems
         /// </summary>
         public static bool ChainLightningGem(GemDef d) => d != null && (d.Tags & (Tag.Lightning | Tag.Link)) == (Tag.Lightning | Tag.Link);
 
-        public static HitTag Tags(bool area) => HitTag.Spell | (area ? HitTag.Area : 0);
+        public static HitTag Tags(bool area) => HitTag.SpellGem | (area ? HitTag.Area : 0);
         // Ethereal Blades is always a projectile spell, so it has to be named.
         internal static bool EtherealBlades(GemDef d) => d?.Id == "spell-blade-vortex";
         public static HitTag Tags(Node e, bool area)
         {
             // The spell and area bits from Tags(area), plus BladeVortex for that one gem id,
             // Triggered when the node's input is a trigger, and Raven from the gem's tags.
-            return Tags(area) | (EtherealBlades(e?.Def) ? HitTag.BladeVortex : 0) | (Triggered(e) ? HitTag.Triggered : 0) | (e?.Def != null && (e.Def.Tags & Tag.Raven) != 0 ? HitTag.Raven : 0);
+            return Tags(area) | (EtherealBlades(e?.Def) ? HitTag.Ethereal : 0) | (Triggered(e) ? HitTag.Triggered : 0) | (e?.Def != null && (e.Def.Tags & Tag.Raven) != 0 ? HitTag.Raven : 0);
         }
 
         /// <summary>
@@ -348,7 +348,7 @@ namespace PassiveTree.Gems
             var gSave = GemScope.Enter(e);
             // The critical roll is taken under the gem's body, tags and scope; the globals are
             // restored right after.
-            try { CriticalHits.Remember(h, 1f); }
+            try { CriticalHits.Remember(h, 1f, false); }
             finally { GemScope.Leave(gSave); HitContext.Pop(tag); WeaponAffixes.ProfileOverride = saveP; WeaponAffixes.Override = saveW; }
             if (Spell(e?.Def)) DamageNet.MarkSpell(h);
             return h;
@@ -400,7 +400,7 @@ namespace PassiveTree.Gems
                 HitContext.AddType(ref tagctx, t);
                 // Typed subjects are excluded again before the More is read, and a negative
                 // product clamps the damage to zero.
-                var mul = set.MulOf(Stat.DamagePct, HitContext.ExceptTyped(tagctx));
+                var mul = set.MulOf(Stat.DamagePct, HitContext.ExceptTyped(tagctx, true));
                 if (!Mathf.Approximately(mul, 1f)) DamageModel.Set(ref d, t, before * Mathf.Max(0f, mul));
             }
         }

@@ -341,7 +341,7 @@ namespace PassiveTree.Gems
             // A clash needs both gems on a button, the same Replaces other than None, and neither
             // gem bindable.
             if (a == null || b == null || ReferenceEquals(a, b) || !a.OnButton || !b.OnButton
-                || a.Replaces == Stat.None || a.Replaces != b.Replaces
+                || a.Replaces == ActionSlot.None || a.Replaces != b.Replaces
                 || SkillButtons.Bindable(a) || SkillButtons.Bindable(b)) return false;
             var ka = Kinds(a); var kb = Kinds(b);
             bool wa = ka.Count == 0 && !string.IsNullOrEmpty(a.Weapons);

@@ -708,7 +708,7 @@ namespace PassiveTree.Gems
                 var s = new Tutor.Spot
                 {
                     Targets = targets, Anchor = anchor, Words = words,
-                    Above = above, Shape = hex ? Tutor.Shape.Hexagon : Tutor.Shape.Frame,
+                    Above = above, Shape = hex ? Tutor.Shape.Hex : Tutor.Shape.Frame,
                     Point = point,
                 };
                 Tutor.Show(Who, s);

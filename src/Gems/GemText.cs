@@ -147,7 +147,7 @@ namespace PassiveTree.Gems
             // Sums the unconditional local modifiers of that stat from the gem's own rows and its
             // level rows. For tech-pitch-grenade, an effect-duration modifier counts only if it
             // names Burn when the key is "burn", or Taunt for any other key.
-            return d.Own.Concat(GemTechniques.LevelRows(d, rank)).Where(m => m.Key == stat.Value && !m.AnyCond && m.Kind == AffixKind.Standard && !(d.Id == "tech-pitch-grenade" && stat == Stat.EffectDurationPct && m.Overs?.Contains(key == "burn" ? Subject.Burn : Subject.Taunt) != true)).Sum(m => m.Value);
+            return d.Own.Concat(GemTechniques.LevelRows(d, rank)).Where(m => m.Key == stat.Value && !m.AnyCond && m.Kind == AffixKind.Standard && !(d.Id == "tech-pitch-grenade" && stat == Stat.EffectDurationPct && m.Overs?.Contains(key == "burn" ? Subject.Burning : Subject.Taunt) != true)).Sum(m => m.Value);
         }
 
         static string SchemaValue(GemDef d, int rank, Node n, string key, string unit, string label)

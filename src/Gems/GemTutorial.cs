@@ -63,7 +63,7 @@ namespace PassiveTree.Gems
             RectTransform point = null)
         {
             Tutor.Show(Who, new Tutor.Spot { Targets = targets, Anchor = anchor, Words = words,
-                Above = above, Shape = hex ? Tutor.Shape.Hex : Tutor.Shape.Rect, Point = point });
+                Above = above, Shape = hex ? Tutor.Shape.Hex : Tutor.Shape.Frame, Point = point });
         }
 
         public static void Tick(Player p, PassiveTree.Gear.Sheet sheet)

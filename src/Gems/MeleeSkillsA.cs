@@ -206,7 +206,7 @@ public static class MeleeSkillsA
         var more = Scope(a, alt, tags);
         // Subjects that the blast swing scope already covers are removed here, so area rows it
         // counts are not applied twice. The slam flag is taken from the hit tags.
-        var rest = HitContext.Except(more, Blasts.SwingScope(a, alt, (tags & HitTag.Slam) != 0));
+        var rest = HitContext.Except(more, Blasts.SwingScope(WeaponAffixes.For(a), alt, (tags & HitTag.Slam) != 0));
         // Increases add up and multipliers compound, with a floor of 0.1. For example, +0.2
         // increased and ×1.5 more gives 1.2 × 1.5 = 1.8, while −1.5 increased gives a negative
         // value that is raised to 0.1.

@@ -539,7 +539,7 @@ public static class NewSpells
         RavenPool.SkillShot bird = RavenPool.SkillShot.Launch(start);
         int id = Random.Range(1, int.MaxValue);
         NewLooks.Play(NewLooks.Look.Barrel, start, flat, 1f, SpellLooks.Tone.Physical, null, range / speed, default, speed, id,
-            retrieved: bird is not null);
+            raven: bird is not null);
         float dist = 0f;
         Vector3 pos = start;
         // The burst reason stays reach unless the roll ends on an obstacle or an enemy; it ends up
@@ -597,7 +597,7 @@ public static class NewSpells
                         if (to.sqrMagnitude > 1e-2f) { flat = to.normalized; start = pos; range = Mathf.Max(step, range - dist); dist = 0f;
                             id = Random.Range(1, int.MaxValue);
                             NewLooks.Play(NewLooks.Look.Barrel, start, flat, 1f, SpellLooks.Tone.Physical, null, range / speed, default, speed,
-                                id, retrieved: bird is not null); }
+                                id, raven: bird is not null); }
                     }
                 }
             }
@@ -705,7 +705,7 @@ public static class NewSpells
         RavenPool.SkillShot bird = RavenPool.SkillShot.Launch(pos, e, true, additional);
         Orbs++;
         NewLooks.Play(NewLooks.Look.DeadOrb, pos, Vector3.up, 1f, SpellLooks.Tone.Fire, target, Life, default, speed, id,
-            retrieved: bird is not null);
+            raven: bird is not null);
         // For the first 0.35 s it only rises, at 2.5 m/s, about 0.875 m, and then homes in; the
         // whole flight lasts at most 4 s.
         float rise = Time.time + 0.35f, end = Time.time + Life;

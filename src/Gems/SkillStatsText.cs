@@ -63,7 +63,7 @@ namespace PassiveTree.Gems
                 // The finally leaves the scope before the lens, the reverse of entering them, and
                 // leaves the lens only when Enter returned true, so a throwing Compose leaves
                 // neither one active.
-                try { lines = PassiveTree.UI.CharacterSheet.Compose("", claims); }
+                try { lines = PassiveTree.UI.CharacterSheet.Compose("", claims, null); }
                 finally { GemScope.Leave(scope); if (lens) SkillLens.Leave(); }
                 // An empty composition means no source touches these stats, so the muted note
                 // shown instead says the value is the base one.
@@ -720,7 +720,7 @@ namespace PassiveTree.Gems
                 if (ail == Subject.Bleeding || ail == Subject.Poisoning)
                 {
                     float chance = AilmentGauges.ShownChance(
-                        ail == Subject.Bleeding ? AilmentGauges.Kind.Bleeding : AilmentGauges.Kind.Poison,
+                        ail == Subject.Bleeding ? AilmentGauges.Kind.Bleed : AilmentGauges.Kind.Poison,
                         blow, p, out _, out _, out _, out _);
                     value = string.Format(L.Id("gem.stats.ail-chance", "{0} chance"), "<color=#9BD36A>" + (chance * 100).ToString("0", CultureInfo.InvariantCulture) + "%</color>");
                     // A zero chance still gets its row, but no damage rows follow.

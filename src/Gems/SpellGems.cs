@@ -292,7 +292,7 @@ public static class SpellGems {
     /// comes from WeaponAffixes and not from the item's own skill type.
     /// </summary>
     internal static bool Staff(ItemDrop.ItemData it) => it?.m_shared != null &&
-        WeaponAffixes.For(it, false).Kind is WeaponKind.Staffs or WeaponKind.ElderStaffs;
+        WeaponAffixes.For(it, false).Kind is WeaponKind.ElementalMagic or WeaponKind.BloodMagic;
     internal static bool Sceptre(ItemDrop.ItemData it) => it?.m_shared != null &&
         WeaponAffixes.For(it, false).Kind == WeaponKind.Scepters;
     /// <summary>

@@ -212,7 +212,7 @@ namespace PassiveTree.Gems
             ZRoutedRpc.instance.Register(Rpc, new Action<long, ZPackage>((sender, pkg) =>
             {
                 try { Show(pkg); }
-                catch (Exception ex) { LogOnce.Say("[SpellLooks]", ex.Message, error: true); }
+                catch (Exception ex) { LogOnce.Say("[SpellLooks]", ex.Message, warning: true); }
             }));
             registered = ZRoutedRpc.instance;
         }
@@ -319,7 +319,7 @@ namespace PassiveTree.Gems
                         if (Mathf.Abs(scale - 1f) > 0.01f) { VanillaLook.Scale(go, Mathf.Clamp(scale, 0.1f, 4f)); }
                     }
                 }
-                catch (Exception ex) { LogOnce.Say("[SpellLooks]", "size " + used + ": " + ex.Message, error: true); }
+                catch (Exception ex) { LogOnce.Say("[SpellLooks]", "size " + used + ": " + ex.Message, warning: true); }
                 if (step.Tint && tone != Tone.None) { VanillaLook.Recolour(go, Colour(tone), step.Gain); }
                 else if (step.Colour.a > 0f) { VanillaLook.Recolour(go, step.Colour, step.Gain); }
                 if (step.ThinCount < 1f || step.ThinLife < 1f) { VanillaLook.Thin(go, step.ThinCount, step.ThinLife); }
@@ -345,7 +345,7 @@ namespace PassiveTree.Gems
             Vector3 dir = run / range;
             length = Mathf.Max(0.4f, length);
             Wake(from, to, tone, length);
-            var go = VanillaLook.Play(new[] { BeamDonor }, from, Quaternion.LookRotation(dir), lasting: true, parent: null);
+            var go = VanillaLook.Play(new[] { BeamDonor }, from, Quaternion.LookRotation(dir), picture: true, parent: null);
             if (go == null) { yield break; }
             VanillaLook.Scale(go, Mathf.Clamp(length / BeamNatural, 0.5f, 3f));
             VanillaLook.Recolour(go, tone == Tone.Physical ? Color.white : Colour(tone),
@@ -367,7 +367,7 @@ namespace PassiveTree.Gems
         {
             Vector3 run = to - from; float range = run.magnitude;
             if (range < 0.5f) { return; }
-            var go = VanillaLook.Play(new[] { WakeDonor }, from, Quaternion.LookRotation(run / range), lasting: true, parent: null);
+            var go = VanillaLook.Play(new[] { WakeDonor }, from, Quaternion.LookRotation(run / range), picture: true, parent: null);
             if (go == null) { return; }
             try
             {
@@ -407,7 +407,7 @@ namespace PassiveTree.Gems
             }
             catch (Exception ex)
             {
-                LogOnce.Say("[SpellLooks]", "wake: " + ex.Message, error: true);
+                LogOnce.Say("[SpellLooks]", "wake: " + ex.Message, warning: true);
                 UnityEngine.Object.Destroy(go);
             }
         }
@@ -519,7 +519,7 @@ namespace PassiveTree.Gems
                     body.transform.localScale = Vector3.one * Mathf.Clamp(0.9f / Mathf.Max(0.05f, longest), 0.3f, 4f);
                     Ethereal.Apply(body);
                 }
-                catch (Exception ex) { LogOnce.Say("[SpellLooks]", "vortex blade: " + ex.Message, error: true); }
+                catch (Exception ex) { LogOnce.Say("[SpellLooks]", "vortex blade: " + ex.Message, warning: true); }
                 return holder.transform;
             }
 
@@ -543,7 +543,7 @@ namespace PassiveTree.Gems
                 {
                     nextGlint = Time.time + 0.12f;
                     var b = blades[glint++ % n];
-                    var puff = b != null ? VanillaLook.Play(new[] { "vfx_HitSparks" }, b.position, b.rotation, lasting: false, parent: null) : null;
+                    var puff = b != null ? VanillaLook.Play(new[] { "vfx_HitSparks" }, b.position, b.rotation, picture: false, parent: null) : null;
                     if (puff != null)
                     {
                         VanillaLook.Scale(puff, 0.25f);
@@ -627,7 +627,7 @@ namespace PassiveTree.Gems
                     if (o.Go == null)
                     {
                         var w = o.Wear;
-                        o.Go = VanillaLook.Play(w.Names, c.transform.position + Vector3.up * w.Height, c.transform.rotation, lasting: true, parent: c.transform);
+                        o.Go = VanillaLook.Play(w.Names, c.transform.position + Vector3.up * w.Height, c.transform.rotation, picture: true, parent: c.transform);
                         if (o.Go != null)
                         {
                             VanillaLook.Recolour(o.Go, w.Colour, w.Gain);

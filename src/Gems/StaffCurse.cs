@@ -44,7 +44,7 @@ namespace PassiveTree.Gems {
 
     private static bool Staff(ItemDrop.ItemData it) {
       var k = it?.m_shared != null ? WeaponAffixes.For(it).Kind : WeaponKind.None;
-      return k == WeaponKind.Staff || k == WeaponKind.SkillStaff;
+      return k == WeaponKind.ElementalMagic || k == WeaponKind.BloodMagic;
     }
 
     /// <summary>

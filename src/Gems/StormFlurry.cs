@@ -153,7 +153,7 @@ namespace PassiveTree.Gems
             LastStruck = 0;
             WaveFx.Area(WaveFx.Cue.StormBolt, at, Vector3.zero, radius);
             Bolt(p, a, at, radius);
-            var ctx = HitContext.Of(WeaponAffixes.For(a), HitSource.Attack, tag: HitTag.Strike | HitTag.Area);
+            var ctx = HitContext.Of(WeaponAffixes.For(a), HitSource.Attack, false, false, false, HitTag.Strike | HitTag.Area);
             foreach (Subject s in Chips) ctx.Add(s);
             // The fork count comes from the skill stats for a strike-and-area hit with the fist
             // subjects. Zero or less ends the fall after the first bolt.

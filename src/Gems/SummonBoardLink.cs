@@ -565,7 +565,7 @@ namespace PassiveTree.Gems
                 if (!HitBuilder.Hostile(me, c)) continue;
                 // Each hostile in the burst radius is hit by the local player through the queued
                 // gem-hit path.
-                GemHits.Deal(c, me, dmg, pos, n, 0f, queued: true);
+                GemHits.Deal(c, me, dmg, pos, n, 0f, area: true);
             }
             near.Clear();
         }

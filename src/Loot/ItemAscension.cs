@@ -449,9 +449,9 @@ namespace PassiveTree.Loot
             var kind = WeaponAffixes.RegisteredKind(prefab);
             // An unregistered prefab takes the kind its skill maps to; if that is still Plain, the
             // class is spelled with the skill name instead.
-            if (kind == WeaponKind.Plain) kind = WeaponAffixes.KindForSkill(sk);
+            if (kind == WeaponKind.None) kind = WeaponAffixes.KindForSkill(sk);
             if (kind == WeaponKind.Torch || kind == WeaponKind.Bombs || kind == WeaponKind.Traps) return null;
-            return (kind != WeaponKind.Plain ? kind.ToString() : sk.ToString()) + "/" + h;
+            return (kind != WeaponKind.None ? kind.ToString() : sk.ToString()) + "/" + h;
         }
 
         /// <summary>The stage a summoning staff commands, from the starter

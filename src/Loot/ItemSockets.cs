@@ -972,7 +972,7 @@ namespace PassiveTree.Loot
         {
             switch (r)
             {
-                case ItemRarity.Normal:
+                case ItemRarity.Common:
                     return 0.01f;
                 case ItemRarity.Magic:
                     return 0.02f;

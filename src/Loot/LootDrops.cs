@@ -335,7 +335,7 @@ namespace PassiveTree.Loot
         {
             if (st == null) return 0f;
             var subjects = default(Subjects);
-            var where = chest ? Subject.Chests : Subject.Kills;
+            var where = chest ? Subject.FromChests : Subject.FromKills;
             subjects.Add(where);
             var familySubject = FamilySubject(family);
             if (familySubject != Subject.None) subjects.Add(familySubject);

@@ -130,7 +130,7 @@ namespace PassiveTree.RangedGroup
                 // A failed launch is skipped and not counted in Fragments.
                 if (copy == null)
                     continue;
-                SkillFlight.Arc(copy, range);
+                SkillFlight.Arc(copy, range, speed);
                 copy.m_stayTTL = 0.4f;
                 // FragmentHit reads Range to scale damage by the distance this copy has travelled.
                 copy.gameObject.AddComponent<Fragment>().Range = range;
@@ -584,7 +584,7 @@ namespace PassiveTree.RangedGroup
         /// </summary>
         public static void Lay(Player p, Vector3 at, float damage)
         {
-            Vector3 at2 = Floor.Under(at + Vector3.up * 0.3f);
+            Vector3 at2 = Floor.Under(at + Vector3.up * 0.3f, 3f, 8f);
             float r = RangedSkills.Radius("tech-pitch-grenade", "radius", Subject.Area);
             float secs = RangedSkills.Seconds("tech-pitch-grenade", "seconds", Subject.GroundEffect);
             var id = RangedFx.NewId();
@@ -724,7 +724,7 @@ namespace PassiveTree.RangedGroup
                 Effect = 1f,
                 Ref = build
             };
-            GroundEffects.Legacy(me, GroundSource.EmberTrail, p.At, p.Radius, secs, new[] { layer });
+            GroundEffects.Legacy(me, GroundSource.EmberTrail, p.At, p.Radius, secs, new[] { layer }, 1);
             RangedFx.Play(RangedFx.Cue.PitchIgnite, p.At, Vector3.up, 1f, 0f, p.Id);
         }
 

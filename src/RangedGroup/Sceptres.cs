@@ -494,7 +494,7 @@ namespace PassiveTree.RangedGroup
             var p = Floor.Under(at + new Vector3(ring.x, 0.5f, ring.y), 1f, 3f);
             var prefab = WaveFx.Resolve("vfx_Burning");
             var fx = prefab != null
-                ? Fx.Local(prefab, p + Vector3.up * 0.1f)
+                ? Fx.Local(prefab, p + Vector3.up * 0.1f, Quaternion.identity)
                 : null;
             if (fx != null)
             {

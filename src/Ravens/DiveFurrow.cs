@@ -425,7 +425,7 @@ namespace PassiveTree.Ravens
         private static readonly Color Earth = new Color(0.42f, 0.31f, 0.2f, 1f);
         private static void Sound(Vector3 at)
         {
-            GameObject go = VanillaLook.Play(Digging, at, Quaternion.identity);
+            GameObject go = VanillaLook.Play(Digging, at, Quaternion.identity, false);
             if (go == null) return;
             // Inactive children are included, and every ZSFX found plays at 55% of its own volume.
             foreach (ZSFX z in go.GetComponentsInChildren<ZSFX>(true)) z.SetVolumeModifier(z.GetVolumeModifier() * 0.55f);

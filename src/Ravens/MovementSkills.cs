@@ -254,7 +254,7 @@ namespace PassiveTree.Ravens {
             // The start is captured before Carry moves the player; both strikes and effects use
             // it.
             RavenLooks.Play(RavenLooks.Look.StepStart, start + Vector3.up * 0.8f, to - start);
-            RavenLooks.Play(RavenLooks.Look.Hide, start, Vector3.up, target: p, secs: 0.15f);
+            RavenLooks.Play(RavenLooks.Look.Hide, start, Vector3.up, actor: p, seconds: 0.15f);
             GemBolts.Show(start + Vector3.up * 1f, to + Vector3.up * 1f);
             // Foes at the start are struck at once, before the move; a foe within reach of both
             // spots is struck twice.
@@ -422,7 +422,7 @@ namespace PassiveTree.Ravens {
             RavenLooks.Play(RavenLooks.Look.RushStart,
                 torch != null && torch == p.m_leftItem && p.m_visEquipment?.m_leftHand != null
                     ? p.m_visEquipment.m_leftHand.position
-                    : p.GetCenterPoint() + p.transform.forward * 0.4f, Vector3.up, target: p, secs: secs);
+                    : p.GetCenterPoint() + p.transform.forward * 0.4f, Vector3.up, actor: p, seconds: secs);
             // The weapon's full fire damage is taken first. A pressed cast with a torch that has
             // no fire falls back to the weapon's base as fire. Only then is the half share
             // applied.
@@ -460,7 +460,7 @@ namespace PassiveTree.Ravens {
                     if ((at - last).magnitude >= every && p.IsOnGround()) {
                         last = at;
                         flames.Add((at, Time.time + burn));
-                        RavenLooks.Play(RavenLooks.Look.RushFlame, at + Vector3.up * 0.05f, Vector3.up, secs: burn);
+                        RavenLooks.Play(RavenLooks.Look.RushFlame, at + Vector3.up * 0.05f, Vector3.up, seconds: burn);
                     }
                 }
                 // Expired flames are dropped before the strikes, so they deal no damage on their
@@ -516,7 +516,7 @@ namespace PassiveTree.Ravens {
             var to = m.transform.position;
             RavenLooks.Play(RavenLooks.Look.SwapFlash, from + Vector3.up, Vector3.up);
             RavenLooks.Play(RavenLooks.Look.SwapFlash, to + Vector3.up, Vector3.up);
-            RavenLooks.Play(RavenLooks.Look.Hide, from, Vector3.up, target: p, secs: 0.12f);
+            RavenLooks.Play(RavenLooks.Look.Hide, from, Vector3.up, actor: p, seconds: 0.12f);
             GemBolts.Show(from + Vector3.up, to + Vector3.up);
             // The minion is moved only with a valid net view; ownership is claimed first when
             // another peer holds it.
@@ -647,8 +647,8 @@ namespace PassiveTree.Ravens {
             // floored at 4.
             float secs = Vector3.Distance(from, at) / Mathf.Max(4f, def.P("speed"));
             float span = 0.3f + secs + 0.2f;
-            RavenLooks.Play(RavenLooks.Look.DiveDown, from, d, 1f, secs: span, toward: at);
-            RavenLooks.Play(RavenLooks.Look.Hide, from, Vector3.up, target: p, secs: span);
+            RavenLooks.Play(RavenLooks.Look.DiveDown, from, d, 1f, seconds: span, to: at);
+            RavenLooks.Play(RavenLooks.Look.Hide, from, Vector3.up, actor: p, seconds: span);
             var a = from;
             var b = at;
             // With a 2.0 s span, the first 0.15 of the time sinks 2 m, travel runs to 0.9, and the
@@ -670,7 +670,7 @@ namespace PassiveTree.Ravens {
             var def = n.Def;
             float wide = GemCast.Radius(n, def.P("radius"));
             RavenLooks.Play(RavenLooks.Look.DiveUp, at + Vector3.up * 0.05f, at - from, wide / 3f);
-            RavenLooks.Play(RavenLooks.Look.Hide, at, Vector3.up, target: p);
+            RavenLooks.Play(RavenLooks.Look.Hide, at, Vector3.up, actor: p);
             WaveFx.Area(WaveFx.Cue.SlamImpact, at + Vector3.up * 0.05f, Vector3.up, wide);
             // Without a weapon, the blast uses 20 blunt before the share is applied.
             var dmg = w != null ? w.GetDamage() : new HitData.DamageTypes { m_blunt = 20f };
@@ -744,7 +744,7 @@ namespace PassiveTree.Ravens {
             var end = block.point;
             // Flight time is the distance from the hand over a speed floored at 5.
             float fly = Vector3.Distance(from, end) / Mathf.Max(5f, def.P("speed"));
-            RavenLooks.Play(RavenLooks.Look.GrappleFire, from, end - from, 1f, target: p, secs: fly, toward: end);
+            RavenLooks.Play(RavenLooks.Look.GrappleFire, from, end - from, 1f, actor: p, seconds: fly, to: end);
             // The rest starts when the hook is fired, not when it arrives.
             Grapples++; LastWhy = ""; RavenGems.StartRest(n, RavenGems.Rest(n)); RavenLooks.Runner.Go(Hooked(n, p, w, foe, end, block.normal, fly)); return true;
         }

@@ -15,6 +15,7 @@ using PassiveTree.Gems;
 using UnityEngine;
 using static PassiveTree.Gems.GemCatalog;
 namespace PassiveTree.Ravens;
+using Node = PassiveTree.Gems.Node;
 
 public static class RavenForm {
     public const string Lesser = "granted-raven-form";

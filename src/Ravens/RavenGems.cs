@@ -114,7 +114,7 @@ namespace PassiveTree.Ravens
             // Values flagged share are fractions, such as .15 of the weapon's whole damage, while
             // the rest are metres, seconds or costs. The "rest" drawback is the value Rest later
             // reads back by rank.
-            flight.Num("range", 14f).Num("time", .45f).Num("radius", 4f).Num("peck", .15f, share: true).Num("cost", SizeM).Num("stamina", 10).Drawback("rest", 3f).PaidIn("stamina");
+            flight.Num("range", 14f).Num("time", .45f).Num("radius", 4f).Num("peck", .15f, pct: true).Num("cost", SizeM).Num("stamina", 10).Drawback("rest", 3f).PaidIn("stamina");
             // The item argument is ignored here: whether Flight applies is left wholly to
             // RavenFlight.
             flight.TechApplies = (p, item) => RavenFlight.Applies(p);
@@ -126,7 +126,7 @@ namespace PassiveTree.Ravens
                 Ctx.None, Ctx.Target, 0, "staff_thrust",
                 "v2:spirit", "Muninn sits on the aimed or struck enemy for {duration} s. It and the enemies within {radius} m of it are seen: outlined and marked on the map for your group, and your hits against seen enemies have {crit} increased critical strike chance. Muninn remembers every raven blow the enemy takes; at the end, or at its death, he gives {share} of them back as one blow of the same kinds of damage, {per-charge} more for every <link=\"pecked\">Pecked</link> charge on it, and takes the charges - to the enemy, or to the nearest enemy within {reach} m if it died. One mark per enemy.",
                 Inc(Stat.EffectDurationPct, .20f), Inc(Stat.CritDamagePct, .20f, Subject.VsSeen))
-            .Num("duration", 6).Num("radius", 10).Num("crit", .40f, share: true).Num("share", .50f, share: true).Num("per-charge", .10f, share: true).Num("reach", 10).Num("range", SizeL)
+            .Num("duration", 6).Num("radius", 10).Num("crit", .40f, pct: true).Num("share", .50f, pct: true).Num("per-charge", .10f, pct: true).Num("reach", 10).Num("range", SizeL)
             .Num("cost", SizeM);
             // Storm accepts either a target or a position, matching its two modes in the text: a
             // cloud over an enemy, or a stream onto the ground.
@@ -134,7 +134,7 @@ namespace PassiveTree.Ravens
                 Ctx.None, Ctx.Target | Ctx.Position, HitData.DamageType.Blunt | HitData.DamageType.Slash | HitData.DamageType.Pierce, "staff_fireball0",
                 "v2:spirit", "Aimed at an enemy: a cloud of your ravens dives at it for {duration} s: every {every} s each raven circling above you pecks it, each peck striking the enemies within {radius} m of it too. Aimed at the ground: your ravens dive in a stream onto the enemies within {radius} m for {burst} s, one every {interval} s. Each peck and each dive is a raven blow for {share} of the weapon’s whole damage, dealt as physical damage, and spends one raven circling above you: it flies off and comes back by its fly speed; with none circling there is no blow. Held, it is cast again and again, {cost} eitr each time. Ravens fly at least {sortie} m before turning back.",
                 Inc(Stat.AreaPct, .20f))
-            .Num("duration", 4).Num("every", .5f).Num("radius", 4).Num("interval", .15f).Num("share", .12f, share: true).Num("burst", 1).Num("sortie", 22).Num("range", SizeL).Num("cost", SizeL)
+            .Num("duration", 4).Num("every", .5f).Num("radius", 4).Num("interval", .15f).Num("share", .12f, pct: true).Num("burst", 1).Num("sortie", 22).Num("range", SizeL).Num("cost", SizeL)
             .Keep("burst");
             // Lets Storm be cast with bows and knives besides whatever the spell base allows.
             storm.CastWith = new[] { Subject.Bows, Subject.Knives };
@@ -152,8 +152,8 @@ namespace PassiveTree.Ravens
                 Glyph = "v2:minions",
                 Text = "While it works, every raven circling above you gives you {armour} armour, {regen} increased eitr regeneration and {run} increased movement speed. The circling ravens eat the corpses within {radius} m, one corpse a raven every {every} s: each heals you for {life} of your maximum health, twice as much if it died <link=\"pecked\">Pecked</link>; the corpse is consumed. Spends no raven. Reserves eitr.",
                 Own = new Mod[] { Inc(Stat.HealingEffectPct, .20f), Inc(Stat.AreaPct, .20f) } }
-            .Num("armour", 3).Num("regen", .03f, share: true).Num("run", .01f, share: true).Num("radius", 10)
-            .Num("every", 1f).Num("life", .02f, share: true).Num("reserve-share", .15f, share: true);
+            .Num("armour", 3).Num("regen", .03f, pct: true).Num("run", .01f, pct: true).Num("radius", 10)
+            .Num("every", 1f).Num("life", .02f, pct: true).Num("reserve-share", .15f, pct: true);
 
             var step = M(Step, "Lightning Step", "Lightning staves",
                 Tag.Damage | Tag.Hit | Tag.Area | Tag.Ailment | Tag.Lightning, HitData.DamageType.Lightning,
@@ -162,7 +162,7 @@ namespace PassiveTree.Ravens
                 Inc(Stat.RangePct, .30f), Inc(Stat.AilmentEffectPct, .20f, Subject.Shock));
             // The "share" of .40 applies to the staff's lightning damage at both the departure and
             // the arrival point.
-            step.Num("range", 12).Num("radius", 2).Num("share", .40f, share: true).Num("cost", SizeM);
+            step.Num("range", 12).Num("radius", 2).Num("share", .40f, pct: true).Num("cost", SizeM);
             // Qualifies only while the player holds a staff of lightning damage. The meta-gem path
             // described in the text does not pass through this check.
             step.TechApplies = (p, item) => MovementSkills.StaffOf(p, HitData.DamageType.Lightning);
@@ -178,7 +178,7 @@ namespace PassiveTree.Ravens
                 Inc(Stat.RangePct, .30f), Inc(Stat.AilmentEffectPct, .20f, Subject.Chill));
             // "time" and "width" have no placeholder in the text; they are carried only as numbers
             // for the gem.
-            glide.Num("length", 10).Num("time", .6f).Num("duration", 4).Num("width", 1.5f).Num("share", .15f, share: true).Num("cost", 8);
+            glide.Num("length", 10).Num("time", .6f).Num("duration", 4).Num("width", 1.5f).Num("share", .15f, pct: true).Num("cost", 8);
             glide.TechApplies = (p, item) => MovementSkills.StaffOf(p, HitData.DamageType.Frost);
             glide.TechHold = (n, p, item) => MovementSkills.Press(n, p, (nn, pp) =>
                 MovementSkills.FrostGlide(nn, pp, pp.GetCurrentWeapon(), false));
@@ -207,7 +207,7 @@ namespace PassiveTree.Ravens
                 "Drives the club into the ground: you sink and travel underground up to {range} m to the aimed point, where no one can target you, and burst out, knocking back the enemies within {radius} m for {share} of the weapon's damage.",
                 Inc(Stat.KnockbackPct, .40f), Inc(Stat.AftershockChance, .30f));
             // "speed" and "push" are used only as numbers; the text shows range, radius and share.
-            dive.Num("range", 10).Num("radius", 3).Num("share", 1f, share: true).Num("speed", 18).Num("push", 30)
+            dive.Num("range", 10).Num("radius", 3).Num("share", 1f, pct: true).Num("speed", 18).Num("push", 30)
                 .Keep("share");
             // Qualifies only with a two-handed club; the item argument is ignored.
             dive.TechApplies = (p, item) => MovementSkills.TwoHandedClub(p);
@@ -222,7 +222,7 @@ namespace PassiveTree.Ravens
                 new[] { Subject.Torch, Subject.Movement }, "v2:ground-burning",
                 "For {duration} s you run {speed} faster and running costs far less stamina, leaving small flames behind you that burn {burn} s; enemies crossing them take {share} of the torch's fire damage each second. Costs {cost} eitr, then rests {rest} s. Beside a meta gem it is triggered instead, with any weapon, and its flames take the fire damage of the weapon whose hit triggered it.",
                 Inc(Stat.EffectDurationPct, .25f), Inc(Stat.AilmentBuildPct, .25f, Subject.Burning));
-            rush.Num("duration", 3f).Num("speed", .6f, share: true).Num("burn", 3).Num("share", .20f, share: true).Num("cost", 8).Num("every", .8f).Drawback("rest", 4f);
+            rush.Num("duration", 3f).Num("speed", .6f, pct: true).Num("burn", 3).Num("share", .20f, pct: true).Num("cost", 8).Num("every", .8f).Drawback("rest", 4f);
             // Qualifies whenever a torch can be found for the player, since the hook only tests
             // Torch for null.
             rush.TechApplies = (p, item) => MovementSkills.Torch(p) != null;
@@ -251,7 +251,7 @@ namespace PassiveTree.Ravens
                 Inc(Stat.RangePct, .30f), Flat(Stat.Reload, 1f));
             // Unlike Flight, which uses PaidIn, Grapnel's stamina cost is declared through
             // PaysOwn, and it rests 1.5 s.
-            grap.Num("range", SizeL).Num("share", 1f, share: true).Num("speed", 45).Num("pull", 22)
+            grap.Num("range", SizeL).Num("share", 1f, pct: true).Num("speed", 45).Num("pull", 22)
                 .Num("stamina", SizeM).Drawback("rest", 1.5f).PaysOwn("stamina")
                 .Keep("share");
             // Same rule as Updraft: a crossbow, or any weapon GemWeapons lists for this gem.

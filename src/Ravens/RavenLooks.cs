@@ -620,7 +620,7 @@ namespace PassiveTree.Ravens
         {
             // Unlike Steps, this plays a fixed list through VanillaLook.Play with no rotation and
             // always dims the light to zero. A cut of 0 leaves the prop to end by itself.
-            var go = VanillaLook.Play(names, at, Quaternion.identity);
+            var go = VanillaLook.Play(names, at, Quaternion.identity, false);
             if (go == null) return null;
             if (Mathf.Abs(scale - 1f) > 0.01f) VanillaLook.Scale(go, scale);
             if (colour.a > 0f) VanillaLook.Recolour(go, colour, 1f);

@@ -17,6 +17,7 @@ using UnityEngine;
 
 namespace PassiveTree.Ravens
 {
+    using Node = PassiveTree.Gems.Node;
     /// <summary>
     /// The player's ravens: a pool sized by the flock sources and the Raven Limit.
     /// Each out raven is tied to ONE order — it is spent from the pool when sent

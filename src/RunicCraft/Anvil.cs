@@ -416,7 +416,7 @@ namespace PassiveTree.RunicCraft
                 if (it?.m_dropPrefab != null && it.m_dropPrefab.name == id) n += it.m_stack;
             return n;
         }
-        static bool TakeFromBag(Inventory inv, string id, int n)
+        internal static bool TakeFromBag(Inventory inv, string id, int n)
         {
             if (n <= 0) return true;
             // Snapshot: RemoveItem mutates the list being iterated.

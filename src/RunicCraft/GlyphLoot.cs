@@ -63,6 +63,13 @@ namespace PassiveTree.RunicCraft
             // Drawing the chance first means the weights are only added up when something actually
             // drops.
             if (chance <= 0f || rng.NextDouble() >= chance) return null;
+            return Pick(ctx, rng);
+        }
+
+        /// <summary>The weighted pick alone, for a drop already decided elsewhere: null when no
+        /// glyph is open at this stage.</summary>
+        public static string Pick(LootDrops.Context ctx, Random rng)
+        {
             int stage = Stage(ctx);
             float total = 0f;
             // Only glyphs open at this stage count toward the total, so the odds are spread among

@@ -481,7 +481,7 @@ namespace PassiveTree.RunicCraft
                 // Груда: материалы скрапа получают текстуру скрапа, прочие - грязи; без текстур груда лишь подкрашивается
                 var grass = Tex("bog-mud_albedo", false);
                 var scrap = Tex("bog-scrap_albedo", false);
-                var metal = Tex("bog-scrap_metal", true);
+                var scrapMetal = Tex("bog-scrap_metal", true);
                 foreach (var r in go.GetComponentsInChildren<Renderer>(true))
                 {
                     if (grass == null && scrap == null) { Tint(r, new Color(0.82f, 1f, 0.78f)); continue; }
@@ -497,7 +497,7 @@ namespace PassiveTree.RunicCraft
                         var m = new Material(mats[i]) { name = d.Id + (isScrap ? "_scrap" : "_mud") };
                         m.mainTexture = tex;
                         if (m.HasProperty("_MainTex")) m.SetTexture("_MainTex", tex);
-                        if (isScrap && metal != null && m.HasProperty("_MetallicGlossMap")) { m.SetTexture("_MetallicGlossMap", metal); m.EnableKeyword("_METALLICGLOSSMAP"); }
+                        if (isScrap && scrapMetal != null && m.HasProperty("_MetallicGlossMap")) { m.SetTexture("_MetallicGlossMap", scrapMetal); m.EnableKeyword("_METALLICGLOSSMAP"); }
                         mats[i] = m;
                     }
                     r.sharedMaterials = mats;

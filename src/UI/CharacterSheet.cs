@@ -847,7 +847,7 @@ namespace PassiveTree.UI
                 {
                     Tally t = new Tally();
                     s.SourceRows(row.Value, t.Add);
-                    nums = t.Lines(StatText.FormatInfo(row.Value.Key).Item2, Attrs.Unit(row.Value.Key) != StatUnit.Plain, false);
+                    nums = t.Lines(StatText.FormatInfo(row.Value.Key).Item2, Attrs.Unit(row.Value.Key) != AttrUnit.Quantity, false);
                 }
                 else if (sources != null && sources.Length > 0)
                 {
@@ -859,7 +859,7 @@ namespace PassiveTree.UI
                         // The game's base, food, gear and effect values apply to the stat as a
                         // whole, so they are added only to an unscoped lookup.
                         if (doing.Empty) { Outside(stat, one); }
-                        t.Merge(one, StatText.FormatInfo(stat).Item2, Attrs.Unit(stat) != StatUnit.Plain);
+                        t.Merge(one, StatText.FormatInfo(stat).Item2, Attrs.Unit(stat) != AttrUnit.Quantity);
                     }
                     nums = t.Lines(true, false);
                 }
@@ -1527,7 +1527,7 @@ namespace PassiveTree.UI
                 // line does not read a bare 0.
                 if (Mathf.Abs(total) < 0.0005f) { total = inc; form = Form.Inc; }
             }
-            else if (Attrs.Unit(c) == StatUnit.Plain) { total = nat; flat = flat2; }
+            else if (Attrs.Unit(c) == AttrUnit.Quantity) { total = nat; flat = flat2; }
             else { total = (1f + flat2) * (1f + nat) - 1f; }
             // The total is clamped to the stat's range before it is shown.
             total = StatText.Clamp(c, total);
@@ -1567,7 +1567,7 @@ namespace PassiveTree.UI
                     Tally one = new Tally();
                     s.LineRows(src.stat, a.Overs, a.Gates, a.More, one.Add);
                     if (a.Plain && !a.More) { Outside(src.stat, one); }
-                    t.Merge(one, StatText.FormatInfo(src.stat).Item2, Attrs.Unit(src.stat) != StatUnit.Plain);
+                    t.Merge(one, StatText.FormatInfo(src.stat).Item2, Attrs.Unit(src.stat) != AttrUnit.Quantity);
                 }
                 sb.Append(t.Lines(true, false));
             }

@@ -939,7 +939,7 @@ namespace PassiveTree.UI
         }
 
         // Вид как у поля поиска в меню строительства, шрифт - как у списка рецептов.
-        static void GameLook(InventoryGui g, TMP_InputField input)
+        internal static void GameLook(InventoryGui g, TMP_InputField input)
         {
             var vanilla = Hud.instance != null && Hud.instance.m_buildUi != null
                 ? Traverse.Create(Hud.instance.m_buildUi).Field("m_searchField").GetValue<TMP_InputField>() : null;

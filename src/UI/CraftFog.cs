@@ -125,6 +125,8 @@ namespace PassiveTree.UI
         public class SeamLine { public Vector2[] Pts; public short A, B; }
 
         public static float GladeScale = 0f, LinkScale = 0f;
+        // The sliders run 0..1 of this cap; their labels read it as a percentage.
+        public const float GladeScaleMax = 1f;
 
         /// <summary>
         /// A capsule from A to B with radius R; Id -1 means no corridor owns it.

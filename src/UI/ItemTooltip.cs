@@ -419,7 +419,7 @@ namespace PassiveTree.UI
         internal static string[] LayoutNames => new[] { L.Id("settings.tooltip-vanilla", "Vanilla"), "PoV 2.0" };
 
         internal static void SelectLayout(int index)
-            => Plugin.ItemTooltipStyle.Value = index == 0 ? ItemTooltip.Layout.Vanilla : ItemTooltip.Layout.CardsV2;
+            => Plugin.ItemTooltipStyle.Value = index == 0 ? ItemTooltip.Layout.Vanilla : ItemTooltip.Layout.PoV2;
 
         internal static int LayoutIndex => Wanted ? 1 : 0;
 

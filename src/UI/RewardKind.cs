@@ -14,5 +14,5 @@ namespace PassiveTree.UI
 	/// <summary>
 	/// Members are numbered by declaration order; reordering them changes their stored values.
 	/// </summary>
-	internal enum RewardKind { Level, Boss, Dungeon, Place, Rune, Bonus }
+	internal enum RewardKind { Level, Boss, Dungeon, Place, Rune, Bonus, FirstMajorLevel, MaxLevel }
 }

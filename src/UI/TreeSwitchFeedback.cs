@@ -75,7 +75,7 @@ namespace PassiveTree.UI
             dr.pivot = new Vector2(0.5f, 0.5f);
             dr.anchoredPosition = new Vector2(-8, -6);
             dr.sizeDelta = new Vector2(22, 22);
-            var t = UiKit.Text(mark.transform, "Mark", "!", 17, new Color(0.12f, 0.08f, 0.03f, 1), TextAlignmentOptions.Center, bold: true);
+            var t = UiKit.Text(mark.transform, "Mark", "!", 17, new Color(0.12f, 0.08f, 0.03f, 1), TextAlignmentOptions.Center, title: true);
             UiKit.Stretch(t.gameObject, 0, 0, 0, 0);
             t.raycastTarget = false;
             t.fontStyle = FontStyles.Bold;

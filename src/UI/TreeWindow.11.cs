@@ -532,10 +532,10 @@ public partial class TreeWindow
         // One line only; auto-sizing shrinks it instead.
         cap.textWrappingMode = TextWrappingModes.NoWrap;
 
-        // kio is called once per currency with its horizontal offset, and its results fill the
+        // PayChip is called once per currency with its horizontal offset, and its results fill the
         // fields that RefreshPayStrip updates.
-        payStripCoin = kio(true, 78f, out payStripCoinText);
-        payStripEye = kio(false, 192f, out payStripEyeText);
+        payStripCoin = PayChip(true, 78f, out payStripCoinText);
+        payStripEye = PayChip(false, 192f, out payStripEyeText);
     }
 
     /// <summary>Only the selected half is drawn lit, and both amounts follow
@@ -606,7 +606,7 @@ public partial class TreeWindow
         var model = Model;
         // Every queued add is unqueued first, and a copy of pendingAdd is iterated, so the loop
         // does not depend on Queued leaving the collection untouched.
-        foreach (var id in new List<string>(pendingAdd)) model.Queued(id, add: false);
+        foreach (var id in new List<string>(pendingAdd)) model.Queued(id, on: false);
         pendingAdd.Clear(); pendingChoice.Clear();
         refundSel.Clear();
         refundOpt.Clear();

@@ -280,7 +280,7 @@ namespace PassiveTree.UI
                 {
                     phantomText.text = PhantomTitle();
                     phantomSub.text = PhantomStats();
-                    PlacePhantomSeat(PhantomSeat(open: true));
+                    PlacePhantomSeat(PhantomSeat(paint: true));
                 }
                 if (phantomEye != null)
                 {
@@ -424,7 +424,7 @@ namespace PassiveTree.UI
             string head;
             // Additive stat rows of a scaling stat are described against the tooltip's stats,
             // which are computed once per tooltip, cached in tipStats and reset by TooltipBody.
-            if (StatText.Scales(m.Key) && m.Kind == ModKind.Stat && !m.More)
+            if (StatText.Scales(m.Key) && m.Kind == AffixKind.Standard && !m.More)
                 head = $"<color={good}>{StatText.DescribeFor(m.Key, m.Value, tipStats ??= StatsShown(tipNode, -1))}</color>";
             else if (rowRestated)
                 try { head = $"<color=#8FD3FF>{StatText.DescribeHead(m, x => x)}</color>"; }

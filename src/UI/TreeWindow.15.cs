@@ -130,7 +130,7 @@ namespace PassiveTree.UI
             // ZoomSpeed serves as the starting font size and as the autosize ceiling, with 15 as
             // the floor, so a long localized label shrinks and never wraps.
             TextMeshProUGUI text = UiKit.Text(img.transform, "Label", label, ZoomSpeed, RefinedUI.Ink,
-                TextAlignmentOptions.Center, bold: true);
+                TextAlignmentOptions.Center, title: true);
             UiKit.Stretch(text.gameObject, 13f, 13f, 5f, 5f);
             text.raycastTarget = false;
             text.enableAutoSizing = true; text.fontSizeMin = 15f; text.fontSizeMax = ZoomSpeed;
@@ -289,10 +289,10 @@ namespace PassiveTree.UI
                 if (craftMainZoom > 0f) { zoom = craftMainZoom; content.localScale = Vector3.one * zoom; }
                 // Both dirty flags plus a forced LOD pass redraw the main tree at the restored
                 // pose.
-                cullDirty = true; visibleDirty = true; ApplyLod(forceShow: true);
+                cullDirty = true; visibleDirty = true; ApplyLod(force: true);
             }
             // Entering also forces an LOD pass, after the main layers are hidden.
-            if (on) ApplyLod(forceShow: true);
+            if (on) ApplyLod(force: true);
             PaintTabs();
             Refresh();
             CraftHeader();
@@ -434,7 +434,7 @@ namespace PassiveTree.UI
             craftWait = UiKit.Text(root.transform, "CraftWait",
                 L.Id("ui.crafttree.fog-gathering", "The fog is gathering…"),
                 26f, RefinedUI.Gold,
-                TextAlignmentOptions.Center, bold: true);
+                TextAlignmentOptions.Center, title: true);
             UiKit.Rect(craftWait.gameObject, new Vector2(0.5f, 0.5f), Vector2.zero,
                 new Vector2(TileSize, 40f), null);
             craftWait.raycastTarget = false;

@@ -436,6 +436,8 @@ namespace PassiveTree.UI {
                 var ch = CraftTree.Chunks[i];
                 string id = "area:" + ch.Id;
                 var sb = new StringBuilder();
+                // The English name, then its translation on its own line when that differs.
+                void K(string key, string en) { sb.Append(en).Append('\n'); var t = L.Id(key, en); if (t != en) sb.Append(t).Append('\n'); }
                 if (!string.IsNullOrEmpty(ch.Name)) K("craft.chunk." + ch.Id + ".name", ch.Name);
                 craftAreaHay[id] = SearchText.FoldForSearch(sb.ToString());
                 list.Add(new Node { Id = id, Name = ch.Name ?? ch.Id });

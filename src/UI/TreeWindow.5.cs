@@ -264,10 +264,12 @@ namespace PassiveTree.UI
             return rt;
         }
         private TextMeshProUGUI PtsText(Transform parent, string name, float designX, float designY, float designW, float size, Color c, float scale, bool bold = false,
-            TextAlignmentOptions align = TextAlignmentOptions.TopLeft)
+            TextAlignmentOptions align = TextAlignmentOptions.TopLeft, bool autosize = false)
         {
             // pivot left-top, faithful to the point card's own row geometry
             var t = UiKit.Text(parent, name, "", size * scale, c, align, bold);
+            // An autosized text shrinks to its box on one line instead of wrapping.
+            if (autosize) { t.enableAutoSizing = true; t.fontSizeMin = size * scale * 0.5f; t.fontSizeMax = size * scale; t.textWrappingMode = TextWrappingModes.NoWrap; }
             // designY acts as a baseline, so the top offset is designY minus the font size. For
             // the class name (22, 31, width 170, size 20, scale 0.6) this gives position (13.2,
             // -6.6), size (102, 15.6) and a 12-point font.

@@ -155,7 +155,7 @@ namespace PassiveTree.UI
                 }
                 // Frames start in the On state; PaintClassTree later swaps taken and phantom nodes
                 // to the Chosen frame.
-                var frame = UiKit.NodeFrameOf(d.Frames, n.Size, NodeState.On);
+                var frame = UiKit.NodeFrameOf(d.Frames, n.Size, 1);
                 if (frame != null)
                 {
                     v.Frame = UiKit.Image(go2.transform, "Frame", frame, Color.white);
@@ -219,7 +219,7 @@ namespace PassiveTree.UI
                 bool shownMiss = diff && taken && !IsClassPhantom(d, cn.Local);
                 bool lost = diff && !taken && !start && !phantom;
                 if (v.Frame != null && !start)
-                    v.Frame.sprite = UiKit.NodeFrameOf(d.Frames, cn.Node.Size, taken || phantom ? NodeState.Chosen : NodeState.On) ?? v.Frame.sprite;
+                    v.Frame.sprite = UiKit.NodeFrameOf(d.Frames, cn.Node.Size, taken || phantom ? 2 : 1) ?? v.Frame.sprite;
                 if (v.Bg != null && !start) v.Bg.color = phantom ? TreeStyle.DiffAddFill : new Color(0.09f, HeadBgY, HeadBgY, 0.96f);
                 // Order matters: phantom beats shownMiss, which beats lost, then taken or start,
                 // then reachable, then the default dim grey.

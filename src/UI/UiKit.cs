@@ -275,6 +275,48 @@ namespace PassiveTree.UI
 
         public static float FrameRing(NodeSize s) => 0.82f;
 
+        /// <summary>A nest socket's own frame art (locked or allocated); null when the art is missing.</summary>
+        public static UnityEngine.Sprite NestSocketFrame(int state)
+        {
+            string key = "nest-socket-" + (state == 2 ? "allocated" : "locked");
+            if (!frames.TryGetValue(key, out var sp))
+                frames[key] = sp = LoadSprite("PassiveTree.paintedframe." + key + ".png");
+            return sp;
+        }
+
+        /// <summary>A node frame from a class's frame set, else the plain frame for the size and state.</summary>
+        public static UnityEngine.Sprite NodeFrameOf(string set, NodeSize size, int state)
+        {
+            if (string.IsNullOrEmpty(set)) return NodeFrame(size, state);
+            string key = set + "." + FrameKind(size) + "-" + (state == 2 ? "allocated" : "locked");
+            if (!frames.TryGetValue(key, out var sp))
+                frames[key] = sp = LoadSprite("PassiveTree." + key + ".png");
+            return sp ?? NodeFrame(size, state);
+        }
+
+        /// <summary>The portrait ring of a class's frame set, else the shared ring.</summary>
+        public static UnityEngine.Sprite FrameOf(string set)
+        {
+            if (string.IsNullOrEmpty(set)) return Frame;
+            string key = set + ".portrait-ring";
+            if (!frames.TryGetValue(key, out var sp))
+                frames[key] = sp = LoadSprite("PassiveTree." + key + ".png");
+            return sp ?? Frame;
+        }
+
+        /// <summary>The start mark of a class's frame set, else the shared start mark.</summary>
+        public static UnityEngine.Sprite StartMarkOf(string set)
+        {
+            if (string.IsNullOrEmpty(set)) return StartMark;
+            string key = set + ".start-mark";
+            if (!frames.TryGetValue(key, out var sp))
+                frames[key] = sp = LoadSprite("PassiveTree." + key + ".png");
+            return sp ?? StartMark;
+        }
+
+        /// <summary>A strip texture whose pixels stay readable (LoadImage keeps them), for callers that repaint it.</summary>
+        public static UnityEngine.Texture2D LoadStripReadable(string resource) => LoadStrip(resource);
+
         public static UnityEngine.Sprite MasteryNotableFrame(int state)
         {
             // Any state other than 2 uses the locked art. Index 1 of these arrays is never used.
@@ -287,7 +329,7 @@ namespace PassiveTree.UI
             return mnFrame[slot];
         }
 
-        public static UnityEngine.Sprite NodeFrame(NodeSize size, int state)
+        public static UnityEngine.Sprite NodeFrame(NodeSize size, int state = 0)
         {
             // The size is masked to 4 bits so it always indexes the 16-row tables; sizes that
             // share low bits share a slot.
@@ -1787,11 +1829,11 @@ namespace PassiveTree.UI
             rt.offsetMin = new UnityEngine.Vector2(l, b); rt.offsetMax = new UnityEngine.Vector2(-r, -t);
             return rt;
         }
-        public static UnityEngine.UI.Image Image(UnityEngine.Transform parent, string name, UnityEngine.Sprite sp, UnityEngine.Color c, UnityEngine.UI.Image.Type type = UnityEngine.UI.Image.Type.Simple)
+        public static UnityEngine.UI.Image Image(UnityEngine.Transform parent, string name, UnityEngine.Sprite sp = null, UnityEngine.Color? color = null, UnityEngine.UI.Image.Type type = UnityEngine.UI.Image.Type.Simple)
         {
             var img = Go(name, parent).AddComponent<UnityEngine.UI.Image>();
             // New images never take raycasts; callers that need clicks switch it back on.
-            img.sprite = sp; img.color = c; img.raycastTarget = false; img.type = type;
+            img.sprite = sp; img.color = color ?? UnityEngine.Color.white; img.raycastTarget = false; img.type = type;
             // Simple images keep their aspect ratio unless they use the plain white sprite, which
             // is meant to stretch.
             if (type == UnityEngine.UI.Image.Type.Simple) img.preserveAspect = sp != White;

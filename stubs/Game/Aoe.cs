@@ -22,7 +22,7 @@ public class Aoe : MonoBehaviour
     public string m_statusEffect = "";
     public float m_hitInterval = 1f;
     public bool m_hitOwner;
-    public bool m_damageSelf;
+    public float m_damageSelf;
     public bool m_initRun = true;
     public float m_attackForce;
     public bool m_hitTerrain;

@@ -25,7 +25,7 @@ public class BaseAI : MonoBehaviour
     public float m_chanceToTakeoff = 1f;
     public float m_chanceToLand = 1f;
     public bool CanSeeTarget(Character target) { return false; }
-    public float GetTimeSinceSpawned() { return 0f; }
+    public System.TimeSpan GetTimeSinceSpawned() { return System.TimeSpan.Zero; }
     public virtual void Alert() { }
     public Character m_character;
     public ZNetView m_nview;

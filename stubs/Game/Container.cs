@@ -5,6 +5,8 @@ using UnityEngine;
 
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
+    public EffectList m_openEffects = new EffectList();
+    public EffectList m_closeEffects = new EffectList();
     public enum PrivacySetting { Private, Group, Public }
 
     public string m_name = "Container";

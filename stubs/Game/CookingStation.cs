@@ -5,6 +5,11 @@ using UnityEngine;
 
 public class CookingStation : MonoBehaviour, Hoverable, Interactable
 {
+    public Switch m_addFoodSwitch;
+    public bool m_canOvercookItems = true;
+    public ItemDrop m_overCookedItem;
+    public bool IsItemAllowed(ItemDrop.ItemData item) => false;
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => null;
     public enum Status { NotDone, Done, Burnt }
 
     [Serializable]

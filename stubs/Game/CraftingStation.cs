@@ -5,6 +5,11 @@ using UnityEngine;
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
+    public bool m_canRepair = true;
+    public EffectList m_craftItemDoneFailEffects = new EffectList();
+    public Skills.SkillType m_craftingSkill;
+    public float m_discoverRange = 4f;
+    public int m_useAnimation;
     public static List<CraftingStation> m_allStations = new List<CraftingStation>();
 
     public string m_name = "";

@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class CreatureSpawner : MonoBehaviour
 {
+    public Location m_location;
     public GameObject m_creaturePrefab;
     public float m_triggerDistance = 60f;
     public int m_minLevel = 1;

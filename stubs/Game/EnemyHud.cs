@@ -21,7 +21,7 @@ public class EnemyHud : MonoBehaviour
         public GuiBar m_healthSlow;
         public TMP_Text m_healthText;
         public GuiBar m_stamina;
-        public TMP_Text m_name;
+        public TextMeshProUGUI m_name;
         public float m_hoverTimer = 99999f;
         public bool m_isMount;
     }

@@ -5,6 +5,11 @@ using UnityEngine;
 
 public class EnvMan : MonoBehaviour
 {
+    public long m_environmentPeriod;
+    public long m_environmentDuration = 666L;
+    public Heightmap.Biome m_currentBiome;
+    public List<EnvSetup> GetAvailableEnvironments(Heightmap.Biome biome) => new List<EnvSetup>();
+    public EnvSetup SelectWeightedEnvironment(List<EnvSetup> environments) => environments != null && environments.Count > 0 ? environments[0] : null;
     public static EnvMan instance;
 
     public Light m_dirLight;

@@ -3,6 +3,8 @@ using UnityEngine;
 
 public class FejdStartup : MonoBehaviour
 {
+    public void OnCharacterStart() { }
+    public void OnWorldStart() { }
     public static FejdStartup instance;
 
     public void Awake() => instance = this;

@@ -29,8 +29,11 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public void Awake() => m_nview = GetComponent<ZNetView>();
     public void SlowUpdate() { }
     public void UpdateCover(float dt, bool forceUpdate = false) { }
-    public Status GetStatus() => string.IsNullOrEmpty(GetContent()) ? Status.Empty : Status.Fermenting;
-    public string GetContent() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString(ZDOVars.s_content, "") : "";
+    public Status GetStatus() => GetContent() == 0 ? Status.Empty : Status.Fermenting;
+    public int GetContent() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetInt(ZDOVars.s_content, 0) : 0;
+    public bool IsItemAllowed(int itemHash) => m_conversion.Exists(c => c.m_from != null && c.m_from.gameObject.name.GetStableHashCode() == itemHash);
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => null;
+    public void drop(ItemDrop item) { }
     public bool IsItemAllowed(ItemDrop.ItemData item) => item != null && IsItemAllowed(StandIn.PrefabName(item));
     public bool IsItemAllowed(string itemName) => m_conversion.Exists(c => c.m_from != null && c.m_from.gameObject.name == itemName);
     public string GetHoverText() => Localization.instance.Localize(m_name);
@@ -38,7 +41,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid user, bool hold, bool alt) => false;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => AddItem(user, item);
     public bool AddItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public void RPC_AddItem(long sender, string name) { }
+    public void RPC_AddItem(long sender, int itemHash) { }
     public void RPC_Tap(long sender) { }
     public void DelayedTap() { }
     public void DropAllItems() { }

@@ -3,6 +3,9 @@ using UnityEngine;
 
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
+    public float m_fuelUsageRate = 1f;
+    public bool m_canRefill = true;
+    public float m_coverCheckOffset = 0.5f;
     public string m_name = "Fire";
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;

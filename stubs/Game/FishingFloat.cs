@@ -20,6 +20,6 @@ public class FishingFloat : MonoBehaviour
     public void FixedUpdate() { }
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { }
     public void ReturnBait() { }
-    public static void Catch(Fish fish, Character owner) { }
+    public static string Catch(Fish fish, Character owner) { return null; }
     public void SetCatch(Fish fish) { }
 }

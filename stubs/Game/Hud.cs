@@ -30,7 +30,8 @@ public class Hud : MonoBehaviour
     public RectTransform m_statusEffectListRoot;
     public List<RectTransform> m_statusEffects = new List<RectTransform>();
     public Image m_crosshair;
-    public TMP_Text m_hoverName;
+    public TextMeshProUGUI m_hoverName;
+    public CanvasGroup m_loadingScreen;
     public TMP_Text m_pieceDescription;
     public Image m_damageScreen;
     public GameObject m_pieceSelectionWindow;

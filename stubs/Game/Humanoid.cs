@@ -61,7 +61,7 @@ public class Humanoid : Character
     public void SetupEquipment() { }
     public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend) { }
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false) { return false; }
-    public void HideHandItems(bool onlyRightHand = false, bool animation = true) { }
+    public bool HideHandItems(bool onlyRightHand = false, bool animation = true) { return false; }
     public bool IsDrawingBow() { return false; }
     public override bool BlockAttack(HitData hit, Character attacker) { return default; }
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { return default; }

@@ -35,7 +35,7 @@ public class Inventory
     public int NrOfItems() { return m_inventory.Count; }
     public float GetTotalWeight() { return m_totalWeight; }
 
-    public void Changed()
+    public void Changed(bool a = false, bool b = false)
     {
         UpdateTotalWeight();
         m_onChanged?.Invoke();

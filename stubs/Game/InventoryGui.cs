@@ -35,7 +35,7 @@ public class InventoryGui : MonoBehaviour
     public TMP_Text m_containerName;
     public TMP_Text m_armor;
     public TMP_Text m_weight;
-    public Button m_info;
+    public RectTransform m_info;
     public Button m_dropButton;
     public Button m_stackAllButton;
     public Button m_craftButton;

@@ -5,7 +5,7 @@ public class KeyHints : MonoBehaviour
 {
     public static KeyHints instance;
     public GameObject m_buildHints;
-    public GameObject m_cycleSnapKey;
+    public TMPro.TextMeshProUGUI m_cycleSnapKey;
     public GameObject m_inventoryHints;
     public GameObject m_inventoryWithContainerHints;
 

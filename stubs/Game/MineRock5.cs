@@ -24,7 +24,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
     public HitArea GetHitArea(int index) { return index >= 0 && index < m_hitAreas.Count ? m_hitAreas[index] : null; }
     public void RPC_Damage(long sender, HitData hit, int hitAreaIndex) { }
     public void Damage(HitData hit) { }
-    public void DamageArea(int hitAreaIndex, HitData hit) { }
+    public bool DamageArea(int hitAreaIndex, HitData hit) { return false; }
     public void RPC_SetAreaHealth() { }
     public void Awake() { }
 

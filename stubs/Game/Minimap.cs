@@ -8,6 +8,7 @@ using UnityEngine.UI;
 
 public class Minimap : MonoBehaviour
 {
+    public float PinInteractRadius => 1f;
     public enum MapMode { None, Small, Large }
 
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }

@@ -33,7 +33,7 @@ public class MonsterAI : BaseAI
     public EffectList m_alertedEffects = new EffectList();
     public EffectList m_idleSound = new EffectList();
     public float m_lastFlee;
-    public string m_patrol = "";
+    public bool m_patrol;
     public Vector3 m_lastKnownTargetPos;
     public bool m_beenAtLastPos;
     public bool m_circulateWhileCharging;
@@ -50,7 +50,7 @@ public class MonsterAI : BaseAI
     public float m_minAttackInterval;
     public bool m_huntPlayer;
     public float m_timeSinceSensedTargetCreature;
-    public bool m_fleeIfLowHealth;
+    public float m_fleeIfLowHealth;
     public GameObject GetFollowTarget() { return null; }
     public void SetFollowTarget(GameObject go) { }
                 public void SetEventCreature(bool despawn) { }

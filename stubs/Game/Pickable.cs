@@ -19,7 +19,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public bool m_tarPreventsPicking;
     public int m_enabled = 1;
     public ZNetView m_nview;
-    private bool m_picked;
+    public bool m_picked;
     private bool m_pickedLocal;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();

@@ -56,7 +56,7 @@ public class Player : Humanoid
     public int m_removeRayMask;
     public float m_adrenalineDegenTimer;
     public AnimationCurve m_adrenalineDegenDelay = new AnimationCurve();
-    public float m_adrenalineGainMultiplier = 1f;
+    public AnimationCurve m_adrenalineGainMultiplier = AnimationCurve.Constant(0f, 1f, 1f);
     public Ship GetControlledShip() { return null; }
     public bool InDebugFlyMode() { return false; }
     public void FaceLookDirection() { }

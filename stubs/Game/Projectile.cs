@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Projectile : MonoBehaviour
+public class Projectile : MonoBehaviour, IProjectile
 {
     public bool m_noDamageFriendly;
     public bool m_onlySpawnedProjectilesDealDamage;

@@ -4,6 +4,7 @@ using UnityEngine;
 
 public class RandEventSystem : MonoBehaviour
 {
+    public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
     public static RandEventSystem instance;
     public List<RandomEvent> m_events = new List<RandomEvent>();
     public RandomEvent m_randomEvent;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 public class Raven : MonoBehaviour
 {
+    public bool m_isMunin;
     [Serializable]
     public class RavenText
     {

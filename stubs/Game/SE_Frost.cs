@@ -6,7 +6,13 @@ using UnityEngine;
 public class SE_Frost : StatusEffect
 {
     public float m_minSpeedFactor = 0.4f;
-    public float m_frostSlowMultipliers;
+    public List<ResistanceMultiplier> m_frostSlowMultipliers = new List<ResistanceMultiplier>();
     public void ModifySpeed(Character character, float speed) { }
     public void AddDamage(float damage) { }
+}
+
+public class ResistanceMultiplier
+{
+    public HitData.DamageModifier m_modifier;
+    public float m_multiplier = 1f;
 }

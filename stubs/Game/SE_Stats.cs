@@ -49,7 +49,7 @@ public class SE_Stats : StatusEffect
     public float m_eitrRegenMultiplier = 1f;
     public float m_speedModifier;
     public float m_swimSpeedModifier;
-    public float m_jumpModifier;
+    public Vector3 m_jumpModifier;
     public float m_addMaxCarryWeight;
     public float m_addArmor;
     public float m_damageModifier = 1f;

@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class SapCollector : MonoBehaviour, Hoverable, Interactable
 {
+    public ItemDrop m_spawnItem;
     public string m_name = "Sap collector";
     public int m_maxLevel = 10;
     public float m_secPerUnit = 10f;

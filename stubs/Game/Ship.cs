@@ -4,6 +4,9 @@ using UnityEngine;
 
 public class Ship : MonoBehaviour
 {
+    public float m_stearForce = 0.5f;
+    public float m_sailForceFactor = 0.1f;
+    public float m_rudderSpeed = 0.5f;
     public static readonly List<Ship> Instances = new List<Ship>();
     private static Ship s_currentShip;
 

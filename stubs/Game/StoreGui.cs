@@ -7,6 +7,7 @@ using UnityEngine.UI;
 
 public class StoreGui : MonoBehaviour
 {
+    public RectTransform m_tooltipAnchor;
     public static StoreGui instance;
 
     public GameObject m_rootPanel;

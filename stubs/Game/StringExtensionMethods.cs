@@ -2,6 +2,7 @@
 
 public static class StringExtensionMethods
 {
+    public static string RemoveRichTextTags(this string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "");
     public static int GetStableHashCode(this string str)
     {
         unchecked

@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class Switch : MonoBehaviour
 {
+    public System.Func<string> m_onHover;
     public string m_hoverText = "";
     public string m_name = "";
 }

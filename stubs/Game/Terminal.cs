@@ -6,6 +6,7 @@ using UnityEngine;
 
 public class Terminal : MonoBehaviour
 {
+    public List<string> m_chatBuffer = new List<string>();
     public delegate void ConsoleEvent(ConsoleEventArgs args);
     public delegate List<string> ConsoleOptionsFetcher();
 

@@ -7,6 +7,7 @@ public class TerrainOp : MonoBehaviour
     [Serializable]
     public class Settings
     {
+        public float m_levelOffset;
         public bool m_level;
         public float m_levelRadius = 2f;
         public bool m_square = true;

@@ -5,6 +5,8 @@ using UnityEngine;
 
 public class Trader : MonoBehaviour, Hoverable, Interactable
 {
+    public EffectList m_randomStartTradeFX = new EffectList();
+    public void Say(List<string> texts, string trigger) { }
     [Serializable]
     public class TradeItem
     {

@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class Vagon : MonoBehaviour, Hoverable, Interactable
 {
+    public Rigidbody[] m_bodies = new Rigidbody[0];
     public Transform m_attachPoint;
     public Vector3 m_attachOffset;
     public GameObject m_attachedObject;
@@ -14,6 +15,7 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     public void UpdateMass() { }
     public void SetMass(float mass) { }
     public bool IsAttached() => m_attachedObject != null;
+    public bool IsAttached(Character character) => character != null && m_attachedObject == character.gameObject;
     public bool CanAttach(GameObject go) => true;
     public void AttachTo(GameObject go) => m_attachedObject = go;
     public string GetHoverText() => "$tool_cart";

@@ -4,6 +4,14 @@ using UnityEngine;
 
 public class WearNTear : MonoBehaviour, IDestructible
 {
+    public GameObject m_new;
+    public int m_minToolTier;
+    public bool m_snowDamageImmune;
+    public bool m_ashDamageImmune;
+    public bool m_ashDamageResist;
+    public bool m_burnable = true;
+    public bool m_supports = true;
+    public bool m_triggerPrivateArea = true;
     public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
 
     private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();

@@ -27,6 +27,7 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.Meadows;
     public BiomeSector GetBiomeSector(Vector3 point, bool waterAlwaysOcean) => new BiomeSector { m_biome = GetBiome(point) };
     public float GetHeight(float wx, float wy) => 31f;
+    public float GetHeight(float wx, float wy, out Color mask) { mask = Color.black; return GetHeight(wx, wy); }
     public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration = false, bool noMask = false)
     {
         mask = Color.black;

@@ -76,6 +76,7 @@ public class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(H(name), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out var v) ? v : defaultValue;
+    public bool GetByteArray(int hash, out byte[] value) => m_bytes.TryGetValue(hash, out value);
     public ZDOID GetZDOID(string name) => GetZDOID(H(name));
     public ZDOID GetZDOID(int hash) => m_zdoids.TryGetValue(hash, out var v) ? v : ZDOID.None;
 

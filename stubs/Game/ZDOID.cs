@@ -4,6 +4,7 @@ using System;
 public struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0u);
+    public int CompareTo(ZDOID other) => UserID != other.UserID ? UserID.CompareTo(other.UserID) : ID.CompareTo(other.ID);
 
     public ZDOID(long userID, uint id)
     {

@@ -8,6 +8,7 @@ public class ZInput
 {
     public class ButtonDef
     {
+        public string GetActionPath(bool gamepad) => "";
         public string Name = "";
         public InputAction ButtonAction;
         public bool Pressed;

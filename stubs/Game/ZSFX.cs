@@ -4,6 +4,8 @@ using UnityEngine;
 
 public class ZSFX : MonoBehaviour, IMonoUpdater
 {
+    public float m_basePitch = 1f;
+    public void FadeOut() { }
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
 
     public AudioClip[] m_audioClips = new AudioClip[0];

@@ -6,6 +6,7 @@ using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
 {
+    public int m_solidRayMask;
     public enum SpawnMode { Full, Client, Ghost }
 
     public struct SectorIndex : IEquatable<SectorIndex>

@@ -65,7 +65,7 @@ namespace PassiveTree.Encounters.HallMaps
                     {
                         // Gear alternates weapon, armour, weapon...; with Gear = 3 that is two
                         // weapons and one armour.
-                        items.AddRange(EncounterLoot.Roll((i & 1) == 0 ? EncounterLoot.Kind.Weapon
+                        items.AddRange(EncounterLoot.Roll((i & 1) == 0 ? EncounterLoot.Kind.Weapons
                             : EncounterLoot.Kind.Armour, boss, 1, rng));
                         HildirRolls++;
                     }

@@ -21,7 +21,7 @@ namespace PassiveTree.Encounters.HallMaps
             lastTick = Time.time;
 
             rootSeen = Root;
-            try { ClientTick(dt); } catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "клиент: " + e.Message + "\n" + e.StackTrace, error: true); }
+            try { ClientTick(dt); } catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "клиент: " + e.Message + "\n" + e.StackTrace, warning: true); }
 
             // Ownership belongs to whoever stands in the hall: a copy inside
             // it claims the record unless the current owner's player is here
@@ -48,7 +48,7 @@ namespace PassiveTree.Encounters.HallMaps
             if (nview.IsOwner() && !Headless) StampWriter(me0);
 
             if (!nview.IsOwner() || Headless) return;
-            try { OwnerTick(dt); } catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "забег: " + e.Message + "\n" + e.StackTrace, error: true); }
+            try { OwnerTick(dt); } catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "забег: " + e.Message + "\n" + e.StackTrace, warning: true); }
         }
 
         /// <summary>At most once a second.</summary>
@@ -374,7 +374,7 @@ namespace PassiveTree.Encounters.HallMaps
                 var at = pkg.ReadVector3();
                 ok = Handle(act, a, b, pid, name, at, out payload);
             }
-            catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "запрос: " + e.Message, error: true); }
+            catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "запрос: " + e.Message, warning: true); }
             var back = new ZPackage();
             back.Write(ticket);
             back.Write(ok);
@@ -390,7 +390,7 @@ namespace PassiveTree.Encounters.HallMaps
             if (waiting.TryGetValue(ticket, out var done))
             {
                 waiting.Remove(ticket);
-                try { done(ok, payload); } catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "ответ: " + e.Message, error: true); }
+                try { done(ok, payload); } catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "ответ: " + e.Message, warning: true); }
             }
         }
 
@@ -495,7 +495,7 @@ namespace PassiveTree.Encounters.HallMaps
                 if (me == null || !Inside(me.transform.position)) return;
                 HallMapFx.Event(this, kind, at, r, time, text);
             }
-            catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "fx: " + e.Message, error: true); }
+            catch (Exception e) { LogOnce.Say("[Чертоги/карты]", "fx: " + e.Message, warning: true); }
         }
 
         internal static void Fx(string prefab, Vector3 at) => HallsRun.Fx(prefab, at);

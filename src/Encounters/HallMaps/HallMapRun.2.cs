@@ -476,7 +476,7 @@ namespace PassiveTree.Encounters.HallMaps
         // ---- requests (client to owner) ----------------------------------------------
 
         /// A request from here to the owner; the answer comes back through done.
-        public void Ask(Act act, int a, int b, Action<bool, string> done = null)
+        public void Ask(Act act, int a = 0, int b = 0, Action<bool, string> done = null)
         {
             Player me = Player.m_localPlayer;
             if (!Valid || me == null)
@@ -670,7 +670,7 @@ namespace PassiveTree.Encounters.HallMaps
             return at;
         }
 
-        internal void Broadcast(FxKind kind, Vector3 at, float r, float time, string text)
+        internal void Broadcast(FxKind kind, Vector3 at, float r, float time, string text = "")
         {
             if (!Valid)
             {

@@ -48,7 +48,7 @@ namespace PassiveTree.Encounters.HallMaps
             {
                 // Skips records that are closed and not won, unless the player has a grave there;
                 // open records and closed victories stay in play.
-                if (!(!r.GetBool(KClosed, false) || r.GetInt(KStatus, 0) == (int)(Status.Victory)) && !GraveIn(r, pid)) continue;
+                if (!(!r.GetBool(KClosed, false) || r.GetInt(KStatus, 0) == SWon) && !GraveIn(r, pid)) continue;
                 bool here = r.GetString(KGateId, "") == gate;
                 // A player outside the party is only ever placed in this record for a grave.
                 if (!Ids(r.GetString(KParty, "")).Contains(pid))
@@ -60,14 +60,14 @@ namespace PassiveTree.Encounters.HallMaps
                 bool alive = !died && !Ids(r.GetString(KQuit, "")).Contains(pid);
                 // A living member of a live or cleared run rejoins only through its own entrance;
                 // from any other entrance the loop moves on to other records.
-                if ((st == (int)Status.Live || st == (int)Status.Cleared) && alive) { if (here) return (LobbySpawn(r), "rejoin"); continue; }
+                if ((st == SReady || st == SActive) && alive) { if (here) return (LobbySpawn(r), "rejoin"); continue; }
                 // A member who died in a cleared run goes back to the lobby; this check comes
                 // before the grave check, so it wins even when a grave exists.
-                if (st == (int)Status.Cleared && died) return (LobbySpawn(r), "fellows");
+                if (st == SActive && died) return (LobbySpawn(r), "fellows");
                 if (GraveIn(r, pid) && Reachable(r)) return (LobbySpawn(r), "grave");
                 // A won, lost or still-gathering record that is not closed takes its member back
                 // to its lobby, and only at its own entrance.
-                if ((st == (int)Status.Victory || st == (int)Status.Defeat || st == (int)Status.Open) && !r.GetBool(KClosed, false) && here)
+                if ((st == SWon || st == SFailed || st == SLobby) && !r.GetBool(KClosed, false) && here)
                     return (LobbySpawn(r), "lobby");
             }
             // 2. a party already gathering here, and who is standing in it
@@ -80,7 +80,7 @@ namespace PassiveTree.Encounters.HallMaps
                 foreach (ZDO r in recs)
                 {
                     if (r.GetString(KGateId, "") != gate) continue;
-                    if (r.GetBool(KClosed, false) || r.GetInt(KStatus, 0) != (int)Status.Open) continue;
+                    if (r.GetBool(KClosed, false) || r.GetInt(KStatus, 0) != SLobby) continue;
                     if (spots.Any(p => InLobbyOf(r, p)))
                         return (LobbySpawn(r), "joined");
                 }
@@ -108,7 +108,7 @@ namespace PassiveTree.Encounters.HallMaps
             z.Set(KLvl, Mathf.Max(1, lvl)); z.Set(KTheme, (int)th);
             z.Set(KGate, gz != null ? HallsGate.OutsideOf(gz) : Vector3.zero);
             z.Set(KGateId, gz != null ? HallsGate.KeyOf(gz) : "");
-            z.Set(KStatus, (int)Status.Open);
+            z.Set(KStatus, SLobby);
             z.Set(KMade, (long)(Now * 1000)); z.Set(KSeen, (long)(Now * 1000));
             // Names are stored as id:name pairs joined by ';', so both separators become spaces
             // inside a name; for example player 42 named a:b is stored as "42:a b".
@@ -147,8 +147,8 @@ namespace PassiveTree.Encounters.HallMaps
                     // cell.
                     if (HallsRooms.Flat(SlotOf(rec), plat) > 600f) continue;
                     // the second pass clears away a closed record that nobody stands in and no grave holds
-                    if (pass == 1 && rec.GetBool(KClosed, false) && rec.GetInt(KStatus, 0) != (int)(Status.Cleared)
-                        && rec.GetInt(KStatus, 0) != (int)(Status.Live) && rec.GetInt(KStatus, 0) != (int)Status.Launching
+                    if (pass == 1 && rec.GetBool(KClosed, false) && rec.GetInt(KStatus, 0) != SActive
+                        && rec.GetInt(KStatus, 0) != SReady && rec.GetInt(KStatus, 0) != SLaunching
                         && !spots.Any(p => InSlotOf(rec, p)) && !GraveIn(rec, 0L))
                     {
                         // After the record is destroyed, the loop keeps checking the other records
@@ -188,9 +188,9 @@ namespace PassiveTree.Encounters.HallMaps
                     int st = ours.GetInt(KStatus, 0);
                     // A repeated launch of a map whose run is live or cleared returns the same run
                     // id without touching the record.
-                    if (st == (int)Status.Live || st == (int)Status.Cleared) { Reply(true, runId); return; }
-                    if (st == (int)Status.Victory || st == (int)Status.Defeat || st == (int)Status.Ended) { Fail("spent"); return; }
-                    if (st == (int)Status.Launching) rec = ours; // a launch that never finished
+                    if (st == SReady || st == SActive) { Reply(true, runId); return; }
+                    if (st == SWon || st == SFailed || st == SClosed) { Fail("spent"); return; }
+                    if (st == SLaunching) rec = ours; // a launch that never finished
                 }
                 var plan = HallMapPlan.Of(map);
                 var fault = plan.Verify();
@@ -199,7 +199,7 @@ namespace PassiveTree.Encounters.HallMaps
                 if (fault.Count > 0)
                 {
                     Plugin.Log?.LogWarning("[Halls/maps] map " + map.Id + " does not build: " + string.Join("; ", fault));
-                    if (rec != null) { rec.SetOwner(ZDOMan.GetSessionID()); rec.Set(KStatus, (int)Status.Open); rec.Set(KMapId, ""); }
+                    if (rec != null) { rec.SetOwner(ZDOMan.GetSessionID()); rec.Set(KStatus, SLobby); rec.Set(KMapId, ""); }
                     Fail("build:" + fault[0]); return;
                 }
                 // The first party entry is the opener; with no party it is 0, and 0 is left out of
@@ -212,10 +212,10 @@ namespace PassiveTree.Encounters.HallMaps
                 if (rec == null)
                 {
                     // a later map may not start while earlier halls are still standing
-                    if (recs.Any(r => r.GetBool(KClosed, false) && r.GetInt(KStatus, 0) != (int)Status.Victory && r.GetInt(KStatus, 0) != (int)Status.Defeat))
+                    if (recs.Any(r => r.GetBool(KClosed, false) && r.GetInt(KStatus, 0) != SWon && r.GetInt(KStatus, 0) != SFailed))
                         { Fail(L.Id("enc.hmap.why.halls-open", "These halls are still open: wait until the last one is out and the door comes down")); return; }
-                    rec = recs.FirstOrDefault(r => r.GetInt(KStatus, 0) == (int)Status.Launching)
-                       ?? recs.FirstOrDefault(r => r.GetInt(KStatus, 0) == (int)Status.Open);
+                    rec = recs.FirstOrDefault(r => r.GetInt(KStatus, 0) == SLaunching)
+                       ?? recs.FirstOrDefault(r => r.GetInt(KStatus, 0) == SLobby);
                 }
                 if (rec == null)
                 {
@@ -232,7 +232,7 @@ namespace PassiveTree.Encounters.HallMaps
                 }
                 int was = rec.GetInt(KStatus, 0);
                 // A record already running a different map is refused as busy.
-                if ((was == (int)Status.Live || was == (int)Status.Cleared) && rec.GetString(KMapId, "") != map.Id)
+                if ((was == SReady || was == SActive) && rec.GetString(KMapId, "") != map.Id)
                     { Fail("busy"); return; }
                 oldStatus = was; oldMapId = rec.GetString(KMapId, ""); oldMap = rec.GetString(KMap, "");
                 rec.SetOwner(ZDOMan.GetSessionID());
@@ -240,12 +240,12 @@ namespace PassiveTree.Encounters.HallMaps
                 // The record stays Launching while it is reset. ServerWatch turns a Launching
                 // record back to Open after 120 s, so a launch cut off midway does not hold the
                 // floor.
-                rec.Set(KStatus, (int)Status.Launching);
+                rec.Set(KStatus, SLaunching);
                 rec.Set(KMapId, map.Id); rec.Set(KMap, map.Encode());
                 SetT(rec, KLaunchAt, Now); mine = true;
                 // The sequence counter rises once per launch; resuming an unfinished launch does
                 // not raise it again.
-                if (was != (int)Status.Launching) rec.Set(KSeq, rec.GetInt(KSeq, 0) + 1);
+                if (was != SLaunching) rec.Set(KSeq, rec.GetInt(KSeq, 0) + 1);
                 // Every plan cell and the boss cell pass through ResetCell, so no cell state from
                 // an earlier run carries over.
                 foreach (int cell in plan.Cells.Select(x => x.Index).Concat(new[] { plan.BossIndex }))
@@ -277,7 +277,7 @@ namespace PassiveTree.Encounters.HallMaps
                 HallMapConstructs.TakeDown(SlotOf(rec), "relaunch");
                 // Run id and Live are written last, so an exception before this point leaves KRun
                 // unchanged and lets the catch reset the status.
-                rec.Set(KRun, runId); rec.Set(KStatus, (int)Status.Live);
+                rec.Set(KRun, runId); rec.Set(KStatus, SReady);
                 Reply(true, runId);
             }
             catch (System.Exception e)
@@ -285,9 +285,9 @@ namespace PassiveTree.Encounters.HallMaps
                 Plugin.Log?.LogWarning("[Halls/maps] launch: " + e);
                 // Rolls back only when this call marked the record and it is still Launching. The
                 // status returns to its saved value, or to Open when none was saved.
-                if (rec != null && mine && rec.GetInt(KStatus, 0) == (int)Status.Launching)
+                if (rec != null && mine && rec.GetInt(KStatus, 0) == SLaunching)
                 {
-                    rec.Set(KStatus, oldStatus < 0 ? (int)(Status.Open) : oldStatus);
+                    rec.Set(KStatus, oldStatus < 0 ? SLobby : oldStatus);
                     rec.Set(KMapId, oldMapId ?? ""); rec.Set(KMap, oldMap ?? "");
                 }
                 Fail("error");
@@ -403,7 +403,7 @@ namespace PassiveTree.Encounters.HallMaps
             {
                 if (z.GetString(KRun, "") != run) continue;
                 int st = z.GetInt(KStatus, 0);
-                if (st == (int)Status.Victory || st == (int)Status.Defeat || st == (int)Status.Ended) return "run " + run + " is already over";
+                if (st == SWon || st == SFailed || st == SClosed) return "run " + run + " is already over";
                 if (!z.IsOwner()) z.SetOwner(ZDOMan.GetSessionID());
                 ServerFail(z, "admin");
                 return "run " + run + " failed and closed";
@@ -418,7 +418,7 @@ namespace PassiveTree.Encounters.HallMaps
             // missing run or map id shows as "-".
             var rows = new List<string>();
             foreach (ZDO z in AllRecords())
-                if (z.GetInt(KStatus, 0) is int s && s != (int)Status.Victory && s != (int)Status.Defeat && s != (int)Status.Ended)
+                if (z.GetInt(KStatus, 0) is int s && s != SWon && s != SFailed && s != SClosed)
                     rows.Add("run " + z.GetString(KRun, "-") + " status " + s + " map " + z.GetString(KMapId, "-") + " party " + z.GetString(KNames, ""));
             return rows.Count == 0 ? "no open runs" : string.Join("\n", rows);
         }
@@ -450,7 +450,7 @@ namespace PassiveTree.Encounters.HallMaps
                     }
                 // For 8 s after launch, players who step into the lobby are added to a live party.
                 // where is fetched once per watch and shared by all records.
-                if (st == (int)(Status.Live) && Now - rec.GetLong(KLaunchAt, 0L) / 1000.0 < 8)
+                if (st == SReady && Now - rec.GetLong(KLaunchAt, 0L) / 1000.0 < 8)
                 {
                     where = where ?? PlayerPositions();
                     var standing = Ids(rec.GetString(KParty, ""));
@@ -465,14 +465,14 @@ namespace PassiveTree.Encounters.HallMaps
                     }
                 }
                 // A launch that has not reached Live after 120 s is set back to Open with no map.
-                if (st == (int)(Status.Launching) && Now - rec.GetLong(KLaunchAt, 0L) / 1000.0 > 120)
+                if (st == SLaunching && Now - rec.GetLong(KLaunchAt, 0L) / 1000.0 > 120)
                 {
                     rec.SetOwner(ZDOMan.GetSessionID());
-                    rec.Set(KStatus, (int)Status.Open); rec.Set(KMapId, "");
+                    rec.Set(KStatus, SLobby); rec.Set(KMapId, "");
                     Plugin.Log?.LogWarning("[Halls/maps] interrupted launch of map " + runA + " removed");
                     continue;
                 }
-                if (st == (int)(Status.Live) || st == (int)(Status.Cleared))
+                if (st == SReady || st == SActive)
                 {
                     where = where ?? PlayerPositions();
                     var party = Ids(rec.GetString(KParty, ""));
@@ -495,23 +495,23 @@ namespace PassiveTree.Encounters.HallMaps
                 }
                 // ServerFinish only starts the gate closing, and it is checked on every watch
                 // while the run stands at Victory.
-                if (st == (int)(Status.Victory)) ServerFinish(rec, where ??= PlayerPositions());
+                if (st == SWon) ServerFinish(rec, where ??= PlayerPositions());
                 // the floor's constructs come down once for each run that is over
-                if (st == (int)(Status.Victory) || st == (int)(Status.Defeat) || st == (int)(Status.Ended))
+                if (st == SWon || st == SFailed || st == SClosed)
                 {
                     // downSent.Add returns true only the first time for a record and run pair, so
                     // the constructs come down once per run in this process.
                     if (downSent.Add(rec.m_uid + "/" + rec.GetString(KRun, "")))
                     {
                         Vector3 floor = SlotOf(rec);
-                        string why = st == (int)(Status.Victory) ? "won" : st == (int)(Status.Defeat) ? "failed" : "closed";
+                        string why = st == SWon ? "won" : st == SFailed ? "failed" : "closed";
                         HallMapConstructs.TakeDown(floor, why);
                     }
                 }
                 // The end event uses the map id. endedSent stops repeat work in this process, and
                 // the world key check decides whether the callback, the key and the save happen.
                 // Example: map id a-b gives key pov_hmapend_ab.
-                if (st == (int)(Status.Victory) || st == (int)(Status.Defeat))
+                if (st == SWon || st == SFailed)
                     if (runA.Length > 0 && !endedSent.Contains(runA))
                     {
                         string einit = "pov_hmapend_" + runA.Replace("-", "");
@@ -519,10 +519,10 @@ namespace PassiveTree.Encounters.HallMaps
                         {
                             // A throwing callback is logged and does not stop the world key from
                             // being set.
-                            try { HallMapApi.RunEnded?.Invoke(runA, st == (int)(Status.Victory)); }
+                            try { HallMapApi.RunEnded?.Invoke(runA, st == SWon); }
                             catch (System.Exception e) { Plugin.Log?.LogWarning("[Halls/maps] RunEnded: " + e.Message); }
-                            WorldKeys.Set(einit + " " + (st == (int)(Status.Victory) ? "won" : "failed"));
-                            Plugin.Log?.LogInfo("[Halls/maps] map run " + runA + " ended: " + (st == (int)(Status.Victory) ? "victory" : "defeat"));
+                            WorldKeys.Set(einit + " " + (st == SWon ? "won" : "failed"));
+                            Plugin.Log?.LogInfo("[Halls/maps] map run " + runA + " ended: " + (st == SWon ? "victory" : "defeat"));
                             HallMapServer.SaveNow("run end", true);
                         }
                         endedSent.Add(runA);

@@ -262,14 +262,14 @@ public partial class HallMapRun : MonoBehaviour {
             // Solid and named, with its own collider.
             var gateGo = new GameObject("PT_HMapGate");
             gateGo.transform.SetParent(lobbySet.transform, false);
-            gateGo.transform.localPosition = gate.Value.Center;
+            gateGo.transform.localPosition = gate.Value.at;
             // Parts whose tag includes "gate", alone or joined by '+', are rebuilt under gateGo at
             // positions relative to the gate centre, so they sit where the layout put them.
             foreach (var part in L.Parts)
-                if (part.Tag != null && part.Tag.Split('+').Contains("gate")) HallMapBuilder.Make(new Layout.Part { Prefab = part.Prefab, Pos = part.Pos - gate.Value.Center, Rot = part.Rot, Scale = part.Scale }, gateGo.transform, Theme);
+                if (part.Tag != null && part.Tag.Split('+').Contains("gate")) HallMapBuilder.Make(new Layout.Part { Prefab = part.Prefab, Pos = part.Pos - gate.Value.at, Rot = part.Rot, Scale = part.Scale }, gateGo.transform, Theme);
             // A width of 0.5 or less counts as no size, and a fixed 8 by 9.5 by 0.6 box is used
             // instead. The collider depth never goes below 0.4.
-            var colSz = gate.Value.Size.x > 0.5f ? gate.Value.Size : new Vector3(8f, 9.5f, 0.6f);
+            var colSz = gate.Value.size.x > 0.5f ? gate.Value.size : new Vector3(8f, 9.5f, 0.6f);
             gateGo.AddComponent<BoxCollider>().size = new Vector3(colSz.x, colSz.y, Mathf.Max(0.4f, colSz.z));
             gateGo.layer = HallMapBuilder.SolidLayer;
             var gateC = gateGo.AddComponent<HallMapGate>();

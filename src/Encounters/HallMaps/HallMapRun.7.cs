@@ -132,7 +132,7 @@ public partial class HallMapRun : MonoBehaviour {
     internal Character SpawnMob(string id, Vector3 at, int cell, int role, int native, int slot = -1) {
         var scene = ZNetScene.instance;
         GameObject prefab = scene ? scene.GetPrefab(id) : null;
-        if (prefab == null) { LogOnce.Say("[Halls/maps]", $"no creature {id}", forced: true); return null; }
+        if (prefab == null) { LogOnce.Forget("[Halls/maps]"); LogOnce.Say("[Halls/maps]", $"no creature {id}"); return null; }
         // Face the room's entrance (the stamp-time rotation), not whatever direction the reinforcement
         // position was computed in.
         var target = Plan != null
@@ -438,7 +438,7 @@ public partial class HallMapRun : MonoBehaviour {
                     if (SpawnBatch(cell, Mathf.Min(4, Mathf.Min(plan - sp, maxN - alive - soon)), present, false) > 0) noSpot[cell.Index] = 0;
                     else if ((noSpot[cell.Index] = noSpot.TryGetValue(cell.Index, out var n0) ? n0 + 1 : 1) > 10) {
                         Z.Set(C(cell.Index, "plan"), sp);   // nowhere to put them: close the plan, or the fight waits forever
-                        LogOnce.Say("[Halls/maps]", $"cell {cell.C},{cell.R}: no spots for reinforcements - fight closed at {sp}", forced: true);
+                        LogOnce.Forget("[Halls/maps]"); LogOnce.Say("[Halls/maps]", $"cell {cell.C},{cell.R}: no spots for reinforcements - fight closed at {sp}");
                     }
                 }
             }

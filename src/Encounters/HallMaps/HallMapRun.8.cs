@@ -94,7 +94,7 @@ public partial class HallMapRun : MonoBehaviour {
       var pos = eliteSpots.Count > 0 ? eliteSpots[i % eliteSpots.Count] + (i >= eliteSpots.Count ? new Vector3(1.5f, 0, 1.5f) : Vector3.zero) : World(cell.At + new Vector3(6, 0, 6));
       // In blight rooms elites become a mist Brute kin, or a Special kin if no Brute exists, at
       // the Mistlands level.
-      var live = RuleOf(cell) == "blight" ? (BlightMist.MistKin(RunicBiomeKin.Slot.Brute) ?? BlightMist.MistKin(RunicBiomeKin.Slot.Special)) : null;
+      var live = RuleOf(cell) == "blight" ? (BlightMist.MistKin(RunicBiomeKin.Slot.Brute, UnityEngine.Random.value) ?? BlightMist.MistKin(RunicBiomeKin.Slot.Special, UnityEngine.Random.value)) : null;
       Queue(live != null ? live.name : HallMapSpawns.EliteFor(cell.Biome, cell.Room.Type),
         Ground(pos), cell.Index, 1, live != null ? BiomeLevels.Of(Heightmap.Biome.Mistlands) : 0, 1.6f + i * 0.2f);
       livingElites++;

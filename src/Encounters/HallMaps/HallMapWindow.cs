@@ -169,7 +169,7 @@ public static class HallMapWindow
         {
             var cs = new Vector3[4];
             var hs = new Vector3[4];
-            gui.m_craftingStationName.transform.GetWorldCorners(cs);
+            ((RectTransform)gui.m_craftingStationName.transform).GetWorldCorners(cs);
             host.GetWorldCorners(hs);
             var i = host.lossyScale.y > 0 ? host.lossyScale.y : 1;
             // The station's name is measured in world space and divided by the panel's vertical

@@ -135,7 +135,7 @@ public static class HallsDeath
                 if (run.Status == 1 && run.Party.Contains(__instance.GetPlayerID()))
                 {
                     // An ask and not a send: the host runs the voyage.
-                    run.Ask(HallsRun.Act.Died);
+                    run.Ask(HallsRun.Act.Died, 0, 0);
                 }
             }
             catch (System.Exception ex) { LogOnce.Say("[Чертоги]", "смерть: " + ex.Message, true); }

@@ -625,7 +625,7 @@ namespace PassiveTree.Encounters.Halls
             var th = (Theme)run.GetInt("h.theme", 0);
             // Only the start origin with floors present selects variant 1; every other origin uses
             // variant 0.
-            var lay = HallsRooms.Get(HallsRooms.Kind.StartSet, th, Trial.Watch, origin == HallsRun.StartAt && HallsRooms.Floors > 0 ? 1 : 0);
+            var lay = HallsRooms.Get(HallsRooms.Kind.Entrance, th, Trial.Watch, origin == HallsRun.StartAt && HallsRooms.Floors > 0 ? 1 : 0);
             return run.GetVec3("h.slot", run.GetPosition()) + origin + lay.Anchor("spawn-player", new Vector3(0f, 0f, 2.4f))
                 + Vector3.up * 0.4f;
         }

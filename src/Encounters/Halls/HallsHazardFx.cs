@@ -111,10 +111,10 @@ public class HallsHazardFx : MonoBehaviour
                           : text == "rock" ? 0.9f : text == "storm" ? 0.9f
                           : text == "ash" ? 0.8f : 0.8f;
                 // Any strike name other than rock, storm or ash scales by the StormAltar hazard.
-                Hazard hz = text == "rock" ? Hazard.PowderFloor
-                          : text == "storm" ? Hazard.CrestStorm
-                          : text == "ash" ? Hazard.CinderhomeSmoke
-                          : Hazard.StormAltar;
+                Hazard hz = text == "rock" ? Hazard.VaultWrath
+                          : text == "storm" ? Hazard.StormRunes
+                          : text == "ash" ? Hazard.AshRemains
+                          : Hazard.GrimOath;
                 strikes.Add(new Strike
                 {
                     Run = run,

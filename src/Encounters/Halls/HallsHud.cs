@@ -57,7 +57,7 @@ public class HallsHud : MonoBehaviour
                 }
                 inst.Refresh();
             }
-            catch (Exception e) { LogOnce.Say("[Чертоги]", "панель: " + e.Message, stacktrace: true); }
+            catch (Exception e) { LogOnce.Say("[Чертоги]", "панель: " + e.Message + "\n" + e.StackTrace); }
         }
     }
 

@@ -54,13 +54,13 @@ public class HallsLanes : MonoBehaviour
                 // free check keeps kits out of door spans.
                 HallsKits.Place("halls-kit-firelane", transform,
                     new Vector3(x, 0f, z), Quaternion.Euler(0f,
-                    (i * 7 + (int)x) % 4 * 90f, 0f), free: free);
+                    (i * 7 + (int)x) % 4 * 90f, 0f), blocked: free);
                 // A second kit goes between segments only when it still leaves a 1 m margin before
                 // the right edge.
                 if (x + 3f < w / 2 - 1f) HallsKits.Place(
                     "halls-kit-firelane", transform,
                     new Vector3(x + 2f, 0f, z), Quaternion.Euler(0f,
-                    (i * 11 + (int)x) % 4 * 90f, 0f), free: free);
+                    (i * 11 + (int)x) % 4 * 90f, 0f), blocked: free);
                 Light li = go.AddComponent<Light>();
                 li.type = LightType.Point;
                 li.range = 4f;

@@ -83,7 +83,7 @@ public class HallsProp : MonoBehaviour, Hoverable, Interactable, IDestructible
         if (thing) {
             HallsDoor door = go.AddComponent<HallsDoor>();
             door.Fill = kind != PropKind.Portal;
-            door.Kind = kind == PropKind.Back ? HallsDoor.Look.Back : kind == PropKind.Exit ? HallsDoor.Look.Exit : HallsDoor.Look.Gate;
+            door.Kind = kind == PropKind.Back ? HallsDoor.Look.WayBack : kind == PropKind.Exit ? HallsDoor.Look.WayOn : HallsDoor.Look.Plain;
             door.Tint = kind == PropKind.Back ? new Color(0.55f, 0.65f, 0.8f) : kind == PropKind.Exit ? new Color(1f, 0.75f, 0.35f) : kind == PropKind.Portal ? new Color(0.6f, 0.9f, 0.35f) : new Color(0.45f, 0.7f, 1f);
         }
         // The props the theme already lights: the worked pillar, the core, the

@@ -120,7 +120,7 @@ namespace PassiveTree.Encounters.Halls
             // Перед новой комнатой убираются остатки прежней.
             try
             {
-                int reaped = HallsSweep.ClearSet(this, RoomAt, HallsRooms.Kind.Room, keepLatched: true);
+                int reaped = HallsSweep.ClearSet(this, RoomAt, HallsRooms.Kind.Room, mobs: false);
                 if (reaped > 0) Plugin.Log?.LogInfo($"[Чертоги] комната убрана перед новой: {reaped}");
             }
             catch (Exception e) { LogOnce.Say("[Чертоги]", "уборка комнаты: " + e.Message); }
@@ -461,7 +461,7 @@ namespace PassiveTree.Encounters.Halls
                         var alt = Ids(z.GetString("h.alt" + floor)); var got = Ids(z.GetString("h.altgot" + floor));
                         if (!alt.Contains(pid) || got.Contains(pid)) return false;
                         got.Add(pid); z.Set("h.altgot" + floor, Join(got));
-                        HallsPoints.Record(Id + "f" + floor, floor, pid);
+                        HallsPoints.Record(Id + "f" + floor, floor, new[] { pid });
                         return true;
                     }
 

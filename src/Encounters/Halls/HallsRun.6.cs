@@ -23,7 +23,7 @@ public partial class HallsRun : MonoBehaviour
         return dict;
     }
 
-    internal void Grant(int dealCount, Source src, int node, int idx, Vector3 at, string extra)
+    internal void Grant(int dealCount, Source src, int node, int idx, Vector3 at, string extra = "")
     {
         var items = HallsLoot.Roll(this, src, node, idx, dealCount, at, extra);
         if (items.Count == 0) { Fx("vfx_corpse_destruction_small", at); return; }
@@ -108,7 +108,7 @@ public partial class HallsRun : MonoBehaviour
     internal Vector3 Anchor(HallsRooms.Kind k, string key, Trial t = Trial.Watch)
         => LayoutOf(k, t).Anchor(key, Vector3.zero);
 
-    public void TeleportLocal(Player p, Vector3 origin, HallsRooms.Kind k, string anchor, float forward)
+    public void TeleportLocal(Player p, Vector3 origin, HallsRooms.Kind k, string anchor, float forward = 0f)
     {
         if (p != Player.m_localPlayer) return;
         moveTo = (origin, k, anchor, forward); moveAt = Time.time;
@@ -352,7 +352,7 @@ public partial class HallsRun : MonoBehaviour
         return this.World(RoomAt, local + Vector3.up * 0.2f);
     }
 
-    private void Queue(string id, Vector3 pos, int role, int idx, bool elite = false, bool boss = false, float delay = 1.3f)
+    private void Queue(string id, Vector3 pos, int role = RoleMob, int idx = 0, bool elite = false, bool boss = false, float delay = 1.3f)
     {
         pending.Add(new Pending { At = Time.time + delay, Id = id, Pos = pos, Role = role, Idx = idx, Elite = elite, Boss = boss });
         Broadcast(FxKind.Mark, pos, boss ? 3f : elite ? 1.6f : 1f, delay, "spawn");

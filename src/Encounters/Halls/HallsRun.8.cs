@@ -100,6 +100,8 @@ public partial class HallsRun : MonoBehaviour
         Tile,
         Key,
         Pay,
+        Clear,
+        Claim,
     }
 
     [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]

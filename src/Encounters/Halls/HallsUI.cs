@@ -41,7 +41,7 @@ namespace PassiveTree.Encounters.Halls
                 // A null item is passed on as an empty name.
                 string p = param ?? "";
                 return string.Format(L.Id("enc.halls.bonus." + d.Key + ".text", d.Text),
-                    HallsBoons.Amount(p, d.Id), RuneName(p));
+                    HallsBoons.Amount(p, d.Id, led.Count(b) + extraStacks), RuneName(p));
             }
             // Chance boons and boons gaining less than 1 per stack read as percentages; the rest
             // are whole numbers, formatted the same in every culture.

@@ -78,7 +78,7 @@ namespace PassiveTree.Encounters.Halls {
         private TMP_Text MapTitle(Transform tr) {
             // The carved-wood face belongs to headings and risk wording. A generated map title
             // is an ordinary window title; keep the rendering isolated to this title only.
-            var txt = tr.gameObject.TextOn(GemBoardLook.FontOf(gui, GemBoardLook.Text.Name, font));
+            var txt = UiKit.TextOn(tr.gameObject, GemBoardLook.FontOf(gui, GemBoardLook.Text.Name, font));
             // Resets the shared material to the font's own material, so styling meant for other
             // text does not carry into the map title.
             if (txt.font != null) txt.fontSharedMaterial = txt.font.material;
@@ -182,7 +182,7 @@ namespace PassiveTree.Encounters.Halls {
         }
 
         private TMP_Text Label(Transform parent, string text, float x, float y, float w, float h, float size, TextAlignmentOptions align, GemBoardLook.Text kind) {
-            var txt = Rect("Label", parent, x, y, w, h).gameObject.TextOn(GemBoardLook.FontOf(gui, kind, font));
+            var txt = UiKit.TextOn(Rect("Label", parent, x, y, w, h).gameObject, GemBoardLook.FontOf(gui, kind, font));
             GemBoardLook.Style(txt, gui, kind);
             txt.fontSize = size;
             txt.text = text;

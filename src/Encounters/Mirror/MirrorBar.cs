@@ -129,12 +129,12 @@ namespace PassiveTree.Encounters.Mirror
             // The title: a dark offset copy for read-ability, then the
             // letterform itself.
             shade = UiKit.Text(panel, "TitleShadow", "", 23f,
-                               new Color(0.03f, 0.04f, 0.06f, 0.8f), TextAlignmentOptions.Center, bold: true);
+                               new Color(0.03f, 0.04f, 0.06f, 0.8f), TextAlignmentOptions.Center, title: true);
             // The shadow sits one unit right of and one unit lower than the title, which is set at
             // -2.
             UiKit.Rect(shade.gameObject, new Vector2(0.5f, 1f), new Vector2(1f, -3f),
                        new Vector2(Wide, 31f), new Vector2(0.5f, 1f));
-            title = UiKit.Text(panel, "Title", "", 23f, Text, TextAlignmentOptions.Center, bold: true);
+            title = UiKit.Text(panel, "Title", "", 23f, Text, TextAlignmentOptions.Center, title: true);
             UiKit.Rect(title.gameObject, new Vector2(0.5f, 1f), new Vector2(0f, -2f),
                        new Vector2(Wide, 31f), new Vector2(0.5f, 1f));
 

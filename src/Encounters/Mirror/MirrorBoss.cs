@@ -842,7 +842,7 @@ public static class MirrorBoss
         MirrorRules.Stamp(nv.GetZDO(), by);
         // At least 60. For example, if CreatureLevels.Ref gives 500 for this level, the anchor
         // gets 400.
-        nv.GetZDO().Set(ZDOVars.s_health, Mathf.Max(60f, CreatureLevels.Ref(Mathf.Max(1, level), hearts: true, power: false) * 0.8f));
+        nv.GetZDO().Set(ZDOVars.s_health, Mathf.Max(60f, CreatureLevels.Ref(Mathf.Max(1, level), hp: true, boss: false) * 0.8f));
         return nv;
     }
 
@@ -868,7 +868,7 @@ public static class MirrorBoss
         // Returns how many spikes were actually placed, which may be fewer than count.
         if (spike == null || ZNetScene.instance == null) return 0;
         // Prison spikes are weaker than anchors: at least 40, else 35 % of the level's reference.
-        var hp = Mathf.Max(40f, CreatureLevels.Ref(Mathf.Max(1, level), hearts: true, power: false) * 0.35f);
+        var hp = Mathf.Max(40f, CreatureLevels.Ref(Mathf.Max(1, level), hp: true, boss: false) * 0.35f);
         var made = 0;
         for (var i = 0; i < count; i++)
         {
@@ -912,7 +912,7 @@ public static class MirrorBoss
         if (nv == null || !nv.IsValid()) return;
         var image = IsImage(c);
         var native = Native;
-        CreatureLevels.Set(c, level, native, hearts: true);
+        CreatureLevels.Set(c, level, native, boss: true);
         // The shard, when one is given, rides on top of the level's factors.
         var hp = HealthFactor(level) * (shard != null && shard.Life > 0f ? 1f + shard.Life / 100f : 1f);
         var dmg = DamageFactor(level) * (shard != null && shard.Damage > 0f ? 1f + shard.Damage / 100f : 1f);

@@ -43,7 +43,7 @@ namespace PassiveTree.Encounters.Mirror
             ZRoutedRpc.instance.Register<ZPackage>(Rpc, (long sender, ZPackage pkg) =>
             {
                 try { Receive(pkg); }
-                catch (Exception e) { LogOnce.Say("mirror-boss-show", "[Mirror] show: " + e.Message, force: true); }
+                catch (Exception e) { LogOnce.Forget("mirror-boss-show"); LogOnce.Say("mirror-boss-show", "[Mirror] show: " + e.Message); }
             });
         }
 
@@ -52,7 +52,7 @@ namespace PassiveTree.Encounters.Mirror
         /// the boss exists. <paramref name="a"/> and <paramref name="b"/> mean different things by kind:
         /// a radius and a width, or a damage and a push force.
         /// </summary>
-        public static void Send(Kind k, Character who, Vector3 at, Vector3 dir, float seconds, float a, float b, string text = "")
+        public static void Send(Kind k, Character who, Vector3 at, Vector3 dir, float seconds, float a = 0f, float b = 0f, string text = "")
         {
             Register();
             ZPackage pkg = new ZPackage();

@@ -637,7 +637,7 @@ namespace PassiveTree.Encounters.Mirror
             // Strengthen is applied first, then EnemyDifficulty, and the health is set to the
             // maximum last. That order leaves the boss at full health under the final maximum.
             int level = MirrorEncounter.LevelFor(p.transform.position);
-            MirrorBoss.Strengthen(boss, level);
+            MirrorBoss.Strengthen(boss, level, null);
             EnemyDifficulty.Ensure(boss);
             // For example, if strengthening raised the maximum health, this fills the boss to that
             // new maximum instead of leaving its old health.
@@ -1796,7 +1796,7 @@ namespace PassiveTree.Encounters.Mirror
                 boss.m_nview.GetZDO().Set("pt.mirror.of", 1);
                 // The boss is strengthened to the record's level, not the land's, then difficulty
                 // is applied and health filled in that order.
-                MirrorBoss.Strengthen(boss, record.Level);
+                MirrorBoss.Strengthen(boss, record.Level, null);
                 EnemyDifficulty.Ensure(boss);
                 boss.SetHealth(boss.GetMaxHealth());
                 // hunting, alert, and not despawning by day.

@@ -71,7 +71,7 @@ public sealed class MirrorFloat : MonoBehaviour
         MirrorWhispers whispers = gameObject.AddComponent<MirrorWhispers>();
         whispers.Voice = MirrorSound.Whisper;
         whispers.Around = 4f;
-        whispers.When = () => Quest.MirrorRoom.Active == null;
+        whispers.When = () => MirrorRoom.Active == null;
         // Quiet only runs when Loop returned a source.
         if (hum != null) StartCoroutine(Quiet(hum));
     }
@@ -83,7 +83,7 @@ public sealed class MirrorFloat : MonoBehaviour
         {
             // Volume moves by 0.6 per second toward the target, and the loop ends once the source
             // is destroyed.
-            hum.volume = Mathf.MoveTowards(hum.volume, Quest.MirrorRoom.Active == null ? MirrorSound.Hum.Volume : 0f, Time.deltaTime * 0.6f);
+            hum.volume = Mathf.MoveTowards(hum.volume, MirrorRoom.Active == null ? MirrorSound.Hum.Volume : 0f, Time.deltaTime * 0.6f);
             yield return null;
         }
     }

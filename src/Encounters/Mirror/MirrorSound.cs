@@ -134,11 +134,13 @@ public static class MirrorSound
 	/// <summary>
 	/// Volume and pitch multiply the voice's own values. after delays the start in seconds.
 	/// </summary>
-	public static void Play(Voice v, Vector3 at, float volume = 1, float pitch = 1, float after = 0)
+	public static void Play(Voice v, Vector3 at, float volume = 1, float pitch = 1, float after = 0, float vol = -1, float delay = -1)
 	{
 		// Nothing is made on a headless instance, and nothing is made when the voice found no
 		// clip.
 		if (Env.Headless || v == null) return;
+		if (vol >= 0) volume = vol;
+		if (delay >= 0) after = delay;
 		var f = Look(v);
 		if (f == null) return;
 		var a = Source(v, f, at, null, volume, pitch);

@@ -25,13 +25,13 @@ namespace PassiveTree.Encounters.Mirror
 
         internal static readonly Tunables.Knob[] Knobs = new[]
         {
-            new Tunables.Knob("mirror.timed.min", Stat.ItemQuantityPct, "Looking-Glass near players: least minutes of play between two", 70f, perLevel: false, "min"),
-            new Tunables.Knob("mirror.timed.max", Stat.ItemQuantityPct, "Looking-Glass near players: most minutes of play between two", 70f, perLevel: false, "min"),
-            new Tunables.Knob("mirror.timed.second", Stat.ItemQuantityPct, "Looking-Glass near players: chance that a second one follows in the same interval", 0.35f, perLevel: true, ""),
-            new Tunables.Knob("mirror.timed.second-min", Stat.ItemQuantityPct, "Looking-Glass near players: least minutes of play from the first to the second", 20f, perLevel: false, "min"),
-            new Tunables.Knob("mirror.timed.second-max", Stat.ItemQuantityPct, "Looking-Glass near players: most minutes of play from the first to the second", 30f, perLevel: false, "min"),
-            new Tunables.Knob("mirror.timed.distance", Stat.ItemQuantityPct, "Looking-Glass near players: how far from the picked player it surfaces", 60f, perLevel: false, "m"),
-            new Tunables.Knob("mirror.timed.spare", Stat.ItemQuantityPct, "Looking-Glass near players: none comes to a player with a standing unbeaten mirror this close", 400f, perLevel: false, "m"),
+            new Tunables.Knob("mirror.timed.min", Stat.ItemQuantityPct, "Looking-Glass near players: least minutes of play between two", 70f, pct: false, "min"),
+            new Tunables.Knob("mirror.timed.max", Stat.ItemQuantityPct, "Looking-Glass near players: most minutes of play between two", 70f, pct: false, "min"),
+            new Tunables.Knob("mirror.timed.second", Stat.ItemQuantityPct, "Looking-Glass near players: chance that a second one follows in the same interval", 0.35f, pct: true, ""),
+            new Tunables.Knob("mirror.timed.second-min", Stat.ItemQuantityPct, "Looking-Glass near players: least minutes of play from the first to the second", 20f, pct: false, "min"),
+            new Tunables.Knob("mirror.timed.second-max", Stat.ItemQuantityPct, "Looking-Glass near players: most minutes of play from the first to the second", 30f, pct: false, "min"),
+            new Tunables.Knob("mirror.timed.distance", Stat.ItemQuantityPct, "Looking-Glass near players: how far from the picked player it surfaces", 60f, pct: false, "m"),
+            new Tunables.Knob("mirror.timed.spare", Stat.ItemQuantityPct, "Looking-Glass near players: none comes to a player with a standing unbeaten mirror this close", 400f, pct: false, "m"),
         };
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace PassiveTree.Encounters.Mirror
                 if (g == null || !Encounter.Generated(g.Value)) continue;   // never on the unbuilt terrain
                 Heightmap.Biome b = WorldGenerator.instance.GetBiome(g.Value);
                 if (b == Heightmap.Biome.Ocean || b == Heightmap.Biome.None) continue;
-                Encounter.ClearWild(g.Value);
+                Encounter.ClearWild(g.Value, 4f);
                 int hash = StringExtensionMethods.GetStableHashCode("PoV_Mirror");
                 ZDO z = ZDOMan.instance.CreateNewZDO(g.Value, hash);
                 // A failed creation ends the search at once instead of trying the remaining

@@ -95,7 +95,7 @@ namespace Selnotix.Api
                     Applies = (it, s) => GemTechniques.On(id) && (applies == null || applies(it)),
                     Make = (it, own) => make(it, own),
                     Name = () => name,
-                }, persist: true);
+                });
             }
             // Only effects get a hand in SpellGems, keyed by the def's id; triggers, supports,
             // auras and techniques skip this step.

@@ -287,7 +287,7 @@ namespace Selnotix.Api {
 
             // Any grip other than OneHanded or TwoHanded maps to Ranged. Any fight other than
             // Melee or Ranged maps to All.
-            d.Grip = t.Grip == WeaponGrip.OneHanded ? PassiveTree.WeaponGroup.OneHand : t.Grip == WeaponGrip.TwoHanded ? PassiveTree.WeaponGroup.TwoHand : PassiveTree.WeaponGroup.Ranged;
+            d.Grip = t.Grip == WeaponGrip.OneHanded ? PassiveTree.WeaponGroup.OneHanded : t.Grip == WeaponGrip.TwoHanded ? PassiveTree.WeaponGroup.TwoHanded : PassiveTree.WeaponGroup.Shooting;
             d.Groups = t.Style == WeaponStyle.Shooting ? PassiveTree.WeaponGroup.Shooting : t.Style == WeaponStyle.Magical ? PassiveTree.WeaponGroup.Magical : t.Style == WeaponStyle.Throwing ? PassiveTree.WeaponGroup.Throwing : PassiveTree.WeaponGroup.None;
             d.Combat = t.Fight == WeaponFight.Melee ? PassiveTree.CombatCategory.Melee : t.Fight == WeaponFight.Ranged ? PassiveTree.CombatCategory.Ranged : PassiveTree.CombatCategory.Spell;
             d.Explicit = true;

@@ -31,7 +31,8 @@ namespace UnityEngine
         public int pixelHeight => Screen.height;
         public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
-        public Matrix4x4 worldToCameraMatrix => transform.worldToLocalMatrix;
+        Matrix4x4? m_worldToCamera;
+        public Matrix4x4 worldToCameraMatrix { get => m_worldToCamera ?? transform.worldToLocalMatrix; set => m_worldToCamera = value; }
         public Matrix4x4 projectionMatrix { get; set; } = Matrix4x4.identity;
         public Vector3 WorldToScreenPoint(Vector3 position) => Vector3.zero;
         public enum MonoOrStereoscopicEye { Left, Right, Mono }
@@ -67,7 +68,14 @@ namespace UnityEngine
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
-        public int renderMode { get; set; }
+        public LightRenderMode renderMode { get; set; }
+    }
+
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+
+    public static class GL
+    {
+        public static bool invertCulling { get; set; }
     }
 
     public static class RenderSettings

@@ -99,6 +99,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => m_props[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
         public void SetVector(string name, Vector4 value) => m_props[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
         public void SetTexture(string name, Texture value) => m_props[name] = value;
         public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
         public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;

@@ -408,6 +408,7 @@ namespace UnityEngine
             public float probability { get; set; }
             public Burst(float _time, short _count) : this() { time = _time; count = _count; minCount = maxCount = _count; cycleCount = 1; probability = 1f; }
             public Burst(float _time, short _minCount, short _maxCount) : this() { time = _time; count = new MinMaxCurve(_minCount, _maxCount); minCount = _minCount; maxCount = _maxCount; cycleCount = 1; probability = 1f; }
+            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval) : this(_time, _minCount, _maxCount) { cycleCount = _cycleCount; repeatInterval = _repeatInterval; }
             public Burst(float _time, MinMaxCurve _count) : this() { time = _time; count = _count; cycleCount = 1; probability = 1f; }
         }
 

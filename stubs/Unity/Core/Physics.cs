@@ -68,6 +68,8 @@ namespace UnityEngine
 
     public class PhysicsMaterial : Object
     {
+        public PhysicsMaterial() { }
+        public PhysicsMaterial(string name) { this.name = name; }
         public float dynamicFriction { get; set; }
         public float staticFriction { get; set; }
         public float bounciness { get; set; }

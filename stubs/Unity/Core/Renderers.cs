@@ -69,7 +69,8 @@ namespace UnityEngine
         Material[] m_materials = new Material[0];
         public bool enabled { get; set; } = true;
         public bool isVisible => false;
-        public Bounds bounds => new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero);
+        Bounds? m_bounds;
+        public Bounds bounds { get => m_bounds ?? new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero); set => m_bounds = value; }
         public Bounds localBounds { get; set; }
         public Material material { get => m_materials.Length > 0 ? m_materials[0] : null; set => m_materials = new[] { value }; }
         public Material sharedMaterial { get => material; set => material = value; }

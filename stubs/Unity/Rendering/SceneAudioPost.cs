@@ -6,6 +6,8 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
+        public string name => "main";
+        public bool IsValid() => true;
         public GameObject[] GetRootGameObjects() => Object.s_all.OfType<GameObject>().Where(g => Object.Alive(g) && g.transform.parent == null).ToArray();
     }
     public static class SceneManager

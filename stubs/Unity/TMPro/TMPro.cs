@@ -201,6 +201,7 @@ namespace TMPro
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SelectionEvent : UnityEvent<string> { }
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
         string m_Text = "";
         bool m_Focused;
@@ -220,6 +221,8 @@ namespace TMPro
         public Graphic placeholder { get; set; }
         public float pointSize { get; set; }
         public int characterLimit { get; set; }
+        public bool richText { get; set; } = true;
+        public OnValidateInput onValidateInput { get; set; }
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
         public Color caretColor { get; set; } = new Color(0.196f, 0.196f, 0.196f, 1f);

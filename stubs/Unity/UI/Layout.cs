@@ -90,7 +90,10 @@ namespace UnityEngine.UI
         public bool showMaskGraphic { get; set; } = true;
     }
 
-    public class RectMask2D : UIBehaviour { }
+    public class RectMask2D : UIBehaviour
+    {
+        public RectTransform rectTransform => transform as RectTransform;
+    }
 
     public class Shadow : UIBehaviour
     {

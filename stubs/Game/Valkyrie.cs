@@ -1,0 +1,7 @@
+// Stand-in for the host game: Valkyrie, the flight that brings a new character in.
+using UnityEngine;
+
+public class Valkyrie : MonoBehaviour
+{
+    public static Valkyrie m_instance;
+}
