@@ -265,7 +265,7 @@ namespace PassiveTree
 					{
 						continue;
 					}
-					var owner = p;
+					Character owner = p;
 					ZDOID bid = d.GetZDOID(BearerKey);
 					// If the bearer isn't found locally, the ring stays on the player.
 					if (bid != ZDOID.None)

@@ -376,7 +376,7 @@ namespace PassiveTree
             float life = CreatedTargets.Life(CreatedKind.Bell, p);
             // The hold lasts the bell's life plus its fall time, so the eitr stays reserved until
             // the bell leaves.
-            MinionReserve.Hold(z.m_uid, g.Reserve, life + Tun("bell.fall"), awake: true);
+            MinionReserve.Hold(z.m_uid, g.Reserve, life + Tun("bell.fall"), construct: true);
             OwnerCooldowns.Start(p, Family);
             Called++;
             Link.Count("mech.bell", 1);

@@ -243,7 +243,7 @@ namespace PassiveTree {
             r.Hit.Add(c);
             Struck++;
             Vector3 at = MeleeSkillsA.Contact(p, c);
-            MeleeSkillsA.Blow(r.Attack, c, at, r.Dir);
+            MeleeSkillsA.Blow(r.Attack, c, at, r.Dir, 1f, HitTag.None);
             WaveFx.Play(WaveFx.Cue.DashPass, at, r.Dir, 0.8f);
             SkillArcFx.Arc(c.GetCenterPoint(), r.Dir, 1f, 60f, 0.18f, 1.5f * 80f, SkillArcFx.White);
           }

@@ -145,13 +145,13 @@ namespace PassiveTree
 
         // Выдать боссу заданное число звёзд без броска: уровень, модификаторы (не меньше одного на звезду,
         // если система легенд работает) и полное здоровье.
-        public static void Give(Character c, int stars)
+        public static void Give(Character c, int stars, int cap = -1)
         {
             ZNetView view = c != null ? c.m_nview : null;
             if (view == null || !view.IsValid() || !view.IsOwner() || stars <= 0) return;
             // Stars are clamped to Cap before writing, so a Cap of zero still marks the boss as
             // rolled but gives it no stars.
-            stars = Mathf.Min(stars, Cap);
+            stars = Mathf.Min(stars, cap < 0 ? Cap : cap);
             ZDO zdo = view.GetZDO();
             // The rolled mark is set first so a later Roll on the same boss returns early and does
             // not add stars on top of the given ones.

@@ -38,7 +38,7 @@ public static partial class CleanTree
         spells.TopicTerms = new List<string> { "Spells", "Заклинания", "elemental staff", "with elemental staves" };
 
         // Slams
-        var slams = Tree.AddNode("own10858", "Slam Shockwave", NodeSize.Small, Water, new Vector2(-2643, -298), new List<Mod>
+        var slams = Tree.AddNode("own10858", "Slam Shockwave", NodeSize.Small, War, new Vector2(-2643, -298), new List<Mod>
         {
             new Mod(Stat.KnockbackPct, 0.04f, false) { Overs = [Subject.Slam] },
         });
@@ -68,7 +68,7 @@ public static partial class CleanTree
         shock.TopicTerms = new List<string> { "Lightning and Shock", "Молния и шок", "shock" };
 
         // Pickaxes
-        var picks = Tree.AddNode("own10861", "Pickaxes", NodeSize.Small, Water, new Vector2(-1630, -2210), new List<Mod>
+        var picks = Tree.AddNode("own10861", "Pickaxes", NodeSize.Small, War, new Vector2(-1630, -2210), new List<Mod>
         {
             new Mod(Stat.DamagePct, 0.08f, false) { Form = Form.Inc, Overs = [Subject.Pickaxes] },
         });
@@ -96,7 +96,7 @@ public static partial class CleanTree
         spells2.TopicTerms = new List<string> { "Spells", "Заклинания", "elemental staff", "with elemental staves" };
 
         // Slams
-        var slams2 = Tree.AddNode("own10864", "Slam Shockwave", NodeSize.Small, Water,
+        var slams2 = Tree.AddNode("own10864", "Slam Shockwave", NodeSize.Small, War,
             new Vector2(-2729, -307),
             [new Mod(Stat.KnockbackPct, 0.04f, false) { Overs = [Subject.Slam] }]);
         slams2.Extra = null;
@@ -123,7 +123,7 @@ public static partial class CleanTree
         shock2.TopicTerms = new List<string> { "Lightning and Shock", "Молния и шок", "shock" };
 
         // Pickaxes
-        var ironBeak = Tree.AddNode("own10867", "Iron Beak", NodeSize.Notable, Water,
+        var ironBeak = Tree.AddNode("own10867", "Iron Beak", NodeSize.Notable, War,
             new Vector2(-1680, -2270),
             [
                 new Mod(Stat.DamagePct, 0.20f, false) { Form = Form.Inc, Overs = [Subject.Pickaxes] },
@@ -159,7 +159,7 @@ public static partial class CleanTree
         mightOfTheSign.TopicTerms = new List<string> { "Spells", "Заклинания", "elemental staff", "with elemental staves" };
 
         // Slams — AoE/knockback
-        var jotunsTread = Tree.AddNode("own10870", "Jotun's Tread", NodeSize.Notable, Water,
+        var jotunsTread = Tree.AddNode("own10870", "Jotun's Tread", NodeSize.Notable, War,
             new Vector2(-2806, -320),
             [
                 new Mod(Stat.AreaPct, 0.10f, false) { Form = Form.Inc, Overs = [Subject.Slam] },
@@ -226,7 +226,7 @@ public static partial class CleanTree
         skysSting.TopicTerms = new List<string> { "Lightning and Shock", "Молния и шок", "shock" };
 
         // Pickaxes
-        var picks2 = Tree.AddNode("own10873", "Pickaxes", NodeSize.Small, Water,
+        var picks2 = Tree.AddNode("own10873", "Pickaxes", NodeSize.Small, War,
             new Vector2(-1550, -2210),
             [new Mod(Stat.AttackSpeedPct, 0.02f, false) { Form = Form.Inc, Overs = [Subject.Pickaxes] }]);
         picks2.Extra = null;
@@ -255,7 +255,7 @@ public static partial class CleanTree
         spells3.TopicTerms = new List<string> { "Spells", "Заклинания", "elemental staff", "with elemental staves" };
 
         // Slams
-        var slams3 = Tree.AddNode("own10876", "Slam Shockwave", NodeSize.Small, Water,
+        var slams3 = Tree.AddNode("own10876", "Slam Shockwave", NodeSize.Small, War,
             new Vector2(-2689, -237),
             [new Mod(Stat.AreaPct, 0.04f, false) { Overs = [Subject.Slam] }]);
         slams3.Extra = null;
@@ -282,7 +282,7 @@ public static partial class CleanTree
         shock3.TopicTerms = new List<string> { "Lightning and Shock", "Молния и шок", "shock" };
 
         // Pickaxes
-        var stoneTooth = Tree.AddNode("own10879", "Stone Tooth", NodeSize.Notable, Water,
+        var stoneTooth = Tree.AddNode("own10879", "Stone Tooth", NodeSize.Notable, War,
             new Vector2(-1590, -2280),
             [
                 new Mod(Stat.DamagePct, 0.20f, false) { Overs = [Subject.Pickaxes] },
@@ -363,7 +363,7 @@ public static partial class CleanTree
         frugalWord.TopicTerms = new List<string> { "Spells", "Заклинания", "elemental staff", "with elemental staves" };
 
         // Slams
-        var fracturedPlains = Tree.AddNode("own10882", "Fractured Plains", NodeSize.Notable, Water,
+        var fracturedPlains = Tree.AddNode("own10882", "Fractured Plains", NodeSize.Notable, War,
             new Vector2(-2770, -237),
             [
                 new Mod(Stat.AreaPct, 0.10f, false) { Overs = [Subject.Slam] },
@@ -470,7 +470,7 @@ public static partial class CleanTree
         groundEffects.TopicTerms = new List<string> { "Ground Effects", "ground-area", "Ground Effects" };
 
         // Charged Attacks — low life +move speed
-        var lastingStride = Tree.AddNode("own10888", "Lasting Stride", NodeSize.Small, Water,
+        var lastingStride = Tree.AddNode("own10888", "Lasting Stride", NodeSize.Small, War,
             new Vector2(-2916, -71),
             [new Mod(Stat.MoveSpeedPct, 0.04f, false) { Gates = [new Gate(Condition.LowHealth, 0f)] }]);
         lastingStride.Extra = null;
@@ -525,7 +525,7 @@ public static partial class CleanTree
         groundEffects2.TopicTerms = new List<string> { "Ground Effects", "ground-area", "Ground Effects" };
 
         // Charged Attacks
-        var lastingStride2 = Tree.AddNode("own10894", "Lasting Stride", NodeSize.Small, Water,
+        var lastingStride2 = Tree.AddNode("own10894", "Lasting Stride", NodeSize.Small, War,
             new Vector2(-2818, -82),
             [new Mod(Stat.MoveSpeedPct, 0.04f, false) { Gates = [new Gate(Condition.LowHealth, 0f)] }]);
         lastingStride2.Extra = null;

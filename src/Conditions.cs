@@ -239,10 +239,10 @@ public static class Conditions
 
     /// <summary>
     /// Receiver conditions must sit in the contiguous enum range from ReceiverLowHealth to
-    /// TargetKilled for this test to recognise them.
+    /// ReceiverNotFiring for this test to recognise them.
     /// </summary>
     public static bool Receiver(Condition c) =>
-        c >= Condition.ReceiverLowHealth && c <= Condition.TargetKilled;
+        c >= Condition.ReceiverLowHealth && c <= Condition.ReceiverNotFiring;
 
     // The condition assumed while reading; bracketed so a throw restores the
     // previous one.

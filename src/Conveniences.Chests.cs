@@ -2,6 +2,7 @@
  * Crafting, building and repairing from nearby chests: the boxes in reach and what they hold.
  */
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace PassiveTree
@@ -23,11 +24,34 @@ namespace PassiveTree
                 Piece piece = c.GetComponentInParent<Piece>();
                 if (piece == null || !piece.IsPlacedByPlayer() || !c.CheckAccess(pid)) continue;
                 if (c.m_checkGuardStone && !PrivateArea.CheckAccess(c.transform.position, 0f, false, false)) continue;
-                // A box someone else has open is left alone; the one this player has open counts.
-                if (c.IsInUse() && c != InventoryGui.instance?.m_currentContainer) continue;
+                // Paying through a present owner is not offered here, so only boxes we own or may claim count.
+                if (!CountRule(c.m_nview.IsOwner(), MayClaim(c), c == InventoryGui.instance?.m_currentContainer, false)) continue;
                 found.Add(c);
             }
             found.Sort((a, b) => (a.transform.position - centre).sqrMagnitude.CompareTo((b.transform.position - centre).sqrMagnitude));
+        }
+
+        /// <summary>Whether a box counts: one we own, one we may claim (unless it is our own open box of
+        /// someone else's), or one whose owner is here to be paid through.</summary>
+        public static bool CountRule(bool own, bool mayClaim, bool openByUs, bool ownerHere) =>
+            own || ownerHere || mayClaim && !openByUs;
+
+        /// <summary>A box may be claimed when nobody has it open and its owner is not here.</summary>
+        public static bool MayClaim(Container c)
+        {
+            ZDO zdo = c != null && c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO() : null;
+            return zdo != null && zdo.GetInt(ZDOVars.s_inUse, 0) == 0 && !OwnerHere(c);
+        }
+
+        /// <summary>Whether the box belongs to another player who is here (his machine owns it).</summary>
+        public static bool OwnerHere(Container c)
+        {
+            ZDO zdo = c != null && c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO() : null;
+            long owner = zdo != null ? zdo.GetOwner() : 0L;
+            if (owner == 0L || c.m_nview.IsOwner()) return false;
+            foreach (Player p in Player.GetAllPlayers())
+                if (p != null && p.m_nview != null && p.m_nview.IsValid() && p.m_nview.GetZDO().GetOwner() == owner) return true;
+            return false;
         }
 
         private static List<Container> Chests(Player p, bool build)
@@ -67,9 +91,40 @@ namespace PassiveTree
                 foreach (Container c in Chests(p, false))
                 {
                     if (taken >= n) break;
+                    // A box we may claim becomes ours before anything is taken, so its record is written by us.
+                    if (!c.m_nview.IsOwner()) c.m_nview.ClaimOwnership();
                     taken += Take(c.GetInventory(), name, n - taken);
                 }
             return taken;
+        }
+
+        /// <summary>A build that CountForBuild let through on chest stock pays its shortfall from those
+        /// chests; the game then takes the rest from the pack as usual.</summary>
+        [HarmonyPatch(typeof(Player), nameof(Player.ConsumeResources))]
+        private static class BuildFromChests
+        {
+            [HarmonyPriority(Priority.Last)]
+            private static void Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int multiplier)
+            {
+                if (__instance != Player.m_localPlayer || !Effects.InPlacement || requirements == null) return;
+                Piece piece = __instance.GetSelectedPiece();
+                if (piece == null || !CraftAttributes.ChestsFor(piece)) return;
+                List<Container> chests = null;
+                foreach (Piece.Requirement r in requirements)
+                {
+                    if (r?.m_resItem == null) continue;
+                    string name = r.m_resItem.m_itemData.m_shared.m_name;
+                    int need = r.GetAmount(qualityLevel) * Mathf.Max(1, multiplier) - __instance.GetInventory().CountItems(name);
+                    if (need <= 0) continue;
+                    chests ??= Chests(__instance, true);
+                    foreach (Container c in chests)
+                    {
+                        if (need <= 0) break;
+                        if (!c.m_nview.IsOwner()) c.m_nview.ClaimOwnership();
+                        need -= Take(c.GetInventory(), name, need);
+                    }
+                }
+            }
         }
 
         private static int Take(Inventory inv, string name, int n)

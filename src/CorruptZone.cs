@@ -164,7 +164,7 @@ namespace PassiveTree
             Vector3 pos = Altar + new Vector3(Random.Range(-1f, 1f), 0f, 9f);
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(pos, out float h))
                 pos.y = h + 0.3f;
-            GameObject go = BlightMist.Spawn(prefab, pos, Quaternion.identity, Uid, elite: true);
+            GameObject go = BlightMist.Spawn(prefab, pos, Quaternion.identity, Uid, warden: true);
             // Returning here, or earlier when no prefab was found, leaves State unchanged and
             // spends no blood.
             if (go == null) return;

@@ -313,7 +313,7 @@ namespace PassiveTree
                 if (!__state) return;
                 // Given back after the requirements were really taken, so the inventory ends where
                 // it began instead of being credited twice.
-                Crafting.GiveBack(__instance, requirements, qualityLevel, multiplier, recount: true);
+                Crafting.GiveBack(__instance, requirements, qualityLevel, multiplier, false);
                 BuildingEconomy.MarkFree();
                 if (Plugin.NotifyCraft.Value) __instance.Message(MessageHud.MessageType.Center, L.Id("ui.crafting.materials-saved", "Materials saved!"));
             }

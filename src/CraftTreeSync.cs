@@ -46,6 +46,8 @@ namespace PassiveTree
         private static bool Alone { get { return ZNet.instance == null || ZRoutedRpc.instance == null; } }
         private static bool IAmHost { get { return ZNet.instance != null && ZNet.instance.IsServer(); } }
         private static bool Wanted { get { return !Alone && !IAmHost && Plugin.ServerSync.Value; } }
+        /// <summary>True when no host tree is wanted, or the host's answer has come.</summary>
+        public static bool Settled { get { return !Wanted || got; } }
 
         [HarmonyPatch(typeof(Game), "Start")]
         private static class Game_Start

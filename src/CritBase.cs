@@ -78,7 +78,7 @@ namespace PassiveTree
             // Stats may be null when there is no current progress. The clamp keeps the shown value
             // within 0–100%, and a crit of 0.153 prints as "15.3%".
             float crit = Mathf.Clamp01(CriticalHits.Weapon(
-                WeaponAffixes.For(item, ProjectileMods.IsProjectileAttack(sh.m_attack)), Progress.Current?.Stats));
+                WeaponAffixes.For(item, ProjectileMods.IsProjectileAttack(sh.m_attack)), Progress.Current?.Stats, Subjects.None));
 
             __result += "\n" + L.Id("ui.crit-base.crit-chance", "Crit chance")
                       + ": <color=orange>" + (crit * 100f).ToString("0.#") + "%</color>";

@@ -246,7 +246,7 @@ namespace PassiveTree
                 // is already under way.
                 __instance.m_attackRange = Radius;
                 // The reach reported is the radius, lifted by what lifts an area blast.
-                LastRadius = Radius * Blasts.AreaFactor(S, Blasts.SwingScope(__instance, false, false));
+                LastRadius = Radius * Blasts.AreaFactor(S, Blasts.SwingScope(WeaponAffixes.For(__instance), false, false));
                 // The pushed tag is kept in __state, so the finalizer pops exactly what was
                 // pushed.
                 __state = HitContext.Push(HitTag.Area | HitTag.Channelled);

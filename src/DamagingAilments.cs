@@ -193,8 +193,8 @@ public static class DamagingAilments
 		// The local player is read from its Progress stats by damage type; anyone else by subject
 		// through the player. Burning counts as spirit once any share of it converts.
 		if (from != null && from == Player.m_localPlayer && Progress.Current?.Stats != null)
-			return DotMultiplier.Of(Progress.Current.Stats, kind == Subject.Poisoning ? DmgType.Poison
-				: kind == Subject.Burning ? (IgniteAsSpirit(from) ? DmgType.Spirit : DmgType.Fire) : DmgType.Physical, kind);
+			return DotMultiplier.Of(Progress.Current.Stats, kind == Subject.Poisoning ? DotMultiplier.Context(DmgType.Poison, kind)
+				: kind == Subject.Burning ? DotMultiplier.Context(IgniteAsSpirit(from) ? DmgType.Spirit : DmgType.Fire, kind) : Subjects.Of(Subject.Physical, kind));
 		return DotMultiplier.Of(from, kind == Subject.Burning && IgniteAsSpirit(from) ? Subject.Spirit : DotMultiplier.TypeOf(kind));
 	}
 

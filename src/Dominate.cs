@@ -75,7 +75,7 @@ namespace PassiveTree
             // Only direct attack hits count, so projectiles and phantom hits never mark.
             if (!HitKinds.IsAttackHit(hit) || CriticalHits.IsProjectile(hit) || Phantoms.Is(hit)) return false;
             var p = CriticalHits.WeaponOf(hit);
-            if (p.Combat != CombatCategory.Melee || p.Kind == SkillType.None) return false;
+            if (p.Combat != CombatCategory.Melee || p.Kind == WeaponKind.None) return false;
             // The stat is read under the weapon kind's subjects with slotted gems, so the gem must
             // apply to that kind. Any positive value is enough.
             return s.Get(Stat.DominatingBlow, Subjects.Of(Subjects.OfKind(p.Kind)).Slotted()) > 0f;

@@ -2099,7 +2099,7 @@ namespace PassiveTree
     }
 
     /// <summary>The factor each scaled mead effect was given, kept as long as the effect lives.</summary>
-    internal static class MeadPotency
+    internal static partial class MeadPotency
     {
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SE_Stats, System.Runtime.CompilerServices.StrongBox<float>> given = new();
         public static void Remember(SE_Stats st, float k)

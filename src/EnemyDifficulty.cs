@@ -16,7 +16,7 @@ namespace PassiveTree
     ///     damage and armour penetration climb with it. The host's ladder is authoritative and
     ///     is sent to every client.
     /// </summary>
-    public static class EnemyDifficulty
+    public static partial class EnemyDifficulty
     {
         public const int Stages = 8;
         private const int Rows = 6;

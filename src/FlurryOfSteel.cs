@@ -148,7 +148,7 @@ public static class FlurryOfSteel
         TimedStatus.Show(StatusKey, Gems.GemCatalog.Name(gem),
             L.Id("status.Flurry.stages.tip",
                 "Stages of the flurry: let go of the attack to release them in one wide cut. They fade if you stop slashing."),
-            Gems.GemArt.StatusKey(gem), left, compact: false, count: Stages.ToString());
+            Gems.GemArt.StatusKey(gem), left, false, Stages.ToString());
     }
 
     // Each trigger of the flurry's attack: a swing adds a stage and draws an arc, a release

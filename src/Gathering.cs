@@ -475,7 +475,7 @@ namespace PassiveTree
             if (ZoneSystem.instance == null) return null;
             var own = new List<string>();
             foreach (var b in BossSeeds)
-                if (Encounters.Dungeons.BossSlain(Player.m_localPlayer, b.Key)) own.AddRange(b.Seeds);
+                if (PassiveTree.Dungeons.BossSlain(Player.m_localPlayer, b.Key)) own.AddRange(b.Seeds);
             // Seeds of every slain boss are pooled, so a boss with two seeds weighs twice as much
             // as one with one.
             return own.Count > 0 ? own[Random.Range(0, own.Count)] : null;

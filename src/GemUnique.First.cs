@@ -162,14 +162,14 @@ public sealed class FirstSwarm : MonoBehaviour
     /// <summary>
     /// Linear scan that returns the first working node for this gem in the current scheme, or null.
     /// </summary>
-    private static Node Node()
+    private static Gems.Node Node()
     {
         Scheme scheme = GemPlayer.Scheme;
         if (scheme == null)
         {
             return null;
         }
-        foreach (Node node in scheme.Nodes.Values)
+        foreach (Gems.Node node in scheme.Nodes.Values)
         {
             if (node.Works && node.Def.Id == GemId)
             {
@@ -262,7 +262,7 @@ public sealed class FirstSwarm : MonoBehaviour
 
     private static bool CanCast(Player player) => WhyNot(player) == null;
 
-    internal static void Cast(Node node, Player player)
+    internal static void Cast(Gems.Node node, Player player)
     {
         if (!CanCast(player))
         {
@@ -310,7 +310,7 @@ public sealed class FirstSwarm : MonoBehaviour
         }
     }
 
-    private static bool Spawn(Player player, Node node, float seconds, float cost, out FirstSwarm minion)
+    private static bool Spawn(Player player, Gems.Node node, float seconds, float cost, out FirstSwarm minion)
     {
         // Random point up to 1.5 m around the player horizontally and 0.6 m above the centre
         // point.

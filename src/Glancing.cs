@@ -118,8 +118,8 @@ namespace PassiveTree
             TimedStatus.Show("SharpReply", "Sharp Reply",
                 "Your next primary hit carries the damage your glancing blows turned aside.", "v2:glancing",
                 Tunables.Of("glancing.reply-window"),
-                stacks: Mathf.RoundToInt(stored).ToString(CultureInfo.InvariantCulture),
-                icons: StatusIcons.Stats(Stat.MasteryGlancing2));
+                counter: Mathf.RoundToInt(stored).ToString(CultureInfo.InvariantCulture),
+                source: StatusIcons.Stats(Stat.MasteryGlancing2));
         }
 
         // Spent by your next hit, one hit only, while the window is open.

@@ -23,6 +23,8 @@ public sealed class GroundPatch : MonoBehaviour {
     public float Radius;
     public GroundSource Source;
     public bool Counts;
+    // A drawn-only patch made locally (Mods4.Fire Paint), with no ZDO behind it.
+    public bool Painted;
 
     public int Action;
 

@@ -235,7 +235,7 @@ namespace PassiveTree
             if (!Writable(holder, out why)) return false;
             // Socket kinds are recorded before applying so the change effect can compare before
             // and after; punch runes are the only ones that need this.
-            string post = PassiveTree.Loot.ItemSockets.KindOfPunch(rune) != PassiveTree.Loot.SocketKind.None
+            string post = PassiveTree.Loot.ItemSockets.KindOfPunch(rune) != '\0'
                 ? PassiveTree.Loot.ItemSockets.Kinds(item) : null;
             if (!Loot.RuneActions.Apply(rune, item, out why, out done, holder)) return false;
             Saved(holder);
@@ -457,7 +457,7 @@ namespace PassiveTree
 
                 var target = grid != null ? grid.GetInventory() : null;
                 bool fromChest = armedChest != null;
-                string kindsBefore = fromChest && Loot.ItemSockets.KindOfPunch(rune) != Loot.SocketKind.None
+                string kindsBefore = fromChest && Loot.ItemSockets.KindOfPunch(rune) != '\0'
                     ? Loot.ItemSockets.Kinds(item) : null;
                 string why, done;
                 // A chest rune is applied by the chest's craft routine, so only bag runes are

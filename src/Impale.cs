@@ -8,7 +8,7 @@ namespace PassiveTree;
 // Impale: a pierce ailment. Each pierce hit that grips drives a barb into the
 // target; a barb holds for a few seconds and then loosens. While barbs are in,
 // every later hit deals more blunt, slash and pierce damage.
-public static class Impale
+public static partial class Impale
 {
     // Barbs per target. Expired entries are swept, so the table cannot grow
     // without bound.

@@ -47,6 +47,8 @@ namespace PassiveTree
             if (!ids.Contains(id)) ids.Add(id);
         }
 
+        public static void Unfix(string id) { foreach (var ids in fixedByPrefab.Values) ids.Remove(id); } // takes an influence off every prefab it was fixed to
+
         /// <summary>Influences the item runs under: the ones fixed to its prefab, then any set in customData.</summary>
         public static List<Def> Of(ItemDrop.ItemData item)
         {

@@ -282,8 +282,8 @@ namespace PassiveTree
             if (u == shownUnits && Time.time - shownAt < 1f) return;
             shownUnits = u; shownAt = Time.time;
             TimedStatus.Show(StatusKey, StatusKey, "Absorbed ground. The next manually cast offensive spell releases it as added damage, shared between its projectiles and repeats; a spell without projectiles adds all of it to its area.",
-                             "v2:charged", Left, @override: false, affix: u.ToString(), negative: false, localOnly: false,
-                             icon: StatusIcons.Stats(Stat.AbsorbGround));
+                             "v2:charged", Left, false, u.ToString(), false, false,
+                             StatusIcons.Stats(Stat.AbsorbGround));
         }
 
         public static bool Eligible(Attack a, bool echo, out string why)

@@ -63,7 +63,7 @@ public static class InstantReload
             if (chance <= 0f || Random.value >= chance) { return; }
 
             // The stat is spent only after a successful roll.
-            _ = stats.Spend(Stat.InstantActionChance, Trigger.ReloadStart);
+            stats.Spend(Stat.InstantActionChance, Trigger.ReloadStart);
 
             // Charge the full drain now, then empty the action so it completes at once.
             if (action.m_staminaDrain > 0f) { __instance.UseStamina(action.m_staminaDrain * action.m_duration); }

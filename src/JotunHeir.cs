@@ -527,7 +527,7 @@ namespace PassiveTree {
                     L.Id("status.MountainStance.name", "Mountain Stance"),
                     L.Id("status.MountainStance.tip",
                         "While this slam is swung: more armour, stagger resistance and knockback resistance."),
-                    "v2:stagger", 1.2f, icon: StatusIcons.Stats(Stat.ArmorPct, Stat.StaggerResistPct, Stat.KnockbackTakenPct));
+                    "v2:stagger", 1.2f, source: StatusIcons.Stats(Stat.ArmorPct, Stat.StaggerResistPct, Stat.KnockbackTakenPct));
             }
         }
         public static int Fortified;

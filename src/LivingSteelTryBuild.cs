@@ -99,7 +99,7 @@ namespace PassiveTree
                 catch (System.Exception e) { fail = e.Message; Plugin.Log?.LogWarning("[pt_try_living] " + e); }
                 if (fail != null) { say("pt_try_living failed: " + fail); yield break; }
                 yield return new WaitForSeconds(0.5f);
-                sum.Add(HallsEntranceKit.Run(p, "forest"));
+                sum.Add(HallsEntranceKit.Run(p, new[] { "forest" }));
                 sum.Add("E at the entrance, the book in the lobby: lay the rooms, pack the map, go. After the boss, at the altar: RMB gives class nodes back; with none taken the altar offers a class.");
                 Last = string.Join("\n", sum);
                 say(Last);

@@ -305,6 +305,22 @@ namespace PassiveTree
         /// Zero when nothing is live, even if liveK still holds an older value.
         /// </summary>
         public static float LiveK => liveHash == 0 ? 0f : liveK;
+
+        static readonly int ComfortRKey = "pt.meadjarl.comfort.r".GetStableHashCode();
+
+        /// <summary>The comfort a carried barrel gives when its carrier's comfort radius reaches p.</summary>
+        public static float ComfortNear(Player p)
+        {
+            if (p == null) return 0f;
+            foreach (Player o in Player.GetAllPlayers())
+            {
+                ZDO z = o != null && o.m_nview != null && o.m_nview.IsValid() ? o.m_nview.GetZDO() : null;
+                float r = z != null ? z.GetFloat(ComfortRKey, 0f) : 0f;
+                if (r > 0f && Vector3.Distance(o.transform.position, p.transform.position) <= r)
+                    return Tunables.Of("meadjarl.comfort");
+            }
+            return 0f;
+        }
         public static StatusEffect Live(Player p)
             => liveHash == 0 ? null : p?.GetSEMan()?.GetStatusEffect(liveHash);
 
@@ -326,6 +342,10 @@ namespace PassiveTree
                 TakeOut(p, true);
                 c = null;
             }
+            // The barrel's comfort radius rides on his ZDO, so allies near him read it as well.
+            if (p.m_nview != null && p.m_nview.IsValid() && p.m_nview.IsOwner())
+                p.m_nview.GetZDO().Set(ComfortRKey, alive && c != null
+                    ? Tunables.Of("meadjarl.comfort-radius") * s.Apply(Stat.AreaPct, 1f, Subjects.Of(Subject.Aura)) : 0f);
 
             // the cape slot the keg stands in (CHANGES.md #66) -- before the
             // aura, which is the only thing this tells him about

@@ -36,6 +36,10 @@ namespace PassiveTree
             }
 
             public string Title { get { return L.Id("monolith-boss." + Key + ".name", Roster.Name); } }
+            /// <summary>The global key its death sets: "defeated_" + Key.</summary>
+            public string DefeatKey { get { return "defeated_" + Key; } }
+            /// <summary>Shards of this boss an altar needs to call it (Altar.Stand.MaxBlood).</summary>
+            public int Need { get { return Altar.Stand.MaxBlood; } }
         }
 
         public static readonly Def Rungard = new Def

@@ -64,6 +64,19 @@ namespace PassiveTree
 			return by;
 		}
 
+		/// <summary>Marks <paramref name="c"/> provoked by <paramref name="by"/> for <paramref name="seconds"/>,
+		/// by RPC to every peer (or locally without a network), as a hit with ProvokeOnHit does.</summary>
+		public static void Taunt(Character c, Character by, float seconds)
+		{
+			if (c == null || by == null || c.m_nview == null || !c.m_nview.IsValid()) return;
+			ZDOID id = c.m_nview.GetZDO().m_uid;
+			Register();
+			if (ZRoutedRpc.instance != null)
+				ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, id, by.GetZDOID(), seconds);
+			else
+				Remember(id, by.GetZDOID(), seconds);
+		}
+
 		/// <summary>The local player's own hit on a living, untamed non-player creature marks it, at most
 		/// once a second per creature, by RPC to every peer (or locally without a network).</summary>
 		[HarmonyPatch(typeof(Character), nameof(Character.Damage))]

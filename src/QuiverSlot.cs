@@ -41,7 +41,7 @@ namespace PassiveTree
             // prefabs.
             for (int i = 0; i < n && i < 3; i++)
             {
-                ItemDrop.ItemData a = Gear.Cells.At(p, Gear.Slot.Ammo1 + i);
+                ItemDrop.ItemData a = Gear.Cells.At(p, Gear.Slot.Arrow0 + i);
                 if (a?.m_dropPrefab != null) names.Add(a.m_dropPrefab.name);
             }
             // Comma-joined prefab names such as "ArrowWood,ArrowFire"; empty when no quiver is

@@ -209,7 +209,7 @@ namespace PassiveTree {
         /// <summary>The modifier name above a modified creature's health bar, coloured by its rarity, or null for native creatures.</summary>
         public static string Line(Character c) {
             var rarity = CreatureRarity.Of(c);
-            if (rarity == ItemRarity.None) return null;
+            if (rarity == ItemRarity.Common) return null;
             var label = Localization.instance != null ? Localization.instance.Localize(c.GetHoverName()) : c.GetHoverName();
             return "<color=#" + Hex(CreatureRarity.Hue(rarity)) + ">" + label + "</color>";
         }

@@ -460,6 +460,18 @@ namespace PassiveTree
             return TreeAreas.Sleeps(NestArea(pr), n);
         }
 
+        /// <summary>A node a nest turns into a socket where it covers it: a mastery notable outside the class trees and the skeleton.</summary>
+        public static bool NestTake(Node n)
+        {
+            return n != null && n.IsMasteryNotable && !ClassTrees.IsClassNode(n) && !TreeAreas.Skeleton(n);
+        }
+
+        /// <summary>Whether the current player's nest puts n to sleep.</summary>
+        public static bool Dormant(Node n) { return Sleeps(Progress.Current, n); }
+
+        /// <summary>Not put to sleep by the current player's nest.</summary>
+        public static bool Awake(Node n) { return !Dormant(n); }
+
         /// <summary>A node the ravens sit on: inside the nest's circle, or one of its sockets.</summary>
         public static bool InNest(Progress pr, Node n)
         {

@@ -25,7 +25,7 @@ namespace PassiveTree
         {
             Id = "recall-throw", Primary = true, Driver = Stat.RecallThrow, Name = () => L.Id("stat.RecallThrow.ability", "Recall Throw"),
             Applies = (it, s) => Applies(it, s) && AltAttacks.OwnPrimary(it.m_shared) != null,
-            Make = (it, own) => ThrownWeapons.AsThrow(it, own),
+            Make = (it, own) => ThrownWeapons.ThrowShape(it, own),
         };
         /// <summary>
         /// Holds every player's flights, and callers filter them by Owner; Run prunes null entries

@@ -27,22 +27,22 @@ namespace PassiveTree {
 
     /// <summary>Seven rings, each bound to a biome (the physical ring drops everywhere). Prefabs clone the belt template with their own icons, names and types; LootBases hands them to the drop roll.</summary>
     public static readonly Kind[] All = {
-      new Kind{Id="PT_Ring_Physical", ModelName="ringtitan", Biome=Heightmap.Biome.Meadows, Everywhere=true, Level=1,
+      new Kind{Id="PT_Ring_Physical", AffixProfile="ring.physical", ModelName="ringtitan", Biome=Heightmap.Biome.Meadows, Everywhere=true, Level=1,
         Implicit=AttackDamage, Min=1, Max=5,
         Name="Ring of the Stone Grip", Flavor="Stone yields to water, but not to a blow."},
-      new Kind{Id="PT_Ring_Lightning", ModelName="ringzigzag", Biome=Heightmap.Biome.BlackForest, Level=19,
+      new Kind{Id="PT_Ring_Lightning", AffixProfile="ring.lightning", ModelName="ringzigzag", Biome=Heightmap.Biome.BlackForest, Level=19,
         Implicit=LightningResist, Min=10, Max=15,
         Name="Ring of the Silent Storm", Flavor="Thunder roars. The ring stays silent."},
-      new Kind{Id="PT_Ring_Poison",    ModelName="ringemerald",Biome=Heightmap.Biome.Swamp,    Level=43,
+      new Kind{Id="PT_Ring_Poison", AffixProfile="ring.poison",    ModelName="ringemerald",Biome=Heightmap.Biome.Swamp,    Level=43,
         Implicit=PoisonResist, Min=10, Max=15,
         Name="Ring of the Bog Ward", Flavor="Bog venom spares the one who bears its seal."},
-      new Kind{Id="PT_Ring_Frost",     ModelName="ringfrostgem",Biome=Heightmap.Biome.Mountain,Level=77,
+      new Kind{Id="PT_Ring_Frost", AffixProfile="ring.frost",     ModelName="ringfrostgem",Biome=Heightmap.Biome.Mountain,Level=77,
         Implicit=FrostResist, Min=10, Max=15,
         Name="Ring of the Winter Pass", Flavor="It keeps the warmth of the last hearth beyond the pass."},
-      new Kind{Id="PT_Ring_Fire",                              Biome=Heightmap.Biome.Plains,  Level=97,
+      new Kind{Id="PT_Ring_Fire", AffixProfile="ring.fire",                              Biome=Heightmap.Biome.Plains,  Level=97,
         Implicit=FireResist, Min=10, Max=15,
         Name="Ring of the Smouldering Coal", Flavor="The coal went out long ago, and heat no longer rules you."},
-      new Kind{Id="PT_Ring_Spirit",    ModelName="ringamethyst",Biome=Heightmap.Biome.Mistlands,Level=130,
+      new Kind{Id="PT_Ring_Spirit", AffixProfile="ring.spirit",    ModelName="ringamethyst",Biome=Heightmap.Biome.Mistlands,Level=130,
         Implicit=SpiritResist, Min=10, Max=15,
         Name="Ring of the Silent Ancestors", Flavor="The dead know the sign and pass you by."},
       new Kind{Id=GraveCallRing,       ModelName="ringskull",  Biome=Heightmap.Biome.BlackForest, Level=19,
@@ -542,6 +542,8 @@ namespace PassiveTree {
       public int Max;
       public int Level;
       public string ModelName="ring";
+      /// <summary>The ring.* loot tag its affixes roll under (ItemTags), or null.</summary>
+      public string AffixProfile;
     }
     internal sealed class WornModel:MonoBehaviour { public string Name; }
 

@@ -18,6 +18,8 @@ namespace PassiveTree
     {
         public const string Id = "PT_RuneVein";
         public const string Chisel = "PT_MagicChisel";
+        /// <summary>The subjects a chisel strike's rows answer to: its work is on azurite veins.</summary>
+        public static Subjects ChiselWork => Subjects.Of(Subject.Azurite).Slotted();
         private const float Stretch = 1.6f;
         private const float Height = 1.9f;
         /// <summary>Прочность одного куска жилы.</summary>

@@ -31,6 +31,11 @@ namespace PassiveTree
             Brute = 1,
             Special = 2,
             Champion = 3,
+            Meadows,
+            PortalKin,
+            Melee,
+            Rested,
+            Ascended,
         }
 
         /// <summary>Вид рунного стража.</summary>

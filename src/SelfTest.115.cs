@@ -211,6 +211,11 @@ public static partial class SelfTest
     static readonly string[] ChiselRows = { "tool.chisel-damage", "tool.corrupt-vein", "tool.chisel-speed", "tool.chisel-cost" };
     static readonly Dictionary<string, string> unlockWas = new();
     static readonly List<HitData.DamageTypes> c1027Seen = new();
+    // The combat1027/1029 probes: the creature and object watched, the marked blow, and what reached them.
+    static Character c1027Target, c1029Victim;
+    static GameObject c1029Thing;
+    static float c1027Marker, c1029ThingDamage, c1029VictimDamage;
+    static int c1029Bad, c1029VictimHits;
     static readonly AccessTools.FieldRef<Player, bool> c1027Dodge = AccessTools.FieldRefAccess<Player, bool>("m_dodgeInvincibleCached");
     static readonly int[] c1027Statuses = { SEMan.s_statusEffectBurning, SEMan.s_statusEffectPoison, SEMan.s_statusEffectWet };
     static readonly List<DwHit> dwHits = new();
@@ -754,6 +759,7 @@ static readonly string[] MetaIcons1210 =
 
     static readonly List<string> tagLog = new();
     static readonly List<string> errSeen = new();
+    static int errCount, hmForgeFrames;
     static readonly List<Character> p33Mine = new();
     static readonly List<Character> p33Swing = new();
     /// <summary>
@@ -820,6 +826,16 @@ static readonly string[] MetaIcons1210 =
     static readonly List<DShot> dShots = new();
     static readonly List<DBoom> dBooms = new();
     static readonly List<DHit> dHits = new();
+    // The choice spy's progress and whether it intercepts; the slam areas seen and the last one's centre.
+    static Progress rbSpy;
+    static bool rbIntercept;
+    static int raAreas;
+    static Vector3 raCentre;
+    // The D* probes: the copied attack's area, the forced run, the one armour override, and the attack and firing flags.
+    static DArea dArea;
+    static bool dRun, dGo, dFiring;
+    static Character dArmourOn;
+    static float dArmour;
     static readonly List<string> dSelf = new();
     static string dWhy = "";
     static readonly List<LiveBlow> liveBlows = new();
@@ -992,4 +1008,70 @@ static readonly string[] MetaIcons1210 =
     /// Case-sensitive set of two skill ids.
     /// </summary>
     static readonly HashSet<string> heldSkills = new() { "tech-torch-breath", "tech-resonating-shield" };
+
+    /// <summary>
+    /// An empty subject list becomes a null Overs rather than an empty array; More and Flat follow
+    /// the same rule.
+    /// </summary>
+    private static Mod Inc(Stat s, float v, params Subject[] o)
+    {
+        return new Mod(s, v, false)
+        {
+            Form = Form.Inc,
+            Overs = ((o.Length != 0) ? o : null)
+        };
+    }
+
+    private static Mod More(Stat s, float v, params Subject[] o)
+    {
+        return new Mod(s, v, false)
+        {
+            Form = Form.More,
+            Overs = ((o.Length != 0) ? o : null)
+        };
+    }
+
+    private static Mod Flat(Stat s, float v, params Subject[] o)
+    {
+        return new Mod(s, v, false)
+        {
+            Form = Form.Flat,
+            Overs = ((o.Length != 0) ? o : null)
+        };
+    }
+
+    /// <summary>
+    /// A heavy stack of modifiers: the last entry keeps the Mod constructor's default form, since
+    /// no Form is set.
+    /// </summary>
+    private static Mod[] HmTough()
+    {
+        return
+        [
+            Inc(Stat.DamagePct, 6f),
+            More(Stat.DamagePct, 4f),
+            Inc(Stat.AttackSpeedPct, 0.5f),
+            Inc(Stat.CastSpeedPct, 0.5f),
+            Inc(Stat.MoveSpeedPct, 0.25f),
+            Flat(Stat.MaxHealthFlat, 1500f),
+            Inc(Stat.ArmorPct, 1f),
+            Flat(Stat.MaxStaminaFlat, 400f),
+            Flat(Stat.MaxEitrFlat, 600f),
+            Inc(Stat.StaminaRegenPct, 4f),
+            Inc(Stat.EitrRegenPct, 4f),
+            Flat(Stat.CritChance, 0.3f),
+            new Mod(Stat.LifestealPct, 0.05f, false)
+        ];
+    }
+
+    /// <summary>
+    /// A flat modifier of exactly 1 on the given stat.
+    /// </summary>
+    private static Mod F1(Stat s)
+    {
+        return new Mod(s, 1f, false)
+        {
+            Form = Form.Flat
+        };
+    }
 }

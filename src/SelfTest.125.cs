@@ -33,14 +33,6 @@ namespace PassiveTree
         private struct B8 { public int bad; }
         private struct B9 { public int bad; }
         private struct FH { public Character foe; public Player p; }
-        /// <summary>
-        /// The chat text that starts the checks; changing it changes what has to be typed to run
-        /// them.
-        /// </summary>
-        const string Name = "povselftest";
-
-        static float at;
-
         /// <summary>Turns the player and its look direction to face fwd.</summary>
         static void Face(ref S a) { a.p.transform.rotation = Quaternion.LookRotation(a.fwd); a.p.SetLookDir(a.fwd); }
         /// <summary>

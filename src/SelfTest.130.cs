@@ -66,7 +66,7 @@ public static partial class SelfTest
     {
         if (attack == null)
             return "-";
-        ICraft made = AltAttacks.MadeBy(attack);
+        AltAttacks.Provider made = AltAttacks.MadeBy(attack);
         return $"{attack.m_attackAnimation} x{attack.m_damageMultiplier:0.##} by {made?.Id ?? "own"}";
     }
 

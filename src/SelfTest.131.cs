@@ -934,6 +934,17 @@ namespace PassiveTree
             public string Shows = "";
         }
 
+        /// <summary>
+        /// Flags are only ORed in, so a flag set by an earlier call stays set. A destroyed
+        /// projectile leaves both flags untouched.
+        /// </summary>
+        private static void RvClass(RvShot s)
+        {
+            if (s.P == null) return;
+            s.Pool |= s.P.GetComponent<PassiveTree.Ravens.RavenPool.RavenShot>() != null;
+            s.Tag |= (CriticalHits.ShotTags(s.P) & HitTag.Raven) != 0;
+        }
+
         [HarmonyLib.HarmonyPatch(typeof(Projectile), "Setup")]
         private static class RvSetup
         {

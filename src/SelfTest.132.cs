@@ -120,7 +120,7 @@ namespace PassiveTree
                         // first argument is passed as the list of skills to run, or null when none
                         // is given.
                         nt ??= new System.Text.StringBuilder();
-                        Host.StartCoroutine(SkillAuditStep(p,
+                        Host.StartCoroutine(ByName("SkillAuditStep", p,
                             args is { Length: > 0 } ? args[0] : null, true));
                         return "skill show started";
                     });
@@ -366,7 +366,7 @@ namespace PassiveTree
                 // ShowRun handles the command's arguments each time it is entered.
                 DevKits.Register("showcase",
                     "[from N|gem id] - every skill shown for 5 s: its weapon in hand, the gem alone on the board, dummies ahead, the button pressed for you; again - stop",
-                    ShowRun);
+                    (pl, a) => (string)ByMethod("ShowRun")?.Invoke(null, new object[] { pl, a }) ?? "showcase: not built");
             }
         }
     }

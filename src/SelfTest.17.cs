@@ -164,21 +164,6 @@ namespace PassiveTree
             Line("  combat1029: " + (c1029Bad == 0 ? "OK" : c1029Bad + " problem(s)") + "; errors: " + ErrStop());
         }
 
-        // A calm Greydwarf with a deep pool, `ahead` metres in front.
-        static Character C1029Dummy(Player p, float ahead)
-        {
-            Vector3 fwd = p.transform.forward;
-            // A negative ahead places the creature behind the player. It is turned by -fwd, so it
-            // faces the player when in front.
-            Character c = RcSpawn("Greydwarf", p.transform.position + fwd * ahead, -fwd);
-            if (c != null) {
-                c.SetMaxHealth(3000f);
-                c.SetHealth(3000f);
-                Calm(new List<Character> { c });
-            }
-            return c;
-        }
-
         // A spear projectile set up as a throw of `item`, left where it is.
         static Projectile C1029Shot(Player p, ItemDrop.ItemData item, Vector3 start, float slash, float chop)
         {

@@ -152,12 +152,6 @@ namespace PassiveTree
 			Rows();
 		}
 
-		private static void Ac(bool ok, string text)
-		{
-			if (!ok) acBad++;
-			Line("  " + (ok ? "PASS " : "FAIL ") + text);
-		}
-
 		/// <summary>
 		/// Same frame as the agony step: the arena, god mode, and cleared rows before and after.
 		/// </summary>

@@ -24,6 +24,8 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // The failure counts of ECheck and Ex.
+        private static int ebad, exBad;
         private static IEnumerator EtherealShare1206Step(Player p)
         {
             ErrStart();

@@ -101,6 +101,9 @@ public static partial class SelfTest
             var others = all.Where(x => x.owner != "prirazo.pathofselnotix").Select(x => x.owner).Distinct().OrderBy(x => x, StringComparer.Ordinal).ToList();
             // A method patched only by this mod is not an overlap.
             if (others.Count == 0) continue;
+            // An owner with the patch kinds it uses on this method.
+            string who(string o) => o + " (" + string.Join("+", new[] { ("prefix", info.Prefixes), ("postfix", info.Postfixes), ("transpiler", info.Transpilers), ("finalizer", info.Finalizers) }
+                .Where(k => k.Item2.Any(x => x.owner == o)).Select(k => k.Item1)) + ")";
             sb.AppendLine("overlap " + (m.DeclaringType?.Name + "." + m.Name) + " | PoV " + who("prirazo.pathofselnotix") + " | " + string.Join(", ", others.Select(who)));
         }
     }

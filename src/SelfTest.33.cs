@@ -26,16 +26,6 @@ namespace PassiveTree
     public static partial class SelfTest
     {
 
-        private const float ArenaFlat      = 1.2f;
-        private const float ArenaBumpsMax  = 0.3f;
-        private const float LumShare       = 0.9f;
-
-        /// <summary>
-        /// Set true only after the LateUpdate patch succeeds and cleared before it is removed, so
-        /// it is true exactly while tooltips are held.
-        /// </summary>
-        private static bool sgFreeze;
-
         private static IEnumerator GrantLooks1124Step(Player p)
         {
             ErrStart();
@@ -154,9 +144,9 @@ namespace PassiveTree
                     h.UnpatchSelf();
                 }
                 // Shown after the unpatch, so this view gets normal tooltip updates.
-                Module.ShowSkills();
+                global::PassiveTree.Gear.Module.ShowSkills();
                 yield return W(ArenaFlat);
-                yield return GbShot("grant-board", 0.4f);
+                yield return Shot("grant-board", 0.4f);
                 gui.Hide();
                 yield return W(ArenaBumpsMax);
                 Ac(true, "stills taken");

@@ -218,6 +218,8 @@ namespace PassiveTree
                 p.SetLookDir(Quaternion.Euler(0f, 90f, 0f) * go.transform.forward, 0f);
                 yield return new WaitForSecondsRealtime(1.5f);
                 Transform bone = tam.m_saddle.m_attachPoint;
+                // A world position in the animal's own frame.
+                Vector3 local(Vector3 w, ref MountReach f) => f.root.InverseTransformPoint(w);
                 MountReach fit = new MountReach { root = go.transform };
                 CapsuleCollider cap = go.GetComponent<CapsuleCollider>();
                 // One trace line per animal: the saddle bone's parent name, then saddle and player
@@ -262,6 +264,12 @@ namespace PassiveTree
             // If Plugin.Log is null, nothing is written and no error is raised.
             Plugin.Log?.LogInfo("[Selftest] " + s);
         }
+
+        // Act's failure count, and what LinkInput1024 answers for "Attack".
+        private static int actBad;
+        private static bool testLinkHeld;
+        // The animal whose frame local() measures in.
+        private struct MountReach { public Transform root; }
 
         /// <summary>Prints and counts one acceptance check.</summary>
         /// <param name="ok">Whether it held.</param>

@@ -14,6 +14,16 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // The dummy the bow and multishot checks watch, the damaging hits it took, and whether the recorder runs.
+        private static Character bvDummy;
+        private static int msHits;
+        private static bool recOn;
+        // The bolts a helper's note reports ("bolts drawn N"); 0 when it names none.
+        private static int BoltCount(string note)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(note ?? "", @"bolts drawn (\d+)");
+            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+        }
 
         private static void MsCount(Character __instance, HitData hit)
         {

@@ -200,16 +200,5 @@ namespace PassiveTree
             if (captureVows) yield return MirrorVowCardsStep(Player.m_localPlayer);
             Line("jewelRework: OK, six pools, 480 drops, six forges and legacy rolls");
         }
-
-        /// <summary>
-        /// True only in the "newtry" phase, and only while LetDie is off.
-        /// </summary>
-        private static bool KeepingAlive => Phase == "newtry" && !LetDie;
-
-        /// <summary>
-        /// Always false while LetDie is set, even if the player is dead or missing.
-        /// </summary>
-        private static bool CharacterGone => !LetDie && (Player.m_localPlayer == null
-            || Player.m_localPlayer.IsDead());
     }
 }

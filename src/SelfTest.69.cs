@@ -21,6 +21,18 @@ namespace PassiveTree
     {
         // Closure state of the local checks below, as the decompiler split them out.
         private struct adm { public int bad; }
+        // One check of JewelleryAscend534Step: a failure counts in its closure's bad.
+        private static void jfh(bool ok, string what, ref adm c)
+        {
+            Line("  " + (ok ? "ok" : "FAIL") + ": " + what);
+            if (!ok) c.bad++;
+        }
+        // The multiplier of a more-row of perStep for each whole step of the source (might): one stacked More,
+        // times a second more-row of more.
+        private static float jfi(float might, float perStep, float step, float more)
+            => StatSet.MorePer(perStep, Mathf.Floor(might / step)) * (1f + more);
+        // Set by GiveRaw while Give runs: the item keeps its pt.unid key.
+        private static bool raw;
         private static IEnumerator JewelleryAscend534Step(Player p)
         {
             ErrStart();

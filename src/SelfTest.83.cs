@@ -88,17 +88,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Flags are only ORed in, so a flag set by an earlier call stays set. A destroyed
-        /// projectile leaves both flags untouched.
-        /// </summary>
-        private static void RvClass(RvShot s)
-        {
-            if (s.P == null) return;
-            s.Pool |= s.P.GetComponent<RavenPool.RavenShot>() != null;
-            s.Tag |= (CriticalHits.ShotTags(s.P) & HitTag.Raven) != 0;
-        }
-
-        /// <summary>
         /// Runs two passes, each guarded by its own flag so every shot is handled once. A shot
         /// fired on frame 100 is classified from frame 101 and sampled from frame 103.
         /// </summary>

@@ -48,26 +48,26 @@ namespace PassiveTree
                     // skip the quit or logout at the end of this method.
                     if (Phase == "zoom") { Host.StartCoroutine(ZoomThenQuit(sb)); return; }
                     else if (Phase == "shot") { Host.StartCoroutine(Shots()); return; }
-                    else if (Phase == "craftshot") { Host.StartCoroutine(CraftShots()); return; }
+                    else if (Phase == "craftshot") { Host.StartCoroutine(ByName("CraftShots")); return; }
                     else if (Phase == "ride") { Host.StartCoroutine(Rides()); return; }
                     else if (Phase == "notice") { Host.StartCoroutine(Notices()); return; }
                     else if (Phase == "chests") { Host.StartCoroutine(Chests(__instance)); return; }
-                    else if (Phase == "smite") { Host.StartCoroutine(Smites(__instance)); return; }
-                    else if (Phase == "vein") { Host.StartCoroutine(Veins(__instance)); return; }
+                    else if (Phase == "smite") { Host.StartCoroutine(ByName("Smites", __instance)); return; }
+                    else if (Phase == "vein") { Host.StartCoroutine(ByName("Veins", __instance)); return; }
                     else if (Phase == "chisel") { Host.StartCoroutine(Chisels(__instance)); return; }
-                    else if (Phase == "rings") { Host.StartCoroutine(RingsTest(__instance)); return; }
-                    else if (Phase == "ringsoff") { Host.StartCoroutine(RingsOffTest(__instance)); return; }
-                    else if (Phase == "lootgroups") { Host.StartCoroutine(LootGroupsTest(__instance)); return; }
-                    else if (Phase == "sporehit") { Host.StartCoroutine(SporeHitTest(__instance)); return; }
-                    else if (Phase == "eyerift") { Host.StartCoroutine(EyeRiftTest(__instance)); return; }
-                    else if (Phase == "trinkettip") { Host.StartCoroutine(TrinketTipTest(__instance)); return; }
-                    else if (Phase == "restedsplit") { Host.StartCoroutine(RestedSplitTest(__instance)); return; }
-                    else if (Phase == "phantomghost") { Host.StartCoroutine(PhantomGhostTest(__instance)); return; }
-                    else if (Phase == "phantomvideo") { Host.StartCoroutine(PhantomVideo(__instance)); return; }
-                    else if (Phase == "bowvolley") { Host.StartCoroutine(BowVolleyTest(__instance)); return; }
-                    else if (Phase == "ringshow") { Host.StartCoroutine(RingShow(__instance)); return; }
-                    else if (Phase == "ringmodels") { Host.StartCoroutine(RingModels(__instance)); return; }
-                    else if (Phase == "focus") { Host.StartCoroutine(FocusShow(__instance)); return; }
+                    else if (Phase == "rings") { Host.StartCoroutine(ByName("RingsTest", __instance)); return; }
+                    else if (Phase == "ringsoff") { Host.StartCoroutine(ByName("RingsOffTest", __instance)); return; }
+                    else if (Phase == "lootgroups") { Host.StartCoroutine(ByName("LootGroupsTest", __instance)); return; }
+                    else if (Phase == "sporehit") { Host.StartCoroutine(ByName("SporeHitTest", __instance)); return; }
+                    else if (Phase == "eyerift") { Host.StartCoroutine(ByName("EyeRiftTest", __instance)); return; }
+                    else if (Phase == "trinkettip") { Host.StartCoroutine(ByName("TrinketTipTest", __instance)); return; }
+                    else if (Phase == "restedsplit") { Host.StartCoroutine(ByName("RestedSplitTest", __instance)); return; }
+                    else if (Phase == "phantomghost") { Host.StartCoroutine(ByName("PhantomGhostTest", __instance)); return; }
+                    else if (Phase == "phantomvideo") { Host.StartCoroutine(ByName("PhantomVideo", __instance)); return; }
+                    else if (Phase == "bowvolley") { Host.StartCoroutine(ByName("BowVolleyTest", __instance)); return; }
+                    else if (Phase == "ringshow") { Host.StartCoroutine(ByName("RingShow", __instance)); return; }
+                    else if (Phase == "ringmodels") { Host.StartCoroutine(ByName("RingModels", __instance)); return; }
+                    else if (Phase == "focus") { Host.StartCoroutine(ByName("FocusShow", __instance)); return; }
                     else if (Phase == "ringcraft")
                     {
                         // Recipes and the offer, without crafting.

@@ -105,7 +105,7 @@ public static partial class SelfTest
                 // The save value is the road's ids joined by commas in road order, so order
                 // matters as well as membership.
                 Ac(p.m_customData.TryGetValue("pt.raven.path", out var sv) && sv == string.Join(",", path), "saved: " + sv);
-                Ac(RavenTree.Road(pr).Count == path.Count && path.All(id => pr.Road.Contains(id)), "every node of the road on the mark");
+                Ac(RavenTree.Road(pr).Count == path.Count && path.All(id => RavenTree.OnRoad(pr, id)), "every node of the road on the mark");
 
                 // the first node opens the start; after that a node of the road is taken without an allocated neighbour
                 Ac(pr.CanAllocate(path[0]) && pr.Allocate(path[0]), "first node " + path[0] + " taken by its neighbour (opens the start)");
@@ -424,8 +424,62 @@ public static partial class SelfTest
     // A network client restarts or reconnects once when these are set; QaPort is where the local host listens.
     static bool hmRestartWait, hmReconnect;
     const int QaPort = 2456;
+    // Shared distances and tolerances: a sweep runs from -SweepRadius to SweepRadius (40 m); LumClipMax is a fiftieth; GbClear is 12 (a 12 s lifetime).
+    const float SweepRadius = 40f, LumClipMax = 0.02f, GbClear = 12f;
     // NewTry: more than one class listed; LetDie lets the character die without the keep-alive; runeUv is the rune light view.
     static bool ntMany, LetDie, runeUv;
+
+    private const float ArenaFlat      = 1.2f;
+    private const float ArenaBumpsMax  = 0.3f;
+    private const float LumShare       = 0.9f;
+
+    /// <summary>
+    /// Set true only after the LateUpdate patch succeeds and cleared before it is removed, so
+    /// it is true exactly while tooltips are held.
+    /// </summary>
+    private static bool sgFreeze;
+
+    // A calm Greydwarf with a deep pool, `ahead` metres in front.
+    static Character C1029Dummy(Player p, float ahead)
+    {
+        Vector3 fwd = p.transform.forward;
+        // A negative ahead places the creature behind the player. It is turned by -fwd, so it
+        // faces the player when in front.
+        Character c = RcSpawn("Greydwarf", p.transform.position + fwd * ahead, -fwd);
+        if (c != null) {
+            c.SetMaxHealth(3000f);
+            c.SetHealth(3000f);
+            Calm(new List<Character> { c });
+        }
+        return c;
+    }
+
+    /// A check line counted in acBad: "PASS text" or "FAIL text".
+    private static void Ac(bool ok, string text)
+    {
+        if (!ok) acBad++;
+        Line("  " + (ok ? "PASS " : "FAIL ") + text);
+    }
+
+    /// <summary>
+    /// The chat text that starts the checks; changing it changes what has to be typed to run
+    /// them.
+    /// </summary>
+    const string Name = "povselftest";
+
+    static float at;
+
+    /// <summary>
+    /// True only in the "newtry" phase, and only while LetDie is off.
+    /// </summary>
+    private static bool KeepingAlive => Phase == "newtry" && !LetDie;
+
+    /// <summary>
+    /// Always false while LetDie is set, even if the player is dead or missing.
+    /// </summary>
+    private static bool CharacterGone => !LetDie && (Player.m_localPlayer == null
+        || Player.m_localPlayer.IsDead());
+
     // What the chisel postfix logs of each hit on a rune vein, when a step sets it.
     static StringBuilder chiselLog;
     // Counters and flags that the combat postfixes fill while a step has them on.
@@ -442,6 +496,19 @@ public static partial class SelfTest
     {
         int fails = Regex.Matches(nt.ToString(from, nt.Length - from), "! FAIL").Count;
         Line("  " + name + ": " + (fails == 0 ? "OK" : fails + " FAIL"));
+    }
+
+    /// A static method of this class by its name, or null when no built file holds it.
+    static MethodInfo ByMethod(string name) =>
+        typeof(SelfTest).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => m.Name == name);
+
+    /// A coroutine of this class by its method name, for the phases and commands whose step may not be built; a
+    /// missing one says "name: UNKNOWN".
+    static IEnumerator ByName(string name, params object[] args)
+    {
+        var m = ByMethod(name);
+        if (m == null) { Say(name + ": UNKNOWN (not built)"); yield break; }
+        yield return (IEnumerator)m.Invoke(null, args);
     }
 
     /// <summary>

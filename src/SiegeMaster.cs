@@ -713,7 +713,7 @@ namespace PassiveTree
                 ZDO? oz = Zdo(one);
                 // Only own, fighting ballistas with the mark inside their view distance join the
                 // salvo. The skipped ones are only listed in LastSalvo.
-                if (!Mine(one) || oz == null || one.CurrentState != BallistaPiece.State.Fighting || one.Turret == null || (c.GetCenterPoint() - Eye(one)).magnitude > one.Turret.m_viewDistance)
+                if (!Mine(one) || oz == null || one.CurrentState != BallistaPiece.State.Ready || one.Turret == null || (c.GetCenterPoint() - Eye(one)).magnitude > one.Turret.m_viewDistance)
                     skipped.Append(one != null && Mine(one) ? string.Format(" [{0}, {1:0.0} m]", one.CurrentState, (c.GetCenterPoint() - Eye(one)).magnitude) : "");
                 else
                     line.Add(one);

@@ -104,8 +104,11 @@ public static class Slams
     {
         // A slam is the sledge-animation area attack, a ground strike, or a leap.
         return a != null && (a is { m_attackType: Attack.AttackType.Area, m_attackAnimation: SledgeAnimation }
-                             || GroundStrike.Is(a) || LeapSlam(a));
+                             || GroundStrike.Is(a) || LeapSlam(a) || AlsoSlams.Any(f => f(a)));
     }
+
+    /// <summary>Other skills' attacks that count as slams too, added by their owners.</summary>
+    public static readonly List<Func<Attack, bool>> AlsoSlams = new List<Func<Attack, bool>>();
 
     public static bool CanSlam(ItemDrop.ItemData.SharedData sh, Attack own)
     {

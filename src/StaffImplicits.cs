@@ -10,6 +10,14 @@ namespace PassiveTree
             Grants = v => new Mod(Stat.VolleyShotgun, 1f) { Form = Form.Flat },
         };
 
+        // The fallback row of spell weapons without a registration of their own.
+        public static readonly Implicits.Def SpellDamage = new Implicits.Def
+        {
+            Id = "staff-spell-damage",
+            Text = "{0}% increased spell damage",
+            Grants = v => new Mod(Stat.DamagePct, v / 100f) { Form = Form.Inc, Overs = new[] { Subject.Spell } },
+        };
+
         static StaffImplicits()
         {
             // Every listed staff rolls it, always at 1.

@@ -91,6 +91,10 @@ namespace PassiveTree
         /// </summary>
         public static bool Locked(ItemDrop.ItemData item) => item != null && leases.ContainsKey(item);
 
+        /// <summary>Whether the leased item is in its thrower's left hand.</summary>
+        public static bool ThrownFromLeft(ItemDrop.ItemData item) =>
+            item != null && leases.TryGetValue(item, out var l) && l.Owner != null && l.Owner.m_leftItem == item;
+
         public static bool Reserve(Player owner, ItemDrop.ItemData item, ThrownFlight flight)
         {
             // Refuses a second lease on the same item and any item not in the owner's bag; a false

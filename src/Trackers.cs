@@ -156,6 +156,19 @@ public static class TimedStatus
         if (live != null) live.m_tooltip = tooltip;
     }
 
+    // Fills (0-1) the buff strip shows for tree statuses, by status id ("PassiveTree_" + key).
+    static readonly Dictionary<string, Func<float>> gauges = new Dictionary<string, Func<float>>();
+
+    /// <summary>Registers the fill shown for the status under key; null takes it away.</summary>
+    public static void Gauge(string key, Func<float> fill)
+    {
+        if (fill == null) gauges.Remove("PassiveTree_" + key);
+        else gauges["PassiveTree_" + key] = fill;
+    }
+
+    /// <summary>The fill registered for a status id (SE_TreeTimed.Key), or null.</summary>
+    public static Func<float> GaugeOf(string id) => id != null && gauges.TryGetValue(id, out var f) ? f : null;
+
     public static void Hide(string key)
     {
         SEMan sem = Player.m_localPlayer?.GetSEMan();

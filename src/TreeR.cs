@@ -63,8 +63,8 @@ namespace PassiveTree
         /// of all of them.
         /// </summary>
         static readonly List<NodeOption> AttrOptions = new() {
-            new NodeOption { Name = "Strength — Belt of Giant Strength", Med = new[] { (Stat.Staggen, 15f), (Stat.MoveSpeed, -.02f) } },
-            new NodeOption { Name = "Dexterity — Ring of the East Wind", Med = new[] { (Stat.XpRate, .05f), (Stat.SwimSpeed, .02f) } } };
+            new NodeOption { Name = "Strength — Belt of Giant Strength", Mods = new List<Mod> { new Mod(Stat.Staggen, 15f), new Mod(Stat.MoveSpeed, -.02f) } },
+            new NodeOption { Name = "Dexterity — Ring of the East Wind", Mods = new List<Mod> { new Mod(Stat.XpRate, .05f), new Mod(Stat.SwimSpeed, .02f) } } };
         const int BridgePoints = 11;
         /// <summary>
         /// The angular offset, in degrees, of each lens side at t = 0.

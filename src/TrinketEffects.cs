@@ -255,6 +255,8 @@ namespace PassiveTree
             }
             finally { Conditions.Recipient = previous; }
         }
+        /// <summary>Whether this trinket's own activation is running on the local player (a self row with its id and time left).</summary>
+        public static bool IsActive(ItemDrop.ItemData item) { Player me = Player.m_localPlayer; string id = null; if (me == null || item?.m_customData == null || !item.m_customData.TryGetValue("pt.trinket.id", out id)) return false; float now = Time.time; foreach (Received state in received) if (state != null && state.Body == me && state.Until > now && state.Source.StartsWith("self:", StringComparison.Ordinal) && state.Source.Contains(":" + id + ":")) return true; return false; }
         public static bool HasMods(Character body) { if (body == null || received.Count == 0) return false; float now = Time.time; for (int i = 0; i < received.Count; i++) { Received state = received[i]; if (state == null || state.Body != body || state.Until <= now || state.Rows == null) continue; for (int r = 0; r < state.Rows.Count; r++) if (state.Rows[r].Mod.Key != Stat.Restore) return true; } return false; }
         public static IEnumerable<Mod> Mods(Character body) { return received.Where(e => e.Body == body && e.Until > Time.time).SelectMany(e => e.Rows).Where(r => r.Mod.Key != Stat.Restore).Select(r => r.Mod); }
         public static void AddStats(StatSet target) { if (target != null) target.AddAll(Mods(Player.m_localPlayer)); }

@@ -327,7 +327,7 @@ public static class UniqueBelts
             {
                 if (AutoCell(p, i))
                 {
-                    ItemDrop.ItemData itemData = Gear.State.Bound(p, Gear.Slot.Cell1 + i);
+                    ItemDrop.ItemData itemData = Gear.State.Bound(p, Gear.Slot.Potion0 + i);
                     if (itemData != null)
                     {
                         yield return itemData;

@@ -13,6 +13,8 @@ namespace PassiveTree
         public bool InPair;
         /// <summary>The custom kind that shaped this profile, or null.</summary>
         public CustomKinds.Def Custom;
+        /// <summary>The weapon a gem blow takes its crit chance from (GemCast.Inherit), or null.</summary>
+        public ItemDrop.ItemData CritFrom;
 
         public WeaponProfile(WeaponKind kind, WeaponGroup groups, CombatCategory combat)
         {

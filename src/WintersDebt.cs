@@ -233,6 +233,14 @@ namespace PassiveTree
             }
         }
 
+        /// <summary>Spends all held rage and returns how much it was.</summary>
+        public static float Spend()
+        {
+            float was = current;
+            current = 0f;
+            return was;
+        }
+
         /// <summary>Taking a hit holds the bar the same way gaining rage does.</summary>
         public static void Hurt()
         {

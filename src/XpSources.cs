@@ -154,7 +154,7 @@ public static partial class XpSources
         if (CreatureStars.RealBoss(c)) xp *= Plugin.BossXpMultiplier.Value;
         if (RunicEvent.IsMob(c)) xp *= 0.1f;               //  a tenth of the creature's xp
         // A negative tunable is clamped to zero, so a blight kill never takes XP away.
-        if (BlightMist.OwnKin(c)) xp *= Mathf.Max(0f, Tunables.Of("xp.blight-kill"));
+        if (BlightMist.IsBlighted(c)) xp *= Mathf.Max(0f, Tunables.Of("xp.blight-kill"));
         return xp;
     }
 

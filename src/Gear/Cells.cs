@@ -208,7 +208,7 @@ namespace PassiveTree.Gear
 
         // ---- the storage cells, bar the bolt magazine ----------
 
-        public static readonly IReadOnlyList<string> StorageCells = Equipment.Cells
+        public static readonly IReadOnlyList<string> StorageCells = Selnotix.Api.Equipment.Cells
             .Where(c => State.IsStorage(c.Slot) && c.Slot != Slot.BoltMagazine)
             .Select(c => c.Id).ToList();
 
@@ -216,6 +216,6 @@ namespace PassiveTree.Gear
         /// Every slot maps to one cell id; ToDictionary throws at type load if a slot appears
         /// twice.
         /// </summary>
-        static readonly Dictionary<Slot, string> ids = Equipment.Cells.ToDictionary(c => c.Slot, c => c.Id);
+        static readonly Dictionary<Slot, string> ids = Selnotix.Api.Equipment.Cells.ToDictionary(c => c.Slot, c => c.Id);
     }
 }

@@ -82,9 +82,9 @@ internal static class SelfCheckStorage {
              + ", our rows attached " + EquipRows.Owns(inv)
              + ", inventory height " + inv.m_height
              + ", hosts: rows " + (Rows.HostedBy ?? "-")
-             + ", window " + (Equipment.HostedBy ?? "-"));
+             + ", window " + (Selnotix.Api.Equipment.HostedBy ?? "-"));
 
-        bool put = Equipment.Put(p, "food.0", food);
+        bool put = Selnotix.Api.Equipment.Put(p, "food.0", food);
         int before = food.m_stack;
         State.Eat(p, 0);
         yield return new WaitForSecondsRealtime(1f);
@@ -98,25 +98,25 @@ internal static class SelfCheckStorage {
                                        || p.GetFoods().Exists(x => x.m_item.m_shared.m_name == food.m_shared.m_name)));
 
         ItemDrop.ItemData coins = inv.AddItem("Coins", 37, 1, 0, 0, "", false, false);
-        bool purseIn = coins != null && Equipment.Put(p, "purse.0", coins);
-        bool purseOpen = Equipment.IsOpen(p, "purse.0");
+        bool purseIn = coins != null && Selnotix.Api.Equipment.Put(p, "purse.0", coins);
+        bool purseOpen = Selnotix.Api.Equipment.IsOpen(p, "purse.0");
         line("  purse.0: open " + purseOpen + ", put " + purseIn + ", purse total " + Purse.Coins(p)
              + ", kept on death " + Storage.KeptOnDeath(p, "purse.0"));
 
         ItemDrop.ItemData wisp = inv.AddItem("Demister", 1, 1, 0, 0, "", false, false);
-        bool wispIn = wisp != null && Equipment.Put(p, "utility.wisp", wisp);
+        bool wispIn = wisp != null && Selnotix.Api.Equipment.Put(p, "utility.wisp", wisp);
         // The wait gives the equip status effect time to be applied before it is checked.
         yield return new WaitForSecondsRealtime(1.5f);
         StatusEffect effect = wisp != null ? wisp.m_shared.m_equipStatusEffect : null;
         bool worn = effect != null && p.GetSEMan().HaveStatusEffect(effect.NameHash());
         line("  utility.wisp: put " + wispIn + ", its effect on the character " + worn);
 
-        line("  position of food.0 for sorters: " + Equipment.GridPosition(p, "food.0")
-             + ", counted as a cell " + Equipment.IsCellPosition(p,
+        line("  position of food.0 for sorters: " + Selnotix.Api.Equipment.GridPosition(p, "food.0")
+             + ", counted as a cell " + Selnotix.Api.Equipment.IsCellPosition(p,
                  inv.ContainsItem(food) ? food.m_gridPos : new Vector2i(-1, -1)));
 
         Provider.Broken = true;
-        ItemDrop.ItemData fallback = Equipment.ItemIn(p, "purse.0");
+        ItemDrop.ItemData fallback = Selnotix.Api.Equipment.ItemIn(p, "purse.0");
         line("  provider fails: suspended " + Selnotix.Api.Storage.Suspended
              + ", cell reads " + (fallback != null ? fallback.m_shared.m_name : "nothing")
              + ", our rows attached " + EquipRows.Owns(inv));

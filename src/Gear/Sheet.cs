@@ -98,6 +98,10 @@ namespace PassiveTree.Gear
         internal bool CraftingLayerShown { get { return layer == Layer.Crafting; } }
         internal PassiveTree.UI.CharacterSheet StatsSheet { get { return statsSheet; } }
         internal PassiveTree.Gems.GemBoardPanel Board { get { return boardPanel; } }
+        internal InventoryGui Gui { get { return gui; } }
+        internal bool OnCharacterLayer { get { return layer == Layer.Character; } }
+        /// <summary>What to press next on the way to the skill board: the Skills tab on the character layer, else the Character layer button.</summary>
+        internal RectTransform BoardOpener { get { GameObject b = OnCharacterLayer ? skillsTab : characterLayerButton; return b != null ? b.transform as RectTransform : null; } }
 
         internal UnityEngine.UI.Button LayerButton(bool character)
         { return (character ? characterLayerButton : craftLayerButton).GetComponent<UnityEngine.UI.Button>(); }

@@ -104,6 +104,9 @@ namespace PassiveTree.Gear
         private static bool Active(Humanoid h) =>
             Module.On && h && h == Player.m_localPlayer && Cells.Owns(h.GetInventory());
 
+        /// <summary>Whether rings equipped by this player go to the ring slots.</summary>
+        internal static bool Routes(Player p) => Active(p);
+
         /// <summary>
         /// A pending ring is confirmed; a ring already in a ring slot is taken out;
         /// any other goes into the first free enabled ring slot.

@@ -16,6 +16,7 @@ namespace PassiveTree.Gear
     {
         public static Func<Player, bool> Gate;
         public static Func<Player, bool> Weightless; // coins off total_weight
+        public static Func<Player, bool> Decided;
         static int loading;
         static int liftWas;
         static readonly int CoinHash = "Coins".GetStableHashCode();

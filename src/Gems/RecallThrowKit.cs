@@ -64,7 +64,7 @@ namespace PassiveTree.Gems
             Dummy.Clear();
             // Earlier dummies are cleared before one is spawned at each distance, and each spawn
             // adds its own log line.
-            foreach (float d in new[] { 6f, 10f, 14f }) log.Add(Dummy.SpawnAt("Draugr", d));
+            foreach (float d in new[] { 6f, 10f, 14f }) log.Add(Dummy.SpawnAround("Draugr", d, 0f));
             log.Add(club
                 ? "LMB with the mace: the throw. Aim at the ground before the dummies: it bounces twice, each landing a slam; off a dummy it drops. Hold RMB: it comes back for eitr, hitting them again. Let go: it falls; walk up to it and it comes back."
                 : "LMB with the axe: the throw (it pierces all three, sticks behind them). Hold RMB: it comes back for eitr, hitting them again. Let go of RMB or run out of eitr: it falls; walk up to it and it flies back into your hand. Put the shield on (RMB with the axe away is still the call). «pt_dummy clear» removes the dummies; relogging removes the session rows.");

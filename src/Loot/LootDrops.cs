@@ -850,7 +850,7 @@ namespace PassiveTree.Loot
         // Meadows and None are always known; everything else comes from the character's known biomes.
         static bool BiomeKnown(Player p, Heightmap.Biome b)
             => b == Heightmap.Biome.Meadows || b == Heightmap.Biome.None
-                || p.m_knownBiome.Contains(BiomeSector.GetBiomeName(b));
+                || p.m_knownBiome.Contains(b);
 
         // The item's recipes, cached by prefab name.
         static List<Recipe> RecipesOf(string prefab)

@@ -165,7 +165,7 @@ namespace PassiveTree.RangedGroup
             // Old dummies go first, so repeated runs always leave exactly three, at 5, 8 and 11.
             Dummy.Clear();
             float[] dist = { 5f, 8f, 11f };
-            for (int i = 0; i < dist.Length; i++) lines.Add(Dummy.SpawnAt("Draugr", dist[i]));
+            for (int i = 0; i < dist.Length; i++) lines.Add(Dummy.SpawnAround("Draugr", dist[i], 0f));
             lines.Add(pack.note + " «pt_dummy clear» removes the dummies; pt_kit ranged bows|crossbows|bombs|sceptres.");
             // taken out, stamina and eitr filled - pouring them before the draw charges nothing.
             p.StartCoroutine(Ready(p, pack.items[0]));

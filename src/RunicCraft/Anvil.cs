@@ -407,6 +407,20 @@ namespace PassiveTree.RunicCraft
             it.m_stack = 1;
             return it;
         }
+        /// <summary>The item's shared name, which chests are searched under, or null for an unknown id.</summary>
+        public static string SharedName(string id)
+        {
+            var drop = ObjectDB.instance?.GetItemPrefab(id)?.GetComponent<ItemDrop>();
+            return drop != null ? drop.m_itemData.m_shared.m_name : null;
+        }
+        /// <summary>How many of id the chests in reach hold, when crafting may draw on them (StationStock takes them through RepairTake).</summary>
+        public static int InBoxes(string id)
+        {
+            var p = Player.m_localPlayer;
+            string name = SharedName(id);
+            if (p == null || name == null || !CraftAttributes.ChestsForRepair) return 0;
+            return Conveniences.RepairStock(p, name) - p.GetInventory().CountItems(name);
+        }
         public static int InBag(string id)
         {
             var inv = Player.m_localPlayer?.GetInventory();

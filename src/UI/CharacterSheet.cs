@@ -3036,7 +3036,7 @@ namespace PassiveTree.UI
                 // The skill is taken at its middle when its skill type has an attribute, else 1.
                 // The primary blow is made without an attack override.
                 int i = alt ? 1 : 0;
-                if (blows[i] == null) { float skillCenter = StatText.HasAttribute(Item.m_shared.m_skillType) ? StatText.SkillCenter(Item.m_shared.m_skillType, S, Item) : 1f; blows[i] = Effects.DryBlow(P, Item, alt ? a : null, S, skillCenter); }
+                if (blows[i] == null) { float skillCenter = StatText.HasAttribute(Item.m_shared.m_skillType) ? StatText.SkillCenter(Item.m_shared.m_skillType, S, Item) : 1f; blows[i] = Effects.DryBlow(P, Item, alt ? a : null, S, skillCenter, false); }
                 return blows[i];
             }
 

@@ -69,7 +69,7 @@ namespace PassiveTree.UI
             AmbienceMotes.Kind.Sparks     => Streak,
             AmbienceMotes.Kind.Runes      => UiKit.RuneAtlas?.texture,         // glyph chars
             AmbienceMotes.Kind.Lanterns   => Bubble,                           // soft warm glow
-            k when IsFeather(k)           => Feather,                          // drifting plumage
+            _ when IsFeather(k)           => Feather,                          // drifting plumage
             _ => Sparkle,
         };
 

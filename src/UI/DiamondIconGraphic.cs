@@ -15,7 +15,7 @@ public sealed class DiamondIconGraphic : Image
         vh.Clear();
         if (sprite == null) return;
         var r = GetPixelAdjustedRect();
-        var inner = Sprites.DataUtility.GetOuterUV(sprite);
+        var inner = UnityEngine.Sprites.DataUtility.GetOuterUV(sprite);
         var c = r.center;
         var ic = new Vector2((inner.x + inner.z) * 0.5f, (inner.y + inner.w) * 0.5f);
         // Sprites painted as a diamond use the full half-size; others get a little padding.

@@ -297,7 +297,7 @@ public static class EnchantWindow
         {
             els.m_selected.SetActive(false);
         }
-        foreach (Graphic n in new[] { els.m_equiped, els.m_queued, els.m_noteleport, els.m_food, els.m_quality, els.m_amount })
+        foreach (Graphic n in new Graphic[] { els.m_equiped, els.m_queued, els.m_noteleport, els.m_food, els.m_quality, els.m_amount })
         {
             if (n != null)
             {

@@ -26,7 +26,7 @@ namespace PassiveTree.UI
                 ItemDrop.ItemData item = HotbarItems.At(__instance, i, inv);
                 RaritySlotFx.Sync(e.m_go, bg, e.m_icon != null ? e.m_icon.transform : null,
                     item != null ? InventorySlotSkin.ExplicitLevel(item) : (ItemRarity?)null);
-                Loot.ItemSockets.Sync(e.m_icon != null ? e.m_icon.transform : null, item);
+                Loot.ItemSockets.Sync(e.m_icon != null ? e.m_icon.transform : null, item, null);
                 // The equipped mark, placed above the cue's outline.
                 Image eq = e.m_equiped != null ? e.m_equiped.GetComponent<Image>() : null;
                 // Runs after Sync, so the cue's outline already exists for ordering.

@@ -282,7 +282,7 @@ namespace PassiveTree.UI
         }
 
         /// <summary>A sprite asset with a single glyph cut from the sprite's texture rect, or an empty one when no sprite is given.</summary>
-        private static TMP_SpriteAsset Make(string assetName, Sprite sp, string spriteName)
+        internal static TMP_SpriteAsset Make(string assetName, Sprite sp, string spriteName)
         {
             TMP_SpriteAsset a = ScriptableObject.CreateInstance<TMP_SpriteAsset>();
             a.name = assetName;

@@ -689,7 +689,7 @@ namespace PassiveTree.UI
             var p = sh == null ? default(WeaponProfile) : WeaponAffixes.For(item, false, false, null);
             // A weapon profile adds its fighting subjects only when it names a weapon kind; damage
             // types are added for any item with shared data.
-            if (p.Kind != WeaponAffixes.Weapon.None) known.AddAll(Subjects.Fighting(p));
+            if (p.Kind != WeaponKind.None) known.AddAll(Subjects.Fighting(p));
             if (sh != null) known.AddAll(Subjects.TypesOn(sh.m_damages));
 
             var words = new List<string>();

@@ -165,7 +165,7 @@ namespace PassiveTree.UI
             var ilvl = itemEnv != null ? itemEnv.ItemLevel
                 : uniqueLevel > 0 ? uniqueLevel
                 : Details && Rarity.CanHave(item)
-                  && Rarity.Of(item) < Rarity.Tier.Magic
+                  && Rarity.Of(item) < ItemRarity.Magic
                   && Jewels.Find(item?.m_dropPrefab?.name) == null
                     ? Loot.CraftLevel.Of(item)
                     : 0;
@@ -235,7 +235,7 @@ namespace PassiveTree.UI
             m.Legacy = !Identify.Unidentified(item) && LootAffixes.Legacy(item);
             m.NoRarity = !Rarity.ShowsRarity(item);
             // Magic and higher items tint the lore by their tier entry. Lower tiers use Dim.
-            m.LoreTint = Rarity.Of(item) >= Rarity.Tier.Magic ? Rarity.Of(Rarity.Of(item)).Name : Dim;
+            m.LoreTint = Rarity.Of(item) >= ItemRarity.Magic ? Rarity.Of(Rarity.Of(item)).Name : Dim;
 
             m.Name = T(s.m_name);
             // Mirror vow jewels replace the name and description with ids built from the jewel id.

@@ -86,10 +86,12 @@ namespace PassiveTree.UI
                          * (1f + GearEvaluator.LocalForm(item, Stat.CritChance, false));
                 combat.Rows.Add(new Row("$item_crit", L.Id("ui.crit-base.crit-chance", "Crit chance"), Delta(bareCrit * 100f, critChance * 100f, "0.#", "", "%", false), Val));
 
-                float draw = ProjectileMods.DrawTime(item);
+                // Without a local player, draw and reload are priced at skill 0.
+                float skill = Player.m_localPlayer != null ? Player.m_localPlayer.GetSkillFactor(s.m_skillType) : 0f;
+                float draw = ProjectileMods.DrawTime(item, null, skill);
                 if (draw > 0f)
                     combat.Rows.Add(new Row("pt_draw_time", L.Id("ui.item.draw-time", "Draw time"), draw.ToString("0.##") + " s", Val));
-                float reload = ProjectileMods.ReloadTime(item);
+                float reload = ProjectileMods.ReloadTime(item, null, skill);
                 if (reload > 0f)
                     combat.Rows.Add(new Row("pt_reload_time", L.Id("ui.item.reload-time", "Reload time"), reload.ToString("0.##") + " s", Val));
                 // Crossbows with a magazine also show how many bolts they hold and how fast they
@@ -98,7 +100,7 @@ namespace PassiveTree.UI
                 {
                     int shots = CrossbowMagazine.Capacity(item, null, false, out _);
                     combat.Rows.Add(new Row("pt_loaded_bolts", Wiki.Wrap("loaded-bolts", L.Id("ui.item.loaded-bolts", "Loaded bolts")), shots.ToString("0"), Val));
-                    float rate = CrossbowMagazine.FireRate(item);
+                    float rate = CrossbowMagazine.FireRate(item, null);
                     combat.Rows.Add(new Row("pt_fire_rate", Wiki.Wrap("crossbow-fire-rate", L.Id("ui.item.fire-rate", "Fire rate")), rate.ToString("0.##") + L.Id("ui.item.per-second", "/s"), Val));
                 }
 
@@ -107,7 +109,7 @@ namespace PassiveTree.UI
                 // whether the attack fires a projectile. It is then slotted before SpeedFactor
                 // reads it.
                 Subjects row = HitContext.Of(prof, spell ? HitSource.Spell : HitSource.Weapon, false,
-                    s.m_attack != null && ProjectileMods.IsProjectileAttack(s.m_attack), false).Slotted();
+                    s.m_attack != null && ProjectileMods.IsProjectileAttack(s.m_attack), false, HitTag.None).Slotted();
                 // SpeedFactor returns a multiplier, so subtracting 1 leaves the change. A factor
                 // of 1.12 shows a green "+12%" and 0.9 shows a red "−10%". Changes below 0.05% are
                 // treated as none and get no row.
@@ -582,7 +584,7 @@ namespace PassiveTree.UI
                 string line = LootAffixes.Describe(item, r, Details, mult);
                 if (!signed && Details)
                     line += "  " + PlaceTag(r.Id == LootAffixes.MirrorGift.Id ? "T8"
-                        : d.Place == LootAffixes.Place.Prefix ? "P" : "S");
+                        : d.Place == LootAffixes.Slot.Prefix ? "P" : "S");
                 string effect = Details ? LootAffixes.NodeGives(r) : "";
                 // The corrupt-magic affix shows the live count from the current progress in place
                 // of its node text.
@@ -599,7 +601,7 @@ namespace PassiveTree.UI
                     Name = line,
                     Effect = effect,
                     Source = r, Reflected = signed, PlainEffect = d.NodeRef || r.Id == LootAffixes.CorruptMagicEffect.Id,
-                    Kind = d.Place == LootAffixes.Place.Prefix ? L.Id("ui.item.prefix", "Prefix") : L.Id("ui.item.suffix", "Suffix"), Tint = LootTint, Accent = LootTint,
+                    Kind = d.Place == LootAffixes.Slot.Prefix ? L.Id("ui.item.prefix", "Prefix") : L.Id("ui.item.suffix", "Suffix"), Tint = LootTint, Accent = LootTint,
                 });
             }
         }

@@ -135,7 +135,7 @@ public static class PortalZone
         => state>=2 ? 1f
          : state==1 ? 0.7f : 0.34f;
     /// <summary>
-    /// Looks only at areas of kind SquareArea that affect the node, and reports the source of the
+    /// Looks only at areas of kind Portal that affect the node, and reports the source of the
     /// one whose centre is nearest; on a tie the first found wins. It gives false with overlaps 0
     /// when Enabled is off, when there is no current progress, or when the node is unknown.
     /// </summary>
@@ -148,7 +148,7 @@ public static class PortalZone
         float closest=float.MaxValue;
         foreach(var g in TreeAreas.All(p,false))
         {
-            if(g.Kind!=TreeAreas.SquareArea||!TreeAreas.Affects(g,nd)) continue;
+            if(g.Kind!=TreeAreas.Kind.Portal||!TreeAreas.Affects(g,nd)) continue;
             float d=(nd.Pos-g.Center).sqrMagnitude;++overlaps;
             if(d<closest){closest=d;source=g.Source;}
         }

@@ -208,11 +208,11 @@ namespace PassiveTree.UI
         static void Toggle(Transform content)
         {
             GameObject wrap = Go("ProfessionToggle", content);
-            Rect(wrap, new Vector2(0.5f, 0.5f), new Vector2(0f, -392f), new Vector2(ToggleSize, ToggleSize));
+            UiKit.Rect(wrap, new Vector2(0.5f, 0.5f), new Vector2(0f, -392f), new Vector2(ToggleSize, ToggleSize));
             toggleBg = Image(wrap.transform, "Bg", ProfToggle("normal"), Color.white);
             Stretch(toggleBg.gameObject);
             toggleBg.raycastTarget = true;
-            chevron = Rect(Image(wrap.transform, "Chevron", ProfToggle("chevron-up"), Color.white).gameObject, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(40.56f, 40.56f));
+            chevron = UiKit.Rect(Image(wrap.transform, "Chevron", ProfToggle("chevron-up"), Color.white).gameObject, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(40.56f, 40.56f));
             var hover = toggleBg.gameObject.AddComponent<Hover>();
             // The skin is chosen at event time, so switching the feature off shows the disabled
             // art on the next hover without a rebuild.
@@ -325,7 +325,7 @@ namespace PassiveTree.UI
             GameObject half = Go(name, parent);
             // Each half is half the cover's width and pivots on the ring's centre line, so the
             // right half spans rightward from centre and the left half leftward.
-            Rect(half, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(cover * 0.5f, cover), new Vector2(right ? 0f : 1f, 0.5f));
+            UiKit.Rect(half, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(cover * 0.5f, cover), new Vector2(right ? 0f : 1f, 0.5f));
             half.AddComponent<RectMask2D>();
             Sprite emblem = trade != null && trade.Art != null ? Art(trade.Art) : null;
             // The trade art shows through the mask; without it a dark round plate stands in.
@@ -343,7 +343,7 @@ namespace PassiveTree.UI
         static Image Fill(Transform parent, string name, float turn)
         {
             Image fill = Image(parent, name, ProfGroove, Color.white, UnityEngine.UI.Image.Type.Filled);
-            Rect(fill.gameObject, new Vector2(0.5f, 0.5f), new Vector2(0f, GrooveLift), new Vector2(FrameSize, FrameSize));
+            UiKit.Rect(fill.gameObject, new Vector2(0.5f, 0.5f), new Vector2(0f, GrooveLift), new Vector2(FrameSize, FrameSize));
             fill.fillMethod = UnityEngine.UI.Image.FillMethod.Radial360;
             fill.fillOrigin = (int)UnityEngine.UI.Image.Origin360.Top;
             fill.fillClockwise = true;
@@ -379,7 +379,7 @@ namespace PassiveTree.UI
             rings.Clear();
             if (content == null) return;
             nest = Go("Professions", content);
-            Rect(nest, new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
+            UiKit.Rect(nest, new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
             // The nest is raised to draw above earlier siblings of content, and the Breath
             // component on it drives Animate each frame while it lives.
             nest.transform.SetAsLastSibling();

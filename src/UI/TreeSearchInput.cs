@@ -73,7 +73,7 @@ public sealed class TreeSearchInput : TMP_InputField
         if (isFocused)
         {
             selectOnActivation = false;
-            Apply(SearchText.Edit(Snapshot(), SearchEdit.SelectAll, false));
+            Apply(SearchText.Edit(Snapshot(), SearchEdit.SelectAll, false, false));
             return;
         }
         selectOnActivation = true;
@@ -110,7 +110,7 @@ public sealed class TreeSearchInput : TMP_InputField
         if (selectOnActivation && isFocused)
         {
             selectOnActivation = false;
-            Apply(SearchText.Edit(Snapshot(), SearchEdit.SelectAll, false));
+            Apply(SearchText.Edit(Snapshot(), SearchEdit.SelectAll, false, false));
         }
         // A click inside the field keeps focus; a click anywhere else lets it go.
         if (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1) || Input.GetMouseButtonDown(2))

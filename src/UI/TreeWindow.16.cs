@@ -761,7 +761,7 @@ namespace PassiveTree.UI
                         bool taken = CraftHeldAfterPending(ep2);
                         colEntryKey.Add(SectorKey(a.Sector));
                         colEntries.Add(new CraftSketch.Entry { Pts = march, Taken = taken });
-                        CraftTree.CNode src = CraftNodeOf(ep2);
+                        Node src = CraftNodeOf(ep2);
                         // The curve is also drawn as a road from the node to itself, so it follows
                         // the link colours. Its bucket is keyed by the entrance node and a pseudo
                         // id "area:" plus the area id.

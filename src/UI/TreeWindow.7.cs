@@ -167,7 +167,7 @@ namespace PassiveTree.UI
 				RefreshClassTree();
 				Refresh();
 			});
-			ring.gameObject.AddComponent<Hover>().On = on =>
+			ring.gameObject.AddComponent<SettingsWindow.Hover>().On = on =>
 				ring.color = on ? new Color(1f, 0.93f, 0.8f) : Color.white;
 		}
 		void LayoutHeader()

@@ -240,10 +240,14 @@ namespace PassiveTree.UI
         public static UnityEngine.Sprite ClassStartArt => classStart ?? (classStart = LoadSprite("PassiveTree.classart.start-knot-512.png"));
 
         /// <summary>Стартовый узел класса: прозрачная круглая зона попадания и арт узла поверх.</summary>
-        public static (UnityEngine.UI.Image, UnityEngine.UI.Image) ClassStart(UnityEngine.Transform node)
+        public static (UnityEngine.UI.Image, UnityEngine.UI.Image) ClassStart(UnityEngine.Transform node, string set = null)
         {
             var hit = Image(node, "Hit", Circle, UnityEngine.Color.clear);
-            var art = Image(node, "Knot", ClassStartArt, UnityEngine.Color.white);
+            // A class's frame set may carry its own start knot; the shared knot otherwise.
+            UnityEngine.Sprite own = null;
+            if (!string.IsNullOrEmpty(set) && !frames.TryGetValue(set + ".start-knot", out own))
+                frames[set + ".start-knot"] = own = LoadSprite("PassiveTree." + set + ".start-knot.png");
+            var art = Image(node, "Knot", own ?? ClassStartArt, UnityEngine.Color.white);
             // The art fills the node and keeps its aspect ratio. Only the clear circle behind it
             // takes clicks.
             Stretch(art.gameObject);

@@ -5,6 +5,7 @@ using UnityEngine;
 
 public class CookingStation : MonoBehaviour, Hoverable, Interactable
 {
+    public string HoverText() => GetHoverText();
     public Switch m_addFoodSwitch;
     public bool m_canOvercookItems = true;
     public ItemDrop m_overCookedItem;
@@ -37,7 +38,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public bool OnInteract(Humanoid user) => false;
     public bool CookItem(Humanoid user, ItemDrop.ItemData item) => false;
     public void RPC_AddItem(long sender, string itemName) { }
-    public void RPC_RemoveDoneItem(long sender, Vector3 userPoint) { }
+    public void RPC_RemoveDoneItem(long sender, Vector3 userPoint, int amount = 1) { }
     public void SetSlot(int slot, string itemName, float cookedTime, Status status, bool hasChanged = false, long owner = 0L) { }
     public void SpawnItem(string name, int slot, Vector3 userPoint, bool burnt) { }
     public bool IsItemDone(string itemName) => false;

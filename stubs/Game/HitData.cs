@@ -37,8 +37,8 @@ public class HitData
     public HitData() { }
     public HitData(float damage) { m_damage.m_damage = damage; }
 
-    public void Serialize(ZPackage pkg) { }
-    public void Deserialize(ZPackage pkg) { }
+    public void Serialize(ref ZPackage pkg) { }
+    public void Deserialize(ref ZPackage pkg) { }
     public HitData Clone() { return (HitData)MemberwiseClone(); }
     public void ApplyArmor(float ac) { m_damage.ApplyArmor(ac); }
     public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : default; }

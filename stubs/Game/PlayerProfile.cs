@@ -8,7 +8,7 @@ public class PlayerProfile
     public class PlayerStats
     {
         public Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
-        public List<Dictionary<string, float>> m_enemyStats = new List<Dictionary<string, float>>();
+        public Dictionary<string, float>[] m_enemyStats = { new Dictionary<string, float>() };
         public float m_playTime;
     }
 
@@ -23,13 +23,15 @@ public class PlayerProfile
 
     public bool m_firstSpawn = true;
     public Dictionary<long, WorldPlayerData> m_worldData = new Dictionary<long, WorldPlayerData>();
-    public List<PlayerStats> m_playerStats = new List<PlayerStats> { new PlayerStats() };
+    public PlayerStats[] m_playerStats = { new PlayerStats() };
     private string m_playerName = "Player";
     private long m_playerID = 1L;
     private Vector3? m_customSpawnPoint;
     private Vector3 m_homePoint;
 
     public static bool HaveProfile(string name) => false;
+    public PlayerProfile() { }
+    public PlayerProfile(string filename, FileHelpers.FileSource fileSource) { m_playerName = filename; }
 
     public bool Load() => true;
     public bool LoadPlayerData(Player player) => true;

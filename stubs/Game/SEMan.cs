@@ -59,7 +59,7 @@ public class SEMan
         return false;
     }
 
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short variant = -1)
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short env = -1)
     {
         if (statusEffect == null) return null;
         StatusEffect have = GetStatusEffect(statusEffect.NameHash());
@@ -75,7 +75,7 @@ public class SEMan
         return se;
     }
 
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short variant = -1)
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short env = -1)
     {
         return Internal_AddStatusEffect(nameHash, resetTime, itemLevel, skillLevel);
     }

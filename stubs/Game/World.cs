@@ -8,6 +8,9 @@ public class World
     public int m_seed;
     public long m_uid;
     public bool m_needsDB;
+    public FileHelpers.FileSource m_fileSource;
+    public static bool HaveWorld(string name) => false;
+    public void SaveWorldFWLData(System.DateTime now) { }
     public List<string> m_startingGlobalKeys = new List<string>();
 
     public World() { }

@@ -205,7 +205,7 @@ namespace Selnotix.Api {
                     ?? (scene.m_prefabs == null ? null : scene.m_prefabs.Find(g => g != null && g.name == prefab));
                 if (go == null) { Plugin.Log?.LogWarning("[API] MakeBeast: no prefab " + prefab); return false; }
                 // A Cannot result stops before any saddle change is made.
-                if (CraftBeast.Convert(scene, go) == CraftBeast.Outcome.Cannot) {
+                if (CraftBeast.Convert(scene, go) == CraftBeast.Made.No) {
                     Plugin.Log?.LogWarning("[API] MakeBeast: " + prefab + " cannot be a beast (boss, player or no AI PoV drives)");
                     return false;
                 }
