@@ -28,6 +28,8 @@ namespace PassiveTree
         private static int handledFrame = -1;
 
         public static bool Unidentified(ItemDrop.ItemData it) => it?.m_customData != null && it.m_customData.ContainsKey(Key);
+        /// <summary>Not unidentified, so it carries its current form (BloodStaffBases.Bind reverts unidentified gear to the template).</summary>
+        public static bool Current(ItemDrop.ItemData it) => !Unidentified(it);
 
         // Gear, jewellery, and anything born corrupted.
         public static bool Relevant(ItemDrop.ItemData it) => it?.m_shared != null

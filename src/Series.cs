@@ -92,6 +92,14 @@ namespace PassiveTree
             Badge.Hide();
         }
 
+        /// <summary>A later beat of a channel or pulse aura counts as a new swing, as Attack.Start does.</summary>
+        public static void Pulse()
+        {
+            attack++;
+            if (attack <= 0) attack = 1;
+            busyUntil = Time.time;
+        }
+
         private static class Badge
         {
             static SE_Series badge;

@@ -26,13 +26,13 @@ namespace PassiveTree
         /// </summary>
         private static string IncreasesOfLine(Mod m)
         {
-            string src = From(m.Source);
-            string item = From(m.Key);
+            string src = Neutral(m.Source, m);
+            string item = Neutral(m.Key, m);
             string s = src != null && item != null
                 ? string.Format(L.Id("ui.stats.increases-apply-phrase", "{0} bonuses apply to {1} with {2} efficiency"),
                     src, item, Num(m.Value, true))
                 : string.Format(L.Id("ui.stats.increases-apply", "{0} bonuses apply to {1} with {2} efficiency"),
-                    Mix(m.Source), Mix(m.Key), Num(m.Value, true));
+                    Fallback(m.Source, m), Fallback(m.Key, m), Num(m.Value, true));
             // Only the first character changes; an empty result is returned as is, since indexing
             // it would throw.
             return s.Length > 0 ? char.ToUpperInvariant(s[0]) + s.Substring(1) : s; //sentence start capitalises once flattened

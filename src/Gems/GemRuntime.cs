@@ -312,14 +312,14 @@ namespace PassiveTree.Gems
         /// </summary>
         internal static void Killed(KillNews.Death d)
         {
-            // Only deaths flagged PayExplosion and not Charred count; of those, only ignited ones
+            // Only deaths flagged Own and not BoardHit count; of those, only ignited ones
             // or ones with bleed left go on.
-            if (d == null || !d.Is(KillNews.F.PayExplosion) || d.Is(KillNews.F.Charred)) return;
-            bool burn = d.Is(KillNews.F.Ignited);
+            if (d == null || !d.Is(KillNews.Own) || d.Is(KillNews.BoardHit)) return;
+            bool burn = d.Is(KillNews.Burning);
             if (!burn && d.Bleed <= 0f) return;
-            // SameBlow becomes KillingBlow, which gates killing-blow gems in Fire.
+            // Blow becomes KillingBlow, which gates killing-blow gems in Fire.
             Killed(d.Pos, d.MaxHp, burn, d.Bleed,
-                d.Is(KillNews.F.Boss), d.Is(KillNews.F.SameBlow));
+                d.Is(KillNews.Boss), d.Is(KillNews.Blow));
         }
 
         /// <summary>

@@ -60,6 +60,7 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
+    public void Register<T, U, V, B>(string name, RoutedMethod<T, U, V, B>.Method f) => Add(name, f);
     public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);
     public void Register<T, U, V, B, K, M>(string name, Action<long, T, U, V, B, K, M> f) => Add(name, f);
 
