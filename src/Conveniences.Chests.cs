@@ -98,35 +98,6 @@ namespace PassiveTree
             return taken;
         }
 
-        /// <summary>A build that CountForBuild let through on chest stock pays its shortfall from those
-        /// chests; the game then takes the rest from the pack as usual.</summary>
-        [HarmonyPatch(typeof(Player), nameof(Player.ConsumeResources))]
-        private static class BuildFromChests
-        {
-            [HarmonyPriority(Priority.Last)]
-            private static void Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int multiplier)
-            {
-                if (__instance != Player.m_localPlayer || !Effects.InPlacement || requirements == null) return;
-                Piece piece = __instance.GetSelectedPiece();
-                if (piece == null || !CraftAttributes.ChestsFor(piece)) return;
-                List<Container> chests = null;
-                foreach (Piece.Requirement r in requirements)
-                {
-                    if (r?.m_resItem == null) continue;
-                    string name = r.m_resItem.m_itemData.m_shared.m_name;
-                    int need = r.GetAmount(qualityLevel) * Mathf.Max(1, multiplier) - __instance.GetInventory().CountItems(name);
-                    if (need <= 0) continue;
-                    chests ??= Chests(__instance, true);
-                    foreach (Container c in chests)
-                    {
-                        if (need <= 0) break;
-                        if (!c.m_nview.IsOwner()) c.m_nview.ClaimOwnership();
-                        need -= Take(c.GetInventory(), name, need);
-                    }
-                }
-            }
-        }
-
         private static int Take(Inventory inv, string name, int n)
         {
             int take = Mathf.Min(n, inv.CountItems(name));
