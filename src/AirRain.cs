@@ -33,6 +33,10 @@ public static class AirRain
     private static int frame = -1;
     public static bool ForceAir;
     public static Func<Player, float> Extra;
+    // Whether that extra rain is left undrawn: it still wets.
+    public static Func<Player, bool> ExtraQuiet;
+
+    public static bool Quiet(Player p) => ExtraQuiet != null && ExtraQuiet(p);
 
     [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.OnDestroy))]
     private static class Scene_End

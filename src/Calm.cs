@@ -23,6 +23,12 @@ namespace PassiveTree {
       if (was && Player.m_localPlayer != null) Effects.Refresh(Player.m_localPlayer);
     }
 
+    /// <summary>For the checks: the quiet time counts as already passed, so the calm is ready now.</summary>
+    public static void TestQuiet() {
+      bool was = Ready; last = Time.time - Quiet;
+      if (!was && Player.m_localPlayer != null) Effects.Refresh(Player.m_localPlayer);
+    }
+
     /// <summary>Taking a hit or landing one counts.</summary>
     [HarmonyPatch(typeof(Character), "Damage")]
     static class Character_Damage_Calm {

@@ -180,6 +180,8 @@ public static class ChainLightning
     }
 
     public static string Last = "";
+    // While set (by the self-test), Last keeps its whole trail instead of only what is under 300 characters.
+    public static bool KeepLast;
 
     // After a hit the local player lands on an enemy, roll the chance to chain from it.
     [HarmonyLib.HarmonyPatch(typeof(Character), nameof(Character.Damage))]
@@ -210,7 +212,7 @@ public static class ChainLightning
             // characters.
             Last = __instance.m_name + "#" + __instance.GetInstanceID()
                  + " skill " + hit.m_skill + " dmg " + Raw(hit.m_damage).ToString("0.#")
-                 + (Last.Length < 300 ? " | " + Last : "");
+                 + (KeepLast || Last.Length < 300 ? " | " + Last : "");
 
             // At most four casts per hit, whatever the chance. Each also counts in Casts, on top
             // of the count kept by CastAt.

@@ -11,7 +11,7 @@ namespace PassiveTree
     //
     // Values are read at the moment of use, not cached, so a changed setting takes effect the next
     // time the modifier acts.
-    public static class ModifierTuning
+    public static partial class ModifierTuning
     {
         // Each group's knobs, so they can be listed per modifier.
         private static readonly Dictionary<string, List<Knob>> byMod = new Dictionary<string, List<Knob>>();
@@ -307,9 +307,11 @@ namespace PassiveTree
         public static readonly Knob DetonateReach = Add("detonating", "reach", "Burst reach", "Metres each burst covers.", 2.5f, 0.5f, 8f, "0.0' m'");
         public static readonly Knob DetonateShare = Add("detonating", "share", "Burst damage", "Burst damage as a share of the shot's own damage. Whoever the shot struck takes only the shot.", 0.35f, 0f, 3f, "0.00'×'");
         public static readonly Knob TotemEvery = Add("totemic", "every", "Between totems", "Seconds after a broken shell before it raises totems again.", 45f, 5f, 180f, "0' s'");
+        public static readonly Knob TotemNear = Add("totemic", "near", "Closest totem", "Metres from the creature within which no totem stands. Never more than the totem distance.", 5f, 1f, 45f, "0' m'");
         public static readonly Knob TotemFar = Add("totemic", "far", "Totem distance", "Metres from the creature each totem stands. They stand on four sides, so a run from one to the next is longer.", 22f, 6f, 45f, "0' m'");
         public static readonly Knob TotemHealth = Add("totemic", "health", "Totem health", "Health of a totem as a share of the creature's own.", 0.1f, 0.01f, 1f, "0.00");
         public static readonly Knob TotemCalls = Add("totemic", "calls", "Raises within", "Metres from its target within which it raises the totems.", 30f, 5f, 80f, "0' m'");
+        public static readonly Knob TotemStray = Add("totemic", "stray", "Stray allowance", "Metres past its farthest totem it may go before it walks back to them.", 10f, 0f, 40f, "0' m'");
         public static readonly Knob UnseenEvery = Add("unseen", "every", "Between fades", "Seconds from its return to the next fade.", 12f, 2f, 90f, "0.0' s'");
         public static readonly Knob UnseenLasts = Add("unseen", "lasts", "Fade lasts", "Seconds it stays a faint silhouette.", 5f, 1f, 30f, "0.0' s'");
         public static readonly Knob BackstabBlow = Add("backstabber", "blow", "Blow from behind", "How much harder it hits a target from behind.", 2f, 1f, 6f, "0.00'×'");

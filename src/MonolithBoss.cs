@@ -58,6 +58,14 @@ namespace PassiveTree
             Glow = new Color(1.000f, 0.035f, 0.018f),
         };
 
+        /// <summary>The Looking-Glass's boss (Encounters.Mirror.MirrorBoss); it is not a golem, so it stays out of All.</summary>
+        public static readonly Def Reflection = new Def
+        {
+            Name = "PoV_MirrorBoss", Key = "reflection",
+            Essence = "PT_EssenceOfTheReflection", Visage = "PT_ReflectionVisage",
+            Roster = BossRoster.Reflection,
+        };
+
         public static readonly Def[] All = { Rungard, Morgrim };
 
         /// <summary>

@@ -46,7 +46,7 @@ public static partial class SelfTest
 			yield return W(1.5f);
 
 			// Both the count derived from stats and the count shown on the player must equal 3.
-			Igb(Soulrotten.Count(Progress.Current.Stats) == 3 && Soulrotten.ShownOn(p) == 3,
+			Expect(Soulrotten.Count(Progress.Current.Stats) == 3 && Soulrotten.ShownOn(p) == 3,
 				$"lanterns: {Soulrotten.Count(Progress.Current.Stats)}, shown {Soulrotten.ShownOn(p)}");
 			yield return Shot("soulshow-day-1", 0.1f);
 			yield return Shot("soulshow-day-2", 1.3f);
@@ -85,7 +85,7 @@ public static partial class SelfTest
 				float hp1 = 0;
 				foreach (var c in spawned) hp1 += c.GetHealth();
 				// Each volley must add exactly 9 beams and lower the foes' total health.
-				Igb(Soulrotten.Beams - before == 9 && hp1 < hp0,
+				Expect(Soulrotten.Beams - before == 9 && hp1 < hp0,
 					$"volley {volley}: {Soulrotten.Beams - before} beams, foes -{hp0 - hp1:0.#}");
 				yield return W(0.7f);
 			}
@@ -124,7 +124,7 @@ public static partial class SelfTest
 				if (p.GetHealth() < p.GetMaxHealth() * 0.4f) p.SetHealth(p.GetMaxHealth());
 				yield return null;
 			}
-			Igb(volleys > 0, $"degeneration fired the lanterns on their own: {volleys} volley(s) seen");
+			Expect(volleys > 0, $"degeneration fired the lanterns on their own: {volleys} volley(s) seen");
 		}
 		finally
 		{

@@ -266,13 +266,13 @@ namespace PassiveTree
 		{
       ItemDrop.ItemData tear = Give(p, "PT_Jewel_TearOfTheMistMother");
 			if (Identify.Unidentified(tear)) tear.m_customData.Remove("pt.unid");
-			Line($"  tear: {desc(tear)}");
+			Line($"  tear: {jrp(tear)}");
       for (int i = 0; i < 3; i++)
       {
         // Three applications in a row, with the tear described after each, show how repeated fate
         // runes change it.
         bool fok = RuneActions.Apply("PT_GreatRuneOfFate", tear, out string fa, out string fm);
-        Line($"  fate #{i + 1}: applied {fok} {fa}{fm} -> " + desc(tear));
+        Line($"  fate #{i + 1}: applied {fok} {fa}{fm} -> " + jrp(tear));
       }
 			yield break;
 		}

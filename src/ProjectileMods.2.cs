@@ -22,43 +22,5 @@ namespace PassiveTree
         }
         private static bool Shotgun => S?.Has(Stat.VolleyShotgun) ?? false;
         private static int volleySerial;
-
-        /// <summary>Marks the attack that is creating projectiles and arms the burst counting for its extras.</summary>
-        [HarmonyPatch(typeof(Attack), "FireProjectileBurst")]
-        private static partial class Attack_FireProjectileBurst
-        {
-            /// <summary>
-            /// __state keeps the outer creatingProjectile so a nested burst restores it in the
-            /// finalizer. The field is ThreadStatic.
-            /// </summary>
-            private static void Prefix(Attack __instance, out Attack __state)
-            {
-                __state = creatingProjectile;
-                creatingProjectile = IsProjectileAttack(__instance) ? __instance : null;
-                inBurst = false;
-                shotIndex = 0;
-                countingBurst = false;
-                if (Player.m_localPlayer == null || !IsLocal(__instance.m_character) || __instance.m_weapon == null) return;
-                if (!IsProjectileAttack(__instance) || IsUtilityProjectile(__instance, __instance.m_weapon)) return;
-                volleyNow = NextVolley();
-                StatSet s = S;
-                if (s == null || AdditionalShots(WeaponAffixes.For(__instance).Kind, s, __instance) <= 0) return;
-                // Counting is armed only for the attack whose extras Attack.Start recorded; other
-                // bursts fire as native.
-                countingBurst = __instance == lastAttack && addedShots > 0;
-                inBurst = countingBurst;
-            }
-
-            /// <summary>
-            /// The finalizer runs even when the burst throws, so the burst flags can never be left
-            /// armed for an unrelated Setup.
-            /// </summary>
-            private static void Finalizer(Attack __state)
-            {
-                creatingProjectile = __state;
-                inBurst = false;
-                countingBurst = false;
-            }
-        }
     }
 }

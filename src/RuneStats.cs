@@ -364,6 +364,50 @@ namespace PassiveTree
             }
         }
 
+        /// <summary>
+        /// One paid action at a runic anvil: the modifiers it used, and for every alloy, glyph and
+        /// dust what the player held for it (stock gives the count, the bag is counted on its own).
+        /// </summary>
+        public static void AnvilAction(IEnumerable<string> used, Func<string, long> stock)
+        {
+            if (!Link.Collecting || used == null || stock == null)
+            {
+                return;
+            }
+
+            try
+            {
+                Link.Count("rc.act", 1);
+                foreach (string id in used)
+                {
+                    if (id != null)
+                    {
+                        Link.Count("rc.use." + Short(id), 1);
+                    }
+                }
+                foreach (string id in RunicCraft.Defs.StockIds)
+                {
+                    long bag = RunicCraft.Anvil.InBag(id);
+                    // What the bag holds is held as well, when the given count leaves it out.
+                    long have = Math.Max(stock(id), bag);
+                    if (have > 0)
+                    {
+                        Link.Count("rc.had." + Short(id), 1);
+                        Link.Count("rc.stock." + Short(id), have);
+                    }
+                    if (bag > 0)
+                    {
+                        Link.Count("rc.bagw." + Short(id), 1);
+                        Link.Count("rc.bag." + Short(id), bag);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Guard.Report("руны: счёт", e);
+            }
+        }
+
         private static HashSet<string> materials;
         private static HashSet<string> Materials()
         {

@@ -298,7 +298,7 @@ namespace PassiveTree
             /// </summary>
             internal void Cleanup()
             {
-                HallMaps.HallMapShopWindow.Close();
+                Encounters.HallMaps.HallMapShopWindow.Close();
                 WandererDirector.Paused = true;
                 foreach (ZDOID id in made)
                     EncounterWorld.Destroy(ZDOMan.instance.GetZDO(id));
@@ -457,6 +457,8 @@ namespace PassiveTree
                     && (d.name.ToLowerInvariant().Contains("stub") || d.name.ToLowerInvariant().Contains("stump"));
             }
         }
+
+        private struct ace { public GameObject bush; public Vector3 fw; }
 
         private sealed class BushRun
         {

@@ -98,6 +98,8 @@ public static partial class SelfTest
         w.MoveTo(DwCentreFor(w, rec, world), true);
     }
 
+    static bool dwFilming;
+
     /// Films the screen while dwFilming holds: every 30 ms a frame is captured at the end of the
     /// frame, scaled to 1120 pixels wide, and its JPEG written to `dir` on a worker thread.
     static IEnumerator DwFilm(string dir)

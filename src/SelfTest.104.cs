@@ -269,7 +269,7 @@ namespace PassiveTree
             TreasureMapShare.TestPeers.Add(2119635461L);
             // The test peer is reported holding C and A. C then enters the strip as not the
             // player's own and A gains a second holder, so the slot count goes from 2 to 3.
-            TreasureMapShare.ServerHeld(2119635461L, new List<TreasureMapShare.Held>{ jsm(recC), jsm(recA) });
+            TreasureMapShare.ServerHeld(2119635461L, new List<TreasureMapShare.Held>{ HeldAs(recC), HeldAs(recA) });
             yield return W(0.8f);
             var friend = TreasureMapPins.Entries.FirstOrDefault(e => e.Id == recC.Id);
             var shared = TreasureMapPins.Entries.FirstOrDefault(e => e.Id == recA.Id);

@@ -18,6 +18,7 @@ namespace PassiveTree
     {
         private sealed partial class FirstReach
         {
+            internal float reach;
             internal void SetReach(float r) { reach = r; }
         }
 

@@ -14,6 +14,8 @@ public static partial class SelfTest {
 #pragma warning disable IDE0060
 
         private sealed partial class GemScope {
+            public Player p;
+
             /// <summary>
             /// Total copies of one gem instance: inventory items tagged with this iid, plus sockets
             /// holding it. A gem held in both places is counted twice, so this can show duplication

@@ -103,7 +103,7 @@ namespace PassiveTree
                     var first = fresh.m_customData["pt.gear"];
                     // When UniqueGear.EnsureRolled reports a change, LootAffixes.EnsureRolled is
                     // not called; either change fails the drop.
-                    var changed = UniqueGear.EnsureRolled(fresh) || LootAffixes.EnsureRolled(fresh, prefix: false);
+                    var changed = UniqueGear.EnsureRolled(fresh) || LootAffixes.EnsureRolled(fresh, historical: false);
                     // Origin must be key and revision, e.g. key "crown" at revision 3 gives
                     // "unique:crown@3", and the guid must be non-empty.
                     var rows = env.Affixes.Count == d.Rows.Count && env.Origin == "unique:" + d.Key + "@" + d.Rev && env.Guid.Length > 0;
@@ -200,31 +200,31 @@ namespace PassiveTree
             {
                 var prefab = db.GetItemPrefab(d.Id);
                 var donor = db.GetItemPrefab(d.Donor);
-                var tex = UniqueLook.Albedo(d.Albedo);
+                var tex = UniqueLook.Albedo(d.Albedo, null);
                 UniqueLook.Swapped.TryGetValue(d.Id, out var swapped);
                 swapped = swapped ?? new List<(string, Material, Material)>();
                 // Every swapped slot needs a new material distinct from the one it had, carrying
                 // the unique's texture as _MainTex. The old material must keep a texture whose
                 // name starts with AlbedoSource, ignoring case.
-                var own = swapped.Count > 0 && swapped.All(x => !ReferenceEquals(x.Now, x.Had) && ReferenceEquals(x.Now.GetTexture("_MainTex"), tex) && !ReferenceEquals(x.Had.GetTexture("_MainTex"), tex) && x.Had.GetTexture("_MainTex").name.StartsWith(d.AlbedoSource, StringComparison.OrdinalIgnoreCase));
+                var own = swapped.Count > 0 && swapped.All(x => !ReferenceEquals(x.mine, x.shared) && ReferenceEquals(x.mine.GetTexture("_MainTex"), tex) && !ReferenceEquals(x.shared.GetTexture("_MainTex"), tex) && x.shared.GetTexture("_MainTex").name.StartsWith(d.AlbedoSource, StringComparison.OrdinalIgnoreCase));
                 // The donor's renderer materials plus its armor material are gathered; intact
                 // holds when none of them carries the unique's texture.
                 var shared = donor.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).ToList();
                 var dsh = donor.GetComponent<ItemDrop>().m_itemData.m_shared;
                 if (dsh.m_armorMaterial != null) shared.Add(dsh.m_armorMaterial);
                 var intact = !shared.Any(m => m != null && m.HasProperty("_MainTex") && ReferenceEquals(m.GetTexture("_MainTex"), tex));
-                Ac(own && intact, $"{d.Id}: {swapped.Count} retextured slots [{string.Join(AgComma, swapped.Select(x => x.Slot))}], own instances with the new _MainTex {own}, donor {d.Donor} untouched {intact}");
+                Ac(own && intact, $"{d.Id}: {swapped.Count} retextured slots [{string.Join(AgComma, swapped.Select(x => x.slot))}], own instances with the new _MainTex {own}, donor {d.Donor} untouched {intact}");
 
                 // --- the glow slot: where the pack has one it carries the mask and nothing of the donor's, and a piece without one leaves the donor's alone
-                var glow = UniqueLook.Emission(d.Albedo);
+                var glow = UniqueLook.Emission(d.Albedo, null);
                 // Emission is checked only when the pack has a mask for this albedo.
                 if (glow != null)
-                    Ac(swapped.Count > 0 && swapped.All(x => x.Now.HasProperty("_EmissionMap") && ReferenceEquals(x.Now.GetTexture("_EmissionMap"), glow) && !ReferenceEquals(x.Had.GetTexture("_EmissionMap"), glow))
+                    Ac(swapped.Count > 0 && swapped.All(x => x.mine.HasProperty("_EmissionMap") && ReferenceEquals(x.mine.GetTexture("_EmissionMap"), glow) && !ReferenceEquals(x.shared.GetTexture("_EmissionMap"), glow))
                         && !shared.Any(m => m != null && m.HasProperty("_EmissionMap") && ReferenceEquals(m.GetTexture("_EmissionMap"), glow)),
                         $"{d.Id}: own emission mask on {swapped.Count} slot(s), donor's emission untouched");
                 // For the magazine, both a Loaded and an Unloaded slot must appear among the
                 // swapped ones.
-                if (d.Key == "magazine") Ac(swapped.Any(x => x.Slot.Contains("Loaded")) && swapped.Any(x => x.Slot.Contains("Unloaded")), "magazine: Loaded and Unloaded both retextured, bolt kept");
+                if (d.Key == "magazine") Ac(swapped.Any(x => x.slot.Contains("Loaded")) && swapped.Any(x => x.slot.Contains("Unloaded")), "magazine: Loaded and Unloaded both retextured, bolt kept");
 
                 var item = Give(p, d.Id);
                 yield return Wield(p, item);
@@ -232,8 +232,8 @@ namespace PassiveTree
                 // The check passes when a renderer on the visible equipment uses one of the new
                 // materials, or else when the donor has an armor material and that slot was
                 // swapped.
-                Ac(p.m_visEquipment.GetComponentsInChildren<Renderer>(true).Any(r => r.sharedMaterials.Any(m => swapped.Any(x => ReferenceEquals(x.Now, m)))) ||
-                   (dsh.m_armorMaterial != null && swapped.Any(x => x.Slot == "m_armorMaterial")), d.Id + ": the worn / held model draws our material");
+                Ac(p.m_visEquipment.GetComponentsInChildren<Renderer>(true).Any(r => r.sharedMaterials.Any(m => swapped.Any(x => ReferenceEquals(x.mine, m)))) ||
+                   (dsh.m_armorMaterial != null && swapped.Any(x => x.slot == "m_armorMaterial")), d.Id + ": the worn / held model draws our material");
                 // A short camera distance frames the piece closely for the screenshots.
                 if (cam != null) cam.m_distance = 2.4f;
                 var fw = Fw(p);
@@ -300,7 +300,7 @@ namespace PassiveTree
             var it = Give(p, id);
             if (it != null)
             {
-                LootAffixes.EnsureRolled(it, prefix: false);
+                LootAffixes.EnsureRolled(it, historical: false);
                 it.m_customData.Remove("pt.unid"); // a rolled item is sure of itself
             }
             return it;

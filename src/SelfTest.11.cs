@@ -366,6 +366,8 @@ namespace PassiveTree {
             yield return W(0.2f);
             // Each of the five reads follows a new row set and a 0.2 s wait; the expected values
             // are 2, 3, 3, 4 and 2.
+            // The ballista limit the player's rows give right now.
+            int ikp() => Ballista.Limit(Progress.Current?.Stats);
             int none = ikp();
             // Overs scopes a modifier to a subject; the unscoped row below counts the same as the
             // ballista-scoped one.

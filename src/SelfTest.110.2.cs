@@ -185,15 +185,15 @@ public static partial class SelfTest
                 BaseAI ai=mob.GetComponent<BaseAI>();if(ai)ai.enabled=false;
                 // The table is snapshotted before rolling. An unchanged string afterwards shows
                 // that rolling did not alter the native drops.
-                CharacterDrop cd=mob.GetComponent<CharacterDrop>();string table=Table();int empty=0,count=0;
+                CharacterDrop cd=mob.GetComponent<CharacterDrop>();Rt rt=new Rt{cd=cd};string table=List(ref rt);int empty=0,count=0;
                 mob.SetLevel(1);RarityMods.Set(mob,RarityMods.Mod.None);
                 // Level 1 with no rarity mods is the plain baseline. Twenty rolls with none empty
                 // shows the table still yields drops.
                 for(int i=0;i<20;i++){var drops=cd.GenerateDropList();if(drops.Count==0)empty++;count+=drops.Sum(d=>d.Value);} // t1724-selftest-rolls
-                Check(empty==0 && table==Table(),"t1740 "+name+" twenty native drop rolls: empty="+empty+", count="+count+", table unchanged");
+                Check(empty==0 && table==List(ref rt),"t1740 "+name+" twenty native drop rolls: empty="+empty+", count="+count+", table unchanged");
                 mob.SetLevel(3);RarityMods.Set(mob,RarityMods.Mod.Swift|RarityMods.Mod.Furious);empty=0;
                 for(int i=0;i<20;i++){if(cd.GenerateDropList().Count==0)empty++;}
-                Check(empty==0 && table==Table(),"t1740 starred/modded "+name+" twenty rolls stay nonempty and preserve native table");
+                Check(empty==0 && table==List(ref rt),"t1740 starred/modded "+name+" twenty rolls stay nonempty and preserve native table");
                 // A Harmony prefix that returns true lets the original drop code run, so true
                 // means the mist rule allows drops here.
                 bool prefix=(bool)AccessTools.Method(typeof(BlightMist).GetNestedType("NoVanillaDrop",BindingFlags.NonPublic),"Prefix").Invoke(null,new object[]{cd});

@@ -28,7 +28,7 @@ namespace PassiveTree;
 public static partial class SelfTest
 {
         // Closure state of the local checks below, as the decompiler split them out.
-        private class beh { public int bad; public UnityEngine.GameObject pf; }
+        private struct beh { public int bad; public UnityEngine.GameObject pf; }
     // -- Vanilla looks (step 1122) --
     // Each effect look is fired once in a calm arena and reported by name.
     private static IEnumerator VanillaLooks1122Step(Player p)
@@ -243,7 +243,7 @@ public static partial class SelfTest
         EnergyShield.Absorb(hit);
         // The HealThanks count is taken before the parry, so the cue check below looks only at the
         // change.
-        int cue0 = WaveFx.Shown[(int)WaveFx.Cue.HealThanks];
+        int cue0 = WaveFx.Shown[(int)WaveFx.Cue.ShieldRecharge];
         // The guard must still lie in the past; a block may not push KeepRecoveryUntil beyond
         // Time.time.
         Ac(!before && !kept && EnergyShield.KeepRecoveryUntil <= Time.time,
@@ -256,7 +256,7 @@ public static partial class SelfTest
         // frame timing against the nominal 1 s.
         Ac(r[1] >= 1 && EnergyShield.Regenerating && left > 0.3f && left <= 1.01f,
             string.Format("a parry: recharging {0}, guarded for {1:0.##} s of 1", EnergyShield.Regenerating, left));
-        Ac(WaveFx.Shown[(int)WaveFx.Cue.HealThanks] > cue0, string.Format("the parry answers with its own cue: shown {0}", WaveFx.Shown[(int)WaveFx.Cue.HealThanks] - cue0));
+        Ac(WaveFx.Shown[(int)WaveFx.Cue.ShieldRecharge] > cue0, string.Format("the parry answers with its own cue: shown {0}", WaveFx.Shown[(int)WaveFx.Cue.ShieldRecharge] - cue0));
         HitData hit2 = new HitData();
         hit2.m_damage.m_blunt = 1f;
         EnergyShield.Absorb(hit2);                  // a blow inside the guard
@@ -483,15 +483,15 @@ public static partial class SelfTest
     private static IEnumerator VowGiftsStep(Player p)
     {
         ErrStart();
-        // tally carries bad and pf, and it is passed by reference to jtz and jua.
+        // tally carries bad and pf, and it is passed to Put and Foreign.
         beh tally;
         tally.bad = 0;
         tally.pf = ObjectDB.instance.GetItemPrefab("PT_Jewel_MirrorPerfection");
         // The gift line is the one whose Affix equals MirrorGift's id, and its Count must be 2.
         UniqueItems.Line gifts = UniqueItems.Find("PT_Jewel_MirrorPerfection")?.Lines.Find(l => l.Affix == LootAffixes.MirrorGift.Id);
-        jtz(tally.pf != null && gifts != null && gifts.Count == 2, "Perfected Vow: an item with a two-gift line", ref tally);
+        Put(tally.pf != null && gifts != null && gifts.Count == 2, "Perfected Vow: an item with a two-gift line", ref tally.bad);
         // Only a missing prefab or line stops the step; a line with another count is reported by
-        // jtz above, and the runs still go ahead.
+        // Put above, and the runs still go ahead.
         if (tally.pf == null || gifts == null)
         {
             Line("  vowgifts: " + tally.bad + " problem(s)");
@@ -499,23 +499,23 @@ public static partial class SelfTest
             yield break;
         }
         // The catalogue's Distinct flag is saved and put back in finally, so turning it off for
-        // the second run cannot outlast this step, even if jua throws.
+        // the second run cannot outlast this step, even if Foreign throws.
         bool distinctWas = gifts.Distinct;
         // 5000 items are checked with the flag as the catalogue sets it, then 5000 with it off,
         // and both counts must be zero for the step to pass.
-        int repeats = jua(5000, ref tally);
+        int repeats = Foreign(5000, tally.pf);
         gifts.Distinct = false;
         int repeatsOff;
         try
         {
-            repeatsOff = jua(5000, ref tally);
+            repeatsOff = Foreign(5000, tally.pf);
         }
         finally
         {
             gifts.Distinct = distinctWas;
         }
-        jtz(repeats == 0, string.Format("5000 Perfected Vows as dropped: {0} with a repeated gift (or not two)", repeats), ref tally);
-        jtz(repeatsOff == 0, string.Format("5000 Perfected Vows with the catalogue's distinct off: {0} with a repeated gift (or not two)", repeatsOff), ref tally);
+        Put(repeats == 0, string.Format("5000 Perfected Vows as dropped: {0} with a repeated gift (or not two)", repeats), ref tally.bad);
+        Put(repeatsOff == 0, string.Format("5000 Perfected Vows with the catalogue's distinct off: {0} with a repeated gift (or not two)", repeatsOff), ref tally.bad);
         Line("  vowgifts: " + tally.bad + " problem(s)");
         Line("  errors: " + ErrStop());
     }

@@ -76,14 +76,14 @@ namespace PassiveTree
             // Binding AtgeirBronze to the new type is what makes every item-level check below see
             // a custom weapon; Biome "Plains" feeds the drop-level check and the 10..10 implicit
             // feeds the implicit checks.
-            Wt(Items.Register(new ItemBase
+            Wt(Selnotix.Api.Items.Register(new ItemBase
             {
                 Item = "AtgeirBronze", WeaponType = id, Biome = "Plains",
                 Implicits = { new ItemImplicit { Attribute = "DamagePct", Form = "increased",
                                                  Chips = { "Melee" }, Min = 10, Max = 10 } },
             }), "Items.Register AtgeirBronze");
             // An item naming a type that was never registered must be turned down.
-            Wt(!Items.Register(new ItemBase { Item = "SwordIron", WeaponType = "no.such.type" }),
+            Wt(!Selnotix.Api.Items.Register(new ItemBase { Item = "SwordIron", WeaponType = "no.such.type" }),
                 "Items.Register refuses an unknown type");
             // This check and the two after it each leave out one required field (grip, kind of
             // fight, attributes) and expect null, so each one checks a single rule.
@@ -143,7 +143,7 @@ namespace PassiveTree
             // the type's own subject must fit, a polearms row must not.
             Subjects s = Subjects.Weapon(prof);
             Subject own = CustomKinds.Find(id).Subject;
-            Wt(s.FitsAll(Subject.Axes) && s.FitsAll(own) && !s.FitsAll(Subject.Polearms),
+            Wt(s.FitsAll(new[] { Subject.Axes }) && s.FitsAll(new[] { own }) && !s.FitsAll(new[] { Subject.Polearms }),
                 "chips: an «axes» row and a «" + id + "» row count, a «polearms» row does not");
 
             // Tree rows reach the custom items.
@@ -227,7 +227,7 @@ namespace PassiveTree
                 $"base level {level} (Plains {BiomeLevels.Of(Heightmap.Biome.Plains)})");
 
             // An implicit, and that it strengthens the item.
-            var implicits = Items.Implicits(axe);
+            var implicits = Selnotix.Api.Items.Implicits(axe);
             // An implicit rolled between 10 and 10 can only be 10, so the value and the shown text
             // must both contain 10.
             Wt(implicits.Count == 1 && implicits[0].Value == 10 &&
@@ -363,7 +363,7 @@ namespace PassiveTree
             if (parent == null) { Line("  ! tree window has no root"); yield break; }
             // The wizard is placed under the tree window's root, so the window must exist and be
             // open first.
-            PassiveTree.UI.SetupWizard wiz = PassiveTree.UI.SetupWizard.OpenForTest(parent, charSheet: false);
+            PassiveTree.UI.SetupWizard wiz = PassiveTree.UI.SetupWizard.OpenForTest(parent, player: false);
             if (wiz == null || !wiz.ShowStep("difficulty"))
             { Line("  ! setup wizard: no difficulty page"); yield break; }
             // A "progress" page that can be shown is reported as a failure; the call is made only
@@ -421,7 +421,7 @@ namespace PassiveTree
             // The wizard is opened again with charSheet true, because the interface page is looked
             // for only in that form of the wizard.
             PassiveTree.UI.SetupWizard.CloseForTest();
-            wiz = PassiveTree.UI.SetupWizard.OpenForTest(parent, charSheet: true);
+            wiz = PassiveTree.UI.SetupWizard.OpenForTest(parent, player: true);
             bool page = wiz != null && wiz.ShowStep("interface");
             yield return new WaitForSecondsRealtime(0.4f);
             // Only active text objects under the window root are collected, so the switch counts

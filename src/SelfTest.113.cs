@@ -52,7 +52,7 @@ namespace PassiveTree
             if (boulder != null)
             {
                 Vector3 rockAt = here + fw * 30f;
-                rockAt.y = GroundY(rockAt);
+                rockAt.y = Floor.GroundY(rockAt);
                 int hash = boulder.name.GetStableHashCode();
                 // A persistent boulder record gives a real, unrelated id to plant in the
                 // wanderers' keys.
@@ -63,7 +63,7 @@ namespace PassiveTree
             Ac(rock != null, "a boulder record to stand for «another record»");
 
             Vector3 keeperAt = here - side * 8f + fw * 6f;
-            keeperAt.y = GroundY(keeperAt);
+            keeperAt.y = Floor.GroundY(keeperAt);
             float facing = Quaternion.LookRotation(-fw).eulerAngles.y;
             // The seed is random within a small range so repeated runs make different Keepers.
             int seed = 960000 + UnityEngine.Random.Range(0, 9999);
@@ -94,7 +94,7 @@ namespace PassiveTree
             Ac(keeper != null, "the Keeper made near the player");
 
             Vector3 sigridAt = here + side * 8f + fw * 6f;
-            sigridAt.y = GroundY(sigridAt);
+            sigridAt.y = Floor.GroundY(sigridAt);
             // A failure in ArriveHere is logged and leaves sigrid null, so the Sigrid checks are
             // skipped rather than the step stopping.
             try
@@ -115,12 +115,12 @@ namespace PassiveTree
             bads.Add(("an id of nobody", new ZDOID(424242L, 7u)));
             foreach (var (what, bad) in bads)
             {
-                if (keeper != null && StillThere(keeper))
+                if (keeper != null && Live(keeper))
                 {
                     Vector3 pos = keeper.GetPosition();
                     // The key is set to the bad id again before each call, because Follow may
                     // rewrite the key with this session's id, which would hide the case.
-                    SetKeeperKey(bad);
+                    Stamp(bad);
                     WandererDirector.Follow();
                     WandererDirector.Active act = WandererDirector.Read();
                     // Passes when the active record is the Keeper's and its saved position lies
@@ -128,34 +128,34 @@ namespace PassiveTree
                     Ac(act != null && act.Zdo == keeper.m_uid && Utils.DistanceXZ(act.Pos, pos) <= 1f,
                         string.Format("Keeper, key with {0}: the mark stays on him ({1} m) and the key takes this session's id ({2} = {3})",
                             what, act != null ? Utils.DistanceXZ(act.Pos, pos).ToString("0.0") : "-", act?.Zdo, keeper.m_uid));
-                    SetKeeperKey(bad);
+                    Stamp(bad);
                     WandererDirector.Active again = WandererDirector.Read();
                     // Audit gets a freshly read active state; the Keeper's record must still exist
                     // afterward.
                     WandererDirector.Audit(ref again);
-                    Ac(StillThere(keeper), "Keeper, key with " + what + ": the audit keeps him (not «a second wanderer»)");
-                    SetKeeperKey(bad);
+                    Ac(Live(keeper), "Keeper, key with " + what + ": the audit keeps him (not «a second wanderer»)");
+                    Stamp(bad);
                     Ac(WandererDirector.RecordOf(WandererDirector.Read()) == keeper, "Keeper, key with " + what + ": his record is found by its id - the tick does not move him on");
                 }
-                if (sigrid != null && StillThere(sigrid))
+                if (sigrid != null && Live(sigrid))
                 {
                     Vector3 pos = sigrid.GetPosition();
-                    SetSigridKey(bad);
+                    StampVisit(bad);
                     SigridDirector.Follow();
                     SigridDirector.Visit visit = SigridDirector.Read();
                     Ac(visit != null && visit.Zdo == sigrid.m_uid && Utils.DistanceXZ(visit.Pos, pos) <= 1f, "Sigrid, key with " + what + ": the mark stays on her (" + (visit != null ? Utils.DistanceXZ(visit.Pos, pos).ToString("0.0") : "-") + " m) and the key takes this session's id");
-                    SetSigridKey(bad);
+                    StampVisit(bad);
                     // SweepNow and then Step each start from the bad key and must leave Sigrid's
                     // record and her visit in place.
                     SigridDirector.SweepNow();
-                    Ac(StillThere(sigrid), "Sigrid, key with " + what + ": the sweep keeps her stall");
-                    SetSigridKey(bad);
+                    Ac(Live(sigrid), "Sigrid, key with " + what + ": the sweep keeps her stall");
+                    StampVisit(bad);
                     SigridDirector.Step();
-                    Ac(StillThere(sigrid) && SigridDirector.Read() != null, "Sigrid, key with " + what + ": her visit goes on (not ended as «record gone»)");
+                    Ac(Live(sigrid) && SigridDirector.Read() != null, "Sigrid, key with " + what + ": her visit goes on (not ended as «record gone»)");
                 }
                 if (rock != null)
                 {
-                    Ac(StillThere(rock), "key with " + what + ": the boulder is untouched");
+                    Ac(Live(rock), "key with " + what + ": the boulder is untouched");
                 }
             }
 

@@ -33,7 +33,7 @@ namespace PassiveTree
                 // technique nor a cast spell bound to a slot other than left click. It is also
                 // skipped when it takes the hotbar key but has no entry in RangedSkills.keyPress.
                 if (d == null || d.Hidden || (d.Role != Role.Technique
-                    && !(d.IsCastSpell && d.Replaces != ActionSlot.LeftClick)
+                    && !(d.IsCastSpell && d.Replaces != ActionSlot.Attack)
                     || d.Replaces == ActionSlot.HotbarKey && !RangedSkills.keyPress.ContainsKey(d.Id)))
                     continue;
                 // RavenGems.ShowGear is asked first and GearFor is the fallback; a gem with no
@@ -91,7 +91,7 @@ namespace PassiveTree
             {
                 // A second pass takes the visible, non-granted cast spells bound to left click and
                 // shows them cast by hand on the secondary attack.
-                if (d == null || d.Hidden || !d.IsCastSpell || d.IsGranted || d.Replaces != ActionSlot.LeftClick)
+                if (d == null || d.Hidden || !d.IsCastSpell || d.IsGranted || d.Replaces != ActionSlot.Attack)
                     continue;
                 var caster = CasterFor(d);
                 if (caster == null)
@@ -161,6 +161,9 @@ namespace PassiveTree
                     }
                 }
         }
+        static Coroutine showRun;
+        static bool showStop;
+
         static string ShowRun(Player p, string[] args)
         {
             if (p == null)

@@ -978,12 +978,14 @@ static readonly string[] MetaIcons1210 =
     static string t17Kind = "";
     static readonly Dictionary<string, int[]> t17Rec = new();
     static readonly List<Renderer> tgHidden = new();
-    static readonly Dictionary<MethodBase, (double, long, int)> u22Stats = new();
+    static int tbBad, b1027dBad, wtBad;
+    static readonly Dictionary<MethodBase, (double ms, long bytes, int n)> u22Stats = new();
+    static bool u22On;
     /// <summary>
     /// LIFO: the last tuple pushed is the first popped. Each tuple holds a method and four long
     /// values.
     /// </summary>
-    static readonly Stack<(MethodBase, long, long, long, long)> u22Stack = new();
+    static readonly Stack<(MethodBase m, long ts, long b0, long ch, long cb)> u22Stack = new();
     /// <summary>
     /// Only twelve subjects have a prefab; the indexer throws KeyNotFoundException for any other
     /// Subject. "PT_SceptrePious" is one of the mod's own prefabs, and the rest are game prefabs.

@@ -45,6 +45,18 @@ public static partial class SelfTest
         private struct TerrainCase { public int bad; }
         private struct TierCase { public int bad; }
         private struct TurretCase { public int bad; }
+        private struct RollCase { public int bad; public int topSeen; public System.Random rng; }
+        private struct TrollCase { public int bad; public Character troll; }
+        private struct StaggerCase { public HarmonyLib.AccessTools.FieldRef<Character, float> stag; }
+        private struct WearCase { public int bad; public GameObject obj; }
+        private struct Wd { public ZDO zdo; public WearNTear wear; }
+        private struct Cw { public int bad; public Player p; public List<GameObject> made; }
+        private struct Rp { public GameObject root; }
+        private struct Rd { public Player p; }
+        private struct Rt { public CharacterDrop cd; }
+        private struct Cst { public (string, string) pair; }
+        private struct Cu { public GameObject pf; }
+        private struct Aw { public Vector3 at; public float r2; }
     /// <summary>Put one board in play: the gem under test, plus an optional support gem. An Aura gem is toggled on.</summary>
     internal static System.Collections.IEnumerator Apply(string id, string support = null)
     {
@@ -83,10 +95,10 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// Unlike the Report overloads, this one changes no count; a failure shows only in the printed
-    /// line.
+    /// Unlike the Report overloads, this one changes no count itself; it returns 1 on a failure
+    /// for the caller to add.
     /// </summary>
-    internal static void Ok(bool ok, string s) => Line("  " + s + (ok ? "" : "  ! FAIL"));
+    internal static int Ok(bool ok, string s) { Line("  " + s + (ok ? "" : "  ! FAIL")); return ok ? 0 : 1; }
 
     /// <summary>Pass- or fail-tagged check line; failures bump the run's bad count.</summary>
     private static void Check(bool ok, string s, ref BoardCase run) { if (!ok) run.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
@@ -122,7 +134,7 @@ public static partial class SelfTest
     // The state the spell and forge helpers below read: the player, the step's skill, the spell event, the rock struck.
     private struct DropEnv { public Player p; }
     private struct Step { public string skill; }
-    private struct StepCtx { public Node effect; public GemEvent ev; }
+    private struct StepCtx { public PassiveTree.Gems.Node effect; public GemEvent ev; }
     private struct Rc { public GameObject rock; public Player p; }
 
     private static void Drop(ref DropEnv e, ref Step step, ref StepCtx sc)
@@ -172,7 +184,7 @@ public static partial class SelfTest
     private static SE_Stats Effect(ref Rd e) => e.p.GetSEMan()?.GetStatusEffect(SE_PassiveTree.Hash) as SE_Stats;
 
     /// <summary>The gems a copy of the prefab's item grants.</summary>
-    internal static List<GemDef> Gems(GameObject obj)
+    internal static List<GemDef> GrantedGems(GameObject obj)
     {
         // The prefab's item data is cloned, so the test hands GemsOf a separate ItemData and does
         // not change the prefab's own item data object.
@@ -530,7 +542,7 @@ public static partial class SelfTest
     }
 
     /// <summary>A single copy of an item prefab with empty custom data.</summary>
-    internal static ItemDrop.ItemData Fresh(string prefab)
+    internal static ItemDrop.ItemData FreshCopy(string prefab)
     {
         var obj = ObjectDB.instance.GetItemPrefab(prefab);
         // Unlike Item, there is no branch for an absent prefab; the prefab must exist.
@@ -676,7 +688,7 @@ public static partial class SelfTest
     }
 
     /// <summary>Wait until the spearman's next series has fired, or give up after 1.5 seconds.</summary>
-    internal static System.Collections.IEnumerator Series(int before)
+    internal static System.Collections.IEnumerator AwaitSeries(int before)
     {
         // Time adds up from Time.deltaTime; the wait ends as soon as SeriesMade differs from the
         // count the caller passed.

@@ -39,7 +39,7 @@ namespace PassiveTree
             {
                 PassiveTree.Loot.LootCatalog.AffixDef d = PassiveTree.Loot.LootCatalog.Find(id);
                 if (d == null) { Check(false, id + ": not in the loaded catalogue" + Problem(id)); continue; }
-                string line = Describe1026(d);
+                string line = PinnedHover(d);
                 // Any raw token found in the text means a placeholder or an internal name leaked
                 // into the description.
                 string raw = names.FirstOrDefault(r => line.Contains(r));
@@ -51,16 +51,16 @@ namespace PassiveTree
             levels = new[] { 10, 40, 80, 140 };
             CheckItem("StaffFireball", new[] { "caster.ground-damage", "caster.ground-area", "caster.infusion-potency",
                 "caster.infusion-absorption", "caster.dot-multiplier", "weapon.fire-dot-multiplier" },
-                id => IsStrayAffix(id) || id == "weapon.physical-dot-multiplier");
+                id => iik(id) || id == "weapon.physical-dot-multiplier");
             CheckItem("StaffLightning", new[] { "caster.ground-build", "weapon.lightning-dot-multiplier", "weapon.shock-effect" },
-                id => IsStrayAffix(id));
+                id => iik(id));
             CheckItem("SwordIron", new[] { "weapon.physical-dot-multiplier" },
-                id => IsStrayAffix(id) || id.StartsWith("caster.") || id == "weapon.fire-dot-multiplier");
+                id => iik(id) || id.StartsWith("caster.") || id == "weapon.fire-dot-multiplier");
             CheckItem("BowFineWood", new string[0],
-                id => IsStrayAffix(id) || id.StartsWith("caster."));
+                id => iik(id) || id.StartsWith("caster."));
             CheckItem("PT_SceptrePious", new[] { "caster.ground-damage", "caster.ground-area", "caster.ground-duration",
                 "caster.ground-build", "caster.dot-multiplier", "caster.infusion-potency", "caster.infusion-absorption" },
-                id => IsStrayAffix(id));
+                id => iik(id));
             CheckItem("PT_Ring_Fire", new[] { "ring.dot-multiplier", "ring.fire-dot-multiplier", "ring.infusion-potency",
                 "ring.on-fire-ground", "ring.on-frost-ground", "ring.on-lightning-ground", "ring.on-poison-ground" },
                 id => !id.StartsWith("ring."));
@@ -80,7 +80,7 @@ namespace PassiveTree
             }, absorb = new PassiveTree.Loot.LootCatalog.AffixDef { Id = "probe.absorb", AllowAll = new[] { "weapon" } };
             fresh.Mods.Add(new PassiveTree.Loot.LootCatalog.ModTemplate { Stat = Stat.AreaPct, Overs = new[] { Subject.GroundEffect } });
             absorb.Mods.Add(new PassiveTree.Loot.LootCatalog.ModTemplate { Stat = Stat.AbsorptionRatePct });
-            ItemDrop.ItemData sword = Create("SwordIron"), staff = Create("StaffFireball"), sceptre = Create("PT_SceptrePious");
+            ItemDrop.ItemData sword = Item("SwordIron"), staff = Item("StaffFireball"), sceptre = Item("PT_SceptrePious");
             if (sword != null && staff != null)
             {
                 PassiveTree.Loot.ItemTags swordTags = PassiveTree.Loot.ItemTags.Of(sword), staffTags = PassiveTree.Loot.ItemTags.Of(staff);

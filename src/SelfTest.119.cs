@@ -27,6 +27,17 @@ public static partial class SelfTest
         private struct RollScope { public int bad; public Player p; public System.Random rng; }
         private struct SearchScope { public int bad; }
         private struct ShieldScope { public int bad; }
+        private struct ShotScope { public Character shooter; public GameObject shotPrefab; }
+        private struct DomeShellScope { public Collider shell; }
+        private struct DrainScope { public ItemDrop.ItemData bow; public float[] bare; }
+        private struct RiftScope { public Vector3 origin; public int slot; public List<GameObject> made; public List<string> zones; }
+        private struct CorruptOddsScope { public Dictionary<ItemCorruption.Outcome, int> counts; }
+        private struct MaterializeScope { public int bad; public System.Reflection.MethodInfo materialize; public System.Random rng; }
+        private struct MineScope { public int bad; public Player p; public ItemDrop.ItemData bomb; public GameObject flight; public Vector3 fwd; public List<Character> made; }
+        private struct DustScope { public int tested; public List<string> fails; public Inventory inv; public Player p; }
+        private struct FoeScope { public Player p; public List<Character> foes; }
+        private struct FacingScope { public Vector3 fwd; }
+        private struct LevelScope { public Vector3 fwd; public List<Character> made; }
     /// <summary>
     /// Reads the digits right after the first "key " in the probe. For example, probe "lvl 12 x"
     /// with key "lvl" finds index 0, skips four characters and parses "12". It returns -1 when the
@@ -72,7 +83,7 @@ public static partial class SelfTest
     /// afterwards.
     /// </summary>
     private static bool ShotHits(Vector3 ownerAt, Vector3 hitAt, Vector3 vdir,
-        ref ShotScope shot, ref ShellScope target)
+        ref ShotScope shot, ref DomeShellScope target)
     {
         RcPut(shot.shooter, ownerAt);
         shot.shooter.transform.position = ownerAt;
@@ -201,7 +212,7 @@ public static partial class SelfTest
     {
         // The id is recorded whether or not AddZone succeeds.
         b.zones.Add(id);
-        return Content.AddZone(new ContentZone
+        return Selnotix.Api.Content.AddZone(new ContentZone
         {
             Id = id,
             ContentId = "selftest.api.rifts",
@@ -218,7 +229,7 @@ public static partial class SelfTest
     }
     internal static string Packed(List<RolledAffix> l)
     {
-        return Content.Pack(l);
+        return Selnotix.Api.Content.Pack(l);
     }
     private static void Expect(bool ok, string s, ref RollScope r)
     {
@@ -380,12 +391,6 @@ public static partial class SelfTest
         var c = new Vector3[4];
         rt.GetWorldCorners(c);
         return c[0].y;
-    }
-    internal static IEnumerator TypeSearch(string text)
-    {
-        UI.CraftCategories.TestField.text = text;
-        // Gives the category UI time to react to the new text before the caller checks it.
-        yield return new WaitForSecondsRealtime(0.2f);
     }
     private static void Expect(bool ok, string text, ref MaterializeScope r)
     {

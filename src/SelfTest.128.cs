@@ -19,6 +19,17 @@ namespace PassiveTree {
         private struct aty { public int bad; }
         private struct awh { public int bad; }
         private struct awi { public int bad; }
+        private struct avn { public int bad; }
+        private struct asj { public Player p; }
+        private struct asl { public PassiveTree.Gems.Node n; public Character foe; }
+        private struct aso { public Player p; public Character foe; }
+        private struct asp { public Player p; public System.Collections.Generic.List<Character> foes; }
+        private struct ath { public System.Text.StringBuilder sb; }
+        private struct atr { public System.Collections.Generic.Dictionary<string, string> cd; }
+        private struct ats { public string[] path; public ClassTrees.ClassNode rot; }
+        private struct awd { public Player p; public System.Collections.Generic.List<(string, LootFilter.Group)> restore; }
+        private struct awe { public CharacterDrop cd; }
+        private struct awm { public string part; }
     // Put one gem (or nothing) into a cell of a copy of the live board and make that the test board.
     internal static System.Collections.IEnumerator SetCell(string cell, PassiveTree.Gems.GemDef d) {
       var b = PassiveTree.Gems.GemPlayer.State.Copy();

@@ -59,7 +59,7 @@ namespace PassiveTree
             if (!ok) bad++;
             Line("  " + s + (ok ? "" : "  ! FAIL"));
         }
-        private static string Gear(PassiveTree.Gear.Slot s, Player p)
+        private static string WornPrefab(PassiveTree.Gear.Slot s, Player p)
         {
             return PassiveTree.Gear.State.Prefab(PassiveTree.Gear.EquipRows.At(p, s));
         }
@@ -221,9 +221,9 @@ namespace PassiveTree
             // For an even count the median is the upper middle: scales 1, 2, 3, 4 give index 2 and
             // value 3. With no hits the median is 0, and all is true because All over nothing is
             // true.
-            var r = u24Hits.Select(x => x.scale).OrderBy(x => x).ToList();
+            var r = u24Hits.Select(x => x.dmg).OrderBy(x => x).ToList();
             return (u24Born.Count(n => !n.Contains("splinter")), u24Born.Count(n => n.Contains("splinter")),
-                    r.Count > 0 ? r[r.Count / 2] : 0f, u24Hits.All(x => x.used), u24Hits.Count);
+                    r.Count > 0 ? r[r.Count / 2] : 0f, u24Hits.All(x => x.proj), u24Hits.Count);
         }
 
         /// <summary>
@@ -657,7 +657,7 @@ namespace PassiveTree
             return z != null && ZDOMan.instance.GetZDO(z.m_uid) == z && z.IsValid();
         }
 
-        private static void Stamp(int bad)
+        private static void Stamp(ZDOID bad)
         {
             // Rewrites the record with position, serial and state unchanged and bad in the last
             // field.
@@ -665,7 +665,7 @@ namespace PassiveTree
             WandererDirector.Write(w.Pos, w.Serial, w.State, bad);
         }
 
-        private static void StampVisit(int bad)
+        private static void StampVisit(ZDOID bad)
         {
             // Rewrites the visit with position and serial unchanged, bad, and "0" as the last
             // argument.

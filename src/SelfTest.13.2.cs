@@ -157,11 +157,11 @@ namespace PassiveTree
                 StatSet set = new StatSet();
                 foreach (Mod row in extra)
                 {
-                    set.Add(row);
+                    set.AddAll(new[] { row });
                 }
                 // The throw row is appended after the extra rows, so every set built here carries
                 // the same WeaponThrow row.
-                set.Add(throwRow);
+                set.AddAll(new[] { throwRow });
                 return set;
             };
             StatSet plainSet = withThrow(Array.Empty<Mod>());

@@ -32,6 +32,10 @@ public static partial class SelfTest
 {
     private sealed partial class PortalTrip
     {
+        public Vector3 home;
+        public bool bosses;
+        public TeleportWorld ta;
+
         /// <summary>
         /// Sets both config flags, brings the player back to `home` if needed, and tries `ta`. It
         /// passes only when the trip happened exactly as expected and the inventory still holds

@@ -25,6 +25,19 @@ public static partial class SelfTest
 {
     private sealed partial class ThrowScope
     {
+        public Mod throwRow;
+        public Player p;
+        public Vector3 fwd;
+        public Dictionary<Character, Vector3> placed = new Dictionary<Character, Vector3>();
+
+        /// <summary>A stack of n of the prefab in the player's bag; null when it cannot be given.</summary>
+        ItemDrop.ItemData GiveItem(string prefab, int n)
+        {
+            ItemDrop.ItemData it = Give(p, prefab);
+            if (it != null) it.m_stack = Mathf.Min(n, it.m_shared.m_maxStackSize);
+            return it;
+        }
+
         /// <summary>
         /// Each phase has a time limit, so nothing can hang: 3 s to take the item, 2 s to start the
         /// swing, 2 s for Throwing to clear, 4 s for Flying to reach zero. With when &gt;= 0 the

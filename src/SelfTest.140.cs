@@ -204,7 +204,7 @@ public static partial class SelfTest {
         internal bool NotAttackingAgain() { return !p.InAttack(); }
         internal bool NotAttackingLast() { return !p.InAttack(); }
     }
-    private sealed class StaffScope { public Gems.Cell c00; public Projectile pr; public ItemDrop.ItemData embers; public ItemDrop.ItemData rime; public ItemDrop.ItemData sceptre; public Func<bool> check;
+    private sealed class StaffScope { public Player p; public Gems.Cell c00; public Projectile pr; public ItemDrop.ItemData embers; public ItemDrop.ItemData rime; public ItemDrop.ItemData sceptre; public Func<bool> check;
         internal Gems.Node StartNode() { return Gems.GemPlayer.Scheme.Nodes.TryGetValue(c00.Id, out var n) ? n : null; }
         /// <summary>
         /// If a live projectile has an area, the shot radius is used. Otherwise a recorded blast

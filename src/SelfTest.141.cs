@@ -16,6 +16,13 @@ namespace PassiveTree {
   public static partial class SelfTest {
     // Staff-spell checks: a newly cast spell must be the staff's own and show up as casts or volleys.
     private sealed partial class StaffProbe {
+      public HashSet<Character> before;
+      public ItemDrop.ItemData embers;
+      public int casts0, volleys;
+
+      /// <summary>The primary attack of the weapon the local player holds; null with nothing in hand.</summary>
+      Attack HeldAttack() { return Player.m_localPlayer?.GetCurrentWeapon()?.m_shared?.m_attack; }
+
       /// <summary>
       /// Ready only when the held attack is a staff spell and AltAttacks does not report it as
       /// borrowed, so a borrowed attack never passes as the staff's own.

@@ -373,6 +373,9 @@ public static partial class SelfTest
         public Vector3 home;
         public TeleportWorld ta;
 
+        /// <summary>Iron ore the local player carries, over all stacks.</summary>
+        int OreCount() => Player.m_localPlayer.GetInventory().GetAllItems().Where(x => x.m_dropPrefab?.name == "IronOre").Sum(x => x.m_stack);
+
         /// <summary>
         /// The toll parameter decides what ore change counts as a pass: with toll the count must
         /// drop, and without it the count must stay the same. A pass also needs the teleport to

@@ -550,7 +550,7 @@ namespace PassiveTree
                 {
                     var g = h.gameObject.GetComponent<Graphic>();
                     var hc = h.gameObject.GetComponentInParent<Canvas>();
-                    SelfTest.Line($"    hit {h.gameObject.name}{(h.gameObject.transform.IsChildOf(rt) ? "*" : "")}: canvas {hc?.name} order {hc?.sortingOrder} depth {h.depth}, raycastTarget {g?.raycastTarget}, path {SelfTest.jsv(h.gameObject.transform)}");
+                    SelfTest.Line($"    hit {h.gameObject.name}{(h.gameObject.transform.IsChildOf(rt) ? "*" : "")}: canvas {hc?.name} order {hc?.sortingOrder} depth {h.depth}, raycastTarget {g?.raycastTarget}, path {SelfTest.PathOf(h.gameObject.transform)}");
                 }
                 // Everything in the plate that could block the cursor, whether it is the plate's target.
                 foreach (var g in rt.GetComponentsInChildren<Image>(true))
@@ -558,7 +558,7 @@ namespace PassiveTree
                 foreach (var cg in rt.GetComponentsInParent<CanvasGroup>(true))
                     SelfTest.Line($"    canvas group {cg.name}: blocksRaycasts {cg.blocksRaycasts}, interactable {cg.interactable}, alpha {cg.alpha:0.##}");
                 var dropArea = this.gui.m_dropButton ? ((Component)this.gui.m_dropButton).transform : null;
-                SelfTest.Line($"    plate path {SelfTest.jsv(rt)}; drop area path {(dropArea ? SelfTest.jsv(dropArea) : "-")}");
+                SelfTest.Line($"    plate path {SelfTest.PathOf(rt)}; drop area path {(dropArea ? SelfTest.PathOf(dropArea) : "-")}");
                 return string.Join(" > ", hits.Select(h => h.gameObject.name + (h.gameObject.transform.IsChildOf(rt) ? "*" : "")).ToArray());
             }
             /// <summary>

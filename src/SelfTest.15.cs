@@ -117,7 +117,7 @@ namespace PassiveTree
         /// </summary>
         private static Character B10Target(Player p, Vector3 at)
         {
-            Character c = Mob(p, "Draugr", GroundAt(at));
+            Character c = Mob(p, "Draugr", OnGround(at));
             if (c == null) return null;
             // A sitting target, 100'000 hp so nothing the spells deal kills it. The
             // behaviour is switched off first, so the wander the spawn gave it
@@ -282,7 +282,7 @@ namespace PassiveTree
                 Ac(board != null, "the skills board is open");
                 if (board != null)
                 {
-                    yield return GbShot("cells-locked-board", 0.4f);
+                    yield return Shot("cells-locked-board", 0.4f);
                     foreach (string cell in new[] { "c06", "c12", "c16", "c18", "c02" })
                     {
                         board.TestHover(cell);
@@ -301,7 +301,7 @@ namespace PassiveTree
                         // Logs the task text on one line, with breaks shown as " | ", or "-" when
                         // How returns null.
                         Line($"  {cell}: {(CellTasks.How(cell) ?? "-").Replace("\n", " | ")}");
-                        yield return GbShot($"cells-tip-{cell}", ArenaBumpsMax);
+                        yield return Shot($"cells-tip-{cell}", ArenaBumpsMax);
                         // The tooltip, the pointer override and the hover are all undone, so the
                         // next cell starts from a clean state.
                         UITooltip.HideTooltip();

@@ -244,7 +244,7 @@ namespace PassiveTree
             // Once the frost is removed, action speed must return to exactly x1 before the
             // creature test starts.
             Act(Mathf.Approximately(ActionSlows.Of(p), 1f), "chill gone: action speed back to ×1");
-            List<Character> spawned = Spawn("Greyling", p.transform.position + p.transform.forward * 6f);
+            List<Character> spawned = Spawn("Greyling", new[] { p.transform.position + p.transform.forward * 6f });
             Still(spawned);
             yield return W(0.5f);
             Character mob = spawned.Count > 0 ? spawned[0] : null;

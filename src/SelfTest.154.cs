@@ -214,13 +214,13 @@ namespace PassiveTree
                 "a tower shield borrows a tower shield implicit: " + (towerRows.Count > 0 ? towerRows[0].Item1.Id : AgNone));
 
             // Grants: which add-ons get a gem and how it looks.
-            List<GemDef> knifeGems = AddonGemsOf(knife);
-            List<GemDef> axeGems = AddonGemsOf(axe);
-            List<GemDef> custom = AddonGemsOf(coded);
+            List<GemDef> knifeGems = GrantedGems(knife);
+            List<GemDef> axeGems = GrantedGems(axe);
+            List<GemDef> custom = GrantedGems(coded);
             // The sword's count is computed twice, once for the condition and once for the
             // message.
-            Ac(knifeGems.Count == 0 && AddonGemsOf(sword).Count == 0,
-                "add-on knife and sword with their kind's ordinary second attack get no gem: knife " + knifeGems.Count.ToString() + ", sword " + AddonGemsOf(sword).Count.ToString());
+            Ac(knifeGems.Count == 0 && GrantedGems(sword).Count == 0,
+                "add-on knife and sword with their kind's ordinary second attack get no gem: knife " + knifeGems.Count.ToString() + ", sword " + GrantedGems(sword).Count.ToString());
             // Describe with level 1 must return the registered description exactly. The tag test
             // is a bit mask: Duration must be set and Hit clear, matching AddTags and RemoveTags.
             Ac(axeGems.Count == 1 && axeGems[0].Replaces == ActionSlot.AltAttack && GemCatalog.Name(axeGems[0]) == "Test Cleaver"
@@ -229,8 +229,8 @@ namespace PassiveTree
                 "an add-on axe keeps inferred tags and applies per-slot API overrides");
             // The templates are the stock prefabs themselves, so this shows that add-on grants
             // skip stock knives and axes.
-            Ac(AddonGemsOf(knifeTemplate).Count == 0 && AddonGemsOf(axeTemplate).Count == 0, "stock knife and axe do not receive add-on grants");
-            Ac(AddonGemsOf(disabled).Count == 0, "explicitly disabled alternate attack receives no gem");
+            Ac(GrantedGems(knifeTemplate).Count == 0 && GrantedGems(axeTemplate).Count == 0, "stock knife and axe do not receive add-on grants");
+            Ac(GrantedGems(disabled).Count == 0, "explicitly disabled alternate attack receives no gem");
             Ac(custom.Count == 1 && custom[0].Replaces == ActionSlot.AltAttack, "a callback can grant a skill with no native alternate descriptor");
             List<GemDef> staffGems = ItemGrants.GemsOf(staff.GetComponent<ItemDrop>().m_itemData);
             List<GemDef> wandGems = ItemGrants.GemsOf(wand.GetComponent<ItemDrop>().m_itemData);
@@ -335,8 +335,8 @@ namespace PassiveTree
                 // Both nodes must be in the scheme and working, and each slot's MadeBy must name
                 // its own gem.
                 Ac(primaryCell != null
-                    && GemPlayer.Scheme.Nodes.TryGetValue(primaryCell, out Node primaryNode) && primaryNode.Works
-                    && GemPlayer.Scheme.Nodes.TryGetValue(secondaryCell, out Node secondaryNode) && secondaryNode.Works
+                    && GemPlayer.Scheme.Nodes.TryGetValue(primaryCell, out var primaryNode) && primaryNode.Works
+                    && GemPlayer.Scheme.Nodes.TryGetValue(secondaryCell, out var secondaryNode) && secondaryNode.Works
                     && AltAttacks.MadeBy(wandItem.m_shared.m_attack)?.GemId == wandGems[0].Id
                     && AltAttacks.MadeBy(wandItem.m_shared.m_secondaryAttack)?.GemId == secondary.Id,
                     "both grants from one weapon work simultaneously on their own buttons");
@@ -396,7 +396,7 @@ namespace PassiveTree
                 yield return W(ArenaBumpsMax);
                 // codedNode and ready appear only in the message, for diagnosis. The pass
                 // condition ignores them.
-                Node codedNode = ItemGrants.NodeOf(GemPlayer.Scheme, codedItem, n => GrantNodeMatches(n, custom[0]));
+                var codedNode = ItemGrants.NodeOf(GemPlayer.Scheme, codedItem, n => GrantNodeMatches(n, custom[0]));
                 bool ready = !p.InAttack() && !p.IsBlocking() && p.GetCurrentWeapon() == codedItem;
                 bool pressed = p.StartAttack(null, true);
                 // Passes only with a deployed cell, a successful press and exactly one callback

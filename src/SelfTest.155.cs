@@ -24,7 +24,7 @@ namespace PassiveTree {
         /// </summary>
         private static IEnumerator Admin1024Step(Player p) {
             ErrStart();
-            jk q = new jk();
+            HitCase q = new HitCase();
             ZoneSystem z = ZoneSystem.instance;
             // Remembers the world's original free-build key so the finally block can put back
             // exactly that state, whichever mode the test leaves behind.
@@ -47,7 +47,7 @@ namespace PassiveTree {
                 // CanBuild must fail and gives the baseline.
                 z.RemoveGlobalKey(GlobalKeys.NoBuildCost);
                 yield return W(ArenaBumpsMax);
-                iha(!p.HaveRequirements(build, Player.RequirementMode.CanBuild), "t1703 paid build without materials stays unavailable", ref q);
+                Report(!p.HaveRequirements(build, Player.RequirementMode.CanBuild), "t1703 paid build without materials stays unavailable", ref q);
                 // Recipe knowledge is recorded in paid mode so the next step can prove that
                 // toggling free build leaves it unchanged.
                 bool knownAfterPaidMode = p.HaveRequirements(build, Player.RequirementMode.IsKnown);
@@ -55,13 +55,13 @@ namespace PassiveTree {
                 yield return W(ArenaBumpsMax);
                 // With the key set and the ChestsBuilding row active, the wall must be buildable
                 // even though the nearby chest is empty.
-                iha(p.HaveRequirements(build, Player.RequirementMode.CanBuild), "t1703 free build with empty nearby chest is available", ref q);
-                iha(p.HaveRequirements(build, Player.RequirementMode.IsKnown) == knownAfterPaidMode, "t1703 free building does not change recipe knowledge", ref q);
+                Report(p.HaveRequirements(build, Player.RequirementMode.CanBuild), "t1703 free build with empty nearby chest is available", ref q);
+                Report(p.HaveRequirements(build, Player.RequirementMode.IsKnown) == knownAfterPaidMode, "t1703 free building does not change recipe knowledge", ref q);
                 // Rows with no arguments drops the mastery; the free-build key alone must still
                 // allow building.
                 Rows();
                 yield return W(ArenaBumpsMax);
-                iha(p.HaveRequirements(build, Player.RequirementMode.CanBuild), "t1703 free build without chest mastery remains available", ref q);
+                Report(p.HaveRequirements(build, Player.RequirementMode.CanBuild), "t1703 free build without chest mastery remains available", ref q);
             } finally {
                 // Restores the key to its original value rather than always removing it.
                 if (freeBuildKey) z.SetGlobalKey(GlobalKeys.NoBuildCost); else z.RemoveGlobalKey(GlobalKeys.NoBuildCost);
@@ -78,7 +78,7 @@ namespace PassiveTree {
                 // player.
                 boss = RcSpawn("FrozenKing_p2", p.transform.position + p.transform.forward * 25f, -p.transform.forward);
                 yield return W(2f);
-                iha(boss != null, "t1714 protected boss phase exists", ref q);
+                Report(boss != null, "t1714 protected boss phase exists", ref q);
                 if (boss != null) {
                     float full = boss.GetHealth();
                     HitData firePenetration = new HitData { m_point = boss.GetCenterPoint() };
@@ -90,7 +90,7 @@ namespace PassiveTree {
                     boss.Damage(firePenetration);
                     yield return W(2f);
                     // Any loss above 0.1 health counts as the phase being hurt.
-                    iha(Mathf.Abs(boss.GetHealth() - full) < 0.1f, "t1714 fire penetration cannot hurt the protected phase", ref q);
+                    Report(Mathf.Abs(boss.GetHealth() - full) < 0.1f, "t1714 fire penetration cannot hurt the protected phase", ref q);
                     // Health is read again so the untyped hit is measured from its own baseline.
                     full = boss.GetHealth();
                     HitData ordinary = new HitData { m_point = boss.GetCenterPoint() };
@@ -98,7 +98,7 @@ namespace PassiveTree {
                     boss.Damage(ordinary); yield return W(0.5f);
                     // The loss must be 1000 within 1, e.g. starting at 5000 the boss must end
                     // between 3999 and 4001.
-                    iha(Mathf.Abs(full - boss.GetHealth() - 1000f) < 1f, "t1714 untyped encounter damage still removes 1000 health", ref q);
+                    Report(Mathf.Abs(full - boss.GetHealth() - 1000f) < 1f, "t1714 untyped encounter damage still removes 1000 health", ref q);
                 }
             } finally {
                 if (boss != null) ZNetScene.instance.Destroy(boss.gameObject);
@@ -108,7 +108,7 @@ namespace PassiveTree {
             Inventory inventory = p.GetInventory();
             ItemDrop.ItemData initialTool = GiveRaw(p, "Hammer");
             // The hammer goes into an empty tool slot first, so the next assignment has to swap.
-            iha(State.Assign(p, Slot.Tool0, initialTool), "t1690 initial tool enters empty slot", ref q);
+            Report(State.Assign(p, Slot.Tool0, initialTool), "t1690 initial tool enters empty slot", ref q);
             // Reads back the item the slot actually holds, so later identity comparisons use that
             // object.
             initialTool = Cells.At(p, Slot.Tool0);
@@ -116,11 +116,11 @@ namespace PassiveTree {
             // Records the hoe's backpack cell and the item count before the swap, so the check can
             // require the old tool in exactly that cell with nothing added or lost.
             Vector2i returnedPosition = returnedTool.m_gridPos; int before1690 = inventory.GetAllItems().Count;
-            iha(State.Assign(p, Slot.Tool0, returnedTool), "t1690 backpack tool swaps into occupied slot", ref q);
-            iha(Cells.At(p, Slot.Tool0) == returnedTool && inventory.GetItemAt(returnedPosition.x, returnedPosition.y) == initialTool && inventory.GetAllItems().Count == before1690, "t1690 both original items preserved at exchanged positions", ref q);
+            Report(State.Assign(p, Slot.Tool0, returnedTool), "t1690 backpack tool swaps into occupied slot", ref q);
+            Report(Cells.At(p, Slot.Tool0) == returnedTool && inventory.GetItemAt(returnedPosition.x, returnedPosition.y) == initialTool && inventory.GetAllItems().Count == before1690, "t1690 both original items preserved at exchanged positions", ref q);
             ItemDrop.ItemData invalidTool = GiveRaw(p, "SwordBronze");
             // A sword is not a tool: Assign must return false and leave the hoe in the slot.
-            iha(!State.Assign(p, Slot.Tool0, invalidTool) && Cells.At(p, Slot.Tool0) == returnedTool, "t1690 invalid tool is refused without replacing the current tool", ref q);
+            Report(!State.Assign(p, Slot.Tool0, invalidTool) && Cells.At(p, Slot.Tool0) == returnedTool, "t1690 invalid tool is refused without replacing the current tool", ref q);
             Clear(p);
             Rows();
             // The catalog is ensured before its affix list is searched.
@@ -129,8 +129,8 @@ namespace PassiveTree {
             ItemDrop.ItemData sword1715 = GiveRaw(p, "SwordBronze");
             // Find returns null when no affix has this stat; the null test comes first, so the
             // check fails instead of throwing.
-            LootCatalog.AffixDef criticalAffix = LootCatalog.Affixes.Find(affix => affix.Stat == Stat.CritChanceFlat);
-            iha(criticalAffix != null && !criticalAffix.UsableOn(ItemTags.Of(fracturingStaff)) && criticalAffix.UsableOn(ItemTags.Of(sword1715)), "t1715 alternate-attack critical affix rejected for fracturing staff, retained for sword", ref q);
+            LootCatalog.AffixDef criticalAffix = LootCatalog.Affixes.Find(affix => affix.Mods.Exists(m => m.Stat == Stat.CritChance));
+            Report(criticalAffix != null && !criticalAffix.UsableOn(ItemTags.Of(fracturingStaff)) && criticalAffix.UsableOn(ItemTags.Of(sword1715)), "t1715 alternate-attack critical affix rejected for fracturing staff, retained for sword", ref q);
             Clear(p);
             Rows();
             // Reflection reaches Run and the static next dictionary, which maps each touched
@@ -147,7 +147,7 @@ namespace PassiveTree {
                 Character contact = RcSpawn("Greydwarf", p.transform.position + p.transform.forward * 0.6f, -p.transform.forward);
                 try
                 {
-                    iha(contact != null, "t1735 contact target exists", ref q);
+                    Report(contact != null, "t1735 contact target exists", ref q);
                     // Skipping a pass here still runs the finally block, which does nothing for a
                     // null contact.
                     if (contact == null) continue;
@@ -158,10 +158,10 @@ namespace PassiveTree {
                     // delay within LumClipMax.
                     float before=contact.GetHealth(),start=Time.time; thornsRun.Invoke(null,new object[]{p,Progress.Current.Stats});
                     float expectedDelay=recovery==0?1f:0.5f;
-                    iha(thornsNext.TryGetValue(contact,out float due)&&Mathf.Abs(due-start-expectedDelay)<LumClipMax,
+                    Report(thornsNext.TryGetValue(contact,out float due)&&Mathf.Abs(due-start-expectedDelay)<LumClipMax,
                         "t1735 actual contact schedules "+(due-start).ToString("0.00")+"s with "+(recovery*100)+"% recovery (expected "+expectedDelay.ToString("0.00")+"s)",ref q);
                     yield return W(0.2f);
-                    iha(contact.GetHealth()<before,"t1735 contact actually deals thorns damage",ref q);
+                    Report(contact.GetHealth()<before,"t1735 contact actually deals thorns damage",ref q);
                 }
                 finally
                 {
@@ -175,9 +175,9 @@ namespace PassiveTree {
             // case-insensitively.
             int treasure=0; foreach(ZoneSystem.ZoneLocation treasureLocation in z.m_locations)
             { string treasureName=treasureLocation.m_prefabName??""; if(treasureName.StartsWith("BearCave",StringComparison.OrdinalIgnoreCase) || treasureName.StartsWith("Mistlands_DvergrBossEntrance",StringComparison.OrdinalIgnoreCase)){
-                string iconId=MapSight.DungeonIconId(treasureName); iha(iconId!=null && MapIconRegistry.Icon(iconId)!=null,"t1681 "+treasureName+": "+iconId+", icon loaded",ref q); treasure++; } }
+                string iconId=MapSight.DungeonIconId(treasureName); Report(iconId!=null && MapIconRegistry.Icon(iconId)!=null,"t1681 "+treasureName+": "+iconId+", icon loaded",ref q); treasure++; } }
             // At least two matching native locations must have been found and checked.
-            iha(treasure>=2,"t1681 native cave/citadel locations checked: "+treasure,ref q);
+            Report(treasure>=2,"t1681 native cave/citadel locations checked: "+treasure,ref q);
             Line("  admin1024: "+(q.bad==0?"OK":q.bad+" problem(s)")); Line("  errors: "+ErrStop());
         }
 
@@ -185,7 +185,7 @@ namespace PassiveTree {
         // an actual pickup and equip cycle with its prefab intact
         private static IEnumerator AdminBoss1024Step(Player p) {
             ErrStart();
-            jq q = new jq();
+            LootCase q = new LootCase();
             MonolithBoss.Def[] defs = MonolithBoss.All;
             for (int d = 0; d < defs.Length; ++d)
             {
@@ -214,11 +214,11 @@ namespace PassiveTree {
                             ++checkedItems;
                             // The same prefab object must come back from both the item database
                             // and the network scene.
-                            ihb(ObjectDB.instance.GetItemPrefab(weaponPrefab.name) == weaponPrefab
+                            Ok(ObjectDB.instance.GetItemPrefab(weaponPrefab.name) == weaponPrefab
                                 && ZNetScene.instance.GetPrefab(weaponPrefab.name) == weaponPrefab,
                                 "t1696 registered in item and network databases: " + weaponPrefab.name, ref q);
                             ItemDrop.ItemData item = npc.PickupPrefab(weaponPrefab, 0, false);
-                            ihb(item != null && item.m_dropPrefab != null, "t1696 actual pickup retains prefab: " + weaponPrefab.name, ref q);
+                            Ok(item != null && item.m_dropPrefab != null, "t1696 actual pickup retains prefab: " + weaponPrefab.name, ref q);
                             // A failed pickup is already recorded above, so equipping is skipped
                             // for that weapon.
                             if (item == null) continue;
@@ -227,7 +227,7 @@ namespace PassiveTree {
                         }
                     }
                     // Fails when no weapon in any set matched the boss prefix.
-                    ihb(checkedItems > 0, "t1696 exercised boss weapons: " + def.Name + " count " + checkedItems, ref q);
+                    Ok(checkedItems > 0, "t1696 exercised boss weapons: " + def.Name + " count " + checkedItems, ref q);
                 }
                 finally
                 {
@@ -238,7 +238,7 @@ namespace PassiveTree {
             // the native StoneGolem kit must not carry PT_ weapons (t1696)
             foreach (Humanoid.ItemSet golemSet in ZNetScene.instance.GetPrefab("StoneGolem").GetComponent<Humanoid>().m_randomSets)
                 foreach (GameObject golemItem in golemSet.m_items)
-                    ihb(golemItem == null || !golemItem.name.StartsWith("PT_"), "t1696 native StoneGolem weapon is unchanged", ref q);
+                    Ok(golemItem == null || !golemItem.name.StartsWith("PT_"), "t1696 native StoneGolem weapon is unchanged", ref q);
             Line("  adminboss1024: " + (q.bad == 0 ? "OK" : q.bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
@@ -248,7 +248,7 @@ namespace PassiveTree {
         // Everything spawned is destroyed before the character is restored.
         private static IEnumerator AdminBuilder1024Step(Player p) {
             ErrStart();
-            kf q = new kf();
+            WearCase q = new WearCase();
             Clear(p);
             Rows();
             // Moves to the arena before anything is placed.
@@ -261,51 +261,51 @@ namespace PassiveTree {
                 q.obj = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"),
                     p.transform.position + Vector3.right * 4f, Quaternion.identity);
                 Piece piece = q.obj.GetComponent<Piece>();
-                kh View = default;
+                Wd View = default;
                 View.wear = q.obj.GetComponent<WearNTear>();
                 View.zdo = q.obj.GetComponent<ZNetView>().GetZDO();
                 // Setting the creator to the player's ID makes this floor an owned piece.
                 piece.SetCreator(p.GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
                 // ihd reads the floor through View; the first read is the baseline before any hit.
-                float full = ihd(ref View);
-                View.wear.Damage(ihe(p, ref q));
+                float full = Hp(ref View);
+                View.wear.Damage(Blow(p, ref q));
                 yield return W(0.2f);
-                ihc((ihd(ref View) < full), "t1712 ordinary player attacks still damage buildings without mastery", ref q);
+                Report((Hp(ref View) < full), "t1712 ordinary player attacks still damage buildings without mastery", ref q);
                 // The CarefulBuilder row is added only after the unprotected hit has been checked.
                 Rows(new Mod(Stat.CarefulBuilder, 1f, false));
                 yield return W(0.2f);
-                full = ihd(ref View);
-                View.wear.Damage(ihe(p, ref q));
+                full = Hp(ref View);
+                View.wear.Damage(Blow(p, ref q));
                 yield return W(0.2f);
-                ihc((ihd(ref View) == full), "t1712 mastery blocks damage on sender path", ref q);
+                Report((Hp(ref View) == full), "t1712 mastery blocks damage on sender path", ref q);
                 // Calls RPC_Damage directly with a sender of 0 to take the owning-peer path,
                 // bypassing the sender-side Damage call.
-                AccessTools.Method(typeof(WearNTear), "RPC_Damage").Invoke(View.wear, new object[] { 0L, ihe(p, ref q) });
-                ihc((ihd(ref View) == full), "t1712 owning peer RPC path also blocks damage", ref q);
+                AccessTools.Method(typeof(WearNTear), "RPC_Damage").Invoke(View.wear, new object[] { 0L, Blow(p, ref q) });
+                Report((Hp(ref View) == full), "t1712 owning peer RPC path also blocks damage", ref q);
                 other = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"),
                     p.transform.position + Vector3.right * 6f, Quaternion.identity);
                 // A creator ID offset by 123 stands for another player's piece; Blocks is asked
                 // directly without dealing damage.
                 other.GetComponent<Piece>().SetCreator(p.GetPlayerID() + 123L, Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
-                ihc(CarefulBuilder.Blocks(other.GetComponent<WearNTear>(), ihe(p, ref q)), "t1712 other players' buildings are protected too", ref q);
+                Report(CarefulBuilder.Blocks(other.GetComponent<WearNTear>(), Blow(p, ref q)), "t1712 other players' buildings are protected too", ref q);
                 natural = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("wood_floor"),
                     p.transform.position + Vector3.right * 10f, Quaternion.identity);
                 // This floor never gets SetCreator, so its creator must read 0 and Blocks must
                 // refuse to protect it.
-                ihc((natural.GetComponent<Piece>().GetCreator() == 0L && !CarefulBuilder.Blocks(natural.GetComponent<WearNTear>(), ihe(p, ref q))), "t1712 natural unowned pieces remain damageable", ref q);
+                Report((natural.GetComponent<Piece>().GetCreator() == 0L && !CarefulBuilder.Blocks(natural.GetComponent<WearNTear>(), Blow(p, ref q))), "t1712 natural unowned pieces remain damageable", ref q);
                 creature = RcSpawn("Boar", p.transform.position + Vector3.right * 8f, Vector3.forward);
                 // The boar's hit lands while the mastery is still active, and it must still reduce
                 // health.
-                View.wear.Damage(ihe(creature, ref q));
+                View.wear.Damage(Blow(creature, ref q));
                 yield return W(0.2f);
-                ihc((ihd(ref View) < full), "t1712 creature damage remains enabled", ref q);
+                Report((Hp(ref View) < full), "t1712 creature damage remains enabled", ref q);
                 // The baseline is taken again after the creature hit, so the last check measures
                 // only the player's hit.
-                full = ihd(ref View);
+                full = Hp(ref View);
                 Rows(); // mastery removed: the player can harm the structure again
-                View.wear.Damage(ihe(p, ref q));
+                View.wear.Damage(Blow(p, ref q));
                 yield return W(0.2f);
-                ihc((ihd(ref View) < full), "t1712 removing mastery restores player damage", ref q);
+                Report((Hp(ref View) < full), "t1712 removing mastery restores player damage", ref q);
             } finally {
                 // Everything spawned is destroyed before Clear and Rows restore the character.
                 if (q.obj != null) ZNetScene.instance.Destroy(q.obj);

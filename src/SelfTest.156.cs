@@ -63,7 +63,7 @@ namespace PassiveTree
                 // Clearing the upgrade item and multi-crafting makes DoCrafting do one plain craft
                 // of the arrow recipe rather than an upgrade or a batch.
                 gui.Hide(); gui.m_craftRecipe = arrow; gui.m_craftUpgradeItem = null; gui.m_multiCrafting = false;
-                int woodBefore = ChestsWood();
+                int woodBefore = WoodInStore();
                 int chestBefore = inv.GetAllItems().Sum(i => i.m_stack);
                 // Expected cost is the sum of every requirement's quantity-1 amount, the same
                 // basis used to stock the chest.
@@ -75,11 +75,11 @@ namespace PassiveTree
                 AccessTools.Method(typeof(InventoryGui), "DoCrafting").Invoke(gui, new object[] { p });
                 int chestAfter = inv.GetAllItems().Sum(i => i.m_stack);
                 int arrows = p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "ArrowWood").Sum(i => i.m_stack);
-                Line("  t1717 all loaded chest wood spent=" + (woodBefore - ChestsWood()) + ", station=" + p.GetCurrentCraftingStation()?.name + ", crafting=" + Crafting.crafting);
+                Line("  t1717 all loaded chest wood spent=" + (woodBefore - WoodInStore()) + ", station=" + p.GetCurrentCraftingStation()?.name + ", crafting=" + Crafting.crafting);
                 // Passing needs at least one arrow in the player's inventory and a drop in
                 // ChestsWood equal to the expected cost. The drop in the chest's own stack total
                 // is only reported.
-                Expect(arrows > 0 && woodBefore - ChestsWood() == expected, "t1717 hidden vanilla inventory crafting: arrows=" + arrows + ", chest spent=" + (chestBefore - chestAfter) + ", expected=" + expected, ref bad);
+                Expect(arrows > 0 && woodBefore - WoodInStore() == expected, "t1717 hidden vanilla inventory crafting: arrows=" + arrows + ", chest spent=" + (chestBefore - chestAfter) + ", expected=" + expected, ref bad);
                 yield return W(0.2f);
             }
             finally

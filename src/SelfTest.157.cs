@@ -32,7 +32,7 @@ namespace PassiveTree
         private static System.Collections.IEnumerator AdminFallen1024Step(Player p)
         {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             Clear(p); Rows();
             UI.TreeWindow.Ensure();
             UI.TreeWindow window = UI.TreeWindow.Instance;
@@ -123,14 +123,15 @@ namespace PassiveTree
         private static System.Collections.IEnumerator AdminGate1024Step(Player p)
         {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             Rows(new Mod(Stat.GoldlightGate, 1f, false));
             List<GameObject> made = new List<GameObject>();
+            Cw cw = new Cw { p = p, made = made };
             try
             {
-                GameObject a = Spawn("portal_wood", 4f);
-                GameObject b = Spawn("portal_wood", 8f);
-                GameObject c = Spawn("PT_GoldlightGate", -4f);
+                GameObject a = Spawn("portal_wood", 4f, ref cw);
+                GameObject b = Spawn("portal_wood", 8f, ref cw);
+                GameObject c = Spawn("PT_GoldlightGate", -4f, ref cw);
                 yield return W(1f);
                 ZDO za = a.GetComponent<ZNetView>().GetZDO();
                 ZDO zb = b.GetComponent<ZNetView>().GetZDO();
@@ -186,7 +187,7 @@ namespace PassiveTree
         private static System.Collections.IEnumerator AdminGhost1024Step(Player p)
         {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             Clear(p); Rows();
             yield return ToArena(p);
             Vector3 d = RcOpen(p, 15f);
@@ -228,7 +229,7 @@ namespace PassiveTree
         private static System.Collections.IEnumerator AdminItems1024Step(Player p)
         {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             Clear(p); Rows();
             InventoryGui inv = InventoryGui.instance;
             // The inventory must be shown for the right-click and select handlers to act on the

@@ -121,7 +121,7 @@ namespace PassiveTree
             Harmony hmLink = new Harmony("pov.selftest.linkinput1024");
             try
             {
-                yield return Wield(p, GiveRaw(p, "pov_staff_link_wood"), settle: 4f);
+                yield return Wield(p, GiveRaw(p, "pov_staff_link_wood"), patience: 4f);
                 yield return W(0.5f);
                 RcLook(p, (target.GetCenterPoint() - p.m_eye.position).normalized);
                 yield return W(ArenaBumpsMax);

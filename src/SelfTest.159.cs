@@ -24,7 +24,6 @@ public static partial class SelfTest
     /// and both arrays must stay the same length. Going by the check messages, the false argument
     /// is the mastery path and must stay locked even after the boss key is set.
     /// </summary>
-    [System.Runtime.CompilerServices.IteratorStateMachine(typeof(SelfTest.cgp))]
     private static IEnumerator AdminOres1024Step(Player p)
     {
         SelfTest.ErrStart();
@@ -57,22 +56,22 @@ public static partial class SelfTest
                 // A missing prefab is counted once as a failure and skipped, which avoids passing
                 // null to MapSight for that ore.
                 if (prefab == null) continue;
-                Check(!MapSight.Sees(prefab, true), "t967 locked before boss: " + ores[index]);
+                Check(!MapSight.Sees(prefab, true, false), "t967 locked before boss: " + ores[index]);
                 zoneSystem.SetGlobalKey(bosses[index]);
                 yield return SelfTest.W(0.2f);
-                Check(MapSight.Sees(prefab, true), "t967 unlocked after boss: " + ores[index]);
-                Check(!MapSight.Sees(prefab, false), "t967 still requires mastery: " + ores[index]);
+                Check(MapSight.Sees(prefab, true, false), "t967 unlocked after boss: " + ores[index]);
+                Check(!MapSight.Sees(prefab, false, false), "t967 still requires mastery: " + ores[index]);
                 // The key is removed again before the next ore, so only one boss key is set at any
                 // time and each unlock is tested alone.
                 zoneSystem.RemoveGlobalKey(bosses[index]);
                 yield return SelfTest.W(0.2f);
-                Check(!MapSight.Sees(prefab, true), "t967 relocked after boss-key reset: " + ores[index]);
+                Check(!MapSight.Sees(prefab, true, false), "t967 relocked after boss-key reset: " + ores[index]);
             }
             // The third argument selects the separate azurite sight. It must still see Softtissue
             // and PT_Azurite, while ore sight alone must not see azurite.
             Check(MapSight.Sees(ZNetScene.instance.GetPrefab("Softtissue"), false, true), "t967 separate azurite sight still sees soft tissue");
             Check(MapSight.Sees(ZNetScene.instance.GetPrefab("PT_Azurite"), false, true), "t967 separate azurite sight still sees azurite");
-            Check(!MapSight.Sees(ZNetScene.instance.GetPrefab("PT_Azurite"), true), "t967 ore sight does not replace azurite sight");
+            Check(!MapSight.Sees(ZNetScene.instance.GetPrefab("PT_Azurite"), true, false), "t967 ore sight does not replace azurite sight");
         }
         finally
         {
@@ -94,7 +93,6 @@ public static partial class SelfTest
     /// time. At every stage, health fractions of 0.63 and 0.41 must survive the rescale, and
     /// refreshing twice must not stack.
     /// </summary>
-    [System.Runtime.CompilerServices.IteratorStateMachine(typeof(SelfTest.cgm))]
     private static IEnumerator AdminMist1024Step(Player p)
     {
         SelfTest.ErrStart();
@@ -126,7 +124,7 @@ public static partial class SelfTest
         {
             foreach (var boss in CreatureLevels.Bosses) zoneSystem.RemoveGlobalKey(boss.Item2);
             yield return SelfTest.W(0.2f);
-            mother = BlightMist.Spawn(ZNetScene.instance.GetPrefab("PT_Runic_Seeker"), p.transform.position + Vector3.right * 8f, Quaternion.identity, "");
+            mother = BlightMist.Spawn(ZNetScene.instance.GetPrefab("PT_Runic_Seeker"), p.transform.position + Vector3.right * 8f, Quaternion.identity, "", false);
             wardenCharacter = mother.GetComponent<Character>();
             var wardenAi = wardenCharacter.GetComponent<BaseAI>();
             if (wardenAi != null) wardenAi.enabled = false;
@@ -216,7 +214,6 @@ public static partial class SelfTest
     /// storage cap, withdrawal and summoning. Once the Mist Mother is summoned, the altar must
     /// refuse to store or withdraw runes.
     /// </summary>
-    [System.Runtime.CompilerServices.IteratorStateMachine(typeof(SelfTest.cgn))]
     private static IEnumerator AdminMotherBlood1024Step(Player p)
     {
         SelfTest.ErrStart();
@@ -267,7 +264,7 @@ public static partial class SelfTest
             // out at level 4, with the stored blood consumed down to 0.
             for (var index = 0; index < 3; index = index + 1) altar.UseItem(p, rune);
             zone.SpawnMother(); yield return SelfTest.W(0.7f);
-            mother = Character.GetAllCharacters().FirstOrDefault(item => item.m_nview.GetZDO().GetString(BlightMist.ZoneKey) == uid && BlightMist.ParentUid(item) == uid);
+            mother = Character.GetAllCharacters().FirstOrDefault(item => item.m_nview.GetZDO().GetString(BlightMist.ZoneKey) == uid && item.m_nview.GetZDO().GetBool(BlightMist.WardenKey));
             Check(mother != null && mother.GetLevel() == 4 && altar.Blood == 0, "t1770 summoned mother level=" + mother?.GetLevel() + ", stored blood=" + altar.Blood + "; expected level 4 and zero blood");
             Check(!altar.UseItem(p, rune) && !altar.TakeBlood(p), "t1770 summoned encounter rejects rune changes");
             // FitWarden runs again on the summoned mother. Its maximum health must stay within 3.5
@@ -290,7 +287,6 @@ public static partial class SelfTest
     /// grid with the Cultivator and captures screenshots. The width, length, snap point and
     /// placement-cost flag are saved first and restored in the finally block.
     /// </summary>
-    [System.Runtime.CompilerServices.IteratorStateMachine(typeof(SelfTest.cgq))]
     private static IEnumerator AdminPlant1024Step(Player p)
     {
         SelfTest.ErrStart();

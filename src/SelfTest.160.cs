@@ -207,13 +207,13 @@ namespace PassiveTree
             // Starts with one saved socket. Going by the checks, a 0.99 roll fails and removes a
             // socket, while a 0.0 roll adds one.
             item.m_customData["pt.sockets"] = "r";
-            PassiveTree.Loot.ItemSockets.Punch(item, 'r', new PunchResultRandom(0.99));
+            PassiveTree.Loot.ItemSockets.Punch(item, 'r', new PunchResultRandom(0.99), 0f, 0f);
             Check(PassiveTree.Loot.ItemSockets.Count(item) == 0 && !item.m_customData.ContainsKey("pt.sockets"),
                 "punch failure removes the last socket and its saved key");
-            PassiveTree.Loot.ItemSockets.Punch(item, 'r', new PunchResultRandom(0.99));
+            PassiveTree.Loot.ItemSockets.Punch(item, 'r', new PunchResultRandom(0.99), 0f, 0f);
             Check(PassiveTree.Loot.ItemSockets.Count(item) == 0,
                 "punch failure at zero stays zero");
-            PassiveTree.Loot.ItemSockets.Punch(item, 'r', new PunchResultRandom(0.0));
+            PassiveTree.Loot.ItemSockets.Punch(item, 'r', new PunchResultRandom(0.0), 0f, 0f);
             Check(PassiveTree.Loot.ItemSockets.Count(item) == 1,
                 "punch can add a socket after all sockets were removed");
             var inventories = InventoryGui.instance;

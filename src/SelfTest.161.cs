@@ -39,6 +39,7 @@ namespace PassiveTree
             var ring = GiveRaw(p, "PT_Ring_Physical");
             var helm = GiveRaw(p, "HelmetBronze");
             var rng = new System.Random(1767);
+            var bn = new Bn { rng = rng };
             // Keeps affixes whose id ends in ".w" and whose mods are all attack or cast speed,
             // skipping mods shaped to apply over minions; at least nine must exist and all must be
             // local.
@@ -58,7 +59,7 @@ namespace PassiveTree
             // counting as a problem.
             bad += Ok(localSpeed.Group == swingSpeed.Group, "t1767 unconditional local speed cannot roll twice");
 
-            var swingG = WriteLootAffix(sword, "tree.attackspeedpct.w");
+            var swingG = Pin(sword, "tree.attackspeedpct.w", ref bn);
             var swing = swingG.Mods[0].Value;
             // Both contexts use the same sword and differ only in the fourth argument, which is
             // false for swinging and true for heavy; the alternative-only affix below must affect
@@ -91,19 +92,19 @@ namespace PassiveTree
             bad += Ok(Mathf.Abs(wornSpeed.Get(Stat.AttackSpeedPct) - swing) < .0001f, "t1767 legacy worn weapon retains its global speed");
             // Replaces the sword's affix with the alternative-only variant: swinging must now give
             // exactly 1, and heavy must give 1 plus the new roll.
-            swingG = WriteLootAffix(sword, "tree.attackspeedpct-altattack.w");
+            swingG = Pin(sword, "tree.attackspeedpct-altattack.w", ref bn);
             swing = swingG.Mods[0].Value;
             bad += Ok(ItemAffixes.SpeedFactor(sword, Stat.AttackSpeedPct, swinging) == 1f &&
                 Mathf.Abs(ItemAffixes.SpeedFactor(sword, Stat.AttackSpeedPct, heavy) - 1f - swing) < .0001f,
                 "t1767 alternative-only local speed respects attack context");
-            var castG = WriteLootAffix(staff, "tree.castspeedpct.w");
+            var castG = Pin(staff, "tree.castspeedpct.w", ref bn);
             var castSwing = castG.Mods[0].Value;
             // The staff context is built as a spell, so only CastSpeedPct may change and
             // AttackSpeedPct must stay at 1.
             var casting = HitContext.Of(WeaponAffixes.For(staff, true, false, p), HitSource.Spell, false, true, false, HitTag.None).Slotted();
             bad += Ok(Mathf.Abs(ItemAffixes.SpeedFactor(staff, Stat.CastSpeedPct, casting) - 1f - castSwing) < .0001f &&
                 ItemAffixes.SpeedFactor(staff, Stat.AttackSpeedPct, casting) == 1f, "t1767 staff uses local cast speed, not attack speed");
-            var ringG = WriteLootAffix(ring, "ring.attack-speed");
+            var ringG = Pin(ring, "ring.attack-speed", ref bn);
             var ringSwing = ringG.Mods[0].Value;
             // The ring roll must fall in 0.03 to 0.04, with the upper bound padded for float
             // error, and the affix multiplier must equal the plain slot multiplier for ring tags.
@@ -138,7 +139,7 @@ namespace PassiveTree
                 {
                     var item = pf.GetComponent<ItemDrop>().m_itemData.Clone();
                     item.m_stack = 2;
-                    if (powered) Crafting.Stamp(item, pair.Item2, ArenaBump);
+                    if (powered) item.m_customData[pair.Item2] = ArenaBumpsMax.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     return item;
                 }
                 var first = make(false);

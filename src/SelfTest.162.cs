@@ -25,7 +25,7 @@ namespace PassiveTree {
     /// </summary>
     static IEnumerator AdminVolley1024Step(Player p) {
       ErrStart();
-      int bad = 0;
+      bad = 0;
       Clear(p);
       Rows();
       var weapon = GiveRaw(p, "SpearFlint"); p.EquipItem(weapon);
@@ -66,7 +66,7 @@ namespace PassiveTree {
 
     static IEnumerator AdminVolleyEitr1025Step(Player p) {
       ErrStart();
-      int bad = 0;
+      bad = 0;
       Clear(p);
       Rows();
       var weapon = GiveRaw(p, "StaffFireball"); p.EquipItem(weapon);
@@ -120,7 +120,7 @@ namespace PassiveTree {
 
     static IEnumerator AdminWomb1024Step(Player p) {
       ErrStart();
-      int bad = 0;
+      bad = 0;
       Clear(p);
       Rows();
       var context = Progress.Current;

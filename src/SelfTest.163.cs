@@ -72,7 +72,7 @@ namespace PassiveTree
                 mistMother = RcSpawn("PT_MistMother", p.transform.position + p.transform.forward * 25f,
                     -p.transform.forward);
                 yield return W(1f);
-                iie(mistMother != null && mistMother.m_defeatSetGlobalKey == "defeated_mistmother",
+                Check(mistMother != null && mistMother.m_defeatSetGlobalKey == "defeated_mistmother",
                     "t1738 Mist Mother has its own defeat key", ref tally);
                 if (mistMother != null)
                 {
@@ -87,9 +87,9 @@ namespace PassiveTree
                     // defeat key appears.
                     for (int i = 0; i < 60 && !zones.GetGlobalKey("defeated_mistmother"); i++)
                         yield return W(0.2f);
-                    iie(zones.GetGlobalKey("defeated_mistmother"),
+                    Check(zones.GetGlobalKey("defeated_mistmother"),
                         "t1738 actual Mist Mother kill sets its defeat key", ref tally);
-                    iie(!zones.GetGlobalKey("defeated_queen"),
+                    Check(!zones.GetGlobalKey("defeated_queen"),
                         "t1738 actual Mist Mother kill does not unlock Queen progression", ref tally);
                 }
             }
@@ -112,10 +112,10 @@ namespace PassiveTree
                 yield return W(ArenaBumpsMax);
                 // With one offering the population multiplier for Black Forest in Black Forest
                 // must be exactly 1.05.
-                iie(Mathf.Abs(MonsterPower.Population(Heightmap.Biome.BlackForest, Heightmap.Biome.BlackForest) - 1.05f) < 0.0001f,
+                Check(Mathf.Abs(MonsterPower.Population(Heightmap.Biome.BlackForest, Heightmap.Biome.BlackForest) - 1.05f) < 0.0001f,
                     "t1722 one offering adds exactly 5% population", ref tally);
                 SpawnSystem spawn = UnityEngine.Object.FindObjectOfType<SpawnSystem>();
-                iie(spawn != null, "t1722 live spawn system exists", ref tally);
+                Check(spawn != null, "t1722 live spawn system exists", ref tally);
                 if (spawn != null)
                 {
                     // A spawn row built by hand gives known numbers: 20 maximum, 100 s interval
@@ -144,7 +144,7 @@ namespace PassiveTree
                         object[] call = { spawn, original, false };
                         populationPrefix.Invoke(null, call);
                         List<SpawnSystem.SpawnData> scaled = (List<SpawnSystem.SpawnData>)call[1];
-                        iie(!ReferenceEquals(scaled, original) && scaled[0].m_maxSpawned == 21 &&
+                        Check(!ReferenceEquals(scaled, original) && scaled[0].m_maxSpawned == 21 &&
                             Mathf.Abs(scaled[0].m_spawnInterval - 95.2380981f) < 0.001f &&
                             scaled[0].m_groupSizeMax == 3 && row.m_maxSpawned == 20 && row.m_spawnInterval == 100f,
                             "t1722 spawn copy scales population and frequency without compounding or mutating shared rows, run " + run,
@@ -153,14 +153,14 @@ namespace PassiveTree
                     // With the third argument true the prefix must hand back the very same list.
                     object[] raidCall = { spawn, original, true };
                     populationPrefix.Invoke(null, raidCall);
-                    iie(ReferenceEquals(raidCall[1], original), "t1722 raids remain unchanged", ref tally);
+                    Check(ReferenceEquals(raidCall[1], original), "t1722 raids remain unchanged", ref tally);
                     // Dropping the offering to zero must stop the scaling at the next call, with
                     // no copy made.
                     WorldKeys.Set("pov_mpower_1 0");
                     yield return W(ArenaBumpsMax);
                     object[] reset = { spawn, original, false };
                     populationPrefix.Invoke(null, reset);
-                    iie(ReferenceEquals(reset[1], original), "t1722 reset removes population bonus immediately", ref tally);
+                    Check(ReferenceEquals(reset[1], original), "t1722 reset removes population bonus immediately", ref tally);
                 }
             }
             finally
@@ -199,7 +199,7 @@ namespace PassiveTree
                 // failures.
                 if (ObjectDB.instance.GetItemPrefab(prefab) == null) { Line("  SKIP " + prefab + ": no such item"); continue; }
                 int craft = CraftLevel.OfPrefab(prefab), rank = BiomeLevels.Of(biome);
-                iif(craft == rank, "craft level " + prefab + ": " + craft + " (expected " + rank + ", " + biome + ")", ref tally);
+                Check(craft == rank, "craft level " + prefab + ": " + craft + " (expected " + rank + ", " + biome + ")", ref tally);
             }
 
             // Faster burning: more damage per second, a shorter burn, the same total.
@@ -211,18 +211,18 @@ namespace PassiveTree
             yield return W(ArenaBumpsMax);
             float rate = DamagingAilments.Rate(p, Subject.Burning);
             DamagingAilments.Prepare(Subject.Burning, null, p, 100f, null, out float burn, out float duration);
-            float burnBefore = Total(baseBurn, baseDuration, out float paidBefore),
-                burnAfter = Total(burn, duration, out float paidAfter);
+            float burnBefore = Drain(baseBurn, baseDuration, out float paidBefore),
+                burnAfter = Drain(burn, duration, out float paidAfter);
             // Worked example: a burn of 10 per second for 4 s becomes 14.6 per second for about
             // 2.74 s, and the total stays 40.
-            iif(Mathf.Abs(rate - 1.46f) < .01f,
+            Check(Mathf.Abs(rate - 1.46f) < .01f,
                 string.Format("rate with +46% burning damage over time speed: {0:0.###} (expected 1.46)", rate), ref tally);
-            iif(baseBurn > 0 && Mathf.Abs(burn / baseBurn - 1.46f) < .015f,
+            Check(baseBurn > 0 && Mathf.Abs(burn / baseBurn - 1.46f) < .015f,
                 string.Format("burning per second {0:0.##} -> {1:0.##} (x{2:0.###}, expected x1.46)", baseBurn, burn,
                     baseBurn > 0 ? burn / baseBurn : 0), ref tally);
-            iif(baseDuration > 0 && Mathf.Abs(baseDuration / duration - 1.46f) < .015f,
+            Check(baseDuration > 0 && Mathf.Abs(baseDuration / duration - 1.46f) < .015f,
                 string.Format("burning duration {0:0.##} s -> {1:0.##} s (expected / 1.46)", baseDuration, duration), ref tally);
-            iif(burnBefore > 0 && Mathf.Abs(burnAfter / burnBefore - 1f) <= .01f,
+            Check(burnBefore > 0 && Mathf.Abs(burnAfter / burnBefore - 1f) <= .01f,
                 string.Format("total burning damage {0:0.#} -> {1:0.#} ({2:+0.##;-0.##}%, expected ±1%), paid over {3:0.##} s -> {4:0.##} s",
                     burnBefore, burnAfter, burnBefore > 0 ? (burnAfter / burnBefore - 1) * 100 : 0, paidBefore, paidAfter), ref tally);
 
@@ -233,7 +233,7 @@ namespace PassiveTree
             Rows();
             yield return W(ArenaBumpsMax);
             DamagingAilments.Prepare(Subject.Poisoning, null, p, 100f, null, out float poison, out float dur2);
-            iif(Mathf.Abs(basePoison - poison) < .01f && Mathf.Abs(baseDur2 - dur2) < .01f,
+            Check(Mathf.Abs(basePoison - poison) < .01f && Mathf.Abs(baseDur2 - dur2) < .01f,
                 string.Format("poison untouched by a burning row: {0:0.##}/s {1:0.##} s vs {2:0.##}/s {3:0.##} s",
                     poison, dur2, basePoison, baseDur2), ref tally);
 
@@ -247,7 +247,7 @@ namespace PassiveTree
                 LootCatalog.AffixDef d = LootCatalog.Find(id);
                 // Each affix must be enabled for generation and carry exactly one
                 // DamageOverTimeSpeedPct modifier.
-                iif(d != null && d.Generation && d.Mods.Count == 1 && d.Mods[0].Stat == Stat.DamageOverTimeSpeedPct,
+                Check(d != null && d.Generation && d.Mods.Count == 1 && d.Mods[0].Stat == Stat.DamageOverTimeSpeedPct,
                     id + ": loaded" + (d == null ? Problem(id) : ""), ref tally);
             }
 
@@ -265,7 +265,7 @@ namespace PassiveTree
             };
             foreach ((string prefab, string expect) in fits)
             {
-                ItemDrop.ItemData probe = Gen(prefab);
+                ItemDrop.ItemData probe = Item(prefab);
                 if (probe == null) { Line("  SKIP " + prefab + ": no prefab"); continue; }
                 ItemTags tags = ItemTags.Of(probe);
                 // An affix counts as fitting if it fits the item's tags at any of levels 10, 80 or
@@ -284,7 +284,7 @@ namespace PassiveTree
                 int own = 0, other = 0, trials = 400;
                 for (int i = 0; i < trials; i++)
                 {
-                    ItemDrop.ItemData item = Gen(prefab);
+                    ItemDrop.ItemData item = Item(prefab);
                     LootRoller.Generate(item, 140, ItemRarity.Rare, 0f, rng, "selftest", out _);
                     GearEnvelope env = GearEnvelope.Of(item);
                     if (env != null) foreach (GearEnvelope.Affix x in env.Affixes)
@@ -296,7 +296,7 @@ namespace PassiveTree
                 // Where an affix is expected it must appear at least once and the others never;
                 // otherwise none may appear.
                 bool rolled = expectNone ? own == 0 && other == 0 : own > 0 && other == 0;
-                iif(shape && rolled,
+                Check(shape && rolled,
                     prefab + " [" + tags + "]: fits " + (fitting.Count > 0 ? string.Join(AgComma, fitting) : AgNone) +
                     " (expected " + (expect ?? AgNone) + "); in " + trials + " rare rolls at level 140 - " +
                     (expect ?? "burning-speed") + " x" + own + ", other burning-speed x" + other, ref tally);
@@ -349,10 +349,10 @@ namespace PassiveTree
                     }
                 if (item == null) p.GetInventory().RemoveItem(probe);
             }
-            iip(item != null, "a rare iron sword with a one-line property of a known tier made", ref tally);
+            Check(item != null, "a rare iron sword with a one-line property of a known tier made", ref tally);
             // Without a usable item the remaining checks cannot run, so the step ends here.
             if (item == null) { Line("FAIL affixrefresh1202"); yield break; }
-            iip(!string.IsNullOrEmpty(LootCatalog.Stamp), "the catalogue carries a mark: " + LootCatalog.Stamp, ref tally);
+            Check(!string.IsNullOrEmpty(LootCatalog.Stamp), "the catalogue carries a mark: " + LootCatalog.Stamp, ref tally);
 
             GearEnvelope.Affix kept = env.Affixes[index];
             GearEnvelope.RawMod km = kept.Mods[0];
@@ -375,7 +375,7 @@ namespace PassiveTree
             old.m_customData = new Dictionary<string, string>(item.m_customData);
             old.m_customData["pt.born"] = "1";
             float keptRolled = GearEnvelope.Of(old).Affixes[index].Mods[0].Rolled;
-            iip(!AffixRefresh.Refresh(old) && GearEnvelope.Of(old).Affixes[index].Mods[0].Rolled == keptRolled &&
+            Check(!AffixRefresh.Refresh(old) && GearEnvelope.Of(old).Affixes[index].Mods[0].Rolled == keptRolled &&
                 GearEnvelope.Of(old).Extensions[1] == env.Extensions[1],
                 "an old roll and its catalogue stamp survive refresh", ref tally);
 
@@ -383,13 +383,13 @@ namespace PassiveTree
             bool changed = AffixRefresh.Refresh(item);
             GearEnvelope after = GearEnvelope.Of(item);
             GearEnvelope.RawMod nm = after.Affixes[index].Mods[0];
-            iip(changed && Mathf.Abs(nm.Rolled - atMax) < 1e-3f && Mathf.Abs(nm.Value - atMax * scale) < 1e-5f,
+            Check(changed && Mathf.Abs(nm.Rolled - atMax) < 1e-3f && Mathf.Abs(nm.Value - atMax * scale) < 1e-5f,
                 string.Format("{0} {1} (x{2}): a number beyond the ladder ({3}) comes back to its top ({4}): " +
                     "rolled {5}, value {6}", kept.Def, kept.Tier, mult, beyond, atMax, nm.Rolled, nm.Value), ref tally);
-            iip(after.Extensions[1] == LootCatalog.Stamp, "the item carries the catalogue's mark", ref tally);
+            Check(after.Extensions[1] == LootCatalog.Stamp, "the item carries the catalogue's mark", ref tally);
 
             // And the second pass has nothing left to do.
-            iip(!AffixRefresh.Refresh(item), "the second pass changes nothing", ref tally);
+            Check(!AffixRefresh.Refresh(item), "the second pass changes nothing", ref tally);
 
             // A number that is on the ladder stays where it was, though the item carries an older mark.
             int steps = Mathf.RoundToInt((freshTier.Max - freshTier.Min) / freshTier.Step);
@@ -400,7 +400,7 @@ namespace PassiveTree
             // the check below still expects the fresh stamp.
             bool unchanged = AffixRefresh.Refresh(item);
             GearEnvelope.RawMod kept2 = GearEnvelope.Of(item).Affixes[index].Mods[0];
-            iip(!unchanged && Mathf.Abs(kept2.Rolled - middle) < 1e-3f && GearEnvelope.Of(item).Extensions[1] == LootCatalog.Stamp,
+            Check(!unchanged && Mathf.Abs(kept2.Rolled - middle) < 1e-3f && GearEnvelope.Of(item).Extensions[1] == LootCatalog.Stamp,
                 string.Format("a number on the ladder ({0}) stays: {1}, marked", middle, kept2.Rolled), ref tally);
 
             // And the inventory's own load carries it too, so the generator's own bringing-up isn't the only
@@ -429,7 +429,7 @@ namespace PassiveTree
             GearEnvelope reloaded = came == null ? null : GearEnvelope.Of(came);
             // Guards against an item that came back with fewer affixes than the index points to.
             GearEnvelope.RawMod rm = reloaded != null && reloaded.Affixes.Count > index ? reloaded.Affixes[index].Mods[0] : null;
-            iip(rm != null && Mathf.Abs(rm.Rolled - atMax) < 1e-3f && reloaded.Extensions[1] == LootCatalog.Stamp &&
+            Check(rm != null && Mathf.Abs(rm.Rolled - atMax) < 1e-3f && reloaded.Extensions[1] == LootCatalog.Stamp &&
                 AffixRefresh.Refreshed == before + 1,
                 "an inventory's load brings the numbers to the catalogue: " + (rm == null ? "item lost" : rm.Rolled + "")
                     + string.Format(", refreshed {0}", AffixRefresh.Refreshed - before), ref tally);

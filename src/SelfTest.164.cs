@@ -31,16 +31,16 @@ namespace PassiveTree
 
 			LootCatalog.Ensure();
 			Ac(LootCatalog.TierScheme == 9, "catalog scheme " + LootCatalog.TierScheme);
-			Ac(TierRange("weapon.local-damage", "T5", 31f, 40f) && TierRange("weapon.local-damage", "T6", 41f, 51f)
-			   && TierRange("weapon.local-damage", "T7", 52f, 62f) && TierRange("weapon.local-damage", "T8", 63f, 75f)
-			   && TierRange("weapon.local-damage", "T0", 76f, 88f),
+			Ac(TierIs("weapon.local-damage", "T5", 31f, 40f) && TierIs("weapon.local-damage", "T6", 41f, 51f)
+			   && TierIs("weapon.local-damage", "T7", 52f, 62f) && TierIs("weapon.local-damage", "T8", 63f, 75f)
+			   && TierIs("weapon.local-damage", "T0", 76f, 88f),
 				"weapon damage ladder T5 31-40, T6 41-51, T7 52-62, T8 63-75, T0 76-88");
 			LootCatalog.AffixDef jewel = LootCatalog.Find("jewel.base.int.72778e3a8f");
 			Ac(jewel.Tier("T3").MinLevel == 1 && jewel.Tier("T5").MinLevel == 97
 			   && jewel.Tier("T7").MinLevel == 246 && jewel.Tier("T8") == null
 			   && jewel.Tier("T0").Special, "colour jewel ladder and its reserved T0");
-			Ac(TierRange("tree.extraarrows.w", "T5", 1, 1) && TierRange("tree.extraarrows.w", "T7", 1, 1)
-			   && TierRange("tree.extraarrows.w", "T8", 2, 2) && TierRange("tree.extraarrows.w", "T0", 3, 3),
+			Ac(TierIs("tree.extraarrows.w", "T5", 1, 1) && TierIs("tree.extraarrows.w", "T7", 1, 1)
+			   && TierIs("tree.extraarrows.w", "T8", 2, 2) && TierIs("tree.extraarrows.w", "T0", 3, 3),
 				"+N row keeps the owner's plan: T5 +1, T6/T7 +1, T8 +2, T0 +3");
 
 			// Every ladder with a T6 carries T6..T8 weighted from its T5 at 25/10/4 of 60, each
@@ -102,6 +102,7 @@ namespace PassiveTree
 			System.Random chaos = new System.Random(20261109);
 			string[] bases = { "SwordIron", "BowHuntsman", "ArmorIronChest", "HelmetDrake", "ShieldBanded" };
 			int bad = 0;
+			RollCase run = new RollCase { rng = chaos };
 			foreach (string prefabName in bases)
 			{
 				// A base missing from ObjectDB is noted and skipped rather than counted as bad.
@@ -120,31 +121,31 @@ namespace PassiveTree
 					// instead of 0 in the fourth argument.
 					LootRoller.Generate(it, 9999, i % 2 == 0 ? ItemRarity.Rare : ItemRarity.Magic,
 						i % 3 == 0 ? 3f : 0f, chaos, "selftest", out _);
-					AuditTiers(it, "drop", ref bad);
+					Audit(it, "drop", ref run);
 
 					// Every rune.
 					ItemDrop.ItemData ru = FreshItem(prefabName);
-					RollAs(ru, ItemRarity.Rare, ref bad);
+					Stamp(ru, ItemRarity.Rare, ref run);
 					for (int r = 0; r < 6; r++)
 					{
 						// Passing null for both choices lets each of the six additions pick its
 						// own affix at random.
 						LootRoller.AddAffix(ru, null, null, 2f, chaos, out _);
 					}
-					AuditTiers(ru, "rune add", ref bad);
+					Audit(ru, "rune add", ref run);
 
 					// Every essence.
 					ItemDrop.ItemData es = FreshItem(prefabName);
-					RollAs(es, ItemRarity.Rare, ref bad);
+					Stamp(es, ItemRarity.Rare, ref run);
 					for (int e = 0; e < 3; e++)
 					{
 						LootRoller.AddEssence(es, e == 0 ? "damage" : e == 1 ? "fire" : "lightning", 8, chaos, out _);
 					}
-					AuditTiers(es, "essence", ref bad);
+					Audit(es, "essence", ref run);
 
 					// A forge step.
 					ItemDrop.ItemData fo = FreshItem(prefabName);
-					RollAs(fo, ItemRarity.Rare, ref bad);
+					Stamp(fo, ItemRarity.Rare, ref run);
 					// Forge hands back an envelope rather than changing fo in place, so its
 					// affixes are checked with Closed directly and a null result is skipped.
 					GearEnvelope fe = LootRoller.Forge(fo, 3, 3, null, 3f, chaos, out _, null);
@@ -162,21 +163,23 @@ namespace PassiveTree
 
 					// Corruption, both ways.
 					ItemDrop.ItemData co = FreshItem(prefabName);
-					RollAs(co, ItemRarity.Magic, ref bad);
+					Stamp(co, ItemRarity.Magic, ref run);
 					LootRoller.FillToRare(co, chaos);
-					AuditTiers(co, "corruption fill", ref bad);
+					Audit(co, "corruption fill", ref run);
 					LootRoller.Regenerate(co, chaos);
-					AuditTiers(co, "corruption transform", ref bad);
+					Audit(co, "corruption transform", ref run);
 
 					// A glyph.
 					ItemDrop.ItemData gl = FreshItem(prefabName);
 					LootRoller.Generate(gl, 9999, ItemRarity.Magic, 0f, chaos, "selftest", out _);
 					LootRoller.ReforgeMagic(gl, 2f, chaos, out _);
-					AuditTiers(gl, "rune of change", ref bad);
+					Audit(gl, "rune of change", ref run);
 				}
 				// Yielding after each base spreads the 600 rounds over several frames.
 				yield return null;
 			}
+			bad += run.bad;
+			topSeen += run.topSeen;
 			Ac(bad == 0, "no roll, rune, essence, forge or corruption reached T0 at item level 9999: "
 				+ bad + " bad");
 			// This guards the other direction: T0 never appearing is only meaningful if T6..T8 do
@@ -190,7 +193,7 @@ namespace PassiveTree
 				for (int i = 0; i < 200; i++)
 				{
 					ItemDrop.ItemData es = FreshItem("SwordIron");
-					RollAs(es, ItemRarity.Rare, ref bad);
+					Stamp(es, ItemRarity.Rare, ref run);
 					LootRoller.AddEssence(es, "damage", 8, chaos, out _);
 					// An item without an envelope yields an empty list and adds nothing to eb.
 					foreach (GearEnvelope.Affix a in GearEnvelope.Of(es)?.Affixes ?? new List<GearEnvelope.Affix>())

@@ -16,6 +16,9 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        /// <summary>A row of another item family (ring or jewel rows), which no weapon may take.</summary>
+        private static bool iik(string id) => id.StartsWith("ring.") || id.StartsWith("jewel.");
+
         private static IEnumerator Affixes1027Step(Player p)
         {
             var bad = 0;
@@ -27,7 +30,7 @@ namespace PassiveTree
             // match the forbidden predicate.
             void checkAffixes(string item, string[] wanted, System.Func<string, bool> forbidden)
             {
-                var it = iij(item);
+                var it = Template(item);
                 // A missing item counts as one failure and skips the affix checks for that item.
                 if (it == null) { check(false, item + ": no item"); return; }
                 var tags = PassiveTree.Loot.ItemTags.Of(it);
@@ -54,7 +57,7 @@ namespace PassiveTree
             {
                 var d = PassiveTree.Loot.LootCatalog.Find(id);
                 if (d == null) { check(false, id + ": not in the loaded catalogue" + Problem(id)); continue; }
-                var line = iii(d);
+                var line = DescribeAffix(d);
                 var bad2 = Enumerable.FirstOrDefault(banned, (r) => line.Contains(r));
                 // A line passes only when it has more than 6 characters, contains none of the
                 // banned fragments and its affix has Generation set; the first banned fragment
@@ -83,9 +86,9 @@ namespace PassiveTree
             shock.Mods.Add(new PassiveTree.Loot.LootCatalog.ModTemplate { Stat = Stat.AreaPct, Overs = new[] { Subject.GroundEffect } });
             var diotMul = new PassiveTree.Loot.LootCatalog.AffixDef { Id = "probe.absorb", AllowAll = new[] { "weapon" } };
             diotMul.Mods.Add(new PassiveTree.Loot.LootCatalog.ModTemplate { Stat = Stat.AbsorptionRatePct });
-            var cSword = iij("SwordIron");
-            var cStaf = iij("StaffFireball");
-            var cSceptre = iij("PT_SceptrePious");
+            var cSword = Template("SwordIron");
+            var cStaf = Template("StaffFireball");
+            var cSceptre = Template("PT_SceptrePious");
             if (cSword != null && cStaf != null)
             {
                 var isw = PassiveTree.Loot.ItemTags.Of(cSword);

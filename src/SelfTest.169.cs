@@ -44,12 +44,12 @@ static IEnumerator Area1024Step(Player p){
    float hitAoe=hit?hit.m_aoe:-1f;
    yield return W(1.5f);
    float e=mode!=0?2f:1f;
-   float f=t1223Blasts.Count>0?t1223Blasts[0].r:-1f;
+   float f=t1223Blasts.Count>0?t1223Blasts[0].Item2:-1f;
    // For example, a base radius of 3 must read 6 within 0.01 in modes 1 to 3. A missing explosion
    // gives -1 and fails.
    bool g=pp.m_aoe>0f?Mathf.Abs(hitAoe-pp.m_aoe*e)<.01f:(ppAoe!=null&&Mathf.Abs(f-ppAoe.m_radius*e)<.01f);
    Acx(g,$"t1727 mode {mode} (base/global/spell/full-eitr): projectile radius {hitAoe:0.00}, expected {pp.m_aoe*e:0.00}; separate explosion {f:0.00}");
-   var gr=GroundEffects.All.FirstOrDefault(q=>q!=null&&q.Blast);
+   var gr=GroundEffects.All.FirstOrDefault(q=>q!=null&&q.Source==GroundSource.Spell);
    Acx(gr!=null&&Mathf.Abs(gr.Radius-Tunables.Of("groundfield.radius")*e)<.01f,$"t1727 ground mode {mode}: {GroundEffects.LastImpact}, found {gr!=null}");
    if(hit!=null)ZNetScene.instance.Destroy(hit.gameObject);hit=null;
   }
@@ -74,7 +74,7 @@ static IEnumerator ArenaExitStep(Player p){
  HallMapRun run=null;
  HallMapProp Way()=>HmWayBack(run);
  var deep=HmDeepMap();
- var la=HmLaunch(deep,pid);Ac(la.ok,"a run launched: "+la.why);
+ var la=HmLaunch(deep,pid);Ac(la.ok,"a run launched: "+la.reason);
  run=null;
  yield return HmEnterLobby(p,deep,x=>run=x);
  Ac(run!=null,"the run's lobby is here");if(run==null)yield break;

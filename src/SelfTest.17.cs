@@ -93,7 +93,7 @@ namespace PassiveTree
             // "summon.power-damage.PT_StaffRot". The root's DamageFactor must match it within 1%;
             // for example, expect 2.0 accepts 1.98 to 2.02.
             float expect = EnemyDifficulty.MinionStageFactor(
-                               sown != null ? (EnemyDifficulty.Stage)sown.Stage : EnemyDifficulty.Stage.Common)
+                               sown != null ? (EnemyDifficulty.Stage)sown.Stage : EnemyDifficulty.Stage.Meadows)
                          * Tunables.Of("summon.power-damage.PT_StaffRot");
             // The factor the hit carries must be the scaling the tooltip prices.
             C1027(Mathf.Abs(factor - expect) <= expect * 0.01f,

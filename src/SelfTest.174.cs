@@ -74,7 +74,7 @@ namespace PassiveTree {
                         && (n.Node.Size == NodeSize.Notable || n.Node.Size == NodeSize.Keystone)).ToList();
                     // Every notable or keystone, start nodes excluded, must have its Prefix text
                     // in the panel.
-                    int named = notables.Count(n => panel.Contains(Prefix(n)));
+                    int named = notables.Count(n => panel.Contains(n.Node.Title));
                     // Only the first 12 characters of the binding rule are matched, so the panel
                     // may continue the sentence.
                     Ac(panel.Contains(shown) && named == notables.Count

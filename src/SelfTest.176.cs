@@ -20,6 +20,13 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         // essence brands raise gear to a later biome's analogue; affixes, sockets and rarity stay
+        // The combat damage of a prefab's shared data, which an ascension of one item must leave alone.
+        private static float Base(string prefab)
+        {
+            var drop = ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>();
+            return drop == null ? 0f : PassiveTree.Loot.ItemAscension.CombatDamage(drop.m_itemData.m_shared.m_damages);
+        }
+
         private static IEnumerator Ascend1026Step(Player p)
         {
             // Started before anything else so every error logged during the test, including the

@@ -25,6 +25,17 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // An item for a report line: its prefab name, or none.
+        private static string ItemLabel(ItemDrop.ItemData it) =>
+            it == null ? AgNone : (it.m_dropPrefab != null ? it.m_dropPrefab.name : it.m_shared.m_name);
+
+        // What a turret draws when armed: its armed body when it has one, else the piece itself.
+        private static Transform ArmedDraw(Transform piece)
+        {
+            Turret turret = piece != null ? piece.GetComponentInChildren<Turret>(true) : null;
+            return turret != null && turret.m_turretBodyArmed != null ? turret.m_turretBodyArmed.transform : piece;
+        }
+
 ////////////////////////////////
 // The ballista piece and its crossbow: siege hammer recipe, own build
 // table, allies hold fire, the crossbow must come from the hotbar, ammo

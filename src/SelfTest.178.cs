@@ -277,13 +277,25 @@ namespace PassiveTree
 
         // -------------------------------------------------------------------------------- aura bearer
 
+        // The bearer whose board AuraBearerOne changes.
+        private struct BearerGuard { public Player p; }
+
+        // Puts the gems on the bearer's board and lets the auras re-read the scheme.
+        private static void Apply(string[] gems, ref BearerGuard g)
+        {
+            Gems.GemPlayer.TestSet(AfBoard(gems));
+            Gems.GemPlayer.Invalidate();
+            g.p.GetMaxEitr();
+            Gems.GemAuras.SchemeChanged();
+        }
+
         /// <summary>
         /// Each player-centred aura, bearer-only, without - and with - "Inner Circle" (it supports
         /// a buff aura but not the debuff, cold or fire aura).
         /// </summary>
         private static IEnumerator AuraBearerOne(Player p, string gem, string[] normal, string file)
         {
-            Guard g = new Guard { p = p };
+            BearerGuard g = new BearerGuard { p = p };
             // A gem with no look fails the first check and ends this pass at once, before any
             // board is applied.
             AuraLooks.Kind? bit = AuraLooks.Of(gem);

@@ -235,6 +235,19 @@ public static partial class SelfTest
 	/// Uses its own bad counter through the local Check, not acBad, and has no finally block, so
 	/// cleanup runs only when the coroutine reaches its end.
 	/// </summary>
+	// The gem that sits in the board cell, for a hand-made skill-button binding.
+	private static GemInstance BindTo(Cell c) => GemPlayer.State.At(c.Id);
+
+	// Spawns a rune vein of the given kind (0 plain, 1 corrupted, 2 divine) and hands its rock
+	// to got after a settle wait; null when nothing spawned.
+	private static IEnumerator SpawnVein(Player p, Vector3 fwd, int kind, Action<MineRock5> got)
+	{
+		RuneVein.Spawn(p, "PT_AzuriteVein", false, kind);
+		GameObject go = RuneVein.Last;
+		yield return W(ArenaFlat);
+		got(go != null ? go.GetComponent<MineRock5>() : null);
+	}
+
 	private static IEnumerator Azurite1481Step(Player p)
 	{
 		ErrStart();
@@ -265,7 +278,7 @@ public static partial class SelfTest
 		else
 		{
 			float before = VeinHealth(divine);
-			yield return ChiselHit(p, divine, "PT_MagicChisel");
+			yield return HitRock(p, divine, "PT_MagicChisel");
 			float after = VeinHealth(divine);
 			Check(after < before, string.Format("bronze chisel on a divine vein: health {0:0} -> {1:0} (expected it to dig)", before, after));
 			ZNetScene.instance.Destroy(divine.gameObject);
@@ -280,9 +293,9 @@ public static partial class SelfTest
 		else
 		{
 			float before = VeinHealth(corrupted);
-			yield return ChiselHit(p, corrupted, "PT_MagicChisel");
+			yield return HitRock(p, corrupted, "PT_MagicChisel");
 			float bronze = VeinHealth(corrupted);
-			yield return ChiselHit(p, corrupted, "PT_IronChisel");
+			yield return HitRock(p, corrupted, "PT_IronChisel");
 			float iron = VeinHealth(corrupted);
 			// Exact equality is intended: the bronze chisel must leave corrupted health unchanged,
 			// while iron must lower it.
@@ -320,7 +333,7 @@ public static partial class SelfTest
 		}
 		else
 		{
-			yield return ChiselHit(p, plain, "PT_MagicChisel");
+			yield return HitRock(p, plain, "PT_MagicChisel");
 			int kind = AzuriteState.KindOf(plain.gameObject);
 			Check(kind == 2, "Divine Touch at 100% with a bronze chisel: the vein is now " + (kind == 2 ? "divine" : kind == 1 ? "corrupted" : "plain") + " (expected divine)");
 			ZNetScene.instance.Destroy(plain.gameObject);

@@ -56,7 +56,7 @@ namespace PassiveTree
             // while SolidBelow must land between 3 m below and 0.6 m above the feet.
             bool gv = ZoneSystem.instance.GetSolidHeight(below, out float rt, 1000);
             bool under = Levitate.SolidBelow(below, out float flr);
-            bad += Bad(gv && rt > below.y + 5f && under
+            bad += Ok(gv && rt > below.y + 5f && under
                    && flr <= below.y + 0.6f && flr > below.y - 3f,
                 $"t2025 under a roof 7 m up: the sky ray finds {(rt - below.y):0.0} m (the roof), the player's ray finds {(flr - below.y):0.0} m (the floor)");
             // Diagnostic only: it logs the collider and layer that a 2000 m downward ray started
@@ -75,7 +75,7 @@ namespace PassiveTree
             // feet; the earlier call without it only had to land within the wider -3 to +0.6 m
             // band.
             bool stand = Levitate.SolidBelow(p.transform.position, out float fl, p.transform);
-            bad += Bad(stand && Mathf.Abs(fl - p.transform.position.y) < 0.4f,
+            bad += Ok(stand && Mathf.Abs(fl - p.transform.position.y) < 0.4f,
                 $"t2025 standing: the ray with the player's own colliders skipped finds the floor {(fl - p.transform.position.y):0.00} m (expected about 0)");
             roof = null;
 
@@ -175,7 +175,7 @@ namespace PassiveTree
                 Line($"  t2025 +50% jump, 3 s later: player {Height():0.00} m (target {Levitate.LastTarget - Levitate.LastGround:0.00})");
                 // Active is judged only in the first phase; the low and +50% phases are judged by
                 // height alone.
-                bad += Bad(activeStuck
+                bad += Ok(activeStuck
                     && Mathf.Abs(liftStuck - set) < 0.7f
                     && Mathf.Abs(liftLow - set * 0.45f) < 0.6f
                     && Mathf.Abs(liftHigh - set * 1.5f) < LumShare,
@@ -211,7 +211,7 @@ namespace PassiveTree
             // Halls runs are checked only for agreement, because this step neither adds nor
             // removes one.
             var runReg = Encounters.ZdoRegistry.TestCompare("PoV_HallMapRun");
-            bad += Bad(gateReg0.Item1 == gateReg0.Item2 && gateReg1.Item1 == gateReg1.Item2
+            bad += Ok(gateReg0.Item1 == gateReg0.Item2 && gateReg1.Item1 == gateReg1.Item2
                 && gateReg1.Item1 == gateReg0.Item1 + 1 && gateReg2.Item1 == gateReg2.Item2 && gateReg2.Item1 == gateReg0.Item1
                 && runReg.Item1 == runReg.Item2,
                 $"world-record registry: gates {gateReg0.Item1}/{gateReg0.Item2} -> one made {gateReg1.Item1}/{gateReg1.Item2} "
@@ -246,7 +246,7 @@ namespace PassiveTree
                     wolf.SetMaxHealth(wolf.GetMaxHealth() - 200f);
                     float hm2 = wolf.GetMaxHealth();
                     float h1 = wolf.GetHealth();
-                    bad += Bad(Mathf.Abs(hm1 - (hm0 + 200f)) < 0.5f && Mathf.Abs(hm2 - hm0) < 0.5f && h1 > 0f,
+                    bad += Ok(Mathf.Abs(hm1 - (hm0 + 200f)) < 0.5f && Mathf.Abs(hm2 - hm0) < 0.5f && h1 > 0f,
                         $"t1752 tamed wolf, a mod's armour on and off from GetMaxHealth(): "
                         + $"max {hm0:0} -> {hm1:0} -> {hm2:0}, health {h0:0} -> {h1:0} (expected {hm0:0} -> {hm0 + 200f:0} -> {hm0:0}, alive)");
                     // In a Unity coroutine, yield return null resumes on the next frame.
@@ -305,7 +305,7 @@ namespace PassiveTree
                 var box02 = gate02.GetComponent<BoxCollider>();
                 var c01 = GlowChild(gate01);
                 var c02 = GlowChild(gate02);
-                bad += Bad(box01 != null && (box01.size - wantCol).magnitude < 0.01f
+                bad += Ok(box01 != null && (box01.size - wantCol).magnitude < 0.01f
                     && (box01.center - gateFore).magnitude < 0.01f
                     && c01 != null && (c01.localScale - wantVeil).magnitude < 0.01f
                     && (c01.localPosition - gateFore).magnitude < 0.01f
@@ -322,7 +322,7 @@ namespace PassiveTree
                 }
                 else
                 {
-                    bad += Bad(box02 != null && (box02.size - new Vector3(3.2f, 3.4f, ArenaFlat)).magnitude < 0.01f
+                    bad += Ok(box02 != null && (box02.size - new Vector3(3.2f, 3.4f, ArenaFlat)).magnitude < 0.01f
                         && c02 != null && (c02.localScale - new Vector3(2.4f, 2.8f, 0.15f)).magnitude < 0.01f
                         && HasCodeGlow(gate02),
                         $"entrance swamp-a (old, no size): collider {box02?.size}, veil {c02?.localScale}, "
@@ -336,7 +336,7 @@ namespace PassiveTree
                 // turns the way out.
                 var outPos = Encounters.Halls.HallsGate.OutsideOf(fz);
                 var outWorld = fz.GetPosition() + fz.GetRotation() * (outFore + Vector3.up * ArenaBumpsMax);
-                bad += Bad((outPos - outWorld).magnitude < 0.01f,
+                bad += Ok((outPos - outWorld).magnitude < 0.01f,
                     $"the way out of forest-a: @out {outFore} + 0.3 up ({(outPos - outWorld).magnitude:0.000} m off)");
                 ZNetScene.instance.Destroy(gate01.gameObject);
                 ZNetScene.instance.Destroy(gate02.gameObject);
@@ -420,7 +420,7 @@ namespace PassiveTree
                         // Polls for at most 20 rounds until the request stops pending.
                         for (int i = 0; i < 20 && DungeonReawaken.TestPending(idMiss); i++) yield return W(0.5f);
                         int histLoss = p.GetInventory().CountItems(pendName);
-                        bad += Bad(!DungeonReawaken.TestPending(idMiss) && histLoss == bag0 + 1,
+                        bad += Ok(!DungeonReawaken.TestPending(idMiss) && histLoss == bag0 + 1,
                             $"t2041 no answer: the request ends and the rune comes back (bag {bag0} -> {histLoss}, expected +1)");
 
                         // Recorded as done: no rune back.
@@ -430,7 +430,7 @@ namespace PassiveTree
                         int idDone = DungeonReawaken.TestPend(p, dgZdo.m_uid, pendPf, "selftest-done");
                         for (int i = 0; i < 20 && DungeonReawaken.TestPending(idDone); i++) yield return W(0.5f);
                         int histDone = p.GetInventory().CountItems(pendName);
-                        bad += Bad(!DungeonReawaken.TestPending(idDone) && histDone == histLoss,
+                        bad += Ok(!DungeonReawaken.TestPending(idDone) && histDone == histLoss,
                             $"t2041 no answer, but the dungeon recorded this request as done: no rune back (bag {histLoss} -> {histDone}, expected same)");
 
                         // Still renewing at the deadline: the request waits out the lease.
@@ -442,7 +442,7 @@ namespace PassiveTree
                         yield return W(4f);
                         bool heldOnBusy = DungeonReawaken.TestPending(idTaken);
                         for (int i = 0; i < 40 && DungeonReawaken.TestPending(idTaken); i++) yield return W(0.5f);
-                        bad += Bad(heldOnBusy && !DungeonReawaken.TestPending(idTaken),
+                        bad += Ok(heldOnBusy && !DungeonReawaken.TestPending(idTaken),
                             $"t2041 still renewing at the deadline: waits (held {heldOnBusy}), then gives the rune back once the lease ends");
 
                         // Removes only what was gained since bag0; for example, a bag that held 3
@@ -547,7 +547,7 @@ namespace PassiveTree
                             // The point must start beyond the reach, stay asleep, end within it
                             // and lower the unsprung count; for example, 23 m away, ending 0.4 m
                             // off with a reach of 5, the count drops from 4 to 3.
-                            bad += Bad(offset.magnitude > Dungeons.WalkReach
+                            bad += Ok(offset.magnitude > Dungeons.WalkReach
                                 && Asleep(far) && gone.magnitude < Dungeons.WalkReach
                                 && afterWalk < atDoor,
                                 $"t2005 walked to a spawn point {offset.magnitude:0} m away that never woke "

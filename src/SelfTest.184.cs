@@ -24,6 +24,11 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        private struct bhq { public int bad; }
+
+        /// <summary>One beekeeper check: its name, the outcome and what was measured; a failure counts in the tally.</summary>
+        private static void ikv(string what, bool ok, string detail, ref bhq a) { if (!ok) a.bad++; Line("  " + what + ": " + detail + (ok ? "" : "  ! FAIL")); }
+
         // Beekeeper passives, checked end to end: honey, sap and tar yields with the bonus chance
         // at 100% and at 0%, extra resin from a felled tree only on the player's own hit, and the
         // hive speed bonus applied to a sap extractor. Every spawned object is removed at the end.

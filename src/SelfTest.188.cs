@@ -27,12 +27,12 @@ namespace PassiveTree
             // The scene first: clear any Blight Mist already standing over the arena and give the scene a moment.
             CorruptZones.Clear(p.transform.position, 2000f); yield return W(2f);
             // Spawn a Blight Mist over the arena: the cleansable kind first, the other kind if that reads nothing.
-            GameObject zone = CorruptZones.Spawn(p.transform.position, 0f, cleansable: true, out string zErr);
+            GameObject zone = CorruptZones.Spawn(p.transform.position, 0f, here: true, out string zErr);
             if (zone == null)
             {
                 // The second attempt overwrites zErr, so the later message shows the reason from
                 // the fallback spawn.
-                zone = CorruptZones.Spawn(p.transform.position, 0f, cleansable: false, out zErr);
+                zone = CorruptZones.Spawn(p.transform.position, 0f, here: false, out zErr);
                 if (zone != null)
                 {
                     yield return W(3f);
@@ -99,7 +99,7 @@ namespace PassiveTree
                     yield return W(ArenaBumpsMax);
                     // The wall is matched by name prefix, which still matches instance names that
                     // carry a suffix. Of those, the one nearest the player is taken.
-                    s_w = FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Where(x => x != null && x.name.StartsWith("wood_wall_half"))
+                    s_w = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Where(x => x != null && x.name.StartsWith("wood_wall_half"))
                         .OrderBy(x => (x.transform.position - p.transform.position).sqrMagnitude).FirstOrDefault();
                 }
                 Ac(s_b != null, "a ballista stands in the mist");

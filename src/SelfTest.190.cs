@@ -18,7 +18,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.UI;
-using static PathOfSelnotix.Lc;
 using Object = UnityEngine.Object;
 
 namespace PassiveTree;
@@ -381,7 +380,7 @@ public static partial class SelfTest
                 {
                     ZNetView nv = m != null ? m.GetComponent<ZNetView>() : null;
                     if (nv == null || nv.GetZDO() == null) continue;
-                    if (BlightMist.Owns(nv.GetZDO()) == uid) c++;
+                    if (BlightMist.PactZone(nv.GetZDO()) == uid) c++;
                 }
                 return c;
             }
@@ -399,13 +398,13 @@ public static partial class SelfTest
             int n0 = mistKin();
             // Before the fill, the zone must be in Mist state and own at least the four creatures
             // just spawned.
-            Ac(zone.State == ZoneState.Mist && n0 >= 4, $"before the bar fills: state {zone.State}, mist creatures {n0}");
+            Ac(zone.State == BlightMist.Running && n0 >= 4, $"before the bar fills: state {zone.State}, mist creatures {n0}");
             BlightMist.RequestOp(uid, "fill", 0);
             float t = 0f;
             // Polls every 0.5 s for up to 6 s, or 12 polls, and stops early once the state is
             // Ready and no owned object is left.
-            while (t < 6f && (zone.State != ZoneState.Ready || mistKin() > 0)) { yield return W(0.5f); t += 0.5f; }
-            Ac(zone.State == ZoneState.Ready, $"the bar is full: state {zone.State}");
+            while (t < 6f && (zone.State != BlightMist.Ready || mistKin() > 0)) { yield return W(0.5f); t += 0.5f; }
+            Ac(zone.State == BlightMist.Ready, $"the bar is full: state {zone.State}");
             Ac(mistKin() == 0, $"every mist creature dissolved: {n0} -> {mistKin()}");
             GameObject skel = ZNetScene.instance.GetPrefab("Skeleton");
             // A Skeleton spawned after the fill, at 15 times the offset, tests whether the settled

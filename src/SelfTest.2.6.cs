@@ -174,7 +174,7 @@ namespace PassiveTree
 		/// Adds CritNoBonus to the given rows so crits add no extra damage and the measured
 		/// build-up comes only from the listed rows.
 		/// </summary>
-		private static IEnumerator AcCase(Player p, AcResult[] into, int i, HitData.DamageTypes dmg, int hits, bool tar, params Mod[] rows)
+		private static IEnumerator AcCase(Player p, AcResult[] into, int i, HitData.DamageTypes dmg, int hits, bool tar = false, params Mod[] rows)
 		{
 			Mod[] all = new Mod[rows.Length + 1];
 			rows.CopyTo(all, 0);

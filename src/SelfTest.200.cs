@@ -17,6 +17,14 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // A build code made from its field text, packed the way BuildCode packs it.
+        private static string ily(string text) =>
+            BuildCode.Prefix + HarmonyLib.Traverse.Create(typeof(BuildCode)).Method("Pack", text).GetValue<string>();
+
+        // The field text inside a build code, unpacked the way BuildCode reads it.
+        private static string ilz(string code) =>
+            HarmonyLib.Traverse.Create(typeof(BuildCode)).Method("Unpack", code.Substring(BuildCode.Prefix.Length)).GetValue<string>();
+
         private static IEnumerator BuildClasses1107Step(Player p)
         {
             ErrStart();
@@ -26,7 +34,7 @@ namespace PassiveTree
             Subclasses.Def jotun = Subclasses.Find("jotun_heir");
             Subclasses.Def ber = Subclasses.Find("asc-berserker");
             Subclasses.Def marks = Subclasses.Find("asc-marksman-draft");
-            ClassTrees.ClassTree ct = ClassTrees.Of(jotun?.Key), cb = ClassTrees.Of(ber?.Key);
+            ClassTrees.Def ct = ClassTrees.Of(jotun?.Key), cb = ClassTrees.Of(ber?.Key);
             // a node that can be taken next to an open gate
             string gate = Tree.Gates.FirstOrDefault(g =>
                 Tree.Nodes.TryGetValue(g, out Node gn) && Tree.Around(gn).Any(l => l != "root" && !Tree.IsGate(l) && TreeTraversal.CanExpand(l)));
@@ -287,15 +295,15 @@ namespace PassiveTree
             void Expect(bool ok, string what) { if (!ok) { bad++; Line("  FAIL " + what); return; } Line("  ok   " + what); }
             int Reach(ClassTrees.ClassNode n)
             {
-                ClassTrees.ClassNode[] road = ct.PathTo(n.Local);
+                List<ClassTrees.ClassNode> road = ct.PathTo(n.Local);
                 // -1 for no road, so such nodes rank lowest when sorted by descending reach.
-                return road != null ? road.Length - 1 : -1;
+                return road != null ? road.Count - 1 : -1;
             }
             bool IsStart(string k) => ct.Nodes.Any(n => n.Local == k && n.Start);
             // Looks up the class node by its local key and asks whether its id is among the
             // current choices; Chosen is recomputed on each call, so it reflects the state at that
             // moment.
-            bool IsChosen(string k) => ct.Nodes.Any(n => n.Local == k && Chosen().Contains(n.Id));
+            bool IsChosen(string k) => ct.Nodes.Any(n => n.Local == k && Chosen().Contains(n.Local));
             string[] Chosen() => ClassTrees.Choices(p, ct).ToArray();
             // the player's saved path and class state - a shown code must not change it
             string AltarState() => string.Join(";", p.m_customData.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value));
@@ -303,10 +311,10 @@ namespace PassiveTree
             bool CanTake(ClassTrees.ClassNode n) => ClassTrees.Check(p, cb, n) == ClassTrees.Can.Yes;
             int RoadLength(ClassTrees.ClassNode n)
             {
-                ClassTrees.ClassNode[] road = ct.PathTo(n.Local);
+                List<ClassTrees.ClassNode> road = ct.PathTo(n.Local);
                 // Unlike Reach, no road gives int.MaxValue, so descending order puts cut-off nodes
                 // first.
-                return road != null ? road.Length - 1 : int.MaxValue;
+                return road != null ? road.Count - 1 : int.MaxValue;
             }
         }
     }

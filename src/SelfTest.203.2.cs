@@ -17,7 +17,7 @@ namespace PassiveTree
         /// round leaves is legal, every bonus and every hazard can come up,
         /// and every room has somewhere to put its hazards.
         /// </summary>
-        public static IEnumerator Halls(Player p)
+        public static IEnumerator HallsRouteCheck(Player p)
         {
             ErrStart();
             acBad = 0;

@@ -56,7 +56,7 @@ namespace PassiveTree
             // The count is read after the item is added, so success means exactly one copy was
             // spent.
             int swamp = Have(p, "PT_HallRoom_Armory_Swamp");
-            HallMapClient.Spend(p.GetInventory(), One(p, "PT_HallRoom_Armory_Swamp"), gLow, HallMapServer.Op.Place, -1, start.Item1, start.Item2);
+            HallMapClient.Spend(p.GetInventory(), One(p, "PT_HallRoom_Armory_Swamp"), gLow, HallMapServer.Op.Place, -1, start.Item1, start.Item2, null);
             yield return Settled(p);
             Ac(Have(p, "PT_HallRoom_Armory_Swamp") == swamp - 1 && HallMapWindow.Session.Board.Cells.Count == 1,
                 "a later biome's room goes onto an early board (" + (HallMapClient.LastWhy ?? "placed") + ")");
@@ -71,7 +71,7 @@ namespace PassiveTree
             start = HallMapBoard.OpenRoute(s.Board)[1];
             p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("PT_HallRoom_Armory_Ash"), 1);
             int ash = Have(p, "PT_HallRoom_Armory_Ash");
-            HallMapClient.Spend(p.GetInventory(), One(p, "PT_HallRoom_Armory_Ash"), gNorth, HallMapServer.Op.Place, -1, start.Item1, start.Item2);
+            HallMapClient.Spend(p.GetInventory(), One(p, "PT_HallRoom_Armory_Ash"), gNorth, HallMapServer.Op.Place, -1, start.Item1, start.Item2, null);
             yield return Settled(p);
             Ac(Have(p, "PT_HallRoom_Armory_Ash") == ash - 1 && HallMapWindow.Session.Board.Cells.Count == 1,
                 "a Deep North book takes rooms like any other (owner 07.11.2026): " + (HallMapClient.LastWhy ?? "placed"));

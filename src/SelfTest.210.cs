@@ -28,6 +28,25 @@ namespace PassiveTree
     /// </summary>
     public static partial class SelfTest
     {
+        // One smite run on the dummy with the wielded sceptre: the smite blow's outgoing multiplier
+        // (read inside a strike-and-area context) goes to mults, and the health each of 12 casts
+        // takes, from a refilled pool, goes to into.
+        private static IEnumerator Avg(Player p, Character dummy, HitData.DamageTypes dmg, List<float> mults, List<float> into)
+        {
+            HitTag prev = HitContext.Push(HitTag.Strike | HitTag.Area);
+            try { mults.Add(Effects.ContextOutgoingMult(Skills.SkillType.Clubs, new HitData(), Progress.Current?.Stats, p)); }
+            finally { HitContext.Pop(prev); }
+            for (int i = 0; i < 12; i++)
+            {
+                dummy.SetHealth(1000000f);
+                yield return null;
+                float before = dummy.GetHealth();
+                Smite.Cast(p, p.GetCurrentWeapon(), dmg, new List<Character> { dummy });
+                yield return W(0.25f);
+                into.Add(before - dummy.GetHealth());
+            }
+        }
+
         private static IEnumerator Combat1023Step(Player p)
         {
             ErrStart();

@@ -18,6 +18,13 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // The meshes drawn under a transform, by name, for comparing two looks; "-" for none.
+        internal static string ina(Transform t) =>
+            t == null ? "-" : string.Join(",", t.GetComponentsInChildren<MeshFilter>(true).Select(m => m.sharedMesh != null ? m.sharedMesh.name : "?").ToArray());
+
+        // The local player's current stats, which the limits are read from.
+        internal static StatSet ine() => Progress.Current?.Stats;
+
         // ==================================================================
         // The v1.14 combat limits.
         //
@@ -456,7 +463,7 @@ namespace PassiveTree
                     yield return null;
                     // The combo count is read one frame after the attack starts, then the loop
                     // waits for the attack to end and yields to W before the next hit.
-                    record(Series.Get(p));
+                    record(Series.Stacks);
                     while (p.InAttack()) yield return null;
                     yield return SelfTest.W(3.5f);
                 }

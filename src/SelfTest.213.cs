@@ -17,6 +17,19 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    // Forces the outcome and corrupts with the step's own random generator, through Corrupt directly.
+    private static ItemCorruption.Outcome ForceCorrupt(ItemDrop.ItemData it, ItemCorruption.Outcome o, System.Random rng)
+    {
+        ItemCorruption.Forced = o;
+        return ItemCorruption.Corrupt(it, rng, true, false);
+    }
+
+    // The outcome's share of 4000 counted corruptions, in percent; one that never came up reads 0.
+    private static float Pct(ItemCorruption.Outcome o, ref Dictionary<ItemCorruption.Outcome, int> counts)
+    {
+        return (counts.TryGetValue(o, out var c) ? c : 0) * 100f / 4000f;
+    }
+
     private static IEnumerator Corrupt1021Step(Player p)
     {
         // Paired with ErrStop at the end, which yields the text logged as errors.
@@ -36,7 +49,7 @@ public static partial class SelfTest
         LootRoller.Generate(sword, 150, ItemRarity.Magic, 0, rng, "selftest", out _);
         int affixesBefore = Affixes(sword);
         var before = Rarity.Of(sword);
-        var o = ForceCorrupt(sword, ItemCorruption.Outcome.Fill, ref bad);
+        var o = ForceCorrupt(sword, ItemCorruption.Outcome.Fill, rng);
         var env_ = GearEnvelope.Of(sword);
         // With no envelope both counts fall back to zero, so the prefix and suffix limits still
         // pass and only the other conditions can fail.
@@ -49,7 +62,7 @@ public static partial class SelfTest
         ItemDrop.ItemData beltU = Give(p, "PT_BeltHelsTribute");
         // When Give returns null, the outcome is the enum default and the check fails through its
         // null test instead of throwing.
-        var oU = beltU != null ? ForceCorrupt(beltU, ItemCorruption.Outcome.Fill, ref bad) : default(ItemCorruption.Outcome);
+        var oU = beltU != null ? ForceCorrupt(beltU, ItemCorruption.Outcome.Fill, rng) : default(ItemCorruption.Outcome);
         Check(beltU != null && oU == ItemCorruption.Outcome.Reshape && Rarity.Of(beltU) == ItemRarity.Unique,
             $"t1488 fill on a unique belt falls back to «properties change»: outcome {oU}, rarity {(beltU != null ? Rarity.Of(beltU).ToString() : "-")}", ref bad);
 
@@ -57,7 +70,7 @@ public static partial class SelfTest
         // The name is captured before corruption because a Transform must end on a different
         // prefab.
         var jName = PrefabName(jewel);
-        var o2 = jewel != null ? ForceCorrupt(jewel, ItemCorruption.Outcome.Transform, ref bad) : default(ItemCorruption.Outcome);
+        var o2 = jewel != null ? ForceCorrupt(jewel, ItemCorruption.Outcome.Transform, rng) : default(ItemCorruption.Outcome);
         Check(jewel != null && o2 == ItemCorruption.Outcome.Transform && PrefabName(jewel) != jName && Jewels.Is(jewel) && Rarity.Of(jewel) == ItemRarity.Unique && LootAffixes.Rolled_(jewel) && ItemCorruption.Is(jewel),
             $"t1488 transform unique jewel: {jName} -> {PrefabName(jewel)} ({ItemCorruption.LastDetail}), jewel {Jewels.Is(jewel)}, unique {Rarity.Of(jewel)}, rolled {LootAffixes.Rolled_(jewel)}, outcome {o2}", ref bad);
 
@@ -66,7 +79,7 @@ public static partial class SelfTest
         // The item type is captured as a nullable so the check can require that a transform keeps
         // the same kind of item.
         var kindBefore = belt?.m_shared?.m_itemType;
-        var o3 = belt != null ? ForceCorrupt(belt, ItemCorruption.Outcome.Transform, ref bad) : default(ItemCorruption.Outcome);
+        var o3 = belt != null ? ForceCorrupt(belt, ItemCorruption.Outcome.Transform, rng) : default(ItemCorruption.Outcome);
         Check(belt != null && o3 == ItemCorruption.Outcome.Transform && PrefabName(belt) != beltName
             && belt.m_shared.m_itemType == kindBefore && Rarity.Of(belt) == ItemRarity.Unique,
             $"t1488 transform unique belt: {beltName} -> {PrefabName(belt)}, same kind {belt != null && belt.m_shared.m_itemType == kindBefore}, outcome {o3}", ref bad);
@@ -77,7 +90,7 @@ public static partial class SelfTest
         // Each affix is flattened to definition:tier so the before and after strings differ
         // whenever any affix or tier changed.
         var affixesBefore2 = string.Join(",", (GearEnvelope.Of(sword2).Affixes).Select(a => a.Def + ":" + a.Tier).ToArray());
-        var o4 = ForceCorrupt(sword2, ItemCorruption.Outcome.Transform, ref bad);
+        var o4 = ForceCorrupt(sword2, ItemCorruption.Outcome.Transform, rng);
         var affixesAfter = string.Join(",", (GearEnvelope.Of(sword2)?.Affixes ?? new List<GearEnvelope.Affix>()).Select(a => a.Def + ":" + a.Tier).ToArray());
         Check(o4 == ItemCorruption.Outcome.Transform && PrefabName(sword2) == "SwordIron" && affixesBefore2 != affixesAfter && Affixes(sword2) > 0,
             $"t1488 transform rare sword: base {PrefabName(sword2)}, {affixesBefore2}  ->  {affixesAfter}, outcome {o4}", ref bad);

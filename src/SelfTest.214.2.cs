@@ -18,7 +18,7 @@ namespace PassiveTree
         /// and counts failed checks in acBad; the summary line is always written from the finally
         /// block, even on an early yield break.
         /// </summary>
-        private static IEnumerator HallMaps(Player p)
+        private static IEnumerator HallMapSpecialRooms(Player p)
         {
             // Error capture and the failure counter are reset here so the closing summary reports
             // only this run.

@@ -160,11 +160,11 @@ public static partial class SelfTest
 		{
 			// Health is read before the chisel, after the chisel and after the pickaxe. The chisel
 			// must leave it exactly equal and the pickaxe must lower it.
-			float was = MineDamage(mine);
-			yield return CraftTest(p, "PT_MagicChisel");
-			float afterChisel = MineDamage(mine);
-			yield return CraftTest(p, "PickaxeAntler");
-			float after = MineDamage(mine);
+			float was = RockHealth(mine);
+			yield return HitRock(p, mine, "PT_MagicChisel");
+			float afterChisel = RockHealth(mine);
+			yield return HitRock(p, mine, "PickaxeAntler");
+			float after = RockHealth(mine);
 			Check(afterChisel == was && after < afterChisel, string.Format("t1426 copper deposit health {0:0} -> chisel {1:0} -> antler pickaxe {2:0} (expected the chisel to do nothing, the pickaxe to dig)",
 				was, afterChisel, after));
 		}
@@ -183,7 +183,7 @@ public static partial class SelfTest
 			// The base-jewel check runs only when Give returned an item, and passes if the jewel
 			// can be disenchanted or its rarity is below Magic.
 			if (baseJ != null)
-				Check(Loot.Disenchant.Can(baseJ) || Rarity.Of(baseJ) < Rarity.Magic, string.Format("t1430 base jewel {0} ({1}) still disenchants: {2}",
+				Check(Loot.Disenchant.Can(baseJ) || Rarity.Of(baseJ) < ItemRarity.Magic, string.Format("t1430 base jewel {0} ({1}) still disenchants: {2}",
 					baseJ.m_shared.m_name, Rarity.Of(baseJ), Loot.Disenchant.Can(baseJ)));
 		}
 

@@ -25,6 +25,13 @@ namespace PassiveTree {
   public static partial class SelfTest {
         // Closure state of the local checks below, as the decompiler split them out.
         private struct bnv { public int bad; public System.Random rng; public System.Reflection.MethodInfo materialize; }
+
+        private static void ion(bool ok, string s, ref bnv a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+        // One affix of the definition at the named tier, rolled through the roller's own Materialize
+        // with the test's seeded generator and no multiplier.
+        private static GearEnvelope.Affix ioo(LootCatalog.AffixDef def, string tier, ref bnv a) =>
+            (GearEnvelope.Affix)a.materialize.Invoke(null, new object[] { def, def.Tier(tier), a.rng, 1f });
     // crafting panel walk: screenshots of the craft tab, a queued craft of three
     // clubs, the section toggle and the scrolled grid - or the workbench alone
     private static IEnumerator CraftShots() {

@@ -172,7 +172,7 @@ public static partial class SelfTest
             // With TestHold set, the spend is recorded in the character data but not sent, so the
             // txn stays waiting for the kill that follows; the hold is cleared right after so
             // later sends go through.
-            HallMapClient.Spend(p.GetInventory(), One(p, Ja), RsGate, HallMapServer.Op.Rune, session.Version, 0, 0);
+            HallMapClient.Spend(p.GetInventory(), One(p, Ja), RsGate, HallMapServer.Op.Rune, session.Version, 0, 0, null);
             HallMapClient.TestHold = false;
             // The bag is rewritten after the spend so the next stage compares against a bag
             // without the Jarl rune.

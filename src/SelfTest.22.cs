@@ -66,7 +66,7 @@ public static partial class SelfTest
             if (!BossEssences.Pools.TryGetValue(fam.Item1, out var pool)) continue;
             // Only prefix rows whose AllowAll list names jewellery count, and each pool needs
             // exactly one.
-            int own = pool.Count(d => d.Place == LootCatalog.AffixDef.PlaceKind.Prefix && d.AllowAll.Contains("jewellery"));
+            int own = pool.Count(d => d.Place == LootCatalog.Place.Prefix && d.AllowAll.Contains("jewellery"));
             if (own == 1) jewels++; else Line("  jewellery prefixes of " + fam.Item1 + ": " + own);
             // A row whose AllowAny list names both armour and jewellery counts as stray, and any
             // stray row fails the check.

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using PassiveTree.Gems;
-using static PassiveTree.Taunt;
 
 namespace PassiveTree
 {

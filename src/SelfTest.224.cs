@@ -149,7 +149,7 @@ namespace PassiveTree
         {
           var stack = p.GetInventory().GetAllItems().FirstOrDefault(x => x.m_dropPrefab != null && x.m_dropPrefab.name == fill[i]);
           if (stack != null)
-            Gear.Cells.MoveIn(p, Gear.Slot.AmmoCell1 + i, stack, 20);
+            Gear.Cells.MoveIn(p, Gear.Slot.Arrow0 + i, stack, 20);
         }
         yield return W(ArenaBumpsMax);
         var names = new List<string>();
@@ -183,7 +183,7 @@ namespace PassiveTree
         {
           var stack = p.GetInventory().GetAllItems().FirstOrDefault(x => x.m_dropPrefab != null && x.m_dropPrefab.name == fill[i]);
           if (stack != null)
-            Gear.Cells.MoveIn(p, Gear.Slot.AmmoCell1 + i, stack, 20);
+            Gear.Cells.MoveIn(p, Gear.Slot.Arrow0 + i, stack, 20);
         }
         yield return W(ArenaBumpsMax);
 
@@ -253,6 +253,13 @@ namespace PassiveTree
       }
     }
 
+    // One rolled copy that must dust; a refusal is listed with its rarity label.
+    private static void Check(ItemDrop.ItemData item, string label, Player p, Inventory inv, List<string> fails, ref int tested)
+    {
+      tested++;
+      if (!Loot.Disenchant.Can(item)) fails.Add(item.m_shared.m_name + " [" + label + "]: cannot be dusted");
+    }
+
     // Self-test, disenchant everything: stacks, currency and Normal items must not dust; uniques and
     // Magic and Rare copies of every other item are checked one by one.
     private static IEnumerator DisenchantAllStep(Player p)
@@ -277,7 +284,7 @@ namespace PassiveTree
         if (go == null || go.GetComponent<ItemDrop>() == null)
           continue;
         var name = go.name;
-        var item = NewItem(go);
+        var item = NewItem(go.name);
         if (item.m_shared.m_maxStackSize > 1)
         {
           // Stackable items are set to Magic anyway, so even a rarity-bearing stack must be
@@ -301,9 +308,9 @@ namespace PassiveTree
 
         // A unique is checked on a fresh copy that is rolled and has its "pt.unid" key removed
         // before Check.
-        if (IsUniqueName(name) || Rarity.Fixed(item, out _))
+        if (IsUnique(name) || Rarity.Fixed(item, out _))
         {
-          var unique = NewItem(go);
+          var unique = NewItem(go.name);
           Rarity.Set(unique, ItemRarity.Unique);
           LootAffixes.EnsureRolled(unique, false);
           unique.m_customData.Remove("pt.unid");
@@ -321,7 +328,7 @@ namespace PassiveTree
 
         foreach (var r in new[] { ItemRarity.Magic, ItemRarity.Rare })
         {
-          var one = NewItem(go);
+          var one = NewItem(go.name);
           Rarity.Set(one, r);
           // If Set does not take, Check is skipped for that rarity and the failure is recorded
           // instead.

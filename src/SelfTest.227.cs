@@ -58,7 +58,7 @@ namespace PassiveTree
                 float d = z.GetFloat("pt_dummy_dps", 0f);
                 // The readout must be positive and its rate must match the owner's own Dps5 to
                 // within 0.1.
-                bad += bps(last > 0f && d > 0f && Mathf.Abs(d - target.Dps5()) < 0.1f, $"t1417 dummy readout in its ZDO (what a client reads): last hit {last:0.#}, over 5 s {d:0.#}/s, owner's own {target.Dps5():0.#}/s (expected > 0, equal)");
+                bad += Ok(last > 0f && d > 0f && Mathf.Abs(d - target.Dps5()) < 0.1f, $"t1417 dummy readout in its ZDO (what a client reads): last hit {last:0.#}, over 5 s {d:0.#}/s, owner's own {target.Dps5():0.#}/s (expected > 0, equal)");
                 bool covBefore = Dummy.Covered();
                 TreeWindow.Ensure();
                 TreeWindow.Instance.Open();
@@ -71,7 +71,7 @@ namespace PassiveTree
                 yield return new WaitForSecondsRealtime(0.5f);
                 // Passes only for the sequence shown, hidden, shown: uncovered before Open,
                 // covered while open, uncovered again after Close.
-                bad += bps(!covBefore && covOpen && !Dummy.Covered(), $"t1421 plate hidden while the tree is open: before {!covBefore}, tree open {!covOpen}, after {!Dummy.Covered()} (shown, hidden, shown)");
+                bad += Ok(!covBefore && covOpen && !Dummy.Covered(), $"t1421 plate hidden while the tree is open: before {!covBefore}, tree open {!covOpen}, after {!Dummy.Covered()} (shown, hidden, shown)");
                 Dummy.Clear();
                 yield return W(ArenaBumpsMax);
             }
@@ -107,7 +107,7 @@ namespace PassiveTree
                     dummy.Damage(new HitData(1e10f));
                     yield return W(1.5f);
                     bool gone = dummy == null || dummy.IsDead();
-                    bad += bps(alive && gone, $"t1422 training dummy: a player's 100000 blow kept it {alive}, the hammer's removal hit took it away {gone} (expected both)");
+                    bad += Ok(alive && gone, $"t1422 training dummy: a player's 100000 blow kept it {alive}, the hammer's removal hit took it away {gone} (expected both)");
                     // A dummy that survived is removed through ZNetScene, so the check leaves no
                     // networked piece behind.
                     if (dummy != null) ZNetScene.instance.Destroy(dummy.gameObject);
@@ -137,7 +137,7 @@ namespace PassiveTree
                 yield return W(1.5f);
                 Rect low = HudCells.ScreenRect;
                 yield return Shot("hud-low-eitr", 0.2f);
-                bad += bps(full.width > 0f && Mathf.Abs(low.xMin - full.xMin) < 2f && low.xMin < Screen.width * 0.4f, $"t1389 food/potion block at full eitr x={full.xMin:0}, at 15% eitr x={low.xMin:0} (screen {Screen.width}; expected the same, in the left part)");
+                bad += Ok(full.width > 0f && Mathf.Abs(low.xMin - full.xMin) < 2f && low.xMin < Screen.width * 0.4f, $"t1389 food/potion block at full eitr x={full.xMin:0}, at 15% eitr x={low.xMin:0} (screen {Screen.width}; expected the same, in the left part)");
             }
             Clear(p);
             yield return W(ArenaBumpsMax);
@@ -149,9 +149,11 @@ namespace PassiveTree
                 // After the Lantern is wielded, the three bpt steps run in this order, each one
                 // finishing before the next starts.
                 yield return Wield(p, unwield, 4f);
-                yield return bpt("no node", 0f);
-                yield return bpt("+50% light", 0.5f);
-                yield return bpt("node off again", 0f);
+                var lantern = new LanternRun();
+                yield return lantern.Lantern("no node", 0f);
+                yield return lantern.Lantern("+50% light", 0.5f);
+                yield return lantern.Lantern("node off again", 0f);
+                bad += lantern.bad;
             }
             Clear(p);
             Rows();

@@ -26,7 +26,7 @@ namespace PassiveTree
       var bad = 0;
       void Ok(bool cond, string what)
       {
-        if (!cond) { bad++; ErrorWatch.Entries.Add(DateTime.Now.ToString("HH:mm:ss") + "  SELFTEST-FAIL " + what); }
+        if (!cond) { bad++; errSeen.Add(DateTime.Now.ToString("HH:mm:ss") + "  SELFTEST-FAIL " + what); }
       }
       // Returns the health lost to one hit. A poison tick goes through Character.ApplyDamage by
       // reflection because the method is not called directly. A pierce hit goes through the public
@@ -169,7 +169,7 @@ namespace PassiveTree
       var bad = 0;
       void Ok(bool cond, string what)
       {
-        if (!cond) { bad++; ErrorWatch.Entries.Add(DateTime.Now.ToString("HH:mm:ss") + "  SELFTEST-FAIL " + what); }
+        if (!cond) { bad++; errSeen.Add(DateTime.Now.ToString("HH:mm:ss") + "  SELFTEST-FAIL " + what); }
       }
       // Same is an exact string comparison that shares Ok's failure counter.
       void Same(string got, string want, string what) => Ok(got == want, what);
@@ -182,22 +182,22 @@ namespace PassiveTree
         Ok(c != null && c.IsBoss() == isBoss && c.GetLevel() - 1 == stars,
           what + " has " + stars + " star(s)");
       }
-      Same(ShortEn(999d), "999", "999");
-      Same(ShortEn(1000d), "1k", "1000");
+      Same(ShortEnglish(999d), "999", "999");
+      Same(ShortEnglish(1000d), "1k", "1000");
       // Short forms truncate instead of rounding: 1561 gives 1.5k, and 1999 gives 1.9k, not 2k.
-      Same(ShortEn(1561d), "1.5k", "1561");
-      Same(ShortEn(12345d), "12.3k", "12345");
-      Same(ShortEn(1234567d), "1.2M", "1234567");
-      Same(ShortEn(1999d), "1.9k", "1999 cut down");
+      Same(ShortEnglish(1561d), "1.5k", "1561");
+      Same(ShortEnglish(12345d), "12.3k", "12345");
+      Same(ShortEnglish(1234567d), "1.2M", "1234567");
+      Same(ShortEnglish(1999d), "1.9k", "1999 cut down");
       // Values below one still show as 1. Values that round up to 1000 switch to the k form.
-      Same(ShortEn(0.3), "1", "a sliver of health");
-      Same(ShortEn(999.6), "1k", "999.6 rounds up to 1000");
-      Same(ShortEn(2e9), "2B", "2e9");
+      Same(ShortEnglish(0.3), "1", "a sliver of health");
+      Same(ShortEnglish(999.6), "1k", "999.6 rounds up to 1000");
+      Same(ShortEnglish(2e9), "2B", "2e9");
       // The Russian forms use a decimal comma and Cyrillic suffixes.
-      Same(ShortRu(1561d), "1,5к", "ru 1561");
-      Same(ShortRu(12345d), "12,3к", "ru 12345");
-      Same(ShortRu(1234567d), "1,2М", "ru 1234567");
-      Same(ShortRu(1000d), "1к", "ru 1000");
+      Same(ShortRussian(1561d), "1,5к", "ru 1561");
+      Same(ShortRussian(12345d), "12,3к", "ru 12345");
+      Same(ShortRussian(1234567d), "1,2М", "ru 1234567");
+      Same(ShortRussian(1000d), "1к", "ru 1000");
       var now = PassiveTree.UI.ShortNumber.Of(1561d);
       // Of follows the game's language, so either language's form of 1561 is accepted.
       Ok(now == "1.5k" || now == "1,5к", "the game's language through the keys: «" + now + "»");

@@ -16,6 +16,40 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        /// <summary>The enemy-trait run: its player, flattened forward, spawns, failure count and Sunderer.</summary>
+        private struct TestState
+        {
+            public Player p;
+            public Vector3 fwd;
+            public List<GameObject> made;
+            public int bad;
+            public Character sunderer;
+        }
+
+        /// <summary>A Greydwarf at <paramref name="pos"/> facing the run's forward, AI off, recorded in made.</summary>
+        static Character Spawn(Vector3 pos, ref TestState st)
+        {
+            var c = RcSpawn("Greydwarf", pos, st.fwd);
+            if (c == null) return null;
+            st.made.Add(c.gameObject);
+            var ai = c.GetBaseAI(); if (ai != null) ai.enabled = false;
+            return c;
+        }
+
+        /// <summary>A one-point blunt hit on the player from the Sunderer, delivered through Character.Damage.</summary>
+        static void Blow(ref TestState st)
+        {
+            var hit = new HitData();
+            hit.m_point = st.p.GetCenterPoint();
+            hit.m_dir = st.fwd;
+            hit.m_hitType = HitData.HitType.EnemyHit;
+            hit.m_damage.m_blunt = 1f;
+            hit.SetAttacker(st.sunderer);
+            st.p.Damage(hit);
+        }
+
+        static void Check(bool ok, string s, ref TestState st) { if (!ok) st.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
         /// <summary>
         /// The caller has to step this enumerator to completion. If it stops partway, tuning
         /// changes and spawned objects are left in place.

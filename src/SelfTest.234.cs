@@ -86,11 +86,11 @@ namespace PassiveTree
             var entry = RarityMods.All().FirstOrDefault(m => m.Id == "glutton");
             // Registration checks: the mod is listed on its bit, has a hint and a mark, owns
             // exactly one bound slider and is silenced on bosses.
-            bad = bad + Req(entry.Bit == RarityMods.Mod.Glutton, "listed in the mods window on bit 51: " + entry.Name);
-            bad = bad + Req(!string.IsNullOrEmpty(entry.About), "the creature hint says what it does: " + entry.About);
-            bad = bad + Req(!string.IsNullOrEmpty(entry.Icon), "it has a mark: " + entry.Icon);
-            bad = bad + Req(ModifierTuning.Of("glutton").Count == 1 && ModifierTuning.GluttonEvery.Entry != null, "one slider, bound to a setting");
-            bad = bad + Req(BossStars.Silenced("glutton"), "off on bosses in this world: " + BossStars.ModsOff.Value);
+            bad = bad + Ok(entry.Bit == RarityMods.Mod.Glutton, "listed in the mods window on bit 51: " + entry.Name);
+            bad = bad + Ok(!string.IsNullOrEmpty(entry.About), "the creature hint says what it does: " + entry.About);
+            bad = bad + Ok(!string.IsNullOrEmpty(entry.Icon), "it has a mark: " + entry.Icon);
+            bad = bad + Ok(ModifierTuning.Of("glutton").Count == 1 && ModifierTuning.GluttonEvery.Entry != null, "one slider, bound to a setting");
+            bad = bad + Ok(BossStars.Silenced("glutton"), "off on bosses in this world: " + BossStars.ModsOff.Value);
 
             // ---------------- what a meal is worth ----------------
             var mHealth = p.GetMaxHealth();
@@ -117,7 +117,7 @@ namespace PassiveTree
                 prevEitr = p.GetMaxEitr();
             }
             // The porridge must add eitr, or the eitr drop at 131 would prove nothing.
-            bad = bad + Req(Meals() == 3 && dEitr["YggdrasilPorridge"] > 0,
+            bad = bad + Ok(Meals() == 3 && dEitr["YggdrasilPorridge"] > 0,
                 "three meals eaten, each measured: health " + string.Join("/", kinds.Select(k => dHp[k].ToString("0.0"))) +
                 ", eitr " + dEitr["YggdrasilPorridge"].ToString("0.0"));
 
@@ -133,7 +133,7 @@ namespace PassiveTree
             // ---------------- the blade does not take it ----------------
             var before = p.GetSEMan().GetStatusEffects().Select(s => s.NameHash()).ToList();
             var names = p.GetSEMan().GetStatusEffects().ToDictionary(s => s.NameHash(), s => s.name);
-            bad = bad + Req(grog?.m_shared.m_consumeStatusEffect != null && p.GetSEMan().HaveStatusEffect(grog.m_shared.m_consumeStatusEffect.NameHash()),
+            bad = bad + Ok(grog?.m_shared.m_consumeStatusEffect != null && p.GetSEMan().HaveStatusEffect(grog.m_shared.m_consumeStatusEffect.NameHash()),
                 "a mead and Rested are on the player: " + before.Count + " statuses");
             // Two bearers, so one's rest can be shown not to block the other.
             var ProbeA = Spawn(RarityMods.Mod.Glutton);
@@ -156,65 +156,65 @@ namespace PassiveTree
             // The bite, the gulp and the blood are played on the player.
             var heard = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
                 .Select(t => t.name).Where(n => n == "sfx_eat" || n == "sfx_bear_bite_attack_impact" || n == "vfx_BloodHit").Distinct().ToList();
-            bad = bad + Req(heard.Count == 3, "bite, gulp and blood played on the player: " + string.Join(AgComma, heard));
+            bad = bad + Ok(heard.Count == 3, "bite, gulp and blood played on the player: " + string.Join(AgComma, heard));
 
             var takenName = times.Keys.FirstOrDefault(n => p.GetFoods().All(f => f.m_name != n || f.m_time != times[n]));
-            bad = bad + Req(Meals() == 2 && takenName != null, "one blow takes one meal: " + takenName);
+            bad = bad + Ok(Meals() == 2 && takenName != null, "one blow takes one meal: " + takenName);
             // The maximums fall by the whole meal at once.
             if (takenName != null)
             {
                 // The new maximum must equal the pre-blow maximum minus that meal's recorded
                 // share, within 0.6.
-                bad = bad + Req(Mathf.Abs(p.GetMaxHealth() - (now0 - dHp[takenName])) < 0.6f,
+                bad = bad + Ok(Mathf.Abs(p.GetMaxHealth() - (now0 - dHp[takenName])) < 0.6f,
                     "maximum health at once: " + now0.ToString("0.0") + " -> " + p.GetMaxHealth().ToString("0.0"));
-                bad = bad + Req(Mathf.Abs(p.GetMaxStamina() - (now0s - dStamina[takenName])) < 0.6f,
+                bad = bad + Ok(Mathf.Abs(p.GetMaxStamina() - (now0s - dStamina[takenName])) < 0.6f,
                     "maximum stamina at once: " + now0s.ToString("0.0") + " -> " + p.GetMaxStamina().ToString("0.0"));
-                bad = bad + Req(Mathf.Abs(p.GetMaxEitr() - (now0e - dEitr[takenName])) < 0.6f,
+                bad = bad + Ok(Mathf.Abs(p.GetMaxEitr() - (now0e - dEitr[takenName])) < 0.6f,
                     "maximum eitr at once: " + now0e.ToString("0.0") + " -> " + p.GetMaxEitr().ToString("0.0"));
             }
-            bad = bad + Req(p.GetHealth() <= p.GetMaxHealth() && p.GetStamina() <= p.GetMaxStamina() && p.GetEitr() <= p.GetMaxEitr(),
+            bad = bad + Ok(p.GetHealth() <= p.GetMaxHealth() && p.GetStamina() <= p.GetMaxStamina() && p.GetEitr() <= p.GetMaxEitr(),
                 "the bars do not stand over their maximums");
             // Each remaining meal must still have more than 5 s left.
-            bad = bad + Req(p.GetFoods().All(f => f.m_time > 5f), "the meals left lost no time");
+            bad = bad + Ok(p.GetFoods().All(f => f.m_time > 5f), "the meals left lost no time");
             // The bearer rests, and the message names the meal.
-            bad = bad + Req(Mathf.Abs(RarityMods3.Glutton.Wait(ProbeA) - wait) < 0.1f, "the bearer rests: " + RarityMods3.Glutton.Wait(ProbeA).ToString("0.0") + " s");
+            bad = bad + Ok(Mathf.Abs(RarityMods3.Glutton.Wait(ProbeA) - wait) < 0.1f, "the bearer rests: " + RarityMods3.Glutton.Wait(ProbeA).ToString("0.0") + " s");
             // Falls back to the first kind so a missing takenName does not break the prefab
             // lookup; the localized display name is what the centre message must contain.
             var shownName = Localization.instance.Localize(ZNetScene.instance.GetPrefab(takenName ?? kinds[0]).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-            bad = bad + Req(MessageHud.instance.m_messageCenterText.text.Contains(shownName), "the message names it: " + MessageHud.instance.m_messageCenterText.text);
+            bad = bad + Ok(MessageHud.instance.m_messageCenterText.text.Contains(shownName), "the message names it: " + MessageHud.instance.m_messageCenterText.text);
             // Lets status changes settle before the status list is compared again.
             yield return W(0.15f);
 
             var gone = before.Where(h => !p.GetSEMan().HaveStatusEffect(h)).ToList();
-            bad = bad + Req(p.GetSEMan().HaveStatusEffect(grog.m_shared.m_consumeStatusEffect.NameHash()) && p.GetSEMan().HaveStatusEffect("Rested".GetStableHashCode()),
+            bad = bad + Ok(p.GetSEMan().HaveStatusEffect(grog.m_shared.m_consumeStatusEffect.NameHash()) && p.GetSEMan().HaveStatusEffect("Rested".GetStableHashCode()),
                 "mead and Rested untouched; statuses gone since the blow: " + string.Join(AgComma, gone.Select(h => names[h])));
             var HudFoods = Hud.instance.m_foodIcons;
             // Icon 1 lit and icon 2 dark means exactly two meal slots are shown.
-            bad = bad + Req(HudFoods[1].gameObject.activeSelf && !HudFoods[2].gameObject.activeSelf, "the HUD holds two meals, the third slot dark");
+            bad = bad + Ok(HudFoods[1].gameObject.activeSelf && !HudFoods[2].gameObject.activeSelf, "the HUD holds two meals, the third slot dark");
 
             // ---------------- the rest, and that it does not stack ----------------
             Hit(ProbeA, -fwd);
-            bad = bad + Req(Meals() == 2, "the next blow of the same bearer takes nothing");
+            bad = bad + Ok(Meals() == 2, "the next blow of the same bearer takes nothing");
             Hit(ProbeB, -fwd);
-            bad = bad + Req(Meals() == 1, "another bearer has its own count");
+            bad = bad + Ok(Meals() == 1, "another bearer has its own count");
 
             // ---------------- and it rests out ----------------
             yield return W(wait + 0.2f);
-            bad = bad + Req(RarityMods3.Glutton.Wait(ProbeA) == 0, "the rest runs out");
+            bad = bad + Ok(RarityMods3.Glutton.Wait(ProbeA) == 0, "the rest runs out");
             Hit(ProbeA, -fwd);
             // The last meal goes, so all three maximums must be back at the empty baseline.
-            bad = bad + Req(Meals() == 0, "and it takes the next meal");
-            bad = bad + Req(Mathf.Abs(p.GetMaxHealth() - mHealth) < 0.1f && Mathf.Abs(p.GetMaxStamina() - mStamina) < 0.1f &&
+            bad = bad + Ok(Meals() == 0, "and it takes the next meal");
+            bad = bad + Ok(Mathf.Abs(p.GetMaxHealth() - mHealth) < 0.1f && Mathf.Abs(p.GetMaxStamina() - mStamina) < 0.1f &&
                 Mathf.Abs(p.GetMaxEitr() - mEitr) < 0.1f && p.GetEitr() <= mEitr + 0.01f,
                 "stripped bare: back to the empty maximums " + p.GetMaxHealth().ToString("0.0") + "/" + p.GetMaxStamina().ToString("0.0") + "/" + p.GetMaxEitr().ToString("0.0"));
 
             // ---------------- an empty stomach eats nothing and rests in no hour at all ----------------
             yield return W(wait + 0.2f);
             Hit(ProbeB, -fwd);
-            bad = bad + Req(RarityMods3.Glutton.Wait(ProbeB) == 0, "an empty stomach costs the bearer no rest");
+            bad = bad + Ok(RarityMods3.Glutton.Wait(ProbeB) == 0, "an empty stomach costs the bearer no rest");
             Refeed();
             Hit(ProbeB, -fwd);
-            bad = bad + Req(Meals() == 2, "so it bites as soon as there is food");
+            bad = bad + Ok(Meals() == 2, "so it bites as soon as there is food");
 
             // ---------------- Quickened with it: a quicker tooth ----------------
             var quick = Spawn(RarityMods.Mod.Glutton);
@@ -224,7 +224,7 @@ namespace PassiveTree
             RarityMods.Set(quick, RarityMods.Mod.Quickened | RarityMods.Mod.Glutton);
             yield return W(0.2f);
             Hit(quick, -fwd);
-            bad = bad + Req(Mathf.Abs(RarityMods3.Glutton.Wait(quick) - wait / RarityMods3.QuickRate) < 0.1f, "Quickened rests shorter: " + RarityMods3.Glutton.Wait(quick).ToString("0.0") + " s");
+            bad = bad + Ok(Mathf.Abs(RarityMods3.Glutton.Wait(quick) - wait / RarityMods3.QuickRate) < 0.1f, "Quickened rests shorter: " + RarityMods3.Glutton.Wait(quick).ToString("0.0") + " s");
 
             // ---------------- blocked, parried, or not taken at all ----------------
             var shield = GiveRaw(p, "ShieldWood");
@@ -248,20 +248,20 @@ namespace PassiveTree
             Hit(held, -fwd);
             // Dropped after every hit so a raised guard never carries into the next case.
             p.m_blocking = false;
-            bad = bad + Req(Combat.BlockCount == blocks + 1 && Meals() == 3 && RarityMods3.Glutton.Wait(held) == 0,
+            bad = bad + Ok(Combat.BlockCount == blocks + 1 && Meals() == 3 && RarityMods3.Glutton.Wait(held) == 0,
                 "a held block keeps the meal and costs no rest");
 
             // A parry is one too.
             Force(0.01f);
             Hit(held, -fwd);
             p.m_blocking = false;
-            bad = bad + Req(Combat.ParryCount == parries + 1 && Meals() == 3, "a parry keeps it too");
+            bad = bad + Ok(Combat.ParryCount == parries + 1 && Meals() == 3, "a parry keeps it too");
             Force(1f);
 
             // From behind: a raised shield blocks nothing, and the meal goes.
             Hit(held, fwd);
             p.m_blocking = false;
-            bad = bad + Req(Meals() == 2, "a raised shield does not stop a blow from behind");
+            bad = bad + Ok(Meals() == 2, "a raised shield does not stop a blow from behind");
             Refeed();
 
             // Cannot raise it: no stamina left, so the same block fails and the meal goes.
@@ -270,7 +270,7 @@ namespace PassiveTree
             Force(1f);
             Hit(slipped, -fwd);
             p.m_blocking = false;
-            bad = bad + Req(Combat.BlockCount == blocks + 1 && Meals() == 2, "a block without stamina fails, and the meal goes");
+            bad = bad + Ok(Combat.BlockCount == blocks + 1 && Meals() == 2, "a block without stamina fails, and the meal goes");
             Refeed();
 
             // An unblockable blow goes through the ward.
@@ -278,7 +278,7 @@ namespace PassiveTree
             // Passes blockable = false.
             Hit(guardless, -fwd, false);
             p.m_blocking = false;
-            bad = bad + Req(Meals() == 2, "an unblockable blow takes it through the shield");
+            bad = bad + Ok(Meals() == 2, "an unblockable blow takes it through the shield");
             Refeed();
 
             // A guard broken by stagger lets the blow through.
@@ -289,7 +289,7 @@ namespace PassiveTree
             Force(1f);
             Hit(danced, -fwd);
             p.m_blocking = false;
-            bad = bad + Req(Combat.BlockCount == blocks + 1 && Meals() == 2, "a guard broken by stagger lets it through");
+            bad = bad + Ok(Combat.BlockCount == blocks + 1 && Meals() == 2, "a guard broken by stagger lets it through");
             p.m_staggerDamage = 0f;
             Refeed();
 
@@ -300,29 +300,29 @@ namespace PassiveTree
             p.m_dodgeInvincibleCached = true;
             Hit(keeper, -fwd);
             p.m_dodgeInvincibleCached = false;
-            bad = bad + Req(IncomingHit.Dodged == dodged + 1 && Meals() == 3 && RarityMods3.Glutton.Wait(keeper) == 0,
+            bad = bad + Ok(IncomingHit.Dodged == dodged + 1 && Meals() == 3 && RarityMods3.Glutton.Wait(keeper) == 0,
                 "a dodge keeps the meal and costs no rest");
 
             // A hit taken with no attacker is not a creature's bite, and neither is a hit that is not an attack.
             Hit(null, -fwd);
-            bad = bad + Req(Meals() == 3, "a hit with no attacker (clouds, pools) takes nothing");
+            bad = bad + Ok(Meals() == 3, "a hit with no attacker (clouds, pools) takes nothing");
             Hit(keeper, -fwd, true, HitData.HitType.Undefined);
-            bad = bad + Req(Meals() == 3, "nor does a hit that is not an attack (Mirror's reflection)");
+            bad = bad + Ok(Meals() == 3, "nor does a hit that is not an attack (Mirror's reflection)");
 
             // And a creature without the mod takes nothing.
             var plain = Spawn(RarityMods.Mod.Swift);
             yield return W(0.2f);
             Hit(plain, -fwd);
-            bad = bad + Req(Meals() == 3, "a creature without the mod takes nothing");
+            bad = bad + Ok(Meals() == 3, "a creature without the mod takes nothing");
             // The previous value is saved and restored right after, so only this one hit sees
             // glutton switched off.
             var boff = CreatureRarity.ModsOff.Value; CreatureRarity.ModsOff.Value = "glutton";
             Hit(keeper, -fwd);
-            bad = bad + Req(Meals() == 3, "turned off in the window: nothing");
+            bad = bad + Ok(Meals() == 3, "turned off in the window: nothing");
             CreatureRarity.ModsOff.Value = boff;
             // m_boss is on for one hit only, exercising the boss silencing checked at 63.
             keeper.m_boss = true; Hit(keeper, -fwd); keeper.m_boss = false;
-            bad = bad + Req(Meals() == 3, "on a boss, by default: nothing");
+            bad = bad + Ok(Meals() == 3, "on a boss, by default: nothing");
 
             // The whole bonus leaves with the meal, not a fraction of it.
             p.ClearFood();
@@ -334,20 +334,20 @@ namespace PassiveTree
             p.m_customData["pt.foodcraft"] = "CookedMeat:0.25";
             Effects.RecomputeFood(p);
             var herdMax = p.GetMaxHealth();
-            bad = bad + Req(herdMax > persistantStart, "a hearty master's meal feeds more: " + persistantStart.ToString("0.0") + " -> " + herdMax.ToString("0.0"));
+            bad = bad + Ok(herdMax > persistantStart, "a hearty master's meal feeds more: " + persistantStart.ToString("0.0") + " -> " + herdMax.ToString("0.0"));
             Hit(keeper, -fwd);
             // Back at the empty baseline, not just down by the plain share, so the boosted bonus
             // left with the meal.
-            bad = bad + Req(Meals() == 0 && Mathf.Abs(p.GetMaxHealth() - mHealth) < 0.1f,
+            bad = bad + Ok(Meals() == 0 && Mathf.Abs(p.GetMaxHealth() - mHealth) < 0.1f,
                 "it goes with its whole bonus: " + p.GetMaxHealth().ToString("0.0"));
             // The marks go with the meal, so a meal eaten after is only what it says.
             yield return W(0.2f);
             // After a short wait the marks must be gone too, and the same meal eaten again gives
             // only the plain value, within 0.6.
-            bad = bad + Req(!FoodDouble.IsDoubled(p, "CookedMeat") && FoodDouble.Crafted(p, "CookedMeat") == 0,
+            bad = bad + Ok(!FoodDouble.IsDoubled(p, "CookedMeat") && FoodDouble.Crafted(p, "CookedMeat") == 0,
                 "the hearty and master marks leave with it");
             Eat("CookedMeat");
-            bad = bad + Req(Mathf.Abs(p.GetMaxHealth() - persistantStart) < 0.6f,
+            bad = bad + Ok(Mathf.Abs(p.GetMaxHealth() - persistantStart) < 0.6f,
                 "eaten again it is a plain meal: " + p.GetMaxHealth().ToString("0.0"));
 
             // ---------------- cleanup ----------------

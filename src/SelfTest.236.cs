@@ -204,7 +204,7 @@ namespace PassiveTree
         // creates.
         List<TombStone> before = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList();
         yield return DieAndRespawn(p);
-        TombStone tomb = NewGrave(before);
+        TombStone tomb = NewTombStone(before);
         // A missing grave gives a null inventory, which reads as the ring not being in the grave.
         grave = tomb ? tomb.GetComponent<Container>().GetInventory() : null;
         bool onBody = inv.GetAllItems().Any(i => PassiveTree.Gear.State.Prefab(i) == ringId);
@@ -223,7 +223,7 @@ namespace PassiveTree
         yield return Outfit(p, ringId);
         before = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList();
         yield return DieAndRespawn(p);
-        tomb = NewGrave(before);
+        tomb = NewTombStone(before);
         grave = tomb ? tomb.GetComponent<Container>().GetInventory() : null;
         inGrave = grave != null && grave.GetAllItems().Any(i => PassiveTree.Gear.State.Prefab(i) == ringId);
         Check(inGrave, $"t1439 delete unequipped: ring in the grave {inGrave} (expected True; before it was deleted with the backpack)", ref bad);
@@ -234,7 +234,7 @@ namespace PassiveTree
         yield return Outfit(p, ringId);
         before = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList();
         yield return DieAndRespawn(p);
-        tomb = NewGrave(before);
+        tomb = NewTombStone(before);
         grave = tomb ? tomb.GetComponent<Container>().GetInventory() : null;
         if (grave == null) { Check(false, "t1439 default: no grave made", ref bad); }
         else

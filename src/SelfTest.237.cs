@@ -61,7 +61,7 @@ namespace PassiveTree {
                 List<TombStone> graves = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList<TombStone>();
                 p.CreateTombStone();
                 yield return SelfTest.W(0.8f);
-                TombStone grave = SelfTest.NewGrave(graves);
+                TombStone grave = SelfTest.NewTombStone(graves);
                 Inventory gInv = (bool)grave ? grave.GetComponent<Container>().GetInventory() : null;
                 Check(helmetWorn && hammerWorn && Has("HelmetBronze") && PrefabAt(Slot.Tool0) == "Hammer" && p.IsItemEquiped(itemData), $"t1447 hard penalty + Grave Tether: broken helmet unworn in its cell {helmetWorn}, kept {Has("HelmetBronze")}; hammer in tool cell 1 {PrefabAt(Slot.Tool0)}, worn before {hammerWorn}, after {p.IsItemEquiped(itemData)} (expected True, True, Hammer, True, True)");
                 // Unity's bool conversion is false for a null or destroyed object, so cleanup runs
@@ -79,7 +79,7 @@ namespace PassiveTree {
                 List<TombStone> graves2 = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList<TombStone>();
                 p.CreateTombStone();
                 yield return SelfTest.W(0.8f);
-                TombStone grave2 = SelfTest.NewGrave(graves2);
+                TombStone grave2 = SelfTest.NewTombStone(graves2);
                 Inventory gInv2 = (bool)grave2 ? grave2.GetComponent<Container>().GetInventory() : null;
                 // Matches by prefab name, so any bronze helmet in the grave passes, not only the
                 // one from the row.
@@ -119,7 +119,7 @@ namespace PassiveTree {
                 List<TombStone> graves3 = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList<TombStone>();
                 p.CreateTombStone();
                 yield return SelfTest.W(0.8f);
-                TombStone grave3 = SelfTest.NewGrave(graves3);
+                TombStone grave3 = SelfTest.NewTombStone(graves3);
                 Inventory gInv3 = (bool)grave3 ? grave3.GetComponent<Container>().GetInventory() : null;
                 // Removes the row items from the inventory directly; tookGear then confirms the
                 // tool row is empty before the respawn handler runs.
@@ -202,7 +202,7 @@ namespace PassiveTree {
             try {
                 InventoryGui.instance.Show(null, 1);
                 yield return SelfTest.W(ArenaFlat);
-                EquipmentSheet reopened = Module.CurrentSheet;
+                Sheet reopened = Module.CurrentSheet;
                 if (reopened == null) {
                     Check(false, "t1454 no equipment window");
                 } else {
@@ -214,7 +214,7 @@ namespace PassiveTree {
                     yield return SelfTest.W(0.5f);
                     InventoryGui.instance.Show(null, 1);
                     yield return SelfTest.W(ArenaFlat);
-                    EquipmentSheet opened = Module.CurrentSheet;
+                    Sheet opened = Module.CurrentSheet;
                     bool hidden = opened != null && !opened.ToolsShown;
                     ConfigFile file = Module.ToolCells?.ConfigFile;
                     file?.Save();

@@ -53,9 +53,9 @@ namespace PassiveTree
             var belt = Give(p, "BeltStrength");                                   // Megingjord
             var wishbone = Give(p, "Wishbone");                                   // utility paper
             var wisp = Give(p, "Demister");                                       // utility paper
-            var byName = iqg(wishbone, "$item_beltymir_TW", 0f);                  // a belt by name - the name patch makes it a cell
-            var ring = iqg(wishbone, "$item_ringofstrength", 50f);                // carry weight only: a belt
-            var backpack = iqg(wishbone, "$item_backpack_leather", 100f);         // a backpack: not a belt
+            var byName = CloneWithCarry(wishbone, "$item_beltymir_TW", 0f);                  // a belt by name - the name patch makes it a cell
+            var ring = CloneWithCarry(wishbone, "$item_ringofstrength", 50f);                // carry weight only: a belt
+            var backpack = CloneWithCarry(wishbone, "$item_backpack_leather", 100f);         // a backpack: not a belt
             // The expected pattern is True False False True True False: only Megingjord, the
             // by-name belt and the 50 carry-weight ring count as belts. The message prints every
             // result, so a failure shows which item was classified wrongly.
@@ -204,7 +204,7 @@ namespace PassiveTree
             var cells = "helmet " + ElWhere(p, helmetItem) + ", hammer " + ElWhere(p, hammer)
                 + ", axe " + ElWhere(p, axe) + ", wishbone " + ElWhere(p, wb) + ", food " + ElWhere(p, food);
             var held = inv.GetAllItems().Count;
-            yield return ElDie(p);
+            yield return ElDie(p, true);
             var grave = ElGrave(p);
             // gravelen stays 0 when ElGrave finds no grave, and it is used only in the message.
             var gravelen = grave ? grave.GetComponent<Container>().GetInventory().NrOfItems() : 0;
@@ -233,7 +233,7 @@ namespace PassiveTree
             // instead.
             ElTool(p, "Hammer", Gear.Slot.Tool5);
             yield return ElSettle();
-            yield return ElDie(p);
+            yield return ElDie(p, true);
             grave = ElGrave(p);
             // hardGrave is null when no grave exists. Both counts then fall back to 0, which fails
             // the wishbone-equals-one condition.

@@ -19,6 +19,19 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        /// <summary>
+        /// The equipment-window check's state: its failure count, the wisp it gives, and the two
+        /// tests that find the wisp's effect and its copies.
+        /// </summary>
+        private sealed class bsh
+        {
+            public int bad;
+            public ItemDrop.ItemData wisp;
+            public void abwu(bool ok, string what) { if (!ok) bad++; Line("  " + what + (ok ? "" : "  ! FAIL")); }
+            public bool abwv(StatusEffect se) => se != null && wisp?.m_shared.m_equipStatusEffect != null && se.NameHash() == wisp.m_shared.m_equipStatusEffect.NameHash();
+            public bool abww(ItemDrop.ItemData it) => it != null && wisp != null && it.m_shared.m_name == wisp.m_shared.m_name;
+        }
+
         private static IEnumerator EquipUiStep(Player p)
         {
             var check = new bsh();
@@ -328,7 +341,7 @@ namespace PassiveTree
                     recipe, applied, why ?? warning, quality, sword.m_quality, levelBefore, level, propsBefore, props, damageBefore, damage));
                 if (recipe != "PT_BrandEikthyr")
                 {
-                    iqh(sword.m_quality == quality, String.Format("{0} keeps quality {1}", recipe, quality), ref check);
+                    Check(sword.m_quality == quality, String.Format("{0} keeps quality {1}", recipe, quality), ref check);
                 }
             }
             Line("  essq1028: " + (check.bad == 0 ? "OK" : check.bad + " problem(s)"));

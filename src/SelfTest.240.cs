@@ -17,11 +17,19 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using WorldAnimations;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 namespace PassiveTree {
     public static partial class SelfTest {
+        // A blockable blunt enemy hit from the foe on the local player, coming at the player's front.
+        private static HitData TryHit(Character foe, float damage) {
+            Player player = Player.m_localPlayer;
+            var h = new HitData { m_hitType = HitData.HitType.EnemyHit, m_point = player.GetCenterPoint(), m_dir = -player.transform.forward, m_blockable = true };
+            h.m_damage.m_blunt = damage;
+            h.SetAttacker(foe);
+            return h;
+        }
+
         /// <summary>
         /// Coroutine that counts failures in bad and prints one summary line at the end; the p
         /// argument is not read, because the body works on Player.m_localPlayer.
@@ -128,8 +136,8 @@ namespace PassiveTree {
                 var upgraded = old.Clone();
                 upgraded.m_customData = new Dictionary<string, string>(old.m_customData);
                 ItemBaseRolls.Stamp(upgraded);
-                var oldEvasion = EquipmentDefences.Of(old).Evasion;
-                var newEvasion = EquipmentDefences.Of(upgraded).Evasion;
+                var oldEvasion = EquipmentDefences.Of(old, 1).Evasion;
+                var newEvasion = EquipmentDefences.Of(upgraded, 1).Evasion;
                 var oldSave = new Dictionary<string, string>(old.m_customData);
                 EquipmentDefences.Of(old, 2);
                 ItemBaseRolls.Stamp(old, false);
@@ -145,7 +153,7 @@ namespace PassiveTree {
                 inventory.Save(stream);
                 var loaded = new Inventory("load", null, 4, 2);
                 loaded.Load(new ZPackage(stream.GetArray()));
-                Check(loaded.GetAllItems().Count == 1 && Mathf.Abs(EquipmentDefences.Of(loaded.GetAllItems()[0]).Evasion - newEvasion) < 0.001f, "t1866 new defence base survives native inventory serialization", ref bad);
+                Check(loaded.GetAllItems().Count == 1 && Mathf.Abs(EquipmentDefences.Of(loaded.GetAllItems()[0], 1).Evasion - newEvasion) < 0.001f, "t1866 new defence base survives native inventory serialization", ref bad);
 
                 // A legacy jewel is built by hand: one path-stat roll of 0.4, no rules key and a
                 // balance marker.

@@ -21,7 +21,6 @@ using HarmonyLib;
 using UnityEngine;
 using PassiveTree.Loot;
 using PassiveTree.UI;
-using static PassiveTree.Readable;
 
 namespace PassiveTree
 {
@@ -101,7 +100,7 @@ namespace PassiveTree
                 // takeFromWorld.
                 var portalGem = Jewels.Gem.Of(giB);
                 p.GetInventory().RemoveItem(giB);
-                Jewels.Place(p, gSock.Id, portalGem, takeFromWorld: true);
+                Jewels.Place(p, gSock.Id, portalGem, giveOld: true);
                 JewelReveal.AfterSocketChange();
                 yield return W(0.5f);
                 // The portal made by the jewel is found as a jewel slot that now has Portal size.
@@ -224,7 +223,7 @@ namespace PassiveTree
                 prog.Allocated.Add(gSocket.Id);
                 var eyeGem = Jewels.Gem.Of(gEye);
                 p.GetInventory().RemoveItem(gEye);
-                Jewels.Place(p, gSocket.Id, eyeGem, takeFromWorld: true);
+                Jewels.Place(p, gSocket.Id, eyeGem, giveOld: true);
                 JewelReveal.AfterSocketChange();
                 yield return new WaitForSecondsRealtime(0.5f);
 

@@ -18,6 +18,23 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        private struct HitProbe { public WeaponProfile profile; }
+
+        private static void Check(string what, bool ok, string detail, ref Tally t)
+        { if (!ok) t.bad++; Line("  fix1265 " + what + ": " + detail + (ok ? "" : "  ! FAIL")); }
+
+        // What a 100-point slash hit of the probe's weapon becomes after conversion and the damage
+        // increases, with the same conversion record passed to both steps.
+        private static HitData.DamageTypes MeasureHit(ref HitProbe probe)
+        {
+            var d = new HitData.DamageTypes { m_slash = 100f };
+            var conv = new Conversion.Converted();
+            StatSet s = Progress.Current.Stats;
+            Conversion.Hit(ref d, s, HitContext.Of(probe.profile, HitContext.SourceOf(probe.profile, HitTag.None), false, false, false, HitTag.None), conv);
+            DamageModel.Increase(ref d, s, 0f, conv);
+            return d;
+        }
+
         private static IEnumerator Fix1265Step(Player p, bool rangedPoolsOnly = false)
         {
             // ErrStart is paired with ErrStop on the last line, whose result is printed as the

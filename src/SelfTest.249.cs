@@ -18,6 +18,18 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+	private struct Probe { public Player p; public int bad; }
+
+	private static void Expect(bool ok, string s, ref Probe st) { if (!ok) st.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+	/// <summary>The first fishing float with a live networked record that this player owns, or null.</summary>
+	private static FishingFloat FindFloat(ref Probe st)
+	{
+		foreach (FishingFloat f in FishingFloat.GetAllInstances())
+			if (f != null && f.m_nview != null && f.m_nview.GetZDO() != null && f.GetOwner() == st.p) return f;
+		return null;
+	}
+
 	/// <summary>
 	/// It yields WaitForSeconds and nested enumerators, so it only works when Unity drives it as a
 	/// coroutine.
@@ -138,7 +150,7 @@ public static partial class SelfTest
 		}
 		else
 		{
-			Line("  t1282 Perch takes: " + BaitsTaken(perch) + "; Coral Cod takes: " + BaitsTaken(coralCod));
+			Line("  t1282 Perch takes: " + BaitList(perch) + "; Coral Cod takes: " + BaitList(coralCod));
 			// Logs which types prefix Fish.TestBate, so the result can be read against the patches
 			// that are active.
 			Patches patchInfo = Harmony.GetPatchInfo(AccessTools.Method(typeof(Fish), "TestBate"));

@@ -19,6 +19,49 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        private struct CheckScope { public Player p; public int bad; public InventoryGui gui; }
+
+        private static void Check(bool ok, string s, ref CheckScope a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+        // The total stack count of items from the given prefab in an inventory.
+        private static int CountItems(Inventory inv, string prefab) =>
+            inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        private sealed class StationScope
+        {
+            public Inventory inv;
+            public CraftingStation station;
+            public int index;
+            public RecipeScope recipeScope;
+
+            // One line on every condition the craft depends on: the station and its distance, the
+            // recipe's place in the list, requirements, materials ("name have/need"), room and timer.
+            internal string Why(ref CheckScope state)
+            {
+                Recipe recipe = recipeScope.recipe;
+                CraftingStation current = state.p.GetCurrentCraftingStation();
+                string materials = string.Join(AgComma, recipe.m_resources
+                    .Where(r => r?.m_resItem != null)
+                    .Select(r => r.m_resItem.name + " " + CountItems(inv, r.m_resItem.name) + "/" + r.GetAmount(1))
+                    .ToArray());
+                return string.Format("station {0} (distance {1:0.0} m, use {2}, needs L{3}), ",
+                        current != null ? current.m_name + " L" + current.GetLevel(true) : AgNone,
+                        station != null ? Vector3.Distance(station.transform.position, state.p.transform.position) : -1f,
+                        station?.m_useDistance,
+                        recipe.m_minStationLevel)
+                    + string.Format("known {0}, listed at {1}, selected {2}, station ok {3}, ",
+                        state.p.IsRecipeKnown(recipe.m_item.m_itemData.m_shared.m_name),
+                        index,
+                        state.gui.m_selectedRecipe.Recipe == recipe,
+                        state.p.RequiredCraftingStation(recipe, 1, true))
+                    + string.Format("have requirements {0}, materials [{1}], room {2}, crafting timer {3:0.00}",
+                        state.p.HaveRequirements(recipe, false, 1, 1),
+                        materials,
+                        inv.CanAddItem(recipe.m_item.gameObject, recipe.m_amount),
+                        state.gui.m_craftTimer);
+            }
+        }
+
         private static IEnumerator Fix1288Step(Player p)
         {
             // CheckScope is a struct, so it has to be filled field by field and passed by ref to
@@ -303,7 +346,7 @@ namespace PassiveTree
                 }
                 // The index is -1 when the recipe is not listed. SetRecipe is then skipped and the
                 // Why text logged after crafting shows the reason.
-                stationScope.index = scope.gui.m_availableRecipes.FindIndex(recipeScope.Matches);
+                stationScope.index = scope.gui.m_availableRecipes.FindIndex(recipeScope.IsRecipe);
                 if (stationScope.index >= 0)
                 {
                     AccessTools.Method(typeof(InventoryGui), "SetRecipe").Invoke(scope.gui, new object[] { stationScope.index, false });

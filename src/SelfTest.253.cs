@@ -75,7 +75,7 @@ namespace PassiveTree
             // Fallbacks make a missing canvas fail the check. With no bag canvas the bag order is
             // -1, and with no tree canvas the tree order is 1000, so -1 > 1000 is false.
             int treeOrder = canvasT != null ? canvasT.rootCanvas.sortingOrder : 1000;
-            int bagOrder = BagCanvasOf(gui.m_player)?.sortingOrder ?? -1;
+            int bagOrder = CanvasOf(gui.m_player)?.sortingOrder ?? -1;
             Check(bagOrder > treeOrder, string.Format("t2137 bag order {0} above the tree {1}", bagOrder, treeOrder));
             yield return Shot("t2137-bag-over-tree", ArenaBumpsMax);
             // A second Tab press must close only the bag and leave the tree open.

@@ -296,9 +296,9 @@ namespace PassiveTree
             Expect(!sheet.DollDrawn,
                 $"folded: doll picture not drawn: {!sheet.DollDrawn}", ref bad);
             Expect(overlaps == 0,
-                $"folded: {cells.Count} cells drawn, overlapping pairs {overlaps} {string.Join(Comma, shown)} (expected 0)", ref bad);
+                $"folded: {cells.Count} cells drawn, overlapping pairs {overlaps} {string.Join(AgComma, shown)} (expected 0)", ref bad);
             Expect(outside == 0,
-                $"folded: cells outside the panel or the screen {outside} {string.Join(Comma, lost)} (expected 0)", ref bad);
+                $"folded: cells outside the panel or the screen {outside} {string.Join(AgComma, lost)} (expected 0)", ref bad);
             // A tab with xMin below 0 has been pushed off the left screen edge.
             Expect(button.gameObject.activeInHierarchy
                 && ScreenRect(button.transform as RectTransform).xMin >= 0,

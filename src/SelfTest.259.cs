@@ -28,6 +28,28 @@ namespace PassiveTree
         /// in order: several later checks reuse the sword from the first roll and the shared rng,
         /// so reordering changes both the results and the printed rolls.
         /// </summary>
+        // A JSON string: the text in quotes, with quotes and backslashes escaped and control
+        // characters dropped.
+        private static string JsonQuote(string s)
+        {
+            var sb = new StringBuilder("\"");
+            foreach (char c in s ?? "") if (c == '"' || c == '\\') sb.Append('\\').Append(c); else if (c >= 0x20) sb.Append(c);
+            return sb.Append('"').ToString();
+        }
+
+        // A number as the export writes it: whole numbers bare, others to two places, always with a dot.
+        private static string JsonNumber(float v) =>
+            Mathf.Abs(v - Mathf.Round(v)) < 1e-3f
+                ? Mathf.RoundToInt(v).ToString(System.Globalization.CultureInfo.InvariantCulture)
+                : v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+
+        // Puts what a disenchant returns into the player's bag; a missing prefab or a zero amount gives nothing.
+        private static void GrantDrop(Player p, ItemDrop drop, int amount)
+        {
+            if (drop == null || amount <= 0) return;
+            p.GetInventory().AddItem(drop.gameObject.name, amount, 1, 0, p.GetPlayerID(), p.GetPlayerName(), false, false);
+        }
+
         private static IEnumerator GearLootStep(Player p)
         {
             Clear(p);
@@ -74,9 +96,9 @@ namespace PassiveTree
                         var high = d.Tier("T5");
                         var top = d.Tier("T0");
                         json.Append(JsonQuote(d.Id)).Append(":[")
-                            .Append(JsonQuote(low != null ? AutoTextValue(d, low.Min) : "")).Append(',')
-                            .Append(JsonQuote(high != null ? AutoTextValue(d, high.Max) : "")).Append(',')
-                            .Append(JsonQuote(top != null ? AutoTextValue(d, top.Max) : "")).Append("],");
+                            .Append(JsonQuote(low != null ? global::Selnotix.Api.AffixCatalog.Line(d, low.Min) : "")).Append(',')
+                            .Append(JsonQuote(high != null ? global::Selnotix.Api.AffixCatalog.Line(d, high.Max) : "")).Append(',')
+                            .Append(JsonQuote(top != null ? global::Selnotix.Api.AffixCatalog.Line(d, top.Max) : "")).Append("],");
                     }
                 }
                 // Drops the trailing comma left by the last entry. When nothing was appended the

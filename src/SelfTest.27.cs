@@ -143,6 +143,8 @@ namespace PassiveTree
                 Ac(sting != null && stingPierce > 0 && Mathf.Approximately(sting.m_itemData.m_shared.m_damages.m_pierce, stingPierce), $"the base sting deals {stingPierce:0.##} pierce, half a flint knife's base damage");
                 ItemDrop grantedDrop = ObjectDB.instance.GetItemPrefab(gem.PrefabId)?.GetComponent<ItemDrop>();
                 var card = GemText.Card(grantedDrop?.m_itemData);
+                // The value of the card's metric row whose label, tags stripped, reads as the id's text.
+                string iqu(string id, string label) => card?.Metrics.FirstOrDefault(m => Plain(m.Key) == L.Id(id, label)).Value;
                 // Formats the sting value with "0.##" and L.Numbers so it compares equal to the
                 // text on the card. An empty Requires means the card shows no casting restriction.
                 Ac(card != null && iqu("gem.metric.swarm-mosquito-health", "Mosquito health") == "12" && iqu("gem.metric.swarm-sting-pierce", "Sting pierce damage") == stingPierce.ToString("0.##", L.Numbers) && string.IsNullOrEmpty(card.Requires), "the card shows rank-one health, the real sting damage and unrestricted hand casting");

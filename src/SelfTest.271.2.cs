@@ -175,6 +175,14 @@ namespace PassiveTree
             Progress.DevAffixesChanged();
         }
 
+        private sealed class jp
+        {
+            public int bad;
+            public Progress pr;
+            public void pov(bool ok, string text) { if (!ok) bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
+            public bool pow(string id) => pr.CanAllocate(id);
+        }
+
         // [points1024] a drained monolith kept in the character copy comes back after the world forgets it,
         // and nodes allocated over budget survive reading the character until the settle window ends.
         static IEnumerator PointsChecks(Player p)

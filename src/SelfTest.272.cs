@@ -173,7 +173,8 @@ namespace PassiveTree
             List<PassiveTree.Encounters.Halls.HallsSuite.Trap> holes = PassiveTree.Encounters.Halls.HallsSuite.Traps(pl)
                 .Where(t => t.Kind == "pit" || t.Kind == "tiles").ToList();
             List<PassiveTree.Encounters.Halls.HallsSuite.Gate> gates = PassiveTree.Encounters.Halls.HallsSuite.Gates(pl);
-            List<PassiveTree.Encounters.Halls.HallsSuite.Chamber> chambers = PassiveTree.Encounters.Halls.HallsSuite.Chambers(pl);
+            List<PassiveTree.Encounters.Halls.HallsSuite.Box> chambers = PassiveTree.Encounters.Halls.HallsSuite.Chambers(pl);
+            var dodge = new TrapDodge { holes = holes, l = pl, chambers = chambers, run = run };
             // Ends early as soon as the run leaves phase 1.
             for (int seg = 0; seg + 1 < route.Count && run.Phase == 1; seg++)
             {
@@ -184,7 +185,7 @@ namespace PassiveTree
                 int steps = Mathf.Max(1, Mathf.CeilToInt(span / 2f));
                 for (int step = 1; step <= steps && run.Phase == 1; step++)
                 {
-                    Vector3 station = SafeStation(Vector3.Lerp(a, b, (float)step / steps), b - a);
+                    Vector3 station = dodge.AroundTraps(Vector3.Lerp(a, b, (float)step / steps), b - a);
                     foreach (PassiveTree.Encounters.Halls.HallsSuite.Gate g in gates)
                     {
                         if (run.GateOpen(g.N)) continue;
@@ -196,7 +197,7 @@ namespace PassiveTree
                         if (!(Vector3.Dot(station - g.Pos, g.Forward) >= -0.5f)) continue;
                         if (!(PassiveTree.Encounters.Halls.HallsRooms.Flat(station, g.Pos) < 8f)) continue;
                         // A lever belongs to a gate when its Option equals the gate number.
-                        PassiveTree.Encounters.Halls.HallsProp lever = HProps(run, PassiveTree.Encounters.Halls.PropKind.Lever).FirstOrDefault(l => l.Option == g.N);
+                        PassiveTree.Encounters.Halls.HallsProp lever = HProps(run, PassiveTree.Encounters.Halls.PropKind.Lever).FirstOrDefault(l => l.Ref == g.N);
                         if (lever != null)
                         {
                             // Stands ArenaFlat in front of the lever on the floor, raised 0.4 so

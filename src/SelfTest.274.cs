@@ -19,6 +19,35 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Carved boards over many seeds: each keeps its entry, its boss cell, the reserved boss row
+        // and a way of the shortest length; the boards that fell back to the full mask are counted.
+        static void MapMasks()
+        {
+            Line("  -- masks");
+            int bad = 0, fallbacks = 0;
+            string first = null;
+            for (int seed = 1; seed <= 200; seed++)
+            {
+                HallMap m = HallMapBoard.NewBoard(seed, out bool fallback);
+                if (fallback) fallbacks++;
+                if (!HallMapBoard.Verify(m, out string why))
+                {
+                    bad++;
+                    if (first == null) first = "seed " + seed + ": " + why;
+                }
+            }
+            Ac(bad == 0, "200 carved boards verify: " + bad + " refused" + (first != null ? " (" + first + ")" : "") + ", " + fallbacks + " on the fallback mask");
+        }
+
+        // The demo board's cells read their shapes from the board's own connections.
+        static void MapShapes()
+        {
+            Line("  -- shapes");
+            HallMap demo = HallMapDemo.Make(Theme.Ash, 0);
+            var got = HallMapDemo.Shapes.Select(kv => (cell: kv.Key, want: kv.Value, shape: HallMapBoard.ShapeOf(demo, kv.Key.Item1, kv.Key.Item2, out _))).ToList();
+            Ac(got.All(g => g.shape == g.want), "demo shapes by the board: " + string.Join(", ", got.Select(g => g.cell.Item1 + "," + g.cell.Item2 + " " + g.shape + (g.shape == g.want ? "" : " (expected " + g.want + ")"))));
+        }
+
         // HallMaps self-check, phased. A part starting with 'rs' runs only that restart check;
         // otherwise each requested part runs its step, and everything the test changed is
         // restored at the end, which logs:

@@ -20,6 +20,21 @@ namespace PassiveTree
     /// </summary>
     public static partial class SelfTest
     {
+        // One ram push from the creature, taken on the raised shield as a plain block; the wear is
+        // given in blocks (the shield's durability drain per block), the shield starting full.
+        private static float Iwi(Character ram, Player p, float bp, float max)
+        {
+            ItemDrop.ItemData shield = p.GetCurrentBlocker();
+            if (shield == null) return 0f;
+            shield.m_durability = max;
+            p.m_blocking = true;
+            p.m_blockTimer = 1f;
+            ShieldOps.TestRamHit(p, ram, bp * 0.98f);
+            p.m_blocking = false;
+            float drain = shield.m_shared.m_useDurabilityDrain;
+            return drain > 0f ? (max - shield.m_durability) / drain : max - shield.m_durability;
+        }
+
         private static IEnumerator Halls1116Step(Player p)
         {
             // The counters are reset before any step, so the summary reports only this run.
@@ -116,7 +131,7 @@ namespace PassiveTree
                 Ac(hmRun != null, "the run's lobby is here");
                 // Even on this yield break, the finally block below still runs.
                 if (hmRun == null) yield break;
-                yield return Until(() => hmRun.alShowed, 60f);
+                yield return Until(() => hmRun.Plan != null, 60f);
 
                 // t2313: a creature queued for a writer that never queued it must still come out on time.
                 hmRun.nview.ClaimOwnership();

@@ -33,7 +33,7 @@ namespace PassiveTree
                 // Aimed steeply down so the swing strikes the ground instead of air.
                 var aim = (p.transform.forward - Vector3.up * .8f).normalized;
                 p.SetLookDir(aim);
-                yield return Go(p, null, false, answer: true);
+                yield return Go(p, null, false, topUp: true);
                 yield return Done(p);
             }
             // Five are created, but the alive count should equal the spore limit because the
@@ -57,7 +57,7 @@ namespace PassiveTree
             var wall = wallPrefab != null ? UnityEngine.Object.Instantiate(wallPrefab, wallSpot, Quaternion.LookRotation(look)) : null;
             yield return new WaitForSecondsRealtime(.5f);
             made0 = CreatedTargets.Made;
-            var wallShot = Go(p, null, false, answer: true);
+            var wallShot = Go(p, null, false, topUp: true);
             yield return wallShot;
             yield return Done(p);
             Line("  t923 spore from a hit on an obstacle (stone wall): created " + (CreatedTargets.Made - made0)

@@ -336,5 +336,26 @@ namespace PassiveTree
                 Line("  hallsbosssize: " + (acBad == 0 ? "OK" : acBad.ToString() + " problem(s)") + "; errors: " + ErrStop());
             }
         }
+
+        private sealed class BossRowScope
+        {
+            public (Theme, string[], string) row;
+            public bool IsBossRoom(RoomDef d) => d.Type == RoomType.BossRoom && d.Biome == row.Item1;
+        }
+
+        private sealed class BossRunScope
+        {
+            public HallMap m;
+            public HallMapRun run;
+            public void Put(int c, int r, string id)
+            {
+                int i = m.Cells.FindIndex(x => x.C == c && x.R == r);
+                MapCell cell = m.Cells[i];
+                cell.Room = id;
+                m.Cells[i] = cell;
+            }
+            public void SetRun(HallMapRun r) => run = r;
+            public bool LobbyReady() => run.Plan != null;
+        }
     }
 }

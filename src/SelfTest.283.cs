@@ -284,7 +284,7 @@ public static partial class SelfTest
             int floors = route.Floors;
             yield return Until(() => HallsPoints.Granted(Player.m_localPlayer) >= 2 * floors, 6f);
             p = Player.m_localPlayer;
-            Ac(HallsPoints.Granted(p) == 2 * floors && Enumerable.Range(1, floors).All(pair => HallsPoints.Holds(p, pair)),
+            Ac(HallsPoints.Granted(p) == 2 * floors && Enumerable.Range(1, floors).All(pair => HallsPoints.Has(p, pair)),
                 string.Format("every floor's altar on a fresh character: pairs 1..{0}, {1} points (expected {2})", floors, HallsPoints.Granted(p), 2 * floors));
             // The altar key for floor 1 of this run is its id with dashes turned into x, plus
             // "f1". Applying it again must return 0.

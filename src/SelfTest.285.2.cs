@@ -14,6 +14,14 @@ public static partial class SelfTest
     /// equips what it needs, spawns greydwarfs and logs measured values beside the expected ones,
     /// so stages must stay in order.
     /// </summary>
+    private sealed class na
+    {
+        public Action<HitData> bolt;
+        // The bolt with one thing changed each: radius 3, and pierce instead of fire.
+        public void ptd(HitData h) { bolt(h); h.m_radius = 3f; }
+        public void pte(HitData h) { bolt(h); h.m_damage = new HitData.DamageTypes { m_pierce = 30f }; }
+    }
+
     private static IEnumerator ShieldMasteries(Player p)
     {
         var shots = new na();

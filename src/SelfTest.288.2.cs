@@ -117,7 +117,7 @@ namespace PassiveTree {
       InventoryGui.instance.Show(null);
       yield return W(1f);
       var grid = InventoryGui.instance.m_playerGrid;
-      int rows = Equipment.BackpackRows(p);
+      int rows = Selnotix.Api.Equipment.BackpackRows(p);
       float expect = rows * grid.m_elementSpace;
       float got = grid.m_gridRoot != null ? grid.m_gridRoot.rect.height : -1f;
       Check(Mathf.Abs(expect - got) < 2f,
@@ -169,7 +169,7 @@ namespace PassiveTree {
       var stonePrefab = ZNetScene.instance.GetPrefab("Stone");
       if (stonePrefab == null) Line("  t1325: SKIP, no Stone prefab");
       else {
-        var spotA = GroundPoint(p.transform.position + dirA * 3f);
+        var spotA = RcGroundPoint(p.transform.position + dirA * 3f);
         float ground = spotA.y;
         var oreA = UnityEngine.Object.Instantiate(stonePrefab, spotA - Vector3.up * 0.4f, Quaternion.identity);
         made.Add(oreA);
@@ -206,7 +206,7 @@ namespace PassiveTree {
       if (widened == null || patch == null || beech == null) {
         Check(false, $"t1314 widened swing check unavailable (field {widened != null}, prefix {patch != null}, beech {beech != null})");
       } else {
-        var treeA = UnityEngine.Object.Instantiate(beech, GroundPoint(p.transform.position + dirA * 6f + Vector3.right * 4f), Quaternion.identity);
+        var treeA = UnityEngine.Object.Instantiate(beech, RcGroundPoint(p.transform.position + dirA * 6f + Vector3.right * 4f), Quaternion.identity);
         made.Add(treeA);
         var groundA = new GameObject("PT_review1020_ground");
         made.Add(groundA);

@@ -19,6 +19,12 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        private struct Fails { public int bad; }
+        private static void Expect(bool ok, string s, ref Fails a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+        // The stats of the one who wears the head gem: the local player's.
+        private static StatSet Wearer() => Progress.Current?.Stats;
+
         /// <summary>
         /// Checks three things: every burst name resolves to an effect, failed lookups are
         /// remembered, and showing a burst is quick and leaves only copies without a network view.
@@ -144,8 +150,8 @@ namespace PassiveTree
 
                 string home0 = GemBoard.HomeOf(granted);
                 GemInstance g = GemPlayer.State.At(home0);
-                Ac(g != null && g.Rank == GemLevels.GrantedNow(granted),
-                    $"the row grants it at home, level {(g == null ? -1 : g.Rank)} (grant curve at player level {Progress.Current?.Level}: {GemLevels.GrantedNow(granted)})");
+                Ac(g != null && g.Rank == PassiveTree.Gems.GemLevels.GrantedNow(granted),
+                    $"the row grants it at home, level {(g == null ? -1 : g.Rank)} (grant curve at player level {Progress.Current?.Level}: {PassiveTree.Gems.GemLevels.GrantedNow(granted)})");
                 // Baseline for the check after the move. Maximum eitr must stay within 0.5 of this
                 // value, which shows no reserve was taken.
                 float eitr0 = p.GetMaxEitr();

@@ -66,7 +66,7 @@ namespace PassiveTree
             // before the star floor is checked.
             if (RarityRoll.MaxStars != null) { RarityRoll.MaxStars.Value = 12; }
             var topRoom = PassiveTree.Encounters.HallMaps.HallMapDefs.Rooms.First(r => r.Type == PassiveTree.Encounters.HallMaps.RoomType.BossRoom && r.Biome == Theme.Mountain && r.Hildir == null && !r.Unique);
-            var m = PassiveTree.Encounters.HallMaps.HallMapDemo.Make(Theme.Forest, topRoom: topRoom.Id);
+            var m = PassiveTree.Encounters.HallMaps.HallMapDemo.Make(Theme.Forest, top: topRoom.Id);
             hmTestMaps.Add(m.Id);
             foreach (var (id, affixTier) in new[] { ("boss-stars", 1), ("stars-all", 1), ("extra-bosses", 5), ("unique-sure", 1), ("kill-loot", 1) }) {
                 m.Affixes.Add(new PassiveTree.Encounters.HallMaps.MapAffix { Id = id, Tier = affixTier, Roll = 1f });
@@ -121,7 +121,7 @@ namespace PassiveTree
         private static IEnumerator HmBossHildir(Player p)
         {
             Line("  -- hildir: Zil and Thungr on top --");
-            var m = PassiveTree.Encounters.HallMaps.HallMapDemo.Make(Theme.Plains, topRoom: "PT_HallRoom_BossRoom_ZilThungr");
+            var m = PassiveTree.Encounters.HallMaps.HallMapDemo.Make(Theme.Plains, top: "PT_HallRoom_BossRoom_ZilThungr");
             hmTestMaps.Add(m.Id);
 
             var launchH = HmLaunch(m, p.GetPlayerID());

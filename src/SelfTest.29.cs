@@ -252,10 +252,10 @@ namespace PassiveTree
                 BoardState aboard = BoardState.Parse(GemPlayer.Raw); BoardState after = GemPlayer.State;
                 // Every receipt of the board before death must be in the record after it.
                 bool survived = aboard != null && before != null && before.Receipts.All(aboard.Receipts.Contains);
-                // The saved and the in-use board must match the pre-death board under isv; the
+                // The saved and the in-use board must match the pre-death board under isu; the
                 // revision may grow but must not fall.
-                bool keptSame = aboard != null && isv(aboard) == isv(before) && isv(after) == isv(before) && aboard.Revision >= before.Revision && survived;
-                Ac(keptSame, "after death and respawn: saved board " + (isv(aboard) == isv(before) ? "same" : isv(aboard) + " (was " + isv(before) + ")") + ", in use " + (isv(after) == isv(before) ? "same" : isv(after)) + ", revision " + before?.Revision + " -> " + aboard?.Revision + ", receipts kept " + survived);
+                bool keptSame = aboard != null && isu(aboard) == isu(before) && isu(after) == isu(before) && aboard.Revision >= before.Revision && survived;
+                Ac(keptSame, "after death and respawn: saved board " + (isu(aboard) == isu(before) ? "same" : isu(aboard) + " (was " + isu(before) + ")") + ", in use " + (isu(after) == isu(before) ? "same" : isu(after)) + ", revision " + before?.Revision + " -> " + aboard?.Revision + ", receipts kept " + survived);
                 Line("  stale writes refused during the respawn: " + (GemPlayer.StaleRefused - refusedBefore) + " (the log has the caller of each)");
             }
             else Ac(false, "no new player after death");

@@ -46,7 +46,7 @@ namespace PassiveTree
             // Implicits hold resistance in whole percent, so the expected value is divided by 100:
             // an implicit of 13 is expected as 0.13.
             Note(string.Format("fire resistance from rings {0:0.###} (get {1:0.###}, slotted {2:0.###}) (expected {3:0.###}), attack damage +{4:0.#} (expected {5})",
-                Resistances.Of(stats, Subject.Fire), stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire)), stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire).Slotted()),
+                Resistances.Of(stats, Subject.Fire, 0f), stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire)), stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire).Slotted()),
                 Implicits.Value(fire, Rings.FireResist) / 100f, stats.Flat(Stat.DamagePct, Subjects.Of(Subject.Attack).Slotted()), Implicits.Value(physical, Rings.AttackDamage)));
             Mod nn = Rings.FireResist.Grants(13);
             var ms = Implicits.Mods(fire);
@@ -55,7 +55,7 @@ namespace PassiveTree
             // live stats without anything else being worn.
             var fresh = new StatSet();
             fresh.AddAll(ms);
-            Note($"  debug fresh set: get fire {fresh.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire)):0.###}, resist {Resistances.Of(fresh, Subject.Fire):0.###}");
+            Note($"  debug fresh set: get fire {fresh.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire)):0.###}, resist {Resistances.Of(fresh, Subject.Fire, 0f):0.###}");
             // the ring cluster nodes of the tree, summed: ring seats and the affix effect on prefixes and suffixes
             string[] ringNodes = { "own9962", "own9968", "own9974", "own9980", "own9986", "own10953", "own10959", "own10965", "own10971",
                 "own10977", "own10983", "own10989", "own12119", "own12125", "own12131", "own12137", "own12143", "own12149",
@@ -65,7 +65,7 @@ namespace PassiveTree
             // Ids missing from the tree are skipped and only counted, so the report shows how many
             // of the 23 were found rather than failing.
             foreach (string id in ringNodes) if (Tree.Nodes.TryGetValue(id, out Node nd)) { nn2++; treePile.AddAll(nd.Mods); }
-            float seats = treePile.Get(Stat.RingSlots, Subjects.Of(Subject.Ring).Slotted());
+            float seats = treePile.Get(Stat.EquipmentSlots, Subjects.Of(Subject.Ring).Slotted());
             float pre = PassiveTree.Loot.GearEvaluator.RingAffixEffect(treePile, Subject.Prefixes);
             float suf = PassiveTree.Loot.GearEvaluator.RingAffixEffect(treePile, Subject.Suffixes);
             Note($"ring clusters: nodes {nn2}/23, seats +{seats} (expected 8), prefix values +{pre:0.###} suffix +{suf:0.###} (expected 0.24, 0.21)");
@@ -122,7 +122,7 @@ namespace PassiveTree
             }
             // Gives the stats time to follow the rerolls before the live resistance is read.
             yield return new WaitForSecondsRealtime(0.5f);
-            Note($"first essence x40 on the fire ring: values {string.Join(",", seen.OrderBy(x => x))} (expected several, all 10-15: {inRange}); stats now {Resistances.Of(Progress.Current.Stats, Subject.Fire):0.###} for value {Implicits.Value(fire, Rings.FireResist)}");
+            Note($"first essence x40 on the fire ring: values {string.Join(",", seen.OrderBy(x => x))} (expected several, all 10-15: {inRange}); stats now {Resistances.Of(Progress.Current.Stats, Subject.Fire, 0f):0.###} for value {Implicits.Value(fire, Rings.FireResist)}");
             GameObject rune = ObjectDB.instance.GetItemPrefab("PT_GreatRuneOfFirstEssence");
             Note($"rune prefab {rune != null}, recipe {ObjectDB.instance.m_recipes.Any(r => r.m_item != null && r.m_item.name == "PT_GreatRuneOfFirstEssence")}");
             // Fixed seeds here and for the rare ring make the rolls repeat from run to run.

@@ -22,6 +22,48 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // The working values of HpBarsStep: the row of greydwarfs with their modifier sets and stars.
+        private sealed class HpBarsState
+        {
+            public Player p;
+            public int bad;
+            public Vector3 fwd;
+            public Quaternion look;
+            public RarityMods.Mod[] sets;
+            public int[] starsOf;
+            public List<Character> made;
+            public Vector3[] corners;
+
+            public void Check(bool ok, string s) { if (!ok) bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+            // Holds the view down the row and lets the bars redraw.
+            public IEnumerator Settle()
+            {
+                p.transform.rotation = look;
+                yield return W(ArenaFlat);
+            }
+
+            // Logs each greydwarf's bar: its width against the game's and where it sits on screen.
+            public void Measure(string label)
+            {
+                for (int i = 0; i < made.Count; i++)
+                {
+                    Character c = made[i];
+                    if (c == null || !EnemyHud.instance.m_huds.TryGetValue(c, out EnemyHud.HudData hud) || hud.m_gui == null)
+                    {
+                        Line("  " + label + " #" + i + ": no bar");
+                        continue;
+                    }
+                    bool measured = RarityHud.Widths(hud.m_gui, out float shown, out float game);
+                    ((RectTransform)hud.m_gui.transform).GetWorldCorners(corners);
+                    Line(string.Format("  {0} #{1} ({2} mods, {3} stars): bar {4:0.#} (game {5:0.#}{6}), screen x {7:0}-{8:0}, y {9:0}-{10:0}",
+                        label, i, sets[i], starsOf[i], shown, game, measured ? "" : ", not measured", corners[0].x, corners[2].x, corners[0].y, corners[2].y));
+                }
+            }
+
+            public IEnumerator Shot(string name) => SelfTest.Shot(name, 0.2f);
+        }
+
         private static IEnumerator HpBarsStep(Player p)
         {
             // every hp bar: a row of greydwarfs (level 1 plain, the rest rare with more and more
@@ -94,7 +136,7 @@ namespace PassiveTree
                     c.SetLevel(s.starsOf[i] + 1);
                     // Only index 0 stays Normal, giving a plain bar to compare the rare ones
                     // against.
-                    CreatureRarity.Set(c, i == 0 ? ItemRarity.Normal : ItemRarity.Rare);
+                    CreatureRarity.Set(c, i == 0 ? ItemRarity.Common : ItemRarity.Rare);
                     RarityMods.Set(c, s.sets[i]);
                     s.made.Add(c);
                 }
@@ -166,6 +208,9 @@ namespace PassiveTree
             Line("  hpbars: " + (s.bad == 0 ? "OK" : s.bad.ToString() + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
+
+        private struct HudEditState { public int bad; }
+        private static void Check(bool ok, string s, ref HudEditState a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 
         private static IEnumerator HudEditStep(Player p)
         {

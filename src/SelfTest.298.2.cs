@@ -17,6 +17,24 @@ namespace PassiveTree;
 /// Self-test + screenshot capture.
 /// </summary>
 public static partial class SelfTest {
+    private sealed class om {
+        public int bad;
+        public System.Random rng;
+        public ItemDrop.ItemData fail;
+        public void puz(bool ok, string what) {
+            if (!ok) bad++;
+            Line((ok ? "  ok   " : "  FAIL ") + what);
+        }
+        // Every item is a fresh copy rolled as a magic drop at the given level from the shared generator.
+        public ItemDrop.ItemData pva(string id, int level) {
+            ItemDrop.ItemData item = ItemCopy(id);
+            LootRoller.Generate(item, level, ItemRarity.Magic, 0f, rng, "drop", out _);
+            return item;
+        }
+        // Compares against the item's live custom data, so it reflects any change Apply made.
+        public bool pvb(KeyValuePair<string, string> kv) => fail.m_customData.TryGetValue(kv.Key, out var value) && value == kv.Value;
+    }
+
     private static IEnumerator RuneChange1025(Player p) {
         var core = new om();
         ErrStart();

@@ -40,6 +40,8 @@ namespace PassiveTree
                 bad++;
                 Line("  FAIL " + what + ": " + detail);
             }
+            // The implicit lines of a tooltip probe on one line, for the failure detail.
+            string ProbeText(List<string> rows) => "[" + string.Join(" | ", rows) + "]";
             Clear(p);
             var db = ObjectDB.instance;
             var beltA = Give(p, "PT_BeltPlains");
@@ -60,9 +62,9 @@ namespace PassiveTree
             // SequenceEqual needs the same lines in the same order, so food must come before
             // potion.
             Check("rolled, no Alt", plain.SequenceEqual(shownBoth),
-                Probe(plain) + " (expected " + Probe(shownBoth) + ")");
+                ProbeText(plain) + " (expected " + ProbeText(shownBoth) + ")");
             Check("rolled, Alt", alt.SequenceEqual(altBoth),
-                Probe(alt) + " (expected " + Probe(altBoth) + ")");
+                ProbeText(alt) + " (expected " + ProbeText(altBoth) + ")");
 
             // What it costs on a bench. The crafting preview shows the range only and never gets rolled,
             // and the template is drawn the same way.
@@ -82,14 +84,14 @@ namespace PassiveTree
                 var got = ItemTooltip.ImplicitProbe(crafted, alted);
                 Check("crafting preview" + (alted ? ", Alt" : ""),
                     got.SequenceEqual(crafting) && !crafted.m_customData.ContainsKey("pt.implicit"),
-                    Probe(got) + ", rolled into the preview " + crafted.m_customData.ContainsKey("pt.implicit")
-                    + " (expected " + Probe(crafting) + ", False)");
+                    ProbeText(got) + ", rolled into the preview " + crafted.m_customData.ContainsKey("pt.implicit")
+                    + " (expected " + ProbeText(crafting) + ", False)");
             }
             // The template is probed without Alt and must also match the range-only lines without
             // gaining pt.implicit.
             var fresh = ItemTooltip.ImplicitProbe(recipeItem, false);
             Check("template", fresh.SequenceEqual(crafting) && !recipeItem.m_customData.ContainsKey("pt.implicit"),
-                Probe(fresh) + " (expected " + Probe(crafting) + ")");
+                ProbeText(fresh) + " (expected " + ProbeText(crafting) + ")");
 
             // The null-conditionals skip this check when the BeltStrength prefab or its ItemDrop
             // is absent; the expected carry weight is whatever EquipCarryWeight returns, as text.
@@ -100,7 +102,7 @@ namespace PassiveTree
                 var want = new List<string> { Implicits.Line(Implicits.Food, "<color=#FFFFFF>(1-3)</color>"),
                     Implicits.Line(Implicits.CarryWeight, Implicits.EquipCarryWeight(belt0).ToString()) };
                 Check("Megingjord template (food 1-3, shown carry weight)", got.SequenceEqual(want),
-                    "Megingjord " + Probe(got) + " (expected " + Probe(want) + ")");
+                    "Megingjord " + ProbeText(got) + " (expected " + ProbeText(want) + ")");
             }
 
             // The whole thing at the bench: every recipe known, a workbench placed in front of the player,

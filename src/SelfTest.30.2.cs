@@ -49,6 +49,22 @@ namespace PassiveTree
             if (spread < 0.05) return $"the frame is one texture (brightness spread {spread:0.000})";
             var cx = (left + right) / 2; var cy = (bottom + top) / 2;
             var halfW = (right - left) / 2; var halfH = (top - bottom) / 2;
+            // The mean brightness of the frame inside x0..x1, y0..y1 (viewport units), leaving out the box
+            // ex0..ex1, ey0..ey1 when cut is set.
+            float Ring(float x0, float x1, float y0, float y1, bool cut, float ex0, float ex1, float ey0, float ey1)
+            {
+                double s = 0; int n = 0;
+                int i0 = Mathf.Clamp((int)(x0 * w), 0, w - 1), i1 = Mathf.Clamp((int)(x1 * w), 0, w - 1);
+                int j0 = Mathf.Clamp((int)(y0 * h), 0, h - 1), j1 = Mathf.Clamp((int)(y1 * h), 0, h - 1);
+                for (int j = j0; j <= j1; j++)
+                    for (int i = i0; i <= i1; i++)
+                    {
+                        float u = (i + 0.5f) / w, v = (j + 0.5f) / h;
+                        if (cut && u >= ex0 && u <= ex1 && v >= ey0 && v <= ey1) continue;
+                        s += Luma(px[j * w + i]); n++;
+                    }
+                return n > 0 ? (float)(s / n) : 0f;
+            }
             var inner = Ring(cx - halfW * 0.6f, cx + halfW * 0.6f, cy - halfH * 0.6f, cy + halfH * 0.6f, false, 0f, 1f, 0f, 1f);
             // The outer ring covers 1.8 half-widths and 1.6 half-heights and leaves out 1.1 of
             // each. That keeps the door frame's own edge out of both the inside and the ring.

@@ -19,6 +19,13 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    // Leaves exactly n of the seed in the bag: every stack of it is taken out, then n are added.
+    private static void SetSeeds(int n, ItemDrop seedItem, Inventory inv, string seed)
+    {
+        inv.RemoveItem(seed, inv.CountItems(seed, -1, true), -1, true);
+        if (n > 0) inv.AddItem(seedItem.gameObject, n);
+    }
+
     private static IEnumerator Inbox1119cStep(Player p)
     {
         ErrStart();
@@ -313,7 +320,7 @@ public static partial class SelfTest
         foreach (var pre in ZNetScene.instance.m_prefabs)
         {
             if (pre == null || pre.GetComponentInChildren<Feast>(true) == null) continue;
-            var cook = pre.GetComponent<Piece>()?.m_resources?.FirstOrDefault(r => r.m_resItem != null && FeastBehaviour.FishMeats.Contains(r.m_resItem.m_itemData.m_shared.m_name));
+            var cook = pre.GetComponent<Piece>()?.m_resources?.FirstOrDefault(r => r.m_resItem != null && ServedFood.Cooked(r.m_resItem.m_itemData.m_shared));
             if (cook != null)
             {
                 feastPrefab = pre;

@@ -199,7 +199,7 @@ namespace PassiveTree
                 string show = ItemGrants.Line(staff) ?? "";
                 string full = StatText.Describe(Stat.GiantLeap, 1f) ?? "";
                 string word = string.Format(L.Id("gem.grant.level", "Level {0}"), leap.TopRank);
-                string shown = string.Format(L.Id("gem.grant.level", "Level {0}"), GemLevels.GrantedNow(leap));
+                string shown = string.Format(L.Id("gem.grant.level", "Level {0}"), PassiveTree.Gems.GemLevels.GrantedNow(leap));
                 // The item line must hold a gem link followed by the top-rank level text, the
                 // tree's description must show the level granted now, and the line must begin with
                 // the first ten characters of the stat's flag text.

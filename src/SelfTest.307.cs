@@ -296,7 +296,7 @@ namespace PassiveTree
             Ac(beacons, $"the Wishbone hears a buried chest: range {froma.GetComponent<Beacon>()?.m_range}");
 
             // The server opens it as its own step.
-            var opened = Encounters.TreasureMaps.ServerOpen(a.Id, mine, session, default(ZDOID));
+            var opened = Encounters.TreasureMaps.ServerOpen(a.Id, mine, session);
             yield return W(ArenaBumpsMax);
             // Waits up to 3 seconds for the Beacon component to be removed after the server opens
             // the chest.
@@ -315,7 +315,7 @@ namespace PassiveTree
             b2.By = mine;
             b2.Cache = new ZDOID(555, 123456);
             put.Invoke(null, new object[] { b2 });
-            bool answered = Encounters.TreasureMaps.ServerOpen(b.Id, mine, session, default(ZDOID));
+            bool answered = Encounters.TreasureMaps.ServerOpen(b.Id, mine, session);
             yield return W(ArenaBumpsMax);
             Ac(answered && fromb.StateNow >= 2, $"t2173 a spent map's chest opens: ok {answered}, chest state {fromb.StateNow}");
             // The reward stage of chest b is awaited but not checked, so this wait only keeps the

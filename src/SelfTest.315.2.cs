@@ -162,7 +162,7 @@ namespace PassiveTree
             // up to 6 s in 0.25 s steps.
             for (float t = 0; t < 6f && act == null; t += 0.25f)
             {
-                act = Sigrid.All.FirstOrDefault(s => s.Z.m_uid == zid);
+                act = Sigrid.All.FirstOrDefault(s => s.View != null && s.View.IsValid() && s.View.GetZDO().m_uid == zid);
                 yield return W(0.25f);
             }
             Ac(act != null, "her object is in the world");
@@ -189,7 +189,7 @@ namespace PassiveTree
             var prices = Sigrid.ReadPrices(arch);
             // The nine stock positions follow a fixed layout: 0-2 gear, 3-5 runes or currency, 6-7
             // material stacks, 8 the map slot.
-            Ac(stock.Count == 9 && stock.Take(3).All(i => i != null && Rarity.CanHave(i) && Rarity.Of(i) >= Rarity.Magic),
+            Ac(stock.Count == 9 && stock.Take(3).All(i => i != null && Rarity.CanHave(i) && Rarity.Of(i) >= ItemRarity.Magic),
                "three pieces of gear, magic or better: " + string.Join(AgComma, stock.Take(3).Select(i => i != null ? i.m_dropPrefab.name + " " + Rarity.Of(i) : "-")));
             Ac(stock.Skip(3).Take(3).All(i => i != null), "three runes or currency: " + string.Join(AgComma, stock.Skip(3).Take(3).Select(i => i == null ? "-" : i.m_dropPrefab.name + " x" + i.m_stack)));
             Ac(stock.Skip(6).Take(2).All(i => i != null && i.m_stack > 1), "two stacks of materials: " + string.Join(AgComma, stock.Skip(6).Take(2).Select(i => i == null ? "-" : i.m_dropPrefab.name + " x" + i.m_stack)));

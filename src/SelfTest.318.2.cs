@@ -15,7 +15,7 @@ namespace PassiveTree
         // collections and heap per minute, then reports the trend.
         private static IEnumerator SoakRun(Player p)
         {
-            SoakState state = new SoakState();
+            SoakScope state = new SoakScope();
             state.p = p;
             ErrStart();
             Clear(state.p);
@@ -50,7 +50,7 @@ namespace PassiveTree
             }
             catch (Exception e)
             {
-                state.Fail("smelter", e);
+                state.Report("smelter", e);
             }
             // The no-placement-cost flag is read before it is changed so the finally block can
             // restore the player's own setting.
@@ -128,7 +128,7 @@ namespace PassiveTree
                             }
                             catch (Exception e)
                             {
-                                state.Fail("PerfDeep", e);
+                                state.Report("PerfDeep", e);
                                 state.deepMine = true;
                             }
                         }
@@ -161,15 +161,15 @@ namespace PassiveTree
                             // This direction is the tangent of the circle at the current angle, so
                             // the player faces along the walking path.
                             Vector3 dir = new Vector3(-Mathf.Sin(angle), 0f, Mathf.Cos(angle));
-                            state.Stand(pos);
+                            state.MoveTo(pos);
                             state.p.SetLookDir(dir, 0f);
                             state.p.transform.rotation = Quaternion.LookRotation(dir);
                         }
                         else if (sec < 30f)
                         {
-                            if (state.Once("fight"))
+                            if (state.First("fight"))
                             {
-                                state.Stand(Ground(home) + Vector3.up * 0.05f);
+                                state.MoveTo(Ground(home) + Vector3.up * 0.05f);
                                 for (int i = 0; i < 3; i++)
                                 {
                                     Character foe = RcSpawn("Greydwarf", home + fw * 3f + right * (float)(i - 1) * 1.5f, -fw);
@@ -189,7 +189,7 @@ namespace PassiveTree
                                 // The next swing time is read from the real clock, so the swing
                                 // rate does not depend on the frame rate.
                                 nextSwing = Time.realtimeSinceStartup + ArenaFlat;
-                                Character target = foes.Where((Character f) => f != null && !f.IsDead()).OrderBy(state.DistanceTo).FirstOrDefault();
+                                Character target = foes.Where((Character f) => f != null && !f.IsDead()).OrderBy(state.DistanceFrom).FirstOrDefault();
                                 if (target != null)
                                 {
                                     Vector3 toTarget = target.transform.position - state.p.transform.position;
@@ -206,7 +206,7 @@ namespace PassiveTree
                                     // to 1.6 m short of it so the swing can land.
                                     if (toTarget.magnitude > 2.2f)
                                     {
-                                        state.Stand(Ground(target.transform.position - toTarget.normalized * 1.6f) + Vector3.up * 0.05f);
+                                        state.MoveTo(Ground(target.transform.position - toTarget.normalized * 1.6f) + Vector3.up * 0.05f);
                                     }
                                     state.p.StartAttack(null, false);
                                 }
@@ -216,7 +216,7 @@ namespace PassiveTree
                         {
                             // Foes are removed at 30 s so each cycle begins the fight with a fresh
                             // set of three and they do not pile up across minutes.
-                            if (state.Once("foes gone"))
+                            if (state.First("foes gone"))
                             {
                                 foreach (Character foe in foes)
                                 {
@@ -227,20 +227,20 @@ namespace PassiveTree
                                 }
                                 foes.Clear();
                             }
-                            if (state.Once("inv open"))
+                            if (state.First("inv open"))
                             {
                                 InventoryGui.instance?.Show(null, 1);
                             }
                             // The inventory stays open from 30 s to 33 s and the tree window from
                             // 35 s to 38 s, so each window is open for at least a few seconds.
-                            if (sec >= 33f && state.Once("inv close"))
+                            if (sec >= 33f && state.First("inv close"))
                             {
                                 InventoryGui.instance?.Hide();
                             }
                         }
                         else if (sec < SweepRadius)
                         {
-                            if (state.Once("tree open"))
+                            if (state.First("tree open"))
                             {
                                 TreeWindow.Ensure();
                                 TreeWindow window = TreeWindow.Instance;
@@ -249,7 +249,7 @@ namespace PassiveTree
                                     window.Open();
                                 }
                             }
-                            if (sec >= 38f && state.Once("tree close"))
+                            if (sec >= 38f && state.First("tree close"))
                             {
                                 TreeWindow window = TreeWindow.Instance;
                                 if (window != null && TreeWindow.IsOpen)
@@ -260,7 +260,7 @@ namespace PassiveTree
                         }
                         else if (sec < 45f)
                         {
-                            if (sec >= 41f && state.Once("craft"))
+                            if (sec >= 41f && state.First("craft"))
                             {
                                 InventoryGui gui = InventoryGui.instance;
                                 Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault((Recipe r) => r != null && r.m_item != null && r.m_item.name == "Club");
@@ -293,7 +293,7 @@ namespace PassiveTree
                         }
                         else if (sec < 50f)
                         {
-                            if (state.Once("build"))
+                            if (state.First("build"))
                             {
                                 Piece piece = ZNetScene.instance.GetPrefab("wood_wall_half")?.GetComponent<Piece>();
                                 if (piece != null)
@@ -324,7 +324,7 @@ namespace PassiveTree
                                     }
                                 }
                             }
-                            if (sec >= 48f && state.Once("unbuild"))
+                            if (sec >= 48f && state.First("unbuild"))
                             {
                                 foreach (GameObject go in built)
                                 {
@@ -348,7 +348,7 @@ namespace PassiveTree
                         {
                             // Once("smelt") is tested first, so this step is used up for the
                             // minute even when the smelter is missing.
-                            if (state.Once("smelt") && smelter != null && smelter.m_nview != null && smelter.m_nview.IsValid())
+                            if (state.First("smelt") && smelter != null && smelter.m_nview != null && smelter.m_nview.IsValid())
                             {
                                 for (int i = 0; i < 3; i++)
                                 {
@@ -362,7 +362,7 @@ namespace PassiveTree
                             // At 58 s drops within 8 m of the smelter are destroyed, with
                             // ownership claimed first, so the bars made in this cycle do not pile
                             // up.
-                            if (sec >= 58f && state.Once("bars gone") && smelter != null)
+                            if (sec >= 58f && state.First("bars gone") && smelter != null)
                             {
                                 foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
                                 {
@@ -377,7 +377,7 @@ namespace PassiveTree
                     }
                     catch (Exception e)
                     {
-                        state.Fail("cycle step at " + sec.ToString("0") + " s", e);
+                        state.Report("cycle step at " + sec.ToString("0") + " s", e);
                     }
                     yield return null;
                 }
@@ -427,7 +427,7 @@ namespace PassiveTree
                         }
                     }
                 }
-                state.Stand(Ground(home) + Vector3.up * 0.05f);
+                state.MoveTo(Ground(home) + Vector3.up * 0.05f);
             }
             // The first minute's heap is the baseline for the trend line; with no minutes it is 0.
             long firstHeap = minutes.Count > 0 ? minutes[0].Heap : 0L;
@@ -438,7 +438,7 @@ namespace PassiveTree
                 // only for whole minutes. Minutes starting at or after 360 s are marked as timed.
                 Line(string.Format("  minute {0}{1}: frames {2} ({3:0} fps), over 50 ms {4}, over 100 ms {5}, over 200 ms {6}, worst {7:0} ms, GC +{8}, mono heap {9} MB", i + 1, state.deepMine && i * 60f >= 360f ? " (hooks timed)" : "", m.Frames, m.Frames / 60f, m.Over50, m.Over100, m.Over200, m.Worst, m.Gc, m.Heap / 1048576L));
             }
-            List<SoakMinute> trend = minutes.Where(state.ForTrend).ToList();
+            List<SoakMinute> trend = minutes.Where(state.InDeepMine).ToList();
             // The trend averages the first two and last two minutes that ForTrend keeps, so it
             // needs at least four; spikes are called growing only if the end average is more than
             // 2 per minute above the start.

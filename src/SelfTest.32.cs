@@ -141,7 +141,7 @@ public static partial class SelfTest
         }
 
         Ac(bad.Count == 0, "working auras on the status bar with their gems' pictures; wrong: [" + string.Join(AgComma, bad) + "]");
-        yield return GbShot("gemui-aura-status", 0.2f);
+        yield return Shot("gemui-aura-status", 0.2f);
         GemPlayer.TestSet(BoardState.Fresh());                                       // the auras go with the board
         yield return W(ArenaBumpsMax);
     }

@@ -111,7 +111,7 @@ namespace PassiveTree
             // The pending list is checked before the wood is removed, because freeing slots lets
             // the waiting room move into the pack. Items are matched by their resolved display
             // name.
-            bool parked = Merchants.Pending(p).Any(i => i.m_shared.m_name == defs[1].ResolvedName());
+            bool parked = Merchants.Pending(p).Any(i => HallMapItems.DefOf(i)?.Id == defs[1].Id);
             foreach (var one in burned) { p.GetInventory().RemoveItem(one); }
             // After the wood is gone, the step waits 4 seconds so the pending room has time to
             // arrive.
@@ -137,7 +137,7 @@ namespace PassiveTree
 
             // The same use sent again: one rune renews once.
             string txn = HallMapClient.LastTxn;
-            HallMapClient.Send("gate:" + g, HallMapServer.Op.Renew, txn, -1, 0, 0, "PT_RuneOfRenewedTrade");
+            HallMapClient.Send("gate:" + g, HallMapServer.Op.Renew, txn, -1, 0, 0, "PT_RuneOfRenewedTrade", 1, null);
             yield return W(1f);
             HallMapShop.Ask(g);
             yield return W(1f);

@@ -102,9 +102,9 @@ public static partial class SelfTest
 
         (int, int)? CellOf(HallMapBoard.CellKind kind)
         {
-            for (int y = 0; y < bb.Height; y++)
-                for (int x = 0; x < bb.Width; x++)
-                    if (bb.KindAt(x, y) == kind)
+            for (int y = 0; y < bb.H; y++)
+                for (int x = 0; x < bb.W; x++)
+                    if (HallMapBoard.KindOf(bb, x, y) == kind)
                         return (x, y);
             return null;
         }

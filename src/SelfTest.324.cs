@@ -14,6 +14,15 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    private static void iry(bool ok, string text, ref bvt a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
+
+    private sealed class bvu
+    {
+        public HashSet<string> known;
+        // A known material is forgotten for the check; the caller adds it back afterwards.
+        public bool acbz(string name) => known != null && known.Remove(name);
+    }
+
     private static IEnumerator MastRecipe1021Step(Player p)
     {
         ErrStart();

@@ -602,6 +602,12 @@ public static partial class SelfTest
                 .Where(kv => kv.Key == "pt.bosses" || kv.Key.StartsWith("pt.wk.") || kv.Key.StartsWith("pt.wkn."))
                 .ToDictionary(kv => kv.Key, kv => kv.Value);
 
+        // The keys missing, added or changed between two record sets; empty when they match.
+        string RecordDiff(Dictionary<string, string> before, Dictionary<string, string> after) =>
+            string.Join(" | ", before.Keys.Union(after.Keys).OrderBy(k => k)
+                .Where(k => !before.TryGetValue(k, out string x) || !after.TryGetValue(k, out string y) || x != y)
+                .Select(k => k + ": " + (before.TryGetValue(k, out string x) ? x : "-") + " -> " + (after.TryGetValue(k, out string y) ? y : "-")).ToArray());
+
         void SeedRecords()
         {
             p.m_customData["pt.bosses"] = "defeated_" + MonolithBoss.Rungard.Key + ",defeated_" + MonolithBoss.Morgrim.Key;

@@ -21,6 +21,9 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        private struct CheckTally { public int bad; }
+        static void Check(bool ok, string s, ref CheckTally a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
         private static IEnumerator Mem1023Step(Player p)
         {
             CheckTally tally = default(CheckTally);

@@ -68,7 +68,7 @@ namespace PassiveTree
                     Tunables.TestSet("gem." + visit.Item1 + ".cooldown", 0f);
 
                     GemDef gem = GemCatalog.Find(visit.Item1);
-                    Node start;
+                    PassiveTree.Gems.Node start;
                     if (!GemPlayer.Scheme.Nodes.TryGetValue(home.Id, out start))
                         start = null;
                     // Energy starts at 0, so the count of blows to 100 depends only on the

@@ -16,6 +16,13 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+  // Spawns the prefab at the point and keeps it in the list for the final cleanup; null when the prefab is unknown.
+  static Character Test_Spawn(string prefab, Vector3 at, List<Character> spawned) {
+    Character c = RcSpawn(prefab, at, Vector3.zero);
+    if (c != null) spawned.Add(c);
+    return c;
+  }
+
   /// <summary>The Reflection's test: its prefab, its glass and its greatsword, its health and stars against the Deep North's bosses, its shroud, its size, and that it falls.</summary>
   private static IEnumerator MirrorBoss1130Step(Player p) { ErrStart(); acBad = 0;
     yield return ToArena(p);

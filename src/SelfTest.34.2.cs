@@ -30,7 +30,7 @@ namespace PassiveTree
                 Encounters.HallMaps.HallMapRun inst = null;
                 yield return HmEnterLobby(p, run, x => inst = x);
                 if (inst == null) { Ac(false, "no instance"); yield break; }
-                yield return Until(() => inst.Door == 2);
+                yield return Until(() => inst.Door == 2, 12f);
                 var room = inst.Plan.Cells.First(c => c.C == 2 && c.R == 1);
                 Move(Player.m_localPlayer, inst.World(room.At + new Vector3(-3f, .5f, -3f)));
                 yield return Until(() => inst.CellState(room.Index) == 1, 6f);

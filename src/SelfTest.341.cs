@@ -142,7 +142,7 @@ public static partial class SelfTest
                     raised.Select(c => CreatureLevels.Of(c).ToString())) + ")");
             Ac(raised.All(c => !BaseAI.IsEnemy(boss, c) && BaseAI.IsEnemy(c, p)),
                 "none of them turns on the Reflection; each is the player's enemy");
-            Ac(raised.All(c => MirrorRoom.Active.Contains(c)), "all of them inside the room");
+            Ac(raised.All(c => MirrorRoom.Active != null && Vector3.ProjectOnPlane(c.transform.position - MirrorRoom.Active.Centre, Vector3.up).magnitude <= MirrorRoom.Radius), "all of them inside the room");
             // Each raised creature is slain so that planting can end; the next wait expects
             // Planting to clear within 6 s.
             foreach (var s in raised) Slay(s, p);
@@ -173,7 +173,7 @@ public static partial class SelfTest
                 FindObjectsSortMode.None).Where(f => f != null
                 && f.name.StartsWith("PoV_MirrorBoss_Shard")).ToList();
             Ac(MirrorBoss.FanShards - shards0 == 7 && shards.Count >= 1
-                && shards.All(f => f.Seen),
+                && shards.All(f => f.Shown),
                 $"the Fan's shards carry the room and are seen on its far side " +
                     $"({MirrorBoss.FanShards - shards0} thrown, {shards.Count} still flying)");
             RcPut(boss, centre + fwd * 6f);

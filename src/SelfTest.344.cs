@@ -20,6 +20,24 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // A mirror on the ground at the point (its own height when there is no ground), turned to the local player.
+        private static MirrorEncounter McrPin1205(Vector3 at, ref ZoneSystem zs) {
+            if (zs != null && zs.GetGroundHeight(at, out float y)) {
+                at.y = y;
+            }
+            Vector3 look = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position - at : Vector3.forward;
+            look.y = 0f;
+            return MirrorEncounter.SpawnAt(at, look.sqrMagnitude < 0.01f ? 0f : Quaternion.LookRotation(look).eulerAngles.y);
+        }
+
+        // Destroys a standing mirror with its record; nothing happens when it is already gone.
+        private static void McrRepeatStep(MirrorEncounter e, ref ZoneSystem zs) {
+            if (e != null && ZNetScene.instance != null) {
+                e.GetComponent<ZNetView>().ClaimOwnership();
+                ZNetScene.instance.Destroy(e.gameObject);
+            }
+        }
+
         private static IEnumerator MirrorPin1205Step(Player p) {
             ErrStart();
             // acBad is shared across steps, so it is zeroed here and the summary line counts only

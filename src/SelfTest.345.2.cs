@@ -122,7 +122,7 @@ namespace PassiveTree
                 // A block timer of 1 s counts as a plain block, held long enough that it is not
                 // read as a parry.
                 p.m_blockTimer = 1f;
-                p.Damage(Bash(p, foe));
+                p.Damage(BlockableHit(p, foe));
                 // Blocking is forced only around this one Damage call and cleared right after, so
                 // the flag never outlasts the hit.
                 p.m_blocking = false;
@@ -158,7 +158,7 @@ namespace PassiveTree
                 // the stamina-debt test.
                 p.m_blockTimer = 0.05f;
                 bool blocking = p.IsBlocking();
-                p.Damage(Bash(p, foe));
+                p.Damage(BlockableHit(p, foe));
                 p.m_blocking = false;
                 // The parry flag is true only if a parry fired within the last 0.1 s, that is,
                 // from this very hit.

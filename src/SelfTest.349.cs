@@ -177,7 +177,7 @@ namespace PassiveTree
             // Applies a flat game-capacity bonus of 10 on its own, and the next Tick pushes it
             // into the item definitions. A baseline of, say, 50 must read as more than 50
             // afterwards.
-            Rows(new Mod(Stat.GameCapacityFlat, 10, PctEffects: false));
+            Rows(new Mod(Stat.GameCapacityFlat, 10, more: false));
             yield return W(0.7f);
             ResourceCells.Tick(p);
             foreach (string mt in mats)

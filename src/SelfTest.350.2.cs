@@ -143,7 +143,7 @@ namespace PassiveTree
                 // The live count is taken just before the rune so the check can tell that a new
                 // telegraph appeared rather than one already there.
                 int before = GroundTelegraph.Living;
-                RarityMods2.Element shape = sameMob != null ? RarityMods2.TestCarve(sameMob, player.transform.position) : RarityMods2.Element.None;
+                RarityMods2.Element? shape = sameMob != null ? RarityMods2.TestCarve(sameMob, player.transform.position) : (RarityMods2.Element?)null;
                 // Two frames pass so the telegraph made by the rune is registered and has built
                 // its mesh before it is looked up.
                 yield return null;

@@ -89,7 +89,7 @@ namespace PassiveTree
                         }
                         var current = UITooltip.m_current;
                         var tip = UITooltip.m_tooltip;
-                        if (current == null || tip == null) { SelfTest.gjn(false, "t1497 " + side.Item1 + ": no tooltip", ref cs); continue; }
+                        if (current == null || tip == null) { SelfTest.Expect(false, "t1497 " + side.Item1 + ": no tooltip", ref cs); continue; }
                         RectTransform tt = tip.transform.GetChild(0) as RectTransform;
                         Rect tipRect = PassiveTree.Gear.TooltipBeside.ScreenRect(tt);
                         // Centers the tooltip 4 pixels in from the chosen edge, or on the screen
@@ -150,7 +150,7 @@ namespace PassiveTree
                         // screen or over the tooltip or each other, and the tooltip itself on
                         // screen.
                         bool alls = windows.Count == worn.Count && windows.Count > 0 && off == 0 && cmp == 0 && overlaps == 0 && onScreen;
-                        SelfTest.gjn(alls, string.Format("t1497 {0}: tooltip {1:0}-{2:0} x {3:0}-{4:0} of {5}x{6} (on screen {7}), {8} comparison window(s): beside {9}, below {10}, above {11}; off screen {12}, over the tooltip {13}, over each other {14}", side.Item1, tipRect.xMin, tipRect.xMax, tipRect.yMin, tipRect.yMax, Screen.width, Screen.height, onScreen, windows.Count, beside, below, above, off, cmp, overlaps), ref cs);
+                        SelfTest.Expect(alls, string.Format("t1497 {0}: tooltip {1:0}-{2:0} x {3:0}-{4:0} of {5}x{6} (on screen {7}), {8} comparison window(s): beside {9}, below {10}, above {11}; off screen {12}, over the tooltip {13}, over each other {14}", side.Item1, tipRect.xMin, tipRect.xMax, tipRect.yMin, tipRect.yMax, Screen.width, Screen.height, onScreen, windows.Count, beside, below, above, off, cmp, overlaps), ref cs);
                         yield return SelfTest.Shot("tips1022-" + side.Item1, 0.3f);
 
                         // Clears the comparison windows and the tooltip before the next position
@@ -176,7 +176,7 @@ namespace PassiveTree
                 // the mod's implicit row. Skipped when absent.
                 var belt = SelfTest.Give(p, "PT_BeltPlains");
                 var implicits = Selnotix.Api.Tooltip.Implicits(belt);
-                SelfTest.gjn(implicits.Count > 0 && Selnotix.Api.Pov.Has("tooltip.implicits"), "t1498 API implicit rows of a plains belt: " + string.Join(" | ",
+                SelfTest.Expect(implicits.Count > 0 && Selnotix.Api.Pov.Has("tooltip.implicits"), "t1498 API implicit rows of a plains belt: " + string.Join(" | ",
                     implicits.Select((Selnotix.Api.AffixRow a) => a.Name).ToArray()), ref cs);
                 var tooltipsType = AccessTools.TypeByName("SeneaLUI.Inv.Tips");
                 var forItem = (tooltipsType == null ? null : AccessTools.Method(tooltipsType, "ForItem"));
@@ -212,7 +212,7 @@ namespace PassiveTree
                     // Markup tags are stripped before comparing with the plain labels. With no
                     // implicit rows the expected label is "?", which makes the check fail.
                     string expected = implicits.Count > 0 ? System.Text.RegularExpressions.Regex.Replace(implicits[0].Name, "<[^>]+>", "").Trim() : "?";
-                    SelfTest.gjn(labels.Contains(expected), "t1498 TalmeVik tooltip rows: " + string.Join(" | ", labels.ToArray()), ref cs);
+                    SelfTest.Expect(labels.Contains(expected), "t1498 TalmeVik tooltip rows: " + string.Join(" | ", labels.ToArray()), ref cs);
                 }
                 SelfTest.Clear(p); SelfTest.Rows(Array.Empty<Mod>());
 

@@ -179,9 +179,9 @@ namespace PassiveTree
                 var implicitRow = Implicits.Rows(jewel).FirstOrDefault();
                 // The stat is chosen from the implicit's id. Anything other than dexterity or
                 // intelligence falls back to Strength.
-                Stat stat = implicitRow.Item1 != null && implicitRow.Item1.Id == "jewel-dexterity" ? Stat.Dexterity
-                    : implicitRow.Item1 != null && implicitRow.Item1.Id == "jewel-intelligence" ? Stat.Intelligence
-                    : Stat.Strength;
+                Stat stat = implicitRow.Item1 != null && implicitRow.Item1.Id == "jewel-dexterity" ? Stat.AttrDexterity
+                    : implicitRow.Item1 != null && implicitRow.Item1.Id == "jewel-intelligence" ? Stat.AttrIntelligence
+                    : Stat.AttrStrength;
                 Check(GemEffects.CorruptMagic(jewel) && implicitRow.Item1 != null, string.Format(
                     "t1970 jewel is magic {0} and corrupted {1}, implicit {2} {3}",
                     Rarity.Of(jewel), ItemCorruption.Is(jewel), implicitRow.Item1?.Id, implicitRow.Item4));

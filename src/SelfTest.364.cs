@@ -22,7 +22,7 @@ namespace PassiveTree
             // ErrStop is called on both the early exit and the normal end, so every path that
             // starts here reports its errors.
             ErrStart();
-            Tally tally;
+            Tally tally = new Tally();
             // Tally is a struct assigned field by field; Check takes it by ref, so every failure
             // raises the same bad count.
             tally.bad = 0;
@@ -74,8 +74,8 @@ namespace PassiveTree
                 yield return NetQA.Spawn("Greyling", p.transform.position + ahead * 2.5f + Vector3.Cross(Vector3.up, ahead) * ArenaFlat, false, 6000f, second, 15f, 0f, true, true, false);
                 yield return W(1f);
 
-                Character a = CharacterOf(first);
-                Character b = CharacterOf(second);
+                Character a = CharacterOf(first.Id);
+                Character b = CharacterOf(second.Id);
                 // Both must exist and belong to the helper, otherwise the damage checks below
                 // would only measure local enemies.
                 Check(a != null && b != null && NetQA.OwnedByOther(first.Id) && NetQA.OwnedByOther(second.Id),

@@ -229,7 +229,7 @@ namespace PassiveTree {
                 // The stagger threshold is read by reflection through AccessTools, using the
                 // method name exactly as spelled, to get a baseline before the rows apply.
                 var staggerMethod = AccessTools.Method(typeof(Character), "GetStaggerTreshold"); float staggerBefore = (float)staggerMethod.Invoke(p, null);
-                var staff = Give(p, "StaffFireball"), shieldItem = Give(p, "ShieldWood");
+                var staff = Give(p, "StaffFireball"); var shieldItem = Give(p, "ShieldWood");
                 // Yielding to Wield lets equipping finish before the staff's damage is read.
                 yield return Wield(p, staff);
                 float physBefore = staff == null ? 0f : staff.GetDamage().GetTotalDamage();

@@ -221,6 +221,7 @@ namespace PassiveTree
             yield return W(ArenaFlat);
 
             SE_Finder se = p.GetSEMan().GetStatusEffects().OfType<SE_Finder>().FirstOrDefault();
+            abd finder = new abd { se = se };
             if (se == null)
             {
                 Ac(false, "Wishbone: no finder effect on the character after wearing it");
@@ -242,19 +243,19 @@ namespace PassiveTree
                 // row change before the beacon is read.
                 yield return W(0.7f);
 
-                Beacon bare = FinderBeacon(se);
+                Beacon bare = BeaconTick(ref finder);
                 float bareFactor = UtilityItems.FinderRange(p);
                 // The row is limited to the Finder subject; the later general row without Overs
                 // must leave the factor at 1.
                 Rows(new[] { new Mod(Stat.RangePct, 0.5f, false) { Form = Form.Inc, Overs = new[] { Subject.Finder } } });
                 yield return W(0.7f);
 
-                Beacon boosted = FinderBeacon(se);
+                Beacon boosted = BeaconTick(ref finder);
                 float boostedFactor = UtilityItems.FinderRange(p);
                 Rows(new[] { new Mod(Stat.RangePct, 0.5f, false) { Form = Form.Inc } });
                 yield return W(0.7f);
 
-                Beacon general = FinderBeacon(se);
+                Beacon general = BeaconTick(ref finder);
                 float generalFactor = UtilityItems.FinderRange(p);
                 Ac(bare != beacon && Mathf.Approximately(bareFactor, 1f),
                     $"Wishbone without the row: a beacon of range 20 at 26 m is not heard (factor {bareFactor:0.##})");

@@ -76,6 +76,23 @@ public static partial class SelfTest
     foreach (var z in foes) if (z) ZNetScene.instance.Destroy(z.gameObject);
     if (sk) ZNetScene.instance.Destroy(sk.gameObject);
     Line("  ownedkills: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
+
+    // A foe of the prefab 2 m before the killer, kept in the list with its id in ids, then a
+    // lethal blow from the killer.
+    IEnumerator Zci(Character killer, string prefab, List<Character> into)
+    {
+      Vector3 f = killer.transform.forward;
+      Character foe = RcSpawn(prefab, killer.transform.position + f * 2f, -f);
+      into.Add(foe);
+      if (foe == null) yield break;
+      ids.Add(foe.GetZDOID());
+      yield return W(0.5f);
+      var blow = new HitData { m_point = foe.GetCenterPoint(), m_dir = f, m_hitType = killer is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
+      blow.m_damage.m_slash = 1e6f;
+      blow.SetAttacker(killer);
+      foe.Damage(blow);
+      yield return W(1.2f);
+    }
   }
 
   /// <summary>«PaleBurn1210Step» — fire as a control, then «Pale Flame» (the class's

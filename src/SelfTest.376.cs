@@ -17,6 +17,15 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // One 40 fire burning tick from the player on the foe, as periodic damage; tick is that hit as the foe took it.
+        private static void BurningTick(Player p, Character foe, out HitData tick)
+        {
+            HitData.DamageTypes fire = default;
+            fire.m_fire = 40f;
+            GemHits.DealPeriodic(foe, p, fire, HitData.HitType.Burning);
+            tick = GemHits.LastPeriodic;
+        }
+
         /// <summary>
         /// The caller drives this iterator, and each yielded W pause lets the stat changes from the
         /// previous Rows call take effect before the code reads any values.
@@ -91,7 +100,7 @@ namespace PassiveTree
                         // Carrier is called before the ignite is applied, and the check then
                         // requires the resulting burn status to share the native spirit status's
                         // start effects, which must not be empty.
-                        DamagingAilments.Apply(Subject.Burning, foe, p, 100f);
+                        DamagingAilments.Apply(Subject.Burning, foe, p, 100f, null);
                         var burned = foe.GetSEMan().GetStatusEffect(SEMan.s_statusEffectBurning);
                         var nativeSpirit = ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectSpirit);
                         Ac(burned != null && nativeSpirit != null && burned.m_startEffects == nativeSpirit.m_startEffects

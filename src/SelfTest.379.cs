@@ -36,14 +36,14 @@ namespace PassiveTree
             };
             // Every switch must have a non-null entry with a default of false, and the mode must
             // read off before anything is changed.
-            jhp(all.All(e => e != null && !(bool)e.DefaultValue) && !Permadeath.On,
+            Check(all.All(e => e != null && !(bool)e.DefaultValue) && !Permadeath.On,
                 "defaults: every switch off by default, mode on now " + Permadeath.On, ref report);
             // Each switch goes through DifficultyAdmin.Set rather than being assigned directly.
             foreach (var e in all) DifficultyAdmin.Set(e, true);
 
             // The yield hands control back before the derived flags are read.
             yield return W(0.5f);
-            jhp(Permadeath.On && Permadeath.Items && Permadeath.Combat && Permadeath.Craft
+            Check(Permadeath.On && Permadeath.Items && Permadeath.Combat && Permadeath.Craft
                 && Permadeath.QuietCreatures && Permadeath.Guard && Permadeath.Mercy,
                 "all rules on through the host", ref report);
 
@@ -66,7 +66,7 @@ namespace PassiveTree
             // seconds, so the 7000 threshold is about 1.9 hours, and the message divides by 3600
             // to show hours.
             Permadeath.Decide(p);
-            jhp(!Permadeath.Dying && Permadeath.LastDeath == "forgiven" && Permadeath.MercyLeft(p) > 7000f,
+            Check(!Permadeath.Dying && Permadeath.LastDeath == "forgiven" && Permadeath.MercyLeft(p) > 7000f,
                 $"first death: {Permadeath.LastDeath}, right comes back in {Permadeath.MercyLeft(p)/3600f:0.0} h, items kept {p.GetInventory().GetAllItems().Count}/{pCount}", ref report);
             Permadeath.Decide(p);
             var perma = Permadeath.Dying;
@@ -79,7 +79,7 @@ namespace PassiveTree
             yield return W(ArenaBumpsMax);
             // Passes only with an empty inventory, level 1, exactly one allocated node and the
             // craft record removed.
-            jhp(perma && p.GetInventory().GetAllItems().Count == 0 && pg.Level == 1 && pg.Allocated.Count == 1 && !p.m_customData.ContainsKey("pt.craft.selftest"),
+            Check(perma && p.GetInventory().GetAllItems().Count == 0 && pg.Level == 1 && pg.Allocated.Count == 1 && !p.m_customData.ContainsKey("pt.craft.selftest"),
                 $"second death: permadeath {perma}; items left {p.GetInventory().GetAllItems().Count}, level {pg.Level}, nodes {pg.Allocated.Count}, craft record gone {!p.m_customData.ContainsKey("pt.craft.selftest")}", ref report);
 
             // One-shot guard: a killing hit out of full health leaves the player at 1 health and starts the recharge.
@@ -113,7 +113,7 @@ namespace PassiveTree
             var quiet = !(small.GetTotalDamage() > full * 0.95f);
             p.SetGodMode(true);
             p.SetHealth(p.GetMaxHealth());
-            jhp(Mathf.Abs(hp - 1f) < 0.01f && recharge && quiet,
+            Check(Mathf.Abs(hp - 1f) < 0.01f && recharge && quiet,
                 $"one-shot guard: {full*2f:0} damage on {full:0} health -> {hp:0.#} health left, next ready in {(Permadeath.GuardReadyAt(p)-ZNet.instance.GetTimeSeconds())/60d:0} min; a 60% hit is not a one-shot", ref report);
 
             // Forward direction flattened onto the ground plane, so the dummy is placed 4 units
@@ -142,7 +142,7 @@ namespace PassiveTree
             yield return W(0.2f);
             var withoutRule = RarityMods.On(ghost);
             DifficultyAdmin.Set(Permadeath.NoBlinkMirror, true);
-            jhp((withRule & (RarityMods.Mod.Blink | RarityMods.Mod.Mirror)) == 0 && (withoutRule & RarityMods.Mod.Blink) != 0, $"Blink/Mirror with the rule: {withRule}; without it: {withoutRule}", ref report);
+            Check((withRule & (RarityMods.Mod.Blink | RarityMods.Mod.Mirror)) == 0 && (withoutRule & RarityMods.Mod.Blink) != 0, $"Blink/Mirror with the rule: {withRule}; without it: {withoutRule}", ref report);
 
             // Master switch off means off, even with every rule ticked: every rule reads off, a death is left alone and Blink comes back.
             DifficultyAdmin.Set(Permadeath.Enabled, false);
@@ -152,7 +152,7 @@ namespace PassiveTree
             var inert = !Permadeath.Items && !Permadeath.Combat && !Permadeath.Craft && !Permadeath.QuietCreatures && !Permadeath.Guard && !Permadeath.Mercy;
             Permadeath.Decide(p);
             var untouched = !Permadeath.Dying && Permadeath.LastDeath != "x";
-            jhp(inert && untouched && (muted & RarityMods.Mod.Blink) != 0, $"mode off with every rule ticked: rules inert {inert}, death untouched {!Permadeath.Dying}, Blink back {muted}", ref report);
+            Check(inert && untouched && (muted & RarityMods.Mod.Blink) != 0, $"mode off with every rule ticked: rules inert {inert}, death untouched {!Permadeath.Dying}, Blink back {muted}", ref report);
             // Turns the master switch back on before the system switches are restored and the
             // dummy is destroyed.
             DifficultyAdmin.Set(Permadeath.Enabled, true);
@@ -200,10 +200,10 @@ namespace PassiveTree
                 // Only active texts are counted, so rule rows that are not unfolded under the mode
                 // switch do not count.
                 var shown = content.GetComponentsInChildren<TMPro.TextMeshProUGUI>(false).Count(t => t.text.Contains("on death") || t.text.Contains("One-shot") || t.text.Contains("mistake") || t.text.Contains("Blink"));
-                jhp(shown >= 6, $"settings: permadeath rules shown {shown} (expected 6, unfolded with the switch on)", ref report);
+                Check(shown >= 6, $"settings: permadeath rules shown {shown} (expected 6, unfolded with the switch on)", ref report);
                 yield return Shot("permadeath-settings", 0.4f);
             }
-            else jhp(false, "settings: World admin page not found", ref report);
+            else Check(false, "settings: World admin page not found", ref report);
             SettingsWindow.Hide();
             if (TreeWindow.IsOpen) TreeWindow.Instance.Toggle();
             // Every permadeath switch ends off, matching the defaults checked at the start.

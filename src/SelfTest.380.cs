@@ -68,7 +68,7 @@ namespace PassiveTree
                 // An empty remembered list gives the character a fresh record for this world, so
                 // Has must be false even though serverKeys holds all three keys.
                 WorldKeys.TestPutCopy(p, here, new string[0], null);
-                Assert(!WorldKeys.Has(dungeonKey) && !WorldKeys.Has(lootKey) &&
+                Expect(!WorldKeys.Has(dungeonKey) && !WorldKeys.Has(lootKey) &&
                        !WorldKeys.Has(loreKey) && WorldKeys.EarnedAll(p).Count == 0,
                     "t1794 fresh character ignores pre-existing server achievements",
                     ref bad);
@@ -77,7 +77,7 @@ namespace PassiveTree
                 ZoneSystem.instance.m_globalKeys.Add(dungeonKey);
                 try
                 {
-                    Assert(!ZoneSystem.instance.GetGlobalKey(dungeonKey),
+                    Expect(!ZoneSystem.instance.GetGlobalKey(dungeonKey),
                         "t1794 old native global achievement cannot bypass personal lookup",
                         ref bad);
                 }
@@ -91,7 +91,7 @@ namespace PassiveTree
                 {
                     zone.SetGlobalKey("defeated_eikthyr");
                     yield return W(.2f);
-                    Assert(!Dungeons.BossSlain(p, "defeated_eikthyr"),
+                    Expect(!Dungeons.BossSlain(p, "defeated_eikthyr"),
                         "t1794 server boss victory grants no character victory", ref bad);
                 }
                 finally { if (!hadBoss) zone.RemoveGlobalKey("defeated_eikthyr"); }
@@ -102,13 +102,13 @@ namespace PassiveTree
                 WorldKeys.Set(lootKey);
                 WorldKeys.Set(loreKey);
                 var mine = WorldKeys.Remembered(p).ToArray();
-                Assert(mine.Length == 3 && WorldKeys.EarnedAll(p).Count == 3,
+                Expect(mine.Length == 3 && WorldKeys.EarnedAll(p).Count == 3,
                     "t1794 own deeds enter only the character's per-world record",
                     ref bad);
                 // Round-trips the world save through Encode and Decode. None of the three keys may
                 // appear, although serverKeys still holds them from the earlier writes.
                 var saved = WorldKeys.Decode(WorldKeys.Encode());
-                Assert(!saved.ContainsKey(dungeonKey) && !saved.ContainsKey(lootKey) &&
+                Expect(!saved.ContainsKey(dungeonKey) && !saved.ContainsKey(lootKey) &&
                        !saved.ContainsKey(loreKey),
                     "t1794 world save excludes achievement keys, including legacy server records",
                     ref bad);
@@ -116,12 +116,12 @@ namespace PassiveTree
                 // character in the same world.
                 WorldKeys.TestPutCopy(p, here, new string[0], null);
                 WorldKeys.Restore(p); // switching to a brand-new character
-                Assert(!WorldKeys.Has(dungeonKey) && WorldKeys.EarnedAll(p).Count == 0,
+                Expect(!WorldKeys.Has(dungeonKey) && WorldKeys.EarnedAll(p).Count == 0,
                     "t1794 switching to fresh character data cannot inherit world deeds",
                     ref bad);
                 // Putting the captured mine array back must bring all three achievements back.
                 WorldKeys.TestPutCopy(p, here, mine, null);
-                Assert(WorldKeys.Has(dungeonKey) && WorldKeys.EarnedAll(p).Count == 3,
+                Expect(WorldKeys.Has(dungeonKey) && WorldKeys.EarnedAll(p).Count == 3,
                     "t1794 existing character's saved achievements still work", ref bad);
                 // Builds a package in the layout ReceiveAll reads: a count of 1 followed by one
                 // key and its value. SetPos(0) rewinds it so reading starts at the count. After
@@ -132,12 +132,12 @@ namespace PassiveTree
                 oldSync.Write("");
                 oldSync.SetPos(0);
                 AccessTools.Method(typeof(WorldKeys), "ReceiveAll").Invoke(null, new object[] { oldSync });
-                Assert(!WorldKeys.Has("pov_dng_99999_99999") && WorldKeys.EarnedAll(p).Count == 3,
+                Expect(!WorldKeys.Has("pov_dng_99999_99999") && WorldKeys.EarnedAll(p).Count == 3,
                     "t1794 old server sync cannot add another character's rewards",
                     ref bad);
                 // A unique key on the player itself is the personal victory and must count.
                 p.AddUniqueKey("defeated_eikthyr");
-                Assert(Dungeons.BossSlain(p, "defeated_eikthyr"),
+                Expect(Dungeons.BossSlain(p, "defeated_eikthyr"),
                     "t1794 personal native boss victory still counts", ref bad);
             }
             finally
@@ -168,7 +168,7 @@ namespace PassiveTree
                                         oldScepterHit * 0.4f) < 0.01f &&
                               Mathf.Abs(scepter.GetDamage(1, 0f).GetTotalDamage() -
                                         oldScepterHit) < 0.01f;
-            Assert(calibrated,
+            Expect(calibrated,
                 "t1797 new sceptre calibrated base; unmarked legacy sceptre unchanged",
                 ref bad);
             // The ascension tag is read as an empty string when it is missing. The clone must
@@ -180,7 +180,7 @@ namespace PassiveTree
             scepterDamage = rp1797.GetDamage(1, 0f);
             float ascHit = scepterDamage.GetTotalDamage();
             var withRolledAscension = rp1797.Clone();
-            Assert(asc && ascHit >= oldScepterHit * 0.4f &&
+            Expect(asc && ascHit >= oldScepterHit * 0.4f &&
                    withRolledAscension.m_customData["pt.ascend"] == ascTag &&
                    Mathf.Abs(withRolledAscension.GetDamage(1, 0f).GetTotalDamage() - ascHit) <
                        0.01f,
@@ -193,7 +193,7 @@ namespace PassiveTree
             var axeHigh = GiveRaw(p, "AxeBronze");
             bool ascLow = ItemAscension.Apply("PT_BrandBonemass", axeLow, out _);
             bool ascHigh = ItemAscension.Apply("PT_BrandModer", axeHigh, out _);
-            Assert(ascLow && ascHigh &&
+            Expect(ascLow && ascHigh &&
                    axeHigh.GetDamage(1, 0f).GetTotalDamage() >=
                    axeLow.GetDamage(1, 0f).GetTotalDamage(),
                 $"t1774 Bronze axe higher essence never weaker: Bonemass {axeLow.GetDamage(1, 0f).GetTotalDamage():0.0}, Moder {axeHigh.GetDamage(1, 0f).GetTotalDamage():0.0}",
@@ -216,7 +216,7 @@ namespace PassiveTree
             var shipyard = karve.GetComponents<Component>().FirstOrDefault(
                 component => component != null &&
                     component.GetType().FullName == "BalrondShipyard.ShipExtensionManager");
-            Assert(shipyard != null,
+            Expect(shipyard != null,
                 "t1694 real Balrond Shipyard component loaded on Karve", ref bad);
             if (shipyard != null)
             {
@@ -246,7 +246,7 @@ namespace PassiveTree
                 // Shipyard payload key.
                 var packed533 = ((Humanoid)p).GetInventory().GetAllItems()
                     .FirstOrDefault(i => i.m_dropPrefab?.name == "PT_PackedShip_Karve");
-                Assert(packed && packed533 != null &&
+                Expect(packed && packed533 != null &&
                        packed533.m_customData.ContainsKey("pt.ship.shipyard"),
                     "t1694 native ship packing includes Shipyard upgrade payload", ref bad);
                 if (packed533 != null)
@@ -270,14 +270,14 @@ namespace PassiveTree
                         var redeployZ = redeployed.GetComponent<ZNetView>().GetZDO();
                         // After 1.5 seconds the redeployed ship must report all five upgrade
                         // flags, paint value 3, the custom name and all 13 wood.
-                        Assert(new[] { "Health", "Light", "Shelter", "Armor", "Oars" }
+                        Expect(new[] { "Health", "Light", "Shelter", "Armor", "Oars" }
                                    .All(state => redeployZ.GetBool(state)) &&
                                redeployZ.GetInt("PaintOne".GetStableHashCode(), -1) == 3,
                             "t1694 health, lights, shelter, armour, oars and sail decor survive redeployment",
                             ref bad);
-                        Assert(redeployZ.GetString("ShipName", "") == "Shipyard 533",
+                        Expect(redeployZ.GetString("ShipName", "") == "Shipyard 533",
                             "t1694 custom ship name survives redeployment", ref bad);
-                        Assert(redeployed.GetComponentInChildren<Container>().GetInventory()
+                        Expect(redeployed.GetComponentInChildren<Container>().GetInventory()
                             .CountItems("$item_wood") == 13,
                             "t1694 original cargo survives upgraded ship redeployment", ref bad);
                     }
@@ -334,7 +334,7 @@ namespace PassiveTree
                 feedZ.GetZDO().SetOwner(foreignOwner);
                 feedZ.GetZDO().Set(ZDOVars.s_inUse, 1);
                 feed.Invoke(null, new object[] { sm });
-                Assert(feedZ.GetZDO().GetOwner() == foreignOwner &&
+                Expect(feedZ.GetZDO().GetOwner() == foreignOwner &&
                        feedIn.GetInventory().CountItems("$item_wood") == 1,
                     "t1791 open foreign-owned chest is not claimed or consumed", ref bad);
                 // Once the chest is closed, feeding must move ownership back to this peer within
@@ -342,14 +342,14 @@ namespace PassiveTree
                 feedZ.GetZDO().Set(ZDOVars.s_inUse, 0);
                 feed.Invoke(null, new object[] { sm });
                 yield return W(ArenaBumpsMax);
-                Assert(feedZ.IsOwner(),
+                Expect(feedZ.IsOwner(),
                     "t1791 closed refilled chest ownership returns to feeding peer", ref bad);
                 // The queue size is recorded before another feed; afterwards the queue must have
                 // grown and the chest must be empty.
                 var queuedBeforeAuthoritativeRetry = sm.GetQueueSize();
                 feed.Invoke(null, new object[] { sm });
                 yield return W(.4f);
-                Assert(sm.GetQueueSize() > queuedBeforeAuthoritativeRetry &&
+                Expect(sm.GetQueueSize() > queuedBeforeAuthoritativeRetry &&
                        feedIn.GetInventory().CountItems("$item_wood") == 0,
                     "t1791 feeding resumes after empty chest refill and owner change", ref bad);
             }

@@ -20,6 +20,18 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    // Puts the boars back in the row they were spawned in, 1.6 m before the player and 1 m apart, so
+    // the chain has every one in reach.
+    static void LineUp(Player p, List<Character> boars)
+    {
+        for (int i = 0; i < boars.Count; i++)
+        {
+            if (boars[i] == null) continue;
+            PutAt(boars[i], p.transform.position + p.transform.forward * (1.6f + i % 2 * 0.6f)
+                + p.transform.right * (i - (boars.Count - 1) * 0.5f) * 1.0f);
+        }
+    }
+
     /// <summary>
     /// Waits with WaitForSecondsRealtime, so every pause is real time and Time.timeScale does not
     /// change it.

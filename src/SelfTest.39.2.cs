@@ -55,7 +55,7 @@ namespace PassiveTree
             // The flag chooses which player dies first, so both orders of death can be tested.
             if (hmNetWipeHostFirst)
             {
-                HmNetDie();
+                ixr();
                 yield return W(1f);
                 yield return HmNetCmd("dieq", keep, 10f);
             }
@@ -63,7 +63,7 @@ namespace PassiveTree
             {
                 yield return HmNetCmd("dieq", keep, 10f);
                 yield return W(1f);
-                HmNetDie();
+                ixr();
             }
             Line("  both fall: " + sB);
             // Gives up to 5 s to see A die, then up to 70 s to wake alive and settled.

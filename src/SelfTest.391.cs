@@ -53,7 +53,7 @@ namespace PassiveTree
                 var face = p.transform.forward - Vector3.up * 0.8f;
                 var look = face.normalized;
                 p.SetLookDir(look);
-                yield return Go(p, null, slash: false, hold: 4f, settle: true);
+                yield return Go(p, null, secondary: false, patience: 4f, topUp: true);
                 yield return Done(p, 4f);
             }
             // Created and alive are reported apart because five swings can exceed the alive limit;
@@ -79,7 +79,7 @@ namespace PassiveTree
             yield return new WaitForSecondsRealtime(0.5f);
 
             var made1 = CreatedTargets.Made;
-            yield return Go(p, null, slash: false, hold: 4f, settle: true);
+            yield return Go(p, null, secondary: false, patience: 4f, topUp: true);
             yield return Done(p, 4f);
             Line("  t923 spore from a hit on an obstacle (stone wall): created " + (CreatedTargets.Made - made1) + ", alive " + RaCount(CreatedKind.Spore) + " (expected 1)");
 

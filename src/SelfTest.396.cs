@@ -15,6 +15,12 @@ using UnityEngine;
 
 namespace PassiveTree {
   public static partial class SelfTest {
+    // A node the nest can turn into a socket.
+    static bool NestCandidate(Progress pr, float radius, Node n) => RavenTree.NestTake(n);
+
+    // Another candidate within the nest's radius of c.
+    static bool NestNeighbour(Progress pr, float radius, Node c, Node n) => n != c && Vector2.Distance(c.Pos, n.Pos) <= radius;
+
     // The raven class from the pick to its tree: tooltips of its own nodes and their wiki links,
     // then the nest and its jewel sockets
     static IEnumerator RavenShowStep(Player p) {

@@ -15,6 +15,10 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    // A creature's role bonuses as the t920 line prints them: added damage, health factor and damage taken factor.
+    private static string jjv(Character c) =>
+        (CreatureBonuses.DamageIncrease(c) * 100f).ToString("+0;-0") + "%, x" + CreatureBonuses.HealthFactor(c).ToString("0.00") + ", x" + CreatureBonuses.TakenFactor(c).ToString("0.00");
+
     /// <summary>
     /// Each `yield return` hands control back to the frame loop, so game logic and AI run between
     /// the scripted inputs.

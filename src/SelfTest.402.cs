@@ -55,8 +55,8 @@ namespace PassiveTree
                     {
                         clock += rng.Next(240, 2400);
                         List<ItemDrop.ItemData> items = MirrorFight.RewardItems(p, id, spot, clock, 60, false, true);
-                        playerLight += CountLight(items);
-                        playerShadow += CountShadow(items);
+                        playerLight += LightCount(items);
+                        playerShadow += ShadowCount(items);
                         playerCalls++;
                     }
                     // Checked only after a whole batch of 300 calls, so a frame can overrun half a
@@ -101,8 +101,8 @@ namespace PassiveTree
                         Gate = p,
                         Biome = "Swamp"
                     }, items, true, true);
-                    killLight += CountLight(items);
-                    killShadow += CountShadow(items);
+                    killLight += LightCount(items);
+                    killShadow += ShadowCount(items);
                     kills++;
                     // Checked after every kill, since each id runs 30000 kills.
                     if (Time.realtimeSinceStartup - since > 0.5f)
@@ -141,6 +141,18 @@ namespace PassiveTree
             Line("  refldrop: " + tally.bad + " problem(s)");
             // ErrStop closes the error span opened by ErrStart at the top of the step.
             Line("  errors: " + ErrStop());
+        }
+
+        // CheckSplit's four-sigma test, counted in this step's tally.
+        private static bool CheckSplit(int light, int shadow, int rolls, double p, string what, ref Tally a)
+        {
+            var split = light + shadow;
+            var half = Math.Sqrt(split * 0.25);
+            var sd = Math.Sqrt(rolls * p * (1 - p));
+            var ok = split > 0 && Math.Abs(shadow - split / 2.0) <= 4 * half && Math.Abs(split - rolls * p) <= 4 * sd;
+            Check(ok, $"{what}: {rolls} rolls -> {light} Name in Silence, {shadow} Answer from Mist (expected {rolls * p:0} halves, half each)",
+                ref a);
+            return ok;
         }
     }
 }

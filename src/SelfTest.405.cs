@@ -181,13 +181,13 @@ public static partial class SelfTest
                 craft.AddStats(before, new HashSet<string>());
                 float was = option == 0
                     ? before.Get(Stat.DivineChance, Subjects.Of(new[] { Subject.Azurite }))
-                    : before.Get(option == 1 ? Stat.MasteryOption2 : Stat.MasteryOption3);
+                    : before.Get(option == 1 ? Stat.AffixTierUpChance : Stat.AffixMaxRollChance);
                 var boughtOption = craft.BuyOption(mastery.Id, option);
                 var after = new StatSet();
                 craft.AddStats(after, new HashSet<string>());
                 float now = option == 0
                     ? after.Get(Stat.DivineChance, Subjects.Of(new[] { Subject.Azurite }))
-                    : after.Get(option == 1 ? Stat.MasteryOption2 : Stat.MasteryOption3);
+                    : after.Get(option == 1 ? Stat.AffixTierUpChance : Stat.AffixMaxRollChance);
                 Check(boughtOption && Mathf.Abs(now - was - (option == 0 ? LumClipMax : 0.1f)) < 0.0001f,
                     "t1862 purchase applies " + mastery.Options[option].Name + " exactly once: " + now);
                 // A save and load round trip; ChoiceOf must then return the option index that was

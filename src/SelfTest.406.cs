@@ -111,7 +111,7 @@ namespace PassiveTree
                 yield return Hit(extras.Count > 0 ? extras[0] : null, "fire", 100f);
                 var worn = took;
                 var wornProbe = probed;
-                var fire = Resistances.Of(Progress.Current.Stats, Subject.Fire);
+                var fire = Resistances.Of(Progress.Current.Stats, Subject.Fire, 0f);
                 // Passes when fire resistance is positive and the worn hit lies within 0.5 of the
                 // unworn hit times (1 − fire). For example, 100 unworn at 0.3 resistance must land
                 // near 70.

@@ -30,7 +30,7 @@ namespace PassiveTree
             Rows();
             p.SetGodMode(true);
             yield return W(0.2f);
-            Character boar = TgMob(new List<GameObject>(), "Boar", p.transform.position + p.transform.forward * 3f, p.transform.forward);
+            Character boar = TgMob(new List<GameObject>(), "Boar", p.transform.position + p.transform.forward * 3f, p.transform.forward, RarityMods.Mod.None);
             yield return W(0.3f);
             // t2305: the consumed share of the wound waits for Land, then lands
             // on the hit, and the hit's verdict is charged only for that share.
@@ -265,7 +265,7 @@ namespace PassiveTree
                 {
                     float range = Tunables.Of("herd.range");
                     wolf = Mob(p, "Wolf",
-                        GroundAt(p.transform.position + Fw(p) * (range + 25f)));
+                        OnGround(p.transform.position + Fw(p) * (range + 25f)));
                     yield return W(1.5f);
                     if (wolf != null) { wolf.SetTamed(true); Companions.MakeCompanion(wolf, "Stuck"); yield return W(0.5f); }
                     bool joined = wolf != null && Companions.IsMine(wolf) && Companions.Follows(wolf, p);

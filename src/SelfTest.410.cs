@@ -26,7 +26,7 @@ namespace PassiveTree
         private static IEnumerator Review1028aStep(Player p)
         {
             ErrStart();
-            var sc = new Safe();
+            var sc = new SafeTally();
             var ob = ObjectDB.instance;
             // This is null when no progress is loaded, and it is passed to OwnBurnPerSecond
             // unchanged.
@@ -265,7 +265,7 @@ namespace PassiveTree
                 {
                     // The prefix is localized, so the name line is found by its current language
                     // text.
-                    var prefix = Words.Get("look") + ": ";
+                    var prefix = PassiveTree.Gear.Words.Get("look") + ": ";
                     var line = UnityEngine.Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None)
                         .Where(t => t != null && t.isActiveAndEnabled && t.text != null && t.text.StartsWith(prefix)).FirstOrDefault();
                     // Hover components are matched by runtime type name. If nothing matches, names
@@ -327,6 +327,13 @@ namespace PassiveTree
             // ErrStop closes the capture that ErrStart opened, and its result is logged as the
             // error summary.
             Line("  errors: " + ErrStop());
+        }
+
+        // Review 1028a's tally: a failed line is marked and counted in bad.
+        private sealed class SafeTally
+        {
+            public int bad;
+            public void OK(bool ok, string s) { if (!ok) bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
         }
     }
 }

@@ -107,7 +107,7 @@ namespace PassiveTree
                 {
                     // A fresh Armory item is made on every pass, so each draw starts from the
                     // Armory instead of chaining from the previous result.
-                    ItemDrop.ItemData one20 = Fresh("PT_HallRoom_Armory_Forest");
+                    ItemDrop.ItemData one20 = FreshCopy("PT_HallRoom_Armory_Forest");
                     RoomImplicit.Reroll(null, one20, rr, out _, out _);
                     string id = RoomOf(one20).Id;
                     tally[id] = tally.TryGetValue(id, out int cv) ? cv + 1 : 1;
@@ -219,7 +219,7 @@ namespace PassiveTree
                 Inventory scratch = new Inventory("pt_roomimplicit", null, 8, 4);
                 // The scratch inventories are local 8 by 4 grids, so the round trip does not touch
                 // the player's bag.
-                ItemDrop.ItemData sv = Fresh("PT_HallRoom_Forge_Forest");
+                ItemDrop.ItemData sv = FreshCopy("PT_HallRoom_Forge_Forest");
                 RoomImplicit.Reroll(null, sv, rr, out _, out _);
                 string svPrefab = sv.m_dropPrefab.name;
                 scratch.AddItem(sv);

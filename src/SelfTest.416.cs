@@ -124,12 +124,12 @@ public static partial class SelfTest {
       var destination = arcadiaInstance.GetComponent<ZNetView>().GetZDO();
       GoldlightGate.Inscribe(gate.m_uid, destination.m_uid);
       yield return W(0.4f);
-      Check(GoldlightGate.CheckedDestination(gate).Valid, "t1807 live inscription destination accepted");
+      Check(GoldlightGate.CheckedDestination(gate, false).Valid, "t1807 live inscription destination accepted");
       ZNetScene.instance.Destroy(arcadiaInstance);
       // This short wait is far below the 30-second refresh, so a pass shows the link was dropped
       // on demolition, not by the refresh.
       yield return W(0.2f);
-      Check(!GoldlightGate.CheckedDestination(gate).Valid && !GoldlightGate.LinkOf(gate).Valid,
+      Check(!GoldlightGate.CheckedDestination(gate, false).Valid && !GoldlightGate.LinkOf(gate).Valid,
           "t1807 demolished destination rejected immediately before 30-second refresh");
       ZNetScene.instance.Destroy(gateInstance);
       Clear(p);
@@ -218,7 +218,7 @@ public static partial class SelfTest {
     }
 
     void RavenAt(Vector3 point) {
-      HuginFlight.MoveTo(p, point);
+      HuginFlight.PutRavenForTest(point);
     }
   }
 }

@@ -36,8 +36,8 @@ public static partial class SelfTest
             if (name == "forge")
             {
                 var em = ZNetScene.instance.GetPrefab("forge")?.GetComponent<CraftingStation>()?.m_craftItemEffects;
-                T(ref bad, em?.m_effectPrefabs?.Length > 0, "forge craft effects: "
-                    + string.Join(",", em?.m_effectPrefabs?.Select(e => e.m_prefab?.name) ?? new string[0]));
+                Check(em?.m_effectPrefabs?.Length > 0, "forge craft effects: "
+                    + string.Join(",", em?.m_effectPrefabs?.Select(e => e.m_prefab?.name) ?? new string[0]), ref bad);
                 continue;
             }
             var prefab = PassiveTree.RunicCraft.Anvil.FxPrefab(name);
@@ -46,8 +46,8 @@ public static partial class SelfTest
             var clips = prefab == null ? new string[0] : prefab.GetComponentsInChildren<ZSFX>(true)
                 .SelectMany(z => z.m_audioClips ?? new AudioClip[0]).Where(c => c != null)
                 .Select(c => c.length.ToString("0.0") + "s").ToArray();
-            T(ref bad, prefab != null, name + " -> " + (prefab == null ? "missing" : prefab.name + " clips " + string.Join(",", clips)
-                + (prefab.GetComponent<ZNetView>() != null ? " (networked, made once)" : "")));
+            Check(prefab != null, name + " -> " + (prefab == null ? "missing" : prefab.name + " clips " + string.Join(",", clips)
+                + (prefab.GetComponent<ZNetView>() != null ? " (networked, made once)" : "")), ref bad);
         }
 
         yield return ToArena(p);
@@ -73,7 +73,7 @@ public static partial class SelfTest
         var leftover = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v.GetInstanceID()))
             .Select(v => v.name.Replace("(Clone)", ""))
             .Where(n => PassiveTree.RunicCraft.Anvil.FxPrefabs.Any(set => set.Any(sp => sp.Split('|').Contains(n)))).ToList();
-        T(ref bad, leftover.Count == 0, "no network objects left by the effects (after 10 s): " + string.Join(",", leftover));
+        Check(leftover.Count == 0, "no network objects left by the effects (after 10 s): " + string.Join(",", leftover), ref bad);
         // The anvil is destroyed only after the check, and it is only counted if its name matches
         // an effect name.
         ZNetScene.instance.Destroy(anvil.gameObject);

@@ -89,7 +89,7 @@ namespace PassiveTree
                 var tp = Progress.Current.Stats;
                 // The log expects 17.5 flat attack damage from 50 thorns, that is 35% of thorns.
                 Line("  thorns to attack damage: thorns " + F(tp.Get(Stat.Thorns)) + ", flat attack damage "
-                    + F(tp.Flat(Stat.AttackDamage, Subjects.Of(Subject.Attack).Slotted())) + " (expected 50, 17.5)");
+                    + F(tp.Flat(Stat.DamagePct, Subjects.Of(Subject.Attack).Slotted())) + " (expected 50, 17.5)");
                 Clear(p);
 
                 Rows(new Mod(Stat.Thorns, 20f, false) { Form = Form.Flat });
@@ -192,8 +192,8 @@ namespace PassiveTree
                 // 200, of which half, 100, is expected.
                 float burstD = BossSigilPowers.Explode(pool, p, Subject.VsBurning, 0f, true);
                 yield return W(ArenaBumpsMax);
-                Line("  burning explosion: chance " + F(ss.Get(Stat.BleedingToBurstChance, Subjects.Of(Subject.VsBurning).Slotted()))
-                    + ", share " + F(ss.Get(Stat.BleedingToBurstShare, Subjects.Of(Subject.VsBurning).Slotted())) + ", damage "
+                Line("  burning explosion: chance " + F(ss.Get(Stat.KillExplosionChance, Subjects.Of(Subject.VsBurning).Slotted()))
+                    + ", share " + F(ss.Get(Stat.KillExplosionShare, Subjects.Of(Subject.VsBurning).Slotted())) + ", damage "
                     + F(burstD) + ", neighbour lost " + F(neighbourHealth - neighbour.GetHealth())
                     + " (expected 0.15, 0.05, 50 = 5% of 1000 before increases, > 0)");
                 Clear(p);
@@ -208,7 +208,7 @@ namespace PassiveTree
                 float neighbourHealth2 = neighbour.GetHealth();
                 float burstB = BossSigilPowers.Explode(pool, p, Subject.VsBleeding, 200f, true);
                 yield return W(ArenaBumpsMax);
-                Line("  bleeding explosion: chance " + F(bs2.Get(Stat.BleedingToBurstChance, Subjects.Of(Subject.VsBleeding).Slotted()))
+                Line("  bleeding explosion: chance " + F(bs2.Get(Stat.KillExplosionChance, Subjects.Of(Subject.VsBleeding).Slotted()))
                     + ", damage from 200 remaining bleed " + F(burstB) + ", neighbour lost "
                     + F(neighbourHealth2 - neighbour.GetHealth()) + " (expected 0.25, 100 before increases, > 0)");
                 Clear(p);
@@ -221,7 +221,7 @@ namespace PassiveTree
                 EnergyShield.Current = 200f;
                 var ms = Progress.Current.Stats;
                 Line("  rune shield to attack damage: shield 200, flat attack damage "
-                    + F(ms.Flat(Stat.AttackDamage, Subjects.Of(Subject.Attack).Slotted())) + " (expected 10)");
+                    + F(ms.Flat(Stat.DamagePct, Subjects.Of(Subject.Attack).Slotted())) + " (expected 10)");
                 Clear(p);
 
                 var devour = SgSocketed(p, "SwordIron", "PT_SigilOathDevourer", 'c');

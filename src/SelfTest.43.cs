@@ -53,7 +53,7 @@ namespace PassiveTree
         HallMap map = HmDeepMap();
         hmTestMaps.Add(map.Id);
         var made = HmLaunch(map, me);
-        Ac(made.ok, "a run launched: " + made.why);
+        Ac(made.ok, "a run launched: " + made.reason);
         HallMapRun run = null;
         yield return HmEnterLobby(Player.m_localPlayer, map, (x) => { run = x; });
         Ac(run != null, "the run's lobby is here");
@@ -81,7 +81,7 @@ namespace PassiveTree
         Ac(!HallMapRun.WriterKeeps(false, mate, 1.0, false, inParty),
           "a record with no owner (its writer left the world) is taken at once");
         // t1112-6301: three members' graves have three seats in the lobby
-        var seats = new[] { me, mate, third }.Select((id) => run.GraveSpot(id)).ToList();
+        var seats = new[] { me, mate, third }.Select((id) => run.GraveSpot(id, 0)).ToList();
         float closest = float.MaxValue;
         // Every pair of the three seats is compared (three pairs), and the smallest horizontal
         // distance must exceed ArenaFlat.
@@ -99,7 +99,7 @@ namespace PassiveTree
         var first = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), seats[1], Quaternion.identity);
         first.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_owner, mate);
         yield return W(0.5f);
-        Ac(HallsRooms.Flat(run.GraveSpot(me), seats[0]) < 0.01f && HallsRooms.Flat(run.GraveSpot(me), first.transform.position) > ArenaFlat,
+        Ac(HallsRooms.Flat(run.GraveSpot(me, 0), seats[0]) < 0.01f && HallsRooms.Flat(run.GraveSpot(me, 0), first.transform.position) > ArenaFlat,
           "a fellow's grave in the lobby does not move this member's seat, nor share it");
         ZNetScene.instance.Destroy(first);
         // Waits up to a minute for the door value 2 and the built grid; the check after it reports

@@ -40,9 +40,9 @@ namespace PassiveTree {
             DefenceValues own = EquipmentDefences.Own(kiteshield, kiteshield.m_quality);
             // Own armour must equal block power times the tunable, for example block 30 with
             // coefficient 0.5 gives 15, and carry no rune shield without an affix.
-            jmj(Mathf.Abs(own.Armour - block * coefficient) < 0.01f && own.RuneShield == 0,
+            Check(Mathf.Abs(own.Armour - block * coefficient) < 0.01f && own.RuneShield == 0,
                 $"banded shield armour {own.Armour:0.##} = block {block:0.#} x {coefficient:0.##}", ref bad);
-            jmj(EquipmentDefences.Own(buckler, buckler.m_quality).Armour > 0, "a buckler has armour too", ref bad);
+            Check(EquipmentDefences.Own(buckler, buckler.m_quality).Armour > 0, "a buckler has armour too", ref bad);
 
             // Body armour with and without the shield in hand.
             p.UnequipAllItems();
@@ -53,14 +53,14 @@ namespace PassiveTree {
             float holdingBody = p.GetBodyArmor();
             // Holding the shield must add at least 99% of its own armour, less 0.01 for rounding,
             // over the bare figure.
-            jmj(holdingBody - bareBody > own.Armour * 0.99f - 0.01f,
+            Check(holdingBody - bareBody > own.Armour * 0.99f - 0.01f,
                 $"body armour {bareBody:0.##} -> {holdingBody:0.##} with the shield in hand (own {own.Armour:0.##})", ref bad);
             p.UnequipItem(kiteshield);
             yield return W(0.2f);
 
             // Held: the affix moves part of the shield's armour into rune shield.
             LootCatalog.AffixDef def = LootCatalog.Find("shield.local-armour-to-rune-shield", 1);
-            jmj(def != null, "affix shield.local-armour-to-rune-shield is in the catalogue", ref bad);
+            Check(def != null, "affix shield.local-armour-to-rune-shield is in the catalogue", ref bad);
             if (def != null) {
                 // An existing envelope is reused when the item has one; Write stores it back on
                 // the shield, which must happen before LocalConversion and Own read the item.
@@ -72,12 +72,12 @@ namespace PassiveTree {
                 envelope.Write(kiteshield);
                 float fraction = EquipmentDefences.LocalConversion(kiteshield, Subject.FromItemArmour, Subject.ToItemRuneShield);
                 DefenceValues held = EquipmentDefences.Own(kiteshield, kiteshield.m_quality);
-                jmj(fraction >= 0.89f && fraction <= 1.0001f,
+                Check(fraction >= 0.89f && fraction <= 1.0001f,
                     $"T8 converts {fraction:P0} (89-100%)", ref bad);
                 // With fraction f, armour becomes own × (1 − f) and rune shield own × f ×
                 // multiplier; for own 40, f 0.9 and multiplier 1, that gives 4 armour and 36 rune
                 // shield.
-                jmj(Mathf.Abs(held.Armour - own.Armour * (1 - fraction)) < 0.05f &&
+                Check(Mathf.Abs(held.Armour - own.Armour * (1 - fraction)) < 0.05f &&
                     Mathf.Abs(held.RuneShield - own.Armour * fraction * multiplier) < 0.05f,
                     $"armour {own.Armour:0.##} -> {held.Armour:0.##}, rune shield {held.RuneShield:0.##} (x{multiplier:0.##})", ref bad);
 
@@ -89,7 +89,7 @@ namespace PassiveTree {
                 DefenceValues total = EquipmentDefences.Total(p);
                 // Other gear can only add rune shield, so the total must be at least the shield's
                 // own share.
-                jmj(total.RuneShield >= held.RuneShield - 0.01f, $"held: rune shield total {total.RuneShield:0.##}", ref bad);
+                Check(total.RuneShield >= held.RuneShield - 0.01f, $"held: rune shield total {total.RuneShield:0.##}", ref bad);
                 p.UnequipItem(kiteshield);
             }
 
@@ -98,7 +98,7 @@ namespace PassiveTree {
                 LootCatalog.AffixDef catalogued = LootCatalog.Find(id, 1);
                 // Both tree armour affixes, flat and percent, must target the item itself rather
                 // than the player.
-                jmj(catalogued != null && catalogued.Target == LootCatalog.Target.Local, id + " is local", ref bad);
+                Check(catalogued != null && catalogued.Target == LootCatalog.Target.Local, id + " is local", ref bad);
             }
             p.GetInventory().RemoveItem(buckler);
             p.GetInventory().RemoveItem(kiteshield);

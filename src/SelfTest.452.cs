@@ -56,7 +56,7 @@ namespace PassiveTree
                     + "; Ice Shards: staves only; the tooltip: «" + SpellGems.ToolWords(vortex) + "»");
 
                 var knife = Give(p, "KnifeCopper");
-                yield return GemDef(new[] { (cLoc.Id, "spell-blade-vortex") });
+                yield return PutGems(new[] { (cLoc.Id, "spell-blade-vortex") });
                 yield return Wield(p, knife, 4f);
                 AltAttacks.Refresh();
                 yield return W(ArenaBumpsMax);
@@ -100,7 +100,7 @@ namespace PassiveTree
                 // The tech-crossing-cuts gem at (-2,0) takes over the sword's alternative attack.
                 // The check expects MadeBy to report the skill, while the bleed effect is still
                 // allowed on a sword.
-                yield return GemDef(new[] { (cLoc.Id, "effect-death-bleed"), (GbAt(-2, 0).Id, "tech-crossing-cuts") });
+                yield return PutGems(new[] { (cLoc.Id, "effect-death-bleed"), (GbAt(-2, 0).Id, "tech-crossing-cuts") });
                 yield return Wield(p, sword, 4f);
                 AltAttacks.Refresh();
                 yield return W(ArenaBumpsMax);
@@ -111,7 +111,7 @@ namespace PassiveTree
                     + "; a sword never casts Blade Vortex");
                 // Redefining the board with the bleed gem alone removes the technique. After a
                 // refresh the sword's alternative attack must become the casting hand.
-                yield return GemDef(new[] { (cLoc.Id, "effect-death-bleed") });
+                yield return PutGems(new[] { (cLoc.Id, "effect-death-bleed") });
                 AltAttacks.Refresh();
                 Ac(SpellGems.IsHand(sword.m_shared.m_secondaryAttack),
                     "without the technique the sword casts it: " + AltAttacks.MadeBy(sword.m_shared.m_secondaryAttack)?.Id);
@@ -119,7 +119,7 @@ namespace PassiveTree
                 // Two hand spells on one board. HandFor must skip Blade Vortex for the axe because
                 // Blade Vortex lists knives only, and must keep Blade Vortex for the knife, which
                 // is still in the inventory.
-                yield return GemDef(new[] { (cLoc.Id, "spell-blade-vortex"), (GbAt(-2, 0).Id, "spell-steel-skin") });
+                yield return PutGems(new[] { (cLoc.Id, "spell-blade-vortex"), (GbAt(-2, 0).Id, "spell-steel-skin") });
                 Ac(SpellGems.HandFor(axe)?.Def.Id == "spell-steel-skin" && SpellGems.HandFor(knife)?.Def.Id == "spell-blade-vortex"
                     && SpellGems.IsHand(axe.m_shared.m_secondaryAttack),
                     "two hand spells: the axe casts the first it may (Steel Skin: " + SpellGems.HandFor(axe)?.Def.Id
@@ -157,7 +157,7 @@ namespace PassiveTree
                     "the fire staff may not cast the spells of types it lacks (" + allOwn.Count + "; not: " + string.Join(AgComma, staffHands) + ")");
 
                 // Ice Shards alone. The fire staff is expected to keep its own alternative attack.
-                yield return GemDef(new[] { (cLoc.Id, "ice-shards") });
+                yield return PutGems(new[] { (cLoc.Id, "ice-shards") });
                 yield return Wield(p, staff, 4f);
                 AltAttacks.Refresh();
                 yield return W(ArenaBumpsMax);
@@ -177,7 +177,7 @@ namespace PassiveTree
                 // Pierce beside a lance that is not a projectile spell must support nothing, so
                 // the lance's Supports and the pierce node's Supporting lists are both expected to
                 // be empty.
-                yield return GemDef(new[] { (cLoc.Id, "spell-spirit-lance"), (vLoc.Id, "pierce") });
+                yield return PutGems(new[] { (cLoc.Id, "spell-spirit-lance"), (vLoc.Id, "pierce") });
                 var lance = GemPlayer.Scheme.Nodes[cLoc.Id];
                 var pierce = GemPlayer.Scheme.Nodes[vLoc.Id];
                 var lanceTags = GemCatalog.Find("spell-spirit-lance").Tags;
@@ -195,7 +195,7 @@ namespace PassiveTree
                     new Mod(Stat.ProjectileSpeedPct, 1f, false) { Form = Form.Inc });
                 // Re-socketing rebuilds the scheme. The lance node is fetched again because the
                 // earlier reference belongs to the previous scheme.
-                yield return GemDef(new[] { (cLoc.Id, "spell-spirit-lance") });
+                yield return PutGems(new[] { (cLoc.Id, "spell-spirit-lance") });
                 lance = GemPlayer.Scheme.Nodes[cLoc.Id];
                 float r1 = SpellGems.BeamReach(lance, 20f), w1 = SpellGems.BeamWidth(lance, 1f);
                 // The +100% range has to add more than 15 m, for example 20 to 40 passes while 20

@@ -297,5 +297,21 @@ namespace PassiveTree
             Line("  stackmods: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
+
+        // A fresh stack of the item, set to a cell of the grid.
+        internal static ItemDrop.ItemData NewItem(string id, int stack, Vector2i at)
+        {
+            ItemDrop.ItemData item = NewItem(id);
+            item.m_stack = stack;
+            item.m_gridPos = at;
+            return item;
+        }
+
+        // The item put straight into its own cell of the inventory, as a load puts it.
+        private static void Place(Inventory inv, ItemDrop.ItemData item)
+        {
+            inv.m_inventory.Add(item);
+            inv.Changed();
+        }
     }
 }

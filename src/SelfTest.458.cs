@@ -4,7 +4,7 @@
  * multiplier, then samples the drop list hundreds of times per level to check that amounts double
  * per star. It next checks that loot context folds star counts above eight, and models a boss
  * altar summon with two blood runes on a record owned by another peer. Settings it changes are put
- * back afterwards, and every check hands its verdict and message to Jog together with the shared
+ * back afterwards, and every check hands its verdict and message to Check together with the shared
  * bad counter.
  */
 using System;
@@ -25,7 +25,7 @@ namespace PassiveTree
         static IEnumerator Stars1029Step(Player p)
         {
             ErrStart();
-            // Counts failed checks; it is passed by ref to every Jog and summarised at the end.
+            // Counts failed checks; it is passed by ref to every Check and summarised at the end.
             int bad = 0;
             Clear(p);
             p.SetGodMode(true);
@@ -53,7 +53,7 @@ namespace PassiveTree
                 Character mob = RaMob(prefab, p.transform.position + fwd * 14f, 0f);
                 List<Character> mobs = new List<Character> { mob };
                 // A failed spawn counts as one problem and skips that prefab.
-                if (mob == null) { Jog(false, "stars1029 " + prefab + " spawned", ref bad); continue; }
+                if (mob == null) { Check(false, "stars1029 " + prefab + " spawned", ref bad); continue; }
                 yield return W(1f);
                 Calm(mobs);
                 float baseH = boss ? BossStars.Health.Value : RarityRoll.StarHealth.Value;
@@ -79,17 +79,17 @@ namespace PassiveTree
                     // Calls the private method through reflection on a fresh Attack bound to the
                     // mob. If the method is not found, gotD is -1 and the damage check fails.
                     float gotD = factor != null ? (float)factor.Invoke(new Attack { m_character = (Humanoid)mob }, null) : -1f;
-                    Jog(CreatureStars.Of(mob) == level && RarityMods.On(mob) == 0 && RuneWard.Of(mob) == null,
+                    Check(CreatureStars.Of(mob) == level && RarityMods.On(mob) == 0 && RuneWard.Of(mob) == null,
                         $"stars1029 {prefab} {level}★ level set (stars {CreatureStars.Of(mob)}, modifiers: {RarityMods.Names(RarityMods.On(mob))}, ward {RuneWard.Of(mob) != null} - expected none)", ref bad);
                     // Health and damage are checked only when rarity drives the multipliers, or
                     // for the boss, which keeps the power law either way.
                     if (rarity || boss)
                     {
-                        Jog(Mathf.Abs(gotH - wantH) < LumClipMax * wantH,
+                        Check(Mathf.Abs(gotH - wantH) < LumClipMax * wantH,
                             $"stars1029 {prefab} {level}★ max health x{F(gotH, "0.###")} over 0★ (expected x{F(wantH, "0.###")} = {F(baseH, "0.##")}^{level}; {F(hp, "0")} HP)", ref bad);
                         // The vanilla factor is shown only for contrast: 1 + 0.5 × 5 = 3.5 at 5
                         // stars.
-                        Jog(Mathf.Abs(gotD - wantD) < 0.01f * wantD,
+                        Check(Mathf.Abs(gotD - wantD) < 0.01f * wantD,
                             $"stars1029 {prefab} {level}★ level damage factor x{F(gotD, "0.###")} (expected x{F(wantD, "0.###")}, not vanilla x{F(1f + 0.5f * level, "0.##")})", ref bad);
                     }
                 }
@@ -148,7 +148,7 @@ namespace PassiveTree
                             float wantAvg = calmAvg * (1 << level);
                             // If the 0★ average is 1.5, the 2★ average must lie within 0.15 × 6 =
                             // 0.9 of 6. A 0★ average of zero fails every level.
-                            Jog(calmAvg > 0f && Mathf.Abs(avg - wantAvg) < 0.15f * wantAvg,
+                            Check(calmAvg > 0f && Mathf.Abs(avg - wantAvg) < 0.15f * wantAvg,
                                 $"stars1029 {Utils.GetPrefabName(mob.gameObject)} {level}★ {rows.m_prefab.name} {F(avg, "0.##")} per kill (expected vanilla {F(wantAvg, "0.##")} = 0★ x{1 << level}; drops {pulls}/{yieldRuns})", ref bad);
                         }
                     }
@@ -164,7 +164,7 @@ namespace PassiveTree
                     if (doubled != null)
                         Line("  stars1029 row with m_levelMultiplierNotAmount: " + doubled.m_prefab.name + " (vanilla doubles only its chance)");
                 }
-                else Jog(false, "stars1029 a creature row that grows with stars (Writhan roots or Greydwarf resin)", ref bad);
+                else Check(false, "stars1029 a creature row that grows with stars (Writhan roots or Greydwarf resin)", ref bad);
                 Gone(mobs);
             }
 
@@ -177,15 +177,15 @@ namespace PassiveTree
             var at8 = Loot.LootDrops.KillContext(p, "elite", "stars1029-8", mine, area, 50, 8, "Greydwarf", 0f, false, false, false);
             var at4 = Loot.LootDrops.KillContext(p, "elite", "stars1029-4", mine, area, 50, 4, "Greydwarf", 0f, false, false, false);
             // Any star count above the cap must give the same quantity and rarity as 8 stars.
-            Jog(Mathf.Approximately(at50.Quantity, at8.Quantity) && Mathf.Approximately(at50.Rarity, at8.Rarity),
+            Check(Mathf.Approximately(at50.Quantity, at8.Quantity) && Mathf.Approximately(at50.Rarity, at8.Rarity),
                 "stars1029 PoV loot 50★ quantity x" + F(at50.Quantity, "0.###") + " rarity +" + F(at50.Rarity, "0.###")
                 + " = 8★ x" + F(at8.Quantity, "0.###") + " +" + F(at8.Rarity, "0.###"), ref bad);
             // Below the cap the star term still moves rarity.
-            Jog(at8.Rarity > at4.Rarity,
+            Check(at8.Rarity > at4.Rarity,
                 "stars1029 PoV loot still grows below the cap: 4★ rarity +" + F(at4.Rarity, "0.###")
                 + " < 8★ +" + F(at8.Rarity, "0.###") + " (increased per star)", ref bad);
             // LootStars must clamp large counts to 8 and pass small ones through unchanged.
-            Jog(CreatureStars.LootStars(50) == 8 && CreatureStars.LootStars(3) == 3,
+            Check(CreatureStars.LootStars(50) == 8 && CreatureStars.LootStars(3) == 3,
                 "stars1029 LootStars(50) = 8, LootStars(3) = 3", ref bad);
 
             // BossAltarBlood: blood runes on an altar star the boss it summons.
@@ -225,7 +225,7 @@ namespace PassiveTree
                 // The blood count lives on the record, so a missing bowl or an invalid view is a
                 // failure.
                 if (altar == null || annot == null || !annot.IsValid())
-                    Jog(false, "stars1029 altar " + altarPrefab.name + " has a valid record", ref bad);
+                    Check(false, "stars1029 altar " + altarPrefab.name + " has a valid record", ref bad);
                 else
                 {
                     ZDO canz = annot.GetZDO();
@@ -234,7 +234,7 @@ namespace PassiveTree
                     canz.SetOwner(mine2 + 777); // so the record round-trip is provable
                     // Count must read both runes from the record even though this peer no longer
                     // owns it.
-                    Jog(!annot.IsOwner() && BossAltarBlood.Count(altar) == 2,
+                    Check(!annot.IsOwner() && BossAltarBlood.Count(altar) == 2,
                         "stars1029 altar " + altarPrefab.name + ": 2 runes inside, record owned by another peer", ref bad);
                     string want = altar.m_bossPrefab.name;
                     Vector3 at = spot + fwd * 8f;
@@ -248,7 +248,7 @@ namespace PassiveTree
                     // Reflection wraps a thrown exception, so the inner message is reported when
                     // there is one.
                     try { AccessTools.Method(typeof(OfferingBowl), "DelayedSpawnBoss").Invoke(altar, null); }
-                    catch (Exception e) { Jog(false, "stars1029 DelayedSpawnBoss: " + (e.InnerException ?? e).Message, ref bad); }
+                    catch (Exception e) { Check(false, "stars1029 DelayedSpawnBoss: " + (e.InnerException ?? e).Message, ref bad); }
                     BossStars.AfterFirstKill.Value = was;
                     // Let the spawn land.
                     yield return W(0.5f);
@@ -259,12 +259,12 @@ namespace PassiveTree
                     // Spending the blood must not depend on who owns the altar's record.
                     int starred = Mathf.Min(2, BossStars.Cap);
                     // The boss must carry two stars, or the cap if that is lower.
-                    Jog(boss != null && CreatureStars.Of(boss) == starred, "stars1029 " + want
+                    Check(boss != null && CreatureStars.Of(boss) == starred, "stars1029 " + want
                         + " from the altar with 2 blood runes: " + (boss != null ? CreatureStars.Of(boss) + "★" : "not spawned")
                         + " (expected " + starred + "★ even though the record changed hands)", ref bad);
                     // The runes must be used up, and this peer must hold the record again after
                     // clearing them.
-                    Jog(BossAltarBlood.Count(altar) == 0 && annot.IsOwner(), "stars1029 runes spent (" + BossAltarBlood.Count(altar)
+                    Check(BossAltarBlood.Count(altar) == 0 && annot.IsOwner(), "stars1029 runes spent (" + BossAltarBlood.Count(altar)
                         + " left, expected 0), the record taken back to clear them (" + annot.IsOwner() + ")", ref bad);
                     if (boss != null) Gone(new List<Character> { boss });
                 }

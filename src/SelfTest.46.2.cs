@@ -16,7 +16,7 @@ namespace PassiveTree
     {
         // The dummy the bow and multishot checks watch, the damaging hits it took, and whether the recorder runs.
         private static Character bvDummy;
-        private static int msHits;
+        private static int msHits, bvHits;
         private static bool recOn;
         // The bolts a helper's note reports ("bolts drawn N"); 0 when it names none.
         private static int BoltCount(string note)

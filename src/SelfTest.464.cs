@@ -336,7 +336,7 @@ namespace PassiveTree
                         ch.SetLevel(3);
                         EnemyDifficulty.Ensure(ch);
                         ch.SetHealth(ch.GetMaxHealth());
-                        RuneWard.Give(ch, 0.4f, refill: false);
+                        RuneWard.Give(ch, 0.4f, false);
                         RuneWard ward = RuneWard.Of(ch);
                         // The printed factor is max health over the larger of 1 and prefab health
                         // × 3 × 0.6. Example: prefab 500 gives 900, so a maximum of 1350 prints

@@ -53,5 +53,13 @@ public static partial class SelfTest
         Clear(p); Rows();
         // exBad only counts the Ex failures since the reset at the start of this step.
         Line($"  t2185: {(exBad == 0 ? "OK" : exBad + " FAIL(s)")}; errors: {ErrStop()}");
+
+        // The player knows a material by its shared name, as picking one up records it.
+        void Learn(params string[] prefabs)
+        {
+            foreach (var id in prefabs) p.m_knownMaterial.Add(Find(id).m_shared.m_name);
+        }
+
+        ItemDrop.ItemData Find(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
     }
 }

@@ -49,7 +49,7 @@ public static partial class SelfTest
         Vector3 forward = Fwd(p);
         Vector3 spot = p.transform.position;
         // enemies[0] is used below, so this spawn must yield at least one character.
-        List<Character> enemies = Spawn("Greydwarf", spot + forward * 1.8f);
+        List<Character> enemies = Spawn("Greydwarf", new[] { spot + forward * 1.8f });
         yield return new WaitForSecondsRealtime(ArenaFlat);
         Still(enemies);
         Character enemy = enemies[0];
@@ -198,7 +198,7 @@ public static partial class SelfTest
         // Expected False, since no kill falls inside the window.
         bool silent = Stealth.Silent;
         yield return new WaitForSecondsRealtime(1f);
-        List<Character> hidden = Spawn("Greydwarf", p.transform.position + Fwd(p) * 2f);
+        List<Character> hidden = Spawn("Greydwarf", new[] { p.transform.position + Fwd(p) * 2f });
         yield return new WaitForSecondsRealtime(1f);
         Still(hidden);
         Character pawn = hidden[0];

@@ -331,5 +331,22 @@ namespace PassiveTree
             // Rows is called with no modifiers as the last step.
             Rows();
         }
+
+        // The spots and enemies T931's queries read.
+        private sealed class T931Scene
+        {
+            public Vector3 fwd, at0;
+            public Character g1, g4, g5;
+
+            public bool IsBurning(Character c) => c != null && c.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning);
+
+            public string BurnLabel(Character c) => F(Vector3.Distance(at0 + fwd * 3f, c.transform.position), "0.#") + " m";
+
+            public bool IsBleeding(Character c) => c != null && Combat.WoundLeft(c) > 0f;
+
+            public string BleedLabel(Character c) => F(Vector3.Distance(at0 + fwd * 3f, c.transform.position), "0.#") + " m";
+
+            public bool HitsG4(DHit h) => h.C == g4;
+        }
     }
 }

@@ -62,7 +62,7 @@ namespace PassiveTree
                 yield return Done(p, 4f);
                 // Every hit on the boar is kept, so each swing prints as a slash-separated list of
                 // stagger multipliers.
-                var primary = dHits.Where(x => x.Target == boar).ToList();
+                var primary = dHits.Where(x => x.C == boar).ToList();
                 dHits.Clear();
                 PutAt(boar, origin + fw * 1.6f);
                 yield return Go(p, boar, true, 4f, true);
@@ -71,7 +71,7 @@ namespace PassiveTree
                 // set, for the diagnostic text below.
                 var alternateAttack = p.m_currentAttack;
                 yield return Done(p, 4f);
-                var alternate = dHits.Where(x => x.Target == boar).ToList();
+                var alternate = dHits.Where(x => x.C == boar).ToList();
                 // Stays empty when the alternate landed; otherwise it lists the attack's
                 // animation, type and range, the hit count on anything, and the boar's distance,
                 // or "gone" once the boar no longer exists.
@@ -160,7 +160,7 @@ namespace PassiveTree
             yield return Go(p, boar, false, 4f, true);
             var spaceWithAt = Started();
             yield return Done(p, 4f);
-            var spaceWith = dHits.FirstOrDefault(x => x.Target == boar);
+            var spaceWith = dHits.FirstOrDefault(x => x.C == boar);
             Rows(Off(Stat.MasteryMelee2), Chip(Stat.DamagePct, 1f, Subject.Melee), Off(Stat.MasteryAlternative1));
             yield return W(ArenaBumpsMax);
             dHits.Clear();
@@ -168,7 +168,7 @@ namespace PassiveTree
             yield return Go(p, boar, false, 4f, true);
             var spaceWithoutAt = Started();
             yield return Done(p, 4f);
-            var spaceWithout = dHits.FirstOrDefault(x => x.Target == boar);
+            var spaceWithout = dHits.FirstOrDefault(x => x.C == boar);
             Line("  t932 Press the Space: direct 100 slash with +100% increased -> slash " + F(direct.m_damage.m_slash, "0.#")
                 + ", push 10 -> " + F(direct.m_pushForce, "0.#") + "; real swing (started " + spaceWithoutAt + " / " + spaceWithAt + ") damage/push "
                 + (spaceWithout != null ? F(spaceWithout.D.GetTotalDamage(), "0.#") + "/" + F(spaceWithout.Push, "0.#") : "-") + " without -> "
@@ -254,9 +254,9 @@ namespace PassiveTree
             // Three probes. One sits 0.75 radius right of the centre and one 0.75 radius forward
             // of it. The third lies on the facing line at 2 x radius x LumShare from origin. With
             // radius 2 the side and front boars sit 1.5 m from the centre.
-            var sideAt = GroundAt(centre + rt * (radius * 0.75f));
-            var farAt = GroundAt(origin + fw * (2f * radius * LumShare));
-            var frontAt = GroundAt(centre + fw * (0.75f * radius));
+            var sideAt = Ground(centre + rt * (radius * 0.75f));
+            var farAt = Ground(origin + fw * (2f * radius * LumShare));
+            var frontAt = Ground(centre + fw * (0.75f * radius));
             var sideBoar = Mob(p, "Boar", sideAt);
             var farBoar = Mob(p, "Boar", farAt);
             var frontBoar = Mob(p, "Boar", frontAt);
@@ -293,7 +293,7 @@ namespace PassiveTree
                 // reported, and are left out when dArea stayed null.
                 shapes.Add(shape + " (started " + started
                     + (dArea != null ? ", radius " + F(dArea.Width + dArea.Extra, "0.0") + ", range " + F(dArea.Range, "0.0") : "")
-                    + "): side " + WasHit(sideBoar) + ", far " + WasHit(farBoar) + ", centre-forward " + WasHit(frontBoar));
+                    + "): side " + DHitMark(sideBoar) + ", far " + DHitMark(farBoar) + ", centre-forward " + DHitMark(frontBoar));
             }
             Line("  t932 Corridor / Twin Edges: prefab radius " + F(radius, "0.0") + ", range " + F(range, "0.0") + ", circle centre " + F(ahead, "0.0")
                 + " m ahead, " + F(aside, "0.0") + " m right; " + string.Join("; ", shapes)
@@ -307,7 +307,7 @@ namespace PassiveTree
             p.transform.rotation = Quaternion.LookRotation(fw);
             p.SetLookDir(fw, 0f);
             yield return W(0.4f);
-            var trollAt = GroundAt(origin + fw * 2.4f);
+            var trollAt = Ground(origin + fw * 2.4f);
             var troll = Mob(p, "Troll", trollAt);
             var trolls = new List<Character> { troll };
             // ArenaFlat is waited out between spawning and Tough and Hold, where the boars only
@@ -341,7 +341,7 @@ namespace PassiveTree
             // swing to end.
             yield return StaggerLength(heavyWithout);
             var primedTook = Took(troll);
-            var crush = dHits.FirstOrDefault(x => x.Target == troll);
+            var crush = dHits.FirstOrDefault(x => x.C == troll);
             Line("  t932 Crushing Blow: troll " + F(troll != null ? Vector3.Distance(troll.transform.position, p.transform.position) : -1f, "0.0")
                 + " m away; unprimed hit (started " + unprimedAt + ") " + F(unprimedTook, "0.#") + ", primed hit (started " + primedAt + ") " + F(primedTook, "0.#")
                 + " (ratio " + (unprimedTook > 0f ? F(primedTook / unprimedTook) : "-") + "), stagger multiplier " + (crush != null ? F(crush.Stagger, "0.#") : "-")
@@ -396,7 +396,7 @@ namespace PassiveTree
                 yield return Go(p, troll, false, 4f, true);
                 var started = Started();
                 yield return Done(p, 4f);
-                var hit = dHits.FirstOrDefault(x => x.Target == troll);
+                var hit = dHits.FirstOrDefault(x => x.C == troll);
                 // Bit 4 of the hit's Flags is printed as the club flag; with no hit on the troll
                 // the values print "-" and false.
                 clubs.Add((with ? "with" : "without") + " (started " + started + "): push " + (hit != null ? F(hit.Push, "0.#") : "-")
@@ -462,7 +462,7 @@ namespace PassiveTree
                 yield return W(0.4f);
                 // The reflection is found as a hit recorded against the boar within 0.4 s of the
                 // blow; bit 8 of its Flags is logged as the reflected flag.
-                var back = dHits.FirstOrDefault(x => x.Target == foe);
+                var back = dHits.FirstOrDefault(x => x.C == foe);
                 mirror.Add((with ? "with" : "without") + " (blocking " + blocking + (busy.Length > 0 ? AgComma + busy : "") + "): reflected "
                     + (back == null ? "nothing"
                         : "blunt " + F(back.D.m_blunt, "0.#") + " slash " + F(back.D.m_slash, "0.#") + " fire " + F(back.D.m_fire, "0.#")
@@ -520,7 +520,7 @@ namespace PassiveTree
             var current = dGo ? p.m_currentAttack : null;
             var attackType = current != null ? current.m_attackType.ToString() : AgNone;
             yield return Done(p, 4f);
-            var sceptreHit = dHits.FirstOrDefault(x => x.Target == tgt);
+            var sceptreHit = dHits.FirstOrDefault(x => x.C == tgt);
             // Bit 1 of the hit's Flags is logged as the primary flag.
             Line("  t932 Sceptre is a melee attack: kind " + sceptreProfile.Kind + ", combat " + sceptreProfile.Combat + ", groups " + sceptreProfile.Groups
                 + ", attack type " + attackType + " (started " + sceptreAt + "), primary flag " + (sceptreHit != null && (sceptreHit.Flags & 1) != 0)

@@ -137,7 +137,7 @@ public static partial class SelfTest {
             // A block timer of 1, against 0.05 in the parry section, sets this up as a plain block
             // rather than a parry.
             p.m_blocking = true; p.m_blockTimer = 1f;
-            p.Damage(Hit(p, target));
+            p.Damage(BlockableHit(p, target));
             // Cleared right after the hit so the forced flag does not carry into later movement or
             // the next edition.
             p.m_blocking = false;
@@ -174,7 +174,7 @@ public static partial class SelfTest {
             // Recorded after forcing the flag, so the line can tell a block that never happened
             // from a parry that gave no eitr.
             bool pose = p.IsBlocking();
-            p.Damage(Hit(p, target));
+            p.Damage(BlockableHit(p, target));
             p.m_blocking = false;
             // Parry is reported true only if a Parry trigger fired within the last 0.1 s, that is,
             // during this hit.

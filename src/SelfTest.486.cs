@@ -45,18 +45,18 @@ namespace PassiveTree
                 Def = "selftest-ring", Rev = 1, Tier = "T4",
                 Place = Loot.LootCatalog.Place.Suffix, Target = Loot.LootCatalog.Target.Character,
                 Mods = new List<PassiveTree.Loot.GearEnvelope.RawMod> {
-                    new PassiveTree.Loot.GearEnvelope.RawMod { Stat=(int)Stat.ElementResistance1, Form=(int)Form.Inc, Value=0.21f, Overs=new[]{(int)Subject.Fire} }}
+                    new PassiveTree.Loot.GearEnvelope.RawMod { Stat=(int)Stat.ResistancePct, Form=(int)Form.Inc, Value=0.21f, Overs=new[]{(int)Subject.Fire} }}
             });
             env.Write(ring);
             // Baseline taken before equipping, so each later check compares deltas and ignores
             // resistance from other sources.
-            float firstFire = Progress.Current.Stats.Get(Stat.ElementResistance1, Subjects.Of(Subject.Fire));
+            float firstFire = Progress.Current.Stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire));
             bool equipped = Gear.UtilitySlots.PutRing(p, ring);
             yield return W(.6f);
             // Later steps rewrite the item that is actually in the ring slot, so it is read back
             // from the slots instead of reusing the local.
             ring = Gear.UtilitySlots.Rings(p).FirstOrDefault();
-            float equippedFire = Progress.Current.Stats.Get(Stat.ElementResistance1, Subjects.Of(Subject.Fire));
+            float equippedFire = Progress.Current.Stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire));
             // The delta must be 0.21 within 0.001. For example, a baseline of 0.10 must become
             // 0.31.
             ok(equipped && Mathf.Abs(equippedFire - firstFire - .21f) < .001f,
@@ -69,7 +69,7 @@ namespace PassiveTree
             // re-equipping.
             p.GetInventory().Changed();
             yield return W(.6f);
-            float updatedFire = Progress.Current.Stats.Get(Stat.ElementResistance1, Subjects.Of(Subject.Fire));
+            float updatedFire = Progress.Current.Stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire));
             ok(Mathf.Abs(updatedFire - firstFire - .27f) < .001f,
                 "t1795 same ring instance, saved property updated: delta=" + (updatedFire - firstFire));
             PassiveTree.UI.TreeWindow.Ensure(); var win = PassiveTree.UI.TreeWindow.Instance; win.Open();
@@ -92,7 +92,7 @@ namespace PassiveTree
             // resistance must return to the baseline.
             PassiveTree.Gear.UtilitySlots.PutRing(p, ring);
             yield return W(.5f);
-            var restoredFire = Progress.Current.Stats.Get(Stat.ElementResistance1, Subjects.Of(Subject.Fire));
+            var restoredFire = Progress.Current.Stats.Get(Stat.ResistancePct, Subjects.Of(Subject.Fire));
             ok(Mathf.Abs(restoredFire - firstFire) < .001f, "t1795 ring removal clears resistance");
 
             Clear(p); Rows();
@@ -204,8 +204,8 @@ namespace PassiveTree
             // The shipped tree node with this id must carry both effects: UninterruptedEvasion 1,
             // and a +1 increased CostPct on Evade.
             ok(Tree.Nodes.TryGetValue("own13786", out Node keystoneNode) &&
-                keystoneNode.Mods.Any(m => m.St == Stat.UninterruptedEvasion && m.Value == 1) &&
-                keystoneNode.Mods.Any(m => m.St == Stat.CostPct && m.Form == Form.Inc && m.Value == 1 &&
+                keystoneNode.Mods.Any(m => m.Key == Stat.UninterruptedEvasion && m.Value == 1) &&
+                keystoneNode.Mods.Any(m => m.Key == Stat.CostPct && m.Form == Form.Inc && m.Value == 1 &&
                 m.Overs.Any(o => o == Subject.Evade)), "t1813 actual dev keystone loaded with both effects");
             typed = new StatSet();
             // Expected 1000 × (1 + 1) × (1 - 0.3) = 1400. The +100% is treated as additive and the
@@ -280,7 +280,7 @@ namespace PassiveTree
                 map.RemovePin(closer);
                 // Forgetting at the group position must succeed, record every source marker as a
                 // key, and remove the group pin.
-                ok(MapForget.ForgetNear(map, grouped.m_pos, 5f) && markers.All(k => MapForget.IsKey(k)) &&
+                ok(MapForget.ForgetNear(map, grouped.m_pos, 5f) && markers.All(k => MapForget.Hidden(k)) &&
                     !map.m_pins.Contains(grouped), "t1812 group removal dismisses every source key");
                 // After another refresh the dismissed chests must not produce pins again.
                 yield return W(4);

@@ -57,7 +57,7 @@ namespace PassiveTree
 			yield return W(0.6f);
 			if (refl != null)
 			{
-				TearDrag td = new TearDrag();
+				DragHold td = new DragHold();
 				// Tooltip: the reflected item shown and held, by pixels
 				p.StartCoroutine(TearHold(refl, 3f));
 				yield return W(0.4f);

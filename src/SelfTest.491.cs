@@ -151,8 +151,8 @@ namespace PassiveTree
                 // The living count is taken before the carve so the check can require that at
                 // least one new telegraph exists afterwards.
                 int tgLiving0 = GroundTelegraph.Living;
-                RarityMods2.Element tgElement = tgGreydwarf != null
-                    ? RarityMods2.TestCarve(tgGreydwarf, p.transform.position) : RarityMods2.Element.None;
+                RarityMods2.Element? tgElement = tgGreydwarf != null
+                    ? RarityMods2.TestCarve(tgGreydwarf, p.transform.position) : (RarityMods2.Element?)null;
                 // Two frames pass before the lookup, giving the new telegraph time to register in
                 // GroundTelegraph.All.
                 yield return null; yield return null;

@@ -322,13 +322,23 @@ namespace PassiveTree
                     Check(rr.Count == 1 && rr[0].Tier >= 1 && rr[0].Tier <= n, "content roll gives a tier 1.." + n + ": " + (rr.Count > 0 ? rr[0].Tier : -1), ref bad);
                 }
 
-                Version sdkVersion = typeof(Pov).Assembly.GetName().Version;
-                Check(sdkVersion == new Version(1, 14, 0, 0), $"API {Pov.Version}, assembly {sdkVersion} (the old numbering is read off a mod's reference below 1.14)", ref bad);
+                System.Version sdkVersion = typeof(Pov).Assembly.GetName().Version;
+                Check(sdkVersion == new System.Version(1, 14, 0, 0), $"API {Pov.Version}, assembly {sdkVersion} (the old numbering is read off a mod's reference below 1.14)", ref bad);
 
                 // Reached only after the sword was found, so this line always reports the full
                 // count.
                 Line(bad == 0 ? "PASS tierflip1208" : $"FAIL tierflip1208 ({bad})");
             }
+        }
+
+        // The tier an enchant mark written in the given form shows for the affix; a mark that does
+        // not read back counts as a problem.
+        private static string EnchantTierShown(ItemDrop.ItemData item, string def, string written, ref int bad)
+        {
+            item.m_customData[Enchants.Mark] = def + "|" + written;
+            var shown = Enchants.Of(item);
+            Check(shown != null, "enchant mark " + def + "|" + written + " reads back", ref bad);
+            return shown?.tier;
         }
     }
 }

@@ -385,7 +385,7 @@ namespace PassiveTree
             bool kept = record != null && record.State == 1 && TreasureMaps.CacheZdo(record) != null && TreasureMapDowse.Marked(recA.Id) && TreasureMapDowse.Found(recA.Id);
             SelfTest.Ac(kept, $"the marked map spent: the treasure stays buried (state {record?.State}), its chest and its mark too");
             // Opening the chest on the server must clear both found and marked for A.
-            bool chestOpened = TreasureMaps.ServerOpen(recA.Id, p.GetPlayerID(), ZRoutedRpc.instance.m_id, default(ZDOID));
+            bool chestOpened = TreasureMaps.ServerOpen(recA.Id, p.GetPlayerID(), ZRoutedRpc.instance.m_id);
             yield return SelfTest.W(SelfTest.ArenaFlat);
             SelfTest.Ac(chestOpened && !TreasureMapDowse.Found(recA.Id) && !TreasureMapDowse.Marked(recA.Id), $"the chest opened: the mark is gone from the world map ({TreasureMapDowse.Marks} mark(s))");
             TreasureMapPins.Toggle(recB.Id);
@@ -480,7 +480,7 @@ namespace PassiveTree
             // After the item is removed and reported deleted, a relocated, unmarked treasure must
             // reach state 8, which the message calls forgotten.
             p.GetInventory().RemoveItem(itemC);
-            TreasureMaps.Deleted(itemC);
+            AccessTools.Method(typeof(TreasureMaps), "Deleted").Invoke(null, new object[] { itemC });
             yield return SelfTest.W(0.8f);
             if (relocated.StartsWith("moved"))
             {

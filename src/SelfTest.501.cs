@@ -112,7 +112,7 @@ namespace PassiveTree
             // has set it false within those 1.5 s.
             run.rpcAgain = true;
             Encounters.TreasureMaps.Open(run.a.Id, chest.GetComponent<ZNetView>().GetZDO().m_uid, (b) => run.OnOpened(b));
-            bool otherPlayer = Encounters.TreasureMaps.ServerOpen(run.a.Id, p.GetPlayerID() + 1, ZDOMan.GetSessionID(), default(ZDOID));
+            bool otherPlayer = Encounters.TreasureMaps.ServerOpen(run.a.Id, p.GetPlayerID() + 1, ZDOMan.GetSessionID());
             yield return W(1.5f);
             // The chest's item count must still equal the count taken after the first opening.
             Ac(!rpcAgain && !run.rpcAgain && !otherPlayer && ItemsIn(chest) == got, $"a second opening gives nothing: chest {rpcAgain}, request {run.rpcAgain}, another player {otherPlayer}, items {ItemsIn(chest)} (was {got})");

@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using PassiveTree.Gear;
+using Module = PassiveTree.Gear.Module;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -119,7 +119,7 @@ namespace PassiveTree
                 away.Normalize();
                 // The player is placed 14 m past the ground's edge so a plain chase would carry
                 // the mob out.
-                PutPlayer(p, middle + away * (ground + 14f));
+                Move(p, middle + away * (ground + 14f));
                 float farthest = 0f;
                 bool returning = false;
                 for (float t = 0f; t < GbClear; t += .25f)

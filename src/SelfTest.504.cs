@@ -136,7 +136,7 @@ namespace PassiveTree
         ItemDrop.ItemData secondCopy = TreasureMaps.ItemFor(rec);
         p.GetInventory().AddItem(secondCopy);
         // The map's stack size is 1, so two copies of one record must take two slots.
-        Ac(p.GetInventory().GetAllItems().Count((ItemDrop.ItemData i) => i.m_dropPrefab != null && i.m_dropPrefab.name == TreasureMaps.Prefab) == 2, "two copies of one map in the bag, two slots (no stacking)");
+        Ac(p.GetInventory().GetAllItems().Count((ItemDrop.ItemData i) => i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith(TreasureMaps.MapPrefix)) == 2, "two copies of one map in the bag, two slots (no stacking)");
         Line("  tooltip: " + ItemDrop.ItemData.GetTooltip(copy, 1, false, Game.m_worldLevel, -1, false).Replace("\n", " / "));
         List<string> probe = ItemTooltip.UnknownProbe(copy);
         Ac(copy.m_shared.m_name.Length > 0 && probe.Any((string t) => t.Contains("light") || t.Contains("hard")), "name «" + TreasureMaps.NameOf(copy) + "», the tooltip shows the reward level: " + string.Join(" | ", probe));
@@ -274,7 +274,7 @@ namespace PassiveTree
 
         // Any copy of this record still in the bag and not marked read would show that opening did
         // not spend both copies.
-        List<ItemDrop.ItemData> left = p.GetInventory().GetAllItems().Where((ItemDrop.ItemData i) => i.m_dropPrefab != null && i.m_dropPrefab.name == TreasureMaps.Prefab && TreasureMaps.IdOf(i) == rec.Id && !TreasureMaps.IsRead(i)).ToList();
+        List<ItemDrop.ItemData> left = p.GetInventory().GetAllItems().Where((ItemDrop.ItemData i) => i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith(TreasureMaps.MapPrefix) && TreasureMaps.IdOf(i) == rec.Id && !TreasureMaps.IsRead(i)).ToList();
         Ac(left.Count == 0, $"both copies are spent: gone from the bag ({left.Count} left)");
         int dropCount = drops.Count;
         bool openedAgain = cache.Interact(p, false, false);
@@ -297,7 +297,7 @@ namespace PassiveTree
         p.GetInventory().AddItem(takenCopy);
         // The taken copy is added first so that Fulfil has a copy of an opened treasure to spend.
         TreasureMaps.Fulfil(p);
-        Ac(!p.GetInventory().GetAllItems().Any((ItemDrop.ItemData i) => i.m_dropPrefab != null && i.m_dropPrefab.name == TreasureMaps.Prefab && TreasureMaps.IdOf(i) == rec.Id && !TreasureMaps.IsRead(i)), "that copy is spent in the bag too");
+        Ac(!p.GetInventory().GetAllItems().Any((ItemDrop.ItemData i) => i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith(TreasureMaps.MapPrefix) && TreasureMaps.IdOf(i) == rec.Id && !TreasureMaps.IsRead(i)), "that copy is spent in the bag too");
         int records = TreasureMaps.All().Count;
         ItemDrop.ItemData foreign = TreasureMaps.ItemFor(rec);
         // The copy gets its own id and a world number one higher than this world's, so it reads as

@@ -52,7 +52,7 @@ public static partial class SelfTest
         // Counts maps per known kind id. A kind that never came from 300 makes has a count of zero
         // and fails the check, even if all 300 maps were made.
         var have = TreasureMapKinds.Ids.ToDictionary(k => k, k => kinds.Count(x => x == k));
-        bad += Expect(made.Count == 300 && kinds.All(TreasureMapKinds.Known)
+        bad += Ok(made.Count == 300 && kinds.All(TreasureMapKinds.Known)
                       && have.Values.All(n => n > 0),
             "300 maps made, every one with a kind, all kinds come: "
             + string.Join(AgComma, have.Select(kv => kv.Key + " " + kv.Value)));
@@ -67,7 +67,7 @@ public static partial class SelfTest
         // through the stored record and not from the make call's return.
         var rl = rr != null ? TreasureMaps.ItemFor(TreasureMaps.Get(vid)) : null;
         var rn = rl != null ? TreasureMaps.NameOf(rl) : "";
-        bad += Expect(rr != null && TreasureMaps.Get(vid)?.Kind == "runes"
+        bad += Ok(rr != null && TreasureMaps.Get(vid)?.Kind == "runes"
                       && rl != null && TreasureMaps.KindOf(rl) == "runes"
                       && rn.Contains(TreasureMapKinds.Name("runes")),
             "the kind kept: record " + TreasureMaps.Get(vid)?.Kind + ", copy "
@@ -83,7 +83,7 @@ public static partial class SelfTest
             181, Heightmap.Biome.AshLands, "unique");
         // Level 181 in the Ashlands with kind unique must reach state 1. The biome and distance
         // are printed so a placement far off still shows.
-        bad += Expect(above != null && above.State == 1,
+        bad += Ok(above != null && above.State == 1,
             "a level 181 map made here finds a place: state " + above?.State + " ("
             + (above != null ? above.Biome + " " + Mathf.RoundToInt(
                 Vector3.Distance(above.Pos, p.transform.position)) + " m away" : "-") + ")");
@@ -130,7 +130,7 @@ public static partial class SelfTest
         }
         // Exactly one map is required. hmaps[0] in the kind test is reached only when the count is
         // 1, because && stops at the first false.
-        bad += Expect(rchNow == 150 && hmaps.Count == 1 && hlvl == "150" && hBiome == hTarget
+        bad += Ok(rchNow == 150 && hmaps.Count == 1 && hlvl == "150" && hBiome == hTarget
                       && Encounters.TreasureMapKinds.Known(Encounters.TreasureMaps.KindOf(hmaps[0])),
             $"Sigrid at reach {rchNow}: {hmaps.Count} map(s) in her stock, made at level {hlvl}, pointing into {hBiome} (expected {hTarget}), "
             + $"kind {(hmaps.Count > 0 ? Encounters.TreasureMaps.KindOf(hmaps[0]) : "-")}");
@@ -144,7 +144,7 @@ public static partial class SelfTest
             d.Type == Encounters.HallMaps.RoomType.Cartographer).ToList();
         // There must be one cartographer room per entry of Biomes, and each room id must resolve
         // to an item prefab in ObjectDB. Only the first two names are printed.
-        bad += Expect(carts.Count == Encounters.HallMaps.HallMapDefs.Biomes.Length
+        bad += Ok(carts.Count == Encounters.HallMaps.HallMapDefs.Biomes.Length
                       && carts.All(d => ObjectDB.instance.GetItemPrefab(d.Id) != null),
             $"cartographer rooms: {carts.Count} of {Encounters.HallMaps.HallMapDefs.Biomes.Length} biomes as items "
             + "(" + string.Join(AgComma, carts.Select(Encounters.HallMaps.HallMapItems.Name).Take(2)) + " ...)");
@@ -195,7 +195,7 @@ public static partial class SelfTest
         // still run.
         if (eye == null)
         {
-            bad += Expect(false, "t1538 socket with hidden nodes: none");
+            bad += Ok(false, "t1538 socket with hidden nodes: none");
         }
         else
         {
@@ -223,7 +223,7 @@ public static partial class SelfTest
                 // A rift that no Eye rolled for in 80 tries is counted as a failure and skipped.
                 if (portal == null)
                 {
-                    bad += Expect(false, "t1538 " + rift + ": no Eye rolled with it");
+                    bad += Ok(false, "t1538 " + rift + ": no Eye rolled with it");
                     continue;
                 }
                 Jewels.Place(p, eye.Id, portal, false);
@@ -268,7 +268,7 @@ public static partial class SelfTest
                         Line("    first under the cursor: " + hitList[0].gameObject.name
                              + " / " + hitList[0].gameObject.transform.parent?.name);
                 }
-                bad += Expect(!JewelReveal.Concealed(node) && Tree.Portals.Contains(rift)
+                bad += Ok(!JewelReveal.Concealed(node) && Tree.Portals.Contains(rift)
                               && shown && tileShown && clickable && hits,
                     $"t1538 Eye to {rift} «{node.Title}»: visible {!JewelReveal.Concealed(node)}, portal {Tree.Portals.Contains(rift)}, tile shown {shown}, icon {tileShown}, clickable {clickable}, takes the click {hits}");
                 yield return Shot("tree1023-rift-" + rift, ArenaBumpsMax);
@@ -295,7 +295,7 @@ public static partial class SelfTest
         yield return W(ArenaBumpsMax);
         float maxTiles = EnergyShield.Max;
         float th = p.GetStaggerTreshold();
-        bad += Expect(maxTiles >= 200f
+        bad += Ok(maxTiles >= 200f
                       && Mathf.Abs(th - (hp + maxTiles) * fac) < 0.5f,
             $"t1536 stagger threshold: max health {hp:0}, max rune shield {maxTiles:0}, factor {fac:0.##} -> threshold {th:0.#} (expected {(hp + maxTiles) * fac:0.#})");
         // The same 200 is taken back, and shield and threshold are read again, so a threshold
@@ -304,7 +304,7 @@ public static partial class SelfTest
         yield return W(ArenaBumpsMax);
         th = p.GetStaggerTreshold();
         maxTiles = EnergyShield.Max;
-        bad += Expect(Mathf.Abs(th - (hp + maxTiles) * fac) < 0.5f,
+        bad += Ok(Mathf.Abs(th - (hp + maxTiles) * fac) < 0.5f,
             $"t1536 back without the extra shield: threshold {th:0.#} (max health {hp:0} + shield {maxTiles:0})");
 
         // 1535: clubs and maces read as clubs and take club rows.
@@ -317,14 +317,14 @@ public static partial class SelfTest
             var sub = Subjects.Weapon(prof, false);
             // Both the profile's kind and the subject test must say clubs. The item is removed
             // whatever the result.
-            bad += Expect(prof.Kind == WeaponKind.Clubs
+            bad += Ok(prof.Kind == WeaponKind.Clubs
                           && sub.Fits(Subject.Clubs),
                 $"t1535 {itemName} «{Localization.instance.Localize(cweap.m_shared.m_name)}»: weapon kind {prof.Kind}, takes club rows {sub.Fits(Subject.Clubs)}");
             ((Humanoid)p).GetInventory().RemoveItem(cweap);
         }
 
         // 1539: hook timing is off by itself; only "pt_frames deep" turns it on.
-        bad += Expect(!PerfDeep.Running,
+        bad += Ok(!PerfDeep.Running,
             $"t1539 hook timing running by itself: {PerfDeep.Running} (expected False; only «pt_frames deep» starts it)");
 
         // A nonzero bad from any of the four checks turns the summary into a problem count.

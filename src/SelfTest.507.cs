@@ -177,7 +177,7 @@ public static partial class SelfTest
                 var def = Implicits.Rows(jewel).FirstOrDefault();
                 // The measured stat follows the implicit's id and falls back to Strength for any
                 // other id.
-                var stat = def.Item1 != null && def.Item1.Id == "jewel-dexterity" ? Stat.Dexterity : def.Item1 != null && def.Item1.Id == "jewel-intelligence" ? Stat.Intelligence : Stat.Strength;
+                var stat = def.Item1 != null && def.Item1.Id == "jewel-dexterity" ? Stat.AttrDexterity : def.Item1 != null && def.Item1.Id == "jewel-intelligence" ? Stat.AttrIntelligence : Stat.AttrStrength;
                 Check(GemEffects.CorruptMagic(jewel) && def.Item1 != null, $"t1970 jewel is magic {Rarity.Of(jewel)} and corrupted {ItemCorruption.Is(jewel)}, implicit {def.Item1?.Id} {def.Item4}");
 
                 // Stats are recomputed and a wait is yielded before every reading, so each value

@@ -12,6 +12,7 @@ using HarmonyLib;
 using PassiveTree.Encounters;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Gear;
+using Module = PassiveTree.Gear.Module;
 using PassiveTree.UI;
 using System;
 using System.Collections;

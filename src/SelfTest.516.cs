@@ -121,7 +121,7 @@ namespace PassiveTree
                 if (entry == null) ok(false, "t1522: no craft mastery switch found");
                 else
                 {
-                    var n = CraftTree.SearchNodes.Values.FirstOrDefault(x => x.Options.Any(o => o.Switch == entry));
+                    var n = CraftTree.SearchNodes.Values.FirstOrDefault(x => x.Options.Any(o => o == entry.Option));
                     // If no search node holds the switch, n is null and oi is -1.
                     var oi = n != null ? n.Options.IndexOf(entry.Option) : -1;
                     var keep = entry.Config.Value;   // put the player's switch back afterwards

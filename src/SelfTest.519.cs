@@ -145,12 +145,12 @@ namespace PassiveTree {
       // Stats before Kvasir is worn; the he-prefixed variables serve as the bare baseline for the
       // resistance and restore checks.
       StatSet empty = Progress.Current.Stats;
-      float heFire = Resistances.Of(empty, Subject.Fire), heFrost = Resistances.Of(empty, Subject.Poison), heShock = Resistances.Of(empty, Subject.Spirit);
+      float heFire = Resistances.Of(empty, Subject.Fire, 0f), heFrost = Resistances.Of(empty, Subject.Poison, 0f), heShock = Resistances.Of(empty, Subject.Spirit, 0f);
       ((Humanoid) p).EquipItem(kvasir);
       // Half a second lets the stat set refresh after equipping before it is read again.
       yield return W(0.5f);
       StatSet worn = Progress.Current.Stats;
-      float kvFire = Resistances.Of(worn, Subject.Fire), kvFrost = Resistances.Of(worn, Subject.Poison), kvShock = Resistances.Of(worn, Subject.Spirit);
+      float kvFire = Resistances.Of(worn, Subject.Fire, 0f), kvFrost = Resistances.Of(worn, Subject.Poison, 0f), kvShock = Resistances.Of(worn, Subject.Spirit, 0f);
       // Two mead slots open the first two potion cells, so Potion1 must be open and Potion2, the
       // third cell, stay closed.
       T("Kvasir worn", Gear.State.Item(p, Slot.Belt) == kvasir && Gear.State.PotionCount(p) == 2 && Gear.State.FoodCount(p) == 2 &&
@@ -194,7 +194,7 @@ namespace PassiveTree {
       StatSet drunkSet = Progress.Current.Stats;
       // Poison resistance after the mead is drunk, minus the value with the belt alone, so it
       // holds everything the mead added.
-      float drunkPoison = Resistances.Of(drunkSet, Subject.Poison) - kvFrost;
+      float drunkPoison = Resistances.Of(drunkSet, Subject.Poison, 0f) - kvFrost;
       // The 0.12 threshold sits just below the 0.125 named in the report, leaving room for float
       // rounding.
       T("potency raises the mead's resistance", drunkPoison >= 0.12f,
@@ -216,8 +216,8 @@ namespace PassiveTree {
       StatSet bare = Progress.Current.Stats;
       // Only fire is compared with the bare baseline; it stands in for the other resistances once
       // the belt is off.
-      T("resistances back", Mathf.Abs(Resistances.Of(bare, Subject.Fire) - heFire) < 0.005f,
-        "fire " + Resistances.Of(bare, Subject.Fire).ToString("0.##") + " (expected " + heFire.ToString("0.##") + "), stack " + drankLeft);
+      T("resistances back", Mathf.Abs(Resistances.Of(bare, Subject.Fire, 0f) - heFire) < 0.005f,
+        "fire " + Resistances.Of(bare, Subject.Fire, 0f).ToString("0.##") + " (expected " + heFire.ToString("0.##") + "), stack " + drankLeft);
 
       // Hel's Tribute: a rare kill hands over its mods as timed stacks, a magic one doesn't.
       ((Humanoid) p).EquipItem(heliodor);
@@ -391,6 +391,20 @@ namespace PassiveTree {
       // The summary reports how many checks failed, from the count kept by T.
       Line(bad == 0 ? "  unique belts: OK" : "  unique belts: " + bad + " problem(s)");
       Line("  errors: " + ErrStop());
+    }
+
+    // A Greydwarf of the given rarity and mods, 3 m ahead, killed by the player in one blow; it
+    // is kept in made for the cleanup.
+    static IEnumerator KillTagged(Player p, ItemRarity rarity, RarityMods.Mod mods, List<Character> made) {
+      var fwd = p.transform.forward;
+      var c = RcSpawn("Greydwarf", p.transform.position + fwd * 3f, -fwd);
+      if (c == null) yield break;
+      made?.Add(c);
+      CreatureRarity.Set(c, rarity);
+      RarityMods.Set(c, mods);
+      yield return W(0.3f);
+      c.Damage(HKill(p, c.GetCenterPoint()));
+      yield return W(0.4f);
     }
   }
 }

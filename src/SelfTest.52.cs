@@ -19,7 +19,6 @@ using PassiveTree.Encounters;
 using PassiveTree.Encounters.HallMaps;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.PostProcessing;
 
 namespace PassiveTree
 {

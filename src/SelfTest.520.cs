@@ -362,5 +362,16 @@ namespace PassiveTree
             // Summary: OK or the problem count, plus whatever ErrStop collected since ErrStart.
             Line("  unseenanim: "+(tally.bad==0 ? "OK" : tally.bad+" problem(s)")+"; errors: "+ErrStop());
         }
+
+        // The bag the repair checks fill.
+        private struct BagScope { public Inventory bag; }
+
+        // One of the prefab into the bag, worn down to the given share of its durability.
+        private static ItemDrop.ItemData Mk(GameObject prefab, float share, ref BagScope scope)
+        {
+            var it = scope.bag.AddItem(prefab.name, 1, 1, 0, 0L, "", false, false);
+            if (it != null) it.m_durability = it.GetMaxDurability() * share;
+            return it;
+        }
     }
 }

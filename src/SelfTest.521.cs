@@ -53,7 +53,7 @@ namespace PassiveTree
             Ac(bareTags.Has("utility") && bareTags.Has("demister")
                && !bareTags.Has("jewellery")
                && !Rarity.CanHave(bare)
-               && Rarity.MaxFor(bare) == ItemRarity.Normal
+               && Rarity.MaxFor(bare) == ItemRarity.Common
                && !LootRoller.Generate(bare, 320, ItemRarity.Rare, 0f, bareRng, "selftest", out _)
                && !GearEnvelope.Has(bare) && LootRoller.ForgePool(bare).Count == 0
                && !LootDrops.GearShared(320, go => go.name == "Demister").Any()
@@ -109,7 +109,7 @@ namespace PassiveTree
                 // on a missing glyph.
                 Ac(ItemTags.IsUtility(it)
                    && tags.Has(row.Value)
-                   && !Rarity.CanHave(it) && !Rarity.ShowsRarity(it) && Rarity.MaxFor(it) == ItemRarity.Normal
+                   && !Rarity.CanHave(it) && !Rarity.ShowsRarity(it) && Rarity.MaxFor(it) == ItemRarity.Common
                    && LootRoller.ForgePool(it).Count == 0
                    && !LootRoller.Generate(it, 320, ItemRarity.Rare, 0f, bareRng, "selftest", out _)
                    && !GearEnvelope.Has(it)
@@ -322,6 +322,15 @@ namespace PassiveTree
             Rows();
             // The summary reads acBad, so OK appears only when every check in this step passed.
             Line("  utility1113: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+        }
+
+        // The beacon the finder hears now: its search is run at once instead of on its next
+        // one-second tick.
+        private static Beacon HeardBeacon(SE_Finder fs)
+        {
+            fs.m_updateBeaconTimer = 1.01f;
+            fs.UpdateStatusEffect(0f);
+            return fs.m_beacon;
         }
     }
 }

@@ -97,11 +97,11 @@ namespace PassiveTree
             var capeLine = BossSigils.LineFor("PT_SigilMistHive", BossSigils.Slot.Cape);
             Line("  cape line: " + (capeLine != null ? BossSigils.Text(capeLine, 1f, false) : AgNone));
             // The cloud must be present with a radius of 3 m, within 0.01.
-            bad += Expect(cape != null && AirRain.Has(stats) && Mathf.Abs(AirRain.RadiusOf(stats) - 3f) < 0.01f,
+            bad += Ok(cape != null && AirRain.Has(stats) && Mathf.Abs(AirRain.RadiusOf(stats) - 3f) < 0.01f,
                        string.Format("t1572 cape with the Misty Hive: rain cloud {0}, radius {1:0.00} m (expected True, 3)", AirRain.Has(stats), AirRain.RadiusOf(stats)));
             // While the character stands on the ground, Declared must be exactly zero; the
             // airborne check later expects 3.
-            bad += Expect(AirRain.Declared(p) == 0f,
+            bad += Ok(AirRain.Declared(p) == 0f,
                        string.Format("t1572 on the ground: no cloud declared ({0:0.00})", AirRain.Declared(p)));
 
             // the scene stands in front of the character
@@ -207,26 +207,26 @@ namespace PassiveTree
             bool fireLow = fp0 != null && (bool)checkWet.Invoke(fp0, new object[] { fp0.m_fuelUsageRate, false });
             bool floorWet = wntProbe != null && wntProbe.IsWet();
             bool emberCaught = ground != null && Fireplace.IsInWet(ground, false);
-            bad += Expect(Mathf.Abs(grid - 3f) < 0.01f,
+            bad += Ok(Mathf.Abs(grid - 3f) < 0.01f,
                        string.Format("t1572 airborne: cloud declared for everyone, radius {0:0.00} (expected 3)", grid));
             // A missing greydwarf skips the check; otherwise it must have turned Wet during the
             // hover.
-            bad += Expect(gw == null || wetAfter && !wetBefore,
+            bad += Ok(gw == null || wetAfter && !wetBefore,
                        string.Format("t1572 the greydwarf under the cloud is Wet: {0}", wetAfter));
-            bad += Expect(fp0 == null || fireLow,
+            bad += Ok(fp0 == null || fireLow,
                        string.Format("t1572 the campfire under the cloud burns low (wet): {0}", fireLow));
-            bad += Expect(wntProbe == null || floorWet,
+            bad += Ok(wntProbe == null || floorWet,
                        string.Format("t1572 the wooden floor under the cloud is wet: {0}", floorWet));
             // This passes on its own when the ground lies below 30 m; only at 30 m and up must the
             // embers stay unlit.
-            bad += Expect(ground == null || ghit.point.y < 30f || !emberCaught,
+            bad += Ok(ground == null || ghit.point.y < 30f || !emberCaught,
                        string.Format("t1572 embers do not catch under the cloud: {0}", !emberCaught));
             Move(p, c + Vector3.up * 0.1f);
             yield return W(ArenaFlat);
 
             // After landing, the cloud must be gone both as declared by the character and at the
             // arena point.
-            bad += Expect(AirRain.Declared(p) == 0f && !AirRain.Over(arena),
+            bad += Ok(AirRain.Declared(p) == 0f && !AirRain.Over(arena),
                 $"t1572 landed: cloud gone ({AirRain.Declared(p):0.00}), the fire place no longer under rain {!AirRain.Over(arena)}");
             if (cam != null) cam.enabled = true;
             if (cape != null) { p.UnequipItem(cape, false); yield return W(ArenaBumpsMax); }
@@ -239,7 +239,7 @@ namespace PassiveTree
             yield return W(1.5f);
             // The circle is found by matching its Owner by reference against the spawned creature.
             GroundTelegraph crcGrid = reek != null ? GroundTelegraph.All.FirstOrDefault(g => ReferenceEquals(g.Owner, reek)) : null;
-            bad += Expect(crcGrid != null, $"t1565 the Reeking creature has its circle: {crcGrid != null}");
+            bad += Ok(crcGrid != null, $"t1565 the Reeking creature has its circle: {crcGrid != null}");
             if (reek != null && crcGrid != null)
             {
                 if (cam != null) cam.enabled = false;     // still framing while the creature walks
@@ -279,7 +279,7 @@ namespace PassiveTree
                 int crcUsed = Mathf.Max(1, crcPicked - 1);
                 // The worst offset must stay under 0.08 m, and the number of moved frames must
                 // reach crcUsed times LumShare.
-                bad += Expect(grid < 0.08f && crcMoved >= crcUsed * LumShare,
+                bad += Ok(grid < 0.08f && crcMoved >= crcUsed * LumShare,
                     $"t1565 the circle under a moving creature (4.5 m/s): worst {grid:0.000} m off, average {atMove / crcUsed:0.000} m, moved on {crcMoved} of {crcUsed} frames (expected < 0.08 m and every frame)");
                 if (cam != null) cam.enabled = true;
             }
@@ -319,11 +319,11 @@ namespace PassiveTree
             // Each phantom socket divides the chance by three: 0.25, then 0.25 / 3 ≈ 0.0833, then
             // 0.0833 / 3 ≈ 0.0278.
             float c0 = Craft.VoidChance(0), c1 = Craft.VoidChance(1), c2 = Craft.VoidChance(2);
-            bad += Expect(Mathf.Abs(c0 - 0.25f) < 0.0001f && Mathf.Abs(c1 - 1f / 12f) < 0.0001f && Mathf.Abs(c2 - 1f / 36f) < 0.0001f,
+            bad += Ok(Mathf.Abs(c0 - 0.25f) < 0.0001f && Mathf.Abs(c1 - 1f / 12f) < 0.0001f && Mathf.Abs(c2 - 1f / 36f) < 0.0001f,
                        $"chance by phantoms 0/1/2: {c0 * 100f:0.##}% / {c1 * 100f:0.##}% / {c2 * 100f:0.##}% (expected 25 / 8.33 / 2.78)");
             // These are exact comparisons: the item overload must give the very same float as the
             // count overload for that item's phantom count.
-            bad += Expect(Craft.VoidChance(RcArmour(1)) == c1 && ItemSockets.Phantoms(RcArmour(2)) == 2 && Craft.VoidChance(RcArmour(2)) == c2,
+            bad += Ok(Craft.VoidChance(RcArmour(1)) == c1 && ItemSockets.Phantoms(RcArmour(2)) == 2 && Craft.VoidChance(RcArmour(2)) == c2,
                        "the item's chance counts its phantom sockets");
             for (int ph = 0; ph <= 2; ph++)
             {
@@ -333,7 +333,7 @@ namespace PassiveTree
                 // otherwise.
                 string txt = p1.Ok ? string.Join(" | ", p1.Touches) : p1.Why;
                 // The plan text must contain the item's chance text directly followed by a colon.
-                bad += Expect(p1.Ok && txt.Contains(chanceText + ":"), $"plan with {ph} phantom(s): «{txt}» (expected {chanceText})");
+                bad += Ok(p1.Ok && txt.Contains(chanceText + ":"), $"plan with {ph} phantom(s): «{txt}» (expected {chanceText})");
             }
             // seeded rolls: a seed opens a socket exactly when its first draw falls under
             // the chance, and the item then carries one phantom socket more
@@ -358,18 +358,18 @@ namespace PassiveTree
                         rolled++;
                     if (o.Success) opened++;
                 }
-                bad += Expect(rolled == seeds, $"roll with {ph} phantom(s): {rolled}/{seeds} seeds follow the {chance * 100f:0.#}% chance, {opened} opened");
+                bad += Ok(rolled == seeds, $"roll with {ph} phantom(s): {rolled}/{seeds} seeds follow the {chance * 100f:0.#}% chance, {opened} opened");
             }
             // Beyond the tested counts, an item with four phantom sockets must still accept the
             // glyph.
             var withFour = Craft.Prepare(RcArmour(4), new[] { "PT_GlyphVoid" }, 5, RcPlain);
-            bad += Expect(withFour.Ok, "four phantom sockets: the glyph still applies (" + (withFour.Ok ? Craft.VoidChanceText(RcArmour(4)) : withFour.Why) + ")");
+            bad += Ok(withFour.Ok, "four phantom sockets: the glyph still applies (" + (withFour.Ok ? Craft.VoidChanceText(RcArmour(4)) : withFour.Why) + ")");
             string eff = Craft.Effect(Defs.Glyph("PT_GlyphVoid"));
             string wikiText = Wiki.Live(L.Id("wiki.phantom-socket.text", ""));
             // A "{" left in the text would show an unfilled placeholder, so both texts must have
             // none.
-            bad += Expect(eff.Contains("25%") && !eff.Contains("{"), "glyph effect: «" + eff + "»");
-            bad += Expect(wikiText.Contains("25%") && wikiText.Contains("8.33%") && wikiText.Contains("2.78%") && !wikiText.Contains("{"), "wiki: «" + wikiText + "»");
+            bad += Ok(eff.Contains("25%") && !eff.Contains("{"), "glyph effect: «" + eff + "»");
+            bad += Ok(wikiText.Contains("25%") && wikiText.Contains("8.33%") && wikiText.Contains("2.78%") && !wikiText.Contains("{"), "wiki: «" + wikiText + "»");
             // A short wait keeps the coroutine yielding at least once before the result lines.
             yield return W(0.1f);
             Line("  errors: " + ErrStop());

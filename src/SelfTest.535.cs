@@ -33,9 +33,9 @@ namespace PassiveTree
             if (bushPref == null) { T(false, "prefab RaspberryBush"); }
             else
             {
-                Vector3 fw = Fw(p); GameObject bush = UnityEngine.Object.Instantiate(bushPref, GroundAt(p.transform.position + fw * 3f), Quaternion.identity);
+                Vector3 fw = Fw(p); GameObject bush = UnityEngine.Object.Instantiate(bushPref, Ground(p.transform.position + fw * 3f), Quaternion.identity);
                 // a second one, stuck at h = -5, that a later hit has to heal.
-                GameObject bush2 = UnityEngine.Object.Instantiate(bushPref, GroundAt(p.transform.position + fw * 3f + Rt(p) * 3f), Quaternion.identity);
+                GameObject bush2 = UnityEngine.Object.Instantiate(bushPref, Ground(p.transform.position + fw * 3f + Rt(p) * 3f), Quaternion.identity);
                 // Builds a hit with equal chop, slash and blunt damage and tool tier 100, aimed at
                 // the first bush only. For example, DmgTo(100000f) puts 100000 in all three damage
                 // types.
@@ -181,7 +181,7 @@ namespace PassiveTree
             Progress pr = Progress.Current; pr.Stats.Add(Stat.BeastPortal, 1); Character lox = null;
             try
             {
-                lox = Mob(p, "Lox", GroundAt(p.transform.position + Fw(p) * 6f));
+                lox = Mob(p, "Lox", Ground(p.transform.position + Fw(p) * 6f));
                 yield return W(1.5f);
                 Tameable tm = lox != null ? lox.GetComponent<Tameable>() : null;
                 if (tm != null) { tm.Tame(); yield return W(.5f); }

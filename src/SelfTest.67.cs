@@ -195,7 +195,7 @@ namespace PassiveTree
                     {
                         throw new InvalidOperationException("Inventory card did not open: " + cards[i].getting);
                     }
-                    yield return GbShot(cards[i].slug, 0.4f);
+                    yield return Shot(cards[i].slug, 0.4f);
                 }
             }
             finally

@@ -49,9 +49,9 @@ namespace PassiveTree
             {
                 foreach (Subclasses.Def shown in Subclasses.Shown)
                 {
-                    fns(AscStats.IdOf(shown.Key) != null, "class " + shown.Key + " has an analytics id " + AscStats.IdOf(shown.Key), ref tally);
+                    Check(AscStats.IdOf(shown.Key) != null, "class " + shown.Key + " has an analytics id " + AscStats.IdOf(shown.Key), ref tally);
                 }
-                fns(Subclasses.Shown.Count >= AscStats.Table.Length,
+                Check(Subclasses.Shown.Count >= AscStats.Table.Length,
                     "every id of the table is a class in the game (" + Subclasses.Shown.Count.ToString() + " / " + AscStats.Table.Length.ToString() + ")",
                     ref tally);
 
@@ -66,12 +66,12 @@ namespace PassiveTree
                 data.Remove(ClassTrees.SaveKey("asc-storm-lord"));
 
                 ClassTrees.Def def = ClassTrees.Of("asc-storm-lord");
-                fns(def != null && ClassTrees.Choose(p, "asc-storm-lord"), "class asc-storm-lord chosen", ref tally);
+                Check(def != null && ClassTrees.Choose(p, "asc-storm-lord"), "class asc-storm-lord chosen", ref tally);
                 HashSet<string> taken = ClassTrees.Choices(p, def);
                 // Take the first node that is not a start node and is connected to what is already
                 // taken, so Toggle can accept it.
                 ClassTrees.ClassNode node = def.Nodes.Find(n => !n.Start && ClassTrees.Connected(def, n, taken));
-                fns(node != null && ClassTrees.Toggle(def, node), "one class node taken: " + (node != null ? node.Local : null), ref tally);
+                Check(node != null && ClassTrees.Toggle(def, node), "one class node taken: " + (node != null ? node.Local : null), ref tally);
 
                 StormLord.Roll(p, false);
                 HitData.DamageTypes damage = new HitData.DamageTypes { m_lightning = 120f };
@@ -84,27 +84,27 @@ namespace PassiveTree
 
                 Dictionary<string, long> journal = Link.Drain();
                 long takes;
-                fns(journal.ContainsKey("asc.storm.class.chosen"), "journal: class chosen", ref tally);
-                fns(journal.TryGetValue("asc.storm.node.take", out takes) && takes == 1L, "journal: node.take = 1", ref tally);
-                fns(journal.ContainsKey("asc.storm.bolt.roll"), "journal: bolt.roll counted", ref tally);
+                Check(journal.ContainsKey("asc.storm.class.chosen"), "journal: class chosen", ref tally);
+                Check(journal.TryGetValue("asc.storm.node.take", out takes) && takes == 1L, "journal: node.take = 1", ref tally);
+                Check(journal.ContainsKey("asc.storm.bolt.roll"), "journal: bolt.roll counted", ref tally);
 
                 string report = PlayReport.Compose(600d);
-                fns(report != null && report.Contains("\"asc\":{\"id\":\"asc-storm-lord\""), "report carries the class", ref tally);
+                Check(report != null && report.Contains("\"asc\":{\"id\":\"asc-storm-lord\""), "report carries the class", ref tally);
                 // The trailing comma keeps the level from matching as a prefix: level 1 would
                 // otherwise also match "lvl":12.
-                fns(report != null && report.Contains("\"lvl\":" + Progress.Current.Level.ToString() + ","), "report carries the level of taking", ref tally);
-                fns(report != null && report.Contains("\"nodes\":[\"" + node.Local + "\"]"), "report carries the node id", ref tally);
-                fns(report != null && report.Contains("\"src\":{") && report.Contains("\"asc.storm.bolt\":") && report.Contains("\"ballista\":"), "report carries the damage sources", ref tally);
-                fns(report != null && report.Contains("\"pts\":{"), "report carries the ascension points", ref tally);
+                Check(report != null && report.Contains("\"lvl\":" + Progress.Current.Level.ToString() + ","), "report carries the level of taking", ref tally);
+                Check(report != null && report.Contains("\"nodes\":[\"" + node.Local + "\"]"), "report carries the node id", ref tally);
+                Check(report != null && report.Contains("\"src\":{") && report.Contains("\"asc.storm.bolt\":") && report.Contains("\"ballista\":"), "report carries the damage sources", ref tally);
+                Check(report != null && report.Contains("\"pts\":{"), "report carries the ascension points", ref tally);
 
                 // After delivery a fresh report must not resend sources already sent; the ballista
                 // entry proves it.
                 PlayReport.Delivered();
                 string again = PlayReport.Compose(600d);
-                fns(again != null && !again.Contains("\"ballista\":"), "the delivered sources are not sent twice", ref tally);
+                Check(again != null && !again.Contains("\"ballista\":"), "the delivered sources are not sent twice", ref tally);
 
                 ClassTrees.Forget(p);
-                fns(Link.Drain().ContainsKey("asc.storm.class.reset"), "journal: class reset", ref tally);
+                Check(Link.Drain().ContainsKey("asc.storm.class.reset"), "journal: class reset", ref tally);
                 Line(tally.bad == 0 ? "  ascstats: PASS" : "  ascstats: FAIL " + tally.bad.ToString());
             }
             finally

@@ -123,11 +123,11 @@ namespace PassiveTree {
       yield return new WaitForSecondsRealtime(0.5f);
       var rows = w.TestOptionRows();
       // The check passes only when every row has an empty desc.
-      var bodied = rows.Count(r => !string.IsNullOrEmpty(r.desc));
+      var bodied = rows.Count(r => !string.IsNullOrEmpty(r.Body));
       Line($"  {node.Id}: rows {rows.Count}, rows with a body under the title {bodied}" + (bodied == 0 ? " - OK" : " - FAIL"));
       // at is reused as a row index, so rows are taken to follow option order. When at falls past
       // the end, the title is empty and the link match fails.
-      var title = at < rows.Count ? rows[at].title : "";
+      var title = at < rows.Count ? rows[at].Title : "";
       // The regex captures everything from opt: up to the closing quote of the link tag.
       var link = System.Text.RegularExpressions.Regex.Match(title, @"<link=""(opt:[^""]+)"">");
       Line($"  ignite row title links {(link.Success ? link.Groups[1].Value + " - OK" : "nothing - FAIL: " + title)}");
@@ -152,7 +152,7 @@ namespace PassiveTree {
         $"  Scale resolves it: {(tip != null ? tip.Title + " = " + tip.Value + " (base " + tip.Base + ") - OK" : "FAIL")}");
       // The first hover shows the article behind the link. The second passes both links to show
       // the nested scale tip on top.
-      w.TestHover(link.Groups[1].Value);
+      w.TestHover(link.Groups[1].Value, null);
       yield return Shot("masterytips-article", 0.5f);
       if (scale.Success) {
         w.TestHover(link.Groups[1].Value, scale.Groups[1].Value);

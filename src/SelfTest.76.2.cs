@@ -9,7 +9,6 @@ using Jotunn.Entities;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static PassiveTree.Row;
 
 namespace PassiveTree
 {

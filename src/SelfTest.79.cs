@@ -49,7 +49,7 @@ namespace PassiveTree
         {
             // The prefix at 800 starts the clock before most hooks, and the postfix at 0 stops it
             // after normal-priority postfixes.
-            var pre = new HarmonyMethod(typeof(SelfTest), "P69Pre") { priority = 800 }, post = new HarmonyMethod(typeof(SelfTest), "P69Post") { priority = 0 };
+            HarmonyMethod pre = new HarmonyMethod(typeof(SelfTest), "P69Pre") { priority = 800 }, post = new HarmonyMethod(typeof(SelfTest), "P69Post") { priority = 0 };
             var todo = new HashSet<MethodBase>();
             foreach (var m in HarmonyLib.Harmony.GetAllPatchedMethods().ToList())
             {

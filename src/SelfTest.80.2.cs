@@ -29,7 +29,7 @@ namespace PassiveTree
 
             Vector3 atish = at;
             float heading = 180f;
-            BurialShip ship = BurialShip.SpawnAt(atish, heading + Quaternion.LookRotation(awayDir).eulerAngles.y, BurialShip.Cargo.Warrior);
+            BurialShip ship = BurialShip.SpawnAt(atish, heading + Quaternion.LookRotation(awayDir).eulerAngles.y, BurialShip.Cargo.Warrior, BurialShip.Hazard.None, 3);
             Ac(ship != null, "t2202: a ship placed");
             if (ship != null)
             {

@@ -422,7 +422,7 @@ public static partial class SelfTest
         return b[0].y;
     }
 
-    internal static IEnumerator Type(string text)
+    internal static IEnumerator TypeSearch(string text)
     {
         CraftCategories.TestField.text = text;
         yield return new WaitForSecondsRealtime(0.2f);
@@ -474,7 +474,7 @@ public static partial class SelfTest
     }
 
     /// <summary>A stationary target for the blast.</summary>
-    private static Character Dummy(Vector3 at, ref MinePass a)
+    private static Character BlastDummy(Vector3 at, ref MinePass a)
     {
         var m = RcSpawn("Greyling", at, -a.fwd);
         if (m == null)

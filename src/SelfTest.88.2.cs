@@ -739,7 +739,7 @@ namespace PassiveTree
 
         private static bool ApplyIdentify(ItemDrop.ItemData it, out string why, Inventory inv, ItemDrop.ItemData rune)
         {
-            return Identify.ApplyIn(inv, rune, it, out why, out _);
+            return Identify.ApplyIn(inv, rune.m_dropPrefab.name, it, out why, out _);
         }
 
         private static void CheckRaven(bool ok, string text, ref int bad)

@@ -727,7 +727,7 @@ namespace PassiveTree
                                ? JotunHeir.LastImpactAt - contact : 99f;
                 // Passes only if the attack began and the gap is within 35 ms: landing at 12.400
                 // and impact at 12.420 gives +0.020 and passes.
-                ijt(began && Mathf.Abs(dt) <= 0.035f,
+                Verdict(began && Mathf.Abs(dt) <= 0.035f,
                     $"Giant's Leap {name}: contact {contact:0.000}, impact {JotunHeir.LastImpactAt:0.000}, delta {dt:+0.000;-0.000} s, leap {moved.magnitude:0.0} m, rise {((Component)p).transform.position.y - start.y:+0.0;-0.0} m ({JotunHeir.LastLeap}) (expected |delta| <= 0.035 s)");
                 // Waits before the run's floors are destroyed.
                 yield return W(1.5f);

@@ -617,7 +617,7 @@ namespace PassiveTree {
 			}
 
 			internal bool pbr(string l) {
-				return SelfTest.gkc(l).Contains("+22% draw and reload speed");
+				return SelfTest.Plain(l).Contains("+22% draw and reload speed");
 			}
 
 			internal float pcc(ValueTuple<string, Rect> b) {

@@ -128,6 +128,8 @@ namespace PassiveTree
                 lastMessage = null;
                 bool inv = me.GetInventory().IsTeleportable(false);
                 bool pl = me.IsTeleportable(false);
+                // The iron ore in the bag, over every stack.
+                int OreCount() => me.GetInventory().GetAllItems().Where(x => x.m_dropPrefab?.name == "IronOre").Sum(x => x.m_stack);
                 int before = OreCount();
                 ta.Teleport(me);
                 // This reads whether the teleport started, right after the call. Waiting longer

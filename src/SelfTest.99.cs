@@ -250,7 +250,7 @@ namespace PassiveTree
         {
             // Drops the player 0.1 m above the ground, then polls every 0.1 s for up to 4 s until
             // grounded, and settles for 0.2 s more.
-            Move(p, GroundAt(p.transform.position) + Vector3.up * 0.1f);
+            Move(p, OnGround(p.transform.position) + Vector3.up * 0.1f);
             for (float t = 0f; !p.IsOnGround() && t < 4f; t += 0.1f) yield return W(0.1f);
             yield return W(0.2f);
         }

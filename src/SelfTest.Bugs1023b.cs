@@ -118,7 +118,7 @@ public static partial class SelfTest
         // `OnRightClickItem` and can take the click before them.
         takePatch.Patch(AccessTools.Method(typeof(InventoryGui), "OnRightClickItem"),
             new HarmonyMethod(AccessTools.Method(typeof(SelfTest), "Bugs1023bFirst")) { priority = Priority.First },
-            null, null, null, null);
+            null, null, null);
         try
         {
             // With the click already taken by an earlier handler nothing travels and the tree stays shut.

@@ -172,7 +172,7 @@ namespace PassiveTree
                 // checked, and a null result skips the check.
                 var plain = Give(p, Jewels.Bases.Count > 0 ? Jewels.Bases[0].Id : "");
                 if (plain != null)
-                    Check(Loot.Disenchant.Can(plain) || Rarity.Of(plain) == Rarity.Normal, string.Format("t1430 base jewel {0} ({1}) still disenchants: {2}", plain.m_shared.m_name, Rarity.Of(plain), Loot.Disenchant.Can(plain)));
+                    Check(Loot.Disenchant.Can(plain) || Rarity.Of(plain) == ItemRarity.Common, string.Format("t1430 base jewel {0} ({1}) still disenchants: {2}", plain.m_shared.m_name, Rarity.Of(plain), Loot.Disenchant.Can(plain)));
             }
             Clear(p);
 
@@ -343,6 +343,27 @@ namespace PassiveTree
             yield return W(0.5f);
             Line("  craft1023: " + (bad == 0 ? "OK" : "FAIL (" + bad + ")"));
             Line("  errors: " + ErrStop());
+        }
+
+        // One pickaxe blow with the given tool at the first hit area of the rock that still has health.
+        private static IEnumerator HitRock(Player p, MineRock5 rock, string tool)
+        {
+            Clear(p);
+            ItemDrop.ItemData item = Give(p, tool);
+            if (item != null) p.EquipItem(item, false);
+            yield return W(0.3f);
+            MineRock5.HitArea area = rock.m_hitAreas.FirstOrDefault(h => h != null && h.m_health > 0f && h.m_collider != null);
+            HitData hit = new HitData
+            {
+                m_point = area != null ? area.m_collider.bounds.center : rock.transform.position,
+                m_dir = p.transform.forward,
+                m_toolTier = 0
+            };
+            hit.m_damage.m_pickaxe = 60f;
+            hit.m_hitCollider = area != null ? area.m_collider : null;
+            hit.SetAttacker(p);
+            rock.Damage(hit);
+            yield return W(0.6f);
         }
     }
 }

@@ -123,4 +123,13 @@ public static partial class SelfTest
         // the arena.
         if (me && me.transform.position.y > 3000f) yield return ToArena(me);
     }
+
+    // Only pickables within 40 m of the player count as this room's.
+    static List<Pickable> NearbyPickables()
+    {
+        var here = Player.m_localPlayer.transform.position;
+        return UnityEngine.Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None)
+            .Where(x => x != null && Vector3.Distance(x.transform.position, here) < 40f)
+            .ToList();
+    }
 }

@@ -134,7 +134,7 @@ public static partial class SelfTest
             Expect(Near(MainHit(lfA), MainHit(lfW)) && Near(lfA.GetMaxHealth(), lfW.GetMaxHealth()), "the skeleton lifted to the Mountain's level hits and holds like the mountain wolf");
             Expect(Near(MainHit(lfB), MainHit(lfW)) && Near(lfB.GetMaxHealth(), lfW.GetMaxHealth()), "so does the greydwarf: what it was at home is not carried over");
             // The wolf's hit must equal the Mountain reference times its global factor.
-            Expect(Near(MainHit(lfW), CreatureLevels.Ref(mountain, false) * EnemyDifficulty.GlobalFactor(lfW)), $"the wolf at its own level is the Mountain reference: {MainHit(lfW):0.#} vs {CreatureLevels.Ref(mountain, false):0.#}");
+            Expect(Near(MainHit(lfW), CreatureLevels.Ref(mountain, false) * EnemyDifficulty.GlobalFactor(lfW, false)), $"the wolf at its own level is the Mountain reference: {MainHit(lfW):0.#} vs {CreatureLevels.Ref(mountain, false):0.#}");
         }
         else Expect(false, "the ladder's creatures stand");
 
@@ -146,5 +146,16 @@ public static partial class SelfTest
             if (ch) Gone4(ch); else UnityEngine.Object.Destroy(m);
         }
         Line("  hallsdmg1116: " + (bad == 0 ? "OK" : bad + " FAIL(s)") + "; errors: " + ErrStop());
+
+        // A plain creature of the ladder, standing still and facing the player, removed at the end.
+        Character LadderMob(string prefab, Vector3 at)
+        {
+            var c = RcSpawn(prefab, at, -fwd);
+            if (c == null) return null;
+            made.Add(c.gameObject);
+            var ai = c.GetComponent<BaseAI>();
+            if (ai != null) ai.enabled = false;
+            return c;
+        }
     }
 }

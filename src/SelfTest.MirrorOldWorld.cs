@@ -260,5 +260,16 @@ namespace PassiveTree
             Line("  mirrorrules1202: " + acBad + " FAIL(s); errors: " + ErrStop());
             Line(acBad == 0 ? "PASS mirrorrules1202" : "FAIL mirrorrules1202");
         }
+
+        // Also true when the encounter is gone, so the wait ends either way.
+        private static bool TotemDropped(MirrorEncounter rec, int before) => rec == null || MirrorEncounter.TotemsLeft > before;
+
+        // A mirror totem lying within 6 m of the spot.
+        private static bool IsTotemAt(ItemDrop d, Vector3 at) =>
+            d != null && d.m_itemData != null && MirrorTotem.Is(d.m_itemData) && Vector3.Distance(d.transform.position, at) < 6f;
+
+        // Only boss-only mirrors count, within 15 m of the altar.
+        private static bool IsCalledMirror(MirrorEncounter m, Vector3 altarAt) =>
+            m != null && m.BossOnly && Vector3.Distance(m.transform.position, altarAt) < 15f;
     }
 }

@@ -181,4 +181,17 @@ public static partial class SelfTest
         Line("  auraground: " + (st.bad == 0 ? "OK" : st.bad + " problem(s)"));
         Line("  errors: " + ErrStop());
     }
+
+    // The slope run's player, its body, the zone system and the tally.
+    private struct SlopeRun { public Player p; public Rigidbody body; public ZoneSystem zs; public int bad; }
+
+    static void Check(bool ok, string s, ref SlopeRun a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+    // The player set down on the ground at the spot, body and all, with no speed left over.
+    static void Tp(Vector3 at, ref SlopeRun st)
+    {
+        if (st.zs != null && st.zs.GetGroundHeight(at, out var ground)) at.y = ground;
+        st.p.transform.position = at;
+        if (st.body != null) { st.body.position = at; st.body.linearVelocity = Vector3.zero; }
+    }
 }

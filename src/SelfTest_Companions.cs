@@ -232,7 +232,7 @@ namespace PassiveTree
                     new Mod(Stat.MaxHealthPct, 0.3f) { Overs = new[] { Subject.Companion } },
                     new Mod(Stat.DamageTakenPct, -0.2f) { Overs = new[] { Subject.Companion } });
             yield return RcWait(1.6f);
-            Line($"  t920 creature bonuses (DamagePct 0.5@Companion, 0.2@Pet, MaxHealthPct 0.3@Companion, DamageTakenPct -0.2@Companion): companion boar {gdh(boar)}; plain pet wolf {gdh(wolf)} (expected companion +70%, x1.30, x0.80; pet +20%, x1.00, x1.00)");
+            Line($"  t920 creature bonuses (DamagePct 0.5@Companion, 0.2@Pet, MaxHealthPct 0.3@Companion, DamageTakenPct -0.2@Companion): companion boar {DescribeBonuses(boar)}; plain pet wolf {DescribeBonuses(wolf)} (expected companion +70%, x1.30, x0.80; pet +20%, x1.00, x1.00)");
             // Clears the bonus rows before the spawned creatures are removed, so no bonus lasts
             // past this test.
             Rows();

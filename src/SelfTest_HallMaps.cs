@@ -52,7 +52,7 @@ public static partial class SelfTest
         // t2328 - a hall's smashable barrel / crate / basket / urn: its drawn middle must sit on its box.
         foreach (string bkey in new[] { "=prop-break-barrel", "=prop-break-crate", "=prop-break-basket", "=prop-break-urn" })
         {
-            HallMapProp prop = HallMapProp.Make(null, group, HmKind.SmashProp, 0, 0,
+            HallMapProp prop = HallMapProp.Make(null, group, HmKind.Breakable, 0, 0,
                 Vector3.zero, 0f, new[] { bkey },
                 new Vector3(LumShare, 1.1f, LumShare), 1f);
             // The hasBounds flag stops the union from starting with default bounds at the world
@@ -92,7 +92,7 @@ public static partial class SelfTest
         }
 
         // t2308 - an item held on a rack is drawn, but has no collider, no body and no network object.
-        HallMapProp rack = HallMapProp.Make(null, group, HmKind.WorldStand, 0, 0,
+        HallMapProp rack = HallMapProp.Make(null, group, HmKind.Rack, 0, 0,
             Vector3.zero, 0f, new[] { "=prop-item-rack", "Pickable_SurtlingCoreStand" }, new Vector3(0.6f, 1.4f, 0.6f), 1f)
             .Hold(HallMapRun.RackShows[0]);
         GameObject held = rack.Held;

@@ -221,6 +221,9 @@ namespace PassiveTree
                 Need = 30,  How = Kind.Explore, Goal = "Walk open unexplored land, km²", Legacy = true }
         };
 
+        /// <summary>The subclass system is working once at least one class is playable here.</summary>
+        public static bool Working { get { return ClassTrees.AnyPlayable; } }
+
         /// <summary>The dev switch: every class fits whatever path is chosen.</summary>
         public static bool AnyPath;
 

@@ -455,6 +455,12 @@ namespace PassiveTree
             return result;
         }
 
+        /// <summary>Builds the shared mesh and materials before the first launch needs them.</summary>
+        public static void Warm()
+        {
+            Ensure();
+        }
+
         static bool Ensure()
         {
             // Only mesh and bone are checked; the other materials are created alongside them in

@@ -1492,12 +1492,14 @@ namespace PassiveTree
             return result >= result2;
         }
         /// <summary>
-        /// Sets the cache paths next to the config file.
+        /// Sets the cache paths next to the config file and adopts the tree from the build, so the
+        /// first Tree.Build uses it.
         /// </summary>
         public static void Bind(ConfigFile config)
         {
             cacheDir = Path.GetDirectoryName(config.ConfigFilePath);
             cachePath = Path.Combine(cacheDir, "treextr.pathofselnotix.tree.json");
+            Adopt(ShippedData);
         }
         /// <summary>
         /// Starts update checks and queues the tree from the build.

@@ -15,6 +15,11 @@ public static class Aftershock
     public static float LastRadius;
     public static float TestChance;
 
+    /// <summary>
+    /// Asked before a slam rolls; a claimer that answers true has taken the aftershock over.
+    /// </summary>
+    public static Func<Attack, StatSet, Vector3, bool> Claim;
+
     public static int Erupted, Repeated, LastStruck;
     public static string Last = "";
     public static string LastCharged = "";
@@ -54,6 +59,12 @@ public static class Aftershock
 
         // A repeat burst is not rolled for: one blow answers with one repeat, at most.
         public bool Repeat;
+
+        public float Factor = 1f;
+        public bool Quake;
+
+        // Whether this burst may roll a repeat at all.
+        public bool Answers = true;
     }
 
     public static void Roll(Attack a, StatSet s, Vector3 at)
@@ -61,7 +72,21 @@ public static class Aftershock
         // A reverberation is one burst, singular: it cannot start another, and a hit with no
         // stats behind it rolls nothing either.
         if (s == null || (HitContext.Current & (HitTag.Aftershock | HitTag.Repeated)) != 0) return;
+        if (Claim != null && Claim(a, s, at)) return;
 
+        var chance = RollChance(a, s);
+
+        Last = "slam roll: attack " + Series.CurrentAttack
+               + ", chance " + chance.ToString("0.##")
+               + ", spent " + Spent(Series.CurrentAttack);
+        // The slam radius already carries the weapon's area bonus, so Grow adds only the
+        // aftershock share.
+        Initial(a, s, at, Series.CurrentAttack, chance, a.m_attackRayWidth, true);
+    }
+
+    /// <summary>The aftershock chance a slam rolls with.</summary>
+    public static float RollChance(Attack a, StatSet s)
+    {
         var chance = s.Get(Stat.AftershockChance)
                      + s.Get(Stat.AftershockChance, Subjects.Of(Subject.Slam).Slotted())
                      + TestChance;
@@ -74,13 +99,25 @@ public static class Aftershock
             charged.Add(Subject.ChargedAttack);
             chance += s.Get(Stat.AftershockChance, charged.Require(Subject.ChargedAttack));
         }
+        return chance;
+    }
 
-        Last = "slam roll: attack " + Series.CurrentAttack
-               + ", chance " + chance.ToString("0.##")
-               + ", spent " + Spent(Series.CurrentAttack);
-        // The slam radius already carries the weapon's area bonus, so Grow adds only the
-        // aftershock share.
-        Initial(a, s, at, Series.CurrentAttack, chance, a.m_attackRayWidth, true);
+    /// <summary>A slam's radius grown by the aftershock's own share of area.</summary>
+    public static float GrownRadius(Attack a, StatSet s, float baseRadius) { return baseRadius * Grow(a, s, true); }
+
+    /// <summary>
+    /// Queues a burst that is not rolled for: it erupts `delay` seconds from now, for `factor` of
+    /// the blow's damage. A quake burst shows the quake's shock; `repeats` lets it roll a repeat.
+    /// </summary>
+    public static void Queue(Attack a, Vector3 at, float delay, float radius, float factor, bool quake, bool repeats)
+    {
+        if (a == null) return;
+        LastRadius = radius;
+        pending.Add(new Pending
+        {
+            Attack = a, At = at, When = Time.time + delay, Radius = radius, AttackId = Series.CurrentAttack,
+            Factor = factor, Quake = quake, Answers = repeats
+        });
     }
 
     // A hit that broke armour: nobody rolls twice on one blow, and the burst rises where the
@@ -229,7 +266,7 @@ public static class Aftershock
         // A replay must not roll again, and a repeat not even once.
         var tags = p.Repeat ? HitTag.Aftershock | HitTag.Repeated : HitTag.Aftershock;
 
-        try { WaveFx.Area(WaveFx.Cue.Aftershock, p.At, Vector3.up, p.Radius); }
+        try { WaveFx.Area(p.Quake ? WaveFx.Cue.QuakeShock : WaveFx.Cue.Aftershock, p.At, Vector3.up, p.Radius); }
         catch (Exception e) { Guard.Report("эффект афтершока", e); }
 
         var n = Physics.OverlapSphereNonAlloc(p.At, p.Radius, buffer, Attack.m_attackMaskCharacters,
@@ -248,7 +285,7 @@ public static class Aftershock
             dir.y = 0;
             MovementOps.PullFrom(p.At);
             HitData h;
-            try { h = HitBuilder.Make(a, u, u.GetCenterPoint(), dir, 1f, tags); }
+            try { h = HitBuilder.Make(a, u, u.GetCenterPoint(), dir, p.Factor, tags); }
             finally { MovementOps.PullFromAttacker(); }
             HitBuilder.Deliver(u, h, tags);
             LastStruck++;
@@ -291,7 +328,7 @@ public static class Aftershock
 
             var dir = point - p.At;
             dir.y = 0;
-            var h = HitBuilder.Make(a, null, point, dir, 1f, tags);
+            var h = HitBuilder.Make(a, null, point, dir, p.Factor, tags);
             h.m_hitCollider = things[i];
 
             var was = HitContext.Push(tags);
@@ -302,7 +339,7 @@ public static class Aftershock
         CreatedTargets.HitArea(me as Player, p.At, p.Radius, tags);
 
         // A repeat never queues another repeat.
-        if (p.Repeat) return;
+        if (p.Repeat || !p.Answers) return;
         var stats = Progress.Current?.Stats;
         var repeatSubjects = Subjects.Of(Subject.Aftershock);
         repeatSubjects.AddAll(Subjects.Fighting(WeaponAffixes.For(a)));
@@ -314,6 +351,7 @@ public static class Aftershock
         pending.Add(new Pending
         {
             Attack = a, At = p.At, Radius = p.Radius, AttackId = p.AttackId, Repeat = true,
+            Factor = p.Factor, Quake = p.Quake,
             When = Time.time + Tunables.Of("aftershock.delay")
         });
     }

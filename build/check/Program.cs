@@ -1,5 +1,6 @@
 // Usage: dotnet run --project build/check -- <src dir> <out list> <stand-in and package dlls, ;-separated>
-// Env DUMP=<file>: every error of round 1 (and DUMP.N of round N); ONEROUND=1: stop after round 1.
+// Env DUMP=<file>: every error of round 1 (and DUMP.N of round N); ONEROUND=1: stop after round 1;
+// ONLY=<regex>: check the bodies of the matching files alone (paths relative to the src dir).
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using System.Collections.Concurrent;
@@ -23,7 +24,8 @@ var dump = Environment.GetEnvironmentVariable("DUMP") is string dp ? new Concurr
 for (int round = 1; ; round++)
 {
     var bad = new ConcurrentDictionary<string, string>();
-    Parallel.ForEach(comp.SyntaxTrees, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, t =>
+    var only = Environment.GetEnvironmentVariable("ONLY") is string o ? new System.Text.RegularExpressions.Regex(o) : null;
+    Parallel.ForEach(comp.SyntaxTrees.Where(t => only == null || only.IsMatch(Rel(t.FilePath))), new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, t =>
     {
         var m = comp.GetSemanticModel(t);
         foreach (var d in m.GetDiagnostics())

@@ -108,6 +108,18 @@ public sealed class Module : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Asked every frame: while any handler says true, another window holds the inventory screen
+    /// and the sheet steps aside.
+    /// </summary>
+    public static event Func<bool> Aside;
+    static bool IsAside()
+    {
+        if (Aside == null) return false;
+        foreach (Func<bool> f in Aside.GetInvocationList()) if (f()) return true;
+        return false;
+    }
+
     static Module instance;
     Sheet sheet;
     float scanAt;
@@ -278,7 +290,7 @@ public sealed class Module : MonoBehaviour
             return;
         }
         // The inventory animator's "visible" flag is taken as whether the window is open.
-        if (gui && gui.m_animator.GetBool("visible"))
+        if (gui && gui.m_animator.GetBool("visible") && !IsAside())
         {
             // A sheet whose UI was destroyed by the game is rebuilt rather than ticked.
             if (sheet == null || !sheet.Alive)

@@ -301,6 +301,20 @@ namespace PassiveTree.Loot
             return tags.Has("trinket") || tags.Has("jewel");
         }
 
+        // A fresh item of the prefab with properties rolled at the level and rarity; null when no
+        // such item exists.
+        public static ItemDrop.ItemData RollItem(string prefab, int itemLevel, ItemRarity rarity, System.Random rng)
+        {
+            var go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+            var drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            if (drop == null) return null;
+            var item = drop.m_itemData.Clone();
+            item.m_dropPrefab = go;
+            item.m_customData = new Dictionary<string, string>();
+            Generate(item, itemLevel, rarity, 0f, rng, "drop", out _);
+            return item;
+        }
+
         // Roll properties onto a gear item that has none yet; rarity is capped
         // by what the item may be.
         public static bool Generate(ItemDrop.ItemData item, int itemLevel, ItemRarity rarity,

@@ -89,6 +89,13 @@ namespace PassiveTree.UI
             return Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
         }
 
+        /// <summary>Builds the shared disc, ring and halo sprites before the first HUD needs them.</summary>
+        public static void Warm()
+        {
+            if (disc == null) { disc = Circle(false); ring = Circle(true); }
+            _ = GaugeMarks.SoftDot;
+        }
+
         private static Row Make(GameObject gui)
         {
             // Both sprites are created once and shared by all rows; ring is only assigned together

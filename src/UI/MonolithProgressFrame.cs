@@ -9,6 +9,7 @@ namespace PassiveTree.UI
         public float Fill;
         public bool Won;
         public bool Crimson;
+        public bool Mirror;
 
         protected override void Awake()
         {
@@ -37,10 +38,14 @@ namespace PassiveTree.UI
             float now = Time.unscaledTime;
             // pulse stays in 0..1; completion raises its angular speed from 1.35 to 2.4 rad/s.
             float pulse = 0.5f + 0.5f * Mathf.Sin(now * (Won ? 2.4f : 1.35f));
-            Color line = Crimson
+            Color line = Mirror
+                ? new Color(MirrorInk.Lit.r, MirrorInk.Lit.g, MirrorInk.Lit.b, 0.42f + 0.10f * pulse)
+                : Crimson
                 ? new Color(0.62f, 0.12f, 0.14f, 0.42f + 0.10f * pulse)
                 : new Color(0.18f, 0.55f, 0.72f, 0.42f + 0.10f * pulse);
-            Color gem = Crimson
+            Color gem = Mirror
+                ? Color.Lerp(new Color(MirrorInk.Lit.r, MirrorInk.Lit.g, MirrorInk.Lit.b, 0.88f), MirrorInk.Hot, (Won ? 0.55f : 0.2f) + 0.24f * pulse)
+                : Crimson
                 ? Color.Lerp(new Color(0.92f, 0.23f, 0.26f, 0.88f), new Color(1f, 0.78f, 0.72f, 1f), (Won ? 0.55f : 0.2f) + 0.24f * pulse)
                 : Color.Lerp(new Color(0.25f, 0.78f, 1f, 0.88f), new Color(0.88f, 1f, 1f, 1f), (Won ? 0.55f : 0.2f) + 0.24f * pulse);
             // 10% of height, bounded: a 30-unit-high rect gives 3, clamped to 2.2.

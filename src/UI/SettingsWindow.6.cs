@@ -42,8 +42,8 @@ namespace PassiveTree.UI
 
             void Paint()
             {
-                int pill = knob.Pill(PassiveTree.DifficultyModifier.Value);
-                float f = knob.Fraction(PassiveTree.DifficultyModifier.Value);
+                int pill = knob.Pill(knob.Value);
+                float f = knob.Fraction(knob.Value);
                 // A non-zero pill marks a value the slider cannot show as a number; the pill's
                 // text and the quest colour replace the figure.
                 bool broken = pill != 0;

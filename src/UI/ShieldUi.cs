@@ -13,13 +13,14 @@ namespace PassiveTree.UI
     public class RuneShieldGlass : MaskableGraphic
     {
         public bool Crimson;
+        public bool Mirror;
         public float Charge;
         public float Flash;       // strike pulse: glass + meniscus surge
         public int Verts;
 
-        Color InkDeep  => Crimson ? CrimsonInk.Deep  : ShieldInk.Deep;
-        Color InkLit   => Crimson ? CrimsonInk.Lit   : ShieldInk.Lit;
-        Color InkHot   => Crimson ? CrimsonInk.Hot   : ShieldInk.Hot;
+        Color InkDeep  => Mirror ? MirrorInk.Deep : Crimson ? CrimsonInk.Deep  : ShieldInk.Deep;
+        Color InkLit   => Mirror ? MirrorInk.Lit : Crimson ? CrimsonInk.Lit   : ShieldInk.Lit;
+        Color InkHot   => Mirror ? MirrorInk.Hot : Crimson ? CrimsonInk.Hot   : ShieldInk.Hot;
 
         public float Fill = 1f;
 
@@ -135,6 +136,7 @@ namespace PassiveTree.UI
     public class RuneShieldRunes : MaskableGraphic
     {
         public bool Crimson;
+        public bool Mirror;
         public float Charge;
         public int Verts;
 
@@ -144,9 +146,9 @@ namespace PassiveTree.UI
         Drift[] drifts = new Drift[0];
         float built = -1f;
 
-        Color InkDeep => Crimson ? CrimsonInk.Deep : ShieldInk.Deep;
-        Color InkLit  => Crimson ? CrimsonInk.Lit  : ShieldInk.Lit;
-        Color InkHot  => Crimson ? CrimsonInk.Hot  : ShieldInk.Hot;
+        Color InkDeep => Mirror ? MirrorInk.Deep : Crimson ? CrimsonInk.Deep : ShieldInk.Deep;
+        Color InkLit  => Mirror ? MirrorInk.Lit : Crimson ? CrimsonInk.Lit  : ShieldInk.Lit;
+        Color InkHot  => Mirror ? MirrorInk.Hot : Crimson ? CrimsonInk.Hot  : ShieldInk.Hot;
 
         // Crimson shields use the abyssal rune sheet when it is available;
         // otherwise the shared rune atlas.
@@ -252,6 +254,7 @@ namespace PassiveTree.UI
     public class RuneShieldEmbers : MaskableGraphic
     {
         public bool Crimson;
+        public bool Mirror;
         public float Charge;
         public int Verts;
 
@@ -268,9 +271,9 @@ namespace PassiveTree.UI
         Ember[] embers = new Ember[0];
         float built = -1f;
 
-        Color InkDeep => Crimson ? CrimsonInk.Deep : ShieldInk.Deep;
-        Color InkLit  => Crimson ? CrimsonInk.Lit  : ShieldInk.Lit;
-        Color InkHot  => Crimson ? CrimsonInk.Hot  : ShieldInk.Hot;
+        Color InkDeep => Mirror ? MirrorInk.Deep : Crimson ? CrimsonInk.Deep : ShieldInk.Deep;
+        Color InkLit  => Mirror ? MirrorInk.Lit : Crimson ? CrimsonInk.Lit  : ShieldInk.Lit;
+        Color InkHot  => Mirror ? MirrorInk.Hot : Crimson ? CrimsonInk.Hot  : ShieldInk.Hot;
 
         Texture Atlas
         {

@@ -78,6 +78,7 @@ public class Humanoid : Character
     public void UpdateEquipment(float dt) { }
     public override bool IsBlocking() { return m_blocking; }
     public float GetAttackSpeedFactorMovement() { return default; }
+    public float GetAttackSpeedFactorRotation() { return default; }
     public bool CheckRun(Vector3 moveDir) { return default; }
     public void OnAttackTrigger() { }
     public float GetEquipmentWeight() { return default; }

@@ -17,6 +17,7 @@ public class ItemDrop : MonoBehaviour
     public bool m_autoDestroy = true;
     public bool IsPiece() { return false; }
     public void Awake() { s_instances.Add(this); }
+    private void Start() { }
     public static ItemDrop DropItem(ItemDrop.ItemData item, int amount, Vector3 position, Quaternion rotation) { return null; }
     public void Pickup(Humanoid character) { }
     public static void OnCreateNew(GameObject go, bool dropped = false) { }

@@ -104,6 +104,8 @@ public class Player : Humanoid
     public bool IsAttachedToShip() { return false; }
     public IDoodadController GetDoodadController() { return null; }
     public override void ShowPickupMessage(ItemDrop.ItemData item, int amount) { }
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false) => base.Message(type, msg, amount, icon, priority);
+    public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false) => item != null;
     public Piece GetSelectedPiece() { return null; }
     public void SetPlacementGhostValid(bool valid) { }
     public static Player m_localPlayer;

@@ -59,6 +59,7 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)] // a lambda takes the Action form
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
     public void Register<T, U, V, B>(string name, RoutedMethod<T, U, V, B>.Method f) => Add(name, f);
     public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);

@@ -470,6 +470,9 @@ namespace PassiveTree.Encounters.HallMaps
         /// <summary>Extra bosses the map's affixes add.</summary>
         public static int ExtraBosses(HallMap m) => m == null ? 0 : Mathf.RoundToInt(Number(m, Stat.MapExtra, 1f, Subject.ExtraBoss));
 
+        /// <summary>The content rows the map's affixes give its creatures: the element-mod chances.</summary>
+        internal static ContentRules.Sums Content(HallMap m) => m == null ? new ContentRules.Sums() : ElementHost.FromStats(Stats(m));
+
         /// <summary>The map's unique bosses are sure, for each boss that is one kind.</summary>
         public static bool UniqueSure(HallMap m) => m != null && Number(m, Stat.MapUniqueSure, 1f) > 0;
     }

@@ -255,6 +255,11 @@ namespace PassiveTree.Encounters.HallMaps
             return items;
         }
 
+        // The kind a container rolls: the one asked for when it can drop for this player at the
+        // map's level, otherwise Mixed, so the container still pays something.
+        EncounterLoot.Kind Bias(EncounterLoot.Kind kind)
+            => EncounterLoot.Available(kind, Player.m_localPlayer, Map?.Level ?? Level) ? kind : EncounterLoot.Kind.Mixed;
+
         // Rolled items spawn as fresh drops; an empty roll only shows the break effect.
         internal void Grant(Src s, int cell, int idx, Vector3 at)
         {

@@ -116,7 +116,7 @@ namespace PassiveTree.Encounters.Mirror
                     break;
 
                 case Kind.StepDown:
-                    MirrorSink.Play("PoV_MirrorBoss", at, () => at + Vector3.down * .3f, exact: false, scale: .9f, time: seconds);
+                    MirrorSink.Play("PoV_MirrorBoss", at, () => at + Vector3.down * .3f, boss: false, swallowed: null, loud: .9f, seconds: seconds);
                     MirrorSound.Play(MirrorSound.StepGlass, at + Vector3.up, vol: .9f, pitch: .8f);
                     break;
 
@@ -126,7 +126,7 @@ namespace PassiveTree.Encounters.Mirror
                     break;
 
                 case Kind.StepUp:
-                    MirrorSink.Play("PoV_MirrorBoss", at, () => at + Vector3.down * .3f, exact: false, scale: .9f, rise: true, time: seconds);
+                    MirrorSink.Play("PoV_MirrorBoss", at, () => at + Vector3.down * .3f, boss: false, swallowed: null, back: true, loud: .9f, seconds: seconds);
                     MirrorSound.Play(MirrorSound.StepGlass, at + Vector3.up, vol: 1, pitch: 1.1f, delay: Mathf.Max(0, seconds - .2f));
                     break;
 
@@ -205,7 +205,7 @@ namespace PassiveTree.Encounters.Mirror
                     Character sink = who;
                     Vector3 top = at;
                     MirrorSink.Play(text.Length > 0 ? text : "PoV_MirrorBoss", at, () => sink != null ? sink.GetCenterPoint() + Vector3.up * .4f : top + Vector3.up * 1.5f,
-                        exact: false, scale: 1f, rise: true, time: seconds);
+                        boss: false, swallowed: null, back: true, loud: 1f, seconds: seconds);
                     Souls++;
                     break;
 
