@@ -13,12 +13,35 @@ public static class Host
         if (Console != null) return UnityEngine.Object.FindObjectOfType<PassiveTree.Plugin>();
         var plugin = new GameObject("BepInEx_Manager").AddComponent<PassiveTree.Plugin>();
         new GameObject("_NetworkManager").AddComponent<ZNet>();
-        new GameObject("_GameMain").AddComponent<ObjectDB>();
-        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        var items = new[] { Item("Flint", 1), Item("Wood", 1), Item("Stone", 1), Item("Coins", 1),
+            Item("Hammer", 19), Item("Club", 3) };
+        Wake<ObjectDB>("_GameMain", db => db.m_items.AddRange(items));
+        Wake<ZNetScene>("_ZNetScene", scene => scene.m_prefabs.AddRange(items));
         Console = new GameObject("Console").AddComponent<global::Console>();
         Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
         for (int i = 0; i < 3; i++) Stub.Frame();
         return plugin;
+    }
+
+    // A few of the game's own items (the plug-in builds its items from them): a prefab with its drop.
+    private static GameObject Item(string name, int type)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        var drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+        drop.m_itemData.m_shared.m_itemType = (ItemDrop.ItemData.ItemType)type;
+        drop.m_itemData.m_dropPrefab = go;
+        return go;
+    }
+
+    // The game's prefabs come with what they hold, so Awake sees it.
+    private static void Wake<T>(string name, Action<T> hold) where T : Component
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        hold(go.AddComponent<T>());
+        go.SetActive(true);
     }
 
     public static void Main()

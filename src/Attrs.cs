@@ -97,7 +97,7 @@ namespace PassiveTree
         {
             if (built) return;
             built = true;
-            var all = Enum.GetValues(typeof(Stat)).Cast<Stat>().ToList();
+            var all = Enum.GetValues(typeof(Stat)).Cast<Stat>().Distinct().ToList(); // the older attribute names are aliases
             // Name-to-value lookup, used to find a More* stat's twin by the text after the prefix.
             var byName = all.ToDictionary(s => s.ToString());
             // the percent sibling each quantity flat stat sums with

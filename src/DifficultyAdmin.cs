@@ -141,9 +141,9 @@ namespace PassiveTree
         // Picks a preset from the menu, which only ever carries one.
         public static bool Select(int value)
         {
-            // Preset values run 0 to 4; out-of-range values and a missing preset entry are refused
+            // Preset values run 0 to 5; out-of-range values and a missing preset entry are refused
             // before anything is sent.
-            if (value < 0 || value > 4 || !CanEdit || DifficultyPreset.Chosen == null) return false;
+            if (value < 0 || value > DifficultyPreset.AbsoluteEvil || !CanEdit || DifficultyPreset.Chosen == null) return false;
             if (IsClient)
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Pick, new object[] { value });
             else
@@ -249,7 +249,7 @@ namespace PassiveTree
         private static void ReceivePick(long sender, int value)
         {
             // Range is rechecked on the server; the client's check is not relied on.
-            if (value < 0 || value > 4) return;
+            if (value < 0 || value > DifficultyPreset.AbsoluteEvil) return;
             if (!SenderCanEdit(sender)) { Deny(sender); return; }
             Apply(value);
         }

@@ -106,6 +106,8 @@ public class Attack
     public void DoMeleeAttack(GameObject go, Collider collider, Vector3 point, float distance) { }
     public void DoAreaAttack() { }
     public void ProjectileAttackTriggered() { }
+    public void OnTrailStart() { }
+    private void DoNonAttack() { }
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage) { return default; }
     public void OnAttackTrigger() { }
     public void Stop() { }

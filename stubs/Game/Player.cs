@@ -240,7 +240,16 @@ public class Player : Humanoid
     public void Load() { }
     public bool InMinorActionSlowdown() { return default; }
     public void UpdateEnvStatusEffects() { }
-    public void UpdateFood(float dt, bool forceUpdate) { }
+    // The game's food regeneration: every ten seconds the foods eaten heal their regen.
+    public void UpdateFood(float dt, bool forceUpdate)
+    {
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer < 10f && !forceUpdate) return;
+        m_foodRegenTimer = 0f;
+        float regen = 0f;
+        foreach (Food f in m_foods) regen += f.m_item?.m_shared?.m_foodRegen ?? 0f;
+        if (regen > 0f) Heal(regen, true);
+    }
     public float GetBuildStamina() { return default; }
     public bool ConsumeItem(ItemDrop.ItemData item) { return default; }
     public float GetRandomSkillFactor(Skills.SkillType skill) { return default; }

@@ -80,6 +80,11 @@ public class Terminal : MonoBehaviour
             foreach (var c in commands.Values.Where(c => !c.IsSecret).OrderBy(c => c.Command))
                 args.Context?.AddString(c.Command + " - " + c.Description);
         });
+        new ConsoleCommand("devcommands", "Toggles cheats", args =>
+        {
+            m_cheat = !m_cheat;
+            args.Context?.AddString("Dev commands: " + m_cheat);
+        });
     }
 
     public virtual void Awake() => InitTerminal();

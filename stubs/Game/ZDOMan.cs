@@ -10,6 +10,7 @@ public class ZDOMan
 
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public List<ZDO>[] m_objectsBySector = new List<ZDO>[0];
+    private Dictionary<ZoneSystem.SectorIndex, List<ZDO>> m_portalObjects = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>();
     private uint m_nextUid = 1u;
 
     public ZDOMan(int sendQueueSize)

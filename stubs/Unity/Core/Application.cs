@@ -13,7 +13,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isFocused => true;
-        public static bool isBatchMode => true;
+        public static bool isBatchMode => false; // a game client with a window, not a batch server
         public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), "Data");
         public static string persistentDataPath => Path.Combine(Directory.GetCurrentDirectory(), "PersistentData");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");

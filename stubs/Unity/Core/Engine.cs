@@ -49,7 +49,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.OpenGLCore; // draws nothing
         public static bool supportsAsyncGPUReadback => false;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
         public static string deviceUniqueIdentifier => "stand-in";
