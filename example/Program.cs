@@ -13,12 +13,16 @@ public static class Host
         if (Console != null) return UnityEngine.Object.FindObjectOfType<PassiveTree.Plugin>();
         var plugin = new GameObject("BepInEx_Manager").AddComponent<PassiveTree.Plugin>();
         new GameObject("_NetworkManager").AddComponent<ZNet>();
+        new GameObject("_Game").AddComponent<Game>();
         var items = new[] { Item("Flint", 1), Item("Wood", 1), Item("Stone", 1), Item("Coins", 1),
             Item("Hammer", 19), Item("Club", 3) };
         Wake<ObjectDB>("_GameMain", db => db.m_items.AddRange(items));
         Wake<ZNetScene>("_ZNetScene", scene => scene.m_prefabs.AddRange(items));
         Console = new GameObject("Console").AddComponent<global::Console>();
-        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        // The player comes with its network view, as the game's player prefab does.
+        var body = new GameObject("Player");
+        body.AddComponent<ZNetView>();
+        Player.m_localPlayer = body.AddComponent<Player>();
         for (int i = 0; i < 3; i++) Stub.Frame();
         return plugin;
     }

@@ -98,6 +98,17 @@ namespace PassiveTree
             return taken;
         }
 
+        /// <summary>The owner's end of a payment from his box: takes up to <paramref name="n"/> of <paramref name="name"/> (of that quality, -1 any) and writes the box's record; returns how many were taken.</summary>
+        public static int TestOwnerPayRpc(Container c, string name, int n, int quality)
+        {
+            if (c == null || c.m_nview == null || !c.m_nview.IsOwner()) return 0;
+            Inventory inv = c.GetInventory();
+            int take = Mathf.Min(n, inv.CountItems(name, quality));
+            if (take > 0) inv.RemoveItem(name, take, quality);
+            c.Save();
+            return take;
+        }
+
         private static int Take(Inventory inv, string name, int n)
         {
             int take = Mathf.Min(n, inv.CountItems(name));

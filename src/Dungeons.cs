@@ -274,6 +274,16 @@ public static class Dungeons
         get { Recount(); return clearedNow; }
     }
 
+    /// <summary>The cleared dungeons counted, each as world and key (self-test output).</summary>
+    internal static string AllForTest {
+        get {
+            var all = new List<string>();
+            foreach (var e in WorldKeys.EarnedAll(Player.m_localPlayer))
+                if (PaysPoints(e.Name)) all.Add(e.World + ":" + e.Name);
+            return string.Join(", ", all);
+        }
+    }
+
     /// <summary>зачищенные именно в этом мире</summary>
     public static int ClearedHere {
         get { Recount(); return clearedHere; }

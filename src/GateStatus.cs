@@ -275,6 +275,14 @@ public static class GateStatus
         return list;
     }
 
+    /// Whether the status effect is one of the badges shown right now.
+    internal static bool Show(StatusEffect se)
+    {
+        foreach (var w in watching)
+            if (w.Shown && se != null && se.NameHash() == ("PassiveTree_" + StatusKey(w)).GetStableHashCode()) return true;
+        return false;
+    }
+
     /// The status key of the badge with that name.
     internal static string StatusKeyOf(string name)
     {

@@ -11,7 +11,7 @@ namespace PassiveTree
         // Ammunition in the node panel: a projectile damage node, the per-stack tooltip numbers before and after the
         // node rows, a general damage node, a node without damage, and the notes shown when bolts or all ammunition
         // are missing.
-        public static IEnumerator RunStatus(Player p)
+        public static IEnumerator AmmoPanelStatus(Player p)
         {
             ErrStart();
             var fail = new Mark();

@@ -476,7 +476,7 @@ namespace PassiveTree
             public int baseCount;
         }
 
-        private sealed class GemLevels
+        private sealed class GemScaling
         {
             public PassiveTree.Gems.GemDef g;
             internal bool Scales(System.Collections.Generic.KeyValuePair<string, float> k)

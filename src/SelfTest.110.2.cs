@@ -185,7 +185,7 @@ public static partial class SelfTest
                 BaseAI ai=mob.GetComponent<BaseAI>();if(ai)ai.enabled=false;
                 // The table is snapshotted before rolling. An unchanged string afterwards shows
                 // that rolling did not alter the native drops.
-                CharacterDrop cd=mob.GetComponent<CharacterDrop>();Rt rt=new Rt{cd=cd};string table=List(ref rt);int empty=0,count=0;
+                CharacterDrop cd=mob.GetComponent<CharacterDrop>();DropsCase rt=new DropsCase{cd=cd};string table=List(ref rt);int empty=0,count=0;
                 mob.SetLevel(1);RarityMods.Set(mob,RarityMods.Mod.None);
                 // Level 1 with no rarity mods is the plain baseline. Twenty rolls with none empty
                 // shows the table still yields drops.

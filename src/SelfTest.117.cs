@@ -53,7 +53,7 @@ public static partial class SelfTest
         private struct Cw { public int bad; public Player p; public List<GameObject> made; }
         private struct Rp { public GameObject root; }
         private struct Rd { public Player p; }
-        private struct Rt { public CharacterDrop cd; }
+        private struct DropsCase { public CharacterDrop cd; }
         private struct Cst { public (string, string) pair; }
         private struct Cu { public GameObject pf; }
         private struct Aw { public Vector3 at; public float r2; }
@@ -259,7 +259,7 @@ public static partial class SelfTest
     /// equal only with the same entries in the same order; the floats are formatted in the current
     /// culture.
     /// </summary>
-    private static string List(ref Rt e)
+    private static string List(ref DropsCase e)
         => string.Join(";", e.cd.m_drops.Select(d => $"{d.m_prefab.name}:{d.m_amountMin}:{d.m_amountMax}:{d.m_chance}:{d.m_levelMultiplier}"));
 
     private static void Ok(bool ok, string text, ref LootCase run)

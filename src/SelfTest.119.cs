@@ -150,7 +150,7 @@ public static partial class SelfTest
     }
 
     /// <summary>The stats the tests read, or null without current progress.</summary>
-    internal static StatSet Stats() { return Progress.Current?.Stats; }
+    internal static StatSet StatsNow() { return Progress.Current?.Stats; }
     /// <summary>A mod aimed at the construct and any further subjects.</summary>
     internal static Mod ConstructMod(Stat st, float v, Form f = Form.Inc, params Subject[] more)
     {

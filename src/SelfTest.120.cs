@@ -36,6 +36,17 @@ namespace PassiveTree
         private struct bvr { public int bad; }
         private struct bvt { public int bad; }
         private struct bvv { public int bad; }
+        private struct bqy { public int bad; public Player p; }
+        private struct bqz { public ItemDrop.ItemData chest; }
+        private struct brm { public int bad; public Player p; public Vector3 fwd; public List<GameObject> made; public Character sunderer; }
+        private struct bth { public int bad; public Player p; }
+        private struct btu { public Player p; public List<Character> made; }
+        private struct buc { public Gems.GemText.GemCard card; }
+        private struct bue { public int bad; public int seen; public StatSet s; public int axe, pick; }
+        private struct buh { public Player p; public Jewels.Kind kind; public System.Random rng; public Container c; }
+        private struct buj { public HarmonyLib.Traverse rested; }
+        private struct buo { public int bad; public Player p; }
+        private struct bvz { public Player p; public string runeName; public List<GameObject> made; }
         /// <summary>
         /// Reads the damage-taken percentage from the current character's stats, scoped to the
         /// given subject.
@@ -441,7 +452,7 @@ namespace PassiveTree
             var d = new HitData.DamageTypes { m_slash = 100f };
             var c = new Conversion.Converted();
             var s = Progress.Current.Stats;
-            Conversion.Hit(ref d, s, HitContext.Building(a.profile), c);
+            Conversion.Hit(ref d, s, HitContext.Building(a.profile, false, false, false, HitTag.None), c);
             DamageModel.Increase(ref d, s, 0f, c);
             return d;
         }

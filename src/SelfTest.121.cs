@@ -93,7 +93,7 @@ namespace PassiveTree
         }
 
         /// <summary>Does the catalog say this item is offered this affix at all?</summary>
-        internal static bool Offers(string id, ItemDrop.ItemData it)
+        internal static bool AffixOffered(string id, ItemDrop.ItemData it)
         {
             // An unknown affix id gives a null definition, and the method returns false.
             var d = Loot.LootCatalog.Find(id);

@@ -40,7 +40,7 @@ namespace PassiveTree
         /// turns the guard along fwd so hits from that side meet it; pair each use with Rest so
         /// later hits land on an open guard.
         /// </summary>
-        static void Guard(float timer, ref S a) { a.p.m_blocking = true; a.p.m_blockTimer = timer; Face(ref a); }
+        static void HoldGuard(float timer, ref S a) { a.p.m_blocking = true; a.p.m_blockTimer = timer; Face(ref a); }
         /// <summary>
         /// Undoes Guard by clearing blocking and writing -1 into the timer.
         /// </summary>
@@ -206,7 +206,7 @@ namespace PassiveTree
         internal static string LinesOf(ItemDrop.ItemData it) => string.Join(" | ", LootAffixes.Of(it).Select(r => r.Def?.Line(r, false) ?? r.Id).ToArray());
 
         /// <summary>A→B along outgoing edges only, stopping at anything gated: the route the reader has to walk.</summary>
-        internal static List<string> Route(string from, string to)
+        internal static List<string> WalkRoute(string from, string to)
         {
             // Breadth-first search. prev maps each reached node to the node it was reached from,
             // and from maps to null, which is what ends the walk back.

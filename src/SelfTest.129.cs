@@ -396,7 +396,7 @@ namespace PassiveTree
         /// <summary>
         /// The index of an elemental damage type; -1 for a type that is not an element.
         /// </summary>
-        internal static int Element(HitData.DamageType t)
+        internal static int ElementNumber(HitData.DamageType t)
         {
             // Fire through Spirit map to 0 through 4; physical and other types give -1.
             switch (t)
@@ -410,7 +410,7 @@ namespace PassiveTree
             }
         }
 
-        private static void Guard(bool ok, string s, ref int bad)
+        private static void GuardCheck(bool ok, string s, ref int bad)
         {
             if (!ok) bad++;
             Line("  " + s + (ok ? "" : "  ! FAIL"));

@@ -932,7 +932,7 @@ public static partial class SelfTest
         }
     }
 
-    private sealed class Frame
+    private sealed class ShotFrame
     {
         public float mean;
         public float white;

@@ -16,6 +16,8 @@ namespace PassiveTree;
 
 public static partial class SelfTest {
     private sealed partial class HookScope {
+        public Player p;
+        public List<GameObject> made = new List<GameObject>();
         /// <summary>
         /// Returns null when the spawn fails. Health is raised to 20000 so test blows never kill
         /// the dummy, and its AI is switched off so it stays where it was placed. The game object
@@ -247,7 +249,7 @@ public static partial class SelfTest {
         yield return W(0.2f);
         // A dead or missing foe is replaced by a new one 7 m out, which is added to outer.foes and
         // given time to settle.
-        if (foe == null || foe.IsDead()) { foe = GbFoe(outer.p, 7f); outer.foes.Add(foe); yield return W(0.5f); }
+        if (foe == null || foe.IsDead()) { foe = GbFoe(outer.p, 7f, 0f); outer.foes.Add(foe); yield return W(0.5f); }
         // Both pools are filled, so neither resource limits the swing, and a full bar gives a
         // clear starting value.
         outer.p.AddStamina(9999f);

@@ -286,7 +286,7 @@ namespace PassiveTree
             /// </summary>
             internal MineRock5 SpawnVein(int kind)
             {
-                RuneVein.Spawn(p, "PT_AzuriteVein", projected: false, kind);
+                RuneVein.Spawn(p, "PT_AzuriteVein", corrupt: false, kind);
                 if (!(RuneVein.Last != null))
                 {
                     return null;
@@ -1050,7 +1050,7 @@ namespace PassiveTree
             /// </summary>
             internal float BurnBuild(HitData h)
             {
-                CrossAilments.Capture(foe, h, stats);
+                CrossAilments.Capture(foe, h, stats, Subjects.None);
                 return CrossAilments.Read(h, Stat.AilmentBuildPct, Subject.Burning);
             }
         }
@@ -1138,7 +1138,7 @@ namespace PassiveTree
                 {
                     return null;
                 }
-                ItemSockets.Add(itemData);
+                ItemSockets.Add(itemData, ItemSockets.Runic);
                 if (entry == "new")
                 {
                     ItemSockets.Insert(itemData, "PT_SigilOathDevourer_Undying");

@@ -9,6 +9,9 @@ public static partial class SelfTest
 {
     sealed partial class VeinStrike
     {
+        public (Player p, UnityEngine.Vector3 fwd) abmu;
+        public MineRock5 rock;
+
         public IEnumerator StrikeWith(string tool)
         {
             Clear(abmu.p);
@@ -109,6 +112,8 @@ public static partial class SelfTest
         public List<Character> near;
         public float Span(float distance, float minimum) => UnityEngine.Vector3.ProjectOnPlane(Ravens.RavenPool.TurnPoint(origin, origin + facing * distance, facing, minimum) - origin, UnityEngine.Vector3.up).magnitude;
     }
+
+    private struct Obj { public Player p; }
 
     sealed class Pair
     {
@@ -304,11 +309,11 @@ public static partial class SelfTest
         public IEnumerator Cast(string id, Character aim)
         {
             yield return Socket(id);
-            arena.p.AddEitr(9999f);
+            arena.P.AddEitr(9999f);
             PassiveTree.Gems.SpellGems.TestAim = aim;
-            if (aim != null) SpAim(arena.p, aim);
-            if (!PassiveTree.Gems.SpellGems.TestCast(arena.p))
-                Line("  ! could not cast " + id + ": " + PassiveTree.Gems.SpellGems.WhyNot(arena.p, out PassiveTree.Gems.GemEvent _));
+            if (aim != null) SpAim(arena.P, aim);
+            if (!PassiveTree.Gems.SpellGems.TestCast(arena.P))
+                Line("  ! could not cast " + id + ": " + PassiveTree.Gems.SpellGems.WhyNot(arena.P, out PassiveTree.Gems.GemEvent _));
         }
     }
 
@@ -383,7 +388,7 @@ public static partial class SelfTest
         public Character Spawn(float ahead)
         {
             var before = new HashSet<Character>(Character.GetAllCharacters().Where(x => x != null));
-            Dummy.SpawnAt("Draugr", ahead);
+            Dummy.SpawnAround("Draugr", ahead, 0f);
             Character c = Character.GetAllCharacters().Where(x => x != null && Dummy.Is(x) && !before.Contains(x)).FirstOrDefault();
             if (c != null) made.Add(c);
             return c;

@@ -23,6 +23,11 @@ namespace PassiveTree
 	{
 		private sealed partial class btt
 		{
+			public SkillLane abzi;
+			public Vector3 anchor;
+			public Vector3 fwd;
+			public int pierceMin, chainMin, n, links, bursts, shafts, carried;
+
 			/// <summary>
 			/// Fires one skill volley and keeps only this volley's counter deltas in fields. If
 			/// nothing fans out within 2 s, n ends as 0 while the later waits still run to their
@@ -130,6 +135,36 @@ namespace PassiveTree
 			}
 		}
 
+		/// <summary>The player on the test lane and the still targets set out along it.</summary>
+		private sealed class SkillLane
+		{
+			public Player p;
+			public List<Character> made = new List<Character>();
+
+			/// <summary>Turns the body and the aim along the direction.</summary>
+			internal void abzf(Vector3 fwd)
+			{
+				fwd.y = 0f;
+				p.transform.rotation = Quaternion.LookRotation(fwd);
+				p.SetLookDir(fwd, 0f);
+			}
+
+			/// <summary>A still foe the distance ahead and the side offset to the right of the facing.</summary>
+			internal void abzg(Vector3 fwd, float ahead, float side)
+			{
+				abzf(fwd);
+				Character c = GbFoe(p, ahead, side);
+				if (c != null) made.Add(c);
+			}
+
+			/// <summary>Removes every foe set out.</summary>
+			internal void abzh()
+			{
+				foreach (Character c in made) GbKill(c);
+				made.Clear();
+			}
+		}
+
 		private sealed class TotemScope
 		{
 			public Character near;
@@ -164,6 +199,14 @@ namespace PassiveTree
 			{
 				if (!ok) bad++;
 				Line("  " + s + (ok ? "" : "  ! FAIL"));
+			}
+
+			/// <summary>Heals the boar and holds it still again before the next shot.</summary>
+			internal void iqs()
+			{
+				if (boar == null) return;
+				boar.SetHealth(boar.GetMaxHealth());
+				Still(new List<Character> { boar });
 			}
 
 			/// <summary>
@@ -269,6 +312,9 @@ namespace PassiveTree
 		private sealed class StaminaScope
 		{
 			public Player p;
+			public List<Character> foes = new List<Character>();
+			public Gems.Cell c0;
+			public Mod[] baseRows;
 
 			/// <summary>
 			/// Reads the Run cost stat and the passive-tree status effect's modifier. The modifier
@@ -370,6 +416,8 @@ namespace PassiveTree
 			}
 		}
 
+		private struct buq { public int bad; public Player p; public InventoryGui gui; }
+
 		private sealed class CraftScope
 		{
 			public Inventory inv;
@@ -388,7 +436,7 @@ namespace PassiveTree
 				CraftingStation current = state.p.GetCurrentCraftingStation();
 				string materials = string.Join(AgComma, recipe.m_resources
 					.Where(r => r?.m_resItem != null)
-					.Select(r => r.m_resItem.name + " " + irj(inv, r.m_resItem.name) + "/" + r.GetAmount(1))
+					.Select(r => r.m_resItem.name + " " + CountOf(inv.GetAllItems(), r.m_resItem.name) + "/" + r.GetAmount(1))
 					.ToArray());
 				return string.Format("station {0} (distance {1:0.0} m, use {2}, needs L{3}), ",
 						current != null ? current.m_name + " L" + current.GetLevel(true) : AgNone,

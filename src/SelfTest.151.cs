@@ -444,18 +444,18 @@ namespace PassiveTree
 			{
 				// True only when Pick is the single one of the five reference items the id
 				// qualifies for.
-				return isq(id, Pick) && !isq(id, Axe) && !isq(id, Battle) && !isq(id, Sword) && !isq(id, Hammer);
+				return imi(id, Pick) && !imi(id, Axe) && !imi(id, Battle) && !imi(id, Sword) && !imi(id, Hammer);
 			}
 
 			internal bool AxeAndBattleOnly(string id)
 			{
-				return isq(id, Axe) && isq(id, Battle) && !isq(id, Pick) && !isq(id, Sword) && !isq(id, Hammer);
+				return imi(id, Axe) && imi(id, Battle) && !imi(id, Pick) && !imi(id, Sword) && !imi(id, Hammer);
 			}
 
 			internal bool OnEveryDurable(string id)
 			{
 				// True when WithDur is empty, since All holds on an empty set.
-				return WithDur.All(it => isq(id, it));
+				return WithDur.All(it => imi(id, it));
 			}
 
 			internal bool HasTier(int i)

@@ -121,7 +121,7 @@ namespace PassiveTree
             // Learning is one level per theme and only goes up. After a level 2 scroll a level 1
             // scroll must return false.
             Check(PassiveTree.RunicCraft.EnchantLoot.Learn(p, "theme:fire:2", out string learned) && PassiveTree.RunicCraft.Enchants.Level(p, fire) == 2 && !PassiveTree.RunicCraft.EnchantLoot.Learn(p, "theme:fire:1", out _), "read " + learned + ": fire level 2, a lower scroll adds nothing");
-            PassiveTree.RunicCraft.Enchants.Row fireRow = rows.First(r => r.Def.Theme == fire.Id);
+            PassiveTree.RunicCraft.Enchants.Row fireRow = rows.First(r => r.Theme?.Id == fire.Id);
             // Fire level 2 opens the two lowest tiers, T5 and T4, and nothing higher. T0 stays
             // closed as well.
             Check(PassiveTree.RunicCraft.Enchants.Open(p, fireRow, 0) && PassiveTree.RunicCraft.Enchants.Open(p, fireRow, 1) && !PassiveTree.RunicCraft.Enchants.Open(p, fireRow, 2) && !PassiveTree.RunicCraft.Enchants.Open(p, fireRow, 5), fireRow.Id + ": T5, T4 open; T3, T0 closed");

@@ -15,6 +15,124 @@ using UnityEngine;
 namespace PassiveTree {
 public static partial class SelfTest
 {
+// A check counted in the step's tally.
+private static void Expect(ref int bad, bool ok, string s)
+{
+if (!ok) bad++;
+Line("  " + s + (ok ? "" : "  ! FAIL"));
+}
+
+// A notable's look and sound: every cue must have shown something since the last Reset.
+private static void CheckFx(ref int bad, string notable, string expected, params EchoFx.Cue[] cues)
+{
+string seen = string.Join(" | ", cues.Select(c => c + ": " + (Cues(c).Length > 0 ? Cues(c) : AgNone)).ToArray());
+Expect(ref bad, cues.All(c => Cues(c).Length > 0), notable + " fx: expected " + expected + "; seen " + seen);
+}
+
+// Clean bag, bronze armour and a wielded bronze spear.
+private static IEnumerator PrepareArena(Player p)
+{
+Clear(p);
+foreach (string q in new[] { "HelmetBronze", "ArmorBronzeChest", "ArmorBronzeLegs", "CapeDeerHide" })
+{
+ItemDrop.ItemData gear = GiveRaw(p, q);
+if (gear != null) p.EquipItem(gear);
+}
+ItemDrop.ItemData spear = GiveRaw(p, "SpearBronze");
+yield return Wield(p, spear, 4f);
+yield return W(0.3f);
+}
+
+// A still target with health out of reach, dist metres along fwd; null when the spawn fails.
+private static Character PlaceNear(Player p, Vector3 fwd, float dist, string prefab)
+{
+Character c = Mob(p, prefab, p.transform.position + fwd * dist);
+if (c == null) return null;
+MonsterAI ai = c.GetComponent<MonsterAI>();
+if (ai != null) ai.enabled = false;
+c.SetMaxHealth(50000f);
+c.SetHealth(50000f);
+return c;
+}
+
+// Puts the target back dist metres along fwd; a null target is left alone.
+private static Character PlaceAgain(Player p, Vector3 fwd, Character mob, float dist)
+{
+if (mob != null) PutAt(mob, p.transform.position + fwd * dist);
+return mob;
+}
+
+// One spear thrust along the player's facing, after any attack still running ends (2 s at most).
+private static IEnumerator Thrust(Player p)
+{
+p.AddStamina(999f);
+for (float t = 0f; t < 2f && (p.InAttack() || (p.m_currentAttack != null && !p.m_currentAttack.IsDone())); t += 0.1f)
+yield return W(0.1f);
+Vector3 fwd = p.transform.forward;
+fwd.y = 0f;
+RcLook(p, fwd.normalized);
+p.StartAttack(null, false);
+}
+
+// Sets the rows, thrusts, and waits for the thrust's echo series to be made.
+private static IEnumerator ThrustWith(Player p, params Mod[] rows)
+{
+Rows(rows);
+yield return W(0.3f);
+int s0 = ArenaSpearman.SeriesMade;
+yield return Thrust(p);
+yield return AwaitSeries(s0);
+}
+
+// The stagger one point of damage from the front leaves, read from the zeroed field and zeroed again.
+private static float StaggerTaken(Player p, Vector3 fwd, Traverse stagger, float row)
+{
+stagger.SetValue(0f);
+p.AddStaggerDamage(1f, -fwd, null);
+float m = stagger.GetValue<float>();
+stagger.SetValue(0f);
+return m;
+}
+
+// The average damage of the echo hits summed since DamageSum and DamageHits were zeroed.
+private static float EchoDamage() =>
+ArenaSpearman.DamageHits > 0 ? ArenaSpearman.DamageSum / ArenaSpearman.DamageHits : 0f;
+
+// A screenshot of the notable at clear midday, framed by the showcase on the nearest live
+// creature within 7 m, with the HUD hidden for the capture.
+private static IEnumerator Snapshot(string notable)
+{
+Player p = Player.m_localPlayer;
+Character best = null;
+float bd = 49f;
+foreach (Character c in Character.GetAllCharacters())
+{
+if (c == null || c == p || c.IsDead()) continue;
+float d = (c.transform.position - p.transform.position).sqrMagnitude;
+if (d < bd) { bd = d; best = c; }
+}
+EnvMan env = EnvMan.instance;
+if (env != null)
+{
+env.m_debugTimeOfDay = true;
+env.m_debugTime = 0.5f;
+env.SetForceEnvironment("Clear");
+}
+bool hud = Hud.instance != null && Hud.instance.m_userHidden;
+if (Hud.instance != null) Hud.instance.m_userHidden = true;
+ArenaShowcase.Player = p;
+ArenaShowcase.Focus = best;
+ArenaShowcase.Forward = p.transform.forward;
+ArenaShowcase.On = true;
+yield return null;
+yield return null;
+ScreenCapture.CaptureScreenshot(ntBase + "-spearman-" + notable + ".png");
+yield return null;
+ArenaShowcase.On = false;
+if (Hud.instance != null) Hud.instance.m_userHidden = hud;
+yield return W(0.05f);
+}
+
 /// <summary>
 /// An iterator run as a coroutine: its locals, the direction, targets and baselines, persist across
 /// every yield, and the steps spread over many frames.
@@ -373,7 +491,7 @@ yield return PrepareArena(p);
 // A Rank of One: spectral spears on screen and their effects.
 other = PlaceNear(p, fwd, 1.6f, "Greyling");
 yield return W(0.5f);
-ClearFx();
+Reset();
 yield return ThrustWith(p, made, new Mod(Stat.ExtraStrikes, 4f, false) { Form = Form.Flat, Overs = new Subject[] { Subject.Spears } });
 from = Time.time;
 // Waits up to a second for a spectral spear to appear, then counts them a moment later.
@@ -450,12 +568,12 @@ yield return PrepareArena(p);
 // Press the Line fx.
 other = PlaceNear(p, fwd, 1.6f, "Greyling");
 yield return W(0.5f);
-ClearFx();
+Reset();
 yield return ThrustWith(p, made, new Mod(Stat.ExtraStrikes, 8f, false) { Form = Form.Flat, Overs = new Subject[] { Subject.Spears } }, new Mod(Stat.EchoRush, 1f, false));
 // The forced stagger sets off the rush, and the loop below waits up to a second for its cue.
 if (other != null && !other.IsDead()) other.Stagger(-fwd);
 from = Time.time;
-while (Echoes(EchoFx.Cue.Rush).Length == 0 && Time.time - from < 1f)
+while (Cues(EchoFx.Cue.Rush).Length == 0 && Time.time - from < 1f)
 yield return null;
 yield return Snapshot("rush");
 yield return W(1.5f);
@@ -469,12 +587,12 @@ reach = p.GetCurrentWeapon()?.m_shared?.m_attack?.m_attackRange ?? 1.9f;
 // Half a metre past the weapon's reach puts the thrust at its edge for the empowered cue.
 other = PlaceNear(p, fwd, reach + 0.5f, "Greyling");
 yield return W(0.5f);
-ClearFx();
+Reset();
 ArenaSpearman.DamageSum = 0f;
 ArenaSpearman.DamageHits = 0;
 yield return ThrustWith(p, made, steps, new Mod(Stat.MeasuredThrust, 1f, false));
 from = Time.time;
-while (Echoes(EchoFx.Cue.EchoEmpowered).Length == 0 && Time.time - from < 1f)
+while (Cues(EchoFx.Cue.EchoEmpowered).Length == 0 && Time.time - from < 1f)
 yield return null;
 yield return Snapshot("measure");
 yield return W(ArenaFlat);
@@ -484,7 +602,7 @@ other = null;
 yield return PrepareArena(p);
 
 // Champion's Answer fx, its status and the charge window scaling with effect duration.
-ClearFx();
+Reset();
 Rows(new Mod(Stat.ParryEcho, 1f, false) { Form = Form.Flat });
 yield return W(ArenaBumpsMax);
 int baseArcs = PhantomGhosts.Arcs;
@@ -512,7 +630,7 @@ yield return PrepareArena(p);
 // Footwork in the Sand fx, and the step growing with movement speed.
 other = PlaceNear(p, fwd, 1.6f, "Greyling");
 yield return W(0.5f);
-ClearFx();
+Reset();
 float stepped = 0f;
 // Two runs, without and with +50% movement speed; only the first is snapshotted and keeps its step
 // distance, and the second run's distance is read after the loop.
@@ -540,7 +658,7 @@ yield return PrepareArena(p);
 // Pinned on the Point fx.
 other = PlaceNear(p, fwd, 1.6f, "Greyling");
 yield return W(0.5f);
-ClearFx();
+Reset();
 yield return ThrustWith(p, made, steps, new Mod(Stat.EchoAnchor, 1f, false));
 yield return Snapshot("anchor");
 yield return W(ArenaFlat);
@@ -552,7 +670,7 @@ yield return PrepareArena(p);
 // Ring of Points fx, its status and the stagger guard scaling.
 other = PlaceNear(p, fwd, 1.6f, "Greyling");
 yield return W(0.5f);
-ClearFx();
+Reset();
 stagger = Traverse.Create(p).Field("m_staggerDamage");
 yield return ThrustWith(p, made, new Mod(Stat.ExtraStrikes, 6f, false) { Form = Form.Flat, Overs = new Subject[] { Subject.Spears } }, new Mod(Stat.StaggerResistPct, ArenaBumpsMax, false) { Form = Form.Flat, Overs = new Subject[] { Subject.Spears, Subject.Strike } });
 // Both samples pass the same resistance value to StaggerTaken that the row grants.
@@ -582,11 +700,11 @@ target = PlaceNear(p, fwd, 1.6f, "Greyling");
 // is the neighbour to the side.
 if (target != null) PutAt(target, p.transform.position + fwd * 1.8f + Vector3.Cross(Vector3.up, fwd) * 1.5f);
 yield return W(0.5f);
-ClearFx();
+Reset();
 yield return ThrustWith(p, made, new Mod(Stat.ExtraStrikes, 4f, false) { Form = Form.Flat, Overs = new Subject[] { Subject.Spears } }, new Mod(Stat.EchoRetarget, 1f, false));
 if (other != null) other.SetHealth(0f);
 from = Time.time;
-while (Echoes(EchoFx.Cue.Retarget).Length == 0 && Time.time - from < 1f)
+while (Cues(EchoFx.Cue.Retarget).Length == 0 && Time.time - from < 1f)
 yield return null;
 yield return Snapshot("retarget");
 yield return W(ArenaFlat);
@@ -600,7 +718,7 @@ yield return PrepareArena(p);
 // Answering Step fx, and its window and step scaling.
 target = PlaceNear(p, fwd, 7f, "Greyling");
 yield return W(0.5f);
-ClearFx();
+Reset();
 Rows(new Mod(Stat.GuardStepIn, 1f, false));
 yield return W(ArenaBumpsMax);
 ArenaSpearman.Blocked(target, false);

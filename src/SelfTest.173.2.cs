@@ -181,7 +181,7 @@ namespace PassiveTree
                 // from earlier deaths are never picked up.
                 List<TombStone> before = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList();
                 yield return DieAndReturn(p);
-                TombStone grave = NewTombStone(before);
+                TombStone grave = NewGrave(before);
                 graveInv = grave ? grave.GetComponent<Container>().GetInventory() : null;
                 bool onBody = inv.GetAllItems().Any(i => PassiveTree.Gear.State.Prefab(i) == ringId);
                 bool inGrave = graveInv != null && graveInv.GetAllItems().Any(i => PassiveTree.Gear.State.Prefab(i) == ringId);
@@ -197,7 +197,7 @@ namespace PassiveTree
                 yield return Dress(p, ringId);
                 before = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList();
                 yield return DieAndReturn(p);
-                grave = NewTombStone(before);
+                grave = NewGrave(before);
                 graveInv = grave ? grave.GetComponent<Container>().GetInventory() : null;
                 inGrave = graveInv != null && graveInv.GetAllItems().Any(i => PassiveTree.Gear.State.Prefab(i) == ringId);
                 Check(inGrave, string.Format("t1439 delete unequipped: ring in the grave {0} (expected True; before it was deleted with the backpack)", inGrave));
@@ -207,7 +207,7 @@ namespace PassiveTree
                 yield return Dress(p, ringId);
                 before = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).ToList();
                 yield return DieAndReturn(p);
-                grave = NewTombStone(before);
+                grave = NewGrave(before);
                 graveInv = grave ? grave.GetComponent<Container>().GetInventory() : null;
                 if (graveInv == null) Check(false, "t1439 default: no grave made");
                 else

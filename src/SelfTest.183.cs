@@ -16,6 +16,24 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // A creature spawn point that has never woken: no spawned creature is linked to it.
+        private static bool Asleep(CreatureSpawner s)
+        {
+            ZDO z = s != null ? s.GetComponent<ZNetView>()?.GetZDO() : null;
+            return z != null && z.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned).IsNone();
+        }
+
+        // The gate's dark veil: its thin (0.15 deep) opening panel.
+        private static Transform GlowChild(Component gate)
+        {
+            foreach (Transform c in gate.transform)
+                if (c.GetComponent<MeshRenderer>() != null && Mathf.Abs(c.localScale.z - 0.15f) < 0.001f) return c;
+            return null;
+        }
+
+        // Whether the gate carries the code-made point light an unframed gate gets.
+        private static bool HasCodeGlow(Component gate) => gate.transform.Find("glow") != null;
+
         /// <summary>
         /// As an iterator, the method hands control back at every yield return, so every reading
         /// taken after a yield sees whatever the world did in between.
@@ -416,7 +434,7 @@ namespace PassiveTree
                         dgZdo.Set("pt.dungeon.renew-done", "");
 
                         // No answer: the request ends and the rune comes back.
-                        int idMiss = DungeonReawaken.TestPend(p, dgZdo.m_uid, pendPf, "selftest-lost");
+                        int idMiss = DungeonReawaken.TestPend(p, dgZdo.m_uid, Template("PT_GreatRuneOfAwakening"), "selftest-lost");
                         // Polls for at most 20 rounds until the request stops pending.
                         for (int i = 0; i < 20 && DungeonReawaken.TestPending(idMiss); i++) yield return W(0.5f);
                         int histLoss = p.GetInventory().CountItems(pendName);
@@ -427,7 +445,7 @@ namespace PassiveTree
                         dgZdo.Set("pt.dungeon.renew-done", "selftest-done");
                         // The done record carries the same tag this request is made with, so when
                         // it ends, the rune count must stay as it was.
-                        int idDone = DungeonReawaken.TestPend(p, dgZdo.m_uid, pendPf, "selftest-done");
+                        int idDone = DungeonReawaken.TestPend(p, dgZdo.m_uid, Template("PT_GreatRuneOfAwakening"), "selftest-done");
                         for (int i = 0; i < 20 && DungeonReawaken.TestPending(idDone); i++) yield return W(0.5f);
                         int histDone = p.GetInventory().CountItems(pendName);
                         bad += Ok(!DungeonReawaken.TestPending(idDone) && histDone == histLoss,
@@ -438,7 +456,7 @@ namespace PassiveTree
                         // The lease ends 6 s from now while Wait is 2, so 4 s after the request it
                         // must still be pending and must end only once the lease has passed.
                         dgZdo.Set("pt.dungeon.renew-done", "");
-                        int idTaken = DungeonReawaken.TestPend(p, dgZdo.m_uid, pendPf, "selftest-busy");
+                        int idTaken = DungeonReawaken.TestPend(p, dgZdo.m_uid, Template("PT_GreatRuneOfAwakening"), "selftest-busy");
                         yield return W(4f);
                         bool heldOnBusy = DungeonReawaken.TestPending(idTaken);
                         for (int i = 0; i < 40 && DungeonReawaken.TestPending(idTaken); i++) yield return W(0.5f);

@@ -23,6 +23,12 @@ public static partial class SelfTest
         public int bad;
     }
 
+    private static void CheckCombat(bool ok, string s, ref CombatTally r)
+    {
+        if (!ok) { r.bad++; }
+        Line("  " + s + (ok ? "" : "  ! FAIL"));
+    }
+
     // The quiver's effect on the damage preview (2154) and a summoned
     // archer's choice of target (2158).
     private static IEnumerator RunCombatChecks(Player p)

@@ -18,7 +18,6 @@ using System.Text;
 using HarmonyLib;
 using PassiveTree.Gems;
 using UnityEngine;
-using static PassiveTree.SelfTestCore;
 
 namespace PassiveTree
 {
@@ -133,6 +132,18 @@ namespace PassiveTree
             Application.Quit();
         }
 
+        // A creature of the prefab at the spot, turned to face the local player.
+        private static Character SpawnOne(string prefab, Vector3 at) => Mob(Player.m_localPlayer, prefab, at);
+
+        // Puts the gem alone into the board cell and lets the scheme re-read the board.
+        private static IEnumerator GbSocket(Cell cell, string gem)
+        {
+            GemPlayer.TestSet(GbBoard((cell.Id, gem)));
+            GemPlayer.Invalidate();
+            GemRuntime.SchemeChanged();
+            yield return W(ArenaBumpsMax);
+        }
+
         // The Ragnarok and Rot brands, end to end on foes spawned in front of the player. Ragnarok marks
         // the aimed foe and shows its rune, burning stones fall on it, it takes the next foe when its host
         // dies, lies on the ground when no foe is near and takes the one that comes, and keeps to its limit.
@@ -174,7 +185,7 @@ namespace PassiveTree
             // Free our own brands and foes between cases
             void Free()
             {
-                PassiveTree.Gems.Brands.Drop();
+                PassiveTree.Gems.Brands.ClearAll();
                 Clean0(foes);
             }
             float Hp(Character c) => c == null ? 0f : c.GetHealth();

@@ -36,7 +36,7 @@ public static partial class SelfTest
         // rules, the loss setting and the world key.
         var was = rules.Select(r => r.Value).ToArray();
         var lossWas = Plugin.DeathXpLossPct.Value;
-        var keyWas = ZoneSystem.instance.GetGlobalKey(Permadeath.Key);
+        var keyWas = ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathDeleteItems);
 
         System.ValueTuple<bool, string, int> launched;
         Vector3 at;
@@ -48,7 +48,7 @@ public static partial class SelfTest
             // the world key set; all restored in the finally block.
             foreach (var r in rules) DifficultyAdmin.Set(r, true);
             Plugin.DeathXpLossPct.Value = 0.5f;
-            ZoneSystem.instance.SetGlobalKey(Permadeath.Key);
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.DeathDeleteItems);
             yield return W(1f);
             var pr = Progress.Current;
             pr.Level = 12;
@@ -56,7 +56,7 @@ public static partial class SelfTest
             var xp0 = pr.Xp;
             p.m_customData.Remove("pov.perma.mercy");
             Ac(Permadeath.Combat && Permadeath.Items && Permadeath.Mercy && ZoneSystem.instance
-                   .GetGlobalKey(Permadeath.Key),
+                   .GetGlobalKey(GlobalKeys.DeathDeleteItems),
                 "permadeath on, every rule, the world deletes items on death");
 
             var map = HmDeepMap();
@@ -266,7 +266,7 @@ public static partial class SelfTest
             Plugin.DeathXpLossPct.Value = lossWas;
             // The key is removed only if it was absent before the test. A world that already had
             // it keeps it.
-            if (!keyWas) ZoneSystem.instance.RemoveGlobalKey(Permadeath.Key);
+            if (!keyWas) ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.DeathDeleteItems);
             var q = Player.m_localPlayer;
             if (q != null)
             {

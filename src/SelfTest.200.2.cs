@@ -159,5 +159,22 @@ namespace PassiveTree
             }
             Line($"  halls1116: {(acBad == 0 ? "OK" : acBad + " problem(s)")}; errors: {ErrStop()}");
         }
+
+        /// <summary>The durability one blocked push of exactly the shield's block power from
+        /// <paramref name="from"/> takes off the shield, which starts at full.</summary>
+        private static float ShieldWear(Character from, ref Player p, ref ItemDrop.ItemData shield, ref float bp, ref float max)
+        {
+            shield.m_durability = max;
+            p.m_blocking = true;
+            p.m_blockTimer = 1f;
+            p.AddStamina(9999f);
+            p.transform.rotation = Quaternion.LookRotation(from.transform.position - p.transform.position);
+            var hit = new HitData { m_point = p.GetCenterPoint(), m_dir = p.transform.position - from.transform.position,
+                m_hitType = HitData.HitType.EnemyHit, m_blockable = true, m_dodgeable = false, m_pushForce = 20f };
+            hit.m_damage.m_blunt = bp;
+            hit.SetAttacker(from);
+            p.Damage(hit);
+            return max - shield.m_durability;
+        }
     }
 }

@@ -24,7 +24,7 @@ namespace PassiveTree {
     /// gear, rows or damage set up just before it, and the reads after it depend on that wait.
     /// </summary>
     private static System.Collections.IEnumerator Combat1019Step(Player p) {
-      SelfTestCombat1019 ctx = new SelfTestCombat1019();
+      DrawScope ctx = new DrawScope();
       ctx.p = p;
       // ErrStart is paired with ErrStop at the end so the error log covers only this step, and
       // ctx.bad starts at zero for the final summary.
@@ -48,22 +48,22 @@ namespace PassiveTree {
       // cannot take ref or out parameters. Each call overwrites the slot, so every result is
       // copied out at once.
       float[] dr0 = new float[1];
-      yield return ctx.MeasureDraw("no rows", dr0);
+      yield return ctx.Draw("no rows", dr0);
       float base0 = dr0[0];
-      yield return ctx.MeasureDraw("+22% draw speed", dr0, new Mod(Stat.DrawSpeedPct, 0.22f));
+      yield return ctx.Draw("+22% draw speed", dr0, new Mod(Stat.DrawSpeedPct, 0.22f));
       float iA = dr0[0];
-      yield return ctx.MeasureDraw("+22% and +10% with bows", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.DrawSpeedPct, 0.10f) { Overs = new[] { Subject.Bows } });
+      yield return ctx.Draw("+22% and +10% with bows", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.DrawSpeedPct, 0.10f) { Overs = new[] { Subject.Bows } });
       float iB = dr0[0];
-      yield return ctx.MeasureDraw("+22% and legacy +10% bow draw", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.BowDrawSpeedPct, 0.10f));
+      yield return ctx.Draw("+22% and legacy +10% bow draw", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.BowDrawSpeedPct, 0.10f));
       float iC = dr0[0];
-      yield return ctx.MeasureDraw("+22% and 10% increased with bows", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.DrawSpeedPct, 0.10f) { Form = Form.Inc, Overs = new[] { Subject.Bows } });
+      yield return ctx.Draw("+22% and 10% increased with bows", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.DrawSpeedPct, 0.10f) { Form = Form.Inc, Overs = new[] { Subject.Bows } });
       float iD = dr0[0];
-      yield return ctx.MeasureDraw("+22%, +10% with bows, Rain of Arrows x0.5", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.DrawSpeedPct, 0.10f) { Overs = new[] { Subject.Bows } }, new Mod(Stat.DrawSpeedPct, -0.5f) { Form = Form.More });
+      yield return ctx.Draw("+22%, +10% with bows, Rain of Arrows x0.5", dr0, new Mod(Stat.DrawSpeedPct, 0.22f), new Mod(Stat.DrawSpeedPct, 0.10f) { Overs = new[] { Subject.Bows } }, new Mod(Stat.DrawSpeedPct, -0.5f) { Form = Form.More });
       float iF = dr0[0];
       // Requires +22% alone to beat the no-row time by the LumShare factor. Each bow-specific row
       // must cut that time by at least 3% more. The negative More row must leave the draw slower
       // than the same rows without it.
-      ctx.Expect(base0 > 0f && iA > 0f && iA < base0 * LumShare && iB < iA * 0.97f && iC < iA * 0.97f && iD < iA * 0.97f && iF > iB, $"t1340 draw times: none {base0:0.00}, +22% {iA:0.00}, +bows {iB:0.00}, legacy {iC:0.00}, inc {iD:0.00}, Rain {iF:0.00} s (expected each bow row faster than +22% alone, Rain slower)");
+      ctx.Check(base0 > 0f && iA > 0f && iA < base0 * LumShare && iB < iA * 0.97f && iC < iA * 0.97f && iD < iA * 0.97f && iF > iB, $"t1340 draw times: none {base0:0.00}, +22% {iA:0.00}, +bows {iB:0.00}, legacy {iC:0.00}, inc {iD:0.00}, Rain {iF:0.00} s (expected each bow row faster than +22% alone, Rain slower)");
       // the tree power is raised for the check and put back after
       ctx.rainNode = Tree.Nodes.Values.FirstOrDefault(n => n.Size == NodeSize.Keystone && n.Mods.Any(m => m.Key == Stat.DrawSpeedPct && m.More && m.Value < 0f));
       if (ctx.rainNode == null) Line("  t1340 Rain of Arrows node: SKIP, not in this tree");
@@ -77,7 +77,7 @@ namespace PassiveTree {
         Mod drawMod = ctx.rainNode.Mods.First(m => m.Key == Stat.DrawSpeedPct && m.More), dmgMod = ctx.rainNode.Mods.FirstOrDefault(m => m.Key == Stat.DamagePct && m.More);
         // The draw row must equal -0.5, a x0.5 multiplier. The damage condition applies only when
         // the lookup found a DamagePct row.
-        ctx.Expect(Mathf.Abs(drawMod.Value + 0.5f) < 0.01f && (dmgMod.Key != Stat.DamagePct || Mathf.Abs(dmgMod.Value + 0.5f) < 0.01f), $"t1340/t1355 {ctx.rainNode.Name} at tree power 2: draw x{1f + drawMod.Value:0.##}, damage x{1f + dmgMod.Value:0.##} (expected x0.5, x0.5)");
+        ctx.Check(Mathf.Abs(drawMod.Value + 0.5f) < 0.01f && (dmgMod.Key != Stat.DamagePct || Mathf.Abs(dmgMod.Value + 0.5f) < 0.01f), $"t1340/t1355 {ctx.rainNode.Name} at tree power 2: draw x{1f + drawMod.Value:0.##}, damage x{1f + dmgMod.Value:0.##} (expected x0.5, x0.5)");
         // The saved power is restored and given time to apply before the next section, so later
         // checks run at the user's setting.
         Plugin.TreePower.Value = power;
@@ -111,7 +111,7 @@ namespace PassiveTree {
         Vector3 fired = (Vector3)fwp[0], hand = ctx.p.m_visEquipment.m_rightHand.position;
         // where the game would have put it: the attack's own height and reach from the character
         Vector3 vanilla = ctx.p.transform.position + ctx.p.transform.up * firedAtt.m_attackHeight + ctx.p.transform.forward * firedAtt.m_attackRange;
-        ctx.Expect(Vector3.Distance(fired, hand) < 1.5f, $"t1337 staff bolt starts {Vector3.Distance(fired, hand):0.00} m from the right hand (the game's fixed point would be {Vector3.Distance(vanilla, hand):0.00} m) (expected < 1.5)");
+        ctx.Check(Vector3.Distance(fired, hand) < 1.5f, $"t1337 staff bolt starts {Vector3.Distance(fired, hand):0.00} m from the right hand (the game's fixed point would be {Vector3.Distance(vanilla, hand):0.00} m) (expected < 1.5)");
       }
       yield return W(1.5f);
       firedAtt = null;
@@ -141,7 +141,7 @@ namespace PassiveTree {
           float hp = dummyC != null ? dummyC.GetHealth() : 0f, maxHp = dummyC != null ? dummyC.GetMaxHealth() : 0f;
           // The dummy must still be alive after the blow and back within 1% of full health 3 s
           // later.
-          ctx.Expect(alive && Dummy.Is(dummyC) && hp >= maxHp * 0.99f, $"t1381 training dummy after a 100000 blow: alive {alive}, health {hpAfter:0} -> {hp:0}/{maxHp:0} 3 s later (expected alive, back to full)");
+          ctx.Check(alive && Dummy.Is(dummyC) && hp >= maxHp * 0.99f, $"t1381 training dummy after a 100000 blow: alive {alive}, health {hpAfter:0} -> {hp:0}/{maxHp:0} 3 s later (expected alive, back to full)");
           if (dummyC != null) ZNetScene.instance.Destroy(dummyC.gameObject);
         }
         dummyObj = null;
@@ -151,6 +151,18 @@ namespace PassiveTree {
       Rows();
       Line("  combat1019: " + (ctx.bad == 0 ? "OK" : ctx.bad + " problem(s)"));
       Line("  errors: " + ErrStop());
+    }
+
+    // The combat1020 run: its failure count and the stats the checks read.
+    private struct SelfTestCombat1020 { public int bad; public StatSet s; }
+
+    private static void Expect(bool ok, string s, ref SelfTestCombat1020 ctx) { if (!ok) ctx.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+    // The weapon-only damage bonus the stats give a fresh copy of the prefab.
+    private static float WeaponDamageBonus(string prefab, ref SelfTestCombat1020 ctx) {
+      ItemDrop.ItemData it = Template(prefab);
+      WeaponProfile profile = WeaponAffixes.For(it, ProjectileMods.IsProjectileAttack(it.m_shared.m_attack), false, null);
+      return WeaponAffixes.DamageBonus(profile, ctx.s);
     }
 
     /// <summary>

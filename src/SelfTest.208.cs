@@ -18,6 +18,16 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Whether the creature is rooted by Immobilize right now.
+        static bool OnImmob(Character c) => c != null && c.GetSEMan().HaveStatusEffect(Immobilize.Hash);
+
+        // Seconds left on the creature's Immobilize root, 0 when it is not rooted.
+        static float ImmobRem(Character c)
+        {
+            StatusEffect se = c != null ? c.GetSEMan().GetStatusEffect(Immobilize.Hash) : null;
+            return se != null ? se.GetRemaningTime() : 0f;
+        }
+
         /// <summary>Combat check 1021: the training dummy's numbers, roots on a boss, the Forsaken power, armour turned
         /// into rune shield, the worn defences cache and a retired thorns row.</summary>
         static IEnumerator Combat1021Step(Player p)
@@ -59,7 +69,7 @@ namespace PassiveTree
                     Dummy meter = dummy != null ? dummy.GetComponent<Dummy>() : null;
                     // A missing Character or Dummy counts as one failure and skips the rest of the
                     // dummy checks.
-                    if (dummy == null || meter == null) Check(ref bad, false, "t1464 the buildable dummy has no Dummy component");
+                    if (dummy == null || meter == null) Expect(ref bad, false, "t1464 the buildable dummy has no Dummy component");
                     else
                     {
                         float maxHealth = dummy.GetMaxHealth();
@@ -85,7 +95,7 @@ namespace PassiveTree
                         // With 100 maximum health, this passes when the last hit shows above 100,
                         // the run total is above 250, and health is still at least 25, which means
                         // the dummy survived damage far beyond its health.
-                        Check(ref bad, last > maxHealth && total > maxHealth * 2.5f && health >= maxHealth * 0.25f,
+                        Expect(ref bad, last > maxHealth && total > maxHealth * 2.5f && health >= maxHealth * 0.25f,
                             "t1464 three hits of " + amount.ToString("0") + " on a dummy of " + maxHealth.ToString("0")
                             + " health: last hit " + last.ToString("0") + ", run total " + total.ToString("0") + " in " + span.ToString("0.0")
                             + " s, 5 s rate " + meter.Dps5().ToString("0") + "/s, health now " + health.ToString("0")
@@ -95,7 +105,7 @@ namespace PassiveTree
                         yield return W(5f);
                         // The comparison is exact, so any leftover fraction in the total after the
                         // pause counts as a failure.
-                        Check(ref bad, meter.ShownTotal == 0f,
+                        Expect(ref bad, meter.ShownTotal == 0f,
                             "t1464 after " + 5f.ToString("0") + " s without hits the run total is " + meter.ShownTotal.ToString("0")
                             + " (expected 0, a new run starts)");
                         // t1455 while the pod is alone: the hammer's removal hit (1e10, no attacker) kills it
@@ -106,7 +116,7 @@ namespace PassiveTree
                         // Unity's overloaded null test is also true for destroyed objects, so any
                         // one of the three conditions counts as removed.
                         bool gone = dummyObj == null || dummy == null || dummy.IsDead();
-                        Check(ref bad, gone, "t1455 the hammer's removal hit (1e10, no attacker) on the dummy: gone " + gone + " after 3 s (expected True, no health back)");
+                        Expect(ref bad, gone, "t1455 the hammer's removal hit (1e10, no attacker) on the dummy: gone " + gone + " after 3 s (expected True, no health back)");
                     }
                 }
                 // a boss and an ordinary creature, their AI switched off
@@ -141,7 +151,7 @@ namespace PassiveTree
                     Immobilize.Apply(boss, p, 2f);
                     yield return W(ArenaBumpsMax);
                     float rootAfter = ImmobRem(boss);
-                    Check(ref bad, rooted && rootAfter <= rootLeft, "t1459 Eikthyr rooted " + rooted + " for " + rootLeft.ToString("0.0") + " s; a second root while rooted leaves "
+                    Expect(ref bad, rooted && rootAfter <= rootLeft, "t1459 Eikthyr rooted " + rooted + " for " + rootLeft.ToString("0.0") + " s; a second root while rooted leaves "
                         + rootAfter.ToString("0.0") + " s (expected not lengthened)");
                     // Two more seconds pass the end of the first root, so the boss should be free
                     // and its immunity should refuse the next root.
@@ -158,11 +168,11 @@ namespace PassiveTree
                     Immobilize.Apply(boss, p, 2f);
                     yield return W(0.4f);
                     bool rootedAgain = OnImmob(boss);
-                    Check(ref bad, freed && refused && rootedAgain, "t1459 after the root ends: free " + freed + ", a root right after refused " + refused
+                    Expect(ref bad, freed && refused && rootedAgain, "t1459 after the root ends: free " + freed + ", a root right after refused " + refused
                         + ", again after the immunity (" + immuneWait.ToString("0.0") + " s) " + rootedAgain + " (expected True, True, True)");
                     // The factor must equal one minus the boss-resist setting within 0.001 and
                     // stay below one; a setting of 0.6 gives 0.4, printed as 40%.
-                    Check(ref bad, Mathf.Abs(Immobilize.BossChanceFactor - (1f - Tunables.Of("immobilize.boss-resist"))) < 0.001f
+                    Expect(ref bad, Mathf.Abs(Immobilize.BossChanceFactor - (1f - Tunables.Of("immobilize.boss-resist"))) < 0.001f
                         && Immobilize.BossChanceFactor < 1f,
                         "t1459 bosses keep " + (Immobilize.BossChanceFactor * 100f).ToString("0") + "% of the immobilize chance (setting immobilize.boss-resist "
                         + Tunables.Of("immobilize.boss-resist").ToString("0.##") + "), immunity " + Tunables.Of("immobilize.boss-immunity").ToString("0.#") + " s");
@@ -176,11 +186,11 @@ namespace PassiveTree
                         Immobilize.Apply(greyling, p, 4f);
                         yield return W(ArenaBumpsMax);
                         float greyAfter = ImmobRem(greyling);
-                        Check(ref bad, greyAfter > greyLeft, "t1459 an ordinary creature is still lengthened by a second root: " + greyLeft.ToString("0.0") + " -> "
+                        Expect(ref bad, greyAfter > greyLeft, "t1459 an ordinary creature is still lengthened by a second root: " + greyLeft.ToString("0.0") + " -> "
                             + greyAfter.ToString("0.0") + " s");
                     }
                 }
-                else Check(ref bad, false, "t1459 no Eikthyr boss to test on");
+                else Expect(ref bad, false, "t1459 no Eikthyr boss to test on");
             }
             // t1466: a Forsaken power on the player, its buff and the cast; afterwards its status is taken off and the
             // cooldown cleared
@@ -197,7 +207,7 @@ namespace PassiveTree
             bool started = p.StartGuardianPower();
             yield return W(3f);
             bool hasStatus = power != null && p.GetSEMan().HaveStatusEffect(power.NameHash());
-            Check(ref bad, power != null && started && hasStatus, "t1466 Forsaken power: set " + (power != null ? power.name : AgNone) + ", key " + key
+            Expect(ref bad, power != null && started && hasStatus, "t1466 Forsaken power: set " + (power != null ? power.name : AgNone) + ", key " + key
                 + ", started " + started + ", its status on the player " + hasStatus + ", cooldown now " + p.m_guardianPowerCooldown.ToString("0")
                 + " s (expected set, True, True)");
             if (power != null)
@@ -239,7 +249,7 @@ namespace PassiveTree
             // adds on top of +50% shield; a gain of 4 should become 6, within 0.05 plus 4 ×
             // LumClipMax.
             float gain = shieldConverted - shieldBase, gainInc = shieldBoth - shieldInc;
-            Check(ref bad, gain > 0f && Mathf.Abs(gainInc - gain * 1.5f) < 0.05f + gain * LumClipMax,
+            Expect(ref bad, gain > 0f && Mathf.Abs(gainInc - gain * 1.5f) < 0.05f + gain * LumClipMax,
                 "t1251 bronze helmet, 50% of its armour to rune shield: +" + gain.ToString("0.##") + " shield; with +50% rune shield +"
                 + gainInc.ToString("0.##") + " (expected x1.5 = " + (gain * 1.5f).ToString("0.##") + ")");
             // perf: the worn defences are kept between reads; this checks them against a fresh reading as the helmet is
@@ -248,8 +258,9 @@ namespace PassiveTree
             {
                 // fresh gives a new reading and cached gives the kept value, so each state can be
                 // compared both ways.
-                Func<string> fresh = WornDefencesFresh;
-                Func<string> cached = WornDefencesCached;
+                DefenceScope defences = new DefenceScope { p = p };
+                Func<string> fresh = defences.FreshDefences;
+                Func<string> cached = defences.Defences;
                 string worn = fresh();
                 // Each one-frame yield separates a change from the cached read that follows it.
                 yield return null;
@@ -276,7 +287,7 @@ namespace PassiveTree
                 // Besides requiring cached to match fresh at each point, the test requires the off
                 // and retagged readings to differ from worn, so a value that never changes cannot
                 // pass.
-                Check(ref bad, wornCached == worn && offCached == off && off != worn && onCached == worn && retaggedCached == retagged && retagged != worn && back == worn,
+                Expect(ref bad, wornCached == worn && offCached == off && off != worn && onCached == worn && retaggedCached == retagged && retagged != worn && back == worn,
                     "perf: worn defences follow equip and item data without invalidation: worn " + worn + "/" + wornCached + ", off " + off + "/" + offCached
                     + ", on " + onCached + ", retagged " + retagged + "/" + retaggedCached + ", back " + back);
             }
@@ -297,7 +308,7 @@ namespace PassiveTree
             // given the retired row.
             StatSet before = Progress.Current.Stats;
             float amount2 = Combat.Thorns.Amount(before);
-            if (greaves == null) Check(ref bad, false, "t1450 no iron greaves");
+            if (greaves == null) Expect(ref bad, false, "t1450 no iron greaves");
             else
             {
                 // The envelope holds a single prefix affix aimed at the character, using the
@@ -323,7 +334,7 @@ namespace PassiveTree
                 int rows = PassiveTree.Loot.GearEnvelope.Of(greaves)?.Affixes.Count ?? 0;
                 // The check passes only if the retired row is gone and thorns moved by less than
                 // 0.01.
-                Check(ref bad, rows == 0 && Mathf.Abs(amount3 - amount2) < 0.01f,
+                Expect(ref bad, rows == 0 && Mathf.Abs(amount3 - amount2) < 0.01f,
                     "t1450 retired «thorns per armour» on iron greaves: rows left " + rows + ", thorns " + amount2.ToString("0.##")
                     + " -> " + amount3.ToString("0.##") + " (expected no rows, no change)");
             }

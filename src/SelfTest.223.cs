@@ -24,7 +24,7 @@ namespace PassiveTree
             ErrStart();
             // MinesScope is a struct, so it is passed by ref to Check and PlantAt; otherwise the
             // failure count in m.bad would be lost between calls.
-            MinesScope m = default(MinesScope);
+            MineScope m = default(MineScope);
             m.p = p;
             m.bad = 0;
             Clear(m.p);
@@ -41,7 +41,7 @@ namespace PassiveTree
             // failure and ends here.
             if (m.bomb == null || m.flight == null)
             {
-                Check(false, "no BombOoze or its projectile", ref m);
+                Expect(false, "no BombOoze or its projectile", ref m);
                 yield break;
             }
 
@@ -68,15 +68,15 @@ namespace PassiveTree
             yield return W(ArenaBumpsMax);
 
             // plant three mines in a row beside the arena
-            PlantAt(arena, ref m);
-            PlantAt(arena + side * ArenaFlat, ref m);
-            PlantAt(arena + side * 2.4f, ref m);
+            DropBomb(arena, ref m);
+            DropBomb(arena + side * ArenaFlat, ref m);
+            DropBomb(arena + side * 2.4f, ref m);
             yield return W(0.6f);
 
             // All three mines should still be arming 0.6 s after planting, since the arm time has
             // not yet passed.
             List<Mines.Mine> list = Mines.All.ToList<Mines.Mine>();
-            Check(Mines.Planted == 3 && list.All((Mines.Mine mine) => mine.St == Mines.State.Arming),
+            Expect(Mines.Planted == 3 && list.All((Mines.Mine mine) => mine.St == Mines.State.Arming),
                 string.Format("planted {0}, states {1}, blast {2:0.00} m, trigger radius {3:0.00} m (expected 3 arming)",
                 Mines.Planted,
                 string.Join(",", list.Select((Mines.Mine mine) => mine.St.ToString()).ToArray<string>()),
@@ -84,10 +84,10 @@ namespace PassiveTree
 
             // The target is placed 2.5 m beyond the trigger radius last read, so it stays out of
             // range while the mines arm; no explosion is expected during this wait.
-            Character target = SpawnTargetAt(arena + m.fwd * (Mines.LastSensor + 2.5f), ref m);
+            Character target = SpawnTarget(arena + m.fwd * (Mines.LastSensor + 2.5f), ref m);
             yield return W(Tunables.Of("mine.arm") + 0.5f);
 
-            Check(Mines.Armed == 3 && Mines.Exploded == 0,
+            Expect(Mines.Armed == 3 && Mines.Exploded == 0,
                 string.Format("after {0:0.##} s: armed {1}, exploded {2} (expected 3, 0){3}",
                 Tunables.Of("mine.arm"), Mines.Armed, Mines.Exploded,
                 (Mines.Exploded > 0) ? ("; set off by " + Mines.LastBy) : ""),
@@ -111,7 +111,7 @@ namespace PassiveTree
             float chainTime = Time.time - time;
             // The expected log order is one trigger followed by two chain links, with only the
             // second entry tagged ChainSecond, which marks every second link.
-            Check(Mines.Exploded == 3 && Mines.Chained == 2 && Mines.Log.Count == 3
+            Expect(Mines.Exploded == 3 && Mines.Chained == 2 && Mines.Log.Count == 3
                 && Mines.Log[1].Contains("ChainSecond") && !Mines.Log[0].Contains("ChainSecond")
                 && !Mines.Log[2].Contains("ChainSecond"),
                 string.Format("enemy in range: exploded {0}, chained {1} in {2:0.00} s (fuse {3:0.##} s, gap {4:0.##} s); ",
@@ -122,17 +122,17 @@ namespace PassiveTree
                 }) + string.Join(" | ", Mines.Log.ToArray<string>()), ref m);
             // Three links in sequence should take at least two fuse lengths, so a shorter time
             // means some mines went off together instead of one after another.
-            Check(chainTime >= fuse * 2f,
+            Expect(chainTime >= fuse * 2f,
                 string.Format("three links took {0:0.00} s, at least two fuses ({1:0.00} s)",
                 chainTime, 2f * fuse), ref m);
 
             // the state messages the mine node sends to everyone else in the zone, and receives too
-            Check(Mines.FxSent >= 12,
+            Expect(Mines.FxSent >= 12,
                 string.Format("state messages to other clients: {0} sent (3 mines x arming/armed/triggered/exploded, expected 12+), {1} received here",
                 Mines.FxSent, Mines.FxReceived),
                 ref m);
 
-            ClearMines(ref m);
+            ClearMade(ref m);
             yield return W(0.5f);
 
             // a plain mine first, to read its blast and fuse without the rows
@@ -143,14 +143,14 @@ namespace PassiveTree
             Mines.ClearReadings();
             yield return W(ArenaBumpsMax);
 
-            PlantAt(arena, ref m);
+            DropBomb(arena, ref m);
             yield return W(0.6f);
 
             float blast = Mines.All.FirstOrDefault<Mines.Mine>()?.Blast ?? 0f;
             float baseFuse = Mines.Fuse(Progress.Current.Stats);
             // The baseline mine is removed so that a fresh mine is planted under the new rows and
             // its blast is computed from the changed stats.
-            ClearMines(ref m);
+            ClearMade(ref m);
             yield return W(ArenaBumpsMax);
 
             // the passive rows: mine area and trigger delay x1.5, poison build-up x1.5 on every
@@ -167,7 +167,7 @@ namespace PassiveTree
             Mines.ClearReadings();
             yield return W(ArenaBumpsMax);
 
-            PlantAt(arena, ref m);
+            DropBomb(arena, ref m);
             yield return W(0.6f);
 
             StatSet statSet = Progress.Current.Stats;
@@ -176,10 +176,10 @@ namespace PassiveTree
             // The expected ratio is the mine area More x1.5 multiplied by the bomb area Inc +12%:
             // 1.5 × 1.12 = 1.68. Dividing by at least 0.01 avoids dividing by zero when no mine
             // was read and blast fell back to 0.
-            Check(Mathf.Abs(rowsBlast / Mathf.Max(0.01f, blast) - 1.6800001f) < LumClipMax,
+            Expect(Mathf.Abs(rowsBlast / Mathf.Max(0.01f, blast) - 1.6800001f) < LumClipMax,
                 string.Format("mine area x1.5 (and +12% bomb area): blast {0:0.00} -> {1:0.00} m (x{2:0.###}, expected x{3:0.###})",
                 blast, rowsBlast, rowsBlast / Mathf.Max(0.01f, blast), 1.6800001f), ref m);
-            Check(Mathf.Abs(rowsFuse / baseFuse - 1.5f) < 0.01f,
+            Expect(Mathf.Abs(rowsFuse / baseFuse - 1.5f) < 0.01f,
                 string.Format("mine trigger delay x1.5: fuse {0:0.###} -> {1:0.###} s",
                 baseFuse, rowsFuse), ref m);
 
@@ -197,20 +197,20 @@ namespace PassiveTree
             float oddMore = CrossAilments.MoreFor(mineHit, Subject.Poisoning, statSet);
             float evenMore = CrossAilments.MoreFor(chainHit, Subject.Poisoning, statSet);
             float bombMore = CrossAilments.MoreFor(bombHit, Subject.Poisoning, statSet);
-            Check(Mathf.Abs(evenMore - 0.5f) < 0.001f && Mathf.Abs(oddMore) < 0.001f && Mathf.Abs(bombMore) < 0.001f,
+            Expect(Mathf.Abs(evenMore - 0.5f) < 0.001f && Mathf.Abs(oddMore) < 0.001f && Mathf.Abs(bombMore) < 0.001f,
                 string.Format("x1.5 poison build-up for every second link: even link x{0:0.###}, odd link x{1:0.###}, a plain bomb x{2:0.###} (expected 1.5, 1, 1)",
                 1f + evenMore, 1f + oddMore, 1f + bombMore), ref m);
 
             // damage: the mine row reaches a mine but not a plain bomb
             float mineDamage = statSet.Get(Stat.DamagePct, HitContext.ExceptTyped(mineHit, false, Array.Empty<Subjects>()));
             float bombDamage = statSet.Get(Stat.DamagePct, HitContext.ExceptTyped(bombHit, false, Array.Empty<Subjects>()));
-            Check(Mathf.Abs(mineDamage - 0.25f) < 0.001f && Mathf.Abs(bombDamage) < 0.001f,
+            Expect(Mathf.Abs(mineDamage - 0.25f) < 0.001f && Mathf.Abs(bombDamage) < 0.001f,
                 string.Format("mine damage row: a mine's blast reads +{0:0.#}%, a plain bomb's +{1:0.#}% (expected 25, 0)",
                 mineDamage * 100f, bombDamage * 100f), ref m);
 
             // The target starts 10 m ahead, out of range, and is moved onto the mine only after
             // arming, so the measured time covers the trigger delay alone.
-            target = SpawnTargetAt(arena + m.fwd * 10f, ref m);
+            target = SpawnTarget(arena + m.fwd * 10f, ref m);
             yield return W(Tunables.Of("mine.arm") + 0.4f);
             // When no target was spawned, both health readings are 0 and the reported loss is 0.
             float healthBefore = (target != null) ? target.GetHealth() : 0f;
@@ -229,14 +229,14 @@ namespace PassiveTree
             yield return W(ArenaBumpsMax);
             // The trigger delay under the rows must not be much shorter than the scaled fuse;
             // LumShare sets the share of rowsFuse that is accepted.
-            Check(Mines.Exploded == 1 && tripTime >= rowsFuse * LumShare,
+            Expect(Mines.Exploded == 1 && tripTime >= rowsFuse * LumShare,
                 string.Format("with the rows: exploded {0} after {1:0.00} s (fuse {2:0.##} s), enemy lost {3:0.#} health; ", new object[]
                 {
                     Mines.Exploded, tripTime, rowsFuse,
                     healthBefore - ((target != null) ? target.GetHealth() : 0f)
                 }) + string.Join(" | ", Mines.Log.ToArray<string>()), ref m);
 
-            ClearMines(ref m);
+            ClearMade(ref m);
             yield return W(0.5f);
 
             // the cap: a further mine fizzles
@@ -253,14 +253,14 @@ namespace PassiveTree
 
             // The pauses between plants let each mine register before the next one, so the third
             // plant finds the limit already reached and fizzles.
-            PlantAt(arena, ref m);
+            DropBomb(arena, ref m);
             yield return W(0.4f);
-            PlantAt(arena + side * ArenaFlat, ref m);
+            DropBomb(arena + side * ArenaFlat, ref m);
             yield return W(0.4f);
-            PlantAt(arena + side * 2.4f, ref m);
+            DropBomb(arena + side * 2.4f, ref m);
             yield return W(0.6f);
 
-            Check(Mines.Live == 2 && Mines.Fizzled == 1 && Mines.Exploded == 0,
+            Expect(Mines.Live == 2 && Mines.Fizzled == 1 && Mines.Exploded == 0,
                 string.Format("limit 2: live {0}, fizzled {1}, exploded {2} (expected 2, 1, 0)",
                 Mines.Live, Mines.Fizzled, Mines.Exploded), ref m);
 
@@ -280,14 +280,14 @@ namespace PassiveTree
 
             // The second detonation is expected to be logged as a ChainSecond link, showing that
             // detonate-all also sets off mines through the chain.
-            Check(detonated == 2 && Mines.Exploded == 2 && Mines.Log.Count == 2
+            Expect(detonated == 2 && Mines.Exploded == 2 && Mines.Log.Count == 2
                 && Mines.Log[1].Contains("ChainSecond"),
                 string.Format("detonation command: {0} set off, exploded {1}; ", detonated, Mines.Exploded)
                 + string.Join(" | ", Mines.Log.ToArray<string>()), ref m);
 
             // Removes mines, items and rows so that later steps start without this step's
             // leftovers.
-            ClearMines(ref m);
+            ClearMade(ref m);
             Clear(m.p);
             Rows();
             Line("  mines: " + ((m.bad == 0) ? "OK" : (m.bad.ToString() + " problem(s)")));
@@ -295,6 +295,10 @@ namespace PassiveTree
         }
 
         // ---------------- the MP transport of the mine node ----------------
+
+        private struct NetMinesScope { public int bad; }
+
+        private static void CheckNet(bool ok, string s, ref NetMinesScope a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 
         // three mines with a helper client watching: after the detonation the helper should have
         // received every state message that was sent and hung a ring for each mine

@@ -62,7 +62,7 @@ public static partial class SelfTest {
       bool hasChest = false, hasSpawner = false, hasPickable = false;
       // At most 100 rooms whose prefab name hash is non-zero are scanned.
       foreach (DungeonDB.RoomData room in DungeonDB.GetRooms()
-          .Where(r => r.m_prefab.NameHash() != 0).Take(100)) {
+          .Where(r => r.Hash != 0).Take(100)) {
         room.m_prefab.Load();
         GameObject asset = room.m_prefab.Asset;
         bool chest = asset.GetComponentInChildren<Container>(true) != null;

@@ -254,7 +254,7 @@ namespace PassiveTree {
               var hat=hspot+fw*2.4f;
               float ty;if(ZoneSystem.instance.GetSolidHeight(hat,out ty,1000))hat.y=ty;
               yield return Open(p,haldorTrader,hat);
-              Ac(MerchantsUi.Now==MerchantsUi.Mode.Buy&&MerchantsUi.Haldor==haldorTrader,
+              Ac(MerchantsUi.Now==MerchantsUi.Mode.Goods&&MerchantsUi.Haldor==haldorTrader,
                  "Haldor opens on his own Goods");
               yield return Shot("haldor-goods",0.2f);
 

@@ -19,6 +19,14 @@ namespace PassiveTree;
 
 public static partial class SelfTest {
 
+    // Sets the Rested count the fishing bonus reads, as if the effect had just reported it.
+    static void Irc(int stacks)
+    {
+        var rested = Traverse.Create(typeof(Rested));
+        rested.Field("stacks").SetValue(stacks);
+        rested.Field("seen").SetValue(Time.time);
+    }
+
     static IEnumerator Fix1111Step(Player p)
     {
         // Error gathering starts here and is read back by ErrStop in the summary line, so the two
@@ -195,13 +203,14 @@ public static partial class SelfTest {
         // Reduced cost while moving, through a Character.GetVelocity postfix;
         // the PlayerController is turned off for the two runs and back on after
         var side = new Gate(Condition.Moving, 0f);
-        var sword = GiveRaw(p, "SwordIron"), pick = GiveRaw(p, "PickaxeIron");
+        ItemDrop.ItemData sword = GiveRaw(p, "SwordIron"), pick = GiveRaw(p, "PickaxeIron");
         var getStamina = AccessTools.Method(typeof(Attack), "GetAttackStamina");
         var moveControl = p.GetComponent<PlayerController>();
         // The enabled state is saved so input is restored as it was, not forced on.
         bool wasMoving = moveControl != null && moveControl.enabled;
         if (moveControl != null) moveControl.enabled = false;
         var base_ = new float[6]; var moved = new float[6];
+        var cost = new CostScope { getStamina = getStamina, sword = sword, pick = pick, stamina = new StaminaScope { p = p } };
         // This Harmony instance has its own id, so UnpatchSelf later removes only the velocity
         // postfix added here.
         var probeMove = new Harmony("pov.selftest.fix1111");
@@ -214,11 +223,11 @@ public static partial class SelfTest {
         var parked = p.transform.position;
         // Measure fills six slots, in the order the log lines read them: cost row sum, run
         // modifier, drain of 10, stamina per second, a sword swing and a pickaxe swing.
-        yield return Measure(new Mod[0], base_);
+        yield return cost.Measure(new Mod[0], base_);
         Line($"  t2233 the body moved {Fx2((p.transform.position - parked).magnitude)} m during the bare run; moving now: {Conditions.Active(new Gate(Condition.Moving, 0f))}");
         // The three gated rows sum to -0.05 - 0.05 - 0.125 = -0.225, and applied once that gives a
         // factor of 0.775.
-        yield return Measure(new[] {
+        yield return cost.Measure(new[] {
             new Mod(Stat.CostPct, -0.05f, false) { Gates = new[] { side } },
             new Mod(Stat.CostPct, -0.05f, false) { Gates = new[] { side } },
             new Mod(Stat.CostPct, -0.125f, false) { Gates = new[] { side } } }, moved);

@@ -13,6 +13,7 @@ namespace PassiveTree
             ErrStart();
             int bad = 0;
             void TopUp() => p.AddEitr(p.GetMaxEitr());
+            Mod LimitBonus(float n) => new Mod(Stat.Limit, n, false) { Form = Form.Flat, Overs = new[] { Subject.Minion } };
             void Check(bool ok, string what)
             {
                 if (!ok) bad++;

@@ -140,6 +140,19 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
+        // Drops the carried item in front of the local player, so the game's drop path (and what
+        // the plug-in does on a drop) runs on it, and hands back the item as it lies in the world;
+        // the dropped object is removed again. An item that does not drop comes back unchanged.
+        private static ItemDrop.ItemData StripCarriedUsb(ItemDrop.ItemData it)
+        {
+            Player p = Player.m_localPlayer;
+            ItemDrop dropped = ItemDrop.DropItem(it, it.m_stack, p.transform.position + p.transform.forward + Vector3.up, Quaternion.identity);
+            if (dropped == null) return it;
+            ItemDrop.ItemData back = dropped.m_itemData;
+            ZNetScene.instance.Destroy(dropped.gameObject);
+            return back;
+        }
+
         /// <summary>
         /// This step counts through the shared acBad field via Ac instead of a local counter, so
         /// the field is reset here first.

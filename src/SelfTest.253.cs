@@ -245,7 +245,7 @@ namespace PassiveTree
             }
             else
             {
-                yield return Ark(crypt.m_position + Vector3.up * 2f, Quaternion.identity, true);
+                yield return ArenaAt(crypt.m_position + Vector3.up * 2f, Quaternion.identity, true);
                 // Polls at most 80 times for the generated interior around the crypt before the
                 // lookup is done in earnest.
                 for (int i = 0; i < 80 && Dungeons.InteriorOf(crypt.m_position, out _, out _) == null; i++)
@@ -276,7 +276,7 @@ namespace PassiveTree
                     Vector3 fwd = door.transform.forward;
                     fwd.y = 0f;
                     fwd.Normalize();
-                    yield return Ark(door.transform.position + fwd * 1.5f + Vector3.up * ArenaBumpsMax, door.transform.rotation, false);
+                    yield return ArenaAt(door.transform.position + fwd * 1.5f + Vector3.up * ArenaBumpsMax, door.transform.rotation, false);
                     yield return W(3f);
                     Vector3 inside = p.transform.position;
                     Line(string.Format("  interior: {0}, height {1:0}, in the box {2}", crypt.m_location.m_prefabName, inside.y, box.Contains(inside)));
@@ -358,7 +358,7 @@ namespace PassiveTree
                 }
                 // Returns the player to the starting point, two metres higher than the step began,
                 // before god mode is switched off.
-                yield return Ark(start + Vector3.up * 1f, Quaternion.identity, true);
+                yield return ArenaAt(start + Vector3.up * 1f, Quaternion.identity, true);
             }
             p.SetGodMode(false);
             Clear(p);

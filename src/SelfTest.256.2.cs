@@ -6,6 +6,21 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    private struct JotunTally { public int bad; }
+    private struct WardenTally { public int bad; }
+
+    private static void Expect(bool ok, string s, ref JotunTally r)
+    {
+        if (!ok) { r.bad++; }
+        Line("  " + s + (ok ? "" : "  ! FAIL"));
+    }
+
+    private static void Expect(bool ok, string s, ref WardenTally r)
+    {
+        if (!ok) { r.bad++; }
+        Line("  " + s + (ok ? "" : "  ! FAIL"));
+    }
+
     /// <summary>
     /// Two-client check of the Jotun rules: slams on a Greyling owned by the second client must
     /// still pin, damage and trigger aftershocks, and The Earth Remembers must ask that owner and

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -72,7 +71,7 @@ namespace PassiveTree
             var troll = new NetQAResult();
             var far = new NetQAResult();
             yield return NetQA.Spawn("Troll", p.transform.position + fwd * 2.2f, false, 0, troll, 15);
-            Character victim = ThingOf(troll.Id);
+            Character victim = FindCharacter(troll.Id);
             Check(victim != null && NetQA.OwnedByOther(troll.Id), "serpent keeper net: troll owned by the other client (" + NetQA.OwnerOf(troll.Id) + ", helper " + NetQA.Peer + ")");
             if (victim != null)
             {
@@ -154,8 +153,8 @@ namespace PassiveTree
             // The neighbour stands 5 m to the side of the victim, so spread from the victim can
             // reach it while it stays a separate target.
             yield return NetQA.Spawn("Greyling", p.transform.position - fwd * 1.6f + Vector3.Cross(Vector3.up, fwd) * 5f, false, 500, neighbour, 15);
-            Character greyling = ThingOf(hound.Id);
-            Character other = ThingOf(neighbour.Id);
+            Character greyling = FindCharacter(hound.Id);
+            Character other = FindCharacter(neighbour.Id);
             Check(greyling != null && other != null && NetQA.OwnedByOther(hound.Id) && NetQA.OwnedByOther(neighbour.Id), "serpent keeper net: victim and neighbour owned by the other client (" + NetQA.OwnerOf(hound.Id) + ", " + NetQA.OwnerOf(neighbour.Id) + ")");
             if (greyling != null && other != null)
             {

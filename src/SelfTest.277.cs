@@ -19,6 +19,22 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Puts these deals on the run, all of them in force.
+        private static void HSetDeals(HallsRun run, params Deal[] deals)
+        {
+            run.Z.Set(HallsRun.KDeals, Deal.Join(deals));
+            run.Z.Set(HallsRun.KDc, deals.Length);
+        }
+
+        // The halls keys lying on the ground, all stacks together.
+        private static int HGroundKeys(HallsRun run) =>
+            UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                .Where(d => d != null && HallsKeys.Ids.Contains(Utils.GetPrefabName(d.gameObject))).Sum(d => d.m_itemData.m_stack);
+
+        // A rune lying within 3 m (on the ground plane) of the spot.
+        private static bool HRuneAtSpot(ItemDrop d, Vector3 spot) =>
+            d != null && Utils.GetPrefabName(d.gameObject).StartsWith("PT_RuneOf", StringComparison.Ordinal) && HallsRooms.Flat(d.transform.position, spot) < 3f;
+
         /// <summary>
         /// The Halls boons rules on staged runs: the offer weights of the currency pool, the amounts (x1/5/10),
         /// the Keeper's offers, the payouts of a finished room and of a guardian, and the promises on a failed run.

@@ -16,6 +16,9 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        private struct StepTally { public int bad; }
+        private static void StepCheck(bool ok, string s, ref StepTally a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
         /// <summary>
         /// Coroutine: each yield waits for the game to settle before a check reads counters; any
         /// nonzero tally.bad reports FAIL at the end.
@@ -71,7 +74,7 @@ namespace PassiveTree
                 Vector3 dir = p.transform.forward;
                 dir.y = 0f;
                 dir = (dir.sqrMagnitude < 0.01f) ? Vector3.forward : dir.normalized;
-                owns.AddRange(Spawn("Greydwarf", p.transform.position + dir * 1.8f));
+                owns.AddRange(Spawn("Greydwarf", new[] { p.transform.position + dir * 1.8f }));
                 yield return W(ArenaFlat);
 
                 Still(owns);
@@ -241,7 +244,7 @@ namespace PassiveTree
                     // 14 foes on a ring of radius 2.15, spaced 360/14 ≈ 25.7 degrees apart,
                     // starting from the flattened facing.
                     Vector3 d = Quaternion.AngleAxis(i * (360f / 14f), Vector3.up) * dir;
-                    foreach (var c in Spawn("Greydwarf", p.transform.position + d * 2.15f))
+                    foreach (var c in Spawn("Greydwarf", new[] { p.transform.position + d * 2.15f }))
                     {
                         if (c != null)
                         {

@@ -112,7 +112,7 @@ public static partial class SelfTest
         // this exact grid position, so pinned must not move afterwards.
         Vector2i pinAt = pinned.m_gridPos;
         // The key selftest.sell is removed again by QuickStack.Unlock at the end of the step.
-        QuickStack.Lock("selftest.sell", (pl, at) => pl == p && at.x == pinAt.x && at.y == pinAt.y);
+        Selnotix.Api.QuickStack.Lock("selftest.sell", (pl, at) => pl == p && at.x == pinAt.x && at.y == pinAt.y);
         Ac(MerchantSale.Of(p, pinned) == null, "an item in a locked cell is not offered");
 
         // … not a quest item …
@@ -478,7 +478,7 @@ public static partial class SelfTest
         // up to six seconds, for the instance bound to that record.
         ZDO sz = PassiveTree.Encounters.SigridDirector.ArriveHere(sfar, 0f);
         PassiveTree.Encounters.Sigrid sigrid = null;
-        for (float e = 0; e < 6f && sigrid == null; e += 0.25f) { sigrid = Sigrid.All.FirstOrDefault(s => ReferenceEquals(s.Instance, sz)); yield return W(0.25f); }
+        for (float e = 0; e < 6f && sigrid == null; e += 0.25f) { sigrid = Sigrid.All.FirstOrDefault(s => s.View != null && s.View.IsValid() && ReferenceEquals(s.View.GetZDO(), sz)); yield return W(0.25f); }
         Ac(sigrid != null, "Sigrid arrived");
         if (sigrid != null)       // step clear first, to open beside her
         {
@@ -610,12 +610,35 @@ public static partial class SelfTest
         // clean up the test gate, the lock and the stall
         PassiveTree.Encounters.HallMaps.HallMapShop.Forget(room);
         PassiveTree.Encounters.HallMaps.HallMapServer.TestGates.Remove(room);
-        QuickStack.Unlock("selftest.sell");
+        Selnotix.Api.QuickStack.Unlock("selftest.sell");
 
         // The stall is destroyed before the final Clear. The summary line then reports OK only
         // when no check failed since acBad was reset.
         ZNetScene.instance.Destroy(ragn.gameObject);
         Clear(p);
         Line("  merchsell: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+
+        // The merchant's quote for the whole stack must be the expected price.
+        void Asking(ItemDrop.ItemData item, int price, string what)
+        {
+            MerchantSale.Quote q = item != null ? MerchantSale.Of(p, item) : null;
+            Ac(q != null && q.Total == price, what + ": asks " + (q != null ? q.Total.ToString() : "nothing") + " (expected " + price + ")");
+        }
+
+        // The item's row in the shop window's sell list, or -1 when it is not listed.
+        int TestIndex(ItemDrop.ItemData item)
+        {
+            for (int i = 0; i < PassiveTree.Encounters.HallMaps.HallMapShopWindow.TestShown; i++)
+                if (ReferenceEquals(PassiveTree.Encounters.HallMaps.HallMapShopWindow.TestShownRow(i)?.Item, item)) return i;
+            return -1;
+        }
+
+        // The item's row in the trader's Sell tab, or -1 when it is not listed.
+        int RowOf(ItemDrop.ItemData item)
+        {
+            for (int i = 0; i < PassiveTree.Encounters.MerchantsUi.RowCount; i++)
+                if (ReferenceEquals(PassiveTree.Encounters.MerchantsUi.RowItem(i), item)) return i;
+            return -1;
+        }
     }
 }

@@ -47,7 +47,7 @@ namespace PassiveTree
             foreach (var cr in cells)
             {
                 b.Cells.Add(new PassiveTree.Encounters.HallMaps.MapCell { C = cr.c, R = cr.r,
-                    Room = Forest(cr.r % 2 == 0 ? PassiveTree.Encounters.HallMaps.RoomType.Armory : PassiveTree.Encounters.HallMaps.RoomType.Vault) });
+                    Room = Forest(cr.r % 2 == 0 ? PassiveTree.Encounters.HallMaps.RoomType.Armory : PassiveTree.Encounters.HallMaps.RoomType.Treasury) });
             }
             // The boss room sits at column BossC = 3, row H - 1 = 6; PathRooms is expected to be
             // 6, so the boss cell is not counted.

@@ -20,6 +20,43 @@ using UnityEngine;
 namespace PassiveTree;
 
 public static partial class SelfTest {
+    // No living creature but the player within 7 m of the spot.
+    private static bool NetGroundClear(Player p, Vector3 at) {
+        foreach (Character c in Character.GetAllCharacters()) {
+            if (c != null && c != p && !c.IsDead() && !c.IsPlayer() && (c.transform.position - at).sqrMagnitude < 49f) return false;
+        }
+        return true;
+    }
+
+    // The working values of NetAscBerserkerStep.
+    private sealed class BerserkerNet {
+        public Player p;
+        public int bad;
+        public Vector3 fwd;
+        private float lastSwing = -10f;
+
+        public void Check(bool ok, string what) { if (!ok) bad++; Line("  " + what + (ok ? "" : "  ! FAIL")); }
+
+        public bool GroundClear(Vector3 at) => NetGroundClear(p, at);
+
+        // One swing at the target, turned to it on the ground plane, at most one a second; the
+        // attack gets 0.8 s to land.
+        public IEnumerator Swing(Character target) {
+            if (target == null || target.IsDead()) yield break;
+            Vector3 to = target.transform.position - p.transform.position; to.y = 0f;
+            if (to.sqrMagnitude > 0.01f) p.transform.rotation = Quaternion.LookRotation(to);
+            while (Time.time - lastSwing < 1f) yield return null;
+            lastSwing = Time.time;
+            p.StartAttack(target, false);
+            yield return W(0.8f);
+        }
+    }
+
+    // The working values of NetAscForgeMasterStep.
+    private struct ForgeNet { public Player p; public int bad; }
+    private static void ForgeCheck(bool ok, string what, ref ForgeNet run) { if (!ok) run.bad++; Line("  " + what + (ok ? "" : "  ! FAIL")); }
+    private static bool ForgeGroundClear(Vector3 at, ref ForgeNet run) => NetGroundClear(run.p, at);
+
     /// <summary>
     /// Berserker step: builds the corrosion break on the other client's Greyling with ordinary
     /// swings, then checks the decisive blow's size, that it lands once at the owner, that the

@@ -25,6 +25,25 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // The kiln fed from the chest, with CraftSmith's feed postfix and its deadline table.
+        private sealed class SmithFeed
+        {
+            public Smelter sm;
+            public System.Reflection.MethodInfo feed;
+            public ConditionalWeakTable<Smelter, StrongBox<float>> deadlines;
+            public long remoteOwner;
+
+            // The host's answer to a refill names the peer that owns the chest now.
+            public void Observed(ZRpc rpc, long owner) { remoteOwner = owner; }
+
+            // Drops the kiln's feed deadline and runs the feed at once, as a change to the chest would.
+            public void Changed()
+            {
+                deadlines.Remove(sm);
+                feed.Invoke(null, new object[] { sm });
+            }
+        }
+
         private static IEnumerator Network534Step(Player p)
         {
             ZRpc server = null;
@@ -118,7 +137,7 @@ namespace PassiveTree
             }
             else
             {
-                var client = new CraftSmith();
+                var client = new SmithFeed();
                 ZRpc server = ZNet.instance.GetServerRPC();
                 var progress = Progress.Current;
                 int initial = progress.TotalPoints;

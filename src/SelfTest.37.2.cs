@@ -136,7 +136,7 @@ namespace PassiveTree
                 // Six calls alternate Plains and DeepForest; repeats add nothing to the set.
                 for (int k = 0; k < 6; k++)
                 {
-                    GameObject prefab = BlightMist.MistKin(k % 2 == 0 ? RunicBiomeKin.Slot.Plains : RunicBiomeKin.Slot.DeepForest, 1f);
+                    GameObject prefab = BlightMist.MistKin(k % 2 == 0 ? RunicBiomeKin.Slot.Common : RunicBiomeKin.Slot.Special, 1f);
                     if (prefab != null) made.Add(prefab.name);
                 }
                 List<string> unclassified = new List<string>();

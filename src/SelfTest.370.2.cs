@@ -320,5 +320,15 @@ namespace PassiveTree
             }
             Line("  unseenanim: " + (bad == 0 ? "OK" : bad + " problem(s)") + "; errors: " + ErrStop());
         }
+
+        /// <summary>Puts one of the prefab's item into the bag, worn down to <paramref name="share"/> of its
+        /// durability; null when it could not be added.</summary>
+        private static ItemDrop.ItemData GiveWorn(GameObject prefab, float share, ref Inventory bag)
+        {
+            if (prefab == null) return null;
+            var it = bag.AddItem(prefab.name, 1);
+            if (it != null) it.m_durability = it.GetMaxDurability() * share;
+            return it;
+        }
     }
 }

@@ -23,6 +23,12 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // The most phantom ghosts live at once over one weapon's shots.
+        static int seenGhosts;
+
+        // A mod of a phantom stat (PhantomStrikeChance, PhantomStrikeChain ...).
+        static bool PhantomName(Mod m) => m.Key.ToString().StartsWith("Phantom", StringComparison.Ordinal);
+
         static IEnumerator PhantomGhostTest(Player p)
         {
             // Holds every logged line so the whole report can be written to Out at the end.
@@ -52,7 +58,7 @@ namespace PassiveTree
             // a phantom copy of a mixed hit against a plain hit of the same physical size: the copy should
             // carry half the stagger and leave no status effects or gauges behind
             var a = Phantoms.Copy(new HitData.DamageTypes { m_slash = 100f, m_fire = 100f, m_poison = 100f, m_frost = 100f, m_lightning = 100f },
-                me, dummy.GetCenterPoint(), dir);
+                me, dummy.GetCenterPoint(), dir, 1f);
             // The copy must scale slash by the phantom.damage tunable and carry a stagger
             // multiplier of exactly 0.5.
             bool okMult = Mathf.Approximately(a.m_damage.m_slash, 100f * Tunables.Of("phantom.damage")) && Mathf.Approximately(a.m_staggerMultiplier, 0.5f);

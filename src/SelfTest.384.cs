@@ -248,6 +248,17 @@ namespace PassiveTree
             Progress.TestMigratingFor = savedMigratingFor;
             Line("  points1025: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
+
+            // Each failure raises bad and is marked on its line.
+            void ZDS(bool ok, string what)
+            {
+                if (!ok) bad++;
+                Line("  " + what + (ok ? "" : "  ! FAIL"));
+            }
+
+            // The drained monoliths as this world and the character's copy note them.
+            string Noted() => string.Join(", ", WorldKeys.Remembered(p).Where(k => k.StartsWith("pov_mono", StringComparison.Ordinal))
+                .Concat(p.m_uniques.Where(k => k != null && k.StartsWith("pt.mono", StringComparison.Ordinal))).ToArray());
         }
     }
 }

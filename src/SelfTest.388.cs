@@ -19,6 +19,23 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // A fresh stack of n like the given item, for the bag.
+        private static ItemDrop.ItemData NewTotems(int n, ref ItemDrop.ItemData like)
+        {
+            ItemDrop.ItemData t = like.Clone();
+            t.m_stack = n;
+            t.m_dropPrefab = like.m_dropPrefab;
+            return t;
+        }
+
+        // How many of the prefab the player's bag holds, all stacks together.
+        private static int BagTotems(string prefab, Player p) =>
+            p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        // How many of the prefab the chest holds, all stacks together.
+        private static int ChestTotems(Container box, string prefab) =>
+            box.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
         /// <summary>
         /// Each early exit happens before any setting is changed, so only the try/finally further
         /// down has anything to restore.

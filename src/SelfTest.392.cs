@@ -162,8 +162,8 @@ namespace PassiveTree
             yield return Go(p, null, false, 4f);
             var faultStarted = Started();
             yield return Done(p);
-            var circleAt = jjt(onLine);
-            var circleOff = jjt(offLine);
+            var circleAt = WasSlammed(onLine);
+            var circleOff = WasSlammed(offLine);
             // The circle results are copied now because the next swing overwrites raProbe and
             // Slams.Last.
             var circleProbe = raProbe;
@@ -175,8 +175,8 @@ namespace PassiveTree
             yield return Go(p, null, false, 4f);
             var lineStarted = Started();
             yield return Done(p);
-            var lineAt = jjt(onLine);
-            var lineOff = jjt(offLine);
+            var lineAt = WasSlammed(onLine);
+            var lineOff = WasSlammed(offLine);
             var lineFile = Slams.Last;
             Line("  t921 Fault Line (MasterySlam2): in hand " + specWeapon + ", swings started " + faultStarted + "/" + lineStarted
                 + ", circle r " + use.ToString("0.0") + " m (centre " + along.ToString("0.0") + " m ahead, " + across.ToString("0.0") + " m right)"
@@ -203,8 +203,8 @@ namespace PassiveTree
             // marked spots.
             yield return RaPin(pair, at, 3f);
             yield return Done(p);
-            var stackFar = jju(onLine);
-            var stackBeside = jju(offLine);
+            var stackFar = WasAftershocked(onLine);
+            var stackBeside = WasAftershocked(offLine);
             var stackABack = Aftershock.Erupted - stackedABase;
             // MasteryAftershock1 is the only change from the previous swing, so the hit difference
             // between the two runs comes from it.
@@ -217,8 +217,8 @@ namespace PassiveTree
             var repStarted = Started();
             yield return RaPin(pair, at, 3f);
             yield return Done(p);
-            var repFar = jju(onLine);
-            var repSide = jju(offLine);
+            var repFar = WasAftershocked(onLine);
+            var repSide = WasAftershocked(offLine);
             var repABack = Aftershock.Erupted - repBase;
             Line("  t921 Shifted Aftershock (MasteryAftershock1): swings started " + stackedStarted + "/" + repStarted
                 + ", aftershocks +" + stackABack + "/+" + repABack

@@ -407,5 +407,20 @@ namespace PassiveTree
             Line("  review1026b: " + (tally.bad == 0 ? "OK" : tally.bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
+
+        // The chest-radius view LitChests reads.
+        private struct ChestLook { public ChestRadiusView view; }
+
+        // How many chests the view has lit now; none without a view.
+        private static int LitChests(ref ChestLook look) =>
+            look.view == null ? 0 : Traverse.Create(look.view).Field("lit").GetValue<List<Container>>()?.Count ?? 0;
+
+        // The dome gate's admit list, as comma-separated player ids.
+        private sealed class DomeAdmit
+        {
+            public string list;
+
+            public bool Admits() => (list ?? "").Split(',').Contains(DomeExit.Me.ToString());
+        }
     }
 }

@@ -315,5 +315,16 @@ namespace PassiveTree
             Line("  runicprof: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
+
+        // One of the item, let fall in the world at the spot; null when the game has no such item.
+        private static GameObject Drop(string id, Vector3 at)
+        {
+            var prefab = ObjectDB.instance.GetItemPrefab(id);
+            return prefab != null ? UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity) : null;
+        }
+
+        // How high the dropped item rests above the ground under it.
+        private static float Lift(GameObject go) =>
+            ZoneSystem.instance.GetGroundHeight(go.transform.position, out float ground) ? go.transform.position.y - ground : 0f;
     }
 }

@@ -35,8 +35,8 @@ namespace PassiveTree
             StatSet ex = new StatSet();
             // The mod adds 15% of all damage as extra lightning, but only on hits whose subjects
             // include Spell.
-            ex.AddAll(new Mod(Stat.GainAsExtra, 0.15f)
-                { Overs = new Subject[] { Subject.Spell, Subject.FromAllDamage, Subject.Lightning } });
+            ex.AddAll(new[] { new Mod(Stat.GainAsExtra, 0.15f)
+                { Overs = new Subject[] { Subject.Spell, Subject.FromAllDamage, Subject.Lightning } } });
             HitData.DamageTypes spell = new HitData.DamageTypes { m_fire = 100 };
             Conversion.Hit(ref spell, ex, Subjects.Of(Subject.Spell));
             HitData.DamageTypes melee = new HitData.DamageTypes { m_fire = 100 };
@@ -142,14 +142,14 @@ namespace PassiveTree
             StatSet heldP = new StatSet();
             // The StatSet is built by hand, so the gift functions are tested without the live
             // player's stats.
-            heldP.AddAll(Sx(Stat.ModifierTransferPct, 0.4f, Form.Native, Subject.DamageBonuses, Subject.Attack),
+            heldP.AddAll(new[] { Sx(Stat.ModifierTransferPct, 0.4f, Form.Native, Subject.DamageBonuses, Subject.Attack),
                 Sx(Stat.ModifierTransferPct, 0.4f, Form.Native, Subject.CastSpeedBonuses, Subject.Attack),
                 Sx(Stat.ModifierTransferPct, ArenaBumpsMax, Form.Native, Subject.HealthBonuses, Subject.OfEitr),
                 Sx(Stat.ModifierTransferPct, 1f, Form.Native, Subject.BlockPowerBonuses),
                 Sx(Stat.DamagePct, 0.5f, Form.Inc, Subject.Spell),
                 Sx(Stat.CastSpeedPct, 0.2f, Form.Inc),
                 Sx(Stat.MaxHealthPct, ArenaBumpsMax, Form.Inc),
-                Sx(Stat.BlockPowerPct, 0.5f, Form.Inc));
+                Sx(Stat.BlockPowerPct, 0.5f, Form.Inc) });
             // The expected gifts are transfer share times the matching bonus: 0.4 × 0.5 spell
             // damage = 0.20, 0.4 × 0.2 cast speed = 0.08, and 1 × 0.5 block power = 0.50 parry.
             float gDmg = BossSigilPowers.AttackDamageGift(heldP);
@@ -211,6 +211,19 @@ namespace PassiveTree
             // they were before the step.
             Clear(p); Rows(); p.SetGodMode(true);
             Line("  sigilsv2b: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop());
+        }
+
+        // How long a fresh dose of poison lasts on the character: one dose is put on, its duration
+        // read, and the poison taken off again.
+        private static float Ail(SEMan sem)
+        {
+            sem.RemoveStatusEffect(SEMan.s_statusEffectPoison, true);
+            SE_Poison dose = sem.AddStatusEffect(SEMan.s_statusEffectPoison, true) as SE_Poison;
+            if (dose == null) return 0f;
+            dose.AddDamage(100f);
+            float ttl = dose.m_ttl;
+            sem.RemoveStatusEffect(SEMan.s_statusEffectPoison, true);
+            return ttl;
         }
         #endregion
     }

@@ -176,10 +176,10 @@ namespace PassiveTree {
         before = new HashSet<Character>(Character.GetAllCharacters());
         p.AddEitr(600f); p.AddStamina(500f);
         p.StartAttack(null, secondary);
-        // A living character that is new since the snapshot and has a CharacterBrain counts as a
+        // A living character that is new since the snapshot and has a MonsterAI counts as a
         // called thrall.
-        yield return SpWait(() => Character.GetAllCharacters().Any(c => c != null && !c.IsDead() && !before.Contains(c) && c.GetComponent<CharacterBrain>() != null), 4f);
-        var called = Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && !before.Contains(c) && c.GetComponent<CharacterBrain>() != null).ToList();
+        yield return SpWait(() => Character.GetAllCharacters().Any(c => c != null && !c.IsDead() && !before.Contains(c) && c.GetComponent<MonsterAI>() != null), 4f);
+        var called = Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && !before.Contains(c) && c.GetComponent<MonsterAI>() != null).ToList();
         thralls.AddRange(called);
         Ac(called.Count > 0 && AltAttacks.OwnCast(bone.m_shared.m_attack),
           $"its own Swarm Call gem: the staff calls ({called.Count} thrall(s))");

@@ -110,5 +110,12 @@ public static partial class SelfTest
         Line(bad == 0 ? "  status bar: OK" : $"  status bar: {bad} problem(s)");
         // Pairs with ErrStart at the top.
         Line("  errors: " + ErrStop());
+
+        // A named check line counted into the shared bad tally.
+        void Check(string name, bool ok, string detail)
+        {
+            if (!ok) bad++;
+            Line((ok ? "  ok   " : "  FAIL ") + name + ": " + detail);
+        }
     }
 }

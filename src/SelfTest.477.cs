@@ -54,7 +54,7 @@ public static partial class SelfTest
         var totalAfter = prog?.TotalXp ?? 0;
         // Either XP figure rising is enough: smith XP 0 -> 0 with tree XP 12 -> 15 still passes,
         // but the salvage call itself must have returned true.
-        bad += SelfTest.need(done && (after > before || totalAfter > totalBefore), $"t1292 salvage SwordIron at the forge (station {p.GetCurrentCraftingStation()?.m_name}): salvaged {done}, smith XP {before:0.##} -> {after:0.##}, craft tree XP {totalBefore:0.##} -> {totalAfter:0.##} (expected salvaged, XP up by about a quarter of crafting it)");
+        bad += SelfTest.Ok(done && (after > before || totalAfter > totalBefore), $"t1292 salvage SwordIron at the forge (station {p.GetCurrentCraftingStation()?.m_name}): salvaged {done}, smith XP {before:0.##} -> {after:0.##}, craft tree XP {totalBefore:0.##} -> {totalAfter:0.##} (expected salvaged, XP up by about a quarter of crafting it)");
         InventoryGui.instance.Hide();
         if (station != null) ZNetScene.instance.Destroy(station);
         SelfTest.Line("  t1292 salvage XP: " + (bad == 0 ? "OK" : bad + " problem(s)"));
@@ -95,7 +95,7 @@ public static partial class SelfTest
         }
         // The ghost is read after the 4 second window, so it has time to appear after selection.
         var ghost = p.m_placementGhost;
-        bad += SelfTest.need(made && ghost != null && worst < .5f, $"t1358 rune carver table in the hammer (Station_Radius loaded {station}): selected {made}, ghost {(ghost != null ? ghost.name : AgNone)}, {frames} frames in {timer.Elapsed.TotalSeconds:0.0} s, worst frame {worst * 1000:0} ms (expected a ghost, no frame over 500 ms)");
+        bad += SelfTest.Ok(made && ghost != null && worst < .5f, $"t1358 rune carver table in the hammer (Station_Radius loaded {station}): selected {made}, ghost {(ghost != null ? ghost.name : AgNone)}, {frames} frames in {timer.Elapsed.TotalSeconds:0.0} s, worst frame {worst * 1000:0} ms (expected a ghost, no frame over 500 ms)");
 
         p.UnequipItem(ham, true);
         SelfTest.Clear(p);
@@ -132,7 +132,7 @@ public static partial class SelfTest
             // same ChestMore call did grow plain stock.
             int loot = inv.GetAllItems().Count(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "SwordBronze");
             int resin = inv.CountItems("$item_resin");
-            bad += SelfTest.need(WorldChests.IsWorld(container) && loot == 1 && resin > 10, $"t1363 world chest {WorldChests.IsWorld(container)}, +100% chest item quantity: swords {loot} (expected 1, no copy), resin 10 -> {resin} (expected more)");
+            bad += SelfTest.Ok(WorldChests.IsWorld(container) && loot == 1 && resin > 10, $"t1363 world chest {WorldChests.IsWorld(container)}, +100% chest item quantity: swords {loot} (expected 1, no copy), resin 10 -> {resin} (expected more)");
         }
         finally
         {

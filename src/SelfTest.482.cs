@@ -31,7 +31,7 @@ namespace PassiveTree
             Clear(p);
             Rows(Array.Empty<Mod>());
             yield return W(ArenaBumpsMax);
-            Move(p, GroundAt(p.transform.position) + Vector3.up * 0.1f);
+            Move(p, Ground(p.transform.position) + Vector3.up * 0.1f);
             float val = 0f;
             // Polls every 0.1 s for at most 4 s; a player still airborne after 40 polls is not an
             // error, and the Return line reports it as "on ground False".
@@ -66,7 +66,7 @@ namespace PassiveTree
             // The wall stands 6 m ahead, 1 m above ground and faces along fw. The return and
             // wall-chain shots hit it. If neither prefab exists, wall stays null and those shots
             // fly on without a wall.
-            var wall = wallPrefab != null ? Object.Instantiate(wallPrefab, GroundAt(origin + fw * 6f) + Vector3.up * 1f, Quaternion.LookRotation(fw)) : null;
+            var wall = wallPrefab != null ? Object.Instantiate(wallPrefab, Ground(origin + fw * 6f) + Vector3.up * 1f, Quaternion.LookRotation(fw)) : null;
             yield return W(ArenaBumpsMax);
 
             // Two bounces with return on and wall chain off: the first ricochet copy flies on
@@ -81,7 +81,7 @@ namespace PassiveTree
             float hp0 = p.GetHealth();
             // Aiming at the ground 3.6 m ahead makes the arrow ricochet close by. The normalized
             // direction times 40 sets a launch speed of 40.
-            var aim = GroundAt(origin + fw * 3.6f);
+            var aim = Ground(origin + fw * 3.6f);
             bool onGround = p.IsOnGround();
             Shoot(p, bow, arrows, arrowProj, muzzle, (aim - muzzle).normalized * 40f);
             yield return Watch(p, 4f);
@@ -99,7 +99,7 @@ namespace PassiveTree
 
             // The boar stands 3 m ahead and 4 m to the right, off the wall's reflection line, so
             // only a copy steered toward it can hit it.
-            var side = Mob(p, "Boar", GroundAt(origin + fw * 3f + rt * 4f));
+            var side = Mob(p, "Boar", Ground(origin + fw * 3f + rt * 4f));
             var sideList = new List<Character> { side };
             Tough(sideList);
             yield return W(1f);
@@ -111,7 +111,7 @@ namespace PassiveTree
                 // difference between them.
                 Rows(new Mod[] { new Mod(Stat.ProjectileBounce, 1f, false), on ? new Mod(Stat.ProjectileWallChain, 1f, false) : Off(Stat.ProjectileWallChain), Off(Stat.ProjectileReturn) });
                 yield return W(ArenaBumpsMax);
-                PutAt(side, GroundAt(origin + fw * 3f + rt * 4f));
+                PutAt(side, Ground(origin + fw * 3f + rt * 4f));
                 Physics.SyncTransforms();
                 dShots.Clear();
                 dHits.Clear();
@@ -134,10 +134,10 @@ namespace PassiveTree
             Gone(sideList);
             if (wall != null) ZNetScene.instance.Destroy(wall);
 
-            var b1 = Mob(p, "Boar", GroundAt(origin + fw * 6f));
+            var b1 = Mob(p, "Boar", Ground(origin + fw * 6f));
             // b2 is 6 m to the right of b1, and the spore below sits 2.5 m right of b1, between
             // the two, so a chain that passes through it is plain to see.
-            var b2 = Mob(p, "Boar", GroundAt(origin + fw * 6f + rt * 6f));
+            var b2 = Mob(p, "Boar", Ground(origin + fw * 6f + rt * 6f));
             var chainList = new List<Character> { b1, b2 };
             Tough(chainList);
             yield return W(1f);
@@ -154,10 +154,10 @@ namespace PassiveTree
                 foreach (var t in CreatedTargets.All.Where(c => c != null && c.Kind == CreatedKind.Spore).ToList())
                     CreatedTargets.Fade(t, false);
                 yield return W(ArenaBumpsMax);
-                PutAt(b1, GroundAt(origin + fw * 6f));
-                PutAt(b2, GroundAt(origin + fw * 6f + rt * 6f));
+                PutAt(b1, Ground(origin + fw * 6f));
+                PutAt(b2, Ground(origin + fw * 6f + rt * 6f));
                 Physics.SyncTransforms();
-                var at = GroundAt(origin + fw * 6f + rt * 2.5f);
+                var at = Ground(origin + fw * 6f + rt * 2.5f);
                 // The report reads this spore as burst once the reference compares null.
                 var spore = CreatedTargets.Create(CreatedKind.Spore, at, CreatedTargets.BasePower(at), p, null, 0);
                 yield return W(0.5f);
@@ -189,7 +189,7 @@ namespace PassiveTree
                 yield return W(ArenaBumpsMax);
                 dShots.Clear();
                 dBooms.Clear();
-                var land = GroundAt(origin + fw * 5f);
+                var land = Ground(origin + fw * 5f);
                 // The bomb item is both weapon and ammo here. val reads the first record's power
                 // right after the throw, before any bounce, and becomes the thrown baseline for
                 // the sum.
@@ -209,12 +209,12 @@ namespace PassiveTree
             // No ProjectileBounce row here, so any copy counted below would be an unexpected
             // bounce.
             Rows(new Mod[] { new Mod(Stat.BombSticky, 1f, false), Off(Stat.BombBounceBurst), Off(Stat.ProjectileReturn), Off(Stat.ProjectileWallChain) });
-            var sticky = Mob(p, "Boar", GroundAt(origin + fw * 4f));
+            var sticky = Mob(p, "Boar", Ground(origin + fw * 4f));
             var stickyList = new List<Character> { sticky };
             Tough(stickyList);
             yield return W(1f);
             Hold(stickyList);
-            PutAt(sticky, GroundAt(origin + fw * 4f));
+            PutAt(sticky, Ground(origin + fw * 4f));
             Physics.SyncTransforms();
             dShots.Clear();
             dBooms.Clear();
@@ -235,7 +235,7 @@ namespace PassiveTree
                 + " (expected attached on the first hit, one explosion " + F(Tunables.Of("bomb.sticky-fuse")) + " s later at the boar, no bounce)");
             Gone(stickyList);
 
-            var tb = Mob(p, "Boar", GroundAt(origin + fw * 8f));
+            var tb = Mob(p, "Boar", Ground(origin + fw * 8f));
             var thornList = new List<Character> { tb };
             Tough(thornList);
             yield return W(1f);
@@ -249,7 +249,7 @@ namespace PassiveTree
                 // Read again each pass after the rows change. The value printed in the line comes
                 // from the last pass, with ThornsToArrow on.
                 thorns = Combat.Thorns.Amount(Progress.Current.Stats);
-                PutAt(tb, GroundAt(origin + fw * 8f));
+                PutAt(tb, Ground(origin + fw * 8f));
                 Physics.SyncTransforms();
                 dShots.Clear();
                 dHits.Clear();

@@ -167,7 +167,7 @@ namespace PassiveTree
         private static IEnumerator TomesStep(Player p)
         {
             ErrStart();
-            // This test counts its failures in its own Tally, passed by reference to Expect,
+            // This test counts its failures in its own Tally, passed by reference to Check,
             // rather than in acBad.
             var a = new Tally();
             a.bad = 0;
@@ -188,7 +188,7 @@ namespace PassiveTree
             else
             {
                 ItemDrop.ItemData none = GiveRaw(p, "Wishbone");
-                Expect(!MagicSlots.HasTome && !MagicSlots.HasEarring && !State.Enabled(p, Slot.Tome) && !State.Enabled(p, Slot.Earring)
+                Check(!MagicSlots.HasTome && !MagicSlots.HasEarring && !State.Enabled(p, Slot.Tome) && !State.Enabled(p, Slot.Earring)
                     && State.UtilitySlotFor(none) == Slot.UtilityWishbone,
                     $"without MagicPlugin: tome cell {State.Enabled(p, Slot.Tome)}, earring cell {State.Enabled(p, Slot.Earring)}, the wishbone goes to {State.UtilitySlotFor(none)} (expected False, False, UtilityWishbone)", ref a);
                 Clear(p);
@@ -200,7 +200,7 @@ namespace PassiveTree
             // Eight rows of the inventory width must reach index 62; with width 8 there are 64
             // cells. Tome must sit directly after Ring9 on the same row, and earring directly
             // after tome.
-            Expect(62 < 8 * inv.m_width && r9.y == tome.y && tome.x == r9.x + 1 && earring.x == tome.x + 1,
+            Check(62 < 8 * inv.m_width && r9.y == tome.y && tome.x == r9.x + 1 && earring.x == tome.x + 1,
                 $"saved cells unchanged: Ring0 #48 at {r0}, Ring9 #57 at {r9}, tome #58 at {tome}, earring #59 at {earring}, rows 8x{inv.m_width}", ref a);
 
             // From here on a Wishbone counts as a tome and a Demister as an earring, as if
@@ -215,7 +215,7 @@ namespace PassiveTree
                 ItemDrop.ItemData sword = GiveRaw(p, "SwordBronze"), belt = GiveRaw(p, "BeltStrength");
                 // Each cell must accept only its own kind, and the wishbone must lose its
                 // utility-slot and belt roles.
-                Expect(State.Enabled(p, Slot.Tome) && State.Enabled(p, Slot.Earring)
+                Check(State.Enabled(p, Slot.Tome) && State.Enabled(p, Slot.Earring)
                     && State.Accepts(Slot.Tome, wb) && !State.Accepts(Slot.Tome, dem) && !State.Accepts(Slot.Tome, sword)
                     && !State.Accepts(Slot.Tome, belt) && State.Accepts(Slot.Earring, dem) && !State.Accepts(Slot.Earring, wb)
                     && !State.Accepts(Slot.UtilityWishbone, wb) && !State.IsBelt(wb),
@@ -229,12 +229,12 @@ namespace PassiveTree
                 yield return W(0.4f);
                 p.EquipItem(dem, true);
                 yield return W(0.6f);
-                Expect(Cells.At(p, Slot.Tome) == wb && Cells.At(p, Slot.Earring) == dem && p.m_utilityItem != wb && !(p.m_utilityItem == dem),
+                Check(Cells.At(p, Slot.Tome) == wb && Cells.At(p, Slot.Earring) == dem && p.m_utilityItem != wb && !(p.m_utilityItem == dem),
                     $"equipped: tome cell {State.Prefab(Cells.At(p, Slot.Tome))}, earring cell {State.Prefab(Cells.At(p, Slot.Earring))}, game's utility slot {State.Prefab(p.m_utilityItem)} (expected Wishbone, Demister, not them)", ref a);
 
                 var eitr = wb.m_shared.m_equipStatusEffect;
                 // A tome with no equip status effect passes this check.
-                Expect(eitr == null || ((Character)p).GetSEMan().HaveStatusEffect(eitr.NameHash()), $"the tome's equip effect {(eitr != null ? eitr.name : AgNone)} is on the character: {eitr == null || ((Character)p).GetSEMan().HaveStatusEffect(eitr.NameHash())}", ref a);
+                Check(eitr == null || ((Character)p).GetSEMan().HaveStatusEffect(eitr.NameHash()), $"the tome's equip effect {(eitr != null ? eitr.name : AgNone)} is on the character: {eitr == null || ((Character)p).GetSEMan().HaveStatusEffect(eitr.NameHash())}", ref a);
                 float off = p.GetEquipmentEitrRegenModifier();
                 float old = wb.m_shared.m_eitrRegenModifier;
                 // The shared modifier is raised by 0.25 only long enough to read the total, then
@@ -243,12 +243,12 @@ namespace PassiveTree
                 wb.m_shared.m_eitrRegenModifier = old + 0.25f;
                 float on = p.GetEquipmentEitrRegenModifier();
                 wb.m_shared.m_eitrRegenModifier = old;
-                Expect(Mathf.Abs((on - off) - 0.25f) < 0.001f, $"eitr regeneration from the tome cell: +{(on - off):0.###} (expected +0.25)", ref a);
+                Check(Mathf.Abs((on - off) - 0.25f) < 0.001f, $"eitr regeneration from the tome cell: +{(on - off):0.###} (expected +0.25)", ref a);
 
                 // Equipping the tome again takes it out of its cell: back to the backpack.
                 p.EquipItem(wb, true);
                 yield return W(0.4f);
-                Expect(Cells.At(p, Slot.Tome) == null && inv.ContainsItem(wb) && !EquipRows.InRows(inv, wb), $"equipped again from its cell: tome cell {State.Prefab(Cells.At(p, Slot.Tome))}, in the backpack {inv.ContainsItem(wb) && !EquipRows.InRows(inv, wb)} (expected none, True)", ref a);
+                Check(Cells.At(p, Slot.Tome) == null && inv.ContainsItem(wb) && !EquipRows.InRows(inv, wb), $"equipped again from its cell: tome cell {State.Prefab(Cells.At(p, Slot.Tome))}, in the backpack {inv.ContainsItem(wb) && !EquipRows.InRows(inv, wb)} (expected none, True)", ref a);
 
                 // MagicPlugin gone: both cells close, and their items would go back to the backpack.
                 MagicSlots.FakeEarring = null;
@@ -261,7 +261,7 @@ namespace PassiveTree
                     // waiting.
                     EquipRows.Tick(p);
                     yield return W(0.5f);
-                    Expect(!State.Enabled(p, Slot.Earring) && Cells.At(p, Slot.Earring) == null && inv.ContainsItem(dem),
+                    Check(!State.Enabled(p, Slot.Earring) && Cells.At(p, Slot.Earring) == null && inv.ContainsItem(dem),
                         $"MagicPlugin gone: earring cell open {State.Enabled(p, Slot.Earring)}, holds {State.Prefab(Cells.At(p, Slot.Earring))}, the earring kept {inv.ContainsItem(dem)} (expected False, none, True)", ref a);
                 }
             }
@@ -279,6 +279,33 @@ namespace PassiveTree
             Rows(System.Array.Empty<Mod>());
             Line("  tomes: " + (a.bad == 0 ? "OK" : a.bad + " problem(s)"));
             Line("  errors: " + ErrStop());
+        }
+
+        // The items a chest has thrown out: the drops lying within 3 m of it.
+        private static int ItemsIn(TreasureMapCache chest) =>
+            UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                .Count(i => i != null && Vector3.Distance(i.transform.position, chest.transform.position) < 3f);
+
+        // What TmapOpen1206 shares: the run's tag, the records it buried and the chest it opens.
+        private sealed class TmapScene
+        {
+            public string tag;
+            public List<string> made;
+            public Encounters.TreasureMaps.Record a;
+            public bool rpcAgain;
+
+            // A treasure buried at the spot under this run's tag; its id is kept for Finish.
+            public Encounters.TreasureMaps.Record Bury(string name, Vector3 at)
+            {
+                var r = Encounters.TreasureMaps.ServerMakeAt(tag + name, at, new System.Random(), null);
+                if (r != null) made.Add(r.Id);
+                return r;
+            }
+
+            // The answer to the second Open request.
+            public void OnOpened(bool ok) => rpcAgain = ok;
+
+            public bool IsItsMap(ItemDrop.ItemData it) => Encounters.TreasureMaps.IsMap(it) && Encounters.TreasureMaps.IdOf(it) == a.Id;
         }
     }
 }

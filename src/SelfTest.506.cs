@@ -189,7 +189,7 @@ public static partial class SelfTest
         // Picking the lowest id among non-ascendancy Eye nodes means the same socket is used every
         // run.
         eye = Tree.Nodes.Values
-            .Where(n => n.Class == "jewel_jewelcut_eye_between_worlds" && n.Ascendancy == null)
+            .Where(n => n.Size == NodeSize.Socket && !n.Id.StartsWith(ClassTrees.IdPrefix))
             .OrderBy(n => n.Id).FirstOrDefault();
         // With no such node, the whole portal check counts as one failure and the remaining checks
         // still run.

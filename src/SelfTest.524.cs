@@ -20,7 +20,7 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        private static IEnumerator Veins(Player p)
+        private static IEnumerator VeinReport(Player p)
         {
             var o = new StringBuilder();
             // When Out is empty, screenshots go under "pov-shot" in the BepInEx config path.
@@ -115,5 +115,16 @@ namespace PassiveTree
             Application.Quit();
         }
 
+        // The vein's chunks that still stand (hit areas with health left).
+        private static int HalfCells(MineRock5 rock) => rock.m_hitAreas.Count(a => a != null && a.m_health > 0f);
+
+        // A tier-4 pickaxe blow from the player at the collider's centre.
+        private static HitData Strike(Collider c, Player p)
+        {
+            var hit = new HitData { m_point = c.bounds.center, m_dir = p.transform.forward, m_toolTier = 4, m_hitCollider = c };
+            hit.m_damage.m_pickaxe = 60f;
+            hit.SetAttacker(p);
+            return hit;
+        }
     }
 }

@@ -107,9 +107,9 @@ public static partial class SelfTest
         // are left out.
         int stoppedBefore = AreaReach.Stopped;
         UnityEngine.GameObject thrown = UnityEngine.Object.Instantiate(
-            blast.Value.prefab, face, UnityEngine.Quaternion.identity);
+            blast.Value.Item1, face, UnityEngine.Quaternion.identity);
         Aoe aoe = thrown.GetComponent<Aoe>();
-        aoe.Setup(p, Vector3.zero, 0f, null, blast.Value.item, null);
+        aoe.Setup(p, Vector3.zero, 0f, null, blast.Value.Item2, null);
         // A 14-unit collider box is twice the 7-unit radius. A zero delay lets hits land within
         // the 1.5 s wait, and the player is kept out of the damage.
         aoe.m_radius = 7f;
@@ -122,11 +122,27 @@ public static partial class SelfTest
         // whole starting health counts.
         float dFront = hp0 - (front != null ? front.GetHealth() : 0f);
         float dBack = hp1 - (back != null ? back.GetHealth() : 0f);
-        Ac(dFront > 0f, where + ": the explosion (" + blast.Value.prefab.name
+        Ac(dFront > 0f, where + ": the explosion (" + blast.Value.Item1.name
             + ") hurts the boar before the wall: -" + dFront.ToString("0.0"));
         // A boar that gained health also passes, since only a drop above zero fails.
         Ac(dBack <= 0f, where + ": and not the one behind it: -" + dBack.ToString("0.0")
             + " (walls stopped " + (AreaReach.Stopped - stoppedBefore) + ")");
         if (thrown != null) ZNetScene.instance.Destroy(thrown);
+    }
+
+    // The player walks through the creature: every solid collider pair of the two ignores the
+    // other, as MinionPassThrough sets it.
+    static bool Passable(GameObject go, ref Player p)
+    {
+        if (go == null || p == null) return false;
+        var mine = new List<Collider>();
+        foreach (Collider c in p.GetComponentsInChildren<Collider>(true)) if (c != null && !c.isTrigger) mine.Add(c);
+        var theirs = new List<Collider>();
+        foreach (Collider c in go.GetComponentsInChildren<Collider>(true)) if (c != null && !c.isTrigger) theirs.Add(c);
+        if (mine.Count == 0 || theirs.Count == 0) return false;
+        foreach (Collider a in mine)
+            foreach (Collider b in theirs)
+                if (!Physics.GetIgnoreCollision(a, b)) return false;
+        return true;
     }
 }

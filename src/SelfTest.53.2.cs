@@ -48,7 +48,7 @@ namespace PassiveTree
             LootFilter.NoDrop = wasNoDrop;
             // The restore inverts the saved group instead of writing it back, so Resin ends in
             // Keep only when it started in Ignore.
-            LootFilter.Set("Resin", wasResin == LootFilter.Group.Ignore ? LootFilter.Group.Keep : LootFilter.Group.Ignore);
+            LootFilter.Set("Resin", wasResin == LootFilter.Group.Ignore ? LootFilter.Group.Normal : LootFilter.Group.Ignore);
             Line("  t1034 affix line: " + Wiki.Mark("10% increased burning damage, 6% increased critical strike chance"));
             Clear(p); Rows(new Mod(Stat.MasteryBlock2));
             var shield = Give(p, "ShieldBronzeBuckler"); p.EquipItem(shield, true);

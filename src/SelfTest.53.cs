@@ -24,7 +24,7 @@ public static partial class SelfTest {
         // A walks to a spot offset by (-3, 0, -3) from the room centre, and B is sent 2 units
         // further along x so the two players do not stand on the same point.
         var g1 = room.At + new Vector3(-3, 0, -3);
-        yield return HmWalk(run, run.World(g1), 40f, (ok, s) => { }, openMine: true);
+        yield return HmWalk(run, run.World(g1), 40f, (ok, s) => { }, keepBag: true);
         // Coordinates are formatted with the invariant culture so the command text always uses a
         // dot as decimal separator, whatever the machine's locale.
         yield return HmNetCmd($"walk {(g1.x+2).ToString(System.Globalization.CultureInfo.InvariantCulture)} 0 {g1.z.ToString(System.Globalization.CultureInfo.InvariantCulture)}", s => sB = s, 90);
@@ -158,7 +158,7 @@ public static partial class SelfTest {
         if (book == null) { Ac(false, "no book"); yield break; }
         // Walks to a point 1.8 units in front of the book and turns the player towards it before
         // interacting.
-        yield return HmWalk(run, book.transform.position - book.transform.forward * 1.8f, 30f, (ok, s) => { }, openMine: true);
+        yield return HmWalk(run, book.transform.position - book.transform.forward * 1.8f, 30f, (ok, s) => { }, keepBag: true);
         p = Player.m_localPlayer;
         HLook(p, book.transform.position);
         // Gives 3 of each Treasury and Armory room for Meadows and Forest, 12 items when all four

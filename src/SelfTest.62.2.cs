@@ -344,7 +344,7 @@ namespace PassiveTree
                 var item = Give(p, ring.Id);
                 items.Add(item);
                 sb.AppendLine($"=== {Localization.instance.Localize(item.m_shared.m_name)} ({ring.Id}, {ring.Biome})\n" +
-                              $"  {item.m_shared.m_description}\n{Readout(item)}\n");
+                              $"  {item.m_shared.m_description}\n{jrp(item)}\n");
             }
             foreach (var ring in Rings.All)
             {
@@ -362,7 +362,7 @@ namespace PassiveTree
                 // A roll can come back empty, and that ring then gets no rare entry.
                 if (rolled.Count == 0) continue;
                 p.GetInventory().AddItem(rolled[0]);
-                sb.AppendLine($"=== rare {Localization.instance.Localize(ring.Name)}\n{Readout(rolled[0])}\n");
+                sb.AppendLine($"=== rare {Localization.instance.Localize(ring.Name)}\n{jrp(rolled[0])}\n");
             }
 
             // This indexes the plain list, so it needs at least five rings in Rings.All.

@@ -128,7 +128,7 @@ public static partial class SelfTest
         var dropped = LootDrops.Materialize(context, [reward], rng).Single();
         jco(Rarity.Of(dropped) == ItemRarity.Magic && LootAffixes.Raw(dropped).Count == 1
             && LootRoller.ForgePool(dropped).Count == 0 && !RunicCraft.Potential.Eligible(dropped)
-            && ItemCorruption.Corrupt(dropped, rng, true, false) == ItemCorruption.Outcome.Denied
+            && ItemCorruption.Corrupt(dropped, rng, true, false) == ItemCorruption.Outcome.Nothing
             && !ItemCorruption.Is(dropped), "Special roll on loot, with no ordinary craft or corruption");
         var specialGift = facet.Clone();
         specialGift.m_dropPrefab = facet.m_dropPrefab;

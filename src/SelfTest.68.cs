@@ -276,7 +276,7 @@ namespace PassiveTree
             // Accepts 8%–12% increased attack speed, with a small margin at each end.
             Ac(speed >= 0.079f && speed <= 0.121f,
                 string.Format("{0:P0} increased attack speed", speed));
-            float crit = CriticalHits.Weapon(WeaponAffixes.For(sword, false), stats);
+            float crit = CriticalHits.Weapon(WeaponAffixes.For(sword, false), stats, Subjects.None);
             // A chance of 0.0001 or less counts as no crits.
             Ac(crit <= 0.0001f, string.Format("no critical strikes with it: chance {0:P1}", crit));
 
@@ -305,7 +305,7 @@ namespace PassiveTree
                 // read from the current stats.
                 Rows(new[] { new Mod(Stat.ArmorFlat, 800f) });
                 yield return W(0.6f);
-                float ironCrit = CriticalHits.Weapon(WeaponAffixes.For(iron, false), Progress.Current.Stats);
+                float ironCrit = CriticalHits.Weapon(WeaponAffixes.For(iron, false), Progress.Current.Stats, Subjects.None);
                 Ac(ironCrit > 0.0001f, string.Format("an iron sword in hand crits as before: {0:P1}", ironCrit));
             }
             MirrorBossRoll("PT_Unique_MirrorSword", 5, Ac);

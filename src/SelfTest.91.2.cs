@@ -53,7 +53,7 @@ namespace PassiveTree
                     else if (Phase == "notice") { Host.StartCoroutine(Notices()); return; }
                     else if (Phase == "chests") { Host.StartCoroutine(Chests(__instance)); return; }
                     else if (Phase == "smite") { Host.StartCoroutine(ByName("Smites", __instance)); return; }
-                    else if (Phase == "vein") { Host.StartCoroutine(ByName("Veins", __instance)); return; }
+                    else if (Phase == "vein") { Host.StartCoroutine(ByName("VeinReport", __instance)); return; }
                     else if (Phase == "chisel") { Host.StartCoroutine(Chisels(__instance)); return; }
                     else if (Phase == "rings") { Host.StartCoroutine(ByName("RingsTest", __instance)); return; }
                     else if (Phase == "ringsoff") { Host.StartCoroutine(ByName("RingsOffTest", __instance)); return; }

@@ -885,13 +885,14 @@ namespace PassiveTree
             public HashSet<ItemDrop> beforeDrops;
 
             public CraftProbe outer;
+            public Recipe recipe;
             internal bool IsNewDrop(ItemDrop d)
             {
                 if (!beforeDrops.Contains(d))
                 {
                     // Counts only drops that were not there before crafting and that share the
                     // recipe item's name.
-                    return d.m_itemData?.m_shared?.m_name == outer.recipe.m_item.m_itemData.m_shared.m_name;
+                    return d.m_itemData?.m_shared?.m_name == recipe.m_item.m_itemData.m_shared.m_name;
                 }
                 return false;
             }

@@ -155,5 +155,59 @@ namespace PassiveTree
         /// A gem board as its open cells, gems, inputs and lit auras, without its revision and receipts, so two boards
         /// compare as text; "-" for none.
         static string isu(PassiveTree.Gems.BoardState b) => b == null ? "-" : string.Join("|", b.Serialize().Split('|').Skip(2).Take(4).ToArray());
+
+        /// A named check with its detail, counted into the caller's own tally.
+        static void Check(string what, bool ok, string detail, ref int bad)
+        {
+            if (!ok) bad++;
+            Line("  " + what + ": " + detail + (ok ? "" : "  ! FAIL"));
+        }
+
+        /// True when nothing of the local player's body stands between the target and a view dist metres off along dir.
+        static bool HandNotOccluding(Vector3 target, Vector3 dir, float dist)
+        {
+            var from = target + dir.normalized * dist;
+            foreach (var hit in Physics.RaycastAll(from, -dir.normalized, dist * 0.9f))
+                if (hit.collider != null && hit.collider.GetComponentInParent<Player>() == Player.m_localPlayer) return false;
+            return true;
+        }
+
+        /// The experience the n-th craft level costs on its own, from the curve's running total.
+        static double CraftLevelCost(int n) => CraftProgressionModel.Cost(n) - CraftProgressionModel.Cost(n - 1);
+
+        /// The same cost by the curve's formula: Linear + Quadratic x (2n-1).
+        static double ExpectedCraftLevelCost(int n) => CraftProgressionModel.Linear + CraftProgressionModel.Quadratic * (2 * n - 1);
+
+        /// What the bag and the chest hold together, stacks summed per item.
+        static Dictionary<string, int> ghf(Inventory bag, Inventory chest)
+        {
+            var all = new Dictionary<string, int>();
+            foreach (var it in bag.GetAllItems().Concat(chest.GetAllItems()))
+            {
+                var key = it.m_dropPrefab != null ? it.m_dropPrefab.name : it.m_shared.m_name;
+                all.TryGetValue(key, out var n);
+                all[key] = n + it.m_stack;
+            }
+            return all;
+        }
+
+        /// "conserved" when both tallies hold the same items in the same numbers, else what changed.
+        static string ghg(Dictionary<string, int> before, Dictionary<string, int> after)
+        {
+            var changed = before.Keys.Union(after.Keys).OrderBy(k => k)
+                .Select(k => (k, a: before.TryGetValue(k, out var x) ? x : 0, b: after.TryGetValue(k, out var y) ? y : 0))
+                .Where(t => t.a != t.b).Select(t => t.k + " " + t.a + " -> " + t.b).ToArray();
+            return changed.Length == 0 ? "conserved" : string.Join(", ", changed);
+        }
+
+        /// The stacks the chest's saved record holds.
+        static int ghh(Container chest)
+        {
+            var data = chest.m_nview.GetZDO().GetString(ZDOVars.s_items, "");
+            if (string.IsNullOrEmpty(data)) return 0;
+            var record = new Inventory("record", null, chest.m_width, chest.m_height);
+            record.Load(new ZPackage(data));
+            return record.GetAllItems().Sum(i => i.m_stack);
+        }
     }
 }

@@ -142,6 +142,76 @@ namespace PassiveTree
         static LootDrops.Context BossKill(string creature, int level, int n) =>
             new LootDrops.Context { Source = "creature", EventId = "selftest-boss-" + creature + "-" + n, Creature = creature, Level = level, Boss = true };
 
+        /// <summary>The point set down on the ground beneath or above it.</summary>
+        static Vector3 imf(Vector3 at)
+        {
+            at.y = GroundAt(at);
+            return at;
+        }
+
+        /// <summary>Health left in a rock, split rock or destructible; -1 for anything else.</summary>
+        static float imh(Component c)
+        {
+            if (c is MineRock5) return Kill(c);
+            if (c is MineRock r) return r.m_nview.GetZDO().GetFloat(ZDOVars.s_health, r.m_health);
+            if (c is Destructible d) return d.m_nview.GetZDO().GetFloat(ZDOVars.s_health, d.m_health);
+            return -1f;
+        }
+
+        /// <summary>Whether the affix's tag rules let it roll on the item; an unknown id never does.</summary>
+        static bool imi(string id, ItemDrop.ItemData it)
+        {
+            var d = LootCatalog.Find(id);
+            return d != null && it != null && d.FitsRandomTags(ItemTags.Of(it));
+        }
+
+        /// <summary>Whether a point lies on the creature: under 0.6 m from it across the ground, height ignored.</summary>
+        static bool ims(Vector3 v, Character c) => c != null && Utils.DistanceXZ(c.transform.position, v) < .6f;
+
+        /// <summary>Waits out the current frame.</summary>
+        static IEnumerator Frame()
+        {
+            yield return null;
+        }
+
+        /// <summary>The stamina of the staff's own swing, the base a cast from it is priced on.</summary>
+        static float StaffSwing(ItemDrop.ItemData w)
+        {
+            if (w?.m_shared == null) return 0f;
+            Attack primary = AltAttacks.OwnPrimary(w.m_shared) ?? w.m_shared.m_attack;
+            Attack swing = StaffMelee.UsesSwing(w) ? StaffMelee.Swing(w, primary) ?? primary : primary;
+            return swing != null ? Mathf.Max(0f, swing.m_attackStamina) : 0f;
+        }
+
+        /// <summary>Puts rarity mods on a creature, then gives it the fused mind when one is named.</summary>
+        static void ApplyRarity(Character c, RarityMods.Mod mods, RarityFusion.Fuse fuse)
+        {
+            RarityMods.Set(c, mods);
+            if (fuse != RarityFusion.Fuse.None) RarityFusion.Give(c, fuse);
+        }
+
+        /// <summary>Does the action, then waits until the local player's attack has played out (3 s at most).</summary>
+        static IEnumerator Act(System.Action act)
+        {
+            act();
+            yield return W(ArenaBumpsMax);
+            var p = Player.m_localPlayer;
+            for (float t = 0f; t < 3f && p != null && p.InAttack(); t += 0.1f) yield return W(0.1f);
+        }
+
+        /// <summary>Runs one spell on its event, waits the gap, then runs the second on its own.</summary>
+        static IEnumerator DupSpell(Player p, PassiveTree.Gems.Node first, PassiveTree.Gems.GemEvent firstEvent, float gap,
+            PassiveTree.Gems.Node second, PassiveTree.Gems.GemEvent secondEvent)
+        {
+            PassiveTree.Gems.SpellGems.Run(first, firstEvent, p, true);
+            yield return W(gap);
+            PassiveTree.Gems.SpellGems.Run(second, secondEvent, p, true);
+        }
+
+        /// <summary>Whether the inner rect lies wholly within the outer one, edges included.</summary>
+        static bool ity(Rect outer, Rect inner) =>
+            inner.xMin >= outer.xMin && inner.yMin >= outer.yMin && inner.xMax <= outer.xMax && inner.yMax <= outer.yMax;
+
         /// <summary>Lets a look that was just fired play a moment, then captures it under its id.</summary>
         static IEnumerator jtn(string id)
         {

@@ -21,6 +21,26 @@ namespace PassiveTree
         static HallMapProp HmWayBack(HallMapRun run) =>
             run == null ? null : HallMapProp.Live.FirstOrDefault(x => x != null && x.Run == run && x.ArenaExit);
 
+        /// <summary>
+        /// Moves the local player to the spot and waits it out: the teleport is retried for up to
+        /// 10 s, then the arrival is awaited for up to 40 s; a timeout ends it quietly.
+        /// </summary>
+        static IEnumerator ArenaAt(Vector3 at, Quaternion rot, bool distant)
+        {
+            Player p = Player.m_localPlayer;
+            for (int i = 0; i < 40 && !p.TeleportTo(at, rot, distant); i++)
+                yield return W(0.25f);
+            for (int i = 0; i < 80 && p.IsTeleporting(); i++)
+                yield return W(0.5f);
+        }
+
+        /// <summary>Removes the test's foes from the scene and empties the list.</summary>
+        static void Clean0(List<Character> foes)
+        {
+            foreach (Character c in foes) Despawn(c);
+            foes.Clear();
+        }
+
         /// <summary>The canvas that draws this element, the nearest one above it, or null.</summary>
         static Canvas CanvasOf(Component c) => c != null ? c.GetComponentInParent<Canvas>() : null;
     }

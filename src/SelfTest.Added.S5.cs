@@ -13,13 +13,6 @@ namespace PassiveTree
         private struct qw { public int bad; public List<ZDOID> made; }
 
         /// <summary>A screen rectangle as its corners in pixels, e.g. "(120,40)-(380,300)".</summary>
-        /// <summary>A named check line counted into the shared bad tally.</summary>
-        static void Check(string name, bool ok, string detail)
-        {
-            if (!ok) bad++;
-            Line((ok ? "  ok   " : "  FAIL ") + name + ": " + detail);
-        }
-
         internal static string jsp(Rect r) => $"({r.xMin:0},{r.yMin:0})-({r.xMax:0},{r.yMax:0})";
     }
 }

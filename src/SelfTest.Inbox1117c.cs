@@ -87,9 +87,9 @@ public static partial class SelfTest
 
         // grazed takes the scripted hit, while idle and last stand on the two flanking spots
         // checked above and lose health only if shards reach them.
-        var grazed = GbSpawn("Greydwarf", spot, fwd);
-        var idle = GbSpawn("Greydwarf", spot + fwd * 3f - up * 2.5f, fwd);
-        var last = GbSpawn("Greydwarf", spot + fwd * 3f + up * 2.5f, fwd);
+        var grazed = RcSpawn("Greydwarf", spot, fwd);
+        var idle = RcSpawn("Greydwarf", spot + fwd * 3f - up * 2.5f, fwd);
+        var last = RcSpawn("Greydwarf", spot + fwd * 3f + up * 2.5f, fwd);
         yield return W(0.6f);
 
         if (grazed && idle && last)

@@ -134,5 +134,24 @@ namespace PassiveTree
             }
             Line("  mirrortimed: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
+
+        // The mirror records made since the ids in before were taken.
+        private static List<ZDO> NewMirrorRecords(HashSet<ZDOID> before) =>
+            MirrorRecords().Where(z => z != null && z.IsValid() && !before.Contains(z.m_uid)).ToList();
+
+        // dt seconds of play pass on the clock, with the retry pause cleared so a due mirror is
+        // tried at once; true when exactly count new mirrors then stand.
+        private static bool MirrorsSurface(float dt, int count, HashSet<ZDOID> before)
+        {
+            MirrorTimed.TestSet(MirrorTimed.Left, MirrorTimed.Second);
+            MirrorTimed.Advance(dt, Time.unscaledTime, true);
+            return NewMirrorRecords(before).Count == count;
+        }
+
+        // Every mirror this test raised counts as beaten (state 2), so none blocks the next.
+        private static void BeatMirrors(HashSet<ZDOID> before)
+        {
+            foreach (ZDO z in NewMirrorRecords(before)) z.Set("pt.enc.state", 2);
+        }
     }
 }

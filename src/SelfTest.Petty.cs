@@ -74,7 +74,7 @@ public static partial class SelfTest
         return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
     }
 
-    private static int HudBars(ref aak a)
+    private static int MinionHudBarCount(ref aak a)
     {
         Transform root = a.bar ? a.bar.transform.Find("PT_MinionHud") : null, bars = root ? root.Find("bars") : null;
         int n = 0;
@@ -220,7 +220,7 @@ public static partial class SelfTest
 
     private static void T(bool ok, string s, ref abz a) { if (!ok) a.bad++; Line("  " + (ok ? "PASS " : "FAIL ") + s); }
 
-    private static GameObject Piece(string id, Vector3 at, ref abz a)
+    private static GameObject PlacePiece(string id, Vector3 at, ref abz a)
     {
         var prefab = ZNetScene.instance.GetPrefab(id);
         if (prefab == null) { Line("  ! no prefab " + id); return null; }

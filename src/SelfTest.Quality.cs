@@ -38,7 +38,7 @@ namespace PassiveTree
                     var foeS = GbFoe(p, 4f, 0);
                     if (foeS != null) cs.Add(foeS);
                     yield return W(0.2f);
-                    Node hand = GemPlayer.Scheme.Hand;
+                    PassiveTree.Gems.Node hand = GemPlayer.Scheme.Hand;
                     Ac(spell != null && hand != null && hand.Def == spell,
                         "set-up: Steel Skin alone on the board is the sword's hand spell (" + hand?.Def.Id + ")");
                     if (spell == null || hand == null) yield break;
@@ -91,7 +91,7 @@ namespace PassiveTree
                     GemPlayer.Invalidate();
                     GemRuntime.SchemeChanged();
                     yield return W(ArenaBumpsMax);
-                    if (GemPlayer.Scheme.Nodes.TryGetValue(c0.Id, out Node trigger) && foeS != null)
+                    if (GemPlayer.Scheme.Nodes.TryGetValue(c0.Id, out PassiveTree.Gems.Node trigger) && foeS != null)
                     {
                         MetaEnergy.Clear();
                         MetaEnergy.Set(trigger, MetaEnergy.Full(trigger));

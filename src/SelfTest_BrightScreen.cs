@@ -176,5 +176,32 @@ namespace PassiveTree
             // by ErrStop's result.
             Line("  mirrorbright1205: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
+
+        // Gives the room's light readback the time to settle on a new setting (real time, so a
+        // paused game still waits).
+        private static IEnumerator WaitSettled(float seconds)
+        {
+            yield return new WaitForSecondsRealtime(seconds);
+        }
+
+        // The picture as drawn: Read takes the finished frame and keeps its mean luminance in screen.
+        private sealed class ScreenProbe
+        {
+            public float screen;
+
+            public IEnumerator Read()
+            {
+                yield return new WaitForEndOfFrame();
+                Texture2D shot = ScreenCapture.CaptureScreenshotAsTexture();
+                try
+                {
+                    Color[] px = shot.GetPixels();
+                    float sum = 0f;
+                    foreach (Color c in px) sum += .2126f * c.r + .7152f * c.g + .0722f * c.b;
+                    screen = px.Length > 0 ? sum / px.Length : -1f;
+                }
+                finally { UnityEngine.Object.Destroy(shot); }
+            }
+        }
     }
 }

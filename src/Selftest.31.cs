@@ -50,14 +50,14 @@ namespace PassiveTree
                    + rooms.Count + " (" + string.Join(", ", rooms.Take(2).Select(HallMapItems.Name)) + " ...)");
 
                 var forest = HallMapDefs.Get("PT_HallRoom_Gemcutter_Forest");
-                Ac(ith(forest.Id).GetTooltip(-1).Contains(HallMapItems.Gives(RoomType.Gemcutter))
+                Ac(Item(forest.Id).GetTooltip(-1).Contains(HallMapItems.Gives(RoomType.Gemcutter))
                    && HallMapItems.Name(forest).Contains(HallMapItems.TypeName(RoomType.Gemcutter))
                    && !HallMapItems.Name(forest).StartsWith("enc."),
                    "the tooltip names what it gives: «" + HallMapItems.Name(forest)
                    + "» - " + HallMapItems.Gives(RoomType.Gemcutter));
-                Ac(HallMapItems.ImplicitLine(ith(forest.Id))?.Contains(HallMapItems.TypeName(RoomType.Gemcutter)) == true,
-                   "the implicit line: " + HallMapItems.ImplicitLine(ith(forest.Id)));
-                var icon = ith(forest.Id).GetIcon();
+                Ac(HallMapItems.ImplicitLine(Item(forest.Id))?.Contains(HallMapItems.TypeName(RoomType.Gemcutter)) == true,
+                   "the implicit line: " + HallMapItems.ImplicitLine(Item(forest.Id)));
+                var icon = Item(forest.Id).GetIcon();
                 Ac(icon != null && icon.texture != null && icon.texture.width == 64
                    && HallMapItems.SignLayer(forest) == "sign-gems"
                    && !HallMapItems.MissingLayers().Contains("sign-gems")

@@ -520,7 +520,7 @@ public partial class StatSet
     {
         // A mod with no gates, no subjects and no computed source was stored as bucket credits, so
         // every credit with the same key and form is reported, not only this mod's own.
-        if (!m.AnyCond && !m.AnyOver && m.From == AffixSource.Stat)
+        if (!m.AnyCond && !m.AnyOver && m.From == AffixSource.None)
         {
             foreach (var c in credits)
                 if (c.Key == m.Key && c.F == m.Form) each(c.Group, c.Item, c.F, c.Value);
@@ -684,7 +684,7 @@ public partial class StatSet
             // Flat/Inc flip the flag (Alt reads it).
             if (fo == Form.Flat || fo == Form.Inc) anyAlt = true;
             // A gated, computed or subject-scoped row becomes a rule.
-            if (m0.AnyCond || m0.From != AffixSource.Stat || m0.AnyOver)
+            if (m0.AnyCond || m0.From != AffixSource.None || m0.AnyOver)
             {
                 // The rule copies the current Stamp and StampItem, and Each is floored at 0.0001
                 // so Steps never divides by zero.
@@ -914,7 +914,7 @@ public partial class StatSet
         /// skipped by reads while Situational is false.
         /// </summary>
         public bool Conditional => (Gates != null && Gates.Length > 0) || (Overs != null && Overs.Length > 0);
-        public bool Sourced => From != AffixSource.Stat;
+        public bool Sourced => From != AffixSource.None;
         /// Whether every gate currently holds (see Conditions).
         public bool Holds()
         {

@@ -15,7 +15,7 @@ namespace PassiveTree.Encounters
     {
         public const string LedgerKey = "pt.merch.ledger";
 
-        public enum Code { Ok, Gone, Error, NoFunds }
+        public enum Code { Ok, Gone, Error, NoFunds, Timeout }
 
         private const string Ask = "PoV_MerchAsk";
         private const string Answer = "PoV_MerchAnswer";

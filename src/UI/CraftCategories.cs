@@ -723,17 +723,19 @@ namespace PassiveTree.UI
         }
 
         // Подразделы: оружие по навыку, доспех по слоту, украшения по виду.
-        static (int PART, string PART_DESC) Sub(Recipe r)
+        static (int PART, string PART_DESC) Sub(Recipe r) => SubOf(r?.m_item?.m_itemData, r?.m_item?.name);
+
+        public static (int PART, string PART_DESC) SubOf(ItemDrop.ItemData it, string id)
         {
-            var s = r?.m_item?.m_itemData?.m_shared;
+            var s = it?.m_shared;
             // 99 puts recipes without item data last when sorting; 0 on the last line sorts
             // sections with no sub-section first.
             if (s == null) return (99, "");
-            switch (Of(r))
+            switch (OfItem(it))
             {
                 case Cat.Weapons:
                     // Скипетры - отдельным подразделом.
-                    if (WeaponAffixes.RegisteredKind(r.m_item.name) == WeaponKind.Scepters)
+                    if (WeaponAffixes.RegisteredKind(id) == WeaponKind.Scepters)
                         return (3, L.Id("ui.craft-sub.sceptres", "Sceptres"));
                     switch (s.m_skillType)
                     {
@@ -761,16 +763,16 @@ namespace PassiveTree.UI
                         case ItemDrop.ItemData.ItemType.Shoulder: return (4, L.Id("ui.craft-sub.capes", "Capes"));
                         case ItemDrop.ItemData.ItemType.Shield: return (5, L.Id("ui.craft-sub.shields", "Shields"));
                     }
-                    return Belts.Is(r.m_item.m_itemData)
+                    return Belts.Is(it)
                         ? (6, L.Id("ui.craft-sub.belts", "Belts"))
                         : (7, L.Id("ui.craft-sub.utility", "Trinkets and utility"));
                 case Cat.Jewellery:
-                    return Belts.Is(r.m_item.m_itemData)
+                    return Belts.Is(it)
                         ? (1, L.Id("ui.craft-sub.belts", "Belts"))
                         : (2, L.Id("ui.craft-sub.rings", "Rings"));
                 case Cat.Tools:
                     // Зубила - по виду предмета или по имени префаба.
-                    if (RuneVein.ChiselOf(r.m_item.m_itemData) != null || (r.m_item.name != null && RuneVein.Chisels.Any(c => c.Id == r.m_item.name))) return (3, L.Id("ui.craft-sub.chisels", "Chisels"));
+                    if (RuneVein.ChiselOf(it) != null || (id != null && RuneVein.Chisels.Any(c => c.Id == id))) return (3, L.Id("ui.craft-sub.chisels", "Chisels"));
                     if (s.m_skillType == Skills.SkillType.Pickaxes) return (2, L.Id("ui.craft-sub.pickaxes", "Pickaxes"));
                     if (ProjectileMods.IsFishingRod(s)) return (4, L.Id("ui.craft-sub.fishing", "Fishing"));
                     return s.m_itemType == ItemDrop.ItemData.ItemType.Torch

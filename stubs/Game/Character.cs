@@ -157,7 +157,7 @@ public class Character : MonoBehaviour, IDestructible
     public float GetMaxHealth() { return m_stand_maxHealth; }
     public void ApplyRootMotion(Vector3 vel) { }
     public virtual void OnDeath() { }
-    public virtual void Awake() { s_characters.Add(this); }
+    public virtual void Awake() { m_nview = GetComponent<ZNetView>(); s_characters.Add(this); }
     public virtual string GetHoverName() { return m_name; }
     public virtual float GetRunSpeedFactor() { return default; }
     public virtual float GetJogSpeedFactor() { return default; }

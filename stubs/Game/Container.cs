@@ -47,7 +47,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool TakeAll(Humanoid character) => false;
-    public bool StackAll() => false;
+    // The stack request goes to the chest's owner, who grants it while nobody uses the chest; the answer
+    // comes back through RPC_StackResponse (here at once, as for the one player of a local world).
+    public bool StackAll()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return false;
+        RPC_StackResponse(0L, !IsInUse());
+        return true;
+    }
     public void AddDefaultItems() { }
     public void DropAllItems() { }
     public void DropAllItems(GameObject lootContainerPrefab) { }
@@ -56,7 +63,10 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public void OnDestroyed() { }
     public void UpdateRows() { }
     public void RPC_OpenResponse(long uid, bool granted) { }
-    public void RPC_StackResponse(long uid, bool granted) { }
+    public void RPC_StackResponse(long uid, bool granted)
+    {
+        if (granted && Player.m_localPlayer != null) m_inventory?.StackAll(Player.m_localPlayer.GetInventory(), true);
+    }
     public void RPC_TakeAllResponse(long uid, bool granted) { }
 
     public void Save() { }

@@ -261,7 +261,14 @@ public class Inventory
         return true;
     }
 
-    public void StackAll(Inventory fromInventory, bool message = false) { }
+    // Moves every stackable, unworn item of the other inventory whose kind this one already holds.
+    public void StackAll(Inventory fromInventory, bool message = false)
+    {
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(fromInventory.m_inventory))
+            if (item.m_shared.m_maxStackSize > 1 && !item.m_equipped && ContainsItemByName(item.m_shared.m_name))
+                MoveItemToThis(fromInventory, item);
+        Changed();
+    }
     public void Save(ZPackage pkg) { }
     public void Load(ZPackage pkg) { }
     public void Load(ZPackage pkg, bool notify) { }

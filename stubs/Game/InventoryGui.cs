@@ -101,12 +101,14 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        if (m_animator != null) m_animator.SetBool("visible", true);
         m_currentContainer = container;
     }
 
     public void Hide()
     {
         m_visible = false;
+        if (m_animator != null) m_animator.SetBool("visible", false);
         CloseContainer();
     }
 

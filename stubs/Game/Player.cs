@@ -166,8 +166,9 @@ public class Player : Humanoid
     public float GetEitrPercentage() { return 0f; }
         public int GetComfortLevel() { return 0; }
     public Heightmap.Biome GetCurrentBiome() { return default; }
-    public CraftingStation GetCurrentCraftingStation() { return null; }
-    public void SetCraftingStation(CraftingStation station) { }
+    public CraftingStation m_currentStation;
+    public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
+    public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
     public List<Food> GetFoods() { return new List<Food>(); }
     public void ClearFood() { }
         public override Vector3 GetLookDir() { return m_lookDir; }
@@ -181,7 +182,7 @@ public class Player : Humanoid
     public void SetGhostMode(bool ghostmode) { }
     public void SetCrownMode(bool crownMode) { }
     public bool NoCostCheat() { return m_noPlacementCost; }
-    public bool InPlaceMode() { return false; }
+    public bool InPlaceMode() { return m_buildPieces != null; }
     public bool InBed() { return false; }
     public bool InIntro() { return false; }
     public override bool InCutscene() { return false; }

@@ -90,6 +90,10 @@ namespace PassiveTree.Encounters.HallMaps
             return free == null ? (Vector3.zero, "full") : (LobbySpawn(NewRecord(free.Value, gz, pid, name)), "new");
         }
 
+        /// <summary>The open (not closed) run record of that entrance key, or null.</summary>
+        internal static ZDO LiveOf(string gate) =>
+            AllRecords().FirstOrDefault(r => r.GetString(KGateId, "") == gate && !r.GetBool(KClosed, false));
+
         /// <summary>
         /// Spawns the record prefab at the slot and fills its ZDO as an Open lobby. With a null
         /// entrance the theme is 1 and the level 0 before clamping; ServerLaunch then overwrites
