@@ -15,7 +15,7 @@ public static class Host
         new GameObject("_NetworkManager").AddComponent<ZNet>();
         new GameObject("_Game").AddComponent<Game>();
         var items = new[] { Item("Flint", 1), Item("Wood", 1), Item("Stone", 1), Item("Coins", 1),
-            Item("Hammer", 19), Item("Club", 3) };
+            Item("Hammer", 19), Item("Club", 3), Item("Ruby", 1), Item("BarleyFlour", 1) };
         Wake<ObjectDB>("_GameMain", db => db.m_items.AddRange(items));
         Wake<ZNetScene>("_ZNetScene", scene => scene.m_prefabs.AddRange(items));
         Console = new GameObject("Console").AddComponent<global::Console>();

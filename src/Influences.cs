@@ -47,6 +47,10 @@ namespace PassiveTree
             if (!ids.Contains(id)) ids.Add(id);
         }
 
+        /// <summary>Whether the influence is fixed to every item of the prefab.</summary>
+        public static bool Fixed(string prefab, string id) =>
+            prefab != null && fixedByPrefab.TryGetValue(prefab, out var ids) && ids.Contains(id);
+
         public static void Unfix(string id) { foreach (var ids in fixedByPrefab.Values) ids.Remove(id); } // takes an influence off every prefab it was fixed to
 
         /// <summary>Influences the item runs under: the ones fixed to its prefab, then any set in customData.</summary>

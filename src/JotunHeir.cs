@@ -40,6 +40,8 @@ namespace PassiveTree {
         public static Action LeapImpacted;
         public static int FissuresMade;
         public static int FissuresRun;
+        // Blows a run fissure landed along its line.
+        public static int RunHits;
         public static int Remembered;
         public static float LastFissureLength;
         public static int RememberAsked;
@@ -615,6 +617,7 @@ namespace PassiveTree {
                     if (v == null || !HitBuilder.Hostile(p, v)) continue;
                     var hit = HitBuilder.Make(a, v, col.ClosestPoint(c), along, 1f, HitTag.Slam);
                     HitBuilder.Deliver(v, hit, HitTag.Slam);
+                    RunHits++;
                 }
             } finally { HitContext.Pop(tag); }
             for (int k = 0; k < 4; k++) {

@@ -452,6 +452,8 @@ public static class QuickStack {
   // counts taken before it
   static readonly List<ItemDrop.ItemData> held = [];
   static int chestBefore, bagBefore;
+  // set-aside items the finalizer has put back, over the session
+  internal static int PutBack;
 
   [HarmonyPatch(typeof(Inventory), "StackAll")]
   static class Stack {
@@ -502,7 +504,7 @@ public static class QuickStack {
       if (held.Count == 0) return;
       // Each item is added back only if it is not already present, so an item the stack itself
       // left in place is not listed twice.
-      foreach (var it in held) if (!fromInventory.m_inventory.Contains(it)) fromInventory.m_inventory.Add(it);
+      foreach (var it in held) if (!fromInventory.m_inventory.Contains(it)) { fromInventory.m_inventory.Add(it); PutBack++; }
       held.Clear();
       fromInventory.Changed();
     }

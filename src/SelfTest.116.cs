@@ -18,7 +18,6 @@ using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
-using static PassiveTree.SharedUi;
 
 namespace PassiveTree
 {
@@ -31,6 +30,14 @@ namespace PassiveTree
         private struct bjz { public int bad; public Character p; }
         private struct bkn { public int bad; }
         private struct bkz { public int bad; }
+        private struct byo { public int bad; public Player p; public Progress pr; }
+        private struct cci { public StatSet sheet; }
+        private struct cck { public Character b; public List<ItemDrop.ItemData> arms; public ForgeHost.Slot sl; }
+        private struct ccl { public Character foe; public float max0, smax; }
+        private struct vr { public int bad; public Player p; }
+        private struct GaugeScope { public AilmentGauges.Kind kind; }
+        private struct aue { public float f; }
+        private struct bka { public Vector3 fwd; }
         internal static float StatOf(Stat st)
         {
             // Null-safe at both steps. With no current progress or no stat set the result is 0, so
@@ -239,7 +246,7 @@ namespace PassiveTree
         // The player's live set.
         internal static StatSet LiveSet() => Progress.Current.Stats;
         // What the last published figure was worth, for telling a held-off top-up from one that went out.
-        static float LastFeed(ref ams a) { return AilmentGauges.LastFeed[(int)a.kind]; }
+        static float LastFeed(ref GaugeScope a) { return AilmentGauges.LastFeed[(int)a.kind]; }
         /// <summary>
         /// Same row as Flat, written as a block body.
         /// </summary>

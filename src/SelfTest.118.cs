@@ -25,6 +25,32 @@ namespace PassiveTree
     {
         // Closure state of the local checks below, as the decompiler split them out.
         private class bjf { public Player p; }
+        private struct azi { public int bad; }
+        private struct azy { public int bad; }
+        private struct bat { public int bad; }
+        private struct bfs { public int bad; }
+        private struct bfx { public int bad; }
+        private struct bgj { public int bad; }
+        private struct bgn { public int bad; }
+        private struct bgp { public Player p; }
+        private struct bgs { public int bad; public ZoneSystem zs; public Player p; public Rigidbody body; }
+        private struct bhb { public Player p; public ItemDrop.ItemData xbow; public Piece piece; }
+        private class bhj { public int open; }
+        private struct bhm { public GameObject pf; }
+        private struct bis { public float total; }
+        private struct biy { public int bad; }
+        private struct biz { public Player p; public Cell cF; }
+        private struct bja { public GemInstance fireball; }
+        private struct bjg { public Cell c0, c1; public ItemDrop.ItemData staff; }
+        private struct bjh { public int bad; }
+        private struct bjk { public System.Text.StringBuilder sb; }
+        private struct bkk { public ZNetScene scene; public GameObject pole; }
+        private struct bkl { public ZNetView view; }
+        private struct bkv { public BuildCode.Build b; }
+        private struct blq { public CraftingStation bench; public List<Container> list; public Container near, far; }
+        private sealed partial class blp { public int bad; }
+        private struct bly { public int bad; }
+        private struct bma { public int bad; public StatSet s; }
         internal static Character CharacterOf(ZDOID id)
         {
             // ZDOID.None returns null without touching the scene, and Unity's bool conversion on

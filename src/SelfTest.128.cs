@@ -28,7 +28,7 @@ namespace PassiveTree {
         private struct atr { public System.Collections.Generic.Dictionary<string, string> cd; }
         private struct ats { public string[] path; public ClassTrees.ClassNode rot; }
         private struct awd { public Player p; public System.Collections.Generic.List<(string, LootFilter.Group)> restore; }
-        private struct awe { public CharacterDrop cd; }
+        private partial struct awe { public CharacterDrop cd; }
         private struct awm { public string part; }
     // Put one gem (or nothing) into a cell of a copy of the live board and make that the test board.
     internal static System.Collections.IEnumerator SetCell(string cell, PassiveTree.Gems.GemDef d) {

@@ -508,7 +508,7 @@ public static partial class SelfTest
 
     #region probe Encounter_Equip
 
-    sealed class iv
+    sealed partial class iv
     {
         public int idx;
 

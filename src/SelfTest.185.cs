@@ -109,14 +109,14 @@ namespace PassiveTree
             yield return W(0.5f);
 
             // a gem left at home does not work, a gem set on the board does
-            var bellDef = GemGrants.Of(Stat.Peal);
+            var bellDef = GemGrants.Of(Stat.AlternateOverride);
             var bst = GemPlayer.State;
             // If no cell holds the Bell's gem, FirstOrDefault returns a default pair whose Key is
             // null, which the next check catches.
             KeyValuePair<string, GemInstance> boardBell = bst.Cells.FirstOrDefault(x => x.Value.Def == bellDef);
             string bPocket = boardBell.Key;
             // The destination is the first board cell with no gem in it.
-            Cell bSocket = GemBoard.Cells.FirstOrDefault(c => bst.Find(c.Id) == null);
+            Cell bSocket = GemBoard.Cells.FirstOrDefault(c => bst.At(c.Id) == null);
             Ac(bPocket != null && GemBoard.IsHome(bPocket), "the Bell's gem waits under the board: " + bPocket);
             Ac(!Bells.Taken(Progress.Current.Stats),
                 "at home the gem does not work: the alternative attack is the sceptre's own");
@@ -138,7 +138,7 @@ namespace PassiveTree
             float bMax = p.GetMaxEitr();
             // bShare is the fraction of maximum eitr that one Bell reserves. With a max of 400 and
             // a share of 0.25, the check below expects a reserve of 100 and a new maximum of 300.
-            float bShare = set.Get(Stat.CallCost, Subjects.Of(Subject.Bell).Require(Subject.Bell));
+            float bShare = set.Get(Stat.ReservedShare, Subjects.Of(Subject.Bell).Require(Subject.Bell));
             Line($"  max eitr {bMax:0.#}, reserve share {bShare:0.##}");
 
             // a clear spot
@@ -329,7 +329,7 @@ namespace PassiveTree
             float lost0 = n0a - near[0].GetHealth();
             float lost1 = n1a - other[0].GetHealth();
             float lost2 = n2a - far[0].GetHealth();
-            float ringShare = set.Get(Stat.RingShare, Subjects.Of(Subject.Bell).Require(Subject.Bell));
+            float ringShare = set.Get(Stat.HitRelay, Subjects.Of(Subject.Bell).Require(Subject.Bell));
             Line($"  relay crit chance {CriticalHits.LastRelayChance:0.###}, the roll pinned to no crit");
             Line($"  ring: packet {Bells.LastPacket:0.#} of source {Bells.LastSource:0.#} (share {ringShare:0.##}); near boars lost {lost0:0.#}, {lost1:0.#}; far boar lost {lost2:0.#}; stagger peak {bellStaggerPeak:0.####}; rings {Bells.Rings - rings0}, wave hits {Bells.WaveHits - hits0}, shown {BellFx.Shown - shown0}");
             // One swing must give exactly one ring, two wave hits (the two near boars) and one

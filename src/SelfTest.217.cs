@@ -89,7 +89,7 @@ namespace PassiveTree
                 var d = classes[0];
                 // The first node with a title over 12 characters is preferred, else the first
                 // tier-2 node. If neither exists, the tooltip check is skipped without a log line.
-                var node = d.Nodes.FirstOrDefault(n => n.Node.Title.Length > 12) ?? d.Nodes.FirstOrDefault(n => n.Role == "notable");
+                var node = d.Nodes.FirstOrDefault(n => n.Node.Title.Length > 12) ?? d.Nodes.FirstOrDefault(n => n.Node.Tier == 2);
                 if (node != null)
                 {
                     win.ShowNodeTip(d, node);

@@ -64,6 +64,15 @@ namespace PassiveTree
                     var any = planted.Select(g => g == null ? null : g.GetComponent<MineRock>()).FirstOrDefault(r => r != null && r.m_nview != null && r.m_nview.IsValid());
                     if (any != null)
                     {
+                        // A fresh HitData for each blow, with a point and pickaxe damage but no
+                        // attacker.
+                        HitData Blow()
+                        {
+                            var h = new HitData();
+                            h.m_damage.m_pickaxe = 10f;
+                            h.m_point = any.transform.position;
+                            return h;
+                        }
                         string raw = AgNone, fixedBlow = AgNone;
                         // The same blow runs once with the fix disabled and once with it enabled;
                         // a throw records the inner exception's type name when there is one, and

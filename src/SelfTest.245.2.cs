@@ -14,7 +14,7 @@ namespace PassiveTree
         private static IEnumerator MinionDamageTest(Player p)
         {
             ErrStart();
-            bbk tally = default(bbk);
+            Acc tally = default(Acc);
             tally.bad = 0;
             StarterStaves.Call call = StarterStaves.CallOf("PT_StaffBoneCall");
             Vector3 forward = p.transform.forward;
@@ -64,7 +64,7 @@ namespace PassiveTree
             // Expected ratios come from the increased-damage form adding to a base of 1: +100%
             // gives x2 and +300% gives x4, so a cap would show as a lower third ratio. Tolerances
             // are 0.15 and 0.25.
-            fzc(lost[0] > 0f && Mathf.Abs(lost[1] / lost[0] - 2f) < 0.15f && Mathf.Abs(lost[2] / lost[0] - 4f) < 0.25f,
+            F(lost[0] > 0f && Mathf.Abs(lost[1] / lost[0] - 2f) < 0.15f && Mathf.Abs(lost[2] / lost[0] - 4f) < 0.25f,
                 string.Format("minion damage scales without a cap: x{0:0.00} at +100%, x{1:0.00} at +300% (expected x2 and x4)",
                     lost[1] / Mathf.Max(0.01f, lost[0]), lost[2] / Mathf.Max(0.01f, lost[0])),
                 ref tally);

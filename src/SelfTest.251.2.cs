@@ -269,7 +269,7 @@ namespace PassiveTree
                 inv286.AddItem(newMap287);
                 yield return W(1.0f);
                 List<string> chests287 = PassiveTree.Encounters.TreasureMapCache.All
-                    .Where(c287 => !string.IsNullOrEmpty(c287.MapId) && c287.Status != PassiveTree.Encounters.TreasureMapCache.Looted)
+                    .Where(c287 => !string.IsNullOrEmpty(c287.MapId) && c287.StateNow != PassiveTree.Encounters.TreasureMapCache.Empty)
                     .Select(c287 => c287.MapId).ToList();
                 // Looted chests and chests without a map id are ignored. Exactly one live chest
                 // must remain, and it must belong to the new map.

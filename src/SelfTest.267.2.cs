@@ -34,7 +34,7 @@ namespace PassiveTree
                 Permadeath.WipeCraft, Permadeath.NoBlinkMirror,
                 Permadeath.OneShotGuard, Permadeath.SecondChance,
             };
-            Okk(permaSwitch.All(e => e != null && !(bool)e.DefaultValue) && !Permadeath.On,
+            Check(permaSwitch.All(e => e != null && !(bool)e.DefaultValue) && !Permadeath.On,
                 "defaults: every switch off by default, mode on now " + Permadeath.On, ref perma);
             foreach (BepInEx.Configuration.ConfigEntry<bool> e in permaSwitch)
                 DifficultyAdmin.Set(e, true);
@@ -43,7 +43,7 @@ namespace PassiveTree
             yield return W(0.5f);
 
             // 2. the switch on: every rule reads on through the host.
-            Okk(Permadeath.On && Permadeath.Items && Permadeath.Combat && Permadeath.Craft
+            Check(Permadeath.On && Permadeath.Items && Permadeath.Combat && Permadeath.Craft
                 && Permadeath.QuietCreatures && Permadeath.Guard && Permadeath.Mercy,
                 "all rules on through the host", ref perma);
 
@@ -67,7 +67,7 @@ namespace PassiveTree
             Permadeath.Decide(player);
             // 7000 s is just under two hours; the check only needs the mercy window to have been
             // started with roughly that length.
-            Okk(!Permadeath.Dying && Permadeath.LastDeath == "forgiven"
+            Check(!Permadeath.Dying && Permadeath.LastDeath == "forgiven"
                 && Permadeath.MercyLeft(player) > 7000f,
                 string.Format("first death: {0}, right comes back in {1:0.0} h, items kept {2}/{3}",
                     Permadeath.LastDeath, Permadeath.MercyLeft(player) / 3600f,
@@ -88,7 +88,7 @@ namespace PassiveTree
             // character.
             Permadeath.Dying = false;
             yield return W(0.3f);
-            Okk(permaDied && player.GetInventory().GetAllItems().Count == 0 && permaBag.Level == 1
+            Check(permaDied && player.GetInventory().GetAllItems().Count == 0 && permaBag.Level == 1
                 && permaBag.Allocated.Count == 1 && !player.m_customData.ContainsKey("pt.craft.selftest"),
                 string.Format("second death: permadeath {0}; items left {1}, level {2}, nodes {3}, craft record gone {4}",
                     permaDied, player.GetInventory().GetAllItems().Count, permaBag.Level,
@@ -123,7 +123,7 @@ namespace PassiveTree
             // rest of the run.
             player.SetGodMode(true);
             player.SetHealth(player.GetMaxHealth());
-            Okk(Mathf.Abs(perLeft - 1f) < 0.01f && perReady && notOneShot,
+            Check(Mathf.Abs(perLeft - 1f) < 0.01f && perReady && notOneShot,
                 string.Format("one-shot guard: {0:0} damage on {1:0} health -> {2:0.#} health left, next ready in {3:0} min; a 60% hit is not a one-shot",
                     perMax * 2f, perMax, perLeft, (Permadeath.GuardReadyAt(player) - ZNet.instance.GetTimeSeconds()) / 60.0), ref perma);
 
@@ -149,7 +149,7 @@ namespace PassiveTree
             DifficultyAdmin.Set(Permadeath.NoBlinkMirror, true);
             // Only Blink is required to come back with the rule off; both Blink and Mirror must be
             // gone while the rule is on.
-            Okk((permaTaken & (RarityMods.Mod.Blink | RarityMods.Mod.Mirror)) == 0
+            Check((permaTaken & (RarityMods.Mod.Blink | RarityMods.Mod.Mirror)) == 0
                 && (permaKept & RarityMods.Mod.Blink) != 0,
                 string.Format("Blink/Mirror with the rule: {0}; without it: {1}", permaTaken, permaKept), ref perma);
 
@@ -164,7 +164,7 @@ namespace PassiveTree
             Permadeath.Decide(player);
             // The string "x" here is compared as the code has it.
             bool permaSafe = !Permadeath.Dying && Permadeath.LastDeath != "x";
-            Okk(permaInert && permaSafe && (permaBack & RarityMods.Mod.Blink) != 0,
+            Check(permaInert && permaSafe && (permaBack & RarityMods.Mod.Blink) != 0,
                 string.Format("mode off with every rule ticked: rules inert {0}, death untouched {1}, Blink back {2}",
                     permaInert, !Permadeath.Dying, permaBack), ref perma);
             // The mode is turned back on here so step 8 can find the rules unfolded under the
@@ -195,7 +195,7 @@ namespace PassiveTree
             }
             if (permaPage == null)
             {
-                Okk(false, "settings: World admin page not found", ref perma);
+                Check(false, "settings: World admin page not found", ref perma);
             }
             else
             {
@@ -225,7 +225,7 @@ namespace PassiveTree
                 int permaShown = permaContent.GetComponentsInChildren<TextMeshProUGUI>(false)
                     .Count(t => t.text.Contains("on death") || t.text.Contains("One-shot")
                         || t.text.Contains("mistake") || t.text.Contains("Blink"));
-                Okk(permaShown >= 6, "settings: permadeath rules shown " + permaShown
+                Check(permaShown >= 6, "settings: permadeath rules shown " + permaShown
                     + " (expected 6, unfolded with the switch on)", ref perma);
                 yield return Shot("permadeath-settings", 0.4f);
             }

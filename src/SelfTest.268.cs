@@ -143,9 +143,9 @@ public static partial class SelfTest
             yield return W(0.6f);
             var inv = p.GetInventory();
             int width = inv.GetWidth();
-            var slot = Cell(grid, width, trinket, ref bad);
+            var slot = GridCellOf(grid, width, trinket, ref bad);
             // Despite its name, this holds the iron chest's cell, which is the negative case.
-            var jewelSlot = Cell(grid, width, chest, ref bad);
+            var jewelSlot = GridCellOf(grid, width, chest, ref bad);
             string? style = InfluenceSlotFx.Showing(slot);
             Rect? slotRect = InfluenceSlotFx.GlassRect(slot);
             // The animation phase is unknown at this moment, so any one of the 160 frame rects is
@@ -204,5 +204,30 @@ public static partial class SelfTest
         // For example, three failed checks print "3 problem(s)".
         Line("  glassslot1205: " + (bad == 0 ? "OK" : bad + " problem(s)"));
         Line($"  errors: {ErrStop()}");
+    }
+
+    // Two uv rects match when every edge agrees to within 0.00001.
+    private static bool UvIs(Rect a, Rect b) =>
+        Mathf.Abs(a.x - b.x) < 0.00001f && Mathf.Abs(a.y - b.y) < 0.00001f
+        && Mathf.Abs(a.width - b.width) < 0.00001f && Mathf.Abs(a.height - b.height) < 0.00001f;
+
+    // The uv rect of the glass atlas cell at that column and row counted from the top: 128 px
+    // cells, each drawn 123 px wide inside a 2.5 px inset, on a 2048 x 1280 texture whose uv y
+    // runs up from the bottom.
+    private static Rect Tile(int col, int row) =>
+        new Rect((col * 128f + 2.5f) / 2048f, ((9 - row) * 128f + 2.5f) / 1280f, 123f / 2048f, 123f / 1280f);
+
+    // The grid element showing the item, found by its slot (row-major, width wide); null, counted
+    // as a problem, when the grid has no such element.
+    private static InventoryElement GridCellOf(InventoryGrid grid, int width, ItemDrop.ItemData item, ref int bad)
+    {
+        int index = item.m_gridPos.y * width + item.m_gridPos.x;
+        InventoryElement element = index >= 0 && index < grid.m_elements.Count ? grid.m_elements[index] : null;
+        if (element == null)
+        {
+            bad++;
+            Line("  ! no cell for " + item.m_shared.m_name + "  ! FAIL");
+        }
+        return element;
     }
 }

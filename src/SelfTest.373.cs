@@ -235,7 +235,7 @@ public static partial class SelfTest
     st = Progress.Current.Stats;
     OwnerCooldowns.Reset(p, "cd:", true);
     Events.Mark(Trigger.ReloadStart);
-    var ammoSwitched = Conditions.Active(Condition.AmmoSwitched);
+    var ammoSwitched = Conditions.Active(Condition.AmmoSwitched, 0f);
     var reloadBefore = st.Get(Stat.InstantActionChance, Subjects.None.On(Trigger.ReloadStart));
     // Spend uses up the instant reload. Because of the 6 s cooldown, the chance read right after
     // should be 0.
@@ -552,7 +552,7 @@ public static partial class SelfTest
     GearEvaluator.AddStats(combo, p);
     var comfortBoth = combo.Flat(Stat.ComfortFlat);
     var expectedComfort = RollOf(ringA, "unique.comfort") + RollOf(ringB, "unique.comfort");
-    var restedBoth = combo.MulOf(Stat.RestedDurationMult, Subjects.Of(Subject.RestedBonus).Slotted());
+    var restedBoth = combo.MulOf(Stat.RestedDurationPct, Subjects.Of(Subject.RestedBonus).Slotted());
     // Comfort from the two copies must add up both rolls. The rested-duration multiplier must be
     // ×0.8 once, not 0.8 × 0.8 = 0.64.
     Ac(seatedA && seatedB && Mathf.Abs(comfortBoth - expectedComfort) < 0.01f && Mathf.Abs(restedBoth - 0.8f) < 0.01f, $"two copies: comfort {comfortBoth:0.#} (both rolls {expectedComfort:0.#}, added), rested duration ×{restedBoth:0.##} (expected ×0.8 once, not ×0.64); in cells {seatedA}/{seatedB}");
@@ -589,9 +589,9 @@ public static partial class SelfTest
       if (Mathf.Abs(withCord.MulOf(Stat.DamagePct, Subjects.Of(Subject.AmmoRepeated).Slotted()) - ArenaFlat) >= 0.01f) return false;
       // Repeated ammo must match ArenaFlat within 0.01, and switched ammo must speed up attacks by
       // ×1.4.
-      return Mathf.Abs(withCord.MulOf(Stat.AttackSpeedMult, Subjects.Of(Subject.AmmoSwitched).Slotted()) - 1.4f) < 0.01f;
+      return Mathf.Abs(withCord.MulOf(Stat.AttackSpeedPct, Subjects.Of(Subject.AmmoSwitched).Slotted()) - 1.4f) < 0.01f;
     }
-    Ac(CordShapeOk(), $"Quiver of Two Hunts: quiver {cord != null && Quivers.Is(cord)}, worn {cordWorn}, cells {cord?.m_dropPrefab.GetComponent<EquipmentTraits>()?.ArrowSlots}, rotation on, repeated ×{withCord.MulOf(Stat.DamagePct, Subjects.Of(Subject.AmmoRepeated).Slotted()):0.##}, switched ×{withCord.MulOf(Stat.AttackSpeedMult, Subjects.Of(Subject.AmmoSwitched).Slotted()):0.##}");
+    Ac(CordShapeOk(), $"Quiver of Two Hunts: quiver {cord != null && Quivers.Is(cord)}, worn {cordWorn}, cells {cord?.m_dropPrefab.GetComponent<EquipmentTraits>()?.ArrowSlots}, rotation on, repeated ×{withCord.MulOf(Stat.DamagePct, Subjects.Of(Subject.AmmoRepeated).Slotted()):0.##}, switched ×{withCord.MulOf(Stat.AttackSpeedPct, Subjects.Of(Subject.AmmoSwitched).Slotted()):0.##}");
     if (cord != null) { p.UnequipItem(cord, true); p.GetInventory().RemoveItem(cord); }
 
     var spearCord = Give(p, "PT_Unique_Spear");
@@ -612,8 +612,8 @@ public static partial class SelfTest
     var mineBelt = Subjects.Of(Subject.Mines).Slotted();
     // The belt must be worn and give ×1.5 to mine area, to mine delay and to chain-second attack
     // speed, plus a positive mine damage bonus.
-    var mineBeltOk = beltWorn && Mathf.Abs(withBelt.MulOf(Stat.AreaPct, mineBelt) - 1.5f) < 0.01f && Mathf.Abs(withBelt.MulOf(Stat.DelayPct, mineBelt) - 1.5f) < 0.01f && Mathf.Abs(withBelt.MulOf(Stat.AttackSpeedMult, Subjects.Of(Subject.Mines, Subject.ChainSecond).Slotted()) - 1.5f) < 0.01f && withBelt.Get(Stat.DamagePct, mineBelt) > 0f;
-    Ac(mineBeltOk, $"Cord of Belated Thunder: worn {beltWorn}, mine area ×{withBelt.MulOf(Stat.AreaPct, mineBelt):0.##}, delay ×{withBelt.MulOf(Stat.DelayPct, mineBelt):0.##}, chain-second build-up ×{withBelt.MulOf(Stat.AttackSpeedMult, Subjects.Of(Subject.Mines, Subject.ChainSecond).Slotted()):0.##}, mine damage +{withBelt.Get(Stat.DamagePct, mineBelt) * 100f:0}%");
+    var mineBeltOk = beltWorn && Mathf.Abs(withBelt.MulOf(Stat.AreaPct, mineBelt) - 1.5f) < 0.01f && Mathf.Abs(withBelt.MulOf(Stat.DelayPct, mineBelt) - 1.5f) < 0.01f && Mathf.Abs(withBelt.MulOf(Stat.AttackSpeedPct, Subjects.Of(Subject.Mines, Subject.ChainSecond).Slotted()) - 1.5f) < 0.01f && withBelt.Get(Stat.DamagePct, mineBelt) > 0f;
+    Ac(mineBeltOk, $"Cord of Belated Thunder: worn {beltWorn}, mine area ×{withBelt.MulOf(Stat.AreaPct, mineBelt):0.##}, delay ×{withBelt.MulOf(Stat.DelayPct, mineBelt):0.##}, chain-second build-up ×{withBelt.MulOf(Stat.AttackSpeedPct, Subjects.Of(Subject.Mines, Subject.ChainSecond).Slotted()):0.##}, mine damage +{withBelt.Get(Stat.DamagePct, mineBelt) * 100f:0}%");
     if (belt != null) { p.UnequipItem(belt, true); p.GetInventory().RemoveItem(belt); }
 
     // Rows are cleared before the boars are removed, so no test row outlives the run.

@@ -77,8 +77,8 @@ namespace PassiveTree
             var before = Progress.Current?.Stats;
             // ToArray evaluates the totals now, before the +10 Strength row is applied. A deferred
             // query would read the stats after the change.
-            var grants = StatText.AttrGrants.Where(g => g.Attr == Stat.AttrStrength).Select(g =>
-                before?.Total(g.Stat) ?? 0f).ToArray();
+            var grants = StatText.AttrGrants.Where(g => g.attr == Stat.AttrStrength).Select(g =>
+                before?.Total(g.damage) ?? 0f).ToArray();
             // Applies +10 Strength, so each grant should rise by ten times its per-point value.
             Rows(new[] { new Mod(Stat.AttrStrength, 10f) });
             t = W(ArenaBumpsMax);
@@ -88,7 +88,7 @@ namespace PassiveTree
             // A missing article becomes an empty string, and every Contains check then fails.
             var article = System.Text.RegularExpressions.Regex.Replace(Wiki.Find("might")?.Read ?? "", "<.*?>", "");
             var at = 0;
-            var holds = StatText.AttrGrants.Where(g => g.Attr == Stat.AttrStrength).ToArray();
+            var holds = StatText.AttrGrants.Where(g => g.attr == Stat.AttrStrength).ToArray();
             // An empty grant list would let the loop pass vacuously, so it is a failure on its
             // own.
             Expect(holds.Length > 0, string.Format("t1609 Strength grants per point: {0} (expected > 0)", holds.Length));
@@ -96,14 +96,14 @@ namespace PassiveTree
             {
                 // grants and holds come from the same filter over AttrGrants, so the running index
                 // pairs each baseline with its grant.
-                var gained = (after?.Total(g.Stat) ?? 0f) - grants[at++];
+                var gained = (after?.Total(g.damage) ?? 0f) - grants[at++];
                 // Drops the first character of the grant number so the article can match the
                 // remaining text.
-                var gives = StatText.GrantNumber(g.Stat, g.Per).Substring(1);
+                var gives = StatText.GrantNumber(g.damage, g.coef).Substring(1);
                 // The tolerance grows with the per-point value. For example, Per 0.5 expects a
                 // gain of 5 within 0.0001 + 0.005.
-                Expect(Mathf.Abs(gained - 10 * g.Per) < 0.0001f + Mathf.Abs(g.Per) * 0.01f && article.Contains(gives),
-                    string.Format("t1609 Strength -> {0}: +10 points gave {1:0.#####} (expected {2:0.#####}), Alt article has «{3}» {4}", g.Stat, gained, 10 * g.Per, gives, article.Contains(gives)));
+                Expect(Mathf.Abs(gained - 10 * g.coef) < 0.0001f + Mathf.Abs(g.coef) * 0.01f && article.Contains(gives),
+                    string.Format("t1609 Strength -> {0}: +10 points gave {1:0.#####} (expected {2:0.#####}), Alt article has «{3}» {4}", g.damage, gained, 10 * g.coef, gives, article.Contains(gives)));
             }
             Line("    article: " + article.Replace("\n", " "));
             // Clears the Strength row before the next blocks run.

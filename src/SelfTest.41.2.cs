@@ -13,7 +13,7 @@ namespace PassiveTree
         {
             // Only the quick-ring cell range is logged; every other slot passes silently. The
             // check relies on the enum values from QuickRingsB1 to QuickRingsD6 being contiguous.
-            if (slot >= Gear.Slot.QuickRingsB1 && slot <= Gear.Slot.QuickRingsD6)
+            if (slot >= Gear.Slot.Ring0 && slot <= Gear.Slot.Ring9)
                 RingTrapLog("Cells.MoveOut " + slot);
         }
 

@@ -162,6 +162,23 @@ public static partial class SelfTest
     Line("  errors: " + ErrStop());
   }
 
+  // A hit of the weapon's swing on target, built as the player's attack builds it: the ground
+  // slam made from the weapon when slam is set, its primary attack otherwise.
+  private static HitData SlamHit(bool slam, Player p, Character target, ItemDrop.ItemData weapon)
+  {
+    ItemDrop.ItemData.SharedData sh = weapon.m_shared;
+    Attack a = slam ? Slams.GroundSlam(sh, sh.m_secondaryAttack, b => b.m_attackRange) : sh.m_attack.Clone();
+    a.m_character = p;
+    a.m_weapon = weapon;
+    HitTag tags = slam ? HitTag.Slam : HitTag.None;
+    HitData hit = HitBuilder.Make(a, target, target.GetCenterPoint(), target.GetCenterPoint() - p.GetCenterPoint(), 1f, tags);
+    CriticalHits.AddTags(hit, tags);
+    return hit;
+  }
+
+  // Whether the hit carries the slam tag.
+  private static bool IsSlam(HitData hit) => (CriticalHits.TagsOf(hit) & HitTag.Slam) != 0;
+
   private static IEnumerator SmeltCaseRun(Player p, SelfTest.SmeltCase c, Action<bool, string> report)
   {
     // Everything is placed from the player's facing: the station 7 m ahead, the vacuum chest 3 m

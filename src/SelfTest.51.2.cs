@@ -150,7 +150,7 @@ namespace PassiveTree
             foreach (var e in CraftTree.Links) { if (CraftTree.Nodes.TryGetValue(e.Key, out var a) && a.Entry) entryLinked.Add(e.Value); if (CraftTree.Nodes.TryGetValue(e.Value, out var b) && b.Entry) entryLinked.Add(e.Key); }
             // The profession name may be null, so it is treated as empty. The match on "rune"
             // ignores case.
-            var allRune = CraftTree.Nodes.Values.Where(n => (n.Prof ?? "").IndexOf("rune", System.StringComparison.OrdinalIgnoreCase) >= 0 && !n.Entry && n.Size != CraftTree.Size.Entry && entryLinked.Contains(n.Id)).ToList();
+            var allRune = CraftTree.Nodes.Values.Where(n => (n.Prof ?? "").IndexOf("rune", System.StringComparison.OrdinalIgnoreCase) >= 0 && !n.Entry && n.Size != NodeSize.Starter && entryLinked.Contains(n.Id)).ToList();
             int take = 0; string firstRune = null;
             // Every node that is taken is dropped right away, so craft points end as they began.
             // The sample stops at three.
@@ -316,7 +316,7 @@ namespace PassiveTree
             var first = env.Affixes[0].ModAt(0);
             // If the first mod has no stat, MaxHealthFlat is read instead. Missing subjects count
             // as an empty set.
-            float before = tree.Stats.Get(first.Key == Stat.None ? Stat.MaxHealthFlat : first.Key, Subjects.Of(first.Overs ?? new Subject[0]));
+            float before = tree.Stats.Get(first.Key == default(Stat) ? Stat.MaxHealthFlat : first.Key, Subjects.Of(first.Overs ?? new Subject[0]));
             Jewels.Place(p, socket.Id, Jewels.Gem.Of(seal), true);
             p.GetInventory().RemoveItem(seal);
             // Half a second of real time is given for the stats to recompute after placing.

@@ -26,6 +26,22 @@ namespace PassiveTree{public static partial class SelfTest{
         private struct fu { public int bad; }
         private struct gf { public int bad; }
         private struct mv { public int bad; }
+        private struct adi { public Player p; }
+        private struct adq { public Player p; public ItemDrop.ItemData xbow; public Piece piece; }
+        private struct aea { public int open; }
+        private struct aed { public GameObject pf; }
+        private struct lw { public int bad; public Character troll; }
+        private struct yg { public Vector3 at; public float r2; }
+        private struct bcp { public int bad; public System.Random rng; }
+        private struct bct { public int bad; }
+        private struct bcu { public (string, string) pair; }
+        private struct bcv { public GameObject pf; }
+        private struct bcx { public int bad; }
+        private struct ly { public AccessTools.FieldRef<Character, float> stag; }
+        private struct ml { public int bad; }
+        private sealed partial class aus { public int bad; public Player p; public List<GameObject> made; }
+        private partial struct awe { public int bad; }
+        sealed partial class iv { public int bad; public System.Random rng; }
 private static GameObject SpawnAhead(string id,float x,ref aus a){var g=UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(id),a.p.transform.position+Vector3.forward*8+Vector3.right*x,Quaternion.identity);a.made.Add(g);return g;}
 private static void Check(bool ok,string text,ref ave a){if(!ok)a.bad++;Line("  "+text+(ok?"":" ! FAIL"));}
 private static void Check(bool ok,string text,ref avt a){if(!ok)a.bad++;Line("  "+text+(ok?"":" ! FAIL"));}

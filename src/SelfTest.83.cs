@@ -314,8 +314,8 @@ namespace PassiveTree
             // 0.00001.
             foreach (var g in StatText.AttrGrants)
             {
-                float offG = off.Get(g.To), onG = on2.Get(g.To);
-                Ac(offG > onG + 0.00001f, "grant " + g.To + " from " + g.From + ": " + offG.ToString("0.####")
+                float offG = off.Get(g.damage), onG = on2.Get(g.damage);
+                Ac(offG > onG + 0.00001f, "grant " + g.damage + " from " + g.attr + ": " + offG.ToString("0.####")
                     + " without the jewel, " + onG.ToString("0.####") + " with it");
             }
             // Sword and bow attribute points must be positive and the same with and without the

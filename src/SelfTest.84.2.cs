@@ -33,6 +33,20 @@ public static partial class SelfTest
         private struct ScorePass { public int bad; }
         private struct ShieldPass { public int bad; }
         private struct TallyPass { public int bad; }
+        private struct ReportPass { public System.Text.StringBuilder sb; }
+        private struct BuildCodePass { public BuildCode.Build b; }
+        private struct ReachPass { public CraftingStation bench; public List<Container> list; public Container near, far; }
+        private struct WeaponPass { public int bad; public StatSet s; }
+        private struct ShotPass { public Character shooter; public GameObject shotPrefab; }
+        private struct DomeScope { public Collider shell; }
+        private struct BareCostScope { public ItemDrop.ItemData bow; public float[] bare; }
+        private struct ThrowPass { public Mod throwRow; }
+        private struct OddsPass { public Dictionary<ItemCorruption.Outcome, int> counts; }
+        private struct AffixPass { public int bad; public System.Reflection.MethodInfo materialize; public System.Random rng; }
+        private struct MinePass { public int bad; public Player p; public ItemDrop.ItemData bomb; public GameObject flight; public Vector3 fwd; public List<Character> made; }
+        private struct DisenchantPass { public int tested; public List<string> fails; public Inventory inv; public Player p; }
+        private struct HarmPass { public int bad; public Player p; }
+        private struct ChestScope { public ItemDrop.ItemData chest; }
     private static void Bee(string what, bool ok, string got, ref BeekeeperPass a)
     {
         if (!ok)
@@ -235,7 +249,7 @@ public static partial class SelfTest
     }
 
     /// <summary>Whether a shot fired from <paramref name="ownerAt"/> counts as a hit on the shell at <paramref name="hitAt"/>.</summary>
-    private static bool Hits(Vector3 ownerAt, Vector3 hitAt, Vector3 vdir, ref ShotPass a, ref ShellScope b)
+    private static bool Hits(Vector3 ownerAt, Vector3 hitAt, Vector3 vdir, ref ShotPass a, ref DomeScope b)
     {
         // The shooter is moved both through RcPut and directly, so that its transform is at the
         // owner spot before Setup reads it.
@@ -253,7 +267,7 @@ public static partial class SelfTest
         return hit;
     }
 
-    private static float[] Costs(ref CostPass a, ref CostScope b)
+    private static float[] Costs(ref CostPass a, ref BareCostScope b)
     {
         return new[]
         {
@@ -263,7 +277,7 @@ public static partial class SelfTest
         };
     }
 
-    private static float Ratio(float[] now, int i, ref CostScope b)
+    private static float Ratio(float[] now, int i, ref BareCostScope b)
     {
         // The floor of 0.0001 stops a bare cost of zero from dividing by zero. The ratio then
         // becomes very large instead.
@@ -613,7 +627,7 @@ public static partial class SelfTest
         var was = b.chest.m_durability;
         var hit = new HitData();
         hit.m_damage.m_blunt = 100f;
-        ((Character)a.p).DamageArmorDurability(hit);
+        a.p.DamageArmorDurability(hit);
         return was - b.chest.m_durability;
     }
 

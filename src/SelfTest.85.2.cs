@@ -28,6 +28,20 @@ public static partial class SelfTest
         private struct alu { public int bad; }
         private struct alv { public int bad; }
         private struct anr { public int bad; }
+        private struct aji { public Player p; public Vector3 fwd; public List<GameObject> made; public Character sunderer; }
+        private struct akf { public int bad; public Player p; }
+        private struct akp { public int bad; public StatSet s; public int axe, pick, seen; }
+        private struct akr { public Player p; public Container c; public Rings.Kind kind; public System.Random rng; }
+        private struct akt { public Traverse rested; }
+        private struct akw { public WeaponProfile profile; }
+        private struct akx { public int bad; public Player p; }
+        private struct alw { public Player p; }
+        private struct amg { public int bad; }
+        private struct amm { public Player p; public List<GameObject> made; public string runeName; }
+        private struct amr { public int bad; public Player p; public Vector3 fwd, right; public int n; public List<GameObject> made; }
+        private struct ams { public int bad; public TeleportWorld tw; public ZDO gz; }
+        private struct ann { public InventoryGui gui; public System.Reflection.MethodInfo rightClick; }
+        private struct ant { public int bad; public Player p; public WeaponProfile staff; public int impact; }
     /// <summary>A Greydwarf spawned at <paramref name="pos"/> with its AI switched off.</summary>
     static Character frg(Vector3 pos, ref aji ctx)
     {
@@ -230,7 +244,7 @@ public static partial class SelfTest
         var ds = new HitData.DamageTypes { m_slash = 100f };
         var note = new Conversion.Converted();
         var s = Progress.Current.Stats;
-        Conversion.Hit(ref ds, s, HitContext.Building(ctx.profile), note, false);
+        Conversion.Hit(ref ds, s, HitContext.Building(ctx.profile, false, false, false, HitTag.None), note, false);
         DamageModel.Increase(ref ds, s, 0f, note);
         return ds;
     }
@@ -486,7 +500,7 @@ public static partial class SelfTest
         GemPlayer.Invalidate();
         yield return W(0.2f);
     }
-    internal static Node ftp(Cell c)
+    internal static Gems.Node ftp(Cell c)
     {
         // Returns null when the cell has no node in the scheme.
         GemPlayer.Scheme.Nodes.TryGetValue(c.Id, out var n);

@@ -60,7 +60,7 @@ namespace PassiveTree {
         // probes each word once.
         foreach (var word in words.Distinct()) {
           var hits = w.SearchProbe(false, word);
-          var folded = SearchText.FoldForSearch(word);
+          var folded = PassiveTree.UI.SearchText.FoldForSearch(word);
           var missing = ofKind.Where(id => !hits.Contains(id)).ToList();
           // Only nodes of a size outside the three tested kinds can be strangers: a notable hit by
           // the keystone word is never counted here.
@@ -77,7 +77,7 @@ namespace PassiveTree {
       // kind cannot be a way of finding it.
       foreach (var word in new[] { "small", TreeWindow.KindWord(NodeSize.Small) }) {
         var hits = w.SearchProbe(false, word);
-        var folded = SearchText.FoldForSearch(word);
+        var folded = PassiveTree.UI.SearchText.FoldForSearch(word);
         // A small node counts only when the search hit it and its own folded text lacks the word,
         // meaning nothing but its kind could explain the hit.
         int byKindAlone = nodes.Count(n => n.Size == NodeSize.Small && hits.Contains(n.Id) && !OwnText(n).Contains(folded));

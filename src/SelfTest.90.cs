@@ -59,7 +59,7 @@ public static partial class SelfTest
         Conditions.Invalidate();
         // The boundary is inclusive: at exactly half health the player must count as low for its
         // own conditions and also for the low-life subject used on incoming hits.
-        Ac(Levels.IsLow(p) && Conditions.Active(Condition.LowHealth) && TargetSubjects.Of(p).Fits(Subject.VsLowLife), "exactly 50% counts as low health for conditions and incoming target checks");
+        Ac(Levels.IsLow(p) && Conditions.Active(Condition.LowHealth, 0f) && TargetSubjects.Of(p).Fits(Subject.VsLowLife), "exactly 50% counts as low health for conditions and incoming target checks");
         // Regeneration is read while health is low, so the drop seen at 51% can be computed as a
         // difference.
         float lowRegen = equipped.Get(Stat.HealthRegenPct);
@@ -67,12 +67,12 @@ public static partial class SelfTest
         // isolates the damage-taken switch.
         var low = new HitData();
         low.m_damage.m_damage = 100f;
-        Effects.MitigateIncoming(p, low, equipped);
+        Effects.MitigateIncoming(p, low, equipped, null, 0f);
         p.SetHealth(p.GetMaxHealth() * 0.51f);
         Conditions.Invalidate();
         var high = new HitData();
         high.m_damage.m_damage = 100f;
-        Effects.MitigateIncoming(p, high, equipped);
+        Effects.MitigateIncoming(p, high, equipped, null, 0f);
         // Example: if the low hit comes out at 100 and the high one at 115, mult is 1.15, which
         // the check requires within 0.001.
         float mult = high.GetTotalDamage() / low.GetTotalDamage();
@@ -303,7 +303,7 @@ public static partial class SelfTest
                 yield return Wield(p, it);
                 yield return W(0.25f);
                 StatSet s = Progress.Current.Stats;
-                Line("  " + prefab + " + " + id + ": '" + SgItemLine(it) + "' (expected '" + expect + "'); resistance " + F(s.Get(Stat.ResistancePct, Subjects.Of(el))) + ", cap " + F(Resistances.Cap(s, el)) + ", " + word + " damage " + F(s.Get(Stat.IncreasedSubjectDamage, Subjects.Of(el).Slotted())));
+                Line("  " + prefab + " + " + id + ": '" + SgItemLine(it) + "' (expected '" + expect + "'); resistance " + F(s.Get(Stat.ResistancePct, Subjects.Of(el))) + ", cap " + F(Resistances.Cap(s, el)) + ", " + word + " damage " + F(s.Get(Stat.DamagePct, Subjects.Of(el).Slotted())));
             }
         }
 
@@ -314,13 +314,13 @@ public static partial class SelfTest
         ItemDrop.ItemData cr = SgSocketed(p, "ArmorLeatherChest", "PT_SigilOfFire", 'r');
         yield return Wield(p, cr);
         yield return W(0.25f);
-        float rr = Resistances.Of(Progress.Current.Stats, Subject.Fire);
+        float rr = Resistances.Of(Progress.Current.Stats, Subject.Fire, 0f);
         Clear(p);
         Rows(new Mod(Stat.ResistancePct, 1f) { Overs = new[] { Subject.Fire } });
         ItemDrop.ItemData cd = SgSocketed(p, "ArmorLeatherChest", "PT_SigilOfFire", 'd');
         yield return Wield(p, cd);
         yield return W(0.25f);
-        float rd = Resistances.Of(Progress.Current.Stats, Subject.Fire);
+        float rd = Resistances.Of(Progress.Current.Stats, Subject.Fire, 0f);
         Line("  fire resistance with 100% raw: runic chest " + F(rr) + ", divine chest " + F(rd) + " (expected 0.77, 0.78)");
     }
 

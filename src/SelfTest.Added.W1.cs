@@ -1,3 +1,5 @@
+using System.Linq;
+using PassiveTree.Loot;
 using TMPro;
 using UnityEngine;
 using PassiveTree.UI;
@@ -11,6 +13,11 @@ namespace PassiveTree
         static bool ILAcceptsAttack(Player p) =>
             p != null && !p.IsStaggering() && !p.InDodge() && !p.InMinorAction() && !p.IsAttached()
             && !p.IsTeleporting() && p.CanMove();
+
+        // What the item rolled on its affix of that catalog id: the values of its rows, added up;
+        // 0 when it has none.
+        static float RollOf(ItemDrop.ItemData it, string affix) =>
+            GearEnvelope.Of(it)?.Affixes.Where(a => a.Def == affix).SelectMany(a => a.Mods).Sum(m => m.Value) ?? 0f;
 
         // Whether nothing on the layers of mask stands on the line from a to b.
         static bool ClearSight(Vector3 a, Vector3 b, int mask) => !Physics.Linecast(a, b, mask);

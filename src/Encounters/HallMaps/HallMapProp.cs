@@ -249,6 +249,7 @@ namespace PassiveTree.Encounters.HallMaps {
             switch (Kind) {
             case HmKind.Book: text += Use(L.Id("enc.hmap.use.book", "Open the book")); break;
             case HmKind.Merchant: text += Use(L.Id("enc.hmap.use.merchant", "Trade")); break;
+            case HmKind.Repair: text += Use(L.Id("enc.hmap.use.repair", "Mend your gear")); break;
             case HmKind.Portal: text += "\n<color=#9A9A9A>" + HallMapUI.PortalState(Run) + "</color>"
                 + Use(L.Id("enc.hmap.use.portal", "Step through"));
                 break;
@@ -405,6 +406,9 @@ namespace PassiveTree.Encounters.HallMaps {
                     return true;
                 }
                 act();
+                return true;
+            case HmKind.Repair:
+                HallMapRepair.Press(p);
                 return true;
             case HmKind.Chest:
             case HmKind.Rack:

@@ -52,6 +52,9 @@ namespace Selnotix.Api
         /// <summary>True when the running version names the feature.</summary>
         public static bool Has(string feature) => Array.IndexOf(Features, feature) >= 0;
 
+        /// <summary>True when this is a preview build.</summary>
+        public static bool IsPreview => PreviewBuild.On;
+
         /// <summary>Raised with the areas that changed since the last notice.</summary>
         public static event System.Action<string[]> Changed;
 

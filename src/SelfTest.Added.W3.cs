@@ -1,0 +1,21 @@
+using System.Linq;
+
+namespace PassiveTree
+{
+    public static partial class SelfTest
+    {
+        /// The failure tally of a step that counts its checks through F.
+        struct Acc { public int bad; }
+
+        /// A check line counted into the step's own tally.
+        static void F(bool ok, string text, ref Acc a)
+        {
+            if (!ok) a.bad++;
+            Line("  " + text + (ok ? "" : "  ! FAIL"));
+        }
+
+        /// A jewel socket with hidden positions next to it, drawn back by a stone set in it.
+        static bool HasHiddenNodes(Node n)
+            => n.Size == NodeSize.Socket && n.Links.Any(l => Tree.Nodes.TryGetValue(l, out Node m) && JewelReveal.IsJewelSlot(m));
+    }
+}
