@@ -17,22 +17,22 @@ namespace PassiveTree { public static partial class SelfTest {
  static IEnumerator HmEntrancesStep(Player p) { ErrStart(); int shots = 0, probs = 0; Clear(p); p.SetGodMode(true); var cam = Camera.main;
   // Captures the HUD flag, debug time-of-day settings and start position so the finally block and
   // the closing teleport can put them back.
-  var gc = GameCamera.instance; bool hudHidden = Hud.instance != null && Hud.instance.m_userHidden; var env = EnvMan.instance; bool todWas = env != null && env.m_debugTimeOfDay; float todT = env != null ? env.m_debugTime : 0.5f; var body = p.m_visual; var home = p.transform.position; string dir = Path.Combine(HmLookDir, "entrances"); Halls.HallsGate home2 = null;
+  var gc = GameCamera.instance; bool hudHidden = Hud.instance != null && Hud.instance.m_userHidden; var env = EnvMan.instance; bool todWas = env != null && env.m_debugTimeOfDay; float todT = env != null ? env.m_debugTime : 0.5f; var body = p.m_visual; var home = p.transform.position; string dir = Path.Combine(HmLookDir, "entrances"); Encounters.Halls.HallsGate home2 = null;
   // Old jpgs are deleted so the folder holds only this run's frames.
   if (Directory.Exists(dir)) foreach (var f in Directory.GetFiles(dir, "*.jpg")) File.Delete(f);
   try {
    // Forcing clear weather and debug time 0.5 keeps lighting the same in every biome; 0.5 is also
    // the time used for the day frame.
    if (env != null) { env.m_debugTimeOfDay = true; env.m_debugTime = 0.5f; env.SetForceEnvironment("Clear"); }
-   var sites = Halls.HallsGate.KnownSites(); var biomes = new Heightmap.Biome[] { Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth };
-   foreach (var biome in biomes) { var theme = Halls.HallsDefs.ThemeOf(biome); string key = Halls.HallsDefs.ThemeKey(theme);
+   var sites = Encounters.Halls.HallsGate.KnownSites(); var biomes = new Heightmap.Biome[] { Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth };
+   foreach (var biome in biomes) { var theme = Encounters.Halls.HallsDefs.ThemeOf(biome); string key = Encounters.Halls.HallsDefs.ThemeKey(theme);
     // Only variants 'a' and 'b' of the Watch entrance are tried, and only those that exist; a
     // theme with none is skipped without counting a problem.
-    var entries = new List<char> { 'a', 'b' }.Where(e => Halls.HallsRooms.Exists(Halls.HallsRooms.Kind.Entrance, theme, Halls.Trial.Watch, e)).ToList();
+    var entries = new List<char> { 'a', 'b' }.Where(e => Encounters.Halls.HallsRooms.Exists(Encounters.Halls.HallsRooms.NameOf(Encounters.Halls.HallsRooms.Kind.Entrance, theme, Encounters.Halls.Trial.Watch, e))).ToList();
     if (entries.Count == 0) { Line("  " + key + ": no entrance of the new contract yet - skipped"); continue; }
     // Takes the site of this biome closest to the start position; a biome with no site counts as a
     // problem.
-    var site = sites.Where(s => s.Anchor == biome).OrderBy(s => Vector3.Distance(home, s.Pos)).FirstOrDefault(); if (site == null) { Line("  ! " + key + ": no entrance site of this biome in the world"); probs++; continue; }
+    var site = sites.Where(s => s.Biome == biome).OrderBy(s => Vector3.Distance(home, s.Pos)).FirstOrDefault(); if (site == null) { Line("  ! " + key + ": no entrance site of this biome in the world"); probs++; continue; }
     var snap = site.Pos + new Vector3(32f, 0f, 0f);
     // The snap point lies 32 units along x from the site; teleport is retried up to 40 × 0.25 s,
     // then the zone gets up to 120 × 0.5 s to load.
@@ -56,18 +56,18 @@ namespace PassiveTree { public static partial class SelfTest {
     foreach (var gateSide in entries) {
      // Gives names like key-a-day.jpg.
      string Shot(string when) => Path.Combine(dir, key + "-" + gateSide + "-" + when + ".jpg");
-     home2 = Halls.HallsGate.SpawnAt(spot.Value, 0f);
+     home2 = Encounters.Halls.HallsGate.SpawnAt(spot.Value, 0f);
      // Side 'b' maps to variant 1, anything else to 0.
      home2.Setup(theme, gateSide == 'b' ? 1 : 0, "shot-" + key + "-" + gateSide);
      yield return W(1.5f);
-     var ruin = Halls.HallsRooms.Get(Halls.HallsRooms.Kind.Entrance, theme, Halls.Trial.Watch, gateSide);
+     var ruin = Encounters.Halls.HallsRooms.Get(Encounters.Halls.HallsRooms.Kind.Entrance, theme, Encounters.Halls.Trial.Watch, gateSide);
      var tr = home2.transform;
      Vector3 At(Vector3 v) => tr.TransformPoint(v);
-     Halls.HallsRun.Place(p, At(new Vector3(0f, 0.5f, -26f)));
+     Encounters.Halls.HallsRun.Place(p, At(new Vector3(0f, 0.5f, -26f)));
      yield return W(1f);
      // World position of the ruin's "gate" anchor; both cameras aim their clear view at it.
      var link = At(ruin.Anchor("gate", new Vector3(0f, 1.4f, 0f)));
-     List<Renderer> saved = null; int gs = ruin.SizeOf("gate", 0);
+     List<Renderer> saved = null; var gs = ruin.SizeOf("gate", 0);
      var col = home2.GetComponent<BoxCollider>();
      // FreeCamera gives null when it finds no spot, with the reason in the out string that is
      // logged next.
@@ -98,7 +98,7 @@ namespace PassiveTree { public static partial class SelfTest {
      }
      if (env != null) env.m_debugTime = 0.5f;
      // Ash theme: every cliff_ashlands8 renderer of the entrance must draw with a working shader, not the error shader.
-     if (theme == Halls.Theme.Ash) {
+     if (theme == Encounters.Halls.Theme.Ash) {
       var cliffs = home2.GetComponentsInChildren<Renderer>(true).Where(r => r != null && r.name.Contains("cliff_ashlands8")).ToList();
       if (cliffs.Count == 0) Line("  ash-" + gateSide + ": no cliff_ashlands8 renderer in the built entrance");
       // Materials are grouped by shader name, with AgNone standing in for a null shader, so each

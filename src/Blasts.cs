@@ -373,6 +373,9 @@ namespace PassiveTree
         static class Aoe_Trigger { static void Prefix() => depth++; static void Finalizer() => depth = Mathf.Max(0, depth - 1); }
         [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.OnDestroy))]
         static class Scene_End { static void Postfix() => depth = 0; }
+        /// <summary>The area factor of the local player's last swing (read by the self-test).</summary>
+        internal static float LastSwingArea = -1f;
+
         // The local player's swings and area attacks grow with the area and range
         // stats for the duration of the trigger; everything is put back afterwards.
         [HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger))]
@@ -396,6 +399,7 @@ namespace PassiveTree
                 // Built once, the same scope for the area and the range of this swing.
                 var scope = SwingScope(PassiveTree.WeaponAffixes.For(__instance), PassiveTree.SecondaryAttacks.IsCurrent(__instance.m_character), PassiveTree.Slams.IsSlam(__instance));
                 float growth = AreaFactor(Progress.Current?.Stats, scope);
+                LastSwingArea = growth;
                 // An area attack keeps its range. Only its width grows.
                 float reach = t == Attack.AttackType.Area ? 1f : RangeFactor(Progress.Current?.Stats, scope);
                 // When the area factor is 1 but the range factor is not, only the range changes.

@@ -294,10 +294,10 @@ namespace PassiveTree
         /// </summary>
         private static void MirrorBossRoll(string id, int seed, Action<bool, string> ac)
         {
-            // The table is found by seed and the entry by name; either may be null, and the first
+            // The table is the one holding an entry for the item; either may be null, and the first
             // two checks still log before the early return.
-            LootCatalog.TableDef t = LootCatalog.Tables.Find(x => x.Seed == seed);
-            LootCatalog.EntryDef e = t != null ? t.Entries.Find(x => x.Name == id) : null;
+            LootCatalog.TableDef t = LootCatalog.Tables.Find(x => x.Entries.Exists(y => y.Id == id));
+            LootCatalog.EntryDef e = t != null ? t.Entries.Find(x => x.Id == id) : null;
             ac(t != null && t.Events.Length == 1 && t.Events[0] == "mirror-boss",
                 "the table rolls only at a boss killed behind the glass: ["
                 + (t != null ? string.Join(",", t.Events) : "") + "]");
@@ -337,6 +337,21 @@ namespace PassiveTree
             }
             ac(hit == 0 && hit2 == 0, "the far side's other events give none of it: mirror-kill "
                 + hit + ", mirror-reflection " + hit2);
+
+            // n simulated boss kills, counting drops of the item; kill i of this seed is
+            // i + seed * 100000, so runs of different seeds do not overlap.
+            int Draws(string creature, int level, bool inside, int n)
+            {
+                int count = 0;
+                List<ItemDrop.ItemData> drops = new List<ItemDrop.ItemData>();
+                for (int i = 0; i < n; i++)
+                {
+                    drops.Clear();
+                    MirrorShard.BossUniques(BossKill(creature, level, i + seed * 100000), drops, inside);
+                    count += drops.Count(x => x.m_dropPrefab != null && x.m_dropPrefab.name == id);
+                }
+                return count;
+            }
         }
 
         private static bool FbAuto

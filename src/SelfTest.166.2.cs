@@ -18,6 +18,8 @@ namespace PassiveTree
             public int bad;
         }
 
+        static void Check(bool ok, string s, ref Ag a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
         internal static IEnumerator Dupes1023(Player p)
         {
             ErrStart();

@@ -15,6 +15,22 @@ namespace PassiveTree
         // Visual check of the rune vein and the chisel: spawns a vein next to
         // the player, hits it without and then with the chisel, and saves
         // screenshots and a text report.
+        private struct VeinRun { public Player p; public MineRock5 rock; }
+
+        // Chunks still standing: the vein's enabled colliders on active objects.
+        private static int chunks(ref VeinRun a)
+            => a.rock.GetComponentsInChildren<Collider>().Count(c => c.enabled && c.gameObject.activeInHierarchy);
+
+        // A pickaxe blow on the collider: 30 pickaxe damage at tool tier 4, dealt by the run's player.
+        private static HitData hand(Collider c, ref VeinRun a)
+        {
+            var h = new HitData { m_point = c.bounds.center, m_hitCollider = c };
+            h.m_damage.m_pickaxe = 30f;
+            h.m_toolTier = 4;
+            h.SetAttacker(a.p);
+            return h;
+        }
+
         static IEnumerator RunTalmevik(Player p)
         {
             VeinRun a = default;

@@ -297,7 +297,7 @@ public static partial class SelfTest
         {
             Character shooter = SelfTest.RcSpawn("Greydwarf", center, at);
             // The null-conditional chain leaves the arrow projectile null if any link is missing.
-            // The fire pair of shooter and projectile is then passed by ref to every imw call.
+            // The fire pair of shooter and projectile then goes into the shot every Hits call takes.
             ItemDrop.ItemData wood = ObjectDB.instance.GetItemPrefab("ArrowWood")?.GetComponent<ItemDrop>()?.m_itemData;
             (Character, GameObject) fire = (shooter, wood != null ? wood.m_shared?.m_attack?.m_attackProjectile : null);
             try
@@ -319,6 +319,8 @@ public static partial class SelfTest
                     // The aim direction is the player's forward vector with its height removed and
                     // rescaled to length 1, so every offset below stays level.
                     Vector3 he = at; he.y = 0f; he.Normalize();
+                    ShotPass shot = new ShotPass { shooter = fire.Item1, shotPrefab = fire.Item2 };
+                    DomeScope wallShell = new DomeScope { shell = shell };
 
                     // Where a chest-height ray outward from 16 m meets the shell, if it does.
                     bool towardShell = Physics.Raycast(c + he * 16f + Vector3.up * 1.4f, he, out RaycastHit probe, 2.5f, -1, QueryTriggerInteraction.Ignore)
@@ -337,9 +339,9 @@ public static partial class SelfTest
                     // one. Otherwise the computed point at chest height is used.
                     Vector3 aimA = towardShell ? probe.point : c + he * depth + Vector3.up * 1.4f;
                     Vector3 fromInside = c + he * 15.5f;
-                    // The result of imw is read as whether the arrow hit the shell. The shot
+                    // The result of Hits is read as whether the arrow hit the shell. The shot
                     // starts at 15.5 m out, inside the 18 m radius.
-                    bool hitInside = SelfTest.imw(fromInside, aimA, he, ref fire, ref shell);
+                    bool hitInside = SelfTest.Hits(fromInside, aimA, he, ref shot, ref wallShell);
                     SelfTest.C1027(hitInside, $"chest-height shot from inside at {(aimA - c).magnitude:0.##} m, nothing behind the shell: blocked (hit shell {hitInside})");
 
                     // A greydwarf pressed to the rim is reached; moved just outside the dome, it is shielded.
@@ -352,13 +354,13 @@ public static partial class SelfTest
                         // exactly where the check expects.
                         SelfTest.RcPut(rim, c + he * 17.75f);
                         yield return SelfTest.W(0.1f);
-                        bool coneHit = SelfTest.imw(fromInside, aimA, he, ref fire, ref shell);
+                        bool coneHit = SelfTest.Hits(fromInside, aimA, he, ref shot, ref wallShell);
                         SelfTest.C1027(!coneHit, $"enemy pressed to the rim right behind the shell: the arrow passes to it (hit shell {coneHit})");
                         // Moving it to 18.6 m puts it beyond the 18 m radius. The same shot is
                         // then expected to hit the shell.
                         SelfTest.RcPut(rim, c + he * 18.6f);
                         yield return SelfTest.W(0.1f);
-                        bool outsideShieldHit = SelfTest.imw(fromInside, aimA, he, ref fire, ref shell);
+                        bool outsideShieldHit = SelfTest.Hits(fromInside, aimA, he, ref shot, ref wallShell);
                         SelfTest.C1027(outsideShieldHit, $"enemy just outside the dome behind the shell: blocked (hit shell {outsideShieldHit})");
                         // The rim greydwarf is removed here, since the finally block below only
                         // removes the shooter and the dome.
@@ -370,7 +372,7 @@ public static partial class SelfTest
                     }
 
                     // Shot B: from outside the dome, an arrow flying in hits the shell.
-                    bool hitOutside = SelfTest.imw(c + he * ArenaRadius, c + he * 17.9f + Vector3.up * 0.8f, -he, ref fire, ref shell);
+                    bool hitOutside = SelfTest.Hits(c + he * ArenaRadius, c + he * 17.9f + Vector3.up * 0.8f, -he, ref shot, ref wallShell);
                     SelfTest.C1027(hitOutside, $"shooter outside, arrow flying in: it hits the shell (hit shell {hitOutside})");
                 }
             }

@@ -42,7 +42,7 @@ namespace PassiveTree {
                 // Leech state is cleared here, again before the staff part, and in finally, so
                 // each phase starts from the same state.
                 DamageNet.ForgetLeech();
-                foe = GbFoe(p, 4f);
+                foe = GbFoe(p, 4f, 0f);
                 yield return W(0.6f);
                 Ac(foe != null, "a greydwarf stands in front");
                 if (foe != null) {
@@ -92,7 +92,7 @@ namespace PassiveTree {
                     yield return Wield(p, other, 4f);
                     yield return SpWait(() => other.m_equipped, 2f);
                     // The monster family stays live: its drain comes back to us.
-                    GbKill(foe); foe = GbFoe(p, 8f);
+                    GbKill(foe); foe = GbFoe(p, 8f, 0f);
                     yield return W(0.6f);
                     SpAim(p, foe); // the staff does not rotate itself
                     // Adding 600 eitr and then spending half of the maximum leaves the pool at

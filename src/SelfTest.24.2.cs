@@ -30,7 +30,7 @@ namespace PassiveTree
             {
                 foreach (RoomDef r in HallMapDefs.Rooms)
                 {
-                    Sprite icon = Furniture(r.Id);
+                    Sprite icon = ItemIcon(r.Id);
                     // Icons of any width but 64 are listed as failures, since the compare is done
                     // at 64 px.
                     if (icon == null || icon.texture == null || icon.texture.width != 64)
@@ -39,7 +39,7 @@ namespace PassiveTree
                         continue;
                     }
 
-                    float err = Diff(HallMapItems.Pixels(icon, 64), Quad(HallMapItems.TabletLayer(r), HallMapItems.SignLayer(r)));
+                    float err = MeanColorDiff(HallMapItems.Pixels(icon, 64), CompositeSign(HallMapItems.TabletLayer(r), HallMapItems.SignLayer(r)));
                     worst = Mathf.Max(worst, err);
                     // A room fails once its pixel error reaches LumClipMax; worst keeps the
                     // largest error seen, for the report.
@@ -53,7 +53,7 @@ namespace PassiveTree
             Ac(missing.Count == 0 && sample.Count == 0,
                 sample.Count == 0 ? $"all {HallMapDefs.Rooms.Count} room icons are their tablet + sign layers, 1:1 (worst error {worst:0.000})" : "rooms not on their painted layers: " + string.Join(AgComma, sample));
 
-            Sprite roomsMap = Furniture("PT_HallMap");
+            Sprite roomsMap = ItemIcon("PT_HallMap");
             Ac(roomsMap != null && roomsMap == HallMapItems.Layer("map"), "the map of the halls shows the painted map layer");
             // A few rooms, a gate on the map, and the window open on it.
             string[] rooms =
@@ -538,7 +538,7 @@ namespace PassiveTree
                     // Carrying the relic sends the player to the pedestal; without it, to the
                     // relic to pick it up.
                     bool carrying = p.GetInventory().GetAllItems().Any(i => HallsUse.IsRelic(i, run));
-                    HallsProp target = HProps(run, carrying ? PropKind.Pedestal : PropKind.Relic).FirstOrDefault();
+                    HallsProp target = HProps(run, carrying ? PropKind.Pedestal : PropKind.Niche).FirstOrDefault();
                     if (target != null)
                     {
                         target.Interact(p, false, false);

@@ -304,15 +304,15 @@ namespace PassiveTree
             int preset0 = DifficultyPreset.Chosen != null ? DifficultyPreset.Chosen.Value : -1;
             try
             {
-                if (fuv("clones"))
+                if (BossSelected("clones"))
                     HmBossClones();
-                if (fuv("top"))
+                if (BossSelected("top"))
                     yield return HmBossTop(p);
-                if (fuv("hildir"))
+                if (BossSelected("hildir"))
                     yield return HmBossHildir(p);
                 // The empty and preset checks share one pass, and each flag turns its part on.
-                if (fuv("empty") || fuv("preset"))
-                    yield return HmBossEmpty(p, fuv("empty"), fuv("preset"));
+                if (BossSelected("empty") || BossSelected("preset"))
+                    yield return HmBossEmpty(p, BossSelected("empty"), BossSelected("preset"));
             }
             finally
             {

@@ -270,7 +270,7 @@ public static partial class SelfTest
         // the player can never be dead
         var inHealth = new Mod(Stat.BloodReserve, 1f, false) { Overs = new[] { Subject.Minion } };
         var deathless = new Mod(Stat.Deathless, 1f, false) { Form = Form.Flat };
-        Rows(inHealth, deathless, irm(0.5f));
+        Rows(inHealth, deathless, MinionReservationMod(0.5f));
         yield return W(0.5f);
         // Recomputed after the wait, so maximum health reflects the rows just set.
         Effects.RecomputeFood(p);
@@ -284,7 +284,7 @@ public static partial class SelfTest
         // Sizes the pool to four and a half calls plus one; with each = 20 and pool0 = 60, extra
         // is 31 and the pool becomes 91.
         float extra = each * 4.5f + 1f - pool0;
-        Rows(inHealth, deathless, irm(0.5f), irl(extra));
+        Rows(inHealth, deathless, MinionReservationMod(0.5f), HealthMod(extra));
         yield return W(0.5f);
         Effects.RecomputeFood(p);
         float pool = p.GetMaxHealth();
@@ -313,11 +313,11 @@ public static partial class SelfTest
         Ac(!MinionReserve.CanPay(p, cost, -1f, 1), $"no room for one more: CanPay {MinionReserve.CanPay(p, cost, -1f, 1)} (expected false)");
         // The first, second and last summons are recorded before the shrink, so the checks further
         // down can tell which ones left.
-        ZDOID oldest = irn(born[0]), second = irn(born[1]), newest = irn(born[born.Count - 1]);
+        ZDOID oldest = NetId(born[0]), second = NetId(born[1]), newest = NetId(born[born.Count - 1]);
 
         // The pool shrinks by one and a half calls: the oldest two leave, and maximum health
         // stays steady once the change is in
-        Rows(inHealth, deathless, irm(0.5f), irl(extra - each * 1.5f));
+        Rows(inHealth, deathless, MinionReservationMod(0.5f), HealthMod(extra - each * 1.5f));
         yield return W(ArenaBumpsMax);
         Effects.RecomputeFood(p);
         // Sampled once the change has landed: held health and maximum health both steady.
@@ -357,7 +357,7 @@ public static partial class SelfTest
             $"a call after the overflow pays like any other: room {room}, CanPay {can}, summoned {got}, alive {Mine(p).Count}, held {MinionReserve.HealthHeld:0.#}");
 
         // Back to steady food: the pool returns to its base.
-        Rows(inHealth, deathless, irm(0.5f));
+        Rows(inHealth, deathless, MinionReservationMod(0.5f));
         yield return W(ArenaBumpsMax);
         Effects.RecomputeFood(p);
         yield return W(2f);

@@ -54,7 +54,7 @@ namespace PassiveTree
                     if (target == "defences") { continue; }
                     // A link counts as dead only when neither a wiki term nor a stat scale answers
                     // to it.
-                    if (Wiki.Find(target) == null && StatText.Scale(target) == null && !target.Contains(":"))
+                    if (Wiki.Find(target) == null && StatText.Scale(target, null) == null && !target.Contains(":"))
                     { dead += 1; if (linkText.Length == 0) { linkText = t.Key + " -> " + target; } }
                 }
             }

@@ -21,7 +21,7 @@ namespace PassiveTree
             // summary.
             ctx.bad = 0;
             Clear(ctx.p);
-            Rows(new[] { new Mod(Stat.MasterySlam1, 1f, flat: false), new Mod(Stat.AreaPct, 1.1f, flat: false) });
+            Rows(new[] { new Mod(Stat.MasterySlam1, 1f, false), new Mod(Stat.AreaPct, 1.1f, false) });
             ctx.p.SetGodMode(true);
             yield return ToArena(ctx.p);
 
@@ -137,6 +137,24 @@ namespace PassiveTree
             Rows(Array.Empty<Mod>());
             Line("  world533: " + (ctx.bad == 0 ? "OK" : ctx.bad + " problem(s)"));
             Line("  errors: " + ErrStop());
+        }
+
+        private sealed class acl
+        {
+            public Player p;
+            public int bad;
+            // the targets' health before the slam, in target order
+            public float[] health;
+
+            internal void qoo(bool ok, string s) { if (!ok) bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+
+            // whether the i-th target lost health since the baseline
+            internal bool qop(Character c, int i) => c != null && c.GetHealth() < health[i];
+
+            internal string qoq(Character c, int i) => c == null ? "gone" : c.m_name + " -" + (health[i] - c.GetHealth()).ToString("0");
+
+            // gates nearest the player first
+            internal float qor(Teleport t) => Vector3.Distance(t.transform.position, p.transform.position);
         }
     }
 }

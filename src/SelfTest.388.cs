@@ -251,13 +251,13 @@ namespace PassiveTree
 
                 // The checks expect out-of-combat behaviour after Calm.TestQuiet and in-combat
                 // behaviour after Calm.Touch; two frames pass before checking.
-                Calm.TestQuiet();
+                PassiveTree.Calm.TestQuiet();
                 yield return null;
                 yield return null;
 
                 // Without the keystone nothing changes: the weapon goes the game's way.
                 Ac(!QuickSwap.IsMarked(sword), "without the keystone nothing is marked");
-                Calm.Touch();
+                PassiveTree.Calm.Touch();
                 p.UseItem(inv, sword, false);
                 yield return null;
                 // Without the stat the sword is not equipped yet but sits in the action queue; the
@@ -266,7 +266,7 @@ namespace PassiveTree
                 yield return W(1f);
 
                 p.UnequipAllItems();
-                Calm.TestQuiet();
+                PassiveTree.Calm.TestQuiet();
                 // A flat QuickSwap 1 is granted; after two frames sword and bow, the first two
                 // cells, should be marked, while the mead and the axe in later cells should not.
                 Rows(new Mod(Stat.QuickSwap, 1f, false) { Form = Form.Flat });
@@ -283,7 +283,7 @@ namespace PassiveTree
                 // This snapshot of every hotbar item's x position is what the final check compares
                 // against after combat ends.
                 Dictionary<ItemDrop.ItemData, int> cell = inv.GetAllItems().Where(i => i.m_gridPos.y == 0).ToDictionary(i => i, i => i.m_gridPos.x);
-                Calm.Touch();
+                PassiveTree.Calm.Touch();
                 yield return null;
                 int bowPlace = bow.m_gridPos.x;
                 // There is no yield between UseItem and the checks, so the equip must complete
@@ -311,7 +311,7 @@ namespace PassiveTree
                 Ac(!p.IsItemEquiped(axe), "an unmarked weapon still goes the game's way in combat");
                 yield return W(1f);
 
-                Calm.TestQuiet();
+                PassiveTree.Calm.TestQuiet();
                 yield return null;
                 yield return null;
                 // Once Calm.TestQuiet has run and two frames have passed, every snapshotted item
@@ -324,7 +324,7 @@ namespace PassiveTree
                 // Rows() with no arguments and a final Calm.TestQuiet run on every exit, so the
                 // QuickSwap stat and the combat state don't stay on after the test.
                 Rows();
-                Calm.TestQuiet();
+                PassiveTree.Calm.TestQuiet();
             }
             Line("  quickswap: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
         }

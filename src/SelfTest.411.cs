@@ -23,10 +23,10 @@ public static partial class SelfTest {
     StatSet none = new();
     Check(Mathf.Abs(CreatureBonuses.MinionChance(null) - 0.05f) < 1e-5f && Mathf.Abs(CreatureBonuses.MinionChance(none) - 0.05f) < 1e-5f,
       "minions have 5% base critical chance without bonuses", ref bad);
-    none.AddAll(new Mod(Stat.CritChance, ArenaBumpsMax) { Form = Form.Inc, Overs = [Subject.Minion] });
+    none.AddAll([new Mod(Stat.CritChance, ArenaBumpsMax) { Form = Form.Inc, Overs = [Subject.Minion] }]);
     // The 30% increase multiplies the 5% base: 0.05 × 1.3 = 0.065.
     Check(Mathf.Abs(CreatureBonuses.MinionChance(none) - 0.065f) < 1e-5f, "30% increased minion critical chance scales 5% to 6.5%", ref bad);
-    none.AddAll(new Mod(Stat.CritChance, 1f) { Form = Form.Inc, Overs = [Subject.Bows] });
+    none.AddAll([new Mod(Stat.CritChance, 1f) { Form = Form.Inc, Overs = [Subject.Bows] }]);
     Check(Mathf.Abs(CreatureBonuses.MinionChance(none) - 0.065f) < 1e-5f, "player bow critical bonuses do not affect minions", ref bad);
     Rows(new Mod(Stat.CritChance, ArenaBumpsMax) { Form = Form.Inc, Overs = [Subject.Minion] });
     // The wait gives the live stat rows time to be written to the player's ZDO before they are
@@ -38,11 +38,11 @@ public static partial class SelfTest {
     Rows();
 
     // t1860 (task 534): configured range falloff landmarks.
-    Check(Mathf.Abs(RangedFalloff.Factor(GbClear) - 1f) < 1e-4f && Mathf.Abs(RangedFalloff.Factor(18f) - .8f) < 1e-4f
-      && Mathf.Abs(RangedFalloff.Factor(28f) - 0.2f) < 1e-4f && Mathf.Abs(RangedFalloff.Factor(50f) - 0.2f) < 1e-4f,
+    Check(Mathf.Abs(RangedFalloff.Factor(GbClear, 1f) - 1f) < 1e-4f && Mathf.Abs(RangedFalloff.Factor(18f, 1f) - .8f) < 1e-4f
+      && Mathf.Abs(RangedFalloff.Factor(28f, 1f) - 0.2f) < 1e-4f && Mathf.Abs(RangedFalloff.Factor(50f, 1f) - 0.2f) < 1e-4f,
       "t1860 real configured range landmarks: ", ref bad);
     StatSet both = new();
-    both.AddAll(new Mod(Stat.RangePct, 1f) { More = true, Overs = [Subject.Shooting, Subject.Falloff] }); // audit rows (34/48): exact stored stat + scope
+    both.AddAll([new Mod(Stat.RangePct, 1f) { More = true, Overs = [Subject.Shooting, Subject.Falloff] }]); // audit rows (34/48): exact stored stat + scope
     float stretch = RangedFalloff.Stretch(both);
     // A 100% more range bonus doubles the stretch, so the 0.8 landmark moves from 18 to 36 units.
     Check(Mathf.Abs(stretch - 2f) < 1e-4f && Mathf.Abs(RangedFalloff.Factor(36f, stretch) - .8f) < 1e-4f,
@@ -50,14 +50,14 @@ public static partial class SelfTest {
     var bow = Give(p, "BowFineWood"); var axe = Give(p, "AxeFlint");
     Attack bowRow = bow.m_shared.m_attack.Clone(); bowRow.m_weapon = bow; bowRow.m_character = p;
     Attack axeRow = axe.m_shared.m_attack.Clone(); axeRow.m_weapon = axe; axeRow.m_character = p;
-    StatSet acc = new(); acc.AddAll(new Mod(Stat.AccuracyPct, .1f), new Mod(Stat.AccuracyPct, .4f) { Overs = [Subject.Bows] }); // audit 1: shared, not ranged, scope
+    StatSet acc = new(); acc.AddAll([new Mod(Stat.AccuracyPct, .1f), new Mod(Stat.AccuracyPct, .4f) { Overs = [Subject.Bows] }]); // audit 1: shared, not ranged, scope
     // The bow sums the shared and bow-scoped values, 0.1 + 0.4 = 0.5. The axe gets only the shared
     // part.
     Check(Mathf.Abs(TamingHunting.AccuracyFactor(acc, bowRow) - .5f) < .001f && Mathf.Abs(TamingHunting.AccuracyFactor(acc, axeRow) - LumShare) < .001f,
       "audit 1 accuracy includes bow scope once and excludes it from other weapons", ref bad);
     Check(ProjectileMods.VolleySpread(acc, bowRow) < ProjectileMods.VolleySpread(acc, axeRow), "audit 1 additional projectiles use the same scoped accuracy", ref bad);
 
-    StatSet immob = new(); immob.AddAll(new Mod(Stat.ImmobilizeChance, .2f), new Mod(Stat.AilmentBuildPct, .5f) { Overs = [Subject.Immobilize] });
+    StatSet immob = new(); immob.AddAll([new Mod(Stat.ImmobilizeChance, .2f), new Mod(Stat.AilmentBuildPct, .5f) { Overs = [Subject.Immobilize] }]);
     // The 50% increased build-up scales the 20% chance to 0.2 × 1.5 = 0.3.
     Check(Mathf.Abs(Immobilize.ChanceFor(null, false, immob, Subjects.None) - ArenaBumpsMax) < 1e-5f, "immobilize increased build-up scales application chance from 20% to 30%", ref bad);
     var raq = RcSpawn("Greydwarf", p.transform.position + p.transform.forward * 3f, -p.transform.forward);
@@ -66,7 +66,7 @@ public static partial class SelfTest {
     raq.SetMaxHealth(10000f); raq.SetHealth(10000f); Calm([raq]); p.EquipItem(bow, false);
     var hit = new HitData { m_skill = Skills.SkillType.Bows, m_ranged = true }; hit.m_damage.m_pierce = 100f;
     CriticalHits.Remember(hit, 1f, false);
-    StatSet imp = new(); imp.AddAll(new Mod(Stat.AilmentBuildPct, .5f) { Overs = [Subject.Impale, Subject.Bows] }, new Mod(Stat.AilmentDamagePct, .5f) { Overs = [Subject.Impale, Subject.Bows] });
+    StatSet imp = new(); imp.AddAll([new Mod(Stat.AilmentBuildPct, .5f) { Overs = [Subject.Impale, Subject.Bows] }, new Mod(Stat.AilmentDamagePct, .5f) { Overs = [Subject.Impale, Subject.Bows] }]);
     float impBase = Impale.Chance(100f, raq, new StatSet(), false, 0f, hit), impRow = Impale.Chance(100f, raq, imp, false, 0f, hit);
     // Both bonuses are scoped to Impale and Bows, so they apply only because the hit carries the
     // bow skill. The per-stack damage is compared with a baseline that has no stats and no hit

@@ -37,9 +37,9 @@ public static partial class SelfTest
 		yield return Until(() => run.Door == 2, 60f);
 		// The entrance walk does not pass mine: true, unlike the later walks; its outcome is
 		// ignored.
-		yield return HmWalk(run, run.World(run.Plan.Entry.At + new Vector3(0f, 0f, -6f)), 40f, (bool ok, string s) => { }, alive: true, mine: false);
+		yield return HmWalk(run, run.World(run.Plan.Entry.At + new Vector3(0f, 0f, -6f)), 40f, (bool ok, string s) => { });
 		yield return Until(() => run.Status == 3, 10f);
-		Character[] array = run.Mobs();
+		Character[] array = run.Mobs().ToArray();
 		foreach (Character c in array)
 		{
 			c.Damage(HKill(Player.m_localPlayer, c.transform.position));
@@ -69,7 +69,7 @@ public static partial class SelfTest
 					{
 						Line("    walk: " + s);
 					}
-				}, alive: true, mine: true);
+				});
 			}
 		}
 		yield return HmWalk(run, run.World(run.Plan.ArenaAt + new Vector3(0f, 0f, 14f)), 60f, delegate(bool ok, string s)
@@ -78,7 +78,7 @@ public static partial class SelfTest
 			{
 				Line("    walk: " + s);
 			}
-		}, alive: true, mine: true);
+		});
 		// Role 2 on a mob's ZDO marks a boss here and in every later filter.
 		yield return Until(() => (from c in run.Mobs(run.Plan.BossIndex)
 			where c.m_nview.GetZDO().GetInt("pt.hmap.role") == 2
@@ -121,7 +121,7 @@ public static partial class SelfTest
 			(string, string, int)[] array2 = probes;
 			foreach (var (text2, name, role) in array2)
 			{
-				Character c = run.SpawnMob(name, at, cell, role);
+				Character c = run.SpawnMob(name, at, cell, role, 0);
 				if (c == null)
 				{
 					// A failed spawn stores stars -1, which fails the later easy.stars >= 0 test

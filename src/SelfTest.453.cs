@@ -78,7 +78,7 @@ private static IEnumerator Spells1124Step(Player p)
       // Passes only if the linked gem's Input is the On Hit node and its reserve matches the cost,
       // while the club's own attack is not turned into a staff spell.
       Ac(ReferenceEquals(gMeta.Input, gInput) && !GemTechniques.ByHand(gMeta) && cost > 0f && Mathf.Abs(gInput.Reserve - cost) < 0.6f && !StaffSpells.Is(club.m_shared.m_attack), $"On Hit beside Fireball feeds it (not by hand), reserves its cost {gInput.Reserve:0.#} (the staff's cast: {cost:0.#}); the club's attack stays its own");
-      var foe = GbFoe(p, 8f); adds.Add(foe);
+      var foe = GbFoe(p, 8f, 0f); adds.Add(foe);
       yield return W(0.5f);
 
       // 2. A full On Hit gem casts Fireball on a club hit; with a sword it waits.

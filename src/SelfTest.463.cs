@@ -177,7 +177,7 @@ namespace PassiveTree
             yield return W(0.7f);
             // A 40-fire hit, then a wait of ArenaBumpsMax, after which the dummy must carry the
             // burning effect.
-            Dealt(new HitData.DamageTypes { m_fire = 40f }, cooldown: true);
+            Dealt(new HitData.DamageTypes { m_fire = 40f }, ranged: true);
             yield return W(ArenaBumpsMax);
             Ac(foe.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning), $"Answering Heat: the attacker burns {foe.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning)}");
             Rows(Jou(Stat.EnchantRime));
@@ -275,6 +275,33 @@ namespace PassiveTree
             Clear(p);
             Rows();
             Line("  t0enchants: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+
+            static Mod Jou(Stat st) => new Mod(st, 1f, false) { Form = Form.Flat };
+
+            // Healing to full first makes the drop in health the damage taken.
+            float Dealt(HitData.DamageTypes d, HitData.HitType type = HitData.HitType.EnemyHit, bool ranged = false)
+            {
+                p.SetHealth(p.GetMaxHealth());
+                float before = p.GetHealth();
+                var hit = new HitData { m_damage = d, m_hitType = type, m_ranged = ranged, m_point = p.GetCenterPoint() };
+                hit.SetAttacker(foe);
+                p.ApplyDamage(hit, false, false, HitData.DamageModifier.Normal);
+                return before - p.GetHealth();
+            }
+
+            // Depth is forced to 1.0; the method writes the slowed speed back into args[0].
+            float NetSpeed(ref NetArena a)
+            {
+                p.m_cashedInLiquidDepth = 1.0f;
+                var args = new object[] { 5f };
+                a.resist.Invoke(p, args);
+                return (float)args[0];
+            }
+        }
+
+        private struct NetArena
+        {
+            public System.Reflection.MethodInfo resist;
         }
     }
 }

@@ -34,7 +34,7 @@ namespace PassiveTree
         for (var m = 0; m < 16; m++)
         {
           var open = 0; for (var k = 0; k < 4; k++) if ((m & (1 << k)) != 0) open++;
-          var want = open == 0 ? CellShape.Dead : open == 1 ? CellShape.End : open == 4 ? CellShape.Cross
+          var want = open == 0 ? CellShape.None : open == 1 ? CellShape.End : open == 4 ? CellShape.Cross
             : open == 3 ? CellShape.Tee : (m == 5 || m == 10) ? CellShape.Line : CellShape.Corner;
           if (HallMapTags.ShapeOf(m) != want) badShapes++;
         }
@@ -177,7 +177,7 @@ namespace PassiveTree
         // Launching the same map twice must return the same run name, derived by RunIdOf from the
         // map id, leave exactly one record, and set its status to Running.
         Ac(first.ok && first.done == 1 && first.name == HallMapRun.RunIdOf(run.Id)
-           && same.ok && same.done == 1 && same.name == first.name && HmRecords(run.Id) == 1 && record != null && record.GetInt("hm.status", 0) == (int)HallMapStatus.Running,
+           && same.ok && same.done == 1 && same.name == first.name && HmRecords(run.Id) == 1 && record != null && record.GetInt("hm.status", 0) == HallMapRun.SReady,
            $"launch: {first.name} (done x{first.done}), again: {same.name} (done x{same.done}) - one map, one run, {HmRecords(run.Id)} record, status {record?.GetInt("hm.status", 0)}");
 
         // Skipped when no record was found; the check above has already failed in that case.
@@ -185,15 +185,15 @@ namespace PassiveTree
         {
           // Setting the status back to Launching mimics a crash in mid-launch; the relaunch must
           // reuse the run and record and end at Running again.
-          record.Set("hm.status", (int)HallMapStatus.Launching);
+          record.Set("hm.status", HallMapRun.SLaunching);
           (bool ok, string name, int done) crashed = HmLaunch(run, p.GetPlayerID());
-          Ac(crashed.ok && crashed.name == first.name && HmRecords(run.Id) == 1 && record.GetInt("hm.status", 0) == (int)HallMapStatus.Running,
+          Ac(crashed.ok && crashed.name == first.name && HmRecords(run.Id) == 1 && record.GetInt("hm.status", 0) == HallMapRun.SReady,
              $"after a crash in Launching the same map resumes the same run: {crashed.ok} {crashed.name}, records {HmRecords(run.Id)}");
         }
         if (record != null)
         {
           // A Spent record must be refused with the exact reason "spent".
-          record.Set("hm.status", (int)HallMapStatus.Spent);
+          record.Set("hm.status", HallMapRun.SWon);
           (bool ok, string reason, int done) spent = HmLaunch(run, p.GetPlayerID());
           Ac(!spent.ok && spent.reason == "spent" && spent.done == 1, "a spent map is refused: " + spent.reason);
         }

@@ -303,6 +303,38 @@ namespace PassiveTree
             // applied them.
             Gone(gd);
             Rows();
+
+            // Puts the player back on the arena spot and the greydwarfs on theirs, facing the
+            // attacker, so every stage starts from the distances set at spawn.
+            void ArenaMove(Player who)
+            {
+                Move(who, ppos);
+                var spots = new[] { aAt, bAt, cAt, dAt };
+                for (int i = 0; i < gd.Count && i < spots.Length; i++)
+                    Put(gd[i], spots[i], who);
+                Look(who, gd[0]);
+            }
+
+            // The health lost to an unblocked blow taken at the given health, god mode off for
+            // the hit only.
+            float HitAt(float hp, float blow)
+            {
+                bool god = p.InGodMode();
+                p.SetHealth(hp);
+                p.SetGodMode(false);
+                Take(p, gd[0], blow, 0);
+                float lost = hp - p.GetHealth();
+                p.SetGodMode(god);
+                p.SetHealth(p.GetMaxHealth());
+                return lost;
+            }
+
+            // Only the part of the open blow that takes health below the threshold is reduced.
+            string HitAtLine(float hp)
+            {
+                float expected = thorTake - Mathf.Clamp(thorTake - (hp - sThr), 0f, thorTake) * sRed;
+                return "at " + F(hp) + " hp " + F(HitAt(hp, 20f)) + " (expected " + F(expected) + ")";
+            }
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using static PassiveTree.Util;
 namespace PassiveTree
 {
     public static partial class SelfTest

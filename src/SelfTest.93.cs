@@ -130,7 +130,7 @@ namespace PassiveTree
           // The profile is sampled every frame that the current attack is the swing, so seen holds
           // the last such sample.
           if (((Humanoid)p).m_currentAttack != null && StaffMelee.Is(((Humanoid)p).m_currentAttack))
-            seen = WeaponAffixes.Creation(p, Skills.SkillType.ElementalMagic);
+            seen = WeaponAffixes.Creation(p, Skills.SkillType.ElementalMagic, false);
           // Only one screenshot, taken the first frame after 0.25 s into the swing.
           if (!snapped && Time.time - t0 > 0.25f) { Snap("staff-swing"); snapped = true; }
           yield return null;
@@ -141,8 +141,8 @@ namespace PassiveTree
           "the swing hit the dummy: " + (h0 - foe.GetHealth()).ToString("0") + " damage, " + (StaffMelee.Hits - hits0) + " blows");
         // Damage is compared as text, and an empty text for the staff fails the check, so two
         // empty damage sets cannot pass as equal.
-        Ac(DamageText(staffDamage) != "" && DamageText(blow) == DamageText(staffDamage),
-          "the blow carries the staff's own damage types: " + DamageText(blow) + " (staff " + DamageText(staffDamage) + ")");
+        Ac(DamageKinds(staffDamage) != "" && DamageKinds(blow) == DamageKinds(staffDamage),
+          "the blow carries the staff's own damage types: " + DamageKinds(blow) + " (staff " + DamageKinds(staffDamage) + ")");
         smRaise.UnpatchSelf();
         smRaise = null;
         // Both the skill on the hit and a skill passed to RaiseSkill must be ElementalMagic.

@@ -92,12 +92,12 @@ namespace PassiveTree
             {
                 // A null item means the prefab is absent, which is reported as SKIP and not
                 // counted as a failure.
-                ItemDrop.ItemData staff = jok(species, 1);
+                ItemDrop.ItemData staff = CloneItem(species, 1);
                 if (staff == null) { Line("  " + species + ": SKIP, no prefab"); continue; }
                 ItemTags tags = PassiveTree.Loot.ItemTags.Of(staff);
-                // The pool is every catalog affix that LootBase.Eligible allows for the staff's
+                // The pool is every catalog affix that FitsRandomTags allows for the staff's
                 // tags.
-                List<LootCatalog.AffixDef> pool = LootCatalog.Affixes.Where(d => LootBase.Eligible(d, tags)).ToList();
+                List<LootCatalog.AffixDef> pool = LootCatalog.Affixes.Where(d => d.FitsRandomTags(tags)).ToList();
                 // No affix in the pool may have a tag rule that leaves `summon` out.
                 List<string> forMinions = pool.Where(d => !d.AllowAll.Contains("summon") && !d.AllowAny.Contains("summon")
                     && (d.AllowAll.Length > 0 || d.AllowAny.Length > 0)).Select(d => d.Id).ToList();
@@ -112,7 +112,7 @@ namespace PassiveTree
             {
                 // Damage staves, a sword and a bow must be neither a summon staff nor tagged
                 // "summon".
-                ItemDrop.ItemData w = jok(notSummon, 1);
+                ItemDrop.ItemData w = CloneItem(notSummon, 1);
                 if (w == null) { Line("  " + notSummon + ": SKIP, no prefab"); continue; }
                 Check(!StarterStaves.IsSummonStaff(w) && !PassiveTree.Loot.ItemTags.Of(w).Has("summon"),
                     $"t1954 {notSummon}: not a summon staff ({PassiveTree.Loot.ItemTags.Of(w)})");
@@ -129,8 +129,8 @@ namespace PassiveTree
                 foreach (string species in new[] { "StaffSkeleton", "StaffRedTroll", "PT_StaffBoneCall" })
                 {
                     // Sheets for quality 1 and quality 3 of the same staff.
-                    StarterStaves.MinionSheet a = StarterStaves.SheetOf(jok(species, 1), null);
-                    StarterStaves.MinionSheet b = StarterStaves.SheetOf(jok(species, 3), null);
+                    StarterStaves.MinionSheet a = StarterStaves.SheetOf(CloneItem(species, 1), null);
+                    StarterStaves.MinionSheet b = StarterStaves.SheetOf(CloneItem(species, 3), null);
                     if (a == null || b == null) { Check(false, "t1955 " + species + ": no minion sheet"); continue; }
                     float wanted = a.Health * 1.5f;
                     // Health must be within 0.5 of 1.5 times quality 1, e.g. 100 to 150, where
@@ -359,7 +359,7 @@ namespace PassiveTree
             // and live otherwise.
             if ((t.OwnTags & PassiveTree.Gems.Tag.Raven) != 0 && PassiveTree.Gems.BorrowedTypes.Row(s.Id) >= 0)
             {
-                return t.Takes == PassiveTree.Gems.GemType.None ? "the weapon's type on a raven skill that takes none" : null;
+                return t.Takes == 0 ? "the weapon's type on a raven skill that takes none" : null;
             }
             // For techniques and gifts, anything besides rows, cost or shooting only goes into the
             // reason's list of what the support would give.
@@ -387,7 +387,7 @@ namespace PassiveTree
                 for (int i = 0; i < PassiveTree.Gems.BorrowedTypes.All.Length; i++)
                 {
                     if (m.WeaponShare(i) <= 0f) { continue; }
-                    if ((t.Tags & PassiveTree.Gems.Tag.Damage) == 0 || t.Takes == PassiveTree.Gems.GemType.None) { return "the weapon's " + PassiveTree.Gems.BorrowedTypes.All[i].Item2 + " on a spell that takes no damage of the weapon"; }
+                    if ((t.Tags & PassiveTree.Gems.Tag.Damage) == 0 || t.Takes == 0) { return "the weapon's " + PassiveTree.Gems.BorrowedTypes.All[i].Item2 + " on a spell that takes no damage of the weapon"; }
                     has = true;
                 }
                 if ((m.BurstShare > 0f || m.EchoShare > 0f) && !PassiveTree.Gems.SkillReach.Shoots(t)) { return "a projectile's burst/echo on a skill that shoots none"; }

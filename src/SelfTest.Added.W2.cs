@@ -16,6 +16,22 @@ namespace PassiveTree
             while (p != null && p.InAttack() && Time.time - t0 < 3f) yield return null;
         }
 
+        // One 100-pierce hit delivered to the local player on this client alone (RPC_Damage called
+        // directly, nothing routed); returns the health it took and puts the health back.
+        static float TakeUnsyncedHit(ref int bad)
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null) { Check(false, "unsynced hit: no local player", ref bad); return 0f; }
+            float before = p.GetHealth();
+            var hit = new HitData { m_point = p.GetCenterPoint(), m_dir = -p.transform.forward };
+            hit.m_damage.m_pierce = 100f;
+            HarmonyLib.AccessTools.Method(typeof(Character), "RPC_Damage").Invoke(p, new object[] { 0L, hit });
+            float taken = before - p.GetHealth();
+            Check(taken > 0f, "unsynced hit took " + taken.ToString("0.##") + " health", ref bad);
+            p.SetHealth(before);
+            return taken;
+        }
+
         // One line of a step's own report (RingWindow writes sb to Out at the end).
         static void Note(System.Text.StringBuilder sb, string s) { sb.AppendLine(s); }
 

@@ -65,11 +65,13 @@ public class CommandTests
         Assert.Contains("mono ", Game.Type("pt_diag"));
     }
 
-    // C7
+    // C7: what failed this session, and how often.
     [Fact]
-    public void BrokeReportsNothingFailed()
+    public void BrokeReportsWhatFailedAndHowOften()
     {
-        Assert.Contains("failures: nothing failed", Game.Type("pt_broke"));
+        Guard.Report("test: broke", new System.InvalidOperationException());
+        Guard.Report("test: broke", new System.InvalidOperationException());
+        Assert.Contains("test: broke x2", Game.Type("pt_broke"));
     }
 
     // C8

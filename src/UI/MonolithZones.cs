@@ -548,6 +548,36 @@ namespace PassiveTree.UI
             z.Centre = bas;
         }
 
+        /// <summary>
+        /// Distance from the stone to the edge of the circle (centre, radius), measured along the
+        /// line from the stone toward the player.
+        /// </summary>
+        public static float EdgeFrom(Vector3 stone, Vector3 player, Vector3 centre, float radius)
+        {
+            var s = Flat(stone);
+            var d = (Flat(player) - s).normalized;
+            var o = s - Flat(centre);
+            float b = Vector3.Dot(d, o);
+            float c = o.sqrMagnitude - radius * radius;
+            return -b + Mathf.Sqrt(Mathf.Max(0f, b * b - c));
+        }
+
+        /// <summary>
+        /// Runs <see cref="Narrow"/> on a throwaway zone (stone, centre, radius) for each point of
+        /// a walk and returns the radius after every step.
+        /// </summary>
+        public static float[] TestWalk(Vector3 stone, Vector3 centre, float radius, Vector3[] walk)
+        {
+            var z = new Zone { Id = "test", Stone = stone, Centre = Flat(centre), Radius = radius };
+            var radii = new float[walk.Length];
+            for (int i = 0; i < walk.Length; i++)
+            {
+                Narrow(z, Flat(walk[i]));
+                radii[i] = z.Radius;
+            }
+            return radii;
+        }
+
         // Переключатель «Show rune monoliths» над ванильным «Show public position»: копия его
         // строки и подложки, поднятая на две строки.
         static Toggle flag;

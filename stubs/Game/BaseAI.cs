@@ -50,7 +50,7 @@ public class BaseAI : MonoBehaviour
     public void UpdateRegeneration(float dt) { }
     public static bool IsEnemy(Character a, Character b) { return default; }
     public void Follow(GameObject go, float dt) { }
-    public static Character FindClosestCreature(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle, bool alerted, bool mistVision, bool passiveAggresive, bool includePlayers = true, bool includeTamed = true, bool includeEnemies = true, bool includeCharacters = true) { return null; }
+    public static Character FindClosestCreature(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle, bool alerted, bool mistVision, bool passiveAggresive, bool includePlayers = true, bool includeTamed = true, bool includeEnemies = true, List<Character> onlyTargets = null) { return null; }
     public bool MoveTo(float dt, Vector3 point, float dist, bool run) { return false; }
     public void MoveTowards(Vector3 dir, bool run) { }
     public void RandomMovement() { }

@@ -14,7 +14,7 @@ public class Fish : MonoBehaviour
     public bool TestBate(FishingFloat ff) { return default; }
     public void FindFloat() { }
     public float GetStaminaUse() { return default; }
-    public bool Interact(Humanoid character, bool repeat) { return default; }
+    public bool Interact(Humanoid character, bool repeat, bool alt) { return default; }
 
     public class BaitSetting
     {

@@ -168,6 +168,14 @@ public class Player : Humanoid
     public Heightmap.Biome GetCurrentBiome() { return default; }
     public CraftingStation m_currentStation;
     public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
+    // Whether the player stands at the station (and level) the recipe asks for.
+    public bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
+    {
+        CraftingStation need = recipe?.GetRequiredStation(qualityLevel);
+        if (need == null) return true;
+        return m_currentStation != null && m_currentStation.m_name == need.m_name
+            && (!checkLevel || m_currentStation.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel));
+    }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
     public List<Food> GetFoods() { return new List<Food>(); }
     public void ClearFood() { }

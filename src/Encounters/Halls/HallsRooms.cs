@@ -202,7 +202,7 @@ namespace PassiveTree.Encounters.Halls
         }
 
         /// <summary>The user's <c>config/pov-layouts/</c> overrides the embedded copy.</summary>
-        private static bool Exists(string name)
+        internal static bool Exists(string name)
         {
             // A file in the config folder is checked first, so it wins over the embedded resource
             // of the same name.

@@ -65,6 +65,10 @@ namespace UnityEngine
             {
                 var go = (GameObject)src.CloneObject(parent);
                 go.name = src.name + "(Clone)";
+                var map = new Dictionary<Object, Object>();
+                Pair(src, go, map);
+                foreach (var t in go.transform.SelfAndBelow().ToList())
+                    foreach (var part in t.gameObject.m_components) if (!(part is Transform)) Remap(part, map);
                 go.AwakeTree();
                 return original is Component c ? (T)(Object)go.m_components[src.m_components.IndexOf(c)] : (T)(Object)go;
             }
@@ -72,6 +76,35 @@ namespace UnityEngine
             r.name = original.name + "(Clone)";
             return r;
         }
+        // As the engine does, a copy's references to objects inside the copied hierarchy point at
+        // their copies.
+        static void Pair(GameObject a, GameObject b, Dictionary<Object, Object> map)
+        {
+            map[a] = b;
+            for (int i = 0; i < a.m_components.Count && i < b.m_components.Count; i++) map[a.m_components[i]] = b.m_components[i];
+            var ac = a.transform.m_children; var bc = b.transform.m_children;
+            for (int i = 0; i < ac.Count && i < bc.Count; i++) Pair(ac[i].gameObject, bc[i].gameObject, map);
+        }
+
+        static void Remap(Component c, Dictionary<Object, Object> map)
+        {
+            const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
+                | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+            for (var t = c.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(all))
+                {
+                    if (f.IsInitOnly) continue;
+                    var v = f.GetValue(c);
+                    if (v is Object o) { if (map.TryGetValue(o, out var n)) f.SetValue(c, n); }
+                    else if (v is System.Collections.IList list && !(v is string) && list.Cast<object>().Any(x => x is Object e && map.ContainsKey(e)))
+                    {
+                        var copy = v is Array arr ? (System.Collections.IList)arr.Clone() : (System.Collections.IList)Activator.CreateInstance(v.GetType(), list);
+                        for (int i = 0; i < copy.Count; i++) if (copy[i] is Object e && map.TryGetValue(e, out var n)) copy[i] = n;
+                        f.SetValue(c, copy);
+                    }
+                }
+        }
+
         static T Place<T>(T r, Vector3 position, Quaternion rotation) where T : Object
         {
             var t = r is GameObject g ? g.transform : (r as Component)?.transform;
