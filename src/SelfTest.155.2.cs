@@ -145,9 +145,9 @@ namespace PassiveTree
                     }
 
                     string key = flying != null && flying.m_nview != null && flying.m_nview.IsValid() ? flying.m_nview.GetZDO().GetString("pt.thrown.visual", "") : "-";
-                    string meshes = flying != null && flying.m_visual != null ? MeshNames(flying.m_visual.transform) : "-";
-                    string lookMeshes = MeshNames(other.m_dropPrefab.transform.Find("attach"));
-                    string realMeshes = MeshNames(ObjectDB.instance.GetItemPrefab("ShieldWood")?.transform.Find("attach"));
+                    string meshes = flying != null && flying.m_visual != null ? fpo(flying.m_visual.transform) : "-";
+                    string lookMeshes = fpo(other.m_dropPrefab.transform.Find("attach"));
+                    string realMeshes = fpo(ObjectDB.instance.GetItemPrefab("ShieldWood")?.transform.Find("attach"));
                     // The flying meshes must match the chosen look's attach meshes and must differ
                     // from the plain ShieldWood meshes. Otherwise an unchanged projectile could
                     // pass on the key alone.

@@ -13,7 +13,7 @@ namespace PassiveTree
   public static partial class SelfTest
   {
     // The search field on the Craft tab, with nobody's hands on it.
-    private static IEnumerator CraftSearchStep(Player p)
+    private static IEnumerator Craft(Player p)
     {
       ErrStart();
       int bad = 0;

@@ -252,7 +252,7 @@ namespace PassiveTree
     Line("  " + s + (ok ? "" : "  ! FAIL"));
   }
 
-  static void ImplicitsLine(string what, bool ok, string got, ref SelfTest.awi a)
+  static void Implicits(string what, bool ok, string got, ref SelfTest.awi a)
   { if (!ok) ++a.bad;
     Line("  implicits " + what + ": " + got + (ok ? "" : "  ! FAIL"));
   }

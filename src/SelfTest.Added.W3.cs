@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace PassiveTree
 {
     public static partial class SelfTest
@@ -13,9 +11,5 @@ namespace PassiveTree
             if (!ok) a.bad++;
             Line("  " + text + (ok ? "" : "  ! FAIL"));
         }
-
-        /// A jewel socket with hidden positions next to it, drawn back by a stone set in it.
-        static bool HasHiddenNodes(Node n)
-            => n.Size == NodeSize.Socket && n.Links.Any(l => Tree.Nodes.TryGetValue(l, out Node m) && JewelReveal.IsJewelSlot(m));
     }
 }
