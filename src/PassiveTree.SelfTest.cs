@@ -104,12 +104,12 @@ namespace PassiveTree {
       InventoryGui.instance.Show(chest, 1);
       if (!RuneChest.Open(chest) || !Identify.ArmFromChest(chest, "PT_BlankRunestone")) { Line("  t2364: chest not open or blank runestone not armable - checked by hand"); return false; }
       // the press goes to the window's working cell, exactly like a click in the window
-      var item = Object.FindObjectsByType<RuneChestWindow.Cell>(FindObjectsSortMode.None).FirstOrDefault(c => c.Id == null);
-      // The working-item cell is the one whose Id is null. Any other cell holds a stock entry.
+      var grid = InventoryGui.instance.m_containerGrid; var inv = chest.GetInventory();
+      // The working-item cell is the container grid's one cell (the vault's inventory is 1 x 1).
+      var item = grid != null && inv != null && grid.GetInventory() == inv ? grid.GetElement(0, 0, inv.GetWidth()) : null;
       if (item == null) { Line("  t2364: no working cell shown - skipped"); return false; }
-      // A synthetic left-button pointer-down built on the current EventSystem, delivered straight
-      // to the cell.
-      item.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+      // A left-button press delivered straight to the grid for the cell's input handler.
+      grid.OnLeftDown(item.m_go.GetComponent<UIInputHandler>());
       return true;
     }
 

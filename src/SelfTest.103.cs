@@ -20,6 +20,259 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
+    /// One line on every living ground telegraph: where it is, how many triangles it holds, how
+    /// far along it is and how far from the camera, then what the fog and environment are doing,
+    /// so a shot that comes out dark explains itself.
+    static void TgSay(string where)
+    {
+        var cam = Camera.main;
+        // With no main camera the distance prints as -1, and with no EnvMan the environment prints
+        // as "-", so the line is always written.
+        Line($"  [{where}] living {GroundTelegraph.Living}: " +
+            string.Join("; ", GroundTelegraph.All.Select(t =>
+            $"{t.transform.position.ToString("F1")} tris {t.Triangles} p {t.Progress:0.00} cam {(cam != null ? Vector3.Distance(cam.transform.position, t.transform.position) : -1f):0.0} m")) +
+            $"; fog {RenderSettings.fogDensity:0.0000} {RenderSettings.fog}, exposure env {(EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment()?.m_name : "-")}");
+    }
+
+    /// Ground height at a point, whether or not it is generated yet.
+    static float TgGround(Vector3 at) =>
+        ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out float g) ? g : at.y;
+
+    /// The vector with its height dropped.
+    static Vector3 TgFlat(this Vector3 v) { v.y = 0f; return v; }
+
+    /// Put the camera at the given distance from the spot, turned round until the line of sight
+    /// is clear, and hide the trees and destructibles around it that are in the way of the shot.
+    static void TgCam(Vector3 focus, Vector3 from, float dist, float fov)
+    {
+        var cam = Camera.main;
+        if (cam == null) return;
+        cam.fieldOfView = fov;
+        // These are the layers that count as blocking the view; trigger colliders are ignored by
+        // the cast below.
+        int blockers = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "character_net");
+        Vector3 best = from.normalized;
+        // Up to 16 headings fan out from the requested one and alternate sides. k=0 gives 0°, k=1
+        // gives -22.5°, k=2 gives +22.5°, k=3 gives -45°, and k=15 gives -180°. Each is rotated
+        // from the original direction, because best changes only on the break.
+        for (int k = 0; k < 16; k++)
+        {
+            Vector3 d = Quaternion.AngleAxis((k % 2 == 0 ? 1 : -1) * ((k + 1) / 2) * 22.5f, Vector3.up) * best;
+            // The cast starts 1.2 m out from the focus so whatever stands on the spot itself does
+            // not block, and it ends at the camera distance. The first clear heading wins; if none
+            // is clear, the requested direction is kept.
+            if (!Physics.SphereCast(focus + d * 1.2f, 0.4f, d, out _, dist - 1.2f, blockers, QueryTriggerInteraction.Ignore)) { best = d; break; }
+        }
+        cam.transform.position = focus + best * dist;
+        cam.transform.LookAt(focus);
+        // Two spheres are searched: 12 m around the camera and 9 m around the middle of the sight
+        // line. A collider found by both is handled once in effect, because already-disabled
+        // renderers are skipped.
+        var near = new List<Collider>(Physics.OverlapSphere(cam.transform.position, 12f));
+        near.AddRange(Physics.OverlapSphere(Vector3.Lerp(cam.transform.position, focus, 0.5f), 9f));
+        foreach (var c in near)
+        {
+            if (c == null) continue;
+            // The casts to Component let ?? chain three different types; the first of TreeBase,
+            // Destructible or TreeLog found up the parent chain is used.
+            var wood = (Component)c.GetComponentInParent<TreeBase>() ?? c.GetComponentInParent<Destructible>() ??
+                (Component)c.GetComponentInParent<TreeLog>();
+            // Anything under a Character is skipped, so creatures in the shot are never hidden.
+            if (wood == null || wood.GetComponentInParent<Character>() != null) continue;
+            // Anything standing on the spot itself stays put.
+            if ((wood.transform.position - focus).TgFlat().magnitude < 5f) continue;
+            // Hidden rather than moved, and the renderers kept in tgHidden so they can be put back.
+            foreach (var r in wood.GetComponentsInChildren<Renderer>())
+                if (r != null && r.enabled) { r.enabled = false; tgHidden.Add(r); }
+        }
+    }
+
+    /// A wide, flat circle of meadow on dry ground, searched outward from `near` on what the
+    /// world generator says.
+    static Vector3? TgFlatMeadow(Vector3 near)
+    {
+        var wg = WorldGenerator.instance;
+        if (wg == null) return null;
+        float water = ZoneSystem.instance.m_waterLevel;
+        // Rings run from 30 m to 2500 m in 25 m steps, with 24 bearings 15° apart, nearest ring
+        // first, so the closest suitable spot is returned.
+        for (float rad = 30f; rad < 2500f; rad += 25f)
+            for (int k = 0; k < 24; k++)
+            {
+                float a = k * Mathf.PI / 12f;
+                float x = near.x + Mathf.Cos(a) * rad, z = near.z + Mathf.Sin(a) * rad;
+                if (wg.GetBiome(x, z) != Heightmap.Biome.Meadows) continue;
+                float h = wg.GetHeight(x, z);
+                if (h < water + 2.5f) continue;
+                bool flat = true;
+                // Two rings of 12 points at 7 m and 14 m must each lie within 1.5 m of the centre
+                // height and more than 2 m above water. With water at 30 and a centre at 40, a
+                // point at 41.4 passes and one at 41.6 fails.
+                for (float d = 7f; d <= 14f && flat; d += 7f)
+                    for (int i = 0; i < 12 && flat; i++)
+                    {
+                        float ah = i * Mathf.PI / 6f;
+                        float o = wg.GetHeight(x + Mathf.Cos(ah) * d, z + Mathf.Sin(ah) * d);
+                        if (Mathf.Abs(o - h) > 1.5f || o < water + 2f) flat = false;
+                    }
+                // The height is the generator's value, so it holds even where the terrain is not
+                // built yet.
+                if (flat) return new Vector3(x, h, z);
+            }
+        // Null is returned when nothing fits, and also at once when there is no world generator.
+        return null;
+    }
+
+    /// A prop from the game's own prefabs, the first of `names` that exists, set on the ground at
+    /// `at` with a random heading.
+    static GameObject TgProp(List<GameObject> made, Vector3 at, params string[] names)
+    {
+        foreach (var nm in names)
+        {
+            // Only the first name that resolves to a prefab is spawned; the later names are
+            // fallbacks.
+            var pr = ZNetScene.instance.GetPrefab(nm);
+            if (pr == null) continue;
+            at.y = TgGround(at);
+            var obj = Object.Instantiate(pr, at, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
+            // The object goes into the caller's made list, which collects everything this scene
+            // creates.
+            made.Add(obj);
+            return obj;
+        }
+        // When no name resolves, the miss is logged and null returned, so callers must allow for a
+        // missing prop.
+        Line("  ! no prop among " + string.Join(", ", names));
+        return null;
+    }
+
+    /// A rare creature at level 2 with the given mods, its AI switched off and rooted to the spot.
+    static Character TgMob(List<GameObject> made, string prefab, Vector3 at, Vector3 face, RarityMods.Mod mods)
+    {
+        var c = RcSpawn(prefab, at, face);
+        // A failed spawn returns null before anything is recorded or changed.
+        if (c == null) return null;
+        made.Add(c.gameObject);
+        c.SetLevel(2);
+        CreatureRarity.Set(c, ItemRarity.Rare);
+        RarityMods.Set(c, mods);
+        var ai = c.GetComponent<BaseAI>();
+        if (ai != null) ai.enabled = false;
+        // Walk, run and base speeds are all zeroed as well as the AI switched off, which together
+        // keep it in place.
+        c.m_speed = c.m_runSpeed = c.m_walkSpeed = 0f;
+        return c;
+    }
+
+    /// <summary>
+    /// Kills a creature with a single hit credited to `by`, aimed downward at its centre. The
+    /// damage is ten times its maximum health plus 1000, so a 200-health creature takes 3000. A
+    /// null creature is ignored.
+    /// </summary>
+    static void TgKill(Character c, Player by)
+    {
+        if (c == null) return;
+        var h = new HitData { m_point = c.GetCenterPoint(), m_dir = Vector3.down };
+        h.m_damage.m_damage = c.GetMaxHealth() * 10f + 1000f;
+        h.SetAttacker(by);
+        c.Damage(h);
+    }
+
+    /// How far a telegraph's mesh stands up off the ground: the highest rise of any vertex inside
+    /// its radius, with the number of those vertices, and the highest rise within 0.8 m of `rock`.
+    static float TgLift(GroundTelegraph t, out int verts, out float atRock, Vector3? rock)
+    {
+        verts = 0; atRock = 0f; float worst = 0f;
+        // With no mesh the result is 99 and verts stays 0.
+        var mesh = t.Mesh; if (mesh == null) return 99f;
+        var vs = mesh.vertices;
+        // The triangle indices go into a set, so a vertex shared by several triangles is counted
+        // once.
+        foreach (int idx in new HashSet<int>(mesh.triangles))
+        {
+            var w = t.transform.TransformPoint(vs[idx]);
+            if ((w - t.transform.position).TgFlat().magnitude > t.Radius) continue;
+            // The rise is measured above the ground at that vertex. Since worst starts at 0,
+            // vertices at or below the ground never raise it.
+            float g = w.y - TgGround(w);
+            verts++;
+            if (g > worst) worst = g;
+            if (rock != null && (w - rock.Value).TgFlat().magnitude < 0.8f)
+                atRock = Mathf.Max(atRock, g);
+        }
+        return worst;
+    }
+
+    /// A flank somewhere that an avalanche can actually go: a meadow slope well above the water,
+    /// steep enough to fall away but not a cliff edge.
+    static Vector3? FindSlope(Vector3 near)
+    {
+        var wg = WorldGenerator.instance;
+        if (wg == null) return null;
+        float water = ZoneSystem.instance.m_waterLevel;
+        // Rings run from 40 m to 1200 m in 20 m steps, with 24 bearings, nearest first.
+        for (float rad = 40f; rad < 1200f; rad += 20f)
+            for (int i = 0; i < 24; i++)
+            {
+                float a = i * Mathf.PI / 12f;
+                float x = near.x + Mathf.Cos(a) * rad, z = near.z + Mathf.Sin(a) * rad;
+                var b = wg.GetBiome(x, z);
+                if (b != Heightmap.Biome.BlackForest && b != Heightmap.Biome.Meadows) continue;
+                float h = wg.GetHeight(x, z);
+                // The centre must stand between 3 m and 45 m above the water level.
+                if (h < water + 3f || h > water + 45f) continue;
+                float lo = h, hi = h;
+                // Eight points at 6 m around the centre give the lowest and highest ground; the
+                // centre's own height is included.
+                for (int j = 0; j < 8; j++)
+                {
+                    float ja = j * Mathf.PI / 4f;
+                    float o = wg.GetHeight(x + Mathf.Cos(ja) * 6f, z + Mathf.Sin(ja) * 6f);
+                    lo = Mathf.Min(lo, o); hi = Mathf.Max(hi, o);
+                }
+                // The spread must be over 2.5 m and under 7 m, and the lowest point more than 1 m
+                // above water. With water at 30 and neighbours between 37 and 42, the spread of 5
+                // passes.
+                if (hi - lo > 2.5f && hi - lo < 7f && lo > water + 1f &&
+                    b == Heightmap.Biome.Meadows) return new Vector3(x, h, z);
+            }
+        return null;
+    }
+
+    /// A patch of the biome around `near` that is itself flat enough for it to look like the
+    /// biome rather than a cliff edge.
+    static Vector3? FindBiome(Vector3 near, Heightmap.Biome biome, float reach)
+    {
+        var wg = WorldGenerator.instance;
+        if (wg == null) return null;
+        // Rings start at 100 m and grow by 50 m up to reach, with 32 bearings 11.25° apart; a
+        // reach of 100 or less returns null at once.
+        for (float rad = 100f; rad < reach; rad += 50f)
+            for (int i = 0; i < 32; i++)
+            {
+                float a = i * Mathf.PI / 16f;
+                float x = near.x + Mathf.Cos(a) * rad, z = near.z + Mathf.Sin(a) * rad;
+                if (wg.GetBiome(x, z) != biome) continue;
+                float h = wg.GetHeight(x, z), lo = h, hi = h;
+                for (int j = 0; j < 8; j++)
+                {
+                    float ja = j * Mathf.PI / 4f;
+                    float o = wg.GetHeight(x + Mathf.Cos(ja) * 8f, z + Mathf.Sin(ja) * 8f);
+                    lo = Mathf.Min(lo, o); hi = Mathf.Max(hi, o);
+                }
+                // Flat enough means the eight points at 8 m, together with the centre, span less
+                // than 3 m.
+                if (hi - lo < 3f) return new Vector3(x, h, z);
+            }
+        return null;
+    }
+
+    /// Keeps the last message the game shows in the middle of the screen.
+    static void CatchMessage(MessageHud.MessageType type, string msg)
+    {
+        // Other message types leave lastMessage as it was.
+        if (type == MessageHud.MessageType.Center) lastMessage = msg;
+    }
 
     /// What a swing or a throw costs now, as the game's own maths prices it, and what kind of
     /// attack it is. Read from inside the attack itself, the frame the game asks, so the
@@ -98,6 +351,7 @@ public static partial class SelfTest
         w.MoveTo(DwCentreFor(w, rec, world), true);
     }
 
+    /// Set by the dowsing demo while DwFilm captures, cleared to stop it.
     static bool dwFilming;
 
     /// Films the screen while dwFilming holds: every 30 ms a frame is captured at the end of the

@@ -12,6 +12,8 @@ public static partial class SelfTest
 {
     private sealed partial class TrashpileCount
     {
+        public Bounds box;
+
         internal bool IsTrashpileInBox(Destructible d)
         {
             return d != null && box.Contains(d.transform.position) && Utils.GetPrefabName(d.gameObject) == "elaking_trashpile";
@@ -207,7 +209,7 @@ public static partial class SelfTest
         /// </summary>
         internal bool IsGone()
         {
-            return HallsRun.ById(id) == null && !(fvn() > census.records0 + (what.Contains("renounced") ? 1 : 0));
+            return HallsRun.ById(id) == null && !(HRecordCount() > census.records0 + (what.Contains("renounced") ? 1 : 0));
         }
     }
 
@@ -322,10 +324,10 @@ public static partial class SelfTest
         /// <summary>
         /// Matches mobs whose stage value is 3 and whose tempo value equals t.
         /// </summary>
-        internal bool IsAtTempo(Character c) { return fvs(c.m_nview.GetZDO()) == 3 && fvu(c.m_nview.GetZDO()) == t; }
-        internal bool IsAtTempoAgain(Character c) { return fvs(c.m_nview.GetZDO()) == 3 && fvu(c.m_nview.GetZDO()) == t; }
-        internal bool IsPastTempo(Character c) { return fvs(c.m_nview.GetZDO()) == 3 && fvu(c.m_nview.GetZDO()) > t; }
-        internal bool ZdoAtTempo(ZDO z) { return fvu(z) == t; }
+        internal bool IsAtTempo(Character c) { return MapRole(c.m_nview.GetZDO()) == 3 && MapSlot(c.m_nview.GetZDO()) == t; }
+        internal bool IsAtTempoAgain(Character c) { return MapRole(c.m_nview.GetZDO()) == 3 && MapSlot(c.m_nview.GetZDO()) == t; }
+        internal bool IsPastTempo(Character c) { return MapRole(c.m_nview.GetZDO()) == 3 && MapSlot(c.m_nview.GetZDO()) > t; }
+        internal bool ZdoAtTempo(ZDO z) { return MapSlot(z) == t; }
     }
 
     private sealed class PairResult
@@ -480,7 +482,7 @@ public static partial class SelfTest
         public Func<Node, bool> takenNotable;
 
         internal bool GateAllowed(string g) { return pr.GateAllowedOwn(g); }
-        internal List<string> RouteTo(Node s) { return fwe(own, s.Id); }
+        internal List<string> RouteTo(Node s) { return PathBetween(own, s.Id); }
         internal bool IsOpenNotable(Node n) { return n.Size == NodeSize.Notable && !pr.IsAllocated(n.Id); }
         internal bool IsTakenNotable(Node n) { return n.Size == NodeSize.Notable && pr.IsAllocated(n.Id); }
         internal float MoveSpeed() { return pr.Stats.Get(Stat.MoveSpeedPct); }

@@ -24,6 +24,14 @@ namespace PassiveTree {
         // Closure state of the local checks below, as the decompiler split them out.
         private struct bzx { public int bad; }
         private struct iw { public int bad; }
+        private struct bzs { public Player p; public List<Character> mobs; }
+        private struct cac { public int bad; public Player p; public WeaponProfile staff; public int impact; }
+        private struct ccw { public int ok; public int bad; }
+        private struct cdi { public Player p; }
+        private struct cdj { public ItemDrop.ItemData shield; }
+        private struct cdk { public float max; public float bp; }
+        private struct cej { public int bad; public Vector3 fwd; public List<GameObject> made; }
+        private struct sydavan { public int W; public int Hh; public Color[] px; }
     /// <summary>Rank multiplier of the slotted instance of a gem; 1 for a rankless gem.</summary>
     internal static float GemOwnRank(PassiveTree.Gems.GemDef g) { return g.Rankless ? 1f : PassiveTree.Gems.GemCatalog.Rank(g, 1f, PassiveTree.Gems.GemLevels.Working(PassiveTree.Gems.GemPlayer.State.Cells.Values.First(x => x.Def == g))); }
     /// <summary>Relative tolerance check (5 % by default), floored at 0.001.</summary>
@@ -242,7 +250,7 @@ namespace PassiveTree {
       return c;
     }
     /// <summary>The creature's own base damage times its difficulty damage factor.</summary>
-    internal static float ReflectBase(Character c) => CreatureLevels.OwnBase(c) * EnemyDifficulty.DamageFactor(c);
+    internal static float ReflectBase(Character c) => CreatureLevels.OwnBase(c, false) * EnemyDifficulty.DamageFactor(c);
     /// <summary>Within 0.5 absolute or <see cref="LumClipMax"/> relative.</summary>
     internal static bool ReflectClose(float a, float b) => Mathf.Abs(a - b) <= Mathf.Max(.5f, LumClipMax * Mathf.Abs(b));
     /// <summary>

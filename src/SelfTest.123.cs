@@ -32,6 +32,26 @@ namespace PassiveTree {
         private struct qa { public int bad; }
         private struct qg { public int bad; public Character c; }
         private struct um { public int bad; }
+        private struct qx { public Vector3 fwd; }
+        private struct qy { public int solids; }
+        private struct rh { public GameObject seedName; }
+        private struct rj { public Inventory inv; public string seed; }
+        private struct rm { public Player p; public Vector3 fw; }
+        private struct rn { public int bad; public Player p; public int impact; public WeaponProfile staff; public List<Attack> made; }
+        private struct si { public int bad; public ObjectDB db; }
+        private struct th { public Piece portal; public Inventory inv; }
+        private struct ti { public Player p; public Inventory inv; }
+        private struct tl { public Piece feastPiece; }
+        private struct uk { public List<(Implicits.Def, int, int, int, bool)> rows; }
+        private sealed class ul {
+            public string id;
+            internal bool yef((Implicits.Def, int, int, int, bool) r) => r.Item1.Id == id;
+        }
+        private sealed partial class ih {
+            public static Func<(Implicits.Def, int, int, int, bool), float> orj;
+            // A row's rolled value.
+            internal float uoj((Implicits.Def, int, int, int, bool) r) => r.Item4;
+        }
         /// <summary>
         /// Adds up stack sizes, not entries, of the items whose hall key tier equals tier, so two
         /// stacks of 3 tier-2 keys give 6 for tier 2.
@@ -470,7 +490,7 @@ namespace PassiveTree {
             return Rect.MinMaxRect(c[0].x, c[0].y, c[2].x, c[2].y);
         }
 
-        private static void izk(bool add, ref td a) {
+        private static void izk(bool add, ref th a) {
             // Adding puts each requirement's amount at slot (0,0); removing takes up to 9999 by
             // shared name, so all copies go; requirements without an item are skipped.
             foreach (var rq in a.portal.m_resources)
@@ -492,13 +512,13 @@ namespace PassiveTree {
         /// A null name gives null; the pattern skips foods with no item or no shared data before
         /// the name is compared.
         /// </summary>
-        private static Player.Food izn(string name, ref tg a) => name == null ? null
+        private static Player.Food izn(string name, ref ti a) => name == null ? null
             : a.p.GetFoods().FirstOrDefault(f => (f is { m_item: { m_shared: { } } })
                                      && f.m_item.m_shared.m_name == name);
 
         // Places a feast in front of the player with the given custom data stamped on its material,
         // and returns the nearest feast at that spot.
-        private static Feast izo(System.Collections.Generic.Dictionary<string, string> stamps, ref tg a, ref tl b) {
+        private static Feast izo(System.Collections.Generic.Dictionary<string, string> stamps, ref ti a, ref tl b) {
             // Stamps the keys onto the given material before placing, so the piece is built with
             // them.
             ItemDrop.ItemData fe = Give(a.p, "FeastMeadows_Material");

@@ -15,6 +15,8 @@ using PassiveTree.Encounters;
 using PassiveTree.Gems;
 using PassiveTree.Loot;
 using UnityEngine;
+using HallMaps = PassiveTree.Encounters.HallMaps;
+using Halls = PassiveTree.Encounters.Halls;
 
 namespace PassiveTree
 {
@@ -132,7 +134,7 @@ public static partial class SelfTest
     /// plus sign and percent.
     /// </summary>
     internal bool xei(string l)
-            { return jsy(l).Contains("+22% draw and reload speed"); }
+            { return Plain(l).Contains("+22% draw and reload speed"); }
     
     internal float xet((string, Rect) b)
             { return b.Item2.height; }
@@ -412,8 +414,8 @@ public static partial class SelfTest
             // Passes only when every cue has non-empty idk text; the log pairs each cue's expected
             // parts with what was seen, or AgNone when nothing was seen.
             xlv(
-                cues.All(c => idk(c).Length > 0),
-                notable + " fx: expected " + string.Join(" | ", cues.Select(c => c + ": " + string.Join("+", BerserkerFx.Expected(c)))) + "; seen " + string.Join(" | ", cues.Select(c => c + ": " + (idk(c).Length > 0 ? idk(c) : AgNone))));
+                cues.All(c => SeenOf(c).Length > 0),
+                notable + " fx: expected " + string.Join(" | ", cues.Select(c => c + ": " + string.Join("+", BerserkerFx.Expected(c)))) + "; seen " + string.Join(" | ", cues.Select(c => c + ": " + (SeenOf(c).Length > 0 ? SeenOf(c) : AgNone))));
         }
 
         /// <summary>
@@ -518,7 +520,7 @@ public static partial class SelfTest
         /// True once the cell at idx is in the Entered state in xnl's run.
         /// </summary>
         internal bool xnm()
-            { return xnl.run.CellState(idx) == HallMaps.RoomState.Entered; }
+            { return xnl.run.CellState(idx) == HallMaps.HallMapRun.CFighting; }
     }
 
     sealed class ja
@@ -787,7 +789,7 @@ public static partial class SelfTest
             { return run.Mobs(run.Plan.BossIndex).Any(); }
 
         internal bool xnj()
-            { return run.Status == HallMaps.Level.Cleared; }
+            { return run.Status == HallMaps.HallMapRun.SWon; }
     }
 
     /// <summary>
@@ -824,7 +826,7 @@ public static partial class SelfTest
     /// Requires room to be set before this is polled.
     /// </summary>
     internal bool xoq()
-            { return run.CellState(room.Index) == HallMaps.RoomState.Entered; }
+            { return run.CellState(room.Index) == HallMaps.HallMapRun.CFighting; }
 
     internal void xor(string s)
             { sB = s; }
@@ -838,7 +840,7 @@ public static partial class SelfTest
     /// Fight cells that are not yet Beaten; cells in other states still count.
     /// </summary>
     internal bool xou(HallMaps.PlacedCell c)
-            { return  c.Fight  && run.CellState( c.Index) != HallMaps.RoomState.Beaten; }
+            { return  c.Fight  && run.CellState( c.Index) != HallMaps.HallMapRun.CCleared; }
 
         internal void xov(string s)
             { sB = s; }
@@ -937,7 +939,7 @@ public static partial class SelfTest
         /// True once the run's status reports Escaped.
         /// </summary>
         internal bool xpy()
-            { return r1.Status == HallMaps.Level.Escaped; }
+            { return r1.Status == HallMaps.HallMapRun.SActive; }
 
         internal bool xpz()
             { return r1.Door == 0; }

@@ -17,6 +17,9 @@ namespace PassiveTree
 {
 	public static partial class SelfTest
 	{
+		private sealed class RunStep { public RunLeg leg; }
+		private sealed class RunLeg { public RunHall hall; }
+		private sealed class RunHall { public PassiveTree.Encounters.Halls.HallsRun run; }
 		private sealed class CheckpointCheck
 		{
 			/// <summary>
@@ -477,7 +480,7 @@ namespace PassiveTree
 			/// <summary>
 			/// Route from own to the given node, as RouteTo returns it.
 			/// </summary>
-			internal List<string> RouteOf(Node s) { return RouteTo(own, s.Id); }
+			internal List<string> RouteOf(Node s) { return PathBetween(own, s.Id); }
 			internal bool IsUnallocatedNotable(Node n) { return n.Size == NodeSize.Notable && !pr.IsAllocated(n.Id); }
 			internal bool IsAllocatedNotable(Node n) { return n.Size == NodeSize.Notable && pr.IsAllocated(n.Id); }
 			internal float MoveSpeed() { return pr.Stats.Get(Stat.MoveSpeedPct); }

@@ -30,6 +30,9 @@ public static partial class SelfTest
         public Vector3 fwd;
         public Dictionary<Character, Vector3> placed = new Dictionary<Character, Vector3>();
 
+        /// <summary>Takes the shot with no extra wait, so the when timing of ThrowAt holds.</summary>
+        IEnumerator Snap(string name) => Shot("throw-" + name, 0f);
+
         /// <summary>A stack of n of the prefab in the player's bag; null when it cannot be given.</summary>
         ItemDrop.ItemData GiveItem(string prefab, int n)
         {

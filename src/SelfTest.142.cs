@@ -21,20 +21,20 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        private sealed partial class aus { internal System.Collections.IEnumerator Reset(System.Collections.Generic.List<Mod> extra) {
+        private sealed partial class SupportSite { internal System.Collections.IEnumerator Reset(System.Collections.Generic.List<Mod> extra) {
                 SpellGems.TestEndSkin();
                 // Clear the dummies left by a previous run or another scenario.
                 foreach (var c in Character.GetAllCharacters().ToList())
-                    if (c == null || c.IsPlayer() || Vector3.Distance(c.transform.position, aadl.home) >= 80f) continue; else
+                    if (c == null || c.IsPlayer() || Vector3.Distance(c.transform.position, run.home) >= 80f) continue; else
                     {
                         var nv = c.GetComponent<ZNetView>();
                         if (nv != null && nv.IsValid()) ZNetScene.instance.Destroy(c.gameObject);
                     }
                 SkillButtons.TestClear();
-                Clear(aadl.p);
+                Clear(run.p);
                 // The scenario's base rows are combined with the extra mods from the caller, such
                 // as the granting mod that Run adds.
-                Rows(aadl.rows.Concat(extra).ToArray());
+                Rows(run.rows.Concat(extra).ToArray());
                 var all = BoardState.Fresh();
                 // Every cell is unlocked, so a placement can never be refused because its cell is
                 // locked.
@@ -51,11 +51,11 @@ namespace PassiveTree
                 {
                     // Each stack holds 100; when AddItem returns null, for example because the
                     // inventory is full, the grid move below is skipped.
-                    var it = aadl.p.GetInventory().AddItem(amo, 100, 1, 0, 0L, "", false, false);
+                    var it = run.p.GetInventory().AddItem(amo, 100, 1, 0, 0L, "", false, false);
                     if (it != null)
                         it.m_gridPos = new Vector2i(amo == "ArrowWood" ? 2 : 3, 3);
                 }
-                aadm();
+                Reset();
                 yield return W(0.2f);
             } internal string KindOf(GemDef t)
             {
@@ -65,7 +65,7 @@ namespace PassiveTree
                 return (t.Role == Role.Technique ? "tech" : StaffSpells.Of(t) != null ? "staff" : t.IsCastSpell ? "spell" : "other")
                     + (grants.ContainsKey(t) ? "+item" : t.GrantedBy != null ? "+grant" : "");
             } internal System.Collections.IEnumerator Run(SaPlan plan, GemDef sup, int k, SaObs r,
-            System.Action<Node, Node> nodes)
+            System.Action<Gems.Node, Gems.Node> nodes)
         { 
             var tp = plan.Target;
             var mods = new List<Mod>();
@@ -75,40 +75,40 @@ namespace PassiveTree
             var free = grants.TryGetValue(tp, out renders) && renders != null && renders.Count > 0;
             if (!free && tp.GrantedBy != null) mods.Add(new Mod(tp.GrantedBy.Value, 1f, false));
             yield return Reset(mods);
-            var wep = GaGive(aadl.p, plan.Weapon.Prefab, new Vector2i(0, 0));
+            var wep = GaGive(run.p, plan.Weapon.Prefab, new Vector2i(0, 0));
             // Run stops here, before any board changes, with only r.Said set.
             if (wep == null) { r.Said = "no weapon"; yield break; }
             var roll = SkillButtons.Native(tp, null);
-            // A buckler is given only when the skill's native slot is Axe, Sword or Block and the
+            // A buckler is given only when the skill's native slot is Attack, AltAttack or Block and the
             // weapon is one-handed.
-            var pairsWithShield = roll == ActionSlot.Axe || roll == ActionSlot.Sword || roll == ActionSlot.Block;
-            var shield = pairsWithShield && plan.Weapon.OneHand ? GaGive(aadl.p, "ShieldBronzeBuckler", new Vector2i(4, 1)) : null;
+            var pairsWithShield = roll == ActionSlot.Attack || roll == ActionSlot.AltAttack || roll == ActionSlot.Block;
+            var shield = pairsWithShield && plan.Weapon.OneHand ? GaGive(run.p, "ShieldBronzeBuckler", new Vector2i(4, 1)) : null;
             // When the chosen weapon is not one of the granting items, the first granting prefab
             // is placed at grid cell (7,0) so the skill is still granted.
-            if (free && !renders.Contains(plan.Weapon.Prefab)) GaGive(aadl.p, renders[0], new Vector2i(7, 0));
+            if (free && !renders.Contains(plan.Weapon.Prefab)) GaGive(run.p, renders[0], new Vector2i(7, 0));
             yield return W(ArenaBumpsMax);
-            yield return Wield(aadl.p, wep, 4f);
-            if (shield != null) { aadl.p.EquipItem(shield, true); yield return W(0.2f); }
+            yield return Wield(run.p, wep, 4f);
+            if (shield != null) { run.p.EquipItem(shield, true); yield return W(0.2f); }
             yield return W(0.4f);
-            // aadb returns the placed id, or null with the reason in why.
-            var skill = aadl.aadb(tp, null, out var why);
+            // Slot returns the placed id, or null with the reason in why.
+            var skill = run.Slot(tp, null, out var why);
             if (skill == null) { r.Said = "the skill never reached the board: " + why; yield break; }
             string suppId = null;
             if (sup != null)
             {
                 // The support is placed with the skill's id as the second argument, tying it to
                 // that skill.
-                suppId = aadl.aadb(sup, skill, out var why2);
+                suppId = run.Slot(sup, skill, out var why2);
                 if (suppId == null) { r.Said = "the support was refused: " + why2; yield break; }
             }
-            // Invalidating after both placements makes State.At and joo read the new layout.
+            // Invalidating after both placements makes State.At and NodeAt read the new layout.
             GemPlayer.Invalidate();
             yield return W(ArenaBumpsMax);
             var gi = GemPlayer.State.At(skill);
             SkillButtons.Set(0, k, gi);
             yield return W(ArenaBumpsMax);
-            var n = joo(skill);
-            var sn = joo(suppId);
+            var n = NodeAt(skill);
+            var sn = NodeAt(suppId);
             // The callback receives both nodes, even null ones, before the checks run, so a caller
             // such as OwnedNodes.Keep gets them on failure too.
             nodes?.Invoke(n, sn);
@@ -118,10 +118,10 @@ namespace PassiveTree
             // otherwise the run ends with the support's reasons.
             if (sup != null && (sn == null || !sn.Supporting.Contains(n)))
                 { r.Said = "not linked on the board: " + (sn != null ? String.Join(AgComma, sn.Why) : "no node"); yield break; }
-            r.Win = SaWindow(aadl.p, n, aadl.p.GetCurrentWeapon(), out r.WinText);
+            r.Win = SaWindow(run.p, n, run.p.GetCurrentWeapon(), out r.WinText);
             // The cast waits for the player to leave any minor action, up to 6 seconds.
-            yield return SpWait(() => !aadl.p.InMinorAction(), 6f);
-            var wd = aadl.p.GetCurrentWeapon();
+            yield return SpWait(() => !run.p.InMinorAction(), 6f);
+            var wd = run.p.GetCurrentWeapon();
             // When the current weapon has no attack data, a reach of 2 is assumed.
             var jr = (wd?.m_shared?.m_attack != null)
                    ? wd.m_shared.m_attack.m_attackRange : 2f;
@@ -136,17 +136,17 @@ namespace PassiveTree
             // invariant culture, so the dot is always the decimal separator.
             if (plan.Layout.StartsWith("reach:"))
                 aim = float.Parse(plan.Layout.Substring(6), System.Globalization.CultureInfo.InvariantCulture);
-            var at = aadl.home + fwd * aim;
-            var foe = aadn(at);
+            var at = run.home + fwd * aim;
+            var foe = Target(at);
             // Bystanders stand 2.5 and 5 units past the target and 2.2 units to either side.
             var others = new List<Character>
             {
-                aadn(at + fwd * 2.5f), aadn(at + right * 2.2f),
-                aadn(at + fwd * 5f), aadn(at - right * 2.2f),
+                Target(at + fwd * 2.5f), Target(at + right * 2.2f),
+                Target(at + fwd * 5f), Target(at - right * 2.2f),
             };
             // A layout such as "edge:3" adds one more dummy 3 units to the left of the target.
             if (plan.Layout.StartsWith("edge:"))
-                others.Add(aadn(at - right * float.Parse(plan.Layout.Substring(5),
+                others.Add(Target(at - right * float.Parse(plan.Layout.Substring(5),
                     System.Globalization.CultureInfo.InvariantCulture)));
             yield return W(0.4f);
             var casts = plan.Thrice ? 3 : 1;
@@ -156,7 +156,7 @@ namespace PassiveTree
                 // Only the last cast writes into r; earlier casts of a triple use throwaway SaObs
                 // instances and are flagged as non-final.
                 var obs = i == casts - 1 ? r : new SaObs();
-                yield return aadl.aadc(k, foe, obs, casts > 1 && i < casts - 1, moving);
+                yield return run.Observe(k, foe, obs, casts > 1 && i < casts - 1, moving);
                 if (i < casts - 1) yield return W(0.05f);
             }
             // Dummies are destroyed only when Run reaches its end; null entries from failed spawns
@@ -171,13 +171,13 @@ namespace PassiveTree
                     // Reports are compared by prefab name only.
                     return !mine.Any(m => m.Prefab == r.Prefab);
                 } }
-        private sealed class SupportPick { public GemDef s; public aus arena;
+        private sealed class SupportPick { public GemDef s; public SupportSite arena;
                 internal bool Bindable(GemDef t)
                 {
                     // onlySkill may list several ids joined with '+'; when it is null, every
                     // bindable skill the support fits qualifies.
                     return SkillButtons.Bindable(t) && GemBoard.Supports(s, t) &&
-                        (arena.aadl.onlySkill == null || arena.aadl.onlySkill.Split('+').Contains(t.Id));
+                        (arena.run.onlySkill == null || arena.run.onlySkill.Split('+').Contains(t.Id));
                 } }
         private sealed class KindMatch { public GemDef t; public SupportPick pick;
                 internal bool SameKind(GemDef x)
@@ -191,7 +191,7 @@ namespace PassiveTree
                     {
                         // A fresh clone of the prefab is tested; a null clone never fits.
                         var it = GaClone(r.Prefab);
-                        return it != null && SkillButtons.Fits(t, pick.arena.aadl.p, it);
+                        return it != null && SkillButtons.Fits(t, pick.arena.run.p, it);
                     } internal float Score(GaRep r)
                     {
                         var it = GaClone(r.Prefab);
@@ -208,11 +208,11 @@ namespace PassiveTree
                         // Any matching damage counts as one hit, and none counts as zero.
                         return Score(r) > 0f ? 1 : 0;
                     } }
-        private sealed class OwnedNodes { public string[] own; public Node tgtNode; public Node supNode;
+        private sealed class OwnedNodes { public string[] own; public Gems.Node tgtNode; public Gems.Node supNode;
                 internal bool IsOwned(GaRep r)
                 {
                     return own.Contains(r.Prefab);
-                } internal void Keep(Node tn, Node sn) { tgtNode = tn; supNode = sn; } }
+                } internal void Keep(Gems.Node tn, Gems.Node sn) { tgtNode = tn; supNode = sn; } }
         private sealed class TypeFilter { public HitData.DamageType type;
                 internal bool Deals(GaRep r)
                 {
@@ -260,7 +260,7 @@ namespace PassiveTree
                 {
                     return (d.transform.position - at).sqrMagnitude < 10f * 10f;
                 } }
-        private sealed class EnchantProbe { public List<Row> rows; public Player p; public Character foe;
+        private sealed class EnchantProbe { public List<RunicCraft.Enchants.Row> rows; public Player p; public Character foe;
                 internal bool NotStarter(string id)
                 {
                     var r = rows.FirstOrDefault(x => x.Def.Id == id);
@@ -302,9 +302,9 @@ namespace PassiveTree
         internal int InChest()
         {
             return chest.GetInventory().CountItems(name);
-        } internal int Held(ref avn a)
-                { return a.p.GetInventory().CountItems(name); } internal int Made(ref avn a)
-                { return a.p.GetInventory().CountItems(resultName); } internal string Press(ref avn a, ref avo b)
+        } internal int Held(ref CraftGui a)
+                { return a.p.GetInventory().CountItems(name); } internal int Made(ref CraftGui a)
+                { return a.p.GetInventory().CountItems(resultName); } internal string Press(ref CraftGui a, ref avo b)
                 {
                     a.p.SetCraftingStation(station);
                     a.gui.m_selectedRecipe = new InventoryGui.RecipeDataPair(b.recipe, null, null, true);
@@ -316,7 +316,7 @@ namespace PassiveTree
                     if (!(a.gui.m_craftTimer >= 0f)) return "craft did not start (timer " + a.gui.m_craftTimer + ")";
                     // A null return means the press succeeded; any string is the failure text.
                     return null;
-                } internal void Craft(ref avn a)
+                } internal void Craft(ref CraftGui a)
                 {
                     a.p.SetCraftingStation(station);
                     // Multi-crafting is turned off so one invocation crafts once, and the timer is
@@ -469,5 +469,9 @@ namespace PassiveTree
                     // fails.
                     Line("  t1157b " + what + ": " + got + (ok ? "" : "  ! FAIL"));
                 } }
+        private struct avm { public MethodInfo resist; }
+        private struct CraftGui { public Player p; public InventoryGui gui; public MethodInfo press; public MethodInfo craft; }
+        private struct avo { public Recipe recipe; }
+        private struct avq { public IEnumerable queue; }
     }
 }

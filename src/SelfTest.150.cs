@@ -436,7 +436,7 @@ namespace PassiveTree
 				CraftingStation current = state.p.GetCurrentCraftingStation();
 				string materials = string.Join(AgComma, recipe.m_resources
 					.Where(r => r?.m_resItem != null)
-					.Select(r => r.m_resItem.name + " " + CountOf(inv.GetAllItems(), r.m_resItem.name) + "/" + r.GetAmount(1))
+					.Select(r => r.m_resItem.name + " " + CountOf(inv, r.m_resItem.name) + "/" + r.GetAmount(1))
 					.ToArray());
 				return string.Format("station {0} (distance {1:0.0} m, use {2}, needs L{3}), ",
 						current != null ? current.m_name + " L" + current.GetLevel(true) : AgNone,

@@ -519,6 +519,9 @@ namespace PassiveTree
 				}
 			}
 
+			/// <summary>Captures the frame at once, named like Shot does.</summary>
+			void Snap(string name) => ScreenCapture.CaptureScreenshot(ntBase + "-" + name + ".png");
+
 			internal void Release()
 			{
 				P.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);

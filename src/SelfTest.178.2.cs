@@ -10,8 +10,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        // Closure state of the local checks below, as the decompiler split them out.
-        private class akk { public string target; public PassiveTree.Node socket; }
         private sealed partial class blu : System.Collections.Generic.IEnumerator<object>, System.IDisposable, System.Collections.IEnumerator
         {
             bool IEnumerator.MoveNext()

@@ -10,8 +10,6 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-        // Closure state of the local checks below, as the decompiler split them out.
-        private struct amd { public int bad; }
     private sealed partial class bng : System.Collections.Generic.IEnumerator<object>, System.IDisposable, System.Collections.IEnumerator
     {
         object System.Collections.Generic.IEnumerator<object>.Current

@@ -286,9 +286,9 @@ namespace PassiveTree
                 Rarity.Set(eye, ItemRarity.Unique);
                 LootAffixes.EnsureRolled(eye);
                 List<LootAffixes.Rolled> rolled = LootAffixes.Of(eye);
-                filter.target = rolled.FirstOrDefault(r => r.Kind == LootMods.Kind.Rift)?.Ref;
+                filter.target = rolled.FirstOrDefault(r => r.Id == LootAffixes.JewelRiftTo.Id)?.Ref;
                 // The lowest-Id jewel socket, so every run uses the same socket.
-                var socket = Tree.Nodes.Values.Where(k => k.Jewel).OrderBy(k => k.Id).FirstOrDefault();
+                var socket = Tree.Nodes.Values.Where(k => k.Size == NodeSize.Socket).OrderBy(k => k.Id).FirstOrDefault();
                 if (socket == null || filter.target == null)
                     tally.Check(false, "t1538 no socket or no rift row");
                 else
@@ -355,6 +355,14 @@ namespace PassiveTree
             Line("  " + s + (ok ? "" : "  ! FAIL"));
         }
 
+        /// <summary>The tree node the Eye turned into its rift (JewelReveal names it Rifts.RiftName).</summary>
+        private static bool IsEyeRift(Node n) => n.Name == Rifts.RiftName;
+
+        /// <summary>A portal the tree window draws beams for: known and not concealed, as TickBeams counts it.</summary>
+        private static bool IsShownPortal(string id) => Tree.Nodes.TryGetValue(id, out Node n) && !JewelReveal.Concealed(n);
+
+        private static bool IsHiddenRift(string id) => !IsShownPortal(id);
+
         private sealed partial class Tally
         {
             public Player p;
@@ -382,6 +390,30 @@ namespace PassiveTree
             /// rifts against it.
             /// </summary>
             public string target;
+
+            internal bool IsOther(string rift) => rift != target;
+        }
+
+        /// <summary>A hit the player lands on someone else records its fire and blunt.</summary>
+        private static void ShieldsFireProbe(Character __instance, HitData hit)
+        {
+            if (hit == null || hit.GetAttacker() != Player.m_localPlayer || __instance == Player.m_localPlayer)
+            {
+                return;
+            }
+
+            // Max keeps the strongest hit seen, so later weak hits don't hide it.
+            shFire  = Mathf.Max(shFire,  hit.m_damage.m_fire);
+            shBlunt = Mathf.Max(shBlunt, hit.m_damage.m_blunt);
+        }
+
+        /// <summary>And so does a projectile the player launches: the hit it carries is recorded.</summary>
+        private static void ShieldsLaunchProbe(Projectile __instance, Character owner, HitData hitData)
+        {
+            if (owner == Player.m_localPlayer && hitData != null)
+            {
+                shFire = Mathf.Max(shFire, hitData.m_damage.m_fire);
+            }
         }
     }
 

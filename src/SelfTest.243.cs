@@ -102,25 +102,26 @@ namespace PassiveTree
             // keeps the rolls repeatable between runs.
             var kind = Jewels.Bases.FirstOrDefault(k => k.Name == "Tide Shell") ?? Jewels.Bases[0];
             var rng = new System.Random(11);
-            var item = ChestItem(p, chest, kind, rng);
+            var a = new buh { p = p, kind = kind, rng = rng, c = chest };
+            var item = StoreRolled(ref a);
             // When no item could be placed, the spawned chest is destroyed before stopping.
             if (item == null) { ZNetScene.instance.Destroy(box); yield break; }
             Line("  " + kind.Name + " in the chest: " + Rarity.Of(item) + ", saved " +
-                 SavedRarity(item, p, chest, kind, rng) + " (expected Common, Common)");
+                 StoredRarity(item, ref a) + " (expected Common, Common)");
 
             // A second item gets the rune straight from RuneActions, which the expected output
             // says changes it in memory only, leaving its saved copy Common.
-            var control = ChestItem(p, chest, kind, rng);
+            var control = StoreRolled(ref a);
             RuneActions.Apply("PT_RuneOfSpark", control, out _, out _, null);
             Line("  control (rune without saving the chest): in memory " + Rarity.Of(control) +
-                 ", saved " + SavedRarity(control, p, chest, kind, rng) + " (expected Magic, Common)");
+                 ", saved " + StoredRarity(control, ref a) + " (expected Magic, Common)");
 
             // The same rune through Identify.ApplyIn with the chest's inventory is expected to
             // change both the in-memory and the saved rarity; said or failed carries its message.
             bool applied = Identify.ApplyIn(chest.GetInventory(), "PT_RuneOfSpark", item,
                                             out var said, out var failed);
             Line("  Rune of Spark through the chest window path: " + applied + " (" + (said ?? failed) +
-                 "), in memory " + Rarity.Of(item) + ", saved " + SavedRarity(item, p, chest, kind, rng) +
+                 "), in memory " + Rarity.Of(item) + ", saved " + StoredRarity(item, ref a) +
                  " (expected True, Magic, Magic)");
 
             // Container.Load is not public, so it is called through Harmony reflection to rebuild
@@ -239,96 +240,6 @@ namespace PassiveTree
             GemPlayer.Invalidate();
             GemRuntime.SchemeChanged();
             Line("  fancount1211: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") +
-                 "; errors: " + ErrStop());
-        }
-
-        private static System.Collections.IEnumerator FanPace1210Step(Player p)
-        {
-            ErrStart(); acBad = 0;
-            var bigguy = new Mod(Stat.MaxStaminaFlat, 3000f);
-            Clear(p);
-            Rows(bigguy);
-            p.SetGodMode(true);
-            yield return ToArena(p);
-            PinSkillRoll();
-            var saved = GemPlayer.Raw;
-            var pc = p.GetComponent<PlayerController>();
-            if (pc != null) pc.enabled = false;
-
-            // Resets the shared measurement fields that Use, Trace and LearnLive read and fill.
-            measured = 0f; liveFactor = 1f; knivesPerUse = 0f; byStarts = 0f;
-            starts = 0; bursts = 0; rawStarts = 0; trace = null; badBefore = 0;
-            try
-            {
-                // --- one copper knife, Fan of Knives on it ---
-                var knife = Give(p, "KnifeCopper");
-                yield return Wield(p, knife);
-
-                // Plug with no gems should leave the knife's own alternative attack, which the
-                // next check asserts.
-                yield return Plug();
-                Ac(AltAttacks.MadeBy(knife.m_shared.m_secondaryAttack) == null,
-                    "no gem: the knife's own alternative attack");
-                // Each measured run starts a fresh trace and records acBad, so Trace can relate
-                // failures to that run.
-                trace = new List<string>(); badBefore = acBad;
-                yield return Use(6);
-                Trace("the knife's own alternative attack", knife, true);
-                LearnLive("live knife_secondary", knife);
-
-                yield return Plug((0, 0, "tech-fan-of-knives"));
-                Ac(AltAttacks.MadeBy(knife.m_shared.m_secondaryAttack) == SkillVolleys.FanProvider,
-                    "Fan of Knives is the knife's alternative attack");
-                trace = new List<string>(); badBefore = acBad;
-                yield return Use(7);
-                Trace("Fan of Knives, copper knife", knife, true);
-                LearnLive("live fan", knife);
-
-                // Adds 50% increased attack speed next to the stamina bonus; Rows(bigguy) further
-                // down removes it again.
-                Rows(bigguy, new Mod(Stat.AttackSpeedPct, .5f) { Form = Form.Inc });
-                yield return W(.4f);
-                yield return Use(7);
-                Trace("Fan of Knives, +50% increased attack speed", knife, true);
-
-                Rows(bigguy);
-                yield return W(ArenaBumpsMax);
-                yield return Plug();
-                yield return Use(9);
-                // The false flag marks a held primary chain, unlike the alternative-attack runs
-                // before it.
-                Trace("the knife's own attack, held (chain)", knife, false);
-
-                var sword = Give(p, "SwordIron");
-                yield return Wield(p, sword);
-                yield return Use(9);
-                Trace("an iron sword's attack, held (chain)", sword, false);
-                // The knife is wielded again before the paired knives are given and wielded.
-                yield return Wield(p, knife);
-
-                // --- the second weapon: Skoll and Hati ---
-                var two = Give(p, "KnifeSkollAndHati");
-                yield return Wield(p, two);
-                yield return Plug((0, 0, "tech-fan-of-knives"));
-                Ac(AltAttacks.MadeBy(two.m_shared.m_secondaryAttack) == SkillVolleys.FanProvider,
-                    "Fan of Knives is the paired knives' alternative attack");
-                yield return Use(6);
-                Trace("Fan of Knives, paired knives", two, true);
-            }
-            finally
-            {
-                // Releases the held attack, clears the added rows and puts back the saved board,
-                // or a fresh board when none was saved.
-                p.m_secondaryAttackHold = false;
-                Rows();
-                if (pc != null) pc.enabled = true;
-                if (saved != null) GemPlayer.TestSet(BoardState.Parse(saved));
-                else GemPlayer.TestSet(BoardState.Fresh());
-                GemPlayer.Invalidate();
-                GemRuntime.SchemeChanged();
-                Clear(p);
-            }
-            Line("  fanpace1210: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") +
                  "; errors: " + ErrStop());
         }
     }

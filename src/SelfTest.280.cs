@@ -43,11 +43,11 @@ public static partial class SelfTest {
         HTests(true);
         try {
             // Into the first hall of a fresh run through the nearest gate.
-            var id = -1;
+            string id = null;
             HallsRun run = null;
             HallsGate gate = HGate(p, 30);
             yield return W(1f);
-            yield return HEnter(p, gate, silent: false);
+            yield return HEnter(p, gate);
             // The player is read again instead of reusing p.
             p = Player.m_localPlayer;
             run = HallsRun.Mine;
@@ -55,23 +55,23 @@ public static partial class SelfTest {
             if (run == null) yield break;
             id = run.Id;
             var inLobby = run.InStartLobby(p.transform.position);
-            Ac(inLobby && run.Status == HallRunStatus.Rolling, "standing in the first hall of a fresh run: in hall " + inLobby + " at " + run.Local(p.transform.position).ToString("0.0")
+            Ac(inLobby && run.Status == HallsRun.Open, "standing in the first hall of a fresh run: in hall " + inLobby + " at " + run.Local(p.transform.position).ToString("0.0")
                 + " (the hall spans local y -6..12), status " + run.Status);
             if (!inLobby) yield break;
 
             // Takes the start-hall door with the lowest Idx; First throws if there is none, which
             // ends the coroutine through the finally block.
             HProps(run, PropKind.Door).Where(d => d.StartHall).OrderBy(d => d.Idx).First().Interact(p, false, false);
-            yield return Until(() => HallsRun.Mine != null && HallsRun.Mine.Status == HallRunStatus.Playing, 30f);
+            yield return Until(() => HallsRun.Mine != null && HallsRun.Mine.Status == HallsRun.Active, 30f);
 
             p = Player.m_localPlayer;
             run = HallsRun.Mine;
             // This id is the value looked for in the Party, Living and Dead sets.
             var zdoid = p.GetPlayerID();
-            Ac(run.Status == HallRunStatus.Playing && run.Party.Contains(zdoid) && run.Living.Contains(zdoid),
+            Ac(run.Status == HallsRun.Active && run.Party.Contains(zdoid) && run.Living.Contains(zdoid),
                 "the run started with this character in its party and living (status " + run.Status + ", party " + run.Party.Count
                     + ", living " + run.Living.Count + ")");
-            var rooms = run.Status == HallRunStatus.Playing && run.InRoom(p.transform.position);
+            var rooms = run.Status == HallsRun.Active && run.InRoom(p.transform.position);
             Ac(rooms, "in the first room" + (rooms ? "" : " - " + run.Diagnose()));
             if (!rooms) yield break;
 
@@ -108,13 +108,13 @@ public static partial class SelfTest {
             run = HallsRun.ById(id);
             Ac(run != null && run.InStartLobby(p.transform.position), "respawned in the FIRST hall of the run ("
                 + p.transform.position + ")");
-            Ac(run != null && run.Dead.Contains(zdoid) && run.Status == HallRunStatus.Playing,
+            Ac(run != null && run.Dead.Contains(zdoid) && run.Status == HallsRun.Active,
                 "marked fallen; the run goes on for the living (" + run?.Status + ")");
             // Takes the first tombstone whose ZDO has h.run set, without filtering by run id; the
             // later search adds that filter.
             var grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)
                 .FirstOrDefault(tombStone => tombStone.gameObject.GetComponent<ZNetView>() != null && tombStone.gameObject.GetComponent<ZNetView>().GetZDO() != null
-                    && tombStone.gameObject.GetComponent<ZNetView>().GetZDO().GetBool("h.run"));
+                    && run != null && run.Inside(tombStone.transform.position));
             Ac(grave != null, "the grave lies in the first hall: " + (grave != null ? grave.transform.position.ToString() : AgNone));
             yield return Shot("halls-death-first-hall", 0.5f);
 
@@ -154,7 +154,7 @@ public static partial class SelfTest {
                     .OrderBy(g => Vector3.Distance(g.transform.position, p.transform.position)).FirstOrDefault();
                 if (nearest != null) gate = nearest; else Line("  ! the test gate is not loaded near the player");
             }
-            yield return HEnter(p, gate, silent: true);
+            yield return HEnter(p, gate);
             p = Player.m_localPlayer;
             // Passes only if the answer is "fellows" and the player is back in the first hall of
             // the run with the same id.
@@ -167,15 +167,14 @@ public static partial class SelfTest {
             // Appending the added member to h.dead leaves no member of the party living; the test
             // waits up to 5 s for the status to become Lost.
             run.Z.Set("h.dead", run.Z.GetString("h.dead", "") + ",424242");
-            yield return Until(() => run.Status == HallRunStatus.Lost, 5f);
-            Ac(run.Status == HallRunStatus.Lost, "everyone fell: the run is lost (" + run.Status + ")");
+            yield return Until(() => run.Status == HallsRun.Failed, 5f);
+            Ac(run.Status == HallsRun.Failed, "everyone fell: the run is lost (" + run.Status + ")");
             // This search keeps only graves of this run whose absolute height is beyond
             // HallsSite.YMax.
             grave = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None)
                 .FirstOrDefault(tombStone => {
                     var pos = tombStone.gameObject.GetComponent<ZNetView>()?.GetZDO();
-                    return pos != null && pos.GetBool("h.run") && pos.GetInt("h.id") == id
-                        && Mathf.Abs(tombStone.transform.position.y) > HallsSite.YMax;
+                    return pos != null && run.Inside(tombStone.transform.position);
                 });
             // When no such grave is found, nothing is interacted with, and the next check passes
             // only if no tombstone carries this run id.
@@ -193,7 +192,7 @@ public static partial class SelfTest {
             Ac(UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).All(tombStone =>
             {
                 var pos = tombStone.gameObject.GetComponent<ZNetView>()?.GetZDO();
-                return pos == null || pos.GetInt("h.id") != id;
+                return pos == null || !run.Inside(tombStone.transform.position);
             }) && p.GetInventory().GetAllItems().Count >= 3, "the grave is taken back without winning anything: " + p.GetInventory().GetAllItems().Count + " items");
             // The null-conditional does nothing if no portal has this Idx; the height check below
             // then reports the player as still inside.
@@ -214,7 +213,7 @@ public static partial class SelfTest {
                 if (nearest != null) gate = nearest; else Line("  ! the test gate is not loaded near the player");
             }
             HallsUI.lastSaid = null;
-            yield return HEnter(Player.m_localPlayer, gate, silent: true);
+            yield return HEnter(Player.m_localPlayer, gate);
             // Passes only when a run is current and its id differs from the lost run's id.
             Ac(HallsRun.Mine != null && HallsRun.Mine.Id != id, "now a new run opens (answer " + (HallsUI.lastSaid ?? AgNone)
                 + ", run " + (HallsRun.Mine == null ? AgNone : HallsRun.Mine.Id == id ? "the old one" : "new") + ")");

@@ -154,7 +154,7 @@ public static partial class SelfTest
 		// A normally built ballista piece (the game's own build path): the frame arms it on its own.
 		p.PlacePiece(Ballista.PiecePrefab.GetComponent<Piece>(), at, Quaternion.LookRotation(fwd), false, false);
 		float buildTime = UnityEngine.Time.time;
-		var setUpMs = NowMs();
+		var setUpMs = SiegeMaster.NowMs;
 		BallistaPiece bal = null;
 		// The last matching ballista in the list wins; the earlier cleanup leaves only one.
 		foreach (var b in BallistaPiece.All) if (IsArenaBallista(b)) bal = b;

@@ -191,7 +191,7 @@ namespace PassiveTree
             ItemDrop.ItemData buckler = ItemOf("ShieldBronzeBuckler");
             if (buckler != null)
             {
-                List<LootCatalog.AffixDef> pool = AcPoolOf(buckler);
+                List<LootCatalog.AffixDef> pool = LootRoller.ForgePool(buckler);
                 // StartsWith rejects any row whose id begins with tree.thorns.
                 Ac(pool.Any(d => d.Id == "shield.local-evasion")
                     && !pool.Any(d => d.Id.StartsWith("tree.thorns")),
@@ -205,7 +205,7 @@ namespace PassiveTree
             {
                 ItemDrop.ItemData cd = ItemOf(armor);
                 if (cd == null) continue;
-                List<string> hits = AcPoolOf(cd)
+                List<string> hits = LootRoller.ForgePool(cd)
                     .Where(d => d.Mods.Any(m => block.Contains(m.Stat)))
                     .Select(d => d.Id).ToList();
                 // The message lists the offending row ids, so a failure names them.
@@ -218,16 +218,16 @@ namespace PassiveTree
             if (shieldStaff != null)
             {
                 ItemTags tags = ItemTags.Of(shieldStaff);
-                List<LootCatalog.AffixDef> sf = AcPoolOf(shieldStaff);
+                List<LootCatalog.AffixDef> sf = LootRoller.ForgePool(shieldStaff);
                 HashSet<Subject> elements = new HashSet<Subject>
                     { Subject.Fire, Subject.Frost, Subject.Lightning, Subject.Poison,
                       Subject.Spirit, Subject.Elemental };
                 // A row counts as a hit when any of its mods that is not a malus targets Eitr, or
-                // is a HitChance on an element subject. offence is only printed, never checked.
+                // is a DamagePct on an element subject. offence is only printed, never checked.
                 List<string> hits = sf.Where(d => d.Mods.Any(m =>
-                    (m.Subject == Subject.Eitr ||
-                        (m.Stat == Stat.HitChance && elements.Contains(m.Subject)))
-                    && m.Scale != Scaling.Malus)).Select(d => d.Id).ToList();
+                    (m.Overs != null && (m.Overs.Contains(Subject.Eitr) ||
+                        (m.Stat == Stat.DamagePct && m.Overs.Any(elements.Contains))))
+                    && m.Scale >= 0f)).Select(d => d.Id).ToList();
                 List<string> offence = sf.Where(d => d.Mods.Any(m => m.Stat == Stat.DamagePct))
                     .Select(d => d.Id).ToList();
                 Ac(tags.Has("ward") && tags.Has("caster.physical")
@@ -247,7 +247,7 @@ namespace PassiveTree
             if (fire2 != null)
             {
                 // Attack speed mods for which Outside returns true do not count.
-                List<string> hits = AcPoolOf(fire2)
+                List<string> hits = LootRoller.ForgePool(fire2)
                     .Where(d => d.Mods.Any(m => m.Stat == Stat.AttackSpeedPct && !Outside(m)))
                     .Select(d => d.Id).ToList();
                 Ac(hits.Count == 0, "fire staff rolls no attack speed of its own (it casts): "
@@ -256,15 +256,15 @@ namespace PassiveTree
             // A summoning staff can roll item potential.
             ItemDrop.ItemData summon = ItemOf("PT_StaffBoneCall");
             if (summon != null)
-                Ac(AcPoolOf(summon).Any(d => d.Id == "gear.potential"),
+                Ac(LootRoller.ForgePool(summon).Any(d => d.Id == "gear.potential"),
                     "summon staff can roll item potential");
             // The Wishbone and the Wisplight roll no affixes.
             ItemDrop.ItemData wishbone = ItemOf("Wishbone");
             if (wishbone != null)
-                Ac(AcPoolOf(wishbone).Count == 0, "Wishbone has no affix pool");
+                Ac(LootRoller.ForgePool(wishbone).Count == 0, "Wishbone has no affix pool");
             ItemDrop.ItemData demister = ItemOf("Demister");
             if (demister != null)
-                Ac(AcPoolOf(demister).Count == 0, "Wisplight has no affix pool");
+                Ac(LootRoller.ForgePool(demister).Count == 0, "Wisplight has no affix pool");
             // A quiver without a unique rolls at least three prefixes.
             ItemDrop itemPrimary = ObjectDB.instance.m_items.Select(go =>
             {
@@ -276,7 +276,7 @@ namespace PassiveTree
                 // The clone gets its drop prefab before its pool is read, as the bases above do.
                 ItemDrop.ItemData primary = itemPrimary.m_itemData.Clone();
                 primary.m_dropPrefab = itemPrimary.gameObject;
-                List<LootCatalog.AffixDef> acPool = AcPoolOf(primary);
+                List<LootCatalog.AffixDef> acPool = LootRoller.ForgePool(primary);
                 Ac(IfPlace(acPool, LootCatalog.Place.Prefix) >= 3,
                     itemPrimary.name + ": " + IfPlace(acPool, LootCatalog.Place.Prefix) + " prefixes");
             }
@@ -296,7 +296,7 @@ namespace PassiveTree
             {
                 ItemDrop.ItemData nd = ItemOf(nb);
                 if (nd == null) { Line("  " + nb + ": SKIP, no prefab"); continue; }
-                List<LootCatalog.AffixDef> pool = AcPoolOf(nd);
+                List<LootCatalog.AffixDef> pool = LootRoller.ForgePool(nd);
                 // hits keeps the order of acRegenSlots, and any three of the six pass.
                 List<string> hits = acRegenSlots.Where(r => pool.Any(d => d.Id == r)).ToList();
                 Ac(hits.Count >= 3, nb + ": regeneration rows in the drop pool: " + string.Join(", ", hits));
@@ -305,7 +305,7 @@ namespace PassiveTree
             {
                 ItemDrop.ItemData hd = ItemOf(has);
                 if (hd == null) { Line("  " + has + ": SKIP, no prefab"); continue; }
-                List<LootCatalog.AffixDef> pool = AcPoolOf(hd);
+                List<LootCatalog.AffixDef> pool = LootRoller.ForgePool(hd);
                 // A slot counts when the drop pool has it, or when an enchant row with that id
                 // fits the item. Every slot left over goes into missing, so all six are needed.
                 List<string> have = acRegenSlots.Where(r => pool.Any(d => d.Id == r)
@@ -319,11 +319,17 @@ namespace PassiveTree
             {
                 ItemDrop.ItemData cd = ItemOf(nc);
                 // Any pool row with a MaxStaminaFlat mod fails the item.
-                if (cd != null) Ac(!AcPoolOf(cd).Any(d => d.Mods.Any(m => m.Stat == Stat.MaxStaminaFlat)), nc + ": no max stamina");
+                if (cd != null) Ac(!LootRoller.ForgePool(cd).Any(d => d.Mods.Any(m => m.Stat == Stat.MaxStaminaFlat)), nc + ": no max stamina");
             }
             Line(acBad == 0 ? "  affixpools1112: OK" : "  affixpools1112: " + acBad + " FAIL");
             yield return null;
         }
+
+        /// <summary>How many affixes of the pool take the given place.</summary>
+        private static int IfPlace(List<LootCatalog.AffixDef> pool, LootCatalog.Place place) => pool.Count(d => d.Place == place);
+
+        /// <summary>Whether the mod works outside the item itself: a row with no Item subject.</summary>
+        private static bool Outside(LootCatalog.ModTemplate m) => m.Overs == null || !m.Overs.Contains(Subject.Item);
 
         /// <summary>
         /// Agony adds each failure to agonyBad and prints every result as PASS or FAIL.

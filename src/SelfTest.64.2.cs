@@ -605,28 +605,6 @@ namespace PassiveTree
             }
         }
 
-        /// <summary>A hit the player lands on someone else records its fire and blunt.</summary>
-        private static void ShieldsFireProbe(Character __instance, HitData hit)
-        {
-            if (hit == null || hit.GetAttacker() != Player.m_localPlayer || __instance == Player.m_localPlayer)
-            {
-                return;
-            }
-
-            // Max keeps the strongest hit seen, so later weak hits don't hide it.
-            shFire  = Mathf.Max(shFire,  hit.m_damage.m_fire);
-            shBlunt = Mathf.Max(shBlunt, hit.m_damage.m_blunt);
-        }
-
-        /// <summary>And so does a projectile the player launches: the hit it carries is recorded.</summary>
-        private static void ShieldsLaunchProbe(Projectile __instance, Character owner, HitData hitData)
-        {
-            if (owner == Player.m_localPlayer && hitData != null)
-            {
-                shFire = Mathf.Max(shFire, hitData.m_damage.m_fire);
-            }
-        }
-
         /// <summary>
         /// Shields 1020: block caps for the buckler, wooden and kite shields across blocking levels,
         /// blocked hits, and the fire an unblocked strike carries.

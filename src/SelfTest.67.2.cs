@@ -51,7 +51,7 @@ public static partial class SelfTest {
       yield return Wield(p, staff, 4f);
       yield return W(0.4f);
       var mag = Subjects.Of(Subject.Spell);
-      var area = Progress.Current.Stats.Get(Stat.AreaSizePct, mag.Slotted());
+      var area = Progress.Current.Stats.Get(Stat.AreaPct, mag.Slotted());
       Ex(Mathf.Abs(area - 0.20f) < 0.001f,
         string.Format("Misty Hive in a staff: spell area +{0:P0} (20% expected)", area));
       p.UnequipItem(staff, true);

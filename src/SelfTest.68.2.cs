@@ -159,6 +159,68 @@ namespace PassiveTree
                 by == null ? AgNone : by == Player.m_localPlayer ? "player" : by.m_name, hit.GetTotalDamage()));
         }
 
+        /// <summary>
+        /// One swing of the weapon at three pinned greydwarfs, one ahead and one to each side,
+        /// with two extra strikes on the board: the swing's own hits carry the Strike tag only
+        /// when it is a vertical swing, and only then do strike copies follow, on greydwarfs the
+        /// swing left unhit.
+        /// </summary>
+        static IEnumerator B1027aStrike(Player p, string prefab, bool secondary, bool vertical)
+        {
+            string what = prefab + (secondary ? " secondary" : " primary");
+            Rows(new Mod(Stat.ExtraStrikes, 2f) { Form = Form.Flat });
+            var w = Give(p, prefab);
+            if (w == null)
+            {
+                B1027a(false, "could not give " + prefab);
+                yield break;
+            }
+            yield return Wield(p, w, 4f);
+            B1027aClearWild(p.transform.position);
+            yield return W(0.4f);
+            Vector3 fwd = RaFwd(p), side = Vector3.Cross(Vector3.up, fwd);
+            var spots = new[] { fwd * 1.6f, fwd * 1.6f + side * 2.5f, fwd * 1.6f - side * 2.5f };
+            var mobs = new List<Character>();
+            foreach (var at in spots)
+            {
+                var mob = RaMob("Greydwarf", p.transform.position + at, 3000f);
+                if (mob != null) { mobs.Add(mob); b1027aMobs.Add(mob); }
+            }
+            try
+            {
+                if (mobs.Count < spots.Length)
+                {
+                    B1027a(false, what + ": no greydwarfs");
+                    yield break;
+                }
+                yield return W(1f);
+                for (int i = 0; i < mobs.Count; i++)
+                    B1027aPin(mobs[i], RaGround(p.transform.position + spots[i]), -fwd);
+                for (float t = 0f; t < 4f && !B1027aReady(p, w); t += Time.unscaledDeltaTime)
+                    yield return null;
+                Face(p, mobs[0]);
+                yield return null;
+                Face(p, mobs[0]);
+                raHits.Clear();
+                b1027aAny.Clear();
+                bool started = RaSwing(p, secondary);
+                if (!started) Line("  swing refused: " + B1027aState(p, w));
+                yield return W(2.5f);
+                var sw = new SwingFilter { vertical = vertical };
+                var hf = new HitFilter { orig = raHits.Where(x => (x.Tags & HitTag.StrikeCopy) == 0).ToList() };
+                var copies = raHits.Where(x => (x.Tags & HitTag.StrikeCopy) != 0).ToList();
+                B1027a(started && hf.orig.Count > 0 && hf.orig.All(sw.SameSwing),
+                    $"{what}: swing started {started}, hits {hf.orig.Count}, tagged strike {hf.orig.Count(x => (x.Tags & HitTag.Strike) != 0)} (expected hits, {(vertical ? "all" : "none")} tagged strike)");
+                B1027a(vertical ? copies.Count > 0 && copies.All(x => hf.Unhit(x.C)) : copies.Count == 0,
+                    $"{what}: strike copies {copies.Count}, on greydwarfs the swing missed {copies.Count(x => hf.Unhit(x.C))} (expected {(vertical ? "some, all on missed ones" : "none")}); seen [{string.Join(AgComma, b1027aAny)}]");
+            }
+            finally
+            {
+                foreach (var m in mobs) { b1027aMobs.Remove(m); Gone(m); }
+                p.GetInventory().RemoveItem(w);
+            }
+        }
+
         static string B1027aState(Player p, ItemDrop.ItemData w) =>
             string.Format("equipped {0}, current weapon {1}, in attack {2}, dodge {3}, minor action {4}, ",
                 p.IsItemEquiped(w), p.GetCurrentWeapon()?.m_shared?.m_name, p.InAttack(), p.InDodge(), p.InMinorAction())

@@ -13,16 +13,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        // Closure state of the local checks below, as the decompiler split them out.
-        private struct aco { public int bad; public Character mob; public Character p; }
-        private struct aei { public int bad; }
-        private struct aex { public int bad; }
-        private struct are { public int bad; }
-        private struct arv { public int bad; }
-        private struct asu { public int bad; }
-        private struct ato { public int bad; }
-        private struct atz { public int bad; }
-        private struct aud { public int bad; }
         internal static float fia(Stat st)
         {
             // Reads 0 when there is no current progress, no stat set, or no value for the stat.

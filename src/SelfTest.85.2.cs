@@ -335,6 +335,8 @@ public static partial class SelfTest
     /// <summary>The current total crafting experience.</summary>
     internal static double fsq()
         => Progress.Current.Craft.TotalXp;
+    // Closure state of the local checks, as the decompiler split them out: the failures counted.
+    private struct amd { public int bad; }
     static void fsr(bool ok, string s, ref amd ctx)
     {
         if (!ok) { ctx.bad++; }

@@ -29,13 +29,17 @@ public class PlayerProfile
     private Vector3? m_customSpawnPoint;
     private Vector3 m_homePoint;
 
-    public static bool HaveProfile(string name) => false;
+    // Saved characters are kept in memory for the process, by file name.
+    internal static readonly List<PlayerProfile> s_saved = new List<PlayerProfile>();
+    private string m_filename = "";
+    public static bool HaveProfile(string name) => s_saved.Exists(p => p.m_filename == name);
     public PlayerProfile() { }
-    public PlayerProfile(string filename, FileHelpers.FileSource fileSource) { m_playerName = filename; }
+    public PlayerProfile(string filename, FileHelpers.FileSource fileSource) { m_playerName = m_filename = filename; }
 
     public bool Load() => true;
     public bool LoadPlayerData(Player player) => true;
-    public bool Save() => true;
+    public bool Save() { if (!HaveProfile(m_filename)) s_saved.Add(this); return true; }
+    public string GetFilename() => m_filename;
     public void SetName(string name) => m_playerName = name;
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;

@@ -9,8 +9,10 @@ public class World
     public long m_uid;
     public bool m_needsDB;
     public FileHelpers.FileSource m_fileSource;
-    public static bool HaveWorld(string name) => false;
-    public void SaveWorldFWLData(System.DateTime now) { }
+    // Saved worlds are kept in memory for the process: the menu's list reads them back.
+    internal static readonly List<World> s_saved = new List<World>();
+    public static bool HaveWorld(string name) => s_saved.Exists(w => w.m_name == name);
+    public void SaveWorldFWLData(System.DateTime now) { if (!HaveWorld(m_name)) s_saved.Add(this); }
     public List<string> m_startingGlobalKeys = new List<string>();
 
     public World() { }
