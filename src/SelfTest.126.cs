@@ -41,6 +41,16 @@ namespace PassiveTree
         private struct amc { public System.Type view; }
         private struct ame { public int bad; }
         private struct anl { public Player p; public Character foe; }
+        private struct ahv { public Player p; public List<Character> list; }
+        private struct ahw { public Vector3 fwd, right; public Character A, Bd, side; }
+        private struct ahz { public Node t; public int a; }
+        private struct aii { public int bad; public System.Runtime.CompilerServices.ConditionalWeakTable<Smelter, System.Runtime.CompilerServices.StrongBox<float>> deadlines; public Smelter sm; public MethodInfo feed; }
+        private struct aik { public System.Text.StringBuilder sb; }
+        private struct aiy { public int bad; public Player p; public List<GameObject> made; }
+        private struct ajl { public Character dummy; public StarterStaves.Call call; public ItemDrop.ItemData chest; }
+        private struct alb { public System.Text.StringBuilder sb; public int fails; }
+        private struct alm { public int bad; public ObjectDB db; }
+        private struct anb { public Harmony h; }
         /// <summary>
         /// Replaces the current foes. It spawns two Draugr_Elite 1.3 units ahead of the player and
         /// 0.7 to either side, plus a Draugr 2.6 ahead and 1.8 to the right, all turned along

@@ -507,5 +507,22 @@ namespace PassiveTree {
         return c;
       }
     }
+
+        /// <summary>A check line counted into a step's Tally: a failure adds one to bad and is marked "! FAIL".</summary>
+        private static void Check(bool ok, string s, ref Tally a)
+        {
+            if (!ok)
+                a.bad++;
+            Line("  " + s + (ok ? "" : "  ! FAIL"));
+        }
+
+        private sealed partial class Tally
+        {
+            public Player p;
+            /// <summary>
+            /// Failure count. The summary prints OK only when it is zero.
+            /// </summary>
+            public int bad;
+        }
   }
 }

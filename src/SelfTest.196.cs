@@ -347,14 +347,6 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
-        /// <summary>A check line counted into a step's Tally: a failure adds one to bad and is marked "! FAIL".</summary>
-        private static void Check(bool ok, string s, ref Tally a)
-        {
-            if (!ok)
-                a.bad++;
-            Line("  " + s + (ok ? "" : "  ! FAIL"));
-        }
-
         /// <summary>The tree node the Eye turned into its rift (JewelReveal names it Rifts.RiftName).</summary>
         private static bool IsEyeRift(Node n) => n.Name == Rifts.RiftName;
 
@@ -362,15 +354,6 @@ namespace PassiveTree
         private static bool IsShownPortal(string id) => Tree.Nodes.TryGetValue(id, out Node n) && !JewelReveal.Concealed(n);
 
         private static bool IsHiddenRift(string id) => !IsShownPortal(id);
-
-        private sealed partial class Tally
-        {
-            public Player p;
-            /// <summary>
-            /// Failure count. The summary prints OK only when it is zero.
-            /// </summary>
-            public int bad;
-        }
 
         private sealed partial class ShieldRig
         {

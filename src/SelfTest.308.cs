@@ -392,5 +392,31 @@ public static partial class SelfTest
 		// ErrStop returns for the errors since ErrStart.
 		SelfTest.Line("  items1112: " + (SelfTest.acBad == 0 ? "OK" : SelfTest.acBad + " FAIL(s)") + "; errors: " + SelfTest.ErrStop());
 	}
+	// The arena's ballista is the one the local player built.
+	private static bool IsArenaBallista(BallistaPiece b)
+	{
+		return b != null && Player.m_localPlayer != null && b.Builder == Player.m_localPlayer.GetPlayerID();
+	}
+
+	// The local player's food slot for the food with this name, or null when it is not eaten.
+	private static Player.Food EatenFood(string name)
+	{
+		return Player.m_localPlayer?.GetFoods().FirstOrDefault(f => f.m_name == name);
+	}
+
+	// The item a feast table serves.
+	private static ItemDrop.ItemData FeastFood(Feast feast)
+	{
+		return feast != null && feast.m_foodItem != null ? feast.m_foodItem.m_itemData : null;
+	}
+	// A sturdy foe on the given spot, facing the local player.
+	private static Character SpawnFoe(Vector3 at)
+	{
+		var face = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position - at : Vector3.forward;
+		face.y = 0f;
+		var f = RcSpawn("Greydwarf", at, face);
+		if (f != null) { f.SetMaxHealth(2000f); f.SetHealth(2000f); }
+		return f;
+	}
 }
 }

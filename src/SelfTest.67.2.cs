@@ -544,5 +544,26 @@ public static partial class SelfTest {
     Line("  errors: " + ErrStop());
     yield break;
   }
+
+  internal static Mod SmeltSpeedMod(float v) {
+    return new Mod(Stat.WorkSpeedPct, v) { Overs = new[] { Subject.Smelt } };
+  }
+
+  internal static Mod ExtraBarMod() {
+    return new Mod(Stat.ExtraChance, 1f) { Overs = new[] { Subject.Bar } };
+  }
+
+  static SmeltCase NewCase(string label, string prefab) {
+    // Ore, fuel and product are set only for the four listed prefabs; the charcoal kiln
+    // takes no fuel, and any other prefab keeps just the label and prefab.
+    var c = new SmeltCase { Label = label, Prefab = prefab };
+    switch (prefab) {
+      case "smelter":          c.Ore = "CopperOre"; c.Fuel = "Coal";         c.Product = "Copper";     break;
+      case "charcoal_kiln":    c.Ore = "Wood";      c.Fuel = null;           c.Product = "Coal";       break;
+      case "blastfurnace":     c.Ore = "BlackMetalScrap"; c.Fuel = "Coal";   c.Product = "BlackMetal"; break;
+      case "eitrrefinery":     c.Ore = "Sap";       c.Fuel = "Softtissue";   c.Product = "Eitr";       break;
+    }
+    return c;
+  }
 }
 }

@@ -541,5 +541,45 @@ namespace PassiveTree
                 Vector3.Distance(best, r.transform.position), best.y - r.transform.position.y,
                 bestBad.Count == 0 ? "clear sight" : "blocked by " + string.Join(", ", bestBad.Distinct()), RagnState(r)));
         }
+
+        private static string RagnState(RagnStall? r)
+        {
+            if (r == null) return "Ragn is gone (destroyed)";
+            return RagnModel.Info(r.gameObject);
+        }
+
+        // what stands between a spot and Ragn at each of the given heights - Ragn himself, rigs and players do not count
+        private static List<string> RagnBlockers(RagnStall r, Vector3 from, float[] heights)
+        {
+            var found = new List<string>();
+            foreach (var h in heights)
+            {
+                var to = r.transform.position + Vector3.up * h - from;
+                // The ray stops 0.25 m short of the target point, hits all layers, and ignores
+                // triggers, so only solid colliders in front of the aim point count.
+                foreach (var hit in Physics.RaycastAll(from, to.normalized, to.magnitude - 0.25f, -1, QueryTriggerInteraction.Ignore))
+                {
+                    // Ragn's own root collider, NPC rigs and players are skipped; colliders on
+                    // Ragn's child objects are not skipped by this test.
+                    if (hit.collider.transform == r.transform || hit.collider.GetComponentInParent<NpcRig>() != null || hit.collider.GetComponentInParent<Player>() != null) continue;
+                    found.Add($"{hit.collider.transform.root.name}/{hit.collider.name}@{h:0.0}");
+                }
+            }
+            return found;
+        }
+        private static void RagnClean(Vector3 at)
+        {
+            // Every trader within 80 m of the given point is removed.
+            foreach (var t in UnityEngine.Object.FindObjectsByType<Trader>(FindObjectsSortMode.None))
+                if (t != null && Vector3.Distance(t.transform.position, at) < 80f)
+                {
+                    var z = t.GetComponent<ZNetView>();
+                    // Networked traders with a valid view are removed through ZNetScene so the
+                    // removal is kept in step with the network scene; the others are destroyed
+                    // locally.
+                    if (z != null && z.IsValid()) ZNetScene.instance.Destroy(t.gameObject);
+                    else UnityEngine.Object.Destroy(t.gameObject);
+                }
+        }
     }
 }

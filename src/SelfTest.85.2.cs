@@ -33,14 +33,14 @@ public static partial class SelfTest
         private struct akp { public int bad; public StatSet s; public int axe, pick, seen; }
         private struct akr { public Player p; public Container c; public Rings.Kind kind; public System.Random rng; }
         private struct akt { public Traverse rested; }
-        private struct akw { public WeaponProfile profile; }
+        private struct akw { public WeaponProfile profile; public System.Reflection.MethodInfo derive; }
         private struct akx { public int bad; public Player p; }
         private struct alw { public Player p; }
-        private struct amg { public int bad; }
+        private struct amg { public int bad; public ZoneSystem zs; public ZNetScene scene; public Vector3 fw; }
         private struct amm { public Player p; public List<GameObject> made; public string runeName; }
         private struct amr { public int bad; public Player p; public Vector3 fwd, right; public int n; public List<GameObject> made; }
         private struct ams { public int bad; public TeleportWorld tw; public ZDO gz; }
-        private struct ann { public InventoryGui gui; public System.Reflection.MethodInfo rightClick; }
+        private struct ann { public int bad; public Player p; public InventoryGui gui; public System.Reflection.MethodInfo rightClick; }
         private struct ant { public int bad; public Player p; public WeaponProfile staff; public int impact; }
     /// <summary>A Greydwarf spawned at <paramref name="pos"/> with its AI switched off.</summary>
     static Character frg(Vector3 pos, ref aji ctx)
