@@ -423,7 +423,6 @@ public static partial class SelfTest
         {
             foreach (Character b in run.Mobs(-1, -1))
                 b.Damage(HKill(Player.m_localPlayer, b.transform.position));
-            fvv();
         }
 
         internal bool IsPhaseTwo() { return run.Phase == 2; }

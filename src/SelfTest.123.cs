@@ -48,6 +48,9 @@ namespace PassiveTree {
             internal bool yef((Implicits.Def, int, int, int, bool) r) => r.Item1.Id == id;
         }
         private sealed partial class ih {
+#if !PT_TEST_HOOKS
+            public static readonly ih lrs = new ih();
+#endif
             public static Func<(Implicits.Def, int, int, int, bool), float> orj;
             // A row's rolled value.
             internal float uoj((Implicits.Def, int, int, int, bool) r) => r.Item4;

@@ -39,6 +39,8 @@ public static partial class SelfTest
 			yield break;
 		}
 		var inv = p.GetInventory();
+		// A portal's worth of materials put in the bag (true) or taken out of it (false).
+		void MaterialsInBag(bool add) { var a = new th { portal = portalP, inv = inv }; izk(add, ref a); }
 		var box = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), p.transform.position + Fw(p) * 2f, Quaternion.identity);
 		box.GetComponent<Piece>()?.SetCreator(p.GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
 		var container = box.GetComponent<Container>();
@@ -227,6 +229,8 @@ public static partial class SelfTest
 
 		// t2264: food duration and nourishment from cooked meat, a meadows feast and a cooked feast.
 		var feastPiece = ZNetScene.instance.GetPrefab("FeastMeadows")?.GetComponent<Piece>();
+		// A feast placed in front of the character from a material with these stamps.
+		Feast SetFeast(Dictionary<string, string> stamps) { var a = new ti { p = p, inv = inv }; var b = new tl { feastPiece = feastPiece }; return izo(stamps, ref a, ref b); }
 		var meatData = ObjectDB.instance.GetItemPrefab("CookedMeat")?.GetComponent<ItemDrop>()?.m_itemData;
 		if (feastPiece == null || meatData == null)
 		{

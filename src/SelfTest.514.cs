@@ -21,6 +21,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace PassiveTree
@@ -171,6 +172,51 @@ namespace PassiveTree
             EmptyRingCells(p); p.GetInventory().RemoveItem(ring);
             p.UnequipItem(staff, false); p.GetInventory().RemoveItem(staff);
             p.SetHealth(p.GetMaxHealth());
+
+            // A foe that is gone or dead is spawned again where the first one stood, calmed, with
+            // the same 100000 health.
+            void Stand(Player pl, ref Character f)
+            {
+                if (f != null && !f.IsDead()) return;
+                f = RcSpawn("Goblin", pl.transform.position + fwd * 6f, -fwd);
+                if (f == null) return;
+                Calm(new List<Character> { f });
+                f.SetMaxHealth(100000f); f.SetHealth(100000f);
+            }
+
+            // The measured minion strikes the foe for 100 blunt; the blow is the health the foe
+            // lost, after the keeper's minion rows and the minion's own bonuses.
+            float ThrowBlow(Player pl, ref Character f)
+            {
+                Stand(pl, ref f);
+                if (f == null || near == null) return 0f;
+                float before = f.GetHealth();
+                var hit = new HitData { m_point = f.GetCenterPoint(), m_dir = (f.transform.position - near.transform.position).normalized, m_hitType = HitData.HitType.EnemyHit };
+                hit.m_damage.m_blunt = 100f;
+                hit.SetAttacker(near);
+                f.Damage(hit);
+                return before - f.GetHealth();
+            }
+
+            // The foe deals the minion a lethal blow, so it dies killed by an enemy (not by its
+            // keeper, a minion or itself).
+            void KillMinion(Character m, ref Character f)
+            {
+                if (m == null) return;
+                Stand(p, ref f);
+                var hit = new HitData { m_point = m.GetCenterPoint(), m_dir = f != null ? (m.transform.position - f.transform.position).normalized : Vector3.down, m_hitType = HitData.HitType.EnemyHit, m_blockable = false, m_dodgeable = false };
+                hit.m_damage.m_slash = 1e6f;
+                hit.SetAttacker(f);
+                m.Damage(hit);
+            }
+        }
+
+        // Gives a called minion a life that outlasts the test, so its health is not capped to a
+        // shrinking share of its lifetime and it does not expire between the readings.
+        private static void LumFast(Character m)
+        {
+            var nv = m != null ? m.GetComponent<ZNetView>() : null;
+            if (nv != null && nv.IsValid()) nv.GetZDO().Set(MinionLife.LifeKey, 1e12f);
         }
 
         /// <summary>
@@ -201,9 +247,9 @@ namespace PassiveTree
             {
                 // Over the purse, a result of "-" is accepted as well as a hit on the plate.
                 string on = Hovered("TrashMode"), atPurse = Hovered("Purse");
-                bad += Ac(IsPlate(on),
+                bad += Ok(IsPlate(on),
                           $"t1359 raycast over Delete: {on} (expected the plate first, marked *)");
-                bad += Ac(atPurse == "-" || IsPlate(atPurse),
+                bad += Ok(atPurse == "-" || IsPlate(atPurse),
                           $"t1360 raycast over the purse: {atPurse} (expected the plate first, marked *)");
             }
             yield return Shot("ui-plates", ArenaBumpsMax);
@@ -225,7 +271,7 @@ namespace PassiveTree
             yield return Shot("ui-delete-ask", .2f);
             TrashMode.Accept();
             yield return W(ArenaBumpsMax);
-            bad += Ac(modeOn && marked && !inv.ContainsItem(snips) && inv.ContainsItem(trash) && !TrashMode.Active,
+            bad += Ok(modeOn && marked && !inv.ContainsItem(snips) && inv.ContainsItem(trash) && !TrashMode.Active,
                       $"t1359 Delete: mode on {modeOn}, question {marked}, marked wood gone {!inv.ContainsItem(snips)}, stone kept {inv.ContainsItem(trash)}, mode off after {!TrashMode.Active}");
             // and the mark follows the pointer: a stone carried over the bin is a candidate
             gui.SetupDragItem(trash, inv, trash.m_stack);
@@ -237,7 +283,7 @@ namespace PassiveTree
             TrashMode.Exit();
             gui.SetupDragItem(null, null, 1);
             yield return null;
-            bad += Ac(refused && inv.ContainsItem(trash),
+            bad += Ok(refused && inv.ContainsItem(trash),
                       $"t1359 a stone carried onto Delete is marked and asked about {refused}, kept after «no» {inv.ContainsItem(trash)}");
 
             // t1360: the purse is a plate - one click takes its whole stack. Then empty, so the weight line does not move.
@@ -260,7 +306,7 @@ namespace PassiveTree
             Wallet.Gate = gate;
             // The `|` binds before `&&`, so with a purse present the check passes if the purse was
             // empty or if the click took the coins or opened the split.
-            bad += Ac(purse != null && had == 0 | opens, $"t1360 purse: {had} coins in it, a click puts coins on the cursor or opens the split {opens}");
+            bad += Ok(purse != null && had == 0 | opens, $"t1360 purse: {had} coins in it, a click puts coins on the cursor or opens the split {opens}");
             gui.Hide();
             yield return W(ArenaBumpsMax);
 
@@ -275,8 +321,8 @@ namespace PassiveTree
             yield return W(.8f);
             var st = benchGo.GetComponentInChildren<CraftingStation>();
             var plain = Give(p, "Club"); var magic = Give(p, "Club");
-            // The common quality-2 club and the magic quality-3 club give two rows whose hues must
-            // differ.
+            // The common club and the magic club go to bag cells (2,2) and (3,2), off the hotbar, so
+            // the salvage list offers both; their two rows' hues must differ.
             Quality(plain, 2, 2); Quality(magic, 3, 2); Rarity.Set(magic, ItemRarity.Magic); Rarity.Set(plain, ItemRarity.Common);
             gui.Show(null);
             yield return W(.4f);
@@ -290,8 +336,8 @@ namespace PassiveTree
             // m2c is the first row with an item of any rarity, and p2c is the first row whose item
             // is neither magic nor magic-corrupt.
             var m2c = ok2.FirstOrDefault(r => r.Item1 != null);
-            var p2c = ok2.FirstOrDefault(r => r.Item1 != null && Rarity.Of(r.Item1) != ItemRarity.Magic && Rarity.Of(r.Item1) != ItemRarity.MagicCorrupt);
-            bad += Ac(m2c.Item1 != null && p2c.Item1 != null && m2c.Item2 != p2c.Item2, $"t1346 salvage rows: magic club colour {m2c.Item2}, plain club {p2c.Item2} (expected different)");
+            var p2c = ok2.FirstOrDefault(r => r.Item1 != null && Rarity.Of(r.Item1) != ItemRarity.Magic && !GemEffects.CorruptMagic(r.Item1));
+            bad += Ok(m2c.Item1 != null && p2c.Item1 != null && m2c.Item2 != p2c.Item2, $"t1346 salvage rows: magic club colour {m2c.Item2}, plain club {p2c.Item2} (expected different)");
             // t1343 tab layout: the salvage lever belongs after the whole changeover column,
             // Upgrade and Enchant and Reroll, not in a slot two steps past Upgrade, where the
             // panel's own sorter buried it a zone behind. Column positions, not widget
@@ -304,7 +350,7 @@ namespace PassiveTree
                 // Example: with Craft at x 0 and Upgrade at 100, step is 100, and the salvage tab
                 // passes anywhere in (100, 410].
                 float step = up - gui.m_tabCraft.GetComponent<RectTransform>().anchoredPosition.x;
-                bad += Ac(sx > up && sx <= up + step * 3.1f, $"t1343 salvage tab at x {sx:0} (Upgrade {up:0}, step {step:0}; expected right after Upgrade, not past the panel)");
+                bad += Ok(sx > up && sx <= up + step * 3.1f, $"t1343 salvage tab at x {sx:0} (Upgrade {up:0}, step {step:0}; expected right after Upgrade, not past the panel)");
             }
             yield return Shot("ui-salvage", ArenaBumpsMax);
             CraftSalvage.TestSalvaging(false);
@@ -337,7 +383,7 @@ namespace PassiveTree
             float now = NewResources.Fortification;
             // Passing needs 95% of 40 × share, or a full reserve, since the cap would stop the
             // gain there.
-            bad += Ac(now >= 40f * fbath * .95f || now >= NewResources.FortMax - .01f,
+            bad += Ok(now >= 40f * fbath * .95f || now >= NewResources.FortMax - .01f,
                       $"t1345 four overheals of 10 inside one second: fortification {fortBefore:0.##} at once, {now:0.##} after the next gain (expected {40f * fbath:0.##}: nothing lost to the one-gain-a-second cooldown)");
             // t1347: fortification lasts, and an effect-duration percent lengthens it
             Rows(new Mod(Stat.MasteryHealth1, 1f), new Mod(Stat.FortFlat, 40f), new Mod(Stat.Restore, 0f) { Overs = new[] { Subject.OfFortification } }, new Mod(Stat.EffectDurationPct, 1f));
@@ -345,7 +391,7 @@ namespace PassiveTree
             NewResources.AddFortification(1f);
             float rem = NewResources.Fortification > 0
                 ? Traverse.Create(typeof(NewResources)).Field("fortification").Method("Remaining", Time.time, NewResources.FortMax).GetValue<float>() : 0;
-            bad += Ac(rem > Tunables.Of("fortification.duration") * 1.5f, $"t1345 fortification lasts {rem:0.#} s with +100% effect duration (base {Tunables.Of("fortification.duration"):0.#} s)");
+            bad += Ok(rem > Tunables.Of("fortification.duration") * 1.5f, $"t1345 fortification lasts {rem:0.#} s with +100% effect duration (base {Tunables.Of("fortification.duration"):0.#} s)");
             Rows();
 
             // t1348 jewel contrast and t1356 pinned tooltip are screenshot-only; no automated move of the mouse here.
@@ -356,6 +402,44 @@ namespace PassiveTree
             // The summary line reports OK only when no check added to bad.
             Line($"  ui1019: {(bad == 0 ? "OK" : $"{bad} problem(s)")}");
             Line($"  errors: {ErrStop()}");
+
+            // A side plate's vertical band in world corners (top..bottom), or "name -" when it is
+            // missing or hidden; Armour and Weight are the plates their texts sit in.
+            string Plate(string name)
+            {
+                var r = name == "Armour" ? (gui.m_armor ? gui.m_armor.transform.parent as RectTransform : null)
+                    : name == "Weight" ? weight : panel.Find(name) as RectTransform;
+                if (!r || !r.gameObject.activeInHierarchy) return name + " -";
+                var corner = new Vector3[4];
+                r.GetWorldCorners(corner);
+                return $"{name} {corner[2].y:0}..{corner[0].y:0}";
+            }
+
+            // What raycasts hit at a plate's centre, in order, joined by " > "; hits on the plate
+            // itself are marked *. "-" when the plate or the event system is missing.
+            string Hovered(string name)
+            {
+                var rt = panel.Find(name) as RectTransform;
+                if (!rt || EventSystem.current == null) return "-";
+                var corner = new Vector3[4];
+                rt.GetWorldCorners(corner);
+                var top = rt.GetComponentInParent<Canvas>();
+                Camera cam = top && top.renderMode != RenderMode.ScreenSpaceOverlay ? top.worldCamera : null;
+                Vector2 at = RectTransformUtility.WorldToScreenPoint(cam, (corner[0] + corner[2]) * .5f);
+                var all = new List<RaycastResult>();
+                EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = at }, all);
+                return string.Join(" > ", all.Select(h => h.gameObject.name + (h.gameObject.transform.IsChildOf(rt) ? "*" : "")).ToArray());
+            }
+
+            // Places an item in the given inventory cell.
+            void Quality(ItemDrop.ItemData it, int x, int y)
+            {
+                it.m_gridPos = new Vector2i(x, y);
+                inv.Changed(false, false);
+            }
         }
+
+        // Whether the first raycast hit of a Hovered reading is the plate's own (marked *).
+        private static bool IsPlate(string hits) => hits.Split(new[] { " > " }, StringSplitOptions.None)[0].EndsWith("*");
     }
 }

@@ -100,7 +100,7 @@ public class Character : MonoBehaviour, IDestructible
     public float GetMaxHealthBase() { return m_health; }
     public int GetLevel() { return m_level; }
     public bool IsDead() { return false; }
-    public bool IsPlayer() { return false; }
+    public virtual bool IsPlayer() { return false; }
     public bool IsTamed() { return false; }
     public bool IsBoss() { return m_boss; }
     public bool IsFlying() { return false; }

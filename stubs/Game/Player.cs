@@ -155,6 +155,7 @@ public class Player : Humanoid
     public static Player GetClosestPlayer(Vector3 point, float maxRange) { return null; }
     public static Player GetPlayer(long playerID) { foreach (Player p in s_players) if (p.GetPlayerID() == playerID) return p; return null; }
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) { foreach (Player p in s_players) if (p != null && Vector3.Distance(p.transform.position, point) < range) players.Add(p); }
+    public override bool IsPlayer() { return true; }
     public static bool IsPlayerInRange(Vector3 point, float range) { return false; }
     public long GetPlayerID() { return 0L; }
     public string GetPlayerName() { return ""; }

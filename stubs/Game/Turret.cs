@@ -31,7 +31,7 @@ public class Turret : MonoBehaviour
     public bool m_targetPlayers = true;
     public bool m_targetTamed = true;
     public bool m_targetEnemies = true;
-    public bool m_targetCharacters = true;
+    public List<Character> m_targetCharacters = new List<Character>();
     public float m_viewDistance = 10f;
     public GameObject m_eye;
     public ZNetView m_nview;
