@@ -739,7 +739,7 @@ namespace PassiveTree
                 // for another 0.2 s before it is restored.
                 yield return SelfTest.W(0.09f);
                 ScreenCapture.CaptureScreenshot(SelfTest.ntBase + "-venom-" + notable + ".png");
-                SelfTest.fjv(notable, near);
+                SelfTest.DumpFx(notable, near);
                 yield return SelfTest.W(0.2f);
                 RestoreCamera();
             }
@@ -763,7 +763,7 @@ namespace PassiveTree
                 }
                 yield return SelfTest.W(0.15f);
                 ScreenCapture.CaptureScreenshot(SelfTest.ntBase + "-venom-" + notable + ".png");
-                SelfTest.fjv(notable, c);
+                SelfTest.DumpFx(notable, c);
                 yield return SelfTest.W(0.2f);
                 // The scale is put back before RestoreCamera, and only if a HUD element was
                 // actually found.

@@ -721,9 +721,9 @@ public static partial class SelfTest
     static readonly FieldInfo mkHold = AccessTools.Field(typeof(Player), "m_attackHold");
 
 /// <summary>
-/// readonly and set to ZDOID.None, so it stays None for as long as the type is loaded.
+/// The Lox of the marksman net step's arrow rain; ZDOID.None while there is none.
 /// </summary>
-static readonly ZDOID rainLox = ZDOID.None;
+static ZDOID rainLox = ZDOID.None;
 
 static readonly string[] MetaIcons1210 =
 {

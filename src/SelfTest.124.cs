@@ -24,6 +24,13 @@ namespace PassiveTree
         // Closure state of the local checks below, as the decompiler split them out.
         private struct aci { public int bad; }
         private struct acp { public int bad; public System.Collections.Generic.List<UnityEngine.GameObject> made; }
+        private struct zx { public Player p; public System.Collections.Generic.List<Character> spawned; }
+        private struct aaw { public System.Collections.Generic.List<Character> made; public Player p; }
+        private struct abc { public Vector3 fwd; public ZNetScene scene; public ZoneSystem zs; }
+        private struct acb { public int bad; public Vector3 fwd, right; public System.Collections.Generic.List<UnityEngine.GameObject> made; }
+        private struct acu { public int bad; public Player p; public Vector3 fwd, start; public System.Collections.Generic.List<UnityEngine.GameObject> made; }
+        private struct acx { public Character c; }
+        private struct adk { public int bad, spot; public Player p; public Vector3 fwd, right, start; public System.Collections.Generic.List<UnityEngine.GameObject> made; }
         private static Character jck(
             string id,
             Vector3 at,

@@ -15,7 +15,6 @@ using PassiveTree.Encounters;
 using PassiveTree.Encounters.Halls;
 using PassiveTree.Encounters.HallMaps;
 using UnityEngine;
-using static PassiveTree.Localization;
 
 namespace PassiveTree
 {
@@ -123,9 +122,9 @@ namespace PassiveTree
                 yield break;
             }
 
-            // The first node that is not Free is toggled on as the taken node; the second Toggle
+            // The first node that is not the free start is toggled on as the taken node; the second Toggle
             // in the restore block undoes it.
-            ClassTrees.ClassNode en = a.Nodes.First(n => !Free(n.Def));
+            ClassTrees.ClassNode en = a.Nodes.First(n => !n.Start);
             ClassTrees.Toggle(a, en);
             // Here classes[0] is only a pick that should go unused: the window must not open, and
             // the class stays a.Key.
@@ -137,12 +136,12 @@ namespace PassiveTree
             p.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "", false, false);
             ClassTrees.Toggle(a, en);
             Subclasses.AnyPath = origAny;
-            // Each value saved before the runs is handed back to Tokens; a value is null if its
+            // Each value saved before the runs is handed back by PutBack; a value is null if its
             // key was absent.
-            Tokens(p, "pt.path", origPath);
-            Tokens(p, "pt.sub.active", origSub);
-            Tokens(p, "pt.halls.marks", origMarks);
-            Tokens(p, "pt.halls.applied", origApplied);
+            PutBack(p, "pt.path", origPath);
+            PutBack(p, "pt.sub.active", origSub);
+            PutBack(p, "pt.halls.marks", origMarks);
+            PutBack(p, "pt.halls.applied", origApplied);
             float spent = 0;
             // A failed teleport is retried every half second for up to 8 seconds, which is 16
             // tries.
@@ -158,6 +157,13 @@ namespace PassiveTree
             Rows();
             Line($"  ascrun1106: {(exBad == 0 ? "OK" : exBad + " FAIL(s)")}; " +
                  $"errors: {ErrStop()}");
+        }
+
+        // A saved custom-data value back in place; null means the key was absent.
+        private static void PutBack(Player p, string key, string was)
+        {
+            if (was == null) p.m_customData.Remove(key);
+            else p.m_customData[key] = was;
         }
 
         // One halls run at a level: the boss killed, the altar used, then a
@@ -178,7 +184,7 @@ namespace PassiveTree
 
             // t counts seconds: each pass strikes every living boss-index mob with HKill, then
             // waits one second, for up to 40 passes.
-            for (float t = 0; t < 40f && run.Status != HallMapRun.Won; t++)
+            for (float t = 0; t < 40f && run.Status != HallMapRun.SWon; t++)
             {
                 // ToList copies the mobs first, so the Damage calls do not change the sequence
                 // being enumerated.
@@ -187,15 +193,15 @@ namespace PassiveTree
                 yield return W(1f);
             }
 
-            Ex(run.Status == HallMapRun.Won, "the run is won");
-            if (run.Status != HallMapRun.Won) yield break;
+            Ex(run.Status == HallMapRun.SWon, "the run is won");
+            if (run.Status != HallMapRun.SWon) yield break;
 
-            HallMapUse.Alt altar = null;
-            // The altar is searched for under the run's root each time Until polls, for up to 15
+            HallMapProp altar = null;
+            // The altar is searched for among the run's props each time Until polls, for up to 15
             // seconds.
             yield return Until(() =>
                 {
-                    altar = FindSub<HallMapUse.Alt>(run.Root);
+                    altar = HmProps(run, HmKind.Altar).FirstOrDefault();
                     return altar != null;
                 }, 15f);
             Ex(altar != null, "the altar stands");

@@ -74,7 +74,7 @@ public static partial class SelfTest
             var skills = GemCatalog.All.Concat(GemCatalog.Granted).Distinct().ToList();
             // Ids of every skill that Leap refuses; the check wants this list empty and prints it
             // otherwise.
-            var leapline = skills.Where(g => !leap.Accepts(g)).Select(g => g.Id).ToList();
+            var leapline = skills.Where(g => g.Role != Role.Support && (g.Tags & Tag.Projectile) != 0 && !GemBoard.Supports(leap, g)).Select(g => g.Id).ToList();
             Ac(leap != null && leapline.Count == 0,
                 "Leap links every projectile skill (" + skills.Count(g => g.Role != Role.Support && (g.Tags & Tag.Projectile) != 0)
                 + "); refused: " + string.Join(AgComma, leapline));
@@ -97,6 +97,10 @@ public static partial class SelfTest
             if (hammer == null || xbow == null) { Ac(false, "no siege hammer or arbalest"); yield break; }
             string uid = ItemGrants.UidOf(hammer);
             string iid = ItemGrants.Iid(uid, ballista);
+            // Where the granted gem sits now: a board cell, its home key, or null.
+            string Read(Player who) => GemPlayer.State.Cells.FirstOrDefault(kv => kv.Value.Iid == iid).Key;
+            // A ballista set up now from the arbalest, with no bolt.
+            BgSnap Snap(Player who) => new BgSnap(Ballista.Take(who, xbow, null));
             // The key the granted gem carries while it still sits on its item: the gem id and the
             // item uid joined by "@".
             string home = "home:" + ballista.Id + "@" + uid;

@@ -364,6 +364,64 @@ namespace PassiveTree
             public ItemDrop.ItemData sh;
             public ItemDrop.ItemData sword;
             public Character gd;
+
+            /// <summary>Waits for the player to be free, re-wields sword and shield, and tops up stamina.</summary>
+            internal IEnumerator Ready()
+            {
+                // The wait is capped at 3 seconds (30 steps), so a player stuck in a state cannot
+                // stall the test.
+                for (float t = 0f; t < 3f && (tally.p.InAttack() || tally.p.InDodge() || !tally.p.CanMove() || tally.p.IsStaggering()); t += 0.1f)
+                    yield return RcWait(0.1f);
+                if (sword is not null && !tally.p.IsItemEquiped(sword)) yield return Wield(tally.p, sword, 4f);
+                if (sh is not null && !tally.p.IsItemEquiped(sh)) yield return Wield(tally.p, sh, 4f);
+                yield return RcWait(0.2f);
+                tally.p.AddStamina(999f);
+            }
+
+            /// <summary>Lands a blockable hit inside the parry window and logs the parry count and token.</summary>
+            internal IEnumerator Parry(string label)
+            {
+                yield return Ready();
+                int parries0 = Combat.ParryCount;
+                tally.p.SetGodMode(false);
+                tally.p.m_blocking = true;
+                // m_blockTimer is set through Traverse to a just-started value, so the hit arrives
+                // inside the parry window instead of as a plain block.
+                Traverse.Create(tally.p).Field("m_blockTimer").SetValue(0.05f);
+                tally.p.AddStamina(999f);
+                var hit = new HitData
+                {
+                    m_point = tally.p.GetCenterPoint(), m_dir = -tally.p.transform.forward,
+                    m_hitType = HitData.HitType.EnemyHit, m_blockable = true, m_dodgeable = false
+                };
+                hit.m_damage.m_blunt = 5f;
+                hit.SetAttacker(gd);
+                tally.p.Damage(hit);
+                // Blocking and god mode stay on for one frame, so the damage is handled while the
+                // player is still blocking.
+                yield return null;
+                tally.p.m_blocking = false;
+                tally.p.SetGodMode(true);
+                Line(string.Format("    {0}: parried {1}, token right after: {2}", label, Combat.ParryCount - parries0, Tokens.ParryState));
+                // The token is read twice: once right after the parry and once 0.3 seconds later, to
+                // show whether it survives until the next attack.
+                yield return RcWait(0.3f);
+                Line("    " + label + ": token before the next attack: " + Tokens.ParryState);
+            }
+
+            /// <summary>Faces the target and starts a shield bash, waiting until it triggers.</summary>
+            internal IEnumerator Bash()
+            {
+                yield return Ready();
+                RcLook(tally.p, RcFlat(gd.GetCenterPoint() - tally.p.transform.position));
+                yield return null;
+                int trig0 = ShieldOps.BashTriggers;
+                tally.p.StartAttack(null, true);
+                // The wait lasts up to 2.5 seconds and ends as soon as the bash trigger count changes.
+                for (float t = 0f; t < 2.5f && ShieldOps.BashTriggers == trig0; t += 0.05f)
+                    yield return RcWait(0.05f);
+                yield return RcWait(0.3f);
+            }
         }
 
         private sealed partial class RiftFilter

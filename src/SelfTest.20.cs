@@ -274,6 +274,32 @@ namespace PassiveTree
             yield return null;
         }
 
+        // Scope of Endurance1209Step: its failure count and the item levels whose pools it reads.
+        private sealed class bra
+        {
+            public int bad;
+            public int[] levels;
+
+            // Every affix that can roll on the item at one of the levels.
+            internal List<LootCatalog.AffixDef> abta(ItemDrop.ItemData it)
+            {
+                ItemTags tags = ItemTags.Of(it);
+                return LootCatalog.Affixes.Where(d => d.Weight > 0 && levels.Any(l => d.Fits(tags, l))).ToList();
+            }
+
+            internal void absz(bool ok, string text) { if (!ok) { bad++; } Line("  " + text + (ok ? "" : "  ! FAIL")); }
+        }
+
+        // The player's damage taken for hits of one kind.
+        private static float ipl(Subject s) => Progress.Current.Stats.Get(Stat.DamageTakenPct, Subjects.Of(s));
+
+        // A fresh item of the prefab, or null when there is no such prefab.
+        private static ItemDrop.ItemData ipp(string prefab) => ObjectDB.instance.GetItemPrefab(prefab) != null ? RcFresh(prefab) : null;
+
+        // An endurance-threshold row: +N, or increased.
+        private static bool ipq(LootCatalog.AffixDef d) => d.Mods.Any(m => m.Stat == Stat.SteadfastThresholdFlat && m.Form == Form.Flat);
+        private static bool ipr(LootCatalog.AffixDef d) => d.Mods.Any(m => m.Stat == Stat.SteadfastThresholdFlat && m.Form == Form.Inc);
+
         // Writes a tuning knob's config entry, if it has one.
         private static void Knob0(ModifierTuning.Knob k, float v) { if (k.Entry != null) { k.Entry.Value = v; } }
 

@@ -25,8 +25,18 @@ namespace PassiveTree
     private static IEnumerator BuildLossStep(Player p)
     {
       ErrStart();
-      int bad = 0;
+      bad = 0;
       Inventory inv = p.GetInventory();
+      // Every case starts and ends with no mods on the character, so one case's cost mods never
+      // carry into the next.
+      IEnumerator BuildCase(string title, string piece, Mod[] mods)
+      {
+        Clear(p);
+        Rows(mods);
+        yield return W(0.4f);
+        Clear(p);
+        Rows(Array.Empty<Mod>());
+      }
       // Unity runs each yielded case to its end before resuming, so the cases never overlap.
       yield return BuildCase("plain", "wood_wall_half", Array.Empty<Mod>());
       yield return BuildCase("cost -30%", "wood_wall_half", new[] { new Mod(Stat.BuildCostReductionPct, ArenaBumpsMax, false) });
@@ -107,10 +117,13 @@ namespace PassiveTree
     private static IEnumerator Builds1019Step(Player p)
     {
       ErrStart();
-      int bad = 0;
+      bad = 0;
       // Picks the first gate that is a real node, then a linked node of it other than "root".
       string gate = Tree.Gates.FirstOrDefault(g => Tree.Nodes.ContainsKey(g));
       string next = gate != null ? Tree.Nodes[gate].Links.FirstOrDefault(l => l != "root" && Tree.Nodes.ContainsKey(l)) : null;
+      // A mastery that is neither the gate nor the next node, and linked to neither.
+      bool IsFarMastery(Node n) => n.IsMastery && n.Id != gate && n.Id != next
+        && !n.Links.Contains(gate) && !n.Links.Contains(next);
       Node far = Tree.Nodes.Values.FirstOrDefault(IsFarMastery);
       Check(gate != null && next != null && far != null, "picked nodes: gate " + gate + ", next " + next + ", far mastery " + (far != null ? far.Id : null));
       // All three nodes are needed to build the code, so the step ends early, but it still closes
@@ -238,7 +251,7 @@ namespace PassiveTree
               {
                 capacity,
                 new Mod(Stat.MaxEitrFlat, 3000f, false),
-                Sx(Stat.BlockPowerToParry, 1f, Form.Flat, new[] { Subject.BlockPowerBonuses }),
+                Sx(Stat.ModifierTransferPct, 1f, Form.Native, new[] { Subject.BlockPowerBonuses }),
                 Sx(Stat.BlockPowerPct, 0.5f, Form.Inc, Array.Empty<Subject>())
               }
             : new[] { capacity, new Mod(Stat.MaxEitrFlat, 3000f, false) };

@@ -106,7 +106,7 @@ namespace PassiveTree
                 // Substring(6) drops the six-character "value." prefix, so "value.radius" is
                 // logged as "radius" with its values at ranks 1 and 5.
                 Line($"  rank {g.Id}: " + string.Join(AgComma, g.Params.Where(kv => kv.Key.StartsWith("value."))
-                    .Select(kv => kv.Key.Substring(6) + " " + g.ValueAt(kv.Key.Substring(6), 1f) + " -> " + g.ValueAt(kv.Key.Substring(6), 5f))));
+                    .Select(kv => kv.Key.Substring(6) + " " + GemCatalog.Value(g, kv.Key.Substring(6), 1) + " -> " + GemCatalog.Value(g, kv.Key.Substring(6), 5))));
             }
             Ac(dead.Count == 0, "t2210 every gem has a number its rank moves; dead: [" + string.Join(AgComma, dead) + "]");
 
@@ -148,10 +148,10 @@ namespace PassiveTree
                 $"t2210 Circle of Gifts: strength {guardAt1:0.###} -> {guardAt5:0.###} at rank 5");
 
             // ---- the projection of a held gem ----
-            Mod[] b1p = GemAuras.Projection(new GemInstance { Def = br, Rank = 1 });
+            Mod[] b1p = GemAuras.Projection(new GemInstance { Def = br, Rank = 1 }, 1f);
             // Index 1 of a projection is the drawback. At rank 5 it must be exactly 0.80 of its
             // rank-1 value.
-            Mod[] b5p = GemAuras.Projection(new GemInstance { Def = br, Rank = 5 });
+            Mod[] b5p = GemAuras.Projection(new GemInstance { Def = br, Rank = 5 }, 1f);
             Ac(Mathf.Abs(b5p[1].Value - b1p[1].Value * .80f) < .0005f,
                 $"t2210 Branching through the Circle: drawback {b1p[1].Value:0.###} -> {b5p[1].Value:0.###} at rank 5");
             foreach (var pair in new (string, Stat)[] {
@@ -163,8 +163,8 @@ namespace PassiveTree
                 Stat stat = pair.Item2;
                 // Index 0 carries the main stat. Through the Circle it is 100% at rank 1 and 240%
                 // at rank 5, unlike the 200% and 340% of the support rows.
-                Mod p1 = GemAuras.Projection(new GemInstance { Def = GemCatalog.Find(id), Rank = 1 })[0];
-                Mod p5 = GemAuras.Projection(new GemInstance { Def = GemCatalog.Find(id), Rank = 5 })[0];
+                Mod p1 = GemAuras.Projection(new GemInstance { Def = GemCatalog.Find(id), Rank = 1 }, 1f)[0];
+                Mod p5 = GemAuras.Projection(new GemInstance { Def = GemCatalog.Find(id), Rank = 5 }, 1f)[0];
                 // the chain mod also carries its target overrides
                 Ac(p1.Key == stat && p5.Key == stat && Mathf.Abs(p1.Value - 1f) < .0005f && Mathf.Abs(p5.Value - 2.4f) < .0005f
                     && (id != "chain" || (p5.Overs != null && p5.Overs.Contains(Subject.ChainLightning))),
@@ -251,8 +251,8 @@ namespace PassiveTree
                 Ac(loosed[5].Min() >= baseCount + 3 && loosed[5].Max() <= baseCount + 4
                     && Mathf.Abs(avg5 - (baseCount + 3.4f)) < .2f,
                     $"t2210 Branching rank 5 in the game: Ice Shards loosed {loosed[5].Min()}..{loosed[5].Max()}, average {avg5:0.##} over {loosed[5].Count} casts (expected {baseCount + 3}..{baseCount + 4}, average {baseCount + 3.4f:0.#})");
-                float mod1 = ProjectileMods.Of(effmods[1].Stats, Stat.AdditionalProjectileChance),
-                      mod5 = ProjectileMods.Of(effmods[5].Stats, Stat.AdditionalProjectileChance);
+                float mod1 = ProjectileMods.Of(effmods[1].Stats, Stat.AdditionalProjectileChance, WeaponKind.None),
+                      mod5 = ProjectileMods.Of(effmods[5].Stats, Stat.AdditionalProjectileChance, WeaponKind.None);
                 // The chance sits on the gem's mods, while the character's own value must stay at
                 // extraBase at both ranks.
                 Ac(Mathf.Abs(mod1 - 2f) < .0005f && Mathf.Abs(mod5 - 3.4f) < .0005f
@@ -334,7 +334,7 @@ namespace PassiveTree
             float chainAt = stats == null ? 0f
                 : stats.Get(Stat.ProjectileChainChance, Subjects.Of(new[] { Subject.ChainLightning }).Require(Subject.ChainLightning, Subject.None));
             // Reports the aura node's state in the message, or AgNone when the node is missing.
-            string auraState = GemPlayer.Scheme.Nodes.TryGetValue(GbAt(0, 0).Id, out Node aura) ? aura.State.ToString() : AgNone;
+            string auraState = GemPlayer.Scheme.Nodes.TryGetValue(GbAt(0, 0).Id, out Gems.Node aura) ? aura.State.ToString() : AgNone;
             // Each gain must equal the 240% projected at rank 5, and ExtraProjectiles must not
             // move at all.
             Ac(GemAuras.HeldCount > 0 && Mathf.Abs(extraGain - 2.4f) < .0005f && Mathf.Abs(pierceGain - 2.4f) < .0005f
@@ -469,7 +469,7 @@ namespace PassiveTree
             }
             // If the node is missing the radius reads 0, which then fails the rw1 > 0 test instead
             // of dividing by zero.
-            rw1 = GemPlayer.Scheme.Nodes.TryGetValue(extraAt.Id, out Node rn1) ? GemAuras.Radius(rn1) : 0f;
+            rw1 = GemPlayer.Scheme.Nodes.TryGetValue(extraAt.Id, out Gems.Node rn1) ? GemAuras.Radius(rn1) : 0f;
             {
                 BoardState rainA1 = GbBoard((extraAt.Id, "effect-rain"));
                 rainA1.On.Add(extraAt.Id);
@@ -478,7 +478,7 @@ namespace PassiveTree
                 GemPlayer.TestSet(rainA1);
                 yield return W(ArenaBumpsMax);
             }
-            float rw5at = GemPlayer.Scheme.Nodes.TryGetValue(extraAt.Id, out Node rn5) ? GemAuras.Radius(rn5) : 0f;
+            float rw5at = GemPlayer.Scheme.Nodes.TryGetValue(extraAt.Id, out Gems.Node rn5) ? GemAuras.Radius(rn5) : 0f;
             // The ratio must be 1.4 within .01, so a 4 m radius at rank 1 must read about 5.6 m at
             // rank 5.
             Ac(rw1 > 0f && Mathf.Abs(rw5at / rw1 - 1.4f) < .01f,

@@ -154,13 +154,13 @@ namespace PassiveTree {
             // The chance line, straight from the roll rule.
             var m = new HallMap { Level = 300 };
             m.Affixes.Add(new MapAffix { Id = "element-fire", Tier = 1, Roll = 0.5f });
-            float t1 = HallMapAffixes.ElementChance(m, Subject.Fire);
+            float t1 = HallMapAffixes.Number(m, Stat.ElementModChance, 0.01f, Subject.Fire);
             // Clearing the affixes leaves the second map with only the two affixes added next.
             m.Affixes.Clear();
             m.Affixes.Add(new MapAffix { Id = "element-fire", Tier = 5, Roll = 0.1f });
             m.Affixes.Add(new MapAffix { Id = "element-frost", Tier = 3, Roll = LumShare });
-            float t5 = HallMapAffixes.ElementChance(m, Subject.Fire);
-            float t3 = HallMapAffixes.ElementChance(m, Subject.Frost);
+            float t5 = HallMapAffixes.Number(m, Stat.ElementModChance, 0.01f, Subject.Fire);
+            float t3 = HallMapAffixes.Number(m, Stat.ElementModChance, 0.01f, Subject.Frost);
             var sums = HallMapAffixes.Content(m);
             // The check expects 2% for fire at tier 1, 6% for fire at tier 5 and 4% for frost at
             // tier 3, each with a different roll.

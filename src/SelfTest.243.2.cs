@@ -636,5 +636,28 @@ public static partial class SelfTest
         SelfTest.Clear(p);
         SelfTest.Line("  merchsell: " + (SelfTest.acBad == 0 ? "OK" : SelfTest.acBad + " FAIL(s)")
             + "; errors: " + SelfTest.ErrStop());
+
+        // What a merchant pays for the item, against the fixed price of its kind.
+        void Spm(ItemDrop.ItemData it, int coins, string what)
+        {
+            MerchantSale.Quote q = it != null ? MerchantSale.Of(p, it) : null;
+            Ac(q != null && q.Total == coins, what + ": sells for " + (q != null ? q.Total.ToString() : AgNone) + " (expected " + coins + ")");
+        }
+
+        // The item's row in Ragn's sell list, or -1 when it is not listed.
+        int Row(ItemDrop.ItemData it)
+        {
+            for (int i = 0; i < HallMapShopWindow.TestShown; i++)
+                if (HallMapShopWindow.TestShownRow(i)?.Item == it) return i;
+            return -1;
+        }
+
+        // The item's row in the store's Sell tab, or -1 when it is not listed.
+        int StoreRow(ItemDrop.ItemData it)
+        {
+            for (int i = 0; i < MerchantsUi.RowCount; i++)
+                if (MerchantsUi.RowItem(i) == it) return i;
+            return -1;
+        }
     }
 }

@@ -143,11 +143,12 @@ namespace PassiveTree
             {
                 if (c == null) return;
                 loaded++;
-                int need = FistTool.RequiredOf(c), got = FistTool.TierFor(s0, c);
+                var hit = c.GetComponentInChildren<Collider>();
+                int need = RequiredOf(c), got = FistTool.TierFor(s0, hit);
                 // When the requirement is negative, the expected tier is the higher cap. Otherwise
                 // the grown tier is clamped into [need, cap]; for example, need 2, grown 42 and
                 // cap 4 give 4.
-                int want = need < 0 ? Mathf.Max(axe, pick) : Mathf.Clamp(2 + Mathf.RoundToInt(s0.Get(Stat.UnarmedToolTier)) + Dungeons.BossesSlain, need, FistTool.CapFor(c));
+                int want = need < 0 ? Mathf.Max(axe, pick) : Mathf.Clamp(2 + Mathf.RoundToInt(s0.Get(Stat.UnarmedToolTier)) + Dungeons.BossesSlain, need, FistTool.CapFor(hit));
                 Check(got == want, what + " requires " + need + ", the fists use tier " + got + " (expected " + want + ")");
             }
             // Every loaded tree, rock and building is checked, and a null component is skipped
@@ -167,6 +168,32 @@ namespace PassiveTree
             Rows();
             Line("  fists1027: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
+        }
+
+        // The tool tier a target asks for, from the first of its parts FistTool judges it by; -1
+        // where it names none.
+        private static int RequiredOf(Component c)
+        {
+            if (c.GetComponentInParent<TreeBase>() is TreeBase tb) return tb.m_minToolTier;
+            if (c.GetComponentInParent<TreeLog>() is TreeLog tl) return tl.m_minToolTier;
+            if (c.GetComponentInParent<MineRock5>() is MineRock5 r5) return r5.m_minToolTier;
+            if (c.GetComponentInParent<MineRock>() is MineRock r4) return r4.m_minToolTier;
+            if (c.GetComponentInParent<WearNTear>() is WearNTear wnt) return wnt.m_minToolTier;
+            if (c.GetComponentInParent<Destructible>() is Destructible d) return d.m_minToolTier;
+            return -1;
+        }
+
+        // A punched target's health: a tree's as its ZDO keeps it, a rock's or a destructible's as Hp
+        // reads it.
+        private static float HealthOf(GameObject go)
+        {
+            if (go == null) return 0f;
+            var view = go.GetComponent<ZNetView>();
+            if (go.GetComponent<TreeBase>() is TreeBase tree)
+                return view != null && view.IsValid() ? view.GetZDO().GetFloat(ZDOVars.s_health, tree.m_health) : 0f;
+            if (go.GetComponent<MineRock5>() is MineRock5 r5) return Hp(r5);
+            if (go.GetComponent<MineRock>() is MineRock r4) return Hp(r4);
+            return Hp(go.GetComponent<Destructible>());
         }
 
         // on the live game: shield absorption on a hit, Soul Vessel zeroing what is still left,

@@ -109,6 +109,18 @@ namespace PassiveTree {
       Line("  errors: " + ErrStop());
     }
 
+    // The two probes only log; Harmony hands them the patched methods' arguments by name or index.
+    static void FoodRewardProbe(InventoryGui __0, Player __1, int __2) {
+      Recipe recipe = __0.m_craftRecipe;
+      ItemDrop.ItemData.SharedData shared = recipe?.m_item?.m_itemData?.m_shared;
+      int count = __1.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == shared?.m_name).Sum(i => i.m_stack);
+      Line($"  food reward probe: recipe={recipe?.name}, amount={recipe?.m_amount}, food={shared?.m_food}, count before={__2}, after={count}, extra={Progress.Current.Stats.Get(Stat.ExtraChance, Subjects.Of(Subject.Meal).Slotted())}");
+    }
+
+    static void FoodDropProbe(Player p, GameObject prefab, int amount, ItemDrop.ItemData template) {
+      Line($"  food bonus scheduled: prefab={prefab?.name}, amount={amount}, template food={Crafting.Stamped(template, "pt.food")}, pickupRange={p.m_autoPickupRange}");
+    }
+
     static IEnumerator ForeignQuiver1208Step(Player p) {
       ErrStart();
       acBad = 0;

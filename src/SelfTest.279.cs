@@ -173,8 +173,8 @@ namespace PassiveTree
                 foreach (Theme th in Enum.GetValues(typeof(Theme)))
                     foreach (Trial tr in HallsDefs.Trials.Concat(new[] { Trial.Boss }))
                     {
-                        if (floor > 0 && th != Theme.Halls) continue;
-                        Layout lay = HallsRooms.Get(tr == Trial.Boss ? HallsRooms.Kind.Arena : HallsRooms.Kind.Room, th, tr, floor);
+                        if (floor > 0 && th != Theme.Meadows) continue;
+                        Layout lay = HallsRooms.Get(tr == Trial.Boss ? HallsRooms.Kind.Boss : HallsRooms.Kind.Room, th, tr, floor);
                         // A fixed Random(3) makes the 16 requested spots the same on every run.
                         var spots = HallsRooms.TrapPoints(lay, 16, new System.Random(3));
                         traps += spots.Count;

@@ -90,7 +90,7 @@ public static partial class SelfTest
                     run2.TestStage(HRoute(1, new[] { Trial.Boss }), 0, p.GetPlayerID(), p.GetPlayerName());
                     yield return HIntoRoom(run2, 25f);
                     yield return HSolve(Player.m_localPlayer, run2, 120);
-                    won = run2.Phase == HallsRun.Done;
+                    won = run2.Phase == HallsRun.PTreasury;
                     if (won && run2.Tier > 0) yield return HAltar(run2, 1);
                     HallsUse.Leave(run2, Player.m_localPlayer);
                 }

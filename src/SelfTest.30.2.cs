@@ -76,5 +76,8 @@ namespace PassiveTree
             Line($"    door on the frame: {(right - left) * 100f:0}% x {(top - bottom) * 100f:0}% of it, inside {inner:0.000} vs around {around:0.000}, frame spread {spread:0.000}");
             return null;
         }
+
+        /// <summary>The brightness of one pixel (Rec. 709 weights).</summary>
+        private static float Luma(Color c) => 0.2126f * c.r + 0.7152f * c.g + 0.0722f * c.b;
     }
 }

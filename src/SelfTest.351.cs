@@ -20,6 +20,25 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        private struct ModIcons1205Tally { public int bad; }
+
+        private static void ModIcons1205Expect(bool ok, string what, ref ModIcons1205Tally tally)
+        {
+            if (!ok) tally.bad++;
+            Line("  " + what + (ok ? "" : "  ! FAIL"));
+        }
+
+        // The sprite names of the modifier badges shown on the creature's health bar, left to right.
+        private static string[] ModIcons1205Icons(Character c)
+        {
+            return EnemyHud.instance != null && EnemyHud.instance.m_huds.TryGetValue(c, out EnemyHud.HudData hud)
+                && hud?.m_gui != null && RarityHud.DiscsOf(hud.m_gui) is Image[] discs
+                ? discs.Where(d => d != null && d.gameObject.activeInHierarchy)
+                    .Select(d => d.transform.GetChild(0).GetComponent<Image>())
+                    .Select(i => i != null && i.enabled && i.sprite != null ? i.sprite.name : "-").ToArray()
+                : Array.Empty<string>();
+        }
+
         private static System.Collections.IEnumerator ModIcons1205Step(Player p)
         {
             ErrStart();

@@ -312,5 +312,18 @@ namespace PassiveTree {
         }
       }
     }
+
+    public static partial class NetQA {
+      /// <summary>Blows this client sent to creatures another client owns.</summary>
+      public static int Hits;
+
+      [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+      static class HitsSent {
+        // A creature owned elsewhere takes the blow through an RPC to its owner.
+        static void Prefix(Character __instance) {
+          if (__instance != null && __instance.m_nview != null && __instance.m_nview.IsValid() && !__instance.m_nview.IsOwner()) Hits++;
+        }
+      }
+    }
   }
 }

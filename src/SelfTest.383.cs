@@ -213,7 +213,7 @@ public static partial class SelfTest
             // Takes the first unallocated node that can be allocated, skipping single-stat small
             // nodes for which CapSmall1Left holds. The loop stops early if none is left or
             // Allocate fails.
-            var free = Tree.Nodes.Keys.FirstOrDefault(n => !pr.Allocated.Contains(n) && pr.CanAllocate(n) && !(Tree.Nodes[n].Type == NodeType.Small && Tree.Nodes[n].Stats.Length == 1 && Progress.CapSmall1Left(pr, Tree.Nodes[n].Stats[0], 1)));
+            var free = Tree.Nodes.Keys.FirstOrDefault(n => !pr.Allocated.Contains(n) && pr.CanAllocate(n) && !(Tree.Nodes[n].Size == NodeSize.Small && Tree.Nodes[n].Mods.Count == 1 && Progress.CapSmall1Left(pr, Tree.Nodes[n].Mods[0].Key, 1)));
             if (free == null || !pr.Allocate(free)) break;
             spared.Add(free);
         }

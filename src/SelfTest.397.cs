@@ -22,7 +22,7 @@ namespace PassiveTree
         {
             // The report length before this step is kept so Summary at the end can be given where
             // this step's own lines begin.
-            var start = Report.Length;
+            var start = nt.Length;
             // The earlier TestOn value is kept and put back in the outer finally, rather than
             // forced off, so this step can run inside a test that already set it.
             var wasTesting = RavenPool.TestOn;
@@ -188,8 +188,8 @@ namespace PassiveTree
                     // normal form reports as not granted, which the line prints as "superseded".
                     Rows(
                         new Mod(Stat.MaxEitrFlat, 400f) { Form = Form.Flat },
-                        new Mod(greater ? Stat.GrantedGreaterRavenForm : Stat.GrantedRavenForm, 1f),
-                        new Mod(Stat.GrantedRavenForm, greater ? 1f : 0f));
+                        new Mod(greater ? Stat.FlockFormGreater : Stat.FlockForm, 1f),
+                        new Mod(Stat.FlockForm, greater ? 1f : 0f));
                     yield return new WaitForSecondsRealtime(0.5f);
                     var gem = GemCatalog.Find(greater ? "granted-raven-form-greater" : "granted-raven-form");
                     var grant = GemGrants.Deploy(gem);
@@ -288,5 +288,16 @@ namespace PassiveTree
             // The summary is reached only when the step runs to its end, not when it stops early.
             Summary("ravenreturn", start);
         }
+
+        // The foe's centre put on the raven's return path from `from` to the player, at share u of the way.
+        static void Place(Player p, Character c, Vector3 from, float u)
+        {
+            var off = c.GetCenterPoint() - c.transform.position;
+            Move(c, RavenPool.ReturnPoint(from, p, u) - off);
+        }
+
+        // How far out the ravens turn for a target `distance` ahead, a nearer one pushed out to `minimum`.
+        static float Reach(Vector3 origin, Vector3 facing, float distance, float minimum) =>
+            Vector3.ProjectOnPlane(RavenPool.TurnPoint(origin, origin + facing * distance, facing, minimum) - origin, Vector3.up).magnitude;
     }
 }

@@ -16,6 +16,28 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // The reply of client B to an HmNet command, read as "key=value" fields.
+        private sealed class NetReply
+        {
+            public string sB;
+
+            // The number after "key=", or -1 when the reply has no such field.
+            internal float Num(string key)
+            {
+                foreach (string f in (sB ?? "").Split(' '))
+                    if (f.StartsWith(key + "=") && float.TryParse(f.Substring(key.Length + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v)) return v;
+                return -1f;
+            }
+        }
+
+        private struct ReloadTally { public int bad; }
+
+        private static void Jj(bool ok, string s, ref ReloadTally tally)
+        {
+            if (!ok) tally.bad++;
+            Line("  " + s + (ok ? "" : "  ! FAIL"));
+        }
+
         private static IEnumerator RegrowNetStep(Player p)
         {
             var reply = new NetReply();

@@ -22,7 +22,7 @@ public static partial class SelfTest
     private static IEnumerator Review1019Step(Player p)
     {
         ErrStart();
-        Bad = 0;
+        bad = 0;
         Clear(p);
         Rows();
 
@@ -152,7 +152,7 @@ public static partial class SelfTest
         yield return W(1f);
         {
             var playerGrid = InventoryGui.instance.m_playerGrid;
-            int rows = p.BackpackRows();
+            int rows = Selnotix.Api.Equipment.BackpackRows(p);
             float expH = rows * playerGrid.m_elementSpace;
             float gotH = playerGrid.m_gridRoot != null ? playerGrid.m_gridRoot.rect.height : -1f;
             Check(Mathf.Abs(expH - gotH) < 2f,
@@ -182,14 +182,14 @@ public static partial class SelfTest
         Note("");
         Clear(p);
         Rows();
-        Line("  review1019: " + (Bad == 0 ? "OK" : $"{Bad} problem(s)"));
+        Line("  review1019: " + (bad == 0 ? "OK" : $"{bad} problem(s)"));
         Line("  errors: " + ErrStop());
     }
 
     private static IEnumerator Review1020Step(Player p)
     {
         ErrStart();
-        Bad = 0;
+        bad = 0;
         Clear(p);
         Rows();
         p.SetGodMode(true);
@@ -208,7 +208,7 @@ public static partial class SelfTest
         if (stone == null) Line("  t1325: SKIP, no Stone prefab");
         else
         {
-            Vector3 spot = FirmSpot(p.transform.position + fwd1020 * 3f);
+            Vector3 spot = Solid(p.transform.position + fwd1020 * 3f);
             float floor = spot.y;
             var ore = UnityEngine.Object.Instantiate(stone, spot - Vector3.up * 0.4f, Quaternion.identity);
             made.Add(ore);
@@ -249,7 +249,7 @@ public static partial class SelfTest
         }
         else
         {
-            var tree = UnityEngine.Object.Instantiate(beech1314, FirmSpot(p.transform.position + fwd1020 * 6f + Vector3.right * 4f), Quaternion.identity);
+            var tree = UnityEngine.Object.Instantiate(beech1314, Solid(p.transform.position + fwd1020 * 6f + Vector3.right * 4f), Quaternion.identity);
             made.Add(tree);
             var ground = new GameObject("PT_review1020_ground");
             made.Add(ground);
@@ -356,7 +356,10 @@ public static partial class SelfTest
         }
         Clear(p);
         Rows();
-        Line("  review1020: " + (Bad == 0 ? "OK" : $"{Bad} problem(s)"));
+        Line("  review1020: " + (bad == 0 ? "OK" : $"{bad} problem(s)"));
         Line("  errors: " + ErrStop());
     }
+
+    // A line that is reported but not counted: a check this run cannot make.
+    private static void Note(string what) => Line(what.Length == 0 ? "" : "  note: " + what);
 }

@@ -168,6 +168,27 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
+        // The signature Rings.TestKey takes for one ring on one seat: the stable hash of its prefab
+        // name, as WornKey publishes a worn ring.
+        private static string RingKey(Rings.Kind kind) => kind.Id.GetStableHashCode().ToString();
+        private static string SeatKey(Rings.Kind kind) => RingKey(kind);
+
+        // One line of RingModels' log.
+        private static void Note(string s, Player p, StringBuilder sb) => Note(sb, s);
+
+        // Each seat's finger and the ring model shown on it.
+        private static void NoteHands(Player p, StringBuilder sb)
+        {
+            for (int seat = 0; seat < 6; seat++)
+            {
+                string bone = Rings.FingerOfSeat(seat);
+                Transform finger = Utils.FindChild(p.transform, bone);
+                Transform worn = finger != null ? finger.Find("PT_WornRing") : null;
+                Note(sb, "  seat " + seat + " " + bone + ": " + (worn != null ? worn.GetComponent<Rings.WornModel>()?.Name ?? worn.name
+                    : Utils.FindChild(p.transform, "PT_WornRingSkin_" + bone) != null ? "skinned ring" : "no ring"));
+            }
+        }
+
         // Ring model data, shots of the hands and the doll, and the rings on the ground.
         private static IEnumerator RingModels(Player p)
         {

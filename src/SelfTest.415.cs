@@ -45,6 +45,10 @@ namespace PassiveTree
             PassiveTree.Loot.LootCatalog.Ensure();
             Inventory inv = p.GetInventory();
             string rune = "PT_GreatRuneOfFirstEssence";
+            // A stack of count rooms of the prefab in the bag, and the rune used on one of them
+            // the way a click in the bag uses it.
+            ItemDrop.ItemData Grant(string prefab, int count) => inv.AddItem(prefab, count, 1, 0, p.GetPlayerID(), p.GetPlayerName(), false, false);
+            bool UseRune(ItemDrop.ItemData it, out string why) => PassiveTree.Loot.RuneActions.Apply(rune, it, out why, out _, inv);
             // Every biome's boss counts as defeated, so the pools may hold the boss rooms.
             HashSet<string> seed = new HashSet<string>(HallMapDefs.Biomes.Select(b => HallMapDefs.DefeatKeyOf(b)).Where(k => k != null));
             // Installed before any pool is built, so the boss rooms are eligible; the finally
@@ -149,7 +153,7 @@ namespace PassiveTree
                     "the Meadows' cartographer has nothing to become before Eikthyr fell (its ordinary rooms have no catalogue row)");
                 // The full key set is restored before the same item is tested again.
                 HallMapDefs.TestKeys = seed;
-                Ac(Implicits.Rerollable(cm) && RoomImplicit.Pool(HallMapDefs.Get("PT_HallRoom_Cartographer_Meadows")).All(x => x.item1.Type == RoomType.BossRoom),
+                Ac(Implicits.Rerollable(cm) && RoomImplicit.Pool(HallMapDefs.Get("PT_HallRoom_Cartographer_Meadows")).All(x => x.Item1.Type == RoomType.BossRoom),
                     "after Eikthyr the Meadows offer only the boss room");
                 inv.RemoveItem(cm);
                 // The rooms are copied into a list first, so removing them does not change the
@@ -184,7 +188,7 @@ namespace PassiveTree
                 }
 
                 // No pool holds a room that rolls no type.
-                Ac(HallMapDefs.Rooms.Where(r => r.TypeRolls).SelectMany(r => RoomImplicit.Pool(r)).Select(x => x.item1).Where(r => !r.TypeRolls).ToList().Count == 0,
+                Ac(HallMapDefs.Rooms.Where(r => r.TypeRolls).SelectMany(r => RoomImplicit.Pool(r)).Select(x => x.Item1).Where(r => !r.TypeRolls).ToList().Count == 0,
                     "no pool holds a unique or Hildir's room");
 
                 // (5) A room on the cursor is not targeted; back in the bag it is.
@@ -316,8 +320,8 @@ namespace PassiveTree
                     (int item1, int item2) cell = HallMapBoard.OpenRoute(s.Board).Skip(1).First();
                     ItemDrop.ItemData g = Grant("PT_HallRoom_Armory_Ash", 1);
                     // The rune is used at most 40 times, stopping at the first room whose type is
-                    // neither BossRoom nor None.
-                    for (int i = 0; i < 40; i++) { UseRune(g, out _); if (RoomOf(g).Type != RoomType.BossRoom && RoomOf(g).Type != RoomType.None) break; }
+                    // not BossRoom.
+                    for (int i = 0; i < 40; i++) { UseRune(g, out _); if (RoomOf(g).Type != RoomType.BossRoom) break; }
                     string placedId = g.m_dropPrefab.name;
                     Ac(RoomOf(g).Type != RoomType.BossRoom, "the rerolled room for the board: " + placedId);
                     // A null result means the board accepts the room at that cell; any other value

@@ -188,7 +188,7 @@ public static partial class SelfTest
     {
         // Chooses a support gem that has an Aura keyword mod, preferring "rune-aura", otherwise
         // the ordinal-first id. When none exists the check is skipped.
-        var pick = Gems.GemCatalog.All.Where(a => a.Kind == Gems.GemKind.Support && a.Mods.Any(m => m.Keyword == KeyTag.Word.Aura))
+        var pick = Gems.GemCatalog.All.Where(a => a.Role == Gems.Role.Aura && (a.Tags & Gems.Tag.BuffAura) != 0)
             .OrderBy(a => a.Id == "rune-aura" ? 0 : 1).ThenBy(a => a.Id, StringComparer.Ordinal).FirstOrDefault();
         // The count callback receives 0 for PASS, 1 for FAIL and 2 for SKIP or WARN.
         if (pick == null) { table.Add("| " + s.Id + " | - | - | SKIP | links no buff aura |"); count(2); yield break; }
@@ -266,12 +266,12 @@ public static partial class SelfTest
             {
                 float a = sums[0][i], b = sums[1][i], d = b - a;
                 note.Add(so.Key + (so.Overs != null && so.Overs.Length > 0 ? "[" + string.Join("+", so.Overs) + "]" : "")
-                    + ": " + SaN(a) + " -> " + SaN(b) + " (the row " + SaN(so.Value) + (so.From != Subject.No ? " per " + so.From : "") + ")");
+                    + ": " + SaN(a) + " -> " + SaN(b) + " (the row " + SaN(so.Value) + (so.From != AffixSource.None ? " per " + so.From : "") + ")");
                 // A flat row must move the stat by at least half its value. A row of 20 that
                 // changes the stat by only 8 (under 10) fails.
-                if (so.From == Subject.No && Mathf.Abs(d) < Mathf.Abs(so.Value) * 0.5f) bad = true;
+                if (so.From == AffixSource.None && Mathf.Abs(d) < Mathf.Abs(so.Value) * 0.5f) bad = true;
                 // A row scaled per subject only has to change the stat at all.
-                if (so.From != Subject.No && Mathf.Abs(d) < 0.0001f) bad = true;
+                if (so.From != AffixSource.None && Mathf.Abs(d) < 0.0001f) bad = true;
             }
         }
         }

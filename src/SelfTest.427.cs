@@ -223,6 +223,15 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
+        /// <summary>The sealed property as the item holds it: its def, tier and lines; "-" when the item has
+        /// no property of that def.</summary>
+        static string SealedProperty(ItemDrop.ItemData it, string id)
+        {
+            var a = GearEnvelope.Of(it)?.Affixes.FirstOrDefault(x => x.Def == id);
+            return a == null ? "-" : a.Def + " " + a.Tier + " "
+                + string.Join(", ", Enumerable.Range(0, a.Mods.Count).Select(i => StatText.DescribeMod(a.ModAt(i))));
+        }
+
         /// <summary>
         /// Uses the shared acBad counter, reset to zero here, and calls SelfTest.Ac directly
         /// instead of a local counter.

@@ -35,7 +35,7 @@ namespace PassiveTree
             ErrStart();
             // Check takes this counter by ref, and the summary reports OK only if bad is still
             // zero at the end.
-            var ok = new R { bad = 0 };
+            var ok = new Tally { bad = 0 };
             // When the module is off, it is switched on and given a second before anything reads
             // the sheet.
             if (!PassiveTree.Gear.Module.Enabled.Value)
@@ -52,11 +52,11 @@ namespace PassiveTree
             {
                 new Mod(Stat.AttackSpeedPct, 0.20f),
                 new Mod(Stat.DamagePct, 0.40f),
-                Sub(Stat.StaggerDamagePct, 0.50f, Subject.Staggering),
+                Chip(Stat.AilmentBuildPct, 0.50f, Subject.Staggering),
                 new Mod(Stat.AilmentBuildPct, 1f) { Form = Form.Inc, Overs = new[] { Subject.Bleeding } },
                 new Mod(Stat.AilmentBuildPct, 0.2f) { Form = Form.Flat, Overs = new[] { Subject.Bleeding } },
-                Sub(Stat.CostPct, -0.20f, Subject.Swords),
-                Sub(Stat.AreaPct, 0.25f, Subject.Melee),
+                Chip(Stat.CostPct, -0.20f, Subject.Swords),
+                Chip(Stat.AreaPct, 0.25f, Subject.Melee),
                 new Mod(Stat.ExtraProjectiles, 1f),
                 new Mod(Stat.AdditionalProjectileChance, 0.5f),
                 new Mod(Stat.ProjectileChain, 1f),
@@ -160,7 +160,7 @@ namespace PassiveTree
                 h.Patch(AccessTools.Method(typeof(SE_PassiveTree), nameof(SE_PassiveTree.ModifyAttack)), null,
                     new HarmonyMethod(typeof(SelfTest), nameof(SelfTest.CaptureBlowPostfix)));
                 probe.starts = new List<float>();
-                ItemDrop.ItemData prevAtk = null;
+                Attack prevAtk = null;
                 float aStam = -1f;
                 var t0 = Time.time;
                 // Reset to -1, so only a value above 0 at the bleeding check shows a blow rolled
@@ -288,5 +288,26 @@ namespace PassiveTree
             Line("  sheetloadout2: " + (ok.bad == 0 ? "OK" : ok.bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
+
+
+        /// <summary>The equipment sheet's Damage tab as the step reads it, and the start times of the
+        /// live attacks.</summary>
+        private sealed class SheetProbe
+        {
+            public PassiveTree.UI.CharacterSheet view;
+            public List<float> starts;
+
+            /// <summary>The value a row shows; empty when the row is missing.</summary>
+            public string Value(string id) => view?.RowValue(id) ?? "";
+
+            /// <summary>A row's tooltip text; empty when the row is missing.</summary>
+            public string Tip(string id) => view?.RowTip(id) ?? "";
+
+            /// <summary>An attack start, in seconds after the first one.</summary>
+            public string Stamp(float t) => (starts != null && starts.Count > 0 ? t - starts[0] : t).ToString("0.###", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>A chance as the sheet writes it: 0.256 reads "26%".</summary>
+        private static string ChanceText(float v) => (v * 100f).ToString("0", CultureInfo.InvariantCulture) + "%";
     }
 }

@@ -16,6 +16,18 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // Casts gem id from cell c0 at foe, through the cast scope's test board.
+        private static IEnumerator CastGem(Player p, Cell c0, Character foe, string id)
+        {
+            return new CastScope { p = p, c0 = c0, foe = foe }.CastGem(id);
+        }
+
+        // The status holds the full duration (within 0.05 s) and has not yet run 0.8 s of it.
+        private static bool TtlMatches(StatusEffect se, float want)
+        {
+            return se != null && Mathf.Abs(se.m_ttl - want) < 0.05f && se.m_ttl - se.m_time > want - 0.8f;
+        }
+
         /// <summary>
         /// A coroutine: each yield return hands a wait or a sub-step back to the caller, so it only
         /// works when run by a coroutine runner and not as a plain call.

@@ -92,9 +92,9 @@ namespace PassiveTree
         Cell wcell = GbAt(1, 0);
         // FireNode is looked up again each time it is called because every TestSet rebuilds the
         // scheme's nodes.
-        Node FireNode() => GemPlayer.Scheme.Nodes.TryGetValue(c00.Id, out var n) ? n : null;
+        Gems.Node FireNode() => GemPlayer.Scheme.Nodes.TryGetValue(c00.Id, out var n) ? n : null;
         // The missile radius is used when it is above 0.1 m; otherwise the blast radius is used.
-        float Burst() => StaffSpells.LastMissileRadius > 0.1f ? StaffSpells.LastMissileRadius : StaffSpells.LastBlastRadius;
+        float Burst() => StaffSpells.LastShotRadius > 0.1f ? StaffSpells.LastShotRadius : StaffSpells.LastBlastRadius;
         var moved = GemPlayer.Move(grantAim, c00.Id);
         yield return W(ArenaBumpsMax);
         Ac(moved == null, "the Fireball onto the board: " + (moved ?? "ok"));
@@ -231,12 +231,12 @@ namespace PassiveTree
           var ice = GemCatalog.Find("ice-shards");
           var takes = L.Id("gem.prop.takes", "Takes from the weapon");
           var with = L.Id("gem.prop.cast-with", "Cast by hand with");
-          var plain = GemText.Properties(ice).ToList();
+          var plain = GemText.Properties(ice, 1, null).ToList();
           UI.ItemTooltip.ForceAlt = true;
           List<KeyValuePair<string,string>> alt;
           // The try/finally clears ForceAlt even if Properties throws, so later tooltip reads are
           // not stuck in Alt mode.
-          try { alt = GemText.Properties(ice).ToList(); } finally { UI.ItemTooltip.ForceAlt = false; }
+          try { alt = GemText.Properties(ice, 1, null).ToList(); } finally { UI.ItemTooltip.ForceAlt = false; }
           Ac(!plain.Any(kv => kv.Key == takes || kv.Key == with) && alt.Any(kv => kv.Key == takes) && alt.Any(kv => kv.Key == with),
             $"plain hover: [{string.Join("; ", plain.Select(kv => kv.Key).ToArray())}]; Alt: [{string.Join("; ", alt.Select(kv => kv.Key).ToArray())}]");
         }

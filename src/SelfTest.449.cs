@@ -68,11 +68,11 @@ namespace PassiveTree
                     // With a weapon passed in, the spell is expected to use that weapon's base
                     // crit, so a sword with base b gives exactly b, within 0.001.
                     float b = SelfTest.SpellCrit(sw, p, node, foe);
-                    float gsw = SelfTest.WeaponCrit(sw);
+                    float gsw = SelfTest.WeaponCritChance(sw);
                     SelfTest.Ac(Mathf.Abs(b - gsw) < 0.001f, $"a spell triggered by a sword's hit crits with the sword's base: {b:P2} (sword {gsw:P2})");
 
                     float gkn = SelfTest.SpellCrit(kn, p, node, foe);
-                    float kkn = SelfTest.WeaponCrit(kn);
+                    float kkn = SelfTest.WeaponCritChance(kn);
                     // The knife must also exceed 10%, which keeps it apart from the spell's own 5%
                     // base checked below.
                     SelfTest.Ac(Mathf.Abs(gkn - kkn) < 0.001f && gkn > 0.10f, $"by a knife's hit: {gkn:P2} (knife {kkn:P2}, not the spell's {0.05f:P0})");
@@ -332,6 +332,21 @@ namespace PassiveTree
             }
             // The summary reports this step's fail count and the captured errors.
             SelfTest.Line("  spellleech1203: " + SelfTest.acBad + " FAIL(s); errors: " + SelfTest.ErrStop());
+        }
+
+        // The crit chance a spell gem's cast rolls when triggered by this weapon's hit (RolledCritChance).
+        static float SpellCrit(ItemDrop.ItemData weapon, Player p, PassiveTree.Gems.Node n, Character foe)
+        {
+            var run = new asj { p = p };
+            var scene = new asl { n = n, foe = foe };
+            return RolledCritChance(weapon, ref run, ref scene);
+        }
+
+        // A player hit on the foe (PlayerHitOn).
+        static HitData SpellHit(float blunt, float fire, float spirit, Skills.SkillType skill, float raise, Player p, Character foe)
+        {
+            var scene = new aso { p = p, foe = foe };
+            return PlayerHitOn(blunt, fire, spirit, skill, raise, ref scene);
         }
     }
 }

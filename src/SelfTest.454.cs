@@ -22,7 +22,7 @@ public static partial class SelfTest
 {
   static IEnumerator Spirit1208Step(Player p)
   {
-    SpiritRun run = new SpiritRun();
+    RarityScope run = new RarityScope();
     run.p = p;
     ErrStart();
     run.bad = 0;
@@ -64,8 +64,8 @@ public static partial class SelfTest
         f + ": built, the text has no raw placeholder");
     }
 
-    Character haunted = run.Spawn(run.home + run.fwd * 4f, RarityMods.Mod.Spectral, RarityFusion.Fuse.None);
-    Character plain = run.Spawn(run.home + run.fwd * 4f + side * 3f, RarityMods.Mod.None, RarityFusion.Fuse.None);
+    Character haunted = run.Mob(run.home + run.fwd * 4f, RarityMods.Mod.Spectral, RarityFusion.Fuse.None);
+    Character plain = run.Mob(run.home + run.fwd * 4f + side * 3f, RarityMods.Mod.None, RarityFusion.Fuse.None);
     if (haunted != null && plain != null)
     {
       yield return W(0.7f);
@@ -78,7 +78,7 @@ public static partial class SelfTest
       // moves.
       for (int i = 0; i < 4 && RarityMods4.Spirit.Touches == touches; i++)
       {
-        run.Hit(haunted, 100f);
+        run.Strike(haunted, 100f);
         yield return W(0.4f);
       }
       run.Check(RarityMods4.Spirit.Touches > touches,
@@ -94,18 +94,18 @@ public static partial class SelfTest
 
       // A fresh pair is spawned so the health lost to the earlier blows doesn't skew the damage
       // comparison.
-      haunted = run.Spawn(run.home - run.fwd * 6f, RarityMods.Mod.Spectral, RarityFusion.Fuse.None);
-      plain = run.Spawn(run.home - run.fwd * 6f + side * 3f, RarityMods.Mod.None, RarityFusion.Fuse.None);
+      haunted = run.Mob(run.home - run.fwd * 6f, RarityMods.Mod.Spectral, RarityFusion.Fuse.None);
+      plain = run.Mob(run.home - run.fwd * 6f + side * 3f, RarityMods.Mod.None, RarityFusion.Fuse.None);
       yield return W(0.7f);
       // Each hit is 20% of the smaller max health, e.g. 500 and 300 give 60. Two such hits leave
       // both creatures alive. If a spawn failed, the amount falls back to 10.
       float amount = haunted != null && plain != null
         ? 0.2f * Mathf.Min(haunted.GetMaxHealth(), plain.GetMaxHealth())
         : 10f;
-      yield return run.HitBoth(haunted, plain, new HitData.DamageTypes { m_spirit = amount });
+      yield return run.Measure(haunted, plain, new HitData.DamageTypes { m_spirit = amount });
       float spiritOn = run.dealt[0];
       float spiritOff = run.dealt[1];
-      yield return run.HitBoth(haunted, plain, new HitData.DamageTypes { m_fire = amount });
+      yield return run.Measure(haunted, plain, new HitData.DamageTypes { m_fire = amount });
       float fireOn = run.dealt[0];
       float fireOff = run.dealt[1];
       float ratio = spiritOff > 0f ? spiritOn / spiritOff : -1f;
@@ -121,7 +121,7 @@ public static partial class SelfTest
         "fire hurts it as much as a plain one: " + fireOn.ToString("0.0") + " vs " + fireOff.ToString("0.0"));
     }
 
-    Character hollower = run.Spawn(run.home + run.fwd * 4f - side * 3f, RarityMods.Mod.None, RarityFusion.Fuse.Hollower);
+    Character hollower = run.Mob(run.home + run.fwd * 4f - side * 3f, RarityMods.Mod.None, RarityFusion.Fuse.Hollower);
     if (hollower != null)
     {
       yield return W(0.7f);
@@ -140,7 +140,7 @@ public static partial class SelfTest
       int seen = RarityMods4.Spirit.Seen[3];
       for (int i = 0; i < 4 && RarityMods4.Spirit.Drained == drained; i++)
       {
-        run.Hit(hollower, 60f);
+        run.Strike(hollower, 60f);
         yield return W(0.4f);
       }
       float gone = RarityMods4.Spirit.Drained - drained;
@@ -156,7 +156,7 @@ public static partial class SelfTest
         "the drain was sent to everybody (the thread): " + (RarityMods4.Spirit.Seen[3] - seen));
     }
 
-    Character banshee = run.Spawn(run.home + run.fwd * 2f, RarityMods.Mod.None, RarityFusion.Fuse.Banshee);
+    Character banshee = run.Mob(run.home + run.fwd * 2f, RarityMods.Mod.None, RarityFusion.Fuse.Banshee);
     if (banshee != null)
     {
       yield return W(0.7f);
@@ -212,7 +212,7 @@ public static partial class SelfTest
 
   static IEnumerator SporeHitTest(Player p)
   {
-    SporeLog log = default;
+    aik log = default;
     log.sb = new StringBuilder();
     // Any failure to set god mode is swallowed so the test still runs.
     try { p.SetGodMode(true); } catch { }

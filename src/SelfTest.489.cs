@@ -123,7 +123,7 @@ namespace PassiveTree
         var items = p.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name).Concat(created.Select(d => d.m_itemData)).ToArray();
         var actualTotal = items.Sum(i => i.m_stack);
         // Every counted item's credit id must equal the player ID plus 533.
-        var actualMaker = actualTotal >= recipe.m_amount * 2 && items.All(i => Credit.ObjectId(Credit.Find(i)) == p.GetPlayerID() + 533L);
+        var actualMaker = actualTotal >= recipe.m_amount * 2 && items.All(i => i.m_crafterID == p.GetPlayerID() + 533L);
         OK(actualMaker, "t1798 extra chance: " + Progress.Current.Stats.Get(Stat.ExtraChance, Subjects.Of(Subject.Meal).Slotted()) + ", actual crafting: regular stacks " + items.Length + ", total portions " + actualTotal + ", extra native drops " + created.Length + ", maker bonuses equal " + actualMaker);
         foreach (var d in created) ZNetScene.instance.Destroy(d.gameObject);
         gui.m_craftRecipe = null; p.SetCraftingStation(null);
@@ -157,7 +157,7 @@ namespace PassiveTree
           var items = p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == "CookedMeat").Concat(created.Select(d => d.m_itemData)).ToArray();
           // Each pass must give exactly 2 portions, one spawn plus the extra, all credited to the
           // stamped maker id.
-          var retained = items.Sum(i => i.m_stack) == 2 && items.All(i => Credit.ObjectId(Credit.Find(i)) == maker);
+          var retained = items.Sum(i => i.m_stack) == 2 && items.All(i => i.m_crafterID == maker);
           OK(retained, "t1798 cooking fire, " + (pass == 0 ? "deferred local bonus" : "immediate remote bonus") + ", portions=" + items.Sum(i => i.m_stack) + ", station maker bonuses retained=" + retained);
           foreach (var d in created) ZNetScene.instance.Destroy(d.gameObject);
           Clear(p); Rows();

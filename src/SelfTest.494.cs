@@ -398,5 +398,31 @@ namespace PassiveTree
             // output.
             Line("  tipclick1210: " + (acBad == 0 ? "OK" : acBad.ToString() + " FAIL(s)") + "; errors: " + ErrStop());
         }
+
+        // The topmost UI object the event system finds under a screen point, or null.
+        private static GameObject RayGo(Vector2 at)
+        {
+            var es = EventSystem.current;
+            if (es == null) return null;
+            var hits = new List<RaycastResult>();
+            es.RaycastAll(new PointerEventData(es) { position = at }, hits);
+            return hits.Count > 0 ? hits[0].gameObject : null;
+        }
+
+        // Presses a mouse button at a screen point as the event system would: down, up and click go to
+        // the object under it, and the object that took the click (or else the press) comes back.
+        private static GameObject PressOf(PointerEventData.InputButton button, ref Vector2 at)
+        {
+            var es = EventSystem.current;
+            var under = RayGo(at);
+            if (es == null || under == null) return null;
+            var data = new PointerEventData(es) { position = at, button = button };
+            var down = ExecuteEvents.ExecuteHierarchy(under, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.ExecuteHierarchy(under, data, ExecuteEvents.pointerUpHandler);
+            var click = ExecuteEvents.ExecuteHierarchy(under, data, ExecuteEvents.pointerClickHandler);
+            return click ?? down;
+        }
+
+        private static string Go(GameObject g) => g == null ? AgNone : g.name;
     }
 }

@@ -134,10 +134,10 @@ namespace PassiveTree
             // show exactly that many panels.
             var worn = ItemTooltip.Compare.Worn(p, mine);
             Line($"  worn rings to compare: {worn.Count}");
-            var compact = Module.Compact;
+            var compact = Gear.Module.Compact;
             // Compact is saved and turned off for the layout checks, then restored in the finally
             // block.
-            Module.Compact = false;
+            Gear.Module.Compact = false;
             InventoryGui.instance?.Show(null, 1);
             // Polls every 0.2 s for up to 4 s (20 waits) until the inventory is visible with grid
             // elements, then goes on even if it never is.
@@ -225,7 +225,7 @@ namespace PassiveTree
                 sgFreeze = false;
                 UITooltip.HideTooltip();
                 hb.UnpatchSelf();
-                Module.Compact = compact;
+                Gear.Module.Compact = compact;
             }
             InventoryGui.instance?.Hide();
             yield return W(ArenaBumpsMax);
@@ -272,5 +272,16 @@ namespace PassiveTree
             Line("  tips1022: " + (t.bad == 0 ? "OK" : t.bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
+
+        /// <summary>Counts and prints one check of a tooltip step in its tally.</summary>
+        private static void Jac(bool ok, string what, ref Tally t) => t.Check(ok, what);
+
+        /// <summary>The comparison windows shown beside a tooltip panel.</summary>
+        private static List<Transform> Comp(Transform panel) =>
+            panel == null ? new List<Transform>() : panel.Cast<Transform>().Where(c => c.name == "PT_Compare").ToList();
+
+        private static IEnumerable<Transform> Kids(Transform t) => t.Cast<Transform>();
+
+        private static T FirstOf<T>(IEnumerable<Transform> all) where T : Transform => all.OfType<T>().FirstOrDefault();
     }
 }

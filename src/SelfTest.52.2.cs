@@ -57,8 +57,8 @@ namespace PassiveTree
             var face = go.GetComponentInChildren<GoldlightGate.Face>();
             Line("  hover: " + (face != null ? face.GetHoverText().Replace("\n", " | ") : "no face"));
 
-            Look(go, "gate");
-            Look(woodGo, "vanilla");
+            DumpPortal(go, "gate");
+            DumpPortal(woodGo, "vanilla");
             yield return Shot("goldgate-look", 0.6f);
 
             GoldlightGateMap.Open(gate);

@@ -152,7 +152,7 @@ namespace PassiveTree
             bool wetBefore = gw != null && gw.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet);
             Line(string.Format("  before the cloud: creature wet {0}, fire low {1}, floor wet {2}, embers catch {3} (ground y {4:0}; embers need 30 m and up)",
                 wetBefore, fp0 != null ? (bool)checkWet.Invoke(fp0, new object[] { fp0.m_fuelUsageRate, false }) : false,
-                wntProbe != null && wntProbe.IsWet(), ground != null ? Fireplace.IsInWet(ground, false) : false, ghit.point.y));
+                wntProbe != null && wntProbe.IsWet(), ground != null ? Fireplace.IsInWet(ground.gameObject, false) : false, ghit.point.y));
 
             // shots: the cloud from behind, from the side, and the side again at dusk
             if (hud != null) hud.SetActive(false);     // tidy pictures
@@ -206,7 +206,7 @@ namespace PassiveTree
             bool wetAfter = gw != null && gw.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet);
             bool fireLow = fp0 != null && (bool)checkWet.Invoke(fp0, new object[] { fp0.m_fuelUsageRate, false });
             bool floorWet = wntProbe != null && wntProbe.IsWet();
-            bool emberCaught = ground != null && Fireplace.IsInWet(ground, false);
+            bool emberCaught = ground != null && Fireplace.IsInWet(ground.gameObject, false);
             bad += Ok(Mathf.Abs(grid - 3f) < 0.01f,
                        string.Format("t1572 airborne: cloud declared for everyone, radius {0:0.00} (expected 3)", grid));
             // A missing greydwarf skips the check; otherwise it must have turned Wet during the
@@ -238,7 +238,7 @@ namespace PassiveTree
             var reek = TgMob(ghosts, "Greydwarf", reekAt, rt, RarityMods.Mod.Reeking);
             yield return W(1.5f);
             // The circle is found by matching its Owner by reference against the spawned creature.
-            GroundTelegraph crcGrid = reek != null ? GroundTelegraph.All.FirstOrDefault(g => ReferenceEquals(g.Owner, reek)) : null;
+            GroundTelegraph crcGrid = reek != null ? GroundTelegraph.All.FirstOrDefault(g => ReferenceEquals(g.Follows, reek)) : null;
             bad += Ok(crcGrid != null, $"t1565 the Reeking creature has its circle: {crcGrid != null}");
             if (reek != null && crcGrid != null)
             {
@@ -306,6 +306,14 @@ namespace PassiveTree
             if (dofWas != null) dofWas.enabled = dofOn;
             Line("  visuals1023: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
+        }
+
+        /// <summary>A fresh armour piece carrying this many phantom sockets.</summary>
+        private static ItemDrop.ItemData RcArmour(int phantoms)
+        {
+            var it = RcFresh("ArmorIronChest");
+            for (int i = 0; i < phantoms; i++) ItemSockets.AddPhantom(it);
+            return it;
         }
 
         // t1472 the Void chance of the glyph falls off with the item's phantom sockets:

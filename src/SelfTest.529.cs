@@ -2,7 +2,7 @@
  * Two coroutine steps of the partial SelfTest class. The first compares the linear and indexed
  * recipe lookups across every item and through a live recipe toggle, then decodes each embedded
  * .pcm resource by hand and checks that it matches Pcm.Samples, then polls the warm-up state. Each
- * check goes through Jud with a shared bad counter, and the step ends with a summary line. The
+ * check goes through Expect with a shared bad counter, and the step ends with a summary line. The
  * second finds an unblocked lane near waveFrom, spawns one crescent per element, then all seven at
  * day and night, and snaps each. It changes the camera distance and the environment debug time
  * along the way.
@@ -46,7 +46,7 @@ namespace PassiveTree
             }
             // withRecipe>0 stops an index that resolves nothing from passing just because both
             // paths return null everywhere.
-            Jud(differ==0 && withRecipe>0, "recipe index = linear scan for " + items + " items (" + withRecipe + " with a recipe)", ref bad);
+            Expect(differ==0 && withRecipe>0, "recipe index = linear scan for " + items + " items (" + withRecipe + " with a recipe)", ref bad);
             // Disable a recipe and check both paths follow it.
             Recipe live = db.m_recipes.FirstOrDefault(x => x != null && x.m_item != null && x.m_enabled && ItemAscension.RecipeOfLinear(x.m_item.gameObject.name)==x);
             if (live != null)
@@ -58,7 +58,7 @@ namespace PassiveTree
                 // recipe again.
                 bool followed = ItemAscension.RecipeOfLinear(nm)==ItemAscension.RecipeOfIndexed(nm);
                 live.m_enabled = true;
-                Jud(followed && ItemAscension.RecipeOfIndexed(nm)==live, "disabled recipe: index follows m_enabled live (" + nm + ")", ref bad);
+                Expect(followed && ItemAscension.RecipeOfIndexed(nm)==live, "disabled recipe: index follows m_enabled live (" + nm + ")", ref bad);
             }
             // PCM decode parity against a plain reference decode of every .pcm resource.
             int pcms = 0, pcmBad = 0;
@@ -95,7 +95,7 @@ namespace PassiveTree
                 }
                 pcms++;
             }
-            Jud(pcms>0 && pcmBad==0, "pcm decode identical for " + pcms + " sounds", ref bad);
+            Expect(pcms>0 && pcmBad==0, "pcm decode identical for " + pcms + " sounds", ref bad);
             // Poll the warm-up queue rather than trusting a sleep.
             float tw = 0f;
             // Time is counted in 0.5 increments, so this allows at most 60 polls, about 30
@@ -103,9 +103,9 @@ namespace PassiveTree
             while (tw < 30f && !JitWarmup.Done) { yield return W(.5f); tw += .5f; }
             // This needs more than 100 queued methods as well as Done, so an empty queue that
             // finishes at once still fails.
-            Jud(JitWarmup.Queued>100 && JitWarmup.Done, "JIT warm-up queued " + JitWarmup.Queued + " methods, done=" + JitWarmup.Done, ref bad);
+            Expect(JitWarmup.Queued>100 && JitWarmup.Done, "JIT warm-up queued " + JitWarmup.Queued + " methods, done=" + JitWarmup.Done, ref bad);
             bool assets = Lines.Material!=null && InfusionLook.Glow()!=null;
-            Jud(assets, "asset warm-up (" + AssetWarmup.Count + " steps): line and glow materials ready", ref bad);
+            Expect(assets, "asset warm-up (" + AssetWarmup.Count + " steps): line and glow materials ready", ref bad);
             Line("  warmup1203: " + (bad==0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
@@ -143,7 +143,7 @@ namespace PassiveTree
             // The view is skewed sideways by ArenaBumpsMax along the chosen lane.
             Vector3 look = (dropFwd+dropLane*ArenaBumpsMax).normalized;
             if (cam != null) cam.m_distance = 4f;
-            Watchfire(new Watch(p){Along=look});
+            Face(p, look);
             yield return W(0.8f);
             string[] BladeNames = new string[]
             {
@@ -153,7 +153,7 @@ namespace PassiveTree
             // order for each snapshot to carry the right element's name.
             for (int e = 0; e < BladeNames.Length; e = checked(e+1))
             {
-                Watchfire(new Watch(p){Along=look});
+                Face(p, look);
                 yield return null;
                 BladeWaveLook probe = BladeWaveLook.Spawn(
                     dropFrom, dropFwd, 0f, (BladeWaves.Look)e, half, 0.6f, 20f, GbClear);
@@ -174,9 +174,9 @@ namespace PassiveTree
                 bool atNight = AtNight[pass];
                 // Day passes use debug time 0.5 and night passes use 0.
                 if (em != null) em.m_debugTime = atNight ? 0f : 0.5f;
-                Watchfire(new Watch(p){Along=look});
+                Face(p, look);
                 yield return W(1f);
-                Watchfire(new Watch(p){Along=look});
+                Face(p, look);
                 yield return null;
                 // The offset (n-3)*2.2 centres the seven crescents on the lane. n=0 sits at -6.6,
                 // n=3 at 0, and n=6 at +6.6, all 2 units forward.

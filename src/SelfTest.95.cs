@@ -28,7 +28,7 @@ namespace PassiveTree
         /// which extra checks run. The return value is the verdict, and note gets every finding
         /// plus a summary of the baseline.
         /// </summary>
-        static string SaJudge(GemDef s, SaProbe probe, Node n, SaObs b, SaObs r, out string note)
+        static string SaJudge(GemDef s, SaProbe probe, Gems.Node n, SaObs b, SaObs r, out string note)
         {
             SupportMods m = n.Mods;
             List<string> notes = new List<string>();
@@ -73,7 +73,7 @@ namespace PassiveTree
                 else Bad("first strike ×" + SaN(blow) + ", the card says only the strikes after the first deal less");
             }
 
-            (float, float)? wj = jot(b, "charsheet.gems.hit", "Damage per hit"), cj = jot(r, "charsheet.gems.hit", "Damage per hit");
+            (float, float)? wj = WindowOf(b, "charsheet.gems.hit", "Damage per hit"), cj = WindowOf(r, "charsheet.gems.hit", "Damage per hit");
             // The character-sheet window's "Damage per hit" row is compared only when both windows
             // report it and both fights landed a hit.
             if (wj != null && cj != null && b.Max > 0f && r.Max > 0f)
@@ -94,7 +94,7 @@ namespace PassiveTree
                 case SaProbe.Projectiles:
                     // The number of rolled extra projectiles is used only in the failure message.
                     int add = m.Rolled(Stat.ExtraProjectiles, Stat.AdditionalProjectileChance);
-                    (float, float)? wp = jot(b, "charsheet.gems.projectiles", "Projectiles"), cp = jot(r, "charsheet.gems.projectiles", "Projectiles");
+                    (float, float)? wp = WindowOf(b, "charsheet.gems.projectiles", "Projectiles"), cp = WindowOf(r, "charsheet.gems.projectiles", "Projectiles");
                     // If the baseline spawned no projectile objects, more blows counts as a pass
                     // instead.
                     if (r.Shots > b.Shots) Ok("shots " + b.Shots + " -> " + r.Shots);
@@ -121,7 +121,7 @@ namespace PassiveTree
                     else Warn("struck " + b.Foes + " -> " + r.Foes + " (the far dummy)");
                     break;
                 case SaProbe.Area:
-                    (float, float)? wa = jot(b, "charsheet.gems.area", "Area of effect"), ca = jot(r, "charsheet.gems.area", "Area of effect");
+                    (float, float)? wa = WindowOf(b, "charsheet.gems.area", "Area of effect"), ca = WindowOf(r, "charsheet.gems.area", "Area of effect");
                     if (wa != null && ca != null)
                     {
                         float frac = SaRatio(ca.Value.Item2, wa.Value.Item2);
@@ -138,7 +138,7 @@ namespace PassiveTree
                     break;
                 case SaProbe.Duration:
                     float inc = m.DurationInc;
-                    (float, float)? ws = jot(b, "charsheet.gems.seconds", "Lasts"), cs = jot(r, "charsheet.gems.seconds", "Lasts");
+                    (float, float)? ws = WindowOf(b, "charsheet.gems.seconds", "Lasts"), cs = WindowOf(r, "charsheet.gems.seconds", "Lasts");
                     if (ws != null && cs != null)
                     {
                         float frac = SaRatio(cs.Value.Item2, ws.Value.Item2);
@@ -178,7 +178,7 @@ namespace PassiveTree
                         if (SaNear(f, m.CostMore, 0.1f)) Ok("stamina ×" + SaN(f)); else Bad("stamina " + SaN(b.Stamina) + " -> " + SaN(r.Stamina) + " ×" + SaN(f) + ", want ×" + SaN(m.CostMore));
                     }
                     else Warn("the skill spent nothing to measure");
-                    (float, float)? wc = jot(b, "gem.prop.eitr-cost", "Eitr cost"), cc = jot(r, "gem.prop.eitr-cost", "Eitr cost");
+                    (float, float)? wc = WindowOf(b, "gem.prop.eitr-cost", "Eitr cost"), cc = WindowOf(r, "gem.prop.eitr-cost", "Eitr cost");
                     if (wc != null && cc != null && b.Eitr > 1f)
                     {
                         // The eitr-cost row of the gem window must move by the same factor as the
@@ -265,7 +265,7 @@ namespace PassiveTree
                     else Bad("third use's blow ×" + SaN(blow) + " (" + SaN(b.Max) + " -> " + SaN(r.Max) + ")");
                     break;
                 case SaProbe.Periodic:
-                    (float, float)? wq = jot(b, "charsheet.gems.seconds", "Lasts"), cq = jot(r, "charsheet.gems.seconds", "Lasts");
+                    (float, float)? wq = WindowOf(b, "charsheet.gems.seconds", "Lasts"), cq = WindowOf(r, "charsheet.gems.seconds", "Lasts");
                     if (wq != null && cq != null)
                     {
                         float frac = SaRatio(cq.Value.Item2, wq.Value.Item2);
@@ -302,7 +302,7 @@ namespace PassiveTree
 
         /// <summary>A meta gem fed by a spell: the energy one sword swing gives, without and with the support.</summary>
         static IEnumerator SaMeta(Player p, GemDef s, List<string> table, Func<List<Mod>, IEnumerator> fresh,
-            SaPlaceFn place, Func<string, Node> nodeAt, Action press, Action release, Func<Vector3, Character> dummy,
+            SaPlaceFn place, Func<string, Gems.Node> nodeAt, Action press, Action release, Func<Vector3, Character> dummy,
             Vector3 home, Vector3 fwd, Action<int> count)
         {
             // Uses the "activate-hit" meta gem, fed by the first damage cast spell in ordinal id
@@ -346,7 +346,7 @@ namespace PassiveTree
                         // links are taken into account.
                         GemPlayer.Invalidate();
                         yield return W(0.4f);
-                        Node mn = nodeAt(key);
+                        Gems.Node mn = nodeAt(key);
                         if (mn == null || !mn.Works) why[run] = "the meta gem does not work: " + (mn != null ? string.Join(AgComma, mn.Why.ToArray()) : AgNone);
                         else
                         {
@@ -366,7 +366,7 @@ namespace PassiveTree
                             release();
                             yield return SpWait(() => !p.InAttack(), 3f);
                             yield return W(0.5f);
-                            Node nd = nodeAt(key);
+                            Gems.Node nd = nodeAt(key);
                             res[run] = MetaEnergy.Of(nd);
                             fires[run] = MetaEnergy.Fires - f0;
                             kept[run] = MetaEnergy.Kept - k0;

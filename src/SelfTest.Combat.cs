@@ -152,6 +152,11 @@ public static partial class SelfTest
             // Requiring more[0] > 0 also shows the flight cost never turns into a stamina gain.
             FixCheck(Mathf.Abs(Imy(more, 0) - 0.15f) < 0.01f && Mathf.Abs(Imy(more, 1) - 0.15f) < 0.01f && Mathf.Abs(Imy(more, 2) - 0.15f) < 0.01f && more[0] > 0f,
                 $"t2250 120% of reductions stop at the 85% ceiling: flight x{Fx2(Imy(more, 0))} ({Fx2(more[0])}/s), bow draw x{Fx2(Imy(more, 1))}, evasion x{Fx2(Imy(more, 2))} (expected 0.15 each; flight went negative and refilled stamina, the draw x0.02)");
+
+            // Stamina a second of flight, a second of drawing the bow, and one evasion, under the rows in force.
+            float[] Bare() => new[] { Levitate.DrainPerSecond(Progress.Current.Stats, false), ProjectileMods.DrawStaminaPerSecond(p, shotBow), Evasion.StaminaCost(p, Progress.Current.Stats) };
+            // A cost as a multiple of the bare one.
+            float Imy(float[] v, int i) => bare[i] > 0f ? v[i] / bare[i] : 0f;
         }
         // The bow is removed only if it is still in the inventory.
         if (shotBow != null && p.GetInventory().ContainsItem(shotBow)) p.GetInventory().RemoveItem(shotBow);

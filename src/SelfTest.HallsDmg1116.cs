@@ -158,4 +158,19 @@ public static partial class SelfTest
             return c;
         }
     }
+
+    /// <summary>The strongest default item's total damage, scaled by the creature's damage factor; 0 for
+    /// creatures without default items.</summary>
+    private static float MainHit(Character c)
+    {
+        var h = c as Humanoid;
+        if (h == null || h.m_defaultItems == null) return 0f;
+        var best = 0f;
+        foreach (var item in h.m_defaultItems)
+        {
+            var drop = item != null ? item.GetComponent<ItemDrop>() : null;
+            if (drop != null) best = Mathf.Max(best, drop.m_itemData.m_shared.m_damages.GetTotalDamage());
+        }
+        return best * EnemyDifficulty.DamageFactor(c);
+    }
 }

@@ -178,7 +178,7 @@ namespace PassiveTree
                 // The boss is looked up again by the same test and slain with A as the killer.
                 if (sham != null) Slay(sham, p);
                 // Up to 15 seconds for the room to unflip, every haze to go and A to stay inside.
-                yield return Until(() => !MirrorRoom.Flipped && MirrorHaze.All.Count == 0 && MirrorRoom.Active != null && MirrorRoom.Active.InsideCount >= 1, 15f);
+                yield return Until(() => !MirrorRoom.Flipped && MirrorHaze.All.Count == 0 && MirrorRoom.Active != null && MirrorEncounter.Of(MirrorRoom.Active.Glass)?.InsideCount >= 1, 15f);
                 yield return Until(() => rec.Cleared, 5f);
                 yield return W(1f);
                 yield return HmNetCmd("mstate", r => sB = r);
@@ -240,7 +240,7 @@ namespace PassiveTree
                 // A drop with no prefab counts as an empty name and never matches an id.
                 hits1205 += rolled.Count(d => ids1205.Contains(d.m_dropPrefab != null ? d.m_dropPrefab.name : ""));
             }
-            var table1205 = LootCatalog.Tables.Find(t => t.Id == MirrorShard.TableId);
+            var table1205 = LootCatalog.Tables.Find(t => t.Events.Contains(MirrorShard.BossEvent));
             // Expected uniques per boss. For example, chance 0.05 with 2 attempts gives 0.1, about
             // 200 in 2000 kills.
             float perBoss1205 = table1205 != null ? table1205.Chance * table1205.Attempts : 0f;

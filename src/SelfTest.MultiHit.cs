@@ -95,4 +95,11 @@ public static partial class SelfTest
         foreach (var w in memberWalls)
             if (w != null) ZNetScene.instance.Destroy(w);
     }
+
+    // A prefab set down at an offset from the spot the hit lists are built around.
+    private static GameObject SpawnGhostObject(string prefab, Vector3 offset, ref Vector3 at) =>
+        Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at + offset, Quaternion.identity);
+
+    // A hit point on the object, as an attack lists what it struck.
+    private static Attack.HitPoint HpOf(GameObject go) => new Attack.HitPoint { go = go };
 }

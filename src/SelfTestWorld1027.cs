@@ -155,7 +155,7 @@ public static partial class SelfTest
                 // Stumps are Destructibles carrying StumpMark within 14 units on the XZ plane. The
                 // check tree == null relies on Unity's overloaded equality, which is true once the
                 // object has been destroyed.
-                var stumps = UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None).Where(d => d.GetComponent<StumpMark>() != null && Utils.DistanceXZ(d.transform.position, at) < 14f).ToArray();
+                var stumps = UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None).Where(d => (bool)AccessTools.Method(typeof(CraftWoodcutter), "IsStump").Invoke(null, [d.gameObject]) && Utils.DistanceXZ(d.transform.position, at) < 14f).ToArray();
                 At(tree == null && stumps.Length == 0, $"t1899 felled {sap}: tree gone {tree == null}, stumps left {stumps.Length} (expected 0)", ref st);
                 // Cleanup runs whatever the result, so leftover stumps and logs from the first
                 // tree cannot affect the second tree's count or later sections.
@@ -220,7 +220,7 @@ public static partial class SelfTest
                 // inventory, found by ShipCrate.Prefab's name.
                 var packed = ShipCrate.PackPortalForTest(st.p, gateB.GetComponent<Piece>());
                 yield return W(0.6f);
-                var crateItem = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == ShipCrate.Prefab);
+                var crateItem = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith("PT_PackedPortal_"));
                 At(packed && crateItem != null, $"t1874 mobile gate packed with its link: packed {packed}, crate {crateItem != null}", ref st);
                 // A forced check while gate B sits in the crate should invalidate A's link.
                 GoldlightGate.CheckNow();
@@ -288,5 +288,25 @@ public static partial class SelfTest
         // were found.
         Line("  t1027world: " + (st.bad != 0 ? st.bad + " problem(s)" : "OK"));
         Line("  errors: " + ErrStop());
+    }
+
+    /// <summary>The run's state: the player, the failures so far and every object spawned.</summary>
+    private struct Rw { public int bad; public Player p; public List<GameObject> made; }
+
+    /// <summary>Places a prefab at a point and records it in st.made; null when no such prefab.</summary>
+    private static GameObject Spawn(string id, Vector3 at, ref Rw st)
+    {
+        var prefab = ZNetScene.instance.GetPrefab(id);
+        if (prefab == null) return null;
+        var go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+        st.made.Add(go);
+        return go;
+    }
+
+    /// <summary>One check: a failure counts in st.bad and is marked in the log line.</summary>
+    private static void At(bool ok, string s, ref Rw st)
+    {
+        if (!ok) st.bad++;
+        Line("  " + s + (ok ? "" : "  ! FAIL"));
     }
 }
