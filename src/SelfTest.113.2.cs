@@ -123,7 +123,7 @@ namespace PassiveTree
             var zone = ZoneSystem.instance;
             var bosses = new Dictionary<string, bool>();
             // Boss keys are recorded up front so Restore can put each back exactly as found.
-            foreach (var b in CreatureLevels.Bosses) bosses[b.boss] = zone.GetGlobalKey(b.boss);
+            foreach (var b in CreatureLevels.Bosses) bosses[b.globalKey] = zone.GetGlobalKey(b.globalKey);
             var known = new HashSet<string>(p.m_knownMaterial);
             GameObject probeWarden = null, motherAsset = null, proxy = null;
             Character warden = null, mother = null;
@@ -131,7 +131,7 @@ namespace PassiveTree
             float wardenMax0 = 0f;
             try
             {
-                foreach (var b in CreatureLevels.Bosses) zone.RemoveGlobalKey(b.boss);
+                foreach (var b in CreatureLevels.Bosses) zone.RemoveGlobalKey(b.globalKey);
                 yield return W(0.2f);
                 probeWarden = BlightMist.Spawn(ZNetScene.instance.GetPrefab("PT_Runic_Seeker"),
                     p.transform.position + Vector3.right * 8f, Quaternion.identity, "", false);
@@ -155,7 +155,7 @@ namespace PassiveTree
                 // accumulate in boss order.
                 for (var b = -1; b < CreatureLevels.Bosses.Length; b++)
                 {
-                    if (b >= 0) zone.SetGlobalKey(CreatureLevels.Bosses[b].boss);
+                    if (b >= 0) zone.SetGlobalKey(CreatureLevels.Bosses[b].globalKey);
                     yield return W(0.15f);
                     // The next unbeaten boss's biome defines the stage; after the last boss it is
                     // DeepNorth.
@@ -225,7 +225,7 @@ namespace PassiveTree
             void Restore()
             {
                 foreach (var b in CreatureLevels.Bosses)
-                    if (bosses[b.boss]) zone.SetGlobalKey(b.boss); else zone.RemoveGlobalKey(b.boss);
+                    if (bosses[b.globalKey]) zone.SetGlobalKey(b.globalKey); else zone.RemoveGlobalKey(b.globalKey);
                 p.m_knownMaterial.Clear();
                 foreach (var m in known) p.m_knownMaterial.Add(m);
                 if (motherAsset != null) ZNetScene.instance.Destroy(motherAsset);
@@ -266,7 +266,7 @@ namespace PassiveTree
             // searched for.
             yield return W(0.7f);
             var altar = UnityEngine.Object.FindObjectsByType<BlightAltar.Altar>(FindObjectsSortMode.None)
-                .FirstOrDefault(a => a.zoneUid == uid);
+                .FirstOrDefault(a => a.GetComponent<ZNetView>().GetZDO().GetString(BlightMist.UidKey, "") == uid);
             Character mother = null;
             try
             {
@@ -352,12 +352,12 @@ namespace PassiveTree
                     if (prefab == null) continue;
                     // The second argument appears to stand for mastery; unlocked sight needs both
                     // it and the key, per the next two asserts.
-                    Assert(!MapSight.Sees(prefab, true), "t967 locked before boss: " + oresProbe[i]);
+                    Assert(!MapSight.Sees(prefab, true, false), "t967 locked before boss: " + oresProbe[i]);
                     zone.SetGlobalKey(gates[i]); yield return W(0.2f);
                     Assert(MapSight.Sees(prefab, true, false), "t967 unlocked after boss: " + oresProbe[i]);
-                    Assert(!MapSight.Sees(prefab, false), "t967 still requires mastery: " + oresProbe[i]);
+                    Assert(!MapSight.Sees(prefab, false, false), "t967 still requires mastery: " + oresProbe[i]);
                     zone.RemoveGlobalKey(gates[i]); yield return W(0.2f);
-                    Assert(!MapSight.Sees(prefab, true), "t967 relocked after boss-key reset: " + oresProbe[i]);
+                    Assert(!MapSight.Sees(prefab, true, false), "t967 relocked after boss-key reset: " + oresProbe[i]);
                 }
                 // Soft tissue and azurite stay visible through the separate sight path regardless
                 // of boss keys.
@@ -365,7 +365,7 @@ namespace PassiveTree
                     "t967 separate azurite sight still sees soft tissue");
                 Assert(MapSight.Sees(ZNetScene.instance.GetPrefab("PT_Azurite"), false, true),
                     "t967 separate azurite sight still sees azurite");
-                Assert(!MapSight.Sees(ZNetScene.instance.GetPrefab("PT_Azurite"), true),
+                Assert(!MapSight.Sees(ZNetScene.instance.GetPrefab("PT_Azurite"), true, false),
                     "t967 ore sight does not replace azurite sight");
             }
             finally

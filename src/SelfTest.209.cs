@@ -16,7 +16,7 @@ namespace PassiveTree;
 public static partial class SelfTest
 {
 	/// <summary>
-	/// Each Log call records one pass or fail. The bad counter, reported at the end, is raised only
+	/// Each Log call records one pass or fail and raises the bad counter on a fail, as it also is
 	/// when no crypt or no interior can be found.
 	/// </summary>
 	private static System.Collections.IEnumerator Combat1022Step(Player p)
@@ -445,5 +445,37 @@ public static partial class SelfTest
 		Rows();
 		Line("  combat1022: " + (bad == 0 ? "OK" : bad + " problem(s)"));
 		Line("  errors: " + ErrStop());
+
+		void Log(bool ok, string s)
+		{
+			if (!ok) bad++;
+			Line("  " + s + (!ok ? "  ! FAIL" : ""));
+		}
+
+		GameObject Place(string prefab, Vector3 at)
+		{
+			var go = ZNetScene.instance.GetPrefab(prefab);
+			if (go == null)
+			{
+				Line("  ! no prefab " + prefab);
+				return null;
+			}
+			at.y = RcGround(at);
+			var made = Object.Instantiate(go, at, Quaternion.identity);
+			objs.Add(made);
+			return made;
+		}
+
+		bool near(Vector3 v) => things.Any(t => Utils.DistanceXZ(t, v) < ArenaFlat);
+
+		string summ() => string.Join(" ", Smite.TestPoints.Select(v => $"({Utils.DistanceXZ(o, v):0.0}m)"));
+
+		System.Collections.IEnumerator Arrive(Vector3 at, Quaternion rot, bool distant)
+		{
+			for (var i = 0; i < 40 && !p.TeleportTo(at, rot, distant); i++)
+				yield return W(0.25f);
+			for (var i = 0; i < 80 && p.IsTeleporting(); i++)
+				yield return W(0.5f);
+		}
 	}
 }

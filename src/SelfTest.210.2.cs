@@ -93,9 +93,9 @@ namespace PassiveTree
 
                 Vector3 fw    = Fw(p);
                 Vector3 side  = Vector3.Cross(Vector3.up, fw);
-                gA = SpawnGate(p.transform.position + fw * 9f, "leaveA" + guard);
+                gA = SpawnTestGate(p.transform.position + fw * 9f, "leaveA" + guard);
                 // Gate B stands 14 m to the side of gate A, so the two gates stay apart.
-                gB = SpawnGate(p.transform.position + fw * 9f + side * 14f, "leaveB" + guard);
+                gB = SpawnTestGate(p.transform.position + fw * 9f + side * 14f, "leaveB" + guard);
 
                 ZDO zA = gA.Zdo, zB = gB.Zdo;
                 string keyA = HallsGate.KeyOf(zA), keyB = HallsGate.KeyOf(zB);
@@ -117,7 +117,7 @@ namespace PassiveTree
                 // second member who is still alive.
                 recA.Set("hm.party",   pa + "," + pb);
                 recA.Set("hm.names",   pa + ":Me;" + pb + ":Mate");
-                recA.Set("hm.status",  (int)HmStatus.Playing);
+                recA.Set("hm.status",  HallMapRun.SActive);
                 recA.Set("hm.run",     runA);
                 recA.Set("hm.mapid",   mapA);
 
@@ -130,7 +130,7 @@ namespace PassiveTree
                 if (recOther != null)
                 {
                     recOther.Set("hm.party",  pc.ToString());
-                    recOther.Set("hm.status", (int)HmStatus.Playing);
+                    recOther.Set("hm.status", HallMapRun.SActive);
                     recOther.Set("hm.run",    "hm-tleavex" + guard);
                 }
                 // A snapshot of the other run's state, compared near the end to show it was left
@@ -172,7 +172,7 @@ namespace PassiveTree
                 recordOf(keyB);
                 Ac(a7 == "new" && splitAt != Vector3.zero
                    && QuitMembers(recA).Contains(pa)
-                   && recA.GetInt("hm.status", 0) == (int)HmStatus.Playing && !recA.GetBool("hm.closed", false),
+                   && recA.GetInt("hm.status", 0) == HallMapRun.SActive && !recA.GetBool("hm.closed", false),
                    "«yes»: in through B («" + a7 + "»), quit in A (" + recA.GetString("hm.quit", "")
                    + "); the fellow alive - A goes on (status " + recA.GetInt("hm.status", 0) + ")");
 
@@ -193,7 +193,7 @@ namespace PassiveTree
 
                 // ---- through gate B again: the client asks first with the game's
                 // yes/no popup ------------------------------------------------------
-                Vector3 stoodAt = MyPos();
+                Vector3 stoodAt = PlayerPos();
                 HallMapUI.Heard.Clear();
                 HallsGate.Enter(gB, Player.m_localPlayer, true);
                 yield return Until(() => HallMapLeave.Asking, 6f);
@@ -205,10 +205,10 @@ namespace PassiveTree
 
                 // ---- «no»: nothing changes, the player stays in A's run -----------
                 Ac(!HallMapLeave.Asking && !UnifiedPopup.IsVisible()
-                   && HallsRooms.Flat(MyPos(), stoodAt) < 3f
-                   && MyPos().y < 3000f
+                   && HallsRooms.Flat(PlayerPos(), stoodAt) < 3f
+                   && PlayerPos().y < 3000f
                    && HallMapRun.Unfinished(recA, pa),
-                   "«no»: nothing happens - the player stays (" + HallsRooms.Flat(MyPos(), stoodAt).ToString("0.0") + " m), still in A's run");
+                   "«no»: nothing happens - the player stays (" + HallsRooms.Flat(PlayerPos(), stoodAt).ToString("0.0") + " m), still in A's run");
                 // the prompt is opened again by the next Enter
                 HallsGate.Enter(gB, Player.m_localPlayer, true);
                 yield return Until(() => HallMapLeave.Asking, 6f);
@@ -216,17 +216,17 @@ namespace PassiveTree
                 HallMapLeave.Answer(true);
                 // The test waits until the player has landed, above 3000 and done teleporting, and
                 // is inside the lobby of their own run. The wait lasts at most SweepRadius.
-                yield return Until(() => MyPos().y > 3000f
+                yield return Until(() => PlayerPos().y > 3000f
                                    && !Player.m_localPlayer.IsTeleporting()
-                                   && HallMapRun.Mine != null && HallMapRun.Mine.InLobby(MyPos()), SweepRadius);
+                                   && HallMapRun.Mine != null && HallMapRun.Mine.InLobby(PlayerPos()), SweepRadius);
                 HallMapRun mine = HallMapRun.Mine;
                 // B's record, made by the client path, is added to the list so that it is removed
                 // too.
                 if (mine != null && mine.Z != null && !made.Contains(mine.Z)) made.Add(mine.Z);
-                Ac(mine != null && mine.GateId == keyB && mine.InLobby(MyPos()),
+                Ac(mine != null && mine.GateId == keyB && mine.InLobby(PlayerPos()),
                    "«yes»: in through gate B, in B's lobby (" + (mine != null ? mine.GateId : AgNone) + ")");
                 // With pa gone and pb dead, nobody alive is left in A, so A must be closed now.
-                Ac(QuitMembers(recA).Contains(pa) && recA.GetInt("hm.status", 0) == (int)HmStatus.Closed
+                Ac(QuitMembers(recA).Contains(pa) && recA.GetInt("hm.status", 0) == HallMapRun.SClosed
                    && recA.GetBool("hm.closed", false),
                    "out of A for good, and with nobody alive left A failed at once: status " + recA.GetInt("hm.status", 0)
                    + ", quit " + recA.GetString("hm.quit", "") + ", closed " + recA.GetBool("hm.closed", false));
@@ -263,12 +263,12 @@ namespace PassiveTree
                 if (mine != null)
                 {
                     HallMapUse.Leave(mine, Player.m_localPlayer);
-                    yield return Until(() => MyPos().y < 3000f
+                    yield return Until(() => PlayerPos().y < 3000f
                                        && !Player.m_localPlayer.IsTeleporting(), SweepRadius);
                     yield return W(2f);
                 }
-                Ac(MyPos().y < 3000f,
-                   string.Format("the way out of B's lobby used right after landing leads to the world ({0:0})", MyPos()));
+                Ac(PlayerPos().y < 3000f,
+                   string.Format("the way out of B's lobby used right after landing leads to the world ({0:0})", PlayerPos()));
 
                 // ---- a launched map with a fallen mate: the way out in the lobby
                 // offers to leave the run, and alt + use there asks first ------------
@@ -296,7 +296,7 @@ namespace PassiveTree
                 HallMapLeave.Answer(false);
                 yield return W(2f);
                 // After "no" the run is still in the lobby state and pa may still leave.
-                Ac(run.InLobby(MyPos()) && run.MayLeave(pa) && recm.GetInt("hm.status", 0) == (int)HmStatus.Lobby,
+                Ac(run.InLobby(PlayerPos()) && run.MayLeave(pa) && recm.GetInt("hm.status", 0) == HallMapRun.SLobby,
                    "«no»: still in the lobby and in the run");
                 // Messages from earlier steps are cleared, so the check below only sees what this
                 // leave sends.
@@ -304,10 +304,10 @@ namespace PassiveTree
                 HallMapUse.Interact(way, Player.m_localPlayer, true);
                 yield return Until(() => HallMapLeave.Asking, 3f);
                 HallMapLeave.Answer(true);
-                yield return Until(() => MyPos().y < 3000f && !Player.m_localPlayer.IsTeleporting(), SweepRadius);
+                yield return Until(() => PlayerPos().y < 3000f && !Player.m_localPlayer.IsTeleporting(), SweepRadius);
                 yield return W(1f);
-                Ac(MyPos().y < 3000f, string.Format("«yes»: out to the world at the gate ({0:0})", MyPos()));
-                Ac(QuitMembers(recm).Contains(pa) && recm.GetInt("hm.status", 0) == (int)HmStatus.Closed
+                Ac(PlayerPos().y < 3000f, string.Format("«yes»: out to the world at the gate ({0:0})", PlayerPos()));
+                Ac(QuitMembers(recm).Contains(pa) && recm.GetInt("hm.status", 0) == HallMapRun.SClosed
                    && recm.GetBool("hm.closed", false),
                    "left for good; nobody alive - the run failed: status " + recm.GetInt("hm.status", 0) + ", quit " + recm.GetString("hm.quit", ""));
                 Ac(HallMapUI.Heard.Contains("lost") && HallMapUI.Heard.Contains("you-left"),
@@ -365,5 +365,12 @@ namespace PassiveTree
                 Line("  hmleave1111: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
             }
         }
+
+        // The ids that left the run of this record (hm.quit).
+        static List<long> QuitMembers(ZDO z) => HallMapRun.Ids(z.GetString(HallMapRun.KQuit, ""));
+
+        // Status, party, dead, quit and closed of a run record, to compare it before and after.
+        static string RunState(ZDO z) => z.GetInt(HallMapRun.KStatus, 0) + "|" + z.GetString(HallMapRun.KParty, "") + "|"
+            + z.GetString(HallMapRun.KDead, "") + "|" + z.GetString(HallMapRun.KQuit, "") + "|" + z.GetBool(HallMapRun.KClosed, false);
     }
 }

@@ -63,20 +63,20 @@ namespace PassiveTree
 
             RectTransform list = CraftCategories.TestListViewport;
             RectTransform scrollbar = CraftCategories.TestListScrollbar;
-            float fieldBottom = iol((RectTransform)field.transform);
-            s.abnc(iok(list) <= fieldBottom + 0.01f, $"list below the field: list top {iok(list):0.##}, field bottom {fieldBottom:0.##}");
-            s.abnc(scrollbar == null || iok(scrollbar) <= fieldBottom + 0.01f, "list scrollbar below the field");
-            s.abnc(Mathf.Abs(iok((RectTransform)field.transform) - iok((RectTransform)list.parent)) < 40f, "field at the top of the list panel");
+            float fieldBottom = Bottom((RectTransform)field.transform);
+            s.abnc(Top(list) <= fieldBottom + 0.01f, $"list below the field: list top {Top(list):0.##}, field bottom {fieldBottom:0.##}");
+            s.abnc(scrollbar == null || Top(scrollbar) <= fieldBottom + 0.01f, "list scrollbar below the field");
+            s.abnc(Mathf.Abs(Top((RectTransform)field.transform) - Top((RectTransform)list.parent)) < 40f, "field at the top of the list panel");
             float rowsHeight = s.gui.m_recipeListRoot.rect.height;
             float viewportHeight = list.rect.height;
             s.abnc(rowsHeight >= viewportHeight - 1f, $"rows content {rowsHeight:0} against viewport {viewportHeight:0}");
-            yield return ioj("empty");
+            yield return ShotOf("empty");
 
             foreach (float scale in new float[] { 0.85f, 1.15f, 1f })
             {
                 GuiScaler.SetScale(scale);
                 yield return W(0.4f);
-                s.abnc(iok(list) <= iol((RectTransform)field.transform) + 0.5f, string.Format("UI scale {0}: list top {1:0.#} under field bottom {2:0.#}", scale, iok(list), iol((RectTransform)field.transform)));
+                s.abnc(Top(list) <= Bottom((RectTransform)field.transform) + 0.5f, string.Format("UI scale {0}: list top {1:0.#} under field bottom {2:0.#}", scale, Top(list), Bottom((RectTransform)field.transform)));
             }
 
             CraftCategories.TestPick(1);
@@ -106,35 +106,35 @@ namespace PassiveTree
                 yield return null;
             }
             Line($"  cells built on focus in {Time.unscaledTime - warmStart:0.00}s, worst frame {worstFrame * 1000f:0} ms, left {CraftCategories.TestWarmLeft}");
-            yield return iom("leather");
+            yield return TypeSearch("leather");
 
             s.abnc(CraftCategories.TestSearching && CraftCategories.TestResultCells > 0, $"leather: {CraftCategories.TestResultCells} results, first '{CraftCategories.TestFirstResult}', matches {CraftCategories.TestResultMatches}");
             s.abnc(!grid.gameObject.activeSelf && CraftCategories.TestResults.gameObject.activeSelf && scroll.content == CraftCategories.TestResults, "the results stand in place of the category's grid");
             s.abnc(CraftCategories.TestSelected == selected, "typing does not change the selected recipe");
-            yield return ioj("results");
+            yield return ShotOf("results");
 
             s.abnc(CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "бронз") && CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "БРОНЗ"), "cyrillic, any case");
             s.abnc(CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "sword"), "the English name");
             s.abnc(CraftCategories.TestMatch("Ёлочная épée", null, "елочн") && CraftCategories.TestMatch("Ёлочная épée", null, "EPEE"), "yo = ye, accents dropped");
             s.abnc(!CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "bronze axe"), "every word has to match");
-            yield return iom("");
+            yield return TypeSearch("");
 
             s.abnc(CraftCategories.TestResultCells == 0 && CraftCategories.TestNothing, $"no results: cells {CraftCategories.TestResultCells}, message '{CraftCategories.TestNothingText}'");
-            yield return ioj(AgNone);
-            yield return iom("");
+            yield return ShotOf(AgNone);
+            yield return TypeSearch("");
 
             s.abnc(!CraftCategories.TestSearching && grid.gameObject.activeSelf && scroll.content == grid, "cleared: the category's grid is back");
             s.abnc(CraftCategories.TestChosen == chosen, "cleared: the same category (" + CraftCategories.TestChosen + ")");
             s.abnc(Mathf.Abs(grid.anchoredPosition.y - scrolled) < 0.6f, string.Format("cleared: the same scroll ({0:0.#}, was {1:0.#})", grid.anchoredPosition.y, scrolled));
             s.abnc(CraftCategories.TestSelected == selected, "cleared: the same recipe selected");
-            yield return iom("arrow");
+            yield return TypeSearch("arrow");
 
             CraftCategories.TestClickResult();
             yield return null;
 
             Recipe clicked = CraftCategories.TestSelected;
             s.abnc(clicked != null && clicked != selected, "clicked a result: " + clicked?.m_item?.name);
-            yield return iom("");
+            yield return TypeSearch("");
 
             s.abnc(CraftCategories.TestSelected == clicked && CraftCategories.TestChosen == CraftCategories.TestCatOf(clicked), "cleared after a pick: selected kept, category " + CraftCategories.TestChosen);
             CraftCategories.TestPick(1);
@@ -169,18 +169,18 @@ namespace PassiveTree
             s.abnc(InventoryGui.IsVisible(), "Esc in the field did not close the window");
             s.abnc(controller != null && (bool)AccessTools.Method(typeof(PlayerController), "TakeInput").Invoke(controller, new object[] { false }), "movement back after the field");
             s.abnc(field.navigation.mode == Navigation.Mode.None, "the gamepad's navigation cannot land on the field");
-            float listTop = iok(list);
+            float listTop = Top(list);
             s.gui.OnTabUpgradePressed();
             yield return W(0.5f);
 
             s.abnc(!field.gameObject.activeInHierarchy, "Upgrade tab: field hidden");
-            s.abnc(iok(list) > listTop + 10f, $"Upgrade tab: the list back up ({iok(list):0.#}, was {listTop:0.#})");
-            yield return ioj("upgrade");
+            s.abnc(Top(list) > listTop + 10f, $"Upgrade tab: the list back up ({Top(list):0.#}, was {listTop:0.#})");
+            yield return ShotOf("upgrade");
 
             s.gui.OnTabCraftPressed();
             yield return W(0.5f);
 
-            s.abnc(field.gameObject.activeInHierarchy && Mathf.Abs(iok(list) - listTop) < 1f, "Craft tab: field and shift back");
+            s.abnc(field.gameObject.activeInHierarchy && Mathf.Abs(Top(list) - listTop) < 1f, "Craft tab: field and shift back");
             CraftSalvage.TestSalvaging(true);
             s.gui.UpdateCraftingPanel(false);
             yield return W(0.4f);
@@ -276,6 +276,20 @@ namespace PassiveTree
             UnityEngine.Object.Destroy(bench);
             s.p.SetCraftingStation(null);
             Line("  craftsearch: " + ((s.bad == 0) ? "OK" : (s.bad + " problem(s)")) + "; errors: " + ErrStop());
+        }
+
+        // The craft search run's state: a failed check counts in bad and is marked in the log.
+        private sealed class bnu
+        {
+            public Player p;
+            public int bad;
+            public InventoryGui gui;
+            public CraftingStation st;
+            internal void abnc(bool ok, string text)
+            {
+                if (!ok) bad++;
+                Line("  " + text + (ok ? "" : "  ! FAIL"));
+            }
         }
     }
 }

@@ -41,7 +41,7 @@ public static partial class SelfTest
             // Clears the per-character txn, receipt and gate keys so no earlier transaction
             // replays into this run.
             foreach (var k in new[] { "pt.hmap.txn", "pt.hmap.got", "pt.hmap.gates" }) p.m_customData.Remove(k);
-            yield return FreshBook();
+            yield return OpenFreshSession();
             var session = HallMapWindow.Session;
             if (session == null) { Ac(false, "no book"); yield break; }
             var route = HallMapBoard.OpenRoute(session.Board).Skip(1).ToList();
@@ -55,7 +55,7 @@ public static partial class SelfTest
             // room to lift again.
             for (int i = 0; i < route.Count - 1; i++)        // all but the last room, so TakeOff has one to pick up again
             {
-                HallMapWindow.PlaceFrom(HallMapWindow.Session, p.GetInventory(), One(p, A), route[i].Col, route[i].Row);
+                HallMapWindow.PlaceFrom(HallMapWindow.Session, p.GetInventory(), One(p, A), route[i].c, route[i].r);
                 yield return Settled(p);
             }
             // A full bag when the last placed room is taken off: the room is owed.
@@ -64,7 +64,7 @@ public static partial class SelfTest
             foreach (var it in p.GetInventory().GetAllItems()) if (it.m_dropPrefab?.name == A) it.m_stack = it.m_shared.m_maxStackSize;
             // The loop above placed route[0] to route[Count-2], so this is the last placed cell.
             var lastCell = route[route.Count - 2];
-            HallMapWindow.TakeOff(HallMapWindow.Session, lastCell.Col, lastCell.Row);
+            HallMapWindow.TakeOff(HallMapWindow.Session, lastCell.c, lastCell.r);
             yield return Settled(p);
             yield return W(1);
             session = HallMapWindow.Session;
@@ -76,7 +76,7 @@ public static partial class SelfTest
                 ["ver"] = session.Version.ToString(),
                 ["cells"] = string.Join(";", session.Board.Cells.Select(x => $"{x.C},{x.R},{x.Room}")),
                 ["bag"] = Bag(p, A, O, B, Sp, We, Ja, As),
-                ["route"] = string.Join(";", route.Select(x => x.Col + "," + x.Row)),
+                ["route"] = string.Join(";", route.Select(x => x.c + "," + x.r)),
             };
             // Version, cell list, bag and route are what rs2 compares and rebuilds from after the
             // restart.
@@ -91,13 +91,13 @@ public static partial class SelfTest
         else if (stage == "rs2")
         {
             Line("    on login: bag " + Bag(p, A, O, B, Sp, We, Ja, As) + ", txn " + CD(p, "pt.hmap.txn") + ", got " + CD(p, "pt.hmap.got") + ", gates " + CD(p, "pt.hmap.gates"));
-            yield return FreshBook();
+            yield return OpenFreshSession();
             var session = HallMapWindow.Session;
             if (session == null) { Ac(false, "no book"); yield break; }
             Line($"    session: v{session.Version} (recorded {(last.TryGetValue("ver", out var rv) ? rv : "")}), cells {session.Board.Cells.Count}, owed {session.Owing.Count}, bag now {Bag(p, A, O, B, Sp, We, Ja, As)} (recorded {(last.TryGetValue("bag", out var rb) ? rb : "")})");
             // Version, cell layout, owed count and bag must all match the record, so a restart
             // neither dropped nor duplicated a room or an item.
-            Ac(session.Phase == MapPhase.Draft && session.Version.ToString() == last["ver"]
+            Ac(session.Phase == MapPhase.Board && session.Version.ToString() == last["ver"]
                 && string.Join(";", session.Board.Cells.Select(x => $"{x.C},{x.R},{x.Room}")) == last["cells"]
                 && session.Owing.Count == 1 && Bag(p, A, O, B, Sp, We, Ja, As) == last["bag"],
                 $"after a restart: the same draft v{session.Version} ({session.Board.Cells.Count} rooms), the room still owed, the bag unchanged");
@@ -126,7 +126,7 @@ public static partial class SelfTest
             {
                 // Each extra room takes any free open cell, since the route is already full.
                 var free = FreeOpen(HallMapWindow.Session.Board);
-                HallMapWindow.PlaceFrom(HallMapWindow.Session, p.GetInventory(), One(p, cl), free.Col, free.Row);
+                HallMapWindow.PlaceFrom(HallMapWindow.Session, p.GetInventory(), One(p, cl), free.c, free.r);
                 yield return Settled(p);
             }
             yield return PutTop(p, "PT_HallRoom_BossRoom_Ash");
@@ -160,7 +160,7 @@ public static partial class SelfTest
 
         else if (stage == "rs3")
         {
-            yield return FreshBook();
+            yield return OpenFreshSession();
             var session = HallMapWindow.Session;
             if (session == null) { Ac(false, "no book"); yield break; }
             Ac(session.Phase == MapPhase.Map && session.Map.Encode() == last["map"] && session.Version.ToString() == last["ver"]
@@ -187,7 +187,7 @@ public static partial class SelfTest
 
         else if (stage == "rs4")
         {
-            yield return FreshBook();
+            yield return OpenFreshSession();
             yield return W(3);
             var session = HallMapWindow.Session;
             if (session == null) { Ac(false, "no book"); yield break; }
@@ -209,7 +209,7 @@ public static partial class SelfTest
 
         else if (stage == "rs5")
         {
-            yield return FreshBook();
+            yield return OpenFreshSession();
             yield return W(4);
             var session = HallMapWindow.Session;
             if (session == null) { Ac(false, "no book"); yield break; }
@@ -275,10 +275,10 @@ public static partial class SelfTest
         yield return ToGroup(true);
         Ac(CraftGroup(), "RB switches to the book");
         int a0 = Have(p, A);
-        yield return PadTo(route[0].Col, route[0].Row);
+        yield return PadTo(route[0].c, route[0].r);
         yield return Press("JoyButtonA");
         yield return Settled(p);
-        Ac(HallMapWindow.Session.Board.RoomAt(route[0].Col, route[0].Row) == A && Have(p, A) == a0 - 1, "D-pad to the cell, A: the room is placed");
+        Ac(HallMapWindow.Session.Board.RoomAt(route[0].c, route[0].r) == A && Have(p, A) == a0 - 1, "D-pad to the cell, A: the room is placed");
         // Ends any drag left over, so the next pick starts from an empty cursor.
         if (gui.m_dragItem != null) gui.SetupDragItem(null, null, 1);
         // Back in the bag, another room on a taken cell, A: replaced, the old room comes back into the grid.
@@ -286,12 +286,12 @@ public static partial class SelfTest
         yield return Press("JoyButtonA");
         Ac(gui.m_dragItem != null && gui.m_dragItem.m_dropPrefab.name == T, $"back in the bag (LB), A picks up another room ({gui.m_dragItem?.m_dropPrefab?.name}, group {gui.ActiveGroup})");
         yield return ToGroup(true);
-        yield return PadTo(route[0].Col, route[0].Row);
+        yield return PadTo(route[0].c, route[0].r);
         yield return Press("JoyButtonA");
         yield return Settled(p);
         yield return W(1);
-        Ac(HallMapWindow.Session.Board.RoomAt(route[0].Col, route[0].Row) == T && Have(p, A) == a0,
-            $"A with another room on a taken cell replaces it, the old room comes back (cell {HallMapWindow.Session.Board.RoomAt(route[0].Col, route[0].Row)}, A {Have(p, A)}/{a0}, group {gui.ActiveGroup})");
+        Ac(HallMapWindow.Session.Board.RoomAt(route[0].c, route[0].r) == T && Have(p, A) == a0,
+            $"A with another room on a taken cell replaces it, the old room comes back (cell {HallMapWindow.Session.Board.RoomAt(route[0].c, route[0].r)}, A {Have(p, A)}/{a0}, group {gui.ActiveGroup})");
         if (gui.m_dragItem != null) gui.SetupDragItem(null, null, 1);          // end the drag the replacement started
         // And the last part: A on the replaced cell with nothing in the cursor takes the room off, back into the bag.
         int t0 = Have(p, T);
@@ -299,7 +299,7 @@ public static partial class SelfTest
         yield return Press("JoyButtonA");
         yield return Settled(p);
         yield return W(1);
-        Ac(HallMapWindow.Session.Board.RoomAt(route[0].Col, route[0].Row) == null && Have(p, T) == t0 + 1 && HallMapWindow.IsOpen,
+        Ac(HallMapWindow.Session.Board.RoomAt(route[0].c, route[0].r) == null && Have(p, T) == t0 + 1 && HallMapWindow.IsOpen,
             "A with nothing in hand takes the room off, back to the bag");
         SelfTest.PadSim.On = false;
         yield return W(0.5f);
@@ -316,7 +316,7 @@ public static partial class SelfTest
         {
             var c = One(p, A);
             if (c == null) { Ac(false, "no room left to place"); yield break; }
-            HallMapWindow.PlaceFrom(HallMapWindow.Session, p.GetInventory(), c, route[i].Col, route[i].Row);
+            HallMapWindow.PlaceFrom(HallMapWindow.Session, p.GetInventory(), c, route[i].c, route[i].r);
             yield return Settled(p);
         }
         yield return PutTop(p, "PT_HallRoom_BossRoom_Ash");

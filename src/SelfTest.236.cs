@@ -372,5 +372,17 @@ namespace PassiveTree
         else zs.RemoveGlobalKey(key);
       }
     }
+
+    // The prefab name in the player's equipment cell, or "" when the cell is empty.
+    private static string Cell(Player p, PassiveTree.Gear.Slot slot)
+    {
+      ItemDrop.ItemData it = PassiveTree.Gear.EquipRows.At(p, slot);
+      return it != null ? PassiveTree.Gear.State.Prefab(it) : "";
+    }
+
+    // How many drops of the prefab lie on the ground.
+    private static int Gone(Player p, string prefab) =>
+      UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+        .Count(d => d.m_itemData != null && PassiveTree.Gear.State.Prefab(d.m_itemData) == prefab);
   }
 }

@@ -206,6 +206,9 @@ public static partial class SelfTest
         Line($"  errors: {ErrStop()}");
     }
 
+    // The item's influence ids as "[a,b]".
+    private static string InfluenceIds(ItemDrop.ItemData it) => "[" + string.Join(",", Influences.Of(it).Select(d => d.Id)) + "]";
+
     // Two uv rects match when every edge agrees to within 0.00001.
     private static bool UvIs(Rect a, Rect b) =>
         Mathf.Abs(a.x - b.x) < 0.00001f && Mathf.Abs(a.y - b.y) < 0.00001f

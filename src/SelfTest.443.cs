@@ -160,7 +160,7 @@ namespace PassiveTree
                         // This is the derivative of (cos, 0, sin), the tangent in the direction of
                         // growing angle, so the player faces where it walks.
                         Vector3 look = new Vector3(-Mathf.Sin(walkAngle), 0f, Mathf.Cos(walkAngle));
-                        MoveTo(pos);
+                        MoveTo(p, pos);
                         p.SetLookDir(look, 0f);
                         p.transform.rotation = Quaternion.LookRotation(look);
                     }
@@ -168,7 +168,7 @@ namespace PassiveTree
                     {
                         if (Once("fight"))
                         {
-                            MoveTo(Ground(home) + Vector3.up * 0.05f);
+                            MoveTo(p, Ground(home) + Vector3.up * 0.05f);
                             for (int i = 0; i < 3; i++)
                             {
                                 // Three greydwarfs, 3 m ahead of home at side offsets -1.5, 0 and
@@ -191,7 +191,7 @@ namespace PassiveTree
                                 if (to.sqrMagnitude > 0.01f) { p.SetLookDir(to.normalized); p.transform.rotation = Quaternion.LookRotation(to); }
                                 // Farther than 2.2 m, the player is moved to 1.6 m from the
                                 // nearest live target on the line toward it, inside club reach.
-                                if (to.magnitude > 2.2f) MoveTo(Ground(target.transform.position - to.normalized * 1.6f) + Vector3.up * 0.05f);
+                                if (to.magnitude > 2.2f) MoveTo(p, Ground(target.transform.position - to.normalized * 1.6f) + Vector3.up * 0.05f);
                                 p.StartAttack(null, false);
                             }
                         }
@@ -334,7 +334,7 @@ namespace PassiveTree
                     if (nv != null && nv.IsValid()) { nv.ClaimOwnership(); ZNetScene.instance.Destroy(go); }
                     else UnityEngine.Object.Destroy(go);
                 }
-                MoveTo(Ground(home) + Vector3.up * 0.05f);
+                MoveTo(p, Ground(home) + Vector3.up * 0.05f);
             }
 
             // One line per minute, so a climb across the run is visible rather than guessed at.

@@ -155,5 +155,27 @@ namespace PassiveTree
             Line("  tasks1028: " + (b == 0 ? "OK" : b + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
+
+        // A Flat ammo-return row over the given subjects.
+        private static Mod RefundMod(params Subject[] overs)
+            => new Mod(Stat.RefundChance, 0.08f, false) { Form = Form.Flat, Overs = overs };
+
+        private static void Check1027a(bool ok, string s, ref int bad)
+        {
+            if (!ok) bad++;
+            Line("  " + s + (ok ? "" : "  ! FAIL"));
+        }
+
+        private static void Check1027d(bool ok, string s, ref int bad)
+        {
+            if (!ok) bad++;
+            Line("  " + s + (ok ? "" : "  ! FAIL"));
+        }
+
+        private static void Check1028(bool ok, string s, ref int bad)
+        {
+            if (!ok) bad++;
+            Line("  " + s + (ok ? "" : "  ! FAIL"));
+        }
     }
 }

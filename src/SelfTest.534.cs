@@ -2,7 +2,7 @@
  * Runs a chain of in-game checks as a coroutine that yields between steps: static difficulty
  * factors, live per-stage factors, pack sizes after density adjustment, a three-phase boss
  * handover, a forced boss star from an altar summon, and restoring a dungeon end-cap room twice.
- * Each check hands its outcome and a message to jul together with a shared tally passed by ref,
+ * Each check hands its outcome and a message to F together with a shared tally passed by ref,
  * and the final line reports how many problems that tally holds. A snapshot of networked objects
  * taken before any spawning lets the finally block remove only what this run created near the
  * arena or the sky point, and then move the player back to where they started.
@@ -28,7 +28,7 @@ namespace PassiveTree
             ErrStart();
             // Only bad is set and read here; it starts at zero, each check receives the tally by
             // ref, and the summary prints FAIL with this count when it is not zero.
-            bff tally;
+            Acc tally;
             tally.bad = 0;
             ZNetScene scene = ZNetScene.instance;
             ZoneSystem zones = ZoneSystem.instance;
@@ -51,7 +51,7 @@ namespace PassiveTree
                 int swamp = 2;
                 int mountain = 3;
                 int plains = 4;
-                jul(jum(ladder.Health[plains], 3.28f) && jum(ladder.Health[swamp], 1.35f) && jum(ladder.Damage[swamp], 0.99f) && jum(ladder.Health[mountain], 2.052f) && jum(ladder.Damage[mountain], 1.35f),
+                F(Near(ladder.Health[plains], 3.28f) && Near(ladder.Health[swamp], 1.35f) && Near(ladder.Damage[swamp], 0.99f) && Near(ladder.Health[mountain], 2.052f) && Near(ladder.Damage[mountain], 1.35f),
                     string.Format("t1698 factory ladder: plains hp {0}, swamp hp/dmg {1}/{2}, mountain hp/dmg {3}/{4} (expected 3.28, 1.35/0.99, 2.052/1.35)",
                         ladder.Health[plains], ladder.Health[swamp], ladder.Damage[swamp], ladder.Health[mountain], ladder.Damage[mountain]), ref tally);
 
@@ -78,14 +78,14 @@ namespace PassiveTree
                     // The raw default passes through Soften for the current preset, so the check
                     // matches the live value within 0.01 rather than the unsoftened ladder figure.
                     float want = EnemyDifficulty.Soften(factor, health);
-                    jul(Mathf.Abs(live - want) < 0.01f,
+                    F(Mathf.Abs(live - want) < 0.01f,
                         string.Format("t1698 live {0} {1}: {2:0.###} (expected {3:0.###} = {4} at this preset's scale; a host's hand-edited value shows here)",
                             stage, health ? "health" : "damage", live, want, factor), ref tally);
                 }
 
                 // The lookup uses the prefab name GoblinKing, and the message reports that value
                 // under the name Yagluth.
-                jul(jum(EnemyDifficulty.BossHealthFactor("Bonemass"), ArenaFlat) && jum(EnemyDifficulty.BossHealthFactor("GoblinKing"), ArenaFlat) && jum(EnemyDifficulty.BossHealthFactor("Eikthyr"), 1f),
+                F(Near(EnemyDifficulty.BossHealthFactor("Bonemass"), ArenaFlat) && Near(EnemyDifficulty.BossHealthFactor("GoblinKing"), ArenaFlat) && Near(EnemyDifficulty.BossHealthFactor("Eikthyr"), 1f),
                     string.Format("t1698 boss health: Bonemass ×{0}, Yagluth ×{1}, Eikthyr ×{2} (expected 1.2, 1.2, 1)",
                         EnemyDifficulty.BossHealthFactor("Bonemass"), EnemyDifficulty.BossHealthFactor("GoblinKing"), EnemyDifficulty.BossHealthFactor("Eikthyr")), ref tally);
 
@@ -115,11 +115,11 @@ namespace PassiveTree
                     // still be 2.
                     if (!EnemyDifficulty.SystemOn)
                     {
-                        jul(mist.m_groupSizeMin == 2, string.Format("t1698 Mistlands pack on the vanilla preset: {0}..{1} (expected unchanged)", mist.m_groupSizeMin, mist.m_groupSizeMax), ref tally);
+                        F(mist.m_groupSizeMin == 2, string.Format("t1698 Mistlands pack on the vanilla preset: {0}..{1} (expected unchanged)", mist.m_groupSizeMin, mist.m_groupSizeMax), ref tally);
                     }
                     else
                     {
-                        jul(mist.m_groupSizeMin == 3 && mist.m_groupSizeMax == Mathf.RoundToInt(top * 1.3f) && meadow.m_groupSizeMin == 2 && meadow.m_groupSizeMax == 4,
+                        F(mist.m_groupSizeMin == 3 && mist.m_groupSizeMax == Mathf.RoundToInt(top * 1.3f) && meadow.m_groupSizeMin == 2 && meadow.m_groupSizeMax == 4,
                             string.Format("t1698 packs 2..4 at density {0}: Mistlands {1}..{2}, Meadows {3}..{4} (expected 3..{5}, 2..4)",
                                 density, mist.m_groupSizeMin, mist.m_groupSizeMax, meadow.m_groupSizeMin, meadow.m_groupSizeMax, Mathf.RoundToInt(top * 1.3f)), ref tally);
                     }
@@ -132,7 +132,7 @@ namespace PassiveTree
                     // Meadows must keep a factor of 1 and Plains must get exactly half of the way
                     // to the density. Swamp must stay below Plains only when density is above 1,
                     // because at or below 1 the lerp places nothing above Plains.
-                    jul(Mathf.Approximately(SpawnDensity.PackAt(density, Heightmap.Biome.Meadows), 1f)
+                    F(Mathf.Approximately(SpawnDensity.PackAt(density, Heightmap.Biome.Meadows), 1f)
                         && Mathf.Approximately(SpawnDensity.PackAt(density, Heightmap.Biome.Plains), Mathf.Lerp(1f, density, 0.5f))
                         && (density <= 1f || SpawnDensity.PackAt(density, Heightmap.Biome.Swamp) < SpawnDensity.PackAt(density, Heightmap.Biome.Plains)),
                         "pack grows by land: Meadows x1, Plains the full density share", ref tally);
@@ -147,7 +147,7 @@ namespace PassiveTree
                 {
                     // The phase-one key must map to the phase-three key, while a single-phase boss
                     // such as Eikthyr keeps its own key.
-                    jul(BossPhases.FinalKey("defeated_frozenking") == "defeated_frozenking_p3" && BossPhases.FinalKey("defeated_eikthyr") == "defeated_eikthyr",
+                    F(BossPhases.FinalKey("defeated_frozenking") == "defeated_frozenking_p3" && BossPhases.FinalKey("defeated_eikthyr") == "defeated_eikthyr",
                         "t1697 victory keys: Kel " + BossPhases.FinalKey("defeated_frozenking") + ", Eikthyr " + BossPhases.FinalKey("defeated_eikthyr") + " (expected defeated_frozenking_p3, defeated_eikthyr)", ref tally);
                     // The test sets this key and then removes it, so it is skipped whenever the
                     // world or the player already holds any of Kel's keys; otherwise the removal
@@ -168,7 +168,7 @@ namespace PassiveTree
                         bool kelSlain = Dungeons.BossSlain(p, "defeated_frozenking");
                         zones.RemoveGlobalKey("defeated_frozenking");
                         yield return W(ArenaBumpsMax);
-                        jul(slainAfter == slainBefore && !kelSlain, string.Format("t1682 phase-one key only: bosses slain {0} -> {1}, Kel slain {2} (expected unchanged, False)", slainBefore, slainAfter, kelSlain), ref tally);
+                        F(slainAfter == slainBefore && !kelSlain, string.Format("t1682 phase-one key only: bosses slain {0} -> {1}, Kel slain {2} (expected unchanged, False)", slainBefore, slainAfter, kelSlain), ref tally);
                     }
 
                     // Phase one is spawned straight ahead of the player at the GbClear distance,
@@ -185,12 +185,12 @@ namespace PassiveTree
                     {
                         // Phase one must count as an intermediate phase and not as the real boss,
                         // so it should not be treated as the final fight.
-                        jul(BossPhases.Intermediate(one) && !CreatureStars.RealBoss(one), string.Format("t1697 phase one: intermediate {0}, real boss {1} (expected True, False)", BossPhases.Intermediate(one), CreatureStars.RealBoss(one)), ref tally);
+                        F(BossPhases.Intermediate(one) && !CreatureStars.RealBoss(one), string.Format("t1697 phase one: intermediate {0}, real boss {1} (expected True, False)", BossPhases.Intermediate(one), CreatureStars.RealBoss(one)), ref tally);
                         BossStars.Give(one, 2);
                         RarityMods.Mod mods = RarityMods.On(one);
                         // Two stars must raise the level to 3. The rarity mods read here are kept
                         // so that phase three can be compared with them later.
-                        jul(one.GetLevel() == 3, string.Format("t1697 phase one given 2 stars: level {0}, mods {1}", one.GetLevel(), RarityMods.Names(mods)), ref tally);
+                        F(one.GetLevel() == 3, string.Format("t1697 phase one given 2 stars: level {0}, mods {1}", one.GetLevel(), RarityMods.Names(mods)), ref tally);
                         // Clearing the defeat key on each phase before killing it means these
                         // kills set no global key in the world.
                         one.m_defeatSetGlobalKey = "";
@@ -210,7 +210,7 @@ namespace PassiveTree
                         }
                         if (two == null)
                         {
-                            jul(false, "t1697 phase two did not appear after phase one died", ref tally);
+                            F(false, "t1697 phase two did not appear after phase one died", ref tally);
                         }
                         else
                         {
@@ -218,7 +218,7 @@ namespace PassiveTree
                             // Phase two must carry the 2 stars in its pt.boss.phase-stars ZDO
                             // value while its own level stays at 1, which keeps its health fixed,
                             // and it must still count as intermediate.
-                            jul(zdo.GetInt("pt.boss.phase-stars", 0) == 2 && two.GetLevel() == 1 && BossPhases.Intermediate(two),
+                            F(zdo.GetInt("pt.boss.phase-stars", 0) == 2 && two.GetLevel() == 1 && BossPhases.Intermediate(two),
                                 string.Format("t1697 phase two: carried stars {0}, level {1}, intermediate {2} (expected 2, 1 - fixed health, True)", zdo.GetInt("pt.boss.phase-stars", 0), two.GetLevel(), BossPhases.Intermediate(two)), ref tally);
                             two.m_defeatSetGlobalKey = "";
                             // The known set is taken again so that phase two itself, which now
@@ -233,7 +233,7 @@ namespace PassiveTree
                             }
                             if (three == null)
                             {
-                                jul(false, "t1697 phase three did not appear after phase two died", ref tally);
+                                F(false, "t1697 phase three did not appear after phase two died", ref tally);
                             }
                             else
                             {
@@ -241,7 +241,7 @@ namespace PassiveTree
                                 // Phase three must get back level 3 and exactly the same rarity
                                 // mods as phase one, and it must be the real boss rather than an
                                 // intermediate phase.
-                                jul(three.GetLevel() == 3 && lastMods == mods && !BossPhases.Intermediate(three) && CreatureStars.RealBoss(three),
+                                F(three.GetLevel() == 3 && lastMods == mods && !BossPhases.Intermediate(three) && CreatureStars.RealBoss(three),
                                     string.Format("t1697 phase three: level {0}, mods {1}, intermediate {2}, real boss {3} (expected 3, same as phase one, False, True)", three.GetLevel(), RarityMods.Names(lastMods), BossPhases.Intermediate(three), CreatureStars.RealBoss(three)), ref tally);
                                 three.m_defeatSetGlobalKey = "";
                                 // Ownership is claimed before the networked destroy so that this
@@ -312,7 +312,7 @@ namespace PassiveTree
                                 boss = c;
                             }
                         }
-                        jul(boss != null && BossStars.Of(boss) == 1,
+                        F(boss != null && BossStars.Of(boss) == 1,
                             string.Format("t1677 altar summon at 100%/0%: boss {0}, stars {1} (expected 1)", boss != null ? "found" : "missing", boss != null ? BossStars.Of(boss) : -1), ref tally);
                         if (boss != null)
                         {
@@ -370,7 +370,7 @@ namespace PassiveTree
                     // restore.
                     int crystals = found.FindAll(d => Utils.GetPrefabName(d.gameObject) == "BlackIce_Start").Count;
                     int again = DungeonReawaken.RestoreRooms(rooms, box, null);
-                    jul(restored > 0 && crystals == 1 && again == 0, string.Format("t1679 Morkhalla end cap restored: {0} objects, BlackIce_Start {1}, second pass {2} (expected >0, 1, 0)", restored, crystals, again), ref tally);
+                    F(restored > 0 && crystals == 1 && again == 0, string.Format("t1679 Morkhalla end cap restored: {0} objects, BlackIce_Start {1}, second pass {2} (expected >0, 1, 0)", restored, crystals, again), ref tally);
                     // This checks that only what is missing gets rebuilt: the crystal is
                     // destroyed, and one more restore must bring back exactly that single object,
                     // leaving one crystal again.
@@ -389,7 +389,7 @@ namespace PassiveTree
                                 count++;
                             }
                         }
-                        jul(back == 1 && count == 1, string.Format("t1679 broken crystal after a second reawaken: restored {0}, crystals {1} (expected 1, 1)", back, count), ref tally);
+                        F(back == 1 && count == 1, string.Format("t1679 broken crystal after a second reawaken: restored {0}, crystals {1} (expected 1, 1)", back, count), ref tally);
                     }
                 }
             }
