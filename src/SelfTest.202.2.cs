@@ -2,6 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using PassiveTree.Encounters;
+using Halls = PassiveTree.Encounters.Halls;
+using HallMaps = PassiveTree.Encounters.HallMaps;
 using UnityEngine;
 
 namespace PassiveTree;
@@ -32,7 +34,7 @@ public static partial class SelfTest
             };
             foreach (var row in rows)
             {
-                HallMaps.RoomDef def = HallMaps.HallMapDefs.Rooms.FirstOrDefault(d => d.Type == HallMaps.RoomType.BossRoom && d.Theme == row.Theme);
+                HallMaps.RoomDef def = HallMaps.HallMapDefs.Rooms.FirstOrDefault(d => d.Type == HallMaps.RoomType.BossRoom && d.Biome == row.Theme);
                 if (def == null)
                 {
                     Line(string.Format("  {0}: no boss room", row.Theme));
@@ -42,7 +44,7 @@ public static partial class SelfTest
 
                 void Put(int c, int r, string id)
                 {
-                    m.Cells.First(x => x.C == c && x.R == r).Room = id;
+                    int i = m.Cells.FindIndex(x => x.C == c && x.R == r); var cell = m.Cells[i]; cell.Room = id; m.Cells[i] = cell;
                 }
 
                 // The theme's boss room goes in cell 2,1 and the optional second room in 1,1. Both

@@ -94,15 +94,15 @@ namespace PassiveTree
 
                 // Gravity.Heard is snapshotted and the loop waits until it changes, which marks a
                 // new announcement, or until five seconds pass.
-                var tag = Gravity.Heard;
+                var tag = RarityMods3.Gravity.Heard;
                 var began = Time.time;
-                while (Time.time < began + 5 && Gravity.Heard == tag) yield return W(0.1f);
+                while (Time.time < began + 5 && RarityMods3.Gravity.Heard == tag) yield return W(0.1f);
 
                 // The latest pull well is taken to be the one just announced.
-                var pull = Gravity.Wells.LastOrDefault(w => w.Kind == Gravity.Kind.Pull);
+                var pull = RarityMods3.Gravity.Wells.LastOrDefault(w => w.Kind == RarityMods3.Gravity.Kind.Pull);
                 var alive = TgGrav != null && !TgGrav.IsDead();
                 F(pull != null, "a pulse was announced (said: " +
-                    (!alive ? "the creature is gone" : Presence.Of(TgGrav)?.PullSaid ?? "no Presence") + ")");
+                    (!alive ? "the creature is gone" : RarityMods3.Presence.Of(TgGrav)?.PullSaid ?? "no Presence") + ")");
                 // On a missing pulse, a diagnostic line prints the creature's state for the
                 // failure.
                 if (pull == null && alive)
@@ -111,7 +111,7 @@ namespace PassiveTree
                     // creature it is looking at.
                     Line("    worn " + RarityMods.On(TgGrav) + ", owner " + TgGrav.m_nview?.IsOwner()
                         + ", target " + ((TgGrav.GetBaseAI() as MonsterAI)?.GetTargetCreature()?.GetHoverName() ?? AgNone)
-                        + ", still " + Still.Contains(TgGrav) + ", level " + TgGrav.GetLevel()
+                        + ", still " + RarityMods3.Still.Contains(TgGrav) + ", level " + TgGrav.GetLevel()
                         + ", at " + TgGrav.transform.position.ToString("0.0"));
                 }
                 // A dead creature is dropped, so the wall check is skipped and the Voidcaller part
@@ -125,24 +125,24 @@ namespace PassiveTree
                         "it starts with the warning: " + pull.Warn.ToString("0.00") + " s");
 
                     // The creature stands still while it gathers.
-                    F(Still.Contains(TgGrav), "the creature stands still while it gathers");
+                    F(RarityMods3.Still.Contains(TgGrav), "the creature stands still while it gathers");
 
                     // The warning is shown on the ground.
                     F(GroundTelegraph.Living > 0, "the ground warns: " + GroundTelegraph.Living + " circle(s)");
 
                     // Measured at the start of the warning, before any drag has moved the player.
-                    var d0 = D(p.transform.position, TgGrav.transform.position);
+                    var d0 = Vector3.Distance(p.transform.position, TgGrav.transform.position);
                     var worst = 0f;
                     // worst keeps the strongest drift seen while the pulse lasts; the drift must
                     // be back at zero once it is over.
                     while (!pull.Done)
                     {
-                        worst = Mathf.Max(worst, Gravity.LastDrift.magnitude);
+                        worst = Mathf.Max(worst, RarityMods3.Gravity.LastDrift.magnitude);
                         yield return W(0.05f);
                     }
                     yield return W(ArenaBumpsMax);              // its own drag has to be over too
 
-                    var d1 = D(p.transform.position, TgGrav.transform.position);
+                    var d1 = Vector3.Distance(p.transform.position, TgGrav.transform.position);
                     F(d0 - d1 > 1f, "the player was dragged closer: " + d0.ToString("0.0") + " -> " + d1.ToString("0.0") + " m");
                     // A 0.4 m slack under the ring: with a near ring of 3 the player may end no
                     // closer than 2.6 m.
@@ -152,8 +152,8 @@ namespace PassiveTree
                     // float rounding.
                     F(worst > 2f && worst <= Tunables.Of("gravitic.speed") + 0.01f,
                         "the drag eased up to " + worst.ToString("0.0") + " m/s");
-                    F(Gravity.LastDrift.sqrMagnitude < 0.0001f, "and lets go afterwards");
-                    F(!Gravity.Wells.Contains(pull), "the pulse is forgotten when it is over");
+                    F(RarityMods3.Gravity.LastDrift.sqrMagnitude < 0.0001f, "and lets go afterwards");
+                    F(!RarityMods3.Gravity.Wells.Contains(pull), "the pulse is forgotten when it is over");
                 }
 
                 // A wall between the player and the creature: the drag must not pass through it.
@@ -173,7 +173,7 @@ namespace PassiveTree
                 }
 
                 if (TgGrav != null)
-                    F(beam == null || !Gravity.Clear(p.GetCenterPoint(), TgGrav.GetCenterPoint()), "a wall between them blocks the drag (line test)");
+                    F(beam == null || !RarityMods3.Gravity.Clear(p.GetCenterPoint(), TgGrav.GetCenterPoint()), "a wall between them blocks the drag (line test)");
                 if (beam != null)
                 {
                     var nzBeam = beam.GetComponent<ZNetView>();
@@ -217,29 +217,29 @@ namespace PassiveTree
                 // facing.
                 if (toP.sqrMagnitude > 0.0001f) TgVoid.transform.rotation = Quaternion.LookRotation(toP);
 
-                var tag = Gravity.Heard;
+                var tag = RarityMods3.Gravity.Heard;
                 var began = Time.time;
-                while (Time.time < began + 5 && Gravity.Heard == tag) yield return W(0.1f);
+                while (Time.time < began + 5 && RarityMods3.Gravity.Heard == tag) yield return W(0.1f);
                 yield return W(0.05f);                        // let AddWell settle the group
 
                 // Every hole present now is counted and compared with the count knob, rounded so
                 // 3.0 means 3.
-                var holes = Gravity.Wells.Where(w => w.Kind == Gravity.Kind.Hole).ToList();
+                var holes = RarityMods3.Gravity.Wells.Where(w => w.Kind == RarityMods3.Gravity.Kind.Hole).ToList();
                 var count = Mathf.RoundToInt(Tunables.Of("voidcaller.count"));
                 F(holes.Count == count, "holes announced: " + holes.Count + " of " + count
-                    + " (said: " + Presence.Of(TgVoid)?.HoleSaid + "; alerted " + (aiV != null && aiV.IsAlerted()) + AgComma
+                    + " (said: " + RarityMods3.Presence.Of(TgVoid)?.HoleSaid + "; alerted " + (aiV != null && aiV.IsAlerted()) + AgComma
                     + Vector3.Distance(TgVoid.transform.position, p.transform.position).ToString("0.0") + " m, ghost "
                     + p.InGhostMode() + ", sees " + (aiV != null && aiV.CanSeeTarget(p)) + ")");
 
                 // The first of them is the one nearest the player; it has to lie under the player.
-                var under = holes.OrderBy(w => D(w.Centre, p.transform.position)).FirstOrDefault();
+                var under = holes.OrderBy(w => Vector3.Distance(w.Centre, p.transform.position)).FirstOrDefault();
                 // Without any hole the layout and pull checks are skipped; the count check above
                 // has already failed.
                 if (under != null)
                 {
                     // A 3.2 m tolerance around the player's position.
-                    F(D(under.Centre, p.transform.position) < 3.2f,
-                        "the first lies under the player: " + D(under.Centre, p.transform.position).ToString("0.0") + " m off");
+                    F(Vector3.Distance(under.Centre, p.transform.position) < 3.2f,
+                        "the first lies under the player: " + Vector3.Distance(under.Centre, p.transform.position).ToString("0.0") + " m off");
                     // Each hole must sit above the water level and within 1.5 m of ground height
                     // at its centre.
                     foreach (var w in holes)
@@ -247,7 +247,7 @@ namespace PassiveTree
                             "a hole lies on the ground, out of the water: y " + w.Centre.y.ToString("0.0") + " ground " + CreatureGround(w.Centre).ToString("0.0"));
                     foreach (var w in holes.Where(w => w != under))
                     {
-                        var g = D(w.Centre, TgVoid.transform.position);
+                        var g = Vector3.Distance(w.Centre, TgVoid.transform.position);
                         // Allowed band is 0.4 to 1.7 times the spread: with a spread of 5 a hole
                         // must lie between 2 and 8.5 m from the caller.
                         F(g > Tunables.Of("voidcaller.spread") * 0.4f && g < Tunables.Of("voidcaller.spread") * 1.7f,
@@ -285,12 +285,12 @@ namespace PassiveTree
                     }
                     // The wood's starting distance; it stays 0 when no wood was spawned, and then
                     // the slide check is skipped.
-                    var others = beam2 != null ? D(beam2.transform.position, under.Centre) : 0f;  // where the wood started
+                    var others = beam2 != null ? Vector3.Distance(beam2.transform.position, under.Centre) : 0f;  // where the wood started
                     var worst = 0f;
                     var spot = false;
                     while (!under.Done)
                     {
-                        worst = Mathf.Max(worst, Gravity.LastDrift.magnitude);
+                        worst = Mathf.Max(worst, RarityMods3.Gravity.LastDrift.magnitude);
                         // One screenshot, taken the first time the hole is open and has passed its
                         // warning by more than ArenaFlat.
                         if (!spot && under.Open && under.Age - under.Warn > ArenaFlat)
@@ -302,7 +302,7 @@ namespace PassiveTree
                         yield return W(0.05f);
                     }
 
-                    var dToHeart = D(p.transform.position, under.Centre);
+                    var dToHeart = Vector3.Distance(p.transform.position, under.Centre);
                     // LumShare is the distance counted as being at the heart.
                     F(dToHeart < LumShare,
                         "the player standing in it is drawn to the heart: " + dToHeart.ToString("0.00") + " m from the centre");
@@ -310,32 +310,32 @@ namespace PassiveTree
                         "the pull peaked at " + worst.ToString("0.0") + " m/s");
                     if (beam2 != null)
                     {
-                        var wd = D(beam2.transform.position, under.Centre);
+                        var wd = Vector3.Distance(beam2.transform.position, under.Centre);
                         F(others - wd > 1f, "the dropped item slid in: " + others.ToString("0.0") + " -> " + wd.ToString("0.0") + " m");
                     }
                     yield return W(0.4f);                     // a beat after the drag is over
                     // No hole of any kind may remain once the line's time is up.
-                    F(Gravity.Wells.Count(w => w.Kind == Gravity.Kind.Hole) == 0, "the holes close when their time is up");
-                    F(Gravity.LastDrift.sqrMagnitude < 0.0001f, "and the pull lets go");
+                    F(RarityMods3.Gravity.Wells.Count(w => w.Kind == RarityMods3.Gravity.Kind.Hole) == 0, "the holes close when their time is up");
+                    F(RarityMods3.Gravity.LastDrift.sqrMagnitude < 0.0001f, "and the pull lets go");
                 }
                 RcPut(p, Home);                            // so the next one starts from home
 
                 // --- the second hole -------------------------------------------------
                 // One more of them while this caller is still on his feet, and then it is killed:
                 // its holes have to go with it.
-                Presence.Of(TgVoid)?.HoleNow();
-                tag = Gravity.Heard;                       // this is the second of them
+                RarityMods3.Presence.Of(TgVoid)?.HoleNow();
+                tag = RarityMods3.Gravity.Heard;                       // this is the second of them
                 began = Time.time;
-                while (Time.time < began + 5 && Gravity.Heard == tag) yield return W(0.1f);
+                while (Time.time < began + 5 && RarityMods3.Gravity.Heard == tag) yield return W(0.1f);
                 yield return W(Tunables.Of("voidcaller.warn") + ArenaBumpsMax);      // the warning, then the line below
 
                 // Open holes are counted before the kill, so the check cannot pass merely because
                 // none ever opened.
-                var openAtDeath = Gravity.Wells.Count(w => w.Kind == Gravity.Kind.Hole && w.Open);
+                var openAtDeath = RarityMods3.Gravity.Wells.Count(w => w.Kind == RarityMods3.Gravity.Kind.Hole && w.Open);
                 TgKill(TgVoid, p);
                 yield return W(0.6f);
-                F(openAtDeath > 0 && Gravity.Wells.Count(w => w.Kind == Gravity.Kind.Hole) == 0,
-                    "with the caller dead its holes vanish: " + openAtDeath + " were open, " + Gravity.Wells.Count + " left");
+                F(openAtDeath > 0 && RarityMods3.Gravity.Wells.Count(w => w.Kind == RarityMods3.Gravity.Kind.Hole) == 0,
+                    "with the caller dead its holes vanish: " + openAtDeath + " were open, " + RarityMods3.Gravity.Wells.Count + " left");
             }
             #endregion
             // Both Voidcaller overrides are reset whether or not the caller was spawned.

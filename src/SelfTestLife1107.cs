@@ -24,7 +24,7 @@ public static partial class SelfTest
 		Clear(p);
 		Rows();
 		yield return ToArena(p);
-		p.SetGodMode(on: true);
+		p.SetGodMode(true);
 		// Decay is switched on for this test only; every exit path, including the early yield
 		// breaks, sets TestNoDrain back to true.
 		Ballista.TestNoDrain = false;
@@ -32,7 +32,7 @@ public static partial class SelfTest
 		yield return W(ArenaBumpsMax);
 		if (xbow == null)
 		{
-			Ac(e: false, "no crossbow");
+			Ac(false, "no crossbow");
 			Ballista.TestNoDrain = true;
 			yield break;
 		}
@@ -44,7 +44,7 @@ public static partial class SelfTest
 		float durQ = xbow.GetMaxDurability();
 		float builtQ = BallistaDurability(p, xbow);
 		xbow.m_quality = 1;
-		Ac(FloatEq(built1, dur1, 0.5f) && FloatEq(builtQ, durQ, 0.5f) && durQ > dur1, $"durability is the crossbow's: quality 1 {built1:0}/{dur1:0}, quality 3 {builtQ:0}/{durQ:0} (plain item {xbow.m_shared.m_maxDurability:0})");
+		Ac(Eq(built1, dur1, 0.5f) && Eq(builtQ, durQ, 0.5f) && durQ > dur1, $"durability is the crossbow's: quality 1 {built1:0}/{dur1:0}, quality 3 {builtQ:0}/{durQ:0} (plain item {xbow.m_shared.m_maxDurability:0})");
 		// The +50% craft durability is limited to Ballista through Overs, so the built value
 		// should be dur1 × 1.5.
 		Rows(new Mod(Stat.CraftDurabilityPct, 0.5f)
@@ -55,7 +55,7 @@ public static partial class SelfTest
 		float base1 = BallistaDurability(p, xbow);
 		Rows();
 		yield return W(0.2f);
-		Ac(FloatEq(base1, dur1 * 1.5f, 0.5f), $"+50% ballista durability on top of the crossbow's: {base1:0} (expected {dur1 * 1.5f:0})");
+		Ac(Eq(base1, dur1 * 1.5f, 0.5f), $"+50% ballista durability on top of the crossbow's: {base1:0} (expected {dur1 * 1.5f:0})");
 		float life0 = BallistaLifetime(p, xbow);
 		Rows(new Mod(Stat.EffectDurationPct, 0.5f));
 		yield return W(0.2f);
@@ -92,8 +92,8 @@ public static partial class SelfTest
 		float life5 = BallistaLifetime(p, xbow);
 		Rows();
 		yield return W(0.2f);
-		Ac(FloatEq(life0, GbClear, 0.05f), $"lifetime by default {life0:0.##} s (12)");
-		Ac(FloatEq(life1, 18f, 0.05f) && FloatEq(life2, 15f, 0.05f) && FloatEq(life3, 18f, 0.05f) && FloatEq(life4, GbClear, 0.05f) && FloatEq(life5, 18f, 0.05f), $"effect duration: +50% general {life1:0.##} (18), +25% Ballista {life2:0.##} (15), +25% Construct and +25% general in one sum {life3:0.##} (18), +50% Minion only {life4:0.##} (12), 50% more {life5:0.##} (18)");
+		Ac(Eq(life0, GbClear, 0.05f), $"lifetime by default {life0:0.##} s (12)");
+		Ac(Eq(life1, 18f, 0.05f) && Eq(life2, 15f, 0.05f) && Eq(life3, 18f, 0.05f) && Eq(life4, GbClear, 0.05f) && Eq(life5, 18f, 0.05f), $"effect duration: +50% general {life1:0.##} (18), +25% Ballista {life2:0.##} (15), +25% Construct and +25% general in one sum {life3:0.##} (18), +50% Minion only {life4:0.##} (12), 50% more {life5:0.##} (18)");
 		Piece piece = Ballista.PiecePrefab.GetComponent<Piece>();
 		// Iterates over a copy, so destroying pieces cannot disturb the loop even if it changes
 		// All.
@@ -105,11 +105,11 @@ public static partial class SelfTest
 			}
 		}
 		yield return W(0.5f);
-		BallistaPiece bis = Make(p, piece);
+		BallistaPiece bis = PlaceBallista(p, piece);
 		yield return W(0.1f);
 		if (bis == null)
 		{
-			Ac(e: false, "no ballista set up");
+			Ac(false, "no ballista set up");
 			Ballista.TestNoDrain = true;
 			yield break;
 		}
@@ -117,14 +117,14 @@ public static partial class SelfTest
 		ZDOID id = bis.Id;
 		// Health gets a 3% tolerance instead of 0.5 because some decay may already have run since
 		// placement.
-		Ac(FloatEq(bis.MaxHealth, dur1, 0.5f) && FloatEq(bis.Health, dur1, dur1 * 0.03f) && FloatEq(bis.Lifetime, GbClear, 0.05f), $"set up full: {bis.Health:0}/{bis.MaxHealth:0}, lifetime {bis.Lifetime:0.##}");
+		Ac(Eq(bis.MaxHealth, dur1, 0.5f) && Eq(bis.Health, dur1, dur1 * 0.03f) && Eq(bis.Lifetime, GbClear, 0.05f), $"set up full: {bis.Health:0}/{bis.MaxHealth:0}, lifetime {bis.Lifetime:0.##}");
 		float start = Time.time;
 		yield return W(3f);
 		float elapsed = Time.time - start;
 		float health1 = bis.Health / bis.MaxHealth;
 		// Health should fall linearly over the lifetime. For example, 3 s out of a 12 s lifetime
 		// should leave about 75%.
-		Ac(FloatEq(health1, 1f - elapsed / GbClear, LumAbsFloor), $"after {elapsed:0.0} s {health1:P0} left (expected {1f - elapsed / GbClear:P0}), {bis.SecondsLeft:0.0} s to go");
+		Ac(Eq(health1, 1f - elapsed / GbClear, LumAbsFloor), $"after {elapsed:0.0} s {health1:P0} left (expected {1f - elapsed / GbClear:P0}), {bis.SecondsLeft:0.0} s to go");
 		string hover = bis.Turret.GetHoverText();
 		int at = hover.IndexOf("falls apart");
 		Ac(at >= 0, "the hover tells the time: «" + ((at >= 0) ? hover.Substring(at, Mathf.Min(36, hover.Length - at)) : hover).Replace('\n', ' ') + "»");
@@ -145,30 +145,30 @@ public static partial class SelfTest
 		// placement, so the next check shows the lifetime stays fixed once set up.
 		Rows(new Mod(Stat.EffectDurationPct, 1f));
 		yield return W(0.2f);
-		BallistaPiece second = Make(p, piece);
+		BallistaPiece second = PlaceBallista(p, piece);
 		yield return W(0.1f);
 		Rows();
 		if (second != null)
 		{
-			Ac(FloatEq(second.Lifetime, 24f, 0.05f), $"a standing ballista keeps the lifetime it was set up with: {second.Lifetime:0.##} (24)");
+			Ac(Eq(second.Lifetime, 24f, 0.05f), $"a standing ballista keeps the lifetime it was set up with: {second.Lifetime:0.##} (24)");
 			ZDO zdo = second.GetComponent<ZNetView>().GetZDO();
 			float before = second.Health / second.MaxHealth;
 			// Moves the stored drain timestamp back by 12000, read as 12 s. With a 24 s lifetime
 			// that should take half the health at the next update.
 			zdo.Set("pt_bal_drain", zdo.GetLong("pt_bal_drain") - 12000L);
 			yield return W(1f);
-			Ac(second != null && FloatEq(second.Health / second.MaxHealth, before - 0.5f, 0.1f), $"12 s nobody saw cost half: {before:P0} -> {((second != null) ? (second.Health / second.MaxHealth) : 0f):P0}");
+			Ac(second != null && Eq(second.Health / second.MaxHealth, before - 0.5f, 0.1f), $"12 s nobody saw cost half: {before:P0} -> {((second != null) ? (second.Health / second.MaxHealth) : 0f):P0}");
 			SiegeMaster.PackedBallista back = SiegeMaster.PackedBallista.Decode(new SiegeMaster.PackedBallista
 			{
 				Snap = second.Snapshot,
 				Health = 100f
 			}.Encode());
-			Ac(back != null && FloatEq(back.Snap.Lifetime, 24f, 0.05f) && FloatEq(back.Snap.Durability, dur1, 0.5f), $"packed and back: lifetime {back?.Snap.Lifetime:0.##}, durability {back?.Snap.Durability:0}");
+			Ac(back != null && Eq(back.Snap.Lifetime, 24f, 0.05f) && Eq(back.Snap.Durability, dur1, 0.5f), $"packed and back: lifetime {back?.Snap.Lifetime:0.##}, durability {back?.Snap.Durability:0}");
 			ZNetScene.instance.Destroy(second.gameObject);
 		}
 		else
 		{
-			Ac(e: false, "no second ballista");
+			Ac(false, "no second ballista");
 		}
 		Ballista.TestNoDrain = true;
 		// Keeps the player's own marks so they can be put back after the marker checks change
