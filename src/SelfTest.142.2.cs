@@ -13,7 +13,7 @@ namespace PassiveTree;
 /// <summary>Hidden in-game regression checks for the C# part of the project.</summary>
 public static partial class SelfTest
 {
-    private static IEnumerator BossModifierIcons(Player p)
+    private static IEnumerator BossNext534Step(Player p)
     {
         ErrStart();
         int bad = 0;

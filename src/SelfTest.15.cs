@@ -256,7 +256,7 @@ namespace PassiveTree
             h.Patch(AccessTools.Method(typeof(ZInput), "Internal_GetPointerPosition"),
                 postfix: new HarmonyMethod(typeof(SelfTest), nameof(TcPointer)));
             h.Patch(AccessTools.Method(typeof(UITooltip), "LateUpdate"),
-                prefix: new HarmonyMethod(typeof(SelfTest), nameof(HoldTip)));
+                prefix: new HarmonyMethod(typeof(SelfTest), nameof(HoldCutTip)));
             try
             {
                 // No boss record, two monoliths and seven mirrors, so the tooltips

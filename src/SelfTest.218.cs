@@ -290,6 +290,13 @@ namespace PassiveTree
                 if (!ok) bad++;
                 Line("  " + text + (ok ? "" : "  ! FAIL"));
             }
+            // Opens the inventory at the bench, so the craft tab lists its recipes.
+            internal IEnumerator abnd()
+            {
+                p.SetCraftingStation(st);
+                gui.Show(null, 1);
+                yield return W(0.8f);
+            }
         }
     }
 }

@@ -76,7 +76,7 @@ public static partial class SelfTest
                     && GemPlayer.State.Unlocked.Count == openBefore,
                 $"chisel right-click, then a click on locked cell {locked.Id}: board shown {board is { Shown: true }}, cell open {GemPlayer.State.IsOpen(locked.Id)}, open cells {openBefore} -> {GemPlayer.State.Unlocked.Count}");
             var hint = GemText.UseHint(chisel);
-            Ac(hint != null && hint.Contains(L.Id("gem.chisel.how")) && !hint.Contains("Escape"),
+            Ac(hint != null && hint.Contains(L.Id("gem.chisel.how", "Awakening Chisels are out of the game: a locked cell of the skill board opens by its task - point at the cell to see which. A chisel left in a bag opens nothing.")) && !hint.Contains("Escape"),
                 "the chisel's use box: " + hint);
         }
         finally
@@ -467,6 +467,8 @@ public static partial class SelfTest
         acBad = 0;
         LootCatalog.Ensure();
         var levels = new[] { 10, 80, 200 };
+        // The catalog's Glancing rows that a base takes at any of the levels.
+        int GlancingRows(ItemDrop.ItemData x) => LootCatalog.Affixes.Count(d => d.Id.Contains("glancing") && levels.Any(l => d.Fits(ItemTags.Of(x), l)));
         // For each slot, the first ObjectDB item tagged with that slot and with both def.armour
         // and def.evasion must take more than zero Glancing rows. A slot with no such base prints
         // SKIP and is not counted as a failure.
@@ -475,11 +477,11 @@ public static partial class SelfTest
         {
             var slot = slots[k];
             var it = ObjectDB.instance.m_items.Where(g => g != null && g.GetComponent<ItemDrop>() != null)
-                .Select(itv).FirstOrDefault(x => { var t = ItemTags.Of(x); return t.Has(slot) && t.Has("def.armour") && t.Has("def.evasion"); });
+                .Select(FreshItem).FirstOrDefault(x => { var t = ItemTags.Of(x); return t.Has(slot) && t.Has("def.armour") && t.Has("def.evasion"); });
             if (it == null) { Line($"  {slot}: SKIP, no armour+evasion base"); continue; }
 
-            var got = achr(it);
-            achq(got > 0, $"{slot}: {it.m_dropPrefab.name} (armour+evasion) takes {got} Glancing rows (want > 0)");
+            var got = GlancingRows(it);
+            Ac(got > 0, $"{slot}: {it.m_dropPrefab.name} (armour+evasion) takes {got} Glancing rows (want > 0)");
         }
 
         // Of the three shields, only the banded one should take Glancing rows; the tower shield
@@ -489,8 +491,8 @@ public static partial class SelfTest
             var prefab = ObjectDB.instance.GetItemPrefab(c.Item1);
             if (prefab == null) { Line($"  {c.Item1}: SKIP, no prefab"); continue; }
 
-            var got = achr(itv(prefab));
-            achq(c.Item2 ? got > 0 : got == 0, $"{c.Item1}: {got} Glancing rows (want {(c.Item2 ? "> 0" : "0")})");
+            var got = GlancingRows(FreshItem(prefab));
+            Ac(c.Item2 ? got > 0 : got == 0, $"{c.Item1}: {got} Glancing rows (want {(c.Item2 ? "> 0" : "0")})");
         }
 
         Line($"  glancing1209: {(acBad == 0 ? "OK" : acBad + " FAIL(s)")}; errors: {ErrStop()}");

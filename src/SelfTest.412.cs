@@ -36,6 +36,8 @@ public static partial class SelfTest
         // Collects objects for the finally block to destroy; only the table is added inside try,
         // and the companion and graves are added during cleanup.
         List<GameObject> made = new List<GameObject>();
+        void Check(string name, bool ok, string detail) => SelfTest.Check(ok, name + ": " + detail);
+        Resurrection.Grave FindGrave() => Object.FindObjectsByType<Resurrection.Grave>(FindObjectsSortMode.None).FirstOrDefault(g => g != null);
         try
         {
             // Clear gravestones left by earlier runs.
@@ -79,7 +81,7 @@ public static partial class SelfTest
             Check("companion", Companions.Mine() == wolf && Companions.NameOf(wolf) == "Vali",
                 $"mine {Companions.Mine() == wolf}, name '{Companions.NameOf(wolf)}', " +
                 $"stars {starLevel - 1} (expected True, 'Vali', 2)");
-            yield return ShowCompanion(wolf);
+            yield return Kill(wolf);
 
             // --- The player dies; a gravestone is left that remembers the beast ---
             Resurrection.Grave grave = FindGrave();
@@ -158,7 +160,7 @@ public static partial class SelfTest
                 $"health {(revived != null ? revived.GetHealth() : 0f):0}, grave gone {FindGrave() == null}, " +
                 $"charges {Resurrection.Charges(rune)}/{Resurrection.MaxCharges(rune)} (expected ~10 s, True, 'Vali', 2, True, >0, True, 2/3)");
 
-            if (revived != null) { yield return ShowCompanion(revived); }
+            if (revived != null) { yield return Kill(revived); }
 
             // --- Out of charges: a second grave, and the beam refuses ---
             Resurrection.Grave grave2 = FindGrave();

@@ -16,6 +16,7 @@ using HarmonyLib;
 using PassiveTree.Gear;
 using PassiveTree.UI;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace PassiveTree
 {
@@ -309,5 +310,84 @@ namespace PassiveTree
 
         /// <summary>A chance as the sheet writes it: 0.256 reads "26%".</summary>
         private static string ChanceText(float v) => (v * 100f).ToString("0", CultureInfo.InvariantCulture) + "%";
+
+        /// <summary>Hovers a sheet row and shots its tooltip, so the drawn lines show.</summary>
+        private static IEnumerator HoverShot(CharacterSheet view, string id, string name)
+        {
+            // The sheet is refreshed and given a moment before the row lookup, so a row added by
+            // the previous step is already built.
+            view.ForceRefresh(Player.m_localPlayer);
+            yield return W(0.3f);
+            GameObject row = view.RowObject(id);
+
+            // With no row there is no tooltip to show, but a shot is still taken so the screenshot
+            // sequence keeps the same names.
+            if (row == null)
+            {
+                Line("  ! no row on screen for " + id);
+                yield return Shot(name, 0.3f);
+                yield break;
+            }
+
+            PointerEventData enter = new PointerEventData(EventSystem.current)
+            {
+                pointerEnter = row,
+                position = row.transform.position
+            };
+
+            ExecuteEvents.Execute<IPointerEnterHandler>(row, enter, ExecuteEvents.pointerEnterHandler);
+
+            // The tooltip is forced on and moved 420 left and 40 up of the row, then clamped, so
+            // it is in frame whatever the pointer event did.
+            if (UITooltip.m_tooltip != null)
+            {
+                UITooltip.m_tooltip.SetActive(true);
+                UITooltip.m_tooltip.transform.position = row.transform.position + new Vector3(-420f, 40f, 0f);
+                Utils.ClampUIToScreen(UITooltip.m_tooltip.transform.GetChild(0).transform as RectTransform);
+            }
+
+            yield return Shot(name, 0.4f);
+            UITooltip.HideTooltip();
+        }
+
+        /// <summary>Records a blow the local player lands with an attack in progress.</summary>
+        private static void CaptureBlow(HitData hitData)
+        {
+            Player local = Player.m_localPlayer;
+
+            // Only hits by the local player during an attack count; m_currentAttack is read below,
+            // so a null attack must return early.
+            if (local == null || hitData == null || hitData.GetAttacker() != local || local.m_currentAttack == null)
+            {
+                return;
+            }
+
+            liveBlows.Add(new LiveBlow
+            {
+                Damage  = hitData.m_damage,
+                Stagger = hitData.m_staggerMultiplier,
+                Skill   = Effects.LastSkillFactor,
+                Level   = local.m_currentAttack.m_currentAttackCainLevel,
+                Melee   = !hitData.m_ranged
+            });
+        }
+
+        /// <summary>Harmony entry point for <see cref="CaptureBlow(HitData)"/>.</summary>
+        private static void CaptureBlowPostfix(ref HitData hitData) => CaptureBlow(hitData);
+
+        /// <summary>Every per-type value, plus the weapon's own damage.</summary>
+        private static float Sum(HitData.DamageTypes d)
+        {
+            // Starts from the weapon's plain m_damage, so a hit with only that field set still
+            // sums to that value.
+            float total = d.m_damage;
+
+            foreach (DmgType type in DamageModel.All)
+            {
+                total += DamageModel.Get(ref d, type);
+            }
+
+            return total;
+        }
     }
 }

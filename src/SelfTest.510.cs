@@ -100,10 +100,10 @@ namespace PassiveTree
 
             Ok(ForgeHost.AliveCount == 4,
                 $"living weapons awake: {ForgeHost.AliveCount}");
-            // The check counts item entries matching HallMapItems_IsRoom, while the message sums
+            // The check counts item entries matching HallMapItems.IsRoom, while the message sums
             // their stacks, so the two numbers can differ.
-            Ok(p.GetInventory().GetAllItems().Count(HallMapItems_IsRoom) >= 6,
-                $"rooms in the bag: {p.GetInventory().GetAllItems().Where(HallMapItems_IsRoom).Sum(i => i.m_stack)}");
+            Ok(p.GetInventory().GetAllItems().Count(Encounters.HallMaps.HallMapItems.IsRoom) >= 6,
+                $"rooms in the bag: {p.GetInventory().GetAllItems().Where(Encounters.HallMaps.HallMapItems.IsRoom).Sum(i => i.m_stack)}");
 
             //  (3) at the halls gate; with nodes taken the altar offers no class.
             var gate = UnityEngine.Object.FindObjectsByType<HallsGate>(FindObjectsSortMode.None).OrderBy(g => Vector3.Distance(g.transform.position, p.transform.position)).FirstOrDefault();

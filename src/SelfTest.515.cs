@@ -181,7 +181,7 @@ namespace PassiveTree {
                    LateUpdate held, and take a picture of it. */
                 var harmony = new Harmony("pov.selftest.ui1021");
                 harmony.Patch(AccessTools.Method(typeof(UITooltip), "LateUpdate"),
-                    prefix: new HarmonyMethod(typeof(SelfTest), nameof(HoldTip)));
+                    prefix: new HarmonyMethod(typeof(SelfTest), nameof(HoldCutTip)));
                 try {
                     own.OnHoverStart(own.gameObject);
                     if (UITooltip.m_tooltip != null) {

@@ -239,7 +239,7 @@ namespace PassiveTree {
     /// empty one.
     /// </summary>
     static IEnumerator MbLevelAndOwn(string gem, Subject[] chips, Subject[] other,
-                                     Stat own, Subject[] over) {
+                                     Stat own, params Subject[] over) {
       Subjects mine = Sc(chips), theirs = Sc(other);
       foreach (Subject s in over) { mine.Add(s); theirs.Add(s); }
       yield return MbSet(BoardState.Fresh());

@@ -55,8 +55,8 @@ namespace PassiveTree
                     else if (Phase == "smite") { Host.StartCoroutine(ByName("Smites", __instance)); return; }
                     else if (Phase == "vein") { Host.StartCoroutine(ByName("VeinReport", __instance)); return; }
                     else if (Phase == "chisel") { Host.StartCoroutine(Chisels(__instance)); return; }
-                    else if (Phase == "rings") { Host.StartCoroutine(ByName("RingsTest", __instance)); return; }
-                    else if (Phase == "ringsoff") { Host.StartCoroutine(ByName("RingsOffTest", __instance)); return; }
+                    else if (Phase == "rings") { Host.StartCoroutine(Test(__instance)); return; }
+                    else if (Phase == "ringsoff") { Host.StartCoroutine(RingWindow(__instance)); return; }
                     else if (Phase == "lootgroups") { Host.StartCoroutine(ByName("LootGroupsTest", __instance)); return; }
                     else if (Phase == "sporehit") { Host.StartCoroutine(ByName("SporeHitTest", __instance)); return; }
                     else if (Phase == "eyerift") { Host.StartCoroutine(ByName("EyeRiftTest", __instance)); return; }

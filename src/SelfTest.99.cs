@@ -207,14 +207,6 @@ namespace PassiveTree
             t17Point = point;
         }
 
-        private static int[] T17R(string k)
-        {
-            // Creates the counters for a kind on first use. Index 0 counts damage calls, 1 attack
-            // hits among them, 2 hits offered to phantoms, 3 attack hits offered and 4 melee
-            // attack hits offered.
-            if (!t17Rec.TryGetValue(k, out int[] r)) t17Rec[k] = r = new int[] { 0, 0, 0, 0, 0 };
-            return r;
-        }
         private static void T17Msg(Player __instance, string msg)
         {
             if (__instance != Player.m_localPlayer) return;

@@ -52,7 +52,7 @@ namespace PassiveTree
                     walk.enabled = false;
                 }
                 ItemDrop.ItemData item = Give(p, "SwordIron");
-                Vector3 aim = LevelForward(p);
+                Vector3 aim = Fw(p);
                 // best starts at -1 so the first direction always wins until a more open one is
                 // found.
                 float best = -1f;
@@ -62,7 +62,7 @@ namespace PassiveTree
                 // the low ray and nothing on the high one gives 6.
                 for (int i = 0; i < 16; i++)
                 {
-                    Vector3 d = Quaternion.AngleAxis(22.5f * i, Vector3.up) * LevelForward(p);
+                    Vector3 d = Quaternion.AngleAxis(22.5f * i, Vector3.up) * Fw(p);
                     float space = 14f;
                     foreach (float y in new[] { 1.5f, 0.5f })
                     {
@@ -79,7 +79,7 @@ namespace PassiveTree
                 }
                 // Every dummy below is placed relative to aim, so the sections depend on this
                 // facing being the open one.
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 Line($"  facing the clearest way: {best:0.#} m free");
                 yield return SelfTest.MbSet(SelfTest.MbBoard("tech-quake", 1));
 
@@ -155,7 +155,7 @@ namespace PassiveTree
                 Ac(ClubSkills.Rending.Is(pick.m_shared.m_attack) && pick.m_shared.m_attack.m_attackType != Attack.AttackType.Area
                     && pick.m_shared.m_attack.m_attackAnimation == AltAttacks.OwnPrimary(pick.m_shared).m_attackAnimation,
                     "a pickaxe keeps its own swing (and its mining), the ridge comes from the blow");
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 // The dummies at 3.5 m and 6.5 m, the second offset sideways, both lie within the
                 // 8 m the ridge is expected to run.
                 SpawnFoe(p, foes, aim, 3.5f, 0f);
@@ -190,7 +190,7 @@ namespace PassiveTree
                 // primary attacks on staggering targets, and must exceed ArenaBumpsMax.
                 float clubb = Progress.Current.Stats.Get(Stat.AilmentBuildPct, Sc(Subject.Clubs, Subject.PrimaryAttack, Subject.Staggering));
                 Ac(clubb > ArenaBumpsMax, $"more stagger build-up with the club's primary attacks: +{clubb:P0}");
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 // The victim stands at 2.2 m and the bystander behind it at 3.2 m. The bystander's
                 // health drop is part of the shatter check.
                 Character victim = SpawnFoe(p, foes, aim, 2.2f, 0f);
@@ -229,7 +229,7 @@ namespace PassiveTree
                 Attack pv = pole.m_shared.m_secondaryAttack;
                 Ac(PolearmSkills.Vault.Is(pv) && pv.m_attackAnimation == AltAttacks.Own(pole.m_shared).m_attackAnimation && Mathf.Abs(pv.m_damageMultiplier - 1.1f) < LumClipMax,
                     $"Polevault: the atgeir's alternative attack is the vault's sweep (×{pv.m_damageMultiplier:0.##})");
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 SpawnFoe(p, foes, aim, 6f, 0f);
                 SpawnFoe(p, foes, aim, 6.5f, 1.5f);
                 yield return W(0.5f);
@@ -260,7 +260,7 @@ namespace PassiveTree
                 // --- Control: the atgeir's own combo on a bare board, held. ---
                 ClearFoes(p, foes);
                 Move(p, vaultSpot);
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 // The control runs on a fresh board with no gems, so the atgeir's plain combo is
                 // measured unmodified.
                 yield return MbSet(PassiveTree.Gems.BoardState.Fresh());
@@ -366,7 +366,7 @@ namespace PassiveTree
                 Ac(SpearSkills.Javelin.Is(jav) && jav.m_attackType == Attack.AttackType.Projectile && !jav.m_consumeItem
                     && Mathf.Abs(jav.m_damageMultiplier - 0.6f) < LumClipMax,
                     $"Javelin Burst: the spear's throw without losing the spear, the stick 60% (×{jav.m_damageMultiplier:0.##}), the burst 100%");
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 Character broadside = SpawnFoe(p, foes, aim, 7f, 0f);
                 SpawnFoe(p, foes, aim, 8.5f, 1.5f);
                 yield return W(0.5f);
@@ -407,7 +407,7 @@ namespace PassiveTree
                 Ac(SpearSkills.Rapid.Is(rap) && rap.m_attackAnimation == AltAttacks.OwnPrimary(spear.m_shared).m_attackAnimation
                     && Mathf.Abs(rap.m_damageMultiplier - 0.35f) < LumClipMax && AltAttacks.MadeBy(item.m_shared.m_attack) == null,
                     $"Rapid Thrusts: the spear's thrust at 35% (×{rap.m_damageMultiplier:0.##}), the sword untouched");
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 // The dummy stands at 1.8 m, and the loop moves it back to this spot whenever it
                 // drifts by more than ArenaBumpsMax, so every thrust stays in reach.
                 Character throwDummy = SpawnFoe(p, foes, aim, 1.8f, 0f);
@@ -456,7 +456,7 @@ namespace PassiveTree
                 // Disengage must not touch the ordinary secondary, so the throw stays unmodified.
                 Ac(!SpearSkills.Javelin.Is(spear.m_shared.m_secondaryAttack) && AltAttacks.MadeBy(spear.m_shared.m_secondaryAttack) == null,
                     "Disengage leaves the spear's throw in place: it lives on the block-held alternative attack");
-                FaceAlong(p, aim);
+                RcLook(p, aim);
                 Character shove = SpawnFoe(p, foes, aim, 2f, 0f);
                 yield return W(0.5f);
                 Vector3 before = p.transform.position, shoved = shove.transform.position;
@@ -542,5 +542,21 @@ namespace PassiveTree
                 AltAttacks.Refresh();
             }
         }
+
+        // A draugr dummy ahead along fwd, side metres to its right, with high health and its AI
+        // off (as ArFoe); it goes into foes so ClearFoes can remove it.
+        private static Character SpawnFoe(Player p, List<Character> foes, Vector3 fwd, float ahead, float side)
+        {
+            var c = RcSpawn("Draugr", p.transform.position + fwd * ahead + Vector3.Cross(Vector3.up, fwd).normalized * side, -fwd);
+            if (c != null)
+            {
+                c.SetMaxHealth(20000f); c.SetHealth(20000f);
+                var ai = c.GetBaseAI(); if (ai != null) ai.enabled = false;
+                foes.Add(c);
+            }
+            return c;
+        }
+
+        private static void ClearFoes(Player p, List<Character> foes) { GbKill(foes.ToArray()); foes.Clear(); }
     }
 }
