@@ -28,6 +28,7 @@ public class ScreenTests
         Game.Frame();
         if (!TreeWindow.IsOpen) { Game.Frame(KeyCode.P); Game.Frame(); }
         Assert.True(TreeWindow.IsOpen);
+        for (int i = 0; i < 3000 && TreeWindow.Instance.Building; i++) Game.Frame();   // the shipped tree is built over frames
         return TreeWindow.Instance.transform;
     }
 
@@ -161,8 +162,8 @@ public class ScreenTests
             Game.Frame(); Game.Frame();
             Assert.True(content.localScale.x > before);
 
-            search.GetComponentInChildren<TMP_InputField>(true).text = "keystone";
-            for (int i = 0; i < 30 && !Text(search, "SearchCount").StartsWith("Found: 1"); i++) Game.Frame();   // the scan runs over frames
+            search.GetComponentInChildren<TMP_InputField>(true).text = "featherlight";
+            for (int i = 0; i < 1500 && (Text(search, "SearchCount") is var c && (c == "" || c.EndsWith("…"))); i++) Game.Frame();   // the scan runs over frames
             Assert.Equal("Found: 1", Text(search, "SearchCount"));
             Click(Find(search, "SearchClear"));
             Assert.Equal("", Text(search, "SearchText"));
