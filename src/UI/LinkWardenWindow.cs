@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Data; using Keys; using Structs; using UI;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -64,7 +65,7 @@ namespace PassiveTree.UI
             var selected = LinkWarden.Choices(Player.m_localPlayer);
             // Both checks must pass for allocation to open; either one failing adds the trial hint
             // below the count.
-            var chosen = Subclasses.Find("asc-link-warden"); bool trialed = Subclasses.Usable(chosen) && Subclasses.Unlocked(chosen);
+            var chosen = Subclasses.Find("link_warden"); bool trialed = Subclasses.Usable(chosen) && Subclasses.Unlocked(chosen);
             // The count shows every stored choice against a fixed total of eight; it is not split
             // into minor and notable counts.
             points.text = string.Format(L.Id("ui.linkwarden.points", "Dedication: {0}/8 nodes · four minor and four notable selections"), selected.Count);
