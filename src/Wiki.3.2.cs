@@ -34,73 +34,6 @@ namespace PassiveTree
             });
         }
 
-        static void AddProfessionWorkTerms()
-        {
-            Terms.AddRange(new[]
-            {
-                T("wood-equipment", "Pure-wood equipment",
-                    "Equipment whose recipe contains only wood receives applicable Builder bonuses. Crafting and upgrading it count as Builder work.",
-                    System.Array.Empty<string>()),
-                T("smith-equipment", "Smith equipment",
-                    "Equipment whose recipe uses metals, metal components, stone, flint or obsidian receives Smith bonuses. Mixed recipes also receive applicable bonuses from the other professions whose materials they use.",
-                    System.Array.Empty<string>()),
-                T("tanner-equipment", "Tanner equipment",
-                    "Equipment whose recipe uses hides, leather, bone, feathers, linen thread or jute receives Tanner bonuses. Mixed recipes also receive applicable bonuses from the other professions whose materials they use.",
-                    System.Array.Empty<string>()),
-                T("magic-equipment", "Runecarver equipment",
-                    "Equipment whose recipe uses refined eitr belongs to the future Runecarver. Metal or hide ingredients also qualify it for the corresponding professions; elemental damage and weapon skills do not determine ownership.",
-                    System.Array.Empty<string>()),
-                T("profession-work-miner", "Mining work",
-                    "Destroy ore or stone mining blocks. Hitting a block without destroying it grants no profession XP.",
-                    System.Array.Empty<string>()),
-                T("profession-work-woodcutter", "Woodcutting work",
-                    "Fell trees. Each felled tree grants profession XP once; chopping its fallen logs does not.",
-                    System.Array.Empty<string>()),
-                T("profession-work-smith", "Smithing work",
-                    "Craft and upgrade <link=\"smith-equipment\">Smith equipment</link>, fully repair broken Smith equipment, and smelt metal bars. Smelting XP belongs to the player who loaded the ore.",
-                    System.Array.Empty<string>()),
-                T("profession-work-armorer", "Tanning work",
-                    "Craft and upgrade <link=\"tanner-equipment\">Tanner equipment</link>, and spin linen thread. Thread production grants XP to the player who loaded the flax.",
-                    System.Array.Empty<string>()),
-                T("profession-work-builder", "Building work",
-                    "Build lasting pieces, repair world damage, dismantle world ruins, and craft or upgrade <link=\"wood-equipment\">pure-wood equipment</link>. Rebuilding with recovered materials does not grant building XP again.",
-                    System.Array.Empty<string>()),
-                T("profession-work-shipwright", "Shipwright work",
-                    "Travel at the helm and build ships. Ship construction grants XP only once per current profession stage.",
-                    System.Array.Empty<string>()),
-                T("profession-work-hunter", "Hunting work",
-                    "Kill wild boars, deer, wolves, lox, hares or asksvin. Other creatures and tamed animals do not grant hunting XP.",
-                    System.Array.Empty<string>()),
-                T("profession-work-herder", "Animal husbandry",
-                    "Tame animals, raise their offspring to adulthood, and feed hungry tamed animals. Credit follows the recorded keeper; repeated feeding is limited.",
-                    System.Array.Empty<string>()),
-                T("profession-work-farmer", "Farming work",
-                    "Harvest mature crops and seed crops that you planted yourself. Planting alone and harvesting another player’s crops do not grant farming XP.",
-                    System.Array.Empty<string>()),
-                T("profession-work-cook", "Cooking work",
-                    "Prepare food using recipes or collect cooked, unburnt food from a cooking station. Cooking-station XP belongs to the player who added the raw food.",
-                    System.Array.Empty<string>()),
-                T("profession-work-fisher", "Fishing work",
-                    "Catch fish with a fishing rod. Picking up fish from the ground does not grant fishing XP.",
-                    System.Array.Empty<string>()),
-                T("profession-work-forager", "Foraging work",
-                    "Gather wild berries, mushrooms, thistle and dandelions. Planted crops do not count as foraging.",
-                    System.Array.Empty<string>()),
-                T("profession-work-beekeeper", "Beekeeping work",
-                    "Extract honey from beehives. XP belongs to the player who built the hive; intensive honey collection has diminishing returns.",
-                    System.Array.Empty<string>()),
-                T("profession-work-brewer", "Brewing work",
-                    "Collect finished fermentation batches and craft oils. Fermentation XP belongs to the player who started the batch.",
-                    System.Array.Empty<string>()),
-                T("profession-work-pathfinder", "Exploration work",
-                    "Travel on foot or swim. Repeated travel through recently visited terrain grants less XP; teleportation and travel as a passenger do not count.",
-                    System.Array.Empty<string>()),
-                T("profession-work-delver", "Delving work",
-                    "Open world chests for the first time and collect surtling cores or freeze glands from dungeon resource pickups. Reopening a chest does not grant XP again.",
-                    System.Array.Empty<string>()),
-            });
-        }
-
         /// The term a named value explains.
         public static string TermOfSource(string source)
         {
@@ -153,11 +86,6 @@ namespace PassiveTree
             return key != null ? Wrap(key, line) : marked;
         }
 
-        /// <summary>
-        /// "bare-hands" is looked up as "unarmed", so both keys resolve to the same entry.
-        /// </summary>
-        public static Term Find(string key)
-        { return Terms.Find(t => t.Key == (key == "bare-hands" ? "unarmed" : key)); }
         /// Reviewed encyclopedia text never has longest-name links mixed into it.
         public static string Article(Term term)
         {

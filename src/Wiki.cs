@@ -3,7 +3,7 @@
  * case-insensitive whole-word regex, and expands brace tokens in page text when it is read.
  * Prepare builds rx and byForm lazily and rebuilds them whenever L.CurrentLanguage() changes.
  * PrepareSource builds srcRx and srcByForm once for the session. Each must run before its regex or
- * dictionary is read. Live first works out {calc:...} sums, then resolves each remaining {name}
+ * dictionary is read. Live first works out {=...} sums, then resolves each remaining {name}
  * token through a fixed order of sources and leaves unknown tokens as written. Numbered fills
  * indexed {n} or {n:format} slots from an argument array using invariant culture.
  */
@@ -153,9 +153,6 @@ namespace PassiveTree
                 "The Tymecrossing bench you file a Steel Testimony under. Every Mark stood there before the third — the cliff temple, the dragon’s lair, the Monk, the Firefly and every duel — is pushed back into the ring, under your tally, when you rebuild it.",
                 "wending fee", "wendings"),
 
-            T("shield", "Shield",
-                "A hazard of the Blighted Lordship: half the blast of the refillings and the lightning riding the rain, until Bogce releases you.",
-                "firstly", "ward"),
             T("forestage", "Forestage",
                 "A dais set ahead of the lectern, in view of the listeners, where the sage takes their station.",
                 "tread the mead-hall's forestage"),
@@ -268,15 +265,6 @@ namespace PassiveTree
         static readonly Dictionary<string, Term> byForm = new Dictionary<string, Term>();
 
         /// <summary>
-        /// Matches a brace pair holding two brace-free parts split by a colon. For "{ward:Wards}",
-        /// group 1 is "ward" and group 2 is "Wards". Because group 1 is greedy, "{a:b:c}" splits at
-        /// the last colon, giving "a:b" and "c". A numbered slot such as "{0:0.#}" also fits this
-        /// shape.
-        /// </summary>
-        static readonly Regex tagRx =
-            new Regex(@"\{([^{}]+):([^{}]+)\}", RegexOptions.Compiled);
-
-        /// <summary>
         /// Pattern over Forms and titles that PrepareSource builds once, with no rebuild per
         /// language. Unlike rx, it ignores TitleNotAForm and the Shown and Said strings.
         /// </summary>
@@ -302,7 +290,7 @@ namespace PassiveTree
             "compass","chromatic","archaeologist","blooming","night","heat",
             "bonapetit","germil","seff","sapient","exalted","festivus","wrongdoing","seedsong",
             "bigfoot","memoire","algebra","seventh","discord","campiron","field","circumstance",
-            "erroneous","feint","mandatory",
+            "erroneous","feint","mandatory","might",
         };
 
         /// <summary>
@@ -310,13 +298,9 @@ namespace PassiveTree
         /// L.CurrentLanguage() to decide whether to rebuild.
         /// </summary>
         private static string builtFor;
-        private static readonly Regex leadRx;
 
         private static string searchLang;
         private static readonly List<SearchDoc> docs = new List<SearchDoc>();
-        private static readonly Regex markupRx;
-        private static readonly Regex headingRx;
-        private static readonly Dictionary<char, string> foldedChars;
 
         private static void PrepareSource()
         {
@@ -414,18 +398,11 @@ namespace PassiveTree
         private static readonly Regex numberedRx = new Regex(@"\{(\d+)(?::([^{}]*))?\}");
         /// <summary>
         /// Matches a token that starts with a lowercase letter and continues with lowercase
-        /// letters, digits, dots and hyphens, such as "{key.use}" or "{biome.swamp}". A colon, an
-        /// uppercase letter or a space stops the match, so "{calc:...}" and "{Name}" are never
+        /// letters, digits, dots and hyphens, such as "{key.use}" or "{biome.swamp}". An equals sign,
+        /// a colon, an uppercase letter or a space stops the match, so "{=...}" and "{Name}" are never
         /// taken here.
         /// </summary>
         private static readonly Regex liveRx = new Regex(@"\{([a-z][a-z0-9.\-]*)\}");
-        /// <summary>
-        /// Matches "calc:" followed by unsigned numbers joined by + or - with optional spaces, such
-        /// as "{calc:10 + 2.5 - 3}". A leading minus, a multiply sign or a letter means no match,
-        /// and liveRx cannot take the token either because of its colon.
-        /// </summary>
-        private static readonly Regex calcRx = new Regex(
-            @"\{calc:([0-9][0-9.]*(?:\s*[-+]\s*[0-9][0-9.]*)*)\}");
 
         /// <summary>
         /// Replaces each {n} or {n:format} slot with args[n]. A slot whose index is past the end of
@@ -531,16 +508,6 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Maps the name after "key." to the input action name passed to GetBoundKeyString. Names
-        /// missing from this table make Key return null, which leaves the token as written.
-        /// </summary>
-        private static readonly Dictionary<string, string> buttons = new Dictionary<string, string>
-        {
-            ["use"] = "Use", ["remove"] = "Remove", ["run"] = "Run",
-            ["crouch"] = "Crouch", ["jump"] = "Jump",
-        };
-
-        /// <summary>
         /// Fills a living page in at the moment it is read — {key.name} for a button's own bind,
         /// {name} for the numbers the rules run on.
         /// </summary>
@@ -626,7 +593,7 @@ namespace PassiveTree
         // A line's own calculation, worked out; an expression that does not parse stays as written.
         private static string Calc(string expr, string whole)
         {
-            // Any exception while parsing or summing leaves the original {calc:...} text in place.
+            // Any exception while parsing or summing leaves the original {=...} text in place.
             try
             {
                 var p = new CalcParser(expr);
@@ -665,7 +632,7 @@ namespace PassiveTree
                 : what == "quickstack" ? Plugin.QuickStackKey
                 : what == "sortbag" ? Plugin.SortBagKey : null;
             if (sc != null) return "[" + SettingsWindow.KeyName(sc.Value) + "]";
-            // Only the five names in buttons reach the game's bind lookup; any other name returns
+            // Only the names in buttons reach the game's bind lookup; any other name returns
             // null.
             if (!buttons.TryGetValue(what, out string action)) return null;
             string name = null;

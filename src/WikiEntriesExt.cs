@@ -15,6 +15,64 @@ namespace PassiveTree
     // equipment bonuses, the raven spells family and the movement skills.
     public static partial class Wiki
     {
+        /// <summary>
+        /// Adds the equipment classification entries first, then one work entry per profession.
+        /// Each work id is "profession-work-" plus a key that need not match the title; for example
+        /// "armorer" is titled Tanning work. The three link targets used here (wood-equipment,
+        /// smith-equipment and tanner-equipment) are all defined earlier in this same array.
+        /// Nothing here links to magic-equipment.
+        /// </summary>
+        static void AddProfessionWorkTerms()
+        {
+            // A single AddRange puts the whole block in, in written order. None of these calls
+            // passes a fourth argument, so unlike the raven entries they carry no extra lookup
+            // names. Their texts hold plain numbers, such as the 60 items an hour and the
+            // one-fifth rate, rather than braced keys, so changing those values in play means
+            // editing the text by hand.
+            Terms.AddRange(new[]
+            {
+                T("wood-equipment", "Pure-wood equipment",
+                  "Equipment whose recipe contains only wood, or wood with materials of no other profession, receives applicable Builder bonuses; the club is Tanner equipment instead. Crafting and upgrading it count as Builder work."),
+                T("smith-equipment", "Smith equipment",
+                  "Equipment whose recipe uses metals, metal components, stone, flint or obsidian receives Smith bonuses. Mixed recipes also receive applicable bonuses from the other professions whose materials they use."),
+                T("tanner-equipment", "Tanner equipment",
+                  "Equipment whose recipe uses hides, leather, bone, feathers, linen thread or jute receives Tanner bonuses; bows, crossbows and the club always count as Tanner equipment, whatever they are made of. Mixed recipes also receive applicable bonuses from the other professions whose materials they use."),
+                T("magic-equipment", "Runecarver equipment",
+                  "Staves and other weapons of the elemental or blood magic skills belong to the Runecarver, whatever their ingredients. Other equipment whose recipe uses refined eitr counts as Runecarver equipment alongside the professions of its metal or hide."),
+                T("profession-work-miner", "Mining work",
+                  "Destroy ore or stone mining blocks. Hitting a block without destroying it grants no profession XP."),
+                T("profession-work-woodcutter", "Woodcutting work",
+                  "Fell trees. Each felled tree grants profession XP once; chopping its fallen logs does not."),
+                T("profession-work-smith", "Smithing work",
+                  "Crafting and upgrading <link=\"smith-equipment\">Smith equipment</link>, fully repairing broken Smith equipment and smelting metal bars count as Smith work. Smelting XP belongs to the player who loaded the ore; beyond 60 bars an hour each further bar gives a fifth of it."),
+                T("profession-work-armorer", "Tanning work",
+                  "Craft, upgrade and salvage <link=\"tanner-equipment\">Tanner equipment</link>, and spin linen thread. Thread production grants XP to the player who loaded the flax: in full for the first 60 threads an hour, a fifth of it beyond."),
+                T("profession-work-builder", "Building work",
+                  "Build lasting pieces, repair world damage, dismantle world ruins, and craft or upgrade <link=\"wood-equipment\">pure-wood equipment</link>. Rebuilding with recovered materials does not grant building XP again."),
+                T("profession-work-shipwright", "Shipwright work",
+                  "Travel at the helm and build ships. Ship construction grants XP only once per current profession stage."),
+                T("profession-work-hunter", "Hunting work",
+                  "Kill wild boars, deer, necks, wolves, bears, lox, hares, asksvin, hens, seagulls, crows, bats, drakes, voltures, serpents or bonemaws. Other creatures, tamed animals and the guards of a rune monolith do not grant hunting XP."),
+                T("profession-work-herder", "Animal husbandry",
+                  "Tame animals, raise their offspring to adulthood, and feed hungry tamed animals. Credit follows the recorded keeper; repeated feeding is limited."),
+                T("profession-work-farmer", "Farming work",
+                  "Harvest mature crops and seed crops that you planted yourself. Planting alone and harvesting another player’s crops do not grant farming XP."),
+                T("profession-work-cook", "Cooking work",
+                  "Prepare food using recipes or collect cooked, unburnt food from a cooking station. Cooking-station XP belongs to the player who added the raw food."),
+                T("profession-work-fisher", "Fishing work",
+                  "Fishing work is catching fish with a fishing rod; a fish lying out of the water that was never caught also counts when picked up by hand. Each fish counts once: a caught fish that is dropped and picked up again grants no fishing XP."),
+                T("profession-work-forager", "Foraging work",
+                  "Foraging work is gathering anything that grows or lies in the wild: berries, mushrooms, thistle and dandelions, as well as branches, stones and flint. Planted crops and pickups inside dungeons do not count as foraging."),
+                T("profession-work-beekeeper", "Beekeeping work",
+                  "Extract honey from beehives. XP belongs to the player who built the hive; intensive honey collection has diminishing returns."),
+                T("profession-work-brewer", "Brewing work",
+                  "Collect finished fermentation batches and craft oils. Fermentation XP belongs to the player who started the batch."),
+                T("profession-work-pathfinder", "Exploration work",
+                  "Exploration XP comes from travelling on foot; flying and gliding count as well, swimming does not. Repeated travel through recently visited terrain grants less XP; teleportation and travel as a passenger do not count."),
+                T("profession-work-delver", "Delving work",
+                  "Delving XP comes from opening world chests for the first time, from picking up items released by dungeon resource pickups and from taking loot out of dungeon chests. Reopening a chest does not grant XP again."),
+            });
+        }
 
         /// <summary>
         /// Adds four entries, one Add call each, in written order. The texts refer to one another

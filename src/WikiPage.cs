@@ -40,5 +40,22 @@ namespace PassiveTree
             Terms.Add(T("heavy-strike", "Mighty Blow", "A skill gem with no weapon of its own: the attack of whatever is in your hands - any weapon, or bare fists - becomes a mighty blow for {gem.tech-heavy-strike.share} of the weapon's damage with ×{gem.tech-heavy-strike.stagger} <link=\"stagger\">stagger</link>, at ×{gem.tech-heavy-strike.speed} speed and for {gem.tech-heavy-strike.cost} of the attack's stamina. It is the first skill gem of every character: the first-gems lesson cuts it, puts it on the board and on a <link=\"skill-buttons\">skill button</link>."));
             Terms.Add(T("disengage", "Disengage", "An attack gem for spears: it shoves every enemy in a cone {gem.tech-disengage.length} m long and {gem.tech-disengage.angle} degrees wide for {gem.tech-disengage.share} of the spear's damage, pushing {gem.tech-disengage.push} times harder, and hops the bearer {gem.tech-disengage.hop} m back. It costs the thrust's stamina ×{gem.tech-disengage.cost} and rests {gem.tech-disengage.rest} s between hops; range rows lengthen the hop.", "disengage", "отскок", "отскока", "отскоком"));
         }
+
+        /// <summary>
+        /// Resolves a key to its term, mapping aliases first; the search is linear, and the first
+        /// term with an equal key wins.
+        /// </summary>
+        public static Term Find(string key)
+        {
+            // The three attribute keys are mapped through StatText to another term key before the
+            // search.
+            if (key == "might" || key == "finesse" || key == "spirit")
+            {
+                Stat attribute = key == "might" ? Stat.AttrMight : key == "finesse" ? Stat.AttrFinesse : Stat.AttrSpirit;
+                key = StatText.AttrTerm(StatText.Seen(attribute));
+            }
+            // "bare-hands" is looked up as "unarmed"; any other key is compared exactly.
+            return Terms.Find(t => t.Key == (key == "bare-hands" ? "unarmed" : key));
+        }
     }
 }
