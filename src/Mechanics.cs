@@ -87,6 +87,50 @@ namespace PassiveTree
     {
         const int SoilMaxPct = 40;
 
+        static void Prepare(ObjectDB db)
+        {
+            if (db == null || db.m_items == null)
+            {
+                return;
+            }
+            // Placed soil pieces, not the copies already on the shelf.
+            foreach (TerrainOp op in db.m_terrainOps.ToArray())
+            {
+                // The loop walks a snapshot because Variant adds ops to m_terrainOps. Shelf copies
+                // and ops without a Piece are skipped, so copies are never copied again.
+                if (op == null || (shelf != null && op.transform.parent == shelf)
+                    || op.GetComponent<Piece>() == null)
+                {
+                    continue;
+                }
+                // Soil pieces get copies at 10%, 20%, 30% and 40%.
+                for (int pct = Step; pct <= SoilMaxPct; pct += Step)
+                {
+                    Variant(db, op.gameObject, pct);
+                }
+            }
+            // What pickaxes spawn where they hit the ground.
+            HashSet<GameObject> seen = new HashSet<GameObject>();
+            foreach (GameObject item in db.m_items)
+            {
+                ItemDrop.ItemData.SharedData shared = item != null
+                    ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
+                GameObject spawn = shared != null ? shared.m_spawnOnHitTerrain : null;
+                // seen keeps a single set of copies per spawn prefab when several pickaxes share
+                // one; each such prefab gets fifteen copies, from 10% up to 150%.
+                if (shared == null || shared.m_skillType != Skills.SkillType.Pickaxes
+                    || spawn == null || !seen.Add(spawn)
+                    || spawn.GetComponent<TerrainOp>() == null)
+                {
+                    continue;
+                }
+                for (int pct = Step; pct <= MaxPct; pct += Step)
+                {
+                    Variant(db, spawn, pct);
+                }
+            }
+        }
+
         [HarmonyPatch(typeof(Player), "PlacePiece")]
         static class PlaceSoil
         {

@@ -58,54 +58,6 @@ namespace PassiveTree
                 QueryTriggerInteraction.Ignore);
         }
 
-        // On the ground the declaration is added to the tick's root-motion share where vanilla turns it into a velocity.
-        [HarmonyPatch(typeof(Character), nameof(Character.ApplyRootMotion))]
-        static class Feed
-        {
-            static float rootX, rootZ;  // this tick's root-motion planar share — the ground velocity the declared set sits atop
-
-            [HarmonyPriority(Priority.Low)]
-            static void Prefix(Character __instance)
-            {
-                // The root-motion share is captured before vanilla uses it, so the postfix can add
-                // it back on top of the declared velocity.
-                if (!Active || __instance != Player.m_localPlayer) return;
-                var rm = __instance.m_rootMotion * 55f;  // root motion as a velocity in units/second
-                rootX = rm.x; rootZ = rm.z;
-            }
-
-            static void Postfix(Character __instance, ref Vector3 vel)
-            {
-                if (!Active || __instance != Player.m_localPlayer || !__instance.IsOnGround()) return;
-                if (Blocked((Player)__instance)) { Stop(); return; }
-                // The declared velocity is added on top of the animation's own travel rather than
-                // replacing it.
-                vel.x = velocity.x + rootX;
-                vel.z = velocity.z + rootZ;
-                // This flag tells Drive the ground path already set this tick's velocity, so it is
-                // not written twice.
-                fed = true;
-            }
-        }
-
-        // Off the ground, or on a tick the root-motion postfix did not set, the planar velocity is written here.
-        [HarmonyPatch(typeof(Character), nameof(Character.CustomFixedUpdate))]
-        static class Drive
-        {
-            static void Postfix(Character __instance)
-            {
-                if (__instance is not Player p || p != Player.m_localPlayer) return;
-                // The flag is consumed every tick, so on a tick without a ground feed, such as
-                // when airborne, Drive writes the velocity itself.
-                if (fed) { fed = false; return; }
-                if (!Active) return;
-                if (Blocked(p)) { Stop(); return; }
-                var v = p.m_body.velocity;
-                // Vertical velocity is left to physics; only the planar part is overwritten.
-                p.m_body.velocity = new Vector3(velocity.x, keepsY ? v.y : v.y, velocity.z);
-            }
-        }
-
         // Leaving the world ends any declaration.
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown))]
         static class ExitWorld { static void Prefix() => Stop(); }

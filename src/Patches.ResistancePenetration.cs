@@ -26,6 +26,64 @@ namespace PassiveTree
         };
 
         /// <summary>
+        /// Stands in for ApplyResistance during RPC_Damage. A missing payload on a player's hit is
+        /// filled from replicated values. An Applied hit gets the plain native call, so penetration
+        /// is not added twice. Curse handling may rewrite the modifiers and clear the penetration
+        /// it has used, and with neither a curse nor penetration the native call runs.
+        /// </summary>
+        public static void Apply(HitData hit, HitData.DamageModifiers modifiers,
+            out HitData.DamageModifier significant)
+        {
+            if (!hits.TryGetValue(hit, out Payload captured))
+            {
+                Player player = hit.GetAttacker() as Player;
+                if (player != null && !Phantoms.Is(hit))
+                {
+                    Set(hit, Replicated(player));
+                    hits.TryGetValue(hit, out captured);
+                }
+            }
+            if (captured != null && captured.Applied)
+            {
+                hit.ApplyResistance(modifiers, out significant);
+                return;
+            }
+            PenetrationValues pen = captured?.Values ?? default;
+            bool cursed = false;
+            HitData.DamageModifiers shown = default;
+            // Blight resistance alone routes the hit through Cursed even when the target has no
+            // curse.
+            if (currentTarget != null && (Curses.Any(currentTarget) || BlightPacts.Resist(currentTarget) > 0f))
+                modifiers = Cursed(hit, currentTarget, modifiers, ref pen, out shown, out cursed);
+            if (!cursed && !pen.Any)
+            {
+                hit.ApplyResistance(modifiers, out significant);
+                return;
+            }
+            // A curse can affect a hit with no payload, so one is made to hold the Applied flag
+            // and the Effective modifiers.
+            if (captured == null)
+            {
+                Set(hit, default);
+                hits.TryGetValue(hit, out captured);
+            }
+            captured.Applied = true;
+            captured.HasEffective = true;
+            // The shown modifiers start from the curse's display tiers or a copy of the input, and
+            // each type with penetration left is rebucketed: Resistant with 0.3 penetration gives
+            // 0.8 and shows as SlightlyResistant.
+            HitData.DamageModifiers effective = cursed ? shown : modifiers.Clone();
+            if (pen.Fire > 0f) effective.m_fire = Display(modifiers.m_fire, pen.Fire);
+            if (pen.Frost > 0f) effective.m_frost = Display(modifiers.m_frost, pen.Frost);
+            if (pen.Lightning > 0f) effective.m_lightning = Display(modifiers.m_lightning, pen.Lightning);
+            if (pen.Poison > 0f) effective.m_poison = Display(modifiers.m_poison, pen.Poison);
+            captured.Effective = effective;
+            // Types a curse handled arrive here as Normal with zero penetration, so this pass
+            // leaves them alone.
+            PenetrationMath.Apply(hit, modifiers, pen, out significant);
+        }
+
+        /// <summary>
         /// Scales each cursed type's damage on the hit in place and sets its modifier to Normal so
         /// the native call does not reduce it again. It also records the type's display tier and
         /// zeroes its penetration so PenetrationMath.Apply does not add it a second time; spirit

@@ -199,41 +199,6 @@ namespace PassiveTree
             Set(hit, values, pkg.ReadBool());
         }
 
-        /// <summary>
-        /// Replaces the native ApplyResistance. Only the first call per payload penetrates; once
-        /// Applied is set, later calls get native resistance, so damage is never multiplied twice.
-        /// </summary>
-        public static void Apply(HitData hit, HitData.DamageModifiers modifiers, out HitData.DamageModifier significant)
-        {
-            if (!hits.TryGetValue(hit, out Payload payload))
-            {
-                // Отправитель ничего не передал — берётся опубликованное значение атакующего.
-                Player attacker = hit.GetAttacker() as Player;
-                if (attacker != null && !Phantoms.Is(hit))
-                {
-                    Set(hit, Replicated(attacker));
-                    hits.TryGetValue(hit, out payload);
-                }
-            }
-
-            if (payload == null || payload.Applied || !payload.Values.Any)
-            {
-                hit.ApplyResistance(modifiers, out significant);
-                return;
-            }
-
-            payload.Applied = true;
-            payload.HasEffective = true;
-            // Effective keeps the modifiers as they look after penetration, for display; it is
-            // computed from the modifiers before PenetrationMath changes them.
-            payload.Effective = modifiers.Clone();
-            payload.Effective.m_fire = Display(modifiers.m_fire, payload.Values.Fire);
-            payload.Effective.m_frost = Display(modifiers.m_frost, payload.Values.Frost);
-            payload.Effective.m_lightning = Display(modifiers.m_lightning, payload.Values.Lightning);
-            payload.Effective.m_poison = Display(modifiers.m_poison, payload.Values.Poison);
-            PenetrationMath.Apply(hit, modifiers, payload.Values, out significant);
-        }
-
         // Видимый модификатор после пробивания; игнорируемый урон не пробивается.
         private static HitData.DamageModifier Display(HitData.DamageModifier m, float p)
         {

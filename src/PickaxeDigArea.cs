@@ -58,25 +58,6 @@ public static partial class PickaxeDigArea
         db.m_terrainOpsByHash[db.GetPrefabHash(copy)] = op;
     }
 
-    static void Prepare(ObjectDB db)
-    {
-        if (db == null || db.m_items == null) return;
-        var sources = new HashSet<GameObject>();
-        foreach (var go in db.m_items)
-        {
-            var shared = go != null
-                ? go.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
-            var prefab = shared?.m_spawnOnHitTerrain;
-            if (shared == null || shared.m_skillType != Skills.SkillType.Pickaxes
-                || prefab == null || !sources.Add(prefab)
-                || prefab.GetComponent<TerrainOp>() == null) continue;
-            // Builds every 10% step up to 150% in advance, so the hit path usually finds a cached
-            // copy.
-            for (int pct = Step; pct <= MaxPct; pct += Step)
-                Variant(db, prefab, pct);
-        }
-    }
-
     [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))]
     static class DB_Awake
     {

@@ -127,54 +127,6 @@ namespace PassiveTree
             }
         }
 
-        // ---------- Glutton ----------
-        // A landed blow eats one of the player's foods, then the bearer waits before the next.
-
-        internal static class Glutton
-        {
-            private static readonly Dictionary<ZDOID, float> fedUntil = new Dictionary<ZDOID, float>();
-            private static readonly List<ZDOID> spent = new List<ZDOID>();
-
-            // How long this bearer still waits before it can eat again.
-            internal static float Wait(Character bearer)
-            {
-                float at;
-                // A bearer not in the table, or past its time, may eat at once.
-                return bearer != null && fedUntil.TryGetValue(bearer.GetZDOID(), out at) ? Mathf.Max(0f, at - Time.time) : 0f;
-            }
-
-            internal static void Bite(Player victim, Character bearer)
-            {
-                List<Player.Food> left = victim.m_foods;
-                // A player with no food is left alone and the bearer's wait is not started.
-                if (left.Count == 0 || Wait(bearer) > 0f) return;
-
-                Player.Food taken = left[UnityEngine.Random.Range(0, left.Count)];
-                left.Remove(taken);
-
-                Effects.RecomputeFood(victim);
-                Rest(bearer);
-
-                victim.Message(MessageHud.MessageType.Center, string.Format(L.Id("ui.glutton.ate", "The glutton ate your {0}!"),
-                    taken.m_item?.m_shared?.m_name ?? taken.m_name));
-                RarityMods2.Visual.Cue(CueGlutton, victim.GetCenterPoint(), 0.7f, 0.3f, RarityMods2.Element.Physical);
-            }
-
-            private static void Rest(Character bearer)
-            {
-                // Past 32 entries, bearers whose wait has ended are swept out, keeping the table
-                // small.
-                if (fedUntil.Count >= 32)
-                {
-                    spent.Clear();
-                    foreach (KeyValuePair<ZDOID, float> left in fedUntil)
-                        if (left.Value <= Time.time) spent.Add(left.Key);
-                    foreach (ZDOID id in spent) fedUntil.Remove(id);
-                }
-                fedUntil[bearer.GetZDOID()] = Time.time + RarityMods3.Cd(bearer, ModifierTuning.GluttonEvery.Value);
-            }
-        }
-
         // ---------- Shells ----------
         // A sphere around a creature, drawn with the runic dome shader or, without it, a tinted stock shield.
 

@@ -15,6 +15,64 @@ namespace PassiveTree;
 public static partial class RarityMods3
 {
     /// <summary>
+    /// The Glutton's bite eats one of the victim's foods at random, then rests for its cooldown
+    /// before it may bite again.
+    /// </summary>
+    internal static class Glutton
+    {
+        /// <summary>
+        /// Maps each glutton's ZDOID to the local Time.time at which it may bite again. Entries are
+        /// never removed on death, only pruned in Rest.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<ZDOID, float> fedUntil =
+            new System.Collections.Generic.Dictionary<ZDOID, float>();
+        // Kept and cleared rather than reassigned. A spent key is recorded while iterating, not
+        // removed during it.
+        private static readonly System.Collections.Generic.List<ZDOID> spent =
+            new System.Collections.Generic.List<ZDOID>();
+
+        /// <summary>Seconds until this glutton may bite again; zero once she may.</summary>
+        internal static float Wait(Character bearer)
+            => bearer != null && fedUntil.TryGetValue(bearer.GetZDOID(), out float t)
+                ? Mathf.Max(0f, t - Time.time) : 0f;
+
+        internal static void Bite(Player victim, Character bearer)
+        {
+            var foods = victim.m_foods;
+            // An empty stomach or an active cooldown makes the bite do nothing, and the cooldown
+            // is not restarted.
+            if (foods.Count == 0 || Wait(bearer) > 0f) return;
+            // The integer Range excludes its upper bound, so every food in the list is equally
+            // likely.
+            var stole = foods[UnityEngine.Random.Range(0, foods.Count)];
+            // A devourer also takes its tithe from the food it steals, before it is gone.
+            if (RarityFusion.Has(bearer, RarityFusion.Fuse.Devourer)) RarityMods4.Strikes.Devour(victim, bearer, stole);
+            // Removes that exact entry, after the Devourer branch has seen it.
+            foods.Remove(stole);
+            // Removing the food does not recompute the player's food stats by itself.
+            Effects.RecomputeFood(victim);
+            Rest(bearer);
+            victim.Message(MessageHud.MessageType.Center,
+                string.Format(L.Id("ui.glutton.ate", "The glutton ate your {0}!"),
+                    stole.m_item?.m_shared?.m_name ?? stole.m_name));
+            RarityMods2.Visual.Cue(CueGlutton, victim.GetCenterPoint(), 0.7f, 0.3f, RarityMods2.Element.Physical);
+        }
+
+        private static void Rest(Character bearer)
+        {
+            // Pruning happens only once 32 entries have built up. Only expired cooldowns are
+            // dropped, so a busy table can still grow past 32.
+            if (fedUntil.Count >= 32)
+            {
+                spent.Clear();
+                foreach (var kvp in fedUntil) if (kvp.Value <= Time.time) spent.Add(kvp.Key);
+                foreach (var id in spent) fedUntil.Remove(id);
+            }
+            // Keyed by the bearer's ZDOID, so every glutton keeps its own cooldown.
+            fedUntil[bearer.GetZDOID()] = Time.time + Cd(bearer, ModifierTuning.GluttonEvery.Value);
+        }
+    }
+    /// <summary>
     /// Gravity wells: the gravitic bearer's pull, which follows its bearer, and the voidcaller's
     /// hole, which stays where it opened and swirls what stands in it. Each well is announced to
     /// every peer over a routed rpc, simulated locally, telegraphed on the ground during its warning

@@ -110,15 +110,7 @@ namespace PassiveTree
 
         public const string Kindling = "PT_StaffKindling";
         public const float KindlingBlunt = 6f, KindlingFire = 7f, KindlingPerLevel = 2f, KindlingEitr = 3f, KindlingStamina = 12f, KindlingDivisor = 6f;
-        public static readonly string[] KindlingMats;
-        public static readonly int[] KindlingAmounts;
-        public static readonly int[] KindlingUpgrades;
 
-        /// <summary>
-        /// The elemental staff table walked by EnsureGap and SownSheet. Each entry is built once
-        /// and then kept in made under its id.
-        /// </summary>
-        static readonly Rung[] rungs = new Rung[0];
         /// <summary>
         /// Every object built for the rungs, keyed by name: staves by rung id, sower copies by
         /// SpawnAs, shot copies by id plus _Shot, and tamed creatures by SpawnAs plus slot index.
@@ -138,11 +130,6 @@ namespace PassiveTree
         public const string BoneCall = "PT_StaffBoneCall", GraveCall = "PT_StaffGraveCall", BarrowCall = "PT_StaffBarrowCall",
             FrostboneCall = "PT_StaffFrostboneCall", WarboneCall = "PT_StaffWarboneCall";
         public const string BoneThrall = "PT_BoneThrall", GraveThrall = "PT_GraveThrall";
-        /// <summary>
-        /// The summoning staff table. CallOf and CallOfThrall search it in order, by staff id or by
-        /// thrall prefab name.
-        /// </summary>
-        internal static readonly Call[] Calls = new Call[0];
         /// <summary>
         /// Each quality above the first adds 25% to a thrall's health in SheetOf and 15% to the
         /// reserve in ReserveOf. At quality 3 that gives ×1.5 health and ×1.3 reserve.
@@ -192,7 +179,12 @@ namespace PassiveTree
         /// The game's summoning staves placed under the reserve rules. VanillaOf searches this
         /// table by staff id.
         /// </summary>
-        internal static readonly VanillaCall[] VanillaCalls = new VanillaCall[0];
+        internal static readonly VanillaCall[] VanillaCalls =
+        {
+            new VanillaCall { Id = "StaffSkeleton", Life = 600f },
+            new VanillaCall { Id = "StaffGreenRoots", Life = 600f },
+            new VanillaCall { Id = "StaffRedTroll", Life = 600f },
+        };
         /// <summary>
         /// The first creature each vanilla staff spawns. SheetOf reads its health and weapons to
         /// describe the minion.

@@ -38,6 +38,44 @@ namespace PassiveTree.Encounters
             return p != null && rec != null && rec.State == 2 && rec.By == p.GetPlayerID();
         }
 
+        public string GetHoverText()
+        {
+            if (nview == null || !nview.IsValid()) return "";
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            sb.Append(GetHoverName()).Append("  <color=#9A9A9A>").Append(string.Format(L.Id("enc.level", "Level {0}"), Level)).Append("</color>\n");
+            if (StateNow >= Taken) sb.Append("<color=#9A9A9A>").Append(L.Id("enc.tmap.opened", "Opened")).Append("</color>");
+            else if (!Exposed()) sb.Append("<color=#9A9A9A>").Append(L.Id("enc.tmap.dig", "Dig away the earth over the lid")).Append("</color>");
+            else if (MapIn(Player.m_localPlayer, MapId) != null || OwedTo(Player.m_localPlayer)) sb.Append("[<color=yellow><b>$KEY_Use</b></color>] ").Append(L.Id("enc.tmap.open", "Open"));
+            else sb.Append("<color=#e0a060>").Append(L.Id("enc.tmap.bearer-only", "Only the bearer of its map can open it")).Append("</color>");
+            return Localization.instance.Localize(sb.ToString());
+        }
+
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            // Only the local player's own press is handled; holding the key is ignored.
+            if (hold || user != Player.m_localPlayer) return false;
+            Player p = (Player)user;
+
+            if (StateNow >= Taken) { p.Message(MessageHud.MessageType.Center, L.Id("enc.tmap.already", "This chest has already been opened")); return false; }
+            if (!Exposed()) { p.Message(MessageHud.MessageType.Center, L.Id("enc.tmap.dig", "Dig away the earth over the lid")); return false; }
+            if (MapIn(p, MapId) == null && !OwedTo(p))
+            {
+                p.Message(MessageHud.MessageType.Center, L.Id("enc.tmap.bearer-only", "Only the bearer of its map can open it"));
+                return false;
+            }
+
+            // Opening is settled through TreasureMaps.Open. On failure the callback reports the
+            // chest as already opened. Loot rolling itself happens later on the chest owner's
+            // Tick.
+            TreasureMaps.Open(MapId, delegate(bool ok)
+            {
+                if (!ok) { p.Message(MessageHud.MessageType.Center, L.Id("enc.tmap.already", "This chest has already been opened")); return; }
+                Fx("sfx_chest_open", LidTop);
+                TreasureMaps.Fulfil(p);
+            });
+            return true;
+        }
+
     }
 
     public static class TreasureMapKinds

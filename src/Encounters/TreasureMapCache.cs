@@ -587,39 +587,6 @@ public partial class TreasureMapCache : MonoBehaviour, Hoverable, Interactable
 
     public float GetHoverOffset() => 0f;
     public string GetHoverName() => L.Id("enc.tmap.chest", "Buried Chest");
-    public string GetHoverText()
-    {
-        if (nview == null || !nview.IsValid()) return "";
-        var sb = new System.Text.StringBuilder();
-        sb.Append(GetHoverName()).Append("  <color=#9A9A9A>")
-          .Append(string.Format(L.Id("enc.level", "Level {0}"), Level)).Append("</color>\n");
-        if (StateNow >= Taken) sb.Append("<color=#9A9A9A>").Append(L.Id("enc.tmap.opened", "Opened")).Append("</color>");
-        else sb.Append("[<color=yellow><b>$KEY_Use</b></color>] ").Append(L.Id("enc.tmap.open", "Open"));
-        return Localization.instance.Localize(sb.ToString());
-    }
-
-    // Claims the chest through its map; on success plays the open sound and fulfils the map.
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        // Only the local player's plain press counts; holding does nothing.
-        if (hold || user != Player.m_localPlayer) return false;
-        var p = (Player)user;
-        if (StateNow >= Taken)
-        {
-            p.Message(MessageHud.MessageType.Center, L.Id("enc.tmap.already", "This chest has already been opened"));
-            return false;
-        }
-        string id = MapId;
-        // Claiming is asynchronous: Interact returns true at once. The callback either reports
-        // that the chest was already opened or plays the sound and fulfils the player's map.
-        TreasureMaps.Open(id, nview.GetZDO().m_uid, ok =>
-        {
-            if (!ok) { p.Message(MessageHud.MessageType.Center, L.Id("enc.tmap.already", "This chest has already been opened")); return; }
-            Fx("sfx_chest_open", LidTop);
-            TreasureMaps.Fulfil(p);
-        });
-        return true;
-    }
     /// <summary>
     /// Items cannot be used on the chest.
     /// </summary>

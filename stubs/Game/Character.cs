@@ -147,7 +147,7 @@ public class Character : MonoBehaviour, IDestructible
     public virtual bool IsBlocking() { return false; }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { }
     public ZDOID GetZDOID() { return default; }
-    public void RPC_Damage(long sender, HitData hit) { }
+    public void RPC_Damage(long sender, HitData hit) { hit.ApplyResistance(GetDamageModifiers(), out _); }
     public void SetHealth(float health) { m_stand_health = health; }
     public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit) { return default; }
     public float GetStaggerTreshold() { return default; }
