@@ -69,8 +69,8 @@ public class ApiTests
         Assert.Contains("smith", Api.Crafting.Professions);
         Assert.Null(Api.Build.AscendancyClass);
         // the class trees come from the embedded classes file, with their access
-        Assert.Equal("all", Api.Ascendancies.Get("asc-berserker").Access);
-        Assert.Equal("link", Api.Ascendancies.Get("asc-elementalist").Access);
+        Assert.Equal("all", Api.Ascendancies.Get("asc-elementalist").Access);
+        Assert.Equal("link", Api.Ascendancies.Get("asc-berserker").Access);
         Assert.False(Api.Halls.Inside);
         Assert.True(Api.Ballistas.Limit > 0);
         Assert.True(Api.Shield.Enabled);

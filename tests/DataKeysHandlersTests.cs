@@ -48,18 +48,18 @@ public class DataKeysHandlersTests
     public void ClassFileOpensTheCommonClassAndKeepsTheSubscriptionOneLocked()
     {
         Game.Start();
-        Assert.Equal("common", ClassTrees.Of("asc-berserker")?.Access);
-        Assert.Equal("subscription", ClassTrees.Of("asc-elementalist")?.Access);
-        Assert.True(Subclasses.Allowed(Subclasses.Find("asc-berserker")));
-        Assert.False(Subclasses.Allowed(Subclasses.Find("asc-elementalist")));
+        Assert.Equal("common", ClassTrees.Of("asc-elementalist")?.Access);
+        Assert.Equal("subscription", ClassTrees.Of("asc-berserker")?.Access);
+        Assert.True(Subclasses.Allowed(Subclasses.Find("asc-elementalist")));
+        Assert.False(Subclasses.Allowed(Subclasses.Find("asc-berserker")));
         var saved = new System.Collections.Generic.Dictionary<string, string>(Me.m_customData);
         try
         {
-            TreePaths.Choose(TreePaths.Find("dreng"));
-            Assert.True(ClassTrees.Playable("asc-berserker"));
             TreePaths.Choose(TreePaths.Find("koldun"));
-            Assert.False(ClassTrees.Playable("asc-elementalist"));
-            Assert.False(Subclasses.Activate(Me, Subclasses.Find("asc-elementalist")));
+            Assert.True(ClassTrees.Playable("asc-elementalist"));
+            TreePaths.Choose(TreePaths.Find("dreng"));
+            Assert.False(ClassTrees.Playable("asc-berserker"));
+            Assert.False(Subclasses.Activate(Me, Subclasses.Find("asc-berserker")));
         }
         finally { Me.m_customData = saved; }
     }

@@ -258,17 +258,17 @@ public class ScreenTests
     {
         Game.Start();
         string taken = null;
-        TreePaths.Choose(TreePaths.Find("dreng"));
+        TreePaths.Choose(TreePaths.Find("koldun"));
         try
         {
             Encounters.Halls.HallsClassWindow.Open(k => taken = k);
             Assert.True(Encounters.Halls.HallsClassWindow.IsOpen);
-            var medal = Find(Object.FindObjectOfType<Encounters.Halls.HallsClassWindow>().transform, "Medal_asc-berserker");
-            Assert.Equal("Berserker", Text(Find(medal, "Plate"), "Label"));
+            var medal = Find(Object.FindObjectOfType<Encounters.Halls.HallsClassWindow>().transform, "Medal_asc-elementalist");
+            Assert.Equal("Element Weaver", Text(Find(medal, "Plate"), "Label"));
             Click(Find(medal, "Btn_Ascend"));
             Assert.Null(taken);
             Click(Find(medal, "Btn_Ascend"));
-            Assert.Equal("asc-berserker", taken);
+            Assert.Equal("asc-elementalist", taken);
             Assert.False(Encounters.Halls.HallsClassWindow.IsOpen);
         }
         finally { Encounters.Halls.HallsClassWindow.Close(); TreePaths.Reset(); }
@@ -483,11 +483,11 @@ public class ScreenTests
     {
         Game.Start();
         string taken = null;
-        TreePaths.Choose(TreePaths.Find("koldun"));
+        TreePaths.Choose(TreePaths.Find("dreng"));
         try
         {
             Encounters.Halls.HallsClassWindow.Open(k => taken = k);
-            var medal = Find(Object.FindObjectOfType<Encounters.Halls.HallsClassWindow>().transform, "Medal_asc-elementalist");
+            var medal = Find(Object.FindObjectOfType<Encounters.Halls.HallsClassWindow>().transform, "Medal_asc-berserker");
             Assert.NotNull(Find(medal, "Btn_Early Access"));
             Assert.Null(Find(medal, "Btn_Ascend"));
             Click(Find(medal, "Circle"));

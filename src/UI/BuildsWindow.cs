@@ -216,6 +216,7 @@ namespace PassiveTree.UI
                 UiKit.Rect(eye.gameObject, new Vector2(1f, 0.5f), new Vector2(-30f, 0f), new Vector2(30f, 30f));
                 var eyeBtn = eye.gameObject.AddComponent<Button>();
                 eyeBtn.targetGraphic = eye;
+                eyeBtn.interactable = BuildLibrary.Open;
                 eyeBtn.onClick.AddListener(() => ToggleOnTree(index, false));
                 rows.Add(row.gameObject);
                 y += RowH + RowGap;
@@ -254,8 +255,8 @@ namespace PassiveTree.UI
             nameBox.SetTextWithoutNotify(e != null ? e.Name : "");
             nameBox.interactable = e != null;
             detail.text = e == null ? L.Id("ui.builds.pick-one", "Pick a build from the list.") : Line(e);
-            showButton.interactable = e != null && e.Code.Length > 0;
-            copyButton.interactable = e != null && e.Code.Length > 0;
+            showButton.interactable = BuildLibrary.Open && e != null && e.Code.Length > 0;
+            copyButton.interactable = BuildLibrary.Open && e != null && e.Code.Length > 0;
             deleteButton.interactable = e != null;
             showButton.GetComponentInChildren<TextMeshProUGUI>().text = OnTree(e)
                 ? L.Id("ui.builds.hide-from-tree", "Hide from tree") : L.Id("ui.builds.show-on-tree", "Show on tree");
@@ -276,7 +277,7 @@ namespace PassiveTree.UI
         {
             var all = BuildLibrary.All;
             var tree = TreeWindow.Instance;
-            if (tree == null || index < 0 || index >= all.Count) return;
+            if (!BuildLibrary.Open || tree == null || index < 0 || index >= all.Count) return;
             var e = all[index];
             if (OnTree(e))
             {
@@ -312,7 +313,7 @@ namespace PassiveTree.UI
         private void CopySelected()
         {
             var all = BuildLibrary.All;
-            if (selected < 0 || selected >= all.Count) return;
+            if (!BuildLibrary.Open || selected < 0 || selected >= all.Count) return;
             GUIUtility.systemCopyBuffer = BuildLibrary.Outgoing(all[selected]);
             note.text = L.Id("ui.builds.copied", "Code copied.");
         }
