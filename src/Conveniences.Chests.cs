@@ -98,6 +98,84 @@ namespace PassiveTree
             return taken;
         }
 
+        /// <summary>What a craft of <paramref name="recipe"/> can pay of <paramref name="name"/>: the pack, and the chests in reach when the recipe may draw on them.</summary>
+        public static int CraftStock(Player p, Recipe recipe, string name)
+        {
+            int n = p.GetInventory().CountItems(name);
+            return CraftAttributes.ChestsFor(recipe) ? n + InChests(Chests(p, false), name) : n;
+        }
+
+        /// <summary>Pays what the pack lacks of <paramref name="requirements"/> from the chests in reach (building or station reach); the game then takes the rest from the pack as usual.</summary>
+        private static void PayShortfall(Player p, Piece.Requirement[] requirements, int qualityLevel, int multiplier, bool build)
+        {
+            List<Container> chests = null;
+            foreach (Piece.Requirement r in requirements)
+            {
+                if (r?.m_resItem == null) continue;
+                string name = r.m_resItem.m_itemData.m_shared.m_name;
+                int need = r.GetAmount(qualityLevel) * Mathf.Max(1, multiplier) - p.GetInventory().CountItems(name);
+                if (need <= 0) continue;
+                chests ??= Chests(p, build);
+                foreach (Container c in chests)
+                {
+                    if (need <= 0) break;
+                    if (!c.m_nview.IsOwner()) c.m_nview.ClaimOwnership();
+                    need -= Take(c.GetInventory(), name, need);
+                }
+            }
+        }
+
+        /// <summary>A build that CountForBuild let through on chest stock pays its shortfall from those
+        /// chests; the game then takes the rest from the pack as usual.</summary>
+        [HarmonyPatch(typeof(Player), nameof(Player.ConsumeResources))]
+        private static class BuildFromChests
+        {
+            [HarmonyPriority(Priority.Last)]
+            private static void Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int multiplier)
+            {
+                if (__instance != Player.m_localPlayer || !Effects.InPlacement || requirements == null) return;
+                Piece piece = __instance.GetSelectedPiece();
+                if (piece == null || !CraftAttributes.ChestsFor(piece)) return;
+                PayShortfall(__instance, requirements, qualityLevel, multiplier, true);
+            }
+        }
+
+        /// <summary>A recipe at the station counts the chests in reach when it may draw on them. A recipe
+        /// that asks for only one of its ingredients is left to the pack: the game takes that one outside
+        /// ConsumeResources, where no chest pays.</summary>
+        [HarmonyPatch(typeof(Player), nameof(Player.HaveRequirementItems))]
+        private static class CraftCountsChests
+        {
+            [HarmonyPriority(Priority.Last)]
+            private static void Postfix(Player __instance, Recipe piece, bool discover, int qualityLevel, int amount, ref bool __result)
+            {
+                if (__result || discover || __instance != Player.m_localPlayer || piece == null
+                    || piece.m_requireOnlyOneIngredient || !CraftAttributes.ChestsFor(piece)) return;
+                foreach (Piece.Requirement r in piece.m_resources)
+                {
+                    if (r?.m_resItem == null) continue;
+                    if (CraftStock(__instance, piece, r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(qualityLevel) * Mathf.Max(1, amount)) return;
+                }
+                __result = true;
+            }
+        }
+
+        /// <summary>A craft that CraftCountsChests let through pays its shortfall from the chests in reach.</summary>
+        [HarmonyPatch(typeof(Player), nameof(Player.ConsumeResources))]
+        private static class CraftFromChests
+        {
+            [HarmonyPriority(Priority.Last)]
+            private static void Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int multiplier)
+            {
+                Recipe recipe = InventoryGui.instance?.m_craftRecipe;
+                if (__instance != Player.m_localPlayer || !Crafting.crafting || requirements == null || recipe == null
+                    || recipe.m_requireOnlyOneIngredient || !CraftAttributes.ChestsFor(recipe)) return;
+                Crafting.SpendingFromChests = true;
+                PayShortfall(__instance, requirements, qualityLevel, multiplier, false);
+                Crafting.SpendingFromChests = false;
+            }
+        }
+
         /// <summary>The owner's end of a payment from his box: takes up to <paramref name="n"/> of <paramref name="name"/> (of that quality, -1 any) and writes the box's record; returns how many were taken.</summary>
         public static int TestOwnerPayRpc(Container c, string name, int n, int quality)
         {

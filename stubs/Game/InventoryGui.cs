@@ -132,7 +132,16 @@ public class InventoryGui : MonoBehaviour
     public void OnTakeAll() { }
     public void OnStackAll() { }
     public void OnDropOutside() { }
-    public void DoCrafting(Player player) { }
+    // The game's craft of a new item: with the requirements met, the result goes into the pack and
+    // the requirements are taken (upgrades are not made here).
+    public void DoCrafting(Player player)
+    {
+        if (m_craftRecipe == null || m_craftUpgradeItem != null) return;
+        int amount = m_multiCrafting ? m_multiCraftAmount : 1;
+        if (!player.HaveRequirements(m_craftRecipe, false, 1, amount)) return;
+        player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount * amount, 1, m_craftVariant, player.GetPlayerID(), player.GetPlayerName());
+        player.ConsumeResources(m_craftRecipe.m_resources, 1, -1, amount);
+    }
     public bool UseButtonHeld() => false;
     public bool CanRepair(ItemDrop.ItemData item) => false;
     public bool HaveRepairableItems() => false;

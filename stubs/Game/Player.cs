@@ -7,7 +7,8 @@ public class Player : Humanoid
 {
     public bool SetSelectedPiece(Vector2Int p) { return false; }
     public void SetMaxHealth(float health, bool flashBar) { SetMaxHealth(health); }
-    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) { return false; }
+    // The game's check before a craft: at the station the recipe asks for, with the items it takes.
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) { return RequiredCraftingStation(recipe, qualityLevel, true) && HaveRequirementItems(recipe, discover, qualityLevel, amount); }
     public bool m_toggleBlock;
     public float m_cashedInLiquidDepth;
     public bool m_godMode;
@@ -106,7 +107,8 @@ public class Player : Humanoid
     public override void ShowPickupMessage(ItemDrop.ItemData item, int amount) { }
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false) => base.Message(type, msg, amount, icon, priority);
     public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false) => item != null;
-    public Piece GetSelectedPiece() { return null; }
+    private Piece m_stand_selectedPiece;
+    public Piece GetSelectedPiece() { return m_stand_selectedPiece; }
     public void SetPlacementGhostValid(bool valid) { }
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -214,8 +216,14 @@ public class Player : Humanoid
     public bool HaveSeenTutorial(string name) { return false; }
     public void SetSeenTutorial(string name) { }
     public void ShowTutorial(string name, bool force = false) { }
-    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1) { return false; }
-    public bool SetSelectedPiece(Piece p) { return false; }
+    // Whether the pack holds every item of the recipe for this many crafts.
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
+    {
+        foreach (Piece.Requirement r in piece.m_resources)
+            if (r?.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(qualityLevel) * amount) return false;
+        return true;
+    }
+    public bool SetSelectedPiece(Piece p) { m_stand_selectedPiece = p; return p != null; }
     public void SetVisible(bool visible, bool force = false) { }
     public bool StartEmote(string emote, bool oneshot = true) { return false; }
     public void StopEmote() { }
@@ -236,17 +244,33 @@ public class Player : Humanoid
     public void UpdateDodge() { }
     public float GetEquipmentEitrRegenModifier() { return default; }
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack = true, bool replacing = false) { }
-    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1) { }
+    // The game takes each requirement's amount from the pack.
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement r in requirements)
+        {
+            int n = r?.m_resItem != null ? r.GetAmount(qualityLevel) * multiplier : 0;
+            if (n > 0) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, n, itemQuality);
+        }
+    }
     public override void OnDeath() { }
     public override void Awake() { base.Awake(); s_players.Add(this); }
     public void SetControls(Vector3 movedir, bool jump, bool crouch, bool run, bool autoRun, bool dodge, bool block, bool blockHold, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold) { }
-    public bool TryPlacePiece(Piece piece) { return default; }
+    // The game places a piece it has the requirements for and takes them from the pack.
+    public bool TryPlacePiece(Piece piece)
+    {
+        if (!HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        PlacePiece(piece, m_placementGhost != null ? m_placementGhost.transform.position : transform.position, Quaternion.identity);
+        ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
     public bool RemovePiece() { return default; }
     public void UpdatePlacementGhost() { }
     public override float GetBodyArmor() { return default; }
     public void SetCrouch(bool crouch) { }
     public void UpdateCrouch() { }
-    public void UpdatePlacement() { }
+    // The game's placing step: in place mode, Attack places the selected piece.
+    public void UpdatePlacement() { if (InPlaceMode() && GetSelectedPiece() != null && ZInput.GetButtonDown("Attack")) TryPlacePiece(GetSelectedPiece()); }
     public void Load() { }
     public bool InMinorActionSlowdown() { return default; }
     public void UpdateEnvStatusEffects() { }
