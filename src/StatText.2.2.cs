@@ -728,5 +728,114 @@ namespace PassiveTree
             string colour = Helps(c, m.Value) ? good : bad;
             return Clause(DescribeHead(m, v => "<color=" + colour + ">" + v + "</color>"), DescribeTail(m));
         }
+
+        // Describes a stat with its value coloured: good when the change
+        // helps, bad when it hurts.
+        public static string DescribeRich(Stat s, float v, string good, string bad)
+        {
+            Info info = I[s];
+            string col = Helps(s, v) ? good : bad;
+            string std = Standard(s, v, Shown(s), p => "<color=" + col + ">" + p + "</color>");
+            if (std != null) return std;
+            if (Passive.TryGetValue(s, out Func<StatSet, string> prose)) return prose(Bare);
+            if (info.Flag) return WithKey(s, Say(s, info));
+            // The sign is chosen after inversion, but the colour uses the raw value through Helps.
+            float x = info.Invert ? -v : v;
+            // Conversion stats show no plus sign on positive values.
+            string sign = x >= 0 ? (IsConversion(s) ? "" : "+") : "−";
+            string num = Num(Math.Abs(x), info.Pct);
+            string word = Helps(s, v) ? good : bad;
+            // Stats with a "less" wording carry the direction in the sentence, so the number is
+            // unsigned.
+            if (info.Less != null)
+                return string.Format(x >= 0 ? Say(s, info) : SayLess(s, info),
+                    "<color=" + word + ">" + num + "</color>");
+            return string.Format(Say(s, info),
+                "<color=" + word + ">" + sign + num + "</color>");
+        }
+
+        // Describes a stat as a total multiplier (v = 0.25 reads ×1.25).
+        // Same colouring rule as DescribeRich.
+        public static string DescribeRichMore(Stat s, float v, string good, string bad)
+        {
+            string col = Helps(s, v) ? good : bad;
+            string std = Standard(s, v, Form.More, p => "<color=" + col + ">" + p + "</color>");
+            if (std != null) return std;
+            string shown = "<color=" + col + ">×" + (1f + v).ToString("0.##", L.Numbers) + "</color>";
+            if (!I.TryGetValue(s, out Info info)) return FallbackLine(s, v, Form.More);
+            return string.Format(Say(s, info), shown);
+        }
+
+        // A scaling value: linked, coloured, hover tip resolved by Scale.
+        private static string Val(string key, string shown)
+        {
+            // The link id is ScaleKey plus the key; Scale strips that same prefix to resolve the
+            // hover tip.
+            return "<link=\"" + ScaleKey + key + "\"><color=#e8c06a>" + shown + "</color></link>";
+        }
+
+        /// <summary>A stat's scaling value, already wired: callers reach
+        /// for this instead of spelling link strings.</summary>
+        public static string ScaleLink(string key, string shown) => Val(key, shown);
+
+        // A tooltip <link>'s key names a value Scale can resolve, on the
+        // owner's stat set when one is given.
+        public static ScaleTip Scale(string link, StatSet owner)
+        {
+            if (string.IsNullOrEmpty(link) || !link.StartsWith(ScaleKey)) return null;
+            string party = link.Substring(ScaleKey.Length);
+            if (Parts.TryGetValue(party, out Func<StatSet, ScaleTip> tip))
+                return tip(owner ?? Bare);
+            if (party.StartsWith("sigil:", StringComparison.Ordinal))
+                return Loot.BossSigils.Scale(party.Substring("sigil:".Length), owner ?? Bare);
+            // A ratio value's link carries its knob: measured value against
+            // the catalogue default.
+            if (!party.StartsWith("tune:", StringComparison.Ordinal)) return null;
+            // A "tune:" knob may still have its own part resolver, which wins over the catalogue
+            // entry.
+            string knobKey = party.Substring("tune:".Length);
+            if (Parts.TryGetValue(knobKey, out Func<StatSet, ScaleTip> knob))
+                return knob(owner ?? Bare);
+            Tunables.Knob entry = Tunables.Find(knobKey);
+            if (entry == null) return null;
+            // Only "m" and "s" are localised; any other unit is shown as stored, and an empty unit
+            // adds nothing.
+            string unit = entry.Unit == "m" ? " " + L.Id("ui.stats.m", "m")
+                : entry.Unit == "s" ? " " + L.Id("ui.stats.s-2", "s")
+                : string.IsNullOrEmpty(entry.Unit) ? "" : " " + entry.Unit;
+            return new ScaleTip
+            {
+                Title = L.T(entry.Title),
+                Value = Num(Tunables.Of(knobKey), entry.Pct) + unit,
+                Base = Num(entry.Base, entry.Pct) + unit,
+            };
+        }
+
+        // True for stats whose lines are passive prose.
+        public static bool Scales(Stat s) => Passive.ContainsKey(s);
+
+        // Describes a stat for an owner: passives read the owner's set,
+        // everything else the plain description.
+        public static string DescribeFor(Stat s, float v, StatSet owner)
+        {
+            // Passive prose is used only when an owner is given; otherwise the plain description
+            // reads the value passed in.
+            if (owner != null && Passive.TryGetValue(s, out Func<StatSet, string> prose))
+                return prose(owner);
+            return Describe(s, v);
+        }
+
+        // Describes a whole enchantment, lines joined by newline.
+        public static string DescribeAll(IEnumerable<KeyValuePair<Stat, float>> mods)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (KeyValuePair<Stat, float> kv in mods)
+            {
+                // Newlines go only between lines, so an empty sequence yields an empty string.
+                if (sb.Length > 0) sb.Append('\n');
+                sb.Append(Describe(kv.Key, kv.Value));
+            }
+            return sb.ToString();
+        }
     }
 }

@@ -22,25 +22,6 @@ namespace PassiveTree
     public static partial class StatText
     {
         /// <summary>
-        /// Keyed by the text after ScaleKey, or after "tune:"; each entry builds a popup for an
-        /// owner set, and Scale checks it before tunables, so a part named like a tunable wins.
-        /// </summary>
-        private static readonly Dictionary<string, Func<StatSet, ScaleTip>> Parts = new Dictionary<string, Func<StatSet, ScaleTip>>();
-        /// <summary>
-        /// English fallbacks handed to L.Id under "cond." plus the condition name; a condition
-        /// missing here makes ConditionText return an empty string.
-        /// </summary>
-        private static readonly Dictionary<Condition, string> condText = new Dictionary<Condition, string>();
-        /// <summary>
-        /// Canonical stats, compared after Attrs.Canon, whose full-resource state gates are worded
-        /// as "if started at full ..." by StartedFull.
-        /// </summary>
-        private static readonly HashSet<Stat> ActionStats = new HashSet<Stat>();
-
-        /// <summary>What pairs each attribute with the damage skill it feeds.</summary>
-        public static readonly (Stat attr, Stat damage, float coef)[] AttrGrants = new (Stat attr, Stat damage, float coef)[0];
-
-        /// <summary>
         /// In AttrForms, group 1 is the attribute word and group 2 the text that is kept only while
         /// that attribute has not been renounced.
         /// </summary>
@@ -55,11 +36,6 @@ namespace PassiveTree
         /// throws KeyNotFoundException.
         /// </summary>
         private static readonly Dictionary<string, string> AttrEnglish = new Dictionary<string, string>();
-        /// <summary>
-        /// Sets how steeply attribute points raise SkillCenter: at exactly 100 points the power
-        /// term is 1, so the centre is SkillBase × (1 + AttrCoef).
-        /// </summary>
-        public static readonly float AttrCoef;
         /// <summary>
         /// PhraseFor scans these in order and returns the first match, so for one stat a phrase
         /// with a specific form or sign must come before one with Native form or sign 0.

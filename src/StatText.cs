@@ -20,52 +20,10 @@ namespace PassiveTree
     public static partial class StatText
     {
         /// <summary>
-        /// Format entry per stat. A stat missing here is written by FallbackLine in DescribeOwn,
-        /// gets "Node" from ShortName and gets an empty tuple from FormatInfo.
-        /// </summary>
-        private static readonly Dictionary<Stat, StatText.Info> I = new Dictionary<Stat, StatText.Info>();
-        /// <summary>
-        /// Tag list per stat, read through Tags, which returns a fresh empty array for stats with
-        /// no entry.
-        /// </summary>
-        private static readonly Dictionary<Stat, string[]> T = new Dictionary<Stat, string[]>();
-        /// <summary>
-        /// Cap per stat as read by Clamp and OverCap. A positive cap is an upper bound, a negative
-        /// cap is a lower bound, and zero or no entry means uncapped.
-        /// </summary>
-        private static readonly Dictionary<Stat, float> C = new Dictionary<Stat, float>();
-        /// <summary>
-        /// Default ability wording per stat. IsAbility also requires the stat to be a flag or to
-        /// have a Passive sentence, so an entry alone is not enough.
-        /// </summary>
-        private static readonly Dictionary<Stat, string> A = new Dictionary<Stat, string>();
-        /// <summary>
-        /// Stats for which a smaller value is the better one, as Helps and Lowers read it.
-        /// </summary>
-        private static readonly HashSet<Stat> Lower = new HashSet<Stat>();
-        /// <summary>
         /// For these stats, a Mod whose Overs include Self counts as helping when negative,
         /// whatever Lower says.
         /// </summary>
         private static readonly HashSet<Stat> OnBearer = new HashSet<Stat>();
-        /// <summary>
-        /// ScalesBase returns true for members, unless the stat is also in NoBase, which is checked
-        /// first.
-        /// </summary>
-        private static readonly HashSet<Stat> WholeValue = new HashSet<Stat>();
-        private static readonly HashSet<Stat> NoBase = new HashSet<Stat>();
-        private static readonly Dictionary<string, string> TagNames = new Dictionary<string, string>();
-        /// <summary>
-        /// Stats whose format string takes the raw formatted number with no added plus sign;
-        /// Standard also skips them.
-        /// </summary>
-        private static readonly HashSet<Stat> OwnPhrase = new HashSet<Stat>();
-        /// <summary>
-        /// Stats written as a fixed sentence built from Bare; the modifier value plays no part in
-        /// the text.
-        /// </summary>
-        private static readonly Dictionary<Stat, Func<StatSet, string>> Passive = new Dictionary<Stat, Func<StatSet, string>>();
-        private static readonly StatSet Bare;
 
         /// <summary>
         /// P, F and Flag differ only in whether the entry is a percent or a flag; none of them sets

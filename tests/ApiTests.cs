@@ -164,7 +164,7 @@ public class ApiTests
     public void AttributesGemsAndWeaponTypesAnswer()
     {
         Game.Start();
-        Assert.Equal("+10 max health", Api.Attributes.Describe(new Api.AttributeRow { Attribute = "MaxHealthFlat", Value = 10, Form = "flat" }));
+        Assert.Equal("+10 maximum health", Api.Attributes.Describe(new Api.AttributeRow { Attribute = "MaxHealthFlat", Value = 10, Form = "flat" }));
         Assert.Equal("", Api.Attributes.Describe(new Api.AttributeRow { Attribute = "NoSuchStat", Value = 10 }));
         Assert.Equal(Api.GemRole.Effect, Api.Gems.Find("curse-elements").Role);
         Assert.Null(Api.Gems.Find("no-such-gem"));
