@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace PassiveTree.Tests;
@@ -12,7 +13,9 @@ public class StatTextTests
     public void AStatRowReadsTheTableWording()
     {
         Game.Start();
-        Assert.Equal("+12% axe swing speed for 2 s after hitting a tree", StatText.DescribeMod(new Mod(Stat.WoodcuttingSpeedPct, 0.12f)));
+        string line = StatText.DescribeMod(new Mod(Stat.WoodcuttingSpeedPct, 0.12f));
+        // The wiki links its terms inside the line; the words stand as the table says.
+        Assert.Equal("+12% axe swing speed for 2 s after hitting a tree", Regex.Replace(line, "<[^>]*>", ""));
     }
 
     // Damage taken is held at the table's cap.
