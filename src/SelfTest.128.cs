@@ -452,5 +452,17 @@ namespace PassiveTree {
       // Any part other than "frost" reads fire damage.
       return run.part == "frost" ? dmg.m_frost : dmg.m_fire;
     }
+    internal static List<Plant> PlantsNear(Vector3 c, float step) {
+      var near = new List<Plant>();
+      // Reach is 1.6 steps; for example, a step of 2 gives a reach of 3.2.
+      float reach = step * 1.6f;
+      foreach (var pl in UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None)) {
+        if (pl == null) continue;
+        // Height is zeroed, so only horizontal distance counts.
+        var d = pl.transform.position - c; d.y = 0;
+        if (d.magnitude <= reach) near.Add(pl);
+      }
+      return near;
+    }
   }
 }

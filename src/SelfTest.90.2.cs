@@ -115,44 +115,6 @@ namespace PassiveTree
       return list;
     }
 
-    internal static string DescribeBed(List<Plant> list, Vector3 c, float angle, float step,
-      out bool tagsOk, out int offGrid)
-    {
-      // An empty list never passes the tag check, so a bed where nothing was planted reports
-      // failure and not a vacuous pass.
-      tagsOk = list.Count > 0;
-      offGrid = 0;
-      // Undoing the bed's yaw puts each plant in the bed's own axes, where grid rows lie along x
-      // and z.
-      var inv = Quaternion.Inverse(Quaternion.Euler(0f, angle, 0f));
-      var words = new List<string>();
-      foreach (var pl in list)
-      {
-        var zdo = pl.m_nview != null && pl.m_nview.IsValid() ? pl.m_nview.GetZDO() : null;
-        // -1 means no tag was found, either because the plant has no valid network view or because
-        // the key is unset. Any negative tag fails the tag check.
-        float tag = zdo != null ? zdo.GetFloat("PT_BedAngle", -1f) : -1f;
-        words.Add(tag.ToString("0.#"));
-        if (tag < 0f || AngleGap(tag, angle) > 0.5f) tagsOk = false;
-        var local = inv * (pl.transform.position - c); local.y = 0f;
-        // In grid steps, a plant sits on the grid when both indices are within 0.1 of a whole
-        // number. With step 2, a local x of 4.1 gives 2.05, which is on grid; 4.3 gives 2.15,
-        // which is off.
-        float ix = local.x / step, iz = local.z / step;
-        if (Mathf.Abs(ix - Mathf.Round(ix)) > 0.1f || Mathf.Abs(iz - Mathf.Round(iz)) > 0.1f)
-          offGrid++;
-      }
-      return string.Join("/", words.ToArray());
-    }
-
-    internal static float AngleGap(float x, float y)
-    {
-      // Folds both angles into 0..90 so headings a quarter turn apart compare as equal. The gap is
-      // the shorter way round: 10 and 85 give 75 apart and a gap of 15.
-      float d = Mathf.Abs(Mathf.Repeat(x, 90f) - Mathf.Repeat(y, 90f));
-      return Mathf.Min(d, 90f - d);
-    }
-
     // Distinct owner ids of the prefixes, postfixes, transpilers and
     // finalizers on a method.
     internal static string PatchOwners(MethodBase m)
@@ -174,17 +136,6 @@ namespace PassiveTree
       if (piece != null) piece.SetCreator(run.p.GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
       return go;
     }
-
-    internal static string AttrWord(Stat s) => s switch
-    {
-      Stat.AttrMight => "strength",
-      Stat.AttrFinesse => "dexterity",
-      Stat.AttrSpirit => "intelligence",
-      _ => "?"
-    };
-
-    internal static string AttrArmsText(Stat st) => (string)AccessTools.Method(typeof(TreeWindow), "AttrArms")
-      .Invoke(null, new object[] { st });
 
     static void Report(string what, bool ok, string got, ref vk run)
     {
