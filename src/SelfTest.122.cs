@@ -164,11 +164,19 @@ namespace PassiveTree {
       gate.Setup(Encounters.Halls.Theme.Forest, 0, site);
       return gate;
     }
+    /// <summary>
+    /// Parses the quit field. A missing key is read as an empty string.
+    /// </summary>
+    internal static List<long> QuitIds(ZDO z) => Encounters.HallMaps.HallMapRun.Ids(z.GetString("hm.quit", ""));
     internal static Vector3 PlayerPos() => Player.m_localPlayer.transform.position;
     /// <summary>
     /// Falls back to the WearNTear default health when the ZDO has no stored value.
     /// </summary>
     internal static float PieceHealth(GameObject g) => g.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, g.GetComponent<WearNTear>().m_health);
+    /// <summary>
+    /// Only keys with the PT_HallRoomU_ prefix count, each weighted by its value.
+    /// </summary>
+    internal static int UniqueRoomCount(Dictionary<string, int> g) => g.Where(kv => kv.Key.StartsWith("PT_HallRoomU_")).Sum(kv => kv.Value);
     /// <summary>Drop any cached session for the restart gate, reopen the window on it and wait until
     /// its session is loaded.</summary>
     internal static IEnumerator OpenFreshSession() {
@@ -202,6 +210,11 @@ namespace PassiveTree {
     /// </summary>
     internal static Sprite ItemIcon(string id) => ObjectDB.instance.GetItemPrefab(id)?.GetComponent<ItemDrop>()?.m_itemData.GetIcon();
 
+    /// <summary>
+    /// The prefix also matches PT_HallRoomU_ keys, so this total includes the unique rooms.
+    /// </summary>
+    internal static int RoomCount(Dictionary<string, int> g) => g.Where(kv => kv.Key.StartsWith("PT_HallRoom")).Sum(kv => kv.Value);
+
     /// <summary>Count and log one verdict; a failure also bumps the console-wide failure counter.</summary>
     private static void MarkConsoleLine(string what, bool good, string why, ref ccw a) {
       // Passes increment a.ok. Failures increment both a.bad and the shared acBad.
@@ -232,6 +245,26 @@ namespace PassiveTree {
     /// </summary>
     internal static int GateRuneCount() => ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems()
       .Where(i => i?.m_dropPrefab != null && i.m_dropPrefab.name == "PT_RuneOpenGate").Sum(i => i.m_stack);
+    /// <summary>Leave the run and wait until the player is back below 3000 m and done teleporting.</summary>
+    internal static IEnumerator LeaveRun(Encounters.Halls.HallsRun run) {
+      Encounters.Halls.HallsUse.Leave(run, Player.m_localPlayer);
+      // Both conditions must hold: the player is below 3000 m and not teleporting. The 60 bounds
+      // how long the wait may take.
+      yield return Until(() => Player.m_localPlayer.transform.position.y < 3000f && !Player.m_localPlayer.IsTeleporting(), 60f);
+      yield return W(1.0f);
+    }
+    /// <summary>Enter the gate, optionally as a fresh opening, and wait until the hop has finished.</summary>
+    internal static IEnumerator EnterGate(Encounters.Halls.HallsGate g, bool fresh = true) {
+      // lastSaid is cleared before entering, so any value found afterwards was set after this
+      // call.
+      Encounters.Halls.HallsUI.lastSaid = null;
+      Encounters.Halls.HallsGate.Enter(g, Player.m_localPlayer, fresh);
+      // A fixed delay runs first, before the teleport check, then a further settle after
+      // teleporting ends.
+      yield return W(4.0f);
+      yield return Until(() => !Player.m_localPlayer.IsTeleporting(), 30f);
+      yield return W(1.5f);
+    }
     /// <summary>
     /// Unlike the other Mark helpers, the verdict goes before the text as a PASS or FAIL prefix.
     /// </summary>
@@ -275,6 +308,11 @@ namespace PassiveTree {
       // An empty sample gives 0 rather than dividing by zero.
       return n > 0 ? (float)(s / n) : 0;
     }
+    /// <summary>
+    /// p95 is the element at index floor(count × 0.95) of the sorted list. Example: 100 samples
+    /// gives index 95, and 20 samples gives index 19, the maximum.
+    /// </summary>
+    internal static string FrameStats(List<float> l) => $"avg {l.Average():0.0} ms, p95 {l.OrderBy(x => x).ElementAt((int)(l.Count * .95f)):0.0} ms";
     internal static string LodReport(GameObject g) {
       var lg = g.GetComponentInChildren<LODGroup>(true); if (lg == null) return "no LOD group";
       var ls = lg.GetLODs();
@@ -303,6 +341,7 @@ namespace PassiveTree {
     /// </summary>
     internal static int RunZdoCount() { var l=new List<ZDO>(); int c=0; do{} while(!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PoV_HallsRun",l,ref c)); return l.Count; }
     internal static int GateZdoCount() { var l=new List<ZDO>(); int c=0; do{} while(!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PoV_HallsGate",l,ref c)); return l.Count; }
+    internal static int TransformCount() => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Length;
     internal static Dictionary<string,int> TransformsByRoot() {
       var by = new Dictionary<string,int>();
       foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)) {
