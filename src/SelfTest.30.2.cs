@@ -10,6 +10,50 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
+        // what is actually between the viewer and the new door, found live: nearby renderers plus anything
+        // whose bounds the camera ray passes through, so the camera is asked, not assumed
+        private static List<Renderer> ClearView(Transform gate, Vector3 cam, Vector3 door)
+        {
+            var hid = new List<Renderer>();
+            var toGate = door - cam;
+            var dist = toGate.magnitude;
+            var lineOfSight = new Ray(cam, toGate / dist);
+            foreach (var r in Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
+            {
+                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
+                if (r.transform.IsChildOf(gate)) continue;          // our own stone
+                if (r is ParticleSystemRenderer) continue;
+                // the terrain is left as it is
+                if (r.GetComponentInParent<Heightmap>() != null) continue;
+                var b = r.bounds;
+                // Only boxes whose centre lies within 90 m of the camera are looked at, which
+                // keeps the scan local.
+                if ((b.center - cam).sqrMagnitude > 90f * 90f) continue;
+                // A box only counts as in the line if the ray reaches it more than 1 m before the
+                // door. Objects right at the door, such as its surround, stay visible.
+                bool inLine = b.IntersectRay(lineOfSight, out var lineToBox) && lineToBox < dist - 1f;
+                // Renderers within 2.5 m of the camera are hidden even when off the line, since
+                // they can fill the near edge of the frame.
+                bool around = b.SqrDistance(cam) < 2.5f * 2.5f;
+                if (inLine || around)
+                {
+                    // The renderer is only disabled, not destroyed, so Restore can switch it back
+                    // on. Callers must pass the returned list to Restore.
+                    r.enabled = false;
+                    hid.Add(r);
+                }
+            }
+            if (hid.Count > 0)
+                Line("    hidden in front of the door: " + string.Join(AgComma, hid.Select(r => r.name).Distinct().Take(8)) + (hid.Count > 8 ? " ..." : "") + $" ({hid.Count})");
+            return hid;
+        }
+
+        private static void Restore(List<Renderer> hid)
+        {
+            if (hid == null) return;
+            // Entries destroyed in the meantime compare equal to null and are skipped.
+            foreach (var r in hid) if (r != null) r.enabled = true;
+        }
 
         /// <summary>Is this one door on the picture, and does it stand out from what is around it? The
         /// screenshot is the ground truth that the door is there at all. The brightness spread of the whole
