@@ -533,12 +533,6 @@ namespace PassiveTree
             return GemPlayer.State.At(c)?.Iid;
         }
 
-        internal static void jmm(string s)
-        {
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, s, 0, null, false, true);
-            Line("  show: " + s);
-        }
-
         static void jmn(bool ok, string text, ref SelfTest.aqw scope)
         {
             if (!ok) scope.bad++;
