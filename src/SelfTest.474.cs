@@ -21,6 +21,118 @@ namespace PassiveTree
     public static partial class SelfTest
     {
 
+        private static IEnumerator T1234Step(Player p)
+        {
+            ErrStart();
+            Clear(p);
+            RcRelease();
+
+            // T12.34 - Barbed Riposte: with a shield equipped, a greydwarf takes the thorns of a late block and then of a parry,
+            // once without and once with the mastery. Without it the parry response equals a block; with it the response is 250%.
+            int bad = 0;
+            // Local function that captures bad, so every failed check in this method raises the
+            // count reported in the final line.
+            void Check(string what, bool ok, string detail)
+            {
+                if (!ok) bad++;
+                Line("  t1234 " + what + ": " + detail + (ok ? "" : "  ! FAIL"));
+            }
+
+            // The shield is equipped before the spawn so that both the block hit and the parry hit
+            // below go through a shield.
+            ItemDrop.ItemData s0 = Give(p, "ShieldBronzeBuckler");
+            p.EquipItem(s0, true);
+            yield return RcWait(0.4f);
+            // spawn position in front of the player
+            Vector3 fwd = Fwd(p);
+            Vector3 dest = p.transform.position + fwd * 1.6f;
+            // Spawn returns a list, and an empty list means nothing appeared, so the test ends
+            // early with only a SKIP line.
+            var list = Spawn("Greydwarf", new[] { dest });
+            if (list.Count == 0)
+            {
+                Line("  t1234 SKIP: no greydwarf");
+                yield break;
+            }
+            yield return RcWait(ArenaFlat);
+            Still(list);
+            // The mastery row applies only to Subject.ParryResponse, so it should change the parry
+            // measurement and leave the block measurement alone.
+            Mod mas = new(Stat.Thorns, 1.5f, true) { Overs = new[] { Subject.ParryResponse } };
+            // These rows are the same in both passes, and the second pass only adds mas, so any
+            // change between res[0] and res[1] comes from mas.
+            var guard = new List<Mod>
+            {
+                new Mod(Stat.Thorns, 20f, false) { Form = Form.Flat },
+                Off(Stat.ParryDoubleThorns),
+                Off(Stat.ParryThorns),
+                Off(Stat.ParryStunArea),
+                Off(Stat.ShieldBlockThorns),
+            };
+            // Every array is indexed by pass: 0 is without the mastery and 1 is with it.
+            float[] res = new float[2], exp = new float[2], blk = new float[2], rec = new float[2];
+            bool[] hit = new bool[2];
+            for (int c = 0; c < 2; c++)
+            {
+                Rows(Quiet(c == 0 ? guard.ToArray() : guard.Concat(new[] { mas }).ToArray()));
+                yield return RcWait(0.4f);
+                // Read after the wait so the stats reflect the rows just applied for this pass.
+                var set = Progress.Current.Stats;
+                // first a late block (parry window over, block window open) and then a parry (parry window open),
+                // each against a freshly healed greydwarf starting from the same spot.
+                Put(list[0], dest, p);
+                list[0].SetHealth(5000f);
+                yield return RcWait(ArenaBumpsMax);
+                float b0 = list[0].GetHealth();
+                // The final argument, 1 here and 2 below, is what separates the late-block hit
+                // from the parry hit in this test.
+                Take(p, list[0], 10f, 1);
+                yield return RcWait(ArenaBumpsMax);
+                blk[c] = b0 - list[0].GetHealth();
+                // The pause separates the block from the parry, so damage from one is not counted
+                // in the other's measurement.
+                yield return RcWait(2.5f);
+                Put(list[0], dest, p);
+                list[0].SetHealth(5000f);
+                yield return RcWait(ArenaBumpsMax);
+                float b1 = list[0].GetHealth();
+                Take(p, list[0], 10f, 2);
+                // Structural assertion on the parry path itself (independent of the stat's value):
+                // the 'Parry' event must have fired for this hit.
+                hit[c] = Events.Since(Trigger.Parry) < 0.05f;
+                yield return RcWait(ArenaBumpsMax);
+                rec[c] = b1 - list[0].GetHealth();
+                yield return RcWait(2.5f);
+                // Mathf.Max keeps the division finite when the block did no damage. For example, a
+                // block loss of 20 and a parry loss of 50 give a ratio of 2.5.
+                res[c] = rec[c] / Mathf.Max(0.01f, blk[c]);
+                // the expected ratio as the formulas give it: the parry response times the parry-window base
+                // over the block response times the block-window base.
+                exp[c] = Combat.Thorns.ResponseMultiplier(true, true, true, set) * Combat.Thorns.WindowBase(set, true) /
+                         Mathf.Max(0.01f, Combat.Thorns.ResponseMultiplier(true, true, false, set) * Combat.Thorns.WindowBase(set, false));
+                Line(string.Format("  t1234 {0}: thorns {1:0.#}, parry-window base {2:0.#}, block-window base {3:0.#}; ", c == 0 ? "without" : "with Barbed Riposte", Combat.Thorns.Amount(set), Combat.Thorns.WindowBase(set, true), Combat.Thorns.WindowBase(set, false))
+                   + string.Format("greydwarf lost on late block {0:0.#}, on parry (parry {1}) {2:0.#}, ratio {3:0.00} (formula {4:0.00})", blk[c], B(hit[c]), rec[c], res[c], exp[c]));
+                set = null;
+            }
+
+            Check("parry registered", hit[0] && hit[1], B(hit[0]) + "/" + B(hit[1]) + " (expected True/True)");
+            // A block that landed no thorns would make res meaningless, so this check guards the
+            // two ratio checks after it.
+            Check("block thorns landed", blk[0] > 0f && blk[1] > 0f, string.Format("{0:0.#}/{1:0.#} (expected > 0)", blk[0], blk[1]));
+            Check("without the mastery the parry response equals a block", Mathf.Abs(res[0] - 1f) < 0.15f, string.Format("ratio {0:0.00} (expected ~1.00)", res[0]));
+            // Passing needs both the measured ratio near 2.5, with ArenaBumpsMax as the tolerance,
+            // and the formula ratio within 0.05 of 2.5.
+            Check("with Barbed Riposte the parry response is 250%", Mathf.Abs(res[1] - 2.5f) < ArenaBumpsMax && Mathf.Abs(exp[1] - 2.5f) < 0.05f, string.Format("measured {0:0.00}, formula {1:0.00} (expected ~2.50)", res[1], exp[1]));
+
+            // Applying an empty set of rows removes this test's mods before the greydwarf is
+            // removed and the shield is unequipped.
+            Rows(Array.Empty<Mod>());
+            Gone(list);
+            RcRelease();
+            if (s0 != null) p.UnequipItem(s0, true);
+            Line(string.Format("  t1234 Barbed Riposte: {0} failed check(s); errors in log: {1}", bad, ErrStop()));
+        }
+
         /// <summary>
         /// T12.37 - Skill limits for vanilla skills: the rules of the limits window must drive the skill system itself -
         /// a frozen skill does not gain, a capped skill stops at its cap, and a reset of all rules lets a skill grow again.
