@@ -463,32 +463,6 @@ namespace PassiveTree
             Line("  " + text + (!ok ? "  ! FAIL" : ""));
         }
 
-        /// <summary>The phrase a key renders in this language, placeholders removed, in lower case.</summary>
-        internal static string jme(string key, string en)
-        {
-            // Only {0} and {1} are cut, so "{0} increased" becomes "increased".
-            return L.Id(key, en).Replace("{0}", "").Replace("{1}", "").Trim().ToLowerInvariant();
-        }
-
-        internal static Mod jmf(Stat s, float v, params Subject[] o)
-        {
-            // The subject array is kept even when empty.
-            return new Mod(s, v) { Overs = o };
-        }
-
-        internal static Mod jmg(Mod m)
-        {
-            // Changes the Mod in place and returns it, so calls chain, as in jmg(jlx(...)).
-            m.Form = Form.More;
-            return m;
-        }
-
-        internal static Mod jmh(Mod m)
-        {
-            m.Form = Form.Flat;
-            return m;
-        }
-
         static void jmi(string name, string id, string word, string number, ref SelfTest.aqg scope)
         {
             string label = scope.view.RowLabel(id), value = scope.view.RowValue(id);
