@@ -4,7 +4,8 @@
  * pool, and checks that flint and iron gear stay closed. It counts failures in exBad and then puts
  * back the player's known materials. T2191Eye sockets a rolled jewel, buys nodes through the
  * portal it opens and saves. It then rebuilds the tree, loads, prunes copies of the state and
- * removes the jewel, checking the purchase after each step.
+ * removes the jewel, checking the purchase after each step. T2191Eye stands in SelfTest.T2191Eye.cs,
+ * which stays out of the build (its checks Traveling and Describe are lost).
  */
 using System;
 using System.Linq;
