@@ -512,9 +512,10 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// Runs one scenario by its name: "t1223" runs T1223Step, "sheetloadout2" SheetLoadout2Step (case and '-' do not
-    /// count). What follows an '=' goes to a step that takes a string, or a bool ("1" or "true"). A name with no step
-    /// prints "name: UNKNOWN", which the list's summary check reads.
+    /// Runs one scenario by its name: "t1223" runs T1223Step, "sheetloadout2" SheetLoadout2Step, and a scenario whose
+    /// method has no "Step" ending by that name itself, "shields1018" Shields1018 (case and '-' do not count). What
+    /// follows an '=' goes to a step that takes a string, or a bool ("1" or "true"). A name with no step prints
+    /// "name: UNKNOWN", which the list's summary check reads.
     /// </summary>
     static IEnumerator RunOne(Player p, string arg)
     {
@@ -522,9 +523,10 @@ public static partial class SelfTest
         var eq = s.IndexOf('=');
         var name = eq < 0 ? s : s.Substring(0, eq);
         var val = eq < 0 ? null : s.Substring(eq + 1);
-        var step = typeof(SelfTest).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-            .FirstOrDefault(m => typeof(IEnumerator).IsAssignableFrom(m.ReturnType)
-                && string.Equals(m.Name, name.Replace("-", "") + "Step", StringComparison.OrdinalIgnoreCase));
+        var steps = typeof(SelfTest).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            .Where(m => typeof(IEnumerator).IsAssignableFrom(m.ReturnType)).ToList();
+        var step = steps.FirstOrDefault(m => string.Equals(m.Name, name.Replace("-", "") + "Step", StringComparison.OrdinalIgnoreCase))
+            ?? steps.FirstOrDefault(m => string.Equals(m.Name, name.Replace("-", ""), StringComparison.OrdinalIgnoreCase));
         if (step == null) { Line(name + ": UNKNOWN (no such step)"); yield break; }
         var args = step.GetParameters().Select(x =>
             x.ParameterType == typeof(Player) ? p :

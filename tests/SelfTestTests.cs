@@ -42,6 +42,14 @@ public class SelfTestTests
     }
 
     [Fact]
+    public void AStepPutBackFromARepeatRunsByItsName()
+    {
+        var report = Run("newtry:t1192");
+        Assert.DoesNotContain("UNKNOWN", report);
+        Assert.Contains("t1192 attribute icons:", report);
+    }
+
+    [Fact]
     public void AnUnknownStepIsReportedAsUnknown()
     {
         Assert.Contains("nosuchthing: UNKNOWN", Run("newtry:nosuchthing"));
