@@ -18,7 +18,6 @@ using UnityEngine;
 
 namespace PassiveTree {
     public static partial class SelfTest {
-
         /// <summary>The phrase a key renders in this language, placeholders removed, in lower case.</summary>
         internal static string jme(string key, string en)
         {

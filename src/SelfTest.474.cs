@@ -20,7 +20,6 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-
         private static IEnumerator T1234Step(Player p)
         {
             ErrStart();

@@ -22,7 +22,6 @@ namespace PassiveTree;
 /// <summary>Tests that spawn something in play and check what it does.</summary>
 public static partial class SelfTest
 {
-
     /// <summary>
     /// Gives and places six items, either into named equipment cells or, for the null cell, worn
     /// from the hand. It then opens a workbench on the upgrade tab and upgrades each item through

@@ -14,7 +14,6 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-
     static IEnumerator ShipStep(Player p)
     {
         ErrStart();
