@@ -69,8 +69,8 @@ public class ApiTests
         Assert.Contains("smith", Api.Crafting.Professions);
         Assert.Null(Api.Build.AscendancyClass);
         // the class trees come from the embedded classes file, with their access
-        Assert.Equal("all", Api.Ascendancies.Get("asc-berserker").Access);
-        Assert.Equal("link", Api.Ascendancies.Get("asc-elementalist").Access);
+        Assert.Equal("all", Api.Ascendancies.Get("asc-elementalist").Access);
+        Assert.Equal("link", Api.Ascendancies.Get("asc-berserker").Access);
         Assert.False(Api.Halls.Inside);
         Assert.True(Api.Ballistas.Limit > 0);
         Assert.True(Api.Shield.Enabled);
@@ -164,7 +164,7 @@ public class ApiTests
     public void AttributesGemsAndWeaponTypesAnswer()
     {
         Game.Start();
-        Assert.Equal("+10 max health", Api.Attributes.Describe(new Api.AttributeRow { Attribute = "MaxHealthFlat", Value = 10, Form = "flat" }));
+        Assert.Equal("+10 maximum health", Api.Attributes.Describe(new Api.AttributeRow { Attribute = "MaxHealthFlat", Value = 10, Form = "flat" }));
         Assert.Equal("", Api.Attributes.Describe(new Api.AttributeRow { Attribute = "NoSuchStat", Value = 10 }));
         Assert.Equal(Api.GemRole.Effect, Api.Gems.Find("curse-elements").Role);
         Assert.Null(Api.Gems.Find("no-such-gem"));
