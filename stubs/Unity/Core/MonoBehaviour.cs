@@ -161,15 +161,17 @@ namespace UnityEngine
 
     public static class Stub
     {
-        static IEnumerable<MonoBehaviour> Running() => Object.s_all.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToList();
+        // Only behaviours whose type has the frame's message take part: the rest do nothing in it.
+        static bool Has(MonoBehaviour b, string message) => Runtime.Find(b.GetType(), message, false) != null;
+        static IEnumerable<MonoBehaviour> Running(Func<MonoBehaviour, bool> which) => Object.s_all.OfType<MonoBehaviour>().Where(b => which(b) && b.isActiveAndEnabled).ToList();
 
         public static void Frame(float dt = 1f / 60f, params KeyCode[] held)
         {
             Time.Advance(dt);
             Input.SetHeld(held);
-            foreach (var b in Running())
+            foreach (var b in Running(x => !x.m_started && (Has(x, "Start") || Has(x, "Update") || Has(x, "LateUpdate"))))
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; if (Runtime.Call(b, "Start") is IEnumerator e) b.StartCoroutine(e); }
-            foreach (var b in Running()) if (b.isActiveAndEnabled && b.m_started) Runtime.Call(b, "Update");
+            foreach (var b in Running(x => x.m_started && Has(x, "Update"))) if (b.isActiveAndEnabled && b.m_started) Runtime.Call(b, "Update");
             foreach (var i in Runtime.s_invokes.ToList())
             {
                 if (!Object.Alive(i.m_owner)) { Runtime.s_invokes.Remove(i); continue; }
@@ -182,7 +184,7 @@ namespace UnityEngine
                 if (!Object.Alive(c.m_owner) || !c.m_owner.gameObject.activeInHierarchy) { Runtime.s_coroutines.Remove(c); continue; }
                 c.Step();
             }
-            foreach (var b in Running()) if (b.isActiveAndEnabled && b.m_started) Runtime.Call(b, "LateUpdate");
+            foreach (var b in Running(x => x.m_started && Has(x, "LateUpdate"))) if (b.isActiveAndEnabled && b.m_started) Runtime.Call(b, "LateUpdate");
             foreach (var d in Runtime.s_later.ToList()) if (Time.time >= d.Item2) { Runtime.s_later.Remove(d); Object.Destroy(d.Item1); }
         }
     }
