@@ -211,33 +211,6 @@ public class DataKeysHandlersTests
     static ItemDrop.ItemData used;
     static void Used(ItemDrop.ItemData item) => used = item;
 
-    // T2: the trigger file arms the equipment self-check; it starts and reports its steps. (The stand-in
-    // world has neither the game's inventory screen nor the bronze set, so the run ends at step 1.)
-    [Fact]
-    public void EquipmentSelfCheckStartsAndReports()
-    {
-        Game.Start();
-        var trigger = Path.Combine(BepInEx.Paths.ConfigPath, "veq-selftest.txt");
-        File.WriteAllText(trigger, "");
-        var inv = Me.GetInventory();
-        var kept = inv.m_inventory.ToList();
-        var data = new System.Collections.Generic.Dictionary<string, string>(Me.m_customData);
-        var log = "";
-        try
-        {
-            for (int i = 0; i < 60 && !log.Contains("[check] =="); i++) log += Game.Capture(() => Stub.Frame(0.5f));
-            Assert.Contains("[check] inventory ", log);
-            Assert.Contains("[check] == 1. Tab", log);
-        }
-        finally
-        {
-            File.Delete(trigger);
-            inv.m_inventory.Clear(); inv.m_inventory.AddRange(kept); inv.Changed();
-            Me.m_customData = data;
-            Me.SetGodMode(false);
-        }
-    }
-
     // G1-G48: each group's handler is joined to its host at the start, under the plug-in's Harmony id.
     [Theory]
     [InlineData("G1", "Pickable", "Interact", "XpSources+Pickable_Interact_Xp")]

@@ -13,6 +13,10 @@ public class ScreenTests
     static Transform Find(Transform t, string name) =>
         t.GetComponentsInChildren<Transform>(true).FirstOrDefault(c => c.name == name);
 
+    /// <summary>A button by its label: the plug-in's own (Btn_label) or a copy of the game's that a screen wears.</summary>
+    static Transform Button(Transform t, string label) => Find(t, "Btn_" + label) ?? t.GetComponentsInChildren<UnityEngine.UI.Button>(true)
+        .FirstOrDefault(b => b.GetComponentInChildren<TMP_Text>(true)?.text == label)?.transform;
+
     static string Text(Transform t, string name) => Find(t, name).GetComponent<TMP_Text>().text;
 
     static void Click(Transform t, bool right = false)
@@ -37,72 +41,16 @@ public class ScreenTests
         Assert.False(TreeWindow.IsOpen);
     }
 
-    /// <summary>The game's inventory screen as its prefab holds it (the members the plug-in reads), made
-    /// when the game would make it; the caller destroys it.</summary>
+    /// <summary>The game's inventory screen, as the start holds it.</summary>
     static InventoryGui GameInventory()
     {
-        var go = new GameObject("InventoryGui");
-        go.SetActive(false);
-        go.AddComponent<Canvas>();
-        var gui = go.AddComponent<InventoryGui>();
-        gui.m_animator = go.AddComponent<Animator>();
-        RectTransform Rt(string n, Transform parent) { var g = new GameObject(n); g.transform.SetParent(parent, false); return g.AddComponent<RectTransform>(); }
-        T On<T>(string n, Transform parent) where T : Component => Rt(n, parent).gameObject.AddComponent<T>();
-        UnityEngine.UI.Button Btn(string n, Transform parent) { var b = On<UnityEngine.UI.Button>(n, parent); b.gameObject.AddComponent<UnityEngine.UI.Image>(); On<TextMeshProUGUI>("Text", b.transform); return b; }
-        var root = Rt("root", go.transform);
-        gui.m_player = Rt("Player", root);
-        gui.m_container = Rt("Container", root);
-        gui.m_crafting = Rt("Crafting", root);
-        gui.m_info = Rt("Info", root);
-        gui.m_playerGrid = On<InventoryGrid>("PlayerGrid", gui.m_player);
-        gui.m_playerGrid.m_gridRoot = Rt("Root", gui.m_playerGrid.transform);
-        gui.m_containerGrid = On<InventoryGrid>("ContainerGrid", gui.m_container);
-        gui.m_containerGrid.m_gridRoot = Rt("Root", gui.m_containerGrid.transform);
-        gui.m_weight = On<TextMeshProUGUI>("Weight", gui.m_player);
-        gui.m_armor = On<TextMeshProUGUI>("Armor", gui.m_player);
-        gui.m_containerName = On<TextMeshProUGUI>("ContainerName", gui.m_container);
-        gui.m_dropButton = Btn("drop_button", gui.m_container);
-        gui.m_stackAllButton = Btn("stack_button", gui.m_container);
-        gui.m_tabCraft = Btn("TabCraft", gui.m_crafting);
-        gui.m_tabUpgrade = Btn("TabUpgrade", gui.m_crafting);
-        gui.m_craftButton = Btn("craft_button", gui.m_crafting);
-        gui.m_repairButton = Btn("repair_button", gui.m_crafting);
-        gui.m_variantButton = Btn("variant_button", gui.m_crafting);
-        gui.m_recipeListRoot = Rt("RecipeList", gui.m_crafting);
-        gui.m_recipeIcon = On<UnityEngine.UI.Image>("RecipeIcon", gui.m_crafting);
-        gui.m_recipeName = On<TextMeshProUGUI>("RecipeName", gui.m_crafting);
-        gui.m_recipeDecription = On<TextMeshProUGUI>("RecipeDescription", gui.m_crafting);
-        gui.m_craftingStationName = On<TextMeshProUGUI>("StationName", gui.m_crafting);
-        gui.m_repairPanel = Rt("RepairPanel", gui.m_crafting);
-        var el = Rt("InventoryElement", go.transform);
-        el.sizeDelta = new Vector2(64, 64);
-        el.gameObject.SetActive(false);
-        el.gameObject.AddComponent<UnityEngine.UI.Image>();
-        var ie = el.gameObject.AddComponent<InventoryElement>();
-        ie.m_icon = On<UnityEngine.UI.Image>("icon", el);
-        ie.m_amount = On<TextMeshProUGUI>("amount", el);
-        ie.m_quality = On<TextMeshProUGUI>("quality", el);
-        ie.m_equiped = On<UnityEngine.UI.Image>("equiped", el);
-        ie.m_queued = On<UnityEngine.UI.Image>("queued", el);
-        ie.m_noteleport = On<UnityEngine.UI.Image>("noteleport", el);
-        ie.m_food = On<UnityEngine.UI.Image>("foodicon", el);
-        ie.m_selected = Rt("selected", el).gameObject;
-        ie.m_dropFocus = On<UnityEngine.UI.Image>("dropfocus", el);
-        ie.m_durability = On<GuiBar>("durability", el);
-        ie.m_tooltip = el.gameObject.AddComponent<UITooltip>();
-        ie.m_button = el.gameObject.AddComponent<UnityEngine.UI.Button>();
-        On<TextMeshProUGUI>("binding", el);
-        gui.m_playerGrid.m_elementPrefab = gui.m_containerGrid.m_elementPrefab = el.gameObject;
-        go.SetActive(true);
         Game.Frame();
-        return gui;
+        return InventoryGui.instance;
     }
 
     static void Drop(InventoryGui gui)
     {
         gui.Hide();
-        Game.Frame();
-        Object.Destroy(gui.gameObject);
         Game.Frame();
     }
 
@@ -265,9 +213,9 @@ public class ScreenTests
             Assert.True(Encounters.Halls.HallsClassWindow.IsOpen);
             var medal = Find(Object.FindObjectOfType<Encounters.Halls.HallsClassWindow>().transform, "Medal_asc-berserker");
             Assert.Equal("Berserker", Text(Find(medal, "Plate"), "Label"));
-            Click(Find(medal, "Btn_Ascend"));
+            Click(Button(medal, "Ascend"));
             Assert.Null(taken);
-            Click(Find(medal, "Btn_Ascend"));
+            Click(Button(medal, "Ascend"));
             Assert.Equal("asc-berserker", taken);
             Assert.False(Encounters.Halls.HallsClassWindow.IsOpen);
         }
@@ -429,7 +377,7 @@ public class ScreenTests
             Assert.True(BlightPactWindow.IsOpen);
             var win = Object.FindObjectOfType<BlightPactWindow>().transform;
             Assert.Equal("Altar of the Pact", Text(Find(win, "Header"), "Label"));
-            Click(Find(win, "Btn_Close"));
+            Click(Button(win, "Close"));
             Assert.False(BlightPactWindow.IsOpen);
         }
         finally { BlightPactWindow.Close(); Object.Destroy(go); }
@@ -488,8 +436,8 @@ public class ScreenTests
         {
             Encounters.Halls.HallsClassWindow.Open(k => taken = k);
             var medal = Find(Object.FindObjectOfType<Encounters.Halls.HallsClassWindow>().transform, "Medal_asc-elementalist");
-            Assert.NotNull(Find(medal, "Btn_Early Access"));
-            Assert.Null(Find(medal, "Btn_Ascend"));
+            Assert.NotNull(Button(medal, "Early Access"));
+            Assert.Null(Button(medal, "Ascend"));
             Click(Find(medal, "Circle"));
             Click(Find(medal, "Circle"));
             Assert.Null(taken);

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -8,7 +10,7 @@ namespace PassiveTree.Tests;
 public class SelfTestTests
 {
     // T1: pov-selftest.txt arms the self-test; the plug-in's own patches walk the start menu into the
-    // world and NewTry runs the named step, whose lines go to the report file.
+    // world, NewTry runs the named step, whose lines go to the report file, and quits the game.
     private static string Run(string task)
     {
         Game.Start();
@@ -18,17 +20,17 @@ public class SelfTestTests
         void Set(string field, object value) =>
             typeof(SelfTest).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
         Set("read", false); Set("step", 0); Set("inWorldSince", -1f); Set("at", 0f);
-        var menu = new GameObject("Menu").AddComponent<FejdStartup>();
+        double clock = ZNet.instance.GetTimeSeconds();
         try
         {
-            for (int i = 0; i < 90 && !File.Exists(report); i++) Game.Frame();
-            for (int i = 0; i < 120 && !File.Exists(report); i++) Game.Capture(() => Stub.Frame(1f));
-            Assert.True(File.Exists(report), "no report from " + task);
+            Game.Capture(() => Host.Run(300, 1f));
+            Assert.True(Stub.Quitting, "the game did not quit after " + task);
             return File.ReadAllText(report);
         }
         finally
         {
-            Object.Destroy(menu.gameObject);
+            Stub.Quitting = false;
+            ZNet.instance.SetNetTime(clock);
             Set("Phase", null);
             File.Delete(config);
             File.Delete(report);
@@ -45,5 +47,42 @@ public class SelfTestTests
     public void AnUnknownStepIsReportedAsUnknown()
     {
         Assert.Contains("nosuchthing: UNKNOWN", Run("newtry:nosuchthing"));
+    }
+
+    // T2: veq-selftest.txt arms the equipment self-check; 12 s in the world it walks the equipment
+    // cells, the sheet and the API and writes veq-report.txt.
+    [Fact]
+    public void ArmedEquipmentSelfCheckWritesItsReport()
+    {
+        Game.Start();
+        var trigger = Path.Combine(BepInEx.Paths.ConfigPath, "veq-selftest.txt");
+        var report = Path.Combine(BepInEx.Paths.ConfigPath, "veq-report.txt");
+        var me = Player.m_localPlayer;
+        var kept = me.GetInventory().m_inventory.ToList();
+        var data = new Dictionary<string, string>(me.m_customData);
+        var pr = Progress.Current;
+        var by = new Dictionary<string, float>(pr.XpBy);
+        int level = pr.Level; float xp = pr.Xp;
+        double clock = ZNet.instance.GetTimeSeconds();
+        File.WriteAllText(trigger, "");
+        try
+        {
+            Game.Capture(() => Host.Run(400, 1f));
+            Assert.Contains("== Check finished", File.ReadAllText(report));
+        }
+        finally
+        {
+            File.Delete(trigger);
+            File.Delete(report);
+            ZNet.instance.SetNetTime(clock);
+            me.GetInventory().m_inventory.Clear(); me.GetInventory().m_inventory.AddRange(kept); me.GetInventory().Changed();
+            me.m_customData.Clear();
+            foreach (var kv in data) me.m_customData[kv.Key] = kv.Value;
+            me.SetGodMode(false);
+            pr.Craft.Load();
+            pr.Level = level; pr.Xp = xp; pr.RecomputeStats();
+            pr.XpBy.Clear();
+            foreach (var kv in by) pr.XpBy[kv.Key] = kv.Value;
+        }
     }
 }

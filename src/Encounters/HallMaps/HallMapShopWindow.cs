@@ -288,12 +288,12 @@ namespace PassiveTree.Encounters.HallMaps
             purseLabel = HallMapWindow.Label(window, "", 4, y + 30, w * 0.36f, 22, 15, TextAlignmentOptions.Left, GemBoardLook.Text.Body);
             Vector2 bs = new Vector2(Mathf.Min(170f, w * 0.32f), 40f);
             buy = RunicAnvilWindow.VanillaButton(gui, window, new Vector2(w * 0.02f, -y - 20), bs, Buy);
-            buyLabel = buy.GetComponentInChildren<TMP_Text>();
+            buyLabel = buy.GetComponentInChildren<TMP_Text>(true);
             HallMapWindow.PadKey(buy, "JoyButtonX");
             renew = RunicAnvilWindow.VanillaButton(gui, window, new Vector2(w * 0.02f, -y - 64), bs, Renew);
-            renewLabel = renew.GetComponentInChildren<TMP_Text>();
+            renewLabel = renew.GetComponentInChildren<TMP_Text>(true);
             sellTab = RunicAnvilWindow.VanillaButton(gui, window, new Vector2(w * 0.02f + bs.x + 8, -y - 20), bs, ToggleSell);
-            sellTabLabel = sellTab.GetComponentInChildren<TMP_Text>();
+            sellTabLabel = sellTab.GetComponentInChildren<TMP_Text>(true);
             HallMapWindow.PadKey(sellTab, "JoyButtonY");
             status = HallMapWindow.Label(window, "", 4, y + 90, w - 8, 40, 13, TextAlignmentOptions.Center, GemBoardLook.Text.Body);
             window.gameObject.SetActive(false);

@@ -27,12 +27,12 @@ namespace UnityEngine
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static void Quit() { }
+        public static void Quit() => Stub.Quitting = true;
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         internal static void RaiseLog(string condition, LogType type) { logMessageReceived?.Invoke(condition, "", type); logMessageReceivedThreaded?.Invoke(condition, "", type); }
-        public static void Quit(int exitCode) { }
+        public static void Quit(int exitCode) => Stub.Quitting = true;
         public static void OpenURL(string url) { }
     }
 

@@ -161,6 +161,9 @@ namespace UnityEngine
 
     public static class Stub
     {
+        // Set by Application.Quit: the game is ending, so the frame loop that drives it stops.
+        public static bool Quitting;
+
         static IEnumerable<MonoBehaviour> Running() => Object.s_all.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToList();
 
         public static void Frame(float dt = 1f / 60f, params KeyCode[] held)
