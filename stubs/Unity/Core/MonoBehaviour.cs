@@ -161,6 +161,9 @@ namespace UnityEngine
 
     public static class Stub
     {
+        // Set by Application.Quit: the game is ending, so the frame loop that drives it stops.
+        public static bool Quitting;
+
         // Only behaviours whose type has the frame's message take part: the rest do nothing in it.
         static bool Has(MonoBehaviour b, string message) => Runtime.Find(b.GetType(), message, false) != null;
         static IEnumerable<MonoBehaviour> Running(Func<MonoBehaviour, bool> which) => Object.s_all.OfType<MonoBehaviour>().Where(b => which(b) && b.isActiveAndEnabled).ToList();
