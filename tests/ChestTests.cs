@@ -90,7 +90,8 @@ public class ChestTests
         var ownGui = InventoryGui.instance == null ? new GameObject("InventoryGui").AddComponent<InventoryGui>() : null;
         var gui = InventoryGui.instance;
         Me.SetCraftingStation(station);
-        gui.m_craftRecipe = recipe;
+        gui.m_craftRecipe = recipe;     // picked in the crafting list: a new item, no upgrade
+        gui.m_craftUpgradeItem = null;
         try
         {
             WithStats(() =>
