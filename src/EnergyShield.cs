@@ -22,8 +22,8 @@ public static partial class EnergyShield
 {
     /// <summary>Charge currently in the barrier.</summary>
     public static float Current;
-    /// <summary>Last time a hit reached the barrier.</summary>
-    private static float lastHit;
+    /// <summary>Last time a hit reached the barrier; far in the past so a fresh shield is not treated as just hit.</summary>
+    private static float lastHit = -999f;
     /// <summary>
     /// While this lies in the future, hits do not restart the recharge delay.
     /// </summary>
@@ -53,7 +53,7 @@ public static partial class EnergyShield
     /// Frame whose absorbs AbsorbedThisFrame is summing; the first absorb on a new frame zeroes the
     /// sum before adding.
     /// </summary>
-    private static int absorbedFrame;
+    private static int absorbedFrame = -1;
 
     /// <summary>
     /// Largest the barrier can be.
