@@ -22,7 +22,7 @@ public static partial class EnergyShield
 {
     /// <summary>Charge currently in the barrier.</summary>
     public static float Current;
-    /// <summary>Last time a hit reached the barrier.</summary>
+    /// <summary>Last time a hit reached the barrier; far in the past so a fresh shield is not treated as just hit.</summary>
     private static float lastHit = -999f;
     /// <summary>
     /// While this lies in the future, hits do not restart the recharge delay.
