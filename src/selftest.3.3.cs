@@ -89,6 +89,11 @@ static System.Collections.IEnumerator AcLayers(Player p)
   Ac(Mathf.Abs(r[5].Shocked-Tunables.Of("shock.base")*2)<=.001f,$"+100% shock effect: {r[5].Shocked*100:0.#}% (expected {Tunables.Of("shock.base")*200:0}%)");
   Ac(r[4].Shock>0,$"lightning leaves a conductivity layer on the gauge: {r[4].Shock*100:0.#}%");
 }
+static IEnumerator Ailments1027Step(Player p)
+{ErrStart();
+ yield return AcChance(p);
+ yield return AcLayers(p);
+ Line("  errors: "+ErrStop());}
 static IEnumerator Alloc1367Step(Player p)
 {ErrStart();
  bool started=AllocWatch.Start(true);
