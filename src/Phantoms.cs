@@ -234,6 +234,7 @@ public static partial class Phantoms
         HitBuilder.Deliver(target, hit, HitTag.Phantom);
         Made++;
         Link.Count("mech.phantom", 1);
+        Spread(p, character, target, tcrit);
     }
 
     static void ShowGhost(Pending q, Character me)

@@ -780,6 +780,10 @@ namespace PassiveTree
             // under the same -0.85 floor.
             float outside = s.Get(Stat.CostPct, HitContext.Except(ctx, Subjects.Of(Subject.Attack), Subjects.Of(Subject.Melee), Subjects.Of(Subject.Ranged), Subjects.Of(Subject.Cast, Subject.Spell), Subjects.WeaponOnly(profile), Subjects.Of(Subject.Mine), Subjects.Of(Subject.Chop), Subjects.Of(Subject.Reap), Subjects.Of(Subject.AltAttack), Subjects.Of(Subject.Fists)));
             float c = a.m_attackStamina * (1f + Mathf.Max(-0.85f, own + cost + outside));
+            // The alt attack's own cost acts as a second factor on top of the additive sum; the
+            // pickaxe/chop part is taken out of the base passed in, so it is not counted again.
+            float more = s.Get(Stat.CostPct, Subjects.Of(Subject.AltAttack).Slotted());
+            if (more != 0f) c *= SecondaryAttacks.CostFactor(own + cost - axeCost, more);
             return Mathf.Max(0f, c);
         }
 
