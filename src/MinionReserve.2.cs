@@ -12,23 +12,5 @@ namespace PassiveTree
     /// </summary>
     public static partial class MinionReserve
     {
-
-        [HarmonyPatch(typeof(Player), "GetTotalFoodValue")]
-        private static partial class Reserve
-        {
-            /// <summary>
-            /// Runs last so the reserve is taken off after other mods have changed the food values.
-            /// Only the local player is affected.
-            /// </summary>
-            [HarmonyPriority(Priority.Last)]
-            private static void Postfix(Player __instance, ref float hp, ref float eitr)
-            {
-                if (__instance != Player.m_localPlayer)
-                    return;
-
-                hp = Reservation.HealthLeft(hp, health);
-                eitr = GemPlayer.HoldFrom(eitr, Reservation.Left(eitr, total));
-            }
-        }
     }
 }

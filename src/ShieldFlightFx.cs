@@ -3,8 +3,8 @@ using UnityEngine;
 namespace PassiveTree
 {
 	// Discus-style flight spin for a thrown shield, with a soft core trail and a bright glint
-	// riding the rim. Spinning and trails stop once the shield hits something. Own component —
-	// no shared-component surgery.
+	// riding the rim. Spinning and trails stop once the shield hits something or is held still.
+	// Own component — no shared-component surgery.
 	public sealed partial class ShieldFlightFx : MonoBehaviour
 	{
 		private const float SpinDegPerSec = 1080f;
@@ -31,6 +31,7 @@ namespace PassiveTree
 			fx.wheel = true;
 			// A zero or negative rate falls back to the 1080 deg/s default.
 			fx.spin = degPerSec > 0f ? degPerSec : SpinDegPerSec;
+			EdgeOn(fx.model);
 			fx.baseRot = fx.model.localRotation;
 			fx.basePos = fx.model.localPosition;
 			// rim radius: half the model's rotated extent along Z
@@ -47,8 +48,9 @@ namespace PassiveTree
 				// one more hint-glint following the rim, for at-a-glance visibility
 				fx.rimPoint = new GameObject("PT_WheelTip").transform;
 				fx.rimPoint.SetParent(p.transform, false);
-				fx.rim = ShieldFlightFx.Trail(fx.rimPoint, soft, 0.08f, 0.2f,
-					new Color(1f, 0.97f, 0.88f, 0.9f));
+				fx.rim = ShieldFlightFx.Trail(fx.rimPoint, SkillArcFx.SolidShared ?? soft, 0.1f, 0.3f,
+					new Color(0.97f, 0.96f, 0.92f, 0.9f));
+				fx.body = Solid(p.transform, r);
 			}
 		}
 
@@ -89,8 +91,9 @@ namespace PassiveTree
 				// itself (the whole sheet is nearly symmetric, so the model has no visible lean)
 				fx.rimPoint = new GameObject("PT_ShieldRim").transform;
 				fx.rimPoint.SetParent(p.transform, false);
-				fx.rim = ShieldFlightFx.Trail(fx.rimPoint, soft, 0.09f, 0.22f,
-					new Color(1f, 0.97f, 0.88f, 0.9f));
+				fx.rim = ShieldFlightFx.Trail(fx.rimPoint, SkillArcFx.SolidShared ?? soft, 0.1f, 0.3f,
+					new Color(0.97f, 0.96f, 0.92f, 0.9f));
+				fx.body = Solid(p.transform, rimR);
 				// rimRadius is set only with the trails; without the soft material it stays zero
 				// and no rim point exists.
 				fx.rimRadius = rimR;
@@ -121,9 +124,15 @@ namespace PassiveTree
 		private void LateUpdate()
 		{
 			if (p == null || model == null) return;
-			bool held = !p.m_didHit; // trails stop once it slams anything
-			// Spin at a constant rate until the projectile hits something.
-			if (held) angle = Mathf.Repeat(angle + spin * Time.deltaTime, 360f);
+			bool held = !p.m_didHit && !Still; // trails stop once it slams anything or is held still
+			// Spin at a constant rate until the projectile hits something; one whirl cue per full
+			// revolution of a wheel.
+			if (held)
+			{
+				float before = angle;
+				angle = Mathf.Repeat(angle + spin * Time.deltaTime, 360f);
+				if (wheel && angle < before) WaveFx.Local(WaveFx.Cue.Whirl, p.transform.position, default, 1f);
+			}
 			if (wheel)
 			{
 				// roll about the model's local right axis, carrying the rim glint with it
@@ -147,6 +156,7 @@ namespace PassiveTree
 			// once.
 			if (core != null) core.emitting = held;
 			if (rim != null) rim.emitting = held;
+			if (body != null) body.emitting = held;
 		}
 
 		// Local-space AABB of the model, transformed into ROOT's local space, corners

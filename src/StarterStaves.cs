@@ -146,7 +146,7 @@ namespace PassiveTree
         /// direction by that fraction of its scaled length. The width fit scales the reference head
         /// width that the model's head may reach.
         /// </summary>
-        internal static float StaffGripShift, StaffWidthFit;
+        internal static float StaffGripShift = 0f, StaffWidthFit = 0.01f;
         /// <summary>
         /// Final multiplier on the fitted model scale, so a model fitted to full length ends at 80%
         /// of it.
