@@ -18,7 +18,7 @@ namespace PassiveTree
 						var Color = 10;
 						var Pos = new Vector2(-3130f, 2719f);
 						var Mods = new List<Mod>();
-						// Base: false with no Form set leaves the bonus type to the Mod default,
+						// more: false with no Form set leaves the bonus type to the Mod default,
 						// unlike the Flat and Inc bonuses below; 0.06f reads as 6% on a 1.0 scale.
 						Mods.Add(new Mod(Stat.ConsumedBrewEffectPct, 0.06f, more: false)
 						{

@@ -554,7 +554,7 @@ namespace PassiveTree.UI
         private (string Title, string Body, RowPick Pick) MainOptionRow(Node n, int i, int chosen)
         {
             // Pick order: Closed wins, then the chosen index, then taken elsewhere on the bound
-            // sheet, and otherwise Unpicked.
+            // sheet, and otherwise Free.
             var o = n.Options[i];
             RowPick pick = o.Closed ? RowPick.Disabled : i == chosen ? RowPick.Here
                 : bound != null && Model.OptionTaken(n, i, null) ? RowPick.Elsewhere : RowPick.Free;

@@ -71,8 +71,8 @@ namespace PassiveTree.UI
             Mod[] written;
             if (CraftMasteries.TryLines(o, out written))
                 foreach (var w in written) wrap.Append('\n').Append(DescribedLinked(AsGiven(w), "#8888FF"));
-            // The order of tests sets precedence. A broken option reads Derogatory even if it is
-            // the chosen one, a switched-off option reads Switch before Works is asked, and Taken
+            // The order of tests sets precedence. A broken option reads Broken even if it is
+            // the chosen one, a switched-off option reads Disabled before Works is asked, and Elsewhere
             // is checked only when the option is not the chosen one.
             var pick = o.Broken ? RowPick.Broken
                 : CraftMasterySwitches.Off(o) ? RowPick.Disabled

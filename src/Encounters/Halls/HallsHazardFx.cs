@@ -110,7 +110,7 @@ public class HallsHazardFx : MonoBehaviour
                 float mul = text == "slam" ? 1.1f : text == "volley" ? 0.7f
                           : text == "rock" ? 0.9f : text == "storm" ? 0.9f
                           : text == "ash" ? 0.8f : 0.8f;
-                // Any strike name other than rock, storm or ash scales by the StormAltar hazard.
+                // Any strike name other than rock, storm or ash scales by the Grim Oath hazard (enemy damage).
                 Hazard hz = text == "rock" ? Hazard.VaultWrath
                           : text == "storm" ? Hazard.StormRunes
                           : text == "ash" ? Hazard.AshRemains
