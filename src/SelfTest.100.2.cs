@@ -89,6 +89,54 @@ namespace PassiveTree
             }
         }
 
+        private sealed partial class BallistaRun
+        {
+            public Player p;
+            public ItemDrop.ItemData bolts;
+            public Vector3 at;
+            public float[] fills;
+
+            internal int BoltCount()
+            {
+                return p.GetInventory().CountItems(bolts.m_shared.m_name, -1, true);
+            }
+
+            internal bool IsOurs(BallistaPiece x)
+            {
+                if (x != null)
+                    return (x.transform.position - at).sqrMagnitude < 4f;
+                return false;
+            }
+
+            internal IEnumerator ChillProbe(HitData hit, int i)
+            {
+                Character t = SelfTest.RcSpawn("Greydwarf", p.transform.position + fwd * 3f, -fwd);
+                if (t == null)
+                {
+                    // -1 marks a probe slot where the mob could not be spawned, so it can be told
+                    // apart from a real chill level of 0.
+                    fills[i] = -1f;
+                    yield break;
+                }
+                SelfTest.Calm(new List<Character> { t });
+                t.SetMaxHealth(3000f);
+                t.SetHealth(3000f);
+                // Clears the mob's own damage modifiers so the frost hit is not resisted, and the
+                // chill gauge reflects only the 3 frost damage dealt.
+                t.m_damageModifiers = default(HitData.DamageModifiers);
+                yield return SelfTest.W(0.3f);
+                hit.m_point = t.GetCenterPoint();
+                hit.m_dir = fwd;
+                hit.m_damage.m_frost = 3f;
+                t.Damage(hit);
+                // The gauge is read straight after Damage and before the mob is destroyed, because
+                // the mob's state is lost once it is gone.
+                fills[i] = AilmentGauges.Level(t, AilmentGauges.Kind.Chill);
+                ZNetScene.instance.Destroy(t.gameObject);
+                yield return SelfTest.W(0.2f);
+            }
+        }
+
         private sealed class ResistRun
         {
             public int bad;
@@ -504,6 +552,34 @@ namespace PassiveTree
             internal bool Has(string x)
             {
                 return x.Contains(want);
+            }
+        }
+
+        private sealed partial class PortalRun
+        {
+            public int bad;
+            public float[] health;
+            public Player p;
+
+            internal void Check(bool ok, string text)
+            {
+                if (!ok) bad++;
+                SelfTest.Line("  " + text + (ok ? "" : " ! FAIL"));
+            }
+
+            internal bool Hurt(Character c, int i)
+            {
+                return c.GetHealth() < health[i];
+            }
+
+            internal string Lost(Character c, int i)
+            {
+                return (health[i] - c.GetHealth()).ToString("0.0");
+            }
+
+            internal float DistanceSq(Teleport t)
+            {
+                return (t.transform.position - p.transform.position).sqrMagnitude;
             }
         }
 

@@ -192,7 +192,7 @@ namespace PassiveTree
             internal bool InBox(Teleport t) { return t != null && box.Contains(t.transform.position); }
         }
 
-        private sealed class BallistaRun
+        private sealed partial class BallistaRun
         {
             public int view;
             public Vector3 inside;

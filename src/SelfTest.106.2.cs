@@ -640,7 +640,7 @@ public static partial class SelfTest {
             }
         }
 
-        private sealed class BoardScope {
+        private sealed partial class BoardScope {
             public string g;
 
             public string A;

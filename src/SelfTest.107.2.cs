@@ -137,7 +137,7 @@ public static partial class SelfTest
         internal bool IsAsked() { return asked; }
     }
 
-    private sealed class TreeCheck
+    private sealed partial class TreeCheck
     {
         public int bad;
         public Player p;
@@ -164,6 +164,18 @@ public static partial class SelfTest
                 && Tree.Nodes[id].Name == original[id].Item1
                 && Tree.Nodes[id].Icon == original[id].Item2
                 && Tree.Nodes[id].Mods.SequenceEqual(original[id].Item3);
+        }
+    }
+
+    private sealed class IconCheck
+    {
+        public Dictionary<string, Sprite> now;
+        public TreeCheck tree;
+
+        internal bool IconUnchanged(string id)
+        {
+            // A node missing from the current icon map counts as changed.
+            return now.TryGetValue(id, out Sprite a) && a == tree.icons[id];
         }
     }
 
@@ -452,6 +464,24 @@ public static partial class SelfTest
         internal bool WasHit() { return Outcome() == "hit" && Player.m_localPlayer.GetHealth() < hpA - 0.5f; }
     }
 
+    private sealed class CheckpointCheck
+    {
+        public int cp;
+        public TrapHit trap;
+
+        internal bool AtCheckpoint()
+        {
+            // Distance is measured on the flat plane; within 3 units of the checkpoint counts as
+            // arrived.
+            return HallsRooms.Flat(Player.m_localPlayer.transform.position, trap.trapKind.halls.run.CheckpointWorld(cp)) < 3f;
+        }
+
+        internal bool AtCheckpointAgain()
+        {
+            return HallsRooms.Flat(Player.m_localPlayer.transform.position, trap.trapKind.halls.run.CheckpointWorld(cp)) < 3f;
+        }
+    }
+
     private sealed class EntranceSites
     {
         public List<HallsGate.EntranceSite> sites;
@@ -468,6 +498,28 @@ public static partial class SelfTest
         internal int OpenIn(Heightmap.Biome b) { return sites.Count(s => s.Biome == b && (s.Exact || !zs.IsZoneGenerated(ZoneSystem.GetZone(s.Pos)))); }
         internal bool IsOpenInBiome(HallsGate.EntranceSite s) { return s.Biome == bf && (s.Exact || !zs.IsZoneGenerated(ZoneSystem.GetZone(s.Pos))); }
         internal float DistanceTo(HallsGate.EntranceSite s) { return Utils.DistanceXZ(s.Pos, at); }
+    }
+
+    private sealed class RestCheck
+    {
+        public SEMan sem;
+        public Player p;
+
+        internal bool IsResting() { return sem.HaveStatusEffect(SEMan.s_statusEffectResting); }
+
+        internal IEnumerator SitByFire(float seconds)
+        {
+            float t = 0f;
+            // Repeats the near-fire and sit calls every frame, because resting needs them to keep
+            // holding; time is counted with frame delta.
+            while (t < seconds)
+            {
+                p.OnNearFire(p.transform.position);
+                p.StartEmote("sit", false);
+                yield return null;
+                t += Time.deltaTime;
+            }
+        }
     }
 
     private sealed class TreeProgress
@@ -531,6 +583,13 @@ public static partial class SelfTest
         internal bool IsRouteEnd(TreeAreas.Area a) { return a.Source == route.Last(); }
     }
 
+    private sealed partial class RecipeMatch
+    {
+        public Recipe recipe;
+
+        internal bool IsRecipe((GameObject, Recipe) c) { return c.Item2 == recipe; }
+    }
+
     private sealed class GearCheck
     {
         public int bad;
@@ -554,6 +613,15 @@ public static partial class SelfTest
         /// Counts loose Demister drops lying within 12 units of the player.
         /// </summary>
         internal int DemistersDropped() { return UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d != null && d.m_itemData?.m_dropPrefab != null && d.m_itemData.m_dropPrefab.name == "Demister" && Vector3.Distance(d.transform.position, p.transform.position) < 12f); }
+    }
+
+    private sealed class FoodMatch
+    {
+        public string food;
+        public Func<ItemDrop.ItemData, bool> isFood;
+
+        internal bool IsFood(ItemDrop.ItemData i) { return Gear.State.Prefab(i) == food; }
+        internal bool IsFoodAgain(ItemDrop.ItemData i) { return Gear.State.Prefab(i) == food; }
     }
 
     private sealed class NewTombStones

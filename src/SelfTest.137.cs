@@ -694,7 +694,7 @@ public static partial class SelfTest
         }
     }
 
-    private sealed class RecipeMatch
+    private sealed partial class RecipeMatch
     {
         public StarterStaves.Call c;
 
@@ -708,7 +708,49 @@ public static partial class SelfTest
         }
     }
 
-    private sealed class TextMatch
+    private sealed class JewelCheck
+    {
+        public int bad;
+        public Player p;
+        public Progress pr;
+
+        internal void Check(bool ok, string text)
+        {
+            if (!ok)
+            {
+                bad++;
+            }
+            Line("  " + text + (ok ? "" : " ! FAIL"));
+        }
+
+        internal string JewelOf(Node n)
+        {
+            // Jewels are stored in the player's custom data under "pt.jewel." plus the node id. A
+            // socket with no jewel returns null.
+            if (!p.m_customData.TryGetValue("pt.jewel." + n.Id, out string jewel))
+            {
+                return null;
+            }
+            return jewel;
+        }
+
+        internal bool IsAllocated(Node n)
+        {
+            return pr.Allocated.Contains(n.Id);
+        }
+
+        internal bool HasJewel(Node n)
+        {
+            return p.m_customData.ContainsKey("pt.jewel." + n.Id);
+        }
+
+        internal bool HasJewelAgain(Node n)
+        {
+            return p.m_customData.ContainsKey("pt.jewel." + n.Id);
+        }
+    }
+
+    private sealed partial class TextMatch
     {
         public string want;
 

@@ -236,8 +236,33 @@ public static partial class SelfTest {
     private sealed class ShatterScope { public int sh0;
         internal bool Shattered() { return ClubSkills.Shatters > sh0; }
     }
+    private sealed partial class BoardScope { public Gems.Cell cA; public Player p;
+        internal IEnumerator Socket(ItemDrop.ItemData staff, string gem) {
+        // Move returns null on success, otherwise a reason. The reason is printed only after the
+        // board has been refreshed and the wait is over.
+        string why = Gems.GemPlayer.Move(GemCell(staff, gem), cA.Id);
+        Gems.GemPlayer.Invalidate(); Gems.GemRuntime.SchemeChanged();
+        yield return W(ArenaBumpsMax);
+        if (why != null) Line($"  ! {gem} onto the board: {why}");
+    }
+        internal IEnumerator Unsocket(ItemDrop.ItemData staff, string gem) {
+        // The reverse move; its result is not checked.
+        Gems.GemPlayer.Move(cA.Id, GemCell(staff, gem));
+        Gems.GemPlayer.Invalidate(); Gems.GemRuntime.SchemeChanged();
+        yield return W(ArenaBumpsMax);
+    }
+        /// <summary>
+        /// True while any ward time is left on the player.
+        /// </summary>
+        internal bool Warded() { return AppliedWard.LeftOn(p) > 0f; }
+        /// <summary>The home cell of the gem the item grants, as the board names it.</summary>
+        string GemCell(ItemDrop.ItemData staff, string gem) { return Gems.GemBoard.HomePrefix + gem + "@" + Gems.ItemGrants.UidOf(staff); }
+    }
     private sealed class HitsScope { public int hits0;
         internal bool Hit() { return Gems.StaffSpells.Hits > hits0; }
+    }
+    private sealed partial class StaminaScope {
+        internal bool NotAttacking() { return !p.InAttack(); }
     }
     private sealed class StaminaCastScope { public Character foe; public float expect; public bool started; public float spent; public Dictionary<string, float> prices; public SelfTest.StaminaScope outer;
         /// <summary>
@@ -376,6 +401,17 @@ public static partial class SelfTest {
     private sealed class AxisScope { public int a; public SelfTest.BoundsScope bounds;
         internal float Along(Vector3 q) { return Vector3.Dot(q, bounds.axes[a]); }
         internal float AlongAgain(Vector3 q) { return Vector3.Dot(q, bounds.axes[a]); }
+    }
+    private sealed partial class AffixScope { public Loot.LootCatalog.AffixDef slash; public Loot.LootCatalog.AffixDef pierce;
+        public Func<KeyValuePair<string, int>, bool> physicalPairs; public Func<KeyValuePair<string, int>, bool> otherPairs; public Func<Loot.LootCatalog.AffixDef, bool> physicalDefs; public Predicate<Loot.GearEnvelope.Affix> slashAffix;
+        /// <summary>
+        /// Only the slash and pierce affix ids count as physical.
+        /// </summary>
+        internal bool IsPhysical(string id) { return id == slash.Id || id == pierce.Id; }
+        internal bool PairIsPhysical(KeyValuePair<string, int> kv) { return IsPhysical(kv.Key); }
+        internal bool PairIsOther(KeyValuePair<string, int> kv) { return !IsPhysical(kv.Key); }
+        internal bool DefIsPhysical(Loot.LootCatalog.AffixDef d) { return IsPhysical(d.Id); }
+        internal bool IsSlash(Loot.GearEnvelope.Affix a) { return a.Def == slash.Id; }
     }
     private sealed class TagsScope { public Loot.ItemTags tags;
         /// <summary>

@@ -288,6 +288,19 @@ public static partial class SelfTest
         }
     }
 
+    private sealed class NewProjectiles
+    {
+        public HashSet<Projectile> before;
+        public ProjectileRun run;
+
+        internal bool IsNewOwned(Projectile x)
+        {
+            // A projectile counts only if it was absent from the snapshot and its owner is the
+            // run's player.
+            return !before.Contains(x) && x.m_owner == run.p;
+        }
+    }
+
     private sealed class RecipeRun
     {
         public int bad;
@@ -367,7 +380,7 @@ public static partial class SelfTest
         }
     }
 
-    private sealed class PortalRun
+    private sealed partial class PortalRun
     {
         public ZoneSystem zs;
         public Vector3 home;

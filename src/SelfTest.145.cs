@@ -106,7 +106,7 @@ namespace PassiveTree
         /// active and idle are stat snapshots taken with and without the item, so their difference
         /// isolates the item's own mods.
         /// </summary>
-        private sealed class AffixScope // t1550,t1587
+        private sealed partial class AffixScope // t1550,t1587
         {
             public System.Text.StringBuilder sb; public string marker;
             public Loot.ItemTags profile;

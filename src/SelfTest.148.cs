@@ -1080,6 +1080,65 @@ namespace PassiveTree
             }
         }
 
+        private struct bna { public ZDO zd; public float max; public WearNTear wnt; }
+
+        private partial class BallistaScope
+        {
+            public Vector3 spot;
+
+            public BallistaPiece bp;
+
+            public CrystalScope outer;
+
+            public BallistaScope()
+            {
+            }
+
+            /// <summary>
+            /// True when the piece lies within about 1.41 m of spot, because the squared distance
+            /// must be under 2.
+            /// </summary>
+            internal bool IsAtSpot(BallistaPiece x)
+            {
+                if ((UnityEngine.Object)x != (UnityEngine.Object)null)
+                {
+                    return (x.transform.position - spot).sqrMagnitude < 2f;
+                }
+                return false;
+            }
+
+            /// <summary>
+            /// Builds a blunt-only enemy hit from the outer scope's foe, one metre above the
+            /// ballista piece.
+            /// </summary>
+            internal HitData BluntHit(float blunt)
+            {
+                HitData hitData = new HitData
+                {
+                    m_damage = 
+                    {
+                        m_blunt = blunt
+                    },
+                    m_point = ((Component)bp).transform.position + Vector3.up
+                };
+                hitData.SetAttacker(outer.foe);
+                hitData.m_hitType = HitData.HitType.EnemyHit;
+                return hitData;
+            }
+
+            /// <summary>
+            /// Resets the health stored under ZDOVars.s_health on a.zd to a.max, applies the hit
+            /// through a.wnt.Damage, and returns the drop from a.max. A missing health value reads
+            /// as a.max, which gives 0.
+            /// </summary>
+            internal float DamageTaken(float blunt, ref bna a)
+            {
+                a.zd.Set(ZDOVars.s_health, a.max);
+                a.wnt.Damage(BluntHit(blunt));
+                return a.max - a.zd.GetFloat(ZDOVars.s_health, a.max);
+            }
+        }
+
         private class SocketScope
         {
             public int bad;

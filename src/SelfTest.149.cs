@@ -199,6 +199,13 @@ public static partial class SelfTest
         public string Name(int i) => fill[i];
     }
 
+    sealed class FillMatch
+    {
+        public int i;
+        public FillList list;
+        public bool Matches(ItemDrop.ItemData x) => x.m_dropPrefab != null && x.m_dropPrefab.name == list.fill[i];
+    }
+
     sealed class Spent
     {
         public int[] before;
@@ -291,6 +298,22 @@ public static partial class SelfTest
                 if ((c.transform.position - at).sqrMagnitude < 49f || (c.transform.position - p.transform.position).sqrMagnitude < 49f) return false;
             }
             return true;
+        }
+    }
+
+    sealed partial class GemArena
+    {
+        public List<Character> foes;
+        public Character Foe(float ahead, float side)
+        {
+            Character c = GbFoe(P, ahead, side);
+            if (c != null) foes.Add(c);
+            return c;
+        }
+        public void Kill()
+        {
+            foreach (var c in foes) GbKill(new Character[] { c });
+            foes.Clear();
         }
     }
 

@@ -309,7 +309,7 @@ namespace PassiveTree
 			}
 		}
 
-		private sealed class StaminaScope
+		private sealed partial class StaminaScope
 		{
 			public Player p;
 			public List<Character> foes = new List<Character>();
@@ -334,7 +334,7 @@ namespace PassiveTree
 			}
 		}
 
-		private sealed class CostScope
+		private sealed partial class CostScope
 		{
 			public MethodInfo getStamina;
 			public ItemDrop.ItemData sword;
@@ -499,7 +499,7 @@ namespace PassiveTree
 			}
 		}
 
-		private sealed class BallistaScope
+		private sealed partial class BallistaScope
 		{
 			public Player p;
 			public Vector3 fwd;

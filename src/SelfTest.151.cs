@@ -496,7 +496,7 @@ namespace PassiveTree
 
 		// One gem skill used in the arena: presses its button for half a second, then records what the
 		// attack cost, what it hit, summoned and applied, and whether the player got stuck in it.
-		private sealed class GemArena
+		private sealed partial class GemArena
 		{
 			public Player P;
 			public string Filter;

@@ -179,6 +179,108 @@ namespace PassiveTree
                 return st0.IsOpen(x.Id) && st0.At(x.Id) == null;
             }
         }
+        private sealed partial class BoardScope {
+            public BoardState st;
+            public BoardScope() {
+            }
+            /// <summary>
+            /// Applies the same rule as StartBoardScope.IsFree, but against st.
+            /// </summary>
+            internal bool IsFree(Cell x) {
+                return st.IsOpen(x.Id) && st.At(x.Id) == null;
+            }
+        }
+        /// <summary>
+        /// Holds the player, weapon, two cells, a scale factor k and a reflected stamina getter,
+        /// plus three results that the SetS setters fill.
+        /// </summary>
+        private sealed partial class CostScope {
+            public Player p;
+            public float k;
+            public Cell c0;
+            public Cell c1;
+            public float s1;
+            public float s15;
+            public float s20;
+            public CostScope() {
+            }
+            /// <summary>
+            /// Linear level scale that equals 1 at level 1 and rises by k per level. With k = 0.05,
+            /// level 5 gives 1.2 and level 20 gives 1.95; level 0 gives 1 - k.
+            /// </summary>
+            internal float Scale(int lv) {
+                return 1f + k * (lv - 1);
+            }
+            /// <summary>
+            /// Builds a board with storm-proc at c1; when meta is set, it also puts activate-hit at
+            /// c0. It then reads the computed scheme. reserve is the trigger node's Reserve, and it
+            /// is 0 when meta is false or c0 produced no node. The method returns SpellGems.Cost
+            /// for the storm node, or -1 as a sentinel when c1 produced no node.
+            /// </summary>
+            internal float StormCost(int rank, bool meta, out float reserve) {
+                BoardState board = meta
+                    ? SelfTest.GbBoard(new[] { (c0.Id, "activate-hit"), (c1.Id, "storm-proc") })
+                    : SelfTest.GbBoard(new[] { (c1.Id, "storm-proc") });
+                // The rank is written after GbBoard builds the board and before TestSet, so the
+                // scheme is computed at that rank.
+                board.Cells[c1.Id].Rank = rank;
+                GemPlayer.TestSet(board);
+                GemPlayer.Invalidate();
+                GemRuntime.SchemeChanged();
+                Scheme scheme = GemPlayer.Scheme;
+                // TryGetValue leaves storm null when the key is missing, and the -1 check below
+                // relies on that.
+                scheme.Nodes.TryGetValue(c1.Id, out Gems.Node storm);
+                Gems.Node trigger = null;
+                if (meta) {
+                    scheme.Nodes.TryGetValue(c0.Id, out trigger);
+                }
+                reserve = trigger != null ? trigger.Reserve : 0f;
+                if (storm == null) {
+                    return -1f;
+                }
+                return SpellGems.Cost(storm);
+            }
+            /// <summary>
+            /// Places tech-cyclone alone at c0 at the given rank and recomputes stats when a
+            /// Progress is current. After SelfTest.W(0.5f) it reads the sword attack's stamina
+            /// through getStamina. The value is delivered through got because this is a coroutine.
+            /// got receives -1 when the sword has no attack or the attack was not made by
+            /// Cyclone.Provider.
+            /// </summary>
+            internal IEnumerator CycloneStamina(int rank, Action<float> got) {
+                BoardState board = SelfTest.GbBoard(new[] { (c0.Id, "tech-cyclone") });
+                board.Cells[c0.Id].Rank = rank;
+                GemPlayer.TestSet(board);
+                GemPlayer.Invalidate();
+                GemRuntime.SchemeChanged();
+                Progress.Current?.RecomputeStats();
+                yield return SelfTest.W(0.5f);
+                Attack attack = sword?.m_shared?.m_attack;
+                if (attack == null || AltAttacks.MadeBy(attack) != Cyclone.Provider) {
+                    got(-1f);
+                    yield break;
+                }
+                // The character and weapon are set on the shared attack before the reflected call,
+                // so the getter reads this player and sword.
+                attack.m_character = p;
+                attack.m_weapon = sword;
+                got((float)getStamina.Invoke(attack, null));
+            }
+            /// <summary>
+            /// SetS1, SetS15 and SetS20 match Action&lt;float&gt;, so they can be passed directly
+            /// as the got callback of CycloneStamina.
+            /// </summary>
+            internal void SetS1(float v) {
+                s1 = v;
+            }
+            internal void SetS15(float v) {
+                s15 = v;
+            }
+            internal void SetS20(float v) {
+                s20 = v;
+            }
+        }
         private sealed class PierceScope {
             public GemDef pierce;
             public GemDef shards;

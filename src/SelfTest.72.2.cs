@@ -428,13 +428,13 @@ namespace PassiveTree
                 {
                     Line("  ! patches: " + ex.Message);
                 }
-                yield return Safe("t1092 created targets at the hit point", ByName("T1092", p));
+                yield return Safe("t1092 created targets at the hit point", T1092(p));
                 Rows(Array.Empty<Mod>());
                 Clear(p);
                 RaClearCreated();
                 // God mode is turned back on after each task, in case a task turned it off.
                 p.SetGodMode(true);
-                yield return Safe("t1097 Smite under a roof", ByName("T1097", p));
+                yield return Safe("t1097 Smite under a roof", T1097(p));
                 Rows(Array.Empty<Mod>());
                 Clear(p);
                 p.SetGodMode(true);
@@ -450,8 +450,8 @@ namespace PassiveTree
                 Rows(Array.Empty<Mod>());
                 Clear(p);
                 p.SetGodMode(true);
-                yield return Safe("t1089 monolith visages", ByName("T1089"));
-                yield return Safe("t1090 Alt+RMB at the runecarver table", ByName("T1090", p));
+                yield return Safe("t1089 monolith visages", T1089());
+                yield return Safe("t1090 Alt+RMB at the runecarver table", T1090(p));
                 Rows(Array.Empty<Mod>());
                 Clear(p);
                 p.SetGodMode(true);

@@ -241,6 +241,125 @@ public static partial class SelfTest
         Line("  siegehammer1104: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
     }
 
+    private static IEnumerator SigilsStep(Player p)
+    {
+        nt ??= new StringBuilder();
+        // When Out is empty, output defaults to pov-newtry under the config folder; the file name
+        // is completed at the end of the step.
+        if (string.IsNullOrEmpty(ntBase)) ntBase = string.IsNullOrEmpty(Out) ? Path.Combine(Paths.ConfigPath, "pov-newtry") : Out;
+        p.SetGodMode(true);
+        ErrStart();
+        try
+        {
+            // Sub-checks run one after another through Safe, with the player cleared and rows
+            // reset between each of them.
+            yield return Safe("sigil tooltips", SgTooltips());
+            Clear(p);
+            Rows();
+            yield return Safe("sigils in items", SgItems(p));
+            Clear(p);
+            Rows();
+            yield return Safe("sigil mechanics", SgMechanics(p));
+            Clear(p);
+            Rows();
+            yield return Safe("elemental sigils (t1134)", SgElemental(p));
+            Clear(p);
+            Rows();
+            yield return Safe("sigil tooltips: format, Alt values, socket hover", ByName("SgTips", p));
+            Clear(p);
+            Rows();
+            yield return Safe("Ashen Crown: fire sources and burning ground", SgRetort(p));
+        }
+        finally
+        {
+            // The finally block resets the player even when iteration ends early.
+            Clear(p);
+            Rows();
+        }
+
+        Line("  errors: " + ErrStop());
+        // Write failures are swallowed, so a file error cannot break the step.
+        try { File.WriteAllText(ntBase + "-sigils.txt", nt.ToString()); } catch { }
+    }
+
+    private static IEnumerator SgItems(Player p)
+    {
+        // Each boss sigil in items of different slots: the tooltip line and the stats it moves.
+        var cases = new (string prefab, string sigil, string expect)[]
+        {
+            ("SwordIron", "PT_SigilFirstStorm", "Weapon: 16% chance to cast Chain Lightning on hit"),
+            ("CapeDeerHide", "PT_SigilFirstStorm", "Cape: While airborne, every 1.2 s: 30% chance ... within 80 m"),
+            ("ShieldWoodTower", "PT_SigilAncientRoots", "TowerShield: 25% increased thorns on block"),
+            ("ShieldBronzeBuckler", "PT_SigilAncientRoots", "Buckler: 50% increased thorns on parry"),
+            ("ArmorLeatherChest", "PT_SigilAncientRoots", "Chest: 25% increased thorns"),
+            ("HelmetLeather", "PT_SigilAncientRoots", "Helmet: No effect in this item"),
+        };
+        foreach (var (prefab, sigil, expect) in cases)
+        {
+            Clear(p); Rows();
+            var it = SgSocketed(p, prefab, sigil);
+            if (it == null) continue;
+            yield return Wield(p, it, 4f);
+            yield return W(0.3f);
+            var st = Progress.Current.Stats;
+            var stats = "chain on hit " + F(st.Get(Stat.EikthyrChainChance))
+                + ", airborne chain " + F(BossSigilPowers.AirChance(st)) + " (grounded), thorns inc idle "
+                + F(st.Alt(Stat.Thorns, Form.Inc));
+            // The thorns value is read three times, idle, blocking and parrying. The block and
+            // parry condition flags are then reset before the next case, so a case never
+            // starts with them set.
+            Conditions.NowBlocking = true; stats += ", blocking " + F(st.Alt(Stat.Thorns, Form.Inc));
+            Conditions.NowParrying = true; stats += ", parrying " + F(st.Alt(Stat.Thorns, Form.Inc));
+            Conditions.NowBlocking = false; Conditions.NowParrying = false;
+            Line("  " + prefab + " + " + sigil + ": tooltip line '" + SgItemLine(it) + "' (expected '" + expect + "'); stats: " + stats);
+        }
+
+        // A divine socket, inserting into an equipped sword and unequipping it, and one
+        // boss sigil per item.
+        Clear(p); Rows();
+        var div = SgSocketed(p, "SwordIron", "PT_SigilFirstStorm", 'd');
+        if (div != null)
+        {
+            yield return Wield(p, div, 4f);
+            yield return W(0.3f);
+            Line("  divine socket: '" + SgItemLine(div) + "', chain on hit "
+                + F(Progress.Current.Stats.Get(Stat.EikthyrChainChance)) + " (expected 24% and 0.24)");
+        }
+        Clear(p); Rows();
+        var sw = Give(p, "SwordIron"); ItemSockets.Add(sw, 'r');
+        yield return Wield(p, sw, 4f);
+        yield return W(0.3f);
+        // The chain chance is read before and after inserting into the sword already wielded,
+        // to show stats change without a new wield.
+        float before = Progress.Current.Stats.Get(Stat.EikthyrChainChance);
+        ItemSockets.InsertAt(sw, "PT_SigilFirstStorm", 0);
+        Line("  insert into an equipped sword: chain on hit " + F(before) + " -> "
+            + F(Progress.Current.Stats.Get(Stat.EikthyrChainChance)) + " (expected 0 -> 0.16)");
+        // Unequipping should drop the chance back to 0.
+        p.UnequipItem(sw, true);
+        yield return W(0.2f);
+        Line("  unequipped: chain on hit " + F(Progress.Current.Stats.Get(Stat.EikthyrChainChance)) + " (expected 0)");
+        Clear(p); Rows();
+        var two = Give(p, "SwordIron");
+        // Three runic sockets leave room to spare, so a refused insert is down to the
+        // one-boss-per-item rule rather than a lack of free sockets.
+        for (int i = 0; i < 3; i++) ItemSockets.Add(two, 'r');
+        bool took = ItemSockets.InsertAt(two, "PT_SigilFirstStorm", 0);
+        bool second = ItemSockets.InsertAt(two, "PT_SigilAncientRoots", 1);
+        bool back = ItemSockets.Insert(two, "PT_SigilAncientRoots");
+        bool onScreen = RuneActions.CanTarget("PT_SigilAncientRoots", two);
+        bool fire = ItemSockets.Insert(two, "PT_SigilFirstStorm");
+        bool more = ItemSockets.Insert(two, "PT_SigilOfFire");
+        var msg = ItemSockets.BossTaken(two, "PT_SigilAncientRoots") ? ItemSockets.OneBossText : "-";
+        var socks = string.Join(", ", ItemSockets.Contents(two).Select(x => x ?? "empty"));
+        // The expected outcome holds only one boss sigil per item. A second boss sigil is
+        // refused whether set into a chosen socket, into the first free one, or picked by a
+        // rune. The same boss again is refused too, while an elemental sigil still goes in.
+        bool ok = took && !second && !back && !onScreen && !fire && more;
+        Line($"  one boss sigil per item: first {took}, second boss into socket 2 {second}, into first free {back}, rune targets it {onScreen}, same boss again {fire}, elemental {more}; " +
+            $"sockets [{socks}], message '{msg}' " + "(expected True, False, False, False, False, True; 'Only one boss sigil per item')" + (ok ? "" : "  ! FAIL"));
+    }
+
     /// <summary>
     /// For each planned prefab, this compares the number of slots covered by sigil lines with the
     /// expected count and prints each described line with its plain-text length. It also requires

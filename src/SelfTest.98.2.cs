@@ -604,6 +604,34 @@ namespace PassiveTree
             }
         }
 
+        private sealed partial class TreeCheck
+        {
+            public Progress pr;
+
+            internal void Report(bool ok, string s)
+            {
+                if (!ok)
+                {
+                    bad++;
+                }
+
+                Line("  " + (ok ? "OK   " : "FAIL ") + s);
+            }
+
+            internal bool IsAllocated(Node s)
+            {
+                return pr.Allocated.Contains(s.Id);
+            }
+        }
+
+        private sealed partial class TextMatch
+        {
+            internal bool ContainsWant(string t)
+            {
+                return t.Contains(want);
+            }
+        }
+
         private sealed class GearSlotsScope
         {
             public CraftingStation st;
