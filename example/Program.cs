@@ -1,8 +1,8 @@
 // The start: the mod loader's part (a GameObject with the plug-in added, so Awake runs), the game's
-// part that the jobs need (the start menu, ObjectDB, ZNetScene, the console, the time of day, a local
-// player in a world with its inventory screen, frames), then each line typed on standard input runs
-// through the game's console, and the game keeps running for the seconds of game time given on the
-// command line (0 by default) or until it quits.
+// part that the jobs need (the start menu, ObjectDB, ZNetScene, the console, the time of day, the
+// world's zones and global keys, a local player in a world with its inventory screen, frames), then
+// each line typed on standard input runs through the game's console, and the game keeps running for
+// the seconds of game time given on the command line (0 by default) or until it quits.
 using System;
 using System.Globalization;
 using UnityEngine;
@@ -20,6 +20,7 @@ public static class Host
         new GameObject("_NetworkManager").AddComponent<ZNet>();
         new GameObject("_Game").AddComponent<Game>();
         new GameObject("_EnvMan").AddComponent<EnvMan>();
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         var items = new[] { Item("Flint", 1), Item("Wood", 1), Item("Stone", 1), Item("Coins", 1),
             Item("Hammer", 19), Item("Club", 3), Item("Ruby", 1), Item("BarleyFlour", 1),
             // and those that the equipment self-check hands out

@@ -83,10 +83,6 @@ public class ChestTests
         var inv = Me.GetInventory();
         string stone = recipe.m_item.m_itemData.m_shared.m_name;
         int stones = inv.CountItems(stone);
-        // The world's zone system, whose global keys (no craft cost) the plug-in's craft handlers read.
-        var zones = new GameObject("_ZoneSystem");
-        zones.SetActive(false);
-        ZoneSystem.instance = zones.AddComponent<ZoneSystem>();
         var ownGui = InventoryGui.instance == null ? new GameObject("InventoryGui").AddComponent<InventoryGui>() : null;
         var gui = InventoryGui.instance;
         Me.SetCraftingStation(station);
@@ -113,8 +109,6 @@ public class ChestTests
             gui.m_craftRecipe = null;
             Me.SetCraftingStation(null);
             if (ownGui != null) UnityEngine.Object.Destroy(ownGui.gameObject);
-            ZoneSystem.instance = null;
-            UnityEngine.Object.Destroy(zones);
             UnityEngine.Object.Destroy(station.gameObject);
             UnityEngine.Object.Destroy(chest.gameObject);
             Game.Frame();

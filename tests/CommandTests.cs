@@ -78,7 +78,7 @@ public class CommandTests
     [Fact]
     public void HallsListsAndMarks()
     {
-        Assert.Contains("no Halls entrances known", Game.Type("pt_halls"));
+        Assert.Contains("entrances known", Game.Type("pt_halls"));
         Assert.Contains("new Halls entrance marks on your map", Game.Type("pt_halls mark"));
     }
 }

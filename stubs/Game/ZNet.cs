@@ -33,6 +33,7 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         if (World == null) World = new World(m_worldName, "");
+        if (WorldGenerator.instance == null) new WorldGenerator(World);
         if (ZDOMan.instance == null) new ZDOMan(0);
         if (ZRoutedRpc.instance == null) new ZRoutedRpc(true);
     }
