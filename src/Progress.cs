@@ -1083,9 +1083,11 @@ namespace PassiveTree
             Stats.Stamp = StatSource.Craft;
             Craft.AddStats(Stats, effects);
             FinishStats(Stats, this);
-            // Equipment and attack refreshes run only for the local player's registered instance.
+            // The ravens' and gates' syncs, equipment and attack refreshes run only for the local player's registered instance.
             if (player != null && player == Player.m_localPlayer && Peek(player) == this)
             {
+                RavenTree.Sync(this);
+                NornOracle.Sync(this);
                 CraftSmith.SyncLimits();
                 RecheckHands();
                 AltAttacks.Refresh(Stats);

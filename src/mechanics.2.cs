@@ -594,7 +594,7 @@ namespace PassiveTree
             => n != null && (Tree.IsGate(n.Id) || n.Size == NodeSize.Root || n.Size == NodeSize.Keystone || n.Size == NodeSize.Socket
                 || n.Size == NodeSize.Starter || n.Size == NodeSize.Mastery);
         /// <summary>Whether a muting area puts the node to sleep: it lies in the area and is no part of the frame.</summary>
-        public static bool Sleeps(Area a, Node n) => a != null && a.Mutes && !Skeleton(n) && Affects(a, n);
+        public static bool Sleeps(Area a, Node n) => a != null && n != null && a.Mutes && !Skeleton(n) && n.Id != a.Source && a.Contains(n.Pos);
         public static List<Node> Members(Area a)
         {
             var list = new List<Node>();
