@@ -596,12 +596,12 @@ namespace PassiveTree
                         // The "area." prefix added while reading is stripped, so the catalog is
                         // looked up by the id as written in the file.
                         string key = c.Id.StartsWith("area.", StringComparison.Ordinal) ? c.Id.Substring(5) : c.Id;
-                        // Areas are numbered per profession in file order, 1, 2, 3; the catalog
-                        // tier replaces that number when the area is listed there.
+                        // Areas are numbered per profession in file order, 1, 2, 3; an area the
+                        // catalog lists keeps the catalog's entry, whose experience is eased already.
                         int k = count.TryGetValue(p, out int pk) ? pk + 1 : 1;
                         count[p] = k;
                         CraftProgressionCatalog.Areas.TryGetValue(key, out var meta);
-                        list.Add(new CraftProgressionModel.Area(key, p, k, meta != null ? meta.Tier : k, meta != null ? meta.XP : 0, false));
+                        list.Add(meta ?? new CraftProgressionModel.Area(key, p, k, k, 0, false));
                     }
                     if (list.Count > 0) CraftProgressionModel.UseAreas(list);
                 }

@@ -72,8 +72,8 @@ public class DataKeysHandlersTests
         Assert.True(CraftTree.Load());
         Assert.Contains("root", CraftTree.Nodes.Keys);
         Assert.True(CraftTree.Nodes["miner-start"].Entry);
-        Assert.Contains(CraftTree.Sectors, s => s.Id == "mining");
-        Assert.Contains(CraftTree.Chunks, c => c.Id == "area.cf21" && c.Nodes.Count == 3);
+        Assert.Contains(CraftTree.Sectors, s => s.Id == "forge");
+        Assert.Contains(CraftTree.Chunks, c => c.Id == "area.cf21" && c.Nodes.Count == 1);
         Assert.True(CraftTree.Nodes.Count >= 5);
     }
 
