@@ -146,7 +146,7 @@ public class Character : MonoBehaviour, IDestructible
     public void Stagger(Vector3 forceDirection) { }
     public virtual bool IsBlocking() { return false; }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { }
-    public ZDOID GetZDOID() { return default; }
+    public ZDOID GetZDOID() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None; }
     public void RPC_Damage(long sender, HitData hit) { hit.ApplyResistance(GetDamageModifiers(), out _); }
     public void SetHealth(float health) { m_stand_health = health; }
     public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit) { return default; }

@@ -42,8 +42,12 @@ public class HitData
     public HitData Clone() { return (HitData)MemberwiseClone(); }
     public void ApplyArmor(float ac) { m_damage.ApplyArmor(ac); }
     public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : default; }
-    public Character GetAttacker() { return null; }
-    public bool HaveAttacker() { return false; }
+    public Character GetAttacker()
+    {
+        GameObject go = m_attacker.IsNone() || ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(m_attacker);
+        return go != null ? go.GetComponent<Character>() : null;
+    }
+    public bool HaveAttacker() { return !m_attacker.IsNone(); }
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
     public DamageModifier ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier) { significantModifier = DamageModifier.Normal; return DamageModifier.Normal; }
     public bool CheckToolTier(int minToolTier, bool alwaysAllowTierZero = false) { return m_toolTier >= minToolTier; }

@@ -18,7 +18,18 @@ public class ItemDrop : MonoBehaviour
     public bool IsPiece() { return false; }
     public void Awake() { s_instances.Add(this); }
     private void Start() { }
-    public static ItemDrop DropItem(ItemDrop.ItemData item, int amount, Vector3 position, Quaternion rotation) { return null; }
+    /// <summary>A copy of the item, with the stack given, lies in the world as its drop prefab.</summary>
+    public static ItemDrop DropItem(ItemDrop.ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        if (item == null || item.m_dropPrefab == null) return null;
+        GameObject go = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation);
+        go.SetActive(true);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        if (drop == null) return null;
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        return drop;
+    }
     public void Pickup(Humanoid character) { }
     public static void OnCreateNew(GameObject go, bool dropped = false) { }
     public static void OnCreateNew(ItemDrop item, bool dropped = false) { }

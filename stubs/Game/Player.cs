@@ -159,7 +159,7 @@ public class Player : Humanoid
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) { foreach (Player p in s_players) if (p != null && Vector3.Distance(p.transform.position, point) < range) players.Add(p); }
     public override bool IsPlayer() { return true; }
     public static bool IsPlayerInRange(Vector3 point, float range) { return false; }
-    public long GetPlayerID() { return 0L; }
+    public long GetPlayerID() { return this == m_localPlayer && Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L; }
     public string GetPlayerName() { return ""; }
     public int GetPlayerModel() { return 0; }
     public void SetPlayerModel(int index) { }
