@@ -276,7 +276,7 @@ public static partial class SelfTest
                       $"Totemic raises its totems and its shell (for every client, in the ZDO): {standing}");
             // The nearest totem must be at least 0.6 of TotemNear from the creature: with
             // TotemNear at 5 that is 3 m.
-            float near = RarityMods3.Totem.All.Min(b.TotemDistance);
+            float near = RarityMods3.Totem.All.Any() ? RarityMods3.Totem.All.Min(b.TotemDistance) : 0f;
             b.Expect(near >= RarityMods3.TotemNear * 0.6f, $"a totem stands off the creature: nearest {near:0.0} m");
             var inHall = RarityMods3.Totem.All.Where(b.InHall).ToList();
             // b.meshHere is set from a valid navmesh point near the creature before b.OnGround
@@ -292,13 +292,16 @@ public static partial class SelfTest
 
             // A 99999 blunt hit credited to the warded creature itself must leave the totem count
             // unchanged.
-            var totem = RarityMods3.Totem.All[0];
-            var w0 = new HitData { m_point = totem.transform.position, m_dir = Vector3.down };
-            w0.m_damage.m_blunt = 99999f;
-            w0.SetAttacker(b.ward);
-            totem.GetComponent<Destructible>().Damage(w0);
-            yield return W(0.2f);
-            b.Expect(totem != null && RarityMods3.TotemsOf(b.ward) == standing, "a creature's blow does not break a totem");
+            if (RarityMods3.Totem.All.Any())
+            {
+                var totem = RarityMods3.Totem.All[0];
+                var w0 = new HitData { m_point = totem.transform.position, m_dir = Vector3.down };
+                w0.m_damage.m_blunt = 99999f;
+                w0.SetAttacker(b.ward);
+                totem.GetComponent<Destructible>().Damage(w0);
+                yield return W(0.2f);
+                b.Expect(totem != null && RarityMods3.TotemsOf(b.ward) == standing, "a creature's blow does not break a totem");
+            }
 
             // Iterates over a copy of Totem.All, so breaking totems does not change the sequence
             // being looped over.
