@@ -47,7 +47,7 @@ namespace PassiveTree
                 {
                     if (hit.m_hitType == HitData.HitType.Burning || hit.m_hitType == HitData.HitType.Poisoned)
                     {
-                        float scale = OnYou(hit.m_hitType == HitData.HitType.Burning ? Subject.Shock : Subject.Poisoning);
+                        float scale = OnYou(hit.m_hitType == HitData.HitType.Burning ? Subject.Burning : Subject.Poisoning);
                         // A scale of about 1 skips Modify, so a neutral tree leaves the hit
                         // untouched.
                         if (!Mathf.Approximately(scale, 1f)) hit.m_damage.Modify(scale);
