@@ -468,9 +468,11 @@ namespace PassiveTree
             // through Shown.
             if (c?.m_nview == null || !c.m_nview.IsValid() || !c.m_nview.IsOwner()) return;
             float[] was = sent.GetValue(c, delegate { return new float[Kinds + 1]; });
-            // Writes are limited to one every 0.1 s. A change smaller than 0.02 on every bar is
-            // not sent at all.
-            if (Time.time - was[Kinds] < 0.1f) return;
+            // Writes are limited to one every 0.1 s, except when a bar has just emptied. A change
+            // smaller than 0.02 on every bar is not sent at all.
+            bool emptied = false;
+            for (int k = 0; k < Kinds; k++) if (was[k] > 0f && g.Fill[k] <= 0f) { emptied = true; break; }
+            if (!emptied && Time.time - was[Kinds] < 0.1f) return;
             bool moved = false;
             for (int k = 0; k < Kinds; k++) if (Mathf.Abs(was[k] - g.Fill[k]) >= 0.02f) { moved = true; break; }
             if (!moved) return;

@@ -606,8 +606,10 @@ namespace PassiveTree
             float[] lvls = sent.GetValue(c, _ => new float[Kinds + 1]);
             // Throttled changes are dropped, not queued. A change inside the 0.1-second window
             // goes out only when a later Publish sees it, which Step supplies while the target is
-            // watched.
-            if (Time.time - lvls[Kinds] < 0.1f) return;
+            // watched; a bar that has just emptied goes out at once, since Step then unwatches it.
+            bool emptied = false;
+            for (int i = 0; i < Kinds; i++) if (lvls[i] > 0f && g.Fill[i] <= 0f) { emptied = true; break; }
+            if (!emptied && Time.time - lvls[Kinds] < 0.1f) return;
             bool move = false;
             for (int i = 0; i < Kinds; i++)
                 if (Mathf.Abs(lvls[i] - g.Fill[i]) >= 0.02f) { move = true; break; }
