@@ -206,7 +206,7 @@ public static class AilmentMirror
 			if (bits == 0 && prev != null && !changed) drop.Add(c);
 		}
 
-		foreach (Character d in drop) if (d != null) sent.Remove(d);
+		foreach (Character d in drop) if ((object)d != null) sent.Remove(d);
 		// Bounds the table; a cleared entry is simply treated as first sight on its next Step.
 		if (sent.Count > 256) sent.Clear(); // unloaded creatures no longer resolve to a live ZDO
 	}
