@@ -236,7 +236,7 @@ namespace PassiveTree
             float best = 0f; ZDOID self = me.GetZDOID();
             // Comfort only counts from donors whose first listed target is this player. Being a
             // later target gives none.
-            foreach ((Player _, Packet p) in DonorsOf(me)) if (p.Targets.Count > 0 && p.Targets[0] == self) best += p.ComfortGift;
+            foreach ((Player _, Packet p) in DonorsOf(me)) if (p.Targets.Count > 0 && p.Targets[0] == self) best = Mathf.Max(best, p.ComfortGift);
             return best;
         }
 
@@ -386,7 +386,7 @@ namespace PassiveTree
                         BondFx.Draw(1000 + drawn++, from, to, BondFx.LinkColour, p.Efficiency < 0.99f ? 0.65f : 1f, 0.12f);
                         // At most 12 tethers are drawn. The ids 1000 and up keep these tethers
                         // apart from other BondFx lines.
-                        if (drawn >= 12) { return; }
+                        if (drawn >= 12) { Lines.Tick(); BondFx.Tick(); return; }
                     }
                 }
                 Lines.Tick(); BondFx.Tick();
