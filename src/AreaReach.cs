@@ -171,7 +171,7 @@ namespace PassiveTree
                 // The nearer of feet and centre point, less the body's radius: a body of radius
                 // 0.5 whose nearer point is 3 away gives 2.5.
                 float close = Mathf.Min(Vector3.Distance(body, centre), Vector3.Distance(heart, centre)) - c.GetRadius(),
-                    lowest = Mathf.Min(c.transform.position.y, heart.y);
+                    lowest = Mathf.Min(c.transform.position.y, c.GetCenterPoint().y);
 
                 // too far on the flat, wholly above, or wholly below
                 if (close > radius || lowest > centre.y + up || c.GetTopPoint().y < centre.y - up)
