@@ -405,7 +405,7 @@ namespace PassiveTree
                 if (back.sqrMagnitude < 0.0001f) back = -__instance.transform.forward;
                 back.Normalize();
                 // Directions more than about 72° from backward fall through to the normal dodge.
-                if (Vector3.Dot(back, __instance.transform.forward) > 0.3f) return true;
+                if (Vector3.Dot(back, -__instance.transform.forward) < 0.3f) return true;
                 float cost = Mathf.Max(0f, Knob("arena.step-stamina"));
                 if (!__instance.HaveStamina(cost))
                 {
@@ -520,7 +520,7 @@ namespace PassiveTree
                 {
                     float window = Knob("arena.parry-seconds") * EffectDuration.Local();
                     LastParryWait = window;
-                    parryCharge = Mathf.Max(parryCharge, ch);
+                    parryCharge = Time.time > parryUntil ? ch : Mathf.Max(parryCharge, ch);
                     parryUntil = Time.time + window;
                     Player me = Player.m_localPlayer;
                     if (me != null)
