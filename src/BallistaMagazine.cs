@@ -75,6 +75,8 @@ namespace PassiveTree
         static Player owner;
         static List<Entry> entries = new List<Entry>();
         static string active;
+        // The kind most recently charged by Pay, kept so a Refund can restore it after Save prunes it.
+        static Entry lastPaid;
 
         /// <summary>Everything the magazine holds.</summary>
         public static IReadOnlyList<Entry> All(Player p) => Of(p);
@@ -271,6 +273,7 @@ namespace PassiveTree
         {
             var e = Find(p, id);
             if (e == null || e.Count <= 0) return false;
+            lastPaid = e;
             e.Count--;
             Save(p);
             return true;
@@ -278,8 +281,9 @@ namespace PassiveTree
 
         public static void Refund(Player p, string id)
         {
-            var e = Find(p, id);
+            var e = Find(p, id) ?? (lastPaid != null && lastPaid.Id == id ? lastPaid : null);
             if (e == null) return;
+            if (!Of(p).Contains(e)) Of(p).Add(e);
             e.Count++;
             Save(p);
         }
@@ -318,7 +322,7 @@ namespace PassiveTree
                 }
             }
             if (moved > 0) Save(p);
-            else p.Message(MessageHud.MessageType.Center, "$inventory_full");
+            else if (src.Any(x => x != null && x.Count > 0 && x.Template != null)) p.Message(MessageHud.MessageType.Center, "$inventory_full");
             return moved;
         }
 
