@@ -724,6 +724,7 @@ namespace PassiveTree
             {
                 if (__instance != Player.m_localPlayer) return;
                 aiming = false;
+                BellFx.AimOff();
                 // Waves are cleared before Take, so nothing struck in this life lands after death.
                 waves.Clear();
                 Take(__instance);
