@@ -283,6 +283,7 @@ namespace PassiveTree {
                 // A wall shortens the step by the fraction hit: a wall at 0.5 m on a 2 m segment
                 // keeps a quarter of delta.
                 reach = f.Travelled + delta * (wall / Mathf.Max(0.001f, walk));
+                delta = reach - f.Travelled;
                 to = from + step * (wall / Mathf.Max(0.001f, walk));
                 f.Hit = true;
                 LastEnd = "stopped by " + blocker + " at " + reach.ToString("0.0") + " m";
