@@ -103,7 +103,18 @@ namespace PassiveTree
         {
             private static void Postfix()
             {
-                try { prefab = null; Prefab(); }
+                try
+                {
+                    // The old template goes only once the new one has taken its place in Content.
+                    var old = prefab;
+                    prefab = null; Prefab();
+                    if (old != null)
+                    {
+                        foreach (var r in old.GetComponentsInChildren<Renderer>(true))
+                            foreach (var m in r.sharedMaterials) if (m != null && m.name.StartsWith(Name + "_")) UnityEngine.Object.Destroy(m);
+                        UnityEngine.Object.Destroy(old);
+                    }
+                }
                 catch (Exception e) { Plugin.Log?.LogWarning($"[BlightHare] {e.Message}"); }
             }
         }
@@ -134,6 +145,7 @@ namespace PassiveTree
             {
                 // Only the owner drives the chase, and a hare that is no longer blighted leaves it
                 // alone.
+                if (!burst && ai != null && !ai.enabled && me != null && !BlightMist.IsBlighted(me)) { ai.enabled = true; prey = null; }
                 if (burst || me == null || nview == null || !nview.IsValid() || !nview.IsOwner() || me.IsDead() || !BlightMist.IsBlighted(me)) return;
                 // The prey search is throttled to every half second.
                 if (UnityEngine.Time.time >= nextLook) { nextLook = UnityEngine.Time.time + 0.5f; prey = Nearest(); }
