@@ -79,7 +79,8 @@ public static class BlightRain
             }
             // Damage follows remaining health: 400 health at share 0.05 loses 20, then 19 on the
             // next tick. At 10 health the 0.5 result is raised to the floor of 1.
-            w.ApplyDamage(Mathf.Max(1f, w.m_health * share), null);
+            float health = viewOf(w).GetZDO().GetFloat(ZDOVars.s_health, w.m_health);
+            w.ApplyDamage(Mathf.Max(1f, health * share), null);
         }
     }
 }
