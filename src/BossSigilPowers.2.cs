@@ -162,7 +162,7 @@ namespace PassiveTree
             Vector3 at = me.transform.position;
             near.Clear();
             AreaReach.InRange(at, retortRadius, near);
-            foreach (Character c in near)
+            foreach (Character c in new List<Character>(near))
                 if (Enemy(c, me))
                 {
                     Deal(c, me, d, at);
