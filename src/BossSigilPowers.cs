@@ -275,7 +275,7 @@ namespace PassiveTree
             near.Clear();
             AreaReach.InRange(c, retortRadius, near, null);
             // Every enemy in range takes the full bite; it is not split among them.
-            foreach (var e in near)
+            foreach (var e in new List<Character>(near))
                 if (Enemy(e, me)) { Deal(e, me, d, c); ++RetortTicks; }
         }
 
