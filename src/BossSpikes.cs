@@ -414,6 +414,7 @@ namespace PassiveTree {
 		// vanished must not break the old ones.
 		private sealed class Cast_ : MonoBehaviour {
 			private readonly List<Mark> marks = new List<Mark>();
+			private readonly List<Mesh> meshes = new List<Mesh>();
 			private ZDOID boss;
 			private bool crimson, burst;
 			private float damage;
@@ -425,6 +426,8 @@ namespace PassiveTree {
 				damage = dmg;
 
 				foreach (var at in spots) marks.Add(MakeMark(transform, at, red));
+				foreach (var f in GetComponentsInChildren<MeshFilter>(true))
+					if (f.sharedMesh != null && f.sharedMesh.name == "PT_Drape") meshes.Add(f.sharedMesh);
 
 				var o = Boss();
 				if (o != null) MonolithBoss.Fx("sfx_stonegolem_attack_hit", o.transform.position, 1f);
@@ -433,6 +436,11 @@ namespace PassiveTree {
 			private Character Boss() {
 				var go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(boss) : null;
 				return go != null ? go.GetComponent<Character>() : null;
+			}
+
+			private void OnDestroy() {
+				foreach (var mesh in meshes) if (mesh != null) Destroy(mesh);
+				meshes.Clear();
 			}
 
 			private void Update() {
