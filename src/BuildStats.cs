@@ -109,7 +109,7 @@ public static partial class BuildStats
                         done = true;
                         return;
                     }
-                    rows = new Rows { Key = File.ReadAllText(PlayerPath(sim.GetPlayerID()), Utf8Strict) == all, From = from.ToUniversalTime().ToString("o"), To = to.ToString("o"), Board = board, Nodes = nodes, Gems = insts };
+                    rows = new Rows { Key = File.ReadAllText(PlayerPath(sim.GetPlayerID()), Utf8Strict) == all, File = all, From = from.ToUniversalTime().ToString("o"), To = to.ToString("o"), Board = board, Nodes = nodes, Gems = insts };
                 }
                 catch
                 {
