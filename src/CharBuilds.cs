@@ -488,9 +488,9 @@ namespace PassiveTree
         private static int Option(Def d, Progress pr, Node n)
         {
             if (n.Options == null) return -1;
-            // The best score starts at -1, so an option with no matching words still beats having
+            // The best score starts at the lowest integer, so any open option still beats having
             // none. A result of -1 means no option is open.
-            int best = -1, bestScore = -1;
+            int best = -1, bestScore = int.MinValue;
             for (int i = 0; i < n.Options.Count; i++)
             {
                 var o = n.Options[i];
