@@ -53,7 +53,7 @@ public static class ChestRadiusButton
         var rect = made.GetComponent<RectTransform>();
         if (rect != null) rect.pivot = anchor.pivot;
         label = made.GetComponentInChildren<TMP_Text>();
-        made.gameObject.AddComponent<Watch>();
+        parent.gameObject.AddComponent<Watch>();
         Refresh();
     }
 
@@ -101,7 +101,7 @@ public static class ChestRadiusButton
             if (Time.unscaledTime < next) return;
             next = Time.unscaledTime + 0.25f;
             bool shown = ChestRadius.Taken;
-            if (gameObject.activeSelf != shown) gameObject.SetActive(shown);
+            if (button != null && button.gameObject.activeSelf != shown) button.gameObject.SetActive(shown);
             if (shown) ChestRadiusButton.Refresh();
         }
     }

@@ -233,7 +233,7 @@ namespace PassiveTree
             // Pivot is copied so the offset above is measured the same way as the craft button's.
             if (mine != null) { mine.pivot = craftRect.pivot; }
             label = made.GetComponentInChildren<TMPro.TMP_Text>();
-            made.gameObject.AddComponent<Watch>();
+            parent.gameObject.AddComponent<Watch>();
             Refresh();
         }
 
@@ -273,7 +273,7 @@ namespace PassiveTree
                 if (Time.unscaledTime < next) { return; }
                 next = Time.unscaledTime + 0.25f;
                 bool shown = ChestRadius.Taken;
-                if (gameObject.activeSelf != shown) { gameObject.SetActive(shown); }
+                if (button != null && button.gameObject.activeSelf != shown) { button.gameObject.SetActive(shown); }
                 if (shown) { Refresh(); }
             }
         }
