@@ -82,7 +82,7 @@ namespace PassiveTree
                 n.Extra = null;
                 n.Icon = "v2:composite-armour-rune";
                 n.Category = "Armour and Rune Shield";
-                n.Tags = ["health", "beekeeping", "honey", "bee", "apiary", "hive", "foraging", "resources"];
+                n.Tags = ["armour", "Armour", "Rune shield", "rune shield"];
                 n.TopicTerms = ["Armour and Rune Shield", "Броня и рунный щит"];
             }
             {
