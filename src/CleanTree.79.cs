@@ -201,7 +201,7 @@ namespace PassiveTree
             // Two ArmorPct mods stack here. The first is an unconditional 0.15f, and the second
             // adds 0.1f only when both FromEquipped and ItemHelmet subjects apply. Both entries
             // stay as separate Mods so the scoped part keeps its own Overs.
-            node = Tree.AddNode("own13039", "Old Guard's Helm", NodeSize.Notable, Branch.Stubborn, new Vector2(-2670f, 2494f),
+            node = Tree.AddNode("own13039", "Old Guard's Helm", NodeSize.Notable, Branch.Steel, new Vector2(-2670f, 2494f),
                 new List<Mod>
                 {
                     new Mod(Stat.ArmorPct, 0.15f, false),
