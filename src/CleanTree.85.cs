@@ -66,8 +66,8 @@ namespace PassiveTree
             own13407.Extra = null;
             own13407.Icon = "v2:fed";
             own13407.Category = "Food";
-            // The search terms mention eitr, although both mods here use stamina stats.
-            own13407.TopicTerms = new List<string> { "Food", "Еда", "eitr", "eitr from food" };
+            // The search terms mention stamina, matching the stamina stats both mods here use.
+            own13407.TopicTerms = new List<string> { "Food", "Еда", "stamina", "stamina from food" };
 
             // This mirrors own13409, which sits at (-2608, 2997).
             Node own13408 = Tree.AddNode("own13408", "own13408", NodeSize.Notable, Branch.Toil, new Vector2(2608, 2997), System.Array.Empty<System.ValueTuple<Stat, float>>());
