@@ -398,7 +398,7 @@ public static partial class CleanTree
                 "Dodge speed",
                 NodeSize.Small,
                 Branch.Wind,
-                new Vector2(1057f, -876f),
+                new Vector2(1056f, -876f),
                 (Stat.EvasionRatingPct, 0.03f), (Stat.DodgeSpeedPct, 0.05f));
         n_.Extra = null;
         n_.Icon = "v2:dodge";
@@ -420,7 +420,7 @@ public static partial class CleanTree
                 "Eitr and rune shield",
                 NodeSize.Small,
                 Branch.Eitr,
-                new Vector2(230f, 1353f),
+                new Vector2(231f, 1353f),
                 (Stat.MaxEitrPct, 0.05f), (Stat.ShieldPct, 0.05f));
         n_.Extra = null;
         n_.Icon = "v2:composite-eitr-rune";
