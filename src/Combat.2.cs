@@ -69,7 +69,8 @@ public static class Combat
         internal static void Complete(HitData hit, Response expected)
         {
             if (expected == null) return;
-            var response = Take(hit);
+            Response response = null;
+            if (hit != null && pending.TryGetValue(hit, out var current) && ReferenceEquals(current, expected)) response = Take(hit);
             // The entry may have been replaced by a later Begin on the same HitData. Only the
             // response that the caller started is fired, and only while the attacker still lives.
             if (!ReferenceEquals(response, expected) || !Alive(response.Attacker) || response.Defender == null) return;

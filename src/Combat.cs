@@ -716,7 +716,8 @@ namespace PassiveTree
             internal static void Complete(HitData hit,Response expected)
             {
                 if(expected==null) return;
-                Response r=Take(hit);
+                Response r=null;
+                if(hit!=null && pending.TryGetValue(hit,out Response current) && current==expected) r=Take(hit);
                 // Acts only when the stored response is the one the caller began. A newer Begin on
                 // the same hit replaces it and makes this call do nothing.
                 if(r!=expected || !Alive(r.Attacker) || r.Defender==null) return;
