@@ -454,7 +454,7 @@ namespace PassiveTree
             // weapon factor is applied.
             seconds = AilmentOps.WoundSeconds(target, seconds);
             // the local player's melee weapon scales its bleed duration
-            if (from == Player.m_localPlayer && Ailments.Hit != null && !Ailments.Hit.m_ranged)
+            if (from != null && from == Player.m_localPlayer && Ailments.Hit != null && !Ailments.Hit.m_ranged)
                 seconds *= PassiveTree.Loot.ItemBaseRolls.BleedSecondsFactor(from.GetCurrentWeapon(), DamagingAilments.BaseSeconds(Subject.Bleeding));
             if (dps <= 0f || seconds <= 0f) return;
             // Bleed events fire only when a wound was opened or refreshed, not when a weaker bleed
