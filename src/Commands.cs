@@ -1011,9 +1011,9 @@ namespace PassiveTree
                     if (target == null) { Say(a.Context, "no creature under the cursor - aim at it"); return; }
                     var set = Progress.Current?.Stats;
                     Say(a.Context, $"{Localization.instance.Localize(target.m_name)} · health {target.GetHealth():0}/{target.GetMaxHealth():0}" + (target.IsBoss() ? " · boss" : ""));
-                    // Only Humanoid targets have their modifiers read; for any other Character the
-                    // struct's default values are shown.
-                    HitData.DamageModifiers dm = target is Humanoid hu ? hu.m_damageModifiers : default;
+                    // The modifiers are read from the base Character type, so every creature shows
+                    // its own resistances.
+                    HitData.DamageModifiers dm = target.m_damageModifiers;
                     Say(a.Context, $"  resists: fire {Show(dm.m_fire)} · frost {Show(dm.m_frost)} · lightning {Show(dm.m_lightning)} · poison {Show(dm.m_poison)} · spirit {Show(dm.m_spirit)}");
                     Say(a.Context, $"          blunt {Show(dm.m_blunt)} · slash {Show(dm.m_slash)} · pierce {Show(dm.m_pierce)}");
                     Say(a.Context, "  built up: ignite " + Gauge(AilmentGauges.Kind.Ignite) + " · poison " + Gauge(AilmentGauges.Kind.Poison)
