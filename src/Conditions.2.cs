@@ -444,7 +444,7 @@ namespace PassiveTree
                 if (sprint) Events.Mark(Trigger.Sprint);
                 Set(Condition.Sneaking, p.IsCrouching());
                 Set(Condition.Burning, p.GetSEMan() != null && p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
-                foreach (Condition c in new[] { Condition.CritRecent, Condition.HurtRecent, Condition.KilledRecent,
+                foreach (Condition c in new[] { Condition.HitRecent, Condition.CritRecent, Condition.HurtRecent, Condition.KilledRecent,
                                                 Condition.BlockedRecent, Condition.Gathered, Condition.ChoppedRecent, Condition.MinedRecent, Condition.ParriedRecent })
                 {
                     After(c, out Trigger t, out float w);
