@@ -535,7 +535,7 @@ public static class Conditions
             // Each listed condition uses its default window from After: CritRecent looks back 3
             // seconds, Gathered 8, ChoppedRecent and MinedRecent 2.
             foreach (var c in new[] {
-                Condition.CritRecent, Condition.HurtRecent, Condition.KilledRecent,
+                Condition.HitRecent, Condition.CritRecent, Condition.HurtRecent, Condition.KilledRecent,
                 Condition.BlockedRecent, Condition.Gathered,
                 Condition.ChoppedRecent, Condition.MinedRecent,
                 Condition.ParriedRecent })
