@@ -31,6 +31,7 @@ namespace PassiveTree
             // object replaces it; the same object stays registered and is not added twice.
             if (existing != null && existing.ItemPrefab != go)
             {
+                items.Remove(existing.ItemPrefab);
                 Jotunn.Managers.ItemManager.Instance.RemoveItem(existing);
                 existing = null;
             }
