@@ -292,6 +292,8 @@ namespace PassiveTree
 
         private static void Pins(Minimap m)
         {
+            // Pins held for an earlier map instance are not on this one, so they are forgotten.
+            if (pinMap != m) { pins.Clear(); pinMap = m; }
             // One altar per active mist, not per zone: a finished zone keeps its pin
             // (the note still holds) and a consumed one has nothing left to point at.
             foreach (var e in Active)
@@ -336,6 +338,7 @@ namespace PassiveTree
         }
 
         static readonly Dictionary<string, Minimap.PinData> pins = new();
+        static Minimap pinMap;
         static readonly List<string> pinGone = new();
 
         /// The fog is drawn as a layer under the map's pin root, sharing the map image's

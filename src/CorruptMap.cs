@@ -346,6 +346,7 @@ public static class CorruptMap
     private static readonly HashSet<string> now = new();
     private static readonly List<string> gone = new();
     private static readonly Dictionary<string, Minimap.PinData> pins = new();
+    private static Minimap pinMap;
     private static readonly List<string> pinGone = new();
     private static readonly Dictionary<string, Minimap.PinData> shrinePins = new();
     private static readonly HashSet<string> shrineWant = new();
@@ -470,6 +471,8 @@ public static class CorruptMap
 
     private static void Pins(Minimap m)
     {
+        // Pins held for an earlier map instance are not on this one, so they are forgotten.
+        if (pinMap != m) { pins.Clear(); shrinePins.Clear(); pinMap = m; }
         foreach (var e in Active)
         {
             // Shown only in states 1 and 2
