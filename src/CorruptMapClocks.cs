@@ -11,6 +11,7 @@ namespace PassiveTree
     {
         readonly List<TMPro.TextMeshProUGUI> labels = new List<TMPro.TextMeshProUGUI>();
         readonly List<RectTransform> plates = new List<RectTransform>();
+        readonly List<object> owners = new List<object>();
         Minimap map; RawImage image; float next;
 
         public void Set(Minimap m, RawImage img) { map = m; image = img; }
@@ -81,8 +82,10 @@ namespace PassiveTree
                     var r = text.rectTransform;
                     r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one;
                     r.offsetMin = r.offsetMax = Vector2.zero;
-                    labels.Add(text); plates.Add(plate);
+                    labels.Add(text); plates.Add(plate); owners.Add(null);
                 }
+                // A label that moves to another zone is refreshed at once.
+                if (!object.Equals(owners[i], e)) { owners[i] = e; fresh = true; }
                 text = labels[i]; plate = plates[i]; i++;
                 // A label that was just reshown may hold another zone's text, so it is refreshed
                 // at once.
