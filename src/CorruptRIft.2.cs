@@ -226,7 +226,16 @@ namespace PassiveTree
             {
                 try
                 {
-                    // the clone is always built on the CURRENT ZNetScene
+                    // the clone is always built on the CURRENT ZNetScene; the old clone and its own materials go
+                    if (prefab != null)
+                    {
+                        var old = new HashSet<Material>();
+                        foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
+                            foreach (var m in r.sharedMaterials)
+                                if (m != null && m.name.StartsWith("PT_MistMother_", StringComparison.Ordinal)) old.Add(m);
+                        foreach (var m in old) UnityEngine.Object.Destroy(m);
+                        UnityEngine.Object.Destroy(prefab);
+                    }
                     prefab = null;
                     Prefab();
                 }

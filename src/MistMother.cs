@@ -124,9 +124,23 @@ namespace PassiveTree
         {
             static void Postfix()
             {
-                // Clearing the cache first forces a fresh clone for the new scene; any exception
-                // is only logged, so scene startup carries on.
-                try { prefab = null; Prefab(); }
+                // Clearing the cache first forces a fresh clone for the new scene; the old clone
+                // and the materials made for it are destroyed once the new one is in place. Any
+                // exception is only logged, so scene startup carries on.
+                try
+                {
+                    GameObject old = prefab;
+                    prefab = null; Prefab();
+                    if (old != null)
+                    {
+                        var mats = new System.Collections.Generic.HashSet<Material>();
+                        foreach (Renderer r in old.GetComponentsInChildren<Renderer>(true))
+                            foreach (Material m in r.sharedMaterials)
+                                if (m != null && m.name.StartsWith("PT_MistMother_", StringComparison.Ordinal)) mats.Add(m);
+                        foreach (Material m in mats) UnityEngine.Object.Destroy(m);
+                        UnityEngine.Object.Destroy(old);
+                    }
+                }
                 catch (Exception ex) { Plugin.Log?.LogWarning($"[MistMother] {ex.Message}"); }
             }
         }
