@@ -85,8 +85,8 @@ namespace PassiveTree
         {
             // The materials are static and shared across every rift, so only the chunk objects go.
             if (chunks != null)
-                foreach (var c in chunks) if (c?.Go != null) Destroy(c.Go);
-            foreach (var s in stale) if (s != null) Destroy(s);
+                foreach (var c in chunks) if (c?.Go != null) Free(c.Go);
+            foreach (var s in stale) if (s != null) Free(s);
         }
 
         void Update()
@@ -97,7 +97,7 @@ namespace PassiveTree
             if (Zone != null && Zone.Version != builtVersion && Zone.Shape != null) Layout();
             if (stale.Count > 0 && Time.time >= staleUntil)
             {
-                foreach (var s in stale) if (s != null) Destroy(s);
+                foreach (var s in stale) if (s != null) Free(s);
                 stale.Clear();
             }
             // Once a FRAME, not per instance: the materials are shared by every rift.
@@ -124,7 +124,7 @@ namespace PassiveTree
                         // still counts against the budget, so it cannot stall the loop.
                         if (built < (stale.Count > 0 ? 8 : 3)) { try { Build(c); } catch (System.Exception e) { LogOnce.Say("corrupt-rift-build", "[Corruption] rift: " + e, true); } built++; }
                     }
-                    else if (c.Go != null && gone) { Destroy(c.Go); c.Go = null; c.Light = null; }
+                    else if (c.Go != null && gone) { Free(c.Go); c.Go = null; c.Light = null; }
                     // Lights switch on only within 55 m, so only a few chunks' point lights are
                     // live at once.
                     if (c.Light != null) c.Light.enabled = d < LightRange;
@@ -140,6 +140,14 @@ namespace PassiveTree
         float nextCheck;
 
         static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0; return Vector3.Distance(a, b); }
+
+        // Destroys a chunk object together with the runtime meshes built for it.
+        static void Free(GameObject go)
+        {
+            foreach (var f in go.GetComponentsInChildren<MeshFilter>(true))
+                if (f.sharedMesh != null) Destroy(f.sharedMesh);
+            Destroy(go);
+        }
 
         static int animatedFrame = -1;
         // Crack, curtain, veils and runes, frame-stamped.
