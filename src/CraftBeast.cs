@@ -101,7 +101,7 @@ namespace PassiveTree
 
             Tameable t = go.AddComponent<Tameable>();
             // Grazers take the boar's taming settings, hostile beasts the wolf's.
-            CopyFields(typeof(Tameable), animal != null ? meat : wolfMeat, t);
+            CopyFields(typeof(Tameable), (object)animal != null ? meat : wolfMeat, t);
             // Cleared so a converted beast cannot be ridden through the template's saddle.
             t.m_saddle = null;
             t.m_saddleItem = null;
