@@ -100,7 +100,7 @@ namespace PassiveTree
             ZNetView nv = h.m_nview;
             if (nv == null || !nv.IsValid() || !nv.IsOwner() || !Built.Has(nv, Guard)) return;
             ZDO z = nv.GetZDO();
-            float now = Time.time;
+            float now = (float)ZNet.instance.GetTimeSeconds();
             // The next sting time lives on the ZDO, so the cooldown carries over when another
             // client takes ownership.
             if (now < z.GetFloat("pt.sting.next", 0f)) return;
