@@ -161,7 +161,16 @@ namespace PassiveTree
                     ZDO z = f.m_nview.GetZDO();
                     // The owner repeats the checks because two clients may each send a batch
                     // before either sees the other's. The first one recorded wins.
-                    if (!f.m_nview.IsOwner() || z == null || z.GetInt(QueueKey) != 0 || !f.IsItemAllowed(hash)) return;
+                    if (!f.m_nview.IsOwner() || z == null) return;
+                    if (z.GetInt(QueueKey) != 0 || !f.IsItemAllowed(hash))
+                    {
+                        // The sender already removed the item, so a batch that is not recorded
+                        // is dropped at the fermenter.
+                        GameObject p = ZNetScene.instance?.GetPrefab(hash);
+                        ItemDrop drop = p != null ? p.GetComponent<ItemDrop>() : null;
+                        if (drop != null) f.drop(drop);
+                        return;
+                    }
                     z.Set(QueueKey, hash); z.Set(QueuePower, power); z.Set(QueueKeep, keep);
                     // The sender is a peer id. The brewer is the player whose ZDO that peer owns,
                     // and if no player matches, no brewer id is written.
