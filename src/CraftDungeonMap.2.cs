@@ -208,7 +208,7 @@ namespace PassiveTree
                 if (layer == null) return;
 
                 Vector3 p = me.transform.position;
-                current = ZoneSystem.GetZone(p);
+                if (!inside) current = ZoneSystem.GetZone(p);
                 inside = true;
                 if (!memory.TryGetValue(current, out Memory m)) memory[current] = m = new Memory();
                 // Coming back before it was forgotten keeps the rooms but forces a redraw.

@@ -111,17 +111,14 @@ namespace PassiveTree
             RefreshRooms(me);
             if (roomsOf == null) return null;
 
-            // A hit needs the same generator and the same scan stamp; only the zone key is
-            // refreshed, since the player can cross zones without a rescan.
+            // A hit needs the same generator and the same scan stamp. The key is the generator's
+            // zone, so crossing a zone border inside one dungeon keeps its memory.
             if (vanilla != null && vanillaOf == roomsOf && vanillaAt == roomsAt)
-            {
-                vanilla.Key = ZoneSystem.GetZone(me);
                 return vanilla;
-            }
 
             // Every rescan changes roomsAt, so the site is rebuilt from scratch even when the same
             // generator is picked again.
-            var site = new Site { Key = ZoneSystem.GetZone(me) };
+            var site = new Site { Key = ZoneSystem.GetZone(roomsOf.transform.position) };
             vanilla = site;
             vanillaOf = roomsOf;
             vanillaAt = roomsAt;
