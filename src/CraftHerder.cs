@@ -61,6 +61,8 @@ public static class CraftHerder
                     // Toggles only the animals whose follow state differs from the target, because
                     // Command flips the state; animals already in the target state are left
                     // untouched.
+                    string owner = Follow(c);
+                    if (owner != "" && owner != name) continue;
                     if (Follow(c) == name != follow) t.Command(p, false);
                     if (follow) herd.Add(c.GetZDOID());
                     else herd.Remove(c.GetZDOID());
