@@ -347,7 +347,7 @@ namespace PassiveTree
             string n = Utils.GetPrefabName(it.m_dropPrefab);
             // 1 is plant bait for grazers and 2 is meat bait for monsters; 0 means the item is not
             // bait.
-            if (n.Contains("Berr") || n.StartsWith("Mushroom") || n == "Cloudberry") return 1; // grazers come for a berry
+            if (n.IndexOf("Berr", StringComparison.OrdinalIgnoreCase) >= 0 || n.StartsWith("Mushroom") || n == "Cloudberry") return 1; // grazers come for a berry
             if (n == "RawMeat" || (n.EndsWith("Meat") && !n.StartsWith("Cooked")))      return 2; // wolves, boars, deer know meat
             return 0;
         }
