@@ -135,8 +135,9 @@ namespace PassiveTree
                 Level = target;
                 Xp = 0f;
             }
-            // Debug points are added to the budget, so debug-granted nodes survive the trim.
-            int budget = Plugin.CraftPointsForLevels(earnedLevels) + Plugin.DebugCraftPointsNow;
+            // Debug, rune and Eureka points are added to the budget, so nodes they paid for survive the trim.
+            int budget = Plugin.CraftPointsForLevels(earnedLevels) + Plugin.DebugCraftPointsNow
+                + (Balanced ? RunePoints + EurekaPoints : 0);
             int removed = TrimTo(budget);
             if (Balanced)
             {
