@@ -100,7 +100,7 @@ namespace PassiveTree {
             if (batches.Length < 3) { Progress.Current.Craft.Quests.ResetProgress(id); return; }
             // The first three batches are fixed into the task. If any recorded batch later leaves
             // the inventory, progress resets.
-            foreach (string batch in batches.Take(3)) a.Objects.Add(batch);
+            if (!a.Objects.Any()) foreach (string batch in batches.Take(3)) a.Objects.Add(batch);
             if (a.Objects.Any(o => !batches.Contains(o))) { Progress.Current.Craft.Quests.ResetProgress(id); return; }
             CraftWorkCredit.Give(Me, new CraftWork("brewer", "carry-brews", "", meters));
         }

@@ -127,7 +127,7 @@ public static class CraftQuestCargo
         // The first three batches join the tracked set; if any tracked batch has left the
         // inventory, the check below resets progress. Example: tracked A, B, C with inventory A,
         // B, D finds C missing.
-        foreach (var id_ in batches.Take(3)) task.Objects.Add(id_);
+        if (!task.Objects.Any()) foreach (var id_ in batches.Take(3)) task.Objects.Add(id_);
         if (task.Objects.Any(id_ => !batches.Contains(id_))) { Progress.Current.Craft.Quests.ResetProgress(id); return; }
         CraftWorkCredit.Give(Me, new CraftWork("brewer", "carry-brews", "", meters));
     }
