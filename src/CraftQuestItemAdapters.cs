@@ -53,7 +53,7 @@ public static class CraftQuestItemAdapters
         static void Prefix(CharacterDrop __instance)
         {
             var c = __instance.GetComponent<Character>();
-            dying = c == null ? null : CraftWorkRuntime.Normalize(RunicBiomeKin.Species(c.gameObject));
+            dying = c == null || RarityMods3.IsMinion(c) ? null : CraftWorkRuntime.Normalize(RunicBiomeKin.Species(c.gameObject));
             hunter = c?.m_nview?.IsValid() == true ? c.m_nview.GetZDO().GetLong(RagdollHunter, 0L) : 0L;
         }
         /// <summary>
