@@ -83,10 +83,10 @@ namespace PassiveTree
         public void RestoreOpeningBaseline(IDictionary<string, int> levels)
         {
             if (OpeningBaselineKnown) return;
-            // Raises the completed count only where it is below the baseline for the level, adding
-            // the baseline on top. For example, baseline 3 with 1 completed gives 4. This runs
+            // Raises the completed count only where it is below the baseline for the level, up to
+            // the baseline. For example, baseline 3 with 1 completed gives 3. This runs
             // once, guarded by the flag.
-            foreach (var kv in levels) { int old = CompletedOf(kv.Key), baseline = CraftProgressionModel.TasksFor(kv.Value); if (old < baseline) SetCompleted(kv.Key, baseline + old); }
+            foreach (var kv in levels) { int old = CompletedOf(kv.Key), baseline = CraftProgressionModel.TasksFor(kv.Value); if (old < baseline) SetCompleted(kv.Key, baseline); }
             OpeningBaselineKnown = true;
         }
 
