@@ -652,7 +652,7 @@ namespace PassiveTree
                     {
                         i++; char e = s[i];
                         if (e == 'u') { b.Append((char)int.Parse(s.Substring(i + 1, 4), NumberStyles.HexNumber)); i += 5; }
-                        else { b.Append(e == 'n' ? '\n' : e == 't' ? '\t' : e); i++; }
+                        else { b.Append(e == 'n' ? '\n' : e == 't' ? '\t' : e == 'r' ? '\r' : e == 'b' ? '\b' : e == 'f' ? '\f' : e); i++; }
                     }
                     else { b.Append(s[i]); i++; }
                 }

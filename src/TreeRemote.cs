@@ -1938,7 +1938,7 @@ namespace PassiveTree
                         }
                         else
                         {
-                            sb.Append(e == 'n' ? '\n' : e == 't' ? '\t' : e);
+                            sb.Append(e == 'n' ? '\n' : e == 't' ? '\t' : e == 'r' ? '\r' : e == 'b' ? '\b' : e == 'f' ? '\f' : e);
                             i++;
                         }
                     }
