@@ -138,8 +138,8 @@ public static class CreatureBonuses
 				var zdo = __instance.m_nview.GetZDO();
 				var s = Progress.Current?.Stats;
 			if (zdo == null) return;
-			// When the player is dead or has no stats, v stays all zero and the loop below writes
-			// zeros, clearing the bonuses.
+			// When the player is dead or has no stats, v stays zero except the minion crit chance
+			// row, which keeps its base, and the loop below writes them, clearing the bonuses.
 			var v = new float[names.Length];
 			var live = s != null && !__instance.IsDead();
 			// The common rows are computed outside any gem's scope.
@@ -147,6 +147,7 @@ public static class CreatureBonuses
 			// Leave runs in finally so that an exception in Compute cannot leave the null scope
 			// entered.
 			try { if (live) Compute(s, v); } finally { Gems.GemScope.Leave(a); }
+			if (!live) v[21] = MinionChance(null);
 			for (var i = 0; i < v.Length; i++)
 			{
 				var key = K(i, names[i]);
