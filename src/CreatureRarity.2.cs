@@ -736,6 +736,11 @@ namespace PassiveTree
                         {
                             view.ClaimOwnership();
                         }
+                        if (!view.IsOwner())
+                        {
+                            args.Context?.AddString("не вышло записать - существо принадлежит другому игроку");
+                            return;
+                        }
                         view.GetZDO().Set("pt.crar.stars", true);
                         // Both flags are set so the level is recorded as manually set stars.
                         view.GetZDO().Set("pt.crar.manual", true);

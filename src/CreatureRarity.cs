@@ -638,6 +638,7 @@ namespace PassiveTree
                         ZNetView view = c.m_nview;
                         if (view == null || !view.IsValid()) return;
                         if (!view.IsOwner()) view.ClaimOwnership();
+                        if (!view.IsOwner()) { args.Context?.AddString("could not write - another player owns the creature"); return; }
                         // Sets both flags on the ZDO before the level changes; the manual flag is
                         // what tells this creature apart from those marked through Give.
                         view.GetZDO().Set("pt.crar.stars", true);
