@@ -176,6 +176,7 @@ namespace PassiveTree
                 return;
             }
             zdo.Set(ByKey, "");
+            zdo.Set(IdKey, 0L);
             foreach (string w in what)
             {
                 zdo.Set(Key(w), 0f);
