@@ -424,7 +424,7 @@ namespace PassiveTree
             // Phantom swings are handled by PhantomCrit and never roll here.
             if (Phantoms.Is(hit)) return; // the after-hit swing cannot take the 1.50 the primary hit banked (outside its own context)
             if (Combat.Thorns.IsHit(hit) && !hits.TryGetValue(hit, out _))
-                hits.Add(hit, new Budget { Mult = 1f, SourceStagger = true }); // thorns never crits; tagged at creation
+                hits.Add(hit, new Budget { Mult = 1f, Rolled = true, SourceStagger = true }); // thorns never crits; tagged at creation
             // Creates the record on first sight only; a hit already stamped by Remember, NoCrit,
             // Inherit, CopyBudget, Stamp or the thorns branch keeps its own values, and the lambda
             // falls back to the thread shot or to live context.
