@@ -1103,6 +1103,8 @@ namespace PassiveTree
             {
                 // Projectiles from other owners are never tracked.
                 if (owner != Player.m_localPlayer) return;
+                // Runs even when spawningShot has no budget of its own.
+                if (spawningShot != null) Gems.GemHits.CarryOn(spawningShot, __instance);
                 Budget b;
                 // A tracked hit gives the projectile its profile but not its roll state.
                 if (hitData != null && hits.TryGetValue(hitData, out b))
@@ -1136,8 +1138,6 @@ namespace PassiveTree
                     // A projectile spawned by another shot's hit rides that
                     // shot's crit profile.
                     var parent = spawning;
-                    // Runs even when spawningShot has no budget of its own.
-                    Gems.GemHits.CarryOn(spawningShot, __instance);
                     shots.Remove(__instance);
                     shots.Add(__instance, new Budget
                     {
