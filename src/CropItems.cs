@@ -340,8 +340,8 @@ namespace PassiveTree
             if (h == null || v == null || v.Length % Kinds.Length != 0 || v.Length > Kinds.Length * Rows) return;
             Payload p;
             if (!payloads.TryGetValue(h, out p)) { p = new Payload(); payloads.Add(h, p); }
-            // Values are added to any existing payload, including onto the stored more row.
-            for (int i = 0; i < v.Length; i++) p.V[i] += v[i];
+            // Values are added to any existing payload; the more row multiplies as factors.
+            for (int i = 0; i < v.Length; i++) p.V[i] = i / Kinds.Length == MoreBuild ? (1f + p.V[i]) * (1f + v[i]) - 1f : p.V[i] + v[i];
         }
 
         public static void Write(HitData h, ZPackage pkg)

@@ -138,8 +138,9 @@ namespace PassiveTree
         {
             if (hit == null || values == null || values.Length != Kinds.Length * Rows) return;
             if (!payloads.TryGetValue(hit, out Payload p)) { p = new Payload(); payloads.Add(hit, p); }
-            // Incoming values are added to any existing payload rather than replacing it.
-            for (int i = 0; i < p.V.Length; i++) p.V[i] += values[i];
+            // Incoming values are combined with any existing payload rather than replacing it:
+            // flat and percent rows add, and the more row multiplies as factors.
+            for (int i = 0; i < p.V.Length; i++) p.V[i] = i >= MoreBuild * Kinds.Length ? (1f + p.V[i]) * (1f + values[i]) - 1f : p.V[i] + values[i];
         }
 
         public static void Write(HitData hit, ZPackage pkg)
