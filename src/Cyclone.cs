@@ -283,7 +283,8 @@ namespace PassiveTree
             /// </summary>
             static void Prefix(Player __instance)
             {
-                if (__instance != Player.m_localPlayer || !Spinning)
+                if (__instance != Player.m_localPlayer) return;
+                if (!Spinning)
                 {
                     moving = false; // let go: the next swing heads where it is aimed
                     return;
