@@ -586,7 +586,6 @@ namespace PassiveTree
                 }
 
                 Register();
-                ZRoutedRpc.instance?.InvokeRoutedRPC(z2.GetOwner(), __state.Spell ? LeechSpellRpc : LeechRpc, dealt);
                 ZRoutedRpc.instance?.InvokeRoutedRPC(z2.GetOwner(), LeechTargetRpc, dealt, __state.Spell, TargetSubjects.Pack(__state.Scope));
             }
         }
@@ -672,9 +671,10 @@ namespace PassiveTree
                 var room2 = max - __instance.GetHealth();
                 if (room2 <= 0f)
                 {
-                    // Full health clears all four queues, eitr and shield included, and not only
-                    // the health drains.
-                    DamageNet.ForgetLeech();
+                    // Full health clears only the health drains; eitr and shield keep their own
+                    // queues.
+                    DamageNet.leechBody.Clear();
+                    DamageNet.leechSpell.Clear();
                     return;
                 }
 
