@@ -443,7 +443,7 @@ namespace PassiveTree
                 Character c = p.C;
                 if (c == null || c.IsDead() || c.m_nview == null || !c.m_nview.IsValid() || !c.m_nview.IsOwner()) { packets.RemoveAt(i); continue; }
                 SEMan se = c.GetSEMan();
-                if (se == null || se.GetStatusEffect(Hash(p.Kind)) == null) { packets.RemoveAt(i); continue; }
+                if (se == null || se.GetStatusEffect(Hash(p.Kind)) == null) { Accrue(p, now - p.Last); p.Last = now; Pay(p); packets.Remove(p); continue; }
                 float dt = now - p.Last; p.Last = now;
                 bool wet = p.Kind == Subject.Burning && se.HaveStatusEffect(SEMan.s_statusEffectWet);
                 // Being wet makes burning run out six times faster while dealing the same dps.

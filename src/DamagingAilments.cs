@@ -808,10 +808,13 @@ public static class DamagingAilments
 				continue;
 			}
 			SEMan sem = c.GetSEMan();
-			// Once the carrier effect is gone its packets end without paying what they still owe.
+			// Once the carrier effect is gone its packets pay what they still owe and end.
 			if (sem == null || sem.GetStatusEffect(Hash(p.Kind)) == null)
 			{
-				packets.RemoveAt(i);
+				Accrue(p, now - p.Last);
+				p.Last = now;
+				Pay(p);
+				packets.Remove(p);
 				continue;
 			}
 
