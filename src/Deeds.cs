@@ -62,12 +62,16 @@ namespace PassiveTree {
             public readonly string Title;
             public readonly string Hint;
             public readonly Rule Alt;
+            /// <summary> Counter and count as written in All, kept when the layered lines replace Counter and Need. </summary>
+            internal readonly string Given;
+            internal readonly int GivenNeed;
             /// <summary>
             /// Building a rule marks its alt as Second. This is how FullNeed tells a second road
             /// apart from a tier that has no second road.
             /// </summary>
             public Rule(string trade, string counter, int need, string title, string hint, Rule alt = null) {
                 Trade = trade; Counter = counter; Need = need; Title = title; Hint = hint; Alt = alt;
+                Given = counter; GivenNeed = need;
                 Lines = new[] { new Line(counter, need) };
                 if (alt != null) alt.Second = true;
             }
@@ -385,17 +389,17 @@ namespace PassiveTree {
             var done = (RoadDone(p, rule) ? 1 : 0) + (RoadDone(p, rule.Alt) ? 1 : 0);
             // The "twice" flag only adds when fewer than two halves are done, and the "had" flag
             // only when none is. Together they can lift a tier from 0 to 2.
-            if (done < 2 && Kept(p, rule)) {
-                done++; // second half earned under an earlier rule
-            }
             if (done < 1 && KeptFirst(p, rule)) {
                 done++; // first half earned under an earlier threshold
+            }
+            if (done < 2 && Kept(p, rule)) {
+                done++; // second half earned under an earlier rule
             }
             return Mathf.Min(done, 2);
         }
 
         private static string KeptPath(Rule rule) {
-            return Key + rule.Trade + ".twice." + rule.Counter;
+            return Key + rule.Trade + ".twice." + rule.Given;
         }
 
         private static bool Kept(Player p, Rule rule) {
@@ -404,7 +408,7 @@ namespace PassiveTree {
 
         /// <summary> Marks a first half earned under an earlier threshold</summary>
         private static string KeptFirstPath(Rule rule) {
-            return Key + rule.Trade + ".had." + rule.Counter;
+            return Key + rule.Trade + ".had." + rule.Given;
         }
 
         private static bool KeptFirst(Player p, Rule rule) {
@@ -428,9 +432,9 @@ namespace PassiveTree {
             p.m_customData[RaisedDone] = "1";
             var kept = 0;
             foreach (var row in RaisedIn2609) {
-                // Looks only at main roads (Of), matched on their first-line counter. A row with
+                // Looks only at main roads (Of), matched on the counter given in All. A row with
                 // no match is skipped silently.
-                var rule = Of(row.t).FirstOrDefault(r => r.Counter == row.d);
+                var rule = Of(row.t).FirstOrDefault(r => r.Given == row.d);
                 if (rule == null) {
                     continue;
                 }
@@ -479,9 +483,9 @@ namespace PassiveTree {
             }
             p.m_customData[KeptDone] = count.ToString(System.Globalization.CultureInfo.InvariantCulture);
             foreach (var rule in All) {
-                // Only main roads that have a second road are checked, at twice their current
-                // Need.
-                if (rule.Alt != null && Count(p, rule.Trade, rule.Counter) >= rule.Need * 2) {
+                // Only main roads that have a second road are checked, at twice the count given
+                // in All.
+                if (rule.Alt != null && Count(p, rule.Trade, rule.Given) >= rule.GivenNeed * 2) {
                     p.m_customData[KeptPath(rule)] = "1";
                     kept++;
                 }
