@@ -414,7 +414,7 @@ namespace PassiveTree
                     if (room == null) continue;
                     room.m_prefab.Load();
                     GameObject rp2 = room.m_prefab.Asset;
-                    if (rp2 == null) continue;
+                    if (rp2 == null) { room.m_prefab.Release(); continue; }
                     Vector3 o = rp2.transform.position;
                     Quaternion inv = Quaternion.Inverse(rp2.transform.rotation);
                     foreach (ZNetView nv in Utils.GetEnabledComponentsInChildren<ZNetView>(rp2))
@@ -427,6 +427,7 @@ namespace PassiveTree
                         spots.Add(new Spot { Prefab = Utils.GetPrefabName(nv.gameObject),
                             Pos = rp + rq * d, Rot = rq * (inv * nv.transform.rotation) });
                     }
+                    room.m_prefab.Release();
                 }
             }
             return spots;
