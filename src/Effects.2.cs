@@ -920,7 +920,7 @@ namespace PassiveTree
             {
                 mult += s.Get(Stat.NonProjDamagePct);
                 // Non-projectile hits take the more multiplier on the whole sum.
-                mult = (1f + mult) * s.MulOf(Stat.NonProjDamagePct) - 1f;
+                mult *= s.MulOf(Stat.NonProjDamagePct);
             }
             return Mathf.Max(0f, mult);
         }

@@ -786,7 +786,7 @@ namespace PassiveTree
             if (!hitData.m_ranged)
             {
                 m += s.Get(Stat.NonProjDamagePct);
-                m = (1f + m) * s.MulOf(Stat.NonProjDamagePct) - 1f;
+                m *= s.MulOf(Stat.NonProjDamagePct);
             }
             return Mathf.Max(0f, m);
         }
