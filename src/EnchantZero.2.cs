@@ -441,6 +441,7 @@ namespace PassiveTree
                 {
                     // Each push taken behind the shield adds up to braced.max and restarts the
                     // window.
+                    if (Time.time >= storedUntil) Stored = 0f;
                     Stored = Mathf.Min(Stored + pushForce, Tunables.Of("braced.max"));
                     storedUntil = Time.time + Tunables.Of("braced.window");
                     TimedStatus.Show("Braced", "Braced", "Knockback you took behind your shield is added to your next shield push.", "v2:knockback-res", Tunables.Of("braced.window"), false, null,

@@ -53,6 +53,10 @@ namespace PassiveTree
                     // Banks the raw push before resistance is applied below. Each blocked push
                     // restarts the window; for example, with a max of 100, a stored 80 plus a 30
                     // push holds 100.
+                    if (Time.time >= storedUntil)
+                    {
+                        Stored = 0f;
+                    }
                     Stored = Mathf.Min(Stored + pushForce, Tunables.Of("braced.max"));
                     storedUntil = Time.time + Tunables.Of("braced.window");
                     TimedStatus.Show("Braced", "Braced", "Knockback you took behind your shield is added to your next shield push.",
