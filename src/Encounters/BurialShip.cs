@@ -812,7 +812,7 @@ namespace PassiveTree.Encounters
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(at, out float low, 1000))
                 at.y = Mathf.Max(at.y, low + 0.4f);
             LootDrops.SpawnFresh(at, batch);
-            Plugin.Log?.LogInfo($"[Longship] {Id}: batch {batch.Count} ({string.Join(", ", batch.Select(b => b.m_dropPrefab != null ? b.m_dropPrefab.name : "?"))}) at {at.ToString("0.0")}, left {items.Count - batch.Count}");
+            Plugin.Log?.LogInfo($"[Longship] {Id}: batch {batch.Count} ({string.Join(", ", batch.Select(b => b.m_dropPrefab != null ? b.m_dropPrefab.name : "?"))}) at {at.ToString("0.0")}, left {items.Count}");
             Fx("vfx_spawn_small", at);
             // Bursts follow every 0.6 s until the hold is empty.
             nextBurst = Time.time + 0.6f;
