@@ -45,9 +45,9 @@ namespace PassiveTree.Encounters.HallMaps
                     switch (k)
                     {
                         // The fourth number of fog sets the density and that of ambient sets the
-                        // intensity. When it is absent, Col writes 1, so fog=r,g,b sets the
-                        // density to 1 and not to the biome's own value.
-                        case "fog":       a.Fog = Col(v, out a.FogDensity); break;
+                        // intensity. When it is absent, Col writes 1, but fog=r,g,b keeps the
+                        // biome's own density.
+                        case "fog":       { var d = a.FogDensity; a.Fog = Col(v, out a.FogDensity); if (v.Split(',').Length < 4) a.FogDensity = d; } break;
                         case "ambient":   a.Ambient = Col(v, out a.AmbientIntensity); break;
                         case "light":     a.Light = Col(v, out _); break;
                         case "particles": a.Particles = v.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries); break;
