@@ -180,9 +180,21 @@ namespace PassiveTree.Encounters.HallMaps
             var rng = new System.Random(seed);
             switch (rune)
             {
+                case "PT_RuneOfJarl":
+                    var before = m.Affixes.ToList();
+                    while (m.Affixes.Count <= MagicMax)
+                    {
+                        if (!Add(m, rng))
+                        {
+                            m.Affixes.Clear();
+                            m.Affixes.AddRange(before);
+                            why = L.Id("enc.hmap.why.pool", "No modifier fits this map any more");
+                            return false;
+                        }
+                    }
+                    return true;
                 case "PT_RuneOfSpark":
                 case "PT_RuneOfWeaving":
-                case "PT_RuneOfJarl":
                 case "PT_RuneOfAscent":
                     if (!Add(m, rng))
                     {
