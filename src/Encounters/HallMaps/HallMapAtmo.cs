@@ -395,7 +395,8 @@ public static class HallMapAtmo
         Object.Destroy(ss.GetComponent<Collider>());
         ss.transform.SetParent(root, false);
         ss.transform.localPosition = new Vector3(0f, ceiling + 16f, 0f);
-        ss.transform.localScale = new Vector3(size.x, 0.1f, size.y);
+        ss.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
+        ss.transform.localScale = new Vector3(size.x, size.y, 1f);
         Renderer sr = ss.GetComponent<MeshRenderer>();
         sr.sharedMaterial = mat;
         sr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -403,14 +404,15 @@ public static class HallMapAtmo
         foreach (var (e, s) in new[] {
             (new Vector3(0f, ceiling + 8f, size.y / 2f), new Vector3(size.x, 16f, 0.1f)),
             (new Vector3(0f, ceiling + 8f, -size.y / 2f), new Vector3(size.x, 16f, 0.1f)),
-            (new Vector3(size.x / 2f, ceiling + 8f, 0f), new Vector3(0.1f, 16f, size.y)),
-            (new Vector3(-size.x / 2f, ceiling + 8f, 0f), new Vector3(0.1f, 16f, size.y)) })
+            (new Vector3(size.x / 2f, ceiling + 8f, 0f), new Vector3(size.y, 16f, 0.1f)),
+            (new Vector3(-size.x / 2f, ceiling + 8f, 0f), new Vector3(size.y, 16f, 0.1f)) })
         {
             GameObject w = GameObject.CreatePrimitive(PrimitiveType.Quad);
             w.name = "PT_HMapSkyWall";
             Object.Destroy(w.GetComponent<Collider>());
             w.transform.SetParent(root, false);
             w.transform.localPosition = e;
+            w.transform.localRotation = Quaternion.Euler(0f, e.x > 0f ? 90f : e.x < 0f ? -90f : 0f, 0f);
             w.transform.localScale = s;
             Renderer r = w.GetComponent<MeshRenderer>();
             r.sharedMaterial = mat;
@@ -574,9 +576,9 @@ public static class HallMapAtmo
             if (!active || !hasBlend) return;
             if (Player.m_localPlayer == null || HallMapRun.Mine == null)
             {
-                // Without a local player or run, the overrides stop here, and the Watch patch
-                // later restores the colour grading through Release.
-                active = false;
+                // Without a local player or run, the overrides stop here, and Release restores
+                // the colour grading.
+                Release();
                 return;
             }
             RenderSettings.fogColor = fog;
