@@ -367,14 +367,13 @@ namespace PassiveTree.Encounters.HallMaps
                 // called.
                 if (root == null) yield break;
                 sw.Restart();
-                // At least one part is built per frame when budgetMs is above zero, so one slow
-                // part can overrun the budget. A budget of zero or less never builds anything and
-                // yields forever.
-                while (i < parts.Count && sw.Elapsed.TotalMilliseconds < budgetMs)
+                // At least one part is built per frame, so one slow part can overrun the budget.
+                // A budget of zero or less builds one part per frame.
+                do
                 {
                     if (Make(parts[i], root, biome) != null) n++;
                     i++;
-                }
+                } while (i < parts.Count && sw.Elapsed.TotalMilliseconds < budgetMs);
                 // Only the time spent building is added, not the frames in between, so work is the
                 // pure build cost.
                 work += sw.Elapsed.TotalMilliseconds;
