@@ -171,7 +171,7 @@ namespace PassiveTree.Encounters.HallMaps
                         // to the later checks, and unknown words are ignored.
                         for (int i = 1; i < a.Length; i++)
                         {
-                            if (Enum.TryParse<PassiveTree.Encounters.Halls.Theme>(a[i], true, out var th) && HallMapDefs.Supported(th)) { b = th; }
+                            if (!int.TryParse(a[i], out _) && Enum.TryParse<PassiveTree.Encounters.Halls.Theme>(a[i], true, out var th) && HallMapDefs.Supported(th)) { b = th; }
                             else if (int.TryParse(a[i], out var v)) { lv = v; }
                             else if (a[i] == "all") { all = true; }
                             else if (Enum.TryParse<RoomType>(a[i], true, out var t2) && t2 != RoomType.BossRoom) { only = t2; }
