@@ -50,7 +50,7 @@ namespace PassiveTree.Encounters.HallMaps
                         for (int i = 1; i < a.Length; i++)
                         {
                             Theme t;
-                            if (Enum.TryParse<Theme>(a[i], true, out t) && HallMapDefs.Supported(t)) { biome = t; continue; }
+                            if (!int.TryParse(a[i], out _) && Enum.TryParse<Theme>(a[i], true, out t) && HallMapDefs.Supported(t)) { biome = t; continue; }
                             int n;
                             // Any integer is taken, but Make only uses a level above zero, so 0 or
                             // a negative number falls back to the derived level.
