@@ -456,7 +456,7 @@ namespace PassiveTree.Encounters.HallMaps
 
         private void SetFx(int key, GameObject root, bool on)
         {
-            if (root == null) return;
+            if (root == null || (!on && !root.activeInHierarchy)) return;
             // Per-cell state is created on first sight with On at its default. A first call with
             // the same value then does nothing.
             if (!cellFx.TryGetValue(key, out CellFx f)) cellFx[key] = f = new CellFx();

@@ -440,7 +440,7 @@ public partial class HallMapRun : MonoBehaviour {
     // off; ON turns exactly those back on.
     private void SetFx(int key, GameObject root, bool on)
     {
-        if (root == null) return;
+        if (root == null || (!on && !root.activeInHierarchy)) return;
         if (!cellFx.TryGetValue(key, out var f)) cellFx[key] = f = new CellFx();
         // A repeated call with the same state does nothing, so the half-second pass does not
         // rescan cells whose state is unchanged.
