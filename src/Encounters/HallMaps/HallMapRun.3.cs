@@ -157,6 +157,7 @@ namespace PassiveTree.Encounters.HallMaps
                     {
                         // After the record is destroyed, the loop keeps checking the other records
                         // near the cell instead of marking it taken.
+                        if (!rec.IsOwner()) rec.SetOwner(ZDOMan.GetSessionID());
                         RemoveLive(rec); ZDOMan.instance.DestroyZDO(rec); continue;
                     }
                     taken = true; break;

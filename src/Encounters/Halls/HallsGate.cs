@@ -735,7 +735,7 @@ namespace PassiveTree.Encounters.Halls
                                 // Only runs with status 2, 3 or 4 that nobody is in and that hold
                                 // no grave are destroyed; the first run that is kept marks the
                                 // cell taken and ends the check of that cell.
-                                if (pass == 1 && over && !watched && !grave) ZDOMan.instance.DestroyZDO(run);
+                                if (pass == 1 && over && !watched && !grave) DropZdo(run);
                                 else { taken = true; break; }
                             }
                             if (!taken) return at;
