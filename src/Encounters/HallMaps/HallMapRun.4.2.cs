@@ -21,9 +21,10 @@ public partial class HallMapRun : MonoBehaviour
             if (!cellGos.TryGetValue(c.Index, out var cg) || cg == null) { continue; }
             var st = CellState(c.Index);
             // The key folds in everything the props depend on: the cell state, each source's
-            // count, the length of the "mn" string and the "mo" mask. Props are rebuilt only when
-            // one of these changes.
-            var key = st + ":" + string.Join(",", System.Enum.GetValues(typeof(Src)).Cast<Src>().Select(s => Count(c.Index, s))) + ":" + (Z.GetString(C(c.Index, "mn"), "").Length) + ":" + Z.GetInt(C(c.Index, "mo"), 0);
+            // count, the length of the "mn" string, the "mo" mask and the "mnm" marked mines. Props
+            // are rebuilt only when one of these changes.
+            var key = st + ":" + string.Join(",", System.Enum.GetValues(typeof(Src)).Cast<Src>().Select(s => Count(c.Index, s))) + ":" + (Z.GetString(C(c.Index, "mn"), "").Length) + ":" + Z.GetInt(C(c.Index, "mo"), 0)
+                + ":" + string.Concat(Enumerable.Range(0, MinePoints(c.Index).Count).Select(i => Bit(C(c.Index, "mnm"), i) ? "1" : "0"));
             // Skips the rebuild only while the old root still exists, so a destroyed root is
             // rebuilt even when the key is unchanged.
             if (cellProps.TryGetValue(c.Index, out var ex) && ex.Key == key && ex.Root != null) { continue; }

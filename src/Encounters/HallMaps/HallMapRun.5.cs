@@ -62,12 +62,13 @@ public partial class HallMapRun : MonoBehaviour
             if (cellGos.TryGetValue(cell.Index, out GameObject go) && go != null)
             {
                 // The key joins the state, one count per Src value in declaration order, the
-                // length of the string under "mn" and the integer under "mo". Because "mo" is the
-                // rack bit mask, lighting a monolith changes the key and forces a rebuild.
+                // length of the string under "mn", the integer under "mo" and the marked mines
+                // under "mnm". Because "mo" is the rack bit mask, lighting a monolith changes the
+                // key and forces a rebuild.
                 int st = CellState(cell.Index);
                 // The signature MUST cover everything CellProps can build.
                 string key = st + ":" + string.Join(",", ((Src[])Enum.GetValues(typeof(Src))).Select(s => Count(cell.Index, s))) +
-                             ":" + Z.GetString(C(cell.Index, "mn"), "").Length + ":" + Z.GetInt(C(cell.Index, "mo"), 0);
+                             ":" + Z.GetString(C(cell.Index, "mn"), "").Length + ":" + Z.GetInt(C(cell.Index, "mo"), 0) + ":" + Mask(C(cell.Index, "mnm"));
                 // A props object that Unity has destroyed compares as null, so it is rebuilt even
                 // when the key matches. A hall with no entry leaves prev at its default, so
                 // nothing is destroyed on the next line.
