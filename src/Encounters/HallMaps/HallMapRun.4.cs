@@ -112,7 +112,7 @@ public partial class HallMapRun : MonoBehaviour {
         // gridBuilt goes false here so DropKept keeps any kept copy until the next grid finishes.
         arenaKey = null; gridCells = 0; gridBuilt = false;
         // Only the lobby's own props outlive the grid.
-        props.RemoveAll(p => p == null || (p.Kind != HmKind.Book && p.Kind != HmKind.Portal && p.Kind != HmKind.WorldExit && p.Kind != HmKind.Merchant && !p.LobbyAltar));
+        props.RemoveAll(p => p == null || (p.Kind != HmKind.Book && p.Kind != HmKind.Portal && p.Kind != HmKind.WorldExit && p.Kind != HmKind.Merchant && p.Kind != HmKind.Repair && !p.LobbyAltar));
     }
 
     private void ClientTick(float dt)
