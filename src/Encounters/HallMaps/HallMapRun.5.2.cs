@@ -163,9 +163,9 @@ namespace PassiveTree.Encounters.HallMaps
             ZNetPeer peer = ZNet.instance.GetPeer(sender);
             if (peer == null) return false;
             ZDO cz = ZDOMan.instance.GetZDO(peer.m_characterID);
-            // The sender passes when their character record can't be found. If it is found, its
+            // The sender fails when their character record can't be found. If it is found, its
             // player id must match.
-            return cz == null || cz.GetLong(ZDOVars.s_playerID, 0L) == pid;
+            return cz != null && cz.GetLong(ZDOVars.s_playerID, 0L) == pid;
         }
 
         private static void RegisterLeave()
