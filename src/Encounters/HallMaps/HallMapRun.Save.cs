@@ -340,14 +340,14 @@ namespace PassiveTree.Encounters.HallMaps
         {
             if (ZNet.instance == null) return false;
             // A request from this session passes when there is no local player or the local
-            // player's id matches; a remote one passes when its character record holds the same
-            // player id, or when that record can't be found.
+            // player's id matches; a remote one passes only when its character record is found and
+            // holds the same player id.
             if (sender == ZDOMan.GetSessionID())
                 return Player.m_localPlayer == null || Player.m_localPlayer.GetPlayerID() == pid;
             var peer = ZNet.instance.GetPeer(sender);
             if (peer == null) return false;
             var z = ZDOMan.instance.GetZDO(peer.m_characterID);
-            return z == null || z.GetLong(ZDOVars.s_playerID, 0L) == pid;
+            return z != null && z.GetLong(ZDOVars.s_playerID, 0L) == pid;
         }
 
         private static void RegisterLeave()
