@@ -70,7 +70,7 @@ namespace PassiveTree.Encounters.HallMaps
                         if (runAt.InLobby(at) && !floored && waited < 20f) return;
                         if (!floored) HallsRun.Place(me, runAt.LobbySpawnWorld);
                         note = floored ? "stays in the lobby" : "moved to the run's lobby"
-                            + (decided ? "" : " (the run is over)");
+                            + (decided || (runAt.Status == 4 && !runAt.Over) ? "" : " (the run is over)");
                     }
                     else { Out(me, runAt); note = "not of this run - out to its gate"; }
                 }
