@@ -335,7 +335,7 @@ namespace PassiveTree.Encounters.HallMaps
                 // The replaced room is owed back under the transaction id plus "-r", the id a
                 // later Claim names to settle it.
                 b.Cells.RemoveAll(c => c.C == a.C && c.R == a.R);
-                s.Owing.Add(new Owed { Id = a.Txn + "-r", Room = old, Count = 1 });
+                s.Owing.Add(new Owed { Id = (string.IsNullOrEmpty(a.Txn) ? "r" + Guid.NewGuid().ToString("N").Substring(0, 10) : a.Txn) + "-r", Room = old, Count = 1 });
             }
             b.Cells.Add(new MapCell { C = a.C, R = a.R, Room = def.Id });
             return true;
@@ -423,10 +423,11 @@ namespace PassiveTree.Encounters.HallMaps
             // The plan fingerprint is taken before the rune so any change to identity, layout or
             // boss is detected afterwards.
             string before = PlanOf(s.Map);
+            string kept = s.Map.Encode();
             // Each rune application is seeded from the map id and the transaction.
             bool ok = HallMapAffixes.Apply(a.Arg, s.Map, Seed(s.Map.Id + ":" + a.Txn), out why);
             // a rune must keep the plan
-            if (PlanOf(s.Map) != before) { Plugin.Log?.LogError("[Halls/maps] a rune changed the map plan - cancelled"); why = "plan"; return false; }
+            if (PlanOf(s.Map) != before) { s.Map = HallMap.Decode(kept); Plugin.Log?.LogError("[Halls/maps] a rune changed the map plan - cancelled"); why = "plan"; return false; }
             return ok;
         }
 
