@@ -73,6 +73,7 @@ namespace PassiveTree.Encounters.HallMaps
             // together.
             if (it.m_stack > 1) { why = L.Id("rune.why.room-stack", "Take one room out of the stack first"); return false; }
             Become(it, ObjectDB.instance.GetItemPrefab(Pick(pool, rng).Id));
+            result = it;
             return true;
         }
 
