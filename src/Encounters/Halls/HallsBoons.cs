@@ -55,11 +55,12 @@ namespace PassiveTree.Encounters.Halls
         /// <summary>The count paid for a currency: its base count, scaled by the bonus and the multiplier, never less than one.</summary>
         public static int Amount(string currency, Bonus b, int mult)
         {
-            // Asks for the widest level so every currency, whatever level it unlocks at, can be
-            // found by id; an unknown id falls back to a base count of one.
+            // Looks the catalog up by id whatever its level range, and asks the pool for the widest
+            // level so every extra currency can be found by id; an unknown id falls back to a base count of one.
+            var cat = LootCatalog.Currency.FirstOrDefault(x => x != null && x.Id == currency && x.Weight > 0 && LootDrops.ItemPrefab(x.Id) != null);
             var pool = Pool((1 << 30) - 1);
             var c = pool.FirstOrDefault(x => x.Id == currency);
-            int amt = c != null ? c.Base : 1;
+            int amt = cat != null ? Mathf.Max(1, cat.StackMax) : c != null ? c.Base : 1;
             return Mathf.Max(1, Mathf.RoundToInt(amt * HallsDefs.Of(b).PerNow * mult));
         }
 
