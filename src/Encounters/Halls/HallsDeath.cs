@@ -33,7 +33,11 @@ public static class HallsDeath
             return;
         }
         // A new floor is made only when none stands within 2 metres of the point; the old object
-        // is not destroyed here.
+        // is destroyed first.
+        if (safeFloor != null)
+        {
+            Object.Destroy(safeFloor);
+        }
         safeFloor = new GameObject("PT_HallsSafeFloor");
         safeFloor.layer = LayerMask.NameToLayer("piece");
         // The top face of the 0.5-metre box sits exactly at the point: centre 0.25 below,
@@ -166,14 +170,19 @@ public static class HallsDeath
                 HallsRun run = HallsRun.At(__instance.transform.position);
                 if (run == null) return;
                 long me = __instance.GetPlayerID();
-                int mine = 0;
-                foreach (TombStone ts in Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+                TombStone[] stones = Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None);
+                int mine = System.Linq.Enumerable.Count(stones, s =>
+                {
+                    ZNetView v = s.GetComponent<ZNetView>();
+                    return v != null && v.IsValid() && run.InStartLobby(s.transform.position);
+                });
+                foreach (TombStone ts in stones)
                 {
                     ZNetView nv = ts.GetComponent<ZNetView>();
                     if (nv == null || !nv.IsValid()) continue;
                     // Stones already in the lobby are counted and left alone, so each moved stone
                     // takes the next free grave spot.
-                    if (run.InStartLobby(ts.transform.position)) { mine++; continue; }
+                    if (run.InStartLobby(ts.transform.position)) { continue; }
                     // Only stones this client owns and that belong to this player are moved, so
                     // another player's stone is never taken.
                     if (!nv.IsOwner() || nv.GetZDO().GetLong(ZDOVars.s_owner, 0L) != me) continue;
