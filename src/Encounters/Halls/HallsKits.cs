@@ -19,15 +19,17 @@ public static class HallsKits
         go.transform.localPosition = local;
         go.transform.localRotation = rot;
         go.transform.localScale = Vector3.one * scale;
+        int kept = 0;
         foreach (GameObject piece in lay.Build(go.transform, tag)) {
             HallsProp.Gut(piece);
             // Blocked is asked with world positions, after the piece has been laid under the
             // turned and scaled root.
             if (blocked != null && blocked(piece.transform.position)) Object.Destroy(piece);
+            else kept++;
         }
-        // When every piece was blocked the empty root is removed and null returned; this relies on
-        // the Destroy calls above not yet having run.
-        if (go.transform.childCount == 0) { Object.Destroy(go); return null; }
+        // When every piece was blocked the empty root is removed and null returned; kept pieces are
+        // counted, since the Destroy calls above have not yet run.
+        if (kept == 0) { Object.Destroy(go); return null; }
         return go;
     }
 
