@@ -264,14 +264,14 @@ public class HallsProp : MonoBehaviour, Hoverable, Interactable, IDestructible
                 foreach (Collider c in GetComponents<Collider>()) c.enabled = !spent;
                 // A rack's items are children named "item" and hide with it.
                 if (Kind == PropKind.Rack) foreach (Transform t in transform) if (t.name == "item") t.gameObject.SetActive(!spent);
-                if (Kind == PropKind.Chest && spent) HallsRun.Fx("vfx_corpse_destruction_small", transform.position + Vector3.up * 0.5f);
+                if (Kind == PropKind.Chest && spent && !first) HallsRun.Fx("vfx_corpse_destruction_small", transform.position + Vector3.up * 0.5f);
                 break;
 
             case PropKind.Seal:
                 if (Glow != null) { Glow.enabled = shown < 2; Glow.color = shown == 0 ? new Color(0.4f, 0.6f, 1f) : new Color(1f, 0.55f, 0.25f); Glow.intensity = shown == 1 ? 2.6f : shown == 3 ? 0.4f : 1.4f; }
                 // A fallen seal without a set is squashed to 35% height rather than hidden.
                 if (Body != null) Body.transform.localScale = shown == 2 ? new Vector3(1f, 0.35f, 1f) : Vector3.one;
-                if (shown == 2) HallsRun.Fx("vfx_RockDestroyed", transform.position + Vector3.up);
+                if (shown == 2 && !first) HallsRun.Fx("vfx_RockDestroyed", transform.position + Vector3.up);
                 break;
             case PropKind.Bowl:
                 if (Glow != null) { Glow.enabled = shown > 0; Glow.intensity = 0.6f + shown * 0.9f; }
