@@ -402,8 +402,8 @@ namespace PassiveTree.Encounters.Halls
             // 2 m tiles scaled by 2 on a 4 m pitch cover the floor edge to edge. For w = 28, there
             // are columns at x -12..12, giving 7.
             for (float x = -w / 2 + 2; x < w / 2; x += 4)
-                for (float z = 2; z < d; z += 4)
-                    P(l, "stone_floor_2x2", new Vector3(x, -0.5f, z), scale: new Vector3(2, 1, 2));
+                for (float z = 2; z < d + 2; z += 4)
+                    P(l, "stone_floor_2x2", new Vector3(x, -0.5f, Mathf.Min(z, d - 2)), scale: new Vector3(2, 1, 2));
             // One 2 m course per started 2 m of height. A height of 6 gives courses at y 1, 3 and
             // 5.
             int courses = Mathf.CeilToInt(h / 2);
@@ -415,10 +415,10 @@ namespace PassiveTree.Encounters.Halls
                     P(l, "stone_wall_4x2", new Vector3(x, y, -0.5f));
                     P(l, "stone_wall_4x2", new Vector3(x, y, d + 0.5f));
                 }
-                for (float z = 2; z < d; z += 4)
+                for (float z = 2; z < d + 2; z += 4)
                 {
-                    P(l, "stone_wall_4x2", new Vector3(-w / 2 - 0.5f, y, z), 90f);
-                    P(l, "stone_wall_4x2", new Vector3(w / 2 + 0.5f, y, z), 90f);
+                    P(l, "stone_wall_4x2", new Vector3(-w / 2 - 0.5f, y, Mathf.Min(z, d - 2)), 90f);
+                    P(l, "stone_wall_4x2", new Vector3(w / 2 + 0.5f, y, Mathf.Min(z, d - 2)), 90f);
                 }
             }
             for (float z = 4; z < d; z += 8)
