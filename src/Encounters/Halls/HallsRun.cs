@@ -136,6 +136,7 @@ namespace PassiveTree.Encounters.Halls
         EnvZone envZone;
         string roomKey, lobbyKey, roomPropsKey, treasuryKey;
         bool roomReady, spreading;
+        int spreadGen;
         public const float Reach = 125f;
         GameObject slot;
 
@@ -197,6 +198,7 @@ namespace PassiveTree.Encounters.Halls
             // waits on roomReady; the start, lobby and treasury sets never hold it back.
             bool room = root != null && (root.name.StartsWith("PT_HallsRoom") || root.name.StartsWith("PT_HallsBoss"));
             if (room) spreading = true;
+            int gen = room ? ++spreadGen : 0;
             try
             {
                 foreach (Layout.Part part in l.Parts)
@@ -216,10 +218,10 @@ namespace PassiveTree.Encounters.Halls
             }
             finally
             {
-                // This runs in finally so that roomReady is set and spreading cleared even when
-                // the set is destroyed mid-build or the loop stops early; otherwise RoomStands
+                // This runs in finally so that, for the latest room build only, roomReady is set
+                // and spreading cleared even when the loop stops early; otherwise RoomStands
                 // could stay false for good.
-                if (room) { spreading = false; roomReady = true; }
+                if (room && gen == spreadGen) { spreading = false; roomReady = true; }
                 if (root != null)
                 {
                     HallsRooms.ClearMuck(root, l, KindOf(root.name));
