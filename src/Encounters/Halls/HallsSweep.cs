@@ -102,10 +102,10 @@ namespace PassiveTree.Encounters.Halls
             const float rad = 135f;
             // The 32 m grid over a square of ±135 m touches every zone in reach. seen stops a zone
             // from being queried twice.
-            for (float dx = -rad; dx <= rad; dx += 32f)
-                for (float dz = -rad; dz <= rad; dz += 32f)
+            for (float dx = -rad; dx < rad + 32f; dx += 32f)
+                for (float dz = -rad; dz < rad + 32f; dz += 32f)
                 {
-                    var sec = ZoneSystem.GetZone(slot + new Vector3(dx, 0, dz));
+                    var sec = ZoneSystem.GetZone(slot + new Vector3(Mathf.Min(dx, rad), 0, Mathf.Min(dz, rad)));
                     if (seen.Add(sec))
                         ZDOMan.instance.FindSectorObjects(sec, new SimulationDistance(0, 0, false), all, null);
                 }
