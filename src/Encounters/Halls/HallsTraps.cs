@@ -411,7 +411,7 @@ namespace PassiveTree.Encounters.Halls
                 // cooldown so one fall is handled once.
                 float hx = Mathf.Max(.5f, D.Size.x) / 2, hz = Mathf.Max(.5f, D.Size.z) / 2;
                 // Срабатывает на том, кто уже ниже края, а не на проходящем над провалом.
-                if (Mathf.Abs(p.z) <= hx + .3f && Mathf.Abs(p.x) <= hz + .3f
+                if (Mathf.Abs(p.x) <= hx + .3f && Mathf.Abs(p.z) <= hz + .3f
                     && p.y < -1f && p.y > -(Mathf.Max(1.5f, D.Size.y) + 3f))
                 {
                     Cool = Time.time + 2f;
