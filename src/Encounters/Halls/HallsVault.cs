@@ -403,7 +403,12 @@ namespace PassiveTree.Encounters.Halls
                 // The inventory is read again because it may have changed while the ask was
                 // pending.
                 ItemDrop.ItemData eaten = ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i => HallsKeys.TierOf(i) == tier);
-                if (eaten != null && !saved)
+                if (eaten == null)
+                {
+                    HallsUI.Say(run, "vault-key:" + HallsKeys.TierName(tier), true);
+                    return;
+                }
+                if (!saved)
                 {
                     ((Humanoid)p).GetInventory().RemoveItem(eaten, 1);
                 }
