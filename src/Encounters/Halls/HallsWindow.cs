@@ -371,8 +371,8 @@ namespace PassiveTree.Encounters.Halls {
             // Starts with -1 so the first hall always reads as visited.
             var walked = new List<int> { -1 };
             walked.AddRange(path);
-            // The previous boss goes in front, so Hop can link it to this floor's first room.
-            if (kp >= 0 && !walked.Contains(kp)) walked.Insert(0, kp);
+            // The previous boss goes right after the -1 entry, so Hop can link it to this floor's first room.
+            if (kp >= 0 && !walked.Contains(kp)) walked.Insert(1, kp);
             // On the last floor, standing on the final boss outside phase 1 marks the treasury as
             // reached.
             if (last && run.Phase != 1 && at == r.Boss) walked.Add(TreasureId);
