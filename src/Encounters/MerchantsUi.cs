@@ -1209,7 +1209,7 @@ namespace PassiveTree.Encounters
             static void Postfix( StoreGui __instance )
             {
                 // Only the merchants' own stores are tended here.
-                if (!StoreGui.IsVisible() || (Ragn == null && Haldor == null)) return;
+                if (Ragn == null && Haldor == null) return;
                 // A request with no answer after 10 s is given up, so the buttons work again.
                 if (busy && Time.unscaledTime > busyUntil)
                 {
@@ -1219,6 +1219,8 @@ namespace PassiveTree.Encounters
                         : L.Id("enc.merch.timeout", "No answer - nothing was paid. Try again.");
                     Details_();
                 }
+                // Ragn's own shop window needs only the timeout above; the rest needs the store.
+                if (!StoreGui.IsVisible()) return;
                 if (Haldor != null)
                 {
                     // Pad tabs step one page along Goods, Finds, Sell and stop at the ends.
