@@ -36,6 +36,8 @@ namespace PassiveTree.Encounters.Mirror
         /// empty; whether it is empty decides which fade path Update takes.
         /// </summary>
         private readonly List<Material> silver = new List<Material>();
+        /// <summary>The materials made for the particle emitters; OnDestroy destroys them.</summary>
+        private readonly List<Material> mist = new List<Material>();
         /// <summary>
         /// Flash strength added to light and material, set to 1.6 by Blow or 1.2 at clear and
         /// decayed by 1.8 per second, so a strike fades in about 0.9 s.
@@ -250,7 +252,9 @@ namespace PassiveTree.Encounters.Mirror
             // GetComponent finds one here.
             ParticleSystemRenderer look = pourer.GetComponent<ParticleSystemRenderer>();
             look.renderMode = ParticleSystemRenderMode.Billboard;
-            look.material = new Material(shader) { name = "PoV_GreatAnvil" + name };
+            Material mistLook = new Material(shader) { name = "PoV_GreatAnvil" + name };
+            mist.Add(mistLook);
+            look.sharedMaterial = mistLook;
             look.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             look.receiveShadows = false;
             pourer.SetActive(true);
@@ -353,7 +357,7 @@ namespace PassiveTree.Encounters.Mirror
                         + new Vector3(windFrom.x, 0.3f, windFrom.z) * gone * 1.2f;
                 }
                 if (veil != null)
-                    veil.SetFloat("_Veil", Mathf.Lerp(GreatLook.Own ? 0.16f : 0.45f, 1f, gone));
+                    veil.SetFloat("_Veil", Mathf.Lerp(GreatLook.Own ? 0.16f : 0.37f, 1f, gone));
                 // The activeSelf check makes this run once, when the fade first reaches 1.
                 if (gone >= 1f && iron != null && iron.activeSelf)
                 {
@@ -446,6 +450,7 @@ namespace PassiveTree.Encounters.Mirror
             // Only materials made for this anvil are destroyed; the source meshes and shared
             // materials copied in Build are left alone.
             foreach (Material silvery in silver) if (silvery != null) UnityEngine.Object.Destroy(silvery);
+            foreach (Material puff in mist) if (puff != null) UnityEngine.Object.Destroy(puff);
         }
     }
 }
