@@ -719,6 +719,12 @@ namespace PassiveTree.Encounters.Mirror
             // The copied stone material belongs to this gate, but the grey rune texture is shared
             // by all gates and is kept.
             if (stone != null) Destroy(stone);
+            // the mist's own material (Wisps) leaves with the gate too
+            if (wisps != null)
+            {
+                ParticleSystemRenderer wr = wisps.GetComponent<ParticleSystemRenderer>();
+                if (wr != null && wr.sharedMaterial != null) Destroy(wr.sharedMaterial);
+            }
             // the gate's recoloured particle materials (GameRunes) leave with the gate
             foreach (ParticleSystem r in runes)
                 if (r != null)
