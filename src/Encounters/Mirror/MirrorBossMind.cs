@@ -666,7 +666,7 @@ namespace PassiveTree.Encounters.Mirror
             me.m_zanim?.SetTrigger("attack_swing");
             MirrorBossShow.Send(MirrorBossShow.Kind.Storm, me, at, transform.forward, StormGrow, StormTo, 0f);
             // The haze starts at StormFrom and grows to StormTo over StormGrow.
-            var haze = MirrorHaze.Spawn(at, MirrorHaze.Kind.Storm, StormFrom, CloudLife, StormTo, StormGrow, me);
+            var haze = MirrorHaze.Spawn(at, MirrorHaze.Kind.Storm, StormFrom, StormLife, StormTo, StormGrow, me);
             yield return new WaitForSeconds(0.9f);
             me.m_zanim?.SetTrigger("attack_beam");
             yield return new WaitForSeconds(0.4f);
