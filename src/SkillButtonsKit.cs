@@ -92,7 +92,7 @@ namespace PassiveTree
             yield return new WaitForSeconds(3f);
             // Run gets no arguments here, and its newline-joined notes are flattened with
             // semicolons into one log line.
-            try { Plugin.Log?.LogInfo("[kit] skillbuttons (autorun): " + Run(p, new string[0]).Replace("\n", "; ")); }
+            try { string notes = Run(p, new string[0]); Plugin.Log?.LogInfo("[kit] skillbuttons (autorun): " + notes.Replace("\n", "; ")); }
             catch (Exception e) { Guard.Report("kit autorun", e); }
         }
 

@@ -38,7 +38,8 @@ public static class MirrorCastOut
             record.Bar(pl);
         }
 
-        Plugin.Log?.LogInfo($"[Mirror] cast out: {MirrorRoom.Leave()}");
+        var left = MirrorRoom.Leave();
+        Plugin.Log?.LogInfo($"[Mirror] cast out: {left}");
 
         // The body is placed at both ends: the transform and the rigidbody.
         pl.transform.position = spot;

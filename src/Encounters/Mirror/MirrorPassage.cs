@@ -193,9 +193,10 @@ public sealed class MirrorPassage : MonoBehaviour
         MirrorSound.Play(MirrorSound.StepGlass, pl.transform.position);
         // Leave or Enter is picked by the same flipped-room test as the sound, and the text it
         // returns is what gets logged.
-        Plugin.Log?.LogInfo("[Mirror] passage: " + (MirrorRoom.Active != null && MirrorRoom.Flipped
+        string went = MirrorRoom.Active != null && MirrorRoom.Flipped
             ? MirrorRoom.Leave()
-            : MirrorRoom.Enter(glass)));
+            : MirrorRoom.Enter(glass);
+        Plugin.Log?.LogInfo("[Mirror] passage: " + went);
 
         // After a crossing the body stands on the front side again. Was is set to 1 and wasIn to
         // false, so another crossing needs at least one frame back in the doorway and 0.8 s to

@@ -578,7 +578,7 @@ namespace PassiveTree.Encounters.Mirror
                     : Utils.DistanceXZ(me.transform.position, centre) > Radius + 30f
                         ? "carried " + Utils.DistanceXZ(me.transform.position, centre).ToString("0") + " m off"
                     : null;
-                if (off != null) Plugin.Log?.LogInfo("[Mirror] off the far side (" + off + "): " + Leave());
+                if (off != null) { string left = Leave(); Plugin.Log?.LogInfo("[Mirror] off the far side (" + off + "): " + left); }
             }
             if (want > 0f) MirrorRules.Hide(this);
             if (me != null && want > 0f)
