@@ -1445,7 +1445,8 @@ namespace PassiveTree.Encounters.Mirror
             IEnumerator Start()
             {
                 yield return new WaitForSeconds(6f);
-                MirrorGlass glass = MirrorGlass.Nearest(Player.m_localPlayer.transform.position);
+                MirrorGlass glass = Player.m_localPlayer != null
+                    ? MirrorGlass.Nearest(Player.m_localPlayer.transform.position) : null;
                 MirrorPassage pass = glass != null ? glass.GetComponent<MirrorPassage>() : null;
                 if (pass == null || Player.m_localPlayer == null)
                 {
