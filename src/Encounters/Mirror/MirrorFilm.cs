@@ -708,7 +708,7 @@ namespace PassiveTree.Encounters.Mirror
                 }
             // The camera cuts to 30 m straight above home, looking down, while the character
             // teleports back.
-            Aim(home + Vector3.up * 30, 0, home, float.MinValue);
+            Aim(home, 30, home, float.MinValue);
             snap = true;
             pl.TeleportTo(home + Vector3.up * 0.5f, Quaternion.LookRotation(homeF), true);
             var t2 = Time.time;
