@@ -142,13 +142,14 @@ public sealed class MirrorFloat : MonoBehaviour
 
 	        // The turn is a spin that dies away as it reaches full size.
 	        spun = (1f - eased) * (want > was || growing ? 540f : -400f);
-	        // Fires only on the frame when size crosses up to 1.
-	        if (size >= 1f && was < 1f)
+	        // Fires on the frame when size crosses up to 1, or when a grow-in reaches its target.
+	        if (growing ? Mathf.Approximately(size, want) : size >= 1f && was < 1f)
 	        {
 	            // Whole again - it grew in from nothing, so it has to say so as it stops
 	            if (growing) MirrorSound.Play(MirrorSound.GrowDone, ground);
 	            growing = false;
 	            spun = 0f;
+	            if (lamp != null) lamp.range = 7.5f * Mathf.Max(0.1f, eased);
 	        }
 	    }
 
