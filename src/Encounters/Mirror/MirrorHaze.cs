@@ -1146,7 +1146,7 @@ public static class MirrorHaze
                     float u = (x - 127.5f) / 127.5f;
                     float v = (y - 127.5f) / 127.5f;
                     float d = Mathf.Sqrt(u * u + v * v);
-                    float a = Mathf.SmoothStep(0.22f, 0.88f, d);
+                    float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.22f, 0.88f, d));
                     px[y * 256 + x] = new Color32(2, 2, 4, (byte)(255 * a));
                 }
             tex.SetPixels32(px);
@@ -1210,7 +1210,7 @@ public static class MirrorHaze
             ring.color = new Color(1f, 1f, 1f, Mathf.Lerp(0.85f, 1f, d));
             lid.rectTransform.sizeDelta = new Vector2(w + 8f, h + 8f);
             // The lid darkens only between dread 0.9 and 1, and goes fully opaque at 1.
-            lid.color = new Color(0.01f, 0.01f, 0.015f, Mathf.SmoothStep(0.9f, 1f, dread));
+            lid.color = new Color(0.01f, 0.01f, 0.015f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.9f, 1f, dread)));
         }
     }
 }
