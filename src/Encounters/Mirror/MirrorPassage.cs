@@ -91,6 +91,8 @@ public sealed class MirrorPassage : MonoBehaviour
                     L.Id("enc.mirror.event.barred", "The Looking-Glass will not take you again"), 0, null);
                 return;
             }
+            was = local.z;
+            wasIn = inside;
             Cross(pl);
         }
         else
