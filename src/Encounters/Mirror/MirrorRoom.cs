@@ -239,12 +239,12 @@ namespace PassiveTree.Encounters.Mirror
             private void Update()
             {
                 Camera c = GetComponent<Camera>();
-                if (c != null && Flipped) MirrorRoom.Prepare(c);
+                if (c != null && (Flipped || flippedCam)) MirrorRoom.Prepare(c);
             }
             private void LateUpdate()
             {
                 Camera c = GetComponent<Camera>();
-                if (c != null && Flipped) MirrorRoom.Prepare(c);
+                if (c != null && (Flipped || flippedCam)) MirrorRoom.Prepare(c);
             }
 
             private static readonly Vector3[] corners = new Vector3[4];
@@ -561,7 +561,7 @@ namespace PassiveTree.Encounters.Mirror
             // Fades at 1 / Seconds per second of unscaled time, about 0.45 s for a full fade with
             // the default. The 0.05 floor keeps a zero Seconds from dividing by zero.
             amount = Mathf.MoveTowards(amount, want, Time.unscaledDeltaTime / Mathf.Max(0.05f, Seconds));
-            if (glass == null) want = 0f;
+            if (glass == null) { if (want > 0f && Active == this) Leave(); want = 0f; }
             if (want <= 0f && amount <= 0f)
             {
                 UnityEngine.Object.Destroy(gameObject);
