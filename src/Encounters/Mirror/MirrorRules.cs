@@ -92,7 +92,10 @@ public static class MirrorRules
 
         foreach (var c in Character.GetAllCharacters())
         {
-            if (c == null || c is Player || !c.gameObject.activeSelf) continue;
+            if (c == null || c is Player) continue;
+            // A stranger hidden earlier that its owner has since adopted is shown again.
+            if (!c.gameObject.activeSelf && OfMirror(c) && away.Remove(c.gameObject)) c.gameObject.SetActive(true);
+            if (!c.gameObject.activeSelf) continue;
 
             var flat = c.transform.position - room.Centre;
             flat.y = 0f;
