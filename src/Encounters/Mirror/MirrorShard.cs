@@ -128,11 +128,9 @@ namespace PassiveTree.Encounters.Mirror
                                                 : new List<LootDrops.Reward>();
             if (halves > 0)
             {
-                // The halves are added to the stack of the first world-boss reward, whatever it
-                // is. Only when no such reward exists is a separate visage stack of that size
-                // created.
-                if (drops.Count > 0) drops[0].Stack += halves;
-                else drops.Add(new LootDrops.Reward { Prefab = LootDrops.ItemPrefab("PT_ReflectionVisage"), Stack = halves });
+                // The halves always become a separate visage stack of that size, next to any
+                // world-boss rewards.
+                drops.Add(new LootDrops.Reward { Prefab = LootDrops.ItemPrefab("PT_ReflectionVisage"), Stack = halves });
             }
             items.AddRange(LootDrops.Materialize(ctx, drops, rng));
         }
