@@ -104,8 +104,8 @@ namespace PassiveTree.Encounters.Mirror {
                 part.receiveShadows = false;
                 part.lightProbeUsage = LightProbeUsage.Off;
                 part.reflectionProbeUsage = ReflectionProbeUsage.Off;
-                // Follows the renderer object's own active state at the time of wrapping.
-                go.SetActive(r.gameObject.activeSelf);
+                // Active on its own, so it shows whenever the renderer object is active.
+                go.SetActive(true);
                 made?.Add(part);
                 n++;
             }
