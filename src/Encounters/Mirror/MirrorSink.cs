@@ -94,6 +94,7 @@ namespace PassiveTree.Encounters.Mirror {
         private Func<Vector3> sink;
         private Action swallowed;
         private Material look;
+        private Material puffLook;
         /// <summary>
         /// age counts seconds since Begin and lasts is the run length, so age / lasts is the
         /// progress that every stage of LateUpdate is keyed to.
@@ -310,6 +311,7 @@ namespace PassiveTree.Encounters.Mirror {
             // Each run gets its own copy of the mist material with _Strength set to 2.
             darkMat.SetFloat("_Strength", 2f);
             r.sharedMaterial = darkMat;
+            puffLook = darkMat;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.receiveShadows = false;
             go.SetActive(true);
@@ -445,6 +447,7 @@ namespace PassiveTree.Encounters.Mirror {
         private void OnDestroy() {
             // Killed early, the world must never be left cheated of its body.
             if (look != null) Destroy(look);
+            if (puffLook != null) Destroy(puffLook);
             // If the holder is destroyed before the 93% point, the callback still runs here.
             var h = swallowed; swallowed = null;
             h?.Invoke();
