@@ -312,7 +312,26 @@ namespace PassiveTree.Encounters.Mirror
             // to be destroyed here.
             all.Remove(this);
             if (curtain != null)
+            {
+                MeshFilter ringFilter = curtain.GetComponent<MeshFilter>();
+                if (ringFilter != null && ringFilter.sharedMesh != null)
+                    UnityEngine.Object.Destroy(ringFilter.sharedMesh);
                 UnityEngine.Object.Destroy(curtain);
+            }
+            if (veil != null)
+                UnityEngine.Object.Destroy(veil);
+            if (shroud != null)
+                UnityEngine.Object.Destroy(shroud);
+            Transform carvedFrame = body != null ? body.Find("carved") : null;
+            if (carvedFrame != null)
+                foreach (MeshRenderer r in carvedFrame.GetComponentsInChildren<MeshRenderer>(true))
+                    foreach (Material m in r.sharedMaterials)
+                        if (m != null)
+                            UnityEngine.Object.Destroy(m);
+            Transform hazeHolder = transform.Find("haze");
+            ParticleSystemRenderer hazeView = hazeHolder != null ? hazeHolder.GetComponent<ParticleSystemRenderer>() : null;
+            if (hazeView != null && hazeView.sharedMaterial != null)
+                UnityEngine.Object.Destroy(hazeView.sharedMaterial);
         }
 
         /// <summary>
