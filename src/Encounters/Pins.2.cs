@@ -279,8 +279,9 @@ namespace PassiveTree.Encounters
             try
             {
                 Texture2D bt = Readable(b.texture);
-                int W = bt.width, H = bt.height;
-                Color[] px = bt.GetPixels();
+                Rect br = b.textureRect;
+                int W = Mathf.RoundToInt(br.width), H = Mathf.RoundToInt(br.height);
+                Color[] px = bt.GetPixels(Mathf.RoundToInt(br.x), Mathf.RoundToInt(br.y), W, H);
                 if (dim)
                 {
                     // добыт/разорён: та же картинка, серее и темнее
@@ -297,6 +298,7 @@ namespace PassiveTree.Encounters
                 if (ov != null)
                 {
                     Texture2D ot = Readable(ov.texture);
+                    Rect orr = ov.textureRect;
                     // The overlay covers half the width in both directions, so a 64×64 base gets a
                     // 32×32 badge.
                     int sz = Mathf.RoundToInt(W * 0.5f);
@@ -304,7 +306,8 @@ namespace PassiveTree.Encounters
                     for (int y = 0; y < sz; y++)
                         for (int x = 0; x < sz; x++)
                         {
-                            Color o = ot.GetPixelBilinear((x + 0.5f) / sz, (y + 0.5f) / sz);
+                            Color o = ot.GetPixelBilinear((orr.x + (x + 0.5f) / sz * orr.width) / ot.width,
+                                (orr.y + (y + 0.5f) / sz * orr.height) / ot.height);
                             // Near-transparent overlay pixels are skipped and leave the base pixel
                             // as is.
                             if (o.a <= 0.01f) continue;

@@ -717,11 +717,12 @@ namespace PassiveTree.Encounters
                 // Pixels must be readable for GetPixels, so a non-readable texture is copied
                 // first.
                 Texture2D src = Readable(baseIcon.texture);
-                int w = src.width;
-                int h = src.height;
+                Rect br = baseIcon.textureRect;
+                int w = Mathf.RoundToInt(br.width);
+                int h = Mathf.RoundToInt(br.height);
                 // Pixels come row by row from the bottom row, so index y * w + x addresses column
                 // x of row y.
-                Color[] px = src.GetPixels();
+                Color[] px = src.GetPixels(Mathf.RoundToInt(br.x), Mathf.RoundToInt(br.y), w, h);
                 if (dim)
                 {
                     for (int i = 0; i < px.Length; i++)
@@ -737,6 +738,7 @@ namespace PassiveTree.Encounters
                 if (overIcon != null)
                 {
                     Texture2D ov = Readable(overIcon.texture);
+                    Rect orr = overIcon.textureRect;
                     // The overlay is half the base width in both directions. For a 64-pixel-wide
                     // base that is 32, so it covers columns 32 to 63 and the top 32 rows, since
                     // rows count upward.
@@ -749,7 +751,8 @@ namespace PassiveTree.Encounters
                         {
                             // Sampling at pixel centres with bilinear filtering scales an overlay
                             // of any size to the square.
-                            Color o = ov.GetPixelBilinear((x + 0.5f) / size, (y + 0.5f) / size);
+                            Color o = ov.GetPixelBilinear((orr.x + (x + 0.5f) / size * orr.width) / ov.width,
+                                (orr.y + (y + 0.5f) / size * orr.height) / ov.height);
                             // Nearly transparent overlay pixels leave the base pixel as it is.
                             if (o.a <= 0.01f) continue;
                             int at = (bottom + y) * w + left + x;
