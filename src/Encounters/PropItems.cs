@@ -36,7 +36,7 @@ namespace PassiveTree.Encounters
                     r.forceRenderingOff = true;
                 }
                 PropSet pr = PropSet.Build(set, item.transform, Vector3.zero, Quaternion.identity);
-                if (pr == null) return;
+                if (pr == null) { dressed[item] = set; return; }
                 pr.name = "pov-model";
                 // The set's own fitted box is dropped; the item's existing collider is resized
                 // instead.
