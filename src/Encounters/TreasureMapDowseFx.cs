@@ -425,11 +425,12 @@ public static class TreasureMapDowseFx
             TreasureMapDowse.Rescan();
             return;
         }
+        GameObject go = null;
         try
         {
             // A zero-size rect centred on the root, so every child's position is measured from the
             // root's centre.
-            var go = UiKit.Go("PT_TMapFound_" + rec.Id, root);
+            go = UiKit.Go("PT_TMapFound_" + rec.Id, root);
             var rt = go.GetComponent<RectTransform>();
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(.5f, .5f);
             rt.sizeDelta = Vector2.zero;
@@ -446,6 +447,7 @@ public static class TreasureMapDowseFx
         catch (System.Exception e)
         {
             playing.Remove(rec.Id);
+            if (go != null) Object.Destroy(go);
             TreasureMapDowse.Rescan();
             Guard.Report("treasure map: found", e);
         }
@@ -814,6 +816,7 @@ public static class TreasureMapDowseFx
                 ray[i].rectTransform.localRotation = Quaternion.Euler(0f, 0f, i * 22.5f + (float)rng.NextDouble() * 14f - 7f);
                 bool longRay = i % 2 == 0;
                 rayLen[i] = (longRay ? 400f : 250f) + (float)rng.NextDouble() * (longRay ? 190f : 130f);
+                rayWide[i] = ray[i].rectTransform.sizeDelta.x;
             }
 
             wave1 = Glow(at, "Wave1", Ring, A(Gold, 0f), 40f);
