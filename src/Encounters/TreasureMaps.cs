@@ -1083,7 +1083,7 @@ namespace PassiveTree.Encounters
                 {
                     Ask(it);
                 }
-                else if (r.State >= Opened && r.State != Discarded)
+                else if (r.State >= Opened && r.State != Discarded && r.State != Lost)
                 {
                     GameObject readPrefab = ObjectDB.instance?.GetItemPrefab(ReadId);
                     if (readPrefab == null) continue;
