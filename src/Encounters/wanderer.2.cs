@@ -53,6 +53,7 @@ public partial class Wanderer : MonoBehaviour, Hoverable, Interactable {
     private bool wetSaid;
     private List<ItemDrop.ItemData> shown;
     private bool asking;
+    private bool delivered;
     private int shownState = -1;
     private float grounded = -1f;
 
@@ -149,7 +150,7 @@ public partial class Wanderer : MonoBehaviour, Hoverable, Interactable {
 
     private bool MinePending {
         get {
-            return StateNow == Given && Player.m_localPlayer != null && By == Player.m_localPlayer.GetPlayerID() && !Done;
+            return StateNow == Given && Player.m_localPlayer != null && By == Player.m_localPlayer.GetPlayerID() && !Done && !delivered;
         }
     }
 
@@ -496,6 +497,7 @@ public partial class Wanderer : MonoBehaviour, Hoverable, Interactable {
             player.Message(MessageHud.MessageType.Center, L.Id("enc.wand.full-waiting", "Make room in your bag - your gift waits"));
             return;
         }
+        delivered = true;
         EncounterDesk.Send(nview.GetZDO().m_uid, EncounterDesk.Op.GiftAck, idx, null);
         EncounterWorld.Fx("vfx_raven_feathers", transform.position + Vector3.up * 1.6f);
         EncounterWorld.Fx("sfx_offering", transform.position);
