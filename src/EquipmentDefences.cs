@@ -482,14 +482,14 @@ public static class EquipmentDefences {
         /// </summary>
         static float LocalArmour(ItemDrop.ItemData item) { rawDepth++; try { return Local(item, Progress.Current?.Stats).Armour; } finally { rawDepth--; } }
         [HarmonyPriority(Priority.Last)]
-        static void Postfix(ItemDrop.ItemData __instance, ref float __result) {
+        static void Postfix(ItemDrop.ItemData __instance, int __0, float __1, ref float __result) {
             // Leaves the result alone during raw reads, outside a conversion context, with the
             // feature off, or for shields.
             if (rawDepth > 0 || conversionDepth <= 0 || !Enabled || !Wear(__instance)) return;
             var local = Player.m_localPlayer;
-            // An item equipped by the local player gets its full Local armour, discarding the
-            // incoming result.
-            if (local != null && local.IsItemEquiped(__instance)) { __result = LocalArmour(__instance); return; }
+            // An item equipped by the local player, read at its own quality and world level, gets
+            // its full Local armour, discarding the incoming result.
+            if (local != null && local.IsItemEquiped(__instance) && __0 == __instance.m_quality && __1 == __instance.m_worldLevel) { __result = LocalArmour(__instance); return; }
             // Any other item keeps only the armour share of the incoming value split by its base.
             __result = DefenceValues.Split(__result, Kind(__instance), PassiveTree.Loot.ItemBaseRolls.EvasionCoefficient(__instance), Tunables.Of("equipment.rune-shield.coefficient"), Tunables.Of("equipment.armour.kept"), Tunables.Of("equipment.rune-shield.armour-kept")).Armour;
         }
