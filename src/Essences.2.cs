@@ -83,7 +83,7 @@ namespace PassiveTree
                 {
                     // This rebuilds only when nothing is built yet or when the source it was built
                     // from differs. Repeated connections reuse the same clone.
-                    if (bottle.Made == null || bottle.BuiltFrom != bottle.Source) Build(bottle, db, scene);
+                    if (bottle.Made == null || (scene != null && bottle.BuiltFrom != bottle.Source)) Build(bottle, db, scene);
                     // The item cannot be built when the source is missing from both the scene and
                     // the catalogue. Such a bottle is skipped with no recipe.
                     if (bottle.Made == null) continue;
@@ -135,7 +135,7 @@ namespace PassiveTree
             Living(b, scene, shared);
             go.SetActive(true);
             b.Made = go;
-            b.BuiltFrom = b.Source;
+            b.BuiltFrom = scene != null ? b.Source : null;
             WeaponAffixes.RegisterNotWeapon(b.Id);
             Plugin.Log?.LogInfo("Сущность " + b.Id + " собрана из " + b.Source + ": здоровье "
                 + b.Health.ToString("0") + ", удар " + b.Damage.ToString("0")
