@@ -342,9 +342,9 @@ namespace PassiveTree
                     until = Time.time + 60f;
                     return;
                 }
-                // Only the owner may write health and tame state, so ownership is claimed once and
-                // then checked again. A non-owner also falls back to 60 s.
-                if (!nv.IsOwner())
+                // Only the owner may write health and tame state, so ownership is claimed only when
+                // no one holds it, and then checked again. A non-owner also falls back to 60 s.
+                if (!nv.IsOwner() && !nv.GetZDO().HasOwner())
                     nv.ClaimOwnership();
                 if (!nv.IsOwner())
                 {
@@ -362,14 +362,27 @@ namespace PassiveTree
                 // With no known bottle, the creature's current maximum health is scaled instead.
                 var health = (bottle != null ? bottle.Health : c.GetMaxHealth()) * (1f + power);
 
-                c.SetMaxHealth(health);
-                // Health is filled only after the new maximum is set, so it starts at full
-                // strength.
-                c.SetHealth(c.GetMaxHealth());
+                // The expiry is kept on the creature's ZDO, so a later wake of the same creature keeps
+                // its health and remaining time.
+                var zdo = nv.GetZDO();
+                var now = ZNet.instance.GetTime().Ticks;
+                var end = zdo.GetLong("PT_EssenceEnd", 0L);
+                if (end == 0L)
+                {
+                    c.SetMaxHealth(health);
+                    // Health is filled only after the new maximum is set, so it starts at full
+                    // strength.
+                    c.SetHealth(c.GetMaxHealth());
+                }
                 var doll = GetComponent<Sown>();
                 if (doll != null && bottle != null)
                     doll.Damage = bottle.Damage * (1f + power);
-                until = Time.time + (bottle != null ? bottle.Seconds : 60f) * (1f + power);
+                if (end == 0L)
+                {
+                    end = now + TimeSpan.FromSeconds((bottle != null ? bottle.Seconds : 60f) * (1f + power)).Ticks;
+                    zdo.Set("PT_EssenceEnd", end);
+                }
+                until = Time.time + (float)TimeSpan.FromTicks(end - now).TotalSeconds;
                 c.SetTamed(true);
 
                 var ai = c.GetComponent<MonsterAI>();
