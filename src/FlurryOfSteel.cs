@@ -240,7 +240,8 @@ public static class FlurryOfSteel
             if (TestHold) { __instance.m_attackHold = true; testHeld = true; if (!__instance.InAttack()) __instance.m_queuedAttackTimer = 0.5f; }
             else if (testHeld) { testHeld = false; __instance.m_attackHold = false; }
             // hold released with stages up: the next swing of the same weapon is the release
-            if (!(TestHold || __instance.m_attackHold) && !releasePending && Stages > 0
+            // A lapsed release is not armed again until a new swing is counted.
+            if (!(TestHold || __instance.m_attackHold) && !releasePending && Stages > 0 && lastSlash + 1.5f > pendingUntil
                 && (__instance.m_currentAttack ?? __instance.m_previousAttack) is Attack cur && Is(cur)
                 && !IsRelease(cur))
             { releasePending = true; pendingUntil = Time.time + 1.5f; pendingWeapon = cur.m_weapon; }
