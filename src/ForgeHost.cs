@@ -1518,7 +1518,7 @@ namespace PassiveTree
 
             private void OnDestroy()
             {
-                if (c != null) { blades.Remove(c); guarded.Remove(c); }
+                if (c != null) { blades.Remove(c); guarded.Remove(c); wornBy.Remove(c); }
                 if (edge != null)
                 {
                     for (var i = 0; i < edge.Length; i++)
@@ -1872,6 +1872,7 @@ namespace PassiveTree
                 // colour are the edge that glows.
                 var edgeInto = new List<Material>();
                 var edgeBaseInto = new List<Color>();
+                if (owned != null) { foreach (var m in owned) { if (m != null) { UnityEngine.Object.Destroy(m); } } }
                 owned = new List<Material>();
                 foreach (var r in weapon.GetComponentsInChildren<Renderer>(true))
                 {
@@ -2094,6 +2095,8 @@ namespace PassiveTree
                 // A hit Route delivers still names the blade as attacker, so it comes back through
                 // this prefix; letting it pass here is what stops it from being rerouted forever.
                 if (routing) { ReRouted++; return true; }
+                // A recall strike keeps its own rally damage and is never replaced by the keeper's hit.
+                if (rallying) { return true; }
                 var me = Player.m_localPlayer;
                 var st = S;
                 if (me == null || st == null || !st.Has(Stat.ForgeKinship) || me.IsDead()) { return true; }
