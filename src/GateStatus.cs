@@ -113,6 +113,11 @@ public static class GateStatus
             {
                 if (!Identify(full.Gates[i], out var key, out bool ev, out var after,
                               out var over, out var window)) continue;
+                // A row joins each badge once, from the first of its gates with that key.
+                bool seen = false;
+                for (int j = 0; j < i && !seen; j++)
+                    seen = Identify(full.Gates[j], out var pk, out _, out _, out _, out _) && pk == key;
+                if (seen) continue;
 
                 Watch w;
                 if (!byKey.TryGetValue(key, out w))
