@@ -430,6 +430,7 @@ namespace PassiveTree
 
         // Scratch buffer for Clearing.
         private static readonly Collider[] nearTrees = new Collider[64];
+        private static readonly HashSet<TreeBase> clearedTrees = new HashSet<TreeBase>();
 
         private static string SeedPrefabName(DropTable nativeTable, GameObject source)
         {
@@ -613,6 +614,7 @@ namespace PassiveTree
             int count = Physics.OverlapSphereNonAlloc(at, ClearingRadius, nearTrees,
                 LayerMask.GetMask("Default", "static_solid", "piece"));
             clearing = true;
+            clearedTrees.Clear();
             try
             {
                 for (int i = 0; i < count; i++)
@@ -620,7 +622,7 @@ namespace PassiveTree
                     TreeBase tree = nearTrees[i] != null ? nearTrees[i].GetComponentInParent<TreeBase>() : null;
                     // The struck tree itself is skipped by its position, so it takes no second
                     // share.
-                    if (tree == null || tree.transform.position == at) continue;
+                    if (tree == null || tree.transform.position == at || !clearedTrees.Add(tree)) continue;
                     HitData other = hit.Clone();
                     // Each neighbour takes a scaled copy; the original hit is left unchanged for
                     // the struck tree's own bonuses.
@@ -630,7 +632,7 @@ namespace PassiveTree
                     tree.Damage(other);
                 }
             }
-            finally { clearing = false; }
+            finally { clearing = false; clearedTrees.Clear(); }
         }
 
         // Two sections touch when the gap between their bounds is at most
