@@ -99,10 +99,6 @@ internal static class EquipRows {
 	// backpack and the cells are removed.
 	static void Place(Player p, int backpack) {
 		var inv = p.GetInventory();
-		int bottom = -1;
-		// The lowest occupied row is taken before anything moves, so the height set at the end
-		// still reaches items lying below our block.
-		foreach (var it in inv.GetAllItems()) bottom = Mathf.Max(bottom, it.m_gridPos.y);
 		// A saved start that is missing or not a number reads as -1 and falls back to Infer.
 		int from = p.m_customData != null && p.m_customData.TryGetValue(StartKey, out var s) && int.TryParse(s, out var si) ? si : -1;
 		bool keptStart = from >= 0;
@@ -140,9 +136,11 @@ internal static class EquipRows {
 		}
 		Shift(inv, from, to);
 		start = to;
-		// The height follows the shift and still reaches an item below our block, so nothing falls
-		// outside the grid.
-		inv.m_height = Mathf.Max(start + Rows, bottom + 1 + (to - from));
+		// The lowest occupied row is taken after the shift, which leaves items below our block in
+		// place, so the height still reaches them and nothing falls outside the grid.
+		int bottom = -1;
+		foreach (var it in inv.GetAllItems()) bottom = Mathf.Max(bottom, it.m_gridPos.y);
+		inv.m_height = Mathf.Max(start + Rows, bottom + 1);
 		lastHeight = inv.m_height;
 		Remember(p);
 	}
