@@ -432,8 +432,8 @@ static class AppearancePatch
         // Items sheathed on the back go through the same hide lookup; a hidden one is simply not
         // drawn.
         ItemDrop.ItemData back = State.Look(p, p.m_hiddenLeftItem), hand = State.Look(p, p.m_hiddenRightItem);
-        if (back == State.Hidden) back = null;
-        if (hand == State.Hidden) hand = null;
+        if (back == State.Hidden) { back = null; visEq.SetLeftBackItem(0, 0, 0); }
+        if (hand == State.Hidden) { hand = null; visEq.SetRightBackItem(0, 0); }
         if (back != null)
             visEq.SetLeftBackItem(State.Prefab(back).GetStableHashCode(), back.m_variant, p.m_hiddenLeftItem.m_quality);
         if (hand != null)
