@@ -110,6 +110,7 @@ namespace PassiveTree.Gear
 		private static IEnumerator Run(Player p)
 		{
 			// God mode for the run.
+			bool godWas = p.InGodMode();
 			p.SetGodMode(true);
 
 			InventoryGui gui = InventoryGui.instance;
@@ -194,6 +195,7 @@ namespace PassiveTree.Gear
 				// The report is written before the trigger is deleted, so a failed delete never
 				// loses the report. A trigger left behind only matters in a later session, since
 				// started stays true.
+				p.SetGodMode(godWas);
 				File.WriteAllText(Path.Combine(Paths.ConfigPath, "veq-report.txt"), report.ToString());
 				try { File.Delete(Trigger); } catch { }
 				yield break;
@@ -204,6 +206,7 @@ namespace PassiveTree.Gear
 			{
 				yield return Say("Storage provider: the cells kept by another mod", 1f);
 				yield return SelfCheckStorage.Run(p, Line, food);
+				p.SetGodMode(godWas);
 				yield return Say("Check finished", 2f);
 				File.WriteAllText(Path.Combine(Paths.ConfigPath, "veq-report.txt"), report.ToString());
 				try { File.Delete(Trigger); } catch { }
@@ -973,6 +976,7 @@ namespace PassiveTree.Gear
 
 			yield return Say("Check finished", 2f);
 			gui.Hide();
+			p.SetGodMode(godWas);
 			// Written after Hide so the last log lines are in the report. Deleting the trigger
 			// stops a new run in a later session, and a failed delete is ignored.
 			File.WriteAllText(Path.Combine(Paths.ConfigPath, "veq-report.txt"), report.ToString());
