@@ -187,16 +187,17 @@ namespace PassiveTree.Gear
         {
             // God mode is switched on for the whole run, which also covers the creature spawns and
             // the grave in later steps.
+            bool godWas = p.InGodMode();
             p.SetGodMode(true);
             InventoryGui gui = InventoryGui.instance;
             Inventory inv = p.GetInventory();
 
-            // The equipment row count is logged as a fixed 8 rather than read from the inventory.
+            // The equipment row count is the inventory height minus the backpack rows.
             // The backpack row count comes from EquipRows.Visible.
             string[] step = new[] {
                 "inventory " + inv.m_width + "x" + inv.m_height,
                 ", backpack rows " + EquipRows.Visible(inv),
-                ", equipment rows " + 8
+                ", equipment rows " + (inv.m_height - EquipRows.Visible(inv))
             };
             Line(string.Concat(step));
 
@@ -321,6 +322,7 @@ namespace PassiveTree.Gear
                 yield return Snap("talmevik-inventory");
                 gui.Hide();
                 yield return Say("Check finished", 2f);
+                p.SetGodMode(godWas);
                 // The finishing order is the same in every branch: show the caption, write the
                 // report, then remove the trigger so the next world load does not start a new run.
                 File.WriteAllText(Path.Combine(Paths.ConfigPath, "veq-report.txt"), report.ToString());
@@ -338,6 +340,7 @@ namespace PassiveTree.Gear
                 yield return Say("Storage provider: the cells kept by another mod", 1f);
                 yield return SelfCheckStorage.Run(p, Line, food);
                 yield return Say("Check finished", 2f);
+                p.SetGodMode(godWas);
                 File.WriteAllText(Path.Combine(Paths.ConfigPath, "veq-report.txt"), report.ToString());
                 try { File.Delete(Trigger); } catch { }
                 yield break;
@@ -1276,6 +1279,7 @@ namespace PassiveTree.Gear
             // The inventory is hidden before the report is written, ending the run with the screen
             // closed.
             gui.Hide();
+            p.SetGodMode(godWas);
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "veq-report.txt"), report.ToString());
             try { File.Delete(Trigger); } catch { }
         }
