@@ -26,7 +26,8 @@ namespace PassiveTree.Gear
                 case Slot.Food0: case Slot.Food1: case Slot.Food2: return "food";
                 case Slot.Arrow0: case Slot.Arrow1: case Slot.Arrow2: return "arrows";
                 case Slot.Trinket: case Slot.Trinket2: case Slot.Trinket3: return "trinket";
-                case Slot.Ring0: case Slot.Ring1: return "ring";
+                case Slot.Ring0: case Slot.Ring1: case Slot.Ring2: case Slot.Ring3: case Slot.Ring4:
+                case Slot.Ring5: case Slot.Ring6: case Slot.Ring7: case Slot.Ring8: case Slot.Ring9: return "ring";
                 default: return State.IsTool(slot) ? "tool" : slot.ToString().ToLowerInvariant();
             }
         }
