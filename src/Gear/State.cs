@@ -128,7 +128,7 @@ namespace PassiveTree.Gear
             slot == Slot.Utility || slot == Slot.UtilityWisp || slot == Slot.UtilityWishbone
             || MagicSlots.IsCell(slot);
         internal static bool IsStorage(Slot slot) => IsFood(slot) || IsArrow(slot) || IsTool(slot)
-            || IsPotion(slot) || IsKey(slot) || IsUtility(slot) || IsRing(slot) || IsSiege(slot);
+            || IsPotion(slot) || IsKey(slot) || IsUtility(slot) || IsRing(slot) || IsSiege(slot) || IsWallet(slot);
 
         /// <summary>The class's weapon and its ammunition, which belong to the character and not to a hand slot.</summary>
         internal static bool IsSiege(Slot slot) => slot == Slot.SiegeCrossbow || slot == Slot.BoltMagazine;
