@@ -141,6 +141,7 @@ namespace PassiveTree.Gems {
         case Look.Mark: case Look.Ground: {
           // The new rune replaces any entry under the same id. Size is truncated to stacks: a size
           // of 3.7 gives 3 stacks and a glow of 1.36.
+          if (runes.TryGetValue(rune, out var prev) && prev != null) prev.Close();
           var r = Rune.Make(kind == 0 ? Ember : RotGreen, host, at, secs);
           if (r != null) { runes[rune] = r; r.Stacks((int)size); }
           break;
@@ -166,6 +167,7 @@ namespace PassiveTree.Gems {
       from.y = at.y + 14f;
       var go = VanillaLook.Play(StoneDonors, from, Quaternion.LookRotation(at - from), true);
       // held lets ClearAll destroy a fireball that is still falling when the player leaves.
+      held.RemoveAll(h => h == null);
       if (go != null) { StonePicture = true; VanillaLook.Scale(go, 2.2f); VanillaLook.Dim(go, .8f); held.Add(go); }
       float t0 = Time.time;
       // A linear fall over 0.45 s: at 0.225 s it is halfway between from and at.
@@ -210,6 +212,7 @@ namespace PassiveTree.Gems {
         if (mat == null) return null;                        // headless, no draw
         var go = new GameObject("PT_BrandRune");
         go.transform.position = at;
+        held.RemoveAll(h => h == null);
         held.Add(go);                                        // wiped with the rest at leave
         var r = go.AddComponent<Rune>();
         // Lifetime is at least 0.3 s, so a duration of zero still flashes; Update closes the rune
