@@ -26,6 +26,7 @@ namespace PassiveTree.Gems
             var lines = new List<string>();
             foreach (string w in new[] { "AtgeirIron", "SwordIron", "AxeIron", "MaceIron" })
                 lines.Add(KitTools.Item(p, w, 1, ItemRarity.Common));
+            if (kind == "battleaxe") lines.Add(KitTools.Item(p, weapons[kind], 1, ItemRarity.Common));
             GemDef a = GemCatalog.Find("tech-cyclone");
             var ga = a == null ? null : GemItems.ItemOf(new GemInstance { Def = a, Iid = GemInstance.NewIid(), Rank = 1, Rev = 3 });
             if (ga == null) lines.Add("no gem tech-cyclone");
