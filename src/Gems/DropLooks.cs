@@ -445,6 +445,7 @@ public static class DropLooks
 		{
 			yield return null;
 			go = Picture(OrbDonors, from, Quaternion.identity, 0.6f, Lavender, 1.5f, 0f);
+			if (go != null) held.Add(go);
 		}
 		if (go == null) yield break;
 		Light light = Glow(go, BoltEdge, 3f, 1.6f);
@@ -849,13 +850,14 @@ public static class DropLooks
 				// Scales the longest side to 0.6 m, within a factor of 0.2..4. A 1.5 m donor is
 				// scaled by 0.4.
 				model.transform.localScale = Vector3.one * Mathf.Clamp(0.6f / Mathf.Max(0.05f, longest), 0.2f, 4f);
+				model.transform.localPosition *= model.transform.localScale.x;
 				foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>()) renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 			}
 			catch (System.Exception ex)
 			{
 				LogOnce.Say("[DropLooks]", "bone spike: " + ex.Message, true);
 			}
-			SpellLooks.Steps(DropLooks.extra[DropLooks.Look.BoneForm], root.transform.position, Vector3.up, 1f, SpellLooks.Tone.Physical, 0f);
+			SpellLooks.Steps(DropLooks.extra[DropLooks.Look.BoneForm], owner != null ? owner.GetCenterPoint() : root.transform.position, Vector3.up, 1f, SpellLooks.Tone.Physical, 0f);
 			return root.transform;
 		}
 		private void Update()
