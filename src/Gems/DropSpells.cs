@@ -457,7 +457,7 @@ public static class DropSpells {
         // Worked through for 8 m at 4 m/s: the first 7 m take 1.75 s at full speed, then the last
         // metre eases in over 2/speed = .5 s with 1-(1-x)², arriving at 2.25 s. Under 1 m, the
         // whole distance is eased.
-        float prog = t < flat ? t * speed : Mathf.Min(dist, dist - 1 + (1 - Mathf.Pow(1 - Mathf.Clamp01((t - flat) / fade), 2)) * Mathf.Min(1, dist));
+        float prog = t < flat ? t * speed : Mathf.Min(dist, Mathf.Max(0, dist - 1) + (1 - Mathf.Pow(1 - Mathf.Clamp01((t - flat) / fade), 2)) * Mathf.Min(1, dist));
         return Vector3.Lerp(from, to, Mathf.Clamp01(prog / dist));
     }
 
@@ -658,6 +658,7 @@ public static class DropSpells {
         float power, Vector3 flat, HitData.DamageTypes dmg)
     {
         var raised = new List<CreatedTarget>();
+        int gen = swept;
         // Measured before the crystals rise, so the rising ticks count toward the duration.
         float end = Time.time + secs;
         // One crystal a tick, from one end of the line to the other.
@@ -681,7 +682,6 @@ public static class DropSpells {
         }
 
         // Waits for the time to run out, or for ClearAll to change the generation first.
-        int gen = swept;
         while (Time.time < end && gen == swept)
             yield return new WaitForSeconds(.1f);
 
