@@ -188,7 +188,7 @@ namespace PassiveTree.Gems
                         c = Color.Lerp(new Color(0.12f, 0.12f, 0.14f), new Color(0.32f, 0.31f, 0.33f), shade);
                         c.a = 1f;
                         // The outer 8% of the bar is darkened to give the rim.
-                        if (body > 0.92f) c *= 0.55f;
+                        if (body > 0.92f) c = new Color(c.r * 0.55f, c.g * 0.55f, c.b * 0.55f, c.a);
                     }
                     foreach (var o in new[] { gems[0], gems[1], gems[2] })
                     {
