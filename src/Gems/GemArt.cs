@@ -207,7 +207,7 @@ namespace PassiveTree.Gems
                         float v = .6f + .4f * (p.y / (h / 2));
                         col = Color.Lerp(new Color(.12f, .12f, .14f), new Color(.32f, .31f, .33f), v);
                         col.a = 1f;
-                        if (e > .92f) col *= .55f;
+                        if (e > .92f) col = new Color(col.r * .55f, col.g * .55f, col.b * .55f, col.a);
                     }
                     foreach (var dot in new[] { new Vector2(0, 14), new Vector2(-12, -7), new Vector2(12, -7) }) {
                         // Three hexagonal rings of apothem 12.8 around points set in a triangle.
