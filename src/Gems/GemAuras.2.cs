@@ -255,11 +255,13 @@ public static class GemAuras
         // The key joins caster and gem, so the same aura from two allies is held twice, while one
         // caster's repeats overwrite each other.
         string k = source.ToString(CultureInfo.InvariantCulture) + ":" + key;
-        // A repeat with the same payload only pushes the expiry; the stored mods are kept, no
-        // decode runs and nothing is flagged for recompute.
+        // A repeat with the same payload only pushes the expiry and the ally's status; the stored
+        // mods are kept, no decode runs and nothing is flagged for recompute.
         if (held.TryGetValue(k, out Held prev) && prev.Payload == payload)
         {
             prev.Until = Time.time + seconds;
+            if (GemCatalog.Find(key) is { } same && source != Me.GetPlayerID())
+                TimedStatus.Show("GemAura." + k, GemCatalog.Name(same), string.Format(L.Id("ui.aura.under", "Under {0}: an ally's aura is on you."), GemCatalog.Name(same)), GemArt.StatusKey(same), seconds);
             return;
         }
         held[k] = new Held { Payload = payload, Mods = Decode(payload), Until = Time.time + seconds };

@@ -909,16 +909,17 @@ namespace PassiveTree.Gems
             // Holds are clamped to 0 to 60 s whatever the sender asked for.
             seconds = Mathf.Clamp(seconds, 0f, 60f);
             string k = source.ToString(CultureInfo.InvariantCulture) + ":" + key;
-            // An unchanged payload only extends the hold, which needs no decode and no stat
-            // recompute.
+            // An unchanged payload only extends the hold and the status, which needs no decode and
+            // no stat recompute.
             if (held.TryGetValue(k, out Held h) && h.Payload == payload)
             {
                 h.Until = Time.time + seconds;
-                return;
             }
-
-            held[k] = new Held { Payload = payload, Mods = Decode(payload), Until = Time.time + seconds };
-            heldChanged = true;
+            else
+            {
+                held[k] = new Held { Payload = payload, Mods = Decode(payload), Until = Time.time + seconds };
+                heldChanged = true;
+            }
             GemDef skill = GemCatalog.Find(key);
             // Statuses appear only for buffs from other players; spell gems use their spell
             // tooltip.
