@@ -226,6 +226,7 @@ namespace PassiveTree.Gems
                         Dictionary<string, Mod[]> bySupport = new Dictionary<string, Mod[]>();
                         foreach (Node sup in e.Supports)
                         {
+                            if (sup.Gem == null) continue;
                             Mod[] own = Projection(sup.Gem, s);
                             pooled.AddRange(own);
                             // A support with no instance id still adds its rows to the pool but
