@@ -194,11 +194,11 @@ public static class GemBoard
         // needs is Projectile|Target and provides is Target, the result is the shot message.
         if ((effect.Needs & ~trigger.Provides) != 0)
             return
-                (effect.Needs & Ctx.Incoming) != 0 ? L.Id("gem.why.needs-incoming", "Needs an incoming hit: block or parry")
-                : (effect.Needs & Ctx.Projectile) != 0 ? L.Id("gem.why.needs-shot", "Needs a shot: a hit trigger")
-                : (effect.Needs & Ctx.Death) != 0 ? L.Id("gem.why.needs-death", "Needs a kill: a kill trigger")
-                : (effect.Needs & Ctx.BleedLeft) != 0 ? L.Id("gem.why.needs-bleed", "Needs a bleeding kill")
-                : (effect.Needs & Ctx.Target) != 0 ? L.Id("gem.why.needs-target", "Needs a living target")
+                (effect.Needs & ~trigger.Provides & Ctx.Incoming) != 0 ? L.Id("gem.why.needs-incoming", "Needs an incoming hit: block or parry")
+                : (effect.Needs & ~trigger.Provides & Ctx.Projectile) != 0 ? L.Id("gem.why.needs-shot", "Needs a shot: a hit trigger")
+                : (effect.Needs & ~trigger.Provides & Ctx.Death) != 0 ? L.Id("gem.why.needs-death", "Needs a kill: a kill trigger")
+                : (effect.Needs & ~trigger.Provides & Ctx.BleedLeft) != 0 ? L.Id("gem.why.needs-bleed", "Needs a bleeding kill")
+                : (effect.Needs & ~trigger.Provides & Ctx.Target) != 0 ? L.Id("gem.why.needs-target", "Needs a living target")
                 : L.Id("gem.why.context", "The trigger does not give what the effect needs");
         // NeedsAny is met by any one of its bits, and zero means no such requirement.
         if (effect.NeedsAny != 0 && (effect.NeedsAny & trigger.Provides) == 0)
