@@ -49,7 +49,7 @@ namespace PassiveTree.Gems
         }
 
         public bool Shown => root.gameObject.activeSelf;
-        public float Angle => -root.localEulerAngles.z;
+        public float Angle => -Mathf.DeltaAngle(0f, root.localEulerAngles.z);
 
         public void Set(Vector2 a, Vector2 b, float R, Color c, bool working, bool lit)
         {
@@ -393,7 +393,7 @@ namespace PassiveTree.Gems
             }
             else
             {
-                tip = GetComponent<UITooltip>() ?? gameObject.AddComponent<UITooltip>();
+                if (!TryGetComponent(out tip)) tip = gameObject.AddComponent<UITooltip>();
                 var prefab = ItemTooltip.CellPrefab();
                 if (prefab != null) tip.m_tooltipPrefab = prefab;
                 // The item binding is removed so the plain open or locked text is not replaced by

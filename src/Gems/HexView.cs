@@ -82,11 +82,11 @@ internal sealed class LinkView
 
     public bool Shown => root.gameObject.activeSelf;
     /// <summary>
-    /// Set writes the negated atan2 angle, so negating again gives that angle back, but
-    /// localEulerAngles reports 0..360: a link pointing down the board (atan2 = 90) reads 270 here
-    /// and returns -270, the same direction modulo 360.
+    /// Set writes the negated atan2 angle, so negating again gives that angle back; localEulerAngles
+    /// reports 0..360, so it is first brought to -180..180: a link pointing down the board (atan2 =
+    /// 90) reads 270 there and returns 90.
     /// </summary>
-    public float Angle => -root.localEulerAngles.z;
+    public float Angle => -Mathf.DeltaAngle(0f, root.localEulerAngles.z);
 
     /// <summary>
     /// a and b are cell centres in board coordinates with y growing downward, and R is the cell
@@ -522,7 +522,7 @@ internal sealed class HexView : MonoBehaviour, IPointerClickHandler, IPointerEnt
         else
         {
             // The cell's little sheet, not the item's: what the cell is, or how to open it.
-            tip = GetComponent<UITooltip>() ?? gameObject.AddComponent<UITooltip>();
+            if (!TryGetComponent(out tip)) tip = gameObject.AddComponent<UITooltip>();
             var card = ItemTooltip.CellPrefab();
             if (card != null) tip.m_tooltipPrefab = card;
             ItemTooltip.Unbind(tip);
