@@ -288,7 +288,7 @@ namespace PassiveTree.Gems
                 float pChance = ProjectileMods.Of(prev, Stat.ProjectilePierceChance, WeaponKind.None);
                 float pierces = ProjectileMods.Of(prev, Stat.ProjectilePierce, WeaponKind.None);
                 if (pChance > 0f || pierces > 0f)
-                    bits.Add(Chance(Discrete.Count(pierces) + Mathf.FloorToInt(pChance), pChance, L.Id("gem.live.pierce", "pierces {0}")));
+                    bits.Add(Chance(Discrete.Count(pierces) + Mathf.FloorToInt(Mathf.Max(0f, pChance)), Mathf.Max(0f, pChance), L.Id("gem.live.pierce", "pierces {0}")));
             }
             if (ChainLightningGem(d))
                 bits.Add(string.Format(L.Id("gem.live.chain", "strikes up to {0} enemies"), W(ChainTargets(e, Mathf.RoundToInt(d.P("targets")), false).ToString())));

@@ -437,7 +437,7 @@ namespace PassiveTree.Gems
                 int pierce = SkillReach.Pierces(e, false);
                 float chance = SkillReach.Chance(e, Stat.ProjectilePierceChance);
                 if (chance > 0 || pierce > 0)
-                    parts.Add(Count(pierce, chance, L.Id("gem.live.pierce", "pierces {0}")));
+                    parts.Add(Count(pierce, Mathf.Max(0f, chance), L.Id("gem.live.pierce", "pierces {0}")));
             }
             if (ChainLightningGem(def)) parts.Add(string.Format(L.Id("gem.live.chain", "strikes up to {0} enemies"), Gold(ChainTargets(e, Mathf.RoundToInt(def.P("targets")), false).ToString())));
             // Curses are left out here because they get their own line below; the retort effect
