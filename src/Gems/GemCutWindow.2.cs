@@ -415,7 +415,7 @@ namespace PassiveTree.Gems
                 Select(Down(cuts));
             else if (ZInput.GetButtonDown("JoyDPadUp") || ZInput.GetButtonDown("JoyLStickUp"))
                 Select(sel < 0 ? 0 : sel >= cuts
-                    ? Mathf.Max(0, cuts - 2 + (sel - cuts) % 2)
+                    ? Mathf.Max(0, Mathf.Min(cuts - 1, (cuts - 1) / 2 * 2 + (sel - cuts) % 2))
                     : Mathf.Max(sel % 2, sel - 2));
             else if (ZInput.GetButtonDown("JoyDPadRight") || ZInput.GetButtonDown("JoyLStickRight")) Select(sel + 1);
             else if (ZInput.GetButtonDown("JoyDPadLeft") || ZInput.GetButtonDown("JoyLStickLeft")) Select(sel - 1);

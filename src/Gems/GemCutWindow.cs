@@ -875,12 +875,12 @@ namespace PassiveTree.Gems
             if (entries.Count == 0) return;
             // The number of list cells; the raise entries follow at indexes cuts and after.
             int cuts = entries.Count(e => e.InList);
-            // Up from a raise goes to cuts - Cols plus its place among the raises, never below 0;
-            // up from a cell goes one row up and stays in the top row. With 12 cells, the second
-            // raise, entry 13, gives 12 - 5 + 1 = 8.
+            // Up from a raise goes to the last row's cell at its place among the raises, or to the
+            // last cell when that row is shorter; up from a cell goes one row up and stays in the
+            // top row. With 12 cells, the second raise, entry 13, gives 10 + 1 = 11.
             if (ZInput.GetButtonDown("JoyDPadDown") || ZInput.GetButtonDown("JoyLStickDown")) Select(Down(cuts));
             else if (ZInput.GetButtonDown("JoyDPadUp") || ZInput.GetButtonDown("JoyLStickUp"))
-                Select(sel < 0 ? 0 : sel >= cuts ? Mathf.Max(0, cuts - Cols + (sel - cuts) % Cols) : Mathf.Max(sel % Cols, sel - Cols));
+                Select(sel < 0 ? 0 : sel >= cuts ? Mathf.Max(0, Mathf.Min(cuts - 1, (cuts - 1) / Cols * Cols + (sel - cuts) % Cols)) : Mathf.Max(sel % Cols, sel - Cols));
             else if (ZInput.GetButtonDown("JoyDPadRight") || ZInput.GetButtonDown("JoyLStickRight")) Select(sel + 1);
             else if (ZInput.GetButtonDown("JoyDPadLeft") || ZInput.GetButtonDown("JoyLStickLeft")) Select(sel - 1);
             // Acts only when something is selected.
