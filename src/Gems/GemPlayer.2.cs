@@ -110,12 +110,14 @@ namespace PassiveTree.Gems {
             if (d.TryGetValue(BackupKey, out string old) && (b = BoardState.Parse(old)) != null) {
                 Plugin.Log?.LogWarning("Skill board: the saved board did not read; the previous version is used, the broken record is kept as pt.gb.broken");
                 Salvage(p, raw, b);
+                d[SaveKey] = old;
                 return b;
             }
             // Whatever gems can be recovered from the record go to the delivery queue, once each,
             // skipping those the recovered board already holds.
             b = BoardState.Fresh();
             Salvage(p, raw, b);
+            d.Remove(SaveKey);
             Plugin.Log?.LogWarning("Skill board: the saved board did not read; its gems go to the delivery queue, the record is kept as pt.gb.broken");
             return b;
         }
