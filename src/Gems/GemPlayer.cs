@@ -238,8 +238,8 @@ namespace PassiveTree.Gems
             // record go to the delivery queue.
             cd[BrokenKey] = raw;
             // The backup is read before anything replaces it. BrokenKey is overwritten each time a
-            // broken record is read, and SaveKey keeps the broken text until the next Save writes
-            // over it.
+            // broken record is read, and SaveKey is then rewritten with the board it falls back to,
+            // so the same broken text is salvaged only once.
             if (cd.TryGetValue(BackupKey, out var prev) &&
                 (b = BoardState.Parse(prev)) != null)
             {
@@ -247,11 +247,13 @@ namespace PassiveTree.Gems
                 // Queues only the gems whose instance id the backup board lacks, so a gem on both
                 // boards is not handed back twice.
                 Salvage(p, raw, b);
+                cd[SaveKey] = b.Serialize();
                 return b;
             }
             // With no readable backup, every gem found in the broken text goes to the queue.
             b = BoardState.Fresh();
             Salvage(p, raw, b);
+            cd[SaveKey] = b.Serialize();
             Plugin.Log?.LogWarning("Skill board: the saved board did not read; its gems go to the delivery queue, the record is kept as " + BrokenKey);
             return b;
         }
@@ -558,7 +560,7 @@ namespace PassiveTree.Gems
             var prev = next.At(cellId);
             next.Cells[cellId] = g;
             // Any configuration for the cell belonged to the gem that stood there.
-            next.Input.Remove(cellId); next.Off.Remove(cellId);
+            next.Input.Remove(cellId); next.On.Remove(cellId); next.Off.Remove(cellId);
             string refuse = Validate(before, next);
             if (refuse != null) return Refuse(refuse);
 
