@@ -574,10 +574,10 @@ namespace PassiveTree.Gems
             if (board == null || !board.Shown) { Hide(); return false; }
             shown = true;
             Scheme scheme = GemPlayer.Scheme;
-            // The pair counts as linked when the support's scheme node supports something. supCell
-            // cannot be null here, since placing was null.
+            // The pair counts as linked when the support's scheme node supports the lesson's skill
+            // gem. supCell cannot be null here, since placing was null.
             bool linked = scheme != null && scheme.Nodes.TryGetValue(supCell, out Node n)
-                && n.Supporting.Count > 0;
+                && n.Supporting.Any(x => x.Cell?.Id == skillCell);
             RectTransform a = board.HexRect(skillCell);
             RectTransform b = board.HexRect(supCell);
             // A broken link or an undrawn hex drops back to PutGem and restarts the link timer.
