@@ -144,6 +144,7 @@ namespace PassiveTree.Gems
                     // Removing the copied RiseLook keeps the copy from animating upward again.
                     foreach (var rise in copy.GetComponentsInChildren<RiseLook>(true))
                         UnityEngine.Object.Destroy(rise);
+                    copy.transform.position = shape.position;
                     copy.AddComponent<SinkLook>().Height = Size(__instance.Kind).y;
                 }
                 catch (Exception e) { LogOnce.Say("[HandConstructs]", "sink: " + e.Message, true); }
