@@ -572,8 +572,10 @@ internal sealed class HexView : MonoBehaviour, IPointerClickHandler, IPointerEnt
         ghost.SetAsLastSibling();
         ghost.gameObject.SetActive(true);
         ghostImg.sprite = GemArt.Cut(GemPlayer.State.At(Cell.Id).Def);
-        // The ghost is 1.4 times the cell radius wide, the size of the gem under the pointer.
-        ghost.sizeDelta = new Vector2(radius * 1.4f, radius * 1.4f);
+        // The ghost is 1.4 times the cell radius wide, the size of the gem under the pointer; a
+        // backpack slot has no radius, so half its side stands in.
+        float gr = home ? rt.sizeDelta.x / 2 : radius;
+        ghost.sizeDelta = new Vector2(gr * 1.4f, gr * 1.4f);
         // Places the ghost under the pointer at once instead of waiting for the first move.
         OnDrag(e);
     }
