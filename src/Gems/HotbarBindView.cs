@@ -63,7 +63,7 @@ internal static partial class HotbarBindView
 
     public static void Press(int col)
     {
-        Arms++;
+        Binds++;
         var g = _sim.LookAt(avatar_iid);
         // A lookup with neither an id nor a node disarms, and Set runs in both cases with that
         // result. Cards refresh only if still armed.
@@ -247,6 +247,7 @@ internal static partial class HotbarBindView
                 return;
             press = e.position;
             held = true;
+            dragged = false;
             CancelInvoke();
             if (Ref.Of == null)
                 Invoke("Over", Hold);
