@@ -469,4 +469,30 @@ public class ScreenTests
         }
         finally { Gems.GemCutWindow.Close(); if (gem != null) inv.RemoveItem(gem); Drop(gui); }
     }
+
+    // The "Box radius" switch beside the craft button hides while no chest crafting is taken and
+    // comes back once it is taken, though the inventory was opened before.
+    [Fact]
+    public void BoxRadiusSwitchComesBackOnceChestCraftingIsTaken()
+    {
+        Game.Start();
+        var gui = GameInventory();
+        var stats = Progress.Current.Stats;
+        bool added = false, page = PassiveTree.Gear.Module.CharacterLayer;
+        try
+        {
+            // The equipment sheet opens on the crafting page, whatever page an earlier test left.
+            PassiveTree.Gear.Module.CharacterLayer = false;
+            gui.Show(null);
+            for (int i = 0; i < 30; i++) Game.Frame();
+            var box = Button(gui.m_crafting, "Box radius");
+            Assert.False(ChestRadius.Taken);
+            Assert.False(box.gameObject.activeSelf);
+            stats.Add(Stat.CraftFromChests, 1f);
+            added = true;
+            for (int i = 0; i < 30; i++) Game.Frame();
+            Assert.True(box.gameObject.activeSelf);
+        }
+        finally { if (added) stats.Add(Stat.CraftFromChests, -1f); Drop(gui); PassiveTree.Gear.Module.CharacterLayer = page; }
+    }
 }
