@@ -93,4 +93,48 @@ public class SelfTestTests
             foreach (var kv in by) pr.XpBy[kv.Key] = kv.Value;
         }
     }
+
+    // T2: the check runs in god mode and gives the player back as it found them, not invulnerable.
+    [Fact]
+    public void EquipmentSelfCheckSwitchesGodModeOffAgain()
+    {
+        Game.Start();
+        var trigger = Path.Combine(BepInEx.Paths.ConfigPath, "veq-selftest.txt");
+        var report = Path.Combine(BepInEx.Paths.ConfigPath, "veq-report.txt");
+        var me = Player.m_localPlayer;
+        var kept = me.GetInventory().m_inventory.ToList();
+        var data = new Dictionary<string, string>(me.m_customData);
+        var pr = Progress.Current;
+        var by = new Dictionary<string, float>(pr.XpBy);
+        int level = pr.Level; float xp = pr.Xp;
+        double clock = ZNet.instance.GetTimeSeconds();
+        var god = typeof(Player).GetField("m_stand_godMode", BindingFlags.Instance | BindingFlags.NonPublic);
+        // The check launches once a process; it is armed afresh, whichever T2 test ran first.
+        void Arm() { foreach (var (f, v) in new (string, object)[] { ("started", false), ("inWorld", -1f), ("triggerAt", 0f) })
+            typeof(Plugin).Assembly.GetType("PassiveTree.Gear.SelfCheck").GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, v); }
+        Arm();
+        me.SetGodMode(false);
+        File.WriteAllText(trigger, "");
+        try
+        {
+            Game.Capture(() => Host.Run(400, 1f));
+            Assert.Contains("== Check finished", File.ReadAllText(report));
+            Assert.False((bool)god.GetValue(me), "the player is still in god mode after the check");
+        }
+        finally
+        {
+            File.Delete(trigger);
+            File.Delete(report);
+            Arm();
+            ZNet.instance.SetNetTime(clock);
+            me.GetInventory().m_inventory.Clear(); me.GetInventory().m_inventory.AddRange(kept); me.GetInventory().Changed();
+            me.m_customData.Clear();
+            foreach (var kv in data) me.m_customData[kv.Key] = kv.Value;
+            me.SetGodMode(false);
+            pr.Craft.Load();
+            pr.Level = level; pr.Xp = xp; pr.RecomputeStats();
+            pr.XpBy.Clear();
+            foreach (var kv in by) pr.XpBy[kv.Key] = kv.Value;
+        }
+    }
 }
