@@ -389,6 +389,7 @@ namespace PassiveTree.Gems
             while (go != null && Time.time - t0 < life && !stopped.Contains(id))
             {
                 yield return null;
+                if (go == null) break;
                 if (Time.time < rise) pos += Vector3.up * 2.5f * Time.deltaTime;
                 else
                 {
@@ -429,6 +430,13 @@ namespace PassiveTree.Gems
             public void Set(Transform o, Transform i, float r)
             { outer = o; inner = i; radius = r; t0 = Time.time;
               ro = o.GetComponent<Renderer>(); ri = i.GetComponent<Renderer>(); }
+
+            private void OnDestroy()
+            {
+                // Each ball holds its own material copy, made when Ball tinted it.
+                if (ro != null && ro.sharedMaterial != null) Destroy(ro.sharedMaterial);
+                if (ri != null && ri.sharedMaterial != null) Destroy(ri.sharedMaterial);
+            }
 
             private void Update()
             {
