@@ -705,8 +705,8 @@ namespace PassiveTree.Gems
             private void Click()
             {
                 // Only a lifted gem is put by a click; a dragged gem is put by OnDrop. A lifted
-                // gem that cannot be bound falls through and opens the chooser.
-                if (GemHand.Lifted != null && CanTake) { Put(Set, Index); return; }
+                // gem that cannot be bound goes to Put too, which tells the player why.
+                if (GemHand.Lifted != null) { Put(Set, Index); return; }
                 // A second click on the button whose chooser is open closes it.
                 if (Picker.Of(this)) { Picker.Close(); return; }
                 Picker.Open(this, font);
