@@ -57,6 +57,7 @@ namespace PassiveTree.Gems
             // unchanged.
             var c = (SupportMods)MemberwiseClone();
             if (borrowed != null) c.borrowed = (float[])borrowed.Clone();
+            c.Rows = new List<Mod>(Rows);
             return c;
         }
         public void Add(SupportMods o)
@@ -92,7 +93,7 @@ namespace PassiveTree.Gems
             SelfOnly |= o.SelfOnly;
         }
 
-        public readonly List<Mod> Rows = new List<Mod>();
+        public List<Mod> Rows = new List<Mod>();
 
         public float BurstShare = 0, EchoShare = 0;
         public bool SelfOnly;
