@@ -628,7 +628,7 @@ namespace PassiveTree
             {
                 m_point = c.GetCenterPoint(), m_dir = Vector3.up, m_dodgeable = false, m_blockable = false,
                 m_staggerMultiplier = 0f, m_pushForce = 0f,
-                m_hitType = t == GroundType.Poison ? HitData.HitType.Poisoned : (t == GroundType.Fire ? HitData.HitType.Burning : HitData.HitType.Freezing),
+                m_hitType = t == GroundType.Poison ? HitData.HitType.Poisoned : (t == GroundType.Fire ? HitData.HitType.Burning : (t == GroundType.Frost ? HitData.HitType.Freezing : HitData.HitType.StatusEffect)),
             };
             switch (t)
             {
