@@ -150,9 +150,11 @@ namespace PassiveTree
             float pixels = total / 25f * PixelsPer25;
             setEitrSize(hud, pixels);
 
-            // Bars here take a 0..1 share rather than points, e.g. 40 eitr of 80 max with 20 held
-            // gives 0.4.
-            float f = player.GetEitr() / total;
+            // Bars here take points against a maximum of max + held, e.g. 40 eitr of 80 max with
+            // 20 held fills 0.4 of the bar.
+            float f = player.GetEitr();
+            hud.m_eitrBarSlow.SetMaxValue(total);
+            hud.m_eitrBarFast.SetMaxValue(total);
             hud.m_eitrBarSlow.SetValue(f);
             hud.m_eitrBarFast.SetValue(f);
 
