@@ -165,8 +165,10 @@ public static class HudBars
                     hud.m_eitrAnimator.SetBool("Visible", true);
                 float size = total / 25f * PixelsPer25;
                 setEitrSize.Invoke(hud, size);
-                float fill = player.GetEitr() / total;
+                float fill = player.GetEitr();
+                hud.m_eitrBarSlow.SetMaxValue(total);
                 hud.m_eitrBarSlow.SetValue(fill);
+                hud.m_eitrBarFast.SetMaxValue(total);
                 hud.m_eitrBarFast.SetValue(fill);
                 Part(hud.m_eitrBarFast, ref reservedPart, held, max);
             }
