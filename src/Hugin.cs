@@ -46,6 +46,7 @@ namespace PassiveTree
         /// second one.
         /// </summary>
         static bool startArmed;
+        static Player armedFor;
 
         internal const string UnidentifiedKey = "pt_unidentified";
 
@@ -159,8 +160,9 @@ namespace PassiveTree
         {
             // Bails out for remote players, while a wait is already armed, or once the hint has
             // been seen.
-            if (p == null || p != Player.m_localPlayer || startArmed || p.HaveSeenTutorial(StartKey)) return;
+            if (p == null || p != Player.m_localPlayer || (startArmed && armedFor != null) || p.HaveSeenTutorial(StartKey)) return;
             startArmed = true;
+            armedFor = p;
             p.StartCoroutine(Arrive(p));
         }
 
