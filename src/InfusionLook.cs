@@ -138,7 +138,7 @@ namespace PassiveTree
                             break;
                         }
                     }
-                    if (copy != null)
+                    if (copy != null && copy.shader.name.IndexOf("article", System.StringComparison.OrdinalIgnoreCase) >= 0)
                         break;
                 }
             }
