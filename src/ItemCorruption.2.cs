@@ -266,6 +266,7 @@ namespace PassiveTree
                 case Outcome.Implicit: return L.Id("corrupt.out.implicit", "The corruption left its mark");
                 case Outcome.Tiers:
                     return LastDetail == "up" ? L.Id("corrupt.out.tiers-up", "The corruption raised every affix")
+                        : LastDetail == "none" ? L.Id("corrupt.out.nothing", "Corrupted. Nothing else happened")
                         : L.Id("corrupt.out.tiers-down", "The corruption lowered every affix");
                 case Outcome.Destroy: return L.Id("corrupt.out.destroy", "The item shattered");
                 case Outcome.Fill:
