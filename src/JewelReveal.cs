@@ -314,7 +314,7 @@ namespace PassiveTree
             if (src == null) { Restore(o); revealedAs.Remove(id); }
             // the position becomes the rift itself
             else if (src.StartsWith(RiftRef)) { BecomeRift(o.Node); revealedAs[id] = src; }
-            else { Become(o.Node, Tree.Nodes[src]); revealedAs[id] = src; }
+            else { o.Node.Size = o.Size; Become(o.Node, Tree.Nodes[src]); revealedAs[id] = src; }
         }
 
         // Which drawing belongs on each revealing position, and which rifts
