@@ -235,6 +235,7 @@ namespace PassiveTree
             Version++;
             map.Clear();
             mine.Clear();
+            shownEnglish = null;
 
             // The shipped file for the language (or English), then the translator's own file from the config folder on top.
             if (lang == "russian" && !HasShipped("russian"))
@@ -345,6 +346,7 @@ namespace PassiveTree
         internal static string EnglishOfShown(string shown)
         {
             if (string.IsNullOrEmpty(shown)) return null;
+            EnsureLoaded();
             string lang = CurrentLanguage();
             if (shownEnglish == null || shownEnglishLang != lang)
             {
