@@ -50,7 +50,9 @@ namespace PassiveTree
 
             // ключи этого контроллера, которым мы задаём оверрайды
             public readonly List<AnimationClip> AirKeys = new List<AnimationClip>();
+            public readonly List<AnimationClip> AirBase = new List<AnimationClip>();
             public AnimationClip StaggerKey;
+            public AnimationClip StaggerBase;
 
             public Pose Current;
         }
@@ -426,7 +428,19 @@ namespace PassiveTree
             }
 
             Animator anim = rig.Anim;
-            Push(rig, null, null);
+            batch.Clear();
+
+            for (int i = 0; i < rig.AirKeys.Count; i++)
+            {
+                batch.Add(new KeyValuePair<AnimationClip, AnimationClip>(rig.AirKeys[i], rig.AirBase[i]));
+            }
+
+            if (rig.StaggerKey != null)
+            {
+                batch.Add(new KeyValuePair<AnimationClip, AnimationClip>(rig.StaggerKey, rig.StaggerBase));
+            }
+
+            rig.Controller.ApplyOverrides(batch);
 
             // If the player is still in the jump loop, it is refaded so the original clip takes
             // over right away instead of at the next entry.
@@ -501,6 +515,7 @@ namespace PassiveTree
                 if (entry.Key.name == StaggerClip)
                 {
                     rig.StaggerKey = entry.Key;
+                    rig.StaggerBase = entry.Value;
                     continue;
                 }
 
@@ -509,6 +524,7 @@ namespace PassiveTree
                     if (entry.Key.name == air)
                     {
                         rig.AirKeys.Add(entry.Key);
+                        rig.AirBase.Add(entry.Value);
                         break;
                     }
                 }
