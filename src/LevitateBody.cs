@@ -557,6 +557,7 @@ namespace PassiveTree
                     Destroy(child.gameObject);
             }
             belly.gameObject.SetActive(true);
+            if (cloud.isEmitting && !belly.isEmitting) belly.Play();
             belly.transform.localPosition = new Vector3(0, -0.35f, 0);
             belly.transform.localRotation = Quaternion.identity;
 
