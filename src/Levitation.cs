@@ -237,9 +237,9 @@ namespace PassiveTree
 
                 HitData h = new HitData();
                 h.m_damage.m_lightning = Damage;
-                // Only s is dereferenced here. Strike is reached only with a non-null set unless a
-                // Force flag is on.
-                DamageModel.Scale(ref h.m_damage, s, s.Get(Stat.DamagePct));
+                // s may be null here when a Force flag is on, so its damage bonus then counts as
+                // zero.
+                DamageModel.Scale(ref h.m_damage, s, s?.Get(Stat.DamagePct) ?? 0f);
                 h.m_point = c.GetCenterPoint();
                 h.m_dir = Vector3.down;
                 // The hit carries the local player as attacker, which lets LightningChain's
