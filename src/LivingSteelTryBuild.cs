@@ -19,6 +19,8 @@ namespace PassiveTree
     {
         public static bool Running { get; private set; }
 
+        private static Player runner;
+
         /// <summary>The Steelskaldr ranks in the order a build takes them.</summary>
         public static readonly string[] Road =
         {
@@ -51,7 +53,7 @@ namespace PassiveTree
                     if (p == null) { if (t != null) t.AddString("no character"); return; }
                     // One run at a time; a second call while the coroutine is waiting is refused
                     // rather than queued.
-                    if (Running) { if (t != null) t.AddString("pt_try_living is already running"); return; }
+                    if (Running && runner != null) { if (t != null) t.AddString("pt_try_living is already running"); return; }
                     // A missing or non-numeric argument gives 5; numbers outside 1..5 are clamped,
                     // so "9" becomes 5 and "0" becomes 1.
                     int power = args.Length > 1 && int.TryParse(args[1], out int po) ? Mathf.Clamp(po, 1, 5) : 5;
@@ -67,11 +69,12 @@ namespace PassiveTree
         /// <summary>
         /// Coroutine: polls up to 20 s in 0.25 s steps for the class tree, builds synchronously,
         /// waits 0.5 s, then places the entrance. Running is cleared in finally, so a failed build
-        /// or a stopped coroutine does not leave the command locked.
+        /// does not leave the command locked; once the running player is gone the command ignores it.
         /// </summary>
         public static IEnumerator Run(Player p, int power, System.Action<string> say)
         {
             Running = true;
+            runner = p;
             Last = "";
             try
             {
@@ -147,14 +150,14 @@ namespace PassiveTree
                 {
                     p.UnequipItem(old, false);
                     inv.RemoveItem(old);
-                    // The displaced item is unequipped first, then re-added anywhere; if the
-                    // inventory is full it is dropped one unit above the player.
-                    if (!inv.AddItem(old)) ItemDrop.DropItem(old, old.m_stack, p.transform.position + Vector3.up, Quaternion.identity);
+                    // The displaced item is unequipped first, then re-added anywhere once the
+                    // weapon is placed; if the inventory is full it is dropped one unit above the player.
                 }
                 ItemDrop.ItemData weapon = CharBuilds.MakeFor(p, living, Arsenal[i], power);
                 // A slot stays empty when no candidate yields a weapon or the placement fails;
                 // only placed weapons are listed.
                 if (weapon != null && inv.AddItem(weapon, new Vector2i(col, 0))) made.Add(weapon.m_dropPrefab.name);
+                if (old != null && !inv.AddItem(old)) ItemDrop.DropItem(old, old.m_stack, p.transform.position + Vector3.up, Quaternion.identity);
             }
             sum.Add("living weapons: " + string.Join(", ", made));
 
