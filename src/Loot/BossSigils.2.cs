@@ -668,10 +668,10 @@ namespace PassiveTree.Loot
         public static void Changed(ItemDrop.ItemData it)
         {
             // The item's cached affixes are always cleared. Stats and effects are recomputed only
-            // when the local player has the item equipped and it holds a known sigil.
+            // when the local player has the item equipped.
             ItemAffixes.Invalidate(it);
             var player = Player.m_localPlayer;
-            if (it == null || player == null || !it.m_equipped || !Has(it)) return;
+            if (it == null || player == null || !it.m_equipped) return;
             Progress.Current?.RecomputeStats();
             Effects.Refresh(player);
         }
