@@ -1255,10 +1255,10 @@ namespace PassiveTree.Loot {
       // The index must fit both the calculation array and the line's numbers, or the link shows
       // nothing.
       if (i < 0 || i >= calcs.Length || i >= l.Power.Length + l.Fixed.Length) return null;
-      // The link's percent scales a Power number: 7.5 at 150 gives 11.25. Fixed numbers take no
-      // percent.
+      // The link's percent scales a Power number that is not Steady: 7.5 at 150 gives 11.25.
+      // Steady and Fixed numbers take no percent.
       float baseValue = i < l.Power.Length
-        ? l.Power[i] * pct / 100f : l.Fixed[i - l.Power.Length];
+        ? Shown(l, i, pct / 100f) : l.Fixed[i - l.Power.Length];
       var c = calcs[i];
       var tip = new StatText.ScaleTip { Title = c.Title, Base = Unit(c, baseValue) };
       // A null stat set is replaced by an empty one, so Now can always read stats. The tip gathers
@@ -1429,8 +1429,8 @@ namespace PassiveTree.Loot {
           if (n != null) into.Add(n.Id);
         }
     }
-    // A sigil was inserted or removed: an equipped item with sigils has
-    // the player's stats and effects recomputed.
+    // A sigil was inserted or removed: an equipped item that can hold sigils
+    // has the player's stats and effects recomputed.
     public static void Changed(ItemDrop.ItemData it) {
       // The item's cached affixes are invalidated first, for any item and even when nothing else
       // runs.
@@ -1438,7 +1438,7 @@ namespace PassiveTree.Loot {
       var player = Player.m_localPlayer;
       if (it == null || player == null) return;
       if (!it.m_equipped) return;
-      if (!Has(it)) return;
+      if (!ItemSockets.CanHave(it)) return;
       // Stats are recomputed before effects are refreshed, so the effects are built from the new
       // stats.
       Progress.Current?.RecomputeStats();
