@@ -155,7 +155,7 @@ namespace PassiveTree.Loot
 
             // Nothing is cached before ObjectDB exists, since recipes are not loaded yet and the
             // Meadows floor would otherwise stick.
-            if (ObjectDB.instance != null) cache[prefab] = level;
+            if (ObjectDB.instance != null && (recipe == null || depth < 5)) cache[prefab] = level;
             return level;
         }
 
