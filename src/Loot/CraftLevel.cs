@@ -83,7 +83,7 @@ public static class CraftLevel
 
     public static bool Upgrader(string prefab) => prefab != null && prefab.StartsWith("Upgrader");
 
-    internal static void RecipeChanged(string prefab) => cache.Remove(prefab);
+    internal static void RecipeChanged(string prefab) => cache.Clear();
 
     // Item level: the crafted level or the ascension level, whichever is higher, raised by item marks up to their cap.
     public static int Of(ItemDrop.ItemData item)
@@ -141,7 +141,7 @@ public static class CraftLevel
                     level = Mathf.Max(level, Level(req.m_resItem.gameObject.name, depth + 1));
         // Before the database loads, RecipeOf returns null, so without this check the Meadows
         // floor would be memoized for every item.
-        if (ObjectDB.instance != null) cache[prefab] = level; // only cache once the recipes are loaded
+        if (ObjectDB.instance != null && (recipe == null || depth < 5)) cache[prefab] = level; // only cache once the recipes are loaded
         return level;
     }
 
