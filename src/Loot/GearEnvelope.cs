@@ -278,7 +278,7 @@ namespace PassiveTree.Loot
                 }
                 foreach (string x in Extensions)
                 {
-                    w.Write(x ?? "");
+                    w.Write(Clip(x));
                 }
                 // Opaque pairs read at load are written back as key, length and bytes.
                 w.Write(opaque.Count);
