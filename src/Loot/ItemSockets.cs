@@ -432,9 +432,16 @@ namespace PassiveTree.Loot
             {
                 return false;
             }
-            // The phantom goes after the stored kinds, as Kinds reads them, which keeps phantoms
-            // last.
-            Write(it, Kinds(it) + Phantom);
+            // The phantom goes after the stored kinds, normal ones the limit hides included,
+            // which keeps phantoms last and the stored sigils at their positions.
+            string value;
+            string kinds = Kinds(it);
+            if (it.m_customData != null && it.m_customData.TryGetValue(Key, out value)
+                && !int.TryParse(value, out _))
+            {
+                kinds = value;
+            }
+            Write(it, kinds + Phantom);
             return true;
         }
 
@@ -557,12 +564,48 @@ namespace PassiveTree.Loot
                 string[] bits = value.Split(Pipe);
                 // Extra stored entries past the socket count are ignored, and missing ones read as
                 // empty.
-                for (int i = 0; i < slots && i < bits.Length; i++)
+                for (int i = 0; i < slots; i++)
                 {
-                    ids[i] = bits[i].Length > 0 ? bits[i] : null;
+                    int at = Stored(it, i);
+                    ids[i] = at < bits.Length && bits[at].Length > 0 ? bits[at] : null;
                 }
             }
             return ids;
+        }
+
+        // Stored position of socket i as Kinds reads it: phantoms sit after any normal
+        // kinds that the limit hides on read
+        static int Stored(ItemDrop.ItemData it, int i)
+        {
+            string value;
+            int normal = NormalKinds(it).Length;
+            if (i < normal || it?.m_customData == null
+                || !it.m_customData.TryGetValue(Key, out value) || value == null)
+            {
+                return i;
+            }
+            int firstPhantom = value.IndexOf(Phantom);
+            return firstPhantom < 0 ? i : i + Mathf.Max(0, firstPhantom - normal);
+        }
+
+        // Writes what each socket holds back at its stored position, keeping the entries
+        // of normal sockets the limit hides
+        static void Store(ItemDrop.ItemData it, string[] ids)
+        {
+            string value;
+            List<string> bits = it.m_customData.TryGetValue(SigilKey, out value)
+                && !string.IsNullOrEmpty(value)
+                ? new List<string>(value.Split(Pipe)) : new List<string>();
+            for (int i = 0; i < ids.Length; i++)
+            {
+                int at = Stored(it, i);
+                while (bits.Count <= at)
+                {
+                    bits.Add("");
+                }
+                bits[at] = ids[i] ?? "";
+            }
+            it.m_customData[SigilKey] = string.Join("|", bits);
         }
 
         // The first free socket this sigil may go in: a corrupted one takes nothing but
@@ -809,8 +852,9 @@ namespace PassiveTree.Loot
             string[] ids = Contents(it);
             replaced = ids[i];
             ids[i] = sigil;
-            // The whole list is written back, so the string always has one entry per socket.
-            it.m_customData[SigilKey] = string.Join("|", Array.ConvertAll(ids, x => x ?? ""));
+            // Every socket's entry is written back at its stored position, so positions stay
+            // aligned with the stored kinds.
+            Store(it, ids);
             // The boss and rune-stat hooks run only after the stored string is updated.
             BossSigils.Changed(it);
             RuneStats.Sigil(it, sigil, i);
@@ -829,7 +873,7 @@ namespace PassiveTree.Loot
             int free = FreeFor(it, sg);
             string[] ids = Contents(it);
             ids[free] = sigil;
-            it.m_customData[SigilKey] = string.Join("|", Array.ConvertAll(ids, x => x ?? ""));
+            Store(it, ids);
             BossSigils.Changed(it);
             RuneStats.Sigil(it, sigil, free);
             return true;
