@@ -599,9 +599,9 @@ namespace PassiveTree.Loot
             {
                 stamp.Append(affix.Id).Append('|').Append(affix.Rev);
                 foreach (var mod in affix.Mods)
-                    stamp.Append('|').Append((int)mod.Stat).Append(',').Append((int)mod.Form).Append(',').Append(mod.Scale.ToString("R"));
+                    stamp.Append('|').Append((int)mod.Stat).Append(',').Append((int)mod.Form).Append(',').Append(mod.Scale.ToString("R", CultureInfo.InvariantCulture));
                 foreach (var tier in affix.Tiers)
-                    stamp.Append('|').Append(tier.Id).Append(',').Append(tier.Min.ToString("R")).Append(',').Append(tier.Max.ToString("R")).Append(',').Append(tier.Step.ToString("R"));
+                    stamp.Append('|').Append(tier.Id).Append(',').Append(tier.Min.ToString("R", CultureInfo.InvariantCulture)).Append(',').Append(tier.Max.ToString("R", CultureInfo.InvariantCulture)).Append(',').Append(tier.Step.ToString("R", CultureInfo.InvariantCulture));
                 stamp.Append('\n');
             }
             // The 32-bit hash is cast to uint and written as eight lowercase hex digits after "c";
