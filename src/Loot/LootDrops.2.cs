@@ -82,7 +82,7 @@ public static partial class LootDrops
         var k = farm * LootRoller.MagicPlusBoost(ctx.Level, ctx.Rarity)
                 * (ctx.Source is "chest" or "dungeon-chest" ? 3.5f : 1f);
         var kind = ctx.Source is "creature" or "elite" or "boss";
-        if (kind && Link.Collecting && !simulating)
+        if (kind && (ctx.Source != "boss" || ctx.Boss) && Link.Collecting && !simulating)
         {
             Link.Count("loot.kill." + ctx.Source + "." + CreatureStars.Tier(ctx.Stars), 1);
             RuneStats.Kill();
@@ -236,7 +236,7 @@ public static partial class LootDrops
                 if (boost > 1f)
                 {
                     ctx.Gate?.AddUniqueKey(FirstKey + table.Id);
-                    hit = Mathf.Clamp01(hit / boost);
+                    hit = Mathf.Clamp01(table.Chance * chanceMultiplier / boost);
                     boost = 1f;
                 }
             }
