@@ -79,7 +79,7 @@ namespace PassiveTree.Loot
             bool chest = ctx.Source == "chest" || ctx.Source == "dungeon-chest";
             float gearPer = dropRate * LootRoller.MagicPlusBoost(ctx.Level, ctx.Rarity) * (chest ? 3.5f : 1f);
             bool kill = ctx.Source == "creature" || ctx.Source == "elite" || ctx.Source == "boss";
-            if (kill && Link.Collecting && !simulating)
+            if (kill && (ctx.Source != "boss" || ctx.Boss) && Link.Collecting && !simulating)
             {
                 Link.Count("loot.kill." + ctx.Source + "." + CreatureStars.Tier(ctx.Stars), 1);
                 RuneStats.Kill();
@@ -196,8 +196,8 @@ namespace PassiveTree.Loot
                     if (boost > 1f)
                     {
                         ctx.Gate?.AddUniqueKey(FirstKey + table.Id);
-                        chance = Mathf.Clamp01(chance / boost);
                         boost = 1f;
+                        chance = Mathf.Clamp01(table.Chance * (table.RarityChance ? 1f + LootRoller.Curve(ctx.Rarity) : 1f));
                     }
                 }
             }
@@ -948,6 +948,7 @@ namespace PassiveTree.Loot
                     if (same != null)
                     {
                         same.m_stack += r.Stack;
+                        Count(ctx, r, same);
                         continue;
                     }
                 }
