@@ -28,6 +28,7 @@ public static partial class LootDrops
                 if (existing != null)
                 {
                     existing.m_stack += r.Stack;
+                    Count(ctx, r, existing);
                     continue;
                 }
             }
