@@ -309,7 +309,7 @@ namespace PassiveTree.Loot
             ItemTags tags = ItemTags.Of(item);
             HashSet<string> usedGroups = new HashSet<string>();
             HashSet<string> usedDefs = new HashSet<string>();
-            foreach (GearEnvelope.Affix x in env.Affixes) { usedDefs.Add(x.Def); LootCatalog.AffixDef xd = x.Definition; if (xd != null) usedGroups.Add(xd.Group); }
+            foreach (GearEnvelope.Affix x in env.Affixes) { usedDefs.Add(x.Def); LootCatalog.AffixDef xd = x.Definition; if (xd != null && !string.IsNullOrEmpty(xd.Group)) usedGroups.Add(xd.Group); }
 
             List<(LootCatalog.AffixDef def, List<LootCatalog.TierDef> tiers)> cand = new List<(LootCatalog.AffixDef def, List<LootCatalog.TierDef> tiers)>();
             float totalW = 0f;
@@ -551,15 +551,13 @@ namespace PassiveTree.Loot
 
             HashSet<string> usedGroups = new HashSet<string>();
             HashSet<string> usedDefs = new HashSet<string>();
-            foreach (GearEnvelope.Affix x in env.Affixes) { usedDefs.Add(x.Def); LootCatalog.AffixDef xd = x.Definition; if (xd != null) usedGroups.Add(xd.Group); }
+            foreach (GearEnvelope.Affix x in env.Affixes) { usedDefs.Add(x.Def); LootCatalog.AffixDef xd = x.Definition; if (xd != null && !string.IsNullOrEmpty(xd.Group)) usedGroups.Add(xd.Group); }
 
             List<LootCatalog.AffixDef> cand = new List<LootCatalog.AffixDef>();
             float totalW = 0f;
             float maxW = 0f;
             foreach (LootCatalog.AffixDef d in LootCatalog.Affixes)
             {
-                // usedGroups can hold a null Group, and HashSet accepts null. An affix whose group
-                // is null is then blocked by any other affix whose group is also null.
                 if (d.Weight <= 0 || usedDefs.Contains(d.Id) || usedGroups.Contains(d.Group)) continue;
                 if (d.Place == LootCatalog.Place.Prefix ? cap <= 0 : cas <= 0) continue;
                 if (family != null && Array.IndexOf(d.Families, family) < 0) continue;

@@ -549,7 +549,7 @@ namespace PassiveTree.Loot
             var usedDef = new HashSet<string>();
             // Collects the ids and groups already present, so the same affix or the same group is
             // never rolled twice.
-            foreach (GearEnvelope.Affix a in env.Affixes) { usedDef.Add(a.Def); LootCatalog.AffixDef d = a.Definition; if (d != null) used.Add(d.Group); }
+            foreach (GearEnvelope.Affix a in env.Affixes) { usedDef.Add(a.Def); LootCatalog.AffixDef d = a.Definition; if (d != null && !string.IsNullOrEmpty(d.Group)) used.Add(d.Group); }
 
             var eligible = new List<(LootCatalog.AffixDef def, List<LootCatalog.TierDef> tiers)>();
             float sum = 0f;
@@ -621,7 +621,7 @@ namespace PassiveTree.Loot
 
             var used = new HashSet<string>();
             var usedDef = new HashSet<string>();
-            foreach (GearEnvelope.Affix a in env.Affixes) { usedDef.Add(a.Def); LootCatalog.AffixDef d = a.Definition; if (d != null) used.Add(d.Group); }
+            foreach (GearEnvelope.Affix a in env.Affixes) { usedDef.Add(a.Def); LootCatalog.AffixDef d = a.Definition; if (d != null && !string.IsNullOrEmpty(d.Group)) used.Add(d.Group); }
 
             var eligible = new List<(LootCatalog.AffixDef def, List<LootCatalog.TierDef> tiers)>();
             float sum = 0f;
@@ -900,7 +900,7 @@ namespace PassiveTree.Loot
             {
                 usedDef.Add(a.Def);
                 LootCatalog.AffixDef d = a.Definition;
-                if (d != null) used.Add(d.Group);
+                if (d != null && !string.IsNullOrEmpty(d.Group)) used.Add(d.Group);
             }
 
             var eligible = new List<LootCatalog.AffixDef>();
