@@ -167,7 +167,7 @@ namespace PassiveTree.Loot
                 ItemRarity r = Rarity.Of(it);
                 // Only magic and rare items have a limited number of places, so "full" is reported
                 // for those alone.
-                if (r != ItemRarity.Unique && r <= ItemRarity.Rare && !Free(it, r)) return L.Id("loot.why.full", "No free place for another property");
+                if ((r == ItemRarity.Magic || r == ItemRarity.Rare) && !Free(it, r)) return L.Id("loot.why.full", "No free place for another property");
             }
             return noTarget;
         }

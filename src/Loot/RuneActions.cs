@@ -313,7 +313,7 @@ namespace PassiveTree.Loot
                 // An essence is not reported as full when EssenceAffix finds it a property, since
                 // CanTarget accepts that case.
                 var r = Rarity.Of(it);
-                if (r != ItemRarity.Unique && r <= ItemRarity.Rare && !Free(it, r)
+                if ((r == ItemRarity.Magic || r == ItemRarity.Rare) && !Free(it, r)
                     && (!ElementalEssences.Is(rune) || LootRoller.EssenceAffix(it) == null))
                 { return L.Id("loot.why.full", "No free place for another property"); }
             }
