@@ -475,7 +475,7 @@ namespace PassiveTree.Loot
                     // as a change.
                     if (entry != null && entry.Max > entry.Min)
                     {
-                        row.Value = Round(R(entry.Min, entry.Max), entry.Max);
+                        row.Value = row.Id == LootAffixes.MirrorGift.Id ? RollMirrorGift(entry, (float)rng.NextDouble()) : Round(R(entry.Min, entry.Max), entry.Max);
                         any = true;
                     }
                 }
