@@ -535,7 +535,8 @@ namespace PassiveTree.Loot
         /// <summary>
         /// Rows are stale when their count falls outside what the live lines can produce, or when a
         /// row no longer maps to a line or a known mechanic. For each line, the minimum is the
-        /// smallest alternative Count, with ref alternatives counting 0, and the maximum is the
+        /// smallest alternative Count, capped at a distinct pool's entries, with ref alternatives
+        /// counting 0, and the maximum is the
         /// largest Count or LateCount. A Count 2 line plus a oneOf holding a ref line and a Count 3
         /// line allows 2 to 5 rows.
         /// </summary>
@@ -549,7 +550,7 @@ namespace PassiveTree.Loot
                 var lineMax = 0;
                 foreach (var alternative in alternatives)
                 {
-                    lineMin = Mathf.Min(lineMin, string.IsNullOrEmpty(alternative.Ref) ? alternative.Count : 0);
+                    lineMin = Mathf.Min(lineMin, string.IsNullOrEmpty(alternative.Ref) ? (alternative.Distinct && alternative.Pool.Count > 0 ? Mathf.Min(alternative.Count, alternative.Pool.Count) : alternative.Count) : 0);
                     lineMax = Mathf.Max(lineMax, Mathf.Max(alternative.Count, alternative.LateCount));
                 }
                 min += lineMin == int.MaxValue ? 0 : lineMin;

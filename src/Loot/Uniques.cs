@@ -352,6 +352,7 @@ namespace PassiveTree.Loot
                     r.Ref = pe.Ref;
                     r.Value = Round(UnityEngine.Random.Range(pe.Min, pe.Max), pe.Max);
                 }
+                else if (l.Pool.Count > 0) break;
                 else if (full != null)
                 {
                     if (full.Count == 0) break;
@@ -462,7 +463,9 @@ namespace PassiveTree.Loot
                 foreach (Line v in variants)
                 {
                     lmin = Mathf.Min(lmin,
-                        string.IsNullOrEmpty(v.Ref) ? v.Count : 0);
+                        string.IsNullOrEmpty(v.Ref)
+                            ? (v.Distinct && v.Pool.Count > 0 ? Mathf.Min(v.Count, v.Pool.Count) : v.Count)
+                            : 0);
                     lmax = Mathf.Max(lmax, v.Count);
                 }
                 // The int.MaxValue guard keeps a line with no variants from adding an overflowing
