@@ -33,6 +33,7 @@ namespace PassiveTree
         private static readonly Dictionary<Group, float> volume = new Dictionary<Group, float>();
         private static float master = 1f;
         private static bool loaded;
+        private static bool readFailed;
         private static readonly HashSet<string> defaulted = new HashSet<string>();
         private static bool on = true;
         private static bool noDrop;
@@ -221,11 +222,12 @@ namespace PassiveTree
                 // The file is rewritten only when a rune received a new default.
                 if (Defaults()) Save();
             }
-            catch (Exception e) { if (Plugin.Log != null) Plugin.Log.LogWarning("[Лутфильтр] файл не прочитан: " + e.Message); Defaults(); }
+            catch (Exception e) { readFailed = true; if (Plugin.Log != null) Plugin.Log.LogWarning("[Лутфильтр] файл не прочитан: " + e.Message); Defaults(); }
         }
 
         private static void Save()
         {
+            if (readFailed) return;
             try
             {
                 List<string> lines = new List<string>();
@@ -241,7 +243,7 @@ namespace PassiveTree
                     lines.Add("@volume\t" + ((int)kv.Key).ToString() + "\t" + kv.Value.ToString("0.##", inv));
                 foreach (KeyValuePair<string, Group> kv in byPrefab)
                     lines.Add(kv.Key + "\t" + ((int)kv.Value).ToString());
-                // The whole file is rewritten on every change.
+                // The whole file is rewritten on every change, unless it could not be read.
                 File.WriteAllLines(FilePath, lines);
             }
             catch (Exception e) { if (Plugin.Log != null) Plugin.Log.LogWarning("[Лутфильтр] файл не записан: " + e.Message); }

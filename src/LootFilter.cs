@@ -146,7 +146,7 @@ namespace PassiveTree
         /// loaded is never reset, so the file is read once per process; later edits to the file on
         /// disk are not picked up.
         /// </summary>
-        private static bool loaded, noDrop;
+        private static bool loaded, noDrop, readFailed;
         private static bool on = true;
 
         /// <summary>With it on, drops the filter ignores are blocked (see Blocked).</summary>
@@ -272,7 +272,7 @@ namespace PassiveTree
                 }
                 if (Defaults()) Save(); // prefabs added since the file was written
             }
-            catch (Exception e) { Plugin.Log?.LogWarning($"[Loot filter] file not read: {e.Message}"); Defaults(); }
+            catch (Exception e) { readFailed = true; Plugin.Log?.LogWarning($"[Loot filter] file not read: {e.Message}"); Defaults(); }
         }
 
         /// <summary>
@@ -282,6 +282,8 @@ namespace PassiveTree
         /// </summary>
         private static void Save()
         {
+            // A file that could not be read is never overwritten with the partial data.
+            if (readFailed) return;
             try
             {
                 var lines = new List<string> { "# Path of Selnotix loot filter: prefab<TAB>group (1 ignore, 3 rare, 4 uber rare)" };
