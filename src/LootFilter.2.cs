@@ -41,7 +41,7 @@ namespace PassiveTree
         /// <summary>
         /// This relies on the enum order, so the editable groups must keep the lowest values.
         /// </summary>
-        public static bool Editable(Group g) { return g <= Group.UberRare; }
+        public static bool Editable(Group g) { return g >= Group.Ignore && g <= Group.UberRare; }
 
         public static bool On { get { Load(); return on; } set { Load(); on = value; Save(); if (Changed != null) Changed(); } }
         public static bool NoDrop { get { Load(); return noDrop; } set { Load(); noDrop = value; Save(); if (Changed != null) Changed(); } }

@@ -31,7 +31,7 @@ namespace PassiveTree
         /// True for Ignore through UberRare, the groups a prefab rule may hold; Unique and
         /// Legendary only ever come from item rarity in Of.
         /// </summary>
-        public static bool Editable(Group g) => g <= Group.UberRare;
+        public static bool Editable(Group g) => g >= Group.Ignore && g <= Group.UberRare;
 
         // The drop sound's gain is 3 x VolumeOf x Master.
         public const float MaxVolume = 3f, BaseGain = 3f;
