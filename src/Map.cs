@@ -25,9 +25,9 @@ namespace PassiveTree
 		static void Load()
 		{
 			var p = Player.m_localPlayer; var key = SaveKey;
-			// Reloads only when the world key changes.
-			if (p == null || loadedFor == key) return;
-			loadedFor = key; order.Clear(); hidden.Clear();
+			// Reloads only when the world key or the character changes.
+			if (p == null || loadedFor == key + "|" + p.GetPlayerID()) return;
+			loadedFor = key + "|" + p.GetPlayerID(); order.Clear(); hidden.Clear();
 			if (p.m_customData != null && p.m_customData.TryGetValue(key, out var raw) && !string.IsNullOrEmpty(raw))
 				foreach (var k in raw.Split(';')) if (k.Length > 0 && hidden.Add(k)) order.Add(k);
 		}
