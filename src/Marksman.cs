@@ -1196,6 +1196,8 @@ namespace PassiveTree
             {
                 if (source == null) return;
                 source = null;
+                fireAt = -1f;
+                aimTarget = null;
                 TimedStatus.Hide("MarksmanSpectre");
                 if (p != null)
                     Fx(Cue.SpectreOff, Point(p), Vector3.up, 0.6f, p.GetPlayerID());
