@@ -1937,6 +1937,9 @@ namespace PassiveTree
                 try
                 {
                     if (Flag(Stat.BottleInHand) && Take(p, item)) return false;
+                    // Animating or dodging, Take refuses and the hotbar stays dead rather than
+                    // drinking the mead.
+                    if (Flag(Stat.BottleInHand) && CanHold(p) && !Throwing && (p.InAttack() || p.InDodge())) return false;
                 }
                 catch (Exception e) { Guard.Report("хмельной ярл: бутыль", e); }
                 return true;
