@@ -387,8 +387,9 @@ namespace PassiveTree
             // No mesh found: fall back to a small flash so the cue is never nothing.
             if (go.transform.childCount == 0)
             {
-                // A zero-spark burst still gives the core flash and the fading light.
-                Burst(go.transform.position, ColourOf(fam), 0.10f, 0, Vector3.up, 0f, 0.35f);
+                // A zero-spark burst still gives the core flash and the fading light. It is made
+                // once the caller has placed the vessel, so it appears where the vessel is.
+                go.AddComponent<FallbackFlash>().Col = ColourOf(fam);
             }
             var mat = InfusionLook.Glow();
             if (mat != null)
@@ -407,6 +408,12 @@ namespace PassiveTree
             // The object removes itself after 6 s, so callers must not hold on to it longer.
             UnityEngine.Object.Destroy(go, 6f);
             return go;
+        }
+
+        sealed class FallbackFlash : MonoBehaviour
+        {
+            public Color Col;
+            void Start() { Burst(transform.position, Col, 0.10f, 0, Vector3.up, 0f, 0.35f); }
         }
 
         // ---------------------------------------------------------------- primitives
