@@ -227,7 +227,7 @@ namespace PassiveTree
             /// </summary>
             static void Postfix() { Unbend(); }
             // Finalizer возвращает поворот и после исключения в обёрнутом коде.
-            static System.Exception Finalizer() { Unbend(); return null; }
+            static System.Exception Finalizer(System.Exception __exception) { Unbend(); return __exception; }
 
             // Внутри вызова мировая вертикаль заменяется вертикалью наклонённого персонажа.
             private static readonly System.Reflection.MethodInfo worldUp = AccessTools.PropertyGetter(typeof(Vector3), nameof(Vector3.up));
