@@ -1107,7 +1107,13 @@ public static class MeleeBFx
         {
             float t = Time.time - born;
             // Only this component is removed, 0.2 s after the fuse; the object itself stays.
-            if (t > fuse + 0.2f) { Destroy(this); return; }
+            if (t > fuse + 0.2f)
+            {
+                for (int i = 0; i < mats.Count; i++)
+                    if (mats[i] != null) mats[i].SetColor(mats[i].HasProperty("_TintColor") ? "_TintColor" : "_Color", bases[i]);
+                Destroy(this);
+                return;
+            }
             // If nothing was collected at Begin, a retry runs every fifth frame until materials
             // appear.
             if (mats.Count == 0 && Time.frameCount % 5 == 0) Collect();
