@@ -663,6 +663,8 @@ namespace PassiveTree
             {
                 All.Remove(this);
                 Arena(false);
+                // The per-renderer material instances made in Looks go with the boss.
+                foreach (var l in looks) if (l.m != null) Destroy(l.m);
             }
 
             // Whether any living player stands inside the dome.
@@ -1246,6 +1248,7 @@ namespace PassiveTree
                     // frame holds back.
                     dressed = true; dressedAll.Add(this);
                     GameObject look = MonolithBoss.Altar.Look();
+                    bool spare = false;
                     if (look == null)
                     {
                         // The runed table is the fallback when no altar model can be copied.
@@ -1253,6 +1256,7 @@ namespace PassiveTree
                         if (table != null)
                         {
                             look = UnityEngine.Object.Instantiate(table, MonolithBoss.Shelf());
+                            spare = true;
                             MonolithBoss.Altar.Strip(look);
                         }
                     }
@@ -1263,6 +1267,8 @@ namespace PassiveTree
                         copy.name = "PT_WardenAltar_Look"; copy.SetActive(true);
                         copy.transform.localPosition = Vector3.zero; copy.transform.localRotation = Quaternion.identity;
                     }
+                    // The stripped table was only the source of this stand's copy.
+                    if (spare) UnityEngine.Object.Destroy(look);
                     GameObject glowGo = new GameObject("Glow");
                     glowGo.transform.SetParent(transform, false);
                     glowGo.transform.localPosition = Vector3.up * 2f;
