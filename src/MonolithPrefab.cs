@@ -158,8 +158,9 @@ namespace PassiveTree
                 if (live >= want) { PublishLayout(swept); return; }
                 // Stamped for this count but fewer actually standing: somebody cut them down, and a
                 // stamp that kept them from coming back would make the setting a lie.
-                WorldKeys.Remove(stamp);
-                // Both branches remove the stamp. The warning is used only when none are standing.
+                // A layout from before the start clearance keeps its stamp, so its spots are drawn as before.
+                if (StartClearanceLayout()) WorldKeys.Remove(stamp);
+                // The warning is used only when none are standing.
                 if (live == 0) Plugin.Log?.LogWarning($"[Монолит] отметка расстановки устарела: в мире {live} из {want}; достраиваю");
                 else Plugin.Log?.LogInfo($"[Монолит] в мире {live} камней из {want}: недостающие ставятся на свои места");
             }
