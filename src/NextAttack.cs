@@ -75,7 +75,8 @@ public static class NextAttack
     public static bool Armed(Trigger t)
     {
         if (!toks.TryGetValue(t, out var tok) || !tok.Armed) return false;
-        return tok.Bound == 0 || tok.Bound == Series.CurrentAttack;
+        int action = Series.CurrentAttack;
+        return tok.Bound == 0 || tok.Bound == action || (action == 0 && tok.Bound < 0);
     }
 
     // Arm one charge on its own trigger. Re-applying while armed is a no-op.
