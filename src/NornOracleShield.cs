@@ -65,6 +65,7 @@ namespace PassiveTree
             if (p == null || it == null
                 || (p.m_rightItem != it && p.m_leftItem != it) || !Grips.IsStaff(it))
                 return 0f;
+            if (!Plugin.ShieldEnabled.Value) return 0f;
             // The stat is a fraction, so 0.3 means 30% more base damage. A missing stat set or a
             // negative value gives 0.
             return Mathf.Max(0f, S?.Get(Stat.StaffBaseDamagePct) ?? 0f);
