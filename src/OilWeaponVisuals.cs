@@ -303,15 +303,15 @@ namespace PassiveTree
                 // Scripts, audio, colliders, rigid bodies and force fields are removed so clones
                 // on the player's weapon only render and never act.
                 foreach (MonoBehaviour behaviour in copy.GetComponentsInChildren<MonoBehaviour>(true))
-                    UnityEngine.Object.Destroy(behaviour);
+                    UnityEngine.Object.DestroyImmediate(behaviour);
                 foreach (AudioSource audio in copy.GetComponentsInChildren<AudioSource>(true))
-                    UnityEngine.Object.Destroy(audio);
+                    UnityEngine.Object.DestroyImmediate(audio);
                 foreach (Collider collider in copy.GetComponentsInChildren<Collider>(true))
-                    UnityEngine.Object.Destroy(collider);
+                    UnityEngine.Object.DestroyImmediate(collider);
                 foreach (Rigidbody body in copy.GetComponentsInChildren<Rigidbody>(true))
-                    UnityEngine.Object.Destroy(body);
+                    UnityEngine.Object.DestroyImmediate(body);
                 foreach (ParticleSystemForceField field in copy.GetComponentsInChildren<ParticleSystemForceField>(true))
-                    UnityEngine.Object.Destroy(field);
+                    UnityEngine.Object.DestroyImmediate(field);
 
                 Material[] materials = null;
                 // The scale of the source's own glow mesh relative to the attach, so the captured
