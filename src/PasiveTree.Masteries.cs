@@ -186,8 +186,9 @@ namespace PassiveTree {
       // rows are cut and the default pick is re-aimed.
       if (DisabledTalents.Any) foreach (var n in Tree.Nodes.Values) {
         if (IsConvenience(n) && n.Options != null) {
+          var chosen = n.DefaultChoice >= 0 && n.DefaultChoice < n.Options.Count ? n.Options[n.DefaultChoice] : null;
           n.Options.RemoveAll(o => !RepeatableConvenience(n, o) && o.Mods.Any(m => DisabledTalents.Convenience(m.Key)));
-          if (n.DefaultChoice >= n.Options.Count) n.DefaultChoice = 0;
+          n.DefaultChoice = chosen != null && n.Options.Contains(chosen) ? n.Options.IndexOf(chosen) : 0;
         }
       }
       foreach (var node in Tree.Nodes.Values) {
