@@ -93,7 +93,8 @@ namespace PassiveTree
 
             int hands = 0;
             if (right != null && (right.IsWeapon() || right.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch))
-                hands |= Right;
+                hands |= right.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon
+                    ? Right | Left : Right;
             if (left != null && left.IsWeapon())
                 hands |= left.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft
                     ? Right | Left : Left;
