@@ -613,6 +613,14 @@ namespace PassiveTree
             }
         }
 
+        // The request handler is registered as soon as the network starts, so a server answers
+        // requests even if it never opens the map pick itself.
+        [HarmonyPatch(typeof(ZNet), "Awake")]
+        private static class Start
+        {
+            private static void Postfix() => Register();
+        }
+
         // Выход из мира: состояние выбора сбрасывается.
         [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.OnDestroy))]
         private static class Exit
