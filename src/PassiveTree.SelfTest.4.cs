@@ -93,7 +93,7 @@ namespace PassiveTree
             var worldObject = greydwarf != null ? Object.Instantiate(greydwarf, at + Vector3.right * 3f, Quaternion.identity) : null;
             Character world = worldObject != null ? worldObject.GetComponent<Character>() : null;
             if (world != null)
-                world.m_nview.GetZDO().Set("pt.mirror.of", 1);
+                world.m_nview.GetZDO().Set(BlightMist.ZoneKey, uid);
             yield return W(3f);
             Ac(own != null && BlightMist.OwnKin(own), "the mist's creature is the mist's own: " + (own != null ? own.name : AgNone));
             Ac(world != null && !BlightMist.IsBlighted(world) && !BlightMist.OwnKin(world) && BlightMist.PactZone(world.m_nview.GetZDO()) == uid, "the world's creature in the mist stays itself, bound to the mist, not its own");
@@ -180,7 +180,7 @@ namespace PassiveTree
             }
             TreeWindow.Ensure();
             var w = TreeWindow.Instance; var pr = Progress.Current;
-            if (w == null || pr == null) { Line("  ! no tree window or progress"); yield break; }
+            if (w == null || pr == null) { Line("  ! no tree window or progress; errors: " + ErrStop()); yield break; }
             // Copies of the allocation, choices, bonus points, free-allocation flag and chosen
             // path, written back in the finally block.
             var keepAllocated = new HashSet<string>(pr.Allocated);
@@ -328,7 +328,7 @@ namespace PassiveTree
             Rows(Array.Empty<Mod>());
             Line("  t1155: the death/login crash with Whisper of Niflheim is checked by selftest t1273 (fixed in 5.0.8, c92e3e4d)");
             // bad counts only checks made through Check in this step.
-            Line(bad == 0 ? "  board1020e: OK" : $"  board1020e: {bad} problem(s)");
+            Line((bad == 0 ? "  board1020e: OK" : $"  board1020e: {bad} problem(s)") + "; errors: " + ErrStop());
         }
     }
 }
