@@ -79,11 +79,11 @@ public static partial class SelfTest
 			{
 				var before = Soulrotten.Beams;
 				var hp0 = 0f;
-				foreach (var c in spawned) hp0 += c.GetHealth();
+				foreach (var c in spawned) if (c != null) hp0 += c.GetHealth();
 				Soulrotten.Fire(p, 400f);
 				yield return Shot($"soulshow-volley-day-{volley}", 0.06f);
 				float hp1 = 0;
-				foreach (var c in spawned) hp1 += c.GetHealth();
+				foreach (var c in spawned) if (c != null) hp1 += c.GetHealth();
 				// Each volley must add exactly 9 beams and lower the foes' total health.
 				Expect(Soulrotten.Beams - before == 9 && hp1 < hp0,
 					$"volley {volley}: {Soulrotten.Beams - before} beams, foes -{hp0 - hp1:0.#}");
