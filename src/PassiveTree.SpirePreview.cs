@@ -100,7 +100,7 @@ public static class SpirePreview
         var m = new GameObject("PT_MonolithSpire");
         m.transform.SetParent(root.transform, false);
         m.transform.localRotation = Quaternion.FromToRotation(Vector3.forward, Vector3.up);
-        m.transform.localScale = new Vector3(k / ls.x, k / ls.y, k / ls.z);
+        m.transform.localScale = new Vector3(k / ls.x, k / ls.z, k / ls.y);
         m.transform.localPosition = new Vector3(0f, -b.min.z * k / ls.y, 0f);
         m.AddComponent<MeshFilter>().sharedMesh = mesh;
         m.AddComponent<MeshRenderer>().sharedMaterial = material;
