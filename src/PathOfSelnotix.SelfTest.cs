@@ -141,7 +141,7 @@ public static partial class SelfTest
         foreach (var v in RunicCraft.Veins.All)
         {
             var go = ObjectDB.instance.GetItemPrefab(v.Ore);
-            if (go == null) { missing.Add(v.Ore + " (no item)"); continue; }
+            if (go == null) { total++; missing.Add(v.Ore + " (no item)"); continue; }
             // A one-drop table holds the ore alone, so both the compass and the map sight see it
             // in isolation.
             var table = new DropTable { m_drops = new List<DropTable.DropData>
