@@ -244,6 +244,9 @@ namespace PassiveTree
             /// </summary>
             private static float saved;
 
+            // Seconds counted down since the last write and not yet stored.
+            private static float pending;
+
             private static void Postfix(Player __instance)
             {
                 // The countdown does not advance while the player is dead, and it also freezes
@@ -251,12 +254,14 @@ namespace PassiveTree
                 if (__instance != Player.m_localPlayer || !Mercy || __instance.IsDead()) return;
                 float left = MercyLeft(__instance);
                 if (left <= 0f) return;
-                left -= Time.deltaTime;
+                pending += Time.deltaTime;
+                left -= pending;
                 // The value is written every 5 seconds or at the moment it runs out, so a crash
                 // loses at most about 5 seconds of countdown.
                 if (left <= 0f || Time.time - saved > 5f)
                 {
                     saved = Time.time;
+                    pending = 0f;
                     SetMercy(__instance, left);
                     if (left <= 0f)
                         __instance.Message(MessageHud.MessageType.Center,
