@@ -332,7 +332,7 @@ namespace PassiveTree
                 if (__instance.GetComponentInParent<Character>() != carried) return true;
                 var p = Player.m_localPlayer;
                 if (p != null)
-                    __instance.m_nview?.InvokeRPC("ReleaseControl", p.GetZDOID().UserID);
+                    __instance.m_nview?.InvokeRPC("ReleaseControl", p.GetPlayerID());
                 return false;
             }
         }
