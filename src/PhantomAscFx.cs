@@ -628,7 +628,7 @@ public static class PhantomAscFx
         {
             return;
         }
-        if (sigils.TryGetValue(target, out Sigil live) && live != null)
+        if (sigils.TryGetValue(target, out Sigil live) && live != null && !live.Ending)
         {
             live.Renew(seconds, el);
             return;
@@ -894,6 +894,8 @@ public static class PhantomAscFx
         private ParticleSystem wisps;
         private float endAt = -1f;
 
+        public bool Ending => endAt >= 0f;
+
         public void Begin(Character t, int element, float seconds)
         {
             target = t;
@@ -1061,7 +1063,7 @@ public static class PhantomAscFx
         private void OnDestroy()
         {
             // Only removes the map entry if it still points at this mark.
-            if (target != null && sigils.TryGetValue(target, out Sigil s) && s == this)
+            if ((object)target != null && sigils.TryGetValue(target, out Sigil s) && s == this)
             {
                 sigils.Remove(target);
             }
