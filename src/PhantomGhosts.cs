@@ -33,7 +33,7 @@ namespace PassiveTree
             private GameObject halo;
             private Light glow;
             private float trailWidth, trailTime;
-            private Vector3 startPos, hitPos;
+            private Vector3 startPos, hitPos, hitOffset;
             private Quaternion startRot, hitRot;
             private TrailRenderer trail;
             private bool softNow;
@@ -287,6 +287,7 @@ namespace PassiveTree
                     startRot = Quaternion.FromToRotation(axis, back);
                     startPos = hitPos + Vector3.up * 0.55f + lat * 0.55f - toFoe * 0.25f;
                 }
+                hitOffset = foe - hitPos;
             }
 
             private void Update()
@@ -297,7 +298,7 @@ namespace PassiveTree
                 {
                     // Follow the defender while the swing lasts, so the blade
                     // is on the body at the instant of impact.
-                    Vector3 drift = target.GetCenterPoint() - (hitPos + hitRot * t.Blade * 0.9f);
+                    Vector3 drift = target.GetCenterPoint() - (hitPos + hitOffset);
                     if (drift.sqrMagnitude < 4f)
                     {
                         // Both ends move together so the stroke keeps its shape; the step is
