@@ -265,7 +265,7 @@ namespace PassiveTree
             else if (kind is float && float.TryParse(raw, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out float v)) typed = v;
             if (typed == null) return;
-            Config.Bind(section, newKey, (T)typed, null).Value = (T)typed;
+            Config.Bind(section, newKey, (T)typed, (ConfigDescription)null).Value = (T)typed;
             dict.Remove(d);
             }
             catch
