@@ -253,9 +253,9 @@ namespace PassiveTree
 
         private static void Publish(ZoneSystem zs, List<Vector3> standing)
         {
-            // Map keys are written once per world; altars added by a later reseed with a higher
-            // count get no key here, because AtDoneKey is already set.
-            if (WorldKeys.Has(AtDoneKey)) return;
+            // Map keys for an already seeded world are written once; a reseed passes its standing
+            // list, so altars it adds with a higher count also get keys here.
+            if (standing == null && WorldKeys.Has(AtDoneKey)) return;
             if (standing == null) standing = Standing();
             foreach (var at in standing)
             {
