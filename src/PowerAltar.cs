@@ -40,7 +40,7 @@ namespace PassiveTree {
         /// </summary>
         private const string AtKey = "pov_power_at_";
         /// <summary>
-        /// Once this key is set, Publish returns at once for this world.
+        /// Once this key is set, Publish returns at once when it is called without a list.
         /// </summary>
         private const string AtDoneKey = "pov_power_at_done_1";
         /// <summary>
@@ -335,10 +335,11 @@ namespace PassiveTree {
         }
 
         /// <summary>
-        /// Records the place of every standing altar as a world key, once per world.
+        /// Records the place of every standing altar as a world key, once per world and again
+        /// after each placement round.
         /// </summary>
         private static void Publish(ZoneSystem zs, List<Vector3> standing) {
-            if (WorldKeys.Has(AtDoneKey)) {
+            if (standing == null && WorldKeys.Has(AtDoneKey)) {
                 return;
             }
             // Without a list, positions come from the altar ZDOs that exist now.
