@@ -495,7 +495,7 @@ namespace PassiveTree
 
         // The context an alternate attack is scoped under.
         static Subjects AltContext(WeaponProfile p, Attack a, bool ranged) =>
-            HitContext.Of(p, p.Combat == CombatCategory.Spell ? HitSource.Spell : HitSource.Block, true, ranged, false,
+            HitContext.Of(p, p.Combat == CombatCategory.Spell ? HitSource.Spell : HitSource.Attack, true, ranged, false,
                 TagsOf(p, a));
 
         /// <summary>
