@@ -299,7 +299,7 @@ namespace PassiveTree
             {
                 // Losing levels shrinks the budget, so nodes over it are trimmed. This may be
                 // deferred until world points are known.
-                TrimToBudget();
+                ApplyBudgetSettings();
                 player.Message(MessageHud.MessageType.TopLeft,
                     string.Format(L.Id("ui.progress.lost-levels", "Lost {0} levels and {1}% of a level's XP"), lostLevels, (partialShare * 100f).ToString("0")));
             }
@@ -1446,6 +1446,7 @@ namespace PassiveTree
                 }
                 custom[KBy] = sb.ToString();
             }
+            else custom.Remove(KBy);
             custom[KBonus] = BonusPoints.ToString();
             custom[KVer + Suffix] = 5.ToString();
             custom["pt.masterySchema" + Suffix] = "1";
