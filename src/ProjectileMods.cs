@@ -1167,10 +1167,11 @@ namespace PassiveTree
                 float eitr = Mathf.Max(0f, __instance.GetAttackEitr(p, __instance.m_weapon));
                 float staminaRate = stamina * Mathf.Max(0f, Game.m_staminaRate);
                 float eitrRate = eitr * Mathf.Max(0f, Game.m_eitrRate);
-                // The native count is 1, except for a weapon whose drop prefab is PT_StaffStorm,
-                // where every current projectile counts as native.
+                // The native count is the one Attack.Start recorded, at least 1, except for a
+                // weapon whose drop prefab is PT_StaffStorm, where every current projectile counts
+                // as native.
                 int native = __instance.m_weapon?.m_dropPrefab?.name == "PT_StaffStorm"
-                    ? Mathf.Max(1, __instance.m_projectiles) : 1;
+                    ? Mathf.Max(1, __instance.m_projectiles) : Mathf.Max(1, nativeShots);
                 // Only the shots above the native count are extras.
                 int extra = Mathf.Max(0, __instance.m_projectiles - native);
                 // When Ethereal makes extras free, every cost below is zeroed, so no extra is
