@@ -34,6 +34,7 @@ namespace PassiveTree
         public static void Stop()
         {
             On = false;
+            clock.Stop();
         }
 
         /// <summary>
