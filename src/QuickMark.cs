@@ -393,11 +393,12 @@ namespace PassiveTree
             {
                 try
                 {
-                    if (!Share || __result == null || Player.m_localPlayer == null || __instance?.m_pins == null) return;
+                    if (__result == null) return;
                     // Marks already carried by the old shared map are kept, and our own marks are
                     // added only where none lies within Same. This way a shared map gathers marks
                     // from several players instead of dropping them.
                     var list = TrailerOf(oldMapData);
+                    if (Share && Player.m_localPlayer != null && __instance?.m_pins != null)
                     foreach (var pin in __instance.m_pins)
                     {
                         if (pin == null || pin.m_type != Type || !pin.m_save) continue;
