@@ -609,7 +609,7 @@ namespace PassiveTree.RangedGroup
 
         /// <summary>The patch's disc widened by half a metre, within 2.5 m of height.</summary>
         private static bool Near(Vector3 c, float r, Vector3 at) =>
-            (c - at).sqrMagnitude <= (r + 0.5f) * (r + 0.5f) && Mathf.Abs(c.y - at.y) <= 2.5f;
+            new Vector2(c.x - at.x, c.z - at.z).sqrMagnitude <= (r + 0.5f) * (r + 0.5f) && Mathf.Abs(c.y - at.y) <= 2.5f;
 
         /// <summary>
         /// Walks backwards so RemoveAt does not skip the next entry. An expired unlit patch plays
