@@ -198,7 +198,9 @@ namespace PassiveTree.RangedGroup
                     break;
                 }
                 case Kind.Bomblet:
-                    // A firework, shrunk to bomblet size and sparking.
+                    // A firework, shrunk to bomblet size and sparking. Dressed only on the visual,
+                    // so the shrink and the parts are not applied twice when it arrives.
+                    if (root == p.gameObject) break;
                     root.transform.localScale *= 0.45f;
                     Attach("vfx_Firework_Sparkler", root.transform, 0.3f);
                     Trail(root, new Color(1f, 0.7f, 0.3f), 0.25f, 0.05f);
