@@ -653,6 +653,7 @@ namespace PassiveTree.RangedGroup
             GroundTelegraph ring;
             Vector3 at;
             bool sinking;
+            readonly HashSet<Material> owned = new HashSet<Material>();
 
             public void Set(GroundTelegraph r, Vector3 p) { ring = r; at = p; }
 
@@ -662,7 +663,7 @@ namespace PassiveTree.RangedGroup
                 // not touch the prefab's shared materials. Gold scaled by k clamped to 0 to 1,
                 // times 1.5.
                 foreach (var r in GetComponentsInChildren<Renderer>(true))
-                    foreach (var mat in r.materials) if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", new Color(1f, 0.85f, 0.3f) * Mathf.Clamp01(k) * 1.5f);
+                    foreach (var mat in r.materials) { owned.Add(mat); if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", new Color(1f, 0.85f, 0.3f) * Mathf.Clamp01(k) * 1.5f); }
             }
 
             public void Sink()
@@ -692,7 +693,7 @@ namespace PassiveTree.RangedGroup
             /// <summary>
             /// Releases the ring if the pole is destroyed before sinking, as on shutdown.
             /// </summary>
-            void OnDestroy() { if (ring != null) ring.Release(); }
+            void OnDestroy() { if (ring != null) ring.Release(); foreach (var m in owned) if (m != null) Object.Destroy(m); }
         }
 
         /// <summary>Takes the poles and their zones down on the way out.</summary>
