@@ -455,14 +455,18 @@ namespace PassiveTree {
                 row.Times.gameObject.SetActive(stars > 0);
                 row.Times.text = "×" + stars;
                 var count = 0;
-                // A slot without an icon key or a registry sprite takes no place, so Count counts
+                var starred = mode == Show.ColouredStars || mode == Show.VanillaStars || mode == Show.ColouredStarsAndNames;
+                var tint = mode == Show.VanillaStars ? Color.white : CreatureRarity.Hue(CreatureRarity.Of(c));
+                // Names draws no circles, and the star modes draw one star per modifier. Otherwise
+                // a slot without an icon key or a registry sprite takes no place, so Count counts
                 // only drawn icons; any beyond six are dropped.
                 foreach (var slot in RarityFusion.Slots(c)) {
-                    if (count >= MaxIcons) break;
+                    if (count >= MaxIcons || mode == Show.Names) break;
                     var key = slot.Icon;
-                    var sprite = key != null ? IconRegistry.Maybe(key) : null;
+                    var sprite = starred ? LevelStar() : key != null ? IconRegistry.Maybe(key) : null;
                     if (sprite == null) continue;
                     row.Icons[count].sprite = sprite;
+                    row.Icons[count].color = starred ? tint : Color.white;
                     row.Icons[count].enabled = true;
                     row.Discs[count].gameObject.SetActive(true);
                     count++;
