@@ -623,10 +623,10 @@ namespace PassiveTree
             foreach (Face f in faces) if (Available(f) && (mods & f.Bit) != 0) shown.Add(f);
             if (shown.Count == 0) return name;
             var sb = new StringBuilder();
-            // Every mod but the last goes before the name and the last goes after a localised
-            // "the". For example, Swift, Armored and Hardy on a Troll give "Swift Armored Troll
-            // the Hardy".
-            for (int i = 0; i < shown.Count - 1; i++) sb.Append(shown[i].Shown).Append(' ');
+            // With two or more mods, every mod but the last goes before the name and the last
+            // goes after a localised "the"; a single mod goes before the name. For example, Swift,
+            // Armored and Hardy on a Troll give "Swift Armored Troll the Hardy".
+            for (int i = 0; i < (shown.Count > 1 ? shown.Count - 1 : 1); i++) sb.Append(shown[i].Shown).Append(' ');
             sb.Append(name);
             if (shown.Count > 1)
                 sb.Append(' ').Append(L.Id("mod.name.the", "the")).Append(' ').Append(shown[shown.Count - 1].Shown);
