@@ -1698,10 +1698,10 @@ namespace PassiveTree
                         passed.m_damage.Modify(BoundShare);
                         if (attacker != null) passed.SetAttacker(attacker);
                         passed.m_hitType = Threaded;
-                        // The original hit is scaled by the same share as the passed one. With a
+                        // The original hit keeps what the partner does not take. With a
                         // share of 0.5 and a 40-point hit, 20 goes to the partner and 20 stays
-                        // here, so the share reaches both sides.
-                        hit.m_damage.Modify(BoundShare);
+                        // here, so the two parts add up to the whole hit.
+                        hit.m_damage.Modify(1f - BoundShare);
                         // The flag is cleared in finally, so a throw inside partner.Damage cannot
                         // leave it set and silently stop all later threading.
                         threading = true;
