@@ -615,6 +615,14 @@ namespace PassiveTree
 
                 private void Update()
                 {
+                    // A banked Wardknit heal is mended once its 0.1s wait has passed.
+                    if (KnitPool > 0f && me != null && Time.time >= NextKnit)
+                    {
+                        var w = Ward();
+                        if (w != null) w.Mend(KnitPool);
+                        KnitPool = 0f;
+                        NextKnit = Time.time + 0.1f;
+                    }
                     // Polls four times a second rather than every frame.
                     if (Time.time < nextLook) return;
                     nextLook = Time.time + 0.25f;
