@@ -242,13 +242,14 @@ namespace PassiveTree
                 pole.AddComponent<MeshRenderer>().sharedMaterial = shaft != null ? shaft : cloth;
 
                 // the cloth in red, on its own copy, not the game's banner material, which it would recolour EVERY banner by.
+                var original = cloth;
                 if (!Env.Headless && cloth != null)
                     foreach (var r in holder.GetComponentsInChildren<MeshRenderer>(true))
-                        if (r.sharedMaterial == cloth)
+                        if (r.sharedMaterial == original)
                         {
                             // Each matching renderer gets a new copy. cloth is then reassigned to
-                            // that copy, so any later renderer is compared against the copy.
-                            var red = new Material(cloth) { name = "PT_ModBanner_cloth" };
+                            // that copy, while later renderers are still compared against, and copied from, the original.
+                            var red = new Material(original) { name = "PT_ModBanner_cloth" };
                             // Moves the colour 60% of the way toward red, and only when the shader
                             // has _Color.
                             if (red.HasProperty("_Color"))
