@@ -318,7 +318,7 @@ namespace PassiveTree
                     case RarityFusion.Fuse.Warlord: return 4;
                     case RarityFusion.Fuse.Hydra: return 8;
                     case RarityFusion.Fuse.Hexeye: return 16;
-                    case RarityFusion.Fuse.Bastion: return MostHorned;
+                    case RarityFusion.Fuse.Bastion: return 32;
                     case RarityFusion.Fuse.Grovewarden: return 64;
                     case RarityFusion.Fuse.Frostroot: return 128;
                     case RarityFusion.Fuse.Stormlink: return 256;
