@@ -318,7 +318,7 @@ public static partial class RarityMods4
                 const int texture = 64;
                 picture = new Texture2D(texture, texture, TextureFormat.RGBA32, false)
                     { name = "PT_ModMergeLine", filterMode = FilterMode.Bilinear,
-                      wrapModeU = TextureWrapMode.Clamp, wrapModeV = TextureWrapMode.Repeat };
+                      wrapModeU = TextureWrapMode.Repeat, wrapModeV = TextureWrapMode.Clamp };
                 Color32[] grid = new Color32[texture * texture];
                 for (int v = 0; v < texture; v++)
                     for (int u = 0; u < texture; u++)
