@@ -2,7 +2,7 @@
  * Each local-player update, while the aura-murder gem works and the player lives, a self buff of
  * armour, eitr regeneration and run speed is kept in step with the idle raven count times the aura
  * strength, and on a timer nearby corpses are eaten for heals. RowsFor and rowsK remember what the
- * buff was last built for, so it is only rebuilt on a change, and dropped once when the gem stops
+ * buff was last built for, so it is only rebuilt on a change or before it runs out, and dropped once when the gem stops
  * working. Fed, FedPecked and LastHeal record the feeding. The shutdown prefix clears the cached
  * state and timers so a new session applies the buff and feeds on its first frame.
  */
@@ -77,9 +77,11 @@ namespace PassiveTree.Ravens
         }
 
         // The idle count and strength the buff was last applied for, so it is only
-        // re-applied when either changes, and is taken away when the gem stops working.
+        // re-applied when either changes or the buff is about to run out, and is taken away
+        // when the gem stops working.
         public static int RowsFor = -1;
         static float rowsK = -1f;
+        static float rowsUntil;
 
         [HarmonyPatch(typeof(Player), "Update")]
         static class Tick
@@ -112,9 +114,10 @@ namespace PassiveTree.Ravens
                     // at once, and rebuilds then come at most once a second.
                     if (Time.time >= nextRows)
                     {
-                        if (idle != RowsFor || Mathf.Abs(k - rowsK) > 0.0001f)
+                        if (idle != RowsFor || Mathf.Abs(k - rowsK) > 0.0001f || Time.time >= rowsUntil)
                         {
                             nextRows = Time.time + 1f;
+                            rowsUntil = Time.time + 3600f - 1f;
                             RowsFor = idle;
                             rowsK = k;
                             // Each stat is its per-raven value times strength times idle ravens.
