@@ -1855,6 +1855,7 @@ namespace PassiveTree.Ravens
                 {
                     // Hook and rope are removed however the routine ends.
                     if (hook != null) Object.Destroy(hook);
+                    if (rope != null && wireMat == null && rope.sharedMaterial != null) Object.Destroy(rope.sharedMaterial);
                     if (rope != null) Object.Destroy(rope.gameObject);
                 }
             }
