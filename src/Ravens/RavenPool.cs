@@ -691,7 +691,7 @@ namespace PassiveTree.Ravens
                 public Vector3 Pos, Vel;
                 public float Radius, Height, Speed, Dir, Phase, Seed, Bank, StrayUntil, NextStray;
                 public Vector3 StrayTo;
-                public float GlideUntil, NextGlide, DartUntil, NextDart, DartLen;
+                public float GlideUntil, NextGlide, DartUntil, NextDart, DartLen, DartDur;
                 public float GroundY = float.NegativeInfinity;
                 /// <summary>This bird's wingbeat tempo factor.</summary>
                 public float Beat = 1f;
@@ -941,9 +941,9 @@ namespace PassiveTree.Ravens
                         float side = (Mathf.PerlinNoise(b.Seed, now * 0.27f) - 0.5f) * 2.8f + (i % 2 == 0 ? 0.35f : -0.35f), lift = 0.95f + (Mathf.PerlinNoise(now * 0.31f, b.Seed + 3f) - 0.5f) * 1.1f + 0.16f * Mathf.Sin(now * (1.6f + b.Speed) + b.Phase), ahead = (Mathf.PerlinNoise(b.Seed + 11f, now * 0.22f) - 0.5f) * 2.8f - 0.25f * (i % 4);
                         // A dart is scheduled every 2.5 to 7 s, lasting 0.5 to 1 s with a 0.9 to
                         // 1.8 m lunge.
-                        if (now >= b.NextDart) { b.DartLen = R(0.9f, 1.8f); b.DartUntil = now + R(0.5f, 1f); b.NextDart = now + R(2.5f, 7f); }
+                        if (now >= b.NextDart) { b.DartLen = R(0.9f, 1.8f); b.DartDur = R(0.5f, 1f); b.DartUntil = now + b.DartDur; b.NextDart = now + R(2.5f, 7f); }
                         // The lunge follows a sine of the time elapsed since the dart began.
-                        if (now < b.DartUntil) ahead += b.DartLen * Mathf.Sin(Mathf.PI * Mathf.Clamp01(1f - (b.DartUntil - now) / 1f));
+                        if (now < b.DartUntil) ahead += b.DartLen * Mathf.Sin(Mathf.PI * Mathf.Clamp01(1f - (b.DartUntil - now) / b.DartDur));
                         // Lift scales by rise, so birds sink toward the body near the floor.
                         var spot = body + Vector3.up * (lift * rise) + fwd * ahead + right * side;
                         // Blends the circle target and the form spot by the form weight.
