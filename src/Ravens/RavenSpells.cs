@@ -209,6 +209,7 @@ namespace PassiveTree.Ravens
                 if (gone || Time.time >= l.Until) { marks.Remove(t); Return(me, l, gone ? null : t, pos); yield break; }
                 yield return new WaitForSeconds(0.1f);
             }
+            marks.Remove(t);
         }
 
         static void Return(Node e0, Player me, RavenSpells.Ledger l, Character t, Vector3 at) { }
