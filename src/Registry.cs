@@ -136,13 +136,15 @@ public static class Registry
             Hives.Clear();
             Veins.Clear();
             Rocks.Clear();
+            Beds.Clear();
+            Stations.Clear();
             Trees.Clear();
             TreeLogs.Clear();
             Destructibles.Clear();
             OreDeposits.Clear();
             // The counters go back to their starting value along with the lists, so a new scene
             // starts from the same state as the first one.
-            nOreDeposits = nDestructibles = nTreeLogs = nTrees = nRocks = nVeins = SweepAt;
+            nOreDeposits = nDestructibles = nTreeLogs = nTrees = nStations = nBeds = nRocks = nVeins = SweepAt;
             nHives = nSpawners = nAreas = nGraves = nDng = nPieces = nDrops = nPick = nDoors = nFires = nChests = SweepAt;
             // A zero next-sweep time lets the first Tick after a new scene sweep at once instead
             // of waiting out the old schedule.
