@@ -117,9 +117,8 @@ public static class ReloadOnTheMove
     {
         private static void Prefix(Player __instance, out bool __state)
         {
-            // The roll checks only that the player is local, not that the skill is held, so an
-            // unskilled local player also keeps a leading reload through a roll.
-            __state = Mine(__instance) && HeadIsReload(__instance);
+            // Rolling keeps the reload only for a player with the skill.
+            __state = Has(__instance) && HeadIsReload(__instance);
             if (__state)
             {
                 keep++;
