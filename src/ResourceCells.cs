@@ -481,6 +481,7 @@ namespace PassiveTree
             foreach (Box box in All)
             {
                 key.Append(Unlimited(p, box) ? 'u' : '-')
+                   .Append(Cask(p, box) ? 'c' : '-')
                    .Append(IsOpen(p, box) ? '1' : '0').Append(Stack(p, box)).Append('+')
                    .Append(Cap(p, box)).Append('%').Append(CapacityInc(p, box)).Append(',');
             }
