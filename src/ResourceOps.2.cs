@@ -193,7 +193,7 @@ namespace PassiveTree
             }
         }
 
-        struct Breath { public bool Parry; public float Stamina; }
+        struct Breath { public bool Parry; public float Stamina; public float Debt, DebtHp, DebtReady; }
 
         // Timed Block (D2): a perfect block that clears the Timing Window refunds
         // `parry.stamina-refund` of its own cost as stamina, and THAT stamina becomes
@@ -232,6 +232,7 @@ namespace PassiveTree
                     // share of max health, so Into Debt never kills the player.
                     if (shortfall > 0 && self.GetHealth() - hp >= self.GetMaxHealth() * Tunables.Of("debt.health-floor"))
                     {
+                        __state.Debt = shortfall; __state.DebtHp = hp; __state.DebtReady = debtReady;
                         self.SetHealth(self.GetHealth() - hp);
                         self.AddStamina(shortfall);
                         debtReady = Time.time + Cooldowns.Of(Tunables.Of("debt.cooldown"), Subject.PassiveEffect);
@@ -242,8 +243,16 @@ namespace PassiveTree
                 // for a parry refund.
                 __state.Stamina = self.GetStamina();
             }
-            static void Finalizer(Humanoid __instance, Breath __state)
+            static void Finalizer(Humanoid __instance, Breath __state, bool __result)
             {
+                // A block the game declined drains nothing, so the debt paid in the prefix is returned.
+                if (__state.Debt > 0f && !__result)
+                {
+                    Player debtor = (Player)__instance;
+                    debtor.SetHealth(debtor.GetHealth() + __state.DebtHp);
+                    debtor.UseStamina(__state.Debt);
+                    debtReady = __state.DebtReady;
+                }
                 if (!__state.Parry || __instance != Player.m_localPlayer || !Has(Stat.MasteryStamina2)) return;
                 Player self = (Player)__instance;
                 // Any stamina gained during BlockAttack counts as the refund; a zero or negative
