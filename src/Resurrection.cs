@@ -683,9 +683,10 @@ namespace PassiveTree
                 if (!Is(item)) return;
                 StringBuilder sb = new StringBuilder(__result ?? "");
                 sb.Append("\n\n").Append(string.Format(
-                    L.Id("ui.resurrection.charges", "Charges: <color=orange>{0}/{1}</color>"), Charges(item), MaxCharges(item)));
+                    L.Id("ui.resurrection.charges", "Charges: <color=orange>{0}/{1}</color>"), Charges(item), BaseCharges + Mathf.Max(0, qualityLevel - 1)));
                 sb.Append("\n").Append(string.Format(
-                    L.Id("ui.resurrection.time", "Resurrection time: <color=orange>{0} s</color>"), Seconds(item).ToString("0.#")));
+                    L.Id("ui.resurrection.time", "Resurrection time: <color=orange>{0} s</color>"),
+                    Mathf.Max(3f, BaseSeconds - SecondsPerLevel * Mathf.Max(0, qualityLevel - 1)).ToString("0.#")));
                 sb.Append("\n").Append(L.Id("ui.resurrection.use",
                     "Aim at your companion's gravestone and hold the attack button to bring it back."));
                 sb.Append("\n").Append(L.Id("ui.resurrection.recharge",
@@ -867,6 +868,7 @@ namespace PassiveTree
             {
                 // Static channel state would otherwise carry over into the next session with stale
                 // references.
+                Beam(false);
                 target = null;
                 using_ = null;
                 bar = null;
