@@ -24,15 +24,16 @@ public partial class RuneWard : MonoBehaviour
         var c = GetComponent<Character>();
         var nview = c != null ? c.m_nview : null;
         if (nview == null || !nview.IsValid() || !nview.IsOwner()) return;
-        // Only the maximum and current values are compared. A change of less than 0.01 in both
-        // writes nothing.
-        if (Mathf.Abs(savedMax - Max) < 0.01f && Mathf.Abs(savedCur - Current) < 0.01f) return;
+        // The maximum, current and rarity flag are compared. A change of less than 0.01 in both
+        // values with the same flag writes nothing.
+        if (Mathf.Abs(savedMax - Max) < 0.01f && Mathf.Abs(savedCur - Current) < 0.01f && savedRar == RarityGranted) return;
         var z = nview.GetZDO();
         z.Set(MaxKey, Max);
         z.Set(CurKey, Current);
         z.Set(RarKey, RarityGranted);
         savedMax = Max;
         savedCur = Current;
+        savedRar = RarityGranted;
     }
 
     void Load(ZDO z)
@@ -44,6 +45,7 @@ public partial class RuneWard : MonoBehaviour
         // values back.
         savedMax = Max;
         savedCur = Current;
+        savedRar = RarityGranted;
     }
 
     /// <summary>How a creature's whole gauge is divided between its flesh and its
@@ -301,6 +303,7 @@ public partial class RuneWard : MonoBehaviour
     /// </summary>
     float lastHit = -999f;
     float savedMax = -1f, savedCur = -1f;
+    bool savedRar;
     float nextRead;
     /// <summary>
     /// Counts every RuneWard this class has added. It is the version number the cached Of compares
