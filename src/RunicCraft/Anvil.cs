@@ -1099,12 +1099,12 @@ namespace PassiveTree.RunicCraft
                 return false;
             }
         }
-        // Never mark an anvil as in use.
+        // Never mark a live anvil as in use; remains may be.
         [HarmonyPatch(typeof(Container), "SetInUse")]
         static class InUse
         {
             [HarmonyPriority(Priority.VeryHigh)]
-            static bool Prefix(Container __instance) { return !Is(__instance); }
+            static bool Prefix(Container __instance) { return !Is(__instance) || IsCache(__instance); }
         }
         // A viewer who does not own the anvil still gets its window refreshed;
         // leaving range, or the anvil turning into remains, closes it.
