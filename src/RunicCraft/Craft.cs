@@ -761,12 +761,7 @@ namespace PassiveTree.RunicCraft
                 // stock stays as it was.
                 if (!o.Done) return o;                  // the action itself refused; nothing was spent
 
-                if (gratis)
-                {
-                    // A free action uses up one of the anvil's free uses on its ZDO.
-                    c.m_nview.GetZDO().Set("pt.anvil.freeleft", Anvil.FreeLeft(c) - 1);
-                }
-                else foreach (var id in p.Mods) if (!o.Saved.Contains(id)) free[id]--;
+                if (!gratis) foreach (var id in p.Mods) if (!o.Saved.Contains(id)) free[id]--;
                 // A null receipt means the payment could not be recorded, and the action is
                 // cancelled.
                 stockReceipt = StationStock.Pay(Player.m_localPlayer, spent, StationStock.Near.None, null);
@@ -785,6 +780,11 @@ namespace PassiveTree.RunicCraft
                     o.Why = L.Id("runic.why.failed", "The action failed; nothing was spent");
                     Plugin.Log?.LogWarning("[Runic craft] stock changed during the action - cancelled");
                     return o;
+                }
+                if (gratis)
+                {
+                    // A free action uses up one of the anvil's free uses on its ZDO.
+                    c.m_nview.GetZDO().Set("pt.anvil.freeleft", Anvil.FreeLeft(c) - 1);
                 }
                 // Only the clone's custom data and durability are copied onto the real item.
                 item.m_customData = work.m_customData;
