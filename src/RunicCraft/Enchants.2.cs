@@ -144,9 +144,9 @@ namespace PassiveTree.RunicCraft
                     for (int i = 0; i < 5; i++)
                     {
                         // With a ladder longer than five, picks spread evenly across it, ending
-                        // one short of the top. For n = 8, i = 0..4 gives indices 0, 2, 3, 5, 6;
+                        // at the top. For n = 8, i = 0..4 gives indices 0, 2, 4, 5, 7;
                         // the rounding is Unity's, which rounds halves to even.
-                        int pick = n == 5 ? i : Mathf.RoundToInt(i * (n - 2) / 4f);
+                        int pick = n == 5 ? i : Mathf.RoundToInt(i * (n - 1) / 4f);
                         r.Tiers[i] = ladder[pick]; r.Owners[i] = d;
                     }
                 else
