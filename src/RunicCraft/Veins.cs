@@ -225,7 +225,7 @@ namespace PassiveTree.RunicCraft
             {
                 // Tin model, colliders and LOD are removed before the new shape goes on, so the
                 // two shapes never overlap.
-                foreach (Transform child in go.transform) UnityEngine.Object.DestroyImmediate(child.gameObject);
+                for (int i = go.transform.childCount - 1; i >= 0; i--) UnityEngine.Object.DestroyImmediate(go.transform.GetChild(i).gameObject);
                 foreach (var col in go.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(col);
                 var lod = go.GetComponent<LODGroup>();
                 if (lod != null) UnityEngine.Object.DestroyImmediate(lod);
