@@ -113,6 +113,7 @@ namespace PassiveTree
                 // component owns that mesh yet to clean it up.
                 UnityEngine.Object.Destroy(root);
                 UnityEngine.Object.Destroy(collisionShell);
+                if (crimson) Crimson.Remove(new KeyValuePair<Vector3, float>(groundCentre, radius + 4f));
                 error = "stock shield generator ShieldDomeImageEffect not found; dome not created";
                 return null;
             }
@@ -246,7 +247,8 @@ namespace PassiveTree
         /// <summary>
         /// Swaps every material whose main texture name contains StatuesThorFreya for a corrupted
         /// copy; idolMats maps each source material to its copy so a repeat source reuses it, and a
-        /// copy Unity has destroyed reads as null and is rebuilt.
+        /// copy Unity has destroyed reads as null and is rebuilt.  A dome's own reddened copy gets a
+        /// dome-owned corrupted copy instead, and the reddened copy it replaces is destroyed.
         /// </summary>
         static void Idols(GameObject root)
         {
@@ -274,11 +276,12 @@ namespace PassiveTree
                     if (texture == null
                         || texture.name.IndexOf("StatuesThorFreya", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     Material corrupt;
-                    if (!idolMats.TryGetValue(material, out corrupt) || corrupt == null)
+                    var transient = material.name.StartsWith("PT_DomeCrimson_", StringComparison.Ordinal);
+                    if (transient || !idolMats.TryGetValue(material, out corrupt) || corrupt == null)
                     {
                         // The copy keeps the source's shader and settings under the
                         // PT_IdolCorrupted_ prefix; only its textures and emission are changed.
-                        corrupt = new Material(material) { name = "PT_IdolCorrupted_" + material.name };
+                        corrupt = new Material(material) { name = (transient ? "PT_DomeIdolCorrupted_" : "PT_IdolCorrupted_") + material.name };
                         corrupt.SetTexture("_MainTex", albedo);
                         if (emission != null && corrupt.HasProperty("_EmissionMap"))
                         {
@@ -292,9 +295,10 @@ namespace PassiveTree
                             if (corrupt.HasProperty("_EmissionColor")) corrupt.SetColor("_EmissionColor", Color.white * 1.6f);
                             corrupt.globalIlluminationFlags = MaterialGlobalIlluminationFlags.RealtimeEmissive;
                         }
-                        idolMats[material] = corrupt;
+                        if (!transient) idolMats[material] = corrupt;
                     }
                     materials[i] = corrupt;
+                    if (transient) UnityEngine.Object.Destroy(material);
                     changed = true;
                 }
                 // The array is written back only when a slot changed; sharedMaterials hands out a
