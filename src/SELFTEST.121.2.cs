@@ -160,9 +160,9 @@ namespace PassiveTree
 
                 // No ammunition at all: no lines, one clear note, and the panel stays shown.
                 p.UnequipItem(fire, false);
-                // Any item with a non-empty ammo type counts as ammunition; ToList avoids changing
-                // the inventory while it is being enumerated.
-                foreach (var it in inv.GetAllItems().Where(it => it.m_shared.m_ammoType != "").ToList()) inv.RemoveItem(it);
+                // Any item besides the wielded bow with a non-empty ammo type counts as ammunition;
+                // ToList avoids changing the inventory while it is being enumerated.
+                foreach (var it in inv.GetAllItems().Where(it => it != weapon && it.m_shared.m_ammoType != "").ToList()) inv.RemoveItem(it);
                 inv.Changed(false, false);
                 yield return W(0.2f);
                 win.TestDmgPanel(arows);
