@@ -632,7 +632,8 @@ namespace PassiveTree
                     ItemDrop.ItemData w = __instance.m_weapon;
                     // Copied to locals so the callback captures this swing's values.
                     HitData.DamageTypes d = smite;
-                    Gems.SmiteGem.Strike(p, w, () => Smite.Cast(p, w, d, struck));
+                    List<Character> hit = new List<Character>(struck);
+                    Gems.SmiteGem.Strike(p, w, () => Smite.Cast(p, w, d, hit));
                 }
                 catch (Exception ex)
                 {
