@@ -327,6 +327,8 @@ namespace PassiveTree
                 // Two first shocks in the same frame: only one extra check may go through and at
                 // least one is held back.
                 StormLord.Reset();
+                c2 = StormLord.FleshChecks;
+                l2 = StormLord.FleshLimited;
                 ShockAilment.Clear(m);
                 LightningHit(m);
                 LightningHit(m3);
