@@ -555,7 +555,7 @@ public static partial class SelfTest
             // Being able to build again shows that the refund brought the wood back to at least
             // the cost.
             bool again = p.HaveRequirements(pp, Player.RequirementMode.CanBuild);
-            Check(placed && w0 - w1 == bill && again,
+            Check(placed && w0 - w1 == bill && again && end == w0,
                 string.Format("{0}: {1} wood cost {2}, placed {3}, wood {4} -> {5} after building (paid {6}), refund bill {7}, ",
                     label, prefab, cost, placed, w0, w1, w0 - w1, bill)
                 + string.Format("dropped {0}, picked up {1}, wood {2} at the end, can build again {3} (expected paid = bill, end = start)",
