@@ -454,7 +454,7 @@ public static partial class SelfTest
 
         var map = Minimap.instance;
         // Without a minimap the created record is still taken back out before stopping.
-        if (map == null) { Finish(p, made); yield break; }
+        if (map == null) { Finish(p, made); TreasureMapDowseFx.ShakeAlways = false; Line("  errors: " + ErrStop()); yield break; }
         float range = TreasureMapDowse.Range, slack = TreasureMapDowse.ScaleSlack;
         map.SetMapMode(Minimap.MapMode.Large);
         // The large map zoomed in close.
@@ -464,7 +464,7 @@ public static partial class SelfTest
         yield return W(0.8f);
         var w = TreasureMapPins.WindowOf(rec.Id);
         // A missing window counts as a failure, and the map is returned to small before stopping.
-        if (w == null) { Ac(false, "the paper lies over the world map"); map.SetMapMode(Minimap.MapMode.Small); Finish(p, made); yield break; }
+        if (w == null) { Ac(false, "the paper lies over the world map"); map.SetMapMode(Minimap.MapMode.Small); Finish(p, made); TreasureMapDowseFx.ShakeAlways = false; Line("  errors: " + ErrStop()); yield break; }
         w.SetAlpha(0.75f);
 
         // The paper starts oversized and well outside the range.
