@@ -289,7 +289,7 @@ namespace PassiveTree
             // shield to be worn again.
             while (slots < 8f && ThrownSlots.Locked(shield)) { yield return TbW(0.1f); slots += 0.1f; }
             yield return TbW(1.5f);
-            TbCheck(p.GetInventory().ContainsItem(shield) && shield.m_gridPos == pos && p.IsItemEquiped(shield) && !ThrownSlots.Locked(shield),
+            TbCheck(p.GetInventory().ContainsItem(shield) && shield.m_gridPos == pos && p.IsItemEquiped(shield) && !ThrownSlots.Locked(shield) && CountOf(p, "ShieldWood") == 1,
                 $"t1156 returned: in bag {p.GetInventory().ContainsItem(shield)}, same cell {shield.m_gridPos == pos}, worn {p.IsItemEquiped(shield)}, cell still reserved {ThrownSlots.Locked(shield)}, shields total {CountOf(p, "ShieldWood")} (expected True, True, True, False, 1)");
             // Any ShieldWood left lying in the world is destroyed, so it cannot be picked up by a
             // later check.
