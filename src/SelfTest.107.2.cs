@@ -68,6 +68,7 @@ public static partial class SelfTest
         public string a1;
         public bool d1;
         public string a2;
+        public bool d2;
         public string b1;
         public string b2;
         public Func<PlacedCell, bool> openFight;
@@ -99,10 +100,10 @@ public static partial class SelfTest
         internal void AnswerSecond(bool ok, string why)
         {
             a2 = (ok ? "yes " : "no ") + why;
-            d1 = true;
+            d2 = true;
         }
 
-        internal bool SecondDone() { return d1; }
+        internal bool SecondDone() { return d2; }
         internal void SetFirstBanner(string s) { b1 = s; }
         internal void SetSecondBanner(string s) { b2 = s; }
         internal void Status8(string s) { sB = s; }
