@@ -291,6 +291,7 @@ namespace PassiveTree
             b1027dBad = 0;
             Clear(p);
             Rows(Array.Empty<Mod>());
+            bool godWas = p.InGodMode();
             p.SetGodMode(true);
             try
             {
@@ -315,6 +316,7 @@ namespace PassiveTree
                 // early.
                 Clear(p);
                 Rows(Array.Empty<Mod>());
+                p.SetGodMode(godWas);
             }
             Line("  t1027b-d: " + (b1027dBad == 0 ? "OK" : b1027dBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
