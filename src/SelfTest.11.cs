@@ -121,6 +121,9 @@ namespace PassiveTree {
             // Without a flight the rest cannot run; yield break still runs the finally, which
             // restores the board and removes the foes.
             if (main == null) {
+                Clear(p);
+                Rows(Array.Empty<Mod>());
+                Line($"  axerecall1120: {(acBad == 0 ? "OK" : acBad + " FAIL(s)")}; errors: {ErrStop()}");
                 yield break;
             }
             // The fall is measured over a quarter of a second of flight.
@@ -149,7 +152,7 @@ namespace PassiveTree {
             // RecallHits is read before the call so that only the hits made on the way back are
             // counted.
             int hits0 = ThrownFlight.RecallHits;
-            h1 = f1.GetHealth(); h2 = f2.GetHealth();
+            h1 = f1 != null ? f1.GetHealth() : 0f; h2 = f2 != null ? f2.GetHealth() : 0f;
             // TestHold is set for each call and cleared right after it; the finally clears it
             // again.
             RecallThrow.TestHold = true;
@@ -188,7 +191,7 @@ namespace PassiveTree {
             Ac(e0 - p.GetEitr() > 0.5f, $"the call cost eitr: {e0:0.#} -> {p.GetEitr():0.#}");
             // At least two new hits, together with lower health on both foes, show the axe passed
             // back through them.
-            Ac(ThrownFlight.RecallHits - hits0 >= 2 && f1.GetHealth() < h1 && f2.GetHealth() < h2,
+            Ac(ThrownFlight.RecallHits - hits0 >= 2 && f1 != null && f2 != null && f1.GetHealth() < h1 && f2.GetHealth() < h2,
                $"on the way back it hit both again ({ThrownFlight.RecallHits - hits0} hits)");
 
             // A second throw, called until the eitr runs out: it falls and lies. Walking up to it
@@ -347,8 +350,8 @@ namespace PassiveTree {
                 GemRuntime.SchemeChanged();
                 AltAttacks.Refresh();
             }
-            // This runs only when the try finishes normally; after the yield break above, the
-            // finally restores state but no summary line is printed.
+            // This runs only when the try finishes normally; before the yield break above, the
+            // same lines run there and the finally restores state.
             Clear(p);
             Rows(Array.Empty<Mod>());
             Line($"  axerecall1120: {(acBad == 0 ? "OK" : acBad + " FAIL(s)")}; errors: {ErrStop()}");
