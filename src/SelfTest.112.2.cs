@@ -25,6 +25,12 @@ namespace PassiveTree {
                 && !CreatureRarity.Eligible(shade),
                 "t1730 native village ShadowPerson is excluded from combat rarity",
                 ref bad);
+            if (shade == null) {
+                Line("  adminghost1024: "
+                    + (bad.bad == 0 ? "OK" : bad.bad + " problem(s)"));
+                Line("  errors: " + ErrStop());
+                yield break;
+            }
             // Rolling with a high level must still leave the apparition at level one, because
             // atmospheric creatures are not eligible for rarity.
             RarityRoll.RollStars(shade, 6);
@@ -52,7 +58,7 @@ namespace PassiveTree {
             FlagGhost(normal != null && !CreatureRarity.Atmospheric(normal)
                 && CreatureRarity.Eligible(normal),
                 "t1730 real northern combat creature remains eligible", ref bad);
-            ZNetScene.instance.Destroy(normal.gameObject);
+            if (normal != null) ZNetScene.instance.Destroy(normal.gameObject);
             Line("  adminghost1024: "
                 + (bad.bad == 0 ? "OK" : bad.bad + " problem(s)"));
             // ErrStop pairs with ErrStart at the top and reports errors logged while this test was
