@@ -353,19 +353,20 @@ namespace PassiveTree
             float was = entry.Value;
             PassiveTree.UI.TreeWindow.Ensure();
             PassiveTree.UI.TreeWindow w = PassiveTree.UI.TreeWindow.Instance;
-            if (!PassiveTree.UI.TreeWindow.IsOpen) w.Open();
+            bool opened = !PassiveTree.UI.TreeWindow.IsOpen;
+            if (opened) w.Open();
             // Waits up to 120 half-second steps, about 60 seconds, while the window is still
             // building, then half a second more before reading its root.
             for (int i = 0; i < 120 && w.Building; i++)
                 yield return new WaitForSecondsRealtime(0.5f);
             yield return new WaitForSecondsRealtime(0.5f);
             Transform parent = w.RootTransform;
-            if (parent == null) { Line("  ! tree window has no root"); yield break; }
+            if (parent == null) { if (opened) w.Close(); Line("  ! tree window has no root; errors: " + ErrStop()); yield break; }
             // The wizard is placed under the tree window's root, so the window must exist and be
             // open first.
             PassiveTree.UI.SetupWizard wiz = PassiveTree.UI.SetupWizard.OpenForTest(parent, player: false);
             if (wiz == null || !wiz.ShowStep("difficulty"))
-            { Line("  ! setup wizard: no difficulty page"); yield break; }
+            { PassiveTree.UI.SetupWizard.CloseForTest(); if (opened) w.Close(); Line("  ! setup wizard: no difficulty page; errors: " + ErrStop()); yield break; }
             // A "progress" page that can be shown is reported as a failure; the call is made only
             // to probe for it.
             if (wiz.ShowStep("progress")) Line("  ! setup wizard still has the progress and points step  ! FAIL");
@@ -432,9 +433,9 @@ namespace PassiveTree
             if (!shown) bad++;
             Line($"  t1230 interface page: shown {page}, 'Equipment window' switch {shown}{(shown ? "" : "  ! FAIL")}");
             yield return Shot("welcome1020-interface", 0.25f);
-            // Closes the wizard and then the window, leaving the screen as it was before the test.
+            // Closes the wizard and then the window if the test opened it, leaving the screen as it was before the test.
             PassiveTree.UI.SetupWizard.CloseForTest();
-            w.Close();
+            if (opened) w.Close();
             Line($"  restored drop rate {entry.Value:0.##} (was {was:0.##})");
             Line(bad == 0 ? "  welcome drop rate: OK" : $"  welcome drop rate: {bad} problem(s)");
             Line("  errors: " + ErrStop());
