@@ -289,7 +289,7 @@ namespace PassiveTree
             for (var i = 0; i < 3; i++) altar.UseItem(p, rune);
             zone.SpawnMother();
             yield return W(0.7f);
-            mother = Character.GetAllCharacters().FirstOrDefault(c => c.IsBoss() && c.GetLevel() == 4 && c.GetPrefabName() == "BmMistMother_PT");
+            mother = Character.GetAllCharacters().FirstOrDefault(c => c.IsBoss() && c.GetPrefabName() == "BmMistMother_PT");
             Assert(mother != null && mother.GetLevel() == 4 && altar.Blood == 0,
                 $"t1770 summoned mother level={mother?.GetLevel()}, stored blood={altar.Blood}; expected level 4 and zero blood");
             Assert(!altar.UseItem(p, rune) && !altar.TakeBlood(p), "t1770 summoned encounter rejects rune changes");
