@@ -170,7 +170,7 @@ namespace PassiveTree
             Clear(p);
             WandererDirector.Paused = false;
             SigridDirector.Paused = false;
-            Line("worldreload1209: " + (acBad == 0 ? "PASS" : "FAIL " + acBad));
+            Line("worldreload1209: " + (acBad == 0 ? "PASS" : "FAIL " + acBad) + "; errors: " + ErrStop());
         }
 
         // The weapons to hold for a gem, from what its text names; null where it names none.
