@@ -226,6 +226,8 @@ namespace PassiveTree
                 // Releases any hold or guard left by the previous entry before its board and gear
                 // are torn down.
                 p.m_attackHold = p.m_blocking = false;
+                while (p.InAttack())
+                    yield return null;
                 Dummy.Clear();
                 Clear(p);
                 // Setting the board is always followed by Invalidate and SchemeChanged, here and
