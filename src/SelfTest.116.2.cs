@@ -405,6 +405,7 @@ namespace PassiveTree
                 switch (state)
                 {
                 case -3:
+                case 1:
                 case 2:
                 case 3:
                 case 4:
@@ -451,7 +452,7 @@ namespace PassiveTree
                         state = 1;
                         return true;
                     case 1:
-                        state = -1;
+                        state = -3;
                         container = chest.GetComponent<Container>();
                         container.GetInventory().AddItem("Stone", 20, 1, 0, 0L, "");
                         wood = GiveRaw(p, "Wood");
