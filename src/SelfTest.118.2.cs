@@ -169,7 +169,7 @@ namespace PassiveTree
 			LootCatalog.Ensure();
 
 			Ac(LootCatalog.TierScheme == 8, "catalog scheme " + LootCatalog.TierScheme);
-			Ac(RangeIs("weapon.local-damage", "T4", 31, SweepRadius) && RangeIs("weapon.local-damage", "T3", 41, 51)
+			Ac(RangeIs("weapon.local-damage", "T4", 31, 40) && RangeIs("weapon.local-damage", "T3", 41, 51)
 			   && RangeIs("weapon.local-damage", "T2", 52, 62) && RangeIs("weapon.local-damage", "T1", 63, 75)
 			   && RangeIs("weapon.local-damage", "T0", 76, 88), "weapon damage ladder T4 31-40, T3 41-51, T2 52-62, T1 63-75, T0 76-88");
 			Ac(RangeIs("jewel.base.int.72778e3a8f", "T3", 6.4f, 7.6f) && RangeIs("jewel.base.int.72778e3a8f", "T2", 7.6f, 9)
