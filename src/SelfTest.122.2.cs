@@ -141,22 +141,22 @@ namespace PassiveTree
             Selnotix.Api.Trees.Open("pov.selftest.tree");
             yield return W(0.6f);
 
-            test.pxf(window.CustomShown == "pov.selftest.tree" && window.TestCustomNodes == 4 && window.TestMainHidden, string.Format("opened: {0} nodes drawn, PoV's layers stepped aside", window.TestCustomNodes));
+            test.pxf(window != null && window.CustomShown == "pov.selftest.tree" && window.TestCustomNodes == 4 && window.TestMainHidden, string.Format("opened: {0} nodes drawn, PoV's layers stepped aside", window?.TestCustomNodes));
             // "b" hangs only off "a", which is not yet taken, so it is not connected; the start
             // node "s" can never be taken.
-            test.pxf(!window.TestClickCustom("nope", false) && !Selnotix.Api.Trees.Take("pov.selftest.tree", "b") && !Selnotix.Api.Trees.Take("pov.selftest.tree", "s"), "a node not connected and the start cannot be taken");
-            window.TestClickCustom("a", false);
-            window.TestClickCustom("b", false);
+            test.pxf(window != null && !window.TestClickCustom("nope", false) && !Selnotix.Api.Trees.Take("pov.selftest.tree", "b") && !Selnotix.Api.Trees.Take("pov.selftest.tree", "s"), "a node not connected and the start cannot be taken");
+            window?.TestClickCustom("a", false);
+            window?.TestClickCustom("b", false);
             yield return W(0.2f);
 
             // The test tree holds two points, so after "a" and "b" nothing is left and taking "c"
             // must fail.
             test.pxf(Selnotix.Api.Trees.IsTaken("pov.selftest.tree", "a") && Selnotix.Api.Trees.IsTaken("pov.selftest.tree", "b") && Selnotix.Api.Trees.Get("pov.selftest.tree").FreePoints == 0 && !Selnotix.Api.Trees.Take("pov.selftest.tree", "c"), "two clicks take two nodes, the third has no point");
-            window.TestClickCustom("a", true);
+            window?.TestClickCustom("a", true);
             // The second argument of TestClickCustom asks for a give-back. "a" still holds up "b",
             // so the request is refused and "a" stays taken.
             test.pxf(Selnotix.Api.Trees.IsTaken("pov.selftest.tree", "a") && !Selnotix.Api.Trees.CanGiveBack("pov.selftest.tree", "a"), "a node others hang on stays");
-            window.TestClickCustom("b", true);
+            window?.TestClickCustom("b", true);
             // The saved value lists only the taken nodes, so after giving "b" back it is just "a".
             // The events must come in click order: a+ b+ b-, where + means taken and - means given
             // back.
@@ -201,8 +201,8 @@ namespace PassiveTree
             });
             // Try the bad tree first, so a refusal is shown to leave nothing half registered
             // before the good one goes in.
-            test.pxf(!Selnotix.Api.Trees.Register(badRowsTree) && Selnotix.Api.Trees.Register(rowsTree), "a node with an unknown attribute is refused, with a known one registered");
             p.m_customData.Remove("pov.tree.pov.selftest.rows");
+            test.pxf(!Selnotix.Api.Trees.Register(badRowsTree) && Selnotix.Api.Trees.Register(rowsTree), "a node with an unknown attribute is refused, with a known one registered");
             float xpBefore = Selnotix.Api.Stats.Get("XpGainPct");
             Selnotix.Api.Trees.Take("pov.selftest.rows", "a");
             // Stats are recalculated a moment after a take, not at once, so wait before reading
@@ -314,7 +314,7 @@ namespace PassiveTree
 
             // Hiding the button of the open tree must close it and bring back the main tree's
             // layers.
-            test.pxf(window.TestCustomTabs == 0 && window.CustomShown == null && !window.TestMainHidden, "button hidden: back on the main tree, its layers back");
+            test.pxf(window != null && window.TestCustomTabs == 0 && window.CustomShown == null && !window.TestMainHidden, "button hidden: back on the main tree, its layers back");
             Selnotix.Api.Trees.ShowButton("pov.selftest.tree", true);
             yield return W(0.2f);
 
@@ -326,11 +326,11 @@ namespace PassiveTree
             Selnotix.Api.Trees.Unregister("pov.selftest.tree");
             yield return W(0.3f);
 
-            test.pxf(Selnotix.Api.Trees.Get("pov.selftest.tree") == null && window.TestCustomTabs == 0 && window.CustomShown == null, "unregistered while open: gone, main tree back");
+            test.pxf(Selnotix.Api.Trees.Get("pov.selftest.tree") == null && window != null && window.TestCustomTabs == 0 && window.CustomShown == null, "unregistered while open: gone, main tree back");
             Selnotix.Api.Trees.NodeChanged -= onNodeChanged;
             // Remove the saved allocation so the test tree leaves nothing behind on the character.
             p.m_customData.Remove("pov.tree.pov.selftest.tree");
-            window.Close();
+            window?.Close();
             yield return W(0.3f);
 
             Line("  apitrees1106: " + (test.bad == 0 ? "OK" : (test.bad.ToString() + " problem(s)")));
