@@ -84,7 +84,7 @@ namespace PassiveTree
             yield return W(s);
             // The s + 3 second cap ends the loop even if no newer reading ever arrives, so a
             // caller waits at most about three seconds past the requested time.
-            while (MirrorRoom.KeyRead < read + ArenaBumpsMax
+            while (MirrorRoom.KeyRead <= read
                 && Time.unscaledTime - read < s + 3f)
             {
                 yield return W(0.1f);
