@@ -276,6 +276,12 @@ namespace PassiveTree
                     {
                         qbad = qbad + 1;
                         Line("  Pin to the Wall: no Greyling or wall prefab  ! FAIL");
+                        if (wall != null)
+                        {
+                            ZNetScene.instance.Destroy(wall);
+                            wall = null;
+                        }
+
                         break;
                     }
 
@@ -723,6 +729,13 @@ namespace PassiveTree
                 {
                     env.m_debugTimeOfDay = hadDebugTime;
                     env.m_debugTime = oldDebugTime;
+                    env.SetForceEnvironment("");
+                }
+
+                if (rig.wolf != null && ZNetScene.instance != null)
+                {
+                    ZNetScene.instance.Destroy(rig.wolf.gameObject);
+                    rig.wolf = null;
                 }
             }
         }
