@@ -84,8 +84,8 @@ namespace PassiveTree
                     $"no node taken, the easiest halls: offered {offered}, class {ClassTrees.Chosen(p)}, points {HallsPoints.Granted(p)}");
             }
             var cd = ClassTrees.Of(ClassTrees.Chosen(p));
-            // AnyPath is restored before the early exit, but the saved customData keys are not.
-            if (cd == null) { Ex(false, "no class chosen"); Subclasses.AnyPath = anyP; yield break; }
+            // AnyPath and the saved customData keys are restored before the early exit.
+            if (cd == null) { Ex(false, "no class chosen"); Subclasses.AnyPath = anyP; Restore("pt.path", prePath); Restore("pt.sub.active", preSub); Restore("pt.halls.marks", preHalls); Restore("pt.halls.applied", preApplied); yield break; }
             // Picks a non-root node that no class passive already holds, so toggling it counts as
             // taking a node.
             var first = cd.Nodes.First(n => n.Kind != ClassTrees.NodeKind.Root
