@@ -237,7 +237,7 @@ namespace PassiveTree {
       if (b == null) return 0;
       // A throwaway probe inventory is loaded from the blob and its entries are counted, not their
       // stacks.
-      var probe = new Inventory("z", null, 1, 1); probe.Load(new ZPackage(b));
+      var probe = new Inventory("z", null, 8, 8); probe.Load(new ZPackage(b));
       return probe.NrOfItems();
     }
     // a clone of an item prefab at a given quality, or null if the prefab is unknown

@@ -453,7 +453,7 @@ namespace PassiveTree
         {
             var raw = c.m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
             if (raw == null) return 0;
-            var inv = new Inventory("z", null, 1, 1);
+            var inv = new Inventory("z", null, 8, 8);
             inv.Load(new ZPackage(raw));
             return inv.NrOfItems();
         }
