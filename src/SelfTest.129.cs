@@ -94,8 +94,8 @@ namespace PassiveTree
         }
         /// <summary>
         /// Sets the bounty tunable, rolls 20 caches with a distinct key and number per roll, and
-        /// sums the drops. A stackable item counts 1 whatever its stack, while an unstackable one
-        /// counts its m_stack. The tunable is set back to null before returning.
+        /// sums the drops. A stackable item counts its m_stack, while an unstackable one
+        /// counts 1. The tunable is set back to null before returning.
         /// </summary>
         private static int SampleBounty(float? bounty, Player p)
         {
@@ -104,7 +104,7 @@ namespace PassiveTree
             for (int i = 0; i < 20; i++)
             {
                 total += TreasureMapCache.Roll(p, "bounty" + i, p.transform.position, 60, 1000 + i,
-                        out string body).Sum(x => x.m_shared.m_maxStackSize > 1 ? 1 : x.m_stack);
+                        out string body).Sum(x => x.m_shared.m_maxStackSize > 1 ? x.m_stack : 1);
             }
             Tunables.TestSet("tmap.bounty", null);
             return total;
