@@ -264,6 +264,10 @@ namespace PassiveTree
             // The chosen path is saved first because the keys below wipe it, and it is restored
             // after the check.
             TreePaths.Def prior = TreePaths.Chosen;
+            string priorAdopted;
+            bool hadAdopted = p.m_customData.TryGetValue("pt.path.adopted", out priorAdopted);
+            string priorFree;
+            bool hadFree = p.m_customData.TryGetValue("pt.path.free", out priorFree);
             p.m_customData.Remove("pt.path");
             // The path is marked as adopted but none is stored, which is the state where starting
             // gates must stay locked.
@@ -277,6 +281,20 @@ namespace PassiveTree
             if (prior != null)
             {
                 TreePaths.Choose(prior);
+            }
+
+            if (hadAdopted)
+            {
+                p.m_customData["pt.path.adopted"] = priorAdopted;
+            }
+            else
+            {
+                p.m_customData.Remove("pt.path.adopted");
+            }
+
+            if (hadFree)
+            {
+                p.m_customData["pt.path.free"] = priorFree;
             }
 
             PassiveTree.UI.TreeWindow win = PassiveTree.UI.TreeWindow.Instance;
