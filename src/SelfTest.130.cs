@@ -434,9 +434,11 @@ public static partial class SelfTest
                     continue;
                 string type = m.DeclaringType?.Name ?? "";
                 string name = m.Name;
-                if (type.StartsWith("DupProbe") || type == "Harmony")
+                if (type.StartsWith("DupProbe") || m.DeclaringType?.DeclaringType == typeof(DupProbe) ||
+                    type == "Harmony")
                     continue;
-                if (type.StartsWith("<") && name == "MoveNext" && type.Contains("SelfTest"))
+                if (type.StartsWith("<") && name == "MoveNext" &&
+                    (m.DeclaringType?.FullName ?? "").Contains("SelfTest"))
                     continue;
                 // A name of "DMD<Damage>" becomes "Damage".
                 if (name.StartsWith("DMD<"))
