@@ -691,6 +691,7 @@ namespace PassiveTree
             /// in the list.
             /// </summary>
             private static readonly Func<string> RavenNote = RavenHelperNote;
+            private static readonly Func<string> PinNote = () => JotunHeir.LastPin.Length > 0 ? "pin: " + JotunHeir.LastPin : "";
             private static readonly Func<string> MinesNote = () =>
                 string.Format("mines rx {0} rings {1}", Mines.FxReceived, Mines.LooksMade);
 
@@ -841,9 +842,9 @@ namespace PassiveTree
                 helping = true;
                 helperDone = false;
                 Register();
-                // The pin note joins only when the list is still empty.
-                if (HelperNotes.Count == 0)
-                { HelperNotes.Add(() => JotunHeir.LastPin.Length > 0 ? "pin: " + JotunHeir.LastPin : ""); }
+                // The pin note joins only when it is not already in the list.
+                if (!HelperNotes.Contains(PinNote))
+                { HelperNotes.Add(PinNote); }
                 JotunHeir.PinDiagnostics = true;
                 if (!HelperNotes.Contains(RavenNote)) { HelperNotes.Add(RavenNote); }
                 if (!HelperNotes.Contains(MinesNote)) { HelperNotes.Add(MinesNote); }
