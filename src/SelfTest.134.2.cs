@@ -127,7 +127,15 @@ namespace PassiveTree
             Ac(bell != null, "the alternative attack set a Bell up");
             // Every later stage needs a bell, so the test stops here and reports what it found so
             // far.
-            if (bell == null) { Line("bell: " + acBad + " problem(s)"); yield break; }
+            if (bell == null)
+            {
+                if (EnvMan.instance != null) EnvMan.instance.m_debugTimeOfDay = false;
+                CriticalHits.TestRelayChance = -1f;
+                UnpinSkillRoll();
+                Rows(Array.Empty<Mod>());
+                Line("bell: " + acBad + " problem(s); errors: " + ErrStop());
+                yield break;
+            }
             // Eitr is refilled so the reserve taken by the call is measured from a full pool.
             p.m_eitr = p.GetMaxEitr();
             yield return W(0.28f);
@@ -414,10 +422,10 @@ namespace PassiveTree
                     else if (lastSeen > 0f) break;
                     yield return null;
                 }
-                if (round == 0) plainStagger = lastSeen - from;
-                else longStagger = lastSeen - from;
+                if (round == 0) plainStagger = lastSeen > 0f ? lastSeen - from : -1f;
+                else longStagger = lastSeen > 0f ? lastSeen - from : -1f;
             }
-            Ac(longStagger > plainStagger * 1.3f, string.Format("stagger lasted {0:0.##} s, with +100% {1:0.##} s", plainStagger, longStagger));
+            Ac(plainStagger > 0f && longStagger > plainStagger * 1.3f, string.Format("stagger lasted {0:0.##} s, with +100% {1:0.##} s", plainStagger, longStagger));
 
             // With the equipment module turned off and no rows, the sledge must still provide the
             // bell attack. The setting is put back as it was.
