@@ -258,7 +258,7 @@ namespace PassiveTree
                     float beltMead3 = beltPlayer.Stats.Get(Stat.PotionDurationPct);
                     // Mead duration must rise by exactly 0.10, within 0.001, while food power only
                     // has to rise.
-                    Check("upgrade lines", !upAt1.Contains(Belts.FoodPower.Id) && upAt3.Count == 2
+                    Check("upgrade lines", !upAt1.Contains(Belts.FoodPower.Id) && !upAt1.Contains(Belts.PotionDuration.Id) && upAt3.Count == 2
                         && Mathf.Abs(beltMead3 - beltMead - 0.10f) < 0.001f && beltFood3 > beltFood,
                         $"q1 lines [{string.Join(",", upAt1)}], q3 lines [{string.Join(AgComma, upAt3)}], food power {beltFood:0.###} -> {beltFood3:0.###}, mead duration {beltMead:0.###} -> {beltMead3:0.###} (expected no upgrade line at q1; food 10, mead 10; mead +0.10)");
                     p.UnequipItem(beltD);
