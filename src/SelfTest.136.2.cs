@@ -16,7 +16,7 @@ namespace PassiveTree
             // pih, pil, pio and the rest) can read and write them across yields.
             ej suite = new ej();
             suite.p = p;
-            // Error capture opens here and is closed by ErrStop at the very end, so every error
+            // Error capture opens here and is closed by ErrStop in the finally block, so every error
             // logged during the suite is counted in the final line.
             ErrStart();
             suite.bad = 0;
@@ -63,6 +63,7 @@ namespace PassiveTree
             suite.axeA = null;
             suite.axeB = null;
             suite.trinket = null;
+            object errors = null;
 
             try
             {
@@ -798,13 +799,15 @@ namespace PassiveTree
                     // changed are always put back.
                     suite.em.m_debugTimeOfDay = hadDebugTime;
                     suite.em.m_debugTime = debugTime;
+                    suite.em.SetForceEnvironment("");
                 }
 
                 Link.Allow(gate, gateWasOpen);
+                errors = ErrStop();
             }
 
             Line("  berserker: " + (suite.bad != 0 ? suite.bad.ToString() + " problem(s)" : "OK"));
-            Line("  errors: " + ErrStop());
+            Line("  errors: " + errors);
         }
     }
 }
