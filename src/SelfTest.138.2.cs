@@ -32,7 +32,7 @@ namespace PassiveTree
 
             string why;
             var go = CorruptZones.Spawn(p.transform.position, 0f, false, out why);
-            if (go == null) { Line("  spawn failed: " + why); yield break; }
+            if (go == null) { Line("  spawn failed: " + why); if (env != null) env.m_debugTimeOfDay = false; yield break; }
             yield return new WaitForSecondsRealtime(3f);
             CorruptZone z = go.GetComponent<CorruptZone>();
             Line($"  zone {z.Uid}: level {z.Level}, base radius " +
@@ -85,7 +85,7 @@ namespace PassiveTree
             if (go == null)
             {
                 z = CorruptZones.Live.Count > 0 ? CorruptZones.Live[0] : null;
-                if (z == null) yield break;
+                if (z == null) { if (env != null) env.m_debugTimeOfDay = false; yield break; }
                 go = z.gameObject;
             }
             Line($"  inside: {CorruptZones.Inside(p.transform.position)}, until collapse " +
@@ -162,6 +162,7 @@ namespace PassiveTree
                 {
                     Line("  barrier: target unloaded");
                     Move(p, from);
+                    if (env != null) env.m_debugTimeOfDay = false;
                     yield break;
                 }
                 float before = target.GetHealth();
@@ -287,7 +288,7 @@ namespace PassiveTree
             // A ZoneKey that is not empty means the stone still carries a zone claim. At most six
             // stones are logged, to keep the log short.
             foreach (ZDO m in monoZdos)
-                if (m.GetString(BlightMist.ZoneKey) != "") { marked2++; Line("    mono left: " + m.GetString(BlightMist.ZoneKey) + " own=" + m.GetBool(BlightMist.OwnKey) + " at " + m.GetPosition()); if (marked2 > 5) break; }
+                if (m.GetString(BlightMist.ZoneKey) != "") { marked2++; if (marked2 <= 6) Line("    mono left: " + m.GetString(BlightMist.ZoneKey) + " own=" + m.GetBool(BlightMist.OwnKey) + " at " + m.GetPosition()); }
             veinZdos.Clear();
             last = 0;
             while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PT_AzuriteVein", veinZdos, ref last)) { }
