@@ -244,10 +244,13 @@ namespace PassiveTree
             LootCatalog.TableDef ordinary = LootCatalog.Tables.Find(x => !LootDrops.UniqueTable(x));
             if (ordinary != null)
             {
+                bool hadOrdinaryKey = zones.GetGlobalKey("pt_loot_first_" + ordinary.Id);
                 zones.RemoveGlobalKey("pt_loot_first_" + ordinary.Id);
                 yield return null;
                 Check(LootDrops.FirstUniqueBoost(ordinary, null) == 1f,
                     string.Format("a table of ordinary items ({0}) gets no first-drop boost: x{1:0.##}", ordinary.Id, LootDrops.FirstUniqueBoost(ordinary, null)));
+                if (hadOrdinaryKey)
+                    zones.SetGlobalKey("pt_loot_first_" + ordinary.Id);
             }
             else
             {
