@@ -73,6 +73,16 @@ namespace PassiveTree
             List<List<string>> routes = socketList
                 .Select(n => TreePaths.RouteToNewMastery(pr, n.Id))
                 .Where(r => r.Count > 1).OrderBy(r => r.Count).Take(3).ToList();
+            if (routes.Count < 2)
+            {
+                if (pathAway)
+                {
+                    if (priorPath == null) p.m_customData.Remove("pt.path");
+                    else p.m_customData["pt.path"] = priorPath;
+                    pr.AfterChange();
+                }
+                yield break;
+            }
             // Records only the ids this test newly allocates, so the final restore never removes a
             // node the character already had.
             HashSet<string> touched = new HashSet<string>();
@@ -187,27 +197,31 @@ namespace PassiveTree
             // The Amber item is given on the spot, so it is identified here the same way as the
             // jewels in given.
             if (amb != null && Identify.Unidentified(amb)) amb.m_customData.Remove("pt.unid");
-            am = Jewels.Gem.Of(amb);
-            Jewels.Place(p, b, am, false);
-            yield return new WaitForSecondsRealtime(0.3f);
-            TreeAreas.Area amArea = TreeAreas.Jewels_(pr, true).FirstOrDefault(a => a.Jewel?.Amber == true);
-            Node amSmall = amArea != null ? TreeAreas.Members(amArea).FirstOrDefault(n =>
-                n.Size == NodeSize.Small && !pr.Allocated.Contains(n.Id)) : null;
-            Node amNotable = amArea != null ? TreeAreas.Members(amArea).FirstOrDefault(n =>
-                n.Size == NodeSize.Notable && !pr.Allocated.Contains(n.Id)) : null;
-            // Only nodes that were not allocated before are added to touched, so the restore at
-            // the end removes just these.
-            if (amSmall != null && pr.Allocated.Add(amSmall.Id)) touched.Add(amSmall.Id);
-            if (amNotable != null && pr.Allocated.Add(amNotable.Id)) touched.Add(amNotable.Id);
-            pr.AfterChange();
-            yield return new WaitForSecondsRealtime(0.3f);
-            Line("  Amber tooltip lines: small " +
-                (amSmall != null ? string.Join(" / ", GemEffects.TearLines(pr, amSmall).ToArray()) : "-") +
-                "; notable " + (amNotable != null ? string.Join(" / ", GemEffects.TearLines(pr, amNotable).ToArray()) : "-"));
-            Line("  Amber: extra rows " + GemEffects.Areas(pr).Extra.Count + " (allocated in radius: small " +
-                (amSmall != null) + ", notable " + (amNotable != null) + "): " +
-                string.Join(" / ", am.Affixes.Select(r => r.Def.Line(r, false)).ToArray()));
-            Jewels.TakeOut(p, b);
+            if (amb == null) Line("  Amber: item not found");
+            else
+            {
+                am = Jewels.Gem.Of(amb);
+                Jewels.Place(p, b, am, false);
+                yield return new WaitForSecondsRealtime(0.3f);
+                TreeAreas.Area amArea = TreeAreas.Jewels_(pr, true).FirstOrDefault(a => a.Jewel?.Amber == true);
+                Node amSmall = amArea != null ? TreeAreas.Members(amArea).FirstOrDefault(n =>
+                    n.Size == NodeSize.Small && !pr.Allocated.Contains(n.Id)) : null;
+                Node amNotable = amArea != null ? TreeAreas.Members(amArea).FirstOrDefault(n =>
+                    n.Size == NodeSize.Notable && !pr.Allocated.Contains(n.Id)) : null;
+                // Only nodes that were not allocated before are added to touched, so the restore at
+                // the end removes just these.
+                if (amSmall != null && pr.Allocated.Add(amSmall.Id)) touched.Add(amSmall.Id);
+                if (amNotable != null && pr.Allocated.Add(amNotable.Id)) touched.Add(amNotable.Id);
+                pr.AfterChange();
+                yield return new WaitForSecondsRealtime(0.3f);
+                Line("  Amber tooltip lines: small " +
+                    (amSmall != null ? string.Join(" / ", GemEffects.TearLines(pr, amSmall).ToArray()) : "-") +
+                    "; notable " + (amNotable != null ? string.Join(" / ", GemEffects.TearLines(pr, amNotable).ToArray()) : "-"));
+                Line("  Amber: extra rows " + GemEffects.Areas(pr).Extra.Count + " (allocated in radius: small " +
+                    (amSmall != null) + ", notable " + (amNotable != null) + "): " +
+                    string.Join(" / ", am.Affixes.Select(r => r.Def.Line(r, false)).ToArray()));
+                Jewels.TakeOut(p, b);
+            }
 
             // Tear: a corrupted Magic jewel in the other socket gets its
             // character mods boosted while the Tear is in.
@@ -306,7 +320,7 @@ namespace PassiveTree
             Node ringSmall = ring == null ? null : TreeAreas.Members(ring).FirstOrDefault(n =>
                 TreeAreas.FreeAllocatable(pr, n));
             Node innerSmall = ring == null ? null : Tree.Nodes.Values.FirstOrDefault(n =>
-                TreeAreas.FreeAllocatable(pr, n));
+                n.Size == NodeSize.Small && n.Id != c && Vector2.Distance(n.Pos, Tree.Nodes[c].Pos) < ring.Inner);
             TreeWindow ringWindow = TreeWindow.Instance;
             if (ringWindow != null)
             {
