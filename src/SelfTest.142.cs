@@ -216,8 +216,9 @@ namespace PassiveTree
         private sealed class TypeFilter { public HitData.DamageType type;
                 internal bool Deals(GaRep r)
                 {
-                    // GaClone is called with no null check here, unlike in Fits and Score.
-                    return SaType(GaClone(r.Prefab).GetDamage(), SaTypeIndex(type)) > 0f;
+                    // A null clone never deals the type, as in Fits and Score.
+                    var it = GaClone(r.Prefab);
+                    return it != null && SaType(it.GetDamage(), SaTypeIndex(type)) > 0f;
                 } }
         private sealed class AuraPick { public GemDef s; public StatSet none;
                 internal bool IsBuffAura(GemDef a)
