@@ -162,7 +162,7 @@ namespace PassiveTree
                 curOwn = pr.Allocated.Contains(node.Id);
                 pr.Allocated.Add(node.Id);
                 var heart2 = Give(p, "PT_Jewel_HeartOfFallenRunes");
-                if (heart2 == null) { break; }
+                if (heart2 == null) { if (!curOwn) { pr.Allocated.Remove(node.Id); } break; }
                 Rarity.Set(heart2, ItemRarity.Unique);
                 LootAffixes.EnsureRolled(heart2, false);
                 var heartGem = Jewels.Gem.Of(heart2);

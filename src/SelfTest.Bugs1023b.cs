@@ -188,7 +188,11 @@ public static partial class SelfTest
             keepAllocated = prog.Allocated.Contains(socket.Id);
             prog.Allocated.Add(socket.Id);
             var heart = Give(p, "PT_Jewel_HeartOfFallenRunes");
-            if (heart == null) break;
+            if (heart == null)
+            {
+                if (!keepAllocated) prog.Allocated.Remove(socket.Id);
+                break;
+            }
             Rarity.Set(heart, ItemRarity.Unique);
             // The Heart is made unique and its affixes are rolled before it is turned into a gem
             // and taken out of the bag.
