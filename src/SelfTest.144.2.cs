@@ -62,6 +62,8 @@ namespace PassiveTree
                 yield return W(1f);
 
                 var station = bench.GetComponentInChildren<CraftingStation>();
+                var had = recipe.m_resources.Select(req => inv.CountItems(req.m_resItem.m_itemData.m_shared.m_name)).ToList();
+                var ownTorches = inv.GetAllItems().Where(i => i.m_dropPrefab?.name == "Torch").ToList();
                 foreach (var req in recipe.m_resources)
                     inv.AddItem(req.m_resItem.gameObject, req.m_amount * 2);
                 p.SetCraftingStation(station);
@@ -102,6 +104,21 @@ namespace PassiveTree
                 Check(after == before + 1 && later == after,
                     "torch: count " + before + " -> " + after + " right after crafting -> " + later + " after 1.5 s (bag + ground), in bag at "
                     + (torch != null ? torch.m_gridPos.ToString() : "-") + ", equipped " + (torch != null && p.IsItemEquiped(torch)) + " (expected +1 and kept)");
+
+                for (var i = 0; i < recipe.m_resources.Length; i++)
+                {
+                    var resName = recipe.m_resources[i].m_resItem.m_itemData.m_shared.m_name;
+                    var extra = inv.CountItems(resName) - had[i];
+                    if (extra > 0)
+                        inv.RemoveItem(resName, extra);
+                }
+                var newTorch = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab?.name == "Torch" && !ownTorches.Contains(i));
+                if (newTorch != null)
+                {
+                    if (p.IsItemEquiped(newTorch))
+                        p.UnequipItem(newTorch, false);
+                    inv.RemoveItem(newTorch);
+                }
 
                 gui.Hide();
                 p.SetCraftingStation(null);

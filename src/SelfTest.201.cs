@@ -58,6 +58,10 @@ namespace PassiveTree
       yield return W(1f);
 
       CraftingStation station = bench.GetComponentInChildren<CraftingStation>();
+      // Counts each resource and keeps the torches already in the bag, so the cleanup takes back
+      // only what this step added and made.
+      var had = torch.m_resources.Select(req => inv.CountItems(req.m_resItem.m_itemData.m_shared.m_name)).ToList();
+      var ownTorches = inv.GetAllItems().Where(i => i.m_dropPrefab?.name == "Torch").ToList();
       // Adds twice each required amount, so a requirement of 3 adds 6.
       foreach (Piece.Requirement req in torch.m_resources)
         inv.AddItem(req.m_resItem.gameObject, req.m_amount * 2);
@@ -102,7 +106,21 @@ namespace PassiveTree
       Check(after == before + 1 && later == after,
         string.Format("torch: count {0} -> {1} right after crafting -> {2} after 1.5 s (bag + ground), in bag at {3}, equipped {4} (expected +1 and kept)",
           before, after, later, made != null ? made.m_gridPos.ToString() : "-", made != null && p.IsItemEquiped(made)));
-      // Cleanup runs in reverse of the setup: GUI, station, bench, then the player.
+      // Cleanup runs in reverse of the setup: resources and torch, GUI, station, bench, then the player.
+      for (int i = 0; i < torch.m_resources.Length; i++)
+      {
+        string res = torch.m_resources[i].m_resItem.m_itemData.m_shared.m_name;
+        int extra = inv.CountItems(res) - had[i];
+        if (extra > 0)
+          inv.RemoveItem(res, extra);
+      }
+      ItemDrop.ItemData newTorch = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab?.name == "Torch" && !ownTorches.Contains(i));
+      if (newTorch != null)
+      {
+        if (p.IsItemEquiped(newTorch))
+          p.UnequipItem(newTorch, false);
+        inv.RemoveItem(newTorch);
+      }
       gui.Hide();
       p.SetCraftingStation(null);
       ZNetScene.instance.Destroy(bench);
