@@ -248,7 +248,14 @@ namespace PassiveTree
                 var root = UITooltip.m_tooltip;
                 // With no tooltip, or one with no children, nothing can be measured, so this
                 // counts one failure and stops.
-                if (root == null || root.transform.childCount == 0) { this.Check(false, label + ": no tooltip"); yield break; }
+                if (root == null || root.transform.childCount == 0)
+                {
+                    this.Check(false, label + ": no tooltip");
+                    ItemTooltip.Compare.ForceShift = false;
+                    ItemTooltip.Compare.Clear();
+                    UITooltip.HideTooltip();
+                    yield break;
+                }
                 var kids = new List<string>();
                 foreach (Transform c in root.transform) kids.Add(c.name + (c.gameObject.activeSelf ? "" : "(off)"));
                 SelfTest.Line("  " + label + ": tooltip children: " + string.Join(AgComma, kids.ToArray()));

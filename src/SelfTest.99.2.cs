@@ -230,6 +230,9 @@ namespace PassiveTree
                 if (tt == null || tt.transform.childCount == 0)
                 {
                     qjx(false, label + ": no tooltip");
+                    PassiveTree.UI.ItemTooltip.Compare.ForceShift = false;
+                    PassiveTree.UI.ItemTooltip.Compare.Clear();
+                    UITooltip.HideTooltip();
                     yield break;
                 }
 
