@@ -334,9 +334,12 @@ namespace PassiveTree
                     catch { attackProbe.UnpatchSelf(); throw; }
                     // The 3 s window lets the whole animation land its hits before the probe is
                     // removed.
-                    yield return W(3.0f);
-                    attackProbe.UnpatchSelf();
-                    c1027Target = null;
+                    try { yield return W(3.0f); }
+                    finally
+                    {
+                        attackProbe.UnpatchSelf();
+                        c1027Target = null;
+                    }
                     float blunt = 0f, cs = 0f;
                     foreach (HitData.DamageTypes h in c1027Seen) { blunt += h.m_blunt; cs += h.m_slash + h.m_pierce; }
                     // The live check needs at least one recorded hit, some blunt, no slash or

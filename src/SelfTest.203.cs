@@ -207,14 +207,17 @@ namespace PassiveTree
                     var probe = C1027Probe("pov.selftest.c1027slam");
                     bool started;
                     // C# forbids yield return inside a try that has a catch, so the probe is
-                    // removed here only if StartAttack throws, and then after the yield on the
-                    // normal path.
+                    // removed here only if StartAttack throws, and then in the finally after the
+                    // yield, which also runs when the coroutine is stopped during the wait.
                     try { started = p.StartAttack(null, true); }
                     catch { probe.UnpatchSelf(); throw; }
 
-                    yield return W(3f);
-                    probe.UnpatchSelf();
-                    c1027Target = null;
+                    try { yield return W(3f); }
+                    finally
+                    {
+                        probe.UnpatchSelf();
+                        c1027Target = null;
+                    }
 
                     float seenBlunt = 0f, seenCutPierce = 0f;
                     foreach (var seenHit in c1027Seen)
