@@ -114,7 +114,7 @@ namespace PassiveTree
             }
 
             // Clean up and report.
-            foreach (GameObject item in run.made) { if (item != null) { Object.Destroy(item); } }
+            foreach (GameObject item in run.made) { if (item != null) { ZNetScene.instance.Destroy(item); } }
             run.made.Clear();
             Rows(Array.Empty<Mod>());
             Clear(run.p);

@@ -314,7 +314,7 @@ namespace PassiveTree
 
             // Clears made, then the rows and the player, and turns god mode off before the summary
             // lines.
-            foreach (var go in made) { if (go != null) UnityEngine.Object.Destroy(go); }
+            foreach (var go in made) { if (go != null) ZNetScene.instance.Destroy(go); }
             made.Clear();
             Rows();
             Clear(p);
