@@ -200,7 +200,7 @@ public static partial class SelfTest
                 f.p.transform.position + f.p.transform.forward * 3f, Quaternion.identity);
             yield return W(0.5f);
             Character dummy = dummyObject.GetComponentInChildren<Character>();
-            if (dummy == null) Line("  t1381: SKIP, the dummy is not a creature");
+            if (dummy == null) { Line("  t1381: SKIP, the dummy is not a creature"); ZNetScene.instance.Destroy(dummyObject); }
             else
             {
                 var blow = new HitData();

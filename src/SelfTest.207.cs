@@ -123,7 +123,7 @@ namespace PassiveTree {
         GameObject dummyObj = UnityEngine.Object.Instantiate(dummyPrefab, ctx.p.transform.position + ctx.p.transform.forward * 3f, Quaternion.identity);
         yield return W(0.5f);
         Character dummyC = dummyObj.GetComponentInChildren<Character>();
-        if (dummyC == null) Line("  t1381: SKIP, the dummy is not a creature");
+        if (dummyC == null) { Line("  t1381: SKIP, the dummy is not a creature"); ZNetScene.instance.Destroy(dummyObj); }
         else {
           HitData hit = new HitData();
           hit.m_damage.m_blunt = 100000f;
