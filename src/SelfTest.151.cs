@@ -320,7 +320,7 @@ namespace PassiveTree
 				Line(string.Format("  {0}: trace over {1} samples: had a target {2}, in sight {3}, nearest to the frame {4:0} deg",
 					label, samples, withTarget, inSight, minOff));
 				Line(string.Format("  {0}: why: {1}; line blocked at the start {2}, target awake {3}, target height {4:0.0}",
-					label, ballista != null ? SiegeMaster.Why(ballista, mob) : "ballista fell", blocked, awake, mob.transform.position.y - at.y));
+					label, ballista != null ? SiegeMaster.Why(ballista, mob) : "ballista fell", blocked, awake, mob != null ? mob.transform.position.y - at.y : float.NaN));
 				if (withBlade)
 				{
 					// With the blade, a pass needs both the control (the game picked the ally) and
