@@ -440,7 +440,7 @@ namespace PassiveTree
                                 }
                                 // The Spawned link is cleared so the spawner does not keep
                                 // pointing at the removed creature.
-                                if (zdo.GetConnectionType() != ZDOExtraData.ConnectionType.Spawned)
+                                if (zdo.GetConnectionType() == ZDOExtraData.ConnectionType.Spawned)
                                 {
                                     zdo.SetConnection(ZDOExtraData.ConnectionType.Spawned, ZDOID.None);
                                 }

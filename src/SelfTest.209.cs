@@ -401,7 +401,7 @@ public static partial class SelfTest
 						if (go != null) ZNetScene.instance.Destroy(go);
 						else ZDOMan.instance.DestroyZDO(inZdo);
 					}
-					if (cvZdo.GetConnectionType() != ZDOExtraData.ConnectionType.Spawned)
+					if (cvZdo.GetConnectionType() == ZDOExtraData.ConnectionType.Spawned)
 						cvZdo.SetConnection(ZDOExtraData.ConnectionType.Spawned, ZDOID.None);
 				}
 				// Spawn areas in the box are destroyed so that no new creatures appear while the
