@@ -182,7 +182,7 @@ namespace PassiveTree
                         // mults[1] must be about mults[0] + 1.0 (the +100% spell mod) and mults[2]
                         // must equal mults[0], within 0.01; the Count check comes first so the
                         // indexing after it is reached only with three entries.
-                        vmf.qwx.qww(vmf.mults.Count == 3 && Mathf.Abs(vmf.mults[1] - vmf.mults[0] - 1f) < 0.01f && Mathf.Abs(vmf.mults[2] - vmf.mults[0]) < 0.01f, $"t1527 smite blow damage multiplier: plain {vmf.mults[0]:0.00}, +100% spell damage {vmf.mults[1]:0.00}, +100% melee damage {vmf.mults[2]:0.00} (expected +1.00 for spell, no change for melee)");
+                        vmf.qwx.qww(vmf.mults.Count == 3 && Mathf.Abs(vmf.mults[1] - vmf.mults[0] - 1f) < 0.01f && Mathf.Abs(vmf.mults[2] - vmf.mults[0]) < 0.01f, $"t1527 smite blow damage multiplier: plain {((vmf.mults.Count > 0) ? vmf.mults[0] : 0f):0.00}, +100% spell damage {((vmf.mults.Count > 1) ? vmf.mults[1] : 0f):0.00}, +100% melee damage {((vmf.mults.Count > 2) ? vmf.mults[2] : 0f):0.00} (expected +1.00 for spell, no change for melee)");
                         // Requires spell damage above 1.3x plain and melee damage below ArenaFlat
                         // times plain; num2 > 0 guards both ratios against dividing by zero.
                         vmf.qwx.qww(num2 > 0f && num3 / num2 > 1.3f && num4 / num2 < ArenaFlat, $"t1527 smite on a troll, average of 12: plain {num2:0}, +100% spell damage {num3:0} (x{((num2 > 0f) ? (num3 / num2) : 0f):0.00}), +100% melee damage {num4:0} (x{((num2 > 0f) ? (num4 / num2) : 0f):0.00}) (expected clearly more with spell, not with melee)");
@@ -220,6 +220,10 @@ namespace PassiveTree
                         if (vmk == null || vml == null)
                         {
                             vme.qww(false, "t1560 no shield or fuling");
+                            if (vml != null)
+                            {
+                                ZNetScene.instance.Destroy(vml.gameObject);
+                            }
                             return BeginBow();
                         }
                         MonsterAI monsterAI2 = vml.GetComponent<MonsterAI>();

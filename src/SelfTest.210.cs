@@ -177,6 +177,7 @@ namespace PassiveTree
             if (shield == null || fuling == null)
             {
                 Check(false, "t1560 no shield or fuling");
+                if (fuling != null) ZNetScene.instance.Destroy(fuling.gameObject);
             }
             else
             {
