@@ -412,6 +412,24 @@ namespace PassiveTree
             GemPlayer.TestSet(BoardState.Parse(raw));
             GemPlayer.Invalidate();
             GemRuntime.SchemeChanged();
+            // The test items are taken back and the cloned prefabs unregistered before the shelf
+            // is destroyed, so nothing is left pointing at a destroyed prefab.
+            foreach (Transform made in shelf.transform)
+            {
+                foreach (ItemDrop.ItemData given in p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab == made.gameObject).ToList())
+                {
+                    p.UnequipItem(given, false);
+                    p.GetInventory().RemoveItem(given);
+                }
+                db.m_items.Remove(made.gameObject);
+                if (ZNetScene.instance != null)
+                {
+                    ZNetScene.instance.m_prefabs.Remove(made.gameObject);
+                    ZNetScene.instance.m_namedPrefabs.Remove(made.name.GetStableHashCode());
+                }
+            }
+            db.UpdateRegisters();
+            UnityEngine.Object.Destroy(shelf);
             // Prints OK only while acBad is zero, otherwise the failure count, followed by the
             // ErrStop result.
             Line("  addonweapongems: " + (acBad == 0 ? "OK" : acBad.ToString() + " FAIL(s)") + "; errors: " + ErrStop());
