@@ -209,6 +209,7 @@ namespace PassiveTree
                     // A missing root prefab is counted as a problem, while a mist that will not
                     // spawn is only skipped.
                     bad++;
+                    CorruptZones.Clear(p.transform.position, 2000f);
                 }
                 else
                 {

@@ -237,6 +237,7 @@ namespace PassiveTree
             {
                 SelfTest.Line("  t1257 SKIP: no staff root prefab");
                 bad++;
+                CorruptZones.Clear(p.transform.position, 2000f);
             }
             else
             {
