@@ -285,6 +285,16 @@ namespace PassiveTree
                     if (gr != null && gr.Builder == bal.qxr.p.GetPlayerID())
                         ZNetScene.instance.Destroy(gr.gameObject);
                 }
+                if (chest != null)
+                {
+                    bal.qxr.p.UnequipItem(chest, false);
+                    bal.qxr.p.GetInventory().RemoveItem(chest);
+                }
+                if (legs != null)
+                {
+                    bal.qxr.p.UnequipItem(legs, false);
+                    bal.qxr.p.GetInventory().RemoveItem(legs);
+                }
                 yield return SelfTest.W(0.3f);
             }
             if (bo != null)

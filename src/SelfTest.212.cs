@@ -261,6 +261,16 @@ public static partial class SelfTest
                 if (leftover != null && leftover.Builder == p.GetPlayerID())
                     ZNetScene.instance.Destroy(leftover.gameObject);
             }
+            if (chest is not null)
+            {
+                p.UnequipItem(chest, false);
+                p.GetInventory().RemoveItem(chest);
+            }
+            if (legs is not null)
+            {
+                p.UnequipItem(legs, false);
+                p.GetInventory().RemoveItem(legs);
+            }
             yield return W(ArenaBumpsMax);
         }
 
