@@ -198,6 +198,9 @@ namespace PassiveTree
                     Line(string.Format("  t1741 q2 requires {0} x{1}", req.m_resItem?.name, req.GetAmount(2)));
                 List<GameObject> stations = new List<GameObject>();
                 InventoryGui gui = InventoryGui.instance;
+                Recipe oldRecipe = gui.m_craftRecipe;
+                ItemDrop.ItemData oldUpgradeItem = gui.m_craftUpgradeItem;
+                CraftingStation oldStation = p.GetCurrentCraftingStation();
                 try
                 {
                     foreach (string stationName in new[] { "piece_workbench", "piece_workbench_ext1", "piece_workbench_ext2" })
@@ -276,10 +279,12 @@ namespace PassiveTree
                 }
                 finally
                 {
-                    // The GUI is hidden and the station cleared before the spawned stations are
-                    // destroyed, and null entries are skipped.
+                    // The GUI is hidden and the craft fields and station restored before the spawned
+                    // stations are destroyed, and null entries are skipped.
                     gui.Hide();
-                    p.SetCraftingStation(null);
+                    gui.m_craftRecipe = oldRecipe;
+                    gui.m_craftUpgradeItem = oldUpgradeItem;
+                    p.SetCraftingStation(oldStation);
                     foreach (GameObject s in stations)
                         if (s != null) ZNetScene.instance.Destroy(s);
                 }
