@@ -120,6 +120,7 @@ namespace PassiveTree
         {
             ErrStart();
             var bad = 0;
+            Func<bool, bool> tally = ok => { if (!ok) bad++; return ok; };
             Clear(p);
             Rows(new Mod[0]);
             // God mode keeps the character alive while spawned enemies are struck.
@@ -145,7 +146,7 @@ namespace PassiveTree
             yield return W(2f);
             // Two extra strikes on a spear that thrusts must turn into exactly two echo strikes,
             // with no ordinary strikes, and at least two ghosts.
-            Check3(Echoes.Made - e0 == 2 && Strikes.Made == s0 && Echoes.Ghosts - gh0 >= 2,
+            Check3(tally(Echoes.Made - e0 == 2 && Strikes.Made == s0 && Echoes.Ghosts - gh0 >= 2),
                 $"echo strikes: {Echoes.Made - e0} echo strike(s), ordinary strikes {Strikes.Made - s0}, ghosts {Echoes.Ghosts - gh0}; {Echoes.LastSeries}; damage {Echoes.LastDamage:0.#} (expected 2, 0, 2+)");
 
             // No thrust, no echo strike, and nothing else changes.
@@ -154,7 +155,7 @@ namespace PassiveTree
             int e1 = Echoes.Made;
             yield return Thrust();
             yield return W(2f);
-            Check3(Echoes.Made == e1, $"without EchoThrusts the thrust makes no echo strikes ({Echoes.Made - e1}, expected 0)");
+            Check3(tally(Echoes.Made == e1), $"without EchoThrusts the thrust makes no echo strikes ({Echoes.Made - e1}, expected 0)");
             Forget();
 
             // ---- echo strikes pierce too: the same ramp, read from the blows --
@@ -186,7 +187,7 @@ namespace PassiveTree
                 // for this pass, within 0.01.
                 bool good = blows.Count >= 3 && blows.Select((b, j) => Mathf.Abs(b.Item2 - expected[j]) < .01f).All(x => x);
                 float d0 = blows.Count > 0 ? blows[0].Item3 : 0f;
-                Check3(good && Echoes.Pierced - p0 >= 2,
+                Check3(tally(good && Echoes.Pierced - p0 >= 2),
                     $"pierce 4, ramp {ramp:0.#}: blows {blows.Count}, pierced {Echoes.Pierced - p0}; " +
                     $"ramps {string.Join(AgComma, blows.Select(b => "x" + b.Item2.ToString("0.###")))} (expected {string.Join(AgComma, expected.Select(x => "x" + x.ToString("0.###")))}); " +
                     $"damage {string.Join(AgComma, blows.Select(b => b.Item3.ToString("0.#")))}; {Echoes.LastPierce}");
