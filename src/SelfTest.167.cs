@@ -95,6 +95,7 @@ namespace PassiveTree {
         // Only the two numbers are copied, so later panel refreshes cannot change the values
         // compared below.
         var before = new Dictionary<ItemDrop.ItemData, Preview.Line>();
+        var baseBefore = new Dictionary<ItemDrop.ItemData, float>();
         foreach (var ammoItem in new[] { wood, fire, bolt }) {
           var src = ProjectileLine(ammoItem);
           if (src != null) before[ammoItem] = new Preview.Line { HitNow = src.HitNow, HitNext = src.HitNext };
@@ -103,6 +104,7 @@ namespace PassiveTree {
           Preview.Line l;
           if (!before.TryGetValue(ammoItem, out l)) continue;
           var base0 = AmmoBase(ammoItem);
+          baseBefore[ammoItem] = base0;
           // Allows a 1.5 margin below the tooltip base. For example, a base of 22 passes with a
           // 'now' of 20.5 or more.
           Iz(base0 >= 0f && l.HitNow >= base0 - 1.5f, string.Format("{0} 'now' {1:0.#} at least its tooltip {2:0.#}", ProjectileLineName(ammoItem), l.HitNow, base0), ref bad);
@@ -121,7 +123,7 @@ namespace PassiveTree {
           Preview.Line l;
           if (!before.TryGetValue(ammoItem, out l)) continue;
           var sameBase = AmmoBase(ammoItem);
-          Iz(sameBase >= 0f && Mathf.Abs(sameBase - AmmoBase(ammoItem)) < 0.01f, string.Format("{0} tooltip with +40% projectile damage on the character: {1:0.#}", ProjectileLineName(ammoItem), sameBase), ref bad);
+          Iz(sameBase >= 0f && Mathf.Abs(sameBase - baseBefore[ammoItem]) < 0.01f, string.Format("{0} tooltip with +40% projectile damage on the character: {1:0.#}", ProjectileLineName(ammoItem), sameBase), ref bad);
           var cmp = Preview.Total(ammoItem, Progress.Current?.Stats, null);
           Iz(Mathf.Abs(l.HitNext - cmp) <= 0.05f, string.Format("{0} panel 'after' {1:0.##} = Preview.Total with the rows {2:0.##}", ProjectileLineName(ammoItem), l.HitNext, cmp), ref bad);
         }
