@@ -145,6 +145,15 @@ namespace PassiveTree
             // Three trees are listed: main, craft and this one.
             Chk(window2 != null && window2.TestCustomTabs == 1 && Trees.All.Count == 3 && Trees.Get(id).Custom,
                 "its button stands right of the two (" + window2?.TestCustomTabs + "), All lists it");
+            if (window2 == null)
+            {
+                Trees.NodeChanged -= onNode;
+                Trees.Unregister(id);
+                p.m_customData.Remove("pov.tree." + id);
+                Line("  apitrees1106: " + (bad == 0 ? "OK" : bad + " problem(s)"));
+                Line("  errors: " + ErrStop());
+                yield break;
+            }
 
             Trees.Open(id);
             yield return W(0.6f);
