@@ -165,12 +165,13 @@ public static partial class SelfTest
 			var pp = Player.m_localPlayer;
 			if (pp != null)
 			{
+				pp.SetGodMode(false);
 				// Players still above 3000 m are taken to be in the arena and are sent back to
 				// where they started.
 				if (pp.transform.position.y > 3000f) pp.TeleportTo(startPos + Vector3.up, Quaternion.identity, true);
 				HmPurgeMine(pp);
 			}
+			Line("  arenaexit: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
 		}
-		Line("  arenaexit: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
 	}
 }

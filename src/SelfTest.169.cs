@@ -106,9 +106,9 @@ static IEnumerator ArenaExitStep(Player p){
  yield return W(.5f);
  }finally{
  // A player still above 3000 m is sent back to the saved start point.
- var lp=Player.m_localPlayer;if(lp!=null){if(lp.transform.position.y>3000f)lp.TeleportTo(back+Vector3.up,Quaternion.identity,true);HmPurgeMine(lp);}
- }
+ var lp=Player.m_localPlayer;if(lp!=null){lp.SetGodMode(false);if(lp.transform.position.y>3000f)lp.TeleportTo(back+Vector3.up,Quaternion.identity,true);HmPurgeMine(lp);}
  Line("  arenaexit: "+(acBad==0?"OK":acBad+" problem(s)")+"; errors: "+ErrStop());
+ }
 }
 }
 }
