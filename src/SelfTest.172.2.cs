@@ -226,7 +226,7 @@ namespace PassiveTree
                 // a local field.
                 a.Check(totems >= 2 && totems <= 4 && zdo.GetBool("pt.m3.shield".GetStableHashCode(), false),
                     "Totemic raises its totems and its shell (for every client, in the ZDO): " + totems);
-                var near = RarityMods3.Totem.All.Min(t => Vector3.Distance(t.transform.position, a.ward.transform.position));
+                var near = RarityMods3.Totem.All.Where(t => t != null).Select(t => Vector3.Distance(t.transform.position, a.ward.transform.position)).DefaultIfEmpty(0f).Min();
                 // The nearest totem must stand at least 40% of TotemFar away; with a TotemFar of
                 // 10 that is 4 m.
                 a.Check(near >= ModifierTuning.TotemFar.Value * 0.4f, "a totem stands well away: nearest " + near.ToString("0.0") + " m");
