@@ -59,6 +59,7 @@ namespace PassiveTree
             {
                 Bad("Link's open gate set not found");
                 Line("  ascaccess: " + bad + " problem(s)");
+                Line("  errors: " + ErrStop());
                 yield break;
             }
             else
@@ -66,6 +67,9 @@ namespace PassiveTree
                 // The copy is taken before any change, so the finally block can restore Link's
                 // gates even when a check throws.
                 var kept = new HashSet<string>(open);
+                // TryGetValue leaves before null when no path is stored, and the restore below
+                // then removes the key instead of storing null.
+                p.m_customData.TryGetValue("pt.path", out var before);
                 try
                 {
                     // 5) all gates closed: only the public six are usable, and the subscriber six show a lock line
@@ -94,9 +98,6 @@ namespace PassiveTree
                     // 8) all gates open, the path decides: three classes for a Dreng, the Steelskaldr for a Warden; the previous path is put back afterwards
                     open.Clear();
                     foreach (var k in SubscriberSix) open.Add(Subclasses.GateOf(Subclasses.Find(k)));
-                    // TryGetValue leaves before null when no path is stored, and the restore below
-                    // then removes the key instead of storing null.
-                    p.m_customData.TryGetValue("pt.path", out var before);
                     p.m_customData["pt.path"] = "dreng";
                     // With every gate open, Usable differs from Allowed only by the path, so a
                     // Dreng must get exactly the three listed classes.
@@ -113,12 +114,11 @@ namespace PassiveTree
                     // 9) classes per path
                     var perPath = shown.GroupBy(d => Subclasses.PathOf(d) ?? "-").Select(g => $"{g.Key} {g.Count()}").ToArray();
                     Line("  classes per path: " + string.Join(AgComma, perPath));
-
-                    if (before != null) p.m_customData["pt.path"] = before;
-                    else p.m_customData.Remove("pt.path");
                 }
                 finally
                 {
+                    if (before != null) p.m_customData["pt.path"] = before;
+                    else p.m_customData.Remove("pt.path");
                     // The set is cleared and refilled instead of replaced, so Link keeps the same
                     // instance it reads from.
                     open.Clear();
