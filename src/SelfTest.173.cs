@@ -270,8 +270,8 @@ namespace PassiveTree
                     yield return W(ArenaFlat);
                     int copies = LinkWardenSpectral.Made - made0;
                     check(copies == 1, $"Spectral Response: copies {copies} for two wolf hits inside the cooldown (expected 1); last: {LinkWardenSpectral.Last}");
-                    // The Greyling's health loss is compared with ArenaRadius as its lower limit.
-                    if (mob != null) check(h0 - mob.GetHealth() > ArenaRadius,
+                    // The Greyling's health loss must exceed the wolf's 20 pierce damage.
+                    if (mob != null) check(h0 - mob.GetHealth() > 20f,
                         $"Spectral Response: greyling lost {h0 - mob.GetHealth():0.#} (expected the wolf's 20 and the copy's share)");
                     // After a further 1.5 seconds the count must still rise by one, which shows
                     // the copy did not make a copy of itself.

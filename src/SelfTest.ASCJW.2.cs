@@ -303,7 +303,7 @@ namespace PassiveTree
                     // The Greyling can be destroyed during the wait. The Unity null check guards
                     // the read.
                     if (mob != null)
-                        Check(health - mob.GetHealth() > ArenaRadius,
+                        Check(health - mob.GetHealth() > 20f,
                             string.Format("Spectral Response: greyling lost {0:0.#} (expected the wolf's 20 and the copy's share)",
                                 health - mob.GetHealth()));
                     // The extra wait lets a copy's own hit land. The count must still be 1, so
