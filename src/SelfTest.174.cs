@@ -77,8 +77,9 @@ namespace PassiveTree {
                     int named = notables.Count(n => panel.Contains(n.Node.Title));
                     // Only the first 12 characters of the binding rule are matched, so the panel
                     // may continue the sentence.
+                    string binds = L.Id("enc.halls.class-preview-binds", "The choice binds");
                     Ac(panel.Contains(shown) && named == notables.Count
-                        && panel.Contains(L.Id("enc.halls.class-preview-binds", "The choice binds").Substring(0, 12)),
+                        && panel.Contains(binds.Substring(0, Mathf.Min(12, binds.Length))),
                         def.Key + ": the panel names the class, " + named + " of " + notables.Count + " notables, the binding rule");
                     if (locked) {
                         Ac(panel.Contains(L.Id("enc.halls.class-preview-look", "You can look at it, but not take it.")),
