@@ -113,12 +113,28 @@ namespace PassiveTree
 
             // ...and one node taken: the offer is over and the class stays.
             ClassTrees.Def a = ClassTrees.Of(ClassTrees.Chosen(p));
-            // With no class chosen there is no node to take, so AnyPath is restored and the step
-            // ends.
+            // With no class chosen there is no node to take, so the player is restored and the
+            // step ends.
             if (a == null)
             {
                 Ex(false, "no class chosen");
                 Subclasses.AnyPath = origAny;
+                PutBack(p, "pt.path", origPath);
+                PutBack(p, "pt.sub.active", origSub);
+                PutBack(p, "pt.halls.marks", origMarks);
+                PutBack(p, "pt.halls.applied", origApplied);
+                float tried = 0;
+                while (tried < 8f && !p.TeleportTo(start + Vector3.up, Quaternion.identity, true))
+                {
+                    yield return W(0.5f);
+                    tried += 0.5f;
+                }
+
+                yield return Until(() => !p.IsTeleporting(), 30f);
+                Clear(p);
+                Rows();
+                Line($"  ascrun1106: {(exBad == 0 ? "OK" : exBad + " FAIL(s)")}; " +
+                     $"errors: {ErrStop()}");
                 yield break;
             }
 
