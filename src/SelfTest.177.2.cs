@@ -477,7 +477,7 @@ namespace PassiveTree
                 {
                     AppliedWard.Of(this.wpw.p).Amount = 0f;
                 }
-                this.wpw.p.SetGodMode(true);
+                this.wpw.p.SetGodMode(false);
                 this.wpw.p.m_blocking = false;
                 this.wpw.p.m_baseHP = this.wpz;
                 this.wpw.p.m_staggerDamageFactor = this.wqa;

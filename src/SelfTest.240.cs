@@ -320,7 +320,7 @@ namespace PassiveTree {
                 if (AppliedWard.Of(player) != null) {
                     AppliedWard.Of(player).Amount = 0f;
                 }
-                player.SetGodMode(true);
+                player.SetGodMode(false);
                 ((Character)player).m_blocking = false;
                 player.m_baseHP = hp;
                 ((Character)player).m_staggerDamageFactor = stagger;
