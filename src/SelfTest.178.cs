@@ -238,7 +238,7 @@ namespace PassiveTree
                         "wiki.attributes.text",
                         "wiki.might.text",
                         "wiki.finesse.text",
-                        "wiki.spirit.title",
+                        "wiki.spirit.text",
                         "wiki.stamina.text",
                         "wiki.eitr.text",
                         "wiki.travel.text",
@@ -418,9 +418,9 @@ namespace PassiveTree
                 new Mod(Stat.CapacityFlat, 100f, false) { Form = Form.Flat, Overs = new[] { Subject.SkillBoard } },
                 new Mod(Stat.MaxEitrFlat, 3000f, false),
             });
-            yield return W(0.5f);
             try
             {
+            yield return W(0.5f);
             // The permission itself.
             Ac(GemBoard.Supports(GemCatalog.Find("aura-self"), GemCatalog.Find("rune-aura")),
                 "Inner Circle supports a buff aura");
@@ -436,6 +436,8 @@ namespace PassiveTree
                 // Clears the camera target that AuraBearerOne set.
                 AuraCam.Who = null;
                 GemPlayer.TestSet(rune != null ? BoardState.Parse(rune) : BoardState.Fresh());
+                GemPlayer.Invalidate();
+                GemAuras.SchemeChanged();
                 Rows(Array.Empty<Mod>());
                 if (env != null)
                 {
