@@ -197,6 +197,16 @@ namespace PassiveTree
                     bool inOrdinary = LootDrops.UniquePool(ordinary).Any(u => u.Id == "PT_Jewel_EyeBetweenWorlds");
                     Check("drops only in a monolith siege", inSiege && !inOrdinary, string.Format("siege pool {0}, ordinary pool {1}", inSiege, inOrdinary));
                 }
+                else
+                {
+                    Jewels.TakeOut(p, socket.Id);
+                    JewelReveal.AfterSocketChange();
+                    if (!wasAllocated)
+                    {
+                        progress.Allocated.Remove(socket.Id);
+                    }
+                    progress.AfterChange();
+                }
             }
 
             Log(fails == 0 ? "ALL PASS" : fails + " FAIL");

@@ -292,6 +292,13 @@ namespace PassiveTree
                     bool inOrdinary = LootDrops.UniquePool(ordinary).Any(u => u.Id == "PT_Jewel_EyeBetweenWorlds");
                     T("drops only in a monolith siege", inSiege && !inOrdinary, $"siege pool {inSiege}, ordinary pool {inOrdinary}");
                 }
+                else
+                {
+                    Jewels.TakeOut(p, gSocket.Id);
+                    JewelReveal.AfterSocketChange();
+                    if (!allocated) prog.Allocated.Remove(gSocket.Id);
+                    prog.AfterChange();
+                }
             }
 
             Y(fail == 0 ? "ALL PASS" : fail + " FAIL");
