@@ -217,6 +217,7 @@ namespace PassiveTree
             // t1075: with no chosen path no start node can be allocated. Clear the chosen path
             // for the check, then put it back.
             var had = TreePaths.Chosen;
+            var saved = new[] { "pt.path", "pt.path.adopted", "pt.path.free" }.ToDictionary(k => k, k => p.m_customData.TryGetValue(k, out var v) ? v : null);
             p.m_customData.Remove("pt.path");
             p.m_customData["pt.path.adopted"] = "1";
             p.m_customData.Remove("pt.path.free");
@@ -225,6 +226,11 @@ namespace PassiveTree
             var free = Tree.Gates.FirstOrDefault(g => !Progress.Current.Allocated.Contains(g));
             Line("  t1075 no path: can allocate a start " + (free != null && Progress.Current.CanAllocate(free)) + " (expected False)");
             if (had != null) TreePaths.Choose(had);
+            foreach (var kv in saved)
+            {
+                if (kv.Value != null) p.m_customData[kv.Key] = kv.Value;
+                else p.m_customData.Remove(kv.Key);
+            }
 
             // t1073: a jewel held on the cursor sets the tree window's jewel focus.
             var win = PassiveTree.UI.TreeWindow.Instance;
