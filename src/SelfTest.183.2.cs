@@ -18,6 +18,9 @@ public static partial class SelfTest
         Fix1281State state = default;
         state.p = p;
         ErrStart();
+        bool errStopped = false;
+        try
+        {
         state.bad = 0;
         // Grants the dodge and crit charge mods so those triggers can grant a charge during the
         // test. Jump is not listed here, yet it is still tested below.
@@ -253,6 +256,16 @@ public static partial class SelfTest
             Check1281(!label.enableAutoSizing && Mathf.Abs(label.fontSize - XpPenaltyLabel.AreaFontSize(biomeName.fontSize)) < 0.01f && label.fontSize < biomeName.fontSize, string.Format("t1285 minimap label «{0}» font {1:0.#} vs biome name {2:0.#}, autosize {3} (expected {4:0.#}, smaller, False)", label.text, label.fontSize, biomeName.fontSize, label.enableAutoSizing, XpPenaltyLabel.AreaFontSize(biomeName.fontSize)), ref state);
         }
         Line("  fix1281: " + (state.bad == 0 ? "OK" : state.bad + " problem(s)"));
+        errStopped = true;
         Line("  errors: " + ErrStop());
+        }
+        finally
+        {
+            // Stops the error capture if the run ended before the summary line.
+            if (!errStopped)
+            {
+                ErrStop();
+            }
+        }
     }
 }

@@ -41,6 +41,9 @@ public static partial class SelfTest
 		Probe st = default(Probe);
 		st.p = p;
 		ErrStart();
+		bool errStopped = false;
+		try
+		{
 		st.bad = 0;
 		// Installs dodge and crit charge perks for the charge checks. Rows with an empty array
 		// clears them again.
@@ -283,6 +286,16 @@ public static partial class SelfTest
 		}
 		// Prints OK only when no check failed, otherwise the number of failures.
 		Line("  fix1281: " + (st.bad == 0 ? "OK" : st.bad.ToString() + " problem(s)"));
+		errStopped = true;
 		Line("  errors: " + ErrStop());
+		}
+		finally
+		{
+			// Stops the error capture if the run ended before the summary line.
+			if (!errStopped)
+			{
+				ErrStop();
+			}
+		}
 	}
 }
