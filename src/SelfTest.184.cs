@@ -3,7 +3,7 @@
  * a game prefab in front of the player, triggers it and compares item counts taken before and
  * after. Every outcome goes through ikv into one shared bhq tally. Spawned objects are listed so
  * the finally block can destroy any that remain. Error capture opened by ErrStart is closed by
- * ErrStop on the last line.
+ * ErrStop in the finally block.
  */
 using BepInEx;
 using HarmonyLib;
@@ -43,6 +43,7 @@ namespace PassiveTree
             var made = new List<GameObject>();
             Line("  beekeeper group: '" + SubjectText.Say(Subject.Honey)
                 + "', items [" + string.Join(AgComma, BeeGoods.Items.ToArray()) + "]");
+            string errors = null;
             try
             {
                 // With lift 1 the bonus chance is 100%, so the extra always lands. With lift 0 no
@@ -196,9 +197,10 @@ namespace PassiveTree
                 }
                 // Empties the rows so none of the test bonuses stay on the player after the step.
                 Rows(Array.Empty<Mod>());
+                errors = "  errors: " + ErrStop();
             }
             Line("  beekeeper: " + (facts.bad != 0 ? facts.bad + " problem(s)" : "OK"));
-            Line("  errors: " + ErrStop());
+            Line(errors);
         }
     }
 }
