@@ -229,10 +229,18 @@ namespace PassiveTree
 
             Bells.TestPoint = null;
             Ac(bell != null, "the alternative attack set a Bell up");
-            // Without a Bell, the step ends here, before its later checks and its teardown run.
+            // Without a Bell, the step ends here, before its later checks, undoing only what was
+            // pinned or captured so far.
             if (bell == null)
             {
-                Line("bell: " + acBad + " problem(s)");
+                if (EnvMan.instance != null)
+                {
+                    EnvMan.instance.m_debugTimeOfDay = false;
+                }
+
+                CriticalHits.TestRelayChance = -1f;
+                UnpinSkillRoll();
+                Line("bell: " + acBad + " problem(s); errors: " + ErrStop());
                 yield break;
             }
 
@@ -569,8 +577,9 @@ namespace PassiveTree
                 }
             }
 
-            // The boosted stagger must last more than 1.3 times the plain one.
-            Ac(longer > plain * 1.3f, $"stagger lasted {plain:0.##} s, with +100% {longer:0.##} s");
+            // Both runs must have staggered, and the boosted stagger must last more than 1.3 times
+            // the plain one.
+            Ac(plain >= 0f && longer > plain * 1.3f, $"stagger lasted {plain:0.##} s, with +100% {longer:0.##} s");
 
             // with the equipment module off the sceptre still calls the Bell
             if (Module.Enabled != null)
