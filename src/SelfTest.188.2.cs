@@ -54,6 +54,8 @@ public static partial class SelfTest
                     // stops after logging its errors.
                     if (xgm == null)
                     {
+                        xgl.Hide();
+                        Gear.Module.Compact = xgk;
                         Line("  errors: " + ErrStop());
                         return false;
                     }
@@ -72,7 +74,7 @@ public static partial class SelfTest
                 case 3:
                     xgh = -1;
                     // ---- fold by the tab click ----
-                    xgq.onClick.Invoke();
+                    xgq?.onClick.Invoke();
                     xgi = W(1f);
                     xgh = 4;
                     return true;
@@ -131,8 +133,8 @@ public static partial class SelfTest
                         shown.Count, overlaps, string.Join(AgComma, overlapPairs)), ref xgj);
                     fst(outside == 0, string.Format("folded: cells outside the panel or the screen {0} {1} (expected 0)",
                         outside, string.Join(AgComma, outsideCells)), ref xgj);
-                    fst(xgq.gameObject.activeInHierarchy && fsu((RectTransform)xgq.transform).xMin >= 0f,
-                        "fold tab still on screen at " + R(fsu((RectTransform)xgq.transform)), ref xgj);
+                    fst(xgq != null && xgq.gameObject.activeInHierarchy && fsu((RectTransform)xgq.transform).xMin >= 0f,
+                        "fold tab still on screen at " + (xgq != null ? R(fsu((RectTransform)xgq.transform)) : AgNone), ref xgj);
                     // Positions of a fixed sample of slots are logged so a failed layout can be
                     // read off the log next to the screenshot.
                     foreach (Gear.Slot sl in new [] {Gear.Slot.Helmet, Gear.Slot.Belt, Gear.Slot.Trinket,
@@ -162,14 +164,21 @@ public static partial class SelfTest
                     // Hide/Show cycle.
                     fst(xgm != null && Gear.Module.Compact && xgm.DollAsleep && Mathf.Abs(fsu(xgm.Panel).width - xgr.width) < 3f,
                         string.Format("reopened inventory stays folded: compact {0}, doll asleep {1}, width {2:0} (expected {3:0})",
-                            Gear.Module.Compact, xgm?.DollAsleep, fsu(xgm.Panel).width, xgr.width), ref xgj);
+                            Gear.Module.Compact, xgm?.DollAsleep, xgm != null ? fsu(xgm.Panel).width : (float?)null, xgr.width), ref xgj);
+                    if (xgm == null)
+                    {
+                        xgl.Hide();
+                        Gear.Module.Compact = xgk;
+                        Line("  errors: " + ErrStop());
+                        return false;
+                    }
                     xgi = Shot("fold-3-reopened", 0.4f);
                     xgh = 8;
                     return true;
                 case 8:
                     xgh = -1;
                     // ---- unfold: the panel comes back like before the first fold ----
-                    xgm.FoldButton.onClick.Invoke();
+                    xgm.FoldButton?.onClick.Invoke();
                     xgi = W(1.5f);
                     xgh = 9;
                     return true;
