@@ -271,8 +271,8 @@ namespace PassiveTree
                 CorruptMap.Resend();
                 for (float waited = 0f; waited < 15f && ShrineRecords(uid).Count != left; waited += 0.5f) yield return W(0.5f);
                 Ac(ShrineRecords(uid).Count == left && ShrineRecords(uid).All(s => small.Contains(BlightShrines.Position(s), 2.5f)), $"a shrunk mist keeps only the altars inside it: {ShrineRecords(uid).Count} left, {left} inside of {shrines.Count}");
-                for (float waited = 0f; waited < 20f && CorruptMap.ShrinePinsOf(uid).Any(c => small.Contains(c, 2.5f)); waited += 0.5f) yield return W(0.5f);
-                Ac(!CorruptMap.ShrinePinsOf(uid).Any(c => small.Contains(c, 2.5f)), $"no altar outside the shrunk mist on the map: {CorruptMap.ShrinePinsOf(uid).Count} marks");
+                for (float waited = 0f; waited < 20f && CorruptMap.ShrinePinsOf(uid).Any(c => !small.Contains(c, 2.5f)); waited += 0.5f) yield return W(0.5f);
+                Ac(!CorruptMap.ShrinePinsOf(uid).Any(c => !small.Contains(c, 2.5f)), $"no altar outside the shrunk mist on the map: {CorruptMap.ShrinePinsOf(uid).Count} marks");
             }
 
             // the mist closed, its altars are gone
