@@ -33,8 +33,8 @@ public static partial class SelfTest
     private static IEnumerator BlightStep(Player p)
     {
         // Pins the time of day to 0.5 through the non-public m_debugTime field, reached with
-        // Harmony's Traverse. The debug flag is switched off again on the last line of this
-        // method.
+        // Harmony's Traverse. The debug flag is switched off again wherever this method
+        // ends.
         EnvMan env = EnvMan.instance;
         if (env != null)
         {
@@ -54,7 +54,7 @@ public static partial class SelfTest
         yield return new WaitForSecondsRealtime(4f);
         GameObject zoneGo = CorruptZones.Spawn(p.transform.position, 0f, false, out string failWhy);
         if (zoneGo == null)
-        { Line("  spawn failed: " + failWhy); yield break; }
+        { Line("  spawn failed: " + failWhy); if (env != null) env.m_debugTimeOfDay = false; yield break; }
         yield return new WaitForSecondsRealtime(3f);
 
         CorruptZone zone = zoneGo.GetComponent<CorruptZone>();
@@ -100,7 +100,7 @@ public static partial class SelfTest
         if (zoneGo == null)
         {
             zone = CorruptZones.Live.Count > 0 ? CorruptZones.Live[0] : null;
-            if (zone == null) yield break;
+            if (zone == null) { if (env != null) env.m_debugTimeOfDay = false; yield break; }
             zoneGo = zone.gameObject;
         }
         Line(string.Format("  inside: {0}, until collapse {1:0} s, collapse {2:0.00}",
@@ -169,7 +169,7 @@ public static partial class SelfTest
             yield return new WaitForSecondsRealtime(0.5f);
             // The sample may have unloaded while the player moved away. In that case the player is
             // moved back and the whole step stops.
-            if (sample == null) { Line("  barrier: target unloaded"); Move(p, back); yield break; }
+            if (sample == null) { Line("  barrier: target unloaded"); Move(p, back); if (env != null) env.m_debugTimeOfDay = false; yield break; }
             float before = sample.GetHealth();
             HitData hit = new HitData();
             hit.m_damage.m_blunt = 5f;
@@ -216,7 +216,9 @@ public static partial class SelfTest
         while (n0++ < 20 && BlightMist.Find(uid) == null) yield return new WaitForSecondsRealtime(0.5f);
         // Falls back to the old reference if Find still returns null, and re-reads the game object
         // from whichever zone is used.
-        zone = BlightMist.Find(uid) ?? zone; zoneGo = zone.gameObject; uid = null;
+        zone = BlightMist.Find(uid) ?? zone;
+        if (zone == null) { Line("  kill: zone unloaded"); if (env != null) env.m_debugTimeOfDay = false; yield break; }
+        zoneGo = zone.gameObject; uid = null;
         int before2 = zone.Kills;
         // Without a sample, takes the first blighted creature inside the shape whose ZDO lacks the
         // warden flag.
