@@ -44,6 +44,8 @@ namespace PassiveTree
             GameObject gate = scene.GetPrefab("PT_GoldlightGate");
             if (wood == null || gate == null) {
                 Check(false, "prefabs", ref run);
+                Clear(run.p);
+                Line("  errors: " + ErrStop());
                 yield break;
             }
             run.n = 0;

@@ -43,6 +43,8 @@ namespace PassiveTree
             if (portal == null || gate == null)
             {
                 Expect(false, "prefabs", ref s);
+                Clear(s.p);
+                Line("  errors: " + ErrStop());
                 yield break;
             }
 
