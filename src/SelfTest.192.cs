@@ -168,7 +168,7 @@ namespace PassiveTree
             try
             {
                 var staff = Give(p, "StaffFireball");
-                if (staff == null) { Ac(false, "no staff"); yield break; }
+                if (staff == null) { Ac(false, "no staff"); Line("  borrowed1206: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
                 // 20 in every one of the eight types.
                 var d = staff.m_shared.m_damages;
                 d.m_blunt = 20f; d.m_slash = 20f; d.m_pierce = 20f; d.m_fire = 20f;
