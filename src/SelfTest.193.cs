@@ -76,11 +76,31 @@ namespace PassiveTree
             Line($"  own start {own}{(setTempPath ? $" (temporary path, was '{savedPath}')" : "")}, sockets {sockets.Count}, allocated {pr.Allocated.Count}");
             // Stops before anything is allocated when there is no start or fewer than three
             // sockets.
-            if (own == null || sockets.Count < 3) yield break;
+            if (own == null || sockets.Count < 3)
+            {
+                if (setTempPath)
+                {
+                    if (savedPath == null) p.m_customData.Remove("pt.path");
+                    else p.m_customData["pt.path"] = savedPath;
+                    pr.AfterChange();
+                }
+                yield break;
+            }
 
             // The three sockets with the shortest roads from the own start; the roads to them
             // are allocated for the test.
             var route = sockets.Select(n => Road(own, n)).Where(r => r.Count > 1).OrderBy(r => r.Count).Take(3).ToList();
+            if (route.Count < 2)
+            {
+                Line($"  only {route.Count} socket road(s) found from {own}");
+                if (setTempPath)
+                {
+                    if (savedPath == null) p.m_customData.Remove("pt.path");
+                    else p.m_customData["pt.path"] = savedPath;
+                    pr.AfterChange();
+                }
+                yield break;
+            }
             var allocatedForTest = new HashSet<string>();
             foreach (List<string> r in route) foreach (string id in r.Skip(1))
                 if (pr.Allocated.Add(id)) allocatedForTest.Add(id);
