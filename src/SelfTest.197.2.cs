@@ -45,10 +45,10 @@ namespace PassiveTree
                 // The Distinct count must equal the cell count, so two cells that share an id fail
                 // the check.
                 Ac(GemBoard.Cells.Length == 19 && start.Count == 4 && symmetric && GemBoard.Cells.Select((Cell c) => c.Id).Distinct().Count() == 19, $"board: {GemBoard.Cells.Length} cells, {start.Count} open from the start, 120° symmetric {symmetric}");
-                int items = GemCatalog.All.Count((GemDef d) => d.Role == Role.Effect);
+                int items = GemCatalog.All.Count((GemDef d) => ObjectDB.instance.GetItemPrefab(d.PrefabId) != null);
                 int icons = GemCatalog.All.Count((GemDef d) => !string.IsNullOrEmpty(d.Effect) && d.CostPorts > 0f);
                 bool blanks = new string[4] { "PT_GemUncutTrigger", "PT_GemUncutEffect", "PT_GemUncutSupport", "PT_GemPatternChisel" }.All((string p) => ObjectDB.instance.GetItemPrefab(p) != null);
-                // Every gem must be an effect gem with an effect and a positive port cost. The
+                // Every gem must have a registered item, an effect and a positive port cost. The
                 // three uncut blanks and the chisel prefab must also be registered in ObjectDB.
                 Ac(items == GemCatalog.All.Length && icons == items && blanks && GemCatalog.All.Length == 48, $"items: {items}/{GemCatalog.All.Length} gems with {icons} icons, blanks and chisel {blanks}");
                 Ac(GemCatalog.OfRole(Role.Trigger).Count() == 6 && GemCatalog.OfRole(Role.Effect).Count() == 19 && GemCatalog.OfRole(Role.Support).Count() == 14 && GemCatalog.OfRole(Role.Aura).Count() == 9 && GemCatalog.All.Count((GemDef d) => d.IsCurse()) == 8, "catalogue: 6 triggers, 19 effects (8 curses), 14 supports, 9 auras");
