@@ -72,6 +72,11 @@ namespace PassiveTree
             if (run == null)
             {
                 Ac(false, "no lobby");
+                Subclasses.Bypass.Clear();
+                Clear(p);
+                Rows(Array.Empty<Mod>());
+                HmPurgeMine(p);
+                Line("  hallfix1106: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
                 yield break;
             }
             yield return Until(() => run.InLobby(p.transform.position), SweepRadius);
@@ -303,6 +308,7 @@ namespace PassiveTree
             HallMapServer.TestGates[nKey] = new HallMapServer.GateInfo
                 { Found = true, Level = 250, Biome = Theme.North, Pos = p.transform.position };
             var hmOrig = HallMapApi.ServerLaunch;
+            bool noSaveOrig = HallMapClient.NoSave;
             HallMapClient.NoSave = true;          // no profile writes during the test
             try
             {
@@ -325,6 +331,7 @@ namespace PassiveTree
                 // The finally block restores the server launch hook even if a part throws or the
                 // coroutine is disposed early.
                 HallMapApi.ServerLaunch = hmOrig;
+                HallMapClient.NoSave = noSaveOrig;
             }
         }
     }
