@@ -267,7 +267,7 @@ namespace PassiveTree
                 var record = HallMapDemo.FindRecord(deep.Id);
                 // The halls count as finishing once the demo record is gone or the run is no
                 // longer valid.
-                Func<bool> finishing = () => record == null || !run.Valid;
+                Func<bool> finishing = () => HallMapDemo.FindRecord(deep.Id) == null || !run.Valid;
                 pos = Player.m_localPlayer.transform.position;
                 Ac(run.Valid && run.InGrid(pos) && run.Plan.InArena(run.Local(pos)),
                     string.Format("t2213: a member who did not fall and logs in in the arena of a won run stays there: «{0}», {1:0}", HallMapRunDeath.LoginLast, run.Local(pos)));
