@@ -120,7 +120,7 @@ public static partial class SelfTest
         HuginsMemory.Clear();
 
         ItemDrop.ItemData jewel = Give(p, "PT_Jewel_HuginsMemory");
-        if (jewel == null) { Line("  ! hugin: no item PT_Jewel_HuginsMemory"); yield break; }
+        if (jewel == null) { Line("  ! hugin: no item PT_Jewel_HuginsMemory"); Line("  errors: " + ErrStop()); yield break; }
         // The unidentified flag is dropped so the rarity, radius and affix lines can be read.
         if (Identify.Unidentified(jewel)) jewel.m_customData.Remove("pt.unid");
         Jewels.Kind kind = Jewels.Find("PT_Jewel_HuginsMemory");
@@ -136,7 +136,7 @@ public static partial class SelfTest
         // An already allocated gate is preferred. Only without one does the chosen path's gate
         // serve as the start.
         string own = Tree.Gates.FirstOrDefault(g => pr.Allocated.Contains(g)) ?? TreePaths.GateOf(TreePaths.Chosen);
-        if (own == null) { Line("  ! hugin: no own start"); yield break; }
+        if (own == null) { Line("  ! hugin: no own start"); p.GetInventory().RemoveItem(jewel); Line("  errors: " + ErrStop()); yield break; }
 
         // A socket whose radius holds a free notable and no allocated one.
         Jewels.Gem gem = Jewels.Gem.Of(jewel);
@@ -173,7 +173,7 @@ public static partial class SelfTest
             added.Clear();
             pr.AfterChange();
         }
-        if (socket == null) { Line("  ! hugin: no socket with a free notable and no allocated notable in radius"); yield break; }
+        if (socket == null) { Line("  ! hugin: no socket with a free notable and no allocated notable in radius"); p.GetInventory().RemoveItem(jewel); Line("  errors: " + ErrStop()); yield break; }
         Line($"  hugin socket {socket}, armed {HuginsMemory.Armed(pr)} (expected True), notable for the off check {notable.Id} '{notable.Name}'");
         if (!HuginsMemory.Armed(pr)) bad++;
 
