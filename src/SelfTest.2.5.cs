@@ -101,6 +101,7 @@ namespace PassiveTree
                 yield return new WaitForSecondsRealtime(0.5f);
                 for (int round = 0; round < 3; round++)
                 {
+                    if (a.rock == null) break;
                     // Colliders are collected again each round because destroyed chunks disable or
                     // remove theirs.
                     List<Collider> cs = a.rock.GetComponentsInChildren<Collider>()
