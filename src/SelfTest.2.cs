@@ -53,6 +53,7 @@ namespace PassiveTree
             // place.
             List<string> heldWas = pr.Allocated.ToList();
             ClassTrees.TestFree = true;
+            bool bypassHad = Subclasses.Bypass.Contains("asc_raven");
             Subclasses.Bypass.Add("asc_raven");
             p.m_customData["pt.sub.active"] = "asc_raven";
             RavenTree.ResetForTest();
@@ -231,8 +232,8 @@ namespace PassiveTree
             finally
             {
                 // Restoration runs in this order: the jewel key, the spare coins, the pending
-                // change, the nest, the flags, the allocation, the save key, the subclass, and
-                // TestFree. AfterChange, Refresh and Close come last so they see the fully
+                // change, the nest, the flags, the allocation, the save key, the subclass and its
+                // bypass, and TestFree. AfterChange, Refresh and Close come last so they see the fully
                 // restored state.
                 if (jewelKey != null) p.m_customData.Remove(jewelKey);
                 /// the added coins that were not spent
@@ -248,6 +249,8 @@ namespace PassiveTree
                 // The active subclass is restored only when it was non-empty; otherwise the key is
                 // removed.
                 if (string.IsNullOrEmpty(was)) p.m_customData.Remove("pt.sub.active"); else p.m_customData["pt.sub.active"] = was;
+                if (!bypassHad) Subclasses.Bypass.Remove("asc_raven");
+                else if (!Subclasses.Bypass.Contains("asc_raven")) Subclasses.Bypass.Add("asc_raven");
                 ClassTrees.TestFree = tf;
                 pr.AfterChange();
                 w.Refresh();
