@@ -234,7 +234,10 @@ namespace PassiveTree
         GemDef gem = GemCatalog.Find("block-aura");
         Ac(gem != null && gem.IsAura && (gem.Tags & Tag.BuffAura) != 0, "Hird's Bulwark is in the catalogue as a buff aura");
         if (gem == null)
+        {
+          Line("  bulwark1208: " + (acBad != 0 ? acBad.ToString() + " FAIL(s)" : "OK") + "; errors: " + ErrStop());
           yield break;
+        }
         // The "more" value must match ArenaBumpsMax within 0.0001 at both rank 1 and rank 5.
         Ac(Mathf.Abs(GemCatalog.Value(gem, "more", 1) - ArenaBumpsMax) < 0.0001f && Mathf.Abs(GemCatalog.Value(gem, "more", 5) - ArenaBumpsMax) < 0.0001f,
           string.Format("×1.3 at every rank: rank 1 {0:0.###}, rank {1} {2:0.###}", GemCatalog.Value(gem, "more", 1), 5, GemCatalog.Value(gem, "more", 5)));
@@ -248,6 +251,7 @@ namespace PassiveTree
         if (buckler == null)
         {
           Ac(false, "no buckler");
+          Line("  bulwark1208: " + (acBad != 0 ? acBad.ToString() + " FAIL(s)" : "OK") + "; errors: " + ErrStop());
           yield break;
         }
         p.EquipItem(buckler, true);
