@@ -71,6 +71,11 @@ public static partial class SelfTest
                     continue;
                 }
                 yield return Until(() => run.Plan != null, 60f);
+                if (run.Plan == null)
+                {
+                    Ac(false, row.Theme + ": no plan");
+                    continue;
+                }
                 foreach (HallMaps.PlacedCell fight in run.Plan.Cells.Where(c => c.Fight))
                     run.Z.Set(run.C(fight.Index, "st"), 2);
                 run.Z.Set(run.C(run.Plan.BossIndex, "st"), 2);
@@ -229,8 +234,8 @@ public static partial class SelfTest
                         // eye height. For example, a 9.8 m tall boss seen from 12 m gives atan2(8,
                         // 16) ≈ 26.6°, which passes the 35° limit.
                         float tilt = Mathf.Atan2(tallest - 1.8f, dist + 4f) * Mathf.Rad2Deg;
-                        BaseAI bossAi = prefab.GetComponent<BaseAI>();
-                        bool flies = bossAi != null && bossAi.m_randomFly;
+                        BaseAI bossAi = src.GetComponent<BaseAI>();
+                        bool flies = bossAi != null && (bossAi.m_randomFly || src.GetComponent<Character>()?.m_flying == true);
                         // A boss that roams in the air also needs its top flight altitude plus its
                         // height to fit under the ceiling, not just its standing height.
                         bool headroom = tallest + 0.3f <= vault && (!flies || bossAi.m_flyAltitudeMax + tallest <= vault);
