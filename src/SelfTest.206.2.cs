@@ -79,6 +79,7 @@ namespace PassiveTree
                     if (run == null || run.Status != 0)
                     {
                         Ac(false, $"run {k + 1} ({what}): no fresh run at the gate (status {run?.Status})");
+                        if (gate != null && gate.Zdo != null) { HRemove(gate.Zdo, gate.gameObject); }
                         continue;
                     }
 
