@@ -79,7 +79,7 @@ public static partial class SelfTest
 
                     // Starts at 1 because the first reading above already marked one site, so yrd
                     // readings in total should mark every Black Forest site.
-                    for (int i = 1; i < yrd + 1; i++)
+                    for (int i = 1; i < yrd; i++)
                         HallsVegvisir.Reveal("GDKing", yrc.at);
                     Ac(yrc.sgb(yrc.bf) == yrd && yrc.sgc() == yrd,
                         $"more readings: every Black Forest entrance one by one ({yrc.sgb(yrc.bf)}/{yrd}), nothing of other biomes");
