@@ -145,7 +145,7 @@ namespace PassiveTree
 
                 // ---- one who is in no run opens B's own lobby ----------------------
                 string a2 = HallMapRun.ServerEnter(zB, pd, "S", true).Item2;
-                recordOf(keyB);
+                ZDO recB = recordOf(keyB);
                 Ac(a2 == "new",
                    "one who is in no unfinished run gets no question at gate B: «" + a2 + "»");
 
@@ -156,7 +156,7 @@ namespace PassiveTree
                 // A zero position means nobody was moved. The answer starts with "leave:" followed
                 // by A's run id and a bar, and it names which run would be left.
                 Ac(askedAt == Vector3.zero && a5.StartsWith("leave:" + runA + "|")
-                   && HallMapRun.Unfinished(recA, pa) && recordOf(keyB) == null,
+                   && HallMapRun.Unfinished(recA, pa) && recordOf(keyB) == recB,
                    "a living member of A's run at gate B is asked first: no move, no new lobby, A unchanged: «" + a5 + "»");
 
                 // ---- a yes for another run is no yes for A: asked again -----------
