@@ -202,7 +202,14 @@ namespace PassiveTree
             // newest one.
             bal.bp = BallistaPiece.All.LastOrDefault(bal.qxs);
             if (bal.bp == null || bal.qxr.foe == null)
+            {
                 SelfTest.Ac(false, "no ballista set up");
+                foreach (BallistaPiece gr in BallistaPiece.All.ToArray())
+                {
+                    if (gr != null && gr.Builder == bal.qxr.p.GetPlayerID())
+                        ZNetScene.instance.Destroy(gr.gameObject);
+                }
+            }
             else
             {
                 SelfTest.agz d = default(SelfTest.agz);

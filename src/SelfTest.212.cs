@@ -186,6 +186,11 @@ public static partial class SelfTest
         if (bp == null || dummy == null)
         {
             Ac(false, "no ballista set up");
+            foreach (var leftover in BallistaPiece.All.ToArray())
+            {
+                if (leftover != null && leftover.Builder == p.GetPlayerID())
+                    ZNetScene.instance.Destroy(leftover.gameObject);
+            }
         }
         else
         {
