@@ -189,6 +189,8 @@ namespace PassiveTree
                 prog.Allocated.Clear();
                 foreach (var id in before) prog.Allocated.Add(id);
                 prog.AfterChange();
+                ItemCorruption.Forced = null;
+                ItemCorruption.ForcedOption = null;
                 Clear(p);
             }
             Line("  corruptimp1204: " + (bad == 0 ? "OK" : bad + " problem(s)"));
@@ -209,6 +211,7 @@ namespace PassiveTree
             PassiveTree.RunicCraft.Enchants.LearnAll(p);
             Inventory inv = p.GetInventory();
             // dust for the enchantments
+            var dustHad = new[] { "PT_AzuriteDust", "PT_DivineAzuriteDust" }.ToDictionary(d => d, d => inv.CountItems(Localization.instance.Localize(ObjectDB.instance.GetItemPrefab(d).GetComponent<ItemDrop>().m_itemData.m_shared.m_name)));
             foreach (var (enchStone, enchStoneAmt) in new[] { ("PT_AzuriteDust", 3000), ("PT_DivineAzuriteDust", 600) })
                 for (int stones = enchStoneAmt; stones > 0; )
             {
@@ -289,11 +292,15 @@ namespace PassiveTree
             finally
             {
                 // Clears the forced outcome and implicit, removes the created items, and takes
-                // back up to 99999 of each dust by its localized name.
+                // back each dust above what was held before, by its localized name.
                 ItemCorruption.Forced = null;
                 ItemCorruption.ForcedImp = ItemCorruption.Imp.None;
                 foreach (var m in made) inv.RemoveItem(m);
-                foreach (var s in new[] { "PT_AzuriteDust", "PT_DivineAzuriteDust" }) inv.RemoveItem(Localization.instance.Localize(ObjectDB.instance.GetItemPrefab(s).GetComponent<ItemDrop>().m_itemData.m_shared.m_name), 99999, -1, true);
+                foreach (var s in new[] { "PT_AzuriteDust", "PT_DivineAzuriteDust" })
+                {
+                    var dn = Localization.instance.Localize(ObjectDB.instance.GetItemPrefab(s).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+                    inv.RemoveItem(dn, Math.Max(0, inv.CountItems(dn) - dustHad[s]), -1, true);
+                }
             }
             yield return W(0.2f);
             Line("  corruptkeep2621: " + (bad == 0 ? "OK" : bad + " problem(s)"));
