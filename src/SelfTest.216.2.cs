@@ -14,6 +14,12 @@ namespace PassiveTree
         {
             ErrStart();
             var bad = 0;
+            // Eq counts a failure and marks its log line with FAIL.
+            void Eq(bool ok, string what)
+            {
+                if (!ok) bad++;
+                Line("  " + what + (ok ? "" : "  ! FAIL"));
+            }
             foreach (var (item, want) in new[]{
                 ("ArmorRagsChest",      BiomeLevels.Of(Heightmap.Biome.Meadows)),
                 ("ArmorLeatherChest",   BiomeLevels.Of(Heightmap.Biome.Meadows)),
@@ -72,6 +78,13 @@ namespace PassiveTree
         {
             ErrStart();
             var bad = 0;
+            // Only failures print, and bad feeds the summary at the end.
+            void Check(string what, bool ok, string detail)
+            {
+                if (ok) return;
+                bad++;
+                Line("  FAIL " + what + ": " + detail);
+            }
             Clear(p);
             var db = ObjectDB.instance;
             var belt = Give(p, "PT_BeltPlains");
