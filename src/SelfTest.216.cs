@@ -151,7 +151,8 @@ public static partial class SelfTest
 			var frac = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4_copper_frac"),
 				rock.transform.position, Quaternion.identity);
 			fuses.Add(frac);
-			UnityEngine.Object.Destroy(rock);
+			var rv = rock.GetComponent<ZNetView>();
+			if (rv != null && rv.IsValid()) { rv.ClaimOwnership(); ZNetScene.instance.Destroy(rock); } else UnityEngine.Object.Destroy(rock);
 			yield return W(1f);
 			mine = frac.GetComponentInChildren<MineRock5>();
 		}
