@@ -70,7 +70,7 @@ namespace PassiveTree
                 yield return W(0.3f);
                 bool inCell2 = CellPrefab(Slot.Food0) == food;
                 Check(foodCells > 0 && accepts && open && putOK && inCell && stored && inCell2,
-                    $"t1474 {food} (food {foodItem.m_shared.m_food}): accepts {accepts}, open {open}, API put {putOK} -> in the cell {inCell}; drag path {stored} -> in the cell {inCell2} (expected all True)");
+                    $"t1474 {food} (food {foodItem.m_shared.m_food}): accepts {accepts}, open {open}, API put {putOK} -> in the cell {inCell}; drag path {stored} -> in the cell {inCell2} (expected all True)", ref bad);
                 State.Clear(p, Slot.Food0);
                 yield return W(0.1f);
                 // Leftover copies are matched by prefab name, or by shared name when there is
@@ -164,7 +164,7 @@ namespace PassiveTree
                     // once after a save and reload.
                     Check(worn && bodyWisp + tombWisp == 1 && wisps2 == 1 && items2 == 1 && ground == 0
                         && g2 == "Demister" && final == 1,
-                        $"t1472 {label}: wisp in its cell {worn}; at death on the body {bodyWisp}, in the grave {tombWisp}; after the respawn and the grave {wisps2} ({items2} item(s)), cell {g2 ?? "empty"}, ground {ground}; after a save/load {final} (expected 1 everywhere, in its cell)");
+                        $"t1472 {label}: wisp in its cell {worn}; at death on the body {bodyWisp}, in the grave {tombWisp}; after the respawn and the grave {wisps2} ({items2} item(s)), cell {g2 ?? "empty"}, ground {ground}; after a save/load {final} (expected 1 everywhere, in its cell)", ref bad);
                     if (t)
                         ZNetScene.instance.Destroy(t.gameObject);
                 }
@@ -188,7 +188,7 @@ namespace PassiveTree
                 -p.transform.forward);
             if (pm == null || cloakT == null || shieldT == null)
             {
-                Check(false, "t1461 no fuling, cape or shield");
+                Check(false, "t1461 no fuling, cape or shield", ref bad);
             }
             else
             {
@@ -222,7 +222,7 @@ namespace PassiveTree
                 }
                 p.m_blocking = false;
                 Check(staggers == 0 && Mathf.Approximately(cloakT.m_durability, capeBefore),
-                    $"t1461/t1420 six ram pushes at 98% of block power {pmStamina:0}: staggered {staggers} time(s), cape durability {capeBefore:0.#} -> {cloakT.m_durability:0.#}, shield {shieldBefore:0.#} -> {shieldT.m_durability:0.#} (expected 0 staggers, cape unchanged; the shield may drain like a block)");
+                    $"t1461/t1420 six ram pushes at 98% of block power {pmStamina:0}: staggered {staggers} time(s), cape durability {capeBefore:0.#} -> {cloakT.m_durability:0.#}, shield {shieldBefore:0.#} -> {shieldT.m_durability:0.#} (expected 0 staggers, cape unchanged; the shield may drain like a block)", ref bad);
                 ZNetScene.instance.Destroy(pm.gameObject);
             }
             p.SetGodMode(true);
@@ -246,7 +246,7 @@ namespace PassiveTree
                 -p.transform.forward);
             if (mob == null)
             {
-                Check(false, "t1427 no Greyling");
+                Check(false, "t1427 no Greyling", ref bad);
             }
             else
             {
@@ -285,7 +285,7 @@ namespace PassiveTree
                 yield return W(ArenaFlat);
                 int off = WStarCount(out bool nativeOff);
                 Check(RarityHud.StarCounter != null && (on > 0 || nativeOn) && off == 0 && !nativeOff,
-                    $"t1427 level-5 Greyling: stars on - ours {on}, game's groups {nativeOn}; switch off - ours {off}, game's groups {nativeOff} (expected some, then 0 and False)");
+                    $"t1427 level-5 Greyling: stars on - ours {on}, game's groups {nativeOn}; switch off - ours {off}, game's groups {nativeOff} (expected some, then 0 and False)", ref bad);
                 ZNetScene.instance.Destroy(mob.gameObject);
             }
             if (RarityHud.StarCounter != null)
@@ -312,10 +312,10 @@ namespace PassiveTree
             EquippedCorners.Dress(pipImage.GetComponent<Image>(), pictureImage.transform, gem);
             Check(tipCopy.transform.GetSiblingIndex() < pictureImage.transform.GetSiblingIndex()
                 && pipImage.transform.GetSiblingIndex() > pictureImage.transform.GetSiblingIndex(),
-                $"t1117 EpicLoot background index {tipBefore} -> {tipCopy.transform.GetSiblingIndex()}, icon {pictureImage.transform.GetSiblingIndex()}, our corners {pipImage.transform.GetSiblingIndex()} (expected background under the icon, corners over it)");
+                $"t1117 EpicLoot background index {tipBefore} -> {tipCopy.transform.GetSiblingIndex()}, icon {pictureImage.transform.GetSiblingIndex()}, our corners {pipImage.transform.GetSiblingIndex()} (expected background under the icon, corners over it)", ref bad);
             UnityEngine.Object.Destroy(gem);
             ItemDrop.ItemData helm = GiveRaw(p, "HelmetLeather");
-            if (helm == null) Check(false, "t1074 no leather helmet");
+            if (helm == null) Check(false, "t1074 no leather helmet", ref bad);
             else
             {
                 ItemDrop.ItemData helmSwords = helm.Clone();
@@ -332,13 +332,13 @@ namespace PassiveTree
                 string tagList = tags != null ? (string)tags.Invoke(null, new object[] { helmSwords }) : "?";
                 Check(tagList.IndexOf("Sword", StringComparison.OrdinalIgnoreCase) < 0
                     && tagList.IndexOf("Melee", StringComparison.OrdinalIgnoreCase) < 0,
-                    $"t1074 a helmet with the default Swords skill: tags «{tagList}» (expected no Sword, no Melee)");
+                    $"t1074 a helmet with the default Swords skill: tags «{tagList}» (expected no Sword, no Melee)", ref bad);
                 ItemDrop.ItemData sword = GiveRaw(p, "SwordBronze");
                 // A real sword is checked too, so the rule above does not drop the Sword tag from
                 // weapons.
                 string swordTags = sword != null && tags != null ? (string)tags.Invoke(null, new object[] { sword }) : "?";
                 Check(swordTags.IndexOf("Sword", StringComparison.OrdinalIgnoreCase) >= 0,
-                    $"t1074 a bronze sword keeps its tags: «{swordTags}»");
+                    $"t1074 a bronze sword keeps its tags: «{swordTags}»", ref bad);
             }
             Clear(p);
             Rows();
