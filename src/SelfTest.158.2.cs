@@ -375,7 +375,14 @@ namespace PassiveTree
                         scope.nodes = CraftTree.SearchNodes;
                         // All eight node ids must exist in the tree, or the sums below would not
                         // mean anything.
-                        scope.qyf(killNodes.Concat(chestNodes).All(new Func<string, bool>(scope.nodes.ContainsKey)), "eight nodes stand in the craft tree");
+                        bool allNodes = killNodes.Concat(chestNodes).All(new Func<string, bool>(scope.nodes.ContainsKey));
+                        scope.qyf(allNodes, "eight nodes stand in the craft tree");
+                        if (!allNodes)
+                        {
+                            Line("  craftmaps1106: " + scope.bad + " problem(s)");
+                            Line("  errors: " + ErrStop());
+                            return false;
+                        }
                         // Only the four kill nodes are active here, so map drops from chests must
                         // stay at zero.
                         Rows(scope.qyg(killNodes).ToArray());

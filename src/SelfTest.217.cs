@@ -195,7 +195,14 @@ namespace PassiveTree
             // ModsOf flattens the mods of all the listed nodes into one sequence.
             IEnumerable<Mod> ModsOf(string[] ids) => ids.SelectMany(id => nodes[id].Mods);
 
-            Check(killsSide.Concat(chestsSide).All(nodes.ContainsKey), "eight nodes stand in the craft tree");
+            var allNodes = killsSide.Concat(chestsSide).All(nodes.ContainsKey);
+            Check(allNodes, "eight nodes stand in the craft tree");
+            if (!allNodes)
+            {
+                Line("  craftmaps1106: " + bad + " problem(s)");
+                Line("  errors: " + ErrStop());
+                yield break;
+            }
             Rows(ModsOf(killsSide).ToArray());
             yield return W(ArenaBumpsMax);
             var s = Progress.Current.Stats;
