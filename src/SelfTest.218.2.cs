@@ -34,6 +34,7 @@ namespace PassiveTree
             run.ringId = ObjectDB.instance.GetItemPrefab("PT_Ring_Physical") != null ? "PT_Ring_Physical" : "PT_Ring_Fire";
             Type death = AccessTools.TypeByName("PassiveTree.Gear.Death");
             MethodInfo respawned = AccessTools.Method(AccessTools.TypeByName("PassiveTree.Gear.Death+Respawned"), "Postfix");
+            Harmony trap = null;
             try
             {
                 foreach (var c in new (string name, bool keep, bool hard, bool tether)[]
@@ -114,7 +115,7 @@ namespace PassiveTree
                     // Prefixes on MoveOut, FreeCell and UnequipItem are there to log what moves
                     // the ring during the respawn. They are removed again once the ring's position
                     // has been logged for 0.5 s.
-                    var trap = new Harmony("pov.selftest.ringtrap");
+                    trap = new Harmony("pov.selftest.ringtrap");
                     trap.Patch(AccessTools.Method(typeof(PassiveTree.Gear.Cells), "MoveOut"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(SelfTest.RingTrapMoveOut)));
                     trap.Patch(AccessTools.Method(typeof(PassiveTree.Gear.EquipRows), "FreeCell"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(SelfTest.RingTrapFree)));
                     trap.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.UnequipItem)), prefix: new HarmonyMethod(typeof(SelfTest), nameof(SelfTest.RingTrapUnequip)));
@@ -168,6 +169,7 @@ namespace PassiveTree
             {
                 run.SetKey(GlobalKeys.DeathKeepEquip, keepEquip);
                 run.SetKey(GlobalKeys.DeathDeleteUnequipped, deleteUnequipped);
+                trap?.UnpatchSelf();
             }
 
             // Gear and passive rows are cleared after the loop, so the archery check starts from a

@@ -37,6 +37,7 @@ public static partial class SelfTest
 
         var deathType = AccessTools.TypeByName("PassiveTree.Gear.Death")!;
         var firstAfter = AccessTools.Method(AccessTools.TypeByName("PassiveTree.Gear.Death+Respawned")!, "Postfix");
+        Harmony ringTrap = null;
         try
         {
             // Each tuple is (label, keep-equipment key, delete-unequipped key, bound-gear row);
@@ -108,7 +109,7 @@ public static partial class SelfTest
                 Line($"    before the respawn: ring at {before?.m_gridPos.ToString() ?? "nowhere"}, cell mark {before?.m_customData is not null && before.m_customData.ContainsKey("selnotix.equipment.v1.cell")}");
                 // These prefixes stay on only while the respawn runs and are removed by
                 // UnpatchSelf once the 0.5 s log is written.
-                var ringTrap = new Harmony("pov.selftest.ringtrap");
+                ringTrap = new Harmony("pov.selftest.ringtrap");
                 ringTrap.Patch(AccessTools.Method(typeof(PassiveTree.Gear.Cells), "MoveOut"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RingTrapMoveOut)));
                 ringTrap.Patch(AccessTools.Method(typeof(PassiveTree.Gear.EquipRows), "FreeCell"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RingTrapFree)));
                 ringTrap.Patch(AccessTools.Method(typeof(Humanoid), "UnequipItem"), prefix: new HarmonyMethod(typeof(SelfTest), nameof(RingTrapUnequip)));
@@ -153,6 +154,7 @@ public static partial class SelfTest
             // a finally block inside an iterator runs on Dispose.
             SetGlobalKey(GlobalKeys.DeathKeepEquip, keepEquipKept);
             SetGlobalKey(GlobalKeys.DeathDeleteUnequipped, deleteUnequippedKept);
+            ringTrap?.UnpatchSelf();
         }
 
         p.UnequipAllItems();
