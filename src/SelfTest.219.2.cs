@@ -105,6 +105,7 @@ public static partial class SelfTest
                 yield return W(0.8f);
                 var grave = fwt(graves);
                 var graveItems = grave ? grave.GetComponent<Container>().GetInventory() : null;
+                var graveCount = graveItems != null ? graveItems.GetAllItems().Count : 0;
                 // Records what is still on the body at the moment of death, before the respawn
                 // changes the inventory.
                 var kept = run.plan.Where(x => fwn(fwm().GetInventory(), x.Item2) > 0).Select(x => x.Item2).ToList();
@@ -129,7 +130,7 @@ public static partial class SelfTest
                 // With the hard penalty, unequipped items are deleted at death, so the report is
                 // told to allow for that.
                 var afterGrave = run.Report(test.hardPenalty);
-                run.Check(before == "all in their cells" && afterGrave == "all in their cells", string.Format("t1491/t1472 {0}: before - {1}; kept on the body at death {2}; grave {3} items; after the respawn and the grave - {4}", test.name, before, kept.Count, graveItems != null ? graveItems.GetAllItems().Count : 0, afterGrave));
+                run.Check(before == "all in their cells" && afterGrave == "all in their cells", string.Format("t1491/t1472 {0}: before - {1}; kept on the body at death {2}; grave {3} items; after the respawn and the grave - {4}", test.name, before, kept.Count, graveCount, afterGrave));
                 // A second entry into the game checks that the restored layout is also what gets
                 // saved and loaded.
                 yield return fws(false);
