@@ -225,7 +225,14 @@ namespace PassiveTree {
       LootCatalog.AffixDef sharedChance = LootCatalog.Find("weapon.extra-projectile-chance");
       ion(fireRate != null && extraBolts != null && boltChance != null, "all three crossbow affix definitions load from real catalogue", ref check);
       // The later checks dereference all three rows, so the test stops here if any failed to load.
-      if (fireRate == null || extraBolts == null || boltChance == null) yield break;
+      if (fireRate == null || extraBolts == null || boltChance == null) {
+        Clear(p);
+        Rows(Array.Empty<Mod>());
+        p.SetGhostMode(false);
+        Line("  crossbow-affixes535: " + (check.bad == 0 ? "OK" : check.bad + " problem(s)"));
+        Line("  errors: " + ErrStop());
+        yield break;
+      }
       foreach (LootCatalog.AffixDef def in new LootCatalog.AffixDef[] { fireRate, extraBolts, boltChance }) {
         // Each row must fit the crossbow at item level 150 and fit neither the bow nor the sword.
         ion(def.Fits(ItemTags.Of(crossbow), 150) && !def.Fits(ItemTags.Of(bow), 150) && !def.Fits(ItemTags.Of(sword), 150), def.Id + ": eligible on crossbows only", ref check);
