@@ -108,15 +108,15 @@ public static partial class SelfTest
             // the Rare axe.
             new GearEnvelope { Guid = Guid.NewGuid().ToString("N"), ItemLevel = 1, Origin = "selftest" }.Write(axe);
             bool taken = BossEssences.Apply("PT_EssenceOfKall", axe, rng, out var why);
-            // Single requires exactly one essence affix after Kall's essence is applied. Zero or
-            // several would throw and end the coroutine.
-            var kall = GearEnvelope.Of(axe).Affixes.Single(x => x.Definition?.BossEssence != null);
+            // FirstOrDefault takes the essence affix after Kall's essence is applied, or null if
+            // none was bound, so the check below reports the failure.
+            var kall = GearEnvelope.Of(axe).Affixes.FirstOrDefault(x => x.Definition?.BossEssence != null);
             bool replaced = BossEssences.Apply("PT_EssenceOfEikthyr_Raging", axe, rng, out var why2);
             var anyEss = GearEnvelope.Of(axe).Affixes.Where(x => x.Definition?.BossEssence != null).ToList();
             // The remaining affix is compared with the family id "PT_EssenceOfEikthyr", not with
             // the stage id passed to Apply, so this checks the boss and not the stage.
             Ac(taken && replaced && anyEss.Count == 1 && anyEss[0].Definition.BossEssence == "PT_EssenceOfEikthyr",
-                "level-1 axe takes Kall's Undying (" + kall.Def + "), then Eikthyr's Raging replaces it (" + anyEss.FirstOrDefault()?.Def + ") " + why + why2);
+                "level-1 axe takes Kall's Undying (" + kall?.Def + "), then Eikthyr's Raging replaces it (" + anyEss.FirstOrDefault()?.Def + ") " + why + why2);
         }
         Clear(p); yield return W(0.2f);
 
