@@ -48,7 +48,7 @@ public static partial class SelfTest
         bool _curseRuneSignHidden = GemLooks.IsHidden("rune-aura");
         try
         {
-            if (_cursedgb == null) { SelfTest.Ac(false, "no target for curse marks"); yield break; }
+            if (_cursedgb == null) { SelfTest.Ac(false, "no target for curse marks"); SelfTest.Line("  cursemarks: " + SelfTest.acBad + " FAIL(s); errors: " + SelfTest.ErrStop()); yield break; }
             // Only gems with a MarkEffect draw a mark, so their count is the number of marks the
             // check after the wait must find.
             string[] _gemCurses = GemCatalog.All.Where(g => g.MarkEffect != null).Select(g => g.Key).ToArray();
@@ -145,7 +145,7 @@ public static partial class SelfTest
         Character _a = GbFoe(p, 4f, -1.5f), _t = GbFoe(p, 4f, 1.5f);
         yield return SelfTest.W(0.6f);
         // An early exit still writes the summary line, so the step always reports.
-        if (_a == null || _t == null) { Ac(false, "no greydwarfs"); Line("  curses1203: " + acBad + " FAIL(s); errors: " + SelfTest.ErrStop()); yield break; }
+        if (_a == null || _t == null) { Ac(false, "no greydwarfs"); GbKill(_a, _t); Rows(); Line("  curses1203: " + acBad + " FAIL(s); errors: " + SelfTest.ErrStop()); yield break; }
 
         // Each curse stores its own value on the cursed greydwarf only.
         PassiveTree.Gems.Curses.TestStore(_a, _cid, "curse-elements", -0.3f, 60f);
@@ -277,7 +277,7 @@ public static partial class SelfTest
                  < 0.01f && PassiveTree.Gems.Curses.BreakTaken(_t) == 1f,
             $"Shattered Mail: break taken x{PassiveTree.Gems.Curses.BreakTaken(_a):0.##}, twin x{PassiveTree.Gems.Curses.BreakTaken(_t):0.##}");
         // Unlike the first step, there is no finally block here. The three greydwarfs are removed
-        // and Rows() is called only when the step reaches this line.
+        // and Rows() is called here, or on the early exit when a greydwarf fails to spawn.
         GbKill(_a, _t, _cgb); Rows();
 
         Line("  curses1203: " + acBad + " FAIL(s); errors: " + SelfTest.ErrStop());
