@@ -275,6 +275,8 @@ namespace PassiveTree
                             Ac(added == 1 && icon == "ore-copper", string.Format("t2341 a received mark is noted and its pin wears the icon: added {0}, icon {1}", added, icon ?? AgNone));
                             map.RemovePin(pin);
                         }
+                        p.SetGodMode(false);
+                        Rows(Array.Empty<Mod>());
                         Line("  inbox1117c: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
                         // Returning false ends the run, and the summary line is printed last.
                         return false;

@@ -236,6 +236,8 @@ public static partial class SelfTest
             Ac(added == 1 && icon == "ore-copper", $"t2341 a received mark is noted and its pin wears the icon: added {added}, icon {icon ?? AgNone}");
             map.RemovePin(pin);
         }
+        p.SetGodMode(false);
+        Rows();
         Line("  inbox1117c: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
     }
 }
