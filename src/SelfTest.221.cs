@@ -132,7 +132,7 @@ namespace PassiveTree
                 // average then stays 0 and the check fails.
                 animMax /= Mathf.Max(1, animN);
                 // For example, a wind-up peak of 1.2 passes only if the spin average is below 0.8.
-                Ac(animMin > animMax * 1.5f, $"attack speed only in the spin: wind-up at the clip's pace {animMin:0.##}, the spin {animMax:0.##} (×{Cyclone.SpeedMore})");
+                Ac(animN > 0 && animMin > animMax * 1.5f, $"attack speed only in the spin: wind-up at the clip's pace {animMin:0.##}, the spin {animMax:0.##} (×{Cyclone.SpeedMore})");
                 wind /= Mathf.Max(1, nWind); far /= Mathf.Max(1, nFar);
                 Ac(nWind > 0 && nFar > 0 && far > wind * LumShare, $"the spin keeps its pace turn after turn: {wind:0.##} in the first second, {far:0.##} in the last");
                 var spent = stam0 - p.GetStamina();
