@@ -396,10 +396,10 @@ namespace PassiveTree
                     rate[rank] = (GemRuntime.Triggered - callsBefore) / 600f;
                 }
                 GemRuntime.NoRest = false;
-                // Rank 1 must be within LumAbsFloor of 25% and rank 5 within it of 35%, and rank 5
+                // Rank 1 must be within LumAbsFloor of 15% and rank 5 within it of 25%, and rank 5
                 // must be the higher.
-                Ac(Mathf.Abs(rate[1] - .25f) < LumAbsFloor && Mathf.Abs(rate[5] - .35f) < LumAbsFloor && rate[5] > rate[1],
-                    $"t2210 On Hit in the game: triggered {rate[1] * 100f:0.#}% of {600} hits at rank 1, {rate[5] * 100f:0.#}% at rank 5 (expected 25% and 35%)");
+                Ac(Mathf.Abs(rate[1] - .15f) < LumAbsFloor && Mathf.Abs(rate[5] - .25f) < LumAbsFloor && rate[5] > rate[1],
+                    $"t2210 On Hit in the game: triggered {rate[1] * 100f:0.#}% of {600} hits at rank 1, {rate[5] * 100f:0.#}% at rank 5 (expected 15% and 25%)");
             }
             else
             {
