@@ -76,8 +76,10 @@ namespace PassiveTree
             yield return W(0.3f);
             // The greyling keeps its Meadows home but is given the Mountain's level, so the check
             // shows armour follows the level, not the home land.
-            CreatureLevels.Set(small, BiomeLevels.Of(Heightmap.Biome.Mountain), BiomeLevels.Of(Heightmap.Biome.Meadows));
+            if (small != null) CreatureLevels.Set(small, BiomeLevels.Of(Heightmap.Biome.Mountain), BiomeLevels.Of(Heightmap.Biome.Meadows));
             yield return W(0.3f);
+            if (small == null) Ac(false, "Greyling: not spawned");
+            else
             {
                 float want = share * CreatureArmour.AtLevel(BiomeLevels.Of(Heightmap.Biome.Mountain)) * gDef;
                 float armour = small.GetBodyArmor();
@@ -92,10 +94,14 @@ namespace PassiveTree
             yield return W(0.3f);
             // Taming comes after the spawn and a wait, so the armour first given at spawn has to
             // be taken off, not merely never given.
-            tame.SetTamed(true);
+            if (tame != null) tame.SetTamed(true);
             yield return W(0.3f);
-            Ac(tame.GetBodyArmor() < 0.01f, $"a tamed wolf wears no creature armour: {tame.GetBodyArmor():0.##}");
-            ZNetScene.instance.Destroy(tame.gameObject);
+            if (tame == null) Ac(false, "Wolf: not spawned");
+            else
+            {
+                Ac(tame.GetBodyArmor() < 0.01f, $"a tamed wolf wears no creature armour: {tame.GetBodyArmor():0.##}");
+                ZNetScene.instance.Destroy(tame.gameObject);
+            }
             tame = null;
 
             // Armour on a blow of blunt and lightning: the blunt part is cut, the lightning part is not.
