@@ -66,6 +66,9 @@ namespace PassiveTree
             Check(it != null, "a rare iron sword made");
             if (it == null)
             {
+                Clear(p);
+                SelfTest.Line("  itemlink: " + bad + " problem(s)");
+                SelfTest.Line("  errors: " + SelfTest.ErrStop());
                 yield break;
             }
             id = ItemLinks.Share(it);
@@ -82,7 +85,7 @@ namespace PassiveTree
             })) && Rarity.Of(recv) == Rarity.Of(it);
             Check(id != null & copy, string.Format("link {0}: snapshot received {1}, same prefab, quality, custom data and rarity {2}", id, recv != null, copy));
             List<string> buf = Traverse.Create((object)Chat.instance).Field("m_chatBuffer").GetValue<List<string>>();
-            string line = ((buf != null) ? buf.LastOrDefault(new Func<string, bool>(s => s != null && s.StartsWith("pt:"))) : null);
+            string line = ((buf != null) ? buf.LastOrDefault(new Func<string, bool>(s => s != null && s.Contains("<link=\"pt:"))) : null);
             // In the logged text the zero-width characters are swapped for 0, 1 and | so they show
             // up.
             Check(line != null && line.Contains("<link=\"pt:" + id) && line.Contains("<color=#"), "chat line: " + ((line != null) ? line.Replace('\u200B', '0').Replace('\u200C', '1').Replace('\u200D', '|') : AgNone));
