@@ -20,6 +20,7 @@ namespace PassiveTree
         {
             ErrStart();
             int bad = 0;
+            void chk(bool pass, string what) { if (!pass) bad++; skf(pass, what); }
             var db = ObjectDB.instance;
 
             Clear(p); Rows();
@@ -37,12 +38,12 @@ namespace PassiveTree
             // a material is not equipment
             var stone = skg("Stone");
             bool inert = stone == null || !ItemAscension.CanApply("PT_BrandKall", stone, out _);
-            skf(inert, "t1937 a material is not equipment: Stone refused " + inert + " (expected True)");
+            chk(inert, "t1937 a material is not equipment: Stone refused " + inert + " (expected True)");
 
             // The Crackling Oil crafted through the same function the recipe uses, then
             // dropped through BonusDrop twice.
             var iv = InventoryGui.instance;
-            if (iv == null) skf(false, "t1933: no InventoryGui");
+            if (iv == null) chk(false, "t1933: no InventoryGui");
             else
             {
                 // The recipe the crafting screen holds is swapped for each case below. The finally
@@ -54,7 +55,7 @@ namespace PassiveTree
                     yield return W(0.3f);
                     {
                         var r = skk("PT_OilLightning");
-                        if (r == null) { skf(false, "t1933: no recipe for PT_OilLightning"); }
+                        if (r == null) { chk(false, "t1933: no recipe for PT_OilLightning"); }
                         else
                         {
                             iv.m_craftRecipe = r;
@@ -91,7 +92,7 @@ namespace PassiveTree
                             // Exact float equality is intended: the extras must carry the very
                             // values of the main copy, not recomputed ones.
                             bool same = n == 2 && extras.All(i => Brewing.Power(i) == power && Brewing.Keep(i) == keep);
-                            skf(power > 0f && keep > 0f && same, "t1933 extra Crackling Oil: main strength " + power.ToString("P0") + " duration " + keep.ToString("P0") +
+                            chk(power > 0f && keep > 0f && same, "t1933 extra Crackling Oil: main strength " + power.ToString("P0") + " duration " + keep.ToString("P0") +
                                 " crafter " + main?.m_crafterName + "; extras " + n + " (" + grounded.Count + " on the ground, pickup was " + pickupWas + "): " +
                                 string.Join(AgComma, extras.Select(i => i.m_stack + ":" + Brewing.Power(i) + ":" + Brewing.Keep(i) + ":" + i.m_crafterName)) + " (expected 2, same strength, duration and crafter, stacking)");
                             // Ownership is claimed before destroying, so the network scene removes
@@ -110,7 +111,7 @@ namespace PassiveTree
                         if (r == null) { Line("  SKIP t1933 " + file + ": no recipe"); continue; }
                         iv.m_craftRecipe = r;
                         var h = Crafting.CraftedCopy(iv, p);
-                        skf(h != null && h.m_crafterName == p.GetPlayerName() && h.m_crafterID == p.GetPlayerID(),
+                        chk(h != null && h.m_crafterName == p.GetPlayerName() && h.m_crafterID == p.GetPlayerID(),
                             "t1933 extra " + file + " " + r.m_item.gameObject.name + ": crafter " + (h?.m_crafterName ?? "-") + " (expected " + p.GetPlayerName() + ")");
                     }
                 }
@@ -153,7 +154,7 @@ namespace PassiveTree
                 // writes below would not stick.
                 if (sc == null || cc == null || !sc.m_nview.IsValid() || !cc.m_nview.IsOwner())
                 {
-                    skf(false, "t1979: smelter/vacuum chest not ready or chest not owned here");
+                    chk(false, "t1979: smelter/vacuum chest not ready or chest not owned here");
                 }
                 else
                 {
@@ -178,7 +179,7 @@ namespace PassiveTree
                         bool colored = bagged.Count > 0 && bagged.All(i => i.m_cheated);
                         // When the profile bypasses cheat checks, the case passes however the bar
                         // is marked.
-                        skf(bagged.Count > 0 && colored == cheat || PlayerProfile.s_bypassCheatChecks,
+                        chk(bagged.Count > 0 && colored == cheat || PlayerProfile.s_bypassCheatChecks,
                             "t1979 smelter s_cheated=" + mastered + ": bars in the vacuum chest " + bagged.Sum(i => i.m_stack) +
                             ", cheated " + colored + " (expected bars, " + cheat + ")");
                     }
