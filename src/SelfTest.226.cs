@@ -66,6 +66,7 @@ namespace PassiveTree
                 Ac(Equipped(p) != null, "a swing to build blows from: " + (Equipped(p)?.m_attackAnimation ?? AgNone));
 
                 Character f1 = Spawn(2f, 1, p, fwd);
+                foes.Add(f1);
                 yield return W(0.5f);
 
                 // Counters are snapshotted so later checks compare deltas rather than totals
@@ -104,6 +105,7 @@ namespace PassiveTree
 
                 // Two two-star foes raised in turn: the first sentinel is sent away
                 Character f2 = Spawn(3f, 3, p, fwd), f3 = Spawn(4f, 3, p, fwd);
+                foes.AddRange(new[] { f2, f3 });
                 yield return W(0.5f);
 
                 // Both foes are marked first, so each lethal blow below can raise one.
@@ -145,6 +147,7 @@ namespace PassiveTree
                 GemRuntime.SchemeChanged();
                 yield return W(0.4f);
                 Character f4 = Spawn(2f, 1, p, fwd);
+                foes.Add(f4);
                 yield return W(0.4f);
                 SwingAt(f4, LumClipMax, p, fwd);
                 yield return W(0.2f);
@@ -161,6 +164,7 @@ namespace PassiveTree
                 GemRuntime.SchemeChanged();
                 yield return W(0.4f);
                 Character f5 = Spawn(2f, 1, p, fwd);
+                foes.Add(f5);
                 yield return W(0.4f);
                 int offM = Dominate.Marks;
                 SwingAt(f5, LumClipMax, p, fwd);
