@@ -186,7 +186,8 @@ public static partial class SelfTest {
         // The player's position is restored even when the step throws.
         p.transform.position = saved;
       }
-      Y(refused && interior().Length == original.Length - removedNatural,
+      Y(refused && interior().Length == original.Length - removedNatural
+          + cleanup.Count(g => g != null && box.Contains(g.transform.position)),
           "t1857 occupied dungeon refuses reset before removing content");
 
       int yieldedInitFrames = 0;
