@@ -141,6 +141,8 @@ namespace PassiveTree
                     if (creature == null)
                     {
                         SelfTest.Line("  t1529: SKIP, the dummy is not a creature");
+                        dummy.GetComponent<ZNetView>()?.ClaimOwnership();
+                        ZNetScene.instance.Destroy(dummy);
                         // Leaving the loop skips both passes, since the second pass would meet the
                         // same prefab.
                         break;
