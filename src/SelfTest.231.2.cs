@@ -198,23 +198,26 @@ public static partial class SelfTest
             string.Format("alloys: anvil in front {0}, dust {1}/{2}, Mistwalker {3}", Near("PT_RunicAnvil"), CountOf("PT_AzuriteDust"), CountOf("PT_DivineAzuriteDust"), CountOf("SwordMistwalker")));
         var pieces = new List<Piece>();
         Piece.GetAllPiecesInRadius(p.transform.position, 6f, pieces);
-        // First throws if no runic anvil is within 6 metres; this runs after the check that the
-        // anvil exists.
-        var anvil = pieces.First(x => x != null && Utils.GetPrefabName(x.gameObject) == "PT_RunicAnvil").GetComponent<Container>();
-        var lastStage = RunicCraft.Anvil.Stages.Length - 1;
-        Ac(RunicCraft.Anvil.StageOf(anvil) == lastStage && RunicCraft.Anvil.UpgradeCost(anvil) == null && RunicCraft.Anvil.SlotsOf(anvil) == RunicCraft.Defs.SlotsByStage[lastStage],
-            string.Format("the kit's anvil is at the last stage: {0}, {1} slots", RunicCraft.Anvil.StageOf(anvil), RunicCraft.Anvil.SlotsOf(anvil)));
-        // The stage is written straight to the ZDO to lower the anvil, so the glyph kit must raise
-        // an anvil that is already standing.
-        anvil.m_nview.GetZDO().Set("pt.anvil.stage", 0);
-        Line("  glyphs: " + DevKits.RunKit(p, "glyphs"));
-        yield return W(0.4f);
-        Ac(RunicCraft.Anvil.StageOf(anvil) == lastStage, string.Format("an anvil already standing is raised too: stage {0}", RunicCraft.Anvil.StageOf(anvil)));
-        var around = new List<Piece>();
-        Piece.GetAllPiecesInRadius(p.transform.position, 6f, around);
-        // Exactly one anvil must be near, proving the glyph kit reuses the standing anvil rather
-        // than placing a second.
-        Ac(around.Count(x => x != null && Utils.GetPrefabName(x.gameObject) == "PT_RunicAnvil") == 1, "glyphs: the same anvil is used, no second one");
+        // The anvil is null if no runic anvil is within 6 metres; the check above has already
+        // recorded that, so the anvil checks below are skipped.
+        var anvil = pieces.FirstOrDefault(x => x != null && Utils.GetPrefabName(x.gameObject) == "PT_RunicAnvil")?.GetComponent<Container>();
+        if (anvil != null)
+        {
+            var lastStage = RunicCraft.Anvil.Stages.Length - 1;
+            Ac(RunicCraft.Anvil.StageOf(anvil) == lastStage && RunicCraft.Anvil.UpgradeCost(anvil) == null && RunicCraft.Anvil.SlotsOf(anvil) == RunicCraft.Defs.SlotsByStage[lastStage],
+                string.Format("the kit's anvil is at the last stage: {0}, {1} slots", RunicCraft.Anvil.StageOf(anvil), RunicCraft.Anvil.SlotsOf(anvil)));
+            // The stage is written straight to the ZDO to lower the anvil, so the glyph kit must raise
+            // an anvil that is already standing.
+            anvil.m_nview.GetZDO().Set("pt.anvil.stage", 0);
+            Line("  glyphs: " + DevKits.RunKit(p, "glyphs"));
+            yield return W(0.4f);
+            Ac(RunicCraft.Anvil.StageOf(anvil) == lastStage, string.Format("an anvil already standing is raised too: stage {0}", RunicCraft.Anvil.StageOf(anvil)));
+            var around = new List<Piece>();
+            Piece.GetAllPiecesInRadius(p.transform.position, 6f, around);
+            // Exactly one anvil must be near, proving the glyph kit reuses the standing anvil rather
+            // than placing a second.
+            Ac(around.Count(x => x != null && Utils.GetPrefabName(x.gameObject) == "PT_RunicAnvil") == 1, "glyphs: the same anvil is used, no second one");
+        }
         ClearStations();
         Clear(p);
         yield return W(0.4f);
