@@ -213,7 +213,8 @@ namespace PassiveTree
       var offCase = PassiveTree.UI.ShortNumber.Of(1561d);
       Ok(offCase == "1,561" || offCase == "1\u00A0561", "switch off, the game's language: «" + offCase + "»");
       Plugin.ShortNumbers.Value = true;
-      Same(PassiveTree.UI.ShortNumber.Of(1561d).Replace(",", "."), "1.5k".Replace(",", "."), "switch on again");
+      var onCase = PassiveTree.UI.ShortNumber.Of(1561d);
+      Ok(onCase == "1.5k" || onCase == "1,5к", "switch on again: «" + onCase + "»");
       // Every setting this test changes is saved first and written back at the end.
       var healthAuto = Plugin.EnemyHealthNumbers.Value;
       var armourShow = Plugin.EnemyArmourNumbers.Value;
