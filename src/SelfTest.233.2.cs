@@ -71,9 +71,9 @@ public static partial class SelfTest {
         // have a known reference.
         LootSystem.DropRateEntry.Value = 1f; LootSystem.CurrencyRateEntry.Value = 1f;
         LootSystem.GemRateEntry.Value = 1f;
-        // fails starts at zero and is only read for the summary line, so that line depends on
-        // nothing above adding to it.
-        fails = 0;
+        // fails starts at zero and takes the count of failed assertions, reset here, for the
+        // summary line.
+        fails = 0; acBad = 0;
         // Each Kills call gets its own number (1, 2, 3 and so on), so no two measurements share a
         // number; keep new ones distinct.
         var baseC = Kills("creature", 1); var baseX = Kills("chest", 2);
@@ -173,6 +173,7 @@ public static partial class SelfTest {
         LootSystem.GemRateEntry.Value = saveGem;
         LootSystem.CurrencyRateEntry.Value = saveCur; LootSystem.DropRateEntry.Value = saveDrop;
         foreach (var (entry, value) in saved) entry.Value = value;
+        fails = acBad;
         Line(fails == 0 ? "ALL PASS" : fails + " FAIL");
         // settings window page, for the screenshots
         TreeWindow.Ensure();
