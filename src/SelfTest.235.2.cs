@@ -67,7 +67,7 @@ namespace PassiveTree
       s = HallMapWindow.Session;
       int now = kinds.Sum(k => Have(p, "PT_HallRoom_" + k + "_Ash"));
       Ac(s.Board.Cells.Count == open.Count && now == after &&
-        s.Version == pso.Version,
+        pso != null && s.Version == pso.Version,
         "a duplicate txn is answered from the log: nothing twice, nothing back");
 
       var side = FreeOpen(s.Board);
@@ -265,7 +265,7 @@ namespace PassiveTree
       yield return Until(() => gotAns, 4f);
       Ac(!HallMapItems.HeldAnywhere(Player.m_localPlayer) &&
         InventoryGui.instance.m_dragItem == null && gotAns && !okAns &&
-        HallMapWindow.Session.Map?.Id == mp.Id, "the map cannot be taken: " +
+        mp != null && HallMapWindow.Session.Map?.Id == mp.Id, "the map cannot be taken: " +
         "clicks leave the cursor and bag empty of it, the server refuses " +
         "an «extract» RPC");
       HallMapClient.Send(g, HallMapServer.Op.Pack, "pdup", -1, 0, 0, "", 0, null);

@@ -104,7 +104,7 @@ namespace PassiveTree
             yield return W(1f);
             s = HallMapWindow.Session;
             var d2 = con();
-            Ac(s.Board.Cells.Count == route.Count && d2 == d1 && s.Version == before.Version,
+            Ac(s.Board.Cells.Count == route.Count && d2 == d1 && before != null && s.Version == before.Version,
                "a duplicate txn is answered from the log: nothing twice, nothing back");
 
             // A second editor's action, one step behind: refused, the room comes back.
@@ -279,7 +279,7 @@ namespace PassiveTree
             // answer with ok false and the same map Id still in the session.
             HallMapClient.Send(g, HallMapServer.Op.Extract, "", -1, 0, 0, "", 0, (ok, why, session) => { gotAns = true; okAns = ok; });
             yield return Until(() => gotAns, 4f);
-            Ac(!HallMapItems.HeldAnywhere(Player.m_localPlayer) && InventoryGui.instance.m_dragItem == null && gotAns && !okAns && HallMapWindow.Session.Map?.Id == map.Id,
+            Ac(!HallMapItems.HeldAnywhere(Player.m_localPlayer) && InventoryGui.instance.m_dragItem == null && gotAns && !okAns && map != null && HallMapWindow.Session.Map?.Id == map.Id,
                "the map cannot be taken: clicks leave the cursor and bag empty of it, the server refuses an «extract» RPC");
             // Replays after packing: a Pack under txn "pdup", a NewBoard, and a Take at the first
             // plan cell. For plan[0] = "2,5,…" the Take targets column 2, row 5; it falls back to
