@@ -59,7 +59,7 @@ public static partial class SelfTest
         h.Want(deathward.About != null && deathward.About.Contains(links.ToString()) && deathward.About.IndexOf('{') < 0,
             "the modifier's text says how many: " + deathward.About);
         var rel = ModifierTuning.DeathwardRelink;
-        h.Want(Mathf.Approximately(rel.Default, 25f) && deathward.About.Contains("25"),
+        h.Want(Mathf.Approximately(rel.Default, 25f) && deathward.About != null && deathward.About.Contains("25"),
             "the relink time defaults to 25 s and the text says it: " + rel.Default);
         // A zero relink wait lets freed places refill at once in the early stages; the wait stage
         // later sets 3 s.
