@@ -163,8 +163,8 @@ namespace PassiveTree
                     var visibleLeft = label.textBounds;
                     if (visibleLeft.size.x <= 0f) continue;
                     float left = RectTransformUtility.WorldToScreenPoint(cam, label.rectTransform.TransformPoint(visibleLeft.min)).x;
-                    float right = r.yMax;
-                    if (left < -1f || right > Screen.height + 1f)
+                    float right = RectTransformUtility.WorldToScreenPoint(cam, label.rectTransform.TransformPoint(visibleLeft.max)).x;
+                    if (left < -1f || right > Screen.width + 1f)
                     {
                         // Each entry names the parent and label, the trimmed text and its left x,
                         // and the report shows at most six of them.
