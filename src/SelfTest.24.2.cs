@@ -394,6 +394,7 @@ namespace PassiveTree
                 p = Player.m_localPlayer;
                 if (p == null)
                 {
+                    Time.timeScale = 1f;
                     yield break;
                 }
 
@@ -550,7 +551,7 @@ namespace PassiveTree
             }
 
             // Reset after the loop, however it ended by time, phase or status; an early yield
-            // break when the player is gone skips it.
+            // break when the player is gone resets it first.
             Time.timeScale = 1f;
         }
 
