@@ -21,7 +21,10 @@ namespace PassiveTree
             run.bad = 0;
             // Class keys are removed before the tree is taken off so the run starts with no class
             // chosen and no barrel stored; the keys are copied to a list first because the
-            // dictionary cannot change while it is being enumerated.
+            // dictionary cannot change while it is being enumerated. The finally block puts them
+            // back from savedCustom.
+            var savedCustom = run.p.m_customData.Where(kv => kv.Key.StartsWith("pt.class.") || kv.Key == "pt.sub.active"
+                || kv.Key == "pt.meadjarl.barrel").ToList();
             foreach (var key in run.p.m_customData.Keys.Where(k => k.StartsWith("pt.class.")).ToList())
                 run.p.m_customData.Remove(key);
             run.p.m_customData.Remove("pt.sub.active");
@@ -39,6 +42,13 @@ namespace PassiveTree
             // The count leaves out the root node, which is always allocated, so a bare tree
             // reports 0.
             Line(string.Format("  the character's own rows (tree {0} nodes): {1}", allocated.Count - 1, RowSummary()));
+            string gate = null;
+            bool gateWas = false;
+            EnvMan env = null;
+            bool envDebug = false;
+            float envTime = 0.5f;
+            try
+            {
             progress.Allocated.Clear();
             // The root stays allocated on the stripped tree; every other node is removed, so each
             // section measures only the rows it sets itself.
@@ -54,10 +64,10 @@ namespace PassiveTree
             var def = Subclasses.Find("asc-mead-reaver");
             // When the class definition is missing, the gate falls back to the "class." name so
             // the gate can still be opened and restored.
-            var gate = def != null ? Subclasses.GateOf(def) : "class.asc-mead-reaver";
+            gate = def != null ? Subclasses.GateOf(def) : "class.asc-mead-reaver";
             // The gate's prior state is kept and put back in the finally block, so the test leaves
             // the link as it found it.
-            var gateWas = Link.Allowed(gate);
+            gateWas = Link.Allowed(gate);
             // The gate is closed and then opened, so one check shows that Usable follows the gate
             // both ways; the gate ends open for the rest of the run.
             Link.Allow(gate, false);
@@ -90,9 +100,9 @@ namespace PassiveTree
             // The skill roll is pinned so damage numbers repeat between throws and ratio checks
             // such as x1.5 hold within their small tolerances.
             PinSkillRoll();
-            var env = EnvMan.instance;
-            bool envDebug = env != null && env.m_debugTimeOfDay;
-            float envTime = env != null ? env.m_debugTime : 0.5f;
+            env = EnvMan.instance;
+            envDebug = env != null && env.m_debugTimeOfDay;
+            envTime = env != null ? env.m_debugTime : 0.5f;
             // Time of day is fixed at midday with clear weather so shots look the same on every
             // run; the old debug values are kept for the restore.
             if (env != null)
@@ -107,11 +117,9 @@ namespace PassiveTree
             yield return run.Setup();
             yield return W(2.5f);
 
-            // Everything from here to the end of the try touches the tree, the gate or the
-            // environment, so the finally block puts those back even when a section throws or the
-            // coroutine is stopped.
-            try
-            {
+            // Everything from the stripped tree to the end of the try touches the tree, the gate or
+            // the environment, so the finally block puts those back even when setup or a section
+            // throws or the coroutine is stopped.
                 // --- Bottle in Hand ---
                 Rows(new[] { Flag(Stat.BottleInHand) });
                 // Each section resets MeadJarl so counters and held state from earlier sections
@@ -1033,8 +1041,14 @@ namespace PassiveTree
                 progress.DebugNodes.Clear();
                 foreach (var key in debugNodes)
                     progress.DebugNodes.Add(key);
+                // The barrel the run filled is emptied, and the character's own class keys and
+                // barrel are put back.
+                run.p.m_customData.Remove("pt.meadjarl.barrel");
+                foreach (var kv in savedCustom)
+                    run.p.m_customData[kv.Key] = kv.Value;
                 progress.AfterChange();
-                Link.Allow(gate, gateWas);
+                if (gate != null)
+                    Link.Allow(gate, gateWas);
                 if (env != null)
                 {
                     env.m_debugTimeOfDay = envDebug;
@@ -1048,7 +1062,6 @@ namespace PassiveTree
             // This cleanup sits after the finally block, so it runs only when the run finishes
             // normally.
             MeadJarl.Reset();
-            run.p.m_customData.Remove("pt.meadjarl.barrel");
             Clear(run.p);
             Rows(Array.Empty<Mod>());
             Line("  meadjarl: " + (run.bad == 0 ? "OK" : run.bad + " problem(s)"));
