@@ -54,7 +54,7 @@ namespace PassiveTree
                     name, back.m_shared != prefabShared ? "its own copy" : "the prefab's",
                     droppedOwnCopy ? "a copy" : "the prefab's", chain, immob));
                 // Each weapon is checked only for the proc it was chosen for.
-                Fail(name == procName ? chain > 0f : immob > 0f, name + " keeps its proc after pickup", ref g);
+                Fail((name != procName || chain > 0f) && (name != immobName || immob > 0f), name + " keeps its proc after pickup", ref g);
             }
             Clear(p);
 

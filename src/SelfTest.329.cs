@@ -101,8 +101,8 @@ namespace PassiveTree
                     float immobilize = WeaponProcs.Immobilize(picked, false);
                     SelfTest.Line(string.Format("  {0}: picked item carries {1} of the shared data (drop had {2}); chain {3:0.##}, immobilize {4:0.##}", weaponName, (object)picked.m_shared != (object)prefabShared ? "its own copy" : "the prefab's", droppedHadCopy ? "a copy" : "the prefab's", chain, immobilize));
                     // The proc that is checked depends on which slot the name came from; a weapon
-                    // found for both slots is tested for chain both times.
-                    SelfTest.Check(weaponName == chainWeapon ? chain > 0f : immobilize > 0f, weaponName + " keeps its proc after pickup", ref tally);
+                    // found for both slots is tested for both procs.
+                    SelfTest.Check((weaponName != chainWeapon || chain > 0f) && (weaponName != immobilizeWeapon || immobilize > 0f), weaponName + " keeps its proc after pickup", ref tally);
                 }
             }
 
