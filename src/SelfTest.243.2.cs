@@ -70,7 +70,7 @@ public static partial class SelfTest
             "common gear and plain materials are not bought");
         // The Confirm flag decides whether a sale needs a second click; the window tests below
         // expect exactly this split.
-        Ac(MerchantSale.Of(p, rare).Confirm && MerchantSale.Of(p, unique).Confirm
+        Ac(MerchantSale.Of(p, rare).Confirm && MerchantSale.Of(p, unique)?.Confirm == true
            && MerchantSale.Of(p, gem).Confirm && MerchantSale.Of(p, rune6).Confirm
            && !MerchantSale.Of(p, magic).Confirm && !MerchantSale.Of(p, rune1).Confirm,
             "rare, unique, gems and the best currency ask twice; magic and lower currency once");
@@ -125,7 +125,7 @@ public static partial class SelfTest
         NoMobs(spot);
         Ac(ragn != null, "Ragn placed");
         // Everything after this needs Ragn, so the test stops here after clearing the player.
-        if (ragn == null) { Clear(p); yield break; }
+        if (ragn == null) { Selnotix.Api.QuickStack.Unlock("selftest.sell"); Clear(p); ErrStop(); yield break; }
         yield return W(2f);
 
         Vector3 counter = ragn.Counter;
