@@ -45,7 +45,13 @@ namespace PassiveTree {
             NoMobs(at);
             // Without a stall nothing below can run, so the player is cleared before leaving
             // early.
-            if(stall==null){Clear(p);yield break;}
+            if(stall==null){
+              Tunables.TestSet("ragn.discover",null);
+              p.m_knownMaterial.Clear();
+              foreach(var n in known)p.m_knownMaterial.Add(n);
+              Clear(p);
+              yield break;
+            }
             // facing the player
             yield return W(2f);
 
