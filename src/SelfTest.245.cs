@@ -37,7 +37,7 @@ namespace PassiveTree
                 yield return IntoMirror(p);
                 var room = MirrorRoom.Active;
                 Ac(room != null && glass != null, "stepped through a Looking-Glass");
-                if (room == null) { yield break; }
+                if (room == null || glass == null) { yield break; }
                 // The boss is held for the duration of the check.
                 var fight = room.GetComponent<MirrorFight>();
                 if (fight != null) { fight.enabled = false; }
