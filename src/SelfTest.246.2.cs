@@ -43,15 +43,15 @@ namespace PassiveTree
         Graphics.Blit(sprite.texture, temp);
         var prev = RenderTexture.active; RenderTexture.active = temp;
         var tex = new Texture2D((int)r.width, (int)r.height, TextureFormat.ARGB32, false);
-        // textureRect has its origin at the bottom left while ReadPixels is given a flipped y
-        // here, so y becomes height - y - rectHeight; on a 512-high atlas a rect at y=0 with
-        // height 64 is read from y=448.
-        tex.ReadPixels(new Rect(r.x, sprite.texture.height - r.y - r.height, r.width, r.height), 0, 0);
+        // textureRect and ReadPixels both have their origin at the bottom left, so the rect's y is
+        // used as it is; on a 512-high atlas a rect at y=0 with height 64 is read from y=0.
+        tex.ReadPixels(new Rect(r.x, r.y, r.width, r.height), 0, 0);
         tex.Apply();
         // Restores the previous active render target before releasing the temporary one, so later
         // rendering does not draw into a released texture.
         RenderTexture.active = prev; RenderTexture.ReleaseTemporary(temp);
         System.IO.File.WriteAllBytes(ntBase + "-icon-" + name + ".png", tex.EncodeToPNG());
+        UnityEngine.Object.Destroy(tex);
       }
       foreach (var call in StarterStaves.Calls)
         {
