@@ -376,7 +376,7 @@ namespace PassiveTree
                             abal.want = L.Id("settings.reserved-eitr.name", "Show reserved eitr");
                             TextMeshProUGUI node = content.GetComponentsInChildren<TextMeshProUGUI>(true)
                                 .FirstOrDefault(abal.sqh);
-                            SelfTest.fzd(node != null && Plugin.HudReservedEitr.Value, $"settings: \"{abal.want}\" {(node != null ? "found" : "missing")}, on by default {(bool)Plugin.HudReservedEitr.DefaultValue}", ref abak);
+                            SelfTest.fzd(node != null && (bool)Plugin.HudReservedEitr.DefaultValue, $"settings: \"{abal.want}\" {(node != null ? "found" : "missing")}, on by default {(bool)Plugin.HudReservedEitr.DefaultValue}", ref abak);
 
                             // Scroll the checkbox into the middle of the view.
                             ScrollRect scroll = abat.Field("scroll").GetValue<ScrollRect>();
@@ -545,10 +545,11 @@ namespace PassiveTree
             private bool StartFight()
             {
                 // The minions fight the staff's opponent, placed ahead of them, for up to 20 seconds.
-                abbn = SelfTest.Mob(p, abay, abbl[0].transform.position + abao * 6f);
+                Character lead = abbl.FirstOrDefault(c => c != null && !c.IsDead());
+                abbn = SelfTest.Mob(p, abay, (lead != null ? lead.transform.position : p.transform.position) + abao * 6f);
                 abbo = abbn != null ? abbn.GetMaxHealth() : 0f;
-                ItemDrop.ItemData weapon = (abbl[0] as Humanoid)?.GetCurrentWeapon();
-                SelfTest.Line($"    {Utils.GetPrefabName(abbl[0].gameObject)}: {abbl[0].GetMaxHealth():0} hp, weapon {(weapon != null ? weapon.m_shared.m_damages.GetTotalDamage() : 0f):0} x damage factor {EnemyDifficulty.DamageFactor(abbl[0]):0.00}, +{CreatureBonuses.DamageIncrease(abbl[0]) * 100f:0}% damage; {abay} {abbo:0} hp, damage factor {(abbn != null ? EnemyDifficulty.DamageFactor(abbn) : 0f):0.00}");
+                ItemDrop.ItemData weapon = lead != null ? (lead as Humanoid)?.GetCurrentWeapon() : null;
+                if (lead != null) SelfTest.Line($"    {Utils.GetPrefabName(lead.gameObject)}: {lead.GetMaxHealth():0} hp, weapon {(weapon != null ? weapon.m_shared.m_damages.GetTotalDamage() : 0f):0} x damage factor {EnemyDifficulty.DamageFactor(lead):0.00}, +{CreatureBonuses.DamageIncrease(lead) * 100f:0}% damage; {abay} {abbo:0} hp, damage factor {(abbn != null ? EnemyDifficulty.DamageFactor(abbn) : 0f):0.00}");
                 // Kill time stays at -1 unless the opponent dies; the result text uses that to
                 // choose between "killed in" and "took %".
                 abbp = Time.time; abbq = -1f; abbr = false;
