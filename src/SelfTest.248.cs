@@ -299,6 +299,9 @@ namespace PassiveTree
                     kept?.Def == poison.Id && kept.Tier == rolled.Tier && kept.Mods[0].Rolled == rolled.Mods[0].Rolled,
                     rolled.Tier, ref tally);
                 Line("ranged speed and spear pools: " + (tally.bad == 0 ? "OK" : tally.bad.ToString() + " problem(s)"));
+                Clear(p);
+                Rows(Array.Empty<Mod>());
+                Line("  errors: " + ErrStop());
                 // Ends the coroutine after its own summary, so the sword and belt checks below run
                 // only when rangedPoolsOnly is false.
                 yield break;
