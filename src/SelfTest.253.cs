@@ -29,11 +29,10 @@ namespace PassiveTree
         /// <summary>
         /// Runs the bag and tree checks in a fixed order. The Tab presses come first, with the tree
         /// open throughout, and the class-plaque checks follow, after the bag is hidden. Failures
-        /// go through Check, and the final line reports the local bad count.
+        /// go through Check, and the final line reports the bad count that Check adds to.
         /// </summary>
         private static IEnumerator FixUi1108Step(Player p)
         {
-            int bad;
             ErrStart();
             bad = 0;
             Clear(p);
