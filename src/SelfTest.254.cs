@@ -233,6 +233,8 @@ namespace PassiveTree
             // Alive still runs on and only counts the failed expectation.
             if (sheet == null)
             {
+                inventory.Hide();
+                Gear.Module.Compact = wasCompact;
                 Line("  errors: " + ErrStop());
                 yield break;
             }
@@ -250,7 +252,7 @@ namespace PassiveTree
             yield return Shot("fold-1-unfolded", 0.4f);
 
             // One press on the tab folds the window.
-            button.onClick.Invoke();
+            button?.onClick.Invoke();
             yield return W(1f);
             var folded = ScreenRect(sheet.Panel);
             var cells = sheet.ShownCells().ToList();
@@ -300,9 +302,9 @@ namespace PassiveTree
             Expect(outside == 0,
                 $"folded: cells outside the panel or the screen {outside} {string.Join(AgComma, lost)} (expected 0)", ref bad);
             // A tab with xMin below 0 has been pushed off the left screen edge.
-            Expect(button.gameObject.activeInHierarchy
+            Expect(button != null && button.gameObject.activeInHierarchy
                 && ScreenRect(button.transform as RectTransform).xMin >= 0,
-                $"fold tab still on screen at {R(ScreenRect(button.transform as RectTransform))}", ref bad);
+                $"fold tab still on screen at {(button != null ? R(ScreenRect(button.transform as RectTransform)) : AgNone)}", ref bad);
             // These slot positions are only logged for inspection; no check depends on them.
             foreach (var s in new[] { Gear.Slot.Helmet, Gear.Slot.Belt, Gear.Slot.Trinket, Gear.Slot.Food0,
                                       Gear.Slot.Potion0, Gear.Slot.Tool0, Gear.Slot.Tool4 })
@@ -318,11 +320,18 @@ namespace PassiveTree
             // The folded width must come back within 3 px.
             sheet = Gear.Module.CurrentSheet;
             Expect(sheet != null && Gear.Module.Compact && sheet.DollAsleep && Mathf.Abs(ScreenRect(sheet.Panel).width - folded.width) < 3f,
-                $"reopened inventory stays folded: compact {Gear.Module.Compact}, doll asleep {sheet?.DollAsleep}, width {ScreenRect(sheet.Panel).width:0} (expected {folded.width:0})", ref bad);
+                $"reopened inventory stays folded: compact {Gear.Module.Compact}, doll asleep {sheet?.DollAsleep}, width {(sheet != null ? ScreenRect(sheet.Panel).width : 0f):0} (expected {folded.width:0})", ref bad);
+            if (sheet == null)
+            {
+                inventory.Hide();
+                Gear.Module.Compact = wasCompact;
+                Line("  errors: " + ErrStop());
+                yield break;
+            }
             yield return Shot("fold-3-reopened", 0.4f);
 
             // Back to the same places as before, same sizes, the same pose.
-            sheet.FoldButton.onClick.Invoke();
+            sheet.FoldButton?.onClick.Invoke();
             yield return W(1.5f);
             var unfolded2 = ScreenRect(sheet.Panel);
             var helmet = ScreenRect(sheet.CellRect(Gear.Slot.Helmet));
