@@ -164,10 +164,13 @@ namespace PassiveTree
                 a.Check(BerserkerFx.Shown > shown, string.Format("cues shown here {0} (routed to everybody by the same call)", BerserkerFx.Shown - shown));
                 // A blow far above the Greyling's health, unblockable and undodgeable, removes the
                 // target before cleanup.
-                var kill = new HitData { m_point = target.GetCenterPoint(), m_dir = Vector3.down, m_blockable = false, m_dodgeable = false };
-                kill.m_damage.m_blunt = 1e6f;
-                kill.SetAttacker(a.p);
-                target.Damage(kill);
+                if (target != null)
+                {
+                    var kill = new HitData { m_point = target.GetCenterPoint(), m_dir = Vector3.down, m_blockable = false, m_dodgeable = false };
+                    kill.m_damage.m_blunt = 1e6f;
+                    kill.SetAttacker(a.p);
+                    target.Damage(kill);
+                }
             }
             // Cleanup also runs when the target never appeared, so pinned rolls and ability state
             // never leak into later tests.

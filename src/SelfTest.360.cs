@@ -252,16 +252,19 @@ public static partial class SelfTest {
             run.Check(BerserkerFx.Shown > cues, string.Format("cues shown here {0} (routed to everybody by the same call)", BerserkerFx.Shown - cues));
             // Finishes the Greyling with an unblockable, undodgeable blunt hit credited to this
             // player, instead of destroying the object directly.
-            HitData hitData = new HitData
+            if (target != null)
             {
-                m_point = target.GetCenterPoint(),
-                m_dir = Vector3.down,
-                m_blockable = false,
-                m_dodgeable = false
-            };
-            hitData.m_damage.m_blunt = 1000000f;
-            hitData.SetAttacker(run.p);
-            target.Damage(hitData);
+                HitData hitData = new HitData
+                {
+                    m_point = target.GetCenterPoint(),
+                    m_dir = Vector3.down,
+                    m_blockable = false,
+                    m_dodgeable = false
+                };
+                hitData.m_damage.m_blunt = 1000000f;
+                hitData.SetAttacker(run.p);
+                target.Damage(hitData);
+            }
         }
 
         // Unpins the skill roll and resets Rage and Berserker before the report, then clears the
