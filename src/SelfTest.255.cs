@@ -83,9 +83,9 @@ namespace PassiveTree {
       // Load rebuilds each drop's item data from its network object, so the checks read the stored
       // values rather than in-memory state.
       foreach (var drop in created) drop.Load();
-      // Portions are the inventory items, minus those whose drop prefab name starts with
-      // Hud.PREFIX, plus the items of the new drops.
-      var portions = p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab == null || !i.m_dropPrefab.name.StartsWith(Hud.PREFIX)).Concat(created.Select(d => d.m_itemData)).ToArray();
+      // Portions are the inventory items of the recipe's output, minus those whose drop prefab
+      // name starts with Hud.PREFIX, plus the items of the new drops.
+      var portions = p.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && (i.m_dropPrefab == null || !i.m_dropPrefab.name.StartsWith(Hud.PREFIX))).Concat(created.Select(d => d.m_itemData)).ToArray();
       foreach (var item in portions)
         Line("  food portion " + item.m_stack + " data=" + string.Join(";", item.m_customData.Select(v => v.Key + "=" + v.Value)));
       // With recipe amount 1, the total must reach 2. Every portion also needs a food stamp within
@@ -94,7 +94,7 @@ namespace PassiveTree {
       // Auto-pickup is off, so the drops are picked up explicitly.
       foreach (var drop in created) drop.Pickup(p);
       yield return W(0.6f);
-      var picked = p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab == null || !i.m_dropPrefab.name.StartsWith(Hud.PREFIX)).ToArray();
+      var picked = p.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && (i.m_dropPrefab == null || !i.m_dropPrefab.name.StartsWith(Hud.PREFIX))).ToArray();
       Fail(picked.Sum(i => i.m_stack) >= recipe.m_amount * 2 && picked.All(i => Crafting.Stamped(i, "pt.food") > 0.65f && Crafting.Stamped(i, "pt.fooddur") > 0.8f && Crafting.Stamped(i, "pt.foodfresh") > 0), "t1832 native pickup retains every cook bonus");
       Player.m_enableAutoPickup = autoPickup;
       // Destroyed Unity objects compare equal to null, so the check skips drops that are already
