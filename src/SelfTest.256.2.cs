@@ -45,6 +45,7 @@ public static partial class SelfTest
         Expect(helper.Answered, "a second client (nethelper) stands next to this one", ref result);
         if (!helper.Answered)
         {
+            p.SetGodMode(false);
             Line("  netasc jotun: " + result.bad + " problem(s)");
             Line("  errors: " + ErrStop());
             yield break;
@@ -176,6 +177,7 @@ public static partial class SelfTest
 
         Clear(p);
         Rows(Array.Empty<Mod>());
+        p.SetGodMode(false);
         Line("  netasc jotun: " + (result.bad == 0 ? "OK" : result.bad + " problem(s)"));
         Line("  errors: " + ErrStop());
     }

@@ -36,7 +36,7 @@ public static partial class SelfTest
         Ok(hlp.Answered, "a second client (nethelper) stands next to this one", ref f);
         // With no helper the step logs its summary and ends early, so none of the spawns below are
         // attempted.
-        if (!hlp.Answered) { Line("  netasc jotun: " + f.bad + " problem(s)"); Line("  errors: " + ErrStop()); yield break; }
+        if (!hlp.Answered) { p.SetGodMode(false); Line("  netasc jotun: " + f.bad + " problem(s)"); Line("  errors: " + ErrStop()); yield break; }
 
         // A fixed facing: the Greyling stands 3.2 metres out along it, with a
         // stone wall a metre behind it.
@@ -179,6 +179,7 @@ public static partial class SelfTest
         // Clears the player and all rules so the next step starts from nothing.
         Clear(p);
         Rows(Array.Empty<Mod>());
+        p.SetGodMode(false);
         Line("  netasc jotun: " + (f.bad == 0 ? "OK" : f.bad + " problem(s)"));
         Line("  errors: " + ErrStop());
     }
