@@ -178,6 +178,7 @@ public static partial class SelfTest
         // This spot is kept only if no ring point finds solid ground.
         var spot = s.p.transform.position + dir * 9f + Vector3.Cross(Vector3.up, dir) * 3f;
         float bestScore = float.MinValue;
+        bool bestClear = false;
         int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "terrain", "piece", "vehicle");
         var eye = s.p.GetEyePoint();
         // Candidates for the Lox lie on a 24-point ring, 15° apart, 8 m from the player. Scoring:
@@ -199,10 +200,11 @@ public static partial class SelfTest
             {
                 bestScore = score;
                 spot = at;
+                bestClear = clearLine;
             }
         }
         Line(string.Format("  marksman net: rain spot {0}, clear line to its body {1}, ground {2:+0.0;-0.0} m from the player's, {3:0.0} m from the first target",
-            spot.ToString("F1"), bestScore >= 10f ? "yes" : "no", spot.y - s.p.transform.position.y, Vector3.Distance(spot, s.mob.transform.position)));
+            spot.ToString("F1"), bestClear ? "yes" : "no", spot.y - s.p.transform.position.y, Vector3.Distance(spot, s.mob.transform.position)));
         yield return NetQA.Spawn("Lox", spot, false, 20000f, loxSpawn, 15f, 0f, true, true, false);
         var rain = default(RainTarget);
         rain.lox = loxSpawn.Id != ZDOID.None ? ZNetScene.instance.FindInstance(loxSpawn.Id)?.GetComponent<Character>() : null;

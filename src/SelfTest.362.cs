@@ -169,6 +169,7 @@ namespace PassiveTree {
       // at float.MinValue.
       Vector3 ray = p.transform.position + away * 9f + Vector3.Cross(Vector3.up, away) * 3f;
       float top = float.MinValue;
+      bool seen = false;
       int layers = LayerMask.GetMask("Default", "static_solid", "Default_small", "terrain", "piece", "vehicle");
       Vector3 eye = p.GetEyePoint();
       // Samples 24 points on an 8 m circle, one every 15 degrees.
@@ -185,10 +186,10 @@ namespace PassiveTree {
         // Example: clear, 0.3 m height difference and 4 m from the target scores 10+5+4 = 19;
         // blocked, 1.2 m higher and 8 m away scores 0-1.2+6 = 4.8.
         float score = (clear ? 10f : 0f) + (dH <= 0.5f ? 5f : -dH) + Mathf.Min(6f, Vector3.Distance(c, mob.transform.position));
-        if (score > top) { top = score; ray = c; }
+        if (score > top) { top = score; ray = c; seen = clear; }
       }
-      // A score of 10 or more can only come from a clear line, so top >= 10 reports it.
-      Line($"  marksman net: rain spot {ray.ToString("F1")}, clear line to its body {(top >= 10f ? "yes" : "no")}, ground {ray.y - p.transform.position.y:+0.0;-0.0} m from the player's, {Vector3.Distance(ray, mob.transform.position):0.0} m from the first target");
+      // The chosen spot's own line is reported: a blocked spot can still score 11 (0+5+6).
+      Line($"  marksman net: rain spot {ray.ToString("F1")}, clear line to its body {(seen ? "yes" : "no")}, ground {ray.y - p.transform.position.y:+0.0;-0.0} m from the player's, {Vector3.Distance(ray, mob.transform.position):0.0} m from the first target");
       yield return NetQA.Spawn("Lox", ray, false, 20000f, spot, 15f, 0f, true, true, false);
       Character lox = spot.Id != ZDOID.None ? ZNetScene.instance.FindInstance(spot.Id)?.GetComponent<Character>() : null;
       // rainLox is reset before the spawn and set afterwards, so it is never left holding the id
