@@ -155,8 +155,8 @@ namespace PassiveTree
             float damage = s.Get(Stat.DamagePct, Subjects.Of(Subject.VsOre).Slotted());
             float cost = s.Get(Stat.CostPct, Subjects.Of(Subject.Mine));
             float oneHit = s.Get(Stat.OreBlockOneHitChance);
-            // Prints each id without its first 13 characters, next to its rolled value.
-            Line("  pickaxe rows " + string.Join(AgComma, MineRows.Select(id => id.Substring(13) + "=" + got[id].ToString("0.###"))));
+            // Prints each id without its first 10 characters, next to its rolled value.
+            Line("  pickaxe rows " + string.Join(AgComma, MineRows.Select(id => id.Substring(10) + "=" + got[id].ToString("0.###"))));
             // Each held value must be nonzero in the expected direction and match its rolled value
             // within 0.001.
             Check(speed > 0f && Mathf.Abs(speed - got["tool.mine-speed"]) < 0.001f, "held pickaxe: mining speed " + speed.ToString("0.###") + " (Gathering.WorkSpeedFor)");
