@@ -211,28 +211,35 @@ namespace PassiveTree
                 chest.m_customData.Remove("pt.gear");
                 LootRoller.Generate(chest, 97, ItemRarity.Rare, 0f, rng, "test", out _);
                 tries++;
-            } while (tries < 200 && !GearEnvelope.Of(chest).Affixes.Exists(plainCharacterMod));
-            GearEnvelope.Affix chestAffix = GearEnvelope.Of(chest).Affixes.Find(plainCharacterMod);
-            // RawMod stores the stat as an int, so it is cast back to Stat before reading it from
-            // the current progress.
-            Stat stat = (Stat)chestAffix.Mods[0].Stat;
-            float statBefore = Progress.Current.Stats.Get(stat);
-            p.EquipItem(chest, true);
-            // WaitForSecondsRealtime ignores Time.timeScale, so the wait lasts ArenaBumpsMax
-            // seconds even while the game is paused or slowed.
-            yield return new WaitForSecondsRealtime(ArenaBumpsMax);
+            } while (tries < 200 && !(GearEnvelope.Of(chest)?.Affixes.Exists(plainCharacterMod) ?? false));
+            GearEnvelope.Affix chestAffix = GearEnvelope.Of(chest)?.Affixes.Find(plainCharacterMod);
+            if (chestAffix == null)
+            {
+                Line("  chest: no plain character affix after " + tries + " rolls");
+            }
+            else
+            {
+                // RawMod stores the stat as an int, so it is cast back to Stat before reading it from
+                // the current progress.
+                Stat stat = (Stat)chestAffix.Mods[0].Stat;
+                float statBefore = Progress.Current.Stats.Get(stat);
+                p.EquipItem(chest, true);
+                // WaitForSecondsRealtime ignores Time.timeScale, so the wait lasts ArenaBumpsMax
+                // seconds even while the game is paused or slowed.
+                yield return new WaitForSecondsRealtime(ArenaBumpsMax);
 
-            float statEquipped = Progress.Current.Stats.Get(stat);
-            p.UnequipItem(chest, true);
-            yield return new WaitForSecondsRealtime(ArenaBumpsMax);
+                float statEquipped = Progress.Current.Stats.Get(stat);
+                p.UnequipItem(chest, true);
+                yield return new WaitForSecondsRealtime(ArenaBumpsMax);
 
-            // After unequipping, the stat should return to statBefore, as the expected text in the
-            // printed line states.
-            float statAfter = Progress.Current.Stats.Get(stat);
-            Line("  chest " + chestAffix.Def + " " + stat + ": " + statBefore.ToString("0.##")
-                + " -> equipped " + statEquipped.ToString("0.##")
-                + " -> unequipped " + statAfter.ToString("0.##")
-                + " (expected +" + chestAffix.Mods[0].Value.ToString("0.##") + " then back)");
+                // After unequipping, the stat should return to statBefore, as the expected text in the
+                // printed line states.
+                float statAfter = Progress.Current.Stats.Get(stat);
+                Line("  chest " + chestAffix.Def + " " + stat + ": " + statBefore.ToString("0.##")
+                    + " -> equipped " + statEquipped.ToString("0.##")
+                    + " -> unequipped " + statAfter.ToString("0.##")
+                    + " (expected +" + chestAffix.Mods[0].Value.ToString("0.##") + " then back)");
+            }
 
             ItemDrop.ItemData axe = Give(p, "AxeIron");
             float axeBefore = axe.GetDamage().GetTotalDamage();
