@@ -77,7 +77,7 @@ public static partial class SelfTest
         Expect(cH != null && cD != null && NetQA.OwnedByOther(c.Id) && NetQA.OwnedByOther(d.Id),
             $"Greylings owned by the other client ({NetQA.OwnerOf(c.Id)}, {NetQA.OwnerOf(d.Id)}, helper {NetQA.Peer})");
         if (cH == null || cD == null)
-        { StormLord.TestChance = baseChance; Link.Allow(gate, wasAllowed); Line($"  netasc storm lord: {bad} problem(s)"); Line($"  errors: {ErrStop()}"); yield break; }
+        { StormLord.TestChance = baseChance; Clear(p); Rows(); Link.Allow(gate, wasAllowed); Line($"  netasc storm lord: {bad} problem(s)"); Line($"  errors: {ErrStop()}"); yield break; }
         LevitateStorm.Register();
         // The soak is sent as a routed RPC to everyone, because wetness has to be applied where
         // each Greyling is owned, on the other client.
@@ -209,7 +209,7 @@ public static partial class SelfTest
         Expect(mob != null && NetQA.OwnedByOther(foeResult.Id),
             $"Greyling owned by the other client ({NetQA.OwnerOf(foeResult.Id)}, helper {NetQA.Peer})");
         if (mob == null)
-        { Line($"  netasc weaver: {bad} problem(s)"); Line($"  errors: {ErrStop()}"); yield break; }
+        { Clear(p); Rows(); ElementWeaver.Reset(); Line($"  netasc weaver: {bad} problem(s)"); Line($"  errors: {ErrStop()}"); yield break; }
         yield return NetQA.Inspect(foeResult.Id, stateResult);
         float beforeLightning = stateResult.Hp;
         ElementWeaver.TestHit(mob, ElementHit(0, 0, 600));
@@ -285,8 +285,8 @@ public static partial class SelfTest
         // The -2 sentinel stays below the >= 0 check, so a missing Inspect reply fails the test
         // instead of passing.
         ZDOID spawned = ZDOID.None; long owner = 0; float health = 0; float remoteHealth = -2;
-        rpc.Register<ZDOID, long, float>("PT_QA534Spawned", OnSpawned);
-        rpc.Register<float>("PT_QA534Health", OnHealth);
+        rpc.Register<ZDOID, long, float>("PT_QA534Spawned", (ZRpc from, ZDOID id, long by, float hp) => { spawned = id; owner = by; });
+        rpc.Register<float>("PT_QA534Health", (ZRpc from, float hp) => { remoteHealth = hp; });
         rpc.Invoke("PT_QA534Spawn", "Dragon", p.transform.position + p.transform.forward * 6f + Vector3.up * 2);
         // Waits up to about 15 seconds, 150 steps of 0.1 s, for the PT_QA534Spawned reply to fill
         // in spawned and owner.
