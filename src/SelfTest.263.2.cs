@@ -197,9 +197,10 @@ namespace PassiveTree {
 
             // Works against the current local player rather than the argument, since the log
             // compares the two and the progress owner after the wait.
+            bool sameAsLocal = p == Player.m_localPlayer;
             p = Player.m_localPlayer;
             Progress progress = Progress.Current;
-            Line("  mark before: " + Mark() + ", player same as local " + (p == Player.m_localPlayer)
+            Line("  mark before: " + Mark() + ", player same as local " + sameAsLocal
                 + ", progress owner same " + ((object)Progress.Peek(p) == progress));
             // Removing the marker makes the character look like it was built on an older tree,
             // which is what should make the update window ask for an update.

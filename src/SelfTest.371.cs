@@ -283,9 +283,10 @@ public static partial class SelfTest
 
         // p and prog are re-read from the local player and current progress, and the line below
         // logs whether they match.
+        bool sameAsLocal = p == Player.m_localPlayer;
         p = Player.m_localPlayer;
         Progress prog = Progress.Current;
-        SelfTest.Line($"  mark before: {At()}, player same as local {p == Player.m_localPlayer}, progress owner same {Progress.Peek(p) == prog}");
+        SelfTest.Line($"  mark before: {At()}, player same as local {sameAsLocal}, progress owner same {Progress.Peek(p) == prog}");
         // The pt.treeGeneration entry is removed before allocating, and the Needs value logged
         // below reports on the character without it.
         p.m_customData.Remove("pt.treeGeneration");
