@@ -56,7 +56,7 @@ namespace PassiveTree
             // Only keys that exist are saved. The restore writes back only these, after
             // GemStarter.Reset has run.
             foreach (var k in new[] { "pt.gem.starter", "pt.tut.starter", "pt.tut.starter.skill",
-                                      "pt.tut.starter.support", "pt.tut.starter.done" })
+                                      "pt.tut.starter.support", "pt.tut.starter.done", "pt.tut.staff-gem" })
                 if (p.m_customData.TryGetValue(k, out var v)) saved[k] = v;
             // Kept as bools because the restore treats them differently: an unfinished tutorial is
             // reset, and a finished binding lesson gets its pt.tut.buttons key set again.
@@ -66,6 +66,7 @@ namespace PassiveTree
             int savedLvl = progress.Level;
             float savedXp = progress.Xp;
             ItemDrop.ItemData sword = null;
+            var savedGems = new List<ItemDrop.ItemData>();
             // OnRightClickItem is reached by reflection. The local function below passes the item
             // and a zero grid position as its two arguments, the way the inventory's own
             // right-click would.
@@ -82,15 +83,16 @@ namespace PassiveTree
                 GemTutorial.ResetBind(p);
 
                 // A blank bag and one bronze sword, put in the first free slot of the top row.
-                foreach (var it in inv.GetAllItems().Where(i => GemItems.Any(i)).ToList()) inv.RemoveItem(it);
+                savedGems = inv.GetAllItems().Where(i => GemItems.Any(i)).ToList();
+                foreach (var it in savedGems) inv.RemoveItem(it);
                 sword = inv.AddItem("SwordBronze", 1, 1, 0, 0L, "", false, false);
                 if (sword != null)
                 {
-                    // FirstOrDefault over columns 0 to 7 gives 0 when no column is empty. For
+                    // The first empty column of 0 to 7 is used, or -1 when none is empty. For
                     // example, with columns 0 and 1 taken, free is 2; with the whole top row full,
-                    // the sword goes to column 0.
-                    var free = Enumerable.Range(0, 8).FirstOrDefault(x => inv.GetItemAt(x, 0) == null);
-                    sword.m_gridPos = new Vector2i(free, 0);
+                    // the sword stays where AddItem put it.
+                    var free = Enumerable.Range(0, 8).Where(x => inv.GetItemAt(x, 0) == null).DefaultIfEmpty(-1).First();
+                    if (free >= 0) sword.m_gridPos = new Vector2i(free, 0);
                     // The grid position was written directly, so the inventory is told it changed.
                     inv.Changed(false, false);
                 }
@@ -221,7 +223,7 @@ namespace PassiveTree
                     "the lesson offers its own support only: " + string.Join(AgComma, (bySuit.names ?? new List<string>()).ToArray()) + " (want knockback)");
                 // Each name is looked up in the catalog, and unknown names are skipped. The first
                 // support that GemCut.WhyNot allows is cut.
-                var sup = bySuit.names.Select(GemCatalog.Find).FirstOrDefault(g => g != null && GemCut.WhyNot(g) == null);
+                var sup = (bySuit.names ?? new List<string>()).Select(GemCatalog.Find).FirstOrDefault(g => g != null && GemCut.WhyNot(g) == null);
                 if (sup == null) { Ac(false, "no support can be cut"); yield break; }
                 GemCutWindow.TestChooseAndCut(sup.Id);
                 yield return W(0.6f);
@@ -294,11 +296,13 @@ namespace PassiveTree
                 if (InventoryGui.IsVisible()) gui.Hide();
                 if (sword != null) inv.RemoveItem(sword);
                 foreach (var it in inv.GetAllItems().Where(i => GemItems.Any(i)).ToList()) inv.RemoveItem(it);
+                foreach (var it in savedGems) inv.AddItem(it);
                 GemPlayer.TestSet(BoardState.Parse(savedBoard));
                 GemStarter.Reset(p);
                 // Written after GemStarter.Reset so the saved values win over whatever the reset
                 // sets.
                 foreach (var kv in saved) p.m_customData[kv.Key] = kv.Value;
+                if (!saved.ContainsKey("pt.tut.staff-gem")) p.m_customData.Remove("pt.tut.staff-gem");
                 // Only an unfinished tutorial is reset; one that was already done keeps its state.
                 if (!savedTutDone) GemTutorial.Reset(p);
                 if (savedBindDone) p.m_customData["pt.tut.buttons"] = "1";
@@ -308,12 +312,11 @@ namespace PassiveTree
                 progress.Level = savedLvl;
                 progress.Xp = savedXp;
                 if (PassiveTree.Gear.Module.Enabled != null) PassiveTree.Gear.Module.Enabled.Value = wasOn;
-            }
 
-            // Reached only when the try block runs to its end; the two early exits leave the
-            // iterator before this line. ErrStop closes the error capture opened by ErrStart at
-            // the start.
-            Line("  gemstart1204: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+                // Reached on every exit, the early ones included. ErrStop closes the error capture
+                // opened by ErrStart at the start.
+                Line("  gemstart1204: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+            }
         }
     }
 }
