@@ -754,14 +754,16 @@ namespace PassiveTree
             yield return W(0.3f);
             Progress.Current.RecomputeStats();
             var tobinStats = Progress.Current.Stats;
+            var tobinBow = Give(p, "Bow");
             bool tobinQuiverRead = (tobinQuiver != null && Quivers.Is(tobinQuiver))
                 && (tobinQuiver.m_dropPrefab.GetComponent<EquipmentTraits>()?.ArrowSlots ?? 0) == 2
-                && tobinStats.Get(Stat.CellRotation, Subjects.Fighting(WeaponAffixes.For(Give(p, "Bow"), true, false))) > 0f
+                && tobinStats.Get(Stat.CellRotation, Subjects.Fighting(WeaponAffixes.For(tobinBow, true, false))) > 0f
                 && Mathf.Abs(tobinStats.MulOf(Stat.DmgArrowPct, Subjects.Of(Subject.AmmoRepeated).Slotted()) - ArenaFlat) < 0.01f
                 && Mathf.Abs(tobinStats.MulOf(Stat.DamagePct, Subjects.Of(Subject.AmmoSwitched).Slotted()) - 1.4f) < 0.01f;
             Ac(tobinQuiverRead, $"Quiver of Two Hunts: quiver {(tobinQuiver != null && Quivers.Is(tobinQuiver))}, worn {quiverWorn}, cells {tobinQuiver?.m_dropPrefab.GetComponent<EquipmentTraits>()?.ArrowSlots}, "
                 + $"rotation on, repeated ×{tobinStats.MulOf(Stat.DmgArrowPct, Subjects.Of(Subject.AmmoRepeated).Slotted()):0.##}, "
                 + $"switched ×{tobinStats.MulOf(Stat.DamagePct, Subjects.Of(Subject.AmmoSwitched).Slotted()):0.##}");
+            p.GetInventory().RemoveItem(tobinBow);
             if (tobinQuiver != null) { p.UnequipItem(tobinQuiver); p.GetInventory().RemoveItem(tobinQuiver); }
 
             // The Last Rank: the echo strike's pierce and mounting pierce

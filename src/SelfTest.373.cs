@@ -585,7 +585,10 @@ public static partial class SelfTest
       if (cord == null || !Quivers.Is(cord)) return false;
       // The quiver's drop prefab must declare exactly 2 arrow slots.
       if ((cord.m_dropPrefab.GetComponent<EquipmentTraits>()?.ArrowSlots ?? 0) != 2) return false;
-      if (withCord.Get(Stat.CellRotation, Subjects.Fighting(WeaponAffixes.For(Give(p, "Bow"), true))) <= 0f) return false;
+      var bow = Give(p, "Bow");
+      var rotation = withCord.Get(Stat.CellRotation, Subjects.Fighting(WeaponAffixes.For(bow, true)));
+      p.GetInventory().RemoveItem(bow);
+      if (rotation <= 0f) return false;
       if (Mathf.Abs(withCord.MulOf(Stat.DamagePct, Subjects.Of(Subject.AmmoRepeated).Slotted()) - ArenaFlat) >= 0.01f) return false;
       // Repeated ammo must match ArenaFlat within 0.01, and switched ammo must speed up attacks by
       // ×1.4.
