@@ -662,6 +662,7 @@ namespace PassiveTree
                     if (minion == null)
                     {
                         Ac(false, "no minion spawned");
+                        Line("  ownedkills: " + ((acBad == 0) ? "OK" : (acBad + " problem(s)")) + "; errors: " + ErrStop());
                         return false;
                     }
                     // Adds the lifetime component only when it is missing, so there is never a

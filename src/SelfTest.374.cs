@@ -31,10 +31,10 @@ public static partial class SelfTest
     // the player's own kill sets both.
     Vector3 fwd = p.transform.forward;
     // If the first prefab gives nothing, StaffRootPrefab is tried at the same spot. If both fail,
-    // the step ends after one failed check and prints no summary line.
+    // the step ends after one failed check and its summary line.
     var sk = RcSpawn("Skeleton_Friendly", p.transform.position + fwd * 3f, -fwd);
     if (!sk) sk = RcSpawn(StaffRootPrefab, p.transform.position + fwd * 3f, -fwd);
-    if (!sk) { Ac(false, "no minion spawned"); yield break; }
+    if (!sk) { Ac(false, "no minion spawned"); Line("  ownedkills: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop()); yield break; }
     if (!sk.GetComponent<MinionLife>()) sk.gameObject.AddComponent<MinionLife>();
     // The minion's ZDO gets its birth time in ticks, a lifetime of 120, a q of 1, and the player's
     // ID as both keeper and tamer. The check after the half-second wait reads these back through
