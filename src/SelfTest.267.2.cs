@@ -116,9 +116,13 @@ namespace PassiveTree
             HitData ordinary = new HitData { m_damage = { m_damage = perMax * 0.6f },
                 m_point = player.GetCenterPoint() };
             player.m_customData.Remove("pov.perma.guard");
+            // Only the guard's own prefix sees this hit: at half health a 60% hit would kill, and
+            // with god mode off and dying allowed, applying it would end the character.
+            AccessTools.Method(AccessTools.Inner(typeof(Permadeath), "OneShot"), "Prefix")
+                .Invoke(null, new object[] { player, ordinary });
             // A 60% hit is well under the 95% threshold used here, so it must not count as a
-            // one-shot.
-            bool notOneShot = !(ordinary.GetTotalDamage() > perMax * 0.95f);
+            // one-shot and must not start the guard cooldown.
+            bool notOneShot = !(Permadeath.GuardReadyAt(player) > ZNet.instance.GetTimeSeconds() + 1700.0);
             // God mode is turned back on before the check so the character stays protected for the
             // rest of the run.
             player.SetGodMode(true);

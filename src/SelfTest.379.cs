@@ -108,9 +108,10 @@ namespace PassiveTree
             small.m_damage.m_damage = full * 0.6f;
             small.m_point = p.GetCenterPoint();
             p.m_customData.Remove("pov.perma.guard");
-            // The small hit is only measured, not applied: with 100 full health, 60 damage is not
-            // above the 95 threshold, so quiet is true.
-            var quiet = !(small.GetTotalDamage() > full * 0.95f);
+            // The small hit is not applied, since at half health it would kill; only the guard's
+            // own prefix sees it, and 60 of 100 is not above the 95 threshold, so no recharge starts.
+            AccessTools.Method(AccessTools.Inner(typeof(Permadeath), "OneShot"), "Prefix").Invoke(null, new object[] { p, small });
+            var quiet = !(Permadeath.GuardReadyAt(p) > ZNet.instance.GetTimeSeconds() + 1700d);
             p.SetGodMode(true);
             p.SetHealth(p.GetMaxHealth());
             Check(Mathf.Abs(hp - 1f) < 0.01f && recharge && quiet,
