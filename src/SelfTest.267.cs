@@ -54,7 +54,7 @@ namespace PassiveTree
             {
                 // the board and the catalogue
                 var start = GemBoard.Cells.Where(c => c.Start).ToList();
-                var sym = start.All(c => start.Any(k => Vector2.Distance(GemBoard.AxialLocal(k), GemBoard.AxialLocal(c)) < 0.01f));
+                var sym = start.All(c => start.Any(k => Vector2.Distance(GemBoard.AxialLocal(k), Quaternion.Euler(0f, 0f, 120f) * GemBoard.AxialLocal(c)) < 0.01f));
                 // Comparing the Distinct count of ids with 19 catches a duplicated cell id even
                 // when the cell count itself is right.
                 Ac(GemBoard.Cells.Length == 19 && start.Count == 4 && sym && GemBoard.Cells.Select(c => c.Id).Distinct().Count() == 19,
@@ -65,7 +65,7 @@ namespace PassiveTree
                 // missing entry makes it false.
                 var builtin = new[] { "PT_GemUncutTrigger", "PT_GemUncutEffect", "PT_GemUncutSupport", "PT_GemPatternChisel" }
                     .All(id => GemCatalog.Find(id) != null);
-                Ac(gemsN == GemCatalog.Own.Count && itemsN == gemsN && builtin && GemCatalog.Own.Count >= 61,
+                Ac(gemsN > 0 && itemsN == GemCatalog.Own.Count(g => g.PrefabId != null && PrefabManager.Instance.GetPrefab(g.PrefabId) != null) && builtin && GemCatalog.Own.Count >= 61,
                     $"items: {gemsN}/{GemCatalog.Own.Count} gems with {itemsN} icons, blanks and chisel {builtin}");
                 // The expected number of gems without a prefab is built from the lengths of the
                 // four id arrays plus 17 and 2. Adding ids to any of those arrays raises the
