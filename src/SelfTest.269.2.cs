@@ -22,6 +22,7 @@ namespace PassiveTree
             // Drops every saved class-tree key and the active subclass first, so taken nodes from
             // a real save never add rows to the stats being measured; the keys are copied to a
             // list because the dictionary is changed inside the loop.
+            Dictionary<string, string> savedTree = run.p.m_customData.Where(kv => kv.Key.StartsWith(ClassTrees.SaveKey("")) || kv.Key == "pt.sub.active").ToDictionary(kv => kv.Key, kv => kv.Value);
             foreach (string key in run.p.m_customData.Keys.Where(k => k.StartsWith(ClassTrees.SaveKey(""))).ToList())
                 run.p.m_customData.Remove(key);
             run.p.m_customData.Remove("pt.sub.active");
@@ -580,7 +581,10 @@ namespace PassiveTree
                 {
                     env.m_debugTimeOfDay = wasDebugTime;
                     env.m_debugTime = oldTime;
+                    env.SetForceEnvironment("");
                 }
+                foreach (KeyValuePair<string, string> kv in savedTree) run.p.m_customData[kv.Key] = kv.Value;
+                Progress.Current?.RecomputeStats();
             }
             Line("  phantomasc: " + (run.bad == 0 ? "OK" : run.bad.ToString() + " problem(s)"));
             Line("  errors: " + ErrStop());

@@ -38,7 +38,8 @@ namespace PassiveTree
             var ourFirst = p.m_customData.Keys.Where(delegate(string k) { return k.StartsWith("pt.phm.") && !k.EndsWith(".taken"); }).ToList();
             foreach (var k in ourFirst) p.m_customData.Remove(k);
             // Without an active sub-class key, the recompute gives stats from the test's rows
-            // alone and not from a class the player had selected.
+            // alone and not from a class the player had selected; the finally block puts it back.
+            p.m_customData.TryGetValue("pt.sub.active", out string subWas);
             p.m_customData.Remove("pt.sub.active");
             Progress.Current?.RecomputeStats();
             PhantomAsc.Register();
@@ -661,6 +662,7 @@ namespace PassiveTree
                 // Clear, empty rows and Reset return the kit, stats and phantom state to their
                 // state before the run; the HUD is left visible by clearing m_userHidden.
                 Clear(p);
+                if (subWas != null) p.m_customData["pt.sub.active"] = subWas;
                 Rows(Array.Empty<Mod>());
                 PhantomAsc.Reset();
                 if (Hud.instance != null) Hud.instance.m_userHidden = false;
