@@ -128,14 +128,14 @@ namespace PassiveTree
                 // timed.
                 yield return new WaitForSeconds(0.5f);
             }
-            CraftProgress craft = Progress.Current.Craft;
+            CraftProgress craft = Progress.Current?.Craft;
             afterSw.Restart();
-            for (int i = 0; i < 20; i++) _ = craft.Available;
+            if (craft != null) for (int i = 0; i < 20; i++) _ = craft.Available;
             afterSw.Stop();
             Line($"  craft Available x20: {afterSw.Elapsed.TotalMilliseconds:0.0} ms");
 
             // Changed subscribers of Progress and Craft, each invoked 30 times on its own.
-            object[] spares = { Progress.Current, Progress.Current.Craft };
+            object[] spares = Progress.Current == null ? new object[0] : new object[] { Progress.Current, Progress.Current.Craft };
             foreach (object spare in spares)
             {
                 FieldInfo handlerField = spare.GetType().GetField(
