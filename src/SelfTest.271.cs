@@ -72,8 +72,8 @@ namespace PassiveTree
             F(RarityMods.IconIn(RarityMods.Mod.Voidcaller, RarityHud.IconPack.Classic) == "enemymod:voidcaller" && RarityMods.IconIn(RarityMods.Mod.Voidcaller, RarityHud.IconPack.New) == "enemymod2:voidcaller", "Voidcaller has its own icon in both packs: " + RarityMods.IconIn(RarityMods.Mod.Voidcaller, RarityHud.IconPack.New));
             // A "{" left in the text means a placeholder went unfilled; the knob is formatted with
             // "0.##", so 12 must appear as "12" and 12.5 as "12.5".
-            F(!gravity.About.Contains("{") && gravity.About.Contains(Tunables.Of("gravitic.reach").ToString("0.##")),   "Gravitic's text carries the knob: " + gravity.About);
-            F(!voidc.About.Contains("{")   && voidc.About.Contains(Tunables.Of("voidcaller.lasts").ToString("0.##")), "Voidcaller's text carries the knob: " + voidc.About);
+            F(gravity.About != null && !gravity.About.Contains("{") && gravity.About.Contains(Tunables.Of("gravitic.reach").ToString("0.##")),   "Gravitic's text carries the knob: " + gravity.About);
+            F(voidc.About != null && !voidc.About.Contains("{")   && voidc.About.Contains(Tunables.Of("voidcaller.lasts").ToString("0.##")), "Voidcaller's text carries the knob: " + voidc.About);
             F(RarityMods.GroupOf(RarityMods.Mod.Voidcaller) == RarityMods.ModGroup.Summon && RarityMods.GroupOf(RarityMods.Mod.Gravitic) == RarityMods.ModGroup.Common, "groups: Voidcaller is a summon, Gravitic common");
 
             #region Gravitic
