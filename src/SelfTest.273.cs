@@ -79,7 +79,16 @@ namespace PassiveTree
             // and the step ends early.
             yield return HmEnterLobby(p, m1, r => run = r);
             p = Player.m_localPlayer;
-            if (run == null) { Ac(false, "no lobby"); yield break; }
+            if (run == null)
+            {
+                Ac(false, "no lobby");
+                Subclasses.Bypass.Clear();
+                Clear(p);
+                Rows();
+                HmPurgeMine(p);
+                Line($"  hallfix1106: {(acBad == 0 ? "OK" : acBad + " FAIL(s)")}; errors: {ErrStop()}");
+                yield break;
+            }
             yield return Until(() => run.Status == HallMapRun.Open, 40);
             // Waits for four living blades, which the later parts index as Slots[0] and Slots[1].
             yield return Until(() => ForgeHost.AliveCount == 4, GbClear);
