@@ -121,7 +121,7 @@ namespace PassiveTree
 
                     int parts = set.Parts.Count();
                     int renderers = set.GetComponentsInChildren<Renderer>(true).Count(r => r.enabled);
-                    int materials = set.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.materials).Where(m => m != null).Distinct().Count();
+                    int materials = set.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).Where(m => m != null).Distinct().Count();
                     int components = set.GetComponentsInChildren<Component>(true).Length;
                     Bounds bounds = set.LocalBounds(null);
                     BoxCollider col = set.GetComponent<BoxCollider>();
