@@ -152,6 +152,7 @@ namespace PassiveTree
                 HallMapServer.Forget(tag + "-boss", lp.GetPlayerID()); HallMapServer.TestGates.Remove(tag + "-boss"); HallMapClient.Sessions.Remove(tag + "-boss"); SelfTest.PadSim.On = false;
                 HallMapServer.Forget(tag + "-stack", lp.GetPlayerID()); HallMapServer.TestGates.Remove(tag + "-stack"); HallMapClient.Sessions.Remove(tag + "-stack");
                 HallMapServer.Forget(tag + "-pad", lp.GetPlayerID()); HallMapServer.TestGates.Remove(tag + "-pad"); HallMapClient.Sessions.Remove(tag + "-pad");
+                HallMapServer.Forget(tag + "-layers", lp.GetPlayerID()); HallMapServer.TestGates.Remove(tag + "-layers"); HallMapClient.Sessions.Remove(tag + "-layers");
                 HallMapShop.Forget(tag + "-shop"); HallMapServer.TestGates.Remove(tag + "-shop"); HallMapShopWindow.Close();
                 foreach (var k in new[] { tag, loTag, noTag })
                 {
