@@ -109,8 +109,8 @@ namespace PassiveTree
             Vector3 gbNear = pos + p.transform.forward * GbClear;
             // The loop makes up to 16 tries at 45-degree steps, the first eight at GbClear and the
             // rest at 45 m, until no gate lies within 30 m.
-            for (int i = 0; i < 16 && PassiveTree.Encounters.Halls.HallsGate.TestGatesNear(gbNear, 30f) > 0; i++)
-                gbNear = pos + Quaternion.Euler(0f, i * 45f, 0f) * p.transform.forward * (i < 8 ? GbClear : 45f);
+            for (int i = 0; PassiveTree.Encounters.Halls.HallsGate.TestGatesNear(gbNear, 30f) > 0 && i < 15; i++)
+                gbNear = pos + Quaternion.Euler(0f, (i + 1) * 45f, 0f) * p.transform.forward * (i + 1 < 8 ? GbClear : 45f);
             Ac(PassiveTree.Encounters.Halls.HallsGate.TestLost(gbZ0, gbNear, out string gbLine), $"t2347: a recorded entrance with nothing standing there is found lost and waits to be put back beside its place ({gbLine})");
             // A gate now stands at gbNear, so the same record should no longer count as lost.
             PassiveTree.Encounters.Halls.HallsGate gbGate = PassiveTree.Encounters.Halls.HallsGate.SpawnAt(gbNear, 0f);
