@@ -206,7 +206,7 @@ namespace PassiveTree
                     // report status 4.
                     bool status = ((doors.Count > 0) ? (run.Status == 1) : (run.Status == 4));
                     bool warned = hoverTo.Contains(L.Id("enc.halls.back-warn", "You cannot come back into this room"));
-                    bool home = run.InLobby(Player.m_localPlayer.transform.position);
+                    bool home = Player.m_localPlayer != null && run.InLobby(Player.m_localPlayer.transform.position);
                     Room(via, found & inFrame & warned & home & closed & status & backPortal, string.Format("way back found {0}, in its frame {1}, warning {2}, back in the Keeper's hall {3}, abandoned door closed {4}, status ok {5} (doors left {6}, node {7}, status {8}), its portal {9}", found, inFrame, warned, home, closed, status, string.Join(",", doors), run.Node, run.Status, backPortal), ref ok, ref bad);
 
                     string boss = string.Format("floor{0}/boss+treasury", chain);

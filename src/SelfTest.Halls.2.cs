@@ -215,7 +215,7 @@ namespace PassiveTree
                     {
                         back.Interact(p, false, false);
                     }
-                    yield return Until(() => run.InLobby(Player.m_localPlayer.transform.position), 25f);
+                    yield return Until(() => Player.m_localPlayer != null && run.InLobby(Player.m_localPlayer.transform.position), 25f);
                     List<int> doors = run.Doors();
                     bool portal = HProps(run, PropKind.Portal).Any(prop => run.InLobby(prop.transform.position));
                     // Door 0 is the room just abandoned, so it must no longer be listed. While
@@ -223,7 +223,7 @@ namespace PassiveTree
                     bool closed = !doors.Contains(0);
                     bool statusOk = doors.Count > 0 ? run.Status == 1 : run.Status == 4;
                     bool warned = hover.Contains(L.Id("enc.halls.back-warn", "You cannot come back into this room"));
-                    bool inLobby = run.InLobby(Player.m_localPlayer.transform.position);
+                    bool inLobby = Player.m_localPlayer != null && run.InLobby(Player.m_localPlayer.transform.position);
                     Room(wayBackRoom, found && inFrame && warned && inLobby && closed && statusOk && portal,
                         string.Format("way back found {0}, in its frame {1}, warning {2}, back in the Keeper's hall {3}, abandoned door closed {4}, status ok {5} (doors left {6}, node {7}, status {8}), its portal {9}",
                             found, inFrame, warned, inLobby, closed, statusOk, string.Join(",", doors), run.Node, run.Status, portal));
