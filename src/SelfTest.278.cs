@@ -247,10 +247,13 @@ namespace PassiveTree
 
                             int mask = HallMapRun.SolidMask;
                             Vector3 origin = spawn.transform.position + Vector3.up * 0.8f;
-                            RaycastHit hit;
                             // Vault is the ceiling height above baseY found upward from 0.8 m up
-                            // within 80 m; with no hit it is 99.
-                            float vault = Physics.Raycast(origin, Vector3.up, out hit, 80f, mask, QueryTriggerInteraction.Ignore) ? hit.point.y - baseY : 99f;
+                            // within 80 m, past the boss's own colliders; with no hit it is 99.
+                            float vault = Physics.RaycastAll(origin, Vector3.up, 80f, mask, QueryTriggerInteraction.Ignore)
+                                .Where(h => !h.collider.transform.IsChildOf(spawn.transform))
+                                .Select(h => h.point.y - baseY)
+                                .DefaultIfEmpty(99f)
+                                .Min();
                             float nearestWall = 99f;
                             // Probes at 0.8 m and near the top of the body under the ceiling,
                             // never below 1 m. Tallest 5 and vault 12 give 4.4 m; tallest 1 gives
@@ -262,10 +265,9 @@ namespace PassiveTree
                                 for (int step = 0; step < 8; step++)
                                 {
                                     Vector3 dir = Quaternion.Euler(0f, step * 45f, 0f) * Vector3.forward;
-                                    RaycastHit wall;
-                                    if (Physics.Raycast(spawn.transform.position + Vector3.up * probe, dir, out wall, 60f, mask, QueryTriggerInteraction.Ignore)
-                                        && !wall.collider.transform.IsChildOf(spawn.transform))
-                                        nearestWall = Mathf.Min(nearestWall, wall.distance);
+                                    foreach (RaycastHit wall in Physics.RaycastAll(spawn.transform.position + Vector3.up * probe, dir, 60f, mask, QueryTriggerInteraction.Ignore))
+                                        if (!wall.collider.transform.IsChildOf(spawn.transform))
+                                            nearestWall = Mathf.Min(nearestWall, wall.distance);
                                 }
                             }
 
