@@ -183,6 +183,7 @@ public static partial class SelfTest
         made = Strikes.Made;
         RaSwing(p, true);
         bool dead = false;
+        int killedAt = 0;
         // Unscaled time keeps the 3 s cap independent of time scale. The kill fires on the first
         // frame a strike has been counted.
         for (float waited = 0f; waited < 3f && !dead; waited += Time.unscaledDeltaTime)
@@ -191,11 +192,13 @@ public static partial class SelfTest
             {
                 RaHurt(p, target, new HitData.DamageTypes { m_damage = 1e7f });
                 dead = true;
+                killedAt = Strikes.Made - made;
             }
             yield return null;
         }
-        // Read right after the kill. Any later rise in Strikes.Made counts as strikes after death.
-        int killedAt = Strikes.Made - made;
+        // Read in the same frame as the kill. Any later rise in Strikes.Made counts as strikes after death.
+        if (!dead)
+            killedAt = Strikes.Made - made;
         yield return new WaitForSecondsRealtime(ArenaFlat);
 
         Line("  t922 Focused Strikes stop when the target died: killed after strike " + killedAt
