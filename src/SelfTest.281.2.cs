@@ -65,10 +65,10 @@ public static partial class SelfTest
             yield return W(0.3f);
             TreeAreas.Area area = TreeAreas.Jewels_(pr, true).FirstOrDefault(a => a.Socket == route.Last());
             List<Node> members = area == null ? new List<Node>() : TreeAreas.Members(area);
-            Node free = members.FirstOrDefault(m => pr.Allocated.Contains(m.Id));
-            // A socket qualifies only if its radius holds no other jewel and at least one member
-            // is already allocated. That member becomes the notable reported for the off check.
-            if (!members.Any(m => Jewels.GemIn(p, m.Id) != null) && free != null)
+            Node free = members.FirstOrDefault(m => m.Size == NodeSize.Notable && !pr.Allocated.Contains(m.Id));
+            // A socket qualifies only if its radius holds no other jewel, no allocated notable and
+            // at least one free notable. That notable is reported for the off check.
+            if (!members.Any(m => Jewels.GemIn(p, m.Id) != null || m.Size == NodeSize.Notable && pr.Allocated.Contains(m.Id)) && free != null)
             {
                 socket = route.Last();
                 notable = free;
@@ -418,6 +418,8 @@ public static partial class SelfTest
         }
         finally
         {
+            Gone(made);
+            made.Clear();
             Plugin.ShieldEnabled.Value = shieldWas;
             if (StarterStaves.VanillaSummonsSetting != null) StarterStaves.VanillaSummonsSetting.Value = vanillaWas;
         }
