@@ -161,6 +161,15 @@ namespace PassiveTree
                         Cleanup();
                     }
                     break;
+                case -4:
+                case 9:
+                case 10:
+                case 11:
+                    // While the preset steps run, the user's preset and setting are put back.
+                    DifficultyPreset.Chosen.Value = preset;
+                    DifficultyPreset.Lay();
+                    RaidLevels.Enabled.Value = wasEnabled;
+                    break;
                 }
                 // Dropping the references lets destroyed creatures and the event system be
                 // collected even if the enumerator is still held. State -2 makes any further
@@ -397,6 +406,7 @@ namespace PassiveTree
                         {
                             // The user's preset is kept so state 10 can restore it.
                             preset = DifficultyPreset.Chosen.Value;
+                            state = -4;
                             // The report line reads preset 4 as Merciless and preset 2 as Normal.
                             // Lay applies the chosen preset, and the wait lets RaidLevels.On
                             // follow it.
@@ -411,7 +421,7 @@ namespace PassiveTree
                         report = true;
                         break;
                     case 9:
-                        state = -1;
+                        state = -4;
                         mercilessOn = RaidLevels.On;
                         DifficultyPreset.Chosen.Value = 2;
                         DifficultyPreset.Lay();
@@ -421,7 +431,7 @@ namespace PassiveTree
                         finished = true;
                         break;
                     case 10:
-                        state = -1;
+                        state = -4;
                         normalOn = RaidLevels.On;
                         // The user's preset is put back and applied before the setting itself is
                         // restored.
