@@ -68,7 +68,7 @@ public static partial class SelfTest
                 var run2 = HallsRun.Mine;
                 // A missing run counts as a problem and adds no pair, so a failed run can drop
                 // pairs below the three the growth check needs.
-                if (run2 == null || run2.Status != HallsRun.Active) { Ac(false, $"run {run + 1} ({what}): no fresh run at the gate (status {run2?.Status})"); continue; }
+                if (run2 == null || run2.Status != HallsRun.Active) { Ac(false, $"run {run + 1} ({what}): no fresh run at the gate (status {run2?.Status})"); if (gate != null && gate.Zdo != null) HRemove(gate.Zdo, gate.gameObject); continue; }
                 var from = run2.Root;
                 var id = run2.Id;
                 bool won = false;
