@@ -102,7 +102,7 @@ namespace PassiveTree
                         {
                             // First stands on the rim beside the pit for the screenshot, then
                             // drops to 1.4 below the pit centre to trigger the fall.
-                            Move(p, HFloor(wldK + trap.Right * (trap.Size.z / 2f + ArenaFlat)) + Vector3.up * 0.2f);
+                            Move(p, HFloor(wldK + trap.Right * (trap.Size.x / 2f + ArenaFlat)) + Vector3.up * 0.2f);
                             HLook(p, wldK);
                             yield return W(0.6f);
                             yield return Shot("hallstraps-pit-rim", 0.05f);

@@ -79,7 +79,7 @@ namespace PassiveTree
                         {
                             // Stands beside the pit, half its z size plus ArenaFlat out along
                             // Right, before dropping the player below the pit's centre.
-                            Move(p, HFloor(at + sf.trap.d.Right * (sf.trap.d.Size.z / 2 + ArenaFlat)) + Vector3.up * 0.3f); HLook(p, at); yield return W(0.6f);
+                            Move(p, HFloor(at + sf.trap.d.Right * (sf.trap.d.Size.x / 2 + ArenaFlat)) + Vector3.up * 0.3f); HLook(p, at); yield return W(0.6f);
                             yield return Shot("hallstraps-pit-rim", 0.05f);
                             Move(p, at + Vector3.down * 1.4f);
                             yield return Until(sf.InPit, 5);
