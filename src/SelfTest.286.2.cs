@@ -208,7 +208,7 @@ namespace PassiveTree
             // The player is read again after the wait. If there is none, the run stops before
             // touching any state.
             p = Player.m_localPlayer;
-            if (p == null) { Line("  remaining534: no local player after spawn"); yield break; }
+            if (p == null) { Line("  remaining534: no local player after spawn"); ErrStop(); yield break; }
             Clear(p);
             Rows();
             p.SetGodMode(true);
@@ -232,7 +232,7 @@ namespace PassiveTree
                 var bought = new List<string>();
                 for (int i = 0; i < 10; i++)
                 {
-                    var n = Tree.Nodes.Values.FirstOrDefault(x => x.Size == NodeSize.Mastery);
+                    var n = Tree.Nodes.Values.FirstOrDefault(x => x.Size == NodeSize.Mastery && pr.CanAllocate(x.Id));
                     if (n == null) break;
                     // `bought` holds only the ids for which `Allocate` returned true.
                     if (pr.Allocate(n.Id)) bought.Add(n.Id);
