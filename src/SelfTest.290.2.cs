@@ -250,9 +250,9 @@ namespace PassiveTree
                     float power = 3000f;
                     Harmony blastHarmony = new Harmony("pov.selftest.t1623");
                     HarmonyMethod probe = new HarmonyMethod(typeof(SelfTest), "BlastProbe");
-                    // A priority of -1 runs the probe after other prefixes on RPC_Damage. It
+                    // Priority.Last runs the probe after other prefixes on RPC_Damage. It
                     // should then see the fire value as other patches leave it.
-                    probe.priority = -1;
+                    probe.priority = Priority.Last;
                     blastHarmony.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"), probe, null, null, null, null);
                     float plainFire;
                     float plainLoss;

@@ -236,9 +236,9 @@ namespace PassiveTree
                     float power = 3000f;
                     Harmony harmony = new Harmony("pov.selftest.t1623");
                     HarmonyMethod probe = new HarmonyMethod(typeof(SelfTest), nameof(BlastProbe));
-                    // In Harmony a prefix with lower priority runs after higher ones, so at -1 the
-                    // probe runs after default-priority prefixes on RPC_Damage.
-                    probe.priority = -1;
+                    // In Harmony a prefix with lower priority runs after higher ones, so at
+                    // Priority.Last the probe runs after default-priority prefixes on RPC_Damage.
+                    probe.priority = Priority.Last;
                     harmony.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"), prefix: probe);
                     float plainFire, plainLoss, boostedFire, boostedLoss;
                     try
