@@ -267,22 +267,29 @@ namespace PassiveTree
                                 fits = false;
                             }
                             gdo(fits, "t1859 rare 2–8 property limited to pure strength body armour", ref adve);
-                            // A fixed seed makes the rolled T4 value reproducible between runs.
-                            GearEnvelope.Affix affix = LootRoller.Rematerialize(affixDef, affixDef.Tiers.First((LootCatalog.TierDef t) => t.Id == "T4"), ItemTags.Of(advf), new System.Random(1859));
-                            new GearEnvelope
+                            if (affixDef != null && affixDef.Tiers.Any((LootCatalog.TierDef t) => t.Id == "T4"))
                             {
-                                Guid = "review1859",
-                                Origin = "selftest",
-                                ItemLevel = 100,
-                                Affixes = { affix }
-                            }.Write(advf);
-                            // The stored text is captured right after writing, so reading the
-                            // envelope back can be shown not to rewrite the custom data.
-                            string text = advf.m_customData["pt.gear"];
-                            Mod mod = GearEnvelope.Of(advf).Affixes[0].ModAt(0);
-                            // T4 must land in 6..8%; the small upper tolerance absorbs float
-                            // rounding.
-                            gdo(mod.Key == Stat.EffectivenessPct && mod.Overs.Contains(Subject.ItemArmour) && mod.Value >= 0.06f && mod.Value <= 0.080001f && advf.m_customData["pt.gear"] == text, "t1859 native affix roll round-trips its stat, scope and stored value unchanged", ref adve);
+                                // A fixed seed makes the rolled T4 value reproducible between runs.
+                                GearEnvelope.Affix affix = LootRoller.Rematerialize(affixDef, affixDef.Tiers.First((LootCatalog.TierDef t) => t.Id == "T4"), ItemTags.Of(advf), new System.Random(1859));
+                                new GearEnvelope
+                                {
+                                    Guid = "review1859",
+                                    Origin = "selftest",
+                                    ItemLevel = 100,
+                                    Affixes = { affix }
+                                }.Write(advf);
+                                // The stored text is captured right after writing, so reading the
+                                // envelope back can be shown not to rewrite the custom data.
+                                string text = advf.m_customData["pt.gear"];
+                                Mod mod = GearEnvelope.Of(advf).Affixes[0].ModAt(0);
+                                // T4 must land in 6..8%; the small upper tolerance absorbs float
+                                // rounding.
+                                gdo(mod.Key == Stat.EffectivenessPct && mod.Overs.Contains(Subject.ItemArmour) && mod.Value >= 0.06f && mod.Value <= 0.080001f && advf.m_customData["pt.gear"] == text, "t1859 native affix roll round-trips its stat, scope and stored value unchanged", ref adve);
+                            }
+                            else
+                            {
+                                gdo(false, "t1859 native affix roll round-trips its stat, scope and stored value unchanged", ref adve);
+                            }
                             gdo(object.ReferenceEquals(Wiki.Find("bare-hands"), Wiki.Find("unarmed")) && !object.ReferenceEquals(Wiki.Find("unarmed"), Wiki.Find("fists")), "t1863 one unarmed article; fists remains distinct", ref adve);
                             gdo(Subjects.OfKind(WeaponKind.Unarmed) == Subject.Fists && Subjects.OfKind(WeaponKind.BareHands) == Subject.Fists && WeaponAffixes.For(adve.p.m_unarmedWeapon.m_itemData, asBow: false, fromHands: true, adve.p).Kind == WeaponKind.BareHands, "t1863 bare hands share fists scope and retain distinct bare-hand profile", ref adve);
                             Node node = Tree.Nodes["own13707"];

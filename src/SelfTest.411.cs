@@ -103,16 +103,18 @@ public static partial class SelfTest {
       && arAff.Tiers.Min(t => t.Min) == 2f
       && arAff.Tiers.Where(t => !PassiveTree.Loot.TierNames.Reserved(t.Id)).Max(t => t.Max) == 8f,
       "t1859 rare 2–8 property limited to pure strength body armour", ref bad);
-    var ar = PassiveTree.Loot.LootRoller.Rematerialize(arAff, arAff.Tiers.First(t => t.Id == "T5"), PassiveTree.Loot.ItemTags.Of(chest), new System.Random(1859));
-    new PassiveTree.Loot.GearEnvelope { Guid = "review1859", Origin = "selftest", ItemLevel = 100, Affixes = { ar } }.Write(chest);
-    // This is a snapshot of the stored string, so a later read that rewrote the gear data would
-    // fail the check.
-    string afterOpen = chest.m_customData["pt.gear"];
-    var arMod = PassiveTree.Loot.GearEnvelope.Of(chest).Affixes[0].ModAt(0);
-    // The value is expected as a fraction in the 0.06–0.08 range for tier T5.
-    Check(arMod.Key == Stat.EffectivenessPct && arMod.Overs.Contains(Subject.ItemArmour) && arMod.Value >= .06f && arMod.Value <= .080001f
-      && chest.m_customData["pt.gear"] == afterOpen,
-      "t1859 native affix roll round-trips its stat, scope and stored value unchanged", ref bad);
+    if (arAff != null && arAff.Tiers.Any(t => t.Id == "T5")) {
+      var ar = PassiveTree.Loot.LootRoller.Rematerialize(arAff, arAff.Tiers.First(t => t.Id == "T5"), PassiveTree.Loot.ItemTags.Of(chest), new System.Random(1859));
+      new PassiveTree.Loot.GearEnvelope { Guid = "review1859", Origin = "selftest", ItemLevel = 100, Affixes = { ar } }.Write(chest);
+      // This is a snapshot of the stored string, so a later read that rewrote the gear data would
+      // fail the check.
+      string afterOpen = chest.m_customData["pt.gear"];
+      var arMod = PassiveTree.Loot.GearEnvelope.Of(chest).Affixes[0].ModAt(0);
+      // The value is expected as a fraction in the 0.06–0.08 range for tier T5.
+      Check(arMod.Key == Stat.EffectivenessPct && arMod.Overs.Contains(Subject.ItemArmour) && arMod.Value >= .06f && arMod.Value <= .080001f
+        && chest.m_customData["pt.gear"] == afterOpen,
+        "t1859 native affix roll round-trips its stat, scope and stored value unchanged", ref bad);
+    } else Check(false, "t1859 native affix roll round-trips its stat, scope and stored value unchanged", ref bad);
 
     // t1863 (task 534): one article for the Unarmed/BareHands scope and one for fists.
     Check(Wiki.Find("bare-hands") == Wiki.Find("unarmed") && Wiki.Find("unarmed") != Wiki.Find("fists"),
