@@ -72,6 +72,7 @@ namespace PassiveTree
                 if (grave == null)
                 {
                     Line("  ! revive: no grave, stop");
+                    Line($"  errors: {ErrStop()}");
                     yield break;
                 }
                 var item = GiveRaw(p, "PT_RuneOfResurrection");
@@ -79,6 +80,7 @@ namespace PassiveTree
                 {
                     Line("  ! revive: no rune item");
                     bad++;
+                    Line($"  errors: {ErrStop()}");
                     yield break;
                 }
                 p.EquipItem(item, true);
@@ -244,6 +246,8 @@ namespace PassiveTree
         {
             ErrStart();
             var bad = 0;
+            var dayWas = EnvMan.instance != null && EnvMan.instance.m_debugTimeOfDay;
+            var timeWas = EnvMan.instance != null ? EnvMan.instance.m_debugTime : 0f;
             if (EnvMan.instance != null)
             {
                 // The time of day is fixed at 0.5 so every screenshot gets the same light.
@@ -363,6 +367,11 @@ namespace PassiveTree
             finally
             {
                 Rings.TestKey = null;
+                if (EnvMan.instance != null)
+                {
+                    EnvMan.instance.m_debugTimeOfDay = dayWas;
+                    EnvMan.instance.m_debugTime = timeWas;
+                }
                 // The player goes back to the starting spot and the stage is removed even if the
                 // run stopped early.
                 p.transform.position = at;

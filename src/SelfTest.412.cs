@@ -100,11 +100,11 @@ public static partial class SelfTest
             if (grave != null) Line("  revive grave hover: '" +
                 grave.GetHoverText().Replace("\n", " | ") + "'");
             // Every later step needs a grave; yield break here still runs the finally cleanup.
-            if (grave == null) { Line("  ! revive: no grave, stop"); yield break; }
+            if (grave == null) { Line("  ! revive: no grave, stop"); Line("  errors: " + ErrStop()); yield break; }
 
             // --- A quality-1 Rune of Resurrection: 3 revives, 10 seconds each ---
             ItemDrop.ItemData rune = GiveRaw(p, "PT_RuneOfResurrection");
-            if (rune == null) { Line("  ! revive: no rune item"); bad++; yield break; }
+            if (rune == null) { Line("  ! revive: no rune item"); bad++; Line("  errors: " + ErrStop()); yield break; }
             // Equipping makes the rune the current weapon, which the check below requires.
             p.EquipItem(rune);
             yield return W(0.5f);
@@ -274,8 +274,8 @@ public static partial class SelfTest
                 if (go != null && go.GetComponent<ZNetView>() != null && go.GetComponent<ZNetView>().IsValid())
                     ZNetScene.instance.Destroy(go);
         }
-        // Reached only when the try block runs to its end; the early yield break exits skip this
-        // line.
+        // Reached only when the try block runs to its end; the early yield break exits print
+        // this line themselves.
         SelfTest.Line("  errors: " + ErrStop());
     }
 }

@@ -30,7 +30,10 @@ namespace PassiveTree
             // line.
             ErrStart();
             int bad = 0;
-            // Pins the day cycle to one fixed time so every shot is lit the same way.
+            // Pins the day cycle to one fixed time so every shot is lit the same way; the finally
+            // block puts the old setting back.
+            bool dayWas = EnvMan.instance != null && EnvMan.instance.m_debugTimeOfDay;
+            float timeWas = EnvMan.instance != null ? EnvMan.instance.m_debugTime : 0f;
             if (EnvMan.instance != null) { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; }
             Clear(p);
             Vector3 at = p.transform.position;
@@ -159,6 +162,7 @@ namespace PassiveTree
             finally
             {
                 Rings.TestKey = null;
+                if (EnvMan.instance != null) { EnvMan.instance.m_debugTimeOfDay = dayWas; EnvMan.instance.m_debugTime = timeWas; }
                 p.transform.position = at;
                 if (ground != null) { UnityEngine.Object.Destroy(ground); }
             }
