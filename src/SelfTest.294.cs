@@ -45,9 +45,9 @@ public static partial class SelfTest
         // rounds; the loop also stops once `most` removals are reached.
         for (int round = 0; round < others.Count * 2 + 2 && removed < most; round++)
         {
-            // The list is rebuilt each round against the player's current position, because
-            // removals and walking change it; the ballista nearest `cent` goes first.
-            List<BallistaPiece> left = BallistaPiece.All.Where(o => Vector3.Distance(o.transform.position, p.transform.position) > SiegeRange + 2f)
+            // The list is rebuilt each round from the ballistas counted at the start that still
+            // stand, because removals change it; the ballista nearest `cent` goes first.
+            List<BallistaPiece> left = BallistaPiece.All.Where(o => o != null && others.Contains(o))
                 .OrderBy(o => Vector3.Distance(o.transform.position, cent)).ToList();
             if (left.Count == 0) break;
             BallistaPiece a = left[0];
@@ -101,7 +101,7 @@ public static partial class SelfTest
             }
             yield return W(0.4f);
         }
-        int left2 = BallistaPiece.All.Count(o => Vector3.Distance(o.transform.position, p.transform.position) > SiegeRange + 2f);
+        int left2 = BallistaPiece.All.Count(o => o != null && others.Contains(o));
         p.m_lookPitch = 0f;
         Line($"  [hmap] build={b.Name} {where}: ballistas taken down with the hammer {removed} of {others.Count}, still standing {left2}");
         // With a limit below 99, it passes once removed reaches min(most, starting count), so most
@@ -145,6 +145,7 @@ public static partial class SelfTest
                 yield return HmEnterLobby(Player.m_localPlayer, map, r => run = r);
                 if (run == null) { Ac(false, "no lobby"); break; }
                 yield return Until(() => run.Built || run.Failed, 60);
+                if (run.Failed || !run.Built) { Ac(false, "map not built"); break; }
                 PlacedCell box = run.Plan.Cells.First(c => c.C == 2 && c.R == 1);
                 foreach (PlacedCell ce in run.Plan.Cells.Where(ce => ce.C >= CMID && (ce.Cell == CellKind.Corr || (ce.Cell == CellKind.Room && ce.R == R0 && ce.C > CMID + 2))))
                     run.Z.Set(run.C(ce.Index, "st"), 2);
