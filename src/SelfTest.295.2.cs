@@ -104,6 +104,11 @@ namespace PassiveTree
                     // by zero.
                     Note($"  {a.Place} {a.Def}: {p0:0.###} -> {p1:0.###} with the tree (x{(p0 != 0 ? p1 / p0 : 0):0.###})");
                 }
+                // The rare ring comes off and the fire ring is worn again, so the rerolls below
+                // reach the live stats.
+                UtilitySlots.PutRing(p, ring);
+                UtilitySlots.PutRing(p, fire);
+                fire = UtilitySlots.Rings(p).FirstOrDefault(i => i.m_dropPrefab.name == "PT_Ring_Fire") ?? fire;
             }
             else Note("  ! no rare ring");
             // the rune essence
