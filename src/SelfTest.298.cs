@@ -46,7 +46,7 @@ namespace PassiveTree
             // the checks below.
             HuginsMemory.Clear();
             var wisp = Give(p, "PT_Jewel_HuginsMemory");
-            if (wisp == null) { Line("  ! hugin: no item PT_Jewel_HuginsMemory"); yield break; }
+            if (wisp == null) { Line("  ! hugin: no item PT_Jewel_HuginsMemory"); Line("  hugin's memory: 1 problem(s)"); Line("  errors: " + ErrStop()); yield break; }
             // Removing the "pt.unid" entry is how an unidentified copy is made identified before
             // its rarity, radius and lines are logged.
             if (Identify.Unidentified(wisp)) wisp.m_customData.Remove("pt.unid");
@@ -64,7 +64,7 @@ namespace PassiveTree
             // The first gate whose chain passes ChainOk is used, else the chosen path's gate, and
             // a null from both ends the step.
             string own = Tree.Gates.FirstOrDefault(g => TreePaths.ChainOk(pr, g)) ?? TreePaths.GateOf(TreePaths.Chosen);
-            if (own == null) { Line("  ! hugin: no own start"); yield break; }
+            if (own == null) { Line("  ! hugin: no own start"); p.GetInventory().RemoveItem(wisp); Line("  hugin's memory: 1 problem(s)"); Line("  errors: " + ErrStop()); yield break; }
 
             // the shortest routes to a socket are tried until one has a free notable in
             // its radius and no allocated one
@@ -117,6 +117,9 @@ namespace PassiveTree
             if (firing == null)
             {
                 Line("  ! hugin: no socket with a free notable and no allocated notable in radius");
+                p.GetInventory().RemoveItem(wisp);
+                Line("  hugin's memory: 1 problem(s)");
+                Line("  errors: " + ErrStop());
                 yield break;
             }
             Line($"  hugin socket {firing}, armed {HuginsMemory.Armed(pr)} (expected True), notable for the off check {deadNotable.Id} '{deadNotable.Name}'");
