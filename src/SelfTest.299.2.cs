@@ -212,7 +212,7 @@ public static partial class SelfTest
                 PointerEventData.InputButton.Left);
             yield return W(.3f); rareSword = c.GetInventory().GetItemAt(0, 0);
             gel(rareSword != null, "native drag places item into the working slot", ref bad);
-            if (rareSword == null) yield break;
+            if (rareSword == null) goto report;
             var workingInventory = c.GetInventory();
             // The working inventory's callback is swapped separately from the backpack's, and the
             // finally restores it.
@@ -233,7 +233,8 @@ public static partial class SelfTest
                 RuneChest.Count(c, "PT_RuneOfSpark") == arbitrary - 1 &&
                 c.GetInventory().ContainsItem(rareSword),
                 "native rune target applies crafting and spends exactly one vault rune", ref bad);
-            string magicRecord = rareSword.m_customData["pt.gear"];
+            string magicRecord;
+            if (!rareSword.m_customData.TryGetValue("pt.gear", out magicRecord)) goto report;
             Identify.ArmFromChest(c, "PT_RuneOfSpark");
             inv.OnSelectedItem(inv.m_containerGrid, rareSword, rareSword.m_gridPos,
                 InventoryGrid.Modifier.Select);
@@ -344,6 +345,7 @@ public static partial class SelfTest
             }
             Clear(p); Rows();
         }
+        report:
         Line("  runevault533: " + (bad == 0 ? "OK" : bad + " problem(s)"));
         Line("  errors: " + ErrStop());
     }
