@@ -96,6 +96,7 @@ namespace PassiveTree
                     // When no grave is found, graveInventory stays null and the message reports 0
                     // grave items.
                     Inventory graveInventory = grave ? grave.GetComponent<Container>().GetInventory() : null;
+                    int graveItemCount = graveInventory != null ? graveInventory.GetAllItems().Count : 0;
                     // This list is taken before the respawn, so the message can count the plan
                     // items the body still held at death.
                     List<string> keptOnBody = t.plan
@@ -131,7 +132,7 @@ namespace PassiveTree
                     string afterGrave = t.yba(v.hard);
                     t.yax(before == "all in their cells" && afterGrave == "all in their cells",
                         string.Format("t1491/t1472 {0}: before - {1}; kept on the body at death {2}; grave {3} items; after the respawn and the grave - {4}",
-                            v.name, before, keptOnBody.Count, graveInventory != null ? graveInventory.GetAllItems().Count : 0, afterGrave));
+                            v.name, before, keptOnBody.Count, graveItemCount, afterGrave));
                     yield return iyl(false);
 
                     string afterEnter = t.yba(v.hard);
