@@ -470,6 +470,7 @@ public static partial class SelfTest
         // placed in a ring around the player.
         int shaped = 0;
         var veins = new List<GameObject>();
+        int firstVein = -1;
         for (int i = 0; i < RunicCraft.Veins.All.Count; i++)
         {
             var vein = RunicCraft.Veins.All[i];
@@ -488,6 +489,7 @@ public static partial class SelfTest
             // where it can be found.
             var pos = p.transform.position + new Vector3(Mathf.Sin(i * Mathf.PI * 2 / RunicCraft.Veins.All.Count), 0f, Mathf.Cos(i * Mathf.PI * 2 / RunicCraft.Veins.All.Count)) * 6f;
             if (ZoneSystem.instance.GetGroundHeight(pos, out float h)) pos.y = h;
+            if (firstVein < 0) firstVein = i;
             veins.Add(UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity));
         }
         Pvp(shaped == RunicCraft.Veins.All.Count, "vein shapes " + shaped + "/" + RunicCraft.Veins.All.Count);
@@ -510,7 +512,7 @@ public static partial class SelfTest
             int ore = 0;
             var seen = new HashSet<string>();
             foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                if (d.m_itemData?.m_dropPrefab?.name == RunicCraft.Veins.All[0].Ore && !preMine.Contains(d.GetInstanceID()))
+                if (d.m_itemData?.m_dropPrefab?.name == RunicCraft.Veins.All[firstVein].Ore && !preMine.Contains(d.GetInstanceID()))
                 {
                     var zn = d.GetComponent<ZNetView>();
                     string id = zn != null && zn.IsValid() ? zn.GetZDO().m_uid.ToString() : "none";
@@ -520,11 +522,11 @@ public static partial class SelfTest
                     ore += d.m_itemData.m_stack;
                 }
             foreach (var d in bag.GetAllItems())
-                if (d.m_dropPrefab?.name == RunicCraft.Veins.All[0].Ore) Line("    in bag " + d.m_stack);
+                if (d.m_dropPrefab?.name == RunicCraft.Veins.All[firstVein].Ore) Line("    in bag " + d.m_stack);
             // Only drops on the ground are counted. Ore in the bag is logged but not included in
             // this total.
-            Pvp(ore >= RunicCraft.Veins.All[0].Min && ore <= RunicCraft.Veins.All[0].Max,
-                RunicCraft.Veins.All[0].Id + " mined: " + ore + " ore (" + RunicCraft.Veins.All[0].Min + "-" + RunicCraft.Veins.All[0].Max + ")");
+            Pvp(ore >= RunicCraft.Veins.All[firstVein].Min && ore <= RunicCraft.Veins.All[firstVein].Max,
+                RunicCraft.Veins.All[firstVein].Id + " mined: " + ore + " ore (" + RunicCraft.Veins.All[firstVein].Min + "-" + RunicCraft.Veins.All[firstVein].Max + ")");
         }
 
         foreach (var v in veins) if (v != null) ZNetScene.instance.Destroy(v);
