@@ -78,8 +78,8 @@ namespace PassiveTree
                 int hash = se != null ? se.NameHash() : 0;
                 p.GetSEMan().RemoveStatusEffect(hash, true);
                 yield return W(0.2f);
-                float base0Duration = Progress.Current.Stats.Total(Stat.TrinketDurationPct);
-                bool on = TrinketEffects.Activate(p, Progress.Current.Stats);
+                float base0Duration = Progress.Current?.Stats?.Total(Stat.TrinketDurationPct) ?? 0f;
+                bool on = TrinketEffects.Activate(p, Progress.Current?.Stats);
                 yield return W(ArenaBumpsMax);
                 StatusEffect live = p.GetSEMan().GetStatusEffect(hash);
                 // Remaining time is the lifetime minus the time already elapsed; a missing effect
@@ -89,7 +89,7 @@ namespace PassiveTree
                 // alone cannot pass.
                 Ac(on && live != null && left > plain + 0.5f,
                    $"t2377 worn brooch activated: the effect has {left:0.0} s left (plain would be {plain:0.0}, with the row {mine:0.0})");
-                float after = Progress.Current.Stats.Total(Stat.TrinketDurationPct);
+                float after = Progress.Current?.Stats?.Total(Stat.TrinketDurationPct) ?? 0f;
                 Ac(Mathf.Abs(after - base0Duration) < 0.001f,
                    $"t2377 the row is not held as a live row during the activation: trinket duration {base0Duration:P0} -> {after:P0}");
                 p.GetSEMan().RemoveStatusEffect(hash, true);
