@@ -22,7 +22,7 @@ namespace PassiveTree
                     // cr?.m_effectPrefabs?.Select yields null when the forge prefab or its effects
                     // are absent; the cast lets ?? substitute an empty array so string.Join never
                     // sees null.
-                    pwr(cr != null && cr.m_effectPrefabs?.Length > 0, "forge craft effects: " + string.Join(",", (IEnumerable<string>)cr?.m_effectPrefabs?.Select(e => e.m_prefab?.name) ?? new string[0]));
+                    gew(cr != null && cr.m_effectPrefabs?.Length > 0, "forge craft effects: " + string.Join(",", (IEnumerable<string>)cr?.m_effectPrefabs?.Select(e => e.m_prefab?.name) ?? new string[0]), ref bad);
                     continue;
                 }
                 GameObject f = RunicCraft.Anvil.FxPrefab(fx);
@@ -30,7 +30,7 @@ namespace PassiveTree
                                                            from c in (z.m_audioClips ?? new AudioClip[0])
                                                            where c != null
                                                            select c.length.ToString("0.0") + "s").ToArray();
-                pwr(f != null, fx + " -> " + (f == null ? "missing" : f.name + " clips " + string.Join(",", cs) + (f.GetComponent<ZNetView>() != null ? " (networked, made once)" : "")));
+                gew(f != null, fx + " -> " + (f == null ? "missing" : f.name + " clips " + string.Join(",", cs) + (f.GetComponent<ZNetView>() != null ? " (networked, made once)" : "")), ref bad);
             }
             yield return ToArena(p);
 
@@ -52,8 +52,8 @@ namespace PassiveTree
             // Only objects created after the snapshot and named after an effect prefab count; each
             // effect entry may list several prefab names joined by '|', so the name must match one
             // of those parts.
-            List<string> stray = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(pws).Select(v => v.name.Replace("(Clone)", "")).Where(n => RunicCraft.Anvil.FxPrefabs.Any(set => set.Any(sp => sp.Split('|').Contains(n)))).ToList();
-            pwr(stray.Count == 0, "no network objects left by the effects (after 10 s): " + string.Join(",", stray));
+            List<string> stray = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(pws).Where(v => !before.Contains(v.GetInstanceID())).Select(v => v.name.Replace("(Clone)", "")).Where(n => RunicCraft.Anvil.FxPrefabs.Any(set => set.Any(sp => sp.Split('|').Contains(n)))).ToList();
+            gew(stray.Count == 0, "no network objects left by the effects (after 10 s): " + string.Join(",", stray), ref bad);
 
             ZNetScene.instance.Destroy(anvil.gameObject);
             Line("  runicfx: " + (bad == 0 ? "OK" : bad + " problem(s)"));
