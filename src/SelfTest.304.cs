@@ -95,23 +95,37 @@ namespace PassiveTree
 
             Character greyling = SpawnAhead(p, fw, "Greyling", 6f);
             yield return W(ArenaBumpsMax);
-            // The check below expects Mountain armour after this call, so the armour must follow
-            // the level set here rather than the greyling's Meadows home.
-            CreatureLevels.Set(greyling, BiomeLevels.Of(Heightmap.Biome.Mountain), BiomeLevels.Of(Heightmap.Biome.Meadows), false);
-            yield return W(ArenaBumpsMax);
-            float lifted = share * CreatureArmour.AtLevel(BiomeLevels.Of(Heightmap.Biome.Mountain)) * defense;
-            float liftedGot = greyling.GetBodyArmor();
-            Ac(Mathf.Abs(liftedGot - lifted) <= 0.01f * lifted + 0.01f,
-                string.Format("a greyling lifted to the Mountain's level wears the Mountain's armour: {0:0.##} (want {1:0.##})", liftedGot, lifted));
-            ZNetScene.instance.Destroy(greyling.gameObject);
+            if (greyling == null)
+            {
+                Ac(false, "Greyling: not spawned");
+            }
+            else
+            {
+                // The check below expects Mountain armour after this call, so the armour must follow
+                // the level set here rather than the greyling's Meadows home.
+                CreatureLevels.Set(greyling, BiomeLevels.Of(Heightmap.Biome.Mountain), BiomeLevels.Of(Heightmap.Biome.Meadows), false);
+                yield return W(ArenaBumpsMax);
+                float lifted = share * CreatureArmour.AtLevel(BiomeLevels.Of(Heightmap.Biome.Mountain)) * defense;
+                float liftedGot = greyling.GetBodyArmor();
+                Ac(Mathf.Abs(liftedGot - lifted) <= 0.01f * lifted + 0.01f,
+                    string.Format("a greyling lifted to the Mountain's level wears the Mountain's armour: {0:0.##} (want {1:0.##})", liftedGot, lifted));
+                ZNetScene.instance.Destroy(greyling.gameObject);
+            }
 
             Character wolf = SpawnAhead(p, fw, "Wolf", 6f);
             yield return W(ArenaBumpsMax);
-            // Taming this wolf must take its armour below 0.01.
-            wolf.SetTamed(true);
-            yield return W(ArenaBumpsMax);
-            Ac(wolf.GetBodyArmor() < 0.01f, string.Format("a tamed wolf wears no creature armour: {0:0.##}", wolf.GetBodyArmor()));
-            ZNetScene.instance.Destroy(wolf.gameObject);
+            if (wolf == null)
+            {
+                Ac(false, "Wolf: not spawned");
+            }
+            else
+            {
+                // Taming this wolf must take its armour below 0.01.
+                wolf.SetTamed(true);
+                yield return W(ArenaBumpsMax);
+                Ac(wolf.GetBodyArmor() < 0.01f, string.Format("a tamed wolf wears no creature armour: {0:0.##}", wolf.GetBodyArmor()));
+                ZNetScene.instance.Destroy(wolf.gameObject);
+            }
 
             var mixed = new HitData.DamageTypes { m_blunt = 40f, m_lightning = 40f };
             // With armour 10, the 40 blunt must fall to 30 while the 40 lightning stays whole, so
