@@ -329,6 +329,7 @@ namespace PassiveTree
             Check(item != null, "a rare iron sword made");
             if (item == null)
             {
+                Line("  errors: " + ErrStop());
                 yield break;
             }
             string id = ItemLinks.Share(item);
@@ -340,7 +341,7 @@ namespace PassiveTree
             Check(id != null && same, string.Format("link {0}: snapshot received {1}, same prefab, quality, custom data and rarity {2}", id, got != null, same));
             // Traverse reads Chat's private buffer and takes the last line that contains the link
             // id.
-            string chat = Traverse.Create(Chat.instance).Field("m_chatBuffer").GetValue<List<string>>()?.LastOrDefault((string s) => s.Contains(id));
+            string chat = (id == null) ? null : Traverse.Create(Chat.instance).Field("m_chatBuffer").GetValue<List<string>>()?.LastOrDefault((string s) => s.Contains(id));
             // Any zero-width characters are logged as 0, 1 and | so they can be seen; the check
             // after next demands that there are none.
             Check(chat != null && chat.Contains("<link=\"pt:" + id) && chat.Contains("<color=#"), "chat line: " + ((chat != null) ? chat.Replace('\u200b', '0').Replace('\u200c', '1').Replace('\u200d', '|') : AgNone));
