@@ -83,6 +83,7 @@ namespace PassiveTree
                 // The GUI's current craft recipe is overwritten below, so it is saved here and
                 // restored in the finally block, even if the coroutine stops early.
                 var saved = gui.m_craftRecipe;
+                bool? pickupBack = null;
                 try
                 {
                     Rows(new Mod(Stat.OilPowerPct, 0.6f, false), new Mod(Stat.OilKeepPct, 0.8f, false));
@@ -108,10 +109,12 @@ namespace PassiveTree
                         bool pickup = Player.m_enableAutoPickup;
                         // Auto pickup is turned off so extras stay on the ground while the
                         // coroutine yields, and it is restored before counting.
+                        pickupBack = pickup;
                         Player.m_enableAutoPickup = false;
                         Gathering.BonusDrop(p, oil.m_item.gameObject, null, 2, null, true, Crafting.CraftedCopy(gui, p));
                         yield return W(1.6f);
                         Player.m_enableAutoPickup = pickup;
+                        pickupBack = null;
                         var ground = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
                             .Where(d => !before.Contains(d)).ToList();
                         var extras = ground.Select(d => d.m_itemData)
@@ -162,6 +165,7 @@ namespace PassiveTree
                 finally
                 {
                     gui.m_craftRecipe = saved;
+                    if (pickupBack.HasValue) Player.m_enableAutoPickup = pickupBack.Value;
                     Rows();
                 }
             }
