@@ -76,7 +76,11 @@ public static partial class SelfTest
             // Only null stops the test here; a sheet that is not alive is counted as a problem but
             // the run goes on.
             if (sheet == null)
+            {
+                Line("  sheetloadout2: " + (bad != 0 ? bad.ToString() + " problem(s)" : "OK"));
+                Line("  errors: " + ErrStop());
                 yield break;
+            }
             sheet.LayerButton(true).onClick.Invoke();
             sheet.CharTabButtonOf(2).onClick.Invoke();
             yield return W(0.8f);

@@ -105,9 +105,14 @@ namespace PassiveTree
                 yield return W(1.5f);
                 sheet = PassiveTree.Gear.Module.CurrentSheet;
                 Check(sheet != null && sheet.Alive, "equipment window open", ref ok);
-                // Because this is inside the try, finally still runs on this exit, but the two
-                // summary lines after it are not printed.
-                if (sheet == null) yield break;
+                // Because this is inside the try, finally still runs on this exit; the two summary
+                // lines are printed here, as they are not reached after it.
+                if (sheet == null)
+                {
+                    Line("  sheetloadout2: " + (ok.bad == 0 ? "OK" : ok.bad + " problem(s)"));
+                    Line("  errors: " + ErrStop());
+                    yield break;
+                }
                 sheet.LayerButton(true).onClick.Invoke();
                 sheet.CharTabButtonOf(2).onClick.Invoke();
                 yield return W(0.8f);
