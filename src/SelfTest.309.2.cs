@@ -41,6 +41,7 @@ namespace PassiveTree
 			};
 			run.dummy = null;
 			HarmonyLib.Harmony harmony = new HarmonyLib.Harmony("pov.selftest.sheetloadout");
+			string errors = null;
 			// The finally block unpatches the tooltip, hides it, clears the rows and destroys the
 			// dummy. It runs even when the run ends at the yield break below.
 			try
@@ -280,10 +281,11 @@ namespace PassiveTree
 				{
 					ZNetScene.instance.Destroy(run.dummy.gameObject);
 				}
+				InventoryGui.instance.Hide();
+				errors = ErrStop();
 			}
-			InventoryGui.instance.Hide();
 			Line("  sheetloadout: " + ((run.bad == 0) ? "OK" : (run.bad + " problem(s)")));
-			Line("  errors: " + ErrStop());
+			Line("  errors: " + errors);
 		}
 	}
 }

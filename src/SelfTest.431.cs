@@ -29,10 +29,11 @@ namespace PassiveTree
         // blows with nothing, a bow and a sword in hand; then the armour hover and the worn gear's own rows
         private static IEnumerator SheetLoadoutStep(Player p)
         {
-            // ErrStart is paired with ErrStop on the last line, whose result is logged as this
+            // ErrStart is paired with ErrStop in the finally block, whose result is logged as this
             // step's error count.
             ErrStart();
             int bad = 0;
+            string errors = null;
             // The sheet under test belongs to the gear module, so the module is switched on first
             // and given a moment before the player is cleared.
             if (!Gear.Module.Enabled.Value)
@@ -318,12 +319,12 @@ namespace PassiveTree
                 UITooltip.HideTooltip();
                 Rows(Array.Empty<Mod>());
                 if (dummy != null) ZNetScene.instance.Destroy(dummy.gameObject);
+                InventoryGui.instance.Hide(); // leave the game's own panel closed, as the tour expects it to find it
+                errors = ErrStop();
             }
-            // Outside the finally block, so this line runs only when every stage has finished.
-            InventoryGui.instance.Hide(); // leave the game's own panel closed, as the tour expects it to find it
             // bad counts the failed checks; zero is logged as OK.
             Line("  sheetloadout: " + (bad == 0 ? "OK" : bad + " problem(s)"));
-            Line("  errors: " + ErrStop());
+            Line("  errors: " + errors);
         }
     }
 }
