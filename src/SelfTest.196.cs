@@ -114,7 +114,7 @@ namespace PassiveTree
                             shFire = -1f;
                             yield return rig.Bash();
                             var fire = shFire;
-                            rig.tally.Check(unparried <= 0.01f && fire > 0f, string.Format("t1553 shield bash, {0}: fire without a parry {1:0.#}, after a real parry {2:0.#} (expected 0, > 0)", label, unparried, fire));
+                            rig.tally.Check(unparried >= 0f && unparried <= 0.01f && fire > 0f, string.Format("t1553 shield bash, {0}: fire without a parry {1:0.#}, after a real parry {2:0.#} (expected 0, > 0)", label, unparried, fire));
                         }
                         // Repeats the check for a thrown shield. The Setup probe is in place for
                         // this projectile path.

@@ -131,7 +131,7 @@ namespace PassiveTree
                     Tokens.Parried();
                     yield return p.RcDamage(greydwarf.GetCenterPoint());
                     float fireAfterParry = shFire;
-                    Check(fireWithoutParry <= 0.01f && fireAfterParry > 0f,
+                    Check(fireWithoutParry >= 0f && fireWithoutParry <= 0.01f && fireAfterParry > 0f,
                         $"t1437 Ember of the Maul on a shield bash: fire without a parry {fireWithoutParry:0.#}, right after a parry {fireAfterParry:0.#} (expected 0, > 0)");
                     float shBaseline = 0f;
                     for (int mode = 0; mode < 4; mode++)

@@ -166,7 +166,7 @@ namespace PassiveTree
                     Tokens.Parried();
                     yield return BashAt(p, baddie.GetCenterPoint());
                     float parried = shFire;
-                    bad += Bump(unparried <= 0.01f && parried > 0f,
+                    bad += Bump(unparried >= 0f && unparried <= 0.01f && parried > 0f,
                         $"t1437 Ember of the Maul on a shield bash: fire without a parry {unparried:0.#}, right after a parry {parried:0.#} (expected 0, > 0)");
                     float baseline = 0f;
                     // Mode 0 has +0% damage and sets the blunt baseline. Modes 1 and 2 add +100%

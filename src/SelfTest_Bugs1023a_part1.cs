@@ -86,7 +86,7 @@ public static partial class SelfTest
                     yield return Parry(name);
                     shFire = -1f;
                     yield return Bash();
-                    Quo(bare <= 0.01f && shFire > 0f, $"t1553 shield bash, {name}: fire without a parry {bare:0.#}, after a real parry {shFire:0.#} (expected 0, > 0)");
+                    Quo(bare >= 0f && bare <= 0.01f && shFire > 0f, $"t1553 shield bash, {name}: fire without a parry {bare:0.#}, after a real parry {shFire:0.#} (expected 0, > 0)");
                 }
                 // shield throw after a real parry
                 Rows(new Mod(Stat.ShieldThrow, 1), lum);
