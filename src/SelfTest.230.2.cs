@@ -59,14 +59,18 @@ namespace PassiveTree
                         continue;
                     rooms++;
                     // Load is called before Asset is read. The sweep loads every enabled room's
-                    // prefab, so it is slow and keeps them all loaded.
+                    // prefab, so it is slow; each is released again once read.
                     room.m_prefab.Load();
                     GameObject prefab = room.m_prefab.Asset;
                     if (prefab == null)
+                    {
+                        room.m_prefab.Release();
                         continue;
+                    }
                     if (Utils.GetEnabledComponentsInChildren<ZNetView>(prefab)
                              .Any(v => v != null && DungeonKeyCases.IsKeyCase(v.gameObject)))
                         withCase++;
+                    room.m_prefab.Release();
                 }
             // If the database is absent or has no enabled rooms, rooms stays 0 and the check
             // passes vacuously. It fails only when rooms exist and none holds a key case.

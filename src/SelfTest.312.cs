@@ -347,11 +347,15 @@ namespace PassiveTree
                     Rd.m_prefab.Load();
                     GameObject Shell = Rd.m_prefab.Asset;
                     if (Shell == null)
+                    {
+                        Rd.m_prefab.Release();
                         continue;
+                    }
                     // A room counts as boxed when any enabled ZNetView in its children sits on an
                     // object that IsKeyCase accepts.
                     if (Utils.GetEnabledComponentsInChildren<ZNetView>(Shell).Any((ZNetView V) => V != null && DungeonKeyCases.IsKeyCase(V.gameObject)))
                         Boxed++;
+                    Rd.m_prefab.Release();
                 }
             }
             // Passes when no rooms were scanned at all, for example when DungeonDB.instance is
