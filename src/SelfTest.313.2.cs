@@ -61,9 +61,9 @@ public static partial class SelfTest
         // 1 - the tool gives the piece
         Piece piece = Ballista.PiecePrefab != null ? Ballista.PiecePrefab.GetComponent<Piece>() : null;
         Line($"  gate {ballistaGate} open {Link.Allowed(ballistaGate)}, class playable {ClassTrees.Playable("asc-ballista-master")}, siege hammer {hammer != null}, table has the ballista {hammer?.m_shared?.m_buildPieces?.m_pieces?.Contains(Ballista.PiecePrefab)}");
-        // The test stops early when the piece is missing. It still restores the gate and unpins
-        // the roll, because this exit comes before the try block.
-        if (piece == null) { Line("  ! no PT_Ballista"); Link.Allow(ballistaGate, gateBefore); UnpinSkillRoll(); yield break; }
+        // The test stops early when the piece is missing. It still restores the weather and the
+        // gate, unpins the roll and stops the error capture, because this exit comes before the try block.
+        if (piece == null) { Line("  ! no PT_Ballista"); if (env != null) { env.m_debugTimeOfDay = false; env.SetForceEnvironment(""); } Link.Allow(ballistaGate, gateBefore); UnpinSkillRoll(); Line("  errors: " + ErrStop()); yield break; }
         // This is the reference durability used in step 14. It comes from the crossbow's maximum
         // durability, or from the piece's own health when no crossbow was given.
         float wood = crossbow != null ? crossbow.GetMaxDurability()

@@ -110,13 +110,15 @@ namespace PassiveTree
                 hammer != null,
                 hammer?.m_shared?.m_buildPieces?.m_pieces?.Contains(Ballista.PiecePrefab)));
             // Without the piece nothing can be placed, so the run ends here. The try block has not
-            // been entered, so its finally cannot restore the gate or the skill roll; both are put
-            // back by hand before yield break.
+            // been entered, so its finally cannot restore the gate, the skill roll or the time and
+            // weather; they are put back by hand, and the error capture stopped, before yield break.
             if (made0 == null)
             {
                 SelfTest.Line("  ! no PT_Ballista");
                 Link.Allow(gate, gateWas);
                 SelfTest.UnpinSkillRoll();
+                if (env != null) { env.m_debugTimeOfDay = false; env.SetForceEnvironment(""); }
+                SelfTest.Line("  errors: " + SelfTest.ErrStop());
                 yield break;
             }
 
