@@ -84,8 +84,8 @@ namespace PassiveTree
                     if (c != null) { c.m_damageModifiers = default(HitData.DamageModifiers); }
                 }
                 Character foe = owns.FirstOrDefault();
-                // yield break inside the try still runs the finally cleanup.
-                if (foe == null) { StepCheck(false, "no greydwarf", ref tally); yield break; }
+                // Leaving the try by goto still runs the finally cleanup before the summary line.
+                if (foe == null) { StepCheck(false, "no greydwarf", ref tally); goto summary; }
                 // 5000 health keeps the foe alive through every following check.
                 foe.SetMaxHealth(5000f);
                 foe.SetHealth(5000f);
@@ -313,6 +313,7 @@ namespace PassiveTree
                 GemPlayer.Invalidate();
                 GemRuntime.SchemeChanged();
             }
+            summary:
             Line("lanternboard1206: " + (tally.bad != 0 ? "FAIL (" + tally.bad + ")" : "OK") + "; errors: " + ErrStop());
         }
     }
