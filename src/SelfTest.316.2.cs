@@ -74,6 +74,7 @@ namespace PassiveTree
 
                 var bones   = Spawn("PT_StaffBoneCall");       // archer
                 var warbone = Spawn("PT_StaffWarboneCall");    // same line
+                made.Add(bones); made.Add(warbone);
                 float shown = 0;
                 yield return W(1.5f);
                 yield return Shot("skelforms-archers", 0.2f);
@@ -132,6 +133,7 @@ namespace PassiveTree
                 Check(SkeletonForms.Current(progress) == SkeletonForms.Form.Mage, "mage jewel socketed: form Mage");
 
                 var wizard = Spawn("PT_StaffBoneCall");
+                made.Add(wizard);
                 yield return W(1.5f);
                 yield return Shot("skelforms-mage", 0.2f);
                 var wand = (wizard as Humanoid)?.GetCurrentWeapon();
@@ -165,6 +167,7 @@ namespace PassiveTree
                 Check(SkeletonForms.Current(progress) == SkeletonForms.Form.None, "no jewel: no form");
 
                 var plain = Spawn("PT_StaffBoneCall");
+                made.Add(plain);
                 yield return W(1.5f);
                 var fists = (plain as Humanoid)?.GetCurrentWeapon();
                 // A plain thrall must carry the call's own fists weapon and store form None in its
