@@ -408,10 +408,10 @@ namespace PassiveTree
                     RenderTexture prev = RenderTexture.active;
                     RenderTexture.active = tmp;
                     var tex = new Texture2D((int)rect.width, (int)rect.height, TextureFormat.ARGB32, false);
-                    // Texture-rect y is read here as counted from the other edge of the atlas, so
-                    // it is flipped. For example, with a 1024-high texture and a rect at y 100
-                    // with height 64, pixels are read from y 860.
-                    tex.ReadPixels(new Rect(rect.x, icon.texture.height - rect.y - rect.height, rect.width, rect.height), 0, 0);
+                    // Texture-rect y counts from the bottom edge of the atlas, the same edge the
+                    // read uses, so it is taken as is. For example, a rect at y 100 with height 64
+                    // is read from y 100.
+                    tex.ReadPixels(new Rect(rect.x, rect.y, rect.width, rect.height), 0, 0);
                     tex.Apply();
                     RenderTexture.active = prev;
                     // The temporary texture goes back to the pool only after the active target has
@@ -420,6 +420,7 @@ namespace PassiveTree
                     // Icons are named from Out as a prefix, or from the bare name when Out is
                     // empty.
                     File.WriteAllBytes((string.IsNullOrEmpty(Out) ? "" : Out) + "-icon-" + name + ".png", tex.EncodeToPNG());
+                    UnityEngine.Object.Destroy(tex);
                     log.AppendLine("icon " + name + ": " + rect.width + "x" + rect.height);
                 }
 

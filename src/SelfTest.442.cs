@@ -217,9 +217,9 @@ namespace PassiveTree
                 var saved = RenderTexture.active;
                 RenderTexture.active = full;
                 var crop = new Texture2D((int)rect.width, (int)rect.height, TextureFormat.ARGB32, false);
-                // The read rectangle's y is measured from the opposite edge. For example, in a
-                // texture 256 high, a rect at y 64 with height 64 is read at 128.
-                crop.ReadPixels(new Rect(rect.x, spr.texture.height - rect.y - rect.height, rect.width, rect.height), 0, 0);
+                // The read rectangle's y counts from the bottom edge, as the rect's does. For
+                // example, in a texture 256 high, a rect at y 64 with height 64 is read at 64.
+                crop.ReadPixels(new Rect(rect.x, rect.y, rect.width, rect.height), 0, 0);
                 crop.Apply();
                 // The previous active render texture is restored before the temporary one is
                 // released.
@@ -227,6 +227,7 @@ namespace PassiveTree
                 RenderTexture.ReleaseTemporary(full);
                 // When Out is empty, the file name is relative and starts with "-icon-".
                 File.WriteAllBytes((string.IsNullOrEmpty(Out) ? "" : Out) + "-icon-" + pre + ".png", crop.EncodeToPNG());
+                UnityEngine.Object.Destroy(crop);
                 drawn.AppendLine("icon " + pre + ": " + rect.width + "x" + rect.height);
             }
             var item = ObjectDB.instance.GetItemPrefab("PT_SceptrePious");
