@@ -20,6 +20,7 @@ namespace PassiveTree
             ErrStart();
             Clear(state.p);
             Rows(Array.Empty<Mod>());
+            bool god = state.p.InGodMode();
             state.p.SetGodMode(true);
             List<SoakMinute> minutes = new List<SoakMinute>();
             List<GameObject> spawned = new List<GameObject>();
@@ -385,6 +386,7 @@ namespace PassiveTree
             finally
             {
                 traverse.Field("m_noPlacementCost").SetValue(noCost);
+                state.p.SetGodMode(god);
                 try
                 {
                     if (TreeWindow.IsOpen)

@@ -3,7 +3,7 @@
  * a fixed one-minute cycle chosen by the seconds into the current minute. Every frame feeds the
  * spike counters of the open SoakMinute, and each full minute is closed with its
  * garbage-collection delta and heap size. From 360 s on, PerfDeep hook timing is switched on, or
- * an already running timer is reused. A finally block restores the placement-cost flag, closes the
+ * an already running timer is reused. A finally block restores god mode and the placement-cost flag, closes the
  * UI and destroys everything spawned or built. Afterwards it prints one line per minute, an
  * early-versus-late trend, and the PerfDeep reports.
  */
@@ -33,6 +33,7 @@ namespace PassiveTree
             Clear(p);
             Rows();
             // God mode keeps the player alive through the greydwarf fights for the whole run.
+            bool godWas = p.InGodMode();
             p.SetGodMode(true);
 
             // minutes gets one closed SoakMinute per elapsed minute; spawned and built are the
@@ -320,6 +321,7 @@ namespace PassiveTree
                 // The finally runs when the loop breaks or an exception escapes it, and puts back
                 // the saved placement-cost flag first.
                 ptr.Field("m_noPlacementCost").SetValue(noCostWas);
+                p.SetGodMode(godWas);
                 // Each UI close has its own empty catch, so a failure in one still lets the object
                 // cleanup below run.
                 try { if (UI.TreeWindow.IsOpen) UI.TreeWindow.Instance.Close(); } catch { }
