@@ -164,7 +164,7 @@ namespace PassiveTree
                 // First looks for the closest node in radius of the size the jewel affects;
                 // notable effects aim at notables, other effects at small and medium nodes. If
                 // none is found, the second search instead requires a node with a boostable stat.
-                Node boosted = Tree.Nodes.Values.Where(n => n.Reachable && n.Reachable && placed.Affixes.Count > 0
+                Node boosted = Tree.Nodes.Values.Where(n => n.Reachable && n.Reachable && placed.Affixes.Count > 0 && plain(n) >= 0
                         && (findingNotable ? n.Size >= NodeSize.Notable : n.Size <= NodeSize.Medium)
                         && Vector3.Distance(n.Pos, s0.Pos) <= radius).OrderBy(n => Vector3.Distance(n.Pos, s0.Pos)).FirstOrDefault();
                 if (boosted == null)
