@@ -26,17 +26,18 @@ public static partial class SelfTest
         if (pk.Count > 0)
         {
             Pickable x = pk[0];
+            Vector3 xAt = x.transform.position; string xName = Utils.GetPrefabName(x.gameObject);
             int before = me.GetInventory().GetAllItems().Sum(i => i.m_stack);
             x.Interact(me, false, false);
             yield return W(1.5f);
-            int drop = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d != null && Vector3.Distance(d.transform.position, x.transform.position) < 3f);
+            int drop = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(d => d != null && Vector3.Distance(d.transform.position, xAt) < 3f);
             int after = me.GetInventory().GetAllItems().Sum(i => i.m_stack);
             // A null pickable counts as picked, since picking may remove the object.
             bool done = x == null || x.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_picked);
             // Picked loot may land in the bag or on the ground within 3 m, so either one counts as
             // a yield.
             Ac(done && (after > before || drop > 0),
-                $"{where}: a pickable picks as in the game ({Utils.GetPrefabName(x.gameObject)}: picked {done}, got {after - before} into the bag, {drop} on the ground) and stays picked (respawn {x.m_respawnTimeMinutes} min)");
+                $"{where}: a pickable picks as in the game ({xName}: picked {done}, got {after - before} into the bag, {drop} on the ground) and stays picked (respawn {x.m_respawnTimeMinutes} min)");
         }
         if (chests.Count > 0)
         {
