@@ -262,9 +262,10 @@ public static partial class SelfTest
             if (staff == null) { Ac(false, "no Staff of Embers in the bag"); yield break; }
 
             // The first hotbar column from 0 to 7 in row 0 that is empty or already holds the
-            // staff. FirstOrDefault yields 0 when none matches, so the staff then goes to column
-            // 0.
-            var slot = Enumerable.Range(0, 8).FirstOrDefault(i => inv.GetItemAt(i, 0) == null || inv.GetItemAt(i, 0) == staff);
+            // staff. When none matches the slot is -1 and the check stops without moving the
+            // staff.
+            var slot = Enumerable.Range(0, 8).Where(i => inv.GetItemAt(i, 0) == null || inv.GetItemAt(i, 0) == staff).DefaultIfEmpty(-1).First();
+            if (slot < 0) { Ac(false, "no free hotbar column for the Staff of Embers"); yield break; }
             staff.m_gridPos = new Vector2i(slot, 0);
             // Changed announces the new grid position, and the wait lets the home cell receive the
             // staff's gem.
