@@ -44,12 +44,12 @@ namespace PassiveTree
                 var saved = ggh("ArrowWood", 5, new Vector2i(1, 1));
                 // The stored value is written on purpose as the implicit id with a value of 1, so
                 // the next check can tell the fixed value apart from the stored one.
-                saved.m_customData["pt.implicit"] = def[0].Item1.Id + ":1";
+                if (def.Count > 0) saved.m_customData["pt.implicit"] = def[0].Item1.Id + ":1";
                 ggi(inv, saved);
                 // This relies on ggi having made an inventory change; the stored key must be gone
                 // after it, not merely ignored when read.
                 Check(!saved.m_customData.ContainsKey("pt.implicit"), "A a stack saved with a stored implicit loses it on the next inventory change");
-                Check(def[0].Item2 == Implicits.Value(saved, def[0].Item1), "A a stack that had a stored value reads the fixed one");
+                Check(def.Count > 0 && def[0].Item2 == Implicits.Value(saved, def[0].Item1), "A a stack that had a stored value reads the fixed one");
                 // a landed fish and one of the same kind without the mark are the same
                 // stack: the mark is not a difference between stacks
                 var f1 = ggh("Fish1", 1, new Vector2i(2, 1));
@@ -112,6 +112,7 @@ namespace PassiveTree
                         int count = QsCount(inv, "Wood");
                         Check(count == want + 3 && stacks == 2, string.Format("C picking up {0}+3 wood at that limit: {1} wood in {2} stacks (expected {3} in 2)", want, count, stacks, want + 3));
                         inv.RemoveItem(big);
+                        Clear(p);
                         yield return W(0.1f);
                         // the last wood goes onto the stack one below the limit and fills it
                         var part = ggh("Wood", want - 1, new Vector2i(4, 1));
@@ -135,18 +136,20 @@ namespace PassiveTree
                     var sortPlayerInv = AccessTools.Method(sortType, "SortPlayerInv");
                     var getConfig = AccessTools.Method(AccessTools.TypeByName("QuickStackStore.UserConfig"), "GetPlayerConfig");
                     Check(doRestock != null && doQuickStack != null && sortPlayerInv != null && getConfig != null, "D its actions were found");
-                    // This runs even when the check above failed; if getConfig was not found the
-                    // Invoke throws, and the finally still cleans up.
+                    // The rest runs only when the check above passed, so a missing action still
+                    // lets the summary and ErrStop run.
+                    if (doRestock != null && doQuickStack != null && sortPlayerInv != null && getConfig != null)
+                    {
                     var config = getConfig.Invoke(null, new object[] { p.GetPlayerID() });
-                    // drop the chests an earlier run may have left next to the player
+                    // drop the empty chests an earlier run may have left next to the player
                     foreach (var old in Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
                     {
-                        if (old != null && Utils.GetPrefabName(old.gameObject) == "piece_chest_wood" && Vector3.Distance(old.transform.position, p.transform.position) < 15f)
+                        if (old != null && Utils.GetPrefabName(old.gameObject) == "piece_chest_wood" && Vector3.Distance(old.transform.position, p.transform.position) < 15f && old.GetInventory().GetAllItems().Count == 0)
                             ZNetScene.instance.Destroy(old.gameObject);
                     }
                     yield return W(0.5f);
                     // The chest goes 2 units in front of the player, well inside the 15 unit sweep
-                    // above, so the next run will clear it.
+                    // above, so the next run will clear it if it is empty.
                     chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), p.transform.position + Fw(p) * 2f, Quaternion.identity);
                     // The creator is set to the player so the mod treats the chest as the player's
                     // own when it picks containers.
@@ -205,6 +208,7 @@ namespace PassiveTree
                     Line("  D our Stack nearby key taken by its hotkey: " + keyTaken?.Invoke(null, new object[] { Plugin.QuickStackKey })?.ToString() + " (true while both are on the same key)");
                     InventoryGui.instance.Hide();
                     yield return W(0.4f);
+                    }
                 }
             }
             finally

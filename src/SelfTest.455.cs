@@ -66,12 +66,12 @@ namespace PassiveTree
                 ItemDrop.ItemData saved = NewItem("ArrowWood", 5, new Vector2i(1, 1));
                 // Writes the implicit's id with a value of 1 under the same key the fresh stack
                 // must not carry, which mimics a stack saved with a stored value.
-                saved.m_customData["pt.implicit"] = implicits[0].Item1.Id + ":1";
+                if (implicits.Count > 0) saved.m_customData["pt.implicit"] = implicits[0].Item1.Id + ":1";
                 Place(inv, saved);
                 Check(!saved.m_customData.ContainsKey("pt.implicit"), "A a stack saved with a stored implicit loses it on the next inventory change");
                 // After the key is stripped, the saved stack must read the same value as the fresh
                 // one. For example, if the fresh stack reads 3, the saved stack must also read 3.
-                Check(implicits[0].Item2 == Implicits.Value(saved, implicits[0].Item1), "A a stack that had a stored value reads the fixed one");
+                Check(implicits.Count > 0 && implicits[0].Item2 == Implicits.Value(saved, implicits[0].Item1), "A a stack that had a stored value reads the fixed one");
 
                 ItemDrop.ItemData landed = NewItem("Fish1", 1, new Vector2i(2, 1));
                 landed.m_customData["pt.fish.caught"] = "1";
@@ -164,12 +164,14 @@ namespace PassiveTree
                         Check(woodCount == want + 3 && stackCount == 2,
                             string.Format("C picking up {0}+3 wood at that limit: {1} wood in {2} stacks (expected {3} in 2)",
                                 want, woodCount, stackCount, want + 3));
-                        // Removes the full stack; only the stack of 3 stays for the next check.
+                        // Removes the full stack and the stack of 3, so the next wood can only
+                        // go onto the stack placed below.
                         inv.RemoveItem(big);
+                        Clear(p);
                         yield return W(0.1f);
 
-                        // With want = 50, this places 49, so before is 52. Adding one wood must
-                        // bring the total to 53 and leave some stack at exactly 50.
+                        // With want = 50, this places 49, so before is 49. Adding one wood must
+                        // bring the total to 50 and leave some stack at exactly 50.
                         Place(inv, NewItem("Wood", want - 1, new Vector2i(4, 1)));
                         int before = QsCount(inv, "Wood");
                         inv.AddItem(NewItem("Wood", 1, new Vector2i(6, 1)));
@@ -194,16 +196,21 @@ namespace PassiveTree
                     MethodInfo getPlayerConfig = AccessTools.Method(AccessTools.TypeByName("QuickStackStore.UserConfig"), "GetPlayerConfig");
                     // Logged as one check; the calls below use these results directly.
                     Check(restock != null && quickStack != null && sort != null && getPlayerConfig != null, "D its actions were found");
+                    // The rest runs only when they were all found, so a missing one still lets the
+                    // summary and ErrStop run.
+                    if (restock != null && quickStack != null && sort != null && getPlayerConfig != null)
+                    {
                     // The player config is fetched for the local player ID and is passed to the
                     // sort call later.
                     object config = getPlayerConfig.Invoke(null, new object[] { p.GetPlayerID() });
 
-                    // Removes wooden chests within 15 units, so the chest spawned next is the only
-                    // one near the player.
+                    // Removes empty wooden chests within 15 units, so the chest spawned next is the
+                    // only empty one near the player.
                     foreach (Container old in Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
                     {
                         if (old != null && Utils.GetPrefabName(old.gameObject) == "piece_chest_wood"
-                            && Vector3.Distance(old.transform.position, p.transform.position) < 15f)
+                            && Vector3.Distance(old.transform.position, p.transform.position) < 15f
+                            && old.GetInventory().GetAllItems().Count == 0)
                             ZNetScene.instance.Destroy(old.gameObject);
                     }
                     yield return W(0.5f);
@@ -279,6 +286,7 @@ namespace PassiveTree
                     // destroyed.
                     InventoryGui.instance.Hide();
                     yield return W(0.4f);
+                    }
                 }
             }
             finally
