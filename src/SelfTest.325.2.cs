@@ -109,6 +109,7 @@ namespace PassiveTree
                         // into, so the test ends here and reports its problems.
                         if (this.afnd == null || this.afnd.View == null || !this.afnd.View.IsValid())
                         {
+                            Clear(this.afnb.p);
                             Line("  t1027mono: " + this.afnb.bad.ToString() + " problem(s)");
                             Line("  errors: " + ErrStop());
                             return false;
@@ -460,7 +461,7 @@ namespace PassiveTree
                         // The player stands 5 m from the entrance on the side away from the
                         // location center; when the two points coincide, the spot falls behind the
                         // entrance's facing.
-                        Vector3 away = this.afnb.best.m_position - this.afnk.transform.position;
+                        Vector3 away = this.afnk.transform.position - this.afnb.best.m_position;
                         away.y = 0f;
                         if (away.sqrMagnitude < 0.01f)
                         {

@@ -70,10 +70,11 @@ namespace PassiveTree
             // fallback lookup by position.
             RuneMonolith made = (mono != null) ? (mono.GetComponentInChildren<RuneMonolith>() ?? RuneMonolith.At(at)) : null;
             Check(made != null && made.View != null && made.View.IsValid(), "monolith placed and networked");
-            // Nothing is cleaned up on this exit, since the try whose finally removes the stone
-            // has not been entered yet.
+            // Only the player is cleared on this exit, since the try whose finally removes the
+            // stone has not been entered yet.
             if (made == null || made.View == null || !made.View.IsValid())
             {
+                SelfTest.Clear(p);
                 SelfTest.Line("  t1027mono: " + bad + " problem(s)");
                 SelfTest.Line("  errors: " + SelfTest.ErrStop());
                 yield break;
@@ -488,11 +489,11 @@ namespace PassiveTree
                     SelfTest.Line("  errors: " + SelfTest.ErrStop());
                     yield break;
                 }
-                // The player stands 5 m from the entrance on the side toward the location centre,
-                // facing the entrance. Example: centre (100, 100) and entrance (96, 97) give the
-                // direction (0.8, 0.6), so the spot is (100, 100). If the two coincide, the step
-                // goes backward from the entrance's facing.
-                Vector3 spawn = best.m_position - entrance.transform.position;
+                // The player stands 5 m from the entrance on the side away from the location
+                // centre, facing the entrance. Example: centre (100, 100) and entrance (96, 97)
+                // give the direction (-0.8, -0.6), so the spot is (92, 94). If the two coincide,
+                // the step goes backward from the entrance's facing.
+                Vector3 spawn = entrance.transform.position - best.m_position;
                 spawn.y = 0;
                 if (spawn.sqrMagnitude < 0.01f) spawn = -entrance.transform.forward;
                 Vector3 spot = entrance.transform.position + spawn.normalized * 5f;
