@@ -31,11 +31,14 @@ public static partial class SelfTest
 		// whole step.
 		var f = new SelfTestFixture { p = p };
 		// Error capture starts here and is closed by ErrStop in the last line, whose result is
-		// printed with the summary.
+		// printed with the summary, or in the finally block when the step ends early.
 		ErrStart();
 		// f.bad is reported at the end as the problem count, so it must start at zero for each
 		// run.
 		f.bad = 0;
+		// The entries removed below are copied first and put back when the step ends.
+		var savedCustom = f.p.m_customData.Where(kv => kv.Key.StartsWith("pt.class.") || kv.Key == "pt.sub.active"
+			|| kv.Key == "pt.meadjarl.barrel").ToDictionary(kv => kv.Key, kv => kv.Value);
 		// The matching keys are copied with ToList before any removal, because removing from a
 		// dictionary while enumerating it throws InvalidOperationException.
 		foreach (var k in f.p.m_customData.Keys.Where(k => k.StartsWith("pt.class.")).ToList())
@@ -54,6 +57,27 @@ public static partial class SelfTest
 		// The count minus one leaves out the root entry, which the reset just below also keeps.
 		// For example, 41 saved entries print as 40 nodes.
 		Line($"  the character's own rows (tree {saved.Count - 1} nodes): {DescribeRows()}");
+		// The raw board string is kept so the finally block can parse it back. When it is null, a
+		// fresh board is installed there instead.
+		string board = GemPlayer.Raw;
+		var cls = Subclasses.Find("asc-mead-reaver");
+		// When the class is not found, the literal gate name is still used, so Allow and the later
+		// restore work. Both usable flags then stay false and the check fails.
+		string gate = cls != null ? Subclasses.GateOf(cls) : "class.asc-mead-reaver";
+		// The gate's prior state is kept and put back in the finally block, because the two Allow
+		// calls below leave it open.
+		bool gateWas = Link.Allowed(gate);
+		var env = EnvMan.instance;
+		// Without an EnvMan, the saved values default to false and 0.5, and neither the forcing
+		// nor the restore runs.
+		bool wasDebug = env != null && env.m_debugTimeOfDay;
+		float wasTime = env != null ? env.m_debugTime : 0.5f;
+		bool ok = false;
+
+		// Because this is an iterator, the finally block runs when the coroutine finishes, throws,
+		// or is disposed. The restore therefore does not depend on reaching the end.
+		try
+		{
 		// The tree is reduced to the root alone, and AfterChange pushes that change out before any
 		// stat is read.
 		prog.Allocated.Clear();
@@ -61,9 +85,6 @@ public static partial class SelfTest
 		prog.Choices.Clear();
 		prog.DebugNodes.Clear();
 		prog.AfterChange();
-		// The raw board string is kept so the finally block can parse it back. When it is null, a
-		// fresh board is installed there instead.
-		string board = GemPlayer.Raw;
 		GemPlayer.TestSet(BoardState.Fresh());
 		// Invalidate and SchemeChanged follow every board swap, here and in the finally block, so
 		// cached gem results are rebuilt from the new board.
@@ -74,13 +95,6 @@ public static partial class SelfTest
 
 		// The class gate works in both directions: the class is not usable while
 		// it is turned off, and usable again once it is turned on.
-		var cls = Subclasses.Find("asc-mead-reaver");
-		// When the class is not found, the literal gate name is still used, so Allow and the later
-		// restore work. Both usable flags then stay false and the check fails.
-		string gate = cls != null ? Subclasses.GateOf(cls) : "class.asc-mead-reaver";
-		// The gate's prior state is kept and put back in the finally block, because the two Allow
-		// calls below leave it open.
-		bool gateWas = Link.Allowed(gate);
 		Link.Allow(gate, false);
 		bool dropdownClosed = cls != null && !Subclasses.Usable(cls);
 		Link.Allow(gate, true);
@@ -118,11 +132,6 @@ public static partial class SelfTest
 		// The skill roll pin is undone by UnpinSkillRoll in the finally block.
 		PinSkillRoll();
 		// Day, calm sky, manual time.
-		var env = EnvMan.instance;
-		// Without an EnvMan, the saved values default to false and 0.5, and neither the forcing
-		// nor the restore runs.
-		bool wasDebug = env != null && env.m_debugTimeOfDay;
-		float wasTime = env != null ? env.m_debugTime : 0.5f;
 		if (env != null) { env.m_debugTimeOfDay = true; env.m_debugTime = 0.5f; env.SetForceEnvironment("Clear"); }
 		// Rows with no arguments leaves the character with no rows before staging. Later sections
 		// call it the same way to drop everything.
@@ -130,10 +139,6 @@ public static partial class SelfTest
 		yield return f.Stage();
 		yield return W(2.5f);
 
-		// Because this is an iterator, the finally block runs when the coroutine finishes, throws,
-		// or is disposed. The restore therefore does not depend on reaching the end.
-		try
-		{
 			// Each section grants its rows first, clears MeadJarl's state with Reset, then waits
 			// ArenaBumpsMax seconds so the new rows are applied before anything is measured.
 			RowsG(Row(Stat.BottleInHand));
@@ -1037,6 +1042,7 @@ public static partial class SelfTest
 				$"Mead Courage scaling: holds {holdAfter:0.#} s -> {holdScaled:0.#} s with +50% buff duration (expected about +{revelHold * 0.5f:0.#} s)");
 			ClearEffects(f.p);
 			f.Tidy();
+			ok = true;
 		}
 		finally
 		{
@@ -1066,6 +1072,9 @@ public static partial class SelfTest
 			GemPlayer.TestSet(board != null ? BoardState.Parse(board) : BoardState.Fresh());
 			GemPlayer.Invalidate();
 			GemRuntime.SchemeChanged();
+			// When the step ends early the lines after this block do not run, so the error capture
+			// is closed and the removed entries are put back here.
+			if (!ok) { ErrStop(); PutBackCustom(f.p, savedCustom); }
 		}
 
 		// These lines run only when the iterator completes normally. After an exception, only the
@@ -1076,9 +1085,18 @@ public static partial class SelfTest
 		f.p.m_customData.Remove("pt.meadjarl.barrel");
 		Clear(f.p);
 		Rows();
+		PutBackCustom(f.p, savedCustom);
 		// The result line reports OK only when no check failed, and otherwise gives the number of
 		// problems.
 		Line("  meadjarl: " + (f.bad == 0 ? "OK" : f.bad.ToString() + " problem(s)"));
 		Line("  errors: " + ErrStop());
+	}
+
+	// Writes the saved custom data entries back onto the player and refreshes the stats.
+	static void PutBackCustom(Player p, Dictionary<string, string> saved)
+	{
+		foreach (var kv in saved)
+			p.m_customData[kv.Key] = kv.Value;
+		Progress.Current?.RecomputeStats();
 	}
 }
