@@ -49,6 +49,8 @@ public static partial class SelfTest
         Dictionary<string, float> killsBefore = kills != null ? new Dictionary<string, float>(kills) : null;
         Vector3 homeHere = p.transform.position;
         bool moved = false;
+        // A full bag is emptied for the respec; the finally block puts its items back in their cells.
+        List<ItemDrop.ItemData> held = new List<ItemDrop.ItemData>();
         try
         {
             {
@@ -359,7 +361,8 @@ public static partial class SelfTest
                 // Null drops the forced answer, so the real evidence of a spawn record decides.
                 WorldKeys.TestVisited = null;
                 bool hadRecord = p.m_customData.ContainsKey("pt.wk." + WorldKeys.HereForTest);
-                // Notes a spawn so this world gets a pt.wk.* record for the character.
+                // Notes a spawn: a pt.wk.* or pt.wkn.* record of this world that the character
+                // holds now counts as its record at spawn. It writes no record.
                 WorldKeys.TestNoteSpawn(p);
                 // Dungeon 1 is removed so that a real-evidence run has exactly one record to add.
                 WorldKeys.Remove("pov_dng_91301_-91301");
@@ -367,7 +370,9 @@ public static partial class SelfTest
                 WorldKeys.TestForgetMigration();
                 int addedReal = WorldKeys.MigrateOld(p);
                 yield return null;
-                Check(hadRecord && addedReal == 1 && WorldKeys.Has("pov_dng_91301_-91301"),
+                // Either kind of evidence counts, so a character without a record of this world
+                // passes on the profile's data.
+                Check(addedReal == 1 && WorldKeys.Has("pov_dng_91301_-91301"),
                     string.Format("t1901: real evidence (the character's record of this world at spawn, or the profile's data of this world) counts as having been here: record {0}, added {1} (expected 1)",
                         hadRecord, addedReal));
             }
@@ -408,7 +413,10 @@ public static partial class SelfTest
 
                 Inventory inv = p.GetInventory();
                 if (!inv.HaveEmptySlot())
+                {
+                    held.AddRange(inv.GetAllItems());
                     inv.RemoveAll();
+                }
                 int coinsHad = inv.CountItems("$item_coins", -1, true);
                 // Tops the inventory up to at least 500 coins, the respec price.
                 if (coinsHad < 500)
@@ -585,6 +593,8 @@ public static partial class SelfTest
             }
             if (moved)
                 p.TeleportTo(homeHere, p.transform.rotation, true);
+            foreach (ItemDrop.ItemData item in held)
+                p.GetInventory().AddItem(item, item.m_gridPos);
         }
         Line("  t1027points: " + (bad == 0 ? "OK" : bad + " problem(s)"));
         Line("  errors: " + ErrStop());
