@@ -75,9 +75,9 @@ public static partial class SelfTest
         var made = monPrefab != null ? UnityEngine.Object.Instantiate(monPrefab, at, Quaternion.identity) : null;
         yield return W(1.5f);
         var mon = made != null ? made.GetComponentInChildren<RuneMonolith>() ?? RuneMonolith.At(at) : null;
-        // Without a valid monolith view nothing later can be keyed or cleaned up, so the test ends
-        // here.
-        if (mon == null || mon.View == null || !mon.View.IsValid()) { Qual(false, "monolith placed"); Done(); yield break; }
+        // Without a valid monolith view nothing later can be keyed, so the raw instance and the
+        // mist are removed and the test ends here.
+        if (mon == null || mon.View == null || !mon.View.IsValid()) { Qual(false, "monolith placed"); if (made != null) UnityEngine.Object.Destroy(made); CorruptZones.Clear(p.transform.position, 3000f); Done(); yield break; }
         at = mon.transform.position;
         // The place tag uses whole-unit x and z, so it matches the world and player keys removed
         // in the finally block.
@@ -102,6 +102,7 @@ public static partial class SelfTest
                 var champ = RunicBiomeKin.For(Heightmap.Biome.Mistlands, RunicBiomeKin.Slot.Champion, 0);
                 Qual(champ != null && RunicBiomeKin.Species(champ) == "SeekerBrute",
                     "mist champion is a Seeker Soldier (" + champ?.name + ")");
+                if (champ == null) { Done(); yield break; }
 
                 var spot = at + new Vector3(5, 0, 2);
                 if (ZoneSystem.instance.GetSolidHeight(spot, out var g))

@@ -100,6 +100,8 @@ public static partial class SelfTest {
         if (mono == null || mono.View == null || !mono.View.IsValid())
         {
             CheckAdd(false, "monolith placed");
+            if (stone != null) UnityEngine.Object.Destroy(stone);
+            CorruptZones.Clear(p.transform.position, 3000f);
             Summary();
             yield break;
         }
@@ -131,6 +133,7 @@ public static partial class SelfTest {
                 var champ = RunicBiomeKin.For(Heightmap.Biome.Mistlands, RunicBiomeKin.Slot.Champion, 0);
                 CheckAdd(champ != null && RunicBiomeKin.Species(champ) == "SeekerBrute",
                     "mist champion is a Seeker Soldier (" + champ?.name + ")");
+                if (champ == null) { Summary(); yield break; }
                 var gpos = at + new Vector3(5f, 0f, 2f);
                 // Lifts the guard 0.15 above the ground height found at its spot.
                 if (ZoneSystem.instance.GetSolidHeight(gpos, out float gg)) gpos.y = gg + 0.15f;
