@@ -605,6 +605,7 @@ public static partial class SelfTest
             // no harm.
             HmReleaseForeign();
             Tunables.TestSet("hmap.view", null);
+            Tunables.TestSet("hmap.light-cull", null);
             HmUnwear();
             HallMapApi.RunEnded = endedWas;
             var lp = Player.m_localPlayer;

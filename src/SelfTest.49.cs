@@ -777,11 +777,12 @@ namespace PassiveTree
             }
             finally
             {
-                // The restores run in order: held rooms are released, the view-distance override
-                // is cleared, the build is taken off and the previous RunEnded handler is put
-                // back.
+                // The restores run in order: held rooms are released, the view-distance and
+                // light-cull overrides are cleared, the build is taken off and the previous
+                // RunEnded handler is put back.
                 HmReleaseForeign();
                 Tunables.TestSet("hmap.view", null);
+                Tunables.TestSet("hmap.light-cull", null);
                 HmUnwear();
                 HallMapApi.RunEnded = endedWas;
                 // The player is fetched again here rather than using p, and every restore is
