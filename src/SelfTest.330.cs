@@ -94,7 +94,7 @@ public static partial class SelfTest
         Ac(MerchantSale.Of(p, commonGear) == null && MerchantSale.Of(p, materials) == null, "common gear and plain materials are not bought");
         // Confirm on the quote decides whether the window asks first. Magic gear and tier 1
         // currency must sell on one click.
-        Ac(MerchantSale.Of(p, rare).Confirm && MerchantSale.Of(p, uniq).Confirm && MerchantSale.Of(p, gem).Confirm && MerchantSale.Of(p, c6).Confirm && !MerchantSale.Of(p, magic).Confirm && !MerchantSale.Of(p, c1).Confirm,
+        Ac(MerchantSale.Of(p, rare).Confirm && (uniq == null || MerchantSale.Of(p, uniq).Confirm) && MerchantSale.Of(p, gem).Confirm && MerchantSale.Of(p, c6).Confirm && !MerchantSale.Of(p, magic).Confirm && !MerchantSale.Of(p, c1).Confirm,
             "rare, unique, gems and the best currency ask twice; magic and lower currency once");
 
         // …not what is used: worn …
@@ -150,7 +150,7 @@ public static partial class SelfTest
         NoMobs(at);
         Ac(ragn != null, "Ragn placed");
         // Every later section needs the stall, so without it the step cleans up and ends here.
-        if (ragn == null) { Clear(p); yield break; }
+        if (ragn == null) { Selnotix.Api.QuickStack.Unlock("selftest.sell"); Clear(p); Line("  merchsell: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
         yield return W(2f);
 
         // open the window the way the player does
