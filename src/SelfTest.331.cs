@@ -61,7 +61,15 @@ namespace PassiveTree
             NoMobs(at);
             // Without a stall nothing after this can run, so the step cleans up and ends; the
             // failed check is already counted.
-            if (ragn == null) { Clear(p); yield break; }
+            if (ragn == null)
+            {
+                Tunables.TestSet("ragn.discover", null);
+                p.m_knownMaterial.Clear();
+                foreach (string m in had) p.m_knownMaterial.Add(m);
+                Clear(p);
+                Line($"  merchants: {(acBad == 0 ? "OK" : acBad + " FAIL(s)")}; errors: {ErrStop()}");
+                yield break;
+            }
             yield return W(2f);
 
             // The stall's level must equal Encounter.LevelAt for its own position and be above
