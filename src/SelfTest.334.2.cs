@@ -170,9 +170,15 @@ namespace PassiveTree
             Rows(new[] { new Mod(Stat.MasteryBlock1, 1f), attackRow });
             yield return RcWait(0.4f);
             var st = Progress.Current.Stats;
-            // Leaving here skips the cleanup at the end, so the rows set above and the equipped
-            // buckler stay in place.
-            if (clubItem == null) { Line("  t1224 SKIP: no club"); yield break; }
+            // Leaving here skips the cleanup at the end, so the rows, the buckler and the error
+            // capture are undone here.
+            if (clubItem == null)
+            {
+                Line("  t1224 SKIP: no club; errors in log: " + ErrStop());
+                Rows(Array.Empty<Mod>());
+                if (buckler != null) p.UnequipItem(buckler, true);
+                yield break;
+            }
 
             var profile = WeaponAffixes.For(clubItem, false, false, null);
             var cases = new[]
@@ -203,7 +209,14 @@ namespace PassiveTree
 
             var fwd = RcOpen(p, 16f);
             var g = RcSpawn("Greydwarf", p.transform.position + fwd * 2.2f, -fwd);
-            if (g == null) { Line("  t1224 SKIP: no greydwarf"); yield break; }
+            if (g == null)
+            {
+                Line("  t1224 SKIP: no greydwarf; errors in log: " + ErrStop());
+                Rows(Array.Empty<Mod>()); RcRelease();
+                p.UnequipItem(clubItem, true);
+                if (buckler != null) p.UnequipItem(buckler, true);
+                yield break;
+            }
             var made = new List<Character> { g };
             yield return RcWait(ArenaFlat);
             Tough(made); Calm(made);

@@ -40,7 +40,7 @@ public static partial class SelfTest
         Rows(new Mod(Stat.MasteryBlock1, 1f), steelAblaze);
         yield return RcWait(0.4f);
         StatSet set = Progress.Current.Stats;
-        if (wpn == null) { Line("  t1224 SKIP: no club"); yield break; }
+        if (wpn == null) { Line("  t1224 SKIP: no club; errors in log: " + ErrStop()); Rows(); if (shield != null) p.UnequipItem(shield, true); yield break; }
         WeaponProfile prof = WeaponAffixes.For(wpn);
 
         // (1) The conversion itself, per hit tag.
@@ -77,7 +77,7 @@ public static partial class SelfTest
         Vector3 fwd = RcOpen(p, 16);
         // At 2.2 m in front, the greydwarf is a fixed target for the hits built below.
         var g = RcSpawn("Greydwarf", p.transform.position + fwd * 2.2f, -fwd);
-        if (g == null) { Line("  t1224 SKIP: no greydwarf"); yield break; }
+        if (g == null) { Line("  t1224 SKIP: no greydwarf; errors in log: " + ErrStop()); Rows(); RcRelease(); p.UnequipItem(wpn, true); if (shield != null) p.UnequipItem(shield, true); yield break; }
         List<Character> baddies = new() { g };
         yield return RcWait(ArenaFlat);
         // The greydwarf is made tough and calm, then put back in place, so it stays where the hits
