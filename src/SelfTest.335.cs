@@ -61,15 +61,16 @@ namespace PassiveTree
                 var prevT = RenderTexture.active;
                 RenderTexture.active = rtt;
                 var tex = new Texture2D((int)sr.width, (int)sr.height, TextureFormat.ARGB32, false);
-                // The read rectangle's y is mirrored against the texture height: for a 512-high
-                // texture with a sprite at y 64 and 64 high, reading starts at row 384.
-                tex.ReadPixels(new Rect(sr.x, sico.texture.height - sr.y - sr.height, sr.width, sr.height), 0, 0);
+                // The read rectangle's y counts from the bottom edge, as the sprite rect's does:
+                // for a sprite at y 64 and 64 high, reading starts at row 64.
+                tex.ReadPixels(new Rect(sr.x, sr.y, sr.width, sr.height), 0, 0);
                 tex.Apply();
                 // The previous active render texture is restored before the temporary one is
                 // released, so later rendering does not target a released texture.
                 RenderTexture.active = prevT;
                 RenderTexture.ReleaseTemporary(rtt);
                 File.WriteAllBytes(ntBase + "-icon-" + sid + ".png", tex.EncodeToPNG());
+                UnityEngine.Object.Destroy(tex);
             }
 
             // Each call has its item, its thrall prefab and its recipe.
