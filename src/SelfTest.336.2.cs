@@ -33,7 +33,7 @@ namespace PassiveTree
             var fwd = Fwd(p);
             var at = p.transform.position + fwd * 1.6f;
             var att = Spawn("Greydwarf", at);
-            if (att.Count == 0) { Line("  t1234 SKIP: no greydwarf"); yield break; }
+            if (att.Count == 0) { if (bk != null) p.UnequipItem(bk, true); Line("  t1234 SKIP: no greydwarf; errors in log: " + ErrStop()); yield break; }
 
             yield return RcWait(ArenaFlat);
             Still(att);

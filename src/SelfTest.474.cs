@@ -46,11 +46,12 @@ namespace PassiveTree
             Vector3 fwd = Fwd(p);
             Vector3 dest = p.transform.position + fwd * 1.6f;
             // Spawn returns a list, and an empty list means nothing appeared, so the test ends
-            // early with only a SKIP line.
+            // early with a SKIP line, after taking the shield off and stopping the error capture.
             var list = Spawn("Greydwarf", new[] { dest });
             if (list.Count == 0)
             {
-                Line("  t1234 SKIP: no greydwarf");
+                if (s0 != null) p.UnequipItem(s0, true);
+                Line("  t1234 SKIP: no greydwarf; errors in log: " + ErrStop());
                 yield break;
             }
             yield return RcWait(ArenaFlat);
