@@ -44,8 +44,8 @@ namespace PassiveTree {
       // The yaw of LookRotation(-fwd) turns the mirror to face back toward the player.
       var rec = MirrorEncounter.SpawnAt(pos, Quaternion.LookRotation(-fwd).eulerAngles.y);
       Ac(rec != null, "a Looking-Glass of the world stands 8 m in front");
-      // This exit comes before the try block, so neither the cleanup nor the summary lines run.
-      if (rec == null) { Line("FAIL mirrorallies1205"); yield break; }
+      // This exit comes before the try block, so no cleanup runs; the summary lines still do.
+      if (rec == null) goto done;
       var made = new List<Character>();
       // This baseline is taken before anything happens, so the later given - rewards counts only
       // what this step paid.
@@ -67,7 +67,7 @@ namespace PassiveTree {
         yield return W(1f);
         var room = MirrorRoom.Active;
         Ac(room != null, "stepped through the Looking-Glass");
-        if (room == null) yield break;
+        if (room == null) goto done;
         Ac(StandsBy(ally, true, 6f) && StandsBy(companion, true, 6f) && MirrorAllies.Brought - broughtIn0 >= 2,
           "in: they stepped through with the player and stand by (" + Describe(ally) + "; " + Describe(companion) + ")");
         // A player's own that carries the far side's mark is still not the far side's (not counted, not held, not swept).
@@ -121,8 +121,8 @@ namespace PassiveTree {
         Settle();
         room = MirrorRoom.Active;
         // If re-entry fails, the failure is recorded and the step ends. The finally block still
-        // cleans up, but the summary lines are skipped.
-        if (room == null) { Ac(false, "stepped in again"); yield break; }
+        // cleans up, and the summary lines still run.
+        if (room == null) { Ac(false, "stepped in again"); goto done; }
         Ac(MirrorRoom.Active != null && StandsBy(ally, true, 6f) && StandsBy(companion, true, 6f), "in again with the player's own (" + Describe(ally) + "; " + Describe(companion) + ")");
         var bodies2 = MirrorBodies();
         Ac(rec.Stage == 1 && bodies2 == 2, "stepping back in does not start the waves over: wave " + rec.Stage + ", " + bodies2 + " bodies come again (the two that stood; the wave was " + first + ")");
@@ -148,7 +148,7 @@ namespace PassiveTree {
         Ac(rec.Cleared && fc != null && fc.Cleared && ripe == MirrorFight.Waves,
           "the waves end and the mirror is beaten with the player's own alive beside (beaten " + rec.Cleared + ", last wave " + ripe + " of " + MirrorFight.Waves + ", " + (Time.time - tick).ToString("0") + " s)");
         Ac(surprise != null && !surprise.IsDead(), "and with the stranger another way put into the room still standing: only what the mirror sent is counted");
-        Ac(made.All(c => c != null && !c.IsDead() && !MirrorRules.OfMirror(c)), "none of the player's own was ever the far side's or fell");
+        Ac(new[] { ally, companion, made2 }.All(c => c != null && !c.IsDead() && !MirrorRules.OfMirror(c)), "none of the player's own was ever the far side's or fell");
         yield return W(2f);
         // The fight taken down and set up again in the beaten room: no second wave and no second reward.
         var given = RewardsGiven();
@@ -181,6 +181,7 @@ namespace PassiveTree {
         if (rec != null) { var zv = rec.GetComponent<ZNetView>(); if (zv != null && zv.IsValid()) { zv.ClaimOwnership(); znet.Destroy(rec.gameObject); } }
         MirrorShowcase.ClearAround(p.transform.position, 80f);
       }
+      done:
       Line("  mirrorallies1205: " + acBad + " FAIL(s); errors: " + ErrStop());
       // PASS only when no check failed.
       Line(acBad == 0 ? "PASS mirrorallies1205" : "FAIL mirrorallies1205");
