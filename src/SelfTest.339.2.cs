@@ -46,6 +46,7 @@ namespace PassiveTree
                 {
                     Check(false, "no spear projectile (SpearFlint secondary)", ref bad);
                     Line("  t1700: 1 problem(s)");
+                    Line("  errors: " + ErrStop());
                     yield break;
                 }
                 int ground = LayerMask.GetMask("terrain", "Default", "static_solid");
@@ -54,6 +55,7 @@ namespace PassiveTree
                 {
                     Check(false, "no Greyling", ref bad);
                     Line("  t1700: 1 problem(s)");
+                    Line("  errors: " + ErrStop());
                     yield break;
                 }
                 made.Add(foe.gameObject);
@@ -296,6 +298,8 @@ namespace PassiveTree
             if (shield == null || mob == null)
             {
                 Ex(false, "no shield or boar");
+                if (mob != null) ZNetScene.instance.Destroy(mob.gameObject);
+                Line($"  t2184: {(exBad == 0 ? "OK" : exBad + " FAIL(s)")}; errors: {ErrStop()}");
                 yield break;
             }
             MonsterAI ai = mob.GetComponent<MonsterAI>();

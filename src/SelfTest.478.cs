@@ -50,6 +50,7 @@ public static partial class SelfTest
 			{
 				T1700Check(cond: false, "no spear projectile (SpearFlint secondary)", ref bad);
 				Line($"  t1700: {bad} problem(s)");
+				Line("  errors: " + ErrStop());
 				yield break;
 			}
 			int ground = LayerMask.GetMask("terrain", "Default", "static_solid");
@@ -59,6 +60,7 @@ public static partial class SelfTest
 			{
 				T1700Check(cond: false, "no Greyling", ref bad);
 				Line($"  t1700: {bad} problem(s)");
+				Line("  errors: " + ErrStop());
 				yield break;
 			}
 			made.Add(foe.gameObject);
@@ -310,6 +312,8 @@ public static partial class SelfTest
 		if (shield == null || mob == null)
 		{
 			Ex(cond: false, "no shield or boar");
+			if (mob != null) ZNetScene.instance.Destroy(mob.gameObject);
+			Line("  t2184: " + ((exBad == 0) ? "OK" : $"{exBad} FAIL(s)") + "; errors: " + ErrStop());
 			yield break;
 		}
 		MonsterAI ai = mob.GetComponent<MonsterAI>();
