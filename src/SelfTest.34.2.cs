@@ -66,7 +66,7 @@ namespace PassiveTree
                 while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("Player_tombstone", before, ref cb)) { }
                 // A grave counts as this player's when it is within 450 of the run's root and
                 // either sits high up with the run or near the lobby spawn.
-                var mine = before.Where(z => z.GetLong(ZDOVars.s_owner, 0) == me.GetPlayerID()
+                var mine = before.Where(z => me != null && z.GetLong(ZDOVars.s_owner, 0) == me.GetPlayerID()
                                           && HallsRooms.Flat(z.GetPosition(), inst.Root) < 450f
                                           && (z.GetPosition().y > 3000f
                                               || HallsRooms.Flat(z.GetPosition(), inst.LobbySpawnWorld) < SweepRadius)).ToList();
@@ -75,7 +75,7 @@ namespace PassiveTree
                 foreach (var t in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
                 {
                     var nz = t.GetComponent<ZNetView>();
-                    if (nz != null && nz.IsValid() && nz.GetZDO().GetLong(ZDOVars.s_owner, 0) == me.GetPlayerID() && !mine.Contains(nz.GetZDO()))
+                    if (me != null && nz != null && nz.IsValid() && nz.GetZDO().GetLong(ZDOVars.s_owner, 0) == me.GetPlayerID() && !mine.Contains(nz.GetZDO()))
                         mine.Add(nz.GetZDO());
                 }
                 // Every grave found must lie in the lobby and at least one must exist; the message
@@ -90,7 +90,7 @@ namespace PassiveTree
                 var gate = inst.World(Encounters.HallMaps.HallMapPlan.Lobby + Encounters.HallMaps.HallMapLayouts.Gate(Encounters.HallMaps.HallMapRun.LobbyLayout(inst.Theme)).Value.Item1);
                 // The player is put just in front of the gate, offset down and back, so that a
                 // door opening for the fallen would show within the wait.
-                Move(Player.m_localPlayer, gate + new Vector3(0f, -4.2f, -3f));
+                if (Player.m_localPlayer != null) Move(Player.m_localPlayer, gate + new Vector3(0f, -4.2f, -3f));
                 yield return W(5f);
                 // Door states 0 and 3 both count as not opened for the fallen player.
                 Ac(inst.Door == 0 || inst.Door == 3,
