@@ -111,7 +111,7 @@ public static partial class SelfTest
             // ---------- B ANSWERS ----------
             for (float w = 0f; w < 180f && (hmNetPeer == 0 || Time.time - hmNetHeard > 5f); w += 0.5f) yield return W(0.5f);
             Ac(hmNetPeer != 0, $"client B answers: {hmNetName} player {hmNetPid}");
-            if (hmNetPeer == 0) yield break;
+            if (hmNetPeer == 0) goto end;
 
             // ---------- A makes a GREAT mirror at a place both can stand ----------
             p = Player.m_localPlayer;
@@ -132,7 +132,7 @@ public static partial class SelfTest
             Vector3 side = Vector3.Cross(Vector3.up, fwd);
             rec = PassiveTree.Encounters.Mirror.MirrorEncounter.SpawnAt(at, Quaternion.LookRotation(-fwd).eulerAngles.y);
             Ac(rec != null, "a Looking-Glass stands");
-            if (rec == null) yield break;
+            if (rec == null) goto end;
             // A facing +z from the origin puts the mirror at z 8, and side is (1,0,0). That gives
             // B's spot at (2.5, A's height + 0.3, 3), in front of the glass beside A.
             Vector3 field = at - fwd * 5f + side * 2.5f; field.y = p.transform.position.y + 0.3f;
@@ -162,7 +162,7 @@ public static partial class SelfTest
             }
             yield return Until(() => PassiveTree.Encounters.Mirror.MirrorRoom.Active != null, 8f);
             Ac(PassiveTree.Encounters.Mirror.MirrorRoom.Active != null, "A: stepped through to the far side");
-            if (PassiveTree.Encounters.Mirror.MirrorRoom.Active == null) yield break;
+            if (PassiveTree.Encounters.Mirror.MirrorRoom.Active == null) goto end;
             yield return HmNetCmd("gcross", s => sB = s, 90f);
             Ac(GreatNetInt(sB, "room") == 1 && GreatNetInt(sB, "anvil") == 1, "B: stepped through too, the anvil stands on B's far side");
             // The host must count both players inside, not just the two clients' own views.
@@ -173,7 +173,7 @@ public static partial class SelfTest
             string reason;
             PassiveTree.Encounters.Mirror.ReflectionRecipe recipe = PassiveTree.Encounters.Mirror.ReflectionRecipe.DevRings(p, 60, rng, out reason);
             Ac(recipe != null, "the pair of rings is made" + (recipe == null ? ": " + reason : ""));
-            if (recipe == null) yield break;
+            if (recipe == null) goto end;
             yield return W(1.5f);
             PassiveTree.Encounters.Mirror.GreatAnvil anvil = UnityEngine.Object.FindObjectOfType<PassiveTree.Encounters.Mirror.GreatAnvil>();
             // Stands A 2.2 m from the forge, along the line from the forge to A.
@@ -200,7 +200,7 @@ public static partial class SelfTest
             Heightmap.Biome land = Heightmap.FindBiome(rec.transform.position);
             bool struck = anvil != null && anvil.TestStrike(comfort, want);
             Ac(struck && rec.Running, $"A: the anvil is struck, the trial runs");
-            if (!struck) yield break;
+            if (!struck) goto end;
 
             // The player moves off the anvil before the waves are read.
             Move(p, rec.ForgePosition + (p.transform.position - rec.ForgePosition).normalized * 6f);
@@ -276,7 +276,7 @@ public static partial class SelfTest
         }
         finally
         {
-            // Runs however the try ends, including every early yield break. It leaves the room,
+            // Runs however the try ends, including every early exit. It leaves the room,
             // destroys the mirror after claiming it, and clears p.
             if (PassiveTree.Encounters.Mirror.MirrorRoom.Active != null) PassiveTree.Encounters.Mirror.MirrorRoom.Leave();
             if (rec != null)
@@ -287,6 +287,7 @@ public static partial class SelfTest
             Clear(p);
         }
         // Tells B the test is over, and only when B answered at the start.
+        end:
         if (hmNetPeer != 0) yield return HmNetCmd("done", _ => { }, 10f);
         Line("  netgreat: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
     }
