@@ -32,6 +32,7 @@ public static partial class SelfTest
         }
 
         List<string> road = EyeRoadTo(socket.Id);
+        HashSet<string> had = new(pr.Allocated, StringComparer.Ordinal);
         // The road is allocated first so the socket is connected when the stone goes in.
         foreach (string k in road)
             pr.Allocated.Add(k);
@@ -106,7 +107,7 @@ public static partial class SelfTest
         // it.
         foreach (string t in road.Append(gate).Append(target).Append(beyond))
         {
-            if (t != "root")
+            if (t != "root" && !had.Contains(t))
                 pr.Allocated.Remove(t);
         }
         pr.AfterChange();

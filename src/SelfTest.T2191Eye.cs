@@ -34,6 +34,7 @@ public static partial class SelfTest
             .OrderBy(n => n.Id).FirstOrDefault(n => EyeRoadTo(n.Id).Count > 0);
         if (target == null || socket == null) { Ac(false, $"t2191 no target ({target}) or rooted socket"); yield break; }
         var road = EyeRoadTo(socket.Id);
+        var had = new HashSet<string>(pr.Allocated, StringComparer.Ordinal);
         // The road is allocated straight into progress, with no cost paid, so the socket is
         // connected before the stone goes in.
         foreach (var id in road) pr.Allocated.Add(id);
@@ -88,9 +89,9 @@ public static partial class SelfTest
         JewelReveal.AfterSocketChange();
         yield return W(ArenaBumpsMax);
         Ac(!pr.Allocated.Contains(gateId) && !pr.Allocated.Contains(target), $"t2191 the stone taken out still takes the portal and the tree portal off: {Describe(ref pr)}");
-        // The node named "root" is skipped, so it stays allocated while the rest of the road and
-        // the three purchases are removed.
-        foreach (var id in road.Append(gateId).Append(target).Append(beyondId)) if (id != "root") pr.Allocated.Remove(id);
+        // The node named "root" and the nodes held before the step are skipped, so they stay
+        // allocated while the rest of the road and the three purchases are removed.
+        foreach (var id in road.Append(gateId).Append(target).Append(beyondId)) if (id != "root" && !had.Contains(id)) pr.Allocated.Remove(id);
         pr.AfterChange();
         // the tree still holds the spawned nodes, rebuild so the next set reads the cleared state
         Plugin.RebuildTree(true);
