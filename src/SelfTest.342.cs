@@ -215,7 +215,8 @@ namespace PassiveTree
                     yield return Until(() => MirrorRoom.Active != null, 8f);
                     Ac(MirrorRoom.Active != null, "stepped through to the far side");
                     Character bossIn = null;
-                    yield return Until(() => bossIn != null, 25f);
+                    yield return Until(() => (bossIn = Character.GetAllCharacters().FirstOrDefault(
+                        c => c != null && !c.IsDead() && MirrorBoss.Is(c))) != null, 25f);
                     Ac(bossIn != null, "the Reflection comes");
                     if (bossIn != null)
                     {
