@@ -77,6 +77,9 @@ namespace PassiveTree
                 // window 18 to 25 allows for spawn delay while still proving the clock has
                 // started.
                 Ac(a != null && a.Timed && a.TimeLeft < 25f && a.TimeLeft > 18f && !a.TimeHeld, $"a new mirror's clock runs ({(a != null ? a.TimeLeft : 0):0.0} s of 25 left)");
+                // Without the first mirror nothing below can be read; the check above has counted
+                // the failure, and the run goes on to the cleanup and the summary.
+                if (a == null) goto done;
                 // The mark text is read twice, 2.1 s apart, so the mm:ss countdown must have
                 // changed between nameHigh and nameNow.
                 var nameHigh = Pins.Shown(mark);
@@ -249,7 +252,7 @@ namespace PassiveTree
                 // syncs physics so the new position counts at once.
                 p.transform.position = Ground(gtBase - back * 14f + side * 6f);
                 Physics.SyncTransforms();
-                yield return Until(() => p.InMirrorRoom(), 5f);
+                yield return Until(() => !p.InMirrorRoom(), 5f);
                 b.TestClock(2f);
                 gone = false;
                 t0 = Time.time;
@@ -300,6 +303,7 @@ namespace PassiveTree
                 p.m_lookPitch = 0f;
             }
 
+            done:
             yield return W(1f);
             Clear(p);
             // Reports OK when acBad is zero, otherwise the count of failures, along with what
