@@ -365,7 +365,7 @@ public static partial class SelfTest
                             // Forgetting the group must hide both source keys and take the display
                             // pin off the map. Hiding a single key would let the other chest bring
                             // the group back.
-                            bool val2 = MapForget.ForgetNear(this.ahhm, this.ahhy.m_pos, 5f) && System.Linq.Enumerable.All<string>(this.ahhq, (string o) => MapForget.Hidden(o)) && !this.ahhm.m_pins.Contains(this.ahhy);
+                            bool val2 = MapForget.ForgetNear(this.ahhm, this.ahhy.m_pos, 5f) && System.Linq.Enumerable.All<string>(this.ahhq, (string o) => MapForget.Hidden("c:" + o)) && !this.ahhm.m_pins.Contains(this.ahhy);
                             this.ahhe.qgd(val2, "t1812 group removal dismisses every source key");
                             // A 4 s wait lets the source list refresh, so state 12 can confirm the
                             // dismissed pins are not recreated.

@@ -280,7 +280,7 @@ namespace PassiveTree
                 map.RemovePin(closer);
                 // Forgetting at the group position must succeed, record every source marker as a
                 // key, and remove the group pin.
-                ok(MapForget.ForgetNear(map, grouped.m_pos, 5f) && markers.All(k => MapForget.Hidden(k)) &&
+                ok(MapForget.ForgetNear(map, grouped.m_pos, 5f) && markers.All(k => MapForget.Hidden("c:" + k)) &&
                     !map.m_pins.Contains(grouped), "t1812 group removal dismisses every source key");
                 // After another refresh the dismissed chests must not produce pins again.
                 yield return W(4);
