@@ -8,7 +8,7 @@ namespace PassiveTree.Tests;
 public class SelfTestChecksTests
 {
     // Arms the self-test with one named step, runs the frames and returns the report it wrote.
-    private static string Run(string task)
+    internal static string Run(string task)
     {
         Game.Start();
         var report = Path.Combine(Path.GetTempPath(), "pov-selftest-" + Path.GetRandomFileName() + ".txt");
@@ -34,7 +34,7 @@ public class SelfTestChecksTests
         }
     }
 
-    private static bool GodMode() =>
+    internal static bool GodMode() =>
         (bool)typeof(Player).GetField("m_stand_godMode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Player.m_localPlayer);
 
     // ArenaExitStep leaves early when no lobby run is found: it must still report its summary and

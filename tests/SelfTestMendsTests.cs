@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using PassiveTree.Encounters.Mirror;
@@ -70,5 +71,101 @@ public class SelfTestMendsTests
             Assert.False(wait.MoveNext());
         }
         finally { MirrorRoom.KeyRead = was; }
+    }
+
+    // SelfTest.192.cs: with no staff to give, Borrowed1206Step still prints its summary and errors.
+    [Fact]
+    public void Borrowed1206WithoutAStaffStillReports()
+    {
+        Assert.Contains("borrowed1206: 1 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:borrowed1206"));
+    }
+
+    // SelfTest.201.cs: with no buckler to give, Bulwark1208Step still prints its summary and errors.
+    [Fact]
+    public void Bulwark1208WithoutABucklerStillReports()
+    {
+        Assert.Contains("bulwark1208: 1 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:bulwark1208"));
+    }
+
+    // SelfTest.219.cs: when the crossbow affixes do not load, the step still prints its summary and errors.
+    [Fact]
+    public void CrossbowAffixesThatDoNotLoadStillReport()
+    {
+        var report = SelfTestChecksTests.Run("newtry:crossbowaffixes535");
+        Assert.Contains("crossbow-affixes535: 1 problem(s)", report);
+        Assert.Contains("errors: ", report);
+    }
+
+    // SelfTest.256.2.cs: NetAscJotun without a second client leaves early and turns its god mode off.
+    [Fact]
+    public void NetAscJotunWithoutAHelperEndsGodMode()
+    {
+        Game.Start();
+        Player.m_localPlayer.SetGodMode(false);
+        var report = SelfTestChecksTests.Run("newtry:netascjotun");
+        Assert.Contains("netasc jotun: ", report);
+        Assert.False(SelfTestChecksTests.GodMode(), "god mode stayed on after netascjotun");
+    }
+
+    // Starts the named step in god mode off, runs it to its given frame, stops it as a stopped
+    // coroutine ends (Dispose runs its finally), and tells whether god mode is still on.
+    private static bool GodAfterStopped(string step, int frames = 1)
+    {
+        Game.Start();
+        var me = Player.m_localPlayer;
+        var kept = me.GetInventory().m_inventory.ToList();
+        var data = new Dictionary<string, string>(me.m_customData);
+        var pr = Progress.Current;
+        var by = new Dictionary<string, float>(pr.XpBy);
+        int level = pr.Level; float xp = pr.Xp;
+        var nt = typeof(SelfTest).GetField("nt", Any);
+        var ntWas = nt.GetValue(null);
+        nt.SetValue(null, new System.Text.StringBuilder());
+        // A soak's finally moves the player home through its body.
+        var bodyWas = me.m_body;
+        if (me.m_body == null) me.m_body = me.gameObject.AddComponent<UnityEngine.Rigidbody>();
+        me.SetGodMode(false);
+        try
+        {
+            var run = (IEnumerator)typeof(SelfTest).GetMethod(step, Any).Invoke(null, new object[] { me });
+            // A step that throws on the stand-in world has run its finally as a stopped one does.
+            Game.Capture(() => { Record.Exception(() => { for (int i = 0; i < frames; i++) run.MoveNext(); }); ((System.IDisposable)run).Dispose(); });
+            return SelfTestChecksTests.GodMode();
+        }
+        finally
+        {
+            typeof(SelfTest).GetMethod("ErrStop", Any).Invoke(null, null);
+            nt.SetValue(null, ntWas);
+            if (bodyWas == null) { UnityEngine.Object.Destroy(me.m_body); me.m_body = null; }
+            me.SetGodMode(false);
+            me.GetInventory().m_inventory.Clear(); me.GetInventory().m_inventory.AddRange(kept); me.GetInventory().Changed();
+            me.m_customData.Clear();
+            foreach (var kv in data) me.m_customData[kv.Key] = kv.Value;
+            pr.Level = level; pr.Xp = xp; pr.RecomputeStats();
+            pr.XpBy.Clear();
+            foreach (var kv in by) pr.XpBy[kv.Key] = kv.Value;
+            Game.Frame();
+        }
+    }
+
+    // SelfTest.318.2.cs: a soak run stopped early gives the player back out of god mode.
+    [Fact]
+    public void StoppedSoakRunSwitchesGodModeOffAgain()
+    {
+        Assert.False(GodAfterStopped("SoakRun"), "the player is still in god mode after the soak");
+    }
+
+    // SelfTest.443.cs (twin of SelfTest.318.2.cs): the same for the soak step.
+    [Fact]
+    public void StoppedSoakStepSwitchesGodModeOffAgain()
+    {
+        Assert.False(GodAfterStopped("SoakStep"), "the player is still in god mode after the soak");
+    }
+
+    // SelfTest.240.cs: the evasion step ended inside its try gives the player back out of god mode.
+    [Fact]
+    public void StoppedEvasionStepSwitchesGodModeOffAgain()
+    {
+        Assert.False(GodAfterStopped("Evasion534Step", 2), "the player is still in god mode after the evasion step");
     }
 }
