@@ -264,7 +264,6 @@ namespace PassiveTree
                 // The run is looked up again because the live run object can change after the
                 // login. The old reference is only a fallback.
                 run = HallMapRun.Mine ?? run;
-                var record = HallMapDemo.FindRecord(deep.Id);
                 // The halls count as finishing once the demo record is gone or the run is no
                 // longer valid.
                 Func<bool> finishing = () => HallMapDemo.FindRecord(deep.Id) == null || !run.Valid;
