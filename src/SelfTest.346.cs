@@ -164,7 +164,7 @@ namespace PassiveTree
                 && Wiki.Find("nearby-kill") != null
                 && !Wiki.Find("haste").Read.Contains("{"),
                 "terms haste, furor, nearby-kill; numbers filled in: "
-                + Wiki.Find("haste").Read);
+                + (Wiki.Find("haste") != null ? Wiki.Find("haste").Read : ""));
 
             // --- hasted: periodic damage the wearer takes counts runs lower ----------------
             float factor = PeriodicTaken.Factor(stats2);
@@ -344,6 +344,7 @@ namespace PassiveTree
             // --- the equipment module off keeps the rows -----------------------------------
             if (PassiveTree.Gear.Module.Enabled != null)
             {
+                Buffs.Clear();
                 bool saved = PassiveTree.Gear.Module.Enabled.Value;
                 PassiveTree.Gear.Module.Enabled.Value = false;
                 yield return W(0.5f);
