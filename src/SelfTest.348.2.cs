@@ -72,6 +72,10 @@ namespace PassiveTree {
             }
           }
           ItemDrop.ItemData trail = PassiveTree.SelfTest.GiveRaw(this.ahkg.p, "PT_Jewel_TrailOfTheFirstAntler");
+          if (trail == null) {
+            this.ahkg.qgg(false, "PT_Jewel_TrailOfTheFirstAntler unavailable");
+          }
+          else {
           trail.m_customData.Remove("pt.unid");
           // Removing the balance marker and writing a single old-style flat health roll of 4
           // builds a legacy jewel by hand.
@@ -87,6 +91,7 @@ namespace PassiveTree {
           // After an explicit Fate the legacy flag must be gone and the jewel limit must be the
           // current rule of 2.
           this.ahkg.qgg(fated && !LootAffixes.Legacy(trail) && Jewels.LimitFor(Jewels.Gem.Of(trail)) == 2, "t1776 explicit Fate updates legacy Trail and its rules");
+          }
           PassiveTree.SelfTest.Clear(this.ahkg.p);
           PassiveTree.SelfTest.Rows(System.Array.Empty<Mod>());
           // Falls back to a plain bow when the crossbow prefab is missing.

@@ -57,6 +57,8 @@ namespace PassiveTree
         p.GetInventory().RemoveItem(item);
       }
       var legacy = GiveRaw(p, "PT_Jewel_TrailOfTheFirstAntler");
+      if (legacy == null) OK(false, "PT_Jewel_TrailOfTheFirstAntler unavailable");
+      else {
       legacy.m_customData.Remove("pt.unid");
       legacy.m_customData.Remove("pt.jewel.balance532");
       // Builds the legacy state by hand: no balance marker and a single PathStat affix with value
@@ -70,6 +72,7 @@ namespace PassiveTree
       var fate = PassiveTree.Loot.RuneActions.Apply("PT_GreatRuneOfFate", legacy, out var again, out var oldSlot);
       // After an explicit Fate, the legacy flag must be gone and the gem's limit must read 2.
       OK(fate && !LootAffixes.Legacy(legacy) && Jewels.LimitFor(Jewels.Gem.Of(legacy)) == 2, "t1776 explicit Fate updates legacy Trail and its rules");
+      }
 
       Clear(p); Rows();
       var dura = GiveRaw(p, "CrossbowArbalest") ?? GiveRaw(p, "Bow");
