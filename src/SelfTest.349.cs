@@ -342,7 +342,8 @@ namespace PassiveTree
 
                 // Clean up the copper the test left in the sweep radius.
                 foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                    if (d != null && d.m_itemData?.m_dropPrefab?.name == "Copper")
+                    if (d != null && d.m_itemData?.m_dropPrefab?.name == "Copper"
+                        && Vector3.Distance(d.transform.position, chestGo.transform.position) <= VacuumChest.Radius(chest))
                         ZNetScene.instance.Destroy(d.gameObject);
             }
 
