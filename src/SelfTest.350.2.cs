@@ -32,6 +32,7 @@ namespace PassiveTree
             bool hudWasOn = hudRoot != null && hudRoot.activeSelf;
             var envTest = EnvMan.instance;
             float fovBefore = mainCam != null ? mainCam.fieldOfView : 65f;
+            bool godWasOn = player.InGodMode();
             player.SetGodMode(true);
             Clear(player);
             // m_dof is read by field name through Traverse; if CameraEffects is missing or the
@@ -417,6 +418,7 @@ namespace PassiveTree
             if (cam != null) { cam.enabled = true; }
             if (mainCam != null) { mainCam.fieldOfView = fovBefore; }
             if (hudRoot != null) { hudRoot.SetActive(hudWasOn); }
+            player.SetGodMode(godWasOn);
             if (envTest != null) { envTest.m_debugTimeOfDay = false; envTest.SetForceEnvironment(""); }
             // The DOF stays where a player left it.
             if (dofFx != null) { dofFx.enabled = dofWasOn; }
