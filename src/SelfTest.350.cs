@@ -25,6 +25,7 @@ namespace PassiveTree
             // report.
             ErrStart();
             var bad = 0;
+            void Expect(bool ok, string what) { if (!ok) bad++; SelfTest.Expect(ok, what); }
             var made = new List<GameObject>();
             Clear(p);
             // Keeps the player alive while hostile test creatures are spawned in front of them.
