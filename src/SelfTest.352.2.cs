@@ -534,7 +534,16 @@ namespace PassiveTree
                 Gear.Module.TestForeign = oldForeign;
                 if (chest != null)
                 {
-                    UnityEngine.Object.Destroy(chest);
+                    ZNetView chestView = chest.GetComponent<ZNetView>();
+                    if ((bool)chestView && chestView.IsValid())
+                    {
+                        chestView.ClaimOwnership();
+                        ZNetScene.instance.Destroy(chest);
+                    }
+                    else
+                    {
+                        UnityEngine.Object.Destroy(chest);
+                    }
                 }
             }
 
