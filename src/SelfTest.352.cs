@@ -580,6 +580,7 @@ namespace PassiveTree
                     Check(RarityFusion.Has(archer, RarityFusion.Fuse.Arcing) && !RarityFusion.Has(archer, RarityFusion.Fuse.Barrage),
                         "Arcing worn: " + RarityMods.On(archer));
                     Refresh(p);
+                    RcPut(p, home);
                     yield return W(0.2f);
                     // The landing point lies 1.4 × RicochetReach behind the player. A reach of 10
                     // gives 14 m. The shot falls straight down from 5 m above it with 30 damage.
