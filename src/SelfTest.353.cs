@@ -388,8 +388,8 @@ namespace PassiveTree
                     else { Check(false, "no fresh puddle for the fire checks", ref run); }
 
                     // a blow with fire lights the tar its victim stands in
-                    var far = Fresh.Ground.Patches.LastOrDefault(x => x.TarId == tid && !x.Burns);
-                    // Any unburnt puddle of this creature will do for the fire-blow test. When
+                    var far = Fresh.Ground.Patches.LastOrDefault(x => x.TarId == tid && !x.Burns && !x.Lit);
+                    // Any unlit puddle of this creature will do for the fire-blow test. When
                     // none is left, Tarred is set on it again, one fresh puddle is laid at a clear
                     // spot, and laying is stopped afterwards.
                     if (far == null)
@@ -400,7 +400,7 @@ namespace PassiveTree
                         heard = Fresh.Ground.Heard; until = Time.time + 4f;
                         while (Time.time < until && Fresh.Ground.Heard == heard) yield return W(0.1f);
                         Tunables.TestSet("tarred.every", 60f);
-                        far = Fresh.Ground.Patches.LastOrDefault(x => x.TarId == tid && !x.Burns);
+                        far = Fresh.Ground.Patches.LastOrDefault(x => x.TarId == tid && !x.Burns && !x.Lit);
                     }
                     if (far != null)
                     {
