@@ -585,6 +585,9 @@ namespace PassiveTree
                     // the totem. A totem 12 m out gives -2, which is clamped to 1.5.
                     float standIn = Mathf.Clamp(stoneIn + 2f - far0, 1.5f, stoneIn - 1f);
                     Character in1 = arena.Grey(farthest.transform.position + outside.normalized * standIn);
+                    if (in1 == null) arena.Note(false, "no Greydwarf beside the totem");
+                    else
+                    {
                     yield return W(0.8f);
                     float fromCarrier = Utils.DistanceXZ(in1.transform.position, bastion.transform.position);
                     float fromTotem = Utils.DistanceXZ(in1.transform.position, farthest.transform.position);
@@ -607,6 +610,7 @@ namespace PassiveTree
                     ZNetScene.instance.Destroy(farthest.gameObject);
                     yield return W(LumShare);
                     arena.Note(Mathf.Approximately(RarityMods3.TakenShare(in1), 1f), "the totem is broken: its aura is out");
+                    }
                 }
             }
             arena.ParkWorld();
