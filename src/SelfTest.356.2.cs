@@ -114,7 +114,7 @@ public static partial class SelfTest
                     if (ahwf == null)
                     {
                         gjs(false, "t1441 no equipment window", ref ahvz);
-                        return Finish();
+                        return CloseWindow();
                     }
                     // The row's visibility before hiding is recorded so step 9 can require that it
                     // was shown first.

@@ -78,7 +78,7 @@ public static partial class SelfTest
             var win = Module.CurrentSheet;
             // A null sheet means the window never opened, so every row check is reported as a
             // single failure.
-            if (win == null) Gate(false, "t1441 no equipment window");
+            if (win == null) { Gate(false, "t1441 no equipment window"); InventoryGui.instance.Hide(); }
             else
             {
                 // The earlier value is recorded so the gate proves that the row actually went from
