@@ -293,7 +293,7 @@ public static partial class SelfTest
 
                 // After the wait, the rate multiplier must be back to 1 and the heat look must be
                 // gone.
-                Jes(RarityMods4.Strikes.FrenzyRate(had) == 1f && !bear.HasHeat,
+                Jes(RarityMods4.Strikes.FrenzyRate(had) == 1f && bear != null && !bear.HasHeat,
                     "the speed and the red are gone: x"
                     + Val(RarityMods4.Strikes.FrenzyRate(had)), ref bad);
             }
@@ -350,7 +350,7 @@ public static partial class SelfTest
             // as executions.
             p.SetHealth(p.GetMaxHealth());
             yield return W(0.6f);
-            Jes(!zExec.GetBool(RarityMods4.Strikes.ExecKey, false) && !bear.HasBrand,
+            Jes(!zExec.GetBool(RarityMods4.Strikes.ExecKey, false) && bear != null && !bear.HasBrand,
                 "healed: the mark goes out", ref bad);
             cx0 = RarityMods4.Strikes.Executions;
             JugStrike(exec, 1f, ref spot);
@@ -562,7 +562,7 @@ public static partial class SelfTest
                 JugHitDmg(wardknit, fwd, 1f, false, ref spot);
                 var before = ward.Current;
                 yield return W(LumShare);
-                Jes(!zb.GetBool(RarityMods4.Strikes.KnitKey, false) && !bear.HasWeave
+                Jes(!zb.GetBool(RarityMods4.Strikes.KnitKey, false) && bear != null && !bear.HasWeave
                     && ward.Current <= before + 0.01f,
                     "a blow stops the mending: ward " + Val(before) + " -> " + Val(ward.Current),
                     ref bad);
