@@ -26,6 +26,8 @@ public static partial class SelfTest
         p.SetGodMode(true);
         yield return ToArena(p);
         var decor = new List<GameObject>();
+        GameCamera gc = null;
+        bool? hud0 = null;
         // Everything spawned is listed in decor, so the finally block removes it even when the
         // coroutine is stopped midway.
         try
@@ -67,12 +69,12 @@ public static partial class SelfTest
                 Line("  Custom/Piece keywords: " + string.Join(AgComma, s.keywordSpace.keywordNames));
             }
             Camera cam = Camera.main;
-            GameCamera gc = GameCamera.instance;
+            gc = GameCamera.instance;
             // The game camera is turned off and the HUD hidden so HmShot can aim the main camera
             // freely and take clean pictures. The earlier HUD flag is kept in hud0 and put back
             // afterwards.
             if (gc != null) gc.enabled = false;
-            bool hud0 = Hud.instance != null && Hud.instance.m_userHidden;
+            hud0 = Hud.instance != null && Hud.instance.m_userHidden;
             if (Hud.instance != null) Hud.instance.m_userHidden = true;
             // The sweep happens SweepRadius above the player, with the walls 30 m apart along x,
             // so each shot shows a single wall.
@@ -152,13 +154,11 @@ public static partial class SelfTest
                     Path.Combine(HmLookDir, "tex", "beech-" + (v == 0 ? "as-copied" : "full-detail") + ".jpg"), 65f, null);
                 Line("  beech " + (v == 0 ? "as copied" : "full detail") + ": " + ZDoSize(tree) + HmMatInfo(tree));
             }
-            // These lines are skipped if the coroutine is stopped before this point, which leaves
-            // the camera off and the HUD hidden.
-            if (gc != null) gc.enabled = true;
-            if (Hud.instance != null) Hud.instance.m_userHidden = hud0;
         }
         finally
         {
+            if (gc != null) gc.enabled = true;
+            if (hud0 != null && Hud.instance != null) Hud.instance.m_userHidden = hud0.Value;
             foreach (var d in decor)
                 if (d != null)
                 {
