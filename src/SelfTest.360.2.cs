@@ -209,7 +209,7 @@ namespace PassiveTree
                 // Worked example: an implicit of 10 gives +10 from the jewel alone and +15 with
                 // the Tear's 1.5 factor.
                 Check(implicitRow.Item1 != null && Mathf.Abs(gainAlone - implicitRow.Item4) < 0.01f
-                        && Mathf.Abs(gainBoth - implicitRow.Item4 * 1.5f) < LumClipMax,
+                        && Mathf.Abs(gainBoth - implicitRow.Item4 * 1.5f) < 0.01f,
                     string.Format("t1970 implicit {0}: jewel alone +{1:0.##}, with the Tear +{2:0.##} (expected +{3} and +{4:0.##})",
                         stat, gainAlone, gainBoth, implicitRow.Item4, implicitRow.Item4 * 1.5f));
 
