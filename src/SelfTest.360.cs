@@ -402,7 +402,16 @@ public static partial class SelfTest {
             // Only the animate counter, Played[0], decides this check; the order counter,
             // Played[3], is just logged.
             ForgeCheck(ForgeMasterFx.Played[0] > 0, string.Format("forge net: cues sent to every client (animate {0}, order {1})", ForgeMasterFx.Played[0], ForgeMasterFx.Played[3]), ref run);
-            ZNetScene.instance.Destroy(target.gameObject);
+            HitData hitData = new HitData
+            {
+                m_point = target.GetCenterPoint(),
+                m_dir = Vector3.down,
+                m_blockable = false,
+                m_dodgeable = false
+            };
+            hitData.m_damage.m_blunt = 1000000f;
+            hitData.SetAttacker(run.p);
+            target.Damage(hitData);
         }
 
         // Removing the rows gives back the node, and after half a second no weapon may remain
