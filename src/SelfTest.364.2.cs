@@ -119,11 +119,13 @@ public static partial class SelfTest
 				aify = U3Roll(aifw, "unique.minion-damage");
 				aifz = U3Roll(aifw, "unique.minion-death-restore");
 				// If the ring cannot be placed, every later step would measure nothing, so the run
-				// ends here as a failure.
+				// records a failure and skips to cleanup.
 				if (!UtilitySlots.PutRing(aifr.p, aifw))
 				{
 					Ac(false, "ring not worn");
-					return false;
+					aifq = null;
+					aifp = 20;
+					return true;
 				}
 				// The four-second wait gives the worn ring time to apply before the minion is
 				// measured again.

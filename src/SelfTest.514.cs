@@ -70,7 +70,16 @@ namespace PassiveTree
             // The ring's rolled percents for life, damage and death restoration become the
             // expected gains below.
             float fl = U3Roll(ring, "unique.minion-life"), fd = U3Roll(ring, "unique.minion-damage"), fr = U3Roll(ring, "unique.minion-death-restore");
-            if (!Gear.UtilitySlots.PutRing(p, ring)) { Ac(false, "ring not worn"); yield break; }
+            if (!Gear.UtilitySlots.PutRing(p, ring))
+            {
+                Ac(false, "ring not worn");
+                Unsummon(MinionHud.Mine(p));
+                if (foe != null) ZNetScene.instance.Destroy(foe.gameObject);
+                EmptyRingCells(p); p.GetInventory().RemoveItem(ring);
+                p.UnequipItem(staff, false); p.GetInventory().RemoveItem(staff);
+                p.SetHealth(p.GetMaxHealth());
+                yield break;
+            }
             yield return W(4f);
             U3Tooltip(ring, PassiveTree.Loot.UniqueGear.Find("PT_Unique_RingLastWatch"));
             near.SetHealth(near.GetMaxHealth());
