@@ -81,10 +81,15 @@ namespace PassiveTree
                         aihd = Gear.Module.CurrentSheet;
                         aihe = InventoryGui.instance.m_playerGrid;
                         gkb(aihd != null && (UnityEngine.Object)aihd.PortraitArea != (UnityEngine.Object)null, "equipment window with the preview is open", ref aigy);
-                        // Stops before the patch is installed, so nothing needs undoing on this
-                        // path.
+                        // Stops before the patch is installed, so only the window, the player and
+                        // the error capture need undoing on this path.
                         if (aihd == null)
                         {
+                            InventoryGui.instance?.Hide();
+                            Clear(p);
+                            Rows();
+                            Line("  ui1020: " + ((aigy.bad == 0) ? "OK" : (aigy.bad + " problem(s)")));
+                            Line("  errors: " + ErrStop());
                             return false;
                         }
                         aihf = new Harmony("pov.selftest.ui1020");
