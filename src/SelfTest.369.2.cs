@@ -697,10 +697,10 @@ namespace PassiveTree
                             Unique = true,
                             Rarity = ItemRarity.Unique
                         }
-                    }, aikq)[0];
+                    }, aikq).FirstOrDefault();
                     // Drops 2 m in front of the player and 1 m up, so the item lands in view and
                     // not inside the player.
-                    ailu = ItemDrop.DropItem(dr, 1, aikm.p.transform.position + Fw(aikm.p) * 2f + Vector3.up, Quaternion.identity);
+                    ailu = (dr != null) ? ItemDrop.DropItem(dr, 1, aikm.p.transform.position + Fw(aikm.p) * 2f + Vector3.up, Quaternion.identity) : null;
                     aikl = W(0.3f);
                     aikk = 2;
                     return true;

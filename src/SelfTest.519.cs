@@ -97,10 +97,10 @@ namespace PassiveTree {
       foreach (string name in prefabs) {
         // Rolled with the same generator, so these drops continue the seeded sequence from the
         // loop above.
-        ItemDrop.ItemData item = LootDrops.Materialize(ctx, new List<LootDrops.Reward> { new LootDrops.Reward { Prefab = odb.GetItemPrefab(name), Unique = true, Rarity = ItemRarity.Unique } }, rng)[0];
+        ItemDrop.ItemData item = LootDrops.Materialize(ctx, new List<LootDrops.Reward> { new LootDrops.Reward { Prefab = odb.GetItemPrefab(name), Unique = true, Rarity = ItemRarity.Unique } }, rng).FirstOrDefault();
         // Placed two units in front of the player and one up, then given time to settle before its
         // data is read.
-        ItemDrop dropped = ItemDrop.DropItem(item, 1, p.transform.position + Fw(p) * 2f + Vector3.up, Quaternion.identity);
+        ItemDrop dropped = item != null ? ItemDrop.DropItem(item, 1, p.transform.position + Fw(p) * 2f + Vector3.up, Quaternion.identity) : null;
         yield return W(ArenaBumpsMax);
         bool locked = dropped != null && Identify.Unidentified(dropped.m_itemData);
         T(name + " dropped locked", locked, "world item unidentified " + locked + " (expected True)");
