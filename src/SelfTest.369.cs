@@ -125,8 +125,10 @@ public static partial class SelfTest
                     // format so it parses back exactly.
                     age.m_customData["pt.age.t"] = (ZNet.instance.GetTimeSeconds() - 86400d).ToString("R", CultureInfo.InvariantCulture);
                     AccessTools.Method(typeof(CraftBrewer), "Age").Invoke(null, [chest]);
-                    // The 0.66 threshold sits just under 0.47 brewed plus 0.20 aged, that is 0.67.
-                    Expect(Brewing.Power(age) > 0.66f && Brewing.Keep(age) > 0.35f, "t1821 aging adds its 20% to the brewed 47%, retains duration");
+                    // Each base has its own brewed targets, so the aged copy is read against the
+                    // tapped one: its 0.20 on top (0.19 allows for rounding), and the keep retained.
+                    ItemDrop.ItemData tapped = drops[0].m_itemData;
+                    Expect(Brewing.Power(age) > Brewing.Power(tapped) + 0.19f && Brewing.Keep(age) >= Brewing.Keep(tapped), "t1821 aging adds its 20% to the brewed 47%, retains duration");
                     // Emptying the chest first keeps the aged copy from dropping when the chest is
                     // destroyed.
                     chest.GetInventory().RemoveAll();
