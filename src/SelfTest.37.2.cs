@@ -315,14 +315,15 @@ namespace PassiveTree
                 CreatureLevels.Invalidate();
                 float hzRate = run.HazardDamage(1f, Hazard.VaultWrath);
                 Game.m_enemyDamageRate = keep;
+                CreatureLevels.Invalidate();
                 // The Max with 0.01 guards the division when the hard hit comes out as zero.
                 Ac(Mathf.Abs(hzRate / Mathf.Max(0.01f, hzHard) - 2f) < 0.05f,
                     $"the world's Combat modifier reaches hazards: ×2 enemy damage → {hzHard:0.0} → {hzRate:0.0}");
                 // A ship hazard at level 80 must hit the same as the halls' hazard, so both paths
-                // share one rule. This is read while the rate is back at normal, the same as
-                // hzRate's basis... both are compared directly.
+                // share one rule. This is read while the rate is back at normal, so it is
+                // compared with hzHard, which was measured at the normal rate.
                 float hzShip = CreatureLevels.HazardHit(80, 1f);
-                Ac(Mathf.Abs(hzShip - hzRate) < 0.01f, $"one hazard rule: a ship's hazard at the same level hits as the halls' ({hzShip:0.0} / {hzRate:0.0})");
+                Ac(Mathf.Abs(hzShip - hzHard) < 0.01f, $"one hazard rule: a ship's hazard at the same level hits as the halls' ({hzShip:0.0} / {hzHard:0.0})");
             }
             finally
             {
