@@ -251,6 +251,7 @@ namespace PassiveTree
                 if (mob == null)
                 {
                     Check(false, "t2234: no creature", ref bad);
+                    Line("  unseenanim: " + bad + " problem(s)" + "; errors: " + ErrStop());
                     yield break;
                 }
                 // The spawned mob's speeds are copied from the prefab so it moves normally, which
