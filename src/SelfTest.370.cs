@@ -48,18 +48,18 @@ namespace PassiveTree {
             // def is looked up only after TestShelf is set; if it or the progress is missing, the
             // shelf is restored and the step reports FAIL without entering the try.
             var def = ClassTrees.Of("asc-gatesguard");
-            if (def == null || pr0 == null) { Line("  ! no class tree asc-gatesguard on the shelf (" + ClassTrees.Source + ") or no progress"); ClassTrees.TestShelf = savedShelf; Line("norn: FAIL"); yield break; }
+            if (def == null || pr0 == null) { Line("  ! no class tree asc-gatesguard on the shelf (" + ClassTrees.Source + ") or no progress"); ClassTrees.TestShelf = savedShelf; Line("  errors: " + ErrStop()); Line("norn: FAIL"); yield break; }
             // Refund removes both class nodes from Allocated and Choices by their tree node ids,
-            // not their local ids, then calls AfterChange once for the whole change.
-            void Refund() {
+            // not their local ids, then calls AfterChange once for the whole change unless apply is false.
+            void Refund(bool apply = true) {
                 foreach (var id in new[] { "oracle-gates", "own2" }) { var e = def.Local(id); if (e != null) { pr0.Allocated.Remove(e.Node.Id); pr0.Choices.Remove(e.Node.Id); } }
-                pr0.AfterChange();
+                if (apply) pr0.AfterChange();
             }
             // Take always refunds first, so afterwards exactly the listed class nodes are
             // allocated; Take("oracle-gates") therefore drops own2 while keeping the norn
             // keystone.
             void Take(params string[] ids) {
-                Refund();
+                Refund(false);
                 foreach (var id in ids) { var e = def.Local(id); if (e != null) pr0.Allocated.Add(e.Node.Id); }
                 pr0.AfterChange();
             }
