@@ -70,7 +70,10 @@ namespace PassiveTree
             // A yield break here still runs the outer finally, so glancing, the probe patch and
             // the inventory window are always restored.
             if (sheet == null)
+            {
+                Line($"  vresist: {bad} failed; errors: " + ErrStop());
                 yield break;
+            }
             sheet.LayerButton(true).onClick.Invoke();
             sheet.CharTabButtonOf(2).onClick.Invoke();
             yield return W(0.5f);
