@@ -66,8 +66,8 @@ namespace PassiveTree
             if (ur == null) { Line("  onlyring1205: " + acBad + " FAIL(s); errors: " + ErrStop()); yield break; }
 
             var env = GearEnvelope.Of(ur);
-            Ac(env != null && env.Affixes.Count == 3 && env.Affixes.All(a => a.Def == ureg.TierId),
-                "three rows rolled in the ring's own tier " + ureg.TierId);
+            Ac(ureg != null && env != null && env.Affixes.Count == 3 && env.Affixes.All(a => a.Def == ureg.TierId),
+                "three rows rolled in the ring's own tier " + ureg?.TierId);
             Ac(env != null && rows2.All(r => env.Affixes.Any(a => a.Def == r)),
                 "one all-resistances row (owner 05.12.2026: one roll, not six): " + (env == null ? "-" : string.Join(",", env.Affixes.Select(a => a.Def))));
 
