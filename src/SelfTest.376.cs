@@ -54,7 +54,7 @@ namespace PassiveTree
                 Ac(foe != null, "a greydwarf stands in front");
                 // Leaving with yield break still runs the outer finally, so the rows are cleared
                 // even when no foe was spawned.
-                if (foe == null) yield break;
+                if (foe == null) { Line("  t2618: " + acBad + " problem(s)"); Line("  errors: " + ErrStop()); yield break; }
 
                 GemDef retort = GemCatalog.Find("effect-retort");
                 Mod dmgPerSpirit = new Mod(Stat.DamagePct, 2.08f, false) { Overs = new[] { Subject.Spirit } };
@@ -167,7 +167,7 @@ namespace PassiveTree
                     GameObject[] live = seAfter?.m_startEffectInstances;
                     // The status's live effect instances must include one whose name contains the
                     // pale flame marker; every instance name is logged either way.
-                    Ac(live != null && Array.Exists(live, o => o != null && o.name.IndexOf("pale_flame", StringComparison.OrdinalIgnoreCase) >= 0), $"player has a live spirit particle effect: {(live != null ? string.Join(AgComma, Array.ConvertAll(live, o => o.name)) : AgNone)}");
+                    Ac(live != null && Array.Exists(live, o => o != null && o.name.IndexOf("pale_flame", StringComparison.OrdinalIgnoreCase) >= 0), $"player has a live spirit particle effect: {(live != null ? string.Join(AgComma, Array.ConvertAll(live, o => o != null ? o.name : AgNone)) : AgNone)}");
 
                     Ac(BossSigilPowers.LastTick && BossSigilPowers.LastUsed == 0f && BossSigilPowers.LastAnsweringHeatFeed > 0f,
                         $"converted self-tick feeds Answering Heat with {BossSigilPowers.LastAnsweringHeatFeed:0.##} spirit ignite");
@@ -239,6 +239,7 @@ namespace PassiveTree
 
                 Rows(neverFire, toSpirit);
                 yield return W(ArenaBumpsMax);
+                foe.SetHealth(2000f);
                 int burnsBefore = DamagingAilments.BurnsAsSpirit;
                 banned = Soulrotten.Banned;
                 BurningTick(p, foe, out HitData both);
