@@ -84,6 +84,8 @@ namespace PassiveTree
             if (run.w == null || !UI.WikiWindow.IsOpen)
             {
                 Line("  ! wiki1109: window did not open  ! FAIL");
+                L.Force = ""; L.Reload();
+                UI.TreeWindow.Instance.Close();
                 Line("  errors: " + ErrStop());
                 yield break;
             }
