@@ -34,13 +34,13 @@ public static partial class SelfTest
         int restored = WorldKeys.Restore(p);
         // The restore count is checked with >=2 because other remembered keys missing from the
         // world are restored in the same call.
-        Gla(kept && lost && restored >= 2 && WorldKeys.Has(Probe) && WorldKeys.Has(Probe2),
+        Gla(Counted(kept && lost && restored >= 2 && WorldKeys.Has(Probe) && WorldKeys.Has(Probe2), ref bad),
             $"t1513 cleared dungeon + read stone in the character copy {kept}, lost by the world {lost}, restored {restored}, back in the world {WorldKeys.Has(Probe)}/{WorldKeys.Has(Probe2)} (expected True, True, >=2, True/True)");
         // t1513: a full list from the host without the key drops it from the world but not from the
         // character copy
         WorldKeys.TestReceiveWithout(Probe);
         bool copy = WorldKeys.Remembered(p).Contains(Probe);
-        Gla(!WorldKeys.Has(Probe) && copy,
+        Gla(Counted(!WorldKeys.Has(Probe) && copy, ref bad),
             $"t1513 full list from the host without the key: in the world {WorldKeys.Has(Probe)}, in the copy {copy} (expected False, True)");
         // Puts the probe back into the world, so the removal below starts from a key present in
         // both places.
@@ -49,11 +49,11 @@ public static partial class SelfTest
         WorldKeys.Remove(Probe2);
         yield return null;
         HashSet<string> after = WorldKeys.Remembered(p);
-        Gla(!after.Contains(Probe) && !after.Contains(Probe2),
+        Gla(Counted(!after.Contains(Probe) && !after.Contains(Probe2), ref bad),
             $"t1513 removed keys leave the copy: {!after.Contains(Probe)}/{!after.Contains(Probe2)} (expected True/True)");
         // Totals are counters for the whole world, so they must never be carried with one
         // character.
-        Gla(!WorldKeys.Remembered(p).Any(l => l.StartsWith("pov_dng_total") || l.StartsWith("pov_rune_total")),
+        Gla(Counted(!WorldKeys.Remembered(p).Any(l => l.StartsWith("pov_dng_total") || l.StartsWith("pov_rune_total")), ref bad),
             "t1513 world totals are not copied (expected True)");
         // ---- t1500: the comfort nodes raise the comfort read from the scene
         Progress sh = Progress.Current;
@@ -84,24 +84,24 @@ public static partial class SelfTest
             StatSet st = sh.Stats;
             // Each node is expected to add exactly one comfort level, so with both nodes the level
             // is none + 2, for example 3 then 4 then 5.
-            Gla(shelter == none + 1 && both == none + 2,
+            Gla(Counted(shelter == none + 1 && both == none + 2, ref bad),
                 $"t1500 comfort in shelter with a torch in hand: no nodes {none}, + Built shelter comfort {shelter}, + Torch comfort {both}; stats: comfort +{st.Flat(Stat.ComfortFlat):0.#}, torch +{st.Get(Stat.TorchComfortFlat):0.#}, carried light {Effects.CarriedLight(p)} (expected {none}, {none + 1}, {none + 2})");
             if (torch != null) p.UnequipItem(torch, false);
             yield return W(0.3f);
             int away = SE_Rested.CalculateComfortLevel(true, p.transform.position);
             // With the torch unequipped only the shelter node counts, so the level falls back to
             // none + 1.
-            Gla(away == none + 1, $"t1500 torch put away: {away} (expected {none + 1} - the torch node needs a lit light)");
+            Gla(Counted(away == none + 1, ref bad), $"t1500 torch put away: {away} (expected {none + 1} - the torch node needs a lit light)");
             crc.Taken.Clear();
             foreach (string k in saveTaken) crc.Taken.Add(k);
             sh.RecomputeStats();
         }
         else
         {
-            Gla(false, "t1500 no craft progress");
+            Gla(Counted(false, ref bad), "t1500 no craft progress");
         }
         // ---- t1495: cuttings have seeds, and wild sowing is planted with seeds, not with the crop itself
-        Gla(SeedOf("Lingonberry") != "-" && SeedOf("Fiddleheadfern") != "-",
+        Gla(Counted(SeedOf("Lingonberry") != "-" && SeedOf("Fiddleheadfern") != "-", ref bad),
             "t1495 cuttings seeds: Lingonberry " + SeedOf("Lingonberry") + ", Fiddleheadfern " + SeedOf("Fiddleheadfern") + " (expected seeds)");
         ZNetScene scene = ZNetScene.instance;
         List<string> seedItems = new();
@@ -119,7 +119,7 @@ public static partial class SelfTest
             // a name.
             if (seed.name == bunchPrefab.name && bunchPrefab.name != "Flax" && bunchPrefab.name != "Barley") cutters.Add(bunchPrefab.name);
         }
-        Gla(cutters.Count == 0 && seedItems.Any(i => i.StartsWith("Lingonberry:PT_")) && seedItems.Any(i => i.StartsWith("Fiddleheadfern:PT_")),
+        Gla(Counted(cutters.Count == 0 && seedItems.Any(i => i.StartsWith("Lingonberry:PT_")) && seedItems.Any(i => i.StartsWith("Fiddleheadfern:PT_")), ref bad),
             $"t1495 wild sowing planted with the crop itself (not flax/barley): [{string.Join(AgComma, cutters.ToArray())}]; all: {string.Join(" ", seedItems.ToArray())} (expected none, Lingonberry and Fiddleheadfern by seed)");
         // ---- t1507: a beech is not harmed by the fireball and the staff blast; the burning sword chops it
         GameObject treePrefab = ZNetScene.instance.GetPrefab("Beech1");
@@ -133,7 +133,7 @@ public static partial class SelfTest
         TreeBase tb = tree != null ? tree.GetComponent<TreeBase>() : null;
         if (tb == null)
         {
-            Gla(false, "t1507 no Beech1 tree to hit");
+            Gla(Counted(false, ref bad), "t1507 no Beech1 tree to hit");
         }
         else
         {
@@ -152,7 +152,7 @@ public static partial class SelfTest
             tb.Damage(Dmg(false, Skills.SkillType.Swords, p, tb));
             yield return W(0.3f);
             float h3 = Hurt(tb, nv);
-            Gla(Mathf.Approximately(h0, h1) && Mathf.Approximately(h1, h2) && h3 < h2,
+            Gla(Counted(Mathf.Approximately(h0, h1) && Mathf.Approximately(h1, h2) && h3 < h2, ref bad),
                 $"t1507 beech health: fireball {h0:0.#} -> {h1:0.#}, staff blast {h1:0.#} -> {h2:0.#}, burning sword {h2:0.#} -> {h3:0.#} (expected staff unchanged, sword chops)");
             // The spawned tree is removed through the network scene so no test object stays in the
             // world.
@@ -160,5 +160,11 @@ public static partial class SelfTest
         }
         Line($"  world1021: {(bad == 0 ? "OK" : bad + " problem(s)")}");
         Line($"  errors: {ErrStop()}");
+    }
+
+    static bool Counted(bool ok, ref int bad)
+    {
+        if (!ok) bad++;
+        return ok;
     }
 }
