@@ -151,8 +151,9 @@ namespace PassiveTree
             ghost.m_nview.GetZDO().Set("pt.crmod", 786432);
             var muted = RarityMods.On(ghost);
             var inert = !Permadeath.Items && !Permadeath.Combat && !Permadeath.Craft && !Permadeath.QuietCreatures && !Permadeath.Guard && !Permadeath.Mercy;
+            var lastBefore = Permadeath.LastDeath;
             Permadeath.Decide(p);
-            var untouched = !Permadeath.Dying && Permadeath.LastDeath != "x";
+            var untouched = !Permadeath.Dying && Permadeath.LastDeath == lastBefore;
             Check(inert && untouched && (muted & RarityMods.Mod.Blink) != 0, $"mode off with every rule ticked: rules inert {inert}, death untouched {!Permadeath.Dying}, Blink back {muted}", ref report);
             // Turns the master switch back on before the system switches are restored and the
             // dummy is destroyed.
