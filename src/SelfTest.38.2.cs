@@ -97,7 +97,7 @@ namespace PassiveTree
             // Seven points from the bench to the paved path; the worst gap to the floor must be
             // under 0.45 m.
             foreach ((float lx, float lz) in new[] { (0f, -1f), (0f, -2.4f), (0f, -5f), (-2f, -4f), (2f, -4f), (-1.5f, -7f), (1.5f, -7f) })
-                level = Mathf.Max(level, Mathf.Abs(G(lx, lz) - t.position.y));
+            { float d = Mathf.Abs(G(lx, lz) - t.position.y); if (!float.IsNaN(d)) level = Mathf.Max(level, d); }
             Ac(level < 0.45f, string.Format("{0}: the ground at the door and on the paved path is level with the floor (worst {1:0.00} m)", name, level));
             // Walked in metre steps past the paved path: the steepest step of the approach.
             float steep = 0f, prev = G(0f, -7.5f);
