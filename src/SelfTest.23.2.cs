@@ -149,7 +149,7 @@ namespace PassiveTree
             yield return Until(() => HallMapWindow.Session != null && HallMapWindow.Session.Gate == g, 6f);
             yield return W(0.6f);
             var s = HallMapWindow.Session;
-            if (s == null) { Ac(false, "no book"); }
+            if (s == null) { Ac(false, "no book"); HallMapServer.TestGates.Remove(g); }
             else
             {
                 // The stairs up row by row, the boss room on top.
@@ -180,10 +180,11 @@ namespace PassiveTree
                 HallMapWindow.Pack();
                 yield return Until(() => HallMapWindow.Session?.Phase == MapPhase.Map, 5f);
                 yield return W(0.6f);
-                var m = HallMapWindow.Session.Map;
+                var m = HallMapWindow.Session?.Map;
                 Ac(m != null && m.HasBoss && m.TopRoom == "PT_HallRoom_BossRoom_Geirrhafa" && m.Boss == "Geirrhafa" && m.BossBiome == Theme.Mountain
                     && Have(p, "PT_HallRoom_BossRoom_Geirrhafa") == 0, $"packed with Geirrhafa's room on top: final boss {m?.Boss}, arena of {m?.BossBiome}, the room consumed");
                 HallMapWindow.Close();
+                HallMapServer.TestGates.Remove(g);
 
                 // Hugin's first two texts on a book of our own; the player's seen tutorials are put back afterwards.
                 var shown = (HashSet<string>)AccessTools.Field(typeof(Player), "m_shownTutorials").GetValue(p);

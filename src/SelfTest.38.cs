@@ -211,7 +211,7 @@ namespace PassiveTree
             yield return W(0.6f);
             var s = HallMapWindow.Session;
             // Without a session the coroutine ends here and every later check is skipped.
-            if (s == null) { Ac(false, "no book"); yield break; }
+            if (s == null) { Ac(false, "no book"); HallMapServer.TestGates.Remove(g); yield break; }
 
             // The route's first cell is dropped. One armory more than the remaining cells is
             // given, so the refused top attempt does not leave the route short.
@@ -245,7 +245,7 @@ namespace PassiveTree
             HallMapWindow.Pack();
             yield return Until(() => HallMapWindow.Session?.Phase == MapPhase.Map, 5f);
             yield return W(0.6f);
-            var m = HallMapWindow.Session.Map;
+            var m = HallMapWindow.Session?.Map;
             // The packed map must take its boss and its Mountain arena from Geirrhafa's room, and
             // the room item must be used up.
             Ac(m != null && m.HasBoss && m.TopRoom == "PT_HallRoom_BossRoom_Geirrhafa"
@@ -253,6 +253,7 @@ namespace PassiveTree
                 && Have(p, "PT_HallRoom_BossRoom_Geirrhafa") == 0,
                 "packed with Geirrhafa's room on top: final boss " + m?.Boss + ", arena of " + m?.BossBiome + ", the room consumed");
             HallMapWindow.Close();
+            HallMapServer.TestGates.Remove(g);
 
             // Hugin perches on the book: the first text on the first visit, the next one only on a later approach
             var shown = (HashSet<string>)AccessTools.Field(typeof(Player), "m_shownTutorials").GetValue(p);
