@@ -173,6 +173,8 @@ namespace PassiveTree
 
             Progress.DevAffixes.Clear();
             Progress.DevAffixesChanged();
+            // Removes the spawned pickables that are still in the world.
+            foreach (Pickable pick in picks) if (pick != null) ZNetScene.instance.Destroy(pick.gameObject);
         }
 
         private sealed class jp

@@ -164,6 +164,8 @@ public static partial class SelfTest
 
         // Removes the test affixes so later steps run without them.
         Progress.DevAffixes.Clear(); Progress.DevAffixesChanged();
+        // Removes the spawned pickables that are still in the world.
+        foreach (Pickable? it in stack) if (it != null) ZNetScene.instance.Destroy(it.gameObject);
     }
 
     // 1024-point regressions: the character copy restored after the world's, the world's values put back first, budget trims only
