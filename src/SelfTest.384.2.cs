@@ -131,6 +131,10 @@ namespace PassiveTree {
                     }
                     yield return W(LumClipMax);
                 }
+                if (CrossbowMagazine.ShotsFired != lastSeen) {
+                    lastSeen = CrossbowMagazine.ShotsFired;
+                    times.Add(CrossbowMagazine.LastShotAt);
+                }
                 yield return W(.3f);
 
                 int shots = CrossbowMagazine.ShotsFired - shotsBefore;
