@@ -54,7 +54,7 @@ public static partial class SelfTest
             string[] fill = { "ArrowWood", "ArrowFire", "BoltBone" };
             for (int i = 0; i < n; i++)
             {
-                ItemDrop.ItemData bundle = p.GetInventory().GetAllItems().FirstOrDefault(x => x.m_shared.m_name == fill[i]);
+                ItemDrop.ItemData bundle = p.GetInventory().GetAllItems().FirstOrDefault(x => x.m_dropPrefab != null && x.m_dropPrefab.name == fill[i]);
                 // Slot index is QuiverSecond plus i; a slot is left empty when no stack with that
                 // name is found.
                 if (bundle != null) PassiveTree.Gear.Cells.MoveIn(p, PassiveTree.Gear.Slot.QuiverSecond + i, bundle, 20);
