@@ -157,8 +157,8 @@ public static partial class SelfTest
         // 0.10, 0.45 and 0.80 give gaps 0.35 and 0.35.
         var onTroll = raHits.Where(x => x.C == troll).OrderBy(x => x.T).ToList();
         var onOthers = raHits.Where(x => others2.Contains(x.C)).ToList();
-        // Counts hits on characters that are neither the troll nor the two side boars.
-        int rest = raHits.Count(x => x.C != troll && !others2.Contains(x.C));
+        // Counts strike copies on every character other than the troll, the two side boars included.
+        int rest = raHits.Count(x => x.C != troll && (x.Tags & HitTag.StrikeCopy) != 0);
         var gaps = new List<string>();
         for (int i = 1; i < onTroll.Count; i++)
         {
