@@ -82,6 +82,7 @@ public static partial class SelfTest
         if (socket == null)
         {
             Line("  ! radiusjewels: no socket with a free notable and no allocated notable in radius");
+            ErrStop();
             yield break;
         }
         Jewels.TakeOut(p, socket);

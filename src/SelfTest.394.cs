@@ -27,8 +27,8 @@ namespace PassiveTree
             // runs.
             RadiusRun run = new RadiusRun();
             run.p = p;
-            // The error capture starts here and ErrStop reads it in the final line, so errors
-            // raised anywhere in the step are counted.
+            // The error capture starts here and ErrStop reads it on every way out of the step, so
+            // errors raised anywhere in the step are counted.
             ErrStart();
             // bad counts failures. The affix loop below adds to it directly, and the summary reads
             // OK only while it is zero.
@@ -110,6 +110,7 @@ namespace PassiveTree
             if (run.socket == null)
             {
                 Line("  ! radiusjewels: no socket with a free notable and no allocated notable in radius");
+                ErrStop();
                 yield break;
             }
             // The probe gem comes out, and each Equip below places the jewel under test in this
@@ -126,6 +127,7 @@ namespace PassiveTree
             if (StarterStaves.VanillaSummonsSetting != null) StarterStaves.VanillaSummonsSetting.Value = false;
             // A flat +1000 max health row, applied through Rows during the Winter's Debt hits.
             Mod hp = new Mod(Stat.MaxHealthFlat, 1000f, false) { Form = Form.Flat };
+            bool done = false;
             try
             {
                 // The pattern for every jewel: check it armed, SetNotable(true) to allocate the
@@ -494,9 +496,11 @@ namespace PassiveTree
                 InventoryGui.instance?.Hide();
                 yield return W(0.4f);
                 if (tipItem != null) run.p.GetInventory().RemoveItem(tipItem);
+                done = true;
             }
             finally
             {
+                if (!done) ErrStop();
                 // Restores everything in the same way whether the checks finish or throw. The try
                 // is reached only once a socket was found, so run.socket and run.notable are set
                 // here.
