@@ -34,6 +34,7 @@ namespace PassiveTree {
       yield return new WaitForSecondsRealtime(2f);
       bool free = ClassTrees.TestFree;
       ClassTrees.TestFree = true;
+      bool bypassed = Subclasses.Bypass.Contains("asc_raven");
       Subclasses.Bypass.Add("asc_raven");
       var def = Subclasses.Find("asc_raven");
       string lock0 = null, lockv = null;
@@ -158,6 +159,7 @@ namespace PassiveTree {
         // Free allocation and four bonus points let both allocations go through; FreeAllocation is
         // put back after the shots.
         bool freeWas = Progress.FreeAllocation;
+        var bonusWas = pr.BonusPoints;
         Progress.FreeAllocation = true;
         pr.BonusPoints += 4;
         var kind = Jewels.Bases.FirstOrDefault(k => k.Rarity != ItemRarity.Unique);
@@ -189,7 +191,8 @@ namespace PassiveTree {
         p.m_customData.Remove("pt.jewel." + sockets[1]);
         RavenTree.Lift(pr);
         Progress.FreeAllocation = freeWas;
-      }
+        pr.BonusPoints = bonusWas;
+      } else if (set) RavenTree.Lift(pr);
       Rows(System.Array.Empty<Mod>());
       pr.RecomputeStats();
       win.Refresh();
@@ -198,6 +201,7 @@ namespace PassiveTree {
       // Restores the test flag, the active subclass and, only if it was overridden, the unlock
       // key, removing it when it did not exist before.
       ClassTrees.TestFree = free;
+      if (!bypassed) Subclasses.Bypass.Remove("asc_raven");
       if (string.IsNullOrEmpty(active)) p.m_customData.Remove("pt.sub.active");
       else p.m_customData["pt.sub.active"] = active;
       if (lock0 != null) {
