@@ -491,6 +491,7 @@ namespace PassiveTree
                     GemTechniques.TestHold = true;
                     yield return W(0.2f);
                     GemTechniques.TestHold = false;
+                    yield return W(0.4f);
                     Ac(MovementSkills.Steps == steps0, "beside a meta gem block + sprint does not cast it by hand");
                     yield return Wield(p, spot, facing, "StaffLightning");
                     yield return LoadTech("tech-lightning-step");
@@ -601,6 +602,7 @@ namespace PassiveTree
                 SpellGems.TestAim = null;
                 GemTechniques.TestHold = false;
                 MovementSkills.TestRelease = false;
+                p.SetGodMode(false);
                 if (controller != null)
                     controller.enabled = true;
                 if (env != null)
