@@ -106,6 +106,7 @@ namespace PassiveTree
             {
                 Line("  reflhalves: " + bad + " problem(s)");
                 Line("  errors: " + ErrStop());
+                Clear(p);
                 yield break;
             }
 
@@ -301,6 +302,7 @@ namespace PassiveTree
                     BindJewel(sq, node.Id);
                     Socket(0, lq);
                     Socket(1, sq);
+                    pr.AfterChange();
                     StatSet have = CurrentStats();
                     StatSet own = new StatSet();
                     own.AddAll(node.Mods);
