@@ -64,10 +64,10 @@ namespace PassiveTree
                 }
                 Ac(hmNetPeer != 0, "client B answers: " + hmNetName + " player " + hmNetPid + " at " + hmNetAt.ToString("0"));
                 // The yield break leaves from inside the try, so the finally still removes nothing
-                // and clears the player, but the "done" command and the summary line below never
-                // run.
+                // and clears the player. The summary line is written here first, and the "done"
+                // command below never runs.
                 if (hmNetPeer == 0)
-                 { yield break; }
+                 { Line("  netregrow: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
                 // When the player is more than 6 m from the peer, it is moved to 3 m beside it.
                 // After the teleport, p is read again from Player.m_localPlayer and used from then
                 // on.
