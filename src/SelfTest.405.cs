@@ -126,7 +126,7 @@ public static partial class SelfTest
                 Check(batch && pr.AvailablePoints == available + count && pr.TotalPoints == total
                       && pr.SpentPoints == 0,
                     "t1865 batch main-tree refund returns all purchased points: " + count);
-                Check(p.m_customData.ContainsKey("pt.level") || pr.AvailablePoints == pr.TotalPoints,
+                Check(p.m_customData.ContainsKey("pt.level") && pr.AvailablePoints == pr.TotalPoints,
                     "t1865 available main points agree with total after save");
             }
 
