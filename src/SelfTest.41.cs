@@ -201,7 +201,7 @@ public static partial class SelfTest
             Encounters.Halls.HallsWindow.Close();
 
             // -- up a door and down a way back: the run does both halves ------------------------
-            doors.First().Interact(Player.m_localPlayer, false, false);
+            doors.FirstOrDefault()?.Interact(Player.m_localPlayer, false, false);
             // Waits up to 25 seconds for the door to carry the player into the first room.
             yield return Until(() => run.Phase == 1 &&
                                      run.InRoom(Player.m_localPlayer.transform.position) && !Player.m_localPlayer.IsTeleporting(), 25f);
