@@ -228,9 +228,9 @@ public static partial class SelfTest
             // should place the axe in the working slot.
             RuneChestWindow.Click(UnityEngine.Object.FindObjectsByType<RuneChestWindow.Cell>(FindObjectsSortMode.None).First(x=>x.Id==null),PointerEventData.InputButton.Left);
             yield return W(ArenaBumpsMax);
-            // yield break inside the try still runs the finally block, but the summary lines at
-            // the end are then not printed.
-            item=c.GetInventory().GetItemAt(0,0);Check(item!=null,"native drag places item into the working slot");if(item==null)yield break;
+            // Jumping to the summary still runs the finally block before the summary lines are
+            // printed.
+            item=c.GetInventory().GetItemAt(0,0);Check(item!=null,"native drag places item into the working slot");if(item==null)goto summary;
             var inventory=c.GetInventory();var oldCraftCallback=inventory.m_onChanged;bool failedChestChanged=false;
             try
             {
@@ -324,7 +324,7 @@ public static partial class SelfTest
         finally
         {
             window.Hide();
-            // Runs even after an early yield break, so the layout check is always reported.
+            // Runs even after an early exit, so the layout check is always reported.
             Check(window.m_container.sizeDelta==normalSize&&window.m_containerGrid.gameObject.activeSelf==gridWasActive,"ordinary container size and grid restored after closing");
             // Unity's overloaded null test treats an already destroyed GameObject as null, so this
             // branch is skipped when the vault was removed as a recovery cache above.
@@ -332,6 +332,7 @@ public static partial class SelfTest
             Clear(p);Rows(Array.Empty<Mod>());
         }
         // Reports OK only when no Check failed, otherwise the number of failures.
+        summary:
         Line("  runevault533: "+(bad==0?"OK":bad+" problem(s)"));
         Line("  errors: "+ErrStop());
     }
