@@ -141,9 +141,9 @@ namespace PassiveTree
                 Gek(Identify.ArmFromChest(container, rune), "rune can be selected with vanilla panels unchanged", s);
                 // Selecting the armed item applies the rune, which should make it Magic while
                 // leaving panel visibility unchanged.
-                inventory.OnSelectedItem(inventory.m_containerGrid, item2, item2.m_gridPos, InventoryGrid.Modifier.Select);
+                if (item2 != null) inventory.OnSelectedItem(inventory.m_containerGrid, item2, item2.m_gridPos, InventoryGrid.Modifier.Select);
                 yield return new WaitForEndOfFrame();
-                Gek(Rarity.Of(item2) == ItemRarity.Magic && inventory.m_crafting.gameObject.activeInHierarchy == plainPanelActive, "rune crafting preserves vanilla chest panel visibility", s);
+                Gek(item2 != null && Rarity.Of(item2) == ItemRarity.Magic && inventory.m_crafting.gameObject.activeInHierarchy == plainPanelActive, "rune crafting preserves vanilla chest panel visibility", s);
                 yield return Shot("runevault-vanilla-panels", .5f);
                 inventory.Hide();
                 var closed = !inventory.m_container.gameObject.activeInHierarchy;

@@ -156,9 +156,9 @@ namespace PassiveTree {
       Check(Identify.ArmFromChest(container, sparkId), "rune can be selected with vanilla panels unchanged", ref bad);
       // Selecting the held weapon with the armed rune must turn it Magic without changing
       // crafting-panel visibility.
-      inv.OnSelectedItem(inv.m_containerGrid, heldWeapon, heldWeapon.m_gridPos, InventoryGrid.Modifier.Select);
+      if (heldWeapon != null) inv.OnSelectedItem(inv.m_containerGrid, heldWeapon, heldWeapon.m_gridPos, InventoryGrid.Modifier.Select);
       yield return new WaitForEndOfFrame();
-      Check(Rarity.Of(heldWeapon) == ItemRarity.Magic && inv.m_crafting.gameObject.activeInHierarchy == shared,
+      Check(heldWeapon != null && Rarity.Of(heldWeapon) == ItemRarity.Magic && inv.m_crafting.gameObject.activeInHierarchy == shared,
         "rune crafting preserves vanilla chest panel visibility", ref bad);
       yield return Shot("runevault-vanilla-panels", 0.5f);
       inv.Hide();
