@@ -632,6 +632,7 @@ namespace PassiveTree
             // ---- 20 ---- veins: every active vein prefab is placed, on a real shape
             int cloned = 0;
             var live = new List<GameObject>();
+            int firstVi = -1;
             // Veins whose ore is a retired material are left out of both the placing and the
             // count.
             var veinList = Veins.All.Where(v => !Defs.RetiredMaterial(v.Ore)).ToList();
@@ -657,6 +658,7 @@ namespace PassiveTree
                 var where = p.transform.position + new Vector3(Mathf.Sin(ang), 0, Mathf.Cos(ang)) * 6f;
                 // When no ground height is found, the vein keeps the player's height.
                 if (ZoneSystem.instance.GetGroundHeight(where, out float h)) where.y = h;
+                if (firstVi < 0) firstVi = vi;
                 live.Add(UnityEngine.Object.Instantiate(src, where, Quaternion.identity));
             }
             Req(cloned == veinList.Count, "vein shapes " + cloned + "/" + veinList.Count);
@@ -684,7 +686,7 @@ namespace PassiveTree
                 // Each new ore drop is logged with its ZDO uid, and a uid seen before is flagged
                 // as a repeat.
                 foreach (var d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                    if (d.m_itemData?.m_dropPrefab?.name == veinList[0].Ore
+                    if (d.m_itemData?.m_dropPrefab?.name == veinList[firstVi].Ore
                         && !before.Contains(d.GetInstanceID()))
                     {
                         var nv = d.GetComponent<ZNetView>();
@@ -696,10 +698,10 @@ namespace PassiveTree
                     }
                 // Ore that ended up in the bag is only logged here and isn't added to drops.
                 foreach (var it in inv.GetAllItems())
-                    if (it.m_dropPrefab?.name == veinList[0].Ore) Line("    in bag " + it.m_stack);
+                    if (it.m_dropPrefab?.name == veinList[firstVi].Ore) Line("    in bag " + it.m_stack);
                 // The mined total must fall within the vein's Min to Max range.
-                Req(drops >= veinList[0].Min && drops <= veinList[0].Max,
-                    veinList[0].Id + " mined: " + drops + " ore (" + veinList[0].Min + "-" + veinList[0].Max + ")");
+                Req(drops >= veinList[firstVi].Min && drops <= veinList[firstVi].Max,
+                    veinList[firstVi].Id + " mined: " + drops + " ore (" + veinList[firstVi].Min + "-" + veinList[firstVi].Max + ")");
             }
 
             // Veins already destroyed are null and skipped.
