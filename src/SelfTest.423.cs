@@ -60,6 +60,8 @@ namespace PassiveTree
             if (good == null || mine == null) {
                 Line("  runicore: 1 problem(s)");
                 Line("  errors: " + ErrStop());
+                EnvMan.instance.m_debugTimeOfDay = false;
+                Player.m_enableAutoPickup = wasPickup;
                 yield break;
             }
             // Gives the heaps 1.5 s to come to rest before Lift reads them.
@@ -278,6 +280,7 @@ namespace PassiveTree
                 // Instance ids of all existing drops are recorded so that only drops created by
                 // the hit are counted.
                 var snap = new HashSet<int>(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Select(x => x.GetInstanceID()));
+                int had = ((Humanoid)p).GetInventory().GetAllItems().Where(x => x.m_dropPrefab != null && wanted.Contains(x.m_dropPrefab.name)).Sum(x => x.m_stack);
                 const float MinerRank = 5f;
                 var hit = new HitData();
                 // Tier 5 with pickaxe damage 5, attributed to the player whose rows were just set.
@@ -290,8 +293,8 @@ namespace PassiveTree
                 var fresh = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(x => !snap.Contains(x.GetInstanceID())).
                     Select(x => x.m_itemData.m_dropPrefab.name).ToList();
                 // a drop that the player already picked up counts too
-                fresh.AddRange(((Humanoid)p).GetInventory().GetAllItems().Where(x => x.m_dropPrefab != null && wanted.Contains(x.m_dropPrefab.name)).
-                    Select(x => x.m_dropPrefab.name));
+                var held = ((Humanoid)p).GetInventory().GetAllItems().Where(x => x.m_dropPrefab != null && wanted.Contains(x.m_dropPrefab.name)).ToList();
+                if (held.Sum(x => x.m_stack) > had) fresh.AddRange(held.Select(x => x.m_dropPrefab.name));
                 // A '|' in the wanted name lists alternatives, so either tin ore passes for the
                 // tin vein.
                 Check(fresh.Any(f => wanted.Contains(f)), v.vein + " hit at 100%: " + (fresh.Count > 0 ? string.Join(",", fresh) : "nothing"), ref bad);
