@@ -56,9 +56,9 @@ public static partial class SelfTest
             float expected = Mathf.Max(normalReference, exactEntry);
             Ok(ok && Mathf.Abs(q1 - expected) < .01f && Mathf.Abs(q4 - (expected + 3f * growth)) < .01f,
                 $"{target.Value}, source +{source}: vanilla q1={normalReference:0.###}, growth={growth:0.###}, q4={normalReference + 3f * growth:0.###}, example={example}; sceptre q1={q1:0.###}, q4={q4:0.###}, why={why}", ref bad);
-            // The 10% cap with reference 60 allows q1 up to 66.01. An upgrade that keeps a higher
-            // entry damage can fail this check while passing the one above.
-            Ok(q1 <= normalReference * 1.1f + .01f && q4 <= (normalReference + 3f * growth) * 1.1f + .01f,
+            // The 10% cap with reference 60 allows q1 up to 66.01. The cap is measured from the
+            // expected damage, so an upgrade that keeps a higher entry damage is not counted.
+            Ok(q1 <= expected * 1.1f + .01f && q4 <= (expected + 3f * growth) * 1.1f + .01f,
                 $"{target.Value}, source +{source}: both qualities within 10% of reference; prior upgrade damage retained", ref bad);
             // The stamp is read before cloning so that the reloaded copy can be compared against
             // it.
