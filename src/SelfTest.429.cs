@@ -93,7 +93,7 @@ public static partial class SelfTest {
             Line($"  self-trigger check: aura ticks on the boar +{BossSigilPowers.RetortTicks - ticks}, new triggers {BossSigilPowers.Retorts - before} (expected > 0, 0)");
             Gone(pets);
         } finally {
-            p.SetGodMode(true);
+            p.SetGodMode(false);
             p.SetHealth(p.GetMaxHealth());
         }
 
