@@ -214,6 +214,7 @@ namespace PassiveTree
             if (string.IsNullOrEmpty(ntBase))
                 ntBase = string.IsNullOrEmpty(Out) ? Path.Combine(Paths.ConfigPath, "pov-newtry") : Out;
             // God mode keeps the player alive while the test runs for many frames.
+            bool oldGodMode = p.InGodMode();
             p.SetGodMode(true);
             ErrStart();
             try
@@ -224,6 +225,8 @@ namespace PassiveTree
             {
                 // Runs in finally so the table rows are flushed even when the inner test fails.
                 Rows(Array.Empty<Mod>());
+                if (p != null)
+                    p.SetGodMode(oldGodMode);
             }
             Line("  errors: " + ErrStop());
             // A failed report write is ignored, because the log already holds the results.
