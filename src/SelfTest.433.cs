@@ -78,14 +78,14 @@ namespace PassiveTree
                 var sword = Give(p, "SwordIron");
                 var hammer = Give(p, "Hammer");
                 var wood = Give(p, "Wood");
-                // If any item is missing, yield break ends the step, and the finally block below
-                // still restores the player's state.
+                // If any item is missing, the step jumps to the summary line, and the finally block
+                // below still restores the player's state.
                 if (shield == null || sword == null || hammer == null || wood == null)
                 {
                     Ac(false, "an item could not be given: shield " + (shield != null) +
                         ", sword " + (sword != null) + ", hammer " + (hammer != null) +
                         ", wood " + (wood != null));
-                    yield break;
+                    goto summary;
                 }
                 // The grid x sets the hotbar slot: x 0 is slot 1 and x 4 is slot 5. The shield on
                 // slot 1 gives row index 0, while wood and the hammer on slots 2 and 3 give no
@@ -319,7 +319,7 @@ namespace PassiveTree
             }
             finally
             {
-                // Cleanup runs on every exit, including the early yield break, and undoes the
+                // Cleanup runs on every exit, including the early jump, and undoes the
                 // setup in reverse order.
                 if (InventoryGui.IsVisible()) win.Hide();
                 PassiveTree.Gems.SkillButtons.TestDown = null;
@@ -349,6 +349,7 @@ namespace PassiveTree
 
             // Prints OK when no Ac check failed, or the number of failures otherwise, followed by
             // ErrStop's result.
+            summary:
             string line = "  shieldrow1211: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") +
                 "; errors: " + ErrStop();
             Line(line);
