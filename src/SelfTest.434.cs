@@ -270,6 +270,7 @@ namespace PassiveTree
             Clear(p);
             Rows();
             Line("  shields1020: " + (bad == 0 ? "OK" : $"{bad} problem(s)"));
+            Line("  errors: " + ErrStop());
         }
 
         /// <summary>

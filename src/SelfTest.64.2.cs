@@ -665,6 +665,7 @@ namespace PassiveTree
                 p.SetGodMode(false);
                 Clear(p);
             }
+            Line("  errors: " + ErrStop());
         }
 
         /// <summary>Raise the shield the way a player's block does, strike the player, and return the hit it carried.</summary>
