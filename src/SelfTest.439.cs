@@ -130,9 +130,10 @@ namespace PassiveTree
                 int.TryParse(bounds[0], out first);
                 if (bounds.Length > 1) {
                     int.TryParse(bounds[1], out last);
+                    last = last - 1;
                 }
                 first = Mathf.Max(0, first - 1);
-                last = Mathf.Min(items.Count - 1, last - 1);
+                last = Mathf.Min(items.Count - 1, last);
             }
             audit.foes = new List<Character>();
             audit.extras = new List<Character>();
