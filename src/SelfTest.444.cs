@@ -69,7 +69,7 @@ public static partial class SelfTest
             if (Jewels.GemIn(p, n.Id) != null) { Jewels.TakeOut(p, n.Id); pre++; }
         }
         if (pre > 0) Line($"  cleared stale jewels from sockets: {pre}");
-        var allocated = sockets.Where(id => pr.Allocated.Contains(id)).ToList();
+        var allocated = sockets.Where(id => !pr.Allocated.Contains(id)).ToList();
         // Waits at most 60 × 0.5 s = 30 s for the window to finish building before clicking.
         for (int t = 0; t < 60 && win.Building; t++) yield return new WaitForSecondsRealtime(0.5f);
         var rune = Give(p, "PT_Jewel_WhisperOfNiflheim");
@@ -157,7 +157,7 @@ public static partial class SelfTest
         // own position, lies within half the radius, and has a link pointing within 55° of the
         // socket. The nearest such node wins; with radius 4 it must be closer than 2.
         var probe = Tree.Nodes.Values
-            .Where(n => n.Size == NodeSize.Notable && !n.Jewel && Find.ClosestNode(n.Pos) == n.Id)
+            .Where(n => n.Size == NodeSize.Notable && !n.Jewel && Find.ClosestNode(n.Pos) == n.Id && plain(n) >= 0)
             .Where(n => (n.Pos - node.Pos).magnitude < rad * 0.5f
                      && n.Links.Any(id => Tree.Nodes.TryGetValue(id, out var m)
                                        && Vector2.Angle(m.Pos - n.Pos, node.Pos - n.Pos) < 55f))
