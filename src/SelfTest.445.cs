@@ -107,13 +107,13 @@ namespace PassiveTree
                 Node small = null;
                 Node notable = null;
                 // The first keystone, in ordinal id order, that has both a small and a notable
-                // within r supplies both probes. The small filter skips root, removed, remote and
-                // class nodes, but the notable filter does not.
+                // within r supplies both probes. Both filters skip root, removed, remote and
+                // class nodes.
                 foreach (Node key in keys.OrderBy(k => k.Id, StringComparer.Ordinal))
                 {
                     Node s = Tree.Nodes.Values.Where(n => n.Type == NodeType.Small && !n.IsRoot && !n.Removed && !n.Remote && n.NodeClass == null && n.Pos.DistanceTo(key.Pos) <= r)
                         .OrderBy(n => n.Id, StringComparer.Ordinal).FirstOrDefault();
-                    Node nb = Tree.Nodes.Values.Where(m => m.Type == NodeType.Notable && m.Pos.DistanceTo(key.Pos) <= r)
+                    Node nb = Tree.Nodes.Values.Where(m => m.Type == NodeType.Notable && !m.IsRoot && !m.Removed && !m.Remote && m.NodeClass == null && m.Pos.DistanceTo(key.Pos) <= r)
                         .OrderBy(n => n.Id, StringComparer.Ordinal).FirstOrDefault();
                     if (s != null && nb != null)
                     {
@@ -132,7 +132,7 @@ namespace PassiveTree
                     .OrderBy(n => n.Id, StringComparer.Ordinal).FirstOrDefault();
                 Expect(small != null && notable != null && far != null, $"nodes: small near a keystone {small?.Id}, notable near it {notable?.Id}, small far from all {far?.Id}; small near two keystones {shared?.Id ?? AgNone}");
                 // Leaving here still runs the finally block, so the player's state is restored.
-                if (small == null || notable == null || far == null) { yield break; }
+                if (small == null || notable == null || far == null) { Line("  errors: " + ErrStop()); Line($"soulradii: FAIL ({bad})"); yield break; }
 
                 foreach (Node n in new[] { small, notable, far })
                 {
