@@ -282,7 +282,8 @@ namespace PassiveTree
         // Rows() is called with no arguments.
         Rows(); GemPlayer.TestSet(prevScheme != null ? BoardState.Parse(prevScheme) : BoardState.Fresh()); GemPlayer.Invalidate();
         GemRuntime.SchemeChanged();
-        // god mode remains on: the real player keeps the test's invulnerability.
+        // god mode is switched off again, so the real player does not keep the test's invulnerability.
+        p.SetGodMode(false);
         Clear(p);
       }
       // The summary reports OK or the number of failures, followed by the errors ErrStop collected
