@@ -306,18 +306,20 @@ namespace PassiveTree
                     Cell at = SelfTest.GbAt(0, 0);
                     Cell next = SelfTest.GbAt(1, 0);
                     // The board is saved and restored inside this block, before the check, since
-                    // finally here only removes the foe.
+                    // finally here does not restore the board.
                     string saved = GemPlayer.Raw;
                     GemPlayer.TestSet(SelfTest.GbBoard((at.Id, "spell-spirit-lance")));
                     GemPlayer.Invalidate();
                     yield return SelfTest.W(SelfTest.ArenaBumpsMax);
                     // Spirit Lance alone must give 0 chains; with Leap in the neighbouring cell
                     // (1,0), it must give at least 2.
-                    int alone = GemCast.LinkChains(GemPlayer.Scheme.Nodes[at.Id], false);
+                    GemPlayer.Scheme.Nodes.TryGetValue(at.Id, out var aloneNode);
+                    int alone = aloneNode != null ? GemCast.LinkChains(aloneNode, false) : -1;
                     GemPlayer.TestSet(SelfTest.GbBoard((at.Id, "spell-spirit-lance"), (next.Id, "chain")));
                     GemPlayer.Invalidate();
                     yield return SelfTest.W(SelfTest.ArenaBumpsMax);
-                    int linked = GemCast.LinkChains(GemPlayer.Scheme.Nodes[at.Id], false);
+                    GemPlayer.Scheme.Nodes.TryGetValue(at.Id, out var linkedNode);
+                    int linked = linkedNode != null ? GemCast.LinkChains(linkedNode, false) : -1;
                     GemPlayer.TestSet(saved != null ? BoardState.Parse(saved) : BoardState.Fresh());
                     GemPlayer.Invalidate();
                     SelfTest.Ac(alone == 0 && linked >= 2, $"Spirit Lance jumps: alone {alone}, with Leap {linked}");
@@ -329,6 +331,7 @@ namespace PassiveTree
                 {
                     ZNetScene.instance.Destroy(foe.gameObject);
                 }
+                SelfTest.Rows();
             }
             // The summary reports this step's fail count and the captured errors.
             SelfTest.Line("  spellleech1203: " + SelfTest.acBad + " FAIL(s); errors: " + SelfTest.ErrStop());
