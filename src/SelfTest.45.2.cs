@@ -58,12 +58,13 @@ namespace PassiveTree
             var env = EnvMan.instance;
             bool tod = env != null && env.m_debugTimeOfDay;
             float time = env != null ? env.m_debugTime : 0.5f;
+            string force = env != null ? (Traverse.Create(env).Field("m_forceEnv").GetValue<string>() ?? "") : "";
             if (env != null)
             {
                 env.m_debugTimeOfDay = true;
                 env.m_debugTime = 0.5f;
-                // The forced "Clear" environment is set here but not reset afterwards; only the
-                // time-of-day flag and time go back.
+                // The forced "Clear" environment is set here and put back afterwards, along with the
+                // time-of-day flag and time.
                 env.SetForceEnvironment("Clear");
             }
             bool was = gc.enabled;
@@ -85,6 +86,7 @@ namespace PassiveTree
             {
                 env.m_debugTimeOfDay = tod;
                 env.m_debugTime = time;
+                env.SetForceEnvironment(force);
             }
             gc.enabled = was;
         }
