@@ -25,7 +25,10 @@ namespace PassiveTree {
         var slash = LootCatalog.Find("weapon.added-slash");
         var pierce = LootCatalog.Find("weapon.added-pierce");
         Ac(slash != null && pierce != null, "the catalogue has weapon.added-slash and weapon.added-pierce");
-        if (slash == null || pierce == null) { yield break; }
+        if (slash == null || pierce == null) {
+          Line("  staffadds1204: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+          yield break;
+        }
 
         // A fixed seed makes the 300 drops and the essence attempts repeat the same draws on every
         // run.
@@ -55,11 +58,13 @@ namespace PassiveTree {
               foreach (var affix in GearEnvelope.Of(target)?.Affixes ?? new List<GearEnvelope.Affix>())
                 if (affix.Def.StartsWith("weapon.added-", System.StringComparison.Ordinal))
                   drawn[affix.Def] = (drawn.TryGetValue(affix.Def, out var cs) ? cs : 0) + 1;
+                else if (affix.Def.EndsWith(".augment", System.StringComparison.Ordinal))
+                  augments++;
           }
           // drawn only holds keys starting with "weapon.added-", so added is simply the total
-          // count; augments is the subset whose ids end in ".augment".
+          // count; augments also gains the added entries whose ids end in ".augment".
           added = drawn.Where(kv => kv.Key.StartsWith("weapon.added-", System.StringComparison.Ordinal)).Sum(kv => kv.Value);
-          augments = drawn.Where(kv => kv.Key.EndsWith(".augment", System.StringComparison.Ordinal)).Sum(kv => kv.Value);
+          augments += drawn.Where(kv => kv.Key.EndsWith(".augment", System.StringComparison.Ordinal)).Sum(kv => kv.Value);
           target.m_customData.Remove("pt.gear"); ItemAffixes.Invalidate(target);
           // Each essence attempt starts from a cleared item, so a slash row cannot affect the
           // pierce attempt.
@@ -85,7 +90,7 @@ namespace PassiveTree {
             Ac(!addsFit && added == 0 && !slashed && !pierced && !pool && !window && (withSummon ? kept == 0 : kept >= 5 && augments > 0), outcome);
           else
             Ac(slot != null && slot.Fits(tags, 150) && drawn.ContainsKey(slot.Id) && (slot == slash ? slashed : pierced)
-              && pool && (slotRow == null || window), outcome);
+              && pool && ((slot == slash ? slotRow : pierceRow) == null || RunicCraft.Enchants.Fits(slot == slash ? slotRow : pierceRow, target)), outcome);
           target.m_customData.Remove("pt.gear"); ItemAffixes.Invalidate(target);
           // The magic roll gives a real envelope to append to; if generation fails, the manual-row
           // check is skipped.
