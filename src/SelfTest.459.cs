@@ -25,9 +25,9 @@ public static partial class SelfTest
         // Reset so the summary counts only problems found in this run.
         bad = 0;
         var envMan = EnvMan.instance;
-        // Leaves before the option or the clock have been touched, so nothing needs restoring on
-        // this path.
-        if (envMan == null) { Line("  ! no EnvMan"); yield break; }
+        // Leaves before the option or the clock have been touched, so only the error capture needs
+        // closing on this path.
+        if (envMan == null) { Line("  ! no EnvMan"); Line("  errors: " + ErrStop()); yield break; }
         // Saved here and written back at the end, so the user's own setting survives the test.
         bool status = Plugin.ShowGateStatus.Value;
         Plugin.ShowGateStatus.Value = true;
