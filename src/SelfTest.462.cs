@@ -156,11 +156,11 @@ namespace PassiveTree
                 // experience gives 30000500. A level change therefore also changes it, as long as
                 // experience stays below 1e7.
                 double xp0 = beforeLV != null ? beforeLV.Level * 1e7 + beforeLV.Xp : 0;
-                var atMosq = mosq.transform.position;
+                var atMosq = mosq != null ? mosq.transform.position : Vector3.zero;
                 // Counts only unparented item drops with an x scale above 0.05. Items that vanish
                 // during the wait can only lower the later count, so the check uses "at most".
                 int items0 = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(i => i.transform.parent == null && i.transform.localScale.x > 0.05f);
-                TgKill(mosq, p);
+                if (mosq != null) TgKill(mosq, p);
                 yield return W(2.5f);
                 double xp1 = beforeLV != null ? beforeLV.Level * 1e7 + beforeLV.Xp : 0;
                 int items1 = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Count(i => i.transform.parent == null && i.transform.localScale.x > 0.05f);
