@@ -137,13 +137,21 @@ namespace PassiveTree
                 "no whole-count chance rows among enchantments");
             foreach (string id in ids)
             {
-                Enchants.Row r = rows.First(x => x.Def.Id == id);
+                Enchants.Row r = rows.FirstOrDefault(x => x.Def.Id == id);
+                if (r == null) continue;
                 Line("  " + id + " T0: " + Enchants.Line(r.Owners[5], "#", false));
             }
             var foe = C1029Dummy(p, 3f);
             yield return W(0.4f);
             // Without a dummy, the step records a failure and ends here.
-            if (foe == null) { Ac(false, "no dummy"); yield break; }
+            if (foe == null)
+            {
+                Ac(false, "no dummy");
+                Clear(p);
+                Rows();
+                Line("  t0enchants: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+                yield break;
+            }
             float max = p.GetMaxHealth();
             Rows(Jou(Stat.EnchantAnvil));
             yield return W(0.2f);
