@@ -41,6 +41,7 @@ public static partial class SelfTest
         if (trinket == null)
         {
             Line("  t1098 SKIP: no trinket with a full-adrenaline status in ObjectDB");
+            Rows(Array.Empty<Mod>());
             yield break;
         }
         ItemDrop.ItemData item = Give(ctx.p, trinket.gameObject.name);
@@ -154,6 +155,11 @@ public static partial class SelfTest
         if (ctx.boar == null)
         {
             Line("  t1099 SKIP: no boar");
+            if (sword != null)
+            {
+                ctx.p.UnequipItem(sword, true);
+            }
+            Rows(Array.Empty<Mod>());
             yield break;
         }
         yield return W(1f);

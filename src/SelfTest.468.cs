@@ -42,7 +42,7 @@ public static partial class SelfTest
             if (shared != null && shared.m_itemType == ItemDrop.ItemData.ItemType.Trinket
                 && shared.m_fullAdrenalineSE != null) { trinket = drop; break; }
         }
-        if (trinket == null) { Line("  t1098 SKIP: no trinket with a full-adrenaline status in ObjectDB"); yield break; }
+        if (trinket == null) { Line("  t1098 SKIP: no trinket with a full-adrenaline status in ObjectDB"); Rows(Array.Empty<Mod>()); yield break; }
         var item = Give(p, trinket.gameObject.name);
         if (item == null) yield break;
         p.EquipItem(item);
@@ -142,7 +142,7 @@ public static partial class SelfTest
         var fwd = Fw(p); var right = Rt(p);
         var villager = Spawn("Boar", GroundAt(p.transform.position + fwd * 1.6f));
         var boar = villager.FirstOrDefault();
-        if (boar == null) { Line("  t1099 SKIP: no boar"); yield break; }
+        if (boar == null) { Line("  t1099 SKIP: no boar"); if (trinket != null) p.UnequipItem(trinket); Rows(Array.Empty<Mod>()); yield break; }
         yield return W(1.0f);
         Still(villager);
         // The boar stands roughly where it spawned; the validation distance is measured on the
