@@ -95,6 +95,7 @@ public static partial class SelfTest
 
       // success uses 1.5 m, looser than the 1 m stop margin, so a player who stopped at 1.2 m
       // still passes.
+      if (Player.m_localPlayer == null) { res(false, "straight walk stopped: no local player"); yield break; }
       var gap = to - Player.m_localPlayer.transform.position;
       gap.y = 0f;
       res(gap.magnitude < 1.5f,
