@@ -233,7 +233,7 @@ namespace PassiveTree
             yield return W(0.5f);
             // The prefab's ray width plus its per-character extra serves as the circle radius, and
             // its attack range as the fallback centre distance.
-            var sledgeAttack = sledge.m_shared.m_attack;
+            var sledgeAttack = (sledge ?? p.GetCurrentWeapon()).m_shared.m_attack;
             var radius = sledgeAttack.m_attackRayWidth + sledgeAttack.m_attackRayWidthCharExtra;
             var range = sledgeAttack.m_attackRange;
             Rows(Off(Stat.MasteryArea1), Off(Stat.MasteryArea2));
