@@ -82,7 +82,7 @@ namespace PassiveTree
             // heading and, only when a Limits heading exists, before it.
             int defenceHeading = bonusRows.FindIndex(l => l.StartsWith("Defence", System.StringComparison.Ordinal));
             int rulesHeading = bonusRows.FindIndex(l => l.StartsWith("Limits", System.StringComparison.Ordinal));
-            int resistRow = bonusRows.FindIndex(l => l.StartsWith("Resist  +21%", System.StringComparison.Ordinal));
+            int resistRow = bonusRows.FindIndex(l => l.StartsWith("Resist  +27%", System.StringComparison.Ordinal));
             ok(defenceHeading >= 0 && resistRow > defenceHeading && (rulesHeading < 0 || resistRow < rulesHeading),
                 "t1795 resistance is listed in Defence: heading=" + defenceHeading + ", row=" + resistRow + ", rules=" + rulesHeading);
             yield return Shot("t1795-ring-bonuses", ArenaBumpsMax);
