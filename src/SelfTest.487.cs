@@ -341,7 +341,10 @@ namespace PassiveTree
 
             // Leaves salvaging mode, closes the GUI and removes the bench.
             CraftSalvage.TestSalvaging(false);
-            ig.Hide(); UnityEngine.Object.Destroy(rs);
+            ig.Hide();
+            ZNetView rv = rs.GetComponent<ZNetView>();
+            if (rv != null && rv.IsValid()) { rv.ClaimOwnership(); ZNetScene.instance.Destroy(rs); }
+            else UnityEngine.Object.Destroy(rs);
             Line($"  t1559 empty tab: {(bad == 0 ? "OK" : bad + " problem(s)")}");
             Line($"  errors: {ErrStop()}");
         }
