@@ -51,6 +51,7 @@ namespace PassiveTree
             // The 65 fallback is only a default; the field of view is written back only when a
             // main camera existed.
             float tgFov0 = tgCam0 != null ? tgCam0.fieldOfView : 65f;
+            bool tgGodWas = p.InGodMode();
             p.SetGodMode(true);
             Clear(p);
             // Harmony's Traverse reads the private m_dof field by reflection; the behaviour is
@@ -454,6 +455,7 @@ namespace PassiveTree
             if (tgHud != null) tgHud.SetActive(tgHudWas);
             if (tgEnv != null) { tgEnv.m_debugTimeOfDay = false; tgEnv.SetForceEnvironment(""); }
             if (tgDof0 != null) tgDof0.enabled = tgDof0Was;
+            p.SetGodMode(tgGodWas);
             // Writes back only the effects recorded at the start. tgProfile is non-null whenever
             // tgFx0 has entries.
             foreach (var tgFx in tgFx0) tgProfile.Field(tgFx.Key).Property("enabled").SetValue(tgFx.Value);
