@@ -393,10 +393,11 @@ namespace PassiveTree
                 else GemPlayer.TestSet(BoardState.Fresh());
                 GemPlayer.Invalidate();
                 GemRuntime.SchemeChanged();
+                GemPlayer.CombatLockOff = false;
+                // Prints OK when no check failed, else the failure count, followed by ErrStop's
+                // output.
+                Line("  tipclick1210: " + (acBad == 0 ? "OK" : acBad.ToString() + " FAIL(s)") + "; errors: " + ErrStop());
             }
-            // Prints OK when no check failed, else the failure count, followed by ErrStop's
-            // output.
-            Line("  tipclick1210: " + (acBad == 0 ? "OK" : acBad.ToString() + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
         // The topmost UI object the event system finds under a screen point, or null.
