@@ -184,7 +184,7 @@ namespace PassiveTree
             Check(Mathf.Abs(dmg - 0.15f) < 0.001f && area > 1.09f, $"t1393 melee attack rows: damage bonus with a sword {dmg:P0} (expected 15%), swing area x{area:0.00} (expected x1.10)");
             // Takes the first Major option in any node that carries a MeleeDamagePct mod. mcap is
             // a nullable Mod, hence the .Value below.
-            var mcap = Tree.Nodes.Values.SelectMany(n => n.Options).FirstOrDefault(o => o.Detail == PassiveTree.Progression.NodeDetail.Major)?.Mods?.FirstOrDefault(m => m.Stat == Stat.MeleeDamagePct);
+            var mcap = Tree.Nodes.Values.SelectMany(n => n.Options).FirstOrDefault(o => o.Detail == PassiveTree.Progression.NodeDetail.Major && o.Mods != null && o.Mods.Any(m => m.Stat == Stat.MeleeDamagePct))?.Mods?.FirstOrDefault(m => m.Stat == Stat.MeleeDamagePct);
             // Rich-text tags are stripped so the Contains checks see plain words. A missing option
             // yields "(no option)", which fails the check.
             var mtxt = mcap == null ? "(no option)" : Regex.Replace(StatText.DescribeMod(mcap.Value), @"<[^>]+>", "");
