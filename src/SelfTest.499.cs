@@ -95,7 +95,7 @@ namespace PassiveTree
             SelfTest.Ac(map != null, "the world map is here");
             // The world map's root position is kept so that, after the flare, the check can
             // require the shake to leave it exactly where it was.
-            Vector3 rootAt = map.m_largeRoot.transform.localPosition;
+            Vector3 rootAt = (map != null) ? map.m_largeRoot.transform.localPosition : Vector3.zero;
             yield return SelfTest.W(0.6f);
             // Marks from earlier play are counted and listed here. The final check then compares
             // the count against this number instead of zero.
@@ -108,6 +108,9 @@ namespace PassiveTree
             if (map == null)
             {
                 SelfTest.Finish(p, ids);
+                TreasureMapDowseFx.ShakeAlways = false;
+                SelfTest.Line("  tmapdowse1208: " + ((SelfTest.acBad == 0) ? "OK" : (SelfTest.acBad + " problem(s)")));
+                SelfTest.Line("  errors: " + SelfTest.ErrStop());
                 yield break;
             }
             // Range, exact and hold are read once and logged together with the ping intervals of
