@@ -238,7 +238,7 @@ namespace PassiveTree
                 var item = NewItem("PT_" + kind + "Ward");
                 // Only an enabled recipe whose output prefab name matches the ward's drop prefab
                 // counts. The ?. calls keep the message printable when no recipe is found.
-                var recipe = db.m_recipes.FirstOrDefault(r => r.m_item &&
+                var recipe = db.m_recipes.FirstOrDefault(r => item != null && r.m_item &&
                     r.m_item.name == item.m_dropPrefab.name && r.m_enabled);
                 Ac(item != null &&
                    EquipmentDefences.ShieldKindOf(item) == PassiveTree.ShieldKind.Magic && recipe != null,
