@@ -44,7 +44,7 @@ namespace PassiveTree
             GameObject go = CorruptZones.Spawn(p.transform.position, SweepRadius, false, out refused);
             Line("  spawned: " + (go != null) + (refused != null ? " (" + refused + ")" : "") + (go != null ? ", centre " + (go.transform.position - p.transform.position).magnitude.ToString("0") + " m away" : ""));
             // Nothing below can run without a zone, and the refusal reason is already logged.
-            if (go == null) yield break;
+            if (go == null) { if (env != null) env.m_debugTimeOfDay = false; yield break; }
             yield return new WaitForSecondsRealtime(4.0f);
 
             CorruptZone z = go.GetComponent<CorruptZone>();
@@ -52,7 +52,7 @@ namespace PassiveTree
             Line("  shape: " + (sh == null ? AgNone : ("radius " + sh.Min.ToString("0") + "-" + sh.Max.ToString("0") + " m, player depth " + sh.Depth(p.transform.position).ToString("0.0")))
                 + ", live zones " + CorruptZones.Live.Count);
             // Every later stage needs Edge, Center and Depth from the shape.
-            if (sh == null) yield break;
+            if (sh == null) { if (env != null) env.m_debugTimeOfDay = false; yield break; }
 
             CorruptRift horizon = go.GetComponent<CorruptRift>();
             int pieces = 0;
