@@ -83,6 +83,8 @@ namespace PassiveTree
             if (chests.Any(x => x == null))
             {
                 Finish(p, run.made);
+                Line("  tmapopen1206: " + (acBad == 0 ? "OK" : acBad + " problem(s)"));
+                Line("  errors: " + ErrStop());
                 yield break;
             }
             yield return W(1f);
