@@ -110,7 +110,11 @@ namespace PassiveTree
                 float ground;
                 // TotemGround yields the ring's centre and radius. Without a ground the rest
                 // cannot be measured, so the test stops.
-                if (!RarityMods3.TotemGround(fx, out middle, out ground)) { yield break; }
+                if (!RarityMods3.TotemGround(fx, out middle, out ground))
+                {
+                    Ac(false, "its totems mark out a ground");
+                    yield break;
+                }
                 Ac(!RarityMods3.Returning.ContainsKey(fx), "inside its ground it fights as ever (not walking back)");
                 Vector3 away = fx.transform.position - middle; away.y = 0f;
                 // A mob standing within 1 m of the centre gives no usable direction, so the
@@ -204,10 +208,11 @@ namespace PassiveTree
                         if (w != null && w.IsValid()) ZNetScene.instance.Destroy(o);
                     }
                 }
+                // The verdict reports OK or the number of failed checks, followed by whatever
+                // ErrStop returns for errors since ErrStart; in the finally it is logged on the
+                // early exits too.
+                Line("  totems1205: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
             }
-            // The verdict reports OK or the number of failed checks, followed by whatever ErrStop
-            // returns for errors since ErrStart.
-            Line("  totems1205: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
     }
 }
