@@ -123,6 +123,7 @@ namespace PassiveTree
         if (!spot.HasValue)
         {
             Finish(p, made);
+            Line("  treasuremap: " + ((acBad == 0) ? "OK" : (acBad + " problem(s)")) + "; errors: " + ErrStop());
             yield break;
         }
 
@@ -179,6 +180,7 @@ namespace PassiveTree
         if (cache == null)
         {
             Finish(p, made);
+            Line("  treasuremap: " + ((acBad == 0) ? "OK" : (acBad + " problem(s)")) + "; errors: " + ErrStop());
             yield break;
         }
         yield return W(1f);
