@@ -166,11 +166,11 @@ public static partial class SelfTest
         t.TestWakeMaxMs = 0;
         System.Single worst = 0f;
         t.TestFit();
-        yield return Watch(1.5f);
+        yield return FrameTimed(Watch(1.5f), f => worst = Mathf.Max(worst, f));
         var whole = t.TestTiles();
         Line($"  t1245 whole tree: tiles {whole.Item1}, on screen {whole.Item2}, waiting {whole.Item3}, tile objects switched off {whole.Item4}");
-        t.TestZoom(4f); yield return Watch(1.5f);
-        t.TestZoom(0.25f); yield return Watch(1.5f);
+        t.TestZoom(4f); yield return FrameTimed(Watch(1.5f), f => worst = Mathf.Max(worst, f));
+        t.TestZoom(0.25f); yield return FrameTimed(Watch(1.5f), f => worst = Mathf.Max(worst, f));
         {
             var zoomedOut = t.TestTiles();
             // The tuple reads as tiles, on screen, waiting and switched off, as the log lines name
@@ -192,6 +192,16 @@ public static partial class SelfTest
         if (TreeWindow.IsOpen) { t.Toggle(); }
         Line("  t1245 tree tiles: " + (triageFailed == 0 ? "OK" : triageFailed + " problem(s)"));
         Line("  errors: " + ErrStop());
+    }
+
+    // Runs the inner routine step by step and reports the unscaled frame time each time it resumes.
+    static IEnumerator FrameTimed(IEnumerator inner, System.Action<float> seen)
+    {
+        while (inner.MoveNext())
+        {
+            yield return inner.Current;
+            seen(Time.unscaledDeltaTime);
+        }
     }
 
     static IEnumerator TrinketSockStep(Player player)
