@@ -44,12 +44,12 @@ namespace PassiveTree {
    var effect=Give(p,"TrinketFlametalStaminaHealth");var profile=PassiveTree.Loot.ItemTags.Of(effect);var limits=PassiveTree.Loot.LootCatalog.Affixes.Where(d=>PassiveTree.Loot.LootCatalog.EffectLimit(d,effect,PassiveTree.Loot.ItemTags.Profile.Empty)).ToArray();
    bool cap=limits.Length==4&&limits.Any(d=>d.Id=="trinket.effect-limit-fire")&&limits.All(d=>PassiveTree.Loot.LootCatalog.EffectLimit(d,effect,profile));if(!cap)fail++;sb.AppendLine($"fire trinket: four endgame properties, +1 from 130 and +2 from 300 -> {(cap?"PASS":"FAIL")}");
    // The wait lets the equip settle before stats are recomputed and the baseline is taken.
-   p.EquipItem(t,true);yield return new WaitForSecondsRealtime(1f);Progress.Current?.RecomputeStats();var before=new StatSet();PassiveTree.Loot.GearEvaluator.AddStats(before,p);
-   var first=g.Affixes.Where(a=>a.Definition?.TrinketPulse==true).SelectMany(a=>a.Mods).ToArray();var pulse=TrinketEffects.Activate(p,Progress.Current.Stats);
+   if(t!=null)p.EquipItem(t,true);yield return new WaitForSecondsRealtime(1f);Progress.Current?.RecomputeStats();var before=new StatSet();PassiveTree.Loot.GearEvaluator.AddStats(before,p);
+   var first=g?.Affixes.Where(a=>a.Definition?.TrinketPulse==true).SelectMany(a=>a.Mods).ToArray();var pulse=TrinketEffects.Activate(p,Progress.Current.Stats);
    var after=new StatSet();PassiveTree.Loot.GearEvaluator.AddStats(after,p);
    // Each pulse mod must rise by exactly its rolled value, for example a +5 mod read as 5 before
    // and 10 after.
-   bool math=first.Length>0&&first.All(m=>Math.Abs(after.Flat(m.Key,m.Scope)-before.Flat(m.Key,m.Scope)-m.Value)<0.001f);if(!pulse||!math)fail++;sb.AppendLine($"activation adds one extra copy of the wearer's rolled bonus: {pulse&math}");
+   bool math=first?.Length>0&&first.All(m=>Math.Abs(after.Flat(m.Key,m.Scope)-before.Flat(m.Key,m.Scope)-m.Value)<0.001f);if(!pulse||!math)fail++;sb.AppendLine($"activation adds one extra copy of the wearer's rolled bonus: {pulse&math}");
    if(ok){
     var before3=t.m_customData["pt.gear"];var implicitsBefore=Selnotix.Api.Items.Affixes(t);var pool=new LastCorruptionPoolEntry();
     // Two base entries, plus one unless quality Applies is false, plus two if sockets are
