@@ -232,6 +232,13 @@ namespace PassiveTree
 
             yield return new WaitForSecondsRealtime(ArenaBumpsMax);
             ItemDrop.ItemData woodItem = Give(p, "ShieldWood"), bucklerItem = Give(p, "ShieldBronzeBuckler");
+            if (woodItem == null || bucklerItem == null)
+            {
+                Check1206(false, "t2624 a shield could not be given", ref bad);
+                Gone(boars); Clear(p); Rows(Array.Empty<Mod>());
+                Line("  twoshields1206: " + bad + " problem(s); errors: " + SelfTest.ErrStop());
+                yield break;
+            }
             p.EquipItem(woodItem);
             yield return new WaitForSecondsRealtime(ArenaBumpsMax);
             float solo = Blocked1206(p, dummy, staggerOfBoar, ref bad);
