@@ -342,9 +342,9 @@ namespace PassiveTree
             // material's tint, the inherited text materials go grey and the rows dim, so
             // no white row exists, and filtering for one hung the search forever.
             var ok2 = gui.m_availableRecipes.Select(e => (e.ItemData, CraftSalvage.TestRowHue(e.InterfaceElement))).ToList();
-            // m2c is the first row with an item of any rarity, and p2c is the first row whose item
-            // is neither magic nor magic-corrupt.
-            var m2c = ok2.FirstOrDefault(r => r.Item1 != null);
+            // m2c is the first row whose item is magic, and p2c is the first row whose item is
+            // neither magic nor magic-corrupt.
+            var m2c = ok2.FirstOrDefault(r => r.Item1 != null && Rarity.Of(r.Item1) == ItemRarity.Magic);
             var p2c = ok2.FirstOrDefault(r => r.Item1 != null && Rarity.Of(r.Item1) != ItemRarity.Magic && !GemEffects.CorruptMagic(r.Item1));
             bad += Ok(m2c.Item1 != null && p2c.Item1 != null && m2c.Item2 != p2c.Item2, $"t1346 salvage rows: magic club colour {m2c.Item2}, plain club {p2c.Item2} (expected different)");
             // t1343 tab layout: the salvage lever belongs after the whole changeover column,
