@@ -59,7 +59,15 @@ namespace PassiveTree {
             var sheet = Gear.Module.CurrentSheet;
             var grid = InventoryGui.instance.m_playerGrid;
             Check(sheet != null && sheet.PortraitArea != null, "equipment window with the preview is open", ref bad);
-            if (sheet == null) yield break;
+            if (sheet == null) {
+                InventoryGui.instance?.Hide();
+                yield return W(ArenaBumpsMax);
+                SelfTest.Clear(p);
+                SelfTest.Rows();
+                Line("  ui1020: " + (bad == 0 ? "OK" : bad + " problem(s)"));
+                Line("  errors: " + SelfTest.ErrStop());
+                yield break;
+            }
 
             /* The tooltip's own LateUpdate is held while the cells are measured. */
             var freeze = new Harmony("pov.selftest.ui1020");
