@@ -280,6 +280,7 @@ namespace PassiveTree
                 if(mob==null)
                 {
                     Check(false, "t2234: no creature", ref tally);
+                    Line("  unseenanim: "+(tally.bad==0 ? "OK" : tally.bad+" problem(s)")+"; errors: "+ErrStop());
                     yield break;
                 }
                 // The spawned creature's speeds are reset to the prefab's values, so its movement
