@@ -65,7 +65,7 @@ namespace PassiveTree
                 Check(sheet != null, "equipment window open");
                 // Leaving here with yield break still runs the outer finally, so the patch and the
                 // settings are restored even when the sheet is missing.
-                if (sheet == null) { yield break; }
+                if (sheet == null) { Line("  vresist: " + (bad == 0 ? "ok" : bad + " failed") + "; errors: " + ErrStop()); yield break; }
                 // Opens the character layer and its tab index 2, then selects the Defence tab, so
                 // VrTile/VrTileFor read the resistance tiles that are on screen.
                 sheet.LayerButton(true).onClick.Invoke();
@@ -391,7 +391,7 @@ namespace PassiveTree
                 Line("  CapeWolf card: " + string.Join("; ", vrC));
                 Line("  MeadFrostResist card: " + string.Join("; ", vrM));
                 Line("  CapeFeather card: " + string.Join("; ", vrF));
-                Check(vrC.Any(r => r.Contains("Slashing resistant")), "real cape row present");
+                Check(vrC.Any(r => r.Contains("Frost resistant")), "real cape row present");
                 Check(vrM.Any(r => r.Contains("Frost resistant")), "real mead row present");
                 Check(vrF.Any(r => r.Contains("Fire weakness")), "real feather cape weakness row present");
                 var grid = InventoryGui.instance != null ? InventoryGui.instance.m_playerGrid : null;
