@@ -208,7 +208,7 @@ public static partial class SelfTest
         }
 
         // Cleanup undoes the stat rows, the player state and god mode, so later steps start plain.
-        if (dep != null) UnityEngine.Object.Destroy(dep);
+        if (dep != null) ZNetScene.instance.Destroy(dep);
         Rows();
         Clear(p);
         p.SetGodMode(false);
