@@ -43,6 +43,7 @@ namespace PassiveTree
             // Stops the director from moving or removing the wanderer while the test sets things
             // up; it is unpaused only for the lingering and relocation stages and paused again
             // right after each.
+            bool wasPaused = PassiveTree.Encounters.WandererDirector.Paused;
             PassiveTree.Encounters.WandererDirector.Paused = true;
             // The three keys are reset to an empty value in restore, so the test leaves no active,
             // last or serial wanderer behind.
@@ -522,6 +523,8 @@ namespace PassiveTree
                 }
                 SelfTest.Clear(p);
                 p.SetGodMode(false);
+                Tunables.TestSet("wanderer.linger", null);
+                PassiveTree.Encounters.WandererDirector.Paused = wasPaused;
             }
         }
     }
