@@ -38,7 +38,7 @@ namespace PassiveTree {
       // class.
       var def = ClassTrees.Of("asc-seeress");
       if (def == null || pr == null) {
-        Line("  ! no class tree asc-seeress (" + ClassTrees.Source + ") or no progress"); ClassTrees.TestShelf = saved; Line("weaver2: FAIL"); yield break;
+        Line("  ! no class tree asc-seeress (" + ClassTrees.Source + ") or no progress"); ClassTrees.TestShelf = saved; Line($"  errors: {ErrStop()}"); Line("weaver2: FAIL"); yield break;
       }
       // The returned delegate undoes the class opening and is only called in the finally block.
       var restore = OpenClassForTest(p, "asc-seeress");
