@@ -50,7 +50,7 @@ namespace PassiveTree
 
             w.wiz = SetupWizard.OpenForTest(tree.RootTransform, false);
             // Leaves before any answer is clicked, so no summary line is printed for this run.
-            if (w.wiz == null || !w.wiz.ShowStep("basics")) { Line("  ! setup wizard: no basics page  ! FAIL"); yield break; }
+            if (w.wiz == null || !w.wiz.ShowStep("basics")) { Line("  ! setup wizard: no basics page  ! FAIL"); if (!string.IsNullOrEmpty(oldLang)) Localization.instance.SetLanguage(curLang); yield break; }
             // Every failed Expect adds one to this count, which the summary line reports.
             w.bad = 0;
 
@@ -84,9 +84,9 @@ namespace PassiveTree
             yield return Shot("wiz-3-one-left", ArenaBumpsMax);
             // Also passes when there are no affix rows, because then no question is left open.
             w.Expect(!w.wiz.NextOpenForTest || affix.Length == 0, "one question left: Next is still shut");
-            // Requires encounters and gems to be on, whatever their saved values, so this step
-            // assumes both were on when it began; the preset must still match its snapshot.
-            w.Expect(WorldSystems.EncountersOn && WorldSystems.SkillGemsOn && (DifficultyPreset.Chosen != null ? DifficultyPreset.Chosen.Value : 2) == oldDiff, "before Next nothing in the world changed (gems still on after No, preset as it was)");
+            // Requires encounters and gems to match their saved values; the preset must still
+            // match its snapshot.
+            w.Expect(WorldSystems.EncountersOn == oldEnc && WorldSystems.SkillGemsOn == oldGems && (DifficultyPreset.Chosen != null ? DifficultyPreset.Chosen.Value : 2) == oldDiff, "before Next nothing in the world changed (gems still on after No, preset as it was)");
             if (affix.Length > 0) affix[0].onClick.Invoke();                                       // switch affixed gear on
             yield return Shot("wiz-4-all-answered", ArenaBumpsMax);
             w.Expect(w.wiz.NextOpenForTest, "all answered: Next opens");
