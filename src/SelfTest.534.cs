@@ -254,10 +254,11 @@ namespace PassiveTree
                     yield return W(0.5f);
                     // The loop runs over a copy of the list because destroying characters changes
                     // the live list. The radius of 3600 is a squared distance, so every non-player
-                    // character within 60 units of the spawn spot is removed.
+                    // character within 60 units of the spawn spot that was not present before the
+                    // run is removed.
                     foreach (Character c in new List<Character>(Character.GetAllCharacters()))
                     {
-                        if (c != null && !c.IsPlayer() && (c.transform.position - spot).sqrMagnitude < 3600f)
+                        if (c != null && !c.IsPlayer() && !before.Contains(c.m_nview) && (c.transform.position - spot).sqrMagnitude < 3600f)
                         {
                             c.m_nview?.ClaimOwnership();
                             ZNetScene.instance.Destroy(c.gameObject);
