@@ -243,7 +243,7 @@ namespace PassiveTree
             yield return ToArena(p);
             HPurgeMine(p);
             // HTests(true) is matched by HTests(false) in the finally block, which also runs on
-            // the early yield break below.
+            // the early exit below.
             HTests(true);
             try
             {
@@ -255,7 +255,7 @@ namespace PassiveTree
                 yield return HEnter(Player.m_localPlayer, gate, false);
                 p = Player.m_localPlayer;
                 var run = PassiveTree.Encounters.Halls.HallsRun.Mine;
-                if (run == null) { Ac(false, "no run"); yield break; }
+                if (run == null) { Ac(false, "no run"); goto back; }
                 long me = p.GetPlayerID();
 
                 // Records the key total before the room, so the check compares against what the
@@ -369,7 +369,8 @@ namespace PassiveTree
                 Line("  hallsvault: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
             }
             // C# allows no yield inside finally, so the return to the arena happens here, and only
-            // when the player is still above height 3000, such as after the early yield break.
+            // when the player is still above height 3000, such as after the early exit.
+        back:
             Player tail = Player.m_localPlayer;
             if (tail != null && tail.transform.position.y > 3000f)
                 yield return ToArena(tail);
