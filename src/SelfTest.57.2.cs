@@ -47,7 +47,7 @@ namespace PassiveTree
                 // One sample is taken per rendered frame, so the 30 entries cover 30 frames of the
                 // projectile's motion.
                 for (int i = 0; i < 30; i++) { pos.Add(tsh.position); rot.Add(tsh.rotation); yield return null; }
-                for (int i = 0; i < 30; i++) Line(string.Format("  quiver-shot {0:00}: {1:0.###} off the origin, lying down {2:0} deg", i, Vector3.Distance(tsh.position, p.transform.position), Vector3.Angle(tsh.up, Vector3.up)));
+                for (int i = 0; i < 30; i++) Line(string.Format("  quiver-shot {0:00}: {1:0.###} off the origin, lying down {2:0} deg", i, Vector3.Distance(pos[i], p.transform.position), Vector3.Angle(rot[i] * Vector3.up, Vector3.up)));
                 Line("  quiver-shot pos:" + string.Join(" ", pos.Select(v => v.ToString())) + "  rot:" + string.Join(" ", rot.Select(q => q.eulerAngles.ToString())));
                 yield return Shot("quiver-across", 0.3f);
             }
