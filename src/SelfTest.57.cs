@@ -128,6 +128,7 @@ namespace PassiveTree
             // parent is X and X's parent is "", X is added and the loop stops. ToList is needed
             // because chain grows during the loop.
             foreach (var id in chain.ToList()) for (var a = id; !string.IsNullOrEmpty(a) && parent.TryGetValue(a, out var par); a = par) chain.Add(a);
+            var savedData = p.m_customData.Where(kv => kv.Key == "pt.sub.active" || kv.Key.StartsWith("pt.class.") || kv.Key == ClassTrees.SaveKey("jotun_heir")).ToList();
             p.m_customData["pt.sub.active"] = "jotun_heir";
             // The saved class nodes are the comma-joined chain under the class's save key.
             p.m_customData[ClassTrees.SaveKey("jotun_heir")] = string.Join(",", chain);
@@ -217,12 +218,13 @@ namespace PassiveTree
             finally
             {
                 // Cleanup order: drop the patch, rebuild the allocation from the snapshot, then
-                // remove every key starting with pt.class. and the active subclass key, and
-                // restore the flags.
+                // remove every key starting with pt.class. and the active subclass key, put the
+                // player's earlier values of those keys back, and restore the flags.
                 hm.UnpatchSelf();
                 pr.Allocated.Clear(); foreach (var id in before) pr.Allocated.Add(id);
                 foreach (var k in p.m_customData.Keys.Where(k => k.StartsWith("pt.class.")).ToList()) p.m_customData.Remove(k);
                 p.m_customData.Remove("pt.sub.active");
+                foreach (var kv in savedData) p.m_customData[kv.Key] = kv.Value;
                 ClassTrees.TestFree = wasFree; Subclasses.AnyPath = wasAny; Subclasses.Bypass.Remove("jotun_heir");
                 // Stats are recomputed after the restore so the player's numbers match the
                 // original allocation again.
