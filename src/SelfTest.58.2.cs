@@ -67,6 +67,7 @@ namespace PassiveTree
                 // scene.
                 if (ragn == null)
                 {
+                    Line("  ragnlook: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
                     yield break;
                 }
                 Trader t = ragn.Trader;
@@ -275,6 +276,7 @@ namespace PassiveTree
                 if (ragn == null || Player.m_localPlayer != p)
                 {
                     Ac(false, "Ragn or the player is gone after Use - the run stops here");
+                    Line("  ragnlook: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
                     yield break;
                 }
                 if (hud != null)
