@@ -190,7 +190,7 @@ namespace PassiveTree
                 // measurement.
                 try { smr.BakeMesh(mesh, true); } catch { continue; }
                 var tr = smr.transform;
-                foreach (var v in mesh.vertices) all.Add(tr.TransformPoint(v));
+                foreach (var v in mesh.vertices) all.Add(tr.position + tr.rotation * v);
             }
 
             // If no renderer matched by name, every enabled one is used, so a character still gets
@@ -201,7 +201,7 @@ namespace PassiveTree
                     if (smr == null || !smr.enabled) continue;
                     try { smr.BakeMesh(mesh, true); } catch { continue; }
                     var tr = smr.transform;
-                    foreach (var v in mesh.vertices) all.Add(tr.TransformPoint(v));
+                    foreach (var v in mesh.vertices) all.Add(tr.position + tr.rotation * v);
                 }
 
             UnityEngine.Object.Destroy(mesh);
