@@ -113,7 +113,7 @@ namespace PassiveTree
                 // cannot find the previous ward.
                 player.UnequipItem(item);
             }
-            Line("magicwardart: " + (acBad == 0 ? "OK" : "FAIL " + acBad));
+            Line("magicwardart: " + (acBad == 0 ? "OK" : "FAIL " + acBad) + "; errors: " + ErrStop());
         }
 
         // The magma spell: the burst and the molten ground it leaves, looked at from several
