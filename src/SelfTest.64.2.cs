@@ -65,18 +65,13 @@ namespace PassiveTree
 
             // Equipping can fail on a busy frame, so it is retried up to 10 times, half a second
             // apart, until the shield is found.
-            for (int attempt = 0; attempt < 10 && p.GetInventory().FindItem(shield.m_shared.m_name) == null; attempt++)
+            for (int attempt = 0; attempt < 10 && !shield.m_equipped; attempt++)
             {
                 p.EquipItem(shield, true);
                 yield return W(0.5f);
             }
 
-            bool shieldWorn = p.GetInventory().FindItem(shield.m_shared.m_name) != null;
-
-            if (shieldWorn)
-            {
-                p.UnequipItem(shield, true);
-            }
+            bool shieldWorn = shield.m_equipped;
 
             yield return W(0.5f);
             Loadout owned = Loadout.Owned(p);
@@ -612,6 +607,7 @@ namespace PassiveTree
                     throw new InvalidOperationException("\n  t1295 wooden shield: wrote an attack into its own block result, dealing " + (Sum(hd) + h0.m_damage) + ", and a buckler should match it at " + Sum(h0));
                 }
 
+                p.EquipItem(wooden, true);
                 hit = BlockedHit(p, target.transform.position);
                 yield return W(0.6f);
 
