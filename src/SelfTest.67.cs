@@ -224,6 +224,7 @@ namespace PassiveTree
             acBad = 0;
             yield return ToArena(p);
             Clear(p);
+            bool god0 = p.InGodMode();
             p.SetGodMode(true);
             ZoneSystem zs = ZoneSystem.instance;
             ZNetScene scene = ZNetScene.instance;
@@ -259,10 +260,12 @@ namespace PassiveTree
                 Mirror.MirrorGlass glass = Mirror.MirrorGlass.Nearest(at);
                 Mirror.MirrorPassage pass = glass != null ? glass.GetComponent<Mirror.MirrorPassage>() : null;
                 Ac(rec != null && pass != null && !rec.Great && !rec.OfTotem && !rec.BossOnly, "a plain Looking-Glass of the world stands behind");
-                // Without a passage nothing further can run; yield break still executes the
-                // finally cleanup but skips the report lines at the end.
+                // Without a passage nothing further can run; the report lines are printed before
+                // yield break, which still executes the finally cleanup.
                 if (pass == null)
                 {
+                    Line("  mirrorhunt1209: " + acBad + " FAIL(s); errors: " + ErrStop());
+                    Line(acBad == 0 ? "PASS mirrorhunt1209" : "FAIL mirrorhunt1209");
                     yield break;
                 }
                 // Puts the player 2 m beyond the spawn point along the same line, 16 m behind the
@@ -276,6 +279,8 @@ namespace PassiveTree
                 Ac(Mirror.MirrorRoom.Active != null, "stepped through to the far side");
                 if (Mirror.MirrorRoom.Active == null)
                 {
+                    Line("  mirrorhunt1209: " + acBad + " FAIL(s); errors: " + ErrStop());
+                    Line(acBad == 0 ? "PASS mirrorhunt1209" : "FAIL mirrorhunt1209");
                     yield break;
                 }
                 Vector3 centre = Mirror.MirrorRoom.Active.Centre;
@@ -411,6 +416,7 @@ namespace PassiveTree
                         scene.Destroy(rec.gameObject);
                     }
                 }
+                p.SetGodMode(god0);
             }
             yield return W(1f);
             Line("  mirrorhunt1209: " + acBad + " FAIL(s); errors: " + ErrStop());
