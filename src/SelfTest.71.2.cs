@@ -305,6 +305,7 @@ namespace PassiveTree
                 // Backdating the reload start by its duration plus 2 s makes it read as already
                 // fully charged.
                 reload.m_time = Time.time - (reload.m_duration + 2f);
+                float charged = reload.m_time;
                 mouseHeld = BoltRelease.MouseHeld(p, reload);
                 Line($"    charge start: {(mouseHeld ? "mouse" : "R")}, fireball {BoltRelease.At(p, reload, Chain.FromFireball):0.###}, ice bolt {BoltRelease.At(p, reload, Chain.FromBolt):0.###}");
 
@@ -321,7 +322,7 @@ namespace PassiveTree
                     // The record is raised only once, and only while this same reload is still
                     // charging, between 65% of the full time and the full time plus 0.5 s. This
                     // tests an upgrade that arrives mid-charge.
-                    if (!treeDone && now - start > full * 0.65f && reload.m_time == start && now - start < full + 0.5f)
+                    if (!treeDone && now - start > full * 0.65f && reload.m_time == charged && now - start < full + 0.5f)
                     {
                         Progress.Current.SetRecord(Progress.Current.Records[Stat.BoltQuickCast], Progress.Current.Records[Stat.BoltQuickCast] + 1f);
                         treeDone = true;
@@ -386,7 +387,7 @@ namespace PassiveTree
             // falls inside the release window.
             if (reload != null) reload.m_time = Time.time - (reload.m_duration + 0.05f);
             bool firedLate = rune != null && (bool)rune.Invoke(p, new object[] { "bf_perimeter_centre_standard", true });
-            Line($"    started: {started} (cast time {(reload == null ? 0f : reload.m_duration - 0.05f):0.#} s), pawn and chant: {MouseCharge.IsPawn(reload) && MouseCharge.IsChant(reload)}");
+            Line($"    started: {started} (cast time {(reload == null ? 0f : reload.m_duration):0.#} s), pawn and chant: {MouseCharge.IsPawn(reload) && MouseCharge.IsChant(reload)}");
             Line($"    launch dialed early: {firedEarly}  {VerdictFor(started && !firedEarly)}");
             Line($"    top of the cast dialed late: {firedLate}, upper cast after: {upperStarted}  {VerdictFor(firedLate && upperStarted)}");
             yield return W(0.2f);
@@ -422,6 +423,7 @@ namespace PassiveTree
             yield return W(0.8f);
             p.transform.position = saveAt;
             p.transform.rotation = saveRot;
+            ((Character)p).SetLookDir(saveLook, 0f);
             Line($"    ice bolt aimed at a distant creature: {aimed}  {VerdictFor(fake != null && aimed)}");
             Rows(save);
             yield return W(0.2f);
@@ -505,7 +507,7 @@ namespace PassiveTree
 
             List<ItemDrop.ItemData> named = new List<ItemDrop.ItemData>();
             int partial = EtItems.partialEditorJournals;
-            if (tryEdit != null)
+            if (tryEdit != null && doEdit != null)
             {
                 bool firing = false, handled = false;
                 // The test handlers are combined onto the existing delegates and removed the same
