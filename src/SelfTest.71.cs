@@ -72,7 +72,7 @@ namespace PassiveTree
             // ClassClean still puts the character's tree back.
             try { (body as IDisposable)?.Dispose(); } catch (Exception e) { Line("  ! " + name + " cleanup: " + e.Message); }
             // This runs after every step, including aborted and failed ones.
-            sgFreeze = false; PassiveTree.Gems.GemGrants.RowsAlone = false; Revive();
+            sgFreeze = false; PassiveTree.Gems.GemGrants.RowsAlone = false; PassiveTree.Gems.GemPlayer.CombatLockOff = false; Revive();
         }
         private static IEnumerator ClassClean(Player p, string arg)
         {
