@@ -77,12 +77,13 @@ namespace PassiveTree
                     {
                         JavelinThrow.Land(dummy, 30f);
                         yield return new WaitForSeconds(0.15f);
-                        if (dummy.transform.position.x <= near.x + 0.4f) JavelinThrow.Land(dummy, 30f);
+                        if (dummy != null && dummy.transform.position.x <= near.x + 0.4f) JavelinThrow.Land(dummy, 30f);
                         yield return new WaitForSeconds(0.15f);
+                        if (dummy == null) break;
                         Line($"  throw probe: endurance spears {JavelinThrow.Spears(dummy)} (last {lim}), distance {Vector3.Distance(near, dummy.transform.position):0.0} m, health {dummy.GetHealth():0.#}");
                     }
-                    Line($"  throw probe: turret toppled - x = {dummy?.transform.position.x:0.0}, rooted {JavelinThrow.Rooted(dummy)} (cleared on the death and the recompute)");
-                    ZNetScene.instance.Destroy(dummy.gameObject);
+                    Line($"  throw probe: turret toppled - x = {(dummy != null ? dummy.transform.position.x : (float?)null):0.0}, rooted {JavelinThrow.Rooted(dummy)} (cleared on the death and the recompute)");
+                    if (dummy != null) ZNetScene.instance.Destroy(dummy.gameObject);
                     yield return new WaitForSeconds(2.4f);
                 }
                 p.SetGodMode(false);
@@ -295,14 +296,14 @@ namespace PassiveTree
             Inventory jbag = p.GetInventory();
             // The sword goes in the top row, four columns from the right.
             ItemDrop.ItemData jsword = jbag.AddItem("SwordIron", 1, 2, 0, p.GetPlayerID(), p.GetPlayerName(), new Vector2i(jbag.GetWidth() - 4, 0), false, false, true);
-            if (jsword is null) { Ac(false, "t2197 no sword"); yield break; }
+            if (jsword is null) { Ac(false, "t2197 no sword"); if (StarterStaves.VanillaSummonsSetting is not null) StarterStaves.VanillaSummonsSetting.Value = jVanilla; Rows(); yield break; }
             jsword.m_customData.Remove("pt.unid");
             float jt = 0;
             // Waits up to 6 s for the hosted weapon to appear.
             while (jt < 6 && ForgeHost.AliveCount < 1) { yield return W(0.1f); jt += 0.1f; }
             Ac(ForgeHost.AliveCount == 1, $"t2197 a living weapon is out: {ForgeHost.AliveCount}");
             Character jblade = ForgeHost.Slots[0].Blade;
-            if (jblade == null) { Ac(false, "t2197 no blade"); yield break; }
+            if (jblade == null) { Ac(false, "t2197 no blade"); if (StarterStaves.VanillaSummonsSetting is not null) StarterStaves.VanillaSummonsSetting.Value = jVanilla; Rows(); yield break; }
             float jblade0 = jsword.m_durability;
             Ac(MinionSacrifice.Mine(jblade, p) && !MinionSacrifice.Victim(jblade, p) && !Minions.Expendable(jblade), $"t2197 the weapon is the player's minion {MinionSacrifice.Mine(jblade, p)}, not a victim {!MinionSacrifice.Victim(jblade, p)}");
             Ac(MinionSacrifice.Weakest(p) == null, $"t2197 alone with the weapon nobody is to be sacrificed: weakest {MinionSacrifice.Weakest(p)?.name ?? AgNone}");
@@ -318,7 +319,7 @@ namespace PassiveTree
             Vector3 jat = p.transform.position + p.transform.forward.TgFlat().normalized * 3 + p.transform.right * 2;
             StarterStaves.Summon(p, StarterStaves.CallOf("PT_StaffBoneCall"), 1, jat, out Character jthrall);
             yield return W(1.5f);
-            if (jthrall == null) { Ac(false, "t2197 no thrall summoned"); yield break; }
+            if (jthrall == null) { Ac(false, "t2197 no thrall summoned"); if (StarterStaves.VanillaSummonsSetting is not null) StarterStaves.VanillaSummonsSetting.Value = jVanilla; Rows(); yield break; }
             // Durability is capped at 5 so a sacrifice costing the weapon would show.
             jsword.m_durability = Mathf.Min(jsword.m_durability, 5);
             float jwear = jsword.m_durability;
@@ -716,11 +717,13 @@ namespace PassiveTree
             p.SetControls(default, false, false, false, false, false, false, false, false, false, false, false);
             float jt = 0f;
             // Waits at most 1.2 s, ending early once sinking starts.
-            while (jt < 1.2f && jkeepRemoved == 0 && !p.TryGetComponent<EarthSink>(out _)) { yield return new WaitForSeconds(0.05f); jt += 0.05f; }
+            while (jt < 1.2f && (jkeepRemoved = p.GetInventory().ContainsItem(jkeeper) ? 0 : 1) == 0 && !p.TryGetComponent<EarthSink>(out _)) { yield return new WaitForSeconds(0.05f); jt += 0.05f; }
             yield return new WaitForSeconds(0.45f);
+            jkeepRemoved = p.GetInventory().ContainsItem(jkeeper) ? 0 : 1;
             Line($"  8222 second sample: removed {jkeepRemoved}, sinking {p.TryGetComponent<EarthSink>(out _)}, actionable this frame {TeleportAction.Actionable(jaction, p)}, next press {TeleportAction.ActionText(jaction)}, pre-origin decline {Events3271r.Observed(station, p)}");
             yield return new WaitForSeconds(0.45f);
-            Line($"  8222 third sample: removed {jkeepRemoved}, sinking {p.TryGetComponent<EarthSink>(out _)}, actionable {TeleportAction.Actionable(jaction, p)}, next press {TeleportAction.ActionText(jaction) ?? "NEXT"} at {Vector3.Distance(jaction.Target.transform.position, TeleportAction.Ground(jaction.Target)):0.0} m");
+            jkeepRemoved = p.GetInventory().ContainsItem(jkeeper) ? 0 : 1;
+            Line($"  8222 third sample: removed {jkeepRemoved}, sinking {p.TryGetComponent<EarthSink>(out _)}, actionable {TeleportAction.Actionable(jaction, p)}, next press {TeleportAction.ActionText(jaction) ?? "NEXT"} at {(jaction.Target != null ? Vector3.Distance(jaction.Target.transform.position, TeleportAction.Ground(jaction.Target)) : 0f):0.0} m");
             Line($"  8222 keyed portal consumption: removed {jkeepRemoved}, live key {p.GetInventory().GetAllItems().Any(i => string.Equals(i.PrefabName(), PieceOps.Table[Tokens.PortalToStart], StringComparison.OrdinalIgnoreCase))}, requested key {Portals.GetPortalName(p.GetInventory(), jaction.Target) == Skillcraft.StartPortal}");
             Progress.Current.PlayHours = Game.instance ? Game.instance.GetPlayerProfile().GetPlayerStats().m_playTime : Time.fixedDeltaTime;
             yield return new WaitForSeconds(0.25f);
