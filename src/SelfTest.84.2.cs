@@ -548,9 +548,10 @@ public static partial class SelfTest
         // is free it goes to (0,1).
         if (it.m_gridPos.y == 0) {
             var spot = new Vector2i(0, 1);
-            for (var y = 1; y < a.inv.GetHeight() && spot.y == 1; y++)
+            var found = false;
+            for (var y = 1; y < a.inv.GetHeight() && !found; y++)
             for (var x = 0; x < a.inv.GetWidth(); x++)
-                if (a.inv.GetItemAt(x, y) == null) { spot = new Vector2i(x, y); break; }
+                if (a.inv.GetItemAt(x, y) == null) { spot = new Vector2i(x, y); found = true; break; }
             it.m_gridPos = spot;
         }
         // Checks that the item would be offered for salvage before Do runs, because Do may consume
