@@ -635,9 +635,9 @@ namespace PassiveTree
         internal static bool ClearLine(Vector3 at, Vector3 dir, float dist)
         {
             // The ray starts 0.06 out along dir so that a surface at the start point itself is not
-            // reported. Mask int.MinValue sets only bit 31, so the ray tests layer 31 alone.
+            // reported. The default raycast layers are tested, so ordinary obstacles block the line.
             // Triggers are ignored.
-            return !Physics.Raycast(at + dir * 0.06f, dir, dist, int.MinValue, QueryTriggerInteraction.Ignore);
+            return !Physics.Raycast(at + dir * 0.06f, dir, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         }
 
         private static void LogLine(string s, StringBuilder sb)
