@@ -182,7 +182,7 @@ public static partial class SelfTest
         Ac(rows.Count == 7 && probs.Count == 0, $"siege hammer rows in the catalogue: {rows.Count} (7 expected), problems [{string.Join("; ", probs.ToArray())}]");
         ItemDrop.ItemData sh = Give(p, "PT_SiegeHammer");
         // Every later check needs the hammer, so without it the step ends here.
-        if (sh == null) { Ac(false, "no siege hammer"); yield break; }
+        if (sh == null) { Ac(false, "no siege hammer"); Clear(p); Line("  siegehammer1104: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
         ItemTags tags = ItemTags.Of(sh);
         Ac(tags.Has("ballista"), "the siege hammer carries the ballista tag");
         var notFit = rows.Where(r => !r.FitsTags(tags)).Select(r => r.Id).ToList();
