@@ -41,11 +41,11 @@ namespace PassiveTree
         static IEnumerator Spells1121Step(Player p)
         {
             // The summary at the end reports acBad as this step's failure count, so it starts from
-            // zero here; ErrStart pairs with the ErrStop call in that same summary line.
+            // zero here; ErrStart pairs with the ErrStop call in finally, whose result the summary line reports.
             ErrStart();
             acBad = 0;
             // The 500 flat stamina and 600 flat eitr are applied through Rows after Clear, so the
-            // casts below have a pool to draw on; the summary passes an empty array to Rows to
+            // casts below have a pool to draw on; finally passes an empty array to Rows to
             // take them off again.
             var cs = new[] {new Mod(Stat.MaxStaminaFlat, 500f), new Mod(Stat.MaxEitrFlat, 600f)};
             Clear(p);
@@ -61,6 +61,7 @@ namespace PassiveTree
             // can destroy them if a later check throws.
             var foes = new List<Character>();
             var minions = new List<Character>();
+            object errs = null;
             try
             {
                 // k0 - Unlock every cell of the board.
@@ -555,11 +556,13 @@ namespace PassiveTree
                 GemPlayer.Invalidate();
                 GemRuntime.SchemeChanged();
                 AltAttacks.Refresh();
+                // The player is cleared, the rows are emptied and error capture stops here, so
+                // they are undone even when a step throws.
+                Clear(p);
+                Rows(Array.Empty<Mod>());
+                errs = ErrStop();
             }
-            // The player is cleared and the rows are emptied only after finally has run.
-            Clear(p);
-            Rows(Array.Empty<Mod>());
-            Line("  spells1121: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
+            Line("  spells1121: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + errs);
         }
     }
 }
