@@ -269,7 +269,7 @@ namespace PassiveTree
         }
         Ac(foe.GetHealth() < h0,
           "the staff's slam hit: " + (h0 - foe.GetHealth()).ToString("0") + " damage" +
-          " (started " + started + ", slamming " + slamming + " " + slamAnim + ", area run " + (Slams.Last != slam0 || Slams.Last != "") +
+          " (started " + started + ", slamming " + slamming + " " + slamAnim + ", area run " + (Slams.Last != slam0 && Slams.Last != "") +
           ": '" + Slams.Last + "', blows " + (StaffMelee.Hits - hits0) + ", foe at " +
           Vector3.Distance(p.transform.position, foe.transform.position).ToString("0.0") + " m, reach " +
           staff.m_shared.m_attack.m_attackRange.ToString("0.0") + ", radius " + staff.m_shared.m_attack.m_attackRayWidth.ToString("0.0") + ")");
@@ -348,9 +348,9 @@ namespace PassiveTree
         GemPlayer.Invalidate();
         GemRuntime.SchemeChanged();
         AltAttacks.Refresh();
+        Clear(p);
+        Rows();
       }
-      Clear(p);
-      Rows();
       Line("  staffmelee1121: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
     }
 
