@@ -153,7 +153,7 @@ namespace PassiveTree
             internal bool IsLone(Node n)
             {
                 // A lone node is free, not a mastery and touches no taken node.
-                return !pr.Allocated.Contains(n.Id) && n.Size != NodeSize.Mastery
+                return !pr.Allocated.Contains(n.Id) && n.Size != NodeSize.Mastery && !n.IsMastery
                     && !Tree.Around(n).Any(pr.Allocated.Contains);
             }
         }
