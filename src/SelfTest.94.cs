@@ -139,7 +139,7 @@ namespace PassiveTree
                         $"t1955 {species}: thrall health q1 {a.Health:0} -> q3 {b.Health:0} (expected {wanted:0}), eitr held {a.Reserve:0.#} -> {b.Reserve:0.#}");
                 }
             }
-            Line(bad == 0 ? "  summons1029: OK" : $"  summons1029: {bad} FAIL");
+            Line((bad == 0 ? "  summons1029: OK" : $"  summons1029: {bad} FAIL") + "; errors: " + ErrStop());
             // Yields one frame at the end so the method works as a coroutine.
             yield return null;
         }
