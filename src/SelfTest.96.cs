@@ -28,7 +28,7 @@ public static partial class SelfTest {
         // A path passes only when all three of its keys (.name, .attr and .of) resolve; a single
         // missing one fails the whole check.
         Check("path picker names by key", System.Linq.Enumerable.All(TreePaths.All, d => L.TryId("path." + d.Key + ".name", out _) && L.TryId("path." + d.Key + ".attr", out _) && L.TryId("path." + d.Key + ".of", out _)), string.Join(", ", paths) + " (expected every path with .name/.attr/.of keys)", ref bad);
-        Check("craft sector entry text", L.TryId("craft.forge_in.extra", out _) || L.Id("craft.forge_in.extra", "Entry of the sector. One start per sector.") != null, $"key @craft.forge_in.extra shipped {L.TryId("craft.forge_in.extra", out _)}, text '{L.Id("craft.forge_in.extra", "Entry of the sector. One start per sector.")}' (expected the key in template.txt; the window asks it by this key)", ref bad);
+        Check("craft sector entry text", L.TryId("craft.forge_in.extra", out _), $"key @craft.forge_in.extra shipped {L.TryId("craft.forge_in.extra", out _)}, text '{L.Id("craft.forge_in.extra", "Entry of the sector. One start per sector.")}' (expected the key in template.txt; the window asks it by this key)", ref bad);
         var reelMod = new Mod(Stat.WorkSpeedPct, 0.1f, false) { Overs = new[] { Subject.Fish }, Form = Form.Inc };
         var reelLine = StatText.DescribeMod(reelMod);
         // With a value of 0.1 and Form.Inc, the expected text is "10% increased reeling speed", so
