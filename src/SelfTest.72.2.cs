@@ -131,6 +131,7 @@ namespace PassiveTree
             {
                 Ex(false, "no greydwarf");
                 Rows(Array.Empty<Mod>());
+                Line("  t2179: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop());
                 yield break;
             }
             Calm(new List<Character> { foe });

@@ -137,7 +137,7 @@ namespace PassiveTree
             // Spawned 3 m ahead of the player, facing back toward them.
             Character foe = RcSpawn("Greydwarf", p.transform.position + p.transform.forward * 3f, -p.transform.forward);
             // With no foe, the rows are cleared before the coroutine ends.
-            if (foe == null) { Ex(false, "no greydwarf"); Rows(System.Array.Empty<Mod>()); yield break; }
+            if (foe == null) { Ex(false, "no greydwarf"); Rows(System.Array.Empty<Mod>()); Line("  t2179: " + (exBad == 0 ? "OK" : exBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
             Calm(new List<Character> { foe });
             C1027NoAi(foe);
             yield return W(ArenaBumpsMax);
