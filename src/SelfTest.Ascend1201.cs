@@ -184,10 +184,11 @@ namespace PassiveTree
                     // The hint must contain the land's current level and the literal text "1-8".
                     Ac(hint.Contains($"{landLevel}") && hint.Contains("1-8"),
                         "the altar's hint shows the biome's level and offers the brand in the bag");
-                    // The first use only arms the altar: the target stays None and the item stays
-                    // in the inventory.
+                    // The first use only arms the altar: the target stays as it was and the item
+                    // stays in the inventory.
+                    Heightmap.Biome targetBefore = BiomeAscension.Target(land);
                     alt.UseItem(p, free); // armed; nothing yet
-                    Ac(BiomeAscension.Target(land) == Heightmap.Biome.None && p.GetInventory().ContainsItem(free), "the first use only asks");
+                    Ac(BiomeAscension.Target(land) == targetBefore && p.GetInventory().ContainsItem(free), "the first use only asks");
                     // The second use performs the ritual, spends the brand and sets the land's
                     // target.
                     alt.UseItem(p, free); // the ritual
