@@ -78,9 +78,9 @@ namespace PassiveTree
                 : rare.m_dropPrefab.name + " rare + " + unique.m_dropPrefab.name + " unique, "
                   + pair.Choices.Count + " properties offered"));
             Ac(pair != null, "a rare item and a unique of one kind are taken, with properties to reflect");
-            // This exit comes before the try block, so the finally cleanup does not run and the
-            // summary line is not written.
-            if (pair == null) yield break;
+            // This exit comes before the try block, so the finally cleanup does not run. The
+            // summary line is written here instead.
+            if (pair == null) { Line("  greatmirror1205: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
 
             // Gives the index of the comfort property among the offered choices, or -1 when the
             // unique does not offer it.
@@ -197,7 +197,7 @@ namespace PassiveTree
             // The forging itself.
             var forged = pair.Forge(robe, offered, rng);
             Ac(forged != null, "the anvil forges the item");
-            if (forged == null) yield break;
+            if (forged == null) { Line("  greatmirror1205: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
             var outIn = GearEnvelope.Of(forged);
             // Reflected properties land in two places: gear affixes marked Reflected, and legacy
             // unique rows stored under the pt.loot.reflection key. Every count below adds both.
@@ -289,7 +289,7 @@ namespace PassiveTree
                 Ac(rec != null, "a Looking-Glass stands");
                 // Exits here and below run the finally block, which leaves the room and removes
                 // the mirror.
-                if (rec == null) yield break;
+                if (rec == null) { Line("  greatmirror1205: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
                 yield return W(1f);
                 rec.MakeGreat();
                 var focus = at + Vector3.up * 2.4f;
@@ -327,7 +327,7 @@ namespace PassiveTree
                 // ends if there is no room.
                 yield return Until(() => MirrorRoom.Active != null, 8f);
                 Ac(MirrorRoom.Active != null, "stepped through to the far side");
-                if (MirrorRoom.Active == null) yield break;
+                if (MirrorRoom.Active == null) { Line("  greatmirror1205: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop()); yield break; }
                 yield return W(2.5f);
                 var anvil = UnityEngine.Object.FindObjectOfType<GreatAnvil>();
                 Ac(anvil != null, "the Anvil Beyond the Glass stands on the far side");
