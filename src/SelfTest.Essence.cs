@@ -24,6 +24,8 @@ namespace PassiveTree
                 Line((ok ? "  ok: " : "  FAIL: ") + what);
             }
             var spawned = new List<GameObject>();
+            var kept = new List<Mod>(Progress.DevAffixes);
+            var god = p.InGodMode();
             Clear(p);
             Rows(Array.Empty<Mod>());
             p.SetGodMode(true);
@@ -138,7 +140,16 @@ namespace PassiveTree
             {
                 var fractured = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4_copper_frac"), deposit.transform.position, Quaternion.identity);
                 spawned.Add(fractured);
-                UnityEngine.Object.Destroy(deposit);
+                var depositView = deposit.GetComponent<ZNetView>();
+                if (depositView != null && depositView.IsValid())
+                {
+                    depositView.ClaimOwnership();
+                    ZNetScene.instance.Destroy(deposit);
+                }
+                else
+                {
+                    UnityEngine.Object.Destroy(deposit);
+                }
                 yield return W(1f);
                 rock = fractured.GetComponentInChildren<MineRock5>();
             }
@@ -224,7 +235,8 @@ namespace PassiveTree
                 player.Field("m_noPlacementCost").SetValue(noCost);
             }
 
-            Rows(Array.Empty<Mod>());
+            Rows(kept.ToArray());
+            p.SetGodMode(god);
             Clear(p);
             // Networked objects are claimed and destroyed through ZNetScene. Anything without a
             // valid view is destroyed locally.
