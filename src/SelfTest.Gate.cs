@@ -173,6 +173,7 @@ namespace PassiveTree
             ZDO ordinaryZDO = ordinary.GetComponent<ZNetView>().GetZDO();
             s.gz = cartPortal.GetComponent<ZNetView>().GetZDO();
             s.tw = cartPortal.GetComponent<TeleportWorld>();
+            GameObject newlyDemolished = null;
 
             try
             {
@@ -212,7 +213,7 @@ namespace PassiveTree
 
                 // A second portal, 5 m ahead, receives a fresh inscription from the same gate, so
                 // it should get a return link of its own.
-                GameObject newlyDemolished = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), origin + Vector3.forward * 5f, Quaternion.identity);
+                newlyDemolished = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), origin + Vector3.forward * 5f, Quaternion.identity);
                 yield return W(0.4f);
                 ZDO newlyDemolishedZDO = newlyDemolished.GetComponent<ZNetView>().GetZDO();
                 GoldlightGate.Inscribe(s.gz.m_uid, newlyDemolishedZDO.m_uid);
@@ -239,6 +240,10 @@ namespace PassiveTree
                 if (cartPortal != null)
                 {
                     ZNetScene.instance.Destroy(cartPortal);
+                }
+                if (newlyDemolished != null)
+                {
+                    ZNetScene.instance.Destroy(newlyDemolished);
                 }
                 Clear(p);
                 Rows(new Mod[0]);
