@@ -43,7 +43,7 @@ namespace PassiveTree
                 if (run == null)
                 {
                     Ac(false, "no run");
-                    yield break;
+                    goto home;
                 }
                 // A run must be fresh: level equal to the gate's 80 and status 0. Anything else
                 // means an older run was picked up, and the rest of the checks would not apply.
@@ -51,7 +51,7 @@ namespace PassiveTree
                     string.Format("a fresh run of this gate: level {0} (gate 80), status {1}", run.Level, run.Status));
                 if (run.Level != 80 || run.Status != 0)
                 {
-                    yield break;
+                    goto home;
                 }
                 long id = p.GetPlayerID();
                 string name = p.GetPlayerName();
@@ -301,7 +301,7 @@ namespace PassiveTree
             finally
             {
                 // The finally block restores the time scale and the test mode on every exit,
-                // including the early yield breaks, and clears whichever object is the local
+                // including the early jumps out, and clears whichever object is the local
                 // player at that point.
                 Time.timeScale = 1f;
                 HTests(false);
@@ -313,6 +313,7 @@ namespace PassiveTree
                 Line("  hallsall: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
             }
 
+            home:
             Player last = Player.m_localPlayer;
             // A height above 3000 is taken to mean the player is still up in the halls, so they
             // are sent back to the arena. This step runs only when the run ended normally, not on
