@@ -291,14 +291,14 @@ namespace PassiveTree
                 presetMoved = true;
                 // Laying a preset can rewrite the ladder, health and damage scales; finally puts
                 // those back too, not only the preset choice.
-                DifficultyPreset.Chosen.Value = 1;
+                if (DifficultyPreset.Chosen != null) DifficultyPreset.Chosen.Value = 1;
                 DifficultyPreset.Lay();
                 yield return W(0.5f);
                 // A probe that is missing leaves 0 here, so the health check below fails through
                 // its probe != null term.
                 float hpEasy = probe != null ? MaxHp(probe) : 0f;
                 float hzEasy = run.HazardDamage(1f, Hazard.VaultWrath);
-                DifficultyPreset.Chosen.Value = 3;
+                if (DifficultyPreset.Chosen != null) DifficultyPreset.Chosen.Value = 3;
                 DifficultyPreset.Lay();
                 yield return W(0.5f);
                 float hpHard = probe != null ? MaxHp(probe) : 0f;
@@ -332,7 +332,7 @@ namespace PassiveTree
                 if (Game.instance != null) Game.instance.SetForcePlayerDifficulty(force);
                 if (presetMoved)
                 {
-                    DifficultyPreset.Chosen.Value = chosen;
+                    if (DifficultyPreset.Chosen != null) DifficultyPreset.Chosen.Value = chosen;
                     DifficultyPreset.Lay();
                     if (EnemyDifficulty.LadderScale != null) EnemyDifficulty.LadderScale.Value = ls;
                     if (EnemyDifficulty.HealthScale != null) EnemyDifficulty.HealthScale.Value = hs;

@@ -317,12 +317,12 @@ namespace PassiveTree
                 presetMoved = true;
                 // Easy, then Hard; each preset is applied through Lay and given half a second
                 // before health and the hazard hit are read. Both must rise by more than 5%.
-                DifficultyPreset.Chosen.Value = 1;
+                if (DifficultyPreset.Chosen != null) DifficultyPreset.Chosen.Value = 1;
                 DifficultyPreset.Lay();
                 yield return W(0.5f);
                 float hpEasy = probe != null ? mHpOf(probe) : 0f;
                 float hzEasy = run.HazardDamage(1f, Hazard.VaultWrath);
-                DifficultyPreset.Chosen.Value = 3;
+                if (DifficultyPreset.Chosen != null) DifficultyPreset.Chosen.Value = 3;
                 DifficultyPreset.Lay();
                 yield return W(0.5f);
                 float hpHard = probe != null ? mHpOf(probe) : 0f;
@@ -338,11 +338,12 @@ namespace PassiveTree
                 CreatureLevels.Invalidate();
                 float hzCombat = run.HazardDamage(1f, Hazard.VaultWrath);
                 Game.m_enemyDamageRate = damage0;
+                CreatureLevels.Invalidate();
                 Ac(Mathf.Abs(hzCombat / Mathf.Max(0.01f, hzHard) - 2f) < 0.05f,
                     string.Format("the world's Combat modifier reaches hazards: ×2 enemy damage → {0:0.0} → {1:0.0}", hzHard, hzCombat));
                 float burial = CreatureLevels.HazardHit(80, 1f);
-                Ac(Mathf.Abs(burial - hzCombat) < 0.01f,
-                    string.Format("one hazard rule: a ship's hazard at the same level hits as the halls' ({0:0.0} / {1:0.0})", burial, hzCombat));
+                Ac(Mathf.Abs(burial - hzHard) < 0.01f,
+                    string.Format("one hazard rule: a ship's hazard at the same level hits as the halls' ({0:0.0} / {1:0.0})", burial, hzHard));
             }
             finally
             {
@@ -353,7 +354,7 @@ namespace PassiveTree
                 if (Game.instance != null) Game.instance.SetForcePlayerDifficulty(force);
                 if (presetMoved)
                 {
-                    DifficultyPreset.Chosen.Value = chosen;
+                    if (DifficultyPreset.Chosen != null) DifficultyPreset.Chosen.Value = chosen;
                     DifficultyPreset.Lay();
                     if (EnemyDifficulty.LadderScale != null) EnemyDifficulty.LadderScale.Value = ls;
                     if (EnemyDifficulty.HealthScale != null) EnemyDifficulty.HealthScale.Value = hs;
