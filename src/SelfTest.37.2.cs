@@ -379,10 +379,10 @@ namespace PassiveTree
         {
             List<ZDO> objs = new List<ZDO>();
             HashSet<Vector2s> zones = new HashSet<Vector2s>();
-            // Walk a 280 m square around the slot in 32 m steps. The set makes each zone's sector
+            // Walk a 280 m square around the slot in 28 m steps. The set makes each zone's sector
             // be scanned only once.
-            for (float x = -140f; x <= 140f; x += 32f)
-                for (float z = -140f; z <= 140f; z += 32f)
+            for (float x = -140f; x <= 140f; x += 28f)
+                for (float z = -140f; z <= 140f; z += 28f)
                 {
                     Vector2s zone = ZoneSystem.GetZone(slot + new Vector3(x, 0f, z));
                     // A simulation distance of 0 is intended to take only the given zone, since

@@ -41,9 +41,9 @@ namespace PassiveTree
         {
             List<ZDO> got = new List<ZDO>();
             HashSet<Vector2s> zones = new HashSet<Vector2s>();
-            // Steps of 32 m across ±140 m; the set keeps each zone to a single lookup.
-            for (float dx = -140f; dx <= 140f; dx += 32f)
-                for (float dz = -140f; dz <= 140f; dz += 32f)
+            // Steps of 28 m across ±140 m; the set keeps each zone to a single lookup.
+            for (float dx = -140f; dx <= 140f; dx += 28f)
+                for (float dz = -140f; dz <= 140f; dz += 28f)
                 {
                     Vector2s z = ZoneSystem.GetZone(slot + new Vector3(dx, 0, dz));
                     if (zones.Add(z))
