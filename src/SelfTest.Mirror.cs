@@ -31,7 +31,7 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         /// <summary>
-        /// Runs on A, the host side. Every early yield break still passes through the finally
+        /// Runs on A, the host side. Every early exit still passes through the finally
         /// below, so the room is left and the encounter destroyed whatever way the step ends.
         /// </summary>
         private static IEnumerator MirrorBossNet1210Step(Player p)
@@ -55,7 +55,7 @@ namespace PassiveTree
                 // heard from within the last 5 seconds.
                 for (float wait = 0f; wait < 180f && (hmNetPeer == 0 || Time.time - hmNetHeard > 5f); wait += 0.5f) yield return W(0.5f);
                 Ac(hmNetPeer != 0, $"client B answers: {hmNetName} player {hmNetPid}");
-                if (hmNetPeer == 0) { yield break; }
+                if (hmNetPeer == 0) { goto end1210; }
                 // After the wait, p is the current local player.
                 p = Player.m_localPlayer;
                 // Encounters left near A's spot are cleaned up before placing the new one.
@@ -78,7 +78,7 @@ namespace PassiveTree
                 // The yaw of -fw turns the glass to face A.
                 rec = MirrorEncounter.SpawnBossMirror(gSpot, Quaternion.LookRotation(-fw).eulerAngles.y, 30, 0);
                 Ac(rec != null, "an altar's Looking-Glass stands");
-                if (rec == null) { yield break; }
+                if (rec == null) { goto end1210; }
                 // B is sent five metres in front of the glass, a little aside.
                 Vector3 aSpot = gSpot - fw * 5f + gRight * 2.5f;
                 // B's height comes from A's, raised by ArenaBumpsMax, not from the ground under
@@ -97,7 +97,7 @@ namespace PassiveTree
                 if (passage != null) { Move(p, gSpot - fw * 2f); Physics.SyncTransforms(); yield return W(0.5f); passage.Cross(p); }
                 yield return Until(() => MirrorRoom.Active != null, 8f);
                 Ac(MirrorRoom.Active != null, "A: stepped through to the far side");
-                if (MirrorRoom.Active == null) { yield break; }
+                if (MirrorRoom.Active == null) { goto end1210; }
                 // ... and B after it.
                 yield return HmNetCmd("gcross", r => sB = r);
                 yield return HmNetCmd("mstate", r => sB = r);
@@ -110,7 +110,7 @@ namespace PassiveTree
                 // set once the wait ends.
                 yield return Until(() => { sham = Character.GetAllCharacters().FirstOrDefault(c => c != null && !c.IsDead() && MirrorBoss.Is(c)); return sham != null; }, 25f);
                 Ac(sham != null, "the Reflection comes");
-                if (sham == null) { yield break; }
+                if (sham == null) { goto end1210; }
                 yield return W(2f);
                 yield return HmNetCmd("mstate", r => sB = r);
                 // Below 0.1 on both sides counts as folded. The log shows -1 for A when the glass
@@ -128,7 +128,7 @@ namespace PassiveTree
                 Ac(GreatNetInt(sB, "hazesseen") >= 1 && GreatNetInt(sB, "spikesseen") >= 1 && MirrorNetFloat(sB, "veil") > 0f,
                     "B inside: sees the hunt's fog and its spike, the fog veils B's sight: " + sB);
                 // B falls in the hunt.
-                var bPlayer = Player.GetAllPlayers().FirstOrDefault(pl => pl != null && !pl.IsDead() && pl.transform != null && 
+                var bPlayer = Player.GetAllPlayers().FirstOrDefault(pl => pl != null && pl != p && !pl.IsDead() && pl.transform != null && 
                     Utils.DistanceXZ(pl.transform.position, rec.transform.position) <= MirrorHaze.HintRange);
                 // The fall gets a longer wait of 120. B's screen is read 1.5 seconds later.
                 yield return HmNetCmd("die", r => sB = r, 120f);
@@ -203,6 +203,7 @@ namespace PassiveTree
                 Clear(p);
             }
             // "done" is sent only when a peer was found.
+            end1210:
             if (hmNetPeer != 0) yield return HmNetCmd("done", s => { }, 10f);
             // OK only when acBad stayed at zero through the step.
             Line("  mirrornet1210: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
