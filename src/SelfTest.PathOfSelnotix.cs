@@ -92,7 +92,7 @@ namespace PassiveTree
                 var shown = UnityEngine.Object.FindObjectsByType<RuneChestWindow.Cell>(UnityEngine.FindObjectsSortMode.None);
                 RuneChestWindow.Cell CellOf(string id) => shown.FirstOrDefault(c => c.Kind != null && c.Kind.Id == id);
                 Ac(RuneChestWindow.Page == RuneChest.Page.Essences && shown.Count(c => c.Kind != null) == page.Count
-                   && shown.All(c => page.Contains(c.Kind.Id)),
+                   && shown.All(c => c.Kind == null || page.Contains(c.Kind.Id)),
                     string.Format("the Essences tab shows {0} cells, the rune cells hidden", shown.Count(c => c.Kind != null)));
 
                 var essGift = GiveRaw(p, "PT_EssenceOfFire_Raging");
