@@ -91,7 +91,7 @@ public static partial class SelfTest
         a.bag.AddItem(it);
         // The copy in the bag is looked up again because the bag may stack or store the item as
         // its own object; durability is set on that copy.
-        var inBag = a.bag.GetAllItems().First(x => x.m_dropPrefab == go);
+        var inBag = a.bag.GetAllItems().Last(x => x.m_dropPrefab == go);
         inBag.m_durability = inBag.GetMaxDurability() * share;
         return inBag;
     }
