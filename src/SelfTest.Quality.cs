@@ -41,7 +41,7 @@ namespace PassiveTree
                     PassiveTree.Gems.Node hand = GemPlayer.Scheme.Hand;
                     Ac(spell != null && hand != null && hand.Def == spell,
                         "set-up: Steel Skin alone on the board is the sword's hand spell (" + hand?.Def.Id + ")");
-                    if (spell == null || hand == null) yield break;
+                    if (spell == null || hand == null) goto steelSkinDone;
                     float dur = GemCast.Duration(hand, spell.P("duration"), GemCast.Scope(hand));
                     Ac(Mathf.Abs(spell.P("duration") - 8f) < 0.01f && Mathf.Abs(dur - 8f) < 0.01f
                         && Mathf.Abs(spell.P("pool") - 0.15f) < 0.001f, "the gem: duration " + spell.P("duration").ToString("0.##")
@@ -141,6 +141,7 @@ namespace PassiveTree
                     GemPlayer.CombatLockOff = false;
                 }
             }
+            steelSkinDone:
             Clear(p);
             Rows();
             Line("  steelskin1204: " + (acBad == 0 ? "OK" : (acBad + " FAIL(s)")) + "; errors: " + ErrStop());
