@@ -114,7 +114,7 @@ namespace PassiveTree
                 }.All(kv => GemCatalog.Find(kv.Key)?.Replaces == kv.Value),
                     "slots as the catalogue says (attack / alternative attack / hotbar key)");
                 // Every skill must carry at least one affix of its own and a non-empty chip array.
-                Ac(gems.All(g => g.Own.Length >= 1 && g.Chips.Length != 0),
+                Ac(gems.All(g => g != null && g.Own.Length >= 1 && g.Chips.Length != 0),
                     "every skill carries its own affixes over its chips");
                 // Each listed pair must report no clash; any single clashing pair fails the whole
                 // check.
