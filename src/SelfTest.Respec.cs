@@ -171,8 +171,8 @@ namespace PassiveTree
             var deathRecomputes = Progress.RecomputeCount - before;
             var npr = fresh != null ? Progress.Peek(fresh) ?? Progress.Current : null;
             // More than 10 frames after the respawn shows the game did not stall. Nodes kept and
-            // the whisper area are only logged here, not checked.
-            bad += Expect(fresh != null && !fresh.IsDead() && Time.frameCount > deathFrame + 10 && npr != null && deathRecomputes <= 50, $"t1273 respawn: new player {fresh != null}, alive {fresh != null && !fresh.IsDead()}, frames advance {Time.frameCount - deathFrame}, progress {npr != null}, whisper area {(npr != null ? Jewels.Zones(npr, false).Count : -1)}, nodes kept {inside.Count(id => npr != null && npr.Allocated.Contains(id))}/2, level {npr?.Level}, recomputes from death to 5 s after spawn {deathRecomputes} (expected alive, <= 50)");
+            // the whisper area are checked as well.
+            bad += Expect(fresh != null && !fresh.IsDead() && Time.frameCount > deathFrame + 10 && npr != null && inside.All(npr.Allocated.Contains) && Jewels.Zones(npr, false).Count > 0 && deathRecomputes <= 50, $"t1273 respawn: new player {fresh != null}, alive {fresh != null && !fresh.IsDead()}, frames advance {Time.frameCount - deathFrame}, progress {npr != null}, whisper area {(npr != null ? Jewels.Zones(npr, false).Count : -1)}, nodes kept {inside.Count(id => npr != null && npr.Allocated.Contains(id))}/2, level {npr?.Level}, recomputes from death to 5 s after spawn {deathRecomputes} (expected alive, <= 50)");
 
             if (fresh != null)
             {
