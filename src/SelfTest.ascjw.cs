@@ -42,7 +42,7 @@ public static partial class SelfTest
         }
         // Declared outside the try so the finally block can destroy any spawn still alive when a
         // section throws before its own cleanup.
-        Character ascHenge = null, ascWolf = null;
+        Character ascHenge = null, ascWolf = null, ascDummy = null;
         GameObject ascWall = null;
         // RcOpen returns the forward direction used for every spawn, aim and offset; it is read
         // again after each ToArena call and after the sledge is wielded again.
@@ -488,7 +488,7 @@ public static partial class SelfTest
                 Line("  The Last Thread: the wolf is gone  ! FAIL");
             }
             // attack rows: base, +50% increased and ×1.5 more damage on sword and bow
-            Character ascDummy = AscTarget(p.transform.position + fwd * 2f);
+            ascDummy = AscTarget(p.transform.position + fwd * 2f);
             yield return W(0.5f);
             if (ascDummy == null)
             {
@@ -613,6 +613,7 @@ public static partial class SelfTest
                 UnpinSkillRoll();
                 Rows();
                 ZNetScene.instance.Destroy(ascDummy.gameObject);
+                ascDummy = null;
                 yield return Wield(p, ascSword, 4f);
             }
             // read-only on the live point: adrenaline gain and trinket strength
@@ -648,6 +649,11 @@ public static partial class SelfTest
             {
                 ZNetScene.instance.Destroy(ascWall);
             }
+            if (ascDummy != null)
+            {
+                ZNetScene.instance.Destroy(ascDummy.gameObject);
+            }
+            ascTarget = null;
             AllyLinks.Clear();
             Rows();
             AscFxRec.Stop();
