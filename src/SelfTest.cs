@@ -51,6 +51,8 @@ public static partial class SelfTest
         if (TreePaths.Chosen == null) TreePaths.Choose(TreePaths.All[0]);
         var saveFree = Progress.FreeAllocation;
         var saveBonus = pr.BonusPoints;
+        var saveNest = p.m_customData.TryGetValue("pt.raven.nest", out var sn) ? sn : null;
+        var saveRoad = p.m_customData.TryGetValue("pt.raven.path", out var sr) ? sr : null;
         // Starts from an empty raven state with no nest save key, so a nest the player already had
         // cannot affect the counts below.
         RavenTree.ResetForTest();
@@ -292,8 +294,12 @@ public static partial class SelfTest
             // Restores the player's class path key, or removes it when the player had none.
             if (saveClass == null) p.m_customData.Remove("pt.path");
             else p.m_customData["pt.path"] = saveClass;
-            // Clears the test rows last, after the save keys are tidied.
+            // Clears the test rows after the save keys are tidied, then puts the player's own raven
+            // keys back and rebuilds their road and nest from them.
             Rows();
+            if (saveNest != null) p.m_customData["pt.raven.nest"] = saveNest;
+            if (saveRoad != null) p.m_customData["pt.raven.path"] = saveRoad;
+            if (saveNest != null || saveRoad != null) RavenTree.Arrange(pr);
         }
         Line("  errors: " + ErrStop());
         Line(bad == 0 ? "raventree: OK" : "raventree: FAIL (" + bad + ")");
