@@ -30,12 +30,15 @@ namespace PassiveTree
                 new HarmonyMethod(typeof(SelfTest), nameof(F18Ctl)) { priority = Priority.Last });
             selfHold.Patch(AccessTools.Method(typeof(Player), nameof(Player.SetControls)), prefix:
                 new HarmonyMethod(typeof(SelfTest), nameof(MkAltCtl)) { priority = Priority.Last });
+            GameCamera gcDump = null;
+            try
+            {
             yield return ToArena(p);
 
             // The returned direction is kept as the shooting line. Later hold loops aim along it,
             // and camera shots and the crowd's sideways offsets are built from it.
             Vector3 fwd = MkClearLine(p, 14f);
-            var gcDump = GameCamera.instance;
+            gcDump = GameCamera.instance;
             // The camera distance is set to 5 here and put back to 4 during cleanup. The weather
             // forced here is likewise cleared at the end.
             if (gcDump != null) gcDump.m_distance = 5f;
@@ -822,18 +825,22 @@ namespace PassiveTree
                 p.UnequipItem(quiver, false);
                 p.GetInventory().RemoveItem(quiver);
             }
-            // Cleanup undoes the setup in turn: the SetControls prefixes, the hold flag, the
-            // forced weather, the dummy, the camera distance set at the start, and the inventory
-            // and rows.
-            selfHold.UnpatchSelf();
-            f18Hold = false;
-            EnvMan.instance?.SetForceEnvironment("");
+            // Cleanup removes the dummy and clears the inventory and rows. The finally block
+            // below undoes the SetControls prefixes, the hold flag, the forced weather and the
+            // camera distance set at the start.
             if (dummy != null) Gone(dummy);
-            if (gcDump != null) gcDump.m_distance = 4f;
             Clear(p);
             Rows();
             Line("  marksman: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
+            }
+            finally
+            {
+                selfHold.UnpatchSelf();
+                f18Hold = false;
+                EnvMan.instance?.SetForceEnvironment("");
+                if (gcDump != null) gcDump.m_distance = 4f;
+            }
         }
     }
 }
