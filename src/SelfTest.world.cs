@@ -176,11 +176,11 @@ namespace PassiveTree
                     if (extra.Any(e => Math.Abs(e.Item2 - y0) <= 1)) continue;
                     foreach (int dir in new[] { 1, -1 })
                     {
-                        if (Open(b, x + dir, y0))
+                        if (Open(b, x + dir, y0) && !taken.Contains((x + dir, y0)))
                         {
                             extra.Add((x + dir, y0));
                             taken.Add((x + dir, y0));
-                            if (Open(b, x + dir, y0 + 1))
+                            if (Open(b, x + dir, y0 + 1) && !taken.Contains((x + dir, y0 + 1)))
                             {
                                 extra.Add((x + dir, y0 + 1));
                                 taken.Add((x + dir, y0 + 1));
