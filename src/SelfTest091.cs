@@ -91,6 +91,12 @@ namespace PassiveTree
             // Saved value is 0 when the setting is missing, and finally writes it back only if the
             // setting exists.
             var radiusSetting = Plugin.ChestBuildReachStation != null ? Plugin.ChestBuildReachStation.Value : 0f;
+            // Shadows the shared Check so that each failure adds to this step's bad count.
+            void Check(bool good, string what)
+            {
+                if (!good) bad++;
+                SelfTest.Check(good, what);
+            }
             try
             {
                 Clear(p);
@@ -131,6 +137,8 @@ namespace PassiveTree
                 for (var i = 0; i < 12; i++) ChestRadius.Step(workbench, -1f);
                 var eight = ChestRadius.Reach(workbench);
                 var eightBuild = ChestRadius.ReachForContext(workbench, true);
+                foreach (var c in new[] { near2, far2 })
+                    if (Vector3.Distance(c.transform.position, workbench.transform.position) <= eight) found.Add(c);
                 Check(Mathf.Abs(eight - 8f) < 0.01f && Mathf.Abs(eightBuild - 8f) < 0.01f
                     && Count(eight) == 1 && found.Contains(near2),
                     $"t1576 twelve wheel steps down: craft reach {eight:0.#}, build reach {eightBuild:0.#}, chests {Count(eight)}, the near one {found.Contains(near2)} (expected 8, 8, 1, True)");
