@@ -49,10 +49,10 @@ namespace PassiveTree
                     h.m_skill = Skills.SkillType.Swords;
                     h.m_damage.m_lightning = 10f;
                     Damage.Amplify(h, s, null, charge, profile);
-                    // 30 is the hit's starting total of 20 slashing plus 10 lightning, so the
-                    // result is the lightning as a share of that total; the check below wants 0.6
-                    // for a charged hit and 0 for an uncharged one.
-                    return h.m_damage.m_lightning / 30f;
+                    // The hit starts with 10 lightning, so the result is the lightning gained as
+                    // a share of those 10; the check below wants 0.6 for a charged hit and 0 for
+                    // an uncharged one.
+                    return (h.m_damage.m_lightning - 10f) / 10f;
                 }
                 float ce = CElec(true);
                 float cu = CElec(false);
@@ -327,7 +327,9 @@ namespace PassiveTree
             Line($"  t1559 empty salvage tab: rows {n}, button '{label}', hint '{idle}' (expected 0 rows, button '{expLabel}', the empty-list hint){(emptyOk ? "" : "  ! FAIL")}");
             CraftSalvage.TestSalvaging(false);
             inv.Hide();
-            UnityEngine.Object.Destroy(wbGo);
+            var wbZn = wbGo.GetComponent<ZNetView>();
+            if (wbZn != null && wbZn.IsValid()) { wbZn.ClaimOwnership(); ZNetScene.instance.Destroy(wbGo); }
+            else UnityEngine.Object.Destroy(wbGo);
             Line("  t1559 empty tab: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
         }
