@@ -70,10 +70,11 @@ namespace PassiveTree
             // fallback lookup by position.
             RuneMonolith made = (mono != null) ? (mono.GetComponentInChildren<RuneMonolith>() ?? RuneMonolith.At(at)) : null;
             Check(made != null && made.View != null && made.View.IsValid(), "monolith placed and networked");
-            // Only the player is cleared on this exit, since the try whose finally removes the
-            // stone has not been entered yet.
+            // The try whose finally removes the stone has not been entered yet, so this exit
+            // removes the instance itself.
             if (made == null || made.View == null || !made.View.IsValid())
             {
+                if (mono != null) UnityEngine.Object.Destroy(mono);
                 SelfTest.Clear(p);
                 SelfTest.Line("  t1027mono: " + bad + " problem(s)");
                 SelfTest.Line("  errors: " + SelfTest.ErrStop());
