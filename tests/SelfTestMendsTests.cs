@@ -109,7 +109,7 @@ public class SelfTestMendsTests
 
     // Starts the named step in god mode off, runs it to its given frame, stops it as a stopped
     // coroutine ends (Dispose runs its finally), and tells whether god mode is still on.
-    private static bool GodAfterStopped(string step, int frames = 1)
+    internal static bool GodAfterStopped(string step, int frames = 1)
     {
         Game.Start();
         var me = Player.m_localPlayer;
