@@ -125,7 +125,9 @@ namespace PassiveTree
                     Mod[] paid = { strikeChance, Row(Stat.ManifestedForm, 1f), IncRow(Stat.DamagePct, 0.5f, Subject.PhantomStrike), IncRow(Stat.DamagePct, 0.5f, Subject.PhantomStrike) };
                     Rows(paid);
                     yield return W(ArenaBumpsMax);
+                    hitMade = Phantoms.Made;
                     yield return SwingForPhantom(cra);
+                    hitMade = Phantoms.Made - hitMade;
                     Check(hitMade == 1 && Near(PhantomAsc.LastFactor, 2f, 0.06f),
                         string.Format("Manifested Form scaling: two +50% phantom damage rows x{0:0.00}, own increase {1:P0}, phantoms {2} (expected x2.00, 100%, 1: added, not multiplied)",
                         PhantomAsc.LastFactor, PhantomAsc.LastOwnInc, hitMade));
@@ -136,7 +138,9 @@ namespace PassiveTree
                     Mod[] own = { strikeChance, Row(Stat.ManifestedForm, 1f), IncRow(Stat.DamagePct, 0.5f, Subject.PhantomStrike), IncRow(Stat.DamagePct, 1f) };
                     Rows(own);
                     yield return W(ArenaBumpsMax);
+                    hitMade = Phantoms.Made;
                     yield return SwingForPhantom(cra);
+                    hitMade = Phantoms.Made - hitMade;
                     Check(hitMade == 1 && Near(PhantomAsc.LastOwnInc, 0.5f, 0.05f) && PhantomAsc.LastFactor > 1.10f && PhantomAsc.LastFactor < 1.5f,
                         string.Format("Manifested Form with +100% damage in the source: the phantom row adds x{0:0.00}, own increase {1:P0}, phantoms {2} (expected (1+1+0.5)/(1+1) = x1.25 for the typed part, below x1.5; 50%; 1)",
                             PhantomAsc.LastFactor, PhantomAsc.LastOwnInc, hitMade));
@@ -202,7 +206,9 @@ namespace PassiveTree
                     yield return W(ArenaBumpsMax);
                     mob = Spawn(1.6f, 0f, 400f);
                     yield return W(0.5f);
+                    hitMade = Phantoms.Made;
                     yield return SwingForPhantom(mob);
+                    hitMade = Phantoms.Made - hitMade;
                     // Stores the feed, damage dealt and hitMade from the unscaled swing, for the
                     // ratio against the +50% run below.
                     float levelOwn = Feed(); float dealtOwn = PhantomAsc.LastDealt; int bftOwn = hitMade;
@@ -212,7 +218,9 @@ namespace PassiveTree
                     yield return W(ArenaBumpsMax);
                     mob = Spawn(1.6f, 0f, 400f);
                     yield return W(0.5f);
+                    hitMade = Phantoms.Made;
                     yield return SwingForPhantom(mob);
+                    hitMade = Phantoms.Made - hitMade;
                     float level = Feed(); float dealt = PhantomAsc.LastDealt; int bft = hitMade;
                     // Dividing each feed by its damage removes differences in damage between the
                     // two swings. For example, 0.02 from 10 damage against 0.03 from 10 damage
