@@ -357,7 +357,7 @@ public static partial class SelfTest {
                         + (trophy || single ? ", not multiplied" : ", x" + F(1f + bonus, "0.##")) + ")");
                     if (trophy) trophyRates.Add(extra + "★ " + F(rate, "0.000") + " (exp " + F(exp, "0.000") + ")");
                 }
-                var stray = hits.Keys.Where(g => g.name != StatusEffects.IconDrop).Select(g => g.name).ToArray();
+                var stray = hits.Keys.Where(g => g.name != StatusEffects.IconDrop && !cd.m_drops.Any(row => row?.m_prefab == g)).Select(g => g.name).ToArray();
                 Line("  t1091/t1119 greydwarf " + extra + "★ with " + RarityRoll.ModCount(guard)
                     + " modifiers, our extra " + F(extraLoot, "0.##") + " (exp " + F(bonus, "0.##")
                     + " = stars only; modifiers/monster power/item quantity add 0), "
