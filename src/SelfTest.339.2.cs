@@ -298,6 +298,7 @@ namespace PassiveTree
             if (shield == null || mob == null)
             {
                 Ex(false, "no shield or boar");
+                Clear(p);
                 if (mob != null) ZNetScene.instance.Destroy(mob.gameObject);
                 Line($"  t2184: {(exBad == 0 ? "OK" : exBad + " FAIL(s)")}; errors: {ErrStop()}");
                 yield break;

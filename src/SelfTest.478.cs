@@ -312,6 +312,7 @@ public static partial class SelfTest
 		if (shield == null || mob == null)
 		{
 			Ex(cond: false, "no shield or boar");
+			Clear(p);
 			if (mob != null) ZNetScene.instance.Destroy(mob.gameObject);
 			Line("  t2184: " + ((exBad == 0) ? "OK" : $"{exBad} FAIL(s)") + "; errors: " + ErrStop());
 			yield break;
