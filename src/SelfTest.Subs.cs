@@ -105,7 +105,7 @@ public static partial class SelfTest
                     inv.RemoveItem(item);
                 yield return W(0.2f);
 
-                var before = inv.GetAllItems().FirstOrDefault(i => i.m_shared.m_name == ringId);
+                var before = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == ringId);
                 Line($"    before the respawn: ring at {before?.m_gridPos.ToString() ?? "nowhere"}, cell mark {before?.m_customData is not null && before.m_customData.ContainsKey("selnotix.equipment.v1.cell")}");
                 // These prefixes stay on only while the respawn runs and are removed by
                 // UnpatchSelf once the 0.5 s log is written.
