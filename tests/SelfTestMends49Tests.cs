@@ -176,7 +176,8 @@ public class SelfTestMends49Tests
     private sealed class Runner : MonoBehaviour { }
 
     // Runs one self-test coroutine on its own for the given game seconds, with a fresh report
-    // buffer, and gives back the player's inventory, data and progress, craft progress too, as they were.
+    // buffer, and gives back the player's inventory, data and progress (craft progress too) as
+    // they were.
     private static void Drive(Func<Player, IEnumerator> step, float seconds)
     {
         Game.Start();
