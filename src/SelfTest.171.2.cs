@@ -32,9 +32,12 @@ namespace PassiveTree
             GameObject bow = ZNetScene.instance.GetPrefab("bow_projectile");
             Check(bow != null, "an arrow to shoot");
             Character target = RcSpawn("Greydwarf", p.transform.position + side * 8f, -side);
-            if (target != null && swift != null && bow != null)
+            if (target != null)
             {
                 made.Add(target.gameObject);
+            }
+            if (target != null && swift != null && bow != null)
+            {
                 target.GetBaseAI().enabled = false;
                 target.m_speed = 0f;
                 target.m_runSpeed = 0f;

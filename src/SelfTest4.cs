@@ -60,9 +60,12 @@ namespace PassiveTree
             s.Check(s.bow != null, "an arrow to shoot");
             // Placed 8 m to the left, facing back toward the player.
             Character target = RcSpawn("Greydwarf", s.p.transform.position + s.side * 8f, -s.side);
-            if (target != null && swift != null && s.bow != null)
+            if (target != null)
             {
                 s.made.Add(target.gameObject);
+            }
+            if (target != null && swift != null && s.bow != null)
+            {
                 // Freezing AI and speed keeps the target in place, and the 5000 health lets
                 // several hits land without killing it, so a health drop can be measured.
                 target.GetBaseAI().enabled = false;
