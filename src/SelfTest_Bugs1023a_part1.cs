@@ -258,7 +258,7 @@ public static partial class SelfTest
                 yield return RcWait(0.5f);
                 {
                     Node chosen = null;
-                    foreach (var n in Tree.Nodes.Values) { chosen = n; break; }
+                    foreach (var n in Tree.Nodes.Values) if (n.Name == Rifts.RiftName) { chosen = n; break; }
                     TreeWindow.Ensure();
                     if (!TreeWindow.IsOpen) TreeWindow.Instance.Toggle();
                     yield return RcWait(1.5f);
