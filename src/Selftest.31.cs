@@ -162,7 +162,7 @@ namespace PassiveTree
                     }
                 }
                 Ac(total > 0 && offKind == 0 && tight == 0,
-                    $"its chest at level 60 in the Mountains: {(float)total / GbClear:0.0} rooms a chest, "
+                    $"its chest at level 60 in the Mountains: {(float)total / 12:0.0} rooms a chest, "
                     + $"off-kind {offKind}, chests under three {tight} ({string.Join(", ", seen.Take(6))} ...)");
 
                 // The map: a board with the room on it stands, launches and runs.
