@@ -206,7 +206,7 @@ namespace Selnotix.Api
             // Each form the sample can take after scaling or formatting, including percent,
             // hundredfold, and comma-grouped or comma-decimal output, is replaced by "#". Longer
             // forms come first so that "7919" does not eat part of "791900" before it is matched.
-            foreach (var marker in new[] { "79.19", "7919", "791900", "7,919", "79,19" }) s = s.Replace(marker, "#");
+            foreach (var marker in new[] { "791900", "79.19", "7919", "7,919", "79,19" }) s = s.Replace(marker, "#");
             return s;
         }
 
