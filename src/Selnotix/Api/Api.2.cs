@@ -340,7 +340,7 @@ public static class Events {
         // The first class seen, null included, only sets the baseline. Later changes, including
         // back to null, fire ClassChanged.
         var cur = Subclasses.Active?.Key;
-        if (cur != classWas)
+        if (cur != classWas || !classSeen)
         {
             bool early = !classSeen;
             classSeen = true; classWas = cur;

@@ -322,7 +322,7 @@ namespace Selnotix.Api {
         internal static void Tick() {
             // The class check runs on every tick, whether or not dirty is set.
             string cls = PassiveTree.Subclasses.Active?.Key;
-            if (cls != classWas) {
+            if (cls != classWas || !classSeen) {
                 bool first = !classSeen;
                 classSeen = true;
                 classWas = cls;
