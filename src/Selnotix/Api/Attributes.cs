@@ -127,14 +127,15 @@ namespace Selnotix.Api
         private static string Key(string id) => "ext." + id;
 
         /// <summary>
-        /// Can run any number of times: affixes already in the catalog, or whose attribute no
-        /// longer parses, are skipped.
+        /// Can run any number of times: affixes already in the catalog (unless RemoveAffix switched
+        /// them off), or whose attribute no longer parses, are skipped.
         /// </summary>
         internal static void InjectAffixes()
         {
             foreach (CustomAffix a in affixes)
             {
-                if (LootCatalog.Find(Key(a.Id)) != null || !Parse(a.Attribute, out Stat stat)) continue;
+                LootCatalog.AffixDef old = LootCatalog.Find(Key(a.Id));
+                if ((old != null && old.Generation) || !Parse(a.Attribute, out Stat stat)) continue;
                 // The 0.01 scale applies only to custom stats whose format info says so, turning a
                 // rolled 25 into 0.25; built-in stats always keep a scale of 1.
                 bool pct = CustomStats.Has((int)stat) && StatText.FormatInfo(stat).Item2;
@@ -152,7 +153,13 @@ namespace Selnotix.Api
                 // A single tier carries the affix's whole range, while the affix's own Weight sets
                 // how often it rolls.
                 d.Tiers.Add(new LootCatalog.TierDef { Id = "T4", Min = a.Min, Max = a.Max, Step = a.Step, MinLevel = a.MinLevel, MaxLevel = a.MaxLevel, Weight = 100f });
-                LootCatalog.AddAffix(d);
+                if (old == null) { LootCatalog.AddAffix(d); continue; }
+                // An affix added again after RemoveAffix takes over its switched-off entry in place.
+                old.Place = d.Place; old.AllowAny = d.AllowAny;
+                old.MinLevel = d.MinLevel; old.MaxLevel = d.MaxLevel; old.Weight = d.Weight;
+                old.Mods.Clear(); old.Mods.AddRange(d.Mods);
+                old.Tiers.Clear(); old.Tiers.AddRange(d.Tiers);
+                old.Generation = true;
             }
         }
 

@@ -243,8 +243,8 @@ namespace Selnotix.Api
             // carry it still resolve their definition.
             affixes.RemoveAll(x => x.Id == id);
             var def = LootCatalog.Find(Key(id));
-            // A later AddAffix with the same id finds the old catalog entry and skips it, so
-            // generation stays off.
+            // A later AddAffix with the same id takes the old catalog entry over with its new
+            // values and switches generation back on.
             if (def != null) def.Generation = false;
         }
 
@@ -253,17 +253,19 @@ namespace Selnotix.Api
         // stat and an item rule never have to share one.
         private static string Key(string id) => "ext." + id;
 
-        // Build the catalog's view of the item rules. Rules already in the catalog are left as they are.
+        // Build the catalog's view of the item rules. Rules already in the catalog are left as they are,
+        // unless their entry was switched off by RemoveAffix.
         internal static void InjectAffixes()
         {
             foreach (var r in affixes)
             {
-                if (LootCatalog.Find(Key(r.Id)) != null) continue;
+                var old = LootCatalog.Find(Key(r.Id));
+                if (old != null && old.Generation) continue;
                 // A rule whose attribute does not resolve yet is skipped now and picked up on a
                 // later call.
                 if (!Parse(r.Attribute, out var stat)) continue;   // registration order is not load order
                 var flag = CustomStats.Has((int)stat) && StatText.FormatInfo(stat).Item2;
-                LootCatalog.AddAffix(new LootCatalog.AffixDef {
+                var def = new LootCatalog.AffixDef {
                     Id = Key(r.Id),
                     Place = r.Prefix ? LootCatalog.Place.Prefix : LootCatalog.Place.Suffix,
                     Group = Key(r.Id), Families = new[] { Key(r.Id) },   // its own family, never crowds a character's lines out
@@ -284,7 +286,14 @@ namespace Selnotix.Api
                         // the record.
                         Id = "T5", Min = r.Min, Max = r.Max, Step = r.Step,
                         MinLevel = r.MinLevel, MaxLevel = r.MaxLevel, Weight = 100f } }
-                });
+                };
+                if (old == null) { LootCatalog.AddAffix(def); continue; }
+                // A rule added again after RemoveAffix takes over its switched-off entry in place.
+                old.Place = def.Place; old.AllowAny = def.AllowAny;
+                old.MinLevel = def.MinLevel; old.MaxLevel = def.MaxLevel; old.Weight = def.Weight;
+                old.Mods.Clear(); foreach (var x in def.Mods) old.Mods.Add(x);
+                old.Tiers.Clear(); foreach (var x in def.Tiers) old.Tiers.Add(x);
+                old.Generation = true;
             }
         }
         /// <summary>Which stat an attribute name points at — a registered custom id (or display name) first, then the game's own list.</summary>
