@@ -483,9 +483,20 @@ namespace PassiveTree
         // its gauge and its reserve, capped.
         public static float GatheredFrom(Character c, long fromId)
             => Mathf.Min(T("venom.harvest-cap"),
-                         Mathf.Max(0f, DamagingAilments.Count(c, Subject.Poisoning, fromId)
+                         Mathf.Max(0f, PoisonLeftFrom(c, fromId)
                                      + AilmentGauges.Level(c, AilmentGauges.Kind.Poison)
                                      + ReserveOf(c, fromId)) * T("venom.harvest-share"));
+
+        // Poison this attacker still has running on the creature, as a fraction of a full gauge.
+        private static float PoisonLeftFrom(Character c, long fromId)
+        {
+            var list = new List<DamagingAilments.Packet>();
+            DamagingAilments.Collect(c, Subject.Poisoning, list);
+            float left = 0f;
+            foreach (var p in list) if (p.FromId == fromId) left += p.Remaining;
+            float full = (float)(EnemyDifficulty.BaseMaxHealth(c) * Ailments.Full);
+            return full > 0f ? left / full : 0f;
+        }
 
         #endregion
 
