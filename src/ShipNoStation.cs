@@ -102,8 +102,10 @@ internal static class ShipNoStation
 
             Piece piece = null;
             // All hits within 60 units are checked, so a piece in front of the ship does not hide
-            // it; the first ship piece found in the hit array is used.
-            foreach (RaycastHit hit in Physics.RaycastAll(camera.transform.position, camera.transform.forward, 60f))
+            // it; hits are sorted by distance, so the nearest ship piece is used.
+            RaycastHit[] hits = Physics.RaycastAll(camera.transform.position, camera.transform.forward, 60f);
+            System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit hit in hits)
             {
                 Piece candidate = hit.collider != null ? hit.collider.GetComponentInParent<Piece>() : null;
                 if (candidate == null) continue;
