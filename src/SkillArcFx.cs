@@ -377,12 +377,28 @@ namespace PassiveTree
             go.transform.localScale = Vector3.one * scale;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = go.AddComponent<MeshRenderer>();
-            mr.material = new Material(mat);
+            var own = new Material(mat);
+            mr.material = own;
+            go.AddComponent<Owned>().Mat = own;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
             foreach (string prop in new[] { "_TintColor", "_Color" })
                 if (mr.material.HasProperty(prop)) mr.material.SetColor(prop, c);
             return go;
+        }
+
+        /// <summary>
+        /// Releases the material copy and baked mesh that belong to one part when it goes away.
+        /// </summary>
+        private sealed class Owned : MonoBehaviour
+        {
+            public Material Mat;
+            public Mesh Mesh;
+            private void OnDestroy()
+            {
+                if (Mat != null) Destroy(Mat);
+                if (Mesh != null) Destroy(Mesh);
+            }
         }
 
         /// <summary>
@@ -923,8 +939,10 @@ namespace PassiveTree
                     part.transform.position = smr.transform.position - ch.transform.position + at;
                     part.transform.rotation = smr.transform.rotation;
                     part.AddComponent<MeshFilter>().sharedMesh = mesh;
+                    var own = part.AddComponent<Owned>();
+                    own.Mesh = mesh;
                     var mr = part.AddComponent<MeshRenderer>();
-                    mr.material = new Material(trailMat);
+                    mr.material = own.Mat = new Material(trailMat);
                     mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     mr.receiveShadows = false;
                     // The dimmed, slightly blue-shifted tint at 0.55 alpha is what Fade later
