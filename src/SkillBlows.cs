@@ -90,9 +90,9 @@ namespace PassiveTree {
             // caster's facing.
             dir.y = 0f; if (dir.sqrMagnitude < 0.0001f) dir = me.transform.forward;
             dir.Normalize();
-            // The search sphere sits halfway along the reach with a 2 m margin. With reach 6 it is
-            // centred 3 m out with radius 5, which covers both the apex and the far edge.
-            Gather(me, origin + dir * (reach * 0.5f), reach * 0.5f + 2f, near);
+            // The search sphere is centred on the origin with a 2 m margin beyond the reach. With
+            // reach 6 it has radius 8, which covers the apex and every edge however wide the cone.
+            Gather(me, origin, reach + 2f, near);
             int n = 0; float half = angle * 0.5f;
             foreach (var c in near)
             {
