@@ -229,7 +229,7 @@ public static class Slams
         Register();
         // The ridge lies across the attacker's facing, perpendicular to the blow.
         var dir = Vector3.Cross(Vector3.up, a.m_character.transform.forward);
-        var rot = Quaternion.LookRotation(dir);
+        var rot = Quaternion.LookRotation(Vector3.Cross(dir, Vector3.up));
         var seconds = EffectDuration.Area(Tunables.Of("slam.ridge-seconds"));
         if (ZRoutedRpc.instance != null)
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RidgeRpc, [at, rot, seconds]);
