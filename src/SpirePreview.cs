@@ -148,7 +148,7 @@ namespace PassiveTree
             GameObject go = new GameObject("PT_MonolithSpire");
             go.transform.SetParent(root.transform, false);
             go.transform.localRotation = Quaternion.FromToRotation(Vector3.forward, Vector3.up);
-            go.transform.localScale = new Vector3(s / lossy.x, s / lossy.y, s / lossy.z);
+            go.transform.localScale = new Vector3(s / lossy.x, s / lossy.z, s / lossy.y);
             go.transform.localPosition = new Vector3(0f, -b.min.z * s / lossy.y, 0f);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = mat;
