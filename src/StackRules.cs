@@ -284,7 +284,7 @@ public static partial class StackRules
             // result stands.
             if (incoming == null)
                 return;
-            if (__result != null && SameData(__result, incoming))
+            if (__result != null && AccessibleStack(__instance, __result) && SameData(__result, incoming))
                 return;
             __result = null;
             // The fallback search needs the same name and quality, room left, an accessible stack,
