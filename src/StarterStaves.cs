@@ -329,10 +329,11 @@ namespace PassiveTree
                 ParticleSystem.MainModule m = ps.main;
                 m.scalingMode = ParticleSystemScalingMode.Hierarchy;
             }
-            // Lights and the whole transform are divided by 5; for example, a light range of 10
-            // becomes 2.
-            foreach (Light l in go.GetComponentsInChildren<Light>(true)) l.range /= 5f;
-            go.transform.localScale /= 5f;
+            // Lights and the whole transform are divided by the running hit's divisor, or 5 when
+            // it has none; for example, a light range of 10 with divisor 5 becomes 2.
+            float by = blastingBy > 0f ? blastingBy : 5f;
+            foreach (Light l in go.GetComponentsInChildren<Light>(true)) l.range /= by;
+            go.transform.localScale /= by;
         }
 
         static void Told(string what, float was, float now)
