@@ -1744,8 +1744,14 @@ namespace PassiveTree
                     // object is recorded afresh.
                     if (!natives.TryGetValue(call.Id, out Native native) || native.Attack != attack)
                     {
+                        Native old = native;
                         native = new Native { Attack = attack, Eitr = attack.m_attackEitr, HealthPct = attack.m_attackHealthPercentage };
                         Sowers(attack.m_attackProjectile, call.Id, native, 0);
+                        // Spawners on shared prefabs may already hold mod-mode values, so their original numbers are carried over.
+                        if (old != null)
+                            foreach (Sower fresh in native.Spawners)
+                                foreach (Sower kept in old.Spawners)
+                                    if (kept.A == fresh.A) { fresh.Max = kept.Max; fresh.FromLevel = kept.FromLevel; fresh.LevelUp = kept.LevelUp; fresh.CopySkill = kept.CopySkill; }
                         natives[call.Id] = native;
                     }
                     // Under reserve rules the per-cast eitr and health percentage are zero;

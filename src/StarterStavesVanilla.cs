@@ -86,8 +86,14 @@ namespace PassiveTree
                     // instance. Otherwise a mode switch would restore values from an old object.
                     if (!natives.TryGetValue(call.Id, out native) || native.Attack != attack)
                     {
+                        Native old = native;
                         native = new Native { Attack = attack, Eitr = attack.m_attackEitr, HealthPct = attack.m_attackHealthPercentage };
                         Sowers(attack.m_attackProjectile, call.Id, native, 0);
+                        // Spawners on shared prefabs may already hold mod-mode values, so their original numbers are carried over.
+                        if (old != null)
+                            foreach (Sower fresh in native.Spawners)
+                                foreach (Sower kept in old.Spawners)
+                                    if (kept.A == fresh.A) { fresh.Max = kept.Max; fresh.FromLevel = kept.FromLevel; fresh.LevelUp = kept.LevelUp; fresh.CopySkill = kept.CopySkill; }
                         natives[call.Id] = native;
                     }
                     attack.m_attackEitr = ours ? 0f : native.Eitr;
