@@ -632,7 +632,7 @@ public partial class StatSet
         if (rules.Count == 0) return raw;
         float mult = 1f + raw; bool anyRule = false;
         foreach (var r in Covering(s))
-            if (r.F == Form.More && doing.FitsAll(r.Overs) && doing.Accepts(r.Overs)
+            if (r.F == Form.More && doing.FitsAll(r.Overs) && doing.Accepts(r.Overs) && r.OnEvent(doing.Event)
                 && !r.Cooling(doing.Event)
                 && (!r.Conditional || Situational && r.Holds()))
                 if (!r.Sourced)
@@ -649,7 +649,14 @@ public partial class StatSet
             foreach (var r in Keyed(a.Mechanic))
                 if (r.F == Form.More && a.Matches(r.Overs)
                     && (!r.Conditional || Situational && r.Holds()))
-                { mult *= r.Sourced ? MorePer(r.Value, Steps(r)) : Mathf.Max(0f, 1f + r.Value); anyRule = true; }
+                    if (!r.Sourced)
+                    { mult *= Mathf.Max(0f, 1f + r.Value); anyRule = true; }
+                    else if (depth < MaxNesting)
+                    {
+                        depth++;
+                        try { mult *= MorePer(r.Value, Steps(r)); anyRule = true; }
+                        finally { depth--; }
+                    }
         // If no rule factor applied, the bucket share returns unchanged.
         return anyRule ? mult - 1f : raw;
     }
