@@ -221,7 +221,7 @@ namespace PassiveTree
                     else if (ofType != Subject.None)
                         head = string.Format(L.Id("ui.stats.recoup-type", "{0} of {1} damage taken is recovered as health over {2} s"), V(m.Value, true, paint), Adj(ofType), span);
                     else return false;
-                    rest.Overs = Without(m, ofType, Subject.LinkedAlly);
+                    rest.Overs = Without(m, HasChip(m, Subject.LinkedAlly) ? Subject.None : ofType, Subject.LinkedAlly);
                     return true;
                 }
                 case Stat.ResistancePct:
