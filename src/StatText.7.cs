@@ -614,11 +614,21 @@ namespace PassiveTree
             string conversion = ConversionTail(m);
             if (conversion != null) return conversion;
             if (ItemAffixes.IsLocal(m)) return AffixSuffix(m, Subject.Item, Subject.Attack);
+            if (InstantReload(m, out rest)) return AffixSuffix(rest);
             Subject saved = SavedResource(m);
             if (saved != Subject.None) return SavedTail(m, saved);
-            // A gain row has no tail here, because GainLine already names every damage-type and
-            // thorns over in the head.
-            if (GainLine(m) != null) return "";
+            // A gain row's tail leaves out every damage-type, thorns and FromAllDamage over,
+            // because GainLine already names them in the head.
+            if (GainLine(m) != null)
+            {
+                rest = m;
+                if (m.Overs != null)
+                {
+                    Subject[] left = Array.FindAll(m.Overs, o => SubjectGroups.Of(o) != SubjectGroup.DamageType && o != Subject.Thorns && o != Subject.FromAllDamage);
+                    rest.Overs = left.Length != 0 ? left : null;
+                }
+                return AffixSuffix(rest);
+            }
             if (ModuleSplit(m, null, out _, out rest)) return AffixSuffix(rest);
             Subject ailment = AilmentOver(m);
             if (ailment != Subject.None) return AffixSuffix(NoMates(m, ailment), ailment);

@@ -46,11 +46,21 @@ namespace PassiveTree
             if (conv != null) return conv;
             // Local item affixes suffix everything except Item and Attack.
             if (ItemAffixes.IsLocal(m)) return AffixSuffix(m, Subject.Item, Subject.Attack);
+            if (InstantReload(m, out rest)) return AffixSuffix(rest);
             Subject savedFor = SavedResource(m);
             if (savedFor != Subject.None) return SavedTail(m, savedFor);
-            // Gain lines are rendered whole by GainFull in DescribeModOwn, so nothing is left over
-            // for a tail.
-            if (GainLine(m, null) != null) return "";
+            // A gain row's tail is what GainFull puts after the head: the overs the head does not
+            // name (damage types, thorns and FromAllDamage are spoken in the head).
+            if (GainLine(m, null) != null)
+            {
+                rest = m;
+                if (m.Overs != null)
+                {
+                    Subject[] left = Array.FindAll(m.Overs, o => SubjectGroups.Of(o) != SubjectGroup.DamageType && o != Subject.Thorns && o != Subject.FromAllDamage);
+                    rest.Overs = left.Length != 0 ? left : null;
+                }
+                return AffixSuffix(rest);
+            }
             Mod tail;
             if (ModuleSplit(m, null, out head, out tail)) return AffixSuffix(tail);
             Subject ail = AilmentOver(m);
