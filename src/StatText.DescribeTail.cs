@@ -439,7 +439,12 @@ namespace PassiveTree
                 return clean.ToString();
             }
             int shared = 0;
-            while (shared < a.Length && shared < g.Length && string.Equals(Visible(a[a.Length - 1 - shared]), Visible(g[shared]), StringComparison.OrdinalIgnoreCase)) shared++;
+            for (int k = Math.Min(a.Length, g.Length); k > 0 && shared == 0; k--)
+            {
+                int j = 0;
+                while (j < k && string.Equals(Visible(a[a.Length - k + j]), Visible(g[j]), StringComparison.OrdinalIgnoreCase)) j++;
+                if (j == k) shared = k;
+            }
             // The whole adjective was already inside the noun, so the noun alone is returned.
             if (shared >= a.Length) return gen;
             return string.Format(L.Id("ui.stats.adj-noun", "{0} {1}"), string.Join(" ", a, 0, a.Length - shared), gen); //words the adjective ends with and the noun starts with are said once
