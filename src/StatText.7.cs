@@ -180,10 +180,8 @@ namespace PassiveTree
                 if (i > 0 && char.IsUpper(c) && n[i - 1] != ' ' && !char.IsUpper(n[i - 1])) sb.Append(' ');
                 sb.Append(c);
             }
-            // The spaced forms are replaced before the bare ones, so "Crit " does not end up with
-            // a doubled space.
             return sb.ToString().Replace(" Pct", "").Replace(" Flat", "")
-                .Replace("Crit ", "Critical strike ").Replace("Crit", "Critical strike")
+                .Replace("Crit", "Critical strike").Replace("Crit ", "Critical strike ")
                 .Replace("Dmg ", "Damage ").Replace("Dmg", "Damage")
                 .Replace("Spd ", "Speed ").Replace("Spd", "Speed").ToLowerInvariant();
         }

@@ -224,7 +224,7 @@ namespace PassiveTree
             }
             return sb.ToString()
                 .Replace(" Pct", "").Replace(" Flat", "")
-                .Replace("Crit ", "Critical strike ").Replace("Crit", "Critical strike")
+                .Replace("Crit", "Critical strike").Replace("Crit ", "Critical strike ")
                 .Replace("Dmg ", "Damage ").Replace("Dmg", "Damage")
                 .Replace("Spd ", "Speed ").Replace("Spd", "Speed")
                 .ToLowerInvariant();
