@@ -279,7 +279,7 @@ namespace PassiveTree
                     LogOnce.Say("[Web config]", result.Message, result.Warning);
                     RemoteStatus.Say(say, Short(L.T(result.Message)), result.Warning);
                 }
-                else
+                else if (result.Hash == hash)
                 {
                     // An unchanged body keeps the previous etag unless the server sent a new one.
                     etag = result.ETag ?? etag;
