@@ -642,8 +642,11 @@ namespace PassiveTree
             }
             // The frame number pairs this reduction with the WardShown postfix of the same damage
             // call. Any other frame is ignored there.
-            wardFrame = Time.frameCount;
-            wardFrom = attacker;
+            if (!EvasionForecast.Active)
+            {
+                wardFrame = Time.frameCount;
+                wardFrom = attacker;
+            }
             float reduction = Mathf.Clamp01(T("storm.ward-reduction"));
             // probeWard only records the reduction for a real hit, not for a forecast evaluation.
             if (!EvasionForecast.Active)
