@@ -328,6 +328,7 @@ public static class SubjectGroups
             case SubjectGroup.Initiation: return "initiation path";
             case SubjectGroup.PassiveNode: return "passive node";
             case SubjectGroup.HallMap: return "halls map";
+            case SubjectGroup.Jewel: return "jewel";
             // Covers SubjectGroup.Target and any group not listed above.
             default: return "target";
         }

@@ -420,9 +420,10 @@ namespace PassiveTree
                 case SubjectGroup.Initiation: return "initiation path";
                 case SubjectGroup.PassiveNode: return "passive node";
                 case SubjectGroup.HallMap: return "halls map";
+                case SubjectGroup.Jewel: return "jewel";
                 // Target has no case of its own and reads "target" from here, as does any family
-                // without a case, such as GemNode, Jewel and PassiveArea. A new family needs a
-                // case above or it will be labelled "target".
+                // without a case, such as GemNode and PassiveArea. A new family needs a case
+                // above or it will be labelled "target".
                 default: return "target";
             }
         }
