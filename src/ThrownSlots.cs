@@ -267,7 +267,7 @@ namespace PassiveTree
         {
             return it?.m_shared?.m_itemType is
                    ItemDrop.ItemData.ItemType.OneHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeapon
-                   or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
+                   or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft or ItemDrop.ItemData.ItemType.Bow;
         }
 
         private static void TryEquip(Player p)
