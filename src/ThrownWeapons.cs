@@ -72,7 +72,10 @@ public static class ThrownWeapons
         // The cache is weak per source attack, so a shape is built once and dropped with its
         // source.
         if (throwShapes.TryGetValue(@base, out var shape))
+        {
+            shape.m_weapon = weapon;
             return shape;
+        }
         shape = @base.Clone();
         shape.m_weapon = weapon;
         Shape(shape, spear, weapon);
