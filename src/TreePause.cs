@@ -185,9 +185,9 @@ namespace PassiveTree
         private static void Told(long sender, int want)
         {
             ZNet instance = ZNet.instance;
-            // A client acts only on a pause order from the server's peer id. The server itself
-            // accepts any order.
-            if (instance != null && !instance.IsServer() && (ZRoutedRpc.instance == null || !EnemyDifficulty.TrustedSender(sender, ZRoutedRpc.instance.GetServerPeerID())))
+            // A client acts only on a pause order from the server's peer id. The server likewise
+            // acts only on its own orders.
+            if (instance != null && (ZRoutedRpc.instance == null || !EnemyDifficulty.TrustedSender(sender, ZRoutedRpc.instance.GetServerPeerID())))
             {
                 return;
             }
