@@ -502,7 +502,8 @@ namespace PassiveTree
             float fixedNear = 0f, fixedFar = 0f;
             foreach (var n in Tree.Nodes.Values)
             {
-                if (!FirstRingIds.Contains(n.Id) && !HandmadeIds.Contains(n.Id)) continue;
+                if (!FirstRingIds.Contains(n.Id) && !HandmadeIds.Contains(n.Id) && n.Size != NodeSize.Keystone)
+                    continue;
                 float s = Speed(n);
                 if (!(s > 0f)) continue;
                 if (Array.IndexOf(RunHome, n.Branch) >= 0) fixedNear += s;
