@@ -25,7 +25,7 @@ namespace PassiveTree
         /// </summary>
         static readonly float[] RoadRadii = { 1120f, 1320f, 1520f, 1720f };
         static float Outer => RoadRadii[RoadRadii.Length - 1];
-        static float CircleRadius => CircleSide[0].x;
+        static float CircleRadius => CircleSide[0].magnitude;
         const int CrossNode = 3;
         static readonly Vector2[] CircleSide = { P(1020f, -16f), P(1020f, 16f) };
         static readonly float[] SpokeOuter = { 1450f, 1750f, 2050f, 2050f };
@@ -331,8 +331,8 @@ namespace PassiveTree
             var w = KS(id + "_l", hub.x - r, hub.y);
             var m = KM(id + "_m", hub.x, hub.y);
             Tree.Connect(stem.Id, n.Id);
-            KBow(n.Id, e.Id, r * 0.2f, 1, 1); KBow(e.Id, sN.Id, r * 0.2f, 1, -1);
-            KBow(sN.Id, w.Id, r * 0.2f, -1, -1); KBow(w.Id, n.Id, r * 0.2f, -1, 1);
+            KBow(n.Id, e.Id, r * 0.2f, 1, -1); KBow(e.Id, sN.Id, r * 0.2f, 1, 1);
+            KBow(sN.Id, w.Id, r * 0.2f, -1, 1); KBow(w.Id, n.Id, r * 0.2f, -1, -1);
             foreach (var rim in new[] { n, e, sN, w }) Tree.Connect(m.Id, rim.Id);
         }
         // A triangle of three corners reached by a stem, with two masteries along the first side.
