@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -82,8 +83,8 @@ namespace PassiveTree
             // Status effects are swapped only when the level changed, or when the bar dropped
             // below every level while one is still applied.
             if (status != null && !p.GetSEMan().HaveStatusEffect(status.NameHash())
-                || status == null && p.m_adrenalineEffects.Count > 0
-                && p.GetSEMan().HaveStatusEffect(p.m_adrenalineEffects[0].m_se.NameHash()))
+                || status == null
+                && p.m_adrenalineEffects.Any(level => p.GetSEMan().HaveStatusEffect(level.m_se.NameHash())))
             {
                 foreach (var level in p.m_adrenalineEffects)
                     p.GetSEMan().RemoveStatusEffect(level.m_se.NameHash(), false);
@@ -117,7 +118,7 @@ namespace PassiveTree
                 package.Write(1); package.Write(ally.GetZDOID());
                 package.Write(link.GetZDOID()); package.Write(sent); package.Write(raw);
                 // The local player is delivered to directly, without a network round trip.
-                if (link == Player.m_localPlayer) Received(nv.GetZDO().GetOwner(), package);
+                if (link == Player.m_localPlayer) { package.SetPos(0); Received(nv.GetZDO().GetOwner(), package); }
                 else ZRoutedRpc.instance?.InvokeRoutedRPC(nv.GetZDO().GetOwner(), Rpc, package);
             }
         }
