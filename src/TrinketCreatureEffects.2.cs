@@ -58,7 +58,7 @@ namespace PassiveTree
             {
                 // When the mods are lost, the effect expires almost immediately instead of keeping
                 // stale values.
-                if (!TrinketEffects.HasMods(m_character)) { m_ttl = m_time + 0.01f; return; }
+                if (!TrinketEffects.HasMods(m_character)) { m_ttl = m_time + 0.01f; base.UpdateStatusEffect(dt); return; }
                 With(s =>
                 {
                     m_healthRegenMultiplier = s.Apply(Stat.HealthRegenPct, 1f);
