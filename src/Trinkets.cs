@@ -216,7 +216,9 @@ public static class Trinkets
 
         private static void Postfix(Humanoid __instance, ItemDrop.ItemData item)
         {
-            if (__instance == owner && Is(item) && !changing) { Refresh(); }
+            // Deferred to the next update, so an equip that unequips the native trinket first can
+            // finish before an extra is promoted into the freed slot.
+            if (__instance == owner && Is(item) && !changing) { next = 0f; }
         }
     }
 
