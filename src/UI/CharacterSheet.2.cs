@@ -1245,7 +1245,7 @@ namespace PassiveTree.UI {
             if (c == Stat.AreaPct && !vs && target.Empty && hand.Count != 0) return Area(h, alt, attack, false, lineSources);
             if (c == Stat.RangePct && !vs && target.Empty && hand.Contains(Subject.Melee)) return Area(h, alt, attack, true, lineSources);
             if (c == Stat.CostPct && hand.Count != 0 && target.Empty) return Stamina(h, alt, attack, lineSources);
-            if (c == Stat.EitrCostPct && target.Empty) return EitrCost(h, lineSources);
+            if (c == Stat.EitrCostPct && target.Empty) return EitrCost(h, alt, attack, lineSources);
             return null;
         }
 
@@ -1369,10 +1369,15 @@ namespace PassiveTree.UI {
             return Plain(h, F1(v), lineSources, (L.Id("charsheet.row.stamina", "Stamina per attack"), F1(a.m_attackStamina) + " → " + F1(v)));
         }
 
-        private Reading EitrCost(Hand h, Func<string> lineSources) {
-            Attack a = h.Attack;
+        private Reading EitrCost(Hand h, bool alt, Attack attack, Func<string> lineSources) {
+            Attack a = alt ? attack : h.Attack;
             if (a == null || a.m_attackEitr <= 0f) return null;
-            float v = a.GetAttackEitr(h.P, h.Item);
+            // The alternative attack is priced as the secondary attack it is fired as.
+            bool? keep = SecondaryAttacks.Assume;
+            if (alt) SecondaryAttacks.Assume = true;
+            float v;
+            try { v = a.GetAttackEitr(h.P, h.Item); }
+            finally { SecondaryAttacks.Assume = keep; }
             return Plain(h, F1(v), lineSources, (L.Id("charsheet.row.eitr", "Eitr per attack"), F1(a.m_attackEitr) + " → " + F1(v)));
         }
 
