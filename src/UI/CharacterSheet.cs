@@ -2035,7 +2035,7 @@ namespace PassiveTree.UI
                 case Stat.CostPct:
                     return hand.Count != 0 && target.Empty ? Stamina(h, alt, attack, lineSources) : null;
                 case Stat.EitrCostPct:
-                    return target.Empty ? EitrCost(h, lineSources) : null;
+                    return target.Empty ? (alt ? AltEitrCost(h, attack, lineSources) : EitrCost(h, lineSources)) : null;
                 default: return null;
             }
         }
@@ -2215,6 +2215,18 @@ namespace PassiveTree.UI
             float eitr = smite ? PassiveTree.Gems.SmiteGem.Price(h.P, h.Item) : a.GetAttackEitr(h.P, h.Item);
             string what = smite ? L.Id("charsheet.row.eitr-smite", "Eitr per Smite trigger") : L.Id("charsheet.row.eitr", "Eitr per attack");
             return Plain(h, F1(eitr), lineSources, (what, F1(a.m_attackEitr) + " → " + F1(eitr)));
+        }
+
+        // the eitr of the alternate attack in hand, read with the secondary attack assumed
+        private Reading AltEitrCost(Hand h, Attack a, Func<string> lineSources)
+        {
+            if (a == null || a.m_attackEitr <= 0f) { return null; }
+            bool? old = SecondaryAttacks.Assume;
+            SecondaryAttacks.Assume = true;
+            float eitr;
+            try { eitr = a.GetAttackEitr(h.P, h.Item); }
+            finally { SecondaryAttacks.Assume = old; }
+            return Plain(h, F1(eitr), lineSources, (L.Id("charsheet.row.eitr", "Eitr per attack"), F1(a.m_attackEitr) + " → " + F1(eitr)));
         }
 
         /// <summary>
