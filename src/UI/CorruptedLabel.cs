@@ -30,6 +30,11 @@ public class CorruptedLabel : MonoBehaviour
     /// same frame's time.
     /// </summary>
     static int tickedFrame = -1;
+    /// <summary>
+    /// Longest Span seen among labels that ran Update, gathered during the current frame and used
+    /// as the reveal target in the next one.
+    /// </summary>
+    static float longestNext;
 
     public sealed class Style
     {
@@ -144,11 +149,14 @@ public class CorruptedLabel : MonoBehaviour
         if (tickedFrame != Time.frameCount)
         {
             tickedFrame = Time.frameCount;
-            // The target comes from the Span of whichever label runs Update first in the frame.
-            var target = ItemTooltip.AltHeld ? Span : 0f;
+            // The target is the longest Span among the labels that ran Update in the previous frame.
+            var longest = Mathf.Max(longestNext, Span);
+            longestNext = 0f;
+            var target = ItemTooltip.AltHeld ? longest : 0f;
             // One shared clock, advanced once per frame: forward while the key is held, back when released.
             progress = Mathf.MoveTowards(progress, target, Time.unscaledDeltaTime);
         }
+        longestNext = Mathf.Max(longestNext, Span);
         Apply();
     }
 
