@@ -621,6 +621,7 @@ namespace PassiveTree.UI
         {
             var go = new GameObject("PT_CraftGrid", typeof(RectTransform));
             grid = (RectTransform)go.transform;
+            bottomFor = float.NaN;
             grid.SetParent(desc.transform.parent, false);
             var src = desc.rectTransform;
             grid.anchorMin = src.anchorMin;
@@ -736,7 +737,7 @@ namespace PassiveTree.UI
                 case Cat.Weapons:
                     // Скипетры - отдельным подразделом.
                     if (WeaponAffixes.RegisteredKind(id) == WeaponKind.Scepters)
-                        return (3, L.Id("ui.craft-sub.sceptres", "Sceptres"));
+                        return (12, L.Id("ui.craft-sub.sceptres", "Sceptres"));
                     switch (s.m_skillType)
                     {
                         case Skills.SkillType.Swords: return (1, L.Id("ui.craft-sub.swords", "Swords"));
@@ -898,7 +899,7 @@ namespace PassiveTree.UI
             }
             // The first position is saved only once, so repeated calls each frame do not overwrite
             // it with the moved position.
-            if (!variantPos.HasValue) variantPos = vb.anchoredPosition;
+            if (!variantPos.HasValue) { variantPos = vb.anchoredPosition; bottomFor = float.NaN; }
             vb.anchorMin = vb.anchorMax = new Vector2(0.5f, 0f);
         }
 
@@ -1404,10 +1405,9 @@ namespace PassiveTree.UI
             {
                 if (Localization.instance == null || Localization.instance.GetSelectedLanguage() == "English")
                 {
-                    // With an English interface or no localization the empty map marks the work as
-                    // done, so KickEnglish never starts a task again.
-                    english = new Dictionary<string, string>();  // английский - словарь не нужен
-                    return;
+                    // With an English interface or no localization no map is needed; the check runs
+                    // again on the next call, so a later language switch still starts the task.
+                    return;  // английский - словарь не нужен
                 }
                 var texts = new List<string>();
                 foreach (var f in Localization.m_localizationSettings.Localizations)
