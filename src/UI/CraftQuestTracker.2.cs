@@ -268,7 +268,7 @@ namespace PassiveTree.UI
             // 1000px-wide HUD with 3 columns gives min(360, 968 / 3) = 322.67. If this equals the
             // width just measured, the layout is stable and the loop stops.
             float opt = Mathf.Min(maxWidth, (root.rect.width - 32f) / cols);
-            if (Mathf.Approximately(opt, width)) break;
+            if (Mathf.Approximately(opt, width) || pass == 1) break;
             width = opt;
             }
             float panelWidth = width * cols;
