@@ -311,7 +311,7 @@ internal static class CraftQuestTracker
         // The first pass measures at single-column width. If the columns it needs no longer fit
         // the canvas, width narrows and the second pass remeasures, because wrapping changes.
         // Example: a canvas 632 wide starts at 360; two columns narrow it to 300.
-        for (int pass = 0; pass < 2; pass++)
+        for (int pass = 0; pass <= groups.Count; pass++)
         {
             rowPos.Clear();
             columns = 1;
@@ -335,7 +335,7 @@ internal static class CraftQuestTracker
             // which serves as bottom padding.
             maxHeight = Mathf.Max(maxHeight, y) - 8f + 8f;
             float narrowed = Mathf.Min(360f, (canvas.rect.width - 32f) / columns);
-            if (Mathf.Approximately(narrowed, width)) break;
+            if (Mathf.Approximately(narrowed, width) || pass == groups.Count) break;
             width = narrowed;
         }
         columnWidth = width;
