@@ -389,7 +389,7 @@ public class HudWidget : MonoBehaviour
         if (Selnotix.Api.HudPieces.Claimed("level")) return; // a theme covers this art
         if (panel == null || Plugin.HudCorner.Value != HudCorner.LeftOfMinimap) return;
         // Always resets to the docked position first, so shifts never build up between checks.
-        basePos = MapPos(); // re-derive after a move, or last step's shift becomes the new base
+        basePos = Inside(panel, MapPos(), (HudSize * 2 + 8) * panel.localScale.x, HudSize * panel.localScale.y); // re-derive after a move, or last step's shift becomes the new base
         panel.anchoredPosition = basePos;
         var list = Hud.instance != null ? Hud.instance.m_statusEffects : null;
         if (list == null || list.Count == 0) return;
