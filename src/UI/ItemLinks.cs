@@ -80,6 +80,7 @@ namespace PassiveTree.UI
         private static readonly Regex Bracketed = new Regex(@"\[[^\]\n]{1,80}\]", RegexOptions.Compiled);
 
         private static TMP_SpriteAsset root;
+        private static TMP_Text attached;
         private static Shader spriteShader;
         private static readonly HashSet<string> iconed = new HashSet<string>();
         private static readonly FieldInfo version = AccessTools.Field(typeof(TMP_Asset), "m_Version");
@@ -250,7 +251,7 @@ namespace PassiveTree.UI
             if (ch == null || ch.m_output == null) { return false; }
             // Each prefab and variant pair gets its sprite asset only once, and later links reuse
             // it through the root's fallback list.
-            string name = IconName(it); if (iconed.Contains(name)) { return true; }
+            string name = IconName(it); if (iconed.Contains(name) && attached == ch.m_output) { return true; }
             Sprite icon = it.GetIcon();
             if (icon == null || icon.texture == null) { return false; }
             if (spriteShader == null) { spriteShader = Shader.Find("TextMeshPro/Sprite"); }
@@ -261,13 +262,18 @@ namespace PassiveTree.UI
                 {
                     // One root asset holds every icon as a fallback; it is attached to the chat's own sprite asset, or becomes it.
                     root = Make("PT_ChatIcons", null, null);
+                }
+                if (attached != ch.m_output)
+                {
                     TMP_SpriteAsset own = ch.m_output.spriteAsset;
                     // With no sprite asset on the chat, the root becomes the asset itself;
                     // otherwise it is added once as a fallback, so the chat's own sprites keep
                     // working.
                     if (own == null) { ch.m_output.spriteAsset = root; }
                     else { if (own.fallbackSpriteAssets == null) { own.fallbackSpriteAssets = new List<TMP_SpriteAsset>(); } if (!own.fallbackSpriteAssets.Contains(root)) { own.fallbackSpriteAssets.Add(root); } }
+                    attached = ch.m_output;
                 }
+                if (iconed.Contains(name)) { return true; }
                 TMP_SpriteAsset defn = Make(name, icon, name);
                 if (root.fallbackSpriteAssets == null) { root.fallbackSpriteAssets = new List<TMP_SpriteAsset>(); }
                 root.fallbackSpriteAssets.Add(defn);
