@@ -518,7 +518,7 @@ namespace PassiveTree.UI
                     // The value width is capped at half the cell and padded by 0.3 F. The label
                     // keeps the remainder, with a floor of F.
                     float vw = Mathf.Min(cw * 0.5f,
-                        dv.GetPreferredValues(StripTags(p.Value), cw, 0).x + s.F * 0.3f);
+                        dv.GetPreferredValues(StripTags(p.Value ?? ""), cw, 0).x + s.F * 0.3f);
                     TextMeshProUGUI dl = s.Line(Linked(p.Label, p.Token), s.F * 0.85f, Label,
                         TextAlignmentOptions.TopLeft, cx,
                         Mathf.Max(s.F, cw - vw), ry);
