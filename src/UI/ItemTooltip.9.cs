@@ -303,6 +303,8 @@ namespace PassiveTree.UI
                 // squeeze the restored text into the panel's size.
                 LayoutElement stale = vanilla.GetComponent<LayoutElement>();
                 if (stale != null) UnityEngine.Object.Destroy(stale);
+                Transform topic = Utils.FindChild(go.transform, "Topic");
+                if (topic != null && !topic.gameObject.activeSelf) topic.gameObject.SetActive(true);
             }
         }
 

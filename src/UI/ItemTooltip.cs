@@ -573,6 +573,9 @@ namespace PassiveTree.UI
                 if (!string.IsNullOrEmpty(vanilla) && string.IsNullOrEmpty(text.text)) text.text = vanilla;
                 LayoutElement layout = text.GetComponent<LayoutElement>();
                 if (layout != null) UnityEngine.Object.Destroy(layout);
+                // Draw hides the game's title line for the card; the plain tooltip needs it back.
+                Transform topic = Utils.FindChild(root.transform, "Topic");
+                if (topic != null && !topic.gameObject.activeSelf) topic.gameObject.SetActive(true);
             }
         }
 
