@@ -20,8 +20,9 @@ namespace PassiveTree.UI
         public static void Open(Transform parent)
         {
             // Reopening reuses the window built on the first call and only re-shows, re-orders and
-            // refreshes it, so nodes are never added twice.
+            // refreshes it; when the window is built again the old node list is cleared first.
             if (window != null) { window.gameObject.SetActive(true); window.SetAsLastSibling(); Refresh(); return; }
+            nodes.Clear();
             window = RefinedUI.Window(parent, "LinkWardenTree", 880, 630, out heading, "");
             window.SetAsLastSibling();
             heading.text = L.Id("class.link_warden.name", "Link Warden");
