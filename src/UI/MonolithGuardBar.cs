@@ -183,7 +183,7 @@ public sealed class MonolithGuardBar : MonoBehaviour
     private void Update()
     {
         if (panel == null) Build();
-        if (Fed)
+        if (Fed && !won)
         {
             won = false;
             total = Mathf.Max(1, feedTotal);
