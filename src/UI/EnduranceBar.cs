@@ -117,7 +117,9 @@ namespace PassiveTree.UI
             }
             else texture.uvRect = new Rect(0f, 0f, visible, 1f);
 
-            texture.color = new Color(1f, 1f, 1f, Mathf.Clamp01(power));
+            texture.color = texture.texture != null
+                ? new Color(1f, 1f, 1f, Mathf.Clamp01(power))
+                : new Color(1f, 0.84f, 0.22f, 0.4f);
             body.color = new Color(0.86f, 0.62f, 0.22f, Mathf.Clamp01(power * (working ? 0.42f : 0.3f)));
 
             edge.anchoredPosition = new Vector2(covered, 0f);

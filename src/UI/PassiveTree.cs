@@ -147,7 +147,9 @@ namespace PassiveTree.UI
                 alpha *= 1f + 0.06f * Mathf.Sin(t * 0.62f);
             }
             else texture.uvRect = new Rect(0f, 0f, visibleFrac, 1f);
-            texture.color = new Color(1f, 1f, 1f, Mathf.Clamp01(alpha));
+            texture.color = texture.texture != null
+                ? new Color(1f, 1f, 1f, Mathf.Clamp01(alpha))
+                : new Color(1f, 0.84f, 0.22f, 0.4f);
             // The flat plate under the texture uses 42 percent of the band's alpha while Endurance
             // is active and 30 percent while idle.
             body.color = new Color(0.86f, 0.62f, 0.22f,
