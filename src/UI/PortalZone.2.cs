@@ -355,7 +355,7 @@ namespace PassiveTree.UI
             // 520 map units of distance delays the peak by a second, and 0.18 s offsets it
             // further. For example, at distance 0 and phase 0 the peak comes 0.18 s into each 1.85
             // s period. The Gaussian's width of 0.11 s makes the flash brief.
-            var t = Mathf.Repeat(time / PulsePeriod + phase, 1f) * PulsePeriod - (distance / 520f) - 0.18f;
+            var t = Mathf.Repeat((time - distance / 520f) / PulsePeriod + phase, 1f) * PulsePeriod - 0.18f;
             return Mathf.Exp(-Mathf.Pow(t / 0.11f, 2f));
         }
 

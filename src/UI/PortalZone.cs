@@ -311,10 +311,10 @@ public static class PortalZone
     public static float PulseAt(float time,float phase,float distance)
     {
         // The front cycles through one PulsePeriod, shifted by phase periods. A point distance
-        // along a path peaks when the front reaches distance/520 + 0.18, so distance 260 peaks
-        // with the front at 0.68, on a bell of width 0.11.
-        float front=Mathf.Repeat(time/PulsePeriod+phase,1)*PulsePeriod;
-        float age=(front-distance/520f)-0.18f;
+        // along a path lags the clock by distance/520 s and peaks 0.18 s into its own period, so
+        // distance 260 peaks with the clock at 0.68 (mod PulsePeriod), on a bell of width 0.11.
+        float front=Mathf.Repeat((time-distance/520f)/PulsePeriod+phase,1)*PulsePeriod;
+        float age=front-0.18f;
         return Mathf.Exp(-Mathf.Pow(age/0.11f,2));
     }
 
