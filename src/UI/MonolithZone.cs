@@ -195,9 +195,9 @@ namespace PassiveTree.UI
                     var u = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
                     var tangent = new Vector2(-u.y, u.x);
                     // The sweep runs once round the ring every 1/0.12 ≈ 8.3 s and lights slots
-                    // within a tenth of the ring of it; it does not wrap, so slots near index 0
-                    // light only from one side.
-                    var sweep = Mathf.Clamp01(1 - Mathf.Abs(Mathf.Repeat(t * 0.12f + s.Phase, 1f) - i / (float)count) / 0.1f);
+                    // within a tenth of the ring of it, measured round the ring, so it passes the
+                    // seam between the last slot and index 0 without a jump.
+                    var sweep = Mathf.Clamp01(1 - Mathf.Abs(Mathf.Repeat(t * 0.12f + s.Phase - i / (float)count + 0.5f, 1f) - 0.5f) / 0.1f);
                     var c = MonolithZoneField.Ink(s.Drained, sweep, Field.Crimson);
                     PortalZone.Rune(vh, s.At + u * range, tangent, size, g,
                         new Color(c.r, c.g, c.b, (s.Drained ? 0.45f : 0.85f) * (0.55f + 0.45f * sweep) * Mathf.Clamp01(s.Near <= 0 ? 1f : s.Near)));
@@ -245,7 +245,7 @@ namespace PassiveTree.UI
                     var to = turns + (i + 1) * step - gap;
                     // Skips an arc whose gaps have used up its whole step.
                     if (to <= from) continue;
-                    var sweep = Mathf.Clamp01(1 - Mathf.Abs(Mathf.Repeat(t * 0.12f + s.Phase, 1f) - i / (float)count) / 0.1f);
+                    var sweep = Mathf.Clamp01(1 - Mathf.Abs(Mathf.Repeat(t * 0.12f + s.Phase - i / (float)count + 0.5f, 1f) - 0.5f) / 0.1f);
                     var c = MonolithZoneField.Ink(s.Drained, sweep, Field.Crimson);
                     var hereby = Mathf.Clamp01(s.Near <= 0 ? 1f : s.Near);
                     Arc(vh, s.At, range, from, to, new Color(c.r, c.g, c.b, (s.Drained ? 0.3f : 0.6f) * (0.45f + 0.45f * sweep) * hereby));

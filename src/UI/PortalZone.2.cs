@@ -690,9 +690,8 @@ namespace PassiveTree.UI
                         var a1 = rot + (i + 1) * seg - half;
                         if (a1 <= a0) continue;
                         // A highlight runs round the ring once every 1 / 0.12 s. It lights a dash
-                        // within a tenth of a turn of it, and wraparound is not taken into
-                        // account.
-                        var phase = Mathf.Clamp01(1f - Mathf.Abs(Mathf.Repeat(t * 0.12f + z.Phase, 1f) - i / (float)count) / 0.1f);
+                        // within a tenth of a turn of it, measured round the seam.
+                        var phase = Mathf.Clamp01(1f - Mathf.Abs(Mathf.Repeat(Mathf.Repeat(t * 0.12f + z.Phase, 1f) - i / (float)count + 0.5f, 1f) - 0.5f) / 0.1f);
                         var en = Amber ? Color.Lerp(PortalZone.AmberEnergy, PortalZone.AmberCore, phase * phase * 0.55f)
                             : Emerald ? Color.Lerp(PortalZone.EmeraldEnergy, PortalZone.EmeraldCore, phase * phase * 0.5f)
                             : Crimson ? Color.Lerp(PortalZone.CrimsonEnergy, PortalZone.CrimsonCore, phase * phase * 0.6f)

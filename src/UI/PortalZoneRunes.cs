@@ -160,7 +160,7 @@ namespace PassiveTree.UI
                         Vector2 at = z.At + outward * r;
 
                         // A bead of brilliance passes round the zone.
-                        float bead = Mathf.Clamp01(1f - Mathf.Abs(Mathf.Repeat(t * 0.12f + z.Phase, 1f) - i / (float)count) / 0.1f);
+                        float bead = Mathf.Clamp01(1f - Mathf.Abs(Mathf.Repeat(Mathf.Repeat(t * 0.12f + z.Phase, 1f) - i / (float)count + 0.5f, 1f) - 0.5f) / 0.1f);
                         // The bead is a window 0.1 of a turn wide on each side, sweeping once
                         // every 1/0.12 ≈ 8.3 seconds. Letters under it rise from 0.55 to full
                         // brightness.
