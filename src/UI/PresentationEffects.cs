@@ -170,6 +170,12 @@ namespace PassiveTree.UI
             phase = UnityEngine.Random.value * 6.28f;
         }
 
+        // Puts the resting colour back, so the next enable reads it rather than a breath frame.
+        private void OnDisable()
+        {
+            if (Img != null) { Img.color = rest; }
+        }
+
         // Holders record their own resting colour so the breath never reads a stale one.
         public void Rest(Color c) { rest = c; }
 
