@@ -733,7 +733,7 @@ namespace PassiveTree.UI
                         new Color(1, Scale, .5f, show), new Color(1, 1, 1, show), pulse);
 
                     // The tab catches the same beat.
-                    chevUp.color = Color.Lerp(Color.white, new Color(1.25f, 1.1f, ExpandTime), pulse * show);
+                    chevUp.color = Color.Lerp(new Color(1, 1, 1, chevUp.color.a), new Color(1.25f, 1.1f, ExpandTime, chevUp.color.a), pulse * show);
                 }
             }
 
