@@ -310,10 +310,10 @@ namespace PassiveTree.UI
         static void ShowDeedTip(int prof, int seg)
         {
             if (!(prof < rings.Count)) return;
-            Professions.Trade scheme = rings[prof].Def.TradeAt(seg);
-            // The deed index is the segment's position within its own trade, mirroring how sockets
-            // split at PerRow.
-            int m = seg < PerRow ? seg : seg - PerRow;
+            Professions.Trade scheme = seg < 3 ? rings[prof].Def.Right : rings[prof].Def.Left;
+            // The deed index is the segment's position within its own trade, mirroring how Refresh
+            // splits segments three to a trade.
+            int m = seg % 3;
             TreeWindow.Instance?.ShowTooltip(Professions.DeedFace(scheme, m, Professions.Points(Progress.Current, scheme.Id)));
         }
 
