@@ -171,7 +171,7 @@ public static class ProfessionWindow
     public static void OpenAt(int ring)
     {
         tab = ring;
-        if (IsOpen) Show(ring);
+        if (IsOpen && !single) Show(ring);
         else Open();
     }
 
