@@ -26,6 +26,7 @@ public static class RavensVeilBar
 	private static RavenVeilFeathers feathers;
 	private static TMP_Text number, health;
 	private static Material healthFrom;
+	private static Material digits;
 
 	/// <summary>
 	/// Share of the bar currently drawn; it trails target upward and snaps to it downward.
@@ -280,6 +281,8 @@ public static class RavensVeilBar
 		{
 			// Works on a new material, so the shared font material is not changed.
 			var m = new Material(from != null ? from : t.fontSharedMaterial) { name = "PT_RavensVeil_Digits" };
+			if (digits != null) UnityEngine.Object.Destroy(digits);
+			digits = m;
 			float keep = m.HasProperty("_OutlineWidth") ? m.GetFloat("_OutlineWidth") : 0f;
 			float face = m.HasProperty("_FaceDilate") ? m.GetFloat("_FaceDilate") : 0f;
 			float width = Mathf.Max(OutlineWidth, keep);
