@@ -226,6 +226,12 @@ namespace PassiveTree.UI
         /// </summary>
         private static int tickedFrame = -1;
 
+        /// <summary>
+        /// Largest Span among the labels that updated since the last tick, so the shared progress
+        /// runs far enough for the longest label.
+        /// </summary>
+        private static float spanMax;
+
         private TextMeshProUGUI label;
 
         private RuneOverlay runes;
@@ -343,10 +349,12 @@ namespace PassiveTree.UI
 
             // Moves toward Span while the key is held and back to 0 otherwise, at one second of
             // progress per real second. Unscaled time keeps it working while the game is paused.
+            spanMax = Mathf.Max(spanMax, Span);
             if (tickedFrame != Time.frameCount)
             {
                 tickedFrame = Time.frameCount;
-                float target = (ItemTooltip.AltHeld ? Span : 0f);
+                float target = (ItemTooltip.AltHeld ? spanMax : 0f);
+                spanMax = Span;
                 progress = Mathf.MoveTowards(progress, target, Time.unscaledDeltaTime);
             }
 
@@ -688,11 +696,23 @@ namespace PassiveTree.UI
         }
 
         /// <summary>
-        /// Clears only references and flags. The DontDestroyOnLoad objects already created are not
-        /// destroyed here.
+        /// Destroys the DontDestroyOnLoad objects already created, then clears references and
+        /// flags.
         /// </summary>
         public static void Forget()
         {
+            if (voices != null && voices.Length > 0 && voices[0] != null)
+            {
+                UnityEngine.Object.Destroy(voices[0].gameObject);
+            }
+            if (bursts != null)
+            {
+                UnityEngine.Object.Destroy(bursts.gameObject);
+            }
+            if (notices != null)
+            {
+                UnityEngine.Object.Destroy(notices.gameObject);
+            }
             tried = false;
             clips = null;
             voices = null;
