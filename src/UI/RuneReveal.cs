@@ -265,6 +265,7 @@ namespace PassiveTree.UI
             label.maxVisibleCharacters = int.MaxValue;
             runes.Spell("");
             runes.Revealed = 0;
+            runes.SetVerticesDirty();
             clicked = 0;
             started = Time.unscaledTime;
             group.alpha = 1f;
