@@ -686,11 +686,22 @@ namespace PassiveTree.UI
             }
 
             Notice();
+            if (notice == null && notices == null)
+            {
+                GameObject gameObject = new GameObject("PT_RuneNoticeSfx");
+                UnityEngine.Object.DontDestroyOnLoad(gameObject);
+                notices = gameObject.AddComponent<AudioSource>();
+                notices.playOnAwake = false;
+                notices.loop = false;
+                notices.spatialBlend = 0f;
+            }
+
             if (notices == null)
             {
                 return;
             }
 
+            Bind(notices, 1.8f);
             notices.Stop();
             notices.PlayOneShot(blight);
         }

@@ -167,7 +167,16 @@ public static class RuneSfx
         // When the blight clip is missing, the plain notice plays in its place.
         if (blight == null) { Notice(); return; }
         Notice();                       // sets up and binds the shared notice source
+        if (notice == null && notices == null)
+        {
+            var host = new GameObject("PT_RuneNoticeSfx");
+            UnityEngine.Object.DontDestroyOnLoad(host);
+            notices = host.AddComponent<AudioSource>();
+            notices.playOnAwake = false; notices.loop = false;
+            notices.spatialBlend = 0f;
+        }
         if (notices == null) return;
+        Bind(notices, 1.8f);
         // Stopping here cuts the plain notice that Notice just started, so only the blight clip is
         // heard, at the volume Notice bound.
         notices.Stop();
@@ -178,6 +187,9 @@ public static class RuneSfx
     public static void Forget()
     {
         // Clearing the tried flags is what makes the next request read its resource again.
+        if (voices != null && voices[0] != null) UnityEngine.Object.Destroy(voices[0].gameObject);
+        if (bursts != null) UnityEngine.Object.Destroy(bursts.gameObject);
+        if (notices != null) UnityEngine.Object.Destroy(notices.gameObject);
         tried = false; clips = null; voices = null; voice = 0;
         burstTried = false; burst = null; bursts = null;
         noticeTried = false; notice = null; notices = null;
