@@ -46,6 +46,10 @@ namespace PassiveTree.UI
             // and the diagnostic log is allowed to fire again.
             if (root == null || ((Transform)root).parent != ((Transform)src).parent)
             {
+                if (root != null)
+                {
+                    UnityEngine.Object.Destroy(((Component)root).gameObject);
+                }
                 Build(((Transform)src).parent);
                 told = false;
             }

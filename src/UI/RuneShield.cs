@@ -44,7 +44,7 @@ public static class RuneShield
     {
         if (src == null || src.parent == null) return;
         // A missing host, or one under a different parent, is replaced by a newly built one.
-        if (root == null || root.parent != src.parent) { Build(src.parent); told = false; }
+        if (root == null || root.parent != src.parent) { if (root != null) UnityEngine.Object.Destroy(root.gameObject); Build(src.parent); told = false; }
         if (root == null) return;
         // Span is clamped to 0.02..3, so a bar 200 wide with span 0.5 gives a host 100 wide, and
         // span 5 gives 600.
