@@ -1157,7 +1157,7 @@ namespace PassiveTree.UI
             GameObject go = UnityEngine.Object.Instantiate(gui.m_craftButton.gameObject, parent, false);
             go.name = "PT_AnvilButton";
             go.SetActive(true);
-            foreach (var t in go.GetComponents<UITooltip>()) UnityEngine.Object.Destroy(t); // the craft button's own tooltip
+            foreach (var t in go.GetComponents<UITooltip>()) UnityEngine.Object.DestroyImmediate(t); // the craft button's own tooltip
             var rt = (RectTransform)go.transform;
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 1f);
             rt.pivot = new Vector2(0.5f, 0.5f);
