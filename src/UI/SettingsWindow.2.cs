@@ -242,6 +242,7 @@ namespace PassiveTree.UI
       Choice("colour-vision","Colour vision","Colours of allocated and available passives and of a shown build, for colour blindness",visionNames,
         ()=>Array.IndexOf(visions,Plugin.ColourVisionMode.Value),
         i=>{Plugin.ColourVisionMode.Value=visions[i]; TreeWindow.Instance?.RepaintBuildColors();},null,null);
+      building.Reset.Add(()=>{Plugin.BuildColors.Value=(BuildColors)Plugin.BuildColors.DefaultValue; Plugin.ColourVisionMode.Value=(ColourVision)Plugin.ColourVisionMode.DefaultValue; TreeWindow.Instance?.RepaintBuildColors();});
       GroupHeading("tree-feel","How it answers");
       Toggle("tree-sounds","Tree sounds","Node clicks and the horn on level up",
         Plugin.TreeSounds,null,null);
