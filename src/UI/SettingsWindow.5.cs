@@ -277,9 +277,8 @@ namespace PassiveTree.UI
             Button btn = RightButton(row, "", 212f, () => { }, false);
             TextMeshProUGUI text = btn.GetComponentInChildren<TextMeshProUGUI>();
             // Capture state is static, so clicking a second row takes over the capture. The first
-            // row's flag then stays set and its label stays on "press a key…" until it is clicked
-            // again.
-            btn.onClick.AddListener(() => { capturing = true; text.text = L.Id("ui.settings.hotkey-listening", "press a key…"); capture = entry; captured = () => { capturing = false; text.text = KeyName(entry.Value); }; });
+            // row's capture is ended before that, which clears its flag and puts its key name back.
+            btn.onClick.AddListener(() => { if (capture != null) EndCapture(); capturing = true; text.text = L.Id("ui.settings.hotkey-listening", "press a key…"); capture = entry; captured = () => { capturing = false; text.text = KeyName(entry.Value); }; });
             building.Refresh.Add(() => { if (!capturing) text.text = KeyName(entry.Value); });
             text.text = KeyName(entry.Value);
             // Hotkeys reset locally with no admin check, unlike the world settings on the other
