@@ -402,7 +402,8 @@ public partial class SettingsWindow : MonoBehaviour
         }
         building.Refresh.Add(Refresh);
         Refresh();
-        building.Reset.Add(() => entry.Value = (bool)entry.DefaultValue);
+        // A locked row keeps its value on a page reset, as on a click.
+        building.Reset.Add(() => { if (!may()) return; entry.Value = (bool)entry.DefaultValue; after?.Invoke(entry.Value); });
     }
 
     private void InvertedToggle(string key, string label, string about, ConfigEntry<bool> entry,
@@ -448,7 +449,7 @@ public partial class SettingsWindow : MonoBehaviour
         }
         building.Refresh.Add(Refresh);
         Refresh();
-        building.Reset.Add(() => entry.Value = (bool)entry.DefaultValue);
+        building.Reset.Add(() => { if (canEdit == null || canEdit()) entry.Value = (bool)entry.DefaultValue; });
     }
 
     // A drop-down is a plate you click to open a short list. The list hangs

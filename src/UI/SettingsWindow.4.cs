@@ -244,8 +244,8 @@ namespace PassiveTree.UI
             // depends on the entry.
             building.Refresh.Add(show);
             show();
-            // The page reset writes the entry's default through the same path that dragging uses.
-            building.Reset.Add(() => (set ?? (v => entry.Value = v))((float)entry.DefaultValue));
+            // The page reset writes the entry's default through the same path and lock that dragging uses.
+            building.Reset.Add(() => { if (canEdit != null && !canEdit()) return; (set ?? (v => entry.Value = v))((float)entry.DefaultValue); after?.Invoke(); });
             void show()
             {
                 float now = entry.Value;

@@ -327,7 +327,10 @@ namespace PassiveTree.UI
 
       internal void ResetToDefault()
       {
-        if (entry != null && DifficultyAdmin.CanEdit) DifficultyAdmin.Set(entry, (bool)entry.DefaultValue);
+        if (entry == null || !MayEdit()) return;
+        bool def = (bool)entry.DefaultValue;
+        DifficultyAdmin.Set(entry, def);
+        after?.Invoke(def);
       }
     }
 
