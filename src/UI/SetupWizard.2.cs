@@ -123,7 +123,7 @@ namespace PassiveTree.UI
 
         // The dialog's size in pixels; Update scales it to the canvas.
         const float W = 660f;
-        const float H = 580f;
+        const float H = 642f;
         const float Side = 34f;
         const float HeadH = 56f;
         const float RowH = 52f;
@@ -180,7 +180,7 @@ namespace PassiveTree.UI
             hair.raycastTarget = false;
             UiKit.Rect(hair.gameObject, new Vector2(0.5f, 1f), new Vector2(0f, -164f), new Vector2(W - Side * 2f, 1f), new Vector2(0.5f, 1f));
 
-            // Body height is 580 - 246 = 334 pixels, room for six 52-pixel rows plus a short note.
+            // Body height is 642 - 246 = 396 pixels, room for seven 52-pixel rows plus a short note.
             body = UiKit.Rect(UiKit.Go("Body", box), new Vector2(0f, 1f), new Vector2(Side, -172f), new Vector2(W - Side * 2f, H - 246f), new Vector2(0f, 1f));
 
             Steps();
@@ -567,8 +567,8 @@ namespace PassiveTree.UI
             Canvas canvas = box.GetComponentInParent<Canvas>();
             RectTransform parent = canvas == null ? null : canvas.transform as RectTransform;
             // Leaves a 20-pixel margin on each side. On a 1920 x 1080 canvas, the scales are 1880
-            // / 660 ≈ 2.85 and 1040 / 580 ≈ 1.79, clamped to 1. On 800 x 600, the scale is min(760
-            // / 660, 560 / 580) ≈ 0.97.
+            // / 660 ≈ 2.85 and 1040 / 642 ≈ 1.62, clamped to 1. On 800 x 600, the scale is min(760
+            // / 660, 560 / 642) ≈ 0.87.
             if (parent != null) box.localScale = Vector3.one * Mathf.Clamp(Mathf.Min((parent.rect.width - 40f) / W, (parent.rect.height - 40f) / H), 0.4f, 1f);
         }
     }
