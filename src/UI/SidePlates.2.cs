@@ -143,10 +143,10 @@ namespace PassiveTree.UI
                     if (drop.GetSiblingIndex() > mod.GetSiblingIndex())
                         drop.SetSiblingIndex(mod.GetSiblingIndex());
                 }
-                else if (dropLogged != name)
+                else if (dropLogged == null || !dropLogged.Split(',').Contains(name))
                 {
-                    // Remembering the last name stops the same message from repeating every frame.
-                    dropLogged = name;
+                    // Remembering every logged name stops the same message from repeating every frame.
+                    dropLogged = dropLogged == null ? name : dropLogged + "," + name;
                     Gear.Module.Log("Side plates: " + name + " under " + p.parent.name + ", drop area under " + (drop.parent ? drop.parent.name : "-") + " - no common parent");
                 }
             }

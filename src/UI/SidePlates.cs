@@ -131,11 +131,11 @@ static class SidePlates
             {
                 if (drop.GetSiblingIndex() > under.GetSiblingIndex()) drop.SetSiblingIndex(under.GetSiblingIndex());
             }
-            else if (dropLogged != n)
+            else if (dropLogged == null || !dropLogged.Split(',').Contains(n))
             {
-                // Only the last logged name is kept, so the same plate is not logged again on the
+                // Every logged name is kept, so the same plate is not logged again on the
                 // following frames.
-                dropLogged = n;
+                dropLogged = dropLogged == null ? n : dropLogged + "," + n;
                 Gear.Module.Log("Side plates: " + n + " under " + plate.parent.name + ", drop area under " + (drop.parent ? drop.parent.name : "-") + " - no common parent");
             }
         }
