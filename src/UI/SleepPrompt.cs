@@ -9,6 +9,10 @@ public static class SleepPrompt
     /// </summary>
     private static bool open;
 
+    private static UnifiedPopup shownOn;
+    private static string keptYes;
+    private static string keptNo;
+
     public static bool Open => open;
 
     public static void Ask(Action sleep, Action sit)
@@ -28,6 +32,9 @@ public static class SleepPrompt
         // The shared popup's button labels are swapped for this prompt and restored on close.
         var wasYes = popup.yesText;
         var wasNo = popup.noText;
+        shownOn = popup;
+        keptYes = wasYes;
+        keptNo = wasNo;
         popup.yesText = L.Id("ui.sleep-prompt.sleep", "Sleep");
         popup.noText = L.Id("ui.sleep-prompt.just-sit", "Just sit");
         UnifiedPopup.Push(new YesNoPopup(L.Id("ui.sleep-prompt.sleep-by-the-fire", "Sleep by the Fire"), L.Id("ui.sleep-prompt.sleep-by-the-fire-until", "Sleep by the fire until morning?"),
@@ -63,6 +70,11 @@ public static class SleepPrompt
             return;
         if (UnifiedPopup.instance != null && UnifiedPopup.IsVisible())
             UnifiedPopup.Pop();
+        if (shownOn != null)
+        {
+            shownOn.yesText = keptYes;
+            shownOn.noText = keptNo;
+        }
         open = false;
     }
 }
