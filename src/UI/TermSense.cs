@@ -163,6 +163,9 @@ namespace PassiveTree.UI
             !(sourceValues && l.GetLinkID().StartsWith("~src:", System.StringComparison.Ordinal)))
           continue;
 
+        // Only "~src:" ids reach here with a "~" prefix, so that prefix marks a source value.
+        bool src = l.GetLinkID().StartsWith("~src:", System.StringComparison.Ordinal);
+
         int from = l.linkTextfirstCharacterIndex;
         // Inclusive last index: a link starting at 10 with length 4 ends at 13. A zero length
         // gives to below from, so nothing is drawn.
@@ -229,15 +232,15 @@ namespace PassiveTree.UI
           rt.anchoredPosition = new Vector2(x0, y);
 
           // A source value gets a thinner, fainter and more finely dotted rule than a term.
-          rt.sizeDelta = new Vector2(x1 - x0, sourceValues ? 0.85f : 1.6f);
+          rt.sizeDelta = new Vector2(x1 - x0, src ? 0.85f : 1.6f);
 
           // The texture repeats once per 6 units for a term: a 60-unit strip gets uv width 10, so
           // ten 3-on, 3-off periods. For a source value the period is 3.1 units, about 19.4
           // repeats.
-          pip.uvRect = new Rect(0f, 0f, (x1 - x0) / (sourceValues ? 3.1f : 6f), 1f);
+          pip.uvRect = new Rect(0f, 0f, (x1 - x0) / (src ? 3.1f : 6f), 1f);
           
           // The glyph's own alpha is kept and scaled, so a faded word gets a faded rule.
-          pip.color = new Color(ink.r, ink.g, ink.b, (sourceValues ? 0.52f : 0.85f) * ink.a);
+          pip.color = new Color(ink.r, ink.g, ink.b, (src ? 0.52f : 0.85f) * ink.a);
         }
       }
 
