@@ -104,13 +104,16 @@ namespace PassiveTree.UI
             if (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1) || Input.GetMouseButtonDown(2))
                 keepFocus = RectTransformUtility.RectangleContainsScreenPoint(
                     transform as RectTransform, Input.mousePosition, null);
-            // While focused, the selection is refreshed every frame, so the restored caret is the
-            // last one before focus was lost.
+            // While focused, the selection is refreshed every frame except while a restore is
+            // pending, so the restored caret is the last one before focus was lost.
             if (isFocused)
             {
                 keepFocus = true;
-                keepAnchor = selectionStringAnchorPosition;
-                keepCaret = selectionStringFocusPosition;
+                if (!restoreCaret)
+                {
+                    keepAnchor = selectionStringAnchorPosition;
+                    keepCaret = selectionStringFocusPosition;
+                }
             }
             else if (keepFocus && Application.isFocused)
             {
