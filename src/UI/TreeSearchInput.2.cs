@@ -99,11 +99,12 @@ namespace PassiveTree.UI
                 selectOnActivation = false;
                 Apply(SearchText.Edit(Snapshot(), SearchEdit.SelectAll, false, false));
             }
-            // Any mouse click decides retention: inside the field keeps focus, anywhere else lets
-            // it go.
+            // Any mouse click decides retention: inside the field keeps focus, a click that selects
+            // another control lets it go.
             if (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1) || Input.GetMouseButtonDown(2))
                 keepFocus = RectTransformUtility.RectangleContainsScreenPoint(
-                    transform as RectTransform, Input.mousePosition, null);
+                    transform as RectTransform, Input.mousePosition, null)
+                    || (keepFocus && (EventSystem.current == null || EventSystem.current.currentSelectedGameObject == null));
             // While focused, the selection is refreshed every frame except while a restore is
             // pending, so the restored caret is the last one before focus was lost.
             if (isFocused)

@@ -112,17 +112,21 @@ public sealed class TreeSearchInput : TMP_InputField
             selectOnActivation = false;
             Apply(SearchText.Edit(Snapshot(), SearchEdit.SelectAll, false, false));
         }
-        // A click inside the field keeps focus; a click anywhere else lets it go.
+        // A click inside the field keeps focus; a click that selects another control lets it go.
         if (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1) || Input.GetMouseButtonDown(2))
             keepFocus = RectTransformUtility.RectangleContainsScreenPoint(
-                transform as RectTransform, Input.mousePosition, null);
-        // While focused, the caret is saved every frame, so a later refocus can restore where the
-        // user left off.
+                transform as RectTransform, Input.mousePosition, null)
+                || (keepFocus && (EventSystem.current == null || EventSystem.current.currentSelectedGameObject == null));
+        // While focused, the caret is saved every frame unless a restore is pending, so a later
+        // refocus can restore where the user left off.
         if (isFocused)
         {
             keepFocus = true;
-            keepAnchor = selectionStringAnchorPosition;
-            keepCaret = selectionStringFocusPosition;
+            if (!restoreCaret)
+            {
+                keepAnchor = selectionStringAnchorPosition;
+                keepCaret = selectionStringFocusPosition;
+            }
         }
         else
         {
