@@ -68,6 +68,7 @@ namespace PassiveTree.UI
                     string key = string.CompareOrdinal(node.Id, other) < 0 ? node.Id + "|" + other : other + "|" + node.Id;
                     if (!linked.Add(key)) continue;                 // both ends list each link
                     if (Tree.HiddenLinks.Contains(key)) continue;
+                    if (Tree.FreeGates && (node.Size == NodeSize.Centre || Tree.Nodes[other].Size == NodeSize.Centre)) continue;
                     // Outside craft mode, a link is dropped when either end is hidden-empty or
                     // concealed, so no line ever leads to a node that is not drawn.
                     if (!craftMode && (HiddenEmpty(node) || HiddenEmpty(Tree.Nodes[other]))) continue;

@@ -60,7 +60,7 @@ namespace PassiveTree.UI
                     // Outside craft mode a link is skipped if either end is a hidden empty node or
                     // is still concealed by a jewel reveal; in craft mode every non-hidden link is
                     // drawn.
-                    if (done.Add(key) && !Tree.HiddenLinks.Contains(key) && (craftMode || (!HiddenEmpty(n) && !HiddenEmpty(Tree.Nodes[to]))) && (craftMode || (!JewelReveal.Concealed(n) && !JewelReveal.Concealed(Tree.Nodes[to]))))
+                    if (done.Add(key) && !Tree.HiddenLinks.Contains(key) && ((n.Size != 0 && Tree.Nodes[to].Size != 0) || !Tree.FreeGates) && (craftMode || (!HiddenEmpty(n) && !HiddenEmpty(Tree.Nodes[to]))) && (craftMode || (!JewelReveal.Concealed(n) && !JewelReveal.Concealed(Tree.Nodes[to]))))
                     {
                         Node a = n;
                         Node b = Tree.Nodes[to];
