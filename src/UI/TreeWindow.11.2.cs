@@ -168,7 +168,7 @@ namespace PassiveTree.UI
             // Flat, non-More values of a scaling stat are described against the node's current
             // stats, which are built once per tooltip and cached in tipStats.
             if (StatText.Scales(m.Key) && m.Kind == ModKind.Flat && !m.More)
-                head = "<color=" + good + ">" + StatText.DescribeFor(m.Key, m.Value, tipStats ?? (tipStats = StatsShown(tipNode, -1, null, null))) + "</color>";
+                head = "<color=" + recolour + ">" + StatText.DescribeFor(m.Key, m.Value, tipStats ?? (tipStats = StatsShown(tipNode, -1, null, null))) + "</color>";
             else
                 head = StatText.DescribeHead(m, x => "<color=" + recolour + ">" + x + "</color>");
             string tail = StatText.DescribeTail(m);

@@ -425,7 +425,7 @@ namespace PassiveTree.UI
             // Additive stat rows of a scaling stat are described against the tooltip's stats,
             // which are computed once per tooltip, cached in tipStats and reset by TooltipBody.
             if (StatText.Scales(m.Key) && m.Kind == AffixKind.Standard && !m.More)
-                head = $"<color={good}>{StatText.DescribeFor(m.Key, m.Value, tipStats ??= StatsShown(tipNode, -1))}</color>";
+                head = $"<color={good2}>{StatText.DescribeFor(m.Key, m.Value, tipStats ??= StatsShown(tipNode, -1))}</color>";
             else if (rowRestated)
                 try { head = $"<color=#8FD3FF>{StatText.DescribeHead(m, x => x)}</color>"; }
                 finally { rowRechipped = false; rowRestated = false; rowRescaled = false; }
