@@ -100,7 +100,7 @@ namespace PassiveTree.UI
         internal static float BoostShown(Progress pr, Node n) => Jewels.BoostOf(pr, n) + JotunHeir.SmallBoostOf(n);
 
         /// <summary>One decimal below a hundred, whole numbers from there.</summary>
-        private static string Num(float v) => v.ToString(v >= 100f ? "0" : "0.0", CultureInfo.GetCultureInfo("ru-RU"));
+        private static string Num(float v) => v.ToString(v >= 100f ? "0" : "0.0", L.Numbers);
 
         private static string Pair(float now, float next, bool less = false)
         {
@@ -116,7 +116,7 @@ namespace PassiveTree.UI
         /// <summary>Same, with its own format and unit: "0.05s".</summary>
         private static string PairF(float now, float next, string fmt, float eps, string suffix = "", string prefix = "")
         {
-            CultureInfo ci = CultureInfo.GetCultureInfo("ru-RU");
+            CultureInfo ci = L.Numbers;
             string cur = prefix + now.ToString(fmt, ci) + suffix;
             if (Mathf.Abs(next - now) < eps) return "<color=#a6a18a>" + cur + "</color>";
             // No less flag here: a rise is always coloured good.

@@ -162,12 +162,12 @@ namespace PassiveTree.UI
             => Jewels.BoostOf(pr, n) + JotunHeir.SmallBoostOf(n) + NornOracle.BoostOf(pr, n);
 
         // "base → after", the shown value already includes what the node adds
-        private static string Num(float v) => v.ToString(v >= 100 ? "0" : "0.0", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"));
+        private static string Num(float v) => v.ToString(v >= 100 ? "0" : "0.0", L.Numbers);
         /// <summary>The value now and after the node — green if the node helps (less when <paramref name="less"/>).</summary>
         private static string Pair(float now, float next, bool less = false)
         {
-            // Num prints whole numbers from 100 upward and one decimal below that, using ru-RU
-            // separators. For example, 123.4 prints as "123" and 12.34 prints as "12,3".
+            // Num prints whole numbers from 100 upward and one decimal below that, with the
+            // separators of the game's language. For example, 123.4 prints as "123" and 12.34 as "12.3".
             string c = Num(now);
             // Changes smaller than 0.05 show only the current value, with no arrow.
             if (Mathf.Abs(next - now) < 0.05f) return $"<color=#a6a18a>{c}</color>";
@@ -179,7 +179,7 @@ namespace PassiveTree.UI
         /// <summary>Same pair with its own format, tolerance, suffix and prefix.</summary>
         private static string PairF(float now, float next, string fmt, float eps, string suffix = "", string prefix = "")
         {
-            var inv = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
+            var inv = L.Numbers;
             string c = prefix + now.ToString(fmt, inv) + suffix;
             // The tolerance comes from the caller. Unlike Pair, an increase is always coloured as
             // good.
