@@ -649,7 +649,7 @@ namespace PassiveTree.UI
                 new Vector2(917.84204f, 917.84204f)
             );
             // over the mount art, below the passive tree, so that also draws over it
-            int artI = classArt != null ? classArt.transform.GetSiblingIndex() + 1 : 0;
+            int artI = classArt != null ? classArt.transform.GetSiblingIndex() : 0;
             // The index is clamped to the last child so it stays valid on a content with few
             // children.
             layer.transform.SetSiblingIndex(Mathf.Min(artI + 1, content.childCount - 1));
