@@ -860,7 +860,7 @@ namespace PassiveTree.UI
                 xpFillBar.fillAmount = Mathf.Clamp01(cp.XpToNext > 0f ? cp.Xp / cp.XpToNext : 0f);
             }
             // Nodes selected for refund count as points to spend.
-            int spend = Mathf.Max(0, cp.Available - pendingAdd.Count + refundSel.Count);
+            int spend = Mathf.Max(0, cp.Available - pendingAdd.Count - pendingAreas.Count * 3 + refundSel.Count);
             xpText.text = spend > 0
                 ? string.Format(L.Id("ui.craft.points-to-spend", "{0} craft points to spend"), spend)
                 : L.Id("ui.craft.no-points-to-spend", "No craft points to spend");

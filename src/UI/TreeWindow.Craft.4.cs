@@ -277,9 +277,9 @@ namespace PassiveTree.UI
             // The XpToNext guard avoids dividing by zero at the top level; the bar then shows
             // empty.
             if (xpFillBar != null) xpFillBar.fillAmount = Mathf.Clamp01(craft.XpToNext > 0 ? craft.Xp / craft.XpToNext : 0f);
-            // Planned areas are not subtracted here, unlike in CraftPointsLeft, and the shown
-            // number is floored at zero.
-            int show = Mathf.Max(0, craft.Available - pendingAdd.Count + refundSel.Count);
+            // Planned areas are subtracted as in CraftPointsLeft, and the shown number is floored
+            // at zero.
+            int show = Mathf.Max(0, craft.Available - pendingAdd.Count - pendingAreas.Count * 3 + refundSel.Count);
             xpText.text = show > 0 ? string.Format(L.Id("ui.craft.points-to-spend", "{0} craft points to spend"), show) : L.Id("ui.craft.no-points-to-spend", "No craft points to spend");
             if (craftPoints != null)
             {
