@@ -173,9 +173,9 @@ public partial class TreeWindow : MonoBehaviour, IWikiHost
             var clean = pts.ToArray();
             pts.Clear();
             // A link that is missing from the hop map on both ends compares MaxValue with
-            // MaxValue, so it keeps its A-to-B direction.
+            // MaxValue, so it is turned to run away from the zone's centre instead.
             if (back) Array.Reverse(clean);
-            else if (steps.Count == 0 && (clean[clean.Length - 1] - from).sqrMagnitude < (clean[0] - from).sqrMagnitude)
+            else if (!steps.ContainsKey(link.A.Id) && !steps.ContainsKey(link.B.Id) && (clean[clean.Length - 1] - from).sqrMagnitude < (clean[0] - from).sqrMagnitude)
                 Array.Reverse(clean);
             zoneSet.Flows.Add(new PortalZoneSet.Flow
             {

@@ -337,7 +337,7 @@ namespace PassiveTree.UI
                 Vector2[] p = pts.ToArray();
                 pts.Clear();
                 if (back) System.Array.Reverse(p);
-                else if (steps.Count == 0)
+                else if (!steps.ContainsKey(link.A.Id) && !steps.ContainsKey(link.B.Id))
                 {
                     Vector2 to = p[p.Length - 1] - from;
                     Vector2 other = p[0] - from;
