@@ -363,7 +363,7 @@ public partial class TreeWindow : MonoBehaviour, IWikiHost
             // A view is reused only for the same socket with the same radii.
             var view=jewelZones.Find(x=>x.Socket==zw.Socket && Mathf.Approximately(x.R,zw.Radius) && Mathf.Approximately(x.Inner,zw.Inner));
             if(view==null){
-                view=MakeJewelZone(zw,Mathf.Min(WispsPerZone,wisps));
+                view=MakeJewelZone(zw,Mathf.Max(0,Mathf.Min(WispsPerZone,wisps)));
                 jewelZones.Add(view);
             }
             view.Want=true; wisps-=view.Dots?view.Dots.Count:0;

@@ -39,7 +39,7 @@ namespace PassiveTree.UI
                                           && Mathf.Approximately(x.Inner, zw.Inner));
                 if (z == null)
                 {
-                    z = MakeJewelZone(zw, Mathf.Min(WispsPerZone, wispBudget));
+                    z = MakeJewelZone(zw, Mathf.Max(0, Mathf.Min(WispsPerZone, wispBudget)));
                     jewelZones.Add(z);
                 }
                 z.Want = true;
