@@ -354,11 +354,13 @@ namespace PassiveTree.UI
         private void FillPathClassPanel(ClassTrees.Def d)
         {
             pathClassPanelFor = d.Key;
-            // Views are cleared and any earlier Circle destroyed, so refilling for another class
+            // Views are cleared and any earlier Circle and Ring destroyed, so refilling for another class
             // replaces the tree instead of adding a second one.
             pathClassViews.Clear();
             var oldART = pathClassBody.Find("Circle");
             if (oldART != null) Destroy(oldART.gameObject);
+            var oldRing = pathClassBody.Find("Ring");
+            if (oldRing != null) Destroy(oldRing.gameObject);
             var sub = Subclasses.Find(d.Key);
             bool closed = PathClassClosed(d);
             pathClassPanelTitle.text = sub?.Shown ?? d.Name;
@@ -401,8 +403,8 @@ namespace PassiveTree.UI
         {
             pathClassCollapsed = !pathClassCollapsed;
             LayoutPathClassPanel();
-            // The tooltip is hidden only on unfolding; folding leaves it to the hidden nodes.
-            if (!pathClassCollapsed) HideTooltipIfFree();
+            // The tooltip is hidden either way: on folding its node is hidden with the body.
+            HideTooltipIfFree();
         }
 
         /// <summary>Open or folded, the window keeps its place and its class — only its height changes.</summary>
