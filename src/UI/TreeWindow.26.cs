@@ -185,8 +185,8 @@ public partial class TreeWindow : MonoBehaviour, IWikiHost, IClassTreeHost
             new Vector2(+.92f,-.18f), };
         for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++)
         {
-            // Each pixel centre is mapped to centred coordinates, using PlatePortrait as the span.
-            var p = new Vector2((x + .5f) / PlatePortrait * 2 - 1, (y + .5f) / PlatePortrait * 2 - 1);
+            // Each pixel centre is mapped to centred coordinates, using the texture size as the span.
+            var p = new Vector2((x + .5f) / 64f * 2 - 1, (y + .5f) / 64f * 2 - 1);
             float d = 9f;                                // d = distance from the body outward (0 inside)
             // Distance to the wing polyline minus a half-width that tapers with |x|: .10 at the
             // centre, .03 at the tips, .065 at x = .5.
