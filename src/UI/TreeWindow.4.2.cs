@@ -235,6 +235,8 @@ namespace PassiveTree.UI
                 catch (Exception e)
                 {
                     Plugin.Log?.LogError("Окно дерева не собралось: " + e);
+                    buildFails++;
+                    lastFail = Time.realtimeSinceStartup;
                     Demolish();
                     return;
                 }

@@ -633,7 +633,7 @@ namespace PassiveTree.UI
                     return;
                 }
                 try { UiKit.FindFonts(); BuildCanvas(); built = true; }
-                catch (Exception e) { Plugin.Log?.LogError("Tree window failed to build: " + e); Demolish(); return; }
+                catch (Exception e) { Plugin.Log?.LogError("Tree window failed to build: " + e); buildFails++; lastFail = Time.realtimeSinceStartup; Demolish(); return; }
             }
             Bind(Progress.Current);
             Show(true);
