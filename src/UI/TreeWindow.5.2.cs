@@ -156,6 +156,8 @@ public partial class TreeWindow : MonoBehaviour
             // Same position as in BuildClassPlaque.
             classPlaque.anchoredPosition =
                 new Vector2(0f, PlaqueY + Pq(PlaqueDesignH) * 0.5f + Pq(44f) * 0.5f + Pq(8f));
+            // Same position as in BuildPlaque.
+            plaque.anchoredPosition = new Vector2(0f, PlaqueY);
             // The content may have fewer children than when docked, so the saved indices are
             // capped to the last valid index.
             var top = content.childCount - 1;
