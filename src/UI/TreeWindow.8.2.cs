@@ -181,9 +181,9 @@ namespace PassiveTree.UI
         string AttrDamageLine(Stat st)
         {
             float own = bound != null ? bound.Stats.Get(st) : 0f;
-            // The number is always formatted with the ru-RU culture, whatever the player's
-            // language. The decimal separator is therefore a comma, for example "0,40".
-            var cur = CultureInfo.GetCultureInfo("ru-RU");
+            // The number is always formatted with the invariant culture, whatever the player's
+            // language. The decimal separator is therefore a dot, for example "0.40".
+            var cur = CultureInfo.InvariantCulture;
             // The multiplier is 0.4 × (1 + AttrCoef × (points/100)^0.75), with negative points
             // clamped to zero. At 0 points it is 0.40. At 300 points the power term is 3^0.75 ≈
             // 2.28, so the text's claim of 1.00 at 300 holds only when AttrCoef ≈ 0.66.
