@@ -163,7 +163,7 @@ namespace PassiveTree.UI
         {
             // The same visibility rule the build loops use outside craft mode. Craft mode is not
             // checked here, because RevealChanged stops before calling this in craft mode.
-            bool Shown(Node u) => !HiddenEmpty(u) && !JewelReveal.Concealed(u); // mirrors the build loops above
+            bool Shown(Node u) => (u.Size != NodeSize.Centre || !Tree.FreeGates) && !HiddenEmpty(u) && !JewelReveal.Concealed(u); // mirrors the build loops above
             foreach (var id in ids)
             {
                 // A missing entry or a destroyed view, which Unity's null check reports as null,

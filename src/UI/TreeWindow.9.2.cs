@@ -194,7 +194,7 @@ namespace PassiveTree.UI
         /// </summary>
         private void RebuildNodes(HashSet<string> ids)
         {
-            bool Shown(Node q) => !HiddenEmpty(q) && !JewelReveal.Concealed(q);
+            bool Shown(Node q) => (q.Size != 0 || !Tree.FreeGates) && !HiddenEmpty(q) && !JewelReveal.Concealed(q);
             TreeWindow window = this;
             foreach (string id in ids)
             {
