@@ -231,6 +231,7 @@ namespace PassiveTree.UI
             c.Item3.color = CellNameHover; attrTip.gameObject.SetActive(true); attrTip.transform.SetAsLastSibling();
             // The icon is picked by cell position: 0 uses the strength icon, 1 dexterity, and any
             // other index intelligence.
+            attrTipIcon.gameObject.SetActive(true);
             attrTipIcon.sprite = UiKit.Attr(i == 0 ? "icon-strength" : (i == 1 ? "icon-dexterity" : "icon-intelligence"), AttrScale, pad: 4f);
             attrTipTitle.text = c.Item3.text;
             attrTipText.text = Wiki.Mark(AttrWorth(c.Item5));

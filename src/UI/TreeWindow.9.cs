@@ -231,7 +231,7 @@ namespace PassiveTree.UI
             var s = bound?.Stats;
             // A fixed culture keeps the multipliers formatted the same way whatever the player's
             // own locale.
-            var ru = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
+            var ru = System.Globalization.CultureInfo.InvariantCulture;
             string N(float v) => v.ToString("0.00", ru);
             // A null other asks for the weapon this attribute leads alone; Centre falls back to
             // 0.4 when there is no sheet or no such weapon.
@@ -368,6 +368,7 @@ namespace PassiveTree.UI
             c.name.color = CellNameHover;
             attrTip.gameObject.SetActive(true);
             attrTip.SetAsLastSibling();
+            attrTipIcon.gameObject.SetActive(true);
             attrTipIcon.sprite = AttrLook.TipIcon(StatText.Seen(c.st), AttrScale);
             attrTipTitle.text = c.name.text;
             var seen = StatText.Seen(c.st);
