@@ -184,9 +184,9 @@ namespace PassiveTree.UI
             if (mesh != null)
             {
                 mesh.Items.Clear();
-                // In a preview every curve gets the same state, 0 when locked and 1 otherwise, in
+                // In a preview every curve gets the same state, 0 when locked and 2 otherwise, in
                 // white.
-                foreach (var (pts, _, _) in paths) mesh.Items.Add((pts, locked ? 0 : 1, Color.white));
+                foreach (var (pts, _, _) in paths) mesh.Items.Add((pts, locked ? 0 : 2, Color.white));
                 // Marking the vertices dirty makes the mesh rebuild from the new Items.
                 mesh.SetVerticesDirty();
             }
