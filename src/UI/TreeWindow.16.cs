@@ -796,10 +796,12 @@ namespace PassiveTree.UI
                 return;
             }
             // The local held set is replaced only when its contents differ from the progress data.
-            bool takenChanged = Craft != null && !craftTaken.SetEquals(Craft.Taken);
+            // Unknown and anchor ids are left out of the comparison, as in RestoreCraftTaken.
+            var saved = Craft == null ? null : new HashSet<string>(Craft.Taken.Where(id => CraftTree.Nodes.TryGetValue(id, out var n) && !IsAnchor(n)));
+            bool takenChanged = saved != null && !craftTaken.SetEquals(saved);
             if (takenChanged) {
                 craftTaken.Clear();
-                craftTaken.UnionWith(Craft.Taken);
+                craftTaken.UnionWith(saved);
             }
 
             // Points read the live count (committed − pending + refund).

@@ -225,11 +225,16 @@ namespace PassiveTree.UI
             if (craftFog == null || craftBuilding) return;
             // The saved set of taken nodes changed outside a click. The local copy is resynced
             // before redrawing.
-            bool poof = Craft != null && !craftTaken.SetEquals(Craft.Taken);
+            // Anchor nodes and ids not in the tree are left out of the comparison, as in
+            // RestoreCraftTaken.
+            CraftProgress craft = Craft;
+            HashSet<string> saved = craft == null ? null : new HashSet<string>(craft.Taken.Where(
+                id => CraftTree.Nodes.TryGetValue(id, out CraftTree.CNode n) && !IsAnchor(n)));
+            bool poof = saved != null && !craftTaken.SetEquals(saved);
             if (poof)
             {
                 craftTaken.Clear();
-                craftTaken.UnionWith(Craft.Taken);
+                craftTaken.UnionWith(saved);
             }
             if (poof || craftLastPoints != CraftPointsLeft) RefreshCraftState();
         }
