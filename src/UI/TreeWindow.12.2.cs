@@ -238,7 +238,7 @@ namespace PassiveTree.UI {
         {
             float pad = S(40f); float w = TipW - pad * 2f; float divY = 44.8f;
             // Title is centred on its band.
-            float titleH = tipTitle.GetPreferredValues(tipTitle.text, 364.8f, 0f).y;
+            float titleH = tipTitle.GetPreferredValues(tipTitle.text, 364.8f - S(24f), 0f).y;
             // The title is centred in a band of height divY that starts 5.6 down. For titleH 24 it
             // sits at -(5.6 + 10.4) = -16.
             Place(tipTitle.rectTransform, 240f, -(5.6f + (divY - titleH) / 2f), 364.8f - S(24f), titleH, new Vector2(0.5f, 1f));

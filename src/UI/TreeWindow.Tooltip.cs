@@ -389,7 +389,7 @@ namespace PassiveTree.UI
             float titleFont = 44.8f;
             // Measure the title so it can grow taller on its own (two-line names)
             // and so clamping uses the real text height even when it is short.
-            float titleTextH = tipTitle.GetPreferredValues(tipTitle.text, 364.8f, 0f).y;
+            float titleTextH = tipTitle.GetPreferredValues(tipTitle.text, 364.8f - S(24f), 0f).y;
             // Centres the measured title inside the 44.8 title band: a 30-high title sits at -(5.6
             // + 7.4) = -13, while a 90-high two-line title gives -(5.6 - 22.6) = +17 and rises
             // into the band above.
