@@ -629,7 +629,7 @@ namespace PassiveTree.UI
             // The rack art applies only while no option is picked, and the name prefixes are
             // matched ordinally, including the trailing space.
             if (sn.IsMastery && art < 0
-                && (n.Prof == "armorer" || (n.Name ?? "").StartsWith("Tanner ", System.StringComparison.Ordinal)
+                && (n.Prof == "armorer" || n.Prof == "tanner" || (n.Name ?? "").StartsWith("Tanner ", System.StringComparison.Ordinal)
                     || (n.Name ?? "").StartsWith("Armorer ", System.StringComparison.Ordinal)))
                 return CraftNodeArt.Get("craft-mastery-armorer-tanner-s-rack");
             // Otherwise the key comes from the node and its option index.

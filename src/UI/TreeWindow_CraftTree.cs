@@ -137,7 +137,7 @@ namespace PassiveTree.UI
             if (model == null) return CraftNodeArt.Get(n.Icon);
             // Armorer and tanner masteries with no choice made share one rack art. This covers
             // nodes matched either by profession or by name prefix.
-            if (model.IsMastery && choice < 0 && (n.Prof == "armorer" || (n.Name ?? "").StartsWith("Tanner ") || (n.Name ?? "").StartsWith("Armorer ")))
+            if (model.IsMastery && choice < 0 && (n.Prof == "armorer" || n.Prof == "tanner" || (n.Name ?? "").StartsWith("Tanner ") || (n.Name ?? "").StartsWith("Armorer ")))
                 return CraftNodeArt.Get("craft-mastery-armorer-tanner-s-rack");
             return CraftNodeArt.Get(CraftNodeArt.NodeKey(model, choice));
         }
