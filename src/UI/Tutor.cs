@@ -67,7 +67,7 @@ namespace PassiveTree.UI {
 
     /// <summary>
     /// Passed by value on every Show; only Targets is required, and Anchor and Point fall back to
-    /// Targets[0].
+    /// the first target still alive.
     /// </summary>
     public struct Spot {
       /// <summary>An ordered set of things to point at; each gets its own mark.</summary>
@@ -414,12 +414,12 @@ namespace PassiveTree.UI {
 
         // the banner, clamped into the view so it never walks off a monitor
         float bw = Mathf.Min(420f, layer.rect.width * .4f);
-        // measure against the text's inner width (12px inset each side)
-        var pv = text.GetPreferredValues(s.Words, bw - 24, 0);
+        // measure against the text's inner width (2px rim plus 12px inset each side)
+        var pv = text.GetPreferredValues(s.Words, bw - 28, 0);
         // A 100-pixel text measure gives 128, which is raised to the 180 minimum.
         var width = Mathf.Clamp(pv.x + 28, 180, bw);
         plate.sizeDelta = new Vector2(width, pv.y + 20);
-        var b0 = Bounds(s.Anchor ? s.Anchor : s.Targets[0]);
+        var b0 = Bounds(s.Anchor ? s.Anchor : First(s.Targets));
         // The banner's near edge sits 50 pixels beyond the anchor's top or bottom.
         Vector2 p = new Vector2(b0.center.x, s.Above ? b0.yMax + 50 + plate.sizeDelta.y / 2 : b0.yMin - 50 - plate.sizeDelta.y / 2);
         // Clamped before the slide offset, so the entrance may start up to 16 pixels past the
@@ -431,7 +431,7 @@ namespace PassiveTree.UI {
         plateFade.alpha = e;
 
         // The arrowhead points AT the thing to use, bobbing off its edge on the banner's side.
-        var bq = Bounds(s.Point ? s.Point : s.Targets[0]);
+        var bq = Bounds(s.Point ? s.Point : First(s.Targets));
         float wave = 6 * Mathf.Sin(now * 6);
         arrow.localRotation = Quaternion.Euler(0, 0, s.Above ? 0 : 180);
         // The tip sits 26 pixels off the target's edge, swaying by up to 6 pixels.
@@ -455,6 +455,12 @@ namespace PassiveTree.UI {
       /// Cubic ease-out, 1 - (1 - t)^3, mapping 0 to 0 and 1 to 1.
       /// </summary>
       static float Ease(float t) { t = 1 - t; return 1 - t * t * t; }
+
+      /// <summary>The first target still alive, or the layer itself when none is.</summary>
+      RectTransform First(IList<RectTransform> ts) {
+        foreach (var t in ts) if (t) return t;
+        return layer;
+      }
 
       /// <summary>One focus pane; hidden when there is nothing to shade.</summary>
       void Pane(Image im, float ax, float ay, float bx, float by, bool any, float a) {
