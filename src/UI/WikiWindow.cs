@@ -667,6 +667,7 @@ namespace PassiveTree.UI
             if (row.Depth == 1 && Array.IndexOf(row.Sec.Keys, key) < 0) return false;
             if (row.Depth == 0 && !Contains(row.Sec, key)) return false;
             row.Open = true;
+            Paint(row);
             EnsureKids(row);
             foreach (var k in row.Kids)
                 if (Open(k, key, ref found)) break;
