@@ -37,6 +37,9 @@ public static class VanillaLook
         // cleared and rebuilt from the new scene's prefabs.
         if (builtIn != ZNetScene.instance)
         {
+            foreach (GameObject old in pictures.Values)
+                if (old != null)
+                    Object.Destroy(old);
             pictures.Clear();
             builtIn = ZNetScene.instance;
         }
@@ -235,6 +238,20 @@ public static class VanillaLook
     private static readonly string[] colourProps = { "_TintColor", "_Color", "_BaseColor", "_EmissionColor" };
 
     /// <summary>
+    /// Added by Recolour. It destroys the per-instance materials along with the object.
+    /// </summary>
+    private sealed class MaterialOwner : UnityEngine.MonoBehaviour
+    {
+        public readonly List<Material> owned = new List<Material>();
+        private void OnDestroy()
+        {
+            foreach (Material m in owned)
+                if (m != null)
+                    UnityEngine.Object.Destroy(m);
+        }
+    }
+
+    /// <summary>
     /// Added by Cut. It waits until the emit time, acts once, and removes the whole object after
     /// the tail.
     /// </summary>
@@ -319,9 +336,12 @@ public static class VanillaLook
                 // get per-instance materials from renderer.materials, which are edited and
                 // assigned back.
                 Material[] materials = renderer.materials;
+                MaterialOwner owner = go.GetComponent<MaterialOwner>() ?? go.AddComponent<MaterialOwner>();
                 foreach (Material m in materials)
                     if (m != null)
                     {
+                        if (!owner.owned.Contains(m))
+                            owner.owned.Add(m);
                         Ramp(m, c);
                         foreach (string prop in colourProps)
                             if (m.HasProperty(prop)) m.SetColor(prop, Hue(m.GetColor(prop), c));
