@@ -17,12 +17,12 @@ namespace PassiveTree
             // Any null input credits nothing.
             if (target == null || hit == null || s == null) { return; }
 
-            if (CriticalHits.SourceOf(hit) == HitSource.Attack && !Combat.Echo.Is(hit))
+            if (CriticalHits.SourceOf(hit) == HitSource.Attack && !Combat.Echo.Is(hit) && !CriticalHits.IsAlternative(hit))
             {
                 Events.Mark(Trigger.PrimaryAttackHit);
                 EventGains.Fire(Trigger.PrimaryAttackHit, s);
-                // Only a plain attack hit that is not an echo counts. If it is also not
-                // alternative, Glancing is spent on it.
+                // Only a plain attack hit that is neither an echo nor alternative counts,
+                // and Glancing is spent on it.
                 if (!CriticalHits.IsAlternative(hit)) { Glancing.Spend(hit); }
             }
 
