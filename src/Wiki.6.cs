@@ -13,7 +13,7 @@ namespace PassiveTree
         /// name in the definition. <see cref="Live"/> reads the braces as they stand that instant.
         /// </summary>
         private static readonly System.Text.RegularExpressions.Regex liveRx =
-            new System.Text.RegularExpressions.Regex(@"\{([a-z][a-z0-9.+*/()~-]*)\}");
+            new System.Text.RegularExpressions.Regex(@"\{([a-z][A-Za-z0-9.+*/()~-]*)\}");
 
         /// <summary>
         /// A small computation brace: braces holding an expression in numbers, +, -, *, / and
