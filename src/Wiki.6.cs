@@ -419,14 +419,6 @@ namespace PassiveTree
                     }
                 }
             }
-            // Titles are added a second time, and each overwrites the map, so a title shared by
-            // several terms resolves to the last of them.
-            foreach (Term t in Terms)
-                if (!string.IsNullOrEmpty(t.Title))
-                {
-                    words.Add(t.Title);
-                    srcByForm[t.Title.ToLowerInvariant()] = t;
-                }
             // Longest first, for the same reason as in Prepare.
             words.Sort((a, b) => b.Length.CompareTo(a.Length));
             var parts = new List<string>();

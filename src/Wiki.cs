@@ -321,9 +321,6 @@ namespace PassiveTree
                 if (!string.IsNullOrEmpty(t.Title) && !srcByForm.ContainsKey(t.Title.ToLowerInvariant()))
                 { forms.Add(t.Title); srcByForm[t.Title.ToLowerInvariant()] = t; }
             }
-            foreach (Term t in Terms)
-                if (!string.IsNullOrEmpty(t.Title))
-                { forms.Add(t.Title); srcByForm[t.Title.ToLowerInvariant()] = t; }
             // Longest first, because the alternation is tried left to right: "exactly one wending
             // fee" must be tried before "wending fee" where both start at the same place.
             forms.Sort((a, b) => b.Length.CompareTo(a.Length));
