@@ -273,9 +273,9 @@ namespace PassiveTree
                             if (cd == null) continue;
                             foreach (Heightmap.Biome b in Biomes.Keys)
                             {
-                                // A spawner's biome is matched with equality, so a spawner flagged
-                                // for several biomes adds nothing to any of them.
-                                if (s.m_biome != b) continue;
+                                // A spawner's biome is matched as a flag set, so a spawner flagged
+                                // for several biomes adds to each of them.
+                                if ((s.m_biome & b) == 0) continue;
                                 foreach (CharacterDrop.Drop d in cd.m_drops)
                                     if (d != null && !Later(d.m_prefab, b))
                                         Add(pools[b], d.m_prefab, d.m_amountMin, d.m_amountMax, d.m_chance * AutoShare, s.m_requiredGlobalKey);

@@ -96,7 +96,7 @@ namespace PassiveTree.Encounters.Mirror
                         if (l == null) continue;
                         foreach (var s in l.m_spawners)
                         {
-                            if (s == null || !s.m_enabled || s.m_prefab == null || s.m_biome != b) continue;
+                            if (s == null || !s.m_enabled || s.m_prefab == null || (s.m_biome & b) == 0) continue;
                             // A spawner that needs a global key counts only while that key is set.
                             // With no ZoneSystem such a spawner is skipped.
                             if (!string.IsNullOrEmpty(s.m_requiredGlobalKey) && (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(s.m_requiredGlobalKey))) continue;
