@@ -82,7 +82,7 @@ public static partial class XpSources
     {
         // A blow with no skill and neither fire nor spirit leaves the record untouched.
         if (sk == Skills.SkillType.None && !fire && !spirit) return;
-        if (!lastSkill.ContainsKey(id)) skillOrder.Enqueue(id);
+        if (!lastSkill.ContainsKey(id) && !lastFire.Contains(id) && !lastSpirit.Contains(id)) skillOrder.Enqueue(id);
         if (sk != Skills.SkillType.None) lastSkill[id] = sk;
         // The skill survives a later blow that has none, but fire and spirit always follow the
         // latest blow. A fire hit followed by a plain hit clears the fire mark.
@@ -731,7 +731,7 @@ public static partial class XpSources
             // within ten seconds, the same window NoteHit keeps entries for. A kill credited to
             // the local player is not paid on this path.
             if (credited != Player.m_localPlayer && XpSources.recentHits.TryGetValue(__instance.GetZDOID(), out var at) && Time.time - at < 10f)
-            { XpSources.Award(__instance, __instance.m_lastHit); return; }
+            { XpSources.Award(__instance, false, false, null); return; }
 
             // An uncredited kill whose last attacker was a minion pays the ally share.
             if (credited == null) { var by = __instance.m_lastHit?.GetAttacker(); if (by != null && CreatureTags.Minion(by)) XpSources.AllyKill(__instance); }
