@@ -218,11 +218,11 @@ public class RarityLook : MonoBehaviour
         var sb = new System.Text.StringBuilder();
         sb.Append("бандл: ").Append(Bundles.Loaded != null ? "загружен" : "НЕ загружен");
         sb.Append("; в нём: ").Append(Bundles.Names().Length).Append(" ассетов");
-        // The report triggers the same one-time shader lookup as Shell, so running it first does
-        // not cause a second lookup later.
-        if (!asked) { shader = Bundles.Shader(ShaderPath, "PoV/RarityShell"); asked = true; }
-        sb.Append("\nшейдер: ").Append(shader != null ? shader.name : "<нет>");
-        if (shader != null) sb.Append(", поддержан: ").Append(shader.isSupported ? "да" : "НЕТ").Append(", проходов: ").Append(shader.passCount);
+        // Before Shell has run, the report looks the shader up for itself and leaves the one-time
+        // lookup and its support check to Shell.
+        var seen = asked ? shader : Bundles.Shader(ShaderPath, "PoV/RarityShell");
+        sb.Append("\nшейдер: ").Append(seen != null ? seen.name : "<нет>");
+        if (seen != null) sb.Append(", поддержан: ").Append(seen.isSupported ? "да" : "НЕТ").Append(", проходов: ").Append(seen.passCount);
         sb.Append("\nдорога: ").Append(plain ? "запасная (аддитивный по раздутому мешу)" : "своя");
         // This local parts hides the instance field; inside the loop, l.parts means the instance
         // list.
