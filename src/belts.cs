@@ -392,7 +392,7 @@ public static class Belts
                 existing.m_repairStation = station;
                 // Repeat calls only reset station and level, and the resource list keeps its first
                 // values.
-                existing.m_minStationLevel = 1;
+                existing.m_minStationLevel = k.Station;
                 return;
             }
         }
@@ -427,7 +427,7 @@ public static class Belts
         recipe.m_enabled = true;
         recipe.m_craftingStation = station;
         recipe.m_repairStation = station;
-        recipe.m_minStationLevel = 1;
+        recipe.m_minStationLevel = k.Station;
         recipe.m_resources = reqs.ToArray();
         Content.Recipe(recipe);
     }
