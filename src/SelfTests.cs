@@ -77,7 +77,7 @@ namespace PassiveTree
                         }
                         else
                         {
-                            // Stands beside the pit, half its z size plus ArenaFlat out along
+                            // Stands beside the pit, half its x size plus ArenaFlat out along
                             // Right, before dropping the player below the pit's centre.
                             Move(p, HFloor(at + sf.trap.d.Right * (sf.trap.d.Size.x / 2 + ArenaFlat)) + Vector3.up * 0.3f); HLook(p, at); yield return W(0.6f);
                             yield return Shot("hallstraps-pit-rim", 0.05f);
