@@ -1,5 +1,5 @@
 /*
- * FanPace1210Step, moved out of SelfTest.243.cs: the fan pace test of the knife fan gem. Its
+ * FanPace1210Step, moved out of SelfTest.F18AltarToFanCount1211.cs: the fan pace test of the knife fan gem. Its
  * measuring kit (Plug, Use, Trace, LearnLive and their counters) stands in no file.
  */
 using System.Collections;

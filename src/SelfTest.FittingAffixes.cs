@@ -1,5 +1,5 @@
 /*
- * AffixScope's FittingAffixes, moved out of SelfTest.152.cs: it counts the catalog affixes that can
+ * AffixScope's FittingAffixes, moved out of SelfTest.GemScopes.cs: it counts the catalog affixes that can
  * roll on an item at the given levels, filtered by the predicate itu, which stands in no file.
  */
 using System.Linq;

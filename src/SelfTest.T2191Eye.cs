@@ -1,8 +1,8 @@
 /*
- * T2191Eye, moved out of SelfTest.479.cs: a socketed Eye Between Worlds opens a tree portal, and
+ * T2191Eye, moved out of SelfTest.T2185.cs: a socketed Eye Between Worlds opens a tree portal, and
  * what is bought through it must hold through the save, Load and the connectivity pass. Its checks
  * Traveling(ref pr, target) and Describe(ref pr) stand in no file, and its road EyeRoadTo stands only
- * in SelfTest.101.cs (out).
+ * in SelfTest.TasksItems.cs (out).
  */
 using System;
 using System.Linq;

@@ -15,7 +15,7 @@ public class SelfTestMends49Tests
 {
     private const BindingFlags Any = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-    // SelfTest.350.2.cs: the telegraph step (Tg) puts god mode back as it found it.
+    // SelfTest.OldTelegraph1021.cs: the telegraph step (Tg) puts god mode back as it found it.
     [Fact]
     public void TelegraphStepEndsGodMode()
     {
@@ -26,7 +26,7 @@ public class SelfTestMends49Tests
         Assert.False(SelfTestChecksTests.GodMode(), "god mode stayed on after tg");
     }
 
-    // SelfTest.376.cs: with no greydwarf to spawn, PaleFlame1206Step still prints its summary and errors.
+    // SelfTest.PaleFlame1206.cs: with no greydwarf to spawn, PaleFlame1206Step still prints its summary and errors.
     [Fact]
     public void PaleFlame1206WithoutAFoeStillReports()
     {
@@ -35,7 +35,7 @@ public class SelfTestMends49Tests
         Assert.Contains("errors: ", report);
     }
 
-    // SelfTest.463.cs: the shipped catalogue lacks some of the enchantment rows the step lists; it
+    // SelfTest.T0Enchants.cs: the shipped catalogue lacks some of the enchantment rows the step lists; it
     // still prints its summary and errors instead of throwing.
     [Fact]
     public void T0EnchantsWithMissingRowsStillReports()
@@ -45,7 +45,7 @@ public class SelfTestMends49Tests
         Assert.Contains("errors: ", report);
     }
 
-    // SelfTest.456.cs: without the added-slash and added-pierce entries, StaffAdds1204Step still
+    // SelfTest.StaffAdds1204.cs: without the added-slash and added-pierce entries, StaffAdds1204Step still
     // prints its summary and errors.
     [Fact]
     public void StaffAddsWithoutTheAddedEntriesStillReports()
@@ -53,21 +53,21 @@ public class SelfTestMends49Tests
         Assert.Contains("staffadds1204: 1 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:staffadds1204"));
     }
 
-    // SelfTest.448.cs: the spell casters step stopped inside its try gives the player back out of god mode.
+    // SelfTest.SpellCasters1206.cs: the spell casters step stopped inside its try gives the player back out of god mode.
     [Fact]
     public void StoppedSpellCastersStepSwitchesGodModeOffAgain()
     {
         Assert.False(SelfTestMendsTests.GodAfterStopped("SpellCasters1206Step", 2), "the player is still in god mode after the spell casters step");
     }
 
-    // SelfTest.429.cs: the Retort fire phase ended inside its try switches god mode off, not on again.
+    // SelfTest.SgRetort.cs: the Retort fire phase ended inside its try switches god mode off, not on again.
     [Fact]
     public void StoppedRetortFirePhaseSwitchesGodModeOff()
     {
         Assert.False(SelfTestMendsTests.GodAfterStopped("SgRetort", 3), "the player is still in god mode after the Retort fire phase");
     }
 
-    // SelfTest.491.cs: the telegraph step gives the player back out of the god mode it switched on.
+    // SelfTest.Telegraph1021.cs: the telegraph step gives the player back out of the god mode it switched on.
     [Fact]
     public void Telegraph1021EndsGodMode()
     {
@@ -78,7 +78,7 @@ public class SelfTestMends49Tests
         Assert.False(SelfTestChecksTests.GodMode(), "god mode stayed on after telegraph1021");
     }
 
-    // SelfTest.499.cs: without a world map the dowsing step reports instead of throwing, and lets
+    // SelfTest.TmapDowse1208.cs: without a world map the dowsing step reports instead of throwing, and lets
     // the camera shake follow the game's setting again.
     [Fact]
     public void TmapDowse1208WithoutAWorldMapStillReports()
@@ -101,7 +101,7 @@ public class SelfTestMends49Tests
         }
     }
 
-    // SelfTest.503.cs: with no Totemic greydwarf to spawn, Totems1205Step still logs its verdict
+    // SelfTest.Totems1205.cs: with no Totemic greydwarf to spawn, Totems1205Step still logs its verdict
     // and errors.
     [Fact]
     public void Totems1205WithoutAGreydwarfStillReports()
@@ -117,7 +117,7 @@ public class SelfTestMends49Tests
         yield break;
     }
 
-    // SelfTest.71.cs: a step that turns the combat lock off and ends has it turned back on by Safe.
+    // SelfTest.MirrorEventToAzurite.cs: a step that turns the combat lock off and ends has it turned back on by Safe.
     [Fact]
     public void SafeTurnsTheCombatLockBackOnAfterAStep()
     {
@@ -131,7 +131,7 @@ public class SelfTestMends49Tests
         finally { LockOff.SetValue(null, false); }
     }
 
-    // SelfTest.90.cs: with no siege hammer to give, SiegeHammer1104Step still prints its summary and errors.
+    // SelfTest.ShroudToSigils.cs: with no siege hammer to give, SiegeHammer1104Step still prints its summary and errors.
     [Fact]
     public void SiegeHammer1104WithoutAHammerStillReports()
     {
@@ -151,7 +151,7 @@ public class SelfTestMends49Tests
         Assert.Contains("errors: ", report);
     }
 
-    // SelfTest.502.cs (built twin of SelfTest.356.2.cs): with the equipment system off there is no
+    // SelfTest.ToolBarAndTools1029.cs (built twin of SelfTest.OldToolbarToTools1029.cs): with the equipment system off there is no
     // equipment window; the toolbar step reports it and still hides the inventory it opened.
     [Fact]
     public void ToolBarWithoutAnEquipmentWindowHidesTheInventory()
@@ -216,7 +216,7 @@ public class SelfTestMends49Tests
         }
     }
 
-    // SelfTest.271.2.cs (twin of SelfTest.383.cs): the pick timing step removes the pickables it
+    // SelfTest.Points1024Body.cs (twin of SelfTest.PickPerfAndPoints1024.cs): the pick timing step removes the pickables it
     // spawned instead of leaving them in the world.
     [Fact]
     public void PickTimingLeavesNoSpawnedPickables()
@@ -240,7 +240,7 @@ public class SelfTestMends49Tests
         }
     }
 
-    // SelfTest.23.2.cs (twin of SelfTest.38.cs): the map bosses step takes its fake gate out of the
+    // SelfTest.MapBosses.cs (twin of SelfTest.OldMapBosses.cs): the map bosses step takes its fake gate out of the
     // shared test gates again.
     [Fact]
     public void MapBossesRemovesItsFakeGate()
@@ -256,7 +256,7 @@ public class SelfTestMends49Tests
         finally { gates.Remove(gate); }
     }
 
-    // SelfTest.72.2.cs (built twin of SelfTest.99.cs): with no Greydwarf to spawn, T2179Step still
+    // SelfTest.T1291ToTasks1017.cs (built twin of SelfTest.OldT1291ToTasks1017.cs): with no Greydwarf to spawn, T2179Step still
     // prints its summary and stops the error capture.
     [Fact]
     public void T2179WithoutAGreydwarfStillReports()
@@ -264,7 +264,7 @@ public class SelfTestMends49Tests
         Assert.Contains("t2179: 1 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:t2179"));
     }
 
-    // SelfTest.37.2.cs (built twin of SelfTest.Harvest.cs): an item record in the zone that holds
+    // SelfTest.HallsPartyScaling.cs (built twin of SelfTest.Harvest.cs): an item record in the zone that holds
     // the +140 m edge of the slot's square is counted too.
     [Fact]
     public void HallsItemCountReachesTheFarEdgeZone()

@@ -39,7 +39,7 @@ public class SelfTestMendsTests
         }
     }
 
-    // SelfTest.130.cs: the probe's own patch classes are nested in DupProbe, so their frames are
+    // SelfTest.MenuDriver.cs: the probe's own patch classes are nested in DupProbe, so their frames are
     // left out of the recorded stack.
     [Fact]
     public void DamageProbeStackLeavesOutItsOwnPatchFrames()
@@ -48,7 +48,7 @@ public class SelfTestMendsTests
         Assert.DoesNotContain("Prefix", stack);
     }
 
-    // SelfTest.130.cs: a hit started from a SelfTest coroutine leaves its MoveNext frame out.
+    // SelfTest.MenuDriver.cs: a hit started from a SelfTest coroutine leaves its MoveNext frame out.
     [Fact]
     public void DamageProbeStackLeavesOutSelfTestCoroutineFrames()
     {
@@ -57,7 +57,7 @@ public class SelfTestMendsTests
         Assert.DoesNotContain("<Kill>", stack);
     }
 
-    // SelfTest.124.cs: a key reading that came in after the start ends the wait at once.
+    // SelfTest.CreatureFixtures.cs: a key reading that came in after the start ends the wait at once.
     [Fact]
     public void KeyWaitEndsOnAReadingNewerThanItsStart()
     {
@@ -73,21 +73,21 @@ public class SelfTestMendsTests
         finally { MirrorRoom.KeyRead = was; }
     }
 
-    // SelfTest.192.cs: with no staff to give, Borrowed1206Step still prints its summary and errors.
+    // SelfTest.Bombs1020ToBossJewels1020.cs: with no staff to give, Borrowed1206Step still prints its summary and errors.
     [Fact]
     public void Borrowed1206WithoutAStaffStillReports()
     {
         Assert.Contains("borrowed1206: 1 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:borrowed1206"));
     }
 
-    // SelfTest.201.cs: with no buckler to give, Bulwark1208Step still prints its summary and errors.
+    // SelfTest.BuildLossToBulwark1208.cs: with no buckler to give, Bulwark1208Step still prints its summary and errors.
     [Fact]
     public void Bulwark1208WithoutABucklerStillReports()
     {
         Assert.Contains("bulwark1208: 1 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:bulwark1208"));
     }
 
-    // SelfTest.219.cs: when the crossbow affixes do not load, the step still prints its summary and errors.
+    // SelfTest.CraftShotsToCrossbowAffixes535.cs: when the crossbow affixes do not load, the step still prints its summary and errors.
     [Fact]
     public void CrossbowAffixesThatDoNotLoadStillReport()
     {
@@ -96,7 +96,7 @@ public class SelfTestMendsTests
         Assert.Contains("errors: ", report);
     }
 
-    // SelfTest.256.2.cs: NetAscJotun without a second client leaves early and turns its god mode off.
+    // SelfTest.NetAscJotunToNetAscWarden.cs: NetAscJotun without a second client leaves early and turns its god mode off.
     [Fact]
     public void NetAscJotunWithoutAHelperEndsGodMode()
     {
@@ -148,21 +148,21 @@ public class SelfTestMendsTests
         }
     }
 
-    // SelfTest.318.2.cs: a soak run stopped early gives the player back out of god mode.
+    // SelfTest.SoakRun.cs: a soak run stopped early gives the player back out of god mode.
     [Fact]
     public void StoppedSoakRunSwitchesGodModeOffAgain()
     {
         Assert.False(GodAfterStopped("SoakRun"), "the player is still in god mode after the soak");
     }
 
-    // SelfTest.443.cs (twin of SelfTest.318.2.cs): the same for the soak step.
+    // SelfTest.Soak.cs (twin of SelfTest.SoakRun.cs): the same for the soak step.
     [Fact]
     public void StoppedSoakStepSwitchesGodModeOffAgain()
     {
         Assert.False(GodAfterStopped("SoakStep"), "the player is still in god mode after the soak");
     }
 
-    // SelfTest.240.cs: the evasion step ended inside its try gives the player back out of god mode.
+    // SelfTest.Evasion534.cs: the evasion step ended inside its try gives the player back out of god mode.
     [Fact]
     public void StoppedEvasionStepSwitchesGodModeOffAgain()
     {

@@ -31,7 +31,7 @@ namespace PassiveTree
         // Minutes that count towards the soak trend: with hooks timed, only those before 360 s.
         static bool InTrend(SoakMinute m, int i) => !deepMine || i * 60f < 360f;
 
-        // From SelfTest.67.cs (out for good for its other steps): the anvil step MirrorFacetStep yields.
+        // From SelfTest.MirrorVowCardsToMirrorJewel2.cs (out for good for its other steps): the anvil step MirrorFacetStep yields.
         /// <summary>
         /// Spawns a station two metres ahead of the player, facing back at them, and drives
         /// InventoryGui through its own selection and drag entry points. After each action it
@@ -127,7 +127,7 @@ namespace PassiveTree
             }
         }
 
-        // From SelfTest.77.2.cs (out for good for its other steps): a step of Triage1104bStep.
+        // From SelfTest.OldTriage.cs (out for good for its other steps): a step of Triage1104bStep.
         private static IEnumerator T1787Ring(Player p)
         {
             GameObject ringPf = ObjectDB.instance.m_items.FirstOrDefault(g =>
@@ -159,7 +159,7 @@ namespace PassiveTree
             State.Clear(p, Slot.Ring0); yield return W(0.2f); inv.RemoveItem(ring);
         }
 
-        // From SelfTest.66.2.cs (out for good: SgTips): the boar and hit the sigil steps (SgMechanics, SgRetort) use.
+        // From SelfTest.OldSigils.cs (out for good: SgTips): the boar and hit the sigil steps (SgMechanics, SgRetort) use.
         private static Character SgBoar(Player p, float ahead, float side = 0f, float hp = 10000f) =>
             RaMob("Boar", p.transform.position + Fw(p) * ahead + p.transform.right * side, hp);
         private static HitData SgHit(Player p, Character target, float slash, Skills.SkillType skill = Skills.SkillType.Swords)

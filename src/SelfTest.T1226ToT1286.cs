@@ -68,7 +68,7 @@ public static partial class SelfTest
 
     // ---------------------------------------------------------------------------- t1226
 
-    // T1226's check tally (lost; written from its calls, its line as SelfTest.71.2.cs's copy of the step writes it).
+    // T1226's check tally (lost; written from its calls, its line as SelfTest.T1221ChargeToT1286.cs's copy of the step writes it).
     sealed class St
     {
         public int Bad;

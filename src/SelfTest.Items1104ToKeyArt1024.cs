@@ -1,4 +1,4 @@
-//pov-selftest.patch.cs
+//SelfTest.Items1104ToKeyArt1024.cs
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;

@@ -20,7 +20,7 @@ namespace PassiveTree
         // The distance between two points.
         static float Dist(Vector3 a, Vector3 b) => Vector3.Distance(a, b);
 
-        // The elemental part of the last hit seen by ResistProbe (SelfTest.83.cs).
+        // The elemental part of the last hit seen by ResistProbe (SelfTest.RcStats1204ToRenounce1203.cs).
         static float probed;
 
         /// The open shop's rows as text, name and price each, so two openings can be compared.

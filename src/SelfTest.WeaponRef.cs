@@ -95,7 +95,7 @@ namespace PassiveTree
         private static float CombatTotal(HitData.DamageTypes d) =>
             d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
 
-        // A CSV figure: at most two decimals in the given culture (the form SelfTest.79.2.cs's copy of the step writes).
+        // A CSV figure: at most two decimals in the given culture (the form SelfTest.WeaponRefToWiki1109.cs's copy of the step writes).
         private static string juf(float v, IFormatProvider inv) => v.ToString("0.##", inv);
 
         // one csv holding every weapon and shield: damage table, per-level damages,

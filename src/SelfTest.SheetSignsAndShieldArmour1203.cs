@@ -80,7 +80,7 @@ namespace PassiveTree {
             string reduced = jme("stat.fmt.reduced", "{0} reduced {1}");
             string increased = jme("stat.fmt.increased", "{0} increased {1}");
             // One figure row: its label carries the word (with none, neither phrase) and its value the number
-            // (lost; written from its calls and SelfTest.127.cs's decompiled form).
+            // (lost; written from its calls and SelfTest.FixtureReaders.cs's decompiled form).
             void jmi(string name, string id, string word, string number, ref int bad) {
                 string label = view.RowLabel(id), value = view.RowValue(id);
                 string tip = (label ?? "").ToLowerInvariant();
