@@ -273,7 +273,7 @@ public class Mends51Tests
         }
     }
 
-    // src/Selnotix/Api/Grant.cs (twin of Api.2.cs): a character that loads with no class and then picks one never raised ClassChanged.
+    // src/Selnotix/Api/Grant.cs (twin of Grant.OldCraftingToEvents.cs): a character that loads with no class and then picks one never raised ClassChanged.
     [Fact]
     public void ClassChangedFiresWhenAClasslessCharacterPicksOne()
     {
