@@ -125,7 +125,7 @@ public class Mends51Tests
         page.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == "Label" && t.text == label)
             .transform.parent.GetComponentInChildren<UnityEngine.UI.Button>(true).transform;
 
-    // UI/SettingsWindow.2.cs: the Tree window page's reset left the shown build colours and the
+    // UI/SettingsWindow.BuildPages.cs: the Tree window page's reset left the shown build colours and the
     // colour vision as the player had chosen them (choice rows add no reset of their own).
     [Fact]
     public void TreeWindowPageResetRestoresTheColourChoices()
@@ -155,7 +155,7 @@ public class Mends51Tests
         }
     }
 
-    // UI/SettingsWindow.5.cs: a second hotkey button clicked while the first listens left the first
+    // UI/SettingsWindow.Creatures.cs: a second hotkey button clicked while the first listens left the first
     // row stuck on "press a key…" for good.
     [Fact]
     public void SecondHotkeyClickGivesTheFirstRowItsKeyBack()
@@ -193,7 +193,7 @@ public class Mends51Tests
         Assert.False(TreeWindow.IsOpen);
     }
 
-    // UI/TreeWindow.24.cs: refilling the class window for another class left the old Ring behind, one more each refill.
+    // UI/TreeWindow.PathClasses.cs: refilling the class window for another class left the old Ring behind, one more each refill.
     [Fact]
     public void ClassWindowRefilledForAnotherClassKeepsOneRing()
     {
@@ -219,7 +219,7 @@ public class Mends51Tests
         }
     }
 
-    // UI/TreeWindow.9.cs: the attribute card's icon, hidden when the card is built, was never shown again on hover.
+    // UI/TreeWindow.BottomAndAttrs.cs: the attribute card's icon, hidden when the card is built, was never shown again on hover.
     [Fact]
     public void AttributeCardShowsItsIconOnHover()
     {

@@ -101,7 +101,7 @@ namespace PassiveTree.UI
         private static string SeatNote(bool paint, string name, string note) =>
             name + " " + SeatTint(paint, RefinedUI.Muted, "(" + note + ")");
 
-        // The scopes that the lifted local helpers of TreeWindow.28.cs (Bucket, ShotRow,
+        // The scopes that the lifted local helpers of TreeWindow.ViewTypes.cs (Bucket, ShotRow,
         // IsPhantomOrStart, AddHay, Glyph) take by reference: the locals they share with the
         // method that declared them.
         private struct heu
