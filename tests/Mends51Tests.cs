@@ -62,7 +62,7 @@ public class Mends51Tests
         Assert.Equal("+10% ailment damage by critical strike chance", StatText.Describe(Stat.AilmentDamageByCritChance, 0.1f));
     }
 
-    // src/StatText.5.cs: Hands of Stone gave its swing speed share as a bare fraction ("0.35")
+    // src/StatText.Tables.cs: Hands of Stone gave its swing speed share as a bare fraction ("0.35")
     // where every other share reads as a percentage.
     [Fact]
     public void HandsOfStoneGiveTheirSwingSpeedAsAPercentage()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PassiveTree.Tests;
 
-/// <summary>StatText's tables (src/StatText.5.cs) as the started plug-in reads them.</summary>
+/// <summary>StatText's tables (src/StatText.Tables.cs) as the started plug-in reads them.</summary>
 public class StatTextTests
 {
     // A node's or item's row takes the stat's wording from the tables, not the fallback line
