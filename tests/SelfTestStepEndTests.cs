@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PassiveTree.Tests;
 
-public class SelfTestMends49Tests
+public class SelfTestStepEndTests
 {
     private const BindingFlags Any = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 

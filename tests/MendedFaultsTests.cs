@@ -11,8 +11,8 @@ using Api = Selnotix.Api;
 
 namespace PassiveTree.Tests;
 
-/// <summary>Mends of issue 51: faults a run shows, one case a fault.</summary>
-public class Mends51Tests
+/// <summary>Mended faults that a run shows, one case a fault.</summary>
+public class MendedFaultsTests
 {
     // src/SerpentKeeper.cs: a kill gathers a share of the poison left on the creature, not of its packet count.
     [Fact]
