@@ -66,12 +66,12 @@ namespace PassiveTree
         public static readonly Color BloodDark = new Color(0.7f, 0.15f, 0.12f, 1f);
 
         [HarmonyPatch(typeof(Game), "Start")]
-        private static class Hook1 { private static void Postfix() { registered = null; } } // our handler must never survive into the next session
+        private static class HookGame { private static void Postfix() { registered = null; } } // our handler must never survive into the next session
         [HarmonyPatch(typeof(ZNet), "Awake")]
-        private static class Hook2 { private static void Postfix() { registered = null; } } // a new network session drops the old registration too
+        private static class HookNet { private static void Postfix() { registered = null; } } // a new network session drops the old registration too
 
         [HarmonyPatch(typeof(Player), "OnSpawned")]
-        private static class Hook3
+        private static class HookSpawn
         {
             // register on every peer, and warm the effect prefabs for the local player.
             private static void Postfix(Player __instance)
