@@ -593,8 +593,8 @@ namespace PassiveTree.Gems
         // Worn looks on a character, each kept until its own time runs out.
         sealed class Worn : MonoBehaviour
         {
-            sealed class On1 { public Wear Wear; public GameObject Go; public float Until; }
-            readonly Dictionary<Look, On1> on = new Dictionary<Look, On1>();
+            sealed class WornLook { public Wear Wear; public GameObject Go; public float Until; }
+            readonly Dictionary<Look, WornLook> on = new Dictionary<Look, WornLook>();
             static readonly List<Look> ended = new List<Look>();
             Character c;
 
@@ -605,7 +605,7 @@ namespace PassiveTree.Gems
                 if (who == null) { return; }
                 var h = who.GetComponent<Worn>() ?? who.gameObject.AddComponent<Worn>();
                 h.c = who;
-                if (!h.on.TryGetValue(look, out var o)) { h.on[look] = o = new On1 { Wear = w }; }
+                if (!h.on.TryGetValue(look, out var o)) { h.on[look] = o = new WornLook { Wear = w }; }
                 o.Until = Time.time + Mathf.Max(0.3f, seconds);
             }
             public static void Off(Character who, Look look)
