@@ -276,12 +276,12 @@ public static class Professions
     }
 
     // Node faces are cached per node so their text is refreshed in place.
-    static readonly Dictionary<string, Node2> faces = new Dictionary<string, Node2>();
+    static readonly Dictionary<string, CachedFace> faces = new Dictionary<string, CachedFace>();
 
     public static PassiveTree.Node Face(Trade trade, Node node)
     {
         string key = trade.Id + "/" + node.Id;
-        Node2 n;
+        CachedFace n;
         if (faces.TryGetValue(key, out n))
         {
             // Cached faces only get their gate text refreshed; name and options stay as first
@@ -304,7 +304,7 @@ public static class Professions
         };
         // Faces are keyed "trade/node" while deed faces use "trade#index", so the two kinds never
         // collide in the shared cache.
-        faces[key] = new Node2 { N = face };
+        faces[key] = new CachedFace { N = face };
         return face;
     }
 
@@ -355,7 +355,7 @@ public static class Professions
     {
         // The index is zero-based here; shown texts use index + 1.
         string key = trade.Id + "#" + index;
-        Node2 n;
+        CachedFace n;
         if (faces.TryGetValue(key, out n))
         {
             n.N.Extra = DeedText(trade, index, points);
@@ -370,7 +370,7 @@ public static class Professions
             Branch = Branch.Core,
             Extra = DeedText(trade, index, points)
         };
-        faces[key] = new Node2 { N = face };
+        faces[key] = new CachedFace { N = face };
         return face;
     }
 
@@ -718,7 +718,7 @@ public static class Professions
         }
     }
 
-    class Node2
+    class CachedFace
     {
         public PassiveTree.Node N;
     }
