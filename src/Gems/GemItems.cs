@@ -62,7 +62,7 @@ namespace PassiveTree.Gems
         /// Both Load overloads are patched, so the remap runs whichever one the game calls.
         /// </summary>
         [HarmonyPatch(typeof(Inventory), "Load", new System.Type[] { typeof(ZPackage), typeof(bool) })]
-        static class LoadRemap2 { static void Postfix(Inventory __instance) { RemapAll(__instance); } }
+        static class LoadRemapNotify { static void Postfix(Inventory __instance) { RemapAll(__instance); } }
 
         // How many (for the build report).
         public static int Remapped;
