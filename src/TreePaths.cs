@@ -47,16 +47,16 @@ public static class TreePaths
     /// Use this instead of indexing All wherever the ORDER on screen matters; All stays in code order.</summary>
     public static List<Def> Clockwise()
     {
-        float start = gpm(All[0]);
+        float start = GateAngle(All[0]);
         var order = new List<Def>(All);
         // Sorts by how far each gate lies clockwise from the first path's gate, wrapped into
         // 0–360, so All[0] comes first at distance 0.
-        order.Sort((a, b) => Mathf.Repeat(start - gpm(a), 360f).CompareTo(Mathf.Repeat(start - gpm(b), 360f)));
+        order.Sort((a, b) => Mathf.Repeat(start - GateAngle(a), 360f).CompareTo(Mathf.Repeat(start - GateAngle(b), 360f)));
         return order;
     }
 
     /// <summary>The angle in degrees of a path's gate around the tree's centre; 0 when it has none.</summary>
-    internal static float gpm(Def d)
+    internal static float GateAngle(Def d)
     {
         string gate = GateOf(d);
         if (gate == null || !Tree.Nodes.TryGetValue(gate, out var n)) return 0f;
