@@ -88,7 +88,7 @@ public partial class HallMapRun : MonoBehaviour {
                 At = double.Parse(f[8], CultureInfo.InvariantCulture) }); } catch (FormatException) { /* dropped */ }
         }
     }
-    static string kff(float v) => v.ToString("R", CultureInfo.InvariantCulture);
+    static string RoundTrip(float v) => v.ToString("R", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The due time is written with at most three decimals, so it rounds to the millisecond.
@@ -97,7 +97,7 @@ public partial class HallMapRun : MonoBehaviour {
     /// </summary>
     void PendingWrite() {
         var raw = string.Join(";", pending.Select(p => string.Join("|", p.Id,
-            kff(p.Pos.x), kff(p.Pos.y), kff(p.Pos.z), p.Cell.ToString(CultureInfo.InvariantCulture),
+            RoundTrip(p.Pos.x), RoundTrip(p.Pos.y), RoundTrip(p.Pos.z), p.Cell.ToString(CultureInfo.InvariantCulture),
             p.Role.ToString(CultureInfo.InvariantCulture), p.Native.ToString(CultureInfo.InvariantCulture),
             p.Slot.ToString(CultureInfo.InvariantCulture), p.At.ToString("0.###", CultureInfo.InvariantCulture))));
         pendingSeen = raw;
