@@ -188,7 +188,7 @@ namespace PassiveTree.UI
             if (attrFull != null && attrFull.gameObject.activeSelf != attrOpen) attrFull.gameObject.SetActive(attrOpen);
             SizeBonusPanel();
             if (!attrOpen || bonusContent == null) return;
-            var scope = new heu { buckets = new System.Collections.Generic.List<(string title, System.Collections.Generic.List<Mod> list)>(), width = bonusContent.rect.width };
+            var scope = new AttrScope { buckets = new System.Collections.Generic.List<(string title, System.Collections.Generic.List<Mod> list)>(), width = bonusContent.rect.width };
             if (scope.width <= 0f) scope.width = 400f;
             if (bound != null)
                 foreach (var kv in bound.Stats.All)

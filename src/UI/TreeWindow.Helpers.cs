@@ -104,7 +104,7 @@ namespace PassiveTree.UI
         // The scopes that the lifted local helpers of TreeWindow.ViewTypes.cs (Bucket, ShotRow,
         // IsPhantomOrStart, AddHay, Glyph) take by reference: the locals they share with the
         // method that declared them.
-        private struct heu
+        private struct AttrScope
         {
             public List<(string title, List<Mod> list)> buckets;
             public ItemDrop.ItemData held;
@@ -113,10 +113,10 @@ namespace PassiveTree.UI
             public bool shotShown;
         }
 
-        private struct hfh { public ClassTrees.Def d; }
+        private struct PhantomScope { public ClassTrees.Def d; }
 
-        private struct hds { public StringBuilder hay; }
+        private struct HayScope { public StringBuilder hay; }
 
-        private struct hdu { public GameObject root; }
+        private struct GlyphScope { public GameObject root; }
     }
 }

@@ -292,7 +292,7 @@ namespace PassiveTree.UI
         /// a new empty list added at the end, so buckets keep the order their titles first appear
         /// in.
         /// </summary>
-        private List<Mod> Bucket(string title, ref heu scope)
+        private List<Mod> Bucket(string title, ref AttrScope scope)
         {
             foreach (var b in scope.buckets) if (b.title == title) return b.list;
             var l = new List<Mod>();
@@ -304,7 +304,7 @@ namespace PassiveTree.UI
         /// Crossbows get the reload wording and every other weapon gets the draw wording, filled
         /// with the item's localised name.
         /// </summary>
-        private void ShotRow(ref float yy, bool z, ref heu scope)
+        private void ShotRow(ref float yy, bool z, ref AttrScope scope)
         {
             var m = string.Format(scope.held.m_shared.m_skillType == Skills.SkillType.Crossbows
                 ? L.Id("ui.tree.reload-with", "Reload with {0}")
@@ -367,16 +367,16 @@ namespace PassiveTree.UI
         /// <summary>
         /// True when x is a class phantom or a start node of scope.d.
         /// </summary>
-        private bool IsPhantomOrStart(string x, ref hfh scope) => IsClassPhantom(scope.d, x) || IsStart(scope.d, x);
+        private bool IsPhantomOrStart(string x, ref PhantomScope scope) => IsClassPhantom(scope.d, x) || IsStart(scope.d, x);
 
-        private bool IsPhantomOrStartAlt(string x, ref hfh scope) => IsClassPhantom(scope.d, x) || IsStart(scope.d, x);
+        private bool IsPhantomOrStartAlt(string x, ref PhantomScope scope) => IsClassPhantom(scope.d, x) || IsStart(scope.d, x);
 
         /// <summary>
         /// Empty or null English text adds nothing. Otherwise the English line goes in first, and
         /// the L.Id result follows on its own line only when it differs, so an identical result is
         /// never added twice.
         /// </summary>
-        private static void AddHay(string key, string en, ref hds scope)
+        private static void AddHay(string key, string en, ref HayScope scope)
         {
             if (string.IsNullOrEmpty(en)) return;
             scope.hay.Append(en).Append('\n');
@@ -388,7 +388,7 @@ namespace PassiveTree.UI
         /// Places a square glyph centred on the root, offset by at. It takes no raycasts, so it
         /// never blocks the pointer, and it keeps the sprite's aspect within the square.
         /// </summary>
-        private static Image Glyph(string name, Sprite sp, float size, Vector2 at, Color col, ref hdu scope)
+        private static Image Glyph(string name, Sprite sp, float size, Vector2 at, Color col, ref GlyphScope scope)
         {
             var img = UiKit.Image(scope.root.transform, name, sp, col, Image.Type.Simple);
             UiKit.Rect(img.gameObject, new Vector2(0.5f, 0.5f), at, new Vector2(size, size));
