@@ -10,14 +10,14 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         // Closure state of the local checks below, as the decompiler split them out.
-        private struct ade { public int bad; }
+        private struct AscStatsTally { public int bad; }
         private static IEnumerator AscStatsStep(Player p)
         {
             if (nt == null)
             {
                 nt = new StringBuilder();
             }
-            ade tally;
+            AscStatsTally tally;
             tally.bad = 0;
             // The journal set is read by reflection. If it can't be reached, the step stops before
             // any flag or save key has been changed.

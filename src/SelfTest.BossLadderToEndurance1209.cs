@@ -207,7 +207,7 @@ namespace PassiveTree
         // The endurance-threshold rows are tiered, and the Bonemass essence and scroll share the pool.
         private static IEnumerator Endurance1209Step(Player p)
         {
-            var t = new bra();
+            var t = new Endurance1209Scope();
             ErrStart();
             // t.bad counts failures, and the final line reports OK only when it is still 0.
             t.bad = 0;
@@ -275,7 +275,7 @@ namespace PassiveTree
         }
 
         // Scope of Endurance1209Step: its failure count and the item levels whose pools it reads.
-        private sealed class bra
+        private sealed class Endurance1209Scope
         {
             public int bad;
             public int[] levels;

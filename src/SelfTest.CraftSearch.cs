@@ -24,7 +24,7 @@ namespace PassiveTree
     {
         private static IEnumerator CraftSearchStep(Player p)
         {
-            bnu s = new bnu();
+            CraftSearchScope s = new CraftSearchScope();
             s.p = p;
             ErrStart();
             s.bad = 0;
@@ -279,7 +279,7 @@ namespace PassiveTree
         }
 
         // The craft search run's state: a failed check counts in bad and is marked in the log.
-        private sealed class bnu
+        private sealed class CraftSearchScope
         {
             public Player p;
             public int bad;

@@ -24,13 +24,13 @@ using PassiveTree.Loot;
 namespace PassiveTree {
   public static partial class SelfTest {
         // Closure state of the local checks below, as the decompiler split them out.
-        private struct bnv { public int bad; public System.Random rng; public System.Reflection.MethodInfo materialize; }
+        private struct CrossbowAffixes535Scope { public int bad; public System.Random rng; public System.Reflection.MethodInfo materialize; }
 
-        private static void ion(bool ok, string s, ref bnv a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+        private static void ion(bool ok, string s, ref CrossbowAffixes535Scope a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 
         // One affix of the definition at the named tier, rolled through the roller's own Materialize
         // with the test's seeded generator and no multiplier.
-        private static GearEnvelope.Affix ioo(LootCatalog.AffixDef def, string tier, ref bnv a) =>
+        private static GearEnvelope.Affix ioo(LootCatalog.AffixDef def, string tier, ref CrossbowAffixes535Scope a) =>
             (GearEnvelope.Affix)a.materialize.Invoke(null, new object[] { def, def.Tier(tier), a.rng, 1f });
     // crafting panel walk: screenshots of the craft tab, a queued craft of three
     // clubs, the section toggle and the scrolled grid - or the workbench alone
@@ -201,7 +201,7 @@ namespace PassiveTree {
       if (p == null) throw new InvalidOperationException("Test player did not finish spawning");
 
       // All checks write into this one value by ref, so its bad count covers the whole test.
-      bnv check = default(bnv);
+      CrossbowAffixes535Scope check = default(CrossbowAffixes535Scope);
       ErrStart();
       check.bad = 0;
       Clear(p);

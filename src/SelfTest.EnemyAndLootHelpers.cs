@@ -28,7 +28,7 @@ namespace PassiveTree
         // Closure state of the local checks below, as the decompiler split them out.
         private struct aic { public int bad; }
         private struct aig { public int bad; }
-        private struct aih { public int bad; }
+        private struct PermadeathTally { public int bad; }
         private struct aiw { public int bad; }
         private struct aiz { public int bad; }
         private struct ajn { public int bad; }
@@ -158,7 +158,7 @@ namespace PassiveTree
             Line("  " + s + (ok ? "" : "  ! FAIL"));
         }
 
-        private static void Check(bool ok, string s, ref aih a)
+        private static void Check(bool ok, string s, ref PermadeathTally a)
         {
             if (!ok)
                 ++a.bad;

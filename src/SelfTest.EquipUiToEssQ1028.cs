@@ -23,7 +23,7 @@ namespace PassiveTree
         /// The equipment-window check's state: its failure count, the wisp it gives, and the two
         /// tests that find the wisp's effect and its copies.
         /// </summary>
-        private sealed class bsh
+        private sealed class EquipUiScope
         {
             public int bad;
             public ItemDrop.ItemData wisp;
@@ -34,7 +34,7 @@ namespace PassiveTree
 
         private static IEnumerator EquipUiStep(Player p)
         {
-            var check = new bsh();
+            var check = new EquipUiScope();
             ErrStart();
             check.bad = 0;
 
@@ -296,7 +296,7 @@ namespace PassiveTree
         {
             // applying an essence must keep a sword's quality; every application is logged with its
             // quality, item level, properties and damage before and after
-            var check = new btg();
+            var check = new EssQ1028Tally();
             ErrStart();
             check.bad = 0;
             // The first four recipes must keep quality; PT_BrandEikthyr is applied and logged but

@@ -102,7 +102,7 @@ namespace PassiveTree
             // keeps the rolls repeatable between runs.
             var kind = Jewels.Bases.FirstOrDefault(k => k.Name == "Tide Shell") ?? Jewels.Bases[0];
             var rng = new System.Random(11);
-            var a = new buh { p = p, kind = kind, rng = rng, c = chest };
+            var a = new F20bChestScope { p = p, kind = kind, rng = rng, c = chest };
             var item = StoreRolled(ref a);
             // When no item could be placed, the spawned chest is destroyed before stopping.
             if (item == null) { ZNetScene.instance.Destroy(box); yield break; }

@@ -22,7 +22,7 @@ namespace PassiveTree {
         private struct avn { public int bad; }
         private struct asj { public Player p; }
         private struct asl { public PassiveTree.Gems.Node n; public Character foe; }
-        private struct aso { public Player p; public Character foe; }
+        private struct SpellHitScene { public Player p; public Character foe; }
         private struct asp { public Player p; public System.Collections.Generic.List<Character> foes; }
         private struct ath { public System.Text.StringBuilder sb; }
         private struct atr { public System.Collections.Generic.Dictionary<string, string> cd; }
@@ -84,7 +84,7 @@ namespace PassiveTree {
       return CriticalHits.LastChance;
     }
     // A player hit on the test foe with blunt, fire and spirit damage and a skill raise.
-    static HitData PlayerHitOn(float blunt, float fire, float spirit, Skills.SkillType skill, float raise, ref aso scene) {
+    static HitData PlayerHitOn(float blunt, float fire, float spirit, Skills.SkillType skill, float raise, ref SpellHitScene scene) {
       // The hit lands at the foe's center but points along the player's facing, not along the line
       // to the foe.
       var h = new HitData { m_point = scene.foe.GetCenterPoint(), m_dir = scene.p.transform.forward, m_hitType = HitData.HitType.PlayerHit, m_skill = skill, m_skillRaiseAmount = raise };

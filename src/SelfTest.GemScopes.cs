@@ -24,7 +24,7 @@ namespace PassiveTree
     /// In-game verifier for the gem system.
     /// </summary>
     public static partial class SelfTest {
-        private sealed partial class bwp {
+        private sealed partial class GemArenaScope {
             public GemArena acdq;
             public Vector3 fwd;
             public Dictionary<string, GaRun> baseline = new Dictionary<string, GaRun>();
@@ -132,7 +132,7 @@ namespace PassiveTree
         }
         private sealed class DefScope {
             public GemDef d;
-            public bwp arena;
+            public GemArenaScope arena;
             public DefScope() {
             }
             /// <summary>

@@ -14,7 +14,7 @@ namespace PassiveTree
         /// </summary>
         private static IEnumerator GroundSlamAndKall(Player p)
         {
-            acl ctx = new acl();
+            GroundSlamAndKallScope ctx = new GroundSlamAndKallScope();
             ctx.p = p;
             ErrStart();
             // Reset after ErrStart so only failures from this run reach the closing "world533"
@@ -139,7 +139,7 @@ namespace PassiveTree
             Line("  errors: " + ErrStop());
         }
 
-        private sealed class acl
+        private sealed class GroundSlamAndKallScope
         {
             public Player p;
             public int bad;

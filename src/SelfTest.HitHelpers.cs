@@ -23,7 +23,7 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         // Closure state of the local checks below, as the decompiler split them out.
-        private struct btg { public int bad; }
+        private struct EssQ1028Tally { public int bad; }
         private struct btm { public int bad; }
         private struct bug { public int bad; }
         private struct bul { public int bad; }
@@ -34,7 +34,7 @@ namespace PassiveTree
         private struct bvj { public int bad; }
         private struct bvk { public int bad; }
         private struct bvr { public int bad; }
-        private struct bvt { public int bad; }
+        private struct MastRecipe1021Tally { public int bad; }
         private struct bvv { public int bad; }
         private struct bqy { public int bad; public Player p; }
         private struct bqz { public ItemDrop.ItemData chest; }
@@ -43,7 +43,7 @@ namespace PassiveTree
         private struct btu { public Player p; public List<Character> made; }
         private struct buc { public Gems.GemText.GemCard card; }
         private struct bue { public int bad; public int seen; public StatSet s; public int axe, pick; }
-        private struct buh { public Player p; public Jewels.Kind kind; public System.Random rng; public Container c; }
+        private struct F20bChestScope { public Player p; public Jewels.Kind kind; public System.Random rng; public Container c; }
         private struct buj { public HarmonyLib.Traverse rested; }
         private struct buo { public int bad; public Player p; }
         private struct bvz { public Player p; public string runeName; public List<GameObject> made; }
@@ -241,7 +241,7 @@ namespace PassiveTree
             return it;
         }
 
-        static void Check(bool ok, string text, ref btg a)
+        static void Check(bool ok, string text, ref EssQ1028Tally a)
         { if (!ok) a.bad++; Line("  " + text + (ok ? "" : "  ! FAIL")); }
 
         /// <summary>
@@ -393,7 +393,7 @@ namespace PassiveTree
         /// the container, so the networked record holds it before StoredRarity reads it back.
         /// Returns null if the item wasn't given.
         /// </summary>
-        static ItemDrop.ItemData StoreRolled(ref buh a)
+        static ItemDrop.ItemData StoreRolled(ref F20bChestScope a)
         {
             var i = GiveRaw(a.p, a.kind.Id);
             if (i == null) return null;
@@ -408,7 +408,7 @@ namespace PassiveTree
         /// Loads the container's saved bytes into a throwaway inventory of the same size and reads
         /// the item at the same grid slot. Returns null if nothing is saved or the slot is empty.
         /// </summary>
-        static ItemRarity? StoredRarity(ItemDrop.ItemData it, ref buh a)
+        static ItemRarity? StoredRarity(ItemDrop.ItemData it, ref F20bChestScope a)
         {
             var bytes = a.c.m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
             if (bytes == null) return null;
@@ -525,7 +525,7 @@ namespace PassiveTree
         /// back from the spawned drop, then destroys the drop. The caller compares what survived
         /// the trip.
         /// </summary>
-        static ItemDrop.ItemData RoundTrip(ItemDrop.ItemData it, ref bvl a)
+        static ItemDrop.ItemData RoundTrip(ItemDrop.ItemData it, ref RunItemChecksScope a)
         {
             var drop = ItemDrop.DropItem(it, 1, a.p.transform.position + a.p.transform.forward + Vector3.up, Quaternion.identity);
             var got = drop.m_itemData;
@@ -551,7 +551,7 @@ namespace PassiveTree
 
         static void Check(bool ok, string s, ref bvr a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 
-        static void Check(bool ok, string s, ref bvt a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+        static void Check(bool ok, string s, ref MastRecipe1021Tally a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 
         static void Check(bool ok, string text, ref bvv a)
         { if (!ok) a.bad++; Line("  " + text + (ok ? "" : "  ! FAIL")); }

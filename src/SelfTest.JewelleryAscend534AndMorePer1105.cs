@@ -20,9 +20,9 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         // Closure state of the local checks below, as the decompiler split them out.
-        private struct adm { public int bad; }
+        private struct JewelleryAscend534Tally { public int bad; }
         // One check of JewelleryAscend534Step: a failure counts in its closure's bad.
-        private static void jfh(bool ok, string what, ref adm c)
+        private static void jfh(bool ok, string what, ref JewelleryAscend534Tally c)
         {
             Line("  " + (ok ? "ok" : "FAIL") + ": " + what);
             if (!ok) c.bad++;
@@ -36,7 +36,7 @@ namespace PassiveTree
         private static IEnumerator JewelleryAscend534Step(Player p)
         {
             ErrStart();
-            adm check = default(adm);
+            JewelleryAscend534Tally check = default(JewelleryAscend534Tally);
             check.bad = 0;
             // Starting from an empty inventory and no developer rows keeps earlier steps from
             // changing the base stats captured below.

@@ -167,7 +167,7 @@ Rows(new Mod(Stat.MasteryLink2,1,false),new Mod(Stat.LinkPersistence,1,false),ne
 }
 private static void Check(bool ok,string t,ref acz a){if(!ok)a.bad++;Line("  "+t+(ok?"":"  ! FAIL"));}
 private static void Check(bool ok,string t,ref ada a){if(!ok)a.bad++;Line("  "+t+(ok?"":"  ! FAIL"));}
-private static void Check(bool ok,string text,ref ade a){if(!ok)a.bad++;Line("  "+text+(ok?"":" ! FAIL"));}
+private static void Check(bool ok,string text,ref AscStatsTally a){if(!ok)a.bad++;Line("  "+text+(ok?"":" ! FAIL"));}
 internal static string Describe(ItemDrop.ItemData it){return it!=null?(it.m_dropPrefab!=null?it.m_dropPrefab.name:it.m_shared.m_name)+" q"+it.m_quality:"null";}
 internal static Transform InstanceRoot(Transform t){return t!=null?t.Find("New")??t:null;}
 private static void SetGems(string[]gems,ref adi a){

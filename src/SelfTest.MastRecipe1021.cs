@@ -14,9 +14,9 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-    private static void iry(bool ok, string text, ref bvt a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
+    private static void iry(bool ok, string text, ref MastRecipe1021Tally a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
 
-    private sealed class bvu
+    private sealed class MastRecipe1021Scope
     {
         public HashSet<string> known;
         // A known material is forgotten for the check; the caller adds it back afterwards.
@@ -26,7 +26,7 @@ public static partial class SelfTest
     private static IEnumerator MastRecipe1021Step(Player p)
     {
         ErrStart();
-        bvt r = default;
+        MastRecipe1021Tally r = default;
         r.bad = 0;
         Clear(p); Rows();
         yield return W(0.4f);
@@ -40,7 +40,7 @@ public static partial class SelfTest
         for (int i = 0; i < cases.Length; i++)
         {
             var (n, grant) = cases[i];
-            var c = new bvu();
+            var c = new MastRecipe1021Scope();
             var pre = ZNetScene.instance.GetPrefab(n);
             var ht = pre != null ? pre.GetComponent<Piece>() : null;
             if (ht == null) { iry(false, n + ": no prefab", ref r); continue; }

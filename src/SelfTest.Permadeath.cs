@@ -27,7 +27,7 @@ namespace PassiveTree
             ErrStart();
             // report.bad starts at zero; the summary prints OK only when it is still zero at the
             // end.
-            aih report = default;
+            PermadeathTally report = default;
             report.bad = 0;
             var all = new ConfigEntry<bool>[]
             {

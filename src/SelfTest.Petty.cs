@@ -134,7 +134,7 @@ public static partial class SelfTest
     }
 
     /// <summary>Forces the status effect to poll for a beacon right away and returns what it found.</summary>
-    private static Beacon BeaconTick(ref abd a)
+    private static Beacon BeaconTick(ref Utility1113Scope a)
     {
         // A timer of 2 and a cleared beacon force the next short update to run a fresh beacon
         // search instead of keeping the old result.
@@ -249,14 +249,14 @@ public static partial class SelfTest
     /// </summary>
     private static int BoltsInBag(ref acm a) => a.p.GetInventory().CountItems(a.bolts != null ? a.bolts.m_shared.m_name : "", -1, true);
 
-    private static void gln(bool ok, string text, ref acn a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
+    private static void gln(bool ok, string text, ref Xbow1024Tally a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
 
     // The working values the checks above share, one struct per scenario.
     private struct zy { public int bad; }
     private struct aak { public int bad; public InventoryGui gui; public RectTransform weight, panel, bag; public GameObject bar; }
     private struct aap { public Inventory bag; }
     private struct aaz { public Player p; public Character m, foe; public Vector3 fwd; }
-    private struct abd { public SE_Finder se; }
+    private struct Utility1113Scope { public SE_Finder se; }
     private struct abh { public int bad; }
     private struct abi { public Fireplace fp; public System.Reflection.MethodInfo checkWet; public Collider ground; public RaycastHit gh; }
     private struct abk { public Player p; }

@@ -13,7 +13,7 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-    private struct bvl
+    private struct RunItemChecksScope
     {
         public Player p;
     }
@@ -24,7 +24,7 @@ public static partial class SelfTest
     {
         ErrStart();
         // acBad is static and shared with Ac; it is reset here so this run's count starts at zero.
-        var st = new bvl(); st.p = p; acBad = 0;
+        var st = new RunItemChecksScope(); st.p = p; acBad = 0;
         Clear(st.p);
         yield return W(0.2f);
 

@@ -348,7 +348,7 @@ namespace PassiveTree
         // A player hit on the foe (PlayerHitOn).
         static HitData SpellHit(float blunt, float fire, float spirit, Skills.SkillType skill, float raise, Player p, Character foe)
         {
-            var scene = new aso { p = p, foe = foe };
+            var scene = new SpellHitScene { p = p, foe = foe };
             return PlayerHitOn(blunt, fire, spirit, skill, raise, ref scene);
         }
     }

@@ -221,7 +221,7 @@ namespace PassiveTree
             yield return W(ArenaFlat);
 
             SE_Finder se = p.GetSEMan().GetStatusEffects().OfType<SE_Finder>().FirstOrDefault();
-            abd finder = new abd { se = se };
+            Utility1113Scope finder = new Utility1113Scope { se = se };
             if (se == null)
             {
                 Ac(false, "Wishbone: no finder effect on the character after wearing it");

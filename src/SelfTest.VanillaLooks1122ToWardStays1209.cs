@@ -28,7 +28,7 @@ namespace PassiveTree;
 public static partial class SelfTest
 {
         // Closure state of the local checks below, as the decompiler split them out.
-        private struct beh { public int bad; public UnityEngine.GameObject pf; }
+        private struct VowGiftsScope { public int bad; public UnityEngine.GameObject pf; }
     // -- Vanilla looks (step 1122) --
     // Each effect look is fired once in a calm arena and reported by name.
     private static IEnumerator VanillaLooks1122Step(Player p)
@@ -484,7 +484,7 @@ public static partial class SelfTest
     {
         ErrStart();
         // tally carries bad and pf, and it is passed to Put and Foreign.
-        beh tally;
+        VowGiftsScope tally;
         tally.bad = 0;
         tally.pf = ObjectDB.instance.GetItemPrefab("PT_Jewel_MirrorPerfection");
         // The gift line is the one whose Affix equals MirrorGift's id, and its Count must be 2.

@@ -16,7 +16,7 @@ namespace PassiveTree
             ErrStart();
             // check.bad counts failed gln assertions; the summary line reports OK only when it is
             // still zero.
-            acn check = default(acn);
+            Xbow1024Tally check = default(Xbow1024Tally);
             check.bad = 0;
             Clear(p);
             ItemDrop.ItemData bow = Give(p, "CrossbowArbalest");
@@ -192,6 +192,6 @@ namespace PassiveTree
         }
 
         // The crossbow test's running count of failed checks.
-        private struct acn { public int bad; }
+        private struct Xbow1024Tally { public int bad; }
     }
 }
