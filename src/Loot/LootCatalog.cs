@@ -1141,45 +1141,45 @@ namespace PassiveTree.Loot
             /// needing all of its tags.</summary>
             static Dictionary<Subject, string[][]> BuildNeeds()
             {
-                var spell = bghg("spell", "kind.ElementalMagic", "kind.BloodMagic", "kind.Scepters");
-                var thrown = bghg("ranged", "spell", "throwing", "kind.Spears", "kind.Knives", "kind.Bombs");
+                var spell = TagOptions("spell", "kind.ElementalMagic", "kind.BloodMagic", "kind.Scepters");
+                var thrown = TagOptions("ranged", "spell", "throwing", "kind.Spears", "kind.Knives", "kind.Bombs");
                 var d = new Dictionary<Subject, string[][]>
                 {
-                    { Subject.Slashing, bghg("damage.slash") }, { Subject.Piercing, bghg("damage.pierce") },
-                    { Subject.Blunt, bghg("damage.blunt") },
+                    { Subject.Slashing, TagOptions("damage.slash") }, { Subject.Piercing, TagOptions("damage.pierce") },
+                    { Subject.Blunt, TagOptions("damage.blunt") },
 
-                    { Subject.Draw, bghg("kind.Bows") }, { Subject.Arrow, bghg("kind.Bows") },
-                    { Subject.Bolt, bghg("kind.Crossbows") }, { Subject.Ballista, bghg("kind.Crossbows") },
-                    { Subject.FirstLoadedShot, bghg("can_reload") }, { Subject.LastLoadedShot, bghg("can_reload") },
-                    { Subject.AltAttack, bghg("can_alt_attack") },
+                    { Subject.Draw, TagOptions("kind.Bows") }, { Subject.Arrow, TagOptions("kind.Bows") },
+                    { Subject.Bolt, TagOptions("kind.Crossbows") }, { Subject.Ballista, TagOptions("kind.Crossbows") },
+                    { Subject.FirstLoadedShot, TagOptions("can_reload") }, { Subject.LastLoadedShot, TagOptions("can_reload") },
+                    { Subject.AltAttack, TagOptions("can_alt_attack") },
                     { Subject.Projectile, thrown },
-                    { Subject.Ranged, bghg("ranged", "throwing", "kind.Spears", "kind.Knives", "kind.Bombs") },
-                    { Subject.Throwing, bghg("throwing", "kind.Spears", "kind.Knives", "kind.Bombs") },
-                    { Subject.Shooting, bghg("shooting") }, { Subject.Magical, bghg("magical") },
-                    { Subject.Melee, bghg("melee") }, { Subject.Strike, bghg("melee") },
+                    { Subject.Ranged, TagOptions("ranged", "throwing", "kind.Spears", "kind.Knives", "kind.Bombs") },
+                    { Subject.Throwing, TagOptions("throwing", "kind.Spears", "kind.Knives", "kind.Bombs") },
+                    { Subject.Shooting, TagOptions("shooting") }, { Subject.Magical, TagOptions("magical") },
+                    { Subject.Melee, TagOptions("melee") }, { Subject.Strike, TagOptions("melee") },
                     { Subject.Spell, spell }, { Subject.Cast, spell }, { Subject.GroundEffect, spell },
                     { Subject.Infusion, spell }, { Subject.InfusedCast, spell },
 
-                    { Subject.OneHanded, bghg("one_handed") }, { Subject.TwoHanded, bghg("two_handed") },
-                    { Subject.Paired, bghg("paired") }, { Subject.TwoHandedMelee, bghg("two_handed+melee") },
-                    { Subject.Minion, bghg("summon") }, { Subject.Skeleton, bghg("summon") },
-                    { Subject.Staves, bghg("kind.ElementalMagic", "kind.BloodMagic") },
-                    { Subject.Fists, bghg("kind.Unarmed", "kind.BareHands") },
+                    { Subject.OneHanded, TagOptions("one_handed") }, { Subject.TwoHanded, TagOptions("two_handed") },
+                    { Subject.Paired, TagOptions("paired") }, { Subject.TwoHandedMelee, TagOptions("two_handed+melee") },
+                    { Subject.Minion, TagOptions("summon") }, { Subject.Skeleton, TagOptions("summon") },
+                    { Subject.Staves, TagOptions("kind.ElementalMagic", "kind.BloodMagic") },
+                    { Subject.Fists, TagOptions("kind.Unarmed", "kind.BareHands") },
                 };
                 // Every weapon kind whose subject is not already mapped above is added with a
                 // single need, kind.<name>. The explicit entries above win.
                 foreach (WeaponKind k in Enum.GetValues(typeof(WeaponKind)))
                 {
                     var s = Subjects.OfKind(k);
-                    if (s != Subject.None && !d.ContainsKey(s)) d[s] = bghg("kind." + k);
+                    if (s != Subject.None && !d.ContainsKey(s)) d[s] = TagOptions("kind." + k);
                 }
                 return d;
             }
             /// <summary>
             /// Each argument is one option, and '+' joins tags that must all be present.
-            /// bghg("two_handed+melee", "summon") gives [["two_handed","melee"], ["summon"]].
+            /// TagOptions("two_handed+melee", "summon") gives [["two_handed","melee"], ["summon"]].
             /// </summary>
-            internal static string[][] bghg(params string[] tags)
+            internal static string[][] TagOptions(params string[] tags)
             {
                 var r = new string[tags.Length][];
                 for (var i = 0; i < tags.Length; i++) r[i] = tags[i].Split('+');
