@@ -223,7 +223,7 @@ namespace PassiveTree
                 var it = ipp(prefab);
                 if (it == null) { Line($"  {prefab}: SKIP, no prefab"); continue; }
                 var tg = ItemTags.Of(it);
-                var rows = t.abta(it);
+                var rows = t.RollableAffixes(it);
                 var flat = rows.Where(ipq).ToList();
                 var inc = rows.Where(ipr).ToList();
                 // Each armour piece must have the def.armour tag and exactly one flat row and one
@@ -244,7 +244,7 @@ namespace PassiveTree
                 if (it == null) { Line($"  {prefab}: SKIP, no prefab"); continue; }
                 // For these items any row matching either filter is a failure, and its ids are
                 // listed in the message.
-                var bad = t.abta(it).Where(d => ipq(d) || ipr(d)).Select(d => d.Id).ToList();
+                var bad = t.RollableAffixes(it).Where(d => ipq(d) || ipr(d)).Select(d => d.Id).ToList();
                 t.absz(bad.Count == 0, prefab + ": no endurance threshold rows in its pool (" + string.Join(AgComma, bad) + ")");
             }
             LootCatalog.AffixDef essenceRow = null;
@@ -281,7 +281,7 @@ namespace PassiveTree
             public int[] levels;
 
             // Every affix that can roll on the item at one of the levels.
-            internal List<LootCatalog.AffixDef> abta(ItemDrop.ItemData it)
+            internal List<LootCatalog.AffixDef> RollableAffixes(ItemDrop.ItemData it)
             {
                 ItemTags tags = ItemTags.Of(it);
                 return LootCatalog.Affixes.Where(d => d.Weight > 0 && levels.Any(l => d.Fits(tags, l))).ToList();

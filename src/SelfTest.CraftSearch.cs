@@ -54,7 +54,7 @@ namespace PassiveTree
             }
 
             TMP_InputField field = CraftCategories.TestField;
-            s.abnc(field != null && field.gameObject.activeInHierarchy, $"field shown on the Craft tab: {field != null}, recipes {s.gui.m_availableRecipes.Count}, grid {CraftCategories.GridShown}");
+            s.Verify(field != null && field.gameObject.activeInHierarchy, $"field shown on the Craft tab: {field != null}, recipes {s.gui.m_availableRecipes.Count}, grid {CraftCategories.GridShown}");
             if (field == null)
             {
                 Line("  craftsearch: no field, stop");
@@ -64,19 +64,19 @@ namespace PassiveTree
             RectTransform list = CraftCategories.TestListViewport;
             RectTransform scrollbar = CraftCategories.TestListScrollbar;
             float fieldBottom = Bottom((RectTransform)field.transform);
-            s.abnc(Top(list) <= fieldBottom + 0.01f, $"list below the field: list top {Top(list):0.##}, field bottom {fieldBottom:0.##}");
-            s.abnc(scrollbar == null || Top(scrollbar) <= fieldBottom + 0.01f, "list scrollbar below the field");
-            s.abnc(Mathf.Abs(Top((RectTransform)field.transform) - Top((RectTransform)list.parent)) < 40f, "field at the top of the list panel");
+            s.Verify(Top(list) <= fieldBottom + 0.01f, $"list below the field: list top {Top(list):0.##}, field bottom {fieldBottom:0.##}");
+            s.Verify(scrollbar == null || Top(scrollbar) <= fieldBottom + 0.01f, "list scrollbar below the field");
+            s.Verify(Mathf.Abs(Top((RectTransform)field.transform) - Top((RectTransform)list.parent)) < 40f, "field at the top of the list panel");
             float rowsHeight = s.gui.m_recipeListRoot.rect.height;
             float viewportHeight = list.rect.height;
-            s.abnc(rowsHeight >= viewportHeight - 1f, $"rows content {rowsHeight:0} against viewport {viewportHeight:0}");
+            s.Verify(rowsHeight >= viewportHeight - 1f, $"rows content {rowsHeight:0} against viewport {viewportHeight:0}");
             yield return ShotOf("empty");
 
             foreach (float scale in new float[] { 0.85f, 1.15f, 1f })
             {
                 GuiScaler.SetScale(scale);
                 yield return W(0.4f);
-                s.abnc(Top(list) <= Bottom((RectTransform)field.transform) + 0.5f, string.Format("UI scale {0}: list top {1:0.#} under field bottom {2:0.#}", scale, Top(list), Bottom((RectTransform)field.transform)));
+                s.Verify(Top(list) <= Bottom((RectTransform)field.transform) + 0.5f, string.Format("UI scale {0}: list top {1:0.#} under field bottom {2:0.#}", scale, Top(list), Bottom((RectTransform)field.transform)));
             }
 
             CraftCategories.TestPick(1);
@@ -97,7 +97,7 @@ namespace PassiveTree
             field.ActivateInputField();
             yield return W(0.15f);
 
-            s.abnc(CraftCategories.Typing, "the cursor is in the field");
+            s.Verify(CraftCategories.Typing, "the cursor is in the field");
             float warmStart = Time.unscaledTime;
             float worstFrame = 0f;
             while (!CraftCategories.TestWarmed && Time.unscaledTime - warmStart < GbClear)
@@ -108,54 +108,54 @@ namespace PassiveTree
             Line($"  cells built on focus in {Time.unscaledTime - warmStart:0.00}s, worst frame {worstFrame * 1000f:0} ms, left {CraftCategories.TestWarmLeft}");
             yield return TypeSearch("leather");
 
-            s.abnc(CraftCategories.TestSearching && CraftCategories.TestResultCells > 0, $"leather: {CraftCategories.TestResultCells} results, first '{CraftCategories.TestFirstResult}', matches {CraftCategories.TestResultMatches}");
-            s.abnc(!grid.gameObject.activeSelf && CraftCategories.TestResults.gameObject.activeSelf && scroll.content == CraftCategories.TestResults, "the results stand in place of the category's grid");
-            s.abnc(CraftCategories.TestSelected == selected, "typing does not change the selected recipe");
+            s.Verify(CraftCategories.TestSearching && CraftCategories.TestResultCells > 0, $"leather: {CraftCategories.TestResultCells} results, first '{CraftCategories.TestFirstResult}', matches {CraftCategories.TestResultMatches}");
+            s.Verify(!grid.gameObject.activeSelf && CraftCategories.TestResults.gameObject.activeSelf && scroll.content == CraftCategories.TestResults, "the results stand in place of the category's grid");
+            s.Verify(CraftCategories.TestSelected == selected, "typing does not change the selected recipe");
             yield return ShotOf("results");
 
-            s.abnc(CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "бронз") && CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "БРОНЗ"), "cyrillic, any case");
-            s.abnc(CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "sword"), "the English name");
-            s.abnc(CraftCategories.TestMatch("Ёлочная épée", null, "елочн") && CraftCategories.TestMatch("Ёлочная épée", null, "EPEE"), "yo = ye, accents dropped");
-            s.abnc(!CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "bronze axe"), "every word has to match");
+            s.Verify(CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "бронз") && CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "БРОНЗ"), "cyrillic, any case");
+            s.Verify(CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "sword"), "the English name");
+            s.Verify(CraftCategories.TestMatch("Ёлочная épée", null, "елочн") && CraftCategories.TestMatch("Ёлочная épée", null, "EPEE"), "yo = ye, accents dropped");
+            s.Verify(!CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "bronze axe"), "every word has to match");
             yield return TypeSearch("");
 
-            s.abnc(CraftCategories.TestResultCells == 0 && CraftCategories.TestNothing, $"no results: cells {CraftCategories.TestResultCells}, message '{CraftCategories.TestNothingText}'");
+            s.Verify(CraftCategories.TestResultCells == 0 && CraftCategories.TestNothing, $"no results: cells {CraftCategories.TestResultCells}, message '{CraftCategories.TestNothingText}'");
             yield return ShotOf(AgNone);
             yield return TypeSearch("");
 
-            s.abnc(!CraftCategories.TestSearching && grid.gameObject.activeSelf && scroll.content == grid, "cleared: the category's grid is back");
-            s.abnc(CraftCategories.TestChosen == chosen, "cleared: the same category (" + CraftCategories.TestChosen + ")");
-            s.abnc(Mathf.Abs(grid.anchoredPosition.y - scrolled) < 0.6f, string.Format("cleared: the same scroll ({0:0.#}, was {1:0.#})", grid.anchoredPosition.y, scrolled));
-            s.abnc(CraftCategories.TestSelected == selected, "cleared: the same recipe selected");
+            s.Verify(!CraftCategories.TestSearching && grid.gameObject.activeSelf && scroll.content == grid, "cleared: the category's grid is back");
+            s.Verify(CraftCategories.TestChosen == chosen, "cleared: the same category (" + CraftCategories.TestChosen + ")");
+            s.Verify(Mathf.Abs(grid.anchoredPosition.y - scrolled) < 0.6f, string.Format("cleared: the same scroll ({0:0.#}, was {1:0.#})", grid.anchoredPosition.y, scrolled));
+            s.Verify(CraftCategories.TestSelected == selected, "cleared: the same recipe selected");
             yield return TypeSearch("arrow");
 
             CraftCategories.TestClickResult();
             yield return null;
 
             Recipe clicked = CraftCategories.TestSelected;
-            s.abnc(clicked != null && clicked != selected, "clicked a result: " + clicked?.m_item?.name);
+            s.Verify(clicked != null && clicked != selected, "clicked a result: " + clicked?.m_item?.name);
             yield return TypeSearch("");
 
-            s.abnc(CraftCategories.TestSelected == clicked && CraftCategories.TestChosen == CraftCategories.TestCatOf(clicked), "cleared after a pick: selected kept, category " + CraftCategories.TestChosen);
+            s.Verify(CraftCategories.TestSelected == clicked && CraftCategories.TestChosen == CraftCategories.TestCatOf(clicked), "cleared after a pick: selected kept, category " + CraftCategories.TestChosen);
             CraftCategories.TestPick(1);
             yield return W(ArenaBumpsMax);
 
             field.ActivateInputField();
             yield return W(0.15f);
 
-            s.abnc(CraftCategories.Typing, "the cursor is in the field again");
+            s.Verify(CraftCategories.Typing, "the cursor is in the field again");
             yield return FixUiKeyDown("Inventory", Key.Tab);
             yield return FixUiKeyUp("Inventory");
             yield return W(0.2f);
 
-            s.abnc(InventoryGui.IsVisible(), "the inventory key does not close the window while typing");
+            s.Verify(InventoryGui.IsVisible(), "the inventory key does not close the window while typing");
             yield return FixUiKeyDown("Use", Key.E);
             yield return FixUiKeyUp("Use");
             yield return W(0.2f);
 
-            s.abnc(InventoryGui.IsVisible(), "the Use key does not close the window while typing");
+            s.Verify(InventoryGui.IsVisible(), "the Use key does not close the window while typing");
             PlayerController controller = s.p.GetComponent<PlayerController>();
-            s.abnc(controller != null && !(bool)AccessTools.Method(typeof(PlayerController), "TakeInput").Invoke(controller, new object[] { false }), "movement is silent while typing");
+            s.Verify(controller != null && !(bool)AccessTools.Method(typeof(PlayerController), "TakeInput").Invoke(controller, new object[] { false }), "movement is silent while typing");
             field.text = "leather";
             yield return W(0.2f);
 
@@ -163,29 +163,29 @@ namespace PassiveTree
             yield return null;
             yield return null;
 
-            s.abnc(!CraftCategories.Typing && field.text.Length == 0, "Esc clears the query and leaves the field");
+            s.Verify(!CraftCategories.Typing && field.text.Length == 0, "Esc clears the query and leaves the field");
             yield return W(ArenaBumpsMax);
 
-            s.abnc(InventoryGui.IsVisible(), "Esc in the field did not close the window");
-            s.abnc(controller != null && (bool)AccessTools.Method(typeof(PlayerController), "TakeInput").Invoke(controller, new object[] { false }), "movement back after the field");
-            s.abnc(field.navigation.mode == Navigation.Mode.None, "the gamepad's navigation cannot land on the field");
+            s.Verify(InventoryGui.IsVisible(), "Esc in the field did not close the window");
+            s.Verify(controller != null && (bool)AccessTools.Method(typeof(PlayerController), "TakeInput").Invoke(controller, new object[] { false }), "movement back after the field");
+            s.Verify(field.navigation.mode == Navigation.Mode.None, "the gamepad's navigation cannot land on the field");
             float listTop = Top(list);
             s.gui.OnTabUpgradePressed();
             yield return W(0.5f);
 
-            s.abnc(!field.gameObject.activeInHierarchy, "Upgrade tab: field hidden");
-            s.abnc(Top(list) > listTop + 10f, $"Upgrade tab: the list back up ({Top(list):0.#}, was {listTop:0.#})");
+            s.Verify(!field.gameObject.activeInHierarchy, "Upgrade tab: field hidden");
+            s.Verify(Top(list) > listTop + 10f, $"Upgrade tab: the list back up ({Top(list):0.#}, was {listTop:0.#})");
             yield return ShotOf("upgrade");
 
             s.gui.OnTabCraftPressed();
             yield return W(0.5f);
 
-            s.abnc(field.gameObject.activeInHierarchy && Mathf.Abs(Top(list) - listTop) < 1f, "Craft tab: field and shift back");
+            s.Verify(field.gameObject.activeInHierarchy && Mathf.Abs(Top(list) - listTop) < 1f, "Craft tab: field and shift back");
             CraftSalvage.TestSalvaging(true);
             s.gui.UpdateCraftingPanel(false);
             yield return W(0.4f);
 
-            s.abnc(!field.gameObject.activeInHierarchy, "Salvage: field hidden");
+            s.Verify(!field.gameObject.activeInHierarchy, "Salvage: field hidden");
             CraftSalvage.TestSalvaging(false);
             s.gui.OnTabCraftPressed();
             yield return W(0.4f);
@@ -195,12 +195,12 @@ namespace PassiveTree
             CraftCategories.Refresh();
             yield return W(0.4f);
 
-            s.abnc(!field.gameObject.activeInHierarchy, "setting off: field hidden");
+            s.Verify(!field.gameObject.activeInHierarchy, "setting off: field hidden");
             CraftCategories.Setting.Value = settingWas;
             CraftCategories.Refresh();
             yield return W(0.4f);
 
-            s.abnc(field.gameObject.activeInHierarchy, "setting back on: field shown");
+            s.Verify(field.gameObject.activeInHierarchy, "setting back on: field shown");
             object sheet = Gear.Module.CurrentSheet;
             if (sheet != null)
             {
@@ -209,11 +209,11 @@ namespace PassiveTree
                 showLayer.Invoke(sheet, new object[] { Enum.ToObject(layerType, 1), false });
                 yield return W(0.4f);
 
-                s.abnc(!field.gameObject.activeInHierarchy && !CraftCategories.Typing, "character layer: field hidden");
+                s.Verify(!field.gameObject.activeInHierarchy && !CraftCategories.Typing, "character layer: field hidden");
                 showLayer.Invoke(sheet, new object[] { Enum.ToObject(layerType, 0), false });
                 yield return W(0.4f);
 
-                s.abnc(field.gameObject.activeInHierarchy, "crafting layer: field shown");
+                s.Verify(field.gameObject.activeInHierarchy, "crafting layer: field shown");
             }
             else
             {
@@ -226,10 +226,10 @@ namespace PassiveTree
             s.gui.Hide();
             yield return W(0.4f);
 
-            s.abnc(field.text.Length == 0 && !CraftCategories.TestSearching, "inventory closed: query cleared ('" + field.text + "')");
+            s.Verify(field.text.Length == 0 && !CraftCategories.TestSearching, "inventory closed: query cleared ('" + field.text + "')");
             yield return s.abnd();
 
-            s.abnc(field.gameObject.activeInHierarchy && field.text.Length == 0, "reopened: empty field");
+            s.Verify(field.gameObject.activeInHierarchy && field.text.Length == 0, "reopened: empty field");
             s.p.m_noPlacementCost = true;
             s.p.SetCraftingStation(s.st);
             s.gui.UpdateCraftingPanel(false);
@@ -268,7 +268,7 @@ namespace PassiveTree
                 yield return W(0.1f);
             }
 
-            s.abnc(worstApply < 100f, $"every letter under 100 ms ({worstApply:0.0} ms worst, {recipeCount} recipes)");
+            s.Verify(worstApply < 100f, $"every letter under 100 ms ({worstApply:0.0} ms worst, {recipeCount} recipes)");
             s.p.m_noPlacementCost = false;
             s.gui.Hide();
             yield return W(ArenaBumpsMax);
@@ -285,7 +285,7 @@ namespace PassiveTree
             public int bad;
             public InventoryGui gui;
             public CraftingStation st;
-            internal void abnc(bool ok, string text)
+            internal void Verify(bool ok, string text)
             {
                 if (!ok) bad++;
                 Line("  " + text + (ok ? "" : "  ! FAIL"));

@@ -27,9 +27,9 @@ namespace PassiveTree
         {
             public int bad;
             public ItemDrop.ItemData wisp;
-            public void abwu(bool ok, string what) { if (!ok) bad++; Line("  " + what + (ok ? "" : "  ! FAIL")); }
-            public bool abwv(StatusEffect se) => se != null && wisp?.m_shared.m_equipStatusEffect != null && se.NameHash() == wisp.m_shared.m_equipStatusEffect.NameHash();
-            public bool abww(ItemDrop.ItemData it) => it != null && wisp != null && it.m_shared.m_name == wisp.m_shared.m_name;
+            public void Verify(bool ok, string what) { if (!ok) bad++; Line("  " + what + (ok ? "" : "  ! FAIL")); }
+            public bool IsWispEffect(StatusEffect se) => se != null && wisp?.m_shared.m_equipStatusEffect != null && se.NameHash() == wisp.m_shared.m_equipStatusEffect.NameHash();
+            public bool IsWisp(ItemDrop.ItemData it) => it != null && wisp != null && it.m_shared.m_name == wisp.m_shared.m_name;
         }
 
         private static IEnumerator EquipUiStep(Player p)
@@ -45,7 +45,7 @@ namespace PassiveTree
                 Gear.Module.Enabled.Value = true;
                 yield return W(1f);
             }
-            check.abwu(Gear.Module.On, String.Format("equipment system on: {0} (foreign mod: {1})", Gear.Module.On, Gear.Module.Foreign ?? AgNone));
+            check.Verify(Gear.Module.On, String.Format("equipment system on: {0} (foreign mod: {1})", Gear.Module.On, Gear.Module.Foreign ?? AgNone));
             var inv = InventoryGui.instance;
             var backpack = p.GetInventory();
             var rowWasOpen = Gear.Module.UtilityRowOpen;
@@ -83,13 +83,13 @@ namespace PassiveTree
                     check.bad++;
                 }
             }
-            check.abwu(EquipRows.Visible(backpack) == visibleBefore && backpack.GetHeight() == heightBefore && helmet.m_gridPos == EquipRows.Pos(backpack, Slot.Helmet),
+            check.Verify(EquipRows.Visible(backpack) == visibleBefore && backpack.GetHeight() == heightBefore && helmet.m_gridPos == EquipRows.Pos(backpack, Slot.Helmet),
                 String.Format("talent rows 1,0,2,0,1,back: backpack/height {0}; back to {1}/{2}, helmet in its cell {3} (expected {4}/{5}, True)",
                     String.Join(" ", history), EquipRows.Visible(backpack), backpack.GetHeight(), helmet.m_gridPos == EquipRows.Pos(backpack, Slot.Helmet), visibleBefore, heightBefore));
             // After the tick the visible rows may change only by the difference between the
             // current TalentRows and the count captured before the loop.
             TradeMechanics.TickRows(p);
-            check.abwu(EquipRows.Visible(backpack) == visibleBefore + (EquipRows.TalentRows - talentRows),
+            check.Verify(EquipRows.Visible(backpack) == visibleBefore + (EquipRows.TalentRows - talentRows),
                 String.Format("talent tick with the rows attached: backpack {0}, height {1} (the talent goes through the rows, never sets the height)", EquipRows.Visible(backpack), backpack.GetHeight()));
 
             // a save from the grown backpack: the rows are placed again and an item from a grown row
@@ -116,7 +116,7 @@ namespace PassiveTree
             var saveRepaired = EquipRows.Visible(backpack) == visibleBefore
                 && helmet.m_gridPos == EquipRows.Pos(backpack, Slot.Helmet)
                 && woodFar != null && backpack.ContainsItem(woodFar) && woodFar.m_gridPos.y < visibleBefore;
-            check.abwu(saveRepaired,
+            check.Verify(saveRepaired,
                 String.Format("grown save repaired: backpack {0} -> {1} (expected {2}), helmet in its cell {3}, wood from a grown row now at {4} (expected a row < {5})",
                     grown, EquipRows.Visible(backpack), visibleBefore, helmet.m_gridPos == EquipRows.Pos(backpack, Slot.Helmet), woodFar == null ? null : (Vector2i?)woodFar.m_gridPos, visibleBefore));
 
@@ -139,7 +139,7 @@ namespace PassiveTree
                 // outside.
                 if (r.yMin < panel.yMin - 4f || r.yMax > panel.yMax + 4f) outside++;
             }
-            check.abwu(elements == EquipRows.Visible(backpack) * width && outside == 0,
+            check.Verify(elements == EquipRows.Visible(backpack) * width && outside == 0,
                 String.Format("inventory open: {0} backpack cells drawn (expected {1}), {2} outside the panel {3} (expected 0)", elements, EquipRows.Visible(backpack) * width, outside, R(panel)));
 
             yield return Shot("equipui-inventory", 0.4f);
@@ -172,7 +172,7 @@ namespace PassiveTree
                     }
                 }
             }
-            check.abwu(awayUi.Count == 0, String.Format("inventory texts off the screen: {0} [{1}] (expected none)", awayUi.Count, String.Join("; ", awayUi.Take(6))));
+            check.Verify(awayUi.Count == 0, String.Format("inventory texts off the screen: {0} [{1}] (expected none)", awayUi.Count, String.Join("; ", awayUi.Take(6))));
             yield return Shot("equipui-topleft", ArenaBumpsMax);
 
             // the doll: hair and beard must sit on the head bone
@@ -204,7 +204,7 @@ namespace PassiveTree
                 var atHead = doll.HeadAttachment();
                 // Per the message, Item2 is the hair's distance from the head and Item4 the
                 // beard's. The hair distance must lie in [0, 0.35) m.
-                check.abwu(atHead.Item2 >= 0f && atHead.Item2 < 0.35f && (atHead.Item4 < 0f || atHead.Item4 < 0.35f),
+                check.Verify(atHead.Item2 >= 0f && atHead.Item2 < 0.35f && (atHead.Item4 < 0f || atHead.Item4 < 0.35f),
                     String.Format("doll head: hair {0} {1:0.00} m from the head, beard {2} {3:0.00} m, cloths measured from the portrait camera {4} (expected < 0.35 m)",
                         atHead.Item1, atHead.Item2, atHead.Item3, atHead.Item4, doll.AnchoredCloths));
                 yield return Shot("equipui-doll-head", 0.6f);
@@ -214,13 +214,13 @@ namespace PassiveTree
                 yield return Shot("equipui-doll-head-side", 0.6f);
                 sheet.TurnPortrait(-90f);
                 atHead = doll.HeadAttachment();
-                check.abwu(atHead.Item2 >= 0f && atHead.Item2 < 0.35f,
+                check.Verify(atHead.Item2 >= 0f && atHead.Item2 < 0.35f,
                     String.Format("doll head after turning: hair {0:0.00} m from the head", atHead.Item2));
                 doll.Frame(0f, 0f);
             }
             else
             {
-                check.abwu(false, "equipment window with the doll not open");
+                check.Verify(false, "equipment window with the doll not open");
             }
             p.m_hairItem = hairWas;
             p.m_beardItem = beardWas;
@@ -236,11 +236,11 @@ namespace PassiveTree
                 yield return W(ArenaFlat);
                 // The wisp must be in its slot cell and still counted in the backpack. The cell
                 // must also be drawn on the sheet, and an active status effect must match
-                // check.abwv.
+                // check.IsWispEffect.
                 bool cell = EquipRows.At(p, Slot.UtilityWisp) == check.wisp;
                 bool drawn = sheet != null && sheet.CellShown(Slot.UtilityWisp);
-                bool dot = p.GetSEMan().GetStatusEffects().Any(check.abwv);
-                check.abwu(backpack.ContainsItem(check.wisp) && cell && Gear.Module.UtilityRowOpen && drawn && dot,
+                bool dot = p.GetSEMan().GetStatusEffects().Any(check.IsWispEffect);
+                check.Verify(backpack.ContainsItem(check.wisp) && cell && Gear.Module.UtilityRowOpen && drawn && dot,
                     String.Format("wisp right-clicked: in the inventory {0}, in its cell {1}, utility row opened {2}, cell drawn {3}, its effect on {4} (expected all True)",
                         backpack.ContainsItem(check.wisp), cell, Gear.Module.UtilityRowOpen, drawn, dot));
                 yield return Shot("equipui-wisp", 0.4f);
@@ -253,10 +253,10 @@ namespace PassiveTree
                 bool taken = backpack.ContainsItem(check.wisp) && EquipRows.At(p, Slot.UtilityWisp) == null;
                 bool back = State.Assign(p, Slot.UtilityWisp, check.wisp);
                 yield return W(0.5f);
-                // Exactly one item in the backpack may match check.abww, so taking the wisp out
+                // Exactly one item in the backpack may match check.IsWisp, so taking the wisp out
                 // and putting it back creates no copy.
-                check.abwu(taken && back && EquipRows.At(p, Slot.UtilityWisp) == check.wisp
-                    && backpack.GetAllItems().Count(check.abww) == 1,
+                check.Verify(taken && back && EquipRows.At(p, Slot.UtilityWisp) == check.wisp
+                    && backpack.GetAllItems().Count(check.IsWisp) == 1,
                     String.Format("wisp taken out ({0}) and put into its cell again ({1}): the same item, one wisp in the inventory", taken, back));
             }
 
@@ -275,7 +275,7 @@ namespace PassiveTree
             // The food bar counts only when it has a width; a zero-width rect means it is not
             // drawn, and its overlap is not checked.
             bool betweenLines = cornerAway.width > 0f && !cornerAway.Overlaps(powerCell) && !cornerAway.Overlaps(healthAway) && (foodAway.width <= 0f || !cornerAway.Overlaps(foodAway));
-            check.abwu(betweenLines, String.Format("HUD block {0}; Forsaken power {1}, health {2}, food {3}; corner's right edge x {4:0} (expected no overlap)",
+            check.Verify(betweenLines, String.Format("HUD block {0}; Forsaken power {1}, health {2}, food {3}; corner's right edge x {4:0} (expected no overlap)",
                 R(cornerAway), R(powerCell), R(healthAway), R(foodAway), HudCells.VanillaRightOnScreen));
             yield return Shot("equipui-hud", 0.4f);
 
@@ -284,7 +284,7 @@ namespace PassiveTree
             yield return Shot("equipui-hud-cooldown", 0.6f);
             cornerAway = HudCells.ScreenRect;
             powerCell = DrawnRect(huds.m_gpRoot);
-            check.abwu(cornerAway.width > 0f && !cornerAway.Overlaps(powerCell),
+            check.Verify(cornerAway.width > 0f && !cornerAway.Overlaps(powerCell),
                 "HUD block " + R(cornerAway) + " with the power's timer " + R(powerCell));
 
             Gear.Module.UtilityRowOpen = rowWasOpen;

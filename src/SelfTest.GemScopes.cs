@@ -25,29 +25,29 @@ namespace PassiveTree
     /// </summary>
     public static partial class SelfTest {
         private sealed partial class GemArenaScope {
-            public GemArena acdq;
+            public GemArena gemArena;
             public Vector3 fwd;
             public Dictionary<string, GaRun> baseline = new Dictionary<string, GaRun>();
 
             /// <summary>The arena foe for the weapon, set out in front of the player along fwd.</summary>
-            Character acdr(GaRep rep) => new GemArenaFoe { Fwd = fwd, Baseline = baseline, Arena = acdq }.PlaceFoe(rep);
+            Character PlaceFoe(GaRep rep) => new GemArenaFoe { Fwd = fwd, Baseline = baseline, Arena = gemArena }.PlaceFoe(rep);
 
             /// <summary>
-            /// Returns the player to acdq.Home facing fwd with zero pitch. The transform rotation,
+            /// Returns the player to gemArena.Home facing fwd with zero pitch. The transform rotation,
             /// m_lookYaw, m_lookPitch and SetLookDir are all set, so body rotation and look state
             /// agree before the next attack.
             /// </summary>
             internal void ResetPose() {
-                SelfTest.Move(acdq.P, acdq.Home);
-                acdq.P.transform.rotation = Quaternion.LookRotation(fwd);
-                ((Character)acdq.P).m_lookYaw = Quaternion.LookRotation(fwd);
-                acdq.P.m_lookPitch = 0f;
-                ((Character)acdq.P).SetLookDir(fwd, 0f);
+                SelfTest.Move(gemArena.P, gemArena.Home);
+                gemArena.P.transform.rotation = Quaternion.LookRotation(fwd);
+                ((Character)gemArena.P).m_lookYaw = Quaternion.LookRotation(fwd);
+                gemArena.P.m_lookPitch = 0f;
+                ((Character)gemArena.P).SetLookDir(fwd, 0f);
             }
 
             /// <summary>
             /// Rebuilds the arena between tests, so callers should expect no earlier board, rows,
-            /// skill buttons or spawned characters to survive it. Rows receives acdq.Rows followed
+            /// skill buttons or spawned characters to survive it. Rows receives gemArena.Rows followed
             /// by extra, so an empty extra list restores only the standing rows.
             /// </summary>
             internal IEnumerator ResetArena(List<Mod> extra) {
@@ -57,7 +57,7 @@ namespace PassiveTree
                 foreach (Character c in Character.GetAllCharacters().ToList()) {
                     // Only non-players within 80 units of home are removed; the player and
                     // anything farther away are left alone.
-                    if (c != null && !c.IsPlayer() && Vector3.Distance(c.transform.position, acdq.Home) < 80f) {
+                    if (c != null && !c.IsPlayer() && Vector3.Distance(c.transform.position, gemArena.Home) < 80f) {
                         // A missing ZNetView gives null, which ?? turns into false, so such
                         // characters are skipped rather than destroyed.
                         if (c.GetComponent<ZNetView>()?.IsValid() ?? false) {
@@ -66,8 +66,8 @@ namespace PassiveTree
                     }
                 }
                 SkillButtons.TestClear();
-                SelfTest.Clear(acdq.P);
-                SelfTest.Rows(acdq.Rows.Concat(extra).ToArray());
+                SelfTest.Clear(gemArena.P);
+                SelfTest.Rows(gemArena.Rows.Concat(extra).ToArray());
                 // Starts from BoardState.Fresh and unlocks every cell in GemBoard.Cells, so no
                 // placement test runs into a locked cell.
                 BoardState board = BoardState.Fresh();
@@ -81,7 +81,7 @@ namespace PassiveTree
                 // Adds 100 of each ammo prefab and pins them to grid slots (2,3) and (3,3); when
                 // AddItem returns null, the positioning is skipped.
                 foreach (string ammo in new[] { "ArrowWood", "BoltBone" }) {
-                    ItemDrop.ItemData item = acdq.P.GetInventory().AddItem(ammo, 100, 1, 0, 0L, "", false, false);
+                    ItemDrop.ItemData item = gemArena.P.GetInventory().AddItem(ammo, 100, 1, 0, 0L, "", false, false);
                     if (item != null) {
                         item.m_gridPos = new Vector2i(ammo == "ArrowWood" ? 2 : 3, 3);
                     }
@@ -102,21 +102,21 @@ namespace PassiveTree
                 if (baseline.ContainsKey(key)) {
                     yield break;
                 }
-                // The empty extra list means the baseline carries only the standing acdq.Rows and
+                // The empty extra list means the baseline carries only the standing gemArena.Rows and
                 // none of a test's own modifiers.
                 yield return ResetArena(new List<Mod>());
-                ItemDrop.ItemData weapon = SelfTest.GaGive(acdq.P, rep.Prefab, new Vector2i(0, 0));
-                yield return SelfTest.Wield(acdq.P, weapon, 4f);
+                ItemDrop.ItemData weapon = SelfTest.GaGive(gemArena.P, rep.Prefab, new Vector2i(0, 0));
+                yield return SelfTest.Wield(gemArena.P, weapon, 4f);
                 yield return SelfTest.W(0.4f);
                 // SpWait gets the condition that the player has left any minor action, with a
                 // limit of 6f, before the foe is made and the attack starts.
-                yield return SelfTest.SpWait(() => !acdq.P.InMinorAction(), 6f);
-                Character foe = acdr(rep);
+                yield return SelfTest.SpWait(() => !gemArena.P.InMinorAction(), 6f);
+                Character foe = PlaceFoe(rep);
                 yield return SelfTest.W(0.4f);
                 SelfTest.GaRun run = new SelfTest.GaRun();
                 // acdl receives k, the foe, null and run. Afterwards the foe and every non-null
                 // character in run.BornList are destroyed, so the next test starts without them.
-                yield return acdq.Run(k, foe, null, run);
+                yield return gemArena.Run(k, foe, null, run);
                 if (foe != null) {
                     ZNetScene.instance.Destroy(foe.gameObject);
                 }
@@ -156,7 +156,7 @@ namespace PassiveTree
             /// </summary>
             internal bool Fits(SelfTest.GaRep r) {
                 ItemDrop.ItemData item = SelfTest.GaClone(r.Prefab);
-                return item != null && (SkillButtons.Fits(defScope.d, defScope.arena.acdq.P, item) || blockNative && r.OneHand);
+                return item != null && (SkillButtons.Fits(defScope.d, defScope.arena.gemArena.P, item) || blockNative && r.OneHand);
             }
         }
         private sealed class KindScope {

@@ -10,7 +10,7 @@ namespace PassiveTree
     {
         /// <summary>
         /// Coroutine: the slam check runs first, then two enter/leave round trips through the Kall
-        /// dungeon entrance; each result is recorded through ctx.qoo.
+        /// dungeon entrance; each result is recorded through ctx.Verify.
         /// </summary>
         private static IEnumerator GroundSlamAndKall(Player p)
         {
@@ -58,7 +58,7 @@ namespace PassiveTree
             bool swung = ctx.p.StartAttack(null, secondaryAttack: true);
             yield return W(3f);
 
-            ctx.qoo(swung && targets.Count == 3 && targets.Select(ctx.qop).All(v => v),
+            ctx.Verify(swung && targets.Count == 3 && targets.Select(ctx.qop).All(v => v),
                 "t1711 native two-handed axe ground slam hits boar, greydwarf and skeleton: " +
                 string.Join(",", targets.Select(ctx.qoq)));
             foreach (Character c in targets)
@@ -72,7 +72,7 @@ namespace PassiveTree
             // m_location rather than null when nothing matches.
             ZoneSystem.LocationInstance kall = ZoneSystem.instance.m_locationInstances.Values
                 .FirstOrDefault(li => li.m_location?.m_prefabName == "DN_Bossroom");
-            ctx.qoo(kall.m_location != null, "t1713 actual Kall dungeon location exists in test world");
+            ctx.Verify(kall.m_location != null, "t1713 actual Kall dungeon location exists in test world");
             if (kall.m_location != null)
             {
                 bool started = ctx.p.TeleportTo(kall.m_position + Vector3.up * 2f, homeRot, distantTeleport: true);
@@ -90,7 +90,7 @@ namespace PassiveTree
                 // Only gates linked to a target point are picked, because the round trip goes in
                 // through the gate and back out through m_targetPoint.
                 Teleport gate = gates.Where(t => t != null && t.m_targetPoint != null).OrderBy(ctx.qor).FirstOrDefault();
-                ctx.qoo(started && gate != null, "t1713 Kall's native dungeon entrance and linked exit loaded");
+                ctx.Verify(started && gate != null, "t1713 Kall's native dungeon entrance and linked exit loaded");
 
                 if (gate != null)
                 {
@@ -104,7 +104,7 @@ namespace PassiveTree
                         while (ctx.p.IsTeleporting() && Time.realtimeSinceStartup - t0 < 35f)
                             yield return W(0.2f);
                         float took = Time.realtimeSinceStartup - t0;
-                        ctx.qoo(entered && !ctx.p.IsTeleporting() && took < 29f &&
+                        ctx.Verify(entered && !ctx.p.IsTeleporting() && took < 29f &&
                                 Vector3.Distance(ctx.p.transform.position, gate.m_targetPoint.transform.position) < 12f,
                             string.Format("t1713 Kall entry {0}: {1:0.0}s, y={2:0.0}", pass + 1, took, ctx.p.transform.position.y));
                         // A screenshot is taken only on the first pass, when the interior has
@@ -118,7 +118,7 @@ namespace PassiveTree
                         while (ctx.p.IsTeleporting() && Time.realtimeSinceStartup - t0 < 35f)
                             yield return W(0.2f);
                         took = Time.realtimeSinceStartup - t0;
-                        ctx.qoo(left && !ctx.p.IsTeleporting() && took < 29f &&
+                        ctx.Verify(left && !ctx.p.IsTeleporting() && took < 29f &&
                                 Vector3.Distance(ctx.p.transform.position, gate.transform.position) < 12f,
                             string.Format("t1713 Kall exit {0}: {1:0.0}s, y={2:0.0}", pass + 1, took, ctx.p.transform.position.y));
                         yield return W(2f);
@@ -146,7 +146,7 @@ namespace PassiveTree
             // the targets' health before the slam, in target order
             public float[] health;
 
-            internal void qoo(bool ok, string s) { if (!ok) bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+            internal void Verify(bool ok, string s) { if (!ok) bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 
             // whether the i-th target lost health since the baseline
             internal bool qop(Character c, int i) => c != null && c.GetHealth() < health[i];

@@ -20,7 +20,7 @@ public static partial class SelfTest
     {
         public HashSet<string> known;
         // A known material is forgotten for the check; the caller adds it back afterwards.
-        public bool acbz(string name) => known != null && known.Remove(name);
+        public bool Forget(string name) => known != null && known.Remove(name);
     }
 
     private static IEnumerator MastRecipe1021Step(Player p)
@@ -47,7 +47,7 @@ public static partial class SelfTest
             c.known = Traverse.Create(p).Field("m_knownMaterial").GetValue<HashSet<string>>();
             var need = ((IEnumerable<Piece.Requirement>)ht.m_resources)
                 .Where(req => req != null && req.m_resItem != null)
-                .Select(req => req.m_resItem.m_itemData.m_shared.m_name).Where(c.acbz).ToList();
+                .Select(req => req.m_resItem.m_itemData.m_shared.m_name).Where(c.Forget).ToList();
             Rows();
             yield return W(1f);
             bool had = MasteryPieces.InHammer(p, n), knownBefore = p.HaveRequirements(ht,
