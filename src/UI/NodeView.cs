@@ -48,7 +48,7 @@ namespace PassiveTree.UI
             return Themed && ClassTheme.Active ? UiKit.NodeFrameOf(ClassTheme.Frames, Node.Size, fs) : UiKit.NodeFrame(Node.Size, fs);
         }
 
-        /// <summary>Repaint the frame for the active theme — the class frame only runs once the class is chosen (#21).</summary>
+        /// <summary>Repaint the frame for the active theme — the class frame only runs once the class is chosen.</summary>
         public void ApplyThemeFrame()
         {
             // Start views paint their class mark instead of a frame, so the ring sprite is left
@@ -70,7 +70,7 @@ namespace PassiveTree.UI
         public string CraftHalo;
         public TextMeshProUGUI Label;
         public TreeWindow Window;
-        // The node's own icon, kept so a pick can put it back when nothing is picked (#16).
+        // The node's own icon, kept so a pick can put it back when nothing is picked.
         public Sprite BaseIcon;
         public PortalSpin Spin;
         /// <summary>
@@ -152,7 +152,7 @@ namespace PassiveTree.UI
                 return;
             }
 
-            // The ring owns the state read for framed trees — node colour is content there, not state (#21).
+            // The ring owns the state read for framed trees — node colour is content there, not state.
             if (Framed)
             {
                 // Example: Taken gives frame 2, Available gives 1, Locked gives 0; a phantom node
@@ -162,7 +162,7 @@ namespace PassiveTree.UI
                 Ring.sprite = FrameFor(fs);
             }
 
-            // The masteries tab's own frame: dark when untaken, lit when it counts (#21).
+            // The masteries tab's own frame: dark when untaken, lit when it counts.
             if (CraftHalo != null)
                 MasteryBacks.Paint(MasteryBack, Node,
                     Node.IsMasteryNotable ? Window.MasteryLit(Node.Id) || phantom : state == State.Taken || Window.LooksHeld(Node.Id) || phantom);
@@ -172,7 +172,7 @@ namespace PassiveTree.UI
                 bool lit = Window.MasteryLit(Node.Id) || phantom;
                 if (MasteryMark != null) MasteryMark.sprite = UiKit.NodeFrame(NodeSize.Mastery, lit ? 2 : 0);
                 MasteryBacks.Paint(MasteryBack, Node, lit);
-                // #16: once one of a notable's options is lit, that option's icon is the node's;
+                // Once one of a notable's options is lit, that option's icon is the node's;
                 // otherwise the base icon stays.
                 if (Icon != null && !Window.CraftMode && Node.IsMasteryNotable)
                 {
@@ -188,13 +188,13 @@ namespace PassiveTree.UI
                     if (show != null && Icon.sprite != show) Icon.sprite = show;
                 }
             }
-            // The Craft tab's own art (#22).
+            // The Craft tab's own art.
             if (Window.CraftMode && Icon != null)
             {
                 Sprite ci = Window.CraftIcon(Node);
                 if (ci != null && Icon.sprite != ci) Icon.sprite = ci;
             }
-            // Armour sockets carry the jewel's own icon (#16); a jewel with its own frame replaces the ring.
+            // Armour sockets carry the jewel's own icon; a jewel with its own frame replaces the ring.
             else if (Node.Size == NodeSize.Socket && Icon != null)
             {
                 // Untaken sockets look up no jewel, so they show the empty socket.
@@ -209,7 +209,7 @@ namespace PassiveTree.UI
                 // other images.
                 if (JewelFree != null) { JewelFree.sprite = own ? sg : null; JewelFree.enabled = own; JewelFree.transform.SetAsLastSibling(); }
                 if (SocketBack != null) SocketBack.enabled = !own;
-                // the perimeter panel steps aside the same way (#21)
+                // the perimeter panel steps aside the same way
                 if (Ring != null) Ring.enabled = !own;
                 // Hidden through the renderer's alpha rather than the colour, so the colours
                 // written further down do not bring them back.
@@ -260,7 +260,7 @@ namespace PassiveTree.UI
                     if (!Window.CraftMode && p.DebugNodes.Contains(Node.Id)) Ring.color = TreeStyle.DebugTint;
                     if (Icon) Icon.color = painted ? Color.white : new Color(1f, 0.97f, 0.88f);
                     if (Dot) Dot.color = new Color(1f, 0.95f, 0.8f);
-                    // the glow keeps the node's colour as content on framed trees (#21)
+                    // the glow keeps the node's colour as content on framed trees
                     Glow.color = new Color((Framed ? TreeStyle.NodeGlowTaken : tint).r,
                         (Framed ? TreeStyle.NodeGlowTaken : tint).g,
                         (Framed ? TreeStyle.NodeGlowTaken : tint).b, round ? 0.18f : 0.12f);
@@ -304,7 +304,7 @@ namespace PassiveTree.UI
                 if (Dot) Dot.color = TreeStyle.DiffAddRing;
                 if (Label) Label.color = new Color(0.8f, 0.97f, 0.83f);
             }
-            // Cut nodes (#13): red ring, ghosted art — what giving the point up would let go
+            // Cut nodes: red ring, ghosted art — what giving the point up would let go
             if (surplus)
             {
                 Ring.color = TreeStyle.DiffDropRing;
@@ -321,7 +321,7 @@ namespace PassiveTree.UI
                 if (Icon) Icon.color = new Color(1f, 0.75f, 0.7f);
             }
 
-            // Broken nodes (#17): red everywhere
+            // Broken nodes: red everywhere
             if (Node.Broken) { Bg.color = new Color(0.16f, 0.11f, 0.1f, 0.95f); Ring.color = new Color(0.78f, 0.34f, 0.24f, 1f); Glow.color = Color.clear; if (Icon) Icon.color = new Color(0.62f, 0.45f, 0.42f, 0.8f); if (Dot) Dot.color = new Color(0.62f, 0.45f, 0.42f, 0.8f); }
 
             // Portals carry their state in the art's tint and spin once taken.
@@ -383,7 +383,7 @@ namespace PassiveTree.UI
         /// </summary>
         bool IsStart => Mark != null && Mark == Ring;
 
-        /// <summary>The class mark on the start (#21 trees): the class's badge once chosen, the plain mark otherwise.</summary>
+        /// <summary>The class mark on the start: the class's badge once chosen, the plain mark otherwise.</summary>
         void ThemeStart()
         {
             if (!IsStart || !Themed) return;
@@ -416,7 +416,7 @@ namespace PassiveTree.UI
                 // The outline comes from the ring's sprite at the moment it is built; later sprite
                 // swaps do not rebuild it.
                 var art = UiKit.ShapeOutline(Ring != null ? Ring.sprite : null, 8);
-                if (art == null) return; // the ring art failed to load — nothing to hug (#23c)
+                if (art == null) return; // the ring art failed to load — nothing to hug
                 var go = UiKit.Go("SearchContour", transform);
                 hitLine = go.AddComponent<Image>();
                 hitLine.sprite = art;
@@ -428,7 +428,7 @@ namespace PassiveTree.UI
                 hr.anchorMin = rr.anchorMin; hr.anchorMax = rr.anchorMax; hr.pivot = rr.pivot;
                 hr.offsetMin = rr.offsetMin; hr.offsetMax = rr.offsetMax;
                 hitLine.transform.SetAsLastSibling();
-                // the contour breathes (#10)
+                // the contour breathes
                 hitBreath = go.AddComponent<SearchContourBreath>();
                 hitBreath.Line = hitLine;
             }
@@ -488,7 +488,7 @@ namespace PassiveTree.UI
             if (dimmed) Glow.color = new Color(Glow.color.r, Glow.color.g, Glow.color.b, Glow.color.a * 0.3f);
             if (Themed && ClassTheme.Active)
             {
-                // The class's own start badge (#21): swap the art and tint the glow — a marked start keeps
+                // The class's own start badge: swap the art and tint the glow — a marked start keeps
                 // its red, a ghosted untaken start keeps its green.
                 var badge = ClassTheme.StartBadge;
                 if (badge != null) Mark.sprite = badge;
@@ -498,7 +498,7 @@ namespace PassiveTree.UI
             }
         }
 
-        /// <summary>The idle beat of an available node (#10).</summary>
+        /// <summary>The idle beat of an available node.</summary>
         public bool Breathes => Mark != null && state == State.Available && !hover;
 
         /// <summary>The idle breath driven by the tree's clock; start nodes keep their gold pulse.</summary>

@@ -9,7 +9,7 @@ using UnityEngine.EventSystems;
 namespace PassiveTree.UI
 {
     /// Drag to pan and scroll to zoom, on the tree's viewport behind the nodes. Clicking empty ground ends a
-    /// focused search (#32.3).
+    /// focused search.
     public class PanZoom : MonoBehaviour, IDragHandler, IScrollHandler, IPointerClickHandler
     {
         public TreeWindow window;                          // per-node clicks go by node identity instead
@@ -19,7 +19,7 @@ namespace PassiveTree.UI
         public void OnPointerClick(PointerEventData e)
         {
             // A left click that didn't drag may be taken by the nest field first; otherwise empty space
-            // releases focus (#32.3).
+            // releases focus.
             if (e.button == PointerEventData.InputButton.Left && !e.dragging && window.NestFieldClick()) return;
             // Drags, right clicks and left clicks the nest field refuses all end up here.
             window.FocusSearch(false);

@@ -145,7 +145,7 @@ namespace PassiveTree.UI
             foreach (var n in PathClassNodes)
             {
                 string stat = "";
-                try { stat = ClassTipSummary(d, n); } catch { }   // a node with nothing readable still names itself (#55 A.21)
+                try { stat = ClassTipSummary(d, n); } catch { }   // a node with nothing readable still names itself
                 sb.Append("<color=#E8C77E>").Append(n.Node.Title).Append("</color>");
                 // The stat suffix is added only when ClassTipSummary produced text.
                 if (stat.Length > 0) sb.Append("<size=13><color=#C9C2B2> - ").Append(stat).Append("</color></size>");
@@ -285,7 +285,7 @@ namespace PassiveTree.UI
             // The class's path is previewed first, and only when it differs, so the picker and the
             // tree behind the panel match the class.
             if (path != null && TreePaths.Preview != path) PreviewPath(path);
-            ShowPathClassCard(null);  // the name card must not still sit where the open window lands (#47 A.4)
+            ShowPathClassCard(null);  // the name card must not still sit where the open window lands
             // The panel is built lazily and survives folding; ClosePathClassPanel destroys it, so
             // an open after a close builds it again.
             if (pathClassPanel == null) BuildPathClassPanel();
