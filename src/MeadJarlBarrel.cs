@@ -209,7 +209,7 @@ namespace PassiveTree
                     // AddItem discards the custom data of what it makes, which is
                     // all the drink is, so it goes back the way a log keeps what it holds.
                     // only the state that is number one gets it: a stack made
-                    // from two different drinks has none (BUGREPORT.md #98)
+                    // from two different drinks has none
                     if (made.m_stack <= 1)
                     {
                         made.m_customData = new Dictionary<string, string>(c.Data);
@@ -245,7 +245,7 @@ namespace PassiveTree
         private static float T(string id) => Tunables.Of(id);
 
         /// <summary>True while the cape slot is closed to him -- the item in it
-        /// cannot be put on, but the slot is still there (CHANGES.md #66).</summary>
+        /// cannot be put on, but the slot is still there.</summary>
         public static bool CapeLocked(StatSet s)
         {
             // A slot value of -0.5 or lower counts as closed; the threshold tolerates float sums
@@ -347,7 +347,7 @@ namespace PassiveTree
                 p.m_nview.GetZDO().Set(ComfortRKey, alive && c != null
                     ? Tunables.Of("meadjarl.comfort-radius") * s.Apply(Stat.AreaPct, 1f, Subjects.Of(Subject.Aura)) : 0f);
 
-            // the cape slot the keg stands in (CHANGES.md #66) -- before the
+            // the cape slot the keg stands in -- before the
             // aura, which is the only thing this tells him about
             if (CapeLocked(s) && p.m_shoulderItem != null)
             {
@@ -431,7 +431,6 @@ namespace PassiveTree
                 Auras.AuraDef pulse = Def();
                 // armour the buff with everything near it, so HaveForAlly
                 // reads what he can hear without knowing he is at his back
-                // (BUGREPORT.md #88)
                 pulse.Radius = Mathf.Max(1f, T("meadjarl.aura-radius"));
                 // A radius of 0 in the ZDO is what switches the aura off for everyone reading it.
                 float radius = aura ? Auras.Radius(pulse, s) : 0f;
@@ -460,7 +459,7 @@ namespace PassiveTree
         }
 
         /// <summary>Remembers the strength each drink kept, so an ally who already
-        /// carries that buff and is as strong finds nothing to do (BUGREPORT.md #73).</summary>
+        /// carries that buff and is as strong finds nothing to do.</summary>
         private static readonly ConditionalWeakTable<StatusEffect, Strength> auraK
             = new ConditionalWeakTable<StatusEffect, Strength>();
         private sealed class Strength { public float K; }
@@ -475,7 +474,7 @@ namespace PassiveTree
             best.Clear();
 
             // Every player's share, strongest per drink, read off the network
-            // object the keeper replicates their keg into (BUGREPORT.md #142).
+            // object the keeper replicates their keg into.
             // This used to read the local player's own talents and items, so a
             // peer's keg gave the host's allies its talents and the wrong drink.
             foreach (Player src in Player.GetAllPlayers())
@@ -509,8 +508,8 @@ namespace PassiveTree
             {
                 // The item's own effect, looked up the way any other reads it:
                 // the comparison is the drink's name and category, and those are
-                // the same object in every save (BUGREPORT.md #76) -- a path into
-                // a dependency's prefab is what this changes from (#130).
+                // the same object in every save -- a path into
+                // a dependency's prefab is what this changes from.
                 GameObject foundPrefab = ObjectDB.instance?.GetItemPrefab(drink.Key);
                 ItemDrop foundItem = foundPrefab != null ? foundPrefab.GetComponent<ItemDrop>() : null;
                 SE_Stats effect = foundItem?.m_itemData?.m_shared?.m_consumeStatusEffect as SE_Stats;
@@ -534,7 +533,6 @@ namespace PassiveTree
                 // remembered under the bank it was built with, on the instance
                 // itself -- so a new seat only acts when the bank rose, and a
                 // load or a re-log, which builds a fresh table, always acts once
-                // (BUGREPORT.md #73)
                 StatusEffect existing = sem.GetStatusEffect(auraHash);
                 // An effect not found in the table counts as strength 0, so after a reload the
                 // first pass always rebuilds it.
@@ -582,8 +580,8 @@ namespace PassiveTree
         /// glides through the skinning around it instead of going where the model
         /// says, because the bone is already posed by the time the rendering system
         /// reads the mesh. Children of the player object are transformed after the
-        /// whole skeleton has been posed, so the one written last is read last
-        /// (BUGREPORT.md #28).</summary>
+        /// whole skeleton has been posed, so the one written last is read last.
+        /// </summary>
         public static GameObject ModelOn(VisEquipment v)
             => v != null && shown.TryGetValue(v, out Shown s) ? s.Go : null;
         private static readonly ConditionalWeakTable<VisEquipment, Shown> shown
@@ -596,8 +594,8 @@ namespace PassiveTree
         /// no item data, and a failure only leaves the keeper bare. The old
         /// version pulled item prefabs off a server that had not finished
         /// replicating them, expected every item prefab to carry a ZNetView (most
-        /// of them do not), and poked the shader of everything it could reach
-        /// (BUGREPORT.md #20).</summary>
+        /// of them do not), and poked the shader of everything it could reach.
+        /// </summary>
         private static GameObject BuildModel(VisEquipment v, int meadHash)
         {
             ZNetScene scene = ZNetScene.instance;
@@ -622,7 +620,7 @@ namespace PassiveTree
             // version rebuilt the order with the child-in-parent formula, which
             // only works when every part's own parent chain is the same one --
             // and prefab_barrel's parts were not, so what stood on his back was a
-            // pile of parts scattered in the air behind him (BUGREPORT.md #55).
+            // pile of parts scattered in the air behind him.
             GameObject back = new GameObject("PT_MeadBarrelBack");
             GameObject body = new GameObject("body");
             body.transform.SetParent(back.transform, false);
@@ -635,7 +633,7 @@ namespace PassiveTree
                 if (mr == null || mf.sharedMesh == null) continue;
 
                 // lod1/lod2 are the same barrel in place of itself, not parts of
-                // it (BUGREPORT.md #47); collider hulls are not drawn at all
+                // it; collider hulls are not drawn at all
                 string an = mf.name.ToLowerInvariant();
                 // Only LOD0 meshes are kept, and a name containing lod0 passes even though it also
                 // contains lod.
@@ -674,7 +672,7 @@ namespace PassiveTree
 
             // Against the spine it stands across the player and reads as a lump
             // blocking them; lying along it the bung faces behind him and the
-            // span runs shoulder to shoulder (BUGREPORT.md #31).
+            // span runs shoulder to shoulder.
             float longest = Mathf.Max(0.01f, Mathf.Max(box.size.y, Mathf.Max(box.size.x, box.size.z)));
             float configured = Tunables.Of("meadjarl.barrel-size");
             // With no configured size the barrel is scaled so its longest side is 0.5 m; the
@@ -691,7 +689,7 @@ namespace PassiveTree
 
             // The bung end sits back and up, so it fits between the shoulders
             // rather than into them; at the origin the whole body began behind
-            // the player's core and the bung came out of his chest (#33).
+            // the player's core and the bung came out of his chest.
             Follow follow = back.AddComponent<Follow>();
             follow.Root = v.transform;
             follow.Bone = spine;
@@ -763,9 +761,9 @@ namespace PassiveTree
                 // its carrier.
                 if (Root == null || Bone == null) { Destroy(gameObject); return; }
                 // the bung end sits back and up off the shoulders, so it lies
-                // across his back instead of standing through his chest (#33);
+                // across his back instead of standing through his chest;
                 // which way is back is the player's facing, not where the bone
-                // happens to point (#28)
+                // happens to point
                 Vector3 at = Bone.position - Root.forward * 0.27f + Root.up * 0.02f;
                 transform.SetPositionAndRotation(at, Root.rotation);
             }
@@ -798,10 +796,10 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// The cape slot is closed while he wears a keg (CHANGES.md #66).
+        /// The cape slot is closed while he wears a keg.
         /// Placed ahead of the barrel's own item checks: it is about the
         /// slot, not the item, so either opening does the same and only this
-        /// one can be ahead of ShowOptions (BUGREPORT.md #92).
+        /// one can be ahead of ShowOptions.
         /// </summary>
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]
         private static class NoCape
@@ -816,7 +814,7 @@ namespace PassiveTree
                     || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Shoulder
                     || !CapeLocked(S)) return true;
                 // saying nothing left the button reading as dead, with no way
-                // to learn why (BUGREPORT.md #100)
+                // to learn why
                 ((Character)__instance).Message(MessageHud.MessageType.Center,
                     L.Id("ui.meadjarl.nocape", "The barrel on your back takes the cape's place"));
                 // Returning false skips the game's equip and reports it as not equipped.
@@ -828,7 +826,7 @@ namespace PassiveTree
         /// <summary>Right-clicking a mead in an open moves it into the barrel
         /// behind him -- Shift, because the barrel is a thing you manage, not
         /// one you reach for in a fight -- and right-clicking the one in it, again
-        /// or with his hands free, takes it back (CHANGES.md #64/#67). A keg that
+        /// or with his hands free, takes it back. A keg that
         /// will not go on means nothing.</summary>
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.OnRightClickItem))]
         private static class Click
