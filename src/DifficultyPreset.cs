@@ -206,7 +206,7 @@ namespace PassiveTree
 
             if (schema.Value < 6)
             {
-                // #56's guess of 5 for Normal was retuned to 8.
+                // The earlier guess of 5 for Normal was retuned to 8.
                 if (RarityRoll.MaxStars != null && RarityRoll.MaxStars.Value == 5) RarityRoll.MaxStars.Value = 8;
                 schema.Value = 6;
             }
