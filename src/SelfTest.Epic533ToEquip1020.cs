@@ -21,7 +21,7 @@ namespace PassiveTree
 {
   public static partial class SelfTest
   {
-    // Epic Loot tooltip surgery (issue 533): the real EpicLoot API and the PoV
+    // Epic Loot tooltip surgery: the real EpicLoot API and the PoV
     // bridge are both loaded, a magic item is generated through that API, the
     // actual item tooltip is enlarged to within 0.5 px of the PoV width, and its
     // enchantments remain visible. A chest is then opened and closed repeatedly.
@@ -267,7 +267,7 @@ namespace PassiveTree
       }
       yield return Outfit(p, ringId);
 
-      // ---- the source of issue 1440: the rows attach only once a real body has spawned ----
+      // ---- the rows attach only once a real body has spawned ----
       int before3 = inv.GetAllItems().Count;
       string stash = p.m_customData.TryGetValue("invrows", out string rowsText) ? rowsText : "";
       // The row count comes from the invrows custom-data entry; "6" gives 6, while a missing or
@@ -290,7 +290,7 @@ namespace PassiveTree
       Clear(p);
       Rows(Array.Empty<Mod>());
 
-      // ---- issue 1444: hammer-remove of an owned training dummy must succeed ----
+      // ---- hammer-remove of an owned training dummy must succeed ----
       var dummyPrefab = ZNetScene.instance.GetPrefab("piece_TrainingDummy");
       if (dummyPrefab == null)
       {

@@ -240,7 +240,7 @@ namespace PassiveTree
             return s.Count > 0 ? s[s.Count / 2] : 0;
         }
 
-        // #1210: every base's implicit lines, read in each language the mod ships. Every language must give the same numbers, each card must show its first row's range, and Russian names must differ from English. The tables are written to a file beside the other self-test output.
+        // Every base's implicit lines, read in each language the mod ships. Every language must give the same numbers, each card must show its first row's range, and Russian names must differ from English. The tables are written to a file beside the other self-test output.
         private static IEnumerator ImplicitTables1210Step(Player p)
         {
             ErrStart(); acBad = 0;

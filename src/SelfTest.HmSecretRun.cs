@@ -53,7 +53,7 @@ private static IEnumerator HmSecretRun(Player p, Func<string, bool> want) {
     // Entering the lobby can leave a different local player object than the one passed in, so the
     // code rereads it here and uses Player.m_localPlayer directly from now on.
     p = Player.m_localPlayer;
-    if (want("repair")) yield return HmRepairCheck(run);                            // backlog #29
+    if (want("repair")) yield return HmRepairCheck(run);
     // Waits up to 60 s until the player actually stands inside a cell of the run.
     yield return Until(() => run.CellAt(Player.m_localPlayer.transform.position) != null, 60);
     if (want("crumbs")) {
@@ -112,7 +112,7 @@ private static IEnumerator HmSecretRun(Player p, Func<string, bool> want) {
         "the hidden trading post opens on entering: " + String.Join(AgComma, traders.Select(t => Utils.GetPrefabName(t.gameObject))) + " stands there, no fight");
     yield return Shot("secret-trader", 0.6f);
 
-    // the treasure room (backlog #25): free, one chest, one unique
+    // the treasure room: free, one chest, one unique
     var hoard = plan.CellAt(new (3, 1));
     yield return HmStep(run, hoard, 2.5f);
     // The hoard also clears on entry and must hold exactly one chest source.
@@ -127,7 +127,7 @@ private static IEnumerator HmSecretRun(Player p, Func<string, bool> want) {
     Ac(boxOk && chest.Count == 1 && IsUniqueItem(chest[0]), "its chest gives exactly one unique: " + string.Join(AgComma, chest.Select(x => x.m_dropPrefab?.name)));
     yield return Shot("secret-hoard", 0.4f);
 
-    // backlog #14: a hidden free Endless Anvil, with no loot in it whatsoever
+    // A hidden free Endless Anvil, with no loot in it whatsoever
     var anvilCell = plan.CellAt(new (3, 2));
     yield return HmStep(run, anvilCell, 2.5f);
     // Only an anvil with a live, valid net view counts, which skips stale copies with the same
@@ -194,7 +194,7 @@ private static IEnumerator HmSecretRun(Player p, Func<string, bool> want) {
     // up.
     var d0 = gob.Count > 0 ? gob.Average(c => Vector3.Distance(c.transform.position, me0)) : 0f;
     yield return Shot("secret-goblins", 0.2f);
-    // ...and they run from the player (backlog #27)
+    // ...and they run from the player
     yield return W(3.0f);
     var gob2 = run.Mobs(camp.Index);
     var d1 = gob2.Count > 0 ? gob2.Average(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)) : 0f;
@@ -209,7 +209,7 @@ private static IEnumerator HmSecretRun(Player p, Func<string, bool> want) {
     LootDrops.TestExtra(gArgs, gExtra);
     Ac(gArgs.Quantity >= 1f + HallMapKnobs.K("hmap.secret.goblins.loot") - 0.01f && gExtra.Any(x => x.m_dropPrefab?.name == "Coins"),
         string.Format("a goblin's kill: item quantity x{0:0.00}, coins {1}", gArgs.Quantity, gExtra.Where(x => x.m_dropPrefab?.name == "Coins").Sum(x => x.m_stack)));
-    // backlog #37: the timer ends the fight: the goblins escape, and the room opens
+    // The timer ends the fight: the goblins escape, and the room opens
     Tunables.TestSet("hmap.secret.goblins.escape", 1f);
     // The escape time was set to 1 on the line above, and 4 s is allowed for every goblin to
     // leave. The failure text shows the last three cues heard.
@@ -266,7 +266,7 @@ private static IEnumerator HmSecretRun(Player p, Func<string, bool> want) {
     Ac(bosses.Count >= 1 && bosses.All(c => c.IsBoss() && BossStars.Of(c) >= Mathf.Min(BossStars.Cap, Mathf.RoundToInt(HallMapKnobs.K("hmap.secret.throne.stars")))), "the Nameless boss: " + String.Join(AgComma, bosses.Select(c => Utils.GetPrefabName(c.gameObject) + " ★" + BossStars.Of(c))));
     run.OpenCell(top, new Vector3(0, 0, -12));
     yield return Shot("secret-throne", 0.6f);
-    if (bosses.Count > 0) {   // backlog #25: a hidden-boss kill always brings a unique
+    if (bosses.Count > 0) {   // a hidden-boss kill always brings a unique
         // Boss = true and the "t#hu" event id set up the hidden-boss kill, whose extras must
         // include a unique.
         var ctx = new LootDrops.Context { Pos = bosses[0].transform.position, Creature = Utils.GetPrefabName(bosses[0].gameObject),

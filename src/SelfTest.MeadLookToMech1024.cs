@@ -117,7 +117,7 @@ public static partial class SelfTest
 		yield return W(ArenaBumpsMax);
 		Vector3 aFwd = arena.p.transform.forward; aFwd.y = 0f; aFwd.Normalize();
 
-		// #1525: an oil's glow overlay sits only a hair outside the weapon's own mesh.
+		// An oil's glow overlay sits only a hair outside the weapon's own mesh.
 		string[] oilCases = { "SwordIron", "MaceBronze", "AxeBronze", "SpearBronze", "KnifeCopper", "Battleaxe", "AtgeirBronze", "SledgeIron", "Club", "PT_SceptrePious" };
 		foreach (string item in oilCases) {
 			ItemDrop.ItemData g = GiveRaw(arena.p, item);
@@ -190,7 +190,7 @@ public static partial class SelfTest
 		Rows();
 		yield return W(ArenaBumpsMax);
 
-		// #1523: against broken armour part of a blunt hit turns into slashing.
+		// Against broken armour part of a blunt hit turns into slashing.
 		Mod conversion = new Mod(Stat.Conversion, 0.225f) { Form = Form.Inc, Overs = new[] { Subject.Blunt, Subject.Slashing, Subject.VsArmourBroken } };
 		Line("  t1523 text: " + StatText.DescribeMod(conversion));
 		Rows(conversion);
@@ -212,7 +212,7 @@ public static partial class SelfTest
 		Rows();
 		yield return W(ArenaBumpsMax);
 
-		// #1524: the penalty's line names the multiplier it leaves, and the preview applies it.
+		// The penalty's line names the multiplier it leaves, and the preview applies it.
 		Mod trollCrit = new Mod(Stat.CritDamagePct, -1f) { Form = Form.Inc, From = AffixSource.CriticalChanceFocus, Per = 1f };
 		string trollLine = StatText.DescribeMod(trollCrit);
 		// Only the 19% crit damage mod is active here, which sets the `before` multiplier used in
@@ -233,7 +233,7 @@ public static partial class SelfTest
 		Rows();
 		yield return W(ArenaBumpsMax);
 
-		// #1585: a stone ridge rises out of the ground, stands, and sinks back into it.
+		// A stone ridge rises out of the ground, stands, and sinks back into it.
 		Vector3 floorPoint = Floor.Under(arena.p.transform.position + aFwd * 5f, 2f, 40f);
 		Slams.LastRidge = null;
 		// Crossing up with the facing gives a horizontal direction at right angles to it, so the

@@ -20,7 +20,7 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-    // --- Merchant re-gate (issue 1106) --------------------------
+    // --- Merchant re-gate --------------------------
     // Level 200 with only the starting materials known: what the
     // merchants lay out must be open to the player.
 
@@ -197,7 +197,7 @@ public static partial class SelfTest
         HitDamage = w != null ? w.GetDamage() : new HitData.DamageTypes { m_blunt = 10 },
     };
 
-    // --- Meta Icons + Meta Energy (issue 1210) -------------------------
+    // --- Meta Icons + Meta Energy -------------------------
     // Each category icon loads and the tree window draws it; the wiki knows
     // triggered skills; both categories have their keys.
     private static IEnumerator MetaIcons1210Step(Player p)
@@ -243,7 +243,7 @@ public static partial class SelfTest
         Line($"  metaicons1210: {(bad == 0 ? "OK" : $"{bad} problem(s)")}");
     }
 
-    // --- Mimic chest rewards (issue 1209) -----------------------------
+    // --- Mimic chest rewards -----------------------------
     // Every chest type at three levels: what it gives must clear that
     // type's own filter, and an alloy chest gives no retired alloy.
     private static IEnumerator MimicRewards1209Step(Player p)

@@ -135,7 +135,7 @@ public static partial class SelfTest
         Line("  errors: " + ErrStop());
     }
 
-    /// Issue 1206: Munin brings the start text once; a later spawn brings none.
+    /// Munin brings the start text once; a later spawn brings none.
     private static IEnumerator Munin1206Step(Player p)
     {
         ErrStart();
@@ -169,7 +169,7 @@ public static partial class SelfTest
             // only the seen path.
             Raven.m_tempTexts.RemoveAll(t => t.m_key == "pt_munin_start");
             p.SetSeenTutorial("pt_munin_start");
-            Hugin.OnSpawned(p); // issue 1206: the second visit must find nothing
+            Hugin.OnSpawned(p); // the second visit must find nothing
             yield return W(6);
             Ac(
                 !Raven.m_tempTexts.Any(t => t.m_key == "pt_munin_start"),

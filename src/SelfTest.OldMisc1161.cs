@@ -10,8 +10,8 @@ namespace PassiveTree;
 
 public static partial class SelfTest {
 
-    // Issue #1161 items 3 and 4 (the smelter's queue goes to the vacuum chest, wood goes
-    // into any Item Drawers drawer without a number).
+    // The smelter's queue goes to the vacuum chest, and wood goes
+    // into any Item Drawers drawer without a number.
     private sealed partial class Checks {
         public int bad;
         public Type drawerType;
@@ -35,7 +35,7 @@ public static partial class SelfTest {
         string[] staves = new string[] {
             "PT_StaffSpark", "PT_StaffBloodSeal", "PT_StaffKindling", "PT_StaffCinder", "PT_StaffRot", "PT_StaffRime",
             "PT_StaffStorm", "pov_staff_link_wood", "pov_staff_link_runic",
-            // Issue #1165: the staffs players actually carry.
+            // The staffs players actually carry.
             "StaffFireball", "StaffIceShards", "StaffShield", "StaffSkeleton"
         };
         // With no current progress, cruda is null and both XP readings become 0, so xpGot is 0 and
@@ -160,7 +160,7 @@ public static partial class SelfTest {
         ResourceCells.Reset();
         Plugin.ResourceCells.Value = cellsWere;
 
-        // Issue #1161 item 4: the vacuum chest takes the smelter's output and feeds the kilns nearby.
+        // The vacuum chest takes the smelter's output and feeds the kilns nearby.
         GameObject vacuum = VacuumChest.Prefab;
         PieceTable pieces = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
         t.Check(vacuum != null && pieces.m_pieces.Contains(vacuum),
@@ -341,7 +341,7 @@ public static partial class SelfTest {
             }
         }
 
-        // Issue #1161 item 3: wood into any Item Drawers drawer without a number.
+        // Wood into any Item Drawers drawer without a number.
         string without = ItemDrawersCompat.Key(new Dictionary<string, string> { ["pt.born"] = "1", ["pt.work.origin"] = "mine:5", ["pt.quest.dungeon-find"] = "1" });
         string kept = ItemDrawersCompat.Key(new Dictionary<string, string> { ["pt.born"] = "1", ["pt.brewKind"] = "mead" });
         string was = ItemDrawersCompat.Key(new Dictionary<string, string> { ["pt.brewKind"] = "mead" });

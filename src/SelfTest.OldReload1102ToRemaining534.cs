@@ -36,7 +36,7 @@ namespace PassiveTree
             yield return W(0.3f);
             yield return ToArena(p);
 
-            // The crossbow reload line (issue 1102): a reload draws the crossbow's own loading
+            // The crossbow reload line: a reload draws the crossbow's own loading
             // time, a full magazine refuses it, a roll through it changes nothing, and reload
             // speed shortens it.
             {

@@ -10,7 +10,7 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-	// — #1223: one Globals/Effects pipeline for every action source —
+	// — one Globals/Effects pipeline for every action source —
 	static System.Collections.IEnumerator T1223(Player p)
 	{
 		var bad = 0;
@@ -95,7 +95,7 @@ public static partial class SelfTest
 		Line("  errors: " + ErrStop());
 	}
 
-	// — the arena lobby's way back out (#1216) —
+	// — the arena lobby's way back out —
 	// The way back to the lobby stands in the arena before the fight, shut while the guardian
 	// lives and open once it has fallen.
 	static System.Collections.IEnumerator ArenaExitGate(Player p)

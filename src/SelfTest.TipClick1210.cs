@@ -29,7 +29,7 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         // ===================================================== tipclick1210
-        // #1210: tooltips on the gem board and the skill buttons must not flicker, cover their own cell or
+        // Tooltips on the gem board and the skill buttons must not flicker, cover their own cell or
         //   swallow clicks and drags; a marked plate over a cell passes clicks unless Alt is held
         private static IEnumerator TipClick1210Step(Player p)
         {

@@ -77,7 +77,7 @@ namespace PassiveTree
             yield return W(0.2f);
         }
 
-        // #1020: with crit chance taken to 0 and only crits afflicting, the hit is not a
+        // With crit chance taken to 0 and only crits afflicting, the hit is not a
         // crit, yet the immobilize chance goes on rolling and lands
         static IEnumerator AgonyImmobilize(Player p)
         {

@@ -25,7 +25,7 @@ namespace PassiveTree
             Line("  " + (ok ? "PASS " : "FAIL ") + text);
         }
 
-        // #1027: chance to inflict bleeding and poison, then flammability, tar and conductivity
+        // Chance to inflict bleeding and poison, then flammability, tar and conductivity
         static IEnumerator AilChance1027Step(Player p)
         {
             // ErrStart and ErrStop bracket the step, and ErrStop's result goes into the summary
@@ -191,7 +191,7 @@ namespace PassiveTree
                     dripAt9, dripAt2));
         }
 
-        // #1028: flammability, tar and conductivity - fire and lightning put layers on the
+        // Flammability, tar and conductivity - fire and lightning put layers on the
         // victim's gauge, tar adds to what one fire hit rolls
         static IEnumerator AcLayers(Player p)
         {

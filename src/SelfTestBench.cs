@@ -11,7 +11,7 @@ namespace PassiveTree
     public static partial class SelfTest
     {
 
-        // #1367: switching the allocation watch on must start it, and after its one-minute
+        // Switching the allocation watch on must start it, and after its one-minute
         // beat it must no longer be running
         static IEnumerator Alloc1367Step(Player p)
         {

@@ -19,7 +19,7 @@ namespace PassiveTree
     public static partial class SelfTest
     {
 
-        // #1108: the second tree spends points the altars give, and only those: without a
+        // The second tree spends points the altars give, and only those: without a
         // chosen class nothing is spent, and an altar pair spends in the tree
         static IEnumerator AltarOnly1108Step(Player p)
         {
@@ -31,7 +31,7 @@ namespace PassiveTree
             try
             {
                 // a tree whose subclass class is usable: with class choices in place
-                // (#1865) the only-altar budget reads the chosen class's subclass, so a
+                // the only-altar budget reads the chosen class's subclass, so a
                 // tree is only spendable when that class has one
                 var def = ClassTrees.All.First(x => Subclasses.Usable(Subclasses.Find(x.Key)));
                 // cls is the first node that is not a start node but borders one, the node taken
@@ -70,7 +70,7 @@ namespace PassiveTree
             Line("  altaronly: " + (acBad == 0 ? "OK" : acBad + " FAIL(s)") + "; errors: " + ErrStop());
         }
 
-        // #1143: the price steps per offering and the factor with it, and the hover names
+        // The price steps per offering and the factor with it, and the hover names
         // what is being priced
         static IEnumerator AltarPrice1143(Player p)
         {
