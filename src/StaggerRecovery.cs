@@ -17,25 +17,25 @@ public static class StaggerRecovery
       StatSet statSet = Progress.Current?.Stats;
       if (statSet == null)
         return;
-      float num1 = statSet.Get(Stat.StaggerRecoveryPct);
-      if ((double) num1 > 0.0)
+      float recovery = statSet.Get(Stat.StaggerRecoveryPct);
+      if (recovery > 0.0)
       {
-        float staggerTreshold = ((Character) __instance).GetStaggerTreshold();
+        float staggerTreshold = __instance.GetStaggerTreshold();
         // Drains a fifth of the threshold per second at 100%; threshold 50, 1.0 recovery and dt
         // 0.1 remove 1 stagger damage.
-        __instance.m_staggerDamage = Mathf.Max(0.0f, __instance.m_staggerDamage - staggerTreshold / 5f * dt * num1);
+        __instance.m_staggerDamage = Mathf.Max(0.0f, __instance.m_staggerDamage - staggerTreshold / 5f * dt * recovery);
       }
       // Safe cast: the guard above admits only the local player.
       Player player = (Player) __instance;
-      bool flag = ((Character) player).IsStaggering();
-      if (flag && statSet.Has(Stat.MasteryRested2))
+      bool staggering = ((Character) player).IsStaggering();
+      if (staggering && statSet.Has(Stat.MasteryRested2))
       {
         StatusEffect statusEffect = ((Character) player).GetSEMan().GetStatusEffect(SEMan.s_statusEffectRested);
         if ((UnityEngine.Object) statusEffect != (UnityEngine.Object) null)
           statusEffect.m_time = Mathf.Max(0.0f, statusEffect.m_time - dt);
       }
       // Holds fortification when staggering with the first mastery or dodging with the second.
-      if (!(flag && statSet.Has(Stat.MasteryStaggerres1)) && (!((Character) player).InDodge() || !statSet.Has(Stat.MasteryFort2)))
+      if (!(staggering && statSet.Has(Stat.MasteryStaggerres1)) && (!((Character) player).InDodge() || !statSet.Has(Stat.MasteryFort2)))
         return;
       NewResources.HoldFortification(dt);
     }
