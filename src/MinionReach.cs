@@ -37,15 +37,15 @@ public static class MinionReach
         // Mirrors the vanilla swing origin: attack origin raised by the attack height and shifted
         // sideways by the offset.
         Vector3 origin = __instance.GetAttackOrigin().position + Vector3.up * __instance.m_attackHeight + transform.right * __instance.m_attackOffset;
-        Vector3 vector3 = collider.ClosestPoint(origin) - origin;
-        float y = vector3.y;
+        Vector3 toTarget = collider.ClosestPoint(origin) - origin;
+        float y = toTarget.y;
         // Reach is judged on the horizontal plane; the height gap is checked separately.
-        vector3.y = 0.0f;
-        float magnitude = vector3.magnitude;
+        toTarget.y = 0.0f;
+        float magnitude = toTarget.magnitude;
         // Width is at least 0.1 so a zero-width ray still gets margin.
-        float num1 = Mathf.Max(0.1f, __instance.m_attackRayWidth);
+        float width = Mathf.Max(0.1f, __instance.m_attackRayWidth);
         // Already reachable with 0.3 vertical slack: leave the attack untouched.
-        if ((double) magnitude + (double) num1 <= (double) __instance.m_attackRange && (double) Mathf.Abs(y) <= (double) num1 + 0.30000001192092896)
+        if ((double) magnitude + (double) width <= (double) __instance.m_attackRange && (double) Mathf.Abs(y) <= (double) width + 0.30000001192092896)
           return;
         __state = new MinionReach.Saved() {
           On = true,
@@ -54,12 +54,12 @@ public static class MinionReach
           Char1 = __instance.m_attackHeightChar1,
           Char2 = __instance.m_attackHeightChar2
         };
-        float num2 = __instance.m_attackRange + targetCreature.GetRadius();
+        float maxRange = __instance.m_attackRange + targetCreature.GetRadius();
         // Example: range 2, target radius 1, distance 2.5, width 0.5 gives min(3, max(2, 3.3)) =
         // 3.
-        __instance.m_attackRange = Mathf.Min(num2, Mathf.Max(__instance.m_attackRange, magnitude + num1 + 0.3f));
-        __instance.m_attackRayWidth = num1;
-        if ((double) Mathf.Abs(y) <= (double) num1 + 0.30000001192092896)
+        __instance.m_attackRange = Mathf.Min(maxRange, Mathf.Max(__instance.m_attackRange, magnitude + width + 0.3f));
+        __instance.m_attackRayWidth = width;
+        if ((double) Mathf.Abs(y) <= (double) width + 0.30000001192092896)
           return;
         // The old first height moves to the second and the first tilts toward the target's height
         // gap.
