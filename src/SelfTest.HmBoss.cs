@@ -39,8 +39,8 @@ public static partial class SelfTest
 		// ignored.
 		yield return HmWalk(run, run.World(run.Plan.Entry.At + new Vector3(0f, 0f, -6f)), 40f, (bool ok, string s) => { });
 		yield return Until(() => run.Status == 3, 10f);
-		Character[] array = run.Mobs().ToArray();
-		foreach (Character c in array)
+		Character[] mobs = run.Mobs().ToArray();
+		foreach (Character c in mobs)
 		{
 			c.Damage(HKill(Player.m_localPlayer, c.transform.position));
 		}
@@ -101,25 +101,24 @@ public static partial class SelfTest
 	{
 		Vector3 at = run.World(run.Plan.Entry.At + new Vector3(4f, 0.3f, 4f));
 		int cell = run.Plan.Entry.Index;
-		string text = HallsBosses.MapBoss(Theme.Swamp);
+		string boss = HallsBosses.MapBoss(Theme.Swamp);
 		(string, string, int)[] probes =
 		[
 			("room creature", "Draugr", 0),
-			("boss room clone", text, 4),
-			("top boss", text, 2)
+			("boss room clone", boss, 4),
+			("top boss", boss, 2)
 		];
 		// Keyed by preset number; each row keeps probe order, so index j means the same probe in
 		// both.
 		Dictionary<int, List<(float dmg, float hp, int stars, int cap)>> got = new Dictionary<int, List<(float, float, int, int)>>();
-		int[] array = new int[2] { 1, 3 };
-		foreach (int pr in array)
+		int[] presets = new int[2] { 1, 3 };
+		foreach (int pr in presets)
 		{
 			DifficultyPreset.Chosen.Value = pr;
 			DifficultyPreset.Lay();
 			yield return W(0.5f);
 			List<(float, float, int, int)> row = new List<(float, float, int, int)>();
-			(string, string, int)[] array2 = probes;
-			foreach (var (text2, name, role) in array2)
+			foreach (var (label, name, role) in probes)
 			{
 				Character c = run.SpawnMob(name, at, cell, role, 0);
 				if (c == null)
@@ -132,9 +131,9 @@ public static partial class SelfTest
 				yield return W(0.3f);
 				// Bosses report boss stars and other mobs report creature stars, so each probe is
 				// judged on its own scale.
-				int num = (c.IsBoss() ? BossStars.Of(c) : CreatureStars.Of(c));
-				row.Add((EnemyDifficulty.DamageFactor(c), c.GetMaxHealth(), num, BossStars.Cap));
-				Line($"    preset {pr} {text2} {name}: dmg× {EnemyDifficulty.DamageFactor(c):0.000}, hp {c.GetMaxHealth():0}, ★{num} (cap {BossStars.Cap})");
+				int stars = (c.IsBoss() ? BossStars.Of(c) : CreatureStars.Of(c));
+				row.Add((EnemyDifficulty.DamageFactor(c), c.GetMaxHealth(), stars, BossStars.Cap));
+				Line($"    preset {pr} {label} {name}: dmg× {EnemyDifficulty.DamageFactor(c):0.000}, hp {c.GetMaxHealth():0}, ★{stars} (cap {BossStars.Cap})");
 				// Destroying each probe stops it from lingering near the spawn point for the next
 				// probe or preset.
 				ZNetScene.instance.Destroy(((Component)c).gameObject);
