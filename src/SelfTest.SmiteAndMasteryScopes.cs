@@ -82,8 +82,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -127,7 +126,7 @@ namespace PassiveTree
                     yield break;
                 }
                 Collider collider = null;
-                Vector3 vector = c.transform.position + Vector3.up * 0.5f;
+                Vector3 hitPoint = c.transform.position + Vector3.up * 0.5f;
                 if (c is MineRock5 mineRock)
                 {
                     // Takes the first MineRock5 hit area with health above zero and a live
@@ -136,7 +135,7 @@ namespace PassiveTree
                     collider = (mineRock.m_hitAreas?.FirstOrDefault((MineRock5.HitArea x) => x != null && x.m_health > 0f && (bool)x.m_collider))?.m_collider;
                     if (collider != null)
                     {
-                        vector = collider.bounds.center;
+                        hitPoint = collider.bounds.center;
                     }
                 }
                 else if (c is MineRock mineRock2 && mineRock2.m_hitAreas != null && mineRock2.m_hitAreas.Length != 0)
@@ -145,7 +144,7 @@ namespace PassiveTree
                     collider = mineRock2.m_hitAreas[0];
                     if (collider != null)
                     {
-                        vector = collider.bounds.center;
+                        hitPoint = collider.bounds.center;
                     }
                 }
                 // Tool tier and damage come from the weapon actually equipped. If Give or
@@ -153,7 +152,7 @@ namespace PassiveTree
                 ItemDrop.ItemData currentWeapon = p.GetCurrentWeapon();
                 HitData hitData = new HitData
                 {
-                    m_point = vector,
+                    m_point = hitPoint,
                     m_dir = fwd,
                     m_toolTier = (short)(currentWeapon?.m_shared?.m_toolTier ?? 0),
                     m_hitCollider = collider
@@ -184,11 +183,11 @@ namespace PassiveTree
                 // The deposit kind from RuneVein.DepositOf is only printed in the log line. It
                 // does not affect the verdict.
                 string value = RuneVein.DepositOf(c).ToString();
-                float num = imh(c);
+                float before = imh(c);
                 yield return Strike(c, tool);
-                float num2 = imh(c);
-                bool flag = num2 < num - 0.01f;
-                Check(flag == expectDig, $"{label}: {prefab} ({c.GetType().Name}, {value}) health {num:0.#} -> {tool} {num2:0.#} (expected {(expectDig ? "dug" : "untouched")})");
+                float after = imh(c);
+                bool dug = after < before - 0.01f;
+                Check(dug == expectDig, $"{label}: {prefab} ({c.GetType().Name}, {value}) health {before:0.#} -> {tool} {after:0.#} (expected {(expectDig ? "dug" : "untouched")})");
                 // Destroys every spawned object and empties made whether or not the check passed,
                 // so the next Dig starts from an empty list.
                 foreach (GameObject obj in made)
@@ -236,8 +235,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -357,8 +355,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -396,10 +393,10 @@ namespace PassiveTree
                 // Shot speed and the tooltip draw time are computed from the current stats only
                 // for the log line. The measured time is the only value returned.
                 StatSet stats = Progress.Current?.Stats;
-                float num = ProjectileMods.ShotSpeed(bow, stats);
-                float num2 = ProjectileMods.DrawTime(bow, stats, skill);
+                float shotSpeed = ProjectileMods.ShotSpeed(bow, stats);
+                float drawTime = ProjectileMods.DrawTime(bow, stats, skill);
                 result[0] = full;
-                Line($"  t1340 {label}: full draw in {full:0.00} s (tooltip {num2:0.00} s, shot speed x{num:0.00}; vanilla {vanilla:0.00} s)");
+                Line($"  t1340 {label}: full draw in {full:0.00} s (tooltip {drawTime:0.00} s, shot speed x{shotSpeed:0.00}; vanilla {vanilla:0.00} s)");
             }
 
             /// <summary>
@@ -425,8 +422,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -478,17 +474,17 @@ namespace PassiveTree
             /// </summary>
             internal IEnumerator Teleport(Vector3 at, Quaternion rot, bool distant)
             {
-                int num = 0;
-                while (num < 40 && !p.TeleportTo(at, rot, distant))
+                int tries = 0;
+                while (tries < 40 && !p.TeleportTo(at, rot, distant))
                 {
                     yield return W(0.25f);
-                    num++;
+                    tries++;
                 }
-                num = 0;
-                while (num < 80 && p.IsTeleporting())
+                tries = 0;
+                while (tries < 80 && p.IsTeleporting())
                 {
                     yield return W(0.5f);
-                    num++;
+                    tries++;
                 }
             }
 
@@ -496,8 +492,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -610,8 +605,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -675,8 +669,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + line + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -738,8 +731,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + line + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -755,8 +747,7 @@ namespace PassiveTree
                     return false;
                 }
                 Line("  ! t1259 " + what + " gone (destroyed or dead)");
-                int num = bad;
-                bad = num + 1;
+                bad++;
                 return true;
             }
 
@@ -927,8 +918,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -946,10 +936,10 @@ namespace PassiveTree
                 {
                     if (troll != null)
                     {
-                        Vector3 vector = ((Component)troll).transform.position - ((Component)p).transform.position;
-                        vector.y = 0f;
-                        ((Component)p).transform.rotation = Quaternion.LookRotation(vector);
-                        p.SetLookDir(vector.normalized);
+                        Vector3 toTroll = ((Component)troll).transform.position - ((Component)p).transform.position;
+                        toTroll.y = 0f;
+                        ((Component)p).transform.rotation = Quaternion.LookRotation(toTroll);
+                        p.SetLookDir(toTroll.normalized);
                     }
                     p.AddStamina(999f);
                     bool swung = false;
@@ -1153,8 +1143,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
@@ -1245,8 +1234,7 @@ namespace PassiveTree
             {
                 if (!ok)
                 {
-                    int num = bad;
-                    bad = num + 1;
+                    bad++;
                 }
                 Line("  " + s + ((!ok) ? "  ! FAIL" : ""));
             }
