@@ -148,18 +148,18 @@ namespace PassiveTree
             p.AddEitr(99999f);
             // A second batch of three minions is called for the cooldown case.
             yield return CallThralls(p, 3);
-            var list2 = called.Where(x => x != null).ToList();
-            foreach (var m in list2) LumFast(m);
-            if (list2.Count >= 3)
+            var secondBatch = called.Where(x => x != null).ToList();
+            foreach (var m in secondBatch) LumFast(m);
+            if (secondBatch.Count >= 3)
             {
                 OwnerCooldowns.Reset(p, "cd:", true); UniqueOps.Clear();
                 p.SetHealth(p.GetMaxHealth() * .4f);
                 // Kills 0.25 s apart: the second must leave one restoration running, and its Left
                 // reading must be below the first, so it was not restarted.
-                KillMinion(list2[0], ref foe);
+                KillMinion(secondBatch[0], ref foe);
                 yield return W(.25f);
                 string firstState = UniqueOps.State;
-                KillMinion(list2[1], ref foe);
+                KillMinion(secondBatch[1], ref foe);
                 yield return W(.25f);
                 string secondState = UniqueOps.State;
                 Ac(firstState.StartsWith("1 running") && secondState.StartsWith("1 running")
@@ -167,7 +167,7 @@ namespace PassiveTree
                 // With the two earlier waits, the third kill lands about 2.2 s after the first,
                 // just past the cooldown.
                 yield return W(1.7f);
-                KillMinion(list2[2], ref foe);
+                KillMinion(secondBatch[2], ref foe);
                 yield return W(.25f);
                 string third = UniqueOps.State;
                 Ac(third.StartsWith("1 running") && Left(third) <= Left(firstState) + .5f, "past the cooldown it refreshes, one restoration: " + third + " (first " + firstState + ")");
