@@ -30,17 +30,16 @@ public static class UniqueBelts
 
     private static bool Is(ItemDrop.ItemData it, string id)
     {
-        GameObject obj;
+        GameObject prefab;
         if (it == null)
         {
-            obj = null;
+            prefab = null;
         }
         else
         {
-            GameObject dropPrefab = it.m_dropPrefab;
-            obj = dropPrefab;
+            prefab = it.m_dropPrefab;
         }
-        if (obj != null)
+        if (prefab != null)
         {
             return ((UnityEngine.Object)it.m_dropPrefab).name == id;
         }
@@ -101,12 +100,12 @@ public static class UniqueBelts
         ItemDrop.ItemData itemData = Worn(who, "PT_BeltKvasirsBlood");
         if (itemData != null)
         {
-            float num = AllResistMinus(itemData);
-            if (num > 0f)
+            float resistMinus = AllResistMinus(itemData);
+            if (resistMinus > 0f)
             {
                 // The affix is stored as a percentage and applied as a negative fraction. Example:
                 // 12 becomes -0.12 resistance.
-                target.AddAll(new Mod[] { new Mod(Stat.ResistancePct, 0f - num / 100f, false) });
+                target.AddAll(new Mod[] { new Mod(Stat.ResistancePct, 0f - resistMinus / 100f, false) });
             }
         }
         if (!((UnityEngine.Object)helOwner != (UnityEngine.Object)who) && helUntil.Count > 0)
@@ -213,10 +212,9 @@ public static class UniqueBelts
         {
             if (!(item.Value <= time))
             {
-                Mod[] array = HuginsMemory.Grants(item.Key);
+                Mod[] grants = HuginsMemory.Grants(item.Key);
                 List<string> list = new List<string>();
-                Mod[] array2 = array;
-                foreach (Mod mod in array2)
+                foreach (Mod mod in grants)
                 {
                     list.Add(StatText.DescribeMod(mod));
                 }
@@ -232,26 +230,26 @@ public static class UniqueBelts
     private static void HelShow()
     {
         float time = Time.time;
-        float num = 0f;
-        int num2 = 0;
+        float longest = 0f;
+        int active = 0;
         foreach (KeyValuePair<RarityMods.Mod, float> item in helUntil)
         {
             if (item.Value > time)
             {
-                num2++;
-                num = Mathf.Max(num, item.Value - time);
+                active++;
+                longest = Mathf.Max(longest, item.Value - time);
             }
         }
-        if (num2 == 0)
+        if (active == 0)
         {
             TimedStatus.Hide("hels-tribute");
             return;
         }
-        string text = HelTip();
-        TimedStatus.Show("hels-tribute", "Hel's Tribute", text, "execute", num, false, num2.ToString(), false, false, null);
+        string tip = HelTip();
+        TimedStatus.Show("hels-tribute", "Hel's Tribute", tip, "execute", longest, false, active.ToString(), false, false, null);
         // Retip also runs after Show, so the tooltip text stays current when the status is already
         // visible.
-        TimedStatus.Retip("hels-tribute", text);
+        TimedStatus.Retip("hels-tribute", tip);
     }
 
     public static string HelCounter()
@@ -298,21 +296,21 @@ public static class UniqueBelts
             return true;
         }
         SE_Stats sE_Stats = (SE_Stats)(object)se;
-        bool flag = sE_Stats.m_healthUpFront > 0f || sE_Stats.m_healthOverTime > 0f || sE_Stats.m_healthPerTick > 0f;
-        bool flag2 = sE_Stats.m_staminaUpFront > 0f || sE_Stats.m_staminaOverTime > 0f;
-        bool flag3 = sE_Stats.m_eitrUpFront > 0f || sE_Stats.m_eitrOverTime > 0f;
-        float num = Tunables.Of("kvasir.low");
-        if (flag && p.GetHealthPercentage() < num)
+        bool restoresHealth = sE_Stats.m_healthUpFront > 0f || sE_Stats.m_healthOverTime > 0f || sE_Stats.m_healthPerTick > 0f;
+        bool restoresStamina = sE_Stats.m_staminaUpFront > 0f || sE_Stats.m_staminaOverTime > 0f;
+        bool restoresEitr = sE_Stats.m_eitrUpFront > 0f || sE_Stats.m_eitrOverTime > 0f;
+        float low = Tunables.Of("kvasir.low");
+        if (restoresHealth && p.GetHealthPercentage() < low)
         {
             return true;
         }
-        if (flag2 && p.GetStaminaPercentage() < num)
+        if (restoresStamina && p.GetStaminaPercentage() < low)
         {
             return true;
         }
         // Eitr is only checked when the player has some maximum eitr, which avoids dividing by
         // zero.
-        if (flag3 && p.GetMaxEitr() > 0f && p.GetEitr() / p.GetMaxEitr() < num)
+        if (restoresEitr && p.GetMaxEitr() > 0f && p.GetEitr() / p.GetMaxEitr() < low)
         {
             return true;
         }
@@ -492,15 +490,15 @@ public static class UniqueOps
     public static bool AmmoSwitched()
     {
         Player localPlayer = Player.m_localPlayer;
-        string text = AmmoVariety.LastId;
-        if ((UnityEngine.Object)localPlayer == (UnityEngine.Object)null || string.IsNullOrEmpty(text))
+        string lastId = AmmoVariety.LastId;
+        if ((UnityEngine.Object)localPlayer == (UnityEngine.Object)null || string.IsNullOrEmpty(lastId))
         {
             return false;
         }
-        string text2 = AmmoVariety.Id(localPlayer.GetAmmoItem());
-        if (!string.IsNullOrEmpty(text2))
+        string currentId = AmmoVariety.Id(localPlayer.GetAmmoItem());
+        if (!string.IsNullOrEmpty(currentId))
         {
-            return text2 != text;
+            return currentId != lastId;
         }
         return false;
     }
@@ -563,12 +561,12 @@ public static class UniqueOps
 
     public static void SpendShield(float share)
     {
-        float num = EnergyShield.Spend(EnergyShield.Current * Mathf.Clamp01(share));
-        if (num > 0f)
+        float spent = EnergyShield.Spend(EnergyShield.Current * Mathf.Clamp01(share));
+        if (spent > 0f)
         {
             // Spends within the window add up. Once the window has lapsed, the running total
             // starts again from this spend.
-            SpentCharge = ((Time.time > spentUntil) ? 0f : SpentCharge) + num;
+            SpentCharge = ((Time.time > spentUntil) ? 0f : SpentCharge) + spent;
             spentUntil = Time.time + Tunables.Of("shield.spend-window");
         }
     }
@@ -581,27 +579,27 @@ public static class UniqueOps
         {
             return;
         }
-        (Subject, ItemDrop.ItemData)[] array = new(Subject, ItemDrop.ItemData)[4]
+        (Subject, ItemDrop.ItemData)[] armour = new(Subject, ItemDrop.ItemData)[4]
         {
             (Subject.ItemBody, localPlayer.m_chestItem),
             (Subject.ItemLegs, localPlayer.m_legItem),
             (Subject.ItemHelmet, localPlayer.m_helmetItem),
             (Subject.ItemCape, localPlayer.m_shoulderItem)
         };
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < armour.Length; i++)
         {
-            var (subject, itemData) = array[i];
+            var (subject, itemData) = armour[i];
             if (itemData == null || !itemData.m_shared.m_useDurability)
             {
                 continue;
             }
-            float num = statSet.Get(Stat.ShieldWear, Subjects.Of(subject).Slotted());
-            if (!(num <= 0f))
+            float wear = statSet.Get(Stat.ShieldWear, Subjects.Of(subject).Slotted());
+            if (!(wear <= 0f))
             {
                 // Wear is the absorbed amount divided by the ShieldWear stat, so a higher stat
                 // means less wear. Example: 50 eaten with a stat of 10 takes 5 durability.
                 // Durability never drops below 0.
-                itemData.m_durability = Mathf.Max(0f, itemData.m_durability - eaten / num);
+                itemData.m_durability = Mathf.Max(0f, itemData.m_durability - eaten / wear);
                 wornAt = Time.frameCount;
             }
         }
@@ -620,48 +618,48 @@ public static class UniqueOps
         // Damage added to a type earlier in this pass is therefore not converted again when that
         // type's own turn comes.
         HitData.DamageTypes damageTypes = d;
-        (DmgType, Subject)[] array2 = TakenKinds;
-        for (int num = 0; num < array2.Length; num++)
+        (DmgType, Subject)[] kinds = TakenKinds;
+        for (int i = 0; i < kinds.Length; i++)
         {
-            var (type, src) = array2[num];
-            float num2 = DamageModel.Get(ref damageTypes, type);
-            if (num2 <= 0f)
+            var (type, src) = kinds[i];
+            float amount = DamageModel.Get(ref damageTypes, type);
+            if (amount <= 0f)
             {
                 continue;
             }
-            bool num3 = DamageModel.IsPhysical(type);
-            float num4 = 0f;
+            bool physical = DamageModel.IsPhysical(type);
+            float moved = 0f;
             foreach (DmgType dmgType in DamageModel.All)
             {
                 // A physical source never converts into another physical type, so a generic
                 // physical share only sends damage to elemental types.
-                if (dmgType == type || (num3 && DamageModel.IsPhysical(dmgType)))
+                if (dmgType == type || (physical && DamageModel.IsPhysical(dmgType)))
                 {
                     continue;
                 }
                 // Physical sources add the generic Physical share to their own. Example:
                 // Blunt-to-Fire 0.2 plus Physical-to-Fire 0.3 gives 0.5 of the blunt amount.
-                float num5 = Conversion.Share(s, src, dmgType, source) + (num3 ? Conversion.Share(s, Subject.Physical, dmgType, source) : 0f);
-                num5 = Mathf.Clamp01(num5);
-                if (!(num5 <= 0f))
+                float share = Conversion.Share(s, src, dmgType, source) + (physical ? Conversion.Share(s, Subject.Physical, dmgType, source) : 0f);
+                share = Mathf.Clamp01(share);
+                if (!(share <= 0f))
                 {
                     // Clamps this target's share to what is still unclaimed, so the shares moved
                     // out of one source type never add up past 100%. Example: Fire 0.7 then Frost
                     // 0.5 gives Fire 0.7 and Frost 0.3.
-                    num5 = Mathf.Min(num5, 1f - num4);
-                    if (num5 <= 0f)
+                    share = Mathf.Min(share, 1f - moved);
+                    if (share <= 0f)
                     {
                         break;
                     }
-                    num4 += num5;
-                    DamageModel.Set(ref d, dmgType, DamageModel.Get(ref d, dmgType) + num2 * num5);
+                    moved += share;
+                    DamageModel.Set(ref d, dmgType, DamageModel.Get(ref d, dmgType) + amount * share);
                 }
             }
-            if (num4 > 0f)
+            if (moved > 0f)
             {
                 // The source type loses exactly the total handed out, so the overall damage of the
                 // hit is unchanged by conversion.
-                DamageModel.Set(ref d, type, DamageModel.Get(ref d, type) - num2 * num4);
+                DamageModel.Set(ref d, type, DamageModel.Get(ref d, type) - amount * moved);
             }
         }
     }
@@ -670,12 +668,12 @@ public static class UniqueOps
     {
         get
         {
-            float num = 0f;
+            float left = 0f;
             foreach (Run run in running)
             {
-                num += run.Left * run.PerSecond;
+                left += run.Left * run.PerSecond;
             }
-            return running.Count + " running, " + num.ToString("0.##") + " left";
+            return running.Count + " running, " + left.ToString("0.##") + " left";
         }
     }
 
@@ -699,15 +697,15 @@ public static class UniqueOps
             running.Clear();
             owner = localPlayer;
         }
-        float num = Window(s, t);
+        float window = Window(s, t);
         bool result = false;
         Subject[] array = Resources;
         foreach (Subject subject in array)
         {
-            float num2 = s.Get(Stat.RestoreOverTime, Subjects.Of(subject).Slotted().On(t));
-            if (num2 > 0f)
+            float perSecond = s.Get(Stat.RestoreOverTime, Subjects.Of(subject).Slotted().On(t));
+            if (perSecond > 0f)
             {
-                Start(subject, num2, num, t);
+                Start(subject, perSecond, window, t);
                 result = true;
             }
         }
