@@ -340,13 +340,13 @@ namespace PassiveTree
                     return TreeRemote.Change.Structure;
                 // A null option list counts as zero options, so null and an empty list compare as
                 // equal.
-                int num = ((value.Options != null) ? value.Options.Count : 0);
-                int num2 = ((node2.Options != null) ? node2.Options.Count : 0);
-                if (num != num2 || value.MasteryId != node2.MasteryId || value.MasteryNotable != node2.MasteryNotable)
+                int wasOptions = ((value.Options != null) ? value.Options.Count : 0);
+                int nowOptions = ((node2.Options != null) ? node2.Options.Count : 0);
+                if (wasOptions != nowOptions || value.MasteryId != node2.MasteryId || value.MasteryNotable != node2.MasteryNotable)
                     return TreeRemote.Change.Structure;
                 // Option names and ids are compared position by position, so reordering options
                 // counts as a structure change.
-                for (int i = 0; i < num2; i++)
+                for (int i = 0; i < nowOptions; i++)
                 {
                     if (((value.Options[i].Name != node2.Options[i].Name) || (value.Options[i].Id != node2.Options[i].Id)))
                         return TreeRemote.Change.Structure;
@@ -370,7 +370,7 @@ namespace PassiveTree
                 }
                 // Option effects and icons are compared only while Numbers is not yet set, because
                 // one difference is enough.
-                for (int j = 0; j < num2 && (change & TreeRemote.Change.Numbers) == TreeRemote.Change.None; j++)
+                for (int j = 0; j < nowOptions && (change & TreeRemote.Change.Numbers) == TreeRemote.Change.None; j++)
                 {
                     if (!SameMods(value.Options[j].Mods, node2.Options[j].Mods) || value.Options[j].Icon != node2.Options[j].Icon)
                     {
@@ -466,12 +466,12 @@ namespace PassiveTree
                 // which the Numbers path already guarantees.
                 if (node2.Options != null && node.Options != null && node2.Options.Count == node.Options.Count)
                 {
-                    for (int num = 0; num < node.Options.Count; num++)
+                    for (int i = 0; i < node.Options.Count; i++)
                     {
-                        node2.Options[num].Extra = node.Options[num].Extra;
-                        node2.Options[num].Icon = node.Options[num].Icon;
-                        node2.Options[num].Mods.Clear();
-                        node2.Options[num].Mods.AddRange(node.Options[num].Mods);
+                        node2.Options[i].Extra = node.Options[i].Extra;
+                        node2.Options[i].Icon = node.Options[i].Icon;
+                        node2.Options[i].Mods.Clear();
+                        node2.Options[i].Mods.AddRange(node.Options[i].Mods);
                     }
                 }
             }
@@ -504,16 +504,16 @@ namespace PassiveTree
                 Tree.Nodes[node.Id] = node;
             // Links are connected only after every node has been registered, because a link can
             // name a node that appears later in the list.
-            foreach (string[] array in data.Links)
-                Tree.Connect(array[0], array[1]);
+            foreach (string[] link in data.Links)
+                Tree.Connect(link[0], link[1]);
             L.FromTree(data.Loc);
             foreach (KeyValuePair<string, Vector2> curve in data.Curves)
                 Tree.LinkCurve[curve.Key] = curve.Value;
-            foreach (string text in data.Hidden)
-                Tree.HiddenLinks.Add(text);
+            foreach (string hidden in data.Hidden)
+                Tree.HiddenLinks.Add(hidden);
             Tree.Sign();
-            string text2 = "[Tree] tree from the panel: nodes " + data.Nodes.Count.ToString() + ", links " + data.Links.Count.ToString() + ", revision " + data.Revision + ((data.SkippedMods > 0) ? (", effects skipped " + data.SkippedMods.ToString() + " (this build does not know them: " + string.Join(", ", data.SkippedNames.ToArray()) + ")") : "");
-            Plugin.Log?.LogInfo(text2);
+            string message = "[Tree] tree from the panel: nodes " + data.Nodes.Count.ToString() + ", links " + data.Links.Count.ToString() + ", revision " + data.Revision + ((data.SkippedMods > 0) ? (", effects skipped " + data.SkippedMods.ToString() + " (this build does not know them: " + string.Join(", ", data.SkippedNames.ToArray()) + ")") : "");
+            Plugin.Log?.LogInfo(message);
         }
         /// <summary>
         /// Parses an external tree-file object.
@@ -522,112 +522,112 @@ namespace PassiveTree
         {
             data = null;
             error = null;
-            object obj;
+            object parsed;
             try
             {
                 // The JSON reader throws on malformed input, for example FormatException on an
                 // unquoted word, and the exception text ends up in the error.
-                obj = TreeRemote.Json.Parse(text);
+                parsed = TreeRemote.Json.Parse(text);
             }
             catch (Exception ex)
             {
                 error = "cannot parse JSON: " + ex.Message;
                 return false;
             }
-            Dictionary<string, object> dictionary = obj as Dictionary<string, object>;
-            if (dictionary == null)
+            Dictionary<string, object> root = parsed as Dictionary<string, object>;
+            if (root == null)
             {
                 error = "object expected";
                 return false;
             }
-            List<object> list = TreeRemote.Get(dictionary, "nodes") as List<object>;
-            if (list == null || list.Count == 0)
+            List<object> nodes = TreeRemote.Get(root, "nodes") as List<object>;
+            if (nodes == null || nodes.Count == 0)
             {
                 error = "no nodes in the file";
                 return false;
             }
             // Same figure as MaxNodes.
-            if (list.Count > 8000)
+            if (nodes.Count > 8000)
             {
                 error = "more nodes than the mod accepts";
                 return false;
             }
-            TreeRemote.Data data2 = new TreeRemote.Data
+            TreeRemote.Data result = new TreeRemote.Data
             {
-                Revision = TreeRemote.Str(dictionary, "revision", 96),
-                Base = TreeRemote.Str(dictionary, "base", 96),
-                Min = TreeRemote.Str(dictionary, "min", 32),
-                Balance = TreeRemote.Str(dictionary, "balance", 16),
-                Generated = TreeRemote.Str(dictionary, "generated", 40)
+                Revision = TreeRemote.Str(root, "revision", 96),
+                Base = TreeRemote.Str(root, "base", 96),
+                Min = TreeRemote.Str(root, "min", 32),
+                Balance = TreeRemote.Str(root, "balance", 16),
+                Generated = TreeRemote.Str(root, "generated", 40)
             };
-            Dictionary<string, object> dictionary2 = TreeRemote.Get(dictionary, "knobs") as Dictionary<string, object>;
-            if (dictionary2 != null)
+            Dictionary<string, object> knobs = TreeRemote.Get(root, "knobs") as Dictionary<string, object>;
+            if (knobs != null)
             {
                 // Knob names the tuning table does not know are ignored, as are values that are
                 // NaN, infinite or beyond ±10000.
-                foreach (KeyValuePair<string, object> kv in dictionary2)
+                foreach (KeyValuePair<string, object> kv in knobs)
                 {
                     if (Tunables.Find(kv.Key) != null)
                     {
-                        double num = TreeRemote.Double(kv.Value);
-                        if (!double.IsNaN(num) && !double.IsInfinity(num) && !(Math.Abs(num) > 10000.0))
-                            data2.Knobs[kv.Key] = (float)num;
+                        double knobValue = TreeRemote.Double(kv.Value);
+                        if (!double.IsNaN(knobValue) && !double.IsInfinity(knobValue) && !(Math.Abs(knobValue) > 10000.0))
+                            result.Knobs[kv.Key] = (float)knobValue;
                     }
                 }
             }
-            List<object> list2 = TreeRemote.Get(dictionary, "broken") as List<object>;
-            if (list2 != null)
+            List<object> broken = TreeRemote.Get(root, "broken") as List<object>;
+            if (broken != null)
             {
-                foreach (object obj2 in list2)
+                foreach (object entry in broken)
                 {
-                    string text2 = obj2 as string;
-                    if (text2 != null && text2.Length > 0 && text2.Length <= 64 && data2.Broken.Count < 2000)
-                        data2.Broken.Add(text2);
+                    string brokenId = entry as string;
+                    if (brokenId != null && brokenId.Length > 0 && brokenId.Length <= 64 && result.Broken.Count < 2000)
+                        result.Broken.Add(brokenId);
                 }
             }
-            Dictionary<string, object> dictionary3 = TreeRemote.Get(dictionary, "loc") as Dictionary<string, object>;
-            if (dictionary3 != null)
+            Dictionary<string, object> loc = TreeRemote.Get(root, "loc") as Dictionary<string, object>;
+            if (loc != null)
             {
                 // At most MaxLocLangs languages and MaxLocRows rows per language are kept; keys
                 // and texts must be 1 to 400 characters, and a language with no valid rows is left
                 // out.
-                foreach (KeyValuePair<string, object> pair in dictionary3)
+                foreach (KeyValuePair<string, object> pair in loc)
                 {
-                    if (data2.Loc.Count >= MaxLocLangs)
+                    if (result.Loc.Count >= MaxLocLangs)
                         break;
-                    Dictionary<string, object> dictionary4 = pair.Value as Dictionary<string, object>;
-                    if (dictionary4 != null)
+                    Dictionary<string, object> rows = pair.Value as Dictionary<string, object>;
+                    if (rows != null)
                     {
-                        Dictionary<string, string> dictionary5 = new Dictionary<string, string>(StringComparer.Ordinal);
-                        foreach (KeyValuePair<string, object> pair2 in dictionary4)
+                        Dictionary<string, string> kept = new Dictionary<string, string>(StringComparer.Ordinal);
+                        foreach (KeyValuePair<string, object> pair2 in rows)
                         {
-                            if (dictionary5.Count >= MaxLocRows)
+                            if (kept.Count >= MaxLocRows)
                                 break;
                             string key = pair2.Key;
-                            string text3 = pair2.Value as string;
-                            if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(text3) && key.Length <= 400 && text3.Length <= 400)
-                                dictionary5[key] = text3;
+                            string rowText = pair2.Value as string;
+                            if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(rowText) && key.Length <= 400 && rowText.Length <= 400)
+                                kept[key] = rowText;
                         }
-                        if (dictionary5.Count > 0)
-                            data2.Loc[pair.Key] = dictionary5;
+                        if (kept.Count > 0)
+                            result.Loc[pair.Key] = kept;
                     }
                 }
             }
             // Ids seen so far; used to reject duplicates, to filter links and to check for the
             // root.
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
-            foreach (object obj3 in list)
+            HashSet<string> ids = new HashSet<string>(StringComparer.Ordinal);
+            foreach (object entry in nodes)
             {
-                Dictionary<string, object> dictionary6 = obj3 as Dictionary<string, object>;
-                if (dictionary6 == null)
+                Dictionary<string, object> nodeJson = entry as Dictionary<string, object>;
+                if (nodeJson == null)
                 {
                     error = "node: object expected";
                     return false;
                 }
-                string text4 = TreeRemote.Str(dictionary6, "id", 64);
-                if (text4.Length == 0 || !hashSet.Add(text4))
+                string id = TreeRemote.Str(nodeJson, "id", 64);
+                if (id.Length == 0 || !ids.Add(id))
                 {
-                    error = "node without a name or duplicate: " + text4;
+                    error = "node without a name or duplicate: " + id;
                     return false;
                 }
                 // Missing numbers become 0, unknown sizes become Small and unknown branches Core,
@@ -635,116 +635,116 @@ namespace PassiveTree
                 // zero by the int cast.
                 Node node = new Node
                 {
-                    Id = text4,
-                    Name = TreeRemote.Str(dictionary6, "name", 160),
-                    Extra = TreeRemote.Empty(TreeRemote.Str(dictionary6, "extra", 400)),
-                    Icon = TreeRemote.Empty(TreeRemote.Str(dictionary6, "icon", 64)),
-                    Size = TreeRemote.Size(TreeRemote.Str(dictionary6, "size", 16)),
-                    Branch = TreeRemote.BranchOf(TreeRemote.Str(dictionary6, "branch", 32)),
-                    Pos = new Vector2((float)TreeRemote.Num(dictionary6, "x"), (float)TreeRemote.Num(dictionary6, "y")),
-                    Category = TreeRemote.Empty(TreeRemote.Str(dictionary6, "cat", 160)),
-                    MasteryId = TreeRemote.Empty(TreeRemote.Str(dictionary6, "masteryId", 96)),
-                    DefaultChoice = (int)TreeRemote.Num(dictionary6, "defaultChoice")
+                    Id = id,
+                    Name = TreeRemote.Str(nodeJson, "name", 160),
+                    Extra = TreeRemote.Empty(TreeRemote.Str(nodeJson, "extra", 400)),
+                    Icon = TreeRemote.Empty(TreeRemote.Str(nodeJson, "icon", 64)),
+                    Size = TreeRemote.Size(TreeRemote.Str(nodeJson, "size", 16)),
+                    Branch = TreeRemote.BranchOf(TreeRemote.Str(nodeJson, "branch", 32)),
+                    Pos = new Vector2((float)TreeRemote.Num(nodeJson, "x"), (float)TreeRemote.Num(nodeJson, "y")),
+                    Category = TreeRemote.Empty(TreeRemote.Str(nodeJson, "cat", 160)),
+                    MasteryId = TreeRemote.Empty(TreeRemote.Str(nodeJson, "masteryId", 96)),
+                    DefaultChoice = (int)TreeRemote.Num(nodeJson, "defaultChoice")
                 };
                 // A portal whose name is missing or equal to its id gets a fixed display name.
-                if (node.Size == NodeSize.Portal && (node.Name.Length == 0 || node.Name == text4))
+                if (node.Size == NodeSize.Portal && (node.Name.Length == 0 || node.Name == id))
                     node.Name = "Knowledge Portal";
-                foreach (string item in TreeRemote.Strings(dictionary6, "tags"))
+                foreach (string item in TreeRemote.Strings(nodeJson, "tags"))
                     node.Tags.Add(item);
-                foreach (string item2 in TreeRemote.Strings(dictionary6, "topics"))
+                foreach (string item2 in TreeRemote.Strings(nodeJson, "topics"))
                     node.TopicTerms.Add(item2);
                 // Only Notable nodes can carry the mastery-notable flag, and only a literal JSON
                 // true sets it.
-                node.MasteryNotable = node.Size == NodeSize.Notable && TreeRemote.Get(dictionary6, "masteryNotable") is bool && (bool)TreeRemote.Get(dictionary6, "masteryNotable");
-                List<string> list3 = TreeRemote.Strings(dictionary6, "masteryUnlocks");
-                if (list3.Count > 0)
-                    node.MasteryUnlocks = list3;
+                node.MasteryNotable = node.Size == NodeSize.Notable && TreeRemote.Get(nodeJson, "masteryNotable") is bool && (bool)TreeRemote.Get(nodeJson, "masteryNotable");
+                List<string> unlocks = TreeRemote.Strings(nodeJson, "masteryUnlocks");
+                if (unlocks.Count > 0)
+                    node.MasteryUnlocks = unlocks;
                 // The change in the skip counter shows whether this node's own effects lost a row.
                 // Skips inside options raise the counter too, but they happen later and do not put
                 // the node in Partial.
-                int skippedMods = data2.SkippedMods;
-                TreeRemote.Mods(dictionary6, "mods", node.Mods, data2);
-                if (data2.SkippedMods != skippedMods)
-                    data2.Partial.Add(text4);
+                int skippedMods = result.SkippedMods;
+                TreeRemote.Mods(nodeJson, "mods", node.Mods, result);
+                if (result.SkippedMods != skippedMods)
+                    result.Partial.Add(id);
                 // Entries that are not objects are dropped, and an options array with no usable
                 // entries ends up as null, the same as having no options.
-                if (TreeRemote.Get(dictionary6, "options") is List<object> list4)
+                if (TreeRemote.Get(nodeJson, "options") is List<object> options)
                 {
                     node.Options = new List<NodeOption>();
-                    foreach (object obj4 in list4)
+                    foreach (object optionEntry in options)
                     {
-                        Dictionary<string, object> dictionary7 = obj4 as Dictionary<string, object>;
-                        if (dictionary7 != null)
+                        Dictionary<string, object> optionJson = optionEntry as Dictionary<string, object>;
+                        if (optionJson != null)
                         {
                             NodeOption nodeOption = new NodeOption
                             {
-                                Name = TreeRemote.Str(dictionary7, "name", 160),
-                                Extra = TreeRemote.Empty(TreeRemote.Str(dictionary7, "extra", 400)),
-                                Id = TreeRemote.Empty(TreeRemote.Str(dictionary7, "id", 24)),
-                                Icon = TreeRemote.Empty(TreeRemote.Str(dictionary7, "icon", 64))
+                                Name = TreeRemote.Str(optionJson, "name", 160),
+                                Extra = TreeRemote.Empty(TreeRemote.Str(optionJson, "extra", 400)),
+                                Id = TreeRemote.Empty(TreeRemote.Str(optionJson, "id", 24)),
+                                Icon = TreeRemote.Empty(TreeRemote.Str(optionJson, "icon", 64))
                             };
-                            TreeRemote.Mods(dictionary7, "mods", nodeOption.Mods, data2);
+                            TreeRemote.Mods(optionJson, "mods", nodeOption.Mods, result);
                             node.Options.Add(nodeOption);
                         }
                     }
                     if (node.Options.Count == 0)
                         node.Options = null;
                 }
-                string text5 = TreeRemote.Empty(TreeRemote.Str(dictionary6, "catId", 96));
-                if (text5 != null)
-                    data2.Categories[text4] = text5;
-                data2.Nodes.Add(node);
+                string catId = TreeRemote.Empty(TreeRemote.Str(nodeJson, "catId", 96));
+                if (catId != null)
+                    result.Categories[id] = catId;
+                result.Nodes.Add(node);
             }
             // An entry that is not an array of at least two elements aborts the parse. A
             // well-formed pair that names an unknown id is dropped quietly, and any elements after
             // the second are ignored.
-            List<object> list5 = TreeRemote.Get(dictionary, "links") as List<object>;
-            if (list5 != null)
+            List<object> links = TreeRemote.Get(root, "links") as List<object>;
+            if (links != null)
             {
-                foreach (object obj5 in list5)
+                foreach (object entry in links)
                 {
-                    List<object> list6 = obj5 as List<object>;
-                    if (list6 == null || list6.Count < 2)
+                    List<object> ends = entry as List<object>;
+                    if (ends == null || ends.Count < 2)
                     {
                         error = "link: node pair expected";
                         return false;
                     }
-                    string text6 = list6[0] as string;
-                    string text7 = list6[1] as string;
-                    if (text6 != null && text7 != null && hashSet.Contains(text6) && hashSet.Contains(text7))
-                        data2.Links.Add(new string[] { text6, text7 });
+                    string from = ends[0] as string;
+                    string to = ends[1] as string;
+                    if (from != null && to != null && ids.Contains(from) && ids.Contains(to))
+                        result.Links.Add(new string[] { from, to });
                 }
             }
-            Dictionary<string, object> dictionary8 = TreeRemote.Get(dictionary, "linkCurve") as Dictionary<string, object>;
-            if (dictionary8 != null)
+            Dictionary<string, object> curves = TreeRemote.Get(root, "linkCurve") as Dictionary<string, object>;
+            if (curves != null)
             {
-                foreach (KeyValuePair<string, object> pair3 in dictionary8)
+                foreach (KeyValuePair<string, object> pair3 in curves)
                 {
                     // Each curve needs at least two elements; non-numeric elements become 0
                     // through Double.
-                    List<object> list7 = pair3.Value as List<object>;
-                    if (list7 != null && list7.Count >= 2)
-                        data2.Curves[pair3.Key] = new Vector2((float)TreeRemote.Double(list7[0]), (float)TreeRemote.Double(list7[1]));
+                    List<object> curve = pair3.Value as List<object>;
+                    if (curve != null && curve.Count >= 2)
+                        result.Curves[pair3.Key] = new Vector2((float)TreeRemote.Double(curve[0]), (float)TreeRemote.Double(curve[1]));
                 }
             }
-            List<object> list8 = TreeRemote.Get(dictionary, "hiddenLinks") as List<object>;
-            if (list8 != null)
+            List<object> hidden = TreeRemote.Get(root, "hiddenLinks") as List<object>;
+            if (hidden != null)
             {
-                foreach (object obj6 in list8)
+                foreach (object entry in hidden)
                 {
-                    string text8 = obj6 as string;
-                    if (text8 != null)
-                        data2.Hidden.Add(text8);
+                    string link = entry as string;
+                    if (link != null)
+                        result.Hidden.Add(link);
                 }
             }
             // Checked last, after all nodes are known, so the root can appear anywhere in the node
             // list.
-            if (!hashSet.Contains("root"))
+            if (!ids.Contains("root"))
             {
                 error = "the tree has no centre (root)";
                 return false;
             }
-            data = data2;
+            data = result;
             return true;
         }
         /// <summary>
