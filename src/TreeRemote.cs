@@ -797,64 +797,64 @@ namespace PassiveTree
             TreeRemote.GateBuild gateBuild = default(TreeRemote.GateBuild);
             foreach (object item in rows)
             {
-                var dictionary = item as Dictionary<string, object>;
-                if (dictionary == null)
+                var rowJson = item as Dictionary<string, object>;
+                if (rowJson == null)
                     continue;
-                string text = TreeRemote.Str(dictionary, "stat", 64);
-                double num2 = TreeRemote.Double(TreeRemote.Get(dictionary, "value"));
-                if (double.IsNaN(num2) || double.IsInfinity(num2) || Math.Abs(num2) > 1000000.0)
+                string statName = TreeRemote.Str(rowJson, "stat", 64);
+                double value = TreeRemote.Double(TreeRemote.Get(rowJson, "value"));
+                if (double.IsNaN(value) || double.IsInfinity(value) || Math.Abs(value) > 1000000.0)
                     continue;
                 // A leading digit or minus sign is rejected first, because enum-style name parsing
                 // would also accept numeric text; names that parse to no defined Stat count as
                 // skipped.
-                if (text.Length == 0 || char.IsDigit(text[0]) || text[0] == '-' || !Attrs.ParseStat(text, out Stat stat) || !Enum.IsDefined(typeof(Stat), stat))
+                if (statName.Length == 0 || char.IsDigit(statName[0]) || statName[0] == '-' || !Attrs.ParseStat(statName, out Stat stat) || !Enum.IsDefined(typeof(Stat), stat))
                 {
                     result = true;
-                    data.Skipped(text);
+                    data.Skipped(statName);
                     continue;
                 }
-                object obj = TreeRemote.Get(dictionary, "more");
-                bool more = obj is bool && (bool)obj;
-                var text_ = TreeRemote.Str(dictionary, "form", 8);
+                object jsonFlag = TreeRemote.Get(rowJson, "more");
+                bool more = jsonFlag is bool && (bool)jsonFlag;
+                var formName = TreeRemote.Str(rowJson, "form", 8);
                 // A true "more" flag wins over the form text. Otherwise "flat", "inc" and "more"
                 // choose the form, and any other text gives the default Form.
-                Form form = more ? Form.More : (text_ == "flat") ? Form.Flat : (text_ == "inc") ? Form.Inc : (text_ == "more") ? Form.More : default(Form);
-                if (!Attrs.ParseStat(text, out Stat stat2))
-                    throw new ArgumentException("unknown effect: " + text);
-                Mod item2 = new Mod(stat2, (float)num2, false)
+                Form form = more ? Form.More : (formName == "flat") ? Form.Flat : (formName == "inc") ? Form.Inc : (formName == "more") ? Form.More : default(Form);
+                if (!Attrs.ParseStat(statName, out Stat stat2))
+                    throw new ArgumentException("unknown effect: " + statName);
+                Mod effect = new Mod(stat2, (float)value, false)
                 {
                     Form = form
                 };
                 gateBuild.gates = new List<Gate>();
                 gateBuild.badGate = false;
-                var text2 = TreeRemote.Str(dictionary, "cond", 32);
-                var text3 = TreeRemote.Str(dictionary, "after", 32);
+                var cond = TreeRemote.Str(rowJson, "cond", 32);
+                var after = TreeRemote.Str(rowJson, "after", 32);
                 // The row's own cond or after makes the first gate; a true "not" negates it.
-                if (text2.Length > 0 || text3.Length > 0)
+                if (cond.Length > 0 || after.Length > 0)
                 {
-                    obj = TreeRemote.Get(dictionary, "not");
-                    Include(text2, text3, (float)TreeRemote.Num(dictionary, "threshold"), TreeRemote.Str(dictionary, "over", 32), obj is bool && (bool)obj, ref gateBuild);
+                    jsonFlag = TreeRemote.Get(rowJson, "not");
+                    Include(cond, after, (float)TreeRemote.Num(rowJson, "threshold"), TreeRemote.Str(rowJson, "over", 32), jsonFlag is bool && (bool)jsonFlag, ref gateBuild);
                 }
-                List<object> conds = TreeRemote.Get(dictionary, "conds") as List<object>;
+                List<object> conds = TreeRemote.Get(rowJson, "conds") as List<object>;
                 if (conds != null)
                 {
                     foreach (object raw2 in conds)
                     {
-                        var dictionary2 = raw2 as Dictionary<string, object>;
-                        if (dictionary2 == null)
+                        var condJson = raw2 as Dictionary<string, object>;
+                        if (condJson == null)
                             continue;
-                        var name = TreeRemote.Str(dictionary2, "cond", 32);
-                        var text5 = TreeRemote.Str(dictionary2, "after", 32);
-                        if (name.Length != 0 || text5.Length != 0)
+                        var name = TreeRemote.Str(condJson, "cond", 32);
+                        var entryAfter = TreeRemote.Str(condJson, "after", 32);
+                        if (name.Length != 0 || entryAfter.Length != 0)
                         {
                             // Entries in conds whose condition or trigger name matches a gate
                             // already added are skipped, so the row's own gate is not added twice.
                             if (name.Length > 0 && gateBuild.gates.Exists((Gate x) => { return !x.IsEvent && x.When.ToString() == name; }))
                                 continue;
-                            if (text5.Length > 0 && gateBuild.gates.Exists((Gate x) => { return x.IsEvent && x.After.ToString() == text5; }))
+                            if (entryAfter.Length > 0 && gateBuild.gates.Exists((Gate x) => { return x.IsEvent && x.After.ToString() == entryAfter; }))
                                 continue;
-                            object not2 = TreeRemote.Get(dictionary2, "not");
-                            Include(name, text5, (float)TreeRemote.Num(dictionary2, "threshold"), TreeRemote.Str(dictionary2, "over", 32), not2 is bool && (bool)not2, ref gateBuild);
+                            object not2 = TreeRemote.Get(condJson, "not");
+                            Include(name, entryAfter, (float)TreeRemote.Num(condJson, "threshold"), TreeRemote.Str(condJson, "over", 32), not2 is bool && (bool)not2, ref gateBuild);
                         }
                     }
                 }
@@ -863,25 +863,25 @@ namespace PassiveTree
                 if (gateBuild.badGate)
                 {
                     result = true;
-                    data.Skipped("condition " + ((text2.Length > 0) ? text2 : text3));
+                    data.Skipped("condition " + ((cond.Length > 0) ? cond : after));
                     continue;
                 }
                 if (gateBuild.gates.Count > 0)
-                    item2.Gates = gateBuild.gates.ToArray();
-                double num3 = TreeRemote.Num(dictionary, "cooldown");
-                double num4 = TreeRemote.Num(dictionary, "cap");
+                    effect.Gates = gateBuild.gates.ToArray();
+                double cooldown = TreeRemote.Num(rowJson, "cooldown");
+                double cap = TreeRemote.Num(rowJson, "cap");
                 // Cooldown must be in (0, 100000) and cap in (0, 1000000); a value outside the
                 // range is ignored and the effect is kept without it.
-                if (!double.IsNaN(num3) && num3 > 0.0 && num3 < 100000.0)
-                    item2.Cooldown = (float)num3;
-                if (!double.IsNaN(num4) && num4 > 0.0 && num4 < 1000000.0)
-                    item2.Cap = (float)num4;
+                if (!double.IsNaN(cooldown) && cooldown > 0.0 && cooldown < 100000.0)
+                    effect.Cooldown = (float)cooldown;
+                if (!double.IsNaN(cap) && cap > 0.0 && cap < 1000000.0)
+                    effect.Cap = (float)cap;
                 gateBuild.overs = new List<Subject>();
                 gateBuild.badOver = false;
-                string text6 = TreeRemote.Str(dictionary, "subject", 32);
-                if (text6.Length > 0)
-                    OverOne(text6, ref gateBuild);
-                if (TreeRemote.Get(dictionary, "subjects") is List<object> list)
+                string subject = TreeRemote.Str(rowJson, "subject", 32);
+                if (subject.Length > 0)
+                    OverOne(subject, ref gateBuild);
+                if (TreeRemote.Get(rowJson, "subjects") is List<object> list)
                 {
                     foreach (object raw3 in list)
                     {
@@ -894,56 +894,56 @@ namespace PassiveTree
                 if (gateBuild.badOver)
                 {
                     result = true;
-                    data.Skipped("qualifier " + text6);
+                    data.Skipped("qualifier " + subject);
                     continue;
                 }
                 if (gateBuild.overs.Count > 0)
-                    item2.Overs = gateBuild.overs.ToArray();
+                    effect.Overs = gateBuild.overs.ToArray();
 
-                string text7 = TreeRemote.Str(dictionary, "source", 64);
-                if (text7.Length > 0)
+                string sourceName = TreeRemote.Str(rowJson, "source", 64);
+                if (sourceName.Length > 0)
                 {
                     // A scaling source needs per in (0, 1000000]; a missing per reads as 0 and
                     // drops the effect.
-                    double num5 = TreeRemote.Num(dictionary, "per");
-                    if (double.IsNaN(num5) || num5 <= 0.0 || num5 > 1000000.0)
+                    double per = TreeRemote.Num(rowJson, "per");
+                    if (double.IsNaN(per) || per <= 0.0 || per > 1000000.0)
                     {
                         result = true;
-                        data.Skipped("per " + text7);
+                        data.Skipped("per " + sourceName);
                         continue;
                     }
                     Stat stat3;
                     // The source is tried as a plain Stat first, then as "Increased" plus a Stat
                     // (Substring(9) removes that 9-letter prefix, so "IncreasedArmor" looks up
                     // "Armor"), then as an AffixSource name other than None, Stat and IncreasesOf.
-                    if (!char.IsDigit(text7[0]) && text7[0] != '-' && Attrs.ParseStat(text7, out stat3) && Enum.IsDefined(typeof(Stat), stat3))
+                    if (!char.IsDigit(sourceName[0]) && sourceName[0] != '-' && Attrs.ParseStat(sourceName, out stat3) && Enum.IsDefined(typeof(Stat), stat3))
                     {
-                        item2.From = AffixSource.Stat;
-                        item2.Source = stat3;
+                        effect.From = AffixSource.Stat;
+                        effect.Source = stat3;
                     }
-                    else if (text7.StartsWith("Increased", StringComparison.Ordinal) && Attrs.ParseStat(text7.Substring(9), out Stat stat4) && Enum.IsDefined(typeof(Stat), stat4))
+                    else if (sourceName.StartsWith("Increased", StringComparison.Ordinal) && Attrs.ParseStat(sourceName.Substring(9), out Stat stat4) && Enum.IsDefined(typeof(Stat), stat4))
                     {
-                        item2.From = AffixSource.IncreasesOf;
-                        item2.Source = stat4;
+                        effect.From = AffixSource.IncreasesOf;
+                        effect.Source = stat4;
                     }
-                    else if (Enum.TryParse<AffixSource>(text7, out var source) && source != AffixSource.None && source != AffixSource.Stat && source != AffixSource.IncreasesOf)
+                    else if (Enum.TryParse<AffixSource>(sourceName, out var source) && source != AffixSource.None && source != AffixSource.Stat && source != AffixSource.IncreasesOf)
                     {
-                        item2.From = source;
+                        effect.From = source;
                     }
                     else
                     {
                         result = true;
-                        data.Skipped("per " + text7);
+                        data.Skipped("per " + sourceName);
                         continue;
                     }
-                    item2.Per = (float)num5;
+                    effect.Per = (float)per;
                 }
-                into.Add(item2);
+                into.Add(effect);
             }
             // Adds up the positive, ungated, unscaled extra projectile, arrow and bolt values in
             // flat or default form. The sum covers everything in the list, including entries added
             // before this call.
-            float num6 = 0f;
+            float extraCount = 0f;
             foreach (Mod mod in into)
             {
                 Stat key = mod.Key;
@@ -955,17 +955,17 @@ namespace PassiveTree
                 if (form != default(Form) && form != Form.Flat)
                     continue;
                 if (mod.Value > 0f)
-                    num6 += mod.Value;
+                    extraCount += mod.Value;
             }
             // Every effect scaled by AdditionalProjectilesFromNode gets that sum as its Count: +1
             // ExtraArrows and +2 ExtraProjectiles give Count 3.
-            for (int num = 0; num < into.Count; num++)
+            for (int i = 0; i < into.Count; i++)
             {
-                Mod mod2 = into[num];
+                Mod mod2 = into[i];
                 if (mod2.From != AffixSource.AdditionalProjectilesFromNode)
                     continue;
-                mod2.Count = num6;
-                into[num] = mod2;
+                mod2.Count = extraCount;
+                into[i] = mod2;
             }
             return result;
         }
