@@ -1216,18 +1216,18 @@ namespace PassiveTree
                     TreeRemote.pendingDiff[node2.Id] = TreeRemote.Diff.Removed;
                     continue;
                 }
-                bool flag = node2.Name != node3.Name || !SameMods(node2.Mods, node3.Mods) || ((node2.Options != null) ? node2.Options.Count : 0) != ((node3.Options != null) ? node3.Options.Count : 0);
-                int num = 0;
-                while (!flag && num < ((node3.Options != null) ? node3.Options.Count : 0))
+                bool changed = node2.Name != node3.Name || !SameMods(node2.Mods, node3.Mods) || ((node2.Options != null) ? node2.Options.Count : 0) != ((node3.Options != null) ? node3.Options.Count : 0);
+                int i = 0;
+                while (!changed && i < ((node3.Options != null) ? node3.Options.Count : 0))
                 {
-                    flag = node2.Options[num].Name != node3.Options[num].Name || !SameMods(node2.Options[num].Mods, node3.Options[num].Mods);
-                    num++;
+                    changed = node2.Options[i].Name != node3.Options[i].Name || !SameMods(node2.Options[i].Mods, node3.Options[i].Mods);
+                    i++;
                 }
-                string text;
-                string text2;
-                string catOld = old.Categories.TryGetValue(node2.Id, out text) ? text : null;
-                string catNext = next.Categories.TryGetValue(node2.Id, out text2) ? text2 : null;
-                if (flag || catOld != catNext)
+                string oldValue;
+                string nextValue;
+                string catOld = old.Categories.TryGetValue(node2.Id, out oldValue) ? oldValue : null;
+                string catNext = next.Categories.TryGetValue(node2.Id, out nextValue) ? nextValue : null;
+                if (changed || catOld != catNext)
                     TreeRemote.pendingDiff[node2.Id] = TreeRemote.Diff.Changed;
             }
         }
@@ -1386,8 +1386,8 @@ namespace PassiveTree
         {
             if (!started || string.IsNullOrEmpty(text))
                 return;
-            string text2 = WebConfig.Hash(text);
-            if (text2 == hash)
+            string textHash = WebConfig.Hash(text);
+            if (textHash == hash)
             {
                 answered = true;
                 return;
@@ -1404,7 +1404,7 @@ namespace PassiveTree
             {
                 Generation = generation,
                 Text = text,
-                Hash = text2,
+                Hash = textHash,
                 Data = data,
                 Message = why,
                 Local = local,
@@ -1483,13 +1483,13 @@ namespace PassiveTree
         {
             if (than == null)
                 return true;
-            bool flag = DateTimeOffset.TryParse(now.Generated, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var result);
-            bool flag2 = DateTimeOffset.TryParse(than.Generated, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var result2);
-            if (!flag)
+            bool nowParsed = DateTimeOffset.TryParse(now.Generated, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var nowTime);
+            bool thanParsed = DateTimeOffset.TryParse(than.Generated, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var thanTime);
+            if (!nowParsed)
                 return false;
-            if (!flag2)
+            if (!thanParsed)
                 return true;
-            return result >= result2;
+            return nowTime >= thanTime;
         }
         /// <summary>
         /// Sets the cache paths next to the config file and adopts the tree from the build, so the
@@ -1818,23 +1818,23 @@ namespace PassiveTree
         private static void Save(string path, string address, string text, string tag, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            string text2 = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string tempPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(text2, WebConfig.Cache(address, text, tag), new UTF8Encoding(false));
+                File.WriteAllText(tempPath, WebConfig.Cache(address, text, tag), new UTF8Encoding(false));
                 token.ThrowIfCancellationRequested();
                 if (File.Exists(path))
                 {
-                    File.Replace(text2, path, null);
+                    File.Replace(tempPath, path, null);
                     return;
                 }
-                File.Move(text2, path);
+                File.Move(tempPath, path);
             }
             finally
             {
-                if (File.Exists(text2))
-                    File.Delete(text2);
+                if (File.Exists(tempPath))
+                    File.Delete(tempPath);
             }
         }
         /// <summary>
