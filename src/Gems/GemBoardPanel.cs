@@ -390,88 +390,88 @@ internal sealed class GemBoardPanel
 			return;
 		}
 		// Sizes below 300 wide or 400 high are treated as those minimums.
-		float num = Mathf.Max(300f, root.sizeDelta.x);
-		float num2 = Mathf.Max(400f, root.sizeDelta.y);
-		Place(header, 0f, 0f, num, 96f);
-		Place(title.rectTransform, 16f, 10f, num - 32f, 38f);
-		// num3 is half the title's width plus 10, clamped to [40, width/4], and the braids start
-		// that far either side of the centre. With width 400 and a title 100 wide, num3 = 60 and
-		// num4 = min(241, 128) = 128, so the left braid sits at x = 12 and the right one at x =
+		float width = Mathf.Max(300f, root.sizeDelta.x);
+		float height = Mathf.Max(400f, root.sizeDelta.y);
+		Place(header, 0f, 0f, width, 96f);
+		Place(title.rectTransform, 16f, 10f, width - 32f, 38f);
+		// braidGap is half the title's width plus 10, clamped to [40, width/4], and the braids start
+		// that far either side of the centre. With width 400 and a title 100 wide, braidGap = 60 and
+		// braidWidth = min(241, 128) = 128, so the left braid sits at x = 12 and the right one at x =
 		// 260.
-		float num3 = Mathf.Clamp(title.GetPreferredValues(title.text).x / 2f + 10f, 40f, num / 4f);
-		float num4 = Mathf.Min(241f, num / 2f - num3 - 12f);
-		Place(((Graphic)braidL).rectTransform, num / 2f - num3 - num4, 13f, num4, 32f);
-		Place(((Graphic)braidR).rectTransform, num / 2f + num3, 13f, num4, 32f);
-		Place(budget.rectTransform, 16f, 50f, num - 32f, 44f);
-		Place(separator, 12f, 96f, num - 24f, 14f);
-		Place(banner.rectTransform, 16f, 112f, num - 32f, 22f);
-		// num5 is a vertical cursor that moves down past the banner, the skill rows, the auto
+		float braidGap = Mathf.Clamp(title.GetPreferredValues(title.text).x / 2f + 10f, 40f, width / 4f);
+		float braidWidth = Mathf.Min(241f, width / 2f - braidGap - 12f);
+		Place(((Graphic)braidL).rectTransform, width / 2f - braidGap - braidWidth, 13f, braidWidth, 32f);
+		Place(((Graphic)braidR).rectTransform, width / 2f + braidGap, 13f, braidWidth, 32f);
+		Place(budget.rectTransform, 16f, 50f, width - 32f, 44f);
+		Place(separator, 12f, 96f, width - 24f, 14f);
+		Place(banner.rectTransform, 16f, 112f, width - 32f, 22f);
+		// y is a vertical cursor that moves down past the banner, the skill rows, the auto
 		// check and the board.
-		float num5 = 138f;
-		float num6 = num - 20f;
-		float num7 = BagIconSide();
+		float y = 138f;
+		float innerWidth = width - 20f;
+		float iconSide = BagIconSide();
 		int count = 3;
 		// With a 64 icon: button side 42.24, step 63.36, head gap 23.23, row width 234.43, left
 		// margin (400 - 234.43) / 2 = 82.78, and row pitch 50.24.
-		float num8 = Mathf.Clamp(num7 * 0.66f, 30f, 48f);
-		float num9 = num8 + Mathf.Clamp(num8 * 0.5f, 14f, 22f);
-		float num10 = Mathf.Clamp(num8 * 0.55f, 14f, 24f);
-		float num11 = num8 + num10 + (float)(count - 1) * num9 + num8;
-		float num12 = (num - num11) / 2f;
-		float num13 = num8 + 8f;
-		num5 += 18f;
+		float buttonSide = Mathf.Clamp(iconSide * 0.66f, 30f, 48f);
+		float buttonStep = buttonSide + Mathf.Clamp(buttonSide * 0.5f, 14f, 22f);
+		float headGap = Mathf.Clamp(buttonSide * 0.55f, 14f, 24f);
+		float rowWidth = buttonSide + headGap + (float)(count - 1) * buttonStep + buttonSide;
+		float rowLeft = (width - rowWidth) / 2f;
+		float rowPitch = buttonSide + 8f;
+		y += 18f;
 		for (int i = 0; i < heads.Length; i++)
 		{
-			float num14 = num5 + (float)i * num13;
-			heads[i].Place(num12, num14, num8, num12 - 8f, num11 + 16f);
+			float rowY = y + (float)i * rowPitch;
+			heads[i].Place(rowLeft, rowY, buttonSide, rowLeft - 8f, rowWidth + 16f);
 			for (int j = 0; j < count; j++)
 			{
-				// Buttons start after the head cell and its gap, then step num9 apart.
-				buttons[i * count + j].Place(num12 + num8 + num10 + (float)j * num9, num14, num8, num9);
+				// Buttons start after the head cell and its gap, then step buttonStep apart.
+				buttons[i * count + j].Place(rowLeft + buttonSide + headGap + (float)j * buttonStep, rowY, buttonSide, buttonStep);
 			}
 		}
-		num5 += (float)heads.Length * num13;
+		y += (float)heads.Length * rowPitch;
 		// The check sits under the last row, lined up with the head strips' left edge, and is at
 		// least 60 wide.
-		autoCheck.Place(num12 - 8f, num5 + 2f, Mathf.Max(60f, num - (num12 - 8f) - 12f), 20f);
-		num5 += 24f;
+		autoCheck.Place(rowLeft - 8f, y + 2f, Mathf.Max(60f, width - (rowLeft - 8f) - 12f), 20f);
+		y += 24f;
 		// Height left for the board box and the granted strip together.
-		float num15 = num2 - num5 - 10f;
-		float share = num7 * 0.49f;
+		float spaceLeft = height - y - 10f;
+		float share = iconSide * 0.49f;
 		// With a 64 icon, share is 31.36 and the gap is clamp(2.51, 2, 4) = 2.51.
 		hexGap = Mathf.Clamp(share * 0.08f, 2f, 4f);
-		float num16 = Mathf.Max(24f, num6 - 12f);
-		homeSide = Mathf.Min(num7, num16);
+		float homesWidth = Mathf.Max(24f, innerWidth - 12f);
+		homeSide = Mathf.Min(iconSide, homesWidth);
 		// With an inner width of 368 and a home side of 64: floor(374 / 70) = 5 per row. Seven
 		// homes make 2 rows, and the strip needs 24 + 2 * 70 - 6 = 158.
-		homesPerRow = Mathf.Max(1, Mathf.FloorToInt((num16 + 6f) / (homeSide + 6f)));
-		int num17 = (homes.Count + homesPerRow - 1) / homesPerRow;
-		float num18 = ((num17 > 0) ? (24f + (float)num17 * (homeSide + 6f) - 6f) : 0f);
+		homesPerRow = Mathf.Max(1, Mathf.FloorToInt((homesWidth + 6f) / (homeSide + 6f)));
+		int homeRows = (homes.Count + homesPerRow - 1) / homesPerRow;
+		float homesHeight = ((homeRows > 0) ? (24f + (float)homeRows * (homeSide + 6f) - 6f) : 0f);
 		// The largest radius that fits both the width and the height left after the strip, never
 		// below 1.
-		float num19 = Mathf.Max(1f, Mathf.Min((num6 - 24f) / 8.660254f, (num15 - 16f - num18) / 8f));
+		float fitR = Mathf.Max(1f, Mathf.Min((innerWidth - 24f) / 8.660254f, (spaceLeft - 16f - homesHeight) / 8f));
 		// Also capped by the icon size: 31.36 + 2.51 / 1.732 ≈ 32.81 for a 64 icon, so big panels
 		// do not grow cells past the bag icons.
-		hexR = Mathf.Min(num19, share + hexGap / 1.7320508f);
+		hexR = Mathf.Min(fitR, share + hexGap / 1.7320508f);
 		// The box is 8.660254 * hexR + 24 wide and 8 * hexR + 16 high, centred across the width
 		// and, if there is room, centred down together with the strip.
-		float num20 = 8.660254f * hexR + 24f;
-		float num21 = 8f * hexR + 16f;
-		float num22 = 10f + (num6 - num20) / 2f;
-		float num23 = num5 + Mathf.Max(0f, (num15 - num21 - num18) / 2f);
-		Place(boardBox, num22, num23, num20, num21);
-		Place(board, num22, num23, num20, num21);
-		Place(links, num22, num23, num20, num21);
-		Vector2 rectCentre = new Vector2(num20 / 2f, num21 / 2f);
+		float boxW = 8.660254f * hexR + 24f;
+		float boxH = 8f * hexR + 16f;
+		float boxX = 10f + (innerWidth - boxW) / 2f;
+		float boxY = y + Mathf.Max(0f, (spaceLeft - boxH - homesHeight) / 2f);
+		Place(boardBox, boxX, boxY, boxW, boxH);
+		Place(board, boxX, boxY, boxW, boxH);
+		Place(links, boxX, boxY, boxW, boxH);
+		Vector2 rectCentre = new Vector2(boxW / 2f, boxH / 2f);
 		foreach (KeyValuePair<string, HexView> hex in hexes)
 		{
 			// Each cell's centre is its HexCentre offset from the middle of the box.
 			hex.Value.Place(rectCentre + HexCentre(hex.Value.Cell, hexR), hexR, hexGap);
 		}
-		boxBottom = num23 + num21;
-		boxLeft = num22;
-		boxWidth = num20;
-		boardTopY = num23;
+		boxBottom = boxY + boxH;
+		boxLeft = boxX;
+		boxWidth = boxW;
+		boardTopY = boxY;
 		PlaceHomes();
 		// Any layout change asks Tick for a full redraw.
 		seenChanges = -1;
@@ -486,22 +486,22 @@ internal sealed class GemBoardPanel
 			{
 				// The caption sits 4 below the board box, and the granted cells start under it.
 				Place(homeCaption.rectTransform, boxLeft, boxBottom + 4f, boxWidth, 18f);
-				float num = homeSide + 6f;
+				float pitch = homeSide + 6f;
 				// The first row's centre y is measured from the board's top: box height, 24 for
 				// the caption, then half a cell.
-				float num2 = boxBottom - boardTopY + 24f + homeSide / 2f;
-				int num3 = 0;
+				float firstY = boxBottom - boardTopY + 24f + homeSide / 2f;
+				int index = 0;
 				// Ordinal id order keeps each granted cell in the same slot from one layout to the
 				// next.
 				foreach (KeyValuePair<string, HexView> item in homes.OrderBy((KeyValuePair<string, HexView> k) => k.Key, StringComparer.Ordinal))
 				{
-					int num4 = num3 / homesPerRow;
-					int num5 = num3 % homesPerRow;
+					int row = index / homesPerRow;
+					int col = index % homesPerRow;
 					// Number of cells in this row, so a short last row is centred. With 7 homes
 					// and 5 per row, row 1 holds 2, at -35 and +35 from the middle.
-					int num6 = Mathf.Min(homesPerRow, homes.Count - num4 * homesPerRow);
-					item.Value.PlaceHome(new Vector2(boxWidth / 2f + ((float)num5 - (float)(num6 - 1) / 2f) * num, num2 + (float)num4 * num), homeSide);
-					num3++;
+					int inRow = Mathf.Min(homesPerRow, homes.Count - row * homesPerRow);
+					item.Value.PlaceHome(new Vector2(boxWidth / 2f + ((float)col - (float)(inRow - 1) / 2f) * pitch, firstY + (float)row * pitch), homeSide);
+					index++;
 				}
 			}
 		}
@@ -511,24 +511,24 @@ internal sealed class GemBoardPanel
 	{
 		// The wanted set is the homes of the current gem grants plus the local player's item
 		// grants, with duplicates merged.
-		HashSet<string> hashSet = new HashSet<string>(from d in GemGrants.Current(s)
+		HashSet<string> wanted = new HashSet<string>(from d in GemGrants.Current(s)
 			select GemBoard.HomeOf(d), StringComparer.Ordinal);
 		foreach (string item in ItemGrants.Homes(Player.m_localPlayer))
 		{
-			hashSet.Add(item);
+			wanted.Add(item);
 		}
-		bool flag = false;
+		bool changed = false;
 		// Iterates over a copy of the keys because the loop removes entries from homes.
 		foreach (string item2 in homes.Keys.ToArray())
 		{
-			if (!hashSet.Contains(item2))
+			if (!wanted.Contains(item2))
 			{
 				Object.Destroy((Object)(object)((Component)homes[item2]).gameObject);
 				homes.Remove(item2);
-				flag = true;
+				changed = true;
 			}
 		}
-		foreach (string item3 in hashSet)
+		foreach (string item3 in wanted)
 		{
 			if (!homes.ContainsKey(item3))
 			{
@@ -536,12 +536,12 @@ internal sealed class GemBoardPanel
 				HexView hexView = gameObject.AddComponent<HexView>();
 				hexView.Init(this, GemBoard.CellOf(item3), board, homeFont);
 				homes[item3] = hexView;
-				flag = true;
+				changed = true;
 			}
 		}
 		// Layout runs only when a view was added or removed, and it also places the strip and asks
 		// for a redraw.
-		if (flag)
+		if (changed)
 		{
 			Layout();
 		}
@@ -580,15 +580,15 @@ internal sealed class GemBoardPanel
 			// 64 is used when no icon with a usable width is found.
 			return 64f;
 		}
-		float num = rectTransform.rect.width;
+		float side = rectTransform.rect.width;
 		// A live icon's width is turned into root's units by the ratio of lossy scales: 64 at
 		// scale 1.5 with root at 1 gives 96. A prefab asset is not in a valid scene, so its width
 		// is used as it is.
 		if (((Component)rectTransform).gameObject.scene.IsValid() && (Object)(object)root != (Object)null && ((Transform)root).lossyScale.x > 0.0001f)
 		{
-			num = num * ((Transform)rectTransform).lossyScale.x / ((Transform)root).lossyScale.x;
+			side = side * ((Transform)rectTransform).lossyScale.x / ((Transform)root).lossyScale.x;
 		}
-		return Mathf.Clamp(num, 24f, 160f);
+		return Mathf.Clamp(side, 24f, 160f);
 	}
 
 	private static void Place(RectTransform r, float x, float y, float w, float h)
@@ -625,12 +625,11 @@ internal sealed class GemBoardPanel
 		BoardState state = GemPlayer.State;
 		Scheme sc = GemPlayer.Scheme;
 		// One colour for the capacity figures when over capacity, another otherwise.
-		string text = (sc.OverCapacity ? "#ff6a5a" : "#e8c06a");
+		string colour = (sc.OverCapacity ? "#ff6a5a" : "#e8c06a");
 		StringBuilder stringBuilder = new StringBuilder();
-		object obj = text;
 		// Used is rounded up and capacity rounded down, so 9.2 of 10.8 shows as 10 / 10 and never
 		// looks roomier than it is.
-		stringBuilder.Append(Wiki.Wrap("gem:capacity", L.Id("gem.ui.capacity", "Capacity"))).Append(": <color=").Append(obj).Append('>')
+		stringBuilder.Append(Wiki.Wrap("gem:capacity", L.Id("gem.ui.capacity", "Capacity"))).Append(": <color=").Append(colour).Append('>')
 			.Append(Mathf.CeilToInt(sc.CapacityUsed))
 			.Append(" / ")
 			.Append(Mathf.FloorToInt(sc.Capacity))
@@ -665,15 +664,13 @@ internal sealed class GemBoardPanel
 			// Granted cells never take the related highlight.
 			home.Value.Show(state, sc, home.Key == hover || home.Key == selected, related: false);
 		}
-		SkillButtonsView.RowHead[] array = heads;
-		foreach (SkillButtonsView.RowHead rowHead in array)
+		foreach (SkillButtonsView.RowHead rowHead in heads)
 		{
 			rowHead.Show(p);
 		}
-		SkillButtonsView.ButtonCell[] array2 = buttons;
-		foreach (SkillButtonsView.ButtonCell obj2 in array2)
+		foreach (SkillButtonsView.ButtonCell button in buttons)
 		{
-			obj2.Show(p);
+			button.Show(p);
 		}
 		autoCheck.Show();
 		DrawLinks(sc);
@@ -692,12 +689,12 @@ internal sealed class GemBoardPanel
 	{
 		// Focus is the hovered cell, or the selected one when nothing is hovered. The focus cell
 		// itself is never related to itself.
-		string text = hover ?? selected;
-		if (text == null || text == cell)
+		string focus = hover ?? selected;
+		if (focus == null || focus == cell)
 		{
 			return false;
 		}
-		if (!sc.Nodes.TryGetValue(text, out var value) || !sc.Nodes.TryGetValue(cell, out var value2))
+		if (!sc.Nodes.TryGetValue(focus, out var value) || !sc.Nodes.TryGetValue(cell, out var value2))
 		{
 			return false;
 		}
@@ -967,27 +964,27 @@ internal sealed class GemBoardPanel
 
 	private static Sprite Glow(int w, int h, bool round)
 	{
-		Color[] array = new Color[w * h];
+		Color[] pixels = new Color[w * h];
 		for (int i = 0; i < h; i++)
 		{
 			for (int j = 0; j < w; j++)
 			{
 				// Pixel-centre distances from the middle, running from 0 at the centre to 1 at the
 				// edges.
-				float num = Mathf.Abs(((float)i + 0.5f) / (float)h * 2f - 1f);
-				float num2 = Mathf.Abs(((float)j + 0.5f) / (float)w * 2f - 1f);
+				float dy = Mathf.Abs(((float)i + 0.5f) / (float)h * 2f - 1f);
+				float dx = Mathf.Abs(((float)j + 0.5f) / (float)w * 2f - 1f);
 				// Round uses radial distance. The bar fades across height and drops steeply at the
 				// ends, reaching zero 1/6 of the way in from each side.
-				float value = (round ? Mathf.Clamp01(1f - Mathf.Sqrt(num2 * num2 + num * num)) : (Mathf.Clamp01(1f - num) * Mathf.Clamp01((1f - num2) * 6f)));
+				float value = (round ? Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dy * dy)) : (Mathf.Clamp01(1f - dy) * Mathf.Clamp01((1f - dx) * 6f)));
 				// Smoothstep softens the falloff so the edges blend without a hard ramp.
 				value = value * value * (3f - 2f * value);
-				array[i * w + j] = new Color(1f, 1f, 1f, value);
+				pixels[i * w + j] = new Color(1f, 1f, 1f, value);
 			}
 		}
 		Texture2D texture2D = new Texture2D(w, h, TextureFormat.RGBA32, mipChain: false);
 		texture2D.filterMode = FilterMode.Bilinear;
 		texture2D.wrapMode = TextureWrapMode.Clamp;
-		texture2D.SetPixels(array);
+		texture2D.SetPixels(pixels);
 		// The pixel copy is dropped after upload, and DontDestroyOnLoad keeps the texture alive
 		// across scene loads for the static sprite.
 		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
@@ -1007,7 +1004,7 @@ internal sealed class GemBoardPanel
 
 	private static Sprite HexSprite(bool rim)
 	{
-		Color[] array = new Color[16384];
+		Color[] pixels = new Color[16384];
 		for (int i = 0; i < 128; i++)
 		{
 			for (int j = 0; j < 128; j++)
@@ -1020,14 +1017,14 @@ internal sealed class GemBoardPanel
 				// Fill shade goes from 1 at the centre to 0.78 at the edge, and the rim stays at
 				// 1.
 				float shade = (rim ? 1f : Mathf.Lerp(1f, 0.78f, Mathf.Clamp01(k)));
-				array[i * 128 + j] = new Color(shade, shade, shade, alpha);
+				pixels[i * 128 + j] = new Color(shade, shade, shade, alpha);
 			}
 		}
 		Texture2D texture2D = new Texture2D(128, 128, TextureFormat.RGBA32, mipChain: false);
 		texture2D.filterMode = FilterMode.Bilinear;
 		texture2D.wrapMode = TextureWrapMode.Clamp;
 		((Object)texture2D).name = (rim ? "pt_hex_rim" : "pt_hex");
-		texture2D.SetPixels(array);
+		texture2D.SetPixels(pixels);
 		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
 		Object.DontDestroyOnLoad((Object)(object)texture2D);
 		return Sprite.Create(texture2D, new Rect(0f, 0f, 128f, 128f), new Vector2(0.5f, 0.5f), 100f);
