@@ -11,11 +11,6 @@ namespace PassiveTree
         {
             // Node ids in this block run from own10025 to own10064 in step with the calls. A new
             // node should take the next unused id, not reuse one of these.
-            string text = "own10025";
-            string text2 = "On Victory's Edge";
-            NodeSize num = NodeSize.Notable;
-            Branch num2 = Branch.Eitr;
-            UnityEngine.Vector2 vector = new UnityEngine.Vector2(-512f, 1774f);
             System.Collections.Generic.List<Mod> list = new System.Collections.Generic.List<Mod>();
             // Unlike the plain crit nodes below, this crit chance has a Gate, so it applies only
             // on the Kill trigger. The 3f argument is passed through to Gate.On as given.
@@ -31,7 +26,7 @@ namespace PassiveTree
             {
                 Form = Form.Flat
             });
-            Node node = Tree.AddNode(text, text2, num, num2, vector, list);
+            Node node = Tree.AddNode("own10025", "On Victory's Edge", NodeSize.Notable, Branch.Eitr, new UnityEngine.Vector2(-512f, 1774f), list);
             // Extra is set to null explicitly on every node in this block, whether or not it
             // carries stats.
             node.Extra = null;
@@ -43,11 +38,6 @@ namespace PassiveTree
             // TopicTerms pair the English category name with its Russian one and add trigger
             // phrases such as "on kill", so either wording matches the node.
             node.TopicTerms = new System.Collections.Generic.List<string> { "Critical Strikes", "Критические удары", "on kill" };
-            string text3 = "own10026";
-            string text4 = "Troll's Knuckle";
-            NodeSize num3 = NodeSize.Notable;
-            Branch num4 = Branch.War;
-            UnityEngine.Vector2 vector2 = new UnityEngine.Vector2(-1792f, -444f);
             list = new System.Collections.Generic.List<Mod>();
             // All three mods are limited by Overs to Subject.Clubs. Other weapons gain nothing
             // from this notable.
@@ -65,7 +55,7 @@ namespace PassiveTree
             {
                 Overs = new Subject[] { Subject.Clubs }
             });
-            Node node2 = Tree.AddNode(text3, text4, num3, num4, vector2, list);
+            Node node2 = Tree.AddNode("own10026", "Troll's Knuckle", NodeSize.Notable, Branch.War, new UnityEngine.Vector2(-1792f, -444f), list);
             node2.Extra = null;
             node2.Icon = "v2:weapon-clubs";
             node2.Category = "Clubs";
@@ -311,11 +301,6 @@ namespace PassiveTree
             node22.Extra = null;
             node22.Icon = null;
             node22.Category = "";
-            string text5 = "own10047";
-            string text6 = "Blocking";
-            NodeSize num7 = NodeSize.Small;
-            Branch num8 = Branch.War;
-            UnityEngine.Vector2 vector3 = new UnityEngine.Vector2(-1250f, -1420f);
             list = new System.Collections.Generic.List<Mod>();
             // Restore is gated on Trigger.Block with a 0f argument, and Overs OfHealth, so this
             // blocking node restores health on block. Its TopicTerms add "health" and "on block"
@@ -325,7 +310,7 @@ namespace PassiveTree
                 Gates = new Gate[] { Gate.On(Trigger.Block, 0f, Subject.None) },
                 Overs = new Subject[] { Subject.OfHealth }
             });
-            Node node23 = Tree.AddNode(text5, text6, num7, num8, vector3, list);
+            Node node23 = Tree.AddNode("own10047", "Blocking", NodeSize.Small, Branch.War, new UnityEngine.Vector2(-1250f, -1420f), list);
             node23.Extra = null;
             node23.Icon = "v2:block";
             node23.Category = "Blocking";
@@ -334,11 +319,6 @@ namespace PassiveTree
             node24.Extra = null;
             node24.Icon = null;
             node24.Category = "";
-            string text7 = "own10049";
-            string text8 = "Critical Strikes";
-            NodeSize num9 = NodeSize.Small;
-            Branch num10 = Branch.Eitr;
-            UnityEngine.Vector2 vector4 = new UnityEngine.Vector2(-605f, 1793f);
             list = new System.Collections.Generic.List<Mod>();
             // This crit chance applies only against bleeding enemies through Overs VsBleeding. The
             // plain crit nodes above have no Overs at all.
@@ -347,7 +327,7 @@ namespace PassiveTree
                 Form = Form.Inc,
                 Overs = new Subject[] { Subject.VsBleeding }
             });
-            Node node25 = Tree.AddNode(text7, text8, num9, num10, vector4, list);
+            Node node25 = Tree.AddNode("own10049", "Critical Strikes", NodeSize.Small, Branch.Eitr, new UnityEngine.Vector2(-605f, 1793f), list);
             node25.Extra = null;
             node25.Icon = "v2:crit";
             node25.Category = "Critical Strikes";
@@ -377,18 +357,13 @@ namespace PassiveTree
             node28.Extra = null;
             node28.Icon = null;
             node28.Category = "";
-            string text9 = "own10053";
-            string text10 = "Blocking";
-            NodeSize num11 = NodeSize.Small;
-            Branch num12 = Branch.War;
-            UnityEngine.Vector2 vector5 = new UnityEngine.Vector2(-1190f, -1360f);
             list = new System.Collections.Generic.List<Mod>();
             list.Add(new Mod(Stat.Restore, 2f, false)
             {
                 Gates = new Gate[] { Gate.On(Trigger.Block, 0f, Subject.None) },
                 Overs = new Subject[] { Subject.OfHealth }
             });
-            Node node29 = Tree.AddNode(text9, text10, num11, num12, vector5, list);
+            Node node29 = Tree.AddNode("own10053", "Blocking", NodeSize.Small, Branch.War, new UnityEngine.Vector2(-1190f, -1360f), list);
             node29.Extra = null;
             node29.Icon = "v2:block";
             node29.Category = "Blocking";
@@ -397,11 +372,6 @@ namespace PassiveTree
             node30.Extra = null;
             node30.Icon = null;
             node30.Category = "";
-            string text11 = "own10055";
-            string text12 = "Critical Strikes";
-            NodeSize num13 = NodeSize.Small;
-            Branch num14 = Branch.Eitr;
-            UnityEngine.Vector2 vector6 = new UnityEngine.Vector2(-583f, 1711f);
             list = new System.Collections.Generic.List<Mod>();
             list.Add(new Mod(Stat.CritChance, 0.12f, false)
             {
@@ -409,7 +379,7 @@ namespace PassiveTree
                 Overs = new Subject[] { Subject.VsBleeding }
             });
             // This node repeats own10049's mods but sets no Tags. The same holds for own10061.
-            Node node31 = Tree.AddNode(text11, text12, num13, num14, vector6, list);
+            Node node31 = Tree.AddNode("own10055", "Critical Strikes", NodeSize.Small, Branch.Eitr, new UnityEngine.Vector2(-583f, 1711f), list);
             node31.Extra = null;
             node31.Icon = "v2:crit";
             node31.Category = "Critical Strikes";
@@ -437,20 +407,15 @@ namespace PassiveTree
             node34.Extra = null;
             node34.Icon = null;
             node34.Category = "";
-            string text13 = "own10059";
-            string text14 = "Blocking";
-            NodeSize num15 = NodeSize.Small;
-            Branch num16 = Branch.War;
             // The three on-block health nodes, own10047, own10053 and own10059, use identical mods
             // and sit close together around (-1200, -1400).
-            UnityEngine.Vector2 vector7 = new UnityEngine.Vector2(-1170f, -1440f);
             list = new System.Collections.Generic.List<Mod>();
             list.Add(new Mod(Stat.Restore, 2f, false)
             {
                 Gates = new Gate[] { Gate.On(Trigger.Block, 0f, Subject.None) },
                 Overs = new Subject[] { Subject.OfHealth }
             });
-            Node node35 = Tree.AddNode(text13, text14, num15, num16, vector7, list);
+            Node node35 = Tree.AddNode("own10059", "Blocking", NodeSize.Small, Branch.War, new UnityEngine.Vector2(-1170f, -1440f), list);
             node35.Extra = null;
             node35.Icon = "v2:block";
             node35.Category = "Blocking";
@@ -459,18 +424,13 @@ namespace PassiveTree
             node36.Extra = null;
             node36.Icon = null;
             node36.Category = "";
-            string text15 = "own10061";
-            string text16 = "Critical Strikes";
-            NodeSize num17 = NodeSize.Small;
-            Branch num18 = Branch.Eitr;
-            UnityEngine.Vector2 vector8 = new UnityEngine.Vector2(-662f, 1733f);
             list = new System.Collections.Generic.List<Mod>();
             list.Add(new Mod(Stat.CritChance, 0.12f, false)
             {
                 Form = Form.Inc,
                 Overs = new Subject[] { Subject.VsBleeding }
             });
-            Node node37 = Tree.AddNode(text15, text16, num17, num18, vector8, list);
+            Node node37 = Tree.AddNode("own10061", "Critical Strikes", NodeSize.Small, Branch.Eitr, new UnityEngine.Vector2(-662f, 1733f), list);
             node37.Extra = null;
             node37.Icon = "v2:crit";
             node37.Category = "Critical Strikes";
