@@ -699,8 +699,7 @@ public static class UniqueOps
         }
         float window = Window(s, t);
         bool result = false;
-        Subject[] array = Resources;
-        foreach (Subject subject in array)
+        foreach (Subject subject in Resources)
         {
             float perSecond = s.Get(Stat.RestoreOverTime, Subjects.Of(subject).Slotted().On(t));
             if (perSecond > 0f)
@@ -747,7 +746,7 @@ public static class UniqueOps
     /// </summary>
     private static float Window(StatSet s, Trigger t)
     {
-        float num = 0f;
+        float longest = 0f;
         foreach (Mod rule in s.Rules)
         {
             if (rule.Key != Stat.RestoreOverTime || rule.Gates == null)
@@ -759,15 +758,15 @@ public static class UniqueOps
             {
                 if (gate.IsEvent && gate.After == t)
                 {
-                    num = Mathf.Max(num, gate.Threshold);
+                    longest = Mathf.Max(longest, gate.Threshold);
                 }
             }
         }
-        if (!(num > 0f))
+        if (!(longest > 0f))
         {
             return 3f;
         }
-        return num;
+        return longest;
     }
 
     private static void Tick(Player p, float dt)
@@ -781,39 +780,39 @@ public static class UniqueOps
             running.Clear();
             return;
         }
-        float num = 0f;
-        float num2 = 0f;
-        float num3 = 0f;
-        float num4 = 0f;
+        float health = 0f;
+        float stamina = 0f;
+        float eitr = 0f;
+        float shield = 0f;
         // This loop walks backwards so that RemoveAt on finished runs does not skip entries. Each
         // run pays for at most its remaining time, so the total paid equals the amount it was
         // started with.
-        for (int num5 = running.Count - 1; num5 >= 0; num5--)
+        for (int i = running.Count - 1; i >= 0; i--)
         {
-            Run run = running[num5];
-            float num6 = Mathf.Min(dt, run.Left);
-            run.Left -= num6;
-            float num7 = run.PerSecond * num6;
+            Run run = running[i];
+            float step = Mathf.Min(dt, run.Left);
+            run.Left -= step;
+            float amount = run.PerSecond * step;
             switch (run.Resource)
             {
                 case Subject.OfHealth:
-                    num += num7;
+                    health += amount;
                     break;
                 case Subject.OfStamina:
-                    num2 += num7;
+                    stamina += amount;
                     break;
                 case Subject.OfEitr:
-                    num3 += num7;
+                    eitr += amount;
                     break;
                 // Any resource other than health, stamina or eitr feeds the energy shield. Of the
                 // Resources list, that means OfShield.
                 default:
-                    num4 += num7;
+                    shield += amount;
                     break;
             }
             if (run.Left <= 0f)
             {
-                running.RemoveAt(num5);
+                running.RemoveAt(i);
             }
         }
         // Ticking is true only while restored amounts are being applied, so other hooks can tell
@@ -821,22 +820,22 @@ public static class UniqueOps
         Ticking = true;
         try
         {
-            if (num > 0f)
+            if (health > 0f)
             {
-                p.Heal(num, showText: false);
-                DeliveredHealth += num;
+                p.Heal(health, showText: false);
+                DeliveredHealth += health;
             }
-            if (num2 > 0f)
+            if (stamina > 0f)
             {
-                p.AddStamina(num2);
+                p.AddStamina(stamina);
             }
-            if (num3 > 0f)
+            if (eitr > 0f)
             {
-                p.AddEitr(num3);
+                p.AddEitr(eitr);
             }
-            if (num4 > 0f)
+            if (shield > 0f)
             {
-                EnergyShield.Feed(num4);
+                EnergyShield.Feed(shield);
             }
         }
         finally
@@ -930,8 +929,8 @@ public static class UniqueOps
             }
             // Recoup works from the health actually lost in ApplyDamage, not from the raw hit, so
             // damage absorbed before it reached health is never recouped.
-            float num = __state - __instance.GetHealth();
-            if (num <= 0f)
+            float lost = __state - __instance.GetHealth();
+            if (lost <= 0f)
             {
                 return;
             }
@@ -940,25 +939,25 @@ public static class UniqueOps
             {
                 return;
             }
-            float num2 = 0f;
+            float recoup = 0f;
             (Subject, Func<HitData.DamageTypes, float>)[] kinds = Kinds;
             for (int i = 0; i < kinds.Length; i++)
             {
                 var (subject, func) = kinds[i];
-                float num3 = func(hit.m_damage);
-                if (!(num3 <= 0f))
+                float kindDamage = func(hit.m_damage);
+                if (!(kindDamage <= 0f))
                 {
-                    float num4 = statSet.Get(Stat.Recoup, Subjects.Of(subject).Slotted());
-                    if (!(num4 <= 0f))
+                    float rate = statSet.Get(Stat.Recoup, Subjects.Of(subject).Slotted());
+                    if (!(rate <= 0f))
                     {
                         // Each kind recoups its share of the lost health, scaled by its recoup
                         // rate capped at 100%. Example: 40 lost, a hit of 30 fire out of 60 total,
                         // fire recoup 0.5 gives 40 * 0.5 * 0.5 = 10.
-                        num2 += num * (num3 / totalDamage) * Mathf.Min(1f, num4);
+                        recoup += lost * (kindDamage / totalDamage) * Mathf.Min(1f, rate);
                     }
                 }
             }
-            if (num2 <= 0f)
+            if (recoup <= 0f)
             {
                 return;
             }
@@ -968,7 +967,7 @@ public static class UniqueOps
                 running.Clear();
                 owner = player;
             }
-            Start(Subject.OfHealth, num2, Tunables.Of("recoup.seconds"));
+            Start(Subject.OfHealth, recoup, Tunables.Of("recoup.seconds"));
         }
     }
 
