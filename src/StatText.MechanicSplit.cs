@@ -141,23 +141,23 @@ namespace PassiveTree
                 case Stat.Restore:
                 case Stat.RestoreOverTime:
                 {
-                    var obj = ChipOf(m, SubjectGroup.Resource);
+                    var resource = ChipOf(m, SubjectGroup.Resource);
                     bool over = key == Stat.RestoreOverTime;
                     // An instant restore of a resource in Inc form is read as a share of that
                     // resource's maximum. The resource is then removed from rest, and the form is
                     // set to Native so the remaining text does not add its own increased or
                     // reduced wording.
-                    if (!over && obj != Subject.None && m.Form == Form.Inc)
+                    if (!over && resource != Subject.None && m.Form == Form.Inc)
                     {
-                        head = string.Format(L.Id("ui.stats.restore", "Restore {0}"), string.Format(L.Id("ui.stats.share-of-max", "{0} of maximum {1}"), V(m.Value, true, paint), SubjectText.Say(obj)));
-                        rest.Overs = Without(m, obj);
+                        head = string.Format(L.Id("ui.stats.restore", "Restore {0}"), string.Format(L.Id("ui.stats.share-of-max", "{0} of maximum {1}"), V(m.Value, true, paint), SubjectText.Say(resource)));
+                        rest.Overs = Without(m, resource);
                         rest.Form = Form.Native;
                         return true;
                     }
                     // An instant restore that gets this far must have both a resource subject and
                     // a maximum-pool source. A restore over time needs only one of the two, which
                     // the next branches check.
-                    if (!over && (obj == Subject.None || !OfMaximum(m.From))) return false;
+                    if (!over && (resource == Subject.None || !OfMaximum(m.From))) return false;
                     // Over-time restores default to 3 seconds, unless an event gate carries a
                     // positive Threshold. In that case the first such threshold becomes the span.
                     float span = 3f;
@@ -168,12 +168,12 @@ namespace PassiveTree
                     // zero Per cannot divide by zero. For example, Value 0.1 with Per 2 shows the
                     // figure for 0.05, followed by the source's name.
                     if (OfMaximum(m.From)) amt = string.Format(L.Id("ui.stats.share-of", "{0} of {1}"), V(m.Value / Mathf.Max(0.0001f, m.Per), true, paint), AffixSources.Name(m.From));
-                    else if (m.From == AffixSource.None && obj != Subject.None) amt = V(m.Value, false, paint) + " " + SubjectText.Say(obj);
+                    else if (m.From == AffixSource.None && resource != Subject.None) amt = V(m.Value, false, paint) + " " + SubjectText.Say(resource);
                     else return false;
                     // Both wordings fill the same amount text, and only the over-time one adds the
                     // span in seconds.
                     head = over ? string.Format(L.Id("ui.stats.restore-over", "Restore {0} over {1} s"), amt, Num(span, false)) : string.Format(L.Id("ui.stats.restore", "Restore {0}"), amt);
-                    rest.Overs = Without(m, obj);
+                    rest.Overs = Without(m, resource);
                     // The source is already named in the amount, so it is cleared here to keep the
                     // remaining text from repeating it.
                     rest.From = AffixSource.None;
