@@ -1084,11 +1084,11 @@ namespace PassiveTree
         private static List<string> Strings(Dictionary<string, object> d, string key)
         {
             List<string> list = new List<string>();
-            if (Get(d, key) is List<object> list2)
+            if (Get(d, key) is List<object> items)
             {
-                foreach (object obj in list2)
+                foreach (object item in items)
                 {
-                    string text = obj as string;
+                    string text = item as string;
                     if (text != null && text.Length > 0 && text.Length <= 96)
                         list.Add(text);
                 }
@@ -1264,9 +1264,9 @@ namespace PassiveTree
                 Link(link[0], link[1]);
                 Link(link[1], link[0]);
             }
-            List<string> list2;
+            List<string> rootNeighbours;
             // Neighbours of the root in the new tree, used by Passable and by the final check.
-            hashSet = adj.TryGetValue("root", out list2) ? new HashSet<string>(list2, StringComparer.Ordinal) : new HashSet<string>();
+            hashSet = adj.TryGetValue("root", out rootNeighbours) ? new HashSet<string>(rootNeighbours, StringComparer.Ordinal) : new HashSet<string>();
             free = Tree.FreeGates;
             lost = new HashSet<string>(StringComparer.Ordinal);
             // Without identities, every allocated node except the root is counted, since none can
@@ -1309,7 +1309,7 @@ namespace PassiveTree
                 while (queue.Count > 0)
                 {
                     string u = queue.Dequeue();
-                    IEnumerable<string> nbrs = adj.TryGetValue(u, out List<string> list3) ? list3 : new List<string>();
+                    IEnumerable<string> nbrs = adj.TryGetValue(u, out List<string> linked) ? linked : new List<string>();
                     Node un; if (dictionary.TryGetValue(u, out un) && un.Size == NodeSize.Portal) nbrs = nbrs.Concat(portals);
                     foreach (string v in nbrs)
                     {
