@@ -65,7 +65,7 @@ namespace PassiveTree
             // built.
             node2.MasteryNotable = true;
             node2.MasteryId = "cat:pov:plan-clubs";
-            System.Collections.Generic.List<NodeOption> list2 = new System.Collections.Generic.List<NodeOption>();
+            System.Collections.Generic.List<NodeOption> options = new System.Collections.Generic.List<NodeOption>();
             // Each option carries its own Id, Icon and Mods, separate from the node's own mod
             // list. Option ids here are o2413, o2414 and o2449, so they do not run in one
             // sequence.
@@ -87,8 +87,8 @@ namespace PassiveTree
                     }
                 }
             };
-            list2.Add(item);
-            list2.Add(new NodeOption
+            options.Add(item);
+            options.Add(new NodeOption
             {
                 Name = "Точный обух",
                 Id = "o2414",
@@ -98,7 +98,7 @@ namespace PassiveTree
                 Mods = new System.Collections.Generic.List<Mod> { new Mod(Stat.MasteryClubs2, 1f, false) }
             });
             // The item variable is reused for the third option after the second was added inline.
-            // Each assignment builds a new NodeOption, so the earlier entry in list2 is not
+            // Each assignment builds a new NodeOption, so the earlier entry in options is not
             // changed.
             item = new NodeOption
             {
@@ -122,9 +122,9 @@ namespace PassiveTree
                     }
                 }
             };
-            list2.Add(item);
-            // Options is assigned only after all three entries are in list2.
-            node2.Options = list2;
+            options.Add(item);
+            // Options is assigned only after all three entries are in options.
+            node2.Options = options;
             // This is a placeholder notable: empty name, no stats, Icon null and an empty
             // Category. The empty tuple array selects the tuple-based AddNode overload with
             // nothing to add.
