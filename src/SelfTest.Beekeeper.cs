@@ -1,7 +1,7 @@
 /*
  * Runs each beekeeping check as one coroutine step: it sets the player's bonus rows, waits, spawns
  * a game prefab in front of the player, triggers it and compares item counts taken before and
- * after. Every outcome goes through ikv into one shared bhq tally. Spawned objects are listed so
+ * after. Every outcome goes through Verify into one shared BeekeeperTally tally. Spawned objects are listed so
  * the finally block can destroy any that remain. Error capture opened by ErrStart is closed by
  * ErrStop in the finally block.
  */
@@ -24,10 +24,10 @@ namespace PassiveTree
 {
     public static partial class SelfTest
     {
-        private struct bhq { public int bad; }
+        private struct BeekeeperTally { public int bad; }
 
         /// <summary>One beekeeper check: its name, the outcome and what was measured; a failure counts in the tally.</summary>
-        private static void ikv(string what, bool ok, string detail, ref bhq a) { if (!ok) a.bad++; Line("  " + what + ": " + detail + (ok ? "" : "  ! FAIL")); }
+        private static void Verify(string what, bool ok, string detail, ref BeekeeperTally a) { if (!ok) a.bad++; Line("  " + what + ": " + detail + (ok ? "" : "  ! FAIL")); }
 
         // Beekeeper passives, checked end to end: honey, sap and tar yields with the bonus chance
         // at 100% and at 0%, extra resin from a felled tree only on the player's own hit, and the
@@ -35,9 +35,9 @@ namespace PassiveTree
         private static IEnumerator BeekeeperStep(Player p)
         {
             ErrStart();
-            // Passed by ref to every ikv call, so all checks add to one tally; its bad count
+            // Passed by ref to every Verify call, so all checks add to one tally; its bad count
             // decides the summary line at the end.
-            bhq facts = default(bhq);
+            BeekeeperTally facts = default(BeekeeperTally);
             // Each object is removed from this list once it is destroyed by hand, so the finally
             // block only destroys what is still left, for example after a check throws.
             var made = new List<GameObject>();
@@ -78,7 +78,7 @@ namespace PassiveTree
                     // recount.
                     yield return W(2.5f);
                     int honeyAfter = BkCount(p, "Honey", spot);
-                    ikv("honey from a hive, " + zero,
+                    Verify("honey from a hive, " + zero,
                         honeyAfter - honeyBefore == (lift > 0f ? 6 : 3),
                         string.Format("3 combs, got +{0} (expected +{1})",
                                       honeyAfter - honeyBefore, lift > 0f ? 6 : 3), ref facts);
@@ -98,7 +98,7 @@ namespace PassiveTree
                     bool used = sap.Interact(p, false, false);
                     yield return W(2.5f);
                     int sapAfter = BkCount(p, "Sap", spot);
-                    ikv("sap from a sap extractor, " + zero,
+                    Verify("sap from a sap extractor, " + zero,
                         used && sapAfter - sapBefore == (lift > 0f ? 6 : 3),
                         string.Format("level 3, interact {0}, got +{1} (expected +{2})",
                                       used, sapAfter - sapBefore, lift > 0f ? 6 : 3), ref facts);
@@ -121,7 +121,7 @@ namespace PassiveTree
                     yield return W(2.5f);
                     int tarAfter = BkCount(p, "Tar", spot);
                     int tarBonus = lift > 0f ? 1 : 0;
-                    ikv("tar from a tar pit, " + zero,
+                    Verify("tar from a tar pit, " + zero,
                         picked && tarAfter - tarBefore == tarAmount + tarBonus,
                         string.Format("pick {0}, got +{1} (expected +{2}: {3} vanilla{4})",
                                       picked, tarAfter - tarBefore, tarAmount + tarBonus, tarAmount,
@@ -154,7 +154,7 @@ namespace PassiveTree
                     // Without the flag the roll is not the player's, so it must stay at 2 in both
                     // passes.
                     theirs = table.GetDropList().Count((d) => d == resin);
-                    ikv("resin from a felled tree, " + zero,
+                    Verify("resin from a felled tree, " + zero,
                         mine == (lift > 0f ? 4 : 2) && theirs == 2,
                         "my hit +" + mine + " (expected +" + (lift > 0f ? 4 : 2) +
                         "), not my hit +" + theirs + " (expected +2)", ref facts);
@@ -179,7 +179,7 @@ namespace PassiveTree
                 // of 1 gives 30 s, which is below the 0.6 cut-off.
                 var pitWith = pitBefore / (1f + pitBonus);
                 // Comparing against 0.99 rather than 1 allows for float rounding of the +100%.
-                ikv("hive speed speeds the sap extractor",
+                Verify("hive speed speeds the sap extractor",
                     pitBonus > 0.99f && pitWith < pitBefore * 0.6f,
                     string.Format("hive speed +{0:0}% on the extractor, {1:0} s per unit -> {2:0} s (expected +100%, half the time)",
                                   pitBonus * 100f, pitBefore, pitWith), ref facts);

@@ -255,7 +255,7 @@ namespace PassiveTree
             it.m_dropPrefab = a.pf; it.m_stack = 1; return it;
         }
 
-        private static void CheckBee(string what, bool ok, string got, ref SelfTest.bhq a)
+        private static void CheckBee(string what, bool ok, string got, ref SelfTest.BeekeeperTally a)
         {
             // Counts like Check, but the line names the beekeeper field and shows the value got.
             if (!ok) a.bad = a.bad + 1;
