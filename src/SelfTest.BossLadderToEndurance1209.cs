@@ -151,11 +151,11 @@ namespace PassiveTree
                 $"T4 on chest {vU:0.###} (-20..-25 x1.5), on cape {vP:0.###} (-10..-13) ({whyU}{whyP})");
             // These baselines are taken before anything is worn, so each later difference counts
             // only the two items.
-            float mel0 = ipl(Subject.Melee), proj0 = ipl(Subject.Projectile);
+            float mel0 = TakenPctOf(Subject.Melee), proj0 = TakenPctOf(Subject.Projectile);
             p.EquipItem(chest, false);
             p.EquipItem(cape, false);
             yield return W(1.0f);
-            float dM = ipl(Subject.Melee) - mel0, dP = ipl(Subject.Projectile) - proj0;
+            float dM = TakenPctOf(Subject.Melee) - mel0, dP = TakenPctOf(Subject.Projectile) - proj0;
             // Melee gets only the chest row, while projectiles get both; for example -0.33 and
             // -0.11 should give a projectile difference of -0.44.
             Check(Mathf.Abs(dM - vU) < 0.001f && Mathf.Abs(dP - (vU + vP)) < 0.001f,
@@ -168,14 +168,14 @@ namespace PassiveTree
             // Just hit: only the cape's projectile row stands.
             Events.Mark(Trigger.WasHit);
             yield return W(1.0f);
-            float dUnhurt = ipl(Subject.Melee) - mel0, dHurt = ipl(Subject.Projectile) - proj0;
+            float dUnhurt = TakenPctOf(Subject.Melee) - mel0, dHurt = TakenPctOf(Subject.Projectile) - proj0;
             // After the hit the chest row must drop to zero while the projectile difference falls
             // to the cape's value alone.
             Check(Mathf.Abs(dUnhurt) < 0.001f && Mathf.Abs(dHurt - vP) < 0.001f,
                 $"just hit: melee {dUnhurt:0.###} (expected 0), projectiles {dHurt:0.###} (expected {vP:0.###})");
             // 4 more seconds without a hit: the chest row is back.
             yield return W(4.5f);
-            float dBack = ipl(Subject.Melee) - mel0;
+            float dBack = TakenPctOf(Subject.Melee) - mel0;
             // The wait above is 4.5 s, a little past the 4 s in the message, so the check passes
             // as long as the unhurt state comes back within that time.
             Check(Mathf.Abs(dBack - vU) < 0.001f, $"4 s later without a hit the chest row is back: {dBack:0.###}");
@@ -220,39 +220,39 @@ namespace PassiveTree
                 ("ShieldIronTower", 1.5f), ("ShieldBanded", 1.0f) };
             foreach (var (prefab, mult) in mults)
             {
-                var it = ipp(prefab);
+                var it = FreshItemOrNull(prefab);
                 if (it == null) { Line($"  {prefab}: SKIP, no prefab"); continue; }
                 var tg = ItemTags.Of(it);
                 var rows = t.RollableAffixes(it);
-                var flat = rows.Where(ipq).ToList();
-                var inc = rows.Where(ipr).ToList();
+                var flat = rows.Where(IsFlatThresholdRow).ToList();
+                var inc = rows.Where(IsIncThresholdRow).ToList();
                 // Each armour piece must have the def.armour tag and exactly one flat row and one
                 // increased row; the weight and multiplier checks below run only when that count
                 // is met.
-                t.absz(tg.Has("def.armour") && flat.Count == 1 && inc.Count == 1,
+                t.Verify(tg.Has("def.armour") && flat.Count == 1 && inc.Count == 1,
                     $"{prefab}: def.armour {tg.Has("def.armour")}, +N rows [{string.Join(AgComma, flat.Select(d => d.Id))}], increased rows [{string.Join(AgComma, inc.Select(d => d.Id))}]");
-                if (flat.Count == 1) { t.absz(flat[0].Weight >= 300f && Mathf.Approximately(LootRoller.MultFor(flat[0], tg), mult), $"{prefab}: +N weight {flat[0].Weight}, x{LootRoller.MultFor(flat[0], tg)} (want x{mult})"); }
-                if (inc.Count == 1) { t.absz(inc[0].Weight >= 150f && Mathf.Approximately(LootRoller.MultFor(inc[0], tg), mult), $"{prefab}: increased weight {inc[0].Weight}, x{LootRoller.MultFor(inc[0], tg)} (want x{mult})"); }
+                if (flat.Count == 1) { t.Verify(flat[0].Weight >= 300f && Mathf.Approximately(LootRoller.MultFor(flat[0], tg), mult), $"{prefab}: +N weight {flat[0].Weight}, x{LootRoller.MultFor(flat[0], tg)} (want x{mult})"); }
+                if (inc.Count == 1) { t.Verify(inc[0].Weight >= 150f && Mathf.Approximately(LootRoller.MultFor(inc[0], tg), mult), $"{prefab}: increased weight {inc[0].Weight}, x{LootRoller.MultFor(inc[0], tg)} (want x{mult})"); }
             }
             var top = LootCatalog.Affixes.FirstOrDefault(d => d.Id == "tree.steadfastthresholdflat-flat.a0")?.Tier("T8");
             // The top flat tier, T8, must span 70 to 82; a missing row or tier fails the check
             // rather than throwing.
-            t.absz(top != null && Mathf.Approximately(top.Min, 70f) && Mathf.Approximately(top.Max, 82f), $"+N T8 {top?.Min}-{top?.Max} (want 70-82)");
+            t.Verify(top != null && Mathf.Approximately(top.Min, 70f) && Mathf.Approximately(top.Max, 82f), $"+N T8 {top?.Min}-{top?.Max} (want 70-82)");
             foreach (var prefab in new[] { "CapeLox", "ShieldBronzeBuckler", "PT_Ring_Physical", "PT_BeltMeadows" })
             {
-                var it = ipp(prefab);
+                var it = FreshItemOrNull(prefab);
                 if (it == null) { Line($"  {prefab}: SKIP, no prefab"); continue; }
                 // For these items any row matching either filter is a failure, and its ids are
                 // listed in the message.
-                var bad = t.RollableAffixes(it).Where(d => ipq(d) || ipr(d)).Select(d => d.Id).ToList();
-                t.absz(bad.Count == 0, prefab + ": no endurance threshold rows in its pool (" + string.Join(AgComma, bad) + ")");
+                var bad = t.RollableAffixes(it).Where(d => IsFlatThresholdRow(d) || IsIncThresholdRow(d)).Select(d => d.Id).ToList();
+                t.Verify(bad.Count == 0, prefab + ": no endurance threshold rows in its pool (" + string.Join(AgComma, bad) + ")");
             }
             LootCatalog.AffixDef essenceRow = null;
             // A missing pool or a null pool entry both leave essenceRow null, which fails the
             // check below.
             if (BossEssences.Pools.TryGetValue("PT_EssenceOfBonemass", out var pool) && pool != null) { essenceRow = pool.FirstOrDefault(d => d.Id == "essence.bonemass.jewellery-steadfast-threshold"); }
             var scroll = Enchants.RowOf("bonemass.steadfast-threshold");
-            t.absz(essenceRow != null && scroll != null && scroll.Boss != null, $"Bonemass essence row {essenceRow != null}, scroll row {scroll != null} (boss {scroll?.Boss})");
+            t.Verify(essenceRow != null && scroll != null && scroll.Boss != null, $"Bonemass essence row {essenceRow != null}, scroll row {scroll != null} (boss {scroll?.Boss})");
             // The first ObjectDB item that Trinkets.Is accepts becomes the trinket case; if none
             // exists, its name is null and that case is skipped.
             var cape = ObjectDB.instance.m_items.Select(go => go != null ? go.GetComponent<ItemDrop>() : null)
@@ -261,13 +261,13 @@ namespace PassiveTree
             // chest and the trinket should accept neither.
             foreach (var (prefab, exp) in new[] { ("PT_Ring_Physical", true), ("PT_BeltMeadows", true), ("ArmorIronChest", false), (cape?.name, false) })
             {
-                var it = prefab != null ? ipp(prefab) : null;
+                var it = prefab != null ? FreshItemOrNull(prefab) : null;
                 if (it == null) { Line($"  {prefab}: SKIP, no prefab"); continue; }
                 var tg = ItemTags.Of(it);
                 // Both fit results must equal the expectation; if a row is missing, its result is
                 // false, which only passes where false is expected.
                 bool eOk = essenceRow != null && essenceRow.FitsTags(tg), sOk = scroll != null && scroll.Def.FitsTags(tg);
-                t.absz(eOk == exp && sOk == exp, $"{prefab}: Bonemass essence {eOk}, scroll {sOk} (want {exp}), x{(essenceRow != null ? LootRoller.MultFor(essenceRow, tg) : 0f)}");
+                t.Verify(eOk == exp && sOk == exp, $"{prefab}: Bonemass essence {eOk}, scroll {sOk} (want {exp}), x{(essenceRow != null ? LootRoller.MultFor(essenceRow, tg) : 0f)}");
             }
             Line("  errors: " + ErrStop());
             Line(t.bad == 0 ? "  endurance1209: OK" : $"  endurance1209: {t.bad} FAIL");
@@ -287,18 +287,18 @@ namespace PassiveTree
                 return LootCatalog.Affixes.Where(d => d.Weight > 0 && levels.Any(l => d.Fits(tags, l))).ToList();
             }
 
-            internal void absz(bool ok, string text) { if (!ok) { bad++; } Line("  " + text + (ok ? "" : "  ! FAIL")); }
+            internal void Verify(bool ok, string text) { if (!ok) { bad++; } Line("  " + text + (ok ? "" : "  ! FAIL")); }
         }
 
         // The player's damage taken for hits of one kind.
-        private static float ipl(Subject s) => Progress.Current.Stats.Get(Stat.DamageTakenPct, Subjects.Of(s));
+        private static float TakenPctOf(Subject s) => Progress.Current.Stats.Get(Stat.DamageTakenPct, Subjects.Of(s));
 
         // A fresh item of the prefab, or null when there is no such prefab.
-        private static ItemDrop.ItemData ipp(string prefab) => ObjectDB.instance.GetItemPrefab(prefab) != null ? RcFresh(prefab) : null;
+        private static ItemDrop.ItemData FreshItemOrNull(string prefab) => ObjectDB.instance.GetItemPrefab(prefab) != null ? RcFresh(prefab) : null;
 
         // An endurance-threshold row: +N, or increased.
-        private static bool ipq(LootCatalog.AffixDef d) => d.Mods.Any(m => m.Stat == Stat.SteadfastThresholdFlat && m.Form == Form.Flat);
-        private static bool ipr(LootCatalog.AffixDef d) => d.Mods.Any(m => m.Stat == Stat.SteadfastThresholdFlat && m.Form == Form.Inc);
+        private static bool IsFlatThresholdRow(LootCatalog.AffixDef d) => d.Mods.Any(m => m.Stat == Stat.SteadfastThresholdFlat && m.Form == Form.Flat);
+        private static bool IsIncThresholdRow(LootCatalog.AffixDef d) => d.Mods.Any(m => m.Stat == Stat.SteadfastThresholdFlat && m.Form == Form.Inc);
 
         // Writes a tuning knob's config entry, if it has one.
         private static void Knob0(ModifierTuning.Knob k, float v) { if (k.Entry != null) { k.Entry.Value = v; } }
