@@ -18,11 +18,11 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         // A build code made from its field text, packed the way BuildCode packs it.
-        private static string ily(string text) =>
+        private static string PackBuildCode(string text) =>
             BuildCode.Prefix + HarmonyLib.Traverse.Create(typeof(BuildCode)).Method("Pack", text).GetValue<string>();
 
         // The field text inside a build code, unpacked the way BuildCode reads it.
-        private static string ilz(string code) =>
+        private static string UnpackBuildCode(string code) =>
             HarmonyLib.Traverse.Create(typeof(BuildCode)).Method("Unpack", code.Substring(BuildCode.Prefix.Length)).GetValue<string>();
 
         private static IEnumerator BuildClasses1107Step(Player p)
@@ -89,7 +89,7 @@ namespace PassiveTree
                 List<string> chosenNodes = ClassTrees.Choices(p, ct).OrderBy(x => x, StringComparer.Ordinal).ToList();
                 // 2. his whole build to a code
                 string full = BuildCode.Of(pr, "Full build", "tester");
-                string[] f = ilz(full).Split('|');
+                string[] f = UnpackBuildCode(full).Split('|');
                 bool read = BuildCode.TryRead(full, out var fb, out string d0);
                 Expect(read && fb.Path == "dreng" && fb.Class == jotun.Key && fb.ClassNodes.SequenceEqual(chosenNodes)
                     && fb.Name == "Full build" && fb.Author == "tester",
@@ -106,17 +106,17 @@ namespace PassiveTree
                 // old codes without the path and class fields still read
                 foreach (string old in new[] { "1|7|" + gate + "," + nd + "|", "1|7|" + nd + "|x=y|5.3.0|Old", "1|7|" + nd + "|x=y|5.3.0|Old|Someone" })
                 {
-                    bool oldRead = BuildCode.TryRead(ily(old), out var ob, out string why);
+                    bool oldRead = BuildCode.TryRead(PackBuildCode(old), out var ob, out string why);
                     Expect(oldRead && ob.Path == "" && ob.Class == "" && ob.ClassNodes.Count == 0 && BuildCode.PathFit(ob) == BuildCode.Seat.None && BuildCode.ClassFit(ob) == BuildCode.Seat.None
                         && BuildCode.PathSaid(ob) == "" && BuildCode.ClassSaid(ob) == "",
                         $"old code of {old.Split('|').Length} fields reads as before: {oldRead} {why}");
                 }
                 // A null author keeps "Someone", so 7 fields come back with only the name
                 // replaced.
-                string keep = ilz(BuildCode.WithMeta(ily("1|7|" + nd + "|x=y|5.3.0|Old|Someone"), "Old 2", null));
+                string keep = UnpackBuildCode(BuildCode.WithMeta(PackBuildCode("1|7|" + nd + "|x=y|5.3.0|Old|Someone"), "Old 2", null));
                 Expect(keep == "1|7|" + nd + "|x=y|5.3.0|Old 2|Someone", $"an old code keeps its shape through WithMeta: {keep}");
                 // An empty author writes no author field, so the 6-field code stays at 6.
-                string bare = ilz(BuildCode.WithMeta(ily("1|7|" + nd + "|x=y|5.3.0|Old"), "Old 3", ""));
+                string bare = UnpackBuildCode(BuildCode.WithMeta(PackBuildCode("1|7|" + nd + "|x=y|5.3.0|Old"), "Old 3", ""));
                 Expect(bare == "1|7|" + nd + "|x=y|5.3.0|Old 3", $"an old code without an author gets no tail: {bare}");
                 // the name edits keep the main part and the class part
                 string pasted = BuildCode.WithName(full, "Renamed");
@@ -127,12 +127,12 @@ namespace PassiveTree
                 Expect(isPath(pasted3, "Third", "Another"), "WithMeta with a new author keeps them");
                 // The input splits into 10 fields with empty class and class nodes; the check
                 // wants all 10 back after the edit.
-                string empty = BuildCode.WithMeta(ily("1|7|" + nd + "|||Name||dreng||"), "Name 2", null);
-                Expect(BuildCode.TryRead(empty, out var eb, out string _) && eb.Path == "dreng" && eb.Class == "" && ilz(empty).Split('|').Length == 10,
-                    "a path alone survives, the three fields stay together: " + ilz(empty));
+                string empty = BuildCode.WithMeta(PackBuildCode("1|7|" + nd + "|||Name||dreng||"), "Name 2", null);
+                Expect(BuildCode.TryRead(empty, out var eb, out string _) && eb.Path == "dreng" && eb.Class == "" && UnpackBuildCode(empty).Split('|').Length == 10,
+                    "a path alone survives, the three fields stay together: " + UnpackBuildCode(empty));
                 // a code with fields past the tenth keeps them
-                string edited = BuildCode.WithMeta(ily("1|7|" + nd + "|||Name||dreng|" + jotun.Key + "|a|future"), "Name 3", null);
-                Expect(ilz(edited).EndsWith("|future"), "a field past the tenth is not cut: " + ilz(edited));
+                string edited = BuildCode.WithMeta(PackBuildCode("1|7|" + nd + "|||Name||dreng|" + jotun.Key + "|a|future"), "Name 3", null);
+                Expect(UnpackBuildCode(edited).EndsWith("|future"), "a field past the tenth is not cut: " + UnpackBuildCode(edited));
                 // the list keeps the fields - first a place for the check, so a full library does not break it
                 string full0 = BuildLibrary.Add("Classes (selftest)", full, "", "", null);
                 if (full0 != null) Line("  library: " + full0 + " - list checks skipped");
@@ -214,7 +214,7 @@ namespace PassiveTree
                 // A node the berserker tree itself would allow, so any refusal below comes from
                 // the class being closed and not from the node's rules.
                 ClassTrees.ClassNode fc = cb.Nodes.First(CanTake);
-                string closed = ily("1|7|" + nd + "|||Closed||dreng|" + ber.Key + "|" + fc.Local);
+                string closed = PackBuildCode("1|7|" + nd + "|||Closed||dreng|" + ber.Key + "|" + fc.Local);
                 Expect(BuildCode.TryRead(closed, out var cdv, out string _) && cdv.Class == ber.Key, "a code with a closed class reads");
                 Expect(!Subclasses.Public(ber) && !Subclasses.Usable(ber), "the class is closed before the code");
                 string altar5 = AltarState();
@@ -230,7 +230,7 @@ namespace PassiveTree
                     "the code opened nothing: not usable, not taken, its nodes not for spending");
                 tw.ClearPhantom();
                 // 9. a path and class this version does not have - the build still opens
-                BuildCode.TryRead(ily("1|7|" + nd + "|||Gone||nopath|asc-no-such|a"), out var fw, out string _);
+                BuildCode.TryRead(PackBuildCode("1|7|" + nd + "|||Gone||nopath|asc-no-such|a"), out var fw, out string _);
                 BuildCode.Fit fk = BuildCode.Check(fw);
                 Expect(fk.PathGone && fk.ClassGone && fk.Outdated
                     && BuildCode.PathFit(fw) == BuildCode.Seat.Gone && BuildCode.ClassFit(fw) == BuildCode.Seat.Gone, "a path and class this version lacks are reported, not fatal");
@@ -238,7 +238,7 @@ namespace PassiveTree
                 ClassTrees.ClassNode far2 = ct.Nodes.Where(n => !n.Start).OrderByDescending(RoadLength).First();
                 // far2 goes in without the nodes between it and the start, so it has no road in
                 // this code, while "zz_gone" is not in the tree at all.
-                BuildCode.TryRead(ily("1|7|" + nd + "|||Gone||dreng|" + jotun.Key + "|zz_gone," + far2.Local), out var cut, out string _);
+                BuildCode.TryRead(PackBuildCode("1|7|" + nd + "|||Gone||dreng|" + jotun.Key + "|zz_gone," + far2.Local), out var cut, out string _);
                 BuildCode.Fit cc = BuildCode.Check(cut);
                 Expect(cc.ClassRemoved.Contains("zz_gone") && cc.ClassCutOff.Contains(far2.Local) && cc.Outdated,
                     $"a removed node and a node without a road are told apart: removed {cc.ClassRemoved.Count}, cut off {cc.ClassCutOff.Count}");
@@ -251,7 +251,7 @@ namespace PassiveTree
                     IOrderedEnumerable<string> crn = ct.Nodes.Where(n => !n.Start).Take(ct.Points).Select(n => n.Local).OrderBy(x => x, StringComparer.Ordinal);
                     // A 48-character name and a 32-character author give the longest metadata part
                     // this measure uses.
-                    string worst = ily("1|5|" + string.Join(",", part0) + "|" + string.Join(",", picks) + "|7.5.7|"
+                    string worst = PackBuildCode("1|5|" + string.Join(",", part0) + "|" + string.Join(",", picks) + "|7.5.7|"
                         + new string('N', 48) + "|" + new string('A', 32) + "|dreng|" + jotun.Key + "|" + string.Join(",", crn));
                     Line($"  code of {f0} tree nodes + {ct.Points} class nodes, full name and author: {worst.Length} chars");
                 }
