@@ -19,26 +19,26 @@ using UnityEngine;
 namespace PassiveTree {
     public static partial class SelfTest {
         /// <summary>The phrase a key renders in this language, placeholders removed, in lower case.</summary>
-        internal static string jme(string key, string en)
+        internal static string PhraseOf(string key, string en)
         {
             // Only {0} and {1} are cut, so "{0} increased" becomes "increased".
             return L.Id(key, en).Replace("{0}", "").Replace("{1}", "").Trim().ToLowerInvariant();
         }
 
-        internal static Mod jmf(Stat s, float v, params Subject[] o)
+        internal static Mod RowOver(Stat s, float v, params Subject[] o)
         {
             // The subject array is kept even when empty.
             return new Mod(s, v) { Overs = o };
         }
 
-        internal static Mod jmg(Mod m)
+        internal static Mod AsMore(Mod m)
         {
-            // Changes the Mod in place and returns it, so calls chain, as in jmg(jlx(...)).
+            // Changes the Mod in place and returns it, so calls chain, as in AsMore(jlx(...)).
             m.Form = Form.More;
             return m;
         }
 
-        internal static Mod jmh(Mod m)
+        internal static Mod AsFlat(Mod m)
         {
             m.Form = Form.Flat;
             return m;
@@ -77,8 +77,8 @@ namespace PassiveTree {
             var view = sheet.StatsSheet;
             // These localized formats supply the expected wording for lowered and raised lines,
             // falling back to the given text.
-            string reduced = jme("stat.fmt.reduced", "{0} reduced {1}");
-            string increased = jme("stat.fmt.increased", "{0} increased {1}");
+            string reduced = PhraseOf("stat.fmt.reduced", "{0} reduced {1}");
+            string increased = PhraseOf("stat.fmt.increased", "{0} increased {1}");
             // One figure row: its label carries the word (with none, neither phrase) and its value the number
             // (lost; written from its calls and SelfTest.FixtureReaders.cs's decompiled form).
             void jmi(string name, string id, string word, string number, ref int bad) {
@@ -94,7 +94,7 @@ namespace PassiveTree {
             try {
                 // A general eitr cost of −26% and a staff-only −10%: the general row should read
                 // "reduced 26%" and the staff row "reduced 10%", not their sum of 36%.
-                Rows(new Mod[] { new Mod(Stat.EitrCostPct, -0.26f, false), jmf(Stat.EitrCostPct, -0.10f, Subject.Staves) });
+                Rows(new Mod[] { new Mod(Stat.EitrCostPct, -0.26f, false), RowOver(Stat.EitrCostPct, -0.10f, Subject.Staves) });
                 yield return W(0.5f);
                 view.SelectTab("Damage");
                 view.ForceRefresh(p);
@@ -128,7 +128,7 @@ namespace PassiveTree {
                 }
                 // A cast speed row is added beside the eitr rows so the Magic group has content,
                 // and the Damage tab is selected again before the screenshot.
-                Rows(new Mod(Stat.EitrCostPct, -0.26f, false), jmf(Stat.EitrCostPct, -0.10f, Subject.Staves), new Mod(Stat.CastSpeedPct, 0.10f, false));
+                Rows(new Mod(Stat.EitrCostPct, -0.26f, false), RowOver(Stat.EitrCostPct, -0.10f, Subject.Staves), new Mod(Stat.CastSpeedPct, 0.10f, false));
                 yield return W(0.5f);
                 view.SelectTab("Damage");
                 view.ForceRefresh(p);
@@ -153,19 +153,19 @@ namespace PassiveTree {
                 Check(mixedTip.Contains("+20%") && mixedTip.Contains("−46%"), "the hover keeps each source's sign: " + mixedTip.Replace("\n", " | "), ref bad);
                 // and each opposite-sound line read aside, a multiplier below one as a line
                 // of its own.
-                Rows(jmf(Stat.CostPct, -0.10f, Subject.Run), jmg(jmf(Stat.CostPct, -0.20f, Subject.Swim)), jmf(Stat.CostPct, 0.20f, Subject.Block),
+                Rows(RowOver(Stat.CostPct, -0.10f, Subject.Run), AsMore(RowOver(Stat.CostPct, -0.20f, Subject.Swim)), RowOver(Stat.CostPct, 0.20f, Subject.Block),
                     new Mod(Stat.CooldownPct, -0.20f, false), new Mod(Stat.ShieldDelayPct, -0.10f, false),
                     new Mod(Stat.FallDamagePct, -0.30f, false), new Mod(Stat.DamageTakenPct, -0.26f, false), new Mod(Stat.KnockbackTakenPct, 0.30f, false),
-                    new Mod(Stat.StaggerResistPct, 0.2f, false), jmf(Stat.ReservationEfficiencyPct, 0.12f, Subject.Minion), jmf(Stat.AilmentDurationPct, -0.10f, Subject.Chill),
+                    new Mod(Stat.StaggerResistPct, 0.2f, false), RowOver(Stat.ReservationEfficiencyPct, 0.12f, Subject.Minion), RowOver(Stat.AilmentDurationPct, -0.10f, Subject.Chill),
                     new Mod(Stat.DurabilityLossPct, -0.30f, false), new Mod(Stat.AttackSpeedPct, -0.2f, false), new Mod(Stat.AreaPct, 0.15f, false),
-                    jmh(new Mod(Stat.DamagePct, GbClear, false)), new Mod(Stat.DamagePct, -0.10f, false), jmh(new Mod(Stat.DelayPct, -0.10f, false)));
+                    AsFlat(new Mod(Stat.DamagePct, GbClear, false)), new Mod(Stat.DamagePct, -0.10f, false), AsFlat(new Mod(Stat.DelayPct, -0.10f, false)));
                 // Each row in this set is read below under its own key, so one refresh covers all
                 // of these checks.
                 yield return W(0.5f);
                 view.ForceRefresh(p);
                 yield return W(0.2f);
                 jmi("cost of running, lowered", "auto:CostPct:Run", reduced, "10%", ref bad);
-                // The swim row, passed through jmg, is expected on its own ":more" key as ×0.8 (1
+                // The swim row, passed through AsMore, is expected on its own ":more" key as ×0.8 (1
                 // − 0.20) with no reduced or increased wording.
                 jmi("cost of swimming, a multiplier below one: a line of its own, not mixed into an increase", "auto:CostPct:Swim:more", null, "×0.8", ref bad);
                 jmi("cost of blocking, raised", "auto:CostPct:Block", increased, "20%", ref bad);
@@ -209,7 +209,7 @@ namespace PassiveTree {
                 // A worn chest piece puts an equipment source on the sheet, so the later check can
                 // show the run line does not pull in that source.
                 if (worn != null) p.EquipItem(worn);
-                Rows(jmh(new Mod(Stat.FallDamagePct, -0.10f, false)), jmf(Stat.MoveSpeedPct, 0.10f, Subject.Run));
+                Rows(AsFlat(new Mod(Stat.FallDamagePct, -0.10f, false)), RowOver(Stat.MoveSpeedPct, 0.10f, Subject.Run));
                 yield return W(0.5f);
                 view.ForceRefresh(p);
                 yield return W(0.2f);
