@@ -45,7 +45,7 @@ namespace PassiveTree
             yield return W(ArenaFlat);
 
             s.st = bench.GetComponentInChildren<CraftingStation>();
-            yield return s.abnd();
+            yield return s.OpenAtBench();
 
             if (!s.gui.InCraftTab())
             {
@@ -227,7 +227,7 @@ namespace PassiveTree
             yield return W(0.4f);
 
             s.Verify(field.text.Length == 0 && !CraftCategories.TestSearching, "inventory closed: query cleared ('" + field.text + "')");
-            yield return s.abnd();
+            yield return s.OpenAtBench();
 
             s.Verify(field.gameObject.activeInHierarchy && field.text.Length == 0, "reopened: empty field");
             s.p.m_noPlacementCost = true;
@@ -291,7 +291,7 @@ namespace PassiveTree
                 Line("  " + text + (ok ? "" : "  ! FAIL"));
             }
             // Opens the inventory at the bench, so the craft tab lists its recipes.
-            internal IEnumerator abnd()
+            internal IEnumerator OpenAtBench()
             {
                 p.SetCraftingStation(st);
                 gui.Show(null, 1);
