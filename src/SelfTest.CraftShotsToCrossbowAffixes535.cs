@@ -26,11 +26,11 @@ namespace PassiveTree {
         // Closure state of the local checks below, as the decompiler split them out.
         private struct CrossbowAffixes535Scope { public int bad; public System.Random rng; public System.Reflection.MethodInfo materialize; }
 
-        private static void ion(bool ok, string s, ref CrossbowAffixes535Scope a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
+        private static void Verify(bool ok, string s, ref CrossbowAffixes535Scope a) { if (!ok) a.bad++; Line("  " + s + (ok ? "" : "  ! FAIL")); }
 
         // One affix of the definition at the named tier, rolled through the roller's own Materialize
         // with the test's seeded generator and no multiplier.
-        private static GearEnvelope.Affix ioo(LootCatalog.AffixDef def, string tier, ref CrossbowAffixes535Scope a) =>
+        private static GearEnvelope.Affix RollAffix(LootCatalog.AffixDef def, string tier, ref CrossbowAffixes535Scope a) =>
             (GearEnvelope.Affix)a.materialize.Invoke(null, new object[] { def, def.Tier(tier), a.rng, 1f });
     // crafting panel walk: screenshots of the craft tab, a queued craft of three
     // clubs, the section toggle and the scrolled grid - or the workbench alone
@@ -223,7 +223,7 @@ namespace PassiveTree {
       LootCatalog.AffixDef extraBolts = LootCatalog.Find("tree.extrabolts.w");
       LootCatalog.AffixDef boltChance = LootCatalog.Find("weapon.crossbow-extra-projectile-chance");
       LootCatalog.AffixDef sharedChance = LootCatalog.Find("weapon.extra-projectile-chance");
-      ion(fireRate != null && extraBolts != null && boltChance != null, "all three crossbow affix definitions load from real catalogue", ref check);
+      Verify(fireRate != null && extraBolts != null && boltChance != null, "all three crossbow affix definitions load from real catalogue", ref check);
       // The later checks dereference all three rows, so the test stops here if any failed to load.
       if (fireRate == null || extraBolts == null || boltChance == null) {
         Clear(p);
@@ -235,57 +235,57 @@ namespace PassiveTree {
       }
       foreach (LootCatalog.AffixDef def in new LootCatalog.AffixDef[] { fireRate, extraBolts, boltChance }) {
         // Each row must fit the crossbow at item level 150 and fit neither the bow nor the sword.
-        ion(def.Fits(ItemTags.Of(crossbow), 150) && !def.Fits(ItemTags.Of(bow), 150) && !def.Fits(ItemTags.Of(sword), 150), def.Id + ": eligible on crossbows only", ref check);
+        Verify(def.Fits(ItemTags.Of(crossbow), 150) && !def.Fits(ItemTags.Of(bow), 150) && !def.Fits(ItemTags.Of(sword), 150), def.Id + ": eligible on crossbows only", ref check);
       }
 
       ItemDrop.ItemData quiver = GiveRaw(p, "PoV_QuiverLeather");
       LootCatalog.AffixDef drawReload = LootCatalog.Find("quiver.draw-reload");
       LootCatalog.AffixDef quiverFireRate = LootCatalog.Find("quiver.weapon.crossbow-fire-rate");
       LootCatalog.AffixDef reloadSpeed = drawReload;
-      ion(quiver != null && drawReload != null && quiverFireRate != null && reloadSpeed != null, "quiver reload speed and fire rate rows load from the catalogue", ref check);
+      Verify(quiver != null && drawReload != null && quiverFireRate != null && reloadSpeed != null, "quiver reload speed and fire rate rows load from the catalogue", ref check);
       if (quiver != null && drawReload != null && quiverFireRate != null && reloadSpeed != null) {
         foreach (LootCatalog.AffixDef def in new LootCatalog.AffixDef[] { drawReload, quiverFireRate, reloadSpeed }) {
-          ion(def.Fits(ItemTags.Of(quiver), 150) && !def.Fits(ItemTags.Of(crossbow), 150) && !def.Fits(ItemTags.Of(bow), 150), def.Id + ": eligible on quivers only", ref check);
+          Verify(def.Fits(ItemTags.Of(quiver), 150) && !def.Fits(ItemTags.Of(crossbow), 150) && !def.Fits(ItemTags.Of(bow), 150), def.Id + ": eligible on quivers only", ref check);
         }
         // The quiver's combined row must carry exactly two mods, draw speed first and reload speed
         // second.
-        ion(quiverFireRate.Mods[0].Stat == Stat.FireRatePct && drawReload.Mods.Count == 2 && drawReload.Mods[0].Stat == Stat.DrawSpeedPct && drawReload.Mods[1].Stat == Stat.ReloadSpeedPct, "the quiver's draw and reload row carries both mechanics", ref check);
+        Verify(quiverFireRate.Mods[0].Stat == Stat.FireRatePct && drawReload.Mods.Count == 2 && drawReload.Mods[0].Stat == Stat.DrawSpeedPct && drawReload.Mods[1].Stat == Stat.ReloadSpeedPct, "the quiver's draw and reload row carries both mechanics", ref check);
         foreach (string id in new string[] { "quiver.tree.drawspeedpct.w", "quiver.tree.reloadspeedpct.w" }) {
           LootCatalog.AffixDef legacyRow = LootCatalog.Find(id);
           // The old quiver rows must still be found so saved items resolve, but with Generation
           // off.
-          ion(legacyRow != null && !legacyRow.Generation, id + ": kept for saved quivers, no longer rolls", ref check);
+          Verify(legacyRow != null && !legacyRow.Generation, id + ": kept for saved quivers, no longer rolls", ref check);
         }
         StatSet quiverStats = new StatSet();
         quiverStats.AddAll(new Mod[] { Quivers.ForAmmo(new Mod(Stat.FireRatePct, 0.2f, false) { Form = Form.Inc }) });
         // The fire rate with one quiver mod of 0.2 increased is divided by the fire rate with no
         // stats, and that ratio is compared with ArenaFlat.
-        ion(Mathf.Abs(CrossbowMagazine.FireRate(crossbow, quiverStats) / CrossbowMagazine.FireRate(crossbow, new StatSet()) - ArenaFlat) < 0.0001f, "a quiver's 20% fire rate row speeds the crossbow up by 20%", ref check);
+        Verify(Mathf.Abs(CrossbowMagazine.FireRate(crossbow, quiverStats) / CrossbowMagazine.FireRate(crossbow, new StatSet()) - ArenaFlat) < 0.0001f, "a quiver's 20% fire rate row speeds the crossbow up by 20%", ref check);
       }
 
       LootCatalog.AffixDef reloadTree = LootCatalog.Find("tree.reloadspeedpct.w");
-      ion(fireRate.Weight == 250f && reloadTree != null && reloadTree.Weight == 250f && extraBolts.Weight == 100f && reloadTree.Fits(ItemTags.Of(crossbow), 150), "crossbow fire rate and reload speed weigh 250, extra bolts 100", ref check);
-      ion(sharedChance.Fits(ItemTags.Of(bow), 150) && !sharedChance.Fits(ItemTags.Of(crossbow), 150), "shared bow/staff chance cannot also roll on new crossbows", ref check);
+      Verify(fireRate.Weight == 250f && reloadTree != null && reloadTree.Weight == 250f && extraBolts.Weight == 100f && reloadTree.Fits(ItemTags.Of(crossbow), 150), "crossbow fire rate and reload speed weigh 250, extra bolts 100", ref check);
+      Verify(sharedChance.Fits(ItemTags.Of(bow), 150) && !sharedChance.Fits(ItemTags.Of(crossbow), 150), "shared bow/staff chance cannot also roll on new crossbows", ref check);
       foreach (LootCatalog.TierDef bowTier in sharedChance.Tiers) {
         LootCatalog.TierDef crossbowTier = boltChance.Tier(bowTier.Id);
         // Each bow tier is matched to the crossbow tier with the same id; for example, a bow tier
         // of 10 to 14 in steps of 1 must appear as 20 to 28 in steps of 2.
-        ion(crossbowTier != null && crossbowTier.Min == bowTier.Min * 2f && crossbowTier.Max == bowTier.Max * 2f && crossbowTier.Step == bowTier.Step * 2f, "crossbow chance exactly twice bow range and step at " + bowTier.Id, ref check);
+        Verify(crossbowTier != null && crossbowTier.Min == bowTier.Min * 2f && crossbowTier.Max == bowTier.Max * 2f && crossbowTier.Step == bowTier.Step * 2f, "crossbow chance exactly twice bow range and step at " + bowTier.Id, ref check);
       }
 
       // The second argument 1 picks the definitions whose rolls read back with Rev 1 in the save
       // round-trip below.
       LootCatalog.AffixDef legacyBolts = LootCatalog.Find("tree.extrabolts.w", 1);
       LootCatalog.AffixDef legacyChance = LootCatalog.Find("weapon.extra-projectile-chance", 1);
-      ion(legacyBolts != null && legacyBolts.Tier("T5").Min == 2f && legacyBolts.Tier("T5").Max == 2f && legacyBolts.Mods[0].Stat == Stat.ExtraBolts, "legacy +2 bolts definition preserved exactly", ref check);
+      Verify(legacyBolts != null && legacyBolts.Tier("T5").Min == 2f && legacyBolts.Tier("T5").Max == 2f && legacyBolts.Mods[0].Stat == Stat.ExtraBolts, "legacy +2 bolts definition preserved exactly", ref check);
       // Catalogue tiers hold whole percentages, 23 to 28, while the rolled mod values checked
       // later are fractions, 0.23 to 0.28.
-      ion(legacyChance != null && legacyChance.Tier("T5").Min == 23f && legacyChance.Tier("T5").Max == 28f && legacyChance.Fits(ItemTags.Of(crossbow), 150), "legacy crossbow chance retains old recipe/ranges", ref check);
+      Verify(legacyChance != null && legacyChance.Tier("T5").Min == 23f && legacyChance.Tier("T5").Max == 28f && legacyChance.Fits(ItemTags.Of(crossbow), 150), "legacy crossbow chance retains old recipe/ranges", ref check);
 
       GearEnvelope envelope = new GearEnvelope { ItemLevel = 150, Guid = "crossbow-535" };
-      envelope.Affixes.Add(ioo(fireRate, "T5", ref check));
-      envelope.Affixes.Add(ioo(extraBolts, "T5", ref check));
-      envelope.Affixes.Add(ioo(boltChance, "T5", ref check));
+      envelope.Affixes.Add(RollAffix(fireRate, "T5", ref check));
+      envelope.Affixes.Add(RollAffix(extraBolts, "T5", ref check));
+      envelope.Affixes.Add(RollAffix(boltChance, "T5", ref check));
       // Write stores the envelope on the item under the pt.gear custom data key, which is read
       // back directly further down.
       envelope.Write(crossbow);
@@ -305,10 +305,10 @@ namespace PassiveTree {
       float rate = CrossbowMagazine.FireRate(crossbow, stats);
       // A T5 roll of 7 extra bolts must give a capacity of 8, one base bolt plus 7, with the
       // chance roll returned untouched as overflow.
-      ion(boltRoll >= 6f && boltRoll <= 8f && capacity == 1 + (int)boltRoll && Mathf.Abs(overflow - chanceRoll) < 0.0001f, string.Format("equipped T5 rolls: +{0} bolts -> {1} guaranteed, overflow chance {2:P0}", boltRoll, capacity, overflow), ref check);
+      Verify(boltRoll >= 6f && boltRoll <= 8f && capacity == 1 + (int)boltRoll && Mathf.Abs(overflow - chanceRoll) < 0.0001f, string.Format("equipped T5 rolls: +{0} bolts -> {1} guaranteed, overflow chance {2:P0}", boltRoll, capacity, overflow), ref check);
       // A fire roll of 0.25 must make the equipped rate exactly 1.25 times the rate with no stats.
-      ion(fireRoll >= 0.23f && fireRoll <= 0.28f && Mathf.Abs(rate / baseRate - (1f + fireRoll)) < 0.0001f, string.Format("equipped fire rate changes loaded-shot interval: {0:0.000} -> {1:0.000} shots/s", baseRate, rate), ref check);
-      ion(ProjectileMods.Of(stats, Stat.AdditionalProjectileChance, WeaponKind.Bows) == 0f, "crossbow chance affix does not add bow projectile chance", ref check);
+      Verify(fireRoll >= 0.23f && fireRoll <= 0.28f && Mathf.Abs(rate / baseRate - (1f + fireRoll)) < 0.0001f, string.Format("equipped fire rate changes loaded-shot interval: {0:0.000} -> {1:0.000} shots/s", baseRate, rate), ref check);
+      Verify(ProjectileMods.Of(stats, Stat.AdditionalProjectileChance, WeaponKind.Bows) == 0f, "crossbow chance affix does not add bow projectile chance", ref check);
 
       float chance;
       float least = 9999f;
@@ -320,7 +320,7 @@ namespace PassiveTree {
         least = Mathf.Min(least, bolts);
         most = Mathf.Max(most, bolts);
       }
-      ion(least == capacity && most == capacity + 1, "native capacity rolls give base magazine or exactly one extra bolt", ref check);
+      Verify(least == capacity && most == capacity + 1, "native capacity rolls give base magazine or exactly one extra bolt", ref check);
 
       StatSet overflowing = new StatSet();
       // A flat 2.5 chance limited to crossbows splits into two guaranteed extra bolts and a 50%
@@ -333,12 +333,12 @@ namespace PassiveTree {
         least = Mathf.Min(least, bolts);
         most = Mathf.Max(most, bolts);
       }
-      ion(least == 3f && most == 4f, "250% overflowing chance guarantees two extra bolts plus chance of a third", ref check);
+      Verify(least == 3f && most == 4f, "250% overflowing chance guarantees two extra bolts plus chance of a third", ref check);
 
       new GearEnvelope {
         ItemLevel = 150,
         Guid = "legacy-crossbow",
-        Affixes = { ioo(legacyBolts, "T5", ref check), ioo(legacyChance, "T5", ref check) }
+        Affixes = { RollAffix(legacyBolts, "T5", ref check), RollAffix(legacyChance, "T5", ref check) }
       }.Write(crossbow);
       // The stored string is kept so the reloaded copy can be compared with it character for
       // character.
@@ -357,7 +357,7 @@ namespace PassiveTree {
       GearEnvelope readBack = GearEnvelope.Of(reloaded);
       // The legacy bolt tier has equal bounds, so its value must be exactly 2; the legacy chance
       // only needs to stay inside its range.
-      ion(reloaded.m_customData["pt.gear"] == saved
+      Verify(reloaded.m_customData["pt.gear"] == saved
         && readBack.Affixes[0].Rev == 1 && readBack.Affixes[0].Mods[0].Value == 2f
         && readBack.Affixes[1].Rev == 1 && readBack.Affixes[1].Mods[0].Value >= 0.23f && readBack.Affixes[1].Mods[0].Value <= 0.28f,
         "legacy item inventory save/load preserves byte-identical rolls and revisions", ref check);
