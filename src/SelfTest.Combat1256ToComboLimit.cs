@@ -19,11 +19,11 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         // The meshes drawn under a transform, by name, for comparing two looks; "-" for none.
-        internal static string ina(Transform t) =>
+        internal static string DrawnMeshes(Transform t) =>
             t == null ? "-" : string.Join(",", t.GetComponentsInChildren<MeshFilter>(true).Select(m => m.sharedMesh != null ? m.sharedMesh.name : "?").ToArray());
 
         // The local player's current stats, which the limits are read from.
-        internal static StatSet ine() => Progress.Current?.Stats;
+        internal static StatSet LocalStats() => Progress.Current?.Stats;
 
         // ==================================================================
         // The v1.14 combat limits.
@@ -178,9 +178,9 @@ namespace PassiveTree
                 string thrownKey = thrown != null && thrown.m_nview != null && thrown.m_nview.IsValid()
                     ? thrown.m_nview.GetZDO().GetString("pt.thrown.visual", "") : "-";
                 string thrownMeshes = thrown != null && thrown.m_visual != null
-                    ? SelfTest.ina(thrown.m_visual.transform) : "-";
-                string lookMeshes = SelfTest.ina(look.m_dropPrefab.transform.Find("attach"));
-                string realMeshes = SelfTest.ina(ObjectDB.instance.GetItemPrefab("ShieldWood")?.transform.Find("attach"));
+                    ? SelfTest.DrawnMeshes(thrown.m_visual.transform) : "-";
+                string lookMeshes = SelfTest.DrawnMeshes(look.m_dropPrefab.transform.Find("attach"));
+                string realMeshes = SelfTest.DrawnMeshes(ObjectDB.instance.GetItemPrefab("ShieldWood")?.transform.Find("attach"));
                 // Passes only if ShownPrefab, the network key and the flying meshes all match the
                 // chosen look. The last condition, meshes differing from the real ShieldWood,
                 // proves the look changed what is visible and not just the key.
@@ -337,21 +337,21 @@ namespace PassiveTree
             SelfTest.Rows(new[] { streak });
             yield return SelfTest.W(ArenaBumpsMax);
             // Each reading comes after Rows and a yield to W, so the limits reflect the new rows.
-            int comboBase = Series.Limit(SelfTest.ine());
-            int curseBase = PassiveTree.Gems.Curses.Limit(SelfTest.ine());
+            int comboBase = Series.Limit(SelfTest.LocalStats());
+            int curseBase = PassiveTree.Gems.Curses.Limit(SelfTest.LocalStats());
             SelfTest.Rows(new[] { streak, new Mod(Stat.SeriesLimit, 3f) { Form = PassiveTree.Form.Flat } });
             yield return SelfTest.W(ArenaBumpsMax);
-            int comboPlus3 = Series.Limit(SelfTest.ine());
-            int cursePlus3 = PassiveTree.Gems.Curses.Limit(SelfTest.ine());
+            int comboPlus3 = Series.Limit(SelfTest.LocalStats());
+            int cursePlus3 = PassiveTree.Gems.Curses.Limit(SelfTest.LocalStats());
             // Overs scopes this +2 Limit to curses, so only the curse limit should move.
             SelfTest.Rows(new[] { streak, new Mod(Stat.SeriesLimit, 3f) { Form = PassiveTree.Form.Flat }, new Mod(Stat.Limit, 2f) { Form = PassiveTree.Form.Flat, Overs = new[] { Subject.Curse } } });
             yield return SelfTest.W(ArenaBumpsMax);
-            int comboCurse = Series.Limit(SelfTest.ine());
-            int curseCurse = PassiveTree.Gems.Curses.Limit(SelfTest.ine());
+            int comboCurse = Series.Limit(SelfTest.LocalStats());
+            int curseCurse = PassiveTree.Gems.Curses.Limit(SelfTest.LocalStats());
             SelfTest.Rows(new[] { streak });
             yield return SelfTest.W(ArenaBumpsMax);
-            int comboBack = Series.Limit(SelfTest.ine());
-            int curseBack = PassiveTree.Gems.Curses.Limit(SelfTest.ine());
+            int comboBack = Series.Limit(SelfTest.LocalStats());
+            int curseBack = PassiveTree.Gems.Curses.Limit(SelfTest.LocalStats());
             // Worked example: base 4, then +3 flat gives combo 7 with curses unchanged, then the
             // curse row keeps combo at 7 and raises curses to base + 2.
             Check(comboBase == 4, $"Combo limit with no rows {comboBase} (expected {4})");
@@ -366,8 +366,8 @@ namespace PassiveTree
             int cometBase = comet != null ? PassiveTree.Gems.GemCast.Limit(comet, comet.P("limit")) : -1;
             SelfTest.Rows(new[] { streak, new Mod(Stat.Limit, 2f) { Form = PassiveTree.Form.Flat } });
             yield return SelfTest.W(ArenaBumpsMax);
-            int comboAny = Series.Limit(SelfTest.ine());
-            int curseAny = PassiveTree.Gems.Curses.Limit(SelfTest.ine());
+            int comboAny = Series.Limit(SelfTest.LocalStats());
+            int curseAny = PassiveTree.Gems.Curses.Limit(SelfTest.LocalStats());
             int cometAny = comet != null ? PassiveTree.Gems.GemCast.Limit(comet, comet.P("limit")) : -1;
             Check(comboAny == comboBase + 2 && curseAny == curseBase && cometAny == cometBase + 2, $"+2 limit (no name): Combo {comboAny} (expected {comboBase + 2}), curses {curseAny} (expected {curseBase}), Comet {cometAny} (expected {cometBase + 2})");
 
@@ -375,7 +375,7 @@ namespace PassiveTree
             // A Limit scoped to Spore must change neither the combo limit nor the curse limit.
             SelfTest.Rows(new[] { streak, new Mod(Stat.Limit, 2f) { Form = PassiveTree.Form.Flat, Overs = new[] { Subject.Spore } } });
             yield return SelfTest.W(ArenaBumpsMax);
-            Check(Series.Limit(SelfTest.ine()) == comboBase && PassiveTree.Gems.Curses.Limit(SelfTest.ine()) == curseBase, $"+2 spore limit: Combo {Series.Limit(SelfTest.ine())} (expected {comboBase}), curses {PassiveTree.Gems.Curses.Limit(SelfTest.ine())} (expected {curseBase})");
+            Check(Series.Limit(SelfTest.LocalStats()) == comboBase && PassiveTree.Gems.Curses.Limit(SelfTest.LocalStats()) == curseBase, $"+2 spore limit: Combo {Series.Limit(SelfTest.LocalStats())} (expected {comboBase}), curses {PassiveTree.Gems.Curses.Limit(SelfTest.LocalStats())} (expected {curseBase})");
 
             // The described row must contain both the number and the name "Combo limit".
             string rowText = StatText.DescribeMod(new Mod(Stat.SeriesLimit, 3f) { Form = PassiveTree.Form.Flat });
@@ -436,8 +436,8 @@ namespace PassiveTree
             {
                 PassiveTree.Gems.SupportMods mods = support != null ? PassiveTree.Gems.GemBoard.SupportOn(new PassiveTree.Gems.GemInstance { Def = support, Rank = 1 }, curse) : new PassiveTree.Gems.SupportMods();
                 float raw = PassiveTree.Gems.GemCatalog.Value(curse, PassiveTree.Gems.Curses.ParamOf(curse), 1);
-                float plain = PassiveTree.Gems.Curses.Value(curse, 1, new PassiveTree.Gems.SupportMods(), SelfTest.ine(), false, null);
-                float supported = PassiveTree.Gems.Curses.Value(curse, 1, mods, SelfTest.ine(), false, null);
+                float plain = PassiveTree.Gems.Curses.Value(curse, 1, new PassiveTree.Gems.SupportMods(), SelfTest.LocalStats(), false, null);
+                float supported = PassiveTree.Gems.Curses.Value(curse, 1, mods, SelfTest.LocalStats(), false, null);
                 // Worked example: raw 0.3 with more 0.4 gives 0.3 × 1.5 × 1.4 = 0.63, inside the
                 // limit. Raw 0.4 gives 0.84, which is clamped to 0.75.
                 float expected = Mathf.Clamp(raw * 1.5f * (1f + supportMore), -0.75f, 0.75f);
