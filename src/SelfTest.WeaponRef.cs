@@ -96,7 +96,7 @@ namespace PassiveTree
             d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
 
         // A CSV figure: at most two decimals in the given culture (the form SelfTest.WeaponRefToWiki1109.cs's copy of the step writes).
-        private static string juf(float v, IFormatProvider inv) => v.ToString("0.##", inv);
+        private static string CsvFigure(float v, IFormatProvider inv) => v.ToString("0.##", inv);
 
         // one csv holding every weapon and shield: damage table, per-level damages,
         // recipe, and which mod owns each prefab — then the medians printed by
@@ -203,16 +203,16 @@ namespace PassiveTree
                 {
                     Q(r.Prefab), Q(r.Name), r.Source, r.Cls, r.Pickaxe ? 1 : 0, r.HasRecipe ? 1 : 0,
                     r.Biome, r.Level, s.m_maxQuality,
-                    juf(r.Dmg, inv), juf(r.DmgLvl, inv),
-                    juf(d.m_damage, inv), juf(d.m_blunt, inv), juf(d.m_slash, inv), juf(d.m_pierce, inv),
-                    juf(d.m_chop, inv), juf(d.m_pickaxe, inv), juf(d.m_fire, inv), juf(d.m_frost, inv),
-                    juf(d.m_lightning, inv), juf(d.m_poison, inv), juf(d.m_spirit, inv),
-                    juf(dl.m_damage, inv), juf(dl.m_blunt, inv), juf(dl.m_slash, inv), juf(dl.m_pierce, inv),
-                    juf(dl.m_chop, inv), juf(dl.m_pickaxe, inv), juf(dl.m_fire, inv), juf(dl.m_frost, inv),
-                    juf(dl.m_lightning, inv), juf(dl.m_poison, inv), juf(dl.m_spirit, inv),
-                    juf(s.m_maxDurability, inv), juf(s.m_durabilityPerLevel, inv), juf(s.m_blockPower, inv), juf(s.m_blockPowerPerLevel, inv),
-                    juf(s.m_deflectionForce, inv), juf(s.m_timedBlockBonus, inv),
-                    juf(a != null ? a.m_attackStamina : 0f, inv), juf(a != null ? a.m_attackEitr : 0f, inv),
+                    CsvFigure(r.Dmg, inv), CsvFigure(r.DmgLvl, inv),
+                    CsvFigure(d.m_damage, inv), CsvFigure(d.m_blunt, inv), CsvFigure(d.m_slash, inv), CsvFigure(d.m_pierce, inv),
+                    CsvFigure(d.m_chop, inv), CsvFigure(d.m_pickaxe, inv), CsvFigure(d.m_fire, inv), CsvFigure(d.m_frost, inv),
+                    CsvFigure(d.m_lightning, inv), CsvFigure(d.m_poison, inv), CsvFigure(d.m_spirit, inv),
+                    CsvFigure(dl.m_damage, inv), CsvFigure(dl.m_blunt, inv), CsvFigure(dl.m_slash, inv), CsvFigure(dl.m_pierce, inv),
+                    CsvFigure(dl.m_chop, inv), CsvFigure(dl.m_pickaxe, inv), CsvFigure(dl.m_fire, inv), CsvFigure(dl.m_frost, inv),
+                    CsvFigure(dl.m_lightning, inv), CsvFigure(dl.m_poison, inv), CsvFigure(dl.m_spirit, inv),
+                    CsvFigure(s.m_maxDurability, inv), CsvFigure(s.m_durabilityPerLevel, inv), CsvFigure(s.m_blockPower, inv), CsvFigure(s.m_blockPowerPerLevel, inv),
+                    CsvFigure(s.m_deflectionForce, inv), CsvFigure(s.m_timedBlockBonus, inv),
+                    CsvFigure(a != null ? a.m_attackStamina : 0f, inv), CsvFigure(a != null ? a.m_attackEitr : 0f, inv),
                     Q(r.Recipe2)
                 }));
             }
@@ -264,8 +264,8 @@ namespace PassiveTree
                     // Only non-empty cells are stored, so a missing key later means that class has
                     // no craftable item in that biome.
                     grid[(c, b)] = med;
-                    line.Append((cell.Count + ":" + juf(med, inv) + " [" + juf(dmg.Min(), inv) + "-" + juf(dmg.Max(), inv)
-                        + "] +" + juf(Median(lvl), inv)).PadRight(30));
+                    line.Append((cell.Count + ":" + CsvFigure(med, inv) + " [" + CsvFigure(dmg.Min(), inv) + "-" + CsvFigure(dmg.Max(), inv)
+                        + "] +" + CsvFigure(Median(lvl), inv)).PadRight(30));
                 }
                 Line(line.ToString());
             }
