@@ -17,7 +17,7 @@ namespace PassiveTree
     public static partial class SelfTest
     {
         /// <summary>A row of another item family (ring or jewel rows), which no weapon may take.</summary>
-        private static bool iik(string id) => id.StartsWith("ring.") || id.StartsWith("jewel.");
+        private static bool IsOtherFamilyRow(string id) => id.StartsWith("ring.") || id.StartsWith("jewel.");
 
         private static IEnumerator Affixes1027Step(Player p)
         {
@@ -65,13 +65,13 @@ namespace PassiveTree
                 check(line.Length > 6 && bad2 == null && d.Generation, id + ": «" + line + "»" + (bad2 != null ? " (raw '" + bad2 + "')" : ""));
             }
             // For the fire staff the physical damage-over-time row is forbidden on top of whatever
-            // iik rejects; the sword on the next lines is the mirror case, where caster rows and
+            // IsOtherFamilyRow rejects; the sword on the next lines is the mirror case, where caster rows and
             // the fire row are forbidden.
-            checkAffixes("StaffFireball", new[] { "caster.ground-damage", "caster.ground-area", "caster.infusion-potency", "caster.infusion-absorption", "caster.dot-multiplier", "weapon.fire-dot-multiplier" }, (id) => iik(id) || id == "weapon.physical-dot-multiplier");
-            checkAffixes("StaffLightning", new[] { "caster.ground-build", "weapon.lightning-dot-multiplier", "weapon.shock-effect" }, (id) => iik(id));
-            checkAffixes("SwordIron", new[] { "weapon.physical-dot-multiplier" }, (id) => iik(id) || id.StartsWith("caster.") || id == "weapon.fire-dot-multiplier");
-            checkAffixes("BowFineWood", new string[] { }, (id) => iik(id) || id.StartsWith("caster."));
-            checkAffixes("PT_SceptrePious", new[] { "caster.ground-damage", "caster.ground-area", "caster.ground-duration", "caster.ground-build", "caster.dot-multiplier", "caster.infusion-potency", "caster.infusion-absorption" }, (id) => iik(id));
+            checkAffixes("StaffFireball", new[] { "caster.ground-damage", "caster.ground-area", "caster.infusion-potency", "caster.infusion-absorption", "caster.dot-multiplier", "weapon.fire-dot-multiplier" }, (id) => IsOtherFamilyRow(id) || id == "weapon.physical-dot-multiplier");
+            checkAffixes("StaffLightning", new[] { "caster.ground-build", "weapon.lightning-dot-multiplier", "weapon.shock-effect" }, (id) => IsOtherFamilyRow(id));
+            checkAffixes("SwordIron", new[] { "weapon.physical-dot-multiplier" }, (id) => IsOtherFamilyRow(id) || id.StartsWith("caster.") || id == "weapon.fire-dot-multiplier");
+            checkAffixes("BowFineWood", new string[] { }, (id) => IsOtherFamilyRow(id) || id.StartsWith("caster."));
+            checkAffixes("PT_SceptrePious", new[] { "caster.ground-damage", "caster.ground-area", "caster.ground-duration", "caster.ground-build", "caster.dot-multiplier", "caster.infusion-potency", "caster.infusion-absorption" }, (id) => IsOtherFamilyRow(id));
             // Rings and jewels may only take rows from their own prefix family, so any id outside
             // "ring." or "jewel." is forbidden.
             checkAffixes("PT_Ring_Fire", new[] { "ring.dot-multiplier", "ring.fire-dot-multiplier", "ring.infusion-potency", "ring.on-fire-ground", "ring.on-frost-ground", "ring.on-lightning-ground", "ring.on-poison-ground" }, (id) => !id.StartsWith("ring."));

@@ -51,16 +51,16 @@ namespace PassiveTree
             levels = new[] { 10, 40, 80, 140 };
             CheckItem("StaffFireball", new[] { "caster.ground-damage", "caster.ground-area", "caster.infusion-potency",
                 "caster.infusion-absorption", "caster.dot-multiplier", "weapon.fire-dot-multiplier" },
-                id => iik(id) || id == "weapon.physical-dot-multiplier");
+                id => IsOtherFamilyRow(id) || id == "weapon.physical-dot-multiplier");
             CheckItem("StaffLightning", new[] { "caster.ground-build", "weapon.lightning-dot-multiplier", "weapon.shock-effect" },
-                id => iik(id));
+                id => IsOtherFamilyRow(id));
             CheckItem("SwordIron", new[] { "weapon.physical-dot-multiplier" },
-                id => iik(id) || id.StartsWith("caster.") || id == "weapon.fire-dot-multiplier");
+                id => IsOtherFamilyRow(id) || id.StartsWith("caster.") || id == "weapon.fire-dot-multiplier");
             CheckItem("BowFineWood", new string[0],
-                id => iik(id) || id.StartsWith("caster."));
+                id => IsOtherFamilyRow(id) || id.StartsWith("caster."));
             CheckItem("PT_SceptrePious", new[] { "caster.ground-damage", "caster.ground-area", "caster.ground-duration",
                 "caster.ground-build", "caster.dot-multiplier", "caster.infusion-potency", "caster.infusion-absorption" },
-                id => iik(id));
+                id => IsOtherFamilyRow(id));
             CheckItem("PT_Ring_Fire", new[] { "ring.dot-multiplier", "ring.fire-dot-multiplier", "ring.infusion-potency",
                 "ring.on-fire-ground", "ring.on-frost-ground", "ring.on-lightning-ground", "ring.on-poison-ground" },
                 id => !id.StartsWith("ring."));
