@@ -22,14 +22,14 @@ namespace PassiveTree
         // Closure state of the local checks below, as the decompiler split them out.
         private struct JewelleryAscend534Tally { public int bad; }
         // One check of JewelleryAscend534Step: a failure counts in its closure's bad.
-        private static void jfh(bool ok, string what, ref JewelleryAscend534Tally c)
+        private static void Verify(bool ok, string what, ref JewelleryAscend534Tally c)
         {
             Line("  " + (ok ? "ok" : "FAIL") + ": " + what);
             if (!ok) c.bad++;
         }
         // The multiplier of a more-row of perStep for each whole step of the source (might): one stacked More,
         // times a second more-row of more.
-        private static float jfi(float might, float perStep, float step, float more)
+        private static float MorePerStep(float might, float perStep, float step, float more)
             => StatSet.MorePer(perStep, Mathf.Floor(might / step)) * (1f + more);
         // Set by GiveRaw while Give runs: the item keeps its pt.unid key.
         private static bool raw;
@@ -68,11 +68,11 @@ namespace PassiveTree
                 // level-only, not just any ascension record.
                 bool applied = RuneActions.Apply("PT_BrandQueen", it, out result, out why, null)
                     && (ItemAscension.Of(it)?.LevelOnly ?? false);
-                jfh(applied, "t1858 ring/belt accepted by real currency path: " + prefab + " " + result, ref check);
+                Verify(applied, "t1858 ring/belt accepted by real currency path: " + prefab + " " + result, ref check);
 
                 int target = BiomeLevels.Of(Heightmap.Biome.AshLands);
                 bool reached = CraftLevel.Of(it) == target && GearEnvelope.Of(it)?.ItemLevel == target;
-                jfh(reached, "t1858 item and affix envelope reach target biome: " + prefab, ref check);
+                Verify(reached, "t1858 item and affix envelope reach target biome: " + prefab, ref check);
 
                 // The current envelope is passed through Encode and Decode, and the original is
                 // decoded and given the new level. The two encodings then match only if the item
@@ -86,7 +86,7 @@ namespace PassiveTree
                     && it.GetBaseBlockPower() == block
                     && it.GetDamage().GetTotalDamage() == damage
                     && Belts.FoodCells(it) == cells;
-                jfh(unchanged, "t1858 existing affixes/implicit effects/quality/base stats unchanged: " + prefab, ref check);
+                Verify(unchanged, "t1858 existing affixes/implicit effects/quality/base stats unchanged: " + prefab, ref check);
 
                 // Every key present before ascension must still hold its old value, except
                 // pt.gear, which is skipped as the one key allowed to differ. Keys added by
@@ -94,7 +94,7 @@ namespace PassiveTree
                 bool metadataKept = saved
                     .Where(k => k.Key != "pt.gear")
                     .All(k => it.m_customData.TryGetValue(k.Key, out string value) && value == k.Value);
-                jfh(metadataKept, "t1858 other saved metadata unchanged: " + prefab, ref check);
+                Verify(metadataKept, "t1858 other saved metadata unchanged: " + prefab, ref check);
 
                 // A 2x1 inventory holding one clone is saved to a ZPackage and loaded from its raw
                 // bytes into a second inventory. This exercises the game's own item serialization
@@ -109,7 +109,7 @@ namespace PassiveTree
                 var loaded = new Inventory("load", null, 2, 1);
                 loaded.Load(new ZPackage(package.GetArray()));
                 ItemDrop.ItemData back = loaded.GetAllItems().Single();
-                jfh((ItemAscension.Of(back)?.LevelOnly ?? false)
+                Verify((ItemAscension.Of(back)?.LevelOnly ?? false)
                     && CraftLevel.Of(back) == target
                     && back.GetMaxDurability() == durability
                     && back.m_quality == 3,
@@ -117,10 +117,10 @@ namespace PassiveTree
 
                 // The item already carries one essence, so a second brand must be refused by
                 // CanApply.
-                jfh(!ItemAscension.CanApply("PT_BrandFader", it, out why), "t1858 existing one-essence limit preserved: " + prefab, ref check);
+                Verify(!ItemAscension.CanApply("PT_BrandFader", it, out why), "t1858 existing one-essence limit preserved: " + prefab, ref check);
                 // A reroll after ascending must keep the target level and leave at least one
                 // affix.
-                jfh(RuneActions.Apply("PT_RuneOfChange", it, out result, out why, null)
+                Verify(RuneActions.Apply("PT_RuneOfChange", it, out result, out why, null)
                     && GearEnvelope.Of(it).ItemLevel == target
                     && GearEnvelope.Of(it).Affixes.Count >= 1,
                     "t1858 subsequent magic reroll uses ascended level: " + prefab + " " + result, ref check);
@@ -129,7 +129,7 @@ namespace PassiveTree
             // A fresh frost ring gets no quality or affixes, so refusal of the Eikthyr brand here
             // can only come from the ring's own base biome.
             ItemDrop.ItemData frostRing = Give(p, "PT_Ring_Frost");
-            jfh(!ItemAscension.CanApply("PT_BrandEikthyr", frostRing, out why), "t1858 ring's real base biome prevents same/lower ascent", ref check);
+            Verify(!ItemAscension.CanApply("PT_BrandEikthyr", frostRing, out why), "t1858 ring's real base biome prevents same/lower ascent", ref check);
 
             ItemDrop.ItemData axe = Give(p, "AxeFlint");
             // The hand-built legacy record has real damage and durability values and LevelOnly
@@ -155,7 +155,7 @@ namespace PassiveTree
             // The expected 151 is the fixture's Dur of 140 plus its DurL of 11, read at quality 2.
             // The last condition makes sure reading the ascension did not rewrite the stored
             // string.
-            jfh(encoded.StartsWith("1|")
+            Verify(encoded.StartsWith("1|")
                 && !ItemAscension.Of(axe).LevelOnly
                 && ItemAscension.Of(axe).D.m_slash == 123f
                 && ItemAscension.Of(axe).DL.m_slash == 7f
@@ -171,19 +171,19 @@ namespace PassiveTree
         }
 
         /// <summary>
-        /// Calls jfi four times with fixed inputs and compares each result to a closed-form value
+        /// Calls MorePerStep four times with fixed inputs and compares each result to a closed-form value
         /// within a small float tolerance. The Ex messages carry each expected derivation.
         /// </summary>
         private static IEnumerator MorePer1105Step(Player p)
         {
             ErrStart();
             exBad = 0;
-            float perStep = jfi(30f, 0.1f, 10f, 0f);
-            float belowStep = jfi(5f, 0.1f, 10f, 0f);
-            float less = jfi(30f, -0.5f, 10f, 0f);
+            float perStep = MorePerStep(30f, 0.1f, 10f, 0f);
+            float belowStep = MorePerStep(5f, 0.1f, 10f, 0f);
+            float less = MorePerStep(30f, -0.5f, 10f, 0f);
             // The last argument adds a second more-row, so this case is the only one testing that
             // separate rows multiply rather than add.
-            float withMore = jfi(30f, 0.1f, 10f, 0.5f);
+            float withMore = MorePerStep(30f, 0.1f, 10f, 0.5f);
             Ex(Mathf.Abs(perStep - 1.3f) < 0.002f, string.Format("×1.1 for each 10 might at 30 might: ×{0:0.####} (one multiplier 1 + 0.1·3 = ×1.3 expected)", perStep));
             Ex(Mathf.Abs(belowStep - 1f) < 0.0001f, string.Format("the same row below one step (5 might): ×{0:0.####} (×1 expected)", belowStep));
             Ex(Mathf.Abs(less) < 0.002f, string.Format("×0.5 less for each 10 might at 30 might: ×{0:0.####} (1 − 0.5·3 below zero: ×0 expected)", less));
