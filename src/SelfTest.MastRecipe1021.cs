@@ -1,7 +1,7 @@
 /*
  * Runs a coroutine that equips a hammer and then, for each of two mastery-granted building pieces,
  * checks whether the piece is in the hammer before the mastery is granted, while it is held and
- * after it is taken away again. Each check is recorded with `iry`, and the tally is printed at the
+ * after it is taken away again. Each check is recorded with `Verify`, and the tally is printed at the
  * end.
  */
 using System.Collections;
@@ -14,7 +14,7 @@ namespace PassiveTree;
 
 public static partial class SelfTest
 {
-    private static void iry(bool ok, string text, ref MastRecipe1021Tally a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
+    private static void Verify(bool ok, string text, ref MastRecipe1021Tally a) { if (!ok) a.bad++; Line("  " + text + (ok ? "" : " ! FAIL")); }
 
     private sealed class MastRecipe1021Scope
     {
@@ -43,7 +43,7 @@ public static partial class SelfTest
             var c = new MastRecipe1021Scope();
             var pre = ZNetScene.instance.GetPrefab(n);
             var ht = pre != null ? pre.GetComponent<Piece>() : null;
-            if (ht == null) { iry(false, n + ": no prefab", ref r); continue; }
+            if (ht == null) { Verify(false, n + ": no prefab", ref r); continue; }
             c.known = Traverse.Create(p).Field("m_knownMaterial").GetValue<HashSet<string>>();
             var need = ((IEnumerable<Piece.Requirement>)ht.m_resources)
                 .Where(req => req != null && req.m_resItem != null)
@@ -62,7 +62,7 @@ public static partial class SelfTest
             if (c.known != null) foreach (string m in need) c.known.Add(m);
             // Passes only for had False, onNew True, knownNew True and onOld False; `knownBefore`
             // goes into the message but is never tested.
-            iry(!had & onNew & knownNew && !onOld,
+            Verify(!had & onNew & knownNew && !onOld,
                 $"t1486 {n} with its {need.Count} material(s) undiscovered: in the hammer before {had} " +
                 $"(known {knownBefore}), mastery taken {onNew} (known {knownNew}), " +
                 $"after a respec {onOld} (expected False, True, False)", ref r);
