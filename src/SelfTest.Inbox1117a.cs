@@ -30,7 +30,7 @@ public static partial class SelfTest
     private static IEnumerator Inbox1117aStep(Player p)
     {
         ErrStart();
-        qw t = default;
+        Inbox1117aScope t = default;
         // The closing summary line reports t.bad as the problem count, so it starts at zero for
         // this run.
         t.bad = 0;
@@ -84,7 +84,7 @@ public static partial class SelfTest
             // check is what fails that case.
             float offset = hasBounds ? new Vector2(bounds.center.x - prop.transform.position.x,
                 bounds.center.z - prop.transform.position.z).magnitude : -1f;
-            iyo(hasBounds && box != null && offset < 0.35f,
+            Verify(hasBounds && box != null && offset < 0.35f,
                 $"t2328 {bkey}: its drawn middle is {offset:0.00} m from its box (want < 0.35)", ref t);
             // Each prop is destroyed in the same pass, so the four kinds never overlap at the same
             // spot.
@@ -102,7 +102,7 @@ public static partial class SelfTest
         bool bare = held != null && held.GetComponentsInChildren<Collider>(true).Length == 0
                 && held.GetComponentsInChildren<Rigidbody>(true).Length == 0
                 && held.GetComponentsInChildren<ZNetView>(true).Length == 0;
-        iyo(drawn && bare, $"t2308 a rack holds {HallMapRun.RackShows[0]}: drawn {drawn}, "
+        Verify(drawn && bare, $"t2308 a rack holds {HallMapRun.RackShows[0]}: drawn {drawn}, "
             + $"no collider/body/network {bare}", ref t);
         Object.Destroy(rack.gameObject);
         Object.Destroy(group.gameObject);
@@ -139,8 +139,8 @@ public static partial class SelfTest
             Line($"  t2371 the world's own wanderers sent away: {present.Count}, still listed {ZdoRegistry.Of("PoV_Wanderer", null).Count}");
 
             // 1. A wanderer standing without a record is adopted; the second one moves on.
-            ZDO first = iyp(spot, 990001, ref t);
-            ZDO second = iyp(spot + Vector3.right * 40f, 990002, ref t);
+            ZDO first = MakeWandererRecord(spot, 990001, ref t);
+            ZDO second = MakeWandererRecord(spot + Vector3.right * 40f, 990002, ref t);
             ZDOID firstId = first.m_uid;
             ZDOID secondId = second.m_uid;
             WandererDirector.Active audit = null;
@@ -153,11 +153,11 @@ public static partial class SelfTest
             // back to the first one.
             ZDOID other = adopted != null && adopted.Zdo == firstId ? secondId : firstId;
             yield return W(ArenaBumpsMax);
-            iyo(adoptedOk, "t2371 a wanderer standing without a record is adopted: record " + (adopted == null ? AgNone : adopted.Id), ref t);
-            iyo(ZDOMan.instance.GetZDO(other) == null, "t2371 the second wanderer moves on (its record is gone)", ref t);
+            Verify(adoptedOk, "t2371 a wanderer standing without a record is adopted: record " + (adopted == null ? AgNone : adopted.Id), ref t);
+            Verify(ZDOMan.instance.GetZDO(other) == null, "t2371 the second wanderer moves on (its record is gone)", ref t);
 
             // 2. A wanderer that is not the recorded one is sent away; the recorded one stays.
-            ZDOID stray = iyp(spot + Vector3.left * 40f, 990003, ref t).m_uid;
+            ZDOID stray = MakeWandererRecord(spot + Vector3.left * 40f, 990003, ref t).m_uid;
             WandererDirector.Active current = WandererDirector.Read();
             WandererDirector.Audit(ref current);
             yield return W(ArenaBumpsMax);
@@ -165,7 +165,7 @@ public static partial class SelfTest
             // If there was never an adopted record, both sides of the comparison are null and
             // compare equal, so only the stray's removal decides the result.
             bool strayGone = ZDOMan.instance.GetZDO(stray) == null && now?.Zdo == adopted?.Zdo;
-            iyo(strayGone, "t2371 a wanderer that is not the recorded one is sent away, the recorded one stays", ref t);
+            Verify(strayGone, "t2371 a wanderer that is not the recorded one is sent away, the recorded one stays", ref t);
 
             // 3. A wanderer in water moves on after one server tick.
             ZDO record = adopted == null ? null : ZDOMan.instance.GetZDO(adopted.Zdo);
@@ -196,18 +196,18 @@ public static partial class SelfTest
                     // Any one of three results counts as moving on: the record is gone, its state
                     // is 2, or the director now points at some other wanderer.
                     bool movedOn = after == null || after.GetInt("pt.enc.state", 0) == 2 || afterActive == null || afterActive.Zdo != adopted.Zdo;
-                    iyo(movedOn, "t2309 a wanderer in water moves on: state "
+                    Verify(movedOn, "t2309 a wanderer in water moves on: state "
                         + (after == null ? "record gone" : after.GetInt("pt.enc.state", 0).ToString())
                         + ", record now " + (afterActive == null ? AgNone : afterActive.Id), ref t);
                 }
                 else
                 {
-                    iyo(false, "t2309 the wanderer director runs", ref t);
+                    Verify(false, "t2309 the wanderer director runs", ref t);
                 }
             }
             else
             {
-                iyo(false, "t2309 the adopted record stands", ref t);
+                Verify(false, "t2309 the adopted record stands", ref t);
             }
             Line($"  t2309 the swamp needs {2f:0} m over the water at the place (the generator's height) and a body {ArenaBumpsMax:0.0} m under the water moves him on");
         }
@@ -242,7 +242,7 @@ public static partial class SelfTest
             Character mob = TgMob(spawned, boss, p.transform.position + forward * 14f + Vector3.right * (spawned.Count * 6f), -forward, RarityMods.Mod.None);
             if (mob == null)
             {
-                iyo(false, "t2300 " + boss + " stands", ref t);
+                Verify(false, "t2300 " + boss + " stands", ref t);
                 continue;
             }
             int native = HallsBosses.NativeOf(boss);
@@ -286,7 +286,7 @@ public static partial class SelfTest
             }
             Line($"  t2300 {boss} at level {CreatureLevels.Of(mob)} (native {native}): damage factor x{factor:0.00}, kd {HallsBosses.DamageFactor(boss):0.00}; blows: {string.Join("; ", blows)}");
             // To pass, a boss needs a factor above 1 and at least one item that does damage.
-            iyo(factor > 1f && strongest > 0f,
+            Verify(factor > 1f && strongest > 0f,
                 $"t2300 {boss}: its blows are scaled at a level-97 hall (factor x{factor:0.00}, strongest {strongest:0})", ref t);
         }
 

@@ -293,13 +293,13 @@ namespace PassiveTree {
         /// <summary>
         /// This reporter prefixes PASS or FAIL instead of appending a mark.
         /// </summary>
-        private static void iyo(bool ok, string s, ref qw a) {
+        private static void Verify(bool ok, string s, ref Inbox1117aScope a) {
             if (!ok) a.bad++;
             Line("  " + (ok ? "PASS " : "FAIL ") + s);
         }
 
         // A Wanderer record with a unique serial.
-        private static ZDO iyp(Vector3 at, int serial, ref qw a) {
+        private static ZDO MakeWandererRecord(Vector3 at, int serial, ref Inbox1117aScope a) {
             // The record is created and given the wanderer prefab hash, then marked persistent;
             // its id is built from the serial, so 7 gives "wand-7".
             ZDO z = ZDOMan.instance.CreateNewZDO(at, Encounters.Wanderer.Hash);
