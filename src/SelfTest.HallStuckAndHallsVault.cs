@@ -260,7 +260,7 @@ namespace PassiveTree
 
                 // Records the key total before the room, so the check compares against what the
                 // bag held and not against zero.
-                int keysHad = ixp(1) + ixp(2) + ixp(3);
+                int keysHad = HallKeyCount(1) + HallKeyCount(2) + HallKeyCount(3);
                 run.TestStage(HRoute(1, new[] { PassiveTree.Encounters.Halls.Trial.Watch, PassiveTree.Encounters.Halls.Trial.Seals }), 0, me, p.GetPlayerName());
                 yield return HIntoRoom(run, 25f);
                 yield return HSolve(Player.m_localPlayer, run, 120f);
@@ -269,13 +269,13 @@ namespace PassiveTree
                 // world do not affect the result.
                 int drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
                     .Count(d => d != null && PassiveTree.Encounters.Halls.HallsKeys.IsKey(d.m_itemData) && run.Inside(d.transform.position));
-                Ac(run.Phase == 2 && drops == 0 && ixp(1) + ixp(2) + ixp(3) == keysHad,
+                Ac(run.Phase == 2 && drops == 0 && HallKeyCount(1) + HallKeyCount(2) + HallKeyCount(3) == keysHad,
                     string.Format("a finished room gives no vault key (phase {0}, on the ground {1}, in the bag {2})",
-                        run.Phase, drops, ixp(1) + ixp(2) + ixp(3) - keysHad));
+                        run.Phase, drops, HallKeyCount(1) + HallKeyCount(2) + HallKeyCount(3) - keysHad));
 
-                // ixo(3) runs before the boss floor; the check after that floor expects ixp(3) to
+                // GiveHallKey(3) runs before the boss floor; the check after that floor expects HallKeyCount(3) to
                 // read exactly 1.
-                ixo(3);
+                GiveHallKey(3);
 
                 run.TestStage(HRoute(1, new[] { PassiveTree.Encounters.Halls.Trial.Boss }), 0, me, Player.m_localPlayer.GetPlayerName());
                 yield return HIntoRoom(run, 25f);
@@ -295,8 +295,8 @@ namespace PassiveTree
 
                 int dropsAfter = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
                     .Count(d => d != null && PassiveTree.Encounters.Halls.HallsKeys.IsKey(d.m_itemData) && run.Inside(d.transform.position));
-                Ac(ixp(3) == 1 && dropsAfter == 0,
-                    string.Format("the boss floor gave no vault key either (on the ground {0}); the key a player has is kept ({1})", dropsAfter, ixp(3)));
+                Ac(HallKeyCount(3) == 1 && dropsAfter == 0,
+                    string.Format("the boss floor gave no vault key either (on the ground {0}); the key a player has is kept ({1})", dropsAfter, HallKeyCount(3)));
 
                 var goldChest = chests.FirstOrDefault(c => c.Ref == 1);
                 var silverChest = chests.FirstOrDefault(c => c.Ref == 2);
@@ -313,40 +313,40 @@ namespace PassiveTree
                     PassiveTree.Encounters.Halls.HallsVault.LastOpened = -1;
                     goldChest.Interact(Player.m_localPlayer, false, false);
                     yield return W(1.5f);
-                    // This first press comes before ixo(1), so the chest must stay shut.
+                    // This first press comes before GiveHallKey(1), so the chest must stay shut.
                     Ac(!PassiveTree.Encounters.Halls.HallsVault.Opened(run, goldChest.Node, goldChest.Idx, me) && PassiveTree.Encounters.Halls.HallsVault.LastOpened < 0,
                         "a bronze chest refuses without a bronze key");
-                    ixo(1);
+                    GiveHallKey(1);
 
-                    // The Ref 2 chest is tried with the same key; ixp(1) still reading 1 shows the
+                    // The Ref 2 chest is tried with the same key; HallKeyCount(1) still reading 1 shows the
                     // key was not used up.
                     silverChest.Interact(Player.m_localPlayer, false, false);
                     yield return W(1.5f);
-                    Ac(!PassiveTree.Encounters.Halls.HallsVault.Opened(run, silverChest.Node, silverChest.Idx, me) && ixp(1) == 1,
-                        string.Format("a silver chest refuses the bronze key (bronze keys {0})", ixp(1)));
+                    Ac(!PassiveTree.Encounters.Halls.HallsVault.Opened(run, silverChest.Node, silverChest.Idx, me) && HallKeyCount(1) == 1,
+                        string.Format("a silver chest refuses the bronze key (bronze keys {0})", HallKeyCount(1)));
                     goldChest.Interact(Player.m_localPlayer, false, false);
                     // Waits up to 5 seconds for the opening, then half a second more before
                     // counting; LastOpened of at least 2 means two or more items came out.
                     yield return Until(() => PassiveTree.Encounters.Halls.HallsVault.LastOpened >= 0, 5f);
                     yield return W(0.5f);
                     Ac(PassiveTree.Encounters.Halls.HallsVault.Opened(run, goldChest.Node, goldChest.Idx, 0)
-                        && ixp(1) == 0 && PassiveTree.Encounters.Halls.HallsVault.LastOpened >= 2,
+                        && HallKeyCount(1) == 0 && PassiveTree.Encounters.Halls.HallsVault.LastOpened >= 2,
                         string.Format("the bronze chest opens with the bronze key: key used ({0} left), {1} item(s) at the chest",
-                            ixp(1), PassiveTree.Encounters.Halls.HallsVault.LastOpened));
+                            HallKeyCount(1), PassiveTree.Encounters.Halls.HallsVault.LastOpened));
 
                     // A chest opens once for the whole run: the same one answers no
                     // but keeps its key.
-                    ixo(1);
+                    GiveHallKey(1);
                     // The sentinel is reset again so a refused second open leaves it below 0.
                     PassiveTree.Encounters.Halls.HallsVault.LastOpened = -1;
                     goldChest.Interact(Player.m_localPlayer, false, false);
                     yield return W(1.5f);
-                    Ac(PassiveTree.Encounters.Halls.HallsVault.LastOpened < 0 && ixp(1) == 1,
+                    Ac(PassiveTree.Encounters.Halls.HallsVault.LastOpened < 0 && HallKeyCount(1) == 1,
                         "the same chest opens once for the whole run (the second key kept)");
                 }
 
                 // Leaving gives up none of the run's keys.
-                int before = ixp(1) + ixp(2) + ixp(3);
+                int before = HallKeyCount(1) + HallKeyCount(2) + HallKeyCount(3);
                 PassiveTree.Encounters.Halls.HallsUse.Leave(run, Player.m_localPlayer);
                 // Leaving counts as done once the player is below height 3000 and no longer
                 // teleporting, with a 60-second limit.
@@ -354,8 +354,8 @@ namespace PassiveTree
                 yield return W(2f);
                 // The before > 0 condition keeps the check from passing trivially on a bag with no
                 // keys.
-                Ac(ixp(1) + ixp(2) + ixp(3) == before && before > 0,
-                    string.Format("out of the halls: the keys stay ({0} -> {1})", before, ixp(1) + ixp(2) + ixp(3)));
+                Ac(HallKeyCount(1) + HallKeyCount(2) + HallKeyCount(3) == before && before > 0,
+                    string.Format("out of the halls: the keys stay ({0} -> {1})", before, HallKeyCount(1) + HallKeyCount(2) + HallKeyCount(3)));
                 // ToList copies the matches first, so removing items does not change the
                 // collection being enumerated.
                 foreach (ItemDrop.ItemData k in ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems()

@@ -108,7 +108,7 @@ namespace PassiveTree
             => tally.Where(kv => kv.Key.StartsWith("PT_HallRoomU_")).Sum(kv => kv.Value);
 
         /// One hall vault key of the tier (1 bronze, 2 silver, 3 gold) into the local player's bag.
-        static void ixo(int tier)
+        static void GiveHallKey(int tier)
             => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(PassiveTree.Encounters.Halls.HallsKeys.Ids[tier - 1]), 1);
 
         /// True when the item description is refused with a reason; the reason, or what was made instead, goes into why.

@@ -59,7 +59,7 @@ namespace PassiveTree {
         /// Adds up stack sizes, not entries, of the items whose hall key tier equals tier, so two
         /// stacks of 3 tier-2 keys give 6 for tier 2.
         /// </summary>
-        internal static int ixp(int tier) => ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems()
+        internal static int HallKeyCount(int tier) => ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems()
             .Where(i => Encounters.Halls.HallsKeys.TierOf(i) == tier).Sum(i => i.m_stack);
 
         /// <summary>
