@@ -24,7 +24,7 @@ namespace PassiveTree
         /// An item's rarity, level and properties with their rolled numbers, as one line two
         /// items can be compared by.
         /// </summary>
-        static string jro(ItemDrop.ItemData it)
+        static string RolledLine(ItemDrop.ItemData it)
         {
             var env = GearEnvelope.Of(it);
             return Rarity.Of(it) + " L" + (env != null ? env.ItemLevel : 0) + " " + (env == null ? "-"
@@ -213,7 +213,7 @@ namespace PassiveTree
             inner.xMin >= outer.xMin && inner.yMin >= outer.yMin && inner.xMax <= outer.xMax && inner.yMax <= outer.yMax;
 
         /// <summary>Lets a look that was just fired play a moment, then captures it under its id.</summary>
-        static IEnumerator jtn(string id)
+        static IEnumerator CaptureLook(string id)
         {
             yield return W(0.5f);
             ScreenCapture.CaptureScreenshot(ntBase + "-vlooks-" + id + ".png");

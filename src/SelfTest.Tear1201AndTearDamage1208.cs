@@ -105,7 +105,7 @@ namespace PassiveTree
                 if (copy != null)
                 {
                     Ac(copy.m_dropPrefab == source.m_dropPrefab && Rarity.Of(copy) == ItemRarity.Rare &&
-                        jro(copy) == jro(source) && copy.m_quality == source.m_quality &&
+                        RolledLine(copy) == RolledLine(source) && copy.m_quality == source.m_quality &&
                         copy.m_durability == source.m_durability,
                         "the same base, rarity, level, properties with their numbers, quality and wear: " + jrp(copy));
                     // Socket kinds must match, but only the original keeps a sigil. The copy's
@@ -124,10 +124,10 @@ namespace PassiveTree
                         .Where(r => RuneActions.CanTarget(r, copy)).ToList();
                     // The copy's properties are saved before both Apply calls so that any change
                     // they make shows up in the equality check.
-                    string kopieBefore = jro(copy);
+                    string kopieBefore = RolledLine(copy);
                     bool kopieTear = RuneActions.Apply("PT_TearOfTheNameless", copy, out why, out string kopieHas, inv);
                     bool kopieRune = RuneActions.Apply("PT_GreatRuneOfFate", copy, out string kopieRuneWhy, out kopieHas, inv);
-                    Ac(offers.Count == 0 && !kopieTear && !kopieRune && jro(copy) == kopieBefore,
+                    Ac(offers.Count == 0 && !kopieTear && !kopieRune && RolledLine(copy) == kopieBefore,
                         "no rune touches its properties, a second Tear either: «" + why + "», «" + kopieRuneWhy + "»" +
                         (offers.Count > 0 ? " offered: " + string.Join(",", offers.ToArray()) : ""));
 
@@ -178,7 +178,7 @@ namespace PassiveTree
                         "a Lord's Brand ascends it as it does the original: " + brandsCopy.Count + " brands offered on both");
                     if (brandsOld.Count > 0)
                     {
-                        string kopieBig = jro(copy);
+                        string kopieBig = RolledLine(copy);
                         // Applying a brand must keep the Reflected mark.
                         Ac(RuneActions.Apply(brandsOld[0], copy, out string brandWhy, out string brandHas, inv) &&
                             ItemReflected.Is(copy),
@@ -204,7 +204,7 @@ namespace PassiveTree
                 bool okArmour = RuneActions.Apply("PT_TearOfTheNameless", armour, out string whyArmour, out line, inv);
                 ItemDrop.ItemData armourCopy = RuneActions.LastResult;
                 Ac(okMagic && magicCopy != null && Rarity.Of(magicCopy) == ItemRarity.Magic &&
-                    jro(magicCopy) == jro(magic) && ItemReflected.Is(magicCopy),
+                    RolledLine(magicCopy) == RolledLine(magic) && ItemReflected.Is(magicCopy),
                     "a magic item is reflected as it is: " + (why ?? jrp(magicCopy)));
                 Ac(okArmour && armourCopy != null && armourCopy.m_dropPrefab == armour.m_dropPrefab &&
                     Rarity.Of(armourCopy) == ItemRarity.Common && ItemReflected.Is(armourCopy),

@@ -89,7 +89,7 @@ public static partial class SelfTest
                 // A cue that throws is logged with its id and counted in acBad, and the loop goes
                 // on, so one broken look does not hide the rest.
                 try { shot.Fire(); } catch (Exception ex) { Line("  ! " + shot.Id + ": " + ex.Message); acBad++; }
-                yield return jtn(shot.Id);
+                yield return CaptureLook(shot.Id);
                 // This line prints even after an exception, so a failure reads as a '!' line
                 // followed by a 'shown' line for the same id.
                 Line("  look " + shot.Id + " shown");
@@ -108,9 +108,9 @@ public static partial class SelfTest
                 float t0 = Time.time;
                 while (Time.time - t0 < 0.6f) yield return null;
                 SkillLooks.Dominated(foe, 3f);
-                yield return jtn("dominated");
+                yield return CaptureLook("dominated");
                 SkillLooks.BoneBlow(p, foe);
-                yield return jtn("bone-ring");
+                yield return CaptureLook("bone-ring");
                 // The counters are only reported, not compared, so they never fail the step.
                 Line(string.Format("  marks: flames {0}, bone rings {1}, ground marks {2}", SkillLooks.DomFlames, SkillLooks.BoneMarks, MeleeBFx.GroundMarks));
             }
