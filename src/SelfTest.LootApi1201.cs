@@ -38,28 +38,28 @@ namespace PassiveTree
 			{
 				Ac(!Loot.LootSystem.Disabled && Pov.Has("loot") && Pov.Has("loot.tables") && Pov.Has("loot.creatures"), "PoV's loot is on; the features loot, loot.tables, loot.creatures are there");
 				// our item joins the currency roll (Drops)
-				var b = jau("lootapi-a", 40);
+				var b = BossRolls("lootapi-a", 40);
 				// The huge weight makes the item win nearly every currency pick, so more than 20
 				// of 40 rolls should carry it, while the baseline b, taken before registering,
 				// must show none.
 				bool added = ApiLoot.AddItem(new LootItem { Item = "Thunderstone", Category = LootCategory.Currency, Weight = 1e6f, StackMin = 2, StackMax = 2 });
-				var a = jau("lootapi-a", 40);
-				Ac(added && jat(b, "Thunderstone") == 0 && jat(a, "Thunderstone") > 20
+				var a = BossRolls("lootapi-a", 40);
+				Ac(added && PrefabCount(b, "Thunderstone") == 0 && PrefabCount(a, "Thunderstone") > 20
 					&& ApiLoot.DropsByItself("Thunderstone") && ApiLoot.Items.Contains("Thunderstone"),
-					$"a mod's currency item with Drops joins the currency roll: {jat(b, "Thunderstone")} before, {jat(a, "Thunderstone")} in 40 boss rolls after (stacks of 2)");
+					$"a mod's currency item with Drops joins the currency roll: {PrefabCount(b, "Thunderstone")} before, {PrefabCount(a, "Thunderstone")} in 40 boss rolls after (stacks of 2)");
 				// ...and with Drops off it does not
 				ApiLoot.AddItem(new LootItem { Item = "Thunderstone", Category = LootCategory.Currency, Weight = 1e6f, Drops = false });
 				// This check relies on the second AddItem for the same name replacing the first
 				// row, so Drops off must remove the item from the roll.
-				var c = jau("lootapi-a", 40);
-				Ac(jat(c, "Thunderstone") == 0 && !ApiLoot.DropsByItself("Thunderstone"), $"with Drops off it never drops by itself ({jat(c, "Thunderstone")} in 40 rolls)");
+				var c = BossRolls("lootapi-a", 40);
+				Ac(PrefabCount(c, "Thunderstone") == 0 && !ApiLoot.DropsByItself("Thunderstone"), $"with Drops off it never drops by itself ({PrefabCount(c, "Thunderstone")} in 40 rolls)");
 				// ...and the mod's own item stays after a reload
 				Loot.LootCatalog.Load();
 				// The row is added between two reloads, and the roll after the second Load proves
 				// it outlives a catalogue reread.
 				ApiLoot.AddItem(new LootItem { Item = "Thunderstone", Category = LootCategory.Currency, Weight = 1e6f });
 				Loot.LootCatalog.Load();
-				Ac(jat(jau("lootapi-a", 40), "Thunderstone") > 20, "the catalogue read again keeps the mod's row");
+				Ac(PrefabCount(BossRolls("lootapi-a", 40), "Thunderstone") > 20, "the catalogue read again keeps the mod's row");
 				// Drops is turned off again so the item stays known for the tables below without
 				// feeding the standard boss rolls used later.
 				ApiLoot.AddItem(new LootItem { Item = "Thunderstone", Category = LootCategory.Currency, Drops = false });
@@ -86,7 +86,7 @@ namespace PassiveTree
 				// inflate the expected jewel count of 2.
 				var wrongJew = told.Count(i => Jewels.Is(i) && Rarity.Of(i) != ItemRarity.Unique);
 				var wrongUni = told.Count(i => Rarity.Of(i) == ItemRarity.Unique);
-				Ac(jat(told, "Coins") == 300 && wrongJew == 2 && wrongUni == 1, $"sure rewards: {jat(told, "Coins")} coins, {wrongJew} jewels, {wrongUni} unique; an unknown type gives nothing ({told.Count} items)");
+				Ac(PrefabCount(told, "Coins") == 300 && wrongJew == 2 && wrongUni == 1, $"sure rewards: {PrefabCount(told, "Coins")} coins, {wrongJew} jewels, {wrongUni} unique; an unknown type gives nothing ({told.Count} items)");
 				// a reward type of the mod's own
 				bool rt1 = ApiLoot.AddRewardType("selftest.api.relics", "selftest.api.loot");
 				// A reward type needs a prefixed name and an existing table, so "relics" and the
@@ -97,14 +97,14 @@ namespace PassiveTree
 				// item.
 				var relics = ApiLoot.Roll(new LootRequest { Standard = false, Level = 50 }.Reward("selftest.api.relics", 2));
 				Ac(rt1 && !rt2 && !rt3 && ApiLoot.RewardTypes.Contains("selftest.api.relics") && ApiLoot.RewardTypes.Contains("weapons")
-					&& jat(relics, "Thunderstone") >= 4 && jat(relics, "Thunderstone") <= 6, $"a reward type of the mod (two picks of its table: {jat(relics, "Thunderstone")} of its item); {ApiLoot.RewardTypes.Count} types in all");
+					&& PrefabCount(relics, "Thunderstone") >= 4 && PrefabCount(relics, "Thunderstone") <= 6, $"a reward type of the mod (two picks of its table: {PrefabCount(relics, "Thunderstone")} of its item); {ApiLoot.RewardTypes.Count} types in all");
 				// the same stars and id give the same roll
 				var same1 = ApiLoot.Roll(new LootRequest { Source = "boss", Level = 50, Stars = 3, Id = "lootapi-same" });
 				// Same source, level, stars and Id must reproduce the first roll exactly; the two
-				// are compared through jav below.
+				// are compared through RollText below.
 				var same2 = ApiLoot.Roll(new LootRequest { Source = "boss", Level = 50, Stars = 3, Id = "lootapi-same" });
 				// 300% more quantity, thirty times over
-				var u = jau("lootapi-q", 30);
+				var u = BossRolls("lootapi-q", 30);
 				var q = new List<ItemDrop.ItemData>();
 				for (int i = 0; i < 30; i++)
 				{
@@ -112,7 +112,7 @@ namespace PassiveTree
 					// so only the 300% quantity separates them from the baseline u.
 					q.AddRange(ApiLoot.Roll(new LootRequest { Source = "boss", Level = 50, PlayerBonuses = false, IncreasedQuantity = 3f, Id = "lootapi-q" + i }));
 				}
-				Ac(same1.Count > 0 && jav(same1) == jav(same2), $"the same id gives the same roll ({same1.Count} items: {jav(same1)} / {jav(same2)})");
+				Ac(same1.Count > 0 && RollText(same1) == RollText(same2), $"the same id gives the same roll ({same1.Count} items: {RollText(same1)} / {RollText(same2)})");
 				// The bar is 1.4 times the baseline, not 4 times, which leaves room for chance
 				// over only 30 rolls.
 				Ac(q.Sum(i => i.m_stack) > u.Sum(i => i.m_stack) * 1.4f, $"300% increased quantity: {u.Sum(i => i.m_stack)} -> {q.Sum(i => i.m_stack)} things in 30 rolls");
@@ -151,8 +151,8 @@ namespace PassiveTree
 				ApiLoot.AddTable(new LootTable { Id = "selftest.api.loot", Entries = { new LootEntry("Thunderstone", 100, 2, 3) }, QuantityAttempts = false, RarityChance = false, Creatures = { "Neck" } });
 				var neck = Loot.LootDrops.KillItems("creature", "lootapi:kill3", at, 5, 0, "Neck", 0f, false, false, false, out _);
 				var boar = Loot.LootDrops.KillItems("creature", "lootapi:kill3", at, 5, 0, "Boar", 0f, false, false, false, out _);
-				Ac(!ApiLoot.HasCreatureLoot("Greydwarf") && jat(neck, "Thunderstone") >= 2 && jat(boar, "Thunderstone") == 0,
-					$"a table bound to a creature rolls on its every kill on top of the usual drop: Neck {jat(neck, "Thunderstone")}, Boar {jat(boar, "Thunderstone")}");
+				Ac(!ApiLoot.HasCreatureLoot("Greydwarf") && PrefabCount(neck, "Thunderstone") >= 2 && PrefabCount(boar, "Thunderstone") == 0,
+					$"a table bound to a creature rolls on its every kill on top of the usual drop: Neck {PrefabCount(neck, "Thunderstone")}, Boar {PrefabCount(boar, "Thunderstone")}");
 				// equipment with Drops off leaves the standard gear pool, and comes back after the name is forgotten
 				var gears = Loot.LootDrops.GearCandidates(null, true);
 				// The first gear name in the pool is used; when the pool is empty the else branch

@@ -137,16 +137,16 @@ namespace PassiveTree
         }
 
         /// n boss rolls at level 50 without the player's bonuses, each with its own id (the prefix and its number).
-        static List<ItemDrop.ItemData> jau(string idPrefix, int n)
+        static List<ItemDrop.ItemData> BossRolls(string idPrefix, int n)
             => Enumerable.Range(0, n).SelectMany(i => Selnotix.Api.Loot.Roll(new Selnotix.Api.LootRequest
                 { Source = "boss", Level = 50, PlayerBonuses = false, Id = idPrefix + i })).ToList();
 
         /// How many of the prefab the items hold, stacks counted.
-        static int jat(List<ItemDrop.ItemData> items, string prefab)
+        static int PrefabCount(List<ItemDrop.ItemData> items, string prefab)
             => items.Where(i => i?.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         /// A roll as its items in order, each with its stack, so two rolls compare as text.
-        static string jav(List<ItemDrop.ItemData> items)
+        static string RollText(List<ItemDrop.ItemData> items)
             => string.Join(",", items.Select(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) + "x" + i.m_stack).ToArray());
 
         /// The name colour a player shows with the chosen role among the owned ones.
