@@ -156,8 +156,8 @@ namespace PassiveTree
 
                 string saved = GemPlayer.Raw;
                 BoardState board = BoardState.Parse(saved);
-                // sb is the reference every later board is compared with through isu.
-                string sb = isu(board);
+                // sb is the reference every later board is compared with through BoardText.
+                string sb = BoardText(board);
                 Line("  board: opened " + spot.Id + ", " + skill?.Id + " with supports [" + string.Join(", ", spare.Select(g => g.Id)) + "], revision " + board?.Revision);
                 // The skill gem plus every support must be saved: three supports want at least
                 // four gems, and fewer than two supports fails on its own.
@@ -190,7 +190,7 @@ namespace PassiveTree
                 d["pt.gb"] = saved;
                 if (bakS != null) d["pt.gb.bak"] = bakS;
                 GemPlayer.TestDataRead(p);
-                string sa = isu(GemPlayer.State);
+                string sa = BoardText(GemPlayer.State);
                 Ac(sa == sb && !GemPlayer.Provisional, "the data read: the saved board is in use again (" + (sa == sb ? "same" : sa) + ")");
 
                 // the staleness guard: an older board must be refused
@@ -202,8 +202,8 @@ namespace PassiveTree
                 string afterBak = d.TryGetValue("pt.gb.bak", out var bak) ? bak : null;
                 // Passes only if record and backup are unchanged, the refused count rose by
                 // exactly one and the board in use still matches sb.
-                Ac(afterRecord == saved && afterBak == bakS && GemPlayer.StaleRefused == refused0 + 1 && isu(GemPlayer.State) == sb,
-                    "an older board is not written: record kept " + (afterRecord == saved) + ", backup kept " + (afterBak == bakS) + ", refused " + (GemPlayer.StaleRefused - refused0) + ", the saved board in use " + (isu(GemPlayer.State) == sb));
+                Ac(afterRecord == saved && afterBak == bakS && GemPlayer.StaleRefused == refused0 + 1 && BoardText(GemPlayer.State) == sb,
+                    "an older board is not written: record kept " + (afterRecord == saved) + ", backup kept " + (afterBak == bakS) + ", refused " + (GemPlayer.StaleRefused - refused0) + ", the saved board in use " + (BoardText(GemPlayer.State) == sb));
             }
             catch (Exception e)
             {
@@ -252,10 +252,10 @@ namespace PassiveTree
                 BoardState aboard = BoardState.Parse(GemPlayer.Raw); BoardState after = GemPlayer.State;
                 // Every receipt of the board before death must be in the record after it.
                 bool survived = aboard != null && before != null && before.Receipts.All(aboard.Receipts.Contains);
-                // The saved and the in-use board must match the pre-death board under isu; the
+                // The saved and the in-use board must match the pre-death board under BoardText; the
                 // revision may grow but must not fall.
-                bool keptSame = aboard != null && isu(aboard) == isu(before) && isu(after) == isu(before) && aboard.Revision >= before.Revision && survived;
-                Ac(keptSame, "after death and respawn: saved board " + (isu(aboard) == isu(before) ? "same" : isu(aboard) + " (was " + isu(before) + ")") + ", in use " + (isu(after) == isu(before) ? "same" : isu(after)) + ", revision " + before?.Revision + " -> " + aboard?.Revision + ", receipts kept " + survived);
+                bool keptSame = aboard != null && BoardText(aboard) == BoardText(before) && BoardText(after) == BoardText(before) && aboard.Revision >= before.Revision && survived;
+                Ac(keptSame, "after death and respawn: saved board " + (BoardText(aboard) == BoardText(before) ? "same" : BoardText(aboard) + " (was " + BoardText(before) + ")") + ", in use " + (BoardText(after) == BoardText(before) ? "same" : BoardText(after)) + ", revision " + before?.Revision + " -> " + aboard?.Revision + ", receipts kept " + survived);
                 Line("  stale writes refused during the respawn: " + (GemPlayer.StaleRefused - refusedBefore) + " (the log has the caller of each)");
             }
             else Ac(false, "no new player after death");

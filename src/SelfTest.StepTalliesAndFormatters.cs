@@ -154,7 +154,7 @@ namespace PassiveTree
 
         /// A gem board as its open cells, gems, inputs and lit auras, without its revision and receipts, so two boards
         /// compare as text; "-" for none.
-        static string isu(PassiveTree.Gems.BoardState b) => b == null ? "-" : string.Join("|", b.Serialize().Split('|').Skip(2).Take(4).ToArray());
+        static string BoardText(PassiveTree.Gems.BoardState b) => b == null ? "-" : string.Join("|", b.Serialize().Split('|').Skip(2).Take(4).ToArray());
 
         /// A named check with its detail, counted into the caller's own tally.
         static void Check(string what, bool ok, string detail, ref int bad)
