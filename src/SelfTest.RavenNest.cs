@@ -99,7 +99,7 @@ namespace PassiveTree
                 Node B = mn.Where(m => A != null && (m.Pos - A.Pos).magnitude > 3 * R)
                     .OrderByDescending(m => mn.Count(x => (x.Pos - m.Pos).sqrMagnitude <= R * R * LumShare))
                     .FirstOrDefault();
-                ign(A != null && B != null, $"two places: A {A?.Id} ({best} mastery notables), B {B?.Id}");
+                PrintCheck(A != null && B != null, $"two places: A {A?.Id} ({best} mastery notables), B {B?.Id}");
                 // This exit still restores everything in finally, but the Summary after the try is
                 // not reached.
                 if (A == null || B == null) yield break;
@@ -108,10 +108,10 @@ namespace PassiveTree
                 // applying changes no stat.
                 float sumWas = StatSum(pr);
                 /// clicking own15 starts picking, the nest follows the cursor
-                ign(w.TestClassClick(d, cn, false) && w.NestPicking, "own15 clicked: the nest hangs on the cursor (picking)");
-                ign(!ClassTrees.Choices(p, d).Contains("own15") && !RavenTree.NestOn(pr) && !RavenTree.NestSockets.Any(),
+                PrintCheck(w.TestClassClick(d, cn, false) && w.NestPicking, "own15 clicked: the nest hangs on the cursor (picking)");
+                PrintCheck(!ClassTrees.Choices(p, d).Contains("own15") && !RavenTree.NestOn(pr) && !RavenTree.NestSockets.Any(),
                     "own15 not taken, no nest, no sockets yet");
-                ign(w.TestPendingChanges > 0 && w.TestConfirmLine.Length > 0, "the pending bar is up: «" + w.TestConfirmLine + "»");
+                PrintCheck(w.TestPendingChanges > 0 && w.TestConfirmLine.Length > 0, "the pending bar is up: «" + w.TestConfirmLine + "»");
                 /// A — placed but not applied: only the preview (ghost sockets) is drawn
                 w.LookAt(A.Pos, 1.4f);
                 yield return new WaitForSecondsRealtime(0.6f);
@@ -119,8 +119,8 @@ namespace PassiveTree
                 yield return new WaitForSecondsRealtime(0.8f);
                 // The applied nest must later have exactly this many sockets.
                 int ghostA = w.TestNestGhostSockets;
-                ign(w.TestNestSet && ghostA > 0, $"placed at A before «Apply»: preview sockets {ghostA}");
-                ign(!RavenTree.NestOn(pr) && Mathf.Abs(StatSum(pr) - sumWas) < 0.001f && !RavenTree.NestSockets.Any(),
+                PrintCheck(w.TestNestSet && ghostA > 0, $"placed at A before «Apply»: preview sockets {ghostA}");
+                PrintCheck(!RavenTree.NestOn(pr) && Mathf.Abs(StatSum(pr) - sumWas) < 0.001f && !RavenTree.NestSockets.Any(),
                     $"preview only: no nest, stats unchanged ({sumWas:0.##} -> {StatSum(pr):0.##})");
                 yield return Shot("raven-nest-preview", ArenaBumpsMax);
                 /// now at B: clicking there moves the pending spot
@@ -128,28 +128,28 @@ namespace PassiveTree
                 w.LookAt(B.Pos, 1.4f);
                 yield return new WaitForSecondsRealtime(0.8f);
                 // The pending spot counts as moved when it lies within one unit of B.
-                ign((w.TestNestPendAt - B.Pos).sqrMagnitude < 1f && w.TestNestGhostSockets > 0,
+                PrintCheck((w.TestNestPendAt - B.Pos).sqrMagnitude < 1f && w.TestNestGhostSockets > 0,
                     $"moved to B: at {w.TestNestPendAt}, preview sockets {w.TestNestGhostSockets}");
                 w.CancelPending();
                 yield return new WaitForSecondsRealtime(0.4f);
-                ign(!w.NestPicking && !ClassTrees.Choices(p, d).Contains("own15") && !RavenTree.NestOn(pr) && w.TestNestGhostSockets == 0,
+                PrintCheck(!w.NestPicking && !ClassTrees.Choices(p, d).Contains("own15") && !RavenTree.NestOn(pr) && w.TestNestGhostSockets == 0,
                     "«Cancel»: no picking, own15 not taken, no nest, no preview");
 
                 /// not taken, no place chosen: «Apply» keeps waiting
                 w.TestClassClick(d, cn, false);
                 yield return null;
-                ign(w.TestApply() && w.NestPicking && !ClassTrees.Choices(p, d).Contains("own15"),
+                PrintCheck(w.TestApply() && w.NestPicking && !ClassTrees.Choices(p, d).Contains("own15"),
                     "«Apply» before a place: nothing applied, still picking");
                 w.TestNestClickAt(A.Pos);
                 yield return null;
-                ign(w.TestApply(), "«Apply» pressed");
+                PrintCheck(w.TestApply(), "«Apply» pressed");
                 yield return new WaitForSecondsRealtime(0.8f);
                 // Ordinal sorting makes the list comparison after the relog independent of set
                 // order.
                 List<string> socks = RavenTree.NestSockets.OrderBy(x => x, StringComparer.Ordinal).ToList();
                 // The nest must sit within the square root of 2 of A, and its socket count must
                 // match the preview.
-                ign(!w.NestPicking && ClassTrees.Choices(p, d).Contains("own15") && RavenTree.NestOn(pr)
+                PrintCheck(!w.NestPicking && ClassTrees.Choices(p, d).Contains("own15") && RavenTree.NestOn(pr)
                     && (RavenTree.NestAt - A.Pos).sqrMagnitude < 2f && socks.Count == ghostA,
                     $"applied: own15 taken {ClassTrees.Choices(p, d).Contains("own15")}, nest at {RavenTree.NestAt}, sockets {socks.Count} (preview showed {ghostA})");
                 w.LookAt(A.Pos, 1.4f);
@@ -158,7 +158,7 @@ namespace PassiveTree
 
                 /// own15 again with the nest set: no new picking, the nest stays on its place
                 w.TestClassClick(d, cn, false);
-                ign(!w.NestPicking, "own15 clicked again: no new picking, the nest stays");
+                PrintCheck(!w.NestPicking, "own15 clicked again: no new picking, the nest stays");
 
                 /// free allocation, two bonus points, coins for the refund and a jewel in the first socket
                 Progress.FreeAllocation = true;
@@ -177,10 +177,10 @@ namespace PassiveTree
                 if (took && k0 != null) { jewelKey = "pt.jewel." + socks[0]; jewelId = k0.Id; p.m_customData[jewelKey] = k0.Id; }
                 pr.AfterChange();
                 yield return null;
-                ign(took && RavenTree.JewelsInNest(),
+                PrintCheck(took && RavenTree.JewelsInNest(),
                     $"socket {socks.FirstOrDefault()} taken, jewel {jewelId} in it");
                 /// own15 again with a jewel in it: no new picking, nothing paid — take the jewel out first
-                ign(!w.TestClassClick(d, cn, true) && ClassTrees.Choices(p, d).Contains("own15") && RavenTree.NestOn(pr) && inv.CountItems("$item_coins") == coins0,
+                PrintCheck(!w.TestClassClick(d, cn, true) && ClassTrees.Choices(p, d).Contains("own15") && RavenTree.NestOn(pr) && inv.CountItems("$item_coins") == coins0,
                     $"own15 not given back with a jewel in the nest, nothing paid («{RavenTree.NestJewelsFirst}»)");
 
                 /// relog: the progress is written out, the nest forgotten and everything loaded back
@@ -199,7 +199,7 @@ namespace PassiveTree
                 Jewels.ReturnLoose(pr);
                 yield return null;
                 var loaded = RavenTree.NestSockets.OrderBy(x => x, StringComparer.Ordinal).ToList();
-                ign(offRaven && fresh && !RavenTree.HasNest(p) && RavenTree.KeepsNest(p) && RavenTree.NestOn(pr)
+                PrintCheck(offRaven && fresh && !RavenTree.HasNest(p) && RavenTree.KeepsNest(p) && RavenTree.NestOn(pr)
                     && loaded.SequenceEqual(socks) && p.m_customData.TryGetValue("pt.raven.nest", out string b) && b == nestWas
                     && pr.IsAllocated(socks[0]) && Jewels.In(socks[0]) != null,
                     $"relog, class closed (playable {!offRaven}, fresh tree {fresh}): nest {RavenTree.NestOn(pr)} at «{(p.m_customData.TryGetValue("pt.raven.nest", out string c) ? c : "")}» (want «{nestWas}»), "
@@ -215,7 +215,7 @@ namespace PassiveTree
                 yield return new WaitForSecondsRealtime(ArenaBumpsMax);
                 int bagNow = BagCount(p, jewelId);
                 // The ?? "-" keeps a null key from reaching ContainsKey.
-                ign(!p.m_customData.ContainsKey(jewelKey ?? "-") && bagNow == bagWas + 1,
+                PrintCheck(!p.m_customData.ContainsKey(jewelKey ?? "-") && bagNow == bagWas + 1,
                     $"full tree reset: socket key gone, jewel in the bag {bagWas} -> {bagNow}");
                 // The returned jewel is taken out again, and jewelKey is cleared so the finally
                 // block leaves the key alone.
@@ -223,7 +223,7 @@ namespace PassiveTree
 
                 /// give back the class, the jewels are out: the nest goes and the refund is paid
                 int coinsNow = inv.CountItems("$item_coins");
-                ign(w.TestClassClick(d, cn, true) && !RavenTree.NestOn(pr),
+                PrintCheck(w.TestClassClick(d, cn, true) && !RavenTree.NestOn(pr),
                     $"own15 given back (no jewels): the nest gone, refund paid {coinsNow - inv.CountItems("$item_coins")}");
                 // Subtracting the coins spent leaves only the unspent ones for the finally block
                 // to remove.

@@ -495,7 +495,7 @@ public static partial class SelfTest
     static string rvAoe;
 
     /// A check line of a step that sums up through Summary: a failure is marked "! FAIL".
-    static void ign(bool ok, string what) => Line("  " + what + (ok ? "" : "  ! FAIL"));
+    static void PrintCheck(bool ok, string what) => Line("  " + what + (ok ? "" : "  ! FAIL"));
 
     /// The step's summary line from its lines since <paramref name="from"/>: "name: OK" or "name: N FAIL".
     static void Summary(string name, int from)
