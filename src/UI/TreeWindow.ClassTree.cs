@@ -113,11 +113,11 @@ namespace PassiveTree.UI
                 // A start node uses the Notable size times ArrowMinScale, other nodes their own
                 // size times ZoomStep, and both are then scaled by nodeScale.
                 float s = (cn.Start ? TreeStyle.Size(NodeSize.Notable) * ArrowMinScale : TreeStyle.Size(n.Size) * ZoomStep) * nodeScale;
-                var go2 = UiKit.Go("ClassNode_" + cn.Local, rt);
-                UiKit.Rect(go2, new Vector2(0.5f, 0.5f), n.Pos, new Vector2(s, s));  // anchored to the ring's center
-                var v = go2.AddComponent<ClassNodeView>();
+                var nodeGo = UiKit.Go("ClassNode_" + cn.Local, rt);
+                UiKit.Rect(nodeGo, new Vector2(0.5f, 0.5f), n.Pos, new Vector2(s, s));  // anchored to the ring's center
+                var v = nodeGo.AddComponent<ClassNodeView>();
                 v.Host = host; v.Def = d; v.Class = cn;
-                v.Glow = UiKit.Image(go2.transform, "Glow", UiKit.SoftGlow, Color.clear);
+                v.Glow = UiKit.Image(nodeGo.transform, "Glow", UiKit.SoftGlow, Color.clear);
                 // Negative insets make the glow reach s * FlashRest beyond the node on every side.
                 UiKit.Stretch(v.Glow.gameObject, -s * FlashRest, -s * FlashRest, -s * FlashRest, -s * FlashRest);
                 v.Glow.raycastTarget = false;
@@ -125,7 +125,7 @@ namespace PassiveTree.UI
                 // class start art and skips the circle, mask and frame.
                 if (cn.Start && UiKit.ClassStartArt != null)
                 {
-                    var (bg, icon) = UiKit.ClassStart(go2.transform, d.Frames);
+                    var (bg, icon) = UiKit.ClassStart(nodeGo.transform, d.Frames);
                     v.Bg = bg; v.Bg.raycastTarget = true;   // tooltips + clicks
                     v.Icon = icon;
                     // The view is registered before the continue so the start node still gets
@@ -133,15 +133,15 @@ namespace PassiveTree.UI
                     views[cn.Local] = v;
                     continue;
                 }
-                v.Bg = UiKit.Image(go2.transform, "Bg", UiKit.Circle, new Color(0.09f, HeadBgY, HeadBgY, 0.96f));
+                v.Bg = UiKit.Image(nodeGo.transform, "Bg", UiKit.Circle, new Color(0.09f, HeadBgY, HeadBgY, 0.96f));
                 // The background circle is inset by 8% of the node size on each side.
                 UiKit.Stretch(v.Bg.gameObject, s * 0.08f, s * 0.08f, s * 0.08f, s * 0.08f);
                 v.Bg.raycastTarget = true;
                 // The node's art, inset inside the frame ring.
-                var icon0 = UiKit.NodeIcon(n);
-                if (icon0 != null)
+                var nodeArt = UiKit.NodeIcon(n);
+                if (nodeArt != null)
                 {
-                    var mg = UiKit.Go("IconMask", go2.transform);
+                    var mg = UiKit.Go("IconMask", nodeGo.transform);
                     // The icon sits 16% in, inside the circle mask, which clips it round;
                     // showMaskGraphic is false so the mask sprite itself is not drawn.
                     UiKit.Stretch(mg, s * 0.16f, s * 0.16f, s * 0.16f, s * 0.16f);
@@ -149,7 +149,7 @@ namespace PassiveTree.UI
                     maskImg.sprite = UiKit.Circle;
                     maskImg.raycastTarget = false;
                     mg.AddComponent<Mask>().showMaskGraphic = false;
-                    v.Icon = UiKit.Image(mg.transform, "Icon", icon0, Color.white);
+                    v.Icon = UiKit.Image(mg.transform, "Icon", nodeArt, Color.white);
                     UiKit.Stretch(v.Icon.gameObject, 0, 0, 0, 0);
                     v.Icon.raycastTarget = false; v.Icon.preserveAspect = true;
                 }
@@ -158,7 +158,7 @@ namespace PassiveTree.UI
                 var frame = UiKit.NodeFrameOf(d.Frames, n.Size, 1);
                 if (frame != null)
                 {
-                    v.Frame = UiKit.Image(go2.transform, "Frame", frame, Color.white);
+                    v.Frame = UiKit.Image(nodeGo.transform, "Frame", frame, Color.white);
                     UiKit.Stretch(v.Frame.gameObject, 0, 0, 0, 0);
                     v.Frame.raycastTarget = false;
                 }
