@@ -364,15 +364,15 @@ namespace PassiveTree.UI
                 plaqueSibling = plaque.GetSiblingIndex();
                 classPlaqueSibling = classPlaque.GetSiblingIndex();
                 var topRight = new Vector2(1f, 1f);
-                foreach (var rt2 in new[] { classPlaque, plaque })
+                foreach (var plaqueRect in new[] { classPlaque, plaque })
                 {
                     // SetParent keeps local values, so scale is reset to 1 and anchors are set to
                     // the top-right with a top-centre pivot. DockX and DockTop are offsets from
                     // that corner.
-                    rt2.SetParent(root.transform, false);
-                    rt2.anchorMin = rt2.anchorMax = topRight;
-                    rt2.pivot = new Vector2(0.5f, 1f);
-                    rt2.localScale = Vector3.one;
+                    plaqueRect.SetParent(root.transform, false);
+                    plaqueRect.anchorMin = plaqueRect.anchorMax = topRight;
+                    plaqueRect.pivot = new Vector2(0.5f, 1f);
+                    plaqueRect.localScale = Vector3.one;
                 }
                 classPlaque.anchoredPosition = new Vector2(DockX, DockTop);
                 // The player plaque is stacked below the class plaque with a 4-unit gap.
@@ -389,12 +389,12 @@ namespace PassiveTree.UI
             }
             else
             {
-                foreach (var rt2 in new[] { classPlaque, plaque })
+                foreach (var plaqueRect in new[] { classPlaque, plaque })
                 {
-                    rt2.SetParent(content, false);
-                    rt2.anchorMin = rt2.anchorMax = centered;
-                    rt2.pivot = centered;
-                    rt2.localScale = Vector3.one;
+                    plaqueRect.SetParent(content, false);
+                    plaqueRect.anchorMin = plaqueRect.anchorMax = centered;
+                    plaqueRect.pivot = centered;
+                    plaqueRect.localScale = Vector3.one;
                 }
                 // This restores the same centred position that BuildClassPlaque computes.
                 classPlaque.anchoredPosition = new Vector2(0f, PlaqueY + (Pq(PlaqueDesignH) + Pq(44f)) * 0.5f + Pq(8f));

@@ -309,16 +309,16 @@ namespace PassiveTree.UI
             // maths is skipped.
             if (PlaceBelowDocked(pointsInfo, plaque, Hp(310f))) return;
             // Otherwise it floats centred above the plaque.
-            Vector3 d2 = plaque.TransformPoint(new Vector3(0f, Pq(112f) / 2f, 0f));
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(rootRect, RectTransformUtility.WorldToScreenPoint(null, d2), null, out Vector2 at2);
-            Vector2 rs2 = rootRect.rect.size;
+            Vector3 rim = plaque.TransformPoint(new Vector3(0f, Pq(112f) / 2f, 0f));
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(rootRect, RectTransformUtility.WorldToScreenPoint(null, rim), null, out Vector2 at);
+            Vector2 rs = rootRect.rect.size;
             // Shifting left by Hp(310), half the panel's 620 width, centres the panel on that
             // point.
-            Vector2 o2 = at2 + rs2 * 0.5f + new Vector2(-Hp(310f), Pq(ZoomSpeed));
-            o2.x = Mathf.Clamp(o2.x, 8f, rs2.x - Hp(620f) - 8f);
+            Vector2 o = at + rs * 0.5f + new Vector2(-Hp(310f), Pq(ZoomSpeed));
+            o.x = Mathf.Clamp(o.x, 8f, rs.x - Hp(620f) - 8f);
             // Only the top is capped, as with the badge tip.
-            o2.y = Mathf.Min(o2.y, rs2.y - pointsInfo.rect.height - 8f);
-            pointsInfo.anchoredPosition = o2;
+            o.y = Mathf.Min(o.y, rs.y - pointsInfo.rect.height - 8f);
+            pointsInfo.anchoredPosition = o;
         }
 
         // The world's boss list plus the mod's own bosses.
