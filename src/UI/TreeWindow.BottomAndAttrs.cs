@@ -394,7 +394,7 @@ namespace PassiveTree.UI
             var root = rootRect.rect.size;
             // The preferred spot puts the card's bottom edge its own height plus 4 below that
             // corner, in the frame counted from the root's bottom-left.
-            Vector2 below0 = (tl - rootRect.rect.min) + new Vector2(0f, -(attrTip.sizeDelta.y + 4f));
+            Vector2 below = (tl - rootRect.rect.min) + new Vector2(0f, -(attrTip.sizeDelta.y + 4f));
             //  The cell's opposite corner, so the card keeps clear of the whole cell.
             var wbr = c.bg.rectTransform.TransformPoint(new Vector3(cell.xMax, cell.yMax, 0f));
             RectTransformUtility.ScreenPointToLocalPointInRectangle(rootRect,
@@ -407,7 +407,7 @@ namespace PassiveTree.UI
             // 8 on each side, and a margin of 4; its result's position becomes the card's anchored
             // position.
             Rect safe = TipSurface.Clear(
-                new Rect(below0, attrTip.sizeDelta), rootBox,
+                new Rect(below, attrTip.sizeDelta), rootBox,
                 new Rect(8f, 8f, root.x - 16f, root.y - 16f), 4f);
             attrTip.anchoredPosition = safe.position;
             TipSurface.Mark(attrTip, TipSurface.Readable);
@@ -557,11 +557,11 @@ namespace PassiveTree.UI
             var tags = StatText.Tags(s);
             // Sections are tried in BonusSectionTags order, so a stat whose tags appear under two
             // sections lands under the earlier one, whatever order its own tags come in.
-            foreach (var s2 in BonusSectionTags)
-                foreach (var w in s2.Item3)
+            foreach (var section in BonusSectionTags)
+                foreach (var w in section.Item3)
                     foreach (var t in tags)
                         if (t == w)
-                            return L.Id("ui.tree.section." + s2.Item1, s2.Item2);
+                            return L.Id("ui.tree.section." + section.Item1, section.Item2);
             // Tags beginning with "weapon-" fall under Offence only when no section tag matched
             // first; anything else goes under Other.
             foreach (var t in tags)

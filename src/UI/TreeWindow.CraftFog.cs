@@ -733,8 +733,8 @@ namespace PassiveTree.UI
                     Vector2 ep = craftFog.BadgeAt(i);
                     // Fog style 3 stops the curve farther from the badge.
                     float baseLen = CraftFog.CurrentStyle == 3 ? 77.4f : 66f;
-                    foreach (string ep2 in eps) {
-                        CraftTree.CNode epN = CraftTree.Nodes[ep2];
+                    foreach (string entrance in eps) {
+                        CraftTree.CNode epN = CraftTree.Nodes[entrance];
                         Vector2 axis = ep - epN.Pos;
                         float len = axis.magnitude;
                         float r = TreeStyle.Size(epN.Size) * 0.5f;
@@ -758,17 +758,17 @@ namespace PassiveTree.UI
                             // = 0) to baseLen short of the badge (t = 1).
                             march[k] = (1 - t) * (1 - t) * pa + 2 * (1 - t) * t * mid + t * t * pe;
                         }
-                        bool taken = CraftHeldAfterPending(ep2);
+                        bool taken = CraftHeldAfterPending(entrance);
                         colEntryKey.Add(SectorKey(a.Sector));
                         colEntries.Add(new CraftSketch.Entry { Pts = march, Taken = taken });
-                        Node src = CraftNodeOf(ep2);
+                        Node src = CraftNodeOf(entrance);
                         // The curve is also drawn as a road from the node to itself, so it follows
                         // the link colours. Its bucket is keyed by the entrance node and a pseudo
                         // id "area:" plus the area id.
                         AddRoad(new LinkView {
                             A = src, B = src, Path = march, Half = taken,
-                            Dim = Searching && !IsHit(ep2) && !IsHit("area:" + a.Id)
-                        }, LinkPartKey(SectorKey(a.Sector), ep2, "area:" + a.Id));
+                            Dim = Searching && !IsHit(entrance) && !IsHit("area:" + a.Id)
+                        }, LinkPartKey(SectorKey(a.Sector), entrance, "area:" + a.Id));
                     }
 
                     entryLog?.Append($" {a.Id}:{eps.Count}");

@@ -824,8 +824,8 @@ namespace PassiveTree.UI
       if (take > 0)
       {
         parts.Add(string.Format(L.Id("ui.tree.to-take", "to take {0}"), take));
-        var short1 = take - bound.AvailablePoints;
-        if (short1 > 0) parts.Add(string.Format(L.Id("ui.tree.points-fall-short-for", "points fall short for {0}"), short1));
+        var shortBy = take - bound.AvailablePoints;
+        if (shortBy > 0) parts.Add(string.Format(L.Id("ui.tree.points-fall-short-for", "points fall short for {0}"), shortBy));
       }
       if (drop > 0) parts.Add(string.Format(L.Id("ui.tree.to-drop", "to drop {0}"), drop));
       if (take == 0 && drop == 0) parts.Add(L.Id("ui.tree.matches", "matches"));

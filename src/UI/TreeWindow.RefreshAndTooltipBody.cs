@@ -420,12 +420,12 @@ namespace PassiveTree.UI
         private string Described(Mod m, string good)
         {
             // A row that does not help takes CBad instead of the given colour.
-            string good2 = StatText.Helps(m) ? good : CBad;
+            string rowColour = StatText.Helps(m) ? good : CBad;
             string head;
             // Additive stat rows of a scaling stat are described against the tooltip's stats,
             // which are computed once per tooltip, cached in tipStats and reset by TooltipBody.
             if (StatText.Scales(m.Key) && m.Kind == AffixKind.Standard && !m.More)
-                head = $"<color={good2}>{StatText.DescribeFor(m.Key, m.Value, tipStats ??= StatsShown(tipNode, -1))}</color>";
+                head = $"<color={rowColour}>{StatText.DescribeFor(m.Key, m.Value, tipStats ??= StatsShown(tipNode, -1))}</color>";
             else if (rowRestated)
                 try { head = $"<color=#8FD3FF>{StatText.DescribeHead(m, x => x)}</color>"; }
                 finally { rowRechipped = false; rowRestated = false; rowRescaled = false; }
@@ -436,12 +436,12 @@ namespace PassiveTree.UI
                 // PaintSubject is a shared hook on StatText, and the finally clears it and the
                 // flags even if description throws, so the next row is not painted with this row's
                 // state.
-                string numColour = rowRescaled ? CModified : good2;
+                string numColour = rowRescaled ? CModified : rowColour;
                 try { head = StatText.DescribeHead(m, x => $"<color={numColour}>{x}</color>"); }
                 finally { StatText.PaintSubject = null; rowRechipped = false; rowRescaled = false; }
             }
             else
-                head = StatText.DescribeHead(m, x => $"<color={good2}>{x}</color>");
+                head = StatText.DescribeHead(m, x => $"<color={rowColour}>{x}</color>");
             // The tail is never coloured by the flags; the whole clause is wrapped in the body
             // blue.
             string tail = StatText.DescribeTail(m);

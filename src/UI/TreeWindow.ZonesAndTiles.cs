@@ -397,7 +397,7 @@ namespace PassiveTree.UI
             // The ids of every node that got a halo are handed on as the framed set.
             SetZoneFramed(portalFramed, power);
             List<Vector2> mark = new List<Vector2>();
-            List<(float, float)> open2 = new List<(float, float)>();
+            List<(float, float)> spans = new List<(float, float)>();
             // Cuts each link path down to the parts that fall inside each zone band. The pieces
             // become flows that Redraw animates.
             for (int li = 0; li < links.Count; li++)
@@ -414,17 +414,17 @@ namespace PassiveTree.UI
                     mark.Clear();
                     for (int i = 0; i + 1 < path.Length; i++)
                     {
-                        // open2 receives parameter intervals along the segment. For a segment from
+                        // spans receives parameter intervals along the segment. For a segment from
                         // (0,0) to (10,0), an interval of (0.2, 0.6) becomes the points (2,0) and
                         // (6,0) below.
-                        PortalZone.ClipBand(path[i], path[i + 1], z.At, z.Radius, z.Inner, open2);
-                        if (open2.Count == 0)
+                        PortalZone.ClipBand(path[i], path[i + 1], z.At, z.Radius, z.Inner, spans);
+                        if (spans.Count == 0)
                         {
                             // A segment that lies wholly outside the band ends the current run.
                             Flush(mark, zi, links[li].A.Id + links[li].B.Id, z.At, Back(links[li]), links[li]);
                             continue;
                         }
-                        foreach ((float o0, float o1) in open2)
+                        foreach ((float o0, float o1) in spans)
                         {
                             Vector2 a = Vector2.Lerp(path[i], path[i + 1], o0);
                             Vector2 b = Vector2.Lerp(path[i], path[i + 1], o1);
