@@ -1394,8 +1394,8 @@ namespace PassiveTree.UI
         {
             // The row's wiki term is the target of the first link in the phrase, when there is
             // one.
-            Match m2 = FirstLink.Match(phrase);
-            string term = m2.Success ? m2.Groups[1].Value : null;
+            Match link = FirstLink.Match(phrase);
+            string term = link.Success ? link.Groups[1].Value : null;
             return new Entry
             {
                 Id = id, Group = group, Label = label, Topic = Tags.Replace(label, ""),
@@ -1505,7 +1505,7 @@ namespace PassiveTree.UI
             // plain-unit stat keeps native and flat apart; any other compounds them, so flat 0.1
             // and native 0.2 give 0.32.
             Stat c = a.Key;
-            Parts(s, c, a, out float nat, out float flat2, out float inc, out float mul);
+            Parts(s, c, a, out float nat, out float ownFlat, out float inc, out float mul);
             flat = 0f;
             form = Form.Native;
             Stat? pair = Attrs.PairFlat(c);
@@ -1527,8 +1527,8 @@ namespace PassiveTree.UI
                 // line does not read a bare 0.
                 if (Mathf.Abs(total) < 0.0005f) { total = inc; form = Form.Inc; }
             }
-            else if (Attrs.Unit(c) == AttrUnit.Quantity) { total = nat; flat = flat2; }
-            else { total = (1f + flat2) * (1f + nat) - 1f; }
+            else if (Attrs.Unit(c) == AttrUnit.Quantity) { total = nat; flat = ownFlat; }
+            else { total = (1f + ownFlat) * (1f + nat) - 1f; }
             // The total is clamped to the stat's range before it is shown.
             total = StatText.Clamp(c, total);
         }
@@ -2270,12 +2270,12 @@ namespace PassiveTree.UI
             basis = (own + localFlat) * localBasis;
             Subjects fighting = Subjects.Fighting(h.Profile);
             if (alt) { fighting.Add(Subject.AltAttack); }
-            Subjects action2 = action; action2.AddAll(target);
+            Subjects actionAndTarget = action; actionAndTarget.AddAll(target);
             Tally t = new Tally();
             s.SourceRows(Stat.CritChance, Subjects.None, t.Add);
             s.SourceRows(Stat.CritChance, fighting.Slotted(), t.Add);
             if (!target.Empty) { s.SourceRows(Stat.CritChance, target.Slotted(), t.Add); }
-            s.SourceRows(Stat.CritChance, HitContext.Except(action2, fighting.Slotted(), Subjects.Fighting(h.Profile).Slotted(), target.Slotted()), t.Add);
+            s.SourceRows(Stat.CritChance, HitContext.Except(actionAndTarget, fighting.Slotted(), Subjects.Fighting(h.Profile).Slotted(), target.Slotted()), t.Add);
             return t;
         }
 
