@@ -360,8 +360,8 @@ public static partial class ItemTooltip
         string raw;
         var own = GearResists(item);
         if (own != null) ownLists.Add(own);
-        var own2 = StatusResists(item);
-        if (own2 != null) ownLists.Add(own2);
+        var ownStatus = StatusResists(item);
+        if (ownStatus != null) ownLists.Add(ownStatus);
         try { raw = ItemDrop.ItemData.GetTooltip(item, quality, false, world); }
         finally { Plain = false; ownLists.Clear(); }
         var desc = item.m_shared.m_description ?? "";
@@ -376,9 +376,9 @@ public static partial class ItemTooltip
         // Blank lines before the first real line are ignored, and each run of blanks counts once.
         // For example, "a\n\n\nb\nc\n\nd" gives a in block 0, b and c in block 1 and d in block 2.
         // Take only looks at block 0.
-        foreach (var raw1 in raw.Split('\n'))
+        foreach (var rawLine in raw.Split('\n'))
         {
-            var line = raw1.Trim();
+            var line = rawLine.Trim();
             if (line.Length == 0)
             {
                 if (opened && !pendingBreak) { block++; pendingBreak = true; }

@@ -216,9 +216,9 @@ namespace PassiveTree.UI
             for (int index = 0; index < (legendary ? 4 : 2); index++)
             {
                 bool mirrorX = (index & 1) != 0, mirrorY = index >= 2;
-                RectTransform corner2 = Layer(s, corner, mirrorX ? left + right - inset : left + inset,
+                RectTransform cornerRect = Layer(s, corner, mirrorX ? left + right - inset : left + inset,
                     mirrorY ? top + bottom - inset : top + inset, scale, scale, tint, false).rectTransform;
-                corner2.localScale = new Vector3(mirrorX ? -1f : 1f, mirrorY ? -1f : 1f, 1f);
+                cornerRect.localScale = new Vector3(mirrorX ? -1f : 1f, mirrorY ? -1f : 1f, 1f);
             }
         }
 
