@@ -356,9 +356,9 @@ namespace PassiveTree.UI
                     if (t != null) t.gameObject.SetActive(false);
                 }
                 // Своя подсветка и клик ниже.
-                var sel2 = el.transform.Find("selected");
+                var highlight = el.transform.Find("selected");
                 // No row is highlighted while searching, because the results span every section.
-                if (sel2 != null) sel2.gameObject.SetActive(c == chosen && !Searching);
+                if (highlight != null) highlight.gameObject.SetActive(c == chosen && !Searching);
 
                 var btn = el.GetComponent<Button>();
                 if (btn != null)

@@ -813,11 +813,11 @@ public static class ProfessionWindow
         if (second != null)
         {
             // The second road counts its own kind of deed toward the diamond's second talent.
-            int earner2 = player != null ? Mathf.Min(Deeds.Count(player, trade.Id, second.Counter), second.Need) : 0;
+            int secondEarned = player != null ? Mathf.Min(Deeds.Count(player, trade.Id, second.Counter), second.Need) : 0;
             tipRoads[1].Name.text = L.Id("ui.prof.second-road", "Second road") + ": " + second.Shown;
             tipRoads[1].Hint.text = second.Told;
-            tipRoads[1].Fill.fillAmount = second.Need > 0 ? Mathf.Clamp01((float)earner2 / second.Need) : 0f;
-            tipRoads[1].Count.text = $"{earner2} / {second.Need}";
+            tipRoads[1].Fill.fillAmount = second.Need > 0 ? Mathf.Clamp01((float)secondEarned / second.Need) : 0f;
+            tipRoads[1].Count.text = $"{secondEarned} / {second.Need}";
         }
 
         tipState.text = points >= 2 ? L.Id("ui.prof.both-talents-of-the-tier", "Both talents of the tier are open")

@@ -383,9 +383,9 @@ namespace PassiveTree.UI
             if (forgeTip != null)
             {
                 forgeTip.m_topic = item == null ? "" : p.Title;
-                var lines2 = new List<string>(lines);
-                lines2.AddRange(odds);
-                forgeTip.m_text = item == null ? "" : string.Join("\n", lines2);
+                var tipLines = new List<string>(lines);
+                tipLines.AddRange(odds);
+                forgeTip.m_text = item == null ? "" : string.Join("\n", tipLines);
             }
 
             string why = p.Why;
@@ -429,7 +429,7 @@ namespace PassiveTree.UI
             upgrade.gameObject.SetActive(more);
             if (more)
             {
-                bool ready = Anvil.CanUpgrade(c, out string why2);
+                bool ready = Anvil.CanUpgrade(c, out _);
                 upgradeLabel.text = string.Format(L.Id("runic.ui.upgrade", "Upgrade: {0}"), Anvil.StageName(stage + 1));
                 upgradeLabel.color = ready ? Gold : Body;
                 upgrade.interactable = true;  // interactable off would hide the tooltip on it

@@ -238,10 +238,10 @@ namespace PassiveTree.UI
             count.alignment = TextAlignmentOptions.Right;
             UiKit.Rect(count.gameObject, new Vector2(1, 0.5f), new Vector2(-150, 0), new Vector2(140, 24), new Vector2(1, 0.5f));
 
-            var open2 = UiKit.Button(row, open ? L.Id("ui.settings.mast.hide", "Hide") : L.Id("ui.settings.mast.show", "Options"),
+            var openButton = UiKit.Button(row, open ? L.Id("ui.settings.mast.hide", "Hide") : L.Id("ui.settings.mast.show", "Options"),
                                      new Vector2(1, 0.5f), new Vector2(-14, 0), new Vector2(128, 32),
                                      () => { if (open) mastOpen.Remove(prof); else mastOpen.Add(prof); FillCraftMasteries(w); PaintCraftMasteries(); }, 14f);
-            var op = open2.GetComponent<RectTransform>();
+            var op = openButton.GetComponent<RectTransform>();
             op.pivot = new Vector2(1, 0.5f); op.anchoredPosition = new Vector2(-14, 0);
 
             var hair = UiKit.Image(row, "Hair", UiKit.White, ModCardHair);
