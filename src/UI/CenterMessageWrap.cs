@@ -31,12 +31,12 @@ namespace PassiveTree.UI
             foreach (var word in text.Split(' '))
             {
                 // visible chars ≈ total − markup length
-                int vis = 0; bool in0 = false;
+                int vis = 0; bool inTag = false;
                 foreach (var ch in word)
                 {
-                    if (ch == '<') in0 = true;
-                    else if (ch == '>') in0 = false;
-                    else if (!in0) vis++;
+                    if (ch == '<') inTag = true;
+                    else if (ch == '>') inTag = false;
+                    else if (!inTag) vis++;
                 }
                 // The cur > 0 guard stops a leading newline before the first word; for example,
                 // cur 50 plus a space plus a 3-character word gives 54, so a break is inserted.

@@ -358,16 +358,16 @@ namespace PassiveTree.UI
                 var values = Get(effect, "Values");
                 // Bonus text is rendered with the MinValue roll; a missing Values entry gives 0.
                 var roll = values != null ? (float?)Get(values, "MinValue") ?? 0f : 0f;
-                // TryGet writes the definition into read2[1] as its out parameter.
-                var read2 = new object[] { kind, null };
+                // TryGet writes the definition into tryGetArgs[1] as its out parameter.
+                var tryGetArgs = new object[] { kind, null };
                 var definitions = Find("TryGet", 2, "String");
                 string text = null;
                 if (definitions != null && kind != null)
                 {
                     try
                     {
-                        if ((bool)definitions.Invoke(null, read2))
-                            text = Call("GetEffectText", 2, "MagicItemEffectDefinition", read2[1], roll) as string;
+                        if ((bool)definitions.Invoke(null, tryGetArgs))
+                            text = Call("GetEffectText", 2, "MagicItemEffectDefinition", tryGetArgs[1], roll) as string;
                     }
                     catch (Exception)
                     {

@@ -134,10 +134,10 @@ namespace PassiveTree.UI
                 panel.pivot = new Vector2(0f, 1f);
                 // Each deeper page gets its own sorting canvas above the first page's canvas,
                 // with a raycaster so it still takes the pointer.
-                Canvas owner0 = pages[0].Panel.GetComponentInParent<Canvas>();
+                Canvas firstCanvas = pages[0].Panel.GetComponentInParent<Canvas>();
                 Canvas arc = panel.gameObject.AddComponent<Canvas>();
                 arc.overrideSorting = true;
-                arc.sortingOrder = (owner0 != null ? owner0.sortingOrder : 0) + depth;
+                arc.sortingOrder = (firstCanvas != null ? firstCanvas.sortingOrder : 0) + depth;
                 panel.gameObject.AddComponent<GraphicRaycaster>();
                 pages.Add(new Page { Panel = panel, Title = title, Body = body });
             }
