@@ -221,7 +221,7 @@ namespace PassiveTree.UI {
                 Travel(vh,b,age);
                 // impact counts time since the spark arrived; the node glow only starts once it is
                 // positive.
-                float age2=age,impact=age2-TravelTime;
+                float impact=age-TravelTime;
                 if(impact<0f) continue;
                 // t runs from 0 to 1 over the remaining 0.98 s. bright rises to about 63% within
                 // 1/38 s, and fade eases toward 0. At impact 0.49, t is 0.5 and fade is 0.5^1.65,

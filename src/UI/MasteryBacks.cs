@@ -100,8 +100,7 @@ namespace PassiveTree.UI
             // If both loads fail, a (null, null) pair is cached, so the failed loads are not
             // retried this session.
             if (spr == null && key != Fallback) spr = UiKit.LoadSprite("PassiveTree.masteryback." + Fallback + ".png", 100f);
-            var lit1 = spr;
-            pair = (lit1, lit1 != null ? Grey(lit1) : null);
+            pair = (spr, spr != null ? Grey(spr) : null);
             cache[key] = pair;
             return pair;
         }

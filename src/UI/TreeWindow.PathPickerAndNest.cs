@@ -61,11 +61,10 @@ namespace PassiveTree.UI {
         selImg.raycastTarget = false;
         // TickBadges finds these two overlays by path key.
         badgeLayers[pp.Key] = (rimImg, selImg);
-        Image faceImg2 = faceImg;
         TextMeshProUGUI plateTxt = UiKit.Text(medal.transform, "Name", pp.Shown, 16, RefinedUI.Ink, TextAlignmentOptions.Center, true);
         UiKit.Rect(plateTxt.gameObject, new Vector2(0.5f, 0f), new Vector2(0, -15), new Vector2(130f, 24), null);
         TreePaths.Def path = pp;
-        HoverShow hs = faceImg2.gameObject.AddComponent<HoverShow>();
+        HoverShow hs = faceImg.gameObject.AddComponent<HoverShow>();
         hs.Enter = () => { hovered = path; PaintPathPicker(); };
         // Clears hovered only if it still names this path, so a late Exit from one badge can't
         // wipe a hover that has already moved to another.
@@ -74,7 +73,7 @@ namespace PassiveTree.UI {
           PreviewPath(path);
         };
         // Tuple order is (def, rect, face, label); PaintPathPicker bolds the label through Item4.
-        pathBadges.Add((pp, art, faceImg2, plateTxt));
+        pathBadges.Add((pp, art, faceImg, plateTxt));
       }
       pathHint = UiKit.Text(pathPicker, "Hint", "", 14, RefinedUI.Muted, TextAlignmentOptions.Center);
       UiKit.Rect(pathHint.gameObject, new Vector2(0.5f, 0), new Vector2(0, 70), new Vector2(w - 60, 22), null);
