@@ -247,19 +247,19 @@ namespace PassiveTree.UI
                 // A 1-pixel rule, 2.15 F tall, marks the left edge of each column.
                 s.Box(tx, s.Y, 1f, 2.15f * s.F,
                     new Color(0.62f, 0.51f, 0.34f, 0.32f));
-                float tx2 = tx + pad;
+                float cursorX = tx + pad;
                 float te = tx + cw - pad;
                 if (spr != null)
                 {
-                    s.Glyph(spr, tx2, s.Y, tile, Color.white);
-                    tx2 += tile + 0.15f * s.F;
+                    s.Glyph(spr, cursorX, s.Y, tile, Color.white);
+                    cursorX += tile + 0.15f * s.F;
                 }
                 // The "0" format rounds to a whole number, so 123.6 shows as ≈124. A slot without
                 // a value shows a dash in the dim colour.
                 string num = dps.HasValue
                     ? "\u2248" + dps.Value.ToString("0", L.Numbers) : "\u2014";
                 s.FitLine(num, s.F, dps.HasValue ? Val : Dim,
-                    TextAlignmentOptions.TopLeft, tx2, te - tx2, s.Y);
+                    TextAlignmentOptions.TopLeft, cursorX, te - cursorX, s.Y);
                 s.FitLine(icon, 0.8f * s.F, Label, TextAlignmentOptions.TopLeft,
                     tx + pad, cw - 2 * pad, s.Y + tile);
             }
@@ -692,12 +692,12 @@ namespace PassiveTree.UI
                     : a.Mark ? MarkText
                     : a.Reflected ? Rarity.Of(ItemRarity.Legendary).Name
                     : (a.Enchanted ? EnchantTint : AffixText);
-                Color num = a.Modified ? NumModified : NumWhite;
+                Color numTint = a.Modified ? NumModified : NumWhite;
                 float ry = s.Y;
                 // Warning names skip Wiki.Mark and number painting and are drawn as given.
                 string label = a.Warn ? a.Name : Wiki.Mark(a.Name);
                 TextMeshProUGUI dn = s.Line(a.Warn || !a.Modified ? label
-                    : PaintNumbers(label, num),
+                    : PaintNumbers(label, numTint),
                     s.F * 0.95f, nameTint,
                     TextAlignmentOptions.Top, mx, s.W - mx * 2, s.Y);
                 if (a.Sealed)
@@ -725,7 +725,7 @@ namespace PassiveTree.UI
                     // PlainEffect keeps the effect text unpainted.
                     TextMeshProUGUI de = s.Line(a.PlainEffect
                         ? a.Effect
-                        : PaintNumbers(a.Effect, num),
+                        : PaintNumbers(a.Effect, numTint),
                         s.F * 0.88f, Dim,
                         TextAlignmentOptions.Top, mx, s.W - mx * 2, s.Y);
                     s.Y += de.rectTransform.sizeDelta.y;
