@@ -194,12 +194,12 @@ internal sealed class GemBoardPanel
 		{
 			// Gives the button of the inventory grid's slot prefab, or null when the gui, the grid
 			// or the prefab is missing.
-			GameObject gameObject = (((Object)(object)gui != (Object)null && (Object)(object)gui.m_playerGrid != (Object)null) ? gui.m_playerGrid.m_elementPrefab : null);
-			if (!((Object)(object)gameObject != (Object)null))
+			GameObject prefab = (((Object)(object)gui != (Object)null && (Object)(object)gui.m_playerGrid != (Object)null) ? gui.m_playerGrid.m_elementPrefab : null);
+			if (!((Object)(object)prefab != (Object)null))
 			{
 				return null;
 			}
-			return gameObject.GetComponent<InventoryElement>()?.m_button;
+			return prefab.GetComponent<InventoryElement>()?.m_button;
 		}
 	}
 
@@ -493,14 +493,14 @@ internal sealed class GemBoardPanel
 				int index = 0;
 				// Ordinal id order keeps each granted cell in the same slot from one layout to the
 				// next.
-				foreach (KeyValuePair<string, HexView> item in homes.OrderBy((KeyValuePair<string, HexView> k) => k.Key, StringComparer.Ordinal))
+				foreach (KeyValuePair<string, HexView> home in homes.OrderBy((KeyValuePair<string, HexView> k) => k.Key, StringComparer.Ordinal))
 				{
 					int row = index / homesPerRow;
 					int col = index % homesPerRow;
 					// Number of cells in this row, so a short last row is centred. With 7 homes
 					// and 5 per row, row 1 holds 2, at -35 and +35 from the middle.
 					int inRow = Mathf.Min(homesPerRow, homes.Count - row * homesPerRow);
-					item.Value.PlaceHome(new Vector2(boxWidth / 2f + ((float)col - (float)(inRow - 1) / 2f) * pitch, firstY + (float)row * pitch), homeSide);
+					home.Value.PlaceHome(new Vector2(boxWidth / 2f + ((float)col - (float)(inRow - 1) / 2f) * pitch, firstY + (float)row * pitch), homeSide);
 					index++;
 				}
 			}
@@ -513,29 +513,29 @@ internal sealed class GemBoardPanel
 		// grants, with duplicates merged.
 		HashSet<string> wanted = new HashSet<string>(from d in GemGrants.Current(s)
 			select GemBoard.HomeOf(d), StringComparer.Ordinal);
-		foreach (string item in ItemGrants.Homes(Player.m_localPlayer))
+		foreach (string home in ItemGrants.Homes(Player.m_localPlayer))
 		{
-			wanted.Add(item);
+			wanted.Add(home);
 		}
 		bool changed = false;
 		// Iterates over a copy of the keys because the loop removes entries from homes.
-		foreach (string item2 in homes.Keys.ToArray())
+		foreach (string home in homes.Keys.ToArray())
 		{
-			if (!wanted.Contains(item2))
+			if (!wanted.Contains(home))
 			{
-				Object.Destroy((Object)(object)((Component)homes[item2]).gameObject);
-				homes.Remove(item2);
+				Object.Destroy((Object)(object)((Component)homes[home]).gameObject);
+				homes.Remove(home);
 				changed = true;
 			}
 		}
-		foreach (string item3 in wanted)
+		foreach (string home in wanted)
 		{
-			if (!homes.ContainsKey(item3))
+			if (!homes.ContainsKey(home))
 			{
-				GameObject gameObject = new GameObject("Cell " + item3, typeof(RectTransform));
+				GameObject gameObject = new GameObject("Cell " + home, typeof(RectTransform));
 				HexView hexView = gameObject.AddComponent<HexView>();
-				hexView.Init(this, GemBoard.CellOf(item3), board, homeFont);
-				homes[item3] = hexView;
+				hexView.Init(this, GemBoard.CellOf(home), board, homeFont);
+				homes[home] = hexView;
 				changed = true;
 			}
 		}
@@ -550,43 +550,42 @@ internal sealed class GemBoardPanel
 	private float BagIconSide()
 	{
 		// Measures a real inventory icon so cells match bag slots in size.
-		InventoryGrid inventoryGrid = (((Object)(object)gui != (Object)null) ? gui.m_playerGrid : null);
-		RectTransform rectTransform = null;
-		if ((Object)(object)inventoryGrid != (Object)null)
+		InventoryGrid grid = (((Object)(object)gui != (Object)null) ? gui.m_playerGrid : null);
+		RectTransform icon = null;
+		if ((Object)(object)grid != (Object)null)
 		{
-			Transform[] componentsInChildren = ((Component)inventoryGrid).GetComponentsInChildren<Transform>(includeInactive: true);
-			foreach (Transform transform in componentsInChildren)
+			foreach (Transform child in ((Component)grid).GetComponentsInChildren<Transform>(includeInactive: true))
 			{
 				// Takes the first child named "icon" more than 1 wide, including inactive ones;
 				// unbuilt rects report 0 width and are skipped.
-				if (((Object)transform).name == "icon")
+				if (((Object)child).name == "icon")
 				{
-					RectTransform rectTransform2 = transform as RectTransform;
-					if ((object)rectTransform2 != null && rectTransform2.rect.width > 1f)
+					RectTransform candidate = child as RectTransform;
+					if ((object)candidate != null && candidate.rect.width > 1f)
 					{
-						rectTransform = rectTransform2;
+						icon = candidate;
 						break;
 					}
 				}
 			}
-			if ((Object)(object)rectTransform == (Object)null && (Object)(object)inventoryGrid.m_elementPrefab != (Object)null)
+			if ((Object)(object)icon == (Object)null && (Object)(object)grid.m_elementPrefab != (Object)null)
 			{
 				// If the grid has no sized icon yet, the prefab's icon is used instead.
-				rectTransform = inventoryGrid.m_elementPrefab.transform.Find("icon") as RectTransform;
+				icon = grid.m_elementPrefab.transform.Find("icon") as RectTransform;
 			}
 		}
-		if ((Object)(object)rectTransform == (Object)null || rectTransform.rect.width < 1f)
+		if ((Object)(object)icon == (Object)null || icon.rect.width < 1f)
 		{
 			// 64 is used when no icon with a usable width is found.
 			return 64f;
 		}
-		float side = rectTransform.rect.width;
+		float side = icon.rect.width;
 		// A live icon's width is turned into root's units by the ratio of lossy scales: 64 at
 		// scale 1.5 with root at 1 gives 96. A prefab asset is not in a valid scene, so its width
 		// is used as it is.
-		if (((Component)rectTransform).gameObject.scene.IsValid() && (Object)(object)root != (Object)null && ((Transform)root).lossyScale.x > 0.0001f)
+		if (((Component)icon).gameObject.scene.IsValid() && (Object)(object)root != (Object)null && ((Transform)root).lossyScale.x > 0.0001f)
 		{
-			side = side * ((Transform)rectTransform).lossyScale.x / ((Transform)root).lossyScale.x;
+			side = side * ((Transform)icon).lossyScale.x / ((Transform)root).lossyScale.x;
 		}
 		return Mathf.Clamp(side, 24f, 160f);
 	}
@@ -674,14 +673,14 @@ internal sealed class GemBoardPanel
 		}
 		autoCheck.Show();
 		DrawLinks(sc);
-		foreach (KeyValuePair<string, HexView> hex2 in hexes)
+		foreach (KeyValuePair<string, HexView> hex in hexes)
 		{
 			// Tooltips are set after everything else is shown.
-			hex2.Value.Tip(state);
+			hex.Value.Tip(state);
 		}
-		foreach (KeyValuePair<string, HexView> home2 in homes)
+		foreach (KeyValuePair<string, HexView> home in homes)
 		{
-			home2.Value.Tip(state);
+			home.Value.Tip(state);
 		}
 	}
 
@@ -694,13 +693,13 @@ internal sealed class GemBoardPanel
 		{
 			return false;
 		}
-		if (!sc.Nodes.TryGetValue(focus, out var value) || !sc.Nodes.TryGetValue(cell, out var value2))
+		if (!sc.Nodes.TryGetValue(focus, out var focusNode) || !sc.Nodes.TryGetValue(cell, out var cellNode))
 		{
 			return false;
 		}
 		// Input and support links count in either direction, while effects and curses count only
 		// from the focus node's own lists.
-		return value.Input == value2 || value2.Input == value || value.Supports.Contains(value2) || value.Supporting.Contains(value2) || value.Effects.Contains(value2) || value.Curses.Contains(value2);
+		return focusNode.Input == cellNode || cellNode.Input == focusNode || focusNode.Supports.Contains(cellNode) || focusNode.Supporting.Contains(cellNode) || focusNode.Effects.Contains(cellNode) || focusNode.Curses.Contains(cellNode);
 	}
 
 	private void DrawLinks(Scheme sc)
@@ -708,18 +707,18 @@ internal sealed class GemBoardPanel
 		// used counts pool entries filled in this pass, and Line raises it.
 		int used = 0;
 		string focus = hover ?? selected;
-		foreach (Node value in sc.Nodes.Values)
+		foreach (Node node in sc.Nodes.Values)
 		{
-			if (value.Input != null)
+			if (node.Input != null)
 			{
 				// An input link is live only when both nodes work.
-				Line(ref used, value.Input.Cell, value.Cell, GemCatalog.Colour(value.Input.Def), value.Works && value.Input.Works, focus);
+				Line(ref used, node.Input.Cell, node.Cell, GemCatalog.Colour(node.Input.Def), node.Works && node.Input.Works, focus);
 			}
-			foreach (Node supporting in value.Supporting)
+			foreach (Node supporting in node.Supporting)
 			{
 				// A support link takes the supporter's colour when its def has Gifts, and the
 				// supported node's colour otherwise.
-				Line(ref used, value.Cell, supporting.Cell, GemCatalog.Colour(supporting.Def.Gifts ? supporting.Def : value.Def), value.Works && supporting.Works, focus);
+				Line(ref used, node.Cell, supporting.Cell, GemCatalog.Colour(supporting.Def.Gifts ? supporting.Def : node.Def), node.Works && supporting.Works, focus);
 			}
 		}
 		// Pool entries left over from an earlier, busier pass are hidden.
@@ -732,7 +731,7 @@ internal sealed class GemBoardPanel
 	private void Line(ref int used, Cell a, Cell b, Color c, bool live, string focus)
 	{
 		// Links whose ends are not both in hexes are not drawn and take no pool entry.
-		if (hexes.TryGetValue(a.Id, out var value) && hexes.TryGetValue(b.Id, out var value2))
+		if (hexes.TryGetValue(a.Id, out var aView) && hexes.TryGetValue(b.Id, out var bView))
 		{
 			if (used >= lines.Count)
 			{
@@ -740,7 +739,7 @@ internal sealed class GemBoardPanel
 			}
 			// A link is highlighted when either end is the focus cell.
 			bool focused = focus != null && (focus == a.Id || focus == b.Id);
-			lines[used++].Set(value.Centre, value2.Centre, value.Radius, c, live, focused);
+			lines[used++].Set(aView.Centre, bView.Centre, aView.Radius, c, live, focused);
 		}
 	}
 
@@ -816,12 +815,12 @@ internal sealed class GemBoardPanel
 				GemHand.PlaceAt(cell);
 				break;
 			}
-			ItemDrop.ItemData itemData = (((Object)(object)gui != (Object)null) ? gui.m_dragItem : null);
+			ItemDrop.ItemData dragged = (((Object)(object)gui != (Object)null) ? gui.m_dragItem : null);
 			// An inventory item being dragged is put into the cell if it is a gem, and the drag is
 			// cleared only when Insert returns null.
-			if (itemData != null)
+			if (dragged != null)
 			{
-				if (GemItems.IsGem(itemData) && GemPlayer.Insert(itemData, cell) == null)
+				if (GemItems.IsGem(dragged) && GemPlayer.Insert(dragged, cell) == null)
 				{
 					gui.SetupDragItem((ItemDrop.ItemData)null, (Inventory)null, 1);
 				}
@@ -844,11 +843,11 @@ internal sealed class GemBoardPanel
 					}
 					break;
 				}
-				foreach (Cell cell2 in GemBoard.Cells)
+				foreach (Cell target in GemBoard.Cells)
 				{
-					if (state.IsOpen(cell2.Id) && state.At(cell2.Id) == null)
+					if (state.IsOpen(target.Id) && state.At(target.Id) == null)
 					{
-						if (GemPlayer.Move(cell, cell2.Id) == null)
+						if (GemPlayer.Move(cell, target.Id) == null)
 						{
 							GemHand.QuickMoves++;
 						}
@@ -901,28 +900,28 @@ internal sealed class GemBoardPanel
 
 	internal static RectTransform Rect(string name, Transform parent, float x, float y, float w, float h)
 	{
-		RectTransform component = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-		((Transform)component).SetParent(parent, false);
-		((Component)component).gameObject.layer = ((Component)parent).gameObject.layer;
+		RectTransform rt = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+		((Transform)rt).SetParent(parent, false);
+		((Component)rt).gameObject.layer = ((Component)parent).gameObject.layer;
 		// Anchors and pivot at the top-left corner, so x and y count right and down from the
 		// parent's top-left.
-		component.pivot = (component.anchorMax = (component.anchorMin = new Vector2(0f, 1f)));
-		component.anchoredPosition = new Vector2(x, 0f - y);
-		component.sizeDelta = new Vector2(w, h);
-		return component;
+		rt.pivot = (rt.anchorMax = (rt.anchorMin = new Vector2(0f, 1f)));
+		rt.anchoredPosition = new Vector2(x, 0f - y);
+		rt.sizeDelta = new Vector2(w, h);
+		return rt;
 	}
 
 	private TMP_Text Label(Transform parent, string text, float x, float y, float w, float h, float size, TextAlignmentOptions align, GemBoardLook.Text kind)
 	{
-		TextMeshProUGUI textMeshProUGUI = UiKit.TextOn(((Component)Rect("Label", parent, x, y, w, h)).gameObject, GemBoardLook.FontOf(gui, kind, font));
-		GemBoardLook.Style(textMeshProUGUI, gui, kind);
-		((TMP_Text)textMeshProUGUI).fontSize = size;
-		((TMP_Text)textMeshProUGUI).text = text;
-		((TMP_Text)textMeshProUGUI).alignment = align;
-		((Graphic)textMeshProUGUI).raycastTarget = false;
-		((TMP_Text)textMeshProUGUI).textWrappingMode = TextWrappingModes.Normal;
-		((TMP_Text)textMeshProUGUI).overflowMode = TextOverflowModes.Ellipsis;
-		return (TMP_Text)(object)textMeshProUGUI;
+		TextMeshProUGUI label = UiKit.TextOn(((Component)Rect("Label", parent, x, y, w, h)).gameObject, GemBoardLook.FontOf(gui, kind, font));
+		GemBoardLook.Style(label, gui, kind);
+		((TMP_Text)label).fontSize = size;
+		((TMP_Text)label).text = text;
+		((TMP_Text)label).alignment = align;
+		((Graphic)label).raycastTarget = false;
+		((TMP_Text)label).textWrappingMode = TextWrappingModes.Normal;
+		((TMP_Text)label).overflowMode = TextOverflowModes.Ellipsis;
+		return (TMP_Text)(object)label;
 	}
 
 	private GameObject Button(Transform parent, string text, float x, float y, float w, float h, Action action)
@@ -930,25 +929,25 @@ internal sealed class GemBoardPanel
 		// Builds a button from the inventory craft button's look through NativeVisual and hooks
 		// the action to its click.
 		NativeVisual visual = new NativeVisual((RectTransform)(object)((Component)gui.m_craftButton).transform, parent);
-		RectTransform rectTransform = visual.Root;
-		((Object)rectTransform).name = "Button";
-		rectTransform.pivot = (rectTransform.anchorMax = (rectTransform.anchorMin = new Vector2(0f, 1f)));
-		rectTransform.anchoredPosition = new Vector2(x, 0f - y);
-		rectTransform.sizeDelta = new Vector2(w, h);
-		((Transform)rectTransform).localScale = Vector3.one;
-		((Component)rectTransform).gameObject.SetActive(true);
+		RectTransform rt = visual.Root;
+		((Object)rt).name = "Button";
+		rt.pivot = (rt.anchorMax = (rt.anchorMin = new Vector2(0f, 1f)));
+		rt.anchoredPosition = new Vector2(x, 0f - y);
+		rt.sizeDelta = new Vector2(w, h);
+		((Transform)rt).localScale = Vector3.one;
+		((Component)rt).gameObject.SetActive(true);
 		visual.Button(gui.m_craftButton).onClick.AddListener(delegate
 		{
 			action();
 		});
-		TMP_Text componentInChildren = ((Component)rectTransform).GetComponentInChildren<TMP_Text>(true);
-		if ((bool)componentInChildren)
+		TMP_Text caption = ((Component)rt).GetComponentInChildren<TMP_Text>(true);
+		if ((bool)caption)
 		{
-			componentInChildren.text = text;
-			((Behaviour)componentInChildren).enabled = true;
-			componentInChildren.fontSize = 13f;
+			caption.text = text;
+			((Behaviour)caption).enabled = true;
+			caption.fontSize = 13f;
 		}
-		return ((Component)rectTransform).gameObject;
+		return ((Component)rt).gameObject;
 	}
 
 	private static void MakeSprites()
@@ -981,15 +980,15 @@ internal sealed class GemBoardPanel
 				pixels[i * w + j] = new Color(1f, 1f, 1f, value);
 			}
 		}
-		Texture2D texture2D = new Texture2D(w, h, TextureFormat.RGBA32, mipChain: false);
-		texture2D.filterMode = FilterMode.Bilinear;
-		texture2D.wrapMode = TextureWrapMode.Clamp;
-		texture2D.SetPixels(pixels);
+		Texture2D texture = new Texture2D(w, h, TextureFormat.RGBA32, mipChain: false);
+		texture.filterMode = FilterMode.Bilinear;
+		texture.wrapMode = TextureWrapMode.Clamp;
+		texture.SetPixels(pixels);
 		// The pixel copy is dropped after upload, and DontDestroyOnLoad keeps the texture alive
 		// across scene loads for the static sprite.
-		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
-		Object.DontDestroyOnLoad((Object)(object)texture2D);
-		return Sprite.Create(texture2D, new Rect(0f, 0f, w, h), new Vector2(0.5f, 0.5f), 100f);
+		texture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+		Object.DontDestroyOnLoad((Object)(object)texture);
+		return Sprite.Create(texture, new Rect(0f, 0f, w, h), new Vector2(0.5f, 0.5f), 100f);
 	}
 
 	internal static float HexK(float x, float y, int S)
@@ -1020,21 +1019,21 @@ internal sealed class GemBoardPanel
 				pixels[i * 128 + j] = new Color(shade, shade, shade, alpha);
 			}
 		}
-		Texture2D texture2D = new Texture2D(128, 128, TextureFormat.RGBA32, mipChain: false);
-		texture2D.filterMode = FilterMode.Bilinear;
-		texture2D.wrapMode = TextureWrapMode.Clamp;
-		((Object)texture2D).name = (rim ? "pt_hex_rim" : "pt_hex");
-		texture2D.SetPixels(pixels);
-		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
-		Object.DontDestroyOnLoad((Object)(object)texture2D);
-		return Sprite.Create(texture2D, new Rect(0f, 0f, 128f, 128f), new Vector2(0.5f, 0.5f), 100f);
+		Texture2D texture = new Texture2D(128, 128, TextureFormat.RGBA32, mipChain: false);
+		texture.filterMode = FilterMode.Bilinear;
+		texture.wrapMode = TextureWrapMode.Clamp;
+		((Object)texture).name = (rim ? "pt_hex_rim" : "pt_hex");
+		texture.SetPixels(pixels);
+		texture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+		Object.DontDestroyOnLoad((Object)(object)texture);
+		return Sprite.Create(texture, new Rect(0f, 0f, 128f, 128f), new Vector2(0.5f, 0.5f), 100f);
 	}
 
 	internal IEnumerable<(Cell cell, Vector2 at, Vector2 rectAt, float drawn, float rimScale)> TestCells()
 	{
-		foreach (HexView value in hexes.Values)
+		foreach (HexView hex in hexes.Values)
 		{
-			yield return (cell: value.Cell, at: value.Centre, rectAt: value.RectCentre, drawn: value.Drawn, rimScale: value.RimScale);
+			yield return (cell: hex.Cell, at: hex.Centre, rectAt: hex.RectCentre, drawn: hex.Drawn, rimScale: hex.RimScale);
 		}
 	}
 
@@ -1051,18 +1050,18 @@ internal sealed class GemBoardPanel
 
 	internal UITooltip TestHexTip(string cell)
 	{
-		if (!hexes.TryGetValue(cell, out var value))
+		if (!hexes.TryGetValue(cell, out var view))
 		{
 			return null;
 		}
-		return value.TestTip;
+		return view.TestTip;
 	}
 
 	internal RectTransform HomeRect(string id)
 	{
-		HexView value;
+		HexView view;
 		// Null when the id is null, unknown, or its view has been destroyed.
-		return (id == null || !homes.TryGetValue(id, out value) || !((Object)value)) ? null : ((RectTransform)(object)((Component)value).transform);
+		return (id == null || !homes.TryGetValue(id, out view) || !((Object)view)) ? null : ((RectTransform)(object)((Component)view).transform);
 	}
 
 	internal IEnumerable<RectTransform> EmptyOpenCells()
@@ -1086,8 +1085,8 @@ internal sealed class GemBoardPanel
 
 	internal RectTransform HexRect(string id)
 	{
-		HexView value;
-		return (id == null || !hexes.TryGetValue(id, out value) || !((Object)value)) ? null : ((RectTransform)(object)((Component)value).transform);
+		HexView view;
+		return (id == null || !hexes.TryGetValue(id, out view) || !((Object)view)) ? null : ((RectTransform)(object)((Component)view).transform);
 	}
 
 	internal void TestRefresh()
@@ -1103,9 +1102,9 @@ internal sealed class GemBoardPanel
 
 	internal IEnumerable<(string id, GemDef def, bool artShown, int artSide)> TestArt()
 	{
-		foreach (HexView value in hexes.Values)
+		foreach (HexView hex in hexes.Values)
 		{
-			yield return (id: value.Cell.Id, def: GemPlayer.State.At(value.Cell.Id)?.Def, artShown: value.ArtShown, artSide: value.ArtSide);
+			yield return (id: hex.Cell.Id, def: GemPlayer.State.At(hex.Cell.Id)?.Def, artShown: hex.ArtShown, artSide: hex.ArtSide);
 		}
 	}
 
