@@ -87,18 +87,18 @@ namespace PassiveTree.Encounters.HallMaps {
         /// </summary>
         public HallMapProp Hold(string item) {
             var anchor = Body != null ? Body.transform : transform;
-            var item2 = Decor.Local(item, anchor, new Vector3(0f, 0.55f, 0f),
+            var model = Decor.Local(item, anchor, new Vector3(0f, 0.55f, 0f),
                 Quaternion.Euler(0f, 0f, 90f), Vector3.one);
-            if (item2 == null) return this;
+            if (model == null) return this;
             // The null check skips entries an earlier destroy in this loop has already removed.
-            foreach (var mb in item2.GetComponentsInChildren<MonoBehaviour>(true))
+            foreach (var mb in model.GetComponentsInChildren<MonoBehaviour>(true))
                 if (mb != null) UnityEngine.Object.DestroyImmediate(mb);
-            foreach (var c in item2.GetComponentsInChildren<Collider>(true))
+            foreach (var c in model.GetComponentsInChildren<Collider>(true))
                 UnityEngine.Object.DestroyImmediate(c);
-            foreach (var rb in item2.GetComponentsInChildren<Rigidbody>(true))
+            foreach (var rb in model.GetComponentsInChildren<Rigidbody>(true))
                 UnityEngine.Object.DestroyImmediate(rb);
-            item2.name = "PT_HMap_RackShows_" + item;
-            Held = item2;
+            model.name = "PT_HMap_RackShows_" + item;
+            Held = model;
             return this;
         }
 
