@@ -121,8 +121,8 @@ namespace PassiveTree.Encounters
                 col.radius = 0.55f;
             }
 
-            var trader2 = go.GetComponent<Trader>();
-            if (trader2 != null) trader2.m_dialogHeight = 1.9319999f;
+            var trader = go.GetComponent<Trader>();
+            if (trader != null) trader.m_dialogHeight = 1.9319999f;
 
             Dressed = true;
             Plugin.Log?.LogInfo(string.Format(
