@@ -122,13 +122,13 @@ namespace PassiveTree.Encounters.Halls
             var now = HallsRun.Now;
             // Armed is evaluated once per frame. Traps still tick with null so every client
             // animates them, but only an armed local player is hurt.
-            var me2 = Armed(me) ? me : null;
+            var armedMe = Armed(me) ? me : null;
             foreach (var t in traps)
             {
-                try { t.Tick(now, me2); }
+                try { t.Tick(now, armedMe); }
                 catch (Exception e) { LogOnce.Say("[Чертоги]", "ловушка: " + e.Message, true); }
             }
-            if (me2 != null) Checkpoints(me2);
+            if (armedMe != null) Checkpoints(armedMe);
         }
 
         // ---- контрольные точки ----
