@@ -272,17 +272,17 @@ public static class TreasureMapPaper
         }
 
         var count = 0;
-        var what2 = new System.Text.StringBuilder();
+        var whatText = new System.Text.StringBuilder();
         var wetshare = (float)wet / (GridPx * GridPx);
         // Shore counts only when water covers more than 4% and less than 90% of the 576 cells,
         // that is 24 to 518 wet cells.
-        if (wetshare is > 0.04f and < 0.9f) { count++; what2.Append("shore "); }
+        if (wetshare is > 0.04f and < 0.9f) { count++; whatText.Append("shore "); }
 
         var visible = 0;
         // A biome is visible only if it covers at least 6% of the grid, which is 35 of 576 cells.
         foreach (var b in biomes) if (b.Value >= (GridPx * GridPx) * 0.06f) visible++;
         // The first visible biome scores nothing. Each further one scores one, capped at 2.
-        if (visible > 1) { count += Mathf.Min(2, visible - 1); what2.Append(visible).Append(" biomes "); }
+        if (visible > 1) { count += Mathf.Min(2, visible - 1); whatText.Append(visible).Append(" biomes "); }
 
         // Relief and peak are judged only when more than 10% of the grid, 58 or more cells, is
         // land.
@@ -295,17 +295,17 @@ public static class TreasureMapPaper
             var high = land[land.Count * 9 / 10];
             var mid = land[land.Count / 2];
             var top = land[land.Count - 1];
-            if (high - low > 22f) { count++; what2.Append("relief "); }
-            if (top - mid > 45f) { count++; what2.Append("peak "); }
+            if (high - low > 22f) { count++; whatText.Append("relief "); }
+            if (top - mid > 45f) { count++; whatText.Append("peak "); }
         }
 
         // The third argument is 22 texels expressed in metres at this box's scale. For example, a
         // 720 m box passes 41.25.
         places = TreasureMapMarks.Collect(c - Vector2.one * (size * 0.5f), size, size * 22f / Px).Count;
         // Places add up to 3 to the count, however many are found.
-        if (places > 0) { count += Mathf.Min(3, places); what2.Append(places).Append(" places "); }
+        if (places > 0) { count += Mathf.Min(3, places); whatText.Append(places).Append(" places "); }
 
-        what = what2.ToString().Trim();
+        what = whatText.ToString().Trim();
         return count;
     }
 
