@@ -173,27 +173,27 @@ public static class DropLooks
 		int seed = 0, float b = 0f, ZDOID follow = default(ZDOID), int ravenMask = 0)
 	{
 		DropLooks.Register();
-		ZPackage zPackage = new ZPackage();
-		zPackage.Write((int)look);
-		zPackage.Write(at);
-		zPackage.Write(dir);
-		zPackage.Write(size);
-		zPackage.Write((int)tone);
+		ZPackage pkg = new ZPackage();
+		pkg.Write((int)look);
+		pkg.Write(at);
+		pkg.Write(dir);
+		pkg.Write(size);
+		pkg.Write((int)tone);
 		// A character without a valid net view is sent as ZDOID.None, which Instance later turns
 		// into a null actor.
-		zPackage.Write(actor != null && actor.m_nview != null && actor.m_nview.IsValid() ? actor.GetZDOID() : ZDOID.None);
-		zPackage.Write(seconds);
-		zPackage.Write(to);
-		zPackage.Write(a);
-		zPackage.Write(seed);
-		zPackage.Write(b);
-		zPackage.Write(follow);
+		pkg.Write(actor != null && actor.m_nview != null && actor.m_nview.IsValid() ? actor.GetZDOID() : ZDOID.None);
+		pkg.Write(seconds);
+		pkg.Write(to);
+		pkg.Write(a);
+		pkg.Write(seed);
+		pkg.Write(b);
+		pkg.Write(follow);
 		// Only Sparks carries this trailing int, so packets for other looks stay one field
 		// shorter. Show reads it only when bytes remain in the package.
-		if (look == Look.Sparks) zPackage.Write(ravenMask);
+		if (look == Look.Sparks) pkg.Write(ravenMask);
 		Sent++;
-		if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, zPackage);
-		else { zPackage.SetPos(0); Show(zPackage); }
+		if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, pkg);
+		else { pkg.SetPos(0); Show(pkg); }
 	}
 	/// <summary>
 	/// Counts the spike transforms built so far, which can trail the requested number until the
