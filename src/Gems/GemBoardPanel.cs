@@ -213,7 +213,7 @@ internal sealed class GemBoardPanel
 			}
 			// Divides the first cell's Drawn by HexShare; with a drawn value of 31.36 this gives
 			// 64.
-			return hexes.Values.First().Drawn / 0.49f;
+			return hexes.Values.First().Drawn / HexShare;
 		}
 	}
 
@@ -380,7 +380,7 @@ internal sealed class GemBoardPanel
 	/// </summary>
 	internal static Vector2 HexCentre(Cell c, float R)
 	{
-		return new Vector2(R * 1.7320508f * ((float)c.Q + (float)c.R / 2f), R * 1.5f * (float)c.R);
+		return new Vector2(R * Sqrt3 * ((float)c.Q + (float)c.R / 2f), R * 1.5f * (float)c.R);
 	}
 
 	private void Layout()
@@ -437,22 +437,22 @@ internal sealed class GemBoardPanel
 		y += 24f;
 		// Height left for the board box and the granted strip together.
 		float spaceLeft = height - y - 10f;
-		float share = iconSide * 0.49f;
+		float share = iconSide * HexShare;
 		// With a 64 icon, share is 31.36 and the gap is clamp(2.51, 2, 4) = 2.51.
 		hexGap = Mathf.Clamp(share * 0.08f, 2f, 4f);
 		float homesWidth = Mathf.Max(24f, innerWidth - 12f);
 		homeSide = Mathf.Min(iconSide, homesWidth);
 		// With an inner width of 368 and a home side of 64: floor(374 / 70) = 5 per row. Seven
 		// homes make 2 rows, and the strip needs 24 + 2 * 70 - 6 = 158.
-		homesPerRow = Mathf.Max(1, Mathf.FloorToInt((homesWidth + 6f) / (homeSide + 6f)));
+		homesPerRow = Mathf.Max(1, Mathf.FloorToInt((homesWidth + HomeGap) / (homeSide + HomeGap)));
 		int homeRows = (homes.Count + homesPerRow - 1) / homesPerRow;
-		float homesHeight = ((homeRows > 0) ? (24f + (float)homeRows * (homeSide + 6f) - 6f) : 0f);
+		float homesHeight = ((homeRows > 0) ? (24f + (float)homeRows * (homeSide + HomeGap) - HomeGap) : 0f);
 		// The largest radius that fits both the width and the height left after the strip, never
 		// below 1.
 		float fitR = Mathf.Max(1f, Mathf.Min((innerWidth - 24f) / 8.660254f, (spaceLeft - 16f - homesHeight) / 8f));
 		// Also capped by the icon size: 31.36 + 2.51 / 1.732 ≈ 32.81 for a 64 icon, so big panels
 		// do not grow cells past the bag icons.
-		hexR = Mathf.Min(fitR, share + hexGap / 1.7320508f);
+		hexR = Mathf.Min(fitR, share + hexGap / Sqrt3);
 		// The box is 8.660254 * hexR + 24 wide and 8 * hexR + 16 high, centred across the width
 		// and, if there is room, centred down together with the strip.
 		float boxW = 8.660254f * hexR + 24f;
@@ -486,7 +486,7 @@ internal sealed class GemBoardPanel
 			{
 				// The caption sits 4 below the board box, and the granted cells start under it.
 				Place(homeCaption.rectTransform, boxLeft, boxBottom + 4f, boxWidth, 18f);
-				float pitch = homeSide + 6f;
+				float pitch = homeSide + HomeGap;
 				// The first row's centre y is measured from the board's top: box height, 24 for
 				// the caption, then half a cell.
 				float firstY = boxBottom - boardTopY + 24f + homeSide / 2f;
@@ -995,7 +995,7 @@ internal sealed class GemBoardPanel
 	{
 		float ax = Mathf.Abs(x);
 		float ay = Mathf.Abs(y);
-		float apothem = (float)S * 0.49f * 0.8660254f;
+		float apothem = (float)S * HexShare * 0.8660254f;
 		// Hex distance with vertical sides, scaled so the hexagon edge gives 1. For S = 128 the
 		// apothem is 128 * 0.49 * 0.866 ≈ 54.32, so the point (54.32, 0) gives 1.
 		return Mathf.Max(ax, ax * 0.5f + ay * 0.8660254f) / apothem;
