@@ -277,13 +277,13 @@ namespace PassiveTree
         /// </summary>
         private static bool SizesSame(TreeRemote.Data was, TreeRemote.Data now)
         {
-            Dictionary<string, NodeSize> dictionary = new Dictionary<string, NodeSize>(StringComparer.Ordinal);
+            Dictionary<string, NodeSize> wasSizes = new Dictionary<string, NodeSize>(StringComparer.Ordinal);
             foreach (Node node in was.Nodes)
-                dictionary[node.Id] = node.Size;
-            foreach (Node item in now.Nodes)
+                wasSizes[node.Id] = node.Size;
+            foreach (Node nowNode in now.Nodes)
             {
                 NodeSize nodeSize;
-                if (!dictionary.TryGetValue(item.Id, out nodeSize) || nodeSize != item.Size)
+                if (!wasSizes.TryGetValue(nowNode.Id, out nodeSize) || nodeSize != nowNode.Size)
                     return false;
             }
             return true;
@@ -314,57 +314,57 @@ namespace PassiveTree
                 return TreeRemote.Change.Structure;
             // Duplicate ids in the old tree collapse into one entry, so the count check below
             // compares distinct old ids with the new node count.
-            Dictionary<string, Node> dictionary = new Dictionary<string, Node>(was.Nodes.Count, StringComparer.Ordinal);
+            Dictionary<string, Node> wasNodes = new Dictionary<string, Node>(was.Nodes.Count, StringComparer.Ordinal);
             foreach (Node node in was.Nodes)
-                dictionary[node.Id] = node;
-            if (dictionary.Count != now.Nodes.Count)
+                wasNodes[node.Id] = node;
+            if (wasNodes.Count != now.Nodes.Count)
                 return TreeRemote.Change.Structure;
             // Every new link has to remove a matching key from the old set; a link missing from
             // the old tree, or the same link listed twice in the new one, fails the Remove, and
             // keys left over afterwards mean the old tree had links the new one lacks.
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> wasLinks = new HashSet<string>(StringComparer.Ordinal);
             foreach (string[] link in was.Links)
-                hashSet.Add(Tree.LinkKey(link[0], link[1]));
-            foreach (string[] link2 in now.Links)
+                wasLinks.Add(Tree.LinkKey(link[0], link[1]));
+            foreach (string[] nowLink in now.Links)
             {
-                if (!hashSet.Remove(Tree.LinkKey(link2[0], link2[1])))
+                if (!wasLinks.Remove(Tree.LinkKey(nowLink[0], nowLink[1])))
                     return TreeRemote.Change.Structure;
             }
-            if (hashSet.Count > 0)
+            if (wasLinks.Count > 0)
                 return TreeRemote.Change.Structure;
             TreeRemote.Change change = TreeRemote.Change.None;
-            foreach (Node node2 in now.Nodes)
+            foreach (Node nowNode in now.Nodes)
             {
-                Node value;
-                if (!dictionary.TryGetValue(node2.Id, out value))
+                Node wasNode;
+                if (!wasNodes.TryGetValue(nowNode.Id, out wasNode))
                     return TreeRemote.Change.Structure;
                 // A null option list counts as zero options, so null and an empty list compare as
                 // equal.
-                int wasOptions = ((value.Options != null) ? value.Options.Count : 0);
-                int nowOptions = ((node2.Options != null) ? node2.Options.Count : 0);
-                if (wasOptions != nowOptions || value.MasteryId != node2.MasteryId || value.MasteryNotable != node2.MasteryNotable)
+                int wasOptions = ((wasNode.Options != null) ? wasNode.Options.Count : 0);
+                int nowOptions = ((nowNode.Options != null) ? nowNode.Options.Count : 0);
+                if (wasOptions != nowOptions || wasNode.MasteryId != nowNode.MasteryId || wasNode.MasteryNotable != nowNode.MasteryNotable)
                     return TreeRemote.Change.Structure;
                 // Option names and ids are compared position by position, so reordering options
                 // counts as a structure change.
                 for (int i = 0; i < nowOptions; i++)
                 {
-                    if (((value.Options[i].Name != node2.Options[i].Name) || (value.Options[i].Id != node2.Options[i].Id)))
+                    if (((wasNode.Options[i].Name != nowNode.Options[i].Name) || (wasNode.Options[i].Id != nowNode.Options[i].Id)))
                         return TreeRemote.Change.Structure;
                 }
                 string a;
                 string b;
                 // Categories come from the catId map; a node that gains, loses or changes its
                 // catId forces Structure.
-                string catWas = was.Categories.TryGetValue(node2.Id, out a) ? a : null;
-                string catNow = now.Categories.TryGetValue(node2.Id, out b) ? b : null;
+                string catWas = was.Categories.TryGetValue(nowNode.Id, out a) ? a : null;
+                string catNow = now.Categories.TryGetValue(nowNode.Id, out b) ? b : null;
                 if (catWas != catNow)
                     return TreeRemote.Change.Structure;
                 // A squared distance over 0.25 means a move of more than 0.5 units: an offset of
                 // (0.3, 0.4) gives exactly 0.25 and is not a move, while (0.4, 0.4) gives 0.32 and
                 // is.
-                if (value.Size != node2.Size || (value.Pos - node2.Pos).sqrMagnitude > 0.25f)
+                if (wasNode.Size != nowNode.Size || (wasNode.Pos - nowNode.Pos).sqrMagnitude > 0.25f)
                     change |= TreeRemote.Change.Geometry;
-                if (value.Name != node2.Name || value.Extra != node2.Extra || value.Icon != node2.Icon || value.Category != node2.Category || value.DefaultChoice != node2.DefaultChoice || !SameMods(value.Mods, node2.Mods))
+                if (wasNode.Name != nowNode.Name || wasNode.Extra != nowNode.Extra || wasNode.Icon != nowNode.Icon || wasNode.Category != nowNode.Category || wasNode.DefaultChoice != nowNode.DefaultChoice || !SameMods(wasNode.Mods, nowNode.Mods))
                 {
                     change |= TreeRemote.Change.Numbers;
                 }
@@ -372,7 +372,7 @@ namespace PassiveTree
                 // one difference is enough.
                 for (int j = 0; j < nowOptions && (change & TreeRemote.Change.Numbers) == TreeRemote.Change.None; j++)
                 {
-                    if (!SameMods(value.Options[j].Mods, node2.Options[j].Mods) || value.Options[j].Icon != node2.Options[j].Icon)
+                    if (!SameMods(wasNode.Options[j].Mods, nowNode.Options[j].Mods) || wasNode.Options[j].Icon != nowNode.Options[j].Icon)
                     {
                         change |= TreeRemote.Change.Numbers;
                         break;
@@ -391,8 +391,8 @@ namespace PassiveTree
                 {
                     foreach (KeyValuePair<string, Vector2> curve in now.Curves)
                     {
-                        Vector2 value;
-                        if (!was.Curves.TryGetValue(curve.Key, out value) || (value - curve.Value).sqrMagnitude > 0.25f)
+                        Vector2 wasCurve;
+                        if (!was.Curves.TryGetValue(curve.Key, out wasCurve) || (wasCurve - curve.Value).sqrMagnitude > 0.25f)
                         {
                             change |= TreeRemote.Change.Geometry;
                             break;
@@ -409,15 +409,15 @@ namespace PassiveTree
         /// </summary>
         public static List<string> Moved(TreeRemote.Data was, TreeRemote.Data now)
         {
-            Dictionary<string, Vector2> dictionary = new Dictionary<string, Vector2>(StringComparer.Ordinal);
+            Dictionary<string, Vector2> wasPositions = new Dictionary<string, Vector2>(StringComparer.Ordinal);
             foreach (Node node in was.Nodes)
-                dictionary[node.Id] = node.Pos;
+                wasPositions[node.Id] = node.Pos;
             List<string> list = new List<string>();
-            foreach (Node node2 in now.Nodes)
+            foreach (Node nowNode in now.Nodes)
             {
-                Vector2 value;
-                if (dictionary.TryGetValue(node2.Id, out value) && (value - node2.Pos).sqrMagnitude > 0.25f)
-                    list.Add(node2.Id);
+                Vector2 wasPos;
+                if (wasPositions.TryGetValue(nowNode.Id, out wasPos) && (wasPos - nowNode.Pos).sqrMagnitude > 0.25f)
+                    list.Add(nowNode.Id);
             }
             return list;
         }
@@ -428,11 +428,11 @@ namespace PassiveTree
         {
             foreach (Node node in data.Nodes)
             {
-                Node node2;
-                if (Tree.Nodes.TryGetValue(node.Id, out node2))
+                Node treeNode;
+                if (Tree.Nodes.TryGetValue(node.Id, out treeNode))
                 {
-                    node2.Pos = node.Pos;
-                    node2.Size = node.Size;
+                    treeNode.Pos = node.Pos;
+                    treeNode.Size = node.Size;
                 }
             }
             L.FromTree(data.Loc);
@@ -448,30 +448,30 @@ namespace PassiveTree
             Tunables.Adopt(data.Knobs);
             foreach (Node node in data.Nodes)
             {
-                Node node2;
-                if (!Tree.Nodes.TryGetValue(node.Id, out node2))
+                Node treeNode;
+                if (!Tree.Nodes.TryGetValue(node.Id, out treeNode))
                     continue;
-                node2.Name = node.Name;
-                node2.Extra = node.Extra;
-                node2.Icon = node.Icon;
-                node2.Category = node.Category;
-                node2.DefaultChoice = node.DefaultChoice;
-                node2.Tags.Clear();
-                node2.Tags.AddRange(node.Tags);
-                node2.TopicTerms.Clear();
-                node2.TopicTerms.AddRange(node.TopicTerms);
-                node2.Mods.Clear();
-                node2.Mods.AddRange(node.Mods);
+                treeNode.Name = node.Name;
+                treeNode.Extra = node.Extra;
+                treeNode.Icon = node.Icon;
+                treeNode.Category = node.Category;
+                treeNode.DefaultChoice = node.DefaultChoice;
+                treeNode.Tags.Clear();
+                treeNode.Tags.AddRange(node.Tags);
+                treeNode.TopicTerms.Clear();
+                treeNode.TopicTerms.AddRange(node.TopicTerms);
+                treeNode.Mods.Clear();
+                treeNode.Mods.AddRange(node.Mods);
                 // Option fields are copied only when both sides have the same number of options,
                 // which the Numbers path already guarantees.
-                if (node2.Options != null && node.Options != null && node2.Options.Count == node.Options.Count)
+                if (treeNode.Options != null && node.Options != null && treeNode.Options.Count == node.Options.Count)
                 {
                     for (int i = 0; i < node.Options.Count; i++)
                     {
-                        node2.Options[i].Extra = node.Options[i].Extra;
-                        node2.Options[i].Icon = node.Options[i].Icon;
-                        node2.Options[i].Mods.Clear();
-                        node2.Options[i].Mods.AddRange(node.Options[i].Mods);
+                        treeNode.Options[i].Extra = node.Options[i].Extra;
+                        treeNode.Options[i].Icon = node.Options[i].Icon;
+                        treeNode.Options[i].Mods.Clear();
+                        treeNode.Options[i].Mods.AddRange(node.Options[i].Mods);
                     }
                 }
             }
