@@ -1205,30 +1205,30 @@ namespace PassiveTree
             TreeRemote.pendingDiff.Clear();
             if (old == null || next == null)
                 return;
-            Dictionary<string, Node> dictionary = new Dictionary<string, Node>(next.Nodes.Count, StringComparer.Ordinal);
+            Dictionary<string, Node> nextNodes = new Dictionary<string, Node>(next.Nodes.Count, StringComparer.Ordinal);
             foreach (Node node in next.Nodes)
-                dictionary[node.Id] = node;
-            foreach (Node node2 in old.Nodes)
+                nextNodes[node.Id] = node;
+            foreach (Node oldNode in old.Nodes)
             {
-                Node node3;
-                if (!dictionary.TryGetValue(node2.Id, out node3))
+                Node nextNode;
+                if (!nextNodes.TryGetValue(oldNode.Id, out nextNode))
                 {
-                    TreeRemote.pendingDiff[node2.Id] = TreeRemote.Diff.Removed;
+                    TreeRemote.pendingDiff[oldNode.Id] = TreeRemote.Diff.Removed;
                     continue;
                 }
-                bool changed = node2.Name != node3.Name || !SameMods(node2.Mods, node3.Mods) || ((node2.Options != null) ? node2.Options.Count : 0) != ((node3.Options != null) ? node3.Options.Count : 0);
+                bool changed = oldNode.Name != nextNode.Name || !SameMods(oldNode.Mods, nextNode.Mods) || ((oldNode.Options != null) ? oldNode.Options.Count : 0) != ((nextNode.Options != null) ? nextNode.Options.Count : 0);
                 int i = 0;
-                while (!changed && i < ((node3.Options != null) ? node3.Options.Count : 0))
+                while (!changed && i < ((nextNode.Options != null) ? nextNode.Options.Count : 0))
                 {
-                    changed = node2.Options[i].Name != node3.Options[i].Name || !SameMods(node2.Options[i].Mods, node3.Options[i].Mods);
+                    changed = oldNode.Options[i].Name != nextNode.Options[i].Name || !SameMods(oldNode.Options[i].Mods, nextNode.Options[i].Mods);
                     i++;
                 }
                 string oldValue;
                 string nextValue;
-                string catOld = old.Categories.TryGetValue(node2.Id, out oldValue) ? oldValue : null;
-                string catNext = next.Categories.TryGetValue(node2.Id, out nextValue) ? nextValue : null;
+                string catOld = old.Categories.TryGetValue(oldNode.Id, out oldValue) ? oldValue : null;
+                string catNext = next.Categories.TryGetValue(oldNode.Id, out nextValue) ? nextValue : null;
                 if (changed || catOld != catNext)
-                    TreeRemote.pendingDiff[node2.Id] = TreeRemote.Diff.Changed;
+                    TreeRemote.pendingDiff[oldNode.Id] = TreeRemote.Diff.Changed;
             }
         }
         /// <returns>The number of allocated nodes that the pending tree would remove from the save.</returns>
@@ -1237,11 +1237,11 @@ namespace PassiveTree
             TreeRemote.Data data = HasUpdate ? ((pending != null) ? pending.Data : null) : null;
             if (data == null || p == null)
                 return 0;
-            Dictionary<string, Node> dictionary = new Dictionary<string, Node>(StringComparer.Ordinal);
+            Dictionary<string, Node> pendingNodes = new Dictionary<string, Node>(StringComparer.Ordinal);
             foreach (Node node in data.Nodes)
-                dictionary[node.Id] = node;
+                pendingNodes[node.Id] = node;
             Dictionary<string, List<string>> adj = new Dictionary<string, List<string>>(StringComparer.Ordinal);
-            HashSet<string> hashSet;
+            HashSet<string> nearRoot;
             bool free;
             HashSet<string> lost;
             // Records the link in both directions, because the search below may walk a link either
@@ -1257,7 +1257,7 @@ namespace PassiveTree
             // and it is a neighbour of the root.
             bool Passable(string id)
             {
-                return (p.Allocated.Contains(id) && !lost.Contains(id)) || (free && hashSet.Contains(id));
+                return (p.Allocated.Contains(id) && !lost.Contains(id)) || (free && nearRoot.Contains(id));
             }
             foreach (string[] link in data.Links)
             {
@@ -1266,7 +1266,7 @@ namespace PassiveTree
             }
             List<string> rootNeighbours;
             // Neighbours of the root in the new tree, used by Passable and by the final check.
-            hashSet = adj.TryGetValue("root", out rootNeighbours) ? new HashSet<string>(rootNeighbours, StringComparer.Ordinal) : new HashSet<string>();
+            nearRoot = adj.TryGetValue("root", out rootNeighbours) ? new HashSet<string>(rootNeighbours, StringComparer.Ordinal) : new HashSet<string>();
             free = Tree.FreeGates;
             lost = new HashSet<string>(StringComparer.Ordinal);
             // Without identities, every allocated node except the root is counted, since none can
@@ -1289,16 +1289,16 @@ namespace PassiveTree
                 if (id == "root")
                     continue;
                 Node node;
-                if (!dictionary.TryGetValue(id, out node))
+                if (!pendingNodes.TryGetValue(id, out node))
                     lost.Add(id);
             }
             if (!Progress.FreeAllocation && !WebConfig.Dev)
             {
                 List<string> portals = new List<string>();
-                foreach (Node node2 in data.Nodes)
+                foreach (Node node in data.Nodes)
                 {
-                    if (node2.Size == NodeSize.Portal && Passable(node2.Id))
-                        portals.Add(node2.Id);
+                    if (node.Size == NodeSize.Portal && Passable(node.Id))
+                        portals.Add(node.Id);
                 }
                 // Breadth-first search from the root over passable nodes. A portal also leads to
                 // every passable portal, so with root–a–P1 and P2–b all allocated, b is reached by
@@ -1310,7 +1310,7 @@ namespace PassiveTree
                 {
                     string u = queue.Dequeue();
                     IEnumerable<string> nbrs = adj.TryGetValue(u, out List<string> linked) ? linked : new List<string>();
-                    Node un; if (dictionary.TryGetValue(u, out un) && un.Size == NodeSize.Portal) nbrs = nbrs.Concat(portals);
+                    Node un; if (pendingNodes.TryGetValue(u, out un) && un.Size == NodeSize.Portal) nbrs = nbrs.Concat(portals);
                     foreach (string v in nbrs)
                     {
                         if (Passable(v) && reached.Add(v)) queue.Enqueue(v);
@@ -1318,12 +1318,12 @@ namespace PassiveTree
                 }
                 // Allocated nodes the search did not reach are lost, unless free gates make them
                 // reachable as neighbours of the root.
-                foreach (string id2 in p.Allocated)
+                foreach (string id in p.Allocated)
                 {
-                    if (id2 == "root" || lost.Contains(id2)) continue;
-                    if (reached.Contains(id2)) continue;
-                    if (free && hashSet.Contains(id2)) continue;
-                    lost.Add(id2);
+                    if (id == "root" || lost.Contains(id)) continue;
+                    if (reached.Contains(id)) continue;
+                    if (free && nearRoot.Contains(id)) continue;
+                    lost.Add(id);
                 }
             }
             Plugin.Log?.LogInfo("[Tree] update window: nodes to remove " + lost.Count.ToString());
