@@ -599,12 +599,12 @@ namespace PassiveTree
                     if (rows != null)
                     {
                         Dictionary<string, string> kept = new Dictionary<string, string>(StringComparer.Ordinal);
-                        foreach (KeyValuePair<string, object> pair2 in rows)
+                        foreach (KeyValuePair<string, object> row in rows)
                         {
                             if (kept.Count >= MaxLocRows)
                                 break;
-                            string key = pair2.Key;
-                            string rowText = pair2.Value as string;
+                            string key = row.Key;
+                            string rowText = row.Value as string;
                             if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(rowText) && key.Length <= 400 && rowText.Length <= 400)
                                 kept[key] = rowText;
                         }
@@ -649,10 +649,10 @@ namespace PassiveTree
                 // A portal whose name is missing or equal to its id gets a fixed display name.
                 if (node.Size == NodeSize.Portal && (node.Name.Length == 0 || node.Name == id))
                     node.Name = "Knowledge Portal";
-                foreach (string item in TreeRemote.Strings(nodeJson, "tags"))
-                    node.Tags.Add(item);
-                foreach (string item2 in TreeRemote.Strings(nodeJson, "topics"))
-                    node.TopicTerms.Add(item2);
+                foreach (string tag in TreeRemote.Strings(nodeJson, "tags"))
+                    node.Tags.Add(tag);
+                foreach (string topic in TreeRemote.Strings(nodeJson, "topics"))
+                    node.TopicTerms.Add(topic);
                 // Only Notable nodes can carry the mastery-notable flag, and only a literal JSON
                 // true sets it.
                 node.MasteryNotable = node.Size == NodeSize.Notable && TreeRemote.Get(nodeJson, "masteryNotable") is bool && (bool)TreeRemote.Get(nodeJson, "masteryNotable");
@@ -718,13 +718,13 @@ namespace PassiveTree
             Dictionary<string, object> curves = TreeRemote.Get(root, "linkCurve") as Dictionary<string, object>;
             if (curves != null)
             {
-                foreach (KeyValuePair<string, object> pair3 in curves)
+                foreach (KeyValuePair<string, object> pair in curves)
                 {
                     // Each curve needs at least two elements; non-numeric elements become 0
                     // through Double.
-                    List<object> curve = pair3.Value as List<object>;
+                    List<object> curve = pair.Value as List<object>;
                     if (curve != null && curve.Count >= 2)
-                        result.Curves[pair3.Key] = new Vector2((float)TreeRemote.Double(curve[0]), (float)TreeRemote.Double(curve[1]));
+                        result.Curves[pair.Key] = new Vector2((float)TreeRemote.Double(curve[0]), (float)TreeRemote.Double(curve[1]));
                 }
             }
             List<object> hidden = TreeRemote.Get(root, "hiddenLinks") as List<object>;
@@ -819,9 +819,9 @@ namespace PassiveTree
                 // A true "more" flag wins over the form text. Otherwise "flat", "inc" and "more"
                 // choose the form, and any other text gives the default Form.
                 Form form = more ? Form.More : (formName == "flat") ? Form.Flat : (formName == "inc") ? Form.Inc : (formName == "more") ? Form.More : default(Form);
-                if (!Attrs.ParseStat(statName, out Stat stat2))
+                if (!Attrs.ParseStat(statName, out Stat effectStat))
                     throw new ArgumentException("unknown effect: " + statName);
-                Mod effect = new Mod(stat2, (float)value, false)
+                Mod effect = new Mod(effectStat, (float)value, false)
                 {
                     Form = form
                 };
@@ -838,9 +838,9 @@ namespace PassiveTree
                 List<object> conds = TreeRemote.Get(rowJson, "conds") as List<object>;
                 if (conds != null)
                 {
-                    foreach (object raw2 in conds)
+                    foreach (object condEntry in conds)
                     {
-                        var condJson = raw2 as Dictionary<string, object>;
+                        var condJson = condEntry as Dictionary<string, object>;
                         if (condJson == null)
                             continue;
                         var name = TreeRemote.Str(condJson, "cond", 32);
@@ -853,8 +853,8 @@ namespace PassiveTree
                                 continue;
                             if (entryAfter.Length > 0 && gateBuild.gates.Exists((Gate x) => { return x.IsEvent && x.After.ToString() == entryAfter; }))
                                 continue;
-                            object not2 = TreeRemote.Get(condJson, "not");
-                            Include(name, entryAfter, (float)TreeRemote.Num(condJson, "threshold"), TreeRemote.Str(condJson, "over", 32), not2 is bool && (bool)not2, ref gateBuild);
+                            object entryNot = TreeRemote.Get(condJson, "not");
+                            Include(name, entryAfter, (float)TreeRemote.Num(condJson, "threshold"), TreeRemote.Str(condJson, "over", 32), entryNot is bool && (bool)entryNot, ref gateBuild);
                         }
                     }
                 }
@@ -883,9 +883,9 @@ namespace PassiveTree
                     OverOne(subject, ref gateBuild);
                 if (TreeRemote.Get(rowJson, "subjects") is List<object> list)
                 {
-                    foreach (object raw3 in list)
+                    foreach (object subjectEntry in list)
                     {
-                        if (raw3 is string s && s.Length > 0)
+                        if (subjectEntry is string s && s.Length > 0)
                             OverOne(s, ref gateBuild);
                     }
                 }
@@ -912,19 +912,19 @@ namespace PassiveTree
                         data.Skipped("per " + sourceName);
                         continue;
                     }
-                    Stat stat3;
+                    Stat sourceStat;
                     // The source is tried as a plain Stat first, then as "Increased" plus a Stat
                     // (Substring(9) removes that 9-letter prefix, so "IncreasedArmor" looks up
                     // "Armor"), then as an AffixSource name other than None, Stat and IncreasesOf.
-                    if (!char.IsDigit(sourceName[0]) && sourceName[0] != '-' && Attrs.ParseStat(sourceName, out stat3) && Enum.IsDefined(typeof(Stat), stat3))
+                    if (!char.IsDigit(sourceName[0]) && sourceName[0] != '-' && Attrs.ParseStat(sourceName, out sourceStat) && Enum.IsDefined(typeof(Stat), sourceStat))
                     {
                         effect.From = AffixSource.Stat;
-                        effect.Source = stat3;
+                        effect.Source = sourceStat;
                     }
-                    else if (sourceName.StartsWith("Increased", StringComparison.Ordinal) && Attrs.ParseStat(sourceName.Substring(9), out Stat stat4) && Enum.IsDefined(typeof(Stat), stat4))
+                    else if (sourceName.StartsWith("Increased", StringComparison.Ordinal) && Attrs.ParseStat(sourceName.Substring(9), out Stat increasedStat) && Enum.IsDefined(typeof(Stat), increasedStat))
                     {
                         effect.From = AffixSource.IncreasesOf;
-                        effect.Source = stat4;
+                        effect.Source = increasedStat;
                     }
                     else if (Enum.TryParse<AffixSource>(sourceName, out var source) && source != AffixSource.None && source != AffixSource.Stat && source != AffixSource.IncreasesOf)
                     {
@@ -961,11 +961,11 @@ namespace PassiveTree
             // ExtraArrows and +2 ExtraProjectiles give Count 3.
             for (int i = 0; i < into.Count; i++)
             {
-                Mod mod2 = into[i];
-                if (mod2.From != AffixSource.AdditionalProjectilesFromNode)
+                Mod mod = into[i];
+                if (mod.From != AffixSource.AdditionalProjectilesFromNode)
                     continue;
-                mod2.Count = extraCount;
-                into[i] = mod2;
+                mod.Count = extraCount;
+                into[i] = mod;
             }
             return result;
         }
