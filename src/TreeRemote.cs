@@ -1067,9 +1067,9 @@ namespace PassiveTree
         /// </summary>
         private static double Double(object v)
         {
-            if (v is double num)
-                return num;
-            return (v is bool flag && flag) ? 1.0 : 0.0;
+            if (v is double number)
+                return number;
+            return (v is bool truth && truth) ? 1.0 : 0.0;
         }
         /// <summary>
         /// Returns a number from a JSON field, or zero.
@@ -1606,10 +1606,10 @@ namespace PassiveTree
             next = 0.0;
             cachePath = Path.Combine(cacheDir, "treextr.pathofselnotix" + (WebConfig.Dev ? ".dev-tree.json" : ".tree.json"));
             pendingPath = Path.Combine(cacheDir, "treextr.pathofselnotix.tree-new.json");
-            Uri result;
+            Uri homeUri;
             // home is worked out even when auto-update is off, so the disk cache can still be
             // written and read back.
-            home = WebConfig.Url(Where, out result) ? result.AbsoluteUri : null;
+            home = WebConfig.Url(Where, out homeUri) ? homeUri.AbsoluteUri : null;
             if (!WebConfig.AutoUpdate)
             {
                 Plugin.Log?.LogInfo("[Tree] Auto-update off: the site is not polled; the tree is the applied one from disk or from the build.");
@@ -1620,23 +1620,23 @@ namespace PassiveTree
             // only if a file tree was in force.
             if (!TreeRemote.Wanted)
             {
-                bool flag = TreeRemote.current != null;
+                bool hadFileTree = TreeRemote.current != null;
                 TreeRemote.current = null;
-                if (flag)
+                if (hadFileTree)
                     Plugin.RebuildTree(true);
                 Plugin.Log?.LogInfo("[Tree] Disabled: the tree comes from the build.");
             }
             else if (!string.IsNullOrWhiteSpace(where))
             {
-                Uri result2;
-                if (!WebConfig.Url(where, out result2))
+                Uri sourceUri;
+                if (!WebConfig.Url(where, out sourceUri))
                 {
                     Plugin.Log?.LogWarning("[Tree] The address in the build is not valid; the tree comes from the build.");
                 }
                 else
                 {
-                    source = result2.AbsoluteUri;
-                    Plugin.Log?.LogInfo("[Tree] Checking the tree every " + WebConfig.TreeSeconds.ToString() + " s" + (WebConfig.Dev ? " (dev shelf)" : "") + ": " + result2.GetLeftPart(UriPartial.Path));
+                    source = sourceUri.AbsoluteUri;
+                    Plugin.Log?.LogInfo("[Tree] Checking the tree every " + WebConfig.TreeSeconds.ToString() + " s" + (WebConfig.Dev ? " (dev shelf)" : "") + ": " + sourceUri.GetLeftPart(UriPartial.Path));
                 }
             }
             else
@@ -1776,8 +1776,8 @@ namespace PassiveTree
         /// </summary>
         private static string Short(string message)
         {
-            int num = message.IndexOf('.');
-            return (num <= 0) ? message : message.Substring(0, num);
+            int dot = message.IndexOf('.');
+            return (dot <= 0) ? message : message.Substring(0, dot);
         }
         /// <summary>
         /// Queues a message result.
