@@ -19,8 +19,8 @@ public static class CrossbowRecoil
         return;
       // One push per projectile, but the first burst skips one because the vanilla attack already
       // pushes once; three projectiles give two extra pushes on the first burst, three later.
-      int num = Mathf.Max(1, __instance.m_projectiles) - (__instance.m_projectileBurstsFired == 0 ? 1 : 0);
-      for (int index = 0; index < num; ++index)
+      int pushes = Mathf.Max(1, __instance.m_projectiles) - (__instance.m_projectileBurstsFired == 0 ? 1 : 0);
+      for (int index = 0; index < pushes; ++index)
         ((Character) character).ApplyPushback(-((Component) character).transform.forward, __instance.m_recoilPushback);
     }
   }

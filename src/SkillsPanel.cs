@@ -28,39 +28,39 @@ public static class SkillsPanel
         if (!((UnityEngine.Object)element == (UnityEngine.Object)null) && element.activeSelf && (skillList[index]?.m_info == null || !SkillLimits.GrowsDespiteFreeze(skillList[index].m_info.m_skill)))
         {
           float level = skillList[index].m_level;
-          Transform child1 = Utils.FindChild(element.transform, "leveltext");
-          if ((UnityEngine.Object)child1 != (UnityEngine.Object)null)
+          Transform levelText = Utils.FindChild(element.transform, "leveltext");
+          if ((UnityEngine.Object)levelText != (UnityEngine.Object)null)
           {
-            TMP_Text component = ((Component)child1).GetComponent<TMP_Text>();
+            TMP_Text component = ((Component)levelText).GetComponent<TMP_Text>();
             if ((UnityEngine.Object)component != (UnityEngine.Object)null)
               component.text = "<color=#909090>" + ((int) level).ToString() + "</color>";
           }
-          Transform child2 = Utils.FindChild(element.transform, "bonustext");
-          if ((UnityEngine.Object)child2 != (UnityEngine.Object)null)
+          Transform bonusText = Utils.FindChild(element.transform, "bonustext");
+          if ((UnityEngine.Object)bonusText != (UnityEngine.Object)null)
           {
-            TMP_Text component = ((Component)child2).GetComponent<TMP_Text>();
-            float num = Effects.GearSkill(player, skillList[index].m_info.m_skill);
+            TMP_Text component = ((Component)bonusText).GetComponent<TMP_Text>();
+            float gearBonus = Effects.GearSkill(player, skillList[index].m_info.m_skill);
             if ((UnityEngine.Object)component != (UnityEngine.Object)null)
             {
-              ((Component) child2).gameObject.SetActive(true);
+              ((Component) bonusText).gameObject.SetActive(true);
               // The gear bonus is floored, so 2.7 shows as "+2" and -0.5 shows as "-1"; exactly
               // zero shows the no-effect text.
-              component.text = num != 0.0 ? "<color=#7ab0d4>" + ((double) num > 0.0 ? "+" : "") + Mathf.Floor(num).ToString() + "</color> <color=#b0b0b0>" + L.Id("ui.conveniences.from-gear", "from gear") + "</color>" : "<color=#b0b0b0>" + L.Id("ui.conveniences.no-effect", "no effect") + "</color>";
+              component.text = gearBonus != 0.0 ? "<color=#7ab0d4>" + ((double) gearBonus > 0.0 ? "+" : "") + Mathf.Floor(gearBonus).ToString() + "</color> <color=#b0b0b0>" + L.Id("ui.conveniences.from-gear", "from gear") + "</color>" : "<color=#b0b0b0>" + L.Id("ui.conveniences.no-effect", "no effect") + "</color>";
             }
             else
-              ((Component) child2).gameObject.SetActive(false);
+              ((Component) bonusText).gameObject.SetActive(false);
           }
-          Transform child3 = Utils.FindChild(element.transform, "levelbar");
-          if ((UnityEngine.Object)child3 != (UnityEngine.Object)null)
+          Transform levelBar = Utils.FindChild(element.transform, "levelbar");
+          if ((UnityEngine.Object)levelBar != (UnityEngine.Object)null)
           {
-            GuiBar component = ((Component)child3).GetComponent<GuiBar>();
+            GuiBar component = ((Component)levelBar).GetComponent<GuiBar>();
             if ((UnityEngine.Object)component != (UnityEngine.Object)null)
               component.SetValue(level / 100f);
           }
-          Transform child4 = Utils.FindChild(element.transform, "currentlevel");
-          if ((UnityEngine.Object)child4 != (UnityEngine.Object)null)
+          Transform currentLevel = Utils.FindChild(element.transform, "currentlevel");
+          if ((UnityEngine.Object)currentLevel != (UnityEngine.Object)null)
           {
-            GuiBar component = ((Component)child4).GetComponent<GuiBar>();
+            GuiBar component = ((Component)currentLevel).GetComponent<GuiBar>();
             if ((UnityEngine.Object)component != (UnityEngine.Object)null)
               component.SetValue(0.0f);
           }
