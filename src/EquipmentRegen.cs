@@ -22,24 +22,22 @@ public static class EquipmentRegen
 
     private static float Local(StatSet s, ItemDrop.ItemData item)
     {
-      float? nullable1;
+      float? modifier;
       if (item == null)
       {
-        nullable1 = new float?();
+        modifier = new float?();
       }
       else
       {
         ItemDrop.ItemData.SharedData shared = item.m_shared;
-        nullable1 = shared != null ? new float?(shared.m_eitrRegenModifier) : new float?();
+        modifier = shared != null ? new float?(shared.m_eitrRegenModifier) : new float?();
       }
-      float? nullable2 = nullable1;
-      float num = 0.0f;
       // Missing items, missing shared data and zero or negative modifiers add nothing.
-      if ((double) nullable2.GetValueOrDefault() <= (double) num)
+      if ((double) modifier.GetValueOrDefault() <= 0.0)
         return 0.0f;
       Subjects subjects = EquipmentDefences.ChipsOf(EquipmentDefences.SlotOf(item));
       // Example: a piece with 0.2 regen and a 50% total from its chips adds 0.1.
-      return subjects.Empty ? 0.0f : nullable2.GetValueOrDefault() * s.Get(Stat.EitrRegenPct, subjects.Slotted());
+      return subjects.Empty ? 0.0f : modifier.GetValueOrDefault() * s.Get(Stat.EitrRegenPct, subjects.Slotted());
     }
   }
 }
