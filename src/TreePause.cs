@@ -198,10 +198,10 @@ namespace PassiveTree
         {
             // With the setting off, the pause is always released. Game.Pause and Game.Unpause run
             // only when the state changes.
-            bool flag = want && On;
-            if (flag != paused)
+            bool pause = want && On;
+            if (pause != paused)
             {
-                paused = flag;
+                paused = pause;
                 if (paused)
                 {
                     Game.Pause();
