@@ -427,9 +427,9 @@ public static class UniqueBelts
                     }
                     if (list != null)
                     {
-                        foreach (RarityMods.Mod item2 in list)
+                        foreach (RarityMods.Mod mod in list)
                         {
-                            UniqueBelts.helUntil.Remove(item2);
+                            UniqueBelts.helUntil.Remove(mod);
                         }
                         Progress.Current?.RecomputeStats();
                         Effects.Refresh(__instance);
