@@ -753,8 +753,7 @@ public static class UniqueOps
             {
                 continue;
             }
-            Gate[] gates = rule.Gates;
-            foreach (Gate gate in gates)
+            foreach (Gate gate in rule.Gates)
             {
                 if (gate.IsEvent && gate.After == t)
                 {
