@@ -1805,7 +1805,7 @@ namespace PassiveTree
                 int count;
                 while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    if ((long)destination.Length + (long)count > limit)
+                    if (destination.Length + (long)count > limit)
                         throw new InvalidDataException("file too large");
                     destination.Write(buffer, 0, count);
                 }
