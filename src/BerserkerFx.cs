@@ -111,7 +111,7 @@ public static class BerserkerFx
         // 1 m (squared distance under 1). A local play and its echo from another player inside the
         // window collapse to one.
         if (Time.time - lastAt[ci] < Mathf.Max(0.08f, Tunables.Of("fx.repeat"))
-            && ((Vector3)lastPos[ci] - at).sqrMagnitude < 1f) return;
+            && (lastPos[ci] - at).sqrMagnitude < 1f) return;
         // Recorded only once a cue passes both gates, so a dropped repeat does not extend the
         // window.
         lastAt[ci] = Time.time; lastPos[ci] = at;

@@ -56,8 +56,8 @@ namespace PassiveTree
             if (hit == null) return false;
             // Checks both the hit's own tags and the context that Tick pushes, so a hit raised
             // while a reflected strike is being delivered also counts as reflected.
-            return (((HitTag)CriticalHits.TagsOf(hit)) & HitTag.Reflected) != 0
-                || (((HitTag)HitContext.Current) & HitTag.Reflected) != 0;
+            return (CriticalHits.TagsOf(hit) & HitTag.Reflected) != 0
+                || (HitContext.Current & HitTag.Reflected) != 0;
         }
 
         internal static readonly Tunables.Knob[] Knobs = new[] {

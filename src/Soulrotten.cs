@@ -615,7 +615,7 @@ namespace PassiveTree
             {
                 // Recentre and scale uniformly to the lantern's size.
                 float span = Mathf.Max(0.01f, Mathf.Max(full.size.y, Mathf.Max(full.size.x, full.size.z)));
-                foreach (Transform t in (Transform)body.transform)
+                foreach (Transform t in body.transform)
                     t.localPosition -= full.center;
                 body.transform.localScale = Vector3.one * Mathf.Clamp(0.38f / span, 0.05f, 3f);
             }
