@@ -30,6 +30,11 @@ namespace PassiveTree
             // result is printed in the final line.
             ErrStart();
             var bad = 0;
+            void Check(bool ok, string what)
+            {
+                if (!ok) bad++;
+                Line("  " + what + (ok ? "" : "  ! FAIL"));
+            }
             PassiveTree.Gems.GemGrants.RowsAlone = true;
             // The gate of the forge-master class is looked up once and kept, so the same gate can
             // be put back to its earlier state near the end.
