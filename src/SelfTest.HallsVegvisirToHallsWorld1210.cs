@@ -244,12 +244,6 @@ namespace PassiveTree
                     mm.RemovePin(pk);
                     mm.RemovePin(pw);
                 }
-                else
-                {
-                    // The finally block still runs on this exit, so a player left in the halls'
-                    // space is sent back.
-                    yield break;
-                }
             }
             finally
             {
