@@ -199,7 +199,7 @@ public static class Combat
         public static float Amount(StatSet s)
         {
             if (s == null) return 0f;
-            float flat = Mathf.Max(0f, s.Flat(Stat.Thorns));
+            float flat = Mathf.Max(0f, s.Total(Stat.Thorns) * s.MulOf(Stat.Thorns));
             if (flat > 0f) return flat;
             // «base» добавляется только к increased — без flat inc даёт 0
             return s.Alt(Stat.Thorns, Form.Inc) > 0f ? Mathf.Max(0f, Tunables.Of("thorns.increased.base")) : 0f;

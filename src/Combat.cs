@@ -846,8 +846,9 @@ namespace PassiveTree
             public static float Amount(StatSet s)
             {
                 if(s==null) return 0f;
-                float flat=Mathf.Max(0f,s.Flat(Stat.Thorns));
-                // A flat thorns value wins over everything else.
+                float flat=Mathf.Max(0f,s.Total(Stat.Thorns)*s.MulOf(Stat.Thorns));
+                // A flat thorns value wins over everything else. It is read without the thorns
+                // increases, which Fill applies to the hit.
                 if(flat>0f) return flat;
                 // "Increases" with no base: still worth a little back.
                 if(s.Alt(Stat.Thorns,Form.Inc)>0f) return Mathf.Max(0f,Tunables.Of("thorns.increased.base"));
