@@ -327,9 +327,9 @@ namespace PassiveTree
                         float grow = Mathf.Clamp01(Age / GrowFor);   // spreads, rather than appearing
                         if (Going) grow = 1f - Mathf.Clamp01((now - GoneAt) / FadeFor);   // and sinks away
                         float s = Mathf.Lerp(0.15f, 1f, Mathf.SmoothStep(0f, 1f, grow));
-                        // The transform is written only when the scale actually changes, which
-                        // skips work once a patch has settled at full size.
-                        if (Mathf.Abs(root.transform.localScale.x - s) > 0.001f)
+                        // The transform is written only when the scale actually changes or the
+                        // rim is due to switch, which skips work once a patch has settled at full size.
+                        if (Mathf.Abs(root.transform.localScale.x - s) > 0.001f || rim != null && rim.enabled != (grow >= 1f && !Going))
                         {
                             // Height stays at 1 while the patch grows, so it spreads without
                             // thickening. While it fades, the height shrinks with the width, down
