@@ -96,6 +96,7 @@ internal static class TalmeVik
         try { GuardOwns(); } catch (Exception e) { Log("rows owner: " + e.Message); }
         try { GuardMainRows(); } catch (Exception e) { Log("backpack height: " + e.Message); }
         try { GuardImplicits(); } catch (Exception e) { Log("implicits: " + e.Message); }
+        try { BridgeCells(); } catch (Exception e) { Log("cell bridge: " + e.Message); }
     }
 
     // A cell is locked when the player's custom data lists it.
@@ -242,7 +243,6 @@ internal static class TalmeVik
         // Each step is guarded on its own, so a missing slot API does not stop the settings.
         try { AddSettings(); } catch (Exception e) { Log("settings: " + e.Message); }
         try { AddSlots(); } catch (Exception e) { Log("slots: " + e.Message); }
-        try { BridgeCells(); } catch (Exception e) { Log("cell bridge: " + e.Message); }
     }
 
     // Each HUD piece with a rect is registered once per rect and claimed
