@@ -1,6 +1,9 @@
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using PassiveTree.Encounters.Halls;
+using PassiveTree.Loot;
 using UnityEngine;
 using Xunit;
 
@@ -37,6 +40,37 @@ namespace PassiveTree.Tests
                 Assert.Equal(want, SeneaLUI.Mods.PovGear.Cell(inv, (int)slot));
             }
             finally { Chainloader.PluginInfos.Remove("talmeVik.valheim.ui"); }
+        }
+
+        // src/Encounters/Halls/HallsRun.RoomProgress.cs: a member in the minority who walks through a door takes the majority's deal.
+        [Fact]
+        public void AMinorityVoterAtTheDoorTakesTheMajoritysDeal()
+        {
+            Game.Start();
+            var go = new GameObject("PoV_HallsRun");
+            var z = go.AddComponent<ZNetView>().GetZDO();
+            var run = go.AddComponent<HallsRun>();
+            try
+            {
+                var route = new Route { Length = 1, Floors = 1 };
+                route.Nodes.Add(new Route.Node { Id = 0, Layer = 1, Trial = Trial.Watch });
+                route.Nodes.Add(new Route.Node { Id = 1, Layer = 2, Trial = Trial.Boss });
+                route.Start.Add(0);
+                route.Nodes[0].Next.Add(1);
+                var offers = new[] { new Deal { Bonus = (Bonus)0, Hazard = (Hazard)0 }, new Deal { Bonus = (Bonus)1, Hazard = (Hazard)1 } };
+                z.Set("h.route", route.Encode());
+                z.Set("h.status", HallsRun.Active);
+                z.Set("h.node", 0);
+                z.Set("h.phase", HallsRun.PCleared);
+                z.Set("h.init", 11L);
+                z.Set("h.party", "11,12,13");
+                z.Set("h.offers", Deal.Join(offers));
+                z.Set("h.votes", "11:0:-1;12:1:-1;13:1:-1");
+                var args = new object[] { 0, 11L, null };
+                Assert.True((bool)typeof(HallsRun).GetMethod("GoThrough", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(run, args));
+                Assert.Equal(offers[1].Encode(), Assert.Single(run.Deals).Encode());
+            }
+            finally { Object.Destroy(go); Game.Frame(); }
         }
     }
 }

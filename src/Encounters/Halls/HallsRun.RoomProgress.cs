@@ -39,9 +39,7 @@ namespace PassiveTree.Encounters.Halls
                                                 && living.Contains(kv.Key)).Select(kv => kv.Value.Item1).ToList();
                 if (choices.Count == 0) { payload = "oath-first"; return false; }
                 int pick;
-                pick = votes.TryGetValue(pid, out var mine) && mine.Item1 >= 0 && mine.Item1 < Offered.Count
-                    ? mine.Item1
-                    : Winner(choices,
+                pick = Winner(choices,
                              votes.TryGetValue(Initiator, out var boss) ? boss.Item1 : -1);
                 if (pick < 0) { payload = "oath-first"; return false; }
                 var dealt = Deals; dealt.Add(Offered[pick]);
