@@ -578,7 +578,7 @@ namespace PassiveTree
                         Dungeons.WalkReach = keptReach;
                         Dungeons.TestForgetWalked();
                     }
-                    if (!keyHeld) WorldKeys.Remove(cryptKey);
+                    if (keyHeld) WorldKeys.Set(cryptKey); else WorldKeys.Remove(cryptKey);
                 }
             }
 

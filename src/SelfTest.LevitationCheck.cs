@@ -350,7 +350,7 @@ namespace PassiveTree
                     }
 
                     // The dungeon's world key is taken off for the census, and at the end it is
-                    // removed again if it was absent before.
+                    // put back if it was there before, or removed again if it was absent.
                     bool hadKey = WorldKeys.Has(dungeonKey);
                     if (hadKey) WorldKeys.Remove(dungeonKey);
                     Teleport exit = Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None)
@@ -425,7 +425,7 @@ namespace PassiveTree
                     {
                         Dungeons.WalkReach = oldReach;
                     }
-                    if (!hadKey) WorldKeys.Remove(dungeonKey);
+                    if (hadKey) WorldKeys.Set(dungeonKey); else WorldKeys.Remove(dungeonKey);
                 }
             }
 
