@@ -349,8 +349,12 @@ namespace PassiveTree
                     }
                     Ballista.TestNoDrain = wasNoDrain;
                     // When the key was absent at the start, it is removed once more after the
-                    // checks.
-                    if (!hadLock)
+                    // checks; when it was there, it is set again.
+                    if (hadLock)
+                    {
+                        WorldKeys.Set(lockKey);
+                    }
+                    else
                     {
                         WorldKeys.Remove(lockKey);
                     }

@@ -366,9 +366,12 @@ public static partial class SelfTest
         {
             Ballista.TestNoDrain = xew;
             // Removing the key when it did not exist before the test clears any key the test
-            // itself set. A key that already existed was removed earlier and is not removed again
-            // here.
-            if (!xev)
+            // itself set. A key that already existed was removed earlier and is set again here.
+            if (xev)
+            {
+                WorldKeys.Set(xet);
+            }
+            else
             {
                 WorldKeys.Remove(xet);
             }
