@@ -163,20 +163,20 @@ namespace PassiveTree {
       var nm0 = inq(i1);
       inr(i1, ItemCorruption.Outcome.Nothing);
       // Nothing still marks the item corrupted but must leave its affix text identical.
-      ino(ItemCorruption.Is(i1) && inq(i1) == nm0,
+      bad += Ok(ItemCorruption.Is(i1) && inq(i1) == nm0,
         $"nothing: corrupted {ItemCorruption.Is(i1)}, affixes " +
         $"unchanged {inq(i1) == nm0}");
       var i2 = inp("SwordIron");
       var nm1 = inq(i2);
       inr(i2, ItemCorruption.Outcome.Reshape);
-      ino(ItemCorruption.Is(i2) && inq(i2) != nm1,
+      bad += Ok(ItemCorruption.Is(i2) && inq(i2) != nm1,
         "properties change: " + nm1 + "  ->  " + inq(i2));
       var i3 = inp("SwordIron");
       var nm2 = inq(i3);
       // Tiers is only checked for the corrupted mark; the change itself is reported through
       // LastDetail for reading.
       inr(i3, ItemCorruption.Outcome.Tiers);
-      ino(ItemCorruption.Is(i3),
+      bad += Ok(ItemCorruption.Is(i3),
         "tiers " + ItemCorruption.LastDetail + ": " + nm2 +
         "  ->  " + inq(i3));
 
@@ -192,7 +192,7 @@ namespace PassiveTree {
           ItemCorruption.Imp.Quality);
         // Quality must rise by exactly one and raise total damage above the value read before
         // corruption.
-        ino(PassiveTree.Loot.ItemQuality.Bonus(i4) == q0 + 1
+        bad += Ok(PassiveTree.Loot.ItemQuality.Bonus(i4) == q0 + 1
           && i4.GetDamage().GetTotalDamage() > d0,
           $"implicit quality: bonus {q0} -> " +
           $"{PassiveTree.Loot.ItemQuality.Bonus(i4)}, damage " +
@@ -205,7 +205,7 @@ namespace PassiveTree {
         inr(i5, ItemCorruption.Outcome.Implicit,
           ItemCorruption.Imp.Socket);
         // One socket is added and the cap becomes 4.
-        ino(PassiveTree.Loot.ItemSockets.Count(i5) == s0 + 1
+        bad += Ok(PassiveTree.Loot.ItemSockets.Count(i5) == s0 + 1
           && PassiveTree.Loot.ItemSockets.MaxOf(i5) == 4,
           $"implicit socket: sockets {s0} -> " +
           $"{PassiveTree.Loot.ItemSockets.Count(i5)}, max " +
@@ -214,7 +214,7 @@ namespace PassiveTree {
 
         // Past the cap nothing goes in.
         while (PassiveTree.Loot.ItemSockets.Add(i5, 'r')) ;
-        ino(PassiveTree.Loot.ItemSockets.Count(i5) == 4,
+        bad += Ok(PassiveTree.Loot.ItemSockets.Count(i5) == 4,
           $"implicit socket: room for " +
           $"{PassiveTree.Loot.ItemSockets.Count(i5)} sockets " +
           "(expected 4)");
@@ -224,7 +224,7 @@ namespace PassiveTree {
         var nm3 = inq(i6);
         inr(i6, ItemCorruption.Outcome.Implicit,
           ItemCorruption.Imp.Affixes);
-        ino(inq(i6) != nm3, "implicit affixes +25%: " + nm3 +
+        bad += Ok(inq(i6) != nm3, "implicit affixes +25%: " + nm3 +
           "  ->  " + inq(i6));
         implicits.Add(i6);
       }
@@ -233,7 +233,7 @@ namespace PassiveTree {
         inr(i7, ItemCorruption.Outcome.Implicit,
           ItemCorruption.Imp.Sigils);
         // The sigil implicit sets a 1.25 multiplier, checked to 0.001.
-        ino(Mathf.Abs(ItemCorruption.SigilMult(i7) - 1.25f) < 0.001f,
+        bad += Ok(Mathf.Abs(ItemCorruption.SigilMult(i7) - 1.25f) < 0.001f,
           $"implicit sigils: multiplier {ItemCorruption.SigilMult(i7):0.##}");
         implicits.Add(i7);
       }
@@ -250,7 +250,7 @@ namespace PassiveTree {
         var replaced = ItemCorruption.Overwrites(b);
         // Passes only if Overwrites reports a replacement and both the base's shown rows and
         // stored mods are empty afterwards.
-        ino(replaced && Implicits.Rows(b).Count == 0
+        bad += Ok(replaced && Implicits.Rows(b).Count == 0
           && Implicits.StoredMods(b).Count == 0,
           $"belt: a corrupted implicit replaces the base's own whole " +
           $"(owner 08.12): base implicits {before} -> " +
@@ -323,7 +323,7 @@ namespace PassiveTree {
       yield return Shot("corrupt-crack", ArenaBumpsMax);
       yield return Shot("corrupt-burst", 0.45f);
       yield return W(0.6f);
-      ino(gone && PassiveTree.UI.CorruptionFx.Bursts > bu
+      bad += Ok(gone && PassiveTree.UI.CorruptionFx.Bursts > bu
         && !ItemCorruption.Is(sg),
         $"destroy: removed {gone}, burst played " +
         $"{PassiveTree.UI.CorruptionFx.Bursts > bu}");
@@ -350,7 +350,7 @@ namespace PassiveTree {
         && ItemCorruption.Is(i));
       // Passes only with at least one gear drop and every gear drop corrupted; items without a
       // GearEnvelope are not counted.
-      ino(gear > 0 && cgear == gear,
+      bad += Ok(gear > 0 && cgear == gear,
         $"mist kill x40 quantity: {spawned.Count} rewards, gear " +
         $"{gear}, corrupted gear {cgear} (expected all gear " +
         "corrupted)");
