@@ -117,7 +117,7 @@ namespace PassiveTree
             s.Verify(CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "sword"), "the English name");
             s.Verify(CraftCategories.TestMatch("Ёлочная épée", null, "елочн") && CraftCategories.TestMatch("Ёлочная épée", null, "EPEE"), "yo = ye, accents dropped");
             s.Verify(!CraftCategories.TestMatch("Бронзовый меч", "Bronze sword", "bronze axe"), "every word has to match");
-            yield return TypeSearch("");
+            yield return TypeSearch("zqzqzq");
 
             s.Verify(CraftCategories.TestResultCells == 0 && CraftCategories.TestNothing, $"no results: cells {CraftCategories.TestResultCells}, message '{CraftCategories.TestNothingText}'");
             yield return ShotOf(AgNone);
