@@ -432,8 +432,8 @@ public static partial class SelfTest
 				Log(svDone, "t1521 every creature dead: cleared " + svDone + " (living " + Dungeons.LastLiving
 					+ ", unsprung " + Dungeons.LastUnsprung + "; expected True)");
 				// If the key was unset before the test, it is removed again. If it was set before,
-				// the key this test produced is left in place.
-				if (!svCleared) WorldKeys.Remove(cleared);
+				// it is set again.
+				if (svCleared) WorldKeys.Set(cleared); else WorldKeys.Remove(cleared);
 				p.SetGodMode(false);
 				yield return Arrive(start + Vector3.up * 1f, Quaternion.identity, true);
 			}

@@ -472,8 +472,12 @@ namespace PassiveTree
                     Line($"  t1521 at the end: in the dungeon {Dungeons.Inside(q.p.transform.position)}, zone loaded {ZoneSystem.instance.IsZoneLoaded(ZoneSystem.GetZone(q.p.transform.position))}, area ready {ZNetScene.instance.IsAreaReady(q.p.transform.position)}, teleporting {q.p.IsTeleporting()}");
                     q.qwl(allDead, $"t1521 every creature dead: cleared {allDead} (living {Dungeons.LastLiving}, unsprung {Dungeons.LastUnsprung}; expected True)");
                     // If the key did not exist before, it is removed again so the world is left as
-                    // it was found. A key that existed before stays set.
-                    if (!hadKey)
+                    // it was found. A key that existed before is set again.
+                    if (hadKey)
+                    {
+                        WorldKeys.Set(key);
+                    }
+                    else
                     {
                         WorldKeys.Remove(key);
                     }
