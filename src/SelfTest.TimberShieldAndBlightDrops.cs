@@ -16,7 +16,7 @@ public static partial class SelfTest
     // and one final pass line.
     static IEnumerator TimberShieldTest(Player p)
     {
-        ErrStart();int bad=0;Clear(p);Rows(new Mod[0]);SE_Shield sh=StarterStaves.VanillaShield(null);
+        ErrStart();bad=0;Clear(p);Rows(new Mod[0]);SE_Shield sh=StarterStaves.VanillaShield(null);
         if(sh)
         {
             AppliedWard.Grant(p,sh,100,5);yield return W(1);
@@ -170,7 +170,7 @@ public static partial class SelfTest
     // no-vanilla-drop rule does not block them outside mist.
     static IEnumerator BlightDropsTest(Player p)
     {
-        ErrStart();int bad=0;Clear(p);Rows(new Mod[0]); // t1731-selftest-clear
+        ErrStart();bad=0;Clear(p);Rows(new Mod[0]); // t1731-selftest-clear
         yield return ToArena(p);
         // The old flag is restored in the finally block, so the player's setting survives a
         // failing roll.
