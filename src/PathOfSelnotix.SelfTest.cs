@@ -245,6 +245,7 @@ public static partial class SelfTest
         yield return Safe("evasion after the scalers and the walls", C1027EvadeOrder(p));
         Clear(p);
         Rows(Array.Empty<Mod>());
+        p.SetGodMode(false);
         Line("  t1027combat: " + (c1027Bad == 0 ? "OK" : c1027Bad + " FAIL(s)") + "; errors: " + ErrStop());
     }
 

@@ -188,7 +188,7 @@ namespace PassiveTree
             }
 
             Character mine = RcSpawn("Greydwarf", p.transform.position + front * 3f, -front);
-            if (mine == null) { C1027(false, "no greydwarf"); Rows(); yield break; }
+            if (mine == null) { C1027(false, "no greydwarf"); Rows(); p.SetGodMode(false); yield break; }
             Calm(new List<Character> { mine });
             C1027NoAi(mine);
             yield return W(0.3f);
@@ -239,6 +239,7 @@ namespace PassiveTree
                 c1027WallMark = 0f;
                 if (mine != null) ZNetScene.instance.Destroy(mine.gameObject);
                 Rows();
+                p.SetGodMode(false);
             }
         }
 

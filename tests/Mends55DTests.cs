@@ -13,4 +13,16 @@ public class Mends55DTests
         Assert.DoesNotContain("admincraft1024: OK", report);
         Assert.Contains("admincraft1024: ", report);
     }
+
+    // src/PathOfSelnotix.SelfTest.cs: the combat step, whose last case is the evasion order, ends with god mode off.
+    [Fact]
+    public void CombatStepWithTheEvasionOrderCaseEndsGodMode()
+    {
+        Game.Start();
+        Player.m_localPlayer.SetGodMode(false);
+        var report = SelfTestChecksTests.Run("newtry:combat1027");
+        Assert.Contains("== evasion after the scalers and the walls", report);
+        Assert.Contains("t1027combat: ", report);
+        Assert.False(SelfTestChecksTests.GodMode(), "god mode stayed on after combat1027");
+    }
 }
