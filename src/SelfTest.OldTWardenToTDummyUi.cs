@@ -223,6 +223,7 @@ namespace PassiveTree
             }
             IEnumerator LanternRow(string label, float expect)
             {
+                Rows(expect > 0f ? new[] { new Mod(Stat.TorchLightPct, expect, false) } : new Mod[0]);
                 yield return W(0.5f);
                 float got = LanternBonus(p);
                 // The bonus is compared within 0.01, so 0.5 means +50% light.
@@ -354,7 +355,7 @@ namespace PassiveTree
             Clear(p);
             yield return W(0.3f);
 
-            // 1424: equipping a lantern turns its node on, and the node is off again afterwards.
+            // 1424: with a lantern in hand, its node is read off, turned on (+50% light) and off again.
             var lan = Give(p, "Lantern");
             if (lan == null) Line("  t1424: SKIP, no Lantern");
             else
