@@ -307,8 +307,10 @@ namespace PassiveTree
             string[] Chosen() => ClassTrees.Choices(p, ct).ToArray();
             // the player's saved path and class state - a shown code must not change it
             string AltarState() => string.Join(";", p.m_customData.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value));
-            // Asked against the berserker tree with the player's state at the moment of the call.
-            bool CanTake(ClassTrees.ClassNode n) => ClassTrees.Check(p, cb, n) == ClassTrees.Can.Yes;
+            // Asked against the berserker tree's own rules with the player's state at the moment of
+            // the call: not a start, and next to one or to a kept node. The class's access plays no
+            // part, since the class is closed here.
+            bool CanTake(ClassTrees.ClassNode n) => !n.Start && ClassTrees.Connected(cb, n, ClassTrees.Choices(p, cb));
             int RoadLength(ClassTrees.ClassNode n)
             {
                 List<ClassTrees.ClassNode> road = ct.PathTo(n.Local);

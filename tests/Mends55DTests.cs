@@ -25,4 +25,14 @@ public class Mends55DTests
         Assert.Contains("t1027combat: ", report);
         Assert.False(SelfTestChecksTests.GodMode(), "god mode stayed on after combat1027");
     }
+
+    // src/SelfTest.BuildClasses1107.cs: the closed-class section finds its berserker node instead of throwing, so the step reports.
+    [Fact]
+    public void BuildClassesFindsANodeOfTheClosedClassAndReports()
+    {
+        var report = SelfTestChecksTests.Run("newtry:buildclasses1107");
+        Assert.Contains("a code with a closed class reads", report);
+        Assert.Contains("buildclasses: ", report);
+        Assert.Contains("errors: ", report);
+    }
 }
