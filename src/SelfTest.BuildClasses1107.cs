@@ -300,7 +300,7 @@ namespace PassiveTree
                 return road != null ? road.Count - 1 : -1;
             }
             bool IsStart(string k) => ct.Nodes.Any(n => n.Local == k && n.Start);
-            // Looks up the class node by its local key and asks whether its id is among the
+            // Looks up the class node by its local key and asks whether that key is among the
             // current choices; Chosen is recomputed on each call, so it reflects the state at that
             // moment.
             bool IsChosen(string k) => ct.Nodes.Any(n => n.Local == k && Chosen().Contains(n.Local));
