@@ -1,6 +1,9 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using PassiveTree.Encounters.Halls;
 using PassiveTree.Loot;
 using PassiveTree.UI;
 using TMPro;
@@ -8,6 +11,7 @@ using UnityEngine.EventSystems;
 using UnityEngine;
 using Xunit;
 using Api = Selnotix.Api;
+using Ground = PassiveTree.RarityMods4.Fresh.Ground;
 
 namespace PassiveTree.Tests;
 
@@ -346,5 +350,77 @@ public class MendedFaultsTests
             Assert.NotEqual("", tail);
             Assert.EndsWith(tail, StatText.DescribeMod(m));
         }
+    }
+
+    // src/Combat.cs: a blocked hit's thorns answer takes the increased thorns once, not twice.
+    [Fact]
+    public void ABlockedHitsThornsTakeTheIncreaseOnce()
+    {
+        Game.Start();
+        var stats = new StatSet();
+        stats.AddAll(new[] { new Mod(Stat.Thorns, 10f) { Form = Form.Flat }, new Mod(Stat.Thorns, 0.5f) { Form = Form.Inc } });
+        var hit = new HitData();
+        Combat.Thorns.Fill(hit, Combat.Thorns.WindowBase(stats, false), stats);
+        Assert.Equal(15f, hit.m_damage.GetTotalDamage(), 2);
+    }
+
+    // src/RarityMods4.FreshGround.cs: an ice sheet grown at 144 frames a second shows its frost rim once at full size.
+    [Fact]
+    public void AnIceSheetGrownOverShortFramesShowsItsRim()
+    {
+        Game.Start();
+        Assert.True(CreatureRarity.Working);
+        // The game's line material is not among the stand-in's prefabs, so the sheet gets one to draw its rim with.
+        var soft = typeof(BondFx).GetField("soft", BindingFlags.Static | BindingFlags.NonPublic);
+        soft.SetValue(null, new Material((Shader)null));
+        var patches = (IList)typeof(Ground).GetField("Patches", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        typeof(Ground).GetMethod("OnLay", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[]
+            { Ground.Ice, 4242, Player.m_localPlayer.transform.position + Vector3.forward * 6f, 3f, 30f, 0f, new ZDOID(77, 1), 0f });
+        var sheet = (Ground.Patch)patches[patches.Count - 1];
+        try
+        {
+            for (int i = 0; i < 144; i++) Game.Capture(() => Stub.Frame(1f / 144f));
+            var rim = (LineRenderer)typeof(Ground.Patch).GetField("rim", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sheet);
+            Assert.NotNull(rim);
+            Assert.True(rim.enabled);
+        }
+        finally
+        {
+            typeof(Ground.Patch).GetMethod("Forget", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(sheet, null);
+            patches.Remove(sheet);
+            soft.SetValue(null, null);
+            Game.Frame();
+        }
+    }
+
+    // src/Encounters/Halls/HallsRun.RoomProgress.cs: a member in the minority who walks through a door takes the majority's deal.
+    [Fact]
+    public void AMinorityVoterAtTheDoorTakesTheMajoritysDeal()
+    {
+        Game.Start();
+        var go = new GameObject("PoV_HallsRun");
+        var z = go.AddComponent<ZNetView>().GetZDO();
+        var run = go.AddComponent<HallsRun>();
+        try
+        {
+            var route = new Route { Length = 1, Floors = 1 };
+            route.Nodes.Add(new Route.Node { Id = 0, Layer = 1, Trial = Trial.Watch });
+            route.Nodes.Add(new Route.Node { Id = 1, Layer = 2, Trial = Trial.Boss });
+            route.Start.Add(0);
+            route.Nodes[0].Next.Add(1);
+            var offers = new[] { new Deal { Bonus = (Bonus)0, Hazard = (Hazard)0 }, new Deal { Bonus = (Bonus)1, Hazard = (Hazard)1 } };
+            z.Set("h.route", route.Encode());
+            z.Set("h.status", HallsRun.Active);
+            z.Set("h.node", 0);
+            z.Set("h.phase", HallsRun.PCleared);
+            z.Set("h.init", 11L);
+            z.Set("h.party", "11,12,13");
+            z.Set("h.offers", Deal.Join(offers));
+            z.Set("h.votes", "11:0:-1;12:1:-1;13:1:-1");
+            var args = new object[] { 0, 11L, null };
+            Assert.True((bool)typeof(HallsRun).GetMethod("GoThrough", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(run, args));
+            Assert.Equal(offers[1].Encode(), Assert.Single(run.Deals).Encode());
+        }
+        finally { Object.Destroy(go); Game.Frame(); }
     }
 }
