@@ -29,12 +29,7 @@ namespace PassiveTree
             // Starts error capture here; ErrStop at the very end returns what was caught, and that
             // result is printed in the final line.
             ErrStart();
-            var bad = 0;
-            void Check(bool ok, string what)
-            {
-                if (!ok) bad++;
-                Line("  " + what + (ok ? "" : "  ! FAIL"));
-            }
+            bad = 0;
             PassiveTree.Gems.GemGrants.RowsAlone = true;
             // The gate of the forge-master class is looked up once and kept, so the same gate can
             // be put back to its earlier state near the end.

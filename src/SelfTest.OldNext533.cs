@@ -10,7 +10,7 @@ namespace PassiveTree {
 public static partial class SelfTest {
  public static IEnumerator roundt18(Player p) {
   ErrStart();int bad=0;
-  void pnr(bool ok,string what){if(ok)return;bad++;Line("    FAIL "+what);}
+  void pnr(bool ok,string what)=>bad+=Ok(ok,what);
   Clear(p);Rows(new Mod[0]);
   p.SetGodMode(true);
   yield return ToArena(p);
