@@ -159,7 +159,7 @@ namespace PassiveTree
           if (attempt == 0) { radius0 = burst1; continue; }
           // With Wide Echo beside it the area grows once, not twice.
           float baseShot = radius0 / 1.15f;
-          float gain = burst1 / radius0 - 1f;
+          float gain = wide0 != null ? wide0.Mods.AreaInc : 0f;
           Ac(burst1 > radius0 + 0.01f && Mathf.Abs(burst1 - baseShot * 1.15f * (1f + gain)) < 0.05f,
             $"the area is not counted twice: base {baseShot:0.##} m; now {radius0:0.##} -> {burst1:0.##} m with Wide Echo (+{gain * 100f:0}%), before the move it would be {baseShot * 1.15f:0.##} -> {baseShot * (1.15f + gain):0.##} m; twice would be {baseShot * 1.15f * (1.15f + gain):0.##} m");
           // Wide Echo is removed at the end of pass 1, so the frost staff and sceptre checks see

@@ -46,9 +46,7 @@ namespace PassiveTree
             var forOther = table.GetDropList().Select(g => g.name).ToList();
             Line($"  t1035 drop table as the source: [{string.Join(AgComma, forSource.ToArray())}] (expected no Resin); another player's: [{string.Join(AgComma, forOther.ToArray())}]");
             LootFilter.NoDrop = wasNoDrop;
-            // The restore inverts the saved group instead of writing it back, so Resin ends in
-            // Keep only when it started in Ignore.
-            LootFilter.Set("Resin", wasResin == LootFilter.Group.Ignore ? LootFilter.Group.Normal : LootFilter.Group.Ignore);
+            LootFilter.Set("Resin", wasResin);
             Line("  t1034 affix line: " + Wiki.Mark("10% increased burning damage, 6% increased critical strike chance"));
             Clear(p); Rows(new Mod(Stat.MasteryBlock2));
             var shield = Give(p, "ShieldBronzeBuckler"); p.EquipItem(shield, true);

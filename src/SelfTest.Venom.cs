@@ -28,7 +28,7 @@ namespace PassiveTree
             // Starts the error collection that ErrStop reports on the last line, so errors from
             // every section are counted together.
             ErrStart();
-            int bad = 0;
+            bad = 0;
             // Called once, before any section reads SerpentKeeper's counters, reserves or cues.
             SerpentKeeper.Register();
             // Start clean: leftover trails/patches would poison and skew the readings.
