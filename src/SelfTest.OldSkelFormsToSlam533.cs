@@ -14,7 +14,7 @@ namespace PassiveTree
         private static IEnumerator SkelForms(Player p)
         {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             Clear(p);
             var progress = Progress.Current;
             // Snapshot of the allocated nodes taken before the test adds the skeleton node, so the
@@ -203,7 +203,7 @@ namespace PassiveTree
         private static IEnumerator Slam533(Player p)
         {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             Clear(p);
             Rows();
             p.SetGodMode(true);

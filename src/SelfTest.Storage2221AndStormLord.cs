@@ -205,7 +205,7 @@ public static partial class SelfTest
     private static IEnumerator StormLordStep(Player p)
     {
         ErrStart();
-        var bad = 0;
+        bad = 0;
         var glanceWas = (bool?)null;
         var wornOut = new List<ItemDrop.ItemData>();
         var mark = new int[8];
