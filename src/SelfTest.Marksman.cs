@@ -19,10 +19,13 @@ namespace PassiveTree
     {
         // === The Marksman ===
 
+        // The current target; Dumb replaces it.
+        static Character dummy;
+
         static IEnumerator MarksmanStep(Player p)
         {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             // The two prefixes share one Harmony id so that the single UnpatchSelf call at the end
             // removes both. Priority.Last makes them run after any other prefix on SetControls.
             var selfHold = new HarmonyLib.Harmony("pov.selftest.marksman");
@@ -54,7 +57,7 @@ namespace PassiveTree
             p.GetInventory().AddItem("ArrowWood", 400, 1, 0, 0L, "", false, false);
             yield return Wield(p, kit, 4f);
 
-            Character dummy = null;
+            dummy = null;
             // A flat FarShot of 1 stands for having the Beyond the Shot node. It is passed again
             // with each later Rows call because each call sets the whole loadout, not one row.
             var farMod = new Mod(Stat.FarShot, 1f) { Form = Form.Flat };

@@ -480,6 +480,11 @@ namespace PassiveTree
             yield return T1279Step(p);
         }
 
+        // Set by the edit event handlers EtBeforePass and EtDuringPass: the event fired, the
+        // handler ran, and the items in the order the passes named them.
+        private static bool firing, handled;
+        private static List<ItemDrop.ItemData> named;
+
         private static IEnumerator T1279Step(Player p)
         {
             Line("");
@@ -505,11 +510,11 @@ namespace PassiveTree
             yield return W(0.3f);
             int before = Mj().First().stat.Value(P.box.Last, 0f).Round();
 
-            List<ItemDrop.ItemData> named = new List<ItemDrop.ItemData>();
+            named = new List<ItemDrop.ItemData>();
             int partial = EtItems.partialEditorJournals;
             if (tryEdit != null && doEdit != null)
             {
-                bool firing = false, handled = false;
+                firing = handled = false;
                 // The test handlers are combined onto the existing delegates and removed the same
                 // way afterwards, so other subscribers stay attached.
                 Delegate eitherHandler = Delegate.CreateDelegate(tryEdit.FieldType, typeof(SelfTest), nameof(EtBeforePass));

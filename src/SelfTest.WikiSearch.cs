@@ -30,9 +30,12 @@ namespace PassiveTree {
 
         // ===== Wiki search: results, previews and marked words in the live window =====
 
+        // The open reader; open sets it for each language.
+        private static WikiWindow w;
+
         private static IEnumerator WikiSearchStep(Player p) {
             ErrStart();
-            int bad = 0;
+            bad = 0;
             // The colour tag that marks matched words; the checks look for it in previews and in
             // body text.
             string mark = "<color=#1B1305>";
@@ -40,7 +43,7 @@ namespace PassiveTree {
             if (!TreeWindow.IsOpen) TreeWindow.Instance.Toggle();
             yield return W(0.8f);
             Transform root = TreeWindow.Instance.Root;
-            WikiWindow w = null;
+            w = null;
 
             yield return open("english");
 
