@@ -5,7 +5,7 @@
  * the selected boss checks and puts the changed settings back. Every step shares the acBad counter
  * and the ErrStart/ErrStop error capture, so each must reset acBad and call ErrStart before its
  * checks and report through Line at the end. Cleanup sits in finally blocks, so it also runs when
- * a check ends the coroutine early with yield break.
+ * a check leaves the try early for the summary.
  */
 using System;
 using System.Collections;
@@ -57,7 +57,7 @@ namespace PassiveTree
         HallMapRun run = null;
         yield return HmEnterLobby(Player.m_localPlayer, map, (x) => { run = x; });
         Ac(run != null, "the run's lobby is here");
-        if (run == null) yield break;
+        if (run == null) goto summary;
         // t1112-6301: the party line is set here, as the real ceremony does
         run.Z.Set("hm.party", me + "," + mate + "," + third);
         yield return W(2f);
@@ -150,6 +150,7 @@ namespace PassiveTree
         Clear(Player.m_localPlayer);
       }
       // The step's summary: OK when no check failed, and the errors captured since ErrStart.
+      summary:
       Line("  halls1112: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
     }
   }

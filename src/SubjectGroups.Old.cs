@@ -329,6 +329,8 @@ public static class SubjectGroups
             case SubjectGroup.PassiveNode: return "passive node";
             case SubjectGroup.HallMap: return "halls map";
             case SubjectGroup.Jewel: return "jewel";
+            case SubjectGroup.GemNode: return "gem node";
+            case SubjectGroup.PassiveArea: return "passive area";
             // Covers SubjectGroup.Target and any group not listed above.
             default: return "target";
         }

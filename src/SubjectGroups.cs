@@ -421,9 +421,10 @@ namespace PassiveTree
                 case SubjectGroup.PassiveNode: return "passive node";
                 case SubjectGroup.HallMap: return "halls map";
                 case SubjectGroup.Jewel: return "jewel";
+                case SubjectGroup.GemNode: return "gem node";
+                case SubjectGroup.PassiveArea: return "passive area";
                 // Target has no case of its own and reads "target" from here, as does any family
-                // without a case, such as GemNode and PassiveArea. A new family needs a case
-                // above or it will be labelled "target".
+                // without a case. A new family needs a case above or it will be labelled "target".
                 default: return "target";
             }
         }
