@@ -423,4 +423,12 @@ public class MendedFaultsTests
         }
         finally { Object.Destroy(go); Game.Frame(); }
     }
+
+    // SubjectGroups.cs (and its twin SubjectGroups.Old.cs): a chip subject and NearKeystone read their own families, not "target".
+    [Fact]
+    public void GemNodeAndPassiveAreaHaveTheirOwnLabels()
+    {
+        Assert.Equal("gem node", SubjectGroups.Name(SubjectGroups.Of((Subject)Gems.GemScope.First)));
+        Assert.Equal("passive area", SubjectGroups.Name(SubjectGroups.Of(Subject.NearKeystone)));
+    }
 }

@@ -168,4 +168,36 @@ public class SelfTestMendsTests
     {
         Assert.False(GodAfterStopped("Evasion534Step", 2), "the player is still in god mode after the evasion step");
     }
+
+    // The stand-in drop table rolls nothing; the game's rolls each of its items once here.
+    static bool RollEach(DropTable __instance, ref List<GameObject> __result)
+    {
+        __result = __instance.m_drops.Select(d => d.m_item).Where(g => g != null).ToList();
+        return false;
+    }
+
+    // SelfTest.Tasks1016AndCharge.cs: the task step puts Resin's loot filter group back as it found it.
+    [Fact]
+    public void Tasks1016PutsResinsFilterGroupBack()
+    {
+        Game.Start();
+        var h = new HarmonyLib.Harmony("tests.drop-list");
+        h.Patch(HarmonyLib.AccessTools.Method(typeof(DropTable), nameof(DropTable.GetDropList), new Type[0]), prefix: new HarmonyLib.HarmonyMethod(typeof(SelfTestMendsTests), nameof(RollEach)));
+        var was = LootFilter.OfPrefab("Resin");
+        var before = Character.GetAllCharacters().ToList();
+        LootFilter.Set("Resin", LootFilter.Group.Rare);
+        try
+        {
+            GodAfterStopped("Tasks1016Step");
+            Assert.Equal(LootFilter.Group.Rare, LootFilter.OfPrefab("Resin"));
+        }
+        finally
+        {
+            h.UnpatchAll("tests.drop-list");
+            LootFilter.Set("Resin", was);
+            foreach (var c in Character.GetAllCharacters().Except(before).ToList()) UnityEngine.Object.Destroy(c.gameObject);
+            Progress.DevAffixes.Clear(); Progress.DevAffixesChanged();
+            Game.Frame();
+        }
+    }
 }

@@ -313,4 +313,21 @@ public class SelfTestStepEndTests
         Assert.Contains("buildclasses: ", report);
         Assert.Contains("errors: ", report);
     }
+
+    // SelfTest.Halls1112.cs: with no lobby reached, the halls1112 step still prints its summary and stops the error capture.
+    [Fact]
+    public void Halls1112WithoutALobbyStillReports()
+    {
+        var step = typeof(SelfTest).GetMethod("Halls1112Step", Any);
+        var nt = typeof(SelfTest).GetField("nt", Any);
+        string said = null;
+        IEnumerator Then(Player p)
+        {
+            yield return (IEnumerator)step.Invoke(null, new object[] { p });
+            said = nt.GetValue(null).ToString();
+        }
+        Drive(Then, 200f);
+        Assert.Contains("the run's lobby is here", said);
+        Assert.Matches(@"halls1112: \d+ problem\(s\); errors: ", said);
+    }
 }
