@@ -20,7 +20,7 @@ public static partial class SelfTest
 {
     static System.Collections.IEnumerator NetAscArenaSpearmanStep(Player p)
     {
-        ErrStart(); int bad = 0;
+        ErrStart(); bad = 0;
         Clear(p); Rows();
         yield return ToArena(p);
         // God mode keeps the local player alive through the arena fights, so a death cannot cut a

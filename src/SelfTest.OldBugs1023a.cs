@@ -290,5 +290,8 @@ public static partial class SelfTest
         Rows();
         Line("  bugs1023a: " + (bad != 0 ? bad + " problem(s)" : "OK"));
         Line("  errors: " + ErrStop());
+
+        // Each failed check adds one to bad and is marked on its line.
+        void Quo(bool ok, string what) => bad += Ok(ok, what);
     }
 }

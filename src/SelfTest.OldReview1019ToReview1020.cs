@@ -11,7 +11,7 @@ using UnityEngine;
 namespace PassiveTree {
   public static partial class SelfTest {
     static IEnumerator Review1019(Player p) {
-      ErrStart(); int bad = 0;
+      ErrStart(); bad = 0;
       Clear(p); Rows(); yield return W(0.3f);
 
       // t1352: the craft XP multiplier keeps its default.
@@ -151,7 +151,7 @@ namespace PassiveTree {
     }
 
     static IEnumerator Review1020(Player p) {
-      ErrStart(); int bad = 0;
+      ErrStart(); bad = 0;
       Clear(p); Rows();
       p.SetGodMode(true);
       yield return W(0.3f);

@@ -22,7 +22,7 @@ namespace PassiveTree
         static IEnumerator Run(Player p)
         {
             ErrStart();
-            int bad = 0; ObjectDB db = ObjectDB.instance;
+            bad = 0; ObjectDB db = ObjectDB.instance;
 
             // --- item cards (review2739/review1644): a stave-summon row's grants plus the bonuses read off
             // wielding it, or we are describing a staff we are not using by what it would hand over.

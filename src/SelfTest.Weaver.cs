@@ -495,6 +495,9 @@ namespace PassiveTree
             ElementWeaver.Reset();
             Line("  weaver: " + (bad == 0 ? "OK" : bad + " problem(s)"));
             Line("  errors: " + ErrStop());
+
+            // Each failed check adds one to bad and is marked on its line.
+            void Gate(bool ok, string what) => bad += Ok(ok, what);
         }
     }
 }
