@@ -117,7 +117,7 @@ public class SelfTestMendsTests
         var data = new Dictionary<string, string>(me.m_customData);
         var pr = Progress.Current;
         var by = new Dictionary<string, float>(pr.XpBy);
-        int level = pr.Level; float xp = pr.Xp;
+        int level = pr.Level, bonus = pr.BonusPoints; float xp = pr.Xp;
         var nt = typeof(SelfTest).GetField("nt", Any);
         var ntWas = nt.GetValue(null);
         nt.SetValue(null, new System.Text.StringBuilder());
@@ -141,7 +141,7 @@ public class SelfTestMendsTests
             me.GetInventory().m_inventory.Clear(); me.GetInventory().m_inventory.AddRange(kept); me.GetInventory().Changed();
             me.m_customData.Clear();
             foreach (var kv in data) me.m_customData[kv.Key] = kv.Value;
-            pr.Level = level; pr.Xp = xp; pr.RecomputeStats();
+            pr.Level = level; pr.Xp = xp; pr.BonusPoints = bonus; pr.RecomputeStats();
             pr.XpBy.Clear();
             foreach (var kv in by) pr.XpBy[kv.Key] = kv.Value;
             Game.Frame();

@@ -187,7 +187,7 @@ public class SelfTestStepEndTests
         var data = new Dictionary<string, string>(me.m_customData);
         var pr = Progress.Current;
         var by = new Dictionary<string, float>(pr.XpBy);
-        int level = pr.Level; float xp = pr.Xp;
+        int level = pr.Level, bonus = pr.BonusPoints; float xp = pr.Xp;
         var nt = typeof(SelfTest).GetField("nt", Any);
         object report = nt.GetValue(null);
         double clock = ZNet.instance.GetTimeSeconds();
@@ -207,7 +207,7 @@ public class SelfTestStepEndTests
             me.m_customData.Clear();
             foreach (var kv in data) me.m_customData[kv.Key] = kv.Value;
             me.SetGodMode(false);
-            pr.Level = level; pr.Xp = xp;
+            pr.Level = level; pr.Xp = xp; pr.BonusPoints = bonus;
             pr.XpBy.Clear();
             foreach (var kv in by) pr.XpBy[kv.Key] = kv.Value;
             pr.Craft.Load();
