@@ -26,7 +26,7 @@ public static partial class SelfTest
     private static IEnumerator HallsDmg1116Step(Player p)
     {
         ErrStart();
-        var bad = 0;
+        bad = 0;
         var made = new List<GameObject>();
         Clear(p);
         // No God Mode, so what the mirror gives back shows on the player's health.

@@ -199,9 +199,8 @@ public static partial class SelfTest {
         yield return new WaitForSecondsRealtime(0.8f); ScreenCapture.CaptureScreenshot(d + "-settings-bottom.png");
         yield return new WaitForSecondsRealtime(0.8f);
         SettingsWindow.Hide();
-        // sb is never written to above, so the report file holds whatever the builder holds at
-        // this point.
-        if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, sb.ToString());
+        // Line writes every result to nt, so the report file holds the whole run.
+        if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, nt.ToString());
         yield return new WaitForSecondsRealtime(1f);
         // This coroutine ends the session, so any step that has to run must come before it.
         Application.Quit();

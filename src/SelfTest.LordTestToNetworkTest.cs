@@ -149,6 +149,9 @@ public static partial class SelfTest
         Link.Allow(gate, wasAllowed);
         Line($"  netasc storm lord: {(bad == 0 ? "OK" : bad + " problem(s)")}");
         Line($"  errors: {ErrStop()}");
+
+        // Each failed check adds one to bad and is marked on its line.
+        void Expect(bool ok, string what) => bad += Ok(ok, what);
     }
 
     // Element Weaver against a Greyling owned by a second client: charges from
@@ -265,6 +268,9 @@ public static partial class SelfTest
         ElementWeaver.Reset();
         Line($"  netasc weaver: {(bad == 0 ? "OK" : bad + " problem(s)")}");
         Line($"  errors: {ErrStop()}");
+
+        // Each failed check adds one to bad and is marked on its line.
+        void Expect(bool ok, string what) => bad += Ok(ok, what);
     }
 
     // Against a dedicated host: a Moder spawned through a server RPC is owned by
@@ -325,5 +331,8 @@ public static partial class SelfTest
         Line($"  errors: {ErrStop()}");
         Clear(p);
         Rows();
+
+        // Each failed check adds one to bad and is marked on its line.
+        void Expect(bool ok, string what) => bad += Ok(ok, what);
     }
 }

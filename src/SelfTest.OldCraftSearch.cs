@@ -16,7 +16,7 @@ namespace PassiveTree
     private static IEnumerator Craft(Player p)
     {
       ErrStart();
-      int bad = 0;
+      bad = 0;
       Clear(p);
       yield return ToArena(p);
       var gui = InventoryGui.instance;

@@ -22,9 +22,8 @@ namespace PassiveTree
             // Error capture runs from here to the summary line at the end, so errors logged by any
             // block show up in the final count.
             ErrStart();
-            // Nothing in this method raises bad, so the summary line reports OK whatever the
-            // checks decide; a per-check failure count has to come through Check itself.
-            int bad = 0;
+            // Check raises the shared bad, so it starts from zero for this run.
+            bad = 0;
 
             // leftover class rows from an earlier session would stack extra effects on top and make the run meaningless
             foreach (string k in p.m_customData.Keys.Where(k => k.StartsWith("pt.class.")).ToList())

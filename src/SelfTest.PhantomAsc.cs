@@ -31,7 +31,7 @@ namespace PassiveTree
             // Opens the error capture that ErrStop closes on the last line, so errors raised
             // anywhere in the run, including the restore, are collected.
             ErrStart();
-            int bad = 0;
+            bad = 0;
             // Removes every stored "pt.phm." key except those ending in ".taken", so taken choices
             // survive while other phantom state is dropped; ToList copies the keys first because
             // removing from the dictionary while enumerating its Keys would throw.

@@ -35,7 +35,7 @@ namespace PassiveTree
             // ErrStart here and ErrStop at each exit bracket the step, and what ErrStop returns is
             // printed as the closing errors line.
             ErrStart();
-            int bad = 0;
+            bad = 0;
             Clear(p);
             Rows();
             var pr = Progress.Current;

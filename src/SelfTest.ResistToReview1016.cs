@@ -194,6 +194,13 @@ namespace PassiveTree
             if (!string.IsNullOrEmpty(Out)) File.WriteAllText(Out, sb.ToString());
             yield return new WaitForSecondsRealtime(1.0f);
             Application.Quit();
+
+            // Each check writes its line to the report and counts a failure.
+            void Check(string name, bool ok, string detail)
+            {
+                sb.AppendLine((ok ? "PASS  " : "FAIL  ") + name + "   " + detail);
+                if (!ok) fails++;
+            }
         }
 
         private static IEnumerator Retort1028Step(Player p)

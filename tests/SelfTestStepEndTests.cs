@@ -53,6 +53,14 @@ public class SelfTestStepEndTests
         Assert.Contains("staffadds1204: 1 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:staffadds1204"));
     }
 
+    // SelfTest.HallsDmg1116.cs: with no ghost and no ladder creatures in the stand-in world, the summary counts
+    // the failed checks instead of saying OK.
+    [Fact]
+    public void HallsDmg1116CountsItsFailedChecks()
+    {
+        Assert.Contains("hallsdmg1116: 3 FAIL(s); errors: ", SelfTestChecksTests.Run("newtry:hallsdmg1116"));
+    }
+
     // SelfTest.SpellCasters1206.cs: the spell casters step stopped inside its try gives the player back out of god mode.
     [Fact]
     public void StoppedSpellCastersStepSwitchesGodModeOffAgain()
