@@ -148,7 +148,7 @@ namespace PassiveTree
                 Ac(wall != null, "a wall as the halls build it: " + (wall != null
                     ? string.Join(AgComma, wall.GetComponentsInChildren<Collider>().Select(c => LayerMask.LayerToName(c.gameObject.layer)).Distinct())
                     : "no prefab"));
-                if (wall == null) yield break;
+                if (wall == null) goto summary;
                 // Syncs transforms so the raycast sees the new wall without waiting for a physics
                 // step.
                 Physics.SyncTransforms();
@@ -158,7 +158,7 @@ namespace PassiveTree
                 Ac(seen, seen
                     ? $"the wall's face {face.distance:0.0} m ahead, {face.collider.name} on {LayerMask.LayerToName(face.collider.gameObject.layer)}"
                     : "the wall is not seen ahead");
-                if (!seen) yield break;
+                if (!seen) goto summary;
                 Character front = RcSpawn("Boar", face.point - fwd * 2f, -fwd);
                 Character back = RcSpawn("Boar", face.point + fwd * 3f, -fwd);
                 made.Add(front);
@@ -189,7 +189,7 @@ namespace PassiveTree
                 HallMapRun run = null;
                 yield return HmEnterLobby(Player.m_localPlayer, m, x => run = x);
                 Ac(run != null, "the run's lobby is here");
-                if (run == null) yield break;
+                if (run == null) goto summary;
                 yield return Until(() => run.Door == 2 && run.gridBuilt, 60f);
                 Ac(run.gridBuilt, $"the dungeon stands ({run.gridCells} cells)");
                 Vector3 entry = run.World(run.Plan.Entry.At);
@@ -229,7 +229,7 @@ namespace PassiveTree
                     }
                 }
                 Ac(hDir != Vector3.zero, "a wall of the entry cell with room behind it: " + (found.Length > 0 ? found : "none found"));
-                if (hDir == Vector3.zero) yield break;
+                if (hDir == Vector3.zero) goto summary;
                 Vector3 hFront = hFace - hDir * 2f;
                 // The front spot is dropped 1 m below the middle and then snapped to ground found
                 // within 4 m down from 1 m above it.
@@ -262,6 +262,7 @@ namespace PassiveTree
                 HmCleanup();
                 Clear(Player.m_localPlayer);
             }
+            summary:
             Line("  halls1113: " + (acBad == 0 ? "OK" : acBad + " problem(s)") + "; errors: " + ErrStop());
         }
 
