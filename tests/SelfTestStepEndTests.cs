@@ -322,6 +322,15 @@ public class SelfTestStepEndTests
         Assert.Contains("errors: ", report);
     }
 
+    // SelfTest.Halls1113ToHmBoss.cs: with no wall prefab, the halls1113 step still prints its summary and stops the error capture.
+    [Fact]
+    public void Halls1113WithoutAWallStillReports()
+    {
+        var report = SelfTestChecksTests.Run("newtry:halls1113");
+        Assert.Contains("a wall as the halls build it: no prefab", report);
+        Assert.Matches(@"halls1113: \d+ problem\(s\); errors: ", report);
+    }
+
     // SelfTest.Halls1112.cs: with no lobby reached, the halls1112 step still prints its summary and stops the error capture.
     [Fact]
     public void Halls1112WithoutALobbyStillReports()
