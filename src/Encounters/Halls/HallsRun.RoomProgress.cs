@@ -146,7 +146,7 @@ namespace PassiveTree.Encounters.Halls
             z.Set(KSeq, z.GetInt(KSeq) + 1);
             z.Set("h.path", (z.GetString("h.path", "").Length > 0 ? z.GetString("h.path", "") + "," : "") + node);
             z.Set("h.su", false);
-            z.Set(KLeft, ""); z.Set(KGone, "");
+            z.Set(KLeft, "");
             z.Set(KT, 0f); z.Set(KHold, 0f); z.Set(KP, 0); z.Set(KW, 0); z.Set(KSub, 0);
             z.Set(KGrp, group); z.Set(KDc, Deals.Count);
             z.Set(KHits, "");
