@@ -261,6 +261,7 @@ namespace PassiveTree
                 // reflect the restored state.
                 Progress.FreeAllocation = free;
                 foreach (string id in granted) { pr.Allocated.Remove(id); }
+                pr.Allocated.Remove("own8");
                 p.m_customData.Remove(ClassTrees.SaveKey("asc-soulkeeper"));
                 p.m_customData.Remove("pt.sub.active");
                 openClose();

@@ -173,6 +173,7 @@ namespace PassiveTree
             }
             // Keeps the current path so it can be chosen again once the legacy test is done.
             var path = TreePaths.Chosen;
+            var saved = new[] { "pt.path", "pt.path.adopted", "pt.path.free" }.ToDictionary(k => k, k => p.m_customData.TryGetValue(k, out var v) ? v : null);
             int allocBefore = Progress.Current.Allocated.Count;
             // Removing these three keys clears the stored path state, so AdoptLegacy sees a
             // character that never picked a path.
@@ -194,6 +195,11 @@ namespace PassiveTree
                 Line("  t1069 after choosing: path " + TreePaths.Chosen?.Key + ", free choice " + TreePaths.FreeChoice + ", allocated " + Progress.Current.Allocated.Count);
             }
             if (path != null) TreePaths.Choose(path);
+            foreach (var kv in saved)
+            {
+                if (kv.Value != null) p.m_customData[kv.Key] = kv.Value;
+                else p.m_customData.Remove(kv.Key);
+            }
             // Only link events deserve to print, so open the analytics journal for the drain and close it again.
             var open = Traverse.Create(typeof(Link)).Field("open").GetValue<HashSet<string>>();
             // The open set of journal channels is private; adding analytics lets its events be
@@ -235,6 +241,7 @@ namespace PassiveTree
             // added and added is set, so the list can be emptied again afterwards.
             var gateOrder = Traverse.Create(prog).Field("gateOrder").GetValue<List<string>>();
             var pathWas = TreePaths.Chosen;
+            var saved = new[] { "pt.path", "pt.path.adopted", "pt.path.free" }.ToDictionary(k => k, k => p.m_customData.TryGetValue(k, out var v) ? v : null);
             p.m_customData.Remove("pt.path");
             p.m_customData.Remove("pt.path.adopted");
             p.m_customData.Remove("pt.path.free");
@@ -257,6 +264,11 @@ namespace PassiveTree
             if (added) gateOrder.Clear();
             p.m_customData.Remove("pt.path");
             if (pathWas != null) TreePaths.Choose(pathWas);
+            foreach (var kv in saved)
+            {
+                if (kv.Value != null) p.m_customData[kv.Key] = kv.Value;
+                else p.m_customData.Remove(kv.Key);
+            }
 
             // t1017: the search cells still named own, and how many of them are empty placeholders.
             var own = CraftTree.SearchNodes.Values.Where(n => n.Name != null && System.Text.RegularExpressions.Regex.IsMatch(n.Name, @"^own\d+$")).ToList();

@@ -46,11 +46,14 @@ public static partial class SelfTest
         // Read before a class path may be chosen below, so the finally block can restore the
         // player's own value, or remove the key if there was none.
         var saveClass = p.m_customData.TryGetValue("pt.path", out var sc) ? sc : null;
+        var saveFreeKey = p.m_customData.TryGetValue("pt.path.free", out var sk) ? sk : null;
         // The road search and the log line below both read TreePaths.Chosen, so a path is forced
         // when the player has none.
         if (TreePaths.Chosen == null) TreePaths.Choose(TreePaths.All[0]);
         var saveFree = Progress.FreeAllocation;
         var saveBonus = pr.BonusPoints;
+        var saveAlloc = pr.Allocated.ToList();
+        var saveChoices = pr.Choices.ToList();
         var saveNest = p.m_customData.TryGetValue("pt.raven.nest", out var sn) ? sn : null;
         var saveRoad = p.m_customData.TryGetValue("pt.raven.path", out var sr) ? sr : null;
         // Starts from an empty raven state with no nest save key, so a nest the player already had
@@ -288,18 +291,23 @@ public static partial class SelfTest
             Tunables.TestSet("raven.nest-sockets", null);
             Progress.FreeAllocation = saveFree;
             pr.BonusPoints = saveBonus;
+            pr.Allocated.Clear(); pr.Allocated.UnionWith(saveAlloc);
+            pr.Choices.Clear(); foreach (var kv in saveChoices) pr.Choices[kv.Key] = kv.Value;
             RavenTree.ResetForTest();
             p.m_customData.Remove("pt.raven.nest");
             p.m_customData.Remove("pt.raven.path");
             // Restores the player's class path key, or removes it when the player had none.
             if (saveClass == null) p.m_customData.Remove("pt.path");
             else p.m_customData["pt.path"] = saveClass;
+            if (saveFreeKey != null) p.m_customData["pt.path.free"] = saveFreeKey;
             // Clears the test rows after the save keys are tidied, then puts the player's own raven
             // keys back and rebuilds their road and nest from them.
             Rows();
             if (saveNest != null) p.m_customData["pt.raven.nest"] = saveNest;
             if (saveRoad != null) p.m_customData["pt.raven.path"] = saveRoad;
             if (saveNest != null || saveRoad != null) RavenTree.Arrange(pr);
+            // Writes the restored bonus and allocations to the save as well.
+            pr.AfterChange();
         }
         Line("  errors: " + ErrStop());
         Line(bad == 0 ? "raventree: OK" : "raventree: FAIL (" + bad + ")");
