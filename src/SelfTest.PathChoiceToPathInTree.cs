@@ -222,6 +222,13 @@ namespace PassiveTree
                 if (PassiveTree.UI.TreeWindow.IsOpen) tw.Toggle();
             }
             Line(bad == 0 ? "  path choice: OK" : $"  path choice: {bad} problem(s)");
+
+            bool Check(string what, bool ok, string got)
+            {
+                if (!ok) bad++;
+                Line("    " + what + ": " + got + (ok ? "" : "  ! FAIL"));
+                return ok;
+            }
         }
 
         // T1142: the Path choice in the tree window. Pathless, the tree shows the picker; a Path is chosen from it;
@@ -349,6 +356,13 @@ namespace PassiveTree
                 if (PassiveTree.UI.TreeWindow.IsOpen) tw.Toggle();
             }
             Line(bad == 0 ? "  path in the tree: OK" : $"  path in the tree: {bad} problem(s)");
+
+            bool Check(string what, bool ok, string got)
+            {
+                if (!ok) bad++;
+                Line("    " + what + ": " + got + (ok ? "" : "  ! FAIL"));
+                return ok;
+            }
         }
     }
 }

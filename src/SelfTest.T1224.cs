@@ -141,5 +141,11 @@ public static partial class SelfTest
         // The summary line reports the failed-check count together with the errors logged since
         // ErrStart.
         Line($"  t1224 Steel Ablaze: {bad} failed check(s); errors in log: {ErrStop()}");
+
+        void Check(string name, bool ok, string detail)
+        {
+            if (!ok) bad++;
+            Line((ok ? "  ok   " : "  FAIL ") + name + ": " + detail);
+        }
     }
 }
